@@ -1,0 +1,318 @@
+using CLDBCommon;
+using ESSmsvr3;
+using EsWeb.Utility;
+using System;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+namespace ESSmsvr3;
+
+[ComVisible(true)]
+[ClassInterface(ClassInterfaceType.AutoDual)]
+[Guid("D6458D56-7115-440F-B26E-272D189886A1")]
+public class RenteRelSvr
+{
+    private cRenteRelSetting m_oSmsSet;
+
+    private CESTypeConnState m_oState;
+
+    private RenteRelHttpSender m_oSmsHttpSender;
+
+    private bool m_bStop;
+
+    private RenteRelQ oRenteRelQ;
+
+    private RenteRelSettingRepo m_oRenteRelSettingRepo = new RenteRelSettingRepo();
+
+    private RenteRelSvrErr m_oErr = new RenteRelSvrErr();
+
+    public int ErrNumber => m_oErr.ErrNumber;
+
+    public string ErrDesc => m_oErr.ErrDesc;
+
+    private bool IsUseSmsModem()
+    {
+        return m_oSmsSet.SmsSenderType == 0;
+    }
+
+    public bool Init()
+    {
+        // Settings come from a database on the local host; the repository shares this connection
+        // state.
+        m_oState = DBHelper.GetConnBeforeLogin("127.0.0.1", 7777, "ESSystem");
+        m_oRenteRelSettingRepo.Connect(m_oState);
+        bool flag = false;
+        int num = 0;
+        // Up to 9 attempts to read settings, 20 seconds apart, so startup can wait about 160
+        // seconds before failing with error 1.
+        while (!flag)
+        {
+            m_oSmsSet = m_oRenteRelSettingRepo.GetOne();
+            if (((ESBaseObj)m_oRenteRelSettingRepo).ErrNumber != 0)
+            {
+                num++;
+                if (num >= 9)
+                {
+                    m_oErr.SetErr(1);
+                    return false;
+                }
+                Thread.Sleep(20000);
+            }
+            else
+            {
+                flag = true;
+            }
+        }
+        if (!m_oSmsSet.IfUse)
+        {
+            m_oErr.SetErr(2);
+            return false;
+        }
+        // Sender type 0 selects a modem, which is refused here; only the HTTP gateway is set up.
+        if (IsUseSmsModem())
+        {
+            m_oErr.SetErr("当前系统环境不支持使用短信猫");
+            return false;
+        }
+        m_oSmsHttpSender = new RenteRelHttpSender();
+        m_oSmsHttpSender.SendSmsToUrl = m_oSmsSet.SendSmsToUrl;
+        m_oSmsHttpSender.SuccessFlag = m_oSmsSet.SuccessFlag;
+        m_oSmsHttpSender.EncodeUrl = m_oSmsSet.EncodeUrl;
+        m_oSmsHttpSender.PlatformInfo = m_oSmsSet.PlatformInfo;
+        return true;
+    }
+
+    public bool SendSms(bool dontUseGsmModem = false)
+    {
+        bool result = true;
+        if (oRenteRelQ == null)
+        {
+            oRenteRelQ = new RenteRelQ();
+            oRenteRelQ.Connect(m_oState);
+        }
+        long num = m_oSmsSet.TimeSpace;
+        int num2 = m_oSmsSet.MaxNum;
+        int num3 = 0;
+        // With this flag set, only incoming command messages are handled and nothing is sent.
+        if (dontUseGsmModem)
+        {
+            DealRecvMsg();
+            return true;
+        }
+        // MaxNum 0 means no limit: this loop runs until a send returns false or terminate is
+        // called.
+        if (num2 == 0)
+        {
+            while (result && !m_bStop)
+            {
+                result = sendOneMsg();
+                // TimeSpan ticks are 100 ns, so TimeSpace 5 gives 5000 ticks, half a millisecond.
+                Thread.Sleep(new TimeSpan(num * long.Parse("1000")));
+            }
+        }
+        // The bound is inclusive, so MaxNum 10 allows up to 11 sends in one call.
+        while (result && !m_bStop && num3 <= num2)
+        {
+            result = sendOneMsg();
+            num3++;
+            Thread.Sleep(new TimeSpan(num * long.Parse("1000")));
+        }
+        return true;
+    }
+
+    private bool sendOneMsg()
+    {
+        CESType_SmSend value = null;
+        // GetTop returning 0 means the queue is empty, which ends the send loop.
+        if (oRenteRelQ.GetTop(ref value) == 0)
+        {
+            return false;
+        }
+        if (((ESBaseObj)oRenteRelQ).ErrNumber != 0)
+        {
+            m_oErr.SetErr(((ESBaseObj)oRenteRelQ).ErrDescription);
+            return false;
+        }
+        string mobilePhone = value.MobilePhone;
+        string smText = value.SmText;
+        _ = value.SmId;
+        int errCount = value.ErrCount;
+        bool flag = true;
+        long num = 0L;
+        string message = "";
+        // Each message waits an extra second on top of the pacing delay in SendSms.
+        Thread.Sleep(1000);
+        // A blank number cannot be sent, so the message is removed as failed with error -1 and no
+        // retry.
+        if (string.IsNullOrEmpty(mobilePhone.Trim()))
+        {
+            num = -1L;
+            message = ResourceExternal2.Name(3);
+        }
+        else if (!IsUseSmsModem() && !m_oSmsHttpSender.SendOneMsg(mobilePhone, smText))
+        {
+            num = ((ESBaseObj)m_oSmsHttpSender).ErrNumber;
+            message = ((ESBaseObj)m_oSmsHttpSender).ErrDescription;
+            // Failed sends stay queued for retry while ErrCount is below 4; after that they are
+            // removed and marked failed.
+            if (errCount < 4)
+            {
+                flag = false;
+            }
+        }
+        if (flag)
+        {
+            // The second argument marks the removal as failed whenever an error number was
+            // recorded.
+            if (!oRenteRelQ.Remove(value, num != 0L, message))
+            {
+                m_oErr.SetErr(((ESBaseObj)oRenteRelQ).ErrDescription);
+                return false;
+            }
+        }
+        else if (!oRenteRelQ.UpdateSendSm(value))
+        {
+            m_oErr.SetErr(((ESBaseObj)oRenteRelQ).ErrDescription);
+            return false;
+        }
+        // Sender errors 2 and 3 stop the current send loop, even though the message was already
+        // dealt with.
+        if (num == 2 || num == 3)
+        {
+            return false;
+        }
+        return true;
+    }
+
+    private bool checkRecvNeeded()
+    {
+        int cnt = 0;
+        ESSmCmdFillRepo eSSmCmdFillRepo = new ESSmCmdFillRepo();
+        ((BOSet)eSSmCmdFillRepo).Connect(m_oState);
+        if (!eSSmCmdFillRepo.CheckExistCmd(ref cnt))
+        {
+            m_oErr.SetErr(((ESBaseObj)eSSmCmdFillRepo).ErrDescription);
+            return false;
+        }
+        return cnt > 0;
+    }
+
+    private bool recvMsg()
+    {
+        if (!IsUseSmsModem())
+        {
+            return false;
+        }
+        return true;
+    }
+
+    private bool DealRecvMsg()
+    {
+        string text = "";
+        text = "select a.smId,a.mobilePhone,a.smText,b.cmdType";
+        text += " from ES_SmQRecv a,ES_SmCmd b";
+        text += " where a.state = ? and b.cmdId = a.cmdId";
+        cESParams cESParams = new cESParams();
+        DBHelper.SetCol(ref cESParams, "state", 1, ESDataTypes.ESInt);
+        IDBAccessor iDBAccessor = DBHelper.CreateDba(m_oState);
+        IESRecordset val = null;
+        try
+        {
+            val = iDBAccessor.ExecQuery(text, cESParams);
+            if (val.eof)
+            {
+                return true;
+            }
+            if (val.rowCount == 0)
+            {
+                return true;
+            }
+            while (!val.eof)
+            {
+                int num = val.get_fieldsInt("cmdType", -1);
+                // Rows with no command type are skipped and stay in state 1, so they are picked up
+                // again on the next run.
+                if (num == -1)
+                {
+                    val.MoveNext();
+                    continue;
+                }
+                // Command type 0 runs a query; any other type starts a new case.
+                bool flag = ((num == 0) ? DealQueryMsg(val.get_fieldsText("smText", ""), val.get_fieldsText("mobilePhone", "")) : DealFillMsg(val.get_fieldsText("smText", ""), val.get_fieldsText("mobilePhone", "")));
+                text = "update ES_SmQRecv set state=? where smId=?";
+                cESParams.Clear();
+                DBHelper.SetCol(ref cESParams, "state", flag ? 2 : 3, ESDataTypes.ESInt);
+                DBHelper.SetCol(ref cESParams, "smId", val.get_fieldsInt("smId", 0), ESDataTypes.ESInt);
+                iDBAccessor.ExecSql(ref text, cESParams);
+                iDBAccessor.CommitTrans();
+                val.MoveNext();
+            }
+            return true;
+        }
+        catch (Exception ex)
+        {
+            m_oErr.SetErr(ex);
+            return false;
+        }
+        finally
+        {
+            ((IDisposable)val)?.Dispose();
+        }
+    }
+
+    private bool DealQueryMsg(string smText, string mobilePhone)
+    {
+        if (string.IsNullOrEmpty(smText) || string.IsNullOrEmpty(mobilePhone))
+        {
+            return false;
+        }
+        ESSmCmdQryRepo eSSmCmdQryRepo = new ESSmCmdQryRepo();
+        eSSmCmdQryRepo.Connect(m_oState);
+        if (!eSSmCmdQryRepo.Execute(smText, mobilePhone))
+        {
+            m_oErr.SetErr(((ESBaseObj)eSSmCmdQryRepo).ErrDescription);
+            return false;
+        }
+        return true;
+    }
+
+    private bool DealFillMsg(string smText, string mobilePhone)
+    {
+        if (string.IsNullOrEmpty(smText) || string.IsNullOrEmpty(mobilePhone))
+        {
+            return false;
+        }
+        string text = "";
+        int bookmarkID = 0;
+        string val = "";
+        string userCode = "";
+        int num = 0;
+        ESSmCmdFillRepo eSSmCmdFillRepo = new ESSmCmdFillRepo();
+        ((BOSet)eSSmCmdFillRepo).Connect(m_oState);
+        // Execute fills in the bookmark, value and user code that NewCase needs to create the
+        // case.
+        if (!eSSmCmdFillRepo.Execute(smText, mobilePhone, ref text, ref bookmarkID, ref val, ref userCode, ref num))
+        {
+            m_oErr.SetErr(((ESBaseObj)eSSmCmdFillRepo).ErrDescription);
+            return false;
+        }
+        string newCaseObjStr = "";
+        ESWebBook eSWebBook = new ESWebBook();
+        eSWebBook.conn(m_oState.server, m_oState.port);
+        if (!eSWebBook.NewCase(userCode, val, bookmarkID, ref newCaseObjStr, text))
+        {
+            m_oErr.SetErr(eSWebBook.errDesc());
+            return false;
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Only sets a flag; a running loop stops after its current message and pause.
+    /// </summary>
+    public bool terminate()
+    {
+        m_bStop = true;
+        return m_bStop;
+    }
+}

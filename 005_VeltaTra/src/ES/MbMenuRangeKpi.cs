@@ -1,0 +1,7 @@
+namespace ES
+{
+    public class MbMenuRangeKpi :MbMenuRange
+    {
+        public int KPId { get; set; }
+    }
+}

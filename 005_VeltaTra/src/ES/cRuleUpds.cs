@@ -1,0 +1,10 @@
+namespace ES
+{
+    /// <summary>
+    /// Typed list of update rules.
+    /// </summary>
+    public class cRuleUpds : BOList<cRuleUpd>
+    {
+
+    }
+}

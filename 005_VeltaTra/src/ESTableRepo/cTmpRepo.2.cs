@@ -1,0 +1,6 @@
+namespace ESTableRepo
+{
+    public partial class cTmpRepo : cBORepo
+    {
+    }
+}

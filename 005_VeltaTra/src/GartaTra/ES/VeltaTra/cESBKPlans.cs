@@ -1,0 +1,12 @@
+namespace GartaTra.ES.VeltaTra
+{
+    /// <summary>
+    /// A list of backup plans.
+    /// </summary>
+    public class cESBKPlans : VeltaTra.BOList<cESBKPlan>
+    {
+        public cESBKPlans()
+        {
+        }
+    }
+}

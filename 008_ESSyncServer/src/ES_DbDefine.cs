@@ -1,0 +1,1123 @@
+using System;
+
+/// <summary>
+/// Selects which field is used to choose the documents in a DM query.
+/// </summary>
+public enum CESENUM_DMDOCS_FILTER
+{
+    kFilterRepositoryId = 0,
+    kFilterFolderId = 1,
+    kFilterFolderIdIncludeSubDir = 2,
+    kFilterRcIdBeLinked = 3,
+    kFilterDocIds = 4,
+    kFilterDocIdGetLinkDocs = 5,
+    kFilterDocIdGetDependDocs =6,
+    kFilterDocIdGetBeDependDocs =7,
+}
+
+public enum CESENUM_DMDOC_STATE
+{
+    kDmDocStateReadonly = 0,
+    kDmDocStateCheckedout = 1,
+}
+
+public enum CESENUM_DMLOG_OBJTYPE
+{
+    kObjUnknow= 0,
+    kObjIsRepository = 1,
+    kObjIsFolder= 2,
+    kObjIsDoc = 3,
+    kObjIsBaseLine= 4, 
+}
+
+public enum CESENUM_DMLOG_OPTYPE
+{
+    kDmLogOpUnknow = 0,
+    kDmLogOpAdd = 1,
+    kDmLogOpUpdate = 2,
+    kDmLogOpDelete = 3,
+    kDmLogOpCheckOut = 4,
+    kDmLogOpCancelCheckOut = 5,
+    kDmLogOpCheckIn = 6,
+    kDmLogOpBackUp = 7,
+    kDmLogOpTransfer = 8,
+    kDmLogOpChangeFolder = 9,
+    kDmLogOpOnlineOpen = 10,
+}
+
+public enum CESEnum_AclType
+{
+	CreDir=1,
+	DownLoadFile=2,
+	DownLoadFolder=3,
+	UpLoadFile=4,	// 上传文件
+	UpLoadFolder=5,	// 上传文件夹
+}
+
+public enum CESEnum_AppNo
+{
+    AdminConsole = 0, //管理器
+    ExcelClient = 1, //Excel客户端
+    Web = 2, //BS客户端
+    WebUpload = 3, //BS上传
+    SysConsole = 4, //系统控制台
+    Service = 5,    // es服务
+	MiviBex = 6,		// MiviBex
+}
+
+public enum CESEnum_AttchFldType
+{
+    None = 0,  //不是比例尺或比例联动字段
+    ComputeFld = 1,  //比例尺字段
+    JoinFld = 2  //比例联动字段
+}
+
+/// <summary>
+/// Values start at 1, so a default of 0 matches no layout.
+/// </summary>
+[Serializable]
+public enum CESEnum_BGImgLayout
+{
+    Tile = 1,
+    Center = 2,
+    Stretch = 3,
+    Zoom = 4,
+    Fill = 5,
+}
+
+/// <summary>
+/// The values are powers of two, so scopes can be combined as bit flags. Example: OptLog | ImLog =
+/// 5.
+/// </summary>
+public enum CESEnum_BKLogScope
+{
+	OptLog = 1,
+	LoginLog = 2,
+	ImLog = 4,
+	MailLog = 8,
+	SmsLog = 16,
+}
+
+public enum CESEnum_BannerBuiltInId
+{
+	Custom = 0,
+	Navigation = 1,
+	System = 2,
+	Design = 3,
+	RepCaseData = 4,
+	NFS = 5,
+	DocManage = 6,
+	BI = 7,
+}
+
+public enum CESEnum_BaseType
+{
+    esBaseTypeNum = 1,
+    esBaseTypeString = 2,
+    esBaseTypeDate = 3,
+    esBaseTypePic = 6,
+    esBaseTypeLink = 7,
+    esBaseTypeNText = 8,
+    esBaseTypeFpTmp = 11,
+}
+
+//文件用途，用于区分表单图片还是用于添加属性图片
+public enum CESEnum_CasePicUseFor
+{
+  caseForm = 0,
+  addProp = 1
+}
+
+public enum CESEnum_CompOp
+{
+    opEqual = 1,
+    opNotEqual = 2,
+    opGT = 3,
+    opGE = 4,
+    opLT = 5,
+    opLE = 6,
+    opBetween = 7,
+    opLike = 8,
+    opNotNull = 9,
+    opNull = 10,
+    opRepeat = 11,
+    opCount = 12,
+    opIn = 13,
+}
+
+public enum CESEnum_CrossTabMark
+{
+    Data = 0,
+    Row = 1,
+    Col = 2,
+}
+
+/// <summary>
+/// 交叉表统计类型
+/// </summary>
+public enum CESEnum_CrossTabShowType
+{
+    /// <summary>
+    /// 弹出数据条数
+    /// </summary>
+    ByDataCount = 0,
+    /// <summary>
+    /// 以行列交叉点
+    /// </summary>
+    ByRowCol = 1,
+}
+
+/// <summary>
+/// Base numbers for custom error code ranges. ErrDBUtility and ErrDept share 1000, so a code in
+/// that range cannot tell the two apart.
+/// </summary>
+public enum CESEnum_CustomErrStart
+{
+    ErrDBUtility = 1000,
+
+    ErrBO = 200,
+    ErrBOTable = 10100,
+    ErrBoSet = 10200,
+    ErrBOList = 10400,
+    ErrDept = 1000,
+    ErrUser = 1100,
+    ErrRole = 1200,
+    ErrHome=55600,
+    ErrRoleGroup = 55400,
+    ErrRoleClass = 60100,
+    ErrGlobalSafe = 3000,
+    ErrTmpSafe = 33300,
+    ErrSession=55500,
+    ErrDataDomain=4400,
+    ErrAutoId=1500,
+    ErrRule=6300,
+    ErrRuleAgent = 37200,
+    ErrStdDropdown=38700,
+    ErrStdList=36000,
+    ErrStdTree=37100,
+    /// <summary>
+    /// Related areas use different bases; no ordering between the values is implied.
+    /// </summary>
+    ErrRuleQryFillManner=35600,  // 取值方式类的专题设置数据域出错
+    ErrWebApi=85800,
+    ErrStdFormControl= 86100,  // 复选框 单选框的专题设置数据域出错
+
+
+    ErrNothing = 0
+}
+
+public enum CESEnum_DBTransType
+{
+    NotUseTrans = 0,
+    LocalTrans = 1,
+    DistributedTrans = 2,
+}
+
+// ES DM 服务端返回 错误编码
+public enum CESEnum_DM_Err
+{
+    /// <summary>
+    /// These numbers are error codes returned by the server, so existing values must not change.
+    /// </summary>
+    kCesErrBoConnNotExists = 10000,  //连接对象为null
+
+    kCesErrNfsWrapperFnConnect = 20201,  // 要连接的nfs资源还没有连接
+    kCesErrNfsWrapperFnMk = 20202, // 创建文件或文件夹出错
+    kCesErrNfsWrapperFnUploadFile = 20203, // 上传文件出错
+    kCesErrNfsWrapperFnRenameFile = 20204, // 重命名文件出错
+    kCesErrNfsWrapperFnDownFile = 20205, // 下载文件出错
+    kCesErrNfsWrapperFnCopyFileTo = 20206, // 复制文件出错
+    kCesErrNfsWrapperFnDeleteFile = 20207, // 删除文件出错
+    kCesErrNfsWrapperFnRenameFolder = 20208, // 重命名文件夹出错
+    kCesErrNfsWrapperServerPort = 20209, //客户端连接服务端端口没找到
+    kCesErrNfsWrapperDownLoad = 20210,  //下载文件。创建文件夹、打开文件出错
+
+    kCesErrDmFolderNotExists = 20011, // 文件夹不存在
+}
+
+/// <summary>
+/// DM文档专用属性列
+/// 与 DM.CESENUM_DOCCOLS_DM 一致
+/// </summary>
+public enum CESEnum_DOCCOLS_DM
+{
+    Image=1,
+    Id=2,
+    CheckOutById=3,
+    FolderId=4,
+    DMId=5,
+    PathId=6,
+    DocName=7,
+    Path=8,
+    FileName=9,
+    DocType=10,
+    State=11,
+    VersionDM=12,
+    OperateTime=13,
+    CopyLoc=14,
+    CheckoutByName=15,
+    CreatorName=16,
+    CreateTime=17,
+    OperatorName=18,
+    Size=19,
+    Flag = 20,
+    DMTvType = 21,
+}
+
+public enum CESEnum_DataFormat_UseRange
+{
+  OnlyData = 0, // 只设置数据区域
+  OnlyTitle = 1, // 只设置标题行
+  All = 2 // 数据、标题行都设置
+}
+
+public enum CESEnum_DataFormat_Usefor
+{
+  Tmp = 0 , // 用于amis表格
+  Word = 1, // 用于word表格
+  Qry = 2, // 用于amis查询
+  Shape = 3, // 用于柱状图等
+  AttchFld = 4, // 比例尺和比例联动，将所有比例尺或比例联动单独归一层
+  View = 5, // 视图设置
+}
+
+public enum CESEnum_DsType
+{
+    AppDb = 0,
+    ForeignDB = 1,
+    Apphisdb = 2,
+}
+
+public enum CESEnum_DynamicLayout
+{
+    Flat = 0,
+    Compant = 1,
+}
+
+public enum CESEnum_ExportFileType
+{
+    WordOrExcelOnly = 0,  // 只导出 Word 或Excel
+    PdfOnly = 1, // 导出 Pdf
+    All = 2, // 都导出
+}
+
+public enum CESEnum_FWSendState
+{
+    /// <summary>
+    /// -1 is a query filter that matches every state; it is not a state a record can hold.
+    /// </summary>
+    All = -1,
+    Wait = 0,
+    Succ = 1,
+    Fail = 2,
+}
+
+public enum CESEnum_FldMeanForFpMatch
+{
+  kMatchUserName = 0,
+  kMatchUserLogin = 1,
+  kMatchDeptNo = 2,
+  kMatchDeptFullName = 3,
+  kMatchRoleName = 4
+}
+
+public enum CESEnum_FontClass
+{
+    Normal = 1,
+    Numerial = 2,
+    DateTime = 3,
+    Time = 4,
+    Custom = 5
+}
+
+public enum CESEnum_FontDateTimeType
+{
+    Format1 = 1,
+    Format2 = 2,
+    Format3=3,
+    Format4=4,
+    Format5=5,
+    Format6=6,
+    Format7=7,
+    Format8=8,
+    Format9=9
+}
+
+public enum CESEnum_FontTimeType
+{
+    Format1 = 1,
+    Format2 = 2,
+    Format3 = 3,
+    Format4 = 4,
+    Format5 = 5,
+    Format6 = 6,
+    Format7 = 7,
+    Format8 = 8,
+}
+
+public enum CESEnum_IMesop
+{
+	esopNone = 0,
+	esopLogin = 1,
+	esopLogout = 2,
+	esopSubmitWi = 3,
+	esopDelWi = 4,
+    esopSchChange=5,
+    esopSesTerminate=6,
+    esopServiceStop=7, 
+    esopSessionTimeout=8,
+    esopTerminateIP=9,
+    esopUntreadWi=10,  // 撤回
+    esopRuleMessageApply=11, // 消息应用
+    esopImMsg=12, // 普通即时消息
+    esopFw=13, // FW邮件
+}
+
+public enum CESEnum_IMmsgOp{
+    todo=1,
+    autoCmd=2
+}
+
+/// <summary>
+/// 消息类型
+/// </summary>
+public enum CESEnum_IMmsgType{
+    /// <summary>
+    /// 一般性消息
+    /// </summary>
+    msgGeneral =0,
+    /// <summary>
+    /// esop消息
+    /// </summary>
+    msgEsop=1,
+}
+
+public enum CESEnum_IdPartType
+{
+    FixText=1,
+    sysVar=2,
+    dateVar=3,
+    Num=4,
+    thisCaseVar=5
+}
+
+// 此为字符串类型，故 ：以 enum_name of DeptNo 登录某 seesion 时，会生成如下语句
+// < idvar name="DeptNo" for="4" value="iss" editable="0" />
+public enum CESEnum_IdSysVar
+{
+    DeptNo=1,
+    deptName=2,
+    DeptDispName=3,  // 现实名
+    DeptFullName=4, // 全名
+    OrgNo=5,
+    OrgName=6,
+    OrgDispName=7, // 显示名
+    OrgFullName=8, // 全名
+    userName=9, // 用户名
+    userLogin=10,   // 登录名    
+}
+
+public enum CESEnum_ImQSendState
+{
+    notSend = 0,
+    succ = 1,
+    err = 2
+}
+
+public enum CESEnum_ImQSourceType
+{
+    none=-1,
+    autoCmd=0,
+    ruleMessageApply=1,  // 规则消息应用
+    wfBack = 2,
+    wfTodo = 3,
+    wfDeadLine = 4,
+    afterImLogin = 5,
+    afterImLogout = 6,
+    onlineUsers = 7,
+    imMsg = 8,
+    imAlreadyLogin = 10,
+    imLoginSucc = 11,
+    imAddContact=12,
+    imRemoveContact=13,
+    imFileWillSend=14,
+    imFileAcceptRec=15,
+    imFileRefuseRec=16,
+    imFileSend=17,
+    imFileCancel =18,
+    imDisconnect=19,
+    caseFill=20,
+    regAudit=21,  // 注册审核
+    smartRmd=22,  // 智能提醒
+    taskExecErr=23,  // 任务执行出错
+}
+
+public enum CESEnum_ImQTarget
+{
+    client = 0,
+    app = 1,
+    all = 2,
+}
+
+
+/// <summary>
+/// Apart from none and all, the channel values are powers of two, so channels can be combined.
+/// Example: wx | ding = 6. Here 0 means all, not none.
+/// </summary>
+public enum CESEnum_ImQTargetEnable
+{
+    none = -1,
+    all = 0,
+    client = 1,
+    wx = 2,
+    ding = 4,
+    fs = 8,
+}
+
+public enum CESEnum_JoinType
+{
+	autoJoin=0,
+	mergeJoin=1,
+	hashJoin=2,
+	loopJoin=3
+}
+
+/// <summary>
+/// 键名
+/// </summary>
+public enum CESEnum_KeyName
+{
+    esById = 1,
+    esbyname = 2,
+    esByNo = 3,
+    esbylogin=3,
+    esByAlias =4,
+    esByRt =4,
+    esByPattern = 3,
+    esByObjId = 5,
+    esByDingUserId=6,  // 按 钉钉用户ID
+    esByWxUserId = 7,
+    esByWxMiniOpenId =8, // 支持微信小程序登录依据用户的openId识别用户
+
+    esByFsUserId=9,  // 飞书 登录编号
+}
+
+public enum CESEnum_LineCap
+{
+    None = 0,
+    Rhombus = 1
+}
+
+public enum CESEnum_LocType
+{
+    other=0,
+    address=1,
+    location=2
+}
+
+public enum CESEnum_LogType
+{
+	AutoTask = 0,
+	UserOperation = 1,
+	ErrorOccur = 2,
+	Backup = 3
+}
+
+public enum CESEnum_LoginErrResult
+{
+    kLoginNoError = 0,
+    kLoginError = 1,
+    kLoginVersionLower = 2,
+    kLoginUserLocked = 3,
+    kLoginConn = 4,
+    kLoginNeedFp = 5,
+    kLoginUsernameBlank = 6,
+    kLoginPwdError = 7,
+    kLoginPwdExpired = 8,
+    kLoginDbVersionError = 9,
+	kLoginRdIsZero=10,
+	kLoginUserNotExists=11,
+	kLoginUserLoginedFromOtherIP=12,
+	kLoginIpNotValid=13,
+	kLoginAcctCanNotUse=14,
+	kloginNeedVerCode=15,
+	kloginVerCodeErr=16,
+	kloginVerCodeExpireTime=17,
+	kLoginNeedTransError=18,
+	kLoginLdapUserPwdNoEnc=19,
+	kLoginPwdTypeIsNotSm3=20,
+  kLoginMacNotValid=21,
+  kloginNeedEmailVerCode=22,
+	kloginEmailVerCodeErr=23,
+	kloginEmailVerCodeExpireTime=24
+}
+
+/// <summary>
+/// These values are stored or exchanged elsewhere, as the warning says.
+/// </summary>
+public enum CESEnum_LoginType
+{
+  // 以下 请勿改动！
+	logUnknow = -1,
+	logPC = 0,
+	logESWeb = 1,
+	logIESWeb = 2,
+	logWx = 3,
+	logIOS = 4,
+	logAndroid = 5,
+	logWxMp = 6,
+	logDing=7,
+	logWxMini=8,  // 微信小程序
+	logESBI=9,  // es bi 的登录，也属于web
+	logWpsJsCln=10, // Wps 的js插件的登录为10
+	logFs=11,
+}
+
+public enum CESEnum_MbFirstPage
+{
+    Work=0,
+    Todo=1,
+}
+
+public enum CESEnum_ModemType
+{
+    isGSM=0,  // 移动
+    isCDMA=1  // 联通的猫
+}
+
+public enum CESEnum_NodeOpType
+{
+    opNone = 0,
+    opRtCaseNew = 1,  // 新建表单,菜单配置表单转菜单项
+    opToBannerItem=2,  // 转到区块的菜单
+    opToWeb=3,  // 跳转到指定页面
+    opRunApp=4,  // 运行指定程序
+    opToMap = 5 // 转当前 办公桌的 地图
+
+}
+
+/// <summary>
+/// No values are set, so these are 0, 1 and 2 by declaration order, and reordering them changes
+/// their meaning.
+/// </summary>
+public enum CESEnum_OrdType
+{
+    eOrderByNone,  // 没有排序信息
+    eOrderByAsc,
+    eOrderByDesc
+}
+
+public enum CESEnum_PicOrLink
+{
+    none = 0,
+    ePic = 1,			// 图片
+    eLink = 2			// 连接
+}
+
+public enum CESEnum_PwdType
+{
+    IsMd5 = 0,
+    IsMd5SM4 = 1,
+    IsSM3SM4 = 2, // 新的方式为：sm3(es,pwd) 之后 再用 Sm4算法加密
+    IsSM3 = 3 // 仅使用 sm3
+}
+
+public enum CESEnum_RmdNoticeType
+{
+    none=0,
+    news=1,
+    email=2,
+    sms=3
+}
+
+public enum CESEnum_RtnTypeOnFpMatched
+{
+    kRtnUserName = 0,
+    kRtnUserLogin = 1,
+    kRtnConst = 2
+}
+
+public enum CESEnum_RuleQryStopCondJudgeAt
+{
+    AfterExec = 0,
+    BeforeExec = 1
+}
+
+public enum CESEnum_ScopeOfFpMatch
+{
+    kUserOnThisSession=0,
+    kUsersCanLoginWithFp=1,
+    kUsersThisWiTodo=2,
+    kUsersInFldScope=3
+};
+
+public enum CESEnum_SmState
+{
+    smAll = 0,
+    smwait = 1,
+    smSucc = 2,
+    smFail = 3,
+    smRecv = 4
+}
+
+public enum CESEnum_SmType
+{
+    smWi = 1,
+    smDm = 2,
+    smQuery = 3,
+    smQryRmd=4,
+    smVerify=5
+}
+
+public enum CESEnum_SmsSenderType
+{
+	isSmsModem=0,
+	isSmsHttpPlatform=1
+}
+
+public enum CESEnum_SpecialBaseType
+{
+    num=10,
+    autoId=11,
+    str=20,
+    addr=21,
+    location=22,
+    url=23,
+    fp=24,
+    dateortime=30,
+    date=31,
+    time=32,
+    dateandtime=33,
+    pic=60,
+    qrcode=61,
+    signature=65,   // 手写签名
+    ocr=66,     // OCR识别字段
+    file=70,
+    files=71,
+}
+
+/// <summary>
+/// Values come from declaration order, starting at 0.
+/// </summary>
+public enum CESEnum_StartType
+{
+    stToRec,  // 到表单
+    stToMap,  // 到地图
+    stToModule, // 到模块
+}
+
+public enum CESEnum_StatisticPos
+{
+    BelowTable = 0,
+    AboveTable = 1
+}
+
+public enum CESEnum_StatisticType
+{
+    All = 0,
+    Sum = 1,
+    Average = 2
+}
+
+public enum CESEnum_StdFldOp
+{
+    sfUnknown=0,
+    sfDropdown=1,
+    sfTreeGrade=2,
+    sfTreeId=3,
+    sfTreeK=4,
+    sfTreeFk=5,
+    sfTreeDisp=6,
+    sfTreeRtn=7,
+    sfList=8,
+  sfDropdownOrder = 10,
+  sfFormControl = 11,
+  sfFormControlOrder = 12,
+}
+
+public enum CESEnum_StdFormControlType
+{
+    Checkbox=0,
+    Radiobox=1
+}
+
+public enum CESEnum_StdListQryType
+{
+    Like = 0,
+    Equal = 1
+}
+
+/// <summary>
+/// stdDynamic and stdQry are both 6, so the two cannot be told apart at runtime.
+/// </summary>
+public enum CESEnum_StdType
+{
+    unknown=0,
+    stdSysvar=1,
+    stdAutoId=2,
+    stdDropdown=3,
+    stdTree=4,
+    stdList=5,
+    stdDynamic=6,
+    stdQry=6,
+    stdNotQry=7,
+    std2dBarcode=8,
+    stdInfoCollection=9,
+    stdSignature=10,     // 手写签名
+    stdOCR=11,           // OCR识别字段
+    stdFormControl=12,    // 复选框 单选框
+}
+
+public enum CESEnum_SyncDirection{
+   All=0,
+   Main2Sub=1,
+   Sub2Main=2
+}
+
+public enum CESEnum_SyncQueueOp{
+   Add=0,
+   Upd=1,
+   Del=2,
+   FstDo=3,
+   Do=4,
+   Bak=6,
+   Undo=7,
+   DelProc=8,
+   /// <summary>
+   /// 5 is unused, so a stored 5 maps to no named operation.
+   /// </summary>
+   StopProc=9,
+   Repear=10
+}
+
+public enum CESEnum_SyncQueueType{
+   WaitImport=0,
+   WaitExport=1,
+}
+
+public enum CESEnum_SyncRole{
+    /// <summary>
+    /// -1 matches every entity and is used only for selection.
+    /// </summary>
+    All = -1,       // 所有实体
+    Publisher = 0,  // 发布者
+    Subscriber = 1, // 订阅者
+}
+
+public enum CESEnum_SyncScheState
+{
+    Unexec = 0,
+    Succ = 1,
+    Fail = 2,
+    Doing = 3
+}
+
+public enum CESEnum_Syncop
+{
+	esopRegist = 0,
+    esopChangeServerName = 1
+}
+
+public enum CESEnum_SysFld
+{
+    sysRcId=0,
+    sysWiId=1,
+    sysRn=2,	// 编号
+    sysCn=3,	// 名称
+    sysRc1=4,
+    sysChanged=5,
+    sysRtId=6, // 表单类型id
+    sysCreTime=7 // 创建时间
+}
+
+/// <summary>
+/// No values are set, so sysUpdTime is 0. Unlike CESEnum_SysFld, sysRcId here is 1 and sysRn is 3.
+/// </summary>
+public enum CESEnum_SysFld_WebApi
+{
+    sysUpdTime,
+    sysRcId,
+    sysPRN,
+    sysRn  // 编号
+}
+
+// 系统常量
+public enum CESEnum_SysId
+{
+    none=0,
+    SysIdDsId = 1,
+    SysIdDeptId = 2,
+    SysIdRoleId = 3,
+    SysIdUserId = 4,
+    SysIdTmpId = 5,
+    SysIdDtId = 6,
+    SysIdFldId = 7,
+    SysIdRttId = 8,
+    SysIdRtfId = 9,
+    SysIdRuleId = 10,
+    SysIdPid = 11,
+    SysIdTId = 12,
+    SysIdRouteId = 13,
+    SysIdSesId = 14,
+    SysIdLogId = 15,
+    SysIdGroupId = 16,
+    SysIdDataDomainId = 17,
+    SysIdLinkId = 18,
+    SysIdAgentSetId = 19,
+    SysIdWebStyle = 20,
+    SysIdNoticeTmpId = 21,
+    SysIdAuthId = 22,
+    SysIdStdId = 23,
+    SysIdPiId = 24,
+    SysIdWiId = 25,
+    SysIdRcId = 26,
+    SysIdAutoTaskId = 27,
+    SysIdSmId = 28,
+    SysIdSmCmdId = 29,
+    SysIdEmailId = 30,
+    SysIdDFId = 31,
+    SysIdHandOverId = 32,
+    SysIdPicNo = 33,
+    SysIdLinkNo = 34,
+    SysIdSchNo = 35,
+    SysIdTmpClass = 36,
+    SysIdNotice = 37,
+    SysIdImId = 38,
+    SysIdNFSServerId = 39,
+    SysIdNFSFolderId = 40,
+    SysIdNFSAuthId = 41,
+    SysIdIdxId = 42,
+    SysIdObjId = 43,
+    SysIdDmRepoId = 44,
+    SysIdDmDocId = 45,
+    SysIdDmFileId = 46,
+    SysIdDmBaseLineId = 47,
+    SysIdDmFolderId = 48,
+    SysIdMbFuncId = 49,
+    SysIdStdClass = 50,
+    SysIdViewClass = 51,
+    SysIdRoleClassId = 52,
+    SysIdWxApp=53,
+    SysIdMbListId = 54,
+    SysIdMbListItemId = 55,
+    SysIdMbScenarioId = 56,
+    SysIdMbPageId = 57,
+    SysIdMbRangeId = 58,
+    SysIdMbRangeItemId = 59,
+    SysIdDingApp = 60,
+    SysIdWordParamId = 61,
+    SysIdMbChartId = 62,
+    SysIdMbChartItemId = 63,
+    SysIdMbStyleId = 64,
+    SysIdSignId = 65,   // 签名
+    SysIdMbThemeId = 66,
+    SysIdCaxWriterClassId=67,
+	SysIdSyncId=68,
+    SysIdDistServerId=69,
+    SysIdSubServerId=70,
+    SysIdSsId=71,
+    SysIdQueueId=72,
+    SysIdFWNotify=73,
+    SysIdPrintLog=74,
+    SysIdTmpRmdId=75,
+    SysIdOpGroupId=76,
+    SysIdWebApi=77,
+    SysIdTmpHistoryId=78,
+    SysIdMenuId=79,
+    SysIdMenuRangeId=80,
+    SysIdResId=81,
+    SysIdMenuRangeGrpItemId = 82,
+
+    SysIdMenuRangeKpiId=83,
+    SysIdMbKpi=84,
+    SysIdMbKpiItem=85,
+    
+    SysIdMbInventoryId = 86,
+    SysIdMbInventoryItemId= 87,
+    SysIdMbInventoryItemAdvId = 88,
+
+    SysIdUpdIdInTabShareDocUpdStack = 89,
+    SysIdWxReplyRule = 90,
+    SysIdWxReplyRuleFill=91,   // 微信自动回复规则：如果为关注者增加事件提供推动信息，记录此规则下 应推送的 条目
+    SysIdWxMenu=92,  // 微信 菜单
+
+    SysIdWxMp=93,   // 微信公众号
+    SysIdAiModelParam=94,  // Ai 模型参数
+    SysIdFsApp=95,  // 飞书 app
+    SysIdWebApiSetting = 96,  // WebApi 相关配置
+    SysIdOAuthToken=97   // OAuthToken表示符
+}
+
+/// <summary>
+/// 表格样式
+/// </summary>
+public enum CESEnum_TabStyle
+{
+    unknown,
+    simple,
+    byRow,
+    byCol,
+    cross
+}
+
+/// <summary>
+/// 水平对齐
+/// </summary>
+public enum CESEnum_TextAlign
+{
+    alignLeft=1,
+    alignMiddle = 2,
+    alignRight = 3
+}
+
+public enum CESEnum_TimeFmt
+{
+    DateOrTime = 0,  // 日期或时间
+    pureDate =1, // 仅日期
+    pureTime=2,  // 仅时间
+    DateTime =3 // 日期和时间
+}
+
+public enum CESEnum_TimeUnit
+{
+    tuNone = 0,
+    tuSecond = 1,
+    tuMinute = 2,
+    tuHour = 3,
+    tuDay = 4,
+    tuWeek = 5,
+    tuMonth = 6,
+    tuYear = 7,
+    tuQuarter=8,
+    tuCustom=9
+}
+
+public enum CESEnum_TmpWordNamingRule
+{
+    none=-1,  // 现保留之前的方式
+    create=0, // 第一次创建之后 不再更改名称，输出文件 采用指定名称
+    reCreate=1 // 每次输出都 按照模板名+80位随机字符+措施或佳明并 方式 重新命名
+}
+
+public enum CESEnum_UserContentType
+{
+    Default=0,
+    Map=1,
+    Todo=2,
+    qry=3,
+    Dashboard=4
+}
+
+/// <summary>
+/// Values follow declaration order, with userName as 0.
+/// </summary>
+public enum CESEnum_UserFilterType
+{
+    userName,//0
+    mobilePhone,  // 联系电话
+    email,
+    userLogin,
+    openId  // 微信小程序登录时支持 依据openId登录
+}
+
+public enum CESEnum_UserType
+{
+    General = 0,
+    DomainUser = 1,
+    autoReg = 2,
+    ldapUser=3  // 略过ldap身份验证
+}
+
+public enum CESEnum_ViewDefineType
+{
+    Simple=0,  // 简单类型
+    Union=1,  // Union类型
+    DirectSql=2,  // 直接sql语句
+}
+public enum CESEnum_WaterMarkingUseFor
+{
+    customPrint=0,
+    App=1,
+    Export=2,
+}
+
+public enum CESEnum_WaterMarkingUseType
+{
+    noUse=0,
+    custom=1,  // 自定义
+    system=2   // 系统
+}
+
+public enum CESEnum_WebApiTabType
+{
+    Simple=0,
+    ObjectArr=1,
+    NonObjectArr=2,
+}
+
+public enum CESEnum_WorkSectionPromptUseType
+{
+    noUse = 0,
+    custom = 1,  // 自定义
+    system = 2   // 系统
+}
+
+public enum CESEnum_YmdStyle
+{
+	none=0,
+	yymm=1, // 年月 首字母为小
+	yyyymm=2,  // 年月 首字母为大
+	yymmdd=3, // 年月日 首字母为小
+	yyyymmdd=4, // 年月日 首字母为大
+	yy=5, // 年  首字母为小
+	yyyy=6, // 年  首字母为大
+    mmdd=7,  // 月日
+}
+
+public enum CESEnum_dbFunc
+{
+   dbfNone=0,
+   dbfSysDateTime=1,
+   dbfSysDate=2,
+}
+
+public enum CESEnum_fileFormatWord
+{
+   docx=0,
+   docm=1,
+}
+
+/// <summary>
+/// 7 is unused.
+/// </summary>
+public enum CESEnum_objType
+{
+    objUnknown = 0,
+    objRt = 1,
+    objQry = 2,
+    objSmsQry = 3,
+    objBanner = 4,
+    objMap = 5,
+    objWord = 6,
+    objDashBoard = 8,
+    objMbMenu = 9,
+}
+
+public enum CESEnum_opType
+{
+    opUnknown=0,
+    opOperator=1,
+    opDisplay=2,
+}
+
+/// <summary>
+/// Unlike CESEnum_TimeUnit, tuMinute here is 0, so the two enums cannot be cast to each other.
+/// </summary>
+public enum CESEnum_wftimeUnit
+{
+    tuMinute = 0,
+    tuHour = 1,
+    tuDay = 2,
+    tuWeek = 3,
+    tuMonth = 4
+}

@@ -1,0 +1,64 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
+using DorreRen.Messenger;
+using DorreRen.Public;
+using DorreRen.ViewModels;
+using System.Threading.Tasks;
+
+namespace DorreRen.Views
+{
+    public partial class frm_About : frm_Base
+    {
+        // Avalonia 构造函数必须有
+        public frm_About()
+        {
+            this.InitializeComponent();
+
+            // 你也可以直接在这里绑定 ViewModel
+            DataContext = new AboutViewModel();
+
+            // Details are filled once the window has loaded. IsLoaded is set only at the end, so
+            // the loading animation stays until every field is filled.
+            Loaded += (s,e) =>
+            {
+                // 更新界面
+                string lsRet = "";
+                lsRet = ResourceControl.LoadResString(3122, "");
+                // The year in the resource title is shown as 2026 instead of 2016.
+                lsRet = lsRet.Replace("2016", "2026");
+                lblTitle.Text = lsRet;
+                lblVersion.Text = ResourceControl.LoadResString(3103, "") + Global.g_sVersion;
+                lblVersion.Text += " (x64)";
+                lblManufacturer.Text = ResourceControl.LoadResString(3100, "本软件由星河软件技术有限责任公司独立开发制造");
+
+                // If no image comes back, the placeholder set in the markup stays.
+                WriteableBitmap? bmp = LoadImage();
+                if (bmp != null)
+                {
+                    picDesc.Source = bmp;
+                }
+
+                Bitmap? bmpLogo = MakeBitmap();
+                if (bmpLogo != null)
+                {
+                    picLogo.Source = bmpLogo;
+                }
+
+                ((AboutViewModel)DataContext!).IsLoaded = true;
+            };
+        }
+
+        // 引用: 无
+        // 功能: 前端显示，并返回结果
+        public async Task<DialogResult> ShowAndReturn(Window owner)
+        {
+            await ShowDialog(owner);
+            // This is read only after the dialog has closed, so it holds the result the dialog
+            // set.
+            return DialogResult;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace CLDBCommon;
+
+/// <summary>
+/// Same ordinals as CESDB_DriverType_ENUM, so values cast between the two stay aligned.
+/// </summary>
+public enum EnumDriverType {
+  esMsOLEDB,
+  esODBC
+}
