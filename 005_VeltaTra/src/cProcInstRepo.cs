@@ -2,7 +2,7 @@ using CLDBCommon;
 using ESCore.Define;
 using CommdCoreBase;
 
-public class cProcInstRepo : BOSet1
+public partial class cProcInstRepo : BOSet1
 {
     #region "初始化"
 

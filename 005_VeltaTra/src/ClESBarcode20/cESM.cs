@@ -19,8 +19,6 @@ using NPOI.SS;
 using NPOI.SS.Formula.PTG;
 using System.IO.Compression;
 
-namespace ClESBarcode20
-{
     //BarCode=条码化
     public partial class cESM : BaseDBOperator
     {
@@ -1140,4 +1138,3 @@ namespace ClESBarcode20
             return fldsHasBarcodeBefSave;
         }
     }
-}

@@ -36,8 +36,6 @@ using NPOI.SS.Formula.Functions;
 using SpireHelper;
 using static System.Net.WebRequestMethods;
 
-namespace ClESPubCls
-{
     public partial class cESM : BaseDBOperator
     {
         private cRuleAgent m_oRuleAgent;
@@ -1004,4 +1002,3 @@ namespace ClESPubCls
 
 
     }
-}

@@ -21,8 +21,6 @@ using com.obmebex.sqllitedb;
 using System.Text.Encodings.Web;
 using EST_BaseType;
 
-namespace DataSystem
-{
     public partial class cESM : BaseDBOperator
     {
         #region 宏观
@@ -1055,4 +1053,3 @@ namespace DataSystem
         #endregion
     }
 
-}

@@ -1,5 +1,3 @@
-namespace ES
-{
     using ES.ESPub;
     using ES.ESPubCloud;
     using ESBasic.ObjectManagement;
@@ -849,4 +847,3 @@ namespace ES
 
         #endregion
     }
-}

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 
-namespace ES
-{
     public partial class cProcInstRepo : BOSet1
     {
         #region 核心函数
@@ -791,4 +789,3 @@ namespace ES
         }
         #endregion
     }
-}

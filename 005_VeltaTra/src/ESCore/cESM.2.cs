@@ -4,8 +4,6 @@ using System.Linq;
 using System.Xml;
 using CLDBCommon;
 
-namespace ESCore
-{
     #region cESM part
     public partial class cESM : BaseDBOperator
     {
@@ -817,4 +815,3 @@ namespace ESCore
     }
 
     #endregion
-}

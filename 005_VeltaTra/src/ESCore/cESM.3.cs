@@ -27,8 +27,6 @@ using NPOI.OpenXml4Net.OPC;
 using System.Net.Http;
 using System.Web;
 
-namespace ESCore
-{
     public partial class cESM : BaseDBOperator
     {
         public bool UseNewVersionOfSaveForm(string rtId, int wftId, ref string errMsg)
@@ -1156,4 +1154,3 @@ namespace ESCore
         #endregion
         #endregion
     }
-}

@@ -22,8 +22,6 @@ using ESXls;
 using SystemConfig;
 using SpireHelper;
 
-namespace ESCore
-{
     public partial class cESM:BaseDBOperator
     {     
 
@@ -1026,4 +1024,3 @@ namespace ESCore
         }
         #endregion
     }
-}

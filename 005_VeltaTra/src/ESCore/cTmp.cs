@@ -1,4 +1,4 @@
-namespace ESCore
+namespace VeltaTra
 {
     public partial class cTmp : cBO
     {

@@ -15,8 +15,6 @@ using CLDBCommon;
 using SpireHelper;
 using ConnState = CLDBCommon.ConnState;
 
-namespace ESCore
-{
     public partial class cTmpRepo :cBORepo
     {
         IDBAccessor m_oDba2Local=null; 
@@ -1070,4 +1068,3 @@ namespace ESCore
 
       
     }
-}

@@ -10,8 +10,6 @@ using System.IO;
 
 using CLDBCommon;
 
-namespace ESCore
-{
     public partial class cTmpRepo : cBORepo
     {
         private ESDataRef m_oDataRef;
@@ -1266,4 +1264,3 @@ namespace ESCore
             return base.FromXml(oDoc.DocumentElement, tmpFolder, ref x);
         }
     }
-}

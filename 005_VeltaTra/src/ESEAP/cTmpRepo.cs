@@ -32,7 +32,6 @@ using CESEnum_WorkSectionPromptUseType = ESCommon.CESEnum_WorkSectionPromptUseTy
 
 // ReSharper disable SpecifyStringComparison
 
-namespace ESEAP;
 
 public partial class cTmpRepo : cBORepo
 {

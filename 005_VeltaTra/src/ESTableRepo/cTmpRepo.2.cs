@@ -1,6 +1,3 @@
-namespace ESTableRepo
-{
     public partial class cTmpRepo : cBORepo
     {
     }
-}

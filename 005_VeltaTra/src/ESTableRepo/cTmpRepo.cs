@@ -1,5 +1,3 @@
-namespace ESTableRepo
-{
     public partial class cTmpRepo : cBORepo
     {
         /// <summary>
@@ -477,4 +475,3 @@ namespace ESTableRepo
             _Init_MbTables("ES_Tmp", "RtId", "LinkId");
         }
     }
-}

@@ -10,8 +10,6 @@ using ClESProperty20;
 using ClESRule20;
 using ESBaseData;
 
-namespace VeltaTra
-{
     public partial class cProcInstRepo : BOSet1
     {
         #region message
@@ -1096,4 +1094,3 @@ namespace VeltaTra
 
         private Dictionary<string, cWfLink> m_oDel = new Dictionary<string,cWfLink> ();
     }
-}

@@ -9,8 +9,6 @@ using System.Collections.Generic;
 using ESBarcode20;
 using EsBarcode_ES;
 
-namespace VeltaTra
-{
     /// <summary>
     /// 对应ES模板的类。
     /// </summary>
@@ -1121,4 +1119,3 @@ namespace VeltaTra
             }
         }
     }
-}

@@ -12,8 +12,6 @@ using ClESRule20;
 using System.Data.Common;
 using ClDB;
 
-namespace VeltaTra
-{
     public partial class cESM : BaseDBOperator
     {
         #region 删除案件
@@ -1172,4 +1170,3 @@ namespace VeltaTra
 
         #endregion
     }
-}

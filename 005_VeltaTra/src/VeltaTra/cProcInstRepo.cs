@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 
-namespace VeltaTra
-{
     /*************************************************/
     public partial class cProcInstRepo : BOSet1
     {
@@ -65,4 +63,3 @@ namespace VeltaTra
     };
 
     /*************************************************/
-}

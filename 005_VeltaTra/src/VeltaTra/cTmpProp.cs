@@ -18,7 +18,7 @@ namespace VeltaTra
     /// <summary>
     /// 模板整体属性
     /// </summary>
-    public class cTmpProp
+    public partial class cTmpProp
     {
 
         #region Normal

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Xml;
 using CLDBCommon;
 
-namespace DaldeMex.BLL
-{
     public partial class cESM : BaseDBOperator
     {
         /// <summary>
@@ -1191,4 +1189,3 @@ namespace DaldeMex.BLL
         }
 
     }
-}
