@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Data.Common;
 using System.Xml;
-using CLDBCommon20;
 
 
 public class UnionDefine

@@ -1,5 +1,4 @@
 using System;
-using System.Global;
 using CLDBCommon;
 
 /// <summary>

@@ -6,7 +6,6 @@ using System.Data;
 using System.Security.Cryptography;
 using CLDBCommon;
 using GaldeNix;
-using ESRule;
 using DorveLor;
 using System.IO;
 using ICSharpCode.SharpZipLib.Zip;

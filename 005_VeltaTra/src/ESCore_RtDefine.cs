@@ -1,5 +1,4 @@
 using System;
-using ClDBCommon20;
 
 public class ESRtFldStd
 {

@@ -1,5 +1,4 @@
 using System;
-using BO.Jcl;
 using CLDBCommon;
 
 

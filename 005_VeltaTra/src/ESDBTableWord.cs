@@ -1,5 +1,4 @@
 using System.Xml;
-using BO.Jcl;
 using CLDBCommon;
 
 

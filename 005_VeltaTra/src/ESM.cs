@@ -1,15 +1,10 @@
 using System;
 using Microsoft.VisualBasic;
-using System.DirectoryServices.Protocols;
 using System.Collections.Generic;
 using System.Xml;
 using System.Linq;
 using System.Data;
 using CLDBCommon;
-using ClESRule20;
-using static VeltaTra.cESPubVar;
-using ESBarcode20;
-using ESBP_DataSec;
 using Newtonsoft.Json;
 
 public partial class cESM: BaseDBOperator

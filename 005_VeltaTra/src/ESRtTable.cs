@@ -1,6 +1,4 @@
 using CLDBCommon;
-using CLESFT;
-using ClESNfs20;
 using System.Collections;
 using System.Data;
 using System.Xml;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using VeltaTra.Data.Rules;
 
 /// <summary>
 /// 用户定义的表集合

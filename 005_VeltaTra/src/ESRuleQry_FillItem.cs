@@ -1,4 +1,3 @@
-using ES_SuperReport;
 using System.Xml;
 
 public class ESRuleQry_FillItem

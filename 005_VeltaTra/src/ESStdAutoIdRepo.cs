@@ -4,8 +4,6 @@ using System.Xml;
 using System.Linq;
 using CLDBCommon;
 using System.IO;
-using VeltaTra.Customed;
-using CLESBarcode20;
 
 public class ESStdAutoIdRepo:BOSet
 {

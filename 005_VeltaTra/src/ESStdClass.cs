@@ -1,5 +1,4 @@
 using CLDBCommon;
-using ClESRule20;
 
 /// <summary>
 /// Fields ending in _0 keep the values from the last save; AfterSave_ brings them up to date.

@@ -1,7 +1,6 @@
 using System;
 
 using CLDBCommon;
-using BaseDbSchema_ES;
 
 public class ESTmpNoticeRepo : BOSet
 {

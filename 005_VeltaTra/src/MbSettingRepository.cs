@@ -1,13 +1,10 @@
 using System;
 using System.IO;
-using static clsESGlobalFun;
-using static clsESGlobalFunDBA4CS;
-using clsESREXCS2JMRV40;
 using CLDBCommon;
 using static CLDBCommon.CESActEnum;
 using static CLDBCommon.CESReturnTypeEnum;
 
-public class MbSettingRepository : clsESRoot40.BOSet
+public class MbSettingRepository : BOSet
 {
     /// <summary>
     /// 初始化
@@ -47,7 +44,7 @@ public class MbSettingRepository : clsESRoot40.BOSet
     {
         this.Init_();
     }
-    public MbSettingRepository(clsESGlobalFun40.CESTypeConnState st)
+    public MbSettingRepository(CESTypeConnState st)
         : this()
     {
         this.Connect(st);

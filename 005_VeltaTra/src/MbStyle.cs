@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static clsESGlobalFun;
-using static clsESGlobalFunDBA4CS;
-using clsESREXCS2JMRV40;
 using CLDBCommon;
 using static CLDBCommon.CESActEnum;
 using static CLDBCommon.CESReturnTypeEnum;
@@ -76,7 +73,7 @@ public class MbStyle
     public int ThemeId { get; set; }
 }
 
-public class MbStyleRepository : clsESRoot40.BOSet
+public class MbStyleRepository : BOSet
 {
     /// <summary>
     /// 初始化
@@ -106,7 +103,7 @@ public class MbStyleRepository : clsESRoot40.BOSet
     {
         this.Init_();
     }
-    public MbStyleRepository(clsESGlobalFun40.CESTypeConnState st)
+    public MbStyleRepository(CESTypeConnState st)
         : this()
     {
         this.Connect(st);

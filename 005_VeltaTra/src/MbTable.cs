@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using static clsESGlobalFun;
-using static clsESGlobalFunDBA4CS;
-using clsESREXCS2JMRV40;
 using CLDBCommon;
 using static CLDBCommon.CESActEnum;
 using static CLDBCommon.CESReturnTypeEnum;

@@ -1,8 +1,6 @@
 using System;
 using CLDBCommon;
 
-using BradeTix.DataStruct;
-using BradeTix.CaseBiz;
 
 
 /***************************************************/

@@ -1,6 +1,5 @@
 using System;
 using System.Xml;
-using CALMELORCommon;
 
 #region 拓展: 设置规则
 

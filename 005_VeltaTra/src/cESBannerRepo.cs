@@ -1,5 +1,3 @@
-using CESCommon;
-using CLCaSql20;
 using System.Collections.Generic;
 
 public class cESBannerRepo : cBORepo
@@ -874,7 +872,7 @@ public class cESBannerRepo : cBORepo
             return null;
         }
 
-        CLDBCommon.DBA dba = DBHelper.CreateDba2Local(m_sLocalDbKey, "");
+        IDBAccessor dba = DBHelper.CreateDba2Local(m_sLocalDbKey, "");
 
         CLDBCommon.IESRecordset rs = dba.SelectTable("Tree_" + model.Id.ToString(), "k,v,fk", null, "", "", "", false);
 

@@ -1,7 +1,4 @@
 using CLDBCommon;
-using ClESNfs20;
-using ClESRule20;
-using LdapForNet;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -2,33 +2,8 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Data;
-using CLCacheData20;
-using CLDBCommon20;
-using SqlHelper20;
 using System.IO;
-using ESReadRule20;
-using ECCommon.Extend;
 using ICSharpCode.SharpZipLib.Zip;
-using VeltaTra.Extend;
-using static ESReadRule20.cESTemplate;
-using static CLDBCommon20.DBHelper;
-using VeltaTra.Repo;
-using VeltaTra.File;
-using VeltaTra.Common;
-using ESReadRule20.Common;
-using static VeltaTra.EasyBase;
-using static CLDBCommon20.Pubfunc;
-using static CESExtend20.Pubfunc;
-using static CLDBCommon20.ResourceExternal;
-using static ESReadRule20.RulePubFunc;
-using static VeltaTra.Common.RuleBOptionFunc;
-using static CESExtend20.cESServer;
-using CLDBCommon20.EasyORMBase;
-using VeltaTra.Model.Setting;
-using VeltaTra.Model.Rts;
-using VeltaTra.Enum;
-using VeltaTra.Model.RepCase;
-using VeltaTra.Model.User;
 
 public partial class cESM : BaseDBOperator
 {

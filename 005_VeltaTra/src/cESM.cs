@@ -5,14 +5,10 @@ using System.Collections.Generic;
 
 using CLDBCommon;
 
-using ClESRule_IServerObj;
-using ESBarcode_IServerObj;
 
 using DorveLor;
-using ClESRuleAgent;
 using System.Drawing.Imaging;
 
-using SaturnCommon;
 
 #endregion
 

@@ -2,18 +2,10 @@ using System;
 using CLDBCommon;
 using System.Xml;
 using System.Collections.Generic;
-using ESBarcode20;
-using ClESRule20;
 using static CLDBCommon.DBHelper;
 using System.Linq;
-using CLDBCommon.BaseTypes;
-using ClESWorkFlow20;
-using ClESNfs20;
 using Newtonsoft.Json.Linq;
-using SpireHelper20;
 using System.Text.RegularExpressions;
-using Pubfunc;
-using ShareData;
 
 
 public partial class cESM

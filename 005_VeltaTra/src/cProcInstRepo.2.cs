@@ -1,5 +1,4 @@
 using CLDBCommon;
-using ESEnums;
 using System;
 using System.Collections.Generic;
 using System.Xml;

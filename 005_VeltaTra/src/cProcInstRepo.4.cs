@@ -1,7 +1,4 @@
 using CLDBCommon;
-using ClESNfs20;
-using ClESRule20;
-using ESBarcode20;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json;
 using System;

@@ -1,6 +1,4 @@
-using ClassLibWfCtl40;
 using CLDBCommon;
-using ESStdReturn30;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;

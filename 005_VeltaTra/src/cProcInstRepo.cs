@@ -1,6 +1,4 @@
 using CLDBCommon;
-using ESCore.Define;
-using CommdCoreBase;
 
 public partial class cProcInstRepo : BOSet1
 {

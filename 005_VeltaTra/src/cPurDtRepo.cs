@@ -5,7 +5,7 @@ using System;
 /// ES_v_DataTable), its columns in ES_DataField, designer rights in ES_DtDesignAcl, plus
 /// ES_IdxTable and ES_v_DataTableRef rows linked by DtId.
 /// </summary>
-public class cPurDtRepo : BaseBO.BOSet
+public class cPurDtRepo : BOSet
 {
 
 	protected override void Init_()
@@ -14,24 +14,24 @@ public class cPurDtRepo : BaseBO.BOSet
 		SetMainTable("ES_DataTable", "ES_v_DataTable", "", "", "", "");
 
 		//在基表中加字段
-		AddFldInMain("DtId", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, true, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-		AddFldInMain("DsId", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-		AddFldInMain("DtName", CLDBCommon.ESDataTypes.String, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 200, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-		AddFldInMain("State", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-		AddFldInMain("CreDate", CLDBCommon.ESDataTypes.DateTime, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-		AddFldInMain("RealName", CLDBCommon.ESDataTypes.String, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 256, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-		AddFldInMain("Schem", CLDBCommon.ESDataTypes.String, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 256, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-		AddFldInMain("Catalog", CLDBCommon.ESDataTypes.String, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 500, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-		AddFldInMain("RefName", CLDBCommon.ESDataTypes.String, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 256, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-		AddFldInMain("IsView", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-		AddFldInMain("IfReadOnly", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-		AddFldInMain("IfCanMap", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-		AddFldInMain("BuiltIn", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-		AddFldInMain("CreUId", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-		AddFldInMain("CreUName", CLDBCommon.ESDataTypes.String, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 50, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-		AddFldInMain("UpdUId", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-		AddFldInMain("UpdUName", CLDBCommon.ESDataTypes.String, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 50, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-		AddFldInMain("UpdTime", CLDBCommon.ESDataTypes.DateTime, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+		AddFldInMain("DtId", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, true, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+		AddFldInMain("DsId", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+		AddFldInMain("DtName", CLDBCommon.ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 200, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+		AddFldInMain("State", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+		AddFldInMain("CreDate", CLDBCommon.ESDataTypes.DateTime, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+		AddFldInMain("RealName", CLDBCommon.ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 256, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+		AddFldInMain("Schem", CLDBCommon.ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 256, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+		AddFldInMain("Catalog", CLDBCommon.ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 500, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+		AddFldInMain("RefName", CLDBCommon.ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 256, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+		AddFldInMain("IsView", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+		AddFldInMain("IfReadOnly", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+		AddFldInMain("IfCanMap", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+		AddFldInMain("BuiltIn", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+		AddFldInMain("CreUId", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+		AddFldInMain("CreUName", CLDBCommon.ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 50, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+		AddFldInMain("UpdUId", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+		AddFldInMain("UpdUName", CLDBCommon.ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 50, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+		AddFldInMain("UpdTime", CLDBCommon.ESDataTypes.DateTime, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
 		// The fields from FDsId to WebApiClassPath are registered with a different flag from the
 		// ones above and no display name; they are read into cPureDt but never written back in
 		// _SetBO0.
@@ -48,38 +48,38 @@ public class cPurDtRepo : BaseBO.BOSet
 		MainTable.AddAk("DtName", 0);
 
 		//加子表
-		AddSubTable("ES_DataField", "ES_v_DataField", "", "", true, BaseBO.BOSet.Enum_SaveAction.add, BaseBO.BOSet.Enum_RelaType.One2Many, "", "DtId,FldNo");
+		AddSubTable("ES_DataField", "ES_v_DataField", "", "", true, BOSet.Enum_SaveAction.add, BOSet.Enum_RelaType.One2Many, "", "DtId,FldNo");
 		//在子表中加字段
-		AddFldInSub("ES_DataField", "FldId", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, true, CESEnum_SysId.SysIdFldId, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "DataType", CLDBCommon.ESDataTypes.String, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 100, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "DtId", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "FldName", CLDBCommon.ESDataTypes.String, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 100, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "FldNo", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "BaseType", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "InnerType", CLDBCommon.ESDataTypes.String, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 20, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "IsIdentity", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "NotNull", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "RealName", CLDBCommon.ESDataTypes.String, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 200, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "IfPk", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "IdxId", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "PicType", CLDBCommon.ESDataTypes.String, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 8, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "L", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "Expr", CLDBCommon.ESDataTypes.String, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 4000, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "IsVirtual", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "UpdTime", CLDBCommon.ESDataTypes.DateTime, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "DataEncrypt", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "DataDecrypt", CLDBCommon.ESDataTypes.Int32, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-		AddFldInSub("ES_DataField", "DataFormat", CLDBCommon.ESDataTypes.String, BaseBO.cPureBO.GetDisplayName(BaseBO.cPureBO.Enum_DispName.ES_HomeInfo_Id), "", 4000, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "FldId", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, true, CESEnum_SysId.SysIdFldId, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "DataType", CLDBCommon.ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 100, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "DtId", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "FldName", CLDBCommon.ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 100, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "FldNo", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "BaseType", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "InnerType", CLDBCommon.ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "IsIdentity", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "NotNull", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "RealName", CLDBCommon.ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 200, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "IfPk", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "IdxId", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "PicType", CLDBCommon.ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 8, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "L", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "Expr", CLDBCommon.ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 4000, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "IsVirtual", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "UpdTime", CLDBCommon.ESDataTypes.DateTime, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "DataEncrypt", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "DataDecrypt", CLDBCommon.ESDataTypes.Int32, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+		AddFldInSub("ES_DataField", "DataFormat", CLDBCommon.ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 4000, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
 
 		AddFldInSub("ES_DataField", "DtName", CLDBCommon.ESDataTypes.String, "", "", 0, false, CESEnum_SysId.none, true, "", true, "", false, false, false, false);
 		AddFldInSub("ES_DataField", "FldFullName", CLDBCommon.ESDataTypes.String, "", "", 0, false, CESEnum_SysId.none, true, "", true, "", false, false, false, false);
 
 
 		//设置子表和基表的关系
-		AddFk("ES_DataField", "DtId", "DtId", BaseBO.BOSet.Enum_DelAction.cascade, BaseBO.BOSet.Enum_DelAction.none);
+		AddFk("ES_DataField", "DtId", "DtId", BOSet.Enum_DelAction.cascade, BOSet.Enum_DelAction.none);
 
 		//加子表
-		AddSubTable("ES_DtDesignAcl", "", "", "", true, BaseBO.BOSet.Enum_SaveAction.add_upd, BaseBO.BOSet.Enum_RelaType.One2Many, "", "");
+		AddSubTable("ES_DtDesignAcl", "", "", "", true, BOSet.Enum_SaveAction.add_upd, BOSet.Enum_RelaType.One2Many, "", "");
 		//在子表中加字段
 		AddFldInSub("ES_DtDesignAcl", "UserId", CLDBCommon.ESDataTypes.Int32, "", "", 0, true, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
 		AddFldInSub("ES_DtDesignAcl", "DtId", CLDBCommon.ESDataTypes.Int32, "", "", 0, true, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
@@ -89,18 +89,18 @@ public class cPurDtRepo : BaseBO.BOSet
 		AddFldInSub("ES_DtDesignAcl", "UpdTime", CLDBCommon.ESDataTypes.DateTime, "", "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
 
 		//设置子表和基表的关系
-		AddFk("ES_DtDesignAcl", "DtId", "DtId", BaseBO.BOSet.Enum_DelAction.cascade, BaseBO.BOSet.Enum_DelAction.none);
+		AddFk("ES_DtDesignAcl", "DtId", "DtId", BOSet.Enum_DelAction.cascade, BOSet.Enum_DelAction.none);
 
 		//加子表
-		AddSubTable("ES_IdxTable", "", "", "", false, BaseBO.BOSet.Enum_SaveAction.none, BaseBO.BOSet.Enum_RelaType.One2Many, "", "");
+		AddSubTable("ES_IdxTable", "", "", "", false, BOSet.Enum_SaveAction.none, BOSet.Enum_RelaType.One2Many, "", "");
 		//在子表中加字段
 		AddFldInSub("ES_IdxTable", "DtId", CLDBCommon.ESDataTypes.Int32, "", "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
 
 		//设置子表和基表的关系
-		AddFk("ES_IdxTable", "DtId", "DtId", BaseBO.BOSet.Enum_DelAction.cascade, BaseBO.BOSet.Enum_DelAction.none);
+		AddFk("ES_IdxTable", "DtId", "DtId", BOSet.Enum_DelAction.cascade, BOSet.Enum_DelAction.none);
 
 		//加子表
-		AddSubTable("ES_v_DataTableRef", "", "", "", false, BaseBO.BOSet.Enum_SaveAction.none, BaseBO.BOSet.Enum_RelaType.One2Many, "", "");
+		AddSubTable("ES_v_DataTableRef", "", "", "", false, BOSet.Enum_SaveAction.none, BOSet.Enum_RelaType.One2Many, "", "");
 		//在子表中加字段
 		AddFldInSub("ES_v_DataTableRef", "ObjId", CLDBCommon.ESDataTypes.Int32, "", "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
 		AddFldInSub("ES_v_DataTableRef", "RefType", CLDBCommon.ESDataTypes.Int32, "", "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
@@ -117,7 +117,7 @@ public class cPurDtRepo : BaseBO.BOSet
 	/// sub tables must already hold this table's rows, because fields and rights are picked out of
 	/// them by DtId.
 	/// </summary>
-	protected void _GetBO0(ref CESPub.cPureDt x, int index = 0)
+	protected void _GetBO0(ref cPureDt x, int index = 0)
 	{
 		// Also sets each *_0 value to the loaded value, so later saves can compare the current
 		// value with the stored one.
@@ -166,11 +166,11 @@ public class cPurDtRepo : BaseBO.BOSet
 	/// Rebuilds both field lists from ES_DataField. If the table has no rows there, both lists end
 	/// up empty.
 	/// </summary>
-	protected void _GetBO_Flds(ref CESPub.cPureDt x)
+	protected void _GetBO_Flds(ref cPureDt x)
 	{
 		x.Fields.Clear();
 		x.Fields_0.Clear();
-		CESPub.ESDBField oField;
+		ESDBField oField;
 		BOTable m = SubTable("ES_DataField");
 		for (var i = 0; i < m.RecordNum; i++)
 		{
@@ -178,7 +178,7 @@ public class cPurDtRepo : BaseBO.BOSet
 			// taken.
 			if (m.GetFldValue<int>("DtId", i, false) == x.Id)
 			{
-				oField = new CESPub.ESDBField();
+				oField = new ESDBField();
 				oField.ExistsInDB = true;
 				oField.DtId = m.GetFldValue<int>("DtId", i, false);
 				oField.Id = m.GetFldValue<int>("FldId", i, false);
@@ -188,7 +188,7 @@ public class cPurDtRepo : BaseBO.BOSet
 				oField.RealName = m.GetFldValue<string>("RealName", i, false);
 				oField.No = m.GetFldValue<int>("FldNo", i, false);
 				oField.DataType = m.GetFldValue<string>("DataType", i, false);
-				oField.BaseType = (Utils.CESPub.CESEnum_BaseType)m.GetFldValue<int>("BaseType", i, false);
+				oField.BaseType = (CESEnum_BaseType)m.GetFldValue<int>("BaseType", i, false);
 				oField.InnerType = m.GetFldValue<string>("InnerType", i, false);
 				oField.IsIdentity = m.GetFldValue<int>("IsIdentity", i, false) == 1;
 				oField.NotNull = m.GetFldValue<int>("NotNull", i, false) == 1;
@@ -214,17 +214,17 @@ public class cPurDtRepo : BaseBO.BOSet
 	/// Rebuilds x.Acl from the ES_DtDesignAcl rows that belong to x. It uses the same 0/1 flag rule
 	/// as the main row.
 	/// </summary>
-	private void _GetBO_Acl(ref CESPub.cPureDt x)
+	private void _GetBO_Acl(ref cPureDt x)
 	{
 		BOTable m = SubTable("ES_DtDesignAcl");
 
 		x.Acl.Clear();
-		Utils.CESPub.CESType_DtDesignerACI Acl_1;
+		CESType_DtDesignerACI Acl_1;
 		for (var i = 0; i < m.RecordNum; i++)
 		{
 			if (m.GetFldValue<int>("DtId", i, false) == x.Id)
 			{
-				Acl_1 = new Utils.CESPub.CESType_DtDesignerACI();
+				Acl_1 = new CESType_DtDesignerACI();
 
 				Acl_1.UserId = m.GetFldValue<int>("UserId", i, false);
 				Acl_1.UserId_0 = Acl_1.UserId;
@@ -243,7 +243,7 @@ public class cPurDtRepo : BaseBO.BOSet
 	/// those already in the sub tables. x.Id should be set first, for example by _GenId, because
 	/// every appended row takes x.Id as its DtId.
 	/// </summary>
-	protected void _SetBO0(CESPub.cPureDt x, int index = 0)
+	protected void _SetBO0(cPureDt x, int index = 0)
 	{
 		MainTable.SetFldValue("DtId", x.Id, x.Id_0, index);
 		MainTable.SetFldValue("DsId", x.DsId, index);
@@ -285,7 +285,7 @@ public class cPurDtRepo : BaseBO.BOSet
 		var k = m.RecordNum;
 		var j = 0;
 
-		CESPub.ESDBField oField;
+		ESDBField oField;
 		for (var i = 0; i < x.Fields.Count; i++)
 		{
 			oField = x.Fields[i];
@@ -333,7 +333,7 @@ public class cPurDtRepo : BaseBO.BOSet
 	/// Gives a new table its id and gives every field whose id is 0 an id from one block of system
 	/// ids. Ids that are already set are left alone.
 	/// </summary>
-	protected void _GenId(ref CESPub.cPureDt x)
+	protected void _GenId(ref cPureDt x)
 	{
 		// An id of 0 marks a table that has not been stored yet.
 		if (x.Id == 0)
@@ -344,7 +344,7 @@ public class cPurDtRepo : BaseBO.BOSet
 		// Counts the new fields first, so that a single system-id request can reserve all of them
 		// at once.
 		var ifsId = 0;
-		foreach (CESPub.ESDBField f in x.Fields)
+		foreach (ESDBField f in x.Fields)
 		{
 			if (f.Id == 0)
 			{
@@ -356,7 +356,7 @@ public class cPurDtRepo : BaseBO.BOSet
 		fldSysId = DBHelper.GetSysId(m_oDba, CESEnum_SysId.SysIdFldId, ifsId);
 
 		var j = 0;
-		foreach (CESPub.ESDBField f in x.Fields)
+		foreach (ESDBField f in x.Fields)
 		{
 			if (f.Id == 0)
 			{

@@ -1,9 +1,6 @@
 using System;
 using System.Xml;
 using System.Collections.Generic;
-using ES.Utility;
-using LicInfo;
-using ES.DataEngine;
 
 public class cRuleInsDT : cRuleBase
 {

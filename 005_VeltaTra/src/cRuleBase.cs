@@ -2456,7 +2456,7 @@ public class cRuleBase : BOItem
             string tmpDtNames = dtNames;
             ESDBTableRepo dts = new ESDBTableRepo();
             dts.Connect(st, "", "");
-            GaldeNix.CESType_FilterTable fit = new CESType_FilterTable();
+            CESType_FilterTable fit = new CESType_FilterTable();
             fit.dtNames = tmpDtNames;
             fit.rtId = rtIdOfDts;
             dbts = dts.GetAll(fit, true, true);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using CALMELORCommon;
 
 /// <summary>
 /// Repository for insert-into-table rules. It extends the base rule tables with one ES_RuleInsDT

@@ -1,8 +1,4 @@
 using CLDBCommon;
-using ESBarcode20;
-using ESRule20.ClassBusiness;
-using ESRule20.LzData;
-using ESRule20.RCalc;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,6 +1,4 @@
 using CLDBCommon;
-using ClESRule20.OraApi;
-using ClESRule20.sqlserverapi;
 using Microsoft.VisualBasic;
 using System;
 using System.Collections;
@@ -11,8 +9,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Xml;
-using static cESProp1_3.cPubEnum;
-using static VeltaTra.cPubFunc;
 
 /// <summary>
 /// Repository for query rules. The ES_Rules row is the main record, and ES_RuleQry, the fill items,

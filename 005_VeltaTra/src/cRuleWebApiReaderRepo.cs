@@ -1,5 +1,4 @@
 using CLDBCommon;
-using BOSet;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,8 +1,4 @@
-using ClESCore;
 using ClESRule;
-using ClESRule20;
-using CLPubs;
-using CLPubs.Common;
 using System;
 using System.Collections.Generic;
 using System.Xml;

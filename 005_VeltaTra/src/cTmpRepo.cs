@@ -1,5 +1,3 @@
-using ClassES;
-using CLassEFCBO;
 using System.Data.SqlClient;
 
 public partial class cTmpRepo : cBORepo

@@ -1,4 +1,3 @@
-using CLBase;
 using CLDBCommon;
 using System;
 using System.Threading.Tasks;

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using CLDBCommon;
-using ESMTE;
-using ESNotify20;
 using VeltaTra;
-using ESProc;
 using System.Linq;
 using System.Xml;
 

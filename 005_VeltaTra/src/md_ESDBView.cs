@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using System.Linq;
 using System.Collections.Generic;
 using CLDBCommon;
-using CLESRule20;
 
 public class ESDBViewRepo : cPurDtRepo
 {

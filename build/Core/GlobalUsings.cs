@@ -22,7 +22,6 @@ global using ES.ESCore.Std;
 global using ES.ES_Standard;
 global using ES.Repo;
 global using ES.STDFrame;
-global using ESBO;
 global using ESBase;
 global using ESBase.Object.Database;
 global using ESBase.Repository;
@@ -85,7 +84,6 @@ namespace ES.ESCore.Std { }
 namespace ES.ES_Standard { }
 namespace ES.Repo { }
 namespace ES.STDFrame { }
-namespace ESBO { }
 namespace ESBase { }
 namespace ESBase.Object.Database { }
 namespace ESBase.Repository { }

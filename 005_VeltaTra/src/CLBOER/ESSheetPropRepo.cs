@@ -2,12 +2,8 @@ using System;
 using System.Xml;
 using System.Drawing;
 using System.Collections.Generic;
-using CDBDalBox;
 using CLDBCommon;
 
-using static CLGeneral.GeneralFunc;
-using static CLGeneral.Pubfunc;
-using static CLGeneral.IDTransform;
 
 namespace CLBOER
 {

@@ -3,7 +3,6 @@ namespace CLDBRepoCommon20;
 using System;
 using System.Web;
 using CLDBCommon;
-using CLDBRequestCommon20;
 
 public class DataGridStyleRepo : BOSet
 {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel.Design;
 using System.Xml;
 using CLDBCommon;
-using BOSet; // for Enum_DelAction
-using CLRule;
 
 namespace CLES
 {

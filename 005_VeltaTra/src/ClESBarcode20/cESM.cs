@@ -1,11 +1,8 @@
 using CLDBCommon;
-using CLLogCat;
-using ClESRule20;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using static ClESRule20.CReadExcel;
 using NPOI.HSSF.Util;
 using NPOI.SS.UserModel;
 using NPOI.OpenXmlFormats.Vml;

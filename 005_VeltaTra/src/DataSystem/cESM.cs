@@ -3,23 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using CLDBCommon;
 using ICSharpCode.SharpZipLib.Zip;
-using ClDownZip40;
 using System.IO;
 using NPOI.HSSF.Util;
-using com.obmebex.closedxml.excel;
 using Microsoft.VisualBasic.FileIO;
 using System.Data.Common;
 using System.Runtime.CompilerServices;
 using System.Diagnostics.Metrics;
-using ixteTec;
-using HzSignal;
-using ClESRule20;
-using ClESEnumRepository20;
 using Newtonsoft.Json;
 using DorveLor;
-using com.obmebex.sqllitedb;
 using System.Text.Encodings.Web;
-using EST_BaseType;
 
     public partial class cESM : BaseDBOperator
     {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using CLDBCommon20;
 
 namespace ES
 {

@@ -1,4 +1,3 @@
-using CLDBCommon20;
 
 namespace ES
 {

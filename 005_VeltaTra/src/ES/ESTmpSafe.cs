@@ -5,7 +5,7 @@ namespace ES
     /// <summary>
     /// 临时数据区保护
     /// </summary>
-    public class ESTmpSafe : ES.BOItem
+    public class ESTmpSafe : BOItem
     {
         internal const string cstKey_tmpPwd = "<tmp-pwd-key>";
 
@@ -62,7 +62,7 @@ namespace ES
         }
     }
 
-    public class ESTmpSafeRepo : ES.BOSet
+    public class ESTmpSafeRepo : BOSet
     {
         private enum ErrCode {
             invalid_access = 33301,

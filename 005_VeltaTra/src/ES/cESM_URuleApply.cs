@@ -1,11 +1,7 @@
-    using ES.ESPub;
-    using ES.ESPubCloud;
-    using ESBasic.ObjectManagement;
     using NPOI.SS.Formula.Functions;
     using System;
     using System.Collections.Generic;
     using System.Diagnostics.Metrics;
-    using System.DirectoryServices;
     using System.IO;
     using System.Net.Mail;
     using System.Reflection;

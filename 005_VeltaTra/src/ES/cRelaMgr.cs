@@ -152,7 +152,7 @@ namespace ES
 
 			if(isAdmin == false)
 			{
-				Repository.ESUserRepo repo = new Repository.ESUserRepo();
+				ESUserRepo repo = new ESUserRepo();
 				repo.Connect(st);
 
 				//加载包括扩展信息

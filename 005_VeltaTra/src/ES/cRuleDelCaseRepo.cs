@@ -4,7 +4,6 @@ using System.Xml;
 using CLDBCommon;
 using ClESRule;
 using GaldeNix;
-using ESDBConn;
 
 namespace ES
 {

@@ -3,7 +3,6 @@ using System.Data;
 using System.Collections.Generic;
 using System.Xml;
 using ESBasic;
-using ClientServer;
 using Microsoft.VisualBasic;
 
 namespace ES
@@ -35,7 +34,7 @@ namespace ES
 		public string RtNameDest="";
 		internal string FillerDtName="";
 		internal string FillerRtfName="";
-		private clsRule.CESType_URuleFillRt m_oFillerItem=null;
+		private CESType_URuleFillRt m_oFillerItem=null;
 		public bool IfQuickOpen=false;
 		public bool AutoCommit=false;
 
@@ -44,7 +43,7 @@ namespace ES
 		public cRuleNewCase()
 			:base()
 		{
-			this.RuleType = clsRule.Enum_RuleType.eRuleNewCase;
+			this.RuleType = Enum_RuleType.eRuleNewCase;
 		}
 
 		protected override void _PreCompile(CESTypeConnState st, string replaceDtName="", string replaceFldNames="")
@@ -116,7 +115,7 @@ namespace ES
 				{
 					nodeSpec.SetAttribute("sql",finalSql);
 				}
-				this.getSpec_(ref nodeSpec, false,null,clsRule.Enum_esExpUseFor.esExpUseForUnknow,false);
+				this.getSpec_(ref nodeSpec, false,null,Enum_esExpUseFor.esExpUseForUnknow,false);
 
 				if(this.FillerType==0) //使用参数
 				{
@@ -129,7 +128,7 @@ namespace ES
 						nodeSpec.AppendChild(nodeParams);
 					}
 
-					this._getSpec_newParam(ref nodeParams,clsRule.Enum_ParamType.esParamUserId,clsRule.Enum_ExpDataType.esDTypeNum, cRuleNewCase.cstFillerUId,"");
+					this._getSpec_newParam(ref nodeParams,Enum_ParamType.esParamUserId,Enum_ExpDataType.esDTypeNum, cRuleNewCase.cstFillerUId,"");
 				}
 				//============================
 				//2，从外库找
@@ -141,7 +140,7 @@ namespace ES
 				{
 					nodeSpec.SetAttribute("sql",finalSql);
 				}
-				this.getSpec_(ref nodeSpec,true,null, clsRule.Enum_esExpUseFor.esExpUseForUnknow,false);
+				this.getSpec_(ref nodeSpec,true,null, Enum_esExpUseFor.esExpUseForUnknow,false);
 				if(this.FillerType==0) //使用参数
 				{
 					XmlElement nodeParams=(XmlElement)nodeSpec.SelectSingleNode("params");
@@ -151,7 +150,7 @@ namespace ES
 						nodeSpec.AppendChild(nodeParams);
 					}
 
-					this._getSpec_newParam(ref nodeParams,clsRule.Enum_ParamType.esParamUserId,clsRule.Enum_ExpDataType.esDTypeNum, cRuleNewCase.cstFillerUId,"");
+					this._getSpec_newParam(ref nodeParams,Enum_ParamType.esParamUserId,Enum_ExpDataType.esDTypeNum, cRuleNewCase.cstFillerUId,"");
 				}
 
 				// The execution condition is attached once for both specs, as a sibling of them.
@@ -262,7 +261,7 @@ namespace ES
 			{
 				return;
 			}
-			clsRule.CESType_URuleFillRt objItem=null;
+			CESType_URuleFillRt objItem=null;
 			bool hasFound=false;
 			foreach(ESRtTable table in this.RtTables)
 			{
@@ -270,7 +269,7 @@ namespace ES
 				{
 					if(fld.Id==this.FillerRtfId)
 					{
-						objItem=new clsRule.CESType_URuleFillRt();
+						objItem=new CESType_URuleFillRt();
 						objItem.RtfIdDest=fld.Id;
 						objItem.BaseType=fld.BaseType;
 						objItem.FldName=cRuleNewCase.cstFillerNameFldAlias;
@@ -311,7 +310,7 @@ namespace ES
 			XmlElement nodExpSel=null;
 			string exprSel ="",baseSql="";
 			XmlElement nodeSql=null;
-			clsRule.CESType_URuleFillRt tmpItem=null;
+			CESType_URuleFillRt tmpItem=null;
 			string fldNameAlias="";
 			for (int i=0;i<intCnt;i++)
 			{

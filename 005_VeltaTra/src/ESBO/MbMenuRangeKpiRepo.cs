@@ -1,7 +1,5 @@
 using System;
 
-namespace ESBO
-{
     /// <summary>
     /// 仓储：菜单功能对象KPI
     /// </summary>
@@ -17,7 +15,7 @@ namespace ESBO
 
         public MbMenuRangeKpiRepo() { Init_(); }
 
-        public MbMenuRangeKpiRepo(ESCore.CESTypeConnState st) : this()
+        public MbMenuRangeKpiRepo(CESTypeConnState st) : this()
         {
             this.Connect(st);
         }
@@ -124,4 +122,3 @@ namespace ESBO
 
         #endregion
     }
-}

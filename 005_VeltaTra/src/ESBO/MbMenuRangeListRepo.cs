@@ -1,7 +1,5 @@
 using System;
 
-namespace ESBO
-{
     /// <summary>
     /// 菜单功能对象记录列表
     /// </summary>
@@ -53,7 +51,7 @@ namespace ESBO
 
         public MbMenuRangeListRepo() { Init_(); }
 
-        public MbMenuRangeListRepo(ESCore.CESTypeConnState st) : this()
+        public MbMenuRangeListRepo(CESTypeConnState st) : this()
         {
             this.Connect(st);
         }
@@ -162,4 +160,3 @@ namespace ESBO
         }
         #endregion
     }
-}

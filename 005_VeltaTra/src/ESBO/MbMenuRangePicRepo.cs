@@ -1,7 +1,5 @@
 using System;
 
-namespace ESBO
-{
     /// <summary>
     /// 菜单功能对象图片列表
     /// </summary>
@@ -58,7 +56,7 @@ namespace ESBO
 
         public MbMenuRangePicRepo() { Init_(); }
 
-        public MbMenuRangePicRepo(ESCore.CESTypeConnState st) : this()
+        public MbMenuRangePicRepo(CESTypeConnState st) : this()
         {
             this.Connect(st);
         }
@@ -191,4 +189,3 @@ namespace ESBO
         }
         #endregion
     }
-}

@@ -1,10 +1,7 @@
-using ClDBUtility;
 using CLDBCommon;
 using System;
 using System.Collections.Generic;
 
-namespace ESBO
-{
     #region 结构
 
     /// <summary>
@@ -44,7 +41,7 @@ namespace ESBO
 
         public MbPageRepository() { Init_(); }
 
-        public MbPageRepository(ESCore.CESTypeConnState st) : this()
+        public MbPageRepository(CESTypeConnState st) : this()
         {
             this.Connect(st);
         }
@@ -162,7 +159,7 @@ namespace ESBO
         /// </summary>
         /// <param name="node"></param>
         /// <returns></returns>
-        public bool FromXml(System.Xml.XmlElement node, int scenarioId, ESCore.ESRtTables rtts)
+        public bool FromXml(System.Xml.XmlElement node, int scenarioId, ESRtTables rtts)
         {
             if (node == null) return true;
             foreach (System.Xml.XmlElement it in node.ChildNodes)
@@ -176,7 +173,7 @@ namespace ESBO
             return true;
         }
 
-        public bool _FromXml(System.Xml.XmlElement node, int scenarioId, ESCore.ESRtTables rtts)
+        public bool _FromXml(System.Xml.XmlElement node, int scenarioId, ESRtTables rtts)
         {
             if (node == null) return true;
             MbPage x = new MbPage();
@@ -214,7 +211,7 @@ namespace ESBO
         /// </summary>
         /// <param name="x"></param>
         /// <returns></returns>
-        internal string ToXml(MbScenario x, ESCore.ESRtTables rtts)
+        internal string ToXml(MbScenario x, ESRtTables rtts)
         {
             try
             {
@@ -240,7 +237,7 @@ namespace ESBO
                 throw ex;
             }
         }
-        private string _ToXml(MbPage x, ESCore.ESRtTables rtts, int linkType)
+        private string _ToXml(MbPage x, ESRtTables rtts, int linkType)
         {
             System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
             System.Xml.XmlElement node = doc.CreateElement("MbPage");
@@ -253,4 +250,3 @@ namespace ESBO
         #endregion
     }
     #endregion
-}

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 
-namespace ESBO
-{
     // Struct定义
     public class FldIdNames
     {
@@ -150,4 +148,3 @@ namespace ESBO
         /// </summary>
         public bool ContainTitle { get; set; }
     }
-}

@@ -1,7 +1,4 @@
 using ESBaseII;
-using ESBaseII.Interfaces;
-using ESBaseII.Validation;
-using VeltaTra.Entities.Noq35;
 using System;
 using CLDBCommon;
 

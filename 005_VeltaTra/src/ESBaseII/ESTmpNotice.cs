@@ -1,6 +1,5 @@
 using CLDBCommon;
 using ESBaseII;
-using ESBaseII.XML;
 using System.Xml.Serialization;
 
 namespace ESBaseII

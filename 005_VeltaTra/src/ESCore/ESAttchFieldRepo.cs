@@ -1,7 +1,5 @@
 using CLDBCommon;
 using ESBasic;
-using ESBasic.Helpers;
-using ESBasic.ObjectManagement;
 using NPOI.OpenXmlFormats.Dml;
 using System;
 using System.Collections.Generic;
@@ -10,7 +8,6 @@ using System.Net.Http.Headers;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
 using System.Xml;
-using static ESDataEngine.ESTreeNode.ESRtfTreeNode;
 
 namespace ESCore
 {

@@ -1,7 +1,6 @@
 using ESCore;
 using System;
 using CLDBCommon;
-using ESRuleCd;
 
 
 namespace ESCore

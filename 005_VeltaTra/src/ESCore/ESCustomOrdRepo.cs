@@ -2,7 +2,6 @@ using ESCore;
 using System;
 using System.Collections.Generic;
 using CLDBCommon;
-using ESRuleCd;
 using System.Linq;
 
 namespace ESCore

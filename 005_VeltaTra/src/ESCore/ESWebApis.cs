@@ -1,5 +1,3 @@
-using CLDBCommon20;
-using ESBarcode20;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json.Linq;

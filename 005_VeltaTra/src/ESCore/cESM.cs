@@ -9,17 +9,11 @@ using System.IO.Compression;
 using System.Drawing.Imaging;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Collections.Concurrent;
-using ESRule20;
 using System.Runtime.InteropServices.ComTypes;
-using LdapForNet;
 using System.Web.Services.Description;
-using ClESNfs20;
-using Excel;
 using Newtonsoft.Json;
 using NPOI.HPSF;
 using NPOI.SS.Formula.Functions;
-using ESXls;
-using SystemConfig;
 using SpireHelper;
 
     public partial class cESM:BaseDBOperator

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using ClESRule;
 using System.Data;
 using CLDBCommon;
-using CLDBConnFactory;
 using System.Xml;
 
 //================================

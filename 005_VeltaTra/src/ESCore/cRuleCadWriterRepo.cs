@@ -1,9 +1,6 @@
 using System;
 using System.IO;
 using CLDBCommon;
-using ClESNfs20;
-using LdapForNet;
-using static LdapForNet.Native.Native;
 using static CLDBCommon.Pubfunc;
 
 using NPOI;

@@ -1,4 +1,4 @@
-namespace VeltaTra
+namespace ESCore
 {
     public partial class cTmpProp : cBO
     {

@@ -4,16 +4,10 @@ using System.IO;
 using System.Data.SqlTypes;
 using System.Data.SqlClient;
 using ESBasic;
-using ESBasic.Workflow;
-using ESBasic.Security;
-using ESBasic.Helpers;
-using ESBasic.Owner;
 using ICSharpCode.SharpZipLib.Zip;
 
-using ESBasic.Security.Cryptography;
 using CLDBCommon;
 using SpireHelper;
-using ConnState = CLDBCommon.ConnState;
 
     public partial class cTmpRepo :cBORepo
     {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using System.Linq;
-using ESDComponent;
 namespace ESDCore
 {
     public class ESRtTableRepo : BOSet

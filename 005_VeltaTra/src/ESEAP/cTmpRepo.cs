@@ -2,33 +2,9 @@ using System.Data.Common;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Net.Http;
-using ESCommon;
 using ESCore;
-using ESEAP;
-using ESEAP.BusinessEngine;
-using ESEAP.Core;
-using ESEAP.Sheet;
 using Microsoft.VisualBasic;
 using NPOI.HSSF.Record;
-using Enum_AccessPermission = ESCommon.Enum_AccessPermission;
-using Enum_OperationType = ESCommon.Enum_OperationType;
-using Enum_ViewMode = ESCommon.Enum_ViewMode;
-using ESWaterMarking = ESCommon.ESWaterMarking;
-using CESEnum_ArrangeType = ESCommon.CESEnum_ArrangeType;
-using CESEnum_ExportFileType = ESCommon.CESEnum_ExportFileType;
-using CESEnum_FormulaPattern = ESCommon.CESEnum_FormulaPattern;
-using CESEnum_HeightUnit = ESCommon.CESEnum_HeightUnit;
-using CESEnum_LockType = ESCommon.CESEnum_LockType;
-using CESEnum_LockTypeEx = ESCommon.CESEnum_LockTypeEx;
-using CESEnum_ProtectType = ESCommon.CESEnum_ProtectType;
-using CESEnum_PromptPrint = ESCommon.CESEnum_PromptPrint;
-using CESEnum_RelDocType = ESCommon.CESEnum_RelDocType;
-using CESEnum_RelRtType = ESCommon.CESEnum_RelRtType;
-using CESEnum_TimeUnit = ESCommon.CESEnum_TimeUnit;
-using CESEnum_WaterMarkingUseFor = ESCommon.CESEnum_WaterMarkingUseFor;
-using CESEnum_WaterMarkingUseType = ESCommon.CESEnum_WaterMarkingUseType;
-using CESEnum_WidthUnit = ESCommon.CESEnum_WidthUnit;
-using CESEnum_WorkSectionPromptUseType = ESCommon.CESEnum_WorkSectionPromptUseType;
 
 // ReSharper disable SpecifyStringComparison
 

@@ -2,7 +2,6 @@ using System;
 using System.Xml;
 using System.Reflection;
 using CLDBCommon;
-using ESEnums;
 
 namespace ESService
 {

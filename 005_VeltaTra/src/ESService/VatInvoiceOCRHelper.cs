@@ -2,7 +2,6 @@ using ESService;
 using System;
 using System.Linq;
 using CLDBCommon;
-using ESEnums;
 
 namespace ESService
 {

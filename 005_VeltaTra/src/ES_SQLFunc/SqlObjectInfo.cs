@@ -2,7 +2,6 @@
 using System;
 using System.Web;
 using System.Data.Common;
-using Caldevex.WebService20;
 using CLDBCommon;
 #endregion
 

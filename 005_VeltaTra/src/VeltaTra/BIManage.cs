@@ -1,19 +1,10 @@
 using System;
 using Newtonsoft.Json;
-using CLDBCommon20;
 using System.Data.Common;
-using ESObject20;
 using System.Data;
-using ESEnum20;
 using System.Drawing;
-using ESBarcode20;
-using System.DirectoryServices;
-using LdapForNet;
-using static LdapForNet.Native.Native;
-using static LdapForNet.Constants;
 
 using System.Net.NetworkInformation;
-using ClESNfs20;
 
 
 

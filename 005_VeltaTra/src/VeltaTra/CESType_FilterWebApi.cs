@@ -1,5 +1,4 @@
 using CLDBCommon;
-using CLDBCommon20;
 using ESBasic;
 
 namespace VeltaTra

@@ -1,20 +1,6 @@
 namespace VeltaTra;
 using System.Xml.Serialization;
-using ESBarcode20;
-using ESBaseUtil;
-using ESBaseUtil.ESFile;
-using ESBaseUtil.ESSql;
-using ESBaseUtil.ESWebService;
-using ESBaseUtil.ESWebService.Msg;
-using ESBaseUtil.ESWebService.WfObjects;
-using VeltaTra.Cls_dbtype2;
-using ESGoldenData;
-using ESMultilingual;
-using ESRule20;
-using ExtentionMethods;
-using static ESBarcode20.cBarcodeDraw;
 using CLDBCommon;
-using TblBaseObj = ESBaseUtil.ESSql.TblBaseObj;
 
 /// <summary>
 /// Query builder over a main table plus joined tables. Set methods store state (from clause,

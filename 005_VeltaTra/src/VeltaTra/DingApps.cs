@@ -1,8 +1,5 @@
 namespace VeltaTra
 {
-    using ESBaseUtil;
-    using ESBaseUtil.ESSql;
-    using ESRequest;
     
     
     /// <summary>

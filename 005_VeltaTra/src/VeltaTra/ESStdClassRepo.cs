@@ -1,9 +1,7 @@
 using System;
 using System.Data.Common;
-using INIFile;
 using CLDBCommon;
 using Newtonsoft.Json.Linq;
-using ESBarcode20;
 namespace VeltaTra
 {
 /// <summary>

@@ -1,5 +1,4 @@
 using CLDBCommon;
-using ESBaseData;
 using DorveLor;
 
 using System;

@@ -1,8 +1,4 @@
 using CLDBCommon;
-using ESBarcode20;
-using ESNmMgr;
-using ESRule;
-using SpireHelper20;
 using System;
 using System.Collections;
 using System.Collections.Generic;

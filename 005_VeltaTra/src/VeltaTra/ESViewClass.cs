@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using CLDBCommon;
-using CLDBCommon20;
 using ESBasic;
 
 namespace VeltaTra

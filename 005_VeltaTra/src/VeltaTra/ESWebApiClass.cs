@@ -1,8 +1,4 @@
 using CLDBCommon;
-using VeltaTra.Controllers.Case;
-using VeltaTra.Controllers.WebApi.Model;
-using ESSharedSettings;
-using ESSharedSettings.WebApi;
 using SpireHelper;
 
 namespace VeltaTra;

@@ -1,7 +1,4 @@
 using CLDBCommon;
-using VeltaTra.Controllers.Case;
-using ESSharedSettings;
-using ESSharedSettings.WebApi;
 using SpireHelper;
 
 namespace VeltaTra;

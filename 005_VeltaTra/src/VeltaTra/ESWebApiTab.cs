@@ -2,8 +2,6 @@ using ESBasic;
 using System;
 using System.Linq;
 using CLDBCommon;
-using CLDBCommon20;
-using ESBasic.Collections;
 
 namespace VeltaTra
 {

@@ -1,13 +1,7 @@
 namespace VeltaTra;
 
 using System.Xml.Serialization;
-using ESBarcode20;
-using ESBaseUtil;
-using VeltaTra.Cls_dbtype2;
-using ESGoldenData;
-using ESMultilingual;
 using CLDBCommon;
-using TblBaseObj = ESBaseUtil.ESSql.TblBaseObj;
 
 /// <summary>
 /// 查询可以使用的条件

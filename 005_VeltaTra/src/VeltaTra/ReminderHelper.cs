@@ -4,11 +4,7 @@ using System.Web;
 using System.Xml.Serialization;
 using System.Text.RegularExpressions;
 using System.Xml;
-using InteropHelper;
 using CLDBCommon;
-using ClESProperty20;
-using ClESRule20;
-using ESBaseData;
 
     public partial class cProcInstRepo : BOSet1
     {

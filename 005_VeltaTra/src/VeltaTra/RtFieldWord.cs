@@ -1,6 +1,5 @@
 using System;
 using System.Xml;
-using static ESBaseX20.ESLogicDeclar;
 
 namespace VeltaTra
 {

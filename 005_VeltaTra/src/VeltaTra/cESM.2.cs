@@ -2,12 +2,8 @@ using System;
 using CLDBCommon;
 using static CLDBCommon.DBHelper;
 using static CLDBCommon.CLDBEnum;
-using static ESBasic.Tools;
 using ESBasic;
-using ESBasic.Helpers;
 using System.Collections.Generic;
-using ESBarcode20;
-using EsBarcode_ES;
 
     /// <summary>
     /// 对应ES模板的类。

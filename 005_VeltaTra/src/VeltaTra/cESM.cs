@@ -4,13 +4,9 @@ using System.Linq;
 using CLDBCommon;
 
 using System.IO;
-using ESBarcode20;
 using VeltaTra;
-using CLCodeV30CalcEngine;
 
-using ClESRule20;
 using System.Data.Common;
-using ClDB;
 
     public partial class cESM : BaseDBOperator
     {
@@ -308,7 +304,7 @@ using ClDB;
             cRules  rulesUsed = rules;
             if (rulesUsed == null)
             {
-                cRuleBaseRepo repo = new ClESRule20.cRuleBaseRepo();
+                cRuleBaseRepo repo = new cRuleBaseRepo();
                 repo.Connect(m_oConnState);
                 // A null result from the repository means an error; an empty set means there is
                 // nothing to roll back.
@@ -331,7 +327,7 @@ using ClDB;
             cRuleAgent _oRuleAgent = this.m_oRuleAgent;
             if (_oRuleAgent == null)
             {
-                _oRuleAgent = new ClESRule20.cRuleAgent();
+                _oRuleAgent = new cRuleAgent();
                 _oRuleAgent.Connect(m_oConnState, "", this.m_sLocalDbKey);
             }
             // Rollbacks run in the order of the rule set, so callers must supply the rules in the

@@ -7,7 +7,7 @@ namespace VeltaTra;
 /// expression rules for locking, hiding and category edit rights. ToXml writes these as one TmpProp
 /// element for export.
 /// </summary>
-public partial class cTmp : cBO
+public class cTmp : cBO
 {
     #region field
     public string RtId { get;set; }

@@ -1,5 +1,4 @@
 using CLDBCommon;
-using CLESModuleMsg;
 using System;
 using System.Collections.Generic;
 using System.Xml;

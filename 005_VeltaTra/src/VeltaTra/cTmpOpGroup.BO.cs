@@ -1,5 +1,4 @@
 using CLDBCommon;
-using CLESModuleMsg;
 using System;
 
 namespace VeltaTra

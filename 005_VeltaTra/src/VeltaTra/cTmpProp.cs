@@ -18,7 +18,7 @@ namespace VeltaTra
     /// <summary>
     /// 模板整体属性
     /// </summary>
-    public partial class cTmpProp
+    public class cTmpProp
     {
 
         #region Normal

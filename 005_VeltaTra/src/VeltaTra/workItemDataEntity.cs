@@ -1,6 +1,4 @@
 using System;
-using CLHelp;
-using static CLHelp.cHelp;
 
 namespace VeltaTra
 {

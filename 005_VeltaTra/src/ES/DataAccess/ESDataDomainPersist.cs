@@ -1,9 +1,5 @@
 using System;
-using ES.CommonClient;
-using CLClientBase20;
 using CLDBCommon;
-using CLBizBase20;
-using CLCommon20;
 using Enum_ESDataTypes = CLDBCommon.ESDataTypes;
 
 namespace ES.DataAccess

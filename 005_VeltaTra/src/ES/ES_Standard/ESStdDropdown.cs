@@ -6,9 +6,9 @@ using Newtonsoft.Json.Linq;
 
 namespace ES.ES_Standard {
     public class ESStdDropdown : StdBase {
-        [Id(1, GaldeNix.Trivial)] public int VFldId;
-        [Id(2, GaldeNix.Trivial)] public int OrderFldId;
-        [Id(3, GaldeNix.Trivial)] public CESEnum_OrdType OrderType;
+        public int VFldId;
+        public int OrderFldId;
+        public CESEnum_OrdType OrderType;
         public string ExpSpec { get; set; }
         public string VFldName = "";
         public string OrderFldName = "";

@@ -3,7 +3,6 @@ using System.Text;
 using CLDBCommon;
 using System.Xml;
 using ES.Base.DataBase.DataStd;
-using DBUtils;
 namespace ES.Repo
 {
 	/// <summary>

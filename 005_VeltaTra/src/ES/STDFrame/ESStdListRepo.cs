@@ -3,7 +3,6 @@ using System.Linq;
 using System.Xml;
 
 using CLDBCommon;
-using CLInterface2;
 
 namespace ES.STDFrame
 {

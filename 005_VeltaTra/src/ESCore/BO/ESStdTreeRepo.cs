@@ -7,7 +7,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Web;
-using ES.Common;
 using ESCore;
 using ESCore.BO;
 

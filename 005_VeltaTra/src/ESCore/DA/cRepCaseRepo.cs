@@ -1,21 +1,11 @@
 using System;
 using System.Collections.Generic;
 using CLDBCommon;
-using CLNFS20;
-using CLQDMod;
-using ES_Wf;
 using DorveLor;
-using ESCore.Entities;
-using ESCore.Models;
-using ESCore.NFS;
-using ESCore.Wf;
 using SpireHelper;
-using ESCore.SpireHelper;
 using Microsoft.VisualBasic;
 using System.Linq;
-using static ESCore.cStDownloadFromForm;
 using ICSharpCode.SharpZipLib.Zip;
-using ESCore.Entities.DtoModels;
 
 namespace ESCore.DA
 {

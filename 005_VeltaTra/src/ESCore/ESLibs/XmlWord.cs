@@ -12,7 +12,6 @@ using System.Data;
 using System.Web.Services.Description;
 using System.Drawing;
 using System.Security.Cryptography.X509Certificates;
-using cmbBaseData;
 namespace ESCore.ESLibs
 {
     public class XmlWord:IDisposable

@@ -2,14 +2,6 @@ using System;
 using System.Xml;
 
 using ESBasic;
-using ESBasic.Helpers;
-using CLDBBase;
-using CLRuleExpr;
-using ESBasic.ObjectManagement;
-using ESBasic.Resources;
-using ClESRule20;
-using ClESNfs20;
-using static ESBasic.Logger;
 
 namespace ESMetaDLL.Core20
 {

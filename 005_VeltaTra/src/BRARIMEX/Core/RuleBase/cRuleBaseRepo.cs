@@ -3,11 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 
-using BRARIMEX.DBCommon20;
-using BRARIMEX.ESDataDef20;
-using BRARIMEX.ESDBRTFactory20;
 
-using ES.BarcodeEncoder;
 
 namespace BRARIMEX.Core.RuleBase
 {

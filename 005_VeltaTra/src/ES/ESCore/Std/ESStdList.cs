@@ -1,8 +1,6 @@
 using System.Xml;
 namespace ES.ESCore.Std
 {
-	using ES.ESRule;
-	using ESEnginImpBase;
 	#region  ListFlds
 	public class CESType_ListFld { 
         public int FldId;

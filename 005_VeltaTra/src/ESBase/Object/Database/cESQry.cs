@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CLRLib.DB;
 using System.Xml;
 namespace ESBase.Object.Database
 {

@@ -2,11 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CLDBCommon;
-using static ESCore.Shared.DBHelper;
-using static ESCore.Shared.Pubfunc;
-using static ESCore.Shared.SqlHelper;
-using static ESCore.Shared.CurrentThreadContext;
-using CLDBDotNetUtils;
 
 namespace ESCore.BO.DocEdit
 {

@@ -1,8 +1,4 @@
 using CLDBCommon;
-using static ESCore.Shared.CurrentThreadContext;
-using static ESCore.Shared.DBHelper;
-using static ESCore.Shared.RuleHelper;
-using static ESCore.Shared.SqlHelper;
 
 namespace ESCore.BO.ES
 {

@@ -4,10 +4,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Xml;
 using CLDBCommon;
-using static ESCore.Shared.DBHelper;
-using static ESCore.Shared.Pubfunc;
-using static ESCore.Shared.RuleHelper;
-using static ESCore.Shared.SqlHelper;
 using Convert = System.Convert;
 
 namespace ESCore.BO.ES

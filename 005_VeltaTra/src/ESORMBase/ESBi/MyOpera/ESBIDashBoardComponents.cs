@@ -150,7 +150,7 @@ namespace ESORMBase.ESBi.MyOpera
 		/// </summary>
 		public string ToXml(string savePath)
 		{
-			string spath = Pubfunc.FileSpec(ESBase.Pubfunc.GetESAppPath(), "ESBI");
+			string spath = Pubfunc.FileSpec(Pubfunc.GetESAppPath(), "ESBI");
 			string pathOri, pathTo;
 			string spurepath = "";
 			XmlDocument xd = new XmlDocument();

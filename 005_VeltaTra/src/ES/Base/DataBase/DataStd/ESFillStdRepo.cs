@@ -1,4 +1,3 @@
-using DBUtils;
 using CLDBCommon;
 using System;
 using ES.Repo;

@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+// Written from its callers (cESBannerRepo.MakeDynamicMenu): a menu built from data values.
+
+/// <summary>
+/// 动态菜单项
+/// </summary>
+public class DynamicMenu
+{
+    public string Name;
+    public List<DynamicMenu> SubMenus;
+}
