@@ -1,0 +1,1 @@
+public class ESRtFieldRepo : BOSet {}
