@@ -1,6 +1,5 @@
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
-using StrSpreadsheet;
 using System;
 using System.Runtime.CompilerServices;
 

@@ -1,5 +1,8 @@
 namespace ClESRule;
 
+using CLDBCommon;
+using CESDB_DSType_ENUM = CLDBCommon.DBMSTypes;
+
 using System;
 using System.Runtime.InteropServices;
 

@@ -11,4 +11,13 @@ public class FormulaTests
         Assert.Equal("20", f.Execute("(2+3)*4"));
         Assert.Equal("#DIV/0!", f.Execute("1/0"));
     }
+
+    [Fact]
+    public void FunctionsAreEvaluatedThroughFSet()
+    {
+        var c = new Calculator();
+        Assert.Equal("big", c.Calculate("IF(SUM(1,2,3)>5,\"big\",\"small\")", 0, false));
+        Assert.Equal("small", c.Calculate("IF(SUM(1,2)>5,\"big\",\"small\")", 0, false));
+        Assert.Equal("12", c.Calculate("SUM(1,2,3)*2", 0, false));
+    }
 }
