@@ -2104,16 +2104,12 @@ public class ESWebApiRepo:BOSet //Repository
                             switch (rs.get_fieldType(i))
                             {
                                 case CLDBCommon.ESDataTypes.esDataTypeInteger:
-                                case CLDBCommon.ESDataTypes.esDataTypeLng:
-                                case CLDBCommon.ESDataTypes.esDataTypeCurrency:
                                 case CLDBCommon.ESDataTypes.esDataTypeText:
-                                case CLDBCommon.ESDataTypes.esDataTypeMemo:
                                 case CLDBCommon.ESDataTypes.esDataTypeDateTime:
                                 case CLDBCommon.ESDataTypes.esDataTypeBinary:
                                     val = "";
                                     break;
                                 case CLDBCommon.ESDataTypes.esDataTypeDouble:
-                                case CLDBCommon.ESDataTypes.esDataTypeSingle:
                                     val = 0;
                                     break;
                             }

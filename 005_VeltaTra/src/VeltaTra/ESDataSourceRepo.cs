@@ -595,7 +595,7 @@ namespace VeltaTra
                     case DBMSTypes.Oracle:
                     case  DBMSTypes.ODBCCommon:
                     case DBMSTypes.DM:
-                    case DBMSTypes.Kingbase:
+                    case DBMSTypes.esDsOracle11g:
                         sqlcmd += string.Format(",@table_schema=N'{0}'", _sqlStr(db));
                         break;
                     case DBMSTypes.DB2:
