@@ -1,0 +1,413 @@
+-- Views of an application database. Each statement ends at a line holding only ";" (the installer runs the script batch by batch).
+create or replace view ES_v_acl as select * from ES_Acl
+;
+create or replace view ES_v_acldept as select * from ES_AclDept
+;
+create or replace view ES_v_allupdrules as select * from ES_RuleUpd
+;
+create or replace view ES_v_attchfld as select * from ES_AttchFld
+;
+create or replace view ES_v_autoid as select * from ES_FillStd
+;
+create or replace view ES_v_banneritem as select * from ES_BannerItem
+;
+create or replace view ES_v_bianalysedrill as select * from ES_BIAnalyseDrill
+;
+create or replace view ES_v_bitable as select * from ES_BITable
+;
+create or replace view ES_v_bitablefield as select * from ES_BITableField
+;
+create or replace view ES_v_bkplan as select * from ES_BkPlan
+;
+create or replace view ES_v_bo as select * from ES_BO
+;
+create or replace view ES_v_boacluser as select * from ES_Acl
+;
+create or replace view ES_v_boacluser_0 as select * from ES_Acl
+;
+create or replace view ES_v_bomapnode as select * from ES_MapNode
+;
+create or replace view ES_v_caselink as select * from ES_CaseLink
+;
+create or replace view ES_v_caselink_casepic_rcadd as select * from ES_CaseLink
+;
+create or replace view ES_v_casepic as select * from ES_CasePic
+;
+create or replace view ES_v_caseprtlog as select * from ES_CasePrtLog
+;
+create or replace view ES_v_caxwriterclass as select * from ES_CaxWriterClass
+;
+create or replace view ES_v_caxwriterlist as select * from ES_CAXWriter
+;
+create or replace view ES_v_datadomain as select * from ES_DataDomain
+;
+create or replace view ES_v_datafield as select * from ES_DataField
+;
+create or replace view ES_v_datafieldref as select * from ES_DataField
+;
+create or replace view ES_v_dataref as select * from ES_DataRef
+;
+create or replace view ES_v_dataref_1 as select * from ES_DataRef
+;
+create or replace view ES_v_datasource as select * from ES_DataSource
+;
+create or replace view ES_v_datatable as select * from ES_DataTable
+;
+create or replace view ES_v_datatableref as select * from ES_DataTable
+;
+create or replace view ES_v_dept as select * from ES_Dept
+;
+create or replace view ES_v_deptaddpropsetting as select * from ES_DeptAddPropSetting
+;
+create or replace view ES_v_deptadmin as select * from ES_DeptAdmin
+;
+create or replace view ES_v_deptorg as select * from ES_Dept
+;
+create or replace view ES_v_deptorg_1 as select * from ES_Dept
+;
+create or replace view ES_v_designacl as select * from ES_DesignAcl
+;
+create or replace view ES_v_designermenu as select * from ES_Tmp
+;
+create or replace view ES_v_dftnfsfolder as select * from ES_NFSFolder
+;
+create or replace view ES_v_dingapp as select * from ES_DingApp
+;
+create or replace view ES_v_dmauth as select * from ES_DMAUTH
+;
+create or replace view ES_v_dmauth_all as select * from ES_DMAUTH
+;
+create or replace view ES_v_dmdoc as select * from ES_DMDOC
+;
+create or replace view ES_v_dmdoc_all as select * from ES_DMDOC
+;
+create or replace view ES_v_dmdoc_rc as select * from ES_DMDOC_RC
+;
+create or replace view ES_v_dmfolder as select * from ES_DMFOLDER
+;
+create or replace view ES_v_dmfolder_withauth as select * from ES_DMFOLDER
+;
+create or replace view ES_v_dmlog as select * from ES_DMLOG
+;
+create or replace view ES_v_dmmanage as select * from ES_DMMANAGE
+;
+create or replace view ES_v_dmmanage_folder_rw as select * from ES_DMMANAGE
+;
+create or replace view ES_v_done as select * from ES_WorkItem
+;
+create or replace view ES_v_dtdesignacl as select * from ES_DtDesignAcl
+;
+create or replace view ES_v_dtonsamert as select * from ES_DataTable
+;
+create or replace view ES_v_fillstd as select * from ES_FillStd
+;
+create or replace view ES_v_fsapp as select * from ES_FsApp
+;
+create or replace view ES_v_homeinfo as select * from ES_HomeInfo
+;
+create or replace view ES_v_idused as select * from ES_IdUsed
+;
+create or replace view ES_v_idxfld as select * from ES_IdxFld
+;
+create or replace view ES_v_idxtable as select * from ES_IdxTable
+;
+create or replace view ES_v_imq as select * from ES_ImQ
+;
+create or replace view ES_v_imq_bak as select * from ES_ImQ_bak
+;
+create or replace view ES_v_job as select * from ES_Job
+;
+create or replace view ES_v_lastdonewiidofrc as select * from ES_WorkItem
+;
+create or replace view ES_v_lastwiidofrc as select * from ES_WorkItem
+;
+create or replace view ES_v_lineandmapnode as select * from ES_MapLine
+;
+create or replace view ES_v_log as select * from ES_Log
+;
+create or replace view ES_v_logbkplan as select * from ES_LogBkPlan
+;
+create or replace view ES_v_loginlog as select * from ES_LoginLog
+;
+create or replace view ES_v_mbdonenum as select * from ES_WorkItem
+;
+create or replace view ES_v_mbfunc as select * from ES_MbFunc
+;
+create or replace view ES_v_mbkpi as select * from ES_MbKpi
+;
+create or replace view ES_v_mbkpiitem as select * from ES_MbKpiItem
+;
+create or replace view ES_v_mblistitemgrid as select * from ES_MbListItemGrid
+;
+create or replace view ES_v_mblistitemgridforqry as select * from ES_MbListItemGrid
+;
+create or replace view ES_v_mbmenurangefuncitem as select * from ES_MbMenuRangeFuncItem
+;
+create or replace view ES_v_mbmenurangelist as select * from ES_MbMenuRangeList
+;
+create or replace view ES_v_mbrangeitem as select * from ES_MbRangeItem
+;
+create or replace view ES_v_mbscenario as select * from ES_MbScenario
+;
+create or replace view ES_v_mbscenariofield as select * from ES_MbScenario
+;
+create or replace view ES_v_mbtodonum as select * from ES_WorkItem
+;
+create or replace view ES_v_nextwi_1 as select * from ES_WorkItem
+;
+create or replace view ES_v_nfsauth as select * from ES_NfsAuth
+;
+create or replace view ES_v_nfsfolder as select * from ES_NFSFolder
+;
+create or replace view ES_v_nfsuserauth as select * from ES_NfsAuth
+;
+create or replace view ES_v_nfsuserauth_max as select * from ES_NfsAuth
+;
+create or replace view ES_v_nfsuserauth_max_0 as select * from ES_NfsAuth
+;
+create or replace view ES_v_notice as select * from ES_Notice
+;
+create or replace view ES_v_outerlink as select * from ES_OuterLink
+;
+create or replace view ES_v_outerlinkacl as select * from ES_OuterLinkAcl
+;
+create or replace view ES_v_prevwi as select * from ES_WorkItem
+;
+create or replace view ES_v_prevwilstcomdate as select * from ES_WorkItem
+;
+create or replace view ES_v_qry as select * from ES_StdQry
+;
+create or replace view ES_v_qryacluser as select * from ES_Acl
+;
+create or replace view ES_v_qryfldlink as select * from ES_QryFldLink
+;
+create or replace view ES_v_rcadd as select * from ES_RcAdd
+;
+create or replace view ES_v_recentnewcase as select * from ES_URecent
+;
+create or replace view ES_v_recentopentmp as select * from ES_URecent
+;
+create or replace view ES_v_reports as select * from ES_Tmp
+;
+create or replace view ES_v_role as select * from ES_Role
+;
+create or replace view ES_v_roleacl as select * from ES_Acl
+;
+create or replace view ES_v_roleclass as select * from ES_RoleClass
+;
+create or replace view ES_v_rtfidbind as select * from ES_Rtfs
+;
+create or replace view ES_v_rtflink as select * from ES_RtfLink
+;
+create or replace view ES_v_rtfmatchonsamefld as select * from ES_Rtfs
+;
+create or replace view ES_v_rtfs as select * from ES_Rtfs
+;
+create or replace view ES_v_rtfstd as select * from ES_RTF_STD
+;
+create or replace view ES_v_rtts as select * from ES_Rtts
+;
+create or replace view ES_v_ruledelcase as select * from ES_RuleDelCase
+;
+create or replace view ES_v_ruledeldeta as select * from ES_RuleDelDetail
+;
+create or replace view ES_v_rulefill as select * from ES_RuleFill
+;
+create or replace view ES_v_ruleinsdeta as select * from ES_RuleInsDetail
+;
+create or replace view ES_v_ruleinsdt as select * from ES_RuleInsDT
+;
+create or replace view ES_v_rulenewcase as select * from ES_RuleNewCase
+;
+create or replace view ES_v_rulenewword as select * from ES_RuleNewWord
+;
+create or replace view ES_v_ruleprocedure as select * from ES_RuleProcedure
+;
+create or replace view ES_v_ruleqry as select * from ES_Rules
+;
+create or replace view ES_v_ruleupd as select * from ES_RuleUpd
+;
+create or replace view ES_v_ruleupd_autocommit as select * from ES_RuleUpd
+;
+create or replace view ES_v_ruleupd_calcstate as select * from ES_RuleUpd
+;
+create or replace view ES_v_ruleupd_rtiddest as select * from ES_RuleUpd
+;
+create or replace view ES_v_rulewebapireader as select * from ES_Rules
+;
+create or replace view ES_v_rulewebapiwriter as select * from ES_RuleWebApiWriter
+;
+create or replace view ES_v_seslog as select * from ES_SesLog
+;
+create or replace view ES_v_sessionuser as select * from ES_SesLog
+;
+create or replace view ES_v_smcmdfill as select * from ES_SmFill
+;
+create or replace view ES_v_smq as select * from ES_SmQSend
+;
+create or replace view ES_v_smqryacluser as select * from ES_Acl
+;
+create or replace view ES_v_std2dbarcode as select * from ES_FillStd
+;
+create or replace view ES_v_stdclass as select * from ES_StdClass
+;
+create or replace view ES_v_stddropdown as select * from ES_FillStd
+;
+create or replace view ES_v_stdfld as select * from ES_StdFld
+;
+create or replace view ES_v_stdformcontrol as select * from ES_FillStd
+;
+create or replace view ES_v_stdlist as select * from ES_FillStd
+;
+create or replace view ES_v_stdocr as select * from ES_FillStd
+;
+create or replace view ES_v_stdqrysubtab as select * from ES_StdQrySubTab
+;
+create or replace view ES_v_stdref as select * from ES_FillStd
+;
+create or replace view ES_v_stdtree as select * from ES_FillStd
+;
+create or replace view ES_v_sysvar_user1 as select * from ES_User
+;
+create or replace view ES_v_tasksche as select * from ES_TaskSche
+;
+create or replace view ES_v_tmpacluser as select * from ES_Acl
+;
+create or replace view ES_v_tmpacluser_r as select * from ES_Acl
+;
+create or replace view ES_v_tmpacluser_rf as select * from ES_Acl
+;
+create or replace view ES_v_tmpclass as select * from ES_TmpClass
+;
+create or replace view ES_v_tmpclasstree as select * from ES_TmpClass
+;
+create or replace view ES_v_tmpdesigner as select * from ES_Tmp
+;
+create or replace view ES_v_tmpnotice as select * from ES_TmpNotice
+;
+create or replace view ES_v_tmprmd as select * from ES_TmpRmd
+;
+create or replace view ES_v_tmpuserdata as select * from ES_Tmp
+;
+create or replace view ES_v_tmpword as select * from ES_TmpWord
+;
+create or replace view ES_v_todo as select * from ES_WorkItem
+;
+create or replace view ES_v_urulefill as select * from ES_URuleFill
+;
+create or replace view ES_v_urulefillapi as select * from ES_URuleFillRt
+;
+create or replace view ES_v_urulefilldataencrypt as select * from ES_URuleFill
+;
+create or replace view ES_v_urulefillrt as select * from ES_URuleFillRt
+;
+create or replace view ES_v_user as select * from ES_User
+;
+create or replace view ES_v_user1 as select * from ES_User
+;
+create or replace view ES_v_useraddpropsetting as select * from ES_UserAddPropSetting
+;
+create or replace view ES_v_useragent as select * from ES_User
+;
+create or replace view ES_v_userdatafilter as select * from ES_UserDataFilter
+;
+create or replace view ES_v_userdbtableinfo as select * from ES_DataTable
+;
+create or replace view ES_v_userdeptshouldbe as select * from ES_User
+;
+create or replace view ES_v_usermenu as select * from ES_MbMenu
+;
+create or replace view ES_v_usermgr as select * from ES_UserMgr
+;
+create or replace view ES_v_usermgrdesc as select * from ES_UserMgr
+;
+create or replace view ES_v_usermustchgpwd as select * from ES_User
+;
+create or replace view ES_v_useroption as select * from ES_UserOption
+;
+create or replace view ES_v_userrole as select * from ES_UserRole
+;
+create or replace view ES_v_userrole_0 as select * from ES_UserRole
+;
+create or replace view ES_v_userrs as select * from ES_User
+;
+create or replace view ES_v_usershortcut as select * from ES_NewRepBar
+;
+create or replace view ES_v_usersysrole as select * from ES_UserRole
+;
+create or replace view ES_v_validagent as select * from ES_User
+;
+create or replace view ES_v_view as select * from ES_ViewTable
+;
+create or replace view ES_v_viewclass as select * from ES_ViewClass
+;
+create or replace view ES_v_virtualwi as select * from ES_VirtualWi
+;
+create or replace view ES_v_vwigroup as select * from ES_VWiGroup
+;
+create or replace view ES_v_webapi as select * from ES_WebApi
+;
+create or replace view ES_v_webapiclass as select * from ES_WebApiClass
+;
+create or replace view ES_v_webapifld as select * from ES_WebApiFld
+;
+create or replace view ES_v_webapilog as select * from ES_WebApiLog
+;
+create or replace view ES_v_webapiref as select * from ES_WebApi
+;
+create or replace view ES_v_wfselfacluser as select * from ES_WfSelfAcl
+;
+create or replace view ES_v_wfstarter as select * from ES_WorkFlow
+;
+create or replace view ES_v_wfstarterbyrc as select * from ES_WorkFlow
+;
+create or replace view ES_v_wftfinishedbefore as select * from ES_WfTask
+;
+create or replace view ES_v_wftrtfid as select * from ES_WfTask
+;
+create or replace view ES_v_wftrules as select * from ES_WftRules
+;
+create or replace view ES_v_wftuserrole as select * from ES_WfTask
+;
+create or replace view ES_v_wi_done as select * from ES_WorkItem
+;
+create or replace view ES_v_wi_open as select * from ES_WorkItem
+;
+create or replace view ES_v_wi_todo as select * from ES_WorkItem
+;
+create or replace view ES_v_wiautocommit as select * from ES_WorkItem
+;
+create or replace view ES_v_wilinkdesc as select * from ES_WiLink
+;
+create or replace view ES_v_wilinkrc as select * from ES_WiLink
+;
+create or replace view ES_v_wilist as select * from ES_WorkItem
+;
+create or replace view ES_v_wiopenstate as select * from ES_WorkItem
+;
+create or replace view ES_v_witodo as select * from ES_WiTodo
+;
+create or replace view ES_v_wiuserinfo as select * from ES_WorkItem
+;
+create or replace view ES_v_wordparam as select * from ES_WordParam
+;
+create or replace view ES_v_wordstd as select * from ES_WordStd
+;
+create or replace view ES_v_wxapp as select * from ES_WxApp
+;
+create or replace view ES_v_wxfunc as select * from ES_MbFunc
+;
+create or replace view ES_v_wxfuncrecent as select * from ES_MbFunc
+;
+create or replace view ES_v_wxmp as select * from ES_WxMp
+;
+create or replace view ES_v_wxsysvar as select * from ES_User
+;
+create or replace view ES_v_wxwfselfacluser as select * from ES_WfSelfAcl
+;
+create or replace view ES_v_wxwftask as select * from ES_WfTask
+;
+create or replace view ES_v_wxwftfld as select * from ES_WfTask
+;
+create or replace view ES_v_wxworkitems as select * from ES_WorkItems
+;

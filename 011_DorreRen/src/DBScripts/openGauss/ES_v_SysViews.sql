@@ -1,0 +1,51 @@
+-- Views of ESSystem. Each statement ends at a line holding only ";" (the installer runs the script batch by batch).
+create or replace view ES_v_designermenu as select * from ES_Tmp
+;
+create or replace view ES_v_homeinfo as select * from ES_HomeInfo
+;
+create or replace view ES_v_imq as select * from ES_ImQ
+;
+create or replace view ES_v_imq_bak as select * from ES_ImQ_bak
+;
+create or replace view ES_v_notice as select * from ES_Notice
+;
+create or replace view ES_v_reports as select * from ES_Tmp
+;
+create or replace view ES_v_seslog as select * from ES_SesLog
+;
+create or replace view ES_v_sessionuser as select * from ES_SesLog
+;
+create or replace view ES_v_smq as select * from ES_SmQSend
+;
+create or replace view ES_v_sysvar_user1 as select * from ES_User
+;
+create or replace view ES_v_tasksche as select * from ES_TaskSche
+;
+create or replace view ES_v_tmpdesigner as select * from ES_Tmp
+;
+create or replace view ES_v_tmpnotice as select * from ES_TmpNotice
+;
+create or replace view ES_v_tmpuserdata as select * from ES_Tmp
+;
+create or replace view ES_v_user as select * from ES_User
+;
+create or replace view ES_v_user1 as select * from ES_User
+;
+create or replace view ES_v_useragent as select * from ES_User
+;
+create or replace view ES_v_userdeptshouldbe as select * from ES_User
+;
+create or replace view ES_v_usermustchgpwd as select * from ES_User
+;
+create or replace view ES_v_userrs as select * from ES_User
+;
+create or replace view ES_v_validagent as select * from ES_User
+;
+create or replace view ES_v_wfstarter as select * from ES_WorkFlow
+;
+create or replace view ES_v_wfstarterbyrc as select * from ES_WorkFlow
+;
+create or replace view ES_v_wxmp as select * from ES_WxMp
+;
+create or replace view ES_v_wxsysvar as select * from ES_User
+;

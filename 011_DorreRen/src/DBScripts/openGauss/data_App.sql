@@ -1,0 +1,19 @@
+-- Rows that the programs expect to find in an application database. Each statement ends at a line
+-- holding only ";".
+insert into ES_HomeInfo (Id, appId, ShowErrorOnUpgradeDB) select 1, 0, 0 where not exists (select 1 from ES_HomeInfo)
+;
+insert into ES_GlobalSafe (id) select 1 where not exists (select 1 from ES_GlobalSafe)
+;
+-- The built-in administrators role and the Admin user (empty password) in it.
+insert into ES_Role (RoleId, roleName, BuiltIn) select 1, 'Administrators', 1 where not exists (select 1 from ES_Role where RoleId = 1)
+;
+insert into ES_User (userId, userLogin, userPwd, UserName, DispName, BuiltIn, AccState, UType)
+select 1, 'Admin', '', 'Admin', 'Admin', 1, 0, 0 where not exists (select 1 from ES_User where userId = 1)
+;
+insert into ES_UserRole (RoleId, UserId) select 1, 1 where not exists (select 1 from ES_UserRole where RoleId = 1 and UserId = 1)
+;
+-- One counter per CESEnum_SysId value (1..97); role and user ids go on after the rows above.
+insert into ES_SysId (IdName, MaxId, MaxDate)
+select g, case when g in (3, 4) then 1 else 0 end, current_date from generate_series(1, 97) g
+where not exists (select 1 from ES_SysId s where s.IdName = g)
+;

@@ -1,0 +1,10 @@
+-- Rows that the programs expect to find in ESSystem. Each statement ends at a line holding only ";".
+-- The system settings row (Id 1); an empty SysPwd is the empty password of the system administrator.
+insert into ES_SysInfo (Id, SysPwd, version) select 1, '', '' where not exists (select 1 from ES_SysInfo)
+;
+insert into ES_HomeInfo (Id, ShowErrorOnUpgradeDB) select 1, 0 where not exists (select 1 from ES_HomeInfo)
+;
+-- One counter per CESEnum_SysId value (1..97); idName 1 numbers the applications.
+insert into ES_SysId (IdName, MaxId, MaxDate)
+select g, 0, current_date from generate_series(1, 97) g where not exists (select 1 from ES_SysId s where s.IdName = g)
+;
