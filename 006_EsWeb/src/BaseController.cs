@@ -8,16 +8,11 @@ using Newtonsoft.Json.Linq;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using ESBasic;
-using ESBasic.Helpers;
-using ESBasic.ObjectManagement;
-using ES_PT;
 using Spire.Xls;
 using Microsoft.AspNetCore.Http;
-using ES_PT.TmpDesign;
 using Microsoft.Extensions.Caching.Memory;
 using EsWeb.Controllers;
 using EsWeb.Utility;
-using EsWeb.Models.ApiModels;
 using EsWeb.Models;
 
 namespace EsWeb

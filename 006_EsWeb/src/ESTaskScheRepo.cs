@@ -1,8 +1,4 @@
-using ClCalendar20;
-using ESBasic.Helpers;
-using ESCal20;
 using DorreRen.Public;
-using EsSabot20;
 using EsWeb;
 using EsWeb.Utility;
 using System;

@@ -1,9 +1,4 @@
-using BririVia.CES.EsCom20;
-using BririVia.CES20.CalCln20;
-using BririVia.CES20.NfsCln20;
-using BririVia.Util20;
 using System;
-using wxCrypt;
 
 namespace EsWeb
 {

@@ -1,4 +1,3 @@
-using CESCCln20;
 using CLDBCommon;
 using EsWeb.Models;
 using EsWeb.Resources;

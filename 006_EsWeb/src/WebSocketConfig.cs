@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Fleck;
 using Microsoft.AspNetCore.Http;
-using ESWeb2.GPS;
 using EsWeb.Models;
 using EsWeb.Utility;
 

@@ -8,17 +8,13 @@ using System;
 using CLDBCommon;
 using System.Threading;
 using System.Text.RegularExpressions;
-using CLDBEntity;
 using Newtonsoft.Json;
 using Microsoft.Extensions.Primitives;
 using System.Data;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using System.Linq;
 using Endpoint = Microsoft.AspNetCore.Http.Endpoint;
-using ESCal20;
-using CldbCln;
 using SoapCore;
-using ESDF;
 using static System.Net.WebRequestMethods;
 using StackExchange.Redis;
 namespace EsWeb.Controllers

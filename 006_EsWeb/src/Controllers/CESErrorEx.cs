@@ -1,8 +1,6 @@
 using ESBasic;
-using ESBasic.Helpers;
 using ESBasic.Loggers;
 
-using ESCal.Methods;
 using System.Web;
 
 

@@ -1,10 +1,8 @@
 using CLDBCommon;
 
-using ESCal20;
 
 using VeltaTra;
 
-using Makeshift.Web.DataVisualization.UI;
 
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -12,7 +10,6 @@ using Microsoft.AspNetCore.Mvc.ViewFeatures;
 
 using Newtonsoft.Json;
 
-using ESDm20;
 
 using NPOI.SS.Formula;
 
@@ -32,7 +29,6 @@ using DorveLor;
 using System.Drawing.Text;
 using EsWeb.Models;
 using EsWeb.Utility;
-using static ESCal20.jxCalUtilHelper;
 
 
 

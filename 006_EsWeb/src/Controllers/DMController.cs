@@ -1,5 +1,4 @@
 using CLDBCommon;
-using Makeshift.Web.DataVisualization.Core;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -24,7 +23,6 @@ using System.Text.RegularExpressions;
 using System.Web;
 using System.Xml;
 using GaldeNix;
-using EsWeb.Hubs;
 using EsWeb.Models;
 using EsWeb.Utility;
 

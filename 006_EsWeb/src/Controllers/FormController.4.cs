@@ -12,7 +12,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using WordProcessor.Models;
 
 namespace EsWeb.Controllers
 {

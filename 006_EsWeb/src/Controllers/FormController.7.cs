@@ -1,27 +1,4 @@
 using CLDBCommon;
-using EsBo.Core;
-using EsBo.Core.Admin;
-using EsBo.Core.App;
-using EsBo.Core.Design;
-using EsBo.Core.Flow;
-using EsBo.Core.Member;
-using EsBo.Core.Process;
-using EsBo.Core.Process.Impl;
-using EsBo.Core.Report;
-using EsCalCln;
-using EsDm;
-using ESCal;
-using EsCore;
-using EsCore.App.CommonImpl;
-using EsCore.App.cRuleAgentImpl;
-using EsCore.DrawReport;
-using EsCore.Flow.ProcessImpl;
-using EsCore.Flow.Work;
-using EsCore.Member.MemberImpl;
-using EsCore.TmpHtml;
-using EsCore.TmpMicrosoft.NPOIWordImpl;
-using EsDm.Cfg;
-using EsDm.Cfg.Dm.AppImpl;
 using EsWeb.Models;
 using EsWeb.Utility;
 using EsWeb.Utility.ESWebCore;
@@ -36,7 +13,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using static EsCfg.Cfg;
 namespace EsWeb.Controllers
 {
     public partial class FormController : BaseApiController

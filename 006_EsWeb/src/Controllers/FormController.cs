@@ -1,39 +1,10 @@
-using DataAccess_Dapper.BLL;
-using DataAccess_Dapper.Fac;
 using EsWeb.Utility;
 using ESBasic;
-using ESBasic.Helpers;
-using ESCal;
-using ESBasic.Logger;
 using ESCore;
-using ESCore.BaseClasses;
-using ESCore.DataSource;
-using ESCore.FileDAL;
-using ESCore.Fld;
-using ESCore.ItemBase;
-using ESCore.ItemBase.NewItem.Acl;
-using ESCore.ItemBase.NewItem.Design;
-using ESCore.ItemBase.NewItem.Prop;
-using ESCore.ItemBase.NewItem.UI;
-using ESCore.Organization;
-using ESCore.Property;
-using ESCore.Query;
-using ESCore.Rt;
-using ESCore.Security;
-using ESCore.SysUtility;
-using ESCore.UI;
-using ESCore.UserView;
-using ESCore.View;
-using ESCore.Web;
-using ESCore.Workflow;
-using ESDm;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using CESFlatDataAccess;
-using ESCalCln;
-using ESWeb20.app_code;
 using Newtonsoft.Json;
 using System.Data;
 using EsWeb.Models;
@@ -42,7 +13,7 @@ using EsWeb.Models;
 namespace EsWeb.Controllers
 {
     [Auth]
-    public class FormController : BaseApiController
+    public partial class FormController : BaseApiController
     {
         //首页，正在流转的单子
         public ApiResult GetObj(int id, int bId)

@@ -1,4 +1,3 @@
-using CLDBCommon20;
 using VeltaTra;
 using EsWeb.Models;
 using EsWeb.Utility;
@@ -18,7 +17,6 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
-using static EsWeb.Controllers.CommonController;
 
 namespace EsWeb.Controllers
 {

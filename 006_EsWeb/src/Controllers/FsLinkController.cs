@@ -1,5 +1,3 @@
-using ESBase.Consts.ExtendConst;
-using ESWeb.Filters;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using System;

@@ -2,23 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-using ESBase.Consts.ExtendConst;
 using EsWeb.Models;
 using EsWeb.Utility;
-using EsWeb.Utility.DingdingHlp;
 
-using ESWeb.Filters;
-using ESWeb.Utility;
-using ESWeb.Utility.DingdingHlp;
 
 using Microsoft.AspNetCore.Mvc;
 
 using Newtonsoft.Json;
 
-using ESWeb20;
 using Microsoft.AspNetCore.Http;
-using EsWeb.bo.Sys;
-using ESWeb.Models;
 
 namespace EsWeb.Controllers
 {

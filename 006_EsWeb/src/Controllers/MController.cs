@@ -9,21 +9,10 @@ using System.Collections;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Web;
-using ES.IF.Model.Entities;
-using ES.DataAccess.Component;
 using ESBasic;
-using wxCrypt;
 using EsWeb.Models;
-using ES.IF.ServiceRequests;
 using System.Net;
-using EsWeb.WxComm;
 using Microsoft.AspNetCore.Mvc.Filters;
-using ESBasic.Redis;
-using static ESBasic.Redis.CachePoolLogin;
-using ESBasic.Redis.ESRedisLogin;
-using ES.IF.Controllers;
-using ES.ESEntPush;
-using DataSetTool;
 
 namespace EsWeb.Controllers
 {

@@ -10,21 +10,11 @@ using System.Threading;
 using System.Xml;
 using CLDBCommon;
 using EsWeb.Models;
-using ESDef;
-using ESCal;
-using ESCal.Third;
-using ESDm20;
-using ESDm20.Dict;
-using ESDm20.DMBaseData;
-using ESICCE;
-using ESSc10;
-using wxCrypt;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Authorization;
 using ESCore;
 using EsWeb.Utility;
-using static EsWeb.Utility.Async;
 
 namespace EsWeb.Controllers
 {

@@ -20,7 +20,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Primitives;
 
 using EsWeb.Models;
-using EsWeb.Models.Layout;
+using static EsWeb.Models.Layout;
 using EsWeb.Utility;
 using ICSharpCode.SharpZipLib.Zip;
 using CLDBCommon;

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
-using CLDBCommon20;
-using ESCalCln20;
 using EsWeb.Models;
 using EsWeb.Utility;
 using Microsoft.AspNetCore.Authorization;

@@ -4,13 +4,8 @@ using System;
 using System.IO.Compression;
 using System.Text;
 using EsWeb.Models;
-using BaseCLDB;
-using BaseCLDB.CalCln2;
-using BaseCLDB.Result;
-using BaseCode;
 using EsWeb.Utility;
 using Microsoft.AspNetCore.Authorization;
-using cESFtp2;
 using Newtonsoft.Json.Linq;
 using Spire.Xls.Core;
 

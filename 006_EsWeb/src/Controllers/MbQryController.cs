@@ -1,8 +1,4 @@
-using ClESNfs20;
-using ESCal20;
-using ESDm20;
 
-using ESCalCln20;
 
 using LdapForNet.Utils;
 using ICSharpCode.SharpZipLib.Zip;
@@ -18,7 +14,6 @@ using Microsoft.AspNetCore.Http;
 using EsWeb.Models;
 using EsWeb.Utility;
 using CLDBCommon;
-using ESCalCln20.Models;
 using Fleck;
 using Newtonsoft.Json;
 using System.Data;

@@ -2,12 +2,8 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using ES.DataAccess;
-using ES.Extension;
 using EsWeb.Models;
 using EsWeb.Utility;
-using ES.DataAccess.Component;
-using ES.IF.Model.Entities;
-using ES.IF.Model.Response;
 
 // MbSys 负责PC上的元数据设置
 namespace EsWeb.Controllers

@@ -1,13 +1,7 @@
-using ESCal20.ESDB;
-using ESCal20.Form.Factor;
 using BradeTix.Public;
-using ESMod20.Public;
-using ESSecurity20.MCP;
-using EsWeb.SignalR;
 using EsWeb.Utility;
 using EsWeb.Models;
 
-using JP_EI;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

@@ -7,11 +7,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 
-using ECCZLib;
 
-using EsWeb.Controllers.Descriptors.ESS;
 using EsWeb.Models;
-using EsWeb.Setting;
 using EsWeb.Utility;
 
 using Microsoft.AspNetCore.Mvc;

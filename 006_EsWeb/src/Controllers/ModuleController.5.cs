@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Mvc;
 
 using CLDBCommon;
 
-using Makeshift.Web.DataVisualization.Core;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using EsWeb.Models;
@@ -16,7 +15,7 @@ using System.Collections.Generic;
 namespace EsWeb.Controllers
 {
     [Auth(Roles = "Admin,Designer")]
-    public class ModuleController : BaseApiController
+    public partial class ModuleController : BaseApiController
     {
         private cExpressionWrapper InitExp(Enum_esExpUseFor useFor, string rtId, string tabs)
         {

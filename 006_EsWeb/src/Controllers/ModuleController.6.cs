@@ -1,46 +1,17 @@
-using Dm;
-using ESCommon.Entities;
-using VeltaTra.Models;
-using EsWeb.Filters;
 using EsWeb.Models;
-using EsWeb.Results;
-using EsWeb.Services;
-using Makeshift;
 using Microsoft.AspNetCore.Http.Features;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using static VeltaTra.Models.ESEnums;
 using StackExchange.Redis;
 using CLDBCommon;
-using ESBP;
-using VeltaTra.Constants;
-using VeltaTra.Controllers;
-using VeltaTra.Data;
-using VeltaTra.Interface;
-using VeltaTra.LocalServer;
-using VeltaTra.Tools;
-using VeltaTra.Tools.Document;
-using VeltaTra.Tools.ExpOrIPT;
-using ESDm20.Tools;
-using ESPocoGen.Tools;
-using ESPocoGen.ViewModels;
-using ESReport20.Services;
-using EsScheduler;
-using EsScheduler.Controllers;
-using EsUserSrv;
-using EsWeb.Constants;
-using EsWeb.Handlers;
 using Fleck;
-using HintApp.UserSrv;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Caching.Distributed;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SmartHelpApp.Entities;
-using ESDm20.Controllers.DmDgn;
 
 namespace EsWeb.Controllers
 {

@@ -4,14 +4,9 @@ using System.IO;
 using System.Linq;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using ESBaseModel;
-using ESCal20;
 using VeltaTra;
-using ESCalCln20;
 using CLDBCommon;
 using System.Xml;
-using ESDm20;
-using CldbMisExtMethods;
 using EsWeb.Models;
 using Microsoft.VisualBasic;
 

@@ -1,16 +1,9 @@
 using CLDBCommon;
-using DM;
-using ESBP;
-using ESCal20;
-using ESCalCln20;
 using VeltaTra;
-using ESDm20;
-using ESNfs;
 using EsWeb.Models;
 using EsWeb.Utility;
 using Fleck;
 using ICSharpCode.SharpZipLib.Zip;
-using Makeshift.Web.DataVisualization.Core;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json;
@@ -23,7 +16,6 @@ using System.ServiceModel.Description;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
-using Response = Makeshift.Web.DataVisualization.Core.Response;
 using System.Data.Common;
 
 namespace EsWeb.Controllers;

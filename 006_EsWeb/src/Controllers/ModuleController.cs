@@ -1,4 +1,3 @@
-using ES.Repository;
 using EsWeb.Models;
 using EsWeb.Utility;
 using EsWeb.Utility.ESWebCore;

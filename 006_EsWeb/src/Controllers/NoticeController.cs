@@ -1,8 +1,4 @@
 using Microsoft.AspNetCore.Authorization;
-using Mod = ESBP.Security.ESAppMgr.Models;
-using Cmn = ES.Common.Models;
-using Sys = ES.System.Models;
-using ES.Common.Models;
 using System.Text;
 using System.Net;
 using System.Text.Encodings.Web;
@@ -206,7 +202,7 @@ namespace EsWeb.Controllers
         }
         public ApiResult GetAllNoticeTmps()
         {
-            var repo = new Sys.ESTmpNoticeRepo();
+            var repo = new ESTmpNoticeRepo();
             repo.Connect(st, "");
             var list = repo.GetAllForDesigner().Select(t => new { t.RtId, t.RtName });
             return Api(list);

@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using CLDBCommon;
 using EsWeb.Models;
 using EsWeb.Utility;
-using EsWeb.Models.DTO2;
 using Microsoft.AspNetCore.Authorization;
 
 namespace EsWeb.Controllers

@@ -1,19 +1,7 @@
-using Mod = ESBP.Security.ESAppMgr.Models;
-using Cmn = ES.Common.Models;
-using Sys = ES.System.Models;
-using ES.Common.Models;
-using ES.System.Models;
-using ESBP.Attribute;
-using ESWeb20.ApiResultExtends;
-using ESWeb20.Controllers;
 using Microsoft.Extensions.Configuration;
-using ES.Common;
 using Newtonsoft.Json;
 using Microsoft.AspNetCore.Http.Features;
 using Spire.Xls;
-using ESBP.Util;
-using ESBP.Pf;
-using ESBP.Attribute;
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json.Linq;
 

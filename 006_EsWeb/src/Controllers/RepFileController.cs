@@ -1,5 +1,4 @@
 using CLDBCommon;
-using ESWeb20.Controllers;
 using EsWeb.Utility;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.AspNetCore.Http;

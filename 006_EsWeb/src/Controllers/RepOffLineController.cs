@@ -9,7 +9,6 @@ using EsWeb.Utility;
 using System.IO;
 using EsWeb.Utility.ESWebCore;
 using ICSharpCode.SharpZipLib.Zip;
-using ESWeb20.Controllers;
 using Microsoft.Extensions.FileProviders;
 using System.Xml;
 

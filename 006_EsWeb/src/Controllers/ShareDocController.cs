@@ -1,9 +1,5 @@
-using ESCal20;
-using ESCalCln20;
 using VeltaTra;
-using EsWeb.Security;
 using EsWeb.Utility;
-using EsWeb20;
 using Microsoft.AspNetCore.Mvc;
 using System;
 using System.Collections.Generic;

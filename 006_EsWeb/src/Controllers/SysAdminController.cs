@@ -24,7 +24,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
-using ESCal20;
 using VeltaTra;
 using Microsoft.Extensions.Configuration.Json;
 using Microsoft.AspNetCore.Hosting.Server.Features;

@@ -17,7 +17,7 @@ namespace EsWeb.Controllers
     /// template through a repository, applies the change and clears the template cache.
     /// </summary>
     [TmpDgn(Roles = "Admin,Designer")]
-    public class TmpDesignController : BaseApiController
+    public partial class TmpDesignController : BaseApiController
     {
         /// <summary>
         /// 获取和设置表单字段内容引用

@@ -8,14 +8,13 @@ using System.Collections.Generic;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
 using EsWeb.Models;
-using EsWeb.Design;
 namespace EsWeb.Controllers
 {
     /// <summary>
     /// Every endpoint in this controller is limited to the Admin and Designer roles.
     /// </summary>
     [TmpDgnAttribute(new string[] { }, Roles = "Admin,Designer")]
-    public class TmpDesignController : BaseApiController
+    public partial class TmpDesignController : BaseApiController
     {
         // Saves a query rule from posted form fields. A blank ruleId creates a new rule; otherwise
         // the stored rule is loaded and its fields are overwritten.

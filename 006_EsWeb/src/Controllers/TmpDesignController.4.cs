@@ -1,4 +1,3 @@
-using ESBaseHelper;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,7 +14,6 @@ using NPOI.XSSF.UserModel;
 using NPOI.SS.UserModel;
 using Newtonsoft.Json;
 using NPOI.OpenXmlFormats.Dml.WordProcessing;
-using ESIAPI;
 using System.Net.Http;
 using System.Web;
 using EsWeb.Models;

@@ -1,7 +1,5 @@
-using ClassOPDM20;
 using CLDBCommon;
 using EsWeb.Models;
-using EsWeb.Utility.CustomSkinControl;
 using EsWeb.Utility.ESWebCore;
 using Microsoft.AspNetCore.Authorization;
 using Newtonsoft.Json;

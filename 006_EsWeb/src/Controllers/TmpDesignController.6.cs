@@ -1,17 +1,5 @@
-using ESBase.Consts;
-using ESBase.Consts.Enums;
-using ESBase.Help;
-using ESBase.Interface;
-using ESBase.Util;
-using ESCal.BaseObj;
-using ESCal.OutApi;
-using ESCore.Util;
-using ESDal20.Help;
-using ESDataRole20.dataRight;
 using EsWeb.Models;
 using EsWeb.Utility;
-using Galsaren;
-using Norvetor.Weboffice.Bll;
 using System;
 using System.Collections.Generic;
 using System.Data;

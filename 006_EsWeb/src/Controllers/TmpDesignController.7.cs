@@ -1,9 +1,7 @@
-using ClCalcln;
 using GaldeNix;
 using EsWeb.Models;
 using EsWeb.Utility;
 using LdapForNet.Native;
-using Makeshift.Web.WebChart.Common;
 using Microsoft.AspNetCore.Mvc;
 using NPOI.SS.Formula.Functions;
 using System;
@@ -12,7 +10,6 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Xml;
-using wxCrypt;
 
 namespace EsWeb.Controllers
 {

@@ -6,13 +6,10 @@ using System.Data;
 
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Caching.Distributed;
-using ESBaseX.Service;
 using CLDBCommon;
 using System.IO;
 using Spire.Xls;
 using Spire.Xls.Core;
-using CommonUtils;
-using ESBaseX.Entity;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using EsWeb.Utility;

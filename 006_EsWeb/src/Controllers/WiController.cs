@@ -1,6 +1,5 @@
 using EsWeb.Models;
 using EsWeb.Utility;
-using Makeshift.Web.DataVisualization.Core;
 using Microsoft.AspNetCore.Mvc;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using EsWeb.Models;
 using EsWeb.Utility;
 using Microsoft.AspNetCore.Mvc;
-using wxCrypt.Tencent;
 using CLDBCommon;
 using System;
 using System.Linq;
@@ -12,9 +11,7 @@ using System.IO;
 using System.Web;
 using Fleck;
 using System.ServiceModel.Channels;
-using ESCSUpload;
 using Microsoft.AspNetCore.Http;
-using ESBRTCMS;
 using VeltaTra;
 using Microsoft.AspNetCore.Authorization;
 

@@ -6,18 +6,13 @@ using System.Linq;
 using System.Net;
 using Microsoft.AspNetCore.Http;
 using EsWeb.Models;
-using ESCal;
-using ESHome2ForCone.Models;
-using ESCommon;
 using BradeTix;
-using cBO = EsWeb.Models.cBO;
-using cESDBWrapperReg = BradeTix.cESDBWrapperReg;
-using EsWeb.Models.Esweb;
+using cBO = ES.cBO;
+using cESDBWrapperReg = ESCore.cESDBWrapperReg;
 using EsWeb.Utility;
 using Newtonsoft.Json;
 using BradeTix.Public;
-using ESET;
-using ESUser = EsWeb.Models.Esweb.ESUser;
+using ESUser = ES.ESUser;
 using WebUtility = EsWeb.Models.WebUtility;
 
 #endregion

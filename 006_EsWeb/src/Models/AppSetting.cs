@@ -4,7 +4,6 @@ using System;
 using System.Runtime.Serialization;
 using EsWeb.Utility;
 using static ICSharpCode.SharpZipLib.Zip.ExtendedUnixData;
-using EsCal20;
 using Newtonsoft.Json;
 
 

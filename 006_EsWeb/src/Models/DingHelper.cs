@@ -1,6 +1,5 @@
 using CLDBCommon;
 using ESCore;
-using Makeshift.Web.DataVisualization.Core.Serializers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -8,7 +7,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using static EsWeb.Pubfunc;
 
 namespace EsWeb.Models
 {

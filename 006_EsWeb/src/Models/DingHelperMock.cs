@@ -1,6 +1,5 @@
 using CLDBCommon;
 using ESCore;
-using Makeshift.Web.DataVisualization.Core.Serializers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Web;
 using ESBasic;
-using ESDomain;
 
 namespace EsWeb.Models
 {

@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.Web;
 using ESBasic;
-using ESBasic.Security;
-using ESBasic.Helpers;
-using ESDomain;
 using ESWeb10;
 using System.Data.Common;
 using System.Text.Json;

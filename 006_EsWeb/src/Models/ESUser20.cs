@@ -1,6 +1,3 @@
-using ESCal10;
-using ESCore10;
-using ESDm10;
 using System.Collections.Generic;
 using System.Data;
 

@@ -5,7 +5,6 @@ using System.Net;
 using System.Web;
 using NPOI.Util;
 using ESBasic;
-using ESBasic.Security;
 
 using System.IO;
 
@@ -15,7 +14,6 @@ using CLDBCommon;
 
 using System.Linq;
 
-using CDClient;
 
 using Newtonsoft.Json.Serialization;
 

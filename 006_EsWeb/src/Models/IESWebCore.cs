@@ -1,11 +1,6 @@
 using ESBasic;
-using ESBasic.Security;
-using ESDomain;
 using System;
-using ESBasic.Logger;
 
-using ESBasic.Helpers;
-using ESBasic.ObjectManagement.Managers;
 using ESBasic.Loggers;
 using Newtonsoft.Json.Serialization;
 using Newtonsoft.Json;

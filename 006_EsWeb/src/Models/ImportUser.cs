@@ -5,11 +5,7 @@ using System.Linq;
 using System.Web;
 using System.Xml.Serialization;
 using ESBasic;
-using ESBasic.Security;
-using ESDomain;
-using CDClient;
 using LdapForNet;
-using static LdapForNet.Native.Native;
 using NPOI.SS.Formula.Functions;
 
 

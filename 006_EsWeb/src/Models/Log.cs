@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using ESBasic;
-using ESBasic.Helpers;
 using System.IO;
 using System.Reflection;
 

@@ -1,11 +1,7 @@
 using EsWeb.Controllers;
 using EsWeb.Utility;
 using ESBasic;
-using ESBasic.Helpers;
 using ESBasic.Loggers;
-using ESBasic.Logic;
-using ESCal.Methods;
-using ESCal.Ructs;
 using NPOI.HSSF.UserModel;
 using NPOI.HSSF.Util;
 using NPOI.SS.UserModel;

@@ -5,9 +5,6 @@ using System.Linq;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
-using static CLDBCommon20.IESConnState;
-using static EsWeb.Api.Controllers.WfController;
-using static EsWeb.Api.Controllers.WfFlowController;
 using static EsWeb.Utility.Extensions;
 
 namespace EsWeb.Models

@@ -3,12 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ESWeb10;
 using System.Data;
-using ESDm20;
-using ClESNfs20;
-using CLApp20;
 using Microsoft.Extensions.DependencyInjection;
-using cESDataLogicInterface;
-using ESCalCln20;
 
 
 using Newtonsoft.Json;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using ESDm20;
 namespace EsWeb.Models
 {
     /// <summary>

@@ -1,11 +1,7 @@
 using System;
 using System.Dynamic;
 using System.Collections.Generic;
-using ESDm20;
-using ClESNfs20;
-using CLApp20;
 using Microsoft.Extensions.DependencyInjection;
-using cESDataLogicInterface;
 
 using Newtonsoft.Json;
 using System.Text.RegularExpressions;

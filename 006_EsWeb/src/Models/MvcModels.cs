@@ -1,4 +1,3 @@
-using ClESNfs20;
 using EsWeb.Utility.ESWebCore;
 using EsWeb.Controllers;
 using EsWeb.Models;

@@ -1,12 +1,3 @@
-using ESBasic.Security.oldDataEncrypt20;
-using ESCal.ReferenceInput;
-using VeltaTra.Authorization;
-using VeltaTra.Efl.EflRt;
-using VeltaTra.ES;
-using VeltaTra.FixPrj;
-using VeltaTra.SecretDll;
-using ESPlus.FileSystem.Dir;
-using MD.Content;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

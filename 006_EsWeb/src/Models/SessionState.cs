@@ -1,6 +1,3 @@
-using ClESNfs20;
-using ESCal20;
-using ESDm20;
 using EsWeb.Utility.ESWebCore;
 using EsWeb.Utility;
 using EsWeb.Utility.Im;

@@ -9,19 +9,7 @@ using System.IO;
 
 using CLDBCommon;
 
-using ESBase.Consts.TypeEnum;
-using ESBase.Logic;
-using ESCal20;
-using ESCal20.BO;
-using ESCal20.BO.Wx;
-using ESCalCln20.BO;
 using VeltaTra;
-using VeltaTra.BO;
-using ESDm20;
-using ESDm20.BO;
-using ESWeb20.BO;
-using ESWeb20.Logic;
-using ESWeb20.Logic.Wx;
 using EsWeb.Utility;
 
 namespace EsWeb.Models

@@ -2,15 +2,10 @@ using System.Collections.Generic;
 using Microsoft.AspNetCore.Mvc;
 using EsWeb;
 using EsWeb.Models;
-using EsCal20;
-using EsWeb.Managers;
 using Microsoft.AspNetCore.Http;
-using ESDm20;
 using EsWeb.Utility.ESWebCore;
 using Microsoft.AspNetCore.Authorization;
-using ESCalCln20;
 using Microsoft.Extensions.Logging;
-using EsWeb.Services;
 
 namespace EsWeb.Models {
     /// <summary>

@@ -1,18 +1,6 @@
 using EsWeb.Utility;
 using ESBasic;
-using ESBasic.Helpers;
-using ESBasic.Security;
 using ESBasic.Loggers;
-using ESBasic.ObjectManagement;
-using ESBasic.ObjectManagement.Managers;
-using ESBasic.Owner;
-using ESBasic.Permission.ActiveUsers;
-using ESBasic.Permission.Management;
-using ESBasic.Permission.ActiveUsers.Adapters;
-using ESBasic.Security.Cryptography;
-using ESBasic.DB;
-using ESBasic.Logic;
-using ESCal;
 
 namespace EsWeb.Models
 {

@@ -1,6 +1,4 @@
 using VeltaTra;
-using VeltaTra.DbMsc;
-using VeltaTra.WkFl;
 using CLDBCommon;
 using System;
 using System.Collections;

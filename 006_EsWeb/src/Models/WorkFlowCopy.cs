@@ -1,18 +1,8 @@
 using ESBasic;
-using ESBasic.Helpers;
 using ESBasic.Loggers;
-using ESBasic.ObjectManagement;
-using ESBasic.Owner;
-using ESBasic.ObjectManagement.Managers;
-using ESBasic.Security;
 
-using ESBasic.DB;
-using ESBasic.Logic;
-using ESBasic.Reporting;
 
-using ESBasic.Templatory;
 
-using ESBasic.WebUI.ItemDisplayCtrl;
 using System;
 using System.Linq;
 using System.Text;

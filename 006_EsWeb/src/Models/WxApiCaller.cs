@@ -1,9 +1,6 @@
 using CLDBCommon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SysCommon;
-using SysCommon.Authorize;
-using SysCommon.Codes;
 using System;
 using System.Data;
 using System.Xml;

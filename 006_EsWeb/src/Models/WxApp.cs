@@ -1,7 +1,4 @@
 using CLDBCommon;
-using SysCommon;
-using SysCommon.Codes;
-using SysCommon.Database;
 using System;
 using System.Collections.Generic;
 using System.Linq;

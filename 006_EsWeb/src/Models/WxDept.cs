@@ -1,7 +1,4 @@
 using CLDBCommon;
-using SysCommon;
-using SysCommon.Codes;
-using SysCommon.Database;
 using System.Collections.Generic;
 
 namespace EsWeb.Models

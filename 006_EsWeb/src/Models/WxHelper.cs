@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Security.Cryptography;
-using wxCrypt.Tencent;
 using CLDBCommon;
 using System.Xml;
 using System.Text;

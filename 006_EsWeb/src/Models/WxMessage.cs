@@ -2,8 +2,6 @@ using System.Data.Common;
 using System.Web;
 using System.Xml.Serialization;
 using ESBasic;
-using ESBasic.Security;
-using ESDomain;
 
 
 namespace EsWeb.Models

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ESCal10;
-using ESCore10;
 
 namespace EsWeb.Models
 {   

@@ -1,7 +1,4 @@
-using CDClient;
-using ESBasic.Security;
 using ESBasic;
-using ESDomain;
 using System;
 using System.Collections.Generic;
 using System.Web;

@@ -8,7 +8,6 @@ using Microsoft.Extensions.Caching.Memory;
 using Newtonsoft.Json;
 using VeltaTra;
 using CLDBCommon;
-using CLSessionCommon20;
 using ICSharpCode.SharpZipLib.Zip;
 
 using EsWeb.Models;

@@ -1,8 +1,5 @@
 using CLDBCommon;
-using ESCal20;
-using ESCalCln20;
 using VeltaTra;
-using ESDm20;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,16 +1,11 @@
-using ESCal10;
-using ESCal20;
 
 using RenreLix;
 using Fleck;
 using ICSharpCode.SharpZipLib.Zip;
 using LdapForNet;
-using Makeshift.Web.DataVisualization.Extra.ChartBuilder;
-using Makeshift.Web.DataVisualization.Extra.ChartBuilder.Model;
 using Microsoft.AspNetCore.Http;
 using Microsoft.CodeAnalysis;
 using Microsoft.Extensions.Primitives;
-using MiniExcelLibs;
 using NPOI.HPSF;
 using NPOI.HSSF.UserModel;
 using NPOI.OpenXmlFormats.Dml;
@@ -26,29 +21,19 @@ using System.Data;
 using System.IO;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
-using ESCal20;
 using System.Linq;
-using ExcelDataReader;
-using DocumentFormat.OpenXml.Wordprocessing;
-using DocumentFormat.OpenXml.Spreadsheet;
 using RenreLix;
 using EsWeb.Utility.ESWebCore;
 using VeltaTra;
 using System.Xml;
-using DocumentFormat.OpenXml.Office.CustomUI;
-using FinancialStandardFormat.Dto.FsWorkstage;
 using Spire.Xls.Core.Spreadsheet;
 using Spire.Doc;
-using SyDocumentExchange.Service;
 using Spire.Doc.Interface;
-using DocumentFormat.OpenXml.Bibliography;
 using Microsoft.Extensions.Caching.Distributed;
 using EsWeb.Controllers;
 using System.Security.Cryptography.X509Certificates;
-using ESDm20.Models;
 using Org.BouncyCastle.Asn1.Ocsp;
 using NPOI.SS.Formula.Functions;
-using ESDm20;
 
 namespace EsWeb.Utility
 {

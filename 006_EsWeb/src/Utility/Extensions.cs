@@ -1,10 +1,4 @@
-using ClCalV2;
-using CLDBAccess2003;
-using EsWeb.Codes;
 using EsWeb.Models;
-using EsWeb.Pages;
-using EsWeb.Pages.Fms;
-using ESCal20;
 using VeltaTra;
 using LdapForNet;
 using Microsoft.AspNetCore.Authorization;

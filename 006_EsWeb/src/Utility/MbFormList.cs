@@ -4,13 +4,9 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using CLDBCommon;
 using VeltaTra;
-using CESDm20;
-using CESFuncCfg20;
 using System.Xml;
 using System.Collections;
-using EsWeb.Auth;
 using EsWeb.Models;
-using EsWeb.Workflow;
 using System.IO;
 namespace EsWeb.Utility
 {

@@ -1,5 +1,4 @@
 using GaldeNix;
-using CLNFSFolder20;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -4,27 +4,19 @@ using Microsoft.AspNetCore.Mvc;
 using CLDBCommon;
 using System.IO;
 using SoapCore;
-using ESBase.Helpers;
-using ESBase.Config;
 using System.Collections;
-using ESCal20;
 using System.Linq;
-using Helper;
 using Microsoft.AspNetCore.Http;
-using MivoLio;
 using Newtonsoft.Json.Linq;
 using ESBase;
 using Newtonsoft.Json;
 using System.Net.Http;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.AspNetCore.Mvc.ViewFeatures;
-using ESCore.DB.DBAccessers.CustomAccessers;
 using Spire.Xls;
 
 
 
-using ESCal20.Reference;
-using ESCal20.Response;
 
 
 namespace EsWeb.Utility

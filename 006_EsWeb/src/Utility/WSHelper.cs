@@ -1,6 +1,5 @@
 using CLDBCommon;
 using ESBase;
-using ESBase.Base;
 using System;
 using System.Collections;
 using System.Collections.Generic;

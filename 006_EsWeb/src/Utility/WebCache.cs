@@ -1,5 +1,3 @@
-using ESBase.Config;
-using ESCal20;
 using Microsoft.Extensions.Caching.Memory;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;

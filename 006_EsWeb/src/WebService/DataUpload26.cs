@@ -1,5 +1,3 @@
-using BririVia.ML20;
-using BririVia.Util20;
 
 namespace EsWeb.WebService
 {

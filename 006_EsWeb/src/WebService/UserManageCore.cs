@@ -1,4 +1,3 @@
-using BririVia.Util20;
 using EsWeb.Resources;
 using Newtonsoft.Json;
 using System;

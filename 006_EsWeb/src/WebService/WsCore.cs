@@ -11,7 +11,6 @@ using System.Security;
 
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using ESCalCln20;
 using CLDBCommon;
 
 
@@ -19,7 +18,6 @@ using EsWeb.Models;
 using EsWeb.Utility;
 using EsWeb.Utility.ESWebCore;
 using RenreLix;
-using Makeshift.Web.DataVisualization.Core.Dto;
 
 namespace EsWeb.WebService
 {

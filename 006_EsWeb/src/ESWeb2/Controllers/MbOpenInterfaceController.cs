@@ -8,13 +8,11 @@ using Microsoft.AspNetCore.Mvc;
 using CLDBCommon;
 using ESBasic;
 using System.Linq;
-using ESWeb2.GPS;
 using System.Text.RegularExpressions;
 using System.Net.Mail;
 using System.Data;
 using System.Threading;
 using EsWeb.Models;
-using CLDBAccess;
 
 namespace ESWeb2.Controllers
 {

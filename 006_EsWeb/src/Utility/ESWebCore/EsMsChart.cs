@@ -3,13 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-using System.Web.UI.DataVisualization.Charting;
 using System.Drawing;
 using System.Xml;
 using System.Collections;
 using ESCore;
-using ESCalCln20;
-using ESDm20;
 using EsWeb.Models;
 
 namespace EsWeb.Utility.ESWebCore

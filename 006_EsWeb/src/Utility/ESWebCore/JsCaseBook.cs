@@ -1,5 +1,4 @@
 using CLDBCommon;
-using Ext;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -7,7 +6,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Resources;
-using static CLDBCommon.GlobalVar;
 using static EsWeb.Models.JsCaseBookDataToCln;
 
 

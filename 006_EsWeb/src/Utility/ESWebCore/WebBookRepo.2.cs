@@ -1,7 +1,5 @@
 using CLDBCommon;
-using ESCal20;
 using VeltaTra;
-using ESDm20;
 
 using Newtonsoft.Json.Linq;
 
@@ -11,8 +9,6 @@ using System.Net.Sockets;
 using System.Reflection.PortableExecutable;
 using System.Security.Cryptography;
 using System.Xml;
-using static VeltaTra.BookTypes;
-using static VeltaTra.ESEnums;
 
 #nullable disable
 

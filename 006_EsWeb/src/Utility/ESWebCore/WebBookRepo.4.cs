@@ -3,21 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using ESBase;
 using System.Xml;
-using ESBase.Consts;
-using ESBase.Interface;
 using VeltaTra;
 using CLDBCommon;
 using System.Xml.Linq;
 using System.IO;
-using ESBase.Interface.Data;
 using EsWeb.Models;
-using static EsWeb.Models.Irdsvr2Model;
-using LDBAccess.Models;
 using System.Text.RegularExpressions;
-using LDBAccess.Controllers;
-using EsWeb.Utility.ESExcelExt;
-using OBJConstValue = CLDBCommon.OBJConstValue;
-using ESCal20;
 
 
 namespace EsWeb.Utility.ESWebCore

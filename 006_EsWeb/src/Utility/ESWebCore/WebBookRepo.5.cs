@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Drawing;
-using ESWeb.Resources;
 using CLDBCommon;
 using EsWeb.Models;
 using Newtonsoft.Json;
-using Makeshift.Web.DataVisualization.Core.Interfaces;
 using System.Data;
 
 namespace EsWeb.Utility.ESWebCore

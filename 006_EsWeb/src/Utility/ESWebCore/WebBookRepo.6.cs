@@ -1,12 +1,10 @@
 using CLDBCommon;
 using EsWeb.Models;
 using EsWeb.Utility.ESWebCore;
-using Makeshift.Web.DataVisualization.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using NPOI.SS.Formula;
-using SoapSignCliClsForcs;
 using System.Collections.Concurrent;
 using System.Drawing;
 using System.Resources;

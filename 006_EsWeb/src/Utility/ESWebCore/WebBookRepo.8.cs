@@ -7,11 +7,9 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml;
 using CLDBCommon;
-using ESCal20;
 using VeltaTra;
 using EsWeb.Controllers;
 using EsWeb.Models;
-using EsWeb.XlsvData;
 using Newtonsoft.Json;
 
 namespace EsWeb.Utility.ESWebCore

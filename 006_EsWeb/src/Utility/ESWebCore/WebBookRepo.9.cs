@@ -6,14 +6,10 @@ using System.Linq;
 using CLDBCommon;
 using Microsoft.AspNetCore.Http.Features;
 using System.Xml;
-using EsStdtable;
 using Newtonsoft.Json;
 using Microsoft.AspNetCore.Mvc;
 using EsWeb.Controllers;
-using EsWeb.Controllers.Rules;
-using EsWeb.Utility.Wps;
 using DorveLor;
-using EsWeb.Controllers.BookCrud;
 using System.Security.Cryptography;
 
 namespace EsWeb.Utility.ESWebCore

@@ -1,11 +1,6 @@
 using GaldeNix;
 using CLDBCommon;
-using ESCal;
 using ESCore;
-using ESCore_cfg;
-using ESDm;
-using ESEnum;
-using EsWeb.CaseManage;
 using EsWeb.Models;
 using System;
 using System.Collections;

@@ -5,8 +5,6 @@ using System.Text;
 using System.Xml;
 
 using CLDBCommon;
-using ESCalCln20;
-using ESDm20;
 
 namespace EsWeb.Utility.ESWebCore
 {

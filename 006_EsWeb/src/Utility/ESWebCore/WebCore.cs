@@ -3,16 +3,12 @@ using System.Text;
 using System.Linq;
 using CLDBCommon;
 using ESBasic;
-using ESBasic.Helpers;
 using Microsoft.AspNetCore.Http;
 using System.Collections.Generic;
 using EsWeb.Models;
-using CESEnum_ClientType = ESBasic.CESEnum_IMesop;
+using CESEnum_ClientType = CESEnum_IMesop;
 using System.IO;
-using ESBasic.Security;
-using JqGrid = EsWeb.Models.JqGrid;
 using System.Web;
-using ESCal20;
 
 namespace EsWeb.Utility.ESWebCore
 {

@@ -2,13 +2,9 @@ using System;
 using System.Collections.Generic;
 using CLDBCommon;
 using ESCore;
-using ESExceptions;
-using ESXls20.Web.ESWeb.Models;
 using System.Linq;
 using System.Collections;
 using EsWeb.Models;
-using ESCalCln;
-using CLCommon;
 
 namespace EsWeb.Utility.ESWebCore
 {

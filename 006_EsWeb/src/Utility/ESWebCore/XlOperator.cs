@@ -1,5 +1,4 @@
 using CLDBCommon;
-using ESCommon;
 using Newtonsoft.Json;
 using NPOI.XSSF.UserModel;
 using Spire.Xls;
