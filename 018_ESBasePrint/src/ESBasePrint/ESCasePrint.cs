@@ -1,4 +1,6 @@
 using CLDBCommon;
+using ESBasePrint20;
+using ESBasePrint20.ESPrintObj;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using CLDBCommon;
+using ESBasePrint20;
+using ESBasePrint20.ESPrintObj;
 using System.Drawing;
 using System.Drawing.Printing;
 
