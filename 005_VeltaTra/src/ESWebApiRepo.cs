@@ -2173,7 +2173,7 @@ public class ESWebApiRepo:BOSet //Repository
         BOTable bt = SubTable("ES_WebApiLog");
         IESRecordset rs;
         string sFld = "LogId,OpTime,UserName,AppName,WebApiName,StateDesc,AgentName,LoginTypeDesc,Computer,Ip";
-        sFld = bt.FldNames(BOSet.EnumFldPrefix.none, true, false, false, false, sFld, true, false, false, false, false, true);
+        sFld = bt.FldNames(EnumFldPrefix.none, true, false, false, false, sFld, true, false, false, false, false, true);
         bt.ClearValuesAndFilter();
         // Logs are ordered newest first by the display name of OpTime.
         string orderby = SqlHelper.AddSquareBrackets(bt.Flds["OpTime".ToLower()].FldNameDisp, st.dbmsType) + " desc";

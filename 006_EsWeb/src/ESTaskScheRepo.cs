@@ -6,6 +6,7 @@ using EsSabot20;
 using EsWeb;
 using EsWeb.Utility;
 using System;
+using CESEnum_AutoSche = CESEnum_TimeUnit;
 
 /// <summary>
 /// Works on one pending ES_TaskSche row at a time, held in m_oSche. The getter methods load that

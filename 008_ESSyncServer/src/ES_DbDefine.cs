@@ -989,7 +989,8 @@ public enum CESEnum_TimeUnit
     tuMonth = 6,
     tuYear = 7,
     tuQuarter=8,
-    tuCustom=9
+    tuCustom=9,
+    esTCCustom = tuCustom, custum = tuCustom,
 }
 
 public enum CESEnum_TmpWordNamingRule
@@ -1120,4 +1121,252 @@ public enum CESEnum_wftimeUnit
     tuDay = 2,
     tuWeek = 3,
     tuMonth = 4
+}
+
+/// <summary>
+/// Kind of an error held by CESError: one per exception class that SetErr takes (ESProgException,
+/// ESUserInputException, ESCustomedException), and Undefined for any other exception. The other
+/// names are those the callers use for a message they set themselves.
+/// </summary>
+public enum CESEnum_ErrType
+{
+    Undefined = 0,
+    ProgramErr = 1,
+    UserError = 2,
+    Customed = 3,
+    None = Undefined, eErrType_Internal = ProgramErr,
+    ES_RS_WARNING = Customed, DBFILE = Customed, FrameworkSys = Customed, Prompt = Customed, ProtectedByPw = Customed,
+    逻辑错 = Customed, ESErrSys = Customed, Dialog = Customed, Mis = Customed, Login = Customed, NETWORK = Customed,
+    cSys = Customed, smileErrType_RS = Customed, ES = Customed,
+}
+
+/// <summary>
+/// State of one value of a BOFld. A null value is passed as 1 (cESM.5.cs casts it), plainText is
+/// written into the SQL as it is, and notUsed is a value that is neither checked nor null.
+/// </summary>
+public enum Enum_FldValueState
+{
+    normal = 0,
+    isNull = 1,
+    plainText = 2,
+    notUsed = 3,
+    setNULL = isNull, clear = isNull, E = normal,
+}
+
+/// <summary>
+/// How BOTable.FldNames prefixes the field names.
+/// </summary>
+public enum EnumFldPrefix
+{
+    none,
+    tableName,
+    viewName,
+    tableAlias,
+    fpTableName,
+}
+
+/// <summary>
+/// Outcome of a database tool run (dump, restore, backup) as DmResultChecker reads it.
+/// </summary>
+public enum DmResultKind
+{
+    Unknown,
+    Success,
+    Warning,
+    Failed,
+}
+
+public enum DmOperationType
+{
+    Export,
+    Import,
+    PhysicalBackup,
+    PhysicalRestore,
+}
+
+/// <summary>
+/// State of a work item (ES_WorkItem.State): 0 waiting, 2 completed (the SQL in cWebSvcMgr.cs reads
+/// these numbers). Both is a filter value for all states.
+/// </summary>
+public enum CESEnum_wiState
+{
+    ESEnum_WiState_Both = -1,
+    wiState_Wait = 0,
+    wiState_Open = 1,
+    wiState_Com = 2,
+    wiState_No = 3,
+    wiState_Normal = wiState_Wait, wiState_Pend = wiState_Wait, wiState_OnStartProc = wiState_Wait, ToDo = wiState_Wait,
+    Todo = wiState_Wait, ESEnum_WiState_NotDone = wiState_Wait, ESEnum_WiState_Open = wiState_Open, DONE = wiState_Com,
+    ESEnum_WiState_Done = wiState_Com,
+}
+
+/// <summary>
+/// Kind of a work item (ES_WorkItem.WiType).
+/// </summary>
+public enum CESEnum_wiType
+{
+    NormalWi = 0,
+    TransWi = 1,
+    ParallelWi = 2,
+    ParallelTransWi = 3,
+    JointWi = 4,
+    InWi = 5,
+    MultiFillWi = 6,
+    MultiFillVWi = 7,
+    CompletedWi = 8,
+    WfToWiImportant = 9,
+    joinTree = JointWi, MultiWi = MultiFillWi,
+}
+
+/// <summary>
+/// Kind of a task (node) of a workflow.
+/// </summary>
+public enum CESEnum_wfTaskType
+{
+    unknown = 0,
+    startTask = 1,
+    normalTask = 2,
+    transTask = 3,
+    JointTask = 4,
+    InTask = 5,
+    TermTask = 6,
+    task = normalTask, wftStart = startTask, wftFinal = TermTask,
+}
+
+/// <summary>
+/// What a fill item of a rule does with the target field.
+/// </summary>
+public enum Enum_RuleFillOp
+{
+    esFillOpSetVal = 0,
+    esFillOpMatchWith = 1,
+    esFillOpSetFormula = 2,
+    esFillOpSetOption = 3,
+    esFillOpEditOption = 4,
+    esFillOpClear = 5,
+    RfoByExpress = esFillOpSetFormula, rf_Clear = esFillOpClear,
+}
+
+/// <summary>
+/// Kind of a scheduled task (ES_AutoTask.TaskType), in the order ESAutoTask.GetTaskTypeName lists
+/// them. All and None are filter values. The other names are those the servers and consoles use.
+/// </summary>
+public enum CESEnum_AutoTaskType
+{
+    eAutoTask_All = -1,
+    None = 0,
+    AutoFill = 1,
+    BackupDB = 2,
+    DelData = 3,
+    Qry = 4,
+    Ldap = 5,
+    LdapNotUpdateDept = 6,
+    AppSync = 7,
+    WfDeadline = 8,
+    TmpRmd = 9,
+    Resave = 10,
+    InitData = 11,
+    RepairData = 12,
+    BackupLog = 13,
+    Custom = 14,
+    dbSync = 15,
+    LdapSAMAcc = 16,
+    eTypeAll = eAutoTask_All, auto_None = None, none = None,
+    esATBackup = BackupDB, esATNewCaseNotify = AutoFill, esATQryNotify = Qry, esATDelTask = DelData, esATTmpRemind = TmpRmd,
+    esATSyncLdap = Ldap, esAT3SyncLdap = LdapNotUpdateDept, esATResaveData = Resave, esATInitData = InitData,
+    esATRepairData = RepairData, esLogBackup = BackupLog,
+    eTypeFill = AutoFill, eTypeBackup = BackupDB, eTypeDeleteData = DelData, eTypeQueryAlarm = Qry, eTypeLdapSync = Ldap,
+    eTypeAppSyn = AppSync, tExecTask = TmpRmd, eTypeCustom = Custom, eTypeReSave = Resave, eTypeInitData = InitData,
+    eTypeCheckData = RepairData, eTypeBackupLog = BackupLog,
+    bkPlan = BackupDB, arPlan = AutoFill, reminder = Qry, delTask = DelData, smtTempReminder = TmpRmd, syncOrg = Ldap,
+    syncOrgERP = LdapNotUpdateDept, reSave = Resave, initTask = InitData, repair = RepairData, trunkLog = BackupLog,
+    TMP_REMIND = TmpRmd, ExtTask_Delete = DelData, ExtTask_Resave = Resave, ExtTask_InitData = InitData,
+    ExtTask_TmpRmd = TmpRmd, ExpData = Qry, PublishReport = AutoFill, ClearRecycle = DelData,
+}
+
+/// <summary>
+/// The server operations whose interval (in timer ticks) ES_SysOpInterval.OpId holds. The
+/// console's names follow its resource ids 43103-43108 in the same order; the last three are the
+/// ones shown only with a commercial feature.
+/// </summary>
+public enum CESEnum_SysOpInterval
+{
+    ESEtSchClearTimeOutSession = 1,
+    ESEtSchSetLocks = 2,
+    ESEtSchAutoCommit = 3,
+    ESEtSchMakeNotice = 4,
+    ESEtSchSendReminderMail = 5,
+    ESEtSchSendSms = 6,
+    eCreateOrg = ESEtSchClearTimeOutSession, eModifyOrg = ESEtSchSetLocks, eResetPsw = ESEtSchAutoCommit,
+    eSetSetting = ESEtSchMakeNotice, eSmtpSetting = ESEtSchSendReminderMail, eSmsSetting = ESEtSchSendSms,
+    GetTaskRecord = ESEtSchMakeNotice, AutoTask = ESEtSchSendReminderMail, SyncAuto = ESEtSchSendSms,
+}
+
+/// <summary>
+/// Fill type of an auto-fill plan; 1 is the workflow (smart) reminder.
+/// </summary>
+public enum CESEnum_TmpFillType
+{
+    esTFTSmartNotify = 1,
+}
+
+/// <summary>
+/// Edition tiers compared with loginInfo.feature (which the licence check sets). Higher is more.
+/// </summary>
+public enum CESEnum_Feature
+{
+    estd = 0,
+    ESMobile_Trial = 1,
+    edition2 = 2,
+    ESMobile_Asset = 3,
+    edition4 = 4,
+    ESMobile_BMS = 5,
+    ESMobile_Ext = 6,
+    xz = 7,
+    trial2013 = ESMobile_Trial,
+}
+
+/// <summary>
+/// Kind of a rule (ES_Rule.RuleType); 0 is the query rule (cESM.3.cs filters on it) and 6 the rule
+/// that inserts into a data table (WebBookRepo.7.cs). The names below them are those the form
+/// designer and the module designer use.
+/// </summary>
+public enum Enum_RuleType
+{
+    eRuleQry = 0,
+    eRuleUpd = 1,
+    eRuleNewCase = 2,
+    eRuleInsDetail = 3,
+    eRuleDelDetail = 4,
+    eRuleDelCase = 5,
+    eRuleUser = 6,
+    eRuleNewWord = 7,
+    eRuleMessage = 8,
+    eRuleMail = 9,
+    eRuleSms = 10,
+    eRuleProcedureQry = 11,
+    eRuleProcedureExec = 12,
+    eRuleWebApiReader = 13,
+    eRuleWebApiWriter = 14,
+    eRuleCaxQry = 15,
+    eRuleCaxWriter = 16,
+    eRuleCalculate = 17,
+    eRuleDqCheck = 18,
+    eRuleQrySimple = 19,
+    eRuleJsonApiReader = 20,
+    Ins2NewDT = 21,
+    NewDT4FlowUser = 22,
+    NewHistDT = 23,
+    BackSelect = 24,
+    CELL_JS = 30, CELL_INS = 31, CELL_DEL = 32, ROW_JS = 33, ROW_DEL = 34, ROW_INS_DT = 35, ROW_UPD_DT = 36,
+    UPD_COPY_TAB = 37, ROW_UPD_SYSTAB = 38, CREATE_ROW = 39,
+    GetByConn = 40, AddNew = 41, CopyData = 42, MultiCopy = 43, ClearData = 44, GetValue = 45, GetByMatching = 46,
+    GetPic = 47, BoolOp = 48, CalData = 49, CustomEx = 50, Excel = 51, AutoIdent = 52, SaveBefore = 53,
+    编辑验证 = 54, 编辑保存验证 = 55, 自动操作 = 56, CreateWordFileOnSaveOrNew = 57, cstOpTable = 58,
+    Select = eRuleQry, Update = eRuleUpd, NewCase = eRuleNewCase, InsDetail = eRuleInsDetail, DelDetail = eRuleDelDetail,
+    DelCase = eRuleDelCase, Ins2SameDT = eRuleUser, NewWord = eRuleNewWord, Procedure_Native = eRuleProcedureQry,
+    Procedure_Web = eRuleProcedureExec, WebApiReader = eRuleWebApiReader, WebApiWriter = eRuleWebApiWriter,
+    MailRule = eRuleMail, eRuleCreate = eRuleNewCase, writeWebApi = eRuleWebApiWriter, jcSetQry = eRuleQrySimple,
+    eSelectFromDB = eRuleQry, eSelectFromLocal = eRuleQrySimple, eSelectFromLocalCondInDB = eRuleProcedureQry,
+    eSelectFromWebApi = eRuleWebApiReader, ChangeOne2One = eRuleUpd,
 }

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 
 using CLDBCommon;
+using CESEnum_TaskCycle = CESEnum_TimeUnit;
 using EsWeb.Utility;
 
 class ESTaskScheRepo : BaseDBOperator

@@ -3,3 +3,4 @@
 global using System;
 global using System.Collections.Generic;
 global using System.Linq;
+global using Enum_feature = CESEnum_Feature;

@@ -956,7 +956,7 @@ namespace VeltaTra
 			}
 
             string fieldList = "UserId,UserName,UserLogin,DispName,DeptName,RoleNames,BuiltInDesc,AccStateDesc,MobilePhone,Email,WxAccount,FpEnabledDesc,FpGatheredDesc,FpEnabled,FpGathered,UTypeDesc,LinkIdDesc,LinkId,DeptFullName,NotSynLogin,ExitOnNewLogin,SmsVerify,EmailVerify";
-			string flds = this.SubTable("ES_v_UserRs").FldNames(ESEnum.EnumFldPrefix.none, true, false, false, false, fieldList, true, false, false, true, false, true);
+			string flds = this.SubTable("ES_v_UserRs").FldNames(EnumFldPrefix.none, true, false, false, false, fieldList, true, false, false, true, false, true);
 
 			string addPropColsFull = "";
 			string joinString = "";
@@ -1010,7 +1010,7 @@ namespace VeltaTra
 			}
 
 			BOTable bo = this.SubTable("ES_v_UserRs");
-			string flds = bo.FldNames(ESEnum.EnumFldPrefix.none, true, false, false, false, "UserId,UserName,UserLogin,DispName,DeptName,RoleNames,BuiltInDesc,AccStateDesc,MobilePhone,Email,WxAccount,FpEnabledDesc,FpGatheredDesc,FpEnabled,FpGathered,OrdNum,UTypeDesc,DeptId,LinkIdDesc,LinkId,DeptFullName,NotSynLogin,ExitOnNewLogin,SmsVerify,EmailVerify", dispNameAsAlias, false, false, true, false, true);
+			string flds = bo.FldNames(EnumFldPrefix.none, true, false, false, false, "UserId,UserName,UserLogin,DispName,DeptName,RoleNames,BuiltInDesc,AccStateDesc,MobilePhone,Email,WxAccount,FpEnabledDesc,FpGatheredDesc,FpEnabled,FpGathered,OrdNum,UTypeDesc,DeptId,LinkIdDesc,LinkId,DeptFullName,NotSynLogin,ExitOnNewLogin,SmsVerify,EmailVerify", dispNameAsAlias, false, false, true, false, true);
 			string fromSql = "ES_v_UserRs";
 			string filterSql = "";
 

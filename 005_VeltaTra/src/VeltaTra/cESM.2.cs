@@ -1,7 +1,6 @@
 using System;
 using CLDBCommon;
 using static CLDBCommon.DBHelper;
-using static CLDBCommon.CLDBEnum;
 using static ESBasic.Tools;
 using ESBasic;
 using ESBasic.Helpers;
@@ -446,7 +445,7 @@ namespace VeltaTra
         public bool CreBarcode(string kk, string rtId, int tId, string rcId, string fldsByBindChg)
         {
             // Both early exits come before ClearErr and report success without touching any data.
-            if (st.loginInfo.feature < CLDBEnum.Features.trial2013)
+            if (st.loginInfo.feature < (int)CESEnum_Feature.trial2013)
                 return true;
             if (string.IsNullOrEmpty(fldsByBindChg))
             {

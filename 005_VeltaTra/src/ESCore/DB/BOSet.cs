@@ -4,7 +4,7 @@ using System.Linq;
 using CLDBCommon;
 namespace ESCore.DB
 {
-    public abstract class BOSet : BaseDBOperator
+    public abstract partial class BOSet : BaseDBOperator
     {
         /// <summary>
         /// Sub table names are matched case-insensitively. m_hSubTableProp uses the same keys and
