@@ -34,6 +34,19 @@ public class BlobParam : Param {
     }
   }
 
+  protected override void Dispose(bool disposing) {
+    lock(this) {
+      if (swigCPtr.Handle != IntPtr.Zero) {
+        if (swigCMemOwn) {
+          swigCMemOwn = false;
+          CDBCommonPINVOKE.delete_BlobParam(swigCPtr);
+        }
+        swigCPtr = new HandleRef(null, IntPtr.Zero);
+      }
+      base.Dispose(disposing);
+    }
+  }
+
 
 	public BlobParam(int index) : this(CDBCommonPINVOKE.new_BlobParam(index), true) {
 	}

@@ -54,6 +54,18 @@ public partial class IDBAccessor : IDisposable {
     GC.SuppressFinalize(this);
   }
 
+  protected virtual void Dispose(bool disposing) {
+    lock(this) {
+      if (swigCPtr.Handle != IntPtr.Zero) {
+        if (swigCMemOwn) {
+          swigCMemOwn = false;
+          CDBCommonPINVOKE.delete_IDBAccessor(swigCPtr);
+        }
+        swigCPtr = new HandleRef(null, IntPtr.Zero);
+      }
+    }
+  }
+
   public IDBAccessor() {
   }
 
@@ -133,7 +145,7 @@ public partial class IDBAccessor : IDisposable {
   /// virtual overload. A call that passes exactly sql, paras, dsName, pagesize and pageno binds to
   /// that virtual overload, which does not check errNumber.
   /// </summary>
-  public IESRecordset ExecQuery(string sql, cESParams paras, string dsName = "", int pagesize = 0, int pageno = 0, int temp = 0) {
+  public IESRecordset ExecQuery(string sql, cESParams paras = null, string dsName = "", int pagesize = 0, int pageno = 0, int temp = 0) {
     // Paging goes through as given; temp is not passed on.
     IESRecordset ret = ExecQuery(sql, paras ?? new cESParams() , dsName, pagesize, pageno);
     if (errNumber != 0) throw new ApplicationException($"({errNumber}) {errDescription}");
@@ -143,7 +155,7 @@ public partial class IDBAccessor : IDisposable {
   /// <summary>
   /// Throws on a non-zero errNumber, like ExecQuery. Paging is fixed at pagesize 0 and pageno 0.
   /// </summary>
-  public IESRecordset CommitQuery(string sql, cESParams paras, string dsName = "", bool plainText = false, bool clearList_Boolean = true, bool clearLast = false, bool logAction = false) {
+  public IESRecordset CommitQuery(string sql, cESParams paras = null, string dsName = "", bool plainText = false, bool clearList_Boolean = true, bool clearLast = false, bool logAction = false) {
     IESRecordset ret = CommitQuery(sql, paras ?? new cESParams() , dsName, 0,0, plainText, clearList_Boolean, clearLast, logAction);
     if (errNumber != 0) throw new ApplicationException($"({errNumber}) {errDescription}");
     return ret;
@@ -164,7 +176,7 @@ public partial class IDBAccessor : IDisposable {
   /// sql is passed by reference, so it can come back changed by the native side. Throws on a
   /// non-zero errNumber after the call.
   /// </summary>
-  public bool ExecSql(ref string sql, cESParams paras, string dsName = "", bool plainText = false, int useTrans_Integer = 1, int temp = 0) {
+  public bool ExecSql(ref string sql, cESParams paras = null, string dsName = "", bool plainText = false, int useTrans_Integer = 1, int temp = 0) {
     bool ret = ExecSql(ref sql, paras ?? new cESParams() , dsName, plainText, useTrans_Integer);
     if (errNumber != 0) throw new ApplicationException($"({errNumber}) {errDescription}");
     return ret;
@@ -480,6 +492,18 @@ public partial class IESRecordset : IDisposable {
   public void Dispose() {
     Dispose(true);
     GC.SuppressFinalize(this);
+  }
+
+  protected virtual void Dispose(bool disposing) {
+    lock(this) {
+      if (swigCPtr.Handle != IntPtr.Zero) {
+        if (swigCMemOwn) {
+          swigCMemOwn = false;
+          CDBCommonPINVOKE.delete_IESRecordset(swigCPtr);
+        }
+        swigCPtr = new HandleRef(null, IntPtr.Zero);
+      }
+    }
   }
   public IESRecordset() {
   }

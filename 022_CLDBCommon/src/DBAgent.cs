@@ -46,7 +46,7 @@ public partial class DBAgent : IDisposable {
   /// Forwards to the string-server overload of init. That overload does not check for pending
   /// native exceptions.
   /// </summary>
-  public void Init(string svr,ProxyInfo esProxyInfo, string tokenId, bool isLocal)
+  public void Init(string svr,ProxyInfo esProxyInfo, string tokenId = "", bool isLocal = false)
     {
         init(svr, esProxyInfo, tokenId, isLocal);
     }
@@ -316,6 +316,18 @@ public partial class DBAgent : IDisposable {
   public void Dispose() {
     Dispose(true);
     GC.SuppressFinalize(this);
+  }
+
+  protected virtual void Dispose(bool disposing) {
+    lock(this) {
+      if (swigCPtr.Handle != IntPtr.Zero) {
+        if (swigCMemOwn) {
+          swigCMemOwn = false;
+          CDBCommonPINVOKE.delete_DBAgent(swigCPtr);
+        }
+        swigCPtr = new HandleRef(null, IntPtr.Zero);
+      }
+    }
   }
 
 }

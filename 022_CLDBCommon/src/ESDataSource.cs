@@ -55,6 +55,18 @@ public partial class ESDataSource : IDisposable {
     GC.SuppressFinalize(this);
   }
 
+  protected virtual void Dispose(bool disposing) {
+    lock(this) {
+      if (swigCPtr.Handle != IntPtr.Zero) {
+        if (swigCMemOwn) {
+          swigCMemOwn = false;
+          CDBCommonPINVOKE.delete_ESDataSource(swigCPtr);
+        }
+        swigCPtr = new HandleRef(null, IntPtr.Zero);
+      }
+    }
+  }
+
   public ESDataSource() : this(CDBCommonPINVOKE.new_ESDataSource__SWIG_0(), true) {
   }
 

@@ -48,6 +48,18 @@ public partial class ESSvrInfo : IDisposable {
     GC.SuppressFinalize(this);
   }
 
+  protected virtual void Dispose(bool disposing) {
+    lock(this) {
+      if (swigCPtr.Handle != IntPtr.Zero) {
+        if (swigCMemOwn) {
+          swigCMemOwn = false;
+          CDBCommonPINVOKE.delete_ESSvrInfo(swigCPtr);
+        }
+        swigCPtr = new HandleRef(null, IntPtr.Zero);
+      }
+    }
+  }
+
   public ESSvrInfo() : this(CDBCommonPINVOKE.new_ESSvrInfo__SWIG_0(), true) {
   }
 

@@ -48,6 +48,18 @@ public partial class ProxyInfo : IDisposable {
     GC.SuppressFinalize(this);
   }
 
+  protected virtual void Dispose(bool disposing) {
+    lock(this) {
+      if (swigCPtr.Handle != IntPtr.Zero) {
+        if (swigCMemOwn) {
+          swigCMemOwn = false;
+          CDBCommonPINVOKE.delete_ProxyInfo(swigCPtr);
+        }
+        swigCPtr = new HandleRef(null, IntPtr.Zero);
+      }
+    }
+  }
+
   public ProxyInfo() : this(CDBCommonPINVOKE.new_ProxyInfo__SWIG_0(), true) {
   }
 
@@ -55,7 +67,7 @@ public partial class ProxyInfo : IDisposable {
   /// Creates and fills the native object in a single call, the same effect as the default
   /// constructor followed by init.
   /// </summary>
-  public ProxyInfo(ProxyType type, string server, int port, string user, string pwd) : this(CDBCommonPINVOKE.new_ProxyInfo__SWIG_1((int)type, server, port, user, pwd), true) {
+  public ProxyInfo(ProxyType type, string server, int port, string user = "", string pwd = "") : this(CDBCommonPINVOKE.new_ProxyInfo__SWIG_1((int)type, server, port, user, pwd), true) {
   }
 
   /// <summary>

@@ -37,6 +37,18 @@ public partial class cDBAccessorCreator : IDisposable {
     GC.SuppressFinalize(this);
   }
 
+  protected virtual void Dispose(bool disposing) {
+    lock(this) {
+      if (swigCPtr.Handle != IntPtr.Zero) {
+        if (swigCMemOwn) {
+          swigCMemOwn = false;
+          CDBCommonPINVOKE.delete_cDBAccessorCreator(swigCPtr);
+        }
+        swigCPtr = new HandleRef(null, IntPtr.Zero);
+      }
+    }
+  }
+
   /// <summary>
   /// Convenience overload that builds the server and proxy descriptors and forwards them to the
   /// native singleton, not to this instance.
