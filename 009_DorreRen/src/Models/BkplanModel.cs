@@ -1,12 +1,8 @@
 using Avalonia.Controls;
-using CLDBCommon.Enum;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ESCore.Services;
-using DorreRen.Services;
 using System;
 using System.Collections.ObjectModel;
-using static CLDBCommon.Enum.CLEnums;
 
 namespace DorreRen.Models
 {

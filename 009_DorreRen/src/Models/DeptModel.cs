@@ -1,7 +1,5 @@
-using CLDBCommon.Model;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ESCore.Services;
 using System.Reflection.Metadata.Ecma335;
 
 namespace DorreRen.Models

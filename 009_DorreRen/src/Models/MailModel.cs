@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ESCommonDefine20.DefineTB;
 
 namespace DorreRen.Models;
 

@@ -2,8 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Avalonia.Media.Imaging;
 
-using ESBaseUtility;
-using ESBaseUtility.DataStore;
 using System.Diagnostics.CodeAnalysis;
 using System.Collections.ObjectModel;
 

@@ -3,7 +3,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using OxyPlot.Series;
-using DorreRen.Common;
 using System.Collections.ObjectModel;
 using System.Net.Http;
 

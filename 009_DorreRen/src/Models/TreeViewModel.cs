@@ -1,7 +1,6 @@
 using Avalonia.Media.Imaging;
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
-using DorreRen.Common;
 using System.Collections.ObjectModel;
 using System.Dynamic;
 

@@ -116,8 +116,7 @@ namespace DorreRen.Public
         /// <returns></returns>
         public static bool Restart(string serviceName)
         {
-            // Success is inferred from the output text. Stdout only is read, so errors written
-            // only to stderr are not seen here.
+            // Success is inferred from the output text (stdout and stderr together).
             string ret = ExecuteBashCommand($"sudo systemctl restart {SafeServiceName(serviceName)}");
             return ret.ToLower().IndexOf("failed") == -1 && ret.ToLower().IndexOf("not found") == -1 && ret.ToLower().IndexOf("not loaded") == -1;
         }
@@ -172,13 +171,15 @@ namespace DorreRen.Public
         public static string ExecuteBashCommand(string command)
         {
             // Runs the command through bash -c in double quotes; a command containing a double
-            // quote breaks the quoting.
+            // quote breaks the quoting. systemctl and sudo print their failures ("Failed to ...",
+            // "not found", "could not be found") on stderr, so stderr is joined to the output
+            // that the callers search for them.
             using (var process = new System.Diagnostics.Process())
             {
                 process.StartInfo = new ProcessStartInfo
                 {
                     FileName = "/bin/bash",
-                    Arguments = $"-c \"{command}\"",
+                    Arguments = $"-c \"{command} 2>&1\"",
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
                     UseShellExecute = false,
@@ -186,7 +187,6 @@ namespace DorreRen.Public
                 };
                 process.Start();
                 // Reading stdout to the end before WaitForExit prevents blocking on a full pipe.
-                // Stderr is redirected but never read.
                 string ret = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 process.Close();

@@ -16,7 +16,6 @@ using CommunityToolkit.Mvvm.Input;
 using MsBox.Avalonia.Enums;
 using Newtonsoft.Json;
 using Avalonia.Controls;
-using DorreRen.Common;
 
 namespace DorreRen.ViewModels;
 

@@ -11,7 +11,6 @@ using MsBox.Avalonia.Enums;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DorreRen.Views;
-using ESBasic.HttpExpress;
 
 namespace DorreRen.ViewModels
 {

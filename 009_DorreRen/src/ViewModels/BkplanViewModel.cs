@@ -1,4 +1,3 @@
-using ClESNfs20;
 using CLDBCommon;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -7,7 +6,6 @@ using DorreRen.Models;
 using DorreRen.Public;
 using DorreRen.Views;
 using MsBox.Avalonia.Enums;
-using static ClESNfs20.cESCom20;
 namespace DorreRen.ViewModels
 {
     public partial class BkplanViewModel : ViewModelBase

@@ -1,12 +1,8 @@
-using CLDBCommon20;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DorreRen.Models;
 using DorreRen.Public;
 using DorreRen.Views;
-using VeltaTra.Biz;
-using VeltaTra.Biz.SReps;
-using VeltaTra.DBSchema;
 using System;
 using MsBox.Avalonia.Enums;
 

@@ -2,9 +2,6 @@ using System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DorreRen.Public;
-using VeltaTra.DBSchema;
-using CLDBCommon20;
-using VeltaTra.Biz;
 
 namespace DorreRen.ViewModels {
     public partial class ImFilterViewModel : ViewModelBase {

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using DorreRen.Models;
 using DorreRen.Public;
 using MsBox.Avalonia.Enums;
-using static DorreRen.Public.Pubfunc;
 
 namespace DorreRen.ViewModels;
 

@@ -2,19 +2,9 @@ using Avalonia;
 using Avalonia.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ESBASE.Assistants;
-using ESBASE.Consts.Enums;
-using ESBASE.Consts.Res;
-using ESServer.DataAccess.BF;
-using ESServer.DataAccess.IL;
-using ESServer.DataAccess.IL.PubApp;
-using ESServer.DataAccess.IL.Sys;
-using ESServer.DataAccess.IL.UserMag;
-using ESServer.Logic.Account;
 using DorreRen.Models;
 using DorreRen.Public;
 using DorreRen.Views;
-using DorreRen.Views.Common;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
@@ -24,7 +14,6 @@ using System.Collections.ObjectModel;
 using System.Data;
 using System.IO;
 using System.Linq;
-using static DorreRen.Public.M_DorreRen;
 
 namespace DorreRen.ViewModels
 {

@@ -1,13 +1,3 @@
-using ESBase.Const;
-using ESBase.Helper;
-using ESBase.Security;
-using ESBase.SysService;
-using ESCore.BaseObj;
-using ESCore.Const;
-using ESCore.DAL;
-using ESCore.Model;
-using ESCore.Services;
-using DorreRen.Helper;
 using DorreRen.Models;
 using DorreRen.Public;
 using DorreRen.ViewModels;
@@ -16,8 +6,6 @@ using MsBox.Avalonia.Enums;
 using System;
 using System.Collections.Generic;
 using System.Data;
-using static CLDBCommon.CLDBCommon;
-using static ESCore.Const.CESEnum_Consts;
 
 namespace DorreRen.ViewModels
 {

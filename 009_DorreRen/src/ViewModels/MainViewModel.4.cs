@@ -14,11 +14,7 @@ using DorreRen.Public;
 using DorreRen.Views;
 using static DorreRen.Public.Global;
 using DorreRen.Models;
-using ESPubCloudLib;
-using ESRepository;
 using CLDBCommon;
-using ESPackageLib;
-using CldbUtil;
 
 namespace DorreRen.ViewModels;
 

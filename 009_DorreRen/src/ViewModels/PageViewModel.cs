@@ -5,7 +5,6 @@ using System;
 using System.CodeDom.Compiler;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.NetworkInformation;
-using UnitTest;
 
 namespace DorreRen.ViewModels
 {

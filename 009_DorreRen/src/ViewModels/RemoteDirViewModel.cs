@@ -1,5 +1,4 @@
 using GaldeNix;
-using CLDBCommon20;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DorreRen.Messenger;

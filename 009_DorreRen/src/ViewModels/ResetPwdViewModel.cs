@@ -1,4 +1,3 @@
-using CLDBCommon20;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DorreRen.Messenger;

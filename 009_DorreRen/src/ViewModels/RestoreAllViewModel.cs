@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using CommunityToolkit.Mvvm.Input;
 using System.Threading.Tasks;
-using static DorreRen.Public.SSHLibary;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.Xml;

@@ -1,11 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System;
-using RD.ES.Core20;
 using DorreRen.Public;
-using ESBaseData20;
 using DorreRen.Models;
-using JJTools.Tool;
 using Avalonia.VisualTree;
 using Avalonia.Controls;
 using static NPOI.HSSF.Util.HSSFColor;

@@ -5,7 +5,6 @@ using DorreRen.Public;
 using MsBox.Avalonia;
 using MsBox.Avalonia.Dto;
 using MsBox.Avalonia.Enums;
-using RD.ES.Core20;
 using System;
 
 namespace DorreRen.ViewModels

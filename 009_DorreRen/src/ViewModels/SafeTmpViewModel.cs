@@ -7,16 +7,11 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ESBasic.NetComm.Nfs;
-using ESCore.BlockDevice;
-using ESCore.DBAccess;
-using ESCore.File;
 using DorreRen.Public;
 using DorreRen.Views;
 using MsBox.Avalonia;
 using NPOI.OpenXmlFormats.Dml;
 using NPOI.SS.Formula.Functions;
-using Semi.Avalonia.DataGrid.Converters;
 using static System.Net.Mime.MediaTypeNames;
 using Button = Avalonia.Controls.Button;
 

@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using DorreRen.Views;
 using System;
 using System.Linq;
-using UnitTest;
 
 namespace DorreRen.ViewModels
 {

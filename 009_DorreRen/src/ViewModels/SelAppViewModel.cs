@@ -1,5 +1,4 @@
 using System;
-using System.DirectoryServices;
 using System.Drawing.Printing;
 using System.Runtime.ConstrainedExecution;
 using System.Runtime.Intrinsics.Arm;
@@ -10,10 +9,6 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ESBasic.ObjectManagement.Managers;
-using ESCore.BlockDevice;
-using ESCore.DBAccess;
-using ESCore.File;
 using DorreRen.Public;
 using DorreRen.Views;
 using MsBox.Avalonia;

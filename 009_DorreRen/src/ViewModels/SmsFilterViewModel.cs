@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ESBasic.Helpers;
 using System;
 using System.CodeDom.Compiler;
 using System.Diagnostics.CodeAnalysis;

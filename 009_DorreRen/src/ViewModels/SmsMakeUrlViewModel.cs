@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ESBasic.Helpers;
 using DorreRen.Models;
 using DorreRen.Views;
 using MsBox.Avalonia.Enums;

@@ -5,17 +5,12 @@ using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using MsBox.Avalonia.Enums;
 using Notification = Avalonia.Controls.Notifications.Notification;
-using DorreRen.Controls;
 using ESBasic;
-using DorreRen.BaseInfoManager;
 using DorreRen.Views;
 using Notifications = DorreRen.BaseInfoManager.Notification;
 using Newtonsoft.Json.Linq;
-using CL.DBCenter20;
 using EnumSmsPlatform = ESBasic.ConstantCommon.EnumSmsPlatform;
-using ESBasic.Transfering.Sockets;
 using DorreRen.Public;
-using DorreRen.BaseInfoManager.BusinessRule;
 using CommunityToolkit.Mvvm.Input;
 using Mb = MsBox.Avalonia.MessageBoxManager;
 

@@ -4,8 +4,6 @@ using System.Xml;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ESBase.UserControl;
-using ESBaseUtility;
 using DorreRen.Models;
 using DorreRen.Public;
 using DorreRen.Views;

@@ -1,10 +1,8 @@
 using Avalonia.Platform.Storage;
 using CLDBCommon;
 using CommunityToolkit.Mvvm.ComponentModel;
-using DorreRen.Enums;
 using DorreRen.Public;
 using DorreRen.Views;
-using ESSysLog20;
 using MsBox.Avalonia.Enums;
 using System.Diagnostics.CodeAnalysis;
 

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using DorreRen.Enums;
 using DorreRen.Models;
 using DorreRen.Public;
 using MsBox.Avalonia.Enums;

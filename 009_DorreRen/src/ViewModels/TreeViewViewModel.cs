@@ -6,7 +6,6 @@ using DorreRen.Models;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using UnitTest;
 
 namespace DorreRen.ViewModels
 {

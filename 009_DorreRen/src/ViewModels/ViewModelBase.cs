@@ -80,7 +80,7 @@ public class ViewModelBase : ObservableObject
     }
     
     /// <summary>
-    /// Data is an anonymous object, so a receiver can only read FormType and FormData by reflection
+    /// Data is an anonymous object, so a receiver can only read frmTyp and frmData by reflection
     /// or dynamic access.
     /// </summary>
     protected void SendWinMessageOpenFrom(Type frmTyp, object frmData = null)
@@ -93,8 +93,8 @@ public class ViewModelBase : ObservableObject
                 Command = CESEnum_WinMessageCommand.OpenForm,
                 Data = new
                 {
-                    FormType = frmTyp,
-                    FormData = frmData
+                    frmTyp = frmTyp,
+                    frmData = frmData
                 }
             });
         });

@@ -1,5 +1,4 @@
 using DorreRen.Models;
-using DorreRen.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia;
 using Avalonia.Interactivity;
-using ESCore.Resource;
 
 namespace DorreRen.Views
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using static VeltaTra.CodeProperty;
 using Avalonia.Interactivity;
 using Avalonia.Controls;
 

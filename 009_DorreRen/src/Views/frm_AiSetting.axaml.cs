@@ -8,19 +8,10 @@ using Avalonia.Media.Imaging;
 using System;
 using System.Threading.Tasks;
 
-using ESBase.DrawKit;
-using ESBase.DrawKit.ShapePackage;
 
-using ESBase.Interface;
-using ESBase.Resource;
-using ESBase.Resource.PubRes;
-using ESBase.Resource.Style;
 
-using ESBase.Global;
 
-using DorreRen.Entity;
 using DorreRen.ViewModels;
-using DorreRen.Services;
 using DorreRen.Messenger;
 using DorreRen.Public;
 

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using DorreRen.Db;
 using DorreRen.Messenger;
 using DorreRen.Models;
 using DorreRen.Public;
@@ -10,9 +9,7 @@ using DorreRen.ViewModels;
 using MsBox.Avalonia.Enums;
 using System;
 using System.Threading.Tasks;
-using static DorreRen.Models.CESEnum;
 
-using DorreRen.UserControls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia;
 using Avalonia.Input.Raw;

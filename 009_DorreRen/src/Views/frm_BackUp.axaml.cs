@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using ESCore.Window;
 using DorreRen.Messenger;
 using DorreRen.Public;
 using DorreRen.ViewModels;

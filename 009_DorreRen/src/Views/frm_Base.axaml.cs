@@ -152,19 +152,19 @@ public abstract partial class frm_Base : Window
     }
 
 
-    protected async Task<MsBox.Avalonia.Enums.ButtonResult> ShowConfirmMessage(string text, string title = "", ButtonEnum buttonType = ButtonEnum.OkCancel, Icon iconType = Icon.Question)
+    protected async Task<MsBox.Avalonia.Enums.ButtonResult> ShowConfirmMessage(string text, string title = "", ButtonEnum buttonType = ButtonEnum.OkCancel, Icon iconType = MsBox.Avalonia.Enums.Icon.Question)
     {
         return await DorreRen.Public.ErrorControl.ShowConfirmMessage(this, text, title, buttonType, iconType);
     }
-    protected async Task<MsBox.Avalonia.Enums.ButtonResult> ShowErrorMessage(string text, string title = "", ButtonEnum buttonType = ButtonEnum.Ok, Icon iconType = Icon.Error)
+    protected async Task<MsBox.Avalonia.Enums.ButtonResult> ShowErrorMessage(string text, string title = "", ButtonEnum buttonType = ButtonEnum.Ok, Icon iconType = MsBox.Avalonia.Enums.Icon.Error)
     {
         return await DorreRen.Public.ErrorControl.ShowErrorMessage(this, text, title, buttonType, iconType);
     }
-    protected async Task<MsBox.Avalonia.Enums.ButtonResult> ShowSuccessMessage(string text, string title = "", ButtonEnum buttonType = ButtonEnum.Ok, Icon iconType = Icon.Success)
+    protected async Task<MsBox.Avalonia.Enums.ButtonResult> ShowSuccessMessage(string text, string title = "", ButtonEnum buttonType = ButtonEnum.Ok, Icon iconType = MsBox.Avalonia.Enums.Icon.Success)
     {
         return await DorreRen.Public.ErrorControl.ShowSuccessMessage(this, text, title, buttonType, iconType);
     }
-    protected async Task<MsBox.Avalonia.Enums.ButtonResult> ShowInfoMessage(string text, string title = "", ButtonEnum buttonType = ButtonEnum.Ok, Icon iconType = Icon.Info)
+    protected async Task<MsBox.Avalonia.Enums.ButtonResult> ShowInfoMessage(string text, string title = "", ButtonEnum buttonType = ButtonEnum.Ok, Icon iconType = MsBox.Avalonia.Enums.Icon.Info)
     {
         return await DorreRen.Public.ErrorControl.ShowInfoMessage(this, text, title, buttonType, iconType);
     }

@@ -1,8 +1,6 @@
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using ESCore.FileHelper;
-using ESCore.Interface;
 using DorreRen.Messenger;
 using DorreRen.Public;
 using DorreRen.ViewModels;

@@ -9,10 +9,7 @@ using DorreRen.Public;
 using DorreRen.ViewModels;
 using DorreRen.Messenger;
 using System.Threading.Tasks;
-using static DorreRen.Public.AsyncHelper;
 using TextBox = Avalonia.Controls.TextBox;
-using DorreRen.Properties;
-using ClESNfs20;
 using System;
 
 namespace DorreRen.Views

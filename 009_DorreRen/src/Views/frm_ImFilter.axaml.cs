@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using DorreRen.Common;
 using DorreRen.Messenger;
 using DorreRen.Public;
 using DorreRen.ViewModels;

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using DorreRen.Const;
 using DorreRen.Messenger;
 using DorreRen.Public;
 using DorreRen.ViewModels;

@@ -3,7 +3,6 @@ using Avalonia.Interactivity;
 using DorreRen.Models;
 using DorreRen.Public;
 using DorreRen.ViewModels;
-using Models;
 using MsBox.Avalonia.Enums;
 using System;
 using System.Threading.Tasks;

@@ -1,15 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using ESBase.Constant;
-using ESBase.Helpers;
-using ESBase.Helpers.INI;
-using ESBase.Resources;
-using ESBase.UIBase.Controls;
-using ESBase.UIBase.Forms;
-using ESBase.UIBase.Logic;
-using ESBase.UIBase.MsgBox;
-using DorreRen.Logic;
 using DorreRen.Messenger;
 using DorreRen.Models;
 using DorreRen.Public;

@@ -1,5 +1,4 @@
 using System;
-using ClassLibraryCommon;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia;
-using ESBaseData;
 using VeltaTra;
 using DorreRen.Messenger;
 using DorreRen.Public;

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using CLDBCommon;
-using ESCore.File;
 using DorreRen.Messenger;
 using DorreRen.Public;
 using DorreRen.ViewModels;

@@ -4,18 +4,12 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
-using ES.DB;
 using ESBasic;
 using ESBasic.Loggers;
-using ESPlus.Rapid;
 using DorreRen.Messenger;
-using ESBasic.Helpers;
 using Avalonia.Interactivity;
-using ESBasic.Security;
 using DorreRen.ViewModels;
-using DorreRen.Views.Dialogs;
 using Avalonia.Data;
-using DorreRen.CoreFacade;
 using DorreRen.Public;
 
 namespace DorreRen.Views

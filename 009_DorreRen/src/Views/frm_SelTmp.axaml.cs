@@ -5,7 +5,6 @@ using DorreRen.Messenger;
 using System.Threading.Tasks;
 using System;
 using DorreRen.Public;
-using DorreRen.CustomControls;
 using DorreRen.Models;
 using Avalonia.Interactivity;
 
