@@ -22,7 +22,6 @@ global using ES.ESCore.Std;
 global using ES.ES_Standard;
 global using ES.Repo;
 global using ES.STDFrame;
-global using ESBO;
 global using ESBase;
 global using ESBase.Object.Database;
 global using ESBase.Repository;
@@ -60,6 +59,7 @@ global using VELTATRA;
 global using VeltaTra;
 global using ZENMEFEN.ESCore;
 global using clES;
+global using Enum_feature = CESEnum_Feature;
 
 // The namespaces above that 005 files declare, declared here too, so that each global using holds while
 // the files that declare it are still out of the build.
@@ -85,7 +85,6 @@ namespace ES.ESCore.Std { }
 namespace ES.ES_Standard { }
 namespace ES.Repo { }
 namespace ES.STDFrame { }
-namespace ESBO { }
 namespace ESBase { }
 namespace ESBase.Object.Database { }
 namespace ESBase.Repository { }
