@@ -1,11 +1,8 @@
-using ClCalendar20;
-using ESBasic.Helpers;
-using ESCal20;
 using DorreRen.Public;
-using EsSabot20;
 using EsWeb;
 using EsWeb.Utility;
 using System;
+using CESEnum_AutoSche = CESEnum_TimeUnit;
 
 /// <summary>
 /// Works on one pending ES_TaskSche row at a time, held in m_oSche. The getter methods load that

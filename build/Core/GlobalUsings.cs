@@ -59,6 +59,7 @@ global using VELTATRA;
 global using VeltaTra;
 global using ZENMEFEN.ESCore;
 global using clES;
+global using Enum_feature = CESEnum_Feature;
 
 // The namespaces above that 005 files declare, declared here too, so that each global using holds while
 // the files that declare it are still out of the build.

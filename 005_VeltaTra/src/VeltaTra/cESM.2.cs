@@ -1,6 +1,7 @@
 using System;
 using CLDBCommon;
 using static CLDBCommon.DBHelper;
+using static ESBasic.Tools;
 using static CLDBCommon.CLDBEnum;
 using ESBasic;
 using System.Collections.Generic;
@@ -440,7 +441,7 @@ using System.Collections.Generic;
         public bool CreBarcode(string kk, string rtId, int tId, string rcId, string fldsByBindChg)
         {
             // Both early exits come before ClearErr and report success without touching any data.
-            if (st.loginInfo.feature < CLDBEnum.Features.trial2013)
+            if (st.loginInfo.feature < (int)CESEnum_Feature.trial2013)
                 return true;
             if (string.IsNullOrEmpty(fldsByBindChg))
             {
