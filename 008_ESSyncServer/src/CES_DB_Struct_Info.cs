@@ -1,7 +1,8 @@
 public enum CesEnum_DBCheckState
 {
     Succ=0,
-    Fail=1
+    Fail=1,
+    Normal = Succ, Abnormal = Fail,
 }
 
 public enum CesEnum_DBCheckType
@@ -26,6 +27,7 @@ public enum CesEnum_DocMatch
 {
     EveryDocHasOneRc=0,
     EveryRevisionHasOneRc=1,
+    DocMatch_RcId = EveryDocHasOneRc, DocMatch_RcIdRev = EveryRevisionHasOneRc,
 }
 
 public enum CesEnum_FilterDateType
@@ -43,6 +45,7 @@ public enum CesEnum_FilterDateType
   CesWithin2weeks=10,
   CesWithin2months=11,
   CesWithin6months=12,
+  CesNoDate = CesUserDefined,
 }
 
 public enum CesEnum_RepairDataOp

@@ -17,6 +17,7 @@ public enum Enum_AutoCommitType
     ByURule = 1, // 规则决定目标人
     SenderIsSelf = 2, // 当发送人为反馈者的时候，自动传输到下一个目标人
     ByCond = 3, // 自动填充
+    ServerIdentity = ByURule,
 }
 
 /// <summary>

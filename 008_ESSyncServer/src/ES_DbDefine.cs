@@ -13,12 +13,18 @@ public enum CESENUM_DMDOCS_FILTER
     kFilterDocIdGetLinkDocs = 5,
     kFilterDocIdGetDependDocs =6,
     kFilterDocIdGetBeDependDocs =7,
+    DOC_REPOSITORYID = kFilterRepositoryId, ESENUM_DMDOCS_FILTER_IN_DM = kFilterRepositoryId,
+    ESENUM_DMDOCS_FILTER_IN_FOLDER = kFilterFolderId, ESENUM_DMDOCS_FILTER_IN_CHILD_FOLDER = kFilterFolderIdIncludeSubDir,
+    ESENUM_DMDOCS_FILTER_HAS_RELA = kFilterRcIdBeLinked, ESENUM_DMDOCS_FILTER_IN_DOCS = kFilterDocIds,
+    ESENUM_DMDOCS_FILTER_HAS_LINK = kFilterDocIdGetLinkDocs, ESENUM_DMDOCS_FILTER_DEPEND_ON_OTHER = kFilterDocIdGetDependDocs,
+    ESENUM_DMDOCS_FILTER_BE_DEPEND_ON = kFilterDocIdGetBeDependDocs,
 }
 
 public enum CESENUM_DMDOC_STATE
 {
     kDmDocStateReadonly = 0,
     kDmDocStateCheckedout = 1,
+    ESENUM_DMDOC_STATE_NORMAL = kDmDocStateReadonly, ESENUM_DMDOC_STATE_CHECKOUT = kDmDocStateCheckedout,
 }
 
 public enum CESENUM_DMLOG_OBJTYPE
@@ -27,7 +33,10 @@ public enum CESENUM_DMLOG_OBJTYPE
     kObjIsRepository = 1,
     kObjIsFolder= 2,
     kObjIsDoc = 3,
-    kObjIsBaseLine= 4, 
+    kObjIsBaseLine= 4,
+    ESENUM_DMLOG_OBJTYPE_Repo = kObjIsRepository, ObjectRepository = kObjIsRepository, ObjectFolder = kObjIsFolder,
+    FOLDER = kObjIsFolder, ESENUM_DMLOG_OBJTYPE_DOC = kObjIsDoc, ObjectDoc = kObjIsDoc, DOC = kObjIsDoc,
+    BaseLine = kObjIsBaseLine,
 }
 
 public enum CESENUM_DMLOG_OPTYPE
@@ -43,6 +52,13 @@ public enum CESENUM_DMLOG_OPTYPE
     kDmLogOpTransfer = 8,
     kDmLogOpChangeFolder = 9,
     kDmLogOpOnlineOpen = 10,
+    Add = kDmLogOpAdd, ESENUM_DMLOG_OPTYPE_NewRepo = kDmLogOpAdd, ESENUM_DMLOG_OPTYPE_UPLOAD = kDmLogOpAdd,
+    UPD = kDmLogOpUpdate, ESENUM_DMLOG_OPTYPE_UpdateRepo = kDmLogOpUpdate, ESENUM_DMLOG_OPTYPE_RENAME = kDmLogOpUpdate,
+    Del = kDmLogOpDelete, ESENUM_DMLOG_OPTYPE_DELETE = kDmLogOpDelete, ESENUM_DMLOG_OPTYPE_DeleteRepo = kDmLogOpDelete,
+    ESENUM_DMLOG_OPTYPE_CHECKOUT = kDmLogOpCheckOut, ESENUM_DMLOG_OPTYPE_CANCEL_CHECKOUT = kDmLogOpCancelCheckOut,
+    ESENUM_DMLOG_OPTYPE_CHECKIN = kDmLogOpCheckIn, ESENUM_DMLOG_OPTYPE_RepoBackup = kDmLogOpBackUp,
+    ESENUM_DMLOG_OPTYPE_RepoTransfer = kDmLogOpTransfer, ESENUM_DMLOG_OPTYPE_MOVE = kDmLogOpChangeFolder,
+    Read = kDmLogOpOnlineOpen,
 }
 
 public enum CESEnum_AclType
@@ -63,6 +79,8 @@ public enum CESEnum_AppNo
     SysConsole = 4, //系统控制台
     Service = 5,    // es服务
 	MiviBex = 6,		// MiviBex
+    esAppES = Service, ESENUM_APPNO_CORE = Service, WebServer = Web, WebClient = Web, ESDms = Web, SylkBrowser = Web,
+    WebService = WebUpload,
 }
 
 public enum CESEnum_AttchFldType
@@ -119,6 +137,8 @@ public enum CESEnum_BaseType
     esBaseTypeLink = 7,
     esBaseTypeNText = 8,
     esBaseTypeFpTmp = 11,
+    esBaseTypeBool = esBaseTypeNum, esBaseTypeChar = esBaseTypeString, esBaseTypeVarchar = esBaseTypeNText,
+    esBaseTypeFormProp = esBaseTypeFpTmp,
 }
 
 //文件用途，用于区分表单图片还是用于添加属性图片
@@ -262,6 +282,9 @@ public enum CESEnum_DOCCOLS_DM
     Size=19,
     Flag = 20,
     DMTvType = 21,
+    COL_DOCNAME = DocName, COL_PATH = Path, COL_FILENAME = FileName, COL_CAXDOCTYPE = DocType, COL_STATE = State,
+    COL_VERSION = VersionDM, COL_OPERATETIME = OperateTime, COL_LOCALREV = CopyLoc, COL_CHECKOUT = CheckoutByName,
+    COL_CREATOR = CreatorName, COL_CREATETIME = CreateTime, COL_OPERATOR = OperatorName, COL_SIZE = Size,
 }
 
 public enum CESEnum_DataFormat_UseRange
@@ -286,12 +309,14 @@ public enum CESEnum_DsType
     AppDb = 0,
     ForeignDB = 1,
     Apphisdb = 2,
+    fromValSet = 3,
 }
 
 public enum CESEnum_DynamicLayout
 {
     Flat = 0,
     Compant = 1,
+    TableFldAsLabel = Flat,
 }
 
 public enum CESEnum_ExportFileType
@@ -310,6 +335,7 @@ public enum CESEnum_FWSendState
     Wait = 0,
     Succ = 1,
     Fail = 2,
+    Prepare = Wait,
 }
 
 public enum CESEnum_FldMeanForFpMatch
@@ -371,6 +397,7 @@ public enum CESEnum_IMesop
     esopRuleMessageApply=11, // 消息应用
     esopImMsg=12, // 普通即时消息
     esopFw=13, // FW邮件
+	None = esopNone, esopNull = esopNone, esopES_NULL = esopNone,
 }
 
 public enum CESEnum_IMmsgOp{
@@ -450,6 +477,10 @@ public enum CESEnum_ImQSourceType
     regAudit=21,  // 注册审核
     smartRmd=22,  // 智能提醒
     taskExecErr=23,  // 任务执行出错
+    voip = 24, videoCall = 25,
+    Task = autoCmd, NotifyAll = autoCmd, NotifyUser = ruleMessageApply, NotifyOnline = onlineUsers, imLogin = afterImLogin,
+    imLogout = afterImLogout, chat = imMsg, rem = smartRmd, M = wfTodo, Q = wfBack, C = caseFill, R = wfDeadLine,
+    S = smartRmd, E = taskExecErr,
 }
 
 public enum CESEnum_ImQTarget
@@ -520,7 +551,8 @@ public enum CESEnum_LogType
 	AutoTask = 0,
 	UserOperation = 1,
 	ErrorOccur = 2,
-	Backup = 3
+	Backup = 3,
+	esLTOperation = UserOperation, Information = UserOperation, ESENUM_LOGTYPE_DOWNLOAD = UserOperation,
 }
 
 public enum CESEnum_LoginErrResult
@@ -604,14 +636,16 @@ public enum CESEnum_OrdType
 {
     eOrderByNone,  // 没有排序信息
     eOrderByAsc,
-    eOrderByDesc
+    eOrderByDesc,
+    None = eOrderByNone, none = eOrderByNone, eOrdNone = eOrderByNone, eNotBySort = eOrderByNone,
 }
 
 public enum CESEnum_PicOrLink
 {
     none = 0,
     ePic = 1,			// 图片
-    eLink = 2			// 连接
+    eLink = 2,			// 连接
+    pic = ePic, link = eLink,
 }
 
 public enum CESEnum_PwdType
@@ -619,7 +653,8 @@ public enum CESEnum_PwdType
     IsMd5 = 0,
     IsMd5SM4 = 1,
     IsSM3SM4 = 2, // 新的方式为：sm3(es,pwd) 之后 再用 Sm4算法加密
-    IsSM3 = 3 // 仅使用 sm3
+    IsSM3 = 3, // 仅使用 sm3
+    IsMD5 = IsMd5,
 }
 
 public enum CESEnum_RmdNoticeType
@@ -657,7 +692,8 @@ public enum CESEnum_SmState
     smwait = 1,
     smSucc = 2,
     smFail = 3,
-    smRecv = 4
+    smRecv = 4,
+    all = smAll,
 }
 
 public enum CESEnum_SmType
@@ -709,14 +745,16 @@ public enum CESEnum_StartType
 public enum CESEnum_StatisticPos
 {
     BelowTable = 0,
-    AboveTable = 1
+    AboveTable = 1,
+    RowHead = AboveTable,
 }
 
 public enum CESEnum_StatisticType
 {
     All = 0,
     Sum = 1,
-    Average = 2
+    Average = 2,
+    Formula = 3,
 }
 
 public enum CESEnum_StdFldOp
@@ -733,6 +771,7 @@ public enum CESEnum_StdFldOp
   sfDropdownOrder = 10,
   sfFormControl = 11,
   sfFormControlOrder = 12,
+    value = sfFormControl, order = sfFormControlOrder,
 }
 
 public enum CESEnum_StdFormControlType
@@ -744,7 +783,8 @@ public enum CESEnum_StdFormControlType
 public enum CESEnum_StdListQryType
 {
     Like = 0,
-    Equal = 1
+    Equal = 1,
+    QryOnlyNode = Like,
 }
 
 /// <summary>
@@ -766,12 +806,14 @@ public enum CESEnum_StdType
     stdSignature=10,     // 手写签名
     stdOCR=11,           // OCR识别字段
     stdFormControl=12,    // 复选框 单选框
+    None = unknown, stdAll = unknown, autoId = stdAutoId, stdComBo = stdDropdown, stdQryWord = stdQry, user = stdSysvar,
 }
 
 public enum CESEnum_SyncDirection{
    All=0,
    Main2Sub=1,
-   Sub2Main=2
+   Sub2Main=2,
+   Main2Sub2Main = All,
 }
 
 public enum CESEnum_SyncQueueOp{
@@ -793,6 +835,7 @@ public enum CESEnum_SyncQueueOp{
 public enum CESEnum_SyncQueueType{
    WaitImport=0,
    WaitExport=1,
+   export = WaitExport,
 }
 
 public enum CESEnum_SyncRole{
@@ -802,6 +845,7 @@ public enum CESEnum_SyncRole{
     All = -1,       // 所有实体
     Publisher = 0,  // 发布者
     Subscriber = 1, // 订阅者
+    root = Publisher, Master = Publisher, sub = Subscriber, Receiver = Subscriber,
 }
 
 public enum CESEnum_SyncScheState
@@ -809,7 +853,8 @@ public enum CESEnum_SyncScheState
     Unexec = 0,
     Succ = 1,
     Fail = 2,
-    Doing = 3
+    Doing = 3,
+    succ = Succ, fail = Fail,
 }
 
 public enum CESEnum_Syncop
@@ -945,7 +990,11 @@ public enum CESEnum_SysId
     SysIdAiModelParam=94,  // Ai 模型参数
     SysIdFsApp=95,  // 飞书 app
     SysIdWebApiSetting = 96,  // WebApi 相关配置
-    SysIdOAuthToken=97   // OAuthToken表示符
+    SysIdOAuthToken=97,   // OAuthToken表示符
+    esIdNull = none, ESDT_SM_NONE = none, Wssid = none, esSIDTaskSche = SysIdSchNo, SysIdPerson = SysIdUserId,
+    DmBaseLine = SysIdDmBaseLineId, ESDT_SY_DMREPOSITORY = SysIdDmRepoId, ESDmLog = SysIdLogId,
+    esIdESDmFOLDER = SysIdDmFolderId, esddm20 = SysIdDmFolderId, ES_SYSID_TRUNCXYBH = SysIdDmFileId,
+    ES_SYSID_DMDOCXYBH = SysIdDmDocId, CaseNew = SysIdRcId,
 }
 
 /// <summary>
@@ -957,7 +1006,8 @@ public enum CESEnum_TabStyle
     simple,
     byRow,
     byCol,
-    cross
+    cross,
+    custom = simple, vertical_line = byRow, mixed = cross,
 }
 
 /// <summary>
@@ -1026,7 +1076,8 @@ public enum CESEnum_UserType
     General = 0,
     DomainUser = 1,
     autoReg = 2,
-    ldapUser=3  // 略过ldap身份验证
+    ldapUser=3,  // 略过ldap身份验证
+    AD = DomainUser, LDAP = ldapUser,
 }
 
 public enum CESEnum_ViewDefineType
@@ -1034,6 +1085,7 @@ public enum CESEnum_ViewDefineType
     Simple=0,  // 简单类型
     Union=1,  // Union类型
     DirectSql=2,  // 直接sql语句
+    Normal = Simple, TwoTable = Union,
 }
 public enum CESEnum_WaterMarkingUseFor
 {
@@ -1046,7 +1098,8 @@ public enum CESEnum_WaterMarkingUseType
 {
     noUse=0,
     custom=1,  // 自定义
-    system=2   // 系统
+    system=2,   // 系统
+    none = noUse,
 }
 
 public enum CESEnum_WebApiTabType
@@ -1054,6 +1107,7 @@ public enum CESEnum_WebApiTabType
     Simple=0,
     ObjectArr=1,
     NonObjectArr=2,
+    WebApiTabSingle = Simple, eWebApiTabTypeRequest = Simple,
 }
 
 public enum CESEnum_WorkSectionPromptUseType

@@ -5,5 +5,6 @@ namespace CLDBCommon;
 /// </summary>
 public enum EnumDriverType {
   esMsOLEDB,
-  esODBC
+  esODBC,
+  None = esMsOLEDB, Unknow = esMsOLEDB, ODBC = esODBC, enmOdbc = esODBC, DRIVER_ODBC = esODBC,
 }

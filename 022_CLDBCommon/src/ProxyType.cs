@@ -5,5 +5,6 @@ namespace CLDBCommon;
 /// </summary>
 public enum ProxyType {
   esProxyTypeNone,
-  esProxyTypeHttp
+  esProxyTypeHttp,
+  Disable = esProxyTypeNone,
 }
