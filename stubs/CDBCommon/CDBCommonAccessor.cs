@@ -88,6 +88,7 @@ internal static partial class CDBCommonPINVOKE {
       switch (v) {
         case DBNull _: return null;
         case bool b: return b ? 1L : 0L;
+        case DateTime u when u.Kind == DateTimeKind.Utc: return u.ToLocalTime();
         case DateOnly d: return d.ToDateTime(TimeOnly.MinValue);
         case TimeOnly t: return OaZero + t.ToTimeSpan();
         case TimeSpan s: return OaZero + s;
