@@ -1,20 +1,25 @@
--- GetNewId and GetNewId_s: hand out ids from the ES_SysId counters (DBHelper.GetSysId/GetSysId_s
--- run them as "call GetNewId (?,?)"). Each statement ends at a line holding only ";".
--- GetNewId(idName, n) reserves n ids and returns the first one.
-create or replace function GetNewId(p_idName int, p_n int)
-returns table (newId int)
+-- GetNewId and GetNewId_s: hand out ids from the ES_SysId counters (DBHelper.GetSysId and GetSysId_s
+-- run "call GetNewId (?,?)" and "call GetNewId_s (?,?)"). Each statement ends at a line holding only ";".
+-- GetNewId(idName, n) reserves n ids and returns the first one, in idName (a call answers with the
+-- values of the procedure's parameters).
+create or replace procedure GetNewId(inout p_idName int, inout p_n int)
 language plpgsql
 as $$
+declare
+  v_first int;
 begin
-  return query
-    update ES_SysId set MaxId = coalesce(MaxId, 0) + p_n
-    where IdName = p_idName
-    returning MaxId - p_n + 1;
+  update ES_SysId set MaxId = coalesce(MaxId, 0) + p_n where IdName = p_idName
+  returning MaxId - p_n + 1 into v_first;
+  if not found then
+    raise exception 'The SysId % is not defined', p_idName;
+  end if;
+  p_idName := v_first;
 end
 $$
 ;
--- GetNewId_s(idName, n): like GetNewId, but the counter starts again each day; returns the first
--- id, the day, the digit count (0: the caller's default) and the prefix.
+-- GetNewId_s(idName, n): like GetNewId, but the counter starts again each day; returns the first id,
+-- the day, the digit count (0: the caller's default) and the prefix. It is a function, which
+-- openGauss's call runs; PostgreSQL runs it as "select * from GetNewId_s(...)".
 create or replace function GetNewId_s(p_idName int, p_n int)
 returns table (newId int, idDate timestamp, noNum int, prefix varchar)
 language plpgsql
