@@ -2,6 +2,7 @@ using DorreRen.Public;
 using EsWeb;
 using EsWeb.Utility;
 using System;
+using CESEnum_AutoSche = CESEnum_TimeUnit;
 
 /// <summary>
 /// Works on one pending ES_TaskSche row at a time, held in m_oSche. The getter methods load that

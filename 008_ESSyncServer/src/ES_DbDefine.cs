@@ -13,12 +13,18 @@ public enum CESENUM_DMDOCS_FILTER
     kFilterDocIdGetLinkDocs = 5,
     kFilterDocIdGetDependDocs =6,
     kFilterDocIdGetBeDependDocs =7,
+    DOC_REPOSITORYID = kFilterRepositoryId, ESENUM_DMDOCS_FILTER_IN_DM = kFilterRepositoryId,
+    ESENUM_DMDOCS_FILTER_IN_FOLDER = kFilterFolderId, ESENUM_DMDOCS_FILTER_IN_CHILD_FOLDER = kFilterFolderIdIncludeSubDir,
+    ESENUM_DMDOCS_FILTER_HAS_RELA = kFilterRcIdBeLinked, ESENUM_DMDOCS_FILTER_IN_DOCS = kFilterDocIds,
+    ESENUM_DMDOCS_FILTER_HAS_LINK = kFilterDocIdGetLinkDocs, ESENUM_DMDOCS_FILTER_DEPEND_ON_OTHER = kFilterDocIdGetDependDocs,
+    ESENUM_DMDOCS_FILTER_BE_DEPEND_ON = kFilterDocIdGetBeDependDocs,
 }
 
 public enum CESENUM_DMDOC_STATE
 {
     kDmDocStateReadonly = 0,
     kDmDocStateCheckedout = 1,
+    ESENUM_DMDOC_STATE_NORMAL = kDmDocStateReadonly, ESENUM_DMDOC_STATE_CHECKOUT = kDmDocStateCheckedout,
 }
 
 public enum CESENUM_DMLOG_OBJTYPE
@@ -27,7 +33,10 @@ public enum CESENUM_DMLOG_OBJTYPE
     kObjIsRepository = 1,
     kObjIsFolder= 2,
     kObjIsDoc = 3,
-    kObjIsBaseLine= 4, 
+    kObjIsBaseLine= 4,
+    ESENUM_DMLOG_OBJTYPE_Repo = kObjIsRepository, ObjectRepository = kObjIsRepository, ObjectFolder = kObjIsFolder,
+    FOLDER = kObjIsFolder, ESENUM_DMLOG_OBJTYPE_DOC = kObjIsDoc, ObjectDoc = kObjIsDoc, DOC = kObjIsDoc,
+    BaseLine = kObjIsBaseLine,
 }
 
 public enum CESENUM_DMLOG_OPTYPE
@@ -43,6 +52,13 @@ public enum CESENUM_DMLOG_OPTYPE
     kDmLogOpTransfer = 8,
     kDmLogOpChangeFolder = 9,
     kDmLogOpOnlineOpen = 10,
+    Add = kDmLogOpAdd, ESENUM_DMLOG_OPTYPE_NewRepo = kDmLogOpAdd, ESENUM_DMLOG_OPTYPE_UPLOAD = kDmLogOpAdd,
+    UPD = kDmLogOpUpdate, ESENUM_DMLOG_OPTYPE_UpdateRepo = kDmLogOpUpdate, ESENUM_DMLOG_OPTYPE_RENAME = kDmLogOpUpdate,
+    Del = kDmLogOpDelete, ESENUM_DMLOG_OPTYPE_DELETE = kDmLogOpDelete, ESENUM_DMLOG_OPTYPE_DeleteRepo = kDmLogOpDelete,
+    ESENUM_DMLOG_OPTYPE_CHECKOUT = kDmLogOpCheckOut, ESENUM_DMLOG_OPTYPE_CANCEL_CHECKOUT = kDmLogOpCancelCheckOut,
+    ESENUM_DMLOG_OPTYPE_CHECKIN = kDmLogOpCheckIn, ESENUM_DMLOG_OPTYPE_RepoBackup = kDmLogOpBackUp,
+    ESENUM_DMLOG_OPTYPE_RepoTransfer = kDmLogOpTransfer, ESENUM_DMLOG_OPTYPE_MOVE = kDmLogOpChangeFolder,
+    Read = kDmLogOpOnlineOpen,
 }
 
 public enum CESEnum_AclType
@@ -63,6 +79,8 @@ public enum CESEnum_AppNo
     SysConsole = 4, //系统控制台
     Service = 5,    // es服务
 	MiviBex = 6,		// MiviBex
+    esAppES = Service, ESENUM_APPNO_CORE = Service, WebServer = Web, WebClient = Web, ESDms = Web, SylkBrowser = Web,
+    WebService = WebUpload,
 }
 
 public enum CESEnum_AttchFldType
@@ -119,6 +137,8 @@ public enum CESEnum_BaseType
     esBaseTypeLink = 7,
     esBaseTypeNText = 8,
     esBaseTypeFpTmp = 11,
+    esBaseTypeBool = esBaseTypeNum, esBaseTypeChar = esBaseTypeString, esBaseTypeVarchar = esBaseTypeNText,
+    esBaseTypeFormProp = esBaseTypeFpTmp,
 }
 
 //文件用途，用于区分表单图片还是用于添加属性图片
@@ -262,6 +282,9 @@ public enum CESEnum_DOCCOLS_DM
     Size=19,
     Flag = 20,
     DMTvType = 21,
+    COL_DOCNAME = DocName, COL_PATH = Path, COL_FILENAME = FileName, COL_CAXDOCTYPE = DocType, COL_STATE = State,
+    COL_VERSION = VersionDM, COL_OPERATETIME = OperateTime, COL_LOCALREV = CopyLoc, COL_CHECKOUT = CheckoutByName,
+    COL_CREATOR = CreatorName, COL_CREATETIME = CreateTime, COL_OPERATOR = OperatorName, COL_SIZE = Size,
 }
 
 public enum CESEnum_DataFormat_UseRange
@@ -286,12 +309,14 @@ public enum CESEnum_DsType
     AppDb = 0,
     ForeignDB = 1,
     Apphisdb = 2,
+    fromValSet = 3,
 }
 
 public enum CESEnum_DynamicLayout
 {
     Flat = 0,
     Compant = 1,
+    TableFldAsLabel = Flat,
 }
 
 public enum CESEnum_ExportFileType
@@ -310,6 +335,7 @@ public enum CESEnum_FWSendState
     Wait = 0,
     Succ = 1,
     Fail = 2,
+    Prepare = Wait,
 }
 
 public enum CESEnum_FldMeanForFpMatch
@@ -371,6 +397,7 @@ public enum CESEnum_IMesop
     esopRuleMessageApply=11, // 消息应用
     esopImMsg=12, // 普通即时消息
     esopFw=13, // FW邮件
+	None = esopNone, esopNull = esopNone, esopES_NULL = esopNone,
 }
 
 public enum CESEnum_IMmsgOp{
@@ -450,6 +477,10 @@ public enum CESEnum_ImQSourceType
     regAudit=21,  // 注册审核
     smartRmd=22,  // 智能提醒
     taskExecErr=23,  // 任务执行出错
+    voip = 24, videoCall = 25,
+    Task = autoCmd, NotifyAll = autoCmd, NotifyUser = ruleMessageApply, NotifyOnline = onlineUsers, imLogin = afterImLogin,
+    imLogout = afterImLogout, chat = imMsg, rem = smartRmd, M = wfTodo, Q = wfBack, C = caseFill, R = wfDeadLine,
+    S = smartRmd, E = taskExecErr,
 }
 
 public enum CESEnum_ImQTarget
@@ -520,7 +551,8 @@ public enum CESEnum_LogType
 	AutoTask = 0,
 	UserOperation = 1,
 	ErrorOccur = 2,
-	Backup = 3
+	Backup = 3,
+	esLTOperation = UserOperation, Information = UserOperation, ESENUM_LOGTYPE_DOWNLOAD = UserOperation,
 }
 
 public enum CESEnum_LoginErrResult
@@ -604,14 +636,16 @@ public enum CESEnum_OrdType
 {
     eOrderByNone,  // 没有排序信息
     eOrderByAsc,
-    eOrderByDesc
+    eOrderByDesc,
+    None = eOrderByNone, none = eOrderByNone, eOrdNone = eOrderByNone, eNotBySort = eOrderByNone,
 }
 
 public enum CESEnum_PicOrLink
 {
     none = 0,
     ePic = 1,			// 图片
-    eLink = 2			// 连接
+    eLink = 2,			// 连接
+    pic = ePic, link = eLink,
 }
 
 public enum CESEnum_PwdType
@@ -619,7 +653,8 @@ public enum CESEnum_PwdType
     IsMd5 = 0,
     IsMd5SM4 = 1,
     IsSM3SM4 = 2, // 新的方式为：sm3(es,pwd) 之后 再用 Sm4算法加密
-    IsSM3 = 3 // 仅使用 sm3
+    IsSM3 = 3, // 仅使用 sm3
+    IsMD5 = IsMd5,
 }
 
 public enum CESEnum_RmdNoticeType
@@ -657,7 +692,8 @@ public enum CESEnum_SmState
     smwait = 1,
     smSucc = 2,
     smFail = 3,
-    smRecv = 4
+    smRecv = 4,
+    all = smAll,
 }
 
 public enum CESEnum_SmType
@@ -709,14 +745,16 @@ public enum CESEnum_StartType
 public enum CESEnum_StatisticPos
 {
     BelowTable = 0,
-    AboveTable = 1
+    AboveTable = 1,
+    RowHead = AboveTable,
 }
 
 public enum CESEnum_StatisticType
 {
     All = 0,
     Sum = 1,
-    Average = 2
+    Average = 2,
+    Formula = 3,
 }
 
 public enum CESEnum_StdFldOp
@@ -733,6 +771,7 @@ public enum CESEnum_StdFldOp
   sfDropdownOrder = 10,
   sfFormControl = 11,
   sfFormControlOrder = 12,
+    value = sfFormControl, order = sfFormControlOrder,
 }
 
 public enum CESEnum_StdFormControlType
@@ -744,7 +783,8 @@ public enum CESEnum_StdFormControlType
 public enum CESEnum_StdListQryType
 {
     Like = 0,
-    Equal = 1
+    Equal = 1,
+    QryOnlyNode = Like,
 }
 
 /// <summary>
@@ -766,12 +806,14 @@ public enum CESEnum_StdType
     stdSignature=10,     // 手写签名
     stdOCR=11,           // OCR识别字段
     stdFormControl=12,    // 复选框 单选框
+    None = unknown, stdAll = unknown, autoId = stdAutoId, stdComBo = stdDropdown, stdQryWord = stdQry, user = stdSysvar,
 }
 
 public enum CESEnum_SyncDirection{
    All=0,
    Main2Sub=1,
-   Sub2Main=2
+   Sub2Main=2,
+   Main2Sub2Main = All,
 }
 
 public enum CESEnum_SyncQueueOp{
@@ -793,6 +835,7 @@ public enum CESEnum_SyncQueueOp{
 public enum CESEnum_SyncQueueType{
    WaitImport=0,
    WaitExport=1,
+   export = WaitExport,
 }
 
 public enum CESEnum_SyncRole{
@@ -802,6 +845,7 @@ public enum CESEnum_SyncRole{
     All = -1,       // 所有实体
     Publisher = 0,  // 发布者
     Subscriber = 1, // 订阅者
+    root = Publisher, Master = Publisher, sub = Subscriber, Receiver = Subscriber,
 }
 
 public enum CESEnum_SyncScheState
@@ -809,7 +853,8 @@ public enum CESEnum_SyncScheState
     Unexec = 0,
     Succ = 1,
     Fail = 2,
-    Doing = 3
+    Doing = 3,
+    succ = Succ, fail = Fail,
 }
 
 public enum CESEnum_Syncop
@@ -945,7 +990,11 @@ public enum CESEnum_SysId
     SysIdAiModelParam=94,  // Ai 模型参数
     SysIdFsApp=95,  // 飞书 app
     SysIdWebApiSetting = 96,  // WebApi 相关配置
-    SysIdOAuthToken=97   // OAuthToken表示符
+    SysIdOAuthToken=97,   // OAuthToken表示符
+    esIdNull = none, ESDT_SM_NONE = none, Wssid = none, esSIDTaskSche = SysIdSchNo, SysIdPerson = SysIdUserId,
+    DmBaseLine = SysIdDmBaseLineId, ESDT_SY_DMREPOSITORY = SysIdDmRepoId, ESDmLog = SysIdLogId,
+    esIdESDmFOLDER = SysIdDmFolderId, esddm20 = SysIdDmFolderId, ES_SYSID_TRUNCXYBH = SysIdDmFileId,
+    ES_SYSID_DMDOCXYBH = SysIdDmDocId, CaseNew = SysIdRcId,
 }
 
 /// <summary>
@@ -957,7 +1006,8 @@ public enum CESEnum_TabStyle
     simple,
     byRow,
     byCol,
-    cross
+    cross,
+    custom = simple, vertical_line = byRow, mixed = cross,
 }
 
 /// <summary>
@@ -989,7 +1039,8 @@ public enum CESEnum_TimeUnit
     tuMonth = 6,
     tuYear = 7,
     tuQuarter=8,
-    tuCustom=9
+    tuCustom=9,
+    esTCCustom = tuCustom, custum = tuCustom,
 }
 
 public enum CESEnum_TmpWordNamingRule
@@ -1025,7 +1076,8 @@ public enum CESEnum_UserType
     General = 0,
     DomainUser = 1,
     autoReg = 2,
-    ldapUser=3  // 略过ldap身份验证
+    ldapUser=3,  // 略过ldap身份验证
+    AD = DomainUser, LDAP = ldapUser,
 }
 
 public enum CESEnum_ViewDefineType
@@ -1033,6 +1085,7 @@ public enum CESEnum_ViewDefineType
     Simple=0,  // 简单类型
     Union=1,  // Union类型
     DirectSql=2,  // 直接sql语句
+    Normal = Simple, TwoTable = Union,
 }
 public enum CESEnum_WaterMarkingUseFor
 {
@@ -1045,7 +1098,8 @@ public enum CESEnum_WaterMarkingUseType
 {
     noUse=0,
     custom=1,  // 自定义
-    system=2   // 系统
+    system=2,   // 系统
+    none = noUse,
 }
 
 public enum CESEnum_WebApiTabType
@@ -1053,6 +1107,7 @@ public enum CESEnum_WebApiTabType
     Simple=0,
     ObjectArr=1,
     NonObjectArr=2,
+    WebApiTabSingle = Simple, eWebApiTabTypeRequest = Simple,
 }
 
 public enum CESEnum_WorkSectionPromptUseType
@@ -1120,4 +1175,252 @@ public enum CESEnum_wftimeUnit
     tuDay = 2,
     tuWeek = 3,
     tuMonth = 4
+}
+
+/// <summary>
+/// Kind of an error held by CESError: one per exception class that SetErr takes (ESProgException,
+/// ESUserInputException, ESCustomedException), and Undefined for any other exception. The other
+/// names are those the callers use for a message they set themselves.
+/// </summary>
+public enum CESEnum_ErrType
+{
+    Undefined = 0,
+    ProgramErr = 1,
+    UserError = 2,
+    Customed = 3,
+    None = Undefined, eErrType_Internal = ProgramErr,
+    ES_RS_WARNING = Customed, DBFILE = Customed, FrameworkSys = Customed, Prompt = Customed, ProtectedByPw = Customed,
+    逻辑错 = Customed, ESErrSys = Customed, Dialog = Customed, Mis = Customed, Login = Customed, NETWORK = Customed,
+    cSys = Customed, smileErrType_RS = Customed, ES = Customed,
+}
+
+/// <summary>
+/// State of one value of a BOFld. A null value is passed as 1 (cESM.5.cs casts it), plainText is
+/// written into the SQL as it is, and notUsed is a value that is neither checked nor null.
+/// </summary>
+public enum Enum_FldValueState
+{
+    normal = 0,
+    isNull = 1,
+    plainText = 2,
+    notUsed = 3,
+    setNULL = isNull, clear = isNull, E = normal,
+}
+
+/// <summary>
+/// How BOTable.FldNames prefixes the field names.
+/// </summary>
+public enum EnumFldPrefix
+{
+    none,
+    tableName,
+    viewName,
+    tableAlias,
+    fpTableName,
+}
+
+/// <summary>
+/// Outcome of a database tool run (dump, restore, backup) as DmResultChecker reads it.
+/// </summary>
+public enum DmResultKind
+{
+    Unknown,
+    Success,
+    Warning,
+    Failed,
+}
+
+public enum DmOperationType
+{
+    Export,
+    Import,
+    PhysicalBackup,
+    PhysicalRestore,
+}
+
+/// <summary>
+/// State of a work item (ES_WorkItem.State): 0 waiting, 2 completed (the SQL in cWebSvcMgr.cs reads
+/// these numbers). Both is a filter value for all states.
+/// </summary>
+public enum CESEnum_wiState
+{
+    ESEnum_WiState_Both = -1,
+    wiState_Wait = 0,
+    wiState_Open = 1,
+    wiState_Com = 2,
+    wiState_No = 3,
+    wiState_Normal = wiState_Wait, wiState_Pend = wiState_Wait, wiState_OnStartProc = wiState_Wait, ToDo = wiState_Wait,
+    Todo = wiState_Wait, ESEnum_WiState_NotDone = wiState_Wait, ESEnum_WiState_Open = wiState_Open, DONE = wiState_Com,
+    ESEnum_WiState_Done = wiState_Com,
+}
+
+/// <summary>
+/// Kind of a work item (ES_WorkItem.WiType).
+/// </summary>
+public enum CESEnum_wiType
+{
+    NormalWi = 0,
+    TransWi = 1,
+    ParallelWi = 2,
+    ParallelTransWi = 3,
+    JointWi = 4,
+    InWi = 5,
+    MultiFillWi = 6,
+    MultiFillVWi = 7,
+    CompletedWi = 8,
+    WfToWiImportant = 9,
+    joinTree = JointWi, MultiWi = MultiFillWi,
+}
+
+/// <summary>
+/// Kind of a task (node) of a workflow.
+/// </summary>
+public enum CESEnum_wfTaskType
+{
+    unknown = 0,
+    startTask = 1,
+    normalTask = 2,
+    transTask = 3,
+    JointTask = 4,
+    InTask = 5,
+    TermTask = 6,
+    task = normalTask, wftStart = startTask, wftFinal = TermTask,
+}
+
+/// <summary>
+/// What a fill item of a rule does with the target field.
+/// </summary>
+public enum Enum_RuleFillOp
+{
+    esFillOpSetVal = 0,
+    esFillOpMatchWith = 1,
+    esFillOpSetFormula = 2,
+    esFillOpSetOption = 3,
+    esFillOpEditOption = 4,
+    esFillOpClear = 5,
+    RfoByExpress = esFillOpSetFormula, rf_Clear = esFillOpClear,
+}
+
+/// <summary>
+/// Kind of a scheduled task (ES_AutoTask.TaskType), in the order ESAutoTask.GetTaskTypeName lists
+/// them. All and None are filter values. The other names are those the servers and consoles use.
+/// </summary>
+public enum CESEnum_AutoTaskType
+{
+    eAutoTask_All = -1,
+    None = 0,
+    AutoFill = 1,
+    BackupDB = 2,
+    DelData = 3,
+    Qry = 4,
+    Ldap = 5,
+    LdapNotUpdateDept = 6,
+    AppSync = 7,
+    WfDeadline = 8,
+    TmpRmd = 9,
+    Resave = 10,
+    InitData = 11,
+    RepairData = 12,
+    BackupLog = 13,
+    Custom = 14,
+    dbSync = 15,
+    LdapSAMAcc = 16,
+    eTypeAll = eAutoTask_All, auto_None = None, none = None,
+    esATBackup = BackupDB, esATNewCaseNotify = AutoFill, esATQryNotify = Qry, esATDelTask = DelData, esATTmpRemind = TmpRmd,
+    esATSyncLdap = Ldap, esAT3SyncLdap = LdapNotUpdateDept, esATResaveData = Resave, esATInitData = InitData,
+    esATRepairData = RepairData, esLogBackup = BackupLog,
+    eTypeFill = AutoFill, eTypeBackup = BackupDB, eTypeDeleteData = DelData, eTypeQueryAlarm = Qry, eTypeLdapSync = Ldap,
+    eTypeAppSyn = AppSync, tExecTask = TmpRmd, eTypeCustom = Custom, eTypeReSave = Resave, eTypeInitData = InitData,
+    eTypeCheckData = RepairData, eTypeBackupLog = BackupLog,
+    bkPlan = BackupDB, arPlan = AutoFill, reminder = Qry, delTask = DelData, smtTempReminder = TmpRmd, syncOrg = Ldap,
+    syncOrgERP = LdapNotUpdateDept, reSave = Resave, initTask = InitData, repair = RepairData, trunkLog = BackupLog,
+    TMP_REMIND = TmpRmd, ExtTask_Delete = DelData, ExtTask_Resave = Resave, ExtTask_InitData = InitData,
+    ExtTask_TmpRmd = TmpRmd, ExpData = Qry, PublishReport = AutoFill, ClearRecycle = DelData,
+}
+
+/// <summary>
+/// The server operations whose interval (in timer ticks) ES_SysOpInterval.OpId holds. The
+/// console's names follow its resource ids 43103-43108 in the same order; the last three are the
+/// ones shown only with a commercial feature.
+/// </summary>
+public enum CESEnum_SysOpInterval
+{
+    ESEtSchClearTimeOutSession = 1,
+    ESEtSchSetLocks = 2,
+    ESEtSchAutoCommit = 3,
+    ESEtSchMakeNotice = 4,
+    ESEtSchSendReminderMail = 5,
+    ESEtSchSendSms = 6,
+    eCreateOrg = ESEtSchClearTimeOutSession, eModifyOrg = ESEtSchSetLocks, eResetPsw = ESEtSchAutoCommit,
+    eSetSetting = ESEtSchMakeNotice, eSmtpSetting = ESEtSchSendReminderMail, eSmsSetting = ESEtSchSendSms,
+    GetTaskRecord = ESEtSchMakeNotice, AutoTask = ESEtSchSendReminderMail, SyncAuto = ESEtSchSendSms,
+}
+
+/// <summary>
+/// Fill type of an auto-fill plan; 1 is the workflow (smart) reminder.
+/// </summary>
+public enum CESEnum_TmpFillType
+{
+    esTFTSmartNotify = 1,
+}
+
+/// <summary>
+/// Edition tiers compared with loginInfo.feature (which the licence check sets). Higher is more.
+/// </summary>
+public enum CESEnum_Feature
+{
+    estd = 0,
+    ESMobile_Trial = 1,
+    edition2 = 2,
+    ESMobile_Asset = 3,
+    edition4 = 4,
+    ESMobile_BMS = 5,
+    ESMobile_Ext = 6,
+    xz = 7,
+    trial2013 = ESMobile_Trial,
+}
+
+/// <summary>
+/// Kind of a rule (ES_Rule.RuleType); 0 is the query rule (cESM.3.cs filters on it) and 6 the rule
+/// that inserts into a data table (WebBookRepo.7.cs). The names below them are those the form
+/// designer and the module designer use.
+/// </summary>
+public enum Enum_RuleType
+{
+    eRuleQry = 0,
+    eRuleUpd = 1,
+    eRuleNewCase = 2,
+    eRuleInsDetail = 3,
+    eRuleDelDetail = 4,
+    eRuleDelCase = 5,
+    eRuleUser = 6,
+    eRuleNewWord = 7,
+    eRuleMessage = 8,
+    eRuleMail = 9,
+    eRuleSms = 10,
+    eRuleProcedureQry = 11,
+    eRuleProcedureExec = 12,
+    eRuleWebApiReader = 13,
+    eRuleWebApiWriter = 14,
+    eRuleCaxQry = 15,
+    eRuleCaxWriter = 16,
+    eRuleCalculate = 17,
+    eRuleDqCheck = 18,
+    eRuleQrySimple = 19,
+    eRuleJsonApiReader = 20,
+    Ins2NewDT = 21,
+    NewDT4FlowUser = 22,
+    NewHistDT = 23,
+    BackSelect = 24,
+    CELL_JS = 30, CELL_INS = 31, CELL_DEL = 32, ROW_JS = 33, ROW_DEL = 34, ROW_INS_DT = 35, ROW_UPD_DT = 36,
+    UPD_COPY_TAB = 37, ROW_UPD_SYSTAB = 38, CREATE_ROW = 39,
+    GetByConn = 40, AddNew = 41, CopyData = 42, MultiCopy = 43, ClearData = 44, GetValue = 45, GetByMatching = 46,
+    GetPic = 47, BoolOp = 48, CalData = 49, CustomEx = 50, Excel = 51, AutoIdent = 52, SaveBefore = 53,
+    编辑验证 = 54, 编辑保存验证 = 55, 自动操作 = 56, CreateWordFileOnSaveOrNew = 57, cstOpTable = 58,
+    Select = eRuleQry, Update = eRuleUpd, NewCase = eRuleNewCase, InsDetail = eRuleInsDetail, DelDetail = eRuleDelDetail,
+    DelCase = eRuleDelCase, Ins2SameDT = eRuleUser, NewWord = eRuleNewWord, Procedure_Native = eRuleProcedureQry,
+    Procedure_Web = eRuleProcedureExec, WebApiReader = eRuleWebApiReader, WebApiWriter = eRuleWebApiWriter,
+    MailRule = eRuleMail, eRuleCreate = eRuleNewCase, writeWebApi = eRuleWebApiWriter, jcSetQry = eRuleQrySimple,
+    eSelectFromDB = eRuleQry, eSelectFromLocal = eRuleQrySimple, eSelectFromLocalCondInDB = eRuleProcedureQry,
+    eSelectFromWebApi = eRuleWebApiReader, ChangeOne2One = eRuleUpd,
 }

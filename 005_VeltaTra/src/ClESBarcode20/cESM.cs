@@ -1,11 +1,8 @@
 using CLDBCommon;
-using CLLogCat;
-using ClESRule20;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using static ClESRule20.CReadExcel;
 using NPOI.HSSF.Util;
 using NPOI.SS.UserModel;
 using NPOI.OpenXmlFormats.Vml;
@@ -19,8 +16,6 @@ using NPOI.SS;
 using NPOI.SS.Formula.PTG;
 using System.IO.Compression;
 
-namespace ClESBarcode20
-{
     //BarCode=条码化
     public partial class cESM : BaseDBOperator
     {
@@ -1140,4 +1135,3 @@ namespace ClESBarcode20
             return fldsHasBarcodeBefSave;
         }
     }
-}

@@ -4,14 +4,8 @@ using System.Web;
 using System.Xml.Serialization;
 using System.Text.RegularExpressions;
 using System.Xml;
-using InteropHelper;
 using CLDBCommon;
-using ClESProperty20;
-using ClESRule20;
-using ESBaseData;
 
-namespace VeltaTra
-{
     public partial class cProcInstRepo : BOSet1
     {
         #region message
@@ -1096,4 +1090,3 @@ namespace VeltaTra
 
         private Dictionary<string, cWfLink> m_oDel = new Dictionary<string,cWfLink> ();
     }
-}

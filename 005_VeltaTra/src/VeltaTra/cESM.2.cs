@@ -1,16 +1,11 @@
 using System;
 using CLDBCommon;
 using static CLDBCommon.DBHelper;
-using static CLDBCommon.CLDBEnum;
 using static ESBasic.Tools;
+using static CLDBCommon.CLDBEnum;
 using ESBasic;
-using ESBasic.Helpers;
 using System.Collections.Generic;
-using ESBarcode20;
-using EsBarcode_ES;
 
-namespace VeltaTra
-{
     /// <summary>
     /// 对应ES模板的类。
     /// </summary>
@@ -446,7 +441,7 @@ namespace VeltaTra
         public bool CreBarcode(string kk, string rtId, int tId, string rcId, string fldsByBindChg)
         {
             // Both early exits come before ClearErr and report success without touching any data.
-            if (st.loginInfo.feature < CLDBEnum.Features.trial2013)
+            if (st.loginInfo.feature < (int)CESEnum_Feature.trial2013)
                 return true;
             if (string.IsNullOrEmpty(fldsByBindChg))
             {
@@ -1121,4 +1116,3 @@ namespace VeltaTra
             }
         }
     }
-}
