@@ -1,6 +1,7 @@
 using CLDBCommon;
 using ESBasePrint20;
 using ESBasePrint20.ESPrintObj;
+using ESBasePrint20.ESUtils;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

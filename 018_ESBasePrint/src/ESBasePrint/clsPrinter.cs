@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using CLDBCommon;
 using ESBasePrint20;
 using ESBasePrint20.ESPrintObj;
+using ESBasePrint20.ESUtils;
 using System.Drawing;
 using System.Drawing.Printing;
 
