@@ -1,8 +1,5 @@
 using System;
 
-using CLDBAO;
-using ESCommon;
-using CLDBCmd;
 
 namespace ESSync
 {

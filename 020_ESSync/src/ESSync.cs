@@ -1,9 +1,6 @@
 using System;
 
 using CLDBCommon;
-using ESCommon;
-using CLDBCmd;
-using CLDBAO;
 
 namespace ESSync
 {
@@ -63,7 +60,7 @@ namespace ESSync
             }
             // Connects to the ESSystem database on the local host, port 7777, before any login,
             // then loads the licence tier into the shared state.
-            m_stateSystem = CLDBCommon.DBHelper.GetConnBeforeLogin("127.0.0.1", 7777, "ESSystem", "");
+            m_stateSystem = DBHelper.GetConnBeforeLogin("127.0.0.1", 7777, "ESSystem", "");
             m_oRepo.Connect(m_stateSystem);
             GetFeature();
         }
