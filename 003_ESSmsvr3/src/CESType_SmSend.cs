@@ -1,0 +1,43 @@
+using System;
+using System.Collections.Generic;
+
+/// <summary>
+/// One message of the SMS queues: waiting (ES_SmQSend) and sent (ES_SmQSend_bak). Written from
+/// RenteRelQ, which reads and writes these fields, and from the code that queues messages.
+/// </summary>
+public class CESType_SmSend : BOItem
+{
+    public int SmId = 0;
+    /// <summary>The id the row was read with, so an archived copy keeps the message's own id.</summary>
+    internal int SmId_0 = 0;
+    public CESEnum_SmType SmType;
+    public string MobilePhone = "";
+    public string SmText = "";
+    public int AppId = 0;
+    public string RelaId = "";
+    public int UserId = 0;
+    public string UserName = "";
+    public int Pri = 0;
+    public CESEnum_SmState State;
+    public DateTime SendTime;
+    public int ErrCount = 0;
+    public string ErrDesc = "";
+
+    internal override void AfterSave_()
+    {
+    }
+}
+
+/// <summary>A received message (ES_SmQRecv); the queues' lists hold both kinds.</summary>
+public class CESType_SmRecv : CESType_SmSend
+{
+    public string Pdu = "";
+    public string RecvTime = "";
+    public int CmdId = 0;
+    public DateTime GetTime;
+}
+
+/// <summary>The messages that RenteRelQ lists.</summary>
+public class CESType_Sms : List<CESType_SmSend>
+{
+}
