@@ -1,4 +1,5 @@
 using CLDBCommon;
+using DataModel;
 using System;
 using System.Linq;
 

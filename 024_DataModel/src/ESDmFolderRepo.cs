@@ -1,8 +1,8 @@
 using System;
 using System.Text;
 using CLDBCommon;
+using DataModel;
 using BradeTix.Public;
-using ESCore.Public;
 
 /// <summary>
 /// 文件夹存储库

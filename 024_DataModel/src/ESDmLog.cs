@@ -1,6 +1,5 @@
 using System;
 using CLDBCommon;
-using ESCore.Public;
 using BradeTix.Public;
 
 /// <summary>

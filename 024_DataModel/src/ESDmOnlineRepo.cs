@@ -2,6 +2,7 @@ using System;
 using System.Data.SqlTypes;
 using System.Collections.Generic;
 using CLDBCommon;
+using DataModel;
 using System.Net.NetworkInformation;
 using Newtonsoft.Json;
 

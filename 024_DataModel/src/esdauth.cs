@@ -3,12 +3,10 @@ using System.Collections.Generic;
 
 using CLDBCommon;
 using System.Resources;
-using PubApp20;
 
 using static Pubfunc;
 using System.Linq.Expressions;
 using Newtonsoft.Json.Linq;
-using ClESNfs20;
 
 /// <summary>
 /// 文件文件夹访问权限对象

@@ -3,7 +3,6 @@ using System;
 using CLDBCommon;
 
 using static Pubfunc;
-using ClESNfs20;
 using System.Resources;
 
 /// <summary>

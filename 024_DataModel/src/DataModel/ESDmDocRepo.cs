@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using CDBDesigner;
-using CLClientWrapper;
+using ESNfsWrapper;
 using CLDBCommon;
 
 namespace DataModel
