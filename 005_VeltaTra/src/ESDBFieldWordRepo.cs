@@ -143,7 +143,7 @@ public class ESDBFieldWordRepo: BOSet
 		x.L = MainTable.GetFldValue<int>("L", index);
 		x.Expr = MainTable.GetFldValue<string>("Expr", index);
 		// 获取标准
-		BO.Jcl.BOTable t = null;
+		BOTable t = null;
 		t = SubTable("ES_WordStd");
 		for (int i = 0; i < t.RecordNum; i++)
 		{

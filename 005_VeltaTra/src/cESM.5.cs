@@ -4,6 +4,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using ICSharpCode.SharpZipLib.Zip;
+using static DBHelper;
+using static ResourceExternal;
+using static ESCore.RulePubFunc;
 
 public partial class cESM : BaseDBOperator
 {

@@ -88,7 +88,7 @@ public partial class cProcInstRepo : BOSet1
         subWiIds = "";
         subRcIds = "";
 
-        cWftJoins oJoins = jointWft.JointConds;
+        cWftJointConds oJoins = jointWft.JointConds;
         ESRtTables oTprs = _GetRtts(jointWft.RtId);
         ESRtTable oTpr = new ESRtTable();
         ESRtField oFldPr = null;

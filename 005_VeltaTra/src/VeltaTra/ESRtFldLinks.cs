@@ -113,7 +113,7 @@ namespace VeltaTra
             cRuleQry rule = new cRuleQry();
             rule.RuleType = Enum_RuleType.eRuleQrySimple;
             rule.RtId = rtId;
-            FillManner fill = rule.FillManner;
+            ESRuleQry_FillSet fill = rule.FillManner;
             fill.Clear();
             // The option spec is used as the set-value expression for field rtfId in a simple
             // query rule, so the rule can build the full spec.

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CLDBCommon;
+using static DBHelper;
+using static SqlHelper;
 
 namespace ESCore.BO.DocEdit
 {

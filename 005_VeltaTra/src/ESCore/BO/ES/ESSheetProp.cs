@@ -1,4 +1,6 @@
 using CLDBCommon;
+using static DBHelper;
+using static SqlHelper;
 
 namespace ESCore.BO.ES
 {

@@ -4,7 +4,10 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Xml;
 using CLDBCommon;
+using ESBasePrint20;
 using Convert = System.Convert;
+using static DBHelper;
+using static SqlHelper;
 
 namespace ESCore.BO.ES
 {
