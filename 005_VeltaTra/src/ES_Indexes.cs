@@ -20,15 +20,15 @@ public class ESDBIndex : BOItem
     public int DtId;
     public string DtName = "";
     public int Id { get; internal set; }
-    internal int Id_ { get; set; }
+    internal int Id_0 { get; set; }
     public string Name = "";
-    public string Name_ { get; internal set; }
+    public string Name_0 { get; internal set; }
     /// <summary>
     /// 是否聚簇索引
     /// </summary>
     public bool IsClustered;
     public bool IsUnique;
-    public bool IsIndex_ { get; internal set; }
+    public bool IsIndex_0 { get; internal set; }
     public bool IsIndex;
     public bool IsDelete;
     public bool IsChange;
@@ -81,9 +81,9 @@ public class ESDBIndex : BOItem
     internal override void AfterSave_()
     {
         this.ExistsInDB = true;
-        this.Id_ = this.Id;
-        this.Name_ = this.Name;
-        this.IsIndex_ = this.IsIndex;
+        this.Id_0 = this.Id;
+        this.Name_0 = this.Name;
+        this.IsIndex_0 = this.IsIndex;
         this.IsDelete = false;
         this.IsChange = false;
     }

@@ -121,11 +121,11 @@ public class cRuleBase : BOItem
     /********************************************************************/
     public string RuleId { get; set; }
 
-    internal string RuleId_ { get; set; }
+    internal string RuleId_0 { get; set; }
 
     public string RuleName { get; set; }
 
-    public string RuleName_ { get; internal set; }
+    public string RuleName_0 { get; internal set; }
 
     public string RuleSpec { get; internal set; }
     /// <summary>
@@ -287,8 +287,8 @@ public class cRuleBase : BOItem
     internal override void AfterSave_()
     {
         this.ExistsInDB = true;
-        this.RuleId_ = this.RuleId;
-        this.RuleName_ = this.RuleName;
+        this.RuleId_0 = this.RuleId;
+        this.RuleName_0 = this.RuleName;
     }
 
     // 缺省应用规则的步骤的内部表是否加上序时关键字 @processeno@rcid

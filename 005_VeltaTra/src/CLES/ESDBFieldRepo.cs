@@ -111,9 +111,9 @@ namespace clES {
 			fldA.DataEncrypt = MainTable.GetFldValue<int>("DataEncrypt", index, false) == 1;
 			// The underscore copies hold the loaded values, so later edits can be compared against
 			// them.
-			fldA.DataEncrypt_ = fldA.DataEncrypt;
+			fldA.DataEncrypt_0 = fldA.DataEncrypt;
 			fldA.DataDecrypt = MainTable.GetFldValue<int>("DataDecrypt", index, false) == 1;
-			fldA.DataDecrypt_ = fldA.DataDecrypt;
+			fldA.DataDecrypt_0 = fldA.DataDecrypt;
 			fldA.DataFormat = MainTable.GetFldValue<string>("DataFormat", index, false);
 			return fldA;
 		}
@@ -124,10 +124,10 @@ namespace clES {
 		private void _SetBO(ref ESDBField x,CLDBCommon.DBMSTypes dBMSTypes)
 		{
 			int index = 0;
-			MainTable.SetFldValue("FldId", x.Id, x.Id_, index, null, Enum_FldValueState.normal, true, false);
+			MainTable.SetFldValue("FldId", x.Id, x.Id_0, index, null, Enum_FldValueState.normal, true, false);
 			MainTable.SetFldValue("DataType", x.DataType, index, false, null, Enum_FldValueState.normal, true, false, true);
 			MainTable.SetFldValue("DtId", x.DtId, x.DtId, index, null, Enum_FldValueState.normal, true, false);
-			MainTable.SetFldValue("FldName", x.Name, x.Name_, index, null, Enum_FldValueState.normal, true, false);
+			MainTable.SetFldValue("FldName", x.Name, x.Name_0, index, null, Enum_FldValueState.normal, true, false);
 			MainTable.SetFldValue("FldNo", x.No, index, false, null, Enum_FldValueState.normal, true, false, true);
 			MainTable.SetFldValue("BaseType", x.BaseType, index, false, null, Enum_FldValueState.normal, true, false, true);
 			MainTable.SetFldValue("InnerType", x.InnerType, index, false, null, Enum_FldValueState.normal, true, false, true);
@@ -140,7 +140,7 @@ namespace clES {
 			MainTable.SetFldValue("PicType", x.PicType, index, false, null, Enum_FldValueState.normal, true, false, true);
 			MainTable.SetFldValue("L", x.L, index, false, null, Enum_FldValueState.normal, true, false, true);
 			MainTable.SetFldValue("Expr", x.Expr, index, false, null, Enum_FldValueState.normal, true, false, true);
-			MainTable.SetFldValue("IsVirtual", x.IsVirtual == true ? 1 : 0, x.IsVirtual_ == true ? 1 : 0, index, null, Enum_FldValueState.normal, true, false);
+			MainTable.SetFldValue("IsVirtual", x.IsVirtual == true ? 1 : 0, x.IsVirtual_0 == true ? 1 : 0, index, null, Enum_FldValueState.normal, true, false);
 			MainTable.SetFldValue("DataEncrypt", x.DataEncrypt == true ? 1 : 0, index, false, null, Enum_FldValueState.normal, true, false, true);
 			MainTable.SetFldValue("DataDecrypt", x.DataDecrypt == true ? 1 : 0, index, false, null, Enum_FldValueState.normal, true, false, true);
 			MainTable.SetFldValue("DataFormat", x.DataFormat, index, false, null, Enum_FldValueState.normal, true, false, true);
@@ -190,7 +190,7 @@ namespace clES {
                     if (!Update(false))
                         return false;
                     // Changing IsVirtual adds or drops the physical column in all three tables.
-                    if (tabCreated && x.IsVirtual != x.IsVirtual_)
+                    if (tabCreated && x.IsVirtual != x.IsVirtual_0)
 					{
 						if (x.IsVirtual == false)
 						{
@@ -214,15 +214,15 @@ namespace clES {
 						{
 							// Only the main table forces NOT NULL for key columns; the copies
 							// follow NotNull alone.
-							DBHelper.ModifyFldType(m_oDba, x.DtName, x.Name_, x.Name, x.InnerType,(x.NotNull||x.IsPk)==true);
-							DBHelper.ModifyFldType(m_oDba, x.DtName+"_wi", x.Name_, x.Name, x.InnerType, x.NotNull);
-							DBHelper.ModifyFldType(m_oDba, x.DtName+"_bak", x.Name_, x.Name, x.InnerType, x.NotNull);
+							DBHelper.ModifyFldType(m_oDba, x.DtName, x.Name_0, x.Name, x.InnerType,(x.NotNull||x.IsPk)==true);
+							DBHelper.ModifyFldType(m_oDba, x.DtName+"_wi", x.Name_0, x.Name, x.InnerType, x.NotNull);
+							DBHelper.ModifyFldType(m_oDba, x.DtName+"_bak", x.Name_0, x.Name, x.InnerType, x.NotNull);
 						}
-						if (x.IsIdentity == true && x.InnerType == x.InnerType_)
+						if (x.IsIdentity == true && x.InnerType == x.InnerType_0)
 						{
-							DBHelper.ModifyFldName(m_oDba, x.DtName, x.Name_, x.Name);
-							DBHelper.ModifyFldName(m_oDba, x.DtName + "_wi", x.Name_, x.Name);
-							DBHelper.ModifyFldName(m_oDba, x.DtName + "_bak", x.Name_, x.Name);
+							DBHelper.ModifyFldName(m_oDba, x.DtName, x.Name_0, x.Name);
+							DBHelper.ModifyFldName(m_oDba, x.DtName + "_wi", x.Name_0, x.Name);
+							DBHelper.ModifyFldName(m_oDba, x.DtName + "_bak", x.Name_0, x.Name);
 						}
 					}
                 }

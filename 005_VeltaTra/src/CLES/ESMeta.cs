@@ -7,7 +7,7 @@ namespace clES {
 		public int UserId;
 		public bool Rewrite;
 		public bool Map;
-		public int UserId_ { get; internal set; }
+		public int UserId_0 { get; internal set; }
 		public bool Qry = true;
 	}
 	public class ESDtDesignerAcl: BOList<CESType_DtDesignerACI> { }

@@ -122,7 +122,7 @@ namespace CLES
             var t = SubTable("ES_RuleInsDetail");
             // The original id is passed along with the current one so the stored key can be
             // matched even when the RuleId has been changed.
-            t.SetFldValue("RuleId", x.RuleId, x.RuleIdOri, index); //规则ID
+            t.SetFldValue("RuleId", x.RuleId, x.RuleId_0, index); //规则ID
             t.SetFldValue("RtIdDest", x.RtIdDest, index);//目标模板ID
             t.SetFldValue("DtIdDest", x.DtIdDest, index);//目标表ID
             t.SetFldValue("Matcher", x.Matcher, index);//匹配公式
@@ -134,7 +134,7 @@ namespace CLES
                 var t1 = SubTable("ES_URuleFill");
                 // Fill row i goes into sub-table row i, and every row is stamped with the same
                 // RuleId.
-                t1.SetFldValue("RuleId", x.RuleId, x.RuleIdOri, i); //规则ID
+                t1.SetFldValue("RuleId", x.RuleId, x.RuleId_0, i); //规则ID
                 t1.SetFldValue("FldIdDest", mannerRow.FldIdDest, i);//填充到的字段ID
                 t1.SetFldValue("Expr", mannerRow.Expr, i);//填充值表达式
                 t1.SetFldValue("IsUnique", mannerRow.IsUnique?1:0, i);//唯一性

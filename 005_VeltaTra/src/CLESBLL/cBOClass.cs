@@ -3,7 +3,7 @@ using CLDBCommon;
 namespace CLESBLL
 {
     /// <summary>
-    /// Base for class-tree entries. ClassId is the public id; ClassId_ is the copy taken on save,
+    /// Base for class-tree entries. ClassId is the public id; ClassId_0 is the copy taken on save,
     /// and IsNew reads only that copy.
     /// </summary>
     public abstract class cBOClass : BOItem
@@ -14,7 +14,7 @@ namespace CLESBLL
         public int ClassId { get; set; }
 
         private int _ClassId=0;
-        internal int ClassId_
+        internal int ClassId_0
         {
             get { return _ClassId; }
             set { _ClassId = value; }
@@ -60,13 +60,13 @@ namespace CLESBLL
 
         /// <summary>
         /// Runs after a successful save: marks the object as stored and copies ClassId into
-        /// ClassId_ so IsNew turns false.
+        /// ClassId_0 so IsNew turns false.
         /// </summary>
         internal override void AfterSave_()
         {
             //如果不去赋值的最大的可能是在于这个保存后的ObjId 没有回写到相应的容器。
             this.ExistsInDB =true;
-            this.ClassId_ = this.ClassId;
+            this.ClassId_0 = this.ClassId;
         }
 
         /// <summary>

@@ -20,17 +20,17 @@ namespace CLESBLL
 		#region system
 
               internal int No = 0;
-              internal int No_ = 0;
+              internal int No_0 = 0;
                      
               public string ObjName = "";
               public int ObjId = 0;
                      
               /// <summary>
-              /// BannerId_ is kept alongside BannerId and both are set together by the owning
+              /// BannerId_0 is kept alongside BannerId and both are set together by the owning
               /// banner after it is saved.
               /// </summary>
               internal int BannerId = 0;
-              internal int BannerId_ = 0;
+              internal int BannerId_0 = 0;
                      
               public string ClassName = "";
               public string ClassFullName = "";

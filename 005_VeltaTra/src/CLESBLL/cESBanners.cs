@@ -22,7 +22,7 @@ namespace CLESBLL
         public string BannerNo = "";
 
         public int BannerId = 0;
-        public int BannerId_ = 0;
+        public int BannerId_0 = 0;
 
         public int OrdNo = 0;
 
@@ -52,13 +52,13 @@ namespace CLESBLL
         #endregion
 
         /// <summary>
-        /// Order matters: BannerId is taken from BaseObj first, and only then copied to BannerId_
+        /// Order matters: BannerId is taken from BaseObj first, and only then copied to BannerId_0
         /// and to every item.
         /// </summary>
         internal override void AfterSave_()
         {
             this.BannerId = this.BaseObj.ObjId;
-            this.BannerId_ = this.BannerId;
+            this.BannerId_0 = this.BannerId;
 
             //将BaseObj.ObjId 回写到每个cESBannerItem的BannerId，不然，在一个banner内继续又添加新的banner item时，会找不到BannerId.
             foreach ( cESBannerItem item in this.Items )
@@ -66,7 +66,7 @@ namespace CLESBLL
                 // Both the item's id and its saved copy are set, so items added later in the same
                 // banner find the same banner id.
                 item.BannerId = this.BannerId;
-                item.BannerId_ = this.BannerId;
+                item.BannerId_0 = this.BannerId;
             }
         }
 

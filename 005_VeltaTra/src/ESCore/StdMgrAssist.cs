@@ -753,28 +753,28 @@ public class ESStd2dBarCode : StdBase
         if (!string.IsNullOrEmpty(this.LogoPath) && System.IO.File.Exists(this.LogoPath))
         {
             logoExportDir = workDir;
-            logoExportDir += Path.DirectorySeparatorChar + PATH_EXTMP;
+            logoExportDir += System.IO.Path.DirectorySeparatorChar + PATH_EXTMP;
             if (!Directory.Exists(logoExportDir))
             {
                 Directory.CreateDirectory(logoExportDir);
             }
-            logoExportDir += Path.DirectorySeparatorChar + PATH_IMG;
+            logoExportDir += System.IO.Path.DirectorySeparatorChar + PATH_IMG;
             if (!Directory.Exists(logoExportDir))
             {
                 Directory.CreateDirectory(logoExportDir);
             }
-            logoExportDir += Path.DirectorySeparatorChar + PATH_STD;
+            logoExportDir += System.IO.Path.DirectorySeparatorChar + PATH_STD;
             if (!Directory.Exists(logoExportDir))
             {
                 Directory.CreateDirectory(logoExportDir);
             }
 
-            if (!System.IO.File.Exists(logoExportDir + Path.DirectorySeparatorChar + this.Id + "_" + this.LogoName))
+            if (!System.IO.File.Exists(logoExportDir + System.IO.Path.DirectorySeparatorChar + this.Id + "_" + this.LogoName))
             {
-                System.IO.File.Copy(this.LogoPath, logoExportDir + Path.DirectorySeparatorChar + this.Id + "_" + this.LogoName);
+                System.IO.File.Copy(this.LogoPath, logoExportDir + System.IO.Path.DirectorySeparatorChar + this.Id + "_" + this.LogoName);
             }
 
-            eXml.SetAttribute("LogoExportPath", Path.DirectorySeparatorChar + PATH_EXTMP + Path.DirectorySeparatorChar + PATH_IMG + Path.DirectorySeparatorChar + PATH_STD + Path.DirectorySeparatorChar + this.Id + "_" + this.LogoName);
+            eXml.SetAttribute("LogoExportPath", System.IO.Path.DirectorySeparatorChar + PATH_EXTMP + System.IO.Path.DirectorySeparatorChar + PATH_IMG + System.IO.Path.DirectorySeparatorChar + PATH_STD + System.IO.Path.DirectorySeparatorChar + this.Id + "_" + this.LogoName);
         }
 
         s = this.ToXml_Parts();
