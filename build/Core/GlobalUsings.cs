@@ -4,6 +4,7 @@ global using BRARIMEX.Core.RuleBase;
 global using Brasatro;
 global using CLBOER;
 global using CLDB20;
+global using CLDBCommon;
 global using CLDBRepoCommon20;
 global using CLES;
 global using CLES20;
