@@ -10,6 +10,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 using Npgsql;
 using NpgsqlTypes;
@@ -167,6 +168,7 @@ internal static partial class CDBCommonPINVOKE {
     /// <summary>A command for sql whose "?" marks take args in order; plain-text args are written in
     /// as they are. "?" inside quotes or comments is left alone; with no args the SQL goes as given.</summary>
     DbCommand Cmd(string sql, List<Arg> args) {
+      sql = OpenGaussOnly(sql);
       DbCommand cmd = Conn.CreateCommand();
       cmd.Transaction = Tx;
       if (args == null || args.Count == 0) { cmd.CommandText = sql; return cmd; }
@@ -196,6 +198,16 @@ internal static partial class CDBCommonPINVOKE {
       }
       cmd.CommandText = sb.ToString();
       return cmd;
+    }
+    /// <summary>openGauss settings that PostgreSQL, which stands in for the openGauss server, does not have:
+    /// a database's compatibility mode is left out of "create database", and quoted names are compared as
+    /// PostgreSQL compares them (enable_ignore_case_in_dquotes is not set, and shows as on).</summary>
+    string OpenGaussOnly(string sql) {
+      if (Sqlite || Kind != dsOpenGauss) return sql;
+      const RegexOptions i = RegexOptions.IgnoreCase;
+      if (Regex.IsMatch(sql, @"^\s*show\s+enable_ignore_case_in_dquotes\b", i)) return "select 'on' as enable_ignore_case_in_dquotes";
+      if (Regex.IsMatch(sql, @"^\s*(alter\s+database\s+\S+\s+)?set\s+enable_ignore_case_in_dquotes\b", i)) return "select 1";
+      return Regex.Replace(sql, @"\s+dbcompatibility\s*=\s*'[^']*'", "", i);
     }
     /// <summary>Values go to PostgreSQL as untyped text, so the server types them from where they stand
     /// (as an ODBC driver's character parameters are).</summary>

@@ -69,9 +69,11 @@ internal static partial class CDBCommonPINVOKE {
     return IPAddress.TryParse(s, out IPAddress ip) && (IPAddress.IsLoopback(ip) || NetworkInterface.GetAllNetworkInterfaces()
       .SelectMany(n => n.GetIPProperties().UnicastAddresses).Any(u => u.Address.Equals(ip)));
   }
-  /// <summary>Closes the server connections; the next call reads server.ini again.</summary>
+  /// <summary>Closes the server connections (the pooled ones too, so that a database can be dropped);
+  /// the next call reads server.ini again.</summary>
   public static void cDBAccessorCreator_clearSqlServerConns(HandleRef self) {
     foreach (Accessor a in Accessors.Values) lock (a) { a.Close(); a.Src = null; }
+    Npgsql.NpgsqlConnection.ClearAllPools();
   }
 
   // ---- IDBAccessor ----
