@@ -76,7 +76,7 @@ namespace DorreRen.Public
         /// <param name="fileName"></param>
         /// <param name="exts"></param>
         /// <returns>选择的本地文件路径</returns>
-        public static async Task<string> SaveFile(TopLevel tl, string fileName, string exts)
+        public static async Task<string> SaveFile(this TopLevel tl, string fileName, string exts)
         {
             // The "|"-separated string is the filter name and also, once split, its pattern list.
             FilePickerFileType os = new FilePickerFileType(exts) { Patterns = exts.Split('|') };
@@ -97,7 +97,7 @@ namespace DorreRen.Public
         }
 
 
-        public static async Task<string> OpenOneFile(TopLevel tl, string exts)
+        public static async Task<string> OpenOneFile(this TopLevel tl, string exts)
         {
             FilePickerFileType textFileOs = new FilePickerFileType(exts) { Patterns = exts.Split('|') };
             FilePickerOpenOptions options = new FilePickerOpenOptions()
@@ -114,7 +114,7 @@ namespace DorreRen.Public
         }
         #endregion
 
-        public static async Task<string> OpenOneFolder(TopLevel tl)
+        public static async Task<string> OpenOneFolder(this TopLevel tl)
         {
             FolderPickerOpenOptions options = new FolderPickerOpenOptions()
             {
@@ -142,7 +142,7 @@ namespace DorreRen.Public
         /// <summary>
         /// Throws when the property does not exist, since GetProperty then returns null.
         /// </summary>
-        public static object GetPropertyValue(object obj, string property)
+        public static object GetPropertyValue(this object obj, string property)
         {
             return obj.GetType().GetProperty(property).GetValue(obj, null);
         }

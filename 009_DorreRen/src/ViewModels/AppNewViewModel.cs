@@ -102,7 +102,7 @@ namespace DorreRen.ViewModels
                 var bArray = Pubfunc.f_appItemToList("ESSystem,ESModel,ESUpg", ref DbNameNotInclude);
 
                 string DbList = "";
-                IDBM20 oDbm = DorreRen.Public.IDBMFactory.CreateIDBM(Global.g_connState.dbmsType, Global.g_connState);
+                IDBM20 oDbm = IDBMFactory.CreateIDBM(Global.g_connState.dbmsType, Global.g_connState);
                 if (!(oDbm.GetDBList(ref DbList, DbNameNotInclude, true)))
                 {
                     ShowErrorMessage(oDbm.ErrDescription);

@@ -150,7 +150,7 @@ namespace DorreRen.ViewModels
                 // edited number and name.
                 if (!m_oDeptRepo.CheckUnique(m_oDept, ref sErrMsg))
                 {
-                    ShowErrorMessage(Public.ResourceControl.GetErrMsg(Public.ResourceControl.LoadResString(51114, "保存部门信息失败，@"),
+                    ShowErrorMessage(ResourceControl.GetErrMsg(ResourceControl.LoadResString(51114, "保存部门信息失败，@"),
                         new string[] { sErrMsg }));
                     return;
                 }
@@ -197,7 +197,7 @@ namespace DorreRen.ViewModels
                 // as missing.
                 if (string.IsNullOrWhiteSpace(DeptModel.No.Trim()) || string.IsNullOrWhiteSpace(DeptModel.Name.Trim()))
                 {
-                    ShowErrorMessage(Public.ResourceControl.LoadResString(51113, "参数不完整，未指定部门编号或部门名称。"));
+                    ShowErrorMessage(ResourceControl.LoadResString(51113, "参数不完整，未指定部门编号或部门名称。"));
                     return false;
                 }
 
@@ -206,7 +206,7 @@ namespace DorreRen.ViewModels
                 if (HasSpecialChar(DeptModel.Name.Trim()) || HasSpecialChar(DeptModel.No.Trim()))
                 {
                     //部门名称中不能含有特殊字符。
-                    ShowErrorMessage(Public.ResourceControl.LoadResString(51116, "部门名称中不能含有特殊字符。"));
+                    ShowErrorMessage(ResourceControl.LoadResString(51116, "部门名称中不能含有特殊字符。"));
                     return false;
                 }
                 return true;

@@ -140,7 +140,7 @@ namespace DorreRen.ViewModels
                         {
                             ShowErrorMessage(excep.Message);
                         }
-                    }, Public.ResourceControl.LoadResString(52798,"正在启动服务，请稍候......"));
+                    }, ResourceControl.LoadResString(52798,"正在启动服务，请稍候......"));
                 }
                 
                 SendWinMessageOk();

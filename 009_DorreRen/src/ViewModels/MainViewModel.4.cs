@@ -34,7 +34,7 @@ public partial class MainViewModel : ViewModelBase
         {
             if (grd.GetRowChecked(i))
             {
-                ESBasic.Pubfunc.f_appItemToList(grd.GetValText(i, 1), ref s, ",");
+                Pubfunc.f_appItemToList(grd.GetValText(i, 1), ref s, ",");
             }
         }
         if (string.IsNullOrEmpty(s))
@@ -229,9 +229,9 @@ public partial class MainViewModel : ViewModelBase
         // that ExecuteWaitingMethod can show its waiting message while the call runs.
         await ExecuteWaitingMethod(() =>
         {
-            Public.WindowsServiceUtil.startService(serviceName);
+            Service.Start(serviceName);
             return Task.CompletedTask;
-        }, Public.ResourceControl.LoadResString((int)CResStringID.R52798, "正在启动服务，请稍候......"));
+        }, ResourceControl.LoadResString((int)CResStringID.R52798, "正在启动服务，请稍候......"));
     }
     private async Task StopService()
     {
@@ -272,9 +272,9 @@ public partial class MainViewModel : ViewModelBase
         }
         await ExecuteWaitingMethod(() =>
         {
-            Public.WindowsServiceUtil.stopService(serviceName);
+            Service.Stop(serviceName);
             return Task.CompletedTask;
-        }, Public.ResourceControl.LoadResString((int)CResStringID.R52797, "正在停止服务，请稍候......"));
+        }, ResourceControl.LoadResString((int)CResStringID.R52797, "正在停止服务，请稍候......"));
     }
     /// <summary>
     /// async void means callers cannot await it, and the grid is not redrawn afterwards, unlike in
@@ -319,14 +319,14 @@ public partial class MainViewModel : ViewModelBase
         }
         await ExecuteWaitingMethod(() =>
         {
-            Public.WindowsServiceUtil.stopService(sServiceName);
+            Service.Stop(sServiceName);
             return Task.CompletedTask;
-        }, Public.ResourceControl.LoadResString((int)CResStringID.R52797, "正在停止服务，请稍候......"));
+        }, ResourceControl.LoadResString((int)CResStringID.R52797, "正在停止服务，请稍候......"));
         await ExecuteWaitingMethod(() =>
         {
-            Public.WindowsServiceUtil.startService(sServiceName);
+            Service.Start(sServiceName);
             return Task.CompletedTask;
-        }, Public.ResourceControl.LoadResString((int)CResStringID.R52798, "正在启动服务，请稍候......"));
+        }, ResourceControl.LoadResString((int)CResStringID.R52798, "正在启动服务，请稍候......"));
     }
     [RelayCommand]
     public void New()
@@ -351,7 +351,7 @@ public partial class MainViewModel : ViewModelBase
             // open.
             if (!Global.m_oSysSetting.MaintainUser)
             {
-                ShowErrorMessage(Public.ResourceControl.LoadResString("R50294", "用户信息不可维护"));
+                ShowErrorMessage(ResourceControl.LoadResString("R50294", "用户信息不可维护"));
                 return;
             }
            SendWinMessageOpenFrom(typeof(frm_User),0);
@@ -438,12 +438,12 @@ public partial class MainViewModel : ViewModelBase
                         return;
                     }
 
-                    ESBasic.Pubfunc.f_appItemToList(sesID, ref sesIDs, ",");
+                    Pubfunc.f_appItemToList(sesID, ref sesIDs, ",");
                 }
             }
             if (bIsSelfID)
             {
-                ShowErrorMessage(Public.ResourceControl.LoadResString((int)CResStringID.R52794, "您不能中断自己的连接"));
+                ShowErrorMessage(ResourceControl.LoadResString((int)CResStringID.R52794, "您不能中断自己的连接"));
             }
         }
         finally
@@ -814,7 +814,7 @@ public partial class MainViewModel : ViewModelBase
                 rs.MoveNext();
             }
         }
-        this.ShowSuccessMessage(Public.ResourceControl.LoadResString("R52854", "数据导出完毕"));
+        this.ShowSuccessMessage(ResourceControl.LoadResString("R52854", "数据导出完毕"));
     }
     private IESRecordset GetEmailToExport(CESEnum_mailState state)
     {

@@ -13,7 +13,6 @@ namespace DorreRen.ViewModels;
 
 public partial class MainViewModel : ViewModelBase {
 	#region Model
-	[ObservableProperty] MainModel _MainModel;
 	#endregion
 
 	#region 命令

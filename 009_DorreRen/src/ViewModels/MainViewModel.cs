@@ -77,9 +77,9 @@ namespace DorreRen.ViewModels
         private DorreRen.Public.StateSet m_oState = new DorreRen.Public.StateSet();
         public CESType_FilterSysLog LogFilter = new CESType_FilterSysLog();
         public CESType_mailFilter MailFilter = new CESType_mailFilter();
-        public VeltaTra.Types.Apps.MySrvApi.CESType_ImFilter ImFilter = new VeltaTra.Types.Apps.MySrvApi.CESType_ImFilter();
-        public CESType_FilterTaskSche TaskScheFilter = new VeltaTra.Types.Apps.TaskScheServer.CESType_FilterTaskSche();
-        public VeltaTra.Server.Apps.SmsServer.cCESType_FilterSmQ SmsFilter = new VeltaTra.Server.Apps.SmsServer.cCESType_FilterSmQ();
+        public CESType_ImFilter ImFilter = new CESType_ImFilter();
+        public CESType_FilterTaskSche TaskScheFilter = new CESType_FilterTaskSche();
+        public cCESType_FilterSmQ SmsFilter = new cCESType_FilterSmQ();
         #endregion
 
         public MainViewModel()
@@ -133,7 +133,7 @@ namespace DorreRen.ViewModels
         /// <param name="wiId">关联工作流ID</param>
         /// <param name="backWis">后面的关联工作流ID</param>
         /// <param name="stopSesIds">停止的会话ID列表</param>
-        public void SendESMsg(VeltaTra.Consts.Public.CESEnum_IMesop esop, string subject = "", string body = "", string rcId = "", string wiId = "", string backWis = "", string stopSesIds = "")
+        public void SendESMsg(CESEnum_IMesop esop, string subject = "", string body = "", string rcId = "", string wiId = "", string backWis = "", string stopSesIds = "")
         {
             // The message goes through the object created by InitSendMsg, so that method must run
             // before this one.
@@ -182,7 +182,7 @@ namespace DorreRen.ViewModels
             var logRepo = new ESSysLogRepo();
             logRepo.Connect(DorreRen.Public.Global.g_connState);
 
-            logRepo.Add(new VeltaTra.Types.Apps.LogServer.ESLogItem(funcName, opDesc, CESEnum_AppNo.none, CESEnum_LogType.info, ""));
+            logRepo.Add(new ESLogItem(funcName, opDesc, CESEnum_AppNo.none, CESEnum_LogType.info, ""));
 
         }
 

@@ -83,9 +83,9 @@ public class ViewModelBase : ObservableObject
     /// Data is an anonymous object, so a receiver can only read frmTyp and frmData by reflection
     /// or dynamic access.
     /// </summary>
-    protected void SendWinMessageOpenFrom(Type frmTyp, object frmData = null)
+    protected DispatcherOperation SendWinMessageOpenFrom(Type frmTyp, object frmData = null)
     {
-        Dispatcher.UIThread.InvokeAsync(() =>
+        return Dispatcher.UIThread.InvokeAsync(() =>
         {
             WeakReferenceMessenger.Default.Send(new WinMessage()
             {

@@ -60,5 +60,29 @@ namespace DorreRen.Views
             // set.
             return DialogResult;
         }
+
+        protected override void DoOperate(WinMessage winMessage)
+        {
+        }
+
+        /// <summary>
+        /// The description picture, from this program's assets (Assets/about.png); none is shipped,
+        /// so null comes back and the markup's placeholder stays.
+        /// </summary>
+        private WriteableBitmap? LoadImage()
+        {
+            var uri = new System.Uri("avares://DorreRen20/Assets/about.png");
+            if (!AssetLoader.Exists(uri)) return null;
+            using var s = AssetLoader.Open(uri);
+            return WriteableBitmap.Decode(s);
+        }
+
+        /// <summary>
+        /// The program's logo (Assets/logo.ico), the same one its windows carry.
+        /// </summary>
+        private Bitmap? MakeBitmap()
+        {
+            return new Bitmap(AssetLoader.Open(new System.Uri("avares://DorreRen20/Assets/logo.ico")));
+        }
     }
 }

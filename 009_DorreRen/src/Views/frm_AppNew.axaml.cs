@@ -65,7 +65,7 @@ public partial class frm_AppNew : frm_Base
         }
         catch (Exception ex)
         {
-            await ShowErrorMessage(ex.Message, "", ButtonEnum.Ok, Icon.Error);
+            await ShowErrorMessage(ex.Message, "", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error);
         }
     }
 
@@ -102,7 +102,7 @@ public partial class frm_AppNew : frm_Base
         }
         catch (Exception ex)
         {
-            ShowErrorMessage(ex.Message, "", ButtonEnum.Ok, Icon.Error);
+            ShowErrorMessage(ex.Message, "", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error);
         }
     }
 

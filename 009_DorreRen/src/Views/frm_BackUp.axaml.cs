@@ -31,7 +31,7 @@ public partial class frm_BackUp : frm_Base
         // no view model state is set up and the caller gets Cancel without any dialog.
         if(Global.g_oIni.dbmsType==CLDBCommon.DBMSTypes.enumOpenGauss)
         {
-            await ShowErrorMessage(ResourceControl.LoadResString("44243", "暂不支持openGauss数据库备份"), "", ButtonEnum.Ok, Icon.Error);
+            await ShowErrorMessage(ResourceControl.LoadResString("44243", "暂不支持openGauss数据库备份"), "", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error);
             return DialogResult.Cancel;
         }
         (DataContext as BackUpViewModel).Init(appId);

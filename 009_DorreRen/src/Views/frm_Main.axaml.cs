@@ -29,6 +29,9 @@ public partial class frm_Main : frm_Base
         DataContext = new ViewModels.MainViewModel();
         Loaded += (s, e) =>
         {
+            // OnLoadedHandler (wired in the XAML, so it runs first) has already started the timer
+            // that logs in; a second timer would open the login twice.
+            if (Timer != null) return;
             this.IsEnabled = false;
 
             Timer = new DispatcherTimer();

@@ -75,7 +75,7 @@ namespace DorreRen.Views
             }
             catch (Exception ex)
             {
-                await this.ShowErrorMessage(ex.Message, "", ButtonEnum.Ok, Icon.Error);
+                await this.ShowErrorMessage(ex.Message, "", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error);
             }
         }
         /// <summary>

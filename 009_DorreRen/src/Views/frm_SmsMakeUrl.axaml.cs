@@ -140,7 +140,7 @@ namespace DorreRen.Views
             {
                 // Any failure while opening or saving templates is reported to the user, since an
                 // async void handler cannot pass the exception to a caller.
-                await this.ShowErrorMessage(ex.Message, "", ButtonEnum.Ok, Icon.Error);
+                await this.ShowErrorMessage(ex.Message, "", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error);
             }
         }
     }
