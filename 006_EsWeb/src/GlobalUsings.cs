@@ -1,51 +1,8 @@
-// Namespaces of Core (005 and the library parts) that 006's files use without naming them (the parts
-// come from a build that imported them for every file). One line each; keep them sorted.
-global using BRARIMEX.Core.RuleBase;
-global using CLBOER;
+// Namespaces of Core (beyond Core's own list, build/Core/GlobalUsings.cs, which EsWeb also compiles)
+// that 006's files use without naming them (the parts come from a build that imported them for every
+// file). One line each; keep them sorted.
+global using ClESRule;
 global using CLDBCommon;
-global using CLES;
-global using CLESBLL;
-global using CLESRepo;
-global using ClVeltaTra;
-global using CoreRes.Data;
-global using Cymeza.Mbp;
-global using DataModel;
-global using ES;
-global using ES.Base.DataBase.DataStd;
-global using ES.DataAccess;
-global using ES.ESCore.Std;
-global using ES.ES_Standard;
-global using ES.Repo;
-global using ES.STDFrame;
-global using ESBO;
-global using ESBase;
-global using ESBase.Object.Database;
-global using ESBaseComm;
-global using ESBaseII;
-global using ESBasePrint20;
-global using ESBasic.Loggers.ClDbTypes;
-global using ESBasic.Repositories.BusinessObjs;
-global using ESCore;
-global using ESCore.BO;
-global using ESCore.BO.DocEdit;
-global using ESCore.BO.ES;
-global using ESCore.DA;
-global using ESCore.ESLibs;
-global using ESCore.RuleEng;
-global using ESDCore;
-global using ESDebug.ESClasses;
-global using ESDebug.测试类目录;
-global using ESMetaDLL.Core20;
-global using ESNetwork20;
-global using ESORMBase.ESBi.MyOpera;
-global using ESPub;
-global using ESService;
-global using ESTABL.CTTF;
-global using ES_Base;
-global using GARNEDOR.VeltaTra;
-global using GartaTra.ES.VeltaTra;
-global using VELTATRA;
-global using VeltaTra;
-global using ZENMEFEN.ESCore;
-global using clES;
 global using createdb20;
+global using DataModel;
+global using ESBasePrint20;

@@ -199,7 +199,7 @@ namespace EsWeb.Controllers
             if (string.IsNullOrEmpty(st.webLocalDBKey))
             {
                 st.webLocalDBKey = Util.localDbKey(st);
-                Extensions.ESWebCore.localDB.InitLocalDB(st);
+                Utility.ESWebCore.localDB.InitLocalDB(st);
             }
             return st;
         }
@@ -342,7 +342,7 @@ namespace EsWeb.Controllers
             }
             return false;
         }
-        protected void SaveConn2Session() { Extensions.SetConnInfo(Session, thisConn); }
+        protected void SaveConn2Session() { Utility.Extensions.SetConnInfo(Session, thisConn); }
         protected CESType_AclRule AclRule
         {
             get

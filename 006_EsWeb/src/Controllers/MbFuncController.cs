@@ -9,6 +9,7 @@ using EsWeb.Utility;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
+using ESWebCore = EsWeb.Utility.ESWebCore;
 
 namespace EsWeb.Controllers
 {

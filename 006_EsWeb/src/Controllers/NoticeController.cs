@@ -204,7 +204,7 @@ namespace EsWeb.Controllers
         {
             var repo = new ESTmpNoticeRepo();
             repo.Connect(st, "");
-            var list = repo.GetAllForDesigner().Select(t => new { t.RtId, t.RtName });
+            var list = repo.GetAllForDesigner(0).Select(t => new { t.RtId, t.RtName });
             return Api(list);
         }
         public ApiResult GetNotices(int state=0, int type=-1, string rtId="")

@@ -34,6 +34,7 @@ using System.Net.Http;
 using EsWeb.Utility;
 using CLDBCommon;
 using Microsoft.AspNetCore.Http;
+using Task = System.Threading.Tasks.Task;
 
 namespace EsWeb.Controllers
 {

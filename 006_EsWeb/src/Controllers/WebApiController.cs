@@ -12,6 +12,7 @@ using EsWeb.Models;
 using EsWeb.Utility;
 using EsWeb.WebService;
 using Microsoft.AspNetCore.Authorization;
+using Task = System.Threading.Tasks.Task;
 
 namespace EsWeb.Controllers
 {

@@ -27,6 +27,7 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web;
+using Task = System.Threading.Tasks.Task;
 namespace EsWeb.Utility
 {
     public static class Extensions

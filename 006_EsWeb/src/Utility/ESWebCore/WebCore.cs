@@ -114,7 +114,7 @@ namespace EsWeb.Utility.ESWebCore
 			repo.Add(log, null);
 		}
 
-		public static void Logout(CESTypeConnState st, IDBAccessor localDba, CESType_Session session, string mark = "")
+		public static void Logout(CESTypeConnState st, IDBAccessor localDba = null, CESType_Session session = null, string mark = "")
 		{
 			// With no local accessor on a static connection, the login state is rebuilt from the
 			// session; with no session there is nothing to clean up.
