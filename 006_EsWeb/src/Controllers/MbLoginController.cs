@@ -7,7 +7,6 @@ using EsWeb.Models;
 using EsWeb.Utility;
 using Microsoft.AspNetCore.Authorization;
 using Newtonsoft.Json.Linq;
-using Spire.Xls.Core;
 
 namespace EsWeb.Controllers
 {

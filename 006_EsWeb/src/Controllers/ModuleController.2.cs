@@ -14,7 +14,6 @@ using NPOI.POIFS.Crypt;
 using NPOI.SS.Formula.Functions;
 using NPOI.SS.Formula.PTG;
 using NPOI.XWPF.UserModel;
-using Spire.Xls;
 using static System.Collections.Specialized.BitVector32;
 
 namespace EsWeb.Controllers

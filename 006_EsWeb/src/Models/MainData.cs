@@ -6,7 +6,6 @@ using NPOI.HSSF.UserModel;
 using NPOI.HSSF.Util;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
-using Spire.Xls;
 using System;
 using System.Collections.Generic;
 using System.Web;

@@ -13,7 +13,6 @@ using CLDBCommon;
 using Fleck;
 using Newtonsoft.Json;
 using NPOI.Util;
-using Spire.Xls;
 using System.Text;
 using ESBasic;
 using System.Data.Common;

@@ -11,7 +11,6 @@ using StackExchange.Redis;
 using System.Linq.Expressions;
 using System.Security.Cryptography;
 using Microsoft.VisualBasic;
-using Spire.Xls;
 using System.Diagnostics.Metrics;
 using Microsoft.AspNetCore.Http.Features;
 
