@@ -1,24 +1,35 @@
-// Stand-in for LdapForNet (an LDAP client that NuGet does not serve here), written from its
-// callers: connect, simple bind and search, done through System.DirectoryServices.Protocols.
+// Stand-in for the LdapForNet library (LDAP client), which NuGet does not serve here.
+// Written from its callers (005 ESHome.GetUsersFromLDSNew, 006 Extensions.GetAttr): only the members
+// they use. The work is done by System.DirectoryServices.Protocols (served); its LdapException is
+// what the callers catch.
 using System;
 using System.Collections.Generic;
+using System.DirectoryServices.Protocols;
+using System.Linq;
 using System.Net;
-using Protocols = System.DirectoryServices.Protocols;
 
 namespace LdapForNet.Native
 {
     public static class Native
     {
-        public enum LdapVersion { LDAP_VERSION3 = 3 }
-        public enum LdapSearchScope { LDAP_SCOPE_BASE = 0, LDAP_SCOPE_ONELEVEL = 1, LDAP_SCOPE_SUBTREE = 2 }
+        public enum LdapVersion
+        {
+            LDAP_VERSION2 = 2,
+            LDAP_VERSION3 = 3,
+        }
+
+        public enum LdapSearchScope
+        {
+            LDAP_SCOPE_BASE = 0,
+            LDAP_SCOPE_ONELEVEL = 1,
+            LDAP_SCOPE_SUBTREE = 2,
+        }
     }
 }
 
 namespace LdapForNet
 {
-    using LdapForNet.Native;
-
-    /// <summary>One entry found by a search: its DN and its attributes with their values.</summary>
+    /// <summary>A found entry: its DN and its attributes, each with its string values.</summary>
     public class LdapEntry
     {
         public string Dn { get; set; }
@@ -27,47 +38,42 @@ namespace LdapForNet
 
     public class LdapConnection : IDisposable
     {
-        private Protocols.LdapConnection m_oConn;
+        System.DirectoryServices.Protocols.LdapConnection _conn;
 
-        /// <summary>Opens a connection to "LDAP://host:port".</summary>
+        /// <summary>url: LDAP://host:port.</summary>
         public void Connect(string url, Native.Native.LdapVersion version = Native.Native.LdapVersion.LDAP_VERSION3)
         {
-            Uri uri = new Uri(url);
-            m_oConn = new Protocols.LdapConnection(new Protocols.LdapDirectoryIdentifier(uri.Host, uri.Port == -1 ? 389 : uri.Port));
-            m_oConn.SessionOptions.ProtocolVersion = (int)version;
+            var uri = new Uri(url.Replace("LDAP://", "ldap://", StringComparison.OrdinalIgnoreCase));
+            _conn = new System.DirectoryServices.Protocols.LdapConnection(new LdapDirectoryIdentifier(uri.Host, uri.Port));
+            _conn.SessionOptions.ProtocolVersion = (int)version;
         }
 
-        /// <summary>Binds with a DN and password (the SIMPLE mechanism).</summary>
+        /// <summary>mechanism "SIMPLE": a simple bind with the DN and password.</summary>
         public void Bind(string mechanism, string userDn, string password)
         {
-            m_oConn.AuthType = Protocols.AuthType.Basic;
-            m_oConn.Bind(new NetworkCredential(userDn, password));
+            _conn.AuthType = AuthType.Basic;
+            _conn.Bind(new NetworkCredential(userDn, password));
         }
 
-        public IList<LdapEntry> Search(string baseDn, string filter, string[] attributes = null,
-            Native.Native.LdapSearchScope scope = Native.Native.LdapSearchScope.LDAP_SCOPE_SUBTREE)
+        public IList<LdapEntry> Search(string baseDn, string filter, string[] attributes = null, Native.Native.LdapSearchScope scope = Native.Native.LdapSearchScope.LDAP_SCOPE_SUBTREE)
         {
-            var request = new Protocols.SearchRequest(baseDn, filter, (Protocols.SearchScope)scope, attributes);
-            var response = (Protocols.SearchResponse)m_oConn.SendRequest(request);
-            var entries = new List<LdapEntry>();
-            foreach (Protocols.SearchResultEntry e in response.Entries)
+            var resp = (SearchResponse)_conn.SendRequest(new SearchRequest(baseDn, filter, (SearchScope)(int)scope, attributes));
+            var list = new List<LdapEntry>();
+            foreach (SearchResultEntry e in resp.Entries)
             {
                 var entry = new LdapEntry { Dn = e.DistinguishedName };
                 foreach (string name in e.Attributes.AttributeNames)
                 {
-                    var values = new List<string>();
-                    foreach (object v in e.Attributes[name].GetValues(typeof(string)))
-                        values.Add((string)v);
-                    entry.Attributes[name] = values;
+                    entry.Attributes[name] = e.Attributes[name].GetValues(typeof(string)).Cast<string>().ToList();
                 }
-                entries.Add(entry);
+                list.Add(entry);
             }
-            return entries;
+            return list;
         }
 
         public void Dispose()
         {
-            m_oConn?.Dispose();
+            _conn?.Dispose();
         }
     }
 }
