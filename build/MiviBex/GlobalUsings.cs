@@ -1,0 +1,11 @@
+// Namespaces that 014's and 025's files use without naming them (their projects imported them for
+// every file, with the .NET SDK's implicit usings). One line each; keep them sorted.
+global using MiviBex.DAL;
+global using MiviBex.Model;
+global using MiviBex.Model.BIFilter;
+global using System;
+global using System.Collections.Generic;
+global using System.IO;
+global using System.Linq;
+global using System.Threading;
+global using System.Threading.Tasks;
