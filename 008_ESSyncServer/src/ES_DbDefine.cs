@@ -81,6 +81,7 @@ public enum CESEnum_AppNo
 	MiviBex = 6,		// MiviBex
     esAppES = Service, ESENUM_APPNO_CORE = Service, WebServer = Web, WebClient = Web, ESDms = Web, SylkBrowser = Web,
     WebService = WebUpload,
+    AppNo_Server = Service,
 }
 
 public enum CESEnum_AttchFldType
@@ -553,6 +554,7 @@ public enum CESEnum_LogType
 	ErrorOccur = 2,
 	Backup = 3,
 	esLTOperation = UserOperation, Information = UserOperation, ESENUM_LOGTYPE_DOWNLOAD = UserOperation,
+	LogType_Login = UserOperation,
 }
 
 public enum CESEnum_LoginErrResult
@@ -581,7 +583,8 @@ public enum CESEnum_LoginErrResult
   kLoginMacNotValid=21,
   kloginNeedEmailVerCode=22,
 	kloginEmailVerCodeErr=23,
-	kloginEmailVerCodeExpireTime=24
+	kloginEmailVerCodeExpireTime=24,
+	LoginErrResult_regcode1 = 25, LoginErrResult_regcode2 = 26, LoginErrResult_regcode3 = 27, LoginErrResult_regcode4 = 28, LoginErrResult_regcode5 = 29, LoginErrResult_regcode6 = 30, LoginErrResult_goVersion = 31, LoginErrResult_mustUpgradtServer = 32,
 }
 
 /// <summary>
@@ -603,6 +606,7 @@ public enum CESEnum_LoginType
 	logESBI=9,  // es bi 的登录，也属于web
 	logWpsJsCln=10, // Wps 的js插件的登录为10
 	logFs=11,
+	LoginType_Sql = logESBI,
 }
 
 public enum CESEnum_MbFirstPage
@@ -995,6 +999,7 @@ public enum CESEnum_SysId
     DmBaseLine = SysIdDmBaseLineId, ESDT_SY_DMREPOSITORY = SysIdDmRepoId, ESDmLog = SysIdLogId,
     esIdESDmFOLDER = SysIdDmFolderId, esddm20 = SysIdDmFolderId, ES_SYSID_TRUNCXYBH = SysIdDmFileId,
     ES_SYSID_DMDOCXYBH = SysIdDmDocId, CaseNew = SysIdRcId,
+    BIDashBoard = SysIdObjId, ES_Acl = SysIdAuthId, ES_DataField = SysIdFldId, ES_DataTable = SysIdDtId, TmpClassId = SysIdTmpClass,
 }
 
 /// <summary>

@@ -1025,7 +1025,7 @@ namespace MiviBex.BLL
                                     }
 
                                     string rpDate = "";
-                                    string fldType = SqlHelper.AddSquareBrackets(dftField.BITableField.DataField.FldName);
+                                    string fldType = SqlHelper.AddSquareBrackets(dftField.BITableField.DataField.FldName, DBFactory.DBMSType);
 
                                     if ((analyseFld.FastCalMode == (int)RAZOR_FastCalMode.CUR_SUM || analyseFld.FastCalMode == (int)RAZOR_FastCalMode.CUR_AVG))
                                     {

@@ -59,10 +59,12 @@ public static class ConvertHelper
     public static string ToString(object o) => o == null || o is DBNull ? "" : o.ToString();
 
     /// <summary>A value through a composite format such as "{0:yyyy-MM-dd}"; a blank format gives the plain text.</summary>
-    public static string ToString(object o, string format) =>
+    public static string ToString(this object o, string format) =>
         o == null || o is DBNull ? "" : string.IsNullOrEmpty(format) ? o.ToString() : string.Format(format, o);
 
     public static string SafeToString(this object o) => ToString(o);
+
+    public static bool Contains<T>(this IEnumerable<T> items, Func<T, bool> match) => items != null && items.Any(match);
 
     public static DateTime ToDateTime(this string s) => DateTime.TryParse(s, out DateTime d) ? d : DateTime.MinValue;
 

@@ -157,7 +157,7 @@ public class ES_BIComponentModel
     public string StaticTxt { get; set; }
     public int ParentCId { get; set; }
     public string SQLTxt { get; set; }
-    public int DTFullData { get; set; }
+    public bool DTFullData { get; set; }
     public string Styles { get; set; }
     public string Title { get; set; }
     public int ChartStyle { get; set; }
@@ -220,7 +220,7 @@ public class ES_BIEChartModel
 public class ES_BIGeoModel
 {
     public int GeoType { get; set; }
-    public string GeoId { get; set; }
+    public int GeoId { get; set; }
     public int ParentGeoId { get; set; }
     public string GeoName { get; set; }
     public string ParentGeoName { get; set; }
@@ -257,7 +257,7 @@ public class ES_BILinkageModel
 {
     public int CId { get; set; }
     public int DesCId { get; set; }
-    public int Auto { get; set; }
+    public bool Auto { get; set; }
     public List<ES_BILinkAgeManualModel> ManualList { get; set; }
 }
 public class ES_BISettingModel
@@ -322,7 +322,7 @@ public class ES_BITableModel
     public int ObjId { get; set; }
     public string FilterCond { get; set; }
     public string RuleSpec { get; set; }
-    public int GenDataView { get; set; }
+    public bool GenDataView { get; set; }
     public DateTime CreateTime { get; set; }
     public int DBType { get; set; }
 }
@@ -362,13 +362,15 @@ public class ES_BITableRelationModel
 }
 public class ES_BITemplateModel
 {
-    public int ExcelServerRTID { get; set; }
-    public int ExcelServerRCID { get; set; }
-    public int ExcelServerWIID { get; set; }
+    public string ExcelServerRTID { get; set; }
+    public string ExcelServerRCID { get; set; }
+    public string ExcelServerWIID { get; set; }
     public ES_TmpModel Template { get; set; }
 }
 public class ES_BIThemeModel
 {
+    /// <summary>A new theme with the default extra style.</summary>
+    public static ES_BIThemeModel Init() => new ES_BIThemeModel { Styles = new ES_ThemeStyle().ToJson() };
     public int ThemeId { get; set; }
     public string BGPic { get; set; }
     public string ThemeName { get; set; }
@@ -492,9 +494,9 @@ public class ES_DeptModel
 public class ES_DtDesignAclModel
 {
     public int UserId { get; set; }
-    public string TableId { get; set; }
+    public int TableId { get; set; }
     public int Dgn { get; set; }
-    public string Analysis { get; set; }
+    public int Analysis { get; set; }
     public int DtId { get; set; }
     public int Qry { get; set; }
     public int Map { get; set; }
@@ -524,7 +526,7 @@ public class ES_FillStdModel
 public class ES_RoleModel
 {
     public int RoleId { get; set; }
-    public string ClassId { get; set; }
+    public int ClassId { get; set; }
     public int BuiltInId { get; set; }
     public int BuiltIn { get; set; }
     public string RoleName { get; set; }
@@ -680,24 +682,17 @@ public class ES_RulesModel
     public int AppHide { get; set; }
     public int AppMenu { get; set; }
 }
-public class ES_SesLogModel
+public class ES_SesLogModel : CESType_Session
 {
-    public int UserId { get; set; }
-    public string AuthToken { get; set; }
+    public string SesId { get; set; }
     public CESTypeConnState Conn { get; set; }
-    public DateTime AuthTokenExpire { get; set; }
     public bool IsShare { get; set; }
     public Dictionary<int, string> ShareCIds { get; set; } = new();
-    public int AppId { get; set; }
-    public string AppName { get; set; }
-    public string UserName { get; set; }
-    public string AgentName { get; set; }
-    public string SesId { get; set; }
 }
 public class ES_StdFldModel
 {
     public int FldId { get; set; }
-    public string DtId { get; set; }
+    public int DtId { get; set; }
     public int StdId { get; set; }
     public int Op { get; set; }
     public int IsReturn { get; set; }

@@ -60,7 +60,7 @@ namespace MiviBex.Model
         public string FontColor { get; set; }
         public string ChartType { get; set; }
         public int AxisIndex { get; set; }
-        public decimal AxisMaxVal { get; set; }
+        public int AxisMaxVal { get; set; }
     }
 
     /// <summary>The component style kept as JSON in ES_BIComponent.Styles.</summary>

@@ -9,7 +9,7 @@ public class HttpResponseException: Exception
     /// <summary>
     /// The result passed in is discarded; the exception carries no response.
     /// </summary>
-    public HttpResponseException(JsonResult ret)
+    public HttpResponseException(IActionResult ret)
     {
 
     }

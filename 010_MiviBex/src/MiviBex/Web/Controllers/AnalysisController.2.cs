@@ -11,7 +11,7 @@ namespace MiviBex.Web.Controllers
     /// <summary>
     /// 看板分析控制器
     /// </summary>
-    public class AnalysisController : BaseAuthController
+    public partial class AnalysisController : BaseAuthController
     {
         //看板设计
         public ActionResult Design()

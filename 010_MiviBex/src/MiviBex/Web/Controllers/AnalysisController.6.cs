@@ -7,7 +7,7 @@ using System.Data;
 
 namespace MiviBex.Web.Controllers
 {
-    public class AnalysisController : BaseAuthController
+    public partial class AnalysisController : BaseAuthController
     {
         /// <summary>
         /// 分析报表
