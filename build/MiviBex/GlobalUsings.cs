@@ -9,3 +9,8 @@ global using System.IO;
 global using System.Linq;
 global using System.Threading;
 global using System.Threading.Tasks;
+
+// Declared here too, so that each global using holds while the files that declare it are out of the build.
+namespace MiviBex.DAL { }
+namespace MiviBex.Model { }
+namespace MiviBex.Model.BIFilter { }
