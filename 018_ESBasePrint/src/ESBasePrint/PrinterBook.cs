@@ -761,7 +761,7 @@ namespace ESBasePrint
                         bReportFooterFixed = true;
                     bAutoFitPage = false;
                     // This flag is passed as hasPageFooter to MakeBook_PopulatePage.
-                    if (dicShProp.ContainsKey(ESPrinterMain.gaPropName[1]) && dicShProp[ESPrinterMain.gaPropName[18]] != "")
+                    if (dicShProp.ContainsKey(ESPrinterMain.gaPropName[1]) && dicShProp[ESPrinterMain.gaPropName[1]] != "")
                         bAutoFitPage = true;
                     if (dicShProp.ContainsKey(ESPrinterMain.gaPropName[4]))
                         iZoomByFitTo = int.Parse(dicShProp[ESPrinterMain.gaPropName[4]]);
