@@ -237,7 +237,7 @@ public class ESCasePic : BOSet1
             var t = isPic ? this.MainTable : this.SubTable("ES_CaseLink");
 
             string sFlds = t.FldNames(EnumFldPrefix.none, false, false, false, false, "", false, false, false, false, false, true);
-            if (st.loginInfo.loginType >= ESEnum.CESEnum_ToolLoginType.cesToolLoginSSO)
+            if (st.loginInfo.loginType >= CESEnum_LoginType.cesToolLoginSSO)
             {
                 getFile = true;
             }
@@ -2154,7 +2154,7 @@ public class ESCasePic : BOSet1
     private bool _GetFileOrNot(CESEnum_PicOrLink picOrLink, string no)
     {
         return
-        st.loginInfo.loginType >= ESEnum.CESEnum_ToolLoginType.cesToolLoginSSO
+        st.loginInfo.loginType >= CESEnum_LoginType.cesToolLoginSSO
        || picOrLink == CESEnum_PicOrLink.ePic
         || (picOrLink == CESEnum_PicOrLink.eLink && !string.IsNullOrEmpty(no))
        ;

@@ -257,7 +257,7 @@ public class ESQryRepo : cBORepo
             {
                 theFld = new cESQryFld();
                 theFld.FldId = fldTable.GetFldValue<int>("FldId", rdx);
-                theFld.OrdType = (CLDBCommon.CESEnum_OrdType)fldTable.GetFldValue<int>("OrdType", rdx);
+                theFld.OrdType = (CESEnum_OrdType)fldTable.GetFldValue<int>("OrdType", rdx);
                 theFld.IsGrp = fldTable.GetFldValue<int>("GrpInList", rdx) != 0;
                 theFld.Hidden = fldTable.GetFldValue<int>("HiddenInList", rdx) != 0;
                 theFld.IsFilter = fldTable.GetFldValue<int>("IsFilter", rdx) != 0;

@@ -32,7 +32,7 @@ public class ESWebApiRepo:BOSet //Repository
     private const int cstErrStart = 85800; // WebApi code region starting number
 
     //系统字段名称
-    private string SysFldName(CLDBCommon.CESEnum_SysFld_WebApi fldName)
+    private string SysFldName(CESEnum_SysFld_WebApi fldName)
     {
         // The real system column names come from DBHelper for the current accessor, so code that
         // builds physical tables must use this rather than literal names.
@@ -237,7 +237,7 @@ public class ESWebApiRepo:BOSet //Repository
                         apiF.DefaultVal = bf.GetFldValue<string>("DefaultVal", j);
                         apiF.IsShow = bf.GetFldValue<int>("IsShow", j) == 1;
                         apiF.SuccCode = bf.GetFldValue<string>("SuccCode", j);
-                        apiF.BaseType = (CLDBCommon.CESEnum_BaseType)bf.GetFldValue<int>("BaseType", j);
+                        apiF.BaseType = (CESEnum_BaseType)bf.GetFldValue<int>("BaseType", j);
                         apiF.DataType = bf.GetFldValue<string>("DataType", j);
                         apiF.InnerType = bf.GetFldValue<string>("InnerType", j);
                         apiF.InnerType_0 = apiF.InnerType;
@@ -662,8 +662,8 @@ public class ESWebApiRepo:BOSet //Repository
         int apiTId = 0;
         // The GetSysId result is taken as the first id of a block of tabCount consecutive ids. The
         // assignments below increment from it.
-        apiTId = DBHelper.GetSysId(m_oDba, CLDBCommon.CESEnum_SysId.SysIdDtId, tabCount);
-        fldId = DBHelper.GetSysId(m_oDba, CLDBCommon.CESEnum_SysId.SysIdFldId, fldCount);
+        apiTId = DBHelper.GetSysId(m_oDba, CESEnum_SysId.SysIdDtId, tabCount);
+        fldId = DBHelper.GetSysId(m_oDba, CESEnum_SysId.SysIdFldId, fldCount);
 
         foreach (var reqT in x.RequestTabs)
         {

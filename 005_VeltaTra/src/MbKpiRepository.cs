@@ -23,8 +23,8 @@ public class MbKpiRepository : BOSet
 
         
          MainTable.SetTableName("ES_MbKpi", "ES_v_MbKpi","","","");
-        MainTable.AddField("KPId",CLDBCommon.ESDataTypes.esdtInt,"","",0,true,CLDBCommon.CESEnum_SysId.SysIdMbKpi,false,"","",0,false,true,"",0,"","",false,false,true,true,"",false,false,false); 
-        MainTable.AddField("RtId",CLDBCommon.ESDataTypes.esdtString,"","",0,false,CLDBCommon.CESEnum_SysId.none,false,"","",0,false,true,"",0,"","",false,false,true,true,"",false,false,false);   
+        MainTable.AddField("KPId",CLDBCommon.ESDataTypes.esdtInt,"","",0,true,CESEnum_SysId.SysIdMbKpi,false,"","",0,false,true,"",0,"","",false,false,true,true,"",false,false,false); 
+        MainTable.AddField("RtId",CLDBCommon.ESDataTypes.esdtString,"","",0,false,CESEnum_SysId.none,false,"","",0,false,true,"",0,"","",false,false,true,true,"",false,false,false);   
         MainTable.AddField("Title",ESDataTypes.esdtString,"","",0,false,CESEnum_SysId.none,false,"","",0,false,true,"",0,"","",false,false,true,true,"",false,false,false);      
         MainTable.AddField("ChartType",ESDataTypes.esdtString,"","",0,false,CESEnum_SysId.none,false,"","",0,false,true,"",0,"","",false,false,true,true,"",false,false,false);
         MainTable.AddField("DataScope",ESDataTypes.esdtString,"","",0,false,CESEnum_SysId.none,false,"","",0,false,true,"",0,"","",false,false,true,true,"",false,false,false);

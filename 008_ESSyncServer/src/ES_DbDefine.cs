@@ -139,6 +139,7 @@ public enum CESEnum_BaseType
     esBaseTypeFpTmp = 11,
     esBaseTypeBool = esBaseTypeNum, esBaseTypeChar = esBaseTypeString, esBaseTypeVarchar = esBaseTypeNText,
     esBaseTypeFormProp = esBaseTypeFpTmp,
+    bsUploadImg = esBaseTypePic, bsLink = esBaseTypeLink,
 }
 
 //文件用途，用于区分表单图片还是用于添加属性图片
@@ -448,7 +449,8 @@ public enum CESEnum_ImQSendState
 {
     notSend = 0,
     succ = 1,
-    err = 2
+    err = 2,
+    imqSendWait = notSend,
 }
 
 public enum CESEnum_ImQSourceType
@@ -603,6 +605,7 @@ public enum CESEnum_LoginType
 	logESBI=9,  // es bi 的登录，也属于web
 	logWpsJsCln=10, // Wps 的js插件的登录为10
 	logFs=11,
+  cesToolLoginSSO = logESWeb,
 }
 
 public enum CESEnum_MbFirstPage
@@ -772,6 +775,7 @@ public enum CESEnum_StdFldOp
   sfFormControl = 11,
   sfFormControlOrder = 12,
     value = sfFormControl, order = sfFormControlOrder,
+    Value = sfDropdown, Ord = sfDropdownOrder,
 }
 
 public enum CESEnum_StdFormControlType
@@ -1336,6 +1340,7 @@ public enum CESEnum_AutoTaskType
     syncOrgERP = LdapNotUpdateDept, reSave = Resave, initTask = InitData, repair = RepairData, trunkLog = BackupLog,
     TMP_REMIND = TmpRmd, ExtTask_Delete = DelData, ExtTask_Resave = Resave, ExtTask_InitData = InitData,
     ExtTask_TmpRmd = TmpRmd, ExpData = Qry, PublishReport = AutoFill, ClearRecycle = DelData,
+    bkLog = BackupLog,
 }
 
 /// <summary>
@@ -1423,4 +1428,1007 @@ public enum Enum_RuleType
     MailRule = eRuleMail, eRuleCreate = eRuleNewCase, writeWebApi = eRuleWebApiWriter, jcSetQry = eRuleQrySimple,
     eSelectFromDB = eRuleQry, eSelectFromLocal = eRuleQrySimple, eSelectFromLocalCondInDB = eRuleProcedureQry,
     eSelectFromWebApi = eRuleWebApiReader, ChangeOne2One = eRuleUpd,
+}
+
+/// <summary>
+/// Kind of a parameter of a rule expression.
+/// </summary>
+public enum Enum_ParamType
+{
+    esParamUser, esParamUserId, esParamRtfId, esParamRcId, esParamInputVar, esParamTaskName, esParamNow, esParamToday,
+    esParamAppId, esParamWebApiBody, esParamProcParams,
+}
+
+/// <summary>
+/// Which cases of a template a user may read.
+/// </summary>
+public enum CESEnum_TmpReadScope
+{
+    All, Self, sameDept, sameOrg, sameRole, servingDept, servingOrg, ownOrgAndSubDept, servingDeptAndSubDept, byData, InProc,
+    AdvSet = byData,
+}
+
+/// <summary>
+/// Second state of a work item (ES_WorkItem.State1).
+/// </summary>
+public enum CESEnum_wiState1
+{
+    wiState_Normal, wiState_Save, wiState_Back,
+}
+
+/// <summary>
+/// Format of a template workbook; 1 is xls (ExportTmp.cs reads it so).
+/// </summary>
+public enum CESEnum_fileFormat
+{
+    xls = 1, xlsx = 2, xlsm = 3, xlsb = 4,
+    Xls_03 = xls, Excel = xls, OFFICE2003Excel = xls, Xlsx_06 = xlsx, Excel2007 = xlsx, OFFICE2007Excel = xlsx, Max = xlsb,
+}
+
+/// <summary>
+/// What an expression is used for.
+/// </summary>
+public enum Enum_esExpUseFor
+{
+    esExpUseForUnknow, esLockExp, eslockDeleteExp, esHidExp, esNoticeWhere, esUseForAny, esUseForXtab, SYNCSCOPEWHERE,
+    GetDistcitVals, 二次开发_校验, 二次开发_数据验证, 二次开发_业务逻辑_注解, 二次开发_业务逻辑_常规, 二次开发_业务逻辑_明细, 二次开发_条件选择,
+    二次开发_数据选择, 二次开发_填充规则, 报表_过滤条件, 报表_改写语句, 工作流_节点指派, 审计公式, T_SQL_前置, T_SQL_后置,
+}
+
+/// <summary>
+/// Kind of an object of the database catalogue (the letters SQL Server's sys.objects.type uses).
+/// </summary>
+public enum Enum_SqlObjectType
+{
+    F_NULL, P, FN, TF, IF,
+}
+
+/// <summary>
+/// Where the data a rule reads stands.
+/// </summary>
+public enum Enum_DataIn
+{
+    eDataInLocalDB, eDataInServerDB, eDataInCommandList,
+}
+
+/// <summary>
+/// Which departments a workflow task may be assigned to.
+/// </summary>
+public enum CESEnum_wfDeptScope
+{
+    NoLimitDept, sameDept, sameOrg, SubDept, SuperDept, AssignedDept, OrgByField, equalOrg, sameDeptAsCreator, sameOrgAsCreator,
+    equalOrgAsCreator,
+}
+
+/// <summary>
+/// Kind of a link field.
+/// </summary>
+public enum Enum_LinkType
+{
+    eLinkNone, eLinkToRt, eLinkOptionalRt, eLinkToURL, eLinkToNetDisk, RefTable, OpCondSpecLinkRt, NfsIcon, imStdLink,
+    enolink = eLinkNone, linkNone = eLinkNone, NoLink = eLinkNone, NoLinkField = eLinkNone, None = eLinkNone,
+    LinkNone = eLinkNone, RefForm = eLinkToRt, SpecifiedRt = eLinkToRt, FldLinkType_OptionRt = eLinkOptionalRt,
+    RefUrl = eLinkToURL, LinkToUrl = eLinkToURL, URL = eLinkToURL, FldLinkType_web = eLinkToURL, 自定义 = eLinkToURL,
+    NetDisk = eLinkToNetDisk, 网盘 = eLinkToNetDisk,
+    unknown = eLinkNone,
+}
+
+/// <summary>
+/// Kind of a notice a workflow task sends.
+/// </summary>
+public enum CESEnum_wftNoticeType
+{
+    Todo, done, deadLine, sms, news, wxAndding, befill, wft_nstFlowStatusErr, wft_nstTraceOvertime, wft_nstFlowException,
+}
+
+/// <summary>
+/// Layout of a standard tree.
+/// </summary>
+public enum CESEnum_TreeStyle
+{
+    keylens, selfprop, multiflds,
+    ESEnum_TreeStyle_SingleTbl = keylens, RECUR_TREE = selfprop, MULTI_NODE = multiflds, TREE_TABLE = multiflds,
+    部件可选 = multiflds,
+}
+
+/// <summary>
+/// Standard system values that a field can default to.
+/// </summary>
+public enum Enum_esSysStd
+{
+    esCboDept, esCboRole, esCboUser, esCurrentDate, esCurrentDateTime, esUserDeptId, esUserDept, esuserOrg, esuserName,
+    esUserDisp, esUserLogin, esDeptFullName, esUserOrgFullName, esUserMobilePhone, esUserAgentName, esUserWorkDept,
+    esUserNameOrAgentName,
+}
+
+/// <summary>
+/// How the actors of a workflow task work together.
+/// </summary>
+public enum CESEnum_wftaskCoManner
+{
+    unknown, Exclusive, parallel, MultiFill,
+    eNoCompeteWi = parallel, wfmBackup = unknown, wfmContinue = unknown,
+}
+
+/// <summary>
+/// Where a table of a rule comes from.
+/// </summary>
+public enum enum_fromTableType
+{
+    tbTempTable, tbRepCase, tbFormVar, tbThisFormData,
+}
+
+/// <summary>
+/// Data type of a rule expression, as expressions are parsed.
+/// </summary>
+public enum Enum_ExpDataType
+{
+    esDTypeNone = 0, esDTypeNum = 1, esDTypeString = 2, esDTypeDate = 3, esDTypeNText = 8,
+    ANYDATA = -1, esDT_ANY = ANYDATA, All = ANYDATA, 属性多值 = esDTypeNText,
+}
+
+/// <summary>
+/// The value of a user or department that a workflow assignment means.
+/// </summary>
+public enum CESEnum_wfMean
+{
+    Login, DistinctName, roleName, deptId, DeptFullName, orgId, orgFullName,
+}
+
+/// <summary>
+/// Kind of an item of a workflow task's assignment scope.
+/// </summary>
+public enum CESEnum_wfScopeType
+{
+    User, Role, job, Actor, byField,
+    Fld = byField,
+}
+
+/// <summary>
+/// Actions of the published web API.
+/// </summary>
+public enum CESEnum_WebApiAction
+{
+    GetToken, getReportData, newCase, deleteCase, updateCase, newCaseByXl, getToDoList, getToDoListByLoginName,
+    getCanNewCaseTmpListByLoginName, addUser, updateUser, deleteUser, disableUser, enableUser, getQryData, accountVerify,
+    getToken = GetToken,
+}
+
+/// <summary>
+/// How a list groups its rows.
+/// </summary>
+public enum CESEnum_ListGrpType
+{
+    GrpNone, GrpSelf, GrpOther, Tree,
+    NoGroup = GrpNone, ESEnum_ListGrpType_Fld = GrpSelf, 纵向 = GrpSelf, 横向 = GrpOther, ESEnum_ListGrpType_StdList = GrpOther,
+    STD_TREE_GRP = Tree,
+}
+
+/// <summary>
+/// Options of an expression's operands.
+/// </summary>
+public enum Enum_expOptFlag
+{
+    esOther, esRttsInThisRpt, esInput, esDataTable,
+}
+
+/// <summary>
+/// State of a self-registered user.
+/// </summary>
+public enum CESEnum_UserRegState
+{
+    none, waiting, passed, rejected,
+    toBeAudited = waiting,
+}
+
+/// <summary>
+/// Field a standard tree is ordered by.
+/// </summary>
+public enum CESEnum_TreeOrderBy
+{
+    classFld, ShowFld,
+}
+
+/// <summary>
+/// Rights on a template (bits).
+/// </summary>
+public enum Enum_TmpAcl
+{
+    Any = 0, eAciR = 1, eAciC = 2, eAciU = 4, eAciD = 8, eAciDgn = 16, eAciExport = 32, eAciOper = 64, eAciPrt = 128,
+    eAciSaveLocal = 256, eAciW = 512, eAciUnlock = 1024, ChangeMenu = 2048, ShowAll = 4096,
+    En_Read = eAciR, en_query = eAciR, t_r = eAciR, Dispaly = eAciR, Add = eAciC, en_append = eAciC, t_c = eAciC,
+    En_Modify = eAciU, en_edit = eAciU, Write = eAciW, En_Write = eAciW, HasAuthOper = eAciOper,
+}
+
+/// <summary>
+/// Who may act on a workflow task.
+/// </summary>
+public enum CESEnum_wfAuthType
+{
+    NotLimit, Assign, InAuthScopes, AssignInAuthScopes, FillerOnly,
+}
+
+/// <summary>
+/// Messages of the task repositories (resource ids are not in the code).
+/// </summary>
+public enum Enum_ErrorCode
+{
+    eUserDeleteResaveTaskDBErr, eUserDeleteRepairDataTaskWithId, eDeleteRepairDataTaskErr, eUserCreateRepairDataTaskSuccess,
+    eUserUpdateRepairDataTCSuccess, eUserSaveRepairDataTaskErr, eUserDeleteResaveTaskWithId, eUserCreateResaveTaskWithName,
+    eUserModifyResaveTaskWithName, eUserSaveResaveTaskDBErr,
+}
+
+/// <summary>
+/// Kind of a template action.
+/// </summary>
+public enum CESEnum_TmpActType
+{
+    NewCase, Rule, OpGrp, Page,
+}
+
+/// <summary>
+/// When an automatic number starts again.
+/// </summary>
+public enum CESEnum_IdReuse
+{
+    none, daily, monthly, yearly,
+}
+
+/// <summary>
+/// Kind of a user's recent-use record.
+/// </summary>
+public enum Enum_URecType
+{
+    eRecTmpOpen, eRecTmpNewCase, viewcfg,
+    urTemplate = eRecTmpOpen, Case = eRecTmpNewCase, Second = eRecTmpNewCase, eTab = viewcfg,
+}
+
+/// <summary>
+/// Kind of a workflow task's deadline.
+/// </summary>
+public enum CESEnum_wfdlType
+{
+    NoDl, Dl_Td, Dl_Tm, Dl_Td_Tm, Dl_Fld,
+    dlNone = NoDl, none = NoDl, timePoint = Dl_Td, Interval = Dl_Tm, fldtime = Dl_Fld,
+}
+
+/// <summary>
+/// Where a returned workflow item goes.
+/// </summary>
+public enum CESEnum_wfTaskReturnType
+{
+    noReturn, backToSender, backToStarter,
+}
+
+/// <summary>
+/// Fill moments of a rule.
+/// </summary>
+public enum Enum_esRuleOp
+{
+    eFill_New, eFill_Manual, eFill_Auto, eFill_ReadOnly, eFill_PreSave_new, eFill_PreSave_upd, eFill_Upd_tempSaveed, eFill_Interval,
+}
+
+/// <summary>
+/// What a mobile scenario is for.
+/// </summary>
+public enum Enum_ScenarioType
+{
+    fillData, readData, printData, filtrate, task,
+    FillIn = fillData, FillRc = fillData, DetailAdd = fillData, ReadOnly = readData, Prt = printData, Print = printData,
+    QueueEngin = task, WfAudit = task, WorkFlow = task,
+}
+
+/// <summary>
+/// Options of a rule.
+/// </summary>
+public enum Enum_RuleOp
+{
+    eSaveAction, Disabled, AfterPartHint, KeepOriginalData, ClearOriginalData, ReportAdd, ReportUpdate,
+}
+
+/// <summary>
+/// What a mobile list item shows.
+/// </summary>
+public enum Enum_MbListItemMode
+{
+    TableField, Const, Custom,
+}
+
+/// <summary>
+/// State of a mail in the mail queue.
+/// </summary>
+public enum CESEnum_mailState
+{
+    mailState_all = -1, mailWait = 0, sendSucc = 1, sendFail = 2,
+    mailAll = mailState_all, none = mailWait, mailState_wait = mailWait, send_wait = mailWait, mailState_succ = sendSucc,
+    send_succ = sendSucc, eMsSended = sendSucc, mailState_fail = sendFail, send_fail = sendFail,
+}
+
+/// <summary>
+/// State of a user account.
+/// </summary>
+public enum CESEnum_UserState
+{
+    normal, stopped, UserState_Deleted,
+    Normal = normal, disabled = stopped, DisEnable = stopped, usDisable = stopped,
+}
+
+/// <summary>
+/// Kind of a CAD document.
+/// </summary>
+public enum CESEnum_CaxDocType
+{
+    none, Cax_doccn, CT_UG_PART,
+}
+
+/// <summary>
+/// State of a received SMS command.
+/// </summary>
+public enum Enum_SmState
+{
+    smwait, smParsed, smFinished, smFail, notStandard,
+}
+
+/// <summary>
+/// Which actors of a workflow a notice goes to.
+/// </summary>
+public enum CESEnum_wftActorType
+{
+    NotActor, initiator, sender, AllActor,
+}
+
+/// <summary>
+/// How a sheet is protected.
+/// </summary>
+public enum CESEnum_ProtectType
+{
+    PROT_NONE, PROT_WHOLE, protectPartial,
+    noProtect = PROT_NONE, none = PROT_NONE, protectAll = PROT_WHOLE, ReadOnly = PROT_WHOLE, ReadOnlyPartial = protectPartial,
+}
+
+/// <summary>
+/// Which headers a data table's range has.
+/// </summary>
+public enum CESEnum_DtHeadMark
+{
+    dtNormal, dtExistRowHead, dtExistColHead,
+}
+
+/// <summary>
+/// Where the titles of a mobile range's fields stand.
+/// </summary>
+public enum Enum_RangeFldTitlePos
+{
+    left, top, none, grid,
+    Left = left, 水平布局 = left, 垂直布局 = top, 无标题 = none, 栅格布局 = grid,
+}
+
+public enum Enum_MbInventoryMultiFldArrange
+{
+    oneColumn,
+}
+
+public enum Enum_ListItemType
+{
+    Grid, pic,
+}
+
+/// <summary>
+/// When a rule is run.
+/// </summary>
+public enum Enum_ExecBy_ChkSile
+{
+    rp_Manual, rp_AtferSave, rp_BeforeSave, rp_AtferNewCase, rp_AtferBatNewCase,
+}
+
+/// <summary>
+/// Kind of a queued mail.
+/// </summary>
+public enum CESEnum_mailType
+{
+    emWi, emQryRmd,
+}
+
+/// <summary>
+/// Entries of the operation log (resource ids are not in the code).
+/// </summary>
+public enum CESEnum_LogItem
+{
+    I3103_0_terminate, I3103_0_0Terminate, I3103_0_1Terminate, I3103_0_2Terminate, I3103_0_16MiviBexTerminate,
+    I3103_2_terminateUser,
+}
+
+/// <summary>
+/// Data types of CAD data dictionaries.
+/// </summary>
+public enum CESEnum_CAXDataType
+{
+    CAXDD_DATATYPE_BOOL, CAXDD_DATATYPE_INTEGER, CAXDD_DATATYPE_REAL, CAXDD_DATATYPE_DATE, CAXDD_DATATYPE_ENUM,
+    CAXDD_DATATYPE_REFINT,
+}
+
+public enum Enum_timeRelaStacks
+{
+    _Lower, Regular, Upper,
+}
+
+public enum Enum_ScenarioLayout
+{
+    DfFromSetting, updown,
+}
+
+/// <summary>
+/// Results of the delegation (agent set) checks.
+/// </summary>
+public enum Enum_RetErr
+{
+    e_es_agentset_not_exists, e_es_agentset_not_exists_no_state0, e_es_agentset_not_exists_but_change, e_es_agentset_not_in,
+    e_es_inputerr_check_timesection, e_es_agentset_exists_but_no_codition_to_set,
+}
+
+public enum Enum_RepCaseNoticeState
+{
+    NotCreated, Created,
+}
+
+public enum Enum_RepCaseNoticeSetState
+{
+    NotSet, AutoOnServer, UseRule,
+}
+
+/// <summary>
+/// What an advanced item of a mobile inventory shows.
+/// </summary>
+public enum Enum_MbInventoryItemAdvShowType
+{
+    Fld, text, sysVar, chart, labelAndVal, textVirtual,
+    rtField = Fld, Field = Fld, fld = Fld, Normal = Fld, 文字 = text,
+}
+
+/// <summary>
+/// Actions written to the log by the task repositories.
+/// </summary>
+public enum Enum_LogActionId
+{
+    eLogActionIdCreateAutoTask, eLogActionIdModiAutoTask, eLogActionIdDeleteAutoTask, eLogActionIdCreateResaveTask,
+    eLogActionIdModiResaveTask, eLogActionIdDeleteResaveTask,
+}
+
+/// <summary>
+/// How a workflow task reminds.
+/// </summary>
+public enum CESEnum_wfrmdManner
+{
+    none, once, repeatedly,
+    NoRmd = none,
+}
+
+public enum CESEnum_RoleActor
+{
+    actor, direct_leader, direct_sub, all_sub_boss,
+}
+
+public enum CESEnum_DataScopeType
+{
+    byUser, byDept, byOrg, byMgr, byExpr,
+}
+
+public enum Enum_ScenarioShowType
+{
+    normal, page, mixedView, RangeSingle, MutiPane, Group_Style,
+}
+
+public enum Enum_RangeShowType
+{
+    form, relatedTable, DetailTabShowFlds, DetailTabShowList,
+}
+
+public enum Enum_MbInventoryShowType
+{
+    List, ListPlusSummaryBar, Map, Customization, Adv, appendToStau,
+}
+
+/// <summary>
+/// What a field of a mobile list is used for.
+/// </summary>
+public enum Enum_MbFldUseType
+{
+    Show, filter, filterTextFld, total, desc, DataFld, DataFldUseSysVarValues,
+    Filter = filter, FilterAndText = filterTextFld, Stat = total, StatFld = total,
+}
+
+public enum CESEnum_TmpActObjType
+{
+    Fld,
+}
+
+public enum CESEnum_CaxOpType
+{
+    UpdateData, DeleteData,
+}
+
+public enum CESEnum_AccountState
+{
+    normal, expired,
+}
+
+public enum enum_formDataIn
+{
+    formDataInDB, formDataInVirtual,
+}
+
+public enum Enum_LinkOperator
+{
+    eLinkOpRefer, eLinkOpStart, eLinkOpChgEvStart,
+}
+
+public enum Enum_KpiGrpType
+{
+    Date, MonthByDate, QuarterByDate, YearByDate,
+}
+
+public enum CesEnum_OnlineDocOp
+{
+    Read, Edit,
+    OnlineRead = Read,
+}
+
+/// <summary>
+/// How a linked form is opened.
+/// </summary>
+public enum CESEnum_linkOpenType
+{
+    ViewForm, ReadWrite, UpdateData, AppendData, UpdateOrAppendData, Copy, NewOnly, NullShow, LinkExplorer, ev_webURL4,
+    ev_evalURL,
+    ReadOnly = ViewForm, Edit = ReadWrite, enModify = ReadWrite, enModifyBrw = ReadWrite, enModifyIfNoLocked = UpdateData,
+    UpdateOrAppend = UpdateOrAppendData, New = AppendData, enNew = AppendData, enNewIfNoLocked = AppendData,
+    Duplicate = Copy, Empty = NullShow,
+}
+
+public enum CESEnum_WftAuthScopeType
+{
+    SpecifiedUser,
+}
+
+public enum CESEnum_UserAccState
+{
+    normal, disabled,
+}
+
+public enum CESEnum_TmpActJumpType
+{
+    ToField,
+}
+
+public enum CESEnum_MgrType
+{
+    specificUser, specificRD,
+}
+
+public enum CESEnum_ErrorCorrectionLevel
+{
+    L, M, Q, H,
+}
+
+public enum Enum_OpType
+{
+    eDisabled,
+}
+
+public enum Enum_ListApplyTo
+{
+}
+
+public enum Enum_BuiltIn_Banner
+{
+    Design, DgnInfo, Engineering,
+}
+
+public enum CESEnum_StdDsType
+{
+    expr,
+}
+
+/// <summary>
+/// Which work items the to-do list shows besides the open ones.
+/// </summary>
+public enum CESEnum_ShowDoneWi
+{
+    None, ESEnum_ShowDoneWi_DoneOnly,
+}
+
+public enum CESEnum_RepOpenState
+{
+    noEdit, sharedDoc,
+}
+
+public enum CESEnum_NocitePref
+{
+    ESOptNo, ESOptYes,
+}
+
+public enum CESEnum_MenuStyle
+{
+    classic_regular,
+}
+
+public enum CESEnum_AccSate
+{
+    astNormal, astDenied,
+}
+
+public enum Enum_esStdType
+{
+    Dropdown,
+}
+
+public enum Enum_TabLockIndex
+{
+    eLockEdit, eLockDelete,
+}
+
+public enum Enum_RuleSuperType
+{
+    RuleSPT_Local,
+}
+
+public enum Enum_NoticeType
+{
+    TimeRelated,
+}
+
+public enum Enum_MbKpiItemType
+{
+    Static, Group,
+}
+
+public enum Enum_LockOP
+{
+    eAutoLock,
+}
+
+public enum ESEnum_oS_LoginLockType
+{
+    sltNormal, sltLockedByError,
+}
+
+public enum ESEnum_ObjType
+{
+    Rt,
+}
+
+public enum ESEnum_DataRefType
+{
+    FieldMap,
+}
+
+public enum ESEnum_ComboSpecialType
+{
+    DataNumberOnly, ConnectSymbol,
+}
+
+public enum CesEnum_2dBarcodeLinkType
+{
+    OuterLink,
+}
+
+public enum CESEnum_wiIsFirst
+{
+    wiState_NotFirst, wiState_IsFirst,
+}
+
+public enum CESEnum_wftTaskNoticeType
+{
+    wftNoticeType_Email,
+}
+
+public enum CESEnum_wfOccupyRefreshType
+{
+    manual,
+}
+
+public enum CESEnum_wfJointType
+{
+}
+
+public enum CESEnum_wfJointNumType
+{
+}
+
+public enum CESEnum_UserDb
+{
+    eNo,
+}
+
+public enum CESEnum_TmpCheckout
+{
+    no, yes,
+}
+
+public enum CESEnum_TmpActTrigger
+{
+}
+
+public enum CESEnum_RuleBuildType
+{
+    bsSth,
+}
+
+public enum CesEnum_UseTypeOf2dBarcode
+{
+    Normal, kEncode, k2dRender,
+    barcode = Normal, QRCodeEncode = kEncode, _生成条码内容 = kEncode,
+}
+
+public enum CesEnum_FillDirect
+{
+    _横表头填充方向从左向右, _横表头填充方向从上向下,
+}
+
+public enum CESEnum_MpMenuType
+{
+    Form, Qry,
+}
+
+public enum CESEnum_OCRType
+{
+    VatInvoice,
+    增值税发票识别 = VatInvoice,
+}
+
+public enum CESEnum_ParamSymbol
+{
+    eSymbolBase,
+}
+
+/// <summary>
+/// Where a queued IM message goes (bits).
+/// </summary>
+public enum CESEnum_ImQSource
+{
+    inbox = 1, wxAndDing = 2,
+}
+
+public enum CESEnum_FiscalMonthInYear
+{
+    This, Last,
+}
+
+public enum CESEnum_ModelObjType
+{
+    objTypeQuery,
+}
+
+public enum CESEnum_JoinState
+{
+    Normal, InDoubt,
+}
+
+public enum CESEnum_FormOp
+{
+    esOpEdit,
+}
+
+public enum CESEnum_DLRemindType
+{
+    NoRemind,
+}
+
+public enum CESEnum_FairRuleType
+{
+    esControlIsQueryResult,
+}
+
+public enum CESEnum_AppFeature
+{
+    enterprise,
+}
+
+public enum CESEnum_RoleBuiltIn
+{
+    noneBuiltIn,
+}
+
+public enum enumRegState
+{
+    EN_ACCOUNT_CANUSE,
+}
+
+public enum CESEnum_wftaskAuthType
+{
+    notSpec,
+}
+
+public enum CESEnum_rcState
+{
+    rcState_Use,
+}
+
+public enum Enum_RuleEvType
+{
+    eRuleExecTaskBack,
+}
+
+public enum CESEnum_Operator
+{
+    Disable,
+}
+
+public enum CESEnum_wfLockState
+{
+    noLock,
+}
+
+public enum CESEnum_BuiltInCatIdMax
+{
+    isCaseDir,
+}
+
+public enum CESEnum_wftDelFlag
+{
+    wftDelFlag_Off,
+}
+
+/// <summary>
+/// Priority, state and kind of a queued SMS.
+/// </summary>
+public enum Enum_MoSmPri
+{
+    eSmPriOrdinary,
+}
+
+public enum Enum_MoSmState
+{
+    eSmStateToSend,
+}
+
+public enum Enum_MoSmType
+{
+    eSmTypeCmdSend,
+}
+
+public enum CESEnum_BuiltInSplCate2019
+{
+    isDocument,
+}
+
+public enum Enum_esDropDownSrcType
+{
+    valueSet,
+}
+
+public enum CESEnum_WorkItemState
+{
+    wiInEditing,
+}
+
+public enum CESEnum_DataFieldBaseType
+{
+    biPicture,
+}
+
+public enum CESEnum_FldPropBindType
+{
+    base64,
+}
+
+public enum Enum_WrapperTabType
+{
+    masterTable,
+}
+
+public enum CESEnum_CAXType
+{
+    ProE,
+}
+
+public enum EnumDataRefObjType
+{
+    DataTable,
+}
+
+public enum CESEnum_NoticeType
+{
+    eNTNoticeElcCase,
+}
+
+public enum CESEnum_StdValType
+{
+    memo,
+}
+
+public enum CESEnum_DataScope
+{
+    inMainDept,
+}
+
+public enum CESEnum_RepInstState
+{
+    editing,
+}
+
+public enum CESEnum_RoleDeptScope
+{
+    InSomeDepts_User,
+}
+
+public enum Enum_Op
+{
+    disable,
+}
+
+public enum CESEnum_WaterMarkUseFor
+{
+    tmp,
+}
+
+public enum CESEnum_wiOpenState
+{
+    wiOpenState_NotOpen,
+}
+
+public enum CESEnum_TmpState
+{
+    edit,
+}
+
+public enum EnumDataRefType
+{
+    ExpSpec,
+}
+
+public enum CesEnum_AutoIdGen
+{
+    SysGenerated,
+}
+
+public enum CESEnum_FpTmpSource
+{
+    inCase,
+}
+
+public enum CESEnum_SmsVerifyType
+{
+    UserHideFix,
+}
+
+public enum CESEnum_SmPri
+{
+    smWi,
+}
+
+public enum CESEnum_RtStyle
+{
+    form_Zb,
+}
+
+public enum CESEnum_ProcInstState
+{
+    CESEnum_ProcInstState_Finished,
+}
+
+public enum CESEnum_RcOpenState
+{
+    OpenEditable,
+}
+
+public enum CESEnum_TrueFalse
+{
+    esFalse, esTrue,
+}
+
+public enum CESEnum_AutoTaskSchType
+{
+    TimeFmt,
+}
+
+public enum CESEnum_PromptPrint
+{
+}
+
+namespace ESEnum
+{
+    public enum TaskStatus
+    {
+    }
 }

@@ -2,6 +2,7 @@ namespace ClESRule;
 
 using System;
 using System.Runtime.InteropServices;
+using CESDB_DSType_ENUM = CLDBCommon.DBMSTypes;
 
 public partial class CESExpresstion : IDisposable {
   private HandleRef swigCPtr;

@@ -60,7 +60,7 @@ public class ES_DataSourceBLL
             {
                 Name = model.DsName,
                 SqlHomeInst = model.SubType == 1,
-                DsType = (CLDBCommon.CESEnum_DsType)(model.DsType),
+                DsType = (CESEnum_DsType)(model.DsType),
                 DbmsType = (CLDBCommon.DBMSTypes)model.DbmsType,
                 DataSrc = model.DataSrc,
                 Port = model.Port,

@@ -83,95 +83,95 @@ namespace CLBOER
         {
             this.SetMainTable("ES_SheetProp", "", "", "", "", "");
 
-            this.AddFldInMain("RtId", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, true, CLDBCommon.CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-            this.AddFldInMain("PropType", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, true, CLDBCommon.CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-            this.AddFldInMain("PropName", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, true, CLDBCommon.CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-            this.AddFldInMain("SheetId", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, true, CLDBCommon.CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+            this.AddFldInMain("RtId", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, true, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+            this.AddFldInMain("PropType", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, true, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+            this.AddFldInMain("PropName", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, true, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+            this.AddFldInMain("SheetId", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, true, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
 
-            this.AddFldInMain("PropValue1", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 128, false, CLDBCommon.CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-            this.AddFldInMain("PropValue2", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 128, false, CLDBCommon.CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-            this.AddFldInMain("DisplayValue", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 128, false, CLDBCommon.CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
-            this.AddFldInMain("UpdTime", (CLDBCommon.ESDataTypes)4, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+            this.AddFldInMain("PropValue1", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 128, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+            this.AddFldInMain("PropValue2", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 128, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+            this.AddFldInMain("DisplayValue", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 128, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
+            this.AddFldInMain("UpdTime", (CLDBCommon.ESDataTypes)4, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", false, false, false);
 
 
 
             // Rtf
             this.AddSubTable("ES_Rtfs", "ES_v_Rtfs", "", "", false, BOSet.Enum_SaveAction.none, BOSet.Enum_RelaType.One2Many, "", "RtfNo");
 
-            this.AddFldInSub("ES_Rtfs", "RtfId", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, true, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "RtId", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "SheetId", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "RtfId", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, true, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "RtId", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "SheetId", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
 
-            this.AddFldInSub("ES_Rtfs", "StdId", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "OccurNo", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "FldId", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "RttId", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "RtfNo", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "DataRng", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "Rf", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "Rt", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "Cf", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "Ct", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "IsIndex", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "FullName", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 200, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "NotNull", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "IfHidden", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "NoClear", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "Locked", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "FldAlias", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 100, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "FldPrompt", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "FillPrompt", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "HeadMark", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "OrdNo", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "OrdType", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "GrpNo", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "GrpOrdType", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "LinkType", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "LinkRtFld", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "TreeFilter", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "TreeFilterSpec", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "ListGrpSpec", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "TreeSeparateFill", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "StdLstIsMultiSel", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "ListFill", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "StdId", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "OccurNo", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "FldId", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "RttId", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "RtfNo", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "DataRng", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "Rf", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "Rt", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "Cf", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "Ct", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "IsIndex", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "FullName", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 200, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "NotNull", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "IfHidden", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "NoClear", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "Locked", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "FldAlias", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 100, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "FldPrompt", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "FillPrompt", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "HeadMark", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "OrdNo", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "OrdType", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "GrpNo", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "GrpOrdType", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "LinkType", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "LinkRtFld", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "TreeFilter", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "TreeFilterSpec", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "ListGrpSpec", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "TreeSeparateFill", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "StdLstIsMultiSel", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "ListFill", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
 
-            this.AddFldInSub("ES_Rtfs", "Overprint", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "NotPrint", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "IsFindFld", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "LogUpd", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "IsMerge", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "InExprWfLink", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "InExprTmpLock", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "InExprTmpNotice", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "ListFillSpec", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-
-
-            this.AddFldInSub("ES_Rtfs", "LinkRt", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "LinkFld", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "StdValRefresh", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "FldSpecial", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "StdType", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "InputFingerPrint", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "RtnTypeOnFpMatched", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "RtnOnFpMatched", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 256, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "RtnOnFpMatchFail", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 256, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "ScopeOfFpMatch", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "RtfIdForFpMatch", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "FldMeanForFpMatch", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "LinkOpSpec", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "FpTmpSource", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "FpTmpDtId", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "FpTmpFldId", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "Overprint", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "NotPrint", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "IsFindFld", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "LogUpd", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "IsMerge", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "InExprWfLink", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "InExprTmpLock", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "InExprTmpNotice", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "ListFillSpec", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
 
 
-            this.AddFldInSub("ES_Rtfs", "ShowFldId", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "MergeDependFld", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "DataFormat", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "DFApplyToStdList", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "LinkRt", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "LinkFld", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "StdValRefresh", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "FldSpecial", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "StdType", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "InputFingerPrint", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "RtnTypeOnFpMatched", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "RtnOnFpMatched", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 256, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "RtnOnFpMatchFail", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 256, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "ScopeOfFpMatch", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "RtfIdForFpMatch", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "FldMeanForFpMatch", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "LinkOpSpec", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "FpTmpSource", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "FpTmpDtId", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "FpTmpFldId", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
 
-            this.AddFldInSub("ES_Rtfs", "DtName", (CLDBCommon.ESDataTypes)1, "", "", 200, false, CLDBCommon.CESEnum_SysId.none, true, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "FldName", (CLDBCommon.ESDataTypes)1, "", "", 100, false, CLDBCommon.CESEnum_SysId.none, true, "", true, "", false, false, false, false);
-            this.AddFldInSub("ES_Rtfs", "UpdTime", (CLDBCommon.ESDataTypes)4, "", "", 0, false, CLDBCommon.CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+
+            this.AddFldInSub("ES_Rtfs", "ShowFldId", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "MergeDependFld", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "DataFormat", (CLDBCommon.ESDataTypes)1, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "DFApplyToStdList", (CLDBCommon.ESDataTypes)2, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
+
+            this.AddFldInSub("ES_Rtfs", "DtName", (CLDBCommon.ESDataTypes)1, "", "", 200, false, CESEnum_SysId.none, true, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "FldName", (CLDBCommon.ESDataTypes)1, "", "", 100, false, CESEnum_SysId.none, true, "", true, "", false, false, false, false);
+            this.AddFldInSub("ES_Rtfs", "UpdTime", (CLDBCommon.ESDataTypes)4, "", "", 0, false, CESEnum_SysId.none, false, "", true, "", false, false, false, false);
 
             //水印
             AddSubTable("ES_TmpWaterMarking", "", "", "", false, Enum_SaveAction.none, Enum_RelaType.One2Many, "", "");

@@ -2,7 +2,6 @@ using CLDBCommon;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static CLDBCommon.ESEnumCommon20;
 namespace ES
 {
     /// <summary>
@@ -15,7 +14,7 @@ namespace ES
         protected override void Init_()
         {
             MainTable.SetTableName("ES_MbMenuRangeFuncItem", "ES_v_MbMenuRangeFuncItem", "", "", "");
-            MainTable.AddField("ItemId", ESDataTypes.ftDouble, "", "", 0, true, ESEnumCommon20.CESEnum_SysId.SysIdMenuRangeGrpItemId);
+            MainTable.AddField("ItemId", ESDataTypes.ftDouble, "", "", 0, true, CESEnum_SysId.SysIdMenuRangeGrpItemId);
             MainTable.AddField("MRId", ESDataTypes.ftDouble);
             MainTable.AddField("RtId", ESDataTypes.ftString);
             MainTable.AddField("Name", ESDataTypes.ftString);

@@ -1,5 +1,4 @@
 using CLDBCommon;
-using static CLDBCommon.ESEnumCommon20;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,7 +14,7 @@ namespace ES
         protected override void Init_()
         {
             MainTable.SetTableName("ES_MbMenuRange", "", "", "");
-            MainTable.AddField("MRId", ESDataTypes.ftDouble, "", "", 0, true, ESEnumCommon20.CESEnum_SysId.SysIdMenuRangeId);
+            MainTable.AddField("MRId", ESDataTypes.ftDouble, "", "", 0, true, CESEnum_SysId.SysIdMenuRangeId);
             MainTable.AddField("MenuId", ESDataTypes.ftDouble);
             MainTable.AddField("RangeType", ESDataTypes.ftDouble);
             MainTable.AddField("OrdNum", ESDataTypes.ftDouble);

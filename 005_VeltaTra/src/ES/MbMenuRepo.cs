@@ -2,7 +2,6 @@ using CLDBCommon;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static CLDBCommon.ESEnumCommon20;
 namespace ES
 {
     /// <summary>

@@ -99,7 +99,7 @@ namespace ESBO
         /// <param name="range">菜单功能对象KPI结构</param>
         private void Add_(MbMenuRangeKpi range)
         {
-            range.MRId = DBHelper.GetSysId(m_oConnState, CLDBCommon.CESEnum_SysId.SysIdMenuRangeId, 1);
+            range.MRId = DBHelper.GetSysId(m_oConnState, CESEnum_SysId.SysIdMenuRangeId, 1);
 
             this._SetBO(range);
             if (!this.Add())

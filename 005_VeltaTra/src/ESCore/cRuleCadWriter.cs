@@ -441,7 +441,7 @@ namespace ESCore
 
             foreach (cRuleCadWriter_Fill item in this.FillManner)
             {
-                _getSql_ParseSelectFld(ref hSel, item.Expr, item.FldId, (CLDBCommon.CESEnum_BaseType)item.FldType, ref strTargetExpr, ref strFldExcp, ref hasGrpFunc);
+                _getSql_ParseSelectFld(ref hSel, item.Expr, item.FldId, (CESEnum_BaseType)item.FldType, ref strTargetExpr, ref strFldExcp, ref hasGrpFunc);
                 // FinalSql and HasGrpFunc must be set here before the match step reads them.
                 item.FinalSql = strTargetExpr;
                 item.HasGrpFunc = hasGrpFunc;
@@ -470,7 +470,7 @@ namespace ESCore
             hSel.Add("CAXS_Flag",((int)this.CaxOpType).ToString());
         }
 
-        private void _getSql_ParseSelectFld(ref Dictionary<string, string> hSel, string expr, string fldId, CLDBCommon.CESEnum_BaseType fldType, ref string targetExpr, ref string finalXml, ref bool hasGrpFunc)
+        private void _getSql_ParseSelectFld(ref Dictionary<string, string> hSel, string expr, string fldId, CESEnum_BaseType fldType, ref string targetExpr, ref string finalXml, ref bool hasGrpFunc)
         {
             string strRet1 = "";
             string strRet2 = "";
