@@ -17,7 +17,8 @@ public enum CesEnum_DBCompatibilityMode
 {
     NotGet = 0,
     Oracle = 1,
-    MySql = 2
+    MySql = 2,
+    Normal = NotGet,
 }
 
 /// <summary>
@@ -28,6 +29,7 @@ public enum CesEnum_DocMatch
     EveryDocHasOneRc=0,
     EveryRevisionHasOneRc=1,
     DocMatch_RcId = EveryDocHasOneRc, DocMatch_RcIdRev = EveryRevisionHasOneRc,
+    ESEnum_DM_MATCH_ALL = EveryDocHasOneRc,
 }
 
 public enum CesEnum_FilterDateType
@@ -46,6 +48,8 @@ public enum CesEnum_FilterDateType
   CesWithin2months=11,
   CesWithin6months=12,
   CesNoDate = CesUserDefined,
+  Custom = CesUserDefined, All = CesUserDefined, today = CesToday, yesterday = CesYesterday, week = CesWeek,
+  month = CesMonth,
 }
 
 public enum CesEnum_RepairDataOp

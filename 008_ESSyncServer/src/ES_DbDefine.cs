@@ -37,6 +37,7 @@ public enum CESENUM_DMLOG_OBJTYPE
     ESENUM_DMLOG_OBJTYPE_Repo = kObjIsRepository, ObjectRepository = kObjIsRepository, ObjectFolder = kObjIsFolder,
     FOLDER = kObjIsFolder, ESENUM_DMLOG_OBJTYPE_DOC = kObjIsDoc, ObjectDoc = kObjIsDoc, DOC = kObjIsDoc,
     BaseLine = kObjIsBaseLine,
+    ESENUM_DMLOG_REP = kObjIsRepository, ESENUM_DMLOG_FOLDER = kObjIsFolder, ESENUM_DMLOG_DOC = kObjIsDoc,
 }
 
 public enum CESENUM_DMLOG_OPTYPE
@@ -81,13 +82,16 @@ public enum CESEnum_AppNo
 	MiviBex = 6,		// MiviBex
     esAppES = Service, ESENUM_APPNO_CORE = Service, WebServer = Web, WebClient = Web, ESDms = Web, SylkBrowser = Web,
     WebService = WebUpload,
+    AppNo_Server = Service, appES = Service, APP_TASK = Service, RtData = Web, esAPPAppserverESWEB = Web, esw = Web, MP = Web,
+    sys = SysConsole, none = AdminConsole,
 }
 
 public enum CESEnum_AttchFldType
 {
     None = 0,  //不是比例尺或比例联动字段
     ComputeFld = 1,  //比例尺字段
-    JoinFld = 2  //比例联动字段
+    JoinFld = 2,  //比例联动字段
+    Computed = ComputeFld, Static = None,
 }
 
 /// <summary>
@@ -101,6 +105,7 @@ public enum CESEnum_BGImgLayout
     Stretch = 3,
     Zoom = 4,
     Fill = 5,
+    ESLO_CENTER = Center,
 }
 
 /// <summary>
@@ -164,6 +169,7 @@ public enum CESEnum_CompOp
     opRepeat = 11,
     opCount = 12,
     opIn = 13,
+    opGreater = opGT, opGreaterEqual = opGE, opLess = opLT, opLessEqual = opLE, le = opLE, between = opBetween,
 }
 
 public enum CESEnum_CrossTabMark
@@ -311,6 +317,7 @@ public enum CESEnum_DsType
     ForeignDB = 1,
     Apphisdb = 2,
     fromValSet = 3,
+    ESDT_DATABASE = AppDb,
 }
 
 public enum CESEnum_DynamicLayout
@@ -399,6 +406,11 @@ public enum CESEnum_IMesop
     esopImMsg=12, // 普通即时消息
     esopFw=13, // FW邮件
 	None = esopNone, esopNull = esopNone, esopES_NULL = esopNone,
+	ESDB_BKFresh = 14, AutoTask = 15, PurviewChanged = 16, RefreshSysSet = 17, imEsReg = 18, imEsUnReg = 19,
+	CESTypeRefeshCheckList = 20, RefreshExceptionUserSession = 21, eUpdateOpIntervalGroup = 22, ISBkPlanChg = 23,
+	LogBkPlanRefresh = 24, CESEnum_IM_REFRESH_MENU = 25,
+	IMesop_TaskSignal = esopSchChange, IMesop_DisConn = esopSesTerminate, mesopStopIdle = esopSessionTimeout,
+	ALogin = esopLogin,
 }
 
 public enum CESEnum_IMmsgOp{
@@ -418,6 +430,7 @@ public enum CESEnum_IMmsgType{
     /// esop消息
     /// </summary>
     msgEsop=1,
+    MsgClient = msgGeneral, Notice = msgGeneral, imMsgEs = msgEsop, eMsgControll = msgEsop, IStatusMsg = msgEsop,
 }
 
 public enum CESEnum_IdPartType
@@ -451,6 +464,8 @@ public enum CESEnum_ImQSendState
     succ = 1,
     err = 2,
     imqSendWait = notSend,
+    None = notSend, NotSend = notSend, enu_None = notSend, eQStateWait = notSend, isSend = succ, Succ = succ,
+    enu_Succ = succ, eQStateSucc = succ, Err = err, eQStateFail = err, enu_Timeout = err,
 }
 
 public enum CESEnum_ImQSourceType
@@ -483,6 +498,7 @@ public enum CESEnum_ImQSourceType
     Task = autoCmd, NotifyAll = autoCmd, NotifyUser = ruleMessageApply, NotifyOnline = onlineUsers, imLogin = afterImLogin,
     imLogout = afterImLogout, chat = imMsg, rem = smartRmd, M = wfTodo, Q = wfBack, C = caseFill, R = wfDeadLine,
     S = smartRmd, E = taskExecErr,
+    Msg = imMsg, Todo = wfTodo, AddupTodo = wfTodo, Untread = wfBack,
 }
 
 public enum CESEnum_ImQTarget
@@ -490,6 +506,8 @@ public enum CESEnum_ImQTarget
     client = 0,
     app = 1,
     all = 2,
+    normal = client, Client = client, eQTargetNormal = client, wx = app, Wx = app, isWX = app, eQTargetWxServer = app,
+    normal_wx = all, All = all, eQTargetAll = all,
 }
 
 
@@ -505,6 +523,8 @@ public enum CESEnum_ImQTargetEnable
     wx = 2,
     ding = 4,
     fs = 8,
+    Client = client, cesitq_Client = client, Weixin = wx, WxWork = wx, cesitq_Wx = wx, Dingding = ding, DingTalk = ding,
+    cesitq_Ding = ding, Feishu = fs, FeiShu = fs, cesitq_Fs = fs,
 }
 
 public enum CESEnum_JoinType
@@ -545,7 +565,8 @@ public enum CESEnum_LocType
 {
     other=0,
     address=1,
-    location=2
+    location=2,
+    Nml = other, NET = address,
 }
 
 public enum CESEnum_LogType
@@ -555,6 +576,9 @@ public enum CESEnum_LogType
 	ErrorOccur = 2,
 	Backup = 3,
 	esLTOperation = UserOperation, Information = UserOperation, ESENUM_LOGTYPE_DOWNLOAD = UserOperation,
+	Log = UserOperation, info = UserOperation, LOG_INFO = UserOperation, Common = UserOperation, Normal = UserOperation,
+	man = UserOperation, LT_USER = UserOperation, login = UserOperation, LogType_Login = UserOperation, webFill = UserOperation,
+	DBDataPrint = UserOperation, QEX = ErrorOccur,
 }
 
 public enum CESEnum_LoginErrResult
@@ -612,6 +636,7 @@ public enum CESEnum_MbFirstPage
 {
     Work=0,
     Todo=1,
+    TODO = Todo, ToDo = Todo,
 }
 
 public enum CESEnum_ModemType
@@ -627,8 +652,8 @@ public enum CESEnum_NodeOpType
     opToBannerItem=2,  // 转到区块的菜单
     opToWeb=3,  // 跳转到指定页面
     opRunApp=4,  // 运行指定程序
-    opToMap = 5 // 转当前 办公桌的 地图
-
+    opToMap = 5, // 转当前 办公桌的 地图
+    NODEOP_NONE = opNone, NODEOP_PROG = opRunApp, NODEOP_URL = opToWeb, NODEOP_BANNER = opToBannerItem,
 }
 
 /// <summary>
@@ -641,6 +666,8 @@ public enum CESEnum_OrdType
     eOrderByAsc,
     eOrderByDesc,
     None = eOrderByNone, none = eOrderByNone, eOrdNone = eOrderByNone, eNotBySort = eOrderByNone,
+    ESEnum_OrdType_None = eOrderByNone, Unset = eOrderByNone, TableAll = eOrderByNone, Asc = eOrderByAsc,
+    OT_ASC = eOrderByAsc, OT_Create = eOrderByAsc, EqGe = eOrderByAsc, Desc = eOrderByDesc,
 }
 
 public enum CESEnum_PicOrLink
@@ -649,6 +676,8 @@ public enum CESEnum_PicOrLink
     ePic = 1,			// 图片
     eLink = 2,			// 连接
     pic = ePic, link = eLink,
+    PIC_OR_LINK_ERR = none, Pic = ePic, 图片 = ePic, PIC_OR_LINK_PIC = ePic, CESEnum_PicOrLink_Pic = ePic, Link = eLink,
+    附件 = eLink, PIC_OR_LINK_LINK = eLink, CESEnum_PicOrLink_Link = eLink,
 }
 
 public enum CESEnum_PwdType
@@ -697,6 +726,11 @@ public enum CESEnum_SmState
     smFail = 3,
     smRecv = 4,
     all = smAll,
+    send_all = smAll, waiting = smwait, SmState_wait = smwait, CESEnum_SmState_Wait = smwait, send_wait = smwait,
+    OutSend = smwait, sendSucc = smSucc, SmState_succ = smSucc, CESEnum_SmState_Succ = smSucc, send_succ = smSucc,
+    eSmSended = smSucc, eSmSent2 = smSucc, sendFail = smFail, SmState_fail = smFail, CESEnum_SmState_Failed = smFail,
+    send_fail = smFail, recved = smRecv, SmState_recv = smRecv, CESEnum_SmState_Recv = smRecv, InSend = smRecv,
+    InSend1View = smRecv,
 }
 
 public enum CESEnum_SmType
@@ -750,6 +784,7 @@ public enum CESEnum_StatisticPos
     BelowTable = 0,
     AboveTable = 1,
     RowHead = AboveTable,
+    Down = BelowTable, Right = AboveTable,
 }
 
 public enum CESEnum_StatisticType
@@ -781,7 +816,8 @@ public enum CESEnum_StdFldOp
 public enum CESEnum_StdFormControlType
 {
     Checkbox=0,
-    Radiobox=1
+    Radiobox=1,
+    checkbox = Checkbox,
 }
 
 public enum CESEnum_StdListQryType
@@ -818,6 +854,8 @@ public enum CESEnum_SyncDirection{
    Main2Sub=1,
    Sub2Main=2,
    Main2Sub2Main = All,
+   eESSyncDirectionBoth = All, Sync = All, Display = All, eESSyncDirectionToSub = Main2Sub, DownLoad = Main2Sub,
+   eESSyncDirectionFromSub = Sub2Main, Upload = Sub2Main,
 }
 
 public enum CESEnum_SyncQueueOp{
@@ -850,6 +888,7 @@ public enum CESEnum_SyncRole{
     Publisher = 0,  // 发布者
     Subscriber = 1, // 订阅者
     root = Publisher, Master = Publisher, sub = Subscriber, Receiver = Subscriber,
+    eESSyncRolePublisher = Publisher, eRolePublisher = Publisher, MainSvr = Publisher, eRoleSubscriber = Subscriber,
 }
 
 public enum CESEnum_SyncScheState
@@ -864,7 +903,9 @@ public enum CESEnum_SyncScheState
 public enum CESEnum_Syncop
 {
 	esopRegist = 0,
-    esopChangeServerName = 1
+    esopChangeServerName = 1,
+	eESSyncopRegist = esopRegist, RegSubServer = esopRegist, UpdSubServer = esopRegist, fetchConfig = esopRegist,
+	eESSyncopChangeName = esopChangeServerName,
 }
 
 public enum CESEnum_SysFld
@@ -876,7 +917,8 @@ public enum CESEnum_SysFld
     sysRc1=4,
     sysChanged=5,
     sysRtId=6, // 表单类型id
-    sysCreTime=7 // 创建时间
+    sysCreTime=7, // 创建时间
+    sRcID = sysRcId, rcId = sysRcId,
 }
 
 /// <summary>
@@ -999,6 +1041,10 @@ public enum CESEnum_SysId
     DmBaseLine = SysIdDmBaseLineId, ESDT_SY_DMREPOSITORY = SysIdDmRepoId, ESDmLog = SysIdLogId,
     esIdESDmFOLDER = SysIdDmFolderId, esddm20 = SysIdDmFolderId, ES_SYSID_TRUNCXYBH = SysIdDmFileId,
     ES_SYSID_DMDOCXYBH = SysIdDmDocId, CaseNew = SysIdRcId,
+    smileSysId_None = none, None = none, kernelCommon = none, sdCaseAnnexInfo = SysIdPicNo, sdCaseLinkInfo = SysIdLinkNo,
+    ESTmpPic = SysIdPicNo, PicTmp_No = SysIdPicNo, ES_DataField = SysIdFldId, ES_DataTable = SysIdDtId, ES_Acl = SysIdAuthId,
+    ES_Depts = SysIdDeptId, ES_TaskSche = SysIdSchNo, TmpClassId = SysIdTmpClass, _MbRange = SysIdMbRangeId,
+    ShareDocUpdId = SysIdUpdIdInTabShareDocUpdStack, BIDashBoard = SysIdObjId,
 }
 
 /// <summary>
@@ -1029,7 +1075,10 @@ public enum CESEnum_TimeFmt
     DateOrTime = 0,  // 日期或时间
     pureDate =1, // 仅日期
     pureTime=2,  // 仅时间
-    DateTime =3 // 日期和时间
+    DateTime =3, // 日期和时间
+    Default = DateOrTime, tCombine = DateTime, eTimeFmt_DateTime = DateTime, YMD_Time = DateTime, YMD = pureDate,
+    tNoTime = pureDate, eTimeFmt_DateNoTime = pureDate, Time = pureTime, tNoDateOnlyTime = pureTime,
+    eTimeFmt_TimeNoDate = pureTime,
 }
 
 public enum CESEnum_TimeUnit
@@ -1045,13 +1094,17 @@ public enum CESEnum_TimeUnit
     tuQuarter=8,
     tuCustom=9,
     esTCCustom = tuCustom, custum = tuCustom,
+    NONE = tuNone, Minute = tuMinute, 分钟 = tuMinute, eUDay = tuDay, ec_Day = tuDay, Week = tuWeek, week = tuWeek,
+    WEEKLY = tuWeek, eUWeek = tuWeek, eh_Week = tuWeek, Month = tuMonth, month = tuMonth, MONTHLY = tuMonth,
+    eUMonth = tuMonth, es_Month = tuMonth, eUQuarter = tuQuarter,
 }
 
 public enum CESEnum_TmpWordNamingRule
 {
     none=-1,  // 现保留之前的方式
     create=0, // 第一次创建之后 不再更改名称，输出文件 采用指定名称
-    reCreate=1 // 每次输出都 按照模板名+80位随机字符+措施或佳明并 方式 重新命名
+    reCreate=1, // 每次输出都 按照模板名+80位随机字符+措施或佳明并 方式 重新命名
+    BaseFld = none, creatRule = create, renewRule = reCreate,
 }
 
 public enum CESEnum_UserContentType
@@ -1072,7 +1125,9 @@ public enum CESEnum_UserFilterType
     mobilePhone,  // 联系电话
     email,
     userLogin,
-    openId  // 微信小程序登录时支持 依据openId登录
+    openId,  // 微信小程序登录时支持 依据openId登录
+    login = userLogin, LoginName = userLogin, Mobile = mobilePhone, mobilephone = mobilePhone, emailOrPhone = 5,
+    WxUserId = openId,
 }
 
 public enum CESEnum_UserType
@@ -1082,6 +1137,7 @@ public enum CESEnum_UserType
     autoReg = 2,
     ldapUser=3,  // 略过ldap身份验证
     AD = DomainUser, LDAP = ldapUser,
+    eNormalUser = General, EsUserNormal = General, isUser = General, isDomainUser = DomainUser, UTYPE_EXTERNAL = autoReg,
 }
 
 public enum CESEnum_ViewDefineType
@@ -1090,12 +1146,14 @@ public enum CESEnum_ViewDefineType
     Union=1,  // Union类型
     DirectSql=2,  // 直接sql语句
     Normal = Simple, TwoTable = Union,
+    VIEW_BY_SQL = DirectSql,
 }
 public enum CESEnum_WaterMarkingUseFor
 {
     customPrint=0,
     App=1,
     Export=2,
+    form = customPrint, FillType = App,
 }
 
 public enum CESEnum_WaterMarkingUseType
@@ -1104,6 +1162,7 @@ public enum CESEnum_WaterMarkingUseType
     custom=1,  // 自定义
     system=2,   // 系统
     none = noUse,
+    NoUse = noUse, DontUse = noUse, NotUse = noUse, WaterMarkingSelect = custom,
 }
 
 public enum CESEnum_WebApiTabType
@@ -1112,13 +1171,15 @@ public enum CESEnum_WebApiTabType
     ObjectArr=1,
     NonObjectArr=2,
     WebApiTabSingle = Simple, eWebApiTabTypeRequest = Simple,
+    Root = Simple,
 }
 
 public enum CESEnum_WorkSectionPromptUseType
 {
     noUse = 0,
     custom = 1,  // 自定义
-    system = 2   // 系统
+    system = 2,   // 系统
+    NoUse = noUse, DependOnHome = system,
 }
 
 public enum CESEnum_YmdStyle
@@ -1167,6 +1228,7 @@ public enum CESEnum_opType
     opUnknown=0,
     opOperator=1,
     opDisplay=2,
+    cstOpCreate = opOperator, OPT_RW = opOperator,
 }
 
 /// <summary>

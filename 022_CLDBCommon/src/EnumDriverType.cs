@@ -7,4 +7,5 @@ public enum EnumDriverType {
   esMsOLEDB,
   esODBC,
   None = esMsOLEDB, Unknow = esMsOLEDB, ODBC = esODBC, enmOdbc = esODBC, DRIVER_ODBC = esODBC,
+  OLEDB = esMsOLEDB,
 }
