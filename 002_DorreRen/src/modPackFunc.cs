@@ -1,7 +1,5 @@
-using CLDBCommon.BaseSet;
 using System.IO;
 using System;
-using CLDBCommon.Pub;
 using System.Collections.Generic;
 
 namespace DorreRen
