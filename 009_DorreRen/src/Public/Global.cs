@@ -253,7 +253,7 @@ namespace DorreRen.Public
         /// Digits only, drawn with a cryptographic RNG; length 6 gives e.g. "048213". Zero or
         /// negative length gives "".
         /// </summary>
-        public static string RandCode(int length)
+        public static string RandCode(int length = 6)
         {
             List<string> lstRandCode = new List<string>();
             lstRandCode.AddRange(numbers);

@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Avalonia.Media.Imaging;
+using Bitmap = Avalonia.Media.Imaging.Bitmap;
 using Avalonia.Platform;
 using DorreRen.Models;
 using CommunityToolkit.Mvvm.Messaging;
@@ -99,7 +100,7 @@ namespace DorreRen.ViewModels
                 // Databases already used by applications, plus the three system databases added
                 // next, are excluded from the choices.
                 string DbNameNotInclude = m_oEsAppRepo.GetAllAppDb();
-                var bArray = Pubfunc.f_appItemToList("ESSystem,ESModel,ESUpg", ref DbNameNotInclude);
+                Pubfunc.f_appItemToList("ESSystem,ESModel,ESUpg", ref DbNameNotInclude);
 
                 string DbList = "";
                 IDBM20 oDbm = IDBMFactory.CreateIDBM(Global.g_connState.dbmsType, Global.g_connState);

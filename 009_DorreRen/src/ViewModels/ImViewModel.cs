@@ -1,3 +1,4 @@
+using static Aldetra.EasyShare.PublicFunctions.Pubfunc;
 using System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

@@ -6,6 +6,7 @@ using MsBox.Avalonia.Enums;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using CLDBCommon;
 
 namespace DorreRen.ViewModels
 {

@@ -27,7 +27,7 @@ public partial class MainViewModel : ViewModelBase
     /// </summary>
     public void SendAgain()
     {
-        ESRepository.RenteRelQ oRenteRelQ = new ESRepository.RenteRelQ();
+        RenteRelQ oRenteRelQ = new RenteRelQ();
         oRenteRelQ.Connect(Global.g_connState, "", "");
         string s = "";
         for (int i = 0; i < grd.RowCount; i++)
@@ -72,7 +72,7 @@ public partial class MainViewModel : ViewModelBase
             // Acts only on the current row, not on the checked rows. int.Parse throws if the id
             // cell is empty or not numeric, and nothing here catches that.
             int autoTaskId = int.Parse(grd.GetValText(grd.CurrentRowIndex, m_oState.Col_Id));
-            ESRepository.ESAutoTaskRepo oESAutoTaskRepo = new ESRepository.ESAutoTaskRepo();
+            ESAutoTaskRepo oESAutoTaskRepo = new ESAutoTaskRepo();
             oESAutoTaskRepo.Connect(Global.g_connState, "", "");
             if (!oESAutoTaskRepo.SetEnable(autoTaskId, enable))
             {
@@ -519,7 +519,7 @@ public partial class MainViewModel : ViewModelBase
     public async void DeleteAll()
     {
         cCESType_FilterSmQ oFilter = new cCESType_FilterSmQ();
-        ESRepository.RenteRelQ oRenteRelQ = new ESRepository.RenteRelQ();
+        RenteRelQ oRenteRelQ = new RenteRelQ();
         oRenteRelQ.Connect(Global.g_connState, "", "");
         // The filter is built from the current tree state, so "delete all" covers only what the
         // selected node selects.
@@ -584,7 +584,7 @@ public partial class MainViewModel : ViewModelBase
         // written in that case.
         string path =  await Public.PubHelper.SaveFile(TopLevel.GetTopLevel(Global.MainWnd), "TaskScheLog", "*.txt");
         if(string.IsNullOrEmpty(path)) { return; }
-        ESRepository.ESAutoTaskRepo oESAutoTaskRepo = new ESRepository.ESAutoTaskRepo();
+        ESAutoTaskRepo oESAutoTaskRepo = new ESAutoTaskRepo();
         oESAutoTaskRepo.Connect(Global.g_connState, "", "");
         await ExecuteWaitingMethod(async () =>
         {
@@ -600,7 +600,7 @@ public partial class MainViewModel : ViewModelBase
     {
         string path = await Public.PubHelper.SaveFile(TopLevel.GetTopLevel(Global.MainWnd), "Log", "*.txt");
         if (string.IsNullOrEmpty(path)) { return; }
-        ESRepository.ESSysLogRepo oESSysLogRepo = new ESRepository.ESSysLogRepo();
+        ESSysLogRepo oESSysLogRepo = new ESSysLogRepo();
         oESSysLogRepo.Connect(Global.g_connState, "", "");
         await ExecuteWaitingMethod(async () =>
         {
@@ -614,7 +614,7 @@ public partial class MainViewModel : ViewModelBase
     }
     public async void ClearTaskScheLog()
     {
-        ESRepository.ESAutoTaskRepo oESAutoTaskRepo = new ESRepository.ESAutoTaskRepo();
+        ESAutoTaskRepo oESAutoTaskRepo = new ESAutoTaskRepo();
         oESAutoTaskRepo.Connect(Global.g_connState, "", "");
         await ExecuteWaitingMethod(async () =>
         {
@@ -628,7 +628,7 @@ public partial class MainViewModel : ViewModelBase
     }
     public async void ClearLog()
     {
-        ESRepository.ESSysLogRepo oESSysLogRepo = new ESRepository.ESSysLogRepo();
+        ESSysLogRepo oESSysLogRepo = new ESSysLogRepo();
         oESSysLogRepo.Connect(Global.g_connState, "", "");
         await ExecuteWaitingMethod(async () =>
         {
@@ -728,7 +728,7 @@ public partial class MainViewModel : ViewModelBase
     
     private void SmExportToTxt(string filePath, CESEnum_SmState state)
     {
-        ESRepository.RenteRelQ oRenteRelQ = new ESRepository.RenteRelQ();
+        RenteRelQ oRenteRelQ = new RenteRelQ();
         oRenteRelQ.Connect(Global.g_connState, "", "");
         // WriteSms reports failure only through ErrNumber, so it is checked after the call.
         oRenteRelQ.WriteSms(filePath, state);
@@ -740,7 +740,7 @@ public partial class MainViewModel : ViewModelBase
     }
     private void SmExportToTxt(string filePath)
     {
-        ESRepository.RenteRelQ oRenteRelQ = new ESRepository.RenteRelQ();
+        RenteRelQ oRenteRelQ = new RenteRelQ();
         oRenteRelQ.Connect(Global.g_connState, "", "");
         oRenteRelQ.WriteAllSmQ(filePath);
         if (oRenteRelQ.ErrNumber != 0)
@@ -820,7 +820,7 @@ public partial class MainViewModel : ViewModelBase
     {
         try
         {
-            ESRepository.ESMailQ oMail = new ESRepository.ESMailQ();
+            ESMailQ oMail = new ESMailQ();
             oMail.Connect(Global.g_connState, "", "");
             CESType_mailFilter oFilter = new CESType_mailFilter();
             if (m_oState.NodeType == NodeType.nodmail_today)
