@@ -130,7 +130,7 @@ namespace DorreRen.Public
         /// <summary>
         /// Keeps only digits: "a1-2b3" becomes "123"; null gives "".
         /// </summary>
-        public static string RemoveNonNum(string str)
+        public static string RemoveNonNum(this string str)
         {
             if (String.IsNullOrEmpty(str))
             {

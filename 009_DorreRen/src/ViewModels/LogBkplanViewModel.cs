@@ -187,7 +187,7 @@ namespace DorreRen.ViewModels
                 oMsg.MsgType = CESEnum_IMmsgType.Notice;
                 oMsg.ESop = CESEnum_IMesop.LogBkPlanRefresh;
                 // 只是刷新对应程序，故不需要传递信息
-                oIma.SendMsg(Global.ESSysIp, Global.g_connState.port, Global.g_connState.proxy, oMsg);
+                oIma.SendMsg(Global.g_connState.server, Global.g_connState.port, Global.g_connState.proxy, oMsg);
                 // 关闭页面
                 SendWinMessageOk();
                 return;

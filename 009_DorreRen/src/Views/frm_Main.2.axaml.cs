@@ -362,11 +362,10 @@ public partial class frm_Main : frm_Base
     private async void OnDel(object sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         // Deletion only goes ahead when VerifyPwd returns true. A cancelled prompt, a wrong
-        // password or a failed settings read all stop it here, so the view model never runs Del.
+        // password or a failed settings read all stop it here, so DeleteItemAsync never runs.
         if(await VerifyPwd())
         {
-            MainViewModel mvm = (MainViewModel)DataContext;
-            mvm.Del();
+            DeleteItemAsync();
         }
     }
     /// <summary>
