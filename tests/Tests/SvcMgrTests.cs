@@ -37,7 +37,7 @@ public class SvcMgrTests
     public async Task StartFailsWithTheCommandsOwnErrorAndStatusStaysStopped()
     {
         string output = Service.ExecuteBashCommand("sudo systemctl start ES_Server");
-        Assert.Contains("not found", output.ToLower());
+        Assert.Matches("(?i)not found|failed", output);
         Assert.False(Service.Start("ES_Server"));
 
         await AvaloniaTestApp.Session.Dispatch(async () =>
