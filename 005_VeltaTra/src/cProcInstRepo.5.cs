@@ -1,6 +1,4 @@
-using ClassLibWfCtl40;
 using CLDBCommon;
-using ESStdReturn30;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;
@@ -90,7 +88,7 @@ public partial class cProcInstRepo : BOSet1
         subWiIds = "";
         subRcIds = "";
 
-        cWftJoins oJoins = jointWft.JointConds;
+        cWftJointConds oJoins = jointWft.JointConds;
         ESRtTables oTprs = _GetRtts(jointWft.RtId);
         ESRtTable oTpr = new ESRtTable();
         ESRtField oFldPr = null;

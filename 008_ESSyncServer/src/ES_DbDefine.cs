@@ -607,7 +607,8 @@ public enum CESEnum_LoginErrResult
   kLoginMacNotValid=21,
   kloginNeedEmailVerCode=22,
 	kloginEmailVerCodeErr=23,
-	kloginEmailVerCodeExpireTime=24
+	kloginEmailVerCodeExpireTime=24,
+	LoginErrResult_regcode1 = 25, LoginErrResult_regcode2 = 26, LoginErrResult_regcode3 = 27, LoginErrResult_regcode4 = 28, LoginErrResult_regcode5 = 29, LoginErrResult_regcode6 = 30, LoginErrResult_goVersion = 31, LoginErrResult_mustUpgradtServer = 32,
 }
 
 /// <summary>
@@ -629,6 +630,7 @@ public enum CESEnum_LoginType
 	logESBI=9,  // es bi 的登录，也属于web
 	logWpsJsCln=10, // Wps 的js插件的登录为10
 	logFs=11,
+	LoginType_Sql = logESBI,
   cesToolLoginSSO = logESWeb,
   Type_print1 = 12, Type_print2 = 13, Type_print3 = 14, CASE = 15, 文档 = 16, 审批编辑 = 17, 发布预览 = 18, 定稿表 = 19,
   存档表 = 20, 存档预览 = 21, 绩效考核编辑预览 = 22, 填报 = 23, SecondaryIdentify = 24, tmp = 25, mTemp = 26, anonymous = 27,

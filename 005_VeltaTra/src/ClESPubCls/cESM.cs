@@ -1,11 +1,4 @@
-using ClESBarcode;
-using ClESDefine;
-using ClESNpoi;
-using ClESNpoi._2003;
-using ClESNpoi._2007;
 using ClESRule;
-using ClESSqlface;
-using CLIB;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -18,26 +11,18 @@ using static NPOI.HSSF.Util.HSSFColor;
 using System.Web;
 using System.Transactions;
 using Newtonsoft.Json.Linq;
-using ClesInI;
 using System.Web.Services.Description;
 using System.Net.Mail;
 using System.Net.Sockets;
-using System.DirectoryServices;
-using LdapForNet;
-using System.DirectoryServices.Protocols;
 using System.Security.Cryptography;
 using System.Net.Http;
 using System.Text.Json;
 using DorveLor;
-using ESPubCls.ESUsr;
 
-using CLIB.Security.Cryptography;
 using NPOI.SS.Formula.Functions;
 using SpireHelper;
 using static System.Net.WebRequestMethods;
 
-namespace ClESPubCls
-{
     public partial class cESM : BaseDBOperator
     {
         private cRuleAgent m_oRuleAgent;
@@ -1004,4 +989,3 @@ namespace ClESPubCls
 
 
     }
-}

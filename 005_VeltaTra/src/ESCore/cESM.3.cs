@@ -8,27 +8,18 @@ using System.Net.Sockets;
 using CLDBCommon;
 using DorveLor;
 using System.Transactions;
-using ESRule;
 using Microsoft.VisualBasic;
-using System.DirectoryServices;
-using System.DirectoryServices.Protocols;
 using Microsoft.VisualBasic.FileIO;
 using Newtonsoft.Json;
-using ESBarcode20;
-using ESZip;
 using NPOI.Util;
 using NPOI.HSSF.Util;
-using ESCaseDll;
 using System.Net.NetworkInformation;
 using System.Data;
 using System.Security.Cryptography.X509Certificates;
-using ESXMLProxyService;
 using NPOI.OpenXml4Net.OPC;
 using System.Net.Http;
 using System.Web;
 
-namespace ESCore
-{
     public partial class cESM : BaseDBOperator
     {
         public bool UseNewVersionOfSaveForm(string rtId, int wftId, ref string errMsg)
@@ -1156,4 +1147,3 @@ namespace ESCore
         #endregion
         #endregion
     }
-}

@@ -4,19 +4,11 @@ using System.IO;
 using System.Data.SqlTypes;
 using System.Data.SqlClient;
 using ESBasic;
-using ESBasic.Workflow;
-using ESBasic.Security;
-using ESBasic.Helpers;
-using ESBasic.Owner;
 using ICSharpCode.SharpZipLib.Zip;
 
-using ESBasic.Security.Cryptography;
 using CLDBCommon;
 using SpireHelper;
-using ConnState = CLDBCommon.ConnState;
 
-namespace ESCore
-{
     public partial class cTmpRepo :cBORepo
     {
         IDBAccessor m_oDba2Local=null; 
@@ -1070,4 +1062,3 @@ namespace ESCore
 
       
     }
-}

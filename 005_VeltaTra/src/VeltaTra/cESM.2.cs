@@ -2,14 +2,10 @@ using System;
 using CLDBCommon;
 using static CLDBCommon.DBHelper;
 using static ESBasic.Tools;
+using static CLDBCommon.CLDBEnum;
 using ESBasic;
-using ESBasic.Helpers;
 using System.Collections.Generic;
-using ESBarcode20;
-using EsBarcode_ES;
 
-namespace VeltaTra
-{
     /// <summary>
     /// 对应ES模板的类。
     /// </summary>
@@ -1120,4 +1116,3 @@ namespace VeltaTra
             }
         }
     }
-}

@@ -8,17 +8,13 @@ using System;
 using CLDBCommon;
 using System.Threading;
 using System.Text.RegularExpressions;
-using CLDBEntity;
 using Newtonsoft.Json;
 using Microsoft.Extensions.Primitives;
 using System.Data;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using System.Linq;
 using Endpoint = Microsoft.AspNetCore.Http.Endpoint;
-using ESCal20;
-using CldbCln;
 using SoapCore;
-using ESDF;
 using static System.Net.WebRequestMethods;
 using StackExchange.Redis;
 namespace EsWeb.Controllers
@@ -203,7 +199,7 @@ namespace EsWeb.Controllers
             if (string.IsNullOrEmpty(st.webLocalDBKey))
             {
                 st.webLocalDBKey = Util.localDbKey(st);
-                Extensions.ESWebCore.localDB.InitLocalDB(st);
+                Utility.ESWebCore.localDB.InitLocalDB(st);
             }
             return st;
         }
@@ -346,7 +342,7 @@ namespace EsWeb.Controllers
             }
             return false;
         }
-        protected void SaveConn2Session() { Extensions.SetConnInfo(Session, thisConn); }
+        protected void SaveConn2Session() { Utility.Extensions.SetConnInfo(Session, thisConn); }
         protected CESType_AclRule AclRule
         {
             get

@@ -4,13 +4,12 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
-using CLDBCommon20;
-using ESCalCln20;
 using EsWeb.Models;
 using EsWeb.Utility;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
+using ESWebCore = EsWeb.Utility.ESWebCore;
 
 namespace EsWeb.Controllers
 {

@@ -6,10 +6,6 @@ using System.Text;
 using System.Xml;
 using CLDBCommon;
 using ClESRule;
-using CLFoundation;
-using ESCal20;
-using VeltaTra.Base;
-using EsWeb.Misc;
 using EsWeb.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
@@ -18,7 +14,6 @@ using NPOI.POIFS.Crypt;
 using NPOI.SS.Formula.Functions;
 using NPOI.SS.Formula.PTG;
 using NPOI.XWPF.UserModel;
-using Spire.Xls;
 using static System.Collections.Specialized.BitVector32;
 
 namespace EsWeb.Controllers

@@ -24,7 +24,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
-using ESCal20;
 using VeltaTra;
 using Microsoft.Extensions.Configuration.Json;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -35,6 +34,7 @@ using System.Net.Http;
 using EsWeb.Utility;
 using CLDBCommon;
 using Microsoft.AspNetCore.Http;
+using Task = System.Threading.Tasks.Task;
 
 namespace EsWeb.Controllers
 {

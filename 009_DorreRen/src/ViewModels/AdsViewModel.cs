@@ -10,13 +10,14 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
+using Bitmap = Avalonia.Media.Imaging.Bitmap;
+using Icon = MsBox.Avalonia.Enums.Icon;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MsBox.Avalonia.Enums;
 using Newtonsoft.Json;
 using Avalonia.Controls;
-using DorreRen.Common;
 
 namespace DorreRen.ViewModels;
 

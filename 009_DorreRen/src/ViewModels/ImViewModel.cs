@@ -1,10 +1,10 @@
+using static Aldetra.EasyShare.PublicFunctions.Pubfunc;
 using System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DorreRen.Models;
 using DorreRen.Public;
 using MsBox.Avalonia.Enums;
-using static DorreRen.Public.Pubfunc;
 
 namespace DorreRen.ViewModels;
 

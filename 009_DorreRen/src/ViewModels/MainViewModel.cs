@@ -4,38 +4,10 @@ using Avalonia.Threading;
 using CLDBCommon;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ESBase.Consts.Public;
-using ESBase.Helpers;
-using ESBase.Interface;
-using ESBase.Interface.Support;
 using VeltaTra;
-using VeltaTra.Const.Apps.LogServer;
-using VeltaTra.Const.Apps.TaskScheServer;
-using VeltaTra.Consts.Apps.MailServer;
-using VeltaTra.Consts.Apps.ServiceAdmin;
-using VeltaTra.Consts.Public;
-using VeltaTra.Helpers;
-using VeltaTra.Server.Apps.SmsServer;
-using VeltaTra.Server.DB;
-using VeltaTra.Server.Main;
-using VeltaTra.Server.Message;
-using VeltaTra.Server.Ntf;
-using VeltaTra.Server.Public;
-using VeltaTra.Structs;
-using VeltaTra.Types;
-using VeltaTra.Types.Apps.MailServer;
-using VeltaTra.Types.Apps.MySrvApi;
-using VeltaTra.Types.Apps.TaskScheServer;
-using VeltaTra.Types.Public;
-using ESNfsAdmin;
-using ESMailAdmin;
-using ESMailAdmin.Models;
-using DorreRen.Helper;
 using DorreRen.Models;
 using DorreRen.Public;
-using DorreRen.Public.Apps.MailServer;
 using DorreRen.Views;
-using DorreRen.VM;
 using MsBox.Avalonia;
 using MsBox.Avalonia.Enums;
 using Newtonsoft.Json;
@@ -105,9 +77,9 @@ namespace DorreRen.ViewModels
         private DorreRen.Public.StateSet m_oState = new DorreRen.Public.StateSet();
         public CESType_FilterSysLog LogFilter = new CESType_FilterSysLog();
         public CESType_mailFilter MailFilter = new CESType_mailFilter();
-        public VeltaTra.Types.Apps.MySrvApi.CESType_ImFilter ImFilter = new VeltaTra.Types.Apps.MySrvApi.CESType_ImFilter();
-        public CESType_FilterTaskSche TaskScheFilter = new VeltaTra.Types.Apps.TaskScheServer.CESType_FilterTaskSche();
-        public VeltaTra.Server.Apps.SmsServer.cCESType_FilterSmQ SmsFilter = new VeltaTra.Server.Apps.SmsServer.cCESType_FilterSmQ();
+        public CESType_ImFilter ImFilter = new CESType_ImFilter();
+        public CESType_FilterTaskSche TaskScheFilter = new CESType_FilterTaskSche();
+        public cCESType_FilterSmQ SmsFilter = new cCESType_FilterSmQ();
         #endregion
 
         public MainViewModel()
@@ -161,7 +133,7 @@ namespace DorreRen.ViewModels
         /// <param name="wiId">关联工作流ID</param>
         /// <param name="backWis">后面的关联工作流ID</param>
         /// <param name="stopSesIds">停止的会话ID列表</param>
-        public void SendESMsg(VeltaTra.Consts.Public.CESEnum_IMesop esop, string subject = "", string body = "", string rcId = "", string wiId = "", string backWis = "", string stopSesIds = "")
+        public void SendESMsg(CESEnum_IMesop esop, string subject = "", string body = "", string rcId = "", string wiId = "", string backWis = "", string stopSesIds = "")
         {
             // The message goes through the object created by InitSendMsg, so that method must run
             // before this one.
@@ -210,7 +182,7 @@ namespace DorreRen.ViewModels
             var logRepo = new ESSysLogRepo();
             logRepo.Connect(DorreRen.Public.Global.g_connState);
 
-            logRepo.Add(new VeltaTra.Types.Apps.LogServer.ESLogItem(funcName, opDesc, CESEnum_AppNo.none, CESEnum_LogType.info, ""));
+            logRepo.Add(new ESLogItem(funcName, opDesc, CESEnum_AppNo.none, CESEnum_LogType.info, ""));
 
         }
 

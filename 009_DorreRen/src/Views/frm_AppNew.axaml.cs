@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using DorreRen.Db;
 using DorreRen.Messenger;
 using DorreRen.Models;
 using DorreRen.Public;
@@ -10,9 +9,7 @@ using DorreRen.ViewModels;
 using MsBox.Avalonia.Enums;
 using System;
 using System.Threading.Tasks;
-using static DorreRen.Models.CESEnum;
 
-using DorreRen.UserControls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia;
 using Avalonia.Input.Raw;
@@ -68,7 +65,7 @@ public partial class frm_AppNew : frm_Base
         }
         catch (Exception ex)
         {
-            await ShowErrorMessage(ex.Message, "", ButtonEnum.Ok, Icon.Error);
+            await ShowErrorMessage(ex.Message, "", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error);
         }
     }
 
@@ -105,7 +102,7 @@ public partial class frm_AppNew : frm_Base
         }
         catch (Exception ex)
         {
-            ShowErrorMessage(ex.Message, "", ButtonEnum.Ok, Icon.Error);
+            ShowErrorMessage(ex.Message, "", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error);
         }
     }
 

@@ -1,15 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using ESBase.Constant;
-using ESBase.Helpers;
-using ESBase.Helpers.INI;
-using ESBase.Resources;
-using ESBase.UIBase.Controls;
-using ESBase.UIBase.Forms;
-using ESBase.UIBase.Logic;
-using ESBase.UIBase.MsgBox;
-using DorreRen.Logic;
 using DorreRen.Messenger;
 using DorreRen.Models;
 using DorreRen.Public;
@@ -371,11 +362,10 @@ public partial class frm_Main : frm_Base
     private async void OnDel(object sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         // Deletion only goes ahead when VerifyPwd returns true. A cancelled prompt, a wrong
-        // password or a failed settings read all stop it here, so the view model never runs Del.
+        // password or a failed settings read all stop it here, so DeleteItemAsync never runs.
         if(await VerifyPwd())
         {
-            MainViewModel mvm = (MainViewModel)DataContext;
-            mvm.Del();
+            DeleteItemAsync();
         }
     }
     /// <summary>

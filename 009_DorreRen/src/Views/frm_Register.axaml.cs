@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia;
-using ESBaseData;
 using VeltaTra;
 using DorreRen.Messenger;
 using DorreRen.Public;
@@ -76,7 +75,7 @@ namespace DorreRen.Views
             }
             catch (Exception ex)
             {
-                await this.ShowErrorMessage(ex.Message, "", ButtonEnum.Ok, Icon.Error);
+                await this.ShowErrorMessage(ex.Message, "", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error);
             }
         }
         /// <summary>

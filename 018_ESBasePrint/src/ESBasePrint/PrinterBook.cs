@@ -1,4 +1,7 @@
 using CLDBCommon;
+using ESBasePrint20;
+using ESBasePrint20.ESPrintObj;
+using ESBasePrint20.ESUtils;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -758,7 +761,7 @@ namespace ESBasePrint
                         bReportFooterFixed = true;
                     bAutoFitPage = false;
                     // This flag is passed as hasPageFooter to MakeBook_PopulatePage.
-                    if (dicShProp.ContainsKey(ESPrinterMain.gaPropName[1]) && dicShProp[ESPrinterMain.gaPropName[18]] != "")
+                    if (dicShProp.ContainsKey(ESPrinterMain.gaPropName[1]) && dicShProp[ESPrinterMain.gaPropName[1]] != "")
                         bAutoFitPage = true;
                     if (dicShProp.ContainsKey(ESPrinterMain.gaPropName[4]))
                         iZoomByFitTo = int.Parse(dicShProp[ESPrinterMain.gaPropName[4]]);

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using CLDBCommon;
+using ESBasePrint20;
+using ESBasePrint20.ESPrintObj;
+using ESBasePrint20.ESUtils;
 using System.Drawing;
 using System.Drawing.Printing;
 

@@ -6,16 +6,11 @@ using System.Text;
 using System.Xml;
 using CLDBCommon;
 using EsWeb.Models;
-using EsWeb.Models.ESExpression;
-using ESCalCln20;
 using VeltaTra;
-using static CLDBCommon.cESRecordset;
 using StackExchange.Redis;
 using System.Linq.Expressions;
-using ESDm20;
 using System.Security.Cryptography;
 using Microsoft.VisualBasic;
-using Spire.Xls;
 using System.Diagnostics.Metrics;
 using Microsoft.AspNetCore.Http.Features;
 

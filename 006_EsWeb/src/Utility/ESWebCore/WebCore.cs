@@ -3,16 +3,12 @@ using System.Text;
 using System.Linq;
 using CLDBCommon;
 using ESBasic;
-using ESBasic.Helpers;
 using Microsoft.AspNetCore.Http;
 using System.Collections.Generic;
 using EsWeb.Models;
-using CESEnum_ClientType = ESBasic.CESEnum_IMesop;
+using CESEnum_ClientType = CESEnum_IMesop;
 using System.IO;
-using ESBasic.Security;
-using JqGrid = EsWeb.Models.JqGrid;
 using System.Web;
-using ESCal20;
 
 namespace EsWeb.Utility.ESWebCore
 {
@@ -118,7 +114,7 @@ namespace EsWeb.Utility.ESWebCore
 			repo.Add(log, null);
 		}
 
-		public static void Logout(CESTypeConnState st, IDBAccessor localDba, CESType_Session session, string mark = "")
+		public static void Logout(CESTypeConnState st, IDBAccessor localDba = null, CESType_Session session = null, string mark = "")
 		{
 			// With no local accessor on a static connection, the login state is rebuilt from the
 			// session; with no session there is nothing to clean up.

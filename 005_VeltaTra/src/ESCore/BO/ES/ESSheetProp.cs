@@ -1,8 +1,6 @@
 using CLDBCommon;
-using static ESCore.Shared.CurrentThreadContext;
-using static ESCore.Shared.DBHelper;
-using static ESCore.Shared.RuleHelper;
-using static ESCore.Shared.SqlHelper;
+using static DBHelper;
+using static SqlHelper;
 
 namespace ESCore.BO.ES
 {

@@ -4,11 +4,10 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Xml;
 using CLDBCommon;
-using static ESCore.Shared.DBHelper;
-using static ESCore.Shared.Pubfunc;
-using static ESCore.Shared.RuleHelper;
-using static ESCore.Shared.SqlHelper;
+using ESBasePrint20;
 using Convert = System.Convert;
+using static DBHelper;
+using static SqlHelper;
 
 namespace ESCore.BO.ES
 {
