@@ -635,7 +635,7 @@ public enum CESEnum_LoginType
   Type_print1 = 12, Type_print2 = 13, Type_print3 = 14, CASE = 15, 文档 = 16, 审批编辑 = 17, 发布预览 = 18, 定稿表 = 19,
   存档表 = 20, 存档预览 = 21, 绩效考核编辑预览 = 22, 填报 = 23, SecondaryIdentify = 24, tmp = 25, mTemp = 26, anonymous = 27,
   AnyOne = anonymous, OuterLink = anonymous,
-  login2022 = logPC, SystemAdmin = logPC, LoginType_Sql = logPC, enPCLogin = logPC, Normal = logPC,
+  login2022 = logPC, SystemAdmin = logPC, enPCLogin = logPC, Normal = logPC,
   CESEnum_Login_Normal = logPC, CESEnum_Login_EntNorm = logPC, CESEnum_Login_Super = logPC, Web = logESWeb, eWeb = logESWeb,
   eWebCore = logESWeb, Browser = logESWeb, eWps = logWpsJsCln, UsePhoneApplet = logWxMini, enWXMiniProgram = logWxMini,
   enWXLogin = logWx, eWechat = logWx, eWeixin = logWx, WxUser = logWx, WxWorkMp = logWxMp, Ding = logDing,

@@ -5,7 +5,6 @@ using CESDB_DSType_ENUM = CLDBCommon.DBMSTypes;
 
 using System;
 using System.Runtime.InteropServices;
-using CESDB_DSType_ENUM = CLDBCommon.DBMSTypes;
 
 public partial class CESExpresstion : IDisposable {
   private HandleRef swigCPtr;
