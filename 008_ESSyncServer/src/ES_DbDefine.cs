@@ -140,6 +140,7 @@ public enum CESEnum_BaseType
     esBaseTypeFpTmp = 11,
     esBaseTypeBool = esBaseTypeNum, esBaseTypeChar = esBaseTypeString, esBaseTypeVarchar = esBaseTypeNText,
     esBaseTypeFormProp = esBaseTypeFpTmp,
+    cetString = esBaseTypeString, cetFloat = esBaseTypeNum, cetInteger = esBaseTypeNum, cetMemo = esBaseTypeNText,
 }
 
 //文件用途，用于区分表单图片还是用于添加属性图片

@@ -1,6 +1,7 @@
 using CLDBCommon;
 using CLDBCommon.QZToolBox;
 using MiviBex.Common;
+using createdb20;
 using MiviBex.DAL;
 using MiviBex.Model;
 using Microsoft.AspNetCore.Http;

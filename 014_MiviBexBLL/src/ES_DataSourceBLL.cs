@@ -23,7 +23,7 @@ public class ES_DataSourceBLL
         {
             if (DBFactory.DBMSType == DBMSTypes.MSSQL)
             {
-                result = agent.CanConnect((DBMSTypes)(model.DbmsType), model.DataSrc, model.Port, model.Db, model.UId, model.Pwd, false);
+                result = agent.CanConnect((DBMSTypes)(model.DbmsType), model.DataSrc, model.Port, model.Db, model.UId, model.Pwd, false, EnumDriverType.None, "", "", "", "");
                 if (!result)
                 {
                     // A failed connection leaves the agent's error text in errMsg, or an empty
@@ -60,7 +60,7 @@ public class ES_DataSourceBLL
             {
                 Name = model.DsName,
                 SqlHomeInst = model.SubType == 1,
-                DsType = (CLDBCommon.CESEnum_DsType)(model.DsType),
+                DsType = (CESEnum_DsType)(model.DsType),
                 DbmsType = (CLDBCommon.DBMSTypes)model.DbmsType,
                 DataSrc = model.DataSrc,
                 Port = model.Port,

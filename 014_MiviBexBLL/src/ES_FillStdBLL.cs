@@ -27,7 +27,7 @@ namespace MiviBex.BLL
         /// <summary>
         /// Filters by object id and standard type together.
         /// </summary>
-        public static List<ES_FillStdModel> GetListByObjId(int objId, int stdType)
+        public static List<ES_FillStdModel> GetListByObjId(int objId, int stdType = 0)
         {
             return ES_FillStdDAL.GetListByObjId(objId, stdType, ES_ApplicationBLL.GetDBName());
         }

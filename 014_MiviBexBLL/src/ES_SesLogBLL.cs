@@ -4,6 +4,7 @@ using System.Data;
 using System.Linq;
 using MiviBex.Model;
 using MiviBex.Common;
+using createdb20;
 using MiviBex.DAL;
 using CLDBCommon;
 namespace MiviBex.BLL 

@@ -50,7 +50,7 @@ public enum DBMSTypes {
   Mysql = esDsMySql, dbmsMySQL = esDsMySql, esdbmsMySQL = esDsMySql, esMySQL = esDsMySql, kMysql = esDsMySql,
   ESC_MYSQL = esDsMySql, wh_mysql = esDsMySql, MYOLE = esDsMySql, MongoDB = esDsMySql, Clickhouse = esDsMySql,
   Apache_Doris = esDsMySql,
-  DB2 = esDsDB2, IBMDB2 = esDsDB2, ibmdb2 = esDsDB2, Firebird = esDsDB2,
+  DB2 = esDsDB2, IBMDB2 = esDsDB2, ibmdb2 = esDsDB2,
   DB2For400 = esDsDB2ForAS400,
   SQLAnywhere = esDsSqlAnywhere, SQLAnyWhere = esDsSqlAnywhere, sybaseASA = esDsSqlAnywhere,
   SybaseIQ = esDsSqlAnywhere, Sybase_Openquery = esDsSqlAnywhere,
@@ -80,4 +80,5 @@ public enum DBMSTypes {
   vastb = esDsOpenGauss, Cache = esDsOpenGauss, GBase = esDsOpenGauss, GBase8s = esDsOpenGauss,
   ktRedShift = esDsOpenGauss, AniSQL = esDsOpenGauss, DBMSTYPE_ESENTERPRISE_FILEDB = esDsOpenGauss,
   Teradata = 16, TeraData = Teradata, MariaDB = 17, mariadb = MariaDB, ES_DB_MARIADB = MariaDB,
+  Firebird = 18,
 }

@@ -105,8 +105,8 @@ public static class ConvertHelper
         return s.Substring(start, Math.Min(length, s.Length - start));
     }
 
-    /// <summary>A name in the quote characters of the configured DBMS.</summary>
-    public static string AddSquareBrackets(this string word) => SqlHelper.AddSquareBrackets(word, DBFactory.DBMSType);
+    /// <summary>The parts between the separator (a plain text, not a pattern).</summary>
+    public static string[] RegSplit(this string o, string sep) => Regex.Split(o, Regex.Escape(sep), RegexOptions.IgnoreCase);
 
     /// <summary>A colour written "rgba(r,g,b,a)".</summary>
     public static System.Drawing.Color ColorToRgba(this string s)

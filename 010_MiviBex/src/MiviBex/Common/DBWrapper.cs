@@ -65,13 +65,15 @@ namespace MiviBex.Common
         }
 
         /// <summary>025's SQL in the configured DBMS's dialect: the SQL Server forms it uses without a
-        /// branch of its own (nolock hints, ISNULL, GETDATE, @@IDENTITY).</summary>
+        /// branch of its own (nolock hints, ISNULL, GETDATE, bit literals, @@IDENTITY).</summary>
         public static string Dialect(string sql)
         {
             if (!DBFactory.IsPg) return sql;
             sql = Regex.Replace(sql, @"with\s*\(\s*nolock\s*\)", "", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\bisnull\s*\(", "coalesce(", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\bgetdate\s*\(\s*\)", "now()", RegexOptions.IgnoreCase);
+            // The bit literals of the MySQL/OscarSQL branches (OscarSQL shares PostgreSQL's number): flags are ints here.
+            sql = Regex.Replace(sql, @"case when (@\w+) then b'1' else b'0' end", "$1", RegexOptions.IgnoreCase);
             return Regex.Replace(sql, @"select\s+@@IDENTITY", "select lastval()", RegexOptions.IgnoreCase);
         }
 

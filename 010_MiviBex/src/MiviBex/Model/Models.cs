@@ -262,6 +262,8 @@ public class ES_BILinkageModel
 }
 public class ES_BISettingModel
 {
+    /// <summary>A new setting with the default title style.</summary>
+    public static ES_BISettingModel Init() => new ES_BISettingModel { Title = "", Styles = new ES_SettingStyle().ToJson() };
     public string Title { get; set; }
     public string Styles { get; set; }
     public byte[] Icon { get; set; }
@@ -289,6 +291,7 @@ public class ES_BITableGeoMatchModel
     public int GeoId { get; set; }
     public string ParentGeoName { get; set; }
     public int ParentGeoId { get; set; }
+    public string GeoName { get; set; }
 }
 public class ES_BITableLogicFldModel
 {
@@ -735,19 +738,9 @@ public class ES_SysInfoModel
     public int ResetPwd { get; set; }
     public int HasLoginTitle { get; set; }
 }
-public class ES_TmpClassModel
+/// <summary>A folder row (ES_TmpClass): 005's ESTmpClass, which ESTmpClassRepo takes.</summary>
+public class ES_TmpClassModel : ESBaseII.ESTmpClass
 {
-    public int ClassId { get; set; }
-    public int SuperId { get; set; }
-    public int OrdNum { get; set; }
-    public string ClassName { get; set; }
-    public int UpdUid { get; set; }
-    public string UpdUName { get; set; }
-    public int CreUid { get; set; }
-    public string CreUName { get; set; }
-    public DateTime CreTime { get; set; }
-    public DateTime UpdTime { get; set; }
-    public string OrdPath { get; set; }
 }
 public class ES_TmpModel
 {
@@ -810,7 +803,7 @@ public class ES_ViewClassModel
 }
 public class ES_ViewTableModel
 {
-    public string DtId { get; set; }
+    public int DtId { get; set; }
     public string BaseTables { get; set; }
     public string CreateStmt { get; set; }
     public int DirectSql { get; set; }
@@ -857,3 +850,13 @@ public class ES_WfTaskModel
     public int PrtReadEnabled { get; set; }
 }
 
+public class ES_RoleClassModel
+{
+    public int ClassId { get; set; }
+    public string ClassName { get; set; }
+    public string FullName { get; set; }
+    public int SuperId { get; set; }
+    public int OrdNum { get; set; }
+    public string Path { get; set; }
+    public DateTime UpdTime { get; set; }
+}

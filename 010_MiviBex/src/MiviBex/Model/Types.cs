@@ -30,7 +30,8 @@ namespace MiviBex.Model
     /// <summary>A field picked for a board made automatically from a dataset.</summary>
     public class AutoCreateFld
     {
-        public int id { get; set; }
+        public int fld { get; set; }
+        public string fldname { get; set; }
         public int fldtype { get; set; }
         public int sum { get; set; }
     }

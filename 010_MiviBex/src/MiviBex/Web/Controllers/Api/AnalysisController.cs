@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Mvc;
 using MiviBex.BLL;
 using MiviBex.Common;
+using createdb20;
 using MiviBex.Model;
 using System;
 using System.Collections;
