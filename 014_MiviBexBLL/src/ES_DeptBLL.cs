@@ -24,7 +24,7 @@ namespace MiviBex.BLL
         /// Builds a flat node list for the department tree as JSON, linked by SuperId. A null
         /// selDeptIds leaves every node unchecked.
         /// </summary>
-        public static string GetZNode(int[] selDeptIds)
+        public static string GetZNode(int[] selDeptIds = null)
         {
             return ConvertHelper.ToJson(
                 GetList(null).Select(c => new { id = c.DeptId, pId = c.SuperId, name = c.DeptName, click = false, open = true, @checked = selDeptIds != null && selDeptIds.Contains(c.DeptId) ? true : false }).ToList());

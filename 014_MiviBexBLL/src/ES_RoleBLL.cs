@@ -29,7 +29,7 @@ namespace MiviBex.BLL
             return ConvertHelper.ToJson(GetList(null).Select(c => new { id = c.RoleId, pId = 0, name = c.RoleName, click = true, open = false }).ToList());
         }
 
-        public static string GetRoleClassZNode(int[] selClassIds)
+        public static string GetRoleClassZNode(int[] selClassIds = null)
         {
             // A null selClassIds leaves every class unchecked.
             var list = ES_RoleDAL.GetRoleClassList(ES_ApplicationBLL.GetDBName()).Select(c => new { id = c.ClassId, pId = c.SuperId, name = c.ClassName, click = false, open = true, @checked = selClassIds != null && selClassIds.Contains(c.ClassId) ? true : false }).ToList();

@@ -91,7 +91,7 @@ namespace MiviBex.BLL
 		/// <summary>
 		/// 获得实体列表
 		/// </summary>
-		public static List<ES_TmpClassModel> GetList(ES_TmpClassModel model)
+		public static List<ES_TmpClassModel> GetList(ES_TmpClassModel model = null)
 		{
             var items = ES_TmpClassDAL.GetList(model, ES_ApplicationBLL.GetDBName());
             if (items != null)

@@ -52,7 +52,7 @@ namespace MiviBex.BLL
 		/// <summary>
 		/// 获得实体列表
 		/// </summary>
-		public static List<ES_ViewTableModel> GetList(ES_ViewTableModel model)
+		public static List<ES_ViewTableModel> GetList(ES_ViewTableModel model = null)
 		{
 			return ES_ViewTableDAL.GetList(model, ES_ApplicationBLL.GetDBName());
 		}

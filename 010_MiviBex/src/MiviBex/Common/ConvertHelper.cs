@@ -125,6 +125,20 @@ public static class ConvertHelper
     }
 }
 
+public static class DataTableExtensions
+{
+    /// <summary>Page pageId (from 1) of pageSize rows, in memory; pageCount gets the number of pages.
+    /// A pageSize of 0 keeps every row.</summary>
+    public static DataTable Page(this DataTable table, int pageId, ref int pageCount, int pageSize)
+    {
+        if (table == null || pageSize <= 0) { pageCount = 1; return table; }
+        pageCount = Math.Max(1, (table.Rows.Count + pageSize - 1) / pageSize);
+        DataTable page = table.Clone();
+        foreach (DataRow r in table.Rows.Cast<DataRow>().Skip((Math.Max(1, pageId) - 1) * pageSize).Take(pageSize)) page.ImportRow(r);
+        return page;
+    }
+}
+
 public static class StringExtensions
 {
     /// <summary>The first n rows of a query, in the configured DBMS's dialect.</summary>

@@ -74,6 +74,9 @@ namespace MiviBex.Common
 
         public static string GetSessionID(this ISession session) => session.Id;
 
+        /// <summary>An object of the session (see SessionState).</summary>
+        public static T Get<T>(this ISession session, string key) => new SessionState(session).Get<T>(key);
+
         /// <summary>A "~/" path under the program's folder.</summary>
         public static string ServerMapPath(this Microsoft.AspNetCore.Http.HttpContext context, string path)
         {

@@ -13,7 +13,7 @@ namespace MiviBex.Web.Controllers
         #region 联动 缩放 TOOLZOOM
         public ActionResult LoadToolZoom()
         {
-            ES_BIComponentModel m = base.LoadComponentData();
+            ES_BIComponentModel m = LoadComponentData();
             // Sets the full table by default; only the tabular branch below replaces it with a
             // single page.
             ViewBag.DataTable = (DataTable)ViewBag.CTable;
@@ -49,7 +49,7 @@ namespace MiviBex.Web.Controllers
                     // Starts at the root region id used for GeoList above; the series builder may
                     // replace it by ref.
                     string loadMapName = "100000";
-                    ViewBag.Series = ES_BIComponentBLL.GetEChartMapSeries(ViewBag.CTable, m, geoList, ref loadMapName, ViewBag.GeoList);
+                    ViewBag.Series = ES_BIComponentBLL.GetEChartMapSeries(m, ViewBag.CTable, geoList, ref loadMapName, ViewBag.GeoList);
                     ViewBag.LoadMapName = loadMapName;
                 }
             }
@@ -66,7 +66,7 @@ namespace MiviBex.Web.Controllers
         #region 联动 数据 TOOLVIEWDATA
         public ActionResult LoadToolViewData()
         {
-            base.LoadComponentData();
+            LoadComponentData();
             return PartialView("_ToolViewData");
         }
 
@@ -75,7 +75,7 @@ namespace MiviBex.Web.Controllers
         /// </summary>
         public ActionResult DrillData()
         {
-            base.LoadComponentData();
+            LoadComponentData();
             return PartialView("_ToolViewData");
         }
         #endregion
@@ -83,29 +83,29 @@ namespace MiviBex.Web.Controllers
         #region 编辑 COLOR
         public ActionResult LoadColor()
         {
-            base.LoadComponentData();
+            LoadComponentData();
             return PartialView("_CEColor");
         }
 
         public ActionResult LoadColorBg()
         {
-            base.LoadComponentData();
+            LoadComponentData();
             return PartialView("_CEColorBg");
         }
 
         public ActionResult LoadColorFld()
         {
-            base.LoadComponentData();
+            LoadComponentData();
             return PartialView("_CEColorFld");
         }
         public ActionResult LoadColorFont()
         {
-            base.LoadComponentData();
+            LoadComponentData();
             return PartialView("_CEColorFont");
         }
         public ActionResult LoadAxisMaxFld()
         {
-            base.LoadComponentData();
+            LoadComponentData();
             return PartialView("_CEAxisMaxFld");
         }
         #endregion

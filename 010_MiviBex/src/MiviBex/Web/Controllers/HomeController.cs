@@ -124,7 +124,7 @@ namespace MiviBex.Web.Controllers
                 ((CESType_Session)sesModel).AppId = AppId;
                 ((CESType_Session)sesModel).UserId = -99;
                 sesModel.IsShare = true;
-                HttpContext context = GetHttpContext();
+                var context = GetHttpContext();
                 string dir = RequestExtensions.ServerMapPath(context, "~/UpFiles/Temp/");
                 if (!System.IO.Directory.Exists(dir))
                 {

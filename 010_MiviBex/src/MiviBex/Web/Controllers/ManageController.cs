@@ -122,7 +122,7 @@ namespace MiviBex.Web.Controllers
                 List<ES_DataTableModel> nativeTables = new List<ES_DataTableModel>();
                 try
                 {
-                    List<CESType_DDTable> tables = repo.GetNativeTables(ds.DsName, out dbmsTye, out szError);
+                    List<CESType_DDTable> tables = repo.GetNativeTables(ds.DsName, ref dbmsTye, ref szError);
                     foreach (CESType_DDTable ddt in tables)
                     {
                         // A native table counts as registered when a registered record of this
@@ -177,12 +177,12 @@ namespace MiviBex.Web.Controllers
                 {
                     // The name must match a native table or view exactly; when none matches, the
                     // single-table view renders with no column list or table details.
-                    CESType_DDTable ddt = repo.GetNativeTables(ds.DsName, out dbmsTye, out szError).Where(o => o.Name == tables[0]).FirstOrDefault();
+                    CESType_DDTable ddt = repo.GetNativeTables(ds.DsName, ref dbmsTye, ref szError).Where(o => o.Name == tables[0]).FirstOrDefault();
                     if (ddt != null)
                     {
                         try
                         {
-                            ViewBag.List = repo.GetNativeTabDef(ds.LnkServerName, (DBMSTypes)ds.DbmsType, ds.Db, ddt.Name, ddt.schem, out szLinkName, out bCanMap);
+                            ViewBag.List = repo.GetNativeTabDef(ds.LnkServerName, (DBMSTypes)ds.DbmsType, ds.Db, ddt.Name, ddt.schem, ref szLinkName, ref bCanMap);
                             ViewBag.LinkName = szLinkName;
                             ViewBag.DDTable = ddt;
                             ViewBag.CanMap = bCanMap;
@@ -208,7 +208,7 @@ namespace MiviBex.Web.Controllers
                         // data source "Sales" and table "Orders" give "Sales_Orders".
                         list.Add(new TsRegModel { DtName = $"{ds.DsName}_{table}", RealName = table });
                     }
-                    List<CESType_DDTable> tb_regTables = repo.GetNativeTables(ds.DsName, out dbmsTye, out szError);
+                    List<CESType_DDTable> tb_regTables = repo.GetNativeTables(ds.DsName, ref dbmsTye, ref szError);
                     foreach (CESType_DDTable ddt in tb_regTables)
                     {
                         // Only names in the posted list are examined; other native tables and
@@ -222,7 +222,7 @@ namespace MiviBex.Web.Controllers
                             }
                             try
                             {
-                                repo.GetNativeTabDef(ds.LnkServerName, (DBMSTypes)ds.DbmsType, ds.Db, ddt.Name, ddt.schem, out szLinkName, out bCanMap);
+                                repo.GetNativeTabDef(ds.LnkServerName, (DBMSTypes)ds.DbmsType, ds.Db, ddt.Name, ddt.schem, ref szLinkName, ref bCanMap);
                                 // CanMap starts true and is only ever lowered, so one table that
                                 // cannot be mapped marks the whole batch as not mappable; the link
                                 // name from each call is discarded.

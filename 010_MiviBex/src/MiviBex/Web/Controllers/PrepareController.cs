@@ -55,7 +55,7 @@ namespace MiviBex.Web.Controllers
                 {
                     var errMsg = "";
                     model.DataView = model.DataView.ToSqlTop(100);
-                    ViewBag.Table = ES_BITableBLL.GetTable(model, BaseInfo.UserModel, out errMsg);
+                    ViewBag.Table = ES_BITableBLL.GetTable(model, BaseInfo.UserModel, ref errMsg);
                     if (!string.IsNullOrWhiteSpace(errMsg))
                     {
                         ViewBag.Msg = errMsg;
@@ -362,7 +362,7 @@ namespace MiviBex.Web.Controllers
             {
                 var errMsg = "";
                 model.DataView = model.DataView.ToSqlTop(100);
-                ViewBag.Table = ES_BITableBLL.GetTable(model, BaseInfo.UserModel, out errMsg);
+                ViewBag.Table = ES_BITableBLL.GetTable(model, BaseInfo.UserModel, ref errMsg);
                 if (!string.IsNullOrWhiteSpace(errMsg))
                 {
                     ViewBag.Msg = errMsg;

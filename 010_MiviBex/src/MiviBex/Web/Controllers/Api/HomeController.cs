@@ -140,7 +140,7 @@ namespace MiviBex.Web.Controllers.Api
             else
             {
                 var lastSql = string.Empty;
-                ds.Tables.Add(ES_BIComponentBLL.GetTable(c, BaseInfo.UserModel, out lastSql));
+                ds.Tables.Add(ES_BIComponentBLL.GetTable(c, BaseInfo.UserModel, ref lastSql));
             }
 
             return this.GetResponse(ds, fileName, pos, picArr);
@@ -183,7 +183,7 @@ namespace MiviBex.Web.Controllers.Api
                     ES_BIComponentBLL.GetDrillFilter(tmpModel, request["drillData"]);
                     ES_BIComponentBLL.GetLinkageFilter(tmpModel, request["linkageData"]);
                     var lastSql = string.Empty;
-                    dt = ES_BIComponentBLL.GetTable(tmpModel, BaseInfo.UserModel, out lastSql);
+                    dt = ES_BIComponentBLL.GetTable(tmpModel, BaseInfo.UserModel, ref lastSql);
                 }
                 if (dt != null) ds.Tables.Add(dt);
             }

@@ -259,7 +259,7 @@ namespace MiviBex.Web.Controllers.Api
             settingModel.FontStyle = request["FontStyle"].ToString();
             settingModel.Color = request["FontColor"].ToString();
             Boolean isAdd = false;
-            var setting = ES_BISettingBLL.Get(out isAdd);
+            var setting = ES_BISettingBLL.Get(ref isAdd);
             setting.Title = request["Title"].ToString();
             setting.Styles = settingModel.ToJson();
 
