@@ -56,7 +56,7 @@ namespace MiviBex.Web.Controllers
             else if (m.ChartType > 3)
             {
                 ES_BIEChartModel eChart = new ES_BIEChartModel();
-                ES_BIComponentBLL.InitEChartData(ViewBag.CTable, m, ref eChart);
+                ES_BIComponentBLL.InitEChartData(m, ViewBag.CTable, ref eChart);
                 ViewBag.EChart = eChart;
             }
             return PartialView("_ToolZoom");
