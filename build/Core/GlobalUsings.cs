@@ -4,6 +4,7 @@ global using BRARIMEX.Core.RuleBase;
 global using Brasatro;
 global using CLBOER;
 global using CLDB20;
+global using CLDBCommon;
 global using CLDBRepoCommon20;
 global using CLES;
 global using CLES20;
@@ -52,6 +53,7 @@ global using ES_Base;
 global using ES_SQLFunc;
 global using GARNEDOR.VeltaTra;
 global using GartaTra.ES.VeltaTra;
+global using RenmeZo;
 global using System;
 global using System.Collections.Generic;
 global using System.Linq;
@@ -59,6 +61,12 @@ global using VELTATRA;
 global using VeltaTra;
 global using ZENMEFEN.ESCore;
 global using clES;
+// Enum names that callers use for another enum.
+global using CESEnum_AutoTask = CESEnum_AutoTaskType;
+global using CESEnum_ImQ_SendState = CESEnum_ImQSendState;
+global using CESEnum_LinkType = Enum_LinkType;
+global using CESEnum_OpType = CESEnum_StdFldOp;
+global using Enum_BaseType = CESEnum_BaseType;
 global using Enum_feature = CESEnum_Feature;
 
 // The namespaces above that 005 files declare, declared here too, so that each global using holds while

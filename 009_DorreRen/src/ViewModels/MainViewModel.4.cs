@@ -27,14 +27,14 @@ public partial class MainViewModel : ViewModelBase
     /// </summary>
     public void SendAgain()
     {
-        ESRepository.RenteRelQ oRenteRelQ = new ESRepository.RenteRelQ();
+        RenteRelQ oRenteRelQ = new RenteRelQ();
         oRenteRelQ.Connect(Global.g_connState, "", "");
         string s = "";
         for (int i = 0; i < grd.RowCount; i++)
         {
             if (grd.GetRowChecked(i))
             {
-                ESBasic.Pubfunc.f_appItemToList(grd.GetValText(i, 1), ref s, ",");
+                Pubfunc.f_appItemToList(grd.GetValText(i, 1), ref s, ",");
             }
         }
         if (string.IsNullOrEmpty(s))
@@ -72,7 +72,7 @@ public partial class MainViewModel : ViewModelBase
             // Acts only on the current row, not on the checked rows. int.Parse throws if the id
             // cell is empty or not numeric, and nothing here catches that.
             int autoTaskId = int.Parse(grd.GetValText(grd.CurrentRowIndex, m_oState.Col_Id));
-            ESRepository.ESAutoTaskRepo oESAutoTaskRepo = new ESRepository.ESAutoTaskRepo();
+            ESAutoTaskRepo oESAutoTaskRepo = new ESAutoTaskRepo();
             oESAutoTaskRepo.Connect(Global.g_connState, "", "");
             if (!oESAutoTaskRepo.SetEnable(autoTaskId, enable))
             {
@@ -229,9 +229,9 @@ public partial class MainViewModel : ViewModelBase
         // that ExecuteWaitingMethod can show its waiting message while the call runs.
         await ExecuteWaitingMethod(() =>
         {
-            Public.WindowsServiceUtil.startService(serviceName);
+            Service.Start(serviceName);
             return Task.CompletedTask;
-        }, Public.ResourceControl.LoadResString((int)CResStringID.R52798, "正在启动服务，请稍候......"));
+        }, ResourceControl.LoadResString((int)CResStringID.R52798, "正在启动服务，请稍候......"));
     }
     private async Task StopService()
     {
@@ -272,9 +272,9 @@ public partial class MainViewModel : ViewModelBase
         }
         await ExecuteWaitingMethod(() =>
         {
-            Public.WindowsServiceUtil.stopService(serviceName);
+            Service.Stop(serviceName);
             return Task.CompletedTask;
-        }, Public.ResourceControl.LoadResString((int)CResStringID.R52797, "正在停止服务，请稍候......"));
+        }, ResourceControl.LoadResString((int)CResStringID.R52797, "正在停止服务，请稍候......"));
     }
     /// <summary>
     /// async void means callers cannot await it, and the grid is not redrawn afterwards, unlike in
@@ -319,14 +319,14 @@ public partial class MainViewModel : ViewModelBase
         }
         await ExecuteWaitingMethod(() =>
         {
-            Public.WindowsServiceUtil.stopService(sServiceName);
+            Service.Stop(sServiceName);
             return Task.CompletedTask;
-        }, Public.ResourceControl.LoadResString((int)CResStringID.R52797, "正在停止服务，请稍候......"));
+        }, ResourceControl.LoadResString((int)CResStringID.R52797, "正在停止服务，请稍候......"));
         await ExecuteWaitingMethod(() =>
         {
-            Public.WindowsServiceUtil.startService(sServiceName);
+            Service.Start(sServiceName);
             return Task.CompletedTask;
-        }, Public.ResourceControl.LoadResString((int)CResStringID.R52798, "正在启动服务，请稍候......"));
+        }, ResourceControl.LoadResString((int)CResStringID.R52798, "正在启动服务，请稍候......"));
     }
     [RelayCommand]
     public void New()
@@ -351,7 +351,7 @@ public partial class MainViewModel : ViewModelBase
             // open.
             if (!Global.m_oSysSetting.MaintainUser)
             {
-                ShowErrorMessage(Public.ResourceControl.LoadResString("R50294", "用户信息不可维护"));
+                ShowErrorMessage(ResourceControl.LoadResString("R50294", "用户信息不可维护"));
                 return;
             }
            SendWinMessageOpenFrom(typeof(frm_User),0);
@@ -438,12 +438,12 @@ public partial class MainViewModel : ViewModelBase
                         return;
                     }
 
-                    ESBasic.Pubfunc.f_appItemToList(sesID, ref sesIDs, ",");
+                    Pubfunc.f_appItemToList(sesID, ref sesIDs, ",");
                 }
             }
             if (bIsSelfID)
             {
-                ShowErrorMessage(Public.ResourceControl.LoadResString((int)CResStringID.R52794, "您不能中断自己的连接"));
+                ShowErrorMessage(ResourceControl.LoadResString((int)CResStringID.R52794, "您不能中断自己的连接"));
             }
         }
         finally
@@ -519,7 +519,7 @@ public partial class MainViewModel : ViewModelBase
     public async void DeleteAll()
     {
         cCESType_FilterSmQ oFilter = new cCESType_FilterSmQ();
-        ESRepository.RenteRelQ oRenteRelQ = new ESRepository.RenteRelQ();
+        RenteRelQ oRenteRelQ = new RenteRelQ();
         oRenteRelQ.Connect(Global.g_connState, "", "");
         // The filter is built from the current tree state, so "delete all" covers only what the
         // selected node selects.
@@ -584,7 +584,7 @@ public partial class MainViewModel : ViewModelBase
         // written in that case.
         string path =  await Public.PubHelper.SaveFile(TopLevel.GetTopLevel(Global.MainWnd), "TaskScheLog", "*.txt");
         if(string.IsNullOrEmpty(path)) { return; }
-        ESRepository.ESAutoTaskRepo oESAutoTaskRepo = new ESRepository.ESAutoTaskRepo();
+        ESAutoTaskRepo oESAutoTaskRepo = new ESAutoTaskRepo();
         oESAutoTaskRepo.Connect(Global.g_connState, "", "");
         await ExecuteWaitingMethod(async () =>
         {
@@ -600,7 +600,7 @@ public partial class MainViewModel : ViewModelBase
     {
         string path = await Public.PubHelper.SaveFile(TopLevel.GetTopLevel(Global.MainWnd), "Log", "*.txt");
         if (string.IsNullOrEmpty(path)) { return; }
-        ESRepository.ESSysLogRepo oESSysLogRepo = new ESRepository.ESSysLogRepo();
+        ESSysLogRepo oESSysLogRepo = new ESSysLogRepo();
         oESSysLogRepo.Connect(Global.g_connState, "", "");
         await ExecuteWaitingMethod(async () =>
         {
@@ -614,7 +614,7 @@ public partial class MainViewModel : ViewModelBase
     }
     public async void ClearTaskScheLog()
     {
-        ESRepository.ESAutoTaskRepo oESAutoTaskRepo = new ESRepository.ESAutoTaskRepo();
+        ESAutoTaskRepo oESAutoTaskRepo = new ESAutoTaskRepo();
         oESAutoTaskRepo.Connect(Global.g_connState, "", "");
         await ExecuteWaitingMethod(async () =>
         {
@@ -628,7 +628,7 @@ public partial class MainViewModel : ViewModelBase
     }
     public async void ClearLog()
     {
-        ESRepository.ESSysLogRepo oESSysLogRepo = new ESRepository.ESSysLogRepo();
+        ESSysLogRepo oESSysLogRepo = new ESSysLogRepo();
         oESSysLogRepo.Connect(Global.g_connState, "", "");
         await ExecuteWaitingMethod(async () =>
         {
@@ -728,7 +728,7 @@ public partial class MainViewModel : ViewModelBase
     
     private void SmExportToTxt(string filePath, CESEnum_SmState state)
     {
-        ESRepository.RenteRelQ oRenteRelQ = new ESRepository.RenteRelQ();
+        RenteRelQ oRenteRelQ = new RenteRelQ();
         oRenteRelQ.Connect(Global.g_connState, "", "");
         // WriteSms reports failure only through ErrNumber, so it is checked after the call.
         oRenteRelQ.WriteSms(filePath, state);
@@ -740,7 +740,7 @@ public partial class MainViewModel : ViewModelBase
     }
     private void SmExportToTxt(string filePath)
     {
-        ESRepository.RenteRelQ oRenteRelQ = new ESRepository.RenteRelQ();
+        RenteRelQ oRenteRelQ = new RenteRelQ();
         oRenteRelQ.Connect(Global.g_connState, "", "");
         oRenteRelQ.WriteAllSmQ(filePath);
         if (oRenteRelQ.ErrNumber != 0)
@@ -814,13 +814,13 @@ public partial class MainViewModel : ViewModelBase
                 rs.MoveNext();
             }
         }
-        this.ShowSuccessMessage(Public.ResourceControl.LoadResString("R52854", "数据导出完毕"));
+        this.ShowSuccessMessage(ResourceControl.LoadResString("R52854", "数据导出完毕"));
     }
     private IESRecordset GetEmailToExport(CESEnum_mailState state)
     {
         try
         {
-            ESRepository.ESMailQ oMail = new ESRepository.ESMailQ();
+            ESMailQ oMail = new ESMailQ();
             oMail.Connect(Global.g_connState, "", "");
             CESType_mailFilter oFilter = new CESType_mailFilter();
             if (m_oState.NodeType == NodeType.nodmail_today)
