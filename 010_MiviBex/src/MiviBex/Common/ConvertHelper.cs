@@ -105,8 +105,8 @@ public static class ConvertHelper
         return s.Substring(start, Math.Min(length, s.Length - start));
     }
 
-    /// <summary>A name in the quote characters of the configured DBMS.</summary>
-    public static string AddSquareBrackets(this string word) => SqlHelper.AddSquareBrackets(word, DBFactory.DBMSType);
+    /// <summary>The parts between the separator (a plain text, not a pattern).</summary>
+    public static string[] RegSplit(this string o, string sep) => Regex.Split(o, Regex.Escape(sep), RegexOptions.IgnoreCase);
 
     /// <summary>A colour written "rgba(r,g,b,a)".</summary>
     public static System.Drawing.Color ColorToRgba(this string s)
@@ -122,6 +122,20 @@ public static class ConvertHelper
     {
         using var fs = new FileStream(path, FileMode.Create);
         file.CopyTo(fs);
+    }
+}
+
+public static class DataTableExtensions
+{
+    /// <summary>Page pageId (from 1) of pageSize rows, in memory; pageCount gets the number of pages.
+    /// A pageSize of 0 keeps every row.</summary>
+    public static DataTable Page(this DataTable table, int pageId, ref int pageCount, int pageSize)
+    {
+        if (table == null || pageSize <= 0) { pageCount = 1; return table; }
+        pageCount = Math.Max(1, (table.Rows.Count + pageSize - 1) / pageSize);
+        DataTable page = table.Clone();
+        foreach (DataRow r in table.Rows.Cast<DataRow>().Skip((Math.Max(1, pageId) - 1) * pageSize).Take(pageSize)) page.ImportRow(r);
+        return page;
     }
 }
 
