@@ -126,3 +126,16 @@ public class CESType_DDColumn
 	/// </summary>
 	public bool nullable;
 }
+
+/// <summary>
+/// System variables of a user session: user, department, organisation and the database date
+/// (filled by DBHelper.GetSysVar; written from its callers).
+/// </summary>
+public struct CESType_SysVar
+{
+	public int UserId;
+	public string UserLogin, UserName, UserDispName;
+	public string DeptNo, DeptName, DeptDispName, DeptFullName;
+	public string OrgNo, OrgName, OrgDispName, OrgFullName;
+	public DateTime CurrentDate, CurrentTime;
+}

@@ -1,4 +1,3 @@
-using ESUT;
 using System;
 using System.Runtime.Serialization;
 

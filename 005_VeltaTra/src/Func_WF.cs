@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using CLModel;
-using CLModel.BPM;
 using Newtonsoft.Json;
 
 /// <summary>

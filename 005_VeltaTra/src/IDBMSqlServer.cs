@@ -52,6 +52,26 @@ public class IDBMSqlServer : IDBM20
         return true;
     }
 
+    public override bool CreateMainDB(string db)
+    {
+        throw new NotImplementedException();
+    }
+
+    public override bool DropMainDB(string db)
+    {
+        throw new NotImplementedException();
+    }
+
+    public override bool EmptystrIsNull()
+    {
+        throw new NotImplementedException();
+    }
+
+    public override bool CheckCaseSensitive()
+    {
+        throw new NotImplementedException();
+    }
+
     /// <summary>
     /// 检查数据库是否存在
     /// </summary>

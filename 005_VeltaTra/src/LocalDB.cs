@@ -3,17 +3,10 @@ using System;
 using System.Linq;
 using System.IO;
 
-using ESBaseUtil;
 using ESBasic;
-using ESBasic.ObjectManagement;
-using ESBasic.Security;
-using ESBasic.Helpers;
-using ESBasic.Loger;
-using ESBasic.CheckTool;
 
 using CLDBCommon;
 using DorveLor;
-using ClES;
 
 public class LocalDB : ESBaseObj
 {

@@ -5,8 +5,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Data;
 using ESBasic;
-using ESBasic.Helpers;
-using ZenridorHelper;
 using Newtonsoft.Json;
 using System.Globalization;
 using CLDBCommon;

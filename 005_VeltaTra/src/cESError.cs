@@ -1,5 +1,4 @@
 using CLDBCommon;
-using ESUT;
 using System.Text;
 
 /// <summary>

@@ -1,5 +1,4 @@
 using CLDBCommon;
-using ESSm20;
 using System;
 using System.Collections.Generic;
 

@@ -95,6 +95,7 @@ public static partial class DBHelper
     public static string EncryptSM4_2(string message, string cipher) { return Str(_EncryptSM4_2(message, cipher)); }
     public static string DecryptSM4_2(string message, string cipher) { return Str(_DecryptSM4_2(message, cipher)); }
     public static string SM3(string message) { return Str(_SM3(message)); }
+    private static string Str(IntPtr p) { return p == IntPtr.Zero ? "" : Marshal.PtrToStringUni(p); }
     #endregion
     /// <summary>
     /// 数据库加固：将**明文转为密文**
@@ -1068,7 +1069,7 @@ public static partial class DBHelper
         }
     }
 
-    public static void SetCol(ref cESParams cols, string name, string v, ESDataTypes dataType
+    public static void SetCol(ref cESParams cols, string name, string v, ESDataTypes dataType = ESDataTypes.esString
         , bool isNull = false, string op = null, bool plainText = false, int idxBaseZero = -1)
     {
         int idx = idxBaseZero;
@@ -1140,7 +1141,7 @@ public static partial class DBHelper
             }
         }
     }
-    public static void SetCol(ref cESParams cols, string name, int v, ESDataTypes dataType
+    public static void SetCol(ref cESParams cols, string name, int v, ESDataTypes dataType = ESDataTypes.esInt
         , bool isNull = false, string op = null, bool plainText = false, int idxBaseZero = -1)
     {
         int idx = idxBaseZero;
@@ -1209,7 +1210,7 @@ public static partial class DBHelper
             }
         }
     }
-    public static void SetCol(ref cESParams cols, string name, double v, ESDataTypes dataType
+    public static void SetCol(ref cESParams cols, string name, double v, ESDataTypes dataType = ESDataTypes.esDouble
         , bool isNull = false, string op = null, bool plainText = false, int idxBaseZero = -1)
     {
         int idx = idxBaseZero;
@@ -1278,7 +1279,7 @@ public static partial class DBHelper
             }
         }
     }
-    public static void SetCol(ref cESParams cols, string name, DateTime v, ESDataTypes dataType
+    public static void SetCol(ref cESParams cols, string name, DateTime v, ESDataTypes dataType = ESDataTypes.esDateTime
         , bool isNull = false, string op = null, bool plainText = false, int idxBaseZero = -1)
     {
         int idx = idxBaseZero;

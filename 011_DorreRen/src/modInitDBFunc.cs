@@ -1,10 +1,14 @@
 using System;
 using System.IO;
 using CLDBCommon;
-using DorreRen;
 
 public class modInitDBFunc
 {
+    /// <summary>
+    /// Progress messages of the engine; each program points it at its own modMain.showMsg.
+    /// </summary>
+    public static Action<string> showMsg = Console.WriteLine;
+
     public static string StartupPath()
     {
 		// The folder of this assembly, not the working directory; ini and script files are looked
@@ -209,7 +213,7 @@ public class modInitDBFunc
 				cESParams ps2, fs;
 				for (int i = 0; i < sa2.Length; i++)
 				{
-					modMain.showMsg(sa2[i]);
+					showMsg(sa2[i]);
 
 					ps2 = new cESParams();
 					fs = new cESParams();
@@ -255,7 +259,7 @@ public class modInitDBFunc
     {
         try
         {
-            modMain.showMsg(ResourceControl.GetErrMsg(ResourceControl.LoadResString(41200,"正在创建数据库 @ ......"), dbName));
+            showMsg(ResourceExternal.ErrMsg(ResourceExternal.LoadResString(41200,"正在创建数据库 @ ......"), dbName));
             bool needCreate;
             // On SQL Server ExistsNullDB decides, so a database that already exists can still be
             // created; other engines check only for existence.
@@ -297,7 +301,7 @@ public class modInitDBFunc
     /// <param name="passErr">发生错误是否直接传出，见方法 ExecDbScripts</param>
     public static void ExecDbScripts_(IDBM20 dbm, string dbName, string iniFileName, string dbUid, string dbPwd,bool passErr=false)
     {
-		modMain.showMsg(ResourceControl.GetErrMsg(ResourceControl.LoadResString(41201,"初始化数据库 @ ......"), dbName));
+		showMsg(ResourceExternal.ErrMsg(ResourceExternal.LoadResString(41201,"初始化数据库 @ ......"), dbName));
 		string path;
         string line;
 		string ls = "";

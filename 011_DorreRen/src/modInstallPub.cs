@@ -2,7 +2,6 @@ using System;
 using System.Text;
 
 using CLDBCommon;
-using DorreRen;
 
 public class modInstallPub
 {
@@ -23,13 +22,13 @@ public class modInstallPub
         // length.
         if (pwd.Length < len)
         {
-            errMsg = ResourceControl.LoadResString(41207, "密码长度不符合要求");
+            errMsg = ResourceExternal.LoadResString(41207, "密码长度不符合要求");
             return false;
         }
 
         if (pwd.IndexOf("|") > -1)
         {
-            errMsg = ResourceControl.GetErrMsg(ResourceControl.LoadResString(41208, "密码不能包括 @"), "|");
+            errMsg = ResourceExternal.ErrMsg(ResourceExternal.LoadResString(41208, "密码不能包括 @"), "|");
             return false;
         }
 
@@ -56,7 +55,7 @@ public class modInstallPub
             }
             else
             {
-                errMsg = ResourceControl.GetErrMsg(ResourceControl.LoadResString(41208, "密码不能包括 @"), s);
+                errMsg = ResourceExternal.ErrMsg(ResourceExternal.LoadResString(41208, "密码不能包括 @"), s);
                 return false;
             }
         }
@@ -67,7 +66,7 @@ public class modInstallPub
         }
         else
         {
-            errMsg = ResourceControl.LoadResString(41210, "密码需要满足所有条件");
+            errMsg = ResourceExternal.LoadResString(41210, "密码需要满足所有条件");
             return false;
         }
 

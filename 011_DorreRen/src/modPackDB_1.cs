@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using CLDBCommon;
+using DBInit;
 
 public class modPackDB_1
 {

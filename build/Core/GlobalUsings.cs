@@ -1,5 +1,6 @@
 // Namespaces that Core's files use without naming them (the parts come from a build that imported
 // them for every file). One line each; keep them sorted.
+global using Aldetra.EasyShare.PublicFunctions;
 global using BRARIMEX.Core.RuleBase;
 global using Brasatro;
 global using CLBOER;
@@ -13,6 +14,7 @@ global using CLESRepo;
 global using ClESSystem20;
 global using ClVeltaTra;
 global using CoreRes.Data;
+global using createdb20;
 global using Cymeza.Mbp;
 global using ES;
 global using ES.Base.DataBase.DataStd;
@@ -83,6 +85,7 @@ namespace CLESRepo { }
 namespace ClESSystem20 { }
 namespace ClVeltaTra { }
 namespace CoreRes.Data { }
+namespace createdb20 { }
 namespace Cymeza.Mbp { }
 namespace ES { }
 namespace ES.Base.DataBase.DataStd { }

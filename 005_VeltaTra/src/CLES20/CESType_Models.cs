@@ -1,6 +1,6 @@
 using System;
 
-namespace CLES20 {
+namespace CLDBCommon {
   /// <summary>
   /// A value type, so each assignment or argument pass copies the reference fields, but proxy,
   /// loginInfo and clientInfo may still be shared.
@@ -39,6 +39,29 @@ namespace CLES20 {
         + "||~~||" + proxy.userName + "||~~||" + proxy.userPwd;
     }
   } // end of CESTypeConnState
+
+  /// <summary>
+  /// The signed-in user of a connection (written from its callers).
+  /// </summary>
+  [Serializable]
+  public struct CESTypeConnState_LoginInfo {
+    public string sesId, userLogin, userName, appName, workDir, openId, authToken, agentLogin, agentName, chargeDeptId, featureName;
+    public int userId, appId, appNo, agentId, userLinkId, feature, RegState;
+    public CESEnum_LoginType loginType;
+    public bool isAdmin, isDeptAdmin, isProcessAdmin, isAuthAdmin, isDesigner, isNoticeAdmin, isLogAdmin, isNfsAdmin, isDeptNfsAdmin, isAIUser, workAsAgent, loginOk;
+    public DateTime authTokenExpire;
+  }
+
+  /// <summary>
+  /// The client side of a connection (written from its callers).
+  /// </summary>
+  [Serializable]
+  public struct CESTypeConnState_ClientInfo {
+    public string ip, computerName, version, fsAppId, wxMpAppId, appServer, caxAvailable;
+    public int wxAgentId, regState, rd, edition;
+    public long dingAgentId;
+    public bool loginFromApp;
+  }
 
   public class CESType_Operator {
     public int UserId;

@@ -1,4 +1,3 @@
-using ESBarcode20;
 using ESCore;
 
 using System;
@@ -13,17 +12,14 @@ using System.Data;
 using System.Security.Cryptography;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
-using ESCore.BarCode;
 using System.IO;
 using System.Net.Mime;
 using System.Text.RegularExpressions;
 using System.Web;
 using System.Net.Http;
-using ESBD;
 using Newtonsoft.Json;
 
 using Newtonsoft.Json.Linq;
-using ESBase.Logging;
 
 namespace ESCore
 {

@@ -1,5 +1,4 @@
 using CLDBCommon;
-using CLDBTool;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -7,7 +6,6 @@ using System.Linq;
 using System.Reflection.PortableExecutable;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using static CLDBCommon.CLDBCommon;
 
 namespace createdb20
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CLDBCommon;
+using ESFrame = Aldetra.EasyShare.PublicFunctions;
 namespace ESCore.DB
 {
     public abstract partial class BOSet : BaseDBOperator

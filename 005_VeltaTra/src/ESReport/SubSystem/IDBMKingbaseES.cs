@@ -4,17 +4,13 @@ using System.Text.RegularExpressions;
 using ICSharpCode.SharpZipLib.Zip;
 using NPOI.HPSF;
 using ESBasic.Loggers;
-using ESBasic.ObjectManagement;
 using System.Diagnostics.Metrics;
-using ESCrypto;
 using static NPOI.HSSF.Util.HSSFColor;
 using System.Net.NetworkInformation;
 using System.Linq.Expressions;
 
 using CLDBCommon;
-using static CLBarCodeAndScan.EosResultStructures.EosGrabImageResult;
 using ESBasic;
-using HBPLogon20;
 
 namespace ESReport.SubSystem
 {

@@ -320,4 +320,13 @@ namespace BradeTix.Public
   
     }
    
+
+    // Clock of the timing diagnostics: the start time advanced by a Stopwatch, finer than DateTime.Now.
+    public static class TimeCounter
+    {
+        private static readonly DateTime m_dtStart = DateTime.Now;
+        private static readonly Stopwatch m_oWatch = Stopwatch.StartNew();
+
+        public static DateTime GetExactNow() { return m_dtStart.AddTicks(m_oWatch.Elapsed.Ticks); }
+    }
 }

@@ -1240,6 +1240,14 @@ namespace Aldetra.EasyShare.PublicFunctions
         }
 
         /// <summary>
+        /// The folder that holds the given file.
+        /// </summary>
+        public static string GetFullPath(string file)
+        {
+            return Path.GetDirectoryName(file);
+        }
+
+        /// <summary>
         /// 拼接路径和带后缀的文件名
         /// </summary>
         /// <param name="path">文件路径</param>
