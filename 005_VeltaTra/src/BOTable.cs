@@ -1143,7 +1143,7 @@ public class BOTable : BaseDBOperator
                 {
                     if (sMutext != "")
                         sMutext += "\r\n";
-                    sMutext += DBHelper.RecAbstract(recordSet, 0, CLDBCommon.DBMSTypes.MSSql);
+                    sMutext += DBHelper.RecAbstract(recordSet, 0);
                     recordSet.MoveNext();
                 }
                 recordSet.Close();

@@ -299,7 +299,7 @@ namespace ESCore.DB
             bool blobIsFile = true, string dftBlobFileName = "", bool noRead = false, bool isIdentity = false, bool isHierarchyid=false)
         {
             m_oMainTable.AddField(fldName, dataType, fldNameDisp, fldAlias, strLen, isPk, sysIdName, isReadonly, fldExpr, selfFk, selfPrompt,isAbstractFld, 
-                blobIsFile, dftBlobFileName, AttrLen: 0, attrType: "", attrName: "", noRead: noRead, isIdentity: isIdentity, isEnabled: true, isVisible: true,isHierarchyid:isHierarchyid);
+                blobIsFile, dftBlobFileName, dec: 0, innerType: "", collate: "", noRead: noRead, isIdentity: isIdentity, dftWhenNull: true, noDftOfDatetime: true,isHierarchyid:isHierarchyid);
         }
 
         protected void AddFldInSub(string tableName, string fldName, ESDataTypes dataType = ESDataTypes.ESString, string fldNameDisp = "",
@@ -307,7 +307,7 @@ namespace ESCore.DB
             bool blobIsFile = true, string dftBlobFileName = "", bool isAbstractFld = false, bool noRead = false, bool isIdentity = false, bool isHierarchyid=false)
         {
             m_hSubTables[tableName].AddField(fldName, dataType, fldNameDisp, fldAlias, strLen, isPk, sysIdName, isReadonly, fldExpr, "", 0,isAbstractFld,
-                blobIsFile, dftBlobFileName, AttrLen: 0, attrType: "", attrName: "", noRead: noRead, isIdentity: isIdentity, isEnabled: true, isVisible: true,isHierarchyid:isHierarchyid);
+                blobIsFile, dftBlobFileName, dec: 0, innerType: "", collate: "", noRead: noRead, isIdentity: isIdentity, dftWhenNull: true, noDftOfDatetime: true,isHierarchyid:isHierarchyid);
         }
         /// <summary>
         /// 外建的主表和子表可以作为Sql的主表和子表， 外建的主表和子表的主键可以作为Sql语句的约束，而不必再添加一对多的关系restrict_FK
@@ -884,7 +884,7 @@ namespace ESCore.DB
                 // "V.a,V.b".
                 if (dummy)
                 {
-                    s = MainTable.FldNames(EnumFldPrefix.viewName, isSimple: false, gridHasTableName: false, val: s, noQuotePlainText: true);
+                    s = MainTable.FldNames(EnumFldPrefix.viewName, false, false, false, false, s, false, false, false, true);
                     if (!string.IsNullOrEmpty(orderBy))
                     {
                         orderBy = MainTable.ViewName + "." + orderBy.Replace(",", "," + MainTable.ViewName + ".");
