@@ -2340,6 +2340,7 @@ public enum CESEnum_BuiltInCatIdMax
 public enum CESEnum_wftDelFlag
 {
     wftDelFlag_Off,
+    wftDelFlag_On,
 }
 
 /// <summary>

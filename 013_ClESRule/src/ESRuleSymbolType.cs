@@ -37,4 +37,11 @@ public enum ESRuleSymbolType
     kIsNullOperator = 26,
     kFuncSymbol = 27,
     kSubSelect = 28,
+    esRsymConstant = kConstantSymbol, esValue = kConstantSymbol, esRsymFld = kDataFieldSymbol, esField = kDataFieldSymbol,
+    esRsymImportIns = kInputSymbol, esRsymCaxFld = kCAXFieldSymbol, esRsymWebApiParam = kSysvarSymbol,
+    esRsymThisFldVar = kSysvarCaseSymbol, esRsymToFormVariant = kFormFieldSymbol, esRsymReverTypeIns = kConstKeywordSymbol,
+    esRsymTaskFld = kTempFieldSymbol, esAddSub = kSumOperator, esMul = kMulticationOperator, esAndLogical = kComposeStrOperator,
+    esEqueal = kComparisonOperator, esOR = kConditionOperator, esSuperEqueal = kNotOperator, esIn = kInOperator,
+    esSeperator = kSplitSymbol, esRsymFun = kFuncSymbol, esRsymGroupFun = kFuncSymbol, esFunction = kFuncSymbol,
+    esBracket = kSubSelect,
 }

@@ -33,7 +33,7 @@ public enum ESDataTypes {
   DATypeText = esTypeString, ftNVarchar = esTypeString, fldtChar = esTypeString, eDBTypeString = esTypeString,
   EString = esTypeString, ESVarChar = esTypeString, ESDT_String = esTypeString, ktString = esTypeString,
   estNChar = esTypeString, esNchar = esTypeString, esFldDataTypeNVarChar = esTypeString,
-  esDataTypeesCharText = esTypeString, eOleTypeString = esTypeString, cTypeText = esTypeString,
+  esCharText = esTypeString, eOleTypeString = esTypeString, cTypeText = esTypeString,
   VbString = esTypeString, ESUnicodeStr = esTypeString,
   ESC_STRING = esTypeString, ADVarChar = esTypeString,
   Int = esTypeInt, Int32 = esTypeInt, Integer = esTypeInt, esInt = esTypeInt, eInt = esTypeInt, eInteger = esTypeInt,

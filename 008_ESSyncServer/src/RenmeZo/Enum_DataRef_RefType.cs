@@ -42,5 +42,8 @@ namespace RenmeZo
         eRefInInitDataTask,
         eRefInAttchFld,
         eRefInWfCommitByCondExp,
+        eRefDcRuleMB,
+        eRefImpOrExpSolutionMB,
+        mbScenario = eRefInMbScenario, cESList = eRefInMbList,
     }
 }
