@@ -145,6 +145,30 @@ public enum CESEnum_BaseType
     esBaseTypeBool = esBaseTypeNum, esBaseTypeChar = esBaseTypeString, esBaseTypeVarchar = esBaseTypeNText,
     esBaseTypeFormProp = esBaseTypeFpTmp,
     bsUploadImg = esBaseTypePic, bsLink = esBaseTypeLink,
+    None = 0,
+    Number = esBaseTypeNum, esNum = esBaseTypeNum, eBT_NUMBER = esBaseTypeNum, decBase = esBaseTypeNum, cesbtNumber = esBaseTypeNum,
+    cetFloat = esBaseTypeNum, cetInteger = esBaseTypeNum, NumBT = esBaseTypeNum, 数值 = esBaseTypeNum, Double = esBaseTypeNum,
+    eInteger = esBaseTypeNum, FLD_INTNUM = esBaseTypeNum, digitalfield = esBaseTypeNum, Decimal = esBaseTypeNum,
+    Boolean = esBaseTypeNum, Bool = esBaseTypeNum, Num = esBaseTypeNum, Int = esBaseTypeNum, Float = esBaseTypeNum,
+    String = esBaseTypeString, cetString = esBaseTypeString, FLD_CHAR = esBaseTypeString, TextBox = esBaseTypeString,
+    characterfield = esBaseTypeString, esText = esBaseTypeString, Text = esBaseTypeString, enText = esBaseTypeString,
+    cesbtText = esBaseTypeString, cesbtVar = esBaseTypeString, FLD_TEXT = esBaseTypeString, SZD = esBaseTypeString,
+    OPT = esBaseTypeString, cSysFld = esBaseTypeString, cSysWFld = esBaseTypeString,
+    Date = esBaseTypeDate, DateTime = esBaseTypeDate, esDateTime = esBaseTypeDate, eBT_DATETIME = esBaseTypeDate,
+    dateBase = esBaseTypeDate, ESEnum_BaseDate = esBaseTypeDate, FLD_DATE = esBaseTypeDate, datefield = esBaseTypeDate,
+    timefield = esBaseTypeDate, Datetime = esBaseTypeDate, EsDate = esBaseTypeDate, cesbtDate = esBaseTypeDate,
+    cesbtTime = esBaseTypeDate, cesbtDateTime = esBaseTypeDate, Trigger = esBaseTypeDate, DateTable = esBaseTypeDate,
+    Pic = esBaseTypePic, Image = esBaseTypePic, picFile = esBaseTypePic, esImage = esBaseTypePic, 图片 = esBaseTypePic,
+    FLD_IMAGE = esBaseTypePic, Picture = esBaseTypePic, eImg = esBaseTypePic, 图像 = esBaseTypePic, BT_PICTURE = esBaseTypePic,
+    EditPic = esBaseTypePic, MemoPic = esBaseTypePic, cImgFld = esBaseTypePic, ePic = esBaseTypePic, EsPic = esBaseTypePic,
+    esQROnly = esBaseTypePic, esQRW = esBaseTypePic, esSignature = esBaseTypePic,
+    File = esBaseTypeLink, linkFile = esBaseTypeLink, BtAnnex = esBaseTypeLink, BtLink = esBaseTypeLink, Link = esBaseTypeLink,
+    FLD_FILE = esBaseTypeLink, FLD_MFILE = esBaseTypeLink, 文件 = esBaseTypeLink, enAttach = esBaseTypeLink,
+    WebUrl = esBaseTypeLink, FileBlob = esBaseTypeLink, eBT_FILE = esBaseTypeLink, LinkFile = esBaseTypeLink,
+    esLink = esBaseTypeLink, Attach = esBaseTypeLink, cAttFld = esBaseTypeLink, smileBaseType_linkSelect = esBaseTypeLink,
+    超链接 = esBaseTypeLink, eBT_CalcToFile = esBaseTypeLink, eLink = esBaseTypeLink,
+    esLongTextHTML = esBaseTypeNText, MEMO = esBaseTypeNText, cetMemo = esBaseTypeNText, MultiText = esBaseTypeNText,
+    ExAttr = esBaseTypeFpTmp,
 }
 
 //文件用途，用于区分表单图片还是用于添加属性图片
@@ -192,6 +216,7 @@ public enum CESEnum_CrossTabShowType
     /// 以行列交叉点
     /// </summary>
     ByRowCol = 1,
+    Total = ByDataCount, Pri = ByDataCount, ESEnum_CrossTabShowType_CrossTab = ByRowCol, ColTab = ByRowCol,
 }
 
 /// <summary>
@@ -332,6 +357,10 @@ public enum CESEnum_ExportFileType
     WordOrExcelOnly = 0,  // 只导出 Word 或Excel
     PdfOnly = 1, // 导出 Pdf
     All = 2, // 都导出
+    Excel = WordOrExcelOnly, Word = WordOrExcelOnly, eWXW_Excel = WordOrExcelOnly, eWXW_Word = WordOrExcelOnly,
+    cstEft_word = WordOrExcelOnly, pdf = PdfOnly, Pdf = PdfOnly, cstEft_pdf = PdfOnly,
+    拒绝导出_需要选择本地存储后下载并在本地打开_Excel文件转PDF文件 = PdfOnly, Auto = All, WordAndPdf = All, eWXW_Both = All,
+    excel_pdf = All, cstEft_pdf_word = All, 允许灵活配置 = All,
 }
 
 public enum CESEnum_FWSendState
@@ -439,7 +468,8 @@ public enum CESEnum_IdPartType
     sysVar=2,
     dateVar=3,
     Num=4,
-    thisCaseVar=5
+    thisCaseVar=5,
+    FixText的字符 = FixText,
 }
 
 // 此为字符串类型，故 ：以 enum_name of DeptNo 登录某 seesion 时，会生成如下语句
@@ -553,6 +583,12 @@ public enum CESEnum_KeyName
     esByWxMiniOpenId =8, // 支持微信小程序登录依据用户的openId识别用户
 
     esByFsUserId=9,  // 飞书 登录编号
+    Id = esById, ID = esById, kn_Id = esById, UserId = esById, RtId = esById, rtId = esById, kn_RtId = esById, TmpId = esById,
+    en_TmpId = esById, RnId = esById, eKn_CmdId = esById, eKn_tableId = esById, name = esbyname, Name = esbyname,
+    eKeyNameName = esbyname, keyName = esbyname, KeyName = esbyname, rtName = esbyname, TPName = esbyname,
+    RefName = esbyname, appName = esbyname, FormXml = esbyname, Rt_Std = esbyname, eKeyNameDisplayName = esbyname,
+    USName = esbylogin, login = esbylogin, Logn = esbylogin, KeyName_login = esbylogin, keyLoginName = esbylogin,
+    UserSimpleLogin = esbylogin, objNo = esByNo, rtNo = esByNo, appalias = esByAlias, KN_WX = esByWxUserId,
 }
 
 public enum CESEnum_LineCap
@@ -609,6 +645,12 @@ public enum CESEnum_LoginErrResult
 	kloginEmailVerCodeErr=23,
 	kloginEmailVerCodeExpireTime=24,
 	LoginErrResult_regcode1 = 25, LoginErrResult_regcode2 = 26, LoginErrResult_regcode3 = 27, LoginErrResult_regcode4 = 28, LoginErrResult_regcode5 = 29, LoginErrResult_regcode6 = 30, LoginErrResult_goVersion = 31, LoginErrResult_mustUpgradtServer = 32,
+    ESLE_SUCCESS = kLoginNoError, None = kLoginNoError, NONE = kLoginNoError, OK = kLoginNoError,
+    eslRes11 = kLoginUserNotExists, eslRes20 = kLoginPwdTypeIsNotSm3, multiOnline = kLoginUserLoginedFromOtherIP,
+    ERR_VERIFYCODE_WRONG = kloginVerCodeErr, ERR_VERIFYCODE_RESEND = kloginVerCodeExpireTime,
+    ERR_PASSWORD_EXPIRE = kLoginPwdExpired, ERR_PASSWORD_INIT = kLoginPwdExpired, ERR_CHANGE_PWD_TIP = kLoginPwdExpired,
+    NeedSecStrong = kLoginPwdTypeIsNotSm3, ERR_BINDWX = kLoginError, ERR_BINDWX_NEW_USER = kLoginUserNotExists,
+    ERR_BINDWX_NEW_USER_ALERT = kLoginUserNotExists,
 }
 
 /// <summary>
@@ -778,6 +820,16 @@ public enum CESEnum_SpecialBaseType
     ocr=66,     // OCR识别字段
     file=70,
     files=71,
+    UnKnown = 0,
+    esSbInt = num, Normal = str, NormalType = str, esSbGeneral = str, esSbText = str, esSbSelect = str, Address = addr,
+    esSbCAddr = addr, Location = location, GIS = location, esSbCLoc = location, ImgLocation = location,
+    sysVar_laCoord = location, sysVar_laArea = addr, Link = url, esSbDate = date, esSbCalendar = date, esSbYearMonthDay = date,
+    Date = date, esSbTime = time, punchTime = dateandtime, Pic = pic, img = pic, esSbImg = pic, PhotoGraph = pic,
+    Illustration = pic, imagemap = pic, esSBBinary = pic, BarCode = qrcode, Barcode = qrcode, DimCode = qrcode,
+    qrCode = qrcode, ProductCode = qrcode, LinkBarcode = qrcode, Sign = signature, esSbSign = signature, esSbOCR = ocr,
+    OCR图片 = ocr, cardDecode = ocr, IDCardInfo = ocr, ReadIDCard = ocr, esSbFile = file, Attach = file, RecordVoice = file,
+    BtMultiFile = files, 多附件 = files, autoNO = autoId, sysVar = str, sysVar_deptman = str, sysVar_deptId = num,
+    FindContact = str, dingCallAndVisit = str,
 }
 
 /// <summary>
@@ -858,6 +910,18 @@ public enum CESEnum_StdType
     stdOCR=11,           // OCR识别字段
     stdFormControl=12,    // 复选框 单选框
     None = unknown, stdAll = unknown, autoId = stdAutoId, stdComBo = stdDropdown, stdQryWord = stdQry, user = stdSysvar,
+    StdSysVar = stdSysvar, ESEnum_StdType_SystemVar = stdSysvar, enUser = stdSysvar, syb = stdSysvar,
+    StdAutoId = stdAutoId, AutoId = stdAutoId, AutoIdRec = stdAutoId, StdDropDown = stdDropdown, DropDown = stdDropdown,
+    glbDropDown = stdDropdown, dropdowns = stdDropdown, std_dropdownList = stdDropdown, stFormFldListDrop = stdDropdown,
+    cusAsDropdown = stdDropdown, stFormFldListComb = stdDropdown, Enum = stdDropdown, SimpleType = stdDropdown,
+    StdTree = stdTree, Tree = stdTree, tree = stdTree, std_tree = stdTree, stFormFldListTree = stdTree,
+    StdList = stdList, List = stdList, list = stdList, std_list = stdList, stdRecList = stdList, stFormFldListList = stdList,
+    ESEnum_StdType_NameList = stdList, StdDynamic = stdDynamic, bys = stdDynamic, rul = stdQry, std_formula = stdQry,
+    ESEnum_StdType_ProcessState = stdNotQry, Std2dBarcode = std2dBarcode, std_2dBarcode = std2dBarcode,
+    StdInfoCollection = stdInfoCollection, std_infoCollection = stdInfoCollection, StdSignature = stdSignature,
+    std_Signature = stdSignature, StdOCR = stdOCR, stFormFldListIDCardImage = stdOCR, StdFormControl = stdFormControl,
+    std_formControl = stdFormControl, glbCheckbox = stdFormControl, cesNoStd = unknown, desk = unknown, ColHead = unknown,
+    RowHead = unknown,
 }
 
 public enum CESEnum_SyncDirection{
@@ -1069,6 +1133,20 @@ public enum CESEnum_TabStyle
     byCol,
     cross,
     custom = simple, vertical_line = byRow, mixed = cross,
+    None = unknown, Single = simple, eTabStyle_Single = simple, eSingle = simple, SingleData = simple, SingleTab = simple,
+    S_1_ = simple, ESS_SING = simple, TbSingleCol = simple, TbSingleRow = simple, OneRecTall = simple, OneRecWide = simple,
+    OneRecWideTransPose = simple, Main = simple, TbMain = simple, dts_Master = simple, normal = simple, Normal = simple,
+    Layout = simple, FreeForm = simple, ESEnum_TabStyle_Form = simple, cstTsFixed = simple, emtsFixed = simple,
+    emtsGeneral = simple, 尺寸完整固定 = simple, ts_Free = simple, TabSheet = simple, cestsStandard = simple,
+    Vertical = byRow, eTabStyle_Vertical = byRow, eVertical = byRow, Row = byRow, TabRow = byRow, TbMulti = byRow,
+    VarRow = byRow, ESS_MULTPARA = byRow, Sn_M_ = byRow, Table_Grid = byRow, Grid = byRow, eTabStyle_Grid = byRow,
+    emtsFormTable = byRow, 尺寸随内容扩展_从上向下 = byRow, 纵向大容量 = byRow, en_VerticalTableByRol = byRow, ts_TopLoop = byRow,
+    Table = byRow, cestsTable = byRow, enLineData = byRow, 按区域 = byRow, 纵向排列的附属信息表 = byRow, VTab = byRow,
+    Horizontal = byCol, eTabStyle_Horizon = byCol, eHorizontal = byCol, Col = byCol, TabCol = byCol, ColHorizontal = byCol,
+    HTab = byCol, emtsColTable = byCol, 尺寸随内容扩展_从左向右 = byCol, 横向大容量 = byCol, en_VerticalTableByCol = byCol,
+    ts_LeftLoop = byCol, Sn_ = byCol, cstTsTwo = byCol, Cross = cross, CrossTab = cross, ESEnum_TabStyle_CrossTab = cross,
+    Matrix = cross, 尺寸随内容扩展_横纵展开 = cross, ts_28Unit = cross, TabGird = cross, Matchrng = cross, Report = cross,
+    按单元格 = cross, cstTsFirstRowName = cross, ESS_ALL = cross,
 }
 
 /// <summary>
@@ -1232,6 +1310,12 @@ public enum CESEnum_objType
     objWord = 6,
     objDashBoard = 8,
     objMbMenu = 9,
+    rtTable = objRt, OT_RTTABLE = objRt, RealTab = objRt, table = objRt, Table = objRt, cstTmpTable = objRt, ot_AsTmp = objRt,
+    ETemplate = objRt, form = objRt, RewriteRt = objRt, ESCell = objRt, Qry = objQry, Query = objQry, OT_QRY = objQry,
+    otQry = objQry, _qry = objQry, ot_AsQuery = objQry, ot_Report = objQry, Report = objQry, Subject = objQry,
+    lib = objSmsQry, cbo = objBanner, jxBanner = objBanner, OuterLink = objBanner, Map = objMap, jxMap = objMap,
+    DESIGNITEM_PANORAMA = objMap, WordTmp = objWord, OT_WORD = objWord, EsBI = objDashBoard, DashBoard = objDashBoard,
+    ot_Chart = objDashBoard, jxGraphicReport = objDashBoard, ESObb = objMbMenu,
 }
 
 public enum CESEnum_opType
