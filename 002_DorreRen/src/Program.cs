@@ -25,6 +25,8 @@ class Program
     [STAThread]
     public static void Main(string[] args)
     {
+        // The installer engine (Core) reports its progress through this program's modMain.
+        modInitDBFunc.showMsg = modMain.showMsg;
         // 静默模式：不弹 GUI，直接执行并退出
         if (CommandLine.IsQuietMode(args))
         {

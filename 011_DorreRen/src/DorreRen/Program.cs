@@ -16,6 +16,8 @@ namespace DorreRen
         [STAThread]
         public static int Main(string[] args)
         {
+            // The installer engine (Core) reports its progress through this program's modMain.
+            modInitDBFunc.showMsg = modMain.showMsg;
             var opt = CmdLineOptions.Parse(args);
             // Quiet mode returns before any Avalonia code runs. QuietRunner's value becomes the
             // process exit code.

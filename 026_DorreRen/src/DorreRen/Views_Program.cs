@@ -21,6 +21,8 @@ class Program
     [STAThread]
     public static int Main(string[] args)
     {
+        // The installer engine (Core) reports its progress through this program's modMain.
+        modInitDBFunc.showMsg = modMain.showMsg;
         // Quiet mode is checked before any Avalonia setup, so a quiet run never builds the UI and
         // its exit code comes from the uninstall.
         if (modMain.IsQuietArgs(args))
