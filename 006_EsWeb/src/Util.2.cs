@@ -18,6 +18,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Drawing.Printing;
+using PaperSize = System.Drawing.Printing.PaperSize;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -3179,7 +3180,7 @@ namespace EsWeb
         /// <returns></returns>
         public static List<StdTreeItemParam> CreateTreeFromLocal(IDBAccessor localDba, int treeId)
         {
-            return ToDataTable(localDba.SelectTable("Tree_" + treeId, "k,v,fk")).MakeTree("k", "v", "fk");
+            return ToDataTable(localDba.SelectTable("Tree_" + treeId, "k,v,fk", null)).MakeTree("k", "v", "fk");
         }
 
         public static string GetSetting(string name, string defaultVal = "")

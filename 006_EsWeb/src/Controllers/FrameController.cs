@@ -26,10 +26,10 @@ namespace EsWeb.Controllers
         [Auth("AuthAdmin")]
         public ApiResult GetSubjects()
         {
-            var objs = GetAllBOsForDesigner(_ObjLogicType: -1, _UserId: UserId, _ClassId: 0, ObjTypes: new CESEnum_objType[] { CESEnum_objType.Subject });
+            var objs = GetAllBOsForDesigner(-1, UserId, 0, new CESEnum_objType[] { CESEnum_objType.Subject });
             var subRepo = new cESBannerRepo();
             subRepo.Connect(st);
-            var subs = subRepo.GetAll();
+            var subs = subRepo.GetAll(2);
             var res = subs.GroupJoin(objs, b => b.BannerId, t => t.ObjId, (b, bs) => new { b, bs })
                 .SelectMany(a => a.bs.DefaultIfEmpty(), (a, b2) => new
                 {
@@ -383,7 +383,7 @@ namespace EsWeb.Controllers
             {
                 return Api();
             }
-            var objs = GetAllBOsForDesigner(_ObjLogicType: -1, _UserId: 0, _ClassId: 0, ObjTypes: new CESEnum_objType[] { CESEnum_objType.Qry, CESEnum_objType.RewriteRt });
+            var objs = GetAllBOsForDesigner(-1, 0, 0, new CESEnum_objType[] { CESEnum_objType.Qry, CESEnum_objType.RewriteRt });
             var itSubs = it.Items.Where(t => objs.ContainsId(t.ObjId)).Select(t => new
             {
                 id = t.ObjId,

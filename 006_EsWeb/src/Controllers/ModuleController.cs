@@ -79,6 +79,18 @@ namespace EsWeb.Controllers
             _FillQryId2RtId(bos);
             return bos;
         }
+        /// <summary>The design rights of the database (the session's ACL rule).</summary>
+        protected CESType_AclRule GetDgnGlobalSafe()
+        {
+            return AclRule;
+        }
+
+        /// <summary>Every object this user may put into a subject (menu), of any kind.</summary>
+        protected cBOs GetAllSubjectObj()
+        {
+            return GetAllBOsForDesigner(-1, UserId, 0);
+        }
+
         protected ESTmpClasss GetTmpClasses()
         {
             ESTmpClassRepo tmpClassRepo = new ESTmpClassRepo();

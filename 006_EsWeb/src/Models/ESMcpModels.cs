@@ -20,6 +20,20 @@ namespace EsWeb.Models
         public string client_id;
         public string client_name;
     }
+
+    /// <summary>JWT times (iat, exp): Unix seconds.</summary>
+    public static class McpTime
+    {
+        public static long ToUnixTime(System.DateTime t)
+        {
+            return new System.DateTimeOffset(t).ToUnixTimeSeconds();
+        }
+
+        public static System.DateTime FromUnixTime(long seconds)
+        {
+            return System.DateTimeOffset.FromUnixTimeSeconds(seconds).LocalDateTime;
+        }
+    }
 }
 namespace EsWeb.Models
 {

@@ -333,11 +333,11 @@ namespace EsWeb.Models
             var es = null as IEnumerable<WxApp>;
             if (isMiniPro)
             {
-                es = m_oWxApps.Where(x => x.AppId == appId);
+                es = m_oWxApps.Where<WxApp>(x => x.AppId == appId);
             }
             else
             {
-                es = m_oWxApps.Where(x => x.AppId == appId && x.AgentId != 9999999 && x.AgentId != 9999998);
+                es = m_oWxApps.Where<WxApp>(x => x.AppId == appId && x.AgentId != 9999999 && x.AgentId != 9999998);
             }
             WxApps wxApps = new WxApps();
             foreach (var app in es)
@@ -400,7 +400,7 @@ namespace EsWeb.Models
             {
                 return m_oDingApps;
             }
-            var es = m_oDingApps.Where(x => x.AppId == appId);            
+            var es = m_oDingApps.Where<DingApp>(x => x.AppId == appId);            
             DingApps dingApps = new DingApps();
             foreach (var app in es)
             {
@@ -446,7 +446,7 @@ namespace EsWeb.Models
             {
                 return m_oFsApps;
             }
-            var es = m_oFsApps.Where(x => x.AppId == appId);
+            var es = m_oFsApps.Where<FsApp>(x => x.AppId == appId);
             FsApps fsApps = new FsApps();
             foreach (var app in es)
             {

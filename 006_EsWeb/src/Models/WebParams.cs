@@ -11,6 +11,14 @@ namespace EsWeb.Models
     {
         public TName Name { get; set; }
         public TValue Value { get; set; }
+
+        public NameValueParam() { }
+
+        public NameValueParam(TName name, TValue value)
+        {
+            Name = name;
+            Value = value;
+        }
     }
 
     /// <summary>A node of a menu or tree (folders "F", templates "T" and the like).</summary>
@@ -93,12 +101,111 @@ namespace EsWeb.Models
         public IDictionary<string, JToken> Items { get; set; }
     }
 
-    /// <summary>An advertisement of the login page or the portal; View 1 = shown.</summary>
-    public class Ad
+    /// <summary>A node of a standard tree: key, shown name, parent key and children.</summary>
+    public class StdTreeItemParam
     {
-        public string Img { get; set; }
-        public int View { get; set; }
-        [JsonExtensionData]
-        public IDictionary<string, JToken> Other { get; set; }
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public string Parent { get; set; }
+        public List<StdTreeItemParam> Children { get; set; }
+    }
+
+    /// <summary>A file kept in the user's cache under a token: its content or path, and the progress of the job making it.</summary>
+    public class CacheFile
+    {
+        public string Name { get; set; }
+        public string ContentType { get; set; }
+        public string Path { get; set; }
+        public long Size { get; set; }
+        public byte[] Content { get; set; }
+        public int Process { get; set; }
+        public string Msg { get; set; }
+        public string Err { get; set; }
+
+        public CacheFile() { }
+
+        public CacheFile(string name, string contentType, string path, int process)
+        {
+            Name = name;
+            ContentType = contentType;
+            Path = path;
+            Process = process;
+        }
+    }
+
+    /// <summary>One file of an unpacked zip.</summary>
+    public class MultiFile
+    {
+        public string Name { get; set; }
+        public long Size { get; set; }
+        public byte[] Content { get; set; }
+    }
+
+    /// <summary>
+    /// The display format of a field (DataFormat): the XML root/numeral with class, digits, thousand,
+    /// dataType, timeType and customType, as the form and Word code read it.
+    /// </summary>
+    public class DataFmtParam
+    {
+        public int Class { get; set; }
+        public int Digits { get; set; }
+        public bool Thousand { get; set; }
+        public int DataType { get; set; }
+        public int TimeType { get; set; }
+        public string CustomType { get; set; } = "";
+
+        /// <summary>Reads a DataFormat; with strict false a text that is no such XML gives null.</summary>
+        public static DataFmtParam FromXmlString(string xml, bool strict = true)
+        {
+            try
+            {
+                var d = new System.Xml.XmlDocument();
+                d.LoadXml(xml);
+                var e = (System.Xml.XmlElement)d.DocumentElement.SelectSingleNode("numeral");
+                return new DataFmtParam
+                {
+                    Class = Pubfunc.ToInt(Pubfunc.getNodeAttr(e, "class", "0")),
+                    Digits = Pubfunc.ToInt(Pubfunc.getNodeAttr(e, "digits", "0")),
+                    Thousand = Pubfunc.ToInt(Pubfunc.getNodeAttr(e, "thousand", "0")) == 1,
+                    DataType = Pubfunc.ToInt(Pubfunc.getNodeAttr(e, "dataType", "0")),
+                    TimeType = Pubfunc.ToInt(Pubfunc.getNodeAttr(e, "timeType", "0")),
+                    CustomType = Pubfunc.getNodeAttr(e, "customType", "")
+                };
+            }
+            catch when (!strict)
+            {
+                return null;
+            }
+        }
+
+        public string ToXmlString()
+        {
+            var d = new System.Xml.XmlDocument();
+            var e = d.CreateElement("numeral");
+            e.SetAttribute("class", Class.ToString());
+            e.SetAttribute("digits", Digits.ToString());
+            e.SetAttribute("thousand", Thousand ? "1" : "0");
+            e.SetAttribute("dataType", DataType.ToString());
+            e.SetAttribute("timeType", TimeType.ToString());
+            e.SetAttribute("customType", CustomType ?? "");
+            d.AppendChild(d.CreateElement("root")).AppendChild(e);
+            return d.OuterXml;
+        }
+
+        /// <summary>An OLE colour number (red in the low byte) as "#rrggbb"; a negative or empty one (no colour) as "".</summary>
+        public static string ToRgbString(string color)
+        {
+            int c = Pubfunc.ToInt(color);
+            if (string.IsNullOrEmpty(color) || c < 0) return "";
+            return "#" + (c & 0xFF).ToString("x2") + ((c >> 8) & 0xFF).ToString("x2") + ((c >> 16) & 0xFF).ToString("x2");
+        }
+
+        /// <summary>"#rrggbb" as an OLE colour number; "" as -1 (no colour).</summary>
+        public static int FromRgbString(string rgb)
+        {
+            if (string.IsNullOrEmpty(rgb)) return -1;
+            int v = Convert.ToInt32(rgb.TrimStart('#'), 16);
+            return ((v >> 16) & 0xFF) | (v & 0xFF00) | ((v & 0xFF) << 16);
+        }
     }
 }

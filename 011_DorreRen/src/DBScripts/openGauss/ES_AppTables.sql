@@ -1295,7 +1295,11 @@ create table if not exists ES_GlobalSafe (
   DirectSql int,
   AssRWDeptSet int,
   AssRWRoleSet int,
-  AssExcludeAdmin int
+  AssExcludeAdmin int,
+  AssRWScope int, AssDgnScope int, AssDgnDeptSet int, AssDgnRoleSet int, AssRWHasDesignAuth int,
+  DesignAllUserIds varchar(4000), DesignAllViewUserIds varchar(4000), DesignAllApiUserIds varchar(4000),
+  PwdMinLen int, PwdMaxDay int, PwdCaseMixed int, PwdNumCharMixed int, PwdHasSpecialChar int, PwdCycle int,
+  ChgPwdAtFstLogin int, ResetPwdBySMS int, ErrTimesAllowed int, PwdExpNotLogin int, AwakeAutomatically int
 )
 ;
 create table if not exists ES_GrpRole (
