@@ -208,4 +208,90 @@ namespace EsWeb.Models
             return ((v >> 16) & 0xFF) | (v & 0xFF00) | ((v & 0xFF) << 16);
         }
     }
+
+    /// <summary>A data set of a query, standard or rule as the designer posts it (CESType_StdDt's fields and the sub-table's label colour).</summary>
+    public class DsParam
+    {
+        public int DsType { get; set; }
+        public int DtId { get; set; }
+        public string DtName { get; set; }
+        public string DtFilter { get; set; }
+        public string DtFilterSpec { get; set; }
+        public bool UseIsNull { get; set; }
+        public bool IsDistinct { get; set; }
+        public string Alias { get; set; }
+        public string LabelColorHtml { get; set; }
+    }
+
+    /// <summary>One join condition "left op right" (table.field); stored as XML, each child element with left/op/right attributes, as the query and rule code read it.</summary>
+    public class LinkCondParam
+    {
+        public string Left { get; set; }
+        public string Op { get; set; }
+        public string Right { get; set; }
+
+        public static string ToXml(List<LinkCondParam> conds)
+        {
+            var d = new System.Xml.XmlDocument();
+            var root = d.AppendChild(d.CreateElement("conds"));
+            foreach (var c in conds ?? new List<LinkCondParam>())
+            {
+                var e = d.CreateElement("cond");
+                e.SetAttribute("left", c.Left ?? "");
+                e.SetAttribute("op", c.Op ?? "");
+                e.SetAttribute("right", c.Right ?? "");
+                root.AppendChild(e);
+            }
+            return d.OuterXml;
+        }
+
+        public static List<LinkCondParam> FromXml(string xml)
+        {
+            var list = new List<LinkCondParam>();
+            if (string.IsNullOrEmpty(xml)) return list;
+            var d = new System.Xml.XmlDocument();
+            d.LoadXml(xml);
+            foreach (System.Xml.XmlNode n in d.DocumentElement.ChildNodes)
+            {
+                if (n is System.Xml.XmlElement e)
+                    list.Add(new LinkCondParam { Left = e.GetAttribute("left"), Op = e.GetAttribute("op"), Right = e.GetAttribute("right") });
+            }
+            return list;
+        }
+    }
+
+    /// <summary>A sort field (table.field, descending or not); stored as &lt;sorts&gt;&lt;sort fld desc="1"/&gt;&lt;/sorts&gt;.</summary>
+    public class SortFldParam
+    {
+        public string Fld { get; set; }
+        public bool Desc { get; set; }
+
+        public static string ToXml(List<SortFldParam> sorts)
+        {
+            if (sorts == null || sorts.Count == 0) return "";
+            var d = new System.Xml.XmlDocument();
+            var root = d.AppendChild(d.CreateElement("sorts"));
+            foreach (var t in sorts)
+            {
+                var e = d.CreateElement("sort");
+                e.SetAttribute("fld", t.Fld ?? "");
+                if (t.Desc) e.SetAttribute("desc", "1");
+                root.AppendChild(e);
+            }
+            return d.OuterXml;
+        }
+
+        public static List<SortFldParam> FromXml(string xml)
+        {
+            var list = new List<SortFldParam>();
+            if (string.IsNullOrEmpty(xml)) return list;
+            var d = new System.Xml.XmlDocument();
+            d.LoadXml(xml);
+            foreach (System.Xml.XmlElement e in d.DocumentElement.SelectNodes("//sort"))
+            {
+                list.Add(new SortFldParam { Fld = e.GetAttribute("fld"), Desc = e.GetAttribute("desc") == "1" });
+            }
+            return list;
+        }
+    }
 }
