@@ -145,11 +145,11 @@ public enum CESEnum_BaseType
     esBaseTypeBool = 4, esBaseTypeChar = esBaseTypeString, esBaseTypeVarchar = esBaseTypeNText,
     esBaseTypeFormProp = esBaseTypeFpTmp,
     bsUploadImg = esBaseTypePic, bsLink = esBaseTypeLink,
-    None = 0,
+    None = 0, Float = 5,
     Number = esBaseTypeNum, esNum = esBaseTypeNum, eBT_NUMBER = esBaseTypeNum, decBase = esBaseTypeNum, cesbtNumber = esBaseTypeNum,
-    cetFloat = esBaseTypeNum, cetInteger = esBaseTypeNum, NumBT = esBaseTypeNum, 数值 = esBaseTypeNum, Double = esBaseTypeNum,
+    cetFloat = Float, cetInteger = esBaseTypeNum, NumBT = esBaseTypeNum, 数值 = esBaseTypeNum, Double = esBaseTypeNum,
     eInteger = esBaseTypeNum, FLD_INTNUM = esBaseTypeNum, digitalfield = esBaseTypeNum, Decimal = esBaseTypeNum,
-    Boolean = esBaseTypeBool, Bool = esBaseTypeBool, Num = esBaseTypeNum, Int = esBaseTypeNum, Float = esBaseTypeNum,
+    Boolean = esBaseTypeBool, Bool = esBaseTypeBool, Num = esBaseTypeNum, Int = esBaseTypeNum,
     String = esBaseTypeString, cetString = esBaseTypeString, FLD_CHAR = esBaseTypeString, TextBox = esBaseTypeString,
     characterfield = esBaseTypeString, esText = esBaseTypeString, Text = esBaseTypeString, enText = esBaseTypeString,
     cesbtText = esBaseTypeString, cesbtVar = esBaseTypeString, FLD_TEXT = esBaseTypeString, SZD = esBaseTypeString,
@@ -782,8 +782,8 @@ public enum CESEnum_SmState
     send_all = smAll, waiting = smwait, SmState_wait = smwait, CESEnum_SmState_Wait = smwait, send_wait = smwait,
     OutSend = smwait, sendSucc = smSucc, SmState_succ = smSucc, CESEnum_SmState_Succ = smSucc, send_succ = smSucc,
     eSmSended = smSucc, eSmSent2 = smSucc, sendFail = smFail, SmState_fail = smFail, CESEnum_SmState_Failed = smFail,
-    send_fail = smFail, recved = smRecv, SmState_recv = smRecv, CESEnum_SmState_Recv = smRecv, InSend = smRecv,
-    InSend1View = smRecv,
+    send_fail = smFail, recved = smRecv, SmState_recv = smRecv, CESEnum_SmState_Recv = smRecv, InSend = smSucc,
+    InSend1View = smFail,
 }
 
 public enum CESEnum_SmType

@@ -23,7 +23,7 @@ public enum DBMSTypes {
   esDsSAPHana,
   esDsKingbaseES,
   esDsOpenGauss,
-  // Names the callers use for the members above, and two DBMS that have no member of their own.
+  // Names the callers use for the members above, and three DBMS that have no member of their own.
   Unknown = esDsUnKnown, eNone = esDsUnKnown, eDBMSnull = esDsUnKnown, DBMS_NONE = esDsUnKnown, ANY = esDsUnKnown,
   SQLite = esDsSqlite, Sqlite = esDsSqlite, DBMS_SQLITE = esDsSqlite, esSQLite = esDsSqlite, ESC_SQLITE = esDsSqlite,
   Undefined = esDsSqlite, none = esDsSqlite,
@@ -50,7 +50,7 @@ public enum DBMSTypes {
   Mysql = esDsMySql, dbmsMySQL = esDsMySql, esdbmsMySQL = esDsMySql, esMySQL = esDsMySql, kMysql = esDsMySql,
   ESC_MYSQL = esDsMySql, wh_mysql = esDsMySql, MYOLE = esDsMySql, MongoDB = esDsMySql, Clickhouse = esDsMySql,
   Apache_Doris = esDsMySql,
-  DB2 = esDsDB2, IBMDB2 = esDsDB2, ibmdb2 = esDsDB2, Firebird = esDsDB2,
+  DB2 = esDsDB2, IBMDB2 = esDsDB2, ibmdb2 = esDsDB2,
   DB2For400 = esDsDB2ForAS400,
   SQLAnywhere = esDsSqlAnywhere, SQLAnyWhere = esDsSqlAnywhere, sybaseASA = esDsSqlAnywhere,
   SybaseIQ = esDsSqlAnywhere, Sybase_Openquery = esDsSqlAnywhere,
@@ -79,5 +79,5 @@ public enum DBMSTypes {
   GaussDB = esDsOpenGauss, gaussdb = esDsOpenGauss, OG = esDsOpenGauss, osbase = esDsOpenGauss,
   vastb = esDsOpenGauss, Cache = esDsOpenGauss, GBase = esDsOpenGauss, GBase8s = esDsOpenGauss,
   ktRedShift = esDsOpenGauss, AniSQL = esDsOpenGauss, DBMSTYPE_ESENTERPRISE_FILEDB = esDsOpenGauss,
-  Teradata = 16, TeraData = Teradata, MariaDB = 17, mariadb = MariaDB, ES_DB_MARIADB = MariaDB,
+  Teradata = 16, TeraData = Teradata, MariaDB = 17, mariadb = MariaDB, ES_DB_MARIADB = MariaDB, Firebird = 18,
 }
