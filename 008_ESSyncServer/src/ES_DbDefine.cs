@@ -440,6 +440,7 @@ public enum CESEnum_IMesop
 	LogBkPlanRefresh = 24, CESEnum_IM_REFRESH_MENU = 25,
 	IMesop_TaskSignal = esopSchChange, IMesop_DisConn = esopSesTerminate, mesopStopIdle = esopSessionTimeout,
 	ALogin = esopLogin,
+	msgLogout = esopLogout, msgTerminate = esopSesTerminate,
 }
 
 public enum CESEnum_IMmsgOp{
@@ -695,7 +696,8 @@ public enum CESEnum_MbFirstPage
 public enum CESEnum_ModemType
 {
     isGSM=0,  // 移动
-    isCDMA=1  // 联通的猫
+    isCDMA=1,  // 联通的猫
+    eGSM = isGSM, ismGSM = isGSM, Siemens = isGSM, eCDMA = isCDMA,
 }
 
 public enum CESEnum_NodeOpType

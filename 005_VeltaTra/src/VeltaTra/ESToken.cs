@@ -35,6 +35,7 @@ namespace VeltaTra
         /// 已退出状态
         /// </summary>
         Unlogined = 2,
+        Inited = NotInUse, UserInput = Logined, ES_LOGINED = Logined, authed = Logined,
     }
 
     public class ESTokenRepo : BOSet

@@ -3,7 +3,7 @@ namespace DorreRen.Public
     /// <summary>
     /// DateToChar is 0, the default of this enum, so an unset value reads as DateToChar.
     /// </summary>
-    public enum CESEnum_CastType { NumToChar = 1, DateToChar = 0 };
+    public enum CESEnum_CastType { NumToChar = 1, DateToChar = 0, esDate = DateToChar };
 
     public enum GridType
     {
