@@ -169,6 +169,9 @@ public enum CESEnum_BaseType
     超链接 = esBaseTypeLink, eBT_CalcToFile = esBaseTypeLink, eLink = esBaseTypeLink,
     esLongTextHTML = esBaseTypeNText, MEMO = esBaseTypeNText, cetMemo = esBaseTypeNText, MultiText = esBaseTypeNText,
     ExAttr = esBaseTypeFpTmp,
+    esTypeFingerPrint = 12, esType2dBarcode = 13, esTypeEncode = 14,
+    esTypeNone = None, esTypeString = esBaseTypeString, esTypeDouble = esBaseTypeNum, esTypeDateTime = esBaseTypeDate,
+    esTypeLink = esBaseTypeLink, esTypeLob = esBaseTypeNText,
 }
 
 //文件用途，用于区分表单图片还是用于添加属性图片
@@ -723,6 +726,7 @@ public enum CESEnum_OrdType
     None = eOrderByNone, none = eOrderByNone, eOrdNone = eOrderByNone, eNotBySort = eOrderByNone,
     ESEnum_OrdType_None = eOrderByNone, Unset = eOrderByNone, TableAll = eOrderByNone, Asc = eOrderByAsc,
     OT_ASC = eOrderByAsc, OT_Create = eOrderByAsc, EqGe = eOrderByAsc, Desc = eOrderByDesc,
+    Not = eOrderByNone,
 }
 
 public enum CESEnum_PicOrLink
@@ -832,6 +836,7 @@ public enum CESEnum_SpecialBaseType
     OCR图片 = ocr, cardDecode = ocr, IDCardInfo = ocr, ReadIDCard = ocr, esSbFile = file, Attach = file, RecordVoice = file,
     BtMultiFile = files, 多附件 = files, autoNO = autoId, sysVar = str, sysVar_deptman = str, sysVar_deptId = num,
     FindContact = str, dingCallAndVisit = str,
+    base_time = time, base_date = date,
 }
 
 /// <summary>
@@ -1587,6 +1592,7 @@ public enum Enum_RuleType
     MailRule = eRuleMail, eRuleCreate = eRuleNewCase, writeWebApi = eRuleWebApiWriter, jcSetQry = eRuleQrySimple,
     eSelectFromDB = eRuleQry, eSelectFromLocal = eRuleQrySimple, eSelectFromLocalCondInDB = eRuleProcedureQry,
     eSelectFromWebApi = eRuleWebApiReader, ChangeOne2One = eRuleUpd,
+    reptItemRule = eRuleQrySimple, wftCalcExpr = eRuleCalculate, en_RT_verify = eRuleDqCheck, en_RT_pickup = eRuleQry,
 }
 
 /// <summary>

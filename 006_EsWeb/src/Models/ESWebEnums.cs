@@ -1,0 +1,129 @@
+// Enums that only the web part names, written from their callers, and the web part's names for
+// enums of the library.
+global using CESEnum_RuleType = Enum_RuleType;
+global using Enum_baseType = CESEnum_BaseType;
+global using Enum_OrdType = CESEnum_OrdType;
+global using Enum_SpecialBaseType = CESEnum_SpecialBaseType;
+
+/// <summary>
+/// Where the values of an input cell come from, as the mobile and web forms draw it.
+/// </summary>
+public enum CESEnum_InputDsType
+{
+    general, dropdown, tree, list, dynamic, signature, formControl, infoCollection, qrcode, qrEncode, hidden, locked, location,
+    address, img, file, files,
+}
+
+/// <summary>
+/// The messaging app a request comes from.
+/// </summary>
+public enum CESEnum_FromOtherApp
+{
+    ESApp, Wx, Ding, Fs,
+}
+
+public enum CESEnum_WxMenuType
+{
+    click, view,
+}
+
+/// <summary>
+/// Edit style of a cell in the web form core.
+/// </summary>
+public enum CESEnum_ESWebCoreEditStyle
+{
+    textbox, dropdown, tree, list, dynamic, k2dBarcodeUseTypeDecode, k2dBarcodeUseTypeEncode, sign, infoCollection, formControl,
+}
+
+/// <summary>
+/// Kind codes of a cell that the mobile form sends to the client.
+/// </summary>
+public enum CESEnum_bt
+{
+    am, an, aq, aN, aU, aX, aml, amb, amg, amk,
+}
+
+public enum ESEnum_RuleTrigger
+{
+    手动, 时间间隔, Web前端发起,
+}
+
+public enum Enum_Hm
+{
+    Hm_None, Hm_LeftLoop, Hm_TopLoop,
+}
+
+public enum Enum_Auto
+{
+    SSToWpsAfterCal,
+}
+
+public enum CESEnum_AuthType
+{
+    ESAUTH_TYPE_USER, ESAUTH_TYPE_DEPT,
+}
+
+public enum CESEnum_definedOpType
+{
+    en_defOp_case_begin, en_defOp_case_save,
+}
+
+public enum CESEnum_WorkFlowNo
+{
+    NoError,
+}
+
+public enum CESEnum_VerCodeType
+{
+    iEw,
+}
+
+public enum CESEnum_SuperRuleType
+{
+    TableRule,
+}
+
+public enum CESEnum_ResponeType
+{
+    Interface,
+}
+
+public enum CESEnum_DGB
+{
+    OpNew, OpModify,
+}
+
+public enum CESEnum_AclRoleId
+{
+    Normal,
+}
+
+public enum Enum_RelaInfoType
+{
+    qry_filter,
+}
+
+public enum Enum_LocType
+{
+    Loc_R,
+}
+
+public enum ESEnum_opType
+{
+    EsAfterQuery,
+}
+
+public enum ESEnum_SoftNo
+{
+    multiWFServer,
+}
+
+public enum CESEnum_SchPubBanner
+{
+    myFollow,
+}
+
+public enum CESEnum_MbMicroClient
+{
+    Ding,
+}
