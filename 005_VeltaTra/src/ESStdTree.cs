@@ -247,7 +247,7 @@ public class ESStdTree : StdBase
 
     // Value-set sources write their values; otherwise only multiflds writes the grade field list,
     // since other styles keep their fields in attributes.
-    if (Ds.DsType == CESEnum_DsType.fromValSet)
+    if (Ds.DsType == (int)CESEnum_DsType.fromValSet)
     {
       oStdXml.AppendChild(ValSet.ToXml_(xml));
     }

@@ -1268,6 +1268,7 @@ public enum CESEnum_WebApiTabType
     NonObjectArr=2,
     WebApiTabSingle = Simple, eWebApiTabTypeRequest = Simple,
     Root = Simple,
+    masterTable = Simple,
 }
 
 public enum CESEnum_WorkSectionPromptUseType
@@ -1676,6 +1677,7 @@ public enum Enum_LinkType
     RefUrl = eLinkToURL, LinkToUrl = eLinkToURL, URL = eLinkToURL, FldLinkType_web = eLinkToURL, 自定义 = eLinkToURL,
     NetDisk = eLinkToNetDisk, 网盘 = eLinkToNetDisk,
     unknown = eLinkNone,
+    OuterLink = eLinkToURL,
 }
 
 /// <summary>
@@ -1811,6 +1813,7 @@ public enum Enum_TmpAcl
 public enum CESEnum_wfAuthType
 {
     NotLimit, Assign, InAuthScopes, AssignInAuthScopes, FillerOnly,
+    notSpec = NotLimit,
 }
 
 /// <summary>
@@ -2066,6 +2069,7 @@ public enum CESEnum_wfrmdManner
 {
     none, once, repeatedly,
     NoRmd = none,
+    NoRemind = none,
 }
 
 public enum CESEnum_RoleActor
@@ -2112,9 +2116,13 @@ public enum CESEnum_CaxOpType
     UpdateData, DeleteData,
 }
 
-public enum CESEnum_AccountState
+/// <summary>
+/// The callers compare it with an int field, so its values are int constants.
+/// </summary>
+public static class CESEnum_AccountState
 {
-    normal, expired,
+    public const int normal = 0;
+    public const int expired = 1;
 }
 
 public enum enum_formDataIn
@@ -2272,11 +2280,6 @@ public enum ESEnum_ComboSpecialType
     DataNumberOnly, ConnectSymbol,
 }
 
-public enum CesEnum_2dBarcodeLinkType
-{
-    OuterLink,
-}
-
 public enum CESEnum_wiIsFirst
 {
     wiState_NotFirst, wiState_IsFirst,
@@ -2374,11 +2377,6 @@ public enum CESEnum_FormOp
     esOpEdit,
 }
 
-public enum CESEnum_DLRemindType
-{
-    NoRemind,
-}
-
 public enum CESEnum_FairRuleType
 {
     esControlIsQueryResult,
@@ -2397,11 +2395,6 @@ public enum CESEnum_RoleBuiltIn
 public enum enumRegState
 {
     EN_ACCOUNT_CANUSE,
-}
-
-public enum CESEnum_wftaskAuthType
-{
-    notSpec,
 }
 
 public enum CESEnum_rcState
@@ -2478,11 +2471,6 @@ public enum CESEnum_FldPropBindType
     base64,
 }
 
-public enum Enum_WrapperTabType
-{
-    masterTable,
-}
-
 public enum CESEnum_CAXType
 {
     ProE,
@@ -2553,9 +2541,12 @@ public enum CESEnum_FpTmpSource
     inCase,
 }
 
-public enum CESEnum_SmsVerifyType
+/// <summary>
+/// The callers compare it with an int field, so its values are int constants.
+/// </summary>
+public static class CESEnum_SmsVerifyType
 {
-    UserHideFix,
+    public const int UserHideFix = 0;
 }
 
 public enum CESEnum_SmPri
@@ -2573,9 +2564,12 @@ public enum CESEnum_ProcInstState
     CESEnum_ProcInstState_Finished,
 }
 
-public enum CESEnum_RcOpenState
+/// <summary>
+/// The callers compare it with an int field, so its values are int constants.
+/// </summary>
+public static class CESEnum_RcOpenState
 {
-    OpenEditable,
+    public const int OpenEditable = 0;
 }
 
 public enum CESEnum_TrueFalse

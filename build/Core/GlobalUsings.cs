@@ -64,12 +64,16 @@ global using VeltaTra;
 global using ZENMEFEN.ESCore;
 global using clES;
 // Enum names that callers use for another enum.
+global using CesEnum_2dBarcodeLinkType = Enum_LinkType;
 global using CESEnum_AutoTask = CESEnum_AutoTaskType;
+global using CESEnum_DLRemindType = CESEnum_wfrmdManner;
 global using CESEnum_ImQ_SendState = CESEnum_ImQSendState;
 global using CESEnum_LinkType = Enum_LinkType;
 global using CESEnum_OpType = CESEnum_StdFldOp;
+global using CESEnum_wftaskAuthType = CESEnum_wfAuthType;
 global using Enum_BaseType = CESEnum_BaseType;
 global using Enum_feature = CESEnum_Feature;
+global using Enum_WrapperTabType = CESEnum_WebApiTabType;
 
 // The namespaces above that 005 files declare, declared here too, so that each global using holds while
 // the files that declare it are still out of the build.

@@ -5,12 +5,6 @@ using CLDBCommon;
 
 namespace VeltaTra
 {
-    public enum CESEnum_WebApiTabType
-    {
-        Simple = 0,
-        NonObjectArr = 1,
-        ObjectArr = 2
-    }
 
     public class ESWebApiFld
     {

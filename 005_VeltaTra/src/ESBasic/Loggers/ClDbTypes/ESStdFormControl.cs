@@ -4,12 +4,6 @@ using System.Xml;
 
 namespace ESBasic.Loggers.ClDbTypes
 {
-    public enum CESEnum_OrdType //排序类型
-    {
-        eOrderByNone =0, //不排序
-        eOrderByAsc = 1, //升序
-        eOrderByDesc = 2, //降序
-    }
 
     public enum CESEnum_StdFormControlType//标准表单的控件类型
     {
