@@ -3,8 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using CLDBCommon;
-using static CLDBCommon.Pubfunc;
-using AgentRule;
+using static Aldetra.EasyShare.PublicFunctions.Pubfunc;
 
 
 // 定时删除计划

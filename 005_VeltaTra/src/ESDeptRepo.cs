@@ -15,10 +15,9 @@ using NPOI.HPSF;
 using NPOI.XSSF.UserModel;
 using SqlHelper = CLDBCommon20.SqlHelper;
 using System.Linq.Expressions;
-using SpireHelper20;
 using System.Net.Sockets;
 using NPOI.POIFS.Crypt;
-using static CLDBCommon.Pubfunc;
+using static Aldetra.EasyShare.PublicFunctions.Pubfunc;
 using System.DirectoryServices.Protocols;
 
 public class ESDeptRepo : BOSet

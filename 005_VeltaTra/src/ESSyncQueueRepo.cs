@@ -1,5 +1,4 @@
 using CLDBCommon;
-using ESBarcode20;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using CLDBCommon;
-using DBHelper_NE;
 using System.Diagnostics;
 
 public class ESUserConnSvr1Repo : BaseDBOperator

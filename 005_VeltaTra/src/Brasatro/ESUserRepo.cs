@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CLDBCommon;
-using ESCommon;
-using WxCommon;
-using ClESRule20;
 
 namespace Brasatro
 {

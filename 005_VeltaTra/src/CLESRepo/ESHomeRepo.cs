@@ -1,26 +1,13 @@
-using CLODBC;
 using System;
 using System.Linq;
-using CLBFile;
-using CLItem;
 using NPOI.OpenXmlFormats.Dml.Diagram;
-using CLCOMMON;
-using ClScript;
-using CLDB;
-using static CLCOMMON.Dat;
-using ClRule;
-using CLJson;
 using CLDBCommon;
 using NPOI.Util;
-using ClBO;
-using CLFile;
 using IniParser.Model;
 using DorveLor;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Policy;
 using Microsoft.VisualBasic;
-using CLSOPOldRepo;
-using CLBarcode;
 using System.Web;
 using System.Net.NetworkInformation;
 using ESCore;
@@ -28,7 +15,6 @@ using static System.Collections.Specialized.BitVector32;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using ClCsp;
 
 namespace CLESRepo
 {

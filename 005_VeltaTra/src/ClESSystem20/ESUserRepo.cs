@@ -2,11 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CLDBCommon;
-using ClESAwardDef20;
-using ClESCase20;
 using Newtonsoft.Json;
-using ClESBase20;
-using CLDBSqlComm20;
 
 namespace ClESSystem20
 {

@@ -1,5 +1,4 @@
 using ES;
-using ES.Misc;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,6 +1,5 @@
 using System;
 using ESBasic;
-using ESBasic.ObjectManagement;
 
 using CLDBCommon;
 namespace ESCore

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using System.Data.Common;
-using ClKitL20;
-using CLDBHelp20;
 
 
 namespace ESServer20

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using CLDBCommon;
-using ESBarcode20;
 using VeltaTra;
 using System.IO;
 

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using CLCommFx; 
 using CLDBCommon; 
 
-using CLESCloudACL20;
 
 using static VELTATRA.ErrCodesVeltaTra;
 

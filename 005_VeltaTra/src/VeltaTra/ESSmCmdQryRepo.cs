@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using CLDBCommon;
 
-using ESBarcode20;
 
 
 namespace VeltaTra

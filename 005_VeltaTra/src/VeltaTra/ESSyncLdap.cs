@@ -1,5 +1,4 @@
 using CLDBCommon;
-using ClESNfs20.NfsService;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;

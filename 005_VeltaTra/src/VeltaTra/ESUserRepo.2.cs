@@ -1,8 +1,6 @@
 using Newtonsoft.Json;
 using System;
 using CLDBCommon;
-using ClGeneralLib;
-using ClMqReceiver;
 using System.DirectoryServices.Protocols;
 using NPOI.HPSF;
 using System.Data.Common;

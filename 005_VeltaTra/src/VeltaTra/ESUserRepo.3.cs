@@ -3,11 +3,7 @@ using System.Linq;
 using CLDBCommon;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ESBarcode20;
-using ESResource;
 using System.IO;
-using VeltaTra.biz.sms.verify;
-using VeltaTra.biz.sms.sched;
 using System.Data.Common;
 using System.Security.Principal;
 

@@ -9,11 +9,7 @@ namespace VeltaTra
 	using System.Data.Common;
 	using System.Data;
 	#region using ??
-	using ESBasic.Security;
 	using System.IO;
-	using ESBasic.Permission;
-	using ESBasic.Owner;
-	using ESBasic.Pub;
 	#endregion
 
 	#region class ESUserRepo

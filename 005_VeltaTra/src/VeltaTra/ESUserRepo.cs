@@ -1,4 +1,3 @@
-using CLDBHelper20;
 
 namespace VeltaTra
 {

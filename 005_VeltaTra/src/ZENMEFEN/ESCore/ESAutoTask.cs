@@ -1,16 +1,6 @@
 using System.Xml.Serialization;
 
-using ZENMEFEN.Domino;
-using ZENMEFEN.DBImp;
-using ZENMEFEN.ClientKernel;
-using ZENMEFEN.ClientKernel.Setup;
-using ZENMEFEN.ClientKernel.Vcl.Proc;
-using ZENMEFEN.NFSUtils;
-using ZENMEFEN.GeneralClass;
-using ZENMEFEN.BpmDB;
-using ZENMEFEN.ICSharpCode.SharpZipLib.Zip;
 
-using static ZENMEFEN.BpmDB.BO_1;
 
 
 

@@ -1,8 +1,3 @@
-using ZENMEFEN.Domino;
-using ZENMEFEN.GeneralClass;
-using ZENMEFEN.DBImp;
-using ZENMEFEN.BpmDB;
-using ZENMEFEN.Data;
 
 namespace ZENMEFEN.ESCore
 {

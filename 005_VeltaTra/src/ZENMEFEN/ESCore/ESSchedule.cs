@@ -2,15 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 
-using ZENMEFEN.Domino;
-using ZENMEFEN.GeneralClass;
-using ZENMEFEN.ClientKernel;
-using ZENMEFEN.ClientKernel.Setup;
 using ZENMEFEN.ESCore;
-using ZENMEFEN.Resources;
-using ZENMEFEN.DBImp;
-using ZENMEFEN.BpmDB;
-using ZENMEFEN.Data;
 
 namespace ZENMEFEN.ESCore
 {

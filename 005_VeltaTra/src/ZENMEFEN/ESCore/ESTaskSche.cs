@@ -1,8 +1,5 @@
 using System;
 
-using ZENMEFEN.GeneralClass;
-using ZENMEFEN.Win32;
-using ZENMEFEN.Domino;
 
 namespace ZENMEFEN.ESCore
 {

@@ -4,13 +4,10 @@ using System.Text;
 using System.Web;
 using ES.Data;
 using CLDBCommon;
-using ES.Biz;
-using ES.Data.PubSet;
 using System.Security.Cryptography;
 using System.IO;
 using System.Net;
 using System.Net.Http;
-using ES.CLNfs;
 using System.Data;
 
 namespace ES.Data.Human

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Xml;
 using System.IO;
-using HonColumnAuthority;
 using CLDBCommon;
 namespace GartaTra.ES.VeltaTra
 {
