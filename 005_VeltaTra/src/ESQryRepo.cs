@@ -13,6 +13,11 @@ using System.Xml;
 
 public class ESQryRepo : cBORepo
 {
+    // Data types of the id, number, name and time columns that the query tables share.
+    private const ESDataTypes ESTypeHomeInfoId = ESDataTypes.esTypeInt;
+    private const ESDataTypes ESTypeHomeInfoNo = ESDataTypes.esTypeString;
+    private const ESDataTypes ESTypeHomeInfoName = ESDataTypes.esTypeString;
+    private const ESDataTypes ESTypeHomeInfoDateTime = ESDataTypes.esTypeDate;
     cBO m_oBO = new cBO();
     ESAutoTaskRepo m_oAutoTaskRepo = new ESAutoTaskRepo();
     ESDataRef m_oDataRef = new ESDataRef();

@@ -359,7 +359,7 @@ public class ESRtTable : BOItem
 			{
 				if (oFld.GrpNo > 0)
 				{
-					SharedTools.Pubfunc.f_appItemToList(string.Format("F{0}", oFld.Id.ToString()), ref sResult, ",", false);
+					Pubfunc.f_appItemToList(string.Format("F{0}", oFld.Id.ToString()), ref sResult, ",", false);
 				}
 			}
 			return sResult;
@@ -432,14 +432,14 @@ public class ESRtTable : BOItem
 				// fields are listed by Alias when present, else by Name, attached fields by Name.
 				if (oFld.DataEncrypt && oFld.DataDecrypt)
 				{
-					SharedTools.Pubfunc.f_appItemToList(String.IsNullOrEmpty(oFld.Alias) ? oFld.Name : oFld.Alias, ref sResult, ",", false);
+					Pubfunc.f_appItemToList(String.IsNullOrEmpty(oFld.Alias) ? oFld.Name : oFld.Alias, ref sResult, ",", false);
 				}
 			}
 			foreach (ESAttchField oFld in AttchFields)
 			{
 				if (oFld.DataEncrypt && oFld.DataDecrypt)
 				{
-					SharedTools.Pubfunc.f_appItemToList(oFld.Name, ref sResult, ",", false);
+					Pubfunc.f_appItemToList(oFld.Name, ref sResult, ",", false);
 				}
 			}
 			return sResult;
@@ -537,7 +537,7 @@ public class ESRtTable : BOItem
 			{
 				if (oField.IsPk)
 				{
-					SharedTools.Pubfunc.f_appItemToList(oField.Name, ref sPkflds, ",", false);
+					Pubfunc.f_appItemToList(oField.Name, ref sPkflds, ",", false);
 				}
 
 				if (!(oField.IsPk && oField.BaseFld_.IsPk_0 && oField.InnerType == oField.BaseFld_.InnerType_0))
@@ -567,7 +567,7 @@ public class ESRtTable : BOItem
 			{
 				if (oField.IsPk)
 				{
-					SharedTools.Pubfunc.f_appItemToList(oField.Name, ref sPkflds, ",", false);
+					Pubfunc.f_appItemToList(oField.Name, ref sPkflds, ",", false);
 				}
 			}
 			return sPkflds;
@@ -592,9 +592,9 @@ public class ESRtTable : BOItem
 			{
 				// Only picture fields whose Id is in rtfIds are kept, in Fields order rather than
 				// rtfIds order.
-				if (SharedTools.Pubfunc.f_itemExists(oField.Id.ToString(), rtfIds, ","))
+				if (Pubfunc.f_itemExists(oField.Id.ToString(), rtfIds, ","))
 				{
-					SharedTools.Pubfunc.f_appItemToList(oField.Id.ToString(), ref sPicFlds, ",", false);
+					Pubfunc.f_appItemToList(oField.Id.ToString(), ref sPicFlds, ",", false);
 				}
 			}
 		}
@@ -651,7 +651,7 @@ public class ESRtTable : BOItem
 		{
 			if (!String.IsNullOrEmpty(sOrder[i]))
 			{
-				SharedTools.Pubfunc.f_appItemToList(sOrder[i], ref sOrderBy, ",", false);
+				Pubfunc.f_appItemToList(sOrder[i], ref sOrderBy, ",", false);
 			}
 		}
 
@@ -790,7 +790,7 @@ public class ESRtTable : BOItem
 			sName = String.IsNullOrEmpty(oFld.Alias) ? oFld.Name : oFld.Alias;
 			// A hidden field is left out of the select list; if it was the requested sort column,
 			// sortName is cleared so no sort uses a column that is not selected.
-			if (oFld.Hidden || SharedTools.Pubfunc.f_itemExists(oFld.Id.ToString(), HiddenFlds, ",")) //为了报表定义中header的一致性，已隐藏字段也找出来查询，但不返回到客户端
+			if (oFld.Hidden || Pubfunc.f_itemExists(oFld.Id.ToString(), HiddenFlds, ",")) //为了报表定义中header的一致性，已隐藏字段也找出来查询，但不返回到客户端
 			{
 				if (sortName == sName)
 				{
@@ -811,9 +811,9 @@ public class ESRtTable : BOItem
 				{
 					sField += " as " + SqlHelper.AddSquareBrackets(sName, dbms);
 				}
-				SharedTools.Pubfunc.f_appItemToList(sField, ref sFields, ",", false);
+				Pubfunc.f_appItemToList(sField, ref sFields, ",", false);
 
-				SharedTools.Pubfunc.f_appItemToList(sName, ref allAlias, ",", false);
+				Pubfunc.f_appItemToList(sName, ref allAlias, ",", false);
 			}
 		}
 
@@ -848,7 +848,7 @@ public class ESRtTable : BOItem
 		// text.
 		foreach (XmlElement xEle in objDataFilterEle.ChildNodes)
 		{
-			nFldId = SharedTools.Pubfunc.getNodeAttr(xEle, "rtfId", 0);
+			nFldId = Pubfunc.getNodeAttr(xEle, "rtfId", 0);
 
 			objItem = new CESType_DataFilterCondItem();
 			// Conditions for field ids not in this table are dropped; each kept condition falls
@@ -858,13 +858,13 @@ public class ESRtTable : BOItem
 				fld = Fields.ItemById(nFldId);
 				objItem.FName = fld.RealName;
 				objItem.BaseType = fld.BaseType;
-				objItem.op = SharedTools.Pubfunc.getNodeAttr(xEle, "op1", "=");
-				objItem.v = SharedTools.Pubfunc.getNodeAttr(xEle, "v1", "");
-				objItem.v1 = SharedTools.Pubfunc.getNodeAttr(xEle, "v2", "");
-				objItem.DateValueType = (CesEnum_FilterDateType)SharedTools.Pubfunc.getNodeAttr(xEle, "itemData", 0);
-				objItem.LeftBracket = SharedTools.Pubfunc.getNodeAttr(xEle, "leftBracket", "");
-				objItem.RightBracket = SharedTools.Pubfunc.getNodeAttr(xEle, "rightBracket", "");
-				objItem.Logic = SharedTools.Pubfunc.getNodeAttr(xEle, "logic", objDataFilterEle.GetAttribute("op"));
+				objItem.op = Pubfunc.getNodeAttr(xEle, "op1", "=");
+				objItem.v = Pubfunc.getNodeAttr(xEle, "v1", "");
+				objItem.v1 = Pubfunc.getNodeAttr(xEle, "v2", "");
+				objItem.DateValueType = (CesEnum_FilterDateType)Pubfunc.getNodeAttr(xEle, "itemData", 0);
+				objItem.LeftBracket = Pubfunc.getNodeAttr(xEle, "leftBracket", "");
+				objItem.RightBracket = Pubfunc.getNodeAttr(xEle, "rightBracket", "");
+				objItem.Logic = Pubfunc.getNodeAttr(xEle, "logic", objDataFilterEle.GetAttribute("op"));
 				DataFilter.CondList.Add(objItem);
 			}
 		}
@@ -1107,7 +1107,7 @@ public class ESRtTable : BOItem
 			// statements where the database supplies those values.
 			if (!excludeIdentity || !oFld.IsIdentity)
 			{
-				SharedTools.Pubfunc.f_appItemToList(oFld.RealName, ref sNames, ",", false);
+				Pubfunc.f_appItemToList(oFld.RealName, ref sNames, ",", false);
 			}
 		}
 		return sNames;
@@ -1235,7 +1235,7 @@ public class ESRtTable : BOItem
 		if (String.IsNullOrEmpty(this.FldsOrdOnWorkbench) || !UseDataFieldOrder) return orderCol;
 
 		var custom = new List<int>();//自定义值
-		int[] fs = SharedTools.Pubfunc.ToIntArray(this.FldsOrdOnWorkbench, ',');
+		int[] fs = Pubfunc.ToIntArray(this.FldsOrdOnWorkbench, ',');
 		foreach (int f in fs)
 		{
 			// Ids in the custom order that are not in this table are skipped; fields missing from

@@ -64,6 +64,7 @@ global using VeltaTra;
 global using ZENMEFEN.ESCore;
 global using clES;
 // Enum names that callers use for another enum.
+global using CESDataTypes = CLDBCommon.ESDataTypes;
 global using CESEnum_AutoTask = CESEnum_AutoTaskType;
 global using CESEnum_ImQ_SendState = CESEnum_ImQSendState;
 global using CESEnum_LinkType = Enum_LinkType;

@@ -395,32 +395,32 @@ namespace CLES
                     return null;
                 }
             }//ruleId is not empty
-            bo.RuleName = Pubfunc.getNodeAttr<string>(ruleNode, "RuleName", "");
-            bo.RuleType = (Enum_RuleType)Pubfunc.getNodeAttr<int>(ruleNode, "RuleType", 0);
-            bo.FilterCond = Pubfunc.getNodeAttr<string>(ruleNode, "FilterCond", "");
+            bo.RuleName = Pubfunc.getNodeAttr(ruleNode, "RuleName", "");
+            bo.RuleType = (Enum_RuleType)Pubfunc.getNodeAttr(ruleNode, "RuleType", 0);
+            bo.FilterCond = Pubfunc.getNodeAttr(ruleNode, "FilterCond", "");
 
-            bo.Op = Pubfunc.getNodeAttr<string>(ruleNode, "Op", "");
-            bo.AppOrder = Pubfunc.getNodeAttr<int>(ruleNode, "AppOrder", 0);
-            bo.DbType = (CLDBCommon.DBMSTypes)Pubfunc.getNodeAttr<int>(ruleNode, "DBType", 0);
-            bo.AppHide = Pubfunc.getNodeAttr<int>(ruleNode, "AppHide", 0) != 0;
-            bo.AppMenu = Pubfunc.getNodeAttr<int>(ruleNode, "AppMenu", 0) != 0;
-            bo.AppVBA = Pubfunc.getNodeAttr<int>(ruleNode, "AppVBA", 0) != 0;
-            bo.UseIsNull = Pubfunc.getNodeAttr<int>(ruleNode, "UseIsNull", 0) != 0;
-            bo.UpdTmpCase = Pubfunc.getNodeAttr<int>(ruleNode, "UpdTmpCase", 0) != 0;
-            bo.UpdWfHisData = Pubfunc.getNodeAttr<int>(ruleNode, "UpdWfHisData", 0) != 0;
-            bo.RuleRemark = Pubfunc.getNodeAttr<string>(ruleNode, "RuleRemark", "");
-            bo.DistinctFromSelf = Pubfunc.getNodeAttr<int>(ruleNode, "DistinctFromSelf", 0) != 0;
-            bo.NotTriggerWi = Pubfunc.getNodeAttr<int>(ruleNode, "NotTriggerWi", 0) != 0;
-            bo.ReSave = Pubfunc.getNodeAttr<int>(ruleNode, "ReSave", 0) != 0;
-            bo.ExecCond = Pubfunc.getNodeAttr<string>(ruleNode, "ExecCond", "");
+            bo.Op = Pubfunc.getNodeAttr(ruleNode, "Op", "");
+            bo.AppOrder = Pubfunc.getNodeAttr(ruleNode, "AppOrder", 0);
+            bo.DbType = (CLDBCommon.DBMSTypes)Pubfunc.getNodeAttr(ruleNode, "DBType", 0);
+            bo.AppHide = Pubfunc.getNodeAttr(ruleNode, "AppHide", 0) != 0;
+            bo.AppMenu = Pubfunc.getNodeAttr(ruleNode, "AppMenu", 0) != 0;
+            bo.AppVBA = Pubfunc.getNodeAttr(ruleNode, "AppVBA", 0) != 0;
+            bo.UseIsNull = Pubfunc.getNodeAttr(ruleNode, "UseIsNull", 0) != 0;
+            bo.UpdTmpCase = Pubfunc.getNodeAttr(ruleNode, "UpdTmpCase", 0) != 0;
+            bo.UpdWfHisData = Pubfunc.getNodeAttr(ruleNode, "UpdWfHisData", 0) != 0;
+            bo.RuleRemark = Pubfunc.getNodeAttr(ruleNode, "RuleRemark", "");
+            bo.DistinctFromSelf = Pubfunc.getNodeAttr(ruleNode, "DistinctFromSelf", 0) != 0;
+            bo.NotTriggerWi = Pubfunc.getNodeAttr(ruleNode, "NotTriggerWi", 0) != 0;
+            bo.ReSave = Pubfunc.getNodeAttr(ruleNode, "ReSave", 0) != 0;
+            bo.ExecCond = Pubfunc.getNodeAttr(ruleNode, "ExecCond", "");
 
-            bo.RtNameDest = Pubfunc.getNodeAttr<string>(ruleNode, "RtNameDest", "");
+            bo.RtNameDest = Pubfunc.getNodeAttr(ruleNode, "RtNameDest", "");
             var tempRepo = new cTmpRepo();
             tempRepo.Connect(this.m_oDba);
             // The destination template id is resolved from its name, so the XML only has to carry
             // names.
             bo.RtIdDest = tempRepo.GetRtId_(bo.RtNameDest);
-            bo.DtNameDest = Pubfunc.getNodeAttr<string>(ruleNode, "DtNameDest", "");
+            bo.DtNameDest = Pubfunc.getNodeAttr(ruleNode, "DtNameDest", "");
             ESDBTableRepo tabRepo = new ESDBTableRepo();
             tabRepo.Connect(m_oDba);
             var tabBo = tabRepo.GetOne(bo.DtNameDest, true, true, false);
@@ -436,7 +436,7 @@ namespace CLES
                 return null;
             }
             bo.DtIdDest = tabBo.Id;
-            bo.Matcher = Pubfunc.getNodeAttr<string>(ruleNode, "Matcher", "");
+            bo.Matcher = Pubfunc.getNodeAttr(ruleNode, "Matcher", "");
             var mannersNode = (XmlElement)ruleNode.SelectSingleNode("Manners");
             var tabFlds = tabBo.Fields;
             // Fill rows are resolved against the destination table's fields.

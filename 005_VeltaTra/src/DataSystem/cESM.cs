@@ -631,13 +631,13 @@ using System.Text.Encodings.Web;
                 // added through the transfer lookup.
                 foreach (string rcId in _oldRcIds.Split(','))
                 {
-                    InsertSyncQueue(cESType.CESEnum_SyncQueueOp.StopProc, st.db, "", rcId, "", "", "", false, 0, "");
+                    InsertSyncQueue(CESEnum_SyncQueueOp.StopProc, st.db, "", rcId, "", "", "", false, 0, "");
                 }
                 string title = "";
                 string s2 = "";
                 title = GetErrMsg(35549);
                 s2 = title + ":" + msg;
-                DBHelper.LogAction(m_oDba, m_oConnState, title, s2, "", "", "", cESType.CESEnum_LogType.UserOperation);
+                DBHelper.LogAction(m_oDba, m_oConnState, title, s2, "", "", "", CESEnum_LogType.UserOperation);
                 bool r = CommitTrans(ref b);
                 if (r)
                 {
@@ -714,12 +714,12 @@ using System.Text.Encodings.Web;
                     wiId = item.Key.Split('_')[1];
                     DBHelper.LogAction(m_oDba, m_oConnState, ResourceExternal.Name(53134) +
                         (string.IsNullOrEmpty(ruleName) ? "" : string.Format("({0})", ResourceExternal.ErrMsg(53142, ruleName))),
-                        ResourceExternal.Name(53134) + ":" + item.Value, wiId, rtId, "", cESType.CESEnum_LogType.UserOperation);
+                        ResourceExternal.Name(53134) + ":" + item.Value, wiId, rtId, "", CESEnum_LogType.UserOperation);
                 }
                 // Inside an outer transaction, the sync queue, rule locks, file deletion and
                 // commit are left to the caller.
                 if (inTrans) return true;
-                InsertSyncQueue(cESType.CESEnum_SyncQueueOp.DelProc, st.db, "", _orcid, "", "", "", false, 0, "");
+                InsertSyncQueue(CESEnum_SyncQueueOp.DelProc, st.db, "", _orcid, "", "", "", false, 0, "");
                 _URule_setLock(m_hURules);
                 m_oESPic.GetFilesWaitingDel_(rcId, false);
                 bool b = CommitTrans(ref success);
@@ -907,7 +907,7 @@ using System.Text.Encodings.Web;
             ESRtTables tabs = _Case_GetTabs_(rtId);
             ESRtTableRepo tabRepo = new ESRtTableRepo();
             // _GetURulesTobeExecute() --> _URule_setLock()结合，避免第二次获取对象id冲突
-            cRules rules = _GetURulesTobeExecute(rtId, ((int)cESType.CESEnum_WebTrigger.ReCase).ToString(),
+            cRules rules = _GetURulesTobeExecute(rtId, ((int)CESEnum_WebTrigger.ReCase).ToString(),
                 (int)cRuleWeb.CESEnum_RuleQryTo.don_t_care);
             ESStdAutoIdRepo autoIdRepo = new ESStdAutoIdRepo();
             autoIdRepo.Connect(m_oConnState);
@@ -1001,14 +1001,14 @@ using System.Text.Encodings.Web;
                     if (string.IsNullOrEmpty(ruleName))
                     {
                         DBHelper.LogAction(m_oDba, m_oConnState, ResourceExternal.Name(53134),
-                        ResourceExternal.Name(53134) + ":" + title, rtId, rcId, "", cESType.CESEnum_LogType.UserOperation);
+                        ResourceExternal.Name(53134) + ":" + title, rtId, rcId, "", CESEnum_LogType.UserOperation);
                     }
                     else
                     {
                         DBHelper.LogAction(m_oDba, m_oConnState, ResourceExternal.Name(53134) + string.Format("({0})", ResourceExternal.ErrMsg(53142, ruleName)),
-                        ResourceExternal.Name(53134) + ": " + title, rtId, rcId, "", cESType.CESEnum_LogType.UserOperation);
+                        ResourceExternal.Name(53134) + ": " + title, rtId, rcId, "", CESEnum_LogType.UserOperation);
                     }
-                    InsertSyncQueue(cESType.CESEnum_SyncQueueOp.Del, st.db, rtId, rcId, "", "", "", false, 0, "");
+                    InsertSyncQueue(CESEnum_SyncQueueOp.Del, st.db, rtId, rcId, "", "", "", false, 0, "");
                 }
                 if (!inTrans)
                 {

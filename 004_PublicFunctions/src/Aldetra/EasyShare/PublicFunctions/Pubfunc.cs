@@ -698,7 +698,7 @@ namespace Aldetra.EasyShare.PublicFunctions
         /// <param name="attrName"></param>
         /// <param name="dftValue"></param>
         /// <returns></returns>
-        public static string getNodeAttr(XmlElement node, string attrName, string dftValue)
+        public static string getNodeAttr(XmlElement node, string attrName, string dftValue = "")
         {
             string retV = dftValue;
             // An attribute that is present but empty returns "", not dftValue. A null node throws.
