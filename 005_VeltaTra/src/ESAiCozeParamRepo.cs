@@ -49,7 +49,7 @@ public class ESAiCozeParamRepo : BOSet
     {
         SetMainTable("ES_AiCozeParam", "", "", "", "", "ESSystem");
         AddFldInMain("name", ESDataTypes.String, "", "", 50);
-        AddFldInMain("bot_id", ESDataTypes.String, "", "", 50, IsPk: true); // 主鍵
+        AddFldInMain("bot_id", ESDataTypes.String, "", "", 50, isPk: true); // 主鍵
         AddFldInMain("pat", ESDataTypes.String, "", "", 200);
     }
 
@@ -69,10 +69,10 @@ public class ESAiCozeParamRepo : BOSet
 
     private void _SetBO(ESAiCozeParam x)
     {
-        MainTable.SetFldValue("name", x.name, SaveType: Enum_FldValueState.normal);
+        MainTable.SetFldValue("name", x.name, valueState: Enum_FldValueState.normal);
         // 主鍵 'bot_id'
-        MainTable.SetFldValue("bot_id", x.bot_id, x._bot_id, IsPk: true, SaveType: Enum_FldValueState.normal);
-        MainTable.SetFldValue("pat", x.pat, SaveType: Enum_FldValueState.normal);
+        MainTable.SetFldValue("bot_id", x.bot_id, x._bot_id, valueState: Enum_FldValueState.normal);
+        MainTable.SetFldValue("pat", x.pat, valueState: Enum_FldValueState.normal);
     }
 
     /// <summary>

@@ -25,7 +25,7 @@ public class ESAiModelParamRepo : BOSet
     {
         SetMainTable("ES_AiModelParam", "", "", "", "", "ESSystem");
         
-        AddFldInMain("id", ESDataTypes.String, "", "", 20, IsPk: true);
+        AddFldInMain("id", ESDataTypes.String, "", "", 20, isPk: true);
         AddFldInMain("builtin_id", ESDataTypes.String, "", "", 20);
         AddFldInMain("name", ESDataTypes.String, "", "", 100);
         AddFldInMain("model_name", ESDataTypes.String, "", "", 100);
@@ -57,14 +57,14 @@ public class ESAiModelParamRepo : BOSet
 
     private void _SetBO(ESAiModelParam x)
     {
-        MainTable.SetFldValue("id", x.id, x._id, IsPk: true, SaveType: Enum_FldValueState.normal);
-        MainTable.SetFldValue("builtin_id", x.builtin_id, SaveType: Enum_FldValueState.normal);
-        MainTable.SetFldValue("name", x.name, SaveType: Enum_FldValueState.normal);
-        MainTable.SetFldValue("model_name", x.model_name, SaveType: Enum_FldValueState.normal);
-        MainTable.SetFldValue("base_url", x.base_url, SaveType: Enum_FldValueState.normal);
-        MainTable.SetFldValue("api_key", x.api_key, SaveType: Enum_FldValueState.normal);
-        MainTable.SetFldValue("api_id", x.api_id, SaveType: Enum_FldValueState.normal);
-        MainTable.SetFldValue("is_default", x.is_default ? 1 : 0, SaveType: Enum_FldValueState.normal);
+        MainTable.SetFldValue("id", x.id, x._id, valueState: Enum_FldValueState.normal);
+        MainTable.SetFldValue("builtin_id", x.builtin_id, valueState: Enum_FldValueState.normal);
+        MainTable.SetFldValue("name", x.name, valueState: Enum_FldValueState.normal);
+        MainTable.SetFldValue("model_name", x.model_name, valueState: Enum_FldValueState.normal);
+        MainTable.SetFldValue("base_url", x.base_url, valueState: Enum_FldValueState.normal);
+        MainTable.SetFldValue("api_key", x.api_key, valueState: Enum_FldValueState.normal);
+        MainTable.SetFldValue("api_id", x.api_id, valueState: Enum_FldValueState.normal);
+        MainTable.SetFldValue("is_default", x.is_default ? 1 : 0, valueState: Enum_FldValueState.normal);
     }
 
     public bool Save(ESAiModelParam x)

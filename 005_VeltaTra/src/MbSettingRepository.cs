@@ -87,7 +87,7 @@ public class MbSettingRepository : BOSet
 
     private void _SetBO(MbSetting x, string filePath = "")
     {
-        MainTable.SetFldValue("SettingId", col_Value: x.SettingId, filter_Value: x.SettingId);
+        MainTable.SetFldValue("SettingId", v: x.SettingId, oldV: x.SettingId);
         MainTable.SetFldValue("FillInReturnPage", x.FillInReturnPage);
         MainTable.SetFldValue("ShowAllClass", x.ShowAllClass);
         MainTable.SetFldValue("WorkItemPrompt", x.WorkItemPrompt);

@@ -217,7 +217,7 @@ public class MbStyleRepository : BOSet
             }
             else
             {
-                MainTable.SetFldValue("StyleId", col_Value: x.StyleId, filter_Value: x.StyleId);
+                MainTable.SetFldValue("StyleId", v: x.StyleId, oldV: x.StyleId);
                 if (!MainTable.Update2DB())
                 {
                     SetErr(MainTable.ErrInfo); return false;

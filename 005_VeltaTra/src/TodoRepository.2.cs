@@ -227,59 +227,59 @@ public class TodoRepository : BOSet
         MainTable.SetTableName("ES_v_Todo"); 
 
         // 编号,系统生成
-        MainTable.AddField(field: "RcId",
+        MainTable.AddField(fldName: "RcId",
             dataType: ESDataTypes.Text);
         
         // 工作事项 id
-        MainTable.AddField(field: "WiId",
+        MainTable.AddField(fldName: "WiId",
             dataType: ESDataTypes.Text);
         
         // 流程实例 id
-        MainTable.AddField(field: "PiId",
+        MainTable.AddField(fldName: "PiId",
             dataType: ESDataTypes.Text);
 
         // 任务信息        
-        MainTable.AddField(field: "TaskId",
+        MainTable.AddField(fldName: "TaskId",
             dataType: ESDataTypes.Integer);  
-        MainTable.AddField(field: "WiType",
+        MainTable.AddField(fldName: "WiType",
             dataType: ESDataTypes.Integer);  
-        MainTable.AddField(field: "WiDesc",
+        MainTable.AddField(fldName: "WiDesc",
             dataType: ESDataTypes.Text);
 
         // 工作状态
-        MainTable.AddField(field: "State",
+        MainTable.AddField(fldName: "State",
             dataType: ESDataTypes.Integer);  
-        MainTable.AddField(field :"DlDate",
+        MainTable.AddField(fldName: "DlDate",
             dataType: ESDataTypes.DateTime);
 
         // 办理人       
-        MainTable.AddField(field :"UserId",
+        MainTable.AddField(fldName: "UserId",
             dataType: ESDataTypes.Integer);
 
         // 流程 id
-        MainTable.AddField(field: "RtId",
+        MainTable.AddField(fldName: "RtId",
             dataType: ESDataTypes.Text);
 
         // 创建时间
-        MainTable.AddField(field :"CreDate",
+        MainTable.AddField(fldName: "CreDate",
             dataType: ESDataTypes.DateTime);
 
         // 用户登录名
-        MainTable.AddField(field: "UserLogin",
+        MainTable.AddField(fldName: "UserLogin",
             dataType: ESDataTypes.Text);
 
         // 用户名称
-        MainTable.AddField(field: "UserName",
+        MainTable.AddField(fldName: "UserName",
             dataType: ESDataTypes.Text);
         
-        MainTable.AddField(field: "PrevWiId",
+        MainTable.AddField(fldName: "PrevWiId",
             dataType: ESDataTypes.Text); 
 
-        MainTable.AddField(field: "RtName",
+        MainTable.AddField(fldName: "RtName",
             dataType: ESDataTypes.Text); 
-        MainTable.AddField(field: "TaskName",
+        MainTable.AddField(fldName: "TaskName",
             dataType: ESDataTypes.Text); 
-        MainTable.AddField(field :"ifReadOnly",
+        MainTable.AddField(fldName: "ifReadOnly",
             dataType: ESDataTypes.Integer);
     }
 

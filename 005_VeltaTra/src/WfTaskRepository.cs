@@ -95,26 +95,26 @@ public class WfTaskRepository : BOSet
         MainTable.SetTableName(tableName: "ES_WfTask", viewName: "ES_v_WxWfTask"); 
 
         // 流程 id
-        MainTable.AddField(field: "rtId",
+        MainTable.AddField(fldName: "rtId",
             dataType: ESDataTypes.Text);
         // 流程名称
-        MainTable.AddField(field: "rtName",
+        MainTable.AddField(fldName: "rtName",
             dataType: ESDataTypes.Text);
 
         // 任务信息        
-        MainTable.AddField(field: "tId",
+        MainTable.AddField(fldName: "tId",
             dataType: ESDataTypes.Integer);  
-        MainTable.AddField(field: "tName",
+        MainTable.AddField(fldName: "tName",
             dataType: ESDataTypes.Text);
-        MainTable.AddField(field: "TType",
+        MainTable.AddField(fldName: "TType",
             dataType: ESDataTypes.Integer);  
-        MainTable.AddField(field: "DelFlag",
+        MainTable.AddField(fldName: "DelFlag",
             dataType: ESDataTypes.Integer);
-        MainTable.AddField(field: "CanReturn",
+        MainTable.AddField(fldName: "CanReturn",
             dataType: ESDataTypes.Integer);
-        MainTable.AddField(field: "SaveRetData",
+        MainTable.AddField(fldName: "SaveRetData",
             dataType: ESDataTypes.Integer);
-        MainTable.AddField(field :"CanBatchDealWi",
+        MainTable.AddField(fldName: "CanBatchDealWi",
             dataType: ESDataTypes.Integer);
     }
 

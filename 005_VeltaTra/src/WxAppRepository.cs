@@ -276,7 +276,7 @@ public class WxAppRepository : BOSet
     {
         // Id is the key and its value comes from a dedicated system id type; Db must always be
         // set.
-        MainTable.SetTableName( tableName:"ES_WxApp",viewName:"ES_v_WxApp", caption: "微信应用"); 
+        MainTable.SetTableName( tableName:"ES_WxApp",viewName:"ES_v_WxApp", tableNameDisp: "微信应用"); 
 
         // 编号,专用类型
         MainTable.AddField( field: "Id", 

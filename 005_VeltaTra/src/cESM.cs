@@ -536,7 +536,7 @@ public partial class cESM : BaseDBOperator
                 {
                     RulePubFunc.f_getUserInfo(
                         ref builtInValues, ref infoInfo, m_oDba, userId,
-                        fieldConvWhatever: true, m_oConnState.loginInfo.sesId);
+                        getCurrentDate: true, m_oConnState.loginInfo.sesId);
 
                 }
 
@@ -557,7 +557,7 @@ public partial class cESM : BaseDBOperator
                 {
                     RulePubFunc.f_getUserInfo(
                         ref builtInValues, ref infoInfo, m_oDba, userId,
-                        fieldConvWhatever: true, m_oConnState.loginInfo.sesId);
+                        getCurrentDate: true, m_oConnState.loginInfo.sesId);
                 }
 
                 // A built-in id with no user-info entry writes null into the field.
@@ -902,7 +902,7 @@ public partial class cESM : BaseDBOperator
                 {
                     sql = "select value from ES_StdValSet where stdId=? order by vNo";
                     DBHelper.SetCol(ref cesParams, "stdId", stdId,
-                        fieldType: ESDataTypes.estInteger);
+                        dataType: ESDataTypes.estInteger);
                 }
             }
 
@@ -1060,7 +1060,7 @@ public partial class cESM : BaseDBOperator
                     {
                         sql = "select value from ES_StdValSet where stdId=? order by vNo";
                         DBHelper.SetCol(ref cesParams, "stdId", stdId,
-                            fieldType: ESDataTypes.estInteger);
+                            dataType: ESDataTypes.estInteger);
                     }
                     rs = m_oDba.ExecQuery(sql, cesParams);
                 }
@@ -1181,7 +1181,7 @@ public partial class cESM : BaseDBOperator
             cond.ExcludeHidden = excludeHidden;
             cond.RtId = rtId;
 
-            tabs = repo.GetAll(cond, readWithRelatedData: true);
+            tabs = repo.GetAll(cond, withFlds: true);
 
             foreach (ESRtTable tab in tabs)
             {

@@ -1682,7 +1682,7 @@ public class cGetData : BOSet
             esm.Connect(m_oConnState, "", m_sLocalDbKey);
 
             cUserTmpAcl aclUser = new cUserTmpAcl();
-            if (!esm.GetBenchTmpTable(ref m_oRtts, ref aclUser, rtId, userId, userOpt, bNeedAcl:true,bNeedRule:true))
+            if (!esm.GetBenchTmpTable(ref m_oRtts, ref aclUser, rtId, userId, userOpt, getTmpAuthAndHiddenFlds:true,excludeHidden:true))
             {
                 ThrowError(esm.ErrInfo);
             }

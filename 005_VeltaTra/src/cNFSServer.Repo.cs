@@ -47,50 +47,50 @@ public class NFSServerRepo : BOSet
 		// them by these names.
 		base.SetMainTable("ES_NFSServer", "", "", 
 		"", "", "");
-		AddFldInMain("ServerId", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:true, useFor:CESEnum_SysId.none , isNull:false, req:"", 
+		AddFldInMain("ServerId", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:true, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", 
 		 "", 0, false, true, "", false, false, false);
-		AddFldInMain("ServerName", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 50, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", 
+		AddFldInMain("ServerName", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 50, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", 
 		 "", 0, false, true, "", false, false, false);
-		AddFldInMain("Ip", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 100, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", 
+		AddFldInMain("Ip", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 100, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", 
 		 "", 0, false, true, "", false, false, false);
-		AddFldInMain("Port", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", 
+		AddFldInMain("Port", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", 
 		 "", 0, false, true, "", false, false, false);
-		AddFldInMain("ServerDesc", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 500, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", 
+		AddFldInMain("ServerDesc", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 500, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", 
 		 "", 0, false, true, "", false, false, false);
-		AddFldInMain("CreTime", ESDataTypes.DateTime, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", 
+		AddFldInMain("CreTime", ESDataTypes.DateTime, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", 
 		 "", 0, false, true, "", false, false, false);
-		AddFldInMain("WinUser", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 50, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", 
+		AddFldInMain("WinUser", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 50, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", 
 		 "", 0, false, true, "", false, false, false);
-		AddFldInMain("WinUserPwd", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 50, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", 
+		AddFldInMain("WinUserPwd", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 50, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", 
 		 "", 0, false, true, "", false, false, false);
-		AddFldInMain("UpdTime", ESDataTypes.DateTime, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", 
+		AddFldInMain("UpdTime", ESDataTypes.DateTime, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", 
 		 "", 0, false, true, "", false, false, false);
 
 		// ServerName is the alternate key, so CheckUnique rejects a second server with the same
 		// name.
 		MainTable.AddAk("ServerName", 0);
 		AddSubTable("ES_NFSFolder", "", "", "", false, Enum_SaveAction.none, Enum_RelaType.One2Many, "", "");
-		AddFldInSub("ES_NFSFolder", "FolderId", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:true, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_NFSFolder", "FolderId", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:true, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_NFSFolder", "AppId", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_NFSFolder", "AppId", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_NFSFolder", "IsHostDir", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_NFSFolder", "IsHostDir", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_NFSFolder", "ServerId", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_NFSFolder", "ServerId", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_NFSFolder", "FolderName", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 50, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_NFSFolder", "FolderName", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 50, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_NFSFolder", "FolderDesc", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 500, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_NFSFolder", "FolderDesc", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 500, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_NFSFolder", "Path", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 420, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_NFSFolder", "Path", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 420, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_NFSFolder", "UseFor", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_NFSFolder", "UseFor", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_NFSFolder", "DftAttSpace", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_NFSFolder", "DftAttSpace", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_NFSFolder", "HostDirId", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_NFSFolder", "HostDirId", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_NFSFolder", "UpdTime", ESDataTypes.DateTime, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_NFSFolder", "UpdTime", ESDataTypes.DateTime, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
 		// Folders reference the server by ServerId; deleting a server cascades to its ES_NFSFolder
 		// rows, which is why CanDelete must be checked first.
@@ -99,35 +99,35 @@ public class NFSServerRepo : BOSet
 		// Application rows are read from the ESSystem database, giving each tenant's Db name for
 		// CanDelete and GetAllAppsServers.
 		AddSubTable("ES_Application", "", "", "", false, Enum_SaveAction.none, Enum_RelaType.One2Many, "ESSystem", "");
-		AddFldInSub("ES_Application", "AppId", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:true, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_Application", "AppId", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:true, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_Application", "AppName", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 200, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_Application", "AppName", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 200, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_Application", "Alias", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 256, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_Application", "Alias", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 256, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_Application", "Db", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 256, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_Application", "Db", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 256, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_Application", "DbPath", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 256, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_Application", "DbPath", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 256, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_Application", "CreTime", ESDataTypes.DateTime, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_Application", "CreTime", ESDataTypes.DateTime, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_Application", "NFSEnable", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_Application", "NFSEnable", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_Application", "NFSMenuEnable", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_Application", "NFSMenuEnable", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_Application", "saveFileInNFS", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_Application", "saveFileInNFS", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_Application", "multiPwd", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_Application", "multiPwd", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_Application", "maxUn", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_Application", "maxUn", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
 		
 		// Only NfsFolderId is read from this view, to tell whether any stored case still points at
 		// a folder.
 		AddSubTable("ES_v_CaseLink_CasePic_RcAdd", "", "", "", false, Enum_SaveAction.none, Enum_RelaType.One2Many, "", "");
-		AddFldInSub("ES_v_CaseLink_CasePic_RcAdd", "RcId", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, isKey:true, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_v_CaseLink_CasePic_RcAdd", "RcId", ESDataTypes.VarChar, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, isPk:true, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
-		AddFldInSub("ES_v_CaseLink_CasePic_RcAdd", "NfsFolderId", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isKey:false, useFor:CESEnum_SysId.none , isNull:false, req:"", isSynColumn:true, 
+		AddFldInSub("ES_v_CaseLink_CasePic_RcAdd", "NfsFolderId", ESDataTypes.Int, base.GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk:false, sysIdName:CESEnum_SysId.none , isReadonly:false, fldExpr:"", blobIsFile:true, 
 		 "", false, false, false, false);
 	}
 	#endregion
@@ -254,13 +254,13 @@ public class NFSServerRepo : BOSet
 			if (server.ExistsInDB || server.ServerId_0 != 0)
 			{
 				_SetBO(server);
-				MainTable.Update2DB(reSetPkByHandData:-1);
+				MainTable.Update2DB(index:-1);
 			}
 			else
 			{
 				// Takes one new id from the system id sequence before writing, so the id is known
 				// to the caller after Save.
-				int serverId = DBHelper.GetSysId(st, CESEnum_SysId.SysIdNFSServerId,noOfIdRequested:1);
+				int serverId = DBHelper.GetSysId(st, CESEnum_SysId.SysIdNFSServerId,n:1);
 				server.ServerId = serverId;
 				_SetBO(server);
 				MainTable.Add2DB(-1, "", true, -1, false, true);

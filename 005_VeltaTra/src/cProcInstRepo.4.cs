@@ -344,11 +344,11 @@ public partial class cProcInstRepo : BOSet1
                         deptOrgTbl.AddField("DeptId", ESDataTypes.DataTypeInt, "", "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", 0, "", "", false, false, true, true, "");
                         if ((int)scopeItem.RtfMeaning == (int)CESEnum_wfMean.orgId)
                         {
-                            deptOrgTbl.SetFilterIn("OrgNo", byDeptValue,ensure:false);
+                            deptOrgTbl.SetFilterIn("OrgNo", byDeptValue,notIn: false);
                         }
                         else if ((int)scopeItem.RtfMeaning == (int)CESEnum_wfMean.orgFullName)
                         {
-                            deptOrgTbl.SetFilterIn("OrgFullName", byDeptValue, ensure: false);
+                            deptOrgTbl.SetFilterIn("OrgFullName", byDeptValue, notIn: false);
                         }
                         if (!deptOrgTbl.GetList(false,"DeptId"))
                         {
@@ -704,7 +704,7 @@ public partial class cProcInstRepo : BOSet1
             tbl.AddField("AccState", ESDataTypes.DataTypeInt, "", "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", 0, "", "", false, false, true, true, "");
 
             // Role names come from the field, and only accounts with AccState below 2 are taken.
-            tbl.SetFilterIn("RoleName", val, ensure:false);
+            tbl.SetFilterIn("RoleName", val, notIn: false);
             tbl.SetFilter("AccState", 2, "<");
             if (!tbl.GetList(true, "UserId"))
             {
@@ -737,16 +737,16 @@ public partial class cProcInstRepo : BOSet1
             switch ((CESEnum_wfMean)x.RtfMeaning)
             {
                 case CESEnum_wfMean.Login:
-                    tbl.SetFilterIn("UserLogin", val, ensure: false);
+                    tbl.SetFilterIn("UserLogin", val, notIn: false);
                     break;
                 case CESEnum_wfMean.DistinctName:
-                    tbl.SetFilterIn("UserName", val, ensure: false);
+                    tbl.SetFilterIn("UserName", val, notIn: false);
                     break;
                 case CESEnum_wfMean.deptId:
-                    tbl.SetFilterIn("DeptNo", val, ensure: false);
+                    tbl.SetFilterIn("DeptNo", val, notIn: false);
                     break;
                 case CESEnum_wfMean.DeptFullName:
-                    tbl.SetFilterIn("DeptFullName", val, ensure: false);
+                    tbl.SetFilterIn("DeptFullName", val, notIn: false);
                     break;
                 case CESEnum_wfMean.orgId:
                 case CESEnum_wfMean.orgFullName:
@@ -759,11 +759,11 @@ public partial class cProcInstRepo : BOSet1
                     deptOrgTbl.AddField("OrgFullName", ESDataTypes.DataTypeString, "", "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "", 0, "", "", false, false, true, true, "");
                     if ((int)x.RtfMeaning == (int)CESEnum_wfMean.orgId)
                     {
-                        deptOrgTbl.SetFilterIn("OrgNo", val, ensure: false);
+                        deptOrgTbl.SetFilterIn("OrgNo", val, notIn: false);
                     }
                     else
                     {
-                        deptOrgTbl.SetFilterIn("OrgFullName", val, ensure: false);
+                        deptOrgTbl.SetFilterIn("OrgFullName", val, notIn: false);
                     }
                     if (!deptOrgTbl.GetList(false,"DeptNo"))
                     {
@@ -772,8 +772,8 @@ public partial class cProcInstRepo : BOSet1
                     // Organisations are turned into department numbers first. Both the user query
                     // and the role query are then limited to those departments.
                     string deptIdIn = deptOrgTbl.LinkFldValue("DeptNo", "");
-                    tbl.SetFilterIn("DeptNo", deptIdIn, ensure: false);
-                    tbl2.SetFilterIn("DeptNo", deptIdIn, ensure: false);
+                    tbl.SetFilterIn("DeptNo", deptIdIn, notIn: false);
+                    tbl2.SetFilterIn("DeptNo", deptIdIn, notIn: false);
                     break;
             }
 

@@ -2386,7 +2386,7 @@ public class cRuleAgent : BaseDBOperator
 		}
 		dataTab.AddField("mark", ESDataTypes.esInt);
 		
-		dataTab.AddField("rowid", ESDataTypes.esInt,"","",0,false,CESEnum_SysId.none,autoInc:true);
+		dataTab.AddField("rowid", ESDataTypes.esInt,"","",0,false,CESEnum_SysId.none,isIdentity:true);
 
 		int rtfId0 = 0;
 		ESRtField fldNode = null;

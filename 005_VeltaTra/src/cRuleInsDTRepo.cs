@@ -84,16 +84,16 @@ public class cRuleInsDTRepo : cRuleBaseRepo
         // whose RuleId matches is used, and if none matches the detail fields keep their defaults.
         for (int i = 0; i < pTab.RecordNum; i++)
         {
-            // bCurrent: false reads the value as loaded rather than any pending edit.
-            if (pTab.GetFldValue<string>("RuleId", i, bCurrent: false) != x.RuleId) continue;
-            x.DtIdDest = pTab.GetFldValue<int>("DtIdDest", i, bCurrent: false);
-            x.Dts = pTab.GetFldValue<string>("SDts", i, bCurrent: false);
-            x.JoinCond = pTab.GetFldValue<string>("JoinCond", i, bCurrent: false);
-            x.AttRtfIds = pTab.GetFldValue<string>("AttRtfIds", i, bCurrent: false);
-            x.AttForm = pTab.GetFldValue<int>("AttForm", i, bCurrent: false) == 1;
-            x.AttPdf = pTab.GetFldValue<int>("AttPdf", i, bCurrent: false) == 1;
-            x.AttShowRtfIds = pTab.GetFldValue<string>("AttShowRtfIds", i, bCurrent: false);
-            x.DistinctFromSelf = pTab.GetFldValue<int>("DistinctFromSelf", i, bCurrent: false) == 1;
+            // oldValue: true reads the value as loaded rather than any pending edit.
+            if (pTab.GetFldValue<string>("RuleId", i, oldValue: true) != x.RuleId) continue;
+            x.DtIdDest = pTab.GetFldValue<int>("DtIdDest", i, oldValue: true);
+            x.Dts = pTab.GetFldValue<string>("SDts", i, oldValue: true);
+            x.JoinCond = pTab.GetFldValue<string>("JoinCond", i, oldValue: true);
+            x.AttRtfIds = pTab.GetFldValue<string>("AttRtfIds", i, oldValue: true);
+            x.AttForm = pTab.GetFldValue<int>("AttForm", i, oldValue: true) == 1;
+            x.AttPdf = pTab.GetFldValue<int>("AttPdf", i, oldValue: true) == 1;
+            x.AttShowRtfIds = pTab.GetFldValue<string>("AttShowRtfIds", i, oldValue: true);
+            x.DistinctFromSelf = pTab.GetFldValue<int>("DistinctFromSelf", i, oldValue: true) == 1;
             // User rules have no real target table in the view, so a localized fixed name is shown
             // instead of DtName.
             if (x.RuleType == Enum_RuleType.eRuleUser)
@@ -102,10 +102,10 @@ public class cRuleInsDTRepo : cRuleBaseRepo
             }
             else
             {
-                x.DtNameDest = pTab.GetFldValue<string>("DtName", i, bCurrent: false);
+                x.DtNameDest = pTab.GetFldValue<string>("DtName", i, oldValue: true);
             }
-            x.MsgTarget = pTab.GetFldValue<string>("MsgTarget", i, bCurrent: false);
-            x.UpdWhenExists = pTab.GetFldValue<int>("UpdWhenExists", i, bCurrent: false) == 1;
+            x.MsgTarget = pTab.GetFldValue<string>("MsgTarget", i, oldValue: true);
+            x.UpdWhenExists = pTab.GetFldValue<int>("UpdWhenExists", i, oldValue: true) == 1;
             break;
         }
         //SetManner
@@ -136,13 +136,13 @@ public class cRuleInsDTRepo : cRuleBaseRepo
         x.SetManner.Clear();
         for (int i = 0; i < pTab.RecordNum; i++)
         {
-            if (pTab.GetFldValue<string>("RuleId", i, bCurrent: false) != x.RuleId) continue;
+            if (pTab.GetFldValue<string>("RuleId", i, oldValue: true) != x.RuleId) continue;
 
             pFillM = new CESType_URuleFill();
-            pFillM.FldIdDest = pTab.GetFldValue<int>("FldIdDest", i, bCurrent: false);
+            pFillM.FldIdDest = pTab.GetFldValue<int>("FldIdDest", i, oldValue: true);
             pFillM.Expr = pTab.GetFldValue<string>("Expr", i, false);
-            pFillM.IsUnique = pTab.GetFldValue<int>("IsUnique", i, bCurrent: false) == 1;
-            pFillM.Ord = (CESEnum_OrdType)(int)pTab.GetFldValue<int>("Ord", i, bCurrent: false);
+            pFillM.IsUnique = pTab.GetFldValue<int>("IsUnique", i, oldValue: true) == 1;
+            pFillM.Ord = (CESEnum_OrdType)(int)pTab.GetFldValue<int>("Ord", i, oldValue: true);
             if (x.RuleType == Enum_RuleType.eRuleUser)
             {
                 //只有customed用户定义规则，类型包含控制字段/共享字段/自定义字段
@@ -151,8 +151,8 @@ public class cRuleInsDTRepo : cRuleBaseRepo
             }
             else
             {
-                pFillM.BaseType = (CESEnum_BaseType)(int)pTab.GetFldValue<int>("BaseType", i, bCurrent: false);
-                pFillM.FldName = pTab.GetFldValue<string>("FldName", i, bCurrent: false);
+                pFillM.BaseType = (CESEnum_BaseType)(int)pTab.GetFldValue<int>("BaseType", i, oldValue: true);
+                pFillM.FldName = pTab.GetFldValue<string>("FldName", i, oldValue: true);
             }
             // The key is the field name, so two fill rows that resolve to the same name collide
             // here.

@@ -302,11 +302,11 @@ public partial class cTmpRepo : cBORepo
             BeginTrans(ref tb);
             var picNo = DBHelper.GetSysId_s(m_oDba, CESEnum_SysId.SysIdPicNo);
             var tab = SubTable("ES_TmpPic");
-            tab.SetFldValue("PicNo", picNo, fldVType: Enum_FldValueState.normal, Real: false, ignoreWay: true);
-            tab.SetFldValue("RtId", rtId, fldVType: Enum_FldValueState.normal, Real: false, ignoreWay: true);
+            tab.SetFldValue("PicNo", picNo, valueState: Enum_FldValueState.normal, fromDB: false, getOldV: true);
+            tab.SetFldValue("RtId", rtId, valueState: Enum_FldValueState.normal, fromDB: false, getOldV: true);
             tab.SetFldBlob("Img", path);
-            tab.SetFldValue("fileType", ".bmp", fldVType: Enum_FldValueState.normal, Real: false, ignoreWay: true);
-            tab.SetFldValue("useType", 1, fldVType: Enum_FldValueState.normal, Real: false, ignoreWay: true);
+            tab.SetFldValue("fileType", ".bmp", valueState: Enum_FldValueState.normal, fromDB: false, getOldV: true);
+            tab.SetFldValue("useType", 1, valueState: Enum_FldValueState.normal, fromDB: false, getOldV: true);
             if (!tab.Add2DB(-1, "", true, -1, false, true)) ThrowError(tab.ErrInfo);
             CommitTrans(ref tb);
             return picNo;
@@ -339,11 +339,11 @@ public partial class cTmpRepo : cBORepo
     {
         var tb = SubTable("ES_Tmp");
         tb.ClearValues();
-        tb.SetFldValue("RtNo", no, fldVType: Enum_FldValueState.normal);
+        tb.SetFldValue("RtNo", no, valueState: Enum_FldValueState.normal);
         NoIsUnique = tb.CheckUnique(0, false);
 
         tb.ClearValues();
-        tb.SetFldValue("RtName", name, fldVType: Enum_FldValueState.normal);
+        tb.SetFldValue("RtName", name, valueState: Enum_FldValueState.normal);
         NameIsUnique = tb.CheckUnique(0, false);
         return true;
     }
@@ -450,7 +450,7 @@ public partial class cTmpRepo : cBORepo
 
             var t = SubTable("ES_Tmp");
             t.SetFldValue("RtId", x.RtId, x.RtId);
-            t.SetFldValue("ProtectType", (int)x.Prop.ProtectType, fldVType: Enum_FldValueState.normal, Real: false, ignoreWay: true);
+            t.SetFldValue("ProtectType", (int)x.Prop.ProtectType, valueState: Enum_FldValueState.normal, fromDB: false, getOldV: true);
             if (!t.Update2DB(-1, "", "ProtectType")) ThrowError(t.ErrInfo);
 
             t = SubTable("ES_TmpSheet");
@@ -460,7 +460,7 @@ public partial class cTmpRepo : cBORepo
                 // The sheet rows are indexed by i in x.Sheets order, one row for each sheet.
                 t.SetFldValue("RtId", x.RtId, x.RtId, i);
                 t.SetFldValue("SheetId", shtProp.Id, shtProp.Id, i);
-                t.SetFldValue("IfProtect", shtProp.IfProtect ? 1 : 0, i, fldVType: Enum_FldValueState.normal, Real: false, ignoreWay: true);
+                t.SetFldValue("IfProtect", shtProp.IfProtect ? 1 : 0, i, valueState: Enum_FldValueState.normal, fromDB: false, getOldV: true);
                 i++;
             }
             if (!t.Update2DB(-1, "", "IfProtect")) ThrowError(t.ErrInfo);
@@ -576,7 +576,7 @@ public partial class cTmpRepo : cBORepo
         t.SetFldValue("RtId", rtId, rtId);
         // Ver is written as the SQL expression Ver+1, so the increment happens in the database and
         // not from a value read in memory.
-        t.SetFldValue("Ver", "Ver+1", fldVType: Enum_FldValueState.plainText, Real: false, ignoreWay: true);
+        t.SetFldValue("Ver", "Ver+1", valueState: Enum_FldValueState.plainText, fromDB: false, getOldV: true);
 
         bool tb = false;
         try
@@ -651,7 +651,7 @@ public partial class cTmpRepo : cBORepo
         {
             x = list.Item(i);
             t.SetFldValue("RtId", x.RtId, x.RtId, i);
-            t.SetFldValue("OrdNum", x.OrdNum, i, fldVType: Enum_FldValueState.normal, Real: false, ignoreWay: true);
+            t.SetFldValue("OrdNum", x.OrdNum, i, valueState: Enum_FldValueState.normal, fromDB: false, getOldV: true);
         }
 
         bool tb = false;
@@ -683,8 +683,8 @@ public partial class cTmpRepo : cBORepo
         ClearValuesAndFilter();
         var t = SubTable("ES_TmpProp");
         t.SetFldValue("RtId", rtId, rtId);
-        t.SetFldValue("AutoSaveFillRtfIds", autoSaveFillRtfIds, fldVType: Enum_FldValueState.normal, Real: false, ignoreWay: true);
-        t.SetFldValue("AutoFillRtfId", autoFillRtfId, fldVType: Enum_FldValueState.normal, Real: false, ignoreWay: true);
+        t.SetFldValue("AutoSaveFillRtfIds", autoSaveFillRtfIds, valueState: Enum_FldValueState.normal, fromDB: false, getOldV: true);
+        t.SetFldValue("AutoFillRtfId", autoFillRtfId, valueState: Enum_FldValueState.normal, fromDB: false, getOldV: true);
         bool tb = false;
         try
         {

@@ -14,7 +14,7 @@ public partial class cTmpRepo : cBORepo
     public bool hasWorkflow(string rtId, bool chkEnable = true)
     {
         cWorkflowRepo repo = new cWorkflowRepo();
-        repo.Connect(oConnState: this.m_oConnState);
+        repo.Connect(st: this.m_oConnState);
         return repo.HasWorkflow(rtId, chkEnable);
     }
     /// <summary>

@@ -16,14 +16,14 @@ namespace ESCore
         protected override void Init_()
         {
             SetMainTable("ES_IdxTable", "ES_v_IdxTable");
-            AddFldInMain(ID.IdxId.ToString(), ESDataTypes.IntType, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, true, CESEnum_SysId.none, false, "", "", 0, false, isIndex: true);
-            AddFldInMain(ID.DtId.ToString(), ESDataTypes.IntType, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, isIndex: true);
-            AddFldInMain("IdxName", ESDataTypes.StringType, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 50, false, CESEnum_SysId.none, false, "", "", 0, false, isIndex: true);
-            AddFldInMain(ID.IsClustered.ToString(), ESDataTypes.IntType, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, isIndex: true);
-            AddFldInMain(ID.IsUnique.ToString(), ESDataTypes.IntType, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, isIndex: true);
-            AddFldInMain(ID.IsIndex.ToString(), ESDataTypes.IntType, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, isIndex: true);
-            AddFldInMain(ID.UpdTime.ToString(), ESDataTypes.DateType, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, isIndex: true);
-            AddFldInMain(ID.DtName.ToString(), ESDataTypes.StringType, "", "", 0, false, CESEnum_SysId.none, true, "", "", 0, false, isIndex: true);
+            AddFldInMain(ID.IdxId.ToString(), ESDataTypes.IntType, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, true, CESEnum_SysId.none, false, "", "", 0, false, blobIsFile: true);
+            AddFldInMain(ID.DtId.ToString(), ESDataTypes.IntType, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, blobIsFile: true);
+            AddFldInMain("IdxName", ESDataTypes.StringType, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 50, false, CESEnum_SysId.none, false, "", "", 0, false, blobIsFile: true);
+            AddFldInMain(ID.IsClustered.ToString(), ESDataTypes.IntType, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, blobIsFile: true);
+            AddFldInMain(ID.IsUnique.ToString(), ESDataTypes.IntType, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, blobIsFile: true);
+            AddFldInMain(ID.IsIndex.ToString(), ESDataTypes.IntType, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, blobIsFile: true);
+            AddFldInMain(ID.UpdTime.ToString(), ESDataTypes.DateType, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, blobIsFile: true);
+            AddFldInMain(ID.DtName.ToString(), ESDataTypes.StringType, "", "", 0, false, CESEnum_SysId.none, true, "", "", 0, false, blobIsFile: true);
             // DtId plus IdxName is an alternate key, so two indexes on one table cannot share a
             // name.
             MainTable.AddAk("DtId,IdxName");

@@ -305,7 +305,7 @@ public class MbRangeRepository : BOSet
             // isKeepRowState is true only for a new range (RangeId 0), so the add path differs
             // between new and existing ranges; after this call the key is read back from
             // MainTable.
-            if (MainTable.Add2DB(gbAutoSaveErrLogFile:true, isKeepRowState:x.RangeId == 0) == false)
+            if (MainTable.Add2DB(checkUnique:true, generateSysId:x.RangeId == 0) == false)
             {
                 SetErr(MainTable.ErrInfo);
                 return false;

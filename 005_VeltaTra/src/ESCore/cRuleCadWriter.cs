@@ -400,7 +400,7 @@ namespace ESCore
             {
                 strSql = strSql + " top " + TopN.ToString();
             }
-            strSql = strSql + " " + Set2String_(hSelect, asSep: " as ") + "";
+            strSql = strSql + " " + Set2String_(hSelect, linkKeyAndValueWith: " as ") + "";
 
             if (hFrom.Count > 0)
             {
@@ -592,7 +592,7 @@ namespace ESCore
                     }
                     // The built expression lands in finalMatchExp, the same slot the select path
                     // reads, so both sides of the equality are in the database's SQL dialect.
-                    if (!this.m_oExp.GetSpec(strRet, (int)DbType, ref strExpn, ref finalMatchExp, ref strOther, md1_: false))
+                    if (!this.m_oExp.GetSpec(strRet, (int)DbType, ref strExpn, ref finalMatchExp, ref strOther, getHavingExpr: false))
                     {
                         throw new ESUserInputException(this.m_oExp.ErrDescription);
                     }

@@ -743,7 +743,7 @@ using SpireHelper;
             // stops templates with several such fields from repeating.
             boExs.SetFilter("BaseType", (int)Enum_BaseType.bsUploadImg, "in", null);
             boExs.AddValue2Filter("BaseType", (int)Enum_BaseType.bsLink);
-            if (!this.GetList(false, false, column: "RtId,ObjNo,ObjName,ClassName", distinct: true))
+            if (!this.GetList(false, false, mainFlds: "RtId,ObjNo,ObjName,ClassName", hasDistinct: true))
             {
                 return null;
             }
@@ -856,7 +856,7 @@ using SpireHelper;
             boAcl.SetFilterIn("ItmType", "TR,TRWC,TRW");
             boAcl.SetFilter("ObjType", 1);
 
-            if (!this.GetList(false, false, column: "ObjId,ObjName,RtId,ObjNo,FullName,Path,ClassId"))
+            if (!this.GetList(false, false, mainFlds: "ObjId,ObjName,RtId,ObjNo,FullName,Path,ClassId"))
             {
                 return null;
             }
@@ -887,7 +887,7 @@ using SpireHelper;
             // This is a substring match on BIND_CAXDOCTYPE. Doc type 5 also matches a stored value
             // containing 15 or 25.
             boCaxProp.SetFilter("BIND_CAXDOCTYPE", "%" + caxDocType.ToString() + "%", "like");
-            if (!this.GetList(false, false, "", false, column: "ObjId,ObjName,RtId", "ES_v_TmpAclUser,ES_TMP_CAXPROP"))
+            if (!this.GetList(false, false, "", false, mainFlds: "ObjId,ObjName,RtId", "ES_v_TmpAclUser,ES_TMP_CAXPROP"))
             {
                 return null;
             }

@@ -349,7 +349,7 @@ public partial class cTmpRepo : cBORepo
         {
             // Sent as plain text, so the column is set from its own stored value plus one. For
             // example, a stored 4 becomes 5 whatever x.Version holds.
-            table.SetFldValue("Ver", "Ver+1", index, enumValue: Enum_FldValueState.plainText);
+            table.SetFldValue("Ver", "Ver+1", index, valueState: Enum_FldValueState.plainText);
         }
         else
         {
@@ -398,7 +398,7 @@ public partial class cTmpRepo : cBORepo
         var table = SubTable("ES_TmpAdd");
         table.SetFldValue("RtId", x.RtId, x.RtId_0, index);
         // Css is set to database null on every save.
-        table.SetFldValue("Css", "", index, enumValue: Enum_FldValueState.isNull);
+        table.SetFldValue("Css", "", index, valueState: Enum_FldValueState.isNull);
         // With an empty file name the TmpFile column is not touched, so the stored template file
         // is kept.
         if (!string.IsNullOrEmpty(fileName))

@@ -13,25 +13,25 @@ public class ESStdClassRepo:BOSet
         protected override void Init_()
         {
             SetMainTable("ES_StdClass", "ES_v_StdClass");
-            AddFldInMain("ClassId", ESDataTypes.Int, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, pk: true, saKey: CESEnum_SysId.none, isFieldComp: false, comp: "", refFld: "", refPool: 0, isnullable: false, isMainComp: true, defVal: "", false, false, false);
-            AddFldInMain("SuperId", ESDataTypes.Int, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, pk: false, saKey: CESEnum_SysId.none, isFieldComp: false, comp: "", refFld: "ClassId", refPool: 59604, isnullable: false, isMainComp: true, defVal: "", false, false, false);
-            AddFldInMain("ClassName", ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 50, pk: false, saKey: CESEnum_SysId.none, isFieldComp: false, comp: "", refFld: "", refPool: 0, isnullable: false, isMainComp: true, defVal: "", false, false, false);
-            AddFldInMain("FullName", ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, pk: false, saKey: CESEnum_SysId.none, isFieldComp: false, comp: "", refFld: "", refPool: 0, isnullable: false, isMainComp: true, defVal: "", false, false, false);
-            AddFldInMain("OrdNum", ESDataTypes.Int, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, pk: false, saKey: CESEnum_SysId.none, isFieldComp: false, comp: "", refFld: "", refPool: 0, isnullable: false, isMainComp: true, defVal: "", false, false, false);
-            AddFldInMain("OrdPath", ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 200, pk: false, saKey: CESEnum_SysId.none, isFieldComp: false, comp: "", refFld: "", refPool: 0, isnullable: false, isMainComp: true, defVal: "", false, false, false);
-            AddFldInMain("Path", ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 200, pk: false, saKey: CESEnum_SysId.none, isFieldComp: false, comp: "", refFld: "", refPool: 0, isnullable: false, isMainComp: true, defVal: "", false, false, false);
-            AddFldInMain("StdType", ESDataTypes.Int, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, pk: false, saKey: CESEnum_SysId.none, isFieldComp: false, comp: "", refFld: "", refPool: 0, isnullable: false, isMainComp: true, defVal: "", false, false, false);
+            AddFldInMain("ClassId", ESDataTypes.Int, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk: true, sysIdName: CESEnum_SysId.none, isReadonly: false, fldExpr: "", selfFk: "", selfPrompt: 0, isAbstractFld: false, blobIsFile: true, dftBlobFileName: "", false, false, false);
+            AddFldInMain("SuperId", ESDataTypes.Int, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk: false, sysIdName: CESEnum_SysId.none, isReadonly: false, fldExpr: "", selfFk: "ClassId", selfPrompt: 59604, isAbstractFld: false, blobIsFile: true, dftBlobFileName: "", false, false, false);
+            AddFldInMain("ClassName", ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 50, isPk: false, sysIdName: CESEnum_SysId.none, isReadonly: false, fldExpr: "", selfFk: "", selfPrompt: 0, isAbstractFld: false, blobIsFile: true, dftBlobFileName: "", false, false, false);
+            AddFldInMain("FullName", ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 1500, isPk: false, sysIdName: CESEnum_SysId.none, isReadonly: false, fldExpr: "", selfFk: "", selfPrompt: 0, isAbstractFld: false, blobIsFile: true, dftBlobFileName: "", false, false, false);
+            AddFldInMain("OrdNum", ESDataTypes.Int, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk: false, sysIdName: CESEnum_SysId.none, isReadonly: false, fldExpr: "", selfFk: "", selfPrompt: 0, isAbstractFld: false, blobIsFile: true, dftBlobFileName: "", false, false, false);
+            AddFldInMain("OrdPath", ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 200, isPk: false, sysIdName: CESEnum_SysId.none, isReadonly: false, fldExpr: "", selfFk: "", selfPrompt: 0, isAbstractFld: false, blobIsFile: true, dftBlobFileName: "", false, false, false);
+            AddFldInMain("Path", ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 200, isPk: false, sysIdName: CESEnum_SysId.none, isReadonly: false, fldExpr: "", selfFk: "", selfPrompt: 0, isAbstractFld: false, blobIsFile: true, dftBlobFileName: "", false, false, false);
+            AddFldInMain("StdType", ESDataTypes.Int, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk: false, sysIdName: CESEnum_SysId.none, isReadonly: false, fldExpr: "", selfFk: "", selfPrompt: 0, isAbstractFld: false, blobIsFile: true, dftBlobFileName: "", false, false, false);
             // SuperFullName and Level are computed columns that come from the view, not stored
             // fields. GetAll sorts by Level, so parents load before their children.
-            AddFldInMain("SuperFullName", ESDataTypes.String, "", "", 0, pk: false, saKey: CESEnum_SysId.none, isFieldComp: true, comp: "", refFld: "", refPool: 0, isnullable: false, isMainComp: true, defVal: "", false, false, false);
-            AddFldInMain("Level", ESDataTypes.Int, "", "", 0, pk: false, saKey: CESEnum_SysId.none, isFieldComp: true, comp: "", refFld: "", refPool: 0, isnullable: false, isMainComp: true, defVal: "", false, false, false);
-            AddFldInMain("UpdTime", ESDataTypes.DateTime, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, pk: false, saKey: CESEnum_SysId.none, isFieldComp: false, comp: "", refFld: "", refPool: 0, isnullable: false, isMainComp: true, defVal: "", false, false, false);
+            AddFldInMain("SuperFullName", ESDataTypes.String, "", "", 0, isPk: false, sysIdName: CESEnum_SysId.none, isReadonly: true, fldExpr: "", selfFk: "", selfPrompt: 0, isAbstractFld: false, blobIsFile: true, dftBlobFileName: "", false, false, false);
+            AddFldInMain("Level", ESDataTypes.Int, "", "", 0, isPk: false, sysIdName: CESEnum_SysId.none, isReadonly: true, fldExpr: "", selfFk: "", selfPrompt: 0, isAbstractFld: false, blobIsFile: true, dftBlobFileName: "", false, false, false);
+            AddFldInMain("UpdTime", ESDataTypes.DateTime, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk: false, sysIdName: CESEnum_SysId.none, isReadonly: false, fldExpr: "", selfFk: "", selfPrompt: 0, isAbstractFld: false, blobIsFile: true, dftBlobFileName: "", false, false, false);
             // Alternate key: a name must be unique among the siblings under one parent within one
             // standard type. CheckUnique and Import both rely on this.
             MainTable.AddAk("SuperId,ClassName,StdType", 0);
 
             AddSubTable("ES_FillStd", "");
-            AddFldInSub("ES_FillStd", "ClassId", ESDataTypes.Int, "", "", 0, pk: false, saKey: CESEnum_SysId.none, isFieldComp: false, comp: "", isnullable: false, defVal: "", isMainComp: true, isListComp: false, isRefComp: false);
+            AddFldInSub("ES_FillStd", "ClassId", ESDataTypes.Int, "", "", 0, isPk: false, sysIdName: CESEnum_SysId.none, isReadonly: false, fldExpr: "", isAbstractFld: false, dftBlobFileName: "", blobIsFile: true, noRead: false, isIdentity: false);
             // Standards filed under a class reference it through ClassId. Deleting a class resets
             // those references to their default value instead of removing the standards.
             AddFk("ES_FillStd", "ClassId", "ClassId", Enum_DelAction.setdefault, Enum_DelAction.none);

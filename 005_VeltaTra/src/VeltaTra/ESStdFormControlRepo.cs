@@ -381,10 +381,10 @@ namespace VeltaTra
                 if (bRet)
                 {
                     
-                    // Logging happens after commit and with doNotLock, so a log failure cannot
+                    // Logging happens after commit and commits on its own, so a log failure cannot
                     // hold or undo the saved definition.
                     LogAction((int)ErrCode.add_logFunc, GetErrMsg((int)ErrCode.add_logDesc, x.Name),
-                        CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation, "", "", "", doNotLock: true);
+                        CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation, "", "", "", commit: true);
                 }
 
                 return bRet;
@@ -453,7 +453,7 @@ namespace VeltaTra
                 if (bRet)
                 {
                     LogAction((int)ErrCode.upd_logFunc, GetErrMsg((int)ErrCode.upd_logDesc, x.Name),
-                        CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation, "", "", "", doNotLock: true);
+                        CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation, "", "", "", commit: true);
                 }
 
                 return bRet;
@@ -503,7 +503,7 @@ namespace VeltaTra
                 if (CommitTrans(ref bBeginTrans))
                 {
                     LogAction((int)ErrCode.del_logFunc, GetErrMsg((int)ErrCode.del_logDesc, ""),
-                        CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation, "", "", "", doNotLock: true);
+                        CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation, "", "", "", commit: true);
                 }
 
                 return true;

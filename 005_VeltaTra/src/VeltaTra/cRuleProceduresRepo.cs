@@ -20,15 +20,15 @@ namespace VeltaTra
         #region 初始化
         protected override void Init_()
         {
-            SetMainTable(dtName: "ES_Rules"
-                , dtNameEx: "ES_v_RuleProcedure"
-                , saveViaClause: ""
-                , dftOrderBy: ""
-                , keyFldNames: "RtId,AppOrder"
+            SetMainTable(tableName: "ES_Rules"
+                , viewName: "ES_v_RuleProcedure"
+                , tableNameDisp: ""
+                , db: ""
+                , dftOrderFlds: "RtId,AppOrder"
                 );
 
             #region main
-            AddFldInMain("RuleId", ESDataTypes.eString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, gentable: true);
+            AddFldInMain("RuleId", ESDataTypes.eString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, isPk: true);
             AddFldInMain("RtId", ESDataTypes.eString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20);
             AddFldInMain("RuleName", ESDataTypes.eString, GetDisplayName(Enum_DispName.ES_Rules_RuleName), "", 100);
             AddFldInMain("RuleDesc", ESDataTypes.eString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0);
@@ -48,46 +48,46 @@ namespace VeltaTra
             AddFldInMain("UseIsNull", ESDataTypes.eInt, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0);
             AddFldInMain("RuleRemark", ESDataTypes.eString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 2000);
             AddFldInMain("UnFilterBeforeClear", ESDataTypes.eInt, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0);
-            AddFldInMain("ProcedureName", ESDataTypes.eString, "", "", 0, notinsert: true);
-            AddFldInMain("SqlObjectType", ESDataTypes.eInt, "", "", 0, notinsert: true);
-            AddFldInMain("RecordsetCols", ESDataTypes.eString, "", "", 0, notinsert: true);
-            AddFldInMain("RttIdDest", ESDataTypes.eInt, "", "", 0, notinsert: true);
-            AddFldInMain("SDts", ESDataTypes.eString, "", "", 0, notinsert: true);
-            AddFldInMain("JoinCond", ESDataTypes.eString, "", "", 0, notinsert: true);
+            AddFldInMain("ProcedureName", ESDataTypes.eString, "", "", 0, isReadonly: true);
+            AddFldInMain("SqlObjectType", ESDataTypes.eInt, "", "", 0, isReadonly: true);
+            AddFldInMain("RecordsetCols", ESDataTypes.eString, "", "", 0, isReadonly: true);
+            AddFldInMain("RttIdDest", ESDataTypes.eInt, "", "", 0, isReadonly: true);
+            AddFldInMain("SDts", ESDataTypes.eString, "", "", 0, isReadonly: true);
+            AddFldInMain("JoinCond", ESDataTypes.eString, "", "", 0, isReadonly: true);
             AddFldInMain("AppHide", ESDataTypes.eInt, "", "", 0);
             AddFldInMain("AppMenu", ESDataTypes.eInt, "", "", 0);
             AddFldInMain("AppVBA", ESDataTypes.eInt, "", "", 0);
-            AddFldInMain("IfClearDataFld", ESDataTypes.eInt, "", "", 0, notinsert: true);
-            AddFldInMain("IfDelRow", ESDataTypes.eInt, "", "", 0, notinsert: true);
-            AddFldInMain("FillIfNotMatch", ESDataTypes.eInt, "", "", 0, notinsert: true);
-            AddFldInMain("FillAtTop", ESDataTypes.eInt, "", "", 0, notinsert: true);
-            AddFldInMain("DtName", ESDataTypes.eString, "", "", 0, notinsert: true);
-            AddFldInMain("Style", ESDataTypes.eInt, "", "", 0, notinsert: true);
-            AddFldInMain("HInterval", ESDataTypes.eInt, "", "", 0, notinsert: true);
-            AddFldInMain("IntervalUnit", ESDataTypes.eInt, "", "", 0, notinsert: true);
-            AddFldInMain("StartCondText", ESDataTypes.eString, "", "", 0, notinsert: true);
-            AddFldInMain("StartCondSpec", ESDataTypes.eString, "", "", 0, notinsert: true);
-            AddFldInMain("StopCondText", ESDataTypes.eString, "", "", 0, notinsert: true);
-            AddFldInMain("StopCondSpec", ESDataTypes.eString, "", "", 0, notinsert: true);
-            AddFldInMain("StopCondJudgeAt", ESDataTypes.eInt, "", "", 0, notinsert: true);
+            AddFldInMain("IfClearDataFld", ESDataTypes.eInt, "", "", 0, isReadonly: true);
+            AddFldInMain("IfDelRow", ESDataTypes.eInt, "", "", 0, isReadonly: true);
+            AddFldInMain("FillIfNotMatch", ESDataTypes.eInt, "", "", 0, isReadonly: true);
+            AddFldInMain("FillAtTop", ESDataTypes.eInt, "", "", 0, isReadonly: true);
+            AddFldInMain("DtName", ESDataTypes.eString, "", "", 0, isReadonly: true);
+            AddFldInMain("Style", ESDataTypes.eInt, "", "", 0, isReadonly: true);
+            AddFldInMain("HInterval", ESDataTypes.eInt, "", "", 0, isReadonly: true);
+            AddFldInMain("IntervalUnit", ESDataTypes.eInt, "", "", 0, isReadonly: true);
+            AddFldInMain("StartCondText", ESDataTypes.eString, "", "", 0, isReadonly: true);
+            AddFldInMain("StartCondSpec", ESDataTypes.eString, "", "", 0, isReadonly: true);
+            AddFldInMain("StopCondText", ESDataTypes.eString, "", "", 0, isReadonly: true);
+            AddFldInMain("StopCondSpec", ESDataTypes.eString, "", "", 0, isReadonly: true);
+            AddFldInMain("StopCondJudgeAt", ESDataTypes.eInt, "", "", 0, isReadonly: true);
             AddFldInMain("ExecCond", ESDataTypes.eString, "", "", 1500);
-            AddFldInMain("DistinctFromSelf", ESDataTypes.eInt, "", "", 0, notinsert: true);
+            AddFldInMain("DistinctFromSelf", ESDataTypes.eInt, "", "", 0, isReadonly: true);
             MainTable.AddAk("RtId,RuleName");
             #endregion
 
             #region sub: ES_RuleProcedure
             AddSubTable("ES_RuleProcedure"
-                , dtNameEx: ""
-                , saveViaClause: ""
-                , dftOrderBy: ""
-                , okNoData: false
+                , viewName: ""
+                , tableNameDisp: ""
+                , db: ""
+                , getIt: false
                 , saveAction: BOSet.Enum_SaveAction.add_upd
-                , saveWithTransact: BOSet.Enum_RelaType.One2One
-                , keyFldNames: ""
-                , delKeyFldNames: ""
+                , relaType: BOSet.Enum_RelaType.One2One
+                , tableAlias: ""
+                , dftOrderFlds: ""
                 );
-            AddFldInSub("ES_RuleProcedure", "RuleId", ESDataTypes.eString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, gentable: true);
-            AddFldInSub("ES_RuleProcedure", "RttIdDest", ESDataTypes.eInt, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, inupd: true);
+            AddFldInSub("ES_RuleProcedure", "RuleId", ESDataTypes.eString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, isPk: true);
+            AddFldInSub("ES_RuleProcedure", "RttIdDest", ESDataTypes.eInt, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0);
             AddFldInSub("ES_RuleProcedure", "SDts", ESDataTypes.eString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 500);
             AddFldInSub("ES_RuleProcedure", "JoinCond", ESDataTypes.eString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 4000);
             AddFldInSub("ES_RuleProcedure", "HInterval", ESDataTypes.eInt, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0);
@@ -105,24 +105,24 @@ namespace VeltaTra
             AddFldInSub("ES_RuleProcedure", "FillIfNotMatch", ESDataTypes.eInt, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0);
             AddFldInSub("ES_RuleProcedure", "FillAtTop", ESDataTypes.eInt, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0);
             AddFldInSub("ES_RuleProcedure", "DistinctFromSelf", ESDataTypes.eInt, "", "", 0);
-            AddFldInSub("ES_RuleProcedure", "UpdTime", ESDataTypes.eDateTime, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, inupd: true);
+            AddFldInSub("ES_RuleProcedure", "UpdTime", ESDataTypes.eDateTime, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0);
 
             AddFk("ES_RuleProcedure", "RuleId", "RuleId");
             #endregion
 
             #region sub: ES_RuleProcedureParam
             AddSubTable("ES_RuleProcedureParam"
-                , dtNameEx: "ES_v_RuleProcedureParam"
-                , saveViaClause: ""
-                , dftOrderBy: ""
-                , okNoData: true
+                , viewName: "ES_v_RuleProcedureParam"
+                , tableNameDisp: ""
+                , db: ""
+                , getIt: true
                 , saveAction: BOSet.Enum_SaveAction.add_upd
-                , saveWithTransact: BOSet.Enum_RelaType.One2Many
-                , keyFldNames: ""
-                , delKeyFldNames: "Num"
+                , relaType: BOSet.Enum_RelaType.One2Many
+                , tableAlias: ""
+                , dftOrderFlds: "Num"
                 );
-            AddFldInSub("ES_RuleProcedureParam", "RuleId", ESDataTypes.eString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, gentable: true);
-            AddFldInSub("ES_RuleProcedureParam", "Name", ESDataTypes.eString, "", "", 100, gentable: true);
+            AddFldInSub("ES_RuleProcedureParam", "RuleId", ESDataTypes.eString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, isPk: true);
+            AddFldInSub("ES_RuleProcedureParam", "Name", ESDataTypes.eString, "", "", 100, isPk: true);
             AddFldInSub("ES_RuleProcedureParam", "DataType", ESDataTypes.eString, "", "", 100);
             AddFldInSub("ES_RuleProcedureParam", "L", ESDataTypes.eInt, "", "", 0);
             AddFldInSub("ES_RuleProcedureParam", "D", ESDataTypes.eInt, "", "", 0);
@@ -130,69 +130,69 @@ namespace VeltaTra
             AddFldInSub("ES_RuleProcedureParam", "InputExpr", ESDataTypes.eString, "", "", 4000);
             AddFldInSub("ES_RuleProcedureParam", "Num", ESDataTypes.eInt, "", "", 0);
             AddFldInSub("ES_RuleProcedureParam", "RtfIdDest", ESDataTypes.eInt, "", "", 0);
-            AddFldInSub("ES_RuleProcedureParam", "UpdTime", ESDataTypes.eDateTime, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, inupd: true);
-            AddFldInSub("ES_RuleProcedureParam", "FldName", ESDataTypes.eString, "", "", 0, notinsert: true);
-            AddFldInSub("ES_RuleProcedureParam", "BaseType", ESDataTypes.eInt, "", "", 0, notinsert: true);
+            AddFldInSub("ES_RuleProcedureParam", "UpdTime", ESDataTypes.eDateTime, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0);
+            AddFldInSub("ES_RuleProcedureParam", "FldName", ESDataTypes.eString, "", "", 0, isReadonly: true);
+            AddFldInSub("ES_RuleProcedureParam", "BaseType", ESDataTypes.eInt, "", "", 0, isReadonly: true);
 
             AddFk("ES_RuleProcedureParam", "RuleId", "RuleId");
             #endregion
 
             #region sub: ES_RuleFill
             AddSubTable("ES_RuleFill"
-                , dtNameEx: "ES_v_RuleFill"
-                , saveViaClause: ""
-                , dftOrderBy: ""
-                , okNoData: true
+                , viewName: "ES_v_RuleFill"
+                , tableNameDisp: ""
+                , db: ""
+                , getIt: true
                 , saveAction: BOSet.Enum_SaveAction.add_upd
-                , saveWithTransact: BOSet.Enum_RelaType.One2Many
-                , keyFldNames: ""
-                , delKeyFldNames: "Num"
+                , relaType: BOSet.Enum_RelaType.One2Many
+                , tableAlias: ""
+                , dftOrderFlds: "Num"
                 );
-            AddFldInSub("ES_RuleFill", "RuleId", ESDataTypes.eString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, gentable: true);
-            AddFldInSub("ES_RuleFill", "RtfIdDest", ESDataTypes.eInt, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, gentable: true);
+            AddFldInSub("ES_RuleFill", "RuleId", ESDataTypes.eString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 20, isPk: true);
+            AddFldInSub("ES_RuleFill", "RtfIdDest", ESDataTypes.eInt, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, isPk: true);
             AddFldInSub("ES_RuleFill", "Expr", ESDataTypes.eString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 5000);
             AddFldInSub("ES_RuleFill", "Op", ESDataTypes.eInt, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0);
             AddFldInSub("ES_RuleFill", "Num", ESDataTypes.eInt, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0);
             AddFldInSub("ES_RuleFill", "Locked", ESDataTypes.eInt, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0);
             AddFldInSub("ES_RuleFill", "UpdTime", ESDataTypes.eDateTime, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0);
-            AddFldInSub("ES_RuleFill", "FldName", ESDataTypes.eString, "", "", 0, notinsert: true);
-            AddFldInSub("ES_RuleFill", "BaseType", ESDataTypes.eInt, "", "", 0, notinsert: true);
-            AddFldInSub("ES_RuleFill", "HeadMark", ESDataTypes.eInt, "", "", 0, notinsert: true);
-            AddFldInSub("ES_RuleFill", "SheetId", ESDataTypes.eInt, "", "", 0, notinsert: true);
-            AddFldInSub("ES_RuleFill", "SpecialBaseType", ESDataTypes.eInt, "", "", 0, notinsert: true);
+            AddFldInSub("ES_RuleFill", "FldName", ESDataTypes.eString, "", "", 0, isReadonly: true);
+            AddFldInSub("ES_RuleFill", "BaseType", ESDataTypes.eInt, "", "", 0, isReadonly: true);
+            AddFldInSub("ES_RuleFill", "HeadMark", ESDataTypes.eInt, "", "", 0, isReadonly: true);
+            AddFldInSub("ES_RuleFill", "SheetId", ESDataTypes.eInt, "", "", 0, isReadonly: true);
+            AddFldInSub("ES_RuleFill", "SpecialBaseType", ESDataTypes.eInt, "", "", 0, isReadonly: true);
 
             AddFk("ES_RuleFill", "RuleId", "RuleId");
             #endregion
 
             #region sub: ES_WftRules
             AddSubTable("ES_WftRules"
-                , dtNameEx: "ES_v_WftRules"
-                , saveViaClause: ""
-                , dftOrderBy: ""
-                , okNoData: true
+                , viewName: "ES_v_WftRules"
+                , tableNameDisp: ""
+                , db: ""
+                , getIt: true
             , saveAction: BOSet.Enum_SaveAction.add_upd
-                , saveWithTransact: BOSet.Enum_RelaType.One2Many
-                , keyFldNames: ""
-                , delKeyFldNames: ""
+                , relaType: BOSet.Enum_RelaType.One2Many
+                , tableAlias: ""
+                , dftOrderFlds: ""
                 );
             AddFldInSub("ES_WftRules", "RuleId", ESDataTypes.eString);
             AddFldInSub("ES_WftRules", "TId", ESDataTypes.eInt);
-            AddFldInSub("ES_WftRules", "TName", ESDataTypes.eString, notinsert: true);
-            AddFldInSub("ES_WftRules", "UpdTime", ESDataTypes.eDateTime, inupd: true);
+            AddFldInSub("ES_WftRules", "TName", ESDataTypes.eString, isReadonly: true);
+            AddFldInSub("ES_WftRules", "UpdTime", ESDataTypes.eDateTime);
 
             AddFk("ES_WftRules", "RuleId", "RuleId");
             #endregion
 
             #region sub: ES_RuleRel_Dt
             AddSubTable("ES_RuleRel_Dt"
-                , dtNameEx: ""
-                , saveViaClause: ""
-                , dftOrderBy: ""
-                , okNoData: false
+                , viewName: ""
+                , tableNameDisp: ""
+                , db: ""
+                , getIt: false
                 , saveAction: BOSet.Enum_SaveAction.add_upd
-                , saveWithTransact: BOSet.Enum_RelaType.One2Many
-                , keyFldNames: ""
-                , delKeyFldNames: ""
+                , relaType: BOSet.Enum_RelaType.One2Many
+                , tableAlias: ""
+                , dftOrderFlds: ""
                 );
             AddFldInSub("ES_RuleRel_Dt", "RuleId", ESDataTypes.eString, "", "", 20);
             AddFldInSub("ES_RuleRel_Dt", "DtId", ESDataTypes.eInt);
@@ -203,14 +203,14 @@ namespace VeltaTra
 
             #region sub: ES_RuleRel_DtFld
             AddSubTable("ES_RuleRel_DtFld"
-                , dtNameEx: ""
-                , saveViaClause: ""
-                , dftOrderBy: ""
-                , okNoData: false
+                , viewName: ""
+                , tableNameDisp: ""
+                , db: ""
+                , getIt: false
                 , saveAction: BOSet.Enum_SaveAction.add_upd
-                , saveWithTransact: BOSet.Enum_RelaType.One2Many
-                , keyFldNames: ""
-                , delKeyFldNames: ""
+                , relaType: BOSet.Enum_RelaType.One2Many
+                , tableAlias: ""
+                , dftOrderFlds: ""
                 );
             AddFldInSub("ES_RuleRel_DtFld", "RuleId", ESDataTypes.eString, "", "", 20);
             AddFldInSub("ES_RuleRel_DtFld", "FldId", ESDataTypes.eInt);
@@ -221,14 +221,14 @@ namespace VeltaTra
 
             #region sub: ES_RuleRel_Rtts
             AddSubTable("ES_RuleRel_Rtts"
-                , dtNameEx: ""
-                , saveViaClause: ""
-                , dftOrderBy: ""
-                , okNoData: false
+                , viewName: ""
+                , tableNameDisp: ""
+                , db: ""
+                , getIt: false
                 , saveAction: BOSet.Enum_SaveAction.add_upd
-                , saveWithTransact: BOSet.Enum_RelaType.One2Many
-                , keyFldNames: ""
-                , delKeyFldNames: ""
+                , relaType: BOSet.Enum_RelaType.One2Many
+                , tableAlias: ""
+                , dftOrderFlds: ""
                 );
             AddFldInSub("ES_RuleRel_Rtts", "RuleId", ESDataTypes.eString, "", "", 20);
             AddFldInSub("ES_RuleRel_Rtts", "RttId", ESDataTypes.eInt);
@@ -239,14 +239,14 @@ namespace VeltaTra
 
             #region sub: ES_RuleRel_Rtfs
             AddSubTable("ES_RuleRel_Rtfs"
-                , dtNameEx: ""
-                , saveViaClause: ""
-                , dftOrderBy: ""
-                , okNoData: false
+                , viewName: ""
+                , tableNameDisp: ""
+                , db: ""
+                , getIt: false
                 , saveAction: BOSet.Enum_SaveAction.add_upd
-                , saveWithTransact: BOSet.Enum_RelaType.One2Many
-                , keyFldNames: ""
-                , delKeyFldNames: ""
+                , relaType: BOSet.Enum_RelaType.One2Many
+                , tableAlias: ""
+                , dftOrderFlds: ""
                 );
             AddFldInSub("ES_RuleRel_Rtfs", "RuleId", ESDataTypes.eString, "", "", 20);
             AddFldInSub("ES_RuleRel_Rtfs", "RtfId", ESDataTypes.eInt);
@@ -1167,8 +1167,8 @@ namespace VeltaTra
                 {
                     if (rec.eof)
                     {
-                        SetErr(ResourceExternal.ErrMsg(priResMsgid: ResourceExternal.LoadResString("R87016", "存储过程/函数 @ 不存在")
-                            , subReplaceStrs: new string[] { name})
+                        SetErr(ResourceExternal.ErrMsg(msg: ResourceExternal.LoadResString("R87016", "存储过程/函数 @ 不存在")
+                            , paras: new string[] { name})
                             , CESEnum_ErrType.Customed);
                         return false;
                     }

@@ -282,7 +282,7 @@ public class cTmp : cBO
             xmlElement.AppendChild(oMakrNode);
             // The watermark XML is placed as InnerText, so its markup is escaped as text inside
             // WaterMarking instead of becoming child elements.
-            oMakrNode.InnerText = this.Prop.ESWaterMarking.ToXml(toCDATA: false);
+            oMakrNode.InnerText = this.Prop.ESWaterMarking.ToXml(withImagePath: false);
             #endregion
         }
         return xmlElement.OuterXml;

@@ -42,16 +42,16 @@ namespace VeltaTra
         protected override void Init_()
         {
             SetMainTable("ES_TmpAction", "");
-            AddFldInMain("RtId", ESDataTypes.VarChar, 20, isKeyFld: false);
-            AddFldInMain("SheetName", ESDataTypes.VarChar, 256, isKeyFld: false);
-            AddFldInMain("ObjId", ESDataTypes.SInt, isKeyFld: false);
-            AddFldInMain("ObjType", ESDataTypes.SInt, isKeyFld: false);
-            AddFldInMain("Type", ESDataTypes.SInt, isKeyFld: false);
+            AddFldInMain("RtId", ESDataTypes.VarChar, strLen: 20, isPk: false);
+            AddFldInMain("SheetName", ESDataTypes.VarChar, strLen: 256, isPk: false);
+            AddFldInMain("ObjId", ESDataTypes.SInt, isPk: false);
+            AddFldInMain("ObjType", ESDataTypes.SInt, isPk: false);
+            AddFldInMain("Type", ESDataTypes.SInt, isPk: false);
             AddFldInMain("Target", ESDataTypes.VarChar, 500);
-            AddFldInMain("JumpType", ESDataTypes.SInt, isKeyFld: false);
-            AddFldInMain("TriggerLink", ESDataTypes.SInt, isKeyFld: false);
-            AddFldInMain("Enable", ESDataTypes.SInt, isKeyFld: false);
-            AddFldInMain("UpdTime", ESDataTypes.DateTime, isKeyFld: false);
+            AddFldInMain("JumpType", ESDataTypes.SInt, isPk: false);
+            AddFldInMain("TriggerLink", ESDataTypes.SInt, isPk: false);
+            AddFldInMain("Enable", ESDataTypes.SInt, isPk: false);
+            AddFldInMain("UpdTime", ESDataTypes.DateTime, isPk: false);
         }
 
         /// <summary>

@@ -74,15 +74,15 @@ namespace VeltaTra
         protected override void Init_()
         {
             SetMainTable("ES_TmpHistory", "ES_TmpHistory");
-            AddFldInMain("Id", ESDataTypes.SInt, isKeyFld: true);
-            AddFldInMain("RtId", ESDataTypes.VarChar, isKeyFld: false);
-            AddFldInMain("TmpFile", ESDataTypes.Blob, isKeyFld: false);
+            AddFldInMain("Id", ESDataTypes.SInt, isPk: true);
+            AddFldInMain("RtId", ESDataTypes.VarChar, isPk: false);
+            AddFldInMain("TmpFile", ESDataTypes.Blob, isPk: false);
             // Css is a Blob column defined through the full overload. The positional arguments are
             // passed as they stand.
             AddFldInMain("Css", ESDataTypes.Blob, "", "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, false);
-            AddFldInMain("CreUId", ESDataTypes.SInt, isKeyFld: false);
-            AddFldInMain("CreUName", ESDataTypes.VarChar, 50, isKeyFld: false);
-            AddFldInMain("CreTime", ESDataTypes.DateTime, isKeyFld: false);
+            AddFldInMain("CreUId", ESDataTypes.SInt, isPk: false);
+            AddFldInMain("CreUName", ESDataTypes.VarChar, strLen: 50, isPk: false);
+            AddFldInMain("CreTime", ESDataTypes.DateTime, isPk: false);
         }
 
         /// <summary>
