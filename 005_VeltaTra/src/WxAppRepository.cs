@@ -279,79 +279,79 @@ public class WxAppRepository : BOSet
         MainTable.SetTableName( tableName:"ES_WxApp",viewName:"ES_v_WxApp", tableNameDisp: "微信应用"); 
 
         // 编号,专用类型
-        MainTable.AddField( field: "Id", 
+        MainTable.AddField( fldName: "Id", 
             caption: "编号",          
             dataType: ESDataTypes.Integer, 
             bIsKeyField: true, 
             sysIdType: CESEnum_SysId.SysIdWxApp); 
 
         // 应用系统
-        MainTable.AddField( field:"AppId", 
+        MainTable.AddField( fldName: "AppId", 
             dataType: ESDataTypes.Integer);
 
         // 数据库    
-        MainTable.AddField( field:"Db", 
+        MainTable.AddField( fldName: "Db", 
             dataType: ESDataTypes.Text, 
             bIsRequired: true);
 
         // 企业 Id
-        MainTable.AddField( field:"CorpId", 
+        MainTable.AddField( fldName: "CorpId", 
             dataType: ESDataTypes.Text, 
             maxLen:100);
   
         // 微信应用 Id
-        MainTable.AddField( field:"AgentId", 
+        MainTable.AddField( fldName: "AgentId", 
             caption: "微信中的应用号", 
             dataType: ESDataTypes.Integer);
 
         // 微信应用名称
-        MainTable.AddField( field:"WxAppName",  
+        MainTable.AddField( fldName: "WxAppName",  
             caption: "微信中的应用名称",   
             dataType: ESDataTypes.Text, 
             maxLen:100);
 
         // 微信密钥
-        MainTable.AddField( field:"Secret", 
+        MainTable.AddField( fldName: "Secret", 
             dataType: ESDataTypes.Text, 
             maxLen:100);
 
         // 微信通讯录密钥
-        MainTable.AddField( field:"AdminSecret", 
+        MainTable.AddField( fldName: "AdminSecret", 
             dataType: ESDataTypes.Text, 
             maxLen:100);
 
         // Token,在微信端
-        MainTable.AddField( field:"Token", 
+        MainTable.AddField( fldName: "Token", 
             dataType: ESDataTypes.Text, 
             maxLen:100);
 
         // 会话内容存档密钥
-        MainTable.AddField( field:"EncodingAESKey", 
+        MainTable.AddField( fldName: "EncodingAESKey", 
             dataType: ESDataTypes.Text, 
             maxLen:100);
 
         // 应用菜单
-        MainTable.AddField( field:"CustomMenu", 
+        MainTable.AddField( fldName: "CustomMenu", 
             dataType: ESDataTypes.Integer);
 
         // 域名
-        MainTable.AddField( field:"RedirectDomain", 
+        MainTable.AddField( fldName: "RedirectDomain", 
             dataType: ESDataTypes.Text);
 
         // 回调地址
-        MainTable.AddField( field:"Url", 
+        MainTable.AddField( fldName: "Url", 
             dataType: ESDataTypes.Text);
 
         // 是否支持扫码登录
-        MainTable.AddField( field:"ScanLogin", 
+        MainTable.AddField( fldName: "ScanLogin", 
             dataType: ESDataTypes.Integer);
 
         // 应用类型
-        MainTable.AddField( field:"AppType", 
+        MainTable.AddField( fldName: "AppType", 
             dataType: ESDataTypes.Integer);
 
         // 更新时间
-        MainTable.AddField( field:"UpdTime", 
+        MainTable.AddField( fldName: "UpdTime", 
             dataType: ESDataTypes.DateTime);
 
         // Alternate keys: AgentId and WxAppName must each be unique across the table.

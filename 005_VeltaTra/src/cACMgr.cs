@@ -315,7 +315,7 @@ public class cACMgr : BaseDBOperator
 
                     // Each scope becomes one alternative of a union. The record is accessible if
                     // any alternative returns it.
-                    CLDBCommon.Pubfunc.f_appItemToList(baseSql1, ref sql, " union all ");
+                    Pubfunc.f_appItemToList(baseSql1, ref sql, " union all ");
                 }
 
                 rs.MoveNext();
@@ -354,7 +354,7 @@ public class cACMgr : BaseDBOperator
     {
         if (string.IsNullOrEmpty(ids))
             return ids;
-        return string.Join(",", CLDBCommon.Pubfunc.ToIntArray(ids, ','));
+        return string.Join(",", Pubfunc.ToIntArray(ids, ','));
     }
 
     /// <summary>
@@ -686,7 +686,7 @@ public class cACMgr : BaseDBOperator
 
                 // 移交图形相关设计权限
                 int iObjId = 0;
-                foreach (int sObjId in CLDBCommon.Pubfunc.ToIntArray(sObjIds, ','))
+                foreach (int sObjId in Pubfunc.ToIntArray(sObjIds, ','))
                 {
                     iObjId = sObjId;
 
@@ -785,7 +785,7 @@ public class cACMgr : BaseDBOperator
 
                 int iObjId = 0;
 
-                foreach (int sObjId in CLDBCommon.Pubfunc.ToIntArray(sObjIds, ','))
+                foreach (int sObjId in Pubfunc.ToIntArray(sObjIds, ','))
                 {
                     iObjId = sObjId;
                     // 数据表不操作图形

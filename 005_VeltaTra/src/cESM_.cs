@@ -2,7 +2,7 @@ using System;
 using CLDBCommon;
 using System.Xml;
 using System.Collections.Generic;
-using static CLDBCommon.DBHelper;
+using static DBHelper;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using System.Text.RegularExpressions;
@@ -199,9 +199,9 @@ public partial class cESM
 
                         // Ids are added to commitWiIds before the commit is attempted. An item
                         // whose commit later fails therefore still appears in the list.
-                        Pubfunc.Pubfunc.f_appItemToList(wiId, ref commitWiIds, ",");
+                        Pubfunc.f_appItemToList(wiId, ref commitWiIds, ",");
                         //还需要添加本方法运行过程中itemToActions别的函数生成的数据工作单ID
-                        Pubfunc.Pubfunc.f_appItemToList(saveResult.newNormalWiIds, ref commitWiIds, ",");
+                        Pubfunc.f_appItemToList(saveResult.newNormalWiIds, ref commitWiIds, ",");
 
                         try
                         {
@@ -394,7 +394,7 @@ public partial class cESM
                     lastRtId = rtId;
                 }
 
-                Pubfunc.Pubfunc.f_appItemToList(rcId + "@|#$" + wiId + "@|#$" + tId + "@|#$" + tName + "@|#$" + userId + "@|#$" + wiDesc + "@|#$" + (execReload ? "1" : "0") + "@|#$" + (int)ct,
+                Pubfunc.f_appItemToList(rcId + "@|#$" + wiId + "@|#$" + tId + "@|#$" + tName + "@|#$" + userId + "@|#$" + wiDesc + "@|#$" + (execReload ? "1" : "0") + "@|#$" + (int)ct,
                     ref rValue, "##@@");
             }
         }
@@ -1086,19 +1086,19 @@ public partial class cESM
                     // and is linked to ES_RepCase through ExcelServerRcId.
                     if (!joinedTabIds.Contains(tab.Id))
                     {
-                        Pubfunc.Pubfunc.f_appItemToList(string.Format("{0} as {1}", tab.RefName, alias), ref fromList, ",");
-                        Pubfunc.Pubfunc.f_appItemToList(string.Format("ES_RepCase.rcId={0}.ExcelServerRcId", alias), ref whereList, " and ");
+                        Pubfunc.f_appItemToList(string.Format("{0} as {1}", tab.RefName, alias), ref fromList, ",");
+                        Pubfunc.f_appItemToList(string.Format("ES_RepCase.rcId={0}.ExcelServerRcId", alias), ref whereList, " and ");
                         joinedTabIds.Add(tab.Id);
                     }
 
-                    Pubfunc.Pubfunc.f_appItemToList(string.Format("{0}.{1}=?", alias, fld.RealName), ref whereList, " and ");
+                    Pubfunc.f_appItemToList(string.Format("{0}.{1}=?", alias, fld.RealName), ref whereList, " and ");
 
                     var baseType = (int)arrPara[1, i];
                     var value = arrPara[2, i];
                     var scale = 0;
                     // The scale comes from the digits after the decimal point, so a value of
                     // 12.345 is bound with scale 3.
-                    if (value != null && Pubfunc.Pubfunc.IsNumeric(value.ToString()) && value.ToString().IndexOf('.') > -1)
+                    if (value != null && Pubfunc.IsNumeric(value.ToString()) && value.ToString().IndexOf('.') > -1)
                     {
                         scale = value.ToString().Substring(value.ToString().IndexOf('.') + 1).Length;
                     }

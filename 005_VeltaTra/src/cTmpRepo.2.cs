@@ -6,7 +6,6 @@ using CLDBCommon;
 
 public partial class cTmpRepo : cBORepo
 {
-  private ESDataRef m_oDataRef;
 
   /// <summary>
   /// Writes the single property row at index 0. Boolean options are stored as 1 or 0, and enum

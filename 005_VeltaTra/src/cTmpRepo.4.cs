@@ -424,8 +424,8 @@ public partial class cTmpRepo : cBORepo
             }
             // One parameter pair is added per line, in the same order as the "?" pairs in the SQL.
             sql += "(rtNo=? and rtName<>?)";
-            CLDBCommon.DBHelper.SetCol(ref oParams, "rtNo" + i.ToString(), no);
-            CLDBCommon.DBHelper.SetCol(ref oParams, "rtName" + i.ToString(), name);
+            DBHelper.SetCol(ref oParams, "rtNo" + i.ToString(), no);
+            DBHelper.SetCol(ref oParams, "rtName" + i.ToString(), name);
         }
 
         try

@@ -154,7 +154,7 @@ public static partial class DBHelper
     /// <param name="rs"></param>
     /// <param name="flds">指定要解密的字段名列表，为空则对所有字符串类型的字段</param>
     /// <returns></returns>
-    public static IESRecordset DataDecryptSM4_rs(this IESRecordset rs, string flds)
+    public static IESRecordset DataDecryptSM4_rs(this IESRecordset rs, string flds = "")
     {
         try
         {
@@ -200,7 +200,7 @@ public static partial class DBHelper
     /// <param name="rs"></param>
     /// <param name="flds"></param>
     /// <returns></returns>
-    public static IESRecordset CasePicLinkDownloadUrlEncryptSM3_rs(this IESRecordset rs, string flds)
+    public static IESRecordset CasePicLinkDownloadUrlEncryptSM3_rs(this IESRecordset rs, string flds = "")
     {
         try
         {
@@ -2423,7 +2423,7 @@ public static partial class DBHelper
 
     #region code copyed from PubRoutine(common for server and client)
 	
-    public static string GetKKWkDir(CESTypeConnState st, string kk)
+    public static string GetKKWkDir(CESTypeConnState st, string kk = "")
     {
         // 50调用制式完成目录初始化； 调用完成O/S当前目录默认为Temp目录；WebServiceLxf类中部分接口使用；
         string s = st.loginInfo.workDir;

@@ -194,14 +194,14 @@ namespace CLBOER
         {
             // The second value passed is the key as it was when loaded (the _0 copy). This is the
             // original key value the row is matched on.
-            this.MainTable.SetFldValue<string>("RtId", (string)prop.RtId, (string)prop.RtId_0, index);
-            this.MainTable.SetFldValue<int>("SheetId", (int)prop.Sh, (int)prop.Sh_0, index);
+            this.MainTable.SetFldValue("RtId", (string)prop.RtId, (string)prop.RtId_0, index);
+            this.MainTable.SetFldValue("SheetId", (int)prop.Sh, (int)prop.Sh_0, index);
 
-            this.MainTable.SetFldValue<int>("PropType", (int)prop.PropType, (int)prop.PropType_0, index);
-            this.MainTable.SetFldValue<string>("PropName", (string)prop.PropName, (string)prop.PropName_0, index);
-            this.MainTable.SetFldValue<string>("PropValue1", prop.PropValue1, index);
-            this.MainTable.SetFldValue<string>("PropValue2", prop.PropValue2, index);
-            this.MainTable.SetFldValue<string>("DisplayValue", prop.DisplayValue, index);
+            this.MainTable.SetFldValue("PropType", (int)prop.PropType, (int)prop.PropType_0, index);
+            this.MainTable.SetFldValue("PropName", (string)prop.PropName, (string)prop.PropName_0, index);
+            this.MainTable.SetFldValue("PropValue1", prop.PropValue1, index);
+            this.MainTable.SetFldValue("PropValue2", prop.PropValue2, index);
+            this.MainTable.SetFldValue("DisplayValue", prop.DisplayValue, index);
         }
 
         private ESWaterMarking _GetBO_WaterMarking(int index = 0)
@@ -262,33 +262,33 @@ namespace CLBOER
         private void _SetBO_WaterMarking(ESWaterMarking x, int index = 0)
         {
             var tab = this.SubTable("ES_TmpWaterMarking");
-            tab.SetFldValue<string>("RtId", x.RtId, x.RtId_0, index);
-            tab.SetFldValue<int>("SheetId", x.SheetId, x.SheetId_0, index);
-            tab.SetFldValue<int>("WaterMarkingStyle", x.WaterMarking.Type, index);
-            tab.SetFldValue<string>("WaterMarkingContent", x.WaterMarking.Word, index);
-            tab.SetFldValue<string>("WaterMarkingFontName", x.WaterMarking.FontName, index);
-            tab.SetFldValue<int>("WaterMarkingFontSize", x.WaterMarking.FontSize, index);
-            tab.SetFldValue<int>("WaterMarkingFontColor", x.WaterMarking.FontColor.ToArgb(), index);
-            tab.SetFldValue<int>("WaterMarkingAngle", x.WaterMarking.Angle, index);
+            tab.SetFldValue("RtId", x.RtId, x.RtId_0, index);
+            tab.SetFldValue("SheetId", x.SheetId, x.SheetId_0, index);
+            tab.SetFldValue("WaterMarkingStyle", x.WaterMarking.Type, index);
+            tab.SetFldValue("WaterMarkingContent", x.WaterMarking.Word, index);
+            tab.SetFldValue("WaterMarkingFontName", x.WaterMarking.FontName, index);
+            tab.SetFldValue("WaterMarkingFontSize", x.WaterMarking.FontSize, index);
+            tab.SetFldValue("WaterMarkingFontColor", x.WaterMarking.FontColor.ToArgb(), index);
+            tab.SetFldValue("WaterMarkingAngle", x.WaterMarking.Angle, index);
             // An empty base64 result is written as an explicit database null rather than an empty
             // blob.
             string strWaterMarkingImage = ESWaterMarking.ImageToBase64(x.WaterMarking.Image, x.WaterMarking.ImageFormat);
             if (string.IsNullOrEmpty(strWaterMarkingImage) == true)
             {
-                tab.SetFldValue<object>("WaterMarkingImage", null, index, false, null, Enum_FldValueState.isNull);
+                tab.SetFldValue("WaterMarkingImage", null, index, false, null, Enum_FldValueState.isNull);
             }
             else
             {
                 tab.SetFldBlob("WaterMarkingImage", strWaterMarkingImage, index);
             }
-            tab.SetFldValue<string>("WaterMarkingImageFormat", x.WaterMarking.ImageFormat, index);
-            tab.SetFldValue<int>("WaterMarkingOpacity", x.WaterMarking.Opacity, index);
-            tab.SetFldValue<int>("WaterMarkingPosition", x.WaterMarking.Position, index);
+            tab.SetFldValue("WaterMarkingImageFormat", x.WaterMarking.ImageFormat, index);
+            tab.SetFldValue("WaterMarkingOpacity", x.WaterMarking.Opacity, index);
+            tab.SetFldValue("WaterMarkingPosition", x.WaterMarking.Position, index);
             // UseFor is part of the row key, so it is passed as both the new and the original
             // value.
-            tab.SetFldValue<int>("UseFor", (int)x.UseFor, (int)x.UseFor, index);
-            tab.SetFldValue<int>("ImgWidth", x.WaterMarking.ImgWidth, index);
-            tab.SetFldValue<int>("ImgHeight", x.WaterMarking.ImgHeight, index);
+            tab.SetFldValue("UseFor", (int)x.UseFor, (int)x.UseFor, index);
+            tab.SetFldValue("ImgWidth", x.WaterMarking.ImgWidth, index);
+            tab.SetFldValue("ImgHeight", x.WaterMarking.ImgHeight, index);
 
         }
         #endregion
@@ -319,11 +319,11 @@ namespace CLBOER
 
                 tab.ClearFilter();
                 tab.ClearValues();
-                tab.SetFldValue<int>("SheetId", sh, sh);
-                tab.SetFldValue<string>("RtId", rtId, rtId);
+                tab.SetFldValue("SheetId", sh, sh);
+                tab.SetFldValue("RtId", rtId, rtId);
                 // The new value is 0 and the matched value is 1. With "SheetId,RtId,Overprint" as
                 // the key, this turns off only fields currently set to 1.
-                tab.SetFldValue<int>("Overprint", 0, 1);
+                tab.SetFldValue("Overprint", 0, 1);
                 tab.Update2DB(-1, "SheetId,RtId,Overprint", "Overprint");
 
                 if (!string.IsNullOrEmpty(flds))
@@ -333,10 +333,10 @@ namespace CLBOER
                     int[] flds_arr = flds.ToIntArray(',');
                     for (int i = 0; i < flds_arr.Length; i++)
                     {
-                        tab.SetFldValue<string>("RtId", rtId, rtId, i);
-                        tab.SetFldValue<int>("SheetId", sh, sh, i);
-                        tab.SetFldValue<int>("RtfId", flds_arr[i], flds_arr[i], i);
-                        tab.SetFldValue<int>("Overprint", 1, 0, i);
+                        tab.SetFldValue("RtId", rtId, rtId, i);
+                        tab.SetFldValue("SheetId", sh, sh, i);
+                        tab.SetFldValue("RtfId", flds_arr[i], flds_arr[i], i);
+                        tab.SetFldValue("Overprint", 1, 0, i);
                     }
                     // Each row is matched by RtId, SheetId and RtfId, and only the Overprint
                     // column is written.
@@ -372,9 +372,9 @@ namespace CLBOER
                 tab.ClearValues();
                 tab.ClearFilter();
 
-                tab.SetFldValue<string>("RtId", rtId, rtId);
-                tab.SetFldValue<int>("SheetId", sh, sh);
-                tab.SetFldValue<int>("NotPrint", 0, 1);
+                tab.SetFldValue("RtId", rtId, rtId);
+                tab.SetFldValue("SheetId", sh, sh);
+                tab.SetFldValue("NotPrint", 0, 1);
                 tab.Update2DB(-1, "RtId,SheetId,NotPrint", "NotPrint");
 
                 if (!string.IsNullOrEmpty(flds))
@@ -385,13 +385,13 @@ namespace CLBOER
                     tab.ClearFilter();
                     for (int i = 0; i < flds_arr.Length; i++)
                     {
-                        tab.SetFldValue<string>("RtId", rtId, rtId, i);
-                        tab.SetFldValue<int>("SheetId", sh, sh, i);
-                        tab.SetFldValue<int>("RtfId", flds_arr[i], flds_arr[i], i);
+                        tab.SetFldValue("RtId", rtId, rtId, i);
+                        tab.SetFldValue("SheetId", sh, sh, i);
+                        tab.SetFldValue("RtfId", flds_arr[i], flds_arr[i], i);
                         // No original value is given here, unlike the Overprint loop. The key is
                         // only RtId, SheetId and RtfId, so each listed field is set whatever its
                         // current flag.
-                        tab.SetFldValue<int>("NotPrint", 1, i);
+                        tab.SetFldValue("NotPrint", 1, i);
                     }
                     tab.Update2DB(-1, "RtId,SheetId,RtfId", "NotPrint");
                 }

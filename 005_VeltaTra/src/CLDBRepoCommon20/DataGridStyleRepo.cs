@@ -417,7 +417,7 @@ public class DataGridStyleRepo : BOSet
 
             // A fresh id comes from the system id sequence for web styles; any id already on the
             // style object is discarded.
-            style.Id = this.DBHelper.GetSysId(this.m_oDba, CESEnum_SysId.SysIdWebStyle, 1);
+            style.Id = DBHelper.GetSysId(this.m_oDba, CESEnum_SysId.SysIdWebStyle, 1);
             this._SetBO(style);
             if (!MainTable.Add2DB(-1, "", true))
             {

@@ -340,7 +340,7 @@ namespace ESCore
                 {
                     ThrowError(ErrInfo);
                 }
-                this.DBHelper.LogAction(new ESLogItem(ResourceExternal.Name(54411), //自动取数
+                DBHelper.LogAction(new ESLogItem(ResourceExternal.Name(54411), //自动取数
                     ResourceExternal.ErrMsg(54412,new string[] { plan.Name}) + " " + plan.Schedule.Description(),
                         CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation, "") { SesId = st.loginInfo.sesId , AppNo = st.loginInfo.appNo, LogType=1 }, 
                     dba, st);

@@ -404,7 +404,7 @@ namespace ESCore
 
             if (hFrom.Count > 0)
             {
-                strSql = strSql + " from " + Set2String_(hFrom, asSep: (DbType == CLDBCommon.DBMSTypes.esMsSQL) ? " as " : " ");
+                strSql = strSql + " from " + Set2String_(hFrom, linkKeyAndValueWith: (DbType == CLDBCommon.DBMSTypes.esMsSQL) ? " as " : " ");
             }
             if (coWhere.Count > 0)
             {

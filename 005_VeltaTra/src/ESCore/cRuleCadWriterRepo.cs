@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using CLDBCommon;
-using static CLDBCommon.Pubfunc;
+using static Aldetra.EasyShare.PublicFunctions.Pubfunc;
 
 using NPOI;
 using NPOI.SS.UserModel;

@@ -11,7 +11,6 @@ using SpireHelper;
 
     public partial class cTmpRepo :cBORepo
     {
-        IDBAccessor m_oDba2Local=null; 
         /// <summary>
         /// Checks the lock, lock-delete and hide expressions of x and writes back their normalized
         /// text, tables, join, description and date flag. It also adds one relation entry per rule

@@ -12,7 +12,6 @@ using CLDBCommon;
 
     public partial class cTmpRepo : cBORepo
     {
-        private ESDataRef m_oDataRef;
 
         /// <summary>
         /// 锁定和隐藏 模板/记录集

@@ -2247,7 +2247,7 @@ namespace ESDCore
 
         internal void CreateLocalAppTable_(ESRtTable x, IDBAccessor localDba)
         {
-            CLDBCommon.BOTable tempTable = new CLDBCommon.BOTable();
+            BOTable tempTable = new BOTable();
             tempTable = x.LocalTableDef_();
 
             tempTable.Connect(localDba);
@@ -2357,7 +2357,7 @@ namespace ESDCore
             {
                 BeginTrans(ref k);
                 string pref = "S" + this.st.loginInfo.sesId;
-                CLDBCommon.BOTable t0 = new CLDBCommon.BOTable();
+                BOTable t0 = new BOTable();
                 t0 = x.BigCrossTableDefInDB_(0, pref);
                 t0.JoinTrans(m_oDba);
                 if (!t0.Create(true))
@@ -2480,7 +2480,7 @@ namespace ESDCore
             string pref = "S" + this.st.loginInfo.sesId;
             string sql="";
             for (int i = 0;i <= 2;i++) {
-                CLDBCommon.BOTable temp = new CLDBCommon.BOTable();
+                BOTable temp = new BOTable();
                 var tmpTab = pref + "_T" + x.Id + "_" + i;
                 temp.SetTableName(tmpTab);
                 temp.JoinTrans(m_oDba);
@@ -2541,7 +2541,7 @@ namespace ESDCore
             m_oDba.CommitTrans();
         }
 
-        internal CLDBCommon.BOTable _GetLocalTableDef(ESRtTable x,int headMark = 0)
+        internal BOTable _GetLocalTableDef(ESRtTable x,int headMark = 0)
         {
             string tname = "T" + x.Id;
             string partition="";
@@ -2561,7 +2561,7 @@ namespace ESDCore
                       break;
               }
             }
-			CLDBCommon.BOTable t0 = new CLDBCommon.BOTable();
+			BOTable t0 = new BOTable();
 			t0.SetTableName(tname, "","", partition);
             //Query生成的中间表格应去掉头和中间的标题字段
             foreach(var fld in x.Fields)

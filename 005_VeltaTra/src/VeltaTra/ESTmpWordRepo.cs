@@ -752,11 +752,11 @@ namespace VeltaTra
                 sql += " select e.rtId,e.rtName from es_tmpword a, es_wordStd b, es_fillstd c, es_v_rtfs d, es_tmp e, es_rtts f where a.rtId = ? and a.rtId = d.rtId and b.stdId = c.stdId and b.FldId = d.FldId and c.dtId = f.dtId and e.rtId = f.RtId";
 
                 CLDBCommon.cESParams pParams = new CLDBCommon.cESParams();
-                this.DBHelper.SetCol(ref pParams, "rtId1", x.RtId,
+                DBHelper.SetCol(ref pParams, "rtId1", x.RtId,
                     ESDataTypes.DtTypeChar);
-                this.DBHelper.SetCol(ref pParams, "rtId2", x.RtId,
+                DBHelper.SetCol(ref pParams, "rtId2", x.RtId,
                     ESDataTypes.DtTypeChar);
-                this.DBHelper.SetCol(ref pParams, "rtId3", x.RtId,
+                DBHelper.SetCol(ref pParams, "rtId3", x.RtId,
                     ESDataTypes.DtTypeChar);
                 dsTmps = this.m_oDba.ExecQuery(sql, pParams, "");
                 while (!dsTmps.eof)
@@ -810,9 +810,9 @@ namespace VeltaTra
             sql.Append("select ES_ViewTable.DtId from ES_FillStd join ES_ViewTable on ES_FillStd.DtId = ES_ViewTable.DtId where exists (select 1 from ES_TmpWord join es_v_rtfs on ES_TmpWord.RtId = es_v_rtfs.RtId join es_wordStd on es_v_rtfs.FldId = es_wordStd.FldId and ES_FillStd.StdId = es_wordStd.StdId and ES_TmpWord.RtId = ?)");
 
             CLDBCommon.cESParams sqlParams = new CLDBCommon.cESParams();
-            this.DBHelper.SetCol(ref sqlParams, "rtId1", rtId, ESDataTypes.DtTypeChar);
-            this.DBHelper.SetCol(ref sqlParams, "rtId2", rtId, ESDataTypes.DtTypeChar);
-            this.DBHelper.SetCol(ref sqlParams, "rtId3", rtId, ESDataTypes.DtTypeChar);
+            DBHelper.SetCol(ref sqlParams, "rtId1", rtId, ESDataTypes.DtTypeChar);
+            DBHelper.SetCol(ref sqlParams, "rtId2", rtId, ESDataTypes.DtTypeChar);
+            DBHelper.SetCol(ref sqlParams, "rtId3", rtId, ESDataTypes.DtTypeChar);
             CLDBCommon.IESRecordset ds = m_oDba.ExecQuery(sql.ToString(), sqlParams, "");
 
             string viewDtId = "";
@@ -888,7 +888,7 @@ namespace VeltaTra
             // The exported logo path is relative and is placed under the working directory.
             if (!string.IsNullOrEmpty(x.LogoPath))
             {
-                x.LogoPath = this.DBHelper.GetKKWkDir(this.m_oConnState, "") + x.LogoPath;
+                x.LogoPath = DBHelper.GetKKWkDir(this.m_oConnState, "") + x.LogoPath;
             }
 
             int classId = 0;
@@ -1211,7 +1211,7 @@ namespace VeltaTra
             {                
                 // A new RtId is a template system id with ".1" added, for example 1234 becomes
                 // "1234.1".
-                x.RtId = this.DBHelper.GetSysId(this.m_oDba, CESEnum_SysId.SysIdTmpId, 1) + ".1";
+                x.RtId = DBHelper.GetSysId(this.m_oDba, CESEnum_SysId.SysIdTmpId, 1) + ".1";
             }
             x.ObjType = CESEnum_objType.objWord;
 
@@ -1221,7 +1221,7 @@ namespace VeltaTra
             {
                 if(item.ParamId == 0)
                 {
-                    item.ParamId = this.DBHelper.GetSysId(this.m_oDba, CESEnum_SysId.SysIdWordParamId, 1);
+                    item.ParamId = DBHelper.GetSysId(this.m_oDba, CESEnum_SysId.SysIdWordParamId, 1);
                 }
                 item.RtId = x.RtId;
             }
@@ -1271,7 +1271,7 @@ namespace VeltaTra
             {
                 if(pItem.ParamId == 0)
                 {
-                    pItem.ParamId = this.DBHelper.GetSysId(this.m_oDba, CESEnum_SysId.SysIdWordParamId, 1);
+                    pItem.ParamId = DBHelper.GetSysId(this.m_oDba, CESEnum_SysId.SysIdWordParamId, 1);
                 }
                 else
                 {
@@ -1466,7 +1466,7 @@ namespace VeltaTra
                 fileName = Pubfunc.GetPureFileName(path, ref fileName);
                 string fileExt = Pubfunc.GetFileExtend(fileName, true, "");
                 fileName = fileName.Replace(fileExt, "") + Pubfunc.RandomNumber(6) + fileExt;
-                newPath = Pubfunc.FileSpec(this.DBHelper.GetKKWkDir(this.m_oConnState, ""), fileName);
+                newPath = Pubfunc.FileSpec(DBHelper.GetKKWkDir(this.m_oConnState, ""), fileName);
                 //以下拷贝并修改副本
                 using (XmlWord xmlWord = new XmlWord(path))
                 {
@@ -1809,7 +1809,7 @@ namespace VeltaTra
             string wkDir = workDir;
             if (string.IsNullOrEmpty(wkDir))
             {
-                wkDir = this.DBHelper.GetKKWkDir(this.m_oConnState, "");
+                wkDir = DBHelper.GetKKWkDir(this.m_oConnState, "");
             }
             string newFileName;
 

@@ -1,6 +1,6 @@
 using System;
 using CLDBCommon;
-using static CLDBCommon.DBHelper;
+using static DBHelper;
 using static ESBasic.Tools;
 using static CLDBCommon.CLDBEnum;
 using ESBasic;

@@ -318,7 +318,7 @@ namespace ESCore.DA
 			//根据之始值确定工单id
 			if (string.IsNullOrEmpty(x.Id))
 			{
-				x.Id = this.DBHelper.GetSysId_s(dba, CESEnum_SysId.SysIdRcId);
+				x.Id = DBHelper.GetSysId_s(dba, CESEnum_SysId.SysIdRcId);
 			}
 
 			_SetBO(x, 0);
@@ -351,7 +351,7 @@ namespace ESCore.DA
 				//根据之始值确定工单id
 				if (string.IsNullOrEmpty(x.Id))
 				{
-					x.Id = this.DBHelper.GetSysId_s(dba, CESEnum_SysId.SysIdRcId);
+					x.Id = DBHelper.GetSysId_s(dba, CESEnum_SysId.SysIdRcId);
 				}
 
 				_SetBO(x, index);
@@ -390,7 +390,7 @@ namespace ESCore.DA
 				sql2 = "select 1 from ES_RepCase where RcId=?";
 			}
 
-			this.DBHelper.SetCol(ref kp2, "RcId", x.Id, ESDataTypes.eString);
+			DBHelper.SetCol(ref kp2, "RcId", x.Id, ESDataTypes.eString);
 
 			m_oDba.ExecSql(ref sql2, kp2);
 
@@ -454,7 +454,7 @@ and rc.OpenBy = u.UserId
 					sql2 = sql2.Replace("ESSystem..", "ESSystem.");
 				}
 
-				this.DBHelper.SetCol(ref kp2, "RtId", rtId, ESDataTypes.eString);
+				DBHelper.SetCol(ref kp2, "RtId", rtId, ESDataTypes.eString);
 
 				var rs = m_oDba.ExecQuery(sql2, kp2);
 
@@ -1174,7 +1174,7 @@ and rc.OpenBy = u.UserId
 
 					sql = @"select rcId,count(rcId) cnt from ES_CasePrtLog where rcId in ({0}) group by RcId having count(rcId) >= ?";
 					sql = String.Format(sql, rcIds2);
-					this.DBHelper.SetCol(ref kp, "", ptByRt, ESDataTypes.eInteger);
+					DBHelper.SetCol(ref kp, "", ptByRt, ESDataTypes.eInteger);
 				}
 				else
 				{
@@ -1201,7 +1201,7 @@ and rc.OpenBy = u.UserId
 					sql += ") t0 ";
 					sql += "where t0.cnt >= t0.pt";
 					sql = string.Format(sql, wiIds2, rcIds2);
-					this.DBHelper.SetCol(ref kp, "", ptByRt, ESDataTypes.eInteger);
+					DBHelper.SetCol(ref kp, "", ptByRt, ESDataTypes.eInteger);
 				}
 
 				rs = m_oDba.ExecQuery(sql, kp);
