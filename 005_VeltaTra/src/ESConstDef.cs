@@ -28,6 +28,7 @@ public static class TableRepo
         public const string ExcelServerRn = "ExcelServerRn";
         public const string ExcelServerCn = "ExcelServerCn";
         public const string ExcelServerRC = "ExcelServerRC";
+        public const string ExcelServerRC1 = "ExcelServerRC1";
         public const string ExcelServerCHG = "ExcelServerCHG";
     }
 }

@@ -60,7 +60,7 @@ public class ESMbCore20:BOSet
             int intNo;
             for (; iEndNo >= 0; iEndNo--)
             {
-                if (!int.TryParse(sMaxNo.S(iEndNo, 1), out intNo))
+                if (!int.TryParse(sMaxNo.Substring(iEndNo, 1), out intNo))
                 {
                     break;
                 }
@@ -69,7 +69,7 @@ public class ESMbCore20:BOSet
             {
                 return no;
             }
-            string sMaxBrief = sMaxNo.S(iEndNo + 1);
+            string sMaxBrief = sMaxNo.Substring(iEndNo + 1);
             int.TryParse(sMaxBrief, out intNo);
             intNo += 1;
             int maxLenth = Math.Max(sMaxBrief.Length, intNo.ToString().Length);
@@ -79,7 +79,7 @@ public class ESMbCore20:BOSet
             no = "";
             if (iEndNo >= 0)
             {
-                no = sMaxNo.S(0, iEndNo + 1);
+                no = sMaxNo.Substring(0, iEndNo + 1);
             }
 
             no += sMaxBrief;

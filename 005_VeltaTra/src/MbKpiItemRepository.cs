@@ -60,15 +60,15 @@ public class MbKpiItemRepository : BOSet
     /// </summary>
     private void _SetBO(MbKpiItem x)
     {
-        _ = MainTable.SetFldValue("ItemId", x.ItemId);
-        _ = MainTable.SetFldValue("KPId", x.KPId);
-        _ = MainTable.SetFldValue("FldId", x.FldId);
-        _ = MainTable.SetFldValue("ItemType", x.ItemType);
-        _ = MainTable.SetFldValue("StaticType", x.StaticType);
-        _ = MainTable.SetFldValue("GrpType", x.GrpType);
-        _ = MainTable.SetFldValue("OrdNum", x.OrdNum);
+        MainTable.SetFldValue("ItemId", x.ItemId);
+        MainTable.SetFldValue("KPId", x.KPId);
+        MainTable.SetFldValue("FldId", x.FldId);
+        MainTable.SetFldValue("ItemType", x.ItemType);
+        MainTable.SetFldValue("StaticType", x.StaticType);
+        MainTable.SetFldValue("GrpType", x.GrpType);
+        MainTable.SetFldValue("OrdNum", x.OrdNum);
         // OrdType is passed as the enum value, while _ToXml writes it out as its integer.
-        _ = MainTable.SetFldValue("OrdType", x.OrdType);
+        MainTable.SetFldValue("OrdType", x.OrdType);
     }
 
     /// <summary>
@@ -179,7 +179,7 @@ public class MbKpiItemRepository : BOSet
             BeginTrans(ref CallFromUI);
 
             var o = new cESParams();
-            _ = o.SetInt(0, "KPId", kPId);
+            o.SetInt(0, "KPId", kPId);
 
             m_oDba.ExecQuery("update ES_MbKpiItem set OrdNum=0 where KPId=?", o);
 
@@ -207,7 +207,7 @@ public class MbKpiItemRepository : BOSet
             BeginTrans(ref CallFromUI);
 
             var o = new cESParams();
-            _ = o.SetInt(0, "KPId", kPId);
+            o.SetInt(0, "KPId", kPId);
 
             m_oDba.ExecQuery("delete from ES_MbKpiItem where KPId=? and OrdNum=0", o);
 

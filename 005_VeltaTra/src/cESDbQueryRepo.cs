@@ -288,7 +288,7 @@ public class cESDbQueryRepo : BaseDBOperator
                     }
                     if (!fldTabs.ContainsKey(tabName))
                     {
-                        fldTabs.Add(tabName, m_oRtts[tabName], 0);
+                        fldTabs.Add(tabName, m_oRtts.Item(tabName), 0);
                     }
                     if (!dFldTemp.ContainsKey(tabName))
                     {
@@ -513,7 +513,7 @@ public class cESDbQueryRepo : BaseDBOperator
                     }
                     if (!fldTabs.ContainsKey(tabName))
                     {
-                        fldTabs.Add(tabName, m_oRtts[tabName], 0);
+                        fldTabs.Add(tabName, m_oRtts.Item(tabName), 0);
                     }
                     if (!dFldTemp.ContainsKey(tabName))
                     {
@@ -661,7 +661,7 @@ public class cESDbQueryRepo : BaseDBOperator
         {
             return false;
         }
-        if ( rtts[mountedTabName].Style == CESEnum_TabStyle.simple && !string.IsNullOrEmpty(strFilter) && !strFilter.Contains(" or "))
+        if ( rtts.Item(mountedTabName).Style == CESEnum_TabStyle.simple && !string.IsNullOrEmpty(strFilter) && !strFilter.Contains(" or "))
         {
             Pubfunc.f_appItemToList("(" + strFilter + ")", ref sWhere, " and ", false);
         }

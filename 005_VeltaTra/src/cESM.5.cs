@@ -39,13 +39,13 @@ public partial class cESM : BaseDBOperator
         if (DBHelper.CheckTableExists(m_oDba, dt.Name + "_wi"))
         {
           sql = "delete from {0} where ExcelServerRtId=?";
-          sql = string.Format(sql, (dt.Name + "_wi").AddSquareBrackets(m_oDba.DBMSType));
+          sql = string.Format(sql, SqlHelper.AddSquareBrackets(dt.Name + "_wi", m_oDba.DBMSType));
           m_oDba.ExecSql(ref sql, pars);
         }
         if (DBHelper.CheckTableExists(m_oDba, dt.Name + "_bak"))
         {
           sql = "delete from {0} where ExcelServerRtId=?";
-          sql = string.Format(sql, (dt.Name + "_bak").AddSquareBrackets(m_oDba.DBMSType));
+          sql = string.Format(sql, SqlHelper.AddSquareBrackets(dt.Name + "_bak", m_oDba.DBMSType));
           m_oDba.ExecSql(ref sql, pars);
         }
       }

@@ -1293,4 +1293,12 @@ public partial class cESM : BaseDBOperator
             return false;
         }
     }
+
+    /// <summary>
+    /// Text of a recordset value; null and DBNull give "".
+    /// </summary>
+    private static string _ToString(object v)
+    {
+        return (v == null || v == DBNull.Value) ? "" : v.ToString();
+    }
 }

@@ -310,7 +310,7 @@ public partial class cTmpRepo : cBORepo
             this.BeginTrans(ref ownTrans);
             // The third argument marks ObjId as the key value used by Update2DB.
             this.MainTable.SetFldValue("ObjId", objId, objId);
-            this.MainTable.SetFldValueCurrentTime("UpdTime");
+            this.MainTable.SetFldValueCurrentTime("UpdTime", 0);
             this.MainTable.SetFldValue("UpdUName", st.loginInfo.userName);
             this.MainTable.SetFldValue("UpdUId", st.loginInfo.userId);
             if (!this.MainTable.Update2DB(-1, "ObjId", "UpdTime,UpdUName,UpdUId"))

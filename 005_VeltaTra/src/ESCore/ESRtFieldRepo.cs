@@ -811,6 +811,10 @@ public class ESRtFieldRepo : BOSet
         return _GetStdPart(ref x, stdId, CESEnum_StdType.stdInfoCollection);
     }
 
+    /// <summary>
+    /// The parts of standard stdId that take their value from a field of the case, read from
+    /// ES_RTF_IDBIND (for field x when it is saved).
+    /// </summary>
     private bool _GetStdPart(ref ESRtField x, int stdId, CESEnum_StdType type)
     {
         try
@@ -819,18 +823,26 @@ public class ESRtFieldRepo : BOSet
             bind.SetTableName("ES_RTF_IDBIND");
             bind.AddField("StdId", ESDataTypes.Int);
             bind.AddField("RtfId", ESDataTypes.Int);
-            bind.AddField("PartNo", ESDataTypes.Int);
-            bind.AddField("PartType", ESDataTypes.Int);
+            bind.AddField("PartId", ESDataTypes.Int);
             bind.AddField("BindRtfId", ESDataTypes.Int);
+            bind.AddField("BindRttId", ESDataTypes.Int);
             bind.Connect(m_oDba);
             bind.SetFilter("StdId", stdId);
             if (x.Id != 0)
                 bind.SetFilter("RtfId", x.Id);
-            if (!bind.GetList(true, "", "PartNo"))
+            if (!bind.GetList(false, "", "PartId"))
                 ThrowError(bind.ErrInfo);
             ESRtFldStd s = new ESRtFldStd { StdId = stdId, StdType = type };
             for (int i = 0; i < bind.RecordNum; i++)
-                s.BindList.Add((CESEnum_IdPartType)bind.GetFldValue<int>("PartType", i), bind.GetFldValue<int>("BindRtfId", i), bind.GetFldValue<int>("PartNo", i));
+            {
+                int partId = bind.GetFldValue<int>("PartId", i);
+                int rtfId = bind.GetFldValue<int>("BindRtfId", i);
+                int rttId = bind.GetFldValue<int>("BindRttId", i);
+                if (type == CESEnum_StdType.stdAutoId)
+                    s.BindList.Add(partId, CESEnum_IdPartType.thisCaseVar, bindRtfId: rtfId, bindRttId: rttId);
+                else
+                    s.BindList.Add(partId, "", rtfId, "", rttId);
+            }
             x.FldStdList.Clear();
             x.FldStdList.Add(s);
             return true;

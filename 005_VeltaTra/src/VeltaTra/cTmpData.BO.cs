@@ -47,7 +47,7 @@ namespace VeltaTra
             AddFldInMain("ObjId", ESDataTypes.SInt, isPk: false);
             AddFldInMain("ObjType", ESDataTypes.SInt, isPk: false);
             AddFldInMain("Type", ESDataTypes.SInt, isPk: false);
-            AddFldInMain("Target", ESDataTypes.VarChar, 500);
+            AddFldInMain("Target", ESDataTypes.VarChar, strLen: 500);
             AddFldInMain("JumpType", ESDataTypes.SInt, isPk: false);
             AddFldInMain("TriggerLink", ESDataTypes.SInt, isPk: false);
             AddFldInMain("Enable", ESDataTypes.SInt, isPk: false);

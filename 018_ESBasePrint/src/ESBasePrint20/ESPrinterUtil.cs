@@ -92,7 +92,7 @@ namespace ESBasePrint20
     /// Describes a text watermark (Type 0) or an image watermark (Type 1). Width and Height are the
     /// target area that the placement is measured against.
     /// </summary>
-    internal class WaterMarking
+    public class WaterMarking
     {
         public string Word = "水印";
         public string WordDesc = "";

@@ -1447,7 +1447,7 @@ namespace CoreRes.Data
                     this.MainTable.SetFldValue("RtnBy", this.m_oConnState.loginInfo.userId);
                     this.MainTable.SetFldValue("RtnByName", this.m_oConnState.loginInfo.userName);
                 }
-                this.MainTable.SetFldValueCurrentTime("RtnTime");
+                this.MainTable.SetFldValueCurrentTime("RtnTime", 0);
                 // 退回发起人手工编辑
                 this.MainTable.SetFldValue("State1", 2);
                 flds += ",RtnBy,RtnByName,RtnTime";
@@ -1723,7 +1723,7 @@ namespace CoreRes.Data
             this.MainTable.SetFldValue("ComByName", opUser.UserName);
             this.MainTable.SetFldValue("ComBy_A", opUser.AgentId);
             this.MainTable.SetFldValue("ComByName_A", opUser.AgentName);
-            this.MainTable.SetFldValueCurrentTime("ComDate");
+            this.MainTable.SetFldValueCurrentTime("ComDate", 0);
             this.MainTable.SetFldValue("AutoCommit", (int)autoCommitType);
             this.MainTable.SetFldValue("CheckOutBy", 0);
             this.MainTable.SetFldValue("CheckOutByName", "");

@@ -1375,7 +1375,7 @@ namespace ESCore.BO
                         foreach(System.Xml.XmlElement _node in (node.SelectSingleNode("StdVals")))
                         {
                             _sFldName = Pubfunc.getNodeAttr(_node, "FldName");
-                            td = t.Fields[_sFldName];
+                            td = t.Fields.Item(_sFldName);
                             // Field names not present in the table are skipped, so the grade
                             // numbers stay contiguous.
                             if (td != null)
@@ -1388,22 +1388,22 @@ namespace ESCore.BO
                     case CESEnum_TreeStyle.keylens://编码属性类型
                         x.CodeLen = Pubfunc.getNodeAttr(node, "codeLen");
                         x.CodeFldName = Pubfunc.getNodeAttr(node, "codeFldName");
-                        td = t.Fields[x.CodeFldName];
+                        td = t.Fields.Item(x.CodeFldName);
                         // A missing field leaves Id 0 while keeping the name.
                         x.CodeFldId = td == null ? 0 : td.Id;
                         x.DispFldName = Pubfunc.getNodeAttr(node, "dispFldName");
-                        td = t.Fields[x.DispFldName];
+                        td = t.Fields.Item(x.DispFldName);
                         x.DispFldId = td == null ? 0 : td.Id;
                         break;
                     case CESEnum_TreeStyle.selfprop:
                         x.DispFldName = Pubfunc.getNodeAttr(node, "dispFldName");
-                        td = t.Fields[x.DispFldName];
+                        td = t.Fields.Item(x.DispFldName);
                         x.DispFldId = td == null ? 0 : td.Id;
                         x.FKeyFldName = Pubfunc.getNodeAttr(node, "FkeyFldName");
-                        td = t.Fields[x.FKeyFldName];
+                        td = t.Fields.Item(x.FKeyFldName);
                         x.FKeyFldId = td == null ? 0 : td.Id;
                         x.KeyFldName = Pubfunc.getNodeAttr(node, "keyFldName");
-                        td = t.Fields[x.KeyFldName];
+                        td = t.Fields.Item(x.KeyFldName);
                         x.KeyFldId = td == null ? 0 : td.Id;
                         break;
                 }

@@ -964,7 +964,7 @@ and rc.OpenBy = u.UserId
 		{
 			ClearValuesAndFilter();
 			MainTable.SetFilter("RcId", rcId);
-			MainTable.SetFldValueCurrentTime("PrintTime");
+			MainTable.SetFldValueCurrentTime("PrintTime", 0);
 			bool beginTrans = false;
 			try
 			{
@@ -981,7 +981,7 @@ and rc.OpenBy = u.UserId
 				BOTable oTable = SubTable("ES_CasePrtLog");
 
 				oTable.SetFldValue("RcId", rcId);
-				oTable.SetFldValueCurrentTime("PrtTime");
+				oTable.SetFldValueCurrentTime("PrtTime", 0);
 				oTable.SetFldValue("PrtUid", m_oConnState.loginInfo.userId);
 				oTable.SetFldValue("computer", m_oConnState.clientInfo.computerName);
 				oTable.SetFldValue("Ip", m_oConnState.clientInfo.ip);

@@ -4,6 +4,7 @@ using System.Linq;
 using CLDBCommon;
 using static DBHelper;
 using static SqlHelper;
+using static Aldetra.EasyShare.PublicFunctions.Pubfunc;
 
 namespace ESCore.BO.DocEdit
 {
@@ -219,7 +220,7 @@ namespace ESCore.BO.DocEdit
                 SetCol(ref oTUD, "RcId", obj.RcId);
                 // The timestamp comes from the database clock rather than the server clock, so
                 // ClearUpdStack compares like with like.
-                SetCol(ref oTUD, "UpdTime", dbFuncSpec(CESEnum_dbFunc.dbfSysDateTime, dba.DBMSType), 
+                SetCol(ref oTUD, "UpdTime", SqlHelper.dbFuncSpec(CESEnum_dbFunc.dbfSysDateTime, dba.DBMSType), 
                     ESDataTypes.ESC_DATETIME, false, isSql: true);
                 SetCol(ref oTUD, "SesId", m_oConnState.loginInfo.sesId);
                 SetCol(ref oTUD, "UpdStack", obj.UpdStack);

@@ -8,6 +8,7 @@ using ESBasePrint20;
 using Convert = System.Convert;
 using static DBHelper;
 using static SqlHelper;
+using static Aldetra.EasyShare.PublicFunctions.Pubfunc;
 
 namespace ESCore.BO.ES
 {
