@@ -228,7 +228,7 @@ internal class ESDataRef : BOSet
     /// <param name="rttIds"></param>
     /// <param name="rtfIds"></param>
     /// <returns></returns>
-    internal ESDataRefList _GetRefList(Enum_DataRef_RefType refType, string dtIds, string fldIds, string rttIds, string rtfIds)
+    internal ESDataRefList _GetRefList(Enum_DataRef_RefType refType, string dtIds, string fldIds = "", string rttIds = "", string rtfIds = "")
     {
         try
         {

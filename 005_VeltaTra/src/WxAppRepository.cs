@@ -280,10 +280,10 @@ public class WxAppRepository : BOSet
 
         // 编号,专用类型
         MainTable.AddField( fldName: "Id", 
-            caption: "编号",          
+            fldNameDisp: "编号",          
             dataType: ESDataTypes.Integer, 
-            bIsKeyField: true, 
-            sysIdType: CESEnum_SysId.SysIdWxApp); 
+            isPk: true, 
+            sysIdName: CESEnum_SysId.SysIdWxApp); 
 
         // 应用系统
         MainTable.AddField( fldName: "AppId", 
@@ -291,44 +291,43 @@ public class WxAppRepository : BOSet
 
         // 数据库    
         MainTable.AddField( fldName: "Db", 
-            dataType: ESDataTypes.Text, 
-            bIsRequired: true);
+            dataType: ESDataTypes.Text);
 
         // 企业 Id
         MainTable.AddField( fldName: "CorpId", 
             dataType: ESDataTypes.Text, 
-            maxLen:100);
+            strLen:100);
   
         // 微信应用 Id
         MainTable.AddField( fldName: "AgentId", 
-            caption: "微信中的应用号", 
+            fldNameDisp: "微信中的应用号", 
             dataType: ESDataTypes.Integer);
 
         // 微信应用名称
         MainTable.AddField( fldName: "WxAppName",  
-            caption: "微信中的应用名称",   
+            fldNameDisp: "微信中的应用名称",   
             dataType: ESDataTypes.Text, 
-            maxLen:100);
+            strLen:100);
 
         // 微信密钥
         MainTable.AddField( fldName: "Secret", 
             dataType: ESDataTypes.Text, 
-            maxLen:100);
+            strLen:100);
 
         // 微信通讯录密钥
         MainTable.AddField( fldName: "AdminSecret", 
             dataType: ESDataTypes.Text, 
-            maxLen:100);
+            strLen:100);
 
         // Token,在微信端
         MainTable.AddField( fldName: "Token", 
             dataType: ESDataTypes.Text, 
-            maxLen:100);
+            strLen:100);
 
         // 会话内容存档密钥
         MainTable.AddField( fldName: "EncodingAESKey", 
             dataType: ESDataTypes.Text, 
-            maxLen:100);
+            strLen:100);
 
         // 应用菜单
         MainTable.AddField( fldName: "CustomMenu", 

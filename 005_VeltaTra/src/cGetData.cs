@@ -10,6 +10,9 @@ public class cGetData : BOSet
 {
     public cGetData() { }
 
+    // It builds its SQL itself and keeps no table layout of its own.
+    protected override void Init_() { }
+
     private ESRtTables m_oRttsAll;
     private XmlDocument m_oXml = new XmlDocument();
     private ESRtTables m_oRtts = new ESRtTables();

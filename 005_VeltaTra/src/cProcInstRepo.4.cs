@@ -820,4 +820,12 @@ public partial class cProcInstRepo : BOSet1
         return wiId;
     }
 
+    /// <summary>
+    /// Raises msg when a transaction is open on this repository's connection.
+    /// </summary>
+    private void ThrowError_ifHasTrans(string msg)
+    {
+        if (m_oDba != null && m_oDba.inTrans)
+            ThrowError(msg);
+    }
 }

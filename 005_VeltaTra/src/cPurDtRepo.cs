@@ -265,7 +265,7 @@ public class cPurDtRepo : BOSet
 		{
 			// The value is passed as plain text so that the database evaluates the function,
 			// instead of it being stored as a literal value.
-			MainTable.SetFldValue("CreDate", dbFuncSpec(CESDefine.CESEnum_dbFunc.dbfSysDateTime), index, false, null, Enum_FldValueState.plainText);
+			MainTable.SetFldValue("CreDate", dbFuncSpec(CESEnum_dbFunc.dbfSysDateTime), index, false, null, Enum_FldValueState.plainText);
 		}
 		else
 		{

@@ -330,7 +330,7 @@ namespace CLBOER
                 {
                     tab.ClearFilter();
                     tab.ClearValues();
-                    int[] flds_arr = flds.ToIntArray(',');
+                    int[] flds_arr = Pubfunc.ToIntArray(flds, ',');
                     for (int i = 0; i < flds_arr.Length; i++)
                     {
                         tab.SetFldValue("RtId", rtId, rtId, i);
@@ -379,7 +379,7 @@ namespace CLBOER
 
                 if (!string.IsNullOrEmpty(flds))
                 {
-                    int[] flds_arr = flds.ToIntArray(',');
+                    int[] flds_arr = Pubfunc.ToIntArray(flds, ',');
 
                     tab.ClearValues();
                     tab.ClearFilter();
@@ -718,8 +718,8 @@ namespace CLBOER
                 fldNames = "";
                 for (int i = 0; i < tab.RecordNum; i++)
                 {
-                    CLGeneral.Pubfunc.f_appItemToList(tab.GetFldValue<int>("RtfId", i).ToString(), ref fldIds);
-                    CLGeneral.Pubfunc.f_appItemToList(tab.GetFldValue<string>("FldName", i).ToString(), ref fldNames);
+                    Pubfunc.f_appItemToList(tab.GetFldValue<int>("RtfId", i).ToString(), ref fldIds);
+                    Pubfunc.f_appItemToList(tab.GetFldValue<string>("FldName", i).ToString(), ref fldNames);
                 }
             }
             catch (Exception e)
@@ -911,7 +911,7 @@ namespace CLBOER
                 if (value.PropName == m_arrPropName[0] || value.PropName == m_arrPropName[1])
                 {
                     propValue = value.PropValue1;
-                    if (propValue.IsNumeric())
+                    if (Pubfunc.IsNumeric(propValue))
                     {
                         r1 = int.Parse(propValue);
                         r2 = int.Parse(propValue);

@@ -908,7 +908,7 @@ using System.Text.Encodings.Web;
             ESRtTableRepo tabRepo = new ESRtTableRepo();
             // _GetURulesTobeExecute() --> _URule_setLock()结合，避免第二次获取对象id冲突
             cRules rules = _GetURulesTobeExecute(rtId, ((int)CESEnum_WebTrigger.ReCase).ToString(),
-                (int)cRuleWeb.CESEnum_RuleQryTo.don_t_care);
+                (int)CESEnum_RuleQryTo.don_t_care);
             ESStdAutoIdRepo autoIdRepo = new ESStdAutoIdRepo();
             autoIdRepo.Connect(m_oConnState);
             string caseNo = "";

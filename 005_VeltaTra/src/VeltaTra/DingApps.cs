@@ -73,9 +73,9 @@ namespace VeltaTra
         protected override void Init_()
         {
             this.MainTable.SetTableName("ES_DingApp", "ES_v_DingApp", "钉钉应用");
-            this.MainTable.AddField("Id", CLDBCommon.ESDataTypes.esInt, "", "编号", 0, true, ESBaseUtil.ESSql.CESEnum_SysId.SysIdDingApp);
+            this.MainTable.AddField("Id", CLDBCommon.ESDataTypes.esInt, "", "编号", 0, true, CESEnum_SysId.SysIdDingApp);
             this.MainTable.AddField("AppId", CLDBCommon.ESDataTypes.esInt);
-            this.MainTable.AddField("Db", CLDBCommon.ESDataTypes.esString, "", "", 0, false, ESBaseUtil.ESSql.CESEnum_SysId.none, true);
+            this.MainTable.AddField("Db", CLDBCommon.ESDataTypes.esString, "", "", 0, false, CESEnum_SysId.none, true);
             this.MainTable.AddField("CorpId", CLDBCommon.ESDataTypes.esString, "", "", 100);
             // Stored as a double and cast back to long in _GetBO, so values beyond double
             // precision would not round-trip exactly.

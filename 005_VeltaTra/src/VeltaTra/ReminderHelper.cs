@@ -781,7 +781,7 @@ using CLDBCommon;
             // completed count equal the total.
             sSql = "update ES_VirtualWi set state=2, SubWiComp=SubWiNum from ES_WorkItem where rcId in ("
                     + sRcIds + ") and ES_VirtualWi.wiId = ES_WorkItem.wiId and ES_WorkItem.wiType="
-                    + (int)cNI.CESEnum_wiType.WfToWiImportant;
+                    + (int)CESEnum_wiType.WfToWiImportant;
 
             m_oDba.ExecSql(ref sSql, prms, null);
 
@@ -807,7 +807,7 @@ using CLDBCommon;
             strSql += " where a.RcId = b.RcId and b.WiId = '{0}' and a.state = {1}";
             strSql += " order by a.ComDate desc {3}"; //排序把最后一个找出来
 
-            strSql = string.Format(strSql, sWiId, (int)cNI.CESEnum_wiState.DONE,
+            strSql = string.Format(strSql, sWiId, (int)CESEnum_wiState.DONE,
                                     (m_oDba.DBMSType != DBMSTypes.wh_mysql?"top 1":""),
                                     (m_oDba.DBMSType == DBMSTypes.wh_mysql?"limit 1":""));
 

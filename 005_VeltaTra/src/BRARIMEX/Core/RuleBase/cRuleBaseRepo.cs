@@ -439,7 +439,7 @@ namespace BRARIMEX.Core.RuleBase
         {
             if (string.IsNullOrEmpty(x.RuleId))
             {
-                x.RuleId = m_oDba.GetSysId_s(CESEnum_SysId.SysIdRuleId);
+                x.RuleId = DBHelper.GetSysId_s(m_oDba, CESEnum_SysId.SysIdRuleId);
                 x.AppOrder = _GetMaxAppOrder(x.RtId) + 1;
             }
             else
@@ -791,10 +791,10 @@ namespace BRARIMEX.Core.RuleBase
             ClearValuesAndFilter();
 
             string ruleIds = "";
-            foreach (cRuleBase x in rules)
+            foreach (cRuleBase xr in rules)
             {
-                if (x.RuleType == Enum_RuleType.eRuleUpd || x.RuleType == Enum_RuleType.eRuleInsDetail)
-                    Pubfunc.f_appItemToList(x.RuleId, ref ruleIds);
+                if (xr.RuleType == Enum_RuleType.eRuleUpd || xr.RuleType == Enum_RuleType.eRuleInsDetail)
+                    Pubfunc.f_appItemToList(xr.RuleId, ref ruleIds);
             }
             // If none of the rules are of those two types, no queries are run.
             if (ruleIds == "")
@@ -1034,8 +1034,8 @@ namespace BRARIMEX.Core.RuleBase
                         Delete(x);
                     }
                 }
-                foreach (string ruleId in delRuleIds)
-                    dRules.Remove(ruleId);
+                foreach (string delRuleId in delRuleIds)
+                    dRules.Remove(delRuleId);
             }
 
             // Errors from the delete step are cleared, so only import errors decide the return
@@ -1347,7 +1347,7 @@ namespace BRARIMEX.Core.RuleBase
                 ESRtTables rts = rtt.GetAll(rtFilter, true, false, false, false);
                 if (rts == null || rts.Count == 0) return;
                 ESRtField eb, fld;
-                cURule_SetManner manner = r.FillManner;
+                ESRuleNewC_FillManner manner = r.FillManner;
                 {
                     CESType_URuleFillRt o;
                     string[] exps;

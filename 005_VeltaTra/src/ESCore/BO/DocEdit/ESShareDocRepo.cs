@@ -221,7 +221,7 @@ namespace ESCore.BO.DocEdit
                 // The timestamp comes from the database clock rather than the server clock, so
                 // ClearUpdStack compares like with like.
                 SetCol(ref oTUD, "UpdTime", SqlHelper.dbFuncSpec(CESEnum_dbFunc.dbfSysDateTime, dba.DBMSType), 
-                    ESDataTypes.ESC_DATETIME, false, isSql: true);
+                    ESDataTypes.ESC_DATETIME, false, plainText: true);
                 SetCol(ref oTUD, "SesId", m_oConnState.loginInfo.sesId);
                 SetCol(ref oTUD, "UpdStack", obj.UpdStack);
                 m_oDba.InsertTable("ES_ShareDocUpdStack", oTUD);
