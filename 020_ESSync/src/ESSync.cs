@@ -89,7 +89,7 @@ namespace ESSync
                 try
                 {
                     string sKey = conn.token + conn.db + Convert.ToChar(95).ToString() + Convert.ToChar(98).ToString();
-                    var obj = (new cDBAccessorCreator().CreateAccessor_Local(sKey, "").SelectTable("t" + "1", "*", null, "", "", "", false).fields);
+                    var obj = (new cDBAccessorCreator().CreateAccessor_Local(sKey, "").SelectTable("t" + "1", "*", null, "", "", "", false).get_fields(0, ""));
                     // Takes the third part of the text split on "\n\r\t". Fewer than three parts
                     // throws into the catch below. Text that does not parse sets feature to 0
                     // through the out parameter, which blocks syncing.

@@ -452,6 +452,12 @@ public partial class IDBAccessor : IDisposable {
 
 }
 
+public class IESRecordsetFields {
+  private readonly IESRecordset rs;
+  internal IESRecordsetFields(IESRecordset rs) { this.rs = rs; }
+  public object this[object idxZeroBased_Or_FieldName] { get { return rs.get_fields(idxZeroBased_Or_FieldName); } }
+}
+
 public partial class IESRecordset : IDisposable {
   private HandleRef swigCPtr;
   protected bool swigCMemOwn;
@@ -611,6 +617,11 @@ public partial class IESRecordset : IDisposable {
             }
             return ret;
   }
+
+  /// <summary>rs.fields[index or name] as callers write it: the value that get_fields gives.</summary>
+  public IESRecordsetFields fields { get { return new IESRecordsetFields(this); } }
+  public int fieldsInt(string colName, int defaultV = 0) { return get_fieldsInt(colName, defaultV); }
+  public string fieldsText(string colName, string defaultV = "") { return get_fieldsText(colName, defaultV); }
 
   /// <summary>
   /// Reading starts at the current cursor row, not the first row. Each row read calls MoveNext, so

@@ -100,6 +100,17 @@ internal enum XlBorderWeight
     xlThick = 4,
     xlThin = 2
 };
+public enum XlLineStyle
+{
+    xlContinuous = 1,
+    xlDash = -4115,
+    xlDashDot = 4,
+    xlDashDotDot = 5,
+    xlDot = -4118,
+    xlDouble = -4119,
+    xlLineStyleNone = -4142,
+    xlSlantDashDot = 13
+};
 internal enum LineStyle
 {
     IsSolid, IsDash, IsDot, IsDashDot, IsDashDotDot, IsNull
