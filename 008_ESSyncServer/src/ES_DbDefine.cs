@@ -145,11 +145,11 @@ public enum CESEnum_BaseType
     esBaseTypeBool = 4, esBaseTypeChar = esBaseTypeString, esBaseTypeVarchar = esBaseTypeNText,
     esBaseTypeFormProp = esBaseTypeFpTmp,
     bsUploadImg = esBaseTypePic, bsLink = esBaseTypeLink,
-    None = 0,
+    None = 0, Float = 5,
     Number = esBaseTypeNum, esNum = esBaseTypeNum, eBT_NUMBER = esBaseTypeNum, decBase = esBaseTypeNum, cesbtNumber = esBaseTypeNum,
-    cetFloat = esBaseTypeNum, cetInteger = esBaseTypeNum, NumBT = esBaseTypeNum, 数值 = esBaseTypeNum, Double = esBaseTypeNum,
+    cetFloat = Float, cetInteger = esBaseTypeNum, NumBT = esBaseTypeNum, 数值 = esBaseTypeNum, Double = esBaseTypeNum,
     eInteger = esBaseTypeNum, FLD_INTNUM = esBaseTypeNum, digitalfield = esBaseTypeNum, Decimal = esBaseTypeNum,
-    Boolean = esBaseTypeBool, Bool = esBaseTypeBool, Num = esBaseTypeNum, Int = esBaseTypeNum, Float = esBaseTypeNum,
+    Boolean = esBaseTypeBool, Bool = esBaseTypeBool, Num = esBaseTypeNum, Int = esBaseTypeNum,
     String = esBaseTypeString, cetString = esBaseTypeString, FLD_CHAR = esBaseTypeString, TextBox = esBaseTypeString,
     characterfield = esBaseTypeString, esText = esBaseTypeString, Text = esBaseTypeString, enText = esBaseTypeString,
     cesbtText = esBaseTypeString, cesbtVar = esBaseTypeString, FLD_TEXT = esBaseTypeString, SZD = esBaseTypeString,
@@ -169,6 +169,9 @@ public enum CESEnum_BaseType
     超链接 = esBaseTypeLink, eBT_CalcToFile = esBaseTypeLink, eLink = esBaseTypeLink,
     esLongTextHTML = esBaseTypeNText, MEMO = esBaseTypeNText, cetMemo = esBaseTypeNText, MultiText = esBaseTypeNText,
     ExAttr = esBaseTypeFpTmp,
+    esTypeFingerPrint = 12, esType2dBarcode = 13, esTypeEncode = 14,
+    esTypeNone = None, esTypeString = esBaseTypeString, esTypeDouble = esBaseTypeNum, esTypeDateTime = esBaseTypeDate,
+    esTypeLink = esBaseTypeLink, esTypeLob = esBaseTypeNText,
 }
 
 //文件用途，用于区分表单图片还是用于添加属性图片
@@ -440,6 +443,7 @@ public enum CESEnum_IMesop
 	LogBkPlanRefresh = 24, CESEnum_IM_REFRESH_MENU = 25,
 	IMesop_TaskSignal = esopSchChange, IMesop_DisConn = esopSesTerminate, mesopStopIdle = esopSessionTimeout,
 	ALogin = esopLogin,
+	msgLogout = esopLogout, msgTerminate = esopSesTerminate,
 }
 
 public enum CESEnum_IMmsgOp{
@@ -695,7 +699,8 @@ public enum CESEnum_MbFirstPage
 public enum CESEnum_ModemType
 {
     isGSM=0,  // 移动
-    isCDMA=1  // 联通的猫
+    isCDMA=1,  // 联通的猫
+    eGSM = isGSM, ismGSM = isGSM, Siemens = isGSM, eCDMA = isCDMA,
 }
 
 public enum CESEnum_NodeOpType
@@ -721,6 +726,7 @@ public enum CESEnum_OrdType
     None = eOrderByNone, none = eOrderByNone, eOrdNone = eOrderByNone, eNotBySort = eOrderByNone,
     ESEnum_OrdType_None = eOrderByNone, Unset = eOrderByNone, TableAll = eOrderByNone, Asc = eOrderByAsc,
     OT_ASC = eOrderByAsc, OT_Create = eOrderByAsc, EqGe = eOrderByAsc, Desc = eOrderByDesc,
+    Not = eOrderByNone,
 }
 
 public enum CESEnum_PicOrLink
@@ -782,8 +788,8 @@ public enum CESEnum_SmState
     send_all = smAll, waiting = smwait, SmState_wait = smwait, CESEnum_SmState_Wait = smwait, send_wait = smwait,
     OutSend = smwait, sendSucc = smSucc, SmState_succ = smSucc, CESEnum_SmState_Succ = smSucc, send_succ = smSucc,
     eSmSended = smSucc, eSmSent2 = smSucc, sendFail = smFail, SmState_fail = smFail, CESEnum_SmState_Failed = smFail,
-    send_fail = smFail, recved = smRecv, SmState_recv = smRecv, CESEnum_SmState_Recv = smRecv, InSend = smRecv,
-    InSend1View = smRecv,
+    send_fail = smFail, recved = smRecv, SmState_recv = smRecv, CESEnum_SmState_Recv = smRecv, InSend = smSucc,
+    InSend1View = smFail,
 }
 
 public enum CESEnum_SmType
@@ -830,6 +836,7 @@ public enum CESEnum_SpecialBaseType
     OCR图片 = ocr, cardDecode = ocr, IDCardInfo = ocr, ReadIDCard = ocr, esSbFile = file, Attach = file, RecordVoice = file,
     BtMultiFile = files, 多附件 = files, autoNO = autoId, sysVar = str, sysVar_deptman = str, sysVar_deptId = num,
     FindContact = str, dingCallAndVisit = str,
+    base_time = time, base_date = date,
 }
 
 /// <summary>
@@ -1261,6 +1268,7 @@ public enum CESEnum_WebApiTabType
     NonObjectArr=2,
     WebApiTabSingle = Simple, eWebApiTabTypeRequest = Simple,
     Root = Simple,
+    masterTable = Simple,
 }
 
 public enum CESEnum_WorkSectionPromptUseType
@@ -1585,6 +1593,7 @@ public enum Enum_RuleType
     MailRule = eRuleMail, eRuleCreate = eRuleNewCase, writeWebApi = eRuleWebApiWriter, jcSetQry = eRuleQrySimple,
     eSelectFromDB = eRuleQry, eSelectFromLocal = eRuleQrySimple, eSelectFromLocalCondInDB = eRuleProcedureQry,
     eSelectFromWebApi = eRuleWebApiReader, ChangeOne2One = eRuleUpd,
+    reptItemRule = eRuleQrySimple, wftCalcExpr = eRuleCalculate, en_RT_verify = eRuleDqCheck, en_RT_pickup = eRuleQry,
 }
 
 /// <summary>
@@ -1668,6 +1677,7 @@ public enum Enum_LinkType
     RefUrl = eLinkToURL, LinkToUrl = eLinkToURL, URL = eLinkToURL, FldLinkType_web = eLinkToURL, 自定义 = eLinkToURL,
     NetDisk = eLinkToNetDisk, 网盘 = eLinkToNetDisk,
     unknown = eLinkNone,
+    OuterLink = eLinkToURL,
 }
 
 /// <summary>
@@ -1803,6 +1813,7 @@ public enum Enum_TmpAcl
 public enum CESEnum_wfAuthType
 {
     NotLimit, Assign, InAuthScopes, AssignInAuthScopes, FillerOnly,
+    notSpec = NotLimit,
 }
 
 /// <summary>
@@ -2058,6 +2069,7 @@ public enum CESEnum_wfrmdManner
 {
     none, once, repeatedly,
     NoRmd = none,
+    NoRemind = none,
 }
 
 public enum CESEnum_RoleActor
@@ -2104,9 +2116,13 @@ public enum CESEnum_CaxOpType
     UpdateData, DeleteData,
 }
 
-public enum CESEnum_AccountState
+/// <summary>
+/// The callers compare it with an int field, so its values are int constants.
+/// </summary>
+public static class CESEnum_AccountState
 {
-    normal, expired,
+    public const int normal = 0;
+    public const int expired = 1;
 }
 
 public enum enum_formDataIn
@@ -2264,11 +2280,6 @@ public enum ESEnum_ComboSpecialType
     DataNumberOnly, ConnectSymbol,
 }
 
-public enum CesEnum_2dBarcodeLinkType
-{
-    OuterLink,
-}
-
 public enum CESEnum_wiIsFirst
 {
     wiState_NotFirst, wiState_IsFirst,
@@ -2366,11 +2377,6 @@ public enum CESEnum_FormOp
     esOpEdit,
 }
 
-public enum CESEnum_DLRemindType
-{
-    NoRemind,
-}
-
 public enum CESEnum_FairRuleType
 {
     esControlIsQueryResult,
@@ -2389,11 +2395,6 @@ public enum CESEnum_RoleBuiltIn
 public enum enumRegState
 {
     EN_ACCOUNT_CANUSE,
-}
-
-public enum CESEnum_wftaskAuthType
-{
-    notSpec,
 }
 
 public enum CESEnum_rcState
@@ -2470,11 +2471,6 @@ public enum CESEnum_FldPropBindType
     base64,
 }
 
-public enum Enum_WrapperTabType
-{
-    masterTable,
-}
-
 public enum CESEnum_CAXType
 {
     ProE,
@@ -2545,9 +2541,12 @@ public enum CESEnum_FpTmpSource
     inCase,
 }
 
-public enum CESEnum_SmsVerifyType
+/// <summary>
+/// The callers compare it with an int field, so its values are int constants.
+/// </summary>
+public static class CESEnum_SmsVerifyType
 {
-    UserHideFix,
+    public const int UserHideFix = 0;
 }
 
 public enum CESEnum_SmPri
@@ -2565,9 +2564,12 @@ public enum CESEnum_ProcInstState
     CESEnum_ProcInstState_Finished,
 }
 
-public enum CESEnum_RcOpenState
+/// <summary>
+/// The callers compare it with an int field, so its values are int constants.
+/// </summary>
+public static class CESEnum_RcOpenState
 {
-    OpenEditable,
+    public const int OpenEditable = 0;
 }
 
 public enum CESEnum_TrueFalse
