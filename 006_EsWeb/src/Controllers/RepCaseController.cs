@@ -21,6 +21,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Microsoft.AspNetCore.StaticFiles;
 using RenreLix;
+using Pubfunc = Aldetra.EasyShare.PublicFunctions.Pubfunc;
 
 namespace EsWeb.Controllers
 {

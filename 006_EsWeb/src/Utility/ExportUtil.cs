@@ -1,5 +1,6 @@
 
 using RenreLix;
+using Pubfunc = Aldetra.EasyShare.PublicFunctions.Pubfunc;
 using Fleck;
 using ICSharpCode.SharpZipLib.Zip;
 using LdapForNet;

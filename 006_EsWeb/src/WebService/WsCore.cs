@@ -18,6 +18,7 @@ using EsWeb.Models;
 using EsWeb.Utility;
 using EsWeb.Utility.ESWebCore;
 using RenreLix;
+using Pubfunc = Aldetra.EasyShare.PublicFunctions.Pubfunc;
 
 namespace EsWeb.WebService
 {
