@@ -146,7 +146,7 @@ namespace EsWeb.Utility.ESWebCore
         {
             if (sSheet <= this.m_oXlBookData.cells.Count && r <= this.m_oXlBookData.cells[sSheet - 1].Count && c <= this.m_oXlBookData.cells[sSheet - 1][r - 1].Count)
             {
-                EsWeb.Models.cell pCell = EsWeb.Common.Util.GetCell(m_oXlBookData.cells, sSheet, r, c);
+                EsWeb.Models.cell pCell = EsWeb.Util.GetCell(m_oXlBookData.cells, sSheet, r, c);
                 int oldBoundType = 0;
                 int.TryParse(pCell.auto, out oldBoundType);
 
@@ -175,7 +175,7 @@ namespace EsWeb.Utility.ESWebCore
                 return;
             }
 
-            EsWeb.Models.cell pCell = EsWeb.Common.Util.GetCell(m_oXlBookData.cells, sSheet, r, c);
+            EsWeb.Models.cell pCell = EsWeb.Util.GetCell(m_oXlBookData.cells, sSheet, r, c);
             //fid 为空时不压入取数项
             if (string.IsNullOrEmpty(pCell.fid)){
                 return;
@@ -197,10 +197,10 @@ namespace EsWeb.Utility.ESWebCore
             //获取所有的 f/rules
             foreach (XmlNode pNode in moTsNode.SelectNodes("t/f[@rules!='']"))
             {
-                int sSheet = EsWeb.Common.Util.GetAttributeInt(pNode, "sh", 0);
-                string rules = EsWeb.Common.Util.GetAttribute(pNode, "rules");
-                int r1 = EsWeb.Common.Util.GetAttributeInt(pNode, "r1", 0);
-                int c1 = EsWeb.Common.Util.GetAttributeInt(pNode, "c1", 0);
+                int sSheet = EsWeb.Util.GetAttributeInt(pNode, "sh", 0);
+                string rules = EsWeb.Util.GetAttribute(pNode, "rules");
+                int r1 = EsWeb.Util.GetAttributeInt(pNode, "r1", 0);
+                int c1 = EsWeb.Util.GetAttributeInt(pNode, "c1", 0);
 
                 int r2 = r1;
                 int c2 = c1;
@@ -208,29 +208,29 @@ namespace EsWeb.Utility.ESWebCore
                 // decides which end of the range extends: rows for row tables, columns for column
                 // tables. Grids follow hm: 0 extends both, 1 rows and 2 columns. Sheet tables stay
                 // a single cell.
-                CESEnum_TabStyle tabStyle = (CESEnum_TabStyle)EsWeb.Common.Util.GetAttributeInt(pNode.ParentNode, "s", 0);
+                CESEnum_TabStyle tabStyle = (CESEnum_TabStyle)EsWeb.Util.GetAttributeInt(pNode.ParentNode, "s", 0);
                 switch (tabStyle)
                 {
                     case CESEnum_TabStyle.TabRow:
-                        r2 = EsWeb.Common.Util.GetAttributeInt(pNode, "r2", 0);
+                        r2 = EsWeb.Util.GetAttributeInt(pNode, "r2", 0);
                         break;
                     case CESEnum_TabStyle.TabCol:
-                        c2 = EsWeb.Common.Util.GetAttributeInt(pNode, "c2", 0);
+                        c2 = EsWeb.Util.GetAttributeInt(pNode, "c2", 0);
                         break;
                     case CESEnum_TabStyle.TabGird:
                         // 对于二维，表首为行
-                        int head = EsWeb.Common.Util.GetAttributeInt(pNode, "hm", 0);
+                        int head = EsWeb.Util.GetAttributeInt(pNode, "hm", 0);
                         switch (head)
                         {
                             case 0:
-                                r2 = EsWeb.Common.Util.GetAttributeInt(pNode, "r2", 0);
-                                c2 = EsWeb.Common.Util.GetAttributeInt(pNode, "c2", 0);
+                                r2 = EsWeb.Util.GetAttributeInt(pNode, "r2", 0);
+                                c2 = EsWeb.Util.GetAttributeInt(pNode, "c2", 0);
                                 break;
                             case 1:
-                                r2 = EsWeb.Common.Util.GetAttributeInt(pNode, "r2", 0);
+                                r2 = EsWeb.Util.GetAttributeInt(pNode, "r2", 0);
                                 break;
                             case 2:
-                                c2 = EsWeb.Common.Util.GetAttributeInt(pNode, "c2", 0);
+                                c2 = EsWeb.Util.GetAttributeInt(pNode, "c2", 0);
                                 break;
                             default:
                                 break;
@@ -262,20 +262,20 @@ namespace EsWeb.Utility.ESWebCore
             //新模式："动态数据"部分，对应的定义
             foreach (XmlNode pXMLChartNode in moChartsRoot.SelectNodes("chart/datasource/series/caption[@type=0]"))
             {
-                int sSheet = EsWeb.Common.Util.GetAttributeInt(pXMLChartNode, "sheet", 0);
-                int r = EsWeb.Common.Util.GetAttributeInt(pXMLChartNode, "r1", 0);
-                int c = EsWeb.Common.Util.GetAttributeInt(pXMLChartNode, "c1", 0);
+                int sSheet = EsWeb.Util.GetAttributeInt(pXMLChartNode, "sheet", 0);
+                int r = EsWeb.Util.GetAttributeInt(pXMLChartNode, "r1", 0);
+                int c = EsWeb.Util.GetAttributeInt(pXMLChartNode, "c1", 0);
                 this.pushInHashTable(sSheet, r, c, 4, false);
             }
             // The ".//" search matches item nodes at any depth under the chart root, and each
             // marks its whole range.
             foreach (XmlNode pXMLChartNode in moChartsRoot.SelectNodes(".//item[@type=0]"))
             {
-                int sSheet1 = EsWeb.Common.Util.GetAttributeInt(pXMLChartNode, "sheet", 0);
-                int r3 = EsWeb.Common.Util.GetAttributeInt(pXMLChartNode, "r1", 0);
-                int c3 = EsWeb.Common.Util.GetAttributeInt(pXMLChartNode, "c1", 0);
-                int r4 = EsWeb.Common.Util.GetAttributeInt(pXMLChartNode, "r2", 0);
-                int c4 = EsWeb.Common.Util.GetAttributeInt(pXMLChartNode, "c2", 0);
+                int sSheet1 = EsWeb.Util.GetAttributeInt(pXMLChartNode, "sheet", 0);
+                int r3 = EsWeb.Util.GetAttributeInt(pXMLChartNode, "r1", 0);
+                int c3 = EsWeb.Util.GetAttributeInt(pXMLChartNode, "c1", 0);
+                int r4 = EsWeb.Util.GetAttributeInt(pXMLChartNode, "r2", 0);
+                int c4 = EsWeb.Util.GetAttributeInt(pXMLChartNode, "c2", 0);
                 for (int k = r3; k <= r4; k++)
                 {
                     for (int j = c3; j <= c4; j++)

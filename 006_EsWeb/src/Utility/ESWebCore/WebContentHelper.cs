@@ -208,12 +208,12 @@ namespace EsWeb.Utility.ESWebCore
             int r1, r2;
             foreach (XmlElement rc in fs0.SelectNodes("fm/rcs/rc"))
             {
-                int sh = Pubfunc.getNodeAttr(rc, "sh");
-                r1 = Pubfunc.getNodeAttr(rc, "r1");
-                int c1 = Pubfunc.getNodeAttr(rc, "c1");
-                r2 = Pubfunc.getNodeAttr(rc, "r2");
-                int c2 = Pubfunc.getNodeAttr(rc, "c2");
-                int deep = Pubfunc.getNodeAttr(rc, "deep");
+                int sh = Pubfunc.getNodeAttr(rc, "sh", 0);
+                r1 = Pubfunc.getNodeAttr(rc, "r1", 0);
+                int c1 = Pubfunc.getNodeAttr(rc, "c1", 0);
+                r2 = Pubfunc.getNodeAttr(rc, "r2", 0);
+                int c2 = Pubfunc.getNodeAttr(rc, "c2", 0);
+                int deep = Pubfunc.getNodeAttr(rc, "deep", 0);
                 // A single-cell rc that is alone in its rcs keeps its fm unchanged, apart from the
                 // new i.
                 if (rc.ParentNode.ChildNodes.Count == 1 && r1 == r2 && c1 == c2)
@@ -311,10 +311,10 @@ namespace EsWeb.Utility.ESWebCore
                     //获取范围
                     XmlElement rc = (XmlElement)fm1.SelectSingleNode("rcs/rc");
                     XmlElement pc = (XmlElement)rc.SelectSingleNode("pc");
-                    int i_r1 = Pubfunc.getNodeAttr(pc, "r1");
-                    int i_c1 = Pubfunc.getNodeAttr(pc, "c1");
-                    int i_r2 = Pubfunc.getNodeAttr(pc, "r2");
-                    int i_c2 = Pubfunc.getNodeAttr(pc, "c2");
+                    int i_r1 = Pubfunc.getNodeAttr(pc, "r1", 0);
+                    int i_c1 = Pubfunc.getNodeAttr(pc, "c1", 0);
+                    int i_r2 = Pubfunc.getNodeAttr(pc, "r2", 0);
+                    int i_c2 = Pubfunc.getNodeAttr(pc, "c2", 0);
 
                     //原生成规则的判断
                     if (Convert.ToInt64(rc.HasAttribute("r2") ? rc.GetAttribute("r2") : "0") > Convert.ToInt64(rc.GetAttribute("r1"))
@@ -363,10 +363,10 @@ namespace EsWeb.Utility.ESWebCore
                     //获取范围
                     XmlElement rc = (XmlElement)fm2.SelectSingleNode("rcs/rc");
                     XmlElement pc = (XmlElement)rc.SelectSingleNode("pc");
-                    int i_r1 = Pubfunc.getNodeAttr(pc, "r1");
-                    int i_c1 = Pubfunc.getNodeAttr(pc, "c1");
-                    int i_r2 = Pubfunc.getNodeAttr(pc, "r2");
-                    int i_c2 = Pubfunc.getNodeAttr(pc, "c2");
+                    int i_r1 = Pubfunc.getNodeAttr(pc, "r1", 0);
+                    int i_c1 = Pubfunc.getNodeAttr(pc, "c1", 0);
+                    int i_r2 = Pubfunc.getNodeAttr(pc, "r2", 0);
+                    int i_c2 = Pubfunc.getNodeAttr(pc, "c2", 0);
 
                     //原生成规则的判断
                     if (Convert.ToInt64(rc.HasAttribute("r2") ? rc.GetAttribute("r2") : "0") > Convert.ToInt64(rc.GetAttribute("r1"))
@@ -509,19 +509,19 @@ namespace EsWeb.Utility.ESWebCore
                 XmlNode riNode = fm.SelectSingleNode("txt");
                 XmlNode riNode1 = fm.SelectSingleNode("txt1");
                 // The id is the first rc's start cell. After the split, every fm holds one cell.
-                string id = joinId(Pubfunc.getNodeAttr(rcNode, "sh"), Pubfunc.getNodeAttr(rcNode, "r1"), Pubfunc.getNodeAttr(rcNode, "c1"));
+                string id = joinId(Pubfunc.getNodeAttr(rcNode, "sh", 0), Pubfunc.getNodeAttr(rcNode, "r1", 0), Pubfunc.getNodeAttr(rcNode, "c1", 0));
 
                 para.SetText(0, "", kk);
                 para.SetText(1, "", id);
-                para.SetInt(2, "", Pubfunc.getNodeAttr(fm, "t"));
-                para.SetInt(3, "", Pubfunc.getNodeAttr(rcNode, "sh"));
+                para.SetInt(2, "", Pubfunc.getNodeAttr(fm, "t", 0));
+                para.SetInt(3, "", Pubfunc.getNodeAttr(rcNode, "sh", 0));
                 // Sheet formulas store i as 0. Condition formulas use i for their item number.
                 para.SetInt(4, "", 0);
                 para.SetText(5, "", riNode.InnerText);
                 para.SetText(6, "", riNode1.InnerText);
-                para.SetInt(7, "", Pubfunc.getNodeAttr(rcNode, "r1"));
-                para.SetInt(8, "", Pubfunc.getNodeAttr(rcNode, "c1"));
-                para.SetInt(9, "", Pubfunc.getNodeAttr(rcNode, "deep"));
+                para.SetInt(7, "", Pubfunc.getNodeAttr(rcNode, "r1", 0));
+                para.SetInt(8, "", Pubfunc.getNodeAttr(rcNode, "c1", 0));
+                para.SetInt(9, "", Pubfunc.getNodeAttr(rcNode, "deep", 0));
 
                 if (rcNode.HasChildNodes)
                 {
@@ -535,17 +535,17 @@ namespace EsWeb.Utility.ESWebCore
 
                         para0.SetText(0, "", kk);
                         para0.SetText(1, "", id);
-                        para0.SetInt(2, "", Pubfunc.getNodeAttr(fm, "t"));
-                        para0.SetInt(3, "", Pubfunc.getNodeAttr(pc, "sh"));
-                        para0.SetInt(4, "", Pubfunc.getNodeAttr(pc, "r1"));
-                        para0.SetInt(5, "", Pubfunc.getNodeAttr(pc, "c1"));
-                        para0.SetInt(6, "", Pubfunc.getNodeAttr(pc, "r2"));
-                        para0.SetInt(7, "", Pubfunc.getNodeAttr(pc, "c2"));
+                        para0.SetInt(2, "", Pubfunc.getNodeAttr(fm, "t", 0));
+                        para0.SetInt(3, "", Pubfunc.getNodeAttr(pc, "sh", 0));
+                        para0.SetInt(4, "", Pubfunc.getNodeAttr(pc, "r1", 0));
+                        para0.SetInt(5, "", Pubfunc.getNodeAttr(pc, "c1", 0));
+                        para0.SetInt(6, "", Pubfunc.getNodeAttr(pc, "r2", 0));
+                        para0.SetInt(7, "", Pubfunc.getNodeAttr(pc, "c2", 0));
                         para0.SetText(8, "", Pubfunc.getNodeAttr(pa, "r1", ""));
                         para0.SetText(9, "", Pubfunc.getNodeAttr(pa, "c1", ""));
                         para0.SetText(10, "", Pubfunc.getNodeAttr(pa, "r2", ""));
                         para0.SetText(11, "", Pubfunc.getNodeAttr(pa, "c2", ""));
-                        para0.SetInt(12, "", Pubfunc.getNodeAttr(pc, "i"));
+                        para0.SetInt(12, "", Pubfunc.getNodeAttr(pc, "i", 0));
                         para0.SetText(13, "", pa.InnerText);
                     }
                 }
@@ -671,13 +671,13 @@ namespace EsWeb.Utility.ESWebCore
                 XmlElement fcs = (XmlElement)fcsList.Item(i);
                 XmlNode rng = fcs.SelectSingleNode("rng");
                 // Every item of one range shares this id, the range's start cell.
-                string id = joinId(Pubfunc.getNodeAttr(rng, "sh"), Pubfunc.getNodeAttr(rng, "r1"), Pubfunc.getNodeAttr(rng, "c1"));
+                string id = joinId(Pubfunc.getNodeAttr(rng, "sh", 0), Pubfunc.getNodeAttr(rng, "r1", 0), Pubfunc.getNodeAttr(rng, "c1", 0));
 
                 para.SetText(0, "", kk);
                 para.SetText(1, "", id);
-                para.SetInt(2, "", Pubfunc.getNodeAttr(rng, "sh"));
-                para.SetInt(3, "", Pubfunc.getNodeAttr(rng, "r1"));
-                para.SetInt(4, "", Pubfunc.getNodeAttr(rng, "c1"));
+                para.SetInt(2, "", Pubfunc.getNodeAttr(rng, "sh", 0));
+                para.SetInt(3, "", Pubfunc.getNodeAttr(rng, "r1", 0));
+                para.SetInt(4, "", Pubfunc.getNodeAttr(rng, "c1", 0));
                 para.SetText(5, "", Pubfunc.getNodeAttr(rng, "xl", ""));
 
                 XmlNodeList fcList = fcs.SelectNodes("fc");
@@ -687,11 +687,11 @@ namespace EsWeb.Utility.ESWebCore
 
                     para1.SetText(0, "", kk);
                     para1.SetText(1, "", id);
-                    para1.SetInt(2, "", Pubfunc.getNodeAttr(fc, "i"));
-                    para1.SetInt(3, "", Pubfunc.getNodeAttr(fc, "type"));
-                    para1.SetInt(4, "", Pubfunc.getNodeAttr(fc, "op"));
+                    para1.SetInt(2, "", Pubfunc.getNodeAttr(fc, "i", 0));
+                    para1.SetInt(3, "", Pubfunc.getNodeAttr(fc, "type", 0));
+                    para1.SetInt(4, "", Pubfunc.getNodeAttr(fc, "op", 0));
                     para1.SetText(5, "", Pubfunc.getNodeAttr(fc, "xl", ""));
-                    para1.SetInt(6, "", Pubfunc.getNodeAttr(fc, "stopIfTrue"));
+                    para1.SetInt(6, "", Pubfunc.getNodeAttr(fc, "stopIfTrue", 0));
                     para1.SetText(7, "", Pubfunc.getNodeAttr(fc, "t", ""));
                     para1.SetText(8, "", Pubfunc.getNodeAttr(fc, "top", ""));
 
@@ -704,15 +704,15 @@ namespace EsWeb.Utility.ESWebCore
                         para2.SetText(1, "", id);
                         // An item's formula with i=1 is stored as t=3 and any other as t=4.
                         // GetAllFcs maps these back to fm1 and fm2.
-                        para2.SetInt(2, "", Pubfunc.getNodeAttr(fm, "i") == 1 ? 3 : 4);
-                        para2.SetInt(3, "", Pubfunc.getNodeAttr(rng, "sh"));
+                        para2.SetInt(2, "", Pubfunc.getNodeAttr(fm, "i", 0) == 1 ? 3 : 4);
+                        para2.SetInt(3, "", Pubfunc.getNodeAttr(rng, "sh", 0));
                         // wc_fm.i holds the item number, so GetAllFcs can pair each formula with
                         // its item.
-                        para2.SetInt(4, "", Pubfunc.getNodeAttr(fc, "i"));
+                        para2.SetInt(4, "", Pubfunc.getNodeAttr(fc, "i", 0));
                         para2.SetText(5, "", Pubfunc.getNodeAttr(fm, "txt", ""));
                         para2.SetText(6, "", Pubfunc.getNodeAttr(fm, "txt1", ""));
-                        para2.SetInt(7, "", Pubfunc.getNodeAttr(rng, "r1"));
-                        para2.SetInt(8, "", Pubfunc.getNodeAttr(rng, "c1"));
+                        para2.SetInt(7, "", Pubfunc.getNodeAttr(rng, "r1", 0));
+                        para2.SetInt(8, "", Pubfunc.getNodeAttr(rng, "c1", 0));
                         para2.SetInt(9, "", 0);
 
                         //引用
@@ -728,17 +728,17 @@ namespace EsWeb.Utility.ESWebCore
 
                                 para3.SetText(0, "", kk);
                                 para3.SetText(1, "", id);
-                                para3.SetInt(2, "", Pubfunc.getNodeAttr(fm, "i") == 1 ? 3 : 4);
-                                para3.SetInt(3, "", Pubfunc.getNodeAttr(pc, "sh"));
-                                para3.SetInt(4, "", Pubfunc.getNodeAttr(pc, "r1"));
-                                para3.SetInt(5, "", Pubfunc.getNodeAttr(pc, "c1"));
-                                para3.SetInt(6, "", Pubfunc.getNodeAttr(pc, "r2"));
-                                para3.SetInt(7, "", Pubfunc.getNodeAttr(pc, "c2"));
+                                para3.SetInt(2, "", Pubfunc.getNodeAttr(fm, "i", 0) == 1 ? 3 : 4);
+                                para3.SetInt(3, "", Pubfunc.getNodeAttr(pc, "sh", 0));
+                                para3.SetInt(4, "", Pubfunc.getNodeAttr(pc, "r1", 0));
+                                para3.SetInt(5, "", Pubfunc.getNodeAttr(pc, "c1", 0));
+                                para3.SetInt(6, "", Pubfunc.getNodeAttr(pc, "r2", 0));
+                                para3.SetInt(7, "", Pubfunc.getNodeAttr(pc, "c2", 0));
                                 para3.SetText(8, "", Pubfunc.getNodeAttr(pa, "r1", ""));
                                 para3.SetText(9, "", Pubfunc.getNodeAttr(pa, "c1", ""));
                                 para3.SetText(10, "", Pubfunc.getNodeAttr(pa, "r2", ""));
                                 para3.SetText(11, "", Pubfunc.getNodeAttr(pa, "c2", ""));
-                                para3.SetInt(12, "", Pubfunc.getNodeAttr(pc, "i"));
+                                para3.SetInt(12, "", Pubfunc.getNodeAttr(pc, "i", 0));
                                 para3.SetText(13, "", pa.InnerText);
                             }
                         }
@@ -772,13 +772,13 @@ namespace EsWeb.Utility.ESWebCore
                 para.SetText(0, "", kk);
                 // (kk, id) is the primary key, so a repeated id for one kk makes the insert fail
                 // and the whole load roll back.
-                para.SetInt(1, "", Pubfunc.getNodeAttr(st, "id"));
+                para.SetInt(1, "", Pubfunc.getNodeAttr(st, "id", 0));
                 para.SetText(2, "", Pubfunc.getNodeAttr(st, "nf", ""));
                 para.SetText(3, "", Pubfunc.getNodeAttr(st, "nfl", ""));
-                para.SetInt(4, "", Pubfunc.getNodeAttr(st, "t"));
+                para.SetInt(4, "", Pubfunc.getNodeAttr(st, "t", 0));
                 para.SetText(5, "", Pubfunc.getNodeAttr(st, "flds", ""));
-                para.SetInt(6, "", Pubfunc.getNodeAttr(st, "d"));
-                para.SetInt(7, "", Pubfunc.getNodeAttr(st, "c"));
+                para.SetInt(6, "", Pubfunc.getNodeAttr(st, "d", 0));
+                para.SetInt(7, "", Pubfunc.getNodeAttr(st, "c", 0));
                 para.SetText(8, "", Pubfunc.getNodeAttr(st, "m", ""));
                 para.SetText(9, "", Pubfunc.getNodeAttr(st, "s", ""));
             }
@@ -804,15 +804,15 @@ namespace EsWeb.Utility.ESWebCore
                 XmlNode rng = dvs.SelectSingleNode("rng");
                 // A validation's formulas are stored in wc_fm under this same id with t 1 and 2;
                 // GetAllDvs and GetOneDvs find them that way.
-                string id = joinId(Pubfunc.getNodeAttr(rng, "sh"), Pubfunc.getNodeAttr(rng, "r1"), Pubfunc.getNodeAttr(rng, "c1"));
+                string id = joinId(Pubfunc.getNodeAttr(rng, "sh", 0), Pubfunc.getNodeAttr(rng, "r1", 0), Pubfunc.getNodeAttr(rng, "c1", 0));
 
                 para.SetText(0, "", kk);
                 para.SetText(1, "", id);
-                para.SetInt(2, "", Pubfunc.getNodeAttr(rng, "sh"));
-                para.SetInt(3, "", Pubfunc.getNodeAttr(rng, "r1"));
-                para.SetInt(4, "", Pubfunc.getNodeAttr(rng, "c1"));
-                para.SetInt(5, "", Pubfunc.getNodeAttr(dv, "t"));
-                para.SetInt(6, "", Pubfunc.getNodeAttr(dv, "op"));
+                para.SetInt(2, "", Pubfunc.getNodeAttr(rng, "sh", 0));
+                para.SetInt(3, "", Pubfunc.getNodeAttr(rng, "r1", 0));
+                para.SetInt(4, "", Pubfunc.getNodeAttr(rng, "c1", 0));
+                para.SetInt(5, "", Pubfunc.getNodeAttr(dv, "t", 0));
+                para.SetInt(6, "", Pubfunc.getNodeAttr(dv, "op", 0));
                 para.SetText(7, "", Pubfunc.getNodeAttr(dv, "it", ""));
                 para.SetText(8, "", Pubfunc.getNodeAttr(dv, "im", ""));
                 para.SetInt(9, "", Pubfunc.getNodeAttr(dv, "as", 0));
