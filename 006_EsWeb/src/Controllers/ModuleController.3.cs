@@ -479,7 +479,7 @@ namespace EsWeb.Controllers
 
             // The cache of the source template is cleared, not that of the new one.
             CacheHelper.ClearTmpCache(oTmp.RtId, st, Cache);
-            return Api(new qo<string>(fPropNew.RtId));
+            return Api(new { rtId = fPropNew.RtId });
         }
 
         /// <summary>
@@ -654,7 +654,7 @@ namespace EsWeb.Controllers
             }
 
             CacheHelper.ClearTmpCache(tmp1.RtId, st, Cache);
-            return Api(new qo<string>(newWordTmp.RtId));
+            return Api(new { rtId = newWordTmp.RtId });
         }
 
         /// <summary>

@@ -283,14 +283,14 @@ public partial class ModuleController : BaseApiController
 			EchoError(cTmpRepo);
 		}
 		// Each template is projected as RtId, type, number, name, class path and class id.
-		IEnumerable<tr<string, CESEnum_objType, string, string, string, int>> data = cTmps.Select((cTmp t) => new tr<string, CESEnum_objType, string, string, string, int>(t.RtId, t.ObjType, t.No, t.Name, t.ClassPath, t.ClassId));
+		var data = cTmps.Select((cTmp t) => new { id = t.RtId, type = t.ObjType, no = t.No, name = t.Name, path = t.ClassPath, classId = t.ClassId });
 		ESTmpClasss eSTmpClasss = new ESTmpClasss();
 		// A folder is kept if its id is a whole segment of any template's class path, so ancestor
 		// folders survive too. For example, ".3.17." trims and splits to ["3","17"], which keeps
 		// classes 3 and 17 but not class 1.
 		foreach (ESTmpClass item in GetTmpClasses())
 		{
-			if (data.FirstOrDefault((tr<string, CESEnum_objType, string, string, string, int> o) => o.path.Trim('.').Split('.').Contains(item.ClassId.ToString())) != null)
+			if (data.FirstOrDefault(o => o.path.Trim('.').Split('.').Contains(item.ClassId.ToString())) != null)
 			{
 				eSTmpClasss.Add(item);
 			}
@@ -298,11 +298,11 @@ public partial class ModuleController : BaseApiController
 		// Mobile callers get a flat list of (ClassId, SuperId, ClassName) instead of a tree.
 		if (forMb)
 		{
-			IEnumerable<tu<int, int, string>> second = eSTmpClasss.Select((ESTmpClass t) => new tu<int, int, string>(t.ClassId, t.SuperId, t.ClassName));
-			return Api(new ev<IEnumerable<tr<string, CESEnum_objType, string, string, string, int>>, IEnumerable<tu<int, int, string>>>(data, second));
+			var second = eSTmpClasss.Select((ESTmpClass t) => new { id = t.ClassId, superId = t.SuperId, name = t.ClassName });
+			return Api(new { tmps = data, classes = second });
 		}
 		object item2 = MakeTmpClassesForTree(eSTmpClasss);
-		return Api(new ev<IEnumerable<tr<string, CESEnum_objType, string, string, string, int>>, object>(data, item2));
+		return Api(new { tmps = data, classes = item2 });
 	}
 
 	[Auth(Roles = "EveryOne")]
@@ -317,17 +317,17 @@ public partial class ModuleController : BaseApiController
 		}
 		// ESObb and ESCell entries are keyed by RtId; every other type is keyed by its numeric
 		// ObjId rendered as text.
-		IEnumerable<tr<string, CESEnum_objType, string, string, string, int>> data = cTmps.Select((cTmp t) => new tr<string, CESEnum_objType, string, string, string, int>((t.ObjType == CESEnum_objType.ESObb || t.ObjType == CESEnum_objType.ESCell) ? t.RtId : t.ObjId.ToString(), t.ObjType, t.No, t.Name, t.ClassPath, t.ClassId));
+		var data = cTmps.Select((cTmp t) => new { id = (t.ObjType == CESEnum_objType.ESObb || t.ObjType == CESEnum_objType.ESCell) ? t.RtId : t.ObjId.ToString(), type = t.ObjType, no = t.No, name = t.Name, path = t.ClassPath, classId = t.ClassId });
 		ESTmpClasss eSTmpClasss = new ESTmpClasss();
 		foreach (ESTmpClass item in GetTmpClasses())
 		{
-			if (data.FirstOrDefault((tr<string, CESEnum_objType, string, string, string, int> o) => o.path.Trim('.').Split('.').Contains(item.ClassId.ToString())) != null)
+			if (data.FirstOrDefault(o => o.path.Trim('.').Split('.').Contains(item.ClassId.ToString())) != null)
 			{
 				eSTmpClasss.Add(item);
 			}
 		}
 		object item2 = MakeTmpClassesForTree(eSTmpClasss);
-		return Api(new ev<IEnumerable<tr<string, CESEnum_objType, string, string, string, int>>, object>(data, item2));
+		return Api(new { tmps = data, classes = item2 });
 	}
 
 	[Auth(Roles = "EveryOne")]
@@ -341,17 +341,17 @@ public partial class ModuleController : BaseApiController
 		{
 			EchoError(cTmpRepo);
 		}
-		IEnumerable<tr<string, CESEnum_objType, string, string, string, int>> data = cTmps.Select((cTmp t) => new tr<string, CESEnum_objType, string, string, string, int>((t.ObjType == CESEnum_objType.ESObb || t.ObjType == CESEnum_objType.ESCell) ? t.RtId : t.ObjId.ToString(), t.ObjType, t.No, t.Name, t.ClassPath, t.ClassId));
+		var data = cTmps.Select((cTmp t) => new { id = (t.ObjType == CESEnum_objType.ESObb || t.ObjType == CESEnum_objType.ESCell) ? t.RtId : t.ObjId.ToString(), type = t.ObjType, no = t.No, name = t.Name, path = t.ClassPath, classId = t.ClassId });
 		ESTmpClasss eSTmpClasss = new ESTmpClasss();
 		foreach (ESTmpClass item in GetTmpClasses())
 		{
-			if (data.FirstOrDefault((tr<string, CESEnum_objType, string, string, string, int> o) => o.path.Trim('.').Split('.').Contains(item.ClassId.ToString())) != null)
+			if (data.FirstOrDefault(o => o.path.Trim('.').Split('.').Contains(item.ClassId.ToString())) != null)
 			{
 				eSTmpClasss.Add(item);
 			}
 		}
 		object item2 = MakeTmpClassesForTree(eSTmpClasss);
-		return Api(new ev<IEnumerable<tr<string, CESEnum_objType, string, string, string, int>>, object>(data, item2));
+		return Api(new { tmps = data, classes = item2 });
 	}
 
 	public ApiResult GetTmpLog(string rtId, int page = 1, int size = 0, string sort = "", int order = 0)
@@ -538,7 +538,7 @@ public partial class ModuleController : BaseApiController
 		}
 		// Only whether a delete password exists is reported, as 1 or 0; the password itself is
 		// never returned.
-		tw<bool, bool, bool, int, CESEnum_PwdType> data = new tw<bool, bool, bool, int, CESEnum_PwdType>(one2.DelTmpNeedPwd, one2.DelTmpDataNeedPwd, one2.AllowUnprotect, (!string.IsNullOrEmpty(one2.DelPwd)) ? 1 : 0, one2.DelPwdType);
+		var data = new { delTmpNeedPwd = one2.DelTmpNeedPwd, delTmpDataNeedPwd = one2.DelTmpDataNeedPwd, allowUnprotect = one2.AllowUnprotect, hasDelPwd = (!string.IsNullOrEmpty(one2.DelPwd)) ? 1 : 0, delPwdType = one2.DelPwdType };
 		return Api(data);
 	}
 
@@ -558,7 +558,7 @@ public partial class ModuleController : BaseApiController
 		{
 			list2.Add(Regex.Replace(item, input, replacement, RegexOptions.None, TimeSpan.FromSeconds(2)));
 		}
-		return Api(new rz<List<string>>(list2));
+		return Api(new { list = list2 });
 	}
 
 	public ApiResult VerifyExps(List<ExpType> exps, Enum_esExpUseFor useFor, string rtId, string tabs)
@@ -574,15 +574,15 @@ public partial class ModuleController : BaseApiController
 			// input order.
 			if (string.IsNullOrEmpty(exp.Exp))
 			{
-				list.Add(new tx<string, bool, string>(exp.Exp, second: true, ""));
+				list.Add(new { exp = exp.Exp, valid = true, err = "" });
 			}
 			else
 			{
 				bool flag = cExpressionWrapper.Verify((int)exp.Type, exp.Exp, ref errItemType, ref isOpError, ref opErrIdx);
-				list.Add(new tx<string, bool, string>(exp.Exp, flag, flag ? "" : cExpressionWrapper.ErrDescription));
+				list.Add(new { exp = exp.Exp, valid = flag, err = flag ? "" : cExpressionWrapper.ErrDescription });
 			}
 		}
-		return Api(new rz<List<object>>(list));
+		return Api(new { list = list });
 	}
 
 	/// <summary>

@@ -114,7 +114,7 @@ namespace EsWeb.Controllers
                 int ret2 = 0;
                 if (!regsvr2.A1F34FD4(connState.server, connState.port, connState.db, connState.token,
                     (int) connState.dbmsType, (int) connState.dbDriverType, connState.isLocal, 1, connState.loginInfo.sesId,
-                    thisConn.clnVersion, ref feature, ref ret1, ref ret2))
+                    thisConn.clnVersion, out feature, out ret1, out ret2))
                 {    
                     m_err.SetError(-1, regsvr2.errDescription);
                     return false;
@@ -154,8 +154,8 @@ namespace EsWeb.Controllers
                 WebUtility.SetSessionCookie( this, newSid);
 
                 Response.AppendCookie("_lst_agent",
-                    JsonConvert.SerializeObject(new iw<CESEnum_LoginType, long, string>(loginType,
-                        loginType == CESEnum_LoginType.DingTalk ? dingagentId : wxagentId, fsAppId)));
+                    JsonConvert.SerializeObject(new { loginType = loginType, agentId =
+                        loginType == CESEnum_LoginType.DingTalk ? dingagentId : wxagentId, fsAppId }));
 
                 string dbCookie = WebUtility.GetDbCookie( this);
                 if (string.IsNullOrEmpty(dbCookie))

@@ -464,7 +464,7 @@ namespace EsWeb.Models
             object ret;
             if (!_GetJsapiTicket())
             {
-                ret = new jy<int, string>(-1, m_err.ToString());
+                ret = new { ret = -1, msg = m_err.ToString() };
                 return JsonConvert.SerializeObject(ret);
             }
 
@@ -481,11 +481,11 @@ namespace EsWeb.Models
             StateManager.log.log("签名， signature=" + hashedSignature);
             if (hashedSignature == "")
             {
-                ret = new jy<int, string>( -2, m_err.ToString());
+                ret = new { ret = -2, msg = m_err.ToString() };
             }
             else
             {
-                ret = new agc<int, string, string, string, string, int, string, string>(0, m_sCorpId, timeStamp, randStr, hashedSignature, m_iAgentId, m_sJsapiTicket, url);
+                ret = new { ret = 0, corpId = m_sCorpId, timeStamp = timeStamp, nonceStr = randStr, signature = hashedSignature, agentId = m_iAgentId, jsapiTicket = m_sJsapiTicket, url = url };
             }
 
             return JsonConvert.SerializeObject(ret);

@@ -390,7 +390,7 @@ namespace EsWeb.Utility
                 cESDBWrapperReg eSDBWrapperReg = new cESDBWrapperReg();
                 
                 if (!eSDBWrapperReg.A1F34FD4(st.server, st.port, st.db, st.token, (int)st.dbmsType, (int)st.dbDriverType, st.isLocal, (int)ClientType.Web,
-                    st.loginInfo.sesId, clnVersion, ref feature, ref un, ref licType))
+                    st.loginInfo.sesId, clnVersion, out feature, out un, out licType))
                 {
                     if (st.loginInfo.userId == 0)
                     {
