@@ -12,7 +12,7 @@ namespace EsWeb
     /// </summary>
     public static class ConvertHelper
     {
-        public static int ToInt32(object v)
+        public static int ToInt32(this object v)
         {
             int r;
             return v != null && int.TryParse(v.ToString(), out r) ? r : (int)ToDouble(v);
@@ -84,9 +84,14 @@ namespace EsWeb
             return JsonConvert.SerializeObject(v, new JsonSerializerSettings { ContractResolver = new CamelCasePropertyNamesContractResolver() });
         }
 
-        public static T ToJsonObj<T>(string json)
+        public static T ToJsonObj<T>(this string json)
         {
             return string.IsNullOrEmpty(json) ? default(T) : JsonConvert.DeserializeObject<T>(json);
+        }
+
+        public static string UrlDecode(this string v)
+        {
+            return HttpUtility.UrlDecode(v);
         }
 
         public static string ToHtmlEncode(string v)

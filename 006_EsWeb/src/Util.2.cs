@@ -1774,7 +1774,7 @@ namespace EsWeb
         /// <param name="name"></param>
         /// <param name="defaultVal"></param>
         /// <returns></returns>
-        public static string GetString(this ResourceManager rm, string name, string defaultVal)
+        public static string GetString(this ResourceManager rm, string name, string defaultVal = "")
         {
             var res = rm.GetString(name);
             if (string.IsNullOrEmpty(res))

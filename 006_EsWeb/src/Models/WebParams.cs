@@ -294,4 +294,30 @@ namespace EsWeb.Models
             return list;
         }
     }
+
+    /// <summary>A value of a standard list, or a part of a 2D barcode (its name and id).</summary>
+    public class ValSetParam
+    {
+        public int Id { get; set; }
+        public string Val { get; set; }
+    }
+
+    /// <summary>A part of an automatic number, as CESType_IdPart holds it.</summary>
+    public class IdPartParam
+    {
+        public CESEnum_IdPartType PartType { get; set; }
+        public string FixText { get; set; }
+        public CESEnum_IdSysVar SysVar { get; set; }
+        public CESEnum_YmdStyle YmdStyle { get; set; }
+        public int NumLen { get; set; }
+        public int PartId { get; set; }
+    }
+
+    /// <summary>A grade field of a multi-level standard tree.</summary>
+    public class StdTreeGradeFldParam
+    {
+        public int FldId { get; set; }
+        public string FldName { get; set; }
+        public CESEnum_OrdType OrdType { get; set; }
+    }
 }
