@@ -260,8 +260,7 @@ public class ServerIni : IniHelper
         {
             IniWrite("DB", "Driver", driverName);
             IniWrite("DB", "ConnStrTemplate", connStrTemplate);
-            // The key written here is DBEncoding, while Read reads Encoding.
-            IniWrite("DB", "DBEncoding", encoding);
+            IniWrite("DB", "Encoding", encoding);
             IniWrite("DB", "MainDatabase", mainDatabase);
             IniWrite("DB", "EntryDb", entryDb);
         }

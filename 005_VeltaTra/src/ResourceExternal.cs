@@ -44,8 +44,10 @@ public static class ResourceExternal
 		}
 		catch (Exception ex)
 		{
+			// With no resource table at all the manager throws instead of returning null; the
+			// fallback text then shows as it does for an undefined id.
 			System.Console.WriteLine(ex.ToString());
-			return "Undefined Resource " + msgId;
+			return !String.IsNullOrEmpty(defaultText) ? defaultText : "Undefined Resource " + msgId;
 		}
 	}
 
