@@ -10,6 +10,9 @@ public class cGetData : BOSet
 {
     public cGetData() { }
 
+    // It builds its SQL itself and keeps no table layout of its own.
+    protected override void Init_() { }
+
     private ESRtTables m_oRttsAll;
     private XmlDocument m_oXml = new XmlDocument();
     private ESRtTables m_oRtts = new ESRtTables();
@@ -1682,7 +1685,7 @@ public class cGetData : BOSet
             esm.Connect(m_oConnState, "", m_sLocalDbKey);
 
             cUserTmpAcl aclUser = new cUserTmpAcl();
-            if (!esm.GetBenchTmpTable(ref m_oRtts, ref aclUser, rtId, userId, userOpt, bNeedAcl:true,bNeedRule:true))
+            if (!esm.GetBenchTmpTable(ref m_oRtts, ref aclUser, rtId, userId, userOpt, getTmpAuthAndHiddenFlds:true,excludeHidden:true))
             {
                 ThrowError(esm.ErrInfo);
             }
