@@ -324,6 +324,34 @@ public static partial class DBHelper
     }
 
     /// <summary>
+    /// The system columns of a web API's data tables (update time, record id, parent row number, row
+    /// number), named as the report tables' system columns are (DBPub.GetSysFldName).
+    /// </summary>
+    public static Dictionary<CESEnum_SysFld_WebApi, string> GetWepApiSysFld(IDBAccessor dba)
+    {
+        return new Dictionary<CESEnum_SysFld_WebApi, string> {
+            { CESEnum_SysFld_WebApi.sysUpdTime, "ExcelServerUPDTIME" }, { CESEnum_SysFld_WebApi.sysRcId, "ExcelServerRCID" },
+            { CESEnum_SysFld_WebApi.sysPRN, "ExcelServerPRN" }, { CESEnum_SysFld_WebApi.sysRn, "ExcelServerRN" } };
+    }
+
+    public static string WebApiSysFldName(CESEnum_SysFld_WebApi fldName, IDBAccessor dba)
+    {
+        return GetWepApiSysFld(dba)[fldName];
+    }
+
+    /// <summary>
+    /// The first installed ODBC driver of the DBMS type, found by the part of its name that the
+    /// installer looks for ("sql server", "kingbase", "dm", "postgresql"); "" when there is none.
+    /// </summary>
+    public static string GetDBDriver(DBMSTypes dbmsType)
+    {
+        string key = dbmsType == DBMSTypes.SqlServer ? "sql server" : dbmsType == DBMSTypes.KingbaseES ? "kingbase"
+            : dbmsType == DBMSTypes.DM ? "dm" : dbmsType == DBMSTypes.OpenGauss ? "postgresql" : "";
+        if (key == "") return "";
+        return new DBAgent().GetOdbcDriversLinux().Find(d => d.Contains(key, StringComparison.OrdinalIgnoreCase)) ?? "";
+    }
+
+    /// <summary>
     /// SQLServer、Oracle、SybaseASE都已验证。
     /// 暂时粗略认为同样。
     /// 【修改20221018】：该函数结果对外保证可以满足下述需求；但内层加了功能：获取的是n个SysId；只需要最后一个SysId的情况，在本方法内已经处理。特此说明。

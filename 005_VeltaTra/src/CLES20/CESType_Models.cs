@@ -28,6 +28,11 @@ namespace CLDBCommon {
     public string webLocalDBKey;
     public CLDBCommon.ProxyInfo proxy;
 
+    /// <summary>
+    /// 0 for SQL Server, whose names take the "db.dbo.table" form; 1 for the others ("db.table").
+    /// </summary>
+    public int cnnType { get { return dbmsType == CLDBCommon.DBMSTypes.SqlServer ? 0 : 1; } }
+
     public string getProxyInfo() {
       // A missing proxy is replaced with a default one so the string is always built. Because this
       // is a struct, the assignment only sticks on the copy this method runs on.

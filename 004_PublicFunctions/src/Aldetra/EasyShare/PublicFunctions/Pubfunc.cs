@@ -1240,6 +1240,30 @@ namespace Aldetra.EasyShare.PublicFunctions
         }
 
         /// <summary>
+        /// The installed version: [main] version of the user's ~/.config/cynoren/excelserver.ini, which
+        /// the installer and the upgrade read too ("" without it).
+        /// </summary>
+        public static string GetESVersion()
+        {
+            return _ReadESMain("version");
+        }
+
+        /// <summary>
+        /// The install folder: [main] appPath of the same file.
+        /// </summary>
+        public static string GetESAppPath()
+        {
+            return _ReadESMain("appPath");
+        }
+
+        private static string _ReadESMain(string key)
+        {
+            string f = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "cynoren", "excelserver.ini");
+            if (!File.Exists(f)) return "";
+            return new IniParser.StringIniParser().ParseString(File.ReadAllText(f))["main"][key] ?? "";
+        }
+
+        /// <summary>
         /// The folder that holds the given file.
         /// </summary>
         public static string GetFullPath(string file)
