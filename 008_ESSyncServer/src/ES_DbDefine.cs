@@ -1472,7 +1472,8 @@ public enum Enum_RuleFillOp
 
 /// <summary>
 /// Kind of a scheduled task (ES_AutoTask.TaskType), in the order ESAutoTask.GetTaskTypeName lists
-/// them. All and None are filter values. The other names are those the servers and consoles use.
+/// them (7 is the data sync, as ESAutoTaskRepo's SQL lists it). All and None are filter values. The
+/// other names are those the servers and consoles use.
 /// </summary>
 public enum CESEnum_AutoTaskType
 {
@@ -1492,9 +1493,8 @@ public enum CESEnum_AutoTaskType
     RepairData = 12,
     BackupLog = 13,
     Custom = 14,
-    dbSync = 15,
-    LdapSAMAcc = 16,
-    eTypeAll = eAutoTask_All, auto_None = None, none = None,
+    LdapSAMAcc = 15,
+    eTypeAll = eAutoTask_All, auto_None = None, none = None, dbSync = AppSync,
     esATBackup = BackupDB, esATNewCaseNotify = AutoFill, esATQryNotify = Qry, esATDelTask = DelData, esATTmpRemind = TmpRmd,
     esATSyncLdap = Ldap, esAT3SyncLdap = LdapNotUpdateDept, esATResaveData = Resave, esATInitData = InitData,
     esATRepairData = RepairData, esLogBackup = BackupLog,
