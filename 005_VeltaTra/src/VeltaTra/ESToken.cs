@@ -1,6 +1,5 @@
 using System;
 using CLDBCommon;
-using CLDBCommon20;
 using ESBasic;
 
 namespace VeltaTra

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using CLDBCommon;
-using CLDBCommon20;
 
 namespace VeltaTra
 {
