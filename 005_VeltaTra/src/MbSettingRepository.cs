@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using CLDBCommon;
-using static CLDBCommon.CESActEnum;
-using static CLDBCommon.CESReturnTypeEnum;
 
 public class MbSettingRepository : BOSet
 {

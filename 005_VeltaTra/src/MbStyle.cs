@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using CLDBCommon;
-using static CLDBCommon.CESActEnum;
-using static CLDBCommon.CESReturnTypeEnum;
 
 public class MbStyle
 {

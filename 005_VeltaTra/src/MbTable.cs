@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using CLDBCommon;
-using static CLDBCommon.CESActEnum;
-using static CLDBCommon.CESReturnTypeEnum;
 
 public class MbTable // 关联类型定义表结点
 {

@@ -291,7 +291,7 @@ public class cRuleInsDT : cRuleBase
         var dest_dt = DtDest();
         foreach (var fill in SetManner)
         {
-            this._ParseExpression(ref this.m_oAllExpr, fill.Expr, fill.BaseType, ref eSql, ref withGropFun, ref xExpr, "");
+            this._ParseExpression(ref this.m_oAllExpr, fill.Expr, (ESRuleDataType)fill.BaseType, ref eSql, ref withGropFun, ref xExpr, "");
 
             xe = m_oXml.CreateElement("fld");
             xe.SetAttribute("finalSql", eSql);

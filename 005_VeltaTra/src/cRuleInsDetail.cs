@@ -393,7 +393,7 @@ public class cRuleInsDetail : cRuleBase
         foreach (var setItem in this.SetManner)
         {
             cESType_URuleFillByRef = setItem;
-            this._ParseExpression(ref this.m_oAllExpr, cESType_URuleFillByRef.Expr, cESType_URuleFillByRef.BaseType, ref exprResult, ref needNewWhere, ref subSqlNodes);
+            this._ParseExpression(ref this.m_oAllExpr, cESType_URuleFillByRef.Expr, (ESRuleDataType)cESType_URuleFillByRef.BaseType, ref exprResult, ref needNewWhere, ref subSqlNodes);
             node = m_oXml.CreateElement("fld");
             node.SetAttribute("baseType", ((int)cESType_URuleFillByRef.BaseType).ToString());
             node.SetAttribute("expr", cESType_URuleFillByRef.Expr);

@@ -217,7 +217,7 @@ public class cRuleNewWord : cRuleBase
             // The select keys are "F" plus the destination field id, for example "F42"; two fill
             // entries for the same field would make Add throw.
             key = "F" + x.RtfIdDest.ToString();
-            _ParseExpression(ref m_oAllExpr, x.Expr, x.BaseType, ref finalSql, ref containsAggregationFunction, ref clauseNodes, "");
+            _ParseExpression(ref m_oAllExpr, x.Expr, (ESRuleDataType)x.BaseType, ref finalSql, ref containsAggregationFunction, ref clauseNodes, "");
 
             ncFlds = m_oXml.CreateElement("fld");
             ncFlds.SetAttribute("baseType", ((int)x.BaseType).ToString());

@@ -657,7 +657,7 @@ public partial class cRuleQry : cRuleBase {
         ClESRule.ESRuleDataType exprType = ClESRule.ESRuleDataType.eString;
         foreach (ESRuleQry_FillItem fillItem in this.FillManner) {
             // Formula items are verified as strings whatever their field base type.
-            exprType = (fillItem.Op == Enum_RuleFillOp.esFillOpSetFormula ? CESEnum_BaseType.esBaseTypeString : fillItem.BaseType);
+            exprType = (ESRuleDataType)(fillItem.Op == Enum_RuleFillOp.esFillOpSetFormula ? CESEnum_BaseType.esBaseTypeString : fillItem.BaseType);
             if ((this.m_oExp.Verify(exprType, fillItem.Expr, ref dataType) == false)) {
                 throw new ESUserInputException(this.m_oExp.ErrDescription);
             }
@@ -690,7 +690,7 @@ public partial class cRuleQry : cRuleBase {
         // applies only to set-option and edit-option fills.
         if (this.FillOp == Enum_RuleFillOp.esFillOpSetOption || this.FillOp == Enum_RuleFillOp.esFillOpEditOption) {
             if ((string.IsNullOrEmpty(this.FillManner.DropdownOrdBy) == false)) {
-                exprType = this._getFldBaseType(this.FillManner.DropdownOrdBy);
+                exprType = (ESRuleDataType)this._getFldBaseType(this.FillManner.DropdownOrdBy);
                 if ((this.m_oExp.Verify(exprType, this.FillManner.DropdownOrdBy, ref dataType) == false)) {
                     throw new ESUserInputException(this.m_oExp.ErrDescription);
                 }

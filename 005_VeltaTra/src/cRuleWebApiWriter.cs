@@ -406,7 +406,7 @@ public class cRuleWebApiWriter : cRuleBase
 
       // Parses one fill expression into SQL; finalSql, oneFldInDB and e_Desc are overwritten on
       // each pass, so the values read below belong to the current request only.
-      _ParseExpression(ref m_oAllExpr, oneInput.Expr, oneInput.BaseType, ref finalSql, ref oneFldInDB, ref e_Desc);
+      _ParseExpression(ref m_oAllExpr, oneInput.Expr, (ESRuleDataType)oneInput.BaseType, ref finalSql, ref oneFldInDB, ref e_Desc);
 
       e_Fld = m_oXml.CreateElement("fld");
       e_Fld.SetAttribute("baseType", ((int)(oneInput.BaseType)).ToString());
@@ -416,7 +416,7 @@ public class cRuleWebApiWriter : cRuleBase
       e_Fld.SetAttribute("finalSql", finalSql);
       e_Fld.AppendChild(e_Desc);
 
-      this.AddExpr_(e_Fld);
+      this.AddExpr_(e_Fld, "select");
 
       // The select key is "F" plus the destination field id, so a field with id 12 is selected as
       // F12. Two requests with the same field id throw here, because Dictionary.Add rejects a
@@ -454,7 +454,7 @@ public class cRuleWebApiWriter : cRuleBase
     string finalCond = "";
     string tempCond = "";
 
-    _ParseExpression(ref m_oAllExpr, expr, CESEnum_BaseType.esBaseTypeBool, ref finalCond, ref isFldInExprInDB, ref e_Desc, "", false, false, true);
+    _ParseExpression(ref m_oAllExpr, expr, ESRuleDataType.esDTypeBool, ref finalCond, ref isFldInExprInDB, ref e_Desc, "");
 
     // A condition that parses to an empty string adds no where term.
     if (!string.IsNullOrEmpty(finalCond))

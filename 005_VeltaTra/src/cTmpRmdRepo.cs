@@ -322,7 +322,7 @@ public partial class cTmpRmdRepo : ESQryRepo
         qry.FillManner.Clear();
         foreach (var fld1 in tables[0].Fields)
         {
-            qry.FillManner.Add(fld1.Id, !string.IsNullOrEmpty(fld1.Alias) ? fld1.Alias : fld1.Name, fld1.DtName + "." + fld1.Name, Enum_RuleFillOp.esFillOpSetVal, fld1.OrdType, 1, false, CESEnum_BaseType.esBaseTypeString, 0, "");
+            qry.FillManner.Add(fld1.Id, !string.IsNullOrEmpty(fld1.Alias) ? fld1.Alias : fld1.Name, fld1.DtName + "." + fld1.Name, Enum_RuleFillOp.esFillOpSetVal, fld1.OrdType, 1, false, CESEnum_BaseType.esBaseTypeString, 0);
         }
 
         qry.DBMSType2 = this.DBMSType2;

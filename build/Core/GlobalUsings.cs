@@ -11,6 +11,7 @@ global using CLES;
 global using CLES20;
 global using CLESBLL;
 global using CLESRepo;
+global using ClESRule;
 global using ClESSystem20;
 global using ClVeltaTra;
 global using CoreRes.Data;

@@ -401,7 +401,7 @@ namespace ES
                 for (int i = 0; i < x.Fields.Count; i++)
                 {
                     t = x.Fields[i];
-                    if (!m_oFldRepo.Save(ref t))
+                    if (!m_oFldRepo.Save(ref t, x.Created))
                     {
                         SetErr(m_oFldRepo.ErrInfo);
                         return false;

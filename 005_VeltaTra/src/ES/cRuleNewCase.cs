@@ -328,7 +328,7 @@ namespace ES
 					// "F12" for field 12.
 					fldNameAlias="F"+tmpItem.RtfIdDest.ToString();
 				}
-				this._ParseExpression(ref this.m_oAllExpr,tmpItem.Expr, tmpItem.BaseType,ref exprSel,ref baseSql,ref nodeSql);
+				this._ParseExpression(ref this.m_oAllExpr,tmpItem.Expr, (ESRuleDataType)tmpItem.BaseType,ref exprSel,ref baseSql,ref nodeSql);
 				nodExpSel=m_oXml.CreateElement("fld");
 				nodExpSel.SetAttribute("baseType", ((int)(tmpItem.BaseType)).ToString() );
 				nodExpSel.SetAttribute("expr", tmpItem.Expr);

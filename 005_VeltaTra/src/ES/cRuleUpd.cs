@@ -450,7 +450,7 @@ namespace ES
                 bUsedFunc = false;
                 this._ParseExpression(ref m_oAllExpr
                                                     , item.Expr
-                                                    , item.BaseType
+                                                    , (ESRuleDataType)item.BaseType
                                                     , ref sSql_
                                                     , ref bUsedFunc
                                                     , ref xOneNode

@@ -647,13 +647,13 @@ namespace ESCore
             {
                 if (!string.IsNullOrEmpty(oParam.InputExpr))
                 {
-                    _ESDataType = DBHelper.DataType2BaseType(oParam._ESDataType);
+                    _ESDataType = (ESRuleDataType)DBHelper.DataType2BaseType(oParam._ESDataType);
                     if (!m_oExp.Verify(_ESDataType, oParam.InputExpr, ref sTmp))
                     {
                         throw new ESUserInputException(m_oExp.ErrDescription);
                     }
 
-                    if (!m_oExp.GetSpec(sTmp, (int)DbType, ref sDesc, ref sSpec, ref sTabErrFlags))
+                    if (!m_oExp.GetSpec(sTmp, DbType, ref sDesc, ref sSpec, ref sTabErrFlags))
                     {
                         throw new ESUserInputException(m_oExp.ErrDescription);
                     }
@@ -705,6 +705,7 @@ namespace ESCore
             }
 
             string sProcCall = "";
+            string sName = "";
             if (this.RuleType == Enum_RuleType.eRuleProcedureExec)
             {
                 if (this.SqlObjectInfo.Type == Enum_SqlObjectType.P)
@@ -735,7 +736,7 @@ namespace ESCore
             {
                 bool bDbo = false;
                 bool bImmedAnonymousBlock = false;
-                string sName = "";
+                sName = "";
 
                 if (this.SqlObjectInfo.Type == Enum_SqlObjectType.P)
                 {

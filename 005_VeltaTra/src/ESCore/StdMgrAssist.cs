@@ -434,7 +434,7 @@ public static class RulePubFunc
                 {
                     if (s.Length != 32 || !System.Text.RegularExpressions.Regex.IsMatch(s, "[0-9a-f]", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                     {
-                        s = DBHelper.DecryptSM4(s);
+                        s = DBHelper.DecryptSM4(s, "");
                         hUserInfo[fName] = s;
                     }
                 }

@@ -638,7 +638,7 @@ using CLDBCommon;
 
                     if (needNotifyFW())//外层接收到上述动作如果需要通知
                     {
-                        NotifyFW(tmpwiIds);
+                        NotifyFW(tmpwiIds, "");
                     }
 
                 }
@@ -732,7 +732,7 @@ using CLDBCommon;
                     userId = m_oOpUser.UserId;
                 }
                 //先插入本地数据
-                _CreateLocalData(piId, rtId, rcId, wiId, userId);
+                _CreateLocalData(piId, rtId, rcId, wiId, userId, "");
 
                 _CaseSave(piId, rtId, rcId, ref rsl, tempSave, wiId, wftId, "", tempSave,userId);
                 Pubfunc.f_appItemToList(rsl.newNormalWiIds, ref wiIds, ",", false);//外层要push这些数据

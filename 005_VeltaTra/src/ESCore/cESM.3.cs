@@ -956,7 +956,7 @@ using System.Web;
         public void GetInitInfo(ref CESTypeConnState conn, string s, out string c)
         {
             string appName = s + "_a";
-            using (IESRecordset dataSetApp = (new cDBAccessorCreator()).CreateAccessor_Local(appName).SelectTable("t1"))
+            using (IESRecordset dataSetApp = (new cDBAccessorCreator()).CreateAccessor_Local(appName).SelectTable("t1", "*", null))
             {
                 // The first value is split on a single backslash into feature, c and token, which
                 // needs at least 3 parts. A non-numeric feature leaves 0.
@@ -967,7 +967,7 @@ using System.Web;
             }
 
             appName = s + "_b";
-            using (var dataSet = (new cDBAccessorCreator()).CreateAccessor_Local(appName).SelectTable("t1"))
+            using (var dataSet = (new cDBAccessorCreator()).CreateAccessor_Local(appName).SelectTable("t1", "*", null))
             {                
                 // The second value is split on "//". Index 0 is not used, and parts 1 and 2 must
                 // exist.

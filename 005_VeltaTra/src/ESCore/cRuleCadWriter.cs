@@ -477,12 +477,12 @@ namespace ESCore
             string strFldTmp = "";
             string strOp = "";
 
-            if (!this.m_oExp.Verify(fldType, expr, ref strRet1))
+            if (!this.m_oExp.Verify((ESRuleDataType)fldType, expr, ref strRet1))
             {
                 throw new ESUserInputException(this.m_oExp.ErrDescription);
             }
 
-            if (!this.m_oExp.GetSpec(strRet1, (int)DbType, ref strRet2, ref strExpn, ref strOp))
+            if (!this.m_oExp.GetSpec(strRet1, DbType, ref strRet2, ref strExpn, ref strOp))
             {
                 throw new ESUserInputException(this.m_oExp.ErrDescription);
             }

@@ -219,7 +219,7 @@ namespace ESCore
 
             if (MainTable.RecordNum == 0)
             {
-                SetErr(Enum_DispName.esrResponseInfo120);
+                SetErr((int)Enum_DispName.esrResponseInfo120);
                 return null;
             }
 
@@ -261,7 +261,7 @@ namespace ESCore
                     return false;
                 }
                 // log
-                LogAction(Enum_DispName.ES_Prompt_AddRule, GetErrMsg(Enum_DispName.ES_Result_addRule_Success, new string[] { x.RuleName }),
+                LogAction((int)Enum_DispName.ES_Prompt_AddRule, GetErrMsg((int)Enum_DispName.ES_Result_addRule_Success, new string[] { x.RuleName }),
                   CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation);
 
                 // AfterSave_ runs only after a successful commit, so the object is not marked
@@ -310,7 +310,7 @@ namespace ESCore
                 }
 
                 // write to ES_Log
-                LogAction(Enum_DispName.ES_Prompt_EditRule, GetErrMsg(Enum_DispName.ES_Result_editRule_Success, new string[] { x.RuleName }),
+                LogAction((int)Enum_DispName.ES_Prompt_EditRule, GetErrMsg((int)Enum_DispName.ES_Result_editRule_Success, new string[] { x.RuleName }),
                    CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation);
 
                 bool bt = CommitTrans(ref lDBTrans);
@@ -349,7 +349,7 @@ namespace ESCore
                 Delete(true);
 
                 // write to ES_Log
-                LogAction(Enum_DispName.ES_Prompt_DeleteRule, GetErrMsg(Enum_DispName.ES_Result_DeleteRule_Success, new string[] { ruleId }),
+                LogAction((int)Enum_DispName.ES_Prompt_DeleteRule, GetErrMsg((int)Enum_DispName.ES_Result_DeleteRule_Success, new string[] { ruleId }),
                  CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation);
 
                 return CommitTrans(ref lDBTrans);

@@ -1260,6 +1260,6 @@ using CLDBCommon;
             XmlDocument oDoc = new XmlDocument();
             oDoc.LoadXml(s);
 
-            return base.FromXml(oDoc.DocumentElement, tmpFolder, ref x);
+            return this.FromXml(oDoc.DocumentElement, tmpFolder, ref x);
         }
     }

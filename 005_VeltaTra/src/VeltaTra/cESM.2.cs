@@ -1,8 +1,6 @@
 using System;
 using CLDBCommon;
 using static DBHelper;
-using static ESBasic.Tools;
-using static CLDBCommon.CLDBEnum;
 using ESBasic;
 using System.Collections.Generic;
 

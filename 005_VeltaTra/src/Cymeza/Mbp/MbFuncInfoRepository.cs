@@ -879,7 +879,7 @@ namespace Cymeza.Mbp
                 MbInventoryListRepository listRepo = new MbInventoryListRepository(this.st, false);
                 listRepo.JoinTrans(this.m_oDba);
                 bool listchanged = false;
-                MbInventoryList x = listRepo.GetOne(func.FormList);
+                MbInventoryList x = listRepo.GetOne(func.FormList, null);
                 // A reference to a removed field is reset to 0, meaning no field. The list is
                 // saved only when something changed.
                 if (flds.Contains(x.TitleFldId)) { listchanged = true; x.TitleFldId = 0; }

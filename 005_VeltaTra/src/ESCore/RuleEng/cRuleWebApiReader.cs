@@ -981,7 +981,7 @@ namespace ESCore.RuleEng
                 if (!string.IsNullOrEmpty(FillManner.DropdownOrdBy))
                 {
                     //--解析目标公式得到规约及原始公式
-                    oDataType = _getFldBaseType(FillManner.DropdownOrdBy);
+                    oDataType = (ESRuleDataType)_getFldBaseType(FillManner.DropdownOrdBy);
                     if (!m_oExp.Verify(oDataType, FillManner.DropdownOrdBy, ref sTmpSpec))
                     {
                         throw (new ESUserInputException(m_oExp.ErrDescription));
@@ -1426,7 +1426,7 @@ namespace ESCore.RuleEng
 
 
                 //--生成一个可后续DS直接使用的xml片段
-                _ParseExpression(ref m_oAllExpr, fillParam.Expr, fillParam.BaseType, ref sTmpSpec, ref blFormVar, ref elExp, "");
+                _ParseExpression(ref m_oAllExpr, fillParam.Expr, (ESRuleDataType)fillParam.BaseType, ref sTmpSpec, ref blFormVar, ref elExp, "");
                 el = m_oXml.CreateElement("fld");
                 el.SetAttribute("baseType", ((int)fillParam.BaseType).ToString());
                 el.SetAttribute("expr", fillParam.Expr);
