@@ -23,7 +23,7 @@ public enum DBMSTypes {
   esDsSAPHana,
   esDsKingbaseES,
   esDsOpenGauss,
-  // Names the callers use for the members above, and two DBMS that have no member of their own.
+  // Names the callers use for the members above, and three DBMS that have no member of their own.
   Unknown = esDsUnKnown, eNone = esDsUnKnown, eDBMSnull = esDsUnKnown, DBMS_NONE = esDsUnKnown, ANY = esDsUnKnown,
   SQLite = esDsSqlite, Sqlite = esDsSqlite, DBMS_SQLITE = esDsSqlite, esSQLite = esDsSqlite, ESC_SQLITE = esDsSqlite,
   Undefined = esDsSqlite, none = esDsSqlite,
@@ -79,6 +79,5 @@ public enum DBMSTypes {
   GaussDB = esDsOpenGauss, gaussdb = esDsOpenGauss, OG = esDsOpenGauss, osbase = esDsOpenGauss,
   vastb = esDsOpenGauss, Cache = esDsOpenGauss, GBase = esDsOpenGauss, GBase8s = esDsOpenGauss,
   ktRedShift = esDsOpenGauss, AniSQL = esDsOpenGauss, DBMSTYPE_ESENTERPRISE_FILEDB = esDsOpenGauss,
-  Teradata = 16, TeraData = Teradata, MariaDB = 17, mariadb = MariaDB, ES_DB_MARIADB = MariaDB,
-  Firebird = 18,
+  Teradata = 16, TeraData = Teradata, MariaDB = 17, mariadb = MariaDB, ES_DB_MARIADB = MariaDB, Firebird = 18,
 }
