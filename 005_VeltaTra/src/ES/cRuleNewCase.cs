@@ -309,7 +309,7 @@ namespace ES
 			}
 			XmlElement nodExpSel=null;
 			string exprSel ="",baseSql="";
-			XmlElement nodeSql=null;
+			XmlElement nodeSql=null; bool hasGroupFunc=false;
 			CESType_URuleFillRt tmpItem=null;
 			string fldNameAlias="";
 			for (int i=0;i<intCnt;i++)
@@ -328,7 +328,7 @@ namespace ES
 					// "F12" for field 12.
 					fldNameAlias="F"+tmpItem.RtfIdDest.ToString();
 				}
-				this._ParseExpression(ref this.m_oAllExpr,tmpItem.Expr, (ESRuleDataType)tmpItem.BaseType,ref exprSel,ref baseSql,ref nodeSql);
+				this._ParseExpression(ref this.m_oAllExpr,tmpItem.Expr, (ESRuleDataType)tmpItem.BaseType,ref exprSel,ref baseSql,ref hasGroupFunc,ref nodeSql);
 				nodExpSel=m_oXml.CreateElement("fld");
 				nodExpSel.SetAttribute("baseType", ((int)(tmpItem.BaseType)).ToString() );
 				nodExpSel.SetAttribute("expr", tmpItem.Expr);

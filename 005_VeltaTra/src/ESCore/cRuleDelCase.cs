@@ -249,7 +249,7 @@ namespace ESCore
 
             // The text order must match the colored nodes added below: destination table in red,
             // conditions in green.
-            sDescTrigger = sDescTrigger + GetErrMsg(Enum_DispName.ES_DispMessage320) + sRtDest + ": ";
+            sDescTrigger = sDescTrigger + GetErrMsg((int)BOSet.Enum_DispName.ES_DispMessage320) + sRtDest + ": ";
             sDescTrigger = sDescTrigger + cRuleBase.cstRtn + sWhereCond;
 
             string sDescExecCond = _makeDesc_ExecCond(ExecCond, ref sDescTrigger);

@@ -489,7 +489,7 @@ namespace ESCore.RuleEng
                                         var elMem = (System.Xml.XmlElement)elRtt.ChildNodes[i];
 
                                         //额外的行号和列号字段，两个结果模式都放上。
-                                        oFldId = Pubfunc.getNodeAttr(elMem, "id");
+                                        oFldId = Pubfunc.getNodeAttr(elMem, "id", 0);
                                         sFldName = Pubfunc.getNodeAttr(elMem, "name");
 
                                         //转移fld节点
@@ -592,7 +592,7 @@ namespace ESCore.RuleEng
             ESRtField rtf = null;
             foreach (XmlElement el in elRtt.ChildNodes)
             {
-                oId = Pubfunc.getNodeAttr(el, "id");
+                oId = Pubfunc.getNodeAttr(el, "id", 0);
                 // Id 0 marks the synthetic "rn" and "cn" nodes. These carry no head mark and are
                 // ignored.
                 if (oId != 0)
