@@ -65,8 +65,8 @@ global using VeltaTra;
 global using ZENMEFEN.ESCore;
 global using clES;
 // Enum names that callers use for another enum.
-global using CESDataTypes = CLDBCommon.ESDataTypes;
 global using CesEnum_2dBarcodeLinkType = Enum_LinkType;
+global using CESDataTypes = CLDBCommon.ESDataTypes;
 global using CESEnum_AutoTask = CESEnum_AutoTaskType;
 global using CESEnum_DLRemindType = CESEnum_wfrmdManner;
 global using CESEnum_ImQ_SendState = CESEnum_ImQSendState;
