@@ -2,7 +2,7 @@
 public static class DmLogHelper
 {
     public static bool SaveNewLog(CESTypeConnState st, string funcName, string desc, int objectId, CESENUM_DMLOG_OBJTYPE objectType,
-        CESENUM_DMLOG_OPTYPE opType, string opSpec, int repositoryId, string pathId, string content, int docRevision)
+        CESENUM_DMLOG_OPTYPE opType, string opSpec, int repositoryId, string pathId = "", string content = "", int docRevision = 0)
     {
         ESDmLogRepo repo = new ESDmLogRepo(st);
         return repo.SaveNewLog(funcName, desc, objectId, objectType, opType, opSpec, repositoryId, pathId, content, docRevision);

@@ -46,6 +46,10 @@ public class ESDmBaseLineRepo : BOSet
         Init_(st.dbmsType);
         Connect(st);
     }
+    protected override void Init_()
+    {
+        // not used
+    }
     private void Init_(DBMSTypes dbmsType)
     {
         SetMainTable("ES_DMBASELINE", "", "", "", "", "");

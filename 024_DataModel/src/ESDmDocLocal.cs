@@ -165,7 +165,7 @@ public class ESDmDocLocal : ESDmBaseRepo
                 }
                 else
                 {
-                    docId = recordset.fieldsInt[0];
+                    docId = recordset.get_fieldsInt(0);
 
                 }
             }
@@ -223,13 +223,13 @@ public class ESDmDocLocal : ESDmBaseRepo
                 }
                 else
                 {
-                    localPath = recordset.fieldsText[0];
-                    crc = recordset.fieldsText[1];
-                    localCheckOut_kk = recordset.fieldsText[2];
+                    localPath = recordset.get_fieldsText(0);
+                    crc = recordset.get_fieldsText(1);
+                    localCheckOut_kk = recordset.get_fieldsText(2);
                     // LocalRevision is set only when the stored revision equals the requested one,
                     // otherwise 0. When revision is 0 and the stored value is nonzero, this also
                     // gives 0.
-                    LocalRevision = recordset.fieldsInt[3] == revision ? revision : 0;
+                    LocalRevision = recordset.get_fieldsInt(3) == revision ? revision : 0;
                 }
             }
 

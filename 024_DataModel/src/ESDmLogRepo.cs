@@ -40,7 +40,7 @@ public class ESDmLogRepo : BOSet
     {
         // 和Init_每个都要做的事情(两个Init_的差别), 生成主从表的实例
         base.SetMainTable("ES_DMLOG", "", "", "", "", "");
-        base.AddFldInMain("LOG_ID", ESDataTypes.String, "", "", 20, is_key: true);
+        base.AddFldInMain("LOG_ID", ESDataTypes.String, "", "", 20, isPk: true);
         base.AddFldInMain("SES_ID", ESDataTypes.String, "", "", 20);
         base.AddFldInMain("LOG_DESC", ESDataTypes.String, "", "", 500);
         base.AddFldInMain("USER_ID", ESDataTypes.Int, "", "", 0);
@@ -55,15 +55,15 @@ public class ESDmLogRepo : BOSet
         base.AddSubTable("ES_DMLOG_DETAIL", "", "", "", false, Enum_SaveAction.SaveExistsOnly,
                          Enum_RelaType.Aggregate,
                          "", "");
-        base.AddFldInSub("ES_DMLOG_DETAIL", "LOG_ID", ESDataTypes.String, "", "", 20, is_key: true, is_rela: true);
-        base.AddFldInSub("ES_DMLOG_DETAIL", "LOG_NO", ESDataTypes.Int, "", "", 0, is_key: true, is_rela: true);
+        base.AddFldInSub("ES_DMLOG_DETAIL", "LOG_ID", ESDataTypes.String, "", "", 20, isPk: true);
+        base.AddFldInSub("ES_DMLOG_DETAIL", "LOG_NO", ESDataTypes.Int, "", "", 0, isPk: true);
         base.AddFldInSub("ES_DMLOG_DETAIL", "OBJECT_ID", ESDataTypes.Int, "", "", 0);
         base.AddFldInSub("ES_DMLOG_DETAIL", "OBJECT_TYPE", ESDataTypes.Int, "", "", 0);
         base.AddFldInSub("ES_DMLOG_DETAIL", "OP_TYPE", ESDataTypes.Int, "", "", 0);
         base.AddFldInSub("ES_DMLOG_DETAIL", "OP_SPEC", ESDataTypes.String, "", "", 256);
         base.AddFldInSub("ES_DMLOG_DETAIL", "REPOSITORY_ID", ESDataTypes.Int, "", "", 0);
         if (dbmsType == DBMSTypes.SQLServer)
-            base.AddFldInSub("ES_DMLOG_DETAIL", "PATH_ID", ESDataTypes.String, "", "PATH_ID", 500, false, default(CESEnum_SysId), false, "PATH_ID.ToString()", is_gen: true);
+            base.AddFldInSub("ES_DMLOG_DETAIL", "PATH_ID", ESDataTypes.String, "", "PATH_ID", 500, false, default(CESEnum_SysId), false, "PATH_ID.ToString()", isHierarchyid: true);
         else
             base.AddFldInSub("ES_DMLOG_DETAIL", "PATH_ID", ESDataTypes.String, "", "", 500);
         base.AddFldInSub("ES_DMLOG_DETAIL", "CONTENT", ESDataTypes.String, "", "", 3000);
@@ -225,7 +225,7 @@ public class ESDmLogRepo : BOSet
             x.LogId = DBHelper.GetSysId_s(m_oDba, CESEnum_SysId.ESDmLog);
 
         _SetBO(x);
-        if (!base.MainTable.Add2DB(AddingRow: -1))
+        if (!base.MainTable.Add2DB(index: -1))
         {
             base.SetErr(base.MainTable.ErrInfo);
             return false;
@@ -249,7 +249,7 @@ public class ESDmLogRepo : BOSet
         }
 
         BOTable table = base.SubTable("ES_DMLOG_DETAIL");
-        if (!table.Add2DB(AddingRow: -1))
+        if (!table.Add2DB(index: -1))
         {
             base.SetErr(table.ErrInfo);
             return false;

@@ -35,7 +35,7 @@ public class ESDmOnlineRepo : BOSet
         //和Init_每个都要做的事情(两个Init_的差别), 生成主从表的实例
 
         base.SetMainTable("ES_DMOnline", "", "", "", "", "");
-        base.AddFldInMain("PlatformId", ESDataTypes.Int, "", "", 0, is_key: true);
+        base.AddFldInMain("PlatformId", ESDataTypes.Int, "", "", 0, isPk: true);
         base.AddFldInMain("Url", ESDataTypes.String, "", "", 256);
         base.AddFldInMain("AppKey", ESDataTypes.String, "", "", 256);
         base.AddFldInMain("AppSecret", ESDataTypes.String, "", "", 256);

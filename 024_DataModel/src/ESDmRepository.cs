@@ -49,67 +49,67 @@ public class ESDmRepository : BOSet
         SetMainTable("ES_DMREPOSITORY", "", "", "", "", "");
 
         #region REPOSITORY_ID
-        AddFldInMain("REPOSITORY_ID", ESDataTypes.ESDT_Int, "", "", 0, true, CESEnum_SysId.ESDT_SM_NONE, false, defaultValue: "", "", 0, false, true, "", false, false, false);
+        AddFldInMain("REPOSITORY_ID", ESDataTypes.ESDT_Int, "", "", 0, true, CESEnum_SysId.ESDT_SM_NONE, false, "", "", 0, false, true, "", false, false, false);
         #endregion
 
         #region FOLDER_ID
-        AddFldInMain("FOLDER_ID", ESDataTypes.ESDT_Int, "", "", 0, false, CESEnum_SysId.ESDT_SM_NONE, false, defaultValue: "", "", 0, false, true, "", false, false, false);
+        AddFldInMain("FOLDER_ID", ESDataTypes.ESDT_Int, "", "", 0, false, CESEnum_SysId.ESDT_SM_NONE, false, "", "", 0, false, true, "", false, false, false);
         #endregion
 
         #region NAME
-        AddFldInMain("NAME", ESDataTypes.ESDT_Text, "", "", 256, false, CESEnum_SysId.ESDT_SM_NONE, false, defaultValue: "", "", 0, false, true, "", false, false, false);
+        AddFldInMain("NAME", ESDataTypes.ESDT_Text, "", "", 256, false, CESEnum_SysId.ESDT_SM_NONE, false, "", "", 0, false, true, "", false, false, false);
         #endregion
 
         #region SERVER
-        AddFldInMain("SERVER", ESDataTypes.ESDT_Text, "", "", 256, false, CESEnum_SysId.ESDT_SM_NONE, false, defaultValue: "", "", 0, false, true, "", false, false, false);
+        AddFldInMain("SERVER", ESDataTypes.ESDT_Text, "", "", 256, false, CESEnum_SysId.ESDT_SM_NONE, false, "", "", 0, false, true, "", false, false, false);
         #endregion
 
         #region PORT
-        AddFldInMain("PORT", ESDataTypes.ESDT_Int, "", "", 0, false, CESEnum_SysId.ESDT_SM_NONE, false, defaultValue: "", "", 0, false, true, "", false, false, false);
+        AddFldInMain("PORT", ESDataTypes.ESDT_Int, "", "", 0, false, CESEnum_SysId.ESDT_SM_NONE, false, "", "", 0, false, true, "", false, false, false);
         #endregion
 
         #region WinUser
-        AddFldInMain("WinUser", ESDataTypes.ESDT_Text, "", "", 50, false, CESEnum_SysId.ESDT_SM_NONE, false, defaultValue: "", "", 0, false, true, "", false, false, false);
+        AddFldInMain("WinUser", ESDataTypes.ESDT_Text, "", "", 50, false, CESEnum_SysId.ESDT_SM_NONE, false, "", "", 0, false, true, "", false, false, false);
         #endregion
 
         #region WinUserPwd
-        AddFldInMain("WinUserPwd", ESDataTypes.ESDT_Text, "", "", 50, false, CESEnum_SysId.ESDT_SM_NONE, false, defaultValue: "", "", 0, false, true, "", false, false, false);
+        AddFldInMain("WinUserPwd", ESDataTypes.ESDT_Text, "", "", 50, false, CESEnum_SysId.ESDT_SM_NONE, false, "", "", 0, false, true, "", false, false, false);
         #endregion
 
         #region PHYPATH
-        AddFldInMain("PHYPATH", ESDataTypes.ESDT_Text, "", "", 256, false, CESEnum_SysId.ESDT_SM_NONE, false, defaultValue: "", "", 0, false, true, "", false, false, false);
+        AddFldInMain("PHYPATH", ESDataTypes.ESDT_Text, "", "", 256, false, CESEnum_SysId.ESDT_SM_NONE, false, "", "", 0, false, true, "", false, false, false);
         #endregion
 
         #region REPOSITORY_DESC
-        AddFldInMain("REPOSITORY_DESC", ESDataTypes.ESDT_Text, "", "", 500, false, CESEnum_SysId.ESDT_SM_NONE, false, defaultValue: "", "", 0, false, true, "", false, false, false);
+        AddFldInMain("REPOSITORY_DESC", ESDataTypes.ESDT_Text, "", "", 500, false, CESEnum_SysId.ESDT_SM_NONE, false, "", "", 0, false, true, "", false, false, false);
         #endregion
 
         #region CREATOR_ID
-        AddFldInMain("CREATOR_ID", ESDataTypes.ESDT_Int, "", "", 0, false, CESEnum_SysId.ESDT_SM_NONE, false, defaultValue: "", "", 0, false, true, "", false, false, false);
+        AddFldInMain("CREATOR_ID", ESDataTypes.ESDT_Int, "", "", 0, false, CESEnum_SysId.ESDT_SM_NONE, false, "", "", 0, false, true, "", false, false, false);
         #endregion
 
         #region CREATOR_NAME
-        AddFldInMain("CREATOR_NAME", ESDataTypes.ESDT_Text, "", "", 50, false, CESEnum_SysId.ESDT_SM_NONE, false, defaultValue: "", "", 0, false, true, "", false, false, false);
+        AddFldInMain("CREATOR_NAME", ESDataTypes.ESDT_Text, "", "", 50, false, CESEnum_SysId.ESDT_SM_NONE, false, "", "", 0, false, true, "", false, false, false);
         #endregion
 
         #region CREATE_TIME
-        AddFldInMain("CREATE_TIME", ESDataTypes.ESDT_Date, "", "", 0, false, CESEnum_SysId.ESDT_SM_NONE, false, defaultValue: "", "", 0, false, true, "", false, false, false);
+        AddFldInMain("CREATE_TIME", ESDataTypes.ESDT_Date, "", "", 0, false, CESEnum_SysId.ESDT_SM_NONE, false, "", "", 0, false, true, "", false, false, false);
         #endregion
 
         #region HistoryPart
-        AddFldInMain("HistoryPart", ESDataTypes.ESDT_Int, "", "", 0, false, CESEnum_SysId.ESDT_SM_NONE, false, defaultValue: "", "", 0, false, true, "", false, false, false);
+        AddFldInMain("HistoryPart", ESDataTypes.ESDT_Int, "", "", 0, false, CESEnum_SysId.ESDT_SM_NONE, false, "", "", 0, false, true, "", false, false, false);
         #endregion
 
         #region HistoryRecords
-        AddFldInMain("HistoryRecords", ESDataTypes.ESDT_Int, "", "", 0, false, CESEnum_SysId.ESDT_SM_NONE, false, defaultValue: "", "", 0, false, true, "", false, false, false);
+        AddFldInMain("HistoryRecords", ESDataTypes.ESDT_Int, "", "", 0, false, CESEnum_SysId.ESDT_SM_NONE, false, "", "", 0, false, true, "", false, false, false);
         #endregion
 
         #region ClearTempFile
-        AddFldInMain("ClearTempFile", ESDataTypes.ESDT_Int, "", "", 0, false, CESEnum_SysId.ESDT_SM_NONE, false, defaultValue: "", "", 0, false, true, "", false, false, false);
+        AddFldInMain("ClearTempFile", ESDataTypes.ESDT_Int, "", "", 0, false, CESEnum_SysId.ESDT_SM_NONE, false, "", "", 0, false, true, "", false, false, false);
         #endregion
 
         #region SetFileReadOnly
-        AddFldInMain("SetFileReadOnly", ESDataTypes.ESDT_Int, "", "", 0, false, CESEnum_SysId.ESDT_SM_NONE, false, defaultValue: "", "", 0, false, true, "", false, false, false);
+        AddFldInMain("SetFileReadOnly", ESDataTypes.ESDT_Int, "", "", 0, false, CESEnum_SysId.ESDT_SM_NONE, false, "", "", 0, false, true, "", false, false, false);
         #endregion
 
 

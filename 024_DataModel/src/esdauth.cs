@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using CLDBCommon;
 using System.Resources;
 
-using static Pubfunc;
+using static Aldetra.EasyShare.PublicFunctions.Pubfunc;
 using System.Linq.Expressions;
 using Newtonsoft.Json.Linq;
 
@@ -320,8 +320,8 @@ internal class ESDmAuthRepo : BOSet
             {
                 while (!rs.eof)
                 {
-                    Pubfunc.f_appItemToList(rs.fields["USER_ID"].Value.ToString(), ref userIds);
-                    Pubfunc.f_appItemToList(rs.fields["USER_NAME"].Value.ToString(), ref userNames);
+                    Pubfunc.f_appItemToList(rs.fields["USER_ID"].ToString(), ref userIds);
+                    Pubfunc.f_appItemToList(rs.fields["USER_NAME"].ToString(), ref userNames);
                     rs.MoveNext();
                 }
             }

@@ -2,7 +2,7 @@ using System;
 
 using CLDBCommon;
 
-using static Pubfunc;
+using static Aldetra.EasyShare.PublicFunctions.Pubfunc;
 using System.Resources;
 
 /// <summary>

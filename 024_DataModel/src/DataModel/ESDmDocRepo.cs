@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using CDBDesigner;
 using ESNfsWrapper;
 using CLDBCommon;
 
@@ -923,7 +922,7 @@ namespace DataModel
             // The size is read from the local file after the upload and split into three parts.
             // The SIZE_B column stores the SizeKB part, so the column name does not match its
             // unit.
-            Pubfunc.GetFileSpace(localPath, out space, out spaceMB, out spaceKB);
+            Pubfunc.GetFileSpace(localPath, ref space, ref spaceMB, ref spaceKB);
 
             // The casts to int are unchecked. A part larger than int.MaxValue wraps around rather
             // than failing.
@@ -957,7 +956,7 @@ namespace DataModel
                 ESDmDoc x = _GetBO(0);
                 if (getDocLocalInfo)
                 {
-                    if (!m_oESDmDocLocal.GetDocLocalInfo(x.DocId, x.Revision, st.loginInfo.userId, out x.LocalPath, out x.LocalCRC, out x.LocalCheckOut_kk, out x.LocalRevision))
+                    if (!m_oESDmDocLocal.GetDocLocalInfo(x.DocId, x.Revision, st.loginInfo.userId, ref x.LocalPath, ref x.LocalCRC, ref x.LocalCheckOut_kk, ref x.LocalRevision))
                     {
                         SetErr(m_oESDmDocLocal.ErrInfo);
                         return null;
@@ -1264,8 +1263,8 @@ namespace DataModel
                 }
                 
                 //执行实际的取记录集
-                IESRecordset rs = SqlHelper.getPageData(dba, dataFilter, pageSize, pageIndex, out rowCount, base.st.dbMajorVersion,
-                    curParams:curParams);
+                IESRecordset rs = SqlHelper.getPageData(dba, dataFilter, pageSize, pageIndex, ref rowCount, base.st.dbMajorVersion,
+                    arrW:curParams);
                 ESDmDocs odmDocs;
                 using (rs)
                 {
@@ -1426,8 +1425,8 @@ namespace DataModel
                     strSql = strSql + " order by " + sortStr;
                 } 
                 
-                IESRecordset oRs = SqlHelper.getPageData(dba, strSql, pageSize, pageIndex, out rowCount,
-                    base.st.dbMajorVersion,curParams:curParams);
+                IESRecordset oRs = SqlHelper.getPageData(dba, strSql, pageSize, pageIndex, ref rowCount,
+                    base.st.dbMajorVersion,arrW:curParams);
                 ESDmDocs odmFolders;
                 using (oRs)
                 {
@@ -2383,7 +2382,7 @@ namespace DataModel
             // the path.
             System.DateTime now = System.DateTime.Now;
             System.DateTime date = System.DateTime.Now;
-            DBHelper.GetSysDate(dba, out date, out now);
+            DBHelper.GetSysDate(dba, ref date, ref now);
 
             if (isHistory)
             {
@@ -2600,7 +2599,7 @@ namespace DataModel
                 SetErr(ResourceExternal.ErrMsg(ResourceExternal.LoadResString("R1011", "文档已被 @ 检出，不能签入!"), x.CheckoutByName), CESEnum_ErrType.ES_RS_WARNING);
                 return false;
             }
-            if (!m_oESDmDocLocal.GetDocLocalInfo(x.DocId, x.Revision, st.loginInfo.userId, out x.LocalPath, out x.LocalCRC, out x.LocalCheckOut_kk, out x.LocalRevision))
+            if (!m_oESDmDocLocal.GetDocLocalInfo(x.DocId, x.Revision, st.loginInfo.userId, ref x.LocalPath, ref x.LocalCRC, ref x.LocalCheckOut_kk, ref x.LocalRevision))
             {
                 SetErr(m_oESDmDocLocal.ErrInfo);
                 return false;
@@ -2629,7 +2628,7 @@ namespace DataModel
                 for (int i = 0; i < list.Count; i++)
                 {
                     x = list[i];
-                    if (!m_oESDmDocLocal.GetDocLocalInfo(x.DocId, x.Revision, st.loginInfo.userId, out x.LocalPath, out x.LocalCRC, out x.LocalCheckOut_kk, out x.LocalRevision))
+                    if (!m_oESDmDocLocal.GetDocLocalInfo(x.DocId, x.Revision, st.loginInfo.userId, ref x.LocalPath, ref x.LocalCRC, ref x.LocalCheckOut_kk, ref x.LocalRevision))
                     {
                         SetErr(m_oESDmDocLocal.ErrInfo);
                         return false;
@@ -2797,7 +2796,8 @@ namespace DataModel
         /// </summary>
         public bool GetInfoLocal(string filePath, out int docId)
         {
-            if (!m_oESDmDocLocal.GetFileDocId(filePath, out docId))
+            docId = 0;
+            if (!m_oESDmDocLocal.GetFileDocId(filePath, ref docId))
             {
                 SetErr(m_oESDmDocLocal.ErrInfo);
                 return false;

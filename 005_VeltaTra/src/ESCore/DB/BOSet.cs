@@ -56,7 +56,8 @@ namespace ESCore.DB
             /// <summary>
             /// 集Item众表有数据时先按当前数据集记录删除，再添加当前数据集的记录到数据库
             /// </summary>
-            add_upd            
+            add_upd,
+            Add2DB_Replace = add_upd, SaveExistsOnly = add, NoAction = none, SA_BSINGLE = none
         }
         /// <summary>
         /// 从表和父表之间的关系类型
@@ -65,7 +66,8 @@ namespace ESCore.DB
         {
             None,           
             One2One,
-            One2Many                    
+            One2Many,
+            OneToMany_Comp = One2Many, BOS_1MANY = One2Many, Aggregate = One2Many, EnumRela_Other = None
         }
 
         protected enum Enum_DelAction
@@ -74,7 +76,8 @@ namespace ESCore.DB
             cascade,
             restrict,
             setnull,
-            setdefault
+            setdefault,
+            Cascade = cascade, NoCheck = none, DA_Refused = restrict, DA_None = none
         }
         protected enum Enum_GetBy{
             byPk,
@@ -112,11 +115,11 @@ namespace ESCore.DB
         /// <summary>
         /// 子类实现，主要获得对象信息。如有
         /// </summary>
-        protected abstract void GetBO_();
+        protected virtual void GetBO_() { }
         /// <summary>
         /// 子类实现
         /// </summary>
-        protected abstract void SetBO_();
+        protected virtual void SetBO_() { }
 
       
 
