@@ -11,6 +11,14 @@ namespace EsWeb.Models
     {
         public TName Name { get; set; }
         public TValue Value { get; set; }
+
+        public NameValueParam() { }
+
+        public NameValueParam(TName name, TValue value)
+        {
+            Name = name;
+            Value = value;
+        }
     }
 
     /// <summary>A node of a menu or tree (folders "F", templates "T" and the like).</summary>
@@ -93,12 +101,223 @@ namespace EsWeb.Models
         public IDictionary<string, JToken> Items { get; set; }
     }
 
-    /// <summary>An advertisement of the login page or the portal; View 1 = shown.</summary>
-    public class Ad
+    /// <summary>A node of a standard tree: key, shown name, parent key and children.</summary>
+    public class StdTreeItemParam
     {
-        public string Img { get; set; }
-        public int View { get; set; }
-        [JsonExtensionData]
-        public IDictionary<string, JToken> Other { get; set; }
+        public string Id { get; set; }
+        public string Name { get; set; }
+        public string Parent { get; set; }
+        public List<StdTreeItemParam> Children { get; set; }
+    }
+
+    /// <summary>A file kept in the user's cache under a token: its content or path, and the progress of the job making it.</summary>
+    public class CacheFile
+    {
+        public string Name { get; set; }
+        public string ContentType { get; set; }
+        public string Path { get; set; }
+        public long Size { get; set; }
+        public byte[] Content { get; set; }
+        public int Process { get; set; }
+        public string Msg { get; set; }
+        public string Err { get; set; }
+
+        public CacheFile() { }
+
+        public CacheFile(string name, string contentType, string path, int process)
+        {
+            Name = name;
+            ContentType = contentType;
+            Path = path;
+            Process = process;
+        }
+    }
+
+    /// <summary>One file of an unpacked zip.</summary>
+    public class MultiFile
+    {
+        public string Name { get; set; }
+        public long Size { get; set; }
+        public byte[] Content { get; set; }
+    }
+
+    /// <summary>
+    /// The display format of a field (DataFormat): the XML root/numeral with class, digits, thousand,
+    /// dataType, timeType and customType, as the form and Word code read it.
+    /// </summary>
+    public class DataFmtParam
+    {
+        public int Class { get; set; }
+        public int Digits { get; set; }
+        public bool Thousand { get; set; }
+        public int DataType { get; set; }
+        public int TimeType { get; set; }
+        public string CustomType { get; set; } = "";
+
+        /// <summary>Reads a DataFormat; with strict false a text that is no such XML gives null.</summary>
+        public static DataFmtParam FromXmlString(string xml, bool strict = true)
+        {
+            try
+            {
+                var d = new System.Xml.XmlDocument();
+                d.LoadXml(xml);
+                var e = (System.Xml.XmlElement)d.DocumentElement.SelectSingleNode("numeral");
+                return new DataFmtParam
+                {
+                    Class = Pubfunc.ToInt(Pubfunc.getNodeAttr(e, "class", "0")),
+                    Digits = Pubfunc.ToInt(Pubfunc.getNodeAttr(e, "digits", "0")),
+                    Thousand = Pubfunc.ToInt(Pubfunc.getNodeAttr(e, "thousand", "0")) == 1,
+                    DataType = Pubfunc.ToInt(Pubfunc.getNodeAttr(e, "dataType", "0")),
+                    TimeType = Pubfunc.ToInt(Pubfunc.getNodeAttr(e, "timeType", "0")),
+                    CustomType = Pubfunc.getNodeAttr(e, "customType", "")
+                };
+            }
+            catch when (!strict)
+            {
+                return null;
+            }
+        }
+
+        public string ToXmlString()
+        {
+            var d = new System.Xml.XmlDocument();
+            var e = d.CreateElement("numeral");
+            e.SetAttribute("class", Class.ToString());
+            e.SetAttribute("digits", Digits.ToString());
+            e.SetAttribute("thousand", Thousand ? "1" : "0");
+            e.SetAttribute("dataType", DataType.ToString());
+            e.SetAttribute("timeType", TimeType.ToString());
+            e.SetAttribute("customType", CustomType ?? "");
+            d.AppendChild(d.CreateElement("root")).AppendChild(e);
+            return d.OuterXml;
+        }
+
+        /// <summary>An OLE colour number (red in the low byte) as "#rrggbb"; a negative or empty one (no colour) as "".</summary>
+        public static string ToRgbString(string color)
+        {
+            int c = Pubfunc.ToInt(color);
+            if (string.IsNullOrEmpty(color) || c < 0) return "";
+            return "#" + (c & 0xFF).ToString("x2") + ((c >> 8) & 0xFF).ToString("x2") + ((c >> 16) & 0xFF).ToString("x2");
+        }
+
+        /// <summary>"#rrggbb" as an OLE colour number; "" as -1 (no colour).</summary>
+        public static int FromRgbString(string rgb)
+        {
+            if (string.IsNullOrEmpty(rgb)) return -1;
+            int v = Convert.ToInt32(rgb.TrimStart('#'), 16);
+            return ((v >> 16) & 0xFF) | (v & 0xFF00) | ((v & 0xFF) << 16);
+        }
+    }
+
+    /// <summary>A data set of a query, standard or rule as the designer posts it (CESType_StdDt's fields and the sub-table's label colour).</summary>
+    public class DsParam
+    {
+        public int DsType { get; set; }
+        public int DtId { get; set; }
+        public string DtName { get; set; }
+        public string DtFilter { get; set; }
+        public string DtFilterSpec { get; set; }
+        public bool UseIsNull { get; set; }
+        public bool IsDistinct { get; set; }
+        public string Alias { get; set; }
+        public string LabelColorHtml { get; set; }
+    }
+
+    /// <summary>One join condition "left op right" (table.field); stored as XML, each child element with left/op/right attributes, as the query and rule code read it.</summary>
+    public class LinkCondParam
+    {
+        public string Left { get; set; }
+        public string Op { get; set; }
+        public string Right { get; set; }
+
+        public static string ToXml(List<LinkCondParam> conds)
+        {
+            var d = new System.Xml.XmlDocument();
+            var root = d.AppendChild(d.CreateElement("conds"));
+            foreach (var c in conds ?? new List<LinkCondParam>())
+            {
+                var e = d.CreateElement("cond");
+                e.SetAttribute("left", c.Left ?? "");
+                e.SetAttribute("op", c.Op ?? "");
+                e.SetAttribute("right", c.Right ?? "");
+                root.AppendChild(e);
+            }
+            return d.OuterXml;
+        }
+
+        public static List<LinkCondParam> FromXml(string xml)
+        {
+            var list = new List<LinkCondParam>();
+            if (string.IsNullOrEmpty(xml)) return list;
+            var d = new System.Xml.XmlDocument();
+            d.LoadXml(xml);
+            foreach (System.Xml.XmlNode n in d.DocumentElement.ChildNodes)
+            {
+                if (n is System.Xml.XmlElement e)
+                    list.Add(new LinkCondParam { Left = e.GetAttribute("left"), Op = e.GetAttribute("op"), Right = e.GetAttribute("right") });
+            }
+            return list;
+        }
+    }
+
+    /// <summary>A sort field (table.field, descending or not); stored as &lt;sorts&gt;&lt;sort fld desc="1"/&gt;&lt;/sorts&gt;.</summary>
+    public class SortFldParam
+    {
+        public string Fld { get; set; }
+        public bool Desc { get; set; }
+
+        public static string ToXml(List<SortFldParam> sorts)
+        {
+            if (sorts == null || sorts.Count == 0) return "";
+            var d = new System.Xml.XmlDocument();
+            var root = d.AppendChild(d.CreateElement("sorts"));
+            foreach (var t in sorts)
+            {
+                var e = d.CreateElement("sort");
+                e.SetAttribute("fld", t.Fld ?? "");
+                if (t.Desc) e.SetAttribute("desc", "1");
+                root.AppendChild(e);
+            }
+            return d.OuterXml;
+        }
+
+        public static List<SortFldParam> FromXml(string xml)
+        {
+            var list = new List<SortFldParam>();
+            if (string.IsNullOrEmpty(xml)) return list;
+            var d = new System.Xml.XmlDocument();
+            d.LoadXml(xml);
+            foreach (System.Xml.XmlElement e in d.DocumentElement.SelectNodes("//sort"))
+            {
+                list.Add(new SortFldParam { Fld = e.GetAttribute("fld"), Desc = e.GetAttribute("desc") == "1" });
+            }
+            return list;
+        }
+    }
+
+    /// <summary>A value of a standard list, or a part of a 2D barcode (its name and id).</summary>
+    public class ValSetParam
+    {
+        public int Id { get; set; }
+        public string Val { get; set; }
+    }
+
+    /// <summary>A part of an automatic number, as CESType_IdPart holds it.</summary>
+    public class IdPartParam
+    {
+        public CESEnum_IdPartType PartType { get; set; }
+        public string FixText { get; set; }
+        public CESEnum_IdSysVar SysVar { get; set; }
+        public CESEnum_YmdStyle YmdStyle { get; set; }
+        public int NumLen { get; set; }
+        public int PartId { get; set; }
+    }
+
+    /// <summary>A grade field of a multi-level standard tree.</summary>
+    public class StdTreeGradeFldParam
+    {
+        public int FldId { get; set; }
+        public string FldName { get; set; }
+        public CESEnum_OrdType OrdType { get; set; }
     }
 }
