@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ESSimpleJson;
 using Newtonsoft.Json;
 using System.Net.Http;
 using System.Linq;
@@ -9,9 +8,7 @@ using System.IO;
 using LdapForNet;
 using static LdapForNet.Native.Native;
 using CLDBCommon;
-using static CLDBCommon.DBHelper;
-using static CLDBCommon.CtLogRepoBase;
-using ClWebHttp;
+using static DBHelper;
 
 public class ESSysSettingRepo : BOSet
 {

@@ -92,6 +92,8 @@ public static partial class DBHelper
     public static string Decrypt3_utf8(string message, string cipher) { return Str(_Decrypt3_utf8(message, cipher)); }
     public static string EncryptSM4(string message, string cipher) { return Str(_EncryptSM4(message, cipher)); }
     public static string DecryptSM4(string message, string cipher) { return Str(_DecryptSM4(message, cipher)); }
+    /// <summary> 用系统密码等所用的密钥解密（与 EncryptSM4(..., "<SM4_KEY>") 对应） </summary>
+    public static string DecryptSM4(string message) { return DecryptSM4(message, "<SM4_KEY>"); }
     public static string EncryptSM4_2(string message, string cipher) { return Str(_EncryptSM4_2(message, cipher)); }
     public static string DecryptSM4_2(string message, string cipher) { return Str(_DecryptSM4_2(message, cipher)); }
     public static string SM3(string message) { return Str(_SM3(message)); }
@@ -2423,7 +2425,7 @@ public static partial class DBHelper
 
     #region code copyed from PubRoutine(common for server and client)
 	
-    public static string GetKKWkDir(CESTypeConnState st, string kk)
+    public static string GetKKWkDir(CESTypeConnState st, string kk = "")
     {
         // 50调用制式完成目录初始化； 调用完成O/S当前目录默认为Temp目录；WebServiceLxf类中部分接口使用；
         string s = st.loginInfo.workDir;
@@ -2490,6 +2492,15 @@ public static partial class DBHelper
     public static bool ExecOnWeb()
     {
         return Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "wwwroot");
+    }
+    /// <summary>
+    /// 该数据库类型可用的第一个ODBC驱动名，没有则为空串
+    /// </summary>
+    public static string GetDBDriver(DBMSTypes dbmsType)
+    {
+        string s = dbmsType == DBMSTypes.MSSQLSERVER ? "sql server" : dbmsType == DBMSTypes.KINGBASEES ? "kingbase"
+            : dbmsType == DBMSTypes.DM ? "dm" : dbmsType == DBMSTypes.OPENGAUSS ? "postgresql" : "";
+        return new DBAgent().GetOdbcDriversLinux().FirstOrDefault(d => d.Contains(s, StringComparison.OrdinalIgnoreCase)) ?? "";
     }
     /// <summary>
     /// 获取当前C#代码所在的目录

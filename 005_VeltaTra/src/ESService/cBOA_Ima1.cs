@@ -1,6 +1,4 @@
-using ClDBSql;
 using CLDBCommon;
-using ESEnums;
 using System;
 using System.Data;
 using System.IO;
@@ -9,7 +7,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Xml;
-using IMSYS;
 
 namespace ESService
 {

@@ -2,7 +2,6 @@ namespace VeltaTra
 {
     using ESCore;
     using CLDBCommon;
-    using CLDBCommon20;
     using System;
 
     /// <summary>

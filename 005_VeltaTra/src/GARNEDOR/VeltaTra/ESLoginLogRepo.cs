@@ -5,12 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using GARNEDOR.ESRule20;
-using SpireHelper20;
-using GARNEDOR.ESBarcode20;
-using GARNEDOR.ClESNfs20;
-using CLDBCommon.MySql;
-using CLDBCommon.SQLServer;
 namespace GARNEDOR.VeltaTra {
   /// <summary> 用户登陆日志仓储类 </summary>
   public class ESLoginLogRepo : BOSet {

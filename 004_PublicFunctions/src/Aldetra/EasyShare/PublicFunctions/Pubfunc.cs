@@ -1042,6 +1042,19 @@ namespace Aldetra.EasyShare.PublicFunctions
         }
 
         /// <summary>
+        /// 本地登记的版本号：~/.config/cynoren/excelserver.ini 的 [main] version，无文件返回空串
+        /// </summary>
+        public static string GetESVersion()
+        {
+            string settingFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "cynoren", "excelserver.ini");
+            if (!File.Exists(settingFile))
+                return "";
+            IniParser.FileIniDataParser parser = new IniParser.FileIniDataParser();
+            parser.Parser.Configuration.CaseInsensitive = true;
+            return parser.ReadFile(settingFile, new UTF8Encoding(false))["main"]["version"] ?? "";
+        }
+
+        /// <summary>
         /// 比较版多本，不可比较返回负
         /// 0相同
         /// 1v1<v2
