@@ -156,7 +156,7 @@ public static partial class DBHelper
     /// <param name="rs"></param>
     /// <param name="flds">指定要解密的字段名列表，为空则对所有字符串类型的字段</param>
     /// <returns></returns>
-    public static IESRecordset DataDecryptSM4_rs(this IESRecordset rs, string flds)
+    public static IESRecordset DataDecryptSM4_rs(this IESRecordset rs, string flds = "")
     {
         try
         {
@@ -202,7 +202,7 @@ public static partial class DBHelper
     /// <param name="rs"></param>
     /// <param name="flds"></param>
     /// <returns></returns>
-    public static IESRecordset CasePicLinkDownloadUrlEncryptSM3_rs(this IESRecordset rs, string flds)
+    public static IESRecordset CasePicLinkDownloadUrlEncryptSM3_rs(this IESRecordset rs, string flds = "")
     {
         try
         {
