@@ -1,13 +1,7 @@
-using So.CL;
-using So.CL.DB;
-using So.DBCommon;
 using VeltaTra;
-using ESBarcode20;
 using LdapForNet;
 using System.DirectoryServices;
 using System.Net.Mail;
-using ClESNfs20;
-using ClESRule20;
 
 /// <summary>
 /// Repository for login sessions in ES_SesLog. The sub-tables are the per-application tables that a

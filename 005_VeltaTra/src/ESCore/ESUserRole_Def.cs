@@ -1,5 +1,4 @@
 using ESBasic;
-using ESBasic.ObjectManagement;
 
 using CLDBCommon;
 namespace ESCore

@@ -108,15 +108,15 @@ namespace ESCore.DB
         /// <summary>
         /// 子类实现，主要是添加表、视图、外键等得信息
         /// </summary>
-        protected abstract void Init_();
+        protected virtual void Init_() { }
         /// <summary>
         /// 子类实现，主要获得对象信息。如有
         /// </summary>
-        protected abstract void GetBO_();
+        protected virtual void GetBO_() { }
         /// <summary>
         /// 子类实现
         /// </summary>
-        protected abstract void SetBO_();
+        protected virtual void SetBO_() { }
 
       
 

@@ -4,3 +4,4 @@ namespace MiviBex.Common.Properties { }
 namespace ESCore.Data { }
 namespace CLDBCommon.QZToolBox { }
 namespace CLDBCommon20 { }
+namespace ESBasic { }

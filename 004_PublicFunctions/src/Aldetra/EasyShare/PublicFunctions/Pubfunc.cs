@@ -1767,5 +1767,19 @@ namespace Aldetra.EasyShare.PublicFunctions
             }
             return (tar & (int)itm) == (int)itm;
         }
+    
+
+        /// <summary>
+        /// The installed product version: [main] version of the user's ~/.config/cynoren/excelserver.ini
+        /// (the file the installer and PackDB keep); "" when it is not there.
+        /// </summary>
+        public static string GetESVersion()
+        {
+            string f = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "cynoren", "excelserver.ini");
+            if (!File.Exists(f)) return "";
+            var parser = new IniParser.FileIniDataParser();
+            parser.Parser.Configuration.CaseInsensitive = true;
+            return parser.ReadFile(f)["main"]["version"] ?? "";
+        }
     }
 }
