@@ -14,7 +14,7 @@ public partial class cTmpRepo : cBORepo
     public bool hasWorkflow(string rtId, bool chkEnable = true)
     {
         cWorkflowRepo repo = new cWorkflowRepo();
-        repo.Connect(oConnState: this.m_oConnState);
+        repo.Connect(st: this.m_oConnState);
         return repo.HasWorkflow(rtId, chkEnable);
     }
     /// <summary>
@@ -310,7 +310,7 @@ public partial class cTmpRepo : cBORepo
             this.BeginTrans(ref ownTrans);
             // The third argument marks ObjId as the key value used by Update2DB.
             this.MainTable.SetFldValue("ObjId", objId, objId);
-            this.MainTable.SetFldValueCurrentTime("UpdTime");
+            this.MainTable.SetFldValueCurrentTime("UpdTime", 0);
             this.MainTable.SetFldValue("UpdUName", st.loginInfo.userName);
             this.MainTable.SetFldValue("UpdUId", st.loginInfo.userId);
             if (!this.MainTable.Update2DB(-1, "ObjId", "UpdTime,UpdUName,UpdUId"))
@@ -424,8 +424,8 @@ public partial class cTmpRepo : cBORepo
             }
             // One parameter pair is added per line, in the same order as the "?" pairs in the SQL.
             sql += "(rtNo=? and rtName<>?)";
-            CLDBCommon.DBHelper.SetCol(ref oParams, "rtNo" + i.ToString(), no);
-            CLDBCommon.DBHelper.SetCol(ref oParams, "rtName" + i.ToString(), name);
+            DBHelper.SetCol(ref oParams, "rtNo" + i.ToString(), no);
+            DBHelper.SetCol(ref oParams, "rtName" + i.ToString(), name);
         }
 
         try
