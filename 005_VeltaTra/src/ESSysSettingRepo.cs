@@ -9,7 +9,6 @@ using LdapForNet;
 using static LdapForNet.Native.Native;
 using CLDBCommon;
 using static DBHelper;
-using static CLDBCommon.CtLogRepoBase;
 
 public class ESSysSettingRepo : BOSet
 {

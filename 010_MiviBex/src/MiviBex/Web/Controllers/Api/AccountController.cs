@@ -152,7 +152,7 @@ namespace MiviBex.Web.Controllers.Api
             var d3 = new cESDBWrapperReg();
             // p1, p2 and p3 are filled by this call. Only p1 is read below, as the licence feature
             // level.
-            if (!d3.A1F34FD4(st.server, st.port, st.db, st.token, (int)st.dbmsType, (int)st.dbDriverType, st.isLocal, 1, st.loginInfo.sesId, st.clientInfo.version, ref p1, ref p2, ref p3))
+            if (!d3.A1F34FD4(st.server, st.port, st.db, st.token, (int)st.dbmsType, (int)st.dbDriverType, st.isLocal, 1, st.loginInfo.sesId, st.clientInfo.version, out p1, out p2, out p3))
             {
                 return ConvertHelper.ToResMsg(new RetInfo(ErrCode.errExpired, EnumExtensions.GetDescription(ErrCode.errExpired, true)));
             }
