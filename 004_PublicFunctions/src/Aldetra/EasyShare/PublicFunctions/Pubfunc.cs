@@ -1049,6 +1049,19 @@ namespace Aldetra.EasyShare.PublicFunctions
         }
 
         /// <summary>
+        /// 本地登记的版本号：~/.config/cynoren/excelserver.ini 的 [main] version，无文件返回空串
+        /// </summary>
+        public static string GetESVersion()
+        {
+            string settingFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "cynoren", "excelserver.ini");
+            if (!File.Exists(settingFile))
+                return "";
+            IniParser.FileIniDataParser parser = new IniParser.FileIniDataParser();
+            parser.Parser.Configuration.CaseInsensitive = true;
+            return parser.ReadFile(settingFile, new UTF8Encoding(false))["main"]["version"] ?? "";
+        }
+
+        /// <summary>
         /// 比较版多本，不可比较返回负
         /// 0相同
         /// 1v1<v2
@@ -1244,6 +1257,30 @@ namespace Aldetra.EasyShare.PublicFunctions
                 sFieldName = sFieldName.Substring(1, sFieldName.Length - 2);
             }
             return sFieldName;
+        }
+
+        /// <summary>
+        /// The installed version: [main] version of the user's ~/.config/cynoren/excelserver.ini, which
+        /// the installer and the upgrade read too ("" without it).
+        /// </summary>
+        public static string GetESVersion()
+        {
+            return _ReadESMain("version");
+        }
+
+        /// <summary>
+        /// The install folder: [main] appPath of the same file.
+        /// </summary>
+        public static string GetESAppPath()
+        {
+            return _ReadESMain("appPath");
+        }
+
+        private static string _ReadESMain(string key)
+        {
+            string f = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "cynoren", "excelserver.ini");
+            if (!File.Exists(f)) return "";
+            return new IniParser.StringIniParser().ParseString(File.ReadAllText(f))["main"][key] ?? "";
         }
 
         /// <summary>
@@ -1773,6 +1810,20 @@ namespace Aldetra.EasyShare.PublicFunctions
                 return true;
             }
             return (tar & (int)itm) == (int)itm;
+        }
+    
+
+        /// <summary>
+        /// The installed product version: [main] version of the user's ~/.config/cynoren/excelserver.ini
+        /// (the file the installer and PackDB keep); "" when it is not there.
+        /// </summary>
+        public static string GetESVersion()
+        {
+            string f = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "cynoren", "excelserver.ini");
+            if (!File.Exists(f)) return "";
+            var parser = new IniParser.FileIniDataParser();
+            parser.Parser.Configuration.CaseInsensitive = true;
+            return parser.ReadFile(f)["main"]["version"] ?? "";
         }
     }
 }
