@@ -443,13 +443,6 @@ namespace Aldetra.EasyShare.PublicFunctions
             return strResult;
         }
 
-        /// <summary>The version of this installation: the file version of the product's own assemblies (major.minor.build).</summary>
-        public static string GetESVersion()
-        {
-            Version v = typeof(Pubfunc).Assembly.GetName().Version;
-            return v.Major + "." + v.Minor + "." + v.Build;
-        }
-
         public static string RandomString(int len = 10)
         {
             string str = "";
