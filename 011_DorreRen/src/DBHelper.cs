@@ -106,8 +106,7 @@ public static partial class DBHelper
             if (s != "" && d.Contains(s, StringComparison.OrdinalIgnoreCase)) return d;
         return "";
     }
-    /// <summary>The one-argument forms: no key is passed, the native library uses its own.</summary>
-    public static string DecryptSM4(string message) { return Str(_DecryptSM4(message, null)); }
+    /// <summary>The one-argument form: no key is passed, the native library uses its own.</summary>
     public static string EncryptSM4_2(string message) { return Str(_EncryptSM4_2(message, null)); }
     public static string SM3(string message) { return Str(_SM3(message)); }
     private static string Str(IntPtr p) { return p == IntPtr.Zero ? "" : Marshal.PtrToStringUni(p); }
@@ -354,17 +353,6 @@ public static partial class DBHelper
         return GetWepApiSysFld(dba)[fldName];
     }
 
-    /// <summary>
-    /// The first installed ODBC driver of the DBMS type, found by the part of its name that the
-    /// installer looks for ("sql server", "kingbase", "dm", "postgresql"); "" when there is none.
-    /// </summary>
-    public static string GetDBDriver(DBMSTypes dbmsType)
-    {
-        string key = dbmsType == DBMSTypes.SqlServer ? "sql server" : dbmsType == DBMSTypes.KingbaseES ? "kingbase"
-            : dbmsType == DBMSTypes.DM ? "dm" : dbmsType == DBMSTypes.OpenGauss ? "postgresql" : "";
-        if (key == "") return "";
-        return new DBAgent().GetOdbcDriversLinux().Find(d => d.Contains(key, StringComparison.OrdinalIgnoreCase)) ?? "";
-    }
 
     /// <summary>
     /// SQLServer、Oracle、SybaseASE都已验证。
@@ -2533,15 +2521,6 @@ public static partial class DBHelper
     public static bool ExecOnWeb()
     {
         return Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "wwwroot");
-    }
-    /// <summary>
-    /// 该数据库类型可用的第一个ODBC驱动名，没有则为空串
-    /// </summary>
-    public static string GetDBDriver(DBMSTypes dbmsType)
-    {
-        string s = dbmsType == DBMSTypes.MSSQLSERVER ? "sql server" : dbmsType == DBMSTypes.KINGBASEES ? "kingbase"
-            : dbmsType == DBMSTypes.DM ? "dm" : dbmsType == DBMSTypes.OPENGAUSS ? "postgresql" : "";
-        return new DBAgent().GetOdbcDriversLinux().FirstOrDefault(d => d.Contains(s, StringComparison.OrdinalIgnoreCase)) ?? "";
     }
     /// <summary>
     /// 获取当前C#代码所在的目录

@@ -25,3 +25,8 @@ namespace ESTABL.CTTF { }
 namespace MiviBex.DAL { }
 namespace MiviBex.Model { }
 namespace MiviBex.Model.BIFilter { }
+namespace Aldetra.EasyShare.PublicFunctions { }
+namespace clES { }
+namespace ESBaseII { }
+namespace ESCore { }
+namespace VeltaTra { }
