@@ -27,6 +27,8 @@ namespace CLDBCommon {
     public int dbMajorVersion;  // database version info
     public string webLocalDBKey;
     public CLDBCommon.ProxyInfo proxy;
+    /// <summary> The DBMS as its number (0: SQL Server), as the SQL builders test it. </summary>
+    public int cnnType => (int)dbmsType;
 
     public string getProxyInfo() {
       // A missing proxy is replaced with a default one so the string is always built. Because this
