@@ -443,6 +443,13 @@ namespace Aldetra.EasyShare.PublicFunctions
             return strResult;
         }
 
+        /// <summary>The version of this installation: the file version of the product's own assemblies (major.minor.build).</summary>
+        public static string GetESVersion()
+        {
+            Version v = typeof(Pubfunc).Assembly.GetName().Version;
+            return v.Major + "." + v.Minor + "." + v.Build;
+        }
+
         public static string RandomString(int len = 10)
         {
             string str = "";
@@ -1253,6 +1260,30 @@ namespace Aldetra.EasyShare.PublicFunctions
         }
 
         /// <summary>
+        /// The installed version: [main] version of the user's ~/.config/cynoren/excelserver.ini, which
+        /// the installer and the upgrade read too ("" without it).
+        /// </summary>
+        public static string GetESVersion()
+        {
+            return _ReadESMain("version");
+        }
+
+        /// <summary>
+        /// The install folder: [main] appPath of the same file.
+        /// </summary>
+        public static string GetESAppPath()
+        {
+            return _ReadESMain("appPath");
+        }
+
+        private static string _ReadESMain(string key)
+        {
+            string f = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "cynoren", "excelserver.ini");
+            if (!File.Exists(f)) return "";
+            return new IniParser.StringIniParser().ParseString(File.ReadAllText(f))["main"][key] ?? "";
+        }
+
+        /// <summary>
         /// The folder that holds the given file.
         /// </summary>
         public static string GetFullPath(string file)
@@ -1779,6 +1810,20 @@ namespace Aldetra.EasyShare.PublicFunctions
                 return true;
             }
             return (tar & (int)itm) == (int)itm;
+        }
+    
+
+        /// <summary>
+        /// The installed product version: [main] version of the user's ~/.config/cynoren/excelserver.ini
+        /// (the file the installer and PackDB keep); "" when it is not there.
+        /// </summary>
+        public static string GetESVersion()
+        {
+            string f = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "cynoren", "excelserver.ini");
+            if (!File.Exists(f)) return "";
+            var parser = new IniParser.FileIniDataParser();
+            parser.Parser.Configuration.CaseInsensitive = true;
+            return parser.ReadFile(f)["main"]["version"] ?? "";
         }
     }
 }
