@@ -249,6 +249,27 @@ public class ESMailQ : BOSet
     }
 
     /// <summary>
+    /// One page of them (all with pageSize 0), of one application when appId is not 0, newest first.
+    /// </summary>
+    public IESRecordset GetAll(CESType_mailFilter filter, ref int total, CESEnum_mailState state, int appId, int pageSize, int pageNo)
+    {
+        cESParams p = new cESParams();
+        string where = _Where(filter, state, p);
+        if (appId != 0)
+        {
+            where += (where == "" ? " where " : " and ") + "AppId=?";
+            p.SetInt(p.count, "AppId", appId);
+        }
+        int pageCount = 0;
+        IESRecordset rs = SqlHelper.GetOnePage(m_oDba, pageSize, ref pageNo, ref pageCount, ref total,
+            "EmId,AppId,CreTime,EmType,MailTo,EmSubject,EmBody,WiId,State,sendTime,sendResult,rcId", "ES_MailQ",
+            where.Replace(" where ", ""), "CreTime desc", p, st.dbMajorVersion);
+        if (rs == null)
+            SetErr(m_oDba.errDescription, CESEnum_ErrType.Customed);
+        return rs;
+    }
+
+    /// <summary>
     /// Writes the recordset as tab-separated text, one line per mail after a header line.
     /// </summary>
     public bool ExportToTxt(string fileName, IESRecordset rs)

@@ -84,6 +84,7 @@ public enum CESEnum_AppNo
     WebService = WebUpload,
     AppNo_Server = Service, appES = Service, APP_TASK = Service, RtData = Web, esAPPAppserverESWEB = Web, esw = Web, MP = Web,
     sys = SysConsole, none = AdminConsole,
+    sys2 = SysConsole,
 }
 
 public enum CESEnum_AttchFldType

@@ -478,6 +478,9 @@ public class CESType_FilterSysLog
 
 public class ESSysLogRepo : BOSet
 {
+    /// <summary> Log type of the console's sign-in entries (a user operation). </summary>
+    public const int releaseLog = (int)CESEnum_LogType.UserOperation;
+
     public ESSysLogRepo()
     {
         Init_();

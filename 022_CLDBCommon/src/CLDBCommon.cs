@@ -195,7 +195,7 @@ public partial class IDBAccessor : IDisposable {
   /// <summary>
   /// Paging is fixed at pagesize 0 and pageno 0, so only the virtual overload can request a page.
   /// </summary>
-  public IESRecordset SelectTable(string table, string flds, cESParams wheres, string orderBy = "", string db = "", string dsName = "", bool withNoLock = false) {
+  public IESRecordset SelectTable(string table, string flds = "*", cESParams wheres = null, string orderBy = "", string db = "", string dsName = "", bool withNoLock = false) {
     IESRecordset ret = SelectTable(table, flds, wheres ?? new cESParams() , orderBy, db, dsName, 0, 0, withNoLock);
     if (errNumber != 0) throw new ApplicationException($"({errNumber}) {errDescription}");
     return ret;

@@ -69,6 +69,9 @@ global using System.Net.Http;
 global using System.Threading;
 global using System.Threading.Tasks;
 global using Pubfunc = Aldetra.EasyShare.PublicFunctions.Pubfunc;
+// Enum names that the console uses for another enum.
+global using CESEnum_Boolean = CESEnum_TrueFalse;
+global using CESEnum_ESAPPNo = CESEnum_AppNo;
 
 // The Core namespaces above, declared here too, so that each global using holds while Core's files
 // that declare them are still out of its build.

@@ -27,8 +27,6 @@ namespace CLDBCommon {
     public int dbMajorVersion;  // database version info
     public string webLocalDBKey;
     public CLDBCommon.ProxyInfo proxy;
-    /// <summary> The DBMS as its number (0: SQL Server), as the SQL builders test it. </summary>
-    public int cnnType => (int)dbmsType;
 
     /// <summary>
     /// 0 for SQL Server, whose names take the "db.dbo.table" form; 1 for the others ("db.table").

@@ -100,7 +100,7 @@ namespace DorreRen.Public
             g_connState.server = g_oIni.server;
             g_connState.port = g_oIni.port;
             g_connState.token = "";
-            g_connState.dbDriverType = (CLDBCommon.DBDriverTypes)g_oIni.driverType;
+            g_connState.dbDriverType = (CLDBCommon.EnumDriverType)g_oIni.driverType;
 
             // Decides whether the tool runs on the database host, which drives
             // NeedChooseLocalPath.

@@ -157,7 +157,7 @@ namespace DorreRen.ViewModels
                 });
             }
         }
-        private void ShowGrid_Sms(CESEnum_Consts.CESEnum_SmState state)
+        private void ShowGrid_Sms(CESEnum_SmState state)
         {
             grd.ChkMultiSelect = true;
             grd.ClearCols();
@@ -201,7 +201,7 @@ namespace DorreRen.ViewModels
                 if (state == CESEnum_SmState.eSmSent2) grd.SetVal(i, 7, sSend.ErrDesc);
             }
         }
-        private void ShowGrid_SmsRecv(CESEnum_Consts.CESEnum_SmState state)
+        private void ShowGrid_SmsRecv(CESEnum_SmState state)
         {
             grd.ChkMultiSelect = true;
             grd.ClearCols();

@@ -113,13 +113,13 @@ namespace DorreRen.ViewModels
             {
                 for (int j = 0; j < lItems.Length; j++)
                 {
-                    if (rs.fields(3)!.ToString() == lItems[j])
+                    if (rs.fields[3]!.ToString() == lItems[j])
                     {
-                        sUserDispName = rs.fields(3)!.ToString(); ;
-                        sName = rs.fields(0)!.ToString();
-                        sDeptName = rs.fields(2)!.ToString();
-                        sAccount = rs.fields(1)!.ToString();
-                        sPath = rs.fields(4)!.ToString();
+                        sUserDispName = rs.fields[3]!.ToString(); ;
+                        sName = rs.fields[0]!.ToString();
+                        sDeptName = rs.fields[2]!.ToString();
+                        sAccount = rs.fields[1]!.ToString();
+                        sPath = rs.fields[4]!.ToString();
                         Pubfunc.f_appItemToList(sUserDispName + "|" + sName + "|" + sDeptName + "|" + sAccount + "|" + sPath, ref m_sSelUsers);
                     }
                 }

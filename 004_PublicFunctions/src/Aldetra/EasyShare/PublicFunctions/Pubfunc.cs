@@ -443,12 +443,6 @@ namespace Aldetra.EasyShare.PublicFunctions
             return strResult;
         }
 
-        /// <summary>The version of this installation: the file version of the product's own assemblies (major.minor.build).</summary>
-        public static string GetESVersion()
-        {
-            Version v = typeof(Pubfunc).Assembly.GetName().Version;
-            return v.Major + "." + v.Minor + "." + v.Build;
-        }
 
         public static string RandomString(int len = 10)
         {
@@ -1046,19 +1040,6 @@ namespace Aldetra.EasyShare.PublicFunctions
         {
             int i = checkVersion(v1, v2);
             return i == 0 || i == 2;
-        }
-
-        /// <summary>
-        /// 本地登记的版本号：~/.config/cynoren/excelserver.ini 的 [main] version，无文件返回空串
-        /// </summary>
-        public static string GetESVersion()
-        {
-            string settingFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "cynoren", "excelserver.ini");
-            if (!File.Exists(settingFile))
-                return "";
-            IniParser.FileIniDataParser parser = new IniParser.FileIniDataParser();
-            parser.Parser.Configuration.CaseInsensitive = true;
-            return parser.ReadFile(settingFile, new UTF8Encoding(false))["main"]["version"] ?? "";
         }
 
         /// <summary>
@@ -1797,7 +1778,7 @@ namespace Aldetra.EasyShare.PublicFunctions
         /// <param name="tar"></param>
         /// <param name="itm"></param>
         /// <returns></returns>
-        public static bool CheckImTargetEnable(int tar, CESEnum_ImQTargetEnable itm)
+        public static bool CheckImTargetEnable(int tar, global::CESEnum_ImQTargetEnable itm)
         {
             // -1 disables every target and 0 enables every target. Any other value is a bit mask:
             // 5 enables the values 1 and 4 but not 2.
@@ -1813,17 +1794,5 @@ namespace Aldetra.EasyShare.PublicFunctions
         }
     
 
-        /// <summary>
-        /// The installed product version: [main] version of the user's ~/.config/cynoren/excelserver.ini
-        /// (the file the installer and PackDB keep); "" when it is not there.
-        /// </summary>
-        public static string GetESVersion()
-        {
-            string f = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "cynoren", "excelserver.ini");
-            if (!File.Exists(f)) return "";
-            var parser = new IniParser.FileIniDataParser();
-            parser.Parser.Configuration.CaseInsensitive = true;
-            return parser.ReadFile(f)["main"]["version"] ?? "";
-        }
     }
 }
