@@ -556,7 +556,7 @@ namespace EsWeb.Models
         /// <param name="treeId"></param>
         /// <returns></returns>
         public System.Data.DataTable GetTreeFromLocal(CLDBCommon.IDBAccessor localDba, int treeId)
-            => CLDBCommon.Util.ToDataTable(localDba.SelectTable("Tree_" + treeId.ToString(), "k,v,fk", null, "", "", ""), null, "");
+            => Util.ToDataTable(localDba.SelectTable("Tree_" + treeId.ToString(), "k,v,fk", null, "", "", ""), null, "");
 
         public DataTreeToMb? GetPopTreeData(EsWeb.Utility.ESWebCore.WebBookRepo webBook, string activeId, int treeId)
         {
@@ -879,8 +879,8 @@ namespace EsWeb.Models
             // 12, locked) and (6 to 13). The query is lazy and is enumerated again on every pass
             // of the fill-info loop.
             var ListFldQ = Regex.Matches(strListField, @"(?<f>\d+)(?<l>(\:1)?)->(?<t>\d+)").Cast<Match>()
-                .Select(m => new vf<int, int, bool>(int.Parse(m.Result("${f}")), int.Parse(m.Result("${t}")), m.Result("${l}") != ""));
-            var ListFldNameIdQ = list.GetStdFlds().Select(t => new aex<int, string, int>(t.FldId, string.IsNullOrEmpty(t.DispName) ? t.FldName : t.DispName, t.BaseType));
+                .Select(m => new { from = int.Parse(m.Result("${f}")), to = int.Parse(m.Result("${t}")), @lock = m.Result("${l}") != "" });
+            var ListFldNameIdQ = list.GetStdFlds().Select(t => new { id = t.FldId, name = string.IsNullOrEmpty(t.DispName) ? t.FldName : t.DispName, baseType = t.BaseType });
 
             // 多列多角
             Rules fp = new(webBook, st);
@@ -984,7 +984,7 @@ namespace EsWeb.Models
             oData.totalPage = (int)Math.Max(1, Math.Ceiling((count * 1.0d) / 20));
             oData.rowCount = count;
 
-            var dt = CLDBCommon.Util.ToDataTable(rs, null, "");
+            var dt = Util.ToDataTable(rs, null, "");
             oData.fmts = Util.GetStdListFmtMb(st, list, null);
             oData.flds = ListFldNameIdQ;
 
@@ -1202,7 +1202,7 @@ namespace EsWeb.Models
             {
                 return null;
             }
-            var ListFldNameIdQ = list.GetStdFlds().Select(t => new aex<int, string, int>(t.FldId, string.IsNullOrEmpty(t.DispName) ? t.FldName : t.DispName, t.BaseType));
+            var ListFldNameIdQ = list.GetStdFlds().Select(t => new { id = t.FldId, name = string.IsNullOrEmpty(t.DispName) ? t.FldName : t.DispName, baseType = t.BaseType });
 
             DataListToMb oData = new();
             if (first)
@@ -1234,7 +1234,7 @@ namespace EsWeb.Models
             oData.totalPage = (int)Math.Max(1, Math.Ceiling((count * 1.0d) / 20));
             oData.rowCount = count;
             oData.fillInfo = new System.Collections.ArrayList();
-            var dt = CLDBCommon.Util.ToDataTable(rs, null, "");
+            var dt = Util.ToDataTable(rs, null, "");
             oData.fmts = Util.GetStdListFmtMb(st, list, null);
             oData.flds = ListFldNameIdQ;
 

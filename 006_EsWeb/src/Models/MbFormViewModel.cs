@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ESWeb10;
 using System.Data;
+using DataTable = System.Data.DataTable;
 using Microsoft.Extensions.DependencyInjection;
 
 
