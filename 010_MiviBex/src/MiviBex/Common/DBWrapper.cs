@@ -74,6 +74,8 @@ namespace MiviBex.Common
             sql = Regex.Replace(sql, @"\bgetdate\s*\(\s*\)", "now()", RegexOptions.IgnoreCase);
             // The bit literals of the MySQL/OscarSQL branches (OscarSQL shares PostgreSQL's number): flags are ints here.
             sql = Regex.Replace(sql, @"case when (@\w+) then b'1' else b'0' end", "$1", RegexOptions.IgnoreCase);
+            // NotNull (a column of ES_DataField) is a reserved word here: the column is quoted.
+            sql = Regex.Replace(sql, @"(?<![@\w""])NotNull\b", "\"notnull\"", RegexOptions.IgnoreCase);
             return Regex.Replace(sql, @"select\s+@@IDENTITY", "select lastval()", RegexOptions.IgnoreCase);
         }
 

@@ -13,11 +13,14 @@ namespace MiviBex.Common
         private static ResourceManager _rm;
         public static void Init(ResourceManager rm) { _rm = rm; }
 
-        /// <summary>The text of a resource id in the current UI language, else def.</summary>
+        /// <summary>The text of a resource id in the current UI language, else def; with no def, the
+        /// "Undefined Resource" text that ResourceExternal.LoadResString gives.</summary>
         public static string GetString(string id, string def = "")
         {
-            try { return _rm?.GetString(id) ?? def; }
-            catch (MissingManifestResourceException) { return def; }
+            string s = null;
+            try { s = _rm?.GetString(id); }
+            catch (MissingManifestResourceException) { }
+            return s ?? (string.IsNullOrEmpty(def) ? "Undefined Resource " + id : def);
         }
 
         /// <summary>The current UI language name (e.g. "zh-CN").</summary>

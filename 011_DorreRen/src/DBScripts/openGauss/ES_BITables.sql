@@ -2,16 +2,26 @@
 -- ES_AppTables.sql lacks, and on the BI tables it has the columns, types and identities that 025's
 -- SQL needs ("select @@IDENTITY" after an insert reads the identity). Each statement ends at a line
 -- holding only ";".
--- ES_BI_Col(table, column, type): adds the column, or gives it the type (format_type's spelling).
+-- ES_BI_Col(table, column, type): adds the column, or gives it the type (format_type's spelling);
+-- the views over the table are dropped for the change and made again with their definitions.
 create or replace function ES_BI_Col(t text, c text, ty text) returns void language plpgsql as $$
-declare cur text;
+declare cur text; tid oid; vs text[] := '{}'; v record; i int;
 begin
+  tid := (quote_ident(current_schema()) || '.' || quote_ident(lower(t)))::regclass;
   select format_type(a.atttypid, a.atttypmod) into cur from pg_attribute a
-  where a.attrelid = (quote_ident(current_schema()) || '.' || quote_ident(lower(t)))::regclass and a.attname = c and not a.attisdropped;
+  where a.attrelid = tid and a.attname = c and not a.attisdropped;
   if cur is null then
     execute format('alter table %I add column %I %s', lower(t), c, ty);
   elsif cur <> ty then
+    for v in select distinct dv.relname, pg_get_viewdef(dv.oid) as def from pg_depend d join pg_rewrite r on r.oid = d.objid
+             join pg_class dv on dv.oid = r.ev_class where d.refobjid = tid and dv.oid <> tid loop
+      vs := vs || format('create view %I as %s', v.relname, v.def);
+      execute format('drop view %I', v.relname);
+    end loop;
     execute format('alter table %I alter column %I type %s using nullif(%I::text, '''')::%s', lower(t), c, ty, c, ty);
+    for i in 1 .. coalesce(array_length(vs, 1), 0) loop
+      execute vs[i];
+    end loop;
   end if;
 end
 $$
@@ -79,4 +89,23 @@ select ES_BI_Col('ES_BIComponent', 'Interval', 'integer'),
   ES_BI_Col('ES_DtDesignAcl', 'analysis', 'integer'), ES_BI_Col('ES_DtDesignAcl', 'tableid', 'integer'),
   ES_BI_Col('ES_ViewTable', 'dtid', 'integer'), ES_BI_Col('ES_ViewTable', 'directsql', 'integer'),
   ES_BI_Col('ES_ViewTable', 'useisnull', 'integer'), ES_BI_Col('ES_ViewTable', 'classid', 'integer')
+;
+-- Columns of the application tables that 025 reads besides the BI tables.
+select ES_BI_Col('ES_DataTable', 'dsname', 'character varying(200)'), ES_BI_Col('ES_Dept', 'adminname', 'character varying(300)'),
+  ES_BI_Col('ES_FillStd', 'mia', 'integer')
+;
+select ES_BI_Col('ES_RTF_STD', c, t) from (values ('no', 'integer'), ('opcond', 'text'), ('treeseparatefill', 'integer'),
+  ('listmultisel', 'integer'), ('listfill', 'integer'), ('autoidgen', 'integer'), ('nobindnoid', 'integer'), ('newidbindchg', 'integer'),
+  ('stdvalrefresh', 'integer'), ('filternomatch', 'integer'), ('treertntype', 'integer'), ('usetypeof2dbarcode', 'integer'),
+  ('barcodemia', 'integer'), ('distinctfromself', 'integer'), ('checkdescendant', 'integer'), ('stdmia', 'integer'),
+  ('stdname', 'character varying(200)'), ('dtname', 'character varying(200)'), ('rtfno', 'integer'), ('rttid', 'integer')) v(c, t)
+;
+select ES_BI_Col('ES_WfTask', c, t) from (values ('shapename', 'character varying(100)'), ('ifsendsms', 'integer'), ('ifsendemail', 'integer'),
+  ('tidnew', 'integer'), ('jointtype', 'integer'), ('jointnum', 'integer'), ('jointnumtype', 'integer'), ('ifjointdata', 'integer'),
+  ('quickopen', 'integer'), ('savecaption', 'character varying(100)'), ('commitbydatawriter', 'integer'), ('notempsave', 'integer'),
+  ('prtenabled', 'integer'), ('prtreadenabled', 'integer')) v(c, t)
+;
+create or replace view ES_v_rtfstd as select * from ES_RTF_STD
+;
+create or replace view ES_v_dept as select * from ES_Dept
 ;

@@ -289,7 +289,9 @@ create table if not exists ES_SesLog (
   AppAlias text,
   Db text,
   AuthToken text,
-  ModublName varchar(50)
+  ModublName varchar(50),
+  OpenId varchar(100),
+  AuthTokenExpire timestamp
 )
 ;
 create table if not exists ES_SmCmd (
