@@ -92,6 +92,8 @@ public static partial class DBHelper
     public static string Decrypt3_utf8(string message, string cipher) { return Str(_Decrypt3_utf8(message, cipher)); }
     public static string EncryptSM4(string message, string cipher) { return Str(_EncryptSM4(message, cipher)); }
     public static string DecryptSM4(string message, string cipher) { return Str(_DecryptSM4(message, cipher)); }
+    /// <summary> 用系统密码等所用的密钥解密（与 EncryptSM4(..., "<SM4_KEY>") 对应） </summary>
+    public static string DecryptSM4(string message) { return DecryptSM4(message, "<SM4_KEY>"); }
     public static string EncryptSM4_2(string message, string cipher) { return Str(_EncryptSM4_2(message, cipher)); }
     public static string DecryptSM4_2(string message, string cipher) { return Str(_DecryptSM4_2(message, cipher)); }
     /// <summary>The first ODBC driver of this machine for the DBMS kind (the names the installer
@@ -334,6 +336,34 @@ public static partial class DBHelper
         cDBAccessorCreator dbaCreator = new cDBAccessorCreator();
         IDBAccessor dba = dbaCreator.CreateAccessor_Local(key, fileName);
         return dba;
+    }
+
+    /// <summary>
+    /// The system columns of a web API's data tables (update time, record id, parent row number, row
+    /// number), named as the report tables' system columns are (DBPub.GetSysFldName).
+    /// </summary>
+    public static Dictionary<CESEnum_SysFld_WebApi, string> GetWepApiSysFld(IDBAccessor dba)
+    {
+        return new Dictionary<CESEnum_SysFld_WebApi, string> {
+            { CESEnum_SysFld_WebApi.sysUpdTime, "ExcelServerUPDTIME" }, { CESEnum_SysFld_WebApi.sysRcId, "ExcelServerRCID" },
+            { CESEnum_SysFld_WebApi.sysPRN, "ExcelServerPRN" }, { CESEnum_SysFld_WebApi.sysRn, "ExcelServerRN" } };
+    }
+
+    public static string WebApiSysFldName(CESEnum_SysFld_WebApi fldName, IDBAccessor dba)
+    {
+        return GetWepApiSysFld(dba)[fldName];
+    }
+
+    /// <summary>
+    /// The first installed ODBC driver of the DBMS type, found by the part of its name that the
+    /// installer looks for ("sql server", "kingbase", "dm", "postgresql"); "" when there is none.
+    /// </summary>
+    public static string GetDBDriver(DBMSTypes dbmsType)
+    {
+        string key = dbmsType == DBMSTypes.SqlServer ? "sql server" : dbmsType == DBMSTypes.KingbaseES ? "kingbase"
+            : dbmsType == DBMSTypes.DM ? "dm" : dbmsType == DBMSTypes.OpenGauss ? "postgresql" : "";
+        if (key == "") return "";
+        return new DBAgent().GetOdbcDriversLinux().Find(d => d.Contains(key, StringComparison.OrdinalIgnoreCase)) ?? "";
     }
 
     /// <summary>
@@ -2503,6 +2533,15 @@ public static partial class DBHelper
     public static bool ExecOnWeb()
     {
         return Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "wwwroot");
+    }
+    /// <summary>
+    /// 该数据库类型可用的第一个ODBC驱动名，没有则为空串
+    /// </summary>
+    public static string GetDBDriver(DBMSTypes dbmsType)
+    {
+        string s = dbmsType == DBMSTypes.MSSQLSERVER ? "sql server" : dbmsType == DBMSTypes.KINGBASEES ? "kingbase"
+            : dbmsType == DBMSTypes.DM ? "dm" : dbmsType == DBMSTypes.OPENGAUSS ? "postgresql" : "";
+        return new DBAgent().GetOdbcDriversLinux().FirstOrDefault(d => d.Contains(s, StringComparison.OrdinalIgnoreCase)) ?? "";
     }
     /// <summary>
     /// 获取当前C#代码所在的目录
