@@ -96,18 +96,7 @@ public static partial class DBHelper
     public static string DecryptSM4(string message) { return DecryptSM4(message, "<SM4_KEY>"); }
     public static string EncryptSM4_2(string message, string cipher) { return Str(_EncryptSM4_2(message, cipher)); }
     public static string DecryptSM4_2(string message, string cipher) { return Str(_DecryptSM4_2(message, cipher)); }
-    /// <summary>The first ODBC driver of this machine for the DBMS kind (the names the installer
-    /// offers for it); "" when there is none.</summary>
-    public static string GetDBDriver(DBMSTypes dbms)
-    {
-        string s = dbms == DBMSTypes.MSSQLSERVER ? "sql server" : dbms == DBMSTypes.KINGBASEES ? "kingbase"
-            : dbms == DBMSTypes.DM ? "dm" : dbms == DBMSTypes.OPENGAUSS ? "postgresql" : "";
-        foreach (var d in new DBAgent().GetOdbcDriversLinux())
-            if (s != "" && d.Contains(s, StringComparison.OrdinalIgnoreCase)) return d;
-        return "";
-    }
-    /// <summary>The one-argument forms: no key is passed, the native library uses its own.</summary>
-    public static string DecryptSM4(string message) { return Str(_DecryptSM4(message, null)); }
+    /// <summary>The one-argument form: no key is passed, the native library uses its own.</summary>
     public static string EncryptSM4_2(string message) { return Str(_EncryptSM4_2(message, null)); }
     public static string SM3(string message) { return Str(_SM3(message)); }
     private static string Str(IntPtr p) { return p == IntPtr.Zero ? "" : Marshal.PtrToStringUni(p); }
@@ -2533,15 +2522,6 @@ public static partial class DBHelper
     public static bool ExecOnWeb()
     {
         return Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "wwwroot");
-    }
-    /// <summary>
-    /// 该数据库类型可用的第一个ODBC驱动名，没有则为空串
-    /// </summary>
-    public static string GetDBDriver(DBMSTypes dbmsType)
-    {
-        string s = dbmsType == DBMSTypes.MSSQLSERVER ? "sql server" : dbmsType == DBMSTypes.KINGBASEES ? "kingbase"
-            : dbmsType == DBMSTypes.DM ? "dm" : dbmsType == DBMSTypes.OPENGAUSS ? "postgresql" : "";
-        return new DBAgent().GetOdbcDriversLinux().FirstOrDefault(d => d.Contains(s, StringComparison.OrdinalIgnoreCase)) ?? "";
     }
     /// <summary>
     /// 获取当前C#代码所在的目录

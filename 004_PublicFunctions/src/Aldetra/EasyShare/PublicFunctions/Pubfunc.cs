@@ -443,13 +443,6 @@ namespace Aldetra.EasyShare.PublicFunctions
             return strResult;
         }
 
-        /// <summary>The version of this installation: the file version of the product's own assemblies (major.minor.build).</summary>
-        public static string GetESVersion()
-        {
-            Version v = typeof(Pubfunc).Assembly.GetName().Version;
-            return v.Major + "." + v.Minor + "." + v.Build;
-        }
-
         public static string RandomString(int len = 10)
         {
             string str = "";
@@ -1046,19 +1039,6 @@ namespace Aldetra.EasyShare.PublicFunctions
         {
             int i = checkVersion(v1, v2);
             return i == 0 || i == 2;
-        }
-
-        /// <summary>
-        /// 本地登记的版本号：~/.config/cynoren/excelserver.ini 的 [main] version，无文件返回空串
-        /// </summary>
-        public static string GetESVersion()
-        {
-            string settingFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "cynoren", "excelserver.ini");
-            if (!File.Exists(settingFile))
-                return "";
-            IniParser.FileIniDataParser parser = new IniParser.FileIniDataParser();
-            parser.Parser.Configuration.CaseInsensitive = true;
-            return parser.ReadFile(settingFile, new UTF8Encoding(false))["main"]["version"] ?? "";
         }
 
         /// <summary>
@@ -1810,20 +1790,6 @@ namespace Aldetra.EasyShare.PublicFunctions
                 return true;
             }
             return (tar & (int)itm) == (int)itm;
-        }
-    
-
-        /// <summary>
-        /// The installed product version: [main] version of the user's ~/.config/cynoren/excelserver.ini
-        /// (the file the installer and PackDB keep); "" when it is not there.
-        /// </summary>
-        public static string GetESVersion()
-        {
-            string f = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "cynoren", "excelserver.ini");
-            if (!File.Exists(f)) return "";
-            var parser = new IniParser.FileIniDataParser();
-            parser.Parser.Configuration.CaseInsensitive = true;
-            return parser.ReadFile(f)["main"]["version"] ?? "";
         }
     }
 }
