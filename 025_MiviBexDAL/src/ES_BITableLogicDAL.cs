@@ -194,10 +194,10 @@ namespace MiviBex.DAL
         public static List<ES_BITableLogicModel> GetList(ES_BITableLogicModel model, string dbName)
         {
             StringBuilder strSql = new StringBuilder();
-            // The name subqueries use "top 1" except on MySQL, which takes "limit 1", so each
+            // The name subqueries use "top 1" except on MySQL and PostgreSQL, which take "limit 1", so each
             // yields at most one TableName. The query returns one row per field pair, and a link
             // with no pairs still returns one row.
-            strSql.Append($"select l.TableId, l.SrcTableId, (select {(DBFactory.DBMSType != DBMSTypes.MySql ? "top 1" : "")} TableName from ES_BITable as t where t.TableId=l.SrcTableId {(DBFactory.DBMSType == DBMSTypes.MySql ? "limit 1" : "")}) as SrcTableName, \r\n                            l.DesTableId,  (select {(DBFactory.DBMSType != DBMSTypes.MySql ? "top 1" : "")} TableName from ES_BITable as t where t.TableId=l.DesTableId {(DBFactory.DBMSType == DBMSTypes.MySql ? "limit 1" : "")}) as DesTableName, \r\n                            l.LogicId, lf.SrcTableFldId, lf.DesTableFldId   \t\t\t\r\n\t\t\t\t    from ES_BITableLogic as l with (nolock)  \r\n                    left join ES_BITableLogicFld as lf with (nolock) on l.LogicId=lf.LogicId\r\n\t\t\t        where 1=1 ");
+            strSql.Append($"select l.TableId, l.SrcTableId, (select {(DBFactory.DBMSType != DBMSTypes.MySql && DBFactory.DBMSType != DBMSTypes.PostgreSQL ? "top 1" : "")} TableName from ES_BITable as t where t.TableId=l.SrcTableId {(DBFactory.DBMSType == DBMSTypes.MySql || DBFactory.DBMSType == DBMSTypes.PostgreSQL ? "limit 1" : "")}) as SrcTableName, \r\n                            l.DesTableId,  (select {(DBFactory.DBMSType != DBMSTypes.MySql && DBFactory.DBMSType != DBMSTypes.PostgreSQL ? "top 1" : "")} TableName from ES_BITable as t where t.TableId=l.DesTableId {(DBFactory.DBMSType == DBMSTypes.MySql || DBFactory.DBMSType == DBMSTypes.PostgreSQL ? "limit 1" : "")}) as DesTableName, \r\n                            l.LogicId, lf.SrcTableFldId, lf.DesTableFldId   \t\t\t\r\n\t\t\t\t    from ES_BITableLogic as l with (nolock)  \r\n                    left join ES_BITableLogicFld as lf with (nolock) on l.LogicId=lf.LogicId\r\n\t\t\t        where 1=1 ");
             if (model != null)
             {
                 if (model.LogicId > 0)

@@ -200,14 +200,33 @@ internal static partial class CDBCommonPINVOKE {
       return cmd;
     }
     /// <summary>openGauss settings that PostgreSQL, which stands in for the openGauss server, does not have:
-    /// a database's compatibility mode is left out of "create database", and quoted names are compared as
-    /// PostgreSQL compares them (enable_ignore_case_in_dquotes is not set, and shows as on).</summary>
+    /// a database's compatibility mode is left out of "create database", enable_ignore_case_in_dquotes is
+    /// not set but shows as on (quoted names are folded as unquoted ones are), and the SQL Server forms of
+    /// its compatibility mode (top, exec) are written as PostgreSQL takes them.</summary>
     string OpenGaussOnly(string sql) {
       if (Sqlite || Kind != dsOpenGauss) return sql;
       const RegexOptions i = RegexOptions.IgnoreCase;
       if (Regex.IsMatch(sql, @"^\s*show\s+enable_ignore_case_in_dquotes\b", i)) return "select 'on' as enable_ignore_case_in_dquotes";
       if (Regex.IsMatch(sql, @"^\s*(alter\s+database\s+\S+\s+)?set\s+enable_ignore_case_in_dquotes\b", i)) return "select 1";
-      return Regex.Replace(sql, @"\s+dbcompatibility\s*=\s*'[^']*'", "", i);
+      sql = Regex.Replace(sql, @"\s+dbcompatibility\s*=\s*'[^']*'", "", i);
+      // The SQL Server forms that the program writes for openGauss: a leading "select top n" (the
+      // limit goes to the end) and "exec procedure args" (a call).
+      var top = Regex.Match(sql, @"^(\s*select\s+(?:distinct\s+)?)top\s+(\d+)\s", i);
+      if (top.Success) sql = top.Groups[1].Value + sql.Substring(top.Length) + " limit " + top.Groups[2].Value;
+      var exec = Regex.Match(sql, @"^\s*exec\s+(\w+)\s*(.*?)\s*$", i | RegexOptions.Singleline);
+      if (exec.Success) sql = "call " + exec.Groups[1].Value + " (" + exec.Groups[2].Value.Trim('(', ')') + ")";
+      // With enable_ignore_case_in_dquotes on, a quoted name is the unquoted one: folded to lower case
+      // (strings in single quotes are left as they are).
+      var sb = new StringBuilder(sql.Length);
+      for (int k = 0; k < sql.Length; k++) {
+        char c = sql[k];
+        int end = c == '\'' || c == '"' ? sql.IndexOf(c, k + 1) : -1;
+        if (end < 0) { sb.Append(c); continue; }
+        string part = sql.Substring(k, end - k + 1);
+        sb.Append(c == '"' ? part.ToLowerInvariant() : part);
+        k = end;
+      }
+      return sb.ToString();
     }
     /// <summary>Values go to PostgreSQL as untyped text, so the server types them from where they stand
     /// (as an ODBC driver's character parameters are).</summary>

@@ -76,6 +76,9 @@ namespace MiviBex.Common
             sql = Regex.Replace(sql, @"case when (@\w+) then b'1' else b'0' end", "$1", RegexOptions.IgnoreCase);
             // NotNull (a column of ES_DataField) is a reserved word here: the column is quoted.
             sql = Regex.Replace(sql, @"(?<![@\w""])NotNull\b", "\"notnull\"", RegexOptions.IgnoreCase);
+            // The installer makes the names in lower case (openGauss folds quoted names too): a quoted
+            // name such as "Interval" is the column interval.
+            sql = Regex.Replace(sql, "'[^']*'|\"[^\"]*\"", m => m.Value[0] == '"' ? m.Value.ToLowerInvariant() : m.Value);
             return Regex.Replace(sql, @"select\s+@@IDENTITY", "select lastval()", RegexOptions.IgnoreCase);
         }
 

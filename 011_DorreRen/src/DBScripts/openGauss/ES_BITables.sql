@@ -71,16 +71,8 @@ select ES_BI_Identity('ES_BIAnalyseDrill', 'DrillId'), ES_BI_Identity('ES_BIAnal
   ES_BI_Identity('ES_BITableRelation', 'ReId'), ES_BI_Identity('ES_BITableReNode', 'NodeId'),
   ES_BI_Identity('ES_BITheme', 'ThemeId')
 ;
--- Interval is written quoted ("Interval") by 025 on the PostgreSQL kinds.
-do $$
-begin
-  if exists (select 1 from information_schema.columns where table_schema = current_schema() and table_name = 'es_bicomponent' and column_name = 'interval') then
-    alter table ES_BIComponent rename column interval to "Interval";
-  end if;
-end
-$$
-;
-select ES_BI_Col('ES_BIComponent', 'Interval', 'integer'),
+
+select ES_BI_Col('ES_BIComponent', 'interval', 'integer'),
   ES_BI_Col('es_bigeo', 'geoid', 'integer'), ES_BI_Col('es_bigeo', 'geoname', 'character varying(200)'),
   ES_BI_Col('es_bigeo', 'parentgeoid', 'integer'), ES_BI_Col('es_bigeo', 'geotype', 'integer'),
   ES_BI_Col('es_bigeo', 'lat', 'numeric(18,6)'), ES_BI_Col('es_bigeo', 'lng', 'numeric(18,6)'),
@@ -108,4 +100,21 @@ select ES_BI_Col('ES_WfTask', c, t) from (values ('shapename', 'character varyin
 create or replace view ES_v_rtfstd as select * from ES_RTF_STD
 ;
 create or replace view ES_v_dept as select * from ES_Dept
+;
+-- ES_p_AdjustClassPath(id, splitChar): the BI folders (ES_TmpClass) under id (0: all) get their Path
+-- (".1.5.", the ids from the root) and FullName (the names from the root joined by splitChar) again.
+create or replace procedure ES_p_AdjustClassPath(p_id int, p_splitChar varchar)
+language plpgsql
+as $$
+begin
+  with recursive t(ClassId, Path, FullName) as (
+    select c.ClassId, coalesce(p.Path, '.') || c.ClassId || '.', coalesce(p.FullName || p_splitChar, '') || c.ClassName
+      from ES_TmpClass c left join ES_TmpClass p on p.ClassId = c.SuperId
+     where (coalesce(p_id, 0) = 0 and coalesce(c.SuperId, 0) = 0) or c.SuperId = p_id
+    union all
+    select c.ClassId, t.Path || c.ClassId || '.', t.FullName || p_splitChar || c.ClassName
+      from ES_TmpClass c join t on c.SuperId = t.ClassId)
+  update ES_TmpClass c set Path = t.Path, FullName = t.FullName from t where c.ClassId = t.ClassId;
+end
+$$
 ;

@@ -1,0 +1,81 @@
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using MiviBex.Common;
+using Newtonsoft.Json.Linq;
+using NPOI.HSSF.UserModel;
+using Xunit;
+
+/// <summary>The BI web app's JSON API (Api/Prepare, Analysis, Manage, Home) for a session made behind the
+/// login check, on the dataset that InitBI makes of the application table "orders".</summary>
+[Collection("Bi")]
+public class BiApiTests
+{
+    readonly BiApp _app;
+    public BiApiTests(BiApp app) { _app = app; }
+
+    async Task<(HttpClient, int)> Orders()
+    {
+        await BiApp.Post(_app.Browser(), "/api/Setup/InitBI");
+        var c = await _app.LoggedIn();
+        return (c, (int)TestDb.Scalar("esmasterdb", "select tableid from esapp1.es_bitable where dtid = 1"));
+    }
+
+    static int FieldId(int tableId, string name) => (int)TestDb.Scalar("esmasterdb",
+        $"select f.tablefldid from esapp1.es_bitablefield f join esapp1.es_datafield d on d.fldid = f.fldid where f.tableid = {tableId} and d.fldname = '{name}'");
+
+    [Fact]
+    public async Task ADatasetCopiedFromAnApplicationTableShowsItsRows()
+    {
+        var (c, orders) = await Orders();
+        var r = await BiApp.Post(c, "/api/PrePare/CopyBITable", ("tableId", orders.ToString()));
+        Assert.True(r["data"] != null, r.ToString());
+        int copy = (int)r["data"]["tableid"];
+        Assert.True(copy > orders, r.ToString());
+        string page = await c.GetStringAsync($"/Prepare/LoadTableData?tableId={copy}");
+        Assert.Contains("<td>south</td>", page);
+        Assert.Equal(3, page.Split("<tr>").Length - 2);
+    }
+
+    [Fact]
+    public async Task ABoardsBarChartGivesTheSumsAsSeries()
+    {
+        var (c, orders) = await Orders();
+        string fields = new JArray(new JObject { ["fld"] = FieldId(orders, "region"), ["fldname"] = "region", ["fldtype"] = 1, ["sum"] = 0 },
+            new JObject { ["fld"] = FieldId(orders, "amount"), ["fldname"] = "amount", ["fldtype"] = 1, ["sum"] = 1 }).ToString();
+        var r = await BiApp.Post(c, "/api/Analysis/AutoCreateBoard", ("tableId", orders.ToString()), ("BoardName", "sales"), ("selFld", fields));
+        int board = (int)r["data"]["objId"];
+        int bar = (int)TestDb.Scalar("esmasterdb", $"select cid from esapp1.es_bicomponent where objid = {board} and charttype = 4");
+        string chart = await c.GetStringAsync($"/Analysis/LoadCEChart?cid={bar}");
+        Assert.Contains("north", chart);
+        Assert.Contains("15", chart);
+        Assert.Contains("20", chart);
+    }
+
+    [Fact]
+    public async Task AFolderAndAThemeAreMadeAndListed()
+    {
+        var c = await _app.LoggedIn();
+        var f = await BiApp.Post(c, "/api/Manage/Folder", ("ClassName", "Sales reports"), ("PId", "0"));
+        Assert.True(f["data"] != null && (int)f["data"]["classId"] > 0, f.ToString());
+        var t = await BiApp.Post(c, "/api/Manage/SaveTheme", ("ThemeName", "Dark blue"), ("TopStyle", "background:#003"));
+        Assert.True(t["status"] != null && (int)t["status"] == (int)ErrCode.Normal, t.ToString());
+        Assert.Contains("Sales reports", await c.GetStringAsync("/Manage/Index?view=_Folder"));
+        Assert.Contains("Dark blue", await c.GetStringAsync("/Manage/Index?view=_Style"));
+    }
+
+    [Fact]
+    public async Task ABoardIsExportedToAnXlsWorkbook()
+    {
+        var (c, orders) = await Orders();
+        var b = await BiApp.Post(c, "/api/Analysis/AutoCreateBoard", ("tableId", orders.ToString()), ("BoardName", "export"),
+            ("selFld", $"[{{\"fld\":{FieldId(orders, "region")},\"fldname\":\"region\",\"fldtype\":1,\"sum\":0}}]"));
+        var r = await c.PostAsync($"/api/Home/ExportBoard?objId={(int)b["data"]["objId"]}&type=xls", new StringContent(""));
+        var book = new HSSFWorkbook(new MemoryStream(await r.Content.ReadAsByteArrayAsync()));
+        Assert.True(book.NumberOfSheets >= 1);
+        var cells = Enumerable.Range(0, book.NumberOfSheets).SelectMany(i => book.GetSheetAt(i).Cast<NPOI.SS.UserModel.IRow>())
+            .SelectMany(row => row.Cells).Select(cell => cell.ToString()).ToList();
+        Assert.Contains("south", cells);
+    }
+}
