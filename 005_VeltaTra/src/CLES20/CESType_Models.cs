@@ -82,4 +82,5 @@ namespace CLDBCommon {
     public CESType_Operator() { }
 
   }
+
 }

@@ -1791,5 +1791,7 @@ namespace Aldetra.EasyShare.PublicFunctions
             }
             return (tar & (int)itm) == (int)itm;
         }
+    
+
     }
 }
