@@ -458,6 +458,12 @@ public class IESRecordsetFields {
   public object this[object idxZeroBased_Or_FieldName] { get { return rs.get_fields(idxZeroBased_Or_FieldName); } }
 }
 
+public class IESRecordsetFieldNames {
+  private readonly IESRecordset rs;
+  internal IESRecordsetFieldNames(IESRecordset rs) { this.rs = rs; }
+  public string this[int colIndex] { get { return rs.get_fieldName(colIndex); } }
+}
+
 public partial class IESRecordset : IDisposable {
   private HandleRef swigCPtr;
   protected bool swigCMemOwn;
@@ -622,6 +628,12 @@ public partial class IESRecordset : IDisposable {
   public IESRecordsetFields fields { get { return new IESRecordsetFields(this); } }
   public int fieldsInt(string colName, int defaultV = 0) { return get_fieldsInt(colName, defaultV); }
   public string fieldsText(string colName, string defaultV = "") { return get_fieldsText(colName, defaultV); }
+  /// <summary>rs.fieldName[index] as callers write it.</summary>
+  public IESRecordsetFieldNames fieldName { get { return new IESRecordsetFieldNames(this); } }
+  /// <summary>foreach over a recordset: the recordset itself at each row, from the cursor row to the end.</summary>
+  public System.Collections.Generic.IEnumerator<IESRecordset> GetEnumerator() {
+    for (; !eof; MoveNext()) yield return this;
+  }
 
   /// <summary>
   /// Reading starts at the current cursor row, not the first row. Each row read calls MoveNext, so

@@ -1,7 +1,8 @@
 // Stand-in for the native CDBCommon20 library behind 022_CLDBCommon's SWIG proxies, written from
 // the proxies and their callers: the accessor (IDBAccessor) and the buffered recordset
 // (IESRecordset). openGauss, KingbaseES and PostgreSQL go through Npgsql, local stores (esDsSqlite,
-// CreateAccessor_Local) through Microsoft.Data.Sqlite. The SQL is run as the program writes it.
+// CreateAccessor_Local) through Microsoft.Data.Sqlite. The SQL is run as the program writes it, with
+// what openGauss does and PostgreSQL does not (OpenGaussOnly).
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -199,15 +200,44 @@ internal static partial class CDBCommonPINVOKE {
       cmd.CommandText = sb.ToString();
       return cmd;
     }
-    /// <summary>openGauss settings that PostgreSQL, which stands in for the openGauss server, does not have:
-    /// a database's compatibility mode is left out of "create database", and quoted names are compared as
-    /// PostgreSQL compares them (enable_ignore_case_in_dquotes is not set, and shows as on).</summary>
+    /// <summary>What openGauss does with the SQL the program sends it and PostgreSQL, which stands in for
+    /// the openGauss server, does not: a database's compatibility mode is left out of "create database";
+    /// quoted names are compared without case (enable_ignore_case_in_dquotes, shown as on); "select top N"
+    /// takes the first N rows; "call" runs a function as well as a procedure.</summary>
     string OpenGaussOnly(string sql) {
       if (Sqlite || Kind != dsOpenGauss) return sql;
       const RegexOptions i = RegexOptions.IgnoreCase;
       if (Regex.IsMatch(sql, @"^\s*show\s+enable_ignore_case_in_dquotes\b", i)) return "select 'on' as enable_ignore_case_in_dquotes";
       if (Regex.IsMatch(sql, @"^\s*(alter\s+database\s+\S+\s+)?set\s+enable_ignore_case_in_dquotes\b", i)) return "select 1";
-      return Regex.Replace(sql, @"\s+dbcompatibility\s*=\s*'[^']*'", "", i);
+      sql = Regex.Replace(sql, @"\s+dbcompatibility\s*=\s*'[^']*'", "", i);
+      var sb = new StringBuilder(sql);
+      for (int k = 0; k < sb.Length; k++) {
+        char c = sb[k];
+        if (c == '\'') { while (++k < sb.Length && sb[k] != '\'') { } }
+        else if (c == '-' && k + 1 < sb.Length && sb[k + 1] == '-') { while (++k < sb.Length && sb[k] != '\n') { } }
+        else if (c == '"') { while (++k < sb.Length && sb[k] != '"') sb[k] = char.ToLowerInvariant(sb[k]); }
+      }
+      sql = sb.ToString();
+      for (Match m; (m = Regex.Match(sql, @"\bselect\s+(distinct\s+)?(top\s+(\d+)\s+)", i)).Success; ) {
+        int end = m.Index + m.Length, depth = 0;
+        for (; end < sql.Length && depth >= 0; end++) {
+          if (sql[end] == '\'' || sql[end] == '"') end = Math.Max(sql.IndexOf(sql[end], end + 1), end);
+          else depth += sql[end] == '(' ? 1 : sql[end] == ')' ? -1 : 0;
+        }
+        if (depth < 0) end--;
+        else while (end > 0 && (char.IsWhiteSpace(sql[end - 1]) || sql[end - 1] == ';')) end--;
+        sql = sql.Substring(0, end) + " limit " + m.Groups[3].Value + sql.Substring(end);
+        sql = sql.Remove(m.Groups[2].Index, m.Groups[2].Length);
+      }
+      Match call = Regex.Match(sql, @"^\s*call\s+([\w.""]+)\s*\(", i);
+      if (call.Success) {
+        using DbCommand q = Conn.CreateCommand();
+        q.Transaction = Tx;
+        q.CommandText = "select prokind from pg_proc where oid = to_regproc($1)";
+        q.Parameters.Add(new NpgsqlParameter { Value = call.Groups[1].Value });
+        if (Convert.ToString(q.ExecuteScalar()) == "f") sql = sql.Substring(0, call.Index) + "select * from " + sql.Substring(call.Groups[1].Index);
+      }
+      return sql;
     }
     /// <summary>Values go to PostgreSQL as untyped text, so the server types them from where they stand
     /// (as an ODBC driver's character parameters are).</summary>

@@ -61,11 +61,12 @@ select ES_BI_Identity('ES_BIAnalyseDrill', 'DrillId'), ES_BI_Identity('ES_BIAnal
   ES_BI_Identity('ES_BITableRelation', 'ReId'), ES_BI_Identity('ES_BITableReNode', 'NodeId'),
   ES_BI_Identity('ES_BITheme', 'ThemeId')
 ;
--- Interval is written quoted ("Interval") by 025 on the PostgreSQL kinds.
+-- Interval is written quoted ("Interval") by 025 on the PostgreSQL kinds. The name is given as a text
+-- (%I), which openGauss's case rule for quoted names (enable_ignore_case_in_dquotes) leaves as written.
 do $$
 begin
   if exists (select 1 from information_schema.columns where table_schema = current_schema() and table_name = 'es_bicomponent' and column_name = 'interval') then
-    alter table ES_BIComponent rename column interval to "Interval";
+    execute format('alter table ES_BIComponent rename column interval to %I', 'Interval');
   end if;
 end
 $$
