@@ -1777,7 +1777,7 @@ namespace Aldetra.EasyShare.PublicFunctions
         /// <param name="tar"></param>
         /// <param name="itm"></param>
         /// <returns></returns>
-        public static bool CheckImTargetEnable(int tar, CESEnum_ImQTargetEnable itm)
+        public static bool CheckImTargetEnable(int tar, global::CESEnum_ImQTargetEnable itm)
         {
             // -1 disables every target and 0 enables every target. Any other value is a bit mask:
             // 5 enables the values 1 and 4 but not 2.
