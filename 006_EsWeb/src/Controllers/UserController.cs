@@ -366,7 +366,7 @@ namespace EsWeb.Controllers
                 var verInfo = GetVerInfo(true);
 
                 var verif = Util.GetSetting("verifyCodeAtLogin", "").StartsWith("1");
-                var info = new
+                object info = new
                 {
                     regUserEnabled = m.RegUserEnabled,
                     savePwdAllowed = setting.SavePwdAllowed,
@@ -1593,7 +1593,7 @@ namespace EsWeb.Controllers
 
                 if (type == 1)
                 {
-                    var user = repo.GetOne(uid, ESBasic.CESEnum_KeyName.UserSimpleLogin);
+                    var user = repo.GetOne(uid, CESEnum_KeyName.UserSimpleLogin);
                     if (user == null)
                     {
                         return Api(new { eslRes = CESEnum_LoginErrResult.eslRes11 });
@@ -2553,7 +2553,7 @@ namespace EsWeb.Controllers
                 cTmpRepo repo = new cTmpRepo();
                 repo.Connect(st);
                 
-                var tmp = repo.GetOne(rep, ESBasic.CESEnum_KeyName.rtNo,false,false);
+                var tmp = repo.GetOne(rep, CESEnum_KeyName.rtNo,false,false);
                 if (repo.ErrNumber != 0)
                 {
                     return _External(-1, repo.ErrDescription, null, null , json);
