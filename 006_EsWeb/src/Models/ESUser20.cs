@@ -1,3 +1,4 @@
+using EsWeb.Utility;
 using System.Collections.Generic;
 using System.Data;
 
