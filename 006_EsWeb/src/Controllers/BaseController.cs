@@ -374,6 +374,19 @@ namespace EsWeb.Controllers
                 return rule;
             }
         }
+        /// <summary>The data tables of a template with their fields; a failure is answered with the repository's error.</summary>
+        protected ESRtTables GetRtTables(string rtId)
+        {
+            var repo = new ESRtTableRepo();
+            repo.Connect(st);
+            ESRtTables tabs = repo.GetAll(rtId);
+            if (tabs == null)
+            {
+                throw new ApiException(repo.ErrNumber, repo.ErrDescription);
+            }
+            return tabs;
+        }
+
         protected string GetHostUrl()
         {
             var url = Request.Url.ToString();

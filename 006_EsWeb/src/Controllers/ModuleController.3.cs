@@ -227,7 +227,7 @@ namespace EsWeb.Controllers
 
             // This is lazy, so the pairs are split again on every FirstOrDefault. Every entry must
             // contain ':'.
-            var repTabs = replaceTabs.Split(new char[] { ',' },StringSplitOptions.RemoveEmptyEntries).Select(t => new qn<string, string>(t.Substring(0, t.IndexOf(":")), t.Substring(t.IndexOf(":") + 1)));
+            var repTabs = replaceTabs.Split(new char[] { ',' },StringSplitOptions.RemoveEmptyEntries).Select(t => new { from = t.Substring(0, t.IndexOf(":")), to = t.Substring(t.IndexOf(":") + 1) });
             var tasks = node.SelectSingleNode("Tasks");
             var links = node.SelectSingleNode("Links");
             if(links != null)
@@ -765,7 +765,7 @@ namespace EsWeb.Controllers
 
           
             CacheHelper.ClearTmpCache(fPropNew.RtId, st, Cache);
-            return Api(new ga<string>(fPropNew.RtId));
+            return Api(new { rtId = fPropNew.RtId });
         }
 
         /// <summary>
@@ -822,7 +822,7 @@ namespace EsWeb.Controllers
                 var n= GetTmpDependRt(item, doneRtIds);
                 node.Children.Add(n);
             }
-            return Api(new qp<List<MenuItem>>(node.Children));
+            return Api(new { list = node.Children });
         }
 
         private static bool IsInsideFolder(string baseDir, string path)

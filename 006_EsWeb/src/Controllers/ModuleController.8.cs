@@ -167,7 +167,7 @@ public partial class ModuleController : BaseApiController
 		xmlDocument.LoadXml(text);
 		int attributeInt = Util.GetAttributeInt(xmlDocument.DocumentElement, "op", 1);
 		string attribute = xmlDocument.DocumentElement.GetAttribute("v");
-		return JsonConvert.SerializeObject(new tm<string, string>(Util.GetOpKey((CESEnum_CompOp)attributeInt), attribute));
+		return JsonConvert.SerializeObject(new { op = Util.GetOpKey((CESEnum_CompOp)attributeInt), v = attribute });
 	}
 
 	/// <summary>
@@ -220,7 +220,7 @@ public partial class ModuleController : BaseApiController
 			Name = name
 		};
 		UpdWebApiParams(o, "", reqFlds, null, null, resFlds);
-		return Api(new tn<IEnumerable<WebApiFldModel>, IEnumerable<WebApiFldModel>>(ToWebApiFldModel(o.RequestTabs), ToWebApiFldModel(o.ResponseTabs)));
+		return Api(new { reqFlds = ToWebApiFldModel(o.RequestTabs), resFlds = ToWebApiFldModel(o.ResponseTabs) });
 	}
 
 	public ApiResult GetWebApiLogSetting()
@@ -228,7 +228,7 @@ public partial class ModuleController : BaseApiController
 		ESWebApiRepo eSWebApiRepo = new ESWebApiRepo();
 		eSWebApiRepo.Connect(st);
 		ESWebApiLogSetting logSetting = eSWebApiRepo.GetLogSetting();
-		return Api(new tq<int, bool>(logSetting.KeepTimeDays, logSetting.SaveResponse));
+		return Api(new { keepTimeDays = logSetting.KeepTimeDays, saveResponse = logSetting.SaveResponse });
 	}
 
 	public ApiResult SaveWebApiLogSetting(int keepTimeDays, bool saveResponse)
@@ -269,7 +269,7 @@ public partial class ModuleController : BaseApiController
 		ESWebApiRepo eSWebApiRepo = new ESWebApiRepo();
 		eSWebApiRepo.Connect(st);
 		string oldValue = eSWebApiRepo.GetOpDesc(id);
-		return Api(new rq<string>(oldValue));
+		return Api(new { oldValue = oldValue });
 	}
 
 	[Auth(Roles = "EveryOne")]
@@ -390,7 +390,7 @@ public partial class ModuleController : BaseApiController
 			System.IO.File.Copy(oneWithAttach.TmpFile, st.loginInfo.workDir + Path.DirectorySeparatorChar + oneWithAttach.RtName + oneWithAttach.FileExt(true), overwrite: true);
 			strRelativePath = Util.MakeRelative(text);
 		}
-		return Api(new tv<string>(strRelativePath));
+		return Api(new { path = strRelativePath });
 	}
 
 	public FileResult ExportTmpFile(string rtId)
@@ -677,7 +677,7 @@ public partial class ModuleController : BaseApiController
 			menuItem.Children.Add(menuItem4);
 		}
 		object item5 = menuItem.Children;
-		return Api(new pv<object>(item5));
+		return Api(new { item = item5 });
 	}
 
 	/// <summary>
@@ -714,6 +714,6 @@ public partial class ModuleController : BaseApiController
 				});
 			}
 		}
-		return Api(new ag<List<RepairParam>>(list));
+		return Api(new { list = list });
 	}
 }

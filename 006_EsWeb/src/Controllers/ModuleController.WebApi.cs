@@ -289,7 +289,7 @@ if (repo.ErrNumber != 0)
 EchoError(repo);
 }
 
-return Api(CLDBCommon.Util.MakeDataPage(rs.ToDataTable(), page, size, count));
+return Api(Util.MakeDataPage(rs.ToDataTable(), page, size, count));
 }
 /// <summary>
 /// 清空OpenApi请求日志

@@ -79,6 +79,22 @@ namespace EsWeb.Controllers
             _FillQryId2RtId(bos);
             return bos;
         }
+        /// <summary>
+        /// Whether an operation may go on: where the template safety setting that needPwd picks asks for
+        /// the delete password, pwd must match it (ESTmpSafe.ChkDelPwd).
+        /// </summary>
+        protected bool CheckOpPwd(string pwd, Func<ESTmpSafe, bool> needPwd)
+        {
+            var repo = new ESTmpSafeRepo();
+            repo.Connect(st);
+            ESTmpSafe safe = repo.GetOne();
+            if (safe == null)
+            {
+                EchoError(repo);
+            }
+            return !needPwd(safe) || safe.ChkDelPwd(pwd);
+        }
+
         /// <summary>The design rights of the database (the session's ACL rule).</summary>
         protected CESType_AclRule GetDgnGlobalSafe()
         {
