@@ -42,7 +42,7 @@ public partial class ModuleController : BaseApiController
 		// reordering alone also triggers a refresh.
 		string oldFldPaths = string.Join<string>(",", webapi.RequestTabs.Select((ESWebApiTab t) => string.Join<string>(",", (from f in t.Flds
 			select f.FldPath))));
-		UpdWebApiTabs(webapi.RequestTabs, reqBody, eSDataDomains, isReq: true);
+		UpdWebApiTabs(webapi.RequestTabs, reqBody, eSDataDomains, isRequest: true);
 		if (oldFldPaths != string.Join<string>(",", webapi.RequestTabs.Select((ESWebApiTab t) => string.Join<string>(",", (from f in t.Flds
 			select f.FldPath)))))
 		{
@@ -51,7 +51,7 @@ public partial class ModuleController : BaseApiController
 			{
 				list.AddRange(requestTab.Flds.Select((ESWebApiFld f) => f.FldPath));
 			}
-			webapi.RefreshJson(list, isReq: true);
+			webapi.RefreshJson(list, isRequest: true);
 		}
 		// A null or empty header list removes the header tab entirely rather than leaving old
 		// headers in place.
@@ -127,7 +127,7 @@ public partial class ModuleController : BaseApiController
 		// method returns without refreshing the JSON.
 		string value = string.Join<string>(",", webapi.ResponseTabs.Select((ESWebApiTab t) => string.Join<string>(",", (from f in t.Flds
 			select f.FldPath))));
-		UpdWebApiTabs(webapi.ResponseTabs, resBody, eSDataDomains, isReq: false);
+		UpdWebApiTabs(webapi.ResponseTabs, resBody, eSDataDomains, isRequest: false);
 		if (value == string.Join<string>(",", webapi.ResponseTabs.Select((ESWebApiTab t) => string.Join<string>(",", (from f in t.Flds
 			select f.FldPath)))))
 		{
@@ -138,7 +138,7 @@ public partial class ModuleController : BaseApiController
 		{
 			list2.AddRange(responseTab.Flds.Select((ESWebApiFld f) => f.FldPath));
 		}
-		webapi.RefreshJson(list2, isReq: false);
+		webapi.RefreshJson(list2, isRequest: false);
 	}
 
 	/// <summary>

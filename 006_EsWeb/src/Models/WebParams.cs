@@ -320,4 +320,18 @@ namespace EsWeb.Models
         public string FldName { get; set; }
         public CESEnum_OrdType OrdType { get; set; }
     }
+
+    /// <summary>A field of an outbound WebApi definition flattened with its tab (path, name, kind), as the designer edits it.</summary>
+    public class WebApiFldModel
+    {
+        public string TabPath { get; set; }
+        public string TabName { get; set; }
+        public CESEnum_WebApiTabType TabType { get; set; }
+        public string FldPath { get; set; }
+        public string FldName { get; set; }
+        public string DataType { get; set; }
+        public string DefaultVal { get; set; }
+        public bool IgnoreQuotation { get; set; }
+        public string SuccCode { get; set; }
+    }
 }
