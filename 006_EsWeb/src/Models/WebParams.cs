@@ -334,4 +334,23 @@ namespace EsWeb.Models
         public bool IgnoreQuotation { get; set; }
         public string SuccCode { get; set; }
     }
+
+    /// <summary>A designer of a template and what he may design (cBODesignAci's rights); ReadOnly marks one no longer a designer.</summary>
+    public class DgnAuthParam
+    {
+        public int DesignerId { get; set; }
+        public string DesignerName { get; set; }
+        public bool Dgn { get; set; }
+        public bool Qry { get; set; }
+        public bool Rewrite { get; set; }
+        public bool Map { get; set; }
+        public bool ReadOnly { get; set; }
+    }
+
+    /// <summary>A data table of a template copied under a new name (Name to Name2).</summary>
+    public class TmpCopyTabModel
+    {
+        public string Name { get; set; }
+        public string Name2 { get; set; }
+    }
 }
