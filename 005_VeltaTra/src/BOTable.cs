@@ -436,7 +436,7 @@ public class BOTable : BaseDBOperator
 			else return default(T);
 		}
 		else
-			return (T)oValue;
+			return oValue is T t ? t : (T)Convert.ChangeType(oValue, typeof(T));
 	}
 
 
