@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.Linq;
+using CLDBCommon;
+using DataModel;
+using Npgsql;
+using Xunit;
+
+/// <summary>024's document store against PostgreSQL (DBMS openGauss, the application database a
+/// schema), with the file server's stand-in on a local folder.</summary>
+[Collection("NFS")]
+public class DataModelTests
+{
+    /// <summary>A fresh database holding ESApp1 made from the installer's scripts, and a session on
+    /// it whose accessor (keyed by the session id) names that database.</summary>
+    static CESTypeConnState Session(string database)
+    {
+        string dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "Program.slnx"))) dir = Path.GetDirectoryName(dir);
+        dir = Path.Combine(dir, "011_DorreRen", "src", "DBScripts", "openGauss");
+        TestDb.Fresh(database);
+        using (var c = new NpgsqlConnection(TestDb.ConnString(database) + ";Search Path=esapp1"))
+        {
+            c.Open();
+            new NpgsqlCommand("create schema esapp1", c).ExecuteNonQuery();
+            foreach (string f in new[] { "ES_AppTables", "ES_v_AppViews", "ES_p_GetNewId", "data_App" })
+                foreach (string s in File.ReadAllText(Path.Combine(dir, f + ".sql")).Split("\n;\n"))
+                    if (s.Split('\n').Any(l => l.Trim() != "" && !l.TrimStart().StartsWith("--")))
+                        new NpgsqlCommand(s, c).ExecuteNonQuery();
+        }
+        var st = new CESTypeConnState { server = "127.0.0.1", port = 7777, db = "ESApp1", isLocal = 1, assigned = 1,
+            dbmsType = DBMSTypes.esDsOpenGauss, dbDriverType = EnumDriverType.esODBC, proxy = new ProxyInfo() };
+        st.loginInfo.sesId = database;
+        st.loginInfo.userId = 7;
+        st.loginInfo.userName = "Ann";
+        var ds = new ESDataSource("", DBMSTypes.esDsOpenGauss, "127.0.0.1", TestDb.Port, "ESApp1", "postgres", "", false);
+        ds.m_sMainDataBase = database;
+        new cDBAccessorCreator().CreateAccessor("127.0.0.1", 7777, null, "ESApp1", "", DBMSTypes.esDsOpenGauss,
+            EnumDriverType.esODBC, true, false, database, ds.enlist());
+        return st;
+    }
+
+    [Fact]
+    public void ADocumentIsAddedCheckedOutAndCheckedInAsItsNextRevision()
+    {
+        string tmp = Path.Combine(Path.GetTempPath(), "dm-test-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", Path.Combine(tmp, "nfs"));
+        var st = Session("es_dm_doc");
+        TestDb.Scalar("es_dm_doc", "insert into esapp1.ES_DMREPOSITORY(REPOSITORY_ID,NAME,SERVER,PORT,PHYPATH,FOLDER_ID,SetFileReadOnly) values (1,'Specs','127.0.0.1',8888,'/dm/specs',1,0)");
+        string local = Path.Combine(tmp, "in", "spec.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(local));
+        File.WriteAllText(local, "first");
+
+        var docs = new ESDmDocRepo(st);
+        var x = new ESDmDoc { RepositoryId = 1, FolderId = 1, DocName = "Spec", FilenameUser = "spec.txt" };
+        Assert.True(docs.Add(x, local), docs.ErrDescription);
+        x = docs.GetOne(x.DocId);
+        Assert.True(docs.CheckOut(x, Path.Combine(tmp, "work")), docs.ErrDescription);
+        Assert.Equal("first", File.ReadAllText(x.LocalPath));
+        File.WriteAllText(x.LocalPath, "second");
+        x = docs.GetOne(x.DocId, true);
+        Assert.True(docs.CheckIn(x, x.LocalPath, false, "edited"), docs.ErrDescription);
+
+        x = docs.GetOne(x.DocId);
+        Assert.Equal((2, (int)CESENUM_DMDOC_STATE.ESENUM_DMDOC_STATE_NORMAL), (x.Revision, x.State));
+        string repo = Path.Combine(tmp, "nfs", "dm", "specs");
+        Assert.Equal("second", File.ReadAllText(repo + x.RelativePhyPath.Replace('\\', '/')));
+        Assert.Equal("first", File.ReadAllText(Directory.GetFiles(Path.Combine(repo, "history"), "*", SearchOption.AllDirectories).Single()));
+        Assert.Equal(1L, TestDb.Scalar("es_dm_doc", $"select count(*) from esapp1.ES_DMDOC_HISTORY where DOC_ID={x.DocId} and REVISION=1"));
+        Directory.Delete(tmp, true);
+    }
+}
