@@ -96,6 +96,17 @@ public static partial class DBHelper
     public static string DecryptSM4(string message) { return DecryptSM4(message, "<SM4_KEY>"); }
     public static string EncryptSM4_2(string message, string cipher) { return Str(_EncryptSM4_2(message, cipher)); }
     public static string DecryptSM4_2(string message, string cipher) { return Str(_DecryptSM4_2(message, cipher)); }
+    /// <summary>The first ODBC driver of this machine for the DBMS kind (the names the installer
+    /// offers for it); "" when there is none.</summary>
+    public static string GetDBDriver(DBMSTypes dbms)
+    {
+        string s = dbms == DBMSTypes.MSSQLSERVER ? "sql server" : dbms == DBMSTypes.KINGBASEES ? "kingbase"
+            : dbms == DBMSTypes.DM ? "dm" : dbms == DBMSTypes.OPENGAUSS ? "postgresql" : "";
+        foreach (var d in new DBAgent().GetOdbcDriversLinux())
+            if (s != "" && d.Contains(s, StringComparison.OrdinalIgnoreCase)) return d;
+        return "";
+    }
+    /// <summary>The one-argument form: no key is passed, the native library uses its own.</summary>
     public static string EncryptSM4_2(string message) { return Str(_EncryptSM4_2(message, null)); }
     public static string SM3(string message) { return Str(_SM3(message)); }
     private static string Str(IntPtr p) { return p == IntPtr.Zero ? "" : Marshal.PtrToStringUni(p); }
@@ -342,17 +353,6 @@ public static partial class DBHelper
         return GetWepApiSysFld(dba)[fldName];
     }
 
-    /// <summary>
-    /// The first installed ODBC driver of the DBMS type, found by the part of its name that the
-    /// installer looks for ("sql server", "kingbase", "dm", "postgresql"); "" when there is none.
-    /// </summary>
-    public static string GetDBDriver(DBMSTypes dbmsType)
-    {
-        string key = dbmsType == DBMSTypes.SqlServer ? "sql server" : dbmsType == DBMSTypes.KingbaseES ? "kingbase"
-            : dbmsType == DBMSTypes.DM ? "dm" : dbmsType == DBMSTypes.OpenGauss ? "postgresql" : "";
-        if (key == "") return "";
-        return new DBAgent().GetOdbcDriversLinux().Find(d => d.Contains(key, StringComparison.OrdinalIgnoreCase)) ?? "";
-    }
 
     /// <summary>
     /// SQLServer、Oracle、SybaseASE都已验证。

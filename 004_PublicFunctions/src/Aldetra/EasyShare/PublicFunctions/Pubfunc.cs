@@ -443,7 +443,6 @@ namespace Aldetra.EasyShare.PublicFunctions
             return strResult;
         }
 
-
         public static string RandomString(int len = 10)
         {
             string str = "";
