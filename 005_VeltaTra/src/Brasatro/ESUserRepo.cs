@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CLDBCommon;
 
-namespace Brasatro
+namespace VeltaTra
 {
     public partial class ESUserRepo:BOSet
     {
@@ -801,7 +801,7 @@ namespace Brasatro
         /// </summary>
         /// <param name="u"></param>
         /// <param name="isNew"></param>
-        private void SynchronousUserWhenAddUpdate(ESUser u, bool isNew, bool checkConsolidated = true, bool changePwd = false)
+        private void SynchronousUserWhenAddUpdate(ESUser u, bool isNew = true, bool checkConsolidated = true, bool changePwd = false)
         {
             bool tn = false;
             try

@@ -4,7 +4,7 @@ using System.Linq;
 using CLDBCommon;
 using Newtonsoft.Json;
 
-namespace ClESSystem20
+namespace VeltaTra
 {
     public partial class ESUserRepo : BOSet
     {
@@ -284,7 +284,7 @@ namespace ClESSystem20
             return rt;
         }
 
-        public bool UpdateUserState(string userIds, CESEnum_UserState userState)
+        public bool UpdateUserState(string userIds, CESEnum_UserState userState = CESEnum_UserState.stopped)
         {
             bool needCommit = false;
             try

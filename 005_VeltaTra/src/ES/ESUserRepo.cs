@@ -1,9 +1,9 @@
 using System;
 using CLDBCommon;
 
-namespace ES
+namespace VeltaTra
 {
-    public class ESUserRepo : BOSet
+    public partial class ESUserRepo : BOSet
     {
         /// <summary>
         /// Declares the whole user layout in one place. The main record, its one-to-one rows, its

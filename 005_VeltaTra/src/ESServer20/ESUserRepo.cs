@@ -5,7 +5,7 @@ using Newtonsoft.Json;
 using System.Data.Common;
 
 
-namespace ESServer20
+namespace VeltaTra
 {
     /// <summary>
     /// ESUserRepo
@@ -315,7 +315,7 @@ namespace ESServer20
             u.ChargeDeptIds = oSubTable.LinkFldValue("DeptId", items);
         }
 
-        private void _GetBO_UserOption(ref ESUser u, int index)
+        private void _GetBO_UserOption(ref ESUser u, int index = 0)
         {
             string sSubTblName = "ES_UserOption";
 

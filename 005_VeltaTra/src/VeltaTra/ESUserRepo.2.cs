@@ -5,11 +5,11 @@ using System.DirectoryServices.Protocols;
 using NPOI.HPSF;
 using System.Data.Common;
 using System.Net.Mail;
-using static ESBase.Consts.ConstValue;
+
 
 namespace VeltaTra
 {
-	public class ESUserRepo : BOSet
+	public partial class ESUserRepo : BOSet
 	{
 		#region 内置用户的获取
 		/// <summary> 最近新建

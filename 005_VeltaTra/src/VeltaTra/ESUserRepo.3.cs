@@ -12,7 +12,7 @@ namespace VeltaTra
     /// <summary>
     ///  用户表 的存取实现
     /// </summary>
-    public class ESUserRepo : BOSet
+    public partial class ESUserRepo : BOSet
     {
         //检查密码是否将过期
         //返回0剩余天数 -1永不过期

@@ -10,9 +10,6 @@ namespace VeltaTra
         /// Private constant, so changing it affects only this class.
         /// </summary>
         private const int cstErrStart = 1100;      
-        /// <summary>
-        /// Home/environment settings this repository works with.
-        /// </summary>
-        private ESHome m_oHomeInfo; 
+        // m_oHomeInfo, the home settings this repository works with, is declared in ES/Data/Human/ESUserRepo.cs.
     }
 }

@@ -692,7 +692,7 @@ namespace ESCore.DB
         /// </summary>
         /// <param name="fldName"></param>
         /// <returns></returns>
-        protected object GetMainFldValue<T>(string fldName)
+        protected T GetMainFldValue<T>(string fldName)
         {
             return m_oMainTable.GetFldValue<T>(fldName, 0, false);
         }

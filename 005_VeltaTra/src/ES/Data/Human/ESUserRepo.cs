@@ -10,7 +10,7 @@ using System.Net;
 using System.Net.Http;
 using System.Data;
 
-namespace ES.Data.Human
+namespace VeltaTra
 {
     #region tables with children(directories) out of Es database
     //User
