@@ -25,4 +25,6 @@ public static class HelperExtensions
         // markup.
         return helper.Raw(System.Web.HttpUtility.HtmlEncode(val));
     }
+    /// <summary>The same for a text, as the pages call it ("...".Raw2()).</summary>
+    public static IHtmlContent Raw2(this string val) => new HtmlString(System.Web.HttpUtility.HtmlEncode(val));
 }

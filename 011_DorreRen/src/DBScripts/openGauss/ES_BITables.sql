@@ -118,3 +118,9 @@ begin
 end
 $$
 ;
+select ES_BI_Col('ES_Tmp', 'creuname', 'character varying(300)'), ES_BI_Col('ES_Tmp', 'upduid', 'integer'),
+  ES_BI_Col('ES_Tmp', 'upduname', 'character varying(300)'), ES_BI_Col('ES_Tmp', 'cretime', 'timestamp without time zone'),
+  ES_BI_Col('ES_UserRole', 'userdeptname', 'character varying(300)')
+;
+create or replace view ES_v_userrole as select * from ES_UserRole
+;
