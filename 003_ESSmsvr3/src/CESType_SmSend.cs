@@ -40,4 +40,30 @@ public class CESType_SmRecv : CESType_SmSend
 /// <summary>The messages that RenteRelQ lists.</summary>
 public class CESType_Sms : List<CESType_SmSend>
 {
+    /// <summary>
+    /// Writes the messages to fileName (overwritten) in the layout of RenteRelQ.WriteAllSmQ: a
+    /// header line, then one line per message with its fields separated by single spaces.
+    /// </summary>
+    public void ExportToTxt(string fileName)
+    {
+        var buf = new System.Text.StringBuilder();
+        buf.Append("SmId ");
+        foreach (int id in new[] { 55308, 55309, 55310, 55311, 55119, 55120, 55211, 55121 })
+            buf.Append(ResourceExternal.Name(id) + " ");
+        buf.Append(Environment.NewLine);
+        foreach (CESType_SmSend x in this)
+        {
+            buf.Append(x.SmId + " ");
+            buf.Append(x.CreTime + " ");
+            buf.Append(x.UserName + " ");
+            buf.Append(x.MobilePhone + " ");
+            buf.Append(x.SmText + " ");
+            buf.Append(x.SendTime + " ");
+            buf.Append(x.ErrDesc + " ");
+            buf.Append((x is CESType_SmRecv r ? r.RecvTime : "") + " ");
+            buf.Append((int)x.State + " ");
+            buf.Append(Environment.NewLine);
+        }
+        System.IO.File.WriteAllText(fileName, buf.ToString());
+    }
 }

@@ -518,7 +518,7 @@ public class ESDelTaskRepo: ESAutoTaskRepo
             string rtIdSql = rtId?.Replace("'", "''");
             cRuleAgent ruleAgent = new cRuleAgent();
             ruleAgent.Connect(m_oConnState);
-            ruleAgent.InitForApp(rtId, dbTrans: null, isAction: true);
+            ruleAgent.InitForApp(rtId);
             cESParams parms = new cESParams();
 
             // 生成SQL

@@ -1,6 +1,5 @@
 using System.Collections;
 using CLDBCommon;
-using System.Global;
 
 /// <summary>
 /// Holds one department's extra property values, keyed in List, for the department in DeptId.

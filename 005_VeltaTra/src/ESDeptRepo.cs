@@ -9,11 +9,9 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using CLDBCommon;
-using CLDBCommon20;
 using Newtonsoft.Json;
 using NPOI.HPSF;
 using NPOI.XSSF.UserModel;
-using SqlHelper = CLDBCommon20.SqlHelper;
 using System.Linq.Expressions;
 using System.Net.Sockets;
 using NPOI.POIFS.Crypt;
@@ -771,7 +769,7 @@ public class ESDeptRepo : BOSet
     {
         ESDepts depts = new ESDepts();
 
-        var order_by = CLDBCommon20.SqlHelper.AddSquareBrackets("IsOuter,Level,OrdNum,DeptNo", ',', (CLDBCommon20.DBMSType)DBMSType2);
+        var order_by = SqlHelper.AddSquareBrackets("IsOuter,Level,OrdNum,DeptNo", ',', (DBMSTypes)DBMSType2);
         try
         {
             MainTable.ClearValuesAndFilter();
@@ -810,7 +808,7 @@ public class ESDeptRepo : BOSet
     public ESDepts GetList(int outer = -1, string rootIds = "")
     {
         ESDepts depts = new ESDepts();
-        var order_by = CLDBCommon20.SqlHelper.AddSquareBrackets("IsOuter,Level,OrdNum,DeptNo", ',', (CLDBCommon20.DBMSType)DBMSType2);
+        var order_by = SqlHelper.AddSquareBrackets("IsOuter,Level,OrdNum,DeptNo", ',', (DBMSTypes)DBMSType2);
         try
         {
             MainTable.ClearValuesAndFilter();
@@ -1245,7 +1243,7 @@ public class ESDeptRepo : BOSet
         dba.ExecSql(ref sql);
         dba.CommitTrans();
         userrepo.Connect(st, appDb);
-        var old_userlist = userrepo.GetList(viewLicOnly:false);
+        var old_userlist = userrepo.GetList(validOnly:false);
         string addprop = "";
         foreach (var gu in usersappfalse)
         {

@@ -55,7 +55,7 @@ public class ESUserConnSvr1Repo : BaseDBOperator
                 login.ipAddr = clnIpConnected + (login.ipAddr != "" ? "|" + login.ipAddr : "");
             }
 
-			Connect(DBHelper.GetConnOnServer(serverIniInfo), "", "", serverIniInfo);
+			Connect(DBHelper.GetConnOnServer(serverIniInfo, ""), "", "", serverIniInfo);
 			sesInf.dbServer = st.dbServer;
 			sesInf.dbmsType = st.dbmsType;	
 			sesInf.dbDriverType = st.dbDriverType;	

@@ -81,6 +81,11 @@ public static class ResourceExternal
 	{
 		return ErrMsg(LoadResString("R" + errCode.ToString()),paras);
 	}
+	// An error code given as an enum member (its ErrMsg text, else its number's resource).
+	public static string ErrMsg(Enum code, params string[] paras)
+	{
+		return ErrMsgAttribute.Text(code, paras);
+	}
 	/// <summary>
 	/// 把参数填入资源信息的'@'符号里
 	/// </summary>

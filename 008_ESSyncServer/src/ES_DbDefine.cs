@@ -2592,3 +2592,12 @@ namespace ESEnum
     {
     }
 }
+
+/// <summary>
+/// Error codes that a restrict link reports when a user is still referenced (ESUserRepo's codes).
+/// </summary>
+public enum RefRestrictType
+{
+    ESUserMgrOfMgrId = 1107,
+    SystemSessionOfUser1 = 1185,
+}

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CLDBCommon;
 
-namespace Brasatro
-{
     public partial class ESUserRepo:BOSet
     {
         #region fp
@@ -1015,4 +1013,3 @@ namespace Brasatro
         }
         #endregion
     }
-}

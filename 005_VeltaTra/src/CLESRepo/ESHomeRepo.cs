@@ -421,7 +421,7 @@ namespace CLESRepo
             MainTable.SetFldValue("Id", 1, 1);
             // UpdTime is stamped with the current time on each save. Any value on the entity is
             // ignored.
-            MainTable.SetFldValueCurrentTime("UpdTime");
+            MainTable.SetFldValueCurrentTime("UpdTime", 0);
             MainTable.SetFldValue("CompanyName", x.CompanyName);
             MainTable.SetFldValue("Address", x.Address);
             MainTable.SetFldValue("Zip", x.Zip);
@@ -669,7 +669,7 @@ namespace CLESRepo
 
                 // Only the columns named in succKey are written. Leaving out WebSetting here keeps
                 // the stored value unchanged.
-                Update(succKey: succKey);
+                Update(mainTabFlds: succKey);
 
                 // The same BOTable is reused for the department rename and both user pushes.
                 // Fields added in one step are still on it in the next.

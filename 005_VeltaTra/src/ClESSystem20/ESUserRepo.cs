@@ -4,8 +4,6 @@ using System.Linq;
 using CLDBCommon;
 using Newtonsoft.Json;
 
-namespace ClESSystem20
-{
     public partial class ESUserRepo : BOSet
     {
         public bool DelImContact(int userId, int contactId)
@@ -791,4 +789,3 @@ namespace ClESSystem20
             }
         }
     }
-}

@@ -338,7 +338,7 @@ namespace ES
                 MainTable.SetFldValue("P2", user.PwdMd5SM4);
                 // PwdDate takes the database time as a raw SQL expression instead of a value from
                 // this machine.
-                MainTable.SetFldValue("PwdDate", dbFuncSpec(CESEnum_dbFunc.dbfSysDateTime), sFldValueState: Enum_FldValueState.plainText);
+                MainTable.SetFldValue("PwdDate", dbFuncSpec(CESEnum_dbFunc.dbfSysDateTime), valueState: Enum_FldValueState.plainText);
                 BOTable tb = SubTable("ES_UserPwdHis");
                 tb.SetFldValue("UserId", user.Id);
                 tb.SetFldValue("Pwd", user.PwdInDB);
@@ -456,7 +456,7 @@ namespace ES
                 MainTable.ClearValues();
                 // AccState 1 marks the account locked; the unlock methods set it back to 0.
                 MainTable.SetFldValue("AccState", 1);
-                MainTable.SetFldValue("LockDate", dbFuncSpec(CESEnum_dbFunc.dbfSysDateTime), sFldValueState: Enum_FldValueState.plainText);
+                MainTable.SetFldValue("LockDate", dbFuncSpec(CESEnum_dbFunc.dbfSysDateTime), valueState: Enum_FldValueState.plainText);
                 // Passing userLogin as the old value makes UserLogin the key of the update,
                 // matching the key list given to Update2DB.
                 MainTable.SetFldValue("UserLogin", userLogin, userLogin);
@@ -582,11 +582,11 @@ namespace ES
                 {
                     // Same expiry rule as for the SMS code: database time plus validPeriod
                     // minutes, written as a plain SQL expression chosen by database type.
-                    MainTable.SetFldValue("EmailVCodeTime", $"timestamp'{sysTime}' + '{validPeriod.ToString()} MINUTE'::INTERVAL", sFldValueState: Enum_FldValueState.plainText);
+                    MainTable.SetFldValue("EmailVCodeTime", $"timestamp'{sysTime}' + '{validPeriod.ToString()} MINUTE'::INTERVAL", valueState: Enum_FldValueState.plainText);
                 }
                 else
                 {
-                    MainTable.SetFldValue("EmailVCodeTime", "DATEADD(MINUTE, " + validPeriod.ToString() + ", " + sysTime + ")", sFldValueState: Enum_FldValueState.plainText);
+                    MainTable.SetFldValue("EmailVCodeTime", "DATEADD(MINUTE, " + validPeriod.ToString() + ", " + sysTime + ")", valueState: Enum_FldValueState.plainText);
                 }
 
                 base.BeginTrans(ref trans);
@@ -694,7 +694,7 @@ namespace ES
                 MainTable.SetFldValue("AccState", 0);
                 // LockDate is cleared to SQL NULL instead of an empty value, so an unlocked
                 // account carries no lock time.
-                MainTable.SetFldValue("LockDate", "null", sFldValueState: Enum_FldValueState.isNull);
+                MainTable.SetFldValue("LockDate", "null", valueState: Enum_FldValueState.isNull);
 
                 base.BeginTrans(ref trans);
                 // An empty key list means the update uses the primary key set by _SetUserId.
@@ -739,7 +739,7 @@ namespace ES
 
                 MainTable.ClearValues();
                 MainTable.SetFldValue("AccState", 1);
-                MainTable.SetFldValue("LockDate", dbFuncSpec(CESEnum_dbFunc.dbfSysDateTime), sFldValueState: Enum_FldValueState.plainText);
+                MainTable.SetFldValue("LockDate", dbFuncSpec(CESEnum_dbFunc.dbfSysDateTime), valueState: Enum_FldValueState.plainText);
                 MainTable.SetFldValue("UserLogin", userLogin, userLogin);
 
                 base.BeginTrans(ref trans);
@@ -827,7 +827,7 @@ namespace ES
                 _SetUserId(userId);
 
                 MainTable.SetFldValue("AccState", 0);
-                MainTable.SetFldValue("LockDate", "null", sFldValueState: Enum_FldValueState.isNull);
+                MainTable.SetFldValue("LockDate", "null", valueState: Enum_FldValueState.isNull);
 
                 base.BeginTrans(ref trans);
                 if (!MainTable.Update2DB(-1, "", "AccState,LockDate"))
@@ -880,14 +880,14 @@ namespace ES
                     // Kingbase and GBase take PostgreSQL-style interval arithmetic, so the expiry
                     // is the database time plus validPeriod minutes, for example 5 gives now + '5
                     // MINUTE'; the text goes in as plain SQL, not as a quoted value.
-                    MainTable.SetFldValue("SmsVCodeTime", $"timestamp'{sysTime}' + '{validPeriod.ToString()} MINUTE'::INTERVAL", sFldValueState: Enum_FldValueState.plainText);
+                    MainTable.SetFldValue("SmsVCodeTime", $"timestamp'{sysTime}' + '{validPeriod.ToString()} MINUTE'::INTERVAL", valueState: Enum_FldValueState.plainText);
                 }
                 else
                 {
                     // Other databases get DATEADD over the database time, so the expiry is set by
                     // the server clock; validPeriod is written into the SQL as a number, and zero
                     // or a negative value gives a code that is already expired.
-                    MainTable.SetFldValue("SmsVCodeTime", "DATEADD(MINUTE, " + validPeriod.ToString() + ", " + sysTime + ")", sFldValueState: Enum_FldValueState.plainText);
+                    MainTable.SetFldValue("SmsVCodeTime", "DATEADD(MINUTE, " + validPeriod.ToString() + ", " + sysTime + ")", valueState: Enum_FldValueState.plainText);
                 }
 
                 base.BeginTrans(ref trans);

@@ -1,9 +1,7 @@
 using System;
 using CLDBCommon;
 
-namespace ES
-{
-    public class ESUserRepo : BOSet
+    public partial class ESUserRepo : BOSet
     {
         /// <summary>
         /// Declares the whole user layout in one place. The main record, its one-to-one rows, its
@@ -533,4 +531,3 @@ namespace ES
                       
         }
     }
-}

@@ -78,9 +78,9 @@ namespace ESCore
             // One task row here per row in the base task table, joined on TaskId.
             AddSubTable("ES_InitDataTask", ""/*InDB*/, "", ""/*fltKey*/,true, Enum_SaveAction.add_upd, Enum_RelaType.One2One, "", "TaskId");
 
-            AddFldInSub("ES_InitDataTask", "TaskId", ESDataTypes.TypeInt, ""/*InDB*/, "", 0, true, IsLogMonitField: false);
-            AddFldInSub("ES_InitDataTask", "RtId", ESDataTypes.TypeString, ""/*InDB*/, "", 20, false, IsLogMonitField: false);
-            AddFldInSub("ES_InitDataTask", "XmlData", ESDataTypes.TypeString, ""/*InDB*/, "", 0, false, IsLogMonitField: false);
+            AddFldInSub("ES_InitDataTask", "TaskId", ESDataTypes.TypeInt, ""/*InDB*/, "", 0, true);
+            AddFldInSub("ES_InitDataTask", "RtId", ESDataTypes.TypeString, ""/*InDB*/, "", 20, false);
+            AddFldInSub("ES_InitDataTask", "XmlData", ESDataTypes.TypeString, ""/*InDB*/, "", 0, false);
             #endregion
 
             #region 1-1 

@@ -1067,6 +1067,17 @@ namespace ESCore
             return ResourceExternal.ErrMsg(errcode, paras);
         }
 
+        // An error code given as an enum member (its ErrMsg text, else its number's resource).
+        protected string GetErrMsg(Enum code, params string[] paras)
+        {
+            return ErrMsgAttribute.Text(code, paras);
+        }
+
+        protected void SetErr(Enum code, params string[] paras)
+        {
+            m_err.SetError(Convert.ToInt32(code), ErrMsgAttribute.Text(code, paras), "", CESEnum_ErrType.Customed);
+        }
+
         protected void ThrowError(CESError e)
         {
             // The code is appended to the message in parentheses, e.g. "Connection lost(1005)",

@@ -5,8 +5,6 @@ using Newtonsoft.Json;
 using System.Data.Common;
 
 
-namespace ESServer20
-{
     /// <summary>
     /// ESUserRepo
     /// </summary>
@@ -594,4 +592,3 @@ namespace ESServer20
 
         #endregion 方法
     }
-}

@@ -179,9 +179,9 @@ namespace VeltaTra
             AddSubTable("ES_RepairDataStep", "", "", "", true, BOSet.Enum_SaveAction.add_upd, BOSet.Enum_RelaType.One2Many, "", "TaskId,StepNo");
             // TaskId and StepNo together form the step key, so one task cannot hold two rows with
             // the same step number.
-            AddFldInSub("ES_RepairDataStep", "TaskId", ESDataTypes.eInteger, isPrimaryKey: true);
-            AddFldInSub("ES_RepairDataStep", "StepNo", ESDataTypes.eInteger, isPrimaryKey: true);
-            AddFldInSub("ES_RepairDataStep", "RtId", ESDataTypes.eVarchar, canBeNull: false, fldSize: 20, isRequired: true);
+            AddFldInSub("ES_RepairDataStep", "TaskId", ESDataTypes.eInteger, isPk: true);
+            AddFldInSub("ES_RepairDataStep", "StepNo", ESDataTypes.eInteger, isPk: true);
+            AddFldInSub("ES_RepairDataStep", "RtId", ESDataTypes.eVarchar, strLen: 20);
             AddFldInSub("ES_RepairDataStep", "Op", ESDataTypes.eInteger);
 
             // Deleting a task row cascades to its step rows, so step rows are never removed
@@ -271,9 +271,9 @@ namespace VeltaTra
                 sub.SetFldValue("TaskId", x.Id, x.Id_0, r);
                 // StepNo is rebuilt from list position on every save, so steps at list index 0, 1
                 // and 2 are stored as 1, 2 and 3 whatever StepNo they held before.
-                sub.SetFldValue("StepNo", r + 1, index: r, bvalid: true, ignoreReadOnly: true);
-                sub.SetFldValue("RtId", step.RtId, index: r, bvalid: true, ignoreReadOnly: true);
-                sub.SetFldValue("Op", (int)step.Op, index: r, bvalid: true, ignoreReadOnly: true);
+                sub.SetFldValue("StepNo", r + 1, index: r);
+                sub.SetFldValue("RtId", step.RtId, index: r);
+                sub.SetFldValue("Op", (int)step.Op, index: r);
             }
         }
         #endregion
@@ -462,7 +462,7 @@ namespace VeltaTra
             ClearValuesAndFilter();
             MainTable.SetFilter("TaskType", (int)CESEnum_AutoTaskType.RepairData);
             // Sub-rows are loaded with the main rows so _GetBO can attach steps to each task.
-            if (!GetList(bGetSub: true))
+            if (!GetList())
             {
                 return null;
             }

@@ -185,13 +185,13 @@ namespace VeltaTra
             base.Init_();
             // add a subtable declare
             AddSubTable("ES_ResaveStep", "", "", "", true, BOSet.Enum_SaveAction.add_upd, BOSet.Enum_RelaType.One2Many, "", "TaskId,StepNo");
-            AddFldInSub("ES_ResaveStep", "TaskId", ESDataTypes.eInteger, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), isPrimaryKey: true);
-            AddFldInSub("ES_ResaveStep", "StepNo", ESDataTypes.eInteger, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), isPrimaryKey: true);
-            AddFldInSub("ES_ResaveStep", "RtId", ESDataTypes.eVarchar, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), canBeNull: false, fldSize: 20, isRequired: true);
+            AddFldInSub("ES_ResaveStep", "TaskId", ESDataTypes.eInteger, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), isPk: true);
+            AddFldInSub("ES_ResaveStep", "StepNo", ESDataTypes.eInteger, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), isPk: true);
+            AddFldInSub("ES_ResaveStep", "RtId", ESDataTypes.eVarchar, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), strLen: 20);
             AddFldInSub("ES_ResaveStep", "HasCond", ESDataTypes.eInteger, GetDisplayName(Enum_DispName.ES_HomeInfo_Id));
             // CondExp and CondSpec are limited to 1500 characters each.
-            AddFldInSub("ES_ResaveStep", "CondExp", ESDataTypes.eVarchar, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), fldSize: 1500);
-            AddFldInSub("ES_ResaveStep", "CondSpec", ESDataTypes.eVarchar, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), fldSize: 1500);
+            AddFldInSub("ES_ResaveStep", "CondExp", ESDataTypes.eVarchar, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), strLen: 1500);
+            AddFldInSub("ES_ResaveStep", "CondSpec", ESDataTypes.eVarchar, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), strLen: 1500);
             AddFk("ES_ResaveStep", "TaskId", "TaskId", Enum_DelAction.cascade);
         }
 
@@ -271,12 +271,12 @@ namespace VeltaTra
             {
                 step = x.Steps[r];
                 sub.SetFldValue("TaskId", x.Id, x.Id_0, r);
-                sub.SetFldValue("StepNo", r + 1, index: r, bvalid: true, ignoreReadOnly: true);
-                sub.SetFldValue("RtId", step.RtId, index: r, bvalid: true, ignoreReadOnly: true);
+                sub.SetFldValue("StepNo", r + 1, index: r);
+                sub.SetFldValue("RtId", step.RtId, index: r);
                 // HasCond is stored as 1 or 0, and reading treats any non-zero value as true.
-                sub.SetFldValue("HasCond", step.HasCond ? 1 : 0, index: r, bvalid: true, ignoreReadOnly: true);
-                sub.SetFldValue("CondExp", step.CondExp, index: r, bvalid: true, ignoreReadOnly: true);
-                sub.SetFldValue("CondSpec", step.CondSpec, index: r, bvalid: true, ignoreReadOnly: true);
+                sub.SetFldValue("HasCond", step.HasCond ? 1 : 0, index: r);
+                sub.SetFldValue("CondExp", step.CondExp, index: r);
+                sub.SetFldValue("CondSpec", step.CondSpec, index: r);
             }
         }
 
@@ -366,7 +366,7 @@ namespace VeltaTra
             sub.SetFilter("RtId", rtId);
             // The sub-table filter on RtId narrows the main rows to tasks that have a step for
             // this template.
-            if (!GetList(bGetSub: false))
+            if (!GetList(selectMainOnly: true))
             {
                 return false;
             }
@@ -592,8 +592,8 @@ namespace VeltaTra
                     // the relation is not written to references here.
                     rela = new ESType_RuleRelation();
                     _GenSpec(ref step, ref rela,replaceDtName,replaceFldNames);
-                    sub.SetFldValue("CondExp", step.CondExp, index: i, bvalid: true, ignoreReadOnly: true);
-                    sub.SetFldValue("CondSpec", step.CondSpec, index: i, bvalid: true, ignoreReadOnly: true);
+                    sub.SetFldValue("CondExp", step.CondExp, index: i);
+                    sub.SetFldValue("CondSpec", step.CondSpec, index: i);
                 }
                 // Only CondExp and CondSpec are written back, so other step columns stay as
                 // stored.
@@ -760,7 +760,7 @@ namespace VeltaTra
         {
             ClearValuesAndFilter();
             MainTable.SetFilter("TaskType", (int)CESEnum_AutoTaskType.Resave);
-            if (!GetList(bGetSub: true))
+            if (!GetList())
             {
                 return null;
             }

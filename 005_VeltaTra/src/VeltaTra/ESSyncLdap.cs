@@ -441,7 +441,7 @@ namespace VeltaTra
                         users.Add(userLogin.ToLower(), x);
                     }
                 }
-                if(!string.IsNullOrEmpty(adUsers) && !userRepo.UpdateUserState(adUsers))
+                if(!string.IsNullOrEmpty(adUsers) && !userRepo.UpdateUserState(adUsers, CESEnum_UserState.disabled))
                 {
                     ThrowError(userRepo.ErrInfo);
                 }

@@ -5,11 +5,8 @@ using System.DirectoryServices.Protocols;
 using NPOI.HPSF;
 using System.Data.Common;
 using System.Net.Mail;
-using static ESBase.Consts.ConstValue;
 
-namespace VeltaTra
-{
-	public class ESUserRepo : BOSet
+	public partial class ESUserRepo : BOSet
 	{
 		#region 内置用户的获取
 		/// <summary> 最近新建
@@ -654,7 +651,7 @@ namespace VeltaTra
 						this.m_oConnState.loginInfo.userName = u.Name;
 					}
 					DBHelper.LogAction(new ESLogItem(this.GetErrMsg(1130, new string[0]), this.GetErrMsg(1130, new string[0]), CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation, ""), this.m_oDba, this.m_oConnState);
-					this.SynchronousUserWhenAddUpdate(u);
+					this.SynchronousUserWhenAddUpdate(u, false, true, true);
 				}
 				return this.CommitTrans(ref AcTrans);
 			}
@@ -691,7 +688,7 @@ namespace VeltaTra
 				return null;
 			}
 			ESUser u = new ESUser();
-			this._GetBO_UserOption(ref u);
+			this._GetBO_UserOption(ref u, 0);
 			return u.Options;
 
 
@@ -891,7 +888,7 @@ namespace VeltaTra
 				}
 				ESUser u = this.GetOne(userId);
 				u.Pwd = "";
-				this.SynchronousUserWhenAddUpdate(u);
+				this.SynchronousUserWhenAddUpdate(u, false, true, true);
 				return this.CommitTrans(ref acTrans);
 			}
 			catch (Exception ex2)
@@ -1109,4 +1106,3 @@ namespace VeltaTra
 		}
 		#endregion
 	}
-}

@@ -7,12 +7,10 @@ using System.IO;
 using System.Data.Common;
 using System.Security.Principal;
 
-namespace VeltaTra
-{
     /// <summary>
     ///  用户表 的存取实现
     /// </summary>
-    public class ESUserRepo : BOSet
+    public partial class ESUserRepo : BOSet
     {
         //检查密码是否将过期
         //返回0剩余天数 -1永不过期
@@ -1130,4 +1128,3 @@ namespace VeltaTra
     }
 
 
-}

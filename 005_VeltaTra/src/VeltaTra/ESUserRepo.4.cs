@@ -1,5 +1,3 @@
-namespace VeltaTra
-{
 	using System;
 	using CLDBCommon;
 	using System.Collections.Generic;
@@ -797,7 +795,7 @@ namespace VeltaTra
                 {
                     foreach (ESUser u in add)
                     {
-                        SynchronousUserWhenAddUpdate(u);
+                        SynchronousUserWhenAddUpdate(u, true);
                     }
                     foreach (ESUser u in edit)
                     {
@@ -1219,4 +1217,3 @@ namespace VeltaTra
         #endregion
     }
 	#endregion	
-}

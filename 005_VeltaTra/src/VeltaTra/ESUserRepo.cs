@@ -1,6 +1,4 @@
 
-namespace VeltaTra
-{
     /// <summary>
     /// 用戶類別
     /// </summary>
@@ -10,9 +8,4 @@ namespace VeltaTra
         /// Private constant, so changing it affects only this class.
         /// </summary>
         private const int cstErrStart = 1100;      
-        /// <summary>
-        /// Home/environment settings this repository works with.
-        /// </summary>
-        private ESHome m_oHomeInfo; 
     }
-}

@@ -2,8 +2,6 @@ using System.Collections.Concurrent;
 using CLDBCommon;
 using DorveLor;
 using Newtonsoft.Json;
-using SpireHelper;
-using CaseItem = VeltaTra.Controllers.Case.CaseItem;
 
 namespace VeltaTra;
 
@@ -16,21 +14,21 @@ public class ESWebApiClassRepo : BOSet
         AddFldInMain("ClassId", ESDataTypes.Int, GetDisplayName(Enum_DispName.ES_HomeInfo_Id),
             isPk: true);
         AddFldInMain("SuperId", ESDataTypes.Int, GetDisplayName(Enum_DispName.ES_HomeInfo_Id),
-            dftValue: "ClassId", relaId: 59604);
+            selfFk: "ClassId", selfPrompt: 59604);
         AddFldInMain("ClassName", ESDataTypes.Text, GetDisplayName(Enum_DispName.ES_HomeInfo_Id),
-            size: 50);
+            strLen: 50);
         AddFldInMain("FullName", ESDataTypes.Text, GetDisplayName(Enum_DispName.ES_HomeInfo_Id),
-            size: 1500);
+            strLen: 1500);
         AddFldInMain("OrdNum", ESDataTypes.Int, GetDisplayName(Enum_DispName.ES_HomeInfo_Id));
-        AddFldInMain("Path", ESDataTypes.Text, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), size: 200);
-        AddFldInMain("SuperFullName", ESDataTypes.Text, "", isReturnOnly: true);
-        AddFldInMain("Level", ESDataTypes.Int, "", isReturnOnly: true);
+        AddFldInMain("Path", ESDataTypes.Text, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), strLen: 200);
+        AddFldInMain("SuperFullName", ESDataTypes.Text, "", isReadonly: true);
+        AddFldInMain("Level", ESDataTypes.Int, "", isReadonly: true);
         AddFldInMain("UpdTime", ESDataTypes.DateTime, GetDisplayName(Enum_DispName.ES_HomeInfo_Id));
 
         MainTable.AddAk("SuperId,ClassName");
 
         AddSubTable("ES_WebApi");
-        AddFldInSub("ES_WebApi", "ClassId", ESDataTypes.Int, isFk: true);
+        AddFldInSub("ES_WebApi", "ClassId", ESDataTypes.Int);
         AddFk("ES_WebApi", "ClassId", "ClassId", Enum_DelAction.setdefault);
     }
 
@@ -93,7 +91,7 @@ public class ESWebApiClassRepo : BOSet
         {
             BeginTrans(ref b);
 
-            if (!Add(logAction:false))
+            if (!Add())
                 return false;
             AdjustPath(x.Id);
             LogAction(85809, GetErrMsg(85809) + x.Name, CESEnum_AppNo.ExcelClient,
@@ -129,7 +127,7 @@ public class ESWebApiClassRepo : BOSet
         cESParams prms = new cESParams();
         DBHelper.SetCol(ref prms, "id", id, ESDataTypes.Int);
         DBHelper.SetCol(ref prms, "splitChar", ",", ESDataTypes.Text);
-        forExec.ExecSql(ref sSql, prms);
+        m_oDba.ExecSql(ref sSql, prms);
     }
 
     private bool Update(ref ESWebApiClassItem x)

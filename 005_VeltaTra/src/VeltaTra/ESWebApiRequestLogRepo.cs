@@ -1,11 +1,10 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text;
+using System.IO;
 using CLDBCommon;
 using DorveLor;
 using Newtonsoft.Json;
-using SpireHelper;
-using CaseItem = VeltaTra.Controllers.Case.CaseItem;
 
 namespace VeltaTra;
 
@@ -22,19 +21,19 @@ public class ESWebApiRequestLogRepo : BOSet
     {
         SetMainTable("ES_WebApiRequestLog", "", "", "", "RequestTime");
 
-        AddFldInMain("Hint", ESDataTypes.Text, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), size: 20,
+        AddFldInMain("Hint", ESDataTypes.Text, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), strLen: 20,
             isPk: true);
         AddFldInMain("ErrCode", ESDataTypes.Int,
             GetDisplayName(Enum_DispName.ES_WebApiRequestLog_ErrCode));
         AddFldInMain("ErrMsg", ESDataTypes.Text,
-            GetDisplayName(Enum_DispName.ES_LoginLog_ErrMsg), size: 500);
+            GetDisplayName(Enum_DispName.ES_LoginLog_ErrMsg), strLen: 500);
         AddFldInMain("ActionName", ESDataTypes.Text,
-            GetDisplayName(Enum_DispName.ES_WebApiRequestLog_ActionName), size: 50);
+            GetDisplayName(Enum_DispName.ES_WebApiRequestLog_ActionName), strLen: 50);
         AddFldInMain("RequestTime", ESDataTypes.DateTime, GetDisplayName(Enum_DispName.ES_WebApiRequestLog_RequestTime));
         AddFldInMain("AppKey", ESDataTypes.Text, GetDisplayName(Enum_DispName.ES_HomeInfo_Id),
-            size: 100);
+            strLen: 100);
         AddFldInMain("FromIp", ESDataTypes.Text, GetDisplayName(Enum_DispName.ES_WebApiRequestLog_FromIp),
-            size: 100);
+            strLen: 100);
         
         MainTable.AddAk("Hint");
     }

@@ -8,14 +8,14 @@ public class ESWebApiSettingRepo : BOSet
     {
         SetMainTable("ES_WebApiSetting");
         AddFldInMain("Id", ESDataTypes.Int, "", "", 0, true);
-        AddFldInMain("KeyName", ESDataTypes.String, width: 100);
+        AddFldInMain("KeyName", ESDataTypes.String, strLen: 100);
         AddFldInMain("Enable", ESDataTypes.Int);
-        AddFldInMain("AppKey", ESDataTypes.String, width: 100);
-        AddFldInMain("AppSecret", ESDataTypes.String, width: 100);
-        AddFldInMain("AllowObjIds", ESDataTypes.String, width: 4000);
-        AddFldInMain("Token", ESDataTypes.String, width: 100);
+        AddFldInMain("AppKey", ESDataTypes.String, strLen: 100);
+        AddFldInMain("AppSecret", ESDataTypes.String, strLen: 100);
+        AddFldInMain("AllowObjIds", ESDataTypes.String, strLen: 4000);
+        AddFldInMain("Token", ESDataTypes.String, strLen: 100);
         AddFldInMain("TokenExpDate", ESDataTypes.DateTime);
-        AddFldInMain("Names", ESDataTypes.String, width: 4000);
+        AddFldInMain("Names", ESDataTypes.String, strLen: 4000);
     }
 
     protected override void GetBO_()
@@ -229,7 +229,7 @@ public class ESWebApiSettingRepo : BOSet
 
             // A failed read returns an empty list rather than null; null is returned only when an
             // exception is caught.
-            if (!GetList())
+            if (!base.GetList())
             {
                 return data;
             }

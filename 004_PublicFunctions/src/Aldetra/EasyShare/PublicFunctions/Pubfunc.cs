@@ -822,7 +822,7 @@ namespace Aldetra.EasyShare.PublicFunctions
         /// <param name="attrName">属性名称</param>
         /// <param name="dftValue">不存在默认值</param>
         /// <returns></returns>
-        public static string getNodeAttr(XmlNode node, string attrName, string dftValue)
+        public static string getNodeAttr(XmlNode node, string attrName, string dftValue = "")
         {
             // The cast throws InvalidCastException when the node is not an element.
             return getNodeAttr((XmlElement)node, attrName, dftValue);

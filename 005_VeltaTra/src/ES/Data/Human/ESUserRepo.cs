@@ -10,8 +10,6 @@ using System.Net;
 using System.Net.Http;
 using System.Data;
 
-namespace ES.Data.Human
-{
     #region tables with children(directories) out of Es database
     //User
 
@@ -104,7 +102,7 @@ namespace ES.Data.Human
             int userId1 = id;
             if (userId != 0)
             {
-                int oldId = GetMainFldValue<int>("UserId");
+                int oldId = (int)GetMainFldValue<int>("UserId");
                 // oldId is never used. The check compares the loaded main row directly.
                 if (MainTable.RecordNum == 0 || MainTable.GetFldValue<int>("UserId") != userId)
                 {
@@ -1076,4 +1074,3 @@ namespace ES.Data.Human
     #endregion
     //===================EOF OUT DIR=======================
 
-}

@@ -357,7 +357,7 @@ namespace GartaTra.ES.VeltaTra
         /// <returns></returns>
         private bool MakeXml(string db, string localPath)
         {
-            var filter = new CLDBCommon.CESType_FolderFilter();
+            var filter = new CESType_FolderFilter();
             CESTypeConnState st = m_oConnState;
             st.db = db;
             NFSFolderRepo folderDal = new NFSFolderRepo();
@@ -446,7 +446,7 @@ namespace GartaTra.ES.VeltaTra
             CESTypeConnState st = m_oConnState;
             st.db = db;
             folderDal.Connect(st, "", "");
-            CLDBCommon.CESType_FolderFilter filter = new CLDBCommon.CESType_FolderFilter();
+            CESType_FolderFilter filter = new CESType_FolderFilter();
             var model = folderDal.GetAll(filter);
             if (folderDal.ErrNumber != 0)
             {

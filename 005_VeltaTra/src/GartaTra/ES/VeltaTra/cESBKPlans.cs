@@ -3,7 +3,7 @@ namespace GartaTra.ES.VeltaTra
     /// <summary>
     /// A list of backup plans.
     /// </summary>
-    public class cESBKPlans : VeltaTra.BOList<cESBKPlan>
+    public class cESBKPlans : BOList<cESBKPlan>
     {
         public cESBKPlans()
         {
