@@ -2523,6 +2523,13 @@ public static partial class DBHelper
         return Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "wwwroot");
     }
     /// <summary>
+    /// 数据库管理工具中导出程序的文件名（Kingbase、DM），其他数据库为空串
+    /// </summary>
+    public static string GetDumpexeName(DBMSTypes dbmsType)
+    {
+        return dbmsType == DBMSTypes.KINGBASEES ? "sys_dump" : dbmsType == DBMSTypes.DM ? "dexp" : "";
+    }
+    /// <summary>
     /// 获取当前C#代码所在的目录
     /// 利用反射机制通过CodeBase获取当前代码的位置.
     /// </summary>
