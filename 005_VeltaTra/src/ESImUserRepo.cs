@@ -19,11 +19,11 @@ public class ESImUserRepo:BOSet
     {
         SetMainTable("ES_ImUser", "", "", "", "", "ESSystem");
         //->fields
-        AddFldInMain("ImId", ESDataTypes.EString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id),size:50 );
+        AddFldInMain("ImId", ESDataTypes.EString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id),strLen:50 );
         AddFldInMain("UType", ESDataTypes.EInt, GetDisplayName(Enum_DispName.ES_HomeInfo_Id) );
         AddFldInMain("AppId", ESDataTypes.EInt, GetDisplayName(Enum_DispName.ES_HomeInfo_Id));
         AddFldInMain("ESUserId", ESDataTypes.EInt, GetDisplayName(Enum_DispName.ES_HomeInfo_Id));
-        AddFldInMain("Pwd", ESDataTypes.EString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id),size:200 );
+        AddFldInMain("Pwd", ESDataTypes.EString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id),strLen:200 );
         AddFldInMain("PwdType", ESDataTypes.EInt );
         AddFldInMain("UpdTime", ESDataTypes.EDateTime, GetDisplayName(Enum_DispName.ES_HomeInfo_Id));
     }

@@ -1,6 +1,5 @@
 using CLDBCommon;
 using ESBasic;
-using ESBasic.Security;
 
 
 public class ESImUser : BOItem
