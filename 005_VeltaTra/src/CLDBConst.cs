@@ -1,7 +1,7 @@
+// Written from its callers (ES/ESUserRepo.cs): the column width of short naming columns, as the
+// schema scripts have it (ES_User.imId varchar(50), WxAccount 2x, ImSignature 4x).
 namespace CLDBCommon
 {
-    // Written from its callers (ESUserRepo's column widths): the width of name-like columns, which
-    // the schema gives as varchar(50) (ES_User.UserLogin, ImId, OTelephone).
     public static class CLDBConst
     {
         public const int CNamingNameColWidth = 50;

@@ -1,9 +1,5 @@
 using System.Collections.Generic;
 using System.Xml;
-using ESRuleNS;
-using SvrDB;
-using ESDataBase;
-using ESBaseType;
 public class CESType_SmCmdPara
 {
     public string PName = "";

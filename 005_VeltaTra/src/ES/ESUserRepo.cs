@@ -1,8 +1,6 @@
 using System;
 using CLDBCommon;
 
-namespace VeltaTra
-{
     public partial class ESUserRepo : BOSet
     {
         /// <summary>
@@ -533,4 +531,3 @@ namespace VeltaTra
                       
         }
     }
-}

@@ -1,6 +1,4 @@
 
-namespace VeltaTra
-{
     /// <summary>
     /// 用戶類別
     /// </summary>
@@ -10,6 +8,4 @@ namespace VeltaTra
         /// Private constant, so changing it affects only this class.
         /// </summary>
         private const int cstErrStart = 1100;      
-        // m_oHomeInfo, the home settings this repository works with, is declared in ES/Data/Human/ESUserRepo.cs.
     }
-}
