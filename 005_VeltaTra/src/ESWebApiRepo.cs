@@ -1845,7 +1845,7 @@ public class ESWebApiRepo:BOSet //Repository
                         Pubfunc.f_appItemToList(SqlHelper.AddSquareBrackets(apiF.FldName, st.dbmsType), ref fldNames);
                     }
                     //系统字段值
-                    bo.SetFldValueCurrentTime(SqlHelper.AddSquareBrackets(SysFldName(CESEnum_SysFld_WebApi.sysUpdTime), st.dbmsType));
+                    bo.SetFldValueCurrentTime(SqlHelper.AddSquareBrackets(SysFldName(CESEnum_SysFld_WebApi.sysUpdTime), st.dbmsType), 0);
                     bo.SetFldValue(SqlHelper.AddSquareBrackets(SysFldName(CESEnum_SysFld_WebApi.sysRcId), st.dbmsType), rcId);
                     bo.SetFldValue(SqlHelper.AddSquareBrackets(SysFldName(CESEnum_SysFld_WebApi.sysRn), st.dbmsType), 1);
                     bo.SetFldValue(SqlHelper.AddSquareBrackets(SysFldName(CESEnum_SysFld_WebApi.sysPRN), st.dbmsType), 1);

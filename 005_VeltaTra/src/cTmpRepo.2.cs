@@ -299,7 +299,7 @@ public partial class cTmpRepo : cBORepo
       }
 
       // 如果全工作簿不保护，则确定为不用保护锁定，但各工作表上不保护的列仍然遵从其设定本身的保护属性
-      if (oTmp.Sheets.ProtectType == cESEnum.CESEnum_ProtectType.none)
+      if (oTmp.Sheets.ProtectType == CESEnum_ProtectType.none)
       {
         // With no workbook protection, these four ES_TmpProp flags are forced to 0, whatever the
         // template's saved properties say.

@@ -763,12 +763,6 @@ public enum CESEnum_RtnTypeOnFpMatched
     kRtnConst = 2
 }
 
-public enum CESEnum_RuleQryStopCondJudgeAt
-{
-    AfterExec = 0,
-    BeforeExec = 1
-}
-
 public enum CESEnum_ScopeOfFpMatch
 {
     kUserOnThisSession=0,
@@ -881,13 +875,6 @@ public enum CESEnum_StdFldOp
   sfFormControlOrder = 12,
     value = sfFormControl, order = sfFormControlOrder,
     Value = sfDropdown, Ord = sfDropdownOrder,
-}
-
-public enum CESEnum_StdFormControlType
-{
-    Checkbox=0,
-    Radiobox=1,
-    checkbox = Checkbox,
 }
 
 public enum CESEnum_StdListQryType
@@ -1421,6 +1408,7 @@ public enum CESEnum_wiState
     wiState_Normal = wiState_Wait, wiState_Pend = wiState_Wait, wiState_OnStartProc = wiState_Wait, ToDo = wiState_Wait,
     Todo = wiState_Wait, ESEnum_WiState_NotDone = wiState_Wait, ESEnum_WiState_Open = wiState_Open, DONE = wiState_Com,
     ESEnum_WiState_Done = wiState_Com,
+    copied = wiState_Com,
 }
 
 /// <summary>
@@ -1439,6 +1427,7 @@ public enum CESEnum_wiType
     CompletedWi = 8,
     WfToWiImportant = 9,
     joinTree = JointWi, MultiWi = MultiFillWi,
+    fork = ParallelWi,
 }
 
 /// <summary>
@@ -1887,11 +1876,12 @@ public enum Enum_ScenarioType
 }
 
 /// <summary>
-/// Options of a rule.
+/// Options of a rule (ES_Rules.Op, a comma list); 9 is Disabled, as the callers that test the list for "9" have it.
 /// </summary>
 public enum Enum_RuleOp
 {
-    eSaveAction, Disabled, AfterPartHint, KeepOriginalData, ClearOriginalData, ReportAdd, ReportUpdate,
+    eSaveAction, Disabled = 9, AfterPartHint, KeepOriginalData, ClearOriginalData, ReportAdd, ReportUpdate,
+    eop_ruleDisabled = Disabled,
 }
 
 /// <summary>
@@ -2051,6 +2041,7 @@ public enum Enum_MbInventoryItemAdvShowType
 {
     Fld, text, sysVar, chart, labelAndVal, textVirtual,
     rtField = Fld, Field = Fld, fld = Fld, Normal = Fld, 文字 = text,
+    Undefined = Fld,
 }
 
 /// <summary>
@@ -2185,7 +2176,7 @@ public enum CESEnum_ErrorCorrectionLevel
 
 public enum Enum_OpType
 {
-    eDisabled,
+    eDisabled = 9,
 }
 
 public enum Enum_ListApplyTo
@@ -2466,9 +2457,13 @@ public enum CESEnum_DataFieldBaseType
     biPicture,
 }
 
+/// <summary>
+/// What a field bound to a picture or file field receives (ES_v_Rtf_PropBind.Type).
+/// </summary>
 public enum CESEnum_FldPropBindType
 {
     base64,
+    Base64 = base64, FileExt, FileLength, FileName, MD5, UpdateTime,
 }
 
 public enum CESEnum_CAXType
@@ -2591,4 +2586,75 @@ namespace ESEnum
     public enum TaskStatus
     {
     }
+}
+
+/// <summary>
+/// Lock ops of a rule's Op list (ES_Rules.Op), numbered apart from the fill moments (Enum_esRuleOp)
+/// and Disabled (9) that share the list.
+/// </summary>
+public enum ESRuleStatType
+{
+    esRstIsLock = 20, esRstIsRelock, esRstLockFilter, esRstLockFilterDelete,
+}
+
+/// <summary>
+/// The op under which the rules of a deleted case run (ES_Rules.Op), numbered apart as ESRuleStatType.
+/// </summary>
+public enum CESEnum_WebTrigger
+{
+    ReCase = 30,
+}
+
+/// <summary>
+/// The workflow task a rule query is for; 0 takes the rules of every task.
+/// </summary>
+public enum CESEnum_RuleQryTo
+{
+    don_t_care = 0,
+}
+
+/// <summary>
+/// Kind of a folder tree (ES_CaxWriterClass.ClassType).
+/// </summary>
+public enum ESClassType
+{
+    None, menu, CaxWriterCAD, CaxWriterProe, CaxWriterSolidWorks,
+}
+
+/// <summary>
+/// Kind of a section of a mobile menu page (ES_MbMenuRange.RangeType).
+/// </summary>
+public enum MbRangeType
+{
+    Function, Pic, Kpi, Todo, Recent, List, PicList,
+}
+
+/// <summary>
+/// Kind of a mobile menu (ES_MbMenu.MenuType); the callers only store and read the number.
+/// </summary>
+public enum MbMenuType
+{
+}
+
+/// <summary>
+/// Kind of a resource post (ResType); the callers only store and read the number.
+/// </summary>
+public enum BlogType
+{
+}
+
+/// <summary>
+/// What a mobile function opens (ES_MbFunc.LinkType): a template or a query.
+/// </summary>
+public enum MbFunctionLinkType
+{
+    Template, Query,
+}
+
+/// <summary>
+/// Column names of the index tables (ESDBIndexRepo names its columns by ID.X.ToString()).
+/// </summary>
+public enum ID
+{
+    IdxId, DtId, IsClustered, IsUnique, IsIndex, UpdTime, DtName, FldId, OrderBy, FldNo, FldName,
 }

@@ -85,5 +85,6 @@ public enum ESDataTypes {
   esNText = esTypeBlob, Memo = esTypeBlob, ESMemo = esTypeBlob, esDataTypeMemo = esTypeBlob, ftDBMemText = esTypeBlob,
   DtString = esTypeString,
   // A column the database numbers by itself; the driver reports no such type.
-  esAutoInc = 6, esAutoNumber = esAutoInc
+  esAutoInc = 6, esAutoNumber = esAutoInc,
+  esftInteger = esTypeInt,
 }

@@ -68,6 +68,7 @@ global using clES;
 global using CesEnum_2dBarcodeLinkType = Enum_LinkType;
 global using CESDataTypes = CLDBCommon.ESDataTypes;
 global using CESEnum_AutoTask = CESEnum_AutoTaskType;
+global using CESEnum_CodeType = DorveLor.BarcodeHelper.CESEnum_CodeType;
 global using CESEnum_DLRemindType = CESEnum_wfrmdManner;
 global using CESEnum_ImQ_SendState = CESEnum_ImQSendState;
 global using CESEnum_LinkType = Enum_LinkType;
@@ -76,6 +77,11 @@ global using CESEnum_wftaskAuthType = CESEnum_wfAuthType;
 global using Enum_BaseType = CESEnum_BaseType;
 global using Enum_feature = CESEnum_Feature;
 global using Enum_WrapperTabType = CESEnum_WebApiTabType;
+global using ERuleOp = Enum_RuleOp;
+global using eWIState = CESEnum_wiState;
+global using FldPropType = CESEnum_FldPropBindType;
+global using ShowTypeEnum = Enum_MbInventoryItemAdvShowType;
+global using TyWorkItemSubType = CESEnum_wiType;
 
 // The namespaces above that 005 files declare, declared here too, so that each global using holds while
 // the files that declare it are still out of the build.

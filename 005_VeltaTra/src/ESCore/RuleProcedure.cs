@@ -13,8 +13,6 @@ namespace ESCore
 		esQryStopCondOnlyFirstRec
 	};
 
-    public enum CesEnum_DBCompatibilityMode { Normal, MySql };
-
     /// <summary>
     /// Rule that calls a stored procedure or database function, passes its parameters from form
     /// expressions, and reads the result set or output parameters back into the destination form

@@ -422,7 +422,7 @@ public static class RulePubFunc
         string fName = "";
         for (int i = 0; i < oRs.fieldCount; i++)
         {
-            fName = "{" + oRs.fieldName[i] + "}";
+            fName = "{" + oRs.get_fieldName(i) + "}";
             if (!hUserInfo.ContainsKey(fName))
                 hUserInfo.Add(fName, oRs.fields[i]);
 

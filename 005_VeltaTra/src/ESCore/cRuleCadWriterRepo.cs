@@ -106,10 +106,10 @@ namespace ESCore
                 }
                 // Field names are passed with differing case, for example "caxDocType" here
                 // against "CaxDocType" in Init_.
-                x.CaxDocType = (CLDBCommon.CESEnum_CaxDocType)tab.GetFldValue<int>("caxDocType", i);
+                x.CaxDocType = (CESEnum_CaxDocType)tab.GetFldValue<int>("caxDocType", i);
                 x.TargetDt = tab.GetFldValue<string>("targetDt", i);
                 x.TargetDtName = tab.GetFldValue<string>("targetDtName", i);
-                x.CaxOpType = (CLDBCommon.CESEnum_CaxOpType)tab.GetFldValue<int>("CaxOpType", i);
+                x.CaxOpType = (CESEnum_CaxOpType)tab.GetFldValue<int>("CaxOpType", i);
                 x.sDts = tab.GetFldValue<string>("SDTs", i);
                 x.JoinCond = tab.GetFldValue<string>("joinCond", i);
                 x.InputVars = tab.GetFldValue<string>("inputVars", i);

@@ -109,7 +109,7 @@ using CLDBCommon;
             {
                 if (!oTable.UpdateByFilter(sColName))
                 {
-                    throw new Exception(oTable.ErrInfo.sDesc);
+                    throw new Exception(oTable.ErrInfo.ErrDescription);
                 }
             }
 
@@ -199,7 +199,7 @@ using CLDBCommon;
 
                 if (!oTable.UpdateByFilter(sColLockInServer))
                 {
-                    throw new Exception(oTable.ErrInfo.sDesc);
+                    throw new Exception(oTable.ErrInfo.ErrDescription);
                 }
             }
             else if (scenario == 7)
@@ -211,7 +211,7 @@ using CLDBCommon;
 
                 if (!oTable.UpdateByFilter(sColLockInServer))
                 {
-                    throw new Exception(oTable.ErrInfo.sDesc);
+                    throw new Exception(oTable.ErrInfo.ErrDescription);
                 }
             }
 
@@ -239,7 +239,7 @@ using CLDBCommon;
 
                 if (!oTable.UpdateByFilter(sColLockInServer))
                 {
-                    throw new Exception(oTable.ErrInfo.sDesc);
+                    throw new Exception(oTable.ErrInfo.ErrDescription);
                 }
             }
         }

@@ -12,6 +12,7 @@ namespace ESBasic.Loggers.ClDbTypes
         eCheckboxList=2, //多选
         eCascadeCombobox=3, // 级联下拉
         eListMultiSelect=4, //列表多选
+        checkbox = eCheckboxList,
     }
 
     /// <summary>
