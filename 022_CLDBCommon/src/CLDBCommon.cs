@@ -181,6 +181,8 @@ public partial class IDBAccessor : IDisposable {
     if (errNumber != 0) throw new ApplicationException($"({errNumber}) {errDescription}");
     return ret;
   }
+  /// <summary>ExecSql in the form ESUserRepo calls it (one statement, the accessor's own transaction).</summary>
+  public bool ExecSqlOneTime(ref string sql, cESParams paras = null) { return ExecSql(ref sql, paras); }
 
   /// <summary>
   /// Returns true only when the native call returns 0. Unlike the other helpers here, cols is
@@ -195,7 +197,7 @@ public partial class IDBAccessor : IDisposable {
   /// <summary>
   /// Paging is fixed at pagesize 0 and pageno 0, so only the virtual overload can request a page.
   /// </summary>
-  public IESRecordset SelectTable(string table, string flds, cESParams wheres, string orderBy = "", string db = "", string dsName = "", bool withNoLock = false) {
+  public IESRecordset SelectTable(string table, string flds = "*", cESParams wheres = null, string orderBy = "", string db = "", string dsName = "", bool withNoLock = false) {
     IESRecordset ret = SelectTable(table, flds, wheres ?? new cESParams() , orderBy, db, dsName, 0, 0, withNoLock);
     if (errNumber != 0) throw new ApplicationException($"({errNumber}) {errDescription}");
     return ret;
@@ -458,6 +460,12 @@ public class IESRecordsetFields {
   public object this[object idxZeroBased_Or_FieldName] { get { return rs.get_fields(idxZeroBased_Or_FieldName); } }
 }
 
+public class IESRecordsetFieldNames {
+  private readonly IESRecordset rs;
+  internal IESRecordsetFieldNames(IESRecordset rs) { this.rs = rs; }
+  public string this[int colIndex] { get { return rs.get_fieldName(colIndex); } }
+}
+
 public partial class IESRecordset : IDisposable {
   private HandleRef swigCPtr;
   protected bool swigCMemOwn;
@@ -622,6 +630,12 @@ public partial class IESRecordset : IDisposable {
   public IESRecordsetFields fields { get { return new IESRecordsetFields(this); } }
   public int fieldsInt(string colName, int defaultV = 0) { return get_fieldsInt(colName, defaultV); }
   public string fieldsText(string colName, string defaultV = "") { return get_fieldsText(colName, defaultV); }
+  /// <summary>rs.fieldName[index] as callers write it.</summary>
+  public IESRecordsetFieldNames fieldName { get { return new IESRecordsetFieldNames(this); } }
+  /// <summary>foreach over a recordset: the recordset itself at each row, from the cursor row to the end.</summary>
+  public System.Collections.Generic.IEnumerator<IESRecordset> GetEnumerator() {
+    for (; !eof; MoveNext()) yield return this;
+  }
 
   /// <summary>
   /// Reading starts at the current cursor row, not the first row. Each row read calls MoveNext, so
