@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using CommunityToolkit.Mvvm.Messaging;
+using DorreRen.Messenger;
+using DorreRen.Public;
+using DorreRen.ViewModels;
+using Npgsql;
+using Xunit;
+
+/// <summary>The admin console (009): its command line, the SysAdmin login and the main tree, against
+/// an ESSystem installed from the installer's scripts and named by a server.ini beside the tests (as
+/// the console reads it beside itself).</summary>
+[Collection("Console")]
+public class ConsoleTests
+{
+    /// <summary>A fresh database holding ESSystem (a schema, as on openGauss) from the installer's scripts,
+    /// and server.ini beside the tests naming it; the console's connection state is read from it.</summary>
+    static void Install(string database)
+    {
+        string dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "Program.slnx"))) dir = Path.GetDirectoryName(dir);
+        dir = Path.Combine(dir, "011_DorreRen", "src", "DBScripts", "openGauss");
+        TestDb.Fresh(database);
+        using (var c = new NpgsqlConnection(TestDb.ConnString(database) + ";Search Path=essystem"))
+        {
+            c.Open();
+            new NpgsqlCommand("create schema essystem", c).ExecuteNonQuery();
+            foreach (string f in new[] { "ES_SysTables", "ES_v_SysViews", "ES_p_GetNewId", "data_Sys" })
+                foreach (string s in File.ReadAllText(Path.Combine(dir, f + ".sql")).Split("\n;\n"))
+                    if (s.Split('\n').Any(l => l.Trim() != "" && !l.TrimStart().StartsWith("--")))
+                        new NpgsqlCommand(s, c).ExecuteNonQuery();
+        }
+        string ini = Path.Combine(AppContext.BaseDirectory, "server.ini");
+        File.WriteAllText(ini, "");
+        new ServerIni { server = "127.0.0.1", dbServer = "127.0.0.1", dbPort = TestDb.Port, dbUid = "postgres", dbPwd = "postgres", dbPwd2 = "postgres",
+            dbPwdType = "1", dbmsType = CLDBCommon.DBMSTypes.esDsOpenGauss, driverType = CLDBCommon.EnumDriverType.esODBC,
+            mainDatabase = database, entryDb = "postgres" }.Write(ini);
+        Global.InitGlobal();
+        Global.ReadIniCheckDb();
+    }
+
+    /// <summary>Runs a view model command on the UI thread and returns the window messages it sent.</summary>
+    static async Task<List<WinMessage>> Messages(object vm, Action run)
+    {
+        var got = new List<WinMessage>();
+        var recipient = new object();
+        await AvaloniaTestApp.Session.Dispatch(async () =>
+        {
+            WeakReferenceMessenger.Default.Register<WinMessage>(recipient, (_, m) => { if (m.Sender.Target == vm) got.Add(m); });
+            run();
+            for (int i = 0; i < 20; i++) await Task.Delay(10);
+            WeakReferenceMessenger.Default.UnregisterAll(recipient);
+        }, CancellationToken.None);
+        return got;
+    }
+
+    [Fact]
+    public async Task LoginIsAcceptedWithTheSysAdminPasswordAndRefusedWithAnother()
+    {
+        Install("es_console_login");
+        var repo = new ESSysSettingRepo();
+        repo.Connect(Global.g_connState);
+        Assert.True(repo.SetPwd("", "Adm-1"), repo.ErrDescription);
+
+        var vm = new LoginViewModel { Pwd = "Adm-1" };
+        var ok = await Messages(vm, () => vm.OkCommand.Execute(null));
+        Assert.Contains(ok, m => m.Command == CESEnum_WinMessageCommand.OK);
+
+        vm.Pwd = "wrong";
+        var refused = await Messages(vm, () => vm.OkCommand.Execute(null));
+        Assert.DoesNotContain(refused, m => m.Command == CESEnum_WinMessageCommand.OK);
+        Assert.Contains(refused, m => m.Command == CESEnum_WinMessageCommand.ShowMessage);
+    }
+
+    [Fact]
+    public void HelpPrintsTheCommandsAndExitsWithZero()
+    {
+        string dll = typeof(LoginViewModel).Assembly.Location;
+        var p = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --help") { RedirectStandardOutput = true });
+        string output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        Assert.Equal(0, p.ExitCode);
+        Assert.Contains("reg | register", output);
+        Assert.Contains("import <", output);
+    }
+}
