@@ -83,45 +83,5 @@ namespace CLDBCommon {
 
   }
 
-  /// <summary>
-  /// What a client sends to log in (written from its callers: ESUserConnHelper serialises it in
-  /// this order, ESUserConnRepo.GetInitConn sends it).
-  /// </summary>
-  [Serializable]
-  public struct CESTypeConnApplyInfo {
-    public string db, loginName, pwd, clnVersion, ipAddr, hostname, newPwd, verCode, loginAddtional, openId, macAddr, server;
-    public int userVerifyLevel, errTimes, uidMatchedByFp, port;
-    public bool changePwd, noAuthFromCmd, mustUpgrade;
-    public CESEnum_AppNo AppNo;
-    public CESEnum_LoginType loginType;
-    public CLDBCommon.ProxyInfo proxy;
-  }
-
-  /// <summary>
-  /// What a refused or accepted login reports back besides the connection state (written from its callers).
-  /// </summary>
-  [Serializable]
-  public struct CESTypeConnRet {
-    public int pwdErrTimes, bit;
-    public bool pwdExpired;
-    public string fpTemplates, fpUserIds;
-    public CESEnum_LoginErrResult loginErrResult;
-  }
-
-  /// <summary>
-  /// The session the server made for a login (written from ESUserConnHelper, which serialises it).
-  /// </summary>
-  [Serializable]
-  public struct CESTypeSessionInfo {
-    public int e, rd, regState, pwdErrTimes, userId, un, appId, bit;
-    public bool pwdExpired, useOTPAuth, htdp, hcw;
-    public string otpTokenId, sesId, userLogin, userName, version, db, licUserName, cax, fpTemplates, fpUserIds, dbServer, authToken;
-    public CESEnum_UserType uType;
-    public CESEnum_LoginErrResult loginErrResult;
-    public CESEnum_LoginType loginType;
-    public CLDBCommon.DBMSTypes dbmsType;
-    public CLDBCommon.EnumDriverType dbDriverType;
-    public DateTime authTokenExpire;
-  }
 
 }
