@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using CLDBCommon;
 
+namespace VeltaTra
+{
     public partial class ESUserRepo:BOSet
     {
         #region fp
@@ -799,7 +801,7 @@ using CLDBCommon;
         /// </summary>
         /// <param name="u"></param>
         /// <param name="isNew"></param>
-        private void SynchronousUserWhenAddUpdate(ESUser u, bool isNew, bool checkConsolidated = true, bool changePwd = false)
+        private void SynchronousUserWhenAddUpdate(ESUser u, bool isNew = true, bool checkConsolidated = true, bool changePwd = false)
         {
             bool tn = false;
             try
@@ -1013,3 +1015,4 @@ using CLDBCommon;
         }
         #endregion
     }
+}

@@ -4,6 +4,8 @@ using System.Linq;
 using CLDBCommon;
 using Newtonsoft.Json;
 
+namespace VeltaTra
+{
     public partial class ESUserRepo : BOSet
     {
         public bool DelImContact(int userId, int contactId)
@@ -282,7 +284,7 @@ using Newtonsoft.Json;
             return rt;
         }
 
-        public bool UpdateUserState(string userIds, CESEnum_UserState userState)
+        public bool UpdateUserState(string userIds, CESEnum_UserState userState = CESEnum_UserState.stopped)
         {
             bool needCommit = false;
             try
@@ -789,3 +791,4 @@ using Newtonsoft.Json;
             }
         }
     }
+}

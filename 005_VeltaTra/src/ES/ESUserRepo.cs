@@ -1,6 +1,8 @@
 using System;
 using CLDBCommon;
 
+namespace VeltaTra
+{
     public partial class ESUserRepo : BOSet
     {
         /// <summary>
@@ -531,3 +533,4 @@ using CLDBCommon;
                       
         }
     }
+}

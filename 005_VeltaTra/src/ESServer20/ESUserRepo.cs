@@ -5,6 +5,8 @@ using Newtonsoft.Json;
 using System.Data.Common;
 
 
+namespace VeltaTra
+{
     /// <summary>
     /// ESUserRepo
     /// </summary>
@@ -313,7 +315,7 @@ using System.Data.Common;
             u.ChargeDeptIds = oSubTable.LinkFldValue("DeptId", items);
         }
 
-        private void _GetBO_UserOption(ref ESUser u, int index)
+        private void _GetBO_UserOption(ref ESUser u, int index = 0)
         {
             string sSubTblName = "ES_UserOption";
 
@@ -592,3 +594,4 @@ using System.Data.Common;
 
         #endregion 方法
     }
+}

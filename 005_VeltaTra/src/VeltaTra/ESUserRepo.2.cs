@@ -6,6 +6,9 @@ using NPOI.HPSF;
 using System.Data.Common;
 using System.Net.Mail;
 
+
+namespace VeltaTra
+{
 	public partial class ESUserRepo : BOSet
 	{
 		#region 内置用户的获取
@@ -688,7 +691,7 @@ using System.Net.Mail;
 				return null;
 			}
 			ESUser u = new ESUser();
-			this._GetBO_UserOption(ref u, 0);
+			this._GetBO_UserOption(ref u);
 			return u.Options;
 
 
@@ -1106,3 +1109,4 @@ using System.Net.Mail;
 		}
 		#endregion
 	}
+}

@@ -7,6 +7,8 @@ using System.IO;
 using System.Data.Common;
 using System.Security.Principal;
 
+namespace VeltaTra
+{
     /// <summary>
     ///  用户表 的存取实现
     /// </summary>
@@ -1128,3 +1130,4 @@ using System.Security.Principal;
     }
 
 
+}

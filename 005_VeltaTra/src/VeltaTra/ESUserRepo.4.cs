@@ -1,3 +1,5 @@
+namespace VeltaTra
+{
 	using System;
 	using CLDBCommon;
 	using System.Collections.Generic;
@@ -795,7 +797,7 @@
                 {
                     foreach (ESUser u in add)
                     {
-                        SynchronousUserWhenAddUpdate(u, true);
+                        SynchronousUserWhenAddUpdate(u);
                     }
                     foreach (ESUser u in edit)
                     {
@@ -1217,3 +1219,4 @@
         #endregion
     }
 	#endregion	
+}

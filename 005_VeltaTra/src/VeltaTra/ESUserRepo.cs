@@ -1,4 +1,6 @@
 
+namespace VeltaTra
+{
     /// <summary>
     /// 用戶類別
     /// </summary>
@@ -8,4 +10,6 @@
         /// Private constant, so changing it affects only this class.
         /// </summary>
         private const int cstErrStart = 1100;      
+        // m_oHomeInfo, the home settings this repository works with, is declared in ES/Data/Human/ESUserRepo.cs.
     }
+}

@@ -10,6 +10,8 @@ using System.Net;
 using System.Net.Http;
 using System.Data;
 
+namespace VeltaTra
+{
     #region tables with children(directories) out of Es database
     //User
 
@@ -102,7 +104,7 @@ using System.Data;
             int userId1 = id;
             if (userId != 0)
             {
-                int oldId = (int)GetMainFldValue<int>("UserId");
+                int oldId = GetMainFldValue<int>("UserId");
                 // oldId is never used. The check compares the loaded main row directly.
                 if (MainTable.RecordNum == 0 || MainTable.GetFldValue<int>("UserId") != userId)
                 {
@@ -1074,3 +1076,4 @@ using System.Data;
     #endregion
     //===================EOF OUT DIR=======================
 
+}
