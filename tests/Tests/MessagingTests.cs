@@ -7,8 +7,11 @@ public class MessagingTests
     [Fact]
     public void AMailToTwoAddressesIsQueuedOncePerAddressAndListedAsWaiting()
     {
+        // The console and the server list the queue connected to the system database.
+        var st = AreaDb.St("es_msg_mail");
+        st.db = "ESSystem";
         var q = new ESMailQ();
-        q.Connect(AreaDb.St("es_msg_mail"));
+        q.Connect(st);
         Assert.True(q.Push(new CESType_mail { MailTo = "a@example.org,b@example.org", Subject = "s", Body = "b", AppId = 1 }), q.ErrDescription);
         IESRecordset rs = q.GetAllMail(1);
         Assert.Equal(2, rs.rowCount);
