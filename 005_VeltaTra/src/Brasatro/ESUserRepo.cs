@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CLDBCommon;
 
-namespace VeltaTra
-{
     public partial class ESUserRepo:BOSet
     {
         #region fp
@@ -801,7 +799,7 @@ namespace VeltaTra
         /// </summary>
         /// <param name="u"></param>
         /// <param name="isNew"></param>
-        private void SynchronousUserWhenAddUpdate(ESUser u, bool isNew = true, bool checkConsolidated = true, bool changePwd = false)
+        private void SynchronousUserWhenAddUpdate(ESUser u, bool isNew, bool checkConsolidated = true, bool changePwd = false)
         {
             bool tn = false;
             try
@@ -1015,4 +1013,3 @@ namespace VeltaTra
         }
         #endregion
     }
-}

@@ -4,8 +4,6 @@ using System.Linq;
 using CLDBCommon;
 using Newtonsoft.Json;
 
-namespace VeltaTra
-{
     public partial class ESUserRepo : BOSet
     {
         public bool DelImContact(int userId, int contactId)
@@ -284,7 +282,7 @@ namespace VeltaTra
             return rt;
         }
 
-        public bool UpdateUserState(string userIds, CESEnum_UserState userState = CESEnum_UserState.stopped)
+        public bool UpdateUserState(string userIds, CESEnum_UserState userState)
         {
             bool needCommit = false;
             try
@@ -791,4 +789,3 @@ namespace VeltaTra
             }
         }
     }
-}

@@ -5,8 +5,6 @@ using Newtonsoft.Json;
 using System.Data.Common;
 
 
-namespace VeltaTra
-{
     /// <summary>
     /// ESUserRepo
     /// </summary>
@@ -315,7 +313,7 @@ namespace VeltaTra
             u.ChargeDeptIds = oSubTable.LinkFldValue("DeptId", items);
         }
 
-        private void _GetBO_UserOption(ref ESUser u, int index = 0)
+        private void _GetBO_UserOption(ref ESUser u, int index)
         {
             string sSubTblName = "ES_UserOption";
 
@@ -594,4 +592,3 @@ namespace VeltaTra
 
         #endregion 方法
     }
-}

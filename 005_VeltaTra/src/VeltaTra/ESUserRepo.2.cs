@@ -6,9 +6,6 @@ using NPOI.HPSF;
 using System.Data.Common;
 using System.Net.Mail;
 
-
-namespace VeltaTra
-{
 	public partial class ESUserRepo : BOSet
 	{
 		#region 内置用户的获取
@@ -691,7 +688,7 @@ namespace VeltaTra
 				return null;
 			}
 			ESUser u = new ESUser();
-			this._GetBO_UserOption(ref u);
+			this._GetBO_UserOption(ref u, 0);
 			return u.Options;
 
 
@@ -1109,4 +1106,3 @@ namespace VeltaTra
 		}
 		#endregion
 	}
-}

@@ -7,8 +7,6 @@ using System.IO;
 using System.Data.Common;
 using System.Security.Principal;
 
-namespace VeltaTra
-{
     /// <summary>
     ///  用户表 的存取实现
     /// </summary>
@@ -1130,4 +1128,3 @@ namespace VeltaTra
     }
 
 
-}
