@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 
-namespace VeltaTra {
 public partial class ESUserRepo : BOSet
 {
     /// <summary>
@@ -173,14 +172,6 @@ public partial class ESUserRepo : BOSet
         can_not_delete_super_of_other_user = 1107,
         can_not_delete_logon_user = 1185,//不允许删除当前登录的用户
     }
-
-    // The restrictions on deleting a user (written from Init_): their error numbers are the ones above.
-    private enum RefRestrictType
-    {
-        ESUserMgrOfMgrId = ErrCode.can_not_delete_super_of_other_user,
-        SystemSessionOfUser1 = ErrCode.can_not_delete_logon_user,
-    }
-}
 }
 
 public class UserSimple : BOItem
