@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 
-namespace VeltaTra {
 public partial class ESUserRepo : BOSet
 {
     /// <summary>
@@ -180,7 +179,6 @@ public partial class ESUserRepo : BOSet
         ESUserMgrOfMgrId = ErrCode.can_not_delete_super_of_other_user,
         SystemSessionOfUser1 = ErrCode.can_not_delete_logon_user,
     }
-}
 }
 
 public class UserSimple : BOItem
