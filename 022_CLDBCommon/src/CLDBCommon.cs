@@ -181,6 +181,8 @@ public partial class IDBAccessor : IDisposable {
     if (errNumber != 0) throw new ApplicationException($"({errNumber}) {errDescription}");
     return ret;
   }
+  /// <summary>ExecSql in the form ESUserRepo calls it (one statement, the accessor's own transaction).</summary>
+  public bool ExecSqlOneTime(ref string sql, cESParams paras = null) { return ExecSql(ref sql, paras); }
 
   /// <summary>
   /// Returns true only when the native call returns 0. Unlike the other helpers here, cols is
