@@ -3,6 +3,7 @@ using System.IO;
 using GaldeNix;
 using Xunit;
 
+[Collection("NFS")]
 public class NfsTests
 {
     [Fact]
