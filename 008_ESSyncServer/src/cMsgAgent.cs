@@ -2,7 +2,7 @@ using ESSync;
 using System;
 using System.Net.Sockets;
 using System.Threading;
-using static DorreRen.Public;
+using DorreRen.Public;
 
 public class cMsgAgent
 {
