@@ -679,7 +679,7 @@ public class DBAgent
                 sSql = sSql.Replace("WITH(NOLOCK)", "");
                 sSql += " WITH UR";
             }
-            else if (m_oDba.DBMSType == DBMSTypes.MYOLE || m_oDba.DBMSType == DBMSTypes.MYSQL)
+            else if (m_oDba.DBMSType == DBMSTypes.MYOLE || m_oDba.DBMSType == DBMSTypes.MYSQL || m_oDba.DBMSType == DBMSTypes.OpenGauss)
             {
                 sSql = sSql.Replace("WITH(NOLOCK)", "");
             }

@@ -203,7 +203,7 @@ internal static partial class CDBCommonPINVOKE {
     /// <summary>What openGauss does with the SQL the program sends it and PostgreSQL, which stands in for
     /// the openGauss server, does not: a database's compatibility mode is left out of "create database";
     /// quoted names are compared without case (enable_ignore_case_in_dquotes, shown as on); "select top N"
-    /// takes the first N rows; "exec procedure args" is a call, and "call" runs a function as well as a procedure.</summary>
+    /// takes the first N rows; "delete table" needs no "from"; "exec procedure args" is a call, and "call" runs a function as well as a procedure.</summary>
     string OpenGaussOnly(string sql) {
       if (Sqlite || Kind != dsOpenGauss) return sql;
       const RegexOptions i = RegexOptions.IgnoreCase;
@@ -229,6 +229,7 @@ internal static partial class CDBCommonPINVOKE {
         sql = sql.Substring(0, end) + " limit " + m.Groups[3].Value + sql.Substring(end);
         sql = sql.Remove(m.Groups[2].Index, m.Groups[2].Length);
       }
+      sql = Regex.Replace(sql, @"^\s*delete\s+(?!from\b)", "delete from ", i);
       var exec = Regex.Match(sql, @"^\s*exec\s+(\w+)\s*(.*?)\s*$", i | RegexOptions.Singleline);
       if (exec.Success) sql = "call " + exec.Groups[1].Value + " (" + exec.Groups[2].Value.Trim('(', ')') + ")";
       Match call = Regex.Match(sql, @"^\s*call\s+([\w.""]+)\s*\(", i);

@@ -844,3 +844,52 @@ create table if not exists ES_WxMp (
   Db text
 )
 ;
+create table if not exists ES_FWNotify (
+  SendTime timestamp,
+  SendResult text,
+  SendState int,
+  NotifyId int,
+  DB varchar(256),
+  TodoWis text,
+  DoneWis text,
+  DeleteWis text
+)
+;
+create table if not exists ES_FWNotify_bak (
+  NotifyId int,
+  DB varchar(256),
+  TodoWis text,
+  DoneWis text,
+  DeleteWis text,
+  SendTime timestamp,
+  SendResult text,
+  SendState int
+)
+;
+create table if not exists ES_DistServer (
+  DistServerId int,
+  DistServerName varchar(50),
+  DistServerIp varchar(50),
+  DistServerPort int,
+  WinLogin varchar(50),
+  WinPwd varchar(50),
+  RootPath varchar(200)
+)
+;
+create table if not exists ES_SubscribeScope (
+  SsId int,
+  SubServerId int,
+  SyncId int,
+  RtId varchar(50),
+  FilterSpec varchar(50),
+  FilterDesc varchar(50),
+  Direction int
+)
+;
+create table if not exists ES_SyncSubServer (
+  SubServerId int,
+  SubServerName varchar(50),
+  SubServerNo varchar(50),
+  DB varchar(50)
+)
+;

@@ -34,3 +34,8 @@ begin
 end
 $$
 ;
+-- getdate(): the current local time, as the program's SQL Server-style queries ask for it.
+create or replace function getdate() returns timestamp
+language sql
+as $$ select localtimestamp $$
+;

@@ -49,3 +49,9 @@ create or replace view ES_v_wxmp as select * from ES_WxMp
 ;
 create or replace view ES_v_wxsysvar as select * from ES_User
 ;
+create or replace view ES_v_ImQWaiting_all as
+select q.ImId, q.CreTime, q.UserId, q.TaskId, q.AppId, q.ImBody, q.SendTime, q.SourceType, q.SourceId, q.UserName,
+  q.UserLogin, q.State, q.ErrDesc, q.Target, q.FromDisp, a.Db
+from ES_ImQ q left join ES_Application a on a.appId = q.AppId
+where coalesce(q.State, 0) = 0
+;
