@@ -12,6 +12,7 @@ global using CLES;
 global using CLES20;
 global using CLESBLL;
 global using CLESRepo;
+global using ClESRule;
 global using ClESSystem20;
 global using ClVeltaTra;
 global using CoreRes.Data;
@@ -86,6 +87,7 @@ namespace CLES { }
 namespace CLES20 { }
 namespace CLESBLL { }
 namespace CLESRepo { }
+namespace ClESRule { }
 namespace ClESSystem20 { }
 namespace ClVeltaTra { }
 namespace CoreRes.Data { }

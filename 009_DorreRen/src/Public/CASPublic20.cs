@@ -90,4 +90,10 @@ namespace DorreRen.ViewModels
         PageNext,
         PageLast
     }
+
+    /// <summary>Resource string ids; each member's number is the id LoadResString looks up.</summary>
+    public enum CResStringID { R52794 = 52794, R52797 = 52797, R52798 = 52798 }
+
+    /// <summary>SMS platforms of frm_SmsMakeUrl; the number is the platformId stored in the settings (list index plus one).</summary>
+    public enum SmsPlatform { smsCn = 1, sanshiba, duanxinCm, SMSService, yunMAS, syrariaSms, aliYunSms, tencentSms }
 }
