@@ -29,6 +29,10 @@ public class ESAddPropSetting : BOItem
 	public string StdName { get; set; }
 	public bool PersonalCanUpd { get; set; }
 	public bool ShowInList { get; set; }
+	/// <summary>The bare column name ("APF01"), the key of the user's AddProp.List.</summary>
+	public string RealName_1 => (RealName ?? "").Trim('[', ']', '"', '`');
+	/// <summary>A column of the add-prop table (APF01..APF50) rather than one of the user's own.</summary>
+	public bool IsAddPropFld => RealName_1.StartsWith("APF", StringComparison.OrdinalIgnoreCase);
 
 	internal int Id_0 { get; set; }
 	internal string Name_0 { get; set; }

@@ -79,6 +79,11 @@ int D6D7BD26(int *i1, int *i2, int *i3, int *errNum, wch **errDesc) {
     return refuse(errNum, errDesc);
 }
 
+int ESLMWRegister2(const wch *server, int port, const wch *db, const wch *token, int dbmsType, int dbDriverType,
+                   int isLocal, int isWeb, const wch *sesId, const wch *clnVersion, int *errNum, wch **errDesc) {
+    return refuse(errNum, errDesc);
+}
+
 int B2F8176(const wch *server, int port, const wch *db, const wch *token, int dbmsType, int dbDriverType,
             int isLocal, int isWeb, const wch *sesId, const wch *clnVersion, int *errNum, wch **errDesc) {
     return refuse(errNum, errDesc);

@@ -28,6 +28,8 @@ namespace ESCore
         [DllImport("ESDBWrapper", CharSet = CharSet.Unicode)]
         public static extern bool A1F34FD4([MarshalAs(UnmanagedType.LPWStr)] string server, int port,[MarshalAs(UnmanagedType.LPWStr)] string db, [MarshalAs(UnmanagedType.LPWStr)] string token, int DBMSType, int dbDriverType, bool isLocal, bool isWeb, [MarshalAs(UnmanagedType.LPWStr)] string sesId, [MarshalAs(UnmanagedType.LPWStr)] string clnVersion,ref int feature, ref int un,ref int licType, ref int errNum, [In] [Out] ref IntPtr errDesc);
         [DllImport("ESDBWrapper", CharSet = CharSet.Unicode)]
+        public static extern bool ESLMWRegister2([MarshalAs(UnmanagedType.LPWStr)] string server, int port, [MarshalAs(UnmanagedType.LPWStr)] string db, [MarshalAs(UnmanagedType.LPWStr)] string token, int DBMSType, int dbDriverType, bool isLocal, bool isWeb, [MarshalAs(UnmanagedType.LPWStr)] string sesId, [MarshalAs(UnmanagedType.LPWStr)] string clnVersion, ref int errNum, [In] [Out] ref IntPtr errDesc);
+        [DllImport("ESDBWrapper", CharSet = CharSet.Unicode)]
         public static extern bool D6D7BD26(ref int i1, ref int i2, ref int i3, ref int errNum, [In] [Out] ref IntPtr errDesc);
         [DllImport("ESDBWrapper", CharSet = CharSet.Unicode)]
         public static extern bool B2F8176([MarshalAs(UnmanagedType.LPWStr)] string server, int port, [MarshalAs(UnmanagedType.LPWStr)] string db, [MarshalAs(UnmanagedType.LPWStr)] string token, int DBMSType, int dbDriverType, bool isLocal, bool isWeb, [MarshalAs(UnmanagedType.LPWStr)] string sesId, [MarshalAs(UnmanagedType.LPWStr)] string clnVersion, ref int errNum, [In] [Out] ref IntPtr errDesc);
@@ -116,6 +118,17 @@ namespace ESCore
             {
                 errDescription = Marshal.PtrToStringUni(errDesc);
 
+            }
+            return rt;
+        }
+        // The system administrator's registration check of the web login (UserController.SysAdminLogin).
+        public bool ESLMWRegister2(String server, int port, String db, String token, int dbmsType, int dbDriverType, int isLocal, int isWeb, String sesId, String clnVersion)
+        {
+            IntPtr errDesc = Marshal.StringToHGlobalUni("");
+            var rt = LibWrapper.ESLMWRegister2(server, port, db, token, dbmsType, dbDriverType, isLocal == 1, isWeb == 1, sesId, clnVersion, ref errNumber, ref errDesc);
+            if (rt == false)
+            {
+                errDescription = Marshal.PtrToStringUni(errDesc);
             }
             return rt;
         }

@@ -516,7 +516,7 @@ namespace EsWeb.Controllers
         protected IActionResult Api(ResponeBase res,
             System.Net.HttpStatusCode code = System.Net.HttpStatusCode.OK)
         {
-            string actionName = Extensions.GetActionName(this.ControllerContext);
+            string actionName = Utility.Extensions.GetActionName(this.ControllerContext);
             CESEnum_WebApiAction action = (CESEnum_WebApiAction)Enum.Parse(typeof(CESEnum_WebApiAction), actionName, true);
             return Api(action, res, code);
         }
@@ -642,11 +642,11 @@ namespace EsWeb.Controllers
 
                 if (tOp.ToLower() == "between")
                 {
-                    tStr = $"{SqlHelper.LeftSquareBrackets(st.dbmsType)}{_cond.dtName}{SqlHelper.RightSquareBrackets(st.dbmsType)}.{SqlHelper.LeftSquareBrackets(st.dbmsType)}{_cond.fldName}{SqlHelper.RightSquareBrackets(st.dbmsType)} between N'{Pubfunc.Instead(_cond.value)}' and N'{Pubfunc.Instead(_cond.value1)}'";
+                    tStr = $"{SqlHelper.LeftSquareBrackets(st.dbmsType)}{_cond.dtName}{SqlHelper.RightSquareBrackets(st.dbmsType)}.{SqlHelper.LeftSquareBrackets(st.dbmsType)}{_cond.fldName}{SqlHelper.RightSquareBrackets(st.dbmsType)} between N'{Pubfunc.Instead(_cond.value, 1)}' and N'{Pubfunc.Instead(_cond.value1, 1)}'";
                 }
                 else
                 {
-                    tStr = $"{SqlHelper.LeftSquareBrackets(st.dbmsType)}{_cond.dtName}{SqlHelper.RightSquareBrackets(st.dbmsType)}.{SqlHelper.LeftSquareBrackets(st.dbmsType)}{_cond.fldName}{SqlHelper.RightSquareBrackets(st.dbmsType)} {tOp} N'{(tOp.ToLower() == "like" ? "%" : "")}{Pubfunc.Instead(_cond.value)}{(tOp.ToLower() == "like" ? "%" : "")}'";
+                    tStr = $"{SqlHelper.LeftSquareBrackets(st.dbmsType)}{_cond.dtName}{SqlHelper.RightSquareBrackets(st.dbmsType)}.{SqlHelper.LeftSquareBrackets(st.dbmsType)}{_cond.fldName}{SqlHelper.RightSquareBrackets(st.dbmsType)} {tOp} N'{(tOp.ToLower() == "like" ? "%" : "")}{Pubfunc.Instead(_cond.value, 1)}{(tOp.ToLower() == "like" ? "%" : "")}'";
                 }
 
                 tV = rcWhere[_cond.dtName];

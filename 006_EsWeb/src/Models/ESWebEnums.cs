@@ -127,3 +127,19 @@ public enum CESEnum_MbMicroClient
 {
     Ding,
 }
+
+/// <summary>
+/// Op code (eSop) of a push message to the browser; the web part sends msgInMes when a session leaves (logout, change of application).
+/// </summary>
+public enum MesopType
+{
+    msgInMes,
+}
+
+/// <summary>
+/// The client kind handed to the licence library (isWeb): the web part's calls pass 1.
+/// </summary>
+public enum ClientType
+{
+    Web = 1,
+}

@@ -1,0 +1,15 @@
+namespace EsWeb
+{
+    /// <summary>
+    /// String helper that StringExtensions.ToSubString calls, written from its caller.
+    /// </summary>
+    internal static class StringHelper
+    {
+        /// <summary>At most length characters; with endDot, a cut text ends in "...".</summary>
+        public static string SafeSubString(string s, int length, bool endDot)
+        {
+            if (string.IsNullOrEmpty(s) || s.Length <= length) return s;
+            return s.Substring(0, length) + (endDot ? "..." : "");
+        }
+    }
+}
