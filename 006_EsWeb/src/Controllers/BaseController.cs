@@ -392,7 +392,7 @@ namespace EsWeb.Controllers
             var url = Request.Url.ToString();
             return url.Substring(0, url.IndexOf("/api")).TrimEnd('/');
         }
-        protected string Desc2Spec_(int linkType, string linkId, string desc, bool desc2Spec)
+        protected string Desc2Spec_(int linkType, string linkId, string desc, bool desc2Spec = false)
         {
             if (!desc.Contains("<") || !desc.Contains(">")) return desc;
             string pc_sysvar = "", esdvar = "";

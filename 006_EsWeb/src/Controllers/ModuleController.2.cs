@@ -116,7 +116,7 @@ namespace EsWeb.Controllers
 			if (tmp == null)
 				EchoError(repo);
 			string sMsg = "";
-			if (!repo.IsUnique(tmp, rtName, rtNo, out sMsg))
+			if (!repo.IsUnique(tmp, rtName, rtNo, ref sMsg))
 			{
 				this.EchoError(-1, sMsg);
 			}
@@ -445,7 +445,7 @@ namespace EsWeb.Controllers
 				// The position key is "Id:DtId"; for example, table Id 5 with DtId 12 gives
 				// "5:12".
 				string posId = rtTable.Id + ":" + rtTable.DtId;
-				var ds = bom.getRefInfo(posId);
+				var ds = bom.getRefInfo(posId, true);
 				if (ds == null)
 				{
 					this.EchoError(bom);
@@ -880,7 +880,7 @@ namespace EsWeb.Controllers
 			if (rules.Count() > 0)
 			{
 				string sXml = "";
-				if (!ruleRepo.ToXml(rules, out sXml))
+				if (!ruleRepo.ToXml(rules, ref sXml))
 				{
 					this.EchoError(ruleRepo);
 				}

@@ -796,7 +796,7 @@ namespace EsWeb.Controllers
                 }
 
                 var rpo = new cTmpRepo();rpo.Connect(st);
-                if (!rpo.SaveFile(rtId, loaclFN))
+                if (!rpo.SaveFile(rtId, loaclFN, ""))
                     EchoError(rpo);
                 // The cached upload is dropped only after the file has been saved.
                 Cache.Remove<CacheFile>(filekey);

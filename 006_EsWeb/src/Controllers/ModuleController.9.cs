@@ -190,6 +190,15 @@ namespace EsWeb.Controllers
         }
 
         /// <summary>
+        /// All objects as items of the template tree; Dgn tells whether this user may design the object.
+        /// </summary>
+        protected List<MenuItem> GetAllObjs()
+        {
+            cBOs mine = GetAllBOsForDesigner(-1, UserId, 0);
+            return GetAllBOsForDesigner(-1, 0, 0).Select(t => MakeMenuItem(t, mine.ContainsId(t.ObjId))).ToList();
+        }
+
+        /// <summary>
         /// item must really be a BOItem, or the casts below throw InvalidCastException.
         /// </summary>
         MenuItem MakeMenuItem(cBO item, bool dgn)

@@ -143,3 +143,15 @@ public enum ClientType
 {
     Web = 1,
 }
+
+/// <summary>
+/// The ACL entry kinds of an object (cBOAci.AuthBy): 0 by role, 1 by user.
+/// </summary>
+public static class AclDefinition
+{
+    public enum AclBase
+    {
+        ByRole = 0,
+        ByUser = 1,
+    }
+}

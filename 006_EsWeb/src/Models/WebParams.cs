@@ -27,7 +27,7 @@ namespace EsWeb.Models
         public string Id { get; set; }
         public string Type { get; set; }
         public string Name { get; set; }
-        public string Data { get; set; }
+        public object Data { get; set; }
         public string DataAllowEmpty { get; set; }
         public string Icon { get; set; }
         public string Badge { get; set; }
@@ -352,5 +352,45 @@ namespace EsWeb.Models
     {
         public string Name { get; set; }
         public string Name2 { get; set; }
+        /// <summary>Whether the copied table is created in the database (ESRtTableRepo.FromXml).</summary>
+        public bool Created { get; set; }
+    }
+    /// <summary>One right on a template as the page posts it (ModuleController.SaveTmpAuth): AuthBy 0 a role, 1 a user.</summary>
+    public class TmpAuth
+    {
+        public int AuthBy { get; set; }
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public int DeptScope { get; set; }
+        public string DeptIds { get; set; }
+        public string DeptNames { get; set; }
+        public bool C { get; set; }
+        public bool U { get; set; }
+        public bool D { get; set; }
+        public bool R { get; set; }
+        public bool Prt { get; set; }
+        public bool CanLock { get; set; }
+        public bool CanUnlock { get; set; }
+        public bool SaveLocal { get; set; }
+        public bool Export { get; set; }
+        public bool ExportList { get; set; }
+        public bool InitData { get; set; }
+        public bool DeleteDetails { get; set; }
+        public bool InitPic { get; set; }
+        public bool CanWatchWfProc { get; set; }
+        public bool RelaDoc { get; set; }
+        public bool BatchUpd { get; set; }
+        public int ReadScope { get; set; }
+        public bool PartInProc { get; set; }
+        public bool FillBySub { get; set; }
+        public string ByFlds { get; set; } = "";
+        public string ExpDesc { get; set; }
+        public string ExpSpec { get; set; }
+        public string ExpDts { get; set; }
+        /// <summary>The join conditions as a JSON list of LinkCondParam.</summary>
+        public string ExpJoinCond { get; set; }
+        public string FillFlds { get; set; }
+        public string HiddenFlds { get; set; }
+        public bool SelfUpd { get; set; }
     }
 }

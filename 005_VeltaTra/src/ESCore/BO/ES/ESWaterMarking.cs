@@ -104,7 +104,7 @@ namespace ESCore.BO.ES
         /// Only ".png" with a lowercase leading dot keeps PNG; any other format string is encoded
         /// as JPEG.
         /// </summary>
-        internal static string ImageToBase64(Bitmap bitmap, string format)
+        public static string ImageToBase64(Bitmap bitmap, string format)
         {
             if (bitmap == null)
             {
@@ -132,7 +132,7 @@ namespace ESCore.BO.ES
         /// <summary>
         /// Returns null for empty or undecodable input rather than throwing.
         /// </summary>
-        internal static Bitmap Base64ToImage(string s)
+        public static Bitmap Base64ToImage(string s)
         {
             try
             {

@@ -1,0 +1,22 @@
+using System.Drawing;
+using ESCore.BO.ES;
+
+namespace EsWeb.Utility
+{
+    /// <summary>
+    /// Print helpers of the web part, written from their callers: the watermark picture to and from the
+    /// Base64 text the pages send (the conversions of ESWaterMarking).
+    /// </summary>
+    public static partial class PrintHelper
+    {
+        public static string ImageToBase64(Bitmap image)
+        {
+            return ESWaterMarking.ImageToBase64(image, ".png");
+        }
+
+        public static Bitmap Base64ToImage(string base64)
+        {
+            return ESWaterMarking.Base64ToImage(base64);
+        }
+    }
+}
