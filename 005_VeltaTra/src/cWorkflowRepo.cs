@@ -260,6 +260,20 @@ public class cWorkflowRepo : BOSet
     }
 
     /// <summary>
+    /// The task of the case's last completed work item (latest ComDate); null when none is completed.
+    /// </summary>
+    public cWfTask GetLastCompleteTask(string rcId)
+    {
+        cESParams ps = new cESParams();
+        ps.SetText(0, "RcId", rcId);
+        using (IESRecordset rs = m_oDba.ExecQuery("select TId from ES_WorkItem where RcId = ? and ComDate is not null order by ComDate desc", ps))
+        {
+            if (rs == null || rs.eof) return null;
+            return GetOneTask(rs.get_fieldsInt("TId", 0));
+        }
+    }
+
+    /// <summary>
     /// One task, with its detail when withDetail.
     /// </summary>
     public cWfTask GetOneTask(int tId, bool withDetail = false)

@@ -2465,6 +2465,9 @@ public enum CESEnum_FldPropBindType
 {
     base64,
     Base64 = base64, FileExt, FileLength, FileName, MD5, UpdateTime,
+    // The web form's names (WebBookRepo_FldProp): the same kinds, plus position, OCR and cell binds.
+    ETfContent = base64, ETfPath = FileExt, ETfSize = FileLength, ETfName = FileName, ETfMd5 = MD5, ETfDate = UpdateTime,
+    ETfLat, ETfLong, ETfOcr, cell,
 }
 
 public enum CESEnum_CAXType

@@ -328,7 +328,7 @@ namespace EsWeb.Utility
 
                 ESRtTables rtts = new ESRtTables();
                 cUserTmpAcl acl = new cUserTmpAcl();
-                if (!esm.GetBenchTmpTable(ref rtts, ref acl, rtId, st.loginInfo.userId))
+                if (!esm.GetBenchTmpTable(ref rtts, ref acl, rtId, st.loginInfo.userId, new CESType_UserOption()))
                 {
                     this.pushErr_(esm.ErrNumber, string.Format(errMsg, "InitData", db, rtId, esm.ErrDescription));
                     return false;

@@ -93,7 +93,7 @@ internal enum esCaseStyle
     esByCol = 3,
     esCross = 4
 };
-internal enum XlBorderWeight
+public enum XlBorderWeight
 {
     xlHairLine = 1,
     xlMedium = -4138,

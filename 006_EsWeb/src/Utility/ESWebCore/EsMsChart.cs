@@ -6,6 +6,7 @@ using System.Text;
 using System.Drawing;
 using System.Xml;
 using System.Collections;
+using System.Web.UI.DataVisualization.Charting;
 using ESCore;
 using EsWeb.Models;
 

@@ -1228,7 +1228,7 @@ namespace EsWeb.Utility.ESWebCore
                         }
                         else if (unlockRng | clearDD)
                         {
-                            m_oJsBookData.SetFld(vItem, unlockRng: unlockRng, clearDD: clearDD);
+                            m_oJsBookData.SetFld(vItem, unlock: unlockRng, clrDD: clearDD);
                         }
                     }
                 }

@@ -21,7 +21,7 @@ namespace EsWeb.Utility.ESWebCore
         protected static Dictionary<string, object> Entry(ref Dictionary<string, Dictionary<string, object>> result, int sh, int r, int c)
         {
             result = result ?? new Dictionary<string, Dictionary<string, object>>();
-            string key = sh + "_" + r + "_" + c;
+            string key = ESCalculator.joinId(sh, r, c);
             if (!result.TryGetValue(key, out var e))
             {
                 e = new Dictionary<string, object> { { "t", sh }, { "r", r }, { "c", c } };

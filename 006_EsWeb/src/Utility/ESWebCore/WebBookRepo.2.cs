@@ -1056,13 +1056,13 @@ namespace EsWeb.Utility.ESWebCore
                 int iIndex = Util.GetAttributeInt(pnode, "sh", 0) - 1;
                 string file = pnode.GetAttribute("path");
                 double l =
-                       Pt2Px(ESCorePub.Util.ParseDftDouble(pnode.GetAttribute("l"), 0)); //绝对位置 转换为px
+                       Pt2Px(Util.ParseDftDouble(pnode.GetAttribute("l"), 0)); //绝对位置 转换为px
                 double t =
-                    Pt2Px(ESCorePub.Util.ParseDftDouble(pnode.GetAttribute("t"), 0));
+                    Pt2Px(Util.ParseDftDouble(pnode.GetAttribute("t"), 0));
                 double h =
-                    Pt2Px(ESCorePub.Util.ParseDftDouble(pnode.GetAttribute("h"), 0));
+                    Pt2Px(Util.ParseDftDouble(pnode.GetAttribute("h"), 0));
                 double w =
-                    Pt2Px(ESCorePub.Util.ParseDftDouble(pnode.GetAttribute("w"), 0));
+                    Pt2Px(Util.ParseDftDouble(pnode.GetAttribute("w"), 0));
 
                 string r = pnode.GetAttribute("r");
                 string c = pnode.GetAttribute("c");

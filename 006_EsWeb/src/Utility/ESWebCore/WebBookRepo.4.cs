@@ -264,7 +264,7 @@ namespace EsWeb.Utility.ESWebCore
                 string alertInfo = "";
                 var xmlTextAfterExpend = TpXml;
                 //部分还原
-                m_oWebContentHelper.ExpandTableForWeb(thisBook.kk, ref xmlTextAfterExpend, Parent.TabId, ref alertInfo, ref thisBook.PrintProp, -num4, insertFlag, ref attributeInt4, baseRc, fromUpd: false);
+                m_oWebContentHelper.ExpandTableForWeb(thisBook.kk, ref xmlTextAfterExpend, Parent.TabId, ref alertInfo, ref thisBook.PrintProp, -num4, insertFlag, ref attributeInt4, baseRc, belowLastRow: false);
                 LoadTpRoot(xmlTextAfterExpend);
                 m_oWebContentHelper.UpdFsDeepth(thisBook.kk, m_hAllFormula);
             }
@@ -333,7 +333,7 @@ namespace EsWeb.Utility.ESWebCore
 
                 //触发计算关联公式
                 int sheetId = Util.GetAttributeInt(el, "sh");
-                calFormulasOnExpened(detectedFrmByCell: false, insertFlag, num5, num6, sheetId);
+                calFormulasOnExpened(isInsert: false, insertFlag, num5, num6, sheetId);
             }
             catch (Exception ex)
             {
@@ -969,7 +969,7 @@ namespace EsWeb.Utility.ESWebCore
             }
         }
 
-        public void UpdateArrV(List<ESCalModel.PostCell> ps, bool getTxt = false)
+        public void UpdateArrV(List<PostCell> ps, bool getTxt = false)
         {
             string strTxt = "";
             foreach (var p in ps)

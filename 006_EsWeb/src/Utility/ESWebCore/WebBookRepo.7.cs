@@ -546,7 +546,7 @@ namespace EsWeb.Utility.ESWebCore
                 sql += " (@fld is null or @fld='' or @fld='" + Strings.Chr(9) + "') order by rn,cn ";
             }
             sql = sql.Replace("@fld", fld.LocalName);
-            CLDBCommon.IESRecordset prs = this.m_oLocalDba.ExecQuery(sql, pParams, "", 0L, 0L, 0);
+            CLDBCommon.IESRecordset prs = this.m_oLocalDba.ExecQuery(sql, pParams, "", 0, 0, 0);
             if (prs.rowCount == 0)
             {
                 // A picture or linked file counts as empty when it has no matching row in case_pic
@@ -586,7 +586,7 @@ namespace EsWeb.Utility.ESWebCore
                         }
                         sql += " and rtfId=" + fld.fldId.ToString() + ") ";
                         sql += " order by " + select;
-                        prs = this.m_oLocalDba.ExecQuery(sql, pParams, "", 0L, 0L, 0);
+                        prs = this.m_oLocalDba.ExecQuery(sql, pParams, "", 0, 0, 0);
                     }
                 }
             }

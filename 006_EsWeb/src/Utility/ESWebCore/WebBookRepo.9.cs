@@ -660,11 +660,11 @@ namespace EsWeb.Utility.ESWebCore
             var scXml = tmpRepo.GetCss(thisBook.RtId);
             if (String.IsNullOrEmpty(scXml))
             {
-                m_err.SetError(-1, mRm.GetString("R84216"), "", CESDb.CESEnum_ErrType.逻辑错);
+                m_err.SetError(-1, mRm.GetString("R84216"), "", CESEnum_ErrType.逻辑错);
             }
             if (scXml == "a")
             {
-                m_err.SetError(-1, mRm.GetString("R84217"), "", CESDb.CESEnum_ErrType.逻辑错);
+                m_err.SetError(-1, mRm.GetString("R84217"), "", CESEnum_ErrType.逻辑错);
             }
             XmlDocument xmlDoc = new XmlDocument();
             try
@@ -673,7 +673,7 @@ namespace EsWeb.Utility.ESWebCore
             }
             catch (Exception e) // 对xml加载可能发生的异常进行特别处理
             {
-                m_err.SetError(-1, mRm.GetString("R84218") + e.Message, "", CESDb.CESEnum_ErrType.逻辑错);
+                m_err.SetError(-1, mRm.GetString("R84218") + e.Message, "", CESEnum_ErrType.逻辑错);
             }
             var root = xmlDoc.DocumentElement;
             var newRoot = xmlDoc.CreateElement("tp");

@@ -301,13 +301,13 @@ namespace EsWeb.Utility.ESWebCore
         {
             cESM oESM = new cESM();
             oESM.Connect(m_conn, "", Util.localDbKey(m_conn));
-            bool bOk;
+            bool bOk = false;
             // New records and shared documents skip the checkout check. Any other record must
             // still be checked out by this session, or the save is refused.
             if (!thisBook.IsNew && !thisBook.EnableShareDoc)
             {
                 //如果已经检出了。提交的时候再检也未考虑之前可能被别人强制检入了
-                if (!oESM.CheckoutState(thisBook.RcId, thisBook.WiId, m_conn.loginInfo.sesId, out bOk))
+                if (!oESM.CheckoutState(thisBook.RcId, thisBook.WiId, m_conn.loginInfo.sesId, ref bOk))
                 {
                     errMsg = oESM.ErrDescription;
                     return false;
@@ -367,8 +367,8 @@ namespace EsWeb.Utility.ESWebCore
             string rcId = "";
             string autoSaveFillRtfVal = "";
             // rcId receives the saved record id. An empty value skips the recalculation below.
-            if (!oESM.CaseSave(thisBook.kk, thisBook.RtId, thisBook.RcId, ref rcId, out savePrompt, ref openIds,
-                    out sShareChange, out atAuthUsers, out autoSaveFillRtfVal, thisBook.IsNew, thisBook.WiId, thisBook.wftId,
+            if (!oESM.CaseSave(thisBook.kk, thisBook.RtId, thisBook.RcId, ref rcId, ref savePrompt, ref openIds,
+                    ref sShareChange, ref atAuthUsers, ref autoSaveFillRtfVal, thisBook.IsNew, thisBook.WiId, thisBook.wftId,
                     thisBook.wftName, saveTempWi, userId, sNextWfts, thisBook.bWiIsReadOnly, mbUploadPath
                 , location, false, dbAgent, updStack))
             {
@@ -421,7 +421,7 @@ namespace EsWeb.Utility.ESWebCore
                 // the local database.
                 if (!thisBook.isWps)
                 {
-                    this.showDataOnFlds(rcId: rcId, IsReadOnly: false);
+                    this.showDataOnFlds(flds: rcId, CallByOpenCase: false);
                 }
                 else
                 {
@@ -449,7 +449,7 @@ namespace EsWeb.Utility.ESWebCore
                 DateTime mdOpenTime = System.DateTime.Now;
                 // A temporary save that must stay checked out checks out again. RcId and WiId are
                 // refreshed by ref.
-                if (!oESM.CheckOut(out mdOpenTime, false, ref thisBook.RcId, ref thisBook.WiId))
+                if (!oESM.CheckOut(ref mdOpenTime, false, ref thisBook.RcId, ref thisBook.WiId))
                 {
                     errMsg = oESM.ErrDescription;
                     return false;
@@ -648,10 +648,10 @@ namespace EsWeb.Utility.ESWebCore
                 oESM = new cESM();
                 oESM.Connect(m_conn, "", Util.localDbKey(m_conn));
             }
-            bool bOk;
+            bool bOk = false;
             // The open is recorded through cESM before any book state is built. A failure leaves
             // thisBook unchanged.
-            if (!oESM.MarkOpen(rcId, wiId, IsReadOnly, out bOk))
+            if (!oESM.MarkOpen(rcId, wiId, IsReadOnly, ref bOk))
             {
                 m_err = oESM.ErrInfo;
                 return false;
@@ -755,7 +755,7 @@ namespace EsWeb.Utility.ESWebCore
             //显示单元格数据:必须是在单元格格式设置好之后
             if (!thisBook.isWps)
             {
-                this.MakeArrv(sheetNames, spId: "");
+                this.MakeArrv(sheetNames, ChangedFlds: "");
                 XmlElement ts = (XmlElement)(((XmlNode)moTpRoot).SelectSingleNode("ts"));
                 String doRule = "";
                 Rules.GetOpenDoRule_(ref m_oRuleQrys, this.thisBook, ts, out doRule, processedValsToClt);
@@ -828,10 +828,10 @@ namespace EsWeb.Utility.ESWebCore
             string rcId = ""; string wiId = ""; string piId = ""; string wftName = ""; string kk = "";
             string fileName = ""; string lockFlds = ""; string hideFlds = ""; string processedValsToClt = "";
             string taskConfirmInfo = "";
-            // wftId is an out argument here, so the value passed in is overwritten by
+            // wftId is passed by ref here, so the value passed in is overwritten by
             // cESM.CaseNew.
-            if (!oESM.CaseNew(rtId, out fileName, out rcId, out wiId, out piId, out wftId,
-                out wftName, out kk, out lockFlds, out hideFlds, out processedValsToClt, out this.thisBook.bLogoutAfterCommit, userId, taskConfirmInfo))
+            if (!oESM.CaseNew(rtId, ref fileName, ref rcId, ref wiId, ref piId, ref wftId,
+                ref wftName, ref kk, ref lockFlds, ref hideFlds, ref processedValsToClt, ref this.thisBook.bLogoutAfterCommit, userId, taskConfirmInfo))
             {
                 m_err = oESM.ErrInfo;
                 return false;

@@ -280,7 +280,7 @@ namespace EsWeb.Utility.ESWebCore
                     // still shows.
                     if (this.moCalculator.DontDisplayZeros)
                     {
-                        if (EsString.Pubfunc.IsNumeric(v))
+                        if (Util.IsNumeric(v))
                         {
                             txt = (v == "0") ? "" : txt;
                         }
@@ -879,7 +879,7 @@ namespace EsWeb.Utility.ESWebCore
                         }
                         if (this.moCalculator.DontDisplayZeros)
                         {
-                            if (EsString.Pubfunc.IsNumeric(tmpS))
+                            if (Util.IsNumeric(tmpS))
                             {
                                 txt = (tmpS == "0") ? "" : txt;
                             }

@@ -127,7 +127,7 @@ public partial class WebBookRepo:ESBaseObj
                         val = Path.GetFileName(val);
 
                     }
-                    ProcOneCell_(ref renewsJsBook,bindCell, val, bindTargetFld, cancel: false, bindSheet, bindRow, bindCol, false, false, "", 0, false, false, false, false, false, false, false);
+                    ProcOneCell_(ref renewsJsBook,bindCell, val, bindTargetFld, CallOnOpenCase: false, bindSheet, bindRow, bindCol, false, false, "", 0, false, false, false, false, false, false, false);
                     if (renewsJsBook)
                     {
                         bindTargetRules.Add("F" + bindCell.fid);
@@ -161,7 +161,7 @@ public partial class WebBookRepo:ESBaseObj
             }
 
 
-            EsWeb.CaseManage.Rules cRuleObj = new EsWeb.CaseManage.Rules(this, m_conn);
+            Rules cRuleObj = new Rules(this, m_conn);
             cRuleObj.Rule_TriggerRule(bindTargetRules, fld1.Parent);
 
 
@@ -292,7 +292,7 @@ public partial class WebBookRepo:ESBaseObj
 
         string linkOptionNo = rs.get_fieldsText(0);
 
-        return fld.FldLinks[linkOptionNo];
+        return fld.FldLinks[Convert.ToInt32(linkOptionNo)];
     }
     internal string GetFldLinkNetDisk(ESRtFldLink rtLink, int r, int c)
     {
@@ -615,7 +615,7 @@ public partial class WebBookRepo:ESBaseObj
         string ruleIds = "";
         System.Xml.XmlElement pRootRule = (System.Xml.XmlElement)moTpRoot.SelectSingleNode("ts");
         
-        EsWeb.CaseManage.Rules.GetRules(ref ruleIds, fldsName, pRootRule);
+        Rules.GetRules(ref ruleIds, fldsName, pRootRule);
         if (!string.IsNullOrEmpty(ruleIds))
         {
             Rules rules = new Rules(this, m_conn);
@@ -757,7 +757,7 @@ public partial class WebBookRepo:ESBaseObj
         //Apply hook rule
         string ruleIds = "";
         System.Xml.XmlElement pRootRule = (System.Xml.XmlElement)moTpRoot.SelectSingleNode("ts");
-        EsWeb.CaseManage.Rules.GetRules(ref ruleIds, fldsName, pRootRule);
+        Rules.GetRules(ref ruleIds, fldsName, pRootRule);
         if (!string.IsNullOrEmpty(ruleIds))
         {
             Rules rules = new Rules(this, m_conn);

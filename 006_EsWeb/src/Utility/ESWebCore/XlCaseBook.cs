@@ -1250,7 +1250,7 @@ namespace EsWeb.Utility.ESWebCore
                             else
                                 b = f.Rng.c1 <= ROrC && !(f.Rng.c2 < ROrC);
                             if (b)
-                                Util.f_appItemToList(f.LocalName, ref flds, ",", false);
+                                Pubfunc.f_appItemToList(f.LocalName, ref flds, ",", false);
                         }
                     }
                 }

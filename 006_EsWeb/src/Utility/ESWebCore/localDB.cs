@@ -160,7 +160,7 @@ namespace EsWeb.Utility.ESWebCore
             using (rs)
             {
                 // An empty result returns an empty dictionary.
-                if (rs.IsNull) return col;
+                if (rs.eof) return col;
                 string rowv = "";
                 string cboName, dv;
                 List<string> ls = new List<string>();
@@ -201,7 +201,7 @@ namespace EsWeb.Utility.ESWebCore
             cESParams ps = new cESParams();
             using (IESRecordset rs = conn.ExecQuery("select cboName,v from case_dd_v where kk='" + sqlStr(kk) + "' order by cboName ", ps))
             {
-                if (rs.IsNull) return hs;
+                if (rs.eof) return hs;
                 string rowv = "";
                 ArrayList ls = new ArrayList();
                 while (!rs.eof)
