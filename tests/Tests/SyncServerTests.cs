@@ -74,3 +74,44 @@ public class SyncServerTests
         }
     }
 }
+
+[Collection("server.ini")]
+public class SyncScheduleTests
+{
+    [Fact]
+    public void AScheduleRunBehindTheEditionCheckExportsAQueuedChangeToTheDistributionServer()
+    {
+        AreaDb.St("es_sync_sche");
+        SyncServerTests.PointServerIni("es_sync_sche");
+        using (var c = new NpgsqlConnection(TestDb.ConnString("es_sync_sche")))
+        {
+            c.Open();
+            new NpgsqlCommand("insert into essystem.ES_SyncSetting (SyncId, UseSync, DB, SyncRole, DistServerId, Cycle, CycleNum) values (1, 1, 'ESApp1', 0, 5, 0, 1);" +
+                "insert into essystem.ES_DistServer values (5, 'dist1', '127.0.0.1', 9000, 'u', 'p', 'syncroot');" +
+                "insert into essystem.ES_SyncSubServer values (11, 'branch1', 'B1', 'ESApp1');" +
+                "insert into essystem.ES_SyncSche (SyncId, SchNo, PTime, State) values (1, 1, now() - interval '1 minute', 0);" +
+                "insert into esapp1.ES_SyncQueue (QueueId, SubServerId, Type, Op, DB, RtId, RcId) values (21, 11, 1, 2, 'ESApp1', 'R1', 'RC1')", c).ExecuteNonQuery();
+        }
+
+        // The distribution server's folder of ESApp1 (the file-server stand-in's root is "nfs" beside the program).
+        string dist = Path.Combine(AppContext.BaseDirectory, "nfs", "syncroot", "AppData", "ESApp1");
+        if (Directory.Exists(dist)) Directory.Delete(dist, true);
+        Directory.CreateDirectory(dist);
+        var sync = new ESSync.ESSync();
+        Assert.False(sync.ExecSche());
+        Assert.Equal("Can't use sync server.", sync.ErrDesc);
+
+        // The state a passed edition check leaves: the edition tier (7 and up may sync).
+        var f = typeof(ESSync.ESSync).GetField("m_stateSystem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        object st = f.GetValue(sync), login = st.GetType().GetField("loginInfo").GetValue(st);
+        login.GetType().GetField("feature").SetValue(login, 7);
+        st.GetType().GetField("loginInfo").SetValue(st, login);
+        f.SetValue(sync, st);
+
+        Assert.True(sync.ExecSche(), sync.ErrDesc);
+        Assert.True(1.Equals(TestDb.Scalar("es_sync_sche", "select State from essystem.ES_SyncSche where SchNo = 1")), (string)TestDb.Scalar("es_sync_sche", "select Msg from essystem.ES_SyncSche where SchNo = 1"));
+        Assert.Equal(0L, TestDb.Scalar("es_sync_sche", "select count(*) from esapp1.ES_SyncQueue"));
+        Assert.Equal("RC1", TestDb.Scalar("es_sync_sche", "select RcId from esapp1.ES_SyncQueue_bak where QueueId = 21"));
+        Assert.Contains("RcId=\"RC1\"", File.ReadAllText(Assert.Single(Directory.GetFiles(dist, "publisher_B1_*.xml"))));
+    }
+}
