@@ -893,3 +893,49 @@ create table if not exists ES_SyncSubServer (
   DB varchar(50)
 )
 ;
+create table if not exists ES_WxApp (
+  Id int,
+  AppId int,
+  Db text,
+  CorpId text,
+  AgentId int,
+  WxAppName text,
+  Secret text,
+  AdminSecret text,
+  Token text,
+  EncodingAESKey text,
+  CustomMenu int,
+  RedirectDomain text,
+  Url text,
+  ScanLogin int,
+  AppType int,
+  UpdTime timestamp
+)
+;
+create table if not exists ES_DingApp (
+  Id int,
+  AppId int,
+  Db text,
+  CorpId varchar(100),
+  AgentId numeric,
+  DingAppName varchar(100),
+  Secret varchar(100),
+  AppKey varchar(100),
+  Token varchar(100),
+  EncodingAESKey varchar(100),
+  Url varchar(100),
+  CustomMenu int,
+  ScanLogin int
+)
+;
+create table if not exists ES_FsApp (
+  Id int,
+  AppId int,
+  FsAppId varchar(50),
+  FsAppName varchar(100),
+  FsAppSecret varchar(100),
+  Db text,
+  Url varchar(100),
+  ScanLogin int
+)
+;

@@ -1,0 +1,111 @@
+extern alias ImServer;
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Npgsql;
+using Xunit;
+
+/// <summary>The IM server started as its host starts it (ImService.Start), on a fresh ESSystem/ESApp1 with
+/// its listen port and the to-do portal's address (a local listener) in ES_SysInfo.</summary>
+public sealed class ImServerRun : IDisposable
+{
+    public readonly int Port = SyncServerTests.FreePort();
+    public readonly BlockingCollection<string> PortalPosts = new BlockingCollection<string>();
+    readonly HttpListener portal = new HttpListener();
+    readonly ImServer::ImService service = new ImServer::ImService();
+
+    public ImServerRun()
+    {
+        AreaDb.St("es_im");
+        SyncServerTests.PointServerIni("es_im");
+        int portalPort = SyncServerTests.FreePort();
+        ImServerTests.Sql("update essystem.ES_SysInfo set UseIm = 1, ImListenPort = " + Port + ", FWSyscode = 'ES', FWUrl = 'http://127.0.0.1:" + portalPort + "/' where Id = 1;" +
+            "insert into essystem.ES_Application (Db, appId, appName) values ('ESApp1', 1, 'App1')");
+        portal.Prefixes.Add("http://127.0.0.1:" + portalPort + "/");
+        portal.Start();
+        new Thread(() =>
+        {
+            while (portal.IsListening)
+            {
+                try
+                {
+                    var ctx = portal.GetContext();
+                    PortalPosts.Add(ctx.Request.Url.AbsolutePath + " " + new StreamReader(ctx.Request.InputStream).ReadToEnd());
+                    ctx.Response.Close();
+                }
+                catch (Exception) { }
+            }
+        }) { IsBackground = true }.Start();
+        Assert.True(service.Start());
+        // The start queues one delivery round: let it pass before the tests queue their messages.
+        while (ImServer::modMQ.Count() > 0) Thread.Sleep(100);
+        Thread.Sleep(1000);
+    }
+
+    public void Dispose()
+    {
+        service.Dispose();
+        portal.Stop();
+    }
+}
+
+[Collection("server.ini")]
+public class ImServerTests : IClassFixture<ImServerRun>
+{
+    readonly ImServerRun run;
+    public ImServerTests(ImServerRun run) { this.run = run; }
+
+    public static void Sql(string sql)
+    {
+        using var c = new NpgsqlConnection(TestDb.ConnString("es_im"));
+        c.Open();
+        new NpgsqlCommand(sql, c).ExecuteNonQuery();
+    }
+
+    [Fact]
+    public void AConnectedClientReceivesItsQueuedMessageWhichMovesToTheBackupQueue()
+    {
+        Sql("insert into essystem.ES_ImQ (ImId, CreTime, UserId, TaskId, AppId, ImBody, SourceType, Target, State) values (31, now(), 7, 41, 1, 'Please approve', 3, 0, 0)");
+
+        using var client = new TcpClient("127.0.0.1", run.Port);
+        var s = client.GetStream();
+        byte[] login = Encoding.UTF8.GetBytes("<Message><UserInfo SessionId=\"ses7\" Uid=\"7\" Server=\"127.0.0.1\" Db=\"ESApp1\" UserLogin=\"u7\" IsIm=\"0\" /><MsgInfo ESop=\"1\" /></Message>");
+        s.Write(login, 0, login.Length);
+        s.ReadTimeout = 20000;
+        string got = "";
+        var buf = new byte[4096];
+        while (!got.Contains("</Message>")) got += Encoding.UTF8.GetString(buf, 0, s.Read(buf, 0, buf.Length));
+
+        Assert.Contains("<Body>Please approve</Body>", got);
+        Assert.Contains("SourceType=\"3\"", got);
+        object state = null;
+        for (int i = 0; i < 50 && state == null; i++, Thread.Sleep(200))
+            state = TestDb.Scalar("es_im", "select State from essystem.ES_ImQ_bak where ImId = 31");
+        Assert.Equal(1, state);
+        Assert.Equal(0L, TestDb.Scalar("es_im", "select count(*) from essystem.ES_ImQ where ImId = 31"));
+    }
+
+    [Fact]
+    public void AToDoNoticeIsPushedToThePortal()
+    {
+        Sql("insert into esapp1.ES_User (userId, userLogin) values (7, 'u7');" +
+            "insert into esapp1.ES_Tmp (RtId, RtName) values ('R1', 'Leave');" +
+            "insert into esapp1.ES_WfTask (rtId, tId, tName, TType) values ('R1', 3, 'Approve', 0);" +
+            "insert into esapp1.ES_WorkItem (WiId, TId, CreBy, CreDate, WiDesc) values ('WI9', 3, 7, now(), 'Leave of u7');" +
+            "insert into esapp1.ES_WiTodo (WiId, UserId, HaveRead) values ('WI9', 7, 0);" +
+            "insert into essystem.ES_FWNotify (NotifyId, DB, TodoWis, SendState) values (51, 'ESApp1', 'WI9', 0)");
+
+        Assert.True(run.PortalPosts.TryTake(out string post, 20000));
+        Assert.StartsWith("/rest/ofs/batchReceiveRequestInfoByJson ", post);
+        Assert.Contains("\"flowid\":\"WI9\"", post);
+        Assert.Contains("\"receiver\":\"u7\"", post);
+        object bak = null;
+        for (int i = 0; i < 50 && bak == null; i++, Thread.Sleep(200))
+            bak = TestDb.Scalar("es_im", "select NotifyId from essystem.ES_FWNotify_bak where NotifyId = 51");
+        Assert.Equal(51, bak);
+    }
+}
