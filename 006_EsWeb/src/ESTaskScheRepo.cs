@@ -8,7 +8,7 @@ using CESEnum_AutoSche = CESEnum_TimeUnit;
 /// Works on one pending ES_TaskSche row at a time, held in m_oSche. The getter methods load that
 /// row and Exec runs it.
 /// </summary>
-class ESTaskScheRepo : BaseDBOperator
+public class ESTaskScheRepo : BaseDBOperator
 {
     #region property
 
@@ -562,7 +562,7 @@ class ESTaskScheRepo : BaseDBOperator
             oSys_Rpo.Connect(this.m_oConnState, this.m_oSche.m_sDB, "");
             // The log keeps at most 470 characters of the message, followed by " next: " and the
             // planned time.
-            oSys_Rpo.Add(new ESLogItem(strFlag, (msg.Length > 470 ? msg.Substring(0, 470) : msg) + " next: " + oNextTime.ToString(), ESBasic.CESEnum_AppNo.APP_TASK, ESBasic.CESEnum_LogType.LOG_INFO, ""));
+            oSys_Rpo.Add(new ESLogItem(strFlag, (msg.Length > 470 ? msg.Substring(0, 470) : msg) + " next: " + oNextTime.ToString(), CESEnum_AppNo.APP_TASK, CESEnum_LogType.LOG_INFO, ""));
             // The finally block still runs before this value is returned.
             return bSuccess;
         }

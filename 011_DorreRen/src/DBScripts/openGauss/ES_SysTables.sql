@@ -31,6 +31,31 @@ create table if not exists ES_Application (
   saveFileInNFS int
 )
 ;
+create table if not exists ES_AutoTask (
+  TaskId int,
+  TaskName varchar(50),
+  TaskDesc varchar(500),
+  TaskType int,
+  CTime timestamp,
+  SchType int,
+  Cycle int,
+  CycleNum int,
+  Wk varchar(7),
+  Md int,
+  Tod int,
+  StartTime timestamp,
+  EndTime timestamp,
+  IntervalUnit int,
+  HInterval int,
+  SchDesc varchar(500),
+  Months varchar(50),
+  Enable int,
+  BaseTime timestamp,
+  Times int,
+  CustomUnit int,
+  CustomInterval int
+)
+;
 create table if not exists ES_DMREPOSITORY (
   REPOSITORY_ID int,
   WinUserPWd varchar(50),

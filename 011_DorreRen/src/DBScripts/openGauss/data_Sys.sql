@@ -8,3 +8,8 @@ insert into ES_HomeInfo (Id, ShowErrorOnUpgradeDB) select 1, 0 where not exists 
 insert into ES_SysId (IdName, MaxId, MaxDate)
 select g, 0, current_date from generate_series(1, 97) g where not exists (select 1 from ES_SysId s where s.IdName = g)
 ;
+-- The server's timer operations, one row per CESEnum_SysOpInterval value (1..6): every how many ticks each runs
+-- (0 turns one off); ESSysSettingRepo.GetSysOpInteval expects all six.
+insert into ES_SysOpInterval (OpId, Interval, UpdTime)
+select g, 1, current_timestamp from generate_series(1, 6) g where not exists (select 1 from ES_SysOpInterval s where s.OpId = g)
+;
