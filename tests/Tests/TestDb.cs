@@ -1,6 +1,9 @@
 using System;
 using Npgsql;
 
+// The tests share process-wide state (server.ini, ES_NFS_ROOT, the program's statics): one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>The PostgreSQL server that build/pg-start.sh starts (127.0.0.1:$ES_PG_PORT, user postgres).</summary>
 public static class TestDb
 {
