@@ -72,7 +72,7 @@ internal static partial class CDBCommonPINVOKE {
   /// <summary>Closes the server connections (the pooled ones too, so that a database can be dropped);
   /// the next call reads server.ini again.</summary>
   public static void cDBAccessorCreator_clearSqlServerConns(HandleRef self) {
-    foreach (Accessor a in Accessors.Values) lock (a) { a.Close(); a.Src = null; }
+    foreach (Accessor a in Accessors.Values) lock (a) { a.Close(); a.Src = null; a.IniInfo = ""; }
     Npgsql.NpgsqlConnection.ClearAllPools();
   }
 
