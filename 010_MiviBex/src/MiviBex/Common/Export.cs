@@ -60,10 +60,11 @@ namespace MiviBex.Common
 
     public static class PDFHelper
     {
-        /// <summary>Reads the TrueType fonts of this machine for PDFsharp (it has none of its own on Linux).</summary>
+        /// <summary>Reads a TrueType font of this machine for PDFsharp (it has none of its own on Linux; it
+        /// reads no .ttc collection): a CJK one where there is one.</summary>
         private class Fonts : IFontResolver
         {
-            private static readonly string File_ = new[] { "/usr/share/fonts/truetype/wqy/wqy-microhei.ttc", "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf" }
+            private static readonly string File_ = new[] { "/usr/share/fonts/truetype/droid/DroidSansFallbackFull.ttf", "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf" }
                 .Concat(Directory.Exists("/usr/share/fonts") ? Directory.GetFiles("/usr/share/fonts", "*.ttf", SearchOption.AllDirectories) : new string[0])
                 .Concat(Directory.Exists(@"C:\Windows\Fonts") ? new[] { @"C:\Windows\Fonts\arial.ttf" } : new string[0])
                 .FirstOrDefault(File.Exists);
