@@ -42,9 +42,6 @@ public class BiApp : WebApplicationFactory<MiviBex.Web.Controllers.Api.SetupCont
             "insert into ES_DataTable (DtId, DsId, DtName, RealName, State, BuiltIn, IsView) values (1, 0, 'orders', 'orders', 1, 0, 0);" +
             "insert into ES_DataField (FldId, DtId, FldName, FldNo, BaseType, RealName, IsVirtual) values" +
             " (1, 1, 'id', 1, 1, 'id', 0), (2, 1, 'region', 2, 0, 'region', 0), (3, 1, 'amount', 3, 2, 'amount', 0)");
-        // The database layer reaches the app server's databases through server.ini beside the program.
-        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "server.ini"), $"[SERVER]\nSERVER=127.0.0.1\nPORT=7777\n[DB]\nDBType=15\n" +
-            $"DBServer=127.0.0.1\nDBPort={TestDb.Port}\nUID=postgres\nPWD=\nPWDType=1\nDB=ESSystem\nDriverType=0\nMainDatabase=esmasterdb\nEntryDb=postgres\n");
         // The settings beside the program: this machine's PostgreSQL, the app server on 7777.
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.cfg"), $@"<configuration><AppSettings>
   <AppName></AppName><SessionTimeout>20</SessionTimeout><Server>127.0.0.1</Server><Port>7777</Port>
@@ -111,7 +108,13 @@ public class BiApp : WebApplicationFactory<MiviBex.Web.Controllers.Api.SetupCont
         }
     }
 
-    public HttpClient Browser() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+    /// <summary>A client of the app; the database layer reaches the app server's databases through server.ini
+    /// beside the program, which the other tests of the collection point elsewhere.</summary>
+    public HttpClient Browser()
+    {
+        SyncServerTests.PointServerIni("esmasterdb");
+        return CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+    }
 
     public static async Task<JObject> Post(HttpClient c, string url, params (string, string)[] form)
     {
@@ -142,5 +145,5 @@ public class BiApp : WebApplicationFactory<MiviBex.Web.Controllers.Api.SetupCont
     }
 }
 
-[CollectionDefinition("Bi")]
+[CollectionDefinition("server.ini")]
 public class BiCollection : ICollectionFixture<BiApp> { }
