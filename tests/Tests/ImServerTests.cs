@@ -53,7 +53,7 @@ public sealed class ImServerRun : IDisposable
     }
 }
 
-[Collection("server.ini")]
+[Collection("NFS")]
 public class ImServerTests : IClassFixture<ImServerRun>
 {
     readonly ImServerRun run;

@@ -10,8 +10,10 @@ using Npgsql;
 using Xunit;
 
 /// <summary>The sync server (issue 25): sub-servers registering over TCP, and a schedule run behind the
-/// edition check. Its classes are global in the SyncServer exe, as 004's same-named ones are in ImServer.</summary>
-[Collection("server.ini")]
+/// edition check. Its classes are global in the SyncServer exe, as 004's same-named ones are in ImServer.
+/// server.ini beside the program and ES_NFS_ROOT are the process's own, so these run one at a time with
+/// the other tests that set them.</summary>
+[Collection("NFS")]
 public class SyncServerTests
 {
     /// <summary>server.ini beside the program, where the services read it, pointing at database db.</summary>
@@ -75,7 +77,7 @@ public class SyncServerTests
     }
 }
 
-[Collection("server.ini")]
+[Collection("NFS")]
 public class SyncScheduleTests
 {
     [Fact]
@@ -93,7 +95,8 @@ public class SyncScheduleTests
                 "insert into esapp1.ES_SyncQueue (QueueId, SubServerId, Type, Op, DB, RtId, RcId) values (21, 11, 1, 2, 'ESApp1', 'R1', 'RC1')", c).ExecuteNonQuery();
         }
 
-        // The distribution server's folder of ESApp1 (the file-server stand-in's root is "nfs" beside the program).
+        // The distribution server's folder of ESApp1, under the file-server stand-in's root.
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", Path.Combine(AppContext.BaseDirectory, "nfs"));
         string dist = Path.Combine(AppContext.BaseDirectory, "nfs", "syncroot", "AppData", "ESApp1");
         if (Directory.Exists(dist)) Directory.Delete(dist, true);
         Directory.CreateDirectory(dist);
