@@ -53,7 +53,6 @@ public sealed class ImServerRun : IDisposable
     }
 }
 
-[Collection("NFS")]
 public class ImServerTests : IClassFixture<ImServerRun>
 {
     readonly ImServerRun run;

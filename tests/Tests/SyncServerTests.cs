@@ -9,20 +9,28 @@ using CLDBCommon;
 using Npgsql;
 using Xunit;
 
+// server.ini beside the program, ES_NFS_ROOT and the data layer's connections belong to the whole test
+// process, and the services, the BI app and the file-server tests each set them: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>The sync server (issue 25): sub-servers registering over TCP, and a schedule run behind the
-/// edition check. Its classes are global in the SyncServer exe, as 004's same-named ones are in ImServer.
-/// server.ini beside the program and ES_NFS_ROOT are the process's own, so these run one at a time with
-/// the other tests that set them.</summary>
-[Collection("NFS")]
+/// edition check. Its classes are global in the SyncServer exe, as 004's same-named ones are in ImServer.</summary>
 public class SyncServerTests
 {
-    /// <summary>server.ini beside the program, where the services read it, pointing at database db.</summary>
+    /// <summary>server.ini beside the program, where the services read it, pointing at database db; this
+    /// thread's accessors of the services (made before by other tests with their own settings) go there too.</summary>
     public static void PointServerIni(string db)
     {
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "server.ini"),
             $"[SERVER]\nSERVER=127.0.0.1\nPORT=7777\n[DB]\nDBType={(int)DBMSTypes.esDsOpenGauss}\nDBServer=127.0.0.1\n" +
             $"DBPort={TestDb.Port}\nUID=postgres\nPWD=\nPWDType=1\nDB=ESSystem\nDriverType=0\nMainDatabase={db}\n[FW]\nInterval=1\n");
         new cDBAccessorCreator().clearSqlServerConns();
+        foreach (string name in new[] { "ESSystem", "ESApp1" })
+        {
+            var ds = new ESDataSource("", DBMSTypes.esDsOpenGauss, "127.0.0.1", TestDb.Port, name, "postgres", "", false);
+            ds.m_sMainDataBase = db;
+            new cDBAccessorCreator().CreateAccessor("127.0.0.1", 7777, null, name, "", DBMSTypes.esDsOpenGauss, EnumDriverType.esODBC, true, false, "", ds.enlist());
+        }
     }
 
     public static int FreePort()
@@ -77,7 +85,6 @@ public class SyncServerTests
     }
 }
 
-[Collection("NFS")]
 public class SyncScheduleTests
 {
     [Fact]
