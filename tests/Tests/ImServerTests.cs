@@ -24,7 +24,11 @@ public sealed class ImServerRun : IDisposable
         SyncServerTests.PointServerIni("es_im");
         int portalPort = SyncServerTests.FreePort();
         ImServerTests.Sql("update essystem.ES_SysInfo set UseIm = 1, ImListenPort = " + Port + ", FWSyscode = 'ES', FWUrl = 'http://127.0.0.1:" + portalPort + "/' where Id = 1;" +
-            "insert into essystem.ES_Application (Db, appId, appName) values ('ESApp1', 1, 'App1')");
+            "insert into essystem.ES_Application (Db, appId, appName) values ('ESApp1', 1, 'App1');" +
+            "insert into essystem.ES_WxApp (Id, AppId, Db) values (1, 1, 'ESApp1')");
+        // The web API's open interface, where WeChat/DingTalk/Feishu messages go: the same local listener.
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "ServerConfigWS.xml"), "<Root enable=\"1\"><interfaces><interface>" +
+            "<ws url=\"http://127.0.0.1:" + portalPort + "/api/mbopeninterface\"><method name=\"submitwi\" /></ws></interface></interfaces></Root>");
         portal.Prefixes.Add("http://127.0.0.1:" + portalPort + "/");
         portal.Start();
         new Thread(() =>
@@ -106,5 +110,23 @@ public class ImServerTests : IClassFixture<ImServerRun>
         for (int i = 0; i < 50 && bak == null; i++, Thread.Sleep(200))
             bak = TestDb.Scalar("es_im", "select NotifyId from essystem.ES_FWNotify_bak where NotifyId = 51");
         Assert.Equal(51, bak);
+    }
+
+    [Fact]
+    public void AnAppMessageIsPostedToTheWebApiWhenAWorkItemIsSubmitted()
+    {
+        Sql("insert into essystem.ES_ImQ (ImId, CreTime, UserId, AppId, ImBody, SourceType, UserLogin, Target, State) values (32, now(), 7, 1, 'To do: leave', 3, 'u7', 1, 0)");
+
+        using var client = new TcpClient("127.0.0.1", run.Port);
+        byte[] submit = Encoding.UTF8.GetBytes("<Message><UserInfo SessionId=\"ses8\" Uid=\"8\" Db=\"ESApp1\" /><MsgInfo ESop=\"3\" /></Message>");
+        client.GetStream().Write(submit, 0, submit.Length);
+
+        Assert.True(run.PortalPosts.TryTake(out string post, 20000));
+        Assert.StartsWith("/api/mbopeninterface/submitwi ", post);
+        Assert.Contains("\"ImBody\":\"To do: leave\"", post);
+        object state = null;
+        for (int i = 0; i < 50 && state == null; i++, Thread.Sleep(200))
+            state = TestDb.Scalar("es_im", "select State from essystem.ES_ImQ_bak where ImId = 32");
+        Assert.Equal(1, state);
     }
 }
