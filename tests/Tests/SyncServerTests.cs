@@ -9,10 +9,6 @@ using CLDBCommon;
 using Npgsql;
 using Xunit;
 
-// server.ini beside the program, ES_NFS_ROOT and the data layer's connections belong to the whole test
-// process, and the services, the BI app and the file-server tests each set them: one test at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 /// <summary>The sync server (issue 25): sub-servers registering over TCP, and a schedule run behind the
 /// edition check. Its classes are global in the SyncServer exe, as 004's same-named ones are in ImServer.</summary>
 public class SyncServerTests
