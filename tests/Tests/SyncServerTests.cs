@@ -38,7 +38,7 @@ public class SyncServerTests
         return p;
     }
 
-    static void Sql(string db, string sql)
+    internal static void Sql(string db, string sql)
     {
         using var c = new NpgsqlConnection(TestDb.ConnString(db));
         c.Open();
@@ -88,15 +88,11 @@ public class SyncScheduleTests
     {
         AreaDb.St("es_sync_sche");
         SyncServerTests.PointServerIni("es_sync_sche");
-        using (var c = new NpgsqlConnection(TestDb.ConnString("es_sync_sche")))
-        {
-            c.Open();
-            new NpgsqlCommand("insert into essystem.ES_SyncSetting (SyncId, UseSync, DB, SyncRole, DistServerId, Cycle, CycleNum) values (1, 1, 'ESApp1', 0, 5, 0, 1);" +
-                "insert into essystem.ES_DistServer values (5, 'dist1', '127.0.0.1', 9000, 'u', 'p', 'syncroot');" +
-                "insert into essystem.ES_SyncSubServer values (11, 'branch1', 'B1', 'ESApp1');" +
-                "insert into essystem.ES_SyncSche (SyncId, SchNo, PTime, State) values (1, 1, now() - interval '1 minute', 0);" +
-                "insert into esapp1.ES_SyncQueue (QueueId, SubServerId, Type, Op, DB, RtId, RcId) values (21, 11, 1, 2, 'ESApp1', 'R1', 'RC1')", c).ExecuteNonQuery();
-        }
+        SyncServerTests.Sql("es_sync_sche", "insert into essystem.ES_SyncSetting (SyncId, UseSync, DB, SyncRole, DistServerId, Cycle, CycleNum) values (1, 1, 'ESApp1', 0, 5, 0, 1);" +
+            "insert into essystem.ES_DistServer values (5, 'dist1', '127.0.0.1', 9000, 'u', 'p', 'syncroot');" +
+            "insert into essystem.ES_SyncSubServer values (11, 'branch1', 'B1', 'ESApp1');" +
+            "insert into essystem.ES_SyncSche (SyncId, SchNo, PTime, State) values (1, 1, now() - interval '1 minute', 0);" +
+            "insert into esapp1.ES_SyncQueue (QueueId, SubServerId, Type, Op, DB, RtId, RcId) values (21, 11, 1, 2, 'ESApp1', 'R1', 'RC1')");
 
         // The distribution server's folder of ESApp1, under the file-server stand-in's root.
         Environment.SetEnvironmentVariable("ES_NFS_ROOT", Path.Combine(AppContext.BaseDirectory, "nfs"));
