@@ -814,13 +814,13 @@ public class ESSessionRepo : BOSet
             BeginTrans(ref transBegined);
             // Writes one total row with AppId 0 and then one row per AppId. For example 3 sessions
             // in app 5 and 2 in app 7 give the rows (0,5), (5,3) and (7,2). NOLOCK and CONVERT are
-            // SQL Server syntax, and DM, MySQL and PostgreSQL get their own versions.
+            // SQL Server syntax, and DM, MySQL and PostgreSQL (with openGauss) get their own versions.
             string sql = @"INSERT ES_LoginStats(AppId, LogTime, LogDate, SesNumber) SELECT 0, getdate(), CONVERT(nvarchar(10),GETDATE(),120), COUNT(*) FROM ES_SesLog WITH(NOLOCK)";
             if (dba.DBMSType == DBMSTypes.DM)
             {
                 sql = @"INSERT ES_LoginStats(AppId, LogTime, LogDate, SesNumber) SELECT 0, getdate(), to_char(getdate(),'yyyy-mm-dd'), COUNT(*) FROM ES_SesLog";
             }
-            else if (dba.DBMSType == DBMSTypes.MySQL || dba.DBMSType == DBMSTypes.PostgreSQL)
+            else if (dba.DBMSType == DBMSTypes.MySQL || dba.DBMSType == DBMSTypes.PostgreSQL || dba.DBMSType == DBMSTypes.OpenGauss)
             {
                 sql = @"INSERT INTO ES_LoginStats(AppId, LogTime, LogDate, SesNumber) SELECT 0, now(), to_char(now(),'yyyy-mm-dd'), COUNT(*) FROM ES_SesLog";
             }
@@ -830,7 +830,7 @@ public class ESSessionRepo : BOSet
             {
                 sql = "INSERT ES_LoginStats(AppId, LogTime, LogDate, SesNumber) SELECT AppId, getdate(), to_char(getdate(),'yyyy-mm-dd'), COUNT(*) FROM ES_SesLog group by AppId";
             }
-            else if (dba.DBMSType == DBMSTypes.MySQL || dba.DBMSType == DBMSTypes.PostgreSQL)
+            else if (dba.DBMSType == DBMSTypes.MySQL || dba.DBMSType == DBMSTypes.PostgreSQL || dba.DBMSType == DBMSTypes.OpenGauss)
             {
                 sql = "INSERT INTO ES_LoginStats(AppId, LogTime, LogDate, SesNumber) SELECT AppId, now(), to_char(now(),'yyyy-mm-dd'), COUNT(*) FROM ES_SesLog group by AppId";
             }

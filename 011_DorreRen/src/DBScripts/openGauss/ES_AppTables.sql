@@ -4425,7 +4425,8 @@ create table if not exists ES_WorkItem (
   _comDate timestamp,
   openstate int,
   openByName text,
-  openById int
+  openById int,
+  OrdNum int
 )
 ;
 create table if not exists ES_WorkItems (
