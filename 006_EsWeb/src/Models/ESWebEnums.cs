@@ -127,3 +127,31 @@ public enum CESEnum_MbMicroClient
 {
     Ding,
 }
+
+/// <summary>
+/// Op code (eSop) of a push message to the browser; the web part sends msgInMes when a session leaves (logout, change of application).
+/// </summary>
+public enum MesopType
+{
+    msgInMes,
+}
+
+/// <summary>
+/// The client kind handed to the licence library (isWeb): the web part's calls pass 1.
+/// </summary>
+public enum ClientType
+{
+    Web = 1,
+}
+
+/// <summary>
+/// The ACL entry kinds of an object (cBOAci.AuthBy): 0 by role, 1 by user.
+/// </summary>
+public static class AclDefinition
+{
+    public enum AclBase
+    {
+        ByRole = 0,
+        ByUser = 1,
+    }
+}
