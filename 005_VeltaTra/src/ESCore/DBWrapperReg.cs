@@ -289,6 +289,7 @@ namespace ESCore
             var rt = LibWrapper.A1F34FD(ref errNum, ref errDesc);
             if (rt == false)
             {
+                errNumber = errNum;
                 errDescription = Marshal.PtrToStringUni(errDesc);
 
             }
