@@ -12,7 +12,7 @@ public class InstallSchemaTests
 {
     static string Dir => AppContext.BaseDirectory;
 
-    static IDBAccessor Db(string main, string db)
+    internal static IDBAccessor Db(string main, string db)
     {
         var ds = new ESDataSource("", DBMSTypes.esDsOpenGauss, "127.0.0.1", TestDb.Port, db, "postgres", "", false);
         ds.m_sMainDataBase = main;
@@ -22,7 +22,7 @@ public class InstallSchemaTests
 
     /// <summary>Runs the scripts that a list names (an ini of the exe folder, or PackAppDB.ini's items under
     /// their version section); a failing batch throws with the server's message.</summary>
-    static void RunList(IDBAccessor dba, string list)
+    internal static void RunList(IDBAccessor dba, string list)
     {
         foreach (string name in File.ReadAllLines(Path.Combine(Dir, list)).Select(l => l.Trim()).Where(l => l != "" && !l.StartsWith("[")))
         {
