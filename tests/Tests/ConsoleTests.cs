@@ -9,6 +9,8 @@ using CommunityToolkit.Mvvm.Messaging;
 using DorreRen.Messenger;
 using DorreRen.Public;
 using DorreRen.ViewModels;
+using DorreRen.Views;
+using Avalonia.Controls;
 using Npgsql;
 using Xunit;
 
@@ -20,6 +22,9 @@ public class ConsoleTests
 {
     /// <summary>A fresh database holding ESSystem (a schema, as on openGauss) from the installer's scripts,
     /// and server.ini beside the tests naming it; the console's connection state is read from it.</summary>
+    /// <summary>Made once: connections keep the server.ini they first read (per thread), so the tests share it.</summary>
+    static readonly Lazy<bool> Installed = new Lazy<bool>(() => { Install("es_console"); return true; });
+
     static void Install(string database)
     {
         string dir = AppContext.BaseDirectory;
@@ -49,12 +54,15 @@ public class ConsoleTests
     {
         var got = new List<WinMessage>();
         var recipient = new object();
+        // The body returns a value so that Dispatch runs the UI loop until it has finished (its delays
+        // let the posted messages through).
         await AvaloniaTestApp.Session.Dispatch(async () =>
         {
             WeakReferenceMessenger.Default.Register<WinMessage>(recipient, (_, m) => { if (m.Sender.Target == vm) got.Add(m); });
             run();
             for (int i = 0; i < 20; i++) await Task.Delay(10);
             WeakReferenceMessenger.Default.UnregisterAll(recipient);
+            return got;
         }, CancellationToken.None);
         return got;
     }
@@ -62,7 +70,7 @@ public class ConsoleTests
     [Fact]
     public async Task LoginIsAcceptedWithTheSysAdminPasswordAndRefusedWithAnother()
     {
-        Install("es_console_login");
+        _ = Installed.Value;
         var repo = new ESSysSettingRepo();
         repo.Connect(Global.g_connState);
         Assert.True(repo.SetPwd("", "Adm-1"), repo.ErrDescription);
@@ -75,6 +83,26 @@ public class ConsoleTests
         var refused = await Messages(vm, () => vm.OkCommand.Execute(null));
         Assert.DoesNotContain(refused, m => m.Command == CESEnum_WinMessageCommand.OK);
         Assert.Contains(refused, m => m.Command == CESEnum_WinMessageCommand.ShowMessage);
+    }
+
+    [Fact]
+    public async Task MainTreeHoldsTheTopNodesForALoggedInAdmin()
+    {
+        _ = Installed.Value;
+        List<string> keys = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var w = new frm_Main();
+            var vm = (MainViewModel)w.DataContext;
+            vm.tv = w.FindControl<UC_TreeView>("tv");
+            vm.cm = w.FindControl<ContextMenu>("cm");
+            vm.mnuTreeAction = w.FindControl<MenuItem>("mnuTreeAction");
+            vm.AfterLogin(true);
+            keys = vm.tv.Nodes.SelectMany(n => n.Children.Prepend(n)).Select(n => n.Key).ToList();
+        }, CancellationToken.None);
+        Assert.Contains(TvNodeKey.NodeKey(1, 2), keys);  // applications
+        Assert.Contains(TvNodeKey.NodeKey(1, 8), keys);  // system log
+        Assert.Contains(TvNodeKey.NodeKey(1, 64), keys); // login log
     }
 
     [Fact]
