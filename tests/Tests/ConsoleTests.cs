@@ -17,14 +17,11 @@ using Xunit;
 /// <summary>The admin console (009): its command line, the SysAdmin login and the main tree, against
 /// an ESSystem installed from the installer's scripts and named by a server.ini beside the tests (as
 /// the console reads it beside itself).</summary>
-[Collection("Console")]
+[Collection("server.ini")]
 public class ConsoleTests
 {
     /// <summary>A fresh database holding ESSystem (a schema, as on openGauss) from the installer's scripts,
     /// and server.ini beside the tests naming it; the console's connection state is read from it.</summary>
-    /// <summary>Made once: connections keep the server.ini they first read (per thread), so the tests share it.</summary>
-    static readonly Lazy<bool> Installed = new Lazy<bool>(() => { Install("es_console"); return true; });
-
     static void Install(string database)
     {
         string dir = AppContext.BaseDirectory;
@@ -45,6 +42,7 @@ public class ConsoleTests
         new ServerIni { server = "127.0.0.1", dbServer = "127.0.0.1", dbPort = TestDb.Port, dbUid = "postgres", dbPwd = "postgres", dbPwd2 = "postgres",
             dbPwdType = "1", dbmsType = CLDBCommon.DBMSTypes.esDsOpenGauss, driverType = CLDBCommon.EnumDriverType.esODBC,
             mainDatabase = database, entryDb = "postgres" }.Write(ini);
+        new CLDBCommon.cDBAccessorCreator().ClearSqlServerConns();
         Global.InitGlobal();
         Global.ReadIniCheckDb();
     }
@@ -70,7 +68,7 @@ public class ConsoleTests
     [Fact]
     public async Task LoginIsAcceptedWithTheSysAdminPasswordAndRefusedWithAnother()
     {
-        _ = Installed.Value;
+        Install("es_console_login");
         var repo = new ESSysSettingRepo();
         repo.Connect(Global.g_connState);
         Assert.True(repo.SetPwd("", "Adm-1"), repo.ErrDescription);
@@ -88,7 +86,7 @@ public class ConsoleTests
     [Fact]
     public async Task MainTreeHoldsTheTopNodesForALoggedInAdmin()
     {
-        _ = Installed.Value;
+        Install("es_console_tree");
         List<string> keys = null;
         await AvaloniaTestApp.Session.Dispatch(() =>
         {

@@ -31,6 +31,31 @@ create table if not exists ES_Application (
   saveFileInNFS int
 )
 ;
+create table if not exists ES_AutoTask (
+  TaskId int,
+  TaskName varchar(50),
+  TaskDesc varchar(500),
+  TaskType int,
+  CTime timestamp,
+  SchType int,
+  Cycle int,
+  CycleNum int,
+  Wk varchar(7),
+  Md int,
+  Tod int,
+  StartTime timestamp,
+  EndTime timestamp,
+  IntervalUnit int,
+  HInterval int,
+  SchDesc varchar(500),
+  Months varchar(50),
+  Enable int,
+  BaseTime timestamp,
+  Times int,
+  CustomUnit int,
+  CustomInterval int
+)
+;
 create table if not exists ES_DMREPOSITORY (
   REPOSITORY_ID int,
   WinUserPWd varchar(50),
@@ -842,5 +867,100 @@ create table if not exists ES_WxMp (
   Url varchar(256),
   DefaultReply varchar(256),
   Db text
+)
+;
+create table if not exists ES_FWNotify (
+  SendTime timestamp,
+  SendResult text,
+  SendState int,
+  NotifyId int,
+  DB varchar(256),
+  TodoWis text,
+  DoneWis text,
+  DeleteWis text
+)
+;
+create table if not exists ES_FWNotify_bak (
+  NotifyId int,
+  DB varchar(256),
+  TodoWis text,
+  DoneWis text,
+  DeleteWis text,
+  SendTime timestamp,
+  SendResult text,
+  SendState int
+)
+;
+create table if not exists ES_DistServer (
+  DistServerId int,
+  DistServerName varchar(50),
+  DistServerIp varchar(50),
+  DistServerPort int,
+  WinLogin varchar(50),
+  WinPwd varchar(50),
+  RootPath varchar(200)
+)
+;
+create table if not exists ES_SubscribeScope (
+  SsId int,
+  SubServerId int,
+  SyncId int,
+  RtId varchar(50),
+  FilterSpec varchar(50),
+  FilterDesc varchar(50),
+  Direction int
+)
+;
+create table if not exists ES_SyncSubServer (
+  SubServerId int,
+  SubServerName varchar(50),
+  SubServerNo varchar(50),
+  DB varchar(50)
+)
+;
+create table if not exists ES_WxApp (
+  Id int,
+  AppId int,
+  Db text,
+  CorpId text,
+  AgentId int,
+  WxAppName text,
+  Secret text,
+  AdminSecret text,
+  Token text,
+  EncodingAESKey text,
+  CustomMenu int,
+  RedirectDomain text,
+  Url text,
+  ScanLogin int,
+  AppType int,
+  UpdTime timestamp
+)
+;
+create table if not exists ES_DingApp (
+  Id int,
+  AppId int,
+  Db text,
+  CorpId varchar(100),
+  AgentId numeric,
+  DingAppName varchar(100),
+  Secret varchar(100),
+  AppKey varchar(100),
+  Token varchar(100),
+  EncodingAESKey varchar(100),
+  Url varchar(100),
+  CustomMenu int,
+  ScanLogin int
+)
+;
+create table if not exists ES_FsApp (
+  Id int,
+  AppId int,
+  FsAppId varchar(50),
+  FsAppName varchar(100),
+  FsAppSecret varchar(100),
+  Db text,
+  Url varchar(100),
+  ScanLogin int
 )
 ;

@@ -1,0 +1,117 @@
+extern alias SyncServer;
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Xml;
+using CLDBCommon;
+using Npgsql;
+using Xunit;
+
+/// <summary>The sync server (issue 25): sub-servers registering over TCP, and a schedule run behind the
+/// edition check. Its classes are global in the SyncServer exe, as 004's same-named ones are in ImServer.</summary>
+[Collection("server.ini")]
+public class SyncServerTests
+{
+    /// <summary>server.ini beside the program, where the services read it, pointing at database db.</summary>
+    public static void PointServerIni(string db)
+    {
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "server.ini"),
+            $"[SERVER]\nSERVER=127.0.0.1\nPORT=7777\n[DB]\nDBType={(int)DBMSTypes.esDsOpenGauss}\nDBServer=127.0.0.1\n" +
+            $"DBPort={TestDb.Port}\nUID=postgres\nPWD=\nPWDType=1\nDB=ESSystem\nDriverType=0\nMainDatabase={db}\n[FW]\nInterval=1\n");
+        new cDBAccessorCreator().clearSqlServerConns();
+    }
+
+    public static int FreePort()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int p = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return p;
+    }
+
+    static void Sql(string db, string sql)
+    {
+        using var c = new NpgsqlConnection(TestDb.ConnString(db));
+        c.Open();
+        new NpgsqlCommand(sql, c).ExecuteNonQuery();
+    }
+
+    [Fact]
+    public void ASubServerRegistersOverTcpAndGetsTheDistributionServer()
+    {
+        AreaDb.St("es_sync_reg");
+        PointServerIni("es_sync_reg");
+        int port = FreePort();
+        Sql("es_sync_reg", "insert into essystem.ES_SyncSetting (SyncId, UseSync, DB, SyncRole, ListenPort, DistServerId) values (1, 1, 'ESApp1', 0, " + port + ", 5);" +
+            "insert into essystem.ES_DistServer values (5, 'dist1', '127.0.0.1', 9000, 'u', 'p', '/sync')");
+
+        var agent = new SyncServer::cMsgAgent();
+        try
+        {
+            using var client = new TcpClient("127.0.0.1", port);
+            var s = client.GetStream();
+            byte[] m = Encoding.UTF8.GetBytes("<Message Op=\"0\" Db=\"ESApp1\" SubServerName=\"branch1\" SubServerNo=\"\"><DistServer /></Message>");
+            s.Write(m, 0, m.Length);
+            s.ReadTimeout = 15000;
+            var buf = new byte[4096];
+            string reply = Encoding.UTF8.GetString(buf, 0, s.Read(buf, 0, buf.Length));
+
+            var x = new XmlDocument();
+            x.LoadXml(reply);
+            Assert.Equal("", x.DocumentElement.GetAttribute("Err"));
+            var dist = (XmlElement)x.DocumentElement.SelectSingleNode("DistServer");
+            Assert.Equal("dist1", dist.GetAttribute("DistServerName"));
+            Assert.Equal("9000", dist.GetAttribute("DistServerPort"));
+            Assert.Equal("/sync", dist.GetAttribute("RootPath"));
+            Assert.Equal("ESApp1", TestDb.Scalar("es_sync_reg", "select DB from essystem.ES_SyncSubServer where SubServerName = 'branch1'"));
+        }
+        finally
+        {
+            agent.Dispose();
+        }
+    }
+}
+
+[Collection("server.ini")]
+public class SyncScheduleTests
+{
+    [Fact]
+    public void AScheduleRunBehindTheEditionCheckExportsAQueuedChangeToTheDistributionServer()
+    {
+        AreaDb.St("es_sync_sche");
+        SyncServerTests.PointServerIni("es_sync_sche");
+        using (var c = new NpgsqlConnection(TestDb.ConnString("es_sync_sche")))
+        {
+            c.Open();
+            new NpgsqlCommand("insert into essystem.ES_SyncSetting (SyncId, UseSync, DB, SyncRole, DistServerId, Cycle, CycleNum) values (1, 1, 'ESApp1', 0, 5, 0, 1);" +
+                "insert into essystem.ES_DistServer values (5, 'dist1', '127.0.0.1', 9000, 'u', 'p', 'syncroot');" +
+                "insert into essystem.ES_SyncSubServer values (11, 'branch1', 'B1', 'ESApp1');" +
+                "insert into essystem.ES_SyncSche (SyncId, SchNo, PTime, State) values (1, 1, now() - interval '1 minute', 0);" +
+                "insert into esapp1.ES_SyncQueue (QueueId, SubServerId, Type, Op, DB, RtId, RcId) values (21, 11, 1, 2, 'ESApp1', 'R1', 'RC1')", c).ExecuteNonQuery();
+        }
+
+        // The distribution server's folder of ESApp1 (the file-server stand-in's root is "nfs" beside the program).
+        string dist = Path.Combine(AppContext.BaseDirectory, "nfs", "syncroot", "AppData", "ESApp1");
+        if (Directory.Exists(dist)) Directory.Delete(dist, true);
+        Directory.CreateDirectory(dist);
+        var sync = new ESSync.ESSync();
+        Assert.False(sync.ExecSche());
+        Assert.Equal("Can't use sync server.", sync.ErrDesc);
+
+        // The state a passed edition check leaves: the edition tier (7 and up may sync).
+        var f = typeof(ESSync.ESSync).GetField("m_stateSystem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        object st = f.GetValue(sync), login = st.GetType().GetField("loginInfo").GetValue(st);
+        login.GetType().GetField("feature").SetValue(login, 7);
+        st.GetType().GetField("loginInfo").SetValue(st, login);
+        f.SetValue(sync, st);
+
+        Assert.True(sync.ExecSche(), sync.ErrDesc);
+        Assert.True(1.Equals(TestDb.Scalar("es_sync_sche", "select State from essystem.ES_SyncSche where SchNo = 1")), (string)TestDb.Scalar("es_sync_sche", "select Msg from essystem.ES_SyncSche where SchNo = 1"));
+        Assert.Equal(0L, TestDb.Scalar("es_sync_sche", "select count(*) from esapp1.ES_SyncQueue"));
+        Assert.Equal("RC1", TestDb.Scalar("es_sync_sche", "select RcId from esapp1.ES_SyncQueue_bak where QueueId = 21"));
+        Assert.Contains("RcId=\"RC1\"", File.ReadAllText(Assert.Single(Directory.GetFiles(dist, "publisher_B1_*.xml"))));
+    }
+}
