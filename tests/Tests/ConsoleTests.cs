@@ -9,13 +9,15 @@ using CommunityToolkit.Mvvm.Messaging;
 using DorreRen.Messenger;
 using DorreRen.Public;
 using DorreRen.ViewModels;
+using DorreRen.Views;
+using Avalonia.Controls;
 using Npgsql;
 using Xunit;
 
 /// <summary>The admin console (009): its command line, the SysAdmin login and the main tree, against
 /// an ESSystem installed from the installer's scripts and named by a server.ini beside the tests (as
 /// the console reads it beside itself).</summary>
-[Collection("Console")]
+[Collection("server.ini")]
 public class ConsoleTests
 {
     /// <summary>A fresh database holding ESSystem (a schema, as on openGauss) from the installer's scripts,
@@ -40,6 +42,7 @@ public class ConsoleTests
         new ServerIni { server = "127.0.0.1", dbServer = "127.0.0.1", dbPort = TestDb.Port, dbUid = "postgres", dbPwd = "postgres", dbPwd2 = "postgres",
             dbPwdType = "1", dbmsType = CLDBCommon.DBMSTypes.esDsOpenGauss, driverType = CLDBCommon.EnumDriverType.esODBC,
             mainDatabase = database, entryDb = "postgres" }.Write(ini);
+        new CLDBCommon.cDBAccessorCreator().ClearSqlServerConns();
         Global.InitGlobal();
         Global.ReadIniCheckDb();
     }
@@ -49,12 +52,15 @@ public class ConsoleTests
     {
         var got = new List<WinMessage>();
         var recipient = new object();
+        // The body returns a value so that Dispatch runs the UI loop until it has finished (its delays
+        // let the posted messages through).
         await AvaloniaTestApp.Session.Dispatch(async () =>
         {
             WeakReferenceMessenger.Default.Register<WinMessage>(recipient, (_, m) => { if (m.Sender.Target == vm) got.Add(m); });
             run();
             for (int i = 0; i < 20; i++) await Task.Delay(10);
             WeakReferenceMessenger.Default.UnregisterAll(recipient);
+            return got;
         }, CancellationToken.None);
         return got;
     }
@@ -75,6 +81,26 @@ public class ConsoleTests
         var refused = await Messages(vm, () => vm.OkCommand.Execute(null));
         Assert.DoesNotContain(refused, m => m.Command == CESEnum_WinMessageCommand.OK);
         Assert.Contains(refused, m => m.Command == CESEnum_WinMessageCommand.ShowMessage);
+    }
+
+    [Fact]
+    public async Task MainTreeHoldsTheTopNodesForALoggedInAdmin()
+    {
+        Install("es_console_tree");
+        List<string> keys = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var w = new frm_Main();
+            var vm = (MainViewModel)w.DataContext;
+            vm.tv = w.FindControl<UC_TreeView>("tv");
+            vm.cm = w.FindControl<ContextMenu>("cm");
+            vm.mnuTreeAction = w.FindControl<MenuItem>("mnuTreeAction");
+            vm.AfterLogin(true);
+            keys = vm.tv.Nodes.SelectMany(n => n.Children.Prepend(n)).Select(n => n.Key).ToList();
+        }, CancellationToken.None);
+        Assert.Contains(TvNodeKey.NodeKey(1, 2), keys);  // applications
+        Assert.Contains(TvNodeKey.NodeKey(1, 8), keys);  // system log
+        Assert.Contains(TvNodeKey.NodeKey(1, 64), keys); // login log
     }
 
     [Fact]
