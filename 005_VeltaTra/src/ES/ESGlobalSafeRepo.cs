@@ -108,7 +108,7 @@ public class ESGlobalSafeRepo : BOSet
         try
         {
             BeginTrans(ref bIsBegTran);
-            MainTable.SetFldValue("Id", 1, 0);
+            MainTable.SetFldValue("Id", 1, 1, 0);
             if (!MainTable.Update2DB(0, "Id", flds)) return false;
             return CommitTrans(ref bIsBegTran);
         }

@@ -112,16 +112,15 @@ namespace DorreRen.ViewModels
         /// <summary>
         /// Parses one preset per line in the form name|server|port|auth|ssl, where ssl is true only
         /// for "1". A line with fewer than five fields, or a non-numeric auth, throws. A trailing
-        /// newline gives an empty line, which also fails on arrLs[1]. Returns false and adds
-        /// nothing when the resource is empty, which leaves even the custom entry out.
+        /// newline gives an empty line, which also fails on arrLs[1]. An empty resource gives no
+        /// presets, and the custom entry is still appended.
         /// </summary>
         private bool LoadSmtpServer()
         {
             string sServers = ResourceControl.LoadResString(36524, "");
             string[] arrLs;
             InitSmtpServer oServer;
-            if (string.IsNullOrEmpty(sServers)) { return false; }
-                
+            if (!string.IsNullOrEmpty(sServers))
             foreach (string l in sServers.Split('\n'))
             {
                 arrLs = l.Split('|');

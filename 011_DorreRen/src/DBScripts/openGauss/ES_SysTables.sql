@@ -893,3 +893,23 @@ create table if not exists ES_SyncSubServer (
   DB varchar(50)
 )
 ;
+create table if not exists ES_GlobalSafe (
+  tmpProtectPwd varchar(500),
+  id int,
+  LoginSleepMn int,
+  DelTmpNeedPwd int,
+  DelTmpDataNeedPwd int,
+  AllowUnprotect int,
+  DelAppNeedPwd int,
+  DelPwd varchar(500),
+  PwdType int,
+  DirectSql int,
+  AssRWDeptSet int,
+  AssRWRoleSet int,
+  AssExcludeAdmin int,
+  AssRWScope int, AssDgnScope int, AssDgnDeptSet int, AssDgnRoleSet int, AssRWHasDesignAuth int,
+  DesignAllUserIds varchar(4000), DesignAllViewUserIds varchar(4000), DesignAllApiUserIds varchar(4000),
+  PwdMinLen int, PwdMaxDay int, PwdCaseMixed int, PwdNumCharMixed int, PwdHasSpecialChar int, PwdCycle int,
+  ChgPwdAtFstLogin int, ResetPwdBySMS int, ErrTimesAllowed int, PwdExpNotLogin int, AwakeAutomatically int
+)
+;

@@ -8,3 +8,6 @@ insert into ES_HomeInfo (Id, ShowErrorOnUpgradeDB) select 1, 0 where not exists 
 insert into ES_SysId (IdName, MaxId, MaxDate)
 select g, 0, current_date from generate_series(1, 97) g where not exists (select 1 from ES_SysId s where s.IdName = g)
 ;
+-- The global security settings row (Id 1) of the console's security nodes.
+insert into ES_GlobalSafe (id) select 1 where not exists (select 1 from ES_GlobalSafe)
+;

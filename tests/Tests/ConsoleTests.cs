@@ -9,6 +9,8 @@ using CommunityToolkit.Mvvm.Messaging;
 using DorreRen.Messenger;
 using DorreRen.Public;
 using DorreRen.ViewModels;
+using DorreRen.Views;
+using Avalonia.Controls;
 using Npgsql;
 using Xunit;
 
@@ -20,7 +22,7 @@ public class ConsoleTests
 {
     /// <summary>A fresh database holding ESSystem (a schema, as on openGauss) from the installer's scripts,
     /// and server.ini beside the tests naming it; the console's connection state is read from it.</summary>
-    static void Install(string database)
+    internal static void Install(string database)
     {
         string dir = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(dir, "Program.slnx"))) dir = Path.GetDirectoryName(dir);
@@ -40,23 +42,26 @@ public class ConsoleTests
         new ServerIni { server = "127.0.0.1", dbServer = "127.0.0.1", dbPort = TestDb.Port, dbUid = "postgres", dbPwd = "postgres", dbPwd2 = "postgres",
             dbPwdType = "1", dbmsType = CLDBCommon.DBMSTypes.esDsOpenGauss, driverType = CLDBCommon.EnumDriverType.esODBC,
             mainDatabase = database, entryDb = "postgres" }.Write(ini);
+        // Connections made for an earlier test's database are closed; the next ones read server.ini again.
+        new CLDBCommon.cDBAccessorCreator().clearSqlServerConns();
         Global.InitGlobal();
         Global.ReadIniCheckDb();
     }
 
     /// <summary>Runs a view model command on the UI thread and returns the window messages it sent.</summary>
-    static async Task<List<WinMessage>> Messages(object vm, Action run)
+    internal static async Task<List<WinMessage>> Messages(object vm, Action run)
     {
         var got = new List<WinMessage>();
         var recipient = new object();
-        await AvaloniaTestApp.Session.Dispatch(async () =>
+        // A body returning Task<T> is pumped on the UI thread until done (a bare Task is not).
+        return await AvaloniaTestApp.Session.Dispatch(async () =>
         {
             WeakReferenceMessenger.Default.Register<WinMessage>(recipient, (_, m) => { if (m.Sender.Target == vm) got.Add(m); });
             run();
             for (int i = 0; i < 20; i++) await Task.Delay(10);
             WeakReferenceMessenger.Default.UnregisterAll(recipient);
+            return got;
         }, CancellationToken.None);
-        return got;
     }
 
     [Fact]
@@ -75,6 +80,26 @@ public class ConsoleTests
         var refused = await Messages(vm, () => vm.OkCommand.Execute(null));
         Assert.DoesNotContain(refused, m => m.Command == CESEnum_WinMessageCommand.OK);
         Assert.Contains(refused, m => m.Command == CESEnum_WinMessageCommand.ShowMessage);
+    }
+
+    [Fact]
+    public async Task MainTreeHoldsTheTopNodesForALoggedInAdmin()
+    {
+        Install("es_console_tree");
+        List<string> keys = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var w = new frm_Main();
+            var vm = (MainViewModel)w.DataContext;
+            vm.tv = w.FindControl<UC_TreeView>("tv");
+            vm.cm = w.FindControl<ContextMenu>("cm");
+            vm.mnuTreeAction = w.FindControl<MenuItem>("mnuTreeAction");
+            vm.AfterLogin(true);
+            keys = vm.tv.Nodes.SelectMany(n => n.Children.Prepend(n)).Select(n => n.Key).ToList();
+        }, CancellationToken.None);
+        Assert.Contains(TvNodeKey.NodeKey(1, 2), keys);  // applications
+        Assert.Contains(TvNodeKey.NodeKey(1, 8), keys);  // system log
+        Assert.Contains(TvNodeKey.NodeKey(1, 64), keys); // login log
     }
 
     [Fact]
