@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using DorreRen.Public;
+using DorreRen.ViewModels;
+using DorreRen.Views;
+using Xunit;
+
+/// <summary>The console's logs and queues (009): filter dialogs and the main window's grid commands,
+/// through their view models as the main window opens them, on an ESSystem installed as in ConsoleTests.</summary>
+[Collection("Console")]
+public class ConsoleQueueTests
+{
+    /// <summary>The main window's view model with the controls its Loaded handler hands over, after login.</summary>
+    static MainViewModel Main()
+    {
+        var w = new frm_Main();
+        var vm = (MainViewModel)w.DataContext;
+        vm.tv = w.FindControl<UC_TreeView>("tv");
+        vm.cm = w.FindControl<ContextMenu>("cm");
+        vm.mnuTreeAction = w.FindControl<MenuItem>("mnuTreeAction");
+        vm.grd = w.FindControl<UC_DataGrid>("grd");
+        vm.pgGrid = w.FindControl<UC_Page>("pgGrid");
+        vm.uoSearch = w.FindControl<UC_SearchBox>("uoSearch");
+        vm.uoLoginStats = w.FindControl<UC_LoginStats>("uoLoginStats");
+        vm.uoLoginLog = w.FindControl<UC_LoginLog>("uoLoginLog");
+        vm.AfterLogin(true);
+        return vm;
+    }
+
+    [Fact]
+    public async Task SystemLogIsFilteredByDateAndUser()
+    {
+        ConsoleTests.Install("es_console_log");
+        var logs = new ESSysLogRepo();
+        logs.Connect(Global.g_connState);
+        Assert.True(logs.Add(new ESLogItem("Login", "alice logged in")), logs.ErrDescription);
+        Assert.True(logs.Add(new ESLogItem("Login", "bob logged in")), logs.ErrDescription);
+
+        var lf = new LogFilterViewModel();
+        lf.Init(new CESType_FilterSysLog { StartDate = DateTime.Today, EndDate = DateTime.Today });
+        lf.Desc = "alice";
+        var sent = await ConsoleTests.Messages(lf, () => lf.OkCommand.Execute(null));
+        Assert.Contains(sent, m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK);
+
+        List<string> shown = null, yesterday = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var vm = Main();
+            vm.LogFilter = lf.Filter;
+            vm.TvSelectionChanged(TvNodeKey.NodeKey(8, 27));
+            shown = Enumerable.Range(0, vm.grd.RowCount).Select(i => string.Join("|", Enumerable.Range(0, 4).Select(c => vm.grd.GetValText(i, c)))).ToList();
+            vm.LogFilter = new CESType_FilterSysLog { StartDate = DateTime.Today.AddDays(-1), EndDate = DateTime.Today.AddDays(-1), Desc = "alice" };
+            vm.TvSelectionChanged(TvNodeKey.NodeKey(8, 27));
+            yesterday = Enumerable.Range(0, vm.grd.RowCount).Select(i => vm.grd.GetValText(i, 1)).ToList();
+        }, CancellationToken.None);
+        Assert.Contains(shown, r => r.Contains("alice logged in"));
+        Assert.DoesNotContain(shown, r => r.Contains("bob"));
+        Assert.Empty(yesterday);
+    }
+
+    [Fact]
+    public async Task MailQueueEntryIsDeletedByFilter()
+    {
+        ConsoleTests.Install("es_console_mailq");
+        var q = new ESMailQ();
+        q.Connect(Global.g_connState, "", "");
+        Assert.True(q.Push(new CESType_mail { MailTo = "a@test.local", Subject = "first", Body = "1" }), q.ErrDescription);
+        Assert.True(q.Push(new CESType_mail { MailTo = "b@test.local", Subject = "second", Body = "2" }), q.ErrDescription);
+
+        var ef = new EmailFilterViewModel();
+        ef.Init(new CESType_mailFilter { startDate = DateTime.MinValue, endDate = DateTime.Today, state = CESEnum_mailState.send_wait });
+        ef.MailTo = "a@test.local";
+        var sent = await ConsoleTests.Messages(ef, () => ef.OkCommand.Execute(null));
+        Assert.Contains(sent, m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK);
+
+        await ConsoleTests.Messages(ef, () =>
+        {
+            var vm = Main();
+            vm.MailFilter = ef.Filter;
+            vm.DelMailByFilter();
+        });
+        for (int i = 0; i < 50 && Count(q) > 1; i++) await Task.Delay(100);
+        var rs = q.GetAllMail();
+        Assert.Equal(1, rs.rowCount);
+        Assert.Equal("b@test.local", rs.get_fieldsText("MailTo"));
+    }
+
+    static int Count(ESMailQ q) => q.GetAllMail().rowCount;
+}
