@@ -17,12 +17,12 @@ using Xunit;
 /// <summary>The admin console (009): its command line, the SysAdmin login and the main tree, against
 /// an ESSystem installed from the installer's scripts and named by a server.ini beside the tests (as
 /// the console reads it beside itself).</summary>
-[Collection("server.ini")]
+[Collection("Console")]
 public class ConsoleTests
 {
     /// <summary>A fresh database holding ESSystem (a schema, as on openGauss) from the installer's scripts,
     /// and server.ini beside the tests naming it; the console's connection state is read from it.</summary>
-    static void Install(string database)
+    internal static void Install(string database)
     {
         string dir = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(dir, "Program.slnx"))) dir = Path.GetDirectoryName(dir);
@@ -42,19 +42,19 @@ public class ConsoleTests
         new ServerIni { server = "127.0.0.1", dbServer = "127.0.0.1", dbPort = TestDb.Port, dbUid = "postgres", dbPwd = "postgres", dbPwd2 = "postgres",
             dbPwdType = "1", dbmsType = CLDBCommon.DBMSTypes.esDsOpenGauss, driverType = CLDBCommon.EnumDriverType.esODBC,
             mainDatabase = database, entryDb = "postgres" }.Write(ini);
-        new CLDBCommon.cDBAccessorCreator().ClearSqlServerConns();
+        // Connections made for an earlier test's database are closed; the next ones read server.ini again.
+        new CLDBCommon.cDBAccessorCreator().clearSqlServerConns();
         Global.InitGlobal();
         Global.ReadIniCheckDb();
     }
 
     /// <summary>Runs a view model command on the UI thread and returns the window messages it sent.</summary>
-    static async Task<List<WinMessage>> Messages(object vm, Action run)
+    internal static async Task<List<WinMessage>> Messages(object vm, Action run)
     {
         var got = new List<WinMessage>();
         var recipient = new object();
-        // The body returns a value so that Dispatch runs the UI loop until it has finished (its delays
-        // let the posted messages through).
-        await AvaloniaTestApp.Session.Dispatch(async () =>
+        // A body returning Task<T> is pumped on the UI thread until done (a bare Task is not).
+        return await AvaloniaTestApp.Session.Dispatch(async () =>
         {
             WeakReferenceMessenger.Default.Register<WinMessage>(recipient, (_, m) => { if (m.Sender.Target == vm) got.Add(m); });
             run();
@@ -62,7 +62,6 @@ public class ConsoleTests
             WeakReferenceMessenger.Default.UnregisterAll(recipient);
             return got;
         }, CancellationToken.None);
-        return got;
     }
 
     [Fact]
