@@ -1,0 +1,81 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Threading.Tasks;
+using EsWeb;
+using EsWeb.Models;
+using EsWeb.Utility;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+
+/// <summary>The web API (build/EsWeb) in process, on a fresh database holding ESSystem and ESApp1 (AreaDb) with
+/// application 1 = ESApp1; server.ini beside the program names it for the database layer.</summary>
+public class WebApp : WebApplicationFactory<EsWeb.Controllers.UserController>
+{
+    readonly CESTypeConnState _st;
+
+    public WebApp()
+    {
+        _st = AreaDb.St("es_web");
+        TestDb.Scalar("es_web", "insert into essystem.ES_Application (Db, appId, appName) values ('ESApp1', 1, 'App1')");
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "server.ini"), "[SERVER]\nSERVER=127.0.0.1\nPORT=7777\n[DB]\nDBType=15\n" +
+            $"DBServer=127.0.0.1\nDBPort={TestDb.Port}\nUID=postgres\nPWD=\nPWDType=1\nDB=ESSystem\nDriverType=0\nMainDatabase=es_web\n");
+    }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseContentRoot(AppContext.BaseDirectory);
+        builder.ConfigureTestServices(s => s.AddTransient<IStartupFilter>(p => new BehindTheCheck(_st)));
+    }
+
+    /// <summary>"/test/login", past the app's own routes (so inside its session): the session as the web login
+    /// leaves it once the app server and the licence check have passed (EsWebCore.AfterLogin: the Admin of
+    /// ESApp1, an edition that has the web, the work folder, the local key), and the estoken for it.</summary>
+    class BehindTheCheck : IStartupFilter
+    {
+        readonly CESTypeConnState _st;
+        public BehindTheCheck(CESTypeConnState st) { _st = st; }
+        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
+        {
+            next(app);
+            app.Map("/test/login", a => a.Run(async ctx =>
+            {
+                var st = _st;
+                st.isWeb = true;
+                st.loginInfo.userId = 1;
+                st.loginInfo.userLogin = "Admin";
+                st.loginInfo.userName = "Admin";
+                st.loginInfo.isAdmin = true;
+                st.loginInfo.isAuthAdmin = true;
+                st.loginInfo.feature = 7;
+                st.loginInfo.loginType = CESEnum_LoginType.logESWeb;
+                st.loginInfo.workDir = Path.Combine(AppContext.BaseDirectory, "chart", st.loginInfo.sesId);
+                Directory.CreateDirectory(st.loginInfo.workDir);
+                var conn = new ConnInfo { UserLoginName = "Admin", connCount = 1, HasWorkFlow = true, feature = 7 };
+                st.webLocalDBKey = st.loginInfo.sesId + " " + st.db;
+                conn.m_stateForBradeTix = st;
+                conn.localDBKey = st.webLocalDBKey;
+                ctx.Session.SetConnInfo(conn);
+                await ctx.Response.WriteAsync(JwtHelper.CreateToken(new JwtUser { jti = 1, ses = st.loginInfo.sesId }));
+            }));
+        };
+    }
+
+    public async Task<HttpClient> LoggedIn()
+    {
+        var c = CreateClient();
+        c.DefaultRequestHeaders.Add("estoken", await c.GetStringAsync("/test/login"));
+        return c;
+    }
+
+    public static async Task<JObject> Post(HttpClient c, string url, params (string, string)[] form)
+    {
+        var r = await c.PostAsync(url, new FormUrlEncodedContent(System.Linq.Enumerable.Select(form, f => new System.Collections.Generic.KeyValuePair<string, string>(f.Item1, f.Item2))));
+        return JObject.Parse(await r.Content.ReadAsStringAsync());
+    }
+}

@@ -1,0 +1,49 @@
+using System.Threading.Tasks;
+using Xunit;
+
+/// <summary>The web API's user and portal jobs (issue 16) through its routes.</summary>
+public class WebTests : IClassFixture<WebApp>
+{
+    readonly WebApp _app;
+    public WebTests(WebApp app) { _app = app; }
+
+    /// <summary>A web login goes to the application server and its licence check; the stand-ins refuse, and the
+    /// route answers with the refusal (ret -1 and the login error).</summary>
+    [Fact]
+    public async Task ALoginIsRefused()
+    {
+        var r = await WebApp.Post(_app.CreateClient(), "/api/User/Login", ("uid", "Admin"), ("pw", ""), ("db", "ESApp1"));
+        Assert.Equal(-1, (int)r["ret"]);
+        Assert.False(string.IsNullOrEmpty((string)r["msg"]), r.ToString());
+    }
+
+    [Fact]
+    public async Task APasswordChangedNeedsTheOldOneNext()
+    {
+        var c = await _app.LoggedIn();
+        Assert.Equal(0, (int)(await WebApp.Post(c, "/api/User/ChangePw", ("oldpw", ""), ("newpw", "abcdefg1")))["ret"]);
+        Assert.NotEqual(0, (int)(await WebApp.Post(c, "/api/User/ChangePw", ("oldpw", "wrong"), ("newpw", "abcdefg2")))["ret"]);
+        Assert.Equal(0, (int)(await WebApp.Post(c, "/api/User/ChangePw", ("oldpw", "abcdefg1"), ("newpw", "abcdefg2")))["ret"]);
+    }
+
+    [Fact]
+    public async Task UserOptionsSavedAreReadBack()
+    {
+        var c = await _app.LoggedIn();
+        var s = await WebApp.Post(c, "/api/User/SaveOpt", ("pageSize", "35"), ("multiPage", "true"), ("showTodo", "true"), ("hidBanners", ""));
+        Assert.Equal(0, (int)s["ret"]);
+        var r = await WebApp.Post(c, "/api/User/GetOpt");
+        Assert.Equal(35, (int)r["data"]["RecordsPerPage"]);
+    }
+
+    /// <summary>The portal home is the Home part of the application's web setting (ES_HomeInfo.WebSetting).</summary>
+    [Fact]
+    public async Task ThePortalHomeOfTheSession()
+    {
+        TestDb.Scalar("es_web", "update esapp1.ES_HomeInfo set WebSetting = '{\"Home\":{\"cols\":3}}'");
+        var c = await _app.LoggedIn();
+        var r = await WebApp.Post(c, "/api/Frame/GetHome");
+        Assert.Equal(0, (int)r["ret"]);
+        Assert.Equal(3, (int)r["data"]["cols"]);
+    }
+}
