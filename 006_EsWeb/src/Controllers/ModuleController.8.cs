@@ -405,7 +405,7 @@ public partial class ModuleController : BaseApiController
 		string fileNameExt = "";
 		// Formats not listed here leave the extension empty. GetTmpFile receives it by ref and may
 		// change it before it forms the download name.
-		switch (one.FileFormat)
+		switch ((CESEnum_fileFormat)one.FileFormat)
 		{
 		case CESEnum_fileFormat.xls:
 			fileNameExt = "xls";
@@ -421,7 +421,7 @@ public partial class ModuleController : BaseApiController
 			break;
 		}
 		string filePath = "";
-		if (!cTmpRepo.GetTmpFile(rtId, ref filePath, ref fileNameExt, one.FileFormat))
+		if (!cTmpRepo.GetTmpFile(rtId, ref filePath, ref fileNameExt, (CESEnum_fileFormat)one.FileFormat))
 		{
 			EchoError(cTmpRepo);
 		}

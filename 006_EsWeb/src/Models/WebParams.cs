@@ -393,4 +393,42 @@ namespace EsWeb.Models
         public string HiddenFlds { get; set; }
         public bool SelfUpd { get; set; }
     }
+    /// <summary>A template whose cases miss data rows (CheckTmpMissingData) or are to be repaired (RepairRepCase).</summary>
+    public class RepairParam
+    {
+        public string RtId { get; set; }
+        /// <summary>The case ids, comma separated.</summary>
+        public string RcIds { get; set; }
+    }
+
+    /// <summary>A design object moved to another class (UpdObjClass): its kind and id (RtId, or the query id).</summary>
+    public class ObjModel
+    {
+        public CESEnum_objType ObjType { get; set; }
+        public string RtId { get; set; }
+    }
+    /// <summary>One right as the pages post it: AuthBy 0 a role, 1 a user (Id and Name are the role's or the user's),
+    /// limited to the departments DeptIds when given.</summary>
+    public class AuthModel
+    {
+        public int AuthBy { get; set; }
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public string DeptIds { get; set; }
+        public string DeptNames { get; set; }
+    }
+
+    /// <summary>A right on a query (SaveQryAuth): read, with print and export.</summary>
+    public class QryAuthModel : AuthModel
+    {
+        public bool Prt { get; set; }
+        public bool Export { get; set; }
+    }
+
+    /// <summary>A right on a Word template (SaveWordTmpAuth).</summary>
+    public class WordTmpAuthModel : AuthModel
+    {
+        public bool CreateWord { get; set; }
+        public bool D { get; set; }
+    }
 }
