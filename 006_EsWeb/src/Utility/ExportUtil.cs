@@ -13,8 +13,6 @@ using NPOI.OpenXmlFormats.Dml;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using Org.BouncyCastle.Ocsp;
-using Spire.Xls;
-using SpireExcelAdv;
 using StackExchange.Redis;
 using System;
 using System.Collections.Generic;
@@ -27,9 +25,6 @@ using RenreLix;
 using EsWeb.Utility.ESWebCore;
 using VeltaTra;
 using System.Xml;
-using Spire.Xls.Core.Spreadsheet;
-using Spire.Doc;
-using Spire.Doc.Interface;
 using Microsoft.Extensions.Caching.Distributed;
 using EsWeb.Controllers;
 using System.Security.Cryptography.X509Certificates;
@@ -158,9 +153,9 @@ namespace EsWeb.Utility
                     {
                         Rules rule = new Rules(book,st);
                         string detail = "";
-                        bool isStop;
+                        bool isStop = false;
                         // Stop flag and detail outputs are discarded.
-                        rule.Rule_Apply("manualApply", Util.ToList<string>(rules, ','), null, out isStop, out isStop, out detail, out detail, false);
+                        rule.Rule_Apply("manualApply", Util.ToList<string>(rules, ','), null, ref isStop, ref isStop, ref detail, ref detail, false);
                     }
                 }
             }

@@ -1,0 +1,65 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using EsWeb.Utility.ESWebCore;
+using Microsoft.AspNetCore.Http;
+
+namespace EsWeb.Models
+{
+    /// <summary>
+    /// A mobile form of a session: what the session keeps of it (MbSessionData: properties, tables, values) and
+    /// the case book behind it (EsFuncBook). Written from its callers (StateManager, MbFormHelper); the mobile
+    /// controllers' other members of it come with them.
+    /// </summary>
+    public class MbForm
+    {
+        public MbSessionData sesData;
+        public EsFuncBook innerBook;
+        private HttpContext m_oContext;
+
+        public MbFormProp MbFormProp => sesData.MbFormProp;
+        public MbFormData MbFormData => sesData.MbFormData;
+        /// <summary>The form's tables by name.</summary>
+        public Dictionary<string, MbFormTable> Tables => sesData.MbFormData.FormTables;
+        /// <summary>The session's work folder.</summary>
+        public string WorkDir => sesData.thisConn.m_stateForBradeTix.loginInfo.workDir;
+
+        /// <summary>The form kept in the session (data) over its case book (bk).</summary>
+        public static MbForm LoadSesData(MbSessionData data, SessionCaseBook bk)
+        {
+            var fm = new MbForm { sesData = data, innerBook = new EsFuncBook(data.thisConn, null) };
+            fm.innerBook.Init(data.MbTables, bk);
+            return fm;
+        }
+
+        /// <summary>The form lives in the session across requests: it works with the request now running.</summary>
+        public void BindContext(HttpContext ctx)
+        {
+            m_oContext = ctx;
+        }
+
+        public void SetFldValue(string v, int rtfId, int index)
+        {
+            MbFormData.GetTableAndFldNameByRtfId(rtfId, out string tableName, out string _, out int _);
+            Tables[tableName].SetFldValue(v, rtfId, index);
+        }
+
+        /// <summary>
+        /// Puts the file at path into the cell of field rtfId, row index, of the case book (a picture for an image
+        /// field, else a file), shown as displayName (the file's own name when empty).
+        /// </summary>
+        public bool SetFile2Fld(string path, int rtfId, int index, string des, string displayName)
+        {
+            MbFormData.GetTableAndFldNameByRtfId(rtfId, out string tableName, out string _, out int rttId);
+            RtFld fld = Tables[tableName].Flds().First(f => f.RtfId == rtfId);
+            WebBookRepo book = innerBook.GetBaseBook(MbFormProp.kk);
+            int r = 0, c = 0;
+            innerBook.GetRCByFldId(book.xlTables, rttId, rtfId, index, ref r, ref c);
+            XlTable tab = book.xlTables.Tables.First(t => t.TabId == rttId);
+            int sh = tab.Fld(XlField.MakeLocalName(rtfId)).Rng.sheetIdx;
+            string name = string.IsNullOrEmpty(displayName) ? Path.GetFileName(path) : displayName;
+            book.UpdateFile(fld.BaseType == CESEnum_BaseType.图像 ? "pic" : "file", sh, r - 1, c - 1, name, path, name);
+            return book.ErrNumber == 0;
+        }
+    }
+}
