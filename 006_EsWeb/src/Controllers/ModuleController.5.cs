@@ -489,9 +489,9 @@ namespace EsWeb.Controllers
             {
                 f.HasBigValue = true;
             }
-            foreach (var dt in qry.SubTabs)
+            foreach (var sub in qry.SubTabs)
             {
-                foreach (var f in dt.Flds)
+                foreach (var f in sub.Flds)
                 {
                     f.HasBigValue = true;
                 }

@@ -417,7 +417,7 @@ namespace EsWeb.Controllers
                     rFs = rfs
                 });
             }
-            return base.Api(result);
+            return base.Api((object)result);
         }
         /// <summary>
         /// 网格规则测试。

@@ -78,7 +78,7 @@ cborepo.Connect(st);
 var list = cborepo.GetAll(new CESType_FilterObj
 {
 ObjTypes = string.Join(",", (int)CESEnum_objType.lib, (int)CESEnum_objType.cbo),
-OpType = CESEnum_ResponeType.Interface
+OpType = (int)CESEnum_ResponeType.Interface
 });
 if (list == null)
 {
@@ -174,7 +174,7 @@ cborepo.Connect(st);
 var list = cborepo.GetAll(new CESType_FilterObj
 {
 ObjTypes = string.Join(",", (int)CESEnum_objType.lib, (int)CESEnum_objType.cbo),
-OpType = CESEnum_ResponeType.Interface
+OpType = (int)CESEnum_ResponeType.Interface
 });
 if (list == null)
 {

@@ -431,4 +431,22 @@ namespace EsWeb.Models
         public bool CreateWord { get; set; }
         public bool D { get; set; }
     }
+    /// <summary>An expression to check (VerifyExps): its text and the kind cExpressionWrapper.Verify takes.</summary>
+    public class ExpType
+    {
+        public string Exp { get; set; }
+        public int Type { get; set; }
+    }
+
+    /// <summary>A parameter of a Word template as the page posts it (SaveWordTmpParams, into ESWordParam).</summary>
+    public class WordTmpParamModel
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public string Desc { get; set; }
+        public int Type { get; set; }
+        public int StdId { get; set; }
+        public bool Multi { get; set; }
+        public string ListFill { get; set; }
+    }
 }
