@@ -387,6 +387,21 @@ namespace EsWeb.Controllers
             return tabs;
         }
 
+        /// <summary>The tables of a template as this user sees them at workflow task tId (0: outside a task), rights and
+        /// hidden fields applied (cESM.GetBenchTmpTable); a failure is answered with the error.</summary>
+        protected ESRtTables GetTmpTables(string rtId, int tId = 0)
+        {
+            var tabs = new ESRtTables();
+            var acl = new cUserTmpAcl();
+            var esm = new cESM();
+            esm.Connect(st);
+            if (!esm.GetBenchTmpTable(ref tabs, ref acl, rtId, UserId, thisConn.m_oUserOption, tId, true, true))
+            {
+                throw new ApiException(esm.ErrNumber, esm.ErrDescription);
+            }
+            return tabs;
+        }
+
         protected string GetHostUrl()
         {
             var url = Request.Url.ToString();

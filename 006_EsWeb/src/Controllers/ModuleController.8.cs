@@ -178,7 +178,7 @@ public partial class ModuleController : BaseApiController
 	{
 		ESWebApiRepo eSWebApiRepo = new ESWebApiRepo();
 		eSWebApiRepo.Connect(st);
-		ESWebApi o = ((id != 0) ? eSWebApiRepo.GetOne(id, withFlds: true) : new ESWebApi());
+		ESWebApi o = ((id != 0) ? eSWebApiRepo.GetOne(id, true) : new ESWebApi());
 		ChkWebApiDgnAuth(o);
 		o.Name = name;
 		o.ApiUrl = apiUrl;
