@@ -449,4 +449,46 @@ namespace EsWeb.Models
         public bool Multi { get; set; }
         public string ListFill { get; set; }
     }
+    /// <summary>A table of a Word template as the designer shows and posts it (its data table, its template table and fields).</summary>
+    public class WordTmpTblModel
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public int RttId { get; set; }
+        public CESEnum_TabStyle Style { get; set; }
+        /// <summary>The name after the template's name ("_part" of "Rt_part").</summary>
+        public string PartName { get; set; }
+        public bool Created { get; set; }
+        public List<WordTmpFldModel> Flds { get; set; } = new List<WordTmpFldModel>();
+    }
+
+    /// <summary>A field of a Word template's table; Type is the id of its data domain.</summary>
+    public class WordTmpFldModel
+    {
+        public int Id { get; set; }
+        public int RtfId { get; set; }
+        public string Name { get; set; }
+        public int Type { get; set; }
+        public string StdName { get; set; }
+        public CESEnum_StdType StdType { get; set; }
+        public int StdId { get; set; }
+        public bool Hidden { get; set; }
+        public CESEnum_BaseType BaseType { get; set; }
+        public string ListFill { get; set; }
+        /// <summary>The display format as camel-case JSON of DataFmtParam.</summary>
+        public string DataFormat { get; set; }
+        public bool DFApplyToStdList { get; set; }
+    }
+    /// <summary>A fill item of a query rule as the designer posts it (into ESRuleQry_FillItem): the expression filling
+    /// field FldId, with its sort order, fill operation and base type as numbers.</summary>
+    public class RuleFillModel
+    {
+        public string Exp { get; set; }
+        public int Ord { get; set; }
+        public int Op { get; set; }
+        public int Type { get; set; }
+        public int FldId { get; set; }
+        public string FldName { get; set; }
+        public bool Lock { get; set; }
+    }
 }
