@@ -393,4 +393,102 @@ namespace EsWeb.Models
         public string HiddenFlds { get; set; }
         public bool SelfUpd { get; set; }
     }
+    /// <summary>A template whose cases miss data rows (CheckTmpMissingData) or are to be repaired (RepairRepCase).</summary>
+    public class RepairParam
+    {
+        public string RtId { get; set; }
+        /// <summary>The case ids, comma separated.</summary>
+        public string RcIds { get; set; }
+    }
+
+    /// <summary>A design object moved to another class (UpdObjClass): its kind and id (RtId, or the query id).</summary>
+    public class ObjModel
+    {
+        public CESEnum_objType ObjType { get; set; }
+        public string RtId { get; set; }
+    }
+    /// <summary>One right as the pages post it: AuthBy 0 a role, 1 a user (Id and Name are the role's or the user's),
+    /// limited to the departments DeptIds when given.</summary>
+    public class AuthModel
+    {
+        public int AuthBy { get; set; }
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public string DeptIds { get; set; }
+        public string DeptNames { get; set; }
+    }
+
+    /// <summary>A right on a query (SaveQryAuth): read, with print and export.</summary>
+    public class QryAuthModel : AuthModel
+    {
+        public bool Prt { get; set; }
+        public bool Export { get; set; }
+    }
+
+    /// <summary>A right on a Word template (SaveWordTmpAuth).</summary>
+    public class WordTmpAuthModel : AuthModel
+    {
+        public bool CreateWord { get; set; }
+        public bool D { get; set; }
+    }
+    /// <summary>An expression to check (VerifyExps): its text and the kind cExpressionWrapper.Verify takes.</summary>
+    public class ExpType
+    {
+        public string Exp { get; set; }
+        public int Type { get; set; }
+    }
+
+    /// <summary>A parameter of a Word template as the page posts it (SaveWordTmpParams, into ESWordParam).</summary>
+    public class WordTmpParamModel
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public string Desc { get; set; }
+        public int Type { get; set; }
+        public int StdId { get; set; }
+        public bool Multi { get; set; }
+        public string ListFill { get; set; }
+    }
+    /// <summary>A table of a Word template as the designer shows and posts it (its data table, its template table and fields).</summary>
+    public class WordTmpTblModel
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public int RttId { get; set; }
+        public CESEnum_TabStyle Style { get; set; }
+        /// <summary>The name after the template's name ("_part" of "Rt_part").</summary>
+        public string PartName { get; set; }
+        public bool Created { get; set; }
+        public List<WordTmpFldModel> Flds { get; set; } = new List<WordTmpFldModel>();
+    }
+
+    /// <summary>A field of a Word template's table; Type is the id of its data domain.</summary>
+    public class WordTmpFldModel
+    {
+        public int Id { get; set; }
+        public int RtfId { get; set; }
+        public string Name { get; set; }
+        public int Type { get; set; }
+        public string StdName { get; set; }
+        public CESEnum_StdType StdType { get; set; }
+        public int StdId { get; set; }
+        public bool Hidden { get; set; }
+        public CESEnum_BaseType BaseType { get; set; }
+        public string ListFill { get; set; }
+        /// <summary>The display format as camel-case JSON of DataFmtParam.</summary>
+        public string DataFormat { get; set; }
+        public bool DFApplyToStdList { get; set; }
+    }
+    /// <summary>A fill item of a query rule as the designer posts it (into ESRuleQry_FillItem): the expression filling
+    /// field FldId, with its sort order, fill operation and base type as numbers.</summary>
+    public class RuleFillModel
+    {
+        public string Exp { get; set; }
+        public int Ord { get; set; }
+        public int Op { get; set; }
+        public int Type { get; set; }
+        public int FldId { get; set; }
+        public string FldName { get; set; }
+        public bool Lock { get; set; }
+    }
 }
