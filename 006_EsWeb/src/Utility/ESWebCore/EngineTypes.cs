@@ -23,6 +23,14 @@ namespace EsWeb.Models
         notInTable = 11,
     }
 
+    /// <summary>What a scanned or photographed value fills (EsFuncBook.SetValueForBindFldStd).</summary>
+    public enum ImgOpType
+    {
+        Barcode = 0,
+        IdCard = 1,
+        VatInvoice = 2,
+    }
+
     /// <summary>One cell to calculate (RequestCal): 0-based sheet, row, column and the Enum_Auto mask.</summary>
     public class CalParamModel
     {
@@ -77,6 +85,30 @@ namespace ESCommonDefine
     {
         ToCase = 0,
         ToCaseOrg = 1,
+    }
+}
+
+namespace EsWeb.Utility
+{
+    /// <summary>The kind of client a licence check is made for (its isWeb flag: 1 for the web).</summary>
+    public enum ClientType
+    {
+        Desktop = 0,
+        Web = 1,
+    }
+}
+
+namespace EsWeb
+{
+    /// <summary>Text cut to a length (StringExtensions.ToSubString).</summary>
+    public static class StringHelper
+    {
+        /// <summary>At most len characters; with endDot a cut text ends in "...".</summary>
+        public static string SafeSubString(string s, int len, bool endDot)
+        {
+            if (string.IsNullOrEmpty(s) || s.Length <= len) return s;
+            return s.Substring(0, len) + (endDot ? "..." : "");
+        }
     }
 }
 

@@ -211,6 +211,22 @@ namespace EsWeb.Utility.ESWebCore
             return cells[sh - 1][r - 1][c - 1];
         }
 
+        /// <summary>
+        /// Whether the case is saved by itself after a fill: the template names fields for it
+        /// (AutoSaveFillRtfIds) and every one of them has a value now.
+        /// </summary>
+        public bool CanAutoSaveAfterFill()
+        {
+            string ids = thisBook?.AutoSaveFillRtfIds;
+            if (string.IsNullOrEmpty(ids) || m_oTabs == null) return false;
+            foreach (string id in ids.Split(',', StringSplitOptions.RemoveEmptyEntries))
+            {
+                XlField f = int.TryParse(id, out int fid) ? m_oTabs.GetFld(fid) : null;
+                if (f == null || string.IsNullOrEmpty(GetArrVCell(f.sheetId, f.Rng.r1, f.Rng.c1)?.v)) return false;
+            }
+            return true;
+        }
+
         /// <summary>The fields the template fills again when the case is saved automatically (template property).</summary>
         internal void GetAutoSaveFillRtfValFromLocal()
         {
