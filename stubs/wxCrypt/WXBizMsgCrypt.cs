@@ -1,11 +1,11 @@
-// Stand-in for WXBizMsgCrypt, WeCom's (WeChat Work) callback message encryption library, which NuGet
-// does not serve here, with the members EsWeb's WxHelper calls. It does the protocol's work: the
-// signature is the SHA-1 of token, timestamp, nonce and the cipher text sorted and joined; the text
-// is AES-256-CBC with the key from EncodingAESKey (its first 16 bytes are the IV), padded to 32-byte
-// blocks, and holds 16 random bytes, the message length (4 bytes, network order), the message and the
-// receiver id, which must be the corp id given.
+// Stand-in for WeCom's (WeChat Work) message-crypto library "wxCrypt", which NuGet does not serve:
+// the members EsWeb calls (WxHelper, WxLinkController). Callback messages are signed with SHA1 over
+// the sorted token, timestamp, nonce and ciphertext, and encrypted with AES-256-CBC (key = base64 of
+// the 43-character EncodingAESKey, IV = its first 16 bytes, PKCS#7 padding to 32 bytes); the plain
+// text is 16 random bytes, the message length (4 bytes, network order), the message and the corp id.
 using System;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
@@ -17,6 +17,7 @@ namespace wxCrypt.Tencent
         public const int WXBizMsgCrypt_OK = 0;
         public const int WXBizMsgCrypt_ValidateSignature_Error = -40001;
         public const int WXBizMsgCrypt_ParseXml_Error = -40002;
+        public const int WXBizMsgCrypt_ComputeSignature_Error = -40003;
         public const int WXBizMsgCrypt_IllegalAesKey = -40004;
         public const int WXBizMsgCrypt_ValidateCorpid_Error = -40005;
         public const int WXBizMsgCrypt_DecryptAES_Error = -40007;
@@ -30,69 +31,87 @@ namespace wxCrypt.Tencent
             m_sCorpID = sCorpID;
         }
 
-        private string Signature(string timeStamp, string nonce, string encrypt)
-        {
-            string[] parts = { m_sToken ?? "", timeStamp ?? "", nonce ?? "", encrypt ?? "" };
-            Array.Sort(parts, StringComparer.Ordinal);
-            byte[] hash = SHA1.HashData(Encoding.ASCII.GetBytes(string.Concat(parts)));
-            return Convert.ToHexString(hash).ToLowerInvariant();
-        }
-
-        private int Decrypt(string encrypt, ref string msg)
-        {
-            byte[] key;
-            try
-            {
-                key = Convert.FromBase64String((m_sEncodingAESKey ?? "") + "=");
-            }
-            catch (FormatException)
-            {
-                return WXBizMsgCrypt_IllegalAesKey;
-            }
-            if (key.Length != 32) return WXBizMsgCrypt_IllegalAesKey;
-            try
-            {
-                using Aes aes = Aes.Create();
-                aes.Key = key;
-                byte[] plain = aes.DecryptCbc(Convert.FromBase64String(encrypt), key.Take(16).ToArray(), PaddingMode.None);
-                int pad = plain[^1];
-                if (pad < 1 || pad > 32) pad = 0;
-                plain = plain.Take(plain.Length - pad).ToArray();
-                int len = (plain[16] << 24) | (plain[17] << 16) | (plain[18] << 8) | plain[19];
-                msg = Encoding.UTF8.GetString(plain, 20, len);
-                string corpId = Encoding.UTF8.GetString(plain, 20 + len, plain.Length - 20 - len);
-                return corpId == m_sCorpID ? WXBizMsgCrypt_OK : WXBizMsgCrypt_ValidateCorpid_Error;
-            }
-            catch (Exception)
-            {
-                return WXBizMsgCrypt_DecryptAES_Error;
-            }
-        }
-
-        /// <summary>Checks the URL WeCom calls on setup and gives back its decrypted echo text.</summary>
+        /// <summary>Checks the signature of the URL check and decrypts its echo string.</summary>
         public int VerifyURL(string sMsgSignature, string sTimeStamp, string sNonce, string sEchoStr, ref string sReplyEchoStr)
         {
-            if (Signature(sTimeStamp, sNonce, sEchoStr) != sMsgSignature) return WXBizMsgCrypt_ValidateSignature_Error;
+            int ret = VerifySignature(m_sToken, sTimeStamp, sNonce, sEchoStr, sMsgSignature);
+            if (ret != 0) return ret;
             return Decrypt(sEchoStr, ref sReplyEchoStr);
         }
 
-        /// <summary>Checks and decrypts a posted message (its Encrypt element) into its XML text.</summary>
+        /// <summary>Checks the signature of a posted message (its &lt;Encrypt&gt; element) and decrypts it.</summary>
         public int DecryptMsg(string sMsgSignature, string sTimeStamp, string sNonce, string sPostData, ref string sMsg)
         {
             string encrypt;
             try
             {
-                XmlDocument doc = new XmlDocument();
+                var doc = new XmlDocument();
                 doc.LoadXml(sPostData);
-                encrypt = doc.DocumentElement.SelectSingleNode("Encrypt")?.InnerText;
+                encrypt = doc.DocumentElement.SelectSingleNode("Encrypt").InnerText;
             }
-            catch (XmlException)
+            catch (Exception)
             {
                 return WXBizMsgCrypt_ParseXml_Error;
             }
-            if (encrypt == null) return WXBizMsgCrypt_ParseXml_Error;
-            if (Signature(sTimeStamp, sNonce, encrypt) != sMsgSignature) return WXBizMsgCrypt_ValidateSignature_Error;
+            int ret = VerifySignature(m_sToken, sTimeStamp, sNonce, encrypt, sMsgSignature);
+            if (ret != 0) return ret;
             return Decrypt(encrypt, ref sMsg);
+        }
+
+        public static int GenarateSinature(string sToken, string sTimeStamp, string sNonce, string sMsgEncrypt, ref string sMsgSignature)
+        {
+            try
+            {
+                var parts = new[] { sToken, sTimeStamp, sNonce, sMsgEncrypt };
+                Array.Sort(parts, string.CompareOrdinal);
+                var hash = SHA1.HashData(Encoding.ASCII.GetBytes(string.Concat(parts)));
+                sMsgSignature = Convert.ToHexString(hash).ToLowerInvariant();
+                return WXBizMsgCrypt_OK;
+            }
+            catch (Exception)
+            {
+                return WXBizMsgCrypt_ComputeSignature_Error;
+            }
+        }
+
+        private static int VerifySignature(string sToken, string sTimeStamp, string sNonce, string sMsgEncrypt, string sSigture)
+        {
+            string hash = "";
+            int ret = GenarateSinature(sToken, sTimeStamp, sNonce, sMsgEncrypt, ref hash);
+            if (ret != 0) return ret;
+            return hash == sSigture ? WXBizMsgCrypt_OK : WXBizMsgCrypt_ValidateSignature_Error;
+        }
+
+        private int Decrypt(string sEncrypt, ref string sMsg)
+        {
+            if (m_sEncodingAESKey == null || m_sEncodingAESKey.Length != 43) return WXBizMsgCrypt_IllegalAesKey;
+            byte[] plain;
+            try
+            {
+                byte[] key = Convert.FromBase64String(m_sEncodingAESKey + "=");
+                using var aes = Aes.Create();
+                aes.Key = key;
+                plain = aes.DecryptCbc(Convert.FromBase64String(sEncrypt), key.Take(16).ToArray(), PaddingMode.None);
+                int pad = plain[^1];
+                if (pad < 1 || pad > 32) pad = 0;
+                plain = plain.Take(plain.Length - pad).ToArray();
+            }
+            catch (Exception)
+            {
+                return WXBizMsgCrypt_DecryptAES_Error;
+            }
+            try
+            {
+                int len = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(plain, 16));
+                sMsg = Encoding.UTF8.GetString(plain, 20, len);
+                string corpId = Encoding.UTF8.GetString(plain, 20 + len, plain.Length - 20 - len);
+                if (corpId != m_sCorpID) return WXBizMsgCrypt_ValidateCorpid_Error;
+            }
+            catch (Exception)
+            {
+                return WXBizMsgCrypt_DecryptAES_Error;
+            }
+            return WXBizMsgCrypt_OK;
         }
     }
 }
