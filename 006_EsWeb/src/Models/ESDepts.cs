@@ -9,7 +9,7 @@ namespace EsWeb.Models
     /// </summary>
     public class ESDepts : Dictionary<int, ESDept>
     {
-        private CESTypeConnState m_oConnState = null;
+        private CESTypeConnState m_oConnState = default;
 
         private ESDeptRepo m_oRepository = new ESDeptRepo();
         public CESError err

@@ -240,7 +240,7 @@ namespace EsWeb.Models
                 XmlElement cond;
 
                 List<cESQryFld> list = new List<cESQryFld>();
-                ESCasedataRepo oBCD = new cRepCaseRepo();
+                cRepCaseRepo oBCD = new cRepCaseRepo();
                 oBCD.Connect(m_oSt,"","");
                 // Rebuilt from scratch on each call. After an exception the dictionary holds only
                 // the subtables finished before it.
@@ -364,7 +364,7 @@ namespace EsWeb.Models
             EsFuncBook oEsFunc = null;
             try
             {
-                oEsFunc = new EsWeb.Utility.ESWebCore.EsFuncBook(thisConn, ctx);
+                oEsFunc = new EsWeb.Models.EsFuncBook(thisConn, ctx);
                 Dictionary<int, string> rowData = null;
                 //主表
                 if (m_oQry20.Ds.DtId == dtId)

@@ -25,7 +25,7 @@ namespace EsWeb.Models
     public class WxUsers : Dictionary<string, WxUser>
     {
 
-        private CESTypeConnState m_st = null;
+        private CESTypeConnState m_st = default;
         public WxUsers() { }
         /// <summary>
         /// GetAll reads m_st.db, so it needs an instance built with this constructor.

@@ -88,30 +88,6 @@ namespace ESCommonDefine
     }
 }
 
-namespace EsWeb.Utility
-{
-    /// <summary>The kind of client a licence check is made for (its isWeb flag: 1 for the web).</summary>
-    public enum ClientType
-    {
-        Desktop = 0,
-        Web = 1,
-    }
-}
-
-namespace EsWeb
-{
-    /// <summary>Text cut to a length (StringExtensions.ToSubString).</summary>
-    public static class StringHelper
-    {
-        /// <summary>At most len characters; with endDot a cut text ends in "...".</summary>
-        public static string SafeSubString(string s, int len, bool endDot)
-        {
-            if (string.IsNullOrEmpty(s) || s.Length <= len) return s;
-            return s.Substring(0, len) + (endDot ? "..." : "");
-        }
-    }
-}
-
 namespace EsWeb.WebService
 {
     /// <summary>The Excel file kind of an uploaded case (DataUpload26.NewCase20).</summary>
