@@ -13,12 +13,17 @@ namespace EsWeb.Models
     /// </summary>
     public class MbForm
     {
-        public MbSessionData sesData;
+        public MbSessionData sesData = new MbSessionData();
         public EsFuncBook innerBook;
         private HttpContext m_oContext;
 
-        public MbFormProp MbFormProp => sesData.MbFormProp;
-        public MbFormData MbFormData => sesData.MbFormData;
+        public MbFormProp MbFormProp { get => sesData.MbFormProp; set => sesData.MbFormProp = value; }
+        public MbFormData MbFormData { get => sesData.MbFormData; set => sesData.MbFormData = value; }
+        public MbFuncInfo MbFuncInfo { get => sesData.MbFuncInfo; set => sesData.MbFuncInfo = value; }
+        public MbScenario MbScenarioObj { get => sesData.MbScenario; set => sesData.MbScenario = value; }
+        public List<MbChart> Charts { get => sesData.Charts; set => sesData.Charts = value; }
+        /// <summary>The form book's engine (null before the form is loaded).</summary>
+        public WebBookRepo WebBook => innerBook?.WebBook;
         /// <summary>The form's tables by name.</summary>
         public Dictionary<string, MbFormTable> Tables => sesData.MbFormData.FormTables;
         /// <summary>The session's work folder.</summary>
