@@ -436,7 +436,7 @@ public class BOTable : BaseDBOperator
 			else return default(T);
 		}
 		else
-			return oValue is T t ? t : (T)Convert.ChangeType(oValue, typeof(T));
+			return oValue is T t ? t : typeof(T).IsEnum ? (T)Enum.ToObject(typeof(T), Convert.ToInt64(oValue)) : (T)Convert.ChangeType(oValue, typeof(T));
 	}
 
 

@@ -2375,7 +2375,7 @@ public static partial class DBHelper
                 s = "int";
                 break;
             case ESDataTypes.esDouble:
-                s = string.Format("decimal({0},{1})", len, dec);
+                s = len > 0 ? string.Format("decimal({0},{1})", len, dec) : "decimal";
                 break;
             case ESDataTypes.esDateTime:
                 s = "datetime";

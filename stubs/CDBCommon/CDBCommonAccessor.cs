@@ -203,13 +203,21 @@ internal static partial class CDBCommonPINVOKE {
     /// <summary>What openGauss does with the SQL the program sends it and PostgreSQL, which stands in for
     /// the openGauss server, does not: a database's compatibility mode is left out of "create database";
     /// quoted names are compared without case (enable_ignore_case_in_dquotes, shown as on); "select top N"
-    /// takes the first N rows; "exec procedure args" is a call, and "call" runs a function as well as a procedure.</summary>
+    /// takes the first N rows; "exec procedure args" is a call, and "call" runs a function as well as a procedure;
+    /// a table's columns take the types of the databases the program creates (dbcompatibility 'B'):
+    /// nvarchar, datetime, blob and int AUTO_INCREMENT.</summary>
     string OpenGaussOnly(string sql) {
       if (Sqlite || Kind != dsOpenGauss) return sql;
       const RegexOptions i = RegexOptions.IgnoreCase;
       if (Regex.IsMatch(sql, @"^\s*show\s+enable_ignore_case_in_dquotes\b", i)) return "select 'on' as enable_ignore_case_in_dquotes";
       if (Regex.IsMatch(sql, @"^\s*(alter\s+database\s+\S+\s+)?set\s+enable_ignore_case_in_dquotes\b", i)) return "select 1";
       sql = Regex.Replace(sql, @"\s+dbcompatibility\s*=\s*'[^']*'", "", i);
+      if (Regex.IsMatch(sql, @"^\s*(create|alter)\s+(temporary\s+)?table\b", i)) {
+        sql = Regex.Replace(sql, @"\bnvarchar\s*\(", "varchar(", i);
+        sql = Regex.Replace(sql, @"\bdatetime\b", "timestamp", i);
+        sql = Regex.Replace(sql, @"\bblob\b", "bytea", i);
+        sql = Regex.Replace(sql, @"\bint\s+AUTO_INCREMENT\b", "serial", i);
+      }
       var sb = new StringBuilder(sql);
       for (int k = 0; k < sb.Length; k++) {
         char c = sb[k];
@@ -259,11 +267,13 @@ internal static partial class CDBCommonPINVOKE {
       catch { try { t.Rollback("es_sp"); } catch (Exception) { } throw; }
     }
     /// <summary>Writes with useTrans start a transaction when none is open; the caller commits it
-    /// (CommitTrans). A statement that PostgreSQL refuses inside a transaction block runs on its own.</summary>
+    /// (CommitTrans). A statement that PostgreSQL refuses inside a transaction block runs on its own.
+    /// A local store's statement outside a transaction stands alone, as SQLite's do: the case's engine
+    /// and its form share that store over several connections.</summary>
     internal int Write(bool useTrans, Func<int> body) {
       Open();
       bool began = false;
-      if (useTrans && Tx == null) { Tx = Conn.BeginTransaction(); began = true; }
+      if (useTrans && Tx == null && !Sqlite) { Tx = Conn.BeginTransaction(); began = true; }
       try { Affected = began ? body() : Guarded(body); }
       catch (Exception e) when (began) {
         EndTx(false);
@@ -327,7 +337,8 @@ internal static partial class CDBCommonPINVOKE {
     }
     internal int Insert(string table, ParamSet cols, string db, bool useTrans) {
       var named = cols.Cols.Where(c => c.Name != "").ToList();
-      string sql = $"insert into {Qualify(table, db)} ({string.Join(",", named.Select(c => c.Name))}) values ({string.Join(",", named.Select(c => "?"))})";
+      // a local store's columns are quoted: a copied column may bear a keyword's name (notnull)
+      string sql = $"insert into {Qualify(table, db)} ({string.Join(",", named.Select(c => Sqlite && !c.Name.StartsWith("\"") ? "\"" + c.Name + "\"" : c.Name))}) values ({string.Join(",", named.Select(c => "?"))})";
       return Write(useTrans, () => Enumerable.Range(0, cols.RowCount).Sum(r =>
         NonQuery(sql, named.Select(c => new Arg { Plain = c.PlainText, V = c.Val(r), T = c.DataType }).ToList())));
     }

@@ -130,7 +130,8 @@ internal static partial class CDBCommonPINVOKE {
   public static bool IDBAccessor_BeginTrans(HandleRef h) { Accessor a = A(h); return a.Run(false, () => { a.Open(); a.Tx ??= a.Conn.BeginTransaction(); return true; }); }
   public static bool IDBAccessor_CommitTrans(HandleRef h) { Accessor a = A(h); return a.Run(false, () => { a.EndTx(true); return true; }); }
   public static int IDBAccessor_RollbackTrans(HandleRef h) { Accessor a = A(h); return a.Run(-1, () => { a.EndTx(false); return 0; }); }
-  public static int IDBAccessor_BeginQueryBatch(HandleRef h) { Accessor a = A(h); lock (a) { a.Batch.Clear(); a.InBatch = true; } return 0; }
+  /// <summary>A batch's results are the list from its first entry on: what an earlier query left in the list goes out of it (it is not freed).</summary>
+  public static int IDBAccessor_BeginQueryBatch(HandleRef h) { Accessor a = A(h); lock (a) { a.Batch.Clear(); a.RsList.Clear(); a.InBatch = true; } return 0; }
   public static bool IDBAccessor_ExecQueryBatch(HandleRef h) { Accessor a = A(h); return a.Run(false, a.ExecBatch); }
   public static void IDBAccessor_ClearRsList(HandleRef h) { Accessor a = A(h); lock (a) a.ClearList(); }
   public static int IDBAccessor_SetBlob__SWIG_0(HandleRef h, string table, HandleRef cols, HandleRef wheres, string db, string dsName) {

@@ -548,7 +548,7 @@ namespace ESDCore
                 }
                 var tbDt = SubTable("ES_DataTable");
                 tbDt.ClearValues();
-                tbDt.SetFldValue("DtId", x.DtId, x.DtId);
+                tbDt.SetFldValue("DtId", x.DtId, (object)x.DtId);
                 tbDt.SetFldValue("State", 1);
                 if (!tbDt.Update2DB(-1, "", "State"))
                 {

@@ -2445,7 +2445,32 @@ create table if not exists ES_RTF_STD (
   UpdTime timestamp,
   objtype int,
   refType int,
-  stdType text
+  stdType text,
+  No int,
+  StdMia int,
+  MultiSel int,
+  TreeSeparateFill int,
+  CheckDescendant int,
+  OpCond text,
+  ListFill text,
+  StdValRefresh int,
+  FilterNoMatch int,
+  StdName varchar(200)
+)
+;
+create table if not exists ES_RTF_IDBIND (
+  StdId int,
+  RtfId int,
+  PartId int,
+  BindRtfId int,
+  BindRttId int
+)
+;
+create table if not exists ES_Rtf_PropBind (
+  RtId varchar(20),
+  RtfId int,
+  BindRtfId int,
+  Type int
 )
 ;
 create table if not exists ES_RtfLink (
@@ -2553,7 +2578,10 @@ create table if not exists ES_Rtfs (
   ScenarioType int,
   TId int,
   RtId1 text,
-  RtName1 text
+  RtName1 text,
+  NotNullCond text,
+  NotNullSpec text,
+  NotNullDistinct int
 )
 ;
 create table if not exists ES_Rtts (
@@ -2992,6 +3020,11 @@ create table if not exists ES_SignRc (
   SignId int,
   ProtectContent text,
   BindRtfIds varchar(1000)
+)
+;
+create table if not exists ES_SignFld (
+  RtfId int,
+  RtId varchar(20)
 )
 ;
 create table if not exists ES_SmCmd (
@@ -3494,7 +3527,7 @@ create table if not exists ES_TmpPic (
 )
 ;
 create table if not exists ES_TmpProp (
-  RtId bigint,
+  RtId varchar(20),
   SaveFile int,
   IgnoreFile int,
   SelLockedCell int,
@@ -4209,6 +4242,21 @@ create table if not exists ES_WfCase (
   State numeric
 )
 ;
+create table if not exists ES_WfLink (
+  RouteId int,
+  PId int,
+  TId int,
+  TTId int,
+  ShapeName varchar(50),
+  HasExp int,
+  ExpDesc text,
+  ExpSpec text,
+  LinkDesc varchar(500),
+  JointType int,
+  JointNum int,
+  JointNumType int
+)
+;
 create table if not exists ES_WfSelfAcl (
   piId text,
   UserId bigint,
@@ -4254,7 +4302,10 @@ create table if not exists ES_WfTask (
   BuiltInId int,
   AccState int,
   deptId int,
-  rtfs text
+  rtfs text,
+  ShapeName varchar(50),
+  PrintTimes int,
+  TSpec text
 )
 ;
 create table if not exists es_wftauthscope (
@@ -4274,6 +4325,34 @@ create table if not exists ES_WftRules (
   TId int,
   TName text,
   UpdTime timestamp
+)
+;
+create table if not exists ES_WftAuth (
+  TId int
+)
+;
+create table if not exists ES_WftDataTrans (
+  TId int
+)
+;
+create table if not exists ES_WftDeadLine (
+  TId int
+)
+;
+create table if not exists ES_WftFld (
+  TId int,
+  RtfId int,
+  Hidden int,
+  Editable int
+)
+;
+create table if not exists ES_WftJointCond (
+  TId int
+)
+;
+create table if not exists ES_WftRoles (
+  TId int,
+  RoleId int
 )
 ;
 create table if not exists ES_WiLink (
@@ -4339,7 +4418,12 @@ create table if not exists ES_WorkFlow (
   DeptId numeric,
   OrgId numeric,
   CreByName text,
-  RcId text
+  RcId text,
+  PName varchar(100),
+  PDesc varchar(500),
+  Enable int,
+  ShowAll int,
+  ShowSelf int
 )
 ;
 create table if not exists ES_WorkItem (

@@ -201,11 +201,14 @@ create or replace view ES_v_rtflink as select * from ES_RtfLink
 ;
 create or replace view ES_v_rtfmatchonsamefld as select * from ES_Rtfs
 ;
-create or replace view ES_v_rtfs as select * from ES_Rtfs
+create or replace view ES_v_rtfs as select r.RtfId, r.RtId, r.SheetId, r.FldId, r.RttId, r.RtfNo, r.DataRng, r.Rf, r.Rt, r.Cf, r.Ct, d.DtName || '.' || f.FldName as FullName, r.FldAlias, r.HeadMark, f.FldName as FldName, f.RealName as RealName, f.BaseType as BaseType, f.L as L, f.D as D, f.IfPk as IfPk, f.InnerType as InnerType, r.UpdTime, r.IfHidden, r.OrdNo, r.OrdType, r.GrpNo, r.GrpOrdType, r.GrpSortFlds, r.DataFormat, r.DFApplyToStdList, f.DataType as DataType, f.DtId as DtId, f.FldNo as FldNo, f.IsIdentity as IsIdentity, f.PicType as PicType, r.RtName, d.DtName as DtName, r.State, r.Style, f.DataEncrypt as DataEncrypt, r.StdId, r.OccurNo, r.IsIndex, r."notnull", r.NoClear, r.Locked, r.FldPrompt, r.FillPrompt, r.LinkType, r.LinkRtFld, r.TreeFilter, r.TreeFilterSpec, r.ListGrpSpec, r.TreeSeparateFill, r.StdLstIsMultiSel, r.ListFill, r.Overprint, r.NotPrint, r.IsFindFld, r.LogUpd, r.IsMerge, r.InExprWfLink, r.InExprTmpLock, r.InExprTmpNotice, r.ListFillSpec, r.LinkRt, r.LinkFld, r.StdValRefresh, r.FldSpecial, r.StdType, r.InputFingerPrint, r.RtnTypeOnFpMatched, r.RtnOnFpMatched, r.RtnOnFpMatchFail, r.ScopeOfFpMatch, r.RtfIdForFpMatch, r.FldMeanForFpMatch, r.LinkOpSpec, r.FpTmpSource, r.FpTmpDtId, r.FpTmpFldId, r.ShowFldId, r.MergeDependFld, f.IsVirtual as IsVirtual, r.LinkId, r.ScenarioType, r.TId, r.RtId1, r.RtName1, r.NotNullCond, r.NotNullSpec, r.NotNullDistinct, f.DataDecrypt as DataDecrypt
+  from ES_Rtfs r left join ES_DataField f on f.FldId = r.FldId left join ES_DataTable d on d.DtId = f.DtId
 ;
 create or replace view ES_v_rtfstd as select * from ES_RTF_STD
 ;
-create or replace view ES_v_rtts as select * from ES_Rtts
+create or replace view ES_v_rtts as select r.RttId, r.RtId, r.SheetId, r.DtId, r.OccurNo, r.Style, r.Extendable, r.Extendable1, r.IfHidden, r.Num, r.Alias, r.HasGrp, r.Required, r.UpdTime, r.SysFldOrd, d.DtName as DtName, d.RealName as RealName, d.State as State, d.DsId as DsId, s.DsName as DsName, d.RefName as RefName, d.SupportTrans as SupportTrans, d.BuiltIn as BuiltIn, m.RtName as RtName, h.SheetName as SheetName, r.ShowType, r.StatisticPos, r.StatisticType, r.LabelColor, r.NotSaveEmptyVal, s.DbmsType as DBmsType
+  from ES_Rtts r left join ES_DataTable d on d.DtId = r.DtId left join ES_DataSource s on s.DsId = d.DsId
+  left join ES_Tmp m on m.RtId = r.RtId left join es_tmpsheet h on h.RtId = r.RtId and h.sheetId = r.SheetId
 ;
 create or replace view ES_v_ruledelcase as select * from ES_RuleDelCase
 ;
@@ -213,7 +216,7 @@ create or replace view ES_v_ruledeldeta as select * from ES_RuleDelDetail
 ;
 create or replace view ES_v_rulefill as select * from ES_RuleFill
 ;
-create or replace view ES_v_ruleinsdeta as select * from ES_RuleInsDetail
+create or replace view ES_v_ruleinsdeta as select d.*, r.RtId from ES_RuleInsDetail d join ES_Rules r on r.RuleId = d.RuleId
 ;
 create or replace view ES_v_ruleinsdt as select * from ES_RuleInsDT
 ;
@@ -267,7 +270,12 @@ create or replace view ES_v_stdref as select * from ES_FillStd
 ;
 create or replace view ES_v_stdtree as select * from ES_FillStd
 ;
-create or replace view ES_v_sysvar_user1 as select * from ES_User
+create or replace view ES_v_sysvar_user1 as select u.userId, coalesce(u.UserName, '') as vUserName, coalesce(u.userLogin, '') as vUserLogin,
+  coalesce(d.DeptNo, '') as vDeptNo, coalesce(d.DeptName, '') as vDept, coalesce(d.FullName, '') as vDeptFullName, coalesce(d.OrgName, '') as vOrg,
+  coalesce(d.OrgNo, '') as vOrgNo, coalesce(d.OrgFullName, '') as vOrgFullName, coalesce(u.DispName, '') as vUserDisp,
+  coalesce(u.MobilePhone, '') as vUserMobilePhone, coalesce(u.userPwd, '') as vUserPwd, current_date::timestamp as vDate, localtimestamp as vNow,
+  to_char(localtimestamp, 'YYYYMMDDHH24MISSMS') as vTimeStamp
+  from ES_User u left join ES_Dept d on d.DeptId = u.DeptId
 ;
 create or replace view ES_v_tasksche as select * from ES_TaskSche
 ;
@@ -410,4 +418,18 @@ create or replace view ES_v_wxwftask as select * from ES_WfTask
 create or replace view ES_v_wxwftfld as select * from ES_WfTask
 ;
 create or replace view ES_v_wxworkitems as select * from ES_WorkItems
+;
+create or replace view ES_v_Rtf_PropBind as select * from ES_Rtf_PropBind
+;
+create or replace view ES_v_RuleProcedureParam as select * from ES_RuleProcedureParam
+;
+create or replace view ES_v_WfLink as select l.*, w.RtId from ES_WfLink l join ES_WorkFlow w on w.PId = l.PId
+;
+create or replace view ES_v_WfStarterAssign as select * from ES_WfTask
+;
+create or replace view ES_v_WftDataTrans as select * from ES_WftDataTrans
+;
+create or replace view ES_v_WftFld as select f.*, w.RtId from ES_WftFld f join ES_WfTask t on t.TId = f.TId join ES_WorkFlow w on w.PId = t.PId
+;
+create or replace view ES_v_WftJointCond as select * from ES_WftJointCond
 ;
