@@ -547,7 +547,7 @@ public class cWorkflowRepo : BOSet
                 return false;
             }
             ClearValuesAndFilter();
-            MainTable.SetFldValue("PId", x.PId, x.PId_0);
+            MainTable.SetFldValue("PId", x.PId, (object)x.PId_0);
             MainTable.SetFldValue("RtId", x.RtId);
             MainTable.SetFldValue("PName", x.PName);
             MainTable.SetFldValue("PDesc", x.PDesc);

@@ -248,8 +248,8 @@ public class BOFld
                break;
             case ESDataTypes.Long:
                // Exponent forms such as "1E5" need NumberStyles.Float, which Convert.ToDecimal
-               // does not accept.
-               if (v.ToString().Contains("E") || v.ToString().Contains("e"))
+               // does not accept. Only text has them: an enum value's name may hold an "e".
+               if (v is string && (v.ToString().Contains("E") || v.ToString().Contains("e")))
                   decimal.Parse(v.ToString(), NumberStyles.Float);
                else
                   Convert.ToDecimal(v);

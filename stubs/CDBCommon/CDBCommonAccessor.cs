@@ -205,7 +205,7 @@ internal static partial class CDBCommonPINVOKE {
     /// quoted names are compared without case (enable_ignore_case_in_dquotes, shown as on); "select top N"
     /// takes the first N rows; "exec procedure args" is a call, and "call" runs a function as well as a procedure;
     /// a table's columns take the types of the databases the program creates (dbcompatibility 'B'):
-    /// nvarchar, datetime, blob and int AUTO_INCREMENT.</summary>
+    /// nvarchar, datetime, blob and int AUTO_INCREMENT; an anonymous block ([declare] begin ... end) runs as a do block.</summary>
     string OpenGaussOnly(string sql) {
       if (Sqlite || Kind != dsOpenGauss) return sql;
       const RegexOptions i = RegexOptions.IgnoreCase;
@@ -237,6 +237,7 @@ internal static partial class CDBCommonPINVOKE {
         sql = sql.Substring(0, end) + " limit " + m.Groups[3].Value + sql.Substring(end);
         sql = sql.Remove(m.Groups[2].Index, m.Groups[2].Length);
       }
+      if (Regex.IsMatch(sql, @"^\s*(declare\s+)?begin\s+.*\bend\s*;?\s*$", i | RegexOptions.Singleline)) return "do $es$ " + sql + " $es$";
       var exec = Regex.Match(sql, @"^\s*exec\s+(\w+)\s*(.*?)\s*$", i | RegexOptions.Singleline);
       if (exec.Success) sql = "call " + exec.Groups[1].Value + " (" + exec.Groups[2].Value.Trim('(', ')') + ")";
       Match call = Regex.Match(sql, @"^\s*call\s+([\w.""]+)\s*\(", i);

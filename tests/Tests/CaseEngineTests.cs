@@ -4,13 +4,14 @@ using CLDBCommon;
 using ESCore;
 using ESDCore;
 using VeltaTra;
+using CoreRes.Data;
 using Xunit;
 
 /// <summary>Case engine (005): a form template with one table, a case of it saved through cESM and read back.</summary>
 public class CaseEngineTests
 {
     /// <summary>A template "Orders" with a simple table (Item text, Qty number) as the designer adds it.</summary>
-    static cTmp NewTmp(CESTypeConnState st, out ESRtTable rtt)
+    static cTmp NewTmp(CESTypeConnState st, out ESRtTable rtt, Action<cTmp> beforeTables = null)
     {
         var tmpRepo = new cTmpRepo();
         tmpRepo.Connect(st);
@@ -18,6 +19,7 @@ public class CaseEngineTests
         string book = Path.Combine(Path.GetTempPath(), "orders.xlsx");
         using (var f = File.Create(book)) { var wb = new NPOI.XSSF.UserModel.XSSFWorkbook(); wb.CreateSheet("Orders"); wb.Write(f); }
         Assert.True(tmpRepo.Add(ref tmp, book), tmpRepo.ErrDescription);
+        beforeTables?.Invoke(tmp);
         rtt = new ESRtTable { RtId = tmp.RtId, Name = "Orders", Style = CESEnum_TabStyle.simple };
         rtt.Fields.Add(new ESRtField { Name = "Item", RealName = "Item", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50 });
         rtt.Fields.Add(new ESRtField { Name = "Qty", RealName = "Qty", BaseType = CESEnum_BaseType.esBaseTypeNum });
@@ -62,5 +64,40 @@ public class CaseEngineTests
         Assert.Equal(tmp.RtId, opened.rtId);
         sql = $"select F{rtt.Fields[1].Id} from T{rtt.Id} where kk = '{opened.kk}'";
         Assert.Equal(3, Convert.ToInt32(DBHelper.CreateDba2Local("case2").CommitQuery(sql, null, "").get_fields(0)));
+    }
+
+    /// <summary>A case of a template with a flow "Fill" -> "Check": saving it at its first step hands it to the next.</summary>
+    [Fact]
+    public void SavingTheFirstStepMovesTheWorkItemToTheNextStep()
+    {
+        var st = St("es_case_flow");
+        var check = new cWfTask { TName = "Check", ShapeName = "t2", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive };
+        check.Auth.AuthType = CESEnum_wfAuthType.Assign;
+        cTmp tmp = NewTmp(st, out ESRtTable rtt, t =>
+        {
+            var wf = new cWorkflow { RtId = t.RtId, PName = "Orders flow" };
+            wf.AddTask(new cWfTask { TName = "Fill", ShapeName = "t1", TType = CESEnum_wfTaskType.startTask });
+            wf.AddTask(check);
+            wf.AddRoute(new cWfLink { ShapeName = "r1", FromTaskName = "Fill", ToTaskName = "Check" });
+            var wfRepo = new cWorkflowRepo();
+            wfRepo.Connect(st);
+            Assert.True(wfRepo.Save(ref wf), wfRepo.ErrDescription);
+        });
+        var esm = new cESM();
+        esm.Connect(st, "", "flow1");
+        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
+        int wftId = 0;
+        bool logout = false;
+        Assert.True(esm.CaseNew(tmp.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), esm.ErrDescription);
+        Assert.NotEqual("", wiId);
+        string s1 = "", s2 = "", s3 = "", s4 = "", s5 = "";
+        Assert.True(esm.CaseSave(kk, tmp.RtId, rcId, ref s1, ref s2, ref s3, ref s4, ref s5, true, wiId, wftId, wftName, nextWfts: $"{check.TId}-1"), esm.ErrDescription);
+
+        var wiRepo = new cWorkItemRepo();
+        wiRepo.Connect(st);
+        string next = "";
+        Assert.True(wiRepo.GetWiId(rcId, check.TId, CESEnum_wiState.wiState_Normal, ref next), wiRepo.ErrDescription);
+        Assert.NotEqual("", next);
+        Assert.NotEqual(wiId, next);
     }
 }
