@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using CLDBCommon;
 using ESCore;
 using ESDCore;
@@ -38,32 +39,58 @@ public class CaseEngineTests
         return st;
     }
 
+    /// <summary>A new case of tmp through cESM, with the values the form's client writes into the case's
+    /// local table (T&lt;table id&gt;, F&lt;field id&gt;); returns its RcId.</summary>
+    static string SaveCase(CESTypeConnState st, cTmp tmp, ESRtTable rtt, string localKey, string item, int qty)
+    {
+        var esm = new cESM();
+        esm.Connect(st, "", localKey);
+        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
+        int wftId = 0;
+        bool logout = false;
+        Assert.True(esm.CaseNew(tmp.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), esm.ErrDescription);
+        string sql = $"update T{rtt.Id} set F{rtt.Fields[0].Id} = '{item}', F{rtt.Fields[1].Id} = {qty} where kk = '{kk}'";
+        DBHelper.CreateDba2Local(localKey).ExecSql(ref sql);
+        string s1 = "", s2 = "", s3 = "", s4 = "", s5 = "";
+        Assert.True(esm.CaseSave(kk, tmp.RtId, rcId, ref s1, ref s2, ref s3, ref s4, ref s5, true), esm.ErrDescription);
+        return rcId;
+    }
+
     [Fact]
     public void ACaseSavedIsReadBack()
     {
         var st = St("es_case_save");
         cTmp tmp = NewTmp(st, out ESRtTable rtt);
-        var esm = new cESM();
-        esm.Connect(st, "", "case1");
-        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
-        int wftId = 0;
-        bool logout = false;
-        Assert.True(esm.CaseNew(tmp.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), esm.ErrDescription);
-        // The form's client writes what the user typed into the case's local table (T<table id>, F<field id>).
-        IDBAccessor local = DBHelper.CreateDba2Local("case1");
-        string sql = $"update T{rtt.Id} set F{rtt.Fields[0].Id} = 'Pen', F{rtt.Fields[1].Id} = 3 where kk = '{kk}'";
-        local.ExecSql(ref sql);
-        string s1 = "", s2 = "", s3 = "", s4 = "", s5 = "";
-        Assert.True(esm.CaseSave(kk, tmp.RtId, rcId, ref s1, ref s2, ref s3, ref s4, ref s5, true), esm.ErrDescription);
+        string rcId = SaveCase(st, tmp, rtt, "case1", "Pen", 3);
         Assert.Equal("Pen", TestDb.Scalar("es_case_save", $"select item from esapp1.orders where excelserverrcid = '{rcId}'"));
 
         var opened = new cOpenResult();
-        var esm2 = new cESM();
-        esm2.Connect(st, "", "case2");
-        Assert.True(esm2.CaseOpen(ref opened, rcId, true, noCheckAuth: true), esm2.ErrDescription);
+        var esm = new cESM();
+        esm.Connect(st, "", "case2");
+        Assert.True(esm.CaseOpen(ref opened, rcId, true, noCheckAuth: true), esm.ErrDescription);
         Assert.Equal(tmp.RtId, opened.rtId);
-        sql = $"select F{rtt.Fields[1].Id} from T{rtt.Id} where kk = '{opened.kk}'";
+        string sql = $"select F{rtt.Fields[1].Id} from T{rtt.Id} where kk = '{opened.kk}'";
         Assert.Equal(3, Convert.ToInt32(DBHelper.CreateDba2Local("case2").CommitQuery(sql, null, "").get_fields(0)));
+    }
+
+    /// <summary>Queries (cESDbQueryRepo, the data web service's query): a template's cases read with a condition on their table.</summary>
+    [Fact]
+    public void AQueryOfATemplatesDataKeepsTheRowsItsFilterMatches()
+    {
+        var st = St("es_case_query");
+        cTmp tmp = NewTmp(st, out ESRtTable rtt);
+        SaveCase(st, tmp, rtt, "qry1", "Pen", 3);
+        string ink = SaveCase(st, tmp, rtt, "qry2", "Ink", 7);
+
+        var repo = new cESDbQueryRepo();
+        repo.Connect(st);
+        int total = 0;
+        string pics = "", links = "";
+        var data = repo.GetReportData(tmp.RtId, new Dictionary<string, string> { ["Orders"] = "Qty > 5" }, null, "Orders.Item", "", 0, 0, ref total, ref pics, ref links);
+        Assert.True(data != null, repo.ErrDescription);
+        IESRecordset rs = data["Orders"];
+        Assert.Equal(1, rs.rowCount);
+        Assert.Equal(("Ink", ink), (rs.get_fieldsText("Item"), rs.get_fieldsText("ExcelServerRcId")));
     }
 
     /// <summary>A case of a template with a flow "Fill" -> "Check": saving it at its first step hands it to the next.</summary>
