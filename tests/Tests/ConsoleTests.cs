@@ -32,7 +32,7 @@ public class ConsoleTests
         {
             c.Open();
             new NpgsqlCommand("create schema essystem", c).ExecuteNonQuery();
-            foreach (string f in new[] { "ES_SysTables", "ES_v_SysViews", "ES_p_GetNewId", "data_Sys" })
+            foreach (string f in File.ReadAllLines(Path.Combine(dir, "..", "ESSystem.ini")).Where(l => l.Trim() != ""))
                 foreach (string s in File.ReadAllText(Path.Combine(dir, f + ".sql")).Split("\n;\n"))
                     if (s.Split('\n').Any(l => l.Trim() != "" && !l.TrimStart().StartsWith("--")))
                         new NpgsqlCommand(s, c).ExecuteNonQuery();
@@ -101,6 +101,54 @@ public class ConsoleTests
         Assert.Contains(TvNodeKey.NodeKey(1, 2), keys);  // applications
         Assert.Contains(TvNodeKey.NodeKey(1, 8), keys);  // system log
         Assert.Contains(TvNodeKey.NodeKey(1, 64), keys); // login log
+    }
+
+    /// <summary>The global address book's departments: saved through frm_Dept's view model, put in
+    /// order through frm_DeptOrder's and deleted through the main window's DeptDel.</summary>
+    [Fact]
+    public async Task ADepartmentIsAddedPutInOrderAndDeleted()
+    {
+        Install("es_console_dept");
+        var repo = new ESDeptRepo();
+        repo.Connect(Global.g_connState);
+        ESDept Dept(string no) => repo.GetList(-1, "").Cast<ESDept>().FirstOrDefault(d => d.No == no);
+        async Task Add(string no, int superId)
+        {
+            var vm = new DeptViewModel();
+            Assert.True(vm.Init(0, superId));
+            vm.DeptModel.No = no;
+            vm.DeptModel.Name = "Dept " + no;
+            Assert.Contains(await Messages(vm, () => vm.OkCommand.Execute(null)), m => m.Command == CESEnum_WinMessageCommand.OK);
+        }
+        await Add("D1", 0);
+        int top = Dept("D1").Id;
+        await Add("D11", top);
+        await Add("D12", top);
+        Assert.Equal($".{top}.{Dept("D12").Id}.", Dept("D12").Path);
+
+        var order = new DeptOrderViewModel();
+        var moved = await Messages(order, () =>
+        {
+            order.grd = new UC_DataGrid();
+            Assert.True(order.Init(top));
+            order.grd.CurrentRowIndex = 1;
+            order.UpRowCommand.Execute(null);
+            order.OkCommand.Execute(null);
+        });
+        Assert.Contains(moved, m => m.Command == CESEnum_WinMessageCommand.OK);
+        Assert.Equal((1, 2), (Dept("D12").OrdNum, Dept("D11").OrdNum));
+
+        var main = new MainViewModel();
+        await Messages(main, () =>
+        {
+            main.tv = new UC_TreeView();
+            main.tv.AddNode(TvNodeKey.NodeKey(58, 59), "", "", "dept");
+            main.InitGlobalDept();
+            main.tv.SelectedItem = main.tv.GetNode(TvNodeKey.NodeKey((int)NodeType.nodDept, Dept("D11").Id));
+            main.DeptDel();
+        });
+        Assert.Null(Dept("D11"));
+        Assert.NotNull(Dept("D12"));
     }
 
     [Fact]

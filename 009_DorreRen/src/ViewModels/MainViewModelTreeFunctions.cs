@@ -333,6 +333,7 @@ Public.TvNodeKey.NodeKey(1, 56), "folder");
             case Public.NodeType.nodImResult:
                 allowMnu = "mnSearch,mnHelp,mnSaveIm,mnClearIm,mnSearchSaveAs";
                 break;
+            case Public.NodeType.nodGlobal: // the address book's node (58/59) offers the organisation's menus
             case Public.NodeType.nodOrg:
                 allowMnu = "mnGlobal,mnNewDept,mnOrder,mnImportSplit,mnImportDept,mnImportUser,mnExportSplit,mnExportDept,mnExportUser";
               

@@ -261,8 +261,9 @@ namespace DorreRen.Views
             ((ViewModels.MainViewModel)DataContext).RefreshNode("");
         }
         /// <summary>
-        /// For a new department, the selected node's key is passed as the parent id and the
-        /// department id is 0. For an edit, the key is the department id itself.
+        /// For a new department, the selected department's key is passed as the parent id (0 at the
+        /// address book's own node) and the department id is 0. For an edit, the key is the
+        /// department id itself.
         /// </summary>
         private async void ShowDept(bool isNew)
         {
@@ -271,7 +272,7 @@ namespace DorreRen.Views
             int nodeType = 0; string nodeKey = "";
             Public.TvNodeKey.SplitNodeKey(m_sKey, ref nodeType, ref nodeKey);
             frm_Dept f = new frm_Dept();
-            await f.ShowAndReturn(this, isNew ? 0 : Convert.ToInt32(nodeKey), isNew ? Convert.ToInt32(nodeKey) : 0);
+            await f.ShowAndReturn(this, isNew ? 0 : Convert.ToInt32(nodeKey), isNew && nodeType == (int)Public.NodeType.nodDept ? Convert.ToInt32(nodeKey) : 0);
             if (f.DialogResult != Public.DialogResult.OK)
             {
                 return;
