@@ -11,7 +11,7 @@ using Xunit;
 
 /// <summary>The console's logs and queues (009): filter dialogs and the main window's grid commands,
 /// through their view models as the main window opens them, on an ESSystem installed as in ConsoleTests.</summary>
-[Collection("Console")]
+[Collection("server.ini")]
 public class ConsoleQueueTests
 {
     /// <summary>The main window's view model with the controls its Loaded handler hands over, after login.</summary>

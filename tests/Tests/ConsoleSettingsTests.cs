@@ -15,7 +15,7 @@ using Xunit;
 
 /// <summary>The console's system, security and service settings (009), each through the window's view model
 /// as the main window opens it, against an ESSystem installed as in ConsoleTests.</summary>
-[Collection("Console")]
+[Collection("server.ini")]
 public class ConsoleSettingsTests
 {
     [Fact]

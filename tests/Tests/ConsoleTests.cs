@@ -17,7 +17,7 @@ using Xunit;
 /// <summary>The admin console (009): its command line, the SysAdmin login and the main tree, against
 /// an ESSystem installed from the installer's scripts and named by a server.ini beside the tests (as
 /// the console reads it beside itself).</summary>
-[Collection("Console")]
+[Collection("server.ini")]
 public class ConsoleTests
 {
     /// <summary>A fresh database holding ESSystem (a schema, as on openGauss) from the installer's scripts,
@@ -42,8 +42,7 @@ public class ConsoleTests
         new ServerIni { server = "127.0.0.1", dbServer = "127.0.0.1", dbPort = TestDb.Port, dbUid = "postgres", dbPwd = "postgres", dbPwd2 = "postgres",
             dbPwdType = "1", dbmsType = CLDBCommon.DBMSTypes.esDsOpenGauss, driverType = CLDBCommon.EnumDriverType.esODBC,
             mainDatabase = database, entryDb = "postgres" }.Write(ini);
-        // Connections made for an earlier test's database are closed; the next ones read server.ini again.
-        new CLDBCommon.cDBAccessorCreator().clearSqlServerConns();
+        new CLDBCommon.cDBAccessorCreator().ClearSqlServerConns();
         Global.InitGlobal();
         Global.ReadIniCheckDb();
     }
@@ -53,8 +52,9 @@ public class ConsoleTests
     {
         var got = new List<WinMessage>();
         var recipient = new object();
-        // A body returning Task<T> is pumped on the UI thread until done (a bare Task is not).
-        return await AvaloniaTestApp.Session.Dispatch(async () =>
+        // The body returns a value so that Dispatch runs the UI loop until it has finished (its delays
+        // let the posted messages through).
+        await AvaloniaTestApp.Session.Dispatch(async () =>
         {
             WeakReferenceMessenger.Default.Register<WinMessage>(recipient, (_, m) => { if (m.Sender.Target == vm) got.Add(m); });
             run();
@@ -62,6 +62,7 @@ public class ConsoleTests
             WeakReferenceMessenger.Default.UnregisterAll(recipient);
             return got;
         }, CancellationToken.None);
+        return got;
     }
 
     [Fact]

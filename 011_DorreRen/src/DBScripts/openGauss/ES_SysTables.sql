@@ -31,6 +31,31 @@ create table if not exists ES_Application (
   saveFileInNFS int
 )
 ;
+create table if not exists ES_AutoTask (
+  TaskId int,
+  TaskName varchar(50),
+  TaskDesc varchar(500),
+  TaskType int,
+  CTime timestamp,
+  SchType int,
+  Cycle int,
+  CycleNum int,
+  Wk varchar(7),
+  Md int,
+  Tod int,
+  StartTime timestamp,
+  EndTime timestamp,
+  IntervalUnit int,
+  HInterval int,
+  SchDesc varchar(500),
+  Months varchar(50),
+  Enable int,
+  BaseTime timestamp,
+  Times int,
+  CustomUnit int,
+  CustomInterval int
+)
+;
 create table if not exists ES_DMREPOSITORY (
   REPOSITORY_ID int,
   WinUserPWd varchar(50),
@@ -891,6 +916,52 @@ create table if not exists ES_SyncSubServer (
   SubServerName varchar(50),
   SubServerNo varchar(50),
   DB varchar(50)
+)
+;
+create table if not exists ES_WxApp (
+  Id int,
+  AppId int,
+  Db text,
+  CorpId text,
+  AgentId int,
+  WxAppName text,
+  Secret text,
+  AdminSecret text,
+  Token text,
+  EncodingAESKey text,
+  CustomMenu int,
+  RedirectDomain text,
+  Url text,
+  ScanLogin int,
+  AppType int,
+  UpdTime timestamp
+)
+;
+create table if not exists ES_DingApp (
+  Id int,
+  AppId int,
+  Db text,
+  CorpId varchar(100),
+  AgentId numeric,
+  DingAppName varchar(100),
+  Secret varchar(100),
+  AppKey varchar(100),
+  Token varchar(100),
+  EncodingAESKey varchar(100),
+  Url varchar(100),
+  CustomMenu int,
+  ScanLogin int
+)
+;
+create table if not exists ES_FsApp (
+  Id int,
+  AppId int,
+  FsAppId varchar(50),
+  FsAppName varchar(100),
+  FsAppSecret varchar(100),
+  Db text,
+  Url varchar(100),
+  ScanLogin int
 )
 ;
 create table if not exists ES_GlobalSafe (
