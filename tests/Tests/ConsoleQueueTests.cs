@@ -91,3 +91,49 @@ public class ConsoleQueueTests
 
     static int Count(ESMailQ q) => q.GetAllMail().rowCount;
 }
+
+/// <summary>The console's backups (009): the backup plan window with its schedule window, through their
+/// view models as frm_Bkplan opens frm_Schedule.</summary>
+[Collection("server.ini")]
+public class ConsoleBackupTests
+{
+    [Fact]
+    public async Task BackupPlanIsSavedWithItsScheduleAndReadBack()
+    {
+        ConsoleTests.Install("es_console_bkplan");
+        // The plan window refuses openGauss ("not supported yet"); the server.ini product it reads is
+        // KingbaseES here, which this PostgreSQL server also stands for.
+        Global.g_oIni.dbmsType = CLDBCommon.DBMSTypes.esDsKingbaseES;
+        string dir = System.IO.Directory.CreateTempSubdirectory("bkplan").FullName;
+        BkplanViewModel vm = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            vm = new BkplanViewModel();
+            vm.Init(0);
+            var sche = new ScheduleViewModel();
+            sche.Init(vm.Schedule);
+            sche.ScheduleModel.WeekChecked = true;
+            sche.ScheduleModel.DayChecked = false;
+            sche.ScheduleModel.MondayChecked = true;
+            sche.OkCommand.Execute(null);
+            vm.BkplanModel.Sche = sche.ScheDesc;
+            vm.AppIds = "1";
+            vm.AppNames = "App1";
+            vm.BkplanModel.BKName = "nightly";
+            vm.BkplanModel.BKPath = dir;
+        }, CancellationToken.None);
+        var sent = await ConsoleTests.Messages(vm, () => vm.OkCommand.Execute(null));
+        Assert.Contains(sent, m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK);
+
+        var repo = new VeltaTra.ESBKPlanRepo();
+        repo.Connect(Global.g_connState, "", "");
+        var plans = repo.GetAll();
+        Assert.NotNull(plans);
+        var plan = repo.GetOne(Assert.Single(plans).TaskId);
+        Assert.Equal("nightly", plan.TaskName);
+        Assert.Equal(dir, plan.Path);
+        Assert.Equal("1", plan.AppIds);
+        Assert.Equal(CESEnum_TimeUnit.eUWeek, plan.Schedule.Cycle);
+        Assert.Equal(vm.Schedule.Description(), plan.Schedule.Description());
+    }
+}

@@ -984,3 +984,19 @@ create table if not exists ES_GlobalSafe (
   ChgPwdAtFstLogin int, ResetPwdBySMS int, ErrTimesAllowed int, PwdExpNotLogin int, AwakeAutomatically int
 )
 ;
+create table if not exists ES_BkPlan (
+  TaskId int,
+  Path varchar(500),
+  DelOld int,
+  DelNum int,
+  DelUnit int,
+  BkNfsFile int,
+  FilePath varchar(500),
+  LastTime timestamp
+)
+;
+create table if not exists ES_BkPlanApp (
+  TaskId int,
+  AppId int
+)
+;

@@ -55,3 +55,7 @@ select q.ImId, q.CreTime, q.UserId, q.TaskId, q.AppId, q.ImBody, q.SendTime, q.S
 from ES_ImQ q left join ES_Application a on a.appId = q.AppId
 where coalesce(q.State, 0) = 0
 ;
+-- A backup plan with its schedule (ES_AutoTask holds its name and timing).
+create or replace view ES_v_bkplan as
+select t.*, p.Path, p.DelOld, p.DelNum, p.DelUnit, p.BkNfsFile, p.FilePath, p.LastTime from ES_BkPlan p join ES_AutoTask t on t.TaskId = p.TaskId
+;
