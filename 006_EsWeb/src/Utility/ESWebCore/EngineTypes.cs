@@ -23,6 +23,14 @@ namespace EsWeb.Models
         notInTable = 11,
     }
 
+    /// <summary>What a scanned or photographed value fills (EsFuncBook.SetValueForBindFldStd).</summary>
+    public enum ImgOpType
+    {
+        Barcode = 0,
+        IdCard = 1,
+        VatInvoice = 2,
+    }
+
     /// <summary>One cell to calculate (RequestCal): 0-based sheet, row, column and the Enum_Auto mask.</summary>
     public class CalParamModel
     {
