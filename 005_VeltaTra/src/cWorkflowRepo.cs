@@ -530,6 +530,39 @@ public class cWorkflowRepo : BOSet
     /// <summary>
     /// Saves a workflow: the definition, its tasks (new ones get their ids) and its routes.
     /// </summary>
+    /// <summary>
+    /// Loads template rtId's workflow from the "workFlow" XML that cWorkflow.ToXml writes (its attributes,
+    /// Tasks, Links and graphic) over the workflow it has now, and saves it. saveas: the definition comes
+    /// from another template (a copy), as cWfTask.FromXml_ takes it.
+    /// </summary>
+    public bool FromSXml(string xml, string rtId, bool saveas = true)
+    {
+        try
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(xml);
+            XmlElement root = doc.DocumentElement;
+            cWorkflow x = GetOne(rtId, true, false, true) ?? new cWorkflow();
+            x.RtId = rtId;
+            x.PName = Pubfunc.getNodeAttr(root, "pName", "");
+            x.PDesc = Pubfunc.getNodeAttr(root, "pDesc", "");
+            x.ShowAll = Pubfunc.getNodeAttr(root, "showAll", "0") == "1";
+            x.Enable = Pubfunc.getNodeAttr(root, "enable", "1") == "1";
+            _LoadContext(rtId, out ESRoles roles, out ESDepts depts, out ESRtTables rtts, out cRules rules);
+            if (root.SelectSingleNode("Tasks") is XmlElement tasks)
+                x.Tasks.FromXml_(tasks, rtId, roles, depts, rtts, rules, saveas);
+            if (root.SelectSingleNode("Links") is XmlElement links)
+                x.Links.FromXml_(links);
+            x.Graphic = root.SelectSingleNode("graphic")?.OuterXml ?? "";
+            return Save(ref x);
+        }
+        catch (Exception e)
+        {
+            SetErr("Error in cWorkflowRepo.FromSXml: " + e.Message, CESEnum_ErrType.Customed);
+            return false;
+        }
+    }
+
     public bool Save(ref cWorkflow x)
     {
         bool trans = false;

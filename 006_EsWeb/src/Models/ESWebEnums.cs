@@ -155,3 +155,12 @@ public static class AclDefinition
         ByUser = 1,
     }
 }
+
+/// <summary>
+/// The kind of a read-scope entry ("fieldId:kind" in cBOAci_TmpRead.ByFlds, read by cACMgr as CESEnum_DataScopeType)
+/// that names no template field: the expression entry ("0:4"), which a template copy keeps as it is.
+/// </summary>
+public enum CESEnum_FldType
+{
+    MapField = CESEnum_DataScopeType.byExpr,
+}
