@@ -491,4 +491,82 @@ namespace EsWeb.Models
         public string FldName { get; set; }
         public bool Lock { get; set; }
     }
+    /// <summary>
+    /// The input parameters of an SMS query or a Word-template formula: name → base type (CESEnum_BaseType as a
+    /// number). As XML (ESSmCmdQry.QryParams) one element per parameter whose syntax ends in its type tag:
+    /// &lt;params name=".."&gt;&lt;param name="no" syntax="no[N]"/&gt;&lt;/params&gt;, [N] number, [D] date, [S] text.
+    /// </summary>
+    public class ExpParamModel
+    {
+        public string Name { get; set; } = "";
+        public Dictionary<string, string> Items { get; set; } = new Dictionary<string, string>();
+
+        public string ToXml()
+        {
+            var doc = new System.Xml.XmlDocument();
+            var root = doc.CreateElement("params");
+            root.SetAttribute("name", Name ?? "");
+            foreach (var it in Items)
+            {
+                var e = doc.CreateElement("param");
+                e.SetAttribute("name", it.Key);
+                string tag = it.Value == ((int)CESEnum_BaseType.esBaseTypeNum).ToString() ? "[N]"
+                    : it.Value == ((int)CESEnum_BaseType.esBaseTypeDate).ToString() ? "[D]" : "[S]";
+                e.SetAttribute("syntax", it.Key + tag);
+                root.AppendChild(e);
+            }
+            return root.OuterXml;
+        }
+
+        public static ExpParamModel FromXml(string xml)
+        {
+            var m = new ExpParamModel();
+            if (string.IsNullOrEmpty(xml)) return m;
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml(xml);
+            m.Name = doc.DocumentElement.GetAttribute("name");
+            foreach (System.Xml.XmlElement e in doc.DocumentElement.ChildNodes)
+            {
+                string syntax = e.GetAttribute("syntax");
+                string tag = syntax.Length >= 3 ? syntax.Substring(syntax.Length - 3) : "";
+                var type = tag == "[N]" ? CESEnum_BaseType.esBaseTypeNum : tag == "[D]" ? CESEnum_BaseType.esBaseTypeDate : CESEnum_BaseType.esBaseTypeString;
+                m.Items[e.GetAttribute("name")] = ((int)type).ToString();
+            }
+            return m;
+        }
+    }
+
+    /// <summary>
+    /// What an SMS query fills: variable name → expression. As XML (ESSmCmdQry.FillManner) one element per variable,
+    /// the expression as its text: &lt;fills&gt;&lt;fill name="v"&gt;expr&lt;/fill&gt;&lt;/fills&gt;.
+    /// </summary>
+    public class SmQryFillMannerModel
+    {
+        public Dictionary<string, string> Items { get; set; } = new Dictionary<string, string>();
+
+        public string ToXml()
+        {
+            var doc = new System.Xml.XmlDocument();
+            var root = doc.CreateElement("fills");
+            foreach (var it in Items)
+            {
+                var e = doc.CreateElement("fill");
+                e.SetAttribute("name", it.Key);
+                e.InnerText = it.Value ?? "";
+                root.AppendChild(e);
+            }
+            return root.OuterXml;
+        }
+
+        public static SmQryFillMannerModel FromXml(string xml)
+        {
+            var m = new SmQryFillMannerModel();
+            if (string.IsNullOrEmpty(xml)) return m;
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml(xml);
+            foreach (System.Xml.XmlElement e in doc.DocumentElement.ChildNodes)
+                m.Items[e.GetAttribute("name")] = e.InnerText;
+            return m;
+        }
+    }
 }
