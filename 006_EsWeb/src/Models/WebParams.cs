@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -567,6 +568,59 @@ namespace EsWeb.Models
             foreach (System.Xml.XmlElement e in doc.DocumentElement.ChildNodes)
                 m.Items[e.GetAttribute("name")] = e.InnerText;
             return m;
+        }
+    }
+    /// <summary>The fields of one table of a query as the designer posts them (keyed "t" + table id).</summary>
+    public class QryTabFldsParam
+    {
+        public List<QryFldParam> Flds { get; set; } = new List<QryFldParam>();
+    }
+
+    /// <summary>A field of a query (cESQryFld) as the designer shows and posts it, links included.</summary>
+    public class QryFldParam
+    {
+        public int FldId { get; set; }
+        public string FldName { get; set; }
+        public string Alias { get; set; }
+        public string RealName { get; set; }
+        public CESEnum_OrdType OrdType { get; set; }
+        public CESEnum_BaseType BaseType { get; set; }
+        public CESEnum_SpecialBaseType SpecialBaseType { get; set; }
+        public bool IsFilter { get; set; }
+        public bool IsGrp { get; set; }
+        public bool Hidden { get; set; }
+        public int Num { get; set; }
+        public string DataFormat { get; set; }
+        public bool DispTotal { get; set; }
+        public int StdId { get; set; }
+        public Enum_LinkType LinkType { get; set; }
+        public string OpCondSpecLinkRt { get; set; }
+        public List<cQryFldLink> Links { get; set; } = new List<cQryFldLink>();
+
+        public static QryFldParam FromQryFld(cESQryFld f)
+        {
+            return new QryFldParam
+            {
+                FldId = f.FldId, FldName = f.FldName, Alias = f.Alias, RealName = f.RealName, OrdType = f.OrdType, BaseType = f.BaseType,
+                SpecialBaseType = f.SpecialBaseType, IsFilter = f.IsFilter, IsGrp = f.IsGrp, Hidden = f.Hidden, Num = f.Num,
+                DataFormat = f.DataFormat, DispTotal = f.DispTotal, StdId = f.StdId, LinkType = f.LinkType,
+                OpCondSpecLinkRt = f.OpCondSpecLinkRt, Links = f.FldLinks.ToList()
+            };
+        }
+
+        /// <summary>The field of table dtId (the main table, or a sub table when isSub).</summary>
+        public cESQryFld ToQryFld(int dtId, bool isSub)
+        {
+            var f = new cESQryFld
+            {
+                FldId = FldId, FldName = FldName ?? "", Alias = Alias ?? "", RealName = RealName ?? "", OrdType = OrdType, BaseType = BaseType,
+                SpecialBaseType = SpecialBaseType, IsFilter = IsFilter, IsGrp = IsGrp, Hidden = Hidden, Num = Num,
+                DataFormat = DataFormat ?? "", DispTotal = DispTotal, StdId = StdId, DtId = dtId, OpCondSpecLinkRt = OpCondSpecLinkRt ?? ""
+            };
+            f.LinkType = LinkType;
+            for (int i = 0; i < Links.Count; i++)
+                f.FldLinks.Add(Links[i].LinkRtId + "|" + i, Links[i]);
+            return f;
         }
     }
 }
