@@ -13,3 +13,6 @@ select g, 0, current_date from generate_series(1, 97) g where not exists (select
 insert into ES_SysOpInterval (OpId, Interval, UpdTime)
 select g, 1, current_timestamp from generate_series(1, 6) g where not exists (select 1 from ES_SysOpInterval s where s.OpId = g)
 ;
+-- The global security settings row (Id 1) of the console's security nodes.
+insert into ES_GlobalSafe (id) select 1 where not exists (select 1 from ES_GlobalSafe)
+;
