@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -490,5 +491,136 @@ namespace EsWeb.Models
         public int FldId { get; set; }
         public string FldName { get; set; }
         public bool Lock { get; set; }
+    }
+    /// <summary>
+    /// The input parameters of an SMS query or a Word-template formula: name → base type (CESEnum_BaseType as a
+    /// number). As XML (ESSmCmdQry.QryParams) one element per parameter whose syntax ends in its type tag:
+    /// &lt;params name=".."&gt;&lt;param name="no" syntax="no[N]"/&gt;&lt;/params&gt;, [N] number, [D] date, [S] text.
+    /// </summary>
+    public class ExpParamModel
+    {
+        public string Name { get; set; } = "";
+        public Dictionary<string, string> Items { get; set; } = new Dictionary<string, string>();
+
+        public string ToXml()
+        {
+            var doc = new System.Xml.XmlDocument();
+            var root = doc.CreateElement("params");
+            root.SetAttribute("name", Name ?? "");
+            foreach (var it in Items)
+            {
+                var e = doc.CreateElement("param");
+                e.SetAttribute("name", it.Key);
+                string tag = it.Value == ((int)CESEnum_BaseType.esBaseTypeNum).ToString() ? "[N]"
+                    : it.Value == ((int)CESEnum_BaseType.esBaseTypeDate).ToString() ? "[D]" : "[S]";
+                e.SetAttribute("syntax", it.Key + tag);
+                root.AppendChild(e);
+            }
+            return root.OuterXml;
+        }
+
+        public static ExpParamModel FromXml(string xml)
+        {
+            var m = new ExpParamModel();
+            if (string.IsNullOrEmpty(xml)) return m;
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml(xml);
+            m.Name = doc.DocumentElement.GetAttribute("name");
+            foreach (System.Xml.XmlElement e in doc.DocumentElement.ChildNodes)
+            {
+                string syntax = e.GetAttribute("syntax");
+                string tag = syntax.Length >= 3 ? syntax.Substring(syntax.Length - 3) : "";
+                var type = tag == "[N]" ? CESEnum_BaseType.esBaseTypeNum : tag == "[D]" ? CESEnum_BaseType.esBaseTypeDate : CESEnum_BaseType.esBaseTypeString;
+                m.Items[e.GetAttribute("name")] = ((int)type).ToString();
+            }
+            return m;
+        }
+    }
+
+    /// <summary>
+    /// What an SMS query fills: variable name → expression. As XML (ESSmCmdQry.FillManner) one element per variable,
+    /// the expression as its text: &lt;fills&gt;&lt;fill name="v"&gt;expr&lt;/fill&gt;&lt;/fills&gt;.
+    /// </summary>
+    public class SmQryFillMannerModel
+    {
+        public Dictionary<string, string> Items { get; set; } = new Dictionary<string, string>();
+
+        public string ToXml()
+        {
+            var doc = new System.Xml.XmlDocument();
+            var root = doc.CreateElement("fills");
+            foreach (var it in Items)
+            {
+                var e = doc.CreateElement("fill");
+                e.SetAttribute("name", it.Key);
+                e.InnerText = it.Value ?? "";
+                root.AppendChild(e);
+            }
+            return root.OuterXml;
+        }
+
+        public static SmQryFillMannerModel FromXml(string xml)
+        {
+            var m = new SmQryFillMannerModel();
+            if (string.IsNullOrEmpty(xml)) return m;
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml(xml);
+            foreach (System.Xml.XmlElement e in doc.DocumentElement.ChildNodes)
+                m.Items[e.GetAttribute("name")] = e.InnerText;
+            return m;
+        }
+    }
+    /// <summary>The fields of one table of a query as the designer posts them (keyed "t" + table id).</summary>
+    public class QryTabFldsParam
+    {
+        public List<QryFldParam> Flds { get; set; } = new List<QryFldParam>();
+    }
+
+    /// <summary>A field of a query (cESQryFld) as the designer shows and posts it, links included.</summary>
+    public class QryFldParam
+    {
+        public int FldId { get; set; }
+        public string FldName { get; set; }
+        public string Alias { get; set; }
+        public string RealName { get; set; }
+        public CESEnum_OrdType OrdType { get; set; }
+        public CESEnum_BaseType BaseType { get; set; }
+        public CESEnum_SpecialBaseType SpecialBaseType { get; set; }
+        public bool IsFilter { get; set; }
+        public bool IsGrp { get; set; }
+        public bool Hidden { get; set; }
+        public int Num { get; set; }
+        public string DataFormat { get; set; }
+        public bool DispTotal { get; set; }
+        public int StdId { get; set; }
+        public Enum_LinkType LinkType { get; set; }
+        public string OpCondSpecLinkRt { get; set; }
+        public List<cQryFldLink> Links { get; set; } = new List<cQryFldLink>();
+
+        public static QryFldParam FromQryFld(cESQryFld f)
+        {
+            return new QryFldParam
+            {
+                FldId = f.FldId, FldName = f.FldName, Alias = f.Alias, RealName = f.RealName, OrdType = f.OrdType, BaseType = f.BaseType,
+                SpecialBaseType = f.SpecialBaseType, IsFilter = f.IsFilter, IsGrp = f.IsGrp, Hidden = f.Hidden, Num = f.Num,
+                DataFormat = f.DataFormat, DispTotal = f.DispTotal, StdId = f.StdId, LinkType = f.LinkType,
+                OpCondSpecLinkRt = f.OpCondSpecLinkRt, Links = f.FldLinks.ToList()
+            };
+        }
+
+        /// <summary>The field of table dtId (the main table, or a sub table when isSub).</summary>
+        public cESQryFld ToQryFld(int dtId, bool isSub)
+        {
+            var f = new cESQryFld
+            {
+                FldId = FldId, FldName = FldName ?? "", Alias = Alias ?? "", RealName = RealName ?? "", OrdType = OrdType, BaseType = BaseType,
+                SpecialBaseType = SpecialBaseType, IsFilter = IsFilter, IsGrp = IsGrp, Hidden = Hidden, Num = Num,
+                DataFormat = DataFormat ?? "", DispTotal = DispTotal, StdId = StdId, DtId = dtId, OpCondSpecLinkRt = OpCondSpecLinkRt ?? ""
+            };
+            f.LinkType = LinkType;
+            for (int i = 0; i < Links.Count; i++)
+                f.FldLinks.Add(Links[i].LinkRtId + "|" + i, Links[i]);
+            return f;
+        }
     }
 }
