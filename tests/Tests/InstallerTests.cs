@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using CLDBCommon;
 using Npgsql;
 using Xunit;
 
@@ -16,10 +17,11 @@ public class InstallerTests
         return Path.Combine(dir, "build", name, "bin", "Debug", "net10.0", name + ".dll");
     }
 
-    static (int code, string output) Run(string tool, string workDir, params string[] args)
+    static (int code, string output) Run(string tool, string workDir, string[] args, string home = null)
     {
         var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = workDir, RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.ArgumentList.Add(Tool(tool));
+        if (home != null) psi.Environment["HOME"] = home;
+        psi.ArgumentList.Add(tool.EndsWith(".dll") ? tool : Tool(tool));
         foreach (string a in args) psi.ArgumentList.Add(a);
         using var p = Process.Start(psi);
         var err = p.StandardError.ReadToEndAsync();
@@ -42,6 +44,7 @@ public class InstallerTests
         using var c = new NpgsqlConnection(TestDb.ConnString());
         c.Open();
         new NpgsqlCommand("DROP DATABASE IF EXISTS esmasterdb WITH (FORCE)", c).ExecuteNonQuery();
+        NpgsqlConnection.ClearAllPools();
     }
 
     [Fact]
@@ -49,7 +52,7 @@ public class InstallerTests
     {
         DropMain();
         string dir = Target();
-        var (code, output) = Run("CreateDB", dir, dir, "21.1.0", "/quiet", Quiet);
+        var (code, output) = Run("CreateDB", dir, new[] { dir, "21.1.0", "/quiet", Quiet });
 
         Assert.Equal(2, code);
         Assert.Contains("licence, registration and edition checks are refused.(-1)", output);
@@ -62,11 +65,12 @@ public class InstallerTests
     public void AQuietInstallWithoutTheDatabaseSettingsExitsWithOne()
     {
         string dir = Target();
-        Assert.Equal(1, Run("CreateDB", dir, dir, "21.1.0", "/quiet").code);
+        Assert.Equal(1, Run("CreateDB", dir, new[] { dir, "21.1.0", "/quiet" }).code);
     }
 
-    [Fact]
-    public void ASecondQuietInstallKeepsTheDatabasesAndUpgradesThem()
+    /// <summary>The databases as the installer makes them (from its scripts, behind the licence step that a
+    /// fresh install stops at), then CreateDB run over them, which keeps them and writes server.ini.</summary>
+    static (string dir, int code, string output) Installed()
     {
         DropMain();
         string main = TestDb.Fresh("esmasterdb");
@@ -77,13 +81,53 @@ public class InstallerTests
             dba.ExecSql(ref sql);
             dba.CommitTrans();
             InstallSchemaTests.RunList(dba, list);
+            new cDBAccessorCreator().RemoveAccessor("127.0.0.1", 7777, db, main);
         }
+        NpgsqlConnection.ClearAllPools();
         TestDb.Scalar(main, "insert into essystem.ES_Application(AppId,AppName,Db) values (1,'App1','ESApp1'); update essystem.ES_SysInfo set Version = '21.0.0'");
         string dir = Target();
-        var (code, output) = Run("CreateDB", dir, dir, "21.1.0", "/quiet", Quiet);
+        var (code, output) = Run("CreateDB", dir, new[] { dir, "21.1.0", "/quiet", Quiet });
+        return (dir, code, output);
+    }
+
+    [Fact]
+    public void ASecondQuietInstallKeepsTheDatabasesAndUpgradesThem()
+    {
+        var (dir, code, output) = Installed();
 
         Assert.True(code == 0, output);
         Assert.StartsWith("OK|", File.ReadAllText(Path.Combine(dir, "InstallDBResult.txt")));
-        Assert.Equal("21.1.0", TestDb.Scalar(main, "select Version from essystem.ES_SysInfo"));
+        Assert.Equal("21.1.0", TestDb.Scalar("esmasterdb", "select Version from essystem.ES_SysInfo"));
+    }
+
+    [Fact]
+    public void PackDBUpgradesTheInstalledDatabasesToTheVersionGiven()
+    {
+        string dir = Installed().dir, home = Target();
+        Directory.CreateDirectory(Path.Combine(home, ".config", "cynoren"));
+        File.WriteAllText(Path.Combine(home, ".config", "cynoren", "excelserver.ini"), "[main]\nappPath=" + dir + "\n");
+        var (code, output) = Run("PackDB", dir, new[] { "21.2.0", "1", "/quiet" }, home);
+
+        Assert.True(code == 0, output);
+        Assert.Equal("21.2.0", TestDb.Scalar("esmasterdb", "select Version from essystem.ES_SysInfo"));
+        Assert.Equal("21.2.0", TestDb.Scalar("esmasterdb", "select Version from esapp1.ES_HomeInfo"));
+    }
+
+    [Fact]
+    public void DropDBQuietDropsTheProgramsDatabases()
+    {
+        string dir = Installed().dir, product = Target();
+        foreach (string f in Directory.GetFiles(Path.GetDirectoryName(Tool("DropDB")), "*", SearchOption.AllDirectories))
+        {
+            string to = Path.Combine(product, Path.GetRelativePath(Path.GetDirectoryName(Tool("DropDB")), f));
+            Directory.CreateDirectory(Path.GetDirectoryName(to));
+            File.Copy(f, to);
+        }
+        File.Copy(Path.Combine(dir, "server.ini"), Path.Combine(product, "server.ini"));
+
+        var (code, output) = Run(Path.Combine(product, "DropDB.dll"), product, new[] { "/quiet" });
+
+        Assert.True(code == 0, output);
+        Assert.Equal(0L, TestDb.Scalar("postgres", "select count(*) from pg_database where datname = 'esmasterdb'"));
     }
 }
