@@ -37,38 +37,11 @@ namespace EsWeb.Models
         /// <summary>The last error of the form (its book's, once it has one).</summary>
         public CESError ErrInfo => innerBook?.err() ?? m_err;
 
-        /// <summary>The form's tables by name (the form data's tables).</summary>
-        public Dictionary<string, MbFormTable> Tables => MbFormData.FormTables;
-
-        /// <summary>The session's working folder, where the form's files are put.</summary>
-        public string WorkDir => sesData.thisConn.m_stateForBradeTix.SesWorkDir();
-
-        /// <summary>The form is kept across requests: it works on the request it is bound to.</summary>
-        public void BindContext(HttpContext ctx)
-        {
-            m_oCtx = ctx;
-        }
-
         /// <summary>The value of the field (rtfId) in row index of its table.</summary>
         public void SetFldValue(string v, int rtfId, int index = 0, string source = "")
         {
             MbFormData.GetTableAndFldNameByRtfId(rtfId, out string tableName, out string fldName, out int rttId);
             Tables[tableName].SetFldValue(v, fldName, index, source);
-        }
-
-        /// <summary>
-        /// A file (path) into the field (rtfId) in row index: the field takes the file's path, with its
-        /// name (or the file's own) as where the value came from. False when the file is missing.
-        /// </summary>
-        public bool SetFile2Fld(string path, int rtfId, int index, string des, string name)
-        {
-            if (!File.Exists(path))
-            {
-                m_err.SetError(-1, "file not found: " + path, "", CESEnum_ErrType.None);
-                return false;
-            }
-            SetFldValue(path, rtfId, index, string.IsNullOrEmpty(name) ? Path.GetFileName(path) : name);
-            return true;
         }
 
         /// <summary>The form from its session state and the case book kept for it in the session.</summary>
@@ -83,12 +56,6 @@ namespace EsWeb.Models
         public void BindContext(HttpContext ctx)
         {
             m_oContext = ctx;
-        }
-
-        public void SetFldValue(string v, int rtfId, int index)
-        {
-            MbFormData.GetTableAndFldNameByRtfId(rtfId, out string tableName, out string _, out int _);
-            Tables[tableName].SetFldValue(v, rtfId, index);
         }
 
         /// <summary>
