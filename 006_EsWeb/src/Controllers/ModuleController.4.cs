@@ -288,7 +288,7 @@ namespace EsWeb.Controllers
         {
             ESRoleRepo eSRoleRepo = new ESRoleRepo();
             eSRoleRepo.Connect(st);
-            ESRoles list = eSRoleRepo.GetList(false, "", false, asOption: true);
+            ESRoles list = eSRoleRepo.GetList(false, "", false);
             if (list == null)
             {
                 EchoError(eSRoleRepo);
@@ -365,7 +365,7 @@ namespace EsWeb.Controllers
                     deptIds = dsId.ToString();
                 }
             }
-            CLDBCommon.IESRecordset rs = eSUserRepo.GetUserLists(0, deptIds, cacheCode: true, showMajorGrp: true);
+            CLDBCommon.IESRecordset rs = eSUserRepo.GetUserLists(0, deptIds);
             if (rs == null)
             {
                 EchoError(eSUserRepo);
@@ -595,7 +595,7 @@ namespace EsWeb.Controllers
             List<MenuItem>? ApiClass = CanUseWebApi() ? _GetWebApiClass() : null;
             ESDBTableRepo eSDBTableRepo = new ESDBTableRepo();
             eSDBTableRepo.Connect(st);
-            var data = from t in (qry ? eSDBTableRepo.GetAllForDesigner_Qry(num, appendDimension: true) : (rewrite ? eSDBTableRepo.GetAllForDesigner_Write(num, appendDimension: true) : eSDBTableRepo.GetAllForDesigner_Map(num, appendDimension: true))).Where(
+            var data = from t in (qry ? eSDBTableRepo.GetAllForDesigner_Qry(num) : (rewrite ? eSDBTableRepo.GetAllForDesigner_Write(num) : eSDBTableRepo.GetAllForDesigner_Map(num))).Where(
                        (t) => t.Created || t.IsView)
                        select new
                        {

@@ -196,7 +196,7 @@ public partial class ModuleController : BaseApiController
 		}
 		if (id == 0)
 		{
-			if (!eSWebApiRepo.Add(ref o, withFlds: false))
+			if (!eSWebApiRepo.Add(ref o))
 			{
 				EchoError(eSWebApiRepo);
 			}
@@ -310,7 +310,7 @@ public partial class ModuleController : BaseApiController
 	{
 		cTmpRepo cTmpRepo = new cTmpRepo();
 		cTmpRepo.Connect(thisConn.m_stateForBradeTix);
-		cTmps cTmps = cTmpRepo.GetAll(thisConn.m_stateForBradeTix.loginInfo.userId, 0, !initData, OnlyObbObbRpt: true, isForInit: initData);
+		cTmps cTmps = cTmpRepo.GetAll(thisConn.m_stateForBradeTix.loginInfo.userId, 0, !initData, false, initData);
 		if (cTmps == null)
 		{
 			EchoError(cTmpRepo);
@@ -594,7 +594,7 @@ public partial class ModuleController : BaseApiController
 	{
 		cTmpRepo cTmpRepo = new cTmpRepo();
 		cTmpRepo.Connect(st);
-		cTmps cTmps = cTmpRepo.GetAll("", 0, rtIds, withSuper: true);
+		cTmps cTmps = cTmpRepo.GetAll("", 0, rtIds);
 		if (cTmps == null)
 		{
 			return Api(-1, cTmpRepo.ErrDescription);
@@ -695,7 +695,7 @@ public partial class ModuleController : BaseApiController
 		{
 			cESType_FilterRtTable.CreatedOnly = true;
 			cESType_FilterRtTable.RtId = item;
-			ESRtTables eSRtTables = eSRtTableRepo.GetAll(cESType_FilterRtTable, withName: true);
+			ESRtTables eSRtTables = eSRtTableRepo.GetAll(cESType_FilterRtTable);
 			// Any lookup failure aborts the whole check, and the results gathered so far are
 			// dropped.
 			if (eSRtTables == null)
