@@ -127,4 +127,29 @@ public class CaseEngineTests
         Assert.NotEqual("", next);
         Assert.NotEqual(wiId, next);
     }
+
+    /// <summary>Rules: a query rule's condition (a template reminder's, cTmpRmdRepo.GetSpec) parsed by the
+    /// expression engine and run by cRuleAgent over the template's data.</summary>
+    [Fact]
+    public void AQueryRuleSelectsTheCasesItsConditionHolds()
+    {
+        var st = St("es_case_rule");
+        cTmp tmp = NewTmp(st, out ESRtTable rtt);
+        SaveCase(st, tmp, rtt, "rule1", "Pen", 3);
+        SaveCase(st, tmp, rtt, "rule2", "Ink", 7);
+        var rtRepo = new ESRtTableRepo();
+        rtRepo.Connect(st);
+        ESRtTables tables = rtRepo.GetAll(tmp.RtId);
+
+        var rmdRepo = new cTmpRmdRepo();
+        rmdRepo.Connect(st);
+        string spec = rmdRepo.GetSpec("Orders", tables, "Orders.Qty > 5");
+        Assert.False(string.IsNullOrEmpty(spec), rmdRepo.ErrDescription);
+        var agent = new cRuleAgent();
+        agent.Connect(st);
+        IESRecordset rs = agent.ApplySimple(spec);
+        Assert.True(rs != null, agent.ErrDescription);
+        Assert.Equal(1, rs.rowCount);
+        Assert.Equal("Ink", rs.get_fieldsText("Item"));
+    }
 }

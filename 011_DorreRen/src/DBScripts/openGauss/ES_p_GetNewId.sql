@@ -34,3 +34,9 @@ begin
 end
 $$
 ;
+-- isnull(value, default): the SQL that rules keep in their specs is written in SQL Server's form
+-- (cRuleBase's DbType), ISNULL included.
+create or replace function isnull(p_v anyelement, p_default anyelement) returns anyelement
+language sql immutable
+as $$ select coalesce(p_v, p_default) $$
+;
