@@ -40,3 +40,8 @@ create or replace function isnull(p_v anyelement, p_default anyelement) returns 
 language sql immutable
 as $$ select coalesce(p_v, p_default) $$
 ;
+-- getdate(): the current local time, as the program's SQL Server-style queries ask for it.
+create or replace function getdate() returns timestamp
+language sql
+as $$ select localtimestamp $$
+;

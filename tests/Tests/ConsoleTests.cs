@@ -9,6 +9,8 @@ using CommunityToolkit.Mvvm.Messaging;
 using DorreRen.Messenger;
 using DorreRen.Public;
 using DorreRen.ViewModels;
+using DorreRen.Views;
+using Avalonia.Controls;
 using Npgsql;
 using Xunit;
 
@@ -20,7 +22,7 @@ public class ConsoleTests
 {
     /// <summary>A fresh database holding ESSystem (a schema, as on openGauss) from the installer's scripts,
     /// and server.ini beside the tests naming it; the console's connection state is read from it.</summary>
-    static void Install(string database)
+    internal static void Install(string database)
     {
         string dir = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(dir, "Program.slnx"))) dir = Path.GetDirectoryName(dir);
@@ -30,7 +32,7 @@ public class ConsoleTests
         {
             c.Open();
             new NpgsqlCommand("create schema essystem", c).ExecuteNonQuery();
-            foreach (string f in new[] { "ES_SysTables", "ES_v_SysViews", "ES_p_GetNewId", "data_Sys" })
+            foreach (string f in File.ReadAllLines(Path.Combine(dir, "..", "ESSystem.ini")).Where(l => l.Trim() != ""))
                 foreach (string s in File.ReadAllText(Path.Combine(dir, f + ".sql")).Split("\n;\n"))
                     if (s.Split('\n').Any(l => l.Trim() != "" && !l.TrimStart().StartsWith("--")))
                         new NpgsqlCommand(s, c).ExecuteNonQuery();
@@ -40,23 +42,26 @@ public class ConsoleTests
         new ServerIni { server = "127.0.0.1", dbServer = "127.0.0.1", dbPort = TestDb.Port, dbUid = "postgres", dbPwd = "postgres", dbPwd2 = "postgres",
             dbPwdType = "1", dbmsType = CLDBCommon.DBMSTypes.esDsOpenGauss, driverType = CLDBCommon.EnumDriverType.esODBC,
             mainDatabase = database, entryDb = "postgres" }.Write(ini);
+        // Connections made for an earlier test's database are closed; the next ones read server.ini again.
+        new CLDBCommon.cDBAccessorCreator().clearSqlServerConns();
         Global.InitGlobal();
         Global.ReadIniCheckDb();
     }
 
     /// <summary>Runs a view model command on the UI thread and returns the window messages it sent.</summary>
-    static async Task<List<WinMessage>> Messages(object vm, Action run)
+    internal static async Task<List<WinMessage>> Messages(object vm, Action run)
     {
         var got = new List<WinMessage>();
         var recipient = new object();
-        await AvaloniaTestApp.Session.Dispatch(async () =>
+        // A body returning Task<T> is pumped on the UI thread until done (a bare Task is not).
+        return await AvaloniaTestApp.Session.Dispatch(async () =>
         {
             WeakReferenceMessenger.Default.Register<WinMessage>(recipient, (_, m) => { if (m.Sender.Target == vm) got.Add(m); });
             run();
             for (int i = 0; i < 20; i++) await Task.Delay(10);
             WeakReferenceMessenger.Default.UnregisterAll(recipient);
+            return got;
         }, CancellationToken.None);
-        return got;
     }
 
     [Fact]
@@ -75,6 +80,74 @@ public class ConsoleTests
         var refused = await Messages(vm, () => vm.OkCommand.Execute(null));
         Assert.DoesNotContain(refused, m => m.Command == CESEnum_WinMessageCommand.OK);
         Assert.Contains(refused, m => m.Command == CESEnum_WinMessageCommand.ShowMessage);
+    }
+
+    [Fact]
+    public async Task MainTreeHoldsTheTopNodesForALoggedInAdmin()
+    {
+        Install("es_console_tree");
+        List<string> keys = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var w = new frm_Main();
+            var vm = (MainViewModel)w.DataContext;
+            vm.tv = w.FindControl<UC_TreeView>("tv");
+            vm.cm = w.FindControl<ContextMenu>("cm");
+            vm.mnuTreeAction = w.FindControl<MenuItem>("mnuTreeAction");
+            vm.AfterLogin(true);
+            keys = vm.tv.Nodes.SelectMany(n => n.Children.Prepend(n)).Select(n => n.Key).ToList();
+        }, CancellationToken.None);
+        Assert.Contains(TvNodeKey.NodeKey(1, 2), keys);  // applications
+        Assert.Contains(TvNodeKey.NodeKey(1, 8), keys);  // system log
+        Assert.Contains(TvNodeKey.NodeKey(1, 64), keys); // login log
+    }
+
+    /// <summary>The global address book's departments: saved through frm_Dept's view model, put in
+    /// order through frm_DeptOrder's and deleted through the main window's DeptDel.</summary>
+    [Fact]
+    public async Task ADepartmentIsAddedPutInOrderAndDeleted()
+    {
+        Install("es_console_dept");
+        var repo = new ESDeptRepo();
+        repo.Connect(Global.g_connState);
+        ESDept Dept(string no) => repo.GetList(-1, "").Cast<ESDept>().FirstOrDefault(d => d.No == no);
+        async Task Add(string no, int superId)
+        {
+            var vm = new DeptViewModel();
+            Assert.True(vm.Init(0, superId));
+            vm.DeptModel.No = no;
+            vm.DeptModel.Name = "Dept " + no;
+            Assert.Contains(await Messages(vm, () => vm.OkCommand.Execute(null)), m => m.Command == CESEnum_WinMessageCommand.OK);
+        }
+        await Add("D1", 0);
+        int top = Dept("D1").Id;
+        await Add("D11", top);
+        await Add("D12", top);
+        Assert.Equal($".{top}.{Dept("D12").Id}.", Dept("D12").Path);
+
+        var order = new DeptOrderViewModel();
+        var moved = await Messages(order, () =>
+        {
+            order.grd = new UC_DataGrid();
+            Assert.True(order.Init(top));
+            order.grd.CurrentRowIndex = 1;
+            order.UpRowCommand.Execute(null);
+            order.OkCommand.Execute(null);
+        });
+        Assert.Contains(moved, m => m.Command == CESEnum_WinMessageCommand.OK);
+        Assert.Equal((1, 2), (Dept("D12").OrdNum, Dept("D11").OrdNum));
+
+        var main = new MainViewModel();
+        await Messages(main, () =>
+        {
+            main.tv = new UC_TreeView();
+            main.tv.AddNode(TvNodeKey.NodeKey(58, 59), "", "", "dept");
+            main.InitGlobalDept();
+            main.tv.SelectedItem = main.tv.GetNode(TvNodeKey.NodeKey((int)NodeType.nodDept, Dept("D11").Id));
+            main.DeptDel();
+        });
+        Assert.Null(Dept("D11"));
+        Assert.NotNull(Dept("D12"));
     }
 
     [Fact]
