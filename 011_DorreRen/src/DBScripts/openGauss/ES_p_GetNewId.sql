@@ -34,6 +34,12 @@ begin
 end
 $$
 ;
+-- isnull(value, default): the SQL that rules keep in their specs is written in SQL Server's form
+-- (cRuleBase's DbType), ISNULL included.
+create or replace function isnull(p_v anyelement, p_default anyelement) returns anyelement
+language sql immutable
+as $$ select coalesce(p_v, p_default) $$
+;
 -- getdate(): the current local time, as the program's SQL Server-style queries ask for it.
 create or replace function getdate() returns timestamp
 language sql
