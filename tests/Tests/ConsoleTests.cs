@@ -45,6 +45,9 @@ public class ConsoleTests
         new CLDBCommon.cDBAccessorCreator().ClearSqlServerConns();
         Global.InitGlobal();
         Global.ReadIniCheckDb();
+        // A session of its own, so that no connection an earlier test left for ESSystem (per session
+        // and thread) is reused.
+        Global.g_connState.loginInfo.sesId = database;
     }
 
     /// <summary>Runs a view model command on the UI thread and returns the window messages it sent.</summary>
@@ -149,6 +152,40 @@ public class ConsoleTests
         });
         Assert.Null(Dept("D11"));
         Assert.NotNull(Dept("D12"));
+    }
+
+    /// <summary>A global user saved through frm_User's view model with a password, then disabled there
+    /// (state 停用, key 2).</summary>
+    [Fact]
+    public async Task AUserIsAddedWithAPasswordAndDisabled()
+    {
+        Install("es_console_user");
+        var depts = new ESDeptRepo();
+        depts.Connect(Global.g_connState);
+        Assert.True(depts.Save(new ESDept { No = "D1", Name = "Sales" }), depts.ErrDescription);
+        int deptId = ((ESDept)depts.MyObj).Id;
+        async Task Save(int userId, Action<UserViewModel> edit)
+        {
+            var vm = new UserViewModel();
+            var got = await Messages(vm, () => { vm.Init(userId, deptId); edit(vm); vm.OkCommand.Execute(null); });
+            Assert.Contains(got, m => m.Command == CESEnum_WinMessageCommand.OK);
+        }
+        await Save(0, vm =>
+        {
+            vm.UserModel.UserName = "Zhang";
+            vm.UserModel.UserLogin = "zhang";
+            vm.UserModel.UserPwd = "Pw-123";
+            vm.UserPwdChanged();
+        });
+        var repo = new ESUserRepo();
+        repo.Connect(Global.g_connState);
+        var u = repo.GetOne("zhang", CESEnum_KeyName.KeyName_login);
+        Assert.True(u != null, repo.ErrDescription);
+        Assert.Equal((deptId, 0), (u.DeptId, u.AccState));
+        Assert.NotEmpty(TestDb.Scalar("es_console_user", "select userpwd from essystem.es_user where userlogin = 'zhang'") as string ?? "");
+
+        await Save(u.Id, vm => vm.UserModel.StateListSelected = vm.UserModel.StateList[2]);
+        Assert.Equal(2, repo.GetOne("zhang", CESEnum_KeyName.KeyName_login).AccState);
     }
 
     [Fact]

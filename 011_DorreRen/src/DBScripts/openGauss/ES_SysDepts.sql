@@ -1,6 +1,6 @@
--- The global address book of ESSystem (the console's departments and users, ESDeptRepo over
--- ESSystem): the department tables and those its saves and deletes check, as in ES_AppTables.sql
--- (ES_User is in ES_SysTables.sql). Each statement ends at a line holding only ";".
+-- The global address book of ESSystem (the console's departments and users, ESDeptRepo and ESUserRepo
+-- over ESSystem): the department tables, those their saves and deletes check and the global safety
+-- settings, as in ES_AppTables.sql (ES_User is in ES_SysTables.sql). Each statement ends at a line holding only ";".
 create table if not exists ES_Dept (
   DeptId int,
   DeptNo varchar(200),
@@ -142,9 +142,34 @@ create table if not exists ES_DeptApp (
   AppId int
 )
 ;
+create table if not exists ES_GlobalSafe (
+  tmpProtectPwd varchar(500),
+  id int,
+  LoginSleepMn int,
+  DelTmpNeedPwd int,
+  DelTmpDataNeedPwd int,
+  AllowUnprotect int,
+  DelAppNeedPwd int,
+  DelPwd varchar(500),
+  PwdType int,
+  DirectSql int,
+  AssRWDeptSet int,
+  AssRWRoleSet int,
+  AssExcludeAdmin int,
+  AssRWScope int, AssDgnScope int, AssDgnDeptSet int, AssDgnRoleSet int, AssRWHasDesignAuth int,
+  DesignAllUserIds varchar(4000), DesignAllViewUserIds varchar(4000), DesignAllApiUserIds varchar(4000),
+  PwdMinLen int, PwdMaxDay int, PwdCaseMixed int, PwdNumCharMixed int, PwdHasSpecialChar int, PwdCycle int,
+  ChgPwdAtFstLogin int, ResetPwdBySMS int, ErrTimesAllowed int, PwdExpNotLogin int, AwakeAutomatically int
+)
+;
+-- The global safety settings' one row (ESGlobalSafeRepo, read when a user is saved).
+insert into ES_GlobalSafe (id) select 1 where not exists (select 1 from ES_GlobalSafe)
+;
 create or replace view ES_v_dept as select * from ES_Dept
 ;
 create or replace view ES_v_deptadmin as select * from ES_DeptAdmin
+;
+create or replace view ES_v_deptorg as select * from ES_Dept
 ;
 create or replace view ES_v_usermgrdesc as select * from ES_UserMgr
 ;
