@@ -11,16 +11,22 @@ using Xunit;
 
 /// <summary>The sync server (issue 25): sub-servers registering over TCP, and a schedule run behind the
 /// edition check. Its classes are global in the SyncServer exe, as 004's same-named ones are in ImServer.</summary>
-[Collection("server.ini")]
 public class SyncServerTests
 {
-    /// <summary>server.ini beside the program, where the services read it, pointing at database db.</summary>
+    /// <summary>server.ini beside the program, where the services read it, pointing at database db; this
+    /// thread's accessors of the services (made before by other tests with their own settings) go there too.</summary>
     public static void PointServerIni(string db)
     {
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "server.ini"),
             $"[SERVER]\nSERVER=127.0.0.1\nPORT=7777\n[DB]\nDBType={(int)DBMSTypes.esDsOpenGauss}\nDBServer=127.0.0.1\n" +
             $"DBPort={TestDb.Port}\nUID=postgres\nPWD=\nPWDType=1\nDB=ESSystem\nDriverType=0\nMainDatabase={db}\n[FW]\nInterval=1\n");
         new cDBAccessorCreator().clearSqlServerConns();
+        foreach (string name in new[] { "ESSystem", "ESApp1" })
+        {
+            var ds = new ESDataSource("", DBMSTypes.esDsOpenGauss, "127.0.0.1", TestDb.Port, name, "postgres", "", false);
+            ds.m_sMainDataBase = db;
+            new cDBAccessorCreator().CreateAccessor("127.0.0.1", 7777, null, name, "", DBMSTypes.esDsOpenGauss, EnumDriverType.esODBC, true, false, "", ds.enlist());
+        }
     }
 
     public static int FreePort()
@@ -32,7 +38,7 @@ public class SyncServerTests
         return p;
     }
 
-    static void Sql(string db, string sql)
+    internal static void Sql(string db, string sql)
     {
         using var c = new NpgsqlConnection(TestDb.ConnString(db));
         c.Open();
@@ -75,7 +81,6 @@ public class SyncServerTests
     }
 }
 
-[Collection("server.ini")]
 public class SyncScheduleTests
 {
     [Fact]
@@ -83,17 +88,14 @@ public class SyncScheduleTests
     {
         AreaDb.St("es_sync_sche");
         SyncServerTests.PointServerIni("es_sync_sche");
-        using (var c = new NpgsqlConnection(TestDb.ConnString("es_sync_sche")))
-        {
-            c.Open();
-            new NpgsqlCommand("insert into essystem.ES_SyncSetting (SyncId, UseSync, DB, SyncRole, DistServerId, Cycle, CycleNum) values (1, 1, 'ESApp1', 0, 5, 0, 1);" +
-                "insert into essystem.ES_DistServer values (5, 'dist1', '127.0.0.1', 9000, 'u', 'p', 'syncroot');" +
-                "insert into essystem.ES_SyncSubServer values (11, 'branch1', 'B1', 'ESApp1');" +
-                "insert into essystem.ES_SyncSche (SyncId, SchNo, PTime, State) values (1, 1, now() - interval '1 minute', 0);" +
-                "insert into esapp1.ES_SyncQueue (QueueId, SubServerId, Type, Op, DB, RtId, RcId) values (21, 11, 1, 2, 'ESApp1', 'R1', 'RC1')", c).ExecuteNonQuery();
-        }
+        SyncServerTests.Sql("es_sync_sche", "insert into essystem.ES_SyncSetting (SyncId, UseSync, DB, SyncRole, DistServerId, Cycle, CycleNum) values (1, 1, 'ESApp1', 0, 5, 0, 1);" +
+            "insert into essystem.ES_DistServer values (5, 'dist1', '127.0.0.1', 9000, 'u', 'p', 'syncroot');" +
+            "insert into essystem.ES_SyncSubServer values (11, 'branch1', 'B1', 'ESApp1');" +
+            "insert into essystem.ES_SyncSche (SyncId, SchNo, PTime, State) values (1, 1, now() - interval '1 minute', 0);" +
+            "insert into esapp1.ES_SyncQueue (QueueId, SubServerId, Type, Op, DB, RtId, RcId) values (21, 11, 1, 2, 'ESApp1', 'R1', 'RC1')");
 
-        // The distribution server's folder of ESApp1 (the file-server stand-in's root is "nfs" beside the program).
+        // The distribution server's folder of ESApp1, under the file-server stand-in's root.
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", Path.Combine(AppContext.BaseDirectory, "nfs"));
         string dist = Path.Combine(AppContext.BaseDirectory, "nfs", "syncroot", "AppData", "ESApp1");
         if (Directory.Exists(dist)) Directory.Delete(dist, true);
         Directory.CreateDirectory(dist);

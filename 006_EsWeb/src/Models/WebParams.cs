@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -392,5 +393,234 @@ namespace EsWeb.Models
         public string FillFlds { get; set; }
         public string HiddenFlds { get; set; }
         public bool SelfUpd { get; set; }
+    }
+    /// <summary>A template whose cases miss data rows (CheckTmpMissingData) or are to be repaired (RepairRepCase).</summary>
+    public class RepairParam
+    {
+        public string RtId { get; set; }
+        /// <summary>The case ids, comma separated.</summary>
+        public string RcIds { get; set; }
+    }
+
+    /// <summary>A design object moved to another class (UpdObjClass): its kind and id (RtId, or the query id).</summary>
+    public class ObjModel
+    {
+        public CESEnum_objType ObjType { get; set; }
+        public string RtId { get; set; }
+    }
+    /// <summary>One right as the pages post it: AuthBy 0 a role, 1 a user (Id and Name are the role's or the user's),
+    /// limited to the departments DeptIds when given.</summary>
+    public class AuthModel
+    {
+        public int AuthBy { get; set; }
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public string DeptIds { get; set; }
+        public string DeptNames { get; set; }
+    }
+
+    /// <summary>A right on a query (SaveQryAuth): read, with print and export.</summary>
+    public class QryAuthModel : AuthModel
+    {
+        public bool Prt { get; set; }
+        public bool Export { get; set; }
+    }
+
+    /// <summary>A right on a Word template (SaveWordTmpAuth).</summary>
+    public class WordTmpAuthModel : AuthModel
+    {
+        public bool CreateWord { get; set; }
+        public bool D { get; set; }
+    }
+    /// <summary>An expression to check (VerifyExps): its text and the kind cExpressionWrapper.Verify takes.</summary>
+    public class ExpType
+    {
+        public string Exp { get; set; }
+        public int Type { get; set; }
+    }
+
+    /// <summary>A parameter of a Word template as the page posts it (SaveWordTmpParams, into ESWordParam).</summary>
+    public class WordTmpParamModel
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public string Desc { get; set; }
+        public int Type { get; set; }
+        public int StdId { get; set; }
+        public bool Multi { get; set; }
+        public string ListFill { get; set; }
+    }
+    /// <summary>A table of a Word template as the designer shows and posts it (its data table, its template table and fields).</summary>
+    public class WordTmpTblModel
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public int RttId { get; set; }
+        public CESEnum_TabStyle Style { get; set; }
+        /// <summary>The name after the template's name ("_part" of "Rt_part").</summary>
+        public string PartName { get; set; }
+        public bool Created { get; set; }
+        public List<WordTmpFldModel> Flds { get; set; } = new List<WordTmpFldModel>();
+    }
+
+    /// <summary>A field of a Word template's table; Type is the id of its data domain.</summary>
+    public class WordTmpFldModel
+    {
+        public int Id { get; set; }
+        public int RtfId { get; set; }
+        public string Name { get; set; }
+        public int Type { get; set; }
+        public string StdName { get; set; }
+        public CESEnum_StdType StdType { get; set; }
+        public int StdId { get; set; }
+        public bool Hidden { get; set; }
+        public CESEnum_BaseType BaseType { get; set; }
+        public string ListFill { get; set; }
+        /// <summary>The display format as camel-case JSON of DataFmtParam.</summary>
+        public string DataFormat { get; set; }
+        public bool DFApplyToStdList { get; set; }
+    }
+    /// <summary>A fill item of a query rule as the designer posts it (into ESRuleQry_FillItem): the expression filling
+    /// field FldId, with its sort order, fill operation and base type as numbers.</summary>
+    public class RuleFillModel
+    {
+        public string Exp { get; set; }
+        public int Ord { get; set; }
+        public int Op { get; set; }
+        public int Type { get; set; }
+        public int FldId { get; set; }
+        public string FldName { get; set; }
+        public bool Lock { get; set; }
+    }
+    /// <summary>
+    /// The input parameters of an SMS query or a Word-template formula: name → base type (CESEnum_BaseType as a
+    /// number). As XML (ESSmCmdQry.QryParams) one element per parameter whose syntax ends in its type tag:
+    /// &lt;params name=".."&gt;&lt;param name="no" syntax="no[N]"/&gt;&lt;/params&gt;, [N] number, [D] date, [S] text.
+    /// </summary>
+    public class ExpParamModel
+    {
+        public string Name { get; set; } = "";
+        public Dictionary<string, string> Items { get; set; } = new Dictionary<string, string>();
+
+        public string ToXml()
+        {
+            var doc = new System.Xml.XmlDocument();
+            var root = doc.CreateElement("params");
+            root.SetAttribute("name", Name ?? "");
+            foreach (var it in Items)
+            {
+                var e = doc.CreateElement("param");
+                e.SetAttribute("name", it.Key);
+                string tag = it.Value == ((int)CESEnum_BaseType.esBaseTypeNum).ToString() ? "[N]"
+                    : it.Value == ((int)CESEnum_BaseType.esBaseTypeDate).ToString() ? "[D]" : "[S]";
+                e.SetAttribute("syntax", it.Key + tag);
+                root.AppendChild(e);
+            }
+            return root.OuterXml;
+        }
+
+        public static ExpParamModel FromXml(string xml)
+        {
+            var m = new ExpParamModel();
+            if (string.IsNullOrEmpty(xml)) return m;
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml(xml);
+            m.Name = doc.DocumentElement.GetAttribute("name");
+            foreach (System.Xml.XmlElement e in doc.DocumentElement.ChildNodes)
+            {
+                string syntax = e.GetAttribute("syntax");
+                string tag = syntax.Length >= 3 ? syntax.Substring(syntax.Length - 3) : "";
+                var type = tag == "[N]" ? CESEnum_BaseType.esBaseTypeNum : tag == "[D]" ? CESEnum_BaseType.esBaseTypeDate : CESEnum_BaseType.esBaseTypeString;
+                m.Items[e.GetAttribute("name")] = ((int)type).ToString();
+            }
+            return m;
+        }
+    }
+
+    /// <summary>
+    /// What an SMS query fills: variable name → expression. As XML (ESSmCmdQry.FillManner) one element per variable,
+    /// the expression as its text: &lt;fills&gt;&lt;fill name="v"&gt;expr&lt;/fill&gt;&lt;/fills&gt;.
+    /// </summary>
+    public class SmQryFillMannerModel
+    {
+        public Dictionary<string, string> Items { get; set; } = new Dictionary<string, string>();
+
+        public string ToXml()
+        {
+            var doc = new System.Xml.XmlDocument();
+            var root = doc.CreateElement("fills");
+            foreach (var it in Items)
+            {
+                var e = doc.CreateElement("fill");
+                e.SetAttribute("name", it.Key);
+                e.InnerText = it.Value ?? "";
+                root.AppendChild(e);
+            }
+            return root.OuterXml;
+        }
+
+        public static SmQryFillMannerModel FromXml(string xml)
+        {
+            var m = new SmQryFillMannerModel();
+            if (string.IsNullOrEmpty(xml)) return m;
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml(xml);
+            foreach (System.Xml.XmlElement e in doc.DocumentElement.ChildNodes)
+                m.Items[e.GetAttribute("name")] = e.InnerText;
+            return m;
+        }
+    }
+    /// <summary>The fields of one table of a query as the designer posts them (keyed "t" + table id).</summary>
+    public class QryTabFldsParam
+    {
+        public List<QryFldParam> Flds { get; set; } = new List<QryFldParam>();
+    }
+
+    /// <summary>A field of a query (cESQryFld) as the designer shows and posts it, links included.</summary>
+    public class QryFldParam
+    {
+        public int FldId { get; set; }
+        public string FldName { get; set; }
+        public string Alias { get; set; }
+        public string RealName { get; set; }
+        public CESEnum_OrdType OrdType { get; set; }
+        public CESEnum_BaseType BaseType { get; set; }
+        public CESEnum_SpecialBaseType SpecialBaseType { get; set; }
+        public bool IsFilter { get; set; }
+        public bool IsGrp { get; set; }
+        public bool Hidden { get; set; }
+        public int Num { get; set; }
+        public string DataFormat { get; set; }
+        public bool DispTotal { get; set; }
+        public int StdId { get; set; }
+        public Enum_LinkType LinkType { get; set; }
+        public string OpCondSpecLinkRt { get; set; }
+        public List<cQryFldLink> Links { get; set; } = new List<cQryFldLink>();
+
+        public static QryFldParam FromQryFld(cESQryFld f)
+        {
+            return new QryFldParam
+            {
+                FldId = f.FldId, FldName = f.FldName, Alias = f.Alias, RealName = f.RealName, OrdType = f.OrdType, BaseType = f.BaseType,
+                SpecialBaseType = f.SpecialBaseType, IsFilter = f.IsFilter, IsGrp = f.IsGrp, Hidden = f.Hidden, Num = f.Num,
+                DataFormat = f.DataFormat, DispTotal = f.DispTotal, StdId = f.StdId, LinkType = f.LinkType,
+                OpCondSpecLinkRt = f.OpCondSpecLinkRt, Links = f.FldLinks.ToList()
+            };
+        }
+
+        /// <summary>The field of table dtId (the main table, or a sub table when isSub).</summary>
+        public cESQryFld ToQryFld(int dtId, bool isSub)
+        {
+            var f = new cESQryFld
+            {
+                FldId = FldId, FldName = FldName ?? "", Alias = Alias ?? "", RealName = RealName ?? "", OrdType = OrdType, BaseType = BaseType,
+                SpecialBaseType = SpecialBaseType, IsFilter = IsFilter, IsGrp = IsGrp, Hidden = Hidden, Num = Num,
+                DataFormat = DataFormat ?? "", DispTotal = DispTotal, StdId = StdId, DtId = dtId, OpCondSpecLinkRt = OpCondSpecLinkRt ?? ""
+            };
+            f.LinkType = LinkType;
+            for (int i = 0; i < Links.Count; i++)
+                f.FldLinks.Add(Links[i].LinkRtId + "|" + i, Links[i]);
+            return f;
+        }
     }
 }

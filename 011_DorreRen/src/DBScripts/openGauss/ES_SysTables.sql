@@ -252,7 +252,7 @@ create table if not exists ES_ImUser (
 create table if not exists ES_LoginStats (
   AppId int,
   LogTime timestamp,
-  LogDate timestamp,
+  LogDate varchar(10),
   SesNumber int
 )
 ;
@@ -962,5 +962,41 @@ create table if not exists ES_FsApp (
   Db text,
   Url varchar(100),
   ScanLogin int
+)
+;
+create table if not exists ES_GlobalSafe (
+  tmpProtectPwd varchar(500),
+  id int,
+  LoginSleepMn int,
+  DelTmpNeedPwd int,
+  DelTmpDataNeedPwd int,
+  AllowUnprotect int,
+  DelAppNeedPwd int,
+  DelPwd varchar(500),
+  PwdType int,
+  DirectSql int,
+  AssRWDeptSet int,
+  AssRWRoleSet int,
+  AssExcludeAdmin int,
+  AssRWScope int, AssDgnScope int, AssDgnDeptSet int, AssDgnRoleSet int, AssRWHasDesignAuth int,
+  DesignAllUserIds varchar(4000), DesignAllViewUserIds varchar(4000), DesignAllApiUserIds varchar(4000),
+  PwdMinLen int, PwdMaxDay int, PwdCaseMixed int, PwdNumCharMixed int, PwdHasSpecialChar int, PwdCycle int,
+  ChgPwdAtFstLogin int, ResetPwdBySMS int, ErrTimesAllowed int, PwdExpNotLogin int, AwakeAutomatically int
+)
+;
+create table if not exists ES_BkPlan (
+  TaskId int,
+  Path varchar(500),
+  DelOld int,
+  DelNum int,
+  DelUnit int,
+  BkNfsFile int,
+  FilePath varchar(500),
+  LastTime timestamp
+)
+;
+create table if not exists ES_BkPlanApp (
+  TaskId int,
+  AppId int
 )
 ;
