@@ -20,6 +20,8 @@ public partial class ImViewModel : ViewModelBase
 
     private void Init()
     {
+        // The IM setting is loaded once and kept in Global, as the AI setting is.
+        Global.g_oImSetting ??= Global.GetImSetting();
         ImModel.ImChecked = Global.g_oImSetting.UseIm;
         ImModel.ImConnIpPort = Global.g_oImSetting.ImConnIpPort;
         ImModel.ImListenPort = Global.g_oImSetting.ImListenPort.ToString();

@@ -20,6 +20,8 @@ namespace DorreRen.ViewModels
 
         private void Init()
         {
+            // The shared-document setting is loaded once and kept in Global, as the AI setting is.
+            Global.g_oShareDocSetting ??= Global.m_oESSysSettingRepo.GetShareDocSetting();
             this.ShareDocModel.ShareDocChecked = Global.g_oShareDocSetting.UseShareDoc;
             this.ShareDocModel.ConnIpPort = Global.g_oShareDocSetting.ShareDocSvrIpPort;
             this.ShareDocModel.ListenPort = Global.g_oShareDocSetting.ShareDocSvrListenPort.ToString();
