@@ -9,7 +9,7 @@ public unsafe partial class ServerExportsTests
     [Fact]
     public void SS1EndsTheSessionsIdleLongerThanTheTimeOut()
     {
-        _ = Made.Value;
+        Server();
         TestDb.Scalar(Main, "update essystem.ES_SysInfo set TimeOut = 30");
         TestDb.Scalar(Main, "insert into essystem.ES_SesLog(SesId,UserId,UserName,AppId,Db,LastActTime) values "
             + "('idle1',1,'Admin',1,'ESApp1',now() - interval '2 hours'), ('busy1',1,'Admin',1,'ESApp1',now())");
@@ -31,7 +31,7 @@ public unsafe partial class ServerExportsTests
     [Fact]
     public void GetFstSchFindsTheEarliestPendingScheduleOverTheDatabases()
     {
-        _ = Made.Value;
+        Server();
         DateTime soon = DateTime.Today.AddDays(1).AddHours(9), later = soon.AddHours(5);
         TestDb.Scalar(Main, "insert into essystem.ES_AutoTask(TaskId,TaskName,TaskType,Enable) values (1,'backup',1,1);"
             + "insert into esapp1.ES_AutoTask(TaskId,TaskName,TaskType,Enable) values (2,'notify',2,1)");

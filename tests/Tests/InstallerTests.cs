@@ -7,7 +7,8 @@ using Xunit;
 
 /// <summary>The database tools run as a person runs them (`dotnet CreateDB.dll ... /quiet ...`) against this
 /// machine's PostgreSQL (DBMS openGauss): the program's databases are schemas of esmasterdb, so these tests
-/// run one after another.</summary>
+/// run one after another, and after the other tests (the BI app's tests keep their data in esmasterdb too).</summary>
+[Collection("Installer")]
 public class InstallerTests
 {
     static string Tool(string name)
@@ -131,3 +132,6 @@ public class InstallerTests
         Assert.Equal(0L, TestDb.Scalar("postgres", "select count(*) from pg_database where datname = 'esmasterdb'"));
     }
 }
+
+[CollectionDefinition("Installer", DisableParallelization = true)]
+public class InstallerCollection { }

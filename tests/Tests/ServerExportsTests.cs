@@ -9,6 +9,7 @@ using Xunit;
 /// as the host calls them, through unmanaged function pointers, and the UTF-8 strings they hand back are
 /// read and released through their FreeString. The server's databases (ESSystem and ESApp1) are named by
 /// the server.ini beside the program, as on the server.</summary>
+[Collection("server.ini")]
 public unsafe partial class ServerExportsTests
 {
     const string Main = "es_server_exports";
@@ -16,12 +17,18 @@ public unsafe partial class ServerExportsTests
     {
         AreaDb.St(Main);
         TestDb.Scalar(Main, "insert into essystem.ES_Application(AppId,AppName,Db) values (1,'App1','ESApp1')");
-        string ini = Path.Combine(AppContext.BaseDirectory, "server.ini");
-        File.WriteAllText(ini, "");
-        new ServerIni { server = "127.0.0.1", port = 7777, dbServer = "127.0.0.1", dbPort = TestDb.Port, dbUid = "postgres", dbPwd = "p", dbPwd2 = "p",
-            dbPwdType = "1", dbmsType = DBMSTypes.esDsOpenGauss, driverType = EnumDriverType.esODBC, encoding = "UTF8", mainDatabase = Main, entryDb = "postgres" }.Write(ini);
         return true;
     });
+
+    /// <summary>The databases, and server.ini beside the program pointing at them; the server's own connections
+    /// (no session) are made anew from it.</summary>
+    static void Server()
+    {
+        _ = Made.Value;
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "server.ini"), $"[SERVER]\nSERVER=127.0.0.1\nPORT=7777\n[DB]\nDBType=15\n"
+            + $"DBServer=127.0.0.1\nDBPort={TestDb.Port}\nUID=postgres\nPWD=\nPWDType=1\nDB=ESSystem\nDriverType=0\nMainDatabase={Main}\n");
+        foreach (string db in new[] { "ESSystem", "ESApp1" }) new cDBAccessorCreator().RemoveAccessor("127.0.0.1", 7777, db, "");
+    }
 
     static string Utf8(nint p, delegate* unmanaged<nint, void> free)
     {
@@ -33,7 +40,7 @@ public unsafe partial class ServerExportsTests
     [Fact]
     public void LoginOnServerAnswersWithTheLicenceRefusal()
     {
-        _ = Made.Value;
+        Server();
         var ds = new ESDataSource("", DBMSTypes.esDsOpenGauss, "127.0.0.1", TestDb.Port, "ESSystem", "postgres", "", false);
         ds.m_sMainDataBase = Main;
         var apply = new CESTypeConnApplyInfo { db = "ESApp1", loginName = "Admin", pwd = "", AppNo = CESEnum_AppNo.Web, clnVersion = "21.1.0" };
@@ -43,6 +50,8 @@ public unsafe partial class ServerExportsTests
 
         delegate* unmanaged<nint, nint, nint, nint, nint*, nint*, nint*, nint*, int> loginOnServer = &ESSm20::Exports.LoginOnServer;
         int errNo = loginOnServer(login, ip, host, ini, &sesId, &sesInfo, &del, &err);
+        // The system database's connection now holds the host's settings; the other tests' come from server.ini.
+        new cDBAccessorCreator().RemoveAccessor("127.0.0.1", 7777, "ESSystem", "");
 
         delegate* unmanaged<nint, void> free = &ESSm20::Exports.FreeString;
         Assert.Equal("", Utf8(sesId, free));
