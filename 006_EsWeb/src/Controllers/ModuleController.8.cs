@@ -178,7 +178,7 @@ public partial class ModuleController : BaseApiController
 	{
 		ESWebApiRepo eSWebApiRepo = new ESWebApiRepo();
 		eSWebApiRepo.Connect(st);
-		ESWebApi o = ((id != 0) ? eSWebApiRepo.GetOne(id, withFlds: true) : new ESWebApi());
+		ESWebApi o = ((id != 0) ? eSWebApiRepo.GetOne(id, true) : new ESWebApi());
 		ChkWebApiDgnAuth(o);
 		o.Name = name;
 		o.ApiUrl = apiUrl;
@@ -196,7 +196,7 @@ public partial class ModuleController : BaseApiController
 		}
 		if (id == 0)
 		{
-			if (!eSWebApiRepo.Add(ref o, withFlds: false))
+			if (!eSWebApiRepo.Add(ref o))
 			{
 				EchoError(eSWebApiRepo);
 			}
@@ -310,7 +310,7 @@ public partial class ModuleController : BaseApiController
 	{
 		cTmpRepo cTmpRepo = new cTmpRepo();
 		cTmpRepo.Connect(thisConn.m_stateForBradeTix);
-		cTmps cTmps = cTmpRepo.GetAll(thisConn.m_stateForBradeTix.loginInfo.userId, 0, !initData, OnlyObbObbRpt: true, isForInit: initData);
+		cTmps cTmps = cTmpRepo.GetAll(thisConn.m_stateForBradeTix.loginInfo.userId, 0, !initData, false, initData);
 		if (cTmps == null)
 		{
 			EchoError(cTmpRepo);
@@ -405,7 +405,7 @@ public partial class ModuleController : BaseApiController
 		string fileNameExt = "";
 		// Formats not listed here leave the extension empty. GetTmpFile receives it by ref and may
 		// change it before it forms the download name.
-		switch (one.FileFormat)
+		switch ((CESEnum_fileFormat)one.FileFormat)
 		{
 		case CESEnum_fileFormat.xls:
 			fileNameExt = "xls";
@@ -421,7 +421,7 @@ public partial class ModuleController : BaseApiController
 			break;
 		}
 		string filePath = "";
-		if (!cTmpRepo.GetTmpFile(rtId, ref filePath, ref fileNameExt, one.FileFormat))
+		if (!cTmpRepo.GetTmpFile(rtId, ref filePath, ref fileNameExt, (CESEnum_fileFormat)one.FileFormat))
 		{
 			EchoError(cTmpRepo);
 		}
@@ -594,7 +594,7 @@ public partial class ModuleController : BaseApiController
 	{
 		cTmpRepo cTmpRepo = new cTmpRepo();
 		cTmpRepo.Connect(st);
-		cTmps cTmps = cTmpRepo.GetAll("", 0, rtIds, withSuper: true);
+		cTmps cTmps = cTmpRepo.GetAll("", 0, rtIds);
 		if (cTmps == null)
 		{
 			return Api(-1, cTmpRepo.ErrDescription);
@@ -695,7 +695,7 @@ public partial class ModuleController : BaseApiController
 		{
 			cESType_FilterRtTable.CreatedOnly = true;
 			cESType_FilterRtTable.RtId = item;
-			ESRtTables eSRtTables = eSRtTableRepo.GetAll(cESType_FilterRtTable, withName: true);
+			ESRtTables eSRtTables = eSRtTableRepo.GetAll(cESType_FilterRtTable);
 			// Any lookup failure aborts the whole check, and the results gathered so far are
 			// dropped.
 			if (eSRtTables == null)
