@@ -32,10 +32,16 @@ namespace EsWeb.Models
         public WebBookRepo WebBook => innerBook?.WebBook;
 
         private CESError m_err = new CESError();
-        private HttpContext m_oCtx;
+        private HttpContext m_oContext;
 
         /// <summary>The last error of the form (its book's, once it has one).</summary>
         public CESError ErrInfo => innerBook?.err() ?? m_err;
+
+        /// <summary>The form's tables by name (the form data's tables).</summary>
+        public Dictionary<string, MbFormTable> Tables => MbFormData.FormTables;
+
+        /// <summary>The session's working folder, where the form's files are put.</summary>
+        public string WorkDir => sesData.thisConn.m_stateForBradeTix.SesWorkDir();
 
         /// <summary>The value of the field (rtfId) in row index of its table.</summary>
         public void SetFldValue(string v, int rtfId, int index = 0, string source = "")
