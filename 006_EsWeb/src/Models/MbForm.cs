@@ -23,25 +23,20 @@ namespace EsWeb.Models
         public MbFuncInfo MbFuncInfo { get => sesData.MbFuncInfo; set => sesData.MbFuncInfo = value; }
         public MbScenario MbScenarioObj { get => sesData.MbScenario; set => sesData.MbScenario = value; }
         public List<MbChart> Charts { get => sesData.Charts; set => sesData.Charts = value; }
-        /// <summary>The form's tables by name.</summary>
-        public Dictionary<string, MbFormTable> Tables => sesData.MbFormData.FormTables;
-        /// <summary>The session's work folder.</summary>
-        public string WorkDir => sesData.thisConn.m_stateForBradeTix.loginInfo.workDir;
 
         /// <summary>The form book's engine (null before the form is loaded).</summary>
         public WebBookRepo WebBook => innerBook?.WebBook;
-
-        private CESError m_err = new CESError();
-        private HttpContext m_oContext;
-
-        /// <summary>The last error of the form (its book's, once it has one).</summary>
-        public CESError ErrInfo => innerBook?.err() ?? m_err;
 
         /// <summary>The form's tables by name (the form data's tables).</summary>
         public Dictionary<string, MbFormTable> Tables => MbFormData.FormTables;
 
         /// <summary>The session's working folder, where the form's files are put.</summary>
         public string WorkDir => sesData.thisConn.m_stateForBradeTix.SesWorkDir();
+
+        private CESError m_err = new CESError();
+
+        /// <summary>The last error of the form (its book's, once it has one).</summary>
+        public CESError ErrInfo => innerBook?.err() ?? m_err;
 
         /// <summary>The value of the field (rtfId) in row index of its table.</summary>
         public void SetFldValue(string v, int rtfId, int index = 0, string source = "")
