@@ -806,7 +806,7 @@ namespace ES
                     JoinTrans(dba);
                 var oSubBo = SubTable("ES_Rtfs");
                 oSubBo.ClearValuesAndFilter();
-                oSubBo.SetFldValue("RtfId", x.Id, x.Id_0);
+                oSubBo.SetFldValue("RtfId", x.Id, (object)x.Id_0);
                 oSubBo.SetFldValue("RtfNo", x.RtfNo);
                 oSubBo.SetFldValue("IfHidden", x.Hidden ? 1 : 0);
                 oSubBo.SetFldValue("DataFormat", x.DataFormat);
@@ -915,7 +915,7 @@ namespace ES
                 //修改修改状态
                 var oSon = SubTable("ES_DataTable");
                 oSon.ClearValues();
-                oSon.SetFldValue("DtId",x.DtId, x.DtId);
+                oSon.SetFldValue("DtId", x.DtId, (object)x.DtId);
                 oSon.SetFldValue("State", 1);
                 if (!oSon.Update2DB(-1, "", "State"))
                 {
@@ -987,7 +987,7 @@ namespace ES
                 DBHelper.DropTable(m_oDba, x.Name);
 
                 var oSon = SubTable("ES_DataTable");
-                oSon.SetFldValue("DtId", x.DtId,x.DtId);
+                oSon.SetFldValue("DtId", x.DtId, (object)x.DtId);
                 oSon.SetFldValue("State", 0);
                 oSon.Update2DB(-1,"","State");
                 bool bok = CommitTrans(ref IHaveTrans);
@@ -1135,7 +1135,7 @@ namespace ES
                 BeginTrans(ref IHaveTrans);
 
                 ClearValues();
-                MainTable.SetFldValue("RttId", t.Id, t.Id);
+                MainTable.SetFldValue("RttId", t.Id, (object)t.Id);
                 MainTable.SetFldValue("HasGrp", bHasGrp ? 1 : 0);
                 MainTable.Update2DB(-1, "", "HasGrp");
 

@@ -170,7 +170,7 @@ namespace ES
                 }
                 else
                 {
-                    MainTable.SetFldValue("ThemeId", x.ThemeId, x.ThemeId);
+                    MainTable.SetFldValue("ThemeId", x.ThemeId, (object)x.ThemeId);
                     if (!Update(true))
                         return false;
                 }

@@ -108,7 +108,7 @@ namespace ES
                 }
                 else
                 {
-                    MainTable.SetFldValue("ClassId", x.ClassId, x.ClassId);
+                    MainTable.SetFldValue("ClassId", x.ClassId, (object)x.ClassId);
                     if (!MainTable.Update2DB())
                     {
                         SetErr(MainTable.ErrInfo);

@@ -442,7 +442,7 @@ namespace VeltaTra
             ClearValues();
             // Both current and original values are given, so the uniqueness check can tell the
             // task itself apart from other records.
-            MainTable.SetFldValue("TaskId", x.Id, x.Id_0);
+            MainTable.SetFldValue("TaskId", x.Id, (object)x.Id_0);
             MainTable.SetFldValue("TaskName", x.Name, x.Name_0);
             MainTable.SetFldValue("TaskType", (int)x.TaskType, (int)x.TaskType);
             bool yes = MainTable.CheckUnique();

@@ -741,7 +741,7 @@ namespace VeltaTra
         public bool CheckUnique(ESResaveTask x, ref string msg)
         {
             ClearValues();
-            MainTable.SetFldValue("TaskId", x.Id, x.Id_0);
+            MainTable.SetFldValue("TaskId", x.Id, (object)x.Id_0);
             MainTable.SetFldValue("TaskName", x.Name, x.Name_0);
             MainTable.SetFldValue("TaskType", (int)x.TaskType, (int)x.TaskType);
             bool yes = MainTable.CheckUnique();

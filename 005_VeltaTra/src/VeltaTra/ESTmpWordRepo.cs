@@ -1500,7 +1500,7 @@ namespace VeltaTra
                     pTable.SetFilter("UserId", userId);
 
                     pTable.SetFldValue("RtId", rtId, rtId);
-                    pTable.SetFldValue("UserId", userId, userId);
+                    pTable.SetFldValue("UserId", userId, (object)userId);
                     pTable.SetFldBlob("TmpFile", newPath, 0);
                     if(!pTable.Update2DB(-1, "RtId,UserId", "TmpFile"))
                     {
@@ -1637,7 +1637,7 @@ namespace VeltaTra
                 }
                 int objId = pTable.GetFldValue<int>("ObjId", 0);
                 this.BeginTrans(ref trans);
-                this.MainTable.SetFldValue("ObjId", objId, objId);
+                this.MainTable.SetFldValue("ObjId", objId, (object)objId);
                 this.MainTable.SetFldValueCurrentTime("UpdTime", 0);
                 this.MainTable.SetFldValue("UpdUName", this.st.loginInfo.userName, 0);
                 this.MainTable.SetFldValue("UpdUId", this.st.loginInfo.userId, 0);
@@ -1870,7 +1870,7 @@ namespace VeltaTra
             BOTable bt = this.SubTable("ES_TmpWord");
             bt.SetFldValue("RtId", rtId, rtId);
             bt.SetFldValue("ClassId", classId, 0);
-            this.MainTable.SetFldValue("ObjId", oldBO.ObjId, oldBO.ObjId);
+            this.MainTable.SetFldValue("ObjId", oldBO.ObjId, (object)oldBO.ObjId);
             this.MainTable.SetFldValue("ClassId", classId, 0);
             bool trans = false;
 

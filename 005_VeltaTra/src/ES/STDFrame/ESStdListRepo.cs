@@ -1031,7 +1031,7 @@ namespace ES.STDFrame
                 MainTable.ClearValues();
                 // Only Filter, Expr and GrpExpr are written back, so the other columns stay as
                 // they are.
-                MainTable.SetFldValue("StdId", x.Id, x.Id);
+                MainTable.SetFldValue("StdId", x.Id, (object)x.Id);
                 MainTable.SetFldValue("Filter", x.Ds.DtFilter, 0, false, null, Enum_FldValueState.normal, true, false, true);
                 MainTable.SetFldValue("Expr", x.ExpSpec, 0, false, null, Enum_FldValueState.normal, true, false, true);
                 MainTable.SetFldValue("GrpExpr", x.GrpSpec, 0, false, null, Enum_FldValueState.normal, true, false, true);
