@@ -91,6 +91,10 @@ public class CaseEngineTests
         IESRecordset rs = data["Orders"];
         Assert.Equal(1, rs.rowCount);
         Assert.Equal(("Ink", ink), (rs.get_fieldsText("Item"), rs.get_fieldsText("ExcelServerRcId")));
+
+        IESRecordset cases = repo.GetReports($"<p><c name=\"RcId\" value=\"{ink}\"/></p>", "", "", 0, 0);
+        Assert.True(cases != null, repo.ErrDescription);
+        Assert.Equal((1, "Orders"), (cases.rowCount, cases.get_fieldsText("RtName")));
     }
 
     /// <summary>A case of a template with a flow "Fill" -> "Check": saving it at its first step hands it to the next.</summary>

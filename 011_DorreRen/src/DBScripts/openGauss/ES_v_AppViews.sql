@@ -187,7 +187,9 @@ create or replace view ES_v_recentnewcase as select * from ES_URecent
 ;
 create or replace view ES_v_recentopentmp as select * from ES_URecent
 ;
-create or replace view ES_v_reports as select * from ES_Tmp
+create or replace view ES_v_reports as select r.RcId, r.RcDesc, t.RtName, fu.userLogin as FstLoginName, r.FillUserName as FstUserName,
+  r.FillDate as FstCreDate, lu.userLogin as LstLoginName, r.LstFillerName as LstUserName, r.LstFillDate as LstUpdDate, r.State
+  from ES_RepCase r left join ES_Tmp t on t.RtId = r.RtId left join ES_User fu on fu.userId = r.FillUser left join ES_User lu on lu.userId = r.LstFiller
 ;
 create or replace view ES_v_role as select * from ES_Role
 ;
