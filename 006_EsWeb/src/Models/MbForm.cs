@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
-<<<<<<< HEAD
 using System.Linq;
-=======
->>>>>>> wt-web
 using EsWeb.Utility;
 using EsWeb.Utility.ESWebCore;
 using Microsoft.AspNetCore.Http;
@@ -19,12 +16,17 @@ namespace EsWeb.Models
     {
         public MbSessionData sesData = new MbSessionData();
         public EsFuncBook innerBook;
+        private HttpContext m_oContext;
 
         public MbFormProp MbFormProp { get => sesData.MbFormProp; set => sesData.MbFormProp = value; }
         public MbFormData MbFormData { get => sesData.MbFormData; set => sesData.MbFormData = value; }
         public MbFuncInfo MbFuncInfo { get => sesData.MbFuncInfo; set => sesData.MbFuncInfo = value; }
         public MbScenario MbScenarioObj { get => sesData.MbScenario; set => sesData.MbScenario = value; }
         public List<MbChart> Charts { get => sesData.Charts; set => sesData.Charts = value; }
+        /// <summary>The form's tables by name.</summary>
+        public Dictionary<string, MbFormTable> Tables => sesData.MbFormData.FormTables;
+        /// <summary>The session's work folder.</summary>
+        public string WorkDir => sesData.thisConn.m_stateForBradeTix.loginInfo.workDir;
 
         /// <summary>The form book's engine (null before the form is loaded).</summary>
         public WebBookRepo WebBook => innerBook?.WebBook;
@@ -49,7 +51,6 @@ namespace EsWeb.Models
             fm.innerBook.Init(data.MbTables, caseBook);
             return fm;
         }
-<<<<<<< HEAD
 
         /// <summary>The form lives in the session across requests: it works with the request now running.</summary>
         public void BindContext(HttpContext ctx)
@@ -74,7 +75,5 @@ namespace EsWeb.Models
             book.UpdateFile(fld.BaseType == CESEnum_BaseType.图像 ? "pic" : "file", sh, r - 1, c - 1, name, path, name);
             return book.ErrNumber == 0;
         }
-=======
->>>>>>> wt-web
     }
 }
