@@ -23,6 +23,10 @@ namespace EsWeb.Models
         public MbFuncInfo MbFuncInfo { get => sesData.MbFuncInfo; set => sesData.MbFuncInfo = value; }
         public MbScenario MbScenarioObj { get => sesData.MbScenario; set => sesData.MbScenario = value; }
         public List<MbChart> Charts { get => sesData.Charts; set => sesData.Charts = value; }
+        /// <summary>The form's tables by name.</summary>
+        public Dictionary<string, MbFormTable> Tables => sesData.MbFormData.FormTables;
+        /// <summary>The session's work folder.</summary>
+        public string WorkDir => sesData.thisConn.m_stateForBradeTix.loginInfo.workDir;
 
         /// <summary>The form book's engine (null before the form is loaded).</summary>
         public WebBookRepo WebBook => innerBook?.WebBook;
