@@ -7,9 +7,9 @@ using Microsoft.AspNetCore.Http;
 namespace EsWeb.Models
 {
     /// <summary>
-    /// A mobile form of a session: what the session keeps of it (MbSessionData: properties, tables, values) and
-    /// the case book behind it (EsFuncBook). Written from its callers (StateManager, MbFormHelper); the mobile
-    /// controllers' other members of it come with them.
+    /// A form open on the mobile client (written from its callers): its state kept in the session
+    /// (sesData: properties, scene, function, data, tables, charts) over the form book (innerBook,
+    /// with the web form engine's WebBookRepo under it). StateManager keeps and restores it by kk.
     /// </summary>
     public class MbForm
     {
@@ -22,18 +22,19 @@ namespace EsWeb.Models
         public MbFuncInfo MbFuncInfo { get => sesData.MbFuncInfo; set => sesData.MbFuncInfo = value; }
         public MbScenario MbScenarioObj { get => sesData.MbScenario; set => sesData.MbScenario = value; }
         public List<MbChart> Charts { get => sesData.Charts; set => sesData.Charts = value; }
-        /// <summary>The form book's engine (null before the form is loaded).</summary>
-        public WebBookRepo WebBook => innerBook?.WebBook;
         /// <summary>The form's tables by name.</summary>
         public Dictionary<string, MbFormTable> Tables => sesData.MbFormData.FormTables;
         /// <summary>The session's work folder.</summary>
         public string WorkDir => sesData.thisConn.m_stateForBradeTix.loginInfo.workDir;
 
-        /// <summary>The form kept in the session (data) over its case book (bk).</summary>
-        public static MbForm LoadSesData(MbSessionData data, SessionCaseBook bk)
+        /// <summary>The form book's engine (null before the form is loaded).</summary>
+        public WebBookRepo WebBook => innerBook?.WebBook;
+
+        /// <summary>The form from its session state and the case book kept for it in the session.</summary>
+        public static MbForm LoadSesData(MbSessionData data, SessionCaseBook caseBook)
         {
-            var fm = new MbForm { sesData = data, innerBook = new EsFuncBook(data.thisConn, null) };
-            fm.innerBook.Init(data.MbTables, bk);
+            MbForm fm = new MbForm { sesData = data, innerBook = new EsFuncBook(data.thisConn, null) };
+            fm.innerBook.Init(data.MbTables, caseBook);
             return fm;
         }
 
