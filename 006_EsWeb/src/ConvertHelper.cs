@@ -94,6 +94,11 @@ namespace EsWeb
             return HttpUtility.UrlDecode(v);
         }
 
+        public static string ToHtmlDecode(this string v)
+        {
+            return HttpUtility.HtmlDecode(v);
+        }
+
         public static string ToHtmlEncode(string v)
         {
             return HttpUtility.HtmlEncode(v);

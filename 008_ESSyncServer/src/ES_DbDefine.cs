@@ -1525,6 +1525,14 @@ public enum CESEnum_TmpFillType
 }
 
 /// <summary>
+/// Kind of an auto-fill plan (ES_AFPlan.FillType): 2 each person gets a case of their own (the plan's default), 3 shared.
+/// </summary>
+public enum CESEnum_AutoFillType
+{
+    Person = 2,
+}
+
+/// <summary>
 /// Edition tiers compared with loginInfo.feature (which the licence check sets). Higher is more.
 /// </summary>
 public enum CESEnum_Feature

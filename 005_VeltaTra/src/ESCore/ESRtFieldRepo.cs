@@ -812,6 +812,14 @@ public class ESRtFieldRepo : BOSet
     }
 
     /// <summary>
+    /// Fills x with the binding of 2D barcode stdId (its parts).
+    /// </summary>
+    public bool Get2dBarcodePart(ref ESRtField x, int stdId)
+    {
+        return _GetStdPart(ref x, stdId, CESEnum_StdType.std2dBarcode);
+    }
+
+    /// <summary>
     /// The parts of standard stdId that take their value from a field of the case, read from
     /// ES_RTF_IDBIND (for field x when it is saved).
     /// </summary>

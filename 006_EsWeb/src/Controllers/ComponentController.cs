@@ -49,7 +49,7 @@ namespace EsWeb.Controllers
 
 			ESStdClassRepo repo1 = new ESStdClassRepo();
 			repo1.Connect(st);
-			ESStdClassItems items = repo1.GetAll(type);
+			ESStdClass items = repo1.GetAll(type);
 			if (items == null) { EchoError(repo1); }
 
 			foreach (ESStdClassItem item in items)
@@ -123,7 +123,7 @@ namespace EsWeb.Controllers
 			}
 			ESStdClassRepo repo1 = new ESStdClassRepo();
 			repo1.Connect(st);
-			ESStdClassItems items = repo1.GetAll("");
+			ESStdClass items = repo1.GetAll("");
 			if (items == null) { EchoError(repo1); }
 
 			foreach (ESStdClassItem item in items)
@@ -1459,7 +1459,7 @@ namespace EsWeb.Controllers
             item.ProtectiveStrip = protectiveStrip;
             item.WebUrl = webUrl;
             string textstyle = "";
-			if (!pureBarcode && codeType > CESEnum_CodeType.CODE_CODABAR)
+			if (!pureBarcode && codeType > CESEnum_CodeType.kDataMatrix)
 			{
 				var doc = new XmlDocument();
 				var eleRoot = doc.CreateElement("root");
@@ -1526,7 +1526,7 @@ namespace EsWeb.Controllers
 				logo = logo.StartsWith("imgs/dynamic/") ? Util.DeDynamicImgPath(logo) : MapSitePath(logo);
 			}
 			string textstyle = "";
-			if (!pureBarcode && type > CESEnum_CodeType.CODE_CODABAR)
+			if (!pureBarcode && type > CESEnum_CodeType.kDataMatrix)
 			{
 				var doc = new XmlDocument();
 				var eleRoot = doc.CreateElement("root");
@@ -1866,7 +1866,7 @@ namespace EsWeb.Controllers
 			DataTable dt;
 			if (noref)
 			{
-				var vals1 = repo1.GetNoRefInfo();
+				var vals1 = repo1.GetNoRefInfo(CESEnum_StdType.stdAll);
 				dt = new DataTable();
 				dt.Columns.Add("Name");
 				dt.Columns.Add("StdType");
@@ -1972,7 +1972,7 @@ namespace EsWeb.Controllers
 		{
 			ESViewClassRepo repo1 = new ESViewClassRepo();
 			repo1.Connect(st);
-			ESViewClassItems items = repo1.GetAll();
+			ESViewClass items = repo1.GetAll();
 			if (items == null) { EchoError(repo1); }
 			var vals1 = new MenuItem();
 			foreach (ESViewClassItem item in items)
@@ -2429,7 +2429,7 @@ namespace EsWeb.Controllers
 			if (type == DBMSTypes.SQLSERVER)
 			{
 				var agent = new DBAgent();
-				if (!agent.CanConnect(type, host, port, db, uid, pwd, false)) { return Api(-1, agent.ErrDesc); }
+				if (!agent.CanConnect(type, host, port, db, uid, pwd, false, EnumDriverType.None, "", "", "", "")) { return Api(-1, agent.ErrDesc); }
 			}
 			return Api();
 		}
@@ -2465,7 +2465,7 @@ namespace EsWeb.Controllers
 				if (st.dbmsType == DBMSTypes.SQLSERVER)
 				{
 					var agent = new DBAgent();
-					if (!agent.CanConnect(type, host, port, db, uid, pwd, false)) { return Api(-1, agent.ErrDesc); }
+					if (!agent.CanConnect(type, host, port, db, uid, pwd, false, EnumDriverType.None, "", "", "", "")) { return Api(-1, agent.ErrDesc); }
 				}
 			}
 

@@ -116,7 +116,7 @@ namespace EsWeb.Controllers
                     // Each group is stored as its id and the XML of its sort fields, separated by
                     // a colon.
                     var s = string.Format("{0}:{1}", postGrp[i].Id, SortFldParam.ToXml(postGrp[i].GrpSortFlds));
-                    s.f_appItemToList(ref gf);
+                    Pubfunc.f_appItemToList(s, ref gf);
                 }
             }
             var reps = new ESRtTableRepo();

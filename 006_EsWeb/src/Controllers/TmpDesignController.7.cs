@@ -455,7 +455,7 @@ namespace EsWeb.Controllers
             if (schedule.TimesOneDay == 1)
             {
                 schedule.Interval = 1;
-                schedule.ValUnit = CESEnum_TimeUnit.NONE;
+                schedule.ValUnit = (int)CESEnum_TimeUnit.NONE;
             }
             cmpFillPlan.Schedule = schedule;
 
@@ -584,7 +584,7 @@ namespace EsWeb.Controllers
             if (schedule.TimesOneDay == 1)
             {
                 schedule.Interval = 1;
-                schedule.ValUnit = CESEnum_TimeUnit.NONE;
+                schedule.ValUnit = (int)CESEnum_TimeUnit.NONE;
             }
             fillTask.Schedule = schedule;
 
@@ -703,7 +703,7 @@ namespace EsWeb.Controllers
             if (schedule.TimesOneDay == 1)
             {
                 schedule.Interval = 1;
-                schedule.ValUnit = CESEnum_TimeUnit.NONE;
+                schedule.ValUnit = (int)CESEnum_TimeUnit.NONE;
             }
             resaveTask.Schedule = schedule;
             if (!resaveTaskRepo.Save(ref resaveTask))
@@ -814,7 +814,7 @@ namespace EsWeb.Controllers
             if (schedule.TimesOneDay == 1)
             {
                 schedule.Interval = 1;
-                schedule.ValUnit = CESEnum_TimeUnit.NONE;
+                schedule.ValUnit = (int)CESEnum_TimeUnit.NONE;
             }
             initTask.Schedule = schedule;
 

@@ -322,6 +322,112 @@ namespace EsWeb.Models
         public CESEnum_OrdType OrdType { get; set; }
     }
 
+    /// <summary>A field of a standard list (CESType_ListFld) as the designer shows and posts it.</summary>
+    public class StdListFldParam
+    {
+        public int FldId { get; set; }
+        public string FldName { get; set; }
+        public string DispName { get; set; }
+        public CESEnum_OrdType OrdType { get; set; }
+        public bool IsReturnText { get; set; }
+        public bool Hidden { get; set; }
+        public bool DispTotal { get; set; }
+        public bool IsGrp { get; set; }
+        public int TreeId { get; set; }
+        public int TreeFldId { get; set; }
+        public string TreeName { get; set; }
+
+        public static StdListFldParam Parse(CESType_ListFld f)
+        {
+            return new StdListFldParam
+            {
+                FldId = f.FldId, FldName = f.FldName, DispName = f.DispName, OrdType = f.OrdType, IsReturnText = f.IsReturnText,
+                Hidden = f.Hidden, DispTotal = f.DispTotal, IsGrp = f.IsGrp, TreeId = f.TreeId, TreeFldId = f.TreeFldId, TreeName = f.TreeName
+            };
+        }
+    }
+
+    /// <summary>A standard to delete: its kind and id.</summary>
+    public class DeleteStdParam
+    {
+        public CESEnum_StdType Type { get; set; }
+        public int Id { get; set; }
+    }
+
+    /// <summary>A result field of a DB view as the designer posts it (Name_0: its name before the edit, empty when new).</summary>
+    public class ViewFldParam
+    {
+        public string Name_0 { get; set; }
+        public string Name { get; set; }
+        public string Expr { get; set; }
+        public int BaseType { get; set; }
+        public DataFmtParam Fmt { get; set; }
+    }
+
+    /// <summary>A table or view of a data source to register (Type "V": a view; TblId: its registration, 0 when new; Disp: the name it gets).</summary>
+    public class DsTableParam
+    {
+        public int TblId { get; set; }
+        public string TblName { get; set; }
+        public string Scheme { get; set; }
+        public string Type { get; set; }
+        public string Disp { get; set; }
+    }
+
+    /// <summary>An index of a data table with its fields, as GetDtIndex returns it.</summary>
+    public class DBIndexModel
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public bool IsUnique { get; set; }
+        public bool IsClustered { get; set; }
+        public List<DBIndexFldModel> IdxFlds { get; set; } = new List<DBIndexFldModel>();
+    }
+
+    public class DBIndexFldModel
+    {
+        public int FldId { get; set; }
+        public CESEnum_OrdType OrderBy { get; set; }
+    }
+
+    /// <summary>A group of a data table with its sort fields (SaveGrpList posts them as JSON).</summary>
+    public class GrpFldParam
+    {
+        public int Id { get; set; }
+        public List<SortFldParam> GrpSortFlds { get; set; }
+    }
+
+    /// <summary>A property of a field bound to another field (ESRtFldPropBind).</summary>
+    public class PropBindModel
+    {
+        public FldPropType Type { get; set; }
+        public int BindRtfId { get; set; }
+    }
+
+    /// <summary>The order and find flag of an attached column of a data table.</summary>
+    public class AttchFldInfo
+    {
+        public int Id { get; set; }
+        public int No { get; set; }
+        public bool IsFindFld { get; set; }
+    }
+
+    /// <summary>An attached column of a join group: its name, expression and the field it is bound to (0: none).</summary>
+    public class AttchFldParam
+    {
+        public string Name { get; set; }
+        public string Expr { get; set; }
+        public int BindRtfId { get; set; }
+    }
+
+    /// <summary>A right given to a role (AuthBy 0) or a user (AuthBy 1): its id and name.</summary>
+    public class AuthParam
+    {
+        public int AuthBy { get; set; }
+        public int Id { get; set; }
+        public string Name { get; set; }
+    }
+
     /// <summary>A field of an outbound WebApi definition flattened with its tab (path, name, kind), as the designer edits it.</summary>
     public class WebApiFldModel
     {
