@@ -343,6 +343,24 @@ public class cWorkflowRepo : BOSet
     }
 
     /// <summary>
+    /// The tasks of rtId's workflow that a user works on (its start and normal tasks), as the
+    /// rule designer offers them.
+    /// </summary>
+    public cWfTasks GetWftsUserCanOperator(string rtId)
+    {
+        cWfTasks ts = new cWfTasks();
+        cWorkflow wf = GetOne(rtId);
+        if (wf == null)
+            return ts;
+        foreach (cWfTask t in wf.Tasks)
+        {
+            if (t.TType == CESEnum_wfTaskType.startTask || t.TType == CESEnum_wfTaskType.normalTask)
+                ts.Add(t);
+        }
+        return ts;
+    }
+
+    /// <summary>
     /// The start task of rtId's workflow, or task wftId when one is given.
     /// </summary>
     public cWfTask GetStartWft(string rtId, int wftId = 0)
@@ -459,6 +477,40 @@ public class cWorkflowRepo : BOSet
         cWfTask t = GetOneTask(tId, true);
         if (t != null)
             flds = t.Flds;
+    }
+
+    /// <summary>
+    /// Gives task every field of its template's tables (the ones it has keep their settings), so
+    /// that its rights, notices and data passing can name them.
+    /// </summary>
+    public void InitWftFlds(ref cWfTask task)
+    {
+        if (string.IsNullOrEmpty(task.RtId))
+            return;
+        ESRtTableRepo rtRepo = new ESRtTableRepo();
+        rtRepo.JoinTrans(this);
+        ESRtTables rtts = rtRepo.GetAll(task.RtId);
+        if (rtts == null)
+            return;
+        foreach (ESRtTable rtt in rtts)
+        {
+            foreach (ESRtField f in rtt.Fields)
+            {
+                string key = rtt.Name + "." + f.Name;
+                CESType_wftFld fld = task.Flds.ContainsKey(key) ? task.Flds.Item(key) : null;
+                if (fld == null)
+                {
+                    fld = new CESType_wftFld { DtName = rtt.Name, RtfName = f.Name, RtfId = f.Id };
+                    task.Flds.Add(fld);
+                }
+                fld.RttId = rtt.Id;
+                fld.Style = rtt.Style;
+                fld.TabAlias = rtt.Alias;
+                fld.FldAlias = f.Alias;
+                fld.IsVirtual = f.IsVirtual;
+                fld.BaseType = f.BaseType;
+            }
+        }
     }
 
     /// <summary>
@@ -678,6 +730,27 @@ public class cWorkflowRepo : BOSet
     /// <summary>
     /// Deletes the workflow of rtId with its tasks and routes.
     /// </summary>
+    /// <summary>
+    /// Turns the workflow of template rtId on or off.
+    /// </summary>
+    public bool WfEnable(string rtId, bool enable)
+    {
+        try
+        {
+            cESParams ps = new cESParams();
+            ps.SetInt(0, "Enable", enable ? 1 : 0);
+            ps.SetText(1, "RtId", rtId);
+            string sql = "update ES_WorkFlow set Enable = ? where RtId = ?";
+            m_oDba.ExecSql(ref sql, ps);
+            return true;
+        }
+        catch (Exception e)
+        {
+            SetErr("Error in cWorkflowRepo.WfEnable: " + e.Message, CESEnum_ErrType.Customed);
+            return false;
+        }
+    }
+
     public bool Delete(string rtId)
     {
         bool reset = false;
