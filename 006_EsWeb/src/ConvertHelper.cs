@@ -54,7 +54,7 @@ namespace EsWeb
             return ToDouble(s) != 0;
         }
 
-        public static DateTime ToDateTime(object v)
+        public static DateTime ToDateTime(this object v)
         {
             DateTime r;
             return v != null && DateTime.TryParse(v.ToString(), out r) ? r : DateTime.MinValue;

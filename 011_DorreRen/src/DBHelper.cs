@@ -362,7 +362,7 @@ public static partial class DBHelper
     /// exec GetNewId ?,!!!如果没有2个参数将返回 名称 为Source的一个系统ID，而不会报错
     /// </summary>
     /// <returns></returns>
-    public static int GetSysId(IDBAccessor dba, CESEnum_SysId idName, int n = 1)
+    public static int GetSysId(this IDBAccessor dba, CESEnum_SysId idName, int n = 1)
     {
         if(n <= 0)
         {

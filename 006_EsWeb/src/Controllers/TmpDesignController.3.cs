@@ -151,7 +151,7 @@ namespace EsWeb.Controllers
         {
             var tabs = new List<ESWebApiTab>();
             ESWebApiRepo webApiRepo = new ESWebApiRepo(); webApiRepo.Connect(st);
-            ESWebApi webApi = webApiRepo.GetOne(id, withTabs: true);
+            ESWebApi webApi = webApiRepo.GetOne(id);
             if (webApi != null)
             {
                 // Tabs are returned in a fixed order: request tabs, headers, query parameters,

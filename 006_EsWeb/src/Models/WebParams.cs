@@ -428,6 +428,119 @@ namespace EsWeb.Models
         public string Name { get; set; }
     }
 
+    /// <summary>The ESB header of a master-data (MDM) push and of its reply.</summary>
+    public class MDMEsbInfo
+    {
+        public string instId { get; set; }
+        public string requestTime { get; set; }
+        public string target { get; set; }
+        public string responseTime { get; set; }
+        public string returnStatus { get; set; }
+        public string returnCode { get; set; }
+        public string returnMsg { get; set; }
+    }
+
+    /// <summary>The body of an MDM push or reply: ESB.DATA.DATAINFOS holds the items (DATAINFO); ESB.RESULT/DESC the outcome.</summary>
+    public class MDMInfo<T>
+    {
+        public MDMEsb<T> ESB { get; set; } = new MDMEsb<T>();
+    }
+
+    public class MDMEsb<T>
+    {
+        public MDMData<T> DATA { get; set; } = new MDMData<T>();
+        public string RESULT { get; set; }
+        public string DESC { get; set; }
+    }
+
+    public class MDMData<T>
+    {
+        public MDMDataInfos<T> DATAINFOS { get; set; } = new MDMDataInfos<T>();
+    }
+
+    /// <summary>The items of a push (PUUID: the push's id; NOTDELNOGIVE 1: departments not sent are kept).</summary>
+    public class MDMDataInfos<T>
+    {
+        public string PUUID { get; set; }
+        public string SYNCODE { get; set; }
+        public int NOTDELNOGIVE { get; set; }
+        public List<T> DATAINFO { get; set; } = new List<T>();
+    }
+
+    /// <summary>A push of MDM users (POST /MDMUser).</summary>
+    public class MDMInputUser
+    {
+        public MDMEsbInfo esbInfo { get; set; } = new MDMEsbInfo();
+        public MDMInfo<MDMUser> requestInfo { get; set; } = new MDMInfo<MDMUser>();
+    }
+
+    /// <summary>A push of MDM departments (POST /MDMDept).</summary>
+    public class MDMInputDept
+    {
+        public MDMEsbInfo esbInfo { get; set; } = new MDMEsbInfo();
+        public MDMInfo<MDMDept> requestInfo { get; set; } = new MDMInfo<MDMDept>();
+    }
+
+    /// <summary>The reply to an MDM push: one ResInfo per item.</summary>
+    public class MDMOutput
+    {
+        public MDMEsbInfo esbInfo { get; set; } = new MDMEsbInfo();
+        public MDMInfo<ResInfo> resultInfo { get; set; } = new MDMInfo<ResInfo>();
+    }
+
+    /// <summary>The outcome of one pushed item (SYNSTATUS "0" done, "1" failed with SYNRESULT).</summary>
+    public class ResInfo
+    {
+        public string CODE { get; set; }
+        public string UUID { get; set; }
+        public string SYNSTATUS { get; set; }
+        public string SYNRESULT { get; set; }
+    }
+
+    /// <summary>A user of an MDM push: CODE its master code, DESC1..DESC24 its data (DESC4 name, DESC6 account, DESC9 state...).</summary>
+    public class MDMUser
+    {
+        public string CODE { get; set; }
+        public string UUID { get; set; }
+        public string DESC1 { get; set; }
+        public string DESC2 { get; set; }
+        public string DESC3 { get; set; }
+        public string DESC4 { get; set; }
+        public string DESC5 { get; set; }
+        public string DESC6 { get; set; }
+        public string DESC8 { get; set; }
+        public string DESC9 { get; set; }
+        public string DESC10 { get; set; }
+        public string DESC11 { get; set; }
+        public string DESC12 { get; set; }
+        public string DESC13 { get; set; }
+        public string DESC14 { get; set; }
+        public string DESC15 { get; set; }
+        public string DESC16 { get; set; }
+        public string DESC17 { get; set; }
+        public string DESC18 { get; set; }
+        public string DESC19 { get; set; }
+        public string DESC20 { get; set; }
+        public string DESC21 { get; set; }
+        public string DESC22 { get; set; }
+        public string DESC23 { get; set; }
+        public string DESC24 { get; set; }
+    }
+
+    /// <summary>A department of an MDM push: DESC1 its number, DESC3 its name, DESC7/8/9 the superior by the level in DESC11, DESC12 "true" when dissolved.</summary>
+    public class MDMDept
+    {
+        public string CODE { get; set; }
+        public string UUID { get; set; }
+        public string DESC1 { get; set; }
+        public string DESC3 { get; set; }
+        public string DESC7 { get; set; }
+        public string DESC8 { get; set; }
+        public string DESC9 { get; set; }
+        public string DESC11 { get; set; }
+        public string DESC12 { get; set; }
+    }
+
     /// <summary>A field of an outbound WebApi definition flattened with its tab (path, name, kind), as the designer edits it.</summary>
     public class WebApiFldModel
     {
