@@ -1,5 +1,9 @@
 using System.Collections.Generic;
 using System.IO;
+<<<<<<< HEAD
+using System.Linq;
+=======
+>>>>>>> wt-web
 using EsWeb.Utility;
 using EsWeb.Utility.ESWebCore;
 using Microsoft.AspNetCore.Http;
@@ -31,38 +35,11 @@ namespace EsWeb.Models
         /// <summary>The last error of the form (its book's, once it has one).</summary>
         public CESError ErrInfo => innerBook?.err() ?? m_err;
 
-        /// <summary>The form's tables by name (the form data's tables).</summary>
-        public Dictionary<string, MbFormTable> Tables => MbFormData.FormTables;
-
-        /// <summary>The session's working folder, where the form's files are put.</summary>
-        public string WorkDir => sesData.thisConn.m_stateForBradeTix.SesWorkDir();
-
-        /// <summary>The form is kept across requests: it works on the request it is bound to.</summary>
-        public void BindContext(HttpContext ctx)
-        {
-            m_oCtx = ctx;
-        }
-
         /// <summary>The value of the field (rtfId) in row index of its table.</summary>
         public void SetFldValue(string v, int rtfId, int index = 0, string source = "")
         {
             MbFormData.GetTableAndFldNameByRtfId(rtfId, out string tableName, out string fldName, out int rttId);
             Tables[tableName].SetFldValue(v, fldName, index, source);
-        }
-
-        /// <summary>
-        /// A file (path) into the field (rtfId) in row index: the field takes the file's path, with its
-        /// name (or the file's own) as where the value came from. False when the file is missing.
-        /// </summary>
-        public bool SetFile2Fld(string path, int rtfId, int index, string des, string name)
-        {
-            if (!File.Exists(path))
-            {
-                m_err.SetError(-1, "file not found: " + path, "", CESEnum_ErrType.None);
-                return false;
-            }
-            SetFldValue(path, rtfId, index, string.IsNullOrEmpty(name) ? Path.GetFileName(path) : name);
-            return true;
         }
 
         /// <summary>The form from its session state and the case book kept for it in the session.</summary>
@@ -72,5 +49,32 @@ namespace EsWeb.Models
             fm.innerBook.Init(data.MbTables, caseBook);
             return fm;
         }
+<<<<<<< HEAD
+
+        /// <summary>The form lives in the session across requests: it works with the request now running.</summary>
+        public void BindContext(HttpContext ctx)
+        {
+            m_oContext = ctx;
+        }
+
+        /// <summary>
+        /// Puts the file at path into the cell of field rtfId, row index, of the case book (a picture for an image
+        /// field, else a file), shown as displayName (the file's own name when empty).
+        /// </summary>
+        public bool SetFile2Fld(string path, int rtfId, int index, string des, string displayName)
+        {
+            MbFormData.GetTableAndFldNameByRtfId(rtfId, out string tableName, out string _, out int rttId);
+            RtFld fld = Tables[tableName].Flds().First(f => f.RtfId == rtfId);
+            WebBookRepo book = innerBook.GetBaseBook(MbFormProp.kk);
+            int r = 0, c = 0;
+            innerBook.GetRCByFldId(book.xlTables, rttId, rtfId, index, ref r, ref c);
+            XlTable tab = book.xlTables.Tables.First(t => t.TabId == rttId);
+            int sh = tab.Fld(XlField.MakeLocalName(rtfId)).Rng.sheetIdx;
+            string name = string.IsNullOrEmpty(displayName) ? Path.GetFileName(path) : displayName;
+            book.UpdateFile(fld.BaseType == CESEnum_BaseType.图像 ? "pic" : "file", sh, r - 1, c - 1, name, path, name);
+            return book.ErrNumber == 0;
+        }
+=======
+>>>>>>> wt-web
     }
 }
