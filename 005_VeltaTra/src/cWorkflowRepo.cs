@@ -514,6 +514,21 @@ public class cWorkflowRepo : BOSet
     }
 
     /// <summary>
+    /// Every field of task tId's template with the task's settings on it (rtId may be empty, as
+    /// the task names its template). Null on an error.
+    /// </summary>
+    public cWftFlds GetAllOfWft(int tId, string rtId)
+    {
+        cWfTask t = GetOneTask(tId, true);
+        if (t == null)
+            return null;
+        if (string.IsNullOrEmpty(t.RtId))
+            t.RtId = rtId;
+        InitWftFlds(ref t);
+        return t.Flds;
+    }
+
+    /// <summary>
     /// The fields (ids, comma-separated) to clear when a case goes back to task tId.
     /// </summary>
     public string GetWftFldsToBeCleared(int tId)

@@ -229,7 +229,7 @@ namespace EsWeb.Controllers
                 var tableName = allTabs[0].Name;
                 var filterString = (string)null;
 
-                var getDataObj = new EsWeb.Utility.ESWebCore.cGetData();
+                var getDataObj = new cGetData();
                 getDataObj.Connect(st, "", "");
 
                 var repo = new cTmpRepo();
@@ -550,7 +550,7 @@ namespace EsWeb.Controllers
             }
             var repo = new cESM();
             repo.Connect(st, "", "");
-            var retObj = new EsWeb.Utility.ESWebCore.cSaveResult();
+            var retObj = new cSaveResult();
             if (first)
             {
                 var stateChecked = false;
@@ -1249,7 +1249,7 @@ namespace EsWeb.Controllers
                 var tableName = allTabs[0].Name;
                 var filterString = (string)null;
 
-                var getDataObj = new EsWeb.Utility.ESWebCore.cGetData();
+                var getDataObj = new cGetData();
                 getDataObj.Connect(st, "", "");
 
                 getDataObj.SetRead_todo(rtId, allTabs,

@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
-<<<<<<< HEAD
 using System.Linq;
-=======
->>>>>>> wt-web
 using EsWeb.Utility;
 using EsWeb.Utility.ESWebCore;
 using Microsoft.AspNetCore.Http;
@@ -30,10 +27,16 @@ namespace EsWeb.Models
         public WebBookRepo WebBook => innerBook?.WebBook;
 
         private CESError m_err = new CESError();
-        private HttpContext m_oCtx;
+        private HttpContext m_oContext;
 
         /// <summary>The last error of the form (its book's, once it has one).</summary>
         public CESError ErrInfo => innerBook?.err() ?? m_err;
+
+        /// <summary>The form's tables by name (the form data's tables).</summary>
+        public Dictionary<string, MbFormTable> Tables => MbFormData.FormTables;
+
+        /// <summary>The session's working folder, where the form's files are put.</summary>
+        public string WorkDir => sesData.thisConn.m_stateForBradeTix.SesWorkDir();
 
         /// <summary>The value of the field (rtfId) in row index of its table.</summary>
         public void SetFldValue(string v, int rtfId, int index = 0, string source = "")
@@ -49,7 +52,6 @@ namespace EsWeb.Models
             fm.innerBook.Init(data.MbTables, caseBook);
             return fm;
         }
-<<<<<<< HEAD
 
         /// <summary>The form lives in the session across requests: it works with the request now running.</summary>
         public void BindContext(HttpContext ctx)
@@ -74,7 +76,5 @@ namespace EsWeb.Models
             book.UpdateFile(fld.BaseType == CESEnum_BaseType.图像 ? "pic" : "file", sh, r - 1, c - 1, name, path, name);
             return book.ErrNumber == 0;
         }
-=======
->>>>>>> wt-web
     }
 }

@@ -428,6 +428,49 @@ namespace EsWeb.Models
         public string Name { get; set; }
     }
 
+    /// <summary>A work item of a case (the case id and the item id).</summary>
+    public class WiItemParam
+    {
+        public string RcId { get; set; }
+        public string WiId { get; set; }
+    }
+
+    /// <summary>A field a batch of work items is filled with: what GetWiFlds shows, and its value (Val) as posted back.</summary>
+    public class InputFldParam
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public bool NotNull { get; set; }
+        public bool Mia { get; set; }
+        public CESEnum_StdType StdType { get; set; }
+        public int StdId { get; set; }
+        public CESEnum_BaseType BaseType { get; set; }
+        public string Val { get; set; }
+    }
+
+    /// <summary>Work items of one template done (or sent back) together with the same field values.</summary>
+    public class BatchDoWiParam
+    {
+        public string RtId { get; set; }
+        public List<WiItemParam> Items { get; set; } = new List<WiItemParam>();
+        public List<InputFldParam> Flds { get; set; } = new List<InputFldParam>();
+
+        /// <summary>The values as cESM.DealWis reads them: one child element per field with its Id and value (v).</summary>
+        public string ToXml()
+        {
+            var d = new System.Xml.XmlDocument();
+            var root = d.AppendChild(d.CreateElement("datas"));
+            foreach (var f in Flds ?? new List<InputFldParam>())
+            {
+                var e = d.CreateElement("data");
+                e.SetAttribute("Id", f.Id.ToString());
+                e.SetAttribute("v", f.Val ?? "");
+                root.AppendChild(e);
+            }
+            return d.OuterXml;
+        }
+    }
+
     /// <summary>The ESB header of a master-data (MDM) push and of its reply.</summary>
     public class MDMEsbInfo
     {
