@@ -322,6 +322,268 @@ namespace EsWeb.Models
         public CESEnum_OrdType OrdType { get; set; }
     }
 
+    /// <summary>A field of a standard list (CESType_ListFld) as the designer shows and posts it.</summary>
+    public class StdListFldParam
+    {
+        public int FldId { get; set; }
+        public string FldName { get; set; }
+        public string DispName { get; set; }
+        public CESEnum_OrdType OrdType { get; set; }
+        public bool IsReturnText { get; set; }
+        public bool Hidden { get; set; }
+        public bool DispTotal { get; set; }
+        public bool IsGrp { get; set; }
+        public int TreeId { get; set; }
+        public int TreeFldId { get; set; }
+        public string TreeName { get; set; }
+
+        public static StdListFldParam Parse(CESType_ListFld f)
+        {
+            return new StdListFldParam
+            {
+                FldId = f.FldId, FldName = f.FldName, DispName = f.DispName, OrdType = f.OrdType, IsReturnText = f.IsReturnText,
+                Hidden = f.Hidden, DispTotal = f.DispTotal, IsGrp = f.IsGrp, TreeId = f.TreeId, TreeFldId = f.TreeFldId, TreeName = f.TreeName
+            };
+        }
+    }
+
+    /// <summary>A standard to delete: its kind and id.</summary>
+    public class DeleteStdParam
+    {
+        public CESEnum_StdType Type { get; set; }
+        public int Id { get; set; }
+    }
+
+    /// <summary>A result field of a DB view as the designer posts it (Name_0: its name before the edit, empty when new).</summary>
+    public class ViewFldParam
+    {
+        public string Name_0 { get; set; }
+        public string Name { get; set; }
+        public string Expr { get; set; }
+        public int BaseType { get; set; }
+        public DataFmtParam Fmt { get; set; }
+    }
+
+    /// <summary>A table or view of a data source to register (Type "V": a view; TblId: its registration, 0 when new; Disp: the name it gets).</summary>
+    public class DsTableParam
+    {
+        public int TblId { get; set; }
+        public string TblName { get; set; }
+        public string Scheme { get; set; }
+        public string Type { get; set; }
+        public string Disp { get; set; }
+    }
+
+    /// <summary>An index of a data table with its fields, as GetDtIndex returns it.</summary>
+    public class DBIndexModel
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public bool IsUnique { get; set; }
+        public bool IsClustered { get; set; }
+        public List<DBIndexFldModel> IdxFlds { get; set; } = new List<DBIndexFldModel>();
+    }
+
+    public class DBIndexFldModel
+    {
+        public int FldId { get; set; }
+        public CESEnum_OrdType OrderBy { get; set; }
+    }
+
+    /// <summary>A group of a data table with its sort fields (SaveGrpList posts them as JSON).</summary>
+    public class GrpFldParam
+    {
+        public int Id { get; set; }
+        public List<SortFldParam> GrpSortFlds { get; set; }
+    }
+
+    /// <summary>A property of a field bound to another field (ESRtFldPropBind).</summary>
+    public class PropBindModel
+    {
+        public FldPropType Type { get; set; }
+        public int BindRtfId { get; set; }
+    }
+
+    /// <summary>The order and find flag of an attached column of a data table.</summary>
+    public class AttchFldInfo
+    {
+        public int Id { get; set; }
+        public int No { get; set; }
+        public bool IsFindFld { get; set; }
+    }
+
+    /// <summary>An attached column of a join group: its name, expression and the field it is bound to (0: none).</summary>
+    public class AttchFldParam
+    {
+        public string Name { get; set; }
+        public string Expr { get; set; }
+        public int BindRtfId { get; set; }
+    }
+
+    /// <summary>A right given to a role (AuthBy 0) or a user (AuthBy 1): its id and name.</summary>
+    public class AuthParam
+    {
+        public int AuthBy { get; set; }
+        public int Id { get; set; }
+        public string Name { get; set; }
+    }
+
+    /// <summary>A work item of a case (the case id and the item id).</summary>
+    public class WiItemParam
+    {
+        public string RcId { get; set; }
+        public string WiId { get; set; }
+    }
+
+    /// <summary>A field a batch of work items is filled with: what GetWiFlds shows, and its value (Val) as posted back.</summary>
+    public class InputFldParam
+    {
+        public int Id { get; set; }
+        public string Name { get; set; }
+        public bool NotNull { get; set; }
+        public bool Mia { get; set; }
+        public CESEnum_StdType StdType { get; set; }
+        public int StdId { get; set; }
+        public CESEnum_BaseType BaseType { get; set; }
+        public string Val { get; set; }
+    }
+
+    /// <summary>Work items of one template done (or sent back) together with the same field values.</summary>
+    public class BatchDoWiParam
+    {
+        public string RtId { get; set; }
+        public List<WiItemParam> Items { get; set; } = new List<WiItemParam>();
+        public List<InputFldParam> Flds { get; set; } = new List<InputFldParam>();
+
+        /// <summary>The values as cESM.DealWis reads them: one child element per field with its Id and value (v).</summary>
+        public string ToXml()
+        {
+            var d = new System.Xml.XmlDocument();
+            var root = d.AppendChild(d.CreateElement("datas"));
+            foreach (var f in Flds ?? new List<InputFldParam>())
+            {
+                var e = d.CreateElement("data");
+                e.SetAttribute("Id", f.Id.ToString());
+                e.SetAttribute("v", f.Val ?? "");
+                root.AppendChild(e);
+            }
+            return d.OuterXml;
+        }
+    }
+
+    /// <summary>The ESB header of a master-data (MDM) push and of its reply.</summary>
+    public class MDMEsbInfo
+    {
+        public string instId { get; set; }
+        public string requestTime { get; set; }
+        public string target { get; set; }
+        public string responseTime { get; set; }
+        public string returnStatus { get; set; }
+        public string returnCode { get; set; }
+        public string returnMsg { get; set; }
+    }
+
+    /// <summary>The body of an MDM push or reply: ESB.DATA.DATAINFOS holds the items (DATAINFO); ESB.RESULT/DESC the outcome.</summary>
+    public class MDMInfo<T>
+    {
+        public MDMEsb<T> ESB { get; set; } = new MDMEsb<T>();
+    }
+
+    public class MDMEsb<T>
+    {
+        public MDMData<T> DATA { get; set; } = new MDMData<T>();
+        public string RESULT { get; set; }
+        public string DESC { get; set; }
+    }
+
+    public class MDMData<T>
+    {
+        public MDMDataInfos<T> DATAINFOS { get; set; } = new MDMDataInfos<T>();
+    }
+
+    /// <summary>The items of a push (PUUID: the push's id; NOTDELNOGIVE 1: departments not sent are kept).</summary>
+    public class MDMDataInfos<T>
+    {
+        public string PUUID { get; set; }
+        public string SYNCODE { get; set; }
+        public int NOTDELNOGIVE { get; set; }
+        public List<T> DATAINFO { get; set; } = new List<T>();
+    }
+
+    /// <summary>A push of MDM users (POST /MDMUser).</summary>
+    public class MDMInputUser
+    {
+        public MDMEsbInfo esbInfo { get; set; } = new MDMEsbInfo();
+        public MDMInfo<MDMUser> requestInfo { get; set; } = new MDMInfo<MDMUser>();
+    }
+
+    /// <summary>A push of MDM departments (POST /MDMDept).</summary>
+    public class MDMInputDept
+    {
+        public MDMEsbInfo esbInfo { get; set; } = new MDMEsbInfo();
+        public MDMInfo<MDMDept> requestInfo { get; set; } = new MDMInfo<MDMDept>();
+    }
+
+    /// <summary>The reply to an MDM push: one ResInfo per item.</summary>
+    public class MDMOutput
+    {
+        public MDMEsbInfo esbInfo { get; set; } = new MDMEsbInfo();
+        public MDMInfo<ResInfo> resultInfo { get; set; } = new MDMInfo<ResInfo>();
+    }
+
+    /// <summary>The outcome of one pushed item (SYNSTATUS "0" done, "1" failed with SYNRESULT).</summary>
+    public class ResInfo
+    {
+        public string CODE { get; set; }
+        public string UUID { get; set; }
+        public string SYNSTATUS { get; set; }
+        public string SYNRESULT { get; set; }
+    }
+
+    /// <summary>A user of an MDM push: CODE its master code, DESC1..DESC24 its data (DESC4 name, DESC6 account, DESC9 state...).</summary>
+    public class MDMUser
+    {
+        public string CODE { get; set; }
+        public string UUID { get; set; }
+        public string DESC1 { get; set; }
+        public string DESC2 { get; set; }
+        public string DESC3 { get; set; }
+        public string DESC4 { get; set; }
+        public string DESC5 { get; set; }
+        public string DESC6 { get; set; }
+        public string DESC8 { get; set; }
+        public string DESC9 { get; set; }
+        public string DESC10 { get; set; }
+        public string DESC11 { get; set; }
+        public string DESC12 { get; set; }
+        public string DESC13 { get; set; }
+        public string DESC14 { get; set; }
+        public string DESC15 { get; set; }
+        public string DESC16 { get; set; }
+        public string DESC17 { get; set; }
+        public string DESC18 { get; set; }
+        public string DESC19 { get; set; }
+        public string DESC20 { get; set; }
+        public string DESC21 { get; set; }
+        public string DESC22 { get; set; }
+        public string DESC23 { get; set; }
+        public string DESC24 { get; set; }
+    }
+
+    /// <summary>A department of an MDM push: DESC1 its number, DESC3 its name, DESC7/8/9 the superior by the level in DESC11, DESC12 "true" when dissolved.</summary>
+    public class MDMDept
+    {
+        public string CODE { get; set; }
+        public string UUID { get; set; }
+        public string DESC1 { get; set; }
+        public string DESC3 { get; set; }
+        public string DESC7 { get; set; }
+        public string DESC8 { get; set; }
+        public string DESC9 { get; set; }
+        public string DESC11 { get; set; }
+        public string DESC12 { get; set; }
+    }
+
     /// <summary>A field of an outbound WebApi definition flattened with its tab (path, name, kind), as the designer edits it.</summary>
     public class WebApiFldModel
     {
