@@ -1,10 +1,12 @@
+extern alias EsWeb;
 using System;
 using System.IO;
+using CLDBCommon;
 using System.Net.Http;
 using System.Threading.Tasks;
-using EsWeb;
-using EsWeb.Models;
-using EsWeb.Utility;
+using EsWeb::EsWeb;
+using EsWeb::EsWeb.Models;
+using EsWeb::EsWeb.Utility;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -15,7 +17,7 @@ using Newtonsoft.Json.Linq;
 
 /// <summary>The web API (build/EsWeb) in process, on a fresh database holding ESSystem and ESApp1 (AreaDb) with
 /// application 1 = ESApp1; server.ini beside the program names it for the database layer.</summary>
-public class WebApp : WebApplicationFactory<EsWeb.Controllers.UserController>
+public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserController>
 {
     readonly CESTypeConnState _st;
 

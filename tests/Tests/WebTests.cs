@@ -1,0 +1,28 @@
+using System.Threading.Tasks;
+using Xunit;
+
+/// <summary>The web API's user and portal jobs (issue 16) through its routes.</summary>
+public class WebTests : IClassFixture<WebApp>
+{
+    readonly WebApp _app;
+    public WebTests(WebApp app) { _app = app; }
+
+    /// <summary>A web login goes to the application server and its licence check; the stand-ins refuse, and the
+    /// route answers with the refusal (ret -1 and the login error).</summary>
+    [Fact]
+    public async Task ALoginIsRefused()
+    {
+        var r = await WebApp.Post(_app.CreateClient(), "/api/User/Login", ("uid", "Admin"), ("pw", ""), ("db", "ESApp1"));
+        Assert.Equal(-1, (int)r["ret"]);
+        Assert.False(string.IsNullOrEmpty((string)r["msg"]), r.ToString());
+    }
+
+    [Fact]
+    public async Task APasswordChangedNeedsTheOldOneNext()
+    {
+        var c = await _app.LoggedIn();
+        var first = await WebApp.Post(c, "/api/User/ChangePw", ("oldpw", ""), ("newpw", "abcdefg1"));
+        Assert.True(0 == (int)first["ret"], first.ToString());
+        Assert.NotEqual(0, (int)(await WebApp.Post(c, "/api/User/ChangePw", ("oldpw", "wrong"), ("newpw", "abcdefg2")))["ret"]);
+    }
+}
