@@ -386,6 +386,28 @@ create table if not exists ES_SmQSend_bak (
   ErrDesc varchar(500)
 )
 ;
+create table if not exists ES_SMSModem (
+  ModemName varchar(20),
+  CommPort int,
+  Settings varchar(20),
+  HandShaking int,
+  SmsCCode varchar(50),
+  MaxLen int,
+  IfUse int,
+  Interval int,
+  RegionCode varchar(20),
+  KeepTime int,
+  KeepTimeUnit int,
+  TimeSpace int,
+  MaxNum int,
+  ModemType int,
+  SmsSenderType int,
+  SendSmsToUrl varchar(500),
+  SuccessFlag varchar(50),
+  EncodeUrl int,
+  PlatformInfo varchar(2000)
+)
+;
 create table if not exists ES_SyncSche (
   SyncId int,
   SchNo int,

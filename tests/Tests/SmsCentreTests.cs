@@ -1,3 +1,4 @@
+extern alias EsWeb;
 using System;
 using System.IO;
 using System.Linq;
@@ -5,13 +6,14 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using CLDBCommon;
-using ESSmsvr3;
+using EsWeb::ESSmsvr3;
 using Npgsql;
 using Xunit;
 
 /// <summary>003's SMS centre (RenteRelSvr, built with EsWeb): Init reads the SMS settings from
 /// ESSystem through server.ini beside the program, SendSms drains the queue through the HTTP
 /// gateway.</summary>
+[Collection("server.ini")]
 public class SmsCentreTests
 {
     [Fact]
@@ -33,6 +35,7 @@ public class SmsCentreTests
         File.WriteAllText(ini, "");
         new ServerIni { server = "127.0.0.1", port = 7777, dbServer = "127.0.0.1", dbPort = TestDb.Port, dbUid = "postgres", dbPwd = "p", dbPwd2 = "p",
             dbPwdType = "1", dbmsType = DBMSTypes.esDsOpenGauss, driverType = EnumDriverType.esODBC, encoding = "UTF8", mainDatabase = db, entryDb = "postgres" }.Write(ini);
+        new cDBAccessorCreator().RemoveAccessor("127.0.0.1", 7777, "ESSystem", "");
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
         int port = ((IPEndPoint)l.LocalEndpoint).Port;
