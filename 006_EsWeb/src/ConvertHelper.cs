@@ -54,7 +54,7 @@ namespace EsWeb
             return ToDouble(s) != 0;
         }
 
-        public static DateTime ToDateTime(object v)
+        public static DateTime ToDateTime(this object v)
         {
             DateTime r;
             return v != null && DateTime.TryParse(v.ToString(), out r) ? r : DateTime.MinValue;
@@ -92,6 +92,11 @@ namespace EsWeb
         public static string UrlDecode(this string v)
         {
             return HttpUtility.UrlDecode(v);
+        }
+
+        public static string ToHtmlDecode(this string v)
+        {
+            return HttpUtility.HtmlDecode(v);
         }
 
         public static string ToHtmlEncode(string v)
