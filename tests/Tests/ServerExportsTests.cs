@@ -28,6 +28,7 @@ public unsafe partial class ServerExportsTests
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "server.ini"), $"[SERVER]\nSERVER=127.0.0.1\nPORT=7777\n[DB]\nDBType=15\n"
             + $"DBServer=127.0.0.1\nDBPort={TestDb.Port}\nUID=postgres\nPWD=\nPWDType=1\nDB=ESSystem\nDriverType=0\nMainDatabase={Main}\n");
         foreach (string db in new[] { "ESSystem", "ESApp1" }) new cDBAccessorCreator().RemoveAccessor("127.0.0.1", 7777, db, "");
+        new cDBAccessorCreator().clearSqlServerConns();
     }
 
     static string Utf8(nint p, delegate* unmanaged<nint, void> free)

@@ -35,7 +35,7 @@ public class SmsCentreTests
         File.WriteAllText(ini, "");
         new ServerIni { server = "127.0.0.1", port = 7777, dbServer = "127.0.0.1", dbPort = TestDb.Port, dbUid = "postgres", dbPwd = "p", dbPwd2 = "p",
             dbPwdType = "1", dbmsType = DBMSTypes.esDsOpenGauss, driverType = EnumDriverType.esODBC, encoding = "UTF8", mainDatabase = db, entryDb = "postgres" }.Write(ini);
-        new cDBAccessorCreator().RemoveAccessor("127.0.0.1", 7777, "ESSystem", "");
+        new cDBAccessorCreator().clearSqlServerConns();
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
         int port = ((IPEndPoint)l.LocalEndpoint).Port;
