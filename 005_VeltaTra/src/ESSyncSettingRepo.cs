@@ -1542,7 +1542,7 @@ public class ESSyncSettingRepo : BOSet
     /// Publishes the SyncInfo of every sub-server to the dist server. If oldDist has a name, it is
     /// written to the old server first, so subscribers still reading there find the new details.
     /// </summary>
-    public void CreateSyncInfo(ESSyncSetting s, ESDistServer oldDist)
+    public void CreateSyncInfo(ESSyncSetting s, ESDistServer oldDist = null)
     {
         if (s.SubServers.Count == 0)
         {

@@ -471,6 +471,42 @@ namespace EsWeb.Models
         }
     }
 
+    /// <summary>The users of an application that the session time-out leaves alone; stored as
+    /// &lt;root&gt;&lt;user appId userIds/&gt;&lt;/root&gt;, as the server's time-out check reads it.</summary>
+    public class TimeOutExceptionUsersParam
+    {
+        public int AppId { get; set; }
+        public string UserIds { get; set; }
+
+        public static string ToXml(List<TimeOutExceptionUsersParam> list)
+        {
+            var d = new System.Xml.XmlDocument();
+            var root = d.AppendChild(d.CreateElement("root"));
+            foreach (var t in list ?? new List<TimeOutExceptionUsersParam>())
+            {
+                var e = d.CreateElement("user");
+                e.SetAttribute("appId", t.AppId.ToString());
+                e.SetAttribute("userIds", t.UserIds ?? "");
+                root.AppendChild(e);
+            }
+            return d.OuterXml;
+        }
+
+        public static List<TimeOutExceptionUsersParam> FromXml(string xml)
+        {
+            var list = new List<TimeOutExceptionUsersParam>();
+            if (string.IsNullOrEmpty(xml)) return list;
+            var d = new System.Xml.XmlDocument();
+            d.LoadXml(xml);
+            foreach (System.Xml.XmlElement e in d.SelectNodes("root/user"))
+            {
+                int.TryParse(e.GetAttribute("appId"), out int appId);
+                list.Add(new TimeOutExceptionUsersParam { AppId = appId, UserIds = e.GetAttribute("userIds") });
+            }
+            return list;
+        }
+    }
+
     /// <summary>The ESB header of a master-data (MDM) push and of its reply.</summary>
     public class MDMEsbInfo
     {
