@@ -25,4 +25,14 @@ public class WebTests : IClassFixture<WebApp>
         Assert.True(0 == (int)first["ret"], first.ToString());
         Assert.NotEqual(0, (int)(await WebApp.Post(c, "/api/User/ChangePw", ("oldpw", "wrong"), ("newpw", "abcdefg2")))["ret"]);
     }
+
+    [Fact]
+    public async Task UserOptionsSavedAreReadBack()
+    {
+        var c = await _app.LoggedIn();
+        var saved = await WebApp.Post(c, "/api/User/SaveOpt", ("pageSize", "35"), ("multiPage", "true"), ("showTodo", "true"), ("hidBanners", ""));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var opt = await WebApp.Post(c, "/api/User/GetOpt");
+        Assert.Equal(35, (int)opt["data"]["recordsPerPage"]);
+    }
 }

@@ -12,6 +12,10 @@ select 1, 'Admin', '', 'Admin', 'Admin', 1, 0, 0 where not exists (select 1 from
 ;
 insert into ES_UserRole (RoleId, UserId) select 1, 1 where not exists (select 1 from ES_UserRole where RoleId = 1 and UserId = 1)
 ;
+-- Its options row (the program writes one with every user it adds; options are only updated later).
+insert into ES_UserOption (UserId, QryAutoFill, MultiPage, PageSize, ShowTodo, ShowDoing, ShowRecentUse, RecentUseNum, CloseBookAutoRefresh)
+select 1, 1, 1, 50, 1, 1, 1, 10, 1 where not exists (select 1 from ES_UserOption where UserId = 1)
+;
 -- One counter per CESEnum_SysId value (1..97); role and user ids go on after the rows above.
 insert into ES_SysId (IdName, MaxId, MaxDate)
 select g, case when g in (3, 4) then 1 else 0 end, current_date from generate_series(1, 97) g
