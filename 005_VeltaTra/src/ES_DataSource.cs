@@ -106,6 +106,7 @@ public class cESQryFld {
     public int Num;
     public string RealName = "";
     public int DtId;
+    public bool HasBigValue;
 
     public string DataFormat = "";
 

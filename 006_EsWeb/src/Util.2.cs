@@ -2501,6 +2501,14 @@ namespace EsWeb
             }
             return dt;
         }
+        /// <summary>
+        /// The page that holds data: page beyond the last page gives the last page, below 1 gives 1.
+        /// </summary>
+        public static int TruePage(int rowCount, int page, int size)
+        {
+            int last = size > 0 ? Math.Max(1, (rowCount + size - 1) / size) : 1;
+            return Math.Max(1, Math.Min(page, last));
+        }
         public static object MakeDataPage(this DataTable dt, int pageIndex, int pageSize, int recordCount, string hidenCols)
         {
             return MakeDataPage(dt, pageIndex, pageSize, recordCount, hidenCols != null ? hidenCols.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList() : null);

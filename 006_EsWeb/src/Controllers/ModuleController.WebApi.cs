@@ -310,6 +310,14 @@ return Api();
 
 #region WebApi
 /// <summary>
+/// Web APIs come with the editions above 3, the same cut Core makes for the JSON API reader rules.
+/// </summary>
+private bool CanUseWebApi()
+{
+return st.loginInfo.feature > 3;
+}
+
+/// <summary>
 /// Builds the folder tree from each class's dotted Path, creating any missing intermediate node; a
 /// node only gets a Name and Data once its own class row is read.
 /// </summary>
