@@ -35,4 +35,15 @@ public class WebTests : IClassFixture<WebApp>
         var opt = await WebApp.Post(c, "/api/User/GetOpt");
         Assert.Equal(35, (int)opt["data"]["recordsPerPage"]);
     }
+
+    /// <summary>The portal home is the Home part of the application's web setting (ES_HomeInfo.WebSetting).</summary>
+    [Fact]
+    public async Task ThePortalHomeOfTheSession()
+    {
+        TestDb.Scalar("es_web", "update esapp1.ES_HomeInfo set WebSetting = '{\"Home\":{\"cols\":3}}'");
+        var c = await _app.LoggedIn();
+        var r = await WebApp.Post(c, "/api/Frame/GetHome");
+        Assert.True(r["data"] != null, r.ToString());
+        Assert.Equal(3, (int)r["data"]["cols"]);
+    }
 }
