@@ -1,13 +1,18 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Diagnostics;
 using System.IO;
 using CLDBCommon;
 using Npgsql;
 using Xunit;
+using Xunit.Abstractions;
+
+[assembly: TestCollectionOrderer("InstallerFirst", "Tests")]
 
 /// <summary>The database tools run as a person runs them (`dotnet CreateDB.dll ... /quiet ...`) against this
 /// machine's PostgreSQL (DBMS openGauss): the program's databases are schemas of esmasterdb, so these tests
-/// run one after another, and after the other tests (the BI app's tests keep their data in esmasterdb too).</summary>
+/// run one after another, and before the other tests (the BI app's tests keep their data in esmasterdb too).</summary>
 [Collection("Installer")]
 public class InstallerTests
 {
@@ -135,3 +140,10 @@ public class InstallerTests
 
 [CollectionDefinition("Installer", DisableParallelization = true)]
 public class InstallerCollection { }
+
+/// <summary>The installer's collection first: it drops esmasterdb, which other tests' connections would hold.</summary>
+public class InstallerFirst : ITestCollectionOrderer
+{
+    public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+        collections.OrderBy(c => c.DisplayName.Contains("Installer") ? 0 : 1);
+}
