@@ -48,6 +48,7 @@ public class SvcMgrTests
             for (int i = 0; i < 200 && !vm.PnlEnable; i++) await Task.Delay(50);
             Assert.True(vm.PnlEnable);
             Assert.Equal("已停止", vm.StatusMsg);
+            return true; // a body returning a value is run to its end on the UI thread
         }, CancellationToken.None);
     }
 
