@@ -49,4 +49,37 @@ public unsafe partial class ServerExportsTests
         Assert.Equal(2, count);
         Assert.Equal(soon.ToString("yyyy-MM-dd HH:mm:ss"), Utf8(execTime, free));
     }
+
+    [Fact]
+    public void RefreshScheTimeOnStartSvrPlansEachEnabledTaskAfterNow()
+    {
+        Server();
+        TestDb.Scalar(Main, "insert into esapp1.ES_AutoTask(TaskId,TaskName,TaskType,SchType,Cycle,CycleNum,Tod,StartTime,Enable) values "
+            + "(7,'daily',2,1,4,1,1,'2000-01-01 08:00:00',1), (8,'off',2,1,4,1,1,'2000-01-01 08:00:00',0)");
+        nint log, err;
+
+        delegate* unmanaged<nint*, nint*, int> refresh = &ESSvr::Exports.RefreshScheTimeOnStartSvr;
+        int errNo = refresh(&log, &err);
+
+        delegate* unmanaged<nint, void> free = &ESSvr::Exports.FreeString;
+        string planned = (string)TestDb.Scalar(Main, "select string_agg(TaskId || '@' || to_char(PTime, 'HH24:MI'), ',') from essystem.ES_TaskSche where TaskId in (7,8) and PTime > now() and Db = 'ESApp1'");
+        TestDb.Scalar(Main, "delete from esapp1.ES_AutoTask where TaskId in (7,8); delete from essystem.ES_TaskSche where TaskId in (7,8)");
+        Assert.Contains("Refresh the schedules list", Utf8(log, free));
+        Utf8(err, free);
+        Assert.Equal("7@08:00", planned);
+    }
+
+    [Fact]
+    public void SS2RecordsAClockSetBackAsAnHourShift()
+    {
+        Server();
+        // The host's clock is set back five hours: SS2 last saw a time five hours ahead of now.
+        object esi = typeof(ESSvr::Exports).GetField("g_ESISS2", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+        esi.GetType().GetField("m_dLstTime", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(esi, DateTime.Now.AddHours(5));
+
+        delegate* unmanaged<int> ss2 = &ESSvr::Exports.SS2;
+        Assert.Equal(0, ss2());
+
+        Assert.Equal("1 1900-01-01 05:00", TestDb.Scalar(Main, "select MaxId || ' ' || to_char(MaxDate, 'YYYY-MM-DD HH24:MI') from essystem.ES_SysId where IdName = 3"));
+    }
 }
