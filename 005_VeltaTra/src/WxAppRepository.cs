@@ -145,7 +145,7 @@ public class WxAppRepository : BOSet
     private void _SetBO(WxApp_ wxapp)
     {
         // Id0 is passed alongside Id so the update can find the row by its value at load time.
-        MainTable.SetFldValue("Id", wxapp.Id, wxapp.Id0);
+        MainTable.SetFldValue("Id", wxapp.Id, wxapp.Id0, 0);
         MainTable.SetFldValue("AppId", wxapp.AppId);
         MainTable.SetFldValue("Db", wxapp.Db);
         MainTable.SetFldValue("CorpId", wxapp.CorpId);

@@ -97,18 +97,17 @@ public class CaseEngineTests
         Assert.Equal((1, "Orders"), (cases.rowCount, cases.get_fieldsText("RtName")));
     }
 
-    /// <summary>A case of a template with a flow "Fill" -> "Check": saving it at its first step hands it to the next.</summary>
-    [Fact]
-    public void SavingTheFirstStepMovesTheWorkItemToTheNextStep()
+    /// <summary>A case of a template with a flow "Fill" -> "Check", saved at its first step; returns its RcId.</summary>
+    static string SaveFirstStep(CESTypeConnState st, out cWfTask check, out string wiId)
     {
-        var st = St("es_case_flow");
-        var check = new cWfTask { TName = "Check", ShapeName = "t2", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive };
+        check = new cWfTask { TName = "Check", ShapeName = "t2", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive };
         check.Auth.AuthType = CESEnum_wfAuthType.Assign;
+        cWfTask chk = check;
         cTmp tmp = NewTmp(st, out ESRtTable rtt, t =>
         {
             var wf = new cWorkflow { RtId = t.RtId, PName = "Orders flow" };
             wf.AddTask(new cWfTask { TName = "Fill", ShapeName = "t1", TType = CESEnum_wfTaskType.startTask });
-            wf.AddTask(check);
+            wf.AddTask(chk);
             wf.AddRoute(new cWfLink { ShapeName = "r1", FromTaskName = "Fill", ToTaskName = "Check" });
             var wfRepo = new cWorkflowRepo();
             wfRepo.Connect(st);
@@ -116,20 +115,45 @@ public class CaseEngineTests
         });
         var esm = new cESM();
         esm.Connect(st, "", "flow1");
-        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
+        wiId = "";
+        string file = "", rcId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
         int wftId = 0;
         bool logout = false;
         Assert.True(esm.CaseNew(tmp.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), esm.ErrDescription);
         Assert.NotEqual("", wiId);
         string s1 = "", s2 = "", s3 = "", s4 = "", s5 = "";
         Assert.True(esm.CaseSave(kk, tmp.RtId, rcId, ref s1, ref s2, ref s3, ref s4, ref s5, true, wiId, wftId, wftName, nextWfts: $"{check.TId}-1"), esm.ErrDescription);
+        return rcId;
+    }
 
+    /// <summary>Saving a case at its first step hands it to the next.</summary>
+    [Fact]
+    public void SavingTheFirstStepMovesTheWorkItemToTheNextStep()
+    {
+        var st = St("es_case_flow");
+        string rcId = SaveFirstStep(st, out cWfTask check, out string wiId);
         var wiRepo = new cWorkItemRepo();
         wiRepo.Connect(st);
         string next = "";
         Assert.True(wiRepo.GetWiId(rcId, check.TId, CESEnum_wiState.wiState_Normal, ref next), wiRepo.ErrDescription);
         Assert.NotEqual("", next);
         Assert.NotEqual(wiId, next);
+    }
+
+    /// <summary>The to-do list of the data web service (cESDbQueryRepo.GetToDoList over ES_v_WiTodoS): the
+    /// next step of a case, listed for its user with its task, template and state.</summary>
+    [Fact]
+    public void TheToDoListShowsTheNextStepToItsUser()
+    {
+        var st = St("es_case_todo");
+        string rcId = SaveFirstStep(st, out _, out _);
+        var repo = new cESDbQueryRepo();
+        repo.Connect(st);
+        IESRecordset rs = repo.GetToDoList("<Params><Param name=\"UserLoginName\" value=\"Admin\"/></Params>", "", "");
+        Assert.True(rs != null, repo.ErrDescription);
+        Assert.Equal(1, rs.rowCount);
+        Assert.Equal((rcId, "Check", "Orders", "%unfinished%"), (rs.get_fieldsText("RcId"), rs.get_fieldsText("TName"), rs.get_fieldsText("RtName"), rs.get_fieldsText("StateDesc")));
+        Assert.Equal(0, repo.GetToDoList("<Params><Param name=\"UserLoginName\" value=\"Nobody\"/></Params>", "", "").rowCount);
     }
 
     /// <summary>Rules: a query rule's condition (a template reminder's, cTmpRmdRepo.GetSpec) parsed by the

@@ -200,7 +200,7 @@ namespace ESPub
         /// </summary>
         private void _SetBO(FsApp_ FsApp)
         {
-            MainTable.SetFldValue("Id", FsApp.Id, FsApp.Id0);
+            MainTable.SetFldValue("Id", FsApp.Id, FsApp.Id0, 0);
             MainTable.SetFldValue("AppId", FsApp.AppId);
             MainTable.SetFldValue("Db", FsApp.Db);
             MainTable.SetFldValue("FsAppId", FsApp.FsAppId);

@@ -1,0 +1,28 @@
+using ESORMBase.ESBi.MyOpera;
+using Xunit;
+
+/// <summary>BI dashboards in the application (005 ESBIDashBoardRepo): a board as the BI web app saves it
+/// (ES_BO and ES_BIDashBoard, 025's DAL) read back the way the web API's export reads it.</summary>
+public class BiDashBoardTests
+{
+    [Fact]
+    public void ASavedBoardIsReadBackWithTheBoardsItJumpsTo()
+    {
+        var st = AreaDb.St("es_bi_board");
+        foreach (var (id, name) in new[] { (11, "Sales"), (12, "Sales detail") })
+            TestDb.Scalar("es_bi_board", $"insert into esapp1.ES_BO (ObjId, ObjName, ObjType, ClassId, OpType, ObjNo, CreUId, CreUName) values ({id}, '{name}', 8, 0, 0, '{name}', 1, 'Admin');"
+                + $"insert into esapp1.ES_BIDashBoard (ObjId, BoardName, ClassId, Status, OnlinePublish, OnlineRefreshSpan, CreateUser, CreateUserId, ThemeId) values ({id}, '{name}', 0, 1, 1, 30, 'Admin', 1, 1)");
+        TestDb.Scalar("es_bi_board", "insert into esapp1.ES_BIComponent (CId, TableId, ObjId, Title) values (5, 0, 11, 'By region');"
+            + "insert into esapp1.ES_BIComponentJump (CId, FilterCId, DesCId, DesBoardId) values (5, 0, 0, 12)");
+
+        var repo = new ESBIDashBoardRepo();
+        repo.Connect(st);
+        ESBIDashBoard board = repo.GetOne(11);
+        Assert.True(board != null, repo.ErrDescription);
+        Assert.Equal(("Sales", true, 30), (board.BoardName, board.OnlinePublish, board.OnlineRefreshSpan));
+        string ids = "", names = "";
+        Assert.True(repo.GetDependDashBoard(11, ref ids, ref names), repo.ErrDescription);
+        Assert.Equal(("12", "Sales detail"), (ids, names));
+        Assert.Equal(2, repo.GetAll().Count);
+    }
+}
