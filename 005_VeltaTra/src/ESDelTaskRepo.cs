@@ -838,9 +838,9 @@ public class ESDelTaskRepo: ESAutoTaskRepo
 	public bool CheckUnique(ESDelTask x, ref string msg)
 	{
         ClearValues();
-        MainTable.SetFldValue("TaskId", x.Id, x.Id_0);
+        MainTable.SetFldValue("TaskId", x.Id, x.Id_0, 0);
         MainTable.SetFldValue("TaskName", x.Name, x.Name_0);
-		MainTable.SetFldValue("TaskType", (int)x.TaskType, (int)x.TaskType);
+		MainTable.SetFldValue("TaskType", (int)x.TaskType, (int)x.TaskType, 0);
 
 		bool retValue = MainTable.CheckUnique();
 		if (!retValue)

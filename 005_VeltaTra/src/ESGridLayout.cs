@@ -81,7 +81,7 @@ using System.Xml;
             ClearErr();
             ClearValues();
             // Passing userId as both new and old value makes the update key on this user.
-            MainTable.SetFldValue("UserId", userId, userId);
+            MainTable.SetFldValue("UserId", userId, userId, 0);
             MainTable.SetFldValue("GridLayout", m_oRoot.OuterXml);
             return Update();
         }

@@ -917,7 +917,7 @@ public class ESQryRepo : cBORepo
         ClearValues();
         MainTable.SetFldValue("ObjName", x.Name, x.Name_0);
         MainTable.SetFldValue("ObjNo", x.No, x.No_0);
-        MainTable.SetFldValue("ObjType", (int)CESEnum_objType.objQry, (int)CESEnum_objType.objQry);
+        MainTable.SetFldValue("ObjType", (int)CESEnum_objType.objQry, (int)CESEnum_objType.objQry, 0);
         if (!MainTable.CheckUnique())
         {
             msg = MainTable.ErrDescription;
@@ -931,7 +931,7 @@ public class ESQryRepo : cBORepo
         ClearValues();
         MainTable.SetFldValue("ObjName", name);
         MainTable.SetFldValue("ObjNo", no);
-        MainTable.SetFldValue("ObjType", (int)CESEnum_objType.objQry, (int)CESEnum_objType.objQry);
+        MainTable.SetFldValue("ObjType", (int)CESEnum_objType.objQry, (int)CESEnum_objType.objQry, 0);
         if (!MainTable.CheckUnique())
         {
             msg = MainTable.ErrDescription;
@@ -1588,7 +1588,7 @@ public class ESQryRepo : cBORepo
             x.GetSpec_(st, replaceDtName, replaceFldNames);
             BOTable subTbl = SubTable("ES_FillStd");
             subTbl.ClearValues();
-            subTbl.SetFldValue("StdId", x.Id, x.Id);
+            subTbl.SetFldValue("StdId", x.Id, x.Id, 0);
             subTbl.SetFldValue("Filter", x.Ds.DtFilter);
             subTbl.SetFldValue("Expr", x.Spec);
             subTbl.SetFldValue("GrpExpr", x.GrpSpec);

@@ -171,11 +171,11 @@ public class ESStdDropdownRepo : BOSet
         ClearValues();
 
         int i = 0;
-        MainTable.SetFldValue("StdId", x.Id, x.Id_0);
+        MainTable.SetFldValue("StdId", x.Id, x.Id_0, 0);
         MainTable.SetFldValue("StdName", x.Name, x.Name_0);
         // StdType is always Dropdown. Together with StdName it forms the alternate key, so the
         // same name can still be used for a different standard type.
-        MainTable.SetFldValue("StdType", (int)Enum_esStdType.Dropdown, (int)Enum_esStdType.Dropdown);
+        MainTable.SetFldValue("StdType", (int)Enum_esStdType.Dropdown, (int)Enum_esStdType.Dropdown, 0);
         MainTable.SetFldValue("DsType", x.Ds.DsType);
         MainTable.SetFldValue("DtId", x.Ds.DtId);
         MainTable.SetFldValue("Filter", x.Ds.DtFilter);
@@ -511,7 +511,7 @@ public class ESStdDropdownRepo : BOSet
             x.GetSpec_(m_oConnState, replaceDtName, replaceFldNames);
 
             MainTable.ClearValues();
-            MainTable.SetFldValue("StdId", x.Id, x.Id);
+            MainTable.SetFldValue("StdId", x.Id, x.Id, 0);
             MainTable.SetFldValue("Filter", x.Ds.DtFilter);
             MainTable.SetFldValue("Expr", x.ExpSpec);
             BeginTrans(ref bHasOwnTran);

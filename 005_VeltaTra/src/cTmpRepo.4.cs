@@ -309,7 +309,7 @@ public partial class cTmpRepo : cBORepo
             int objId = tblTmp.GetFldValue<int>("ObjId", 0);
             this.BeginTrans(ref ownTrans);
             // The third argument marks ObjId as the key value used by Update2DB.
-            this.MainTable.SetFldValue("ObjId", objId, objId);
+            this.MainTable.SetFldValue("ObjId", objId, objId, 0);
             this.MainTable.SetFldValueCurrentTime("UpdTime", 0);
             this.MainTable.SetFldValue("UpdUName", st.loginInfo.userName);
             this.MainTable.SetFldValue("UpdUId", st.loginInfo.userId);
@@ -699,7 +699,7 @@ public partial class cTmpRepo : cBORepo
         BOTable tbl = this.SubTable("ES_Tmp");
         tbl.SetFldValue("RtId", rtId, rtId);
         tbl.SetFldValue("ClassId", classId);
-        this.MainTable.SetFldValue("ObjId", bo.ObjId, bo.ObjId);
+        this.MainTable.SetFldValue("ObjId", bo.ObjId, bo.ObjId, 0);
         this.MainTable.SetFldValue("ClassId", classId);
         bool ownTrans = false;
         try

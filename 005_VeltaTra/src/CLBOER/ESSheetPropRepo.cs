@@ -319,11 +319,11 @@ namespace CLBOER
 
                 tab.ClearFilter();
                 tab.ClearValues();
-                tab.SetFldValue("SheetId", sh, sh);
+                tab.SetFldValue("SheetId", sh, sh, 0);
                 tab.SetFldValue("RtId", rtId, rtId);
                 // The new value is 0 and the matched value is 1. With "SheetId,RtId,Overprint" as
                 // the key, this turns off only fields currently set to 1.
-                tab.SetFldValue("Overprint", 0, 1);
+                tab.SetFldValue("Overprint", 0, 1, 0);
                 tab.Update2DB(-1, "SheetId,RtId,Overprint", "Overprint");
 
                 if (!string.IsNullOrEmpty(flds))
@@ -373,8 +373,8 @@ namespace CLBOER
                 tab.ClearFilter();
 
                 tab.SetFldValue("RtId", rtId, rtId);
-                tab.SetFldValue("SheetId", sh, sh);
-                tab.SetFldValue("NotPrint", 0, 1);
+                tab.SetFldValue("SheetId", sh, sh, 0);
+                tab.SetFldValue("NotPrint", 0, 1, 0);
                 tab.Update2DB(-1, "RtId,SheetId,NotPrint", "NotPrint");
 
                 if (!string.IsNullOrEmpty(flds))

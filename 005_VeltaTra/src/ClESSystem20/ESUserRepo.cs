@@ -501,7 +501,7 @@ using Newtonsoft.Json;
                 // read just below.
                 x.Pwd = newPwd;
                 MainTable.ClearValues();
-                MainTable.SetFldValue("UserId", x.Id, x.Id);
+                MainTable.SetFldValue("UserId", x.Id, x.Id, 0);
                 MainTable.SetFldValue("UserPwd", x.PwdInDB);
                 MainTable.SetFldValue("PwdType", x.PwdType);
                 MainTable.SetFldValue("P2", x.PwdMd5SM4);

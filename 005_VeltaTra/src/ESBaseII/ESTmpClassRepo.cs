@@ -534,11 +534,11 @@ namespace ESBaseII
         public bool CheckUnique(ESTmpClass tmpClass)
         {
             ClearValuesAndFilter();
-            MainTable.SetFldValue("SuperId", tmpClass.SuperId, tmpClass.SuperId_0);
+            MainTable.SetFldValue("SuperId", tmpClass.SuperId, tmpClass.SuperId_0, 0);
             MainTable.SetFldValue("ClassName", tmpClass.ClassName, tmpClass.ClassName_0);
             // The old values tell the key check which row is being edited, so a class is not
             // reported as a clash with itself.
-            MainTable.SetFldValue("ClassId", tmpClass.ClassId, tmpClass.ClassId_0);
+            MainTable.SetFldValue("ClassId", tmpClass.ClassId, tmpClass.ClassId_0, 0);
             if (MainTable.CheckUnique() == false)
             {
                 SetErr(1414, MainTable.ErrDescription);

@@ -654,7 +654,7 @@ namespace ESCore
                 }
 
                 this.ClearValues();
-                this.MainTable.SetFldValue("Id", x.Id, x.Id);
+                this.MainTable.SetFldValue("Id", x.Id, x.Id, 0);
                 this.MainTable.SetFldValue("LinkType", (int)x.LinkType);
                 this.MainTable.SetFldValue("LinkOpSpec", x.OpCondSpecLinkRt);
                 this.MainTable.Update2DB(-1, "", "LinkType,LinkOpSpec");

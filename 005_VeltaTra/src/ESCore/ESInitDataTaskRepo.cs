@@ -138,7 +138,7 @@ namespace ESCore
 
             BOTable oT = SubTable("ES_InitDataTask");
             // Id_0 is passed as the old key so an update finds the existing row.
-            oT.SetFldValue("TaskId", x.Id, x.Id_0);
+            oT.SetFldValue("TaskId", x.Id, x.Id_0, 0);
             oT.SetFldValue("RtId", x.RtId);
             oT.SetFldValue("XmlData", x.XmlData);
         }
@@ -556,9 +556,9 @@ namespace ESCore
         {
             ClearValues();
             // The old values let the check skip this task's own row when it already exists.
-            MainTable.SetFldValue("TaskId", x.Id, x.Id_0);
+            MainTable.SetFldValue("TaskId", x.Id, x.Id_0, 0);
             MainTable.SetFldValue("TaskName", x.Name, x.Name_0);
-            MainTable.SetFldValue("TaskType", (int)x.TaskType , (int)x.TaskType);
+            MainTable.SetFldValue("TaskType", (int)x.TaskType , (int)x.TaskType, 0);
             bool b = MainTable.CheckUnique();
             if (b == false)
             { msg = MainTable.ErrDescription; }

@@ -131,7 +131,7 @@ public class MbRangeRepository : BOSet
     private void _SetBO(MbRange x)
     {
         // RangeId is passed twice, apparently as both the value and the key used to match the row.
-        MainTable.SetFldValue("RangeId", x.RangeId, x.RangeId);
+        MainTable.SetFldValue("RangeId", x.RangeId, x.RangeId, 0);
         MainTable.SetFldValue("PageId", x.PageId);
         MainTable.SetFldValue("RangeShowTitle", x.RangeShowTitle);
         MainTable.SetFldValue("RangeTitle", x.RangeTitle);

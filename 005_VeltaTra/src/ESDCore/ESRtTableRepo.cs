@@ -653,7 +653,7 @@ namespace ESDCore
                     return false;
                 }
                 var subDt = this.SubTable("ES_DataTable");
-                subDt.SetFldValue("DtId", x.DtId, x.DtId);
+                subDt.SetFldValue("DtId", x.DtId, x.DtId, 0);
                 subDt.SetFldValue("State", 0);
                 subDt.Update2DB(-1, "", "State");
                 var result = this.CommitTrans(ref k);
@@ -1331,7 +1331,7 @@ namespace ESDCore
                 this.m_oFldRepo.UpdateProp_(t.Fields,"OrdNo,OrdType");
                 this.MainTable.ClearValuesAndFilter();
                 this.MainTable.SetFilter("RttId", t.Id);
-                this.MainTable.SetFldValue("RttId", t.Id, t.Id);
+                this.MainTable.SetFldValue("RttId", t.Id, t.Id, 0);
                 this.MainTable.SetFldValue("SysFldOrd", allFldOrdDesc);
                 if (!this.MainTable.Update2DB(-1, "RttId", "SysFldOrd"))
                 {
@@ -1381,7 +1381,7 @@ namespace ESDCore
                 }
                 this.BeginTrans(ref k);
                 this.ClearValues();
-                this.MainTable.SetFldValue("RttId", t.Id, t.Id);
+                this.MainTable.SetFldValue("RttId", t.Id, t.Id, 0);
                 this.MainTable.SetFldValue("HasGrp", (tableHasGrp ? 1 : 0));
                 this.MainTable.Update2DB(-1, "", "HasGrp");
                 this.m_oFldRepo.UpdateProp_(t.Fields, "GrpNo,GrpOrdType,GrpSortFlds");

@@ -343,7 +343,7 @@ namespace VeltaTra
                 {
                     ClearValuesAndFilter();
                     BeginTrans(ref bTrans);
-                    MainTable.SetFldValue("DsId", ds.Id, ds.Id_0);
+                    MainTable.SetFldValue("DsId", ds.Id, ds.Id_0, 0);
                     MainTable.SetFldValue("State", (int)CESEnum_JoinState.InDoubt);
                     if (!MainTable.Update2DB(-1, "DsId", "State"))
                         ThrowError(MainTable.ErrInfo);

@@ -743,7 +743,7 @@ namespace VeltaTra
             ClearValues();
             MainTable.SetFldValue("TaskId", x.Id, (object)x.Id_0);
             MainTable.SetFldValue("TaskName", x.Name, x.Name_0);
-            MainTable.SetFldValue("TaskType", (int)x.TaskType, (int)x.TaskType);
+            MainTable.SetFldValue("TaskType", (int)x.TaskType, (int)x.TaskType, 0);
             bool yes = MainTable.CheckUnique();
             if (!yes)
             {

@@ -17,7 +17,7 @@ using System.Net.Mail;
 		public string GetRecentNewCase(int uId, int recentUseNum, bool onlyWebFillable)
 		{
 			ClearErr();
-			MainTable.SetFldValue("UserId", uId, uId);
+			MainTable.SetFldValue("UserId", uId, uId, 0);
 			BOTable t = SubTable("ES_v_RecentNewCase");
 			t.ClearValuesAndFilter();
 			t.SetFilter("UserId", uId, "=");
@@ -45,7 +45,7 @@ using System.Net.Mail;
 		{
 			try
 			{
-				this.MainTable.SetFldValue("UserId", u.Id, u.Id);
+				this.MainTable.SetFldValue("UserId", u.Id, u.Id, 0);
 
 				BOTable t = this.SubTable("ES_v_RecentOpenTmp");
 				t.ClearValuesAndFilter();
@@ -347,7 +347,7 @@ using System.Net.Mail;
 			try
 			{
 				MainTable.ClearValues();
-				MainTable.SetFldValue("UserId", userId, userId);
+				MainTable.SetFldValue("UserId", userId, userId, 0);
 				MainTable.SetFldValue("AddPwd", DBHelper.EncryptSM4(DBHelper.SM3_Str(pwd), "<SM4_KEY>"), 0, false, null, Enum_FldValueState.normal, true, false, true);
 				MainTable.SetFldValue("AddPwdType", (int)CESEnum_PwdType.IsSM3SM4, 0, false, null, Enum_FldValueState.normal, true, false, true);
 				this.BeginTrans(ref acTrans);
@@ -636,8 +636,8 @@ using System.Net.Mail;
 				{
 					tHis = this.SubTable("ES_ImUser");
 					tHis.ClearValues();
-					tHis.SetFldValue("ESUserId", u.Id, u.Id);
-					tHis.SetFldValue("AppId", this.m_oConnState.loginInfo.appId, this.m_oConnState.loginInfo.appId);
+					tHis.SetFldValue("ESUserId", u.Id, u.Id, 0);
+					tHis.SetFldValue("AppId", this.m_oConnState.loginInfo.appId, this.m_oConnState.loginInfo.appId, 0);
 					tHis.SetFldValue("Pwd", u.PwdInDB, 0, false, null, Enum_FldValueState.normal, true, false, true);
 					tHis.SetFldValue("PwdType", u.PwdType, 0, false, null, Enum_FldValueState.normal, true, false, true);
 					if (!tHis.Update2DB(-1, "ESUserId,AppId", "Pwd,PwdType"))
@@ -768,7 +768,7 @@ using System.Net.Mail;
 			{
 				BOTable tUserOpt = this.SubTable("ES_UserOption");
 				tUserOpt.ClearValues();
-				tUserOpt.SetFldValue("UserId", userId, userId);
+				tUserOpt.SetFldValue("UserId", userId, userId, 0);
 				tUserOpt.SetFldValue(colName, colValue, 0, false, null, Enum_FldValueState.normal, true, false, true);
 				this.BeginTrans(ref acTrans);
 				tUserOpt.Update2DB(-1, "", colName);
@@ -804,7 +804,7 @@ using System.Net.Mail;
 			this.MainTable.ClearValues();
 			if (withOld)
 			{
-				this.MainTable.SetFldValue("UserId", userId, userId);
+				this.MainTable.SetFldValue("UserId", userId, userId, 0);
 				return;
 			}
 			this.MainTable.SetFldValue("UserId", userId, 0, false, null, Enum_FldValueState.normal, true, false, true);
@@ -872,8 +872,8 @@ using System.Net.Mail;
 				}
 				BOTable tHis = this.SubTable("ES_ImUser");
 				tHis.ClearValues();
-				tHis.SetFldValue("ESUserId", userId, userId);
-				tHis.SetFldValue("AppId", this.m_oConnState.loginInfo.appId, this.m_oConnState.loginInfo.appId);
+				tHis.SetFldValue("ESUserId", userId, userId, 0);
+				tHis.SetFldValue("AppId", this.m_oConnState.loginInfo.appId, this.m_oConnState.loginInfo.appId, 0);
 				tHis.SetFldValue("Pwd", null, 0, false, null, Enum_FldValueState.isNull, true, false, true);
 				if (!tHis.Update2DB(-1, "ESUserId,AppId", "Pwd"))
 				{
@@ -916,7 +916,7 @@ using System.Net.Mail;
 			{
 				BOTable tOpt = this.SubTable("ES_UserOption");
 				tOpt.ClearValues();
-				tOpt.SetFldValue("UserId", userId, userId);
+				tOpt.SetFldValue("UserId", userId, userId, 0);
 				tOpt.SetFldValue("ShowField", showField, 0, false, null, Enum_FldValueState.normal, true, false, true);
 				this.BeginTrans(ref acTrans);
 				if (!tOpt.Update2DB(-1, "", "ShowField"))

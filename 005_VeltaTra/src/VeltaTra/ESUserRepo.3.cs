@@ -421,12 +421,12 @@ using System.Security.Principal;
             try
             {
                 // 设置指纹临时值
-                MainTable.SetFldValue("UserId", userId, userId);
+                MainTable.SetFldValue("UserId", userId, userId, 0);
                 MainTable.SetFldValue("FpGathered", 1);
 
                 BOTable userOptions=SubTable("ES_UserOption");
                 userOptions.ClearValues();
-                userOptions.SetFldValue("UserId", userId, userId);
+                userOptions.SetFldValue("UserId", userId, userId, 0);
                 userOptions.SetFldValue("FpTemplate1", mainFp);
                 userOptions.SetFldValue("FpTemplate2", addFp);
 
@@ -539,7 +539,7 @@ using System.Security.Principal;
             try
             {
                 this.ClearValues();
-                this.MainTable.SetFldValue("UserId", userId, userId);
+                this.MainTable.SetFldValue("UserId", userId, userId, 0);
                 this.MainTable.SetFldValue("LstLoginTime", this.dbFuncSpec(CESEnum_dbFunc.dbfSysDateTime), 0, false, null,
                     Enum_FldValueState.plainText);
 
@@ -572,7 +572,7 @@ using System.Security.Principal;
             try
             {
                 this.ClearValues();
-                this.MainTable.SetFldValue("UserId", userId, userId);
+                this.MainTable.SetFldValue("UserId", userId, userId, 0);
 
 
                 if (bannerIds != "")
@@ -643,7 +643,7 @@ using System.Security.Principal;
             {
                 var userMon = this.SubTable("ES_UserOption");
                 userMon.ClearValues();
-                userMon.SetFldValue("UserId", userId, userId);
+                userMon.SetFldValue("UserId", userId, userId, 0);
                 userMon.SetFldValue("ShowSubDirFile", selected ? 1 : 0);
 
                 BeginTrans(ref tr);

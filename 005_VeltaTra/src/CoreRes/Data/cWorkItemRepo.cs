@@ -2240,7 +2240,7 @@ namespace CoreRes.Data
                 this.BeginTrans(ref bTrans);
                 BOTable p = this.SubTable("ES_WiTodo");
                 p.SetFldValue("WiId", wiId, wiId);
-                p.SetFldValue("UserId", userId, userId);
+                p.SetFldValue("UserId", userId, userId, 0);
                 p.SetFldValue("HaveRead", 1);
                 if (!p.Update2DB(-1, "WiId,UserId", "HaveRead")) this.ThrowError(p.ErrDescription);
                 return this.CommitTrans(ref bTrans);
