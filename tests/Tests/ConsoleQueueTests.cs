@@ -19,6 +19,14 @@ public class ConsoleQueueTests
     {
         var w = new frm_Main();
         var vm = (MainViewModel)w.DataContext;
+        Attach(vm, w);
+        vm.AfterLogin(true);
+        return vm;
+    }
+
+    /// <summary>Hands the view model the main window's controls, as the window's Loaded handler does.</summary>
+    internal static void Attach(MainViewModel vm, frm_Main w)
+    {
         vm.tv = w.FindControl<UC_TreeView>("tv");
         vm.cm = w.FindControl<ContextMenu>("cm");
         vm.mnuTreeAction = w.FindControl<MenuItem>("mnuTreeAction");
@@ -27,8 +35,6 @@ public class ConsoleQueueTests
         vm.uoSearch = w.FindControl<UC_SearchBox>("uoSearch");
         vm.uoLoginStats = w.FindControl<UC_LoginStats>("uoLoginStats");
         vm.uoLoginLog = w.FindControl<UC_LoginLog>("uoLoginLog");
-        vm.AfterLogin(true);
-        return vm;
     }
 
     [Fact]

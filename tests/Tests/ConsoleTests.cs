@@ -185,6 +185,20 @@ public class ConsoleTests
 
         await Save(u.Id, vm => vm.UserModel.StateListSelected = vm.UserModel.StateList[2]);
         Assert.Equal(2, repo.GetOne("zhang", CESEnum_KeyName.KeyName_login).AccState);
+
+        // The department's node lists the user (through its path) and the grid's delete removes it.
+        var main = new MainViewModel();
+        string listed = null;
+        await Messages(main, () =>
+        {
+            ConsoleQueueTests.Attach(main, new frm_Main());
+            main.TvSelectionChanged(TvNodeKey.NodeKey((int)NodeType.nodDept, deptId));
+            listed = main.grd.RowCount > 0 ? main.grd.GetValText(0, 3) : "";
+            main.grd.CurrentRowIndex = 0;
+            main.DelUser();
+        });
+        Assert.Equal("zhang", listed);
+        Assert.Null(repo.GetOne("zhang", CESEnum_KeyName.KeyName_login));
     }
 
     [Fact]

@@ -23,7 +23,7 @@ public partial class FoundationTests
             using var c = new NpgsqlConnection(TestDb.ConnString(database) + ";Search Path=" + schema);
             c.Open();
             new NpgsqlCommand("create schema " + schema, c).ExecuteNonQuery();
-            foreach (string f in new[] { $"ES_{part}Tables", $"ES_v_{part}Views", "ES_p_GetNewId", $"data_{part}" })
+            foreach (string f in new[] { $"ES_{part}Tables", part == "Sys" ? "ES_SysDepts" : null, $"ES_v_{part}Views", "ES_p_GetNewId", $"data_{part}" }.Where(f => f != null))
                 foreach (string s in File.ReadAllText(Path.Combine(dir, f + ".sql")).Split("\n;\n"))
                     if (s.Split('\n').Any(l => l.Trim() != "" && !l.TrimStart().StartsWith("--")))
                         new NpgsqlCommand(s, c).ExecuteNonQuery();

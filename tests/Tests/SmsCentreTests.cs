@@ -26,7 +26,7 @@ public class SmsCentreTests
         {
             c.Open();
             new NpgsqlCommand("create schema essystem", c).ExecuteNonQuery();
-            foreach (string f in new[] { "ES_SysTables", "ES_v_SysViews", "ES_p_GetNewId", "data_Sys" })
+            foreach (string f in new[] { "ES_SysTables", "ES_SysDepts", "ES_v_SysViews", "ES_p_GetNewId", "data_Sys" })
                 foreach (string s in File.ReadAllText(Path.Combine(dir, f + ".sql")).Split("\n;\n"))
                     if (s.Split('\n').Any(l => l.Trim() != "" && !l.TrimStart().StartsWith("--")))
                         new NpgsqlCommand(s, c).ExecuteNonQuery();

@@ -17,7 +17,8 @@ create or replace view ES_v_sessionuser as select * from ES_SesLog
 ;
 create or replace view ES_v_smq as select * from ES_SmQSend
 ;
-create or replace view ES_v_sysvar_user1 as select * from ES_User
+create or replace view ES_v_sysvar_user1 as select u.*, d.DeptNo, d.DeptName, d.FullName as DeptFullName, d.Path
+  from ES_User u left join ES_Dept d on d.DeptId = u.DeptId
 ;
 create or replace view ES_v_tasksche as select * from ES_TaskSche
 ;
@@ -27,19 +28,26 @@ create or replace view ES_v_tmpnotice as select * from ES_TmpNotice
 ;
 create or replace view ES_v_tmpuserdata as select * from ES_Tmp
 ;
-create or replace view ES_v_user as select * from ES_User
+create or replace view ES_v_user as select u.*, d.DeptNo, d.DeptName, d.FullName as DeptFullName, d.Path
+  from ES_User u left join ES_Dept d on d.DeptId = u.DeptId
 ;
-create or replace view ES_v_user1 as select * from ES_User
+create or replace view ES_v_user1 as select u.*, d.DeptNo, d.DeptName, d.FullName as DeptFullName, d.Path
+  from ES_User u left join ES_Dept d on d.DeptId = u.DeptId
 ;
-create or replace view ES_v_useragent as select * from ES_User
+create or replace view ES_v_useragent as select u.*, d.DeptNo, d.DeptName, d.FullName as DeptFullName, d.Path
+  from ES_User u left join ES_Dept d on d.DeptId = u.DeptId
 ;
-create or replace view ES_v_userdeptshouldbe as select * from ES_User
+create or replace view ES_v_userdeptshouldbe as select u.*, d.DeptNo, d.DeptName, d.FullName as DeptFullName, d.Path
+  from ES_User u left join ES_Dept d on d.DeptId = u.DeptId
 ;
-create or replace view ES_v_usermustchgpwd as select * from ES_User
+create or replace view ES_v_usermustchgpwd as select u.*, d.DeptNo, d.DeptName, d.FullName as DeptFullName, d.Path
+  from ES_User u left join ES_Dept d on d.DeptId = u.DeptId
 ;
-create or replace view ES_v_userrs as select * from ES_User
+create or replace view ES_v_userrs as select u.*, d.DeptNo, d.DeptName, d.FullName as DeptFullName, d.Path
+  from ES_User u left join ES_Dept d on d.DeptId = u.DeptId
 ;
-create or replace view ES_v_validagent as select * from ES_User
+create or replace view ES_v_validagent as select u.*, d.DeptNo, d.DeptName, d.FullName as DeptFullName, d.Path
+  from ES_User u left join ES_Dept d on d.DeptId = u.DeptId
 ;
 create or replace view ES_v_wfstarter as select * from ES_WorkFlow
 ;
@@ -47,7 +55,8 @@ create or replace view ES_v_wfstarterbyrc as select * from ES_WorkFlow
 ;
 create or replace view ES_v_wxmp as select * from ES_WxMp
 ;
-create or replace view ES_v_wxsysvar as select * from ES_User
+create or replace view ES_v_wxsysvar as select u.*, d.DeptNo, d.DeptName, d.FullName as DeptFullName, d.Path
+  from ES_User u left join ES_Dept d on d.DeptId = u.DeptId
 ;
 create or replace view ES_v_ImQWaiting_all as
 select q.ImId, q.CreTime, q.UserId, q.TaskId, q.AppId, q.ImBody, q.SendTime, q.SourceType, q.SourceId, q.UserName,
