@@ -201,6 +201,61 @@ public class ConsoleTests
         Assert.Null(repo.GetOne("zhang", CESEnum_KeyName.KeyName_login));
     }
 
+    /// <summary>frm_ImportUser's three steps over an Excel file of two users: refused while the second
+    /// row has no department (the import's own row check), imported once it has one (a department under another); then the main
+    /// window's user and department exports.</summary>
+    [Fact]
+    public async Task AnExcelFileOfUsersIsImportedWithItsBadRowReportedThenExported()
+    {
+        Install("es_console_import");
+        // The window lists the applications to import from; one exists.
+        SyncServerTests.Sql("es_console_import", "insert into essystem.ES_Application (AppId, AppName, Db) values (1, 'App1', 'ESApp1')");
+        string file = Path.Combine(Directory.CreateTempSubdirectory("import").FullName, "users.xlsx");
+        async Task<List<WinMessage>> Import(string secondDept)
+        {
+            // The columns of the window's template (SaveTmp).
+            var sheet = new System.Data.DataTable("User");
+            foreach (string c in ("姓名,显示名,登录名,部门,部门编号,密码,手机,电子邮件,微信号,角色,是否是LDAP账户,电子签章,部门全称,只能从以下IP登录,不能多点同时登录,登录后自动中断已有连接," +
+                "不允许用户自己修改口令,不允许设置代理人,登录时需要短信验证码验证,企业微信账号,钉钉UserId,飞书UserId,登录时需要邮件验证码验证,状态").Split(','))
+                sheet.Columns.Add(c);
+            sheet.Rows.Add("Li", "Li", "li", "Sales", "S1", "Pw-1", "", "", "", "", "", "", "Sales");
+            sheet.Rows.Add("Wang", "Wang", "wang", "East", "S2", "Pw-2", "", "", "", "", "", "", secondDept);
+            new ExcelOperator().Export(sheet, file);
+            var vm = new ImportUserViewModel();
+            return await Messages(vm, () =>
+            {
+                vm.grd = new UC_DataGrid();
+                vm.Init();
+                // What the file picker leaves: the file named and read.
+                vm.ImportUserModel.SelectFile = file;
+                typeof(ImportUserViewModel).GetMethod("ReadExcel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(vm, new object[] { file });
+                for (int i = 0; i < 3; i++) vm.NextCommand.Execute(null);
+            });
+        }
+        var repo = new ESUserRepo();
+        repo.Connect(Global.g_connState);
+
+        var refused = await Import("");
+        Assert.Contains(refused, m => (m.Data as MessageInfo)?.Text == "部门全称不能为空");
+        Assert.DoesNotContain(refused, m => m.Command == CESEnum_WinMessageCommand.OK);
+        Assert.Null(repo.GetOne("li", CESEnum_KeyName.KeyName_login));
+
+        Assert.Contains(await Import("Sales-East"), m => m.Command == CESEnum_WinMessageCommand.OK);
+        Assert.Equal("East", repo.GetOne("wang", CESEnum_KeyName.KeyName_login)?.DeptName);
+
+        File.Delete(file);
+        var main = new MainViewModel();
+        await Messages(main, () => typeof(MainViewModel).GetMethod("ExportUser", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance,
+            new[] { typeof(string) }).Invoke(main, new object[] { file }));
+        var rows = new ImportUserViewModel().ExcelToDataTable(file, "", true).Rows.Cast<System.Data.DataRow>();
+        Assert.Equal(new[] { "li|Sales", "wang|East" }, rows.Select(r => r[2] + "|" + r[3]).OrderBy(x => x));
+
+        // The department export, without the company's top department.
+        await Messages(main, () => typeof(MainViewModel).GetMethod("ExportDepts", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(main, new object[] { file }));
+        rows = new ImportUserViewModel().ExcelToDataTable(file, "", true).Rows.Cast<System.Data.DataRow>();
+        Assert.Equal(new[] { "Sales", "Sales-East" }, rows.Select(r => r[3].ToString()).OrderBy(x => x));
+    }
+
     [Fact]
     public void HelpPrintsTheCommandsAndExitsWithZero()
     {

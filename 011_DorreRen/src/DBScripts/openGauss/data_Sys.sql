@@ -16,3 +16,10 @@ select g, 1, current_timestamp from generate_series(1, 6) g where not exists (se
 -- The global security settings row (Id 1) of the console's security nodes.
 insert into ES_GlobalSafe (id) select 1 where not exists (select 1 from ES_GlobalSafe)
 ;
+-- The top department of the global address book ("_groot", the company: ESHomeRepo.SaveGlobal names it, the
+-- imports put new departments under it, users of ESSystem default to it), id 1 of the department counter.
+insert into ES_Dept (DeptId, DeptNo, DeptName, SuperId, Path, FullName, DeptFullName, Level, IsOrg, IsOuter, OrdNum)
+select 1, '_groot', '', 0, '.1.', '', '', 1, 1, 0, 1 where not exists (select 1 from ES_Dept where DeptNo = '_groot')
+;
+update ES_SysId set MaxId = 1 where IdName = 2 and MaxId < 1
+;
