@@ -77,3 +77,12 @@ namespace LdapForNet
         }
     }
 }
+
+namespace LdapForNet.Utils
+{
+    // The web controllers name this namespace in a using line and call nothing in it; the class
+    // only makes the namespace exist for them.
+    internal static class LdapUtils
+    {
+    }
+}

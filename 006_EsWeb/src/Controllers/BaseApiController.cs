@@ -200,6 +200,17 @@ namespace EsWeb.Controllers
                 .ToList();
         }
 
+        /// <summary>
+        /// Whether this web session already holds the case rcId open (its books in the session);
+        /// books opened read-only count only with includeReadOnly.
+        /// </summary>
+        protected bool CheckWbExists(string rcId, bool includeReadOnly)
+        {
+            if (string.IsNullOrEmpty(rcId)) return false;
+            var bks = Session.GetCaseBooks(false);
+            return bks != null && bks.Values.Any(b => b.bookInfo != null && b.bookInfo.RcId == rcId && (includeReadOnly || !b.bookInfo.IsReadOnly));
+        }
+
         /// <summary>At most count calls under this key within the given minutes; more are refused.</summary>
         protected void LimitRequest(string key, int count, int minutes)
         {

@@ -934,6 +934,108 @@ namespace EsWeb.Utility.ESWebCore
         }
 
         /// <summary>
+        /// The record data of the open case as rc xml, read by the export (ESWebCln), the print and
+        /// the offline upload: d/t[@i] per table, with rn (record count; rn1/rn2 rows and columns
+        /// of a cross table) and r[@n] per record (cross: @x/@y sheet row and column, @nu 1 when
+        /// empty) holding f[@i,@bt,@v,@txt]; picture fields add src, sh, r1, c1, r2, c2. printAll
+        /// false leaves empty records out. Sheets other than sh (when sh &gt; -1) and hidden ones are
+        /// cut from tpRoot and d, and tpRoot's cells outside fields get their values.
+        /// </summary>
+        public string makeRcXml(System.Xml.XmlElement tpRoot = null, bool topTagIsRc = true, bool printAll = true, int sh = -1)
+        {
+            if (tpRoot == null)
+            {
+                tpRoot = moTpRoot;
+            }
+            System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+            System.Xml.XmlElement d = doc.CreateElement("d");
+            foreach (XlTable t in xlTables)
+            {
+                System.Xml.XmlElement tNode = doc.CreateElement("t");
+                tNode.SetAttribute("i", t.TabId.ToString());
+                d.AppendChild(tNode);
+                if (t.FieldNum == 0) continue;
+                if (t.Style == CESEnum_TabStyle.cross)
+                {
+                    XlField rowHead = t.Flds.Find(f => f.headMark == 1);
+                    XlField colHead = t.Flds.Find(f => f.headMark == 2);
+                    XlField body = t.Flds.Find(f => f.headMark == 0) ?? t.Fld(0);
+                    XlRng rows = (rowHead ?? body).Rng, cols = (colHead ?? body).Rng;
+                    tNode.SetAttribute("rn1", (rows.r2 - rows.r1 + 1).ToString());
+                    tNode.SetAttribute("rn2", (cols.c2 - cols.c1 + 1).ToString());
+                    for (int x = rows.r1; x <= rows.r2; x++)
+                    {
+                        for (int y = cols.c1; y <= cols.c2; y++)
+                        {
+                            System.Xml.XmlElement rNode = makeRcXml_rec(doc, t, x, y);
+                            rNode.SetAttribute("x", x.ToString());
+                            rNode.SetAttribute("y", y.ToString());
+                            if (printAll || rNode.GetAttribute("nu") == "0") tNode.AppendChild(rNode);
+                        }
+                    }
+                    continue;
+                }
+                XlRng rng = t.Fld(0).Rng;
+                int recNum = t.Style == CESEnum_TabStyle.byRow ? rng.r2 - rng.r1 + 1 : t.Style == CESEnum_TabStyle.byCol ? rng.c2 - rng.c1 + 1 : 1;
+                tNode.SetAttribute("rn", recNum.ToString());
+                for (int n = 1; n <= recNum; n++)
+                {
+                    System.Xml.XmlElement rNode = makeRcXml_rec(doc, t, n, 0);
+                    if (printAll || rNode.GetAttribute("nu") == "0") tNode.AppendChild(rNode);
+                }
+            }
+
+            print_cutSheet(ref tpRoot, ref d, sh);
+            makeRcXml_getCellNotInFld((System.Xml.XmlElement)tpRoot.FirstChild.SelectSingleNode("cs"), sh);
+
+            if (!topTagIsRc)
+            {
+                return d.OuterXml;
+            }
+            System.Xml.XmlElement rc = doc.CreateElement("rc");
+            rc.AppendChild(d);
+            return rc.OuterXml;
+        }
+
+        /// <summary>
+        /// One record r of table t: record n (1-based) of a simple, by-row or by-column table, or
+        /// the cell at sheet row n, column y of a cross table (header fields read their own column
+        /// or row).
+        /// </summary>
+        private System.Xml.XmlElement makeRcXml_rec(System.Xml.XmlDocument doc, XlTable t, int n, int y)
+        {
+            System.Xml.XmlElement rNode = doc.CreateElement("r");
+            bool empty = true;
+            foreach (XlField f in t.Flds)
+            {
+                int r = f.Rng.r1, c = f.Rng.c1;
+                if (t.Style == CESEnum_TabStyle.byRow) r += n - 1;
+                else if (t.Style == CESEnum_TabStyle.byCol) c += n - 1;
+                else if (t.Style == CESEnum_TabStyle.cross)
+                {
+                    if (f.headMark != 2) r = n;
+                    if (f.headMark != 1) c = y;
+                }
+                string txt = "";
+                string v = getValForXml(f.sheetId - 1, r - 1, c - 1, ref txt);
+                System.Xml.XmlElement fNode = doc.CreateElement("f");
+                fNode.SetAttribute("i", f.fldId.ToString());
+                fNode.SetAttribute("bt", ((int)f.BaseType).ToString());
+                fNode.SetAttribute("v", v);
+                fNode.SetAttribute("txt", txt);
+                if (f.BaseType == CESEnum_BaseType.Pic && !thisBook.isWps)
+                {
+                    SetShapeInfoForPrint(fNode, f.sheetId - 1, r, c);
+                }
+                rNode.AppendChild(fNode);
+                if (!string.IsNullOrEmpty(v)) empty = false;
+            }
+            if (t.Style != CESEnum_TabStyle.cross) rNode.SetAttribute("n", n.ToString());
+            rNode.SetAttribute("nu", empty ? "1" : "0");
+            return rNode;
+        }
+
+        /// <summary>
         /// 处理不在域修改范围内的单元格
         /// </summary>
         /// <param name="csRoot"></param>
