@@ -2475,7 +2475,7 @@ public enum CESEnum_FldPropBindType
     Base64 = base64, FileExt, FileLength, FileName, MD5, UpdateTime,
     // The web form's names (WebBookRepo_FldProp): the same kinds, plus position, OCR and cell binds.
     ETfContent = base64, ETfPath = FileExt, ETfSize = FileLength, ETfName = FileName, ETfMd5 = MD5, ETfDate = UpdateTime,
-    ETfLat, ETfLong, ETfOcr, cell,
+    ETfLat, ETfLong, ETfOcr, cell, 计算哈希签名ImageMd5 = MD5,
 }
 
 public enum CESEnum_CAXType

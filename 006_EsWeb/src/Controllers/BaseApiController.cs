@@ -5,6 +5,7 @@ using EsWeb.Models;
 using EsWeb.Utility;
 using EsWeb.Utility.ESWebCore;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 
 namespace EsWeb.Controllers
 {
@@ -209,6 +210,39 @@ namespace EsWeb.Controllers
             if (string.IsNullOrEmpty(rcId)) return false;
             var bks = Session.GetCaseBooks(false);
             return bks != null && bks.Values.Any(b => b.bookInfo != null && b.bookInfo.RcId == rcId && (includeReadOnly || !b.bookInfo.IsReadOnly));
+        }
+
+        /// <summary>
+        /// The open case kk of this session (stored there by CaseOpen/CaseNew), made again as a
+        /// WebBookRepo; cacheCellsChanged starts a fresh collection of the cells changed.
+        /// </summary>
+        protected WebBookRepo LoadCase(string kk, bool cacheCellsChanged = false)
+        {
+            var bk = string.IsNullOrEmpty(kk) ? null : Session.GetCaseBook(kk);
+            if (bk == null)
+            {
+                EchoError(-1, "the case " + kk + " is not open in this session");
+            }
+            return new WebBookRepo(st, bk, cacheCellsChanged);
+        }
+
+        /// <summary>A file of the server sent as a download under the name given.</summary>
+        protected ActionResult _File(string path, string contentType, string name)
+        {
+            return PhysicalFile(path, contentType, name);
+        }
+
+        /// <summary>The tables of a template from this session's local store (where the open cases keep them).</summary>
+        protected ESRtTables GetRtTablesFromLocalDB(string rtId)
+        {
+            var repo = new ESRtTableRepo();
+            repo.Connect(st, "", thisConn.localDBKey);
+            ESRtTables tabs = repo.GetAll_Local(rtId, DBHelper.CreateDba2Local(thisConn.localDBKey, ""));
+            if (tabs == null)
+            {
+                EchoError(repo);
+            }
+            return tabs;
         }
 
         /// <summary>At most count calls under this key within the given minutes; more are refused.</summary>

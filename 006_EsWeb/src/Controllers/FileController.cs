@@ -224,7 +224,7 @@ namespace EsWeb.Controllers
                 string rpath = Path.Combine(st.loginInfo.workDir, key, name + "_");
                 if (System.IO.File.Exists(rpath))
                 {
-                    zip.Add(new MSDataSource(new FileStream(rpath, FileMode.Open)), name, ICSharpCode.SharpZipLib.Zip.CompressionMethod.Store, true);
+                    zip.Add(new MSDataSource(new FileStream(rpath, FileMode.Open)), name, ICSharpCode.SharpZipLib.Zip.CompressionMethod.Stored, true);
                 }
             }
             zip.CommitUpdate();
@@ -683,7 +683,7 @@ namespace EsWeb.Controllers
         public ApiResult Res()
         {
 
-            var rm = ESResource.Resources.res.ResourceManager;
+            var rm = Resources.res.ResourceManager;
             var ret = new Dictionary<string, object>();
             var lang = System.Globalization.CultureInfo.CurrentCulture.Name.ToLower();
             if (!supports_langs.ContainsKey(lang) && lang.Contains("-") && supports_langs.ContainsKey(lang.Split('-')[0]))

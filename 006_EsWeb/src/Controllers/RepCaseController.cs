@@ -1154,7 +1154,7 @@ namespace EsWeb.Controllers
         public ApiResult RequestCal(string kk, string useBy, int t, int r, int c, int auto, string data)
         {
             var webBook = this.LoadCase(kk);
-            webBook.m_oXlBookData.cells = Util.JoinClnArrvToSession(data, webBook, false, excludeThisElog: true);
+            webBook.m_oXlBookData.cells = Util.JoinClnArrvToSession(data, webBook, false);
             var charts = new ArrayList();
             var item = new CalParamModel
             {
@@ -1500,7 +1500,7 @@ namespace EsWeb.Controllers
                 wbk.UpdateArrV(ps, false);
             }
             var agent = new cRuleAgent();
-            agent.Connect(this.st, connCode: this.thisConn.localDBKey);
+            agent.Connect(this.st, localDbKey: this.thisConn.localDBKey);
             agent.InitForApp(wbk.thisBook.RtId, this.st.loginInfo.userId, wbk.thisBook.RcId, wbk.thisBook.kk, wbk.thisBook.wftName);
 
             var rtifs = wbk.rtTables.FirstOrDefault(t => t.Fields.Exists(f => f.Id == fid));
@@ -1606,7 +1606,7 @@ namespace EsWeb.Controllers
                         };
                     }
                     var agent = new cRuleAgent();
-                    agent.Connect(this.st, connCode: this.thisConn.localDBKey);
+                    agent.Connect(this.st, localDbKey: this.thisConn.localDBKey);
                     agent.InitForApp(wbk.thisBook.RtId, this.st.loginInfo.userId, wbk.thisBook.RcId, wbk.thisBook.kk, wbk.thisBook.wftName);
                     var r11 = agent.getRepVar(tree.ExpSpec);
                     r1.Rule_GetRepVar(r11, tab.Id, !nfilterspec, rng, false);
@@ -1769,7 +1769,7 @@ namespace EsWeb.Controllers
                 };
             }
             var agent = new cRuleAgent();
-            agent.Connect(this.st, connCode: this.thisConn.localDBKey);
+            agent.Connect(this.st, localDbKey: this.thisConn.localDBKey);
             agent.InitForApp(wbk.thisBook.RtId, this.st.loginInfo.userId, wbk.thisBook.RcId, wbk.thisBook.kk, wbk.thisBook.wftName);
 
             var repVar = agent.getRepVar(list.ExpSpec);
@@ -2615,9 +2615,9 @@ namespace EsWeb.Controllers
                 foreach (var file in vs.Where(it => !it.StartsWith("L")))
                 {
                     var filePath = MapInsideRoot(file);
-                    if (filePath != null && File.Exists(filePath))
+                    if (filePath != null && System.IO.File.Exists(filePath))
                     {
-                        File.Copy(filePath, path + Path.DirectorySeparatorChar + Path.GetFileName(filePath), true);
+                        System.IO.File.Copy(filePath, path + Path.DirectorySeparatorChar + Path.GetFileName(filePath), true);
                     }
 
                 }
@@ -2761,7 +2761,7 @@ namespace EsWeb.Controllers
             var wbk = this.LoadCase(kk);
             wbk.JsCaseBook.SetVals(ps);
             var agent = new cRuleAgent();
-            agent.Connect(this.st, connCode: this.thisConn.localDBKey);
+            agent.Connect(this.st, localDbKey: this.thisConn.localDBKey);
             agent.InitForApp(wbk.thisBook.RtId, this.st.loginInfo.userId, wbk.thisBook.RcId, wbk.thisBook.kk, wbk.thisBook.wftName);
 
             var rtifs = wbk.rtTables.FirstOrDefault(t => t.Fields.Exists(f => f.Id == fid));

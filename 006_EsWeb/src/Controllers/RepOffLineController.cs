@@ -74,8 +74,8 @@ namespace EsWeb.Controllers
                 string m_szBkPathFileName = sFilePath + Path.DirectorySeparatorChar + Path.GetFileName(file.FileName);
                 // xlsb is tested first only to give its own message. The generic check below would
                 // reject it as well.
-                if (m_szBkPathFileName.ToLower().EndsWith(".xlsb")) return Api(-1, Util.GetString(mRm, nameof(R.R84198), "暂不支持xlsb格式"));
-                if (!m_szBkPathFileName.ToLower().EndsWith(".xls") && !m_szBkPathFileName.ToLower().EndsWith(".xlsx") && !m_szBkPathFileName.ToLower().EndsWith(".xlsm")) return Api(-1, mRm.GetString(nameof(R.R84024)));
+                if (m_szBkPathFileName.ToLower().EndsWith(".xlsb")) return Api(-1, Util.GetString(mRm, "R84198", "暂不支持xlsb格式"));
+                if (!m_szBkPathFileName.ToLower().EndsWith(".xls") && !m_szBkPathFileName.ToLower().EndsWith(".xlsx") && !m_szBkPathFileName.ToLower().EndsWith(".xlsm")) return Api(-1, mRm.GetString("R84024"));
 
                 // An earlier upload with the same name is replaced.
                 if (System.IO.File.Exists(m_szBkPathFileName))
@@ -163,7 +163,7 @@ namespace EsWeb.Controllers
 
         private void ApplyRulesAtPreSave(EsWeb.Utility.ESWebCore.WebBookRepo oWebBook)
         {
-            CLDBCommon.cRuleQrys oQrys = new CLDBCommon.cRuleQrys();
+            cRuleQrys oQrys = new cRuleQrys();
             cRuleQryRepo oRepQry = new cRuleQryRepo();
             string selectedRules = "";
             oRepQry.Connect(thisConn.m_stateForBradeTix);

@@ -397,6 +397,27 @@ namespace EsWeb.Models
         public List<SortFldParam> GrpSortFlds { get; set; }
     }
 
+    /// <summary>The size in the sheet of a (barcode) field's cell, as the WPS form reports it.</summary>
+    public class FldCellSize
+    {
+        public int fid { get; set; }
+        public int w { get; set; }
+        public int h { get; set; }
+    }
+
+    /// <summary>The style of the work-section prompt (the template's or the portal's WorkSectionPromptStyle xml): the
+    /// attributes of its root, none when it is empty.</summary>
+    public static class WorkSectionPromptStyle
+    {
+        public static Dictionary<string, string> FromXml(string xml)
+        {
+            if (string.IsNullOrEmpty(xml)) return null;
+            var doc = new System.Xml.XmlDocument();
+            doc.LoadXml(xml);
+            return doc.DocumentElement.Attributes.Cast<System.Xml.XmlAttribute>().ToDictionary(a => a.Name, a => a.Value);
+        }
+    }
+
     /// <summary>A property of a field bound to another field (ESRtFldPropBind).</summary>
     public class PropBindModel
     {

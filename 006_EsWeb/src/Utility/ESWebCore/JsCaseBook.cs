@@ -234,7 +234,7 @@ namespace EsWeb.Utility.ESWebCore
             return true;
         }
 
-        private void AdjustDtRng(CESEnum_TabStyle rcFlag, int sheetId, int @base, int num, bool callOnOpenCase)
+        internal void AdjustDtRng(CESEnum_TabStyle rcFlag, int sheetId, int @base, int num, bool callOnOpenCase)
         {
             var loopTo = m_oXlTabs.Count;
 

@@ -40,6 +40,7 @@ namespace EsWeb.Utility.ESWebCore
         public CESEnum_ProtectType ProtectType;
         // The template's rules, by when they run.
         public object RulesParam;
+        public List<EsWeb.Models.FldCellSize> BarcodeSize;
         public List<CaseBookRule> RulesAll, RulesPreSave, RulesOnOpen, MailRulesOnSave;
         public List<CaseBookRuleManul> RulesManul = new List<CaseBookRuleManul>();
         public List<CaseBookRuleInterval> RulesInterval;

@@ -243,6 +243,31 @@ namespace EsWeb.Utility.ESWebCore
             return agent.AnswerIsTrue(q.StartCondText, thisBook.RtId, thisBook.RcId, thisBook.kk, thisBook.wftName);
         }
 
+        /// <summary>Whether the rule's stop condition holds for the case now (no condition: false); the client
+        /// asks it at the point judgeAt names.</summary>
+        internal bool ExecStopCond(string ruleId, CESEnum_RuleQryStopCondJudgeAt judgeAt)
+        {
+            cRuleQry q = m_oRuleQrys?.Cast<cRuleQry>().FirstOrDefault(x => x.RuleId == ruleId);
+            if (q == null || string.IsNullOrEmpty(q.StopCondText) || q.StopCondJudgeAt != judgeAt) return false;
+            cRuleAgent agent = new cRuleAgent();
+            agent.Connect(m_conn, "", Util.localDbKey(m_conn));
+            return agent.AnswerIsTrue(q.StopCondText, thisBook.RtId, thisBook.RcId, thisBook.kk, thisBook.wftName);
+        }
+
+        /// <summary>Whether the Word-file rules left files in the session's wordTmpFile folder.</summary>
+        internal bool WordFileExist()
+        {
+            string dir = Path.Combine(m_conn.loginInfo.workDir, "wordTmpFile");
+            return Directory.Exists(dir) && Directory.GetFiles(dir).Length > 0;
+        }
+
+        /// <summary>The ranges of the tables on sheetId after num rows or columns were inserted (negative: deleted) at
+        /// base in the WPS form.</summary>
+        internal void AdjustDtRng(CESEnum_TabStyle rcFlag, int sheetId, int @base, int num)
+        {
+            JsCaseBook.AdjustDtRng(rcFlag, sheetId, @base, num, false);
+        }
+
         /// <summary>
         /// Runs the rules on the form (Rules.Rule_Apply) and gives the client the changed cells (cells),
         /// or the whole form when a table grew (expand).

@@ -949,8 +949,11 @@ namespace EsWeb.Utility.ESWebCore
             }
             System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
             System.Xml.XmlElement d = doc.CreateElement("d");
+            HashSet<int> done = new HashSet<int>();
             foreach (XlTable t in xlTables)
             {
+                // A cross table stands as its three parts (1, 2, 0), each with all its fields.
+                if (!done.Add(t.TabId)) continue;
                 System.Xml.XmlElement tNode = doc.CreateElement("t");
                 tNode.SetAttribute("i", t.TabId.ToString());
                 d.AppendChild(tNode);

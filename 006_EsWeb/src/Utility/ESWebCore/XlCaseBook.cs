@@ -850,6 +850,7 @@ namespace EsWeb.Utility.ESWebCore
         public int r2;
         public int c2;
         public int sheetIdx;
+        public int wpsSheetId;
 
         /// <summary>
         /// Non-positive r1_, c1_ or sheetIdx_ keep the current values. A negative r2_ or c2_
