@@ -91,12 +91,14 @@ namespace Spire.Xls
             IClientAnchor a = pic.ClientAnchor;
             bool x = pic is XSSFPicture;
             // XSSF offsets are in EMU; HSSF offsets are 1/1024 of the column and 1/256 of the row.
-            Left = ColLeft(a.Col1) + (x ? a.Dx1 / 9525.0 : a.Dx1 / 1024.0 * ColWidth(a.Col1));
-            Top = RowTop(a.Row1) + (x ? a.Dy1 / 9525.0 : a.Dy1 / 256.0 * RowHeight(a.Row1));
+            double left = ColLeft(a.Col1) + (x ? a.Dx1 / 9525.0 : a.Dx1 / 1024.0 * ColWidth(a.Col1));
+            double top = RowTop(a.Row1) + (x ? a.Dy1 / 9525.0 : a.Dy1 / 256.0 * RowHeight(a.Row1));
             double right = ColLeft(a.Col2) + (x ? a.Dx2 / 9525.0 : a.Dx2 / 1024.0 * ColWidth(a.Col2));
             double bottom = RowTop(a.Row2) + (x ? a.Dy2 / 9525.0 : a.Dy2 / 256.0 * RowHeight(a.Row2));
-            Width = right - Left;
-            Height = bottom - Top;
+            Left = (int)Math.Round(left);
+            Top = (int)Math.Round(top);
+            Width = (int)Math.Round(right - left);
+            Height = (int)Math.Round(bottom - top);
             TopRow = a.Row1 + 1;
             LeftColumn = a.Col1 + 1;
         }
@@ -116,10 +118,10 @@ namespace Spire.Xls
         }
 
         /// <summary>Pixels from the sheet's left and top edges, and the picture's size in pixels.</summary>
-        public double Left { get; }
-        public double Top { get; }
-        public double Width { get; }
-        public double Height { get; }
+        public int Left { get; }
+        public int Top { get; }
+        public int Width { get; }
+        public int Height { get; }
 
         /// <summary>1-based row and column of the picture's top-left cell.</summary>
         public int TopRow { get; }

@@ -109,7 +109,7 @@ namespace EsWeb.Controllers
 					EchoError(repo);
 			obj.TaskId = obj.Task.Id;
 			obj.RtId = rtId;
-			if (!repo.CheckUnique((BO)obj)) EchoError(repo);
+			if (!repo.CheckUnique(obj)) EchoError(repo);
 			if (!repo.Save(ref obj)) EchoError(repo);
 			return Api(obj);
 		}

@@ -47,5 +47,14 @@ namespace EsWeb.Controllers
     public TmpDesignController.SIZEL Size;
     public TmpDesignController.RECTL ImageableArea;
   }
+  // Windows print-spooler and kernel calls of WpsGetPapers (they exist on Windows only).
+  [System.Runtime.InteropServices.DllImport("winspool.drv")]
+  private static extern int OpenPrinterA(string pPrinterName, ref IntPtr phPrinter, int pDefault);
+  [System.Runtime.InteropServices.DllImport("winspool.drv")]
+  private static extern int EnumFormsA(IntPtr hPrinter, int level, ref FORM_INFO_1 pForm, int cbBuf, ref int pcbNeeded, ref int pcReturned);
+  [System.Runtime.InteropServices.DllImport("winspool.drv")]
+  private static extern int ClosePrinter(IntPtr hPrinter);
+  [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+  private static extern IntPtr lstrcpyA(System.Text.StringBuilder lpString1, IntPtr lpString2);
     }
 }
