@@ -591,6 +591,59 @@ public class cWorkflowRepo : BOSet
             errMsg = ResourceExternal.LoadResString("R53307", "该任务已有工作项");
         return exists;
     }
+
+    /// <summary>
+    /// Every workflow, one "PId|PName" item each, for the designer's list of workflows.
+    /// </summary>
+    public string[] GetAllWfs()
+    {
+        List<string> list = new List<string>();
+        using (IESRecordset rs = m_oDba.ExecQuery("select PId, PName from ES_WorkFlow order by PId", new cESParams()))
+        {
+            for (; rs != null && !rs.eof; rs.MoveNext())
+                list.Add(rs.get_fieldsInt("PId", 0) + "|" + rs.get_fieldsText("PName"));
+        }
+        return list.ToArray();
+    }
+
+    /// <summary>
+    /// The tasks of workflow pId as a JSON array of {TId, TName}; "[]" when it has none.
+    /// </summary>
+    public string GetAllTasks(int pId)
+    {
+        cWfTasks tasks = new cWfTasks();
+        cWfLinks links = new cWfLinks();
+        GetWftasks(ref tasks, ref links, pId);
+        List<object> list = new List<object>();
+        foreach (cWfTask t in tasks)
+            list.Add(new { t.TId, t.TName });
+        return Newtonsoft.Json.JsonConvert.SerializeObject(list);
+    }
+
+    /// <summary>
+    /// The rules of template rtId as a workflow task lists them (disabled ones too with
+    /// containDisabled).
+    /// </summary>
+    public cWftRules GetAllRules(string rtId, bool containDisabled)
+    {
+        cRuleBaseRepo ruleRepo = new cRuleBaseRepo();
+        ruleRepo.JoinTrans(this);
+        cRules rules = ruleRepo.GetAll(new CESType_FilterRule { rtIds = rtId, ContainDisabled = containDisabled }) ?? new cRules();
+        cWftRules list = new cWftRules();
+        foreach (cRuleBase rule in rules)
+            list.Add(new CESType_wftRule { RuleName = rule.RuleName, RuleOp = rule.Op, RuleType = rule.RuleType, RuleId = rule.RuleId });
+        return list;
+    }
+
+    /// <summary>
+    /// Whether from task shapeName of wf a route leads (backward: comes) to a task of type ttype
+    /// or with co-manner flag.
+    /// </summary>
+    public bool CheckTaskBy(cWorkflow wf, string shapeName, bool backward, CESEnum_wftaskCoManner flag, CESEnum_wfTaskType ttype)
+    {
+        string outTasks = "";
+        return wf.CheckTaskExists_(shapeName, backward, ref outTasks, ttype, flag);
+    }
     #endregion
 
     #region write

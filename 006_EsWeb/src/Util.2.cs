@@ -140,6 +140,14 @@ namespace EsWeb
             return text.Split(new string[] { spliter }, StringSplitOptions.RemoveEmptyEntries);
         }
 
+        /// <summary>
+        /// The column labels of "{label}" items: the braces around each item are dropped.
+        /// </summary>
+        public static List<string> ArrStr2Lab(string[] arr)
+        {
+            return arr.Select(s => s.Trim('{', '}')).ToList();
+        }
+
         public static cell GetCell(this List<List<List<cell>>> cells, int sh, int r, int c)
         {
             return cells[sh - 1][r - 1][c - 1];

@@ -1889,7 +1889,7 @@ public enum Enum_ScenarioType
 /// </summary>
 public enum Enum_RuleOp
 {
-    eSaveAction, Disabled = 9, AfterPartHint, KeepOriginalData, ClearOriginalData, ReportAdd, ReportUpdate,
+    eSaveAction, Disabled = 9, AfterPartHint, KeepOriginalData, ClearOriginalData, ReportAdd, ReportUpdate, checkAfterReport,
     eop_ruleDisabled = Disabled,
 }
 

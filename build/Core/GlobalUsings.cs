@@ -73,6 +73,7 @@ global using CESEnum_DLRemindType = CESEnum_wfrmdManner;
 global using CESEnum_ImQ_SendState = CESEnum_ImQSendState;
 global using CESEnum_LinkType = Enum_LinkType;
 global using CESEnum_OpType = CESEnum_StdFldOp;
+global using CESEnum_ruleOp = Enum_RuleOp;
 global using CESEnum_wftaskAuthType = CESEnum_wfAuthType;
 global using Enum_BaseType = CESEnum_BaseType;
 global using Enum_feature = CESEnum_Feature;

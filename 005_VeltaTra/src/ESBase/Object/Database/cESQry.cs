@@ -329,6 +329,18 @@ namespace ESBase.Object.Database
         }
 
         /// <summary>
+        /// Re-adds every rights entry, so the list's keys and ids follow the entries' present
+        /// values (CopyAuth from another query clears their AuthIds).
+        /// </summary>
+        public void RefreshAcl()
+        {
+            System.Collections.Generic.List<cBOAci> items = new System.Collections.Generic.List<cBOAci>(Acl);
+            Acl.Clear();
+            foreach (cBOAci aci in items)
+                Acl.Add(aci);
+        }
+
+        /// <summary>
         /// 获取所有的Spec
         /// </summary>
         internal void GetSpec_(CESTypeConnState st, string replaceDtName = "", string replaceFldNames = "")
