@@ -419,7 +419,7 @@ namespace EsWeb
             }
         }
 
-        public static string RmFunc(string s, string[] param)
+        public static string RmFunc(string s, params string[] param)
         {
             foreach (string p in param)
             {

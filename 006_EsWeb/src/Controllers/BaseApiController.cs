@@ -214,5 +214,28 @@ namespace EsWeb.Controllers
             times.Add(DateTime.Now);
             WebCache.Set(cacheKey, times, minutes);
         }
+
+        /// <summary>The session user's value of a system-variable standard (its id names the built-in variable).</summary>
+        protected object GetSysVar(int stdId)
+        {
+            var dm = new cESM();
+            dm.Connect(st, "", "");
+            var usrInfo = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            dm.getUserInfo(ref usrInfo, UserId, true);
+            return usrInfo.TryGetValue(dm.getUserInfoKey(stdId), out var v) ? v : "";
+        }
+
+        /// <summary>The rows of a name-list standard, whole (no paging).</summary>
+        protected ApiResult ExecStd(CESEnum_StdType type, int stdId)
+        {
+            var repo = new ESStdListRepo();
+            repo.Connect(st, "", "");
+            var list = repo.GetOne(stdId);
+            if (list == null) { EchoError(repo); }
+            var total = 0;
+            var rs = repo.Execute(list, ref total);
+            if (rs == null) { EchoError(repo); }
+            return Api(Util.ToDataTable(rs));
+        }
     }
 }

@@ -25,6 +25,7 @@ using System.Xml;
 using GaldeNix;
 using EsWeb.Models;
 using EsWeb.Utility;
+using ESNfsWrapper;
 
 
 namespace EsWeb.Controllers
@@ -88,7 +89,7 @@ namespace EsWeb.Controllers
                                 if (!folders1.ContainsId(nodeId))
                                 {
                                     ESDmFolder node = new ESDmFolder();
-                                    node.UseAuth = new ESDmFolderUseAuth(true);
+                                    node.UseAuth = new ESDmFolderUseAuth { r = true };
                                     node.FolderId = nodeId;
                                     node.FolderLevel = i + 1;
                                     node.RepositoryId = folder.RepositoryId;
@@ -475,7 +476,7 @@ namespace EsWeb.Controllers
             string tempFileName = "";
             if (ver == -1)
             {
-                if (!File.Exists(doc.LocalPath) || doc.Revision != doc.LocalRevision)
+                if (!System.IO.File.Exists(doc.LocalPath) || doc.Revision != doc.LocalRevision)
                 {
                     if (!r.DownLoad(doc, sesWorkDir, true, false))
                     {
@@ -1779,7 +1780,7 @@ namespace EsWeb.Controllers
                 string op1 = r.op1;
                 if (op1.StartsWith("=") || op1.StartsWith(">") || op1.StartsWith("<"))
                 {
-                    if (r.BaseType == (int)CESEnum_BaseType.ESEnum_BaseDate)
+                    if (r.BaseType == CESEnum_BaseType.ESEnum_BaseDate)
                     {
                         conditionNode.SetAttribute("v2", r.v1);
                     }
@@ -2892,7 +2893,7 @@ namespace EsWeb.Controllers
                                 }
 
                                 string fullFilePath = "";
-                                if (!File.Exists(doc.LocalPath) || doc.Revision != doc.LocalRevision)
+                                if (!System.IO.File.Exists(doc.LocalPath) || doc.Revision != doc.LocalRevision)
                                 {
                                     if (!dr.DownLoad(doc, GetWorkDir(), true, false))
                                     {
@@ -3108,7 +3109,7 @@ namespace EsWeb.Controllers
             engine.Connect(thisConn.m_stateForBradeTix);
             if (nfs.LogIn(serverName, thisConn.m_stateForBradeTix.port, thisConn.m_stateForBradeTix.getProxyInfo(), "", "system", engine.GetSysPwd()))
             {
-                if (!nfs.Mk(ip, port, winUser, string.IsNullOrWhiteSpace(winUserPwdDecrypted) ? "" : new cNFSServer().EncrpytWinUserPwd(winUserPwdDecrypted), newPath))
+                if (!nfs.Mk(ip, port, winUser, string.IsNullOrWhiteSpace(winUserPwdDecrypted) ? "" : new cNFSServer().EncrpytWinUserPwd(winUserPwdDecrypted), newPath, false))
                 {
                     return Api(-1, nfs.ErrDesc);
                 }

@@ -921,4 +921,27 @@ namespace EsWeb.Models
             return f;
         }
     }
+
+    /// <summary>A document's new name and file name (DMController.RenameDoc).</summary>
+    public class DmDocRenameModel
+    {
+        public int DocId { get; set; }
+        public string DocName { get; set; }
+        public string FilenameUser { get; set; }
+    }
+
+    /// <summary>A column of the document list as the user sets it (DMController.SaveDispCols).</summary>
+    public class DmCol
+    {
+        public string ColKey { get; set; }
+        public bool ShowCol { get; set; }
+        public int Sorting { get; set; }
+    }
+
+    /// <summary>Where the system columns of a case list stand in its recordset.</summary>
+    public class colIndex
+    {
+        public int rcId, lstFiller, wiId, lockState, dlDate, state1, canUpdate, CanDelete, canExport, canPrint, isFirst, noticeState,
+            canLock, canUnlock, lockDeleteState, canWatchWfProc, canPrintDeal, canPrintRead, read, tId, canReturn, saveRetData;
+    }
 }
