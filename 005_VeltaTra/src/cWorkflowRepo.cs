@@ -332,14 +332,15 @@ public class cWorkflowRepo : BOSet
     }
 
     /// <summary>
-    /// The tasks of rtId's workflow; count gets their number.
+    /// The tasks of rtId's workflow as "name,tId,name,tId..." (its callers look a task up by name
+    /// or pair each name with its id); count gets their number.
     /// </summary>
-    public cWfTasks GetWfTasks(string rtId, ref int count)
+    public string GetWfTasks(string rtId, ref int count)
     {
         cWorkflow wf = GetOne(rtId);
         cWfTasks ts = wf == null ? new cWfTasks() : wf.Tasks;
         count = ts.Count;
-        return ts;
+        return string.Join(",", ts.Select(t => t.TName + "," + t.TId));
     }
 
     /// <summary>

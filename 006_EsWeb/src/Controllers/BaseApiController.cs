@@ -58,6 +58,49 @@ namespace EsWeb.Controllers
             Session.Clear();
         }
 
+        /// <summary>Ends the ES session of this web session but keeps the web session itself.</summary>
+        protected void ReleaseConnNoSessionAbandon()
+        {
+            if (thisConn != null)
+            {
+                WebCore.Logout(st, thisConn.localDba, null);
+                Session.SetConnInfo(null);
+                thisConn = null;
+            }
+        }
+
+        /// <summary>The id of one MCP request, sent back as its hint.</summary>
+        protected static string NewHint()
+        {
+            return Guid.NewGuid().ToString("N").Substring(0, 16);
+        }
+
+        protected static int ToInt(string v, int def)
+        {
+            int r;
+            return int.TryParse(v, out r) ? r : def;
+        }
+
+        /// <summary>The roles of a login as the Auth attribute names them.</summary>
+        public static List<string> GetRoles(CESTypeConnState_LoginInfo li)
+        {
+            var roles = new List<string>();
+            if (li.isAdmin) roles.Add("Admin");
+            if (li.isAuthAdmin) roles.Add("AuthAdmin");
+            if (li.isDeptAdmin) roles.Add("DeptAdmin");
+            if (li.isDesigner) roles.Add("Designer");
+            return roles;
+        }
+
+        /// <summary>The MCP scopes of a login: every user reads and fills forms, admins and designers also edit templates.</summary>
+        public static List<string> GetScopes(CESTypeConnState_LoginInfo li)
+        {
+            var scopes = new List<string> { "es:form:read", "es:template:read", "es:query:read", "es:form:write" };
+            if (li.isAdmin || li.isDesigner)
+                scopes.Add("es:template:write");
+            return scopes;
+        }
+
         /// <summary>
         /// Web login: the application server checks the user (and the licence), then the session is set up
         /// as EsWebCore.AfterLogin does and kept in the web session with a JWT for the estoken header.
