@@ -3388,7 +3388,7 @@ namespace EsWeb
         }
 
 
-        public static string GetItemSty(CESEnum_SpecialBaseType dataType, int clnBaseType, CESEnum_StdType stdType, int stdId, bool mia = false)
+        public static string GetItemSty(CESEnum_SpecialBaseType dataType, int clnBaseType, CESEnum_StdType stdType = default, int stdId = 0, bool mia = false)
         {
             if (dataItemSty.ContainsKey(dataType))
             {

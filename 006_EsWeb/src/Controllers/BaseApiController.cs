@@ -5,6 +5,7 @@ using EsWeb.Models;
 using EsWeb.Utility;
 using EsWeb.Utility.ESWebCore;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 
 namespace EsWeb.Controllers
 {
@@ -36,6 +37,11 @@ namespace EsWeb.Controllers
             throw new ApiException(obj.ErrNumber, obj.ErrDescription);
         }
 
+        protected void EchoError(CESError err)
+        {
+            throw new ApiException(err.ErrNumber, err.ErrDescription);
+        }
+
         protected void EchoError(int code, string desc)
         {
             throw new ApiException(code, desc);
@@ -44,6 +50,12 @@ namespace EsWeb.Controllers
         protected void EchoError(string desc)
         {
             throw new ApiException(-1, desc);
+        }
+
+        /// <summary>The file at path (a full path on this machine) sent for download as name.</summary>
+        protected ActionResult _File(string path, string contentType, string name)
+        {
+            return PhysicalFile(path, contentType, name);
         }
 
         /// <summary>Ends the ES session of this web session and forgets it.</summary>

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using System;
+using EsWeb.Utility;
 using System.Linq;
 using System.Net;
 using System.Web;
@@ -76,7 +77,7 @@ namespace EsWeb.Controllers
             {
                 Models.StateManager.log.log(String.Format("{0} 进入 m/main, 上次登录失效了，自动登录，然后转去主界面", uid));
                 var errmsg = "";
-                ESBase.ESUser user = null;
+                ES.ESUser user = null;
                 if (!_Login(ref jwtToken,ref user, agentId, uid, out errmsg))
                 {
                     Models.StateManager.log.log("Error in DingLink.Login: " + errmsg);
@@ -133,7 +134,7 @@ namespace EsWeb.Controllers
             return uid;
         }
 
-        private bool _Login(ref string jwtToken,ref ESBase.ESUser user, long agentId, string uid, out string errMsg)
+        private bool _Login(ref string jwtToken,ref ES.ESUser user, long agentId, string uid, out string errMsg)
         {
             if (!Models.StateManager.AllDingApps.ContainsKey(agentId))
             {
@@ -149,7 +150,7 @@ namespace EsWeb.Controllers
             errMsg = "";
             var mima = false;
             var r = false;
-            var releaseSE_AService = ESBase.Consts.ExtendConst.CESEnum_LoginErrResult.None;
+            var releaseSE_AService = CESEnum_LoginErrResult.None;
             try
             {
                 r = LoginFromMobile(ref jwtToken, ref user, Models.StateManager.ServerInfo.Host, Models.StateManager.ServerInfo.Port, db, uid, "", ref mima,ref releaseSE_AService, CESEnum_LoginType.Ding,2, 0, "", "", agentId, "", "", "");

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using System;
+using EsWeb.Utility;
 using System.Net;
 
 namespace EsWeb.Controllers
@@ -73,7 +74,7 @@ namespace EsWeb.Controllers
             {
                 Models.StateManager.log.log(String.Format("{0} 进入 m/main, 上次登录失效了，自动登录，然后转去主界面", uid));
                 var errmsg = "";
-                ESBase.ESUser user = null;
+                ES.ESUser user = null;
                 if (!_Login(ref jwtToken, ref user, appId, uid, out errmsg))
                 {
                     Models.StateManager.log.log("Error in FsLink.Login: " + errmsg);
@@ -130,7 +131,7 @@ namespace EsWeb.Controllers
             return uid;
         }
 
-        private bool _Login(ref string jwtToken, ref ESBase.ESUser user, string FsAppId, string uid, out string errMsg)
+        private bool _Login(ref string jwtToken, ref ES.ESUser user, string FsAppId, string uid, out string errMsg)
         {
             if (!Models.StateManager.AllFsApps.ContainsKey(FsAppId))
             {

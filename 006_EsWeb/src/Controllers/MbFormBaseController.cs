@@ -169,7 +169,7 @@ namespace EsWeb.Controllers
             cUserTmpAcl acl = null;
             // UserCanNewCase is evaluated only for forms, because the && short-circuits when isQry
             // is true.
-            var formFunc = new MbFuncInfo() { DirectFill = !isQry && IESWebCore.GetInstance().UserCanNewCase(st, linkId, st.loginInfo.userId, out acl), IsOuterLink = false, LinkUserId = 0, Enable = enable, LinkType = isQry ? 1 : 0, IconProp = isQry ? ConvertHelper.ToJson(new IconProp() { icon = "FileSearchTwo" }) : "" };
+            var formFunc = new MbFuncInfo() { DirectFill = !isQry && IESWebCore.GetInstance().UserCanNewCase(st, linkId, st.loginInfo.userId, ref acl), IsOuterLink = false, LinkUserId = 0, Enable = enable, LinkType = isQry ? 1 : 0, IconProp = isQry ? ConvertHelper.ToJson(new IconProp() { icon = "FileSearchTwo" }) : "" };
             if (isQry)
             {
                 ESQryRepo qryRepo = new ESQryRepo(); qryRepo.Connect(st);

@@ -505,7 +505,7 @@ namespace EsWeb.Controllers
                             if (!string.IsNullOrEmpty(fItem.iconUrl) && fItem.iconUrl.Contains("chart/"))
                             {
                                 fItem2.Icon = fItem.iconUrl.Substring(fItem.iconUrl.LastIndexOf("chart/"));
-                                fItem2.Icon = (Util.MapPath(this.Redirect_Host + fItem2.Icon));
+                                fItem2.Icon = (Util.MapPath(Redirect_Host + fItem2.Icon));
                                 fItem2.IconProp = "";
                             }
                             else
@@ -597,7 +597,7 @@ namespace EsWeb.Controllers
                             for(var i = 0; i < ipicArr.Length; i++)
                             {
                                 var f = ipicArr[i];
-                                var p = Util.MapPath(this.Redirect_Host + f);
+                                var p = Util.MapPath(Redirect_Host + f);
                                 if(IsUnderMappedRoot(p) && System.IO.File.Exists(p))
                                 {
                                     zip.Add(new EsWeb.Utility.MSDataSource(new System.IO.FileStream(p, System.IO.FileMode.Open)), Path.GetFileName(f), ICSharpCode.SharpZipLib.Zip.CompressionMethod.Stored);
@@ -639,7 +639,7 @@ namespace EsWeb.Controllers
 
         private bool IsUnderMappedRoot(string path)
         {
-            var root = Path.GetFullPath(Util.MapPath(this.Redirect_Host));
+            var root = Path.GetFullPath(Util.MapPath(Redirect_Host));
             if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
                 root += Path.DirectorySeparatorChar;

@@ -2015,7 +2015,7 @@ namespace EsWeb.Controllers
             server.Read(Util.GetServerIniPath());
             pwd = pwd == new string('*', server.dbPwd.Length) ? server.dbPwd : server.EncryPwd(pwd);
             DBAgent xDBAgent = new DBAgent();
-            if (!xDBAgent.CanConnect(dbmsType, dbServer, dbPort, "ESSystem", uid, pwd, true, dbmsType == DBMSTypes.SQLServer ? EnumDriverType.OLEDB : EnumDriverType.ODBC, driverName, poServerPath: "", poServerObj: "", postgresDefaultDbName: dbmsType == DBMSTypes.PostgreSQL ? "postgres" : "security"))
+            if (!xDBAgent.CanConnect(dbmsType, dbServer, dbPort, "ESSystem", uid, pwd, true, dbmsType == DBMSTypes.SQLServer ? EnumDriverType.OLEDB : EnumDriverType.ODBC, driverName, "", "", dbmsType == DBMSTypes.PostgreSQL ? "postgres" : "security"))
             {
                 return Api(-1, mRm.GetString("R84105") + xDBAgent.ErrDesc);
             }
@@ -2068,7 +2068,7 @@ namespace EsWeb.Controllers
                 DBAgent xDBAgent = new DBAgent();
 
 
-                if (!xDBAgent.CanConnect(dbmsType, dbServer, dbPort, "ESSystem", uid, pwd, true, dbmsType == DBMSTypes.SQLServer ? EnumDriverType.OLEDB : EnumDriverType.ODBC, driverName, poServerPath: "", poServerObj: "", postgresDefaultDbName: dbmsType == DBMSTypes.PostgreSQL ? "postgres" : "security"))
+                if (!xDBAgent.CanConnect(dbmsType, dbServer, dbPort, "ESSystem", uid, pwd, true, dbmsType == DBMSTypes.SQLServer ? EnumDriverType.OLEDB : EnumDriverType.ODBC, driverName, "", "", dbmsType == DBMSTypes.PostgreSQL ? "postgres" : "security"))
                 {
                     return Api(-1, mRm.GetString("R84105") + xDBAgent.ErrDesc);
                 }
@@ -2736,7 +2736,7 @@ namespace EsWeb.Controllers
                 {
                     return Api(-41326, mRm.GetString("R84138"));
                 }
-                modem.ModemType = modemType;
+                modem.ModemType = (RenteRel.CESEnum_ModemType)modemType;
                 modem.SMSCCode = smsCCode;
                 modem.CommPort = commPort;
                 modem.Settings = settings;
@@ -3794,7 +3794,7 @@ namespace EsWeb.Controllers
         /// <returns></returns>
         public ApiResult SaveSafe(string ipList)
         {
-            ESSysSetting oSysSetting = Global.m_oSysSetting;
+            cESSysSetting oSysSetting = Global.m_oSysSetting;
             var repo = new ESSysSettingRepo();
             repo.Connect(st, "", "");
             var opt = repo.GetOption(false);

@@ -13,6 +13,7 @@ using Fleck;
 using System.ServiceModel.Channels;
 using Microsoft.AspNetCore.Http;
 using VeltaTra;
+using wxCrypt.Tencent;
 using Microsoft.AspNetCore.Authorization;
 
 namespace EsWeb.Controllers

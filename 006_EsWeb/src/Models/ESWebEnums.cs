@@ -164,3 +164,12 @@ public enum CESEnum_FldType
 {
     MapField = CESEnum_DataScopeType.byExpr,
 }
+
+/// <summary>
+/// Which op types the designer's object list takes (CESType_FilterObj.OpType); GetAllForDesigner
+/// takes every op type below 0, as BaseController.GetDgnCbos asks for the same list.
+/// </summary>
+public static class CESEnum_BoFilterOpType
+{
+    public const int InternalAndPermission = -1;
+}

@@ -16,6 +16,7 @@ namespace EsWeb.Models
         int MaxRn { get; set; }
         string SummaryFldIds { get; set; }
         void SetTable(int rttId, string name, bool multiRecords);
+        void AddField(RtFld f);
         int AddRow();
         RtFld Flds(int index);
         RtFld Flds(string fldName);

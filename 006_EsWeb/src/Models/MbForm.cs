@@ -59,6 +59,17 @@ namespace EsWeb.Models
             m_oContext = ctx;
         }
 
+        /// <summary>Withdraws the form's work item (its book saved and checked in first), as the web form does.</summary>
+        public bool BackWorkItem(ISession session)
+        {
+            int errNum = 0;
+            string errDesc = "";
+            if (innerBook.BackWorkItem(innerBook.GetBaseBook(MbFormProp.kk), session, ref errNum, ref errDesc))
+                return true;
+            innerBook.err().SetError(errNum, errDesc);
+            return false;
+        }
+
         /// <summary>
         /// Puts the file at path into the cell of field rtfId, row index, of the case book (a picture for an image
         /// field, else a file), shown as displayName (the file's own name when empty).

@@ -1,6 +1,7 @@
 using VeltaTra;
 using CLDBCommon;
 using System;
+using EsWeb.Utility;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
