@@ -280,12 +280,6 @@ namespace EsWeb.Controllers
             return new WebBookRepo(st, bk, cacheCellsChanged);
         }
 
-        /// <summary>A file of the server sent as a download under the name given.</summary>
-        protected ActionResult _File(string path, string contentType, string name)
-        {
-            return PhysicalFile(path, contentType, name);
-        }
-
         /// <summary>The tables of a template from this session's local store (where the open cases keep them).</summary>
         protected ESRtTables GetRtTablesFromLocalDB(string rtId)
         {
