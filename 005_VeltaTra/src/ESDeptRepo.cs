@@ -210,11 +210,10 @@ public class ESDeptRepo : BOSet
                 {
                     DBHelper.LogAction(new ESLogItem(GetErrMsg(1003), GetErrMsg(1017, new[] { x.Name }), CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation), m_oDba, m_oConnState);
                 }
-                if (ret)
+                if (ret && iSysId != 0)
                 {
                     // On success the object gets its new id, which SetAddProp and the path
-                    // procedure below need. When the id was supplied, iSysId stays 0 and this
-                    // overwrites it with 0.
+                    // procedure below need; a supplied id stays.
                     m_oPureObj.Id = iSysId;
                 }
             }

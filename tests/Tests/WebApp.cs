@@ -25,6 +25,7 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
     {
         _st = AreaDb.St("es_web");
         TestDb.Scalar("es_web", "insert into essystem.ES_Application (Db, appId, appName) values ('ESApp1', 1, 'App1')");
+        TestDb.Scalar("es_web", "update essystem.ES_SysId set MaxId = 1 where IdName = 1");
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "server.ini"), "[SERVER]\nSERVER=127.0.0.1\nPORT=7777\n[DB]\nDBType=15\n" +
             $"DBServer=127.0.0.1\nDBPort={TestDb.Port}\nUID=postgres\nPWD=\nPWDType=1\nDB=ESSystem\nDriverType=0\nMainDatabase=es_web\n");
     }
@@ -37,7 +38,8 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
 
     /// <summary>"/test/login", past the app's own routes (so inside its session): the session as the web login
     /// leaves it once the app server and the licence check have passed (EsWebCore.AfterLogin: the Admin of
-    /// ESApp1, an edition that has the web, the work folder, the local key), and the estoken for it.</summary>
+    /// ESApp1, an edition that has the web, the work folder, the local key), and the estoken for it; ?db= puts the
+    /// session on another database (ESSystem for the system administration).</summary>
     class BehindTheCheck : IStartupFilter
     {
         readonly CESTypeConnState _st;
@@ -56,6 +58,8 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
                 st.loginInfo.isAuthAdmin = true;
                 st.loginInfo.feature = 7;
                 st.loginInfo.loginType = CESEnum_LoginType.logESWeb;
+                string db = ctx.Request.Query["db"];
+                if (!string.IsNullOrEmpty(db)) st.db = db;
                 st.loginInfo.workDir = Path.Combine(AppContext.BaseDirectory, "chart", st.loginInfo.sesId);
                 Directory.CreateDirectory(st.loginInfo.workDir);
                 var conn = new ConnInfo { UserLoginName = "Admin", connCount = 1, HasWorkFlow = true, feature = 7 };

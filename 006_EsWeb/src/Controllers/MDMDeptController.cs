@@ -122,7 +122,7 @@ namespace EsWeb.Controllers
                             IDBAccessor dba = DBHelper.CreateDba(conn1);
 
                             ESDeptRepo repo = new ESDeptRepo();
-                            repo.Connect(dba);
+                            repo.Connect(conn1);
 
                             ESDepts depts = repo.GetList(-1);
 

@@ -1018,3 +1018,19 @@ create table if not exists ES_BkPlanApp (
   AppId int
 )
 ;
+create table if not exists ES_LogBkPlan (
+  TaskId int,
+  Path varchar(500),
+  DelOld int,
+  DelNum int,
+  DelUnit int,
+  ClearLog int,
+  LogScope int,
+  LastTime timestamp
+)
+;
+create table if not exists ES_LogBkPlanApp (
+  TaskId int,
+  AppId int
+)
+;

@@ -45,3 +45,24 @@ create or replace function getdate() returns timestamp
 language sql
 as $$ select localtimestamp $$
 ;
+-- ES_p_AdjustDeptPath(id, splitChar): after a department is saved, the departments get their Path
+-- (".1.5.", the ids from the root), Level (1 at the top), FullName and DeptFullName (the names from the
+-- root joined by splitChar; those under the company's "_groot" start below it, as the Excel imports and
+-- exports name them), SuperNo and SuperFullName (the parent's) again; all of them, which covers
+-- id and the departments under it.
+create or replace procedure ES_p_AdjustDeptPath(p_id int, p_splitChar varchar)
+language plpgsql
+as $$
+begin
+  with recursive t(DeptId, Path, Lvl, FullName, Prefix) as (
+    select d.DeptId, '.' || d.DeptId || '.', 1, d.DeptName::text,
+      case when d.DeptNo = '_groot' then '' else d.DeptName || p_splitChar end from ES_Dept d where coalesce(d.SuperId, 0) = 0
+    union all
+    select d.DeptId, t.Path || d.DeptId || '.', t.Lvl + 1, t.Prefix || d.DeptName, t.Prefix || d.DeptName || p_splitChar
+      from ES_Dept d join t on d.SuperId = t.DeptId)
+  update ES_Dept d set Path = t.Path, Level = t.Lvl, FullName = t.FullName, DeptFullName = t.FullName
+    from t where d.DeptId = t.DeptId;
+  update ES_Dept d set SuperNo = p.DeptNo, SuperFullName = p.FullName from ES_Dept p where p.DeptId = d.SuperId;
+end
+$$
+;

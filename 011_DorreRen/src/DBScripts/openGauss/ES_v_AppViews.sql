@@ -151,7 +151,14 @@ create or replace view ES_v_mbscenario as select * from ES_MbScenario
 ;
 create or replace view ES_v_mbscenariofield as select * from ES_MbScenario
 ;
-create or replace view ES_v_mbtodonum as select * from ES_WorkItem
+-- The mobile to-do summary (TodoNumRepository): per user and task the current work items on him (ES_WiTodo),
+-- as the web to-do list takes them (cGetData.GetData_todo: running, normal, not suspended, not first).
+create or replace view ES_v_mbtodonum as select td.UserId, rc.RtId, t.RtName, wi.TId as TaskId, wft.TName as TaskName,
+  count(*) as Num, max(wi.IconProp) as IconProp, sum(coalesce(td.HaveRead, 0)) as ReadCount
+  from ES_WorkItem wi join ES_WiTodo td on td.WiId = wi.WiId join ES_RepCase rc on rc.RcId = wi.RcId
+  join ES_Tmp t on t.RtId = rc.RtId join ES_WfTask wft on wft.TId = wi.TId
+  where wi.State = 0 and wi.WiType <= 2 and wi.State1 <> 1 and wi.IsFirst <> 1
+  group by td.UserId, rc.RtId, t.RtName, wi.TId, wft.TName
 ;
 create or replace view ES_v_nextwi_1 as select * from ES_WorkItem
 ;

@@ -16,8 +16,12 @@ insert into ES_UserRole (RoleId, UserId) select 1, 1 where not exists (select 1 
 insert into ES_UserOption (UserId, QryAutoFill, MultiPage, PageSize, ShowTodo, ShowDoing, ShowRecentUse, RecentUseNum, CloseBookAutoRefresh)
 select 1, 1, 1, 50, 1, 1, 1, 10, 1 where not exists (select 1 from ES_UserOption where UserId = 1)
 ;
--- One counter per CESEnum_SysId value (1..97); role and user ids go on after the rows above.
+-- The root department that users and departments without a parent go under (ESDeptRepo.GetOne("_root")).
+insert into ES_Dept (DeptId, DeptNo, DeptName, SuperId, Path, Level, IsOrg, IsOuter, OrdNum)
+select 1, '_root', '_root', 0, '.1.', 1, 1, 0, 0 where not exists (select 1 from ES_Dept where DeptNo = '_root')
+;
+-- One counter per CESEnum_SysId value (1..97); department, role and user ids go on after the rows above.
 insert into ES_SysId (IdName, MaxId, MaxDate)
-select g, case when g in (3, 4) then 1 else 0 end, current_date from generate_series(1, 97) g
+select g, case when g in (2, 3, 4) then 1 else 0 end, current_date from generate_series(1, 97) g
 where not exists (select 1 from ES_SysId s where s.IdName = g)
 ;

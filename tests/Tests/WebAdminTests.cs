@@ -1,0 +1,78 @@
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+/// <summary>The web API's system administration, mobile and master-data routes (issue 20).</summary>
+public class WebAdminTests : IClassFixture<WebApp>
+{
+    readonly WebApp _app;
+    public WebAdminTests(WebApp app) { _app = app; }
+
+    /// <summary>The system admin (a session on ESSystem) creates an application: its row and its schema are made, and
+    /// the copy of the model database stops where openGauss's IDBM has no backup (the code's own error); DelApp
+    /// then deletes the application with its schema.</summary>
+    [Fact]
+    public async Task AnApplicationIsCreatedAndDeletedThroughSysAdmin()
+    {
+        var c = _app.CreateClient();
+        c.DefaultRequestHeaders.Add("estoken", await c.GetStringAsync("/test/login?db=ESSystem"));
+        var made = await WebApp.Post(c, "/api/SysAdmin/CreateAppAsync", ("appName", "Sales"), ("dbName", "ESApp2"), ("dbPath", ""));
+        Assert.True(((string)made["data"]["err"]).Contains("InitDB"), made.ToString());
+        object appId = TestDb.Scalar("es_web", "select appId from essystem.ES_Application where Db = 'ESApp2'");
+        Assert.Equal(2, System.Convert.ToInt32(appId));
+        Assert.NotNull(TestDb.Scalar("es_web", "select 1 from information_schema.schemata where schema_name = 'esapp2'"));
+
+        var del = await WebApp.Post(c, "/api/SysAdmin/DelApp", ("appId", appId.ToString()));
+        Assert.True(0 == (int)del["ret"], del.ToString());
+        Assert.Null(TestDb.Scalar("es_web", "select appId from essystem.ES_Application where Db = 'ESApp2'"));
+        Assert.Null(TestDb.Scalar("es_web", "select 1 from information_schema.schemata where schema_name = 'esapp2'"));
+    }
+
+    /// <summary>The mobile to-do summary: per task the work items on the user, as a flow leaves them (a case of the
+    /// template at its task "Check", on the Admin, unread).</summary>
+    [Fact]
+    public async Task TheMobileTodoSummaryCountsTheUsersWorkItemsPerTask()
+    {
+        foreach (string sql in new[] {
+            "insert into esapp1.ES_Tmp (RtId, RtName) values ('rt9', 'Orders')",
+            "insert into esapp1.ES_WfTask (rtId, tId, tName) values ('rt9', 91, 'Check')",
+            "insert into esapp1.ES_RepCase (RcId, RtId) values ('rc9', 'rt9')",
+            "insert into esapp1.ES_WorkItem (WiId, RcId, TId, State, WiType, State1, IsFirst) values ('wi9', 'rc9', 91, 0, 0, 0, 0)",
+            "insert into esapp1.ES_WiTodo (WiId, UserId, HaveRead) values ('wi9', 1, 0)" })
+            TestDb.Scalar("es_web", sql);
+        var r = await WebApp.Post(await _app.LoggedIn(), "/api/Mb/TodoSummary");
+        var task = r["data"]?[0];
+        Assert.True(task != null, r.ToString());
+        Assert.True("Check" == (string)task["taskName"], r.ToString());
+        Assert.Equal(1, (int)task["num"]);
+        Assert.Equal(0, (int)task["readCount"]);
+    }
+
+    /// <summary>A department push (POST /MDMDept) adds the department to each application; a user push (POST /MDMUser)
+    /// moves a user it names into it and closes the account (LOFF).</summary>
+    [Fact]
+    public async Task MdmPushesAddADepartmentAndMoveAUserIntoIt()
+    {
+        var c = _app.CreateClient();
+        var dept = await Push(c, "/MDMDept", "{\"esbInfo\":{\"instId\":\"i1\"},\"requestInfo\":{\"ESB\":{\"DATA\":{\"DATAINFOS\":{\"PUUID\":\"p1\",\"NOTDELNOGIVE\":1," +
+            "\"DATAINFO\":[{\"CODE\":\"D10\",\"UUID\":\"u1\",\"DESC1\":\"D10\",\"DESC3\":\"Sales\",\"DESC12\":\"false\"}]}}}}}");
+        Assert.True("S" == (string)dept["resultInfo"]["ESB"]["RESULT"], dept.ToString());
+        object deptId = TestDb.Scalar("es_web", "select DeptId from esapp1.ES_Dept where DeptNo = 'D10' and DeptName = 'Sales'");
+        Assert.NotNull(deptId);
+
+        TestDb.Scalar("es_web", "insert into esapp1.ES_User (userId, userLogin, userPwd, UserName, DispName, BuiltIn, AccState, UType) values (3, 'mdm1', '', 'M', 'M', 0, 0, 0)");
+        var user = await Push(c, "/MDMUser", "{\"esbInfo\":{\"instId\":\"i2\"},\"requestInfo\":{\"ESB\":{\"DATA\":{\"DATAINFOS\":{\"PUUID\":\"p2\"," +
+            "\"DATAINFO\":[{\"CODE\":\"U1\",\"UUID\":\"u2\",\"DESC6\":\"mdm1\",\"DESC8\":\"D10\",\"DESC9\":\"LOFF\"}]}}}}}");
+        Assert.True("S" == (string)user["resultInfo"]["ESB"]["RESULT"], user.ToString());
+        Assert.Equal(deptId.ToString(), TestDb.Scalar("es_web", "select DeptId from esapp1.ES_User where userLogin = 'mdm1'").ToString());
+        Assert.Equal("2", TestDb.Scalar("es_web", "select AccState from esapp1.ES_User where userLogin = 'mdm1'").ToString());
+    }
+
+    static async Task<JObject> Push(HttpClient c, string url, string json)
+    {
+        var r = await c.PostAsync(url, new StringContent(json, Encoding.UTF8, "application/json"));
+        return JObject.Parse(await r.Content.ReadAsStringAsync());
+    }
+}
