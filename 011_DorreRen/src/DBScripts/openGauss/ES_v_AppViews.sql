@@ -399,8 +399,8 @@ create or replace view ES_v_witodo as select * from ES_WiTodo
 ;
 create or replace view ES_v_WiTodoS as select u.userLogin as UserLoginName, u.UserName, w.WiId, fu.userLogin as FstLoginName, r.FillUserName as FstUserName,
   r.FillDate as FstCreDate, w.CreDate, cu.userLogin as CreByLoginName, w.CreByName, w.WiDesc, t.tName as TName, m.RtName, w.DlDate,
-  (case w.State when 0 then (case w.State1 when 0 then '%unfinished%' when 1 then '%staging%(' || w.ComByName || ')' when 2 then '%returned%(' || w.RtnByName || ')' else '' end)
-    when 1 then '%opened%(' || w.CheckoutByName || ')' when 2 then '%finished%' when 3 then '%notdeal%' else '' end) as StateDesc, w.RcId
+  (case w.State when 0 then (case w.State1 when 0 then '%unfinished%' when 1 then '%staging%(' || coalesce(w.ComByName, '') || ')' when 2 then '%returned%(' || coalesce(w.RtnByName, '') || ')' else '' end)
+    when 1 then '%opened%(' || coalesce(w.CheckoutByName, '') || ')' when 2 then '%finished%' when 3 then '%notdeal%' else '' end) as StateDesc, w.RcId
   from ES_WiTodo d join ES_WorkItem w on w.WiId = d.WiId join ES_User u on u.userId = d.UserId left join ES_RepCase r on r.RcId = w.RcId
   left join ES_Tmp m on m.RtId = r.RtId left join ES_WfTask t on t.tId = w.TId left join ES_User fu on fu.userId = r.FillUser left join ES_User cu on cu.userId = w.CreBy
 ;
