@@ -30,7 +30,7 @@ public class CaseEngineTests
         return tmp;
     }
 
-    static CESTypeConnState St(string db)
+    internal static CESTypeConnState St(string db)
     {
         var st = AreaDb.St(db);
         st.loginInfo.userId = 1;
@@ -98,7 +98,7 @@ public class CaseEngineTests
     }
 
     /// <summary>A case of a template with a flow "Fill" -> "Check", saved at its first step; returns its RcId.</summary>
-    static string SaveFirstStep(CESTypeConnState st, out cWfTask check, out string wiId)
+    internal static string SaveFirstStep(CESTypeConnState st, out cWfTask check, out string wiId)
     {
         check = new cWfTask { TName = "Check", ShapeName = "t2", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive };
         check.Auth.AuthType = CESEnum_wfAuthType.Assign;

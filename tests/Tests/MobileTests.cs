@@ -1,9 +1,25 @@
 using ESPub;
 using Xunit;
 
-/// <summary>Mobile and messaging-app settings (005): the mobile app's style and the Lark app of an application.</summary>
+/// <summary>Mobile and messaging apps (005): the mobile to-do list, the mobile app's style and the Lark app of an application.</summary>
 public class MobileTests
 {
+    /// <summary>The mobile to-do list of a task (MbController.TodoList: MbTodoList over ES_v_Todo): a case saved at its
+    /// first step shows at the next step for its user.</summary>
+    [Fact]
+    public void TheMobileToDoListOfATaskShowsTheCaseAtItsNextStep()
+    {
+        var st = CaseEngineTests.St("es_mb_todo");
+        string rcId = CaseEngineTests.SaveFirstStep(st, out cWfTask check, out _);
+        var list = new MbTodoList(st);
+        Assert.True(list.GetPage(check.TId, 1, 1, "", ""), list.ErrDescription);
+        Assert.Equal(1, list.RecordNum);
+        Assert.Equal((rcId, "Check", "Orders"), (list.GetFldText("RcId", 0), list.GetFldText("TaskName", 0), list.GetFldText("RtName", 0)));
+        var other = new MbTodoList(st);
+        Assert.True(other.GetPage(check.TId, 2, 1, "", ""), other.ErrDescription);
+        Assert.Equal(0, other.RecordNum);
+    }
+
     /// <summary>The mobile style page (MbFuncController.SaveGlobalStyle): the first save adds the one setting,
     /// a later one updates it.</summary>
     [Fact]

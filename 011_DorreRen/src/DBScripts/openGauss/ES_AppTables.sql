@@ -4305,7 +4305,8 @@ create table if not exists ES_WfTask (
   rtfs text,
   ShapeName varchar(50),
   PrintTimes int,
-  TSpec text
+  TSpec text,
+  TodoUserCanDel int
 )
 ;
 create table if not exists es_wftauthscope (

@@ -301,7 +301,16 @@ create or replace view ES_v_tmpuserdata as select * from ES_Tmp
 ;
 create or replace view ES_v_tmpword as select * from ES_TmpWord
 ;
-create or replace view ES_v_todo as select * from ES_WorkItem
+-- A user's to-dos: current normal work items (state 0, type <= 2) with their to-do user, task, template and case.
+create or replace view ES_v_todo as select w.RcId, w.WiId, w.PiId, w.TId as TaskId, w.WiType, w.WiDesc, w.State, w.DlDate, d.UserId, r.RtId, w.CreDate,
+  u.userLogin as UserLogin, u.UserName, w.prevWiId as PrevWiId, m.RtName, t.tName as TaskName, t.IfReadOnly, t.CanReturn, w.IsFirst, w.State1,
+  coalesce((select max(a.D) from ES_v_TmpAclUser a where a.RtId = r.RtId and a.UserId = d.UserId), 0) as _del,
+  coalesce((select max(a.CanWatchWfProc) from ES_v_TmpAclUser a where a.RtId = r.RtId and a.UserId = d.UserId), 0) as CanWatchWfProc,
+  t.SaveRetData, d.HaveRead as _read, t.TodoUserCanDel as _todoUserCanDel, r.LockState as _lockState, r.LockDeleteState as _lockDeleteState,
+  r.LstFiller as _lstFiller, w.RemindText
+  from ES_WiTodo d join ES_WorkItem w on w.WiId = d.WiId join ES_User u on u.userId = d.UserId left join ES_RepCase r on r.RcId = w.RcId
+  left join ES_Tmp m on m.RtId = r.RtId left join ES_WfTask t on t.tId = w.TId
+  where w.State = 0 and w.WiType <= 2
 ;
 create or replace view ES_v_urulefill as select * from ES_URuleFill
 ;
