@@ -26,7 +26,7 @@ public enum DBMSTypes {
   // Names the callers use for the members above, and three DBMS that have no member of their own.
   Unknown = esDsUnKnown, eNone = esDsUnKnown, eDBMSnull = esDsUnKnown, DBMS_NONE = esDsUnKnown, ANY = esDsUnKnown,
   SQLite = esDsSqlite, Sqlite = esDsSqlite, DBMS_SQLITE = esDsSqlite, esSQLite = esDsSqlite, ESC_SQLITE = esDsSqlite,
-  Undefined = esDsSqlite, none = esDsSqlite,
+  Undefined = esDsSqlite, none = esDsSqlite, DBMSTYPE_ESENTERPRISE_FILEDB = esDsSqlite,
   SQLServer = esDsSqlServer, SqlServer = esDsSqlServer, mssql = esDsSqlServer, MSSQL = esDsSqlServer,
   dbmsMSSQLServer = esDsSqlServer, MSSQLSERVER = esDsSqlServer, SQLServerDBMS = esDsSqlServer,
   SQLSERVER = esDsSqlServer, MSSql = esDsSqlServer, sqlserver = esDsSqlServer, dbmsSqlServer = esDsSqlServer,
@@ -73,11 +73,11 @@ public enum DBMSTypes {
   Kingbase = esDsKingbaseES, KINGBASEES = esDsKingbaseES, KingBase = esDsKingbaseES, KingbaseES = esDsKingbaseES,
   KINGBASE = esDsKingbaseES, eKingbase = esDsKingbaseES, dbmsKingbaseES = esDsKingbaseES,
   eDBMSKingBase = esDsKingbaseES, kingbaseDbms = esDsKingbaseES, KingBaseCom = esDsKingbaseES,
-  kdbndp = esDsKingbaseES, dbmsKingbaseMysql = esDsKingbaseES, DBMSTYPE_ESENTERPRISE = esDsKingbaseES,
+  kdbndp = esDsKingbaseES, dbmsKingbaseMysql = esDsKingbaseES,
   OpenGauss = esDsOpenGauss, OPENGAUSS = esDsOpenGauss, dbmsOpenGauss = esDsOpenGauss, Gauss = esDsOpenGauss,
   openGauss = esDsOpenGauss, Opengauss = esDsOpenGauss, eOpenGauss = esDsOpenGauss, enumOpenGauss = esDsOpenGauss,
   GaussDB = esDsOpenGauss, gaussdb = esDsOpenGauss, OG = esDsOpenGauss, osbase = esDsOpenGauss,
   vastb = esDsOpenGauss, Cache = esDsOpenGauss, GBase = esDsOpenGauss, GBase8s = esDsOpenGauss,
-  ktRedShift = esDsOpenGauss, AniSQL = esDsOpenGauss, DBMSTYPE_ESENTERPRISE_FILEDB = esDsOpenGauss,
+  ktRedShift = esDsOpenGauss, AniSQL = esDsOpenGauss, DBMSTYPE_ESENTERPRISE = esDsOpenGauss,
   Teradata = 16, TeraData = Teradata, MariaDB = 17, mariadb = MariaDB, ES_DB_MARIADB = MariaDB, Firebird = 18,
 }

@@ -15,7 +15,7 @@ using Xunit;
 public class ConsoleQueueTests
 {
     /// <summary>The main window's view model with the controls its Loaded handler hands over, after login.</summary>
-    static MainViewModel Main()
+    internal static MainViewModel Main()
     {
         var w = new frm_Main();
         var vm = (MainViewModel)w.DataContext;
@@ -101,9 +101,6 @@ public class ConsoleBackupTests
     public async Task BackupPlanIsSavedWithItsScheduleAndReadBack()
     {
         ConsoleTests.Install("es_console_bkplan");
-        // The plan window refuses openGauss ("not supported yet"); the server.ini product it reads is
-        // KingbaseES here, which this PostgreSQL server also stands for.
-        Global.g_oIni.dbmsType = CLDBCommon.DBMSTypes.esDsKingbaseES;
         string dir = System.IO.Directory.CreateTempSubdirectory("bkplan").FullName;
         BkplanViewModel vm = null;
         await AvaloniaTestApp.Session.Dispatch(() =>
@@ -135,5 +132,88 @@ public class ConsoleBackupTests
         Assert.Equal("1", plan.AppIds);
         Assert.Equal(CESEnum_TimeUnit.eUWeek, plan.Schedule.Cycle);
         Assert.Equal(vm.Schedule.Description(), plan.Schedule.Description());
+    }
+
+    /// <summary>ESSystem on esmasterdb (the main database the dump tools connect to) at version 21.1.0, with
+    /// the template ESModel and ESApp1, both of the installer's application scripts.</summary>
+    internal static void Install()
+    {
+        ConsoleTests.Install("esmasterdb");
+        foreach (string db in new[] { "ESModel", "ESApp1" })
+        {
+            var dba = InstallSchemaTests.Db("esmasterdb", db);
+            string sql = "create schema " + db;
+            dba.ExecSql(ref sql);
+            dba.CommitTrans();
+            InstallSchemaTests.RunList(dba, "ESApp.ini");
+            new CLDBCommon.cDBAccessorCreator().RemoveAccessor("127.0.0.1", 7777, db, "esmasterdb");
+        }
+        TestDb.Scalar("esmasterdb", "update essystem.ES_SysInfo set Version = '21.1.0'");
+    }
+
+    static void App1() => TestDb.Scalar("esmasterdb", "insert into essystem.ES_Application(AppId,AppName,Db) values (1,'App1','ESApp1')");
+
+    internal static bool Done(DorreRen.Messenger.WinMessage m) =>
+        m.Command is DorreRen.Messenger.CESEnum_WinMessageCommand.OK or DorreRen.Messenger.CESEnum_WinMessageCommand.ShowMessage;
+
+    /// <summary>App1 backed up through frm_BackUp's view model (pg_dump), then restored through frm_Restore's
+    /// wizard (password, no backup of the current data, the file) into a freshly installed database.</summary>
+    [Fact]
+    public async Task AnAppBackupIsRestoredIntoAFreshDatabase()
+    {
+        Install();
+        App1();
+        TestDb.Scalar("esmasterdb", "create table esapp1.es_mark (v int); insert into esapp1.es_mark values (7)");
+        string dir = System.IO.Directory.CreateTempSubdirectory("backup").FullName;
+        var bk = new BackUpViewModel();
+        var sent = await ConsoleTests.Messages(bk, () => { bk.Init(1); bk.BackUpModel.DBPath = dir; bk.OkCommand.Execute(null); }, Done);
+        Assert.Contains(sent, m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK);
+        string file = Assert.Single(System.IO.Directory.GetFiles(dir, "ESDBBak_*_ESApp1_*.dmp"));
+
+        Install();
+        App1();
+        var sys = new ESSysSettingRepo();
+        sys.Connect(Global.g_connState);
+        Assert.True(sys.SetPwd("", "Adm-1"), sys.ErrDescription);
+        var rs = new RestoreViewModel();
+        sent = await ConsoleTests.Messages(rs, () =>
+        {
+            rs.Init(1, "App1");
+            rs.RestoreModel.Password = "Adm-1";
+            rs.NextCommand.Execute(null);
+            rs.RestoreModel.BackupDBChecked = false;
+            rs.NextCommand.Execute(null);
+            rs.RestoreModel.RestoreDBPath = file;
+            rs.NextCommand.Execute(null);
+        }, Done);
+        Assert.Contains(sent, m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK);
+        Assert.Equal(7, TestDb.Scalar("esmasterdb", "select v from esapp1.es_mark"));
+    }
+
+    /// <summary>A new application made through frm_AppNew's view model (its database a copy of ESModel) is
+    /// listed under the main window's applications node.</summary>
+    [Fact]
+    public async Task AnApplicationIsCreatedAndListed()
+    {
+        Install();
+        AppNewViewModel vm = null;
+        await AvaloniaTestApp.Session.Dispatch(() => vm = new AppNewViewModel(), CancellationToken.None);
+        var sent = await ConsoleTests.Messages(vm, () =>
+        {
+            vm.AppNewModel.AppName = "Sales";
+            vm.AppNewModel.DBName = "ESApp2";
+            vm.OkCommand.Execute(null);
+        }, Done);
+        Assert.Contains(sent, m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK);
+
+        List<string> listed = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var main = ConsoleQueueTests.Main();
+            main.TvSelectionChanged(TvNodeKey.NodeKey(1, 2));
+            listed = Enumerable.Range(0, main.grd.RowCount).Select(i => main.grd.GetValText(i, 2) + "|" + main.grd.GetValText(i, 3)).ToList();
+        }, CancellationToken.None);
+        Assert.Contains("Sales|ESApp2", listed);
+        Assert.True((long)TestDb.Scalar("esmasterdb", "select count(*) from information_schema.tables where table_schema = 'esapp2'") > 0);
     }
 }

@@ -51,8 +51,9 @@ public class ConsoleTests
         Global.g_connState.loginInfo.sesId = database;
     }
 
-    /// <summary>Runs a view model command on the UI thread and returns the window messages it sent.</summary>
-    internal static async Task<List<WinMessage>> Messages(object vm, Action run)
+    /// <summary>Runs a view model command on the UI thread and returns the window messages it sent (with
+    /// until, those up to the first it matches: for work the command runs in the background).</summary>
+    internal static async Task<List<WinMessage>> Messages(object vm, Action run, Func<WinMessage, bool> until = null)
     {
         var got = new List<WinMessage>();
         var recipient = new object();
@@ -61,7 +62,7 @@ public class ConsoleTests
         {
             WeakReferenceMessenger.Default.Register<WinMessage>(recipient, (_, m) => { if (m.Sender.Target == vm) got.Add(m); });
             run();
-            for (int i = 0; i < 20; i++) await Task.Delay(10);
+            for (int i = 0; i < 20 || (until != null && i < 12000 && !got.Any(until)); i++) await Task.Delay(10);
             WeakReferenceMessenger.Default.UnregisterAll(recipient);
             return got;
         }, CancellationToken.None);

@@ -120,7 +120,7 @@ public class InstallerTests
     }
 
     [Fact]
-    public void DropDBQuietDropsTheProgramsDatabases()
+    public void DropDBQuietBacksUpAndDropsTheProgramsDatabases()
     {
         string dir = Installed().dir, product = Target();
         foreach (string f in Directory.GetFiles(Path.GetDirectoryName(Tool("DropDB")), "*", SearchOption.AllDirectories))
@@ -135,6 +135,8 @@ public class InstallerTests
 
         Assert.True(code == 0, output);
         Assert.Equal(0L, TestDb.Scalar("postgres", "select count(*) from pg_database where datname = 'esmasterdb'"));
+        foreach (string db in new[] { "ESApp1", "ESModel", "ESSystem" })
+            Assert.True(new FileInfo(Path.Combine(product, db + ".dmp")).Length > 0, db);
     }
 }
 

@@ -33,18 +33,12 @@ namespace DorreRen.ViewModels
         }
 
         /// <summary>
-        /// Returns false when the dialog should not open: openGauss servers, or a load error from
-        /// the plan or application repositories.
+        /// Returns false when the dialog should not open: a load error from the plan or application
+        /// repositories.
         /// </summary>
         public bool Init(int taskld = 0)
         {
             m_iTaskId = taskld;
-            if (Global.g_oIni.dbmsType == DBMSTypes.OpenGauss)
-            {
-                ShowInfoMessage(ResourceControl.LoadResString("44243", "暂不支持openGauss数据库备份"));
-                return false;
-            }
-
             if (Global.NeedChooseLocalPath())
             {
                 BkplanModel.LblBKPath = ResourceControl.LoadResString(3601);

@@ -133,25 +133,25 @@ public partial class frm_AppNew : frm_Base
         switch (appIcon?.Name)
         {
             case "appIcon0":
-                ((AppNewViewModel)DataContext).AppNewModel.AppIcon = new Avalonia.Media.Imaging.Bitmap(AssetLoader.Open(new Uri("avares://ElbeTo/Assets/AppIcon/0.png")));
+                ((AppNewViewModel)DataContext).AppNewModel.AppIcon = new Avalonia.Media.Imaging.Bitmap(AssetLoader.Open(new Uri("avares://DorreRen20/Assets/AppIcon/0.png")));
                 break;
             case "appIcon1":
-                ((AppNewViewModel)DataContext).AppNewModel.AppIcon = new Avalonia.Media.Imaging.Bitmap(AssetLoader.Open(new Uri("avares://ElbeTo/Assets/AppIcon/1.png")));
+                ((AppNewViewModel)DataContext).AppNewModel.AppIcon = new Avalonia.Media.Imaging.Bitmap(AssetLoader.Open(new Uri("avares://DorreRen20/Assets/AppIcon/1.png")));
                 break;
             case "appIcon2":
-                ((AppNewViewModel)DataContext).AppNewModel.AppIcon = new Avalonia.Media.Imaging.Bitmap(AssetLoader.Open(new Uri("avares://ElbeTo/Assets/AppIcon/2.png")));
+                ((AppNewViewModel)DataContext).AppNewModel.AppIcon = new Avalonia.Media.Imaging.Bitmap(AssetLoader.Open(new Uri("avares://DorreRen20/Assets/AppIcon/2.png")));
                 break;
             case "appIcon3":
-                ((AppNewViewModel)DataContext).AppNewModel.AppIcon = new Avalonia.Media.Imaging.Bitmap(AssetLoader.Open(new Uri("avares://ElbeTo/Assets/AppIcon/3.png")));
+                ((AppNewViewModel)DataContext).AppNewModel.AppIcon = new Avalonia.Media.Imaging.Bitmap(AssetLoader.Open(new Uri("avares://DorreRen20/Assets/AppIcon/3.png")));
                 break;
             case "appIcon4":
-                ((AppNewViewModel)DataContext).AppNewModel.AppIcon = new Avalonia.Media.Imaging.Bitmap(AssetLoader.Open(new Uri("avares://ElbeTo/Assets/AppIcon/4.png")));
+                ((AppNewViewModel)DataContext).AppNewModel.AppIcon = new Avalonia.Media.Imaging.Bitmap(AssetLoader.Open(new Uri("avares://DorreRen20/Assets/AppIcon/4.png")));
                 break;
             case "appIcon5":
-                ((AppNewViewModel)DataContext).AppNewModel.AppIcon = new Avalonia.Media.Imaging.Bitmap(AssetLoader.Open(new Uri("avares://ElbeTo/Assets/AppIcon/5.png")));
+                ((AppNewViewModel)DataContext).AppNewModel.AppIcon = new Avalonia.Media.Imaging.Bitmap(AssetLoader.Open(new Uri("avares://DorreRen20/Assets/AppIcon/5.png")));
                 break;
             case "appIcon6":
-                ((AppNewViewModel)DataContext).AppNewModel.AppIcon = new Avalonia.Media.Imaging.Bitmap(AssetLoader.Open(new Uri("avares://ElbeTo/Assets/AppIcon/6.png")));
+                ((AppNewViewModel)DataContext).AppNewModel.AppIcon = new Avalonia.Media.Imaging.Bitmap(AssetLoader.Open(new Uri("avares://DorreRen20/Assets/AppIcon/6.png")));
                 break;
         }
         // Only appIcon0 to appIcon6 reach this handler; appIcon7 is wired to AppIconAddClick,

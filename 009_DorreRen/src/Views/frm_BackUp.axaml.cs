@@ -27,13 +27,6 @@ public partial class frm_BackUp : frm_Base
     /// <returns>操作结果</returns>
     public async Task<DialogResult> ShowAndReturn(Avalonia.Controls.Window owner,int appId)
     {
-        // The openGauss check runs before Init and before the window opens, so for such a database
-        // no view model state is set up and the caller gets Cancel without any dialog.
-        if(Global.g_oIni.dbmsType==CLDBCommon.DBMSTypes.enumOpenGauss)
-        {
-            await ShowErrorMessage(ResourceControl.LoadResString("44243", "暂不支持openGauss数据库备份"), "", ButtonEnum.Ok, MsBox.Avalonia.Enums.Icon.Error);
-            return DialogResult.Cancel;
-        }
         (DataContext as BackUpViewModel).Init(appId);
         await ShowDialog(owner);
         // Reads DialogResult only after ShowDialog has completed.

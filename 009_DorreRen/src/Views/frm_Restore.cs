@@ -26,14 +26,6 @@ public partial class frm_Restore : frm_Base
 
     public async Task<DialogResult> ShowAndReturn(Avalonia.Controls.Window owner, int appId, string appName)
     {
-        // openGauss is rejected before the dialog is shown, so the caller gets Cancel and no
-        // wizard page is ever displayed.
-        if (Global.g_oIni.dbmsType == DBMSTypes.openGauss)
-        {
-            await ShowErrorMessage(ResourceControl.LoadResString("44244", "暂不支持openGauss数据库还原"));
-            return DialogResult.Cancel;
-        }
-
         // The "@" in each resource string is replaced with the application name.
         this.lblBackUp.Text = ResourceControl.GetErrMsg(ResourceControl.LoadResString("R44466", "恢复操作将会覆盖 @ 数据库中的全部数据，为防止后悔，建议您先把当前数据做一下备份"), appName);
         this.lblRestore.Text = ResourceControl.GetErrMsg(ResourceControl.LoadResString("R44467", "请选择要恢复的数据库 @ 备份文件"), appName);

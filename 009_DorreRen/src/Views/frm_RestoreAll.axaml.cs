@@ -35,13 +35,6 @@ namespace DorreRen.Views
 
         public async Task<DialogResult> ShowAndReturn(Window owner)
         {
-            // openGauss is refused before the dialog opens, and the caller gets Cancel without
-            // Init ever running.
-            if (Global.g_oIni.dbmsType == DBMSTypes.Opengauss)
-            {
-                await ShowErrorMessage(ResourceControl.LoadResString("44244", "暂不支持openGauss数据库还原"), "");
-                return DialogResult.Cancel;
-            }
             //复位控件
             ((RestoreAllViewModel)DataContext).Init();
             await this.ShowDialog(owner);

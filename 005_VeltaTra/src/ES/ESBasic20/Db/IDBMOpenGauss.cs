@@ -1,5 +1,6 @@
 using System;
 using System.Data.Common;
+using System.IO;
 using System.Text.RegularExpressions;
 using CLDBCommon;
 
@@ -182,9 +183,46 @@ namespace ES.ESBasic20.Db
         /// <param name="manageTool"> 备份工具， gs_backup、gs_restore</param>
         public override bool RestoreDB(String db, String bkPath, String bkFileName, CESTypeConnState st, string manageTool, bool withLog = true)
         {
-            // Backup and restore of the database are not supported by this implementation. Calls
-            // throw.
-            throw new Exception("未实现");
+            this.ClearErr();
+            try
+            {
+                Match m = Regex.Match(bkFileName, @"ESDBBak_\d+_(.*?)_\d+\.\d+\.\d+");
+                if (!m.Success)
+                {
+                    SetErr(ResourceExternal.LoadResString("40816", @"您选择的还原文件不正确，请检查。"));
+                    return false;
+                }
+                string oldSchema = m.Groups[1].Value;
+                if (!CheckIdentifier(oldSchema) || !DropDB(db))
+                {
+                    return false;
+                }
+                // pg_restore puts the schema back under the name it was dumped from (it has no rename, as
+                // sys_restore's -g/-G): a schema of that name steps aside meanwhile, the restored one is renamed to db.
+                bool aside = oldSchema.ToLower() != db.ToLower() && CheckDbExists(oldSchema);
+                if (aside && !ModifySchemaName(oldSchema, oldSchema + "_restore"))
+                {
+                    return false;
+                }
+                string info = "";
+                Pubfunc.runCmd(Path.Combine(manageTool ?? "", "pg_restore"), string.Format("{0} \"{1}\"", DumpConnArg(st), bkPath + Path.DirectorySeparatorChar + bkFileName), ref info, true);
+                bool restored = CheckDbExists(oldSchema) && ModifySchemaName(oldSchema, db);
+                return (!aside || ModifySchemaName(oldSchema + "_restore", oldSchema)) && restored;
+            }
+            catch (System.Exception err)
+            {
+                SetErr("Error in IDBM.RestoreDB:" + err.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// pg_dump/pg_restore的连接参数：st的服务器、用户和密码，主库esmasterdb
+        /// </summary>
+        private static string DumpConnArg(CESTypeConnState st)
+        {
+            string pwd = st.pwdPlain == 0 ? DBHelper.DecryptDbPwd_(st.pwd) : st.pwd;
+            return string.Format("-d \"host={0} port={1} user={2} password='{3}' dbname=esmasterdb\"", st.dbServer, st.dbPort, st.uid, pwd.Replace("\\", "\\\\").Replace("'", "\\'"));
         }
         #endregion 数据库操作
 
@@ -365,7 +403,33 @@ namespace ES.ESBasic20.Db
         /// </summary>
         public override bool BackupDB(String db, String bkPath, String bkFileName, CESTypeConnState st, string manageTool, bool withLog = true)
         {
-            throw new Exception("未实现");
+            this.ClearErr();
+            if (!CheckIdentifier(db))
+            {
+                return false;
+            }
+            string sqlPath = bkPath + Path.DirectorySeparatorChar + bkFileName;
+            try
+            {
+                if (File.Exists(sqlPath))
+                {
+                    File.Delete(sqlPath);
+                }
+                // 管理工具目录中的pg_dump，未设置时取PATH中的
+                string info = "";
+                Pubfunc.runCmd(Path.Combine(manageTool ?? "", "pg_dump"), string.Format("{0} -n {1} -Fc -f \"{2}\"", DumpConnArg(st), db, sqlPath), ref info, true);
+                if (!File.Exists(sqlPath) || new FileInfo(sqlPath).Length == 0)
+                {
+                    SetErr(ResourceExternal.LoadResString("40819", @"备份失败。"));
+                    return false;
+                }
+                return true;
+            }
+            catch (System.Exception err)
+            {
+                SetErr("Error in IDBM.BackupDB:" + err.Message);
+                return false;
+            }
         }
         #endregion 备份数据库
 
@@ -508,7 +572,36 @@ namespace ES.ESBasic20.Db
         #region 修改Audit日志中的SchemaName
         public override Boolean ModifySchemaName(String oldName, String newName)
         {
-            throw new Exception("未实现");
+            this.ClearErr();
+            if (oldName.ToLower() == newName.ToLower())
+            {
+                return true;
+            }
+            if (!CheckIdentifier(oldName) || !CheckIdentifier(newName))
+            {
+                return false;
+            }
+            Boolean hasBeginTrans = false;
+            try
+            {
+                this.BeginTrans(ref hasBeginTrans);
+                String sSQL = "alter schema " + oldName + " rename to " + newName;
+                if (!m_oDba.ExecSql(ref sSQL, new cESParams()))
+                {
+                    SetErr(m_oDba.errDescription, m_oDba.errNumber);
+                    return false;
+                }
+                return this.CommitTrans(ref hasBeginTrans);
+            }
+            catch (System.Exception err)
+            {
+                SetErr("Error in IDBM.ModifySchemaName:" + err.Message);
+                return false;
+            }
+            finally
+            {
+                this.EndTrans(hasBeginTrans);
+            }
         }
         #endregion 修改Audit日志中的SchemaName
     }

@@ -532,7 +532,7 @@ namespace GartaTra.ES.VeltaTra
                
                 #endregion
             }
-            else if (m_oConnState.dbmsType == DBMSTypes.Postgre)
+            else if (m_oConnState.dbmsType == DBMSTypes.Postgre || m_oConnState.dbmsType == DBMSTypes.OpenGauss)
             {
                 #region postgreSql
                 string sql = "SELECT version()";
