@@ -201,6 +201,41 @@ public class ConsoleTests
         Assert.Null(repo.GetOne("zhang", CESEnum_KeyName.KeyName_login));
     }
 
+    /// <summary>The pickers as their callers use them: frm_DeptSel (single, as frm_User opens it) returns
+    /// the picked department; frm_UserSel (as frm_SafeAcl opens it) lists a department's users and
+    /// returns the checked one.</summary>
+    [Fact]
+    public async Task ThePickersReturnThePickedDepartmentAndUser()
+    {
+        Install("es_console_pick");
+        var depts = new ESDeptRepo();
+        depts.Connect(Global.g_connState);
+        Assert.True(depts.Save(new ESDept { No = "D1", Name = "Sales" }), depts.ErrDescription);
+        var sales = depts.GetList(-1, "").Cast<ESDept>().Single(d => d.No == "D1");
+        var users = new ESUserRepo();
+        users.Connect(Global.g_connState, "ESSystem");
+        var zhang = new ES.ESUser { Name = "Zhang", Login = "zhang", DeptId = sales.Id };
+        Assert.True(users.SaveGlobalUser(ref zhang), users.ErrDescription);
+
+        var ds = new DeptSelViewModel { Ids = sales.Id.ToString() };
+        var us = new UserSelViewModel();
+        await Messages(ds, () =>
+        {
+            ds.tvDept = new UC_TreeView { MultiSelect = false };
+            ds.Init();
+            ds.tvDept.SelectedItem = ds.tvDept.GetNode("D1");
+            ds.OkCommand.Execute(null);
+            us.grd = new UC_DataGrid();
+            us.tvDept = new UC_TreeView();
+            us.Init("", "", "");
+            us.TvSelectionChanged(sales.Path);
+            us.grd.SetRowChecked(0, true);
+            us.Grd_CheckedChange(0, 0);
+        });
+        Assert.Equal($"{sales.Id}|Sales|Sales|D1|{sales.Path}", ds.Depts);
+        Assert.Equal((zhang.Id.ToString(), "Zhang"), (us.UserIds, us.UserNames));
+    }
+
     /// <summary>frm_ImportUser's three steps over an Excel file of two users: refused while the second
     /// row has no department (the import's own row check), imported once it has one (a department under another); then the main
     /// window's user and department exports.</summary>
