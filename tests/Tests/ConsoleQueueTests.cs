@@ -96,6 +96,42 @@ public class ConsoleQueueTests
     }
 
     static int Count(ESMailQ q) => q.GetAllMail().rowCount;
+
+    /// <summary>A publisher's scope for one subscriber: a template picked in frm_SyncScope (as frm_SelTmp's
+    /// pick adds its row), saved through frm_Sync's Ok and read back.</summary>
+    [Fact]
+    public async Task ASyncScopeIsSavedAndReadBack()
+    {
+        ConsoleTests.Install("es_console_sync", true);
+        SyncServerTests.Sql("es_console_sync", "insert into essystem.ES_SyncSetting (SyncId, UseSync, DB, SyncRole, ListenPort, DistServerId, Cycle, CycleNum) values (1, 1, 'ESApp1', 0, 5223, 5, 0, 1);" +
+            "insert into essystem.ES_DistServer values (5, 'dist1', '127.0.0.1', 9000, 'u', 'p', '/sync');" +
+            "insert into essystem.ES_SyncSubServer values (11, 'branch1', 'B1', 'ESApp1')");
+        var sync = new SyncViewModel();
+        var scope = new SyncScopeViewModel();
+        await ConsoleTests.Messages(scope, () =>
+        {
+            sync.grd = new UC_DataGrid();
+            sync.grdScope = new UC_DataGrid();
+            sync.Init("ESApp1", "App1");
+            // Its schedule, as frm_Sync takes it from frm_Schedule.
+            var sche = new ScheduleViewModel();
+            sche.Init(sync.Schedule);
+            sche.OkCommand.Execute(null);
+            sync.SyncModel.Sche = sche.ScheDesc;
+            scope.grd = new UC_DataGrid();
+            scope.Init(11, sync.ESSyncSetting);
+            scope.SyncScopeModel.AllChecked = false;
+            scope.grd.SetRow(scope.grd.RowCount, new object[] { "Orders", "", (int)CESEnum_SyncDirection.Upload, 0, 11, 1, "R1" });
+            scope.OkCommand.Execute(null);
+        });
+        var sent = await ConsoleTests.Messages(sync, () => sync.OkCommand.Execute(null));
+        Assert.True(sent.Any(m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK), string.Join("; ", sent.Select(m => (m.Data as MessageInfo)?.Text)));
+
+        var repo = new ESSyncSettingRepo();
+        repo.Connect(Global.g_connState, "", "");
+        var saved = Assert.Single(repo.GetOne("ESApp1").Scopes[11].Cast<ESSubscribeScope>());
+        Assert.Equal(("R1", CESEnum_SyncDirection.Upload), (saved.RtId, saved.Direction));
+    }
 }
 
 /// <summary>The console's backups (009): the backup plan window with its schedule window, through their

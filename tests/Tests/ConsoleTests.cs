@@ -21,18 +21,20 @@ using Xunit;
 public class ConsoleTests
 {
     /// <summary>A fresh database holding ESSystem (a schema, as on openGauss) from the installer's scripts,
-    /// and server.ini beside the tests naming it; the console's connection state is read from it.</summary>
-    internal static void Install(string database)
+    /// with the application database ESApp1 when asked, and server.ini beside the tests naming it; the
+    /// console's connection state is read from it.</summary>
+    internal static void Install(string database, bool withApp = false)
     {
         string dir = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(dir, "Program.slnx"))) dir = Path.GetDirectoryName(dir);
         dir = Path.Combine(dir, "011_DorreRen", "src", "DBScripts", "openGauss");
         TestDb.Fresh(database);
-        using (var c = new NpgsqlConnection(TestDb.ConnString(database) + ";Search Path=essystem"))
+        foreach (var (schema, list) in withApp ? new[] { ("essystem", "ESSystem.ini"), ("esapp1", "ESApp.ini") } : new[] { ("essystem", "ESSystem.ini") })
+        using (var c = new NpgsqlConnection(TestDb.ConnString(database) + ";Search Path=" + schema))
         {
             c.Open();
-            new NpgsqlCommand("create schema essystem", c).ExecuteNonQuery();
-            foreach (string f in File.ReadAllLines(Path.Combine(dir, "..", "ESSystem.ini")).Where(l => l.Trim() != ""))
+            new NpgsqlCommand("create schema " + schema, c).ExecuteNonQuery();
+            foreach (string f in File.ReadAllLines(Path.Combine(dir, "..", list)).Where(l => l.Trim() != ""))
                 foreach (string s in File.ReadAllText(Path.Combine(dir, f + ".sql")).Split("\n;\n"))
                     if (s.Split('\n').Any(l => l.Trim() != "" && !l.TrimStart().StartsWith("--")))
                         new NpgsqlCommand(s, c).ExecuteNonQuery();

@@ -924,7 +924,7 @@ create table if not exists ES_SubscribeScope (
   SubServerId int,
   SyncId int,
   RtId varchar(50),
-  FilterSpec varchar(50),
+  FilterSpec text,
   FilterDesc varchar(50),
   Direction int
 )
