@@ -97,6 +97,34 @@ public class ConsoleQueueTests
 
     static int Count(ESMailQ q) => q.GetAllMail().rowCount;
 
+    /// <summary>The session node's end-session command on a checked row: the session is gone from the
+    /// list; the other stays.</summary>
+    [Fact]
+    public async Task ASessionEndedIsGoneFromTheSessionList()
+    {
+        ConsoleTests.Install("es_console_sess", true);
+        SyncServerTests.Sql("es_console_sess", "insert into essystem.ES_SesLog (SesId, AppId, UserId, UserName, LoginType, Db, BeginTime, LastActTime) values " +
+            "('S1', 1, 7, 'u7', 1, 'ESApp1', now(), now()), ('S2', 1, 8, 'u8', 1, 'ESApp1', now(), now())");
+        // The console's own connection has no session of its own (Global.InitGlobal leaves it empty).
+        Global.g_connState.loginInfo.sesId = "";
+        List<string> before = null, after = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var vm = Main();
+            // The notice sender that the window's Loaded handler makes (InitSendMsg, from its handle).
+            typeof(MainViewModel).GetField("m_oSendMsg", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(vm, new SendMsg(0));
+            List<string> Listed() => Enumerable.Range(0, vm.grd.RowCount).Select(i => vm.grd.GetValText(i, 1)).ToList();
+            vm.TvSelectionChanged(TvNodeKey.NodeKey(1, (int)NodeType.nodSess));
+            before = Listed();
+            vm.grd.SetRowChecked(before.IndexOf("S1"), true);
+            vm.Terminated();
+            vm.TvSelectionChanged(TvNodeKey.NodeKey(1, (int)NodeType.nodSess));
+            after = Listed();
+        }, CancellationToken.None);
+        Assert.Equal(new[] { "S1", "S2" }, before.OrderBy(x => x));
+        Assert.Equal(new[] { "S2" }, after);
+    }
+
     /// <summary>A publisher's scope for one subscriber: a template picked in frm_SyncScope (as frm_SelTmp's
     /// pick adds its row), saved through frm_Sync's Ok and read back.</summary>
     [Fact]
