@@ -20,11 +20,17 @@ using Newtonsoft.Json.Linq;
 public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserController>
 {
     readonly CESTypeConnState _st;
+    /// <summary>The database's state as the web session's is made from it (for what the designer adds outside the web).</summary>
+    public CESTypeConnState St => _st;
 
     public WebApp()
     {
+        // A web fixture made before this one holds connections to the database made anew here.
+        new cDBAccessorCreator().clearSqlServerConns();
         _st = AreaDb.St("es_web");
         TestDb.Scalar("es_web", "insert into essystem.ES_Application (Db, appId, appName) values ('ESApp1', 1, 'App1')");
+        // The session's row that the application server's login writes (cESM and the design checks find the operator by it).
+        TestDb.Scalar("es_web", "insert into esapp1.ES_SesLog (SesId, UserId, UserLogin, UserName) values ('es_web', 1, 'Admin', 'Admin')");
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "server.ini"), "[SERVER]\nSERVER=127.0.0.1\nPORT=7777\n[DB]\nDBType=15\n" +
             $"DBServer=127.0.0.1\nDBPort={TestDb.Port}\nUID=postgres\nPWD=\nPWDType=1\nDB=ESSystem\nDriverType=0\nMainDatabase=es_web\n");
     }

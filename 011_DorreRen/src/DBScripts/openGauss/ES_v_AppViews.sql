@@ -19,7 +19,7 @@ create or replace view ES_v_bitablefield as select * from ES_BITableField
 ;
 create or replace view ES_v_bkplan as select * from ES_BkPlan
 ;
-create or replace view ES_v_bo as select * from ES_BO
+create or replace view ES_v_bo as select b.objid, b.objname, b.objtype, b.classid, b.optype, b.objno, b.qryonly, b.creuid, b.creuname, b.cretime, b.upduid, b.upduname, b.updtime, b.boordnum, b.logoimgdata, b.classname, b.fullname, b.level, b.ordnum, b.ordpath, b.path, coalesce(t.RtId, b.rtid) as rtid, b.ifcheckout, b.tmpordnum, b.checkoutbyname from ES_BO b left join ES_Tmp t on t.ObjId = b.ObjId
 ;
 create or replace view ES_v_boacluser as select * from ES_Acl
 ;

@@ -1,0 +1,84 @@
+extern alias EsWeb;
+using System.Linq;
+using ESCore;
+using ESDCore;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+/// <summary>The web API's template management, template design and components (issue 17) through its routes,
+/// for the session WebApp makes behind the login check (an edition with design, feature 7).</summary>
+public class WebDesignTests : IClassFixture<WebApp>
+{
+    readonly WebApp _app;
+    public WebDesignTests(WebApp app) { _app = app; }
+
+    /// <summary>A new template (api/Module/SaveTmp, from the blank workbook) with a table "Orders" of two fields,
+    /// as the spreadsheet designer adds it (the web API has no route that adds a table); the web designer
+    /// sets the table's alias (SaveTable) and reads the table back (GetDataFlds). Returns the template id
+    /// and the table.</summary>
+    async Task<(string rtId, JObject table)> NewTmp(System.Net.Http.HttpClient c, string name)
+    {
+        var saved = await WebApp.Post(c, "/api/Module/SaveTmp", ("name", name), ("no", name), ("parent", "0"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        string rtId = (string)saved["data"]["rtId"];
+        var rtt = new ESRtTable { RtId = rtId, Name = name + "_Orders", Style = CESEnum_TabStyle.simple };
+        rtt.Fields.Add(new ESRtField { Name = "Item", RealName = "Item", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50 });
+        rtt.Fields.Add(new ESRtField { Name = "Qty", RealName = "Qty", BaseType = CESEnum_BaseType.esBaseTypeNum });
+        var rtRepo = new ESRtTableRepo();
+        rtRepo.Connect(_app.St);
+        Assert.True(rtRepo.Add(ref rtt, true), rtRepo.ErrDescription);
+        var set = await WebApp.Post(c, "/api/TmpDesign/SaveTable", ("RttId", rtt.Id.ToString()), ("Name", rtt.Name), ("Alias", "Order lines"));
+        Assert.True(0 == (int)set["ret"], set.ToString());
+        var read = await WebApp.Post(c, "/api/TmpDesign/GetDataFlds", ("RtId", rtId));
+        return (rtId, (JObject)((JArray)read["data"]).Single());
+    }
+
+    [Fact]
+    public async Task ATemplateWithATableOfTwoFieldsIsReadBack()
+    {
+        var c = await _app.LoggedIn();
+        var (rtId, table) = await NewTmp(c, "Tpl1");
+        Assert.Equal("Order lines", (string)table["alias"]);
+        Assert.Equal(new[] { "Item", "Qty" }, table["fields"].Select(f => (string)f["name"]).ToArray());
+        var tmp = await WebApp.Post(c, "/api/Module/GetTmp", ("rtId", rtId));
+        Assert.True(0 == (int)tmp["ret"], tmp.ToString());
+        Assert.Equal("Tpl1", (string)tmp["data"]["rtName"]);
+    }
+
+    /// <summary>The rule's condition is verified against the template's table (api/Module/SetExp); a wrong one
+    /// is refused; the rule is added (SaveWBFormula) and listed with the template's rules (GetRuleList).</summary>
+    [Fact]
+    public async Task ARuleAddedToATemplateIsVerifiedAndListed()
+    {
+        var c = await _app.LoggedIn();
+        var (rtId, table) = await NewTmp(c, "Tpl2");
+        string dt = (string)table["name"];
+        var ok = await WebApp.Post(c, "/api/Module/SetExp", ("exp", dt + ".Qty > 0"), ("useFor", "7"), ("rtId", rtId), ("tabs", ""));
+        Assert.True(0 == (int)ok["ret"], ok.ToString());
+        var bad = await WebApp.Post(c, "/api/Module/SetExp", ("exp", "(" + dt + ".Qty > 0"), ("useFor", "7"), ("rtId", rtId), ("tabs", ""));
+        Assert.NotEqual(0, (int)bad["ret"]);
+        string rule = new JObject { ["RuleName"] = "QtyPositive", ["Op"] = "0", ["DtIdDest"] = table["dtId"], ["DtNameDest"] = dt, ["FilterCond"] = dt + ".Qty > 0", ["SetManner"] = new JArray() }.ToString();
+        var added = await WebApp.Post(c, "/api/TmpDesign/SaveWBFormula", ("ruleType", ((int)Enum_RuleType.CELL_JS).ToString()), ("rtId", rtId), ("ruleId", ""),
+            ("rule", System.Web.HttpUtility.UrlEncode(rule)), ("tabs", "[{\"Id\":" + (int)table["dtId"] + "}]"));
+        Assert.True(0 == (int)added["ret"], added.ToString());
+        var list = await WebApp.Post(c, "/api/TmpDesign/GetRuleList", ("rtid", rtId));
+        Assert.Contains("QtyPositive", list["data"]["esRules"].Select(r => (string)r["ruleName"]));
+    }
+
+    /// <summary>A standard dropdown list of fixed values (api/Component/SaveStdDropdown) is found among the
+    /// standards (GetStdAll) and lists its items (ExecStdDropDown).</summary>
+    [Fact]
+    public async Task AStandardListCreatedListsItsItems()
+    {
+        var c = await _app.LoggedIn();
+        var saved = await WebApp.Post(c, "/api/Component/SaveStdDropdown", ("id", "0"), ("name", "Colours"), ("parent", "0"), ("otherCanUpd", "true"),
+            ("ds.DsType", "0"), ("valSet[0].Val", "red"), ("valSet[1].Val", "green"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var all = await WebApp.Post(c, "/api/Component/GetStdAll", ("type", ((int)CESEnum_StdType.StdDropDown).ToString()), ("parent", "0"));
+        var std = all["data"].First(s => (string)s["name"] == "Colours");
+        var items = await WebApp.Post(c, "/api/Component/ExecStdDropDown", ("stdId", (string)std["id"]));
+        Assert.True(0 == (int)items["ret"], items.ToString());
+        Assert.Equal(new[] { "red", "green" }, items["data"]["dt"].Select(r => (string)r.First.First).ToArray());
+    }
+}
