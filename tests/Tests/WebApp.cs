@@ -1,6 +1,7 @@
 extern alias EsWeb;
 using System;
 using System.IO;
+using System.Linq;
 using CLDBCommon;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -36,8 +37,9 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
     }
 
     /// <summary>"/test/login", past the app's own routes (so inside its session): the session as the web login
-    /// leaves it once the app server and the licence check have passed (EsWebCore.AfterLogin: the Admin of
-    /// ESApp1, an edition that has the web, the work folder, the local key), and the estoken for it.</summary>
+    /// leaves it once the app server and the licence check have passed (EsWebCore.AfterLogin: the user uid (login) of
+    /// ESApp1, Admin by default, an edition that has the web, the work folder, the local key, the user's options), and the
+    /// estoken for it.</summary>
     class BehindTheCheck : IStartupFilter
     {
         readonly CESTypeConnState _st;
@@ -48,19 +50,23 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
             app.Map("/test/login", a => a.Run(async ctx =>
             {
                 var st = _st;
+                string login = ctx.Request.Query["login"].FirstOrDefault() ?? "Admin";
                 st.isWeb = true;
-                st.loginInfo.userId = 1;
-                st.loginInfo.userLogin = "Admin";
-                st.loginInfo.userName = "Admin";
-                st.loginInfo.isAdmin = true;
-                st.loginInfo.isAuthAdmin = true;
+                st.loginInfo.userId = int.Parse(ctx.Request.Query["uid"].FirstOrDefault() ?? "1");
+                st.loginInfo.userLogin = login;
+                st.loginInfo.userName = login;
+                st.loginInfo.isAdmin = st.loginInfo.userId == 1;
+                st.loginInfo.isAuthAdmin = st.loginInfo.isAdmin;
                 st.loginInfo.feature = 7;
                 st.loginInfo.loginType = CESEnum_LoginType.logESWeb;
                 st.loginInfo.workDir = Path.Combine(AppContext.BaseDirectory, "chart", st.loginInfo.sesId);
                 Directory.CreateDirectory(st.loginInfo.workDir);
-                var conn = new ConnInfo { UserLoginName = "Admin", connCount = 1, HasWorkFlow = true, feature = 7 };
+                var conn = new ConnInfo { UserLoginName = login, connCount = 1, HasWorkFlow = true, feature = 7 };
                 st.webLocalDBKey = st.loginInfo.sesId + " " + st.db;
                 conn.m_stateForBradeTix = st;
+                var users = new ESUserRepo();
+                users.Connect(st);
+                conn.m_oUserOption = users.GetOption(st.loginInfo.userId);
                 conn.localDBKey = st.webLocalDBKey;
                 ctx.Session.SetConnInfo(conn);
                 await ctx.Response.WriteAsync(JwtHelper.CreateToken(new JwtUser { jti = 1, ses = st.loginInfo.sesId }));
@@ -68,10 +74,14 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
         };
     }
 
-    public async Task<HttpClient> LoggedIn()
+    /// <summary>The connection state of ESApp1 (no user yet), for setting up what a test's requests work on.</summary>
+    public CESTypeConnState St => _st;
+
+    /// <summary>A client in the session of user uid of ESApp1 (the Admin by default).</summary>
+    public async Task<HttpClient> LoggedIn(int uid = 1, string login = "Admin")
     {
         var c = CreateClient();
-        c.DefaultRequestHeaders.Add("estoken", await c.GetStringAsync("/test/login"));
+        c.DefaultRequestHeaders.Add("estoken", await c.GetStringAsync($"/test/login?uid={uid}&login={login}"));
         return c;
     }
 

@@ -153,7 +153,10 @@ create or replace view ES_v_mbscenariofield as select * from ES_MbScenario
 ;
 create or replace view ES_v_mbtodonum as select * from ES_WorkItem
 ;
-create or replace view ES_v_nextwi_1 as select * from ES_WorkItem
+create or replace view ES_v_nextwi_1 as
+select l.PrevWiId, wi.WiId, wi.WiType, wi.State, wi.State1, wi.ComByName, wi.IsFirst, t.IfReadOnly, rc.RtId
+from ES_WiLink l join ES_WorkItem wi on wi.WiId = l.WiId left join ES_WfTask t on t.TId = wi.TId
+  left join ES_RepCase rc on rc.RcId = wi.RcId
 ;
 create or replace view ES_v_nfsauth as select * from ES_NfsAuth
 ;
@@ -171,7 +174,9 @@ create or replace view ES_v_outerlink as select * from ES_OuterLink
 ;
 create or replace view ES_v_outerlinkacl as select * from ES_OuterLinkAcl
 ;
-create or replace view ES_v_prevwi as select * from ES_WorkItem
+create or replace view ES_v_prevwi as
+select l.WiId as NextWi, wi.WiId, wi.WiType, wi.TId, t.TName, wi.State
+from ES_WiLink l join ES_WorkItem wi on wi.WiId = l.PrevWiId left join ES_WfTask t on t.TId = wi.TId
 ;
 create or replace view ES_v_prevwilstcomdate as select * from ES_WorkItem
 ;
@@ -383,7 +388,14 @@ create or replace view ES_v_wi_done as select * from ES_WorkItem
 ;
 create or replace view ES_v_wi_open as select * from ES_WorkItem
 ;
-create or replace view ES_v_wi_todo as select * from ES_WorkItem
+create or replace view ES_v_wi_todo as
+select t.TName, wi.CreByName, wi.CreDate, wi.WiDesc, wi.DlDate, td.UserId as TodoUserId, rc.RtId, wi.RcId as _rcId, wi.WiId as _wiId,
+  wi.State1 as _state1, wi.DlDate as _dlDate, wi.IsFirst as _First, rc.LockState as _lockState, rc.LockDeleteState as _lockDeleteState,
+  rc.LstFiller as _lstFiller, case when wi.IsFirst = 1 then 1 else 0 end as _del, 1 as _canWatchWfProc, td.HaveRead as _read,
+  wi.TId as _tId, t.CanReturn as _canReturn, t.SaveRetData as _saveRetData, 0 as _todoUserCanDel
+from ES_WorkItem wi join ES_WiTodo td on td.WiId = wi.WiId
+  left join ES_WfTask t on t.TId = wi.TId left join ES_RepCase rc on rc.RcId = wi.RcId
+where wi.State in (0, 1)
 ;
 create or replace view ES_v_wiautocommit as select * from ES_WorkItem
 ;
