@@ -1022,3 +1022,18 @@ create table if not exists ES_BkPlanApp (
   AppId int
 )
 ;
+create table if not exists ES_OAuthToken (
+  Id varchar(20),
+  AppId int,
+  Computer varchar(50),
+  Ip varchar(256),
+  ClientId varchar(50),
+  UserLogin varchar(50),
+  UserId int,
+  UserName varchar(50),
+  AuthToken varchar(50),
+  AuthTokenIssueTime timestamp,
+  AuthTokenExpireTime timestamp,
+  AuthRequestContext varchar(4000)
+)
+;
