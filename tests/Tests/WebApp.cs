@@ -1,6 +1,7 @@
 extern alias EsWeb;
 using System;
 using System.IO;
+using System.Linq;
 using CLDBCommon;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -20,12 +21,18 @@ using Newtonsoft.Json.Linq;
 public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserController>
 {
     readonly CESTypeConnState _st;
+    /// <summary>The database's state as the web session's is made from it (for what the designer adds outside the web).</summary>
+    public CESTypeConnState St => _st;
 
     public WebApp()
     {
+        // A web fixture made before this one holds connections to the database made anew here.
+        new cDBAccessorCreator().clearSqlServerConns();
         _st = AreaDb.St("es_web");
         TestDb.Scalar("es_web", "insert into essystem.ES_Application (Db, appId, appName) values ('ESApp1', 1, 'App1')");
         TestDb.Scalar("es_web", "update essystem.ES_SysId set MaxId = 1 where IdName = 1");
+        // The session's row that the application server's login writes (cESM and the design checks find the operator by it).
+        TestDb.Scalar("es_web", "insert into esapp1.ES_SesLog (SesId, UserId, UserLogin, UserName) values ('es_web', 1, 'Admin', 'Admin')");
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "server.ini"), "[SERVER]\nSERVER=127.0.0.1\nPORT=7777\n[DB]\nDBType=15\n" +
             $"DBServer=127.0.0.1\nDBPort={TestDb.Port}\nUID=postgres\nPWD=\nPWDType=1\nDB=ESSystem\nDriverType=0\nMainDatabase=es_web\n");
     }
@@ -37,9 +44,9 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
     }
 
     /// <summary>"/test/login", past the app's own routes (so inside its session): the session as the web login
-    /// leaves it once the app server and the licence check have passed (EsWebCore.AfterLogin: the Admin of
-    /// ESApp1, an edition that has the web, the work folder, the local key), and the estoken for it; ?db= puts the
-    /// session on another database (ESSystem for the system administration).</summary>
+    /// leaves it once the app server and the licence check have passed (EsWebCore.AfterLogin: the user uid (login) of
+    /// ESApp1, Admin by default, an edition that has the web, the work folder, the local key, the user's options), and the
+    /// estoken for it; ?db= puts the session on another database (ESSystem for the system administration).</summary>
     class BehindTheCheck : IStartupFilter
     {
         readonly CESTypeConnState _st;
@@ -50,21 +57,25 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
             app.Map("/test/login", a => a.Run(async ctx =>
             {
                 var st = _st;
+                string login = ctx.Request.Query["login"].FirstOrDefault() ?? "Admin";
                 st.isWeb = true;
-                st.loginInfo.userId = 1;
-                st.loginInfo.userLogin = "Admin";
-                st.loginInfo.userName = "Admin";
-                st.loginInfo.isAdmin = true;
-                st.loginInfo.isAuthAdmin = true;
+                st.loginInfo.userId = int.Parse(ctx.Request.Query["uid"].FirstOrDefault() ?? "1");
+                st.loginInfo.userLogin = login;
+                st.loginInfo.userName = login;
+                st.loginInfo.isAdmin = st.loginInfo.userId == 1;
+                st.loginInfo.isAuthAdmin = st.loginInfo.isAdmin;
                 st.loginInfo.feature = 7;
                 st.loginInfo.loginType = CESEnum_LoginType.logESWeb;
                 string db = ctx.Request.Query["db"];
                 if (!string.IsNullOrEmpty(db)) st.db = db;
                 st.loginInfo.workDir = Path.Combine(AppContext.BaseDirectory, "chart", st.loginInfo.sesId);
                 Directory.CreateDirectory(st.loginInfo.workDir);
-                var conn = new ConnInfo { UserLoginName = "Admin", connCount = 1, HasWorkFlow = true, feature = 7 };
+                var conn = new ConnInfo { UserLoginName = login, connCount = 1, HasWorkFlow = true, feature = 7 };
                 st.webLocalDBKey = st.loginInfo.sesId + " " + st.db;
                 conn.m_stateForBradeTix = st;
+                var users = new ESUserRepo();
+                users.Connect(st);
+                conn.m_oUserOption = users.GetOption(st.loginInfo.userId);
                 conn.localDBKey = st.webLocalDBKey;
                 ctx.Session.SetConnInfo(conn);
                 await ctx.Response.WriteAsync(JwtHelper.CreateToken(new JwtUser { jti = 1, ses = st.loginInfo.sesId }));
@@ -72,10 +83,11 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
         };
     }
 
-    public async Task<HttpClient> LoggedIn()
+    /// <summary>A client in the session of user uid of ESApp1 (the Admin by default).</summary>
+    public async Task<HttpClient> LoggedIn(int uid = 1, string login = "Admin")
     {
         var c = CreateClient();
-        c.DefaultRequestHeaders.Add("estoken", await c.GetStringAsync("/test/login"));
+        c.DefaultRequestHeaders.Add("estoken", await c.GetStringAsync($"/test/login?uid={uid}&login={login}"));
         return c;
     }
 
