@@ -10,16 +10,15 @@ public class WebAdminTests : IClassFixture<WebApp>
     readonly WebApp _app;
     public WebAdminTests(WebApp app) { _app = app; }
 
-    /// <summary>The system admin (a session on ESSystem) creates an application: its row and its schema are made, and
-    /// the copy of the model database stops where openGauss's IDBM has no backup (the code's own error); DelApp
-    /// then deletes the application with its schema.</summary>
+    /// <summary>The system admin (a session on ESSystem) creates an application: its row and its schema are made (its
+    /// tables come from a copy of ESModel, made by the dump tools on esmasterdb); DelApp deletes it with its schema.</summary>
     [Fact]
     public async Task AnApplicationIsCreatedAndDeletedThroughSysAdmin()
     {
         var c = _app.CreateClient();
         c.DefaultRequestHeaders.Add("estoken", await c.GetStringAsync("/test/login?db=ESSystem"));
         var made = await WebApp.Post(c, "/api/SysAdmin/CreateAppAsync", ("appName", "Sales"), ("dbName", "ESApp2"), ("dbPath", ""));
-        Assert.True(((string)made["data"]["err"]).Contains("InitDB"), made.ToString());
+        Assert.True(0 == (int)made["ret"], made.ToString());
         object appId = TestDb.Scalar("es_web", "select appId from essystem.ES_Application where Db = 'ESApp2'");
         Assert.Equal(2, System.Convert.ToInt32(appId));
         Assert.NotNull(TestDb.Scalar("es_web", "select 1 from information_schema.schemata where schema_name = 'esapp2'"));
