@@ -76,7 +76,7 @@ public class MbInventoryListRepository : BOSet
     /// Returns null for listId 0 without querying. It also returns null when the row or its field
     /// items can't be read, with the error taken from the failing table or repository.
     /// </summary>
-    public MbInventoryList GetOne(int listId, ESRtTables rtts)
+    public MbInventoryList GetOne(int listId, ESRtTables rtts = null)
     {
         if (listId == 0)
             return null;

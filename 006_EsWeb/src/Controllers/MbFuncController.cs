@@ -644,7 +644,7 @@ namespace EsWeb.Controllers
                 kpi.GetSpec_(st);
             }
 
-            WebCache.Set("MbKpi-" + st.db + "-" + kpi.KPId, kpi, expireMin: 5);
+            WebCache.Set("MbKpi-" + st.db + "-" + kpi.KPId, kpi, minutes: 5);
 
             #endregion
 
@@ -1210,7 +1210,7 @@ namespace EsWeb.Controllers
                     {
                         if (fld.StdType == CESEnum_StdType.glbDropDown)
                         {
-                            dropDowns.Add(fld.StdId, EsWeb.Models.EsWebCore.GetDropdown(thisConn, fld.StdId));
+                            dropDowns.Add(fld.StdId, EsWeb.Utility.EsWebCore.GetDropdown(thisConn, fld.StdId));
                         }
                         else
                         {
@@ -3192,7 +3192,7 @@ namespace EsWeb.Controllers
                         {
                             try
                             {
-                                dropDowns.Add(fld.StdId, EsWeb.Models.EsWebCore.GetDropdown(thisConn, fld.StdId));
+                                dropDowns.Add(fld.StdId, EsWeb.Utility.EsWebCore.GetDropdown(thisConn, fld.StdId));
                             }
                             catch
                             { }

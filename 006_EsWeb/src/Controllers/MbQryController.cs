@@ -765,7 +765,7 @@ namespace EsWeb.Controllers
 
             FiltersModel filterL = ConvertHelper.ToJsonObj<FiltersModel>(filterList);
             string filterCond = GetCondFilter(qry, filterL);
-            qry.ToFilterCond(filters, ref filterCond);
+            EsFuncBook.ToFilterCond(qry, filters, ref filterCond);
             // Unbalanced brackets give an empty result rather than running the query.
             if (!Pubfunc.AreBracketMatched(filterCond))
                 return Api();
@@ -893,7 +893,7 @@ namespace EsWeb.Controllers
 
             FiltersModel filterL = ConvertHelper.ToJsonObj<FiltersModel>(filterList);
             string filterCond = GetCondFilter(qry, filterL);
-            qry.ToFilterCond(filters, ref filterCond);
+            EsFuncBook.ToFilterCond(qry, filters, ref filterCond);
             if (!Pubfunc.AreBracketMatched(filterCond))
                 return Api(-1, mRm.GetString("R84730", "查找条件中的括号不匹配"));
             int totalCount = 0;

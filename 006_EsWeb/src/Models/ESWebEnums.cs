@@ -173,3 +173,12 @@ public static class CESEnum_BoFilterOpType
 {
     public const int InternalAndPermission = -1;
 }
+
+/// <summary>
+/// What a mobile function opens, as the mobile designer names it (ES_MbFunc.LinkType): a form, or a
+/// data table opened as a query sheet.
+/// </summary>
+public enum MbFuncLinkType
+{
+    Form = MbFunctionLinkType.Template, AskSheet = MbFunctionLinkType.Query,
+}
