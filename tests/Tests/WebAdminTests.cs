@@ -10,8 +10,9 @@ public class WebAdminTests : IClassFixture<WebApp>
     readonly WebApp _app;
     public WebAdminTests(WebApp app) { _app = app; }
 
-    /// <summary>The system admin (a session on ESSystem) creates an application: its row and its schema are made (its
-    /// tables come from a copy of ESModel, made by the dump tools on esmasterdb); DelApp deletes it with its schema.</summary>
+    /// <summary>The system admin (a session on ESSystem) creates an application: its row and its schema are made (the
+    /// copy of ESModel into it needs the dump tools on esmasterdb, which this fixture has not); DelApp deletes it with
+    /// its schema.</summary>
     [Fact]
     public async Task AnApplicationIsCreatedAndDeletedThroughSysAdmin()
     {
