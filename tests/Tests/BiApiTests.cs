@@ -9,7 +9,7 @@ using Xunit;
 
 /// <summary>The BI web app's JSON API (Api/Prepare, Analysis, Manage, Home) for a session made behind the
 /// login check, on the dataset that InitBI makes of the application table "orders".</summary>
-[Collection("server.ini")]
+[Collection("BI")]
 public class BiApiTests
 {
     readonly BiApp _app;

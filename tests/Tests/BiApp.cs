@@ -42,13 +42,22 @@ public class BiApp : WebApplicationFactory<MiviBex.Web.Controllers.Api.SetupCont
             "insert into ES_DataTable (DtId, DsId, DtName, RealName, State, BuiltIn, IsView) values (1, 0, 'orders', 'orders', 1, 0, 0);" +
             "insert into ES_DataField (FldId, DtId, FldName, FldNo, BaseType, RealName, IsVirtual) values" +
             " (1, 1, 'id', 1, 1, 'id', 0), (2, 1, 'region', 2, 0, 'region', 0), (3, 1, 'amount', 3, 2, 'amount', 0)");
-        // The settings beside the program: this machine's PostgreSQL, the app server on 7777.
+        // The settings beside the program: this machine's PostgreSQL, the app server on 7777 (EsWeb's own are put back on Dispose).
+        _webCfg = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.cfg"));
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.cfg"), $@"<configuration><AppSettings>
   <AppName></AppName><SessionTimeout>20</SessionTimeout><Server>127.0.0.1</Server><Port>7777</Port>
   <DBServer>127.0.0.1:{TestDb.Port}</DBServer><DBPort>{TestDb.Port}</DBPort><DBUser>postgres</DBUser><DBUserPwd></DBUserPwd>
   <DBProduct>12</DBProduct><DBDriver></DBDriver><ESWEBUrl></ESWEBUrl><PageSize>10</PageSize><Upload></Upload>
   <DefaultCulture>zh-cn</DefaultCulture><Cultures>|zh-cn|en-us|zh-tw|</Cultures><AllCrossSitePost>false</AllCrossSitePost>
 </AppSettings></configuration>");
+    }
+
+    readonly string _webCfg;
+
+    protected override void Dispose(bool disposing)
+    {
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.cfg"), _webCfg);
+        base.Dispose(disposing);
     }
 
     static void Sql(string sql)
@@ -145,5 +154,6 @@ public class BiApp : WebApplicationFactory<MiviBex.Web.Controllers.Api.SetupCont
     }
 }
 
-[CollectionDefinition("server.ini")]
+/// <summary>The BI tests, together and apart from the others: their esmasterdb is made once for all of them.</summary>
+[CollectionDefinition("BI")]
 public class BiCollection : ICollectionFixture<BiApp> { }

@@ -3,7 +3,7 @@ using Xunit;
 
 /// <summary>The BI web app's pages (the views its MVC controllers render) for a session made behind the
 /// login check.</summary>
-[Collection("server.ini")]
+[Collection("BI")]
 public class BiPageTests
 {
     readonly BiApp _app;

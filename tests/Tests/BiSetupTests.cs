@@ -3,7 +3,7 @@ using MiviBex.Common;
 using Xunit;
 
 /// <summary>The BI web app's setup and login routes (Api/SetupController, Api/AccountController).</summary>
-[Collection("server.ini")]
+[Collection("BI")]
 public class BiSetupTests
 {
     readonly BiApp _app;
