@@ -99,8 +99,8 @@ public class ConsoleQueueTests
 }
 
 /// <summary>The console's backups (009): the backup plan window with its schedule window, through their
-/// view models as frm_Bkplan opens frm_Schedule.</summary>
-[Collection("server.ini")]
+/// view models as frm_Bkplan opens frm_Schedule. Not in the BI app's collection: these remake esmasterdb.</summary>
+[Collection("Console")]
 public class ConsoleBackupTests
 {
     [Fact]

@@ -357,7 +357,7 @@ namespace DorreRen.ViewModels
                     strFileName = Regex.Replace(strFileName, @"_\d+\.\d+\.\d+_DM", "_DM");
                     strFileName = strFileName.Substring(0, strFileName.LastIndexOf("_DM")) + ".dmp";
                 }
-                else if (Global.g_oIni.dbmsType == DBMSTypes.KingBase)
+                else if (Global.g_oIni.dbmsType == DBMSTypes.KingBase || Global.g_oIni.dbmsType == DBMSTypes.OpenGauss)
                 {
                     m_bHasSqlServerInfo = true;
                     m_sSqlServerInfo = Path.GetFileNameWithoutExtension(strFileName);
