@@ -4046,7 +4046,7 @@ create table if not exists ES_ViewClass (
 )
 ;
 create table if not exists ES_ViewTable (
-  DtId text,
+  DtId integer,
   DefineType text,
   DefineData text,
   SelectStmt text,

@@ -45,3 +45,9 @@ create or replace function getdate() returns timestamp
 language sql
 as $$ select localtimestamp $$
 ;
+-- fcharindex(find, text): where find first stands in text (1-based, 0 when it does not), as the
+-- program's openGauss queries name SQL Server's CHARINDEX (cACMgr, the template export).
+create or replace function fcharindex(p_find text, p_in text) returns int
+language sql immutable
+as $$ select coalesce(position(p_find in p_in), 0) $$
+;

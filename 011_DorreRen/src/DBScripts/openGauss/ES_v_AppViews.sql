@@ -65,7 +65,7 @@ create or replace view ES_v_deptorg as select * from ES_Dept
 ;
 create or replace view ES_v_deptorg_1 as select * from ES_Dept
 ;
-create or replace view ES_v_designacl as select * from ES_DesignAcl
+create or replace view ES_v_designacl as select a.userid, a.objid, a.dgn, a.qry, a.rewrite, a.map, coalesce(u.UserName, a.username) as username, a.updtime from ES_DesignAcl a left join ES_User u on u.UserId = a.UserId
 ;
 create or replace view ES_v_designermenu as select * from ES_Tmp
 ;
