@@ -15,7 +15,7 @@ using Xunit;
 public class ConsoleQueueTests
 {
     /// <summary>The main window's view model with the controls its Loaded handler hands over, after login.</summary>
-    static MainViewModel Main()
+    internal static MainViewModel Main()
     {
         var w = new frm_Main();
         var vm = (MainViewModel)w.DataContext;
@@ -96,6 +96,70 @@ public class ConsoleQueueTests
     }
 
     static int Count(ESMailQ q) => q.GetAllMail().rowCount;
+
+    /// <summary>The session node's end-session command on a checked row: the session is gone from the
+    /// list; the other stays.</summary>
+    [Fact]
+    public async Task ASessionEndedIsGoneFromTheSessionList()
+    {
+        ConsoleTests.Install("es_console_sess", true);
+        SyncServerTests.Sql("es_console_sess", "insert into essystem.ES_SesLog (SesId, AppId, UserId, UserName, LoginType, Db, BeginTime, LastActTime) values " +
+            "('S1', 1, 7, 'u7', 1, 'ESApp1', now(), now()), ('S2', 1, 8, 'u8', 1, 'ESApp1', now(), now())");
+        // The console's own connection has no session of its own (Global.InitGlobal leaves it empty).
+        Global.g_connState.loginInfo.sesId = "";
+        List<string> before = null, after = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var vm = Main();
+            // The notice sender that the window's Loaded handler makes (InitSendMsg, from its handle).
+            typeof(MainViewModel).GetField("m_oSendMsg", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(vm, new SendMsg(0));
+            List<string> Listed() => Enumerable.Range(0, vm.grd.RowCount).Select(i => vm.grd.GetValText(i, 1)).ToList();
+            vm.TvSelectionChanged(TvNodeKey.NodeKey(1, (int)NodeType.nodSess));
+            before = Listed();
+            vm.grd.SetRowChecked(before.IndexOf("S1"), true);
+            vm.Terminated();
+            vm.TvSelectionChanged(TvNodeKey.NodeKey(1, (int)NodeType.nodSess));
+            after = Listed();
+        }, CancellationToken.None);
+        Assert.Equal(new[] { "S1", "S2" }, before.OrderBy(x => x));
+        Assert.Equal(new[] { "S2" }, after);
+    }
+
+    /// <summary>A publisher's scope for one subscriber: a template picked in frm_SyncScope (as frm_SelTmp's
+    /// pick adds its row), saved through frm_Sync's Ok and read back.</summary>
+    [Fact]
+    public async Task ASyncScopeIsSavedAndReadBack()
+    {
+        ConsoleTests.Install("es_console_sync", true);
+        SyncServerTests.Sql("es_console_sync", "insert into essystem.ES_SyncSetting (SyncId, UseSync, DB, SyncRole, ListenPort, DistServerId, Cycle, CycleNum) values (1, 1, 'ESApp1', 0, 5223, 5, 0, 1);" +
+            "insert into essystem.ES_DistServer values (5, 'dist1', '127.0.0.1', 9000, 'u', 'p', '/sync');" +
+            "insert into essystem.ES_SyncSubServer values (11, 'branch1', 'B1', 'ESApp1')");
+        var sync = new SyncViewModel();
+        var scope = new SyncScopeViewModel();
+        await ConsoleTests.Messages(scope, () =>
+        {
+            sync.grd = new UC_DataGrid();
+            sync.grdScope = new UC_DataGrid();
+            sync.Init("ESApp1", "App1");
+            // Its schedule, as frm_Sync takes it from frm_Schedule.
+            var sche = new ScheduleViewModel();
+            sche.Init(sync.Schedule);
+            sche.OkCommand.Execute(null);
+            sync.SyncModel.Sche = sche.ScheDesc;
+            scope.grd = new UC_DataGrid();
+            scope.Init(11, sync.ESSyncSetting);
+            scope.SyncScopeModel.AllChecked = false;
+            scope.grd.SetRow(scope.grd.RowCount, new object[] { "Orders", "", (int)CESEnum_SyncDirection.Upload, 0, 11, 1, "R1" });
+            scope.OkCommand.Execute(null);
+        });
+        var sent = await ConsoleTests.Messages(sync, () => sync.OkCommand.Execute(null));
+        Assert.True(sent.Any(m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK), string.Join("; ", sent.Select(m => (m.Data as MessageInfo)?.Text)));
+
+        var repo = new ESSyncSettingRepo();
+        repo.Connect(Global.g_connState, "", "");
+        var saved = Assert.Single(repo.GetOne("ESApp1").Scopes[11].Cast<ESSubscribeScope>());
+        Assert.Equal(("R1", CESEnum_SyncDirection.Upload), (saved.RtId, saved.Direction));
+    }
 }
 
 /// <summary>The console's backups (009): the backup plan window with its schedule window, through their
@@ -107,9 +171,6 @@ public class ConsoleBackupTests
     public async Task BackupPlanIsSavedWithItsScheduleAndReadBack()
     {
         ConsoleTests.Install("es_console_bkplan");
-        // The plan window refuses openGauss ("not supported yet"); the server.ini product it reads is
-        // KingbaseES here, which this PostgreSQL server also stands for.
-        Global.g_oIni.dbmsType = CLDBCommon.DBMSTypes.esDsKingbaseES;
         string dir = System.IO.Directory.CreateTempSubdirectory("bkplan").FullName;
         BkplanViewModel vm = null;
         await AvaloniaTestApp.Session.Dispatch(() =>
@@ -141,5 +202,88 @@ public class ConsoleBackupTests
         Assert.Equal("1", plan.AppIds);
         Assert.Equal(CESEnum_TimeUnit.eUWeek, plan.Schedule.Cycle);
         Assert.Equal(vm.Schedule.Description(), plan.Schedule.Description());
+    }
+
+    /// <summary>ESSystem on esmasterdb (the main database the dump tools connect to) at version 21.1.0, with
+    /// the template ESModel and ESApp1, both of the installer's application scripts.</summary>
+    internal static void Install()
+    {
+        ConsoleTests.Install("esmasterdb");
+        foreach (string db in new[] { "ESModel", "ESApp1" })
+        {
+            var dba = InstallSchemaTests.Db("esmasterdb", db);
+            string sql = "create schema " + db;
+            dba.ExecSql(ref sql);
+            dba.CommitTrans();
+            InstallSchemaTests.RunList(dba, "ESApp.ini");
+            new CLDBCommon.cDBAccessorCreator().RemoveAccessor("127.0.0.1", 7777, db, "esmasterdb");
+        }
+        TestDb.Scalar("esmasterdb", "update essystem.ES_SysInfo set Version = '21.1.0'");
+    }
+
+    static void App1() => TestDb.Scalar("esmasterdb", "insert into essystem.ES_Application(AppId,AppName,Db) values (1,'App1','ESApp1')");
+
+    internal static bool Done(DorreRen.Messenger.WinMessage m) =>
+        m.Command is DorreRen.Messenger.CESEnum_WinMessageCommand.OK or DorreRen.Messenger.CESEnum_WinMessageCommand.ShowMessage;
+
+    /// <summary>App1 backed up through frm_BackUp's view model (pg_dump), then restored through frm_Restore's
+    /// wizard (password, no backup of the current data, the file) into a freshly installed database.</summary>
+    [Fact]
+    public async Task AnAppBackupIsRestoredIntoAFreshDatabase()
+    {
+        Install();
+        App1();
+        TestDb.Scalar("esmasterdb", "create table esapp1.es_mark (v int); insert into esapp1.es_mark values (7)");
+        string dir = System.IO.Directory.CreateTempSubdirectory("backup").FullName;
+        var bk = new BackUpViewModel();
+        var sent = await ConsoleTests.Messages(bk, () => { bk.Init(1); bk.BackUpModel.DBPath = dir; bk.OkCommand.Execute(null); }, Done);
+        Assert.Contains(sent, m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK);
+        string file = Assert.Single(System.IO.Directory.GetFiles(dir, "ESDBBak_*_ESApp1_*.dmp"));
+
+        Install();
+        App1();
+        var sys = new ESSysSettingRepo();
+        sys.Connect(Global.g_connState);
+        Assert.True(sys.SetPwd("", "Adm-1"), sys.ErrDescription);
+        var rs = new RestoreViewModel();
+        sent = await ConsoleTests.Messages(rs, () =>
+        {
+            rs.Init(1, "App1");
+            rs.RestoreModel.Password = "Adm-1";
+            rs.NextCommand.Execute(null);
+            rs.RestoreModel.BackupDBChecked = false;
+            rs.NextCommand.Execute(null);
+            rs.RestoreModel.RestoreDBPath = file;
+            rs.NextCommand.Execute(null);
+        }, Done);
+        Assert.Contains(sent, m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK);
+        Assert.Equal(7, TestDb.Scalar("esmasterdb", "select v from esapp1.es_mark"));
+    }
+
+    /// <summary>A new application made through frm_AppNew's view model (its database a copy of ESModel) is
+    /// listed under the main window's applications node.</summary>
+    [Fact]
+    public async Task AnApplicationIsCreatedAndListed()
+    {
+        Install();
+        AppNewViewModel vm = null;
+        await AvaloniaTestApp.Session.Dispatch(() => vm = new AppNewViewModel(), CancellationToken.None);
+        var sent = await ConsoleTests.Messages(vm, () =>
+        {
+            vm.AppNewModel.AppName = "Sales";
+            vm.AppNewModel.DBName = "ESApp2";
+            vm.OkCommand.Execute(null);
+        }, Done);
+        Assert.Contains(sent, m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK);
+
+        List<string> listed = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var main = ConsoleQueueTests.Main();
+            main.TvSelectionChanged(TvNodeKey.NodeKey(1, 2));
+            listed = Enumerable.Range(0, main.grd.RowCount).Select(i => main.grd.GetValText(i, 2) + "|" + main.grd.GetValText(i, 3)).ToList();
+        }, CancellationToken.None);
+        Assert.Contains("Sales|ESApp2", listed);
+        Assert.True((long)TestDb.Scalar("esmasterdb", "select count(*) from information_schema.tables where table_schema = 'esapp2'") > 0);
     }
 }
