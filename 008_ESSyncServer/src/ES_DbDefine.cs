@@ -1891,6 +1891,8 @@ public enum Enum_RuleOp
 {
     eSaveAction, Disabled = 9, AfterPartHint, KeepOriginalData, ClearOriginalData, ReportAdd, ReportUpdate, checkAfterReport,
     eop_ruleDisabled = Disabled,
+    // Rules run after the case is printed (the mobile form's ExecRulesAfterPrint asks for op 6).
+    AfterPrint = 6,
 }
 
 /// <summary>

@@ -79,6 +79,7 @@ global using Enum_BaseType = CESEnum_BaseType;
 global using Enum_feature = CESEnum_Feature;
 global using Enum_WrapperTabType = CESEnum_WebApiTabType;
 global using ERuleOp = Enum_RuleOp;
+global using ESEnum_Op = Enum_RuleOp;
 global using eWIState = CESEnum_wiState;
 global using FldPropType = CESEnum_FldPropBindType;
 global using ShowTypeEnum = Enum_MbInventoryItemAdvShowType;

@@ -68,3 +68,30 @@ public class WebCaseTests
         Assert.Equal("Ink", sheet.GetRow(2).GetCell(1).StringCellValue);
     }
 }
+
+/// <summary>Files of a session through api/File (issue 18): an upload kept in the session's work folder comes back
+/// byte for byte as a download.</summary>
+public class WebFileTests : IClassFixture<WebApp>
+{
+    readonly WebApp _app;
+    public WebFileTests(WebApp app) { _app = app; }
+
+    [Fact]
+    public async System.Threading.Tasks.Task AFileUploadedIsDownloadedByteForByte()
+    {
+        var c = await _app.LoggedIn();
+        var bytes = new byte[70000];
+        new Random(18).NextBytes(bytes);
+        var form = new System.Net.Http.MultipartFormDataContent();
+        form.Add(new System.Net.Http.ByteArrayContent(bytes), "file", "data.bin");
+        form.Add(new System.Net.Http.StringContent("false"), "cache");
+        var up = Newtonsoft.Json.Linq.JObject.Parse(await (await c.PostAsync("/api/File/Upload", form)).Content.ReadAsStringAsync());
+        Assert.True(0 == (int)up["ret"], up.ToString());
+        string key = (string)up["data"]["key"];
+
+        var down = await c.GetAsync("/api/File/Download?path=chart/es_web/" + Uri.EscapeDataString(key) + "&name=data.bin");
+        Assert.True(down.IsSuccessStatusCode, down.StatusCode.ToString());
+        Assert.Equal(bytes, await down.Content.ReadAsByteArrayAsync());
+        Assert.Equal("data.bin", down.Content.Headers.ContentDisposition.FileName);
+    }
+}

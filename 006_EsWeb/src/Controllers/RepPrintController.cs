@@ -30,6 +30,9 @@ using Newtonsoft.Json.Linq;
 using static EsWeb.Utility.Extensions;
 using Microsoft.Extensions.Hosting;
 using System.Drawing.Printing;
+using static DBHelper;
+using PaperSize = System.Drawing.Printing.PaperSize;
+using CellValue = EsWeb.Models.CellValue;
 
 namespace EsWeb.Controllers
 {
@@ -168,7 +171,7 @@ namespace EsWeb.Controllers
                     double width = Util.ParseDftDouble(Util.GetAttribute(image, "width"), 0);
                     double height = Util.ParseDftDouble(Util.GetAttribute(image, "height"), 0);
                     string filePath = Util.GetAttribute(image, "fileName");
-                    if (File.Exists(filePath))
+                    if (System.IO.File.Exists(filePath))
                     {
                         string src = "";
                         using (Image shapeImage = Image.FromFile(filePath))
@@ -212,7 +215,7 @@ namespace EsWeb.Controllers
 
                 if (node.GetAttribute("utype") != "1") continue;
                 string filePath = st.loginInfo.workDir + Path.DirectorySeparatorChar + node.GetAttribute("path");
-                bool exist = File.Exists(filePath);
+                bool exist = System.IO.File.Exists(filePath);
                 if (!exist)
                 {
                     if (st.loginInfo.loginType == CESEnum_LoginType.CASE || repGot)
@@ -228,7 +231,7 @@ namespace EsWeb.Controllers
                         repGot = true;
                     }
                     //从tmp重新获取后再看图片有没有
-                    exist = File.Exists(filePath);
+                    exist = System.IO.File.Exists(filePath);
                     if (!exist) continue;
                 }
                 //需要base64Str、oShape属性
@@ -951,7 +954,7 @@ namespace EsWeb.Controllers
                                 //vNextIds, backList,  note, runningWfId, aimWiId, backType, ref wfgo, nodes
                                 string hideId = "";
                                 bool wfGO = false;
-                                rulesobj.Rule_Apply("manualApply", Util.ToList(wfRuleIds, ','), null, ref wfGO, ref wfGO, ref hideId, ref hideId, false);
+                                rulesobj.Rule_Apply("manualApply", Util.ToList<string>(wfRuleIds, ','), null, ref wfGO, ref wfGO, ref hideId, ref hideId, false);
                             }
                         }
                     }

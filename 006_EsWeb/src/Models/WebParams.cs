@@ -397,6 +397,49 @@ namespace EsWeb.Models
         public List<SortFldParam> GrpSortFlds { get; set; }
     }
 
+    /// <summary>A picture placed on a sheet for printing: anchored at a cell, offsets and size in points.</summary>
+    public class EsShape
+    {
+        public string Sheet { get; set; }
+        public int TopLeftCellRow { get; set; }
+        public int TopLeftCellCol { get; set; }
+        public int BottomRightCellRow { get; set; }
+        public double Top { get; set; }
+        public double Left { get; set; }
+        public double Width { get; set; }
+        public double Height { get; set; }
+        public string src { get; set; }
+    }
+
+    /// <summary>A printed page as a picture (base64 PNG) with its size and the sheet's margin and orientation.</summary>
+    public class PreviewImage
+    {
+        public int Height { get; set; }
+        public int Width { get; set; }
+        public string src { get; set; }
+        public string Margin { get; set; }
+        public string Orientation { get; set; }
+    }
+
+    /// <summary>The row heights and column widths of a sheet as the print page measures them (pixels).</summary>
+    public class SheetSize
+    {
+        public List<SheetRow> Rows { get; set; } = new List<SheetRow>();
+        public List<SheetCol> Columns { get; set; } = new List<SheetCol>();
+    }
+
+    public class SheetRow
+    {
+        public int rowIndex { get; set; }
+        public double rowHeight { get; set; }
+    }
+
+    public class SheetCol
+    {
+        public int colIndex { get; set; }
+        public double colHeight { get; set; }
+    }
+
     /// <summary>The size in the sheet of a (barcode) field's cell, as the WPS form reports it.</summary>
     public class FldCellSize
     {

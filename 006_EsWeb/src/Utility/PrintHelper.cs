@@ -18,5 +18,14 @@ namespace EsWeb.Utility
         {
             return ESWaterMarking.Base64ToImage(base64);
         }
+
+        /// <summary>
+        /// The print properties of a case as printing reads them (ESSheetPropRepo's RTSheetProp/RT/Sheet/Prop xml);
+        /// a case whose template has none prints with an empty set.
+        /// </summary>
+        public static string Print_getCasePrintProp(string prop)
+        {
+            return string.IsNullOrWhiteSpace(prop) ? "<RTSheetProp/>" : prop;
+        }
     }
 }
