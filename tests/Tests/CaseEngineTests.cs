@@ -12,7 +12,7 @@ using Xunit;
 public class CaseEngineTests
 {
     /// <summary>A template "Orders" with a simple table (Item text, Qty number) as the designer adds it.</summary>
-    static cTmp NewTmp(CESTypeConnState st, out ESRtTable rtt, Action<cTmp> beforeTables = null)
+    internal static cTmp NewTmp(CESTypeConnState st, out ESRtTable rtt, Action<cTmp> beforeTables = null)
     {
         var tmpRepo = new cTmpRepo();
         tmpRepo.Connect(st);
@@ -30,7 +30,7 @@ public class CaseEngineTests
         return tmp;
     }
 
-    static CESTypeConnState St(string db)
+    internal static CESTypeConnState St(string db)
     {
         var st = AreaDb.St(db);
         st.loginInfo.userId = 1;
@@ -98,7 +98,7 @@ public class CaseEngineTests
     }
 
     /// <summary>A case of a template with a flow "Fill" -> "Check", saved at its first step; returns its RcId.</summary>
-    static string SaveFirstStep(CESTypeConnState st, out cWfTask check, out string wiId)
+    internal static string SaveFirstStep(CESTypeConnState st, out cWfTask check, out string wiId)
     {
         check = new cWfTask { TName = "Check", ShapeName = "t2", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive };
         check.Auth.AuthType = CESEnum_wfAuthType.Assign;

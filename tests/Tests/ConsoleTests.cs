@@ -21,18 +21,20 @@ using Xunit;
 public class ConsoleTests
 {
     /// <summary>A fresh database holding ESSystem (a schema, as on openGauss) from the installer's scripts,
-    /// and server.ini beside the tests naming it; the console's connection state is read from it.</summary>
-    internal static void Install(string database)
+    /// with the application database ESApp1 when asked, and server.ini beside the tests naming it; the
+    /// console's connection state is read from it.</summary>
+    internal static void Install(string database, bool withApp = false)
     {
         string dir = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(dir, "Program.slnx"))) dir = Path.GetDirectoryName(dir);
         dir = Path.Combine(dir, "011_DorreRen", "src", "DBScripts", "openGauss");
         TestDb.Fresh(database);
-        using (var c = new NpgsqlConnection(TestDb.ConnString(database) + ";Search Path=essystem"))
+        foreach (var (schema, list) in withApp ? new[] { ("essystem", "ESSystem.ini"), ("esapp1", "ESApp.ini") } : new[] { ("essystem", "ESSystem.ini") })
+        using (var c = new NpgsqlConnection(TestDb.ConnString(database) + ";Search Path=" + schema))
         {
             c.Open();
-            new NpgsqlCommand("create schema essystem", c).ExecuteNonQuery();
-            foreach (string f in File.ReadAllLines(Path.Combine(dir, "..", "ESSystem.ini")).Where(l => l.Trim() != ""))
+            new NpgsqlCommand("create schema " + schema, c).ExecuteNonQuery();
+            foreach (string f in File.ReadAllLines(Path.Combine(dir, "..", list)).Where(l => l.Trim() != ""))
                 foreach (string s in File.ReadAllText(Path.Combine(dir, f + ".sql")).Split("\n;\n"))
                     if (s.Split('\n').Any(l => l.Trim() != "" && !l.TrimStart().StartsWith("--")))
                         new NpgsqlCommand(s, c).ExecuteNonQuery();
@@ -51,8 +53,9 @@ public class ConsoleTests
         Global.g_connState.loginInfo.sesId = database;
     }
 
-    /// <summary>Runs a view model command on the UI thread and returns the window messages it sent.</summary>
-    internal static async Task<List<WinMessage>> Messages(object vm, Action run)
+    /// <summary>Runs a view model command on the UI thread and returns the window messages it sent (with
+    /// until, those up to the first it matches: for work the command runs in the background).</summary>
+    internal static async Task<List<WinMessage>> Messages(object vm, Action run, Func<WinMessage, bool> until = null)
     {
         var got = new List<WinMessage>();
         var recipient = new object();
@@ -61,7 +64,7 @@ public class ConsoleTests
         {
             WeakReferenceMessenger.Default.Register<WinMessage>(recipient, (_, m) => { if (m.Sender.Target == vm) got.Add(m); });
             run();
-            for (int i = 0; i < 20; i++) await Task.Delay(10);
+            for (int i = 0; i < 20 || (until != null && i < 12000 && !got.Any(until)); i++) await Task.Delay(10);
             WeakReferenceMessenger.Default.UnregisterAll(recipient);
             return got;
         }, CancellationToken.None);
@@ -199,6 +202,41 @@ public class ConsoleTests
         });
         Assert.Equal("zhang", listed);
         Assert.Null(repo.GetOne("zhang", CESEnum_KeyName.KeyName_login));
+    }
+
+    /// <summary>The pickers as their callers use them: frm_DeptSel (single, as frm_User opens it) returns
+    /// the picked department; frm_UserSel (as frm_SafeAcl opens it) lists a department's users and
+    /// returns the checked one.</summary>
+    [Fact]
+    public async Task ThePickersReturnThePickedDepartmentAndUser()
+    {
+        Install("es_console_pick");
+        var depts = new ESDeptRepo();
+        depts.Connect(Global.g_connState);
+        Assert.True(depts.Save(new ESDept { No = "D1", Name = "Sales" }), depts.ErrDescription);
+        var sales = depts.GetList(-1, "").Cast<ESDept>().Single(d => d.No == "D1");
+        var users = new ESUserRepo();
+        users.Connect(Global.g_connState, "ESSystem");
+        var zhang = new ES.ESUser { Name = "Zhang", Login = "zhang", DeptId = sales.Id };
+        Assert.True(users.SaveGlobalUser(ref zhang), users.ErrDescription);
+
+        var ds = new DeptSelViewModel { Ids = sales.Id.ToString() };
+        var us = new UserSelViewModel();
+        await Messages(ds, () =>
+        {
+            ds.tvDept = new UC_TreeView { MultiSelect = false };
+            ds.Init();
+            ds.tvDept.SelectedItem = ds.tvDept.GetNode("D1");
+            ds.OkCommand.Execute(null);
+            us.grd = new UC_DataGrid();
+            us.tvDept = new UC_TreeView();
+            us.Init("", "", "");
+            us.TvSelectionChanged(sales.Path);
+            us.grd.SetRowChecked(0, true);
+            us.Grd_CheckedChange(0, 0);
+        });
+        Assert.Equal($"{sales.Id}|Sales|Sales|D1|{sales.Path}", ds.Depts);
+        Assert.Equal((zhang.Id.ToString(), "Zhang"), (us.UserIds, us.UserNames));
     }
 
     /// <summary>frm_ImportUser's three steps over an Excel file of two users: refused while the second

@@ -19,7 +19,7 @@ create or replace view ES_v_bitablefield as select * from ES_BITableField
 ;
 create or replace view ES_v_bkplan as select * from ES_BkPlan
 ;
-create or replace view ES_v_bo as select * from ES_BO
+create or replace view ES_v_bo as select b.objid, b.objname, b.objtype, b.classid, b.optype, b.objno, b.qryonly, b.creuid, b.creuname, b.cretime, b.upduid, b.upduname, b.updtime, b.boordnum, b.logoimgdata, b.classname, b.fullname, b.level, b.ordnum, b.ordpath, b.path, coalesce(t.RtId, b.rtid) as rtid, b.ifcheckout, b.tmpordnum, b.checkoutbyname from ES_BO b left join ES_Tmp t on t.ObjId = b.ObjId
 ;
 create or replace view ES_v_boacluser as select * from ES_Acl
 ;
@@ -153,7 +153,10 @@ create or replace view ES_v_mbscenariofield as select * from ES_MbScenario
 ;
 create or replace view ES_v_mbtodonum as select * from ES_WorkItem
 ;
-create or replace view ES_v_nextwi_1 as select * from ES_WorkItem
+create or replace view ES_v_nextwi_1 as
+select l.PrevWiId, wi.WiId, wi.WiType, wi.State, wi.State1, wi.ComByName, wi.IsFirst, t.IfReadOnly, rc.RtId
+from ES_WiLink l join ES_WorkItem wi on wi.WiId = l.WiId left join ES_WfTask t on t.TId = wi.TId
+  left join ES_RepCase rc on rc.RcId = wi.RcId
 ;
 create or replace view ES_v_nfsauth as select * from ES_NfsAuth
 ;
@@ -171,7 +174,9 @@ create or replace view ES_v_outerlink as select * from ES_OuterLink
 ;
 create or replace view ES_v_outerlinkacl as select * from ES_OuterLinkAcl
 ;
-create or replace view ES_v_prevwi as select * from ES_WorkItem
+create or replace view ES_v_prevwi as
+select l.WiId as NextWi, wi.WiId, wi.WiType, wi.TId, t.TName, wi.State
+from ES_WiLink l join ES_WorkItem wi on wi.WiId = l.PrevWiId left join ES_WfTask t on t.TId = wi.TId
 ;
 create or replace view ES_v_prevwilstcomdate as select * from ES_WorkItem
 ;
@@ -301,7 +306,16 @@ create or replace view ES_v_tmpuserdata as select * from ES_Tmp
 ;
 create or replace view ES_v_tmpword as select * from ES_TmpWord
 ;
-create or replace view ES_v_todo as select * from ES_WorkItem
+-- A user's to-dos: current normal work items (state 0, type <= 2) with their to-do user, task, template and case.
+create or replace view ES_v_todo as select w.RcId, w.WiId, w.PiId, w.TId as TaskId, w.WiType, w.WiDesc, w.State, w.DlDate, d.UserId, r.RtId, w.CreDate,
+  u.userLogin as UserLogin, u.UserName, w.prevWiId as PrevWiId, m.RtName, t.tName as TaskName, t.IfReadOnly, t.CanReturn, w.IsFirst, w.State1,
+  coalesce((select max(a.D) from ES_v_TmpAclUser a where a.RtId = r.RtId and a.UserId = d.UserId), 0) as _del,
+  coalesce((select max(a.CanWatchWfProc) from ES_v_TmpAclUser a where a.RtId = r.RtId and a.UserId = d.UserId), 0) as CanWatchWfProc,
+  t.SaveRetData, d.HaveRead as _read, t.TodoUserCanDel as _todoUserCanDel, r.LockState as _lockState, r.LockDeleteState as _lockDeleteState,
+  r.LstFiller as _lstFiller, w.RemindText
+  from ES_WiTodo d join ES_WorkItem w on w.WiId = d.WiId join ES_User u on u.userId = d.UserId left join ES_RepCase r on r.RcId = w.RcId
+  left join ES_Tmp m on m.RtId = r.RtId left join ES_WfTask t on t.tId = w.TId
+  where w.State = 0 and w.WiType <= 2
 ;
 create or replace view ES_v_urulefill as select * from ES_URuleFill
 ;
@@ -325,7 +339,14 @@ create or replace view ES_v_userdbtableinfo as select * from ES_DataTable
 ;
 create or replace view ES_v_userdeptshouldbe as select * from ES_User
 ;
-create or replace view ES_v_usermenu as select * from ES_MbMenu
+create or replace view ES_v_usermenu as
+  select a.UserId, 1 as ObjType, t.ObjId, t.RtId as Id, t.RtId, t.RtName as Name, '' as Menu, '' as MenuPath, '' as MenuIdPath,
+    0 as HasGrp, '' as OrdPath, t.OrdNum, t.OrdNum as TmpOrdNum, t.RtNo, a.C, a.R,
+    (case when a.C > 0 then 'C' else '' end) || (case when a.R > 0 then 'R' else '' end) || (case when a.U > 0 then 'U' else '' end) || (case when a.D > 0 then 'D' else '' end) as ItmType
+  from ES_Tmp t join ES_Acl a on a.ObjId = t.ObjId
+  union all
+  select a.UserId, 2, a.ObjId, q.StdId, '', q.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R'
+  from ES_StdQry q join ES_Acl a on q.ObjId = cast(a.ObjId as text)
 ;
 create or replace view ES_v_usermgr as select * from ES_UserMgr
 ;
@@ -383,7 +404,14 @@ create or replace view ES_v_wi_done as select * from ES_WorkItem
 ;
 create or replace view ES_v_wi_open as select * from ES_WorkItem
 ;
-create or replace view ES_v_wi_todo as select * from ES_WorkItem
+create or replace view ES_v_wi_todo as
+select t.TName, wi.CreByName, wi.CreDate, wi.WiDesc, wi.DlDate, td.UserId as TodoUserId, rc.RtId, wi.RcId as _rcId, wi.WiId as _wiId,
+  wi.State1 as _state1, wi.DlDate as _dlDate, wi.IsFirst as _First, rc.LockState as _lockState, rc.LockDeleteState as _lockDeleteState,
+  rc.LstFiller as _lstFiller, case when wi.IsFirst = 1 then 1 else 0 end as _del, 1 as _canWatchWfProc, td.HaveRead as _read,
+  wi.TId as _tId, t.CanReturn as _canReturn, t.SaveRetData as _saveRetData, 0 as _todoUserCanDel
+from ES_WorkItem wi join ES_WiTodo td on td.WiId = wi.WiId
+  left join ES_WfTask t on t.TId = wi.TId left join ES_RepCase rc on rc.RcId = wi.RcId
+where wi.State in (0, 1)
 ;
 create or replace view ES_v_wiautocommit as select * from ES_WorkItem
 ;
@@ -399,8 +427,8 @@ create or replace view ES_v_witodo as select * from ES_WiTodo
 ;
 create or replace view ES_v_WiTodoS as select u.userLogin as UserLoginName, u.UserName, w.WiId, fu.userLogin as FstLoginName, r.FillUserName as FstUserName,
   r.FillDate as FstCreDate, w.CreDate, cu.userLogin as CreByLoginName, w.CreByName, w.WiDesc, t.tName as TName, m.RtName, w.DlDate,
-  (case w.State when 0 then (case w.State1 when 0 then '%unfinished%' when 1 then '%staging%(' || w.ComByName || ')' when 2 then '%returned%(' || w.RtnByName || ')' else '' end)
-    when 1 then '%opened%(' || w.CheckoutByName || ')' when 2 then '%finished%' when 3 then '%notdeal%' else '' end) as StateDesc, w.RcId
+  (case w.State when 0 then (case w.State1 when 0 then '%unfinished%' when 1 then '%staging%(' || coalesce(w.ComByName, '') || ')' when 2 then '%returned%(' || coalesce(w.RtnByName, '') || ')' else '' end)
+    when 1 then '%opened%(' || coalesce(w.CheckoutByName, '') || ')' when 2 then '%finished%' when 3 then '%notdeal%' else '' end) as StateDesc, w.RcId
   from ES_WiTodo d join ES_WorkItem w on w.WiId = d.WiId join ES_User u on u.userId = d.UserId left join ES_RepCase r on r.RcId = w.RcId
   left join ES_Tmp m on m.RtId = r.RtId left join ES_WfTask t on t.tId = w.TId left join ES_User fu on fu.userId = r.FillUser left join ES_User cu on cu.userId = w.CreBy
 ;
