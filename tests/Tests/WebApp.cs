@@ -38,7 +38,7 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
 
     /// <summary>"/test/login", past the app's own routes (so inside its session): the session as the web login
     /// leaves it once the app server and the licence check have passed (EsWebCore.AfterLogin: the user uid (login) of
-    /// ESApp1, Admin by default, an edition that has the web, the work folder, the local key, the user's options), and the
+    /// ESApp1, Admin by default, from this machine, its session log row, an edition that has the web, the work folder, the local key, the user's options), and the
     /// estoken for it.</summary>
     class BehindTheCheck : IStartupFilter
     {
@@ -57,6 +57,10 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
                 st.loginInfo.userName = login;
                 st.loginInfo.isAdmin = st.loginInfo.userId == 1;
                 st.loginInfo.isAuthAdmin = st.loginInfo.isAdmin;
+                st.clientInfo.computerName = "localhost";
+                st.clientInfo.ip = "127.0.0.1";
+                TestDb.Scalar("es_web", $"delete from esapp1.ES_SesLog where SesId = '{st.loginInfo.sesId}'; insert into esapp1.ES_SesLog " +
+                    $"(SesId, UserId, UserLogin, UserName) values ('{st.loginInfo.sesId}', {st.loginInfo.userId}, '{login}', '{login}')");
                 st.loginInfo.feature = 7;
                 st.loginInfo.loginType = CESEnum_LoginType.logESWeb;
                 st.loginInfo.workDir = Path.Combine(AppContext.BaseDirectory, "chart", st.loginInfo.sesId);

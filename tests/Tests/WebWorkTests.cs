@@ -1,4 +1,8 @@
+using System;
+using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
 using CLDBCommon;
 using ESBaseComm;
@@ -9,10 +13,25 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 
 /// <summary>The web API's work items, documents and messages (issue 19) through its routes.</summary>
+[Collection("NFS")]
 public class WebWorkTests : IClassFixture<WebApp>
 {
     readonly WebApp _app;
     public WebWorkTests(WebApp app) { _app = app; }
+
+    static JObject Ok(JObject r)
+    {
+        Assert.True(0 == (int)r["ret"], r.ToString());
+        return r;
+    }
+
+    static async Task<JObject> PostFile(HttpClient c, string url, string text, params (string, string)[] form)
+    {
+        var body = new MultipartFormDataContent();
+        foreach (var (k, v) in form) body.Add(new StringContent(v), k);
+        body.Add(new ByteArrayContent(Encoding.UTF8.GetBytes(text)), "file", "spec.txt");
+        return JObject.Parse(await (await c.PostAsync(url, body)).Content.ReadAsStringAsync());
+    }
 
     static JToken[] Rows(JObject r)
     {
@@ -25,8 +44,7 @@ public class WebWorkTests : IClassFixture<WebApp>
     [Fact]
     public async Task ACaseSentOnIsInTheNextUsersTodoAndIsSentBack()
     {
-        // The session's log row, as the login writes it (the case engine finds its user there).
-        TestDb.Scalar("es_web", "insert into esapp1.ES_SesLog (SesId, UserId, UserLogin, UserName) values ('es_web', 1, 'Admin', 'Admin')");
+        await _app.LoggedIn();
         var st = _app.St;
         st.loginInfo.userId = 1;
         st.loginInfo.userName = "Admin";
@@ -68,5 +86,30 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.DoesNotContain(Rows(await WebApp.Post(b, "/api/Wi/GetTodo")), r => (string)r["_rcId"] == rcId);
 
         Assert.Contains(Rows(await WebApp.Post(admin, "/api/Wi/GetTodo")), r => (string)r["_rcId"] == rcId);
+    }
+
+    /// <summary>A file uploaded into a folder of a repository the Admin manages (file server: the stand-in on a local
+    /// folder) is added as a document, checked out, its new content uploaded and checked in: revision 2 on the server.</summary>
+    [Fact]
+    public async Task ADocumentAddedToAFolderIsCheckedOutAndCheckedInAsItsNextRevision()
+    {
+        string tmp = Path.Combine(Path.GetTempPath(), "web-dm-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", Path.Combine(tmp, "nfs"));
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMREPOSITORY(REPOSITORY_ID,NAME,SERVER,PORT,PHYPATH,FOLDER_ID,SetFileReadOnly) values (1,'Specs','127.0.0.1',8888,'/dm/specs',1,0)");
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMFOLDER(FOLDER_ID,FOLDER_NAME,PARENT_FOLDER_ID,PATH_ID,PATH_NAME,FOLDER_LEVEL,INHERIT_SUPER,REPOSITORY_ID) values (1,'Specs',0,'.1.','Specs',1,0,1)");
+        var c = await _app.LoggedIn();
+        Ok(await WebApp.Post(c, "/api/DM/SetRepoAdmin", ("repoId", "1"), ("userIds", "1")));
+
+        Ok(await PostFile(c, "/api/DM/UploadNew", "first", ("fid", "1")));
+        var added = Ok(await WebApp.Post(c, "/api/DM/AddFile", ("fid", "1"), ("fn", "spec.txt"), ("type", "0"), ("name", "Spec"), ("chkout", "false")));
+        string docId = (string)added["data"]["docId"];
+        Ok(await WebApp.Post(c, "/api/DM/CheckOut", ("docId", docId)));
+        Ok(await PostFile(c, "/api/DM/Upload", "second", ("docId", docId)));
+        Ok(await WebApp.Post(c, "/api/DM/CheckIn", ("docId", docId), ("mark", "edited"), ("kc", "false")));
+
+        Assert.Equal(2, Convert.ToInt32(TestDb.Scalar("es_web", $"select REVISION from esapp1.ES_DMDOC where DOC_ID = {docId}")));
+        string onServer = Directory.GetFiles(Path.Combine(tmp, "nfs", "dm", "specs", "trunk"), "*", SearchOption.AllDirectories).Single();
+        Assert.Equal("second", File.ReadAllText(onServer));
+        Directory.Delete(tmp, true);
     }
 }

@@ -85,7 +85,19 @@ create or replace view ES_v_dmdoc_rc as select * from ES_DMDOC_RC
 ;
 create or replace view ES_v_dmfolder as select * from ES_DMFOLDER
 ;
-create or replace view ES_v_dmfolder_withauth as select * from ES_DMFOLDER
+create or replace view ES_v_dmfolder_withauth as
+select f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f.FOLDER_LEVEL, f.INHERIT_SUPER, f.REPOSITORY_ID, u.UserId as USER_ID,
+  case when max(mg.USER_ID) is not null then 1 else coalesce(max(a.R), 0) end as r,
+  case when max(mg.USER_ID) is not null then 1 else coalesce(max(a.C), 0) end as c,
+  case when max(mg.USER_ID) is not null then 1 else coalesce(max(a.U), 0) end as u,
+  case when max(mg.USER_ID) is not null then 1 else coalesce(max(a.D), 0) end as d,
+  case when max(mg.USER_ID) is not null then 1 else 0 end as m,
+  case when max(mg.USER_ID) is not null then 1 else coalesce(max(a.SaveAs), 0) end as SaveAs,
+  case when max(mg.USER_ID) is not null then 1 else coalesce(max(a.OnlineR), 0) end as OnlineR
+from ES_DMFOLDER f cross join ES_User u
+  left join ES_DMAUTH a on a.FOLDER_ID = f.FOLDER_ID and a.USER_OR_ROLE = 1 and a.USER_ID = u.UserId
+  left join ES_DMMANAGE mg on mg.REPOSITORY_ID = f.REPOSITORY_ID and mg.USER_ID = u.UserId
+group by f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f.FOLDER_LEVEL, f.INHERIT_SUPER, f.REPOSITORY_ID, u.UserId
 ;
 create or replace view ES_v_dmlog as select * from ES_DMLOG
 ;
