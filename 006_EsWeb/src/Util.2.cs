@@ -140,6 +140,14 @@ namespace EsWeb
             return text.Split(new string[] { spliter }, StringSplitOptions.RemoveEmptyEntries);
         }
 
+        /// <summary>
+        /// The column labels of "{label}" items: the braces around each item are dropped.
+        /// </summary>
+        public static List<string> ArrStr2Lab(string[] arr)
+        {
+            return arr.Select(s => s.Trim('{', '}')).ToList();
+        }
+
         public static cell GetCell(this List<List<List<cell>>> cells, int sh, int r, int c)
         {
             return cells[sh - 1][r - 1][c - 1];
@@ -3388,7 +3396,7 @@ namespace EsWeb
         }
 
 
-        public static string GetItemSty(CESEnum_SpecialBaseType dataType, int clnBaseType, CESEnum_StdType stdType, int stdId, bool mia = false)
+        public static string GetItemSty(CESEnum_SpecialBaseType dataType, int clnBaseType, CESEnum_StdType stdType = default, int stdId = 0, bool mia = false)
         {
             if (dataItemSty.ContainsKey(dataType))
             {

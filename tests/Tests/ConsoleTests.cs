@@ -21,18 +21,20 @@ using Xunit;
 public class ConsoleTests
 {
     /// <summary>A fresh database holding ESSystem (a schema, as on openGauss) from the installer's scripts,
-    /// and server.ini beside the tests naming it; the console's connection state is read from it.</summary>
-    internal static void Install(string database)
+    /// with the application database ESApp1 when asked, and server.ini beside the tests naming it; the
+    /// console's connection state is read from it.</summary>
+    internal static void Install(string database, bool withApp = false)
     {
         string dir = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(dir, "Program.slnx"))) dir = Path.GetDirectoryName(dir);
         dir = Path.Combine(dir, "011_DorreRen", "src", "DBScripts", "openGauss");
         TestDb.Fresh(database);
-        using (var c = new NpgsqlConnection(TestDb.ConnString(database) + ";Search Path=essystem"))
+        foreach (var (schema, list) in withApp ? new[] { ("essystem", "ESSystem.ini"), ("esapp1", "ESApp.ini") } : new[] { ("essystem", "ESSystem.ini") })
+        using (var c = new NpgsqlConnection(TestDb.ConnString(database) + ";Search Path=" + schema))
         {
             c.Open();
-            new NpgsqlCommand("create schema essystem", c).ExecuteNonQuery();
-            foreach (string f in File.ReadAllLines(Path.Combine(dir, "..", "ESSystem.ini")).Where(l => l.Trim() != ""))
+            new NpgsqlCommand("create schema " + schema, c).ExecuteNonQuery();
+            foreach (string f in File.ReadAllLines(Path.Combine(dir, "..", list)).Where(l => l.Trim() != ""))
                 foreach (string s in File.ReadAllText(Path.Combine(dir, f + ".sql")).Split("\n;\n"))
                     if (s.Split('\n').Any(l => l.Trim() != "" && !l.TrimStart().StartsWith("--")))
                         new NpgsqlCommand(s, c).ExecuteNonQuery();
@@ -51,8 +53,9 @@ public class ConsoleTests
         Global.g_connState.loginInfo.sesId = database;
     }
 
-    /// <summary>Runs a view model command on the UI thread and returns the window messages it sent.</summary>
-    internal static async Task<List<WinMessage>> Messages(object vm, Action run)
+    /// <summary>Runs a view model command on the UI thread and returns the window messages it sent (with
+    /// until, those up to the first it matches: for work the command runs in the background).</summary>
+    internal static async Task<List<WinMessage>> Messages(object vm, Action run, Func<WinMessage, bool> until = null)
     {
         var got = new List<WinMessage>();
         var recipient = new object();
@@ -61,7 +64,7 @@ public class ConsoleTests
         {
             WeakReferenceMessenger.Default.Register<WinMessage>(recipient, (_, m) => { if (m.Sender.Target == vm) got.Add(m); });
             run();
-            for (int i = 0; i < 20; i++) await Task.Delay(10);
+            for (int i = 0; i < 20 || (until != null && i < 12000 && !got.Any(until)); i++) await Task.Delay(10);
             WeakReferenceMessenger.Default.UnregisterAll(recipient);
             return got;
         }, CancellationToken.None);
@@ -185,6 +188,110 @@ public class ConsoleTests
 
         await Save(u.Id, vm => vm.UserModel.StateListSelected = vm.UserModel.StateList[2]);
         Assert.Equal(2, repo.GetOne("zhang", CESEnum_KeyName.KeyName_login).AccState);
+
+        // The department's node lists the user (through its path) and the grid's delete removes it.
+        var main = new MainViewModel();
+        string listed = null;
+        await Messages(main, () =>
+        {
+            ConsoleQueueTests.Attach(main, new frm_Main());
+            main.TvSelectionChanged(TvNodeKey.NodeKey((int)NodeType.nodDept, deptId));
+            listed = main.grd.RowCount > 0 ? main.grd.GetValText(0, 3) : "";
+            main.grd.CurrentRowIndex = 0;
+            main.DelUser();
+        });
+        Assert.Equal("zhang", listed);
+        Assert.Null(repo.GetOne("zhang", CESEnum_KeyName.KeyName_login));
+    }
+
+    /// <summary>The pickers as their callers use them: frm_DeptSel (single, as frm_User opens it) returns
+    /// the picked department; frm_UserSel (as frm_SafeAcl opens it) lists a department's users and
+    /// returns the checked one.</summary>
+    [Fact]
+    public async Task ThePickersReturnThePickedDepartmentAndUser()
+    {
+        Install("es_console_pick");
+        var depts = new ESDeptRepo();
+        depts.Connect(Global.g_connState);
+        Assert.True(depts.Save(new ESDept { No = "D1", Name = "Sales" }), depts.ErrDescription);
+        var sales = depts.GetList(-1, "").Cast<ESDept>().Single(d => d.No == "D1");
+        var users = new ESUserRepo();
+        users.Connect(Global.g_connState, "ESSystem");
+        var zhang = new ES.ESUser { Name = "Zhang", Login = "zhang", DeptId = sales.Id };
+        Assert.True(users.SaveGlobalUser(ref zhang), users.ErrDescription);
+
+        var ds = new DeptSelViewModel { Ids = sales.Id.ToString() };
+        var us = new UserSelViewModel();
+        await Messages(ds, () =>
+        {
+            ds.tvDept = new UC_TreeView { MultiSelect = false };
+            ds.Init();
+            ds.tvDept.SelectedItem = ds.tvDept.GetNode("D1");
+            ds.OkCommand.Execute(null);
+            us.grd = new UC_DataGrid();
+            us.tvDept = new UC_TreeView();
+            us.Init("", "", "");
+            us.TvSelectionChanged(sales.Path);
+            us.grd.SetRowChecked(0, true);
+            us.Grd_CheckedChange(0, 0);
+        });
+        Assert.Equal($"{sales.Id}|Sales|Sales|D1|{sales.Path}", ds.Depts);
+        Assert.Equal((zhang.Id.ToString(), "Zhang"), (us.UserIds, us.UserNames));
+    }
+
+    /// <summary>frm_ImportUser's three steps over an Excel file of two users: refused while the second
+    /// row has no department (the import's own row check), imported once it has one (a department under another); then the main
+    /// window's user and department exports.</summary>
+    [Fact]
+    public async Task AnExcelFileOfUsersIsImportedWithItsBadRowReportedThenExported()
+    {
+        Install("es_console_import");
+        // The window lists the applications to import from; one exists.
+        SyncServerTests.Sql("es_console_import", "insert into essystem.ES_Application (AppId, AppName, Db) values (1, 'App1', 'ESApp1')");
+        string file = Path.Combine(Directory.CreateTempSubdirectory("import").FullName, "users.xlsx");
+        async Task<List<WinMessage>> Import(string secondDept)
+        {
+            // The columns of the window's template (SaveTmp).
+            var sheet = new System.Data.DataTable("User");
+            foreach (string c in ("姓名,显示名,登录名,部门,部门编号,密码,手机,电子邮件,微信号,角色,是否是LDAP账户,电子签章,部门全称,只能从以下IP登录,不能多点同时登录,登录后自动中断已有连接," +
+                "不允许用户自己修改口令,不允许设置代理人,登录时需要短信验证码验证,企业微信账号,钉钉UserId,飞书UserId,登录时需要邮件验证码验证,状态").Split(','))
+                sheet.Columns.Add(c);
+            sheet.Rows.Add("Li", "Li", "li", "Sales", "S1", "Pw-1", "", "", "", "", "", "", "Sales");
+            sheet.Rows.Add("Wang", "Wang", "wang", "East", "S2", "Pw-2", "", "", "", "", "", "", secondDept);
+            new ExcelOperator().Export(sheet, file);
+            var vm = new ImportUserViewModel();
+            return await Messages(vm, () =>
+            {
+                vm.grd = new UC_DataGrid();
+                vm.Init();
+                // What the file picker leaves: the file named and read.
+                vm.ImportUserModel.SelectFile = file;
+                typeof(ImportUserViewModel).GetMethod("ReadExcel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(vm, new object[] { file });
+                for (int i = 0; i < 3; i++) vm.NextCommand.Execute(null);
+            });
+        }
+        var repo = new ESUserRepo();
+        repo.Connect(Global.g_connState);
+
+        var refused = await Import("");
+        Assert.Contains(refused, m => (m.Data as MessageInfo)?.Text == "部门全称不能为空");
+        Assert.DoesNotContain(refused, m => m.Command == CESEnum_WinMessageCommand.OK);
+        Assert.Null(repo.GetOne("li", CESEnum_KeyName.KeyName_login));
+
+        Assert.Contains(await Import("Sales-East"), m => m.Command == CESEnum_WinMessageCommand.OK);
+        Assert.Equal("East", repo.GetOne("wang", CESEnum_KeyName.KeyName_login)?.DeptName);
+
+        File.Delete(file);
+        var main = new MainViewModel();
+        await Messages(main, () => typeof(MainViewModel).GetMethod("ExportUser", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance,
+            new[] { typeof(string) }).Invoke(main, new object[] { file }));
+        var rows = new ImportUserViewModel().ExcelToDataTable(file, "", true).Rows.Cast<System.Data.DataRow>();
+        Assert.Equal(new[] { "li|Sales", "wang|East" }, rows.Select(r => r[2] + "|" + r[3]).OrderBy(x => x));
+
+        // The department export, without the company's top department.
+        await Messages(main, () => typeof(MainViewModel).GetMethod("ExportDepts", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(main, new object[] { file }));
+        rows = new ImportUserViewModel().ExcelToDataTable(file, "", true).Rows.Cast<System.Data.DataRow>();
+        Assert.Equal(new[] { "Sales", "Sales-East" }, rows.Select(r => r[3].ToString()).OrderBy(x => x));
     }
 
     [Fact]

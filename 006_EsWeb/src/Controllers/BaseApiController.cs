@@ -5,6 +5,7 @@ using EsWeb.Models;
 using EsWeb.Utility;
 using EsWeb.Utility.ESWebCore;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 
 namespace EsWeb.Controllers
 {
@@ -36,6 +37,11 @@ namespace EsWeb.Controllers
             throw new ApiException(obj.ErrNumber, obj.ErrDescription);
         }
 
+        protected void EchoError(CESError err)
+        {
+            throw new ApiException(err.ErrNumber, err.ErrDescription);
+        }
+
         protected void EchoError(int code, string desc)
         {
             throw new ApiException(code, desc);
@@ -44,6 +50,12 @@ namespace EsWeb.Controllers
         protected void EchoError(string desc)
         {
             throw new ApiException(-1, desc);
+        }
+
+        /// <summary>The file at path (a full path on this machine) sent for download as name.</summary>
+        protected ActionResult _File(string path, string contentType, string name)
+        {
+            return PhysicalFile(path, contentType, name);
         }
 
         /// <summary>Ends the ES session of this web session and forgets it.</summary>
@@ -56,6 +68,49 @@ namespace EsWeb.Controllers
                 thisConn = null;
             }
             Session.Clear();
+        }
+
+        /// <summary>Ends the ES session of this web session but keeps the web session itself.</summary>
+        protected void ReleaseConnNoSessionAbandon()
+        {
+            if (thisConn != null)
+            {
+                WebCore.Logout(st, thisConn.localDba, null);
+                Session.SetConnInfo(null);
+                thisConn = null;
+            }
+        }
+
+        /// <summary>The id of one MCP request, sent back as its hint.</summary>
+        protected static string NewHint()
+        {
+            return Guid.NewGuid().ToString("N").Substring(0, 16);
+        }
+
+        protected static int ToInt(string v, int def)
+        {
+            int r;
+            return int.TryParse(v, out r) ? r : def;
+        }
+
+        /// <summary>The roles of a login as the Auth attribute names them.</summary>
+        public static List<string> GetRoles(CESTypeConnState_LoginInfo li)
+        {
+            var roles = new List<string>();
+            if (li.isAdmin) roles.Add("Admin");
+            if (li.isAuthAdmin) roles.Add("AuthAdmin");
+            if (li.isDeptAdmin) roles.Add("DeptAdmin");
+            if (li.isDesigner) roles.Add("Designer");
+            return roles;
+        }
+
+        /// <summary>The MCP scopes of a login: every user reads and fills forms, admins and designers also edit templates.</summary>
+        public static List<string> GetScopes(CESTypeConnState_LoginInfo li)
+        {
+            var scopes = new List<string> { "es:form:read", "es:template:read", "es:query:read", "es:form:write" };
+            if (li.isAdmin || li.isDesigner)
+                scopes.Add("es:template:write");
+            return scopes;
         }
 
         /// <summary>
@@ -198,6 +253,44 @@ namespace EsWeb.Controllers
                 .Where(t => t.EndsWith("|0"))
                 .Select(t => new NameValueParam<string, string> { Value = t.Split('|')[0], Name = t.Split('|')[1] })
                 .ToList();
+        }
+
+        /// <summary>
+        /// Whether this web session already holds the case rcId open (its books in the session);
+        /// books opened read-only count only with includeReadOnly.
+        /// </summary>
+        protected bool CheckWbExists(string rcId, bool includeReadOnly)
+        {
+            if (string.IsNullOrEmpty(rcId)) return false;
+            var bks = Session.GetCaseBooks(false);
+            return bks != null && bks.Values.Any(b => b.bookInfo != null && b.bookInfo.RcId == rcId && (includeReadOnly || !b.bookInfo.IsReadOnly));
+        }
+
+        /// <summary>
+        /// The open case kk of this session (stored there by CaseOpen/CaseNew), made again as a
+        /// WebBookRepo; cacheCellsChanged starts a fresh collection of the cells changed.
+        /// </summary>
+        protected WebBookRepo LoadCase(string kk, bool cacheCellsChanged = false)
+        {
+            var bk = string.IsNullOrEmpty(kk) ? null : Session.GetCaseBook(kk);
+            if (bk == null)
+            {
+                EchoError(-1, "the case " + kk + " is not open in this session");
+            }
+            return new WebBookRepo(st, bk, cacheCellsChanged);
+        }
+
+        /// <summary>The tables of a template from this session's local store (where the open cases keep them).</summary>
+        protected ESRtTables GetRtTablesFromLocalDB(string rtId)
+        {
+            var repo = new ESRtTableRepo();
+            repo.Connect(st, "", thisConn.localDBKey);
+            ESRtTables tabs = repo.GetAll_Local(rtId, DBHelper.CreateDba2Local(thisConn.localDBKey, ""));
+            if (tabs == null)
+            {
+                EchoError(repo);
+            }
+            return tabs;
         }
 
         /// <summary>At most count calls under this key within the given minutes; more are refused.</summary>

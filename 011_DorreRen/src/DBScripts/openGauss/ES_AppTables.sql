@@ -3278,7 +3278,7 @@ create table if not exists ES_SubscribeScope (
   SubServerId int,
   SyncId int,
   RtId varchar(50),
-  FilterSpec varchar(50),
+  FilterSpec text,
   FilterDesc varchar(50),
   Direction int
 )
@@ -4305,7 +4305,8 @@ create table if not exists ES_WfTask (
   rtfs text,
   ShapeName varchar(50),
   PrintTimes int,
-  TSpec text
+  TSpec text,
+  TodoUserCanDel int
 )
 ;
 create table if not exists es_wftauthscope (

@@ -676,10 +676,6 @@ create table if not exists ES_User (
   UType int,
   DeptId int,
   BuiltIn int,
-  DeptNo text,
-  DeptName text,
-  DeptFullName text,
-  Path text,
   FirstName varchar(50),
   LastName varchar(50),
   DispName varchar(300),
@@ -928,7 +924,7 @@ create table if not exists ES_SubscribeScope (
   SubServerId int,
   SyncId int,
   RtId varchar(50),
-  FilterSpec varchar(50),
+  FilterSpec text,
   FilterDesc varchar(50),
   Direction int
 )
@@ -1020,5 +1016,20 @@ create table if not exists ES_BkPlan (
 create table if not exists ES_BkPlanApp (
   TaskId int,
   AppId int
+)
+;
+create table if not exists ES_OAuthToken (
+  Id varchar(20),
+  AppId int,
+  Computer varchar(50),
+  Ip varchar(256),
+  ClientId varchar(50),
+  UserLogin varchar(50),
+  UserId int,
+  UserName varchar(50),
+  AuthToken varchar(50),
+  AuthTokenIssueTime timestamp,
+  AuthTokenExpireTime timestamp,
+  AuthRequestContext varchar(4000)
 )
 ;
