@@ -30,6 +30,7 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
         new cDBAccessorCreator().clearSqlServerConns();
         _st = AreaDb.St("es_web");
         TestDb.Scalar("es_web", "insert into essystem.ES_Application (Db, appId, appName) values ('ESApp1', 1, 'App1')");
+        TestDb.Scalar("es_web", "update essystem.ES_SysId set MaxId = 1 where IdName = 1");
         // The session's row that the application server's login writes (cESM and the design checks find the operator by it).
         TestDb.Scalar("es_web", "insert into esapp1.ES_SesLog (SesId, UserId, UserLogin, UserName) values ('es_web', 1, 'Admin', 'Admin')");
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "server.ini"), "[SERVER]\nSERVER=127.0.0.1\nPORT=7777\n[DB]\nDBType=15\n" +
@@ -45,7 +46,7 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
     /// <summary>"/test/login", past the app's own routes (so inside its session): the session as the web login
     /// leaves it once the app server and the licence check have passed (EsWebCore.AfterLogin: the user uid (login) of
     /// ESApp1, Admin by default, from this machine, its session log row, an edition that has the web, the work folder, the local key, the user's options), and the
-    /// estoken for it.</summary>
+    /// estoken for it; ?db= puts the session on another database (ESSystem for the system administration).</summary>
     class BehindTheCheck : IStartupFilter
     {
         readonly CESTypeConnState _st;
@@ -69,6 +70,8 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
                     $"(SesId, UserId, UserLogin, UserName) values ('{st.loginInfo.sesId}', {st.loginInfo.userId}, '{login}', '{login}')");
                 st.loginInfo.feature = 7;
                 st.loginInfo.loginType = CESEnum_LoginType.logESWeb;
+                string db = ctx.Request.Query["db"];
+                if (!string.IsNullOrEmpty(db)) st.db = db;
                 st.loginInfo.workDir = Path.Combine(AppContext.BaseDirectory, "chart", st.loginInfo.sesId);
                 Directory.CreateDirectory(st.loginInfo.workDir);
                 var conn = new ConnInfo { UserLoginName = login, connCount = 1, HasWorkFlow = true, feature = 7 };
