@@ -12,7 +12,7 @@ using Xunit;
 public class CaseEngineTests
 {
     /// <summary>A template "Orders" with a simple table (Item text, Qty number) as the designer adds it.</summary>
-    static cTmp NewTmp(CESTypeConnState st, out ESRtTable rtt, Action<cTmp> beforeTables = null)
+    internal static cTmp NewTmp(CESTypeConnState st, out ESRtTable rtt, Action<cTmp> beforeTables = null)
     {
         var tmpRepo = new cTmpRepo();
         tmpRepo.Connect(st);

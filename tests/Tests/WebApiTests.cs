@@ -9,11 +9,50 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 
 /// <summary>The web API's interfaces for other systems (006): the SOAP user service and the WebSocket push.</summary>
-public class WebApiTests : IClassFixture<WebApp>
+[Collection("Web")]
+public class WebApiTests
 {
     readonly WebApp _app;
 
     public WebApiTests(WebApp app) { _app = app; }
+
+    static string Md5(string s) => Convert.ToHexString(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(s)));
+
+    /// <summary>The open REST API: a token for the app key, then a new case with a signed request; a bad signature is refused.</summary>
+    [Fact]
+    public async Task GetTokenThenNewCaseWithASignedRequest()
+    {
+        var st = _app.St;
+        st.loginInfo.userId = 1;
+        st.loginInfo.userName = "Admin";
+        var tmp = CaseEngineTests.NewTmp(st, out _);
+        var tmpRepo = new cTmpRepo();
+        tmpRepo.Connect(st);
+        Assert.True(tmpRepo.SaveCss(tmp.RtId, "<WebContent ver=\"1.1\"><bk><sh i=\"1\" n=\"Orders\" rn=\"2\" cn=\"2\"><att><standard height=\"15\" width=\"80\"/></att></sh></bk><cs><cssh i=\"1\"/></cs><css/><sts/></WebContent>"), tmpRepo.ErrDescription);
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, UserId, R, C, U, D) values ({tmp.ObjId}, 1, 1, 1, 1, 1)");
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_WebApiSetting (Id, KeyName, Enable, AppKey, AppSecret, AllowObjIds, Names) values (1, 'k', 1, 'ak1', 'sec1', '{tmp.ObjId}', 'NewCase')");
+        var c = _app.CreateClient();
+        string ts = DateTimeOffset.Now.ToUnixTimeSeconds().ToString();
+        var tok = JObject.Parse(await c.GetStringAsync($"/api/GetToken?AppKey=ak1&Timestamp={ts}&Sign={Md5("ak1" + ts + "sec1")}"));
+        string token = (string)tok["access_token"];
+        Assert.True(!string.IsNullOrEmpty(token), tok.ToString());
+
+        async Task<JObject> Call(string action, string json, string sign)
+        {
+            var req = new HttpRequestMessage(HttpMethod.Post, "/api/" + action) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+            req.Headers.Add("AppKey", "ak1");
+            req.Headers.Add("ESServer_access_token", token);
+            req.Headers.Add("Timestamp", ts);
+            req.Headers.Add("Sign", sign);
+            return JObject.Parse(await (await c.SendAsync(req)).Content.ReadAsStringAsync());
+        }
+        string sign = Md5("ak1" + "sec1" + token + ts); // values ordered by name: AppKey, AppSecret, ESServer_access_token, Timestamp
+        var made = await Call("NewCase", "{\"rtName\":\"Orders\",\"filler\":\"Admin\",\"records\":[{\"dts\":[{\"dtName\":\"Orders\",\"datas\":[{\"flds\":[{\"fldName\":\"Item\",\"value\":\"Pen\"},{\"fldName\":\"Qty\",\"value\":\"3\"}]}]}]}]}", sign);
+        Assert.True(0 == (int)made["errcode"], made.ToString());
+        Assert.Equal(tmp.RtId, TestDb.Scalar("es_web", "select RtId from esapp1.ES_RepCase"));
+
+        Assert.Equal(103, (int)(await Call("NewCase", "{}", Md5("x")))["errcode"]);
+    }
 
     /// <summary>MCP sign-in (authorization code with PKCE) from a logged-in web session, then the template list with the token.</summary>
     [Fact]
@@ -34,7 +73,7 @@ public class WebApiTests : IClassFixture<WebApp>
         TestDb.Scalar("es_web", "insert into esapp1.ES_Acl (ObjId, UserId, C, R) values (901, 1, 1, 1)");
         var mcp = _app.CreateClient();
         mcp.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
-        var list = JObject.Parse(await (await mcp.PostAsync("/api/mcp/GetTmpList", new StringContent("{}", Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync());
+        var list = JObject.Parse(await (await mcp.PostAsync("/api/mcp/GetTmpList", new StringContent("{\"keyword\":\"Mcp\"}", Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync());
         Assert.True(0 == (int)list["errcode"], list.ToString());
         Assert.Equal("McpOrders", (string)list["data"][0]["name"]);
     }
@@ -52,7 +91,7 @@ public class WebApiTests : IClassFixture<WebApp>
         req.Headers.Add("SOAPAction", "http://www.dormero.com/AddUser");
         var r = await c.SendAsync(req);
         string body = await r.Content.ReadAsStringAsync();
-        Assert.Contains("&quot;returnStatus&quot;:&quot;S&quot;", body.Replace("\"", "&quot;"));
+        Assert.True(body.Replace("\"", "&quot;").Contains("&quot;returnStatus&quot;:&quot;S&quot;"), body);
         Assert.Equal("Soap User", TestDb.Scalar("es_web", "select UserName from esapp1.ES_User where UserLogin = 'soapuser'"));
     }
 

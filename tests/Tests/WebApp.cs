@@ -20,6 +20,7 @@ using Newtonsoft.Json.Linq;
 public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserController>
 {
     readonly CESTypeConnState _st;
+    public CESTypeConnState St => _st;
 
     public WebApp()
     {
@@ -81,3 +82,8 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
         return JObject.Parse(await r.Content.ReadAsStringAsync());
     }
 }
+
+/// <summary>The web test classes share one WebApp: the program's statics (its database connections, the push
+/// server's port) outlive a second one.</summary>
+[Xunit.CollectionDefinition("Web")]
+public class WebCollection : Xunit.ICollectionFixture<WebApp> { }

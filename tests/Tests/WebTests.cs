@@ -2,7 +2,8 @@ using System.Threading.Tasks;
 using Xunit;
 
 /// <summary>The web API's user and portal jobs (issue 16) through its routes.</summary>
-public class WebTests : IClassFixture<WebApp>
+[Collection("Web")]
+public class WebTests
 {
     readonly WebApp _app;
     public WebTests(WebApp app) { _app = app; }

@@ -1973,7 +1973,7 @@ create table if not exists ES_MbPage (
 )
 ;
 create table if not exists ES_MbQry (
-  QryId text
+  QryId int
 )
 ;
 create table if not exists ES_MbRange (
@@ -2294,8 +2294,8 @@ create table if not exists ES_OuterLinkAcl (
 )
 ;
 create table if not exists ES_QryFldLink (
-  FldId text,
-  StdId text,
+  FldId int,
+  StdId int,
   No text,
   RtId varchar(20),
   Url varchar(200),
@@ -3209,8 +3209,8 @@ create table if not exists ES_StdList (
 )
 ;
 create table if not exists ES_StdQry (
-  StdId text,
-  ObjId text,
+  StdId int,
+  ObjId int,
   ClassId text,
   HasGrp text,
   QryNo varchar(20),
@@ -3240,14 +3240,14 @@ create table if not exists ES_StdQry (
 )
 ;
 create table if not exists ES_StdQrySubTab (
-  StdId text,
-  DtId text,
+  StdId int,
+  DtId int,
   Alias varchar(200),
   LabelColor text,
   Expr text,
   JoinCond text,
-  Num text,
-  IsDistinct text,
+  Num int,
+  IsDistinct int,
   UpdTime timestamp,
   DtName text
 )

@@ -19,7 +19,10 @@ create or replace view ES_v_bitablefield as select * from ES_BITableField
 ;
 create or replace view ES_v_bkplan as select * from ES_BkPlan
 ;
-create or replace view ES_v_bo as select * from ES_BO
+create or replace view ES_v_bo as
+  select b.ObjId, b.ObjName, b.ObjType, b.ClassId, b.OpType, b.ObjNo, b.QryOnly, b.CreUId, b.CreUName, b.CreTime, b.UpdUId, b.UpdUName, b.UpdTime, b.BoOrdNum, b.LogoImgData, b.ClassName, b.FullName, b.Level, b.OrdNum, b.OrdPath, b.Path, b.IfCheckOut, b.TmpOrdNum, b.CheckoutByName,
+    coalesce(b.RtId, t.RtId) as RtId
+  from ES_BO b left join ES_Tmp t on t.ObjId = b.ObjId
 ;
 create or replace view ES_v_boacluser as select * from ES_Acl
 ;
@@ -175,7 +178,11 @@ create or replace view ES_v_prevwi as select * from ES_WorkItem
 ;
 create or replace view ES_v_prevwilstcomdate as select * from ES_WorkItem
 ;
-create or replace view ES_v_qry as select * from ES_StdQry
+create or replace view ES_v_qry as
+  select q.StdId, q.ObjId, q.ClassId, q.HasGrp, q.QryNo, q.AutoRmd, q.TaskId, q.RmdByIm, q.RmdByEmail, q.RmdBySm, q.RmdCon, q.IsDistinct,
+    q.ImSpec, q.EmailTitle, q.EmailBody, q.SmSpec, q.UpdTime, q.ShowByFilter, q.MbEnable,
+    f.StdName, f.DsType, f.DtId, f.Alias, f.Filter, f.Expr, f.GrpExpr, f.UseIsNull, coalesce(d.DtName, f.DtName) as DtName
+  from ES_StdQry q left join ES_FillStd f on f.StdId = q.StdId left join ES_DataTable d on d.DtId = f.DtId
 ;
 create or replace view ES_v_qryacluser as select * from ES_Acl
 ;
@@ -258,7 +265,10 @@ create or replace view ES_v_stdclass as select * from ES_StdClass
 ;
 create or replace view ES_v_stddropdown as select * from ES_FillStd
 ;
-create or replace view ES_v_stdfld as select * from ES_StdFld
+create or replace view ES_v_stdfld as
+  select s.FldId, s.StdId, s.Op, s.OrdType, s.UpdTime, s.GrpInList, s.HiddenInList, s.Num, s.IsFilter, s.DataFormat, s.Alias, s.DispTotal,
+    f.FldName, f.BaseType, f.RealName, f.DtId, s.SpecialBaseType, s.LinkType, s.LinkOpSpec, s.IsReturn, s.DispName, s.TreeId, s.TreeFldId, s.TreeName
+  from ES_StdFld s left join ES_DataField f on f.FldId = s.FldId
 ;
 create or replace view ES_v_stdformcontrol as select * from ES_FillStd
 ;
@@ -331,8 +341,8 @@ create or replace view ES_v_usermenu as
     (case when a.C > 0 then 'C' else '' end) || (case when a.R > 0 then 'R' else '' end) || (case when a.U > 0 then 'U' else '' end) || (case when a.D > 0 then 'D' else '' end) as ItmType
   from ES_Tmp t join ES_Acl a on a.ObjId = t.ObjId
   union all
-  select a.UserId, 2, a.ObjId, q.StdId, '', q.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R'
-  from ES_StdQry q join ES_Acl a on q.ObjId = cast(a.ObjId as text)
+  select a.UserId, 2, a.ObjId, cast(q.StdId as varchar), '', q.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R'
+  from ES_StdQry q join ES_Acl a on q.ObjId = a.ObjId
 ;
 create or replace view ES_v_usermgr as select * from ES_UserMgr
 ;
