@@ -101,3 +101,8 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
         return JObject.Parse(await r.Content.ReadAsStringAsync());
     }
 }
+
+/// <summary>The web test classes share one WebApp: the program's statics (its database connections, the push
+/// server's port) outlive a second one.</summary>
+[Xunit.CollectionDefinition("Web")]
+public class WebCollection : Xunit.ICollectionFixture<WebApp> { }

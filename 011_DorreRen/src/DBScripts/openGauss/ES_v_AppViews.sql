@@ -199,7 +199,11 @@ from ES_WiLink l join ES_WorkItem wi on wi.WiId = l.PrevWiId left join ES_WfTask
 ;
 create or replace view ES_v_prevwilstcomdate as select * from ES_WorkItem
 ;
-create or replace view ES_v_qry as select * from ES_StdQry
+create or replace view ES_v_qry as
+  select q.StdId, q.ObjId, q.ClassId, q.HasGrp, q.QryNo, q.AutoRmd, q.TaskId, q.RmdByIm, q.RmdByEmail, q.RmdBySm, q.RmdCon, q.IsDistinct,
+    q.ImSpec, q.EmailTitle, q.EmailBody, q.SmSpec, q.UpdTime, q.ShowByFilter, q.MbEnable,
+    f.StdName, f.DsType, f.DtId, f.Alias, f.Filter, f.Expr, f.GrpExpr, f.UseIsNull, coalesce(d.DtName, f.DtName) as DtName
+  from ES_StdQry q left join ES_FillStd f on f.StdId = q.StdId left join ES_DataTable d on d.DtId = f.DtId
 ;
 create or replace view ES_v_qryacluser as select * from ES_Acl
 ;
@@ -282,7 +286,10 @@ create or replace view ES_v_stdclass as select * from ES_StdClass
 ;
 create or replace view ES_v_stddropdown as select * from ES_FillStd
 ;
-create or replace view ES_v_stdfld as select * from ES_StdFld
+create or replace view ES_v_stdfld as
+  select s.FldId, s.StdId, s.Op, s.OrdType, s.UpdTime, s.GrpInList, s.HiddenInList, s.Num, s.IsFilter, s.DataFormat, s.Alias, s.DispTotal,
+    f.FldName, f.BaseType, f.RealName, f.DtId, s.SpecialBaseType, s.LinkType, s.LinkOpSpec, s.IsReturn, s.DispName, s.TreeId, s.TreeFldId, s.TreeName
+  from ES_StdFld s left join ES_DataField f on f.FldId = s.FldId
 ;
 create or replace view ES_v_stdformcontrol as select * from ES_FillStd
 ;
@@ -364,8 +371,8 @@ create or replace view ES_v_usermenu as
     (case when a.C > 0 then 'C' else '' end) || (case when a.R > 0 then 'R' else '' end) || (case when a.U > 0 then 'U' else '' end) || (case when a.D > 0 then 'D' else '' end) as ItmType
   from ES_Tmp t join ES_Acl a on a.ObjId = t.ObjId
   union all
-  select a.UserId, 2, a.ObjId, q.StdId, '', q.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R'
-  from ES_StdQry q join ES_Acl a on q.ObjId = cast(a.ObjId as text)
+  select a.UserId, 2, a.ObjId, cast(q.StdId as varchar), '', q.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R'
+  from ES_StdQry q join ES_Acl a on q.ObjId = a.ObjId
 ;
 create or replace view ES_v_usermgr as select * from ES_UserMgr
 ;
