@@ -45,7 +45,7 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
 
     /// <summary>"/test/login", past the app's own routes (so inside its session): the session as the web login
     /// leaves it once the app server and the licence check have passed (EsWebCore.AfterLogin: the user uid (login) of
-    /// ESApp1, Admin by default, an edition that has the web, the work folder, the local key, the user's options), and the
+    /// ESApp1, Admin by default, from this machine, its session log row, an edition that has the web, the work folder, the local key, the user's options), and the
     /// estoken for it; ?db= puts the session on another database (ESSystem for the system administration).</summary>
     class BehindTheCheck : IStartupFilter
     {
@@ -64,6 +64,10 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
                 st.loginInfo.userName = login;
                 st.loginInfo.isAdmin = st.loginInfo.userId == 1;
                 st.loginInfo.isAuthAdmin = st.loginInfo.isAdmin;
+                st.clientInfo.computerName = "localhost";
+                st.clientInfo.ip = "127.0.0.1";
+                TestDb.Scalar("es_web", $"delete from esapp1.ES_SesLog where SesId = '{st.loginInfo.sesId}'; insert into esapp1.ES_SesLog " +
+                    $"(SesId, UserId, UserLogin, UserName) values ('{st.loginInfo.sesId}', {st.loginInfo.userId}, '{login}', '{login}')");
                 st.loginInfo.feature = 7;
                 st.loginInfo.loginType = CESEnum_LoginType.logESWeb;
                 string db = ctx.Request.Query["db"];
@@ -97,3 +101,8 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
         return JObject.Parse(await r.Content.ReadAsStringAsync());
     }
 }
+
+/// <summary>The web test classes share one WebApp: the program's statics (its database connections, the push
+/// server's port) outlive a second one.</summary>
+[Xunit.CollectionDefinition("Web")]
+public class WebCollection : Xunit.ICollectionFixture<WebApp> { }

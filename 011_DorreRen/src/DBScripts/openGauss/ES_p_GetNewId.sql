@@ -45,6 +45,12 @@ create or replace function getdate() returns timestamp
 language sql
 as $$ select localtimestamp $$
 ;
+-- fcharindex(find, text): where find first stands in text (1-based, 0 when it does not), as the
+-- program's openGauss queries name SQL Server's CHARINDEX (cACMgr, the template export).
+create or replace function fcharindex(p_find text, p_in text) returns int
+language sql immutable
+as $$ select coalesce(position(p_find in p_in), 0) $$
+;
 -- ES_p_AdjustDeptPath(id, splitChar): after a department is saved, the departments get their Path
 -- (".1.5.", the ids from the root), Level (1 at the top), FullName and DeptFullName (the names from the
 -- root joined by splitChar; those under the company's "_groot" start below it, as the Excel imports and

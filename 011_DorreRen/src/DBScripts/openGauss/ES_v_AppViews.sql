@@ -65,7 +65,7 @@ create or replace view ES_v_deptorg as select * from ES_Dept
 ;
 create or replace view ES_v_deptorg_1 as select * from ES_Dept
 ;
-create or replace view ES_v_designacl as select * from ES_DesignAcl
+create or replace view ES_v_designacl as select a.userid, a.objid, a.dgn, a.qry, a.rewrite, a.map, coalesce(u.UserName, a.username) as username, a.updtime from ES_DesignAcl a left join ES_User u on u.UserId = a.UserId
 ;
 create or replace view ES_v_designermenu as select * from ES_Tmp
 ;
@@ -85,7 +85,19 @@ create or replace view ES_v_dmdoc_rc as select * from ES_DMDOC_RC
 ;
 create or replace view ES_v_dmfolder as select * from ES_DMFOLDER
 ;
-create or replace view ES_v_dmfolder_withauth as select * from ES_DMFOLDER
+create or replace view ES_v_dmfolder_withauth as
+select f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f.FOLDER_LEVEL, f.INHERIT_SUPER, f.REPOSITORY_ID, u.UserId as USER_ID,
+  case when max(mg.USER_ID) is not null then 1 else coalesce(max(a.R), 0) end as r,
+  case when max(mg.USER_ID) is not null then 1 else coalesce(max(a.C), 0) end as c,
+  case when max(mg.USER_ID) is not null then 1 else coalesce(max(a.U), 0) end as u,
+  case when max(mg.USER_ID) is not null then 1 else coalesce(max(a.D), 0) end as d,
+  case when max(mg.USER_ID) is not null then 1 else 0 end as m,
+  case when max(mg.USER_ID) is not null then 1 else coalesce(max(a.SaveAs), 0) end as SaveAs,
+  case when max(mg.USER_ID) is not null then 1 else coalesce(max(a.OnlineR), 0) end as OnlineR
+from ES_DMFOLDER f cross join ES_User u
+  left join ES_DMAUTH a on a.FOLDER_ID = f.FOLDER_ID and a.USER_OR_ROLE = 1 and a.USER_ID = u.UserId
+  left join ES_DMMANAGE mg on mg.REPOSITORY_ID = f.REPOSITORY_ID and mg.USER_ID = u.UserId
+group by f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f.FOLDER_LEVEL, f.INHERIT_SUPER, f.REPOSITORY_ID, u.UserId
 ;
 create or replace view ES_v_dmlog as select * from ES_DMLOG
 ;
@@ -187,7 +199,11 @@ from ES_WiLink l join ES_WorkItem wi on wi.WiId = l.PrevWiId left join ES_WfTask
 ;
 create or replace view ES_v_prevwilstcomdate as select * from ES_WorkItem
 ;
-create or replace view ES_v_qry as select * from ES_StdQry
+create or replace view ES_v_qry as
+  select q.StdId, q.ObjId, q.ClassId, q.HasGrp, q.QryNo, q.AutoRmd, q.TaskId, q.RmdByIm, q.RmdByEmail, q.RmdBySm, q.RmdCon, q.IsDistinct,
+    q.ImSpec, q.EmailTitle, q.EmailBody, q.SmSpec, q.UpdTime, q.ShowByFilter, q.MbEnable,
+    f.StdName, f.DsType, f.DtId, f.Alias, f.Filter, f.Expr, f.GrpExpr, f.UseIsNull, coalesce(d.DtName, f.DtName) as DtName
+  from ES_StdQry q left join ES_FillStd f on f.StdId = q.StdId left join ES_DataTable d on d.DtId = f.DtId
 ;
 create or replace view ES_v_qryacluser as select * from ES_Acl
 ;
@@ -270,7 +286,10 @@ create or replace view ES_v_stdclass as select * from ES_StdClass
 ;
 create or replace view ES_v_stddropdown as select * from ES_FillStd
 ;
-create or replace view ES_v_stdfld as select * from ES_StdFld
+create or replace view ES_v_stdfld as
+  select s.FldId, s.StdId, s.Op, s.OrdType, s.UpdTime, s.GrpInList, s.HiddenInList, s.Num, s.IsFilter, s.DataFormat, s.Alias, s.DispTotal,
+    f.FldName, f.BaseType, f.RealName, f.DtId, s.SpecialBaseType, s.LinkType, s.LinkOpSpec, s.IsReturn, s.DispName, s.TreeId, s.TreeFldId, s.TreeName
+  from ES_StdFld s left join ES_DataField f on f.FldId = s.FldId
 ;
 create or replace view ES_v_stdformcontrol as select * from ES_FillStd
 ;
@@ -352,8 +371,8 @@ create or replace view ES_v_usermenu as
     (case when a.C > 0 then 'C' else '' end) || (case when a.R > 0 then 'R' else '' end) || (case when a.U > 0 then 'U' else '' end) || (case when a.D > 0 then 'D' else '' end) as ItmType
   from ES_Tmp t join ES_Acl a on a.ObjId = t.ObjId
   union all
-  select a.UserId, 2, a.ObjId, q.StdId, '', q.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R'
-  from ES_StdQry q join ES_Acl a on q.ObjId = cast(a.ObjId as text)
+  select a.UserId, 2, a.ObjId, cast(q.StdId as varchar), '', q.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R'
+  from ES_StdQry q join ES_Acl a on q.ObjId = a.ObjId
 ;
 create or replace view ES_v_usermgr as select * from ES_UserMgr
 ;
