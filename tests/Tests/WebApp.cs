@@ -84,9 +84,6 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
         };
     }
 
-    /// <summary>The connection state of ESApp1 (no user yet), for setting up what a test's requests work on.</summary>
-    public CESTypeConnState St => _st;
-
     /// <summary>A client in the session of user uid of ESApp1 (the Admin by default).</summary>
     public async Task<HttpClient> LoggedIn(int uid = 1, string login = "Admin")
     {

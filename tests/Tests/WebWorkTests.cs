@@ -1,3 +1,5 @@
+extern alias EsWeb;
+extern alias ImServer;
 using System;
 using System.IO;
 using System.Linq;
@@ -111,5 +113,36 @@ public class WebWorkTests : IClassFixture<WebApp>
         string onServer = Directory.GetFiles(Path.Combine(tmp, "nfs", "dm", "specs", "trunk"), "*", SearchOption.AllDirectories).Single();
         Assert.Equal("second", File.ReadAllText(onServer));
         Directory.Delete(tmp, true);
+    }
+
+    /// <summary>A to-do message queued for the user (ESImQ) is delivered by the IM server (004's, started as its host does)
+    /// once the web session joins it (GetIm, ImClient over TCP), and listed by GetImMsg (the setting WebSocketType 2: the
+    /// browser polls instead of a push socket).</summary>
+    [Fact]
+    public async Task AMessageSentToTheUserIsListedInItsWebSession()
+    {
+        var c = await _app.LoggedIn();
+        int port = SyncServerTests.FreePort();
+        TestDb.Scalar("es_web", $"update essystem.ES_SysInfo set UseIm = 1, ImListenPort = {port} where Id = 1");
+        SyncServerTests.PointServerIni("es_web");
+        using var server = new ImServer::ImService();
+        Assert.True(server.Start());
+        EsWeb::App.Config["AppSettings:WebSocketType"] = "2";
+        EsWeb::App._appSettings = null;
+        try
+        {
+            var q = new ESImQ();
+            q.Connect(_app.St);
+            q.Push(new ESBase.CESType_Im { UserId = 1, AppId = 1, ImBody = "Please approve", CreTime = DateTime.Now, SendTime = DateTime.Now,
+                SourceType = CESEnum_ImQSourceType.wfTodo, FromDisp = "B", UserLogin = "Admin", UserName = "Admin" }, false, true);
+            Assert.True((bool)Ok(await WebApp.Post(c, "/api/Im/GetIm"))["data"]["exist"]);
+            var listed = Ok(await WebApp.Post(c, "/api/Im/GetImMsg", ("wt", "20")));
+            Assert.Contains("Please approve", listed["data"].ToString());
+        }
+        finally
+        {
+            EsWeb::App.Config["AppSettings:WebSocketType"] = "1";
+            EsWeb::App._appSettings = null;
+        }
     }
 }
