@@ -101,7 +101,7 @@ public class WebApiTests
     {
         var c = await _app.LoggedIn();
         using var ws = new ClientWebSocket();
-        await ws.ConnectAsync(new Uri("ws://127.0.0.1:" + System.Xml.Linq.XDocument.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "appsettings.cfg")).Root.Element("AppSettings").Element("WebSocketPort").Value), CancellationToken.None);
+        await ws.ConnectAsync(new Uri("ws://127.0.0.1:" + (System.Xml.Linq.XDocument.Load(System.IO.Path.Combine(AppContext.BaseDirectory, "appsettings.cfg")).Root.Element("AppSettings").Element("WebSocketPort")?.Value ?? "5224")), CancellationToken.None);
         await ws.SendAsync(Encoding.UTF8.GetBytes("0|es_web"), WebSocketMessageType.Text, true, CancellationToken.None);
         await Task.Delay(300);
         await c.GetAsync("/api/User/Logout");
