@@ -10,9 +10,12 @@ using Npgsql;
 using Xunit;
 
 /// <summary>The IM server started as its host starts it (ImService.Start), on a fresh ESSystem/ESApp1 with
-/// its listen port and the to-do portal's address (a local listener) in ES_SysInfo.</summary>
-public sealed class ImServerRun : IDisposable
+/// its listen port and the to-do portal's address (a local listener) in ES_SysInfo. One for the whole run: its
+/// queue (modMQ) is static and its threads outlive Dispose, so a second server would take the first one's work.</summary>
+public sealed class ImServerRun
 {
+    public static readonly Lazy<ImServerRun> Shared = new(() => new ImServerRun());
+
     public readonly int Port = SyncServerTests.FreePort();
     public readonly BlockingCollection<string> PortalPosts = new BlockingCollection<string>();
     readonly HttpListener portal = new HttpListener();
@@ -49,18 +52,12 @@ public sealed class ImServerRun : IDisposable
         while (ImServer::modMQ.Count() > 0) Thread.Sleep(100);
         Thread.Sleep(1000);
     }
-
-    public void Dispose()
-    {
-        service.Dispose();
-        portal.Stop();
-    }
 }
 
-public class ImServerTests : IClassFixture<ImServerRun>
+public class ImServerTests
 {
-    readonly ImServerRun run;
-    public ImServerTests(ImServerRun run) { this.run = run; }
+    readonly ImServerRun run = ImServerRun.Shared.Value;
+    public ImServerTests() { SyncServerTests.PointServerIni("es_im"); }
 
     public static void Sql(string sql)
     {

@@ -1,5 +1,4 @@
 extern alias EsWeb;
-extern alias ImServer;
 using System;
 using System.IO;
 using System.Linq;
@@ -115,18 +114,16 @@ public class WebWorkTests : IClassFixture<WebApp>
         Directory.Delete(tmp, true);
     }
 
-    /// <summary>A to-do message queued for the user (ESImQ) is delivered by the IM server (004's, started as its host does)
+    /// <summary>A to-do message queued for the user (ESImQ) is delivered by the IM server (004's, started as its host does, ImServerRun)
     /// once the web session joins it (GetIm, ImClient over TCP), and listed by GetImMsg (the setting WebSocketType 2: the
     /// browser polls instead of a push socket).</summary>
     [Fact]
     public async Task AMessageSentToTheUserIsListedInItsWebSession()
     {
-        var c = await _app.LoggedIn();
-        int port = SyncServerTests.FreePort();
-        TestDb.Scalar("es_web", $"update essystem.ES_SysInfo set UseIm = 1, ImListenPort = {port} where Id = 1");
+        int port = ImServerRun.Shared.Value.Port;
         SyncServerTests.PointServerIni("es_web");
-        using var server = new ImServer::ImService();
-        Assert.True(server.Start());
+        var c = await _app.LoggedIn();
+        TestDb.Scalar("es_web", $"update essystem.ES_SysInfo set UseIm = 1, ImListenPort = {port} where Id = 1");
         EsWeb::App.Config["AppSettings:WebSocketType"] = "2";
         EsWeb::App._appSettings = null;
         try
