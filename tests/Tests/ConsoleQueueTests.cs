@@ -125,6 +125,33 @@ public class ConsoleQueueTests
         Assert.Equal(new[] { "S2" }, after);
     }
 
+    /// <summary>UC_LoginStats' chart: the online count that ending a session writes (ESSessionRepo.Terminate)
+    /// is a point of the selected application's day.</summary>
+    [Fact]
+    public async Task LoginStatsShowTheCountWrittenWhenASessionEnds()
+    {
+        ConsoleTests.Install("es_console_stats", true);
+        SyncServerTests.Sql("es_console_stats", "insert into essystem.ES_Application (AppId, AppName, Db) values (1, 'App1', 'ESApp1');" +
+            "insert into essystem.ES_SesLog (SesId, AppId, UserId, UserName, LoginType, Db, BeginTime, LastActTime) values " +
+            "('S1', 1, 7, 'u7', 1, 'ESApp1', now(), now()), ('S2', 1, 8, 'u8', 1, 'ESApp1', now(), now())");
+        var st = Global.g_connState;
+        st.db = "ESApp1";
+        // The console's own connection, as the session node's end-session command makes it.
+        st.loginInfo.sesId = "";
+        var esm = new cESM();
+        esm.Connect(st, "", "");
+        Assert.True(esm.TerminateSession("S1"), esm.ErrDescription);
+        List<OxyPlot.DataPoint> points = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var vm = new LoginStatsViewModel();
+            vm.VisibleChanged(true);
+            vm.VisibleChanged(false);
+            points = ((OxyPlot.Series.LineSeries)vm.Plot.Series[0]).ItemsSource.Cast<OxyPlot.DataPoint>().ToList();
+        }, CancellationToken.None);
+        Assert.Equal(1, Assert.Single(points).Y);
+    }
+
     /// <summary>A publisher's scope for one subscriber: a template picked in frm_SyncScope (as frm_SelTmp's
     /// pick adds its row), saved through frm_Sync's Ok and read back.</summary>
     [Fact]

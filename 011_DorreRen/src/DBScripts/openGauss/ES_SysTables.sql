@@ -252,7 +252,7 @@ create table if not exists ES_ImUser (
 create table if not exists ES_LoginStats (
   AppId int,
   LogTime timestamp,
-  LogDate varchar(10),
+  LogDate timestamp,
   SesNumber int
 )
 ;

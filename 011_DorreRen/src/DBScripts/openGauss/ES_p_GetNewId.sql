@@ -45,6 +45,10 @@ create or replace function getdate() returns timestamp
 language sql
 as $$ select localtimestamp $$
 ;
+-- Text assigned to a timestamp column (ESSessionRepo's ES_LoginStats.LogDate, to_char(now(),'yyyy-mm-dd')),
+-- as openGauss takes it; PostgreSQL needs the cast made.
+do $$ begin create cast (text as timestamp) with inout as assignment; exception when duplicate_object then null; end $$
+;
 -- fcharindex(find, text): where find first stands in text (1-based, 0 when it does not), as the
 -- program's openGauss queries name SQL Server's CHARINDEX (cACMgr, the template export).
 create or replace function fcharindex(p_find text, p_in text) returns int
