@@ -1,5 +1,6 @@
 extern alias SyncServer;
 using System;
+using System.Linq;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -45,11 +46,24 @@ public class SyncServerTests
         new NpgsqlCommand(sql, c).ExecuteNonQuery();
     }
 
+    /// <summary>frm_Sync on a subscriber: its first Ok registers over TCP with the main server (the sync server's
+    /// worker), which records the sub-server; the subscriber saves the distribution server that the reply names.</summary>
     [Fact]
-    public void ASubServerRegistersOverTcpAndGetsTheDistributionServer()
+    public async System.Threading.Tasks.Task ASubServerRegistersOverTcpAndGetsTheDistributionServer()
     {
-        AreaDb.St("es_sync_reg");
-        PointServerIni("es_sync_reg");
+        ConsoleTests.Install("es_sync_reg", true);
+        var sync = new DorreRen.ViewModels.SyncViewModel();
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            sync.grd = new DorreRen.Views.UC_DataGrid();
+            sync.grdScope = new DorreRen.Views.UC_DataGrid();
+            sync.Init("ESApp1", "App1");
+            // Its schedule, as frm_Sync takes it from frm_Schedule.
+            var sche = new DorreRen.ViewModels.ScheduleViewModel();
+            sche.Init(sync.Schedule);
+            sche.OkCommand.Execute(null);
+            sync.SyncModel.Sche = sche.ScheDesc;
+        }, System.Threading.CancellationToken.None);
         int port = FreePort();
         Sql("es_sync_reg", "insert into essystem.ES_SyncSetting (SyncId, UseSync, DB, SyncRole, ListenPort, DistServerId) values (1, 1, 'ESApp1', 0, " + port + ", 5);" +
             "insert into essystem.ES_DistServer values (5, 'dist1', '127.0.0.1', 9000, 'u', 'p', '/sync')");
@@ -57,27 +71,20 @@ public class SyncServerTests
         var agent = new SyncServer::cMsgAgent();
         try
         {
-            using var client = new TcpClient("127.0.0.1", port);
-            var s = client.GetStream();
-            byte[] m = Encoding.UTF8.GetBytes("<Message Op=\"0\" Db=\"ESApp1\" SubServerName=\"branch1\" SubServerNo=\"\"><DistServer /></Message>");
-            s.Write(m, 0, m.Length);
-            s.ReadTimeout = 15000;
-            var buf = new byte[4096];
-            string reply = Encoding.UTF8.GetString(buf, 0, s.Read(buf, 0, buf.Length));
-
-            var x = new XmlDocument();
-            x.LoadXml(reply);
-            Assert.Equal("", x.DocumentElement.GetAttribute("Err"));
-            var dist = (XmlElement)x.DocumentElement.SelectSingleNode("DistServer");
-            Assert.Equal("dist1", dist.GetAttribute("DistServerName"));
-            Assert.Equal("9000", dist.GetAttribute("DistServerPort"));
-            Assert.Equal("/sync", dist.GetAttribute("RootPath"));
-            Assert.Equal("ESApp1", TestDb.Scalar("es_sync_reg", "select DB from essystem.ES_SyncSubServer where SubServerName = 'branch1'"));
+            sync.SyncModel.SyncChecked = true;
+            sync.SyncModel.RoleListSelected = sync.SyncModel.RoleList[1];
+            sync.SyncModel.MainIp = "127.0.0.1";
+            sync.SyncModel.MainPort = port.ToString();
+            sync.SyncModel.SubscriberName = "branch1";
+            var sent = await ConsoleTests.Messages(sync, () => sync.OkCommand.Execute(null));
+            Assert.True(sent.Any(m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK), string.Join("; ", sent.Select(m => (m.Data as DorreRen.Public.MessageInfo)?.Text)));
         }
         finally
         {
             agent.Dispose();
         }
+        Assert.Equal("ESApp1", TestDb.Scalar("es_sync_reg", "select DB from essystem.ES_SyncSubServer where SubServerName = 'branch1'"));
+        Assert.Equal(5, TestDb.Scalar("es_sync_reg", "select DistServerId from essystem.ES_SyncSetting where SyncRole = 1 and SubServerName = 'branch1'"));
     }
 }
 

@@ -690,7 +690,7 @@ namespace DorreRen.ViewModels
                 Thread thread = new Thread(new ParameterizedThreadStart(RecMsg));
                 // Background thread, so a receive still blocked does not keep the process alive.
                 thread.IsBackground = true;
-                thread.SetApartmentState(ApartmentState.STA);
+                thread.TrySetApartmentState(ApartmentState.STA);
                 thread.Start();
                 //发送信息
                 SendMsg(msg);
