@@ -125,6 +125,27 @@ public class ConsoleQueueTests
         Assert.Equal(new[] { "S2" }, after);
     }
 
+    /// <summary>The SMS failed node's resend: a message the queue took (Push) and its sender gave up on (Remove with
+    /// an error), checked in the failed list and sent again, is back in the send queue, waiting.</summary>
+    [Fact]
+    public async Task AFailedSmsIsSentAgainFromTheFailedNode()
+    {
+        ConsoleTests.Install("es_console_sms");
+        var q = new CLDB20.RenteRelQ();
+        q.Connect(Global.g_connState, "", "");
+        Assert.True(q.Push(new CESType_SmSend { MobilePhone = "13800000000", SmText = "hello", CreTime = DateTime.Now, State = CESEnum_SmState.smwait }), q.ErrDescription);
+        Assert.True(q.Remove((CESType_SmSend)q.GetAll(CESEnum_SmState.smwait)[0], true, "modem down"), q.ErrDescription);
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var vm = Main();
+            vm.TvSelectionChanged(TvNodeKey.NodeKey(1, (int)NodeType.nodSms_fail));
+            vm.grd.SetRowChecked(0, true);
+            vm.SendAgain();
+        }, CancellationToken.None);
+        Assert.Equal("hello|" + (int)CESEnum_SmState.smwait, TestDb.Scalar("es_console_sms", "select string_agg(smText || '|' || state, ',') from essystem.ES_SmQSend"));
+        Assert.Equal(0L, TestDb.Scalar("es_console_sms", "select count(*) from essystem.ES_SmQSend_bak"));
+    }
+
     /// <summary>UC_LoginStats' chart: the online count that ending a session writes (ESSessionRepo.Terminate)
     /// is a point of the selected application's day.</summary>
     [Fact]

@@ -328,7 +328,7 @@ create table if not exists ES_SmCmd (
 )
 ;
 create table if not exists ES_SmQRecv (
-  SmId int,
+  SmId serial,
   MobilePhone varchar(50),
   SmText varchar(500),
   Pdu varchar(800),
@@ -352,7 +352,7 @@ create table if not exists ES_SmQRecv_bak (
 )
 ;
 create table if not exists ES_SmQSend (
-  smId int,
+  smId serial,
   appId int,
   smType int,
   creTime timestamp,
