@@ -146,6 +146,30 @@ public class ConsoleQueueTests
         Assert.Equal(0L, TestDb.Scalar("es_console_sms", "select count(*) from essystem.ES_SmQSend_bak"));
     }
 
+    /// <summary>The service node lists the services; its start command on the first row asks systemctl (here, without
+    /// systemd or sudo, the service stays stopped) and the list is shown again as before.</summary>
+    [Fact]
+    public async Task TheServiceListIsShownAgainAfterAStart()
+    {
+        ConsoleTests.Install("es_console_srv");
+        List<string> before = null, after = null;
+        await AvaloniaTestApp.Session.Dispatch(async () =>
+        {
+            var vm = Main();
+            List<string> Listed() => Enumerable.Range(0, vm.grd.RowCount).Select(i => vm.grd.GetValText(i, 2) + "|" + vm.grd.GetValText(i, 3)).ToList();
+            vm.TvSelectionChanged(TvNodeKey.NodeKey(1, (int)NodeType.nodSrv));
+            await Task.Delay(1000);
+            before = Listed();
+            vm.grd.CurrentRowIndex = 0;
+            vm.Start();
+            await Task.Delay(2000);
+            after = Listed();
+            return 0;
+        }, CancellationToken.None);
+        Assert.NotEmpty(before);
+        Assert.Equal(before, after);
+    }
+
     /// <summary>UC_LoginStats' chart: the online count that ending a session writes (ESSessionRepo.Terminate)
     /// is a point of the selected application's day.</summary>
     [Fact]

@@ -78,7 +78,8 @@ namespace DorreRen.ViewModels
                 m_oState.Col_Id = 1;
                 m_oState.Col_Name = 2;
                 bool isDebug = false;
-                await ExecuteWaitingMethod(async () =>
+                // The body runs on the UI thread through the dispatcher because it writes grid rows.
+                await ExecuteWaitingMethod(async () => await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     IDorreRen oAdmin = SvrMgrHelper.CreateSvrInstance();
                     string rs = "";
@@ -103,7 +104,7 @@ namespace DorreRen.ViewModels
                         grd.SetRow(1, new object[] { strArr[0], strArr[1], strState, strArr[3] });
                     }
                     grd.CurrentRowIndex = iRowIndex;
-                });
+                }));
 
             }
             catch (Exception ex)
