@@ -260,6 +260,24 @@ public class ConsoleBackupTests
         Assert.Equal(7, TestDb.Scalar("esmasterdb", "select v from esapp1.es_mark"));
     }
 
+    /// <summary>frm_DBCheck's check of App1 (as the main window opens it) with a system view dropped reports
+    /// the views to make again (no re-save offered); its repair makes them, and then every row passes.</summary>
+    [Fact]
+    public async Task AnAppDatabaseCheckFindsAMissingSystemViewAndTheRepairMakesItAgain()
+    {
+        Install();
+        App1();
+        TestDb.Scalar("esmasterdb", "drop view esapp1.es_v_homeinfo");
+        DBCheckViewModel vm = null;
+        await AvaloniaTestApp.Session.Dispatch(() => { var f = new frm_DBCheck(); vm = (DBCheckViewModel)f.DataContext; vm.grd = f.FindControl<UC_DataGrid>("grd"); }, CancellationToken.None);
+        await ConsoleTests.Messages(vm, () => vm.Init(1), m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.CloseWaitingFrm);
+        Assert.True(vm.CanRepair);
+        Assert.False(vm.ResaveSpecEnable);
+        await ConsoleTests.Messages(vm, () => vm.AfterConfirm(MsBox.Avalonia.Enums.ButtonResult.Yes), Done);
+        Assert.True(vm.ResaveSpecEnable);
+        Assert.Equal(1L, TestDb.Scalar("esmasterdb", "select count(*) from information_schema.views where table_schema = 'esapp1' and table_name = 'es_v_homeinfo'"));
+    }
+
     /// <summary>A new application made through frm_AppNew's view model (its database a copy of ESModel) is
     /// listed under the main window's applications node.</summary>
     [Fact]
