@@ -204,6 +204,46 @@ public class ConsoleBackupTests
         Assert.Equal(vm.Schedule.Description(), plan.Schedule.Description());
     }
 
+    /// <summary>A log backup plan saved through frm_LogBkplan's view model (applications picked in frm_SelApp, the
+    /// schedule set in frm_Schedule) opens again from its row under the main window's log-backup node.</summary>
+    [Fact]
+    public async Task LogBackupPlanIsSavedAndOpensAgainFromItsNode()
+    {
+        ConsoleTests.Install("es_console_logbk");
+        TestDb.Scalar("es_console_logbk", "insert into essystem.ES_Application(AppId,AppName,Db) values (1,'App1','ESApp1')");
+        LogBkplanViewModel vm = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            vm = new LogBkplanViewModel();
+            vm.Init(0);
+            var f = new frm_SelApp();
+            var sel = (SelAppViewModel)f.DataContext;
+            sel.grd = f.FindControl<UC_DataGrid>("grd");
+            sel.Init(vm.AppIds, vm.AppNames);
+            sel.grd.SetRowChecked(0, true);
+            sel.OkCommand.Execute(null);
+            (vm.AppIds, vm.AppNames) = (sel.AppIds, sel.AppNames);
+            var sche = new ScheduleViewModel();
+            sche.Init(vm.Schedule);
+            sche.OkCommand.Execute(null);
+            vm.BkplanModel.Sche = sche.ScheDesc;
+            vm.BkplanModel.BKName = "logs";
+            vm.BkplanModel.OptLogChecked = true;
+        }, CancellationToken.None);
+        var sent = await ConsoleTests.Messages(vm, () => vm.OkCommand.Execute(null));
+        Assert.Contains(sent, m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK);
+
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var main = ConsoleQueueTests.Main();
+            main.TvSelectionChanged(TvNodeKey.NodeKey((int)NodeType.nodBackupLog));
+            Assert.Equal("logs", main.grd.GetValText(0, 1));
+            var again = new LogBkplanViewModel();
+            Assert.True(again.Init(main.grd.GetValInt(0, main.State.Col_Id)));
+            Assert.Equal(("logs", "App1"), (again.BkplanModel.BKName, again.AppNames));
+        }, CancellationToken.None);
+    }
+
     /// <summary>ESSystem on esmasterdb (the main database the dump tools connect to) at version 21.1.0, with
     /// the template ESModel and ESApp1, both of the installer's application scripts.</summary>
     internal static void Install()

@@ -68,6 +68,10 @@ where coalesce(q.State, 0) = 0
 create or replace view ES_v_bkplan as
 select t.*, p.Path, p.DelOld, p.DelNum, p.DelUnit, p.BkNfsFile, p.FilePath, p.LastTime from ES_BkPlan p join ES_AutoTask t on t.TaskId = p.TaskId
 ;
+-- A log backup plan with its schedule.
+create or replace view ES_v_LogBkPlan as
+select t.*, p.Path, p.DelOld, p.DelNum, p.DelUnit, p.ClearLog, p.LogScope, p.LastTime from ES_LogBkPlan p join ES_AutoTask t on t.TaskId = p.TaskId
+;
 -- The messaging apps of each application, with the application's database.
 create or replace view ES_v_FsApp as
 select f.Id, f.AppId, f.FsAppId, f.FsAppName, f.FsAppSecret, a.Db, f.Url, f.ScanLogin from ES_FsApp f left join ES_Application a on a.appId = f.AppId
