@@ -97,8 +97,12 @@ static char *hex(const unsigned char *b, int n, const char *digits) {
     return o;
 }
 
+/* Hex text; white space around it is skipped (the template export puts a line break between its
+   header and the SM4 text, and the import passes that line break on). */
 static int unhex(const char *s, unsigned char **out) {
+    while (isspace((unsigned char)*s)) s++;
     int n = (int)strlen(s);
+    while (n > 0 && isspace((unsigned char)s[n - 1])) n--;
     if (n == 0 || n % 2) return -1;
     unsigned char *o = malloc(n / 2);
     for (int i = 0; i < n / 2; i++) {

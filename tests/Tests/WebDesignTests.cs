@@ -81,4 +81,42 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.True(0 == (int)items["ret"], items.ToString());
         Assert.Equal(new[] { "red", "green" }, items["data"]["dt"].Select(r => (string)r.First.First).ToArray());
     }
+    /// <summary>Polls an export or import run (api/File/ExportResult) until it ends; fails on its error.</summary>
+    static async Task<JObject> Finished(System.Net.Http.HttpClient c, string tk)
+    {
+        for (int i = 0; ; i++)
+        {
+            var r = (JObject)(await WebApp.Post(c, "/api/File/ExportResult", ("tk", tk)))["data"];
+            Assert.True(string.IsNullOrEmpty((string)r["err"]), r.ToString());
+            if ((int)r["process"] == 100 || i == 60) return r;
+            await Task.Delay(500);
+        }
+    }
+
+    /// <summary>A template exported (api/Module/ExportTmpAsync, the package downloaded), deleted (DeleteTmp) and
+    /// imported under a new number (the package uploaded, ImportTmpAsync) comes back with its table and fields. The template is one
+    /// without a web page (IfMakeWeb off, as the desktop designer saves it): a web page's style is read behind
+    /// the template permit (cTmpRepo.GetCss, modFile), whose stand-in refuses.</summary>
+    [Fact]
+    public async Task ATemplateExportedIsImportedBack()
+    {
+        var c = await _app.LoggedIn();
+        var (rtId, table) = await NewTmp(c, "Tpl3");
+        var tmps = new cTmpRepo();
+        tmps.Connect(_app.St);
+        Assert.True(tmps.UpdatePropMakeWeb(rtId, false), tmps.ErrDescription);
+        var exp = await WebApp.Post(c, "/api/Module/ExportTmpAsync", ("rtId", rtId));
+        string tk = (string)(await Finished(c, (string)exp["data"]["token"]))["token"];
+        var zip = await c.GetByteArrayAsync("/api/File/DownloadFile?tk=" + tk);
+        var del = await WebApp.Post(c, "/api/Module/DeleteTmp", ("rtId", rtId), ("rtName", "Tpl3"), ("pwd", ""));
+        Assert.True(0 == (int)del["ret"], del.ToString());
+        var form = new System.Net.Http.MultipartFormDataContent { { new System.Net.Http.ByteArrayContent(zip), "file", "Tpl3.zip" } };
+        var up = JObject.Parse(await (await c.PostAsync("/api/File/Upload?unzip=true", form)).Content.ReadAsStringAsync());
+        string key = (string)up["data"]["key"];
+        await WebApp.Post(c, "/api/Module/ImportTmpAsync", ("tks", key), ("tmps[0].Name", "Tpl3"), ("tmps[0].Value", "Tpl3b"));
+        string newId = (string)(await Finished(c, key))["name"];
+        Assert.NotEqual(rtId, newId);
+        var read = await WebApp.Post(c, "/api/TmpDesign/GetDataFlds", ("RtId", newId));
+        Assert.Equal(new[] { "Item", "Qty" }, read["data"].Single()["fields"].Select(f => (string)f["name"]).ToArray());
+    }
 }

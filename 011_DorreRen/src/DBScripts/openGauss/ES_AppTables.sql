@@ -137,9 +137,6 @@ create table if not exists ES_AttchFld (
   LinkOpSpec text,
   DataEncrypt int,
   DataDecrypt int,
-  DtId int,
-  FldId int,
-  FullName text,
   IsFindFld int
 )
 ;
@@ -775,11 +772,7 @@ create table if not exists ES_DataTable (
   IsWebApi int,
   WebApiClassPath text,
   RefNameBak varchar(2500),
-  ObjId int,
-  RefType int,
-  RefId int,
   RtId text,
-  RtName text,
   DtId1 int,
   DtName1 text,
   State1 int,
@@ -1977,7 +1970,7 @@ create table if not exists ES_MbQry (
 )
 ;
 create table if not exists ES_MbRange (
-  RangeId varchar(20),
+  RangeId int,
   PageId int,
   RangeTitle varchar(50),
   UpdTime timestamp,
@@ -2445,7 +2438,7 @@ create table if not exists ES_RTF_STD (
   UpdTime timestamp,
   objtype int,
   refType int,
-  stdType text,
+  stdType int,
   No int,
   StdMia int,
   MultiSel int,
@@ -2538,7 +2531,7 @@ create table if not exists ES_Rtfs (
   Locked text,
   FldPrompt varchar(1500),
   FillPrompt varchar(1500),
-  LinkType text,
+  LinkType int,
   LinkRtFld text,
   TreeFilter varchar(1500),
   TreeFilterSpec varchar(1500),

@@ -51,6 +51,12 @@ create or replace function fcharindex(p_find text, p_in text) returns int
 language sql immutable
 as $$ select coalesce(position(p_find in p_in), 0) $$
 ;
+-- fconcat(a, b, ...): the texts joined, a null standing as empty, as the program's openGauss queries
+-- name CONCAT (the template export's WebApi lookup, BOTable's like filters, the BI date groups).
+create or replace function fconcat(variadic p_parts text[]) returns text
+language sql immutable
+as $$ select array_to_string(p_parts, '') $$
+;
 -- ES_p_AdjustDeptPath(id, splitChar): after a department is saved, the departments get their Path
 -- (".1.5.", the ids from the root), Level (1 at the top), FullName and DeptFullName (the names from the
 -- root joined by splitChar; those under the company's "_groot" start below it, as the Excel imports and

@@ -5,7 +5,8 @@ create or replace view ES_v_acldept as select * from ES_AclDept
 ;
 create or replace view ES_v_allupdrules as select * from ES_RuleUpd
 ;
-create or replace view ES_v_attchfld as select * from ES_AttchFld
+create or replace view ES_v_attchfld as select a.*, r.DtId, b.FldId, d.DtName || '.' || a.Name as FullName
+  from ES_AttchFld a left join ES_Rtts r on r.RttId = a.RttId left join ES_DataTable d on d.DtId = r.DtId left join ES_Rtfs b on b.RtfId = a.BindRtfId
 ;
 create or replace view ES_v_autoid as select * from ES_FillStd
 ;
@@ -53,7 +54,7 @@ create or replace view ES_v_datasource as select * from ES_DataSource
 ;
 create or replace view ES_v_datatable as select * from ES_DataTable
 ;
-create or replace view ES_v_datatableref as select * from ES_DataTable
+create or replace view ES_v_datatableref as select ObjId, RefType, RefId, cast(null as int) as RefName, cast(null as text) as RtId, RtName from ES_DataRef where ObjType = 1
 ;
 create or replace view ES_v_dept as select * from ES_Dept
 ;
