@@ -588,12 +588,12 @@ public enum CESEnum_KeyName
     esByWxMiniOpenId =8, // 支持微信小程序登录依据用户的openId识别用户
 
     esByFsUserId=9,  // 飞书 登录编号
-    Id = esById, ID = esById, kn_Id = esById, UserId = esById, RtId = esById, rtId = esById, kn_RtId = esById, TmpId = esById,
+    Id = esById, ID = esById, kn_Id = esById, UserId = esById, RtId = esById, rtId = esById, kn_RtId = esById, TmpId = esById, objNo = esById,
     en_TmpId = esById, RnId = esById, eKn_CmdId = esById, eKn_tableId = esById, name = esbyname, Name = esbyname,
     eKeyNameName = esbyname, keyName = esbyname, KeyName = esbyname, rtName = esbyname, TPName = esbyname,
     RefName = esbyname, appName = esbyname, FormXml = esbyname, Rt_Std = esbyname, eKeyNameDisplayName = esbyname,
     USName = esbylogin, login = esbylogin, Logn = esbylogin, KeyName_login = esbylogin, keyLoginName = esbylogin,
-    UserSimpleLogin = esbylogin, objNo = esByNo, rtNo = esByNo, appalias = esByAlias, KN_WX = esByWxUserId,
+    UserSimpleLogin = esbylogin, rtNo = esByNo, appalias = esByAlias, KN_WX = esByWxUserId,
 }
 
 public enum CESEnum_LineCap

@@ -1496,12 +1496,20 @@ create table if not exists ES_IdUsed (
 ;
 create table if not exists ES_IdxFld (
   IdxId int,
-  FldId int
+  FldId int,
+  OrderBy int,
+  FldNo int,
+  UpdTime timestamp
 )
 ;
 create table if not exists ES_IdxTable (
+  IdxId int,
   DtId int,
-  IdxName varchar(50)
+  IdxName varchar(50),
+  IsClustered int,
+  IsUnique int,
+  IsIndex int,
+  UpdTime timestamp
 )
 ;
 create table if not exists ES_ImContactGrp (

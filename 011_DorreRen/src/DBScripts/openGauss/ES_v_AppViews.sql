@@ -46,7 +46,9 @@ create or replace view ES_v_datafield as select * from ES_DataField
 ;
 create or replace view ES_v_datafieldref as select * from ES_DataField
 ;
-create or replace view ES_v_dataref as select * from ES_DataRef
+create or replace view ES_v_dataref as select r.*, case r.ObjType when 1 then d.DtName when 2 then fd.DtName || '.' || f.FldName end as ObjName
+  from ES_DataRef r left join ES_DataTable d on r.ObjType = 1 and d.DtId = r.ObjId left join ES_DataField f on r.ObjType = 2 and f.FldId = r.ObjId
+  left join ES_DataTable fd on fd.DtId = f.DtId
 ;
 create or replace view ES_v_dataref_1 as select * from ES_DataRef
 ;
@@ -120,9 +122,9 @@ create or replace view ES_v_homeinfo as select * from ES_HomeInfo
 ;
 create or replace view ES_v_idused as select * from ES_IdUsed
 ;
-create or replace view ES_v_idxfld as select * from ES_IdxFld
+create or replace view ES_v_idxfld as select x.*, f.FldName from ES_IdxFld x left join ES_DataField f on f.FldId = x.FldId
 ;
-create or replace view ES_v_idxtable as select * from ES_IdxTable
+create or replace view ES_v_idxtable as select i.*, d.DtName from ES_IdxTable i left join ES_DataTable d on d.DtId = i.DtId
 ;
 create or replace view ES_v_imq as select * from ES_ImQ
 ;
