@@ -2456,7 +2456,8 @@ create table if not exists ES_RTF_STD (
   ListFill text,
   StdValRefresh int,
   FilterNoMatch int,
-  StdName varchar(200)
+  StdName varchar(200),
+  LinkRtId text
 )
 ;
 create table if not exists ES_RTF_IDBIND (
@@ -4286,7 +4287,7 @@ create table if not exists ES_WfTask (
   BackData int,
   OtherVisible text,
   rtIdNew text,
-  pIdNew text,
+  pIdNew int,
   RttId text,
   RtfId text,
   DtName text,
