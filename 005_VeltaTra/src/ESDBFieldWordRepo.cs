@@ -27,6 +27,9 @@ public class ESDBFieldWord : BOItem
 	public int StdId;
 	public string StdName = "";
 	public CESEnum_StdType StdType;
+	/// <summary>1: a user-type standard field that a Word form fills with the user's value (FormController.AppendInputFldSysVar);
+	/// ES_WordStd has no column for it, so it stays 0.</summary>
+	public int StdLoadField;
 	public string StdXml_ = "";
 	public string ListFill = "";
 	public string ListFillDesc = "";

@@ -343,6 +343,22 @@ public class ESRtTable : BOItem
 	public ESRtFields Fields { get { return m_oFlds; } }
 
 	/// <summary>
+	/// The fields' names as a list or a sheet of the table heads them: the alias, or the name where there is none.
+	/// </summary>
+	public System.Collections.Generic.List<string> FldNames
+	{
+		get
+		{
+			var names = new System.Collections.Generic.List<string>();
+			foreach (ESRtField oFld in Fields)
+			{
+				names.Add(string.IsNullOrEmpty(oFld.Alias) ? oFld.Name : oFld.Alias);
+			}
+			return names;
+		}
+	}
+
+	/// <summary>
 	/// 组字段集合
 	/// </summary>
 	public ESRtFields GrpFields { get { return m_oGrpFlds; } }

@@ -10,6 +10,10 @@ public class cQryFldLink {
     public string LinkPara = "";
     public bool LinkIgnoreFill;
     public bool CheckAuth;
+    /// <summary>What cESM.GetLinkCaseRcId found of the linked case: locked by another.</summary>
+    public bool CheckNewResult;
+    /// <summary>The linked case always opens for editing.</summary>
+    public bool LinkLogin;
 
     public string OpCond = "";
 

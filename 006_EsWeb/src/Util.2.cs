@@ -1440,6 +1440,18 @@ namespace EsWeb
             "printtime"
         };
 
+        /// <summary>A system column of a data list (SysCols), not a field of the form.</summary>
+        public static bool IsInner(string colName)
+        {
+            return SysCols.Contains(colName.ToLower());
+        }
+
+        /// <summary>A field (column) name as it stands at pos: in a DataTable.Select expression, in brackets.</summary>
+        public static string FormatFldName(FormPos pos, string name)
+        {
+            return "[" + name.Replace("\\", "\\\\").Replace("]", "\\]") + "]";
+        }
+
         public static Dictionary<CESEnum_SpecialBaseType, string> dataItemSty = new Dictionary<CESEnum_SpecialBaseType, string>() {
             {CESEnum_SpecialBaseType.esSbFile,"filebox"},
             {CESEnum_SpecialBaseType.esSbDate,"date"},

@@ -5,6 +5,12 @@ namespace CLESBLL
 {
 	public class CESType_DataFilter
 	{
+        /// <summary>DataType of a filter saved as one of the user's own filters (the web's "recent" flag, isRenct); TaskFilter
+        /// is one listed under its template. TvType of a filter on a query (the web saves isQry ? 3 : 0).</summary>
+        public const int DataType_TaskFilter = 0;
+        public const int DataType_FilterObj = 1;
+        public const int TV_FilterObj_Query = 3;
+
         /// <summary>
         /// Keeps the saved copies of the key and the name in step with the current values;
         /// SetDataFilter calls this only when the save succeeded.

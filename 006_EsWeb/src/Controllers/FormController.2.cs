@@ -325,6 +325,15 @@ namespace EsWeb.Controllers {
 			return string.Empty;
 		}
 
+		/// <summary>
+		/// The page's global filter is one object of the filtered templates and queries, each by its name, with the values
+		/// their fields must have by field id: {"name":{"12":"v"}}. Gives the conditions of the one named, null when it has none.
+		/// </summary>
+		Dictionary<int, string> GetGlobalFilter(string name, string globalFilter) {
+			var all = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, Dictionary<int, string>>>(globalFilter);
+			return all != null && all.ContainsKey(name) ? all[name] : null;
+		}
+
 		public ApiResult GetDataList(string id, CESEnum_objType type, int page = 1, int size = 0) {
 			if (type == CESEnum_objType.RealTab) {
 				return GetData(id, false, 0, page, size);
@@ -360,28 +369,22 @@ namespace EsWeb.Controllers {
 			}
 			var wait = new System.Threading.ManualResetEvent(false);
 			Action<object> act = (obj) => {
-				if (type == 1) {
-					var name = CreateListFile(rtId, DateTime.Now.ToString("yyMMddHHmmss"), isAll, sort, order, grp, filter, kw, ids, picLinkFlds, attach ? 7 : 2, exportFileType, subdir, protect, unzip, sysCol, isTodo, isDone, wftId, globalFilter);
-					string file;
-					if (attach) {
-						file = names.Count == 1 && name.ToLower().EndsWith(".xlsx") ? names[0] + ".xlsx" : "ExportApplication.zip";
-					} else {
-						file = DateTime.Now.ToString("yyMMddHHmmss") + (names.Count == 1 ? ".xlsx" : ".zip");
+				try {
+					if (type == 1) {
+						var stream = CreateListFileForExport(rtId, DateTime.Now.ToString("yyMMddHHmmss"), isAll, sort, order, grp, filter, kw, ids, attach, sysCol, isTodo, isDone, wftId, globalFilter);
+						var file = attach ? "ExportApplication.zip" : DateTime.Now.ToString("yyMMddHHmmss") + ".xlsx";
+						Util.SaveFile(Cache, stream, file, attach ? "application/x-zip-compressed" : "application/excel", tk, 100, "", "", "");
+						wait.Set();
+						return;
 					}
-					Cache.Set("file_" + this.st.appCode + "_url_" + tk, GetRelativePath(name));
-					Cache.Set("file_" + this.st.appCode + "_name_" + tk, file);
-					Cache.Set("file_stat_" + this.st.appCode + "_" + tk, 100);
+					var path = CreateRcFileForExport(rtId, names, isAll, sort, order, grp, filter, kw, ids, null, protect, subdir, attach, exportFileType, globalFilter);
+					Util.SaveFile(Cache, null, System.IO.Path.GetFileName(path), "", tk, 100, "", "", path);
 					wait.Set();
-					return;
 				}
-				var stream = new System.IO.MemoryStream();
-				var dir = "";
-				var ret = ExportData(rtId, type, isAll, names, ids, sort, order, grp, filter, kw, protect, null, attach ? ExportType.EWorksAttach : ExportType.EWorks,
-					subdir, attach, sysCol, isTodo, isDone, wftId, globalFilter, false,"", stream, ref dir, tk, 0, exportFileType);
-				Cache.Set("file_" + this.st.appCode + "_url_" + tk, ret[0]);
-				Cache.Set("file_" + this.st.appCode + "_name_" + tk, ret[1]);
-				Cache.Set("file_stat_" + this.st.appCode + "_" + tk, 100);
-				wait.Set();
+				catch (Exception ex) {
+					Util.SaveFile(Cache, null, "", "", tk, -1, "", ex.Message, "");
+					wait.Set();
+				}
 			};
 			Util.SaveFile(Cache, null, "", "", tk, 0, "", "", "");
 			var t = new System.Threading.Thread(act.Invoke);

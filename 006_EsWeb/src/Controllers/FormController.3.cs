@@ -243,7 +243,7 @@ namespace EsWeb.Controllers
                 {
                     // Entry names keep the leading separator. For example, dir "/w/t5" and file
                     // "/w/t5/a/x.jpg" give the entry "/a/x.jpg".
-                    files.Add(path.Substring(dir.Length), path.GetMemoryStream());
+                    files.Add(path.Substring(dir.Length), ExportUtil.GetMemoryStream(path));
                 }
             }
             var memoryStream = ExportUtil.Zip(files);
@@ -383,7 +383,7 @@ namespace EsWeb.Controllers
                 {
                     foreach (var path in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
                     {
-                        picFiles.Add(path.Substring(dir.Length), path.GetMemoryStream());
+                        picFiles.Add(path.Substring(dir.Length), ExportUtil.GetMemoryStream(path));
                     }
                 }
 
@@ -633,10 +633,10 @@ namespace EsWeb.Controllers
                 fileName = fileName.Substring(1);
 
                 //避免重名
-                if (File.Exists(dir + Path.DirectorySeparatorChar + fileName + ext))
+                if (System.IO.File.Exists(dir + Path.DirectorySeparatorChar + fileName + ext))
                 {
                     var i = 1;
-                    for (; File.Exists(dir + Path.DirectorySeparatorChar + fileName + "(" + i + ")" + ext); i++) { }
+                    for (; System.IO.File.Exists(dir + Path.DirectorySeparatorChar + fileName + "(" + i + ")" + ext); i++) { }
                     fileName = fileName + "(" + i + ")";
                 }
 
@@ -671,7 +671,7 @@ namespace EsWeb.Controllers
                 {
                     foreach (var p in oDicPdf.Keys)
                     {
-                        File.Delete(p);
+                        System.IO.File.Delete(p);
                     }
                 }
             }

@@ -28,7 +28,7 @@ namespace EsWeb.Controllers
         /// </summary>
         private void AppendInputFldSysVar(string rtId, Dictionary<string, string> stds)
         {
-            var wordFlds = from f in GetWordStdFlds(rtId) where f.Type == (int)CESEnum_StdType.enUser select f;
+            var wordFlds = from f in GetWordStdFlds(rtId) where f.StdType == CESEnum_StdType.enUser select f;
             // Returns before any connection when the template has no user-type fields.
             if (wordFlds.Count() == 0) return;
 

@@ -717,7 +717,7 @@ namespace EsWeb.Controllers
             ESTmpWordRepo ESTmpWord = new ESTmpWordRepo();
             ESTmpWord.Connect(st, "", "");
             if (!ESTmpWord.SaveSubTmp(rtId, st.loginInfo.userId,
-                tmpDir + Path.DirectorySeparatorChar + Path.GetFileName(file.FileName)))
+                tmpDir + Path.DirectorySeparatorChar + Path.GetFileName(file.FileName), string.IsNullOrEmpty(ESTmpWord.GetOne(rtId, CESEnum_KeyName.Id).SubTmpFile)))
             {
                 EchoError(ESTmpWord);
             }

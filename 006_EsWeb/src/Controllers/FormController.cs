@@ -404,7 +404,7 @@ namespace EsWeb.Controllers
             int num = thisConn.m_oUserOption.RecentUseNum;
             ESUserRepo mgr = new ESUserRepo();
             mgr.Connect(st);
-            var strs = mgr.GetRecentNewCase(UserId, num);
+            var strs = mgr.GetRecentNewCase(UserId, num, true);
             if (mgr.ErrNumber != 0)
             {
                 EchoError(mgr);
@@ -513,10 +513,10 @@ namespace EsWeb.Controllers
                     EchoError(tmpMgr);
                 }
                 tmpMgr.GetDesigners(ref tmp, tmp.RtName);
-                thumbInGrid = (tmp.Prop as ESCore.ItemBase.NewItem.Prop.cTmpProp).ThumbShowInGrid;
-                mouseEnterShowPic = (tmp.Prop as ESCore.ItemBase.NewItem.Prop.cTmpProp).MouseEnterShowPic;
-                showRelMark = ((ESCore.ItemBase.NewItem.Prop.cTmpProp)tmp.Prop).ShowRelDocMark;
-                isCustomOrd = (tmp.Prop as ESCore.ItemBase.NewItem.Prop.cTmpProp).CustomOrd && tabs[0].Style == CESEnum_TabStyle.Grid;
+                thumbInGrid = (tmp.Prop as cTmpProp).ThumbShowInGrid;
+                mouseEnterShowPic = (tmp.Prop as cTmpProp).MouseEnterShowPic;
+                showRelMark = ((cTmpProp)tmp.Prop).ShowRelDocMark;
+                isCustomOrd = (tmp.Prop as cTmpProp).CustomOrd && tabs[0].Style == CESEnum_TabStyle.Grid;
                 meta = Util.Mixin(meta, new
                 {
                     isMyDesign = tmp.DesignAcl.Exists(a => a.DesignerId == UserId),
@@ -644,8 +644,7 @@ namespace EsWeb.Controllers
         {
             ESRtTableRepo t = new ESRtTableRepo();
             t.Connect( st , "" , Util.localDbKey(st));
-            var tabs = t.GetAll_Local(rtId, DBHelper.CreateDba2Local(Util.localDbKey(st)),
-                forMultiRtTable: true);
+            var tabs = t.GetAll_Local(rtId, DBHelper.CreateDba2Local(Util.localDbKey(st)));
 
             if (tabs.Count == 0)
             {
@@ -675,7 +674,7 @@ namespace EsWeb.Controllers
         {
             ESQryRepo mgr = new ESQryRepo();
             mgr.Connect(st);
-            var qry = mgr.GetOne(id, true, check: true, userId: this.UserId);
+            var qry = mgr.GetOne(id, true, userId: this.UserId);
             int recordCount = 0;
             string message = "";
             var dt = mgr.GetData(qry, ref recordCount, ref message, 0, 0, "", "", true).ToDataTable(null, "");
@@ -701,7 +700,7 @@ namespace EsWeb.Controllers
         {
             ESQryRepo mgr = new ESQryRepo();
             mgr.Connect(st);
-            var qry = mgr.GetOne(id, true, check: true, userId: UserId );
+            var qry = mgr.GetOne(id, true, userId: UserId );
             if (qry == null)
             {
                 EchoError(mgr);

@@ -182,3 +182,11 @@ public enum MbFuncLinkType
 {
     Form = MbFunctionLinkType.Template, AskSheet = MbFunctionLinkType.Query,
 }
+
+/// <summary>
+/// Where a field name is written (Util.FormatFldName): in a DataTable.Select expression.
+/// </summary>
+public enum FormPos
+{
+    Selecter,
+}

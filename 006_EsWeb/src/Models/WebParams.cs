@@ -535,6 +535,108 @@ namespace EsWeb.Models
         }
     }
 
+    /// <summary>Cases of one template (RcIds, comma separated) whose fields are set to the same values (Flds, as
+    /// GetBacthUpdFlds lists them, with Val).</summary>
+    public class BatchUpdParam
+    {
+        public string RtId { get; set; }
+        public string RcIds { get; set; }
+        public List<InputFldParam> Flds { get; set; } = new List<InputFldParam>();
+
+        /// <summary>The values by field id, as ESRtTableRepo.BatchUpdCaseData takes them.</summary>
+        public Dictionary<int, string> ToDic()
+        {
+            return (Flds ?? new List<InputFldParam>()).ToDictionary(f => f.Id, f => f.Val ?? "");
+        }
+    }
+
+    /// <summary>A line of a case's print log.</summary>
+    public class PrintLogModel
+    {
+        public int PrtId { get; set; }
+        public DateTime PrtTime { get; set; }
+        public string UserName { get; set; }
+        public string Client { get; set; }
+        public string TName { get; set; }
+    }
+
+    /// <summary>A user's list options of one table (SetDataOption): hidden fields and field order (field ids, comma
+    /// separated) and the sort fields.</summary>
+    public class DataOptionParam
+    {
+        public int Id { get; set; }
+        public string HiddenFlds { get; set; }
+        public string FldsOrd { get; set; }
+        public List<DataOptionOrd> Ords { get; set; } = new List<DataOptionOrd>();
+    }
+
+    /// <summary>A sort field of a list: its id, OrdType 2 descending.</summary>
+    public class DataOptionOrd
+    {
+        public int Id { get; set; }
+        public int OrdType { get; set; }
+    }
+
+    /// <summary>The user's list options (ES_UserOption.DataOption) as cESM and cGetData read them:
+    /// &lt;root&gt;&lt;rtt id hidden fldsord&gt;&lt;ord id ordType/&gt;...&lt;/rtt&gt;&lt;/root&gt;, one rtt a table.</summary>
+    public class XmlDataOption
+    {
+        readonly System.Xml.XmlDocument _doc = new System.Xml.XmlDocument();
+
+        public XmlDataOption(string xml)
+        {
+            _doc.LoadXml(string.IsNullOrEmpty(xml) ? "<root/>" : xml);
+        }
+
+        /// <summary>The options of table id, null when it has none.</summary>
+        public RttOption this[int id]
+        {
+            get
+            {
+                var e = _doc.DocumentElement.SelectSingleNode("rtt[@id='" + id + "']") as System.Xml.XmlElement;
+                return e == null ? null : new RttOption(e);
+            }
+        }
+
+        public RttOption Add(int id)
+        {
+            var e = _doc.CreateElement("rtt");
+            e.SetAttribute("id", id.ToString());
+            _doc.DocumentElement.AppendChild(e);
+            return new RttOption(e);
+        }
+
+        public string Xml => _doc.OuterXml;
+
+        public class RttOption
+        {
+            readonly System.Xml.XmlElement _e;
+            public RttOption(System.Xml.XmlElement e) { _e = e; }
+
+            public string HiddenFlds { get => _e.GetAttribute("hidden"); set => _e.SetAttribute("hidden", value ?? ""); }
+            public string FldsOrd { get => _e.GetAttribute("fldsord"); set => _e.SetAttribute("fldsord", value ?? ""); }
+            public List<DataOptionOrd> Ords
+            {
+                get => _e.ChildNodes.OfType<System.Xml.XmlElement>().Select(o => new DataOptionOrd
+                {
+                    Id = int.TryParse(o.GetAttribute("id"), out var i) ? i : 0,
+                    OrdType = int.TryParse(o.GetAttribute("ordType"), out var t) ? t : 0
+                }).ToList();
+                set
+                {
+                    while (_e.HasChildNodes) _e.RemoveChild(_e.FirstChild);
+                    foreach (var o in value ?? new List<DataOptionOrd>())
+                    {
+                        var c = _e.OwnerDocument.CreateElement("ord");
+                        c.SetAttribute("id", o.Id.ToString());
+                        c.SetAttribute("ordType", o.OrdType.ToString());
+                        _e.AppendChild(c);
+                    }
+                }
+            }
+        }
+    }
+
     /// <summary>The users of an application that the session time-out leaves alone; stored as
     /// &lt;root&gt;&lt;user appId userIds/&gt;&lt;/root&gt;, as the server's time-out check reads it.</summary>
     public class TimeOutExceptionUsersParam

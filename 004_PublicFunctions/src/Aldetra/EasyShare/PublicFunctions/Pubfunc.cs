@@ -672,6 +672,15 @@ namespace Aldetra.EasyShare.PublicFunctions
         }
 
         /// <summary>
+        /// Whether two field names (a hidden field of a list and a column of its data) are the same field; case is not
+        /// compared, as in f_itemExists.
+        /// </summary>
+        public static bool IsSameFldNo(string fld1, string fld2)
+        {
+            return string.Equals(fld1, fld2, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
         /// 判断指定值是否存在于列表中
         /// </summary>
         /// <param name="item"></param>
