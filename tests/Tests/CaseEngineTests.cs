@@ -41,7 +41,7 @@ public class CaseEngineTests
 
     /// <summary>A new case of tmp through cESM, with the values the form's client writes into the case's
     /// local table (T&lt;table id&gt;, F&lt;field id&gt;); returns its RcId.</summary>
-    static string SaveCase(CESTypeConnState st, cTmp tmp, ESRtTable rtt, string localKey, string item, int qty)
+    internal static string SaveCase(CESTypeConnState st, cTmp tmp, ESRtTable rtt, string localKey, string item, int qty)
     {
         var esm = new cESM();
         esm.Connect(st, "", localKey);

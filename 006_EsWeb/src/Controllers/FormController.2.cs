@@ -427,13 +427,6 @@ namespace EsWeb.Controllers {
 			var ds = new System.Data.DataSet();
 			var book = new NPOI.XSSF.UserModel.XSSFWorkbook();
 			var tbs = GetTmpTables(rtId);
-			if (!string.IsNullOrEmpty(filter)) {
-				filter = GetFilter(filter);
-			}
-			if (!string.IsNullOrEmpty(globalFilter)) {
-				var gfilter = GetGlobalFilter(tbs[0].RtName, globalFilter);
-				filter = tbs.AppendFilterConds(filter, gfilter);
-			}
 			var hiddenCol = "";
 			var tb = tbs[0];
 			var dt = isAll ? GetRcForExport(rtId, ref hiddenCol, sort, order, grp, filter, kw, "", attach ? Util.GetLinkFldNames(tb.Fields) : null, isTodo, isDone, wftId, false, globalFilter) :

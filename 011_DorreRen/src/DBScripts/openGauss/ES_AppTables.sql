@@ -4276,6 +4276,8 @@ create table if not exists ES_WfTask (
   CanBatchDealWi int,
   _dealPrt text,
   _readPrt text,
+  PrtEnabled int,
+  PrtReadEnabled int,
   PId int,
   TDesc varchar(500),
   Flag int,

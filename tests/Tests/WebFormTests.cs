@@ -1,0 +1,77 @@
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using ESCore;
+using Newtonsoft.Json.Linq;
+using NPOI.XSSF.UserModel;
+using Xunit;
+
+/// <summary>Lists of a template's cases through api/Form (issue 18): a query with a filter, and its Excel export.</summary>
+public class WebFormTests : IClassFixture<WebApp>
+{
+    readonly WebApp _app;
+    public WebFormTests(WebApp app) { _app = app; }
+
+    static (string rtId, string ink, string filter) _orders;
+
+    /// <summary>Three cases of "Orders" (Pen 3, Ink 7, Pad 9), made once for the class, and the condition Qty &gt; 5 and
+    /// Item = Ink set as the user's filter (SetCondFilter); returns the client, the template, Ink's case and the filter.</summary>
+    async Task<(HttpClient c, string rtId, string ink, string filter)> Orders()
+    {
+        var c = await _app.LoggedIn();
+        if (_orders.rtId != null) return (c, _orders.rtId, _orders.ink, _orders.filter);
+        var st = _app.St;
+        st.loginInfo.userId = 1;
+        st.loginInfo.userName = "Admin";
+        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt);
+        CaseEngineTests.SaveCase(st, tmp, rtt, "lst1", "Pen", 3);
+        string ink = CaseEngineTests.SaveCase(st, tmp, rtt, "lst2", "Ink", 7);
+        CaseEngineTests.SaveCase(st, tmp, rtt, "lst3", "Pad", 9);
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, UserId, R, C, U, D, Oper, Export) values ({tmp.ObjId}, '{tmp.RtId}', 1, 1, 1, 1, 1, 1, 1)");
+
+        string tid = rtt.Id.ToString(), item = rtt.Fields[0].Id.ToString(), qty = rtt.Fields[1].Id.ToString();
+        var set = await WebApp.Post(c, "/api/Form/SetCondFilter", ("rtId", tmp.RtId), ("isQry", "false"), ("filter", ""),
+            ("data[0][tid]", tid), ("data[0][fid]", qty), ("data[0][op]", ">"), ("data[0][val]", "5"), ("data[0][val2]", ""),
+            ("data[0][leftBracket]", ""), ("data[0][rightBracket]", ""), ("data[0][logic]", "and"),
+            ("data[1][tid]", tid), ("data[1][fid]", item), ("data[1][op]", "="), ("data[1][val]", "Ink"), ("data[1][val2]", ""),
+            ("data[1][leftBracket]", ""), ("data[1][rightBracket]", ""), ("data[1][logic]", "and"));
+        Assert.True(0 == (int)set["ret"], set.ToString());
+        _orders = (tmp.RtId, ink, (string)set["data"]["filter"]);
+        return (c, _orders.rtId, _orders.ink, _orders.filter);
+    }
+
+    [Fact]
+    public async Task AListQueriedWithAFilterKeepsOnlyTheMatchingCases()
+    {
+        var (c, rtId, ink, filter) = await Orders();
+        var list = await WebApp.Post(c, "/api/Form/GetData", ("rtId", rtId), ("filter", filter));
+        Assert.True(0 == (int)list["ret"], list.ToString());
+        var rows = list["data"]["data"];
+        Assert.True(rows != null && new[] { ink }.SequenceEqual(rows.Select(r => (string)((JObject)r).GetValue("_rcId", System.StringComparison.OrdinalIgnoreCase))), list.ToString());
+    }
+
+    /// <summary>The list export (ExportAsync, type 1) runs in the background; its workbook is fetched through api/File
+    /// (ExportResult, DownloadFile) and holds the heads and the one case the filter keeps.</summary>
+    [Fact]
+    public async Task AFilteredListIsExportedToAWorkbook()
+    {
+        var (c, rtId, _, filter) = await Orders();
+        var started = await WebApp.Post(c, "/api/Form/ExportAsync", ("rtId", rtId), ("type", "1"), ("isAll", "true"), ("filter", filter));
+        Assert.True(0 == (int)started["ret"], started.ToString());
+        string tk = (string)started["data"]["token"];
+        JObject res = null;
+        for (int i = 0; i < 100; i++)
+        {
+            res = JObject.Parse(await c.GetStringAsync("/api/File/ExportResult?tk=" + tk));
+            if ((int)res["data"]["process"] != 0) break;
+            await Task.Delay(200);
+        }
+        Assert.True(100 == (int)res["data"]["process"], res.ToString());
+        var down = await c.GetAsync("/api/File/DownloadFile?tk=" + tk);
+        Assert.True(down.IsSuccessStatusCode, down.StatusCode.ToString());
+        var sheet = new XSSFWorkbook(await down.Content.ReadAsStreamAsync()).GetSheetAt(0);
+        var cells = Enumerable.Range(0, sheet.LastRowNum + 1).Select(r => sheet.GetRow(r)).Where(r => r != null)
+            .Select(r => string.Join("|", r.Cells.Select(x => x.ToString())).ToLowerInvariant()).ToArray();
+        Assert.Equal(new[] { "item|qty", "ink|7" }, cells); // PostgreSQL gives the column names in lower case
+    }
+}
