@@ -1141,7 +1141,7 @@ public enum CESEnum_TabStyle
     HTab = byRow, emtsColTable = byCol, 尺寸随内容扩展_从左向右 = byCol, 横向大容量 = byRow, en_VerticalTableByCol = byCol,
     ts_LeftLoop = byCol, Sn_ = byCol, cstTsTwo = byCol, Cross = cross, CrossTab = cross, ESEnum_TabStyle_CrossTab = cross,
     Matrix = cross, 尺寸随内容扩展_横纵展开 = cross, ts_28Unit = cross, TabGird = cross, Matchrng = cross, Report = cross,
-    按单元格 = cross, cstTsFirstRowName = cross, ESS_ALL = cross,
+    按单元格 = cross, cstTsFirstRowName = cross, ESS_ALL = unknown,
 }
 
 /// <summary>

@@ -25,7 +25,9 @@ public class WebApiTests
         var st = _app.St;
         st.loginInfo.userId = 1;
         st.loginInfo.userName = "Admin";
-        var tmp = CaseEngineTests.NewTmp(st, out _);
+        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt);
+        // The fields sit in the form's cells A2 and B2, as the designer places them.
+        TestDb.Scalar("es_web", $"update esapp1.ES_Rtts set SheetId = 1 where RtId = '{tmp.RtId}'; update esapp1.ES_Rtfs set SheetId = 1, Rf = 2, Rt = 2, Cf = 1, Ct = 1 where RtfId = {rtt.Fields[0].Id}; update esapp1.ES_Rtfs set SheetId = 1, Rf = 2, Rt = 2, Cf = 2, Ct = 2 where RtfId = {rtt.Fields[1].Id}");
         var tmpRepo = new cTmpRepo();
         tmpRepo.Connect(st);
         Assert.True(tmpRepo.SaveCss(tmp.RtId, "<WebContent ver=\"1.1\"><bk><sh i=\"1\" n=\"Orders\" rn=\"2\" cn=\"2\"><att><standard height=\"15\" width=\"80\"/></att></sh></bk><cs><cssh i=\"1\"/></cs><css/><sts/></WebContent>"), tmpRepo.ErrDescription);
@@ -49,7 +51,7 @@ public class WebApiTests
         string sign = Md5("ak1" + "sec1" + token + ts); // values ordered by name: AppKey, AppSecret, ESServer_access_token, Timestamp
         var made = await Call("NewCase", "{\"rtName\":\"Orders\",\"filler\":\"Admin\",\"records\":[{\"dts\":[{\"dtName\":\"Orders\",\"datas\":[{\"flds\":[{\"fldName\":\"Item\",\"value\":\"Pen\"},{\"fldName\":\"Qty\",\"value\":\"3\"}]}]}]}]}", sign);
         Assert.True(0 == (int)made["errcode"], made.ToString());
-        Assert.Equal(tmp.RtId, TestDb.Scalar("es_web", "select RtId from esapp1.ES_RepCase"));
+        Assert.Equal("Pen 3", TestDb.Scalar("es_web", $"select item || ' ' || qty from esapp1.orders o join esapp1.ES_RepCase c on c.RcId = o.ExcelServerRcId where c.RtId = '{tmp.RtId}'"));
 
         Assert.Equal(103, (int)(await Call("NewCase", "{}", Md5("x")))["errcode"]);
     }

@@ -23,7 +23,7 @@ namespace EsWeb.Utility.ESWebCore
         // The case: key in the session, template, case, workflow instance, task and work items.
         public string kk = "", RtId = "", RtName = "", RcId = "", piId = "", WiId = "", OpenWiId = "", wftName = "";
         public int wftId, isFirst;
-        public bool IsNew, IsNewWi, IsReadOnly, bWiIsReadOnly, WiIsTempSaved, IsLink, IsNotice, hasTransData, Visible, isWps;
+        public bool IsNew = true, IsNewWi, IsReadOnly, bWiIsReadOnly, WiIsTempSaved, IsLink, IsNotice, hasTransData, Visible, isWps;
         public bool CaseLocked, NfsErr, bLogoutAfterCommit, bSaveRetData, bCaseEdit, bCaseRedo;
         // The template's layout, the file behind it and the links.
         public string TpXml = "", TpXml_old = "", XlsFilePath = "", LinkFlds = "", StsXmlToJson = "", PrintProp = "";

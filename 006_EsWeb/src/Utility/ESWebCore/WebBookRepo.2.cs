@@ -193,7 +193,7 @@ namespace EsWeb.Utility.ESWebCore
             {
                 // The change list is rebuilt only when some table has entries; otherwise the
                 // caller's string stays as passed.
-                changedFlds = joinHash(ref TabFld);
+                changedFlds = joinHash(ref TabFld, ";", ":", true);
             }
 
 
@@ -363,7 +363,7 @@ namespace EsWeb.Utility.ESWebCore
 
                 if (TabFld.Count > 0)
                 {
-                    changedFlds = joinHash(ref TabFld);
+                    changedFlds = joinHash(ref TabFld, ";", ":", true);
                 }
 
 
