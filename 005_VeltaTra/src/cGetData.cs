@@ -1796,7 +1796,7 @@ public class cGetData : BOSet
 
         CLDBCommon.cESParams argPara = new CLDBCommon.cESParams();
 
-        DBHelper.SetCol(ref argPara, "<rtId>", rtId, ESDataTypes.tpInt, false);
+        DBHelper.SetCol(ref argPara, "<rtId>", rtId, ESDataTypes.tpString, false);
 
         _where = SqlHelper.MakeSql(_where, argPara, m_oConnState.dbmsType);
 

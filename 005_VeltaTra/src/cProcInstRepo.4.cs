@@ -197,7 +197,7 @@ public partial class cProcInstRepo : BOSet1
     internal string _GetTaskUser(CESType_Operator opUser, string kk, cWfTask wft,
         string piId, ref string userIds, TestTask test = null)
     {
-        // Working out users runs its own queries and must not be called inside a transaction.
+        // Working out users runs its own queries and must not be called inside a transaction this repository began itself.
         this.ThrowError_ifHasTrans("不能在事务中调用cProcInstRepo._GetTaskUser()");
         // The result is always rebuilt from scratch, so any value passed in by the caller is
         // discarded.
@@ -821,11 +821,12 @@ public partial class cProcInstRepo : BOSet1
     }
 
     /// <summary>
-    /// Raises msg when a transaction is open on this repository's connection.
+    /// Raises msg when this repository has begun a transaction of its own (one it joined, as cESM's
+    /// saves share theirs, does not count).
     /// </summary>
     private void ThrowError_ifHasTrans(string msg)
     {
-        if (m_oDba != null && m_oDba.inTrans)
+        if (m_iTransNum > 0)
             ThrowError(msg);
     }
 }

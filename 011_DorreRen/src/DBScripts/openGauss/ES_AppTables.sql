@@ -922,6 +922,20 @@ create table if not exists ES_DMBASELINE_DOCS (
   REVISION int
 )
 ;
+create table if not exists ES_DMBASELINE_DOC_DEPEND (
+  BASELINE_ID int,
+  DOC_ID int,
+  DEPENDON_DOC_ID int,
+  DEPENDON_REVISION int
+)
+;
+create table if not exists ES_DMBASELINE_DOC_LINK (
+  BASELINE_ID int,
+  DOC_ID int,
+  LINKTO_DOC_ID int,
+  LINKTO_REVISION int
+)
+;
 create table if not exists ES_DMBASELINE_FOLDER (
   BASELINE_ID int,
   FOLDER_ID int,
