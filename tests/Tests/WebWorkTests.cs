@@ -41,7 +41,8 @@ public class WebWorkTests : IClassFixture<WebApp>
     }
 
     /// <summary>A case of a flow "Fill" -> "Check" (user B), sent on by the Admin as the form's submit does, is in B's
-    /// to-do list (GetTodo); B sends it back (BackWi) and it is the Admin's to do again.</summary>
+    /// to-do list (GetTodo); B sends it back (BackWi) and it is the Admin's to do again; sent on in a batch (DoWis, the
+    /// next user worked out from the flow), it is B's again.</summary>
     [Fact]
     public async Task ACaseSentOnIsInTheNextUsersTodoAndIsSentBack()
     {
@@ -86,7 +87,9 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.True(0 == (int)back["ret"], back.ToString());
         Assert.DoesNotContain(Rows(await WebApp.Post(b, "/api/Wi/GetTodo")), r => (string)r["_rcId"] == rcId);
 
-        Assert.Contains(Rows(await WebApp.Post(admin, "/api/Wi/GetTodo")), r => (string)r["_rcId"] == rcId);
+        var again = Rows(await WebApp.Post(admin, "/api/Wi/GetTodo")).Single(r => (string)r["_rcId"] == rcId);
+        Ok(await WebApp.Post(admin, "/api/Wi/DoWis", ("dowi.RtId", tmp.RtId), ("dowi.Items[0].RcId", rcId), ("dowi.Items[0].WiId", (string)again["_wiId"])));
+        Assert.Contains(Rows(await WebApp.Post(b, "/api/Wi/GetTodo")), r => (string)r["_rcId"] == rcId);
     }
 
     /// <summary>A file uploaded into a folder of a repository the Admin manages (file server: the stand-in on a local
@@ -111,6 +114,25 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.Equal(2, Convert.ToInt32(TestDb.Scalar("es_web", $"select REVISION from esapp1.ES_DMDOC where DOC_ID = {docId}")));
         string onServer = Directory.GetFiles(Path.Combine(tmp, "nfs", "dm", "specs", "trunk"), "*", SearchOption.AllDirectories).Single();
         Assert.Equal("second", File.ReadAllText(onServer));
+        Directory.Delete(tmp, true);
+    }
+
+    /// <summary>A baseline made of a repository (CreateBaseline) lists the repository's documents (GetBaselineDocs).</summary>
+    [Fact]
+    public async Task ABaselineOfARepositoryListsItsDocuments()
+    {
+        string tmp = Path.Combine(Path.GetTempPath(), "web-bl-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", tmp);
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMREPOSITORY(REPOSITORY_ID,NAME,SERVER,PORT,PHYPATH,FOLDER_ID,SetFileReadOnly) values (2,'Plans','127.0.0.1',8888,'/dm/plans',2,0)");
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMFOLDER(FOLDER_ID,FOLDER_NAME,PARENT_FOLDER_ID,PATH_ID,PATH_NAME,FOLDER_LEVEL,INHERIT_SUPER,REPOSITORY_ID) values (2,'Plans',0,'.2.','Plans',1,0,2)");
+        var c = await _app.LoggedIn();
+        Ok(await WebApp.Post(c, "/api/DM/SetRepoAdmin", ("repoId", "2"), ("userIds", "1")));
+        Ok(await PostFile(c, "/api/DM/UploadNew", "plan", ("fid", "2")));
+        Ok(await WebApp.Post(c, "/api/DM/AddFile", ("fid", "2"), ("fn", "spec.txt"), ("type", "0"), ("name", "Plan"), ("chkout", "false")));
+
+        Ok(await WebApp.Post(c, "/api/DM/CreateBaseline", ("repId", "2"), ("name", "v1"), ("desc", "first")));
+        string id = (string)Ok(await WebApp.Post(c, "/api/DM/GetBaselines", ("repId", "2")))["data"]["rows"].Single()["id"];
+        Assert.Equal("Plan", (string)Ok(await WebApp.Post(c, "/api/DM/GetBaselineDocs", ("id", id)))["data"]["rows"].Single()["name"]);
         Directory.Delete(tmp, true);
     }
 
