@@ -11,17 +11,17 @@ using Xunit;
 /// <summary>Case engine (005): a form template with one table, a case of it saved through cESM and read back.</summary>
 public class CaseEngineTests
 {
-    /// <summary>A template "Orders" with a simple table (Item text, Qty number) as the designer adds it.</summary>
-    internal static cTmp NewTmp(CESTypeConnState st, out ESRtTable rtt, Action<cTmp> beforeTables = null)
+    /// <summary>A template "Orders" (or name) with a simple table (Item text, Qty number) as the designer adds it.</summary>
+    internal static cTmp NewTmp(CESTypeConnState st, out ESRtTable rtt, Action<cTmp> beforeTables = null, string name = "Orders")
     {
         var tmpRepo = new cTmpRepo();
         tmpRepo.Connect(st);
-        var tmp = new cTmp { RtName = "Orders", RtNo = "O1" };
+        var tmp = new cTmp { RtName = name, RtNo = name };
         string book = Path.Combine(Path.GetTempPath(), "orders.xlsx");
         using (var f = File.Create(book)) { var wb = new NPOI.XSSF.UserModel.XSSFWorkbook(); wb.CreateSheet("Orders"); wb.Write(f); }
         Assert.True(tmpRepo.Add(ref tmp, book), tmpRepo.ErrDescription);
         beforeTables?.Invoke(tmp);
-        rtt = new ESRtTable { RtId = tmp.RtId, Name = "Orders", Style = CESEnum_TabStyle.simple };
+        rtt = new ESRtTable { RtId = tmp.RtId, Name = name, Style = CESEnum_TabStyle.simple };
         rtt.Fields.Add(new ESRtField { Name = "Item", RealName = "Item", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50 });
         rtt.Fields.Add(new ESRtField { Name = "Qty", RealName = "Qty", BaseType = CESEnum_BaseType.esBaseTypeNum });
         var rtRepo = new ESRtTableRepo();
@@ -41,7 +41,7 @@ public class CaseEngineTests
 
     /// <summary>A new case of tmp through cESM, with the values the form's client writes into the case's
     /// local table (T&lt;table id&gt;, F&lt;field id&gt;); returns its RcId.</summary>
-    static string SaveCase(CESTypeConnState st, cTmp tmp, ESRtTable rtt, string localKey, string item, int qty)
+    internal static string SaveCase(CESTypeConnState st, cTmp tmp, ESRtTable rtt, string localKey, string item, int qty)
     {
         var esm = new cESM();
         esm.Connect(st, "", localKey);

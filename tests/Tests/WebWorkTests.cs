@@ -136,6 +136,22 @@ public class WebWorkTests : IClassFixture<WebApp>
         Directory.Delete(tmp, true);
     }
 
+    /// <summary>A template's saved cases are listed to relate a document to (GetTmpRelFormList: the template's list query).</summary>
+    [Fact]
+    public async Task ATemplatesCasesAreListedToRelateADocumentTo()
+    {
+        var st = _app.St;
+        st.loginInfo.userId = 1;
+        st.loginInfo.userName = "Admin";
+        cTmp tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, name: "Parts");
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, UserId, R) values ({tmp.ObjId}, '{tmp.RtId}', 1, 1)");
+        string rcId = CaseEngineTests.SaveCase(st, tmp, rtt, "rel1", "Bolt", 3);
+
+        var c = await _app.LoggedIn();
+        var listed = Ok(await WebApp.Post(c, "/api/DM/GetTmpRelFormList", ("rtId", tmp.RtId), ("pageId", "1"), ("pageSize", "10")));
+        Assert.Equal(rcId, (string)listed["data"]["dt"].Single()["_rcId"]);
+    }
+
     /// <summary>A to-do message queued for the user (ESImQ) is delivered by the IM server (004's, started as its host does, ImServerRun)
     /// once the web session joins it (GetIm, ImClient over TCP), and listed by GetImMsg (the setting WebSocketType 2: the
     /// browser polls instead of a push socket).</summary>

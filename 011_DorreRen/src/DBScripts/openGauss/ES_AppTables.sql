@@ -4320,7 +4320,9 @@ create table if not exists ES_WfTask (
   ShapeName varchar(50),
   PrintTimes int,
   TSpec text,
-  TodoUserCanDel int
+  TodoUserCanDel int,
+  PrtEnabled int,
+  PrtReadEnabled int
 )
 ;
 create table if not exists es_wftauthscope (
