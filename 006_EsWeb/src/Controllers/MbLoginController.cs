@@ -30,7 +30,8 @@ namespace EsWeb.Controllers
 
             try
             {
-                var esUserRepo = new ESUserRepo(thisConn1);
+                var esUserRepo = new ESUserRepo();
+                esUserRepo.Connect(thisConn1, "", "");
                 string verCode = "";
                 bool codeNeedChange = false;
                 var user = esUserRepo.GetOne(mobilePhone, CESEnum_UserFilterType.mobilephone);
@@ -39,7 +40,7 @@ namespace EsWeb.Controllers
                     return Api(new { err = CESEnum_LoginErrResult.ERR_VERIFYCODE_WRONG });
                 }
 
-                if (!esUserRepo.SetVerCode(user.Login, CESEnum_VerCodeType.iEw, ref verCode, ref codeNeedChange))
+                if (!esUserRepo.SetVerCode(user.Login, (int)CESEnum_VerCodeType.iEw, ref verCode, ref codeNeedChange))
                 {
                     EchoError(esUserRepo);
                 }

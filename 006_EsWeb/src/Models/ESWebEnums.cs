@@ -73,9 +73,18 @@ public enum CESEnum_WorkFlowNo
     NoError,
 }
 
+/// <summary>The mobile login's verification code (MbLoginController): SetVerCode and SendVerCode take it as the minutes
+/// the code stays valid, as the web login's own codes (5).</summary>
 public enum CESEnum_VerCodeType
 {
-    iEw,
+    iEw = 5,
+}
+
+/// <summary>Edition numbers of the web (loginInfo.feature, CESEnum_Feature's scale). ESEA is what the mobile login's
+/// pre-login connection carries while it reads the user and queues a verification code; nothing on that path reads it.</summary>
+public static class CConst_ESWebFeature
+{
+    public const int ESEA = (int)CESEnum_Feature.xz;
 }
 
 public enum CESEnum_SuperRuleType

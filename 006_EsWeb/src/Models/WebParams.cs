@@ -1008,4 +1008,25 @@ namespace EsWeb.Models
         public int rcId, lstFiller, wiId, lockState, dlDate, state1, canUpdate, CanDelete, canExport, canPrint, isFirst, noticeState,
             canLock, canUnlock, lockDeleteState, canWatchWfProc, canPrintDeal, canPrintRead, read, tId, canReturn, saveRetData;
     }
+
+    /// <summary>The mobile login's form (MbLoginController.IESWebLogin, posted as JSON in "login").</summary>
+    public class LoginInfoParam
+    {
+        public string Host { get; set; }
+        public int Port { get; set; }
+        public string AppServer { get; set; }
+        public string Db { get; set; }
+        public string Uid { get; set; }
+        public string Pwd { get; set; }
+        public bool RememberPwd { get; set; }
+        public string VerCode { get; set; }
+        public int WxAgentId { get; set; }
+        public long DingAgentId { get; set; }
+        public bool BindWxUid { get; set; }
+        public string WxUid { get; set; }
+        public bool BindWxOpenId { get; set; }
+        public string MiniOpenId { get; set; }
+        public string FromMenuId { get; set; }
+        public CESEnum_LoginErrResult LoginErr { get; set; }
+    }
 }
