@@ -30,6 +30,19 @@ public class WebAdminTests : IClassFixture<WebApp>
         Assert.Null(TestDb.Scalar("es_web", "select 1 from information_schema.schemata where schema_name = 'esapp2'"));
     }
 
+    /// <summary>A log backup plan saved by the system admin is listed (ESSystem's ES_v_LogBkPlan); the save's notice to
+    /// the application server after it is refused here, so its answer is that error.</summary>
+    [Fact]
+    public async Task ALogBackupPlanIsSavedAndListed()
+    {
+        var c = _app.CreateClient();
+        c.DefaultRequestHeaders.Add("estoken", await c.GetStringAsync("/test/login?db=ESSystem"));
+        await WebApp.Post(c, "/api/SysAdmin/SaveLogBakPlan", ("taskId", "0"), ("taskName", "logs1"), ("appIds", "1"), ("path", "/tmp"));
+        var list = await WebApp.Post(c, "/api/SysAdmin/GetLogBakPlanList");
+        Assert.True(0 == (int)list["ret"], list.ToString());
+        Assert.Equal("logs1", (string)list["data"]?[0]?["taskName"]);
+    }
+
     /// <summary>The mobile to-do summary: per task the work items on the user, as a flow leaves them (a case of the
     /// template at its task "Check", on the Admin, unread).</summary>
     [Fact]
