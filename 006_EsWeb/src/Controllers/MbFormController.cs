@@ -1414,7 +1414,7 @@ namespace EsWeb.Controllers
       {
         fileType = Path.GetExtension(pics[picNo]);
         workDirTmp += Path.DirectorySeparatorChar + newNo + fileType;
-        File.Copy(pics[picNo], workDirTmp);
+        System.IO.File.Copy(pics[picNo], workDirTmp);
         return fm.SetFile2Fld(workDirTmp, rtfId, rowIndex, "", "");
       }
       else
