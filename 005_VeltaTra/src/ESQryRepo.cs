@@ -534,7 +534,7 @@ public class ESQryRepo : cBORepo
                 SubTable("ES_v_QryAclUser").SetFilter("UserId", userId);
             }
 
-            if (!GetOne(false, tablesToGet))
+            if (!GetOne(false, tablesToGet, "", false))
             {
                 return null;
             }
@@ -583,7 +583,7 @@ public class ESQryRepo : cBORepo
 
             SubTable("ES_StdQry").SetFilter("TaskId", taskId);
             string tablesToGet = SubTablesToGet_() + (withFld ? ",ES_StdFld" : "");
-            if (!GetOne(false, tablesToGet))
+            if (!GetOne(false, tablesToGet, "", false))
             {
                 return null;
             }
@@ -614,7 +614,7 @@ public class ESQryRepo : cBORepo
                 tablesToGet += ",ES_v_QryAclUser";
                 SubTable("ES_v_QryAclUser").SetFilter("UserId", userId);
             }
-            if (!GetOne(false, tablesToGet))
+            if (!GetOne(false, tablesToGet, "", false))
             {
                 return null;
             }

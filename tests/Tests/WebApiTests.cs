@@ -18,19 +18,25 @@ public class WebApiTests
 
     static string Md5(string s) => Convert.ToHexString(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(s)));
 
-    /// <summary>The open REST API: a token for the app key, then a new case with a signed request; a bad signature is refused.</summary>
+    /// <summary>The open REST API: a token for the app key, then a new case with a signed request, read back through
+    /// a query the designer saved (api/Module/SaveQry); a bad signature is refused.</summary>
     [Fact]
     public async Task GetTokenThenNewCaseWithASignedRequest()
     {
         var st = _app.St;
         st.loginInfo.userId = 1;
         st.loginInfo.userName = "Admin";
-        var tmp = CaseEngineTests.NewTmp(st, out _);
+        var tmp = CaseEngineTests.NewTmp(st, out var rtt);
         var tmpRepo = new cTmpRepo();
         tmpRepo.Connect(st);
         Assert.True(tmpRepo.SaveCss(tmp.RtId, "<WebContent ver=\"1.1\"><bk><sh i=\"1\" n=\"Orders\" rn=\"2\" cn=\"2\"><att><standard height=\"15\" width=\"80\"/></att></sh></bk><cs><cssh i=\"1\"/></cs><css/><sts/></WebContent>"), tmpRepo.ErrDescription);
         TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, UserId, R, C, U, D) values ({tmp.ObjId}, 1, 1, 1, 1, 1)");
-        TestDb.Scalar("es_web", $"insert into esapp1.ES_WebApiSetting (Id, KeyName, Enable, AppKey, AppSecret, AllowObjIds, Names) values (1, 'k', 1, 'ak1', 'sec1', '{tmp.ObjId}', 'NewCase')");
+        string t = "tbls[t" + rtt.DtId + "].Flds[0].";
+        var qry = await WebApp.Post(await _app.LoggedIn(), "/api/Module/SaveQry", ("name", "OrderList"), ("no", "Q1"), ("parent", "0"), ("ds.DtId", rtt.DtId.ToString()),
+            ("ds.DtName", "Orders"), (t + "FldId", rtt.Fields[0].BaseFldId.ToString()), (t + "FldName", "Item"), (t + "BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()));
+        Assert.True(0 == (int)qry["ret"], qry.ToString());
+        var qryObjId = TestDb.Scalar("es_web", "select ObjId from esapp1.ES_StdQry where StdId = " + qry["data"]["id"]);
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_WebApiSetting (Id, KeyName, Enable, AppKey, AppSecret, AllowObjIds, Names) values (1, 'k', 1, 'ak1', 'sec1', '{tmp.ObjId},{qryObjId}', 'NewCase,GetQryData')");
         var c = _app.CreateClient();
         string ts = DateTimeOffset.Now.ToUnixTimeSeconds().ToString();
         var tok = JObject.Parse(await c.GetStringAsync($"/api/GetToken?AppKey=ak1&Timestamp={ts}&Sign={Md5("ak1" + ts + "sec1")}"));
@@ -50,6 +56,9 @@ public class WebApiTests
         var made = await Call("NewCase", "{\"rtName\":\"Orders\",\"filler\":\"Admin\",\"records\":[{\"dts\":[{\"dtName\":\"Orders\",\"datas\":[{\"flds\":[{\"fldName\":\"Item\",\"value\":\"Pen\"},{\"fldName\":\"Qty\",\"value\":\"3\"}]}]}]}]}", sign);
         Assert.True(0 == (int)made["errcode"], made.ToString());
         Assert.Equal(tmp.RtId, TestDb.Scalar("es_web", "select RtId from esapp1.ES_RepCase"));
+        var rows = await Call("GetQryData", "{\"qryName\":\"OrderList\",\"pageNo\":1}", sign);
+        Assert.True(0 == (int)rows["errcode"], rows.ToString());
+        Assert.Equal("Item", (string)Assert.Single(rows["records"])["dts"][0]["datas"][0]["flds"][0]["fldName"]);
 
         Assert.Equal(103, (int)(await Call("NewCase", "{}", Md5("x")))["errcode"]);
     }
