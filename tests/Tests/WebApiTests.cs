@@ -18,8 +18,8 @@ public class WebApiTests
 
     static string Md5(string s) => Convert.ToHexString(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(s)));
 
-    /// <summary>The open REST API: a token for the app key, then a new case with a signed request, read back through
-    /// a query the designer saved (api/Module/SaveQry); a bad signature is refused.</summary>
+    /// <summary>The open REST API: a token for the app key, then with signed requests a new case, updated, read back through
+    /// a query the designer saved (api/Module/SaveQry) and deleted; a user added and deleted; a bad signature is refused.</summary>
     [Fact]
     public async Task GetTokenThenNewCaseWithASignedRequest()
     {
@@ -36,7 +36,7 @@ public class WebApiTests
             ("ds.DtName", "Orders"), (t + "FldId", rtt.Fields[0].BaseFldId.ToString()), (t + "FldName", "Item"), (t + "BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()));
         Assert.True(0 == (int)qry["ret"], qry.ToString());
         var qryObjId = TestDb.Scalar("es_web", "select ObjId from esapp1.ES_StdQry where StdId = " + qry["data"]["id"]);
-        TestDb.Scalar("es_web", $"insert into esapp1.ES_WebApiSetting (Id, KeyName, Enable, AppKey, AppSecret, AllowObjIds, Names) values (1, 'k', 1, 'ak1', 'sec1', '{tmp.ObjId},{qryObjId}', 'NewCase,GetQryData')");
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_WebApiSetting (Id, KeyName, Enable, AppKey, AppSecret, AllowObjIds, Names) values (1, 'k', 1, 'ak1', 'sec1', '{tmp.ObjId},{qryObjId}', 'NewCase,UpdateCase,GetQryData,DeleteCase,AddUser,DeleteUser')");
         var c = _app.CreateClient();
         string ts = DateTimeOffset.Now.ToUnixTimeSeconds().ToString();
         var tok = JObject.Parse(await c.GetStringAsync($"/api/GetToken?AppKey=ak1&Timestamp={ts}&Sign={Md5("ak1" + ts + "sec1")}"));
@@ -55,10 +55,17 @@ public class WebApiTests
         string sign = Md5("ak1" + "sec1" + token + ts); // values ordered by name: AppKey, AppSecret, ESServer_access_token, Timestamp
         var made = await Call("NewCase", "{\"rtName\":\"Orders\",\"filler\":\"Admin\",\"records\":[{\"dts\":[{\"dtName\":\"Orders\",\"datas\":[{\"flds\":[{\"fldName\":\"Item\",\"value\":\"Pen\"},{\"fldName\":\"Qty\",\"value\":\"3\"}]}]}]}]}", sign);
         Assert.True(0 == (int)made["errcode"], made.ToString());
-        Assert.Equal(tmp.RtId, TestDb.Scalar("es_web", "select RtId from esapp1.ES_RepCase"));
+        var rcId = TestDb.Scalar("es_web", $"select RcId from esapp1.ES_RepCase where RtId = '{tmp.RtId}'");
+        var upd = await Call("UpdateCase", "{\"rtName\":\"Orders\",\"records\":[{\"rcId\":\"" + rcId + "\",\"dts\":[{\"dtName\":\"Orders\",\"datas\":[{\"flds\":[{\"fldName\":\"Item\",\"value\":\"Ink\"}]}]}]}]}", sign);
+        Assert.True(0 == (int)upd["errcode"], upd.ToString());
         var rows = await Call("GetQryData", "{\"qryName\":\"OrderList\",\"pageNo\":1}", sign);
         Assert.True(0 == (int)rows["errcode"], rows.ToString());
-        Assert.Equal("Item", (string)Assert.Single(rows["records"])["dts"][0]["datas"][0]["flds"][0]["fldName"]);
+        Assert.Equal("Ink", (string)Assert.Single(rows["records"])["dts"][0]["datas"][0]["flds"][0]["value"]);
+        Assert.Equal(0, (int)(await Call("DeleteCase", "{\"rtName\":\"Orders\",\"rcIds\":\"" + rcId + "\"}", sign))["errcode"]);
+        Assert.Equal(0L, TestDb.Scalar("es_web", "select count(*) from esapp1.ES_RepCase"));
+        Assert.Equal(0, (int)(await Call("AddUser", "{\"userLogin\":\"apiu\",\"userName\":\"Api User\"}", sign))["errcode"]);
+        var del = await Call("DeleteUser", "{\"userLogin\":\"apiu\"}", sign);
+        Assert.True(0 == (int)del["errcode"], del.ToString());
 
         Assert.Equal(103, (int)(await Call("NewCase", "{}", Md5("x")))["errcode"]);
     }

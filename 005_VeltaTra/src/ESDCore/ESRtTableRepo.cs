@@ -3322,10 +3322,10 @@ namespace ESDCore
                             continue;
                         if (r == 0)
                         {
-                            Pubfunc.f_appItemToList(f.Name, ref idxAllFlds);
+                            Pubfunc.f_appItemToList(f.RealName, ref idxAllFlds);
                             if (thisRow.ContainsKey(f.Id.ToString()))
                             {
-                                Pubfunc.f_appItemToList(f.Name, ref idxUpdFlds);
+                                Pubfunc.f_appItemToList(f.RealName, ref idxUpdFlds);
                             }
                         }
                         if (thisRow.ContainsKey(f.Id.ToString()))
@@ -3352,7 +3352,7 @@ namespace ESDCore
                                 }
                             }
 
-                            mainTab.SetFldValue(f.Name, fldVal, i,false,null,Enum_FldValueState.normal,true,ifEncrypt);                                
+                            mainTab.SetFldValue(f.RealName, fldVal, i,false,null,Enum_FldValueState.normal,true,ifEncrypt);                                
                         }
                     }
                    i++;

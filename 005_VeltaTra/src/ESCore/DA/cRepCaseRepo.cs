@@ -567,7 +567,7 @@ and rc.OpenBy = u.UserId
 		{
 			ClearValuesAndFilter();
 			MainTable.SetFilter("RcId", rcId);
-			if (!Delete())
+			if (!Delete(true))
 			{
 				ThrowError(ErrInfo);
 			}
@@ -586,7 +586,7 @@ and rc.OpenBy = u.UserId
 		{
 			ClearValuesAndFilter();
 			MainTable.SetFilter("RtId", rtId);
-			if (!Delete())
+			if (!Delete(true))
 			{
 				ThrowError(ErrInfo);
 			}

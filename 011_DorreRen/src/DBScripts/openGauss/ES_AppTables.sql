@@ -4312,7 +4312,7 @@ create table if not exists ES_WfTask (
 create table if not exists es_wftauthscope (
   tId int,
   UserIds text,
-  ScopeType text,
+  ScopeType int,
   UpdTime timestamp
 )
 ;
