@@ -4324,9 +4324,7 @@ create table if not exists ES_WfTask (
   ShapeName varchar(50),
   PrintTimes int,
   TSpec text,
-  TodoUserCanDel int,
-  PrtEnabled int,
-  PrtReadEnabled int
+  TodoUserCanDel int
 )
 ;
 create table if not exists es_wftauthscope (

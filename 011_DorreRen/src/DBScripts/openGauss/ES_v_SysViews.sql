@@ -7,8 +7,6 @@ create or replace view ES_v_imq as select * from ES_ImQ
 ;
 create or replace view ES_v_imq_bak as select * from ES_ImQ_bak
 ;
-create or replace view ES_v_logbkplan as select * from ES_LogBkPlan
-;
 create or replace view ES_v_notice as select * from ES_Notice
 ;
 create or replace view ES_v_reports as select * from ES_Tmp
