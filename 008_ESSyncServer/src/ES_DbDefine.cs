@@ -588,12 +588,12 @@ public enum CESEnum_KeyName
     esByWxMiniOpenId =8, // 支持微信小程序登录依据用户的openId识别用户
 
     esByFsUserId=9,  // 飞书 登录编号
-    Id = esById, ID = esById, kn_Id = esById, UserId = esById, RtId = esById, rtId = esById, kn_RtId = esById, TmpId = esById,
+    Id = esById, ID = esById, kn_Id = esById, UserId = esById, RtId = esById, rtId = esById, kn_RtId = esById, TmpId = esById, objNo = esById,
     en_TmpId = esById, RnId = esById, eKn_CmdId = esById, eKn_tableId = esById, name = esbyname, Name = esbyname,
     eKeyNameName = esbyname, keyName = esbyname, KeyName = esbyname, rtName = esbyname, TPName = esbyname,
     RefName = esbyname, appName = esbyname, FormXml = esbyname, Rt_Std = esbyname, eKeyNameDisplayName = esbyname,
     USName = esbylogin, login = esbylogin, Logn = esbylogin, KeyName_login = esbylogin, keyLoginName = esbylogin,
-    UserSimpleLogin = esbylogin, objNo = esByNo, rtNo = esByNo, appalias = esByAlias, KN_WX = esByWxUserId,
+    UserSimpleLogin = esbylogin, rtNo = esByNo, appalias = esByAlias, KN_WX = esByWxUserId,
 }
 
 public enum CESEnum_LineCap
@@ -1141,7 +1141,7 @@ public enum CESEnum_TabStyle
     HTab = byRow, emtsColTable = byCol, 尺寸随内容扩展_从左向右 = byCol, 横向大容量 = byRow, en_VerticalTableByCol = byCol,
     ts_LeftLoop = byCol, Sn_ = byCol, cstTsTwo = byCol, Cross = cross, CrossTab = cross, ESEnum_TabStyle_CrossTab = cross,
     Matrix = cross, 尺寸随内容扩展_横纵展开 = cross, ts_28Unit = cross, TabGird = cross, Matchrng = cross, Report = cross,
-    按单元格 = cross, cstTsFirstRowName = cross, ESS_ALL = cross,
+    按单元格 = cross, cstTsFirstRowName = cross, ESS_ALL = unknown,
 }
 
 /// <summary>
