@@ -42,7 +42,7 @@ public class WebWorkTests : IClassFixture<WebApp>
 
     /// <summary>A case of a flow "Fill" -> "Check" (user B), sent on by the Admin as the form's submit does, is in B's
     /// to-do list (GetTodo); B sends it back (BackWi) and it is the Admin's to do again; sent on in a batch (DoWis, the
-    /// next user worked out from the flow), it is B's again.</summary>
+    /// next user worked out from the flow), it is B's again; the process state (ProcessState) shows both steps.</summary>
     [Fact]
     public async Task ACaseSentOnIsInTheNextUsersTodoAndIsSentBack()
     {
@@ -90,6 +90,9 @@ public class WebWorkTests : IClassFixture<WebApp>
         var again = Rows(await WebApp.Post(admin, "/api/Wi/GetTodo")).Single(r => (string)r["_rcId"] == rcId);
         Ok(await WebApp.Post(admin, "/api/Wi/DoWis", ("dowi.RtId", tmp.RtId), ("dowi.Items[0].RcId", rcId), ("dowi.Items[0].WiId", (string)again["_wiId"])));
         Assert.Contains(Rows(await WebApp.Post(b, "/api/Wi/GetTodo")), r => (string)r["_rcId"] == rcId);
+        var steps = Ok(await WebApp.Post(admin, "/api/Wi/ProcessState", ("wiId", (string)again["_wiId"])))["data"]["xml"].ToString();
+        Assert.Contains("Fill", steps);
+        Assert.Contains("Check", steps);
     }
 
     /// <summary>A file uploaded into a folder of a repository the Admin manages (file server: the stand-in on a local

@@ -445,7 +445,12 @@ create or replace view ES_v_wilinkdesc as select * from ES_WiLink
 ;
 create or replace view ES_v_wilinkrc as select * from ES_WiLink
 ;
-create or replace view ES_v_wilist as select * from ES_WorkItem
+create or replace view ES_v_wilist as
+select wi.WiId, wi.PiId, wi.RcId, wi.TId, wi.State, wi.State1, wi.IsFirst, wi.WiType, wi.CreBy, wi.CreByName, wi.CreDate, wi.WiDesc,
+  wi.DlDate, wi.ComDate, wi.ComBy, wi.ComByName, wi.ComByName_A, wi.CheckoutBy as CheckOutBy, wi.CheckoutByName as CheckOutByName,
+  wi.RtnBy, wi.RtnByName, wi.RtnTime, wi.RmdTime, wi.AutoCommit, wi.RemindText, wi.IfRemind, wi.ReUnit, wi.ReNum, wi.HasGrp,
+  t.TName, t.TName as TaskName, t.PId, t.RtId, t.IfReadOnly, t.DelFlag, t.LogoutAfterCommit, t.SaveRetData
+from ES_WorkItem wi left join ES_WfTask t on t.TId = wi.TId
 ;
 create or replace view ES_v_wiopenstate as select * from ES_WorkItem
 ;
