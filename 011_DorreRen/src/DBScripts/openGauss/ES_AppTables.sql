@@ -137,9 +137,6 @@ create table if not exists ES_AttchFld (
   LinkOpSpec text,
   DataEncrypt int,
   DataDecrypt int,
-  DtId int,
-  FldId int,
-  FullName text,
   IsFindFld int
 )
 ;
@@ -775,11 +772,7 @@ create table if not exists ES_DataTable (
   IsWebApi int,
   WebApiClassPath text,
   RefNameBak varchar(2500),
-  ObjId int,
-  RefType int,
-  RefId int,
   RtId text,
-  RtName text,
   DtId1 int,
   DtName1 text,
   State1 int,
@@ -1517,12 +1510,20 @@ create table if not exists ES_IdUsed (
 ;
 create table if not exists ES_IdxFld (
   IdxId int,
-  FldId int
+  FldId int,
+  OrderBy int,
+  FldNo int,
+  UpdTime timestamp
 )
 ;
 create table if not exists ES_IdxTable (
+  IdxId int,
   DtId int,
-  IdxName varchar(50)
+  IdxName varchar(50),
+  IsClustered int,
+  IsUnique int,
+  IsIndex int,
+  UpdTime timestamp
 )
 ;
 create table if not exists ES_ImContactGrp (
@@ -1991,7 +1992,7 @@ create table if not exists ES_MbQry (
 )
 ;
 create table if not exists ES_MbRange (
-  RangeId varchar(20),
+  RangeId int,
   PageId int,
   RangeTitle varchar(50),
   UpdTime timestamp,
@@ -2459,7 +2460,7 @@ create table if not exists ES_RTF_STD (
   UpdTime timestamp,
   objtype int,
   refType int,
-  stdType text,
+  stdType int,
   No int,
   StdMia int,
   MultiSel int,
@@ -2469,7 +2470,8 @@ create table if not exists ES_RTF_STD (
   ListFill text,
   StdValRefresh int,
   FilterNoMatch int,
-  StdName varchar(200)
+  StdName varchar(200),
+  LinkRtId text
 )
 ;
 create table if not exists ES_RTF_IDBIND (
@@ -2552,7 +2554,7 @@ create table if not exists ES_Rtfs (
   Locked text,
   FldPrompt varchar(1500),
   FillPrompt varchar(1500),
-  LinkType text,
+  LinkType int,
   LinkRtFld text,
   TreeFilter varchar(1500),
   TreeFilterSpec varchar(1500),
@@ -4290,6 +4292,8 @@ create table if not exists ES_WfTask (
   CanBatchDealWi int,
   _dealPrt text,
   _readPrt text,
+  PrtEnabled int,
+  PrtReadEnabled int,
   PId int,
   TDesc varchar(500),
   Flag int,
@@ -4299,7 +4303,7 @@ create table if not exists ES_WfTask (
   BackData int,
   OtherVisible text,
   rtIdNew text,
-  pIdNew text,
+  pIdNew int,
   RttId text,
   RtfId text,
   DtName text,
@@ -4320,15 +4324,13 @@ create table if not exists ES_WfTask (
   ShapeName varchar(50),
   PrintTimes int,
   TSpec text,
-  TodoUserCanDel int,
-  PrtEnabled int,
-  PrtReadEnabled int
+  TodoUserCanDel int
 )
 ;
 create table if not exists es_wftauthscope (
   tId int,
   UserIds text,
-  ScopeType text,
+  ScopeType int,
   UpdTime timestamp
 )
 ;
