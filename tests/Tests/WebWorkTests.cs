@@ -120,6 +120,22 @@ public class WebWorkTests : IClassFixture<WebApp>
         Directory.Delete(tmp, true);
     }
 
+    /// <summary>A folder created under a repository's root (CreateFolder) stands in the user's folder tree (GetFolders)
+    /// under its path.</summary>
+    [Fact]
+    public async Task AFolderCreatedStandsInTheFolderTree()
+    {
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMREPOSITORY(REPOSITORY_ID,NAME,SERVER,PORT,PHYPATH,FOLDER_ID,SetFileReadOnly) values (3,'Notes','127.0.0.1',8888,'/dm/notes',3,0)");
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMFOLDER(FOLDER_ID,FOLDER_NAME,PARENT_FOLDER_ID,PATH_ID,PATH_NAME,FOLDER_LEVEL,INHERIT_SUPER,REPOSITORY_ID) values (3,'Notes',0,'.3.','Notes',1,0,3)");
+        TestDb.Scalar("es_web", "update esapp1.ES_SysId set MaxId = 10 where IdName = 48");
+        var c = await _app.LoggedIn();
+        Ok(await WebApp.Post(c, "/api/DM/SetRepoAdmin", ("repoId", "3"), ("userIds", "1")));
+        string id = (string)Ok(await WebApp.Post(c, "/api/DM/CreateFolder", ("fid", "3"), ("folderName", "Minutes")))["data"]["id"];
+
+        var tree = Ok(await WebApp.Post(c, "/api/DM/GetFolders"))["data"]["treeData"];
+        Assert.Contains(tree, f => (string)f["id"] == id && (string)f["pid"] == $".3.{id}." && (string)f["pname"] == "Notes\\Minutes");
+    }
+
     /// <summary>A baseline made of a repository (CreateBaseline) lists the repository's documents (GetBaselineDocs).</summary>
     [Fact]
     public async Task ABaselineOfARepositoryListsItsDocuments()

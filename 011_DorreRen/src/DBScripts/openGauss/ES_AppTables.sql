@@ -1087,13 +1087,13 @@ create table if not exists ES_DMLOG (
   COMPUTER varchar(50),
   IP varchar(100),
   APP_NO int,
-  FUNC_NAME varchar(50),
-  OBJECT_TYPE int
+  FUNC_NAME varchar(50)
 )
 ;
 create table if not exists ES_DMLOG_DETAIL (
   LOG_ID varchar(20),
   LOG_NO int,
+  OBJECT_ID int,
   OBJECT_TYPE int,
   OP_TYPE int,
   OP_SPEC varchar(256),

@@ -102,7 +102,48 @@ from ES_DMFOLDER f cross join ES_User u
   left join ES_DMMANAGE mg on mg.REPOSITORY_ID = f.REPOSITORY_ID and mg.USER_ID = u.UserId
 group by f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f.FOLDER_LEVEL, f.INHERIT_SUPER, f.REPOSITORY_ID, u.UserId
 ;
-create or replace view ES_v_dmlog as select * from ES_DMLOG
+-- ES_p_GetDmFolderWithUserAuth(userId, onlyGetCanCreate, onlyGetOneLevel, parentPath): the document folders the user
+-- has a right on, with their parent and repository (ESDmFolderRepo.GetAllWithAuth); one level: the children of the
+-- folder with that path (the top folders when it is empty).
+create or replace function ES_p_GetDmFolderWithUserAuth(p_userId int, p_onlyGetCanCreate int, p_onlyGetOneLevel int, p_parentPath varchar)
+returns table (FOLDER_ID int, FOLDER_NAME varchar, PARENT_FOLDER_ID int, PATH_ID varchar, PATH_NAME varchar, FOLDER_LEVEL int,
+  INHERIT_SUPER int, PARENT_FOLDER_NAME varchar, PARENT_PATH_ID varchar, PARENT_PATH_NAME varchar, REPOSITORY_ID int,
+  REPOSITORY_NAME varchar, r int, c int, u int, d int, m int, SaveAs int, OnlineR int)
+language sql
+as $$
+  select f.FOLDER_ID, f.FOLDER_NAME::varchar, f.PARENT_FOLDER_ID, f.PATH_ID::varchar, f.PATH_NAME::varchar, f.FOLDER_LEVEL, f.INHERIT_SUPER,
+    p.FOLDER_NAME::varchar, p.PATH_ID::varchar, p.PATH_NAME::varchar, f.REPOSITORY_ID, rp.NAME::varchar,
+    f.r::int, f.c::int, f.u::int, f.d::int, f.m::int, f.SaveAs::int, f.OnlineR::int
+  from ES_v_dmfolder_withauth f
+    left join ES_DMFOLDER p on p.FOLDER_ID = f.PARENT_FOLDER_ID
+    left join ES_DMREPOSITORY rp on rp.REPOSITORY_ID = f.REPOSITORY_ID
+  where f.USER_ID = p_userId and f.r + f.c + f.u + f.d + f.m + f.SaveAs + f.OnlineR > 0
+    and (p_onlyGetCanCreate = 0 or f.c = 1)
+    and (p_onlyGetOneLevel = 0 or coalesce(p.PATH_ID, '') = p_parentPath)
+  order by f.PATH_ID
+$$
+;
+-- ES_p_AdjustDmFolderPath(folderId, splitChar): the folder's and its subfolders' path ids (".1.5."), path names (the
+-- names from the repository's root folder, joined by splitChar) and levels again, from their parents (ESDmFolderRepo).
+create or replace procedure ES_p_AdjustDmFolderPath(p_folderId int, p_splitChar varchar)
+language plpgsql
+as $$
+begin
+  with recursive t(FOLDER_ID, PATH_ID, PATH_NAME, FOLDER_LEVEL) as (
+    select f.FOLDER_ID, coalesce(p.PATH_ID, '.') || f.FOLDER_ID || '.', coalesce(p.PATH_NAME || p_splitChar, '') || f.FOLDER_NAME,
+        coalesce(p.FOLDER_LEVEL, 0) + 1
+      from ES_DMFOLDER f left join ES_DMFOLDER p on p.FOLDER_ID = f.PARENT_FOLDER_ID
+     where f.FOLDER_ID = p_folderId
+    union all
+    select f.FOLDER_ID, t.PATH_ID || f.FOLDER_ID || '.', t.PATH_NAME || p_splitChar || f.FOLDER_NAME, t.FOLDER_LEVEL + 1
+      from ES_DMFOLDER f join t on f.PARENT_FOLDER_ID = t.FOLDER_ID)
+  update ES_DMFOLDER f set PATH_ID = t.PATH_ID, PATH_NAME = t.PATH_NAME, FOLDER_LEVEL = t.FOLDER_LEVEL from t where f.FOLDER_ID = t.FOLDER_ID;
+end
+$$
+;
+create or replace view ES_v_dmlog as
+select a.*, b.LOG_NO, b.OBJECT_ID, b.OBJECT_TYPE, b.OP_TYPE, b.OP_SPEC, b.REPOSITORY_ID, b.PATH_ID, b.CONTENT, b.DOC_REVISION
+from ES_DMLOG a join ES_DMLOG_DETAIL b on b.LOG_ID = a.LOG_ID
 ;
 create or replace view ES_v_dmmanage as select * from ES_DMMANAGE
 ;
