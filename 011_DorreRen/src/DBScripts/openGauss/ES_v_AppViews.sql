@@ -145,7 +145,8 @@ create or replace view ES_v_dmlog as
 select a.*, b.LOG_NO, b.OBJECT_ID, b.OBJECT_TYPE, b.OP_TYPE, b.OP_SPEC, b.REPOSITORY_ID, b.PATH_ID, b.CONTENT, b.DOC_REVISION
 from ES_DMLOG a join ES_DMLOG_DETAIL b on b.LOG_ID = a.LOG_ID
 ;
-create or replace view ES_v_dmmanage as select * from ES_DMMANAGE
+create or replace view ES_v_dmmanage as
+select m.REPOSITORY_ID, m.USER_ID, u.UserName as USER_NAME from ES_DMMANAGE m left join ES_User u on u.UserId = m.USER_ID
 ;
 create or replace view ES_v_dmmanage_folder_rw as select * from ES_DMMANAGE
 ;
