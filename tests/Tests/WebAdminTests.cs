@@ -43,6 +43,18 @@ public class WebAdminTests : IClassFixture<WebApp>
         Assert.Equal("logs1", (string)list["data"]?[0]?["taskName"]);
     }
 
+    /// <summary>The mobile login's verification code (before the login, found by the mobile phone): the user gets a code
+    /// valid for some minutes and an SMS to the phone is queued.</summary>
+    [Fact]
+    public async Task AMobileLoginCodeIsSetAndQueuedAsSms()
+    {
+        TestDb.Scalar("es_web", "update esapp1.ES_User set MobilePhone = '13900000001' where UserId = 1");
+        var r = JObject.Parse(await _app.CreateClient().GetStringAsync("/api/MbLogin/GetIESWebVerifyCode?mobilePhone=13900000001&db=ESApp1"));
+        Assert.True("Admin" == (string)r["data"], r.ToString());
+        Assert.NotNull(TestDb.Scalar("es_web", "select 1 from esapp1.ES_User where UserId = 1 and SmsVCode <> '' and SmsVCodeTime > now()"));
+        Assert.NotNull(TestDb.Scalar("es_web", "select 1 from essystem.ES_SmQSend where MobilePhone = '13900000001'"));
+    }
+
     /// <summary>The mobile to-do summary: per task the work items on the user, as a flow leaves them (a case of the
     /// template at its task "Check", on the Admin, unread).</summary>
     [Fact]

@@ -866,7 +866,7 @@ namespace EsWeb.Controllers
             IDBM20 IDBM = IDBMFactory.CreateIDBM(st.dbmsType, st);
             var invalidColumns = "";
             var result = IDBM.DBCheck(db, ref invalidColumns);
-            if (!string.IsNullOrEmpty(invalidColumns))
+            if (result != null && !string.IsNullOrEmpty(invalidColumns))
             {
                 var columns = new List<string>();
                 foreach (var col in invalidColumns.Split(','))

@@ -294,7 +294,7 @@ namespace EsWeb.Models
         {
             if (RttIdOf(rtfId) == 0)
                 return JsonConvert.SerializeObject(new { noErr = 4, err = ErrInfo.ToString() });
-            if (coerce || v != null)
+            if (coerce || !string.IsNullOrEmpty(v))
                 SetFldValue(v ?? "", rtfId, index);
             FlushData();
             WebBookRepo book = WebBook;
