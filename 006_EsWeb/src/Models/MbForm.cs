@@ -227,7 +227,7 @@ namespace EsWeb.Models
         {
             foreach (MbFormTable t in Tables.Values)
                 foreach (RtFld f in t.Flds())
-                    for (int i = 0; i < System.Math.Max(1, t.RecordNum); i++)
+                    for (int i = 0; i < (t.MultiRecords ? t.RecordNum : 1); i++)
                     {
                         int r = 0, c = 0;
                         innerBook.GetRCByFldId(book.xlTables, t.RttId, f.RtfId, i, ref r, ref c);
