@@ -137,9 +137,6 @@ create table if not exists ES_AttchFld (
   LinkOpSpec text,
   DataEncrypt int,
   DataDecrypt int,
-  DtId int,
-  FldId int,
-  FullName text,
   IsFindFld int
 )
 ;
@@ -775,11 +772,7 @@ create table if not exists ES_DataTable (
   IsWebApi int,
   WebApiClassPath text,
   RefNameBak varchar(2500),
-  ObjId int,
-  RefType int,
-  RefId int,
   RtId text,
-  RtName text,
   DtId1 int,
   DtName1 text,
   State1 int,
@@ -920,6 +913,20 @@ create table if not exists ES_DMBASELINE_DOCS (
   BASELINE_ID int,
   DOC_ID int,
   REVISION int
+)
+;
+create table if not exists ES_DMBASELINE_DOC_DEPEND (
+  BASELINE_ID int,
+  DOC_ID int,
+  DEPENDON_DOC_ID int,
+  DEPENDON_REVISION int
+)
+;
+create table if not exists ES_DMBASELINE_DOC_LINK (
+  BASELINE_ID int,
+  DOC_ID int,
+  LINKTO_DOC_ID int,
+  LINKTO_REVISION int
 )
 ;
 create table if not exists ES_DMBASELINE_FOLDER (
@@ -1503,12 +1510,20 @@ create table if not exists ES_IdUsed (
 ;
 create table if not exists ES_IdxFld (
   IdxId int,
-  FldId int
+  FldId int,
+  OrderBy int,
+  FldNo int,
+  UpdTime timestamp
 )
 ;
 create table if not exists ES_IdxTable (
+  IdxId int,
   DtId int,
-  IdxName varchar(50)
+  IdxName varchar(50),
+  IsClustered int,
+  IsUnique int,
+  IsIndex int,
+  UpdTime timestamp
 )
 ;
 create table if not exists ES_ImContactGrp (
@@ -1977,7 +1992,7 @@ create table if not exists ES_MbQry (
 )
 ;
 create table if not exists ES_MbRange (
-  RangeId varchar(20),
+  RangeId int,
   PageId int,
   RangeTitle varchar(50),
   UpdTime timestamp,
@@ -2445,7 +2460,7 @@ create table if not exists ES_RTF_STD (
   UpdTime timestamp,
   objtype int,
   refType int,
-  stdType text,
+  stdType int,
   No int,
   StdMia int,
   MultiSel int,
@@ -2455,7 +2470,8 @@ create table if not exists ES_RTF_STD (
   ListFill text,
   StdValRefresh int,
   FilterNoMatch int,
-  StdName varchar(200)
+  StdName varchar(200),
+  LinkRtId text
 )
 ;
 create table if not exists ES_RTF_IDBIND (
@@ -2538,7 +2554,7 @@ create table if not exists ES_Rtfs (
   Locked text,
   FldPrompt varchar(1500),
   FillPrompt varchar(1500),
-  LinkType text,
+  LinkType int,
   LinkRtFld text,
   TreeFilter varchar(1500),
   TreeFilterSpec varchar(1500),
@@ -4276,6 +4292,8 @@ create table if not exists ES_WfTask (
   CanBatchDealWi int,
   _dealPrt text,
   _readPrt text,
+  PrtEnabled int,
+  PrtReadEnabled int,
   PId int,
   TDesc varchar(500),
   Flag int,
@@ -4285,7 +4303,7 @@ create table if not exists ES_WfTask (
   BackData int,
   OtherVisible text,
   rtIdNew text,
-  pIdNew text,
+  pIdNew int,
   RttId text,
   RtfId text,
   DtName text,
@@ -4312,7 +4330,7 @@ create table if not exists ES_WfTask (
 create table if not exists es_wftauthscope (
   tId int,
   UserIds text,
-  ScopeType text,
+  ScopeType int,
   UpdTime timestamp
 )
 ;

@@ -7,8 +7,6 @@ create or replace view ES_v_imq as select * from ES_ImQ
 ;
 create or replace view ES_v_imq_bak as select * from ES_ImQ_bak
 ;
-create or replace view ES_v_logbkplan as select * from ES_LogBkPlan
-;
 create or replace view ES_v_notice as select * from ES_Notice
 ;
 create or replace view ES_v_reports as select * from ES_Tmp
@@ -69,6 +67,10 @@ where coalesce(q.State, 0) = 0
 -- A backup plan with its schedule (ES_AutoTask holds its name and timing).
 create or replace view ES_v_bkplan as
 select t.*, p.Path, p.DelOld, p.DelNum, p.DelUnit, p.BkNfsFile, p.FilePath, p.LastTime from ES_BkPlan p join ES_AutoTask t on t.TaskId = p.TaskId
+;
+-- A log backup plan with its schedule.
+create or replace view ES_v_LogBkPlan as
+select t.*, p.Path, p.DelOld, p.DelNum, p.DelUnit, p.ClearLog, p.LogScope, p.LastTime from ES_LogBkPlan p join ES_AutoTask t on t.TaskId = p.TaskId
 ;
 -- The messaging apps of each application, with the application's database.
 create or replace view ES_v_FsApp as
