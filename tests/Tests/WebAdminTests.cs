@@ -11,8 +11,9 @@ public class WebAdminTests : IClassFixture<WebApp>
     public WebAdminTests(WebApp app) { _app = app; }
 
     /// <summary>The system admin (a session on ESSystem) creates an application: its row and its schema are made (the
-    /// copy of ESModel into it needs the dump tools on esmasterdb, which this fixture has not); DelApp deletes it with
-    /// its schema.</summary>
+    /// copy of ESModel into it, pg_dump/pg_restore from PATH, runs on the main database esmasterdb that the openGauss
+    /// code names, as ConsoleQueueTests' new application shows; this fixture's database is es_web, without ESModel);
+    /// DelApp deletes it with its schema.</summary>
     [Fact]
     public async Task AnApplicationIsCreatedAndDeletedThroughSysAdmin()
     {
