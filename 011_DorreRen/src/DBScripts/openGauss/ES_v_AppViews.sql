@@ -312,9 +312,11 @@ create or replace view ES_v_sysvar_user1 as select u.userId, coalesce(u.UserName
 ;
 create or replace view ES_v_tasksche as select * from ES_TaskSche
 ;
-create or replace view ES_v_tmpacluser as select * from ES_Acl
+create or replace view ES_v_tmpacluser as
+  select a.AuthId, a.ObjId, a.AuthBy, case when a.AuthBy = 0 then ur.UserId else a.UserId end as UserId, a.RoleId, a.DeptScope, a.DeptIds, a.R, a.Export, a.ExportList, a.C, a.U, a.D, a.ReadScope, a.PartInProc, a.FillBySub, a.FillBySuper, a.SelfUpd, a.Prt, a.SaveLocal, a.FillFlds, a.HiddenFlds, a.ByFlds, a.ExpDesc, a.ExpSpec, a.ExpDts, a.ExpJoinCond, a.Lock, a.Unlock, a.InitData, a.DeleteDetails, a.InitPic, a.CreateWord, a.CanWatchWfProc, a.RelaDoc, a.batchUpd, a.UpdTime, a.RoleName, a.UserName, a.AccState, t.RtId, a.CU, a.W, a.Oper, a.Dgn, a.StdId, a.ObjName, a.ObjType, a.CmdId, a.CmdName, a.MobilePhone, a.TName
+  from ES_Acl a join ES_Tmp t on t.ObjId = a.ObjId left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId
 ;
-create or replace view ES_v_tmpacluser_r as select * from ES_Acl
+create or replace view ES_v_tmpacluser_r as select * from ES_v_tmpacluser
 ;
 create or replace view ES_v_tmpacluser_rf as select * from ES_Acl
 ;
