@@ -589,10 +589,10 @@ public enum CESEnum_KeyName
 
     esByFsUserId=9,  // 飞书 登录编号
     Id = esById, ID = esById, kn_Id = esById, UserId = esById, RtId = esById, rtId = esById, kn_RtId = esById, TmpId = esById,
-    en_TmpId = esById, RnId = esById, eKn_CmdId = esById, eKn_tableId = esById, name = esbyname, Name = esbyname,
+    en_TmpId = esById, RnId = esById, eKn_CmdId = esById, eKn_tableId = esById, Name = esbyname,
     eKeyNameName = esbyname, keyName = esbyname, KeyName = esbyname, rtName = esbyname, TPName = esbyname,
     RefName = esbyname, appName = esbyname, FormXml = esbyname, Rt_Std = esbyname, eKeyNameDisplayName = esbyname,
-    USName = esbylogin, login = esbylogin, Logn = esbylogin, KeyName_login = esbylogin, keyLoginName = esbylogin,
+    USName = esbylogin, name = esbylogin, login = esbylogin, Logn = esbylogin, KeyName_login = esbylogin, keyLoginName = esbylogin,
     UserSimpleLogin = esbylogin, objNo = esByNo, rtNo = esByNo, appalias = esByAlias, KN_WX = esByWxUserId,
 }
 

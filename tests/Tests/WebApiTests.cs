@@ -70,7 +70,7 @@ public class WebApiTests
         Assert.Equal(103, (int)(await Call("NewCase", "{}", Md5("x")))["errcode"]);
     }
 
-    /// <summary>MCP sign-in (authorization code with PKCE) from a logged-in web session, then the template list with the token.</summary>
+    /// <summary>MCP sign-in (authorization code with PKCE) from a logged-in web session, then the template list and a template's data with the token.</summary>
     [Fact]
     public async Task TheMcpTokenFlowThenTheTemplateList()
     {
@@ -86,15 +86,19 @@ public class WebApiTests
         string token = (string)JObject.Parse(await t.Content.ReadAsStringAsync())["access_token"];
 
         TestDb.Scalar("es_web", "insert into esapp1.ES_Tmp (RtId, RtName, ObjId, RtNo) values ('rtMcp', 'McpOrders', 901, 'M1')");
+        TestDb.Scalar("es_web", "insert into esapp1.ES_BO (ObjId, ObjName, ObjType) values (901, 'McpOrders', 1)");
         TestDb.Scalar("es_web", "insert into esapp1.ES_Acl (ObjId, UserId, C, R) values (901, 1, 1, 1)");
         var mcp = _app.CreateClient();
         mcp.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
         var list = JObject.Parse(await (await mcp.PostAsync("/api/mcp/GetTmpList", new StringContent("{\"keyword\":\"Mcp\"}", Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync());
         Assert.True(0 == (int)list["errcode"], list.ToString());
         Assert.Equal("McpOrders", (string)list["data"][0]["name"]);
+        // The user's right on the template passes (202 otherwise); the template has no tables (206).
+        var data = JObject.Parse(await (await mcp.PostAsync("/api/mcp/GetReportData", new StringContent("{\"rtName\":\"McpOrders\"}", Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync());
+        Assert.True(206 == (int)data["errcode"], data.ToString());
     }
 
-    /// <summary>/UserManage.asmx AddUser with the header user of WebServiceConfig.config adds the user to the application's database.</summary>
+    /// <summary>/UserManage.asmx AddUser with the header user of WebServiceConfig.config adds the user to the application's database; DisableUser finds them by login and stops them.</summary>
     [Fact]
     public async Task ASoapCallAddsAUser()
     {
@@ -109,6 +113,10 @@ public class WebApiTests
         string body = await r.Content.ReadAsStringAsync();
         Assert.True(body.Replace("\"", "&quot;").Contains("&quot;returnStatus&quot;:&quot;S&quot;"), body);
         Assert.Equal("Soap User", TestDb.Scalar("es_web", "select UserName from esapp1.ES_User where UserLogin = 'soapuser'"));
+        req = new HttpRequestMessage(HttpMethod.Post, "/UserManage.asmx") { Content = new StringContent(soap.Replace("AddUser", "DisableUser"), Encoding.UTF8, "text/xml") };
+        req.Headers.Add("SOAPAction", "http://www.dormero.com/DisableUser");
+        body = await (await c.SendAsync(req)).Content.ReadAsStringAsync();
+        Assert.Equal(1, TestDb.Scalar("es_web", "select AccState from esapp1.ES_User where UserLogin = 'soapuser'"));
     }
 
     /// <summary>A page that listens on the push server ("0|session id") hears of its session's logout.</summary>

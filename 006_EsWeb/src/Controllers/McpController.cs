@@ -544,7 +544,7 @@ namespace EsWeb.Controllers
                     return McpResult.Err(111, McpResult.Text(111), s_hint);
 
                 // 序: 菜单权限(菜单的 ItmType 必须含 R)
-                if (!HasMenuPerm(oQry.ObjId.ToString(), "R"))
+                if (!HasMenuPerm(oQry.Id.ToString(), "R"))
                     return McpResult.Err(202, McpResult.Text(202), s_hint);
 
                 if (pageSize <= 0) pageSize = 50;

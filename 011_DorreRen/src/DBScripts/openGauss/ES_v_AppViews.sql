@@ -373,8 +373,8 @@ create or replace view ES_v_usermenu as
     (case when a.C > 0 then 'C' else '' end) || (case when a.R > 0 then 'R' else '' end) || (case when a.U > 0 then 'U' else '' end) || (case when a.D > 0 then 'D' else '' end) as ItmType
   from ES_Tmp t join ES_Acl a on a.ObjId = t.ObjId
   union all
-  select a.UserId, 2, a.ObjId, cast(q.StdId as varchar), '', q.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R'
-  from ES_StdQry q join ES_Acl a on q.ObjId = a.ObjId
+  select a.UserId, 2, a.ObjId, cast(q.StdId as varchar), '', f.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R'
+  from ES_StdQry q join ES_Acl a on q.ObjId = a.ObjId left join ES_FillStd f on f.StdId = q.StdId
 ;
 create or replace view ES_v_usermgr as select * from ES_UserMgr
 ;
