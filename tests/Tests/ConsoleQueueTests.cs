@@ -125,6 +125,54 @@ public class ConsoleQueueTests
         Assert.Equal(new[] { "S2" }, after);
     }
 
+    /// <summary>The SMS failed node's resend: a message the queue took (Push) and its sender gave up on (Remove with
+    /// an error), checked in the failed list and sent again, is back in the send queue, waiting.</summary>
+    [Fact]
+    public async Task AFailedSmsIsSentAgainFromTheFailedNode()
+    {
+        ConsoleTests.Install("es_console_sms");
+        var q = new CLDB20.RenteRelQ();
+        q.Connect(Global.g_connState, "", "");
+        Assert.True(q.Push(new CESType_SmSend { MobilePhone = "13800000000", SmText = "hello", CreTime = DateTime.Now, State = CESEnum_SmState.smwait }), q.ErrDescription);
+        Assert.True(q.Remove((CESType_SmSend)q.GetAll(CESEnum_SmState.smwait)[0], true, "modem down"), q.ErrDescription);
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var vm = Main();
+            vm.TvSelectionChanged(TvNodeKey.NodeKey(1, (int)NodeType.nodSms_fail));
+            vm.grd.SetRowChecked(0, true);
+            vm.SendAgain();
+        }, CancellationToken.None);
+        Assert.Equal("hello|" + (int)CESEnum_SmState.smwait, TestDb.Scalar("es_console_sms", "select string_agg(smText || '|' || state, ',') from essystem.ES_SmQSend"));
+        Assert.Equal(0L, TestDb.Scalar("es_console_sms", "select count(*) from essystem.ES_SmQSend_bak"));
+    }
+
+    /// <summary>UC_LoginStats' chart: the online count that ending a session writes (ESSessionRepo.Terminate)
+    /// is a point of the selected application's day.</summary>
+    [Fact]
+    public async Task LoginStatsShowTheCountWrittenWhenASessionEnds()
+    {
+        ConsoleTests.Install("es_console_stats", true);
+        SyncServerTests.Sql("es_console_stats", "insert into essystem.ES_Application (AppId, AppName, Db) values (1, 'App1', 'ESApp1');" +
+            "insert into essystem.ES_SesLog (SesId, AppId, UserId, UserName, LoginType, Db, BeginTime, LastActTime) values " +
+            "('S1', 1, 7, 'u7', 1, 'ESApp1', now(), now()), ('S2', 1, 8, 'u8', 1, 'ESApp1', now(), now())");
+        var st = Global.g_connState;
+        st.db = "ESApp1";
+        // The console's own connection, as the session node's end-session command makes it.
+        st.loginInfo.sesId = "";
+        var esm = new cESM();
+        esm.Connect(st, "", "");
+        Assert.True(esm.TerminateSession("S1"), esm.ErrDescription);
+        List<OxyPlot.DataPoint> points = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var vm = new LoginStatsViewModel();
+            vm.VisibleChanged(true);
+            vm.VisibleChanged(false);
+            points = ((OxyPlot.Series.LineSeries)vm.Plot.Series[0]).ItemsSource.Cast<OxyPlot.DataPoint>().ToList();
+        }, CancellationToken.None);
+        Assert.Equal(1, Assert.Single(points).Y);
+    }
+
     /// <summary>A publisher's scope for one subscriber: a template picked in frm_SyncScope (as frm_SelTmp's
     /// pick adds its row), saved through frm_Sync's Ok and read back.</summary>
     [Fact]
@@ -204,6 +252,46 @@ public class ConsoleBackupTests
         Assert.Equal(vm.Schedule.Description(), plan.Schedule.Description());
     }
 
+    /// <summary>A log backup plan saved through frm_LogBkplan's view model (applications picked in frm_SelApp, the
+    /// schedule set in frm_Schedule) opens again from its row under the main window's log-backup node.</summary>
+    [Fact]
+    public async Task LogBackupPlanIsSavedAndOpensAgainFromItsNode()
+    {
+        ConsoleTests.Install("es_console_logbk");
+        TestDb.Scalar("es_console_logbk", "insert into essystem.ES_Application(AppId,AppName,Db) values (1,'App1','ESApp1')");
+        LogBkplanViewModel vm = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            vm = new LogBkplanViewModel();
+            vm.Init(0);
+            var f = new frm_SelApp();
+            var sel = (SelAppViewModel)f.DataContext;
+            sel.grd = f.FindControl<UC_DataGrid>("grd");
+            sel.Init(vm.AppIds, vm.AppNames);
+            sel.grd.SetRowChecked(0, true);
+            sel.OkCommand.Execute(null);
+            (vm.AppIds, vm.AppNames) = (sel.AppIds, sel.AppNames);
+            var sche = new ScheduleViewModel();
+            sche.Init(vm.Schedule);
+            sche.OkCommand.Execute(null);
+            vm.BkplanModel.Sche = sche.ScheDesc;
+            vm.BkplanModel.BKName = "logs";
+            vm.BkplanModel.OptLogChecked = true;
+        }, CancellationToken.None);
+        var sent = await ConsoleTests.Messages(vm, () => vm.OkCommand.Execute(null));
+        Assert.Contains(sent, m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK);
+
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var main = ConsoleQueueTests.Main();
+            main.TvSelectionChanged(TvNodeKey.NodeKey((int)NodeType.nodBackupLog));
+            Assert.Equal("logs", main.grd.GetValText(0, 1));
+            var again = new LogBkplanViewModel();
+            Assert.True(again.Init(main.grd.GetValInt(0, main.State.Col_Id)));
+            Assert.Equal(("logs", "App1"), (again.BkplanModel.BKName, again.AppNames));
+        }, CancellationToken.None);
+    }
+
     /// <summary>ESSystem on esmasterdb (the main database the dump tools connect to) at version 21.1.0, with
     /// the template ESModel and ESApp1, both of the installer's application scripts.</summary>
     internal static void Install()
@@ -258,6 +346,24 @@ public class ConsoleBackupTests
         }, Done);
         Assert.Contains(sent, m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK);
         Assert.Equal(7, TestDb.Scalar("esmasterdb", "select v from esapp1.es_mark"));
+    }
+
+    /// <summary>frm_DBCheck's check of App1 (as the main window opens it) with a system view dropped reports
+    /// the views to make again (no re-save offered); its repair makes them, and then every row passes.</summary>
+    [Fact]
+    public async Task AnAppDatabaseCheckFindsAMissingSystemViewAndTheRepairMakesItAgain()
+    {
+        Install();
+        App1();
+        TestDb.Scalar("esmasterdb", "drop view esapp1.es_v_homeinfo");
+        DBCheckViewModel vm = null;
+        await AvaloniaTestApp.Session.Dispatch(() => { var f = new frm_DBCheck(); vm = (DBCheckViewModel)f.DataContext; vm.grd = f.FindControl<UC_DataGrid>("grd"); }, CancellationToken.None);
+        await ConsoleTests.Messages(vm, () => vm.Init(1), m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.CloseWaitingFrm);
+        Assert.True(vm.CanRepair);
+        Assert.False(vm.ResaveSpecEnable);
+        await ConsoleTests.Messages(vm, () => vm.AfterConfirm(MsBox.Avalonia.Enums.ButtonResult.Yes), Done);
+        Assert.True(vm.ResaveSpecEnable);
+        Assert.Equal(1L, TestDb.Scalar("esmasterdb", "select count(*) from information_schema.views where table_schema = 'esapp1' and table_name = 'es_v_homeinfo'"));
     }
 
     /// <summary>A new application made through frm_AppNew's view model (its database a copy of ESModel) is
