@@ -19,7 +19,8 @@ public class WebApiTests
     static string Md5(string s) => Convert.ToHexString(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(s)));
 
     /// <summary>The open REST API: a token for the app key, then with signed requests a new case, updated, read back through
-    /// a query the designer saved (api/Module/SaveQry) and deleted; a user added and deleted; a bad signature is refused.</summary>
+    /// a query the designer saved (api/Module/SaveQry) and deleted; a user added and deleted; a bad signature is refused.
+    /// The case's data is also read through /DataQuery.asmx.</summary>
     [Fact]
     public async Task GetTokenThenNewCaseWithASignedRequest()
     {
@@ -64,6 +65,11 @@ public class WebApiTests
         var rows = await Call("GetQryData", "{\"qryName\":\"OrderList\",\"pageNo\":1}", sign);
         Assert.True(0 == (int)rows["errcode"], rows.ToString());
         Assert.Equal("Ink", (string)Assert.Single(rows["records"])["dts"][0]["datas"][0]["flds"][0]["value"]);
+        var soap = new HttpRequestMessage(HttpMethod.Post, "/DataQuery.asmx") { Content = new StringContent("<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Header><header xmlns=\"http://www.dormero.com/\">" +
+            $"<User>wsuser</User><Password>wspass</Password></header></s:Header><s:Body><GetReportData xmlns=\"http://www.dormero.com/\"><db>ESApp1</db><rcId>{rcId}</rcId></GetReportData></s:Body></s:Envelope>", Encoding.UTF8, "text/xml") };
+        soap.Headers.Add("SOAPAction", "http://www.dormero.com/GetReportData");
+        string soapData = await (await c.SendAsync(soap)).Content.ReadAsStringAsync();
+        Assert.True(soapData.Contains("<item>Ink</item>"), soapData);
         Assert.Equal(0, (int)(await Call("DeleteCase", "{\"rtName\":\"Orders\",\"rcIds\":\"" + rcId + "\"}", sign))["errcode"]);
         Assert.Equal(0L, TestDb.Scalar("es_web", "select count(*) from esapp1.ES_RepCase"));
         Assert.Equal(0, (int)(await Call("AddUser", "{\"userLogin\":\"apiu\",\"userName\":\"Api User\"}", sign))["errcode"]);
