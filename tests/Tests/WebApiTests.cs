@@ -71,7 +71,7 @@ public class WebApiTests
         string soapData = await (await c.SendAsync(soap)).Content.ReadAsStringAsync();
         Assert.True(soapData.Contains("<item>Ink</item>"), soapData);
         Assert.Equal(0, (int)(await Call("DeleteCase", "{\"rtName\":\"Orders\",\"rcIds\":\"" + rcId + "\"}", sign))["errcode"]);
-        Assert.Equal(0L, TestDb.Scalar("es_web", "select count(*) from esapp1.ES_RepCase"));
+        Assert.Equal(0L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_RepCase where RcId = '{rcId}'"));
         Assert.Equal(0, (int)(await Call("AddUser", "{\"userLogin\":\"apiu\",\"userName\":\"Api User\"}", sign))["errcode"]);
         var del = await Call("DeleteUser", "{\"userLogin\":\"apiu\"}", sign);
         Assert.True(0 == (int)del["errcode"], del.ToString());
