@@ -19,7 +19,8 @@ public class WebApiTests
     static string Md5(string s) => Convert.ToHexString(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(s)));
 
     /// <summary>The open REST API: a token for the app key, then with signed requests a new case, updated, read back through
-    /// a query the designer saved (api/Module/SaveQry) and deleted; a user added and deleted; a bad signature is refused.</summary>
+    /// a query the designer saved (api/Module/SaveQry) and deleted; a user added and deleted; a bad signature is refused.
+    /// The case's data is also read through /DataQuery.asmx.</summary>
     [Fact]
     public async Task GetTokenThenNewCaseWithASignedRequest()
     {
@@ -64,8 +65,13 @@ public class WebApiTests
         var rows = await Call("GetQryData", "{\"qryName\":\"OrderList\",\"pageNo\":1}", sign);
         Assert.True(0 == (int)rows["errcode"], rows.ToString());
         Assert.Equal("Ink", (string)Assert.Single(rows["records"])["dts"][0]["datas"][0]["flds"][0]["value"]);
+        var soap = new HttpRequestMessage(HttpMethod.Post, "/DataQuery.asmx") { Content = new StringContent("<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Header><header xmlns=\"http://www.dormero.com/\">" +
+            $"<User>wsuser</User><Password>wspass</Password></header></s:Header><s:Body><GetReportData xmlns=\"http://www.dormero.com/\"><db>ESApp1</db><rcId>{rcId}</rcId></GetReportData></s:Body></s:Envelope>", Encoding.UTF8, "text/xml") };
+        soap.Headers.Add("SOAPAction", "http://www.dormero.com/GetReportData");
+        string soapData = await (await c.SendAsync(soap)).Content.ReadAsStringAsync();
+        Assert.True(soapData.Contains("<item>Ink</item>"), soapData);
         Assert.Equal(0, (int)(await Call("DeleteCase", "{\"rtName\":\"Orders\",\"rcIds\":\"" + rcId + "\"}", sign))["errcode"]);
-        Assert.Equal(0L, TestDb.Scalar("es_web", "select count(*) from esapp1.ES_RepCase"));
+        Assert.Equal(0L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_RepCase where RcId = '{rcId}'"));
         Assert.Equal(0, (int)(await Call("AddUser", "{\"userLogin\":\"apiu\",\"userName\":\"Api User\"}", sign))["errcode"]);
         var del = await Call("DeleteUser", "{\"userLogin\":\"apiu\"}", sign);
         Assert.True(0 == (int)del["errcode"], del.ToString());
@@ -73,7 +79,7 @@ public class WebApiTests
         Assert.Equal(103, (int)(await Call("NewCase", "{}", Md5("x")))["errcode"]);
     }
 
-    /// <summary>MCP sign-in (authorization code with PKCE) from a logged-in web session, then the template list with the token.</summary>
+    /// <summary>MCP sign-in (authorization code with PKCE) from a logged-in web session, then the template list and a template's data with the token.</summary>
     [Fact]
     public async Task TheMcpTokenFlowThenTheTemplateList()
     {
@@ -89,15 +95,19 @@ public class WebApiTests
         string token = (string)JObject.Parse(await t.Content.ReadAsStringAsync())["access_token"];
 
         TestDb.Scalar("es_web", "insert into esapp1.ES_Tmp (RtId, RtName, ObjId, RtNo) values ('rtMcp', 'McpOrders', 901, 'M1')");
+        TestDb.Scalar("es_web", "insert into esapp1.ES_BO (ObjId, ObjName, ObjType) values (901, 'McpOrders', 1)");
         TestDb.Scalar("es_web", "insert into esapp1.ES_Acl (ObjId, UserId, C, R) values (901, 1, 1, 1)");
         var mcp = _app.CreateClient();
         mcp.DefaultRequestHeaders.Add("Authorization", "Bearer " + token);
         var list = JObject.Parse(await (await mcp.PostAsync("/api/mcp/GetTmpList", new StringContent("{\"keyword\":\"Mcp\"}", Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync());
         Assert.True(0 == (int)list["errcode"], list.ToString());
         Assert.Equal("McpOrders", (string)list["data"][0]["name"]);
+        // The user's right on the template passes (202 otherwise); the template has no tables (206).
+        var data = JObject.Parse(await (await mcp.PostAsync("/api/mcp/GetReportData", new StringContent("{\"rtName\":\"McpOrders\"}", Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync());
+        Assert.True(206 == (int)data["errcode"], data.ToString());
     }
 
-    /// <summary>/UserManage.asmx AddUser with the header user of WebServiceConfig.config adds the user to the application's database.</summary>
+    /// <summary>/UserManage.asmx AddUser with the header user of WebServiceConfig.config adds the user to the application's database; DisableUser finds them by login and stops them.</summary>
     [Fact]
     public async Task ASoapCallAddsAUser()
     {
@@ -112,6 +122,10 @@ public class WebApiTests
         string body = await r.Content.ReadAsStringAsync();
         Assert.True(body.Replace("\"", "&quot;").Contains("&quot;returnStatus&quot;:&quot;S&quot;"), body);
         Assert.Equal("Soap User", TestDb.Scalar("es_web", "select UserName from esapp1.ES_User where UserLogin = 'soapuser'"));
+        req = new HttpRequestMessage(HttpMethod.Post, "/UserManage.asmx") { Content = new StringContent(soap.Replace("AddUser", "DisableUser"), Encoding.UTF8, "text/xml") };
+        req.Headers.Add("SOAPAction", "http://www.dormero.com/DisableUser");
+        body = await (await c.SendAsync(req)).Content.ReadAsStringAsync();
+        Assert.Equal(1, TestDb.Scalar("es_web", "select AccState from esapp1.ES_User where UserLogin = 'soapuser'"));
     }
 
     /// <summary>A page that listens on the push server ("0|session id") hears of its session's logout.</summary>

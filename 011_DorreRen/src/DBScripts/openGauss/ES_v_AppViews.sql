@@ -357,9 +357,11 @@ create or replace view ES_v_sysvar_user1 as select u.userId, coalesce(u.UserName
 ;
 create or replace view ES_v_tasksche as select * from ES_TaskSche
 ;
-create or replace view ES_v_tmpacluser as select * from ES_Acl
+create or replace view ES_v_tmpacluser as
+  select a.AuthId, a.ObjId, a.AuthBy, case when a.AuthBy = 0 then ur.UserId else a.UserId end as UserId, a.RoleId, a.DeptScope, a.DeptIds, a.R, a.Export, a.ExportList, a.C, a.U, a.D, a.ReadScope, a.PartInProc, a.FillBySub, a.FillBySuper, a.SelfUpd, a.Prt, a.SaveLocal, a.FillFlds, a.HiddenFlds, a.ByFlds, a.ExpDesc, a.ExpSpec, a.ExpDts, a.ExpJoinCond, a.Lock, a.Unlock, a.InitData, a.DeleteDetails, a.InitPic, a.CreateWord, a.CanWatchWfProc, a.RelaDoc, a.batchUpd, a.UpdTime, a.RoleName, a.UserName, a.AccState, t.RtId, a.CU, a.W, a.Oper, a.Dgn, a.StdId, a.ObjName, a.ObjType, a.CmdId, a.CmdName, a.MobilePhone, a.TName
+  from ES_Acl a join ES_Tmp t on t.ObjId = a.ObjId left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId
 ;
-create or replace view ES_v_tmpacluser_r as select * from ES_Acl
+create or replace view ES_v_tmpacluser_r as select * from ES_v_tmpacluser
 ;
 create or replace view ES_v_tmpacluser_rf as select * from ES_Acl
 ;
@@ -416,8 +418,8 @@ create or replace view ES_v_usermenu as
     (case when a.C > 0 then 'C' else '' end) || (case when a.R > 0 then 'R' else '' end) || (case when a.U > 0 then 'U' else '' end) || (case when a.D > 0 then 'D' else '' end) as ItmType
   from ES_Tmp t join ES_Acl a on a.ObjId = t.ObjId
   union all
-  select a.UserId, 2, a.ObjId, cast(q.StdId as varchar), '', q.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R'
-  from ES_StdQry q join ES_Acl a on q.ObjId = a.ObjId
+  select a.UserId, 2, a.ObjId, cast(q.StdId as varchar), '', f.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R'
+  from ES_StdQry q join ES_Acl a on q.ObjId = a.ObjId left join ES_FillStd f on f.StdId = q.StdId
 ;
 create or replace view ES_v_usermgr as select * from ES_UserMgr
 ;
