@@ -10,7 +10,7 @@ using SoapCore;
 
 var b = WebApplication.CreateBuilder(args)!;
 b.Services.AddSingleton<IHostedService, AppLifetime>();
-b.Services.AddMvc().AddNewtonsoftJson().AddMvcOptions(opt => {
+b.Services.AddMvc().AddNewtonsoftJson().AddWebApiConventions().AddMvcOptions(opt => {
 	// Inserted at index 0 so that this provider is asked before the built-in binders.
 	opt.ModelBinderProviders.Insert(0, new ModelBinderProvider());
 	opt.Filters.Add(new JwtAuthFilter());

@@ -108,6 +108,14 @@ public class WebApiTests
     }
 
     /// <summary>/UserManage.asmx AddUser with the header user of WebServiceConfig.config adds the user to the application's database; DisableUser finds them by login and stops them.</summary>
+    /// <summary>The mobile apps' interface answers with an HttpResponseMessage (Web API style): the client reads its text.</summary>
+    [Fact]
+    public async Task AMobileInterfaceReplyIsItsText()
+    {
+        var r = await _app.CreateClient().GetAsync("/api/MbOpenInterface/ValidUrl");
+        Assert.Equal("ok", await r.Content.ReadAsStringAsync());
+    }
+
     [Fact]
     public async Task ASoapCallAddsAUser()
     {
