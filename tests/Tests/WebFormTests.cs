@@ -74,4 +74,20 @@ public class WebFormTests : IClassFixture<WebApp>
             .Select(r => string.Join("|", r.Cells.Select(x => x.ToString())).ToLowerInvariant()).ToArray();
         Assert.Equal(new[] { "item|qty", "ink|7" }, cells); // PostgreSQL gives the column names in lower case
     }
+
+    /// <summary>A batch update (BatchUpdCaseData) sets a field of the cases named to the value given.</summary>
+    [Fact]
+    public async Task ABatchUpdateSetsTheFieldOfTheCases()
+    {
+        var (c, rtId, _, _) = await Orders();
+        var tmp = new cTmpRepo();
+        tmp.Connect(_app.St);
+        var rtt = new ESDCore.ESRtTableRepo();
+        rtt.Connect(_app.St);
+        var orders = rtt.GetAll(rtId).Item(0);
+        string rcId = CaseEngineTests.SaveCase(_app.St, tmp.GetOne(rtId), orders, "lst4", "Cap", 1);
+        var r = await WebApp.Post(c, "/api/Form/BatchUpdCaseData", ("RtId", rtId), ("RcIds", rcId), ("Flds[0][Id]", orders.Fields[0].Id.ToString()), ("Flds[0][Val]", "Lid"));
+        Assert.True(0 == (int)r["ret"], r.ToString());
+        Assert.Equal("Lid", TestDb.Scalar("es_web", $"select item from esapp1.orders where ExcelServerRcId = '{rcId}'"));
+    }
 }
