@@ -70,7 +70,7 @@ public class WebApiTests
         soap.Headers.Add("SOAPAction", "http://www.dormero.com/GetReportData");
         string soapData = await (await c.SendAsync(soap)).Content.ReadAsStringAsync();
         Assert.True(soapData.Contains("<item>Ink</item>"), soapData);
-        Assert.Equal(0, (int)(await Call("DeleteCase", "{\"rtName\":\"Orders\",\"rcIds\":\"" + rcId + "\"}", sign))["errcode"]);
+        Assert.Equal(0, (int)(await Call("DeleteCase", "{\"rtName\":\"Orders\",\"cond\":[{\"dtName\":\"Orders\",\"fldName\":\"Item\",\"value\":\"Ink\"}]}", sign))["errcode"]);
         Assert.Equal(0L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_RepCase where RcId = '{rcId}'"));
         Assert.Equal(0, (int)(await Call("AddUser", "{\"userLogin\":\"apiu\",\"userName\":\"Api User\"}", sign))["errcode"]);
         var del = await Call("DeleteUser", "{\"userLogin\":\"apiu\"}", sign);

@@ -688,6 +688,8 @@ namespace EsWeb.Controllers
                     string sCustomCondition = "";
                     string sSysWhere = SqlHelper.SysFldName(CESEnum_SysFld.sRcID);
                     CESType_UserOption userOption = new CESType_UserOption();
+                    // cGetData reads the template from the request's local store (webLocalDBKey), which only ESWebBook opened.
+                    Utility.ESWebCore.localDB.InitLocalDB(st);
                     cGetData oGetData = new cGetData();
                     ((BOSet)oGetData).Connect(st, "", "");
 
