@@ -4,6 +4,9 @@ insert into ES_HomeInfo (Id, appId, ShowErrorOnUpgradeDB) select 1, 0, 0 where n
 ;
 insert into ES_GlobalSafe (id) select 1 where not exists (select 1 from ES_GlobalSafe)
 ;
+-- The outbound WebApi log's settings: the one row (Id 1) that ESWebApiRepo reads and updates.
+insert into ES_WebApiLogSetting (Id) select 1 where not exists (select 1 from ES_WebApiLogSetting)
+;
 -- The built-in administrators role and the Admin user (empty password) in it.
 insert into ES_Role (RoleId, roleName, BuiltIn) select 1, 'Administrators', 1 where not exists (select 1 from ES_Role where RoleId = 1)
 ;
