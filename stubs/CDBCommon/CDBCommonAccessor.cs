@@ -237,7 +237,7 @@ internal static partial class CDBCommonPINVOKE {
         sql = sql.Substring(0, end) + " limit " + m.Groups[3].Value + sql.Substring(end);
         sql = sql.Remove(m.Groups[2].Index, m.Groups[2].Length);
       }
-      sql = Regex.Replace(sql, @"^\s*delete\s+(?!from\b)", "delete from ", i);
+      sql = Regex.Replace(sql, @"^\s*delete(?>\s+)(?!from\b)", "delete from ", i);
       if (Regex.IsMatch(sql, @"^\s*(declare\s+)?begin\s+.*\bend\s*;?\s*$", i | RegexOptions.Singleline)) return "do $es$ " + sql + " $es$";
       var exec = Regex.Match(sql, @"^\s*exec\s+(\w+)\s*(.*?)\s*$", i | RegexOptions.Singleline);
       if (exec.Success) sql = "call " + exec.Groups[1].Value + " (" + exec.Groups[2].Value.Trim('(', ')') + ")";

@@ -57,7 +57,8 @@ create or replace function fconcat(variadic p_parts text[]) returns text
 language sql immutable
 as $$ select array_to_string(p_parts, '') $$
 ;
--- ES_p_AdjustClassPath(id, splitChar): after a template class is added or moved under id, the classes get
+-- ES_p_AdjustClassPath(id, splitChar) and its kin for the classes of standards (by standard type, the
+-- classes of every type), views and WebApis: after a class is added or moved under id, the classes get
 -- their Path (".1.5.", the ids from the root), Level (1 at the top) and FullName (the names from the root
 -- joined by splitChar) again, as ES_p_AdjustDeptPath does for departments; all of them, which covers id
 -- and the classes under it.
@@ -71,6 +72,45 @@ begin
     select c.ClassId, t.Path || c.ClassId || '.', t.Lvl + 1, t.FullName || p_splitChar || c.ClassName
       from ES_TmpClass c join t on c.SuperId = t.ClassId)
   update ES_TmpClass c set Path = t.Path, Level = t.Lvl, FullName = t.FullName from t where c.ClassId = t.ClassId;
+end
+$$
+;
+create or replace procedure ES_p_AdjustStdClassPath(p_id int, p_splitChar varchar, p_stdType int)
+language plpgsql
+as $$
+begin
+  with recursive t(ClassId, Path, Lvl, FullName) as (
+    select c.ClassId, '.' || c.ClassId || '.', 1, c.ClassName::text from ES_StdClass c where coalesce(c.SuperId, 0) = 0
+    union all
+    select c.ClassId, t.Path || c.ClassId || '.', t.Lvl + 1, t.FullName || p_splitChar || c.ClassName
+      from ES_StdClass c join t on c.SuperId = t.ClassId)
+  update ES_StdClass c set Path = t.Path, Level = t.Lvl, FullName = t.FullName from t where c.ClassId = t.ClassId;
+end
+$$
+;
+create or replace procedure ES_p_AdjustViewClassPath(p_id int, p_splitChar varchar)
+language plpgsql
+as $$
+begin
+  with recursive t(ClassId, Path, Lvl, FullName) as (
+    select c.ClassId, '.' || c.ClassId || '.', 1, c.ClassName::text from ES_ViewClass c where coalesce(c.SuperId, 0) = 0
+    union all
+    select c.ClassId, t.Path || c.ClassId || '.', t.Lvl + 1, t.FullName || p_splitChar || c.ClassName
+      from ES_ViewClass c join t on c.SuperId = t.ClassId)
+  update ES_ViewClass c set Path = t.Path, Level = t.Lvl, FullName = t.FullName from t where c.ClassId = t.ClassId;
+end
+$$
+;
+create or replace procedure ES_p_AdjustWebApiClassPath(p_id int, p_splitChar varchar)
+language plpgsql
+as $$
+begin
+  with recursive t(ClassId, Path, Lvl, FullName) as (
+    select c.ClassId, '.' || c.ClassId || '.', 1, c.ClassName::text from ES_WebApiClass c where coalesce(c.SuperId, 0) = 0
+    union all
+    select c.ClassId, t.Path || c.ClassId || '.', t.Lvl + 1, t.FullName || p_splitChar || c.ClassName
+      from ES_WebApiClass c join t on c.SuperId = t.ClassId)
+  update ES_WebApiClass c set Path = t.Path, Level = t.Lvl, FullName = t.FullName from t where c.ClassId = t.ClassId;
 end
 $$
 ;
