@@ -915,6 +915,20 @@ create table if not exists ES_DMBASELINE_DOCS (
   REVISION int
 )
 ;
+create table if not exists ES_DMBASELINE_DOC_DEPEND (
+  BASELINE_ID int,
+  DOC_ID int,
+  DEPENDON_DOC_ID int,
+  DEPENDON_REVISION int
+)
+;
+create table if not exists ES_DMBASELINE_DOC_LINK (
+  BASELINE_ID int,
+  DOC_ID int,
+  LINKTO_DOC_ID int,
+  LINKTO_REVISION int
+)
+;
 create table if not exists ES_DMBASELINE_FOLDER (
   BASELINE_ID int,
   FOLDER_ID int,
@@ -4278,6 +4292,8 @@ create table if not exists ES_WfTask (
   CanBatchDealWi int,
   _dealPrt text,
   _readPrt text,
+  PrtEnabled int,
+  PrtReadEnabled int,
   PId int,
   TDesc varchar(500),
   Flag int,
@@ -4314,7 +4330,7 @@ create table if not exists ES_WfTask (
 create table if not exists es_wftauthscope (
   tId int,
   UserIds text,
-  ScopeType text,
+  ScopeType int,
   UpdTime timestamp
 )
 ;
