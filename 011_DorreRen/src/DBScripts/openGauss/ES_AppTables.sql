@@ -4153,7 +4153,7 @@ create table if not exists ES_WebApiFld (
 ;
 create table if not exists ES_WebApiLog (
   LogId text,
-  WebApiId text,
+  WebApiId int,
   State int,
   OpTime timestamp,
   UserId int,

@@ -413,7 +413,9 @@ create or replace view ES_v_webapifld as select * from ES_WebApiFld
 ;
 create or replace view ES_v_webapilog as select * from ES_WebApiLog
 ;
-create or replace view ES_v_webapiref as select * from ES_WebApi
+create or replace view ES_v_webapiref as
+  select w.WebApiIdDest as WebApiId, t.RtName from ES_RuleWebApiWriter w join ES_Rules r on r.RuleId = w.RuleId join ES_Tmp t on t.RtId = r.RtId
+  union select w.WebApiIdDest, t.RtName from ES_RuleWebApiReader w join ES_Rules r on r.RuleId = w.RuleId join ES_Tmp t on t.RtId = r.RtId
 ;
 create or replace view ES_v_wfselfacluser as select * from ES_WfSelfAcl
 ;
