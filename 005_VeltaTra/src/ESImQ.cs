@@ -216,7 +216,7 @@ public class ESImQ : BOSet
         flds = bt.FldNames(EnumFldPrefix.none, true, true, false, false, flds);
         if(string.IsNullOrEmpty(sortName) && sortType ==0)
         {
-            sortName = SqlHelper.AddSquareBrackets(ResourceExternal.LoadResString(63000, "发送时间"), this.st.dbmsType);
+            sortName = SqlHelper.AddSquareBrackets("SendTime", this.st.dbmsType);
             sortType = 2;
         }
         string orderby = sortName;

@@ -146,6 +146,39 @@ public class ConsoleQueueTests
         Assert.Equal(0L, TestDb.Scalar("es_console_sms", "select count(*) from essystem.ES_SmQSend_bak"));
     }
 
+    /// <summary>The IM queue's waiting node lists the queue newest first; frm_ImFilter's search by text shows one
+    /// message under the results node, and clearing the waiting node empties the queue.</summary>
+    [Fact]
+    public async Task TheImQueueIsListedFilteredAndCleared()
+    {
+        ConsoleTests.Install("es_console_imq");
+        SyncServerTests.Sql("es_console_imq", "insert into essystem.ES_ImQ (ImId, CreTime, SendTime, UserName, ImBody, State, Target, SourceType, AppId) values " +
+            "(1, now(), now() - interval '1 minute', 'alice', 'hello alice', 0, 0, 0, 0), (2, now(), now(), 'bob', 'hello bob', 0, 0, 0, 0)");
+        var f = new ImFilterViewModel();
+        f.Init(new ESBase.CESType_ImFilter());
+        f.Content = "alice";
+        f.NotSendChecked = true;
+        Assert.Contains(await ConsoleTests.Messages(f, () => f.OkCommand.Execute(null)), m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK);
+        List<string> waiting = null, found = null;
+        MainViewModel vm = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            vm = Main();
+            List<string> Listed() => Enumerable.Range(0, vm.grd.RowCount).Select(i => string.Join("|", Enumerable.Range(0, vm.grd.ColumnCount).Select(c => vm.grd.GetValText(i, c)))).ToList();
+            vm.TvSelectionChanged(TvNodeKey.NodeKey(36, (int)NodeType.nodImWaitNormal));
+            waiting = Listed();
+            vm.ImFilter = f.Filter;
+            vm.TvSelectionChanged(TvNodeKey.NodeKey(35, (int)NodeType.nodImResult));
+            found = Listed();
+            vm.TvSelectionChanged(TvNodeKey.NodeKey(36, (int)NodeType.nodImWaitNormal));
+        }, CancellationToken.None);
+        Assert.Equal(2, waiting.Count);
+        Assert.Contains("hello bob", waiting[0]);
+        Assert.Contains("hello alice", Assert.Single(found));
+        await ConsoleTests.Messages(vm, () => _ = vm.ClearIm());
+        Assert.Equal(0L, TestDb.Scalar("es_console_imq", "select count(*) from essystem.ES_ImQ"));
+    }
+
     /// <summary>The service node lists the services; its start command on the first row asks systemctl (here, without
     /// systemd or sudo, the service stays stopped) and the list is shown again as before.</summary>
     [Fact]
