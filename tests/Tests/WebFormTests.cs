@@ -12,7 +12,7 @@ public class WebFormTests : IClassFixture<WebApp>
     readonly WebApp _app;
     public WebFormTests(WebApp app) { _app = app; }
 
-    static (string rtId, string ink, string filter) _orders;
+    static (string rtId, string pen, string ink, string filter, int qtyId) _orders;
 
     /// <summary>Three cases of "Orders" (Pen 3, Ink 7, Pad 9), made once for the class, and the condition Qty &gt; 5 and
     /// Item = Ink set as the user's filter (SetCondFilter); returns the client, the template, Ink's case and the filter.</summary>
@@ -24,7 +24,7 @@ public class WebFormTests : IClassFixture<WebApp>
         st.loginInfo.userId = 1;
         st.loginInfo.userName = "Admin";
         var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt);
-        CaseEngineTests.SaveCase(st, tmp, rtt, "lst1", "Pen", 3);
+        string pen = CaseEngineTests.SaveCase(st, tmp, rtt, "lst1", "Pen", 3);
         string ink = CaseEngineTests.SaveCase(st, tmp, rtt, "lst2", "Ink", 7);
         CaseEngineTests.SaveCase(st, tmp, rtt, "lst3", "Pad", 9);
         TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, UserId, R, C, U, D, Oper, Export) values ({tmp.ObjId}, '{tmp.RtId}', 1, 1, 1, 1, 1, 1, 1)");
@@ -36,7 +36,7 @@ public class WebFormTests : IClassFixture<WebApp>
             ("data[1][tid]", tid), ("data[1][fid]", item), ("data[1][op]", "="), ("data[1][val]", "Ink"), ("data[1][val2]", ""),
             ("data[1][leftBracket]", ""), ("data[1][rightBracket]", ""), ("data[1][logic]", "and"));
         Assert.True(0 == (int)set["ret"], set.ToString());
-        _orders = (tmp.RtId, ink, (string)set["data"]["filter"]);
+        _orders = (tmp.RtId, pen, ink, (string)set["data"]["filter"], rtt.Fields[1].Id);
         return (c, _orders.rtId, _orders.ink, _orders.filter);
     }
 
@@ -73,5 +73,16 @@ public class WebFormTests : IClassFixture<WebApp>
         var cells = Enumerable.Range(0, sheet.LastRowNum + 1).Select(r => sheet.GetRow(r)).Where(r => r != null)
             .Select(r => string.Join("|", r.Cells.Select(x => x.ToString())).ToLowerInvariant()).ToArray();
         Assert.Equal(new[] { "item|qty", "ink|7" }, cells); // PostgreSQL gives the column names in lower case
+    }
+
+    /// <summary>A batch update (BatchUpdCaseData) sets the field it names to the value given in the case it names.</summary>
+    [Fact]
+    public async Task ABatchUpdateSetsTheFieldOfTheCasesNamed()
+    {
+        var (c, rtId, _, _) = await Orders();
+        var upd = await WebApp.Post(c, "/api/Form/BatchUpdCaseData", ("data.RtId", rtId), ("data.RcIds", _orders.pen),
+            ("data.Flds[0].Id", _orders.qtyId.ToString()), ("data.Flds[0].Val", "4"));
+        Assert.True(0 == (int)upd["ret"], upd.ToString());
+        Assert.Equal(4, System.Convert.ToInt32(TestDb.Scalar("es_web", $"select qty from esapp1.orders where excelserverrcid = '{_orders.pen}'")));
     }
 }

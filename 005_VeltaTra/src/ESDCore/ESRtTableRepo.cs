@@ -3446,10 +3446,10 @@ namespace ESDCore
                     {
                         if (!f.IsVirtual&&!f.IsIdentity && data.ContainsKey(f.Id))
                         {
-                            Pubfunc.f_appItemToList(f.Name, ref upFlds);
-                            tabDB.SetFldValue(f.Name, data[f.Id]);
+                            Pubfunc.f_appItemToList(f.RealName, ref upFlds);
+                            tabDB.SetFldValue(f.RealName, data[f.Id]);
                             if(tableHasWf)
-                                tabWfDB.SetFldValue(f.Name, data[f.Id]);
+                                tabWfDB.SetFldValue(f.RealName, data[f.Id]);
                         }
                     }
                     if (!string.IsNullOrEmpty(upFlds))

@@ -368,10 +368,11 @@ create or replace view ES_v_userdeptshouldbe as select * from ES_User
 create or replace view ES_v_usermenu as
   select a.UserId, 1 as ObjType, t.ObjId, t.RtId as Id, t.RtId, t.RtName as Name, '' as Menu, '' as MenuPath, '' as MenuIdPath,
     0 as HasGrp, '' as OrdPath, t.OrdNum, t.OrdNum as TmpOrdNum, t.RtNo, a.C, a.R,
-    (case when a.C > 0 then 'C' else '' end) || (case when a.R > 0 then 'R' else '' end) || (case when a.U > 0 then 'U' else '' end) || (case when a.D > 0 then 'D' else '' end) as ItmType
+    (case when a.C > 0 then 'C' else '' end) || (case when a.R > 0 then 'R' else '' end) || (case when a.U > 0 then 'U' else '' end) || (case when a.D > 0 then 'D' else '' end) as ItmType,
+    (select b.BoOrdNum from ES_BO b where b.ObjId = t.ObjId) as BoOrdNum
   from ES_Tmp t join ES_Acl a on a.ObjId = t.ObjId
   union all
-  select a.UserId, 2, a.ObjId, cast(q.StdId as varchar), '', q.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R'
+  select a.UserId, 2, a.ObjId, cast(q.StdId as varchar), '', q.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R', (select b.BoOrdNum from ES_BO b where b.ObjId = q.ObjId)
   from ES_StdQry q join ES_Acl a on q.ObjId = a.ObjId
 ;
 create or replace view ES_v_usermgr as select * from ES_UserMgr
