@@ -12,7 +12,7 @@ public class WebFormTests : IClassFixture<WebApp>
     readonly WebApp _app;
     public WebFormTests(WebApp app) { _app = app; }
 
-    static (string rtId, string pen, string ink, string filter, int qtyId) _orders;
+    static (string rtId, string pen, string ink, string filter, int rttId, int qtyId) _orders;
 
     /// <summary>Three cases of "Orders" (Pen 3, Ink 7, Pad 9), made once for the class, and the condition Qty &gt; 5 and
     /// Item = Ink set as the user's filter (SetCondFilter); returns the client, the template, Ink's case and the filter.</summary>
@@ -36,7 +36,7 @@ public class WebFormTests : IClassFixture<WebApp>
             ("data[1][tid]", tid), ("data[1][fid]", item), ("data[1][op]", "="), ("data[1][val]", "Ink"), ("data[1][val2]", ""),
             ("data[1][leftBracket]", ""), ("data[1][rightBracket]", ""), ("data[1][logic]", "and"));
         Assert.True(0 == (int)set["ret"], set.ToString());
-        _orders = (tmp.RtId, pen, ink, (string)set["data"]["filter"], rtt.Fields[1].Id);
+        _orders = (tmp.RtId, pen, ink, (string)set["data"]["filter"], rtt.Id, rtt.Fields[1].Id);
         return (c, _orders.rtId, _orders.ink, _orders.filter);
     }
 
@@ -84,5 +84,22 @@ public class WebFormTests : IClassFixture<WebApp>
             ("data.Flds[0].Id", _orders.qtyId.ToString()), ("data.Flds[0].Val", "4"));
         Assert.True(0 == (int)upd["ret"], upd.ToString());
         Assert.Equal(4, System.Convert.ToInt32(TestDb.Scalar("es_web", $"select qty from esapp1.orders where excelserverrcid = '{_orders.pen}'")));
+    }
+
+    /// <summary>A filter saved under a name (SetCondFilter with name) is listed under its template in the user's menu
+    /// (GetTempMenus).</summary>
+    [Fact]
+    public async Task AFilterSavedByNameIsListedUnderItsTemplateInTheMenu()
+    {
+        var (c, rtId, _, _) = await Orders();
+        var saved = await WebApp.Post(c, "/api/Form/SetCondFilter", ("rtId", rtId), ("isQry", "false"), ("filter", ""), ("name", "Big"),
+            ("data[0][tid]", _orders.rttId.ToString()), ("data[0][fid]", _orders.qtyId.ToString()), ("data[0][op]", ">"), ("data[0][val]", "5"), ("data[0][val2]", ""),
+            ("data[0][leftBracket]", ""), ("data[0][rightBracket]", ""), ("data[0][logic]", "and"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var menu = await WebApp.Post(c, "/api/Form/GetTempMenus");
+        Assert.True(0 == (int)menu["ret"], menu.ToString());
+        var tmp = menu["data"]["tree"].SelectMany(m => m["children"]).Single(m => (string)m["id"] == rtId);
+        var filter = tmp["children"].Single();
+        Assert.Equal(("Big", "filter", (string)saved["data"]["filter"]), ((string)filter["name"], (string)filter["type"], "filter:" + (string)filter["id"]));
     }
 }

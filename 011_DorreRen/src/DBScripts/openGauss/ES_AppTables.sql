@@ -4285,7 +4285,7 @@ create table if not exists ES_WfTask (
   SavePrompt varchar(500),
   LogoutAfterCommit int,
   BackData int,
-  OtherVisible text,
+  OtherVisible int,
   rtIdNew text,
   pIdNew text,
   RttId text,

@@ -40,6 +40,9 @@ create or replace function isnull(p_v anyelement, p_default anyelement) returns 
 language sql immutable
 as $$ select coalesce(p_v, p_default) $$
 ;
+-- nvarchar: the type the program's queries cast to on every DBMS (cMenuRepo.GetWiTree: cast(a.tId as nvarchar)).
+do $$ begin create domain nvarchar as varchar; exception when duplicate_object then null; end $$
+;
 -- getdate(): the current local time, as the program's SQL Server-style queries ask for it.
 create or replace function getdate() returns timestamp
 language sql

@@ -312,6 +312,8 @@ create or replace view ES_v_sysvar_user1 as select u.userId, coalesce(u.UserName
 ;
 create or replace view ES_v_tasksche as select * from ES_TaskSche
 ;
+create or replace view ES_v_tmp as select t.*, b.OrdPath from ES_Tmp t left join ES_BO b on b.ObjId = t.ObjId
+;
 create or replace view ES_v_tmpacluser as select * from ES_Acl
 ;
 create or replace view ES_v_tmpacluser_r as select * from ES_Acl
