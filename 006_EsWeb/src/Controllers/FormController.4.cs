@@ -269,7 +269,7 @@ namespace EsWeb.Controllers
 			datas.Rels[tblId] = rels;
 
 			//删除不需要的列
-			foreach (var colName in datas.Tables[tblId].Columns.Cast<DataColumn>().Where(c => !definedTbls.Item(tblId).FldNames.Contains(c.ColumnName))
+			foreach (var colName in datas.Tables[tblId].Columns.Cast<DataColumn>().Where(c => !definedTbls.ItemById(tblId).FldNames.Contains(c.ColumnName))
 				.Select(c => c.ColumnName).ToArray())
 			{
 				datas.Tables[tblId].Columns.Remove(colName);
