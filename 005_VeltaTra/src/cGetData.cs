@@ -1077,7 +1077,7 @@ public class cGetData : BOSet
             if (arrRcId.Length == 1)
             {
                 sqlWherePart = "dt.ExcelServerRcId = ?";
-                DBHelper.SetCol(ref cesParams, "rcId", rcIds, ESDataTypes.tpInt, false);
+                DBHelper.SetCol(ref cesParams, "rcId", rcIds, ESDataTypes.tpString, false);
             }
             else
             {

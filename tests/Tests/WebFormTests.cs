@@ -102,4 +102,14 @@ public class WebFormTests : IClassFixture<WebApp>
         var filter = tmp["children"].Single();
         Assert.Equal(("Big", "filter", (string)saved["data"]["filter"]), ((string)filter["name"], (string)filter["type"], "filter:" + (string)filter["id"]));
     }
+
+    /// <summary>A case's records (GetDetail) are its own.</summary>
+    [Fact]
+    public async Task TheDetailOfACaseIsItsRecord()
+    {
+        var (c, rtId, ink, _) = await Orders();
+        var detail = await WebApp.Post(c, "/api/Form/GetDetail", ("rtId", rtId), ("rcId", ink), ("wiId", ""));
+        Assert.True(0 == (int)detail["ret"], detail.ToString());
+        Assert.Equal(("Ink", 7), ((string)detail["data"]["data"][0]["item"], (int)detail["data"]["data"][0]["qty"]));
+    }
 }
