@@ -42,7 +42,7 @@ public class WebWorkTests : IClassFixture<WebApp>
 
     /// <summary>A case of a flow "Fill" -> "Check" (user B), sent on by the Admin as the form's submit does, is in B's
     /// to-do list (GetTodo); B sends it back (BackWi) and it is the Admin's to do again; sent on in a batch (DoWis, the
-    /// next user worked out from the flow), it is B's again.</summary>
+    /// next user worked out from the flow), it is B's again; the process state (ProcessState) shows both steps.</summary>
     [Fact]
     public async Task ACaseSentOnIsInTheNextUsersTodoAndIsSentBack()
     {
@@ -90,6 +90,9 @@ public class WebWorkTests : IClassFixture<WebApp>
         var again = Rows(await WebApp.Post(admin, "/api/Wi/GetTodo")).Single(r => (string)r["_rcId"] == rcId);
         Ok(await WebApp.Post(admin, "/api/Wi/DoWis", ("dowi.RtId", tmp.RtId), ("dowi.Items[0].RcId", rcId), ("dowi.Items[0].WiId", (string)again["_wiId"])));
         Assert.Contains(Rows(await WebApp.Post(b, "/api/Wi/GetTodo")), r => (string)r["_rcId"] == rcId);
+        var steps = Ok(await WebApp.Post(admin, "/api/Wi/ProcessState", ("wiId", (string)again["_wiId"])))["data"]["xml"].ToString();
+        Assert.Contains("Fill", steps);
+        Assert.Contains("Check", steps);
     }
 
     /// <summary>A file uploaded into a folder of a repository the Admin manages (file server: the stand-in on a local
@@ -115,6 +118,22 @@ public class WebWorkTests : IClassFixture<WebApp>
         string onServer = Directory.GetFiles(Path.Combine(tmp, "nfs", "dm", "specs", "trunk"), "*", SearchOption.AllDirectories).Single();
         Assert.Equal("second", File.ReadAllText(onServer));
         Directory.Delete(tmp, true);
+    }
+
+    /// <summary>A folder created under a repository's root (CreateFolder) stands in the user's folder tree (GetFolders)
+    /// under its path.</summary>
+    [Fact]
+    public async Task AFolderCreatedStandsInTheFolderTree()
+    {
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMREPOSITORY(REPOSITORY_ID,NAME,SERVER,PORT,PHYPATH,FOLDER_ID,SetFileReadOnly) values (3,'Notes','127.0.0.1',8888,'/dm/notes',3,0)");
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMFOLDER(FOLDER_ID,FOLDER_NAME,PARENT_FOLDER_ID,PATH_ID,PATH_NAME,FOLDER_LEVEL,INHERIT_SUPER,REPOSITORY_ID) values (3,'Notes',0,'.3.','Notes',1,0,3)");
+        TestDb.Scalar("es_web", "update esapp1.ES_SysId set MaxId = 10 where IdName = 48");
+        var c = await _app.LoggedIn();
+        Ok(await WebApp.Post(c, "/api/DM/SetRepoAdmin", ("repoId", "3"), ("userIds", "1")));
+        string id = (string)Ok(await WebApp.Post(c, "/api/DM/CreateFolder", ("fid", "3"), ("folderName", "Minutes")))["data"]["id"];
+
+        var tree = Ok(await WebApp.Post(c, "/api/DM/GetFolders"))["data"]["treeData"];
+        Assert.Contains(tree, f => (string)f["id"] == id && (string)f["pid"] == $".3.{id}." && (string)f["pname"] == "Notes\\Minutes");
     }
 
     /// <summary>A baseline made of a repository (CreateBaseline) lists the repository's documents (GetBaselineDocs).</summary>
