@@ -12,18 +12,19 @@ using Xunit;
 public class CaseEngineTests
 {
     /// <summary>A template "Orders" with a simple table (Item text, Qty number) as the designer adds it.</summary>
-    internal static cTmp NewTmp(CESTypeConnState st, out ESRtTable rtt, Action<cTmp> beforeTables = null)
+    internal static cTmp NewTmp(CESTypeConnState st, out ESRtTable rtt, Action<cTmp> beforeTables = null, string name = "Orders", params ESRtField[] more)
     {
         var tmpRepo = new cTmpRepo();
         tmpRepo.Connect(st);
-        var tmp = new cTmp { RtName = "Orders", RtNo = "O1" };
+        var tmp = new cTmp { RtName = name, RtNo = "O1" };
         string book = Path.Combine(Path.GetTempPath(), "orders.xlsx");
-        using (var f = File.Create(book)) { var wb = new NPOI.XSSF.UserModel.XSSFWorkbook(); wb.CreateSheet("Orders"); wb.Write(f); }
+        using (var f = File.Create(book)) { var wb = new NPOI.XSSF.UserModel.XSSFWorkbook(); wb.CreateSheet(name); wb.Write(f); }
         Assert.True(tmpRepo.Add(ref tmp, book), tmpRepo.ErrDescription);
         beforeTables?.Invoke(tmp);
-        rtt = new ESRtTable { RtId = tmp.RtId, Name = "Orders", Style = CESEnum_TabStyle.simple };
+        rtt = new ESRtTable { RtId = tmp.RtId, Name = name, Style = CESEnum_TabStyle.simple };
         rtt.Fields.Add(new ESRtField { Name = "Item", RealName = "Item", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50 });
         rtt.Fields.Add(new ESRtField { Name = "Qty", RealName = "Qty", BaseType = CESEnum_BaseType.esBaseTypeNum });
+        foreach (var fld in more) rtt.Fields.Add(fld);
         var rtRepo = new ESRtTableRepo();
         rtRepo.Connect(st);
         Assert.True(rtRepo.Add(ref rtt, true), rtRepo.ErrDescription);

@@ -70,17 +70,18 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
                     $"(SesId, UserId, UserLogin, UserName) values ('{st.loginInfo.sesId}', {st.loginInfo.userId}, '{login}', '{login}')");
                 st.loginInfo.feature = 7;
                 st.loginInfo.loginType = CESEnum_LoginType.logESWeb;
+                st.loginInfo.appNo = (int)CESEnum_AppNo.Web; // the client the web login applies as (ESUserConnRepo.GetInitConn)
                 string db = ctx.Request.Query["db"];
                 if (!string.IsNullOrEmpty(db)) st.db = db;
                 st.loginInfo.workDir = Path.Combine(AppContext.BaseDirectory, "chart", st.loginInfo.sesId);
                 Directory.CreateDirectory(st.loginInfo.workDir);
                 var conn = new ConnInfo { UserLoginName = login, connCount = 1, HasWorkFlow = true, feature = 7 };
-                st.webLocalDBKey = st.loginInfo.sesId + " " + st.db;
                 conn.m_stateForBradeTix = st;
                 var users = new ESUserRepo();
                 users.Connect(st);
                 conn.m_oUserOption = users.GetOption(st.loginInfo.userId);
-                conn.localDBKey = st.webLocalDBKey;
+                conn.localDBKey = st.loginInfo.sesId + " " + st.db;
+                st.webLocalDBKey = conn.localDBKey; // read back as AfterLogin does, which makes the session's local tables
                 ctx.Session.SetConnInfo(conn);
                 await ctx.Response.WriteAsync(JwtHelper.CreateToken(new JwtUser { jti = 1, ses = st.loginInfo.sesId }));
             }));

@@ -95,3 +95,49 @@ public class WebFileTests : IClassFixture<WebApp>
         Assert.Equal("data.bin", down.Content.Headers.ContentDisposition.FileName);
     }
 }
+
+/// <summary>A case of a template through api/RepCase (issue 18) in a session made behind the login check: opened new,
+/// filled, calculated, saved, reopened and read back.</summary>
+[Collection("Web")]
+public class WebCaseFillTests
+{
+    readonly WebApp _app;
+    public WebCaseFillTests(WebApp app) { _app = app; }
+
+    /// <summary>Qty (B2) filled, Total (C2 = B2*2) worked out by the form's formula, both saved into the case and
+    /// shown again when the case is reopened.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ACaseFilledAndCalculatedIsSavedAndReadBack()
+    {
+        var st = _app.St;
+        st.loginInfo.userId = 1;
+        st.loginInfo.userName = "Admin";
+        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, null, "Lines", new ESCore.ESRtField { Name = "Total", RealName = "Total", BaseType = CESEnum_BaseType.esBaseTypeNum });
+        for (int i = 0; i < 3; i++)
+            TestDb.Scalar("es_web", $"update esapp1.ES_Rtts set SheetId = 1 where RtId = '{tmp.RtId}'; update esapp1.ES_Rtfs set SheetId = 1, Rf = 2, Rt = 2, Cf = {i + 1}, Ct = {i + 1} where RtfId = {rtt.Fields[i].Id}");
+        var tmpRepo = new cTmpRepo();
+        tmpRepo.Connect(st);
+        Assert.True(tmpRepo.SaveCss(tmp.RtId, "<WebContent ver=\"1.1\"><bk><sh i=\"1\" n=\"Lines\" rn=\"2\" cn=\"3\"><att><standard height=\"15\" width=\"80\"/></att></sh></bk><cs><cssh i=\"1\"/></cs><css/><sts/>"
+            + "<fs><fm t=\"0\"><rcs><rc sh=\"1\" r1=\"2\" c1=\"3\"><pc sh=\"1\" r1=\"2\" c1=\"2\" r2=\"2\" c2=\"2\" i=\"1\"/></rc></rcs><txt>=B2*2</txt><txt1/><pas><pa i=\"1\">B2</pa></pas></fm></fs></WebContent>"), tmpRepo.ErrDescription);
+        // The user's right to fill the template, in the rows the right check reads (ES_v_TmpAclUser by RtId, W).
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, AuthBy, UserId, R, C, U, W) values ({tmp.ObjId}, '{tmp.RtId}', 1, 1, 1, 1, 1, 1)");
+        var c = await _app.LoggedIn();
+
+        var made = await WebApp.Post(c, "/api/RepCase/CaseNew", ("rtId", tmp.RtId));
+        Assert.True(0 == (int)made["ret"], made.ToString());
+        string kk = (string)made["data"]["kk"];
+        var cal = await WebApp.Post(c, "/api/RepCase/RequestCal", ("kk", kk), ("useBy", "first"), ("t", "0"), ("r", "1"), ("c", "1"), ("auto", "1"),
+            ("data", "[{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Pen\"},{\"t\":0,\"r\":1,\"c\":1,\"v\":\"3\"}]"));
+        Assert.True(0 == (int)cal["ret"], cal.ToString());
+        var verified = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk));
+        Assert.True(0 == (int)verified["ret"], verified.ToString());
+        var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+
+        string rcId = (string)TestDb.Scalar("es_web", $"select RcId from esapp1.ES_RepCase where RtId = '{tmp.RtId}'");
+        Assert.Equal("Pen 3 6", TestDb.Scalar("es_web", $"select item || ' ' || qty::float || ' ' || total::float from esapp1.lines where ExcelServerRcId = '{rcId}'"));
+        var opened = await WebApp.Post(c, "/api/RepCase/CaseOpen", ("rcId", rcId), ("read", "1"));
+        Assert.True(0 == (int)opened["ret"], opened.ToString());
+        Assert.Equal(6, (double)opened["data"]["cells"][0][1][2]["v"]);
+    }
+}

@@ -72,3 +72,18 @@ begin
 end
 $$
 ;
+-- ES_p_SaveURecent(userId, recType, pk1, recentUseNum): pk1 becomes the user's latest item of recType
+-- (ESUserRepo.SaveURecent; GetURecent lists them by RecNo descending); only the latest recentUseNum stay.
+create or replace procedure ES_p_SaveURecent(p_userId int, p_recType varchar, p_pk1 varchar, p_recentUseNum int)
+language plpgsql
+as $$
+declare
+  v_no int;
+begin
+  delete from ES_URecent where UserId = p_userId and RecType = p_recType and Pk1 = p_pk1;
+  select coalesce(max(RecNo), 0) + 1 into v_no from ES_URecent where UserId = p_userId and RecType = p_recType;
+  insert into ES_URecent (UserId, RecType, RecNo, Pk1, RecTime) values (p_userId, p_recType, v_no, p_pk1, now());
+  delete from ES_URecent where UserId = p_userId and RecType = p_recType and RecNo <= v_no - p_recentUseNum;
+end
+$$
+;
