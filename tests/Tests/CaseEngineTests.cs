@@ -16,7 +16,7 @@ public class CaseEngineTests
     {
         var tmpRepo = new cTmpRepo();
         tmpRepo.Connect(st);
-        var tmp = new cTmp { RtName = name, RtNo = "O1" };
+        var tmp = new cTmp { RtName = name, RtNo = name[0] + "1" };
         string book = Path.Combine(Path.GetTempPath(), "orders.xlsx");
         using (var f = File.Create(book)) { var wb = new NPOI.XSSF.UserModel.XSSFWorkbook(); wb.CreateSheet(name); wb.Write(f); }
         Assert.True(tmpRepo.Add(ref tmp, book), tmpRepo.ErrDescription);

@@ -81,7 +81,8 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
                 users.Connect(st);
                 conn.m_oUserOption = users.GetOption(st.loginInfo.userId);
                 conn.localDBKey = st.loginInfo.sesId + " " + st.db;
-                st.webLocalDBKey = conn.localDBKey; // read back as AfterLogin does, which makes the session's local tables
+                // An application's login reads the key back (EsWebCore.AfterLogin), which makes the session's local tables.
+                st.webLocalDBKey = string.IsNullOrEmpty(db) ? conn.localDBKey : st.loginInfo.sesId + " " + st.db;
                 ctx.Session.SetConnInfo(conn);
                 await ctx.Response.WriteAsync(JwtHelper.CreateToken(new JwtUser { jti = 1, ses = st.loginInfo.sesId }));
             }));
