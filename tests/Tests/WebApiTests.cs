@@ -18,7 +18,8 @@ public class WebApiTests
 
     static string Md5(string s) => Convert.ToHexString(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(s)));
 
-    /// <summary>The open REST API: a token for the app key, then a new case with a signed request; a bad signature is refused.</summary>
+    /// <summary>The open REST API: a token for the app key, then with signed requests a new case, updated, read back through
+    /// a query the designer saved (api/Module/SaveQry) and deleted; a user added and deleted; a bad signature is refused.</summary>
     [Fact]
     public async Task GetTokenThenNewCaseWithASignedRequest()
     {
@@ -27,12 +28,18 @@ public class WebApiTests
         st.loginInfo.userName = "Admin";
         var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt);
         // The fields sit in the form's cells A2 and B2, as the designer places them.
-        TestDb.Scalar("es_web", $"update esapp1.ES_Rtts set SheetId = 1 where RtId = '{tmp.RtId}'; update esapp1.ES_Rtfs set SheetId = 1, Rf = 2, Rt = 2, Cf = 1, Ct = 1 where RtfId = {rtt.Fields[0].Id}; update esapp1.ES_Rtfs set SheetId = 1, Rf = 2, Rt = 2, Cf = 2, Ct = 2 where RtfId = {rtt.Fields[1].Id}");
+        TestDb.Scalar("es_web", $"update esapp1.ES_Rtts set SheetId = 1 where RtId = '{tmp.RtId}'; update esapp1.ES_Rtfs f set SheetId = 1, Rf = 2, Rt = 2, Cf = n.k, Ct = n.k " +
+            $"from (select RtfId, row_number() over (order by RtfId) k from esapp1.ES_Rtfs where RtId = '{tmp.RtId}') n where f.RtfId = n.RtfId");
         var tmpRepo = new cTmpRepo();
         tmpRepo.Connect(st);
         Assert.True(tmpRepo.SaveCss(tmp.RtId, "<WebContent ver=\"1.1\"><bk><sh i=\"1\" n=\"Orders\" rn=\"2\" cn=\"2\"><att><standard height=\"15\" width=\"80\"/></att></sh></bk><cs><cssh i=\"1\"/></cs><css/><sts/></WebContent>"), tmpRepo.ErrDescription);
         TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, UserId, R, C, U, D) values ({tmp.ObjId}, 1, 1, 1, 1, 1)");
-        TestDb.Scalar("es_web", $"insert into esapp1.ES_WebApiSetting (Id, KeyName, Enable, AppKey, AppSecret, AllowObjIds, Names) values (1, 'k', 1, 'ak1', 'sec1', '{tmp.ObjId}', 'NewCase')");
+        string t = "tbls[t" + rtt.DtId + "].Flds[0].";
+        var qry = await WebApp.Post(await _app.LoggedIn(), "/api/Module/SaveQry", ("name", "OrderList"), ("no", "Q1"), ("parent", "0"), ("ds.DtId", rtt.DtId.ToString()),
+            ("ds.DtName", "Orders"), (t + "FldId", rtt.Fields[0].BaseFldId.ToString()), (t + "FldName", "Item"), (t + "BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()));
+        Assert.True(0 == (int)qry["ret"], qry.ToString());
+        var qryObjId = TestDb.Scalar("es_web", "select ObjId from esapp1.ES_StdQry where StdId = " + qry["data"]["id"]);
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_WebApiSetting (Id, KeyName, Enable, AppKey, AppSecret, AllowObjIds, Names) values (1, 'k', 1, 'ak1', 'sec1', '{tmp.ObjId},{qryObjId}', 'NewCase,UpdateCase,GetQryData,DeleteCase,AddUser,DeleteUser')");
         var c = _app.CreateClient();
         string ts = DateTimeOffset.Now.ToUnixTimeSeconds().ToString();
         var tok = JObject.Parse(await c.GetStringAsync($"/api/GetToken?AppKey=ak1&Timestamp={ts}&Sign={Md5("ak1" + ts + "sec1")}"));
@@ -52,6 +59,17 @@ public class WebApiTests
         var made = await Call("NewCase", "{\"rtName\":\"Orders\",\"filler\":\"Admin\",\"records\":[{\"dts\":[{\"dtName\":\"Orders\",\"datas\":[{\"flds\":[{\"fldName\":\"Item\",\"value\":\"Pen\"},{\"fldName\":\"Qty\",\"value\":\"3\"}]}]}]}]}", sign);
         Assert.True(0 == (int)made["errcode"], made.ToString());
         Assert.Equal("Pen 3", TestDb.Scalar("es_web", $"select item || ' ' || qty from esapp1.orders o join esapp1.ES_RepCase c on c.RcId = o.ExcelServerRcId where c.RtId = '{tmp.RtId}'"));
+        var rcId = TestDb.Scalar("es_web", $"select RcId from esapp1.ES_RepCase where RtId = '{tmp.RtId}'");
+        var upd = await Call("UpdateCase", "{\"rtName\":\"Orders\",\"records\":[{\"rcId\":\"" + rcId + "\",\"dts\":[{\"dtName\":\"Orders\",\"datas\":[{\"flds\":[{\"fldName\":\"Item\",\"value\":\"Ink\"}]}]}]}]}", sign);
+        Assert.True(0 == (int)upd["errcode"], upd.ToString());
+        var rows = await Call("GetQryData", "{\"qryName\":\"OrderList\",\"pageNo\":1}", sign);
+        Assert.True(0 == (int)rows["errcode"], rows.ToString());
+        Assert.Equal("Ink", (string)Assert.Single(rows["records"])["dts"][0]["datas"][0]["flds"][0]["value"]);
+        Assert.Equal(0, (int)(await Call("DeleteCase", "{\"rtName\":\"Orders\",\"rcIds\":\"" + rcId + "\"}", sign))["errcode"]);
+        Assert.Equal(0L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_RepCase where RtId = '{tmp.RtId}'"));
+        Assert.Equal(0, (int)(await Call("AddUser", "{\"userLogin\":\"apiu\",\"userName\":\"Api User\"}", sign))["errcode"]);
+        var del = await Call("DeleteUser", "{\"userLogin\":\"apiu\"}", sign);
+        Assert.True(0 == (int)del["errcode"], del.ToString());
 
         Assert.Equal(103, (int)(await Call("NewCase", "{}", Md5("x")))["errcode"]);
     }

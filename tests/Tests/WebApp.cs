@@ -76,13 +76,12 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
                 st.loginInfo.workDir = Path.Combine(AppContext.BaseDirectory, "chart", st.loginInfo.sesId);
                 Directory.CreateDirectory(st.loginInfo.workDir);
                 var conn = new ConnInfo { UserLoginName = login, connCount = 1, HasWorkFlow = true, feature = 7 };
+                st.webLocalDBKey = st.loginInfo.sesId + " " + st.db;
                 conn.m_stateForBradeTix = st;
                 var users = new ESUserRepo();
                 users.Connect(st);
                 conn.m_oUserOption = users.GetOption(st.loginInfo.userId);
-                conn.localDBKey = st.loginInfo.sesId + " " + st.db;
-                // An application's login reads the key back (EsWebCore.AfterLogin), which makes the session's local tables.
-                st.webLocalDBKey = string.IsNullOrEmpty(db) ? conn.localDBKey : st.loginInfo.sesId + " " + st.db;
+                conn.localDBKey = st.webLocalDBKey;
                 ctx.Session.SetConnInfo(conn);
                 await ctx.Response.WriteAsync(JwtHelper.CreateToken(new JwtUser { jti = 1, ses = st.loginInfo.sesId }));
             }));

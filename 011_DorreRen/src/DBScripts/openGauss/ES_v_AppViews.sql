@@ -5,7 +5,8 @@ create or replace view ES_v_acldept as select * from ES_AclDept
 ;
 create or replace view ES_v_allupdrules as select * from ES_RuleUpd
 ;
-create or replace view ES_v_attchfld as select * from ES_AttchFld
+create or replace view ES_v_attchfld as select a.*, r.DtId, b.FldId, d.DtName || '.' || a.Name as FullName
+  from ES_AttchFld a left join ES_Rtts r on r.RttId = a.RttId left join ES_DataTable d on d.DtId = r.DtId left join ES_Rtfs b on b.RtfId = a.BindRtfId
 ;
 create or replace view ES_v_autoid as select * from ES_FillStd
 ;
@@ -45,7 +46,9 @@ create or replace view ES_v_datafield as select * from ES_DataField
 ;
 create or replace view ES_v_datafieldref as select * from ES_DataField
 ;
-create or replace view ES_v_dataref as select * from ES_DataRef
+create or replace view ES_v_dataref as select r.*, case r.ObjType when 1 then d.DtName when 2 then fd.DtName || '.' || f.FldName end as ObjName
+  from ES_DataRef r left join ES_DataTable d on r.ObjType = 1 and d.DtId = r.ObjId left join ES_DataField f on r.ObjType = 2 and f.FldId = r.ObjId
+  left join ES_DataTable fd on fd.DtId = f.DtId
 ;
 create or replace view ES_v_dataref_1 as select * from ES_DataRef
 ;
@@ -53,7 +56,7 @@ create or replace view ES_v_datasource as select * from ES_DataSource
 ;
 create or replace view ES_v_datatable as select * from ES_DataTable
 ;
-create or replace view ES_v_datatableref as select * from ES_DataTable
+create or replace view ES_v_datatableref as select ObjId, RefType, RefId, cast(null as int) as RefName, cast(null as text) as RtId, RtName from ES_DataRef where ObjType = 1
 ;
 create or replace view ES_v_dept as select * from ES_Dept
 ;
@@ -119,9 +122,9 @@ create or replace view ES_v_homeinfo as select * from ES_HomeInfo
 ;
 create or replace view ES_v_idused as select * from ES_IdUsed
 ;
-create or replace view ES_v_idxfld as select * from ES_IdxFld
+create or replace view ES_v_idxfld as select x.*, f.FldName from ES_IdxFld x left join ES_DataField f on f.FldId = x.FldId
 ;
-create or replace view ES_v_idxtable as select * from ES_IdxTable
+create or replace view ES_v_idxtable as select i.*, d.DtName from ES_IdxTable i left join ES_DataTable d on d.DtId = i.DtId
 ;
 create or replace view ES_v_imq as select * from ES_ImQ
 ;
