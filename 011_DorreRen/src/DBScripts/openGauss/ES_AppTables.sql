@@ -1087,13 +1087,13 @@ create table if not exists ES_DMLOG (
   COMPUTER varchar(50),
   IP varchar(100),
   APP_NO int,
-  FUNC_NAME varchar(50),
-  OBJECT_TYPE int
+  FUNC_NAME varchar(50)
 )
 ;
 create table if not exists ES_DMLOG_DETAIL (
   LOG_ID varchar(20),
   LOG_NO int,
+  OBJECT_ID int,
   OBJECT_TYPE int,
   OP_TYPE int,
   OP_SPEC varchar(256),
@@ -4153,7 +4153,7 @@ create table if not exists ES_WebApiFld (
 ;
 create table if not exists ES_WebApiLog (
   LogId text,
-  WebApiId text,
+  WebApiId int,
   State int,
   OpTime timestamp,
   UserId int,
@@ -4301,7 +4301,7 @@ create table if not exists ES_WfTask (
   SavePrompt varchar(500),
   LogoutAfterCommit int,
   BackData int,
-  OtherVisible text,
+  OtherVisible int,
   rtIdNew text,
   pIdNew int,
   RttId text,

@@ -102,9 +102,51 @@ from ES_DMFOLDER f cross join ES_User u
   left join ES_DMMANAGE mg on mg.REPOSITORY_ID = f.REPOSITORY_ID and mg.USER_ID = u.UserId
 group by f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f.FOLDER_LEVEL, f.INHERIT_SUPER, f.REPOSITORY_ID, u.UserId
 ;
-create or replace view ES_v_dmlog as select * from ES_DMLOG
+-- ES_p_GetDmFolderWithUserAuth(userId, onlyGetCanCreate, onlyGetOneLevel, parentPath): the document folders the user
+-- has a right on, with their parent and repository (ESDmFolderRepo.GetAllWithAuth); one level: the children of the
+-- folder with that path (the top folders when it is empty).
+create or replace function ES_p_GetDmFolderWithUserAuth(p_userId int, p_onlyGetCanCreate int, p_onlyGetOneLevel int, p_parentPath varchar)
+returns table (FOLDER_ID int, FOLDER_NAME varchar, PARENT_FOLDER_ID int, PATH_ID varchar, PATH_NAME varchar, FOLDER_LEVEL int,
+  INHERIT_SUPER int, PARENT_FOLDER_NAME varchar, PARENT_PATH_ID varchar, PARENT_PATH_NAME varchar, REPOSITORY_ID int,
+  REPOSITORY_NAME varchar, r int, c int, u int, d int, m int, SaveAs int, OnlineR int)
+language sql
+as $$
+  select f.FOLDER_ID, f.FOLDER_NAME::varchar, f.PARENT_FOLDER_ID, f.PATH_ID::varchar, f.PATH_NAME::varchar, f.FOLDER_LEVEL, f.INHERIT_SUPER,
+    p.FOLDER_NAME::varchar, p.PATH_ID::varchar, p.PATH_NAME::varchar, f.REPOSITORY_ID, rp.NAME::varchar,
+    f.r::int, f.c::int, f.u::int, f.d::int, f.m::int, f.SaveAs::int, f.OnlineR::int
+  from ES_v_dmfolder_withauth f
+    left join ES_DMFOLDER p on p.FOLDER_ID = f.PARENT_FOLDER_ID
+    left join ES_DMREPOSITORY rp on rp.REPOSITORY_ID = f.REPOSITORY_ID
+  where f.USER_ID = p_userId and f.r + f.c + f.u + f.d + f.m + f.SaveAs + f.OnlineR > 0
+    and (p_onlyGetCanCreate = 0 or f.c = 1)
+    and (p_onlyGetOneLevel = 0 or coalesce(p.PATH_ID, '') = p_parentPath)
+  order by f.PATH_ID
+$$
 ;
-create or replace view ES_v_dmmanage as select * from ES_DMMANAGE
+-- ES_p_AdjustDmFolderPath(folderId, splitChar): the folder's and its subfolders' path ids (".1.5."), path names (the
+-- names from the repository's root folder, joined by splitChar) and levels again, from their parents (ESDmFolderRepo).
+create or replace procedure ES_p_AdjustDmFolderPath(p_folderId int, p_splitChar varchar)
+language plpgsql
+as $$
+begin
+  with recursive t(FOLDER_ID, PATH_ID, PATH_NAME, FOLDER_LEVEL) as (
+    select f.FOLDER_ID, coalesce(p.PATH_ID, '.') || f.FOLDER_ID || '.', coalesce(p.PATH_NAME || p_splitChar, '') || f.FOLDER_NAME,
+        coalesce(p.FOLDER_LEVEL, 0) + 1
+      from ES_DMFOLDER f left join ES_DMFOLDER p on p.FOLDER_ID = f.PARENT_FOLDER_ID
+     where f.FOLDER_ID = p_folderId
+    union all
+    select f.FOLDER_ID, t.PATH_ID || f.FOLDER_ID || '.', t.PATH_NAME || p_splitChar || f.FOLDER_NAME, t.FOLDER_LEVEL + 1
+      from ES_DMFOLDER f join t on f.PARENT_FOLDER_ID = t.FOLDER_ID)
+  update ES_DMFOLDER f set PATH_ID = t.PATH_ID, PATH_NAME = t.PATH_NAME, FOLDER_LEVEL = t.FOLDER_LEVEL from t where f.FOLDER_ID = t.FOLDER_ID;
+end
+$$
+;
+create or replace view ES_v_dmlog as
+select a.*, b.LOG_NO, b.OBJECT_ID, b.OBJECT_TYPE, b.OP_TYPE, b.OP_SPEC, b.REPOSITORY_ID, b.PATH_ID, b.CONTENT, b.DOC_REVISION
+from ES_DMLOG a join ES_DMLOG_DETAIL b on b.LOG_ID = a.LOG_ID
+;
+create or replace view ES_v_dmmanage as
+select m.REPOSITORY_ID, m.USER_ID, u.UserName as USER_NAME from ES_DMMANAGE m left join ES_User u on u.UserId = m.USER_ID
 ;
 create or replace view ES_v_dmmanage_folder_rw as select * from ES_DMMANAGE
 ;
@@ -315,9 +357,13 @@ create or replace view ES_v_sysvar_user1 as select u.userId, coalesce(u.UserName
 ;
 create or replace view ES_v_tasksche as select * from ES_TaskSche
 ;
-create or replace view ES_v_tmpacluser as select * from ES_Acl
+create or replace view ES_v_tmp as select t.*, b.OrdPath from ES_Tmp t left join ES_BO b on b.ObjId = t.ObjId
 ;
-create or replace view ES_v_tmpacluser_r as select * from ES_Acl
+create or replace view ES_v_tmpacluser as
+  select a.AuthId, a.ObjId, a.AuthBy, case when a.AuthBy = 0 then ur.UserId else a.UserId end as UserId, a.RoleId, a.DeptScope, a.DeptIds, a.R, a.Export, a.ExportList, a.C, a.U, a.D, a.ReadScope, a.PartInProc, a.FillBySub, a.FillBySuper, a.SelfUpd, a.Prt, a.SaveLocal, a.FillFlds, a.HiddenFlds, a.ByFlds, a.ExpDesc, a.ExpSpec, a.ExpDts, a.ExpJoinCond, a.Lock, a.Unlock, a.InitData, a.DeleteDetails, a.InitPic, a.CreateWord, a.CanWatchWfProc, a.RelaDoc, a.batchUpd, a.UpdTime, a.RoleName, a.UserName, a.AccState, t.RtId, a.CU, a.W, a.Oper, a.Dgn, a.StdId, a.ObjName, a.ObjType, a.CmdId, a.CmdName, a.MobilePhone, a.TName
+  from ES_Acl a join ES_Tmp t on t.ObjId = a.ObjId left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId
+;
+create or replace view ES_v_tmpacluser_r as select * from ES_v_tmpacluser
 ;
 create or replace view ES_v_tmpacluser_rf as select * from ES_Acl
 ;
@@ -371,11 +417,12 @@ create or replace view ES_v_userdeptshouldbe as select * from ES_User
 create or replace view ES_v_usermenu as
   select a.UserId, 1 as ObjType, t.ObjId, t.RtId as Id, t.RtId, t.RtName as Name, '' as Menu, '' as MenuPath, '' as MenuIdPath,
     0 as HasGrp, '' as OrdPath, t.OrdNum, t.OrdNum as TmpOrdNum, t.RtNo, a.C, a.R,
-    (case when a.C > 0 then 'C' else '' end) || (case when a.R > 0 then 'R' else '' end) || (case when a.U > 0 then 'U' else '' end) || (case when a.D > 0 then 'D' else '' end) as ItmType
+    (case when a.C > 0 then 'C' else '' end) || (case when a.R > 0 then 'R' else '' end) || (case when a.U > 0 then 'U' else '' end) || (case when a.D > 0 then 'D' else '' end) as ItmType,
+    (select b.BoOrdNum from ES_BO b where b.ObjId = t.ObjId) as BoOrdNum
   from ES_Tmp t join ES_Acl a on a.ObjId = t.ObjId
   union all
-  select a.UserId, 2, a.ObjId, cast(q.StdId as varchar), '', q.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R'
-  from ES_StdQry q join ES_Acl a on q.ObjId = a.ObjId
+  select a.UserId, 2, a.ObjId, cast(q.StdId as varchar), '', f.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R', (select b.BoOrdNum from ES_BO b where b.ObjId = q.ObjId)
+  from ES_StdQry q join ES_Acl a on q.ObjId = a.ObjId left join ES_FillStd f on f.StdId = q.StdId
 ;
 create or replace view ES_v_usermgr as select * from ES_UserMgr
 ;
@@ -413,7 +460,9 @@ create or replace view ES_v_webapifld as select * from ES_WebApiFld
 ;
 create or replace view ES_v_webapilog as select * from ES_WebApiLog
 ;
-create or replace view ES_v_webapiref as select * from ES_WebApi
+create or replace view ES_v_webapiref as
+  select w.WebApiIdDest as WebApiId, t.RtName from ES_RuleWebApiWriter w join ES_Rules r on r.RuleId = w.RuleId join ES_Tmp t on t.RtId = r.RtId
+  union select w.WebApiIdDest, t.RtName from ES_RuleWebApiReader w join ES_Rules r on r.RuleId = w.RuleId join ES_Tmp t on t.RtId = r.RtId
 ;
 create or replace view ES_v_wfselfacluser as select * from ES_WfSelfAcl
 ;
@@ -448,7 +497,12 @@ create or replace view ES_v_wilinkdesc as select * from ES_WiLink
 ;
 create or replace view ES_v_wilinkrc as select * from ES_WiLink
 ;
-create or replace view ES_v_wilist as select * from ES_WorkItem
+create or replace view ES_v_wilist as
+select wi.WiId, wi.PiId, wi.RcId, wi.TId, wi.State, wi.State1, wi.IsFirst, wi.WiType, wi.CreBy, wi.CreByName, wi.CreDate, wi.WiDesc,
+  wi.DlDate, wi.ComDate, wi.ComBy, wi.ComByName, wi.ComByName_A, wi.CheckoutBy as CheckOutBy, wi.CheckoutByName as CheckOutByName,
+  wi.RtnBy, wi.RtnByName, wi.RtnTime, wi.RmdTime, wi.AutoCommit, wi.RemindText, wi.IfRemind, wi.ReUnit, wi.ReNum, wi.HasGrp,
+  t.TName, t.TName as TaskName, t.PId, t.RtId, t.IfReadOnly, t.DelFlag, t.LogoutAfterCommit, t.SaveRetData
+from ES_WorkItem wi left join ES_WfTask t on t.TId = wi.TId
 ;
 create or replace view ES_v_wiopenstate as select * from ES_WorkItem
 ;
