@@ -29,7 +29,8 @@ public class WebApiTests
         st.loginInfo.userName = "Admin";
         var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt);
         // The fields sit in the form's cells A2 and B2, as the designer places them.
-        TestDb.Scalar("es_web", $"update esapp1.ES_Rtts set SheetId = 1 where RtId = '{tmp.RtId}'; update esapp1.ES_Rtfs set SheetId = 1, Rf = 2, Rt = 2, Cf = 1, Ct = 1 where RtfId = {rtt.Fields[0].Id}; update esapp1.ES_Rtfs set SheetId = 1, Rf = 2, Rt = 2, Cf = 2, Ct = 2 where RtfId = {rtt.Fields[1].Id}");
+        TestDb.Scalar("es_web", $"update esapp1.ES_Rtts set SheetId = 1 where RtId = '{tmp.RtId}'; update esapp1.ES_Rtfs f set SheetId = 1, Rf = 2, Rt = 2, Cf = n.k, Ct = n.k " +
+            $"from (select RtfId, row_number() over (order by RtfId) k from esapp1.ES_Rtfs where RtId = '{tmp.RtId}') n where f.RtfId = n.RtfId");
         var tmpRepo = new cTmpRepo();
         tmpRepo.Connect(st);
         Assert.True(tmpRepo.SaveCss(tmp.RtId, "<WebContent ver=\"1.1\"><bk><sh i=\"1\" n=\"Orders\" rn=\"2\" cn=\"2\"><att><standard height=\"15\" width=\"80\"/></att></sh></bk><cs><cssh i=\"1\"/></cs><css/><sts/></WebContent>"), tmpRepo.ErrDescription);

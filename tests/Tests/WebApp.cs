@@ -70,6 +70,7 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
                     $"(SesId, UserId, UserLogin, UserName) values ('{st.loginInfo.sesId}', {st.loginInfo.userId}, '{login}', '{login}')");
                 st.loginInfo.feature = 7;
                 st.loginInfo.loginType = CESEnum_LoginType.logESWeb;
+                st.loginInfo.appNo = (int)CESEnum_AppNo.Web; // the client the web login applies as (ESUserConnRepo.GetInitConn)
                 string db = ctx.Request.Query["db"];
                 if (!string.IsNullOrEmpty(db)) st.db = db;
                 st.loginInfo.workDir = Path.Combine(AppContext.BaseDirectory, "chart", st.loginInfo.sesId);
