@@ -80,7 +80,8 @@ public enum CESEnum_AppNo
     SysConsole = 4, //系统控制台
     Service = 5,    // es服务
 	MiviBex = 6,		// MiviBex
-    esAppES = Service, ESENUM_APPNO_CORE = Service, WebServer = Web, WebClient = Web, ESDms = Web, SylkBrowser = Web,
+    SylkBrowser = 7,    // the client GetCss exempts from the template permit; no program here applies as it
+    esAppES = Service, ESENUM_APPNO_CORE = Service, WebServer = Web, WebClient = Web, ESDms = Web,
     WebService = WebUpload,
     AppNo_Server = Service, appES = Service, APP_TASK = Service, RtData = Web, esAPPAppserverESWEB = Web, esw = Web, MP = Web,
     sys = SysConsole, none = AdminConsole,
