@@ -193,8 +193,10 @@ internal static partial class CDBCommonPINVOKE {
           cmd.Parameters.Add(new SqliteParameter("$p" + n, v is DateTime d ? d.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : v ?? DBNull.Value));
         } else {
           sb.Append('$').Append(n);
+          // concat's arguments are of any type, so the server cannot type an untyped one: a string goes as text
+          bool inConcat = v is string && Regex.IsMatch(sb.ToString(), @"\bconcat\s*\([^()]*\$\d+$", RegexOptions.IgnoreCase);
           cmd.Parameters.Add(v is byte[] ? new NpgsqlParameter { NpgsqlDbType = NpgsqlDbType.Bytea, Value = v }
-            : new NpgsqlParameter { NpgsqlDbType = NpgsqlDbType.Unknown, Value = PgText(v) });
+            : new NpgsqlParameter { NpgsqlDbType = inConcat ? NpgsqlDbType.Text : NpgsqlDbType.Unknown, Value = PgText(v) });
         }
       }
       cmd.CommandText = sb.ToString();
@@ -205,7 +207,7 @@ internal static partial class CDBCommonPINVOKE {
     /// quoted names are compared without case (enable_ignore_case_in_dquotes, shown as on); "select top N"
     /// takes the first N rows; "delete table" needs no "from"; "exec procedure args" is a call, and "call" runs a function as well as a procedure;
     /// a table's columns take the types of the databases the program creates (dbcompatibility 'B'):
-    /// nvarchar, datetime, blob and int AUTO_INCREMENT; an anonymous block ([declare] begin ... end) runs as a do block.</summary>
+    /// nvarchar, datetime, blob and int AUTO_INCREMENT, and a cast takes nvarchar; an anonymous block ([declare] begin ... end) runs as a do block.</summary>
     string OpenGaussOnly(string sql) {
       if (Sqlite || Kind != dsOpenGauss) return sql;
       const RegexOptions i = RegexOptions.IgnoreCase;
@@ -218,6 +220,7 @@ internal static partial class CDBCommonPINVOKE {
         sql = Regex.Replace(sql, @"\bblob\b", "bytea", i);
         sql = Regex.Replace(sql, @"\bint\s+AUTO_INCREMENT\b", "serial", i);
       }
+      sql = Regex.Replace(sql, @"\bas\s+nvarchar\b", "as varchar", i);
       var sb = new StringBuilder(sql);
       for (int k = 0; k < sb.Length; k++) {
         char c = sb[k];
@@ -268,15 +271,15 @@ internal static partial class CDBCommonPINVOKE {
       try { T r = f(); t.Release("es_sp"); return r; }
       catch { try { t.Rollback("es_sp"); } catch (Exception) { } throw; }
     }
-    /// <summary>Writes with useTrans start a transaction when none is open; the caller commits it
-    /// (CommitTrans). A statement that PostgreSQL refuses inside a transaction block runs on its own.
+    /// <summary>Writes with useTrans run in a transaction of their own when none is open, committed when
+    /// they are done (inside BeginTrans they join the caller's). A statement that PostgreSQL refuses inside a transaction block runs on its own.
     /// A local store's statement outside a transaction stands alone, as SQLite's do: the case's engine
     /// and its form share that store over several connections.</summary>
     internal int Write(bool useTrans, Func<int> body) {
       Open();
       bool began = false;
       if (useTrans && Tx == null && !Sqlite) { Tx = Conn.BeginTransaction(); began = true; }
-      try { Affected = began ? body() : Guarded(body); }
+      try { Affected = began ? body() : Guarded(body); if (began) EndTx(true); }
       catch (Exception e) when (began) {
         EndTx(false);
         if (!(e is PostgresException pe && pe.SqlState == "25001")) throw;

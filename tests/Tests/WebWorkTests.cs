@@ -136,6 +136,46 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.Contains(tree, f => (string)f["id"] == id && (string)f["pid"] == $".3.{id}." && (string)f["pname"] == "Notes\\Minutes");
     }
 
+    /// <summary>A folder deleted (DeleteFolder) is gone from the folder tree.</summary>
+    [Fact]
+    public async Task AFolderDeletedIsGoneFromTheTree()
+    {
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMREPOSITORY(REPOSITORY_ID,NAME,SERVER,PORT,PHYPATH,FOLDER_ID,SetFileReadOnly) values (4,'Old','127.0.0.1',8888,'/dm/old',4,0)");
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMFOLDER(FOLDER_ID,FOLDER_NAME,PARENT_FOLDER_ID,PATH_ID,PATH_NAME,FOLDER_LEVEL,INHERIT_SUPER,REPOSITORY_ID) values (4,'Old',0,'.4.','Old',1,0,4)");
+        TestDb.Scalar("es_web", "update esapp1.ES_SysId set MaxId = 20 where IdName = 48");
+        var c = await _app.LoggedIn();
+        Ok(await WebApp.Post(c, "/api/DM/SetRepoAdmin", ("repoId", "4"), ("userIds", "1")));
+        string id = (string)Ok(await WebApp.Post(c, "/api/DM/CreateFolder", ("fid", "4"), ("folderName", "Drafts")))["data"]["id"];
+
+        Ok(await WebApp.Post(c, "/api/DM/DeleteFolder", ("fid", id)));
+        Assert.DoesNotContain(Ok(await WebApp.Post(c, "/api/DM/GetFolders"))["data"]["treeData"], f => (string)f["id"] == id);
+    }
+
+    /// <summary>A document's check-out list (GetCheckOutList) takes the documents it depends on with it (ES_p_GetDocDependOn),
+    /// and the document's log (GetDMLog) shows its adding, written under the session's log row.</summary>
+    [Fact]
+    public async Task ADocumentsCheckOutListTakesItsDependenciesAndItsLogShowsItsAdding()
+    {
+        string tmp = Path.Combine(Path.GetTempPath(), "web-dep-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", tmp);
+        var c = await _app.LoggedIn();
+        var ids = new string[2];
+        foreach (int i in new[] { 5, 6 })
+        {
+            TestDb.Scalar("es_web", $"insert into esapp1.ES_DMREPOSITORY(REPOSITORY_ID,NAME,SERVER,PORT,PHYPATH,FOLDER_ID,SetFileReadOnly) values ({i},'Parts{i}','127.0.0.1',8888,'/dm/parts{i}',{i},0)");
+            TestDb.Scalar("es_web", $"insert into esapp1.ES_DMFOLDER(FOLDER_ID,FOLDER_NAME,PARENT_FOLDER_ID,PATH_ID,PATH_NAME,FOLDER_LEVEL,INHERIT_SUPER,REPOSITORY_ID) values ({i},'Parts{i}',0,'.{i}.','Parts{i}',1,0,{i})");
+            Ok(await WebApp.Post(c, "/api/DM/SetRepoAdmin", ("repoId", i.ToString()), ("userIds", "1")));
+            Ok(await PostFile(c, "/api/DM/UploadNew", "part", ("fid", i.ToString())));
+            ids[i - 5] = (string)Ok(await WebApp.Post(c, "/api/DM/AddFile", ("fid", i.ToString()), ("fn", "spec.txt"), ("type", "0"), ("name", "Part"), ("chkout", "false")))["data"]["docId"];
+        }
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_DMDOC_LINK(DOC_ID,LINKTO_DOC_ID,DEPENDON) values ({ids[0]},{ids[1]},1)");
+
+        var listed = Ok(await WebApp.Post(c, "/api/DM/GetCheckOutList", ("docId", ids[0])))["data"]["datas"];
+        Assert.Equal(ids, listed.Select(d => (string)d["id"]).ToArray());
+        Assert.NotEmpty(Ok(await WebApp.Post(c, "/api/DM/GetDMLog", ("docid", ids[0]), ("pageId", "1"), ("pageSize", "10")))["data"]["dt"]);
+        Directory.Delete(tmp, true);
+    }
+
     /// <summary>A baseline made of a repository (CreateBaseline) lists the repository's documents (GetBaselineDocs).</summary>
     [Fact]
     public async Task ABaselineOfARepositoryListsItsDocuments()

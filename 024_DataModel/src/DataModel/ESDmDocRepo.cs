@@ -988,7 +988,7 @@ namespace DataModel
                 //获取被递归依赖的文档
                 string queryStr = string.Format("ES_p_GetDocDependOn {0}", docId.ToString());
                 // The call syntax differs by engine: MariaDB needs brackets around the argument,
-                // Oracle uses the ODBC {call ...} escape, and PostgreSQL uses call. Any other
+                // Oracle uses the ODBC {call ...} escape, and PostgreSQL and openGauss use call. Any other
                 // engine, MSSQL included, keeps the bare form. The first if is separate from the
                 // chain that follows, which only adjusts Oracle and PostgreSQL.
                 if (dba.DBMSType == DBMSTypes.ES_DB_MARIADB)
@@ -999,7 +999,7 @@ namespace DataModel
                 {
                     queryStr = string.Format("{{call ES_p_GetDocDependOn ({0})}}", docId.ToString());
                 }
-                else if (dba.DBMSType == DBMSTypes.ES_DB_POSTGRESQL)
+                else if (dba.DBMSType == DBMSTypes.ES_DB_POSTGRESQL || dba.DBMSType == DBMSTypes.OpenGauss)
                 {
                     queryStr = string.Format("call ES_p_GetDocDependOn ({0})", docId.ToString());
                 }
@@ -1829,7 +1829,7 @@ namespace DataModel
                 {
                     queryStr = string.Format("{{call ES_p_GetDocDependOn ({0})}}", docId.ToString());
                 }
-                else if (dba.DBMSType == DBMSTypes.ES_DB_POSTGRESQL)
+                else if (dba.DBMSType == DBMSTypes.ES_DB_POSTGRESQL || dba.DBMSType == DBMSTypes.OpenGauss)
                 {
                     queryStr = string.Format("call ES_p_GetDocDependOn ({0})", docId.ToString());
                 }

@@ -123,6 +123,19 @@ as $$
   order by f.PATH_ID
 $$
 ;
+-- ES_p_GetDocDependOn(docId): the documents the document depends on, and theirs in turn (ES_DMDOC_LINK rows with
+-- DEPENDON = 1), one row per link: the depending document, the document it depends on and that one's name (ESDmDocRepo).
+create or replace function ES_p_GetDocDependOn(p_docId int)
+returns table (DOC_ID int, LINKTO_DOC_ID int, DOC_NAME varchar)
+language sql
+as $$
+  with recursive t(DOC_ID, LINKTO_DOC_ID) as (
+    select l.DOC_ID, l.LINKTO_DOC_ID from ES_DMDOC_LINK l where l.DOC_ID = p_docId and l.DEPENDON = 1
+    union
+    select l.DOC_ID, l.LINKTO_DOC_ID from ES_DMDOC_LINK l join t on l.DOC_ID = t.LINKTO_DOC_ID where l.DEPENDON = 1)
+  select t.DOC_ID, t.LINKTO_DOC_ID, d.DOC_NAME::varchar from t left join ES_DMDOC d on d.DOC_ID = t.LINKTO_DOC_ID
+$$
+;
 -- ES_p_AdjustDmFolderPath(folderId, splitChar): the folder's and its subfolders' path ids (".1.5."), path names (the
 -- names from the repository's root folder, joined by splitChar) and levels again, from their parents (ESDmFolderRepo).
 create or replace procedure ES_p_AdjustDmFolderPath(p_folderId int, p_splitChar varchar)
