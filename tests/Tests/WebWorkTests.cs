@@ -93,6 +93,10 @@ public class WebWorkTests : IClassFixture<WebApp>
         var steps = Ok(await WebApp.Post(admin, "/api/Wi/ProcessState", ("wiId", (string)again["_wiId"])))["data"]["xml"].ToString();
         Assert.Contains("Fill", steps);
         Assert.Contains("Check", steps);
+        // B's check-out (CheckOut) stands for other connections at once
+        string bWi = (string)Rows(await WebApp.Post(b, "/api/Wi/GetTodo")).Single(r => (string)r["_rcId"] == rcId)["_wiId"];
+        Ok(await WebApp.Post(b, "/api/Wi/CheckOut", ("wis[0].RcId", rcId), ("wis[0].WiId", bWi)));
+        Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("es_web", $"select State from esapp1.ES_WorkItem where WiId = '{bWi}'")));
     }
 
     /// <summary>A file uploaded into a folder of a repository the Admin manages (file server: the stand-in on a local
