@@ -18,7 +18,7 @@ public class CaseEngineTests
         tmpRepo.Connect(st);
         var tmp = new cTmp { RtName = name, RtNo = name };
         string book = Path.Combine(Path.GetTempPath(), "orders.xlsx");
-        using (var f = File.Create(book)) { var wb = new NPOI.XSSF.UserModel.XSSFWorkbook(); wb.CreateSheet("Orders"); wb.Write(f); }
+        using (var f = File.Create(book)) { var wb = new NPOI.XSSF.UserModel.XSSFWorkbook(); wb.CreateSheet(name); wb.Write(f); }
         Assert.True(tmpRepo.Add(ref tmp, book), tmpRepo.ErrDescription);
         beforeTables?.Invoke(tmp);
         rtt = new ESRtTable { RtId = tmp.RtId, Name = name, Style = CESEnum_TabStyle.simple };

@@ -29,7 +29,8 @@ public class WebApiTests
         st.loginInfo.userName = "Admin";
         var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt);
         // The fields sit in the form's cells A2 and B2, as the designer places them.
-        TestDb.Scalar("es_web", $"update esapp1.ES_Rtts set SheetId = 1 where RtId = '{tmp.RtId}'; update esapp1.ES_Rtfs set SheetId = 1, Rf = 2, Rt = 2, Cf = 1, Ct = 1 where RtfId = {rtt.Fields[0].Id}; update esapp1.ES_Rtfs set SheetId = 1, Rf = 2, Rt = 2, Cf = 2, Ct = 2 where RtfId = {rtt.Fields[1].Id}");
+        TestDb.Scalar("es_web", $"update esapp1.ES_Rtts set SheetId = 1 where RtId = '{tmp.RtId}'; update esapp1.ES_Rtfs f set SheetId = 1, Rf = 2, Rt = 2, Cf = n.k, Ct = n.k " +
+            $"from (select RtfId, row_number() over (order by RtfId) k from esapp1.ES_Rtfs where RtId = '{tmp.RtId}') n where f.RtfId = n.RtfId");
         var tmpRepo = new cTmpRepo();
         tmpRepo.Connect(st);
         Assert.True(tmpRepo.SaveCss(tmp.RtId, "<WebContent ver=\"1.1\"><bk><sh i=\"1\" n=\"Orders\" rn=\"2\" cn=\"2\"><att><standard height=\"15\" width=\"80\"/></att></sh></bk><cs><cssh i=\"1\"/></cs><css/><sts/></WebContent>"), tmpRepo.ErrDescription);
@@ -70,7 +71,7 @@ public class WebApiTests
         soap.Headers.Add("SOAPAction", "http://www.dormero.com/GetReportData");
         string soapData = await (await c.SendAsync(soap)).Content.ReadAsStringAsync();
         Assert.True(soapData.Contains("<item>Ink</item>"), soapData);
-        Assert.Equal(0, (int)(await Call("DeleteCase", "{\"rtName\":\"Orders\",\"rcIds\":\"" + rcId + "\"}", sign))["errcode"]);
+        Assert.Equal(0, (int)(await Call("DeleteCase", "{\"rtName\":\"Orders\",\"cond\":[{\"dtName\":\"Orders\",\"fldName\":\"Item\",\"value\":\"Ink\"}]}", sign))["errcode"]);
         Assert.Equal(0L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_RepCase where RcId = '{rcId}'"));
         Assert.Equal(0, (int)(await Call("AddUser", "{\"userLogin\":\"apiu\",\"userName\":\"Api User\"}", sign))["errcode"]);
         var del = await Call("DeleteUser", "{\"userLogin\":\"apiu\"}", sign);
@@ -108,6 +109,14 @@ public class WebApiTests
     }
 
     /// <summary>/UserManage.asmx AddUser with the header user of WebServiceConfig.config adds the user to the application's database; DisableUser finds them by login and stops them.</summary>
+    /// <summary>The mobile apps' interface answers with an HttpResponseMessage (Web API style): the client reads its text.</summary>
+    [Fact]
+    public async Task AMobileInterfaceReplyIsItsText()
+    {
+        var r = await _app.CreateClient().GetAsync("/api/MbOpenInterface/ValidUrl");
+        Assert.Equal("ok", await r.Content.ReadAsStringAsync());
+    }
+
     [Fact]
     public async Task ASoapCallAddsAUser()
     {

@@ -71,6 +71,7 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
                         $"(SesId, AppId, Db, UserId, UserLogin, UserName, Computer, Ip) values ('{st.loginInfo.sesId}', 1, 'ESApp1', {st.loginInfo.userId}, '{login}', '{login}', 'localhost', '127.0.0.1')");
                 st.loginInfo.feature = 7;
                 st.loginInfo.loginType = CESEnum_LoginType.logESWeb;
+                st.loginInfo.appNo = (int)CESEnum_AppNo.Web; // the client the web login applies as (ESUserConnRepo.GetInitConn)
                 string db = ctx.Request.Query["db"];
                 if (!string.IsNullOrEmpty(db)) st.db = db;
                 st.loginInfo.workDir = Path.Combine(AppContext.BaseDirectory, "chart", st.loginInfo.sesId);

@@ -4153,7 +4153,7 @@ create table if not exists ES_WebApiFld (
 ;
 create table if not exists ES_WebApiLog (
   LogId text,
-  WebApiId text,
+  WebApiId int,
   State int,
   OpTime timestamp,
   UserId int,
@@ -4301,7 +4301,7 @@ create table if not exists ES_WfTask (
   SavePrompt varchar(500),
   LogoutAfterCommit int,
   BackData int,
-  OtherVisible text,
+  OtherVisible int,
   rtIdNew text,
   pIdNew int,
   RttId text,

@@ -370,6 +370,8 @@ create or replace view ES_v_sysvar_user1 as select u.userId, coalesce(u.UserName
 ;
 create or replace view ES_v_tasksche as select * from ES_TaskSche
 ;
+create or replace view ES_v_tmp as select t.*, b.OrdPath from ES_Tmp t left join ES_BO b on b.ObjId = t.ObjId
+;
 create or replace view ES_v_tmpacluser as
   select a.AuthId, a.ObjId, a.AuthBy, case when a.AuthBy = 0 then ur.UserId else a.UserId end as UserId, a.RoleId, a.DeptScope, a.DeptIds, a.R, a.Export, a.ExportList, a.C, a.U, a.D, a.ReadScope, a.PartInProc, a.FillBySub, a.FillBySuper, a.SelfUpd, a.Prt, a.SaveLocal, a.FillFlds, a.HiddenFlds, a.ByFlds, a.ExpDesc, a.ExpSpec, a.ExpDts, a.ExpJoinCond, a.Lock, a.Unlock, a.InitData, a.DeleteDetails, a.InitPic, a.CreateWord, a.CanWatchWfProc, a.RelaDoc, a.batchUpd, a.UpdTime, a.RoleName, a.UserName, a.AccState, t.RtId, a.CU, a.W, a.Oper, a.Dgn, a.StdId, a.ObjName, a.ObjType, a.CmdId, a.CmdName, a.MobilePhone, a.TName
   from ES_Acl a join ES_Tmp t on t.ObjId = a.ObjId left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId
@@ -428,10 +430,11 @@ create or replace view ES_v_userdeptshouldbe as select * from ES_User
 create or replace view ES_v_usermenu as
   select a.UserId, 1 as ObjType, t.ObjId, t.RtId as Id, t.RtId, t.RtName as Name, '' as Menu, '' as MenuPath, '' as MenuIdPath,
     0 as HasGrp, '' as OrdPath, t.OrdNum, t.OrdNum as TmpOrdNum, t.RtNo, a.C, a.R,
-    (case when a.C > 0 then 'C' else '' end) || (case when a.R > 0 then 'R' else '' end) || (case when a.U > 0 then 'U' else '' end) || (case when a.D > 0 then 'D' else '' end) as ItmType
+    (case when a.C > 0 then 'C' else '' end) || (case when a.R > 0 then 'R' else '' end) || (case when a.U > 0 then 'U' else '' end) || (case when a.D > 0 then 'D' else '' end) as ItmType,
+    (select b.BoOrdNum from ES_BO b where b.ObjId = t.ObjId) as BoOrdNum
   from ES_Tmp t join ES_Acl a on a.ObjId = t.ObjId
   union all
-  select a.UserId, 2, a.ObjId, cast(q.StdId as varchar), '', f.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R'
+  select a.UserId, 2, a.ObjId, cast(q.StdId as varchar), '', f.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R', (select b.BoOrdNum from ES_BO b where b.ObjId = q.ObjId)
   from ES_StdQry q join ES_Acl a on q.ObjId = a.ObjId left join ES_FillStd f on f.StdId = q.StdId
 ;
 create or replace view ES_v_usermgr as select * from ES_UserMgr
@@ -470,7 +473,9 @@ create or replace view ES_v_webapifld as select * from ES_WebApiFld
 ;
 create or replace view ES_v_webapilog as select * from ES_WebApiLog
 ;
-create or replace view ES_v_webapiref as select * from ES_WebApi
+create or replace view ES_v_webapiref as
+  select w.WebApiIdDest as WebApiId, t.RtName from ES_RuleWebApiWriter w join ES_Rules r on r.RuleId = w.RuleId join ES_Tmp t on t.RtId = r.RtId
+  union select w.WebApiIdDest, t.RtName from ES_RuleWebApiReader w join ES_Rules r on r.RuleId = w.RuleId join ES_Tmp t on t.RtId = r.RtId
 ;
 create or replace view ES_v_wfselfacluser as select * from ES_WfSelfAcl
 ;
