@@ -62,6 +62,9 @@ public class WebApiTests
         var made = await Call("NewCase", "{\"rtName\":\"Orders\",\"filler\":\"Admin\",\"records\":[{\"dts\":[{\"dtName\":\"Orders\",\"datas\":[{\"flds\":[{\"fldName\":\"Item\",\"value\":\"Pen\"},{\"fldName\":\"Qty\",\"value\":\"3\"}]}]}]}]}", sign);
         Assert.True(((string)made["errmsg"]).Contains("CaseNew"), made.ToString());
         var rcId = CaseEngineTests.SaveCase(st, tmp, rtt, "rest1", "Pen", 3);
+        var esm = new cESM(); // the form closed: the case checked in, as the client does
+        esm.Connect(st, "", "rest1");
+        Assert.True(esm.CheckIn(rcId, ""), esm.ErrDescription);
         var upd = await Call("UpdateCase", "{\"rtName\":\"Orders\",\"records\":[{\"rcId\":\"" + rcId + "\",\"dts\":[{\"dtName\":\"Orders\",\"datas\":[{\"flds\":[{\"fldName\":\"Item\",\"value\":\"Ink\"}]}]}]}]}", sign);
         Assert.True(0 == (int)upd["errcode"], upd.ToString());
         var rows = await Call("GetQryData", "{\"qryName\":\"OrderList\",\"pageNo\":1}", sign);
@@ -72,7 +75,8 @@ public class WebApiTests
         soap.Headers.Add("SOAPAction", "http://www.dormero.com/GetReportData");
         string soapData = await (await c.SendAsync(soap)).Content.ReadAsStringAsync();
         Assert.True(soapData.Contains("<item>Ink</item>"), soapData);
-        Assert.Equal(0, (int)(await Call("DeleteCase", "{\"rtName\":\"Orders\",\"cond\":[{\"dtName\":\"Orders\",\"fldName\":\"Item\",\"value\":\"Ink\"}]}", sign))["errcode"]);
+        var gone = await Call("DeleteCase", "{\"rtName\":\"Orders\",\"cond\":[{\"dtName\":\"Orders\",\"fldName\":\"Item\",\"value\":\"Ink\"}]}", sign);
+        Assert.True(0 == (int)gone["errcode"], gone.ToString());
         Assert.Equal(0L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_RepCase where RcId = '{rcId}'"));
         Assert.Equal(0, (int)(await Call("AddUser", "{\"userLogin\":\"apiu\",\"userName\":\"Api User\"}", sign))["errcode"]);
         var del = await Call("DeleteUser", "{\"userLogin\":\"apiu\"}", sign);
