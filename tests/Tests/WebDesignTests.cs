@@ -119,4 +119,26 @@ public class WebDesignTests : IClassFixture<WebApp>
         var read = await WebApp.Post(c, "/api/TmpDesign/GetDataFlds", ("RtId", newId));
         Assert.Equal(new[] { "Item", "Qty" }, read["data"].Single()["fields"].Select(f => (string)f["name"]).ToArray());
     }
+
+    /// <summary>A right on a query saved by the designer (api/Module/SaveQryAuth) is read back with the user's name
+    /// (GetQry) and, for that user running the query, as its print right (api/Form/QryData).</summary>
+    [Fact]
+    public async Task AQueryRightSavedIsReadBackForItsUser()
+    {
+        var st = _app.St;
+        st.loginInfo.userId = 1;
+        st.loginInfo.userName = "Admin";
+        CaseEngineTests.NewTmp(st, out ESRtTable rtt, name: "QryAuthTpl");
+        var c = await _app.LoggedIn();
+        string t = "tbls[t" + rtt.DtId + "].Flds[0].";
+        var qry = await WebApp.Post(c, "/api/Module/SaveQry", ("name", "QryAuth1"), ("no", "QA1"), ("parent", "0"), ("ds.DtId", rtt.DtId.ToString()),
+            ("ds.DtName", rtt.Name), (t + "FldId", rtt.Fields[0].BaseFldId.ToString()), (t + "FldName", "Item"), (t + "BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()));
+        Assert.True(0 == (int)qry["ret"], qry.ToString());
+        string id = (string)qry["data"]["id"];
+        var saved = await WebApp.Post(c, "/api/Module/SaveQryAuth", ("id", id), ("auths[0].AuthBy", "1"), ("auths[0].Id", "1"), ("auths[0].Prt", "true"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        Assert.Equal("Admin", (string)Assert.Single((await WebApp.Post(c, "/api/Module/GetQry", ("id", id)))["data"]["acl"])["name"]);
+        var data = await WebApp.Post(c, "/api/Form/QryData", ("id", id));
+        Assert.True((bool)data["data"]["print"], data.ToString());
+    }
 }

@@ -1,5 +1,7 @@
 -- Views of an application database. Each statement ends at a line holding only ";" (the installer runs the script batch by batch).
-create or replace view ES_v_acl as select * from ES_Acl
+create or replace view ES_v_acl as
+  select a.AuthId, a.ObjId, a.AuthBy, a.UserId, a.RoleId, a.DeptScope, a.DeptIds, a.R, a.Export, a.ExportList, a.C, a.U, a.D, a.ReadScope, a.PartInProc, a.FillBySub, a.FillBySuper, a.SelfUpd, a.Prt, a.SaveLocal, a.FillFlds, a.HiddenFlds, a.ByFlds, a.ExpDesc, a.ExpSpec, a.ExpDts, a.ExpJoinCond, a.Lock, a.Unlock, a.InitData, a.DeleteDetails, a.InitPic, a.CreateWord, a.CanWatchWfProc, a.RelaDoc, a.batchUpd, a.UpdTime, coalesce(r.RoleName, a.RoleName) as RoleName, coalesce(u.UserName, a.UserName) as UserName, coalesce(u.AccState, a.AccState) as AccState, a.RtId, a.CU, a.W, a.Oper, a.Dgn, a.StdId, a.ObjName, a.ObjType, a.CmdId, a.CmdName, a.MobilePhone, a.TName
+  from ES_Acl a left join ES_User u on a.AuthBy = 1 and u.UserId = a.UserId left join ES_Role r on a.AuthBy = 0 and r.RoleId = a.RoleId
 ;
 create or replace view ES_v_acldept as select * from ES_AclDept
 ;
@@ -250,7 +252,9 @@ create or replace view ES_v_qry as
     f.StdName, f.DsType, f.DtId, f.Alias, f.Filter, f.Expr, f.GrpExpr, f.UseIsNull, coalesce(d.DtName, f.DtName) as DtName
   from ES_StdQry q left join ES_FillStd f on f.StdId = q.StdId left join ES_DataTable d on d.DtId = f.DtId
 ;
-create or replace view ES_v_qryacluser as select * from ES_Acl
+create or replace view ES_v_qryacluser as
+  select q.StdId, a.RoleId, case when a.AuthBy = 0 then ur.UserId else a.UserId end as UserId, a.R, a.Export, a.Prt
+  from ES_Acl a join ES_StdQry q on q.ObjId = a.ObjId left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId
 ;
 create or replace view ES_v_qryfldlink as select * from ES_QryFldLink
 ;
