@@ -2367,7 +2367,7 @@ public enum CESEnum_FiscalMonthInYear
 
 public enum CESEnum_ModelObjType
 {
-    objTypeQuery,
+    objTypeQuery = (int)CESEnum_objType.objSmsQry,
 }
 
 public enum CESEnum_JoinState

@@ -66,6 +66,20 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Contains("QtyPositive", list["data"]["esRules"].Select(r => (string)r["ruleName"]));
     }
 
+    /// <summary>A smart query saved (api/Module/SaveSmQry) is found again by its object id (GetSmQry) with its fills.</summary>
+    [Fact]
+    public async Task ASmartQuerySavedIsReadBack()
+    {
+        var c = await _app.LoggedIn();
+        var (_, table) = await NewTmp(c, "Tpl4");
+        string dt = (string)table["name"];
+        var saved = await WebApp.Post(c, "/api/Module/SaveSmQry", ("id", "0"), ("cmd", "Sq1"), ("result", "{v1}"), ("ds", dt),
+            ("filter", dt + ".Item = 'a'"), ("fills.Items[v1]", dt + ".Item"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var read = await WebApp.Post(c, "/api/Module/GetSmQry", ("objId", (string)saved["data"]["id"]));
+        Assert.Equal(dt + ".Item", (string)read["data"]["qry"]["fills"]["items"]["v1"]);
+    }
+
     /// <summary>A standard dropdown list of fixed values (api/Component/SaveStdDropdown) is found among the
     /// standards (GetStdAll) and lists its items (ExecStdDropDown).</summary>
     [Fact]
