@@ -17,7 +17,7 @@ public class CaseEngineTests
         var tmpRepo = new cTmpRepo();
         tmpRepo.Connect(st);
         var tmp = new cTmp { RtName = name, RtNo = name };
-        string book = Path.Combine(Path.GetTempPath(), "orders.xlsx");
+        string book = Path.Combine(AppContext.BaseDirectory, "orders.xlsx");
         using (var f = File.Create(book)) { var wb = new NPOI.XSSF.UserModel.XSSFWorkbook(); wb.CreateSheet(name); wb.Write(f); }
         Assert.True(tmpRepo.Add(ref tmp, book), tmpRepo.ErrDescription);
         beforeTables?.Invoke(tmp);
