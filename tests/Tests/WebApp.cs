@@ -28,6 +28,9 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
     {
         // A web fixture made before this one holds connections to the database made anew here.
         new cDBAccessorCreator().clearSqlServerConns();
+        // Every fixture's session is "es_web": its local store (templates kept by RtId and version) would outlive
+        // the database made anew here, whose templates come again as 1.1, 1.2... at version 1.
+        new cDBAccessorCreator().RemoveAccessor("es_web ESApp1");
         _st = AreaDb.St("es_web");
         TestDb.Scalar("es_web", "insert into essystem.ES_Application (Db, appId, appName) values ('ESApp1', 1, 'App1')");
         TestDb.Scalar("es_web", "update essystem.ES_SysId set MaxId = 1 where IdName = 1");
