@@ -12,7 +12,7 @@ using Xunit;
 public class CaseEngineTests
 {
     /// <summary>A template "Orders" (or name) with a simple table (Item text, Qty number) as the designer adds it.</summary>
-    internal static cTmp NewTmp(CESTypeConnState st, out ESRtTable rtt, Action<cTmp> beforeTables = null, string name = "Orders")
+    internal static cTmp NewTmp(CESTypeConnState st, out ESRtTable rtt, Action<cTmp> beforeTables = null, string name = "Orders", params ESRtField[] more)
     {
         var tmpRepo = new cTmpRepo();
         tmpRepo.Connect(st);
@@ -24,6 +24,7 @@ public class CaseEngineTests
         rtt = new ESRtTable { RtId = tmp.RtId, Name = name, Style = CESEnum_TabStyle.simple };
         rtt.Fields.Add(new ESRtField { Name = "Item", RealName = "Item", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50 });
         rtt.Fields.Add(new ESRtField { Name = "Qty", RealName = "Qty", BaseType = CESEnum_BaseType.esBaseTypeNum });
+        foreach (var fld in more) rtt.Fields.Add(fld);
         var rtRepo = new ESRtTableRepo();
         rtRepo.Connect(st);
         Assert.True(rtRepo.Add(ref rtt, true), rtRepo.ErrDescription);

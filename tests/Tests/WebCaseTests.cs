@@ -95,3 +95,68 @@ public class WebFileTests : IClassFixture<WebApp>
         Assert.Equal("data.bin", down.Content.Headers.ContentDisposition.FileName);
     }
 }
+
+/// <summary>A case of a template through api/RepCase (issue 18), from the book the session keeps once CaseNew has
+/// passed the template permit (the new case of cESM.CaseNew, its layout and tables loaded into the session's local store
+/// as MakeTpRoot_ loads them, the book under its kk): filled, calculated, verified, saved and read back.</summary>
+public class WebCaseFillTests : IClassFixture<WebApp>
+{
+    readonly WebApp _app;
+    public WebCaseFillTests(WebApp app) { _app = app; }
+
+    /// <summary>Qty (B2) filled, Total (C2 = B2*2) worked out by the form's formula, and the case saved with both.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ACaseFilledAndCalculatedIsSavedAndReadBack()
+    {
+        var st = _app.St;
+        st.loginInfo.userId = 1;
+        st.loginInfo.userName = "Admin";
+        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, null, "Lines", new ESCore.ESRtField { Name = "Total", RealName = "Total", BaseType = CESEnum_BaseType.esBaseTypeNum });
+        for (int i = 0; i < 3; i++)
+            TestDb.Scalar("es_web", $"update esapp1.ES_Rtts set SheetId = 1 where RtId = '{tmp.RtId}'; update esapp1.ES_Rtfs set SheetId = 1, Rf = 2, Rt = 2, Cf = {i + 1}, Ct = {i + 1} where RtfId = {rtt.Fields[i].Id}");
+        string css = "<WebContent ver=\"1.1\"><bk><sh i=\"1\" n=\"Lines\" rn=\"2\" cn=\"3\"><att><standard height=\"15\" width=\"80\"/></att></sh></bk><cs><cssh i=\"1\"/></cs><css/><sts/>"
+            + "<fs><fm t=\"0\"><rcs><rc sh=\"1\" r1=\"2\" c1=\"3\"><pc sh=\"1\" r1=\"2\" c1=\"2\" r2=\"2\" c2=\"2\" i=\"1\"/></rc></rcs><txt>=B2*2</txt><txt1/><pas><pa i=\"1\">B2</pa></pas></fm></fs></WebContent>";
+        var tmpRepo = new cTmpRepo();
+        tmpRepo.Connect(st);
+        Assert.True(tmpRepo.SaveCss(tmp.RtId, css), tmpRepo.ErrDescription);
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, AuthBy, UserId, R, C, U, W) values ({tmp.ObjId}, '{tmp.RtId}', 1, 1, 1, 1, 1, 1)");
+        var c = await _app.LoggedIn();
+
+        st.webLocalDBKey = st.loginInfo.sesId + " " + st.db; // the session's local store, as the login leaves it
+        var local = localDB.NewDB(st);
+        var esm = new cESM();
+        esm.Connect(st, "", st.webLocalDBKey);
+        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", locks = "", hides = "", vals = "";
+        int wftId = 0;
+        bool logout = false;
+        Assert.True(esm.CaseNew(tmp.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref locks, ref hides, ref vals, ref logout), esm.ErrInfo?.ToString());
+        var tabRepo = new ESDCore.ESRtTableRepo();
+        tabRepo.ConnectLocal(st.webLocalDBKey, "");
+        var doc = new XmlDocument();
+        doc.LoadXml("<tp>" + css + tabRepo.GenerateXML(tabRepo.GetAll_Local(tmp.RtId, local), true, 0, "", tmp.RtId, "") + "</tp>");
+        var tp = doc.DocumentElement;
+        bool changed = false;
+        new WebContentHelper(local).LoadWebContent2DB(ref tp, kk, ref changed);
+        var row = new List<cell>();
+        for (int i = 0; i < 3; i++) row.Add(new cell { fid = rtt.Fields[i].Id.ToString(), s = "0" });
+        var book = new SessionCaseBook
+        {
+            bookInfo = new CaseBookInfo { kk = kk, RtId = tmp.RtId, RcId = rcId, XlsFilePath = file, Visible = true, TpXml = tp.OuterXml, TpXml_old = tp.OuterXml, RulesAll = new List<CaseBookRule>() },
+            xlBookData = new XlBookData { kk = kk, cells = new List<List<List<cell>>> { new List<List<cell>> { new List<cell> { new cell(), new cell(), new cell() }, row } } },
+        };
+        var online = EsWeb::EsWeb.Utility.CacheHelper.WebCache.Get<Dictionary<string, string>>("_online_");
+        string sesKey = System.Linq.Enumerable.Last(online, o => o.Value == st.loginInfo.sesId).Key;
+        var ses = (Dictionary<string, object>)Microsoft.Extensions.Caching.Memory.CacheExtensions.Get(EsWeb::EsWeb.Utility.CacheHelper.WebCache.InnerMemoryCache, sesKey);
+        ses["ESRepcases"] = new Dictionary<string, SessionCaseBook> { [kk] = book };
+
+        var cal = await WebApp.Post(c, "/api/RepCase/RequestCal", ("kk", kk), ("useBy", "first"), ("t", "0"), ("r", "1"), ("c", "1"), ("auto", "1"),
+            ("data", "[{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Pen\"},{\"t\":0,\"r\":1,\"c\":1,\"v\":\"3\"}]"));
+        Assert.True(0 == (int)cal["ret"], cal.ToString());
+        Assert.True("6" == (string)cal["data"]["cells"][0]["v"], cal.ToString());
+        var verified = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk));
+        Assert.True(0 == (int)verified["ret"], verified.ToString());
+        var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        Assert.Equal("Pen 3 6", TestDb.Scalar("es_web", $"select item || ' ' || qty::float || ' ' || total::float from esapp1.lines where ExcelServerRcId = '{rcId}'"));
+    }
+}
