@@ -64,7 +64,7 @@ public class SvcMgrTests
         try
         {
             await AvaloniaTestApp.Session.Dispatch(() => NewVm().ShowLogCommand.Execute(null), CancellationToken.None);
-            for (int i = 0; i < 100 && !File.Exists(rec); i++) Thread.Sleep(50);
+            for (int i = 0; i < 100 && (!File.Exists(rec) || new FileInfo(rec).Length == 0); i++) Thread.Sleep(50);
             Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ES_Server.log"), File.ReadAllText(rec).Trim());
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
