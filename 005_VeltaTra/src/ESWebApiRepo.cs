@@ -66,8 +66,8 @@ public class ESWebApiRepo:BOSet //Repository
         // WebApiName is the alternate key, so Add and CheckUnique reject a second definition with
         // the same name.
         MainTable.AddAk("WebApiName");
-        AddSubTable("ES_WebApiFld", "ES_v_WebApiFld");
-        AddSubTable("ES_WebApiTab");
+        AddSubTable("ES_WebApiFld", "ES_v_WebApiFld", "", "", true, Enum_SaveAction.add_upd);
+        AddSubTable("ES_WebApiTab", "", "", "", true, Enum_SaveAction.add_upd);
         AddFldInSub("ES_WebApiTab", "WebApiId", ESDataTypes.esDataTypeInteger, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, true);
         AddFldInSub("ES_WebApiTab", "ApiTId", ESDataTypes.esDataTypeInteger, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, true);
         AddFldInSub("ES_WebApiTab", "TabPath", ESDataTypes.esDataTypeText, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 500, false);

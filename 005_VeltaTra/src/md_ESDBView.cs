@@ -351,6 +351,8 @@ public class ESDBViewRepo : cPurDtRepo
             this.ClearFilter();
             this.MainTable.SetFilter("DtId", id);
             this.BeginTrans(ref tnaStart);
+            // The view's name is read from its row, so it is dropped before the row is deleted.
+            this._DropView(id);
             if (!this.Delete(true, false, true))
             {
                 return false;
@@ -360,7 +362,6 @@ public class ESDBViewRepo : cPurDtRepo
                 this.SetErr(this.m_oDataRef.ErrInfo);
                 return false;
             }
-            this._DropView(id);
             return this.CommitTrans(ref tnaStart);
         }
         catch (Exception objException)

@@ -154,7 +154,7 @@ public enum CESEnum_BaseType
     Boolean = esBaseTypeBool, Bool = esBaseTypeBool, Num = esBaseTypeNum, Int = esBaseTypeNum,
     String = esBaseTypeString, cetString = esBaseTypeString, FLD_CHAR = esBaseTypeString, TextBox = esBaseTypeString,
     characterfield = esBaseTypeString, esText = esBaseTypeString, Text = esBaseTypeString, enText = esBaseTypeString,
-    cesbtText = esBaseTypeString, cesbtVar = esBaseTypeString, FLD_TEXT = esBaseTypeString, SZD = esBaseTypeString,
+    cesbtText = esBaseTypeString, cesbtVar = esBaseTypeString, FLD_TEXT = esBaseTypeNText, SZD = esBaseTypeString,
     OPT = esBaseTypeString, cSysFld = esBaseTypeString, cSysWFld = esBaseTypeString,
     Date = esBaseTypeDate, DateTime = esBaseTypeDate, esDateTime = esBaseTypeDate, eBT_DATETIME = esBaseTypeDate,
     dateBase = esBaseTypeDate, ESEnum_BaseDate = esBaseTypeDate, FLD_DATE = esBaseTypeDate, datefield = esBaseTypeDate,
@@ -608,7 +608,7 @@ public enum CESEnum_LocType
     other=0,
     address=1,
     location=2,
-    Nml = other, NET = address,
+    Nml = other, NET = other,
 }
 
 public enum CESEnum_LogType
@@ -2235,7 +2235,7 @@ public enum CESEnum_AccSate
 
 public enum Enum_esStdType
 {
-    Dropdown,
+    Dropdown = CESEnum_StdType.stdDropdown,
 }
 
 public enum Enum_TabLockIndex

@@ -155,4 +155,99 @@ public class WebDesignTests : IClassFixture<WebApp>
         var data = await WebApp.Post(c, "/api/Form/QryData", ("id", id));
         Assert.True((bool)data["data"]["print"], data.ToString());
     }
+
+    /// <summary>A data type of 100 characters (api/Component/SaveDataType) is listed (GetDataTypeAll); an outbound web API
+    /// with a path parameter and two response fields of that type (api/Module/SaveWebApi) is read back with its
+    /// fields (GetWebApi), and the web API log setting is saved and read back.</summary>
+    [Fact]
+    public async Task AWebApiDefinedIsReadBackWithItsFields()
+    {
+        var c = await _app.LoggedIn();
+        var dt = await WebApp.Post(c, "/api/Component/SaveDataType", ("id", "0"), ("name", "Api_Str"), ("baseType", ((int)CESEnum_BaseType.FLD_CHAR).ToString()),
+            ("dataLen", "100"), ("ignoreChar", ""), ("dataDec", "0"), ("matchPattern", ""), ("fileSizeLimit", ""), ("fileExt", ""), ("timeFmt", "0"),
+            ("description", ""), ("otherCanDesign", "true"), ("autoCompress", "false"));
+        Assert.True(0 == (int)dt["ret"], dt.ToString());
+        Assert.Contains("Api_Str", (await WebApp.Post(c, "/api/Component/GetDataTypeAll"))["data"].Select(t => (string)t["name"]));
+        var f = new System.Collections.Generic.List<(string, string)> { ("id", "0"), ("name", "Api1"), ("classId", "0"), ("apiUrl", "http://localhost/orders/{id}"),
+            ("method", "GET"), ("otherCanDesign", "true"), ("isDataSource", "false") };
+        foreach (var (i, n) in new[] { (0, "a"), (1, "b") })
+            f.AddRange(new[] { ($"resFlds[{i}].TabPath", "sample"), ($"resFlds[{i}].TabName", "_resp_t1"), ($"resFlds[{i}].FldPath", n), ($"resFlds[{i}].FldName", n), ($"resFlds[{i}].DataType", "Api_Str") });
+        var saved = await WebApp.Post(c, "/api/Module/SaveWebApi", f.ToArray());
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        string id = (string)(await WebApp.Post(c, "/api/Module/GetWebApiList", ("parent", "0")))["data"].Single(a => (string)a["name"] == "Api1")["id"];
+        var read = await WebApp.Post(c, "/api/Module/GetWebApi", ("id", id));
+        Assert.Equal(new[] { "a:Api_Str", "b:Api_Str" }, read["data"]["result"]["responseTabs"].Select(t => (string)t["fldName"] + ":" + (string)t["dataType"]).ToArray());
+        Assert.True(0 == (int)(await WebApp.Post(c, "/api/Module/SaveWebApiLogSetting", ("keepTimeDays", "9"), ("saveResponse", "true")))["ret"]);
+        Assert.Equal(9, (int)(await WebApp.Post(c, "/api/Module/GetWebApiLogSetting"))["data"]["keepTimeDays"]);
+    }
+
+    /// <summary>An OpenApi key saved (api/Module/SaveOpenApi) is listed with GetToken put before its APIs (GetAllOpenApi).</summary>
+    [Fact]
+    public async Task AnOpenApiKeySavedIsListed()
+    {
+        var c = await _app.LoggedIn();
+        var saved = await WebApp.Post(c, "/api/Module/SaveOpenApi", ("id", "0"), ("name", "K1"), ("enable", "true"), ("key", "k1"), ("secret", "s1"), ("apis[0]", "NewCase"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var key = (await WebApp.Post(c, "/api/Module/GetAllOpenApi"))["data"]["result"].Single(k => (string)k["keyName"] == "K1");
+        Assert.Equal("GetToken,NewCase", (string)key["giveApis"]);
+    }
+
+    /// <summary>An automatic number (api/Component/SaveStdAutoId) and a standard tree (SaveStdTree) are each listed under
+    /// their own kind only (GetStdAll); the number's parts give its sample and the tree reads back its items.</summary>
+    [Fact]
+    public async Task AnAutoIdAndATreeAreListedUnderTheirKind()
+    {
+        var c = await _app.LoggedIn();
+        var parts = new[] { ("parts[0].PartType", "1"), ("parts[0].FixText", "PO-"), ("parts[1].PartType", "4"), ("parts[1].NumLen", "4") };
+        var id = await WebApp.Post(c, "/api/Component/SaveStdAutoId", new[] { ("id", "0"), ("name", "OrderNo"), ("parent", "0"), ("pattern", ""), ("reuse", "0"), ("otherCanUpd", "true") }.Concat(parts).ToArray());
+        Assert.True(0 == (int)id["ret"], id.ToString());
+        Assert.Equal("PO-0001", (string)(await WebApp.Post(c, "/api/Component/GetStdAutoIdSample", parts.Prepend(("id", "0")).ToArray()))["data"]["value"]);
+        var tree = await WebApp.Post(c, "/api/Component/SaveStdTree", ("id", "0"), ("name", "Regions"), ("parent", "0"), ("ds.DsType", "0"), ("style", "0"),
+            ("items[0].Id", "1"), ("items[0].Name", "North"), ("items[0].Children[0].Id", "11"), ("items[0].Children[0].Name", "Hills"));
+        Assert.True(0 == (int)tree["ret"], tree.ToString());
+        async Task<JToken> All(CESEnum_StdType k) => (await WebApp.Post(c, "/api/Component/GetStdAll", ("type", ((int)k).ToString()), ("parent", "0")))["data"];
+        Assert.Equal("OrderNo", (string)(await All(CESEnum_StdType.StdAutoId)).Single()["name"]);
+        var t = (await All(CESEnum_StdType.StdTree)).Single();
+        Assert.Equal("Regions", (string)t["name"]);
+        var items = (await WebApp.Post(c, "/api/Component/GetStdTree", ("id", (string)t["id"])))["data"]["stTreeList"]["valSet"];
+        Assert.Equal(new[] { "North", "Hills" }, items.Select(v => (string)v["val"]).ToArray());
+    }
+
+    /// <summary>A DB view by SQL (api/Component/SaveView) is listed (GetViewAll), read back with its fields (GetView) and
+    /// deleted (DeleteView); a view over a template's table with no filter nor join runs (ExecView).</summary>
+    [Fact]
+    public async Task ADBViewSavedIsReadBackAndDeleted()
+    {
+        var c = await _app.LoggedIn();
+        var (_, table) = await NewTmp(c, "Tpl5");
+        string dt = (string)table["name"];
+        var run = await WebApp.Post(c, "/api/Component/ExecView", ("defineType", "0"), ("baseTables", dt), ("filter", ""), ("flds[0].Name", "Item"), ("flds[0].Expr", dt + ".Item"), ("flds[0].BaseType", "2"));
+        Assert.True(0 == (int)run["ret"], run.ToString());
+        var saved = await WebApp.Post(c, "/api/Component/SaveView", ("id", "0"), ("name", "V_Users"), ("parent", "0"), ("defineType", ((int)CESEnum_ViewDefineType.DirectSql).ToString()),
+            ("sql", "select UserId, UserName from ES_User"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        string id = (string)(await WebApp.Post(c, "/api/Component/GetViewAll"))["data"].Single(v => (string)v["name"] == "V_Users")["id"];
+        var view = await WebApp.Post(c, "/api/Component/GetView", ("id", id));
+        Assert.Equal(new[] { "UserId", "UserName" }, view["data"]["sysVal"]["flds"].Select(x => (string)x["name"]).ToArray(), System.StringComparer.OrdinalIgnoreCase);
+        var del = await WebApp.Post(c, "/api/Component/DeleteView", ("ids[0]", id));
+        Assert.True(0 == (int)del["ret"], del.ToString());
+        Assert.DoesNotContain("V_Users", (await WebApp.Post(c, "/api/Component/GetViewAll"))["data"].Select(v => (string)v["name"]));
+    }
+
+    /// <summary>An index on a template's table (api/Component/SaveDtIndex) is read back with its field (GetDtIndex).</summary>
+    [Fact]
+    public async Task AnIndexSavedOnATableIsReadBackWithItsField()
+    {
+        var c = await _app.LoggedIn();
+        var (_, table) = await NewTmp(c, "Tpl6");
+        string dtId = (string)table["dtId"];
+        var flds = (await WebApp.Post(c, "/api/Component/GetDtIndex", ("id", dtId)))["data"]["fldItems"];
+        string item = (string)flds.Single(x => (string)x["name"] == "Item")["id"];
+        var saved = await WebApp.Post(c, "/api/Component/SaveDtIndex", ("id", dtId), ("list[0].Id", "0"), ("list[0].Name", "IX_Tpl6_Item"), ("list[0].IsUnique", "true"),
+            ("list[0].IdxFlds[0].FldId", item), ("list[0].IdxFlds[0].OrderBy", ((int)CESEnum_OrdType.eOrderByAsc).ToString()));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var idx = (await WebApp.Post(c, "/api/Component/GetDtIndex", ("id", dtId)))["data"]["indexItems"].Single();
+        Assert.True((bool)idx["isUnique"]);
+        Assert.Equal(item, (string)idx["flds"].Single()["fldId"]);
+    }
 }

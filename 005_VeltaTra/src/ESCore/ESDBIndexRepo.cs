@@ -28,7 +28,7 @@ namespace ESCore
             // name.
             MainTable.AddAk("DtId,IdxName");
 
-            AddSubTable("ES_IdxFld", "ES_v_IdxFld", "");
+            AddSubTable("ES_IdxFld", "ES_v_IdxFld", "", "", true, Enum_SaveAction.add_upd);
             AddFldInSub("ES_IdxFld", ID.IdxId.ToString(), ESDataTypes.IntType, "", "", 0, true, CESEnum_SysId.none, false, "", true);
             AddFldInSub("ES_IdxFld", ID.FldId.ToString(), ESDataTypes.IntType, "", "", 0, true, CESEnum_SysId.none, false, "", true);
             AddFldInSub("ES_IdxFld", ID.OrderBy.ToString(), ESDataTypes.IntType, "", "", 0, false, CESEnum_SysId.none, false, "", true);

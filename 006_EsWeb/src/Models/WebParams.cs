@@ -155,9 +155,10 @@ namespace EsWeb.Models
         public int TimeType { get; set; }
         public string CustomType { get; set; } = "";
 
-        /// <summary>Reads a DataFormat; with strict false a text that is no such XML gives null.</summary>
+        /// <summary>Reads a DataFormat; an empty one (no format set) gives null, and with strict false so does a text that is no such XML.</summary>
         public static DataFmtParam FromXmlString(string xml, bool strict = true)
         {
+            if (string.IsNullOrEmpty(xml)) return null;
             try
             {
                 var d = new System.Xml.XmlDocument();
@@ -233,9 +234,10 @@ namespace EsWeb.Models
 
         public static string ToXml(List<LinkCondParam> conds)
         {
+            if (conds == null || conds.Count == 0) return ""; // no join: the rules test an empty JoinCond
             var d = new System.Xml.XmlDocument();
             var root = d.AppendChild(d.CreateElement("conds"));
-            foreach (var c in conds ?? new List<LinkCondParam>())
+            foreach (var c in conds)
             {
                 var e = d.CreateElement("cond");
                 e.SetAttribute("left", c.Left ?? "");

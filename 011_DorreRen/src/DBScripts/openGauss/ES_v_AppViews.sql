@@ -10,7 +10,7 @@ create or replace view ES_v_allupdrules as select * from ES_RuleUpd
 create or replace view ES_v_attchfld as select a.*, r.DtId, b.FldId, d.DtName || '.' || a.Name as FullName
   from ES_AttchFld a left join ES_Rtts r on r.RttId = a.RttId left join ES_DataTable d on d.DtId = r.DtId left join ES_Rtfs b on b.RtfId = a.BindRtfId
 ;
-create or replace view ES_v_autoid as select * from ES_FillStd
+create or replace view ES_v_autoid as select * from ES_FillStd where StdType = 2
 ;
 create or replace view ES_v_banneritem as select * from ES_BannerItem
 ;
@@ -342,28 +342,28 @@ create or replace view ES_v_smq as select * from ES_SmQSend
 ;
 create or replace view ES_v_smqryacluser as select * from ES_Acl
 ;
-create or replace view ES_v_std2dbarcode as select * from ES_FillStd
+create or replace view ES_v_std2dbarcode as select * from ES_FillStd where StdType = 8
 ;
 create or replace view ES_v_stdclass as select * from ES_StdClass
 ;
-create or replace view ES_v_stddropdown as select * from ES_FillStd
+create or replace view ES_v_stddropdown as select * from ES_FillStd where StdType = 3
 ;
 create or replace view ES_v_stdfld as
   select s.FldId, s.StdId, s.Op, s.OrdType, s.UpdTime, s.GrpInList, s.HiddenInList, s.Num, s.IsFilter, s.DataFormat, s.Alias, s.DispTotal,
     f.FldName, f.BaseType, f.RealName, f.DtId, s.SpecialBaseType, s.LinkType, s.LinkOpSpec, s.IsReturn, s.DispName, s.TreeId, s.TreeFldId, s.TreeName
   from ES_StdFld s left join ES_DataField f on f.FldId = s.FldId
 ;
-create or replace view ES_v_stdformcontrol as select * from ES_FillStd
+create or replace view ES_v_stdformcontrol as select * from ES_FillStd where StdType = 12
 ;
-create or replace view ES_v_stdlist as select * from ES_FillStd
+create or replace view ES_v_stdlist as select * from ES_FillStd where StdType = 5
 ;
-create or replace view ES_v_stdocr as select * from ES_FillStd
+create or replace view ES_v_stdocr as select * from ES_FillStd where StdType = 11
 ;
 create or replace view ES_v_stdqrysubtab as select * from ES_StdQrySubTab
 ;
 create or replace view ES_v_stdref as select * from ES_FillStd
 ;
-create or replace view ES_v_stdtree as select * from ES_FillStd
+create or replace view ES_v_stdtree as select * from ES_FillStd where StdType = 4
 ;
 create or replace view ES_v_sysvar_user1 as select u.userId, coalesce(u.UserName, '') as vUserName, coalesce(u.userLogin, '') as vUserLogin,
   coalesce(d.DeptNo, '') as vDeptNo, coalesce(d.DeptName, '') as vDept, coalesce(d.FullName, '') as vDeptFullName, coalesce(d.OrgName, '') as vOrg,
