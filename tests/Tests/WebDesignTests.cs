@@ -250,4 +250,27 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.True((bool)idx["isUnique"]);
         Assert.Equal(item, (string)idx["flds"].Single()["fldId"]);
     }
+
+    /// <summary>A barcode standard (api/Component/SaveStdBarCode) and a list standard over a template's table (SaveStdList)
+    /// are read back with the settings their own tables keep (GetStdBarCode, GetStdList).</summary>
+    [Fact]
+    public async Task ABarcodeAndAListStandardAreReadBackWithTheirSettings()
+    {
+        var c = await _app.LoggedIn();
+        var bc = await WebApp.Post(c, "/api/Component/SaveStdBarCode", ("id", "0"), ("name", "Tag"), ("parent", "0"), ("splitChars", ";"), ("codeType", "1"), ("hasLogo", "false"),
+            ("logoPath", ""), ("otherCanUpd", "true"), ("splitChar", ""), ("parts[0].Val", "Item"), ("fontName", ""), ("webUrl", ""));
+        Assert.True(0 == (int)bc["ret"], bc.ToString());
+        string bcId = (string)(await WebApp.Post(c, "/api/Component/GetStdAll", ("type", ((int)CESEnum_StdType.Std2dBarcode).ToString()), ("parent", "0")))["data"].Single()["id"];
+        var code = (await WebApp.Post(c, "/api/Component/GetStdBarCode", ("id", bcId)))["data"]["std2dBarCode"];
+        Assert.Equal((1, ";", "Item"), ((int)code["codeType"], (string)code["splitChars"], (string)code["parts"].Single()["val"]));
+        var (_, table) = await NewTmp(c, "Tpl7");
+        var list = await WebApp.Post(c, "/api/Component/SaveStdList", ("id", "0"), ("name", "Items"), ("parent", "0"), ("ds.DsType", "1"), ("ds.DtId", (string)table["dtId"]),
+            ("ds.DtName", (string)table["name"]), ("otherCanUpd", "true"), ("showByFilter", "false"), ("distinct", "false"), ("byPage", "true"), ("grpType", "0"),
+            ("flds[0].FldId", (string)table["fields"][0]["baseFldId"]), ("flds[0].FldName", "Item"), ("flds[0].DispName", "Item"), ("repeatSel", "false"), ("pageSize", "25"),
+            ("qryType", "0"), ("thumbShowInGrid", "false"), ("mouseEnterShowPic", "false"));
+        Assert.True(0 == (int)list["ret"], list.ToString());
+        string lId = (string)(await WebApp.Post(c, "/api/Component/GetStdAll", ("type", ((int)CESEnum_StdType.StdList).ToString()), ("parent", "0")))["data"].Single()["id"];
+        var read = (await WebApp.Post(c, "/api/Component/GetStdList", ("id", lId)))["data"]["stList"];
+        Assert.Equal((25, (string)table["name"]), ((int)read["pageSize"], (string)read["ds"]["dtName"]));
+    }
 }

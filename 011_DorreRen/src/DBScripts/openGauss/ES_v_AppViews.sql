@@ -10,7 +10,10 @@ create or replace view ES_v_allupdrules as select * from ES_RuleUpd
 create or replace view ES_v_attchfld as select a.*, r.DtId, b.FldId, d.DtName || '.' || a.Name as FullName
   from ES_AttchFld a left join ES_Rtts r on r.RttId = a.RttId left join ES_DataTable d on d.DtId = r.DtId left join ES_Rtfs b on b.RtfId = a.BindRtfId
 ;
-create or replace view ES_v_autoid as select * from ES_FillStd where StdType = 2
+create or replace view ES_v_autoid as
+  select f.StdId, f.StdName, f.StdType, f.CreUId, f.CreUName, f.CreTime, f.UpdUId, f.UpdUName, f.UpdTime, f.OtherCanUpd, f.ClassId, c.Path, c.FullName as ClassFullName,
+  r.Pattern, r.Sample, r.ReUse, r.GenAtSave
+  from ES_FillStd f left join ES_StdClass c on c.ClassId = f.ClassId left join ES_IdRule r on r.StdId = f.StdId where f.StdType = 2
 ;
 create or replace view ES_v_banneritem as select * from ES_BannerItem
 ;
@@ -342,7 +345,11 @@ create or replace view ES_v_smq as select * from ES_SmQSend
 ;
 create or replace view ES_v_smqryacluser as select * from ES_Acl
 ;
-create or replace view ES_v_std2dbarcode as select * from ES_FillStd where StdType = 8
+create or replace view ES_v_std2dbarcode as
+  select f.StdId, f.StdName, f.StdType, f.CreUId, f.CreUName, f.CreTime, f.UpdUId, f.UpdUName, f.UpdTime, f.OtherCanUpd, f.ClassId, c.Path, c.FullName as ClassFullName,
+  b.PartNum, b.SplitChars, b.CodeType, b.PartsDesc, b.LogoFileName, b.LogoImgData, b.PureBarcode, b.TextStyle, b.ErrorCorrectionLevel, b.ProtectiveStrip, b.WebUrl,
+  f.BuiltIn, f.BuiltInId
+  from ES_FillStd f left join ES_StdClass c on c.ClassId = f.ClassId left join ES_2dBarcode b on b.StdId = f.StdId where f.StdType = 8
 ;
 create or replace view ES_v_stdclass as select * from ES_StdClass
 ;
@@ -353,9 +360,15 @@ create or replace view ES_v_stdfld as
     f.FldName, f.BaseType, f.RealName, f.DtId, s.SpecialBaseType, s.LinkType, s.LinkOpSpec, s.IsReturn, s.DispName, s.TreeId, s.TreeFldId, s.TreeName
   from ES_StdFld s left join ES_DataField f on f.FldId = s.FldId
 ;
-create or replace view ES_v_stdformcontrol as select * from ES_FillStd where StdType = 12
+create or replace view ES_v_stdformcontrol as
+  select f.StdId, f.StdName, f.StdType, f.CreUId, f.CreUName, f.CreTime, f.UpdUId, f.UpdUName, f.UpdTime, f.OtherCanUpd, f.ClassId, f.DsType, f.DtId, f.Filter, f.Expr, f.UseIsNull, c.Path, c.FullName as ClassFullName, (select d.DtName from ES_DataTable d where d.DtId = f.DtId) as DtName,
+  f.VFldId, f.VFldName, f.OrdFldId, f.OrdFldName, f.OrdType, s.ControlType, s.MaxOfRow, s.SplitChar
+  from ES_FillStd f left join ES_StdClass c on c.ClassId = f.ClassId left join ES_StdFormControl s on s.StdId = f.StdId where f.StdType = 12
 ;
-create or replace view ES_v_stdlist as select * from ES_FillStd where StdType = 5
+create or replace view ES_v_stdlist as
+  select f.StdId, f.StdName, f.StdType, f.CreUId, f.CreUName, f.CreTime, f.UpdUId, f.UpdUName, f.UpdTime, f.OtherCanUpd, f.ClassId, f.BuiltIn, f.BuiltInId, f.DsType, f.DtId, f.Filter, f.Expr, f.UseIsNull, f.GrpExpr, c.Path, c.FullName as ClassFullName, (select d.DtName from ES_DataTable d where d.DtId = f.DtId) as DtName,
+  s.HasGrp, s.IsDistinct, s.ShowByFilter, s.NoPage, s.RepeatSel, s.PageSize, s.QryType, s.ThumbShowInGrid, s.MouseEnterShowPic
+  from ES_FillStd f left join ES_StdClass c on c.ClassId = f.ClassId left join ES_StdList s on s.StdId = f.StdId where f.StdType = 5
 ;
 create or replace view ES_v_stdocr as select * from ES_FillStd where StdType = 11
 ;
@@ -363,7 +376,10 @@ create or replace view ES_v_stdqrysubtab as select * from ES_StdQrySubTab
 ;
 create or replace view ES_v_stdref as select * from ES_FillStd
 ;
-create or replace view ES_v_stdtree as select * from ES_FillStd where StdType = 4
+create or replace view ES_v_stdtree as
+  select f.StdId, f.StdName, f.StdType, f.CreUId, f.CreUName, f.CreTime, f.UpdUId, f.UpdUName, f.UpdTime, f.OtherCanUpd, f.ClassId, f.BuiltIn, f.BuiltInId, f.DsType, f.DtId, f.Filter, f.Expr, f.UseIsNull, f.SortFlds, c.Path, c.FullName as ClassFullName, (select d.DtName from ES_DataTable d where d.DtId = f.DtId) as DtName,
+  t.Style, t.KeyLen, t.LeafOnly, f.MultiSelect, t.OrdBy, t.Ord, t.SplitChar, t.IsDistinct
+  from ES_FillStd f left join ES_StdClass c on c.ClassId = f.ClassId left join ES_StdTree t on t.StdId = f.StdId where f.StdType = 4
 ;
 create or replace view ES_v_sysvar_user1 as select u.userId, coalesce(u.UserName, '') as vUserName, coalesce(u.userLogin, '') as vUserLogin,
   coalesce(d.DeptNo, '') as vDeptNo, coalesce(d.DeptName, '') as vDept, coalesce(d.FullName, '') as vDeptFullName, coalesce(d.OrgName, '') as vOrg,
