@@ -206,7 +206,7 @@ public class WebDesignTests : IClassFixture<WebApp>
             ("items[0].Id", "1"), ("items[0].Name", "North"), ("items[0].Children[0].Id", "11"), ("items[0].Children[0].Name", "Hills"));
         Assert.True(0 == (int)tree["ret"], tree.ToString());
         async Task<JToken> All(CESEnum_StdType k) => (await WebApp.Post(c, "/api/Component/GetStdAll", ("type", ((int)k).ToString()), ("parent", "0")))["data"];
-        Assert.Equal("OrderNo", (string)(await All(CESEnum_StdType.StdAutoId)).Single()["name"]);
+        Assert.Contains("OrderNo", (await All(CESEnum_StdType.StdAutoId)).Select(x => (string)x["name"]));
         var t = (await All(CESEnum_StdType.StdTree)).Single();
         Assert.Equal("Regions", (string)t["name"]);
         var items = (await WebApp.Post(c, "/api/Component/GetStdTree", ("id", (string)t["id"])))["data"]["stTreeList"]["valSet"];
@@ -272,5 +272,36 @@ public class WebDesignTests : IClassFixture<WebApp>
         string lId = (string)(await WebApp.Post(c, "/api/Component/GetStdAll", ("type", ((int)CESEnum_StdType.StdList).ToString()), ("parent", "0")))["data"].Single()["id"];
         var read = (await WebApp.Post(c, "/api/Component/GetStdList", ("id", lId)))["data"]["stList"];
         Assert.Equal((25, (string)table["name"]), ((int)read["pageSize"], (string)read["ds"]["dtName"]));
+    }
+
+    /// <summary>A standards class deleted (api/Component/DeleteStdClass) is gone and the standard filed under it is
+    /// listed at the top (GetStdAll).</summary>
+    [Fact]
+    public async Task AStandardsClassDeletedLeavesItsStandardAtTheTop()
+    {
+        var c = await _app.LoggedIn();
+        string type = ((int)CESEnum_StdType.StdAutoId).ToString();
+        Assert.True(0 == (int)(await WebApp.Post(c, "/api/Component/SaveStdClass", ("name", "Numbers"), ("parent", "0"), ("type", type)))["ret"]);
+        string cls = (string)(await WebApp.Post(c, "/api/Component/GetStdClassTree", ("stdType", type)))["data"]["treeItems"].Single(t => (string)t["name"] == "Numbers")["id"];
+        var saved = await WebApp.Post(c, "/api/Component/SaveStdAutoId", ("id", "0"), ("name", "InvNo"), ("parent", cls), ("pattern", ""), ("reuse", "0"), ("otherCanUpd", "true"),
+            ("parts[0].PartType", "4"), ("parts[0].NumLen", "5"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var del = await WebApp.Post(c, "/api/Component/DeleteStdClass", ("id", cls));
+        Assert.True(0 == (int)del["ret"], del.ToString());
+        Assert.DoesNotContain("Numbers", (await WebApp.Post(c, "/api/Component/GetStdClassTree", ("stdType", type)))["data"]["treeItems"].Select(t => (string)t["name"]));
+        Assert.Equal(0, (int)(await WebApp.Post(c, "/api/Component/GetStdAll", ("type", type), ("parent", "0")))["data"].Single(s => (string)s["name"] == "InvNo")["classId"]);
+    }
+
+    /// <summary>A field deleted from a template's table (api/TmpDesign/DelFlds) is no longer read back (GetDataFlds).</summary>
+    [Fact]
+    public async Task AFieldDeletedFromATableIsGone()
+    {
+        var c = await _app.LoggedIn();
+        var (rtId, table) = await NewTmp(c, "Tpl8");
+        string qty = (string)table["fields"].Single(f => (string)f["name"] == "Qty")["id"];
+        var del = await WebApp.Post(c, "/api/TmpDesign/DelFlds", ("RtId", rtId), ("RttId", (string)table["id"]), ("fldIds", qty));
+        Assert.True(0 == (int)del["ret"], del.ToString());
+        var read = await WebApp.Post(c, "/api/TmpDesign/GetDataFlds", ("RtId", rtId));
+        Assert.Equal(new[] { "Item" }, read["data"].Single()["fields"].Select(f => (string)f["name"]).ToArray());
     }
 }

@@ -622,15 +622,13 @@ public class ESRtFieldRepo : BOSet
             BeginTrans(ref trans);
             if (!Delete(true))
                 return false;
-            if (!keepColumns)
+            // result lists the ids of the deleted fields (ESRtTableRepo.DeleteFlds drops them from its table by id).
+            foreach (ESRtField f in flds)
             {
-                foreach (ESRtField f in flds)
-                {
-                    if (f.IsVirtual || string.IsNullOrEmpty(f.DtName) || !DBHelper.CheckTableExists(m_oDba, f.DtName))
-                        continue;
-                    DBHelper.DeleteFlds(m_oDba, f.DtName, f.Name);
-                    Pubfunc.f_appItemToList(f.Name, ref result, ",");
-                }
+                Pubfunc.f_appItemToList(f.Id.ToString(), ref result, ",");
+                if (keepColumns || f.IsVirtual || string.IsNullOrEmpty(f.DtName) || !DBHelper.CheckTableExists(m_oDba, f.DtName))
+                    continue;
+                DBHelper.DeleteFlds(m_oDba, f.DtName, f.Name);
             }
             return CommitTrans(ref trans);
         }

@@ -208,7 +208,7 @@ public class ESStdClassRepo:BOSet
             // Only this one row is removed. Child classes are left alone, and no paths are
             // recomputed here.
             MainTable.SetFilter("ClassId", id, "=");
-            if (!Delete())
+            if (!Delete(true))
             {
                 return false;
             }

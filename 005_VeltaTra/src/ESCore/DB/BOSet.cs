@@ -1581,11 +1581,15 @@ namespace ESCore.DB
                             break;
                         case Enum_DelAction.setnull:
                         case Enum_DelAction.setdefault:
-                            // Only for SqlServer2005, the bracketed target is removed from
+                            // For SqlServer2005 (and openGauss), the target is removed from
                             // fromPart before the "update T set ... from ..." statement is built.
                             if (m_oDba.DBMSType == DBMSTypes.SqlServer2005)
                             {
                                 Pubfunc.f_removeItemFromList(SqlHelper.AddSquareBrackets(deleteTable, m_oDba.DBMSType), ref fromPart);
+                            }
+                            else if (m_oDba.DBMSType == DBMSTypes.esDsOpenGauss)
+                            {
+                                Pubfunc.f_removeItemFromList(SubTable(deleteTable)._FromPart(false), ref fromPart);
                             }
                             // SubTable throws when deleteTable is not a declared sub table, so
                             // setnull and setdefault need the relation's sub table to be declared.

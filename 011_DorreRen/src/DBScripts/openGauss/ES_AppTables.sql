@@ -2546,7 +2546,7 @@ create table if not exists ES_Rtfs (
   State int,
   Style int,
   DataEncrypt int,
-  StdId text,
+  StdId int,
   OccurNo text,
   IsIndex text,
   "notnull" text,
