@@ -205,7 +205,7 @@ internal static partial class CDBCommonPINVOKE {
     /// <summary>What openGauss does with the SQL the program sends it and PostgreSQL, which stands in for
     /// the openGauss server, does not: a database's compatibility mode is left out of "create database";
     /// quoted names are compared without case (enable_ignore_case_in_dquotes, shown as on); "select top N"
-    /// takes the first N rows; "delete table" needs no "from"; "exec procedure args" is a call, and "call" runs a function as well as a procedure;
+    /// takes the first N rows; "delete table" needs no "from"; "update table alias set alias.column = ..." names the columns set through the alias; "exec procedure args" is a call, and "call" runs a function as well as a procedure;
     /// a table's columns take the types of the databases the program creates (dbcompatibility 'B'):
     /// nvarchar, datetime, blob and int AUTO_INCREMENT, and a cast takes nvarchar; an anonymous block ([declare] begin ... end) runs as a do block.</summary>
     string OpenGaussOnly(string sql) {
@@ -241,6 +241,8 @@ internal static partial class CDBCommonPINVOKE {
         sql = sql.Remove(m.Groups[2].Index, m.Groups[2].Length);
       }
       sql = Regex.Replace(sql, @"^\s*delete(?>\s+)(?!from\b)", "delete from ", i);
+      var upd = Regex.Match(sql, @"^\s*update\s+[\w.""]+\s+(?:as\s+)?(?!set\b)(\w+)\s+set\s", i);
+      if (upd.Success) sql = Regex.Replace(sql, @"((?:\bset|,)\s*)" + upd.Groups[1].Value + @"\.(\w+\s*=)", "$1$2", i);
       if (Regex.IsMatch(sql, @"^\s*(declare\s+)?begin\s+.*\bend\s*;?\s*$", i | RegexOptions.Singleline)) return "do $es$ " + sql + " $es$";
       var exec = Regex.Match(sql, @"^\s*exec\s+(\w+)\s*(.*?)\s*$", i | RegexOptions.Singleline);
       if (exec.Success) sql = "call " + exec.Groups[1].Value + " (" + exec.Groups[2].Value.Trim('(', ')') + ")";

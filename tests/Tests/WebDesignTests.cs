@@ -304,4 +304,20 @@ public class WebDesignTests : IClassFixture<WebApp>
         var read = await WebApp.Post(c, "/api/TmpDesign/GetDataFlds", ("RtId", rtId));
         Assert.Equal(new[] { "Item" }, read["data"].Single()["fields"].Select(f => (string)f["name"]).ToArray());
     }
+
+    /// <summary>A table's sort fields (api/TmpDesign/SaveOrderList) and group fields (SaveGrpList) are read back
+    /// (GetOrderList, GetGrpList).</summary>
+    [Fact]
+    public async Task ATablesSortAndGroupFieldsAreReadBack()
+    {
+        var c = await _app.LoggedIn();
+        var (_, table) = await NewTmp(c, "Tpl9");
+        string rttId = (string)table["id"], item = (string)table["fields"].Single(f => (string)f["name"] == "Item")["id"];
+        Assert.True(0 == (int)(await WebApp.Post(c, "/api/TmpDesign/SaveOrderList", ("RttId", rttId), ("postOrd", item + ":")))["ret"]);
+        var grp = await WebApp.Post(c, "/api/TmpDesign/SaveGrpList", ("RttId", rttId), ("postGrp", "[{\"Id\":" + item + ",\"GrpSortFlds\":[]}]"));
+        Assert.True(0 == (int)grp["ret"], grp.ToString());
+        var ord = (await WebApp.Post(c, "/api/TmpDesign/GetOrderList", ("RttId", rttId)))["data"]["qOrders"].Single();
+        Assert.Equal(("Item", (int)CESEnum_OrdType.eOrderByDesc), ((string)ord["name"], (int)ord["ordType"]));
+        Assert.Equal("Item", (string)(await WebApp.Post(c, "/api/TmpDesign/GetGrpList", ("RttId", rttId)))["data"]["grps"].Single()["name"]);
+    }
 }

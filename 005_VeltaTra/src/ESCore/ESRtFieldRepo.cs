@@ -319,10 +319,11 @@ public class ESRtFieldRepo : BOSet
         MainTable.SetFilter("RttId", t.Id);
         foreach (ESRtField x in _GetList(basicPropOnly))
             t.Fields.Add(x);
+        t.GetGrpFlds_();
     }
 
     /// <summary>
-    /// Loads the fields of every table of ts in one query; without withVirtual the virtual
+    /// Loads the fields of every table of ts in one query (and each table's group fields); without withVirtual the virtual
     /// fields stay out.
     /// </summary>
     internal void GetAll_(ref ESRtTables ts, bool basicPropOnly = false, bool withVirtual = true)
@@ -339,6 +340,8 @@ public class ESRtFieldRepo : BOSet
                 continue;
             ts.ItemById(x.RttId).Fields.Add(x);
         }
+        foreach (ESRtTable t in ts)
+            t.GetGrpFlds_();
     }
 
     /// <summary>
