@@ -320,4 +320,19 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal(("Item", (int)CESEnum_OrdType.eOrderByDesc), ((string)ord["name"], (int)ord["ordType"]));
         Assert.Equal("Item", (string)(await WebApp.Post(c, "/api/TmpDesign/GetGrpList", ("RttId", rttId)))["data"]["grps"].Single()["name"]);
     }
+
+    /// <summary>A field's properties saved by the designer (api/TmpDesign/SaveRTFieldProp, which alters its column) are
+    /// read back (GetRTField).</summary>
+    [Fact]
+    public async Task AFieldsPropertiesSavedAreReadBack()
+    {
+        var c = await _app.LoggedIn();
+        var (rtId, table) = await NewTmp(c, "Tpl10");
+        string rttId = (string)table["id"], item = (string)table["fields"].Single(f => (string)f["name"] == "Item")["id"];
+        var saved = await WebApp.Post(c, "/api/TmpDesign/SaveRTFieldProp", ("RtId", rtId), ("RttId", rttId), ("RtfId", item), ("Name", "Item"), ("Alias", "Article"),
+            ("DataType", ""), ("Locked", "true"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var read = (await WebApp.Post(c, "/api/TmpDesign/GetRTField", ("RtId", rtId), ("RttId", rttId), ("RtfId", item)))["data"];
+        Assert.Equal(("Article", true), ((string)read["alias"], (bool)read["locked"]));
+    }
 }
