@@ -130,25 +130,7 @@ public class WebCaseFillTests : IClassFixture<WebApp>
         int wftId = 0;
         bool logout = false;
         Assert.True(esm.CaseNew(tmp.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref locks, ref hides, ref vals, ref logout), esm.ErrInfo?.ToString());
-        var tabRepo = new ESDCore.ESRtTableRepo();
-        tabRepo.ConnectLocal(st.webLocalDBKey, "");
-        var doc = new XmlDocument();
-        doc.LoadXml("<tp>" + css + tabRepo.GenerateXML(tabRepo.GetAll_Local(tmp.RtId, local), true, 0, "", tmp.RtId, "") + "</tp>");
-        var tp = doc.DocumentElement;
-        bool changed = false;
-        new WebContentHelper(local).LoadWebContent2DB(ref tp, kk, ref changed);
-        var row = new List<cell>();
-        for (int i = 0; i < 3; i++) row.Add(new cell { fid = rtt.Fields[i].Id.ToString(), s = "0" });
-        var book = new SessionCaseBook
-        {
-            bookInfo = new CaseBookInfo { kk = kk, RtId = tmp.RtId, RcId = rcId, XlsFilePath = file, Visible = true, TpXml = tp.OuterXml, TpXml_old = tp.OuterXml, RulesAll = new List<CaseBookRule>() },
-            xlBookData = new XlBookData { kk = kk, cells = new List<List<List<cell>>> { new List<List<cell>> { new List<cell> { new cell(), new cell(), new cell() }, row } } },
-        };
-        var online = EsWeb::EsWeb.Utility.CacheHelper.WebCache.Get<Dictionary<string, string>>("_online_");
-        string sesKey = System.Linq.Enumerable.Last(online, o => o.Value == st.loginInfo.sesId).Key;
-        var ses = (Dictionary<string, object>)Microsoft.Extensions.Caching.Memory.CacheExtensions.Get(EsWeb::EsWeb.Utility.CacheHelper.WebCache.InnerMemoryCache, sesKey);
-        ses["ESRepcases"] = new Dictionary<string, SessionCaseBook> { [kk] = book };
-
+        Keep(st, tmp.RtId, css, kk, rcId, file, true, local, rtt.Fields.Count);
         var cal = await WebApp.Post(c, "/api/RepCase/RequestCal", ("kk", kk), ("useBy", "first"), ("t", "0"), ("r", "1"), ("c", "1"), ("auto", "1"),
             ("data", "[{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Pen\"},{\"t\":0,\"r\":1,\"c\":1,\"v\":\"3\"}]"));
         Assert.True(0 == (int)cal["ret"], cal.ToString());
@@ -158,5 +140,165 @@ public class WebCaseFillTests : IClassFixture<WebApp>
         var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
         Assert.True(0 == (int)saved["ret"], saved.ToString());
         Assert.Equal("Pen 3 6", TestDb.Scalar("es_web", $"select item || ' ' || qty::float || ' ' || total::float from esapp1.lines where ExcelServerRcId = '{rcId}'"));
+    }
+
+    /// <summary>The book the session keeps once CaseNew (isNew) or CaseOpen has passed the template permit: the layout and
+    /// tables loaded into the session's local store as MakeTpRoot_ loads them, the book under its kk.</summary>
+    internal static void Keep(CESTypeConnState st, string rtId, string css, string kk, string rcId, string file, bool isNew, IDBAccessor local, int flds, params string[] vals)
+    {
+        var tabRepo = new ESDCore.ESRtTableRepo();
+        tabRepo.ConnectLocal(st.webLocalDBKey, "");
+        var doc = new XmlDocument();
+        doc.LoadXml("<tp>" + css + tabRepo.GenerateXML(tabRepo.GetAll_Local(rtId, local), true, 0, "", rtId, "") + "</tp>");
+        var tp = doc.DocumentElement;
+        bool changed = false;
+        new WebContentHelper(local).LoadWebContent2DB(ref tp, kk, ref changed);
+        var row = new List<cell>();
+        var head = new List<cell>();
+        var tabs = doc.SelectNodes("//ts/t/f");
+        for (int i = 0; i < flds; i++) { row.Add(new cell { fid = ((XmlElement)tabs[i]).GetAttribute("i"), s = "0", v = i < vals.Length ? vals[i] : null }); head.Add(new cell()); }
+        var book = new SessionCaseBook
+        {
+            bookInfo = new CaseBookInfo { kk = kk, RtId = rtId, RcId = rcId, XlsFilePath = file, Visible = true, IsNew = isNew, TpXml = tp.OuterXml, TpXml_old = tp.OuterXml, RulesAll = new List<CaseBookRule>() },
+            xlBookData = new XlBookData { kk = kk, cells = new List<List<List<cell>>> { new List<List<cell>> { head, row } } },
+        };
+        var online = EsWeb::EsWeb.Utility.CacheHelper.WebCache.Get<Dictionary<string, string>>("_online_");
+        string sesKey = System.Linq.Enumerable.Last(online, o => o.Value == st.loginInfo.sesId).Key;
+        var ses = (Dictionary<string, object>)Microsoft.Extensions.Caching.Memory.CacheExtensions.Get(EsWeb::EsWeb.Utility.CacheHelper.WebCache.InnerMemoryCache, sesKey);
+        ses["ESRepcases"] = new Dictionary<string, SessionCaseBook> { [kk] = book };
+    }
+}
+
+/// <summary>Saved cases of a template through the web routes (issue 18): deleted, reopened, filled offline; images.</summary>
+public class WebCaseMoreTests : IClassFixture<WebApp>
+{
+    readonly WebApp _app;
+    public WebCaseMoreTests(WebApp app) { _app = app; }
+
+    /// <summary>A saved case, its form closed, deleted from its list (Form/Delete): its row is gone.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ACaseDeletedFromTheListIsGone()
+    {
+        var st = _app.St;
+        var tmp = Tmp("Dels", out ESRtTable rtt, out _);
+        string rcId = CaseEngineTests.SaveCase(st, tmp, rtt, "web_del", "Pen", 3);
+        Assert.Equal("1", "" + TestDb.Scalar("es_web", $"select count(*) from esapp1.dels where ExcelServerRcId = '{rcId}'"));
+        var c = await _app.LoggedIn();
+        var esm = new cESM();
+        esm.Connect(st);
+        Assert.True(esm.CheckIn(rcId, ""), esm.ErrDescription); // the form closed after its save
+        var del = await WebApp.Post(c, "/api/Form/Delete", ("rcIds", rcId), ("rtId", tmp.RtId));
+        Assert.True(0 == (int)del["ret"], del.ToString());
+        Assert.Equal("0", "" + TestDb.Scalar("es_web", $"select count(*) from esapp1.dels where ExcelServerRcId = '{rcId}'"));
+    }
+
+    /// <summary>An image uploaded (File/UploadImg) comes back byte for byte from the path it answers.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AnImageUploadedComesBack()
+    {
+        var c = await _app.LoggedIn();
+        var bytes = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3, 4, 5 };
+        var form = new System.Net.Http.MultipartFormDataContent();
+        form.Add(new System.Net.Http.ByteArrayContent(bytes), "file", "dot.PNG");
+        var up = Newtonsoft.Json.Linq.JObject.Parse(await (await c.PostAsync("/api/File/UploadImg", form)).Content.ReadAsStringAsync());
+        Assert.True(0 == (int)up["ret"], up.ToString());
+        var back = await c.GetAsync("/" + (string)up["data"]["path"]);
+        Assert.True(back.IsSuccessStatusCode, back.StatusCode.ToString() + up);
+        Assert.Equal(bytes, await back.Content.ReadAsByteArrayAsync());
+    }
+
+    /// <summary>A template name (a table Item/Qty at A2:B2, its layout and the user's rights) as the designer leaves it.</summary>
+    VeltaTra.cTmp Tmp(string name, out ESRtTable rtt, out string css)
+    {
+        var st = _app.St;
+        st.loginInfo.userId = 1;
+        st.loginInfo.userName = "Admin";
+        var tmp = CaseEngineTests.NewTmp(st, out rtt, null, name);
+        for (int i = 0; i < 2; i++)
+            TestDb.Scalar("es_web", $"update esapp1.ES_Rtts set SheetId = 1 where RtId = '{tmp.RtId}'; update esapp1.ES_Rtfs set SheetId = 1, Rf = 2, Rt = 2, Cf = {i + 1}, Ct = {i + 1} where RtfId = {rtt.Fields[i].Id}");
+        css = $"<WebContent ver=\"1.1\"><bk><sh i=\"1\" n=\"{name}\" rn=\"2\" cn=\"2\"><att><standard height=\"15\" width=\"80\"/></att></sh></bk><cs><cssh i=\"1\"/></cs><css/><sts/></WebContent>";
+        var tmpRepo = new cTmpRepo();
+        tmpRepo.Connect(st);
+        Assert.True(tmpRepo.SaveCss(tmp.RtId, css), tmpRepo.ErrDescription);
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, AuthBy, UserId, R, C, U, W) values ({tmp.ObjId}, '{tmp.RtId}', 1, 1, 1, 1, 1, 1)");
+        return tmp;
+    }
+
+    /// <summary>RepCase/CaseOpen stops at the template permit; behind it (the case of cESM.CaseOpen in the session's
+    /// local store, its book kept) the quantity changed and saved again updates the case's row.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AReopenedCaseChangedAndSavedUpdatesItsRow()
+    {
+        var st = _app.St;
+        var tmp = Tmp("Again", out ESRtTable rtt, out string css);
+        string rcId = CaseEngineTests.SaveCase(st, tmp, rtt, "web_again", "Pen", 3);
+        var esm = new cESM();
+        esm.Connect(st);
+        Assert.True(esm.CheckIn(rcId, ""), esm.ErrDescription);
+        var c = await _app.LoggedIn();
+        var refused = await WebApp.Post(c, "/api/RepCase/CaseOpen", ("rcId", rcId));
+        Assert.True(0 != (int)refused["ret"], refused.ToString());
+
+        st.webLocalDBKey = st.loginInfo.sesId + " " + st.db; // the session's local store, as the login leaves it
+        var local = localDB.NewDB(st);
+        esm.Connect(st, "", st.webLocalDBKey);
+        bool readOnly = false;
+        Assert.True(esm.MarkOpen(rcId, "", false, ref readOnly), esm.ErrDescription);
+        var opened = new cOpenResult();
+        Assert.True(esm.CaseOpen(ref opened, rcId, false), esm.ErrDescription);
+        WebCaseFillTests.Keep(st, tmp.RtId, css, opened.kk, rcId, opened.fileName, false, local, 2, "Pen", "3"); // as the open shows them
+        var verified = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", opened.kk), ("data", "[{\"t\":0,\"r\":1,\"c\":1,\"v\":\"5\"}]"));
+        Assert.True(0 == (int)verified["ret"], verified.ToString());
+        var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", opened.kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        Assert.Equal("Pen 5", TestDb.Scalar("es_web", "select string_agg(item || ' ' || qty::float, ',') from esapp1.again"));
+    }
+
+    /// <summary>The template's workbook downloaded (RepOffLine/GetDownUrl), filled with NPOI and uploaded (UploadExcel);
+    /// NewCaseByXl stops at the template permit, and behind it (the new case's book kept) the workbook's values read
+    /// into the case (019 SaveByXl) are saved.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AnOfflineWorkbookFilledAndUploadedIsSaved()
+    {
+        var st = _app.St;
+        var tmp = Tmp("Offline", out ESRtTable rtt, out string css);
+        var c = await _app.LoggedIn();
+        var url = await WebApp.Post(c, "/api/RepOffLine/GetDownUrl", ("tmpId", tmp.RtId), ("tmpName", "Offline"));
+        Assert.True(0 == (int)url["ret"], url.ToString());
+        var down = await c.GetAsync("/api/File/Download?path=" + Uri.EscapeDataString((string)url["data"]));
+        Assert.True(down.IsSuccessStatusCode, down.StatusCode + " " + url);
+        var wb = new XSSFWorkbook(await down.Content.ReadAsStreamAsync());
+        var row = wb.GetSheetAt(0).CreateRow(1);
+        row.CreateCell(0).SetCellValue("Ink");
+        row.CreateCell(1).SetCellValue(7);
+        var ms = new MemoryStream();
+        wb.Write(ms, true);
+        var form = new System.Net.Http.MultipartFormDataContent();
+        form.Add(new System.Net.Http.ByteArrayContent(ms.ToArray()), "file", "Offline.xlsx");
+        var up = Newtonsoft.Json.Linq.JObject.Parse(await (await c.PostAsync("/api/RepOffLine/UploadExcel", form)).Content.ReadAsStringAsync());
+        Assert.True(0 == (int)up["ret"], up.ToString());
+        var refused = await WebApp.Post(c, "/api/RepOffLine/NewCaseByXl", ("TmpID", tmp.RtId), ("FileName", (string)up["data"]));
+        Assert.True(0 != (int)refused["ret"], refused.ToString());
+
+        st.webLocalDBKey = st.loginInfo.sesId + " " + st.db; // the session's local store, as the login leaves it
+        var local = localDB.NewDB(st);
+        var esm = new cESM();
+        esm.Connect(st, "", st.webLocalDBKey);
+        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", locks = "", hides = "", vals = "";
+        int wftId = 0;
+        bool logout = false;
+        Assert.True(esm.CaseNew(tmp.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref locks, ref hides, ref vals, ref logout), esm.ErrDescription);
+        WebCaseFillTests.Keep(st, tmp.RtId, css, kk, rcId, file, true, local, 2);
+        var tabRepo = new ESDCore.ESRtTableRepo();
+        tabRepo.ConnectLocal(st.webLocalDBKey, "");
+        var xl = new RenreLix.SaveByXl();
+        string rc = xl.GetXmls(tabRepo.GenerateXML(tabRepo.GetAll_Local(tmp.RtId, local), true, 0, "", tmp.RtId, ""), Path.Combine(AppContext.BaseDirectory, "chart", st.loginInfo.sesId + "_u", (string)up["data"]), new List<string>());
+        Assert.True(xl.ErrNumber == 0, xl.ErrDesc);
+        var doc = new XmlDocument();
+        doc.LoadXml(rc);
+        localDB.RcXml2LocalDB(doc.DocumentElement, tmp.RtId, kk, local, st.webLocalDBKey, true, true);
+        var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        Assert.Equal("Ink 7", TestDb.Scalar("es_web", $"select item || ' ' || qty::float from esapp1.offline where ExcelServerRcId = '{rcId}'"));
     }
 }
