@@ -208,15 +208,15 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
     }
 
     /// <summary>A template name (a table Item/Qty at A2:B2, its layout and the user's rights) as the designer leaves it.</summary>
-    VeltaTra.cTmp Tmp(string name, out ESRtTable rtt, out string css)
+    VeltaTra.cTmp Tmp(string name, out ESRtTable rtt, out string css, params ESCore.ESRtField[] more)
     {
         var st = _app.St;
         st.loginInfo.userId = 1;
         st.loginInfo.userName = "Admin";
-        var tmp = CaseEngineTests.NewTmp(st, out rtt, null, name);
-        for (int i = 0; i < 2; i++)
+        var tmp = CaseEngineTests.NewTmp(st, out rtt, null, name, more);
+        for (int i = 0; i < rtt.Fields.Count; i++)
             TestDb.Scalar("es_web", $"update esapp1.ES_Rtts set SheetId = 1 where RtId = '{tmp.RtId}'; update esapp1.ES_Rtfs set SheetId = 1, Rf = 2, Rt = 2, Cf = {i + 1}, Ct = {i + 1} where RtfId = {rtt.Fields[i].Id}");
-        css = $"<WebContent ver=\"1.1\"><bk><sh i=\"1\" n=\"{name}\" rn=\"2\" cn=\"2\"><att><standard height=\"15\" width=\"80\"/></att></sh></bk><cs><cssh i=\"1\"/></cs><css/><sts/></WebContent>";
+        css = $"<WebContent ver=\"1.1\"><bk><sh i=\"1\" n=\"{name}\" rn=\"2\" cn=\"{rtt.Fields.Count}\"><att><standard height=\"15\" width=\"80\"/></att></sh></bk><cs><cssh i=\"1\"/></cs><css/><sts/></WebContent>";
         var tmpRepo = new cTmpRepo();
         tmpRepo.Connect(st);
         Assert.True(tmpRepo.SaveCss(tmp.RtId, css), tmpRepo.ErrDescription);
@@ -300,5 +300,45 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
         Assert.True(0 == (int)saved["ret"], saved.ToString());
         Assert.Equal("Ink 7", TestDb.Scalar("es_web", $"select item || ' ' || qty::float from esapp1.offline where ExcelServerRcId = '{rcId}'"));
+    }
+    /// <summary>An image for a new case's picture cell (behind the template permit, as the others): uploaded (RepFile/FileUpload),
+    /// shown from the path it answers, put into the cell (RepCase/UpdateFile) and saved; the case's picture comes back
+    /// byte for byte through File/GetPic by the number the row keeps.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AnImageOfACaseCellIsSavedAndComesBack()
+    {
+        var st = _app.St;
+        var tmp = Tmp("Pics", out ESRtTable rtt, out string css, new ESCore.ESRtField { Name = "Photo", RealName = "Photo", BaseType = CESEnum_BaseType.esBaseTypePic, L = 100 });
+        var c = await _app.LoggedIn();
+        st.webLocalDBKey = st.loginInfo.sesId + " " + st.db; // the session's local store, as the login leaves it
+        var local = localDB.NewDB(st);
+        var esm = new cESM();
+        esm.Connect(st, "", st.webLocalDBKey);
+        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", locks = "", hides = "", vals = "";
+        int wftId = 0;
+        bool logout = false;
+        Assert.True(esm.CaseNew(tmp.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref locks, ref hides, ref vals, ref logout), esm.ErrDescription);
+        WebCaseFillTests.Keep(st, tmp.RtId, css, kk, rcId, file, true, local, 3);
+        var bytes = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 9, 8, 7 };
+        var form = new System.Net.Http.MultipartFormDataContent();
+        form.Add(new System.Net.Http.ByteArrayContent(bytes), "file", "photo.png");
+        foreach (var (k, v) in new[] { ("OpType", "InsertImage"), ("ExtraParas", "r1|0-1-2-6"), ("fldId", rtt.Fields[2].Id.ToString()), ("kk", kk) })
+            form.Add(new System.Net.Http.StringContent(v), k);
+        var up = Newtonsoft.Json.Linq.JObject.Parse(await (await c.PostAsync("/api/RepFile/FileUpload", form)).Content.ReadAsStringAsync());
+        Assert.True(0 == (int)up["ret"], up.ToString());
+        var back = await c.GetAsync("/" + (string)up["data"]["pth"]);
+        Assert.True(back.IsSuccessStatusCode, back.StatusCode.ToString() + up);
+        Assert.Equal(bytes, await back.Content.ReadAsByteArrayAsync());
+        var upd = await WebApp.Post(c, "/api/RepCase/UpdateFile", ("kk", kk), ("type", "pic"), ("sh", "0"), ("r", "1"), ("c", "2"), ("vpath", (string)up["data"]["pth"]), ("disp", ""));
+        Assert.True(0 == (int)upd["ret"], upd.ToString());
+        var verified = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", "[{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Cam\"},{\"t\":0,\"r\":1,\"c\":2,\"v\":\"" + upd["data"]["val"] + "\"}]"));
+        Assert.True(0 == (int)verified["ret"], verified.ToString());
+        var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        string no = "" + TestDb.Scalar("es_web", $"select photo from esapp1.pics where ExcelServerRcId = '{rcId}'");
+        var pic = await WebApp.Post(c, "/api/File/GetPic", ("no", no), ("tk", EsWeb::EsWeb.Util.Md5(no + st.loginInfo.sesId)));
+        Assert.True(0 == (int)pic["ret"], pic.ToString());
+        var again = await c.GetAsync("/" + (string)pic["data"]["path"]);
+        Assert.Equal(bytes, await again.Content.ReadAsByteArrayAsync());
     }
 }

@@ -245,7 +245,7 @@ public class ESRtField : BOItem
     {
         get;
         internal set;
-    }
+    } = "";
 
     public string FileExt
     {
