@@ -207,7 +207,9 @@ internal static partial class CDBCommonPINVOKE {
     /// quoted names are compared without case (enable_ignore_case_in_dquotes, shown as on); "select top N"
     /// takes the first N rows; "delete table" needs no "from"; "exec procedure args" is a call, and "call" runs a function as well as a procedure;
     /// a table's columns take the types of the databases the program creates (dbcompatibility 'B'):
-    /// nvarchar, datetime, blob and int AUTO_INCREMENT, and a cast takes nvarchar; an anonymous block ([declare] begin ... end) runs as a do block.</summary>
+    /// nvarchar, datetime, blob and int AUTO_INCREMENT, and a cast takes nvarchar; the MySQL collation utf8_general_ci
+    /// is taken (and left out here); length() takes a number (as its text); an update's SET may name its columns
+    /// under the table's alias ("update t a set a.col = ..."); an anonymous block ([declare] begin ... end) runs as a do block.</summary>
     string OpenGaussOnly(string sql) {
       if (Sqlite || Kind != dsOpenGauss) return sql;
       const RegexOptions i = RegexOptions.IgnoreCase;
@@ -221,6 +223,19 @@ internal static partial class CDBCommonPINVOKE {
         sql = Regex.Replace(sql, @"\bint\s+AUTO_INCREMENT\b", "serial", i);
       }
       sql = Regex.Replace(sql, @"\bas\s+nvarchar\b", "as varchar", i);
+      sql = Regex.Replace(sql, @"\s+collate\s+'?utf8_general_ci'?", "", i);
+      sql = Regex.Replace(sql, @"\blength\s*\(([\w.]+\s*[-+][^()']*)\)", "length(cast(($1) as text))", i);
+      Match upd = Regex.Match(sql, @"^\s*update\s+[\w.""]+\s+(?:as\s+)?(?!set\b)(\w+)\s+set\s+", i);
+      string alias = upd.Groups[1].Value + ".";
+      for (int k = upd.Index + upd.Length, depth = 0, item = k; upd.Success && k < sql.Length; k++) {
+        if (k == item && string.Compare(sql, k, alias, 0, alias.Length, true) == 0) sql = sql.Remove(k, alias.Length);
+        char c = sql[k];
+        if (c == '\'' || c == '"') k = Math.Max(sql.IndexOf(c, k + 1), k);
+        else if (c == '(' || c == ')') depth += c == '(' ? 1 : -1;
+        else if (depth == 0 && c == ',') item = k + 1;
+        else if (depth == 0 && k == item && char.IsWhiteSpace(c)) item++;
+        else if (depth == 0 && Regex.IsMatch(sql.Substring(k), @"^\s(from|where)\s", i)) break;
+      }
       var sb = new StringBuilder(sql);
       for (int k = 0; k < sb.Length; k++) {
         char c = sb[k];

@@ -112,4 +112,38 @@ public class WebFormTests : IClassFixture<WebApp>
         Assert.True(0 == (int)detail["ret"], detail.ToString());
         Assert.Equal(("Ink", 7), ((string)detail["data"]["data"][0]["item"], (int)detail["data"]["data"][0]["qty"]));
     }
+
+    /// <summary>A workbook uploaded (File/Upload), read for the template's table (GetExcelData) and imported
+    /// (SaveInitData from the workbook, dataSource 1) gives the table its rows, each a case of its own.</summary>
+    [Fact]
+    public async Task AWorkbookImportedGivesTheTemplateItsCases()
+    {
+        var (c, _, _, _) = await Orders();
+        var st = _app.St;
+        st.loginInfo.userName = "Admin";
+        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, null, "Stock", // the key and the columns read, typed as by their data domains
+            new ESRtField { Name = "Code", RealName = "Code", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", IsPk = true },
+            new ESRtField { Name = "Title", RealName = "Title", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50, InnerType = "nvarchar(50)" });
+        var wb = new XSSFWorkbook();
+        var sh = wb.CreateSheet("Stock");
+        string[][] rows = { new[] { "Code", "Title" }, new[] { "A1", "Pen" }, new[] { "A2", "Ink" } };
+        for (int r = 0; r < rows.Length; r++)
+        {
+            var row = sh.CreateRow(r);
+            for (int k = 0; k < 2; k++) row.CreateCell(k).SetCellValue(rows[r][k]);
+        }
+        var ms = new System.IO.MemoryStream();
+        wb.Write(ms);
+        var form = new MultipartFormDataContent();
+        form.Add(new ByteArrayContent(ms.ToArray()), "file", "stock.xlsx");
+        form.Add(new StringContent("false"), "cache");
+        var up = JObject.Parse(await (await c.PostAsync("/api/File/Upload", form)).Content.ReadAsStringAsync());
+        Assert.True(0 == (int)up["ret"], up.ToString());
+        string tid = rtt.Id.ToString();
+        var read = await WebApp.Post(c, "/api/Form/GetExcelData", ("rtId", tmp.RtId), ("key", (string)up["data"]["key"]), ("tblId", tid), ("mainId", tid), ("fillerFld", ""));
+        Assert.True(0 == (int)read["ret"], read.ToString());
+        var saved = await WebApp.Post(c, "/api/Form/SaveInitData", ("rtId", tmp.RtId), ("dataSource", "1"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        Assert.Equal("Pen,Ink", (string)TestDb.Scalar("es_web", "select string_agg(s.title, ',' order by s.code) from esapp1.stock s join esapp1.ES_RepCase r on r.rcId = s.excelserverrcid and r.rtId = s.excelserverrtid"));
+    }
 }
