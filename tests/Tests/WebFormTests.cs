@@ -146,4 +146,14 @@ public class WebFormTests : IClassFixture<WebApp>
         Assert.True(0 == (int)saved["ret"], saved.ToString());
         Assert.Equal("Pen,Ink", (string)TestDb.Scalar("es_web", "select string_agg(s.title, ',' order by s.code) from esapp1.stock s join esapp1.ES_RepCase r on r.rcId = s.excelserverrcid and r.rtId = s.excelserverrtid"));
     }
+
+    /// <summary>A case's log (GetRcLog) lists its new and its save, each with its time (DBHelper.LogAction names no OpTime).</summary>
+    [Fact]
+    public async Task TheLogOfACaseListsWhatWasDoneWithItsTime()
+    {
+        var (c, _, ink, _) = await Orders();
+        var log = await WebApp.Post(c, "/api/Form/GetRcLog", ("rcId", ink));
+        Assert.True(0 == (int)log["ret"], log.ToString());
+        Assert.True(2 == log["data"]["data"].Count() && log["data"]["data"].All(r => r["optime"] != null), log.ToString());
+    }
 }

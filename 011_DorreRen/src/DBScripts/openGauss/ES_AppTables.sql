@@ -1605,7 +1605,7 @@ create table if not exists ES_Location (
 create table if not exists ES_Log (
   LogId text,
   LogType int,
-  OpTime timestamp,
+  OpTime timestamp default now(),
   SesId text,
   UserId int,
   UserLogin varchar(50),
