@@ -4,8 +4,11 @@
 // numbers, "text", #dates#, system variables, functions, + - * / &, comparisons, IN, LIKE,
 // IS NULL, NOT/AND/OR), checks it (Verify), writes it as XML with one element per symbol (its
 // ESRuleSymbolType number in @symbol, its source in @text), turns that XML into SQL for a DBMS
-// (GetSpec, Compose), and renames tables and fields in expressions. Strings cross as HGlobal
-// wide-char buffers, which CDBCommonPINVOKE.FreeWCharBuffer frees.
+// (GetSpec, Compose), and renames tables and fields in expressions. A name of a field of the form
+// that SetRt names (its table and field, read through the Connect session from ES_v_Rtfs) is the
+// form's own field (kSysvarCaseSymbol, as cRuleBase reads it): unless it is of a table SetDts names,
+// "Table.Field" or "<form>.Table.Field". Strings cross as HGlobal wide-char buffers, which
+// CDBCommonPINVOKE.FreeWCharBuffer frees.
 namespace ClESRule;
 
 using System;
@@ -50,7 +53,12 @@ internal static class CESRulePINVOKE
     public static bool CESExpresstion_GetSpec__SWIG_1(HandleRef h, string parsedXml, int dbms, ref IntPtr finalXml, ref IntPtr target, ref IntPtr having)
         => CESExpresstion_GetSpec__SWIG_0(h, parsedXml, dbms, ref finalXml, ref target, ref having, false);
     public static void CESExpresstion_Connect(HandleRef h, string ip, int port, string proxyInfo, string db, string token, int dbms, int driver, bool isLocal, bool isWeb, string sesId)
-        => E(h).Dbms = (DBMSTypes)dbms;
+    {
+        var e = E(h);
+        e.Dbms = (DBMSTypes)dbms;
+        e.Conn = () => cDBAccessorCreator.instance().CreateAccessor(ip, port, null, db, token, (DBMSTypes)dbms, (EnumDriverType)driver, isLocal, isWeb, sesId);
+        e.Form = null;
+    }
     public static IntPtr CESExpresstion_GetDict_operators(HandleRef h)
         => S("<operators>" + string.Concat(RuleEngine.Operators.Select(o => $"<op text=\"{Esc(o)}\"/>")) + "</operators>");
     public static IntPtr CESExpresstion_GetDict_funcs(HandleRef h)
@@ -58,7 +66,7 @@ internal static class CESRulePINVOKE
     public static IntPtr CESExpresstion_GetDict_sysVar(HandleRef h)
         => S("<sysvars>" + string.Concat(RuleEngine.SysVars.Select(v => $"<v name=\"{v.Key}\" symbol=\"{(int)v.Value.Sym}\" spec=\"{Esc(v.Value.Spec)}\"/>")) + "</sysvars>");
     public static IntPtr CESExpresstion_GetSysTabName(HandleRef h, int symbol, string name) => S(name);
-    public static bool CESExpresstion_SetRt(HandleRef h, string rtId) { E(h).RtId = rtId; return true; }
+    public static bool CESExpresstion_SetRt(HandleRef h, string rtId) { E(h).RtId = rtId; E(h).Form = null; return true; }
     public static bool CESExpresstion_SetDts(HandleRef h, string dts) { E(h).Dts = dts; return true; }
     public static int CESExpresstion_ReplaceDtOrDfNames(HandleRef h, string tabs, string flds) { E(h).SetNames(tabs, flds); return 0; }
     public static IntPtr CESExpresstion_ChangeExpWithNewDtDfNames(HandleRef h, string tabs, string flds, string expr) => S(E(h).Rename(tabs, flds, expr));
@@ -84,7 +92,7 @@ internal static class CESRulePINVOKE
     public static int CESExpresstion_get_formDataIn(HandleRef h) => E(h).FormDataIn;
     public static void CESExpresstion_set_useIsNull(HandleRef h, bool v) => E(h).UseIsNull = v;
     public static bool CESExpresstion_get_useIsNull(HandleRef h) => E(h).UseIsNull;
-    public static void CESExpresstion_set_rtId(HandleRef h, string v) => E(h).RtId = v;
+    public static void CESExpresstion_set_rtId(HandleRef h, string v) { E(h).RtId = v; E(h).Form = null; }
     public static IntPtr CESExpresstion_get_rtId(HandleRef h) => S(E(h).RtId);
     public static bool CESExpresstion_get_thiscaseVarOn1RcId(HandleRef h) => E(h).ThisCaseOn1RcId;
     public static void CESExpresstion_set_thiscaseVarOn1RcId(HandleRef h, bool v) => E(h).ThisCaseOn1RcId = v;
@@ -116,6 +124,10 @@ internal class RuleEngine
     public string Lang = "", RtId = "", Dts = "", CaxDD = "";
     public int FormDataIn; public bool UseIsNull, ThisCaseOn1RcId;
     public DBMSTypes Dbms = DBMSTypes.esDsSqlServer;
+    public Func<IDBAccessor> Conn;
+    /// <summary>The fields of the form RtId names, by "Table.Field"; read once when first needed.</summary>
+    public Dictionary<string, FormFld> Form;
+    public record FormFld(int RttId, int RtfId, string Dt, string Fld, int BaseType, bool Created);
     Dictionary<string, string> m_tabs = new(StringComparer.OrdinalIgnoreCase), m_flds = new(StringComparer.OrdinalIgnoreCase);
 
     public static readonly string[] Operators = { "+", "-", "*", "/", "&", "=", "<>", ">", ">=", "<", "<=", "and", "or", "not", "in", "like", "is null" };
@@ -350,11 +362,41 @@ internal class RuleEngine
         int dot = DotAt(w);
         if (dot <= 0 || dot == w.Length - 1) throw new RuleException($"Unknown name '{w}' at position {t.P + 1}.");
         string full = MapField(w, m_tabs, m_flds);
+        var ff = FormField(full);
+        if (ff != null)
+        {
+            var p = full.Split('.');
+            var f = Node("form", ESRuleSymbolType.kSysvarCaseSymbol, "{F" + ff.RtfId + "}", ff.BaseType switch { 1 => 'n', 2 or 8 => 's', 3 => 'd', _ => '?' });
+            f.SetAttribute("content", (p.Length == 3 ? p[0] : "") + "." + ff.Dt + "." + ff.Fld);
+            f.SetAttribute("created", ff.Created ? "1" : "0");
+            f.SetAttribute("rttId", ff.RttId.ToString()); f.SetAttribute("rttName", ff.Dt);
+            f.SetAttribute("rtfId", ff.RtfId.ToString()); f.SetAttribute("rtfName", ff.Fld);
+            f.SetAttribute("dataType", (ff.BaseType is 1 or 2 or 3 or 8 ? ff.BaseType : 2).ToString());
+            return f;
+        }
         dot = DotAt(full);
         var n = Node("fld", ESRuleSymbolType.kDataFieldSymbol, full, '?');
         n.SetAttribute("dt", full[..dot]);
         n.SetAttribute("df", full[(dot + 1)..]);
         return n;
+    }
+    /// <summary>The form's own field a name gives: "Table.Field" of a table the rule does not read as data (SetDts), or "&lt;form&gt;.Table.Field".</summary>
+    FormFld FormField(string w)
+    {
+        var p = w.Split('.');
+        if (p.Length is < 2 or > 3 || string.IsNullOrEmpty(RtId) || Conn == null) return null;
+        if (p.Length == 2 && Names(Dts).Contains(p[0])) return null;
+        if (Form == null)
+        {
+            Form = new(StringComparer.OrdinalIgnoreCase);
+            var ps = new cESParams();
+            DBHelper.SetCol(ref ps, "RtId", RtId);
+            var rs = Conn().ExecQuery("select f.RttId, f.RtfId, f.DtName, f.FldName, f.BaseType, f.IsVirtual, t.State from ES_v_Rtfs f join ES_v_Rtts t on t.RttId = f.RttId where f.RtId = ?", ps);
+            for (; rs != null && !rs.eof; rs.MoveNext())
+                Form[rs.get_fieldsText("DtName") + "." + rs.get_fieldsText("FldName")] = new FormFld(rs.get_fieldsInt("RttId"), rs.get_fieldsInt("RtfId"), rs.get_fieldsText("DtName"),
+                    rs.get_fieldsText("FldName"), rs.get_fieldsInt("BaseType"), rs.get_fieldsInt("State") == 1 && rs.get_fieldsInt("IsVirtual") == 0);
+        }
+        return Form.TryGetValue(p[^2] + "." + p[^1], out var f) ? f : null;
     }
     /// <summary>The first "." outside brackets: it parts the table from the field.</summary>
     static int DotAt(string w)
@@ -413,6 +455,12 @@ internal class RuleEngine
                 break;
             case "sysvar": s = SysVars[t].Spec; break;
             case "fld": s = t; break;
+            // The form's own field: its column in the form's table when the form's data is in the
+            // database (FormDataIn) and the field is created there, else its parameter.
+            case "form":
+                s = FormDataIn != 0 && e.GetAttribute("created") == "1"
+                    ? RulePubFunc.GetTabAlias_(enum_fromTableType.tbThisFormData, RtId, int.Parse(e.GetAttribute("rttId"))) + "." + e.GetAttribute("rtfName") : t;
+                break;
             case "func":
                 var a = k.Select(Sql).ToList();
                 string f = t;
@@ -444,7 +492,7 @@ internal class RuleEngine
     string OperandSql(XmlElement op, XmlElement c)
     {
         string s = Sql(c);
-        if (!UseIsNull || c.Name != "fld" || op.GetAttribute("symbol") != ((int)ESRuleSymbolType.kComparisonOperator).ToString()) return s;
+        if (!UseIsNull || c.Name is not ("fld" or "form") || op.GetAttribute("symbol") != ((int)ESRuleSymbolType.kComparisonOperator).ToString()) return s;
         var other = op.ChildNodes.OfType<XmlElement>().FirstOrDefault(o => o != c);
         return other == null ? s : NullOf(s, T(other));
     }
@@ -593,6 +641,7 @@ internal class RuleEngine
         {
             "const" => T(e) switch { 's' => "\"" + t.Replace("\"", "\"\"") + "\"", 'd' => "#" + t + "#", _ => t },
             "func" => t + "(" + string.Join(",", k) + ")",
+            "form" => e.GetAttribute("content").TrimStart('.'),
             "op" => t switch
             {
                 "not" => "not " + k[0],

@@ -1,4 +1,5 @@
 extern alias EsWeb;
+using System;
 using System.Linq;
 using ESCore;
 using ESDCore;
@@ -154,5 +155,42 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal("Admin", (string)Assert.Single((await WebApp.Post(c, "/api/Module/GetQry", ("id", id)))["data"]["acl"])["name"]);
         var data = await WebApp.Post(c, "/api/Form/QryData", ("id", id));
         Assert.True((bool)data["data"]["print"], data.ToString());
+    }
+
+    /// <summary>A notice on a field of the template's own table (api/TmpDesign/SaveTmpNotice) is read back
+    /// (GetTmpNotice) and marks the template's saved cases that meet it, and only those.</summary>
+    [Fact]
+    public async Task ANoticeSavedIsReadBackAndMarksTheCasesItMeets()
+    {
+        var st = _app.St;
+        st.loginInfo.userId = 1;
+        st.loginInfo.userName = "Admin";
+        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, name: "NoticeTpl");
+        string pen = CaseEngineTests.SaveCase(st, tmp, rtt, "notice1", "Pen", 3), ink = CaseEngineTests.SaveCase(st, tmp, rtt, "notice2", "Ink", 1);
+        var c = await _app.LoggedIn();
+        var saved = await WebApp.Post(c, "/api/TmpDesign/SaveTmpNotice", ("RtId", tmp.RtId), ("Expr", "NoticeTpl.Item = \"Pen\""), ("HasEndTime", "false"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        Assert.Equal("NoticeTpl.Item = \"Pen\"", (string)(await WebApp.Post(c, "/api/TmpDesign/GetTmpNotice", ("RtId", tmp.RtId)))["data"]["expr"]);
+        Assert.NotEqual(0, Convert.ToInt32(TestDb.Scalar("es_web", $"select coalesce(NoticeState, 0) from esapp1.ES_RepCase where RcId = '{pen}'")));
+        Assert.Equal(0, Convert.ToInt32(TestDb.Scalar("es_web", $"select coalesce(NoticeState, 0) from esapp1.ES_RepCase where RcId = '{ink}'")));
+    }
+
+    /// <summary>A lock condition on a field of the template's own table (api/TmpDesign/SaveTmpLockExp) is read
+    /// back (GetLockInfo) and locks the template's saved cases that meet it, and only those.</summary>
+    [Fact]
+    public async Task ALockConditionSavedLocksTheCasesItMeets()
+    {
+        var st = _app.St;
+        st.loginInfo.userId = 1;
+        st.loginInfo.userName = "Admin";
+        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, name: "LockTpl");
+        string pen = CaseEngineTests.SaveCase(st, tmp, rtt, "lock1", "Pen", 3), ink = CaseEngineTests.SaveCase(st, tmp, rtt, "lock2", "Ink", 1);
+        var c = await _app.LoggedIn();
+        var saved = await WebApp.Post(c, "/api/TmpDesign/SaveTmpLockExp", ("RtId", tmp.RtId), ("IfLockByExp", "true"), ("LockExpText", "LockTpl.Qty > 2"),
+            ("IfLockDeleteByExp", "false"), ("LockDeleteExpText", ""), ("conds", "[]"), ("dts", "[]"), ("conds_del", "[]"), ("dts_del", "[]"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        Assert.Equal("LockTpl.Qty > 2", (string)(await WebApp.Post(c, "/api/TmpDesign/GetLockInfo", ("rtId", tmp.RtId)))["data"]["lockExpText"]);
+        Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("es_web", $"select coalesce(LockState, 0) from esapp1.ES_RepCase where RcId = '{pen}'")));
+        Assert.Equal(0, Convert.ToInt32(TestDb.Scalar("es_web", $"select coalesce(LockState, 0) from esapp1.ES_RepCase where RcId = '{ink}'")));
     }
 }
