@@ -12,7 +12,7 @@ public class WebFormTests : IClassFixture<WebApp>
     readonly WebApp _app;
     public WebFormTests(WebApp app) { _app = app; }
 
-    static (string rtId, string pen, string ink, string filter, int rttId, int qtyId) _orders;
+    static (string rtId, string pen, string ink, string filter, int rttId, int qtyId, int dtId, int itemFldId) _orders;
 
     /// <summary>Three cases of "Orders" (Pen 3, Ink 7, Pad 9), made once for the class, and the condition Qty &gt; 5 and
     /// Item = Ink set as the user's filter (SetCondFilter); returns the client, the template, Ink's case and the filter.</summary>
@@ -36,7 +36,7 @@ public class WebFormTests : IClassFixture<WebApp>
             ("data[1][tid]", tid), ("data[1][fid]", item), ("data[1][op]", "="), ("data[1][val]", "Ink"), ("data[1][val2]", ""),
             ("data[1][leftBracket]", ""), ("data[1][rightBracket]", ""), ("data[1][logic]", "and"));
         Assert.True(0 == (int)set["ret"], set.ToString());
-        _orders = (tmp.RtId, pen, ink, (string)set["data"]["filter"], rtt.Id, rtt.Fields[1].Id);
+        _orders = (tmp.RtId, pen, ink, (string)set["data"]["filter"], rtt.Id, rtt.Fields[1].Id, rtt.DtId, rtt.Fields[0].BaseFldId);
         return (c, _orders.rtId, _orders.ink, _orders.filter);
     }
 
@@ -58,18 +58,7 @@ public class WebFormTests : IClassFixture<WebApp>
         var (c, rtId, _, filter) = await Orders();
         var started = await WebApp.Post(c, "/api/Form/ExportAsync", ("rtId", rtId), ("type", "1"), ("isAll", "true"), ("filter", filter));
         Assert.True(0 == (int)started["ret"], started.ToString());
-        string tk = (string)started["data"]["token"];
-        JObject res = null;
-        for (int i = 0; i < 100; i++)
-        {
-            res = JObject.Parse(await c.GetStringAsync("/api/File/ExportResult?tk=" + tk));
-            if ((int)res["data"]["process"] != 0) break;
-            await Task.Delay(200);
-        }
-        Assert.True(100 == (int)res["data"]["process"], res.ToString());
-        var down = await c.GetAsync("/api/File/DownloadFile?tk=" + tk);
-        Assert.True(down.IsSuccessStatusCode, down.StatusCode.ToString());
-        var sheet = new XSSFWorkbook(await down.Content.ReadAsStreamAsync()).GetSheetAt(0);
+        var sheet = new XSSFWorkbook(await Exported(c, (string)started["data"]["token"])).GetSheetAt(0);
         var cells = Enumerable.Range(0, sheet.LastRowNum + 1).Select(r => sheet.GetRow(r)).Where(r => r != null)
             .Select(r => string.Join("|", r.Cells.Select(x => x.ToString())).ToLowerInvariant()).ToArray();
         Assert.Equal(new[] { "item|qty", "ink|7" }, cells); // PostgreSQL gives the column names in lower case
@@ -111,5 +100,80 @@ public class WebFormTests : IClassFixture<WebApp>
         var detail = await WebApp.Post(c, "/api/Form/GetDetail", ("rtId", rtId), ("rcId", ink), ("wiId", ""));
         Assert.True(0 == (int)detail["ret"], detail.ToString());
         Assert.Equal(("Ink", 7), ((string)detail["data"]["data"][0]["item"], (int)detail["data"]["data"][0]["qty"]));
+    }
+    /// <summary>A query over Orders (api/Module/SaveQry) exported in the background (ExportQryAsync) to a workbook fetched
+    /// through api/File, by a user the designer gave the export right (SaveQryAuth): its head and the three cases' items.</summary>
+    [Fact]
+    public async Task AQueryIsExportedToAWorkbook()
+    {
+        var (c, _, _, _) = await Orders();
+        string t = "tbls[t" + _orders.dtId + "].Flds[0].";
+        var qry = await WebApp.Post(c, "/api/Module/SaveQry", ("name", "OrdersQry"), ("no", "OQ1"), ("parent", "0"), ("ds.DtId", _orders.dtId.ToString()),
+            ("ds.DtName", "Orders"), (t + "FldId", _orders.itemFldId.ToString()), (t + "FldName", "Item"), (t + "BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()));
+        Assert.True(0 == (int)qry["ret"], qry.ToString());
+        string id = (string)qry["data"]["id"];
+        var right = await WebApp.Post(c, "/api/Module/SaveQryAuth", ("id", id), ("auths[0].AuthBy", "1"), ("auths[0].Id", "1"), ("auths[0].Export", "true"));
+        Assert.True(0 == (int)right["ret"], right.ToString());
+        var started = await WebApp.Post(c, "/api/Form/ExportQryAsync", ("id", id), ("isAll", "true"));
+        Assert.True(0 == (int)started["ret"], started.ToString());
+        var sheet = new XSSFWorkbook(await Exported(c, (string)started["data"]["token"])).GetSheetAt(0);
+        var cells = Enumerable.Range(0, sheet.LastRowNum + 1).Select(r => sheet.GetRow(r)).Where(r => r != null)
+            .Select(r => string.Join("|", r.Cells.Select(x => x.ToString())).ToLowerInvariant()).OrderBy(x => x).ToArray();
+        Assert.Equal(new[] { "ink", "item", "pad", "pen" }, cells.Select(r => r.Split('|')[0])); // the query's own _rcid column beside
+    }
+
+    /// <summary>The file an export left under its token (ExportResult until done, then DownloadFile).</summary>
+    static async Task<System.IO.Stream> Exported(HttpClient c, string tk)
+    {
+        JObject res = null;
+        for (int i = 0; i < 100; i++)
+        {
+            res = JObject.Parse(await c.GetStringAsync("/api/File/ExportResult?tk=" + tk));
+            if ((int)res["data"]["process"] != 0) break;
+            await Task.Delay(200);
+        }
+        Assert.True(100 == (int)res["data"]["process"], res.ToString());
+        var down = await c.GetAsync("/api/File/DownloadFile?tk=" + tk);
+        Assert.True(down.IsSuccessStatusCode, down.StatusCode.ToString());
+        return await down.Content.ReadAsStreamAsync();
+    }
+
+    /// <summary>A print of a case logged (api/RepPrint/PrtLog, as RepPrint's "log" option does) is listed in the case's print
+    /// log with its user (api/Form/GetPrintLog), and gone once deleted (DelPrintLog).</summary>
+    [Fact]
+    public async Task APrintLoggedIsListedForItsCaseAndDeleted()
+    {
+        var (c, _, ink, _) = await Orders();
+        var logged = await WebApp.Post(c, "/api/RepPrint/PrtLog", ("rcId", ink), ("tId", "0"), ("wiId", ""));
+        Assert.True(0 == (int)logged["ret"], logged.ToString());
+        var log = await WebApp.Post(c, "/api/Form/GetPrintLog", ("rcId", ink));
+        Assert.True(0 == (int)log["ret"], log.ToString());
+        var row = Assert.Single(log["data"]);
+        Assert.Equal("Admin", (string)row["userName"]);
+        var del = await WebApp.Post(c, "/api/Form/DelPrintLog", ("prtIds", (string)row["prtId"]));
+        Assert.True(0 == (int)del["ret"], del.ToString());
+        Assert.Empty((await WebApp.Post(c, "/api/Form/GetPrintLog", ("rcId", ink)))["data"]);
+    }
+
+    /// <summary>A user's list options (api/Form/SetDataOption: a hidden field, a sort) are given back with the template's
+    /// tables (GetDataOption), and the list (GetData) leaves the hidden field out; the options are cleared again after.</summary>
+    [Fact]
+    public async Task AFieldHiddenInTheListOptionsIsLeftOutOfTheList()
+    {
+        var (c, rtId, _, _) = await Orders();
+        string tid = _orders.rttId.ToString(), qty = _orders.qtyId.ToString();
+        Task<JObject> Set(string hidden) => WebApp.Post(c, "/api/Form/SetDataOption", ("rtId", rtId), ("opts[0].Id", tid), ("opts[0].HiddenFlds", hidden),
+            ("opts[0].FldsOrd", ""), ("opts[0].Ords[0].Id", qty), ("opts[0].Ords[0].OrdType", "2"));
+        var set = await Set(qty);
+        try
+        {
+            Assert.True(0 == (int)set["ret"], set.ToString());
+            var got = await WebApp.Post(await _app.LoggedIn(), "/api/Form/GetDataOption", ("rtId", rtId));
+            var opt = got["data"]["tabs"].Single(t => (string)t["id"] == tid)["opt"];
+            Assert.Equal((qty, qty, 2), ((string)opt["hiddenFlds"], (string)opt["ords"][0]["id"], (int)opt["ords"][0]["ordType"]));
+            var row = (JObject)(await WebApp.Post(await _app.LoggedIn(), "/api/Form/GetData", ("rtId", rtId)))["data"]["data"][0];
+            Assert.True(row.ContainsKey("item") && !row.ContainsKey("qty"), row.ToString());
+        }
+        finally { await Set(""); }
     }
 }

@@ -36,7 +36,8 @@ create or replace view ES_v_caselink_casepic_rcadd as select * from ES_CaseLink
 ;
 create or replace view ES_v_casepic as select * from ES_CasePic
 ;
-create or replace view ES_v_caseprtlog as select * from ES_CasePrtLog
+create or replace view ES_v_caseprtlog as select l.RcId, l.PrtTime, l.PrtUId, l.Computer, l.Ip, l.TId, l.WiId, t.TName, l.PrtId, u.UserName, l.Computer as Client
+  from ES_CasePrtLog l left join ES_User u on u.UserId = l.PrtUId left join ES_WfTask t on t.TId = l.TId
 ;
 create or replace view ES_v_caxwriterclass as select * from ES_CaxWriterClass
 ;
