@@ -2,6 +2,7 @@ extern alias EsWeb;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using CLDBCommon;
 using EsWeb::EsWeb.Models;
@@ -104,14 +105,14 @@ public class WebCaseFillTests : IClassFixture<WebApp>
     readonly WebApp _app;
     public WebCaseFillTests(WebApp app) { _app = app; }
 
-    /// <summary>Qty (B2) filled, Total (C2 = B2*2) worked out by the form's formula, and the case saved with both.</summary>
-    [Fact]
-    public async System.Threading.Tasks.Task ACaseFilledAndCalculatedIsSavedAndReadBack()
+    /// <summary>A new case of "Lines" (Item A2, Qty B2, Total C2 = B2*2) in the session as CaseNew leaves it: the client, the
+    /// book's kk and the case's id.</summary>
+    internal static async System.Threading.Tasks.Task<(System.Net.Http.HttpClient c, string kk, string rcId)> NewCase(WebApp _app, string name = "Lines")
     {
         var st = _app.St;
         st.loginInfo.userId = 1;
         st.loginInfo.userName = "Admin";
-        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, null, "Lines", new ESCore.ESRtField { Name = "Total", RealName = "Total", BaseType = CESEnum_BaseType.esBaseTypeNum });
+        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, null, name, new ESCore.ESRtField { Name = "Total", RealName = "Total", BaseType = CESEnum_BaseType.esBaseTypeNum });
         for (int i = 0; i < 3; i++)
             TestDb.Scalar("es_web", $"update esapp1.ES_Rtts set SheetId = 1 where RtId = '{tmp.RtId}'; update esapp1.ES_Rtfs set SheetId = 1, Rf = 2, Rt = 2, Cf = {i + 1}, Ct = {i + 1} where RtfId = {rtt.Fields[i].Id}");
         string css = "<WebContent ver=\"1.1\"><bk><sh i=\"1\" n=\"Lines\" rn=\"2\" cn=\"3\"><att><standard height=\"15\" width=\"80\"/></att></sh></bk><cs><cssh i=\"1\"/></cs><css/><sts/>"
@@ -119,6 +120,12 @@ public class WebCaseFillTests : IClassFixture<WebApp>
         var tmpRepo = new cTmpRepo();
         tmpRepo.Connect(st);
         Assert.True(tmpRepo.SaveCss(tmp.RtId, css), tmpRepo.ErrDescription);
+        var props = new CLBOER.ESSheetPropRepo(); // the sheet's print settings as the designer saves them, and as CaseOpen reads them into the book
+        props.Connect(st);
+        props.Init(tmp.RtId);
+        Assert.True(props.Save("<RTSheetProp><RT><Sheet sh=\"1\"><Prop PropType=\"0\" PropName=\"Zoom\" PropValue1=\"100\"/><Prop PropType=\"0\" PropName=\"Margin\" PropValue1=\"10|10|10|10\"/>"
+            + "<Prop PropType=\"0\" PropName=\"PaperWidth\" PropValue1=\"2100\"/><Prop PropType=\"0\" PropName=\"PaperHeight\" PropValue1=\"2970\"/></Sheet></RT></RTSheetProp>"), props.ErrDescription);
+        props.Load(false);
         TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, AuthBy, UserId, R, C, U, W) values ({tmp.ObjId}, '{tmp.RtId}', 1, 1, 1, 1, 1, 1)");
         var c = await _app.LoggedIn();
 
@@ -141,14 +148,21 @@ public class WebCaseFillTests : IClassFixture<WebApp>
         for (int i = 0; i < 3; i++) row.Add(new cell { fid = rtt.Fields[i].Id.ToString(), s = "0" });
         var book = new SessionCaseBook
         {
-            bookInfo = new CaseBookInfo { kk = kk, RtId = tmp.RtId, RcId = rcId, XlsFilePath = file, Visible = true, TpXml = tp.OuterXml, TpXml_old = tp.OuterXml, RulesAll = new List<CaseBookRule>() },
+            bookInfo = new CaseBookInfo { kk = kk, RtId = tmp.RtId, RcId = rcId, XlsFilePath = file, Visible = true, TpXml = tp.OuterXml, TpXml_old = tp.OuterXml, PrintProp = props.Prop(), RulesAll = new List<CaseBookRule>() },
             xlBookData = new XlBookData { kk = kk, cells = new List<List<List<cell>>> { new List<List<cell>> { new List<cell> { new cell(), new cell(), new cell() }, row } } },
         };
         var online = EsWeb::EsWeb.Utility.CacheHelper.WebCache.Get<Dictionary<string, string>>("_online_");
         string sesKey = System.Linq.Enumerable.Last(online, o => o.Value == st.loginInfo.sesId).Key;
         var ses = (Dictionary<string, object>)Microsoft.Extensions.Caching.Memory.CacheExtensions.Get(EsWeb::EsWeb.Utility.CacheHelper.WebCache.InnerMemoryCache, sesKey);
         ses["ESRepcases"] = new Dictionary<string, SessionCaseBook> { [kk] = book };
+        return (c, kk, rcId);
+    }
 
+    /// <summary>Qty (B2) filled, Total (C2 = B2*2) worked out by the form's formula, and the case saved with both.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ACaseFilledAndCalculatedIsSavedAndReadBack()
+    {
+        var (c, kk, rcId) = await NewCase(_app);
         var cal = await WebApp.Post(c, "/api/RepCase/RequestCal", ("kk", kk), ("useBy", "first"), ("t", "0"), ("r", "1"), ("c", "1"), ("auto", "1"),
             ("data", "[{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Pen\"},{\"t\":0,\"r\":1,\"c\":1,\"v\":\"3\"}]"));
         Assert.True(0 == (int)cal["ret"], cal.ToString());
@@ -158,5 +172,21 @@ public class WebCaseFillTests : IClassFixture<WebApp>
         var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
         Assert.True(0 == (int)saved["ret"], saved.ToString());
         Assert.Equal("Pen 3 6", TestDb.Scalar("es_web", $"select item || ' ' || qty::float || ' ' || total::float from esapp1.lines where ExcelServerRcId = '{rcId}'"));
+    }
+
+    /// <summary>A case printed to pictures (api/RepPrint/RepPrint, option "print", over the printing of part 018): one PNG
+    /// page, with ink where the filled row is drawn and none far below it.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ACasePrintedGivesItsPageAsAPicture()
+    {
+        var (c, kk, _) = await NewCase(_app, "Slips");
+        var printed = await WebApp.Post(c, "/api/RepPrint/RepPrint", ("kk", kk), ("option", "print"),
+            ("data", "[{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Pen\"},{\"t\":0,\"r\":1,\"c\":1,\"v\":\"3\"}]"));
+        Assert.True(0 == (int)printed["ret"], printed.ToString());
+        var page = Assert.Single(printed["data"]);
+        using var png = new System.Drawing.Bitmap(new MemoryStream(Convert.FromBase64String((string)page["src"])));
+        int Dark(int y1, int y2) => Enumerable.Range(0, png.Width / 2).Sum(x => Enumerable.Range(y1, y2 - y1).Count(y => png.GetPixel(x, y).GetBrightness() < 0.5f));
+        Assert.True(Dark(0, png.Height / 8) > 0, $"{png.Width}x{png.Height}");
+        Assert.Equal(0, Dark(png.Height / 2, png.Height));
     }
 }
