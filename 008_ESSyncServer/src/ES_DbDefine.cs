@@ -590,9 +590,9 @@ public enum CESEnum_KeyName
 
     esByFsUserId=9,  // 飞书 登录编号
     Id = esById, ID = esById, kn_Id = esById, UserId = esById, RtId = esById, rtId = esById, kn_RtId = esById, TmpId = esById, objNo = esById,
-    en_TmpId = esById, RnId = esById, eKn_CmdId = esById, Name = esbyname,
+    en_TmpId = esById, RnId = esById, eKn_CmdId = esById, RefName = esById, Name = esbyname,
     eKeyNameName = esbyname, keyName = esbyname, KeyName = esbyname, rtName = esbyname, TPName = esbyname,
-    RefName = esbyname, appName = esbyname, FormXml = esbyname, Rt_Std = esbyname, eKeyNameDisplayName = esbyname,
+    appName = esbyname, FormXml = esbyname, Rt_Std = esbyname, eKeyNameDisplayName = esbyname,
     USName = esbylogin, name = esbylogin, login = esbylogin, Logn = esbylogin, KeyName_login = esbylogin, keyLoginName = esbylogin,
     UserSimpleLogin = esbylogin, rtNo = esByNo, appalias = esByAlias, eKn_tableId = esByAlias, KN_WX = esByWxUserId,
 }

@@ -177,3 +177,42 @@ public class WebFormTests : IClassFixture<WebApp>
         finally { await Set(""); }
     }
 }
+
+/// <summary>A Word template (issue 18) designed through the web (api/Component/SaveDataType, api/File/Upload,
+/// api/Module/FindWordTbls and SaveWordTmp) and exported from the form page (api/Form/ExportWord).</summary>
+public class WebWordTests : IClassFixture<WebApp>
+{
+    readonly WebApp _app;
+    public WebWordTests(WebApp app) { _app = app; }
+
+    /// <summary>The values given for the template's tags come back in the text of the docx.</summary>
+    [Fact]
+    public async Task AWordTemplateIsFilledWithTheValuesGiven()
+    {
+        var c = await _app.LoggedIn();
+        var dom = await WebApp.Post(c, "/api/Component/SaveDataType", ("id", "0"), ("name", "Text50"), ("baseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()),
+            ("dataLen", "50"), ("ignoreChar", ""), ("dataDec", "0"), ("matchPattern", ""), ("fileSizeLimit", ""), ("fileExt", ""), ("timeFmt", "0"), ("description", ""), ("otherCanDesign", "true"), ("autoCompress", "false"));
+        Assert.True(0 == (int)dom["ret"], dom.ToString());
+        var doc = new NPOI.XWPF.UserModel.XWPFDocument();
+        doc.CreateParagraph().CreateRun().SetText("Customer {Name}");
+        var ms = new System.IO.MemoryStream();
+        doc.Write(ms);
+        var form = new MultipartFormDataContent { { new ByteArrayContent(ms.ToArray()), "file", "letter.docx" } };
+        var up = JObject.Parse(await (await c.PostAsync("/api/File/Upload", form)).Content.ReadAsStringAsync());
+        Assert.True(0 == (int)up["ret"], up.ToString());
+        string key = (string)up["data"]["key"];
+        var tbls = await WebApp.Post(c, "/api/Module/FindWordTbls", ("filekey", key), ("start", "{"), ("end", "}"));
+        Assert.True(0 == (int)tbls["ret"], tbls.ToString());
+        var t = tbls["data"]["tbls"][0];
+        var saved = await WebApp.Post(c, "/api/Module/SaveWordTmp", ("rtId", ""), ("no", "W1"), ("name", "Letter"), ("parent", "0"), ("filekey", key),
+            ("mm", "false"), ("r", "0"), ("c", "0"), ("fileFormat", "0"), ("tbls[0].Name", (string)t["name"]), ("tbls[0].Style", (string)t["style"]),
+            ("tbls[0].Flds[0].Name", "Name"), ("tbls[0].Flds[0].Type", (string)t["flds"][0]["type"]));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var word = await WebApp.Post(c, "/api/Form/ExportWord", ("rtId", (string)saved["data"]["rtId"]), ("stds[0].Name", "Name"), ("stds[0].Value", "Acme"));
+        Assert.True(0 == (int)word["ret"], word.ToString());
+        var file = await c.GetAsync("/api/File/DownloadFile?tk=" + (string)word["data"]["pms"][0]["token"]);
+        Assert.True(file.IsSuccessStatusCode, file.StatusCode.ToString());
+        var text = string.Join("\n", new NPOI.XWPF.UserModel.XWPFDocument(await file.Content.ReadAsStreamAsync()).Paragraphs.Select(p => p.Text));
+        Assert.Contains("Customer Acme", text);
+    }
+}
