@@ -202,7 +202,7 @@ public class ESRtTables : BOList<ESRtTable>
 			{
 				foreach (ESRtField rtf in rtt.Fields)
 				{
-					if (rtf.Name == fldName)
+					if (string.Equals(rtf.Name, fldName, StringComparison.OrdinalIgnoreCase))
 					{
 						ret = rtf;
 						break;

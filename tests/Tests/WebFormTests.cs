@@ -123,7 +123,7 @@ public class WebFormTests : IClassFixture<WebApp>
     }
 
     /// <summary>The file an export left under its token (ExportResult until done, then DownloadFile).</summary>
-    static async Task<System.IO.Stream> Exported(HttpClient c, string tk)
+    internal static async Task<System.IO.Stream> Exported(HttpClient c, string tk)
     {
         JObject res = null;
         for (int i = 0; i < 100; i++)
@@ -185,7 +185,8 @@ public class WebWordTests : IClassFixture<WebApp>
     readonly WebApp _app;
     public WebWordTests(WebApp app) { _app = app; }
 
-    /// <summary>The values given for the template's tags come back in the text of the docx.</summary>
+    /// <summary>The values given for the template's tags come back in the text of the docx, and again when the case they
+    /// were kept as is exported by record.</summary>
     [Fact]
     public async Task AWordTemplateIsFilledWithTheValuesGiven()
     {
@@ -208,11 +209,21 @@ public class WebWordTests : IClassFixture<WebApp>
             ("mm", "false"), ("r", "0"), ("c", "0"), ("fileFormat", "0"), ("tbls[0].Name", (string)t["name"]), ("tbls[0].Style", (string)t["style"]),
             ("tbls[0].Flds[0].Name", "Name"), ("tbls[0].Flds[0].Type", (string)t["flds"][0]["type"]));
         Assert.True(0 == (int)saved["ret"], saved.ToString());
-        var word = await WebApp.Post(c, "/api/Form/ExportWord", ("rtId", (string)saved["data"]["rtId"]), ("stds[0].Name", "Name"), ("stds[0].Value", "Acme"));
+        string rtId = (string)saved["data"]["rtId"];
+        string rttId = TestDb.Scalar("es_web", $"select RttId from esapp1.ES_Rtts where RtId = '{rtId}'").ToString();
+        var made = await WebApp.Post(c, "/api/TmpDesign/CreateTable", ("RttId", rttId)); // the table the filled values are kept in
+        Assert.True(0 == (int)made["ret"], made.ToString());
+        var word = await WebApp.Post(c, "/api/Form/ExportWord", ("rtId", rtId), ("stds[0].Name", "Name"), ("stds[0].Value", "Acme"));
         Assert.True(0 == (int)word["ret"], word.ToString());
-        var file = await c.GetAsync("/api/File/DownloadFile?tk=" + (string)word["data"]["pms"][0]["token"]);
-        Assert.True(file.IsSuccessStatusCode, file.StatusCode.ToString());
-        var text = string.Join("\n", new NPOI.XWPF.UserModel.XWPFDocument(await file.Content.ReadAsStreamAsync()).Paragraphs.Select(p => p.Text));
-        Assert.Contains("Customer Acme", text);
+        Assert.Contains("Customer Acme", await Text(c, (string)word["data"]["pms"][0]["token"]));
+        // The values are kept as a case of the template, which the list exports again by record (ExportWordByRcAsync).
+        string rcId = TestDb.Scalar("es_web", $"select RcId from esapp1.ES_RepCase where RtId = '{rtId}'").ToString();
+        var byRc = await WebApp.Post(c, "/api/Form/ExportWordByRcAsync", ("rtId", rtId), ("rcIds[0]", rcId));
+        Assert.True(0 == (int)byRc["ret"], byRc.ToString());
+        Assert.Contains("Customer Acme", await Text(c, (string)byRc["data"]["token"]));
     }
+
+    /// <summary>The paragraphs of the docx an export left under its token.</summary>
+    static async Task<string> Text(HttpClient c, string tk) =>
+        string.Join("\n", new NPOI.XWPF.UserModel.XWPFDocument(await WebFormTests.Exported(c, tk)).Paragraphs.Select(p => p.Text));
 }
