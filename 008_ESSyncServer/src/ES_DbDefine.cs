@@ -154,12 +154,12 @@ public enum CESEnum_BaseType
     Boolean = esBaseTypeBool, Bool = esBaseTypeBool, Num = esBaseTypeNum, Int = esBaseTypeNum,
     String = esBaseTypeString, cetString = esBaseTypeString, FLD_CHAR = esBaseTypeString, TextBox = esBaseTypeString,
     characterfield = esBaseTypeString, esText = esBaseTypeString, Text = esBaseTypeString, enText = esBaseTypeString,
-    cesbtText = esBaseTypeString, cesbtVar = esBaseTypeString, FLD_TEXT = esBaseTypeNText, SZD = esBaseTypeString,
+    cesbtText = esBaseTypeString, cesbtVar = 15, FLD_TEXT = esBaseTypeNText, SZD = esBaseTypeString,
     OPT = esBaseTypeString, cSysFld = esBaseTypeString, cSysWFld = esBaseTypeString,
     Date = esBaseTypeDate, DateTime = esBaseTypeDate, esDateTime = esBaseTypeDate, eBT_DATETIME = esBaseTypeDate,
     dateBase = esBaseTypeDate, ESEnum_BaseDate = esBaseTypeDate, FLD_DATE = esBaseTypeDate, datefield = esBaseTypeDate,
     timefield = esBaseTypeDate, Datetime = esBaseTypeDate, EsDate = esBaseTypeDate, cesbtDate = esBaseTypeDate,
-    cesbtTime = esBaseTypeDate, cesbtDateTime = esBaseTypeDate, Trigger = esBaseTypeDate, DateTable = esBaseTypeDate,
+    cesbtTime = 16, cesbtDateTime = 17, Trigger = esBaseTypeDate, DateTable = esBaseTypeDate,
     Pic = esBaseTypePic, Image = esBaseTypePic, picFile = esBaseTypePic, esImage = esBaseTypePic, 图片 = esBaseTypePic,
     FLD_IMAGE = esBaseTypePic, Picture = esBaseTypePic, eImg = esBaseTypePic, 图像 = esBaseTypePic, BT_PICTURE = esBaseTypePic,
     EditPic = esBaseTypePic, MemoPic = esBaseTypePic, cImgFld = esBaseTypePic, ePic = esBaseTypePic, EsPic = esBaseTypePic,
@@ -590,9 +590,9 @@ public enum CESEnum_KeyName
 
     esByFsUserId=9,  // 飞书 登录编号
     Id = esById, ID = esById, kn_Id = esById, UserId = esById, RtId = esById, rtId = esById, kn_RtId = esById, TmpId = esById, objNo = esById,
-    en_TmpId = esById, RnId = esById, eKn_CmdId = esById, Name = esbyname,
+    en_TmpId = esById, RnId = esById, eKn_CmdId = esById, RefName = esById, Name = esbyname,
     eKeyNameName = esbyname, keyName = esbyname, KeyName = esbyname, rtName = esbyname, TPName = esbyname,
-    RefName = esbyname, appName = esbyname, FormXml = esbyname, Rt_Std = esbyname, eKeyNameDisplayName = esbyname,
+    appName = esbyname, FormXml = esbyname, Rt_Std = esbyname, eKeyNameDisplayName = esbyname,
     USName = esbylogin, name = esbylogin, login = esbylogin, Logn = esbylogin, KeyName_login = esbylogin, keyLoginName = esbylogin,
     UserSimpleLogin = esbylogin, rtNo = esByNo, appalias = esByAlias, eKn_tableId = esByAlias, KN_WX = esByWxUserId,
 }

@@ -205,9 +205,11 @@ internal static partial class CDBCommonPINVOKE {
     /// <summary>What openGauss does with the SQL the program sends it and PostgreSQL, which stands in for
     /// the openGauss server, does not: a database's compatibility mode is left out of "create database";
     /// quoted names are compared without case (enable_ignore_case_in_dquotes, shown as on); "select top N"
-    /// takes the first N rows; "delete table" needs no "from"; "update table alias set alias.column = ..." names the columns set through the alias; "alter table ... modify column type" changes the column's type; "exec procedure args" is a call, and "call" runs a function as well as a procedure;
+    /// takes the first N rows; "delete table" needs no "from"; "alter table ... modify column type" changes the column's type; "exec procedure args" is a call, and "call" runs a function as well as a procedure;
     /// a table's columns take the types of the databases the program creates (dbcompatibility 'B'):
-    /// nvarchar, datetime, blob and int AUTO_INCREMENT, and a cast takes nvarchar; an anonymous block ([declare] begin ... end) runs as a do block.</summary>
+    /// nvarchar, datetime, blob and int AUTO_INCREMENT, and a cast takes nvarchar; the MySQL collation utf8_general_ci
+    /// is taken (and left out here); length() takes a number (as its text); an update's SET may name its columns
+    /// under the table's alias ("update t a set a.col = ..."); an anonymous block ([declare] begin ... end) runs as a do block.</summary>
     string OpenGaussOnly(string sql) {
       if (Sqlite || Kind != dsOpenGauss) return sql;
       const RegexOptions i = RegexOptions.IgnoreCase;
@@ -223,6 +225,19 @@ internal static partial class CDBCommonPINVOKE {
       sql = Regex.Replace(sql, @"\bas\s+nvarchar\b", "as varchar", i);
       sql = Regex.Replace(sql, @"(\balter\s+table\s+\S+\s+)modify\s+(""[^""]*""|\w+)\s+(nvarchar\s*\(|datetime\b)?", m => m.Groups[1].Value + "alter column " + m.Groups[2].Value +
         " type " + (m.Groups[3].Value == "" ? "" : char.ToLowerInvariant(m.Groups[3].Value[0]) == 'n' ? "varchar(" : "timestamp"), i);
+      sql = Regex.Replace(sql, @"\s+collate\s+'?utf8_general_ci'?", "", i);
+      sql = Regex.Replace(sql, @"\blength\s*\(([\w.]+\s*[-+][^()']*)\)", "length(cast(($1) as text))", i);
+      Match upd = Regex.Match(sql, @"^\s*update\s+[\w.""]+\s+(?:as\s+)?(?!set\b)(\w+)\s+set\s+", i);
+      string alias = upd.Groups[1].Value + ".";
+      for (int k = upd.Index + upd.Length, depth = 0, item = k; upd.Success && k < sql.Length; k++) {
+        if (k == item && string.Compare(sql, k, alias, 0, alias.Length, true) == 0) sql = sql.Remove(k, alias.Length);
+        char c = sql[k];
+        if (c == '\'' || c == '"') k = Math.Max(sql.IndexOf(c, k + 1), k);
+        else if (c == '(' || c == ')') depth += c == '(' ? 1 : -1;
+        else if (depth == 0 && c == ',') item = k + 1;
+        else if (depth == 0 && k == item && char.IsWhiteSpace(c)) item++;
+        else if (depth == 0 && Regex.IsMatch(sql.Substring(k), @"^\s(from|where)\s", i)) break;
+      }
       var sb = new StringBuilder(sql);
       for (int k = 0; k < sb.Length; k++) {
         char c = sb[k];
@@ -243,8 +258,6 @@ internal static partial class CDBCommonPINVOKE {
         sql = sql.Remove(m.Groups[2].Index, m.Groups[2].Length);
       }
       sql = Regex.Replace(sql, @"^\s*delete(?>\s+)(?!from\b)", "delete from ", i);
-      var upd = Regex.Match(sql, @"^\s*update\s+[\w.""]+\s+(?:as\s+)?(?!set\b)(\w+)\s+set\s", i);
-      if (upd.Success) sql = Regex.Replace(sql, @"((?:\bset|,)\s*)" + upd.Groups[1].Value + @"\.(\w+\s*=)", "$1$2", i);
       if (Regex.IsMatch(sql, @"^\s*(declare\s+)?begin\s+.*\bend\s*;?\s*$", i | RegexOptions.Singleline)) return "do $es$ " + sql + " $es$";
       var exec = Regex.Match(sql, @"^\s*exec\s+(\w+)\s*(.*?)\s*$", i | RegexOptions.Singleline);
       if (exec.Success) sql = "call " + exec.Groups[1].Value + " (" + exec.Groups[2].Value.Trim('(', ')') + ")";
