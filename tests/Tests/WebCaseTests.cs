@@ -141,11 +141,13 @@ public class WebCaseFillTests : IClassFixture<WebApp>
         return (c, kk, rcId);
     }
 
-    /// <summary>Qty (B2) filled, Total (C2 = B2*2) worked out by the form's formula, and the case saved with both.</summary>
+    /// <summary>Item (A2), read by no formula, gives no cells; Qty (B2) filled, Total (C2 = B2*2) worked out by the form's formula, and the case saved with both.</summary>
     [Fact]
     public async System.Threading.Tasks.Task ACaseFilledAndCalculatedIsSavedAndReadBack()
     {
         var (c, kk, rcId) = await NewCase(_app);
+        var none = await WebApp.Post(c, "/api/RepCase/RequestCal", ("kk", kk), ("useBy", "first"), ("t", "0"), ("r", "1"), ("c", "0"), ("auto", "1"), ("data", "[{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Pen\"}]"));
+        Assert.True(0 == (int)none["ret"] && !none["data"]["cells"].Any(), none.ToString()); // no formula reads A2: no cells
         var cal = await WebApp.Post(c, "/api/RepCase/RequestCal", ("kk", kk), ("useBy", "first"), ("t", "0"), ("r", "1"), ("c", "1"), ("auto", "1"),
             ("data", "[{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Pen\"},{\"t\":0,\"r\":1,\"c\":1,\"v\":\"3\"}]"));
         Assert.True(0 == (int)cal["ret"], cal.ToString());

@@ -102,6 +102,31 @@ public class WebFormTests : IClassFixture<WebApp>
         Assert.Equal(("Ink", 7), ((string)detail["data"]["data"][0]["item"], (int)detail["data"]["data"][0]["qty"]));
     }
 
+    /// <summary>The rows as a workbook's sheet uploaded (File/Upload), read for the table (GetExcelData) and imported
+    /// (SaveInitData from the workbook, dataSource 1, with the options given).</summary>
+    static async Task Import(HttpClient c, string rtId, ESRtTable rtt, string sheet, string[][] rows, params (string, string)[] options)
+    {
+        var wb = new XSSFWorkbook();
+        var sh = wb.CreateSheet(sheet);
+        for (int r = 0; r < rows.Length; r++)
+        {
+            var row = sh.CreateRow(r);
+            for (int k = 0; k < rows[r].Length; k++) row.CreateCell(k).SetCellValue(rows[r][k]);
+        }
+        var ms = new System.IO.MemoryStream();
+        wb.Write(ms);
+        var form = new MultipartFormDataContent();
+        form.Add(new ByteArrayContent(ms.ToArray()), "file", sheet + ".xlsx");
+        form.Add(new StringContent("false"), "cache");
+        var up = JObject.Parse(await (await c.PostAsync("/api/File/Upload", form)).Content.ReadAsStringAsync());
+        Assert.True(0 == (int)up["ret"], up.ToString());
+        string tid = rtt.Id.ToString();
+        var read = await WebApp.Post(c, "/api/Form/GetExcelData", ("rtId", rtId), ("key", (string)up["data"]["key"]), ("tblId", tid), ("mainId", tid), ("fillerFld", ""));
+        Assert.True(0 == (int)read["ret"], read.ToString());
+        var saved = await WebApp.Post(c, "/api/Form/SaveInitData", new[] { ("rtId", rtId), ("dataSource", "1") }.Concat(options).ToArray());
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+    }
+
     /// <summary>A workbook uploaded (File/Upload), read for the template's table (GetExcelData) and imported
     /// (SaveInitData from the workbook, dataSource 1) gives the table its rows, each a case of its own.</summary>
     [Fact]
@@ -113,27 +138,29 @@ public class WebFormTests : IClassFixture<WebApp>
         var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, null, "Stock", // the key and the columns read, typed as by their data domains
             new ESRtField { Name = "Code", RealName = "Code", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", IsPk = true },
             new ESRtField { Name = "Title", RealName = "Title", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50, InnerType = "nvarchar(50)" });
-        var wb = new XSSFWorkbook();
-        var sh = wb.CreateSheet("Stock");
-        string[][] rows = { new[] { "Code", "Title" }, new[] { "A1", "Pen" }, new[] { "A2", "Ink" } };
-        for (int r = 0; r < rows.Length; r++)
-        {
-            var row = sh.CreateRow(r);
-            for (int k = 0; k < 2; k++) row.CreateCell(k).SetCellValue(rows[r][k]);
-        }
-        var ms = new System.IO.MemoryStream();
-        wb.Write(ms);
-        var form = new MultipartFormDataContent();
-        form.Add(new ByteArrayContent(ms.ToArray()), "file", "stock.xlsx");
-        form.Add(new StringContent("false"), "cache");
-        var up = JObject.Parse(await (await c.PostAsync("/api/File/Upload", form)).Content.ReadAsStringAsync());
-        Assert.True(0 == (int)up["ret"], up.ToString());
-        string tid = rtt.Id.ToString();
-        var read = await WebApp.Post(c, "/api/Form/GetExcelData", ("rtId", tmp.RtId), ("key", (string)up["data"]["key"]), ("tblId", tid), ("mainId", tid), ("fillerFld", ""));
-        Assert.True(0 == (int)read["ret"], read.ToString());
-        var saved = await WebApp.Post(c, "/api/Form/SaveInitData", ("rtId", tmp.RtId), ("dataSource", "1"));
-        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        await Import(c, tmp.RtId, rtt, "Stock", new[] { new[] { "Code", "Title" }, new[] { "A1", "Pen" }, new[] { "A2", "Ink" } });
         Assert.Equal("Pen,Ink", (string)TestDb.Scalar("es_web", "select string_agg(s.title, ',' order by s.code) from esapp1.stock s join esapp1.ES_RepCase r on r.rcId = s.excelserverrcid and r.rtId = s.excelserverrtid"));
+    }
+
+    /// <summary>A workbook imported into a template with a flow (SaveInitData, wftType 1 and its start task) starts the
+    /// flow for each row: each case has its work item.</summary>
+    [Fact]
+    public async Task AWorkbookImportedIntoAFlowStartsAWorkItemForEachCase()
+    {
+        var (c, _, _, _) = await Orders();
+        var st = _app.St;
+        st.loginInfo.userName = "Admin";
+        var fill = new cWfTask { TName = "Fill", ShapeName = "t1", TType = CESEnum_wfTaskType.startTask };
+        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, t =>
+        {
+            var wf = new cWorkflow { RtId = t.RtId, PName = "Stock flow" };
+            wf.AddTask(fill);
+            var wfRepo = new cWorkflowRepo();
+            wfRepo.Connect(st);
+            Assert.True(wfRepo.Save(ref wf), wfRepo.ErrDescription);
+        }, "Parts", new ESRtField { Name = "Code", RealName = "Code", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", IsPk = true });
+        await Import(c, tmp.RtId, rtt, "Parts", new[] { new[] { "Code" }, new[] { "B1" }, new[] { "B2" } }, ("wftType", "1"), ("wftId", fill.TId.ToString()));
+        Assert.Equal("B1,B2", (string)TestDb.Scalar("es_web", "select string_agg(s.code, ',' order by s.code) from esapp1.parts s join esapp1.ES_WorkItem w on w.rcId = s.excelserverrcid"));
     }
 
     /// <summary>A case's log (GetRcLog) lists its new and its save, each with its time (DBHelper.LogAction names no OpTime).</summary>

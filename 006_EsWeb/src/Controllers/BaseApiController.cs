@@ -270,7 +270,7 @@ namespace EsWeb.Controllers
         /// The open case kk of this session (stored there by CaseOpen/CaseNew), made again as a
         /// WebBookRepo; cacheCellsChanged starts a fresh collection of the cells changed.
         /// </summary>
-        protected WebBookRepo LoadCase(string kk, bool cacheCellsChanged = false)
+        protected WebBookRepo LoadCase(string kk, bool cacheCellsChanged = true)
         {
             var bk = string.IsNullOrEmpty(kk) ? null : Session.GetCaseBook(kk);
             if (bk == null)
