@@ -343,6 +343,29 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.True(0 == (int)saved["ret"], saved.ToString());
         Assert.Equal("Ink 7", TestDb.Scalar("es_web", $"select item || ' ' || qty::float from esapp1.offline where ExcelServerRcId = '{rcId}'"));
     }
+    /// <summary>A picture cell whose data type takes only jpg files (api/Component/SaveDataType): RepFile/FileUpload refuses
+    /// a png for it and takes a jpg (the field reads its type's limits through ES_v_Rtfs).</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AFileOfAnotherTypeThanItsFieldTakesIsRefused()
+    {
+        var st = _app.St;
+        var c = await _app.LoggedIn();
+        var dom = await WebApp.Post(c, "/api/Component/SaveDataType", ("id", "0"), ("name", "JpgOnly"), ("baseType", ((int)CESEnum_BaseType.esBaseTypePic).ToString()),
+            ("dataLen", "100"), ("ignoreChar", ""), ("dataDec", "0"), ("matchPattern", ""), ("fileSizeLimit", ""), ("fileExt", "jpg"), ("timeFmt", "0"), ("description", ""), ("otherCanDesign", "true"), ("autoCompress", "false"));
+        Assert.True(0 == (int)dom["ret"], dom.ToString());
+        var tmp = Tmp("Snaps", out ESRtTable rtt, out string css, new ESCore.ESRtField { Name = "Photo", RealName = "Photo", BaseType = CESEnum_BaseType.esBaseTypePic, L = 100, DataType = "JpgOnly" });
+        var (kk, _, _) = New(ref st, tmp, css, 3);
+        async System.Threading.Tasks.Task<int> Upload(string name)
+        {
+            var form = new System.Net.Http.MultipartFormDataContent { { new System.Net.Http.ByteArrayContent(new byte[] { 0xFF, 0xD8, 0xFF, 1 }), "file", name } };
+            foreach (var (k, v) in new[] { ("OpType", "InsertImage"), ("ExtraParas", "r1|0-1-2-6"), ("fldId", rtt.Fields[2].Id.ToString()), ("kk", kk) })
+                form.Add(new System.Net.Http.StringContent(v), k);
+            return (int)Newtonsoft.Json.Linq.JObject.Parse(await (await c.PostAsync("/api/RepFile/FileUpload", form)).Content.ReadAsStringAsync())["ret"];
+        }
+        Assert.NotEqual(0, await Upload("photo.png"));
+        Assert.Equal(0, await Upload("photo.jpg"));
+    }
+
     /// <summary>An image for a new case's picture cell (behind the template permit, as the others): uploaded (RepFile/FileUpload),
     /// shown from the path it answers, put into the cell (RepCase/UpdateFile) and saved; the case's picture comes back
     /// byte for byte through File/GetPic by the number the row keeps.</summary>

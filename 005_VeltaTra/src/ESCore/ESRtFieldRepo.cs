@@ -94,6 +94,12 @@ public class ESRtFieldRepo : BOSet
         AddFldInMain("IsVirtual", ESDataTypes.Int, "", "", 0, false, CESEnum_SysId.none, true);
         AddFldInMain("DataEncrypt", ESDataTypes.Int, "", "", 0, false, CESEnum_SysId.none, true);
         AddFldInMain("DataDecrypt", ESDataTypes.Int, "", "", 0, false, CESEnum_SysId.none, true);
+        // the limits and formats of the field's data type (ES_DataDomain), as the upload and fill checks read them
+        AddFldInMain("IsUrl", ESDataTypes.Int, "", "", 0, false, CESEnum_SysId.none, true);
+        AddFldInMain("FileSizeLimit", ESDataTypes.String, "", "", 0, false, CESEnum_SysId.none, true);
+        AddFldInMain("FileExt", ESDataTypes.String, "", "", 0, false, CESEnum_SysId.none, true);
+        AddFldInMain("TimeFmt", ESDataTypes.Int, "", "", 0, false, CESEnum_SysId.none, true);
+        AddFldInMain("AutoCompress", ESDataTypes.Int, "", "", 0, false, CESEnum_SysId.none, true);
         MainTable.AddAk("RtId,FldId");
 
         AddSubTable("ES_RTF_STD", "ES_v_RtfStd");
@@ -215,6 +221,11 @@ public class ESRtFieldRepo : BOSet
         fld.DataEncrypt_0 = fld.DataEncrypt;
         fld.DataDecrypt = m.GetFldValue<int>("DataDecrypt", index) == 1;
         fld.DataDecrypt_0 = fld.DataDecrypt;
+        x.IsUrl = m.GetFldValue<int>("IsUrl", index) == 1;
+        x.FileSizeLimit = m.GetFldValue<string>("FileSizeLimit", index) ?? "";
+        x.FileExt = m.GetFldValue<string>("FileExt", index);
+        x.TimeFmt = (CESEnum_TimeFmt)m.GetFldValue<int>("TimeFmt", index);
+        x.AutoCompress = m.GetFldValue<int>("AutoCompress", index) == 1;
         x.LinkType = (Enum_LinkType)m.GetFldValue<int>("LinkType", index);
         return x;
     }
