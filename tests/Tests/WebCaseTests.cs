@@ -129,15 +129,8 @@ public class WebCaseFillTests : IClassFixture<WebApp>
         TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, AuthBy, UserId, R, C, U, W) values ({tmp.ObjId}, '{tmp.RtId}', 1, 1, 1, 1, 1, 1)");
         var c = await _app.LoggedIn();
 
-        st.webLocalDBKey = st.loginInfo.sesId + " " + st.db; // the session's local store, as the login leaves it
-        var local = localDB.NewDB(st);
-        var esm = new cESM();
-        esm.Connect(st, "", st.webLocalDBKey);
-        string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", locks = "", hides = "", vals = "";
-        int wftId = 0;
-        bool logout = false;
-        Assert.True(esm.CaseNew(tmp.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref locks, ref hides, ref vals, ref logout), esm.ErrInfo?.ToString());
-        Keep(st, tmp.RtId, css, kk, rcId, file, true, local, rtt.Fields.Count).bookInfo.PrintProp = props.Prop();
+        var (kk, rcId, _, book) = WebCaseMoreTests.New(ref st, tmp, css, rtt.Fields.Count);
+        book.bookInfo.PrintProp = props.Prop();
         return (c, kk, rcId);
     }
 
@@ -260,7 +253,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
 
     /// <summary>A new case of tmp as CaseNew leaves it in the session's local store once the template permit has passed,
     /// its book kept: its kk, its id and the store.</summary>
-    static (string kk, string rcId, IDBAccessor local) New(ref CESTypeConnState st, VeltaTra.cTmp tmp, string css, int flds)
+    internal static (string kk, string rcId, IDBAccessor local, SessionCaseBook book) New(ref CESTypeConnState st, VeltaTra.cTmp tmp, string css, int flds)
     {
         st.webLocalDBKey = st.loginInfo.sesId + " " + st.db; // the session's local store, as the login leaves it
         var local = localDB.NewDB(st);
@@ -270,8 +263,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         int wftId = 0;
         bool logout = false;
         Assert.True(esm.CaseNew(tmp.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref locks, ref hides, ref vals, ref logout), esm.ErrDescription);
-        WebCaseFillTests.Keep(st, tmp.RtId, css, kk, rcId, file, true, local, flds);
-        return (kk, rcId, local);
+        return (kk, rcId, local, WebCaseFillTests.Keep(st, tmp.RtId, css, kk, rcId, file, true, local, flds));
     }
 
     /// <summary>RepCase/CaseOpen stops at the template permit; behind it (the case of cESM.CaseOpen in the session's
@@ -330,7 +322,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         var refused = await WebApp.Post(c, "/api/RepOffLine/NewCaseByXl", ("TmpID", tmp.RtId), ("FileName", (string)up["data"]));
         Assert.True(0 != (int)refused["ret"], refused.ToString());
 
-        var (kk, rcId, local) = New(ref st, tmp, css, 2);
+        var (kk, rcId, local, _) = New(ref st, tmp, css, 2);
         var tabRepo = new ESDCore.ESRtTableRepo();
         tabRepo.ConnectLocal(st.webLocalDBKey, "");
         var xl = new RenreLix.SaveByXl();
@@ -354,7 +346,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
             ("dataLen", "100"), ("ignoreChar", ""), ("dataDec", "0"), ("matchPattern", ""), ("fileSizeLimit", ""), ("fileExt", "jpg"), ("timeFmt", "0"), ("description", ""), ("otherCanDesign", "true"), ("autoCompress", "false"));
         Assert.True(0 == (int)dom["ret"], dom.ToString());
         var tmp = Tmp("Snaps", out ESRtTable rtt, out string css, new ESCore.ESRtField { Name = "Photo", RealName = "Photo", BaseType = CESEnum_BaseType.esBaseTypePic, L = 100, DataType = "JpgOnly" });
-        var (kk, _, _) = New(ref st, tmp, css, 3);
+        var (kk, _, _, _) = New(ref st, tmp, css, 3);
         async System.Threading.Tasks.Task<int> Upload(string name)
         {
             var form = new System.Net.Http.MultipartFormDataContent { { new System.Net.Http.ByteArrayContent(new byte[] { 0xFF, 0xD8, 0xFF, 1 }), "file", name } };
@@ -375,7 +367,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         var st = _app.St;
         var tmp = Tmp("Pics", out ESRtTable rtt, out string css, new ESCore.ESRtField { Name = "Photo", RealName = "Photo", BaseType = CESEnum_BaseType.esBaseTypePic, L = 100 });
         var c = await _app.LoggedIn();
-        var (kk, rcId, _) = New(ref st, tmp, css, 3);
+        var (kk, rcId, _, _) = New(ref st, tmp, css, 3);
         var bytes = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 9, 8, 7 };
         var form = new System.Net.Http.MultipartFormDataContent();
         form.Add(new System.Net.Http.ByteArrayContent(bytes), "file", "photo.png");
