@@ -69,57 +69,34 @@ as $$ select array_to_string(p_parts, '') $$
 -- their Path (".1.5.", the ids from the root), Level (1 at the top) and FullName (the names from the root
 -- joined by splitChar) again, as ES_p_AdjustDeptPath does for departments; all of them, which covers id
 -- and the classes under it.
-create or replace procedure ES_p_AdjustClassPath(p_id int, p_splitChar varchar)
+create or replace procedure ES_p_AdjustClassPath_(p_table text, p_splitChar varchar)
 language plpgsql
 as $$
 begin
-  with recursive t(ClassId, Path, Lvl, FullName) as (
-    select c.ClassId, '.' || c.ClassId || '.', 1, c.ClassName::text from ES_TmpClass c where coalesce(c.SuperId, 0) = 0
+  execute format('with recursive t(ClassId, Path, Lvl, FullName) as (
+    select c.ClassId, ''.'' || c.ClassId || ''.'', 1, c.ClassName::text from %1$I c where coalesce(c.SuperId, 0) = 0
     union all
-    select c.ClassId, t.Path || c.ClassId || '.', t.Lvl + 1, t.FullName || p_splitChar || c.ClassName
-      from ES_TmpClass c join t on c.SuperId = t.ClassId)
-  update ES_TmpClass c set Path = t.Path, Level = t.Lvl, FullName = t.FullName from t where c.ClassId = t.ClassId;
+    select c.ClassId, t.Path || c.ClassId || ''.'', t.Lvl + 1, t.FullName || $1 || c.ClassName
+      from %1$I c join t on c.SuperId = t.ClassId)
+  update %1$I c set Path = t.Path, Level = t.Lvl, FullName = t.FullName from t where c.ClassId = t.ClassId', p_table) using p_splitChar;
 end
 $$
+;
+create or replace procedure ES_p_AdjustClassPath(p_id int, p_splitChar varchar)
+language plpgsql
+as $$ begin call ES_p_AdjustClassPath_('es_tmpclass', p_splitChar); end $$
 ;
 create or replace procedure ES_p_AdjustStdClassPath(p_id int, p_splitChar varchar, p_stdType int)
 language plpgsql
-as $$
-begin
-  with recursive t(ClassId, Path, Lvl, FullName) as (
-    select c.ClassId, '.' || c.ClassId || '.', 1, c.ClassName::text from ES_StdClass c where coalesce(c.SuperId, 0) = 0
-    union all
-    select c.ClassId, t.Path || c.ClassId || '.', t.Lvl + 1, t.FullName || p_splitChar || c.ClassName
-      from ES_StdClass c join t on c.SuperId = t.ClassId)
-  update ES_StdClass c set Path = t.Path, Level = t.Lvl, FullName = t.FullName from t where c.ClassId = t.ClassId;
-end
-$$
+as $$ begin call ES_p_AdjustClassPath_('es_stdclass', p_splitChar); end $$
 ;
 create or replace procedure ES_p_AdjustViewClassPath(p_id int, p_splitChar varchar)
 language plpgsql
-as $$
-begin
-  with recursive t(ClassId, Path, Lvl, FullName) as (
-    select c.ClassId, '.' || c.ClassId || '.', 1, c.ClassName::text from ES_ViewClass c where coalesce(c.SuperId, 0) = 0
-    union all
-    select c.ClassId, t.Path || c.ClassId || '.', t.Lvl + 1, t.FullName || p_splitChar || c.ClassName
-      from ES_ViewClass c join t on c.SuperId = t.ClassId)
-  update ES_ViewClass c set Path = t.Path, Level = t.Lvl, FullName = t.FullName from t where c.ClassId = t.ClassId;
-end
-$$
+as $$ begin call ES_p_AdjustClassPath_('es_viewclass', p_splitChar); end $$
 ;
 create or replace procedure ES_p_AdjustWebApiClassPath(p_id int, p_splitChar varchar)
 language plpgsql
-as $$
-begin
-  with recursive t(ClassId, Path, Lvl, FullName) as (
-    select c.ClassId, '.' || c.ClassId || '.', 1, c.ClassName::text from ES_WebApiClass c where coalesce(c.SuperId, 0) = 0
-    union all
-    select c.ClassId, t.Path || c.ClassId || '.', t.Lvl + 1, t.FullName || p_splitChar || c.ClassName
-      from ES_WebApiClass c join t on c.SuperId = t.ClassId)
-  update ES_WebApiClass c set Path = t.Path, Level = t.Lvl, FullName = t.FullName from t where c.ClassId = t.ClassId;
-end
-$$
+as $$ begin call ES_p_AdjustClassPath_('es_webapiclass', p_splitChar); end $$
 ;
 -- ES_p_AdjustDeptPath(id, splitChar): after a department is saved, the departments get their Path
 -- (".1.5.", the ids from the root), Level (1 at the top), FullName and DeptFullName (the names from the
