@@ -4,8 +4,7 @@ using System.IO;
 using System.Text;
 
 /// <summary>
-/// One message of the SMS queues: waiting (ES_SmQSend) and sent (ES_SmQSend_bak). Written from
-/// RenteRelQ, which reads and writes these fields, and from the code that queues messages.
+/// One message of the SMS queues: waiting (ES_SmQSend) and sent (ES_SmQSend_bak).
 /// </summary>
 public class CESType_SmSend : BOItem
 {

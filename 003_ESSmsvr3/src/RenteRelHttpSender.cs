@@ -5,8 +5,8 @@ using System.Xml;
 using CLDBCommon;
 
 /// <summary>
-/// Sends one SMS through the HTTP gateway of the SMS settings (cRenteRelSetting), written from
-/// its callers (the SMS centre RenteRelSvr, the web and console SMS tests). SendSmsToUrl holds
+/// Sends one SMS through the HTTP gateway of the SMS settings (cRenteRelSetting).
+/// SendSmsToUrl holds
 /// {mobile} and {content}, which take the number and the text (the text URL-encoded when
 /// EncodeUrl is set); a gateway whose PlatformInfo (&lt;root .../&gt;) says method="POST" gets
 /// the form of its other attributes plus mobile and content. A reply that holds SuccessFlag

@@ -1,4 +1,4 @@
-// Written from its callers (cBORepo.GetAll/GetAllForDesigner, 006): the filter of a template
+// The filter of a template
 // object list.
 
 /// <summary>

@@ -1,5 +1,4 @@
-// Written from its callers (ESCasePic.BatchInsPicOrLink_/SaveAddPropPics, cESM, ESUserRepo,
-// ESDeptRepo, 006's web API): one picture or link file to store for a field of a case. Structs,
+// One picture or link file to store for a field of a case. Structs,
 // as the callers fill them in arrays and from default(...).
 
 /// <summary>

@@ -1,4 +1,4 @@
-// Written from its callers (ES/ESUserRepo.cs): the column width of short naming columns, as the
+// The column width of short naming columns, as the
 // schema scripts have it (ES_User.imId varchar(50), WxAccount 2x, ImSignature 4x).
 namespace CLDBCommon
 {

@@ -129,7 +129,7 @@ public class CESType_DDColumn
 
 /// <summary>
 /// System variables of a user session: user, department, organisation and the database date
-/// (filled by DBHelper.GetSysVar; written from its callers).
+/// (filled by DBHelper.GetSysVar).
 /// </summary>
 public struct CESType_SysVar
 {

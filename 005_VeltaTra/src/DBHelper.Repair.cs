@@ -2,7 +2,7 @@ using System.Linq;
 using CLDBCommon;
 
 /// <summary>
-/// Written from its callers (ESRepairDataTask, the web's template check and repair): report cases
+/// Report cases
 /// (ES_RepCase rows) of a template whose row is missing from one of its single-row data tables.
 /// </summary>
 public static partial class DBHelper

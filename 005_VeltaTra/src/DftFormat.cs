@@ -3,7 +3,7 @@ using System.Globalization;
 
 /// <summary>
 /// The one number and date format that stored texts are written and read in, whatever the machine's
-/// culture (written from its callers: session texts, graphic XML, JSON dates).
+/// culture (session texts, graphic XML, JSON dates).
 /// </summary>
 public class DftFormat : IFormatProvider
 {

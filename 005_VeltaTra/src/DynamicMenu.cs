@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-// Written from its callers (cESBannerRepo.MakeDynamicMenu): a menu built from data values.
+// A menu built from data values.
 
 /// <summary>
 /// 动态菜单项

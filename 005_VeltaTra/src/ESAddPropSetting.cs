@@ -3,7 +3,7 @@ using CLDBCommon;
 
 /// <summary>
 /// One extra-field definition of users or departments (ES_DataField row plus its setting row),
-/// as ESAddPropSettingRepo reads and saves it. Written from the repository and its callers.
+/// as ESAddPropSettingRepo reads and saves it.
 /// </summary>
 public class ESAddPropSetting : BOItem
 {

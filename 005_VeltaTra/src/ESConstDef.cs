@@ -1,4 +1,4 @@
-// Written from their callers (cESM): the names of the columns that every data table and local
+// The names of the columns that every data table and local
 // case table carries besides the template's own fields.
 
 /// <summary>

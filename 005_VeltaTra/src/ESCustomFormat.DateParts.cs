@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 
-// Written from its caller (ESCustomFormat.GetCustumFormat): the text of one part of a date as an
+// Used by ESCustomFormat.GetCustumFormat: the text of one part of a date as an
 // Excel number format names it. "MM"/"M" is the month and "mm"/"m" the minute, as the caller has
 // told them apart; the hour is given on the 24-hour clock, which the caller turns into 12 hours
 // when the format has an AM/PM part.

@@ -412,7 +412,7 @@ using System.Text.RegularExpressions;
         private void Add_(ESLogBKPlan plan)
         {
             // The new id is assigned to the plan before _SetBO, because every table's TaskId field
-            // is written from it.
+            // is set from it.
             int iId = DBHelper.GetSysId(this.m_oConnState, CESEnum_SysId.SysIdAutoTaskId, 1);
             plan.TaskId = iId;
             this._SetBO(plan);

@@ -5,7 +5,7 @@ using CLDBCommon;
 /// <summary>
 /// The mail queue (ES_MailQ in ESSystem): mails are pushed with State mailWait, sent by
 /// SendWaitingEmail through the SMTP settings, and then keep State sendSucc or sendFail with the
-/// send time and result. Written from its callers, in the style of the SMS queue (RenteRelQ).
+/// send time and result, like the SMS queue (RenteRelQ).
 /// </summary>
 public class ESMailQ : BOSet
 {

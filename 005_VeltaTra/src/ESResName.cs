@@ -1,4 +1,4 @@
-// Written from its caller (ESAutoTaskRepo's task list): display names of the system's own parts,
+// Display names of the system's own parts,
 // read from the resources like ESAutoTask's task type names.
 
 /// <summary>

@@ -1,8 +1,7 @@
 using System;
 using CLDBCommon;
 
-// Written from its callers (the standard-data repositories, ESWebApiRepo, cESM's rename of
-// tables and fields): the template side of a change to something that templates refer to. It is
+// The template side of a change to something that templates refer to. It is
 // the template repository, so RefreshLockOrNoDeleteSpec_ is cTmpRepo's; the two members below
 // stand with the other template methods in cTmpRepo.
 

@@ -1,7 +1,7 @@
 using System;
 
 /// <summary>
-/// Written from its callers (ESRoleRepo's ErrCode members): the text of an error code, given on
+/// The text of an error code, given on
 /// the enum member. Text() gives that text with {0}.. filled, or the resource text of the code's
 /// number where the member has none.
 /// </summary>

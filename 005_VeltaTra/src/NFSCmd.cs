@@ -1,6 +1,6 @@
 using GaldeNix;
 
-// Written from its callers (ESCasePic, NFSFolderRepo, the sync and restore repositories): the one
+// The one
 // file-server client of the process, logged in with the session of the connection that asks for
 // it first. It stays null while the login fails, which the callers check.
 

@@ -422,7 +422,7 @@ public partial class cESM : BaseDBOperator
             object vFld;
             string ifClear = "";
             // The field values are marked as copy-from-table only when more than one row is
-            // written from the local recordset; rs is non-null here whenever IfExist is false.
+            // filled from the local recordset; rs is non-null here whenever IfExist is false.
             var copyFromTable = !IfExist && (rs.rowCount > 1);
 
             foreach (var x in rtt.Fields)

@@ -1,4 +1,4 @@
-// Written from its callers (cESM, cProcInstRepo.Start): the filler of each new case, by case id.
+// The filler of each new case, by case id.
 
 /// <summary>
 /// 表单与其填报人

@@ -360,7 +360,7 @@ public class cRuleDelDetailRepo : cRuleBaseRepo
     {
         cRuleDelDetail aRule = new cRuleDelDetail();
         aRule.RtId = rtId;
-        // With a ruleId, the stored rule is loaded and overwritten from the XML; the rtId argument
+        // With a ruleId, the stored rule is loaded and overwritten by the XML; the rtId argument
         // then applies only to new rules.
         if (!string.IsNullOrEmpty(ruleId))
         {

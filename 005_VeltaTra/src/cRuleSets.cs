@@ -1,4 +1,4 @@
-// Written from the callers of the rule repositories: the rule collections they return, keyed by
+// The rule collections that the rule repositories return, keyed by
 // rule id as BOList does.
 
 /// <summary>

@@ -881,7 +881,7 @@ public class cRuleWebApiReaderRepo : cRuleBaseRepo
 		wALs = wRepo.GetAll(f, true);
 		cRuleWebApiReader a = new cRuleWebApiReader();
 		a.RtId = rtId;
-		// When a ruleId is given, the stored rule is loaded and then overwritten from the XML. Its
+		// When a ruleId is given, the stored rule is loaded and then overwritten by the XML. Its
 		// ExistsInDB flag later routes the save to Update instead of Add. If that id is not found,
 		// the import returns null.
 		if (!string.IsNullOrEmpty(ruleId))

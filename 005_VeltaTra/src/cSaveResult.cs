@@ -1,6 +1,6 @@
 using System;
 
-// Written from the callers of cESM.CaseSave/CaseDelete/CaseOpen (005, 006): the results that a
+// cESM.CaseSave/CaseDelete/CaseOpen: the results that a
 // case operation hands back through its ref parameter. Lists are comma-separated id strings, as
 // Pubfunc.f_appItemToList and f_mergeSet build them, so the fields are passed by ref.
 

@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.Xml;
 using CLDBCommon;
 
-// Written from its callers (cESM, cProcInstRepo, cWorkItemRepo, cTmpRepo, cRuleAgent, 006's
-// workflow design): the repository of a template's workflow. A workflow is one ES_WorkFlow row
+// The repository of a template's workflow. A workflow is one ES_WorkFlow row
 // (PSpec holds its whole definition as cWorkflow.ToXml writes it, encrypted as the installer's
 // resave of PSpec expects), one ES_WfTask row per task (the columns the lists query, and TSpec
 // with the task's own definition) and one ES_WfLink row per route. The local case cache holds

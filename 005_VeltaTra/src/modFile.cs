@@ -1,4 +1,4 @@
-// Written from its callers (cESM.CaseOpen/CaseSave, cTmpRepo.GetCss): the permit a user takes
+// The permit a user takes
 // before working on a template's cases and gives back afterwards. Its code is not in the sources
 // (only these obfuscated entry names are); like the native licence library it stands beside, this
 // stand-in grants nothing: qa_rdc hands out no permit and qa_mktp accepts none.

@@ -7,7 +7,7 @@ using Newtonsoft.Json.Serialization;
 namespace EsWeb
 {
     /// <summary>
-    /// Lenient conversions of request values and JSON, written from its callers: a value that is empty
+    /// Lenient conversions of request values and JSON: a value that is empty
     /// or does not parse gives the type's default (0, false, DateTime.MinValue, "").
     /// </summary>
     public static class ConvertHelper

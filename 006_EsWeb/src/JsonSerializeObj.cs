@@ -6,7 +6,7 @@ namespace EsWeb
     /// <summary>
     /// Base of the objects kept in the session and the cache (ConnInfo, MbSessionData): JsonSetting is
     /// the one setting they are written and read back with as JSON (Redis), keeping the runtime type of
-    /// object members; as ISerializable they travel as that same JSON text. Written from its callers.
+    /// object members; as ISerializable they travel as that same JSON text.
     /// </summary>
     public abstract class JsonSerializeObj : ISerializable
     {

@@ -11,7 +11,7 @@ namespace EsWeb
     }
 
     /// <summary>
-    /// Random codes for temporary file names and verification codes, written from their callers.
+    /// Random codes for temporary file names and verification codes.
     /// </summary>
     public static class RandomHelper
     {

@@ -1,7 +1,7 @@
 namespace EsWeb
 {
     /// <summary>
-    /// String helper that StringExtensions.ToSubString calls, written from its caller.
+    /// String helper that StringExtensions.ToSubString calls.
     /// </summary>
     internal static class StringHelper
     {

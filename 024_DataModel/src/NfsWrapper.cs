@@ -6,8 +6,8 @@ using GaldeNix;
 namespace ESNfsWrapper
 {
     /// <summary>
-    /// The document store's way to the file server, written from its callers (the 024
-    /// repositories and 006 DMController) over 015's NFS_Cmd. Connect logs in with the session;
+    /// The document store's way to the file server
+    /// over 015's NFS_Cmd. Connect logs in with the session;
     /// the calls that name a repository take its server, port, Windows user and password and its
     /// physical path from ES_DMREPOSITORY, and a document's relative path (which begins with a
     /// separator) is appended to that path. A repository folder holds trunk, baseline and history.

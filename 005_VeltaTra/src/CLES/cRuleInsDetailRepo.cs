@@ -385,7 +385,7 @@ namespace CLES
         {
             var bo = new cRuleInsDetail();
             bo.RtId = rtId;
-            // When an id is given, the stored rule is loaded and then overwritten from the XML.
+            // When an id is given, the stored rule is loaded and then overwritten by the XML.
             // Its RtId then comes from the database, not from the rtId argument.
             if (!string.IsNullOrEmpty(ruleId))
             {

@@ -2,8 +2,7 @@ using System;
 
 namespace CLDBCommon {
   /// <summary>
-  /// What a client sends to log in (written from its callers: ESUserConnHelper.LoginInfoSeria/Deseria,
-  /// ESUserConnRepo.GetInitConn, ESUserConnSvr1Repo.LoginOnServer and the web logins).
+  /// What a client sends to log in.
   /// </summary>
   [Serializable]
   public struct CESTypeConnApplyInfo {
@@ -16,7 +15,7 @@ namespace CLDBCommon {
   }
 
   /// <summary>
-  /// The login result a client keeps besides the connection state (written from its callers).
+  /// The login result a client keeps besides the connection state.
   /// </summary>
   [Serializable]
   public struct CESTypeConnRet {
@@ -27,8 +26,7 @@ namespace CLDBCommon {
   }
 
   /// <summary>
-  /// The session the application server hands back on login (written from
-  /// ESUserConnHelper.SessionInfoSeria/Deseria and ESUserConnSvr1Repo.LoginOnServer).
+  /// The session the application server hands back on login.
   /// </summary>
   [Serializable]
   public struct CESTypeSessionInfo {

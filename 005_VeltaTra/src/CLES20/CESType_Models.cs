@@ -46,7 +46,7 @@ namespace CLDBCommon {
   } // end of CESTypeConnState
 
   /// <summary>
-  /// The signed-in user of a connection (written from its callers).
+  /// The signed-in user of a connection.
   /// </summary>
   [Serializable]
   public struct CESTypeConnState_LoginInfo {
@@ -58,7 +58,7 @@ namespace CLDBCommon {
   }
 
   /// <summary>
-  /// The client side of a connection (written from its callers).
+  /// The client side of a connection.
   /// </summary>
   [Serializable]
   public struct CESTypeConnState_ClientInfo {

@@ -1,4 +1,4 @@
-// Written from its callers (ESCaxWriterClassRepo, cBOClassRepoFacotry): the interfaces a class
+// The interfaces a class
 // repository offers. Nothing calls a member through them, so they name none.
 namespace CLESBLL
 {

@@ -3,8 +3,7 @@ using System.Linq;
 using CLDBCommon;
 
 /// <summary>
-/// Password and login rules of a database (written from its callers: the console's password page,
-/// the user repositories and the web's system administration).
+/// Password and login rules of a database.
 /// </summary>
 public class CESType_LoginRule
 {
@@ -42,7 +41,7 @@ public class CESType_LoginRule
 }
 
 /// <summary>
-/// Who may read/write and design which objects (written from its callers).
+/// Who may read/write and design which objects.
 /// Scopes: RWScope 0 all, 1 by department (RWDeptSet) and role (RWRoleSet); DgnScope 0 all, 1 administrators, 2 by department (DgnDeptSet).
 /// </summary>
 public class CESType_AclRule

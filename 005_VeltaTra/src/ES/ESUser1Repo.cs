@@ -534,7 +534,7 @@ namespace ES
                 }
 
                 // The stored expiry is compared with the local clock of this process, while it was
-                // written from the database clock, so the two clocks must agree for the valid
+                // set from the database clock, so the two clocks must agree for the valid
                 // period to hold; a code is valid only while the stored time is strictly later
                 // than now.
                 if (DateTime.Compare(Convert.ToDateTime(MainTable.GetFldText("SmsVCodeTime")), DateTime.Now) > 0)

@@ -1,6 +1,6 @@
 namespace ESBaseII
 {
-    // Written from its callers (ESTmpClassRepo, ES.MbTmpClass, 006): a template category, one
+    // A template category, one
     // row of ES_TmpClass. The _0 fields keep the values as loaded, for the key checks on save.
     /// <summary>
     /// 模板分类对象类

@@ -5,8 +5,7 @@ using CLDBCommon;
 
 namespace ESCore;
 
-// Written from its callers (ESRtTableRepo, cESM, the rule repositories, 006's template design):
-// the repository of template fields, the rows of ES_Rtfs with their standard bindings
+// The repository of template fields, the rows of ES_Rtfs with their standard bindings
 // (ES_RTF_STD) and links (ES_RtfLink). It follows its neighbours ESRtFieldWordRepo (the same
 // table for Word templates) and ESAttchFieldRepo (links and specs of attached fields).
 

@@ -4,7 +4,7 @@ using System.Text;
 
 namespace ESService
 {
-    // Written from its caller (cIMA._Send2Server): a TCP connection to ip:port through an HTTP
+    // A TCP connection to ip:port through an HTTP
     // proxy (CONNECT), with basic authentication when a proxy user is given.
     public static class HttpSocket
     {

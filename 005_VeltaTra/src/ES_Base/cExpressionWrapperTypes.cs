@@ -1,4 +1,4 @@
-// Written from cExpressionWrapper (and its callers in 006/009): the option flags that decide
+// The option flags that decide
 // which variables the expression editor offers, and the entries of its operator and function
 // tables.
 namespace ClESRule

@@ -1,6 +1,6 @@
 namespace CLDBCommon
 {
-    // Written from its caller (ESDataSourceRepo, the SQL Server catalogue queries): a named
+    // A named
     // parameter value with its data type, and cESParams.SetValue that puts it by name.
     public class ESField
     {

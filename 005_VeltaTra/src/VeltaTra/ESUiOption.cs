@@ -1,5 +1,5 @@
-// Written from its callers (ESHomeRepo reads and writes it, ESUserRepo copies it onto new users):
-// the system-wide interface defaults of the home settings row.
+// The system-wide interface defaults of the home settings row: ESHomeRepo reads and writes it,
+// ESUserRepo copies it onto new users.
 namespace VeltaTra
 {
     public class ESUiOption

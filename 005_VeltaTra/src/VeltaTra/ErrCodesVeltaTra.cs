@@ -1,4 +1,4 @@
-// Written from its caller (ESRoleRepo): message codes of the role log entries, in the role
+// Message codes of the role log entries, in the role
 // range (1200 + n) after the codes ESRoleRepo itself declares.
 namespace VELTATRA
 {

@@ -286,7 +286,7 @@ namespace VeltaTra
 
         /// <summary>
         /// Writes only the folder's own columns. Server columns such as ServerName, Ip and WinUser
-        /// are never written from here.
+        /// are never written here.
         /// </summary>
         private void _SetBO(cNFSFolder x, int index = 0)
         {

@@ -340,7 +340,7 @@ namespace VeltaTra
             MainTable.SetFldValue("SheetId", x.SheetId, index);       
             MainTable.SetFldValue("FldId", x.BaseFldId, x.BaseFld_.Id_0, index);
             MainTable.SetFldValue("RttId", x.RttId, index);
-            // RtfNo is written from No, the field number of the linked table field.
+            // RtfNo is set from No, the field number of the linked table field.
             MainTable.SetFldValue("RtfNo", x.No, index);
             MainTable.SetFldValue("OrdNo", x.OrdNo, index);
             MainTable.SetFldValue("OrdType", (int)x.OrdType, index);

@@ -201,7 +201,7 @@ namespace VeltaTra
                 var n = doc.CreateElement("Item");
                 n.SetAttribute("ObjType", ((int)(it.ObjType)).ToString());
                 n.SetAttribute("Type", ((int)(it.Type)).ToString());
-                // Trigger is written from the action, but _GetBO never reads a Trigger column, so
+                // Trigger is copied from the action, but _GetBO never reads a Trigger column, so
                 // it keeps whatever default TmpAction gives it.
                 n.SetAttribute("Trigger", ((int)(it.Trigger)).ToString());
                 n.SetAttribute("SheetName", it.SheetName);

@@ -11,7 +11,7 @@ namespace EsWeb.Controllers
 {
     /// <summary>
     /// Base of the JSON API controllers: the ApiResult replies, errors thrown as ApiException (ErrFilter
-    /// turns them into a reply), the web login and logout. Written from its callers.
+    /// turns them into a reply), the web login and logout.
     /// </summary>
     public class BaseApiController : BaseController
     {

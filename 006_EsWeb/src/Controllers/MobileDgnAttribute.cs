@@ -7,7 +7,6 @@ namespace EsWeb.Controllers
     /// <summary>
     /// The session and role checks of AuthAttribute, then the mobile design right of the controller
     /// (iESWebBaseApiController.HasMobileDgnAuth), as TmpDgnAttribute does for the web designer.
-    /// Written from its callers.
     /// </summary>
     public class MobileDgnAttribute : AuthAttribute
     {

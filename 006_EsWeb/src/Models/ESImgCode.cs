@@ -8,7 +8,6 @@ namespace EsWeb.Models
     /// <summary>
     /// The picture code of the login page (setting verifyCodeAtLogin "1,num,mode,case"): CharNum
     /// characters, CharMode 0 digits, 1 letters, 2 digits and letters; CreateImg draws them as PNG.
-    /// Written from its caller (UserController.GetImgCode).
     /// </summary>
     public class ESImgCode
     {

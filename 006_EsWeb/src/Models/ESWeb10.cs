@@ -1,8 +1,8 @@
 using System.Collections;
 using System.Collections.Generic;
 
-// The replies the mobile form sends to the client (EsFuncBook, MbTree, MbPopList, ESQryData), written
-// from their callers. Member names are the JSON names the client reads.
+// The replies the mobile form sends to the client (EsFuncBook, MbTree, MbPopList, ESQryData).
+// Member names are the JSON names the client reads.
 namespace ESWeb10
 {
     /// <summary>A data table of the form: its fields, rows and cells.</summary>

@@ -1,4 +1,4 @@
-// Enums that only the web part names, written from their callers, and the web part's names for
+// Enums that only the web part names, and the web part's names for
 // enums of the library.
 global using CESEnum_RuleType = Enum_RuleType;
 global using Enum_baseType = CESEnum_BaseType;

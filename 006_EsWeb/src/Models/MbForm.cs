@@ -10,7 +10,7 @@ using ESWeb10;
 namespace EsWeb.Models
 {
     /// <summary>
-    /// A form open on the mobile client (written from its callers): its state kept in the session
+    /// A form open on the mobile client: its state kept in the session
     /// (sesData: properties, scene, function, data, tables, charts) over the form book (innerBook,
     /// with the web form engine's WebBookRepo under it). StateManager keeps and restores it by kk.
     /// </summary>

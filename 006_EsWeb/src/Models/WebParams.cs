@@ -6,7 +6,7 @@ using Newtonsoft.Json.Linq;
 
 namespace EsWeb.Models
 {
-    // Request and reply classes that the controllers bind and return, written from their callers.
+    // Request and reply classes that the controllers bind and return.
 
     public class NameValueParam<TName, TValue>
     {

@@ -5,7 +5,7 @@ namespace EsWeb.Models
 {
     /// <summary>
     /// The WebSocket push server's settings in ws.config beside the program: wss (Ssl) with a PFX
-    /// certificate (Cert, base64 in the file), its name and password. Written from its callers.
+    /// certificate (Cert, base64 in the file), its name and password.
     /// </summary>
     [XmlRoot("WebSocketSetting")]
     public class WebSocketSetting

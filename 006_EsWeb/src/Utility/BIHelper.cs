@@ -4,8 +4,7 @@ using CLDBCommon;
 namespace EsWeb.Utility
 {
     /// <summary>
-    /// The BI dashboards (ES_BIDashBoard, kept by the BI web app) that the portal links to; written from
-    /// its caller (FrameController.GetDashBoards).
+    /// The BI dashboards (ES_BIDashBoard, kept by the BI web app) that the portal links to.
     /// </summary>
     public static class BIHelper
     {

@@ -4,7 +4,7 @@ using ESCore.BO.ES;
 namespace EsWeb.Utility
 {
     /// <summary>
-    /// Print helpers of the web part, written from their callers: the watermark picture to and from the
+    /// Print helpers of the web part: the watermark picture to and from the
     /// Base64 text the pages send (the conversions of ESWaterMarking).
     /// </summary>
     public static partial class PrintHelper

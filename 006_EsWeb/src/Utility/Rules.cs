@@ -15,8 +15,8 @@ namespace EsWeb.Utility
     }
 
     /// <summary>
-    /// Runs the template's rules on an open web form (written from its callers in WebBookRepo, the
-    /// form controllers and WsCore). The form's cells go to the case's local store first
+    /// Runs the template's rules on an open web form.
+    /// The form's cells go to the case's local store first
     /// (XlCaseBook.xl_2_localDb), the rules run there through the rule agent of the business layer
     /// (cRuleAgent: the rule's condition, then its query and fill, as cESM runs the rules before
     /// save), and the form then shows the filled tables again.
@@ -174,8 +174,8 @@ namespace EsWeb.Utility
     }
 
     /// <summary>
-    /// The rules of a form opened in the WPS add-in (written from its callers in WebBookRepo and
-    /// RepCaseController): the rules the changed fields set off or the user starts, run together,
+    /// The rules of a form opened in the WPS add-in:
+    /// the rules the changed fields set off or the user starts, run together,
     /// and the changed cells for the add-in.
     /// </summary>
     public class WpsRules : Rules

@@ -223,7 +223,7 @@ namespace DorreRen.ViewModels
                             catch
                             {
                                 // Content that cannot be parsed leaves jo null. The file is then
-                                // rewritten from scratch with only port and port_ssl.
+                                // rewritten anew with only port and port_ssl.
                                 bCfgChg = true;
                             }
                             // 清除掉原始字符串

@@ -1853,7 +1853,7 @@ namespace ESCore.DB
                     {
                         continue;
                     }
-                    // The sub table is rewritten from memory before the main row, while the main
+                    // The sub table is updated from memory before the main row, while the main
                     // table's old key values are still valid for the sub table's where clause.
                     bOk = UpdateSubTable(sub.TableName, false, "", null, "", sub.Db);
                     if (!bOk)

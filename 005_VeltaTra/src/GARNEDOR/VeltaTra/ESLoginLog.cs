@@ -1,7 +1,6 @@
 using System;
 
-// Written from its callers (ESLoginLogRepo, the console's login-log view, the web API's login-log
-// pages): one row of ES_LoginLog and the filter of its pages.
+// One row of ES_LoginLog and the filter of its pages.
 namespace GARNEDOR.VeltaTra {
   /// <summary> 登陆日志 </summary>
   public class ESLoginLog {

@@ -1,4 +1,4 @@
-// The chart kinds and settings of the template's chart XML (written from EsMsChart and WebBookRepo):
+// The chart kinds and settings of the template's chart XML:
 // the numbers are Excel's (XlChartType, XlMarkerStyle, ...) and Office Web Components' (owcChartType),
 // as the template stores them.
 namespace EsWeb.Utility.ESWebCore

@@ -9,7 +9,7 @@ using EsWeb.Models;
 namespace EsWeb.Utility.ESWebCore
 {
     /// <summary>
-    /// The web form's formula engine (written from its callers in WebBookRepo and EsFuncBook). A
+    /// The web form's formula engine. A
     /// formula (wc_fm) is an expression whose references are its parameters (wc_fm_pa: the cell range
     /// sh, r1..r2, c1..c2 and the text txt that stands for it in the expression). The references are
     /// replaced by the cells' values and the expression is worked out by the formula engine of

@@ -6,7 +6,7 @@ using System.Xml;
 namespace EsWeb.Utility.ESWebCore
 {
     /// <summary>
-    /// The number formats of a web form (written from its callers). Each format is an st entry of the
+    /// The number formats of a web form. Each format is an st entry of the
     /// template's WebContent/sts node, or a row of wc_ifsts for the data-interface formats, as
     /// ModGetWebContent writes them: id, nf (Excel format), nfl (local format), t (1 number, 2 percent,
     /// 3 date or time), flds (the field ids using it), d (decimals), c (thousands separator), m.

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 // Small types the web form engine (WebBookRepo, XlCaseBook, WebCore, WsCore) names and no part
-// holds, written from their callers.
+// holds.
 
 namespace EsWeb.Models
 {

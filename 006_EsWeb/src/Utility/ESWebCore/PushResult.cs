@@ -5,7 +5,7 @@ namespace EsWeb.Utility.ESWebCore
 {
     /// <summary>
     /// Collects the cells that a call changed (WebBookRepo.mhResult), keyed by sheet_row_column, for the
-    /// reply to the client (written from its callers).
+    /// reply to the client.
     /// </summary>
     public interface IPushResult
     {

@@ -4,7 +4,7 @@ namespace EsWeb.Utility.ESWebCore
 {
     /// <summary>
     /// An open case kept in the session under its key (kk): the book's data, its Excel data and its
-    /// tables, from which WebBookRepo is made again on the next call. Written from its callers.
+    /// tables, from which WebBookRepo is made again on the next call.
     /// </summary>
     public class SessionCaseBook
     {
@@ -15,8 +15,8 @@ namespace EsWeb.Utility.ESWebCore
 
     /// <summary>
     /// The open case's book data (key kk, template RtId, case RcId, work item, the rules and options
-    /// of the form). Its members are written from their callers (WebBookRepo, XlCaseBook, JsCaseBook,
-    /// RepCaseController, the mobile form book); fields, since callers pass some as out arguments.
+    /// of the form). Its members are fields, since callers (WebBookRepo, XlCaseBook, JsCaseBook,
+    /// RepCaseController, the mobile form book) pass some as out arguments.
     /// </summary>
     public partial class CaseBookInfo
     {

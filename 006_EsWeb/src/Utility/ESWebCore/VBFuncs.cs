@@ -5,7 +5,7 @@ using System.Resources;
 namespace EsWeb.Utility.ESWebCore
 {
     /// <summary>
-    /// The spreadsheet engine's small VB-style helpers (written from their callers: cell references,
+    /// The spreadsheet engine's small VB-style helpers (cell references,
     /// numbers, serial dates and resource texts).
     /// </summary>
     public static class VBFuncs

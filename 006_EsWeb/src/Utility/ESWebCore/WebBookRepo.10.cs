@@ -8,8 +8,8 @@ using System.Xml;
 namespace EsWeb.Utility.ESWebCore
 {
     /// <summary>
-    /// The members of WebBookRepo that its other parts call and no part holds, written from those
-    /// callers: loading the tables, queuing formulas, rules, automatic flags and the case file.
+    /// The members of WebBookRepo that its other parts call and no part holds:
+    /// loading the tables, queuing formulas, rules, automatic flags and the case file.
     /// </summary>
     public partial class WebBookRepo
     {

@@ -1,4 +1,4 @@
-// MiviBex.Common: value conversions and the JSON answers of the API, written from their callers.
+// MiviBex.Common: value conversions and the JSON answers of the API.
 using System.Data;
 using System.Globalization;
 using System.Net;

@@ -1,4 +1,4 @@
-// MiviBex.Common: the database access of 025, written from its callers. Queries go through Dapper;
+// MiviBex.Common: the database access of 025. Queries go through Dapper;
 // openGauss, KingbaseES and PostgreSQL run through Npgsql (the program's databases ESSystem, ESApp1...
 // are schemas of the main database, so a db name becomes the search path). The other DBMS kinds
 // have no provider in this build.

@@ -1,5 +1,5 @@
-// MiviBex.Common: the status numbers of the BI answers and their descriptions, written from their
-// callers (ES_SesLogBLL.CheckAuth returns 100, 107, 108, 117, 118, 121, 122).
+// MiviBex.Common: the status numbers of the BI answers and their descriptions
+// (ES_SesLogBLL.CheckAuth returns 100, 107, 108, 117, 118, 121, 122).
 using System.ComponentModel;
 using System.Reflection;
 

@@ -1,4 +1,4 @@
-// MiviBex.Common: the xls, pdf and watermark files of the export routes, written from their callers
+// MiviBex.Common: the xls, pdf and watermark files of the export routes
 // (xls through NPOI, pdf through PDFsharp, images through System.Drawing).
 using System.Data;
 using System.Drawing;

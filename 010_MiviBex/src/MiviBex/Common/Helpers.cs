@@ -1,4 +1,4 @@
-// MiviBex.Common: language, log, settings, cache and file helpers, written from their callers.
+// MiviBex.Common: language, log, settings, cache and file helpers.
 using System.Collections.Concurrent;
 using System.Resources;
 using System.Security.Cryptography;

@@ -1,4 +1,4 @@
-// MiviBex.Common: SQL name quoting through 005's SqlHelper, written from its callers.
+// MiviBex.Common: SQL name quoting through 005's SqlHelper.
 namespace MiviBex.Common;
 
 public static class SqlExtensions

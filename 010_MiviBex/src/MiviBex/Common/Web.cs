@@ -1,5 +1,5 @@
 // MiviBex.Common: the request, session and site helpers of the BI pages (System.Web-style
-// HttpContext.Current over ASP.NET Core), written from their callers.
+// HttpContext.Current over ASP.NET Core).
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.Extensions.Caching.Memory;

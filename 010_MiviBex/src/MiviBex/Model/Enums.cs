@@ -1,4 +1,4 @@
-// MiviBex.Model: the kinds the BI tables store as numbers, written from their callers (the numbers
+// MiviBex.Model: the kinds the BI tables store as numbers (the numbers
 // the pages and 014 compare with).
 namespace MiviBex.Model;
 

@@ -1,5 +1,5 @@
-// MiviBex.Model: the rows of the BI and product tables that 025's SQL reads and writes, written from
-// their callers. Property names are the SQL columns and @parameters (DBWrapper maps them by name).
+// MiviBex.Model: the rows of the BI and product tables that 025's SQL reads and writes.
+// Property names are the SQL columns and @parameters (DBWrapper maps them by name).
 using CLDBCommon;
 using MiviBex.Common;
 

@@ -1,4 +1,4 @@
-// MiviBex.Model: request, answer and style objects of the BI pages, written from their callers.
+// MiviBex.Model: request, answer and style objects of the BI pages.
 using MiviBex.Common;
 
 namespace MiviBex.Model
