@@ -36,4 +36,12 @@ public class BiPageTests
         Assert.Contains("<h2>quarter</h2>", page);
         Assert.Contains("/Analysis/LoadCEChart?cid=", page);
     }
+
+    [Fact]
+    public async Task TheTableRegistrationPageHasTheOneTableFormAndTheBatchForm()
+    {
+        var c = await _app.LoggedIn();
+        Assert.Contains("action=\"/api/Manage/RegOneTab\"", await c.GetStringAsync("/Manage/DSourceTReg?tables=[\"orders\"]"));
+        Assert.Contains("action=\"/api/Manage/RegBatchTab\"", await c.GetStringAsync("/Manage/DSourceTReg?tables=[\"orders\",\"region\"]"));
+    }
 }
