@@ -199,6 +199,31 @@ public class WebWorkTests : IClassFixture<WebApp>
         Directory.Delete(tmp, true);
     }
 
+    /// <summary>A shared folder on a file server, granted to the user as the console grants it (NFSFolderRepo.SetAcl), is
+    /// listed by its name (Nfs/GetServers) and browsed (Nfs/List).</summary>
+    [Fact]
+    public async Task ASharedFolderGrantedToTheUserIsListedAndBrowsed()
+    {
+        string tmp = Path.Combine(Path.GetTempPath(), "web-nfs-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", tmp);
+        Directory.CreateDirectory(Path.Combine(tmp, "share", "team"));
+        File.WriteAllText(Path.Combine(tmp, "share", "team", "plan.txt"), "plan");
+        var c = await _app.LoggedIn();
+        var servers = new NFSServerRepo();
+        servers.Connect(_app.St);
+        var server = new cNFSServer { ServerName = "Files", Ip = "127.0.0.1", Port = 8888 };
+        Assert.True(servers.Save(server), servers.ErrDescription);
+        var folders = new NFSFolderRepo();
+        folders.Connect(_app.St);
+        var folder = new cNFSFolder { FolderName = "Team", Path = "/share/team", ServerId = server.ServerId };
+        folder.Acl.Add(new cNFSFolderAci { UserId = 1, ListSub = true, DownLoadFile = true });
+        Assert.True(folders.SetAcl(folder), folders.ErrDescription);
+
+        Assert.Contains(Ok(await WebApp.Post(c, "/api/Nfs/GetServers"))["data"], f => (string)f["name"] == "Team");
+        Assert.Contains(Ok(await WebApp.Post(c, "/api/Nfs/List", ("path", "Team")))["data"]["list"], f => (string)f["name"] == "plan.txt");
+        Directory.Delete(tmp, true);
+    }
+
     /// <summary>A template's saved cases are listed to relate a document to (GetTmpRelFormList: the template's list query).</summary>
     [Fact]
     public async Task ATemplatesCasesAreListedToRelateADocumentTo()

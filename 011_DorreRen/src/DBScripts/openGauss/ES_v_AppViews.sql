@@ -249,7 +249,15 @@ create or replace view ES_v_nfsuserauth as select * from ES_NfsAuth
 ;
 create or replace view ES_v_nfsuserauth_max as select * from ES_NfsAuth
 ;
-create or replace view ES_v_nfsuserauth_max_0 as select * from ES_NfsAuth
+-- A user's rights on each shared folder (NFSFolderRepo.GetUserFolder, GetUserFolderAci): the greatest of the folder's grants to
+-- the user and to his roles (ES_UserRole), with the folder's name and path and its server's address and login (ES_NFSServer).
+create or replace view ES_v_nfsuserauth_max_0 as
+select f.FolderId, f.FolderName, case when a.RoleId > 0 then ur.UserId else a.UserId end as UserId, s.Ip, s.Port, f.Path, s.WinUser, s.WinUserPwd,
+  max(a.CreDir) as CreDir, max(a.DelDir) as DelDir, max(a.RenameDir) as RenameDir, max(a.CreFile) as CreFile, max(a.UpdFile) as UpdFile,
+  max(a.DeleteFile) as DeleteFile, max(a.DownloadFile) as DownloadFile, max(a.ListSub) as ListSub
+from ES_NfsAuth a join ES_NFSFolder f on f.FolderId = a.FolderId left join ES_NFSServer s on s.ServerId = f.ServerId
+  left join ES_UserRole ur on a.RoleId > 0 and ur.RoleId = a.RoleId
+group by f.FolderId, f.FolderName, case when a.RoleId > 0 then ur.UserId else a.UserId end, s.Ip, s.Port, f.Path, s.WinUser, s.WinUserPwd
 ;
 create or replace view ES_v_notice as select * from ES_Notice
 ;
