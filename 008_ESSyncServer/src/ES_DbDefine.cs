@@ -1680,11 +1680,12 @@ public enum Enum_LinkType
 }
 
 /// <summary>
-/// Kind of a notice a workflow task sends.
+/// Kind of a notice a workflow task sends: a task keeps its notices under these numbers (cProcInstRepo asks for 1 the
+/// to-do mail, 4 the SMS, 5 the IM message, 6 WeCom/DingTalk), and the designer lists wft_nstTraceOvertime to wft_nstFlowStatusErr.
 /// </summary>
 public enum CESEnum_wftNoticeType
 {
-    Todo, done, deadLine, sms, news, wxAndding, befill, wft_nstFlowStatusErr, wft_nstTraceOvertime, wft_nstFlowException,
+    wft_nstTraceOvertime, Todo, done, deadLine, sms, news, wxAndding, befill, wft_nstFlowException, wft_nstFlowStatusErr,
 }
 
 /// <summary>

@@ -98,11 +98,13 @@ public class CaseEngineTests
         Assert.Equal((1, "Orders"), (cases.rowCount, cases.get_fieldsText("RtName")));
     }
 
-    /// <summary>A case of a template with a flow "Fill" -> "Check", saved at its first step; returns its RcId.</summary>
-    internal static string SaveFirstStep(CESTypeConnState st, out cWfTask check, out string wiId)
+    /// <summary>A case of a template with a flow "Fill" -> "Check" (with the notice, if one is given), saved at its first step;
+    /// returns its RcId.</summary>
+    internal static string SaveFirstStep(CESTypeConnState st, out cWfTask check, out string wiId, ESBaseComm.CESType_wftNotice notice = null)
     {
         check = new cWfTask { TName = "Check", ShapeName = "t2", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive };
         check.Auth.AuthType = CESEnum_wfAuthType.Assign;
+        if (notice != null) check.Notices.Add(notice);
         cWfTask chk = check;
         cTmp tmp = NewTmp(st, out ESRtTable rtt, t =>
         {
