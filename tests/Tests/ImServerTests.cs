@@ -66,10 +66,12 @@ public class ImServerTests
         new NpgsqlCommand(sql, c).ExecuteNonQuery();
     }
 
+    /// <summary>A message queued as the program queues it (its ImId the queue's own) is delivered to its user's client once and
+    /// moves to the backup queue.</summary>
     [Fact]
     public void AConnectedClientReceivesItsQueuedMessageWhichMovesToTheBackupQueue()
     {
-        Sql("insert into essystem.ES_ImQ (ImId, CreTime, UserId, TaskId, AppId, ImBody, SourceType, Target, State) values (31, now(), 7, 41, 1, 'Please approve', 3, 0, 0)");
+        Sql("insert into essystem.ES_ImQ (CreTime, UserId, TaskId, AppId, ImBody, SourceType, Target, State) values (now(), 7, 41, 1, 'Please approve', 3, 0, 0)");
 
         using var client = new TcpClient("127.0.0.1", run.Port);
         var s = client.GetStream();
@@ -84,9 +86,9 @@ public class ImServerTests
         Assert.Contains("SourceType=\"3\"", got);
         object state = null;
         for (int i = 0; i < 50 && state == null; i++, Thread.Sleep(200))
-            state = TestDb.Scalar("es_im", "select State from essystem.ES_ImQ_bak where ImId = 31");
+            state = TestDb.Scalar("es_im", "select State from essystem.ES_ImQ_bak where TaskId = 41");
         Assert.Equal(1, state);
-        Assert.Equal(0L, TestDb.Scalar("es_im", "select count(*) from essystem.ES_ImQ where ImId = 31"));
+        Assert.Equal(0L, TestDb.Scalar("es_im", "select count(*) from essystem.ES_ImQ where TaskId = 41"));
     }
 
     [Fact]

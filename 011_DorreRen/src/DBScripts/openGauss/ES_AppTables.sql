@@ -1546,7 +1546,7 @@ create table if not exists ES_ImQ (
   ErrDesc text,
   Target int,
   FromDisp varchar(300),
-  ImId int,
+  ImId serial,
   AppName varchar(200)
 )
 ;
