@@ -177,20 +177,41 @@ public class WebFormTests : IClassFixture<WebApp>
     [Fact]
     public async Task AQueryIsExportedToAWorkbook()
     {
-        var (c, _, _, _) = await Orders();
-        string t = "tbls[t" + _orders.dtId + "].Flds[0].";
-        var qry = await WebApp.Post(c, "/api/Module/SaveQry", ("name", "OrdersQry"), ("no", "OQ1"), ("parent", "0"), ("ds.DtId", _orders.dtId.ToString()),
-            ("ds.DtName", "Orders"), (t + "FldId", _orders.itemFldId.ToString()), (t + "FldName", "Item"), (t + "BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()));
-        Assert.True(0 == (int)qry["ret"], qry.ToString());
-        string id = (string)qry["data"]["id"];
-        var right = await WebApp.Post(c, "/api/Module/SaveQryAuth", ("id", id), ("auths[0].AuthBy", "1"), ("auths[0].Id", "1"), ("auths[0].Export", "true"));
-        Assert.True(0 == (int)right["ret"], right.ToString());
+        var (c, id) = await OrdersQry("OrdersQry", "OQ1");
         var started = await WebApp.Post(c, "/api/Form/ExportQryAsync", ("id", id), ("isAll", "true"));
         Assert.True(0 == (int)started["ret"], started.ToString());
         var sheet = new XSSFWorkbook(await Exported(c, (string)started["data"]["token"])).GetSheetAt(0);
         var cells = Enumerable.Range(0, sheet.LastRowNum + 1).Select(r => sheet.GetRow(r)).Where(r => r != null)
             .Select(r => string.Join("|", r.Cells.Select(x => x.ToString())).ToLowerInvariant()).OrderBy(x => x).ToArray();
         Assert.Equal(new[] { "ink", "item", "pad", "pen" }, cells.Select(r => r.Split('|')[0])); // the query's own _rcid column beside
+    }
+
+    /// <summary>A query of Orders' items saved by the designer (api/Module/SaveQry), which the Admin may run and export
+    /// (SaveQryAuth); returns the client and its id.</summary>
+    async Task<(HttpClient c, string id)> OrdersQry(string name, string no)
+    {
+        var (c, _, _, _) = await Orders();
+        string t = "tbls[t" + _orders.dtId + "].Flds[0].";
+        var qry = await WebApp.Post(c, "/api/Module/SaveQry", ("name", name), ("no", no), ("parent", "0"), ("ds.DtId", _orders.dtId.ToString()),
+            ("ds.DtName", "Orders"), (t + "FldId", _orders.itemFldId.ToString()), (t + "FldName", "Item"), (t + "BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()));
+        Assert.True(0 == (int)qry["ret"], qry.ToString());
+        string id = (string)qry["data"]["id"];
+        var right = await WebApp.Post(c, "/api/Module/SaveQryAuth", ("id", id), ("auths[0].AuthBy", "1"), ("auths[0].Id", "1"), ("auths[0].Export", "true"));
+        Assert.True(0 == (int)right["ret"], right.ToString());
+        return (c, id);
+    }
+
+    /// <summary>A query opened on the mobile (MbQry/GetQryInventoryStyle makes its mobile function and list) lists its cases
+    /// (GetQryInventory) by the list's fields.</summary>
+    [Fact]
+    public async Task AQueryOpenedOnTheMobileListsItsCases()
+    {
+        var (c, id) = await OrdersQry("MbOrdersQry", "MQ1");
+        var style = await WebApp.Post(c, "/api/MbQry/GetQryInventoryStyle", ("qryId", id));
+        Assert.True(0 == (int)style["ret"], style.ToString());
+        var listed = await WebApp.Post(c, "/api/MbQry/GetQryInventory", ("id", id), ("pageId", "1"), ("pageSize", "10"));
+        Assert.True(0 == (int)listed["ret"], listed.ToString());
+        Assert.Equal(new[] { "Ink", "Pad", "Pen" }, listed["data"]["data"].Select(r => (string)r["F" + _orders.itemFldId]).OrderBy(v => v));
     }
 
     /// <summary>The file an export left under its token (ExportResult until done, then DownloadFile).</summary>

@@ -209,6 +209,26 @@ create or replace view ES_v_mbdonenum as select * from ES_WorkItem
 ;
 create or replace view ES_v_mbfunc as select * from ES_MbFunc
 ;
+-- A mobile list's items (MbInventoryItemRepository, MbInventoryItemAdvRepository) with their field's name and table: on a
+-- template's list the field is the template's (ES_Rtfs, table RttId), on a query's list (ForQry) a data field (table DtId).
+create or replace view ES_v_MbInventoryItem as
+select i.ItemId, i.ListId, i.FldId, i.OrdNum, f.FldName, r.RttId as TabId, i.SysVar, i.UseType
+from ES_MbInventoryItem i left join ES_Rtfs r on r.RtfId = i.FldId left join ES_DataField f on f.FldId = r.FldId
+;
+create or replace view ES_v_MbInventoryItemForQry as
+select i.ItemId, i.ListId, i.FldId, i.OrdNum, f.FldName, f.DtId as TabId, i.SysVar, i.UseType
+from ES_MbInventoryItem i left join ES_DataField f on f.FldId = i.FldId
+;
+create or replace view ES_v_MbInventoryItemAdv as
+select i.ItemId, i.ListId, i.FldId, i.OrdNum, f.FldName, r.RttId as TabId, i.Title, i.FontSize, i.ColSpan, i.HideLabel, i.Align, i.ShowType,
+  i.SysVar, i.Style
+from ES_MbInventoryItemAdv i left join ES_Rtfs r on r.RtfId = i.FldId left join ES_DataField f on f.FldId = r.FldId
+;
+create or replace view ES_v_MbInventoryItemAdvForQry as
+select i.ItemId, i.ListId, i.FldId, i.OrdNum, f.FldName, f.DtId as TabId, i.Title, i.FontSize, i.ColSpan, i.HideLabel, i.Align, i.ShowType,
+  i.SysVar, i.Style
+from ES_MbInventoryItemAdv i left join ES_DataField f on f.FldId = i.FldId
+;
 create or replace view ES_v_mbkpi as select * from ES_MbKpi
 ;
 create or replace view ES_v_mbkpiitem as select * from ES_MbKpiItem
