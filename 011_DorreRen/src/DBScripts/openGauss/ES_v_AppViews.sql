@@ -209,6 +209,26 @@ create or replace view ES_v_mbdonenum as select * from ES_WorkItem
 ;
 create or replace view ES_v_mbfunc as select * from ES_MbFunc
 ;
+-- A mobile list's items (MbInventoryItemRepository, MbInventoryItemAdvRepository) with their field's name and table: on a
+-- template's list the field is the template's (ES_Rtfs, table RttId), on a query's list (ForQry) a data field (table DtId).
+create or replace view ES_v_MbInventoryItem as
+select i.ItemId, i.ListId, i.FldId, i.OrdNum, f.FldName, r.RttId as TabId, i.SysVar, i.UseType
+from ES_MbInventoryItem i left join ES_Rtfs r on r.RtfId = i.FldId left join ES_DataField f on f.FldId = r.FldId
+;
+create or replace view ES_v_MbInventoryItemForQry as
+select i.ItemId, i.ListId, i.FldId, i.OrdNum, f.FldName, f.DtId as TabId, i.SysVar, i.UseType
+from ES_MbInventoryItem i left join ES_DataField f on f.FldId = i.FldId
+;
+create or replace view ES_v_MbInventoryItemAdv as
+select i.ItemId, i.ListId, i.FldId, i.OrdNum, f.FldName, r.RttId as TabId, i.Title, i.FontSize, i.ColSpan, i.HideLabel, i.Align, i.ShowType,
+  i.SysVar, i.Style
+from ES_MbInventoryItemAdv i left join ES_Rtfs r on r.RtfId = i.FldId left join ES_DataField f on f.FldId = r.FldId
+;
+create or replace view ES_v_MbInventoryItemAdvForQry as
+select i.ItemId, i.ListId, i.FldId, i.OrdNum, f.FldName, f.DtId as TabId, i.Title, i.FontSize, i.ColSpan, i.HideLabel, i.Align, i.ShowType,
+  i.SysVar, i.Style
+from ES_MbInventoryItemAdv i left join ES_DataField f on f.FldId = i.FldId
+;
 create or replace view ES_v_mbkpi as select * from ES_MbKpi
 ;
 create or replace view ES_v_mbkpiitem as select * from ES_MbKpiItem
@@ -249,7 +269,15 @@ create or replace view ES_v_nfsuserauth as select * from ES_NfsAuth
 ;
 create or replace view ES_v_nfsuserauth_max as select * from ES_NfsAuth
 ;
-create or replace view ES_v_nfsuserauth_max_0 as select * from ES_NfsAuth
+-- A user's rights on each shared folder (NFSFolderRepo.GetUserFolder, GetUserFolderAci): the greatest of the folder's grants to
+-- the user and to his roles (ES_UserRole), with the folder's name and path and its server's address and login (ES_NFSServer).
+create or replace view ES_v_nfsuserauth_max_0 as
+select f.FolderId, f.FolderName, case when a.RoleId > 0 then ur.UserId else a.UserId end as UserId, s.Ip, s.Port, f.Path, s.WinUser, s.WinUserPwd,
+  max(a.CreDir) as CreDir, max(a.DelDir) as DelDir, max(a.RenameDir) as RenameDir, max(a.CreFile) as CreFile, max(a.UpdFile) as UpdFile,
+  max(a.DeleteFile) as DeleteFile, max(a.DownloadFile) as DownloadFile, max(a.ListSub) as ListSub
+from ES_NfsAuth a join ES_NFSFolder f on f.FolderId = a.FolderId left join ES_NFSServer s on s.ServerId = f.ServerId
+  left join ES_UserRole ur on a.RoleId > 0 and ur.RoleId = a.RoleId
+group by f.FolderId, f.FolderName, case when a.RoleId > 0 then ur.UserId else a.UserId end, s.Ip, s.Port, f.Path, s.WinUser, s.WinUserPwd
 ;
 create or replace view ES_v_notice as select * from ES_Notice
 ;
