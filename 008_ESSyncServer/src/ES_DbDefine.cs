@@ -1398,11 +1398,11 @@ public enum DmOperationType
 
 /// <summary>
 /// State of a work item (ES_WorkItem.State): 0 waiting, 2 completed (the SQL in cWebSvcMgr.cs reads
-/// these numbers). Both is a filter value for all states.
+/// these numbers). Both (wiState_No) asks cMenuRepo.GetWiTree for the pending and the done items.
 /// </summary>
 public enum CESEnum_wiState
 {
-    ESEnum_WiState_Both = -1,
+    ESEnum_WiState_Both = wiState_No,
     wiState_Wait = 0,
     wiState_Open = 1,
     wiState_Com = 2,

@@ -98,13 +98,13 @@ public class CaseEngineTests
         Assert.Equal((1, "Orders"), (cases.rowCount, cases.get_fieldsText("RtName")));
     }
 
-    /// <summary>A case of a template with a flow "Fill" -> "Check", saved at its first step; returns its RcId.</summary>
-    internal static string SaveFirstStep(CESTypeConnState st, out cWfTask check, out string wiId)
+    /// <summary>A case of a template "Orders" (or name) with a flow "Fill" -> "Check", saved at its first step; returns its RcId.</summary>
+    internal static string SaveFirstStep(CESTypeConnState st, out cWfTask check, out string wiId, string name = "Orders")
     {
         check = new cWfTask { TName = "Check", ShapeName = "t2", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive };
         check.Auth.AuthType = CESEnum_wfAuthType.Assign;
         cWfTask chk = check;
-        cTmp tmp = NewTmp(st, out ESRtTable rtt, t =>
+        cTmp tmp = NewTmp(st, out ESRtTable rtt, name: name, beforeTables: t =>
         {
             var wf = new cWorkflow { RtId = t.RtId, PName = "Orders flow" };
             wf.AddTask(new cWfTask { TName = "Fill", ShapeName = "t1", TType = CESEnum_wfTaskType.startTask });

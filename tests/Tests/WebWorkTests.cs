@@ -99,6 +99,25 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("es_web", $"select State from esapp1.ES_WorkItem where WiId = '{bWi}'")));
     }
 
+    /// <summary>A case at its step "Check" on the Admin: the work item menu (GetWiMenus, to-do and done as the user's
+    /// options show them) lists the task under its template.</summary>
+    [Fact]
+    public async Task TheWorkItemMenuListsACasesTaskUnderItsTemplate()
+    {
+        var c = await _app.LoggedIn();
+        CaseEngineTests.SaveFirstStep(AsAdmin(), out cWfTask check, out _, "Menus");
+        var menus = Ok(await WebApp.Post(c, "/api/Wi/GetWiMenus"))["data"];
+        Assert.Contains(menus.SelectTokens("$..children[*]"), t => (string)t["id"] == check.TId.ToString() && (string)t["name"] == "Check");
+    }
+
+    CESTypeConnState AsAdmin()
+    {
+        var st = _app.St;
+        st.loginInfo.userId = 1;
+        st.loginInfo.userName = "Admin";
+        return st;
+    }
+
     /// <summary>A file uploaded into a folder of a repository the Admin manages (file server: the stand-in on a local
     /// folder) is added as a document, checked out, its new content uploaded and checked in: revision 2 on the server.</summary>
     [Fact]
