@@ -1444,8 +1444,7 @@ public class cGetData : BOSet
 
             int recordcnt = 0;
 
-            sqlFromPart = "({0} union all {1}) as dt";
-            sqlFromPart = string.Format(sqlFromPart,
+            sqlFromPart = string.Format("({0} union all {1}) as dt",
                 SqlHelper.MakeSql(sqlSelectPart, sqlFromPart_wi, sqlWherePart_wi, "", false, false),
                 SqlHelper.MakeSql(sqlSelectPart, sqlFromPart, sqlWherePart, "", false, false));
 

@@ -110,6 +110,16 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.Contains(menus.SelectTokens("$..children[*]"), t => (string)t["id"] == check.TId.ToString() && (string)t["name"] == "Check");
     }
 
+    /// <summary>The to-do list of one template's task (GetTodo with rtId and tId: the template's own table) shows the case.</summary>
+    [Fact]
+    public async Task TheTodoListOfATemplatesTaskShowsTheCase()
+    {
+        var c = await _app.LoggedIn();
+        string rcId = CaseEngineTests.SaveFirstStep(AsAdmin(), out cWfTask check, out _, "Todos");
+        var todo = await WebApp.Post(c, "/api/Wi/GetTodo", ("rtId", check.RtId), ("tId", check.TId.ToString()));
+        Assert.Contains(Rows(Ok(todo)), r => (string)r["_rcId"] == rcId);
+    }
+
     CESTypeConnState AsAdmin()
     {
         var st = _app.St;
