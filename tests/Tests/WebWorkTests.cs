@@ -120,6 +120,16 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.Contains(Rows(Ok(todo)), r => (string)r["_rcId"] == rcId);
     }
 
+    /// <summary>The mobile process view (Mb/WiProc) of a case shows its steps: "Fill" done, "Check" on the Admin.</summary>
+    [Fact]
+    public async Task TheMobileProcessViewShowsTheCasesSteps()
+    {
+        var c = await _app.LoggedIn();
+        CaseEngineTests.SaveFirstStep(AsAdmin(), out _, out string wiId, "Steps");
+        var nodes = Ok(await WebApp.Post(c, "/api/Mb/WiProc", ("wiId", wiId)))["data"]["nodes"];
+        Assert.Equal(new[] { "Fill:", "Check:Admin" }, nodes.Select(n => $"{n["taskName"]}:{n["toDoUser"]}"));
+    }
+
     CESTypeConnState AsAdmin()
     {
         var st = _app.St;

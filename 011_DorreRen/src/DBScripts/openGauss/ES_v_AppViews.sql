@@ -571,7 +571,12 @@ create or replace view ES_v_wxwftask as select * from ES_WfTask
 ;
 create or replace view ES_v_wxwftfld as select * from ES_WfTask
 ;
-create or replace view ES_v_wxworkitems as select * from ES_WorkItems
+create or replace view ES_v_wxworkitems as select w.PiId, coalesce(l.PrevWiId, '') as prevwi, w.WiId, t.tName, w.WiDesc, w.State, w.ComDate, w.ComByName,
+  w.RcId, w.CreBy, w.CreByName, w.CreDate, d.UserId, coalesce(u.UserName, '') as userName, w.ComBy,
+  (case w.State when 0 then (case w.State1 when 0 then '%unfinished%' when 1 then '%staging%(' || coalesce(w.ComByName, '') || ')' when 2 then '%returned%(' || coalesce(w.RtnByName, '') || ')' else '' end)
+    when 1 then '%opened%(' || coalesce(w.CheckoutByName, '') || ')' when 2 then '%finished%' when 3 then '%notdeal%' else '' end) as StateDesc, w.TId, w.WiType
+  from ES_WorkItem w left join ES_WiTodo d on d.WiId = w.WiId left join ES_User u on u.userId = d.UserId left join ES_WfTask t on t.tId = w.TId
+  left join ES_WiLink l on l.WiId = w.WiId
 ;
 create or replace view ES_v_Rtf_PropBind as select * from ES_Rtf_PropBind
 ;
