@@ -323,7 +323,9 @@ public class ESDmRepository : BOSet
         }
         finally
         {
-            EndTrans(bTransInit);
+            // A refusal that returned inside the transaction rolls back what it began (after
+            // CommitTrans or the catch's rollback the flag is clear and nothing is done).
+            RollbackTrans(ref bTransInit);
         }
     }
 

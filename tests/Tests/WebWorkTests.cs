@@ -194,6 +194,22 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.DoesNotContain(Ok(await WebApp.Post(c, "/api/DM/GetFolders"))["data"]["treeData"], f => (string)f["id"] == id);
     }
 
+    /// <summary>A repository refused for a name another has (SaveRepo) leaves nothing held: the next repository saves.</summary>
+    [Fact]
+    public async Task ARepositoryRefusedForItsNameLeavesTheNextOneToSave()
+    {
+        string tmp = Path.Combine(Path.GetTempPath(), "web-repo-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", tmp);
+        TestDb.Scalar("es_web", "update esapp1.ES_SysId set MaxId = 100 where IdName in (44, 48)");
+        var c = await _app.LoggedIn();
+        Task<JObject> Save(string name, string path) => WebApp.Post(c, "/api/DM/SaveRepo", ("repoId", "0"), ("server", "127.0.0.1"), ("port", "8888"),
+            ("name", name), ("phypath", path), ("HistoryAll", "true"));
+        Ok(await Save("Drawings", "/dm/drawings"));
+        Assert.NotEqual(0, (int)(await Save("Drawings", "/dm/drawings2"))["ret"]);
+        Ok(await Save("Manuals", "/dm/manuals"));
+        Directory.Delete(tmp, true);
+    }
+
     /// <summary>A document's check-out list (GetCheckOutList) takes the documents it depends on with it (ES_p_GetDocDependOn),
     /// and the document's log (GetDMLog) shows its adding, written under the session's log row.</summary>
     [Fact]
