@@ -139,7 +139,8 @@ public class WebWorkTests : IClassFixture<WebApp>
     }
 
     /// <summary>A file uploaded into a folder of a repository the Admin manages (file server: the stand-in on a local
-    /// folder) is added as a document, checked out, its new content uploaded and checked in: revision 2 on the server.</summary>
+    /// folder) is added as a document, checked out, its new content uploaded and checked in: revision 2 on the server,
+    /// and revision 1 still opens (Open with ver) with its first content.</summary>
     [Fact]
     public async Task ADocumentAddedToAFolderIsCheckedOutAndCheckedInAsItsNextRevision()
     {
@@ -160,6 +161,7 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.Equal(2, Convert.ToInt32(TestDb.Scalar("es_web", $"select REVISION from esapp1.ES_DMDOC where DOC_ID = {docId}")));
         string onServer = Directory.GetFiles(Path.Combine(tmp, "nfs", "dm", "specs", "trunk"), "*", SearchOption.AllDirectories).Single();
         Assert.Equal("second", File.ReadAllText(onServer));
+        Assert.Equal("first", await (await c.PostAsync($"/api/DM/Open?docId={docId}&ver=1", null)).Content.ReadAsStringAsync());
         Directory.Delete(tmp, true);
     }
 

@@ -88,7 +88,15 @@ create or replace view ES_v_dmauth_all as select * from ES_DMAUTH
 ;
 create or replace view ES_v_dmdoc as select * from ES_DMDOC
 ;
-create or replace view ES_v_dmdoc_all as select * from ES_DMDOC
+create or replace view ES_v_dmdoc_all as
+select v.DOC_ID, v.REVISION, d.REPOSITORY_ID, v.FOLDER_ID, v.DOC_NAME, v.FILENAME_USER, v.PHYURL, v.VERSION, v.CAXDOCTYPE, d.OPERATOR_ID,
+  d.OPERATOR_NAME, d.OPERATE_TIME, v.SIZE_G, v.SIZE_M, v.SIZE_B, v.CRC, d.STATE, d.EXT, d.CHECKOUT_BY_ID, d.CHECKOUT_BY_NAME, d.CHECKOUT_TIME,
+  d.CREATOR_ID, d.CREATOR_NAME, d.CREATE_TIME, d.CHECKOUT_COMPUTER_NAME, d.CHECKOUT_COMPUTER_IP, d.CHECKOUT_KK, f.PATH_ID, f.PATH_NAME,
+  f.FOLDER_NAME, r.NAME as REPOSITORY_NAME, v.FILE_ID, r.PHYPATH as REPOSITORY_PHYPATH, r.SERVER, r.PORT, r.WinUser, r.WinUserPWd
+from (select DOC_ID, REVISION, FOLDER_ID, DOC_NAME, FILENAME_USER, PHYURL, VERSION, CAXDOCTYPE, SIZE_G, SIZE_M, SIZE_B, CRC, FILE_ID from ES_DMDOC
+  union all select DOC_ID, REVISION, FOLDER_ID, DOC_NAME, FILENAME_USER, PHYURL, VERSION, CAXDOCTYPE, SIZE_G, SIZE_M, SIZE_B, CRC, FILE_ID
+  from ES_DMDOC_HISTORY) v join ES_DMDOC d on d.DOC_ID = v.DOC_ID join ES_DMREPOSITORY r on r.REPOSITORY_ID = d.REPOSITORY_ID
+  left join ES_DMFOLDER f on f.FOLDER_ID = v.FOLDER_ID
 ;
 create or replace view ES_v_dmdoc_rc as select * from ES_DMDOC_RC
 ;
