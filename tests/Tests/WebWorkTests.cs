@@ -99,8 +99,48 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("es_web", $"select State from esapp1.ES_WorkItem where WiId = '{bWi}'")));
     }
 
+    /// <summary>A case at its step "Check" on the Admin: the work item menu (GetWiMenus, to-do and done as the user's
+    /// options show them) lists the task under its template.</summary>
+    [Fact]
+    public async Task TheWorkItemMenuListsACasesTaskUnderItsTemplate()
+    {
+        var c = await _app.LoggedIn();
+        CaseEngineTests.SaveFirstStep(AsAdmin(), out cWfTask check, out _, name: "Menus");
+        var menus = Ok(await WebApp.Post(c, "/api/Wi/GetWiMenus"))["data"];
+        Assert.Contains(menus.SelectTokens("$..children[*]"), t => (string)t["id"] == check.TId.ToString() && (string)t["name"] == "Check");
+    }
+
+    /// <summary>The to-do list of one template's task (GetTodo with rtId and tId: the template's own table) shows the case.</summary>
+    [Fact]
+    public async Task TheTodoListOfATemplatesTaskShowsTheCase()
+    {
+        var c = await _app.LoggedIn();
+        string rcId = CaseEngineTests.SaveFirstStep(AsAdmin(), out cWfTask check, out _, name: "Todos");
+        var todo = await WebApp.Post(c, "/api/Wi/GetTodo", ("rtId", check.RtId), ("tId", check.TId.ToString()));
+        Assert.Contains(Rows(Ok(todo)), r => (string)r["_rcId"] == rcId);
+    }
+
+    /// <summary>The mobile process view (Mb/WiProc) of a case shows its steps: "Fill" done, "Check" on the Admin.</summary>
+    [Fact]
+    public async Task TheMobileProcessViewShowsTheCasesSteps()
+    {
+        var c = await _app.LoggedIn();
+        CaseEngineTests.SaveFirstStep(AsAdmin(), out _, out string wiId, name: "Steps");
+        var nodes = Ok(await WebApp.Post(c, "/api/Mb/WiProc", ("wiId", wiId)))["data"]["nodes"];
+        Assert.Equal(new[] { "Fill:", "Check:Admin" }, nodes.Select(n => $"{n["taskName"]}:{n["toDoUser"]}"));
+    }
+
+    CESTypeConnState AsAdmin()
+    {
+        var st = _app.St;
+        st.loginInfo.userId = 1;
+        st.loginInfo.userName = "Admin";
+        return st;
+    }
+
     /// <summary>A file uploaded into a folder of a repository the Admin manages (file server: the stand-in on a local
-    /// folder) is added as a document, checked out, its new content uploaded and checked in: revision 2 on the server.</summary>
+    /// folder) is added as a document, checked out, its new content uploaded and checked in: revision 2 on the server,
+    /// and revision 1 still opens (Open with ver) with its first content.</summary>
     [Fact]
     public async Task ADocumentAddedToAFolderIsCheckedOutAndCheckedInAsItsNextRevision()
     {
@@ -121,6 +161,7 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.Equal(2, Convert.ToInt32(TestDb.Scalar("es_web", $"select REVISION from esapp1.ES_DMDOC where DOC_ID = {docId}")));
         string onServer = Directory.GetFiles(Path.Combine(tmp, "nfs", "dm", "specs", "trunk"), "*", SearchOption.AllDirectories).Single();
         Assert.Equal("second", File.ReadAllText(onServer));
+        Assert.Equal("first", await (await c.PostAsync($"/api/DM/Open?docId={docId}&ver=1", null)).Content.ReadAsStringAsync());
         Directory.Delete(tmp, true);
     }
 
@@ -153,6 +194,22 @@ public class WebWorkTests : IClassFixture<WebApp>
 
         Ok(await WebApp.Post(c, "/api/DM/DeleteFolder", ("fid", id)));
         Assert.DoesNotContain(Ok(await WebApp.Post(c, "/api/DM/GetFolders"))["data"]["treeData"], f => (string)f["id"] == id);
+    }
+
+    /// <summary>A repository refused for a name another has (SaveRepo) leaves nothing held: the next repository saves.</summary>
+    [Fact]
+    public async Task ARepositoryRefusedForItsNameLeavesTheNextOneToSave()
+    {
+        string tmp = Path.Combine(Path.GetTempPath(), "web-repo-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", tmp);
+        TestDb.Scalar("es_web", "update esapp1.ES_SysId set MaxId = 100 where IdName in (44, 48)");
+        var c = await _app.LoggedIn();
+        Task<JObject> Save(string name, string path) => WebApp.Post(c, "/api/DM/SaveRepo", ("repoId", "0"), ("server", "127.0.0.1"), ("port", "8888"),
+            ("name", name), ("phypath", path), ("HistoryAll", "true"));
+        Ok(await Save("Drawings", "/dm/drawings"));
+        Assert.NotEqual(0, (int)(await Save("Drawings", "/dm/drawings2"))["ret"]);
+        Ok(await Save("Manuals", "/dm/manuals"));
+        Directory.Delete(tmp, true);
     }
 
     /// <summary>A document's check-out list (GetCheckOutList) takes the documents it depends on with it (ES_p_GetDocDependOn),
