@@ -205,7 +205,7 @@ internal static partial class CDBCommonPINVOKE {
     /// <summary>What openGauss does with the SQL the program sends it and PostgreSQL, which stands in for
     /// the openGauss server, does not: a database's compatibility mode is left out of "create database";
     /// quoted names are compared without case (enable_ignore_case_in_dquotes, shown as on); "select top N"
-    /// takes the first N rows; "delete table" needs no "from"; "alter table ... modify column type" changes the column's type; "exec procedure args" is a call, and "call" runs a function as well as a procedure;
+    /// takes the first N rows; the pseudo-column rownum numbers the rows as they come; "delete table" needs no "from"; "alter table ... modify column type" changes the column's type; "exec procedure args" is a call, and "call" runs a function as well as a procedure;
     /// a table's columns take the types of the databases the program creates (dbcompatibility 'B'):
     /// nvarchar, datetime, blob and int AUTO_INCREMENT, and a cast takes nvarchar; the MySQL collation utf8_general_ci
     /// is taken (and left out here); length() takes a number (as its text); an update's SET may name its columns
@@ -223,6 +223,7 @@ internal static partial class CDBCommonPINVOKE {
         sql = Regex.Replace(sql, @"\bint\s+AUTO_INCREMENT\b", "serial", i);
       }
       sql = Regex.Replace(sql, @"\bas\s+nvarchar\b", "as varchar", i);
+      sql = Regex.Replace(sql, @"\brownum\b", "row_number() over ()", i);
       sql = Regex.Replace(sql, @"(\balter\s+table\s+\S+\s+)modify\s+(""[^""]*""|\w+)\s+(nvarchar\s*\(|datetime\b)?", m => m.Groups[1].Value + "alter column " + m.Groups[2].Value +
         " type " + (m.Groups[3].Value == "" ? "" : char.ToLowerInvariant(m.Groups[3].Value[0]) == 'n' ? "varchar(" : "timestamp"), i);
       sql = Regex.Replace(sql, @"\s+collate\s+'?utf8_general_ci'?", "", i);

@@ -68,6 +68,30 @@ public class ConsoleQueueTests
         Assert.Empty(yesterday);
     }
 
+    /// <summary>The system log's today node over 120 entries (three pages of 50): the first page lists the newest
+    /// 50, and the pager's last page the oldest 20.</summary>
+    [Fact]
+    public async Task ASystemLogOfSeveralPagesIsListedPageByPage()
+    {
+        ConsoleTests.Install("es_console_logpages");
+        SyncServerTests.Sql("es_console_logpages", "insert into essystem.ES_SysLog (LogId, OpTime, FuncName, OpDesc) " +
+            "select n, date_trunc('day', now()) + n * interval '1 second', 'Login', 'entry ' || n from generate_series(1, 120) n");
+        List<string> first = null, last = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var vm = Main();
+            List<string> Listed() => Enumerable.Range(0, vm.grd.RowCount).Select(i => Enumerable.Range(0, vm.grd.ColumnCount)
+                .Select(c => vm.grd.GetValText(i, c)).First(v => v.StartsWith("entry "))).ToList();
+            vm.TvSelectionChanged(TvNodeKey.NodeKey(8, (int)NodeType.nodlog_today));
+            first = Listed();
+            ((PageViewModel)vm.pgGrid.DataContext).PageData(PageOpt.PageLast);
+            vm.PageIndexChanged();
+            last = Listed();
+        }, CancellationToken.None);
+        Assert.Equal(Enumerable.Range(71, 50).Reverse().Select(n => "entry " + n), first);
+        Assert.Equal(Enumerable.Range(1, 20).Reverse().Select(n => "entry " + n), last);
+    }
+
     [Fact]
     public async Task MailQueueEntryIsDeletedByFilter()
     {
