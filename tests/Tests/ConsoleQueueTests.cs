@@ -171,7 +171,7 @@ public class ConsoleQueueTests
     }
 
     /// <summary>The IM queue's waiting node lists the queue newest first; frm_ImFilter's search by text shows one
-    /// message under the results node, and clearing the waiting node empties the queue.</summary>
+    /// message under the results node, and clearing the waiting node (its menu, the confirmation agreed to) empties the queue.</summary>
     [Fact]
     public async Task TheImQueueIsListedFilteredAndCleared()
     {
@@ -184,22 +184,27 @@ public class ConsoleQueueTests
         f.NotSendChecked = true;
         Assert.Contains(await ConsoleTests.Messages(f, () => f.OkCommand.Execute(null)), m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK);
         List<string> waiting = null, found = null;
-        MainViewModel vm = null;
         await AvaloniaTestApp.Session.Dispatch(() =>
         {
-            vm = Main();
+            var vm = Main();
             List<string> Listed() => Enumerable.Range(0, vm.grd.RowCount).Select(i => string.Join("|", Enumerable.Range(0, vm.grd.ColumnCount).Select(c => vm.grd.GetValText(i, c)))).ToList();
             vm.TvSelectionChanged(TvNodeKey.NodeKey(36, (int)NodeType.nodImWaitNormal));
             waiting = Listed();
             vm.ImFilter = f.Filter;
             vm.TvSelectionChanged(TvNodeKey.NodeKey(35, (int)NodeType.nodImResult));
             found = Listed();
-            vm.TvSelectionChanged(TvNodeKey.NodeKey(36, (int)NodeType.nodImWaitNormal));
         }, CancellationToken.None);
         Assert.Equal(2, waiting.Count);
         Assert.Contains("hello bob", waiting[0]);
         Assert.Contains("hello alice", Assert.Single(found));
-        await ConsoleTests.Messages(vm, () => _ = vm.ClearIm());
+        await AvaloniaTestApp.Session.Dispatch(async () =>
+        {
+            var w = await ConsoleTests.Shown();
+            ((MainViewModel)w.DataContext).TvSelectionChanged(TvNodeKey.NodeKey(36, (int)NodeType.nodImWaitNormal));
+            await ConsoleTests.Agree(w, "mnClearIm");
+            w.Close();
+            return 0;
+        }, CancellationToken.None);
         Assert.Equal(0L, TestDb.Scalar("es_console_imq", "select count(*) from essystem.ES_ImQ"));
     }
 

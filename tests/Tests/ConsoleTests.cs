@@ -70,6 +70,30 @@ public class ConsoleTests
         }, CancellationToken.None);
     }
 
+    /// <summary>The main window shown (a confirmation needs its owner shown), its controls handed to its view
+    /// model by its Loaded handler; the login that handler starts is stopped.</summary>
+    internal static async Task<frm_Main> Shown()
+    {
+        var w = new frm_Main();
+        w.Show();
+        for (int i = 0; i < 500 && Global.MainWnd != w; i++) await Task.Delay(10);
+        ((Avalonia.Threading.DispatcherTimer)typeof(frm_Main).GetField("Timer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(w)).Stop();
+        return w;
+    }
+
+    /// <summary>Clicks the window's menu item and then the default button (OK or Yes) of the confirmation it
+    /// asks, as a user agreeing does; on the UI thread.</summary>
+    internal static async Task Agree(Window w, string menuItem)
+    {
+        w.FindControl<MenuItem>(menuItem).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        for (int i = 0; i < 500 && w.OwnedWindows.Count == 0; i++) await Task.Delay(10);
+        var box = Assert.Single(w.OwnedWindows);
+        Avalonia.LogicalTree.LogicalExtensions.GetLogicalDescendants(box).OfType<Button>().First(b => b.IsDefault)
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        for (int i = 0; i < 500 && w.OwnedWindows.Count > 0; i++) await Task.Delay(10);
+        await Task.Delay(200);
+    }
+
     [Fact]
     public async Task LoginIsAcceptedWithTheSysAdminPasswordAndRefusedWithAnother()
     {
@@ -109,7 +133,7 @@ public class ConsoleTests
     }
 
     /// <summary>The global address book's departments: saved through frm_Dept's view model, put in
-    /// order through frm_DeptOrder's and deleted through the main window's DeptDel.</summary>
+    /// order through frm_DeptOrder's and deleted through the main window's menu, its confirmation agreed to.</summary>
     [Fact]
     public async Task ADepartmentIsAddedPutInOrderAndDeleted()
     {
@@ -143,15 +167,17 @@ public class ConsoleTests
         Assert.Contains(moved, m => m.Command == CESEnum_WinMessageCommand.OK);
         Assert.Equal((1, 2), (Dept("D12").OrdNum, Dept("D11").OrdNum));
 
-        var main = new MainViewModel();
-        await Messages(main, () =>
+        await AvaloniaTestApp.Session.Dispatch(async () =>
         {
-            main.tv = new UC_TreeView();
+            var w = await Shown();
+            var main = (MainViewModel)w.DataContext;
             main.tv.AddNode(TvNodeKey.NodeKey(58, 59), "", "", "dept");
             main.InitGlobalDept();
             main.tv.SelectedItem = main.tv.GetNode(TvNodeKey.NodeKey((int)NodeType.nodDept, Dept("D11").Id));
-            main.DeptDel();
-        });
+            await Agree(w, "mnDeptDel");
+            w.Close();
+            return 0;
+        }, CancellationToken.None);
         Assert.Null(Dept("D11"));
         Assert.NotNull(Dept("D12"));
     }
@@ -190,16 +216,19 @@ public class ConsoleTests
         Assert.Equal(2, repo.GetOne("zhang", CESEnum_KeyName.KeyName_login).AccState);
 
         // The department's node lists the user (through its path) and the grid's delete removes it.
-        var main = new MainViewModel();
         string listed = null;
-        await Messages(main, () =>
+        await AvaloniaTestApp.Session.Dispatch(async () =>
         {
-            ConsoleQueueTests.Attach(main, new frm_Main());
+            var w = await Shown();
+            var main = (MainViewModel)w.DataContext;
             main.TvSelectionChanged(TvNodeKey.NodeKey((int)NodeType.nodDept, deptId));
             listed = main.grd.RowCount > 0 ? main.grd.GetValText(0, 3) : "";
             main.grd.CurrentRowIndex = 0;
-            main.DelUser();
-        });
+            main.grd.SetRowChecked(0, true);
+            await Agree(w, "mndel");
+            w.Close();
+            return 0;
+        }, CancellationToken.None);
         Assert.Equal("zhang", listed);
         Assert.Null(repo.GetOne("zhang", CESEnum_KeyName.KeyName_login));
     }

@@ -691,7 +691,7 @@ public partial class frm_Main : frm_Base
     private async void OnClearIm(object sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         // Any answer other than Yes leaves the message queue untouched.
-        if (await this.ShowConfirmMessage(ResourceControl.LoadResString(52869, "确定要清除消息？")) != MsBox.Avalonia.Enums.ButtonResult.Yes) return;
+        if (await this.ShowConfirmMessage(ResourceControl.LoadResString(52869, "确定要清除消息？"), "", MsBox.Avalonia.Enums.ButtonEnum.YesNo) != MsBox.Avalonia.Enums.ButtonResult.Yes) return;
         MainViewModel mvm = (MainViewModel)DataContext;
         mvm.ClearIm();
     }
@@ -701,7 +701,7 @@ public partial class frm_Main : frm_Base
         TreeNode tn = tv.SelectedItem;
         // The confirmation text puts the selected tree node's name in place of the @ in the
         // resource string, so the user sees exactly which department will be removed.
-        if ((await this.ShowConfirmMessage(ResourceControl.GetErrMsg(ResourceControl.LoadResString("R57741", "确定要删除 @ ?"), new string[] { tn.NodeName }))) != MsBox.Avalonia.Enums.ButtonResult.Yes) return;
+        if ((await this.ShowConfirmMessage(ResourceControl.GetErrMsg(ResourceControl.LoadResString("R57741", "确定要删除 @ ?"), new string[] { tn.NodeName }), "", MsBox.Avalonia.Enums.ButtonEnum.YesNo)) != MsBox.Avalonia.Enums.ButtonResult.Yes) return;
         MainViewModel mvm = (MainViewModel)DataContext;
         mvm.DeptDel();
     }

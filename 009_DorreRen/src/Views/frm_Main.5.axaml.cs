@@ -48,7 +48,7 @@ public partial class frm_Main : frm_Base
             var Del = ((MainViewModel)this.DataContext).GetDelName();
             if (!string.IsNullOrEmpty(Del))
             {
-                var Ret = await ShowConfirmMessage(ResourceControl.GetErrMsg(52756, Del), "");
+                var Ret = await ShowConfirmMessage(ResourceControl.GetErrMsg(52756, Del), "", ButtonEnum.YesNo);
 
                 if (Ret != ButtonResult.Yes)
                 {
@@ -112,7 +112,7 @@ public partial class frm_Main : frm_Base
                     // This confirmation is separate from the name-based one above. Declining it
                     // returns without adding a cancel log.
                     var ret1 =
-                        await ShowConfirmMessage(ResourceControl.GetErrMsg(52832), "");
+                        await ShowConfirmMessage(ResourceControl.GetErrMsg(52832), "", ButtonEnum.YesNo);
 
                     if (ret1 != ButtonResult.Yes)
                     {
@@ -143,7 +143,7 @@ public partial class frm_Main : frm_Base
                     }
 
                     var ret2 =
-                        await ShowConfirmMessage(ResourceControl.GetErrMsg(52832), "");
+                        await ShowConfirmMessage(ResourceControl.GetErrMsg(52832), "", ButtonEnum.YesNo);
 
                     if (ret2 != ButtonResult.Yes)
                     {
