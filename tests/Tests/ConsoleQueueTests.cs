@@ -452,14 +452,14 @@ public class ConsoleBackupTests
         Assert.Equal(1L, TestDb.Scalar("esmasterdb", "select count(*) from information_schema.views where table_schema = 'esapp1' and table_name = 'es_v_homeinfo'"));
     }
 
-    /// <summary>A new application made through frm_AppNew's view model (its database a copy of ESModel) is
+    /// <summary>A new application made through frm_AppNew's window and view model (its database a copy of ESModel) is
     /// listed under the main window's applications node.</summary>
     [Fact]
     public async Task AnApplicationIsCreatedAndListed()
     {
         Install();
         AppNewViewModel vm = null;
-        await AvaloniaTestApp.Session.Dispatch(() => vm = new AppNewViewModel(), CancellationToken.None);
+        await AvaloniaTestApp.Session.Dispatch(() => vm = (AppNewViewModel)new frm_AppNew().DataContext, CancellationToken.None);
         var sent = await ConsoleTests.Messages(vm, () =>
         {
             vm.AppNewModel.AppName = "Sales";
