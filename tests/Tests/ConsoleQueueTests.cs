@@ -232,6 +232,52 @@ public class ConsoleQueueTests
         Assert.Equal(before, after);
     }
 
+    /// <summary>The service node at a commercial feature level (behind the licence check): each row's menu offers
+    /// 设置, which opens the row's settings window; a stopped service's row also offers 启动, a row that runs no
+    /// service neither 启动 nor 停止.</summary>
+    [Fact]
+    public async Task EachServiceRowOpensItsSettingsFromTheNodeMenu()
+    {
+        ConsoleTests.Install("es_console_srvset");
+        int feature = Global.g_connState.loginInfo.feature;
+        Global.g_connState.loginInfo.feature = 7;
+        var rows = new Dictionary<int, string>();
+        try
+        {
+            MainViewModel vm = null;
+            int count = await AvaloniaTestApp.Session.Dispatch(async () =>
+            {
+                vm = Main();
+                vm.TvSelectionChanged(TvNodeKey.NodeKey(1, (int)NodeType.nodSrv));
+                for (int i = 0; i < 500 && vm.grd.RowCount == 0; i++) await Task.Delay(10);
+                return vm.grd.RowCount;
+            }, CancellationToken.None);
+            for (int r = 0; r < count; r++)
+            {
+                string menu = null;
+                int no = 0;
+                var sent = await ConsoleTests.Messages(vm, () =>
+                {
+                    vm.grd.CurrentRowIndex = r;
+                    vm.GrdSelectionChanged();
+                    menu = string.Join(",", vm.cm.Items.Cast<MenuItem>().Where(m => m.IsVisible && m.Name is "mnSet" or "mnStart" or "mnStop").Select(m => m.Name));
+                    no = vm.grd.GetValInt(r, 1);
+                    vm.SetCommand.Execute(null);
+                });
+                var form = sent.Where(m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OpenForm).Select(m => ((Type)PubHelper.GetPropertyValue(m.Data, "frmTyp")).Name);
+                rows[no] = menu + "|" + form.SingleOrDefault();
+            }
+        }
+        finally { Global.g_connState.loginInfo.feature = feature; }
+        Assert.Equal("mnSet,mnStart|frm_Ini", rows[(int)ServiceNo.sysService]);
+        Assert.Equal("mnSet|frm_SysOption", rows[(int)ServiceNo.sysOption]);
+        Assert.Equal("mnSet|frm_OpInterval", rows[(int)ServiceNo.OpInterval]);
+        Assert.Equal("mnSet,mnStart|frm_Sms", rows[(int)ServiceNo.smsService]);
+        Assert.Equal("mnSet|frm_Mail", rows[(int)ServiceNo.smtpService]);
+        foreach (var (no, form) in new[] { (ServiceNo.ESWebService, "frm_ESWeb"), (ServiceNo.ESBIService, "frm_ESBI") })
+            if (rows.ContainsKey((int)no)) Assert.Equal("mnSet,mnStart|" + form, rows[(int)no]);
+    }
+
     /// <summary>UC_LoginStats' chart: the online count that ending a session writes (ESSessionRepo.Terminate)
     /// is a point of the selected application's day.</summary>
     [Fact]

@@ -24,33 +24,43 @@ namespace DorreRen.Public
 
         private class LocalSvrAdmin : IDorreRen
         {
-            // Service number (ServiceNo), resource id of its name and unit name.
-            private static readonly (ServiceNo no, int resId, string unit)[] s_aServices =
-            {
-                (ServiceNo.sysService, 52733, Service.cstServiceName),
-                (ServiceNo.smsService, 52776, Service.cstSMCServiceName),
-                (ServiceNo.promptService, 52778, Service.cstIMService),
-                (ServiceNo.NFSService, 52863, Service.cstNFSService),
-                (ServiceNo.ShareDocService, 52860, Service.cstShareDocService),
-                (ServiceNo.AiService, 87307, Service.cstAisService),
-                (ServiceNo.ESWebService, 87325, Service.cstESWebService),
-                (ServiceNo.ESBIService, 87326, Service.cstESBIService),
-            };
-
             /// <summary>
-            /// One record per installed service (every one with isDebug): number, name, resource id
-            /// of its state (52779 running, 52782 stopped) and unit name.
+            /// The service node's rows as the console lists them (MainViewModel.6.cs): number, name,
+            /// resource id of the enabled state (52780 enabled, 52781 not enabled, 0 where the row has
+            /// none) and the run state that the node's menu compares (运行, 停止, or "-" where the row
+            /// runs no service). The SMS, mail, network-drive, AI, ESWeb and ESBI rows need a feature
+            /// level above 0; a service's row needs its unit (every one with isDebug).
             /// </summary>
             public void Services_GetList(ref string rs, bool isDebug)
             {
-                var recs = new List<string>();
-                foreach (var s in s_aServices)
+                Global.g_oImSetting ??= Global.GetImSetting();
+                Global.g_oShareDocSetting ??= Global.m_oESSysSettingRepo.GetShareDocSetting();
+                bool commercial = Global.g_connState.loginInfo.feature > 0;
+                bool Has(params string[] units) => isDebug || units.All(Service.CheckServiceExists);
+                string Run(params string[] units) => units.All(Service.CheckServiceRunning) ? ResourceControl.LoadResString(52779, "运行") : ResourceControl.LoadResString(52782, "停止");
+                int Use(bool on) => on ? 52780 : 52781;
+                var recs = new List<(ServiceNo no, string name, int use, string run)>
                 {
-                    if (!isDebug && !Service.CheckServiceExists(s.unit)) continue;
-                    int state = Service.CheckServiceRunning(s.unit) ? 52779 : 52782;
-                    recs.Add($"{(int)s.no},{ResourceControl.LoadResString(s.resId, s.unit)},{state},{s.unit}");
+                    (ServiceNo.sysService, ResourceControl.LoadResString(52733, Service.cstServiceName), 0, Run(Service.cstServiceName)),
+                    (ServiceNo.sysOption, ResourceControl.LoadResString(52836, "设置操作记录保留时间（天）"), 0, "-"),
+                    (ServiceNo.OpInterval, ResourceControl.LoadResString(52837, "操作间隔"), 0, "-"),
+                };
+                if (commercial)
+                {
+                    recs.Add((ServiceNo.smsService, ResourceControl.LoadResString(52776, Service.cstSMCServiceName), Use(Global.GetSmsSetting().IfUse), Run(Service.cstSMCServiceName)));
+                    recs.Add((ServiceNo.smtpService, ResourceControl.LoadResString(52777, "SMTP服务"), Use(Global.GetSmtpSetting().UseSmtp), "-"));
+                    if (Has(Service.cstNFSService)) recs.Add((ServiceNo.NFSService, ResourceControl.LoadResString(52863, "网盘服务"), 0, Run(Service.cstNFSService)));
                 }
-                rs = string.Join(";", recs);
+                if (Has(Service.cstIMService)) recs.Add((ServiceNo.promptService, ResourceControl.LoadResString(52778, "即时通讯服务"), Use(Global.UseImServer()), Run(Service.cstIMService)));
+                if (Has(Service.cstShareDocService)) recs.Add((ServiceNo.ShareDocService, ResourceControl.LoadResString(52860, "共享文档服务"), Use(Global.UseShareDocServer()), Run(Service.cstShareDocService)));
+                if (commercial)
+                {
+                    if (Has(Service.cstAisService, Service.cstAimService)) recs.Add((ServiceNo.AiService, ResourceControl.LoadResString(87307, "AI助手"), Use(Global.UseAIServer()),
+                        Run(Service.cstAisService, Service.cstAimService, Service.cstNginxService)));
+                    if (Has(Service.cstESWebService)) recs.Add((ServiceNo.ESWebService, ResourceControl.LoadResString("87325", "ESWeb服务"), 0, Run(Service.cstESWebService)));
+                    if (Has(Service.cstESBIService)) recs.Add((ServiceNo.ESBIService, ResourceControl.LoadResString("87326", "ESBI服务"), 0, Run(Service.cstESBIService)));
+                }
+                rs = string.Join(";", recs.Select(r => $"{(int)r.no},{r.name},{r.use},{r.run}"));
             }
         }
     }
