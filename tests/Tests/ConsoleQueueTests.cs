@@ -68,6 +68,30 @@ public class ConsoleQueueTests
         Assert.Empty(yesterday);
     }
 
+    /// <summary>The system log's today node over 120 entries (three pages of 50): the first page lists the newest
+    /// 50, and the pager's last page the oldest 20.</summary>
+    [Fact]
+    public async Task ASystemLogOfSeveralPagesIsListedPageByPage()
+    {
+        ConsoleTests.Install("es_console_logpages");
+        SyncServerTests.Sql("es_console_logpages", "insert into essystem.ES_SysLog (LogId, OpTime, FuncName, OpDesc) " +
+            "select n, date_trunc('day', now()) + n * interval '1 second', 'Login', 'entry ' || n from generate_series(1, 120) n");
+        List<string> first = null, last = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var vm = Main();
+            List<string> Listed() => Enumerable.Range(0, vm.grd.RowCount).Select(i => Enumerable.Range(0, vm.grd.ColumnCount)
+                .Select(c => vm.grd.GetValText(i, c)).First(v => v.StartsWith("entry "))).ToList();
+            vm.TvSelectionChanged(TvNodeKey.NodeKey(8, (int)NodeType.nodlog_today));
+            first = Listed();
+            ((PageViewModel)vm.pgGrid.DataContext).PageData(PageOpt.PageLast);
+            vm.PageIndexChanged();
+            last = Listed();
+        }, CancellationToken.None);
+        Assert.Equal(Enumerable.Range(71, 50).Reverse().Select(n => "entry " + n), first);
+        Assert.Equal(Enumerable.Range(1, 20).Reverse().Select(n => "entry " + n), last);
+    }
+
     [Fact]
     public async Task MailQueueEntryIsDeletedByFilter()
     {
@@ -147,7 +171,7 @@ public class ConsoleQueueTests
     }
 
     /// <summary>The IM queue's waiting node lists the queue newest first; frm_ImFilter's search by text shows one
-    /// message under the results node, and clearing the waiting node empties the queue.</summary>
+    /// message under the results node, and clearing the waiting node (its menu, the confirmation agreed to) empties the queue.</summary>
     [Fact]
     public async Task TheImQueueIsListedFilteredAndCleared()
     {
@@ -160,22 +184,27 @@ public class ConsoleQueueTests
         f.NotSendChecked = true;
         Assert.Contains(await ConsoleTests.Messages(f, () => f.OkCommand.Execute(null)), m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK);
         List<string> waiting = null, found = null;
-        MainViewModel vm = null;
         await AvaloniaTestApp.Session.Dispatch(() =>
         {
-            vm = Main();
+            var vm = Main();
             List<string> Listed() => Enumerable.Range(0, vm.grd.RowCount).Select(i => string.Join("|", Enumerable.Range(0, vm.grd.ColumnCount).Select(c => vm.grd.GetValText(i, c)))).ToList();
             vm.TvSelectionChanged(TvNodeKey.NodeKey(36, (int)NodeType.nodImWaitNormal));
             waiting = Listed();
             vm.ImFilter = f.Filter;
             vm.TvSelectionChanged(TvNodeKey.NodeKey(35, (int)NodeType.nodImResult));
             found = Listed();
-            vm.TvSelectionChanged(TvNodeKey.NodeKey(36, (int)NodeType.nodImWaitNormal));
         }, CancellationToken.None);
         Assert.Equal(2, waiting.Count);
         Assert.Contains("hello bob", waiting[0]);
         Assert.Contains("hello alice", Assert.Single(found));
-        await ConsoleTests.Messages(vm, () => _ = vm.ClearIm());
+        await AvaloniaTestApp.Session.Dispatch(async () =>
+        {
+            var w = await ConsoleTests.Shown();
+            ((MainViewModel)w.DataContext).TvSelectionChanged(TvNodeKey.NodeKey(36, (int)NodeType.nodImWaitNormal));
+            await ConsoleTests.Agree(w, "mnClearIm");
+            w.Close();
+            return 0;
+        }, CancellationToken.None);
         Assert.Equal(0L, TestDb.Scalar("es_console_imq", "select count(*) from essystem.ES_ImQ"));
     }
 
@@ -201,6 +230,52 @@ public class ConsoleQueueTests
         }, CancellationToken.None);
         Assert.NotEmpty(before);
         Assert.Equal(before, after);
+    }
+
+    /// <summary>The service node at a commercial feature level (behind the licence check): each row's menu offers
+    /// 设置, which opens the row's settings window; a stopped service's row also offers 启动, a row that runs no
+    /// service neither 启动 nor 停止.</summary>
+    [Fact]
+    public async Task EachServiceRowOpensItsSettingsFromTheNodeMenu()
+    {
+        ConsoleTests.Install("es_console_srvset");
+        int feature = Global.g_connState.loginInfo.feature;
+        Global.g_connState.loginInfo.feature = 7;
+        var rows = new Dictionary<int, string>();
+        try
+        {
+            MainViewModel vm = null;
+            int count = await AvaloniaTestApp.Session.Dispatch(async () =>
+            {
+                vm = Main();
+                vm.TvSelectionChanged(TvNodeKey.NodeKey(1, (int)NodeType.nodSrv));
+                for (int i = 0; i < 500 && vm.grd.RowCount == 0; i++) await Task.Delay(10);
+                return vm.grd.RowCount;
+            }, CancellationToken.None);
+            for (int r = 0; r < count; r++)
+            {
+                string menu = null;
+                int no = 0;
+                var sent = await ConsoleTests.Messages(vm, () =>
+                {
+                    vm.grd.CurrentRowIndex = r;
+                    vm.GrdSelectionChanged();
+                    menu = string.Join(",", vm.cm.Items.Cast<MenuItem>().Where(m => m.IsVisible && m.Name is "mnSet" or "mnStart" or "mnStop").Select(m => m.Name));
+                    no = vm.grd.GetValInt(r, 1);
+                    vm.SetCommand.Execute(null);
+                });
+                var form = sent.Where(m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OpenForm).Select(m => ((Type)PubHelper.GetPropertyValue(m.Data, "frmTyp")).Name);
+                rows[no] = menu + "|" + form.SingleOrDefault();
+            }
+        }
+        finally { Global.g_connState.loginInfo.feature = feature; }
+        Assert.Equal("mnSet,mnStart|frm_Ini", rows[(int)ServiceNo.sysService]);
+        Assert.Equal("mnSet|frm_SysOption", rows[(int)ServiceNo.sysOption]);
+        Assert.Equal("mnSet|frm_OpInterval", rows[(int)ServiceNo.OpInterval]);
+        Assert.Equal("mnSet,mnStart|frm_Sms", rows[(int)ServiceNo.smsService]);
+        Assert.Equal("mnSet|frm_Mail", rows[(int)ServiceNo.smtpService]);
+        foreach (var (no, form) in new[] { (ServiceNo.ESWebService, "frm_ESWeb"), (ServiceNo.ESBIService, "frm_ESBI") })
+            if (rows.ContainsKey((int)no)) Assert.Equal("mnSet,mnStart|" + form, rows[(int)no]);
     }
 
     /// <summary>UC_LoginStats' chart: the online count that ending a session writes (ESSessionRepo.Terminate)
@@ -423,14 +498,14 @@ public class ConsoleBackupTests
         Assert.Equal(1L, TestDb.Scalar("esmasterdb", "select count(*) from information_schema.views where table_schema = 'esapp1' and table_name = 'es_v_homeinfo'"));
     }
 
-    /// <summary>A new application made through frm_AppNew's view model (its database a copy of ESModel) is
+    /// <summary>A new application made through frm_AppNew's window and view model (its database a copy of ESModel) is
     /// listed under the main window's applications node.</summary>
     [Fact]
     public async Task AnApplicationIsCreatedAndListed()
     {
         Install();
         AppNewViewModel vm = null;
-        await AvaloniaTestApp.Session.Dispatch(() => vm = new AppNewViewModel(), CancellationToken.None);
+        await AvaloniaTestApp.Session.Dispatch(() => vm = (AppNewViewModel)new frm_AppNew().DataContext, CancellationToken.None);
         var sent = await ConsoleTests.Messages(vm, () =>
         {
             vm.AppNewModel.AppName = "Sales";
