@@ -46,6 +46,26 @@ public class ConsoleSettingsTests
         Assert.Equal(Global.m_oSysSetting.RegUserEnabled, back.RegUserEnabled);
     }
 
+    /// <summary>frm_Ini opens with server.ini's database port and account; a product the user picks
+    /// brings its own defaults.</summary>
+    [Fact]
+    public async Task SystemSettingsShowTheStoredDatabaseSettings()
+    {
+        ConsoleTests.Install("es_console_ini");
+        Global.GetSysOption();
+        string opened = null, picked = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var f = new frm_Ini();
+            var m = ((IniViewModel)f.DataContext).IniModel;
+            opened = m.DBPort + "|" + m.Uid;
+            m.DBProductSelected = m.DBProductSource[1];
+            picked = m.DBPort + "|" + m.Uid;
+        }, CancellationToken.None);
+        Assert.Equal($"{TestDb.Port}|postgres", opened);
+        Assert.Equal("54321|system", picked);
+    }
+
     [Fact]
     public async Task PasswordPolicyIsSavedAndThenEnforcedOnAPasswordChange()
     {

@@ -61,6 +61,8 @@ public partial class frm_Ini : frm_Base
 
     private void OnDBProductChanged(object sender, SelectionChangedEventArgs e)
     {
+        // The first selection is the stored product, shown on opening: its settings stay.
+        if (e.RemovedItems.Count == 0) return;
         var viewModel = (IniViewModel)this.DataContext;
         viewModel.DBProductChanged((ComboBoxKeyValue)((ComboBox)sender).SelectedItem);
 
