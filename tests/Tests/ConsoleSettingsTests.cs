@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using DorreRen.Messenger;
 using DorreRen.Models;
 using DorreRen.Public;
@@ -87,6 +88,34 @@ public class ConsoleSettingsTests
         Assert.False(users.SaveGlobalUser(ref u));
         u = new ES.ESUser { Login = "pwduser", Name = "pwduser", Pwd = "long-enough-1" };
         Assert.True(users.SaveGlobalUser(ref u), users.ErrDescription);
+    }
+
+    /// <summary>frm_SafeAcl's own controls: a limited read/write scope with its role, designers in a
+    /// limited scope, saved with the window's 保存 button.</summary>
+    [Fact]
+    public async Task AclPolicyIsSavedFromItsWindow()
+    {
+        ConsoleTests.Install("es_console_safeacl");
+        frm_SafeAcl f = null;
+        object vm = null;
+        await AvaloniaTestApp.Session.Dispatch(() => { f = new frm_SafeAcl(); vm = f.DataContext; }, CancellationToken.None);
+        T Tagged<T>(string tag) where T : Control => f.GetLogicalDescendants().OfType<T>().First(c => c.Tag as string == tag);
+        var sent = await ConsoleTests.Messages(vm, () =>
+        {
+            Tagged<RadioButton>("52305").IsChecked = true;
+            Tagged<CheckBox>("52306").IsChecked = true;
+            Tagged<RadioButton>("52310").IsChecked = true;
+            var combos = f.GetLogicalDescendants().OfType<ComboBox>().ToList();
+            combos[0].SelectedIndex = 1;
+            combos[1].SelectedIndex = 2;
+            Tagged<Button>("52312").Command.Execute(null);
+        });
+        Assert.Contains(sent, m => m.Command == CESEnum_WinMessageCommand.OK);
+
+        var repo = new ESGlobalSafeRepo();
+        repo.Connect(Global.g_connState, "", "");
+        var r = repo.GetAclRule();
+        Assert.Equal((1, 1, 1, 2, 2), (r.RWScope, r.RWDeptSet, r.RWRoleSet, r.DgnScope, r.DgnDeptSet));
     }
 
     [Fact]
