@@ -118,6 +118,23 @@ public class ConsoleSettingsTests
         Assert.Equal((1, 1, 1, 2, 2), (r.RWScope, r.RWDeptSet, r.RWRoleSet, r.DgnScope, r.DgnDeptSet));
     }
 
+    /// <summary>frm_SafeTmp's delete password and its switches are saved to ES_GlobalSafe and shown again.</summary>
+    [Fact]
+    public async Task TemplateSecurityIsSavedAndShownAgain()
+    {
+        ConsoleTests.Install("es_console_safetmp");
+        var vm = new SafeTmpViewModel();
+        vm.SafeTmpModel.DelTmp = true;
+        vm.SafeTmpModel.UserPwdChecked = false;
+        vm.SafeTmpModel.DelPwd = "del-1";
+        var sent = await ConsoleTests.Messages(vm, () => vm.OkCommand.Execute(null));
+        Assert.Contains(sent, m => m.Command == CESEnum_WinMessageCommand.OK);
+
+        var back = new SafeTmpViewModel().SafeTmpModel;
+        Assert.True(back.DelTmp);
+        Assert.Equal(DBHelper.SM3_Str("del-1"), back.DelPwd);
+    }
+
     [Fact]
     public async Task MailSettingsAreSavedAndATestMailReachesTheServer()
     {

@@ -130,7 +130,7 @@ namespace ES
                 BeginTrans(ref bIsBegTran);
 
                 // 更新主表
-                MainTable.SetFldValue("Id", 1, 1);
+                MainTable.SetFldValue("Id", 1, 1, 0);
                 string sUpdFlds = "DelTmpNeedPwd,DelTmpDataNeedPwd,DelAppNeedPwd,AllowUnprotect,DelPwd,PwdType";
                 if (!string.IsNullOrEmpty(pwd)) {
                     // 需要修改
