@@ -239,6 +239,45 @@ public class ConsoleTests
         Assert.Equal((zhang.Id.ToString(), "Zhang"), (us.UserIds, us.UserNames));
     }
 
+    /// <summary>frm_ImportDept's steps over an Excel file of two departments: while the second row has no
+    /// full name the wizard shows the import's own message and stays on its options step; once it has
+    /// one, 完成 imports both (the second under the first).</summary>
+    [Fact]
+    public async Task AnExcelFileOfDepartmentsIsImportedAfterItsBadRowIsReported()
+    {
+        Install("es_console_importdept");
+        SyncServerTests.Sql("es_console_importdept", "insert into essystem.ES_Application (AppId, AppName, Db) values (1, 'App1', 'ESApp1')");
+        string file = Path.Combine(Directory.CreateTempSubdirectory("importdept").FullName, "depts.xlsx");
+        async Task<(List<WinMessage>, int)> Import(string secondFullName)
+        {
+            var sheet = new System.Data.DataTable("Dept");
+            foreach (string c in "部门编号,部门名称,上级编号,部门全称".Split(',')) sheet.Columns.Add(c);
+            sheet.Rows.Add("D1", "Sales", "", "Sales");
+            sheet.Rows.Add("D2", "East", "D1", secondFullName);
+            new ExcelOperator().Export(sheet, file);
+            var vm = new ImportDeptViewModel();
+            var got = await Messages(vm, () =>
+            {
+                vm.grd = new UC_DataGrid();
+                vm.Init();
+                vm.ImportDeptModel.SelectFile = file;
+                typeof(ImportDeptViewModel).GetMethod("ReadExcel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(vm, new object[] { file });
+                for (int i = 0; i < 3; i++) vm.NextCommand.Execute(null);
+            });
+            return (got, vm.ImportDeptModel.TabSelectedIndex);
+        }
+        var (refused, step) = await Import("");
+        Assert.Contains(refused, m => (m.Data as MessageInfo)?.Text?.Contains("部门全称不能为空") == true);
+        Assert.Equal(1, step);
+
+        var (done, _) = await Import("Sales-East");
+        Assert.Contains(done, m => m.Command == CESEnum_WinMessageCommand.OK);
+        var repo = new ESDeptRepo();
+        repo.Connect(Global.g_connState);
+        var depts = repo.GetList(-1, "").Cast<ESDept>().ToList();
+        Assert.Equal(depts.Single(d => d.Name == "Sales").Id, depts.Single(d => d.Name == "East").SuperId);
+    }
+
     /// <summary>frm_ImportUser's three steps over an Excel file of two users: refused while the second
     /// row has no department (the import's own row check), imported once it has one (a department under another); then the main
     /// window's user and department exports.</summary>

@@ -96,10 +96,12 @@ public partial class ImportDeptViewModel : ViewModelBase
         if (ImportDeptModel.TabSelectedIndex == 0 &&
             int.Parse(ImportDeptModel.ImportSrcListSelected!.key.ToString()) == 1)
             ESDeptToDataTable();
-        // Each step runs before the index moves on, so a Step1 that stops on an error still
-        // advances to the next tab.
+        // Each step runs before the index moves on; a Step1 that stops on an error keeps the
+        // wizard on its tab.
         if (ImportDeptModel.TabSelectedIndex == 1)
-            Step1();
+        {
+            if (!Step1()) return;
+        }
         else if (ImportDeptModel.TabSelectedIndex == 2) Step2();
 
         ImportDeptModel.TabSelectedIndex++;
@@ -142,7 +144,7 @@ public partial class ImportDeptViewModel : ViewModelBase
                 eSMod.Name, "");
     }
 
-    private void Step1()
+    private bool Step1()
     {
         var repo = new ESDeptRepo();
 
@@ -171,7 +173,7 @@ public partial class ImportDeptViewModel : ViewModelBase
                     {
                         ShowErrorMessage("Name:" + dt.Rows[i][1] +
                                          ResourceControl.LoadResString("R51853", "部门全称不能为空"));
-                        return;
+                        return false;
                     }
 
                     tmp = deptList.FirstOrDefault(o => o.FullName == dt.Rows[i][3].ToString());
@@ -181,7 +183,7 @@ public partial class ImportDeptViewModel : ViewModelBase
                     {
                         ShowErrorMessage("Name:" + dt.Rows[i][1] +
                                          ResourceControl.LoadResString("R51854", "部门编号不能为空"));
-                        return;
+                        return false;
                     }
 
                     tmp = deptList.FirstOrDefault(o => o.No == dt.Rows[i][0].ToString());
@@ -208,6 +210,7 @@ public partial class ImportDeptViewModel : ViewModelBase
         // The grid receives a copy. Later edits to the operation are read back from the grid in
         // Step2, not from dt.
         BindGrd(dt.Copy());
+        return true;
     }
 
     private void Step2()
