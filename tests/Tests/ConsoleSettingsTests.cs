@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.LogicalTree;
 using DorreRen.Messenger;
 using DorreRen.Models;
 using DorreRen.Public;
@@ -46,6 +47,26 @@ public class ConsoleSettingsTests
         Assert.Equal(Global.m_oSysSetting.RegUserEnabled, back.RegUserEnabled);
     }
 
+    /// <summary>frm_Ini opens with server.ini's database port and account; a product the user picks
+    /// brings its own defaults.</summary>
+    [Fact]
+    public async Task SystemSettingsShowTheStoredDatabaseSettings()
+    {
+        ConsoleTests.Install("es_console_ini");
+        Global.GetSysOption();
+        string opened = null, picked = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var f = new frm_Ini();
+            var m = ((IniViewModel)f.DataContext).IniModel;
+            opened = m.DBPort + "|" + m.Uid;
+            m.DBProductSelected = m.DBProductSource[1];
+            picked = m.DBPort + "|" + m.Uid;
+        }, CancellationToken.None);
+        Assert.Equal($"{TestDb.Port}|postgres", opened);
+        Assert.Equal("54321|system", picked);
+    }
+
     [Fact]
     public async Task PasswordPolicyIsSavedAndThenEnforcedOnAPasswordChange()
     {
@@ -67,6 +88,51 @@ public class ConsoleSettingsTests
         Assert.False(users.SaveGlobalUser(ref u));
         u = new ES.ESUser { Login = "pwduser", Name = "pwduser", Pwd = "long-enough-1" };
         Assert.True(users.SaveGlobalUser(ref u), users.ErrDescription);
+    }
+
+    /// <summary>frm_SafeAcl's own controls: a limited read/write scope with its role, designers in a
+    /// limited scope, saved with the window's 保存 button.</summary>
+    [Fact]
+    public async Task AclPolicyIsSavedFromItsWindow()
+    {
+        ConsoleTests.Install("es_console_safeacl");
+        frm_SafeAcl f = null;
+        object vm = null;
+        await AvaloniaTestApp.Session.Dispatch(() => { f = new frm_SafeAcl(); vm = f.DataContext; }, CancellationToken.None);
+        T Tagged<T>(string tag) where T : Control => f.GetLogicalDescendants().OfType<T>().First(c => c.Tag as string == tag);
+        var sent = await ConsoleTests.Messages(vm, () =>
+        {
+            Tagged<RadioButton>("52305").IsChecked = true;
+            Tagged<CheckBox>("52306").IsChecked = true;
+            Tagged<RadioButton>("52310").IsChecked = true;
+            var combos = f.GetLogicalDescendants().OfType<ComboBox>().ToList();
+            combos[0].SelectedIndex = 1;
+            combos[1].SelectedIndex = 2;
+            Tagged<Button>("52312").Command.Execute(null);
+        });
+        Assert.Contains(sent, m => m.Command == CESEnum_WinMessageCommand.OK);
+
+        var repo = new ESGlobalSafeRepo();
+        repo.Connect(Global.g_connState, "", "");
+        var r = repo.GetAclRule();
+        Assert.Equal((1, 1, 1, 2, 2), (r.RWScope, r.RWDeptSet, r.RWRoleSet, r.DgnScope, r.DgnDeptSet));
+    }
+
+    /// <summary>frm_SafeTmp's delete password and its switches are saved to ES_GlobalSafe and shown again.</summary>
+    [Fact]
+    public async Task TemplateSecurityIsSavedAndShownAgain()
+    {
+        ConsoleTests.Install("es_console_safetmp");
+        var vm = new SafeTmpViewModel();
+        vm.SafeTmpModel.DelTmp = true;
+        vm.SafeTmpModel.UserPwdChecked = false;
+        vm.SafeTmpModel.DelPwd = "del-1";
+        var sent = await ConsoleTests.Messages(vm, () => vm.OkCommand.Execute(null));
+        Assert.Contains(sent, m => m.Command == CESEnum_WinMessageCommand.OK);
+
+        var back = new SafeTmpViewModel().SafeTmpModel;
+        Assert.True(back.DelTmp);
+        Assert.Equal(DBHelper.SM3_Str("del-1"), back.DelPwd);
     }
 
     [Fact]
