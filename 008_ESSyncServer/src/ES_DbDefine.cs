@@ -1135,7 +1135,7 @@ public enum CESEnum_TabStyle
     Layout = simple, FreeForm = simple, ESEnum_TabStyle_Form = simple, cstTsFixed = simple, emtsFixed = simple,
     emtsGeneral = simple, 尺寸完整固定 = simple, ts_Free = simple, TabSheet = simple, cestsStandard = simple,
     Vertical = byCol, eTabStyle_Vertical = byCol, eVertical = byCol, Row = byRow, TabRow = byRow, TbMulti = byRow,
-    VarRow = byRow, ESS_MULTPARA = byRow, Sn_M_ = byRow, Table_Grid = byRow, Grid = byRow, eTabStyle_Grid = byRow,
+    VarRow = byRow, ESS_MULTPARA = byRow, Sn_M_ = byRow, Table_Grid = cross, Grid = cross, eTabStyle_Grid = cross,
     emtsFormTable = byRow, 尺寸随内容扩展_从上向下 = byRow, 纵向大容量 = byCol, en_VerticalTableByRol = byRow, ts_TopLoop = byRow,
     Table = byRow, cestsTable = byRow, enLineData = byRow, 按区域 = byRow, 纵向排列的附属信息表 = byRow, VTab = byCol,
     Horizontal = byRow, eTabStyle_Horizon = byRow, eHorizontal = byRow, Col = byCol, TabCol = byCol, ColHorizontal = byCol,

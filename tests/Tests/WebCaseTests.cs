@@ -179,14 +179,22 @@ public class WebCaseFillTests : IClassFixture<WebApp>
         var tp = doc.DocumentElement;
         bool changed = false;
         new WebContentHelper(local).LoadWebContent2DB(ref tp, kk, ref changed);
-        var row = new List<cell>();
-        var head = new List<cell>();
+        var rows = new List<List<cell>>(); // each of the first flds fields in the cells of its range, vals in its first
         var tabs = doc.SelectNodes("//ts/t/f");
-        for (int i = 0; i < flds; i++) { row.Add(new cell { fid = ((XmlElement)tabs[i]).GetAttribute("i"), s = "0", v = i < vals.Length ? vals[i] : null }); head.Add(new cell()); }
+        for (int i = 0; i < flds; i++)
+        {
+            var f = (XmlElement)tabs[i];
+            int r1 = int.Parse(f.GetAttribute("r1"));
+            for (int r = r1; r <= int.Parse(f.GetAttribute("r2")); r++)
+            {
+                while (rows.Count < r) rows.Add(Enumerable.Range(0, flds).Select(_ => new cell()).ToList());
+                rows[r - 1][int.Parse(f.GetAttribute("c1")) - 1] = new cell { fid = f.GetAttribute("i"), s = "0", v = r == r1 && i < vals.Length ? vals[i] : null };
+            }
+        }
         var book = new SessionCaseBook
         {
             bookInfo = new CaseBookInfo { kk = kk, RtId = rtId, RcId = rcId, XlsFilePath = file, Visible = true, IsNew = isNew, TpXml = tp.OuterXml, TpXml_old = tp.OuterXml, RulesAll = new List<CaseBookRule>() },
-            xlBookData = new XlBookData { kk = kk, cells = new List<List<List<cell>>> { new List<List<cell>> { head, row } } },
+            xlBookData = new XlBookData { kk = kk, cells = new List<List<List<cell>>> { rows } },
         };
         var online = EsWeb::EsWeb.Utility.CacheHelper.WebCache.Get<Dictionary<string, string>>("_online_");
         string sesKey = System.Linq.Enumerable.Last(online, o => o.Value == st.loginInfo.sesId).Key;
@@ -251,6 +259,29 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         return tmp;
     }
 
+    /// <summary>A table by rows (Goods, Crates, Weight) of three rows at A4:C6 added to tmp, as the designer leaves it.</summary>
+    ESRtTable Rows(VeltaTra.cTmp tmp)
+    {
+        var det = new ESRtTable { RtId = tmp.RtId, Name = tmp.RtName + "Rows", Style = CESEnum_TabStyle.byRow };
+        det.Fields.Add(new ESCore.ESRtField { Name = "Goods", RealName = "Goods", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50 });
+        det.Fields.Add(new ESCore.ESRtField { Name = "Crates", RealName = "Crates", BaseType = CESEnum_BaseType.esBaseTypeNum });
+        det.Fields.Add(new ESCore.ESRtField { Name = "Weight", RealName = "Weight", BaseType = CESEnum_BaseType.esBaseTypeNum });
+        var repo = new ESDCore.ESRtTableRepo();
+        repo.Connect(_app.St);
+        Assert.True(repo.Add(ref det, true), repo.ErrDescription);
+        for (int i = 0; i < det.Fields.Count; i++)
+            TestDb.Scalar("es_web", $"update esapp1.ES_Rtts set SheetId = 1 where RttId = {det.Id}; update esapp1.ES_Rtfs set SheetId = 1, Rf = 4, Rt = 6, Cf = {i + 1}, Ct = {i + 1} where RtfId = {det.Fields[i].Id}");
+        return det;
+    }
+
+    /// <summary>The records of a case's table by rows as its detail lists them (Form/GetDetail): goods|crates|weight, comma-joined.</summary>
+    static async System.Threading.Tasks.Task<string> Detail(System.Net.Http.HttpClient c, VeltaTra.cTmp tmp, string rcId, ESRtTable det)
+    {
+        var detail = await WebApp.Post(c, "/api/Form/GetDetail", ("rtId", tmp.RtId), ("rcId", rcId), ("wiId", ""), ("tabId", det.Id.ToString()));
+        Assert.True(0 == (int)detail["ret"], detail.ToString());
+        return string.Join(",", detail["data"]["data"].Select(r => $"{r["goods"]}|{r["crates"]}|{r["weight"]}"));
+    }
+
     /// <summary>A new case of tmp as CaseNew leaves it in the session's local store once the template permit has passed,
     /// its book kept: its kk, its id and the store.</summary>
     internal static (string kk, string rcId, IDBAccessor local, SessionCaseBook book) New(ref CESTypeConnState st, VeltaTra.cTmp tmp, string css, int flds)
@@ -294,6 +325,30 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", opened.kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
         Assert.True(0 == (int)saved["ret"], saved.ToString());
         Assert.Equal("Pen 5", TestDb.Scalar("es_web", "select string_agg(item || ' ' || qty::float, ',') from esapp1.again"));
+    }
+
+    /// <summary>A new case of tmp, the cells given (row, column, value of its sheet) filled on the form (RepCase/Verify) and
+    /// saved (CaseSave): its id.</summary>
+    async System.Threading.Tasks.Task<string> Saved(System.Net.Http.HttpClient c, VeltaTra.cTmp tmp, string css, int flds, params (int r, int c, string v)[] cells)
+    {
+        var st = _app.St;
+        var (kk, rcId, _, _) = New(ref st, tmp, css, flds);
+        var verified = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", "[" + string.Join(",", cells.Select(x => $"{{\"t\":0,\"r\":{x.r},\"c\":{x.c},\"v\":\"{x.v}\"}}")) + "]"));
+        Assert.True(0 == (int)verified["ret"], verified.ToString());
+        var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        return rcId;
+    }
+
+    /// <summary>A table by rows of a new case filled on the form and saved keeps every field of its rows.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task EveryFieldOfATableByRowsIsSaved()
+    {
+        var tmp = Tmp("Loads", out _, out string css);
+        var det = Rows(tmp);
+        var c = await _app.LoggedIn();
+        string rcId = await Saved(c, tmp, css, 5, (3, 0, "Tea"), (3, 1, "5"), (3, 2, "12"), (4, 0, "Rice"), (4, 1, "2"), (4, 2, "40"));
+        Assert.Equal("Tea|5|12,Rice|2|40", await Detail(c, tmp, rcId, det));
     }
 
     /// <summary>The template's workbook downloaded (RepOffLine/GetDownUrl), filled with NPOI and uploaded (UploadExcel);

@@ -93,6 +93,7 @@ namespace EsWeb.Utility.ESWebCore
                 f.Rng0.SetRng(rf.Rf, rf.Cf, rf.Rt, rf.Ct, f.sheetId);
                 f.Rng.SetRng(rf.Rf, rf.Cf, rf.Rt, rf.Ct, f.sheetId);
                 t.AddFld(f);
+                t.FldsList = string.IsNullOrEmpty(t.FldsList) ? f.LocalName : t.FldsList + "," + f.LocalName;
             }
         }
 
