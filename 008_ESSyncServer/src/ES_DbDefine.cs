@@ -1137,7 +1137,7 @@ public enum CESEnum_TabStyle
     Vertical = byCol, eTabStyle_Vertical = byCol, eVertical = byCol, Row = byRow, TabRow = byRow, TbMulti = byRow,
     VarRow = byRow, ESS_MULTPARA = byRow, Sn_M_ = byRow, Table_Grid = cross, Grid = cross, eTabStyle_Grid = cross,
     emtsFormTable = byRow, 尺寸随内容扩展_从上向下 = byRow, 纵向大容量 = byCol, en_VerticalTableByRol = byRow, ts_TopLoop = byRow,
-    Table = byRow, cestsTable = byRow, enLineData = byRow, 按区域 = byRow, 纵向排列的附属信息表 = byRow, VTab = byCol,
+    Table = byRow, cestsTable = cross, enLineData = byRow, 按区域 = byRow, 纵向排列的附属信息表 = byRow, VTab = byCol,
     Horizontal = byRow, eTabStyle_Horizon = byRow, eHorizontal = byRow, Col = byCol, TabCol = byCol, ColHorizontal = byCol,
     HTab = byRow, emtsColTable = byCol, 尺寸随内容扩展_从左向右 = byCol, 横向大容量 = byRow, en_VerticalTableByCol = byCol,
     ts_LeftLoop = byCol, Sn_ = byCol, cstTsTwo = byCol, Cross = cross, CrossTab = cross, ESEnum_TabStyle_CrossTab = cross,

@@ -353,12 +353,13 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
 
     /// <summary>The template's workbook downloaded (RepOffLine/GetDownUrl), filled with NPOI and uploaded (UploadExcel);
     /// NewCaseByXl stops at the template permit, and behind it (the new case's book kept) the workbook's values read
-    /// into the case (019 SaveByXl) are saved.</summary>
+    /// into the case (019 SaveByXl) are saved, the rows of its table by rows with them.</summary>
     [Fact]
     public async System.Threading.Tasks.Task AnOfflineWorkbookFilledAndUploadedIsSaved()
     {
         var st = _app.St;
         var tmp = Tmp("Offline", out ESRtTable rtt, out string css);
+        var det = Rows(tmp);
         var c = await _app.LoggedIn();
         var url = await WebApp.Post(c, "/api/RepOffLine/GetDownUrl", ("tmpId", tmp.RtId), ("tmpName", "Offline"));
         Assert.True(0 == (int)url["ret"], url.ToString());
@@ -368,6 +369,13 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         var row = wb.GetSheetAt(0).CreateRow(1);
         row.CreateCell(0).SetCellValue("Ink");
         row.CreateCell(1).SetCellValue(7);
+        foreach (var (r, goods, crates, weight) in new[] { (3, "Tea", 5, 12), (4, "Rice", 2, 40) })
+        {
+            row = wb.GetSheetAt(0).CreateRow(r);
+            row.CreateCell(0).SetCellValue(goods);
+            row.CreateCell(1).SetCellValue(crates);
+            row.CreateCell(2).SetCellValue(weight);
+        }
         var ms = new MemoryStream();
         wb.Write(ms, true);
         var form = new System.Net.Http.MultipartFormDataContent();
@@ -389,6 +397,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
         Assert.True(0 == (int)saved["ret"], saved.ToString());
         Assert.Equal("Ink 7", TestDb.Scalar("es_web", $"select item || ' ' || qty::float from esapp1.offline where ExcelServerRcId = '{rcId}'"));
+        Assert.Equal("Tea|5|12,Rice|2|40", await Detail(c, tmp, rcId, det));
     }
     /// <summary>A picture cell whose data type takes only jpg files (api/Component/SaveDataType): RepFile/FileUpload refuses
     /// a png for it and takes a jpg (the field reads its type's limits through ES_v_Rtfs).</summary>

@@ -179,14 +179,15 @@ namespace RenreLix
 
             sh = int.Parse(tsTNode.GetAttribute("sh"));
             ISheet oSheet = m_oBook.GetSheetAt(sh - 1);
-            r1 = int.Parse(tsTNode.GetAttribute("r1"));
-            c1 = int.Parse(tsTNode.GetAttribute("c1"));
-            r2 = int.Parse(tsTNode.GetAttribute("r2"));
-            c2 = int.Parse(tsTNode.GetAttribute("c2"));
+            XmlElement fRng = (XmlElement)tsTNode.SelectSingleNode("f"); // the records span each field's range
+            r1 = int.Parse(fRng.GetAttribute("r1"));
+            c1 = int.Parse(fRng.GetAttribute("c1"));
+            r2 = int.Parse(fRng.GetAttribute("r2"));
+            c2 = int.Parse(fRng.GetAttribute("c2"));
 
             fldValType = int.Parse(tsTNode.GetAttribute("s"));// 这个地方用来区分 列表样式，是 '按列' (3) 还是 '按行' (2)
 
-            // The record count comes from the table range, e.g. r1=5, r2=9 gives 5 records. Ranges
+            // The record count comes from the field's range, e.g. r1=5, r2=9 gives 5 records. Ranges
             // enlarged earlier therefore add records here.
             if (fldValType == 2)
             {
