@@ -1117,6 +1117,7 @@ public class cGetData : BOSet
                 }
             }
 
+            addedSql = "";
             string _where = "";
             string whereData_sql = "";
             if (!string.IsNullOrEmpty(dataFilterXml))

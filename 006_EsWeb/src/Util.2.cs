@@ -2958,7 +2958,7 @@ namespace EsWeb
             var _c = c;
             IRow row;
             ICell cell;
-            ICellStyle linkStyle = null;
+            ICellStyle linkStyle = null, dateStyle = null;
             Action<IEnumerable<object>> a = (list) =>
             {
                 row = sheet.CreateRow(_r);
@@ -2987,6 +2987,16 @@ namespace EsWeb
                         if (v is int || v is double || v is float || v is short || v is long || v is decimal)
                         {
                             cell.SetCellValue(Convert.ToDouble(v));
+                        }
+                        else if (v is DateTime d)
+                        {
+                            cell.SetCellValue(d);
+                            if (dateStyle == null)
+                            {
+                                dateStyle = sheet.Workbook.CreateCellStyle();
+                                dateStyle.DataFormat = sheet.Workbook.CreateDataFormat().GetFormat("yyyy-mm-dd hh:mm:ss");
+                            }
+                            cell.CellStyle = dateStyle;
                         }
                         else
                         {

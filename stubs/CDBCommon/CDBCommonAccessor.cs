@@ -105,7 +105,7 @@ internal static partial class CDBCommonPINVOKE {
   internal class Accessor : Obj {
     internal string Server = "", Db = "", Token = "", SesId = "", IniInfo = "", LocalKey, SqliteFile = "";
     internal int Port, Dbms, Affected, ErrNum;
-    internal bool IsLocal, IsWeb, InBatch;
+    internal bool IsLocal, IsWeb, InBatch, HasTemp;
     internal string ErrDesc = "";
     internal DataSource Src;
     internal DbConnection Conn;
@@ -116,7 +116,8 @@ internal static partial class CDBCommonPINVOKE {
     int Kind => Sqlite ? dsSqlite : Src?.Dbms ?? Dbms;
 
     /// <summary>Runs one call: clears the error, records any failure in ErrNumber/ErrDescription.
-    /// A server connection is held only while a transaction is open.</summary>
+    /// A server connection is held only while a transaction is open or once a temporary table is made on it
+    /// (the table lives as long as the connection, as on the server).</summary>
     internal T Run<T>(T fail, Func<T> f) {
       lock (this) {
         ErrNum = 0; ErrDesc = "";
@@ -126,11 +127,11 @@ internal static partial class CDBCommonPINVOKE {
           ErrDesc = e.Message;
           return fail;
         } finally {
-          if (Tx == null && !Sqlite) Close();
+          if (Tx == null && !Sqlite && !HasTemp) Close();
         }
       }
     }
-    internal void Close() { EndTx(false); Conn?.Dispose(); Conn = null; }
+    internal void Close() { EndTx(false); Conn?.Dispose(); Conn = null; HasTemp = false; }
     internal void EndTx(bool commit) {
       if (Tx == null) return;
       DbTransaction t = Tx; Tx = null;
@@ -170,6 +171,7 @@ internal static partial class CDBCommonPINVOKE {
     /// as they are. "?" inside quotes or comments is left alone; with no args the SQL goes as given.</summary>
     DbCommand Cmd(string sql, List<Arg> args) {
       sql = OpenGaussOnly(sql);
+      HasTemp |= Regex.IsMatch(sql, @"\bcreate\s+temp(orary)?\s+table\b", RegexOptions.IgnoreCase);
       DbCommand cmd = Conn.CreateCommand();
       cmd.Transaction = Tx;
       if (args == null || args.Count == 0) { cmd.CommandText = sql; return cmd; }
@@ -209,7 +211,8 @@ internal static partial class CDBCommonPINVOKE {
     /// a table's columns take the types of the databases the program creates (dbcompatibility 'B'):
     /// nvarchar, datetime, blob and int AUTO_INCREMENT, and a cast takes nvarchar; the MySQL collation utf8_general_ci
     /// is taken (and left out here); length() takes a number (as its text); an update's SET may name its columns
-    /// under the table's alias ("update t a set a.col = ..."); an anonymous block ([declare] begin ... end) runs as a do block.</summary>
+    /// under the table's alias ("update t a set a.col = ..."); an anonymous block ([declare] begin ... end) runs as a do block,
+    /// its "execute immediate '...'" as execute of that SQL taken as above.</summary>
     string OpenGaussOnly(string sql) {
       if (Sqlite || Kind != dsOpenGauss) return sql;
       const RegexOptions i = RegexOptions.IgnoreCase;
@@ -258,7 +261,8 @@ internal static partial class CDBCommonPINVOKE {
         sql = sql.Remove(m.Groups[2].Index, m.Groups[2].Length);
       }
       sql = Regex.Replace(sql, @"^\s*delete(?>\s+)(?!from\b)", "delete from ", i);
-      if (Regex.IsMatch(sql, @"^\s*(declare\s+)?begin\s+.*\bend\s*;?\s*$", i | RegexOptions.Singleline)) return "do $es$ " + sql + " $es$";
+      if (Regex.IsMatch(sql, @"^\s*(declare\s+)?begin\s+.*\bend\s*;?\s*$", i | RegexOptions.Singleline))
+        return "do $es$ " + Regex.Replace(sql, @"\bexecute\s+immediate\s+'((?:[^']|'')*)'", m => "execute '" + OpenGaussOnly(m.Groups[1].Value.Replace("''", "'")).Replace("'", "''") + "'", i) + " $es$";
       var exec = Regex.Match(sql, @"^\s*exec\s+(\w+)\s*(.*?)\s*$", i | RegexOptions.Singleline);
       if (exec.Success) sql = "call " + exec.Groups[1].Value + " (" + exec.Groups[2].Value.Trim('(', ')') + ")";
       Match call = Regex.Match(sql, @"^\s*call\s+([\w.""]+)\s*\(", i);

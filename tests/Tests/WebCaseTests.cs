@@ -351,6 +351,26 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal("Tea|5|12,Rice|2|40", await Detail(c, tmp, rcId, det));
     }
 
+    /// <summary>Two saved cases exported from the list by their ids (Form/ExportAsync, type 1): the template's sheet holds each
+    /// with its date as a date, the sheet of the table by rows the rows of both.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task SeveralCasesAreExportedWithTheirRows()
+    {
+        var tmp = Tmp("Ships", out _, out string css, new ESCore.ESRtField { Name = "Sent", RealName = "Sent", BaseType = CESEnum_BaseType.esBaseTypeDate });
+        Rows(tmp);
+        var c = await _app.LoggedIn();
+        string pen = await Saved(c, tmp, css, 6, (1, 0, "Pen"), (1, 1, "3"), (1, 2, "2024-05-01"), (3, 0, "Tea"), (3, 1, "5"), (3, 2, "12"));
+        string ink = await Saved(c, tmp, css, 6, (1, 0, "Ink"), (1, 1, "7"), (1, 2, "2024-06-02"), (3, 0, "Rice"), (3, 1, "2"), (3, 2, "40"));
+        var started = await WebApp.Post(c, "/api/Form/ExportAsync", ("rtId", tmp.RtId), ("type", "1"), ("ids", pen), ("ids", ink));
+        Assert.True(0 == (int)started["ret"], started.ToString());
+        var book = new XSSFWorkbook(await WebFormTests.Exported(c, (string)started["data"]["token"]));
+        var cases = book.GetSheet("Ships");
+        Assert.Equal(new[] { ("Ink", new DateTime(2024, 6, 2)), ("Pen", new DateTime(2024, 5, 1)) },
+            new[] { 1, 2 }.Select(r => (cases.GetRow(r).GetCell(0).StringCellValue, (DateTime)cases.GetRow(r).GetCell(2).DateCellValue)));
+        var rows = book.GetSheet("ShipsRows");
+        Assert.Equal("Rice|2|40,Tea|5|12", string.Join(",", new[] { 1, 2 }.Select(r => string.Join("|", rows.GetRow(r).Cells.Take(3)))));
+    }
+
     /// <summary>The template's workbook downloaded (RepOffLine/GetDownUrl), filled with NPOI and uploaded (UploadExcel);
     /// NewCaseByXl stops at the template permit, and behind it (the new case's book kept) the workbook's values read
     /// into the case (019 SaveByXl) are saved, the rows of its table by rows with them.</summary>
