@@ -128,7 +128,7 @@ public class WebFormTests : IClassFixture<WebApp>
     }
 
     /// <summary>A workbook uploaded (File/Upload), read for the template's table (GetExcelData) and imported
-    /// (SaveInitData from the workbook, dataSource 1) gives the table its rows, each a case of its own.</summary>
+    /// (SaveInitData from the workbook, dataSource 1) gives the table its rows, each a case of its own in the list (GetData).</summary>
     [Fact]
     public async Task AWorkbookImportedGivesTheTemplateItsCases()
     {
@@ -139,7 +139,10 @@ public class WebFormTests : IClassFixture<WebApp>
             new ESRtField { Name = "Code", RealName = "Code", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", IsPk = true },
             new ESRtField { Name = "Title", RealName = "Title", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50, InnerType = "nvarchar(50)" });
         await Import(c, tmp.RtId, rtt, "Stock", new[] { new[] { "Code", "Title" }, new[] { "A1", "Pen" }, new[] { "A2", "Ink" } });
-        Assert.Equal("Pen,Ink", (string)TestDb.Scalar("es_web", "select string_agg(s.title, ',' order by s.code) from esapp1.stock s join esapp1.ES_RepCase r on r.rcId = s.excelserverrcid and r.rtId = s.excelserverrtid"));
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, UserId, R, Oper) values ({tmp.ObjId}, '{tmp.RtId}', 1, 1, 1)");
+        var list = await WebApp.Post(c, "/api/Form/GetData", ("rtId", tmp.RtId));
+        Assert.True(0 == (int)list["ret"], list.ToString());
+        Assert.Equal("A1 Pen,A2 Ink", string.Join(",", list["data"]["data"].Select(r => r["code"] + " " + r["title"]).OrderBy(r => r)));
     }
 
     /// <summary>A workbook imported into a template with a flow (SaveInitData, wftType 1 and its start task) starts the
