@@ -1785,7 +1785,7 @@ namespace EsWeb
                 path = path.Substring(2);
             }
             path = path.Replace('/', Path.DirectorySeparatorChar);
-            return App.ContentRootPath + path;
+            return Path.TrimEndingDirectorySeparator(App.ContentRootPath) + Path.DirectorySeparatorChar + path;
         }
         /// <summary>
         /// 不存在的话，取缺省值

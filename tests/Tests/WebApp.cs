@@ -42,7 +42,7 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
-        builder.UseContentRoot(AppContext.BaseDirectory);
+        builder.UseContentRoot(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)); // no trailing separator, as the program's own start gives it
         builder.ConfigureTestServices(s => s.AddTransient<IStartupFilter>(p => new BehindTheCheck(_st)));
     }
 
