@@ -31,6 +31,19 @@ public class WebAdminTests : IClassFixture<WebApp>
         Assert.Null(TestDb.Scalar("es_web", "select 1 from information_schema.schemata where schema_name = 'esapp2'"));
     }
 
+    /// <summary>An application's option "direct SQL" set by the system admin (SaveSysOpt, kept in the application's
+    /// ES_GlobalSafe) is read back with the system options (GetSysOpt).</summary>
+    [Fact]
+    public async Task AnApplicationsDirectSqlOptionIsSavedAndReadBack()
+    {
+        var c = _app.CreateClient();
+        c.DefaultRequestHeaders.Add("estoken", await c.GetStringAsync("/test/login?db=ESSystem"));
+        var saved = await WebApp.Post(c, "/api/SysAdmin/SaveSysOpt", ("timeOut", "0"), ("directSql[ESApp1]", "true"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var opt = await WebApp.Post(c, "/api/SysAdmin/GetSysOpt");
+        Assert.True(true == (bool?)opt["data"]?["directSqlOpt"]?["ESApp1"], opt.ToString());
+    }
+
     /// <summary>A log backup plan saved by the system admin is listed (ESSystem's ES_v_LogBkPlan); the save's notice to
     /// the application server after it is refused here, so its answer is that error.</summary>
     [Fact]

@@ -47,4 +47,19 @@ public class WebTests
         Assert.True(r["data"] != null, r.ToString());
         Assert.Equal(3, (int)r["data"]["cols"]);
     }
+
+    /// <summary>The login page's setting (Frame/SaveLoginSetting) and the home layout (SaveHome, its JSON in the form field
+    /// "layout") saved into ES_HomeInfo.WebSetting are read back (GetLoginSetting, GetHome).</summary>
+    [Fact]
+    public async Task ALoginSettingAndAHomeLayoutSavedAreReadBack()
+    {
+        var c = await _app.LoggedIn();
+        var saved = await WebApp.Post(c, "/api/Frame/SaveLoginSetting", ("Title", "Welcome"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        saved = await WebApp.Post(c, "/api/Frame/SaveHome", ("layout", "{\"cols\":2}"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var login = await WebApp.Post(c, "/api/Frame/GetLoginSetting");
+        Assert.True("Welcome" == (string)login["data"]["loginSetting"]?["title"], login.ToString());
+        Assert.Equal(2, (int)(await WebApp.Post(c, "/api/Frame/GetHome"))["data"]["cols"]);
+    }
 }

@@ -132,8 +132,7 @@ namespace CLESRepo
             AddFldInMain("CustomAppTitle", ESDataTypes.Int, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true);
             AddFldInMain("AppBackgroundImage", ESDataTypes.Image, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true, "AppBackgroundImage");
 
-            // DirectSql is also declared in the ES_GlobalSafe sub table. _SetBO writes the same
-            // flag to both tables.
+            // DirectSql is ES_GlobalSafe's (the sub table, which _SetBO writes); ES_v_HomeInfo reads it from there.
             AddFldInMain("DirectSql", ESDataTypes.Int, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, false, CESEnum_SysId.none, true, "", "", 0, false, true);
             // The fields from here on are declared with an empty display name.
             AddFldInMain("TodoOrderBy", ESDataTypes.Int, "", "", 0, false, CESEnum_SysId.none, false, "", "", 0, false, true);
@@ -418,7 +417,7 @@ namespace CLESRepo
 
             // Id is pinned to 1 whatever the entity holds, which keeps every save on the single
             // settings row.
-            MainTable.SetFldValue("Id", 1, 1);
+            MainTable.SetFldValue("Id", 1, (object)1);
             // UpdTime is stamped with the current time on each save. Any value on the entity is
             // ignored.
             MainTable.SetFldValueCurrentTime("UpdTime", 0);
@@ -549,7 +548,7 @@ namespace CLESRepo
             BOTable t1 = SubTable("ES_GlobalSafe");
             // The sub table row is also keyed to Id 1, to match the main row through the
             // one-to-one link.
-            t1.SetFldValue("Id", 1, 1);
+            t1.SetFldValue("Id", 1, (object)1);
             t1.SetFldValue("DirectSql", x.DirectSql ? 1 : 0);
 
         }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -95,11 +97,24 @@ namespace EsWeb.Models
         public DateTime LastUpdTime { get; set; }
     }
 
-    /// <summary>The portal home layout: stored and returned as the designer of the front end makes it.</summary>
+    /// <summary>The portal home layout: stored and returned as the designer of the front end makes it, posted as its
+    /// JSON text in the route's form field (HomeLayoutBinder).</summary>
+    [ModelBinder(typeof(HomeLayoutBinder))]
     public class HomeLayout
     {
         [JsonExtensionData]
         public IDictionary<string, JToken> Items { get; set; }
+    }
+
+    /// <summary>Reads a HomeLayout from the JSON text of its form field.</summary>
+    public class HomeLayoutBinder : IModelBinder
+    {
+        public System.Threading.Tasks.Task BindModelAsync(ModelBindingContext c)
+        {
+            string json = c.ValueProvider.GetValue(c.ModelName).FirstValue;
+            c.Result = ModelBindingResult.Success(json == null ? null : JsonConvert.DeserializeObject<HomeLayout>(json));
+            return System.Threading.Tasks.Task.CompletedTask;
+        }
     }
 
     /// <summary>A node of a standard tree: key, shown name, parent key and children.</summary>

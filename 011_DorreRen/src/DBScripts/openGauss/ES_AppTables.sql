@@ -1403,7 +1403,6 @@ create table if not exists ES_HomeInfo (
   AssistantContent int,
   CustomAppTitle int,
   AppBackgroundImage bytea,
-  DirectSql int,
   TodoOrderBy int,
   TodoOrd int,
   MultiPage int,

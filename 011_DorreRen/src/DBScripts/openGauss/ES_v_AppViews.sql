@@ -179,7 +179,7 @@ create or replace view ES_v_fillstd as select * from ES_FillStd
 ;
 create or replace view ES_v_fsapp as select * from ES_FsApp
 ;
-create or replace view ES_v_homeinfo as select * from ES_HomeInfo
+create or replace view ES_v_homeinfo as select h.*, g.DirectSql from ES_HomeInfo h left join ES_GlobalSafe g on g.Id = h.Id
 ;
 create or replace view ES_v_idused as select * from ES_IdUsed
 ;
