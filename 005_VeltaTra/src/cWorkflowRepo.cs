@@ -153,10 +153,10 @@ public class cWorkflowRepo : BOSet
     }
 
     /// <summary>
-    /// The workflow of template rtId; withDetail loads each task's rights, rules, notices and
-    /// data passing too. Null when the template has none or on an error.
+    /// The workflow of template rtId with its drawing; withDetail (and forExport) loads each task's rights, rules,
+    /// notices and data passing too, withDeleted the deleted tasks. Null when the template has none or on an error.
     /// </summary>
-    public cWorkflow GetOne(string rtId, bool withDetail = false, bool withDeleted = false, bool withGraphic = false, bool enabledOnly = false)
+    public cWorkflow GetOne(string rtId, bool withDetail = false, bool forExport = false, bool withDeleted = false, bool enabledOnly = false)
     {
         try
         {
@@ -164,7 +164,7 @@ public class cWorkflowRepo : BOSet
             MainTable.SetFilter("RtId", rtId);
             if (enabledOnly)
                 MainTable.SetFilter("Enable", 1);
-            return _GetOne(withDetail, withDeleted, withGraphic);
+            return _GetOne(withDetail || forExport, withDeleted);
         }
         catch (Exception e)
         {
@@ -179,7 +179,7 @@ public class cWorkflowRepo : BOSet
         {
             ClearValuesAndFilter();
             MainTable.SetFilter("PId", pId);
-            return _GetOne(withDetail, false, true);
+            return _GetOne(withDetail, false);
         }
         catch (Exception e)
         {
@@ -188,7 +188,7 @@ public class cWorkflowRepo : BOSet
         }
     }
 
-    private cWorkflow _GetOne(bool withDetail, bool withDeleted, bool withGraphic)
+    private cWorkflow _GetOne(bool withDetail, bool withDeleted)
     {
         if (!GetOne(false, "ES_WfTask,ES_WfLink"))
             ThrowError(ErrInfo);
@@ -204,17 +204,14 @@ public class cWorkflowRepo : BOSet
         wf.ShowAll = MainTable.GetFldValue<int>("ShowAll") == 1;
         wf.ShowSelf = MainTable.GetFldValue<int>("ShowSelf") == 1;
         wf.ExistsInDB = true;
-        if (withGraphic)
+        string spec = DBHelper.DecryptSM4(MainTable.GetFldValue<string>("PSpec"), cstSpecKey);
+        if (!string.IsNullOrEmpty(spec))
         {
-            string spec = DBHelper.DecryptSM4(MainTable.GetFldValue<string>("PSpec"), cstSpecKey);
-            if (!string.IsNullOrEmpty(spec))
-            {
-                XmlDocument doc = new XmlDocument();
-                doc.LoadXml(spec);
-                XmlNode g = doc.DocumentElement.LastChild;
-                if (g != null && g.Name != "Tasks" && g.Name != "Links")
-                    wf.Graphic = g.OuterXml;
-            }
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(spec);
+            XmlNode g = doc.DocumentElement.LastChild;
+            if (g != null && g.Name != "Tasks" && g.Name != "Links")
+                wf.Graphic = g.OuterXml;
         }
         ESRoles roles = null; ESDepts depts = null; ESRtTables rtts = null; cRules rules = null;
         if (withDetail)

@@ -67,6 +67,30 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Contains("QtyPositive", list["data"]["esRules"].Select(r => (string)r["ruleName"]));
     }
 
+    /// <summary>A workflow drawn in the designer, "Fill" then "Check" with a blue line between them, saved (api/TmpDesign/SaveWorkFlow)
+    /// is read back (GetWorkFlow) with its tasks, its line and its drawing.</summary>
+    [Fact]
+    public async Task AWorkflowSavedIsReadBackWithItsDrawing()
+    {
+        var c = await _app.LoggedIn();
+        var (rtId, _) = await NewTmp(c, "FlowTpl");
+        string Task(string name, string shape, CESEnum_wfTaskType type) => $"{{\"TName\":\"{name}\",\"ShapeName\":\"{shape}\",\"TType\":{(int)type}," +
+            "\"Auth\":{\"Scopes\":[]},\"Rules\":[],\"DataTrans\":[],\"Flds\":[],\"Notices\":[],\"DLType\":{}}";
+        string Shape(string key, int x) => $"{{\"key\":\"{key}\",\"x\":{x},\"y\":10,\"w\":80,\"h\":40,\"lines\":\"r1\"}}";
+        var saved = await WebApp.Post(c, "/api/TmpDesign/SaveWorkFlow", ("rtId", rtId), ("pId", "0"),
+            ("wfJson", $"{{\"RtId\":\"{rtId}\",\"PName\":\"Orders flow\",\"Links\":[{{\"ShapeName\":\"r1\",\"FromTaskName\":\"Fill\",\"ToTaskName\":\"Check\"}}]}}"),
+            ("wtJson", $"[{Task("Fill", "t1", CESEnum_wfTaskType.startTask)},{Task("Check", "t2", CESEnum_wfTaskType.normalTask)}]"),
+            ("graphic", $"{{\"w\":800,\"h\":600,\"shapes\":[{Shape("t1", 10)},{Shape("t2", 200)}],\"lines\":[{{\"key\":\"r1\",\"startKey\":\"t1\",\"endKey\":\"t2\",\"movePoint\":[90,30,200,30],\"lColor\":\"#0000ff\"}}]}}"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var read = await WebApp.Post(c, "/api/TmpDesign/GetWorkFlow", ("rtId", rtId));
+        var wf = read["data"];
+        Assert.True(wf?["oGraphic"]?.HasValues == true, read.ToString());
+        Assert.Equal(new[] { "t1", "t2" }, wf["oGraphic"]["shapes"].Select(s => (string)s["key"]));
+        Assert.Equal("#0000ff", (string)wf["oGraphic"]["lines"].Single()["lColor"]);
+        Assert.Equal(new[] { "Fill", "Check" }, wf["wfInDb"]["tasks"].Select(t => (string)t["tName"]));
+        Assert.Equal("Fill Check", (string)wf["wfInDb"]["links"].Single()["fromTaskName"] + " " + wf["wfInDb"]["links"].Single()["toTaskName"]);
+    }
+
     /// <summary>A smart query saved (api/Module/SaveSmQry) is found again by its object id (GetSmQry) with its fills.</summary>
     [Fact]
     public async Task ASmartQuerySavedIsReadBack()
