@@ -105,14 +105,14 @@ public class WebCaseFillTests : IClassFixture<WebApp>
     readonly WebApp _app;
     public WebCaseFillTests(WebApp app) { _app = app; }
 
-    /// <summary>A new case of "Lines" (Item A2, Qty B2, Total C2 = B2*2) in the session as CaseNew leaves it: the client, the
-    /// book's kk and the case's id.</summary>
-    internal static async System.Threading.Tasks.Task<(System.Net.Http.HttpClient c, string kk, string rcId)> NewCase(WebApp _app, string name = "Lines")
+    /// <summary>A new case of "Lines" (Item A2, Qty B2, Total C2 = B2*2; with the workflow that flow saves, if any) in the session
+    /// as CaseNew leaves it: the client, the book's kk and the case's id.</summary>
+    internal static async System.Threading.Tasks.Task<(System.Net.Http.HttpClient c, string kk, string rcId)> NewCase(WebApp _app, string name = "Lines", Action<VeltaTra.cTmp> flow = null)
     {
         var st = _app.St;
         st.loginInfo.userId = 1;
         st.loginInfo.userName = "Admin";
-        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, null, name, new ESCore.ESRtField { Name = "Total", RealName = "Total", BaseType = CESEnum_BaseType.esBaseTypeNum });
+        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, flow, name, new ESCore.ESRtField { Name = "Total", RealName = "Total", BaseType = CESEnum_BaseType.esBaseTypeNum });
         for (int i = 0; i < 3; i++)
             TestDb.Scalar("es_web", $"update esapp1.ES_Rtts set SheetId = 1 where RtId = '{tmp.RtId}'; update esapp1.ES_Rtfs set SheetId = 1, Rf = 2, Rt = 2, Cf = {i + 1}, Ct = {i + 1} where RtfId = {rtt.Fields[i].Id}");
         string css = "<WebContent ver=\"1.1\"><bk><sh i=\"1\" n=\"Lines\" rn=\"2\" cn=\"3\"><att><standard height=\"15\" width=\"80\"/></att></sh></bk><cs><cssh i=\"1\"/></cs><css/><sts/>"
@@ -150,6 +150,25 @@ public class WebCaseFillTests : IClassFixture<WebApp>
         var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
         Assert.True(0 == (int)saved["ret"], saved.ToString());
         Assert.Equal("Pen 3 6", TestDb.Scalar("es_web", $"select item || ' ' || qty::float || ' ' || total::float from esapp1.lines where ExcelServerRcId = '{rcId}'"));
+    }
+
+    /// <summary>A case of a template with a flow, once saved, tells the application server of its changed work items, its own
+    /// among them (cSendMessage, as a submit does); that server's stand-in refuses, so the save answers with the send's error
+    /// (39300, a missing resource string).</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ASavedCaseTellsTheApplicationServerOfItsWorkItem()
+    {
+        var (c, kk, rcId) = await NewCase(_app, "Flowed", t =>
+        {
+            var wf = new cWorkflow { RtId = t.RtId, PName = "Flowed flow" };
+            wf.AddTask(new cWfTask { TName = "Fill", ShapeName = "t1", TType = CESEnum_wfTaskType.startTask });
+            var wfRepo = new cWorkflowRepo();
+            wfRepo.Connect(_app.St);
+            Assert.True(wfRepo.Save(ref wf), wfRepo.ErrDescription);
+        });
+        var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
+        Assert.True(-1 == (int)saved["ret"] && ((string)saved["msg"]).Contains("39300"), saved.ToString());
+        Assert.Equal(1L, TestDb.Scalar("es_web", $"select count(*) from esapp1.flowed where ExcelServerRcId = '{rcId}'"));
     }
 
     /// <summary>A case printed to pictures (api/RepPrint/RepPrint, option "print", over the printing of part 018): one PNG
@@ -263,7 +282,9 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         int wftId = 0;
         bool logout = false;
         Assert.True(esm.CaseNew(tmp.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref locks, ref hides, ref vals, ref logout), esm.ErrDescription);
-        return (kk, rcId, local, WebCaseFillTests.Keep(st, tmp.RtId, css, kk, rcId, file, true, local, flds));
+        var book = WebCaseFillTests.Keep(st, tmp.RtId, css, kk, rcId, file, true, local, flds);
+        book.bookInfo.WiId = wiId; // the new case's work item, as CaseNew keeps it
+        return (kk, rcId, local, book);
     }
 
     /// <summary>RepCase/CaseOpen stops at the template permit; behind it (the case of cESM.CaseOpen in the session's
