@@ -242,11 +242,11 @@ public class ESSessionRepo : BOSet
         userInfo.loginType = ses1.LoginType;
 
         ESUserRepo userR = new ESUserRepo();
-        userR.Connect(st);
+        userR.Connect(st, m_sAppDb);
         ESUser user = userR.GetOne(ses1.UserId, null);
         if (user == null)
         {
-            m_err.SetError(user.ErrInfo);
+            m_err.SetError(userR.ErrInfo);
             return userInfo;
         }
 

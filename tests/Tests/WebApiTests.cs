@@ -85,15 +85,18 @@ public class WebApiTests
         Assert.Equal(103, (int)(await Call("NewCase", "{}", Md5("x")))["errcode"]);
     }
 
-    /// <summary>MCP sign-in (authorization code with PKCE) from a logged-in web session, then the template list and a template's data with the token.</summary>
+    /// <summary>MCP sign-in (authorization code with PKCE): a user not signed in is sent to the login page with the request to
+    /// come back to, and after the web login that request gives the code; then the template list and a template's data with the token.</summary>
     [Fact]
     public async Task TheMcpTokenFlowThenTheTemplateList()
     {
         var c = _app.CreateClient(new Microsoft.AspNetCore.Mvc.Testing.WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-        c.DefaultRequestHeaders.Add("estoken", await c.GetStringAsync("/test/login"));
         string verifier = "v" + Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
         string challenge = Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        var r = await c.GetAsync("/authorize?response_type=code&client_id=c1&redirect_uri=http://127.0.0.1/cb&code_challenge_method=S256&code_challenge=" + challenge);
+        string login = (await c.GetAsync("/authorize?response_type=code&client_id=c1&redirect_uri=http://127.0.0.1/cb&code_challenge_method=S256&code_challenge=" + challenge)).Headers.Location.OriginalString;
+        string back = System.Web.HttpUtility.ParseQueryString(login.Substring(login.IndexOf('?')))["redirect"];
+        c.DefaultRequestHeaders.Add("estoken", await c.GetStringAsync("/test/login"));
+        var r = await c.GetAsync(back);
         string code = System.Web.HttpUtility.ParseQueryString(r.Headers.Location.Query)["code"];
         Assert.False(string.IsNullOrEmpty(code), r.Headers.Location.ToString());
         var t = await c.PostAsync("/token", new FormUrlEncodedContent(new System.Collections.Generic.Dictionary<string, string>
@@ -111,6 +114,22 @@ public class WebApiTests
         // The user's right on the template passes (202 otherwise); the template has no tables (206).
         var data = JObject.Parse(await (await mcp.PostAsync("/api/mcp/GetReportData", new StringContent("{\"rtName\":\"McpOrders\"}", Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync());
         Assert.True(206 == (int)data["errcode"], data.ToString());
+    }
+
+    /// <summary>MCP sign-in by a web session (api/mcp/LoginBySes, "db:session id:SM3 of the session's token"): the token it
+    /// gives is for the session's database and user, and lists the templates.</summary>
+    [Fact]
+    public async Task AnMcpTokenFromAWebSessionListsTheTemplates()
+    {
+        await _app.LoggedIn();
+        string token = (string)TestDb.Scalar("es_web", "select AuthToken from essystem.ES_SesLog where SesId = 'es_web'");
+        var signed = JObject.Parse(await (await _app.CreateClient().PostAsync("/api/mcp/LoginBySes",
+            new StringContent("{\"ses\":\"ESApp1:es_web:" + DBHelper.SM3(token) + "\"}", Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync());
+        Assert.True(0 == (int)signed["errcode"], signed.ToString());
+        var mcp = _app.CreateClient();
+        mcp.DefaultRequestHeaders.Add("Authorization", "Bearer " + (string)signed["access_token"]);
+        var list = JObject.Parse(await (await mcp.PostAsync("/api/mcp/GetTmpList", new StringContent("{}", Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync());
+        Assert.True(0 == (int)list["errcode"], list.ToString());
     }
 
     /// <summary>/UserManage.asmx AddUser with the header user of WebServiceConfig.config adds the user to the application's database; DisableUser finds them by login and stops them.</summary>

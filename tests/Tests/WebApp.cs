@@ -48,7 +48,7 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
 
     /// <summary>"/test/login", past the app's own routes (so inside its session): the session as the web login
     /// leaves it once the app server and the licence check have passed (EsWebCore.AfterLogin: the user uid (login) of
-    /// ESApp1, Admin by default, from this machine, its session log rows (ESSystem's, as the session's procedure writes it, and ESApp1's), an edition that has the web, the work folder, the local key, the user's options), and the
+    /// ESApp1, Admin by default, from this machine, its session log rows with its token (ESSystem's, as the session's procedure writes it, and ESApp1's), an edition that has the web, the work folder, the local key, the user's options), and the
     /// estoken for it; ?db= puts the session on another database (ESSystem for the system administration).</summary>
     class BehindTheCheck : IStartupFilter
     {
@@ -69,9 +69,10 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
                 st.loginInfo.isAuthAdmin = st.loginInfo.isAdmin;
                 st.clientInfo.computerName = "localhost";
                 st.clientInfo.ip = "127.0.0.1";
+                st.loginInfo.authToken = Guid.NewGuid().ToString();
                 foreach (string sdb in new[] { "esapp1", "essystem" })
                     TestDb.Scalar("es_web", $"delete from {sdb}.ES_SesLog where SesId = '{st.loginInfo.sesId}'; insert into {sdb}.ES_SesLog " +
-                        $"(SesId, AppId, Db, UserId, UserLogin, UserName, Computer, Ip) values ('{st.loginInfo.sesId}', 1, 'ESApp1', {st.loginInfo.userId}, '{login}', '{login}', 'localhost', '127.0.0.1')");
+                        $"(SesId, AppId, Db, UserId, UserLogin, UserName, Computer, Ip, AuthToken) values ('{st.loginInfo.sesId}', 1, 'ESApp1', {st.loginInfo.userId}, '{login}', '{login}', 'localhost', '127.0.0.1', '{st.loginInfo.authToken}')");
                 st.loginInfo.feature = 7;
                 st.loginInfo.loginType = CESEnum_LoginType.logESWeb;
                 st.loginInfo.appNo = (int)CESEnum_AppNo.Web; // the client the web login applies as (ESUserConnRepo.GetInitConn)

@@ -106,7 +106,7 @@ namespace EsWeb.Controllers
                     aud = sResource, //接受服务器
                     sub = oLi.userLogin, //Self Unique ID 用登陆名可免去查表
                     es_uid = oLi.userId,
-                    es_db = st.db, //显式维护Db,登陆成功后不变,如果要变需重新登陆
+                    es_db = oSt.db, //显式维护Db,登陆成功后不变,如果要变需重新登陆
                     scope = string.Join(" ", lScopes.ToArray()), //OAuth2 规范里 scope 是空格分隔字符串
                     iat = iat,
                     exp = exp,
