@@ -355,14 +355,7 @@ public class ConsoleBackupTests
     {
         ConsoleTests.Install("esmasterdb");
         foreach (string db in new[] { "ESModel", "ESApp1" })
-        {
-            var dba = InstallSchemaTests.Db("esmasterdb", db);
-            string sql = "create schema " + db;
-            dba.ExecSql(ref sql);
-            dba.CommitTrans();
-            InstallSchemaTests.RunList(dba, "ESApp.ini");
-            new CLDBCommon.cDBAccessorCreator().RemoveAccessor("127.0.0.1", 7777, db, "esmasterdb");
-        }
+            InstallSchemaTests.AppDb("esmasterdb", db);
         TestDb.Scalar("esmasterdb", "update essystem.ES_SysInfo set Version = '21.1.0'");
     }
 

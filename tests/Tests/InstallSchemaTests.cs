@@ -38,6 +38,17 @@ public class InstallSchemaTests
         }
     }
 
+    /// <summary>Application database db (ESModel, ESApp1...) made on the main database from ESApp.ini's scripts.</summary>
+    internal static void AppDb(string main, string db)
+    {
+        var dba = Db(main, db);
+        string sql = "create schema " + db;
+        dba.ExecSql(ref sql);
+        dba.CommitTrans();
+        RunList(dba, "ESApp.ini");
+        new cDBAccessorCreator().RemoveAccessor("127.0.0.1", 7777, db, main);
+    }
+
     [Fact]
     public void TheScriptsBuildTheDatabasesWithTheRowsTheProgramsExpectAndRunAgainAsAnUpgrade()
     {

@@ -10,20 +10,21 @@ public class WebAdminTests : IClassFixture<WebApp>
     readonly WebApp _app;
     public WebAdminTests(WebApp app) { _app = app; }
 
-    /// <summary>The system admin (a session on ESSystem) creates an application: its row and its schema are made (the
-    /// copy of ESModel into it, pg_dump/pg_restore from PATH, runs on the main database esmasterdb that the openGauss
-    /// code names, as ConsoleQueueTests' new application shows; this fixture's database is es_web, without ESModel);
-    /// DelApp deletes it with its schema.</summary>
+    /// <summary>The system admin (a session on ESSystem) creates an application: in the background its row is added and
+    /// its schema made as a copy of ESModel (pg_dump/pg_restore from PATH on the main database, here es_web, with the
+    /// database server the session's login state names), and the run ends without error; DelApp deletes it with its schema.</summary>
     [Fact]
     public async Task AnApplicationIsCreatedAndDeletedThroughSysAdmin()
     {
+        InstallSchemaTests.AppDb("es_web", "ESModel");
         var c = _app.CreateClient();
         c.DefaultRequestHeaders.Add("estoken", await c.GetStringAsync("/test/login?db=ESSystem"));
         var made = await WebApp.Post(c, "/api/SysAdmin/CreateAppAsync", ("appName", "Sales"), ("dbName", "ESApp2"), ("dbPath", ""));
         Assert.True(0 == (int)made["ret"], made.ToString());
+        await WebDesignTests.Finished(c, (string)made["data"]["token"]);
         object appId = TestDb.Scalar("es_web", "select appId from essystem.ES_Application where Db = 'ESApp2'");
         Assert.Equal(2, System.Convert.ToInt32(appId));
-        Assert.NotNull(TestDb.Scalar("es_web", "select 1 from information_schema.schemata where schema_name = 'esapp2'"));
+        Assert.NotNull(TestDb.Scalar("es_web", "select 1 from information_schema.tables where table_schema = 'esapp2' and table_name = 'es_user'"));
 
         var del = await WebApp.Post(c, "/api/SysAdmin/DelApp", ("appId", appId.ToString()));
         Assert.True(0 == (int)del["ret"], del.ToString());

@@ -38,6 +38,8 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
         TestDb.Scalar("es_web", "insert into esapp1.ES_SesLog (SesId, UserId, UserLogin, UserName) values ('es_web', 1, 'Admin', 'Admin')");
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "server.ini"), "[SERVER]\nSERVER=127.0.0.1\nPORT=7777\n[DB]\nDBType=15\n" +
             $"DBServer=127.0.0.1\nDBPort={TestDb.Port}\nUID=postgres\nPWD=\nPWDType=1\nDB=ESSystem\nDriverType=0\nMainDatabase=es_web\n");
+        // The database server of that server.ini, as a login's state carries it (DBHelper.GetConnBeforeLogin).
+        (_st.dbServer, _st.dbPort, _st.uid, _st.pwd) = ("127.0.0.1", TestDb.Port, "postgres", "");
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)

@@ -121,7 +121,7 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal(new[] { "red", "green" }, items["data"]["dt"].Select(r => (string)r.First.First).ToArray());
     }
     /// <summary>Polls an export or import run (api/File/ExportResult) until it ends; fails on its error.</summary>
-    static async Task<JObject> Finished(System.Net.Http.HttpClient c, string tk)
+    internal static async Task<JObject> Finished(System.Net.Http.HttpClient c, string tk)
     {
         for (int i = 0; ; i++)
         {

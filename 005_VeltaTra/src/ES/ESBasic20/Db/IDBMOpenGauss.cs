@@ -151,10 +151,8 @@ namespace ES.ESBasic20.Db
             try
             {
                 cESParams oParams = new cESParams();
+                // information_schema lists the schemas of the main database the accessor is connected to.
                 oParams.SetText(0, "schema_name", dbName.ToLower(), false, false, "=");
-                // The schema lookup is limited to the esmasterdb catalog, so a schema of the same
-                // name in another database does not count.
-                oParams.SetText(1, "catalog_name", "esmasterdb", false, false, "=");
                 IESRecordset par = m_oDba.SelectTable("information_schema.schemata", "schema_name", oParams, "", "", "", false);
                 if (m_oDba.errNumber != 0)
                 {
@@ -217,12 +215,13 @@ namespace ES.ESBasic20.Db
         }
 
         /// <summary>
-        /// pg_dump/pg_restore的连接参数：st的服务器、用户和密码，主库esmasterdb
+        /// pg_dump/pg_restore的连接参数：st的服务器、用户和密码，主库（本连接所在的库，安装时为esmasterdb）
         /// </summary>
-        private static string DumpConnArg(CESTypeConnState st)
+        private string DumpConnArg(CESTypeConnState st)
         {
             string pwd = st.pwdPlain == 0 ? DBHelper.DecryptDbPwd_(st.pwd) : st.pwd;
-            return string.Format("-d \"host={0} port={1} user={2} password='{3}' dbname=esmasterdb\"", st.dbServer, st.dbPort, st.uid, pwd.Replace("\\", "\\\\").Replace("'", "\\'"));
+            string mainDb = m_oDba.ExecQuery("select current_database()", new cESParams()).get_fieldsText(0);
+            return string.Format("-d \"host={0} port={1} user={2} password='{3}' dbname={4}\"", st.dbServer, st.dbPort, st.uid, pwd.Replace("\\", "\\\\").Replace("'", "\\'"), mainDb);
         }
         #endregion 数据库操作
 
