@@ -38,17 +38,19 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
         TestDb.Scalar("es_web", "insert into esapp1.ES_SesLog (SesId, UserId, UserLogin, UserName) values ('es_web', 1, 'Admin', 'Admin')");
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "server.ini"), "[SERVER]\nSERVER=127.0.0.1\nPORT=7777\n[DB]\nDBType=15\n" +
             $"DBServer=127.0.0.1\nDBPort={TestDb.Port}\nUID=postgres\nPWD=\nPWDType=1\nDB=ESSystem\nDriverType=0\nMainDatabase=es_web\n");
+        // The database server of that server.ini, as a login's state carries it (DBHelper.GetConnBeforeLogin).
+        (_st.dbServer, _st.dbPort, _st.uid, _st.pwd) = ("127.0.0.1", TestDb.Port, "postgres", "");
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
-        builder.UseContentRoot(AppContext.BaseDirectory);
+        builder.UseContentRoot(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory)); // no trailing separator, as the program's own start gives it
         builder.ConfigureTestServices(s => s.AddTransient<IStartupFilter>(p => new BehindTheCheck(_st)));
     }
 
     /// <summary>"/test/login", past the app's own routes (so inside its session): the session as the web login
     /// leaves it once the app server and the licence check have passed (EsWebCore.AfterLogin: the user uid (login) of
-    /// ESApp1, Admin by default, from this machine, its session log rows (ESSystem's, as the session's procedure writes it, and ESApp1's), an edition that has the web, the work folder, the local key, the user's options), and the
+    /// ESApp1, Admin by default, from this machine, its session log rows with its token (ESSystem's, as the session's procedure writes it, and ESApp1's), an edition that has the web, the work folder, the local key, the user's options), and the
     /// estoken for it; ?db= puts the session on another database (ESSystem for the system administration).</summary>
     class BehindTheCheck : IStartupFilter
     {
@@ -69,9 +71,10 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
                 st.loginInfo.isAuthAdmin = st.loginInfo.isAdmin;
                 st.clientInfo.computerName = "localhost";
                 st.clientInfo.ip = "127.0.0.1";
+                st.loginInfo.authToken = Guid.NewGuid().ToString();
                 foreach (string sdb in new[] { "esapp1", "essystem" })
                     TestDb.Scalar("es_web", $"delete from {sdb}.ES_SesLog where SesId = '{st.loginInfo.sesId}'; insert into {sdb}.ES_SesLog " +
-                        $"(SesId, AppId, Db, UserId, UserLogin, UserName, Computer, Ip) values ('{st.loginInfo.sesId}', 1, 'ESApp1', {st.loginInfo.userId}, '{login}', '{login}', 'localhost', '127.0.0.1')");
+                        $"(SesId, AppId, Db, UserId, UserLogin, UserName, Computer, Ip, AuthToken) values ('{st.loginInfo.sesId}', 1, 'ESApp1', {st.loginInfo.userId}, '{login}', '{login}', 'localhost', '127.0.0.1', '{st.loginInfo.authToken}')");
                 st.loginInfo.feature = 7;
                 st.loginInfo.loginType = CESEnum_LoginType.logESWeb;
                 st.loginInfo.appNo = (int)CESEnum_AppNo.Web; // the client the web login applies as (ESUserConnRepo.GetInitConn)
