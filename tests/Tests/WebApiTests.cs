@@ -132,7 +132,6 @@ public class WebApiTests
         Assert.True(0 == (int)list["errcode"], list.ToString());
     }
 
-    /// <summary>/UserManage.asmx AddUser with the header user of WebServiceConfig.config adds the user to the application's database; DisableUser finds them by login and stops them.</summary>
     /// <summary>The mobile apps' interface answers with an HttpResponseMessage (Web API style): the client reads its text.</summary>
     [Fact]
     public async Task AMobileInterfaceReplyIsItsText()
@@ -141,6 +140,7 @@ public class WebApiTests
         Assert.Equal("ok", await r.Content.ReadAsStringAsync());
     }
 
+    /// <summary>/UserManage.asmx AddUser with the header user of WebServiceConfig.config adds the user to the application's database; DisableUser finds them by login and stops them.</summary>
     [Fact]
     public async Task ASoapCallAddsAUser()
     {
