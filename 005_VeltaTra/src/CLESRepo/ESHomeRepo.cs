@@ -417,7 +417,7 @@ namespace CLESRepo
 
             // Id is pinned to 1 whatever the entity holds, which keeps every save on the single
             // settings row.
-            MainTable.SetFldValue("Id", 1, (object)1);
+            MainTable.SetFldValue("Id", 1, 1, 0);
             // UpdTime is stamped with the current time on each save. Any value on the entity is
             // ignored.
             MainTable.SetFldValueCurrentTime("UpdTime", 0);
@@ -548,7 +548,7 @@ namespace CLESRepo
             BOTable t1 = SubTable("ES_GlobalSafe");
             // The sub table row is also keyed to Id 1, to match the main row through the
             // one-to-one link.
-            t1.SetFldValue("Id", 1, (object)1);
+            t1.SetFldValue("Id", 1, 1, 0);
             t1.SetFldValue("DirectSql", x.DirectSql ? 1 : 0);
 
         }

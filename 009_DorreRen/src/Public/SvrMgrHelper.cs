@@ -42,16 +42,16 @@ namespace DorreRen.Public
                 var recs = new List<(ServiceNo no, string name, int use, string run)>
                 {
                     (ServiceNo.sysService, ResourceControl.LoadResString(52733, Service.cstServiceName), 0, Run(Service.cstServiceName)),
-                    (ServiceNo.sysOption, ResourceControl.LoadResString(52836, "设置操作记录保留时间（天）"), 0, "-"),
-                    (ServiceNo.OpInterval, ResourceControl.LoadResString(52837, "操作间隔"), 0, "-"),
+                    (ServiceNo.sysOption, ResourceControl.LoadResString(52836, ""), 0, "-"),
+                    (ServiceNo.OpInterval, ResourceControl.LoadResString(52837, ""), 0, "-"),
                 };
                 if (commercial)
                 {
                     recs.Add((ServiceNo.smsService, ResourceControl.LoadResString(52776, Service.cstSMCServiceName), Use(Global.GetSmsSetting().IfUse), Run(Service.cstSMCServiceName)));
-                    recs.Add((ServiceNo.smtpService, ResourceControl.LoadResString(52777, "SMTP服务"), Use(Global.GetSmtpSetting().UseSmtp), "-"));
+                    recs.Add((ServiceNo.smtpService, ResourceControl.LoadResString(52777, ""), Use(Global.GetSmtpSetting().UseSmtp), "-"));
                     if (Has(Service.cstNFSService)) recs.Add((ServiceNo.NFSService, ResourceControl.LoadResString(52863, "网盘服务"), 0, Run(Service.cstNFSService)));
                 }
-                if (Has(Service.cstIMService)) recs.Add((ServiceNo.promptService, ResourceControl.LoadResString(52778, "即时通讯服务"), Use(Global.UseImServer()), Run(Service.cstIMService)));
+                if (Has(Service.cstIMService)) recs.Add((ServiceNo.promptService, ResourceControl.LoadResString(52778, ""), Use(Global.UseImServer()), Run(Service.cstIMService)));
                 if (Has(Service.cstShareDocService)) recs.Add((ServiceNo.ShareDocService, ResourceControl.LoadResString(52860, "共享文档服务"), Use(Global.UseShareDocServer()), Run(Service.cstShareDocService)));
                 if (commercial)
                 {
