@@ -66,17 +66,20 @@ public class ImServerTests
         new NpgsqlCommand(sql, c).ExecuteNonQuery();
     }
 
-    /// <summary>A message queued as the program queues it (its ImId the queue's own) is delivered to its user's client once and
-    /// moves to the backup queue.</summary>
+    /// <summary>A message queued as the program queues it (its ImId the queue's own) for a logged-in user, and announced as a
+    /// submit announces it, is delivered to its user's client once and moves to the backup queue.</summary>
     [Fact]
     public void AConnectedClientReceivesItsQueuedMessageWhichMovesToTheBackupQueue()
     {
-        Sql("insert into essystem.ES_ImQ (CreTime, UserId, TaskId, AppId, ImBody, SourceType, Target, State) values (now(), 7, 41, 1, 'Please approve', 3, 0, 0)");
-
         using var client = new TcpClient("127.0.0.1", run.Port);
         var s = client.GetStream();
         byte[] login = Encoding.UTF8.GetBytes("<Message><UserInfo SessionId=\"ses7\" Uid=\"7\" Server=\"127.0.0.1\" Db=\"ESApp1\" UserLogin=\"u7\" IsIm=\"0\" /><MsgInfo ESop=\"1\" /></Message>");
         s.Write(login, 0, login.Length);
+        // Queued once the login is in: the server's minute check would mark a to-do for a user not yet online as failed.
+        for (int i = 0; i < 100 && ImServer::Global.g_DBAgent.GetOne("ses7") == null; i++) Thread.Sleep(200);
+        Sql("insert into essystem.ES_ImQ (CreTime, UserId, TaskId, AppId, ImBody, SourceType, Target, State) values (now(), 7, 41, 1, 'Please approve', 3, 0, 0)");
+        byte[] submit = Encoding.UTF8.GetBytes("<Message><UserInfo SessionId=\"ses8\" Uid=\"8\" Db=\"ESApp1\" /><MsgInfo ESop=\"3\" /></Message>");
+        using (var announcer = new TcpClient("127.0.0.1", run.Port)) announcer.GetStream().Write(submit, 0, submit.Length);
         s.ReadTimeout = 20000;
         string got = "";
         var buf = new byte[4096];
