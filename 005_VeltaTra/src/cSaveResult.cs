@@ -1,7 +1,7 @@
 using System;
 
-// cESM.CaseSave/CaseDelete/CaseOpen: the results that a
-// case operation hands back through its ref parameter. Lists are comma-separated id strings, as
+// The results that a case operation (cESM.CaseSave/CaseDelete/CaseOpen) hands back through its ref
+// parameter. Lists are comma-separated id strings, as
 // Pubfunc.f_appItemToList and f_mergeSet build them, so the fields are passed by ref.
 
 /// <summary>
