@@ -76,7 +76,7 @@ public class ConsoleQueueTests
         ConsoleTests.Install("es_console_logpages");
         SyncServerTests.Sql("es_console_logpages", "insert into essystem.ES_SysLog (LogId, OpTime, FuncName, OpDesc) " +
             "select n, date_trunc('day', now()) + n * interval '1 second', 'Login', 'entry ' || n from generate_series(1, 120) n");
-        List<string> first = null, last = null;
+        List<string> first = null, last = null, shown = null;
         await AvaloniaTestApp.Session.Dispatch(() =>
         {
             var vm = Main();
@@ -84,12 +84,14 @@ public class ConsoleQueueTests
                 .Select(c => vm.grd.GetValText(i, c)).First(v => v.StartsWith("entry "))).ToList();
             vm.TvSelectionChanged(TvNodeKey.NodeKey(8, (int)NodeType.nodlog_today));
             first = Listed();
+            shown = vm.grd.FindControl<DataGrid>("grd").Columns.Where(c => c.IsVisible).Select(c => c.Header?.ToString()).ToList();
             ((PageViewModel)vm.pgGrid.DataContext).PageData(PageOpt.PageLast);
             vm.PageIndexChanged();
             last = Listed();
         }, CancellationToken.None);
         Assert.Equal(Enumerable.Range(71, 50).Reverse().Select(n => "entry " + n), first);
         Assert.Equal(Enumerable.Range(1, 20).Reverse().Select(n => "entry " + n), last);
+        Assert.DoesNotContain(shown, h => string.Equals(h, "_rowNum", StringComparison.OrdinalIgnoreCase)); // the paging's row number stays hidden
     }
 
     [Fact]

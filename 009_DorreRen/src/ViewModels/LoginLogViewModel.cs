@@ -90,7 +90,7 @@ namespace DorreRen.ViewModels
             }
             // dbNum tells the grid whether the first column is the "_rowNum" column: "1" when it
             // is, "0" otherwise.
-            if (rs.get_fieldName(0) == "_rowNum")
+            if (string.Equals(rs.get_fieldName(0), "_rowNum", StringComparison.OrdinalIgnoreCase))
             {
                 dbNum = "1";
             }

@@ -441,7 +441,7 @@ namespace DorreRen.ViewModels
             }
             // When the recordset starts with a "_rowNum" field, column "1" is hidden, otherwise
             // "0". Either way the hidden value is passed to SetDataSource as its second argument.
-            if (rs.get_fieldName(0) == "_rowNum")
+            if (string.Equals(rs.get_fieldName(0), "_rowNum", StringComparison.OrdinalIgnoreCase))
             {
                 homeField = "1";
             }
@@ -508,7 +508,7 @@ namespace DorreRen.ViewModels
             int isHome = 0;
             // With a leading "_rowNum" field, columns 1 and 2 are hidden. Without it, only column
             // 1 is hidden.
-            if (rs.get_fieldName(0) == "_rowNum")
+            if (string.Equals(rs.get_fieldName(0), "_rowNum", StringComparison.OrdinalIgnoreCase))
             {
                 isHome = 1;
             }

@@ -172,7 +172,7 @@ namespace DorreRen.ViewModels
                 }
                 // The first part of colType says whether the recordset starts with a row-number
                 // column: "1" if it does, "0" if not.
-                if (rs.get_fieldName(0) == "_rowNum")
+                if (string.Equals(rs.get_fieldName(0), "_rowNum", StringComparison.OrdinalIgnoreCase))
                 {
                     colType = "1";
                 }
