@@ -1796,7 +1796,7 @@ namespace EsWeb
         /// <returns></returns>
         public static string GetString(this ResourceManager rm, string name, string defaultVal = "")
         {
-            var res = rm.GetString(name);
+            var res = rm.GetObject(name) as string; // not GetString, which gives a missing string as "Undefined Resource Rnnnnn"
             if (string.IsNullOrEmpty(res))
             {
                 return defaultVal;

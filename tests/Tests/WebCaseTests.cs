@@ -348,6 +348,23 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal("Pen 5", TestDb.Scalar("es_web", "select string_agg(item || ' ' || qty::float, ',') from esapp1.again"));
     }
 
+    /// <summary>A new case verified (RepCase/Verify) with its required fields empty is refused naming each: Note by its prompt
+    /// as the designer gives it (FldPrompt), Size, with none, by its name and cell under its sheet's line (R84034; the texts
+    /// of missing resources as the Core's reader gives them).</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task EmptyRequiredFieldsAreNamedInTheRefusal()
+    {
+        var st = _app.St;
+        var tmp = Tmp("Needs", out _, out string css, new ESCore.ESRtField { Name = "Note", RealName = "Note", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50, NotNull = true, Prompt = "Write a note" },
+            new ESCore.ESRtField { Name = "Size", RealName = "Size", BaseType = CESEnum_BaseType.esBaseTypeNum, NotNull = true });
+        var c = await _app.LoggedIn();
+        var (kk, _, _, _) = New(ref st, tmp, css, 4);
+        var refused = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", "[{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Pen\"}]"));
+        Assert.True(-1 == (int)refused["ret"], refused.ToString());
+        Assert.Equal("Write a note||  Undefined Resource R84034|      Size[D2] Undefined Resource R84035|",
+            System.Net.WebUtility.HtmlDecode((string)refused["msg"]).Replace("<br>", "|").Replace('\u00a0', ' '));
+    }
+
     /// <summary>A new case of tmp, the cells given (row, column, value of its sheet) filled on the form (RepCase/Verify) and
     /// saved (CaseSave): its id.</summary>
     async System.Threading.Tasks.Task<string> Saved(System.Net.Http.HttpClient c, VeltaTra.cTmp tmp, string css, int flds, params (int r, int c, string v)[] cells)

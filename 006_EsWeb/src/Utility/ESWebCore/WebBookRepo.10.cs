@@ -75,6 +75,7 @@ namespace EsWeb.Utility.ESWebCore
                     sheetId = rf.SheetId > 0 ? rf.SheetId : oTab.SheetId,
                     headMark = rf.HeadMark,
                     NotNull = rf.NotNull,
+                    notNullPrompt = rf.Prompt,
                     isLock = rf.Locked,
                     isHidden = rf.Hidden,
                     NoClear = rf.NoClear,
