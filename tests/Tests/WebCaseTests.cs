@@ -365,6 +365,21 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
             System.Net.WebUtility.HtmlDecode((string)refused["msg"]).Replace("<br>", "|").Replace('\u00a0', ' '));
     }
 
+    /// <summary>A case imported with the template's init data (Form/SaveInitData) is free to open: RepCase/CaseOpen takes it
+    /// for the user and reads it, and stops only at the template permit, as for a case saved on the form.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AnImportedCaseOpens()
+    {
+        var tmp = Tmp("Imports", out ESRtTable rtt, out _, // the key and the column read, typed as by their data domains
+            new ESCore.ESRtField { Name = "Code", RealName = "Code", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", IsPk = true },
+            new ESCore.ESRtField { Name = "Title", RealName = "Title", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50, InnerType = "nvarchar(50)" });
+        var c = await _app.LoggedIn();
+        await WebFormTests.Import(c, tmp.RtId, rtt, "Imports", new[] { new[] { "Code", "Title" }, new[] { "A1", "Pen" } });
+        string rcId = (string)TestDb.Scalar("es_web", "select ExcelServerRcId from esapp1.imports");
+        var opened = await WebApp.Post(c, "/api/RepCase/CaseOpen", ("rcId", rcId));
+        Assert.True(-1 == (int)opened["ret"] && "Undefined Resource R84217" == (string)opened["msg"], opened.ToString()); // its layout refused at the permit, not 53108 (opened by someone else)
+    }
+
     /// <summary>A new case of tmp, the cells given (row, column, value of its sheet) filled on the form (RepCase/Verify) and
     /// saved (CaseSave): its id.</summary>
     async System.Threading.Tasks.Task<string> Saved(System.Net.Http.HttpClient c, VeltaTra.cTmp tmp, string css, int flds, params (int r, int c, string v)[] cells)

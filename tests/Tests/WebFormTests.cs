@@ -104,7 +104,7 @@ public class WebFormTests : IClassFixture<WebApp>
 
     /// <summary>The rows as a workbook's sheet uploaded (File/Upload), read for the table (GetExcelData) and imported
     /// (SaveInitData from the workbook, dataSource 1, with the options given).</summary>
-    static async Task Import(HttpClient c, string rtId, ESRtTable rtt, string sheet, string[][] rows, params (string, string)[] options)
+    internal static async Task Import(HttpClient c, string rtId, ESRtTable rtt, string sheet, string[][] rows, params (string, string)[] options)
     {
         var wb = new XSSFWorkbook();
         var sh = wb.CreateSheet(sheet);

@@ -2349,7 +2349,7 @@ create table if not exists ES_RepCase (
   RcId varchar(20),
   State int,
   OpenBySesId varchar(20),
-  OpenState int,
+  OpenState int default 0,
   OpenBy int,
   OpenByName varchar(50),
   NoticeState int,
