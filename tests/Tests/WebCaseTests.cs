@@ -152,9 +152,9 @@ public class WebCaseFillTests : IClassFixture<WebApp>
         Assert.Equal("Pen 3 6", TestDb.Scalar("es_web", $"select item || ' ' || qty::float || ' ' || total::float from esapp1.lines where ExcelServerRcId = '{rcId}'"));
     }
 
-    /// <summary>A case of a template with a flow, once saved, tells the application server of its changed work items, its own
-    /// among them (cSendMessage, as a submit does); that server's stand-in refuses, so the save answers with the send's error
-    /// (39300, a missing resource string).</summary>
+    /// <summary>A case of a template with a flow, filled (RepCase/Verify) and saved with its values, tells the application server
+    /// of its changed work items, its own among them (cSendMessage, as a submit does); that server's stand-in refuses, so the
+    /// save answers with the send's error (39300, a missing resource string).</summary>
     [Fact]
     public async System.Threading.Tasks.Task ASavedCaseTellsTheApplicationServerOfItsWorkItem()
     {
@@ -166,9 +166,11 @@ public class WebCaseFillTests : IClassFixture<WebApp>
             wfRepo.Connect(_app.St);
             Assert.True(wfRepo.Save(ref wf), wfRepo.ErrDescription);
         });
+        var verified = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", "[{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Pen\"},{\"t\":0,\"r\":1,\"c\":1,\"v\":\"3\"}]"));
+        Assert.True(0 == (int)verified["ret"], verified.ToString());
         var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
         Assert.True(-1 == (int)saved["ret"] && ((string)saved["msg"]).Contains("39300"), saved.ToString());
-        Assert.Equal(1L, TestDb.Scalar("es_web", $"select count(*) from esapp1.flowed where ExcelServerRcId = '{rcId}'"));
+        Assert.Equal("Pen 3", TestDb.Scalar("es_web", $"select item || ' ' || qty::float from esapp1.flowed where ExcelServerRcId = '{rcId}'"));
     }
 
     /// <summary>A case printed to pictures (api/RepPrint/RepPrint, option "print", over the printing of part 018): one PNG
@@ -314,7 +316,8 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         bool logout = false;
         Assert.True(esm.CaseNew(tmp.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref locks, ref hides, ref vals, ref logout), esm.ErrDescription);
         var book = WebCaseFillTests.Keep(st, tmp.RtId, css, kk, rcId, file, true, local, flds);
-        book.bookInfo.WiId = wiId; // the new case's work item, as CaseNew keeps it
+        book.bookInfo.WiId = wiId; // the new case's work item and task, as CaseNew keeps them
+        book.bookInfo.wftId = wftId;
         return (kk, rcId, local, book);
     }
 
