@@ -152,9 +152,9 @@ public class WebCaseFillTests : IClassFixture<WebApp>
         Assert.Equal("Pen 3 6", TestDb.Scalar("es_web", $"select item || ' ' || qty::float || ' ' || total::float from esapp1.lines where ExcelServerRcId = '{rcId}'"));
     }
 
-    /// <summary>A case of a template with a flow, once saved, tells the application server of its changed work items, its own
-    /// among them (cSendMessage, as a submit does); that server's stand-in refuses, so the save answers with the send's error
-    /// (39300, a missing resource string).</summary>
+    /// <summary>A case of a template with a flow, filled (RepCase/Verify) and saved with its values, tells the application server
+    /// of its changed work items, its own among them (cSendMessage, as a submit does); that server's stand-in refuses, so the
+    /// save answers with the send's error (39300, a missing resource string).</summary>
     [Fact]
     public async System.Threading.Tasks.Task ASavedCaseTellsTheApplicationServerOfItsWorkItem()
     {
@@ -166,9 +166,11 @@ public class WebCaseFillTests : IClassFixture<WebApp>
             wfRepo.Connect(_app.St);
             Assert.True(wfRepo.Save(ref wf), wfRepo.ErrDescription);
         });
+        var verified = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", "[{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Pen\"},{\"t\":0,\"r\":1,\"c\":1,\"v\":\"3\"}]"));
+        Assert.True(0 == (int)verified["ret"], verified.ToString());
         var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
         Assert.True(-1 == (int)saved["ret"] && ((string)saved["msg"]).Contains("39300"), saved.ToString());
-        Assert.Equal(1L, TestDb.Scalar("es_web", $"select count(*) from esapp1.flowed where ExcelServerRcId = '{rcId}'"));
+        Assert.Equal("Pen 3", TestDb.Scalar("es_web", $"select item || ' ' || qty::float from esapp1.flowed where ExcelServerRcId = '{rcId}'"));
     }
 
     /// <summary>A case printed to pictures (api/RepPrint/RepPrint, option "print", over the printing of part 018): one PNG
@@ -314,7 +316,8 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         bool logout = false;
         Assert.True(esm.CaseNew(tmp.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref locks, ref hides, ref vals, ref logout), esm.ErrDescription);
         var book = WebCaseFillTests.Keep(st, tmp.RtId, css, kk, rcId, file, true, local, flds);
-        book.bookInfo.WiId = wiId; // the new case's work item, as CaseNew keeps it
+        book.bookInfo.WiId = wiId; // the new case's work item and task, as CaseNew keeps them
+        book.bookInfo.wftId = wftId;
         return (kk, rcId, local, book);
     }
 
@@ -346,6 +349,38 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", opened.kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
         Assert.True(0 == (int)saved["ret"], saved.ToString());
         Assert.Equal("Pen 5", TestDb.Scalar("es_web", "select string_agg(item || ' ' || qty::float, ',') from esapp1.again"));
+    }
+
+    /// <summary>A new case verified (RepCase/Verify) with its required fields empty is refused naming each: Note by its prompt
+    /// as the designer gives it (FldPrompt), Size, with none, by its name and cell under its sheet's line (R84034; the texts
+    /// of missing resources as the Core's reader gives them).</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task EmptyRequiredFieldsAreNamedInTheRefusal()
+    {
+        var st = _app.St;
+        var tmp = Tmp("Needs", out _, out string css, new ESCore.ESRtField { Name = "Note", RealName = "Note", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50, NotNull = true, Prompt = "Write a note" },
+            new ESCore.ESRtField { Name = "Size", RealName = "Size", BaseType = CESEnum_BaseType.esBaseTypeNum, NotNull = true });
+        var c = await _app.LoggedIn();
+        var (kk, _, _, _) = New(ref st, tmp, css, 4);
+        var refused = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", "[{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Pen\"}]"));
+        Assert.True(-1 == (int)refused["ret"], refused.ToString());
+        Assert.Equal("Write a note||  Undefined Resource R84034|      Size[D2] Undefined Resource R84035|",
+            System.Net.WebUtility.HtmlDecode((string)refused["msg"]).Replace("<br>", "|").Replace('\u00a0', ' '));
+    }
+
+    /// <summary>A case imported with the template's init data (Form/SaveInitData) is free to open: RepCase/CaseOpen takes it
+    /// for the user and reads it, and stops only at the template permit, as for a case saved on the form.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AnImportedCaseOpens()
+    {
+        var tmp = Tmp("Imports", out ESRtTable rtt, out _, // the key and the column read, typed as by their data domains
+            new ESCore.ESRtField { Name = "Code", RealName = "Code", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", IsPk = true },
+            new ESCore.ESRtField { Name = "Title", RealName = "Title", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50, InnerType = "nvarchar(50)" });
+        var c = await _app.LoggedIn();
+        await WebFormTests.Import(c, tmp.RtId, rtt, "Imports", new[] { new[] { "Code", "Title" }, new[] { "A1", "Pen" } });
+        string rcId = (string)TestDb.Scalar("es_web", "select ExcelServerRcId from esapp1.imports");
+        var opened = await WebApp.Post(c, "/api/RepCase/CaseOpen", ("rcId", rcId));
+        Assert.True(-1 == (int)opened["ret"] && "Undefined Resource R84217" == (string)opened["msg"], opened.ToString()); // its layout refused at the permit, not 53108 (opened by someone else)
     }
 
     /// <summary>A new case of tmp, the cells given (row, column, value of its sheet) filled on the form (RepCase/Verify) and
