@@ -126,7 +126,7 @@ public class MbKpiItemRepository : BOSet
                 return false;
             }
             // CommitTrans is reached only on success; a false return or an exception leaves the
-            // commit to EndTrans in finally.
+            // rollback to EndTrans in finally.
             return CommitTrans(ref CallFromUI);
         }
         catch (Exception ex)

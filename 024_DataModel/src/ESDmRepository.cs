@@ -323,9 +323,7 @@ public class ESDmRepository : BOSet
         }
         finally
         {
-            // A refusal that returned inside the transaction rolls back what it began (after
-            // CommitTrans or the catch's rollback the flag is clear and nothing is done).
-            RollbackTrans(ref bTransInit);
+            EndTrans(bTransInit);
         }
     }
 

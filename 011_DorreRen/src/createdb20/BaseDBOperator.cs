@@ -217,10 +217,9 @@ namespace createdb20
 
         protected void EndTrans(bool inTrans)
         {
-            if (m_bInTransTriggerByOther) return;
-            if (!inTrans) return;
-
-            if (m_iTransNum > 0) m_iTransNum--;
+            // A level still marked here was neither committed nor rolled back (a refusal returned
+            // inside it): it unwinds as a rollback, so the outermost one leaves no transaction open.
+            RollbackTrans(ref inTrans);
         }
 
 
