@@ -212,6 +212,32 @@ public class WebWorkTests : IClassFixture<WebApp>
         Directory.Delete(tmp, true);
     }
 
+    /// <summary>A folder holding a checked-out document is not deleted (DeleteFolder refuses), nor is its repository's root;
+    /// the refused deletes are rolled back, not left open for the next save (CreateFolder) to commit: the repository and
+    /// the folder are in place.</summary>
+    [Fact]
+    public async Task AFolderHoldingACheckedOutDocumentIsNotDeletedNorLaterCommitted()
+    {
+        string tmp = Path.Combine(Path.GetTempPath(), "web-co-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", tmp);
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMREPOSITORY(REPOSITORY_ID,NAME,SERVER,PORT,PHYPATH,FOLDER_ID,SetFileReadOnly) values (7,'Tools','127.0.0.1',8888,'/dm/tools',7,0)");
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMFOLDER(FOLDER_ID,FOLDER_NAME,PARENT_FOLDER_ID,PATH_ID,PATH_NAME,FOLDER_LEVEL,INHERIT_SUPER,REPOSITORY_ID) values (7,'Tools',0,'.7.','Tools',1,0,7)");
+        TestDb.Scalar("es_web", "update esapp1.ES_SysId set MaxId = 30 where IdName = 48");
+        var c = await _app.LoggedIn();
+        Ok(await WebApp.Post(c, "/api/DM/SetRepoAdmin", ("repoId", "7"), ("userIds", "1")));
+        string id = (string)Ok(await WebApp.Post(c, "/api/DM/CreateFolder", ("fid", "7"), ("folderName", "Jigs")))["data"]["id"];
+        Ok(await PostFile(c, "/api/DM/UploadNew", "jig", ("fid", id)));
+        Ok(await WebApp.Post(c, "/api/DM/AddFile", ("fid", id), ("fn", "spec.txt"), ("type", "0"), ("name", "Jig"), ("chkout", "true")));
+
+        Assert.NotEqual(0, (int)(await WebApp.Post(c, "/api/DM/DeleteFolder", ("fid", id)))["ret"]);
+        Assert.NotEqual(0, (int)(await WebApp.Post(c, "/api/DM/DeleteFolder", ("fid", "7")))["ret"]);
+        Ok(await WebApp.Post(c, "/api/DM/CreateFolder", ("fid", "7"), ("folderName", "Fixtures")));
+        // The repository's row is there and held by no open transaction (a delete left open would lock it).
+        Assert.Equal(7, Convert.ToInt32(TestDb.Scalar("es_web", "select REPOSITORY_ID from esapp1.ES_DMREPOSITORY where REPOSITORY_ID = 7 for update nowait")));
+        Assert.Contains(Ok(await WebApp.Post(c, "/api/DM/GetFolders"))["data"]["treeData"], f => (string)f["id"] == id);
+        Directory.Delete(tmp, true);
+    }
+
     /// <summary>A document's check-out list (GetCheckOutList) takes the documents it depends on with it (ES_p_GetDocDependOn),
     /// and the document's log (GetDMLog) shows its adding, written under the session's log row.</summary>
     [Fact]

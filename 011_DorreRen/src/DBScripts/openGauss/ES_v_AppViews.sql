@@ -86,7 +86,12 @@ create or replace view ES_v_dmauth as select * from ES_DMAUTH
 ;
 create or replace view ES_v_dmauth_all as select * from ES_DMAUTH
 ;
-create or replace view ES_v_dmdoc as select * from ES_DMDOC
+create or replace view ES_v_dmdoc as
+select d.DOC_ID, d.REVISION, d.REPOSITORY_ID, d.FOLDER_ID, d.DOC_NAME, d.FILENAME_USER, d.PHYURL, d.VERSION, d.CAXDOCTYPE, d.OPERATOR_ID, d.OPERATOR_NAME,
+  d.OPERATE_TIME, d.SIZE_G, d.SIZE_M, d.SIZE_B, d.CRC, d.STATE, d.EXT, d.CHECKOUT_BY_ID, d.CHECKOUT_BY_NAME, d.CHECKOUT_TIME, d.CREATOR_ID,
+  d.CREATOR_NAME, d.CREATE_TIME, d.CHECKOUT_COMPUTER_NAME, d.CHECKOUT_COMPUTER_IP, d.CHECKOUT_KK, f.PATH_ID, f.PATH_NAME, f.FOLDER_NAME,
+  r.NAME as REPOSITORY_NAME, d.FILE_ID, r.PHYPATH as REPOSITORY_PHYPATH, r.SERVER, r.PORT
+from ES_DMDOC d left join ES_DMREPOSITORY r on r.REPOSITORY_ID = d.REPOSITORY_ID left join ES_DMFOLDER f on f.FOLDER_ID = d.FOLDER_ID
 ;
 create or replace view ES_v_dmdoc_all as
 select v.DOC_ID, v.REVISION, d.REPOSITORY_ID, v.FOLDER_ID, v.DOC_NAME, v.FILENAME_USER, v.PHYURL, v.VERSION, v.CAXDOCTYPE, d.OPERATOR_ID,
