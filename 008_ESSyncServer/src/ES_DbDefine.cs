@@ -2354,11 +2354,11 @@ public enum CESEnum_ParamSymbol
 }
 
 /// <summary>
-/// Where a queued IM message goes (bits).
+/// Where a queued IM message goes: its ES_ImQ Target, which the IM server reads as CESEnum_ImQTarget (client 0, app 1).
 /// </summary>
 public enum CESEnum_ImQSource
 {
-    inbox = 1, wxAndDing = 2,
+    inbox = 0, wxAndDing = 1,
 }
 
 public enum CESEnum_FiscalMonthInYear

@@ -31,9 +31,9 @@ public class CaseEngineTests
         return tmp;
     }
 
-    internal static CESTypeConnState St(string db)
+    internal static CESTypeConnState St(string db, CESTypeConnState? made = null)
     {
-        var st = AreaDb.St(db);
+        var st = made ?? AreaDb.St(db);
         st.loginInfo.userId = 1;
         st.loginInfo.userName = "Admin";
         TestDb.Scalar(db, "insert into esapp1.ES_SesLog (SesId, UserId, UserLogin, UserName) values ('" + db + "', 1, 'Admin', 'Admin')");

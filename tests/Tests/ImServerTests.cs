@@ -20,10 +20,11 @@ public sealed class ImServerRun
     public readonly BlockingCollection<string> PortalPosts = new BlockingCollection<string>();
     readonly HttpListener portal = new HttpListener();
     readonly ImServer::ImService service = new ImServer::ImService();
+    public readonly CLDBCommon.CESTypeConnState St;
 
     public ImServerRun()
     {
-        AreaDb.St("es_im");
+        St = AreaDb.St("es_im");
         SyncServerTests.PointServerIni("es_im");
         int portalPort = SyncServerTests.FreePort();
         ImServerTests.Sql("update essystem.ES_SysInfo set UseIm = 1, ImListenPort = " + Port + ", FWSyscode = 'ES', FWUrl = 'http://127.0.0.1:" + portalPort + "/' where Id = 1;" +
@@ -66,24 +67,38 @@ public class ImServerTests
         new NpgsqlCommand(sql, c).ExecuteNonQuery();
     }
 
+    /// <summary>A client of user uid logged in as the client logs in (session ses), once the server holds its session.</summary>
+    TcpClient LoggedIn(string ses, int uid)
+    {
+        var client = new TcpClient("127.0.0.1", run.Port);
+        byte[] login = Encoding.UTF8.GetBytes($"<Message><UserInfo SessionId=\"{ses}\" Uid=\"{uid}\" Server=\"127.0.0.1\" Db=\"ESApp1\" UserLogin=\"u{uid}\" IsIm=\"0\" /><MsgInfo ESop=\"1\" /></Message>");
+        client.GetStream().Write(login, 0, login.Length);
+        for (int i = 0; i < 100 && ImServer::Global.g_DBAgent.GetOne(ses) == null; i++) Thread.Sleep(200);
+        return client;
+    }
+
+    /// <summary>What the client reads up to the end of a message (20 s at most).</summary>
+    static string Received(TcpClient client)
+    {
+        var s = client.GetStream();
+        s.ReadTimeout = 20000;
+        string got = "";
+        var buf = new byte[4096];
+        while (!got.Contains("</Message>")) got += Encoding.UTF8.GetString(buf, 0, s.Read(buf, 0, buf.Length));
+        return got;
+    }
+
     /// <summary>A message queued as the program queues it (its ImId the queue's own) for a logged-in user, and announced as a
     /// submit announces it, is delivered to its user's client once and moves to the backup queue.</summary>
     [Fact]
     public void AConnectedClientReceivesItsQueuedMessageWhichMovesToTheBackupQueue()
     {
-        using var client = new TcpClient("127.0.0.1", run.Port);
-        var s = client.GetStream();
-        byte[] login = Encoding.UTF8.GetBytes("<Message><UserInfo SessionId=\"ses7\" Uid=\"7\" Server=\"127.0.0.1\" Db=\"ESApp1\" UserLogin=\"u7\" IsIm=\"0\" /><MsgInfo ESop=\"1\" /></Message>");
-        s.Write(login, 0, login.Length);
         // Queued once the login is in: the server's minute check would mark a to-do for a user not yet online as failed.
-        for (int i = 0; i < 100 && ImServer::Global.g_DBAgent.GetOne("ses7") == null; i++) Thread.Sleep(200);
+        using var client = LoggedIn("ses7", 7);
         Sql("insert into essystem.ES_ImQ (CreTime, UserId, TaskId, AppId, ImBody, SourceType, Target, State) values (now(), 7, 41, 1, 'Please approve', 3, 0, 0)");
         byte[] submit = Encoding.UTF8.GetBytes("<Message><UserInfo SessionId=\"ses8\" Uid=\"8\" Db=\"ESApp1\" /><MsgInfo ESop=\"3\" /></Message>");
         using (var announcer = new TcpClient("127.0.0.1", run.Port)) announcer.GetStream().Write(submit, 0, submit.Length);
-        s.ReadTimeout = 20000;
-        string got = "";
-        var buf = new byte[4096];
-        while (!got.Contains("</Message>")) got += Encoding.UTF8.GetString(buf, 0, s.Read(buf, 0, buf.Length));
+        string got = Received(client);
 
         Assert.Contains("<Body>Please approve</Body>", got);
         Assert.Contains("SourceType=\"3\"", got);
@@ -92,6 +107,23 @@ public class ImServerTests
             state = TestDb.Scalar("es_im", "select State from essystem.ES_ImQ_bak where TaskId = 41");
         Assert.Equal(1, state);
         Assert.Equal(0L, TestDb.Scalar("es_im", "select count(*) from essystem.ES_ImQ where TaskId = 41"));
+    }
+
+    /// <summary>A case sent on to a step with an IM notice (the designer's news notice) while the step's user is logged in:
+    /// the message the flow queues reaches the user's client once.</summary>
+    [Fact]
+    public void AStepsImNoticeReachesItsUsersClientOnce()
+    {
+        using var client = LoggedIn("ses1", 1);
+        // The save tells no to-do portal: the portal tests wait for their own posts.
+        Sql("update essystem.ES_SysInfo set FWSyscode = '' where Id = 1");
+        CaseEngineTests.SaveFirstStep(CaseEngineTests.St("es_im", run.St), out _, out _, new ESBaseComm.CESType_wftNotice { NoticeType = CESEnum_wftNoticeType.news });
+        string got = Received(client);
+        Thread.Sleep(2000);
+
+        Assert.Contains("SourceType=\"3\"", got);
+        Assert.Single(got.Split("</Message>"), m => m != "");
+        Assert.Equal(0, client.Available);
     }
 
     [Fact]
