@@ -152,10 +152,12 @@ public class cWorkflowRepo : BOSet
     }
 
     /// <summary>
-    /// The workflow of template rtId with its drawing; withDetail (and forExport) loads each task's rights, rules,
-    /// notices and data passing too, withDeleted the deleted tasks. Null when the template has none or on an error.
+    /// The workflow of template rtId with its drawing and each task's rights, rules, notices and data passing, which the
+    /// designer, both sides of a copy, the export and the resave use; withDeleted adds the deleted tasks. withAutoTasks (the
+    /// copy's target asks for the auto-generated tasks) and forExport read no other tasks: all are read. Null when the
+    /// template has none or on an error.
     /// </summary>
-    public cWorkflow GetOne(string rtId, bool withDetail = false, bool forExport = false, bool withDeleted = false, bool enabledOnly = false)
+    public cWorkflow GetOne(string rtId, bool withAutoTasks = false, bool forExport = false, bool withDeleted = false, bool enabledOnly = false)
     {
         try
         {
@@ -163,7 +165,7 @@ public class cWorkflowRepo : BOSet
             MainTable.SetFilter("RtId", rtId);
             if (enabledOnly)
                 MainTable.SetFilter("Enable", 1);
-            return _GetOne(withDetail || forExport, withDeleted);
+            return _GetOne(true, withDeleted);
         }
         catch (Exception e)
         {

@@ -67,21 +67,27 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Contains("QtyPositive", list["data"]["esRules"].Select(r => (string)r["ruleName"]));
     }
 
-    /// <summary>A workflow drawn in the designer, "Fill" then "Check" with a blue line between them, saved (api/TmpDesign/SaveWorkFlow)
-    /// is read back (GetWorkFlow) with its tasks, its line and its drawing.</summary>
+    /// <summary>A workflow drawn in the designer, "Fill" then "Check" with a blue line between them, saved (api/TmpDesign/SaveWorkFlow);
+    /// checkAuth, checkDl and checkNotices are the rights, deadline and notices of "Check" as the designer sends them.</summary>
+    static async Task SaveFlow(System.Net.Http.HttpClient c, string rtId, string checkAuth = "{\"Scopes\":[]}", string checkDl = "{}", string checkNotices = "[]")
+    {
+        string Task(string name, string shape, CESEnum_wfTaskType type, string auth, string dl, string notices) => $"{{\"TName\":\"{name}\",\"ShapeName\":\"{shape}\",\"TType\":{(int)type}," +
+            $"\"Auth\":{auth},\"Rules\":[],\"DataTrans\":[],\"Flds\":[],\"Notices\":{notices},\"DLType\":{dl}}}";
+        string Shape(string key, int x) => $"{{\"key\":\"{key}\",\"x\":{x},\"y\":10,\"w\":80,\"h\":40,\"lines\":\"r1\"}}";
+        var saved = await WebApp.Post(c, "/api/TmpDesign/SaveWorkFlow", ("rtId", rtId), ("pId", "0"),
+            ("wfJson", $"{{\"RtId\":\"{rtId}\",\"PName\":\"Orders flow\",\"Links\":[{{\"ShapeName\":\"r1\",\"FromTaskName\":\"Fill\",\"ToTaskName\":\"Check\"}}]}}"),
+            ("wtJson", $"[{Task("Fill", "t1", CESEnum_wfTaskType.startTask, "{\"Scopes\":[]}", "{}", "[]")},{Task("Check", "t2", CESEnum_wfTaskType.normalTask, checkAuth, checkDl, checkNotices)}]"),
+            ("graphic", $"{{\"w\":800,\"h\":600,\"shapes\":[{Shape("t1", 10)},{Shape("t2", 200)}],\"lines\":[{{\"key\":\"r1\",\"startKey\":\"t1\",\"endKey\":\"t2\",\"movePoint\":[90,30,200,30],\"lColor\":\"#0000ff\"}}]}}"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+    }
+
+    /// <summary>A workflow saved (SaveFlow) is read back (GetWorkFlow) with its tasks, its line and its drawing.</summary>
     [Fact]
     public async Task AWorkflowSavedIsReadBackWithItsDrawing()
     {
         var c = await _app.LoggedIn();
         var (rtId, _) = await NewTmp(c, "FlowTpl");
-        string Task(string name, string shape, CESEnum_wfTaskType type) => $"{{\"TName\":\"{name}\",\"ShapeName\":\"{shape}\",\"TType\":{(int)type}," +
-            "\"Auth\":{\"Scopes\":[]},\"Rules\":[],\"DataTrans\":[],\"Flds\":[],\"Notices\":[],\"DLType\":{}}";
-        string Shape(string key, int x) => $"{{\"key\":\"{key}\",\"x\":{x},\"y\":10,\"w\":80,\"h\":40,\"lines\":\"r1\"}}";
-        var saved = await WebApp.Post(c, "/api/TmpDesign/SaveWorkFlow", ("rtId", rtId), ("pId", "0"),
-            ("wfJson", $"{{\"RtId\":\"{rtId}\",\"PName\":\"Orders flow\",\"Links\":[{{\"ShapeName\":\"r1\",\"FromTaskName\":\"Fill\",\"ToTaskName\":\"Check\"}}]}}"),
-            ("wtJson", $"[{Task("Fill", "t1", CESEnum_wfTaskType.startTask)},{Task("Check", "t2", CESEnum_wfTaskType.normalTask)}]"),
-            ("graphic", $"{{\"w\":800,\"h\":600,\"shapes\":[{Shape("t1", 10)},{Shape("t2", 200)}],\"lines\":[{{\"key\":\"r1\",\"startKey\":\"t1\",\"endKey\":\"t2\",\"movePoint\":[90,30,200,30],\"lColor\":\"#0000ff\"}}]}}"));
-        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        await SaveFlow(c, rtId);
         var read = await WebApp.Post(c, "/api/TmpDesign/GetWorkFlow", ("rtId", rtId));
         var wf = read["data"];
         Assert.True(wf?["oGraphic"]?.HasValues == true, read.ToString());
@@ -89,6 +95,24 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal("#0000ff", (string)wf["oGraphic"]["lines"].Single()["lColor"]);
         Assert.Equal(new[] { "Fill", "Check" }, wf["wfInDb"]["tasks"].Select(t => (string)t["tName"]));
         Assert.Equal("Fill Check", (string)wf["wfInDb"]["links"].Single()["fromTaskName"] + " " + wf["wfInDb"]["links"].Single()["toTaskName"]);
+    }
+
+    /// <summary>A workflow copied (api/TmpDesign/CopyWorkFlow) into a template that has none yet gives the copy's tasks with the
+    /// rights, deadline and notices saved on the source's.</summary>
+    [Fact]
+    public async Task AWorkflowCopiedIntoATemplateWithoutOneKeepsItsTasksDetail()
+    {
+        var c = await _app.LoggedIn();
+        var (from, _) = await NewTmp(c, "CopyFrom");
+        var (to, _) = await NewTmp(c, "CopyTo");
+        await SaveFlow(c, from, $"{{\"AuthType\":{(int)CESEnum_wfAuthType.Assign},\"ExceptCom\":true,\"Scopes\":[]}}",
+            $"{{\"IfDeadLine\":{(int)CESEnum_wfdlType.Dl_Td},\"TdNum\":2}}", $"[{{\"NoticeType\":{(int)CESEnum_wftNoticeType.news}}}]");
+        var copy = await WebApp.Post(c, "/api/TmpDesign/CopyWorkFlow", ("rtId", to), ("cpyRtId", from));
+        Assert.True(0 == (int)copy["ret"], copy.ToString());
+        var check = copy["data"]["wfCpy"]["tasks"].Single(t => (string)t["tName"] == "Check");
+        Assert.Equal(((int)CESEnum_wfAuthType.Assign, true), ((int)check["auth"]["authType"], (bool)check["auth"]["exceptCom"]));
+        Assert.Equal(((int)CESEnum_wfdlType.Dl_Td, 2), ((int)check["dlType"]["ifDeadLine"], (int)check["dlType"]["tdNum"]));
+        Assert.Equal((int)CESEnum_wftNoticeType.news, (int)check["notices"].Single()["noticeType"]);
     }
 
     /// <summary>A smart query saved (api/Module/SaveSmQry) is found again by its object id (GetSmQry) with its fills.</summary>

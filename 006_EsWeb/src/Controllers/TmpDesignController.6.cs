@@ -942,6 +942,8 @@ namespace EsWeb.Controllers
             }
             #endregion
 
+            // A template with no workflow yet gets a new one, which the copy fills.
+            wfCpy ??= new cWorkflow { RtId = rtId };
             if (!EsWeb.Models.WorkFlowCopy.CopyTasks(oWorkflow, wf, ref wfCpy, ref errMsg))
             {
                 return Api(-1, errMsg);
