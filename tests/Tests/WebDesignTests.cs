@@ -81,13 +81,14 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.True(0 == (int)saved["ret"], saved.ToString());
     }
 
-    /// <summary>A workflow saved (SaveFlow) is read back (GetWorkFlow) with its tasks, its line and its drawing.</summary>
+    /// <summary>A workflow saved with an IM notice on "Check" (SaveFlow) is read back (GetWorkFlow) with its tasks, its line and its
+    /// drawing, and the task's notice with the title and text saved.</summary>
     [Fact]
     public async Task AWorkflowSavedIsReadBackWithItsDrawing()
     {
         var c = await _app.LoggedIn();
         var (rtId, _) = await NewTmp(c, "FlowTpl");
-        await SaveFlow(c, rtId);
+        await SaveFlow(c, rtId, checkNotices: $"[{{\"NoticeType\":{(int)CESEnum_wftNoticeType.news},\"NoticeTitle\":\"Order to check\",\"NoticeSpec\":\"Please check the order\"}}]");
         var read = await WebApp.Post(c, "/api/TmpDesign/GetWorkFlow", ("rtId", rtId));
         var wf = read["data"];
         Assert.True(wf?["oGraphic"]?.HasValues == true, read.ToString());
@@ -95,6 +96,8 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal("#0000ff", (string)wf["oGraphic"]["lines"].Single()["lColor"]);
         Assert.Equal(new[] { "Fill", "Check" }, wf["wfInDb"]["tasks"].Select(t => (string)t["tName"]));
         Assert.Equal("Fill Check", (string)wf["wfInDb"]["links"].Single()["fromTaskName"] + " " + wf["wfInDb"]["links"].Single()["toTaskName"]);
+        var news = wf["wfInDb"]["tasks"].Single(t => (string)t["tName"] == "Check")["notices"].Single();
+        Assert.Equal(("Order to check", "Please check the order"), ((string)news["noticeTitle"], (string)news["noticeSpec"]));
     }
 
     /// <summary>A workflow copied (api/TmpDesign/CopyWorkFlow) into a template that has none yet gives the copy's tasks with the

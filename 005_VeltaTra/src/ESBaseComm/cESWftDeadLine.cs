@@ -650,12 +650,12 @@ namespace ESBaseComm
                     oElem = oXml.CreateElement("Notice");
                     root.AppendChild(oElem);
                     oElem.SetAttribute("noticeType", ((int)notice.NoticeType).ToString());
-                    // The name-based texts are written back, not the id-based NoticeTitle and
-                    // NoticeSpec, so the saved XML stays readable by name and is converted again
-                    // on the next load.
-                    oElem.SetAttribute("noticeTitle", notice.NoticeDescTitle);
+                    // NoticeTitle and NoticeSpec are written, as the designer sets them and the run
+                    // reads them; FromXml_ reads them back (a field named by table and field name
+                    // becomes its ids).
+                    oElem.SetAttribute("noticeTitle", notice.NoticeTitle);
 
-                    oElem.SetAttribute("noticeSpec", notice.NoticeDesc);
+                    oElem.SetAttribute("noticeSpec", notice.NoticeSpec);
                     oElem.SetAttribute("DTName", notice.DtName);
                 }
                 return root;
