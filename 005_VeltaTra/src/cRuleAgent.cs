@@ -1190,7 +1190,7 @@ public class cRuleAgent : BaseDBOperator
 				fldName0 = rs.get_fieldName(i0);
 				fldNames.Add(fldName0);
 
-				if (fldName0 == "_rowNum")
+				if (string.Equals(fldName0, "_rowNum", StringComparison.OrdinalIgnoreCase))
 					continue;
 
 				// order fld
@@ -1246,7 +1246,7 @@ public class cRuleAgent : BaseDBOperator
 				{
 
 					fldName0 = fldNames[i1];
-					if (fldName0 == "_rowNum")
+					if (string.Equals(fldName0, "_rowNum", StringComparison.OrdinalIgnoreCase))
 						continue;
 					if (fldName0.StartsWith("ord_"))
 					{
@@ -1412,7 +1412,7 @@ public class cRuleAgent : BaseDBOperator
 			for (int i1 = 0; i1 < rs.fieldCount; i1++)
 			{
 				fldName0 = rs.get_fieldName(i1);
-				if (fldName0 == "_rowNum")
+				if (string.Equals(fldName0, "_rowNum", StringComparison.OrdinalIgnoreCase))
 					continue;
 				if (fldName0 == "rn")
 				{

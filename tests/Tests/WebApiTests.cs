@@ -40,7 +40,7 @@ public class WebApiTests
             ("ds.DtName", "Orders"), (t + "FldId", rtt.Fields[0].BaseFldId.ToString()), (t + "FldName", "Item"), (t + "BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()));
         Assert.True(0 == (int)qry["ret"], qry.ToString());
         var qryObjId = TestDb.Scalar("es_web", "select ObjId from esapp1.ES_StdQry where StdId = " + qry["data"]["id"]);
-        TestDb.Scalar("es_web", $"insert into esapp1.ES_WebApiSetting (Id, KeyName, Enable, AppKey, AppSecret, AllowObjIds, Names) values (1, 'k', 1, 'ak1', 'sec1', '{tmp.ObjId},{qryObjId}', 'NewCase,UpdateCase,GetQryData,DeleteCase,AddUser,DeleteUser')");
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_WebApiSetting (Id, KeyName, Enable, AppKey, AppSecret, AllowObjIds, Names) values (1, 'k', 1, 'ak1', 'sec1', '{tmp.ObjId},{qryObjId}', 'NewCase,UpdateCase,GetQryData,GetReportData,DeleteCase,AddUser,DeleteUser')");
         var c = _app.CreateClient();
         string ts = DateTimeOffset.Now.ToUnixTimeSeconds().ToString();
         var tok = JObject.Parse(await c.GetStringAsync($"/api/GetToken?AppKey=ak1&Timestamp={ts}&Sign={Md5("ak1" + ts + "sec1")}"));
@@ -70,6 +70,15 @@ public class WebApiTests
         var rows = await Call("GetQryData", "{\"qryName\":\"OrderList\",\"pageNo\":1}", sign);
         Assert.True(0 == (int)rows["errcode"], rows.ToString());
         Assert.Equal("Ink", (string)Assert.Single(rows["records"])["dts"][0]["datas"][0]["flds"][0]["value"]);
+        // With a second case a page of one row comes with the paging SQL's row-number column, which no record shows, here or through MCP.
+        CaseEngineTests.SaveCase(st, tmp, rtt, "rest2", "Cap", 1);
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, UserId, R) values ({qryObjId}, 1, 1)");
+        var mcp = _app.CreateClient();
+        mcp.DefaultRequestHeaders.Add("Authorization", "Bearer " + (string)JObject.Parse(await (await mcp.PostAsync("/api/mcp/LoginBySes", new StringContent("{\"ses\":\"ESApp1:es_web:" +
+            DBHelper.SM3((string)TestDb.Scalar("es_web", "select AuthToken from essystem.ES_SesLog where SesId = 'es_web'")) + "\"}", Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync())["access_token"]);
+        foreach (var (action, json) in new[] { ("GetQryData", "{\"qryName\":\"OrderList\",\"pageNo\":2,\"pageSize\":1}"), ("GetReportData", "{\"rtName\":\"Orders\",\"pageNo\":1,\"pageSize\":1}") })
+            foreach (var paged in new[] { await Call(action, json, sign), JObject.Parse(await (await mcp.PostAsync("/api/mcp/" + action, new StringContent(json, Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync()) })
+                Assert.True(string.Equals("Item", (string)paged.SelectToken("records[0].dts[0].datas[0].flds[0].fldName"), StringComparison.OrdinalIgnoreCase), paged.ToString());
         var soap = new HttpRequestMessage(HttpMethod.Post, "/DataQuery.asmx") { Content = new StringContent("<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Header><header xmlns=\"http://www.dormero.com/\">" +
             $"<User>wsuser</User><Password>wspass</Password></header></s:Header><s:Body><GetReportData xmlns=\"http://www.dormero.com/\"><db>ESApp1</db><rcId>{rcId}</rcId></GetReportData></s:Body></s:Envelope>", Encoding.UTF8, "text/xml") };
         soap.Headers.Add("SOAPAction", "http://www.dormero.com/GetReportData");

@@ -590,7 +590,7 @@ namespace EsWeb.Controllers
                             for (int i = 0; i < oRs.fieldCount; i++)
                             {
                                 string sName = oRs.get_fieldName(i);
-                                if (sName != "_rowNum" && !queryIdFilter.Contains(dtName + "." + sName, StringComparer.OrdinalIgnoreCase))
+                                if (!string.Equals(sName, "_rowNum", StringComparison.OrdinalIgnoreCase) && !queryIdFilter.Contains(dtName + "." + sName, StringComparer.OrdinalIgnoreCase))
                                 {
                                     hasOutFld = true;
                                     break;
@@ -639,7 +639,7 @@ namespace EsWeb.Controllers
                             for (int i = 0; i < oRs.fieldCount; i++)
                             {
                                 var fldName = SqlHelper.GetSysFldNameIgnoreCase(oRs.get_fieldName(i));
-                                if (fldName == "_rowNum") continue; // 行号列不输出
+                                if (string.Equals(fldName, "_rowNum", StringComparison.OrdinalIgnoreCase)) continue; // 行号列不输出
                                 if (queryIdFilter.Contains(dtName + "." + fldName, StringComparer.OrdinalIgnoreCase))
                                     continue;
                                 CLDBCommon.ESDataTypes dataType = oRs.get_fieldType(i);
@@ -966,7 +966,7 @@ namespace EsWeb.Controllers
             for (int i = 0; i < oRs.fieldCount; i++)
             {
                 string fldName = oRs.get_fieldName(i);
-                if (fldName == "_rowNum") continue; // 行号列不输出
+                if (string.Equals(fldName, "_rowNum", StringComparison.OrdinalIgnoreCase)) continue; // 行号列不输出
                 if ((fldName.ToLower() == sRcIdFld.ToLower()))
                     continue;
                 CLDBCommon.ESDataTypes dataType = oRs.get_fieldType(i);

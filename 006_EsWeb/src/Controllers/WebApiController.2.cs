@@ -183,7 +183,7 @@ namespace EsWeb.Controllers
 
                             for (int i = 0; i < rs.fieldCount; i++)
                             {
-                                if (rs.get_fieldName(i) == "_rowNum" || rs.get_fieldName(i).ToLower() == sysFldName.ToLower()) { continue; }
+                                if (string.Equals(rs.get_fieldName(i), "_rowNum", StringComparison.OrdinalIgnoreCase) || rs.get_fieldName(i).ToLower() == sysFldName.ToLower()) { continue; }
                                 
                                 fldType = rs.get_fieldType(i);
                                 fldValue = GetV(rs.get_fields(i, null), fldType);
@@ -1665,7 +1665,7 @@ namespace EsWeb.Controllers
                             for (int i = 0; i < rs.fieldCount; i++)
                             {
                                 string selFldName = rs.get_fieldName(i);
-                                if (selFldName != "_rowNum" && !picFldNames.Contains(key + "." + selFldName, StringComparer.OrdinalIgnoreCase))
+                                if (!string.Equals(selFldName, "_rowNum", StringComparison.OrdinalIgnoreCase) && !picFldNames.Contains(key + "." + selFldName, StringComparer.OrdinalIgnoreCase))
                                 {
                                     hasSelFlds = true;
                                     break;
@@ -1723,7 +1723,7 @@ namespace EsWeb.Controllers
                             for (int i = 0; i < rs.fieldCount; i++)
                             {
                                 string fldName = SqlHelper.GetSysFldNameIgnoreCase(rs.get_fieldName(i));
-                                if (fldName == "_rowNum" || picFldNames.Contains(key + "." + fldName, StringComparer.OrdinalIgnoreCase)) { continue; }
+                                if (string.Equals(fldName, "_rowNum", StringComparison.OrdinalIgnoreCase) || picFldNames.Contains(key + "." + fldName, StringComparer.OrdinalIgnoreCase)) { continue; }
 
                                 ESDataTypes fldType = rs.get_fieldType(i);
                                 string fldValue = GetV(rs.get_fields(i, null), fldType);

@@ -1001,7 +1001,7 @@ namespace EsWeb.Models
                 {
                     // _rowNum is skipped here and in fIds, so item.v and fIds stay aligned column
                     // by column.
-                    if (col.ColumnName == "_rowNum")
+                    if (string.Equals(col.ColumnName, "_rowNum", StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
@@ -1047,7 +1047,7 @@ namespace EsWeb.Models
 
             // Columns are matched to list fields by DispName only. A column with no field of that
             // DispName gets id 0.
-            oData.fIds = dt.Columns.Cast<DataColumn>().Where(col => col.ColumnName != "_rowNum").Select(col => list.GetStdFlds().Where(f => f.DispName == col.ColumnName).Select(f => f.FldId).FirstOrDefault()).ToList();
+            oData.fIds = dt.Columns.Cast<DataColumn>().Where(col => !string.Equals(col.ColumnName, "_rowNum", StringComparison.OrdinalIgnoreCase)).Select(col => list.GetStdFlds().Where(f => f.DispName == col.ColumnName).Select(f => f.FldId).FirstOrDefault()).ToList();
             oData.name = list.Name;
 
             #region 列表布局
@@ -1249,7 +1249,7 @@ namespace EsWeb.Models
                 string indexText = "";
                 foreach (DataColumn col in dt.Columns)
                 {
-                    if (col.ColumnName == "_rowNum")
+                    if (string.Equals(col.ColumnName, "_rowNum", StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }
@@ -1290,7 +1290,7 @@ namespace EsWeb.Models
                 oData.links = CacheHelper.GetLinks(st, listLinks);
             }
 
-            oData.fIds = dt.Columns.Cast<DataColumn>().Where(col => col.ColumnName != "_rowNum").Select(col => list.GetStdFlds().Where(f => f.DispName == col.ColumnName).Select(f => f.FldId).FirstOrDefault()).ToList();
+            oData.fIds = dt.Columns.Cast<DataColumn>().Where(col => !string.Equals(col.ColumnName, "_rowNum", StringComparison.OrdinalIgnoreCase)).Select(col => list.GetStdFlds().Where(f => f.DispName == col.ColumnName).Select(f => f.FldId).FirstOrDefault()).ToList();
             oData.name = list.Name;
 
             #region 列表布局

@@ -320,7 +320,7 @@ namespace EsWeb.Utility
                 for (int i = 0; i < rs.fieldCount - totalCount; i++)
                 {
                     fldName = rs.get_fieldName(i);
-                    if (fldName == "_rowNum") continue; //rowNum为第一列，已加
+                    if (string.Equals(fldName, "_rowNum", StringComparison.OrdinalIgnoreCase)) continue; //rowNum为第一列，已加
                     m_oDt.AddField(fldName, rs.get_fieldType(i), "", "", 0, false, CESEnum_SysId.smileSysId_None, false, "", "", 0, false, true, "", 0, "", "", false, false, true, true, "", false, false, false);
                 }
                 int rowIndex = 0;
@@ -345,7 +345,7 @@ namespace EsWeb.Utility
                     for (int i = 0; i < rs.fieldCount - totalCount; i++)
                     {
                         fldName = rs.get_fieldName(i);
-                        if (fldName == "_rowNum") continue; //rowNum为第一列，已加 
+                        if (string.Equals(fldName, "_rowNum", StringComparison.OrdinalIgnoreCase)) continue; //rowNum为第一列，已加 
                         //只要是数字，都去尝试转字段（考虑业务模型字段属性被修改，类型不再是字段）
                         if (int.TryParse(fldName.Substring(1), out fldIndex))
                         {
