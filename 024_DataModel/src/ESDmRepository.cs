@@ -415,14 +415,6 @@ public class ESDmRepository : BOSet
             // check, and the resulting exception is caught and rolled back.
             ESDm x = GetOne(repositoryId);
 
-            //删除记录
-            MainTable.SetFilter("REPOSITORY_ID", repositoryId, "=");
-            if (!MainTable.Delete(true, 0))
-            {
-                SetErr(MainTable.ErrInfo);
-                return false;
-            }
-
             //删除对应目录
             ESDmLog log = new(ResourceExternal.LoadResString(StringId.R1050), "",
                             repositoryId,
@@ -433,6 +425,13 @@ public class ESDmRepository : BOSet
             if (!m_oESDmFolderRepo.Delete(x.FolderId, log))
             {
                 SetErr(m_oESDmFolderRepo.ErrInfo);
+                return false;
+            }
+            //删除记录
+            MainTable.SetFilter("REPOSITORY_ID", repositoryId, "=");
+            if (!MainTable.Delete(true, 0))
+            {
+                SetErr(MainTable.ErrInfo);
                 return false;
             }
             // This commit comes before the folder rename, so the record deletion stands even when

@@ -100,20 +100,21 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal(("Order to check", "Please check the order"), ((string)news["noticeTitle"], (string)news["noticeSpec"]));
     }
 
-    /// <summary>A workflow copied (api/TmpDesign/CopyWorkFlow) into a template that has none yet gives the copy's tasks with the
-    /// rights, deadline and notices saved on the source's.</summary>
+    /// <summary>A workflow copied (api/TmpDesign/CopyWorkFlow) into a template that has none yet gives the copy, of the source's name,
+    /// with the tasks' rights (a user scope's users), deadline and notices saved on the source's.</summary>
     [Fact]
     public async Task AWorkflowCopiedIntoATemplateWithoutOneKeepsItsTasksDetail()
     {
         var c = await _app.LoggedIn();
         var (from, _) = await NewTmp(c, "CopyFrom");
         var (to, _) = await NewTmp(c, "CopyTo");
-        await SaveFlow(c, from, $"{{\"AuthType\":{(int)CESEnum_wfAuthType.Assign},\"ExceptCom\":true,\"Scopes\":[]}}",
+        await SaveFlow(c, from, $"{{\"AuthType\":{(int)CESEnum_wfAuthType.AssignInAuthScopes},\"ExceptCom\":true,\"Scopes\":[{{\"ScopeType\":{(int)CESEnum_wfScopeType.User},\"UserIds\":\"2,3\"}}]}}",
             $"{{\"IfDeadLine\":{(int)CESEnum_wfdlType.Dl_Td},\"TdNum\":2}}", $"[{{\"NoticeType\":{(int)CESEnum_wftNoticeType.news}}}]");
         var copy = await WebApp.Post(c, "/api/TmpDesign/CopyWorkFlow", ("rtId", to), ("cpyRtId", from));
         Assert.True(0 == (int)copy["ret"], copy.ToString());
         var check = copy["data"]["wfCpy"]["tasks"].Single(t => (string)t["tName"] == "Check");
-        Assert.Equal(((int)CESEnum_wfAuthType.Assign, true), ((int)check["auth"]["authType"], (bool)check["auth"]["exceptCom"]));
+        Assert.Equal(((int)CESEnum_wfAuthType.AssignInAuthScopes, true, "2,3"), ((int)check["auth"]["authType"], (bool)check["auth"]["exceptCom"], (string)check["auth"]["scopes"].Single()["userIds"]));
+        Assert.Equal("Orders flow", (string)copy["data"]["wfCpy"]["pName"]);
         Assert.Equal(((int)CESEnum_wfdlType.Dl_Td, 2), ((int)check["dlType"]["ifDeadLine"], (int)check["dlType"]["tdNum"]));
         Assert.Equal((int)CESEnum_wftNoticeType.news, (int)check["notices"].Single()["noticeType"]);
     }

@@ -140,7 +140,7 @@ public class WebWorkTests : IClassFixture<WebApp>
 
     /// <summary>A file uploaded into a folder of a repository the Admin manages (file server: the stand-in on a local
     /// folder) is added as a document, checked out, its new content uploaded and checked in: revision 2 on the server,
-    /// and revision 1 still opens (Open with ver) with its first content.</summary>
+    /// and revision 1 still opens (Open with ver) with its first content; the repository is then deleted (DeleteFolder on its root).</summary>
     [Fact]
     public async Task ADocumentAddedToAFolderIsCheckedOutAndCheckedInAsItsNextRevision()
     {
@@ -162,6 +162,10 @@ public class WebWorkTests : IClassFixture<WebApp>
         string onServer = Directory.GetFiles(Path.Combine(tmp, "nfs", "dm", "specs", "trunk"), "*", SearchOption.AllDirectories).Single();
         Assert.Equal("second", File.ReadAllText(onServer));
         Assert.Equal("first", await (await c.PostAsync($"/api/DM/Open?docId={docId}&ver=1", null)).Content.ReadAsStringAsync());
+        // The repository, its only document checked in, is deleted (DeleteFolder on its root) with its folder and document.
+        Ok(await WebApp.Post(c, "/api/DM/DeleteFolder", ("fid", "1")));
+        Assert.Equal(0, Convert.ToInt32(TestDb.Scalar("es_web", "select (select count(*) from esapp1.ES_DMREPOSITORY where REPOSITORY_ID = 1)" +
+            " + (select count(*) from esapp1.ES_DMFOLDER where REPOSITORY_ID = 1) + (select count(*) from esapp1.ES_DMDOC where REPOSITORY_ID = 1)")));
         Directory.Delete(tmp, true);
     }
 

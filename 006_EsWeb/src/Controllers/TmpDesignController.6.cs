@@ -943,7 +943,7 @@ namespace EsWeb.Controllers
             #endregion
 
             // A template with no workflow yet gets a new one, which the copy fills.
-            wfCpy ??= new cWorkflow { RtId = rtId };
+            wfCpy ??= new cWorkflow { RtId = rtId, PName = wf.PName };
             if (!EsWeb.Models.WorkFlowCopy.CopyTasks(oWorkflow, wf, ref wfCpy, ref errMsg))
             {
                 return Api(-1, errMsg);

@@ -118,7 +118,7 @@ namespace EsWeb.Models
         /// </summary>
         public static void CopyAuth(ref cWfTask taskf, ref cWfTask taskt)
         {
-            // Role and Actor scopes are copied unchanged. A Fld scope keeps only the field ids
+            // Role, Actor and User scopes are copied unchanged. A Fld scope keeps only the field ids
             // present in taskt.Flds and is dropped when none remain. For FillerOnly, only AuthType
             // and ExceptCom are copied.
             cWftAuth auth = taskt.Auth;
@@ -145,6 +145,9 @@ namespace EsWeb.Models
                         case CESEnum_wfScopeType.Actor:
                             scope.ActorType = scopeF.ActorType;
                             scope.RoleDisp = "";
+                            break;
+                        case CESEnum_wfScopeType.User:
+                            scope.UserIds = scopeF.UserIds;
                             break;
                         case CESEnum_wfScopeType.Fld:
                             // Example: source RtfIds "3,7,9" and target fields 3 and 9 build
