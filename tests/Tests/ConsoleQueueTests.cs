@@ -172,23 +172,26 @@ public class ConsoleQueueTests
         Assert.Equal(0L, TestDb.Scalar("es_console_sms", "select count(*) from essystem.ES_SmQSend_bak"));
     }
 
-    /// <summary>The IM queue's waiting node lists the queue newest first; frm_ImFilter's search by text shows one
+    /// <summary>With IM on, the tree built after login holds the IM node; the IM queue's waiting node lists the queue newest first,
+    /// each row with its application's name; frm_ImFilter's search by text shows one
     /// message under the results node, and clearing the waiting node (its menu, the confirmation agreed to) empties the queue.</summary>
     [Fact]
     public async Task TheImQueueIsListedFilteredAndCleared()
     {
         ConsoleTests.Install("es_console_imq");
-        SyncServerTests.Sql("es_console_imq", "insert into essystem.ES_ImQ (ImId, CreTime, SendTime, UserName, ImBody, State, Target, SourceType, AppId) values " +
-            "(1, now(), now() - interval '1 minute', 'alice', 'hello alice', 0, 0, 0, 0), (2, now(), now(), 'bob', 'hello bob', 0, 0, 0, 0)");
+        SyncServerTests.Sql("es_console_imq", "update essystem.ES_SysInfo set UseIm = 1 where Id = 1; insert into essystem.ES_Application (AppId, AppName, Db) values (1, 'App1', 'ESApp1');" +
+            "insert into essystem.ES_ImQ (ImId, CreTime, SendTime, UserName, ImBody, State, Target, SourceType, AppId) values " +
+            "(1, now(), now() - interval '1 minute', 'alice', 'hello alice', 0, 0, 0, 1), (2, now(), now(), 'bob', 'hello bob', 0, 0, 0, 1)");
         var f = new ImFilterViewModel();
         f.Init(new ESBase.CESType_ImFilter());
         f.Content = "alice";
         f.NotSendChecked = true;
         Assert.Contains(await ConsoleTests.Messages(f, () => f.OkCommand.Execute(null)), m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK);
-        List<string> waiting = null, found = null;
+        List<string> waiting = null, found = null, tree = null;
         await AvaloniaTestApp.Session.Dispatch(() =>
         {
             var vm = Main();
+            tree = vm.tv.Nodes.SelectMany(n => n.Children.Prepend(n)).Select(n => n.Key).ToList();
             List<string> Listed() => Enumerable.Range(0, vm.grd.RowCount).Select(i => string.Join("|", Enumerable.Range(0, vm.grd.ColumnCount).Select(c => vm.grd.GetValText(i, c)))).ToList();
             vm.TvSelectionChanged(TvNodeKey.NodeKey(36, (int)NodeType.nodImWaitNormal));
             waiting = Listed();
@@ -196,8 +199,10 @@ public class ConsoleQueueTests
             vm.TvSelectionChanged(TvNodeKey.NodeKey(35, (int)NodeType.nodImResult));
             found = Listed();
         }, CancellationToken.None);
+        Assert.Contains(TvNodeKey.NodeKey(1, 35), tree);
         Assert.Equal(2, waiting.Count);
         Assert.Contains("hello bob", waiting[0]);
+        Assert.All(waiting, r => Assert.Contains("|App1|", r));
         Assert.Contains("hello alice", Assert.Single(found));
         await AvaloniaTestApp.Session.Dispatch(async () =>
         {
@@ -305,6 +310,28 @@ public class ConsoleQueueTests
             points = ((OxyPlot.Series.LineSeries)vm.Plot.Series[0]).ItemsSource.Cast<OxyPlot.DataPoint>().ToList();
         }, CancellationToken.None);
         Assert.Equal(1, Assert.Single(points).Y);
+    }
+
+    /// <summary>The login log node lists the selected application's logins, each with its user's name.</summary>
+    [Fact]
+    public async Task TheLoginLogShowsEachRowsUserName()
+    {
+        ConsoleTests.Install("es_console_loginlog", true);
+        SyncServerTests.Sql("es_console_loginlog", "insert into essystem.ES_Application (AppId, AppName, Db) values (1, 'App1', 'ESApp1');" +
+            "insert into esapp1.ES_User (UserId, UserLogin, UserName) values (7, 'u7', 'Alice Seven');" +
+            "insert into esapp1.ES_LoginLog (LogId, OpTime, UserId, UserLogin, LoginType, State) values ('1', now(), 7, 'u7', 1, 0)");
+        List<string> shown = null;
+        await AvaloniaTestApp.Session.Dispatch(async () =>
+        {
+            var w = await ConsoleTests.Shown();
+            ((MainViewModel)w.DataContext).TvSelectionChanged(TvNodeKey.NodeKey(1, (int)NodeType.nodLoginLog));
+            await Task.Delay(200);
+            var grd = w.FindControl<UC_LoginLog>("uoLoginLog").FindControl<UC_DataGrid>("grd");
+            shown = Enumerable.Range(0, grd.RowCount).Select(i => string.Join("|", Enumerable.Range(0, grd.ColumnCount).Select(c => grd.GetValText(i, c)))).ToList();
+            w.Close();
+            return 0;
+        }, CancellationToken.None);
+        Assert.Contains("|Alice Seven|u7|", Assert.Single(shown));
     }
 
     /// <summary>A publisher's scope for one subscriber: a template picked in frm_SyncScope (as frm_SelTmp's

@@ -216,7 +216,9 @@ create or replace view ES_v_log as select * from ES_Log
 ;
 create or replace view ES_v_logbkplan as select * from ES_LogBkPlan
 ;
-create or replace view ES_v_loginlog as select * from ES_LoginLog
+create or replace view ES_v_loginlog as
+select l.LogId, l.OpTime, l.UserId, l.UserLogin, l.Computer, l.Ip, l.LoginType, l.LoginTypeDesc, l.State, l.StateDesc, l.ErrMsg, u.DeptId, u.UserName
+from ES_LoginLog l left join ES_User u on u.UserId = l.UserId
 ;
 create or replace view ES_v_mbdonenum as select * from ES_WorkItem
 ;

@@ -3,7 +3,10 @@ create or replace view ES_v_designermenu as select * from ES_Tmp
 ;
 create or replace view ES_v_homeinfo as select * from ES_HomeInfo
 ;
-create or replace view ES_v_imq as select * from ES_ImQ
+create or replace view ES_v_imq as
+select q.CreTime, q.UserId, q.TaskId, q.AppId, q.ImBody, q.SendTime, q.SourceType, q.SourceId, q.UserName, q.UserLogin, q.State, q.ErrDesc,
+  q.Target, q.FromDisp, q.ImId, a.appName as AppName
+from ES_ImQ q left join ES_Application a on a.appId = q.AppId
 ;
 create or replace view ES_v_imq_bak as select * from ES_ImQ_bak
 ;
