@@ -3,7 +3,9 @@ create or replace view ES_v_acl as
   select a.AuthId, a.ObjId, a.AuthBy, a.UserId, a.RoleId, a.DeptScope, a.DeptIds, a.R, a.Export, a.ExportList, a.C, a.U, a.D, a.ReadScope, a.PartInProc, a.FillBySub, a.FillBySuper, a.SelfUpd, a.Prt, a.SaveLocal, a.FillFlds, a.HiddenFlds, a.ByFlds, a.ExpDesc, a.ExpSpec, a.ExpDts, a.ExpJoinCond, a.Lock, a.Unlock, a.InitData, a.DeleteDetails, a.InitPic, a.CreateWord, a.CanWatchWfProc, a.RelaDoc, a.batchUpd, a.UpdTime, coalesce(r.RoleName, a.RoleName) as RoleName, coalesce(u.UserName, a.UserName) as UserName, coalesce(u.AccState, a.AccState) as AccState, a.RtId, a.CU, a.W, a.Oper, a.Dgn, a.StdId, a.ObjName, a.ObjType, a.CmdId, a.CmdName, a.MobilePhone, a.TName
   from ES_Acl a left join ES_User u on a.AuthBy = 1 and u.UserId = a.UserId left join ES_Role r on a.AuthBy = 0 and r.RoleId = a.RoleId
 ;
-create or replace view ES_v_acldept as select * from ES_AclDept
+create or replace view ES_v_acldept as
+select a.AuthId, a.DeptId, a.ObjId, a.UpdTime, d.DeptName::text as DeptName
+from ES_AclDept a left join ES_Dept d on d.DeptId = a.DeptId
 ;
 create or replace view ES_v_allupdrules as select * from ES_RuleUpd
 ;
@@ -66,7 +68,9 @@ create or replace view ES_v_datatableref as select ObjId, RefType, RefId, cast(n
 ;
 create or replace view ES_v_dept as select * from ES_Dept
 ;
-create or replace view ES_v_deptaddpropsetting as select * from ES_DeptAddPropSetting
+create or replace view ES_v_deptaddpropsetting as
+select p.FldId, p.DefaultVal, p.StdId, f.StdName, p.UpdTime
+from ES_DeptAddPropSetting p left join ES_FillStd f on f.StdId = p.StdId
 ;
 create or replace view ES_v_deptadmin as select * from ES_DeptAdmin
 ;
@@ -82,7 +86,10 @@ create or replace view ES_v_dftnfsfolder as select * from ES_NFSFolder
 ;
 create or replace view ES_v_dingapp as select * from ES_DingApp
 ;
-create or replace view ES_v_dmauth as select * from ES_DMAUTH
+create or replace view ES_v_dmauth as
+select a.AUTH_ID, a.FOLDER_ID, a.USER_OR_ROLE, a.USER_ID, a.ROLE_ID, a.DEPT_SCOPE, a.DEPT_IDS, a.R, a.C, a.U, a.D, a.SaveAs, a.OnlineR,
+  r.roleName::text as ROLE_NAME, u.UserName::text as USER_NAME
+from ES_DMAUTH a left join ES_Role r on r.RoleId = a.ROLE_ID left join ES_User u on u.UserId = a.USER_ID
 ;
 create or replace view ES_v_dmauth_all as select * from ES_DMAUTH
 ;
@@ -105,7 +112,11 @@ from (select DOC_ID, REVISION, FOLDER_ID, DOC_NAME, FILENAME_USER, PHYURL, VERSI
 ;
 create or replace view ES_v_dmdoc_rc as select * from ES_DMDOC_RC
 ;
-create or replace view ES_v_dmfolder as select * from ES_DMFOLDER
+create or replace view ES_v_dmfolder as
+select f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f.FOLDER_LEVEL, f.INHERIT_SUPER,
+  p.FOLDER_NAME::text as PARENT_FOLDER_NAME, p.PATH_ID::text as PARENT_PATH_ID, p.PATH_NAME::text as PARENT_PATH_NAME, f.REPOSITORY_ID,
+  r.NAME::text as REPOSITORY_NAME, f.r, f.c, f.u, f.d, f.m, f.SaveAs, f.OnlineR, f.USER_ID, f.X
+from ES_DMFOLDER f left join ES_DMFOLDER p on p.FOLDER_ID = f.PARENT_FOLDER_ID left join ES_DMREPOSITORY r on r.REPOSITORY_ID = f.REPOSITORY_ID
 ;
 create or replace view ES_v_dmfolder_withauth as
 select f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f.FOLDER_LEVEL, f.INHERIT_SUPER, f.REPOSITORY_ID, u.UserId as USER_ID,
@@ -217,7 +228,7 @@ create or replace view ES_v_log as select * from ES_Log
 create or replace view ES_v_logbkplan as select * from ES_LogBkPlan
 ;
 create or replace view ES_v_loginlog as
-select l.LogId, l.OpTime, l.UserId, l.UserLogin, l.Computer, l.Ip, l.LoginType, l.LoginTypeDesc, l.State, l.StateDesc, l.ErrMsg, u.DeptId, u.UserName
+select l.LogId, l.OpTime, l.UserId, l.UserLogin, l.Computer, l.Ip, l.LoginType, l.LoginTypeDesc, l.State, l.StateDesc, l.ErrMsg, u.DeptId, u.UserName::varchar(500)
 from ES_LoginLog l left join ES_User u on u.UserId = l.UserId
 ;
 create or replace view ES_v_mbdonenum as select * from ES_WorkItem
@@ -276,7 +287,11 @@ select l.PrevWiId, wi.WiId, wi.WiType, wi.State, wi.State1, wi.ComByName, wi.IsF
 from ES_WiLink l join ES_WorkItem wi on wi.WiId = l.WiId left join ES_WfTask t on t.TId = wi.TId
   left join ES_RepCase rc on rc.RcId = wi.RcId
 ;
-create or replace view ES_v_nfsauth as select * from ES_NfsAuth
+create or replace view ES_v_nfsauth as
+select a.AuthId, a.AuthType, a.UserId, a.RoleId, a.DeptScope, a.DeptIds, a.FolderId, a.CreDir, a.DelDir, a.RenameDir, a.CreFile, a.UpdFile,
+  a.DeleteFile, a.DownloadFile, a.ListSub, r.roleName as RoleName, u.UserName, a.UpdTime, a.ServerId, a.Path, a.FolderName, a.Ip, a.Port,
+  a.WinUser, a.WinUserPwd, a.Readable, a.Writeable
+from ES_NfsAuth a left join ES_Role r on r.RoleId = a.RoleId left join ES_User u on u.UserId = a.UserId
 ;
 create or replace view ES_v_nfsfolder as select * from ES_NFSFolder
 ;
@@ -298,7 +313,9 @@ create or replace view ES_v_notice as select * from ES_Notice
 ;
 create or replace view ES_v_outerlink as select * from ES_OuterLink
 ;
-create or replace view ES_v_outerlinkacl as select * from ES_OuterLinkAcl
+create or replace view ES_v_outerlinkacl as
+select a.LinkId, a.RoleId, a.DeptScope, a.DeptIds, r.roleName::text as RoleName
+from ES_OuterLinkAcl a left join ES_Role r on r.RoleId = a.RoleId
 ;
 create or replace view ES_v_prevwi as
 select l.WiId as NextWi, wi.WiId, wi.WiType, wi.TId, t.TName, wi.State
@@ -481,7 +498,9 @@ create or replace view ES_v_user as select * from ES_User
 ;
 create or replace view ES_v_user1 as select * from ES_User
 ;
-create or replace view ES_v_useraddpropsetting as select * from ES_UserAddPropSetting
+create or replace view ES_v_useraddpropsetting as
+select p.FldId, p.DefaultVal, p.StdId, f.StdName, p.PersonalCanUpd, p.ShowInList, p.UpdTime
+from ES_UserAddPropSetting p left join ES_FillStd f on f.StdId = p.StdId
 ;
 create or replace view ES_v_useragent as select * from ES_User
 ;
@@ -551,7 +570,9 @@ create or replace view ES_v_wftfinishedbefore as select * from ES_WfTask
 ;
 create or replace view ES_v_wftrtfid as select * from ES_WfTask
 ;
-create or replace view ES_v_wftrules as select * from ES_WftRules
+create or replace view ES_v_wftrules as
+select w.RuleId, w.TId, t.tName::text as TName, w.UpdTime
+from ES_WftRules w left join ES_WfTask t on t.tId = w.TId
 ;
 create or replace view ES_v_wftuserrole as select * from ES_WfTask
 ;

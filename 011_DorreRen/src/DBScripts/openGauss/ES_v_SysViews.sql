@@ -5,12 +5,17 @@ create or replace view ES_v_homeinfo as select * from ES_HomeInfo
 ;
 create or replace view ES_v_imq as
 select q.CreTime, q.UserId, q.TaskId, q.AppId, q.ImBody, q.SendTime, q.SourceType, q.SourceId, q.UserName, q.UserLogin, q.State, q.ErrDesc,
-  q.Target, q.FromDisp, q.ImId, a.appName as AppName
+  q.Target, q.FromDisp, q.ImId, a.appName
 from ES_ImQ q left join ES_Application a on a.appId = q.AppId
 ;
-create or replace view ES_v_imq_bak as select * from ES_ImQ_bak
+create or replace view ES_v_imq_bak as
+select q.ImId, q.CreTime, q.UserId, q.TaskId, q.AppId, q.ImBody, q.SendTime, q.SourceType, q.SourceId, q.UserName, q.UserLogin, q.State, q.ErrDesc,
+  q.Target, q.FromDisp, a.appName
+from ES_ImQ_bak q left join ES_Application a on a.appId = q.AppId
 ;
-create or replace view ES_v_notice as select * from ES_Notice
+create or replace view ES_v_notice as
+select n.Id, n.AppId, n.RcId, n.RtId, n.Title, n.Content, n.NoticeType, n.ValidDays, n.CreTime, a.Db::text as Db
+from ES_Notice n left join ES_Application a on a.appId = n.AppId
 ;
 create or replace view ES_v_reports as select * from ES_Tmp
 ;
@@ -27,7 +32,9 @@ create or replace view ES_v_tasksche as select * from ES_TaskSche
 ;
 create or replace view ES_v_tmpdesigner as select * from ES_Tmp
 ;
-create or replace view ES_v_tmpnotice as select * from ES_TmpNotice
+create or replace view ES_v_tmpnotice as
+select n.AppId, n.RtId, n.Expr, n.Spec, n.ExpHasDate, n.HasEndTime, n.ValidDays, a.Db::text as Db, n.RtName, n.ObjId
+from ES_TmpNotice n left join ES_Application a on a.appId = n.AppId
 ;
 create or replace view ES_v_tmpuserdata as select * from ES_Tmp
 ;
