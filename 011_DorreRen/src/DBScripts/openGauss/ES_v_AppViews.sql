@@ -19,11 +19,21 @@ create or replace view ES_v_autoid as
 ;
 create or replace view ES_v_banneritem as select * from ES_BannerItem
 ;
-create or replace view ES_v_bianalysedrill as select * from ES_BIAnalyseDrill
+create or replace view ES_v_bianalysedrill as
+select a.DrillId, a.CId, a.Name, a.Type, a.Level1TableFldId, a.Level2TableFldId, a.Level3TableFldId, a.Level4TableFldId,
+  a.CodeTableFldId, a.CodeRange, a.CodeShowTableFldId, a.KeyTableFldId, a.KeyParentTableFldId, a.KeyShowTableFldId, a.Auto,
+  a.StdId, f.StdName::text as StdName, f.StdType
+from ES_BIAnalyseDrill a left join ES_FillStd f on f.StdId = a.StdId
 ;
-create or replace view ES_v_bitable as select * from ES_BITable
+create or replace view ES_v_bitable as
+select b.TableId, b.TableName, b.ClassId, b.BuiltIn, b.DtId, b.ObjId, b.GenDataView, b.DataView, b.FilterCond, b.RuleSpec,
+  b.DBType, b.CreateTime, b.CreateUserId, b.CreateUser, c.FullName::text as FullName, b.OrderNum
+from ES_BITable b left join ES_TmpClass c on c.ClassId = b.ClassId
 ;
-create or replace view ES_v_bitablefield as select * from ES_BITableField
+create or replace view ES_v_bitablefield as
+select b.TableFldId, b.TableId, b.FldId, b.Rename, b.CalFormula, b.SumMode, b.OrderNum, b.GeoType, b.SrcTableFldId, b.SrcReNodeId,
+  d.DtName, f.FldName, b.OrderType
+from ES_BITableField b left join ES_DataField f on f.FldId = b.FldId left join ES_DataTable d on d.DtId = f.DtId
 ;
 create or replace view ES_v_bkplan as select * from ES_BkPlan
 ;
@@ -33,13 +43,24 @@ create or replace view ES_v_boacluser as select * from ES_Acl
 ;
 create or replace view ES_v_boacluser_0 as select * from ES_Acl
 ;
-create or replace view ES_v_bomapnode as select * from ES_MapNode
+create or replace view ES_v_bomapnode as
+select n.nodeId, n.nodeName, n.mapId, n.objId, n.pic, n.op, n.bannerObjId, n.runProg, n.toUrl, n.graNodeKey, o.ObjName as objName,
+  n.BannerObjName, n.UpdTime, n.Params
+from ES_MapNode n left join ES_BO o on o.ObjId = n.objId
 ;
-create or replace view ES_v_caselink as select * from ES_CaseLink
+create or replace view ES_v_caselink as
+select l.LinkNo, l.RcId, l.Data, l.FileType, l.RtfId, l.Sh, l.R, l.C, l.IsNew, l.Display, l.FileName, l.SaveInto, l.NfsFolderId,
+  l.NfsFolder, l.RelaFolder, l.PhyFileName, l.Img, l.Rng, l.Style, l.HeadMark, f.Path as FolderPath, s.Ip, s.Port, s.WinUser,
+  s.WinUserPwd, l.LinkNo as No
+from ES_CaseLink l left join ES_NFSFolder f on f.FolderId = l.NfsFolderId left join ES_NFSServer s on s.ServerId = f.ServerId
 ;
 create or replace view ES_v_caselink_casepic_rcadd as select * from ES_CaseLink
 ;
-create or replace view ES_v_casepic as select * from ES_CasePic
+create or replace view ES_v_casepic as
+select p.PicNo, p.RcId, p.Img, p.FileType, p.RtfId, p.Sh, p.R, p.C, p.IsNew, p.Rng, p.Style, p.HeadMark, p.SaveInto,
+  p.NfsFolderId, p.NfsFolder, p.RelaFolder, p.PhyFilename, p.HaveThumbnail, p.ThumbnailName, p.Thumbnail, f.Path as FolderPath,
+  s.Ip, s.Port, s.WinUser, s.WinUserPwd, p.PicNo as No, p.UseFor
+from ES_CasePic p left join ES_NFSFolder f on f.FolderId = p.NfsFolderId left join ES_NFSServer s on s.ServerId = f.ServerId
 ;
 create or replace view ES_v_caseprtlog as select l.RcId, l.PrtTime, l.PrtUId, l.Computer, l.Ip, l.TId, l.WiId, t.TName, l.PrtId, u.UserName, l.Computer as Client
   from ES_CasePrtLog l left join ES_User u on u.UserId = l.PrtUId left join ES_WfTask t on t.TId = l.TId
@@ -62,7 +83,18 @@ create or replace view ES_v_dataref_1 as select * from ES_DataRef
 ;
 create or replace view ES_v_datasource as select * from ES_DataSource
 ;
-create or replace view ES_v_datatable as select * from ES_DataTable
+-- Dropped first: the view of a database made before ends with the column ES_BITables.sql adds to the table (DsName),
+-- which this one does not give.
+drop view if exists ES_v_datatable
+;
+create or replace view ES_v_datatable as
+select t.DtId, t.DtName, t.State, t.RealName, t.UpdTime, t.DsId, t.CreDate, t.Schem, t.Catalog, t.RefName, t.IsView, t.IfReadOnly,
+  t.IfCanMap, t.BuiltIn, t.CreUId, t.CreUName, t.UpdUId, t.UpdUName, s.DsId as FDsId, s.DsName::text as FDsName, s.DbmsType,
+  s.SupportTrans, c.Path::text as Path, s.DataSrc::text as DataSrc, t.IsWebApi, t.WebApiClassPath, t.RefNameBak, t.RtId, t.DtId1,
+  t.DtName1, t.State1, t.DtId2, t.DtName2, t.State2, t.MapByRtNames, t.RowCount, t.TotalKB, t.TotalMB, t.UsedKB, t.UsedMB,
+  t.UnusedKB, t.UnusedMB
+from ES_DataTable t left join ES_DataSource s on s.DsId = t.DsId left join ES_ViewTable v on v.DtId = t.DtId
+  left join ES_ViewClass c on c.ClassId::text = v.ClassId::text
 ;
 create or replace view ES_v_datatableref as select ObjId, RefType, RefId, cast(null as int) as RefName, cast(null as text) as RtId, RtName from ES_DataRef where ObjType = 1
 ;
@@ -110,7 +142,10 @@ from (select DOC_ID, REVISION, FOLDER_ID, DOC_NAME, FILENAME_USER, PHYURL, VERSI
   from ES_DMDOC_HISTORY) v join ES_DMDOC d on d.DOC_ID = v.DOC_ID join ES_DMREPOSITORY r on r.REPOSITORY_ID = d.REPOSITORY_ID
   left join ES_DMFOLDER f on f.FOLDER_ID = v.FOLDER_ID
 ;
-create or replace view ES_v_dmdoc_rc as select * from ES_DMDOC_RC
+create or replace view ES_v_dmdoc_rc as
+select d.RC_ID, d.DOC_ID, d.CAXFORM, d.REVISION, d.RT_ID, d.DOC_NAME, d.FILENAME_USER, d.CAXDOCTYPE, d.STATE, d.CHECKOUT_BY_ID,
+  d.OPERATE_TIME, rc.RcDesc::text as RcDesc, rc.FillDate, d.PATH_NAME, rc.RtId::text as RtId, t.RtName::text as RtName
+from ES_DMDOC_RC d left join ES_RepCase rc on rc.RcId = d.RC_ID left join ES_Tmp t on t.RtId = rc.RtId
 ;
 create or replace view ES_v_dmfolder as
 select f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f.FOLDER_LEVEL, f.INHERIT_SUPER,
@@ -199,7 +234,20 @@ create or replace view ES_v_dtdesignacl as select * from ES_DtDesignAcl
 ;
 create or replace view ES_v_dtonsamert as select * from ES_DataTable
 ;
-create or replace view ES_v_fillstd as select * from ES_FillStd
+-- Dropped first: the view of a database made before ends with the column ES_BITables.sql adds to the table (mia),
+-- which this one does not give.
+drop view if exists ES_v_fillstd
+;
+create or replace view ES_v_fillstd as
+select f.StdId, f.StdName, f.StdType, f.CreUId, f.CreUName, f.CreTime, f.UpdUId, f.UpdUName, f.UpdTime, f.OtherCanUpd, f.ClassId,
+  c.Path::text as Path, c.FullName::text as ClassFullName, f.Pattern, f.Sample, f.ReUse, f.GenAtSave, f.OcrName, f.OcrType,
+  f.BuiltIn, f.BuiltInId, f.DsType, f.DtId, f.Filter, f.Expr, f.UseIsNull, d.DtName::text as DtName, f.VFldId, f.VFldName,
+  f.OrdFldId, f.OrdFldName, f.OrdType, f.Alias, f.GrpExpr, f.PartNum, f.SplitChars, f.CodeType, f.PartsDesc, f.LogoFileName,
+  f.LogoImgData, f.PureBarcode, f.TextStyle, f.ErrorCorrectionLevel, f.ProtectiveStrip, f.WebUrl, f.ClassName, f.Level, f.OrdNum,
+  f.OrdPath, f.HasGrp, f.IsDistinct, f.ShowByFilter, f.NoPage, f.RepeatSel, f.PageSize, f.QryType, f.ThumbShowInGrid,
+  f.MouseEnterShowPic, f.ControlType, f.MaxOfRow, f.SplitChar, f.SortFlds, f.Style, f.KeyLen, f.LeafOnly, f.MultiSelect, f.OrdBy,
+  f.Ord, f.refType, f.objType, f.RtName, f.ObjName
+from ES_FillStd f left join ES_StdClass c on c.ClassId = f.ClassId left join ES_DataTable d on d.DtId = f.DtId
 ;
 create or replace view ES_v_fsapp as select * from ES_FsApp
 ;
@@ -221,7 +269,10 @@ create or replace view ES_v_lastdonewiidofrc as select * from ES_WorkItem
 ;
 create or replace view ES_v_lastwiidofrc as select * from ES_WorkItem
 ;
-create or replace view ES_v_lineandmapnode as select * from ES_MapLine
+create or replace view ES_v_lineandmapnode as
+select l.mapId, l.lineKey, l.startNodeId, l.endNodeId, l.style, s.graNodeKey as startNodeKey, e.graNodeKey as endNodeKey,
+  l.UpdTime
+from ES_MapLine l left join ES_MapNode s on s.nodeId = l.startNodeId left join ES_MapNode e on e.nodeId = l.endNodeId
 ;
 create or replace view ES_v_log as select * from ES_Log
 ;
@@ -293,7 +344,10 @@ select a.AuthId, a.AuthType, a.UserId, a.RoleId, a.DeptScope, a.DeptIds, a.Folde
   a.WinUser, a.WinUserPwd, a.Readable, a.Writeable
 from ES_NfsAuth a left join ES_Role r on r.RoleId = a.RoleId left join ES_User u on u.UserId = a.UserId
 ;
-create or replace view ES_v_nfsfolder as select * from ES_NFSFolder
+create or replace view ES_v_nfsfolder as
+select f.FolderId, f.AppId, f.IsHostDir, f.ServerId, f.FolderName, f.FolderDesc, f.Path, f.UseFor, f.DftAttSpace, f.HostDirId,
+  f.UpdTime, s.ServerName, s.Ip, s.WinUser, s.WinUserPwd, s.Port, f.SaveFileInNFS
+from ES_NFSFolder f left join ES_NFSServer s on s.ServerId = f.ServerId
 ;
 create or replace view ES_v_nfsuserauth as select * from ES_NfsAuth
 ;
@@ -335,7 +389,10 @@ create or replace view ES_v_qryacluser as
 ;
 create or replace view ES_v_qryfldlink as select * from ES_QryFldLink
 ;
-create or replace view ES_v_rcadd as select * from ES_RcAdd
+create or replace view ES_v_rcadd as
+select a.RcId, a.XlsFile, a.FileType, a.SaveInto, a.NfsFolderId, a.NfsFolder, a.RelaFolder, a.PhyFileName, f.Path as FolderPath,
+  s.Ip, s.Port, s.WinUser, s.WinUserPwd
+from ES_RcAdd a left join ES_NFSFolder f on f.FolderId = a.NfsFolderId left join ES_NFSServer s on s.ServerId = f.ServerId
 ;
 create or replace view ES_v_recentnewcase as select * from ES_URecent
 ;
