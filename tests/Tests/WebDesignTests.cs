@@ -210,8 +210,8 @@ public class WebDesignTests : IClassFixture<WebApp>
     }
 
     /// <summary>A data type of 100 characters (api/Component/SaveDataType) is listed (GetDataTypeAll); an outbound web API
-    /// with a path parameter and two response fields of that type (api/Module/SaveWebApi) is read back with its
-    /// fields (GetWebApi), and the web API log setting is saved and read back.</summary>
+    /// with a path parameter and two response fields of that type (api/Module/SaveWebApi), in a folder (SaveWebApiClass), is
+    /// listed under the folder with its name (GetWebApiList) and read back with its fields (GetWebApi), and the web API log setting is saved and read back.</summary>
     [Fact]
     public async Task AWebApiDefinedIsReadBackWithItsFields()
     {
@@ -221,13 +221,15 @@ public class WebDesignTests : IClassFixture<WebApp>
             ("description", ""), ("otherCanDesign", "true"), ("autoCompress", "false"));
         Assert.True(0 == (int)dt["ret"], dt.ToString());
         Assert.Contains("Api_Str", (await WebApp.Post(c, "/api/Component/GetDataTypeAll"))["data"].Select(t => (string)t["name"]));
-        var f = new System.Collections.Generic.List<(string, string)> { ("id", "0"), ("name", "Api1"), ("classId", "0"), ("apiUrl", "http://localhost/orders/{id}"),
+        string cls = (string)(await WebApp.Post(c, "/api/Module/SaveWebApiClass", ("name", "ApiCls"), ("parent", "0")))["data"].Single(t => (string)t["name"] == "ApiCls")["id"];
+        var f = new System.Collections.Generic.List<(string, string)> { ("id", "0"), ("name", "Api1"), ("classId", cls), ("apiUrl", "http://localhost/orders/{id}"),
             ("method", "GET"), ("otherCanDesign", "true"), ("isDataSource", "false") };
         foreach (var (i, n) in new[] { (0, "a"), (1, "b") })
             f.AddRange(new[] { ($"resFlds[{i}].TabPath", "sample"), ($"resFlds[{i}].TabName", "_resp_t1"), ($"resFlds[{i}].FldPath", n), ($"resFlds[{i}].FldName", n), ($"resFlds[{i}].DataType", "Api_Str") });
         var saved = await WebApp.Post(c, "/api/Module/SaveWebApi", f.ToArray());
         Assert.True(0 == (int)saved["ret"], saved.ToString());
         string id = (string)(await WebApp.Post(c, "/api/Module/GetWebApiList", ("parent", "0")))["data"].Single(a => (string)a["name"] == "Api1")["id"];
+        Assert.Equal("ApiCls", (string)(await WebApp.Post(c, "/api/Module/GetWebApiList", ("parent", cls)))["data"].Single(a => (string)a["id"] == id)["classFullName"]);
         var read = await WebApp.Post(c, "/api/Module/GetWebApi", ("id", id));
         Assert.Equal(new[] { "a:Api_Str", "b:Api_Str" }, read["data"]["result"]["responseTabs"].Select(t => (string)t["fldName"] + ":" + (string)t["dataType"]).ToArray());
         Assert.True(0 == (int)(await WebApp.Post(c, "/api/Module/SaveWebApiLogSetting", ("keepTimeDays", "9"), ("saveResponse", "true")))["ret"]);

@@ -215,7 +215,9 @@ create or replace view ES_v_imq as select * from ES_ImQ
 ;
 create or replace view ES_v_imq_bak as select * from ES_ImQ_bak
 ;
-create or replace view ES_v_job as select * from ES_Job
+create or replace view ES_v_job as
+select j.DeptId, j.RoleId, d.DeptName::text as DeptName, d.Path, r.DeptScope
+from ES_Job j left join ES_Dept d on d.DeptId = j.DeptId left join ES_Role r on r.RoleId = j.RoleId
 ;
 create or replace view ES_v_lastdonewiidofrc as select * from ES_WorkItem
 ;
@@ -265,7 +267,9 @@ create or replace view ES_v_mblistitemgridforqry as select * from ES_MbListItemG
 ;
 create or replace view ES_v_mbmenurangefuncitem as select * from ES_MbMenuRangeFuncItem
 ;
-create or replace view ES_v_mbmenurangelist as select * from ES_MbMenuRangeList
+create or replace view ES_v_mbmenurangelist as
+select l.MRId, l.FuncId, l.RecNum, l.Title, f.LinkId::text as LinkId, l.ShowType, f.LinkName
+from ES_MbMenuRangeList l left join ES_v_mbfunc f on f.FuncId = l.FuncId
 ;
 create or replace view ES_v_mbrangeitem as select * from ES_MbRangeItem
 ;
@@ -333,7 +337,10 @@ create or replace view ES_v_qryacluser as
   select q.StdId, a.RoleId, case when a.AuthBy = 0 then ur.UserId else a.UserId end as UserId, a.R, a.Export, a.Prt
   from ES_Acl a join ES_StdQry q on q.ObjId = a.ObjId left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId
 ;
-create or replace view ES_v_qryfldlink as select * from ES_QryFldLink
+create or replace view ES_v_qryfldlink as
+select l.FldId, l.StdId, l.No, l.RtId, l.Url, l.Para, l.EditMode, l.LinkIgnoreFill, l.OpCond, l.CheckAuth, t.RtName::text as RtName,
+  l.UpdTime
+from ES_QryFldLink l left join ES_Tmp t on t.RtId = l.RtId
 ;
 create or replace view ES_v_rcadd as select * from ES_RcAdd
 ;
@@ -353,7 +360,10 @@ create or replace view ES_v_roleclass as select * from ES_RoleClass
 ;
 create or replace view ES_v_rtfidbind as select * from ES_Rtfs
 ;
-create or replace view ES_v_rtflink as select * from ES_RtfLink
+create or replace view ES_v_rtflink as
+select l.RtfId, l.RtId, l.No, l.Url, l.Para, l.EditMode, l.LinkIgnoreFill, l.OpCond, l.CheckAuth, l.CloseOriCase, l.SaveOriCase,
+  t.RtName::text as RtName, l.UpdTime
+from ES_RtfLink l left join ES_Tmp t on t.RtId = l.RtId
 ;
 create or replace view ES_v_rtfmatchonsamefld as select * from ES_Rtfs
 ;
@@ -433,7 +443,9 @@ create or replace view ES_v_stdlist as
 ;
 create or replace view ES_v_stdocr as select * from ES_FillStd where StdType = 11
 ;
-create or replace view ES_v_stdqrysubtab as select * from ES_StdQrySubTab
+create or replace view ES_v_stdqrysubtab as
+select s.StdId, s.DtId, s.Alias, s.LabelColor, s.Expr, s.JoinCond, s.Num, s.IsDistinct, s.UpdTime, d.DtName::text as DtName
+from ES_StdQrySubTab s left join ES_DataTable d on d.DtId = s.DtId
 ;
 create or replace view ES_v_stdref as select * from ES_FillStd
 ;
@@ -469,7 +481,10 @@ create or replace view ES_v_tmpdesigner as select * from ES_Tmp
 ;
 create or replace view ES_v_tmpnotice as select * from ES_TmpNotice
 ;
-create or replace view ES_v_tmprmd as select * from ES_TmpRmd
+create or replace view ES_v_tmprmd as
+select r.RmdId, r.RmdName, r.RtId, r.TaskId, r.TriggerType, r.RtfId, r.Cond, r.Expr, r.TriggerCond, r.TriggerExpr, r.RmdTimeType,
+  r.RmdTimeNum, r.RmdTimeUnit, r.RmdTimeVal, r.Title, r.Body, r.CreTime, r.CreUId, r.CreUName, r.UpdTime, r.UpdUId, r.UpdUName, a.Enable
+from ES_TmpRmd r left join ES_AutoTask a on a.TaskId = r.TaskId
 ;
 create or replace view ES_v_tmpuserdata as select * from ES_Tmp
 ;
@@ -494,7 +509,19 @@ create or replace view ES_v_urulefilldataencrypt as select * from ES_URuleFill
 ;
 create or replace view ES_v_urulefillrt as select * from ES_URuleFillRt
 ;
-create or replace view ES_v_user as select * from ES_User
+create or replace view ES_v_user as
+select u.userId, u.userLogin, u.userPwd, u.imId, u.PwdType, u.P2, u.AddPwd, u.AddPwdType, u.UserName, u.MobilePhone, u.UType, u.DeptId,
+  u.BuiltIn, d.DeptNo::text as DeptNo, d.DeptName::text as DeptName, d.FullName::text as DeptFullName, d.Path, u.FirstName, u.LastName,
+  u.DispName, u.Email, u.PwdDate, u.AccState, u.RegState, u.LockDate, u.Domain, u.LdDn, u.IpList, u.MacList, u.SynLogin, u.ExitOnNewLogin,
+  u.IsOuter, u.OCompany, u.OAddress, u.OZipcode, u.OTelephone, u.PwdNoChange, u.UseOtpAuth, u.OtpTokenId, u.NoAgent, u.ImSignature,
+  u.RoleNames, u.LoginCheckType, u.FpEnabled, u.FpGathered, u.SmsVerify, u.SmsVCode, u.SmsVCodeTime, u.EmailVerify, u.EmailVCode,
+  u.EmailVCodeTime, u.WxAccount, u.LstLoginTime, u.OrdNum, u.WxUserId, u.DingUserId, u.FsUserId, u.OpenId, u.UpdTime,
+  o.FpTemplate1::text as FpTemplate1, o.FpTemplate2::text as FpTemplate2, u.SleepMn, u.LinkId, u.MailAccount, u.MailAccountPwd,
+  u.AccessToken, u.XDomainX, u.UserToken, u.ChgPwdAtFstLogin, u.vDate, u.vNow, u.vUserName, u.vUserLogin, u.vDispName, u.vDeptNo, u.vDept,
+  u.vDeptFullName, u.vOrgNo, u.vOrg, u.vOrgFullName, u.SesId, u.vUserDisp, u.vUserMobilePhone, u.vUserPwd, u.vTimeStamp, u.StdId, u.V,
+  u.RoleId, u.RoleName, u.UserDeptIdShouldBe, u.BuiltInDesc, u.AccStateDesc, u.FpEnabledDesc, u.FpGatheredDesc, u.UserDesc, u.NoPassReason,
+  u.UTypeDesc, u.LinkIdDesc, u.Approver, u.DealTime, u.NotSynLogin, u.AgentUserId, u.RtId, u.userId1, u.agentId
+from ES_User u left join ES_Dept d on d.DeptId = u.DeptId left join ES_UserOption o on o.UserId = u.UserId
 ;
 create or replace view ES_v_user1 as select * from ES_User
 ;
@@ -534,7 +561,9 @@ create or replace view ES_v_userrole_0 as select * from ES_UserRole
 ;
 create or replace view ES_v_userrs as select * from ES_User
 ;
-create or replace view ES_v_usershortcut as select * from ES_NewRepBar
+create or replace view ES_v_usershortcut as
+select b.UserId, b.RtId, t.RtNo::text as RtNo, t.RtName::text as RtName
+from ES_NewRepBar b left join ES_Tmp t on t.RtId = b.RtId
 ;
 create or replace view ES_v_usersysrole as select * from ES_UserRole
 ;
@@ -546,15 +575,23 @@ create or replace view ES_v_viewclass as select * from ES_ViewClass
 ;
 create or replace view ES_v_virtualwi as select * from ES_VirtualWi
 ;
-create or replace view ES_v_vwigroup as select * from ES_VWiGroup
+create or replace view ES_v_vwigroup as
+select g.SubWiId, g.WiId, g.TId, w.State as SubState
+from ES_VWiGroup g left join ES_WorkItem w on w.WiId = g.SubWiId
 ;
-create or replace view ES_v_webapi as select * from ES_WebApi
+create or replace view ES_v_webapi as
+select w.WebApiId, w.WebApiName, w.CreUId, w.CreUName, w.CreTime, w.UpdUId, w.UpdUName, w.UpdTime, w.OtherCanUpd, w.ClassId, w.RequestData,
+  w.ResponseData, w.ApiUrl, w.StruType, w.IsDataSource, w.Method, c.Path, c.ClassName, c.FullName as ClassFullName, w.RtName
+from ES_WebApi w left join ES_WebApiClass c on c.ClassId = w.ClassId
 ;
 create or replace view ES_v_webapiclass as select * from ES_WebApiClass
 ;
 create or replace view ES_v_webapifld as select * from ES_WebApiFld
 ;
-create or replace view ES_v_webapilog as select * from ES_WebApiLog
+create or replace view ES_v_webapilog as
+select l.LogId, l.WebApiId, l.State, l.OpTime, l.UserId, l.UserLogin, l.UserName, l.Computer, l.Ip, l.OpDesc, l.AppNo, l.AgentId,
+  l.AgentLogin, l.AgentName, l.LoginType, w.WebApiName::varchar(300) as WebApiName, l.LoginTypeDesc, l.StateDesc, l.AppName
+from ES_WebApiLog l left join ES_WebApi w on w.WebApiId = l.WebApiId
 ;
 create or replace view ES_v_webapiref as
   select w.WebApiIdDest as WebApiId, t.RtName from ES_RuleWebApiWriter w join ES_Rules r on r.RuleId = w.RuleId join ES_Tmp t on t.RtId = r.RtId
@@ -615,9 +652,14 @@ create or replace view ES_v_WiTodoS as select u.userLogin as UserLoginName, u.Us
 ;
 create or replace view ES_v_wiuserinfo as select * from ES_WorkItem
 ;
-create or replace view ES_v_wordparam as select * from ES_WordParam
+create or replace view ES_v_wordparam as
+select p.ParamId, p.RtId, p.ParamName, p.ParamDesc, p.ParamType, p.ParamNo, p.MultiLine, p.ListFill, p.StdId, f.StdName, f.StdType,
+  p.UpdTime
+from ES_WordParam p left join ES_FillStd f on f.StdId = p.StdId
 ;
-create or replace view ES_v_wordstd as select * from ES_WordStd
+create or replace view ES_v_wordstd as
+select w.FldId, w.StdId, w.ListFill, w.UpdTime, f.StdName, f.StdType
+from ES_WordStd w left join ES_FillStd f on f.StdId = w.StdId
 ;
 create or replace view ES_v_wxapp as select * from ES_WxApp
 ;

@@ -1,7 +1,21 @@
 -- Views of ESSystem. Each statement ends at a line holding only ";" (the installer runs the script batch by batch).
 create or replace view ES_v_designermenu as select * from ES_Tmp
 ;
-create or replace view ES_v_homeinfo as select * from ES_HomeInfo
+create or replace view ES_v_homeinfo as
+select h.version, h.ShowErrorOnUpgradeDB, h.appId, h.Id, h.UseNfs, h.SaveFileInNfs, h.UpdTime, h.CompanyName, h.Address, h.Zip, h.Tel,
+  h.Fax, h.Email, h.WebUrl, h.BankName, h.BankAccount, h.TaxNo, h.JPerson, h.AcctMonth_Type, h.AcctMonth, h.AcctDay, h.AcctTime, h.CaseDesc,
+  h.DBName, h.DomainUser, h.RoleGrp, h.AllowOuter, h.LdEnable, h.LdHost, h.LdPort, h.LdBaseDn, h.LdBindDn, h.LdPasswd, h.LDUidFirst,
+  h.LDLoginNameProp, h.LDFilter, h.AttLimit, h.MenuStyle, h.HideHead, h.HideGridline, h.HideEditbox, h.WorkSectionPromptStyle,
+  h.FillCaseOpenPrompt, h.ExecRulePrompt, h.FillSecurity, h.WfConExec, h.ShowAppTitle, h.AppTitle, h.AppWindowCaption, h.UseFingerPrint,
+  h.NfsMenuEnable, h.SmsVerify, h.SmsValidPeriod, h.EmailVerify, h.EmailValidPeriod, h.PrimaryTitle, h.PrimaryContentType, h.PrimaryContent,
+  h.DisplayAssistant, h.AssistantTitle, h.AssistantContentType, h.AssistantContent, h.CustomAppTitle, h.AppBackgroundImage, h.DirectSql,
+  h.TodoOrderBy, h.TodoOrd, h.MultiPage, h.PageSize, h.ShowDoneWi, h.WiDateUnit, h.WiDateNum, h.ShowRecentUse, h.RecentUseNum, h.ShowTodo,
+  h.ShowDoing, h.ShowOffLineFillIn, h.MbFirstPage, h.UseDateObj, h.UseTreeObj, h.UsePicObj, h.GridStyle, h.DirLogoImgData,
+  h.CloseBookAutoRefresh, h.DftBanner, h.DftRtId, h.EnableUserAutoTask, h.TmpFirst, h.TodoShowTmpClass, h.UseBI, h.BIUrl, h.WebSetting,
+  h.UseNotice, h.TencentCloudSecretId, h.TencentCloudSecretKey, h.WaterMarkingUseforWeb, h.SynLogin, h.ExitOnNewLogin, h.ESWebUrl,
+  s.UseSmtp, s.UseSMS as UseSms, s.UseOtpAuth, s.RegUserEnabled, s.ResetPwd, s.ConsolidatedAccount, s.MaintainUser, s.SmsLogin,
+  s.AdminCantViewLog, s.AdminCantDelLog, h.MultiPwd, h.UseSync, h.SyncRole
+from ES_HomeInfo h left join ES_SysInfo s on s.Id = h.Id
 ;
 create or replace view ES_v_imq as
 select q.CreTime, q.UserId, q.TaskId, q.AppId, q.ImBody, q.SendTime, q.SourceType, q.SourceId, q.UserName, q.UserLogin, q.State, q.ErrDesc,
