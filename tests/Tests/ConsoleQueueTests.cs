@@ -131,9 +131,11 @@ public class ConsoleQueueTests
         ConsoleTests.Install("es_console_sess", true);
         SyncServerTests.Sql("es_console_sess", "insert into essystem.ES_SesLog (SesId, AppId, UserId, UserName, LoginType, Db, BeginTime, LastActTime) values " +
             "('S1', 1, 7, 'u7', 1, 'ESApp1', now(), now()), ('S2', 1, 8, 'u8', 1, 'ESApp1', now(), now())");
+        SyncServerTests.Sql("es_console_sess", "insert into essystem.ES_Application (Db, appId, appName) values ('ESApp1', 1, 'App1')");
         // The console's own connection has no session of its own (Global.InitGlobal leaves it empty).
         Global.g_connState.loginInfo.sesId = "";
         List<string> before = null, after = null;
+        string app = null;
         await AvaloniaTestApp.Session.Dispatch(() =>
         {
             var vm = Main();
@@ -142,6 +144,7 @@ public class ConsoleQueueTests
             List<string> Listed() => Enumerable.Range(0, vm.grd.RowCount).Select(i => vm.grd.GetValText(i, 1)).ToList();
             vm.TvSelectionChanged(TvNodeKey.NodeKey(1, (int)NodeType.nodSess));
             before = Listed();
+            app = vm.grd.GetValText(0, 3);
             vm.grd.SetRowChecked(before.IndexOf("S1"), true);
             vm.Terminated();
             vm.TvSelectionChanged(TvNodeKey.NodeKey(1, (int)NodeType.nodSess));
@@ -149,6 +152,7 @@ public class ConsoleQueueTests
         }, CancellationToken.None);
         Assert.Equal(new[] { "S1", "S2" }, before.OrderBy(x => x));
         Assert.Equal(new[] { "S2" }, after);
+        Assert.Equal("App1", app); // the application's name, by the session's AppId (ES_v_SesLog)
     }
 
     /// <summary>The SMS failed node's resend: a message the queue took (Push) and its sender gave up on (Remove with

@@ -166,7 +166,8 @@ public class WebFormTests : IClassFixture<WebApp>
         Assert.Equal("B1,B2", (string)TestDb.Scalar("es_web", "select string_agg(s.code, ',' order by s.code) from esapp1.parts s join esapp1.ES_WorkItem w on w.rcId = s.excelserverrcid"));
     }
 
-    /// <summary>A case's log (GetRcLog) lists its new and its save, each with its time (DBHelper.LogAction names no OpTime).</summary>
+    /// <summary>A case's log (GetRcLog) lists its new and its save, each with its time (DBHelper.LogAction names no OpTime);
+    /// the user's own log (api/User/GetLog) found by the template's name names it on each row (ES_v_Log, by RtId).</summary>
     [Fact]
     public async Task TheLogOfACaseListsWhatWasDoneWithItsTime()
     {
@@ -174,6 +175,8 @@ public class WebFormTests : IClassFixture<WebApp>
         var log = await WebApp.Post(c, "/api/Form/GetRcLog", ("rcId", ink));
         Assert.True(0 == (int)log["ret"], log.ToString());
         Assert.True(2 == log["data"]["data"].Count() && log["data"]["data"].All(r => r["optime"] != null), log.ToString());
+        var mine = await WebApp.Post(c, "/api/User/GetLog", ("logType", "5"), ("rtName", "Orders"));
+        Assert.True(mine["data"]["data"].Any() && mine["data"]["data"].All(r => (string)r["rtname"] == "Orders"), mine.ToString());
     }
     /// <summary>A query over Orders (api/Module/SaveQry) exported in the background (ExportQryAsync) to a workbook fetched
     /// through api/File, by a user the designer gave the export right (SaveQryAuth): its head and the three cases' items.</summary>

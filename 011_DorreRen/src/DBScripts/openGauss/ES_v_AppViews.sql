@@ -223,7 +223,10 @@ create or replace view ES_v_lastwiidofrc as select * from ES_WorkItem
 ;
 create or replace view ES_v_lineandmapnode as select * from ES_MapLine
 ;
-create or replace view ES_v_log as select * from ES_Log
+create or replace view ES_v_log as
+select l.LogId, l.LogType, l.OpTime, l.SesId, l.UserId, l.UserLogin, l.UserName, l.Computer, l.AppName, l.Ip, l.FuncName, l.OpDesc, l.RtId,
+  t.RtName::text as RtName, l.RcId, l.WiId, l.AppNo, l.LoginType, l.LoginTypeDesc, l.AgentId, l.AgentLogin, l.AgentName, l.SqlStmt, l.Yy, l.Mm, l.Dd
+from ES_Log l left join ES_Tmp t on t.RtId = l.RtId
 ;
 create or replace view ES_v_logbkplan as select * from ES_LogBkPlan
 ;
@@ -366,25 +369,62 @@ create or replace view ES_v_rtts as select r.RttId, r.RtId, r.SheetId, r.DtId, r
   from ES_Rtts r left join ES_DataTable d on d.DtId = r.DtId left join ES_DataSource s on s.DsId = d.DsId
   left join ES_Tmp m on m.RtId = r.RtId left join es_tmpsheet h on h.RtId = r.RtId and h.sheetId = r.SheetId
 ;
-create or replace view ES_v_ruledelcase as select * from ES_RuleDelCase
+create or replace view ES_v_ruledelcase as
+select d.RuleId, d.RtIdDest, t.RtName::text as RtNameDest, d.UpdTime
+from ES_RuleDelCase d left join ES_Tmp t on t.RtId = d.RtIdDest
 ;
-create or replace view ES_v_ruledeldeta as select * from ES_RuleDelDetail
+create or replace view ES_v_ruledeldeta as
+select d.RuleId, d.RtIdDest, d.DtIdDest, dt.DtName::text as DtName, t.RtName::text as RtNameDest, d.UpdTime
+from ES_RuleDelDetail d left join ES_DataTable dt on dt.DtId = d.DtIdDest left join ES_Tmp t on t.RtId = d.RtIdDest
 ;
-create or replace view ES_v_rulefill as select * from ES_RuleFill
+create or replace view ES_v_rulefill as
+select u.RuleId, u.RtfIdDest, u.Expr, u.Op, u.Ord, u.Num, u.Locked, u.UpdTime, f.FldName::text as FldName, f.BaseType, r.HeadMark::int as HeadMark,
+  r.SheetId, f.PicType::text as PicType, u.SpecialBaseType
+from ES_RuleFill u left join ES_Rtfs r on r.RtfId = u.RtfIdDest left join ES_DataField f on f.FldId = r.FldId
 ;
 create or replace view ES_v_ruleinsdeta as select d.*, r.RtId from ES_RuleInsDetail d join ES_Rules r on r.RuleId = d.RuleId
 ;
-create or replace view ES_v_ruleinsdt as select * from ES_RuleInsDT
+create or replace view ES_v_ruleinsdt as
+select d.RuleId, d.DtIdDest, d.SDts, d.JoinCond, d.AttRtfIds, d.AttForm, d.AttPdf, d.AttShowRtfIds, d.MsgTarget, d.UpdWhenExists, d.DistinctFromSelf,
+  d.UpdTime, dt.DtName::text as DtName
+from ES_RuleInsDT d left join ES_DataTable dt on dt.DtId = d.DtIdDest
 ;
-create or replace view ES_v_rulenewcase as select * from ES_RuleNewCase
+create or replace view ES_v_rulenewcase as
+select d.RuleId, d.RtIdDest, d.FillerType, d.FillerRtfId, d.IfQuickOpen, d.AutoCommit, d.DistinctFromSelf, d.IsDistinct, d.UpdTime, t.RtName::text as RtNameDest
+from ES_RuleNewCase d left join ES_Tmp t on t.RtId = d.RtIdDest
 ;
-create or replace view ES_v_rulenewword as select * from ES_RuleNewWord
+create or replace view ES_v_rulenewword as
+select d.RuleId, d.RtIdDest, d.DistinctFromSelf, d.IfQuickOpen, d.UpdTime, t.RtName::text as RtNameDest
+from ES_RuleNewWord d left join ES_Tmp t on t.RtId = d.RtIdDest
 ;
 create or replace view ES_v_ruleprocedure as select * from ES_RuleProcedure
 ;
-create or replace view ES_v_ruleqry as select * from ES_Rules
+create or replace view ES_v_ruleqry as
+select r.RuleId, r.RtId, r.RuleName, r.RuleDesc, r.RuleType, r.RuleSpec, r.AppOrder, r.Op, r.FilterCond, r.DbType, r.TIds, r.CreTime, r.CreUId, r.CreUName,
+  r.UpdTime, r.UpdUId, r.UpdUName, r.Ver, r.UseIsNull, r.RuleRemark, r.FillFirstOp, r.UnFilterBeforeClear, q.RttIdDest, q.SDts::text as SDts,
+  q.JoinCond::text as JoinCond, q.InputVars::text as InputVars, q.IsDistinct, q.TopN, r.AppHide, r.AppMenu, r.AppVBA, q.ExecCondition::text as ExecCondition,
+  q.ExecConSpec::text as ExecConSpec, q.IfClearDataFld, q.IfDelRow, q.FillIfNotMatch, q.FillAtTop, q.IfReOrder, dt.DtName::text as DtName, t.Style,
+  q.DistinctFromSelf, q.HInterval, q.IntervalUnit, q.StartCondText::text as StartCondText, q.StartCondSpec::text as StartCondSpec,
+  q.StopCondText::text as StopCondText, q.StopCondSpec::text as StopCondSpec, q.StopCondJudgeAt, q.OrdBySpec::varchar(3000) as OrdBySpec, q.OrdBy, q.IsNullLock,
+  q.IsUnLock, q.WebApiIdDest, w.WebApiName::text as WebApiNameDest, r.NotAddRcIdRel, q.SortFlds::text as SortFlds, q.CaxDocType, q.CaxDts::varchar(500) as CaxDts,
+  q.CaxDtNames::varchar(500) as CaxDtNames, q.OptimizedManualSelection, q.Optimized, q.PageSize, r.UpdTmpCase, r.UpdWfHisData, r.NotTriggerWi, r.ReSave, r.ExecCond
+from ES_Rules r left join (
+    select RuleId, RttIdDest, SDts, JoinCond, SortFlds, InputVars, IsDistinct, TopN, ExecCondition, ExecConSpec, IfClearDataFld, IfDelRow, FillIfNotMatch,
+      FillAtTop, IfReOrder, DistinctFromSelf, HInterval, IntervalUnit, StartCondText, StartCondSpec, StopCondText, StopCondSpec, StopCondJudgeAt, CaxDocType,
+      CaxDts, CaxDtNames, OptimizedManualSelection, Optimized, OrdBySpec, OrdBy, PageSize, IsNullLock, IsUnLock, null::int as WebApiIdDest from ES_RuleQry
+    union all
+    select RuleId, RttIdDest, SDts, JoinCond, null, InputVars, IsDistinct, TopN, ExecCondition, ExecConSpec, IfClearDataFld, IfDelRow, FillIfNotMatch,
+      FillAtTop, IfReOrder, DistinctFromSelf, HInterval, IntervalUnit, StartCondText, StartCondSpec, StopCondText, StopCondSpec, StopCondJudgeAt, null,
+      null, null, null, null, OrdBySpec, OrdBy, null, IsNullLock, IsUnLock, WebApiIdDest from ES_RuleWebApiReader
+  ) q on q.RuleId = r.RuleId
+  left join ES_Rtts t on t.RttId = q.RttIdDest left join ES_DataTable dt on dt.DtId = t.DtId left join ES_WebApi w on w.WebApiId = q.WebApiIdDest
 ;
-create or replace view ES_v_ruleupd as select * from ES_RuleUpd
+create or replace view ES_v_ruleupd as
+select u.RuleId, u.DtIdDest, dt.DtName::text as DtName, u.UpdTime, u.RtId, u.RuleName, u.RuleDesc, u.RuleType, u.RuleSpec, u.AppOrder, u.Op, u.FilterCond,
+  u.DbType, u.TIds, u.CreTime, u.CreUId, u.CreUName, u.UpdUId, u.UpdUName, u.Ver, u.UseIsNull, u.DsId, u.UseTrans, u.RtIdDest, u.IsRollback,
+  u.NotAddRcIdRel, u.AppHide, u.AppMenu, u.AppVBA, u.DistinctFromSelf, u.UpdTmpCase, u.DtNameDest, u.UpdWfHisData, u.NotTriggerWi, u.RuleRemark,
+  u.ReSave, u.ExecCond, u.FldIdDest, u.RefType, u.WftId
+from ES_RuleUpd u left join ES_DataTable dt on dt.DtId = u.DtIdDest
 ;
 create or replace view ES_v_ruleupd_autocommit as select * from ES_RuleUpd
 ;
@@ -392,9 +432,11 @@ create or replace view ES_v_ruleupd_calcstate as select * from ES_RuleUpd
 ;
 create or replace view ES_v_ruleupd_rtiddest as select * from ES_RuleUpd
 ;
-create or replace view ES_v_rulewebapireader as select * from ES_Rules
+create or replace view ES_v_rulewebapireader as select * from ES_v_ruleqry
 ;
-create or replace view ES_v_rulewebapiwriter as select * from ES_RuleWebApiWriter
+create or replace view ES_v_rulewebapiwriter as
+select d.RuleId, d.WebApiIdDest, d.DistinctFromSelf, d.SDts, d.JoinCond, d.UpdTime, w.WebApiName::text as WebApiNameDest
+from ES_RuleWebApiWriter d left join ES_WebApi w on w.WebApiId = d.WebApiIdDest
 ;
 create or replace view ES_v_seslog as select * from ES_SesLog
 ;
@@ -486,13 +528,22 @@ create or replace view ES_v_todo as select w.RcId, w.WiId, w.PiId, w.TId as Task
   left join ES_Tmp m on m.RtId = r.RtId left join ES_WfTask t on t.tId = w.TId
   where w.State = 0 and w.WiType <= 2
 ;
-create or replace view ES_v_urulefill as select * from ES_URuleFill
+create or replace view ES_v_urulefill as
+select u.RuleId, u.FldIdDest, u.Expr, u.IsUnique, u.Ord, f.FldName::text as FldName, f.BaseType, u.UpdTime, u.RtId, u.RuleName, u.FldNameDest, u.SourceExp,
+  u.DataEncryptDest
+from ES_URuleFill u left join ES_DataField f on f.FldId = u.FldIdDest
 ;
-create or replace view ES_v_urulefillapi as select * from ES_URuleFillRt
+create or replace view ES_v_urulefillapi as
+select u.RuleId, u.RtfIdDest, u.Expr, a.TabType, f.ApiTId as ApiTid, f.FldName::text as FldName, a.TabName::text as TabName, f.BaseType, u.UpdTime, u.IfIndex,
+  u.RttId, u.Style, u.RtfNo
+from ES_URuleFillRt u left join ES_WebApiFld f on f.ApiFId = u.RtfIdDest left join ES_WebApiTab a on a.ApiTId = f.ApiTId
 ;
 create or replace view ES_v_urulefilldataencrypt as select * from ES_URuleFill
 ;
-create or replace view ES_v_urulefillrt as select * from ES_URuleFillRt
+create or replace view ES_v_urulefillrt as
+select u.RuleId, u.RtfIdDest, u.Expr, u.TabType, u.ApiTid, f.FldName::text as FldName, u.TabName, f.BaseType, u.UpdTime, u.IfIndex, r.RttId, t.Style,
+  u.RtfNo
+from ES_URuleFillRt u left join ES_Rtfs r on r.RtfId = u.RtfIdDest left join ES_DataField f on f.FldId = r.FldId left join ES_Rtts t on t.RttId = r.RttId
 ;
 create or replace view ES_v_user as select * from ES_User
 ;

@@ -19,7 +19,10 @@ from ES_Notice n left join ES_Application a on a.appId = n.AppId
 ;
 create or replace view ES_v_reports as select * from ES_Tmp
 ;
-create or replace view ES_v_seslog as select * from ES_SesLog
+create or replace view ES_v_seslog as
+select s.UserId, s.SesId, s.AppId, s.Computer, s.Ip, s.BeginTime, s.UserLogin, s.UserName, s.AgentId, s.AgentName, s.LastActTime, s.ModuName, s.LoginType,
+  s.ServerName, a.appName::text as AppName, s.AppAlias, s.Db, s.AuthToken, s.ModublName, s.OpenId, s.AuthTokenExpire
+from ES_SesLog s left join ES_Application a on a.appId = s.AppId
 ;
 create or replace view ES_v_sessionuser as select * from ES_SesLog
 ;
