@@ -324,7 +324,7 @@ public class WebDesignTests : IClassFixture<WebApp>
             ("flds[0].FldId", (string)table["fields"][0]["baseFldId"]), ("flds[0].FldName", "Item"), ("flds[0].DispName", "Item"), ("repeatSel", "false"), ("pageSize", "25"),
             ("qryType", "0"), ("thumbShowInGrid", "false"), ("mouseEnterShowPic", "false"));
         Assert.True(0 == (int)list["ret"], list.ToString());
-        string lId = (string)(await WebApp.Post(c, "/api/Component/GetStdAll", ("type", ((int)CESEnum_StdType.StdList).ToString()), ("parent", "0")))["data"].Single()["id"];
+        string lId = (string)(await WebApp.Post(c, "/api/Component/GetStdAll", ("type", ((int)CESEnum_StdType.StdList).ToString()), ("parent", "0")))["data"].Single(l => (string)l["name"] == "Items")["id"];
         var read = (await WebApp.Post(c, "/api/Component/GetStdList", ("id", lId)))["data"]["stList"];
         Assert.Equal((25, (string)table["name"]), ((int)read["pageSize"], (string)read["ds"]["dtName"]));
     }
