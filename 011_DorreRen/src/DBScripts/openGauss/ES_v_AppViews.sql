@@ -677,7 +677,14 @@ create or replace view ES_v_usersysrole as select * from ES_UserRole
 ;
 create or replace view ES_v_validagent as select * from ES_User
 ;
-create or replace view ES_v_view as select * from ES_ViewTable
+-- Dropped first: the view of a database made before ends with the column ES_BITables.sql adds to the table (directsql),
+-- which this one does not give.
+drop view if exists ES_v_view
+;
+create or replace view ES_v_view as
+select v.DtId, v.DefineType, v.DefineData, v.SelectStmt, v.CreateStmt, v.ViewDesc, v.BaseTables, v.JoinCond, v.Filter, v.UseIsNull,
+  v.ClassId, v.Remark, c.Path::text as Path, c.FullName::text as ClassFullName, v.IsDistinct, v.UpdTime, v.NotAddRcIdRel, d.DtName::text as DtName
+from ES_ViewTable v left join ES_ViewClass c on c.ClassId::text = v.ClassId::text left join ES_DataTable d on d.DtId = v.DtId
 ;
 create or replace view ES_v_viewclass as select * from ES_ViewClass
 ;
