@@ -430,7 +430,16 @@ create or replace view ES_v_rtfmatchonsamefld as select * from ES_Rtfs
 create or replace view ES_v_rtfs as select r.RtfId, r.RtId, r.SheetId, r.FldId, r.RttId, r.RtfNo, r.DataRng, r.Rf, r.Rt, r.Cf, r.Ct, d.DtName || '.' || f.FldName as FullName, r.FldAlias, r.HeadMark, f.FldName as FldName, f.RealName as RealName, f.BaseType as BaseType, f.L as L, f.D as D, f.IfPk as IfPk, f.InnerType as InnerType, r.UpdTime, r.IfHidden, r.OrdNo, r.OrdType, r.GrpNo, r.GrpOrdType, r.GrpSortFlds, r.DataFormat, r.DFApplyToStdList, f.DataType as DataType, f.DtId as DtId, f.FldNo as FldNo, f.IsIdentity as IsIdentity, f.PicType as PicType, r.RtName, d.DtName as DtName, r.State, r.Style, f.DataEncrypt as DataEncrypt, r.StdId, r.OccurNo, r.IsIndex, r."notnull", r.NoClear, r.Locked, r.FldPrompt, r.FillPrompt, r.LinkType, r.LinkRtFld, r.TreeFilter, r.TreeFilterSpec, r.ListGrpSpec, r.TreeSeparateFill, r.StdLstIsMultiSel, r.ListFill, r.Overprint, r.NotPrint, r.IsFindFld, r.LogUpd, r.IsMerge, r.InExprWfLink, r.InExprTmpLock, r.InExprTmpNotice, r.ListFillSpec, r.LinkRt, r.LinkFld, r.StdValRefresh, r.FldSpecial, r.StdType, r.InputFingerPrint, r.RtnTypeOnFpMatched, r.RtnOnFpMatched, r.RtnOnFpMatchFail, r.ScopeOfFpMatch, r.RtfIdForFpMatch, r.FldMeanForFpMatch, r.LinkOpSpec, r.FpTmpSource, r.FpTmpDtId, r.FpTmpFldId, r.ShowFldId, r.MergeDependFld, f.IsVirtual as IsVirtual, r.LinkId, r.ScenarioType, r.TId, r.RtId1, r.RtName1, r.NotNullCond, r.NotNullSpec, r.NotNullDistinct, f.DataDecrypt as DataDecrypt
  , dm.IsUrl, dm.FileSizeLimit, dm.FileExt, dm.TimeFmt, dm.AutoCompress from ES_Rtfs r left join ES_DataField f on f.FldId = r.FldId left join ES_DataTable d on d.DtId = f.DtId left join ES_DataDomain dm on dm.DomainName = f.DataType
 ;
-create or replace view ES_v_rtfstd as select * from ES_RTF_STD
+-- Every column of ES_RTF_STD, ES_BITables.sql's too (it remakes this view as select * before this script runs),
+-- with the standard's StdName from ES_FillStd, which nothing writes in ES_RTF_STD.
+do $$
+begin
+  execute (select 'create or replace view ES_v_rtfstd as select ' || string_agg(case when a.attname = 'stdname'
+      then 's.StdName::varchar(200) as StdName' else 'r.' || quote_ident(a.attname) end, ', ' order by a.attnum)
+    || ' from ES_RTF_STD r left join ES_FillStd s on s.StdId = r.StdId'
+    from pg_attribute a where a.attrelid = 'ES_RTF_STD'::regclass and a.attnum > 0 and not a.attisdropped);
+end
+$$
 ;
 create or replace view ES_v_rtts as select r.RttId, r.RtId, r.SheetId, r.DtId, r.OccurNo, r.Style, r.Extendable, r.Extendable1, r.IfHidden, r.Num, r.Alias, r.HasGrp, r.Required, r.UpdTime, r.SysFldOrd, d.DtName as DtName, d.RealName as RealName, d.State as State, d.DsId as DsId, s.DsName as DsName, d.RefName as RefName, d.SupportTrans as SupportTrans, d.BuiltIn as BuiltIn, m.RtName as RtName, h.SheetName as SheetName, r.ShowType, r.StatisticPos, r.StatisticType, r.LabelColor, r.NotSaveEmptyVal, s.DbmsType as DBmsType
   from ES_Rtts r left join ES_DataTable d on d.DtId = r.DtId left join ES_DataSource s on s.DsId = d.DsId
