@@ -55,6 +55,8 @@ public sealed class ImServerRun
     }
 }
 
+// The IM server in this process reads server.ini, which the console's tests point at their own databases.
+[Collection("server.ini")]
 public class ImServerTests
 {
     readonly ImServerRun run = ImServerRun.Shared.Value;
