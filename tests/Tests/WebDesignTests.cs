@@ -18,9 +18,9 @@ public class WebDesignTests : IClassFixture<WebApp>
     /// as the spreadsheet designer adds it (the web API has no route that adds a table); the web designer
     /// sets the table's alias (SaveTable) and reads the table back (GetDataFlds). Returns the template id
     /// and the table.</summary>
-    async Task<(string rtId, JObject table)> NewTmp(System.Net.Http.HttpClient c, string name)
+    async Task<(string rtId, JObject table)> NewTmp(System.Net.Http.HttpClient c, string name, string parent = "0")
     {
-        var saved = await WebApp.Post(c, "/api/Module/SaveTmp", ("name", name), ("no", name), ("parent", "0"));
+        var saved = await WebApp.Post(c, "/api/Module/SaveTmp", ("name", name), ("no", name), ("parent", parent));
         Assert.True(0 == (int)saved["ret"], saved.ToString());
         string rtId = (string)saved["data"]["rtId"];
         var rtt = new ESRtTable { RtId = rtId, Name = name + "_Orders", Style = CESEnum_TabStyle.simple };
@@ -45,6 +45,19 @@ public class WebDesignTests : IClassFixture<WebApp>
         var tmp = await WebApp.Post(c, "/api/Module/GetTmp", ("rtId", rtId));
         Assert.True(0 == (int)tmp["ret"], tmp.ToString());
         Assert.Equal("Tpl1", (string)tmp["data"]["rtName"]);
+    }
+
+    /// <summary>A new template in a class (api/Module/SaveClass, SaveTmp) is its creator's to design: the report designer's
+    /// lists (GetAllTmpTbs) give its table (ES_v_TmpDesigner) and, in the menu, the template in its class's folder (ES_v_DesignerMenu).</summary>
+    [Fact]
+    public async Task ANewTemplateIsInItsDesignersListsUnderItsClass()
+    {
+        var c = await _app.LoggedIn();
+        string cls = (string)(await WebApp.Post(c, "/api/Module/SaveClass", ("name", "DgnCls"), ("parent", "0")))["data"]["id"];
+        var (rtId, table) = await NewTmp(c, "Tpl11", cls);
+        var all = (await WebApp.Post(c, "/api/Module/GetAllTmpTbs"))["data"];
+        Assert.Contains((string)table["name"], all["tmpTbs"].Select(t => (string)t["name"]));
+        Assert.Equal(rtId, (string)all["menus"][0]["children"].Single(m => (string)m["name"] == "DgnCls")["children"].Single()["id"]);
     }
 
     /// <summary>The rule's condition is verified against the template's table (api/Module/SetExp); a wrong one

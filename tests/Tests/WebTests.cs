@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -61,5 +62,37 @@ public class WebTests
         var login = await WebApp.Post(c, "/api/Frame/GetLoginSetting");
         Assert.True("Welcome" == (string)login["data"]["loginSetting"]?["title"], login.ToString());
         Assert.Equal(2, (int)(await WebApp.Post(c, "/api/Frame/GetHome"))["data"]["cols"]);
+    }
+
+    /// <summary>A subject granted to a role (api/Frame/SaveSubject) is among the user options' subjects (User/GetOpt) of a
+    /// user in that role: the objects a user has rights on through his roles (ES_v_BoAclUser).</summary>
+    [Fact]
+    public async Task ASubjectGrantedToARoleIsListedForItsUsers()
+    {
+        TestDb.Scalar("es_web", "insert into esapp1.ES_Role (RoleId, RoleName) values (7, 'Desks'); insert into esapp1.ES_UserRole (RoleId, UserId) values (7, 1)");
+        var c = await _app.LoggedIn();
+        var saved = await WebApp.Post(c, "/api/Frame/SaveSubject", ("id", "0"), ("name", "ClerksDesk"), ("auths[0].AuthBy", "0"), ("auths[0].Id", "7"),
+            ("designers[0].Id", "1"), ("designers[0].Name", "Admin"), ("designers[0].Dgn", "true"), ("showLeftTree", "true"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var opt = await WebApp.Post(c, "/api/User/GetOpt");
+        Assert.Contains("ClerksDesk", opt["data"]["banners"].Select(b => (string)b["bannerName"]));
+    }
+
+    /// <summary>A mobile menu that only those granted may see (api/MbMenu/SaveMenu, SaveMenuAcl), granted to two roles, is on the
+    /// mobile home (Mb/Valid) of a user in both: the objects a user has rights on through his roles (ES_v_BoAclUser), each once.</summary>
+    [Fact]
+    public async Task AMobileMenuGrantedToTwoRolesIsOnTheHomeOfTheirUser()
+    {
+        TestDb.Scalar("es_web", "insert into esapp1.ES_Role (RoleId, RoleName) values (5, 'Clerks'), (6, 'Buyers'); insert into esapp1.ES_UserRole (RoleId, UserId) values (5, 1), (6, 1)");
+        var c = await _app.LoggedIn();
+        c.DefaultRequestHeaders.Referrer = new System.Uri("http://localhost/m/"); // the mobile designer's page
+        var saved = await WebApp.Post(c, "/api/MbMenu/SaveMenu", ("menuStr", "{\"MenuName\":\"Orders\",\"Valid\":true}"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        int id = (int)(await WebApp.Post(c, "/api/MbMenu/GetMenus"))["data"].Single(m => (string)m["menuName"] == "Orders")["menuId"];
+        saved = await WebApp.Post(c, "/api/MbMenu/SaveMenuAcl", ("menuId", id.ToString()), ("useAuth", "true"), ("auths[0].AuthBy", "0"), ("auths[0].Id", "5"), ("auths[1].AuthBy", "0"), ("auths[1].Id", "6"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var home = await WebApp.Post(c, "/api/Mb/Valid");
+        Assert.True(0 == (int)home["ret"], home.ToString());
+        Assert.Contains("Orders", home["data"]["menus"].Select(m => (string)m["menuName"]));
     }
 }

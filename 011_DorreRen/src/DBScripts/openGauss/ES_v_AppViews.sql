@@ -39,7 +39,9 @@ create or replace view ES_v_bkplan as select * from ES_BkPlan
 ;
 create or replace view ES_v_bo as select b.objid, b.objname, b.objtype, b.classid, b.optype, b.objno, b.qryonly, b.creuid, b.creuname, b.cretime, b.upduid, b.upduname, b.updtime, b.boordnum, b.logoimgdata, b.classname, b.fullname, b.level, b.ordnum, b.ordpath, b.path, coalesce(t.RtId, b.rtid) as rtid, b.ifcheckout, b.tmpordnum, b.checkoutbyname from ES_BO b left join ES_Tmp t on t.ObjId = b.ObjId
 ;
-create or replace view ES_v_boacluser as select * from ES_Acl
+create or replace view ES_v_boacluser as
+  select a.AuthId, a.ObjId, a.AuthBy, case when a.AuthBy = 0 then ur.UserId else a.UserId end as UserId, a.RoleId, a.DeptScope, a.DeptIds, a.R, a.Export, a.ExportList, a.C, a.U, a.D, a.ReadScope, a.PartInProc, a.FillBySub, a.FillBySuper, a.SelfUpd, a.Prt, a.SaveLocal, a.FillFlds, a.HiddenFlds, a.ByFlds, a.ExpDesc, a.ExpSpec, a.ExpDts, a.ExpJoinCond, a.Lock, a.Unlock, a.InitData, a.DeleteDetails, a.InitPic, a.CreateWord, a.CanWatchWfProc, a.RelaDoc, a.batchUpd, a.UpdTime, a.RoleName, a.UserName, a.AccState, a.RtId, a.CU, a.W, a.Oper, a.Dgn, a.StdId, a.ObjName, a.ObjType, a.CmdId, a.CmdName, a.MobilePhone, a.TName
+  from ES_Acl a left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId
 ;
 create or replace view ES_v_boacluser_0 as select * from ES_Acl
 ;
@@ -112,7 +114,19 @@ create or replace view ES_v_deptorg_1 as select * from ES_Dept
 ;
 create or replace view ES_v_designacl as select a.userid, a.objid, a.dgn, a.qry, a.rewrite, a.map, coalesce(u.UserName, a.username) as username, a.updtime from ES_DesignAcl a left join ES_User u on u.UserId = a.UserId
 ;
-create or replace view ES_v_designermenu as select * from ES_Tmp
+-- Each template (ES_Tmp) once for each user given design rights on it (ES_DesignAcl by ObjId), with the user and his rights, and
+-- the template's class (ES_TmpClass): its FullName (the names from the root joined by ",") as MenuPath, its Level and Path, which
+-- nothing writes in ES_Tmp; every column of ES_Tmp, ES_BITables.sql's too, in its place (the list is read from the table).
+do $$
+begin
+  execute (select 'create or replace view ES_v_designermenu as select ' || string_agg(case a.attname
+      when 'userid' then 'd.UserId' when 'username' then 'd.UserName' when 'qry' then 'd.Qry' when 'rewrite' then 'd.Rewrite as ReWrite'
+      when 'map' then 'd.Map' when 'dgn' then 'd.Dgn' when 'menupath' then 'c.FullName::text as MenuPath' when 'level' then 'c.Level'
+      when 'path' then 'c.Path::text as Path' else 't.' || quote_ident(a.attname) end, ', ' order by a.attnum)
+    || ' from ES_DesignAcl d join ES_Tmp t on t.ObjId = d.ObjId left join ES_TmpClass c on c.ClassId = t.ClassId'
+    from pg_attribute a where a.attrelid = 'ES_Tmp'::regclass and a.attnum > 0 and not a.attisdropped);
+end
+$$
 ;
 create or replace view ES_v_dftnfsfolder as select * from ES_NFSFolder
 ;
@@ -585,7 +599,7 @@ create or replace view ES_v_tmpclass as select * from ES_TmpClass
 ;
 create or replace view ES_v_tmpclasstree as select * from ES_TmpClass
 ;
-create or replace view ES_v_tmpdesigner as select * from ES_Tmp
+create or replace view ES_v_tmpdesigner as select * from ES_v_designermenu
 ;
 create or replace view ES_v_tmpnotice as select * from ES_TmpNotice
 ;
