@@ -40,9 +40,10 @@ public class WebWorkTests : IClassFixture<WebApp>
         return r["data"]["data"].ToArray();
     }
 
-    /// <summary>A case of a flow "Fill" -> "Check" (user B), sent on by the Admin as the form's submit does, is in B's
-    /// to-do list (GetTodo); B sends it back (BackWi) and it is the Admin's to do again; sent on in a batch (DoWis, the
-    /// next user worked out from the flow), it is B's again; the process state (ProcessState) shows both steps.</summary>
+    /// <summary>A case of a flow "Fill" -> "Check" (user B), sent on by the Admin as the form's submit does, is in the Admin's
+    /// done list (GetDone) and in B's to-do list (GetTodo); B sends it back (BackWi) and it is the Admin's to do again; sent on
+    /// in a batch (DoWis, the next user worked out from the flow), it is B's again; the process state (ProcessState) shows both
+    /// steps, "Check" on B; checked out by B, it is in B's open list (GetDoing).</summary>
     [Fact]
     public async Task ACaseSentOnIsInTheNextUsersTodoAndIsSentBack()
     {
@@ -80,6 +81,7 @@ public class WebWorkTests : IClassFixture<WebApp>
 
         var admin = await _app.LoggedIn();
         var b = await _app.LoggedIn(userB.Id, "B");
+        Assert.Contains(Rows(Ok(await WebApp.Post(admin, "/api/Wi/GetDone"))), r => (string)r["_rcId"] == rcId && (string)r["tname"] == "Fill");
         var todo = await WebApp.Post(b, "/api/Wi/GetTodo");
         var item = Rows(todo).SingleOrDefault(r => (string)r["_rcId"] == rcId);
         Assert.True(item != null, todo.ToString());
@@ -93,10 +95,12 @@ public class WebWorkTests : IClassFixture<WebApp>
         var steps = Ok(await WebApp.Post(admin, "/api/Wi/ProcessState", ("wiId", (string)again["_wiId"])))["data"]["xml"].ToString();
         Assert.Contains("Fill", steps);
         Assert.Contains("Check", steps);
+        Assert.Contains("\"@touser\": \"B\"", steps);
         // B's check-out (CheckOut) stands for other connections at once
         string bWi = (string)Rows(await WebApp.Post(b, "/api/Wi/GetTodo")).Single(r => (string)r["_rcId"] == rcId)["_wiId"];
         Ok(await WebApp.Post(b, "/api/Wi/CheckOut", ("wis[0].RcId", rcId), ("wis[0].WiId", bWi)));
         Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("es_web", $"select State from esapp1.ES_WorkItem where WiId = '{bWi}'")));
+        Assert.Equal(bWi, (string)Rows(Ok(await WebApp.Post(b, "/api/Wi/GetDoing"))).Single(r => (string)r["_rcId"] == rcId)["_wiId"]);
     }
 
     /// <summary>A case at its step "Check" on the Admin: the work item menu (GetWiMenus, to-do and done as the user's
@@ -118,6 +122,18 @@ public class WebWorkTests : IClassFixture<WebApp>
         string rcId = CaseEngineTests.SaveFirstStep(AsAdmin(), out cWfTask check, out _, name: "Todos");
         var todo = await WebApp.Post(c, "/api/Wi/GetTodo", ("rtId", check.RtId), ("tId", check.TId.ToString()));
         Assert.Contains(Rows(Ok(todo)), r => (string)r["_rcId"] == rcId);
+    }
+
+    /// <summary>A case's step "Check" finished (DoWis) and undone (Undo): the case points at its last finished step again, "Fill".</summary>
+    [Fact]
+    public async Task AStepFinishedAndUndoneLeavesTheCaseAtItsLastFinishedStep()
+    {
+        var c = await _app.LoggedIn();
+        string rcId = CaseEngineTests.SaveFirstStep(AsAdmin(), out cWfTask check, out string fill, name: "Undos");
+        string wiId = (string)Rows(await WebApp.Post(c, "/api/Wi/GetTodo")).Single(r => (string)r["_rcId"] == rcId)["_wiId"];
+        Ok(await WebApp.Post(c, "/api/Wi/DoWis", ("dowi.RtId", check.RtId), ("dowi.Items[0].RcId", rcId), ("dowi.Items[0].WiId", wiId)));
+        Ok(await WebApp.Post(c, "/api/Wi/Undo", ("rcId", rcId), ("wiId", wiId)));
+        Assert.Equal(fill, TestDb.Scalar("es_web", $"select WiId from esapp1.ES_RepCase where RcId = '{rcId}'"));
     }
 
     /// <summary>The mobile process view (Mb/WiProc) of a case shows its steps: "Fill" done, "Check" on the Admin.</summary>

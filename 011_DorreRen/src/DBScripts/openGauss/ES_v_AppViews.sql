@@ -267,9 +267,13 @@ create or replace view ES_v_job as
 select j.DeptId, j.RoleId, d.DeptName::text as DeptName, d.Path, r.DeptScope
 from ES_Job j left join ES_Dept d on d.DeptId = j.DeptId left join ES_Role r on r.RoleId = j.RoleId
 ;
-create or replace view ES_v_lastdonewiidofrc as select * from ES_WorkItem
+-- A case's last finished work item and its last work item of any state (undoing a step points the case at them and takes
+-- its data from the first), of the kinds that carry the case's data, as DealData_Wi2Rc_ takes them.
+create or replace view ES_v_lastdonewiidofrc as
+select distinct on (w.RcId) w.* from ES_WorkItem w where w.State = 2 and w.WiType in (0, 2, 6) order by w.RcId, w.ComDate desc, w.WiId desc
 ;
-create or replace view ES_v_lastwiidofrc as select * from ES_WorkItem
+create or replace view ES_v_lastwiidofrc as
+select distinct on (w.RcId) w.* from ES_WorkItem w where w.WiType in (0, 2, 6) order by w.RcId, w.CreDate desc, w.WiId desc
 ;
 create or replace view ES_v_lineandmapnode as
 select l.mapId, l.lineKey, l.startNodeId, l.endNodeId, l.style, s.graNodeKey as startNodeKey, e.graNodeKey as endNodeKey,
@@ -381,8 +385,6 @@ from ES_OuterLinkAcl a left join ES_Role r on r.RoleId = a.RoleId
 create or replace view ES_v_prevwi as
 select l.WiId as NextWi, wi.WiId, wi.WiType, wi.TId, t.TName, wi.State
 from ES_WiLink l join ES_WorkItem wi on wi.WiId = l.PrevWiId left join ES_WfTask t on t.TId = wi.TId
-;
-create or replace view ES_v_prevwilstcomdate as select * from ES_WorkItem
 ;
 create or replace view ES_v_qry as
   select q.StdId, q.ObjId, q.ClassId, q.HasGrp, q.QryNo, q.AutoRmd, q.TaskId, q.RmdByIm, q.RmdByEmail, q.RmdBySm, q.RmdCon, q.IsDistinct,
@@ -737,9 +739,38 @@ from ES_WftRules w left join ES_WfTask t on t.tId = w.TId
 ;
 create or replace view ES_v_wftuserrole as select * from ES_WfTask
 ;
-create or replace view ES_v_wi_done as select * from ES_WorkItem
-;
-create or replace view ES_v_wi_open as select * from ES_WorkItem
+-- Views giving every column of ES_WorkItem in its place, those that nothing writes in ES_WorkItem taken from their sources
+-- and cast to the column's type: ES_v_prevwilstcomdate each work item with the last completion time of the items before
+-- it (a case's steps are shown in that order); ES_v_wi_done the work items a user finished (ComBy), ES_v_wi_open those he
+-- has open (CheckoutBy), each with its task's name, its case's template and locks and the user's rights on the template,
+-- as cGetData.GetData_done lists them; ES_v_wiopenstate each work item with its case's open state (ES_RepCase) and its
+-- task's read-only flag (MarkOpen).
+do $$
+declare v record;
+begin
+  for v in select * from (values
+    ('ES_v_prevwilstcomdate', '{"prevlstcomdate": "select max(p.ComDate) from ES_WiLink l join ES_WorkItem p on p.WiId = l.PrevWiId where l.WiId = w.WiId"}', '',
+      'ES_WorkItem w'),
+    ('ES_v_wi_done', '{"tname": "t.TName", "rtid": "rc.RtId", "_rcid": "w.RcId", "_wiid": "w.WiId", "_state1": "w.State1", "_dldate": "w.DlDate",
+      "_first": "w.IsFirst", "_lockstate": "rc.LockState", "_lockdeletestate": "rc.LockDeleteState", "_lstfiller": "rc.LstFiller", "_comdate": "w.ComDate",
+      "_del": "coalesce((select max(a.D) from ES_v_TmpAclUser a where a.RtId = rc.RtId and a.UserId = w.ComBy), 0)",
+      "_canwatchwfproc": "coalesce((select max(a.CanWatchWfProc) from ES_v_TmpAclUser a where a.RtId = rc.RtId and a.UserId = w.ComBy), 0)"}', ', w.PiId::text as _piId',
+      'ES_WorkItem w left join ES_WfTask t on t.TId = w.TId left join ES_RepCase rc on rc.RcId = w.RcId where w.State = 2 and w.WiType <= 2'),
+    ('ES_v_wi_open', '{"tname": "t.TName", "rtid": "rc.RtId", "_rcid": "w.RcId", "_wiid": "w.WiId", "_state1": "w.State1", "_dldate": "w.DlDate",
+      "_first": "w.IsFirst", "_lockstate": "rc.LockState", "_lockdeletestate": "rc.LockDeleteState", "_lstfiller": "rc.LstFiller",
+      "_del": "coalesce((select max(a.D) from ES_v_TmpAclUser a where a.RtId = rc.RtId and a.UserId = w.CheckoutBy), 0)",
+      "_canwatchwfproc": "coalesce((select max(a.CanWatchWfProc) from ES_v_TmpAclUser a where a.RtId = rc.RtId and a.UserId = w.CheckoutBy), 0)"}', '',
+      'ES_WorkItem w left join ES_WfTask t on t.TId = w.TId left join ES_RepCase rc on rc.RcId = w.RcId where w.State = 1'),
+    ('ES_v_wiopenstate', '{"openstate": "rc.OpenState", "openbyname": "rc.OpenByName", "openbyid": "rc.OpenBy", "ifreadonly": "t.IfReadOnly"}', '',
+      'ES_WorkItem w left join ES_WfTask t on t.TId = w.TId left join ES_RepCase rc on rc.RcId = w.RcId')) s(name, cols, tail, src)
+  loop
+    execute (select 'create or replace view ' || v.name || ' as select ' || string_agg(coalesce('(' || (v.cols::jsonb ->> a.attname) || ')::'
+        || format_type(a.atttypid, a.atttypmod), 'w.' || quote_ident(a.attname)) || ' as ' || quote_ident(a.attname), ', ' order by a.attnum)
+      || v.tail || ' from ' || v.src
+      from pg_attribute a where a.attrelid = 'ES_WorkItem'::regclass and a.attnum > 0 and not a.attisdropped);
+  end loop;
+end
+$$
 ;
 create or replace view ES_v_wi_todo as
 select t.TName, wi.CreByName, wi.CreDate, wi.WiDesc, wi.DlDate, td.UserId as TodoUserId, rc.RtId, wi.RcId as _rcId, wi.WiId as _wiId,
@@ -754,7 +785,12 @@ create or replace view ES_v_wiautocommit as select * from ES_WorkItem
 ;
 create or replace view ES_v_wilinkdesc as select * from ES_WiLink
 ;
-create or replace view ES_v_wilinkrc as select * from ES_WiLink
+-- The links from a work item of one case to one of another (a parallel step's copy of the case, a step going on in another
+-- case): the process and the two cases, which nothing writes in ES_WiLink.
+create or replace view ES_v_wilinkrc as
+select l.WiId, l.PrevWiId, w.PiId::text as PiId, l.LinkDesc, p.RcId::text as FromRcId, w.RcId::text as ToRcId
+from ES_WiLink l join ES_WorkItem w on w.WiId = l.WiId join ES_WorkItem p on p.WiId = l.PrevWiId
+where p.RcId <> w.RcId
 ;
 create or replace view ES_v_wilist as
 select wi.WiId, wi.PiId, wi.RcId, wi.TId, wi.State, wi.State1, wi.IsFirst, wi.WiType, wi.CreBy, wi.CreByName, wi.CreDate, wi.WiDesc,
@@ -763,9 +799,9 @@ select wi.WiId, wi.PiId, wi.RcId, wi.TId, wi.State, wi.State1, wi.IsFirst, wi.Wi
   t.TName, t.TName as TaskName, t.PId, t.RtId, t.IfReadOnly, t.DelFlag, t.LogoutAfterCommit, t.SaveRetData
 from ES_WorkItem wi left join ES_WfTask t on t.TId = wi.TId
 ;
-create or replace view ES_v_wiopenstate as select * from ES_WorkItem
-;
-create or replace view ES_v_witodo as select * from ES_WiTodo
+create or replace view ES_v_witodo as
+select d.WiId, d.UserId, d.HaveRead, u.UserName::text as UserName, u.AccState, u.Email::text as Email, u.OrdNum
+from ES_WiTodo d left join ES_User u on u.userId = d.UserId
 ;
 create or replace view ES_v_WiTodoS as select u.userLogin as UserLoginName, u.UserName, w.WiId, fu.userLogin as FstLoginName, r.FillUserName as FstUserName,
   r.FillDate as FstCreDate, w.CreDate, cu.userLogin as CreByLoginName, w.CreByName, w.WiDesc, t.tName as TName, m.RtName, w.DlDate,
