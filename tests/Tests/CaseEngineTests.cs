@@ -98,11 +98,11 @@ public class CaseEngineTests
         Assert.Equal((1, "Orders"), (cases.rowCount, cases.get_fieldsText("RtName")));
     }
 
-    /// <summary>A case of a template "Orders" (or name) with a flow "Fill" -> "Check" (with the notice, if one is given),
-    /// saved at its first step; returns its RcId.</summary>
-    internal static string SaveFirstStep(CESTypeConnState st, out cWfTask check, out string wiId, ESBaseComm.CESType_wftNotice notice = null, string name = "Orders")
+    /// <summary>A case of a template "Orders" (or name) with a flow "Fill" -> "Check" (with the notice, if one is given;
+    /// read-only, if asked), saved at its first step; returns its RcId.</summary>
+    internal static string SaveFirstStep(CESTypeConnState st, out cWfTask check, out string wiId, ESBaseComm.CESType_wftNotice notice = null, string name = "Orders", bool readOnly = false)
     {
-        check = new cWfTask { TName = "Check", ShapeName = "t2", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive };
+        check = new cWfTask { TName = "Check", ShapeName = "t2", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive, IfReadOnly = readOnly };
         check.Auth.AuthType = CESEnum_wfAuthType.Assign;
         if (notice != null) check.Notices.Add(notice);
         cWfTask chk = check;

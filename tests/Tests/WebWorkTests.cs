@@ -136,6 +136,17 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.Equal(fill, TestDb.Scalar("es_web", $"select WiId from esapp1.ES_RepCase where RcId = '{rcId}'"));
     }
 
+    /// <summary>A read-only step's work item opens (MakeOpen) while another user has its case open to edit.</summary>
+    [Fact]
+    public async Task AReadOnlyStepOpensWhileItsCaseIsOpenToAnother()
+    {
+        var c = await _app.LoggedIn();
+        string rcId = CaseEngineTests.SaveFirstStep(AsAdmin(), out _, out _, name: "Reads", readOnly: true);
+        string wiId = (string)Rows(await WebApp.Post(c, "/api/Wi/GetTodo")).Single(r => (string)r["_rcId"] == rcId)["_wiId"];
+        TestDb.Scalar("es_web", $"update esapp1.ES_RepCase set OpenState = 1, OpenBy = 99, OpenByName = 'X', OpenBySesId = 'es_web' where RcId = '{rcId}'");
+        Ok(await WebApp.Post(c, "/api/Wi/MakeOpen", ("rcId", rcId), ("wiId", wiId)));
+    }
+
     /// <summary>The mobile process view (Mb/WiProc) of a case shows its steps: "Fill" done, "Check" on the Admin.</summary>
     [Fact]
     public async Task TheMobileProcessViewShowsTheCasesSteps()
