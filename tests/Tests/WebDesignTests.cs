@@ -47,6 +47,23 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal("Tpl1", (string)tmp["data"]["rtName"]);
     }
 
+    /// <summary>A subject (Frame/SaveSubject) whose item, a template, is filtered by one of its fields shows the field by
+    /// its name (GetSubject).</summary>
+    [Fact]
+    public async Task ASubjectsItemShowsTheFieldItIsFilteredBy()
+    {
+        var c = await _app.LoggedIn();
+        var (rtId, table) = await NewTmp(c, "Subjects");
+        var objId = TestDb.Scalar("es_web", $"select ObjId from esapp1.ES_Tmp where RtId = '{rtId}'");
+        var saved = await WebApp.Post(c, "/api/Frame/SaveSubject", ("id", "0"), ("name", "Sales"), ("auths[0].AuthBy", "1"), ("auths[0].Id", "1"),
+            ("designers[0].Id", "1"), ("designers[0].Name", "Admin"), ("designers[0].Dgn", "true"), ("items[0].Id", objId.ToString()), ("items[0].Name", "Subjects"),
+            ("items[0].FilterFldId", (string)table["fields"][0]["id"]));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var id = TestDb.Scalar("es_web", "select BannerId from esapp1.ES_Banner where BannerName = 'Sales'");
+        var subject = await WebApp.Post(c, "/api/Frame/GetSubject", ("id", id.ToString()));
+        Assert.True("Subjects_Orders.Item" == (string)subject["data"]?["subs"]?[0]?["filterFldName"], subject.ToString());
+    }
+
     /// <summary>The rule's condition is verified against the template's table (api/Module/SetExp); a wrong one
     /// is refused; the rule is added (SaveWBFormula) and listed with the template's rules (GetRuleList).</summary>
     [Fact]

@@ -17,7 +17,13 @@ create or replace view ES_v_autoid as
   r.Pattern, r.Sample, r.ReUse, r.GenAtSave
   from ES_FillStd f left join ES_StdClass c on c.ClassId = f.ClassId left join ES_IdRule r on r.StdId = f.StdId where f.StdType = 2
 ;
-create or replace view ES_v_banneritem as select * from ES_BannerItem
+-- A subject's items with the name of the field each is filtered by (as the field list of Frame/GetFilterFlds names it: a
+-- query's data field, a template's field by its data field), which nothing writes in ES_BannerItem.
+create or replace view ES_v_banneritem as
+select i.BannerId, i.No, i.ObjId, i.ObjName, i.IsStart, i.FilterFldId, (d.DtName || '.' || f.FldName)::varchar(50) as FilterFldName, i.ClassId,
+  i.ClassName, i.FullName, i.UpdTime, i.rtId
+from ES_BannerItem i left join ES_BO o on o.ObjId = i.ObjId left join ES_Rtfs r on o.ObjType <> 2 and r.RtfId = i.FilterFldId
+  left join ES_DataField f on f.FldId = case when o.ObjType = 2 then i.FilterFldId else r.FldId end left join ES_DataTable d on d.DtId = f.DtId
 ;
 create or replace view ES_v_bianalysedrill as
 select a.DrillId, a.CId, a.Name, a.Type, a.Level1TableFldId, a.Level2TableFldId, a.Level3TableFldId, a.Level4TableFldId,
