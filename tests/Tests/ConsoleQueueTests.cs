@@ -156,7 +156,8 @@ public class ConsoleQueueTests
     }
 
     /// <summary>The SMS failed node's resend: a message the queue took (Push) and its sender gave up on (Remove with
-    /// an error), checked in the failed list and sent again, is back in the send queue, waiting.</summary>
+    /// an error) is in the SMS node's export of every message (WriteAllSmQ, as its Export to text writes it); checked in
+    /// the failed list and sent again, it is back in the send queue, waiting.</summary>
     [Fact]
     public async Task AFailedSmsIsSentAgainFromTheFailedNode()
     {
@@ -165,6 +166,9 @@ public class ConsoleQueueTests
         q.Connect(Global.g_connState, "", "");
         Assert.True(q.Push(new CESType_SmSend { MobilePhone = "13800000000", SmText = "hello", CreTime = DateTime.Now, State = CESEnum_SmState.smwait }), q.ErrDescription);
         Assert.True(q.Remove((CESType_SmSend)q.GetAll(CESEnum_SmState.smwait)[0], true, "modem down"), q.ErrDescription);
+        string all = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "es_console_sms.txt");
+        q.WriteAllSmQ(all);
+        Assert.Contains("hello", System.IO.File.ReadAllText(all));
         await AvaloniaTestApp.Session.Dispatch(() =>
         {
             var vm = Main();

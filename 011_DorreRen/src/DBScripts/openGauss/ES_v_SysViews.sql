@@ -40,7 +40,16 @@ from ES_SesLog s left join ES_Application a on a.appId = s.AppId
 ;
 create or replace view ES_v_sessionuser as select * from ES_SesLog
 ;
-create or replace view ES_v_smq as select * from ES_SmQSend
+-- Every short message, as the console's SMS nodes list them (RenteRelQ.WriteAllSmQ writes them all): those waiting in the
+-- send queue, those sent or given up (its archive) and those received, in the columns of ES_SmQSend and their types.
+create or replace view ES_v_smq as
+select smId, appId, smType, creTime, mobilePhone, smText, relaId, UserId, userName, pri, state, sendTime, errCount, errDesc, RecvTime
+from ES_SmQSend
+union all select SmId, AppId, SmType, CreTime, MobilePhone, SmText, RelaId, UserId, UserName, Pri, State, SendTime, ErrCount, ErrDesc, null::varchar(50)
+from ES_SmQSend_bak
+union all select SmId, AppId, null, null, MobilePhone::varchar(500), SmText, null::varchar(20), null, null::varchar(300), null, State, null, null,
+  null::varchar(500), RecvTime
+from ES_SmQRecv
 ;
 create or replace view ES_v_sysvar_user1 as select u.*, d.DeptNo, d.DeptName, d.FullName as DeptFullName, d.Path
   from ES_User u left join ES_Dept d on d.DeptId = u.DeptId
