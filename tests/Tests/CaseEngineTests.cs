@@ -99,10 +99,12 @@ public class CaseEngineTests
     }
 
     /// <summary>A case of a template "Orders" (or name) with a flow "Fill" -> "Check" (with the notice, if one is given;
-    /// read-only, if asked), saved at its first step; returns its RcId.</summary>
-    internal static string SaveFirstStep(CESTypeConnState st, out cWfTask check, out string wiId, ESBaseComm.CESType_wftNotice notice = null, string name = "Orders", bool readOnly = false)
+    /// read-only, if asked; of the given manner), saved at its first step and sent to the Admin (or the users to);
+    /// returns its RcId.</summary>
+    internal static string SaveFirstStep(CESTypeConnState st, out cWfTask check, out string wiId, ESBaseComm.CESType_wftNotice notice = null, string name = "Orders",
+        bool readOnly = false, CESEnum_wftaskCoManner flag = CESEnum_wftaskCoManner.Exclusive, string to = "1")
     {
-        check = new cWfTask { TName = "Check", ShapeName = "t2", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive, IfReadOnly = readOnly };
+        check = new cWfTask { TName = "Check", ShapeName = "t2", TType = CESEnum_wfTaskType.normalTask, Flag = flag, IfReadOnly = readOnly };
         check.Auth.AuthType = CESEnum_wfAuthType.Assign;
         if (notice != null) check.Notices.Add(notice);
         cWfTask chk = check;
@@ -125,7 +127,7 @@ public class CaseEngineTests
         Assert.True(esm.CaseNew(tmp.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), esm.ErrDescription);
         Assert.NotEqual("", wiId);
         string s1 = "", s2 = "", s3 = "", s4 = "", s5 = "";
-        Assert.True(esm.CaseSave(kk, tmp.RtId, rcId, ref s1, ref s2, ref s3, ref s4, ref s5, true, wiId, wftId, wftName, nextWfts: $"{check.TId}-1"), esm.ErrDescription);
+        Assert.True(esm.CaseSave(kk, tmp.RtId, rcId, ref s1, ref s2, ref s3, ref s4, ref s5, true, wiId, wftId, wftName, nextWfts: $"{check.TId}-{to}"), esm.ErrDescription);
         return rcId;
     }
 

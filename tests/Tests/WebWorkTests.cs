@@ -147,6 +147,22 @@ public class WebWorkTests : IClassFixture<WebApp>
         Ok(await WebApp.Post(c, "/api/Wi/MakeOpen", ("rcId", rcId), ("wiId", wiId)));
     }
 
+    /// <summary>A case sent to a parallel step of two users, the second on its own copy of the case, stopped (StopProc):
+    /// neither user has the step to do.</summary>
+    [Fact]
+    public async Task ACaseStoppedStopsItsParallelCopy()
+    {
+        var c = await _app.LoggedIn();
+        var users = new ESUserRepo();
+        users.Connect(AsAdmin());
+        var p2 = new ES.ESUser { Login = "P2", Name = "P2", DispName = "P2" };
+        Assert.True(users.Save(ref p2), users.ErrDescription);
+        string rcId = CaseEngineTests.SaveFirstStep(AsAdmin(), out _, out _, name: "Stops", flag: CESEnum_wftaskCoManner.parallel, to: $"1,{p2.Id}");
+        Assert.Equal(2L, TestDb.Scalar("es_web", $"select count(distinct RcId) from esapp1.ES_WorkItem where State = 0 and PiId = (select PiId from esapp1.ES_WorkItem where RcId = '{rcId}' limit 1)"));
+        Ok(await WebApp.Post(c, "/api/Wi/StopProc", ("rcIds[0]", rcId)));
+        Assert.Equal(0L, TestDb.Scalar("es_web", "select count(*) from esapp1.ES_WiTodo"));
+    }
+
     /// <summary>The mobile process view (Mb/WiProc) of a case shows its steps: "Fill" done, "Check" on the Admin.</summary>
     [Fact]
     public async Task TheMobileProcessViewShowsTheCasesSteps()
