@@ -158,9 +158,10 @@ public class WebWorkTests : IClassFixture<WebApp>
         var p2 = new ES.ESUser { Login = "P2", Name = "P2", DispName = "P2" };
         Assert.True(users.Save(ref p2), users.ErrDescription);
         string rcId = CaseEngineTests.SaveFirstStep(AsAdmin(), out _, out _, name: "Stops", flag: CESEnum_wftaskCoManner.parallel, to: $"1,{p2.Id}");
-        Assert.Equal(2L, TestDb.Scalar("es_web", $"select count(distinct RcId) from esapp1.ES_WorkItem where State = 0 and PiId = (select PiId from esapp1.ES_WorkItem where RcId = '{rcId}' limit 1)"));
+        string steps = $"from esapp1.ES_WorkItem w join esapp1.ES_WiTodo d on d.WiId = w.WiId where w.PiId = (select PiId from esapp1.ES_WorkItem where RcId = '{rcId}' limit 1)";
+        Assert.Equal(2L, TestDb.Scalar("es_web", "select count(distinct w.RcId) " + steps));
         Ok(await WebApp.Post(c, "/api/Wi/StopProc", ("rcIds[0]", rcId)));
-        Assert.Equal(0L, TestDb.Scalar("es_web", "select count(*) from esapp1.ES_WiTodo"));
+        Assert.Equal(0L, TestDb.Scalar("es_web", "select count(*) " + steps));
     }
 
     /// <summary>The mobile process view (Mb/WiProc) of a case shows its steps: "Fill" done, "Check" on the Admin.</summary>
