@@ -81,7 +81,7 @@ public class MbRangeItemRepository : BOSet
         MainTable.AddField("Style", ESDataTypes.Nvarchar);
         MainTable.AddField("TitleStyle", ESDataTypes.Nvarchar);
         MainTable.AddField("Attrs", ESDataTypes.Nvarchar);
-        MainTable.AddField("UpdTime");
+        MainTable.AddField("UpdTime", ESDataTypes.DateTime);
         MainTable.AddField("OnlyCamera", ESDataTypes.Int);
         MainTable.AddField("BaseType", ESDataTypes.Int, "", "", 0, false, CESEnum_SysId.none, true);
         MainTable.AddField("Hidden", ESDataTypes.Int);

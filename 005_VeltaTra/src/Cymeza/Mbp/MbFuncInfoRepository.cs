@@ -946,9 +946,9 @@ namespace Cymeza.Mbp
                 var ret = new List<MbFuncClass>();
                 string sql = @"(select func.FuncId, func.FuncName, func.LinkType, func.LinkId, bo.ClassId from ES_MbFunc func inner join ES_StdQry qry on convert(nvarchar, qry.StdId) = func.LinkId inner join ES_BO bo on  qry.objId = bo.objId {0})
             union all (select func.FuncId, func.FuncName, func.LinkType, func.LinkId, bo.ClassId from ES_MbFunc func inner join ES_Tmp tmp on tmp.RtId= func.LinkId inner join ES_BO bo on  tmp.objId = bo.objId {0})";
-                // MySQL and PostgreSQL use cast instead of convert to turn the numeric StdId into
-                // text for comparison with LinkId.
-                if (this.dba.DBMSType == CLDBCommon.DBMSTypes.DBMS_MYSQL || this.dba.DBMSType == CLDBCommon.DBMSTypes.DBMS_PostgreSQL)
+                // MySQL, PostgreSQL and openGauss use cast instead of convert to turn the numeric StdId
+                // into text for comparison with LinkId.
+                if (this.dba.DBMSType == CLDBCommon.DBMSTypes.DBMS_MYSQL || this.dba.DBMSType == CLDBCommon.DBMSTypes.DBMS_PostgreSQL || this.dba.DBMSType == CLDBCommon.DBMSTypes.OpenGauss)
                 {
                     sql = @"(select func.FuncId, func.FuncName, func.LinkType, func.LinkId, bo.ClassId from ES_MbFunc func inner join ES_StdQry qry on cast(qry.StdId as nvarchar) = func.LinkId inner join ES_BO bo on  qry.objId = bo.objId {0})
                 union all (select func.FuncId, func.FuncName, func.LinkType, func.LinkId, bo.ClassId from ES_MbFunc func inner join ES_Tmp tmp on tmp.RtId= func.LinkId inner join ES_BO bo on  tmp.objId = bo.objId {0})";

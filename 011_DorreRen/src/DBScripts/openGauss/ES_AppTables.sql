@@ -2051,8 +2051,12 @@ create table if not exists ES_MbRangeItem (
   ChartId int,
   SwitchOpt text,
   TAOpt text,
-  StyleFactor text
+  StyleFactor text,
+  Phone int
 )
+;
+-- Phone: the telephone switch MbFuncInfoRepository.GetTelRtfIds reads, on a database made before too.
+alter table ES_MbRangeItem add column if not exists Phone int
 ;
 create table if not exists ES_MbRtfs (
   RttId int,

@@ -289,7 +289,15 @@ from ES_LoginLog l left join ES_User u on u.UserId = l.UserId
 ;
 create or replace view ES_v_mbdonenum as select * from ES_WorkItem
 ;
-create or replace view ES_v_mbfunc as select * from ES_MbFunc
+-- A mobile function (MbFuncInfoRepository) with its template's or query's name, class (ES_BO, ES_TmpClass) and query-only
+-- switch (ES_Tmp), and its fill-in user's name, which nothing writes in ES_MbFunc.
+create or replace view ES_v_mbfunc as
+select f.FuncId, f.LinkType, f.LinkId, f.FuncName, f.ListId, f.UpdTime, f.Enable, f.FuncNo, f.OpType, f.Version, b.ObjName::text as LinkName,
+  b.ClassId::numeric as ClassId, c.ClassName::text as ClassName, c.Path::text as Path, f.MpId, f.Icon, f.DirectFill, f.DirectFillName,
+  f.IsOuterLink, f.LinkUserId, u.UserName::text as LinkUserName, f.Visitor, f.WaterMarkingUseType, f.WaterMarkingUseRange, f.IconProp,
+  t.QryOnly::numeric as QryOnly, f.PrtCfg, f.ApplyConditionFormat, f.OrdNum, f.UserId, f.ObjType, f.ObjId, f.ObjName, f.RtId, f.QryId, f.W
+from ES_MbFunc f left join ES_Tmp t on f.LinkType = 0 and t.RtId = f.LinkId left join ES_StdQry q on f.LinkType = 1 and q.StdId::text = f.LinkId
+  left join ES_BO b on b.ObjId = coalesce(t.ObjId, q.ObjId) left join ES_TmpClass c on c.ClassId = b.ClassId left join ES_User u on u.UserId = f.LinkUserId
 ;
 -- A mobile list's items (MbInventoryItemRepository, MbInventoryItemAdvRepository) with their field's name and table: on a
 -- template's list the field is the template's (ES_Rtfs, table RttId), on a query's list (ForQry) a data field (table DtId).
@@ -311,9 +319,18 @@ select i.ItemId, i.ListId, i.FldId, i.OrdNum, f.FldName, f.DtId as TabId, i.Titl
   i.SysVar, i.Style
 from ES_MbInventoryItemAdv i left join ES_DataField f on f.FldId = i.FldId
 ;
-create or replace view ES_v_mbkpi as select * from ES_MbKpi
+-- A mobile KPI (MbKpiRepository) with its template's or query's name and its template's mobile icon (ES_MbFunc).
+create or replace view ES_v_mbkpi as
+select k.KPId, k.RtId, k.Title, k.ChartType, k.DataScope, k.FilterDesc, k.FilterSpec, coalesce(t.RtName, b.ObjName)::text as RtName,
+  f.IconProp, k.Spec, k.Dts, k.JoinCond
+from ES_MbKpi k left join ES_Tmp t on t.RtId = k.RtId left join ES_StdQry q on q.StdId::text = k.RtId left join ES_BO b on b.ObjId = q.ObjId
+  left join ES_MbFunc f on f.LinkId = k.RtId
 ;
-create or replace view ES_v_mbkpiitem as select * from ES_MbKpiItem
+-- A KPI's items (MbKpiItemRepository) with their data field's full name, base type and table.
+create or replace view ES_v_mbkpiitem as
+select i.ItemId, i.KPId, i.FldId, i.ItemType, i.StaticType, i.GrpType, i.OrdNum, (d.DtName || '.' || f.FldName)::text as FullName, i.OrdType,
+  f.BaseType, f.DtId
+from ES_MbKpiItem i left join ES_DataField f on f.FldId = i.FldId left join ES_DataTable d on d.DtId = f.DtId
 ;
 create or replace view ES_v_mblistitemgrid as select * from ES_MbListItemGrid
 ;
@@ -325,11 +342,34 @@ create or replace view ES_v_mbmenurangelist as
 select l.MRId, l.FuncId, l.RecNum, l.Title, f.LinkId::text as LinkId, l.ShowType, f.LinkName
 from ES_MbMenuRangeList l left join ES_v_mbfunc f on f.FuncId = l.FuncId
 ;
-create or replace view ES_v_mbrangeitem as select * from ES_MbRangeItem
+-- A mobile layout's items (MbRangeItemRepository) with their template field's table, base type, head mark, not-null switch, name
+-- (its alias when it has one), data type and standard (ES_RTF_STD: the first one's id; dynamic, 6, with several or a condition).
+create or replace view ES_v_mbrangeitem as
+select i.ItemId, i.RangeId, i.RtfId, i.Title, i.UpdTime, i.Expand, i.FldOrder, r.RttId, i.ListId, i.Style, i.TitleStyle, i.Attrs, i.OnlyCamera,
+  f.BaseType, i.Hidden, i.ColSpan, i.InputStyle, i.DynamicLayout, i.HideLabel, i.FontSize, r.HeadMark::int as HeadMark,
+  nullif(r."notnull", '')::int as "notnull", (select s.StdId from ES_RTF_STD s where s.RtfId = i.RtfId order by s.No limit 1) as StdId,
+  (select case when count(*) > 1 or max(s.OpCond) <> '' then 6 else max(s.stdType) end from ES_RTF_STD s where s.RtfId = i.RtfId) as StdType,
+  coalesce(nullif(r.FldAlias, ''), f.FldName)::text as FldName, i.ShowType, f.DataType::text as DataType, i.ChartId, i.SwitchOpt, i.TAOpt,
+  i.StyleFactor, i.Phone
+from ES_MbRangeItem i left join ES_Rtfs r on r.RtfId = i.RtfId left join ES_DataField f on f.FldId = r.FldId
 ;
-create or replace view ES_v_mbscenario as select * from ES_MbScenario
+-- A mobile function's layouts (MbScenarioRepository) with the task each is linked to (ES_MbScenarioLink, 0 for none) and
+-- its name, and the function's name, link and link type.
+create or replace view ES_v_mbscenario as
+select s.ScenarioId, s.FuncId, s.ScenarioType, s.ShowType, coalesce(l.TId, 0) as TId, t.tName::text as TName, s.State, f.FuncName::text as FuncName,
+  f.LinkId::text as LinkId, f.LinkType, s.Layout, s.UpdTime, s.ActionBar, s.RttId, s.DtName, s.Style, s.FldName, s.RtfId, s.Title, s.Hidden
+from ES_MbScenario s left join ES_MbScenarioLink l on l.ScenarioId = s.ScenarioId left join ES_WfTask t on t.tId = l.TId
+  left join ES_MbFunc f on f.FuncId = s.FuncId
 ;
-create or replace view ES_v_mbscenariofield as select * from ES_MbScenario
+-- The template fields of each layout (ESMbTables20.GetAll, by link, layout type and task): each item's field with its
+-- table's name and style, its title (the item's, else the field's name) and its hidden switch.
+create or replace view ES_v_mbscenariofield as
+select s.ScenarioId, s.FuncId, s.ScenarioType, s.ShowType, s.TId, s.TName, s.State, s.FuncName, s.LinkId, s.LinkType, s.Layout, s.UpdTime,
+  s.ActionBar, r.RttId, d.DtName::text as DtName, t.Style, f.FldName::text as FldName, i.RtfId, coalesce(nullif(i.Title, ''), f.FldName)::text as Title,
+  i.Hidden
+from ES_v_mbscenario s join ES_MbRange g on g.ScenarioId = s.ScenarioId join ES_MbRangeItem i on i.RangeId = g.RangeId
+  join ES_Rtfs r on r.RtfId = i.RtfId left join ES_Rtts t on t.RttId = r.RttId left join ES_DataField f on f.FldId = r.FldId
+  left join ES_DataTable d on d.DtId = f.DtId
 ;
 -- The mobile to-do summary (TodoNumRepository): per user and task the current work items on him (ES_WiTodo),
 -- as the web to-do list takes them (cGetData.GetData_todo: running, normal, not suspended, not first).

@@ -1,0 +1,112 @@
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using ESCore;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+/// <summary>The mobile designer (api/MbFunc, from the designer's page) and the mobile routes that read what it saves
+/// (issue 51, 7 to 9).</summary>
+[Collection("Web")]
+public class MobileDesignTests
+{
+    readonly WebApp _app;
+    public MobileDesignTests(WebApp app) { _app = app; }
+
+    static (string rtId, ESRtTable rtt) _orders;
+
+    /// <summary>The Admin's client on the designer's page (the design right takes the page from the referrer).</summary>
+    async Task<HttpClient> Designer()
+    {
+        var c = await _app.LoggedIn();
+        c.DefaultRequestHeaders.Referrer = new Uri("http://localhost/mdesign/index.html");
+        return c;
+    }
+
+    static JObject Item(ESRtTable rtt, int i, string sty) => new JObject { ["typ"] = 0, ["id"] = rtt.Id + "." + rtt.Fields[i].Id,
+        ["label"] = rtt.Fields[i].Name, ["fldAliasOrName"] = rtt.Fields[i].Name, ["sty"] = sty };
+
+    /// <summary>"MbOrders" (Item, Qty), the Admin's to read and fill, on the mobile, made once for the class: enabled
+    /// (BatchFuncEnable), its properties saved with the Admin as fill-in user (SaveTmpProp), and its layouts saved
+    /// (SaveFormLayout): the fill-in layout with Item as a telephone field and Qty, and task 91's with Qty only.</summary>
+    async Task<(HttpClient c, string rtId, ESRtTable rtt)> MbOrders()
+    {
+        var c = await Designer();
+        if (_orders.rtId != null) return (c, _orders.rtId, _orders.rtt);
+        var st = _app.St;
+        (st.loginInfo.userId, st.loginInfo.userName) = (1, "Admin");
+        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, name: "MbOrders");
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, UserId, R, C) values ({tmp.ObjId}, '{tmp.RtId}', 1, 1, 1)");
+        Assert.Equal(0, (int)(await WebApp.Post(c, "/api/MbFunc/BatchFuncEnable", ("linkIds", tmp.RtId), ("enable", "true")))["ret"]);
+        var prop = await WebApp.Post(c, "/api/MbFunc/SaveTmpProp", ("PostStr", new JObject { ["id"] = tmp.RtId, ["title"] = "MbOrders",
+            ["LinkUserId"] = 1, ["enable"] = true, ["icon"] = "Box" }.ToString()));
+        Assert.True(0 == (int)prop["ret"], prop.ToString());
+        var layouts = new JArray(
+            new JObject { ["wftid"] = "_fill", ["chg"] = true, ["ShowType"] = 2, ["parts"] = new JArray(new JObject { ["items"] = new JArray(Item(rtt, 0, "tel"), Item(rtt, 1, "")) }) },
+            new JObject { ["wftid"] = "91", ["chg"] = true, ["ShowType"] = 2, ["parts"] = new JArray(new JObject { ["items"] = new JArray(Item(rtt, 1, "")) }) });
+        var saved = await WebApp.Post(c, "/api/MbFunc/SaveFormLayout", ("rtId", tmp.RtId),
+            ("PostStr", new JObject { ["layouts"] = layouts, ["actionBars"] = new JArray(), ["triggers"] = new JArray() }.ToString()));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        _orders = (tmp.RtId, rtt);
+        return (c, tmp.RtId, rtt);
+    }
+
+    /// <summary>The layouts saved are previewed (PreviewForm) with their items as stored (ES_MbRangeItem, its UpdTime a
+    /// timestamp) and each item's base type, label and style from its template field (ES_v_MbRangeItem), under the
+    /// template's name and the fill-in user's (ES_v_MbFunc); task 91's preview is its own layout (ES_v_MbScenario's TId).
+    /// (GetFormLayout ends reading the template's web page behind the template permit, cTmpRepo.GetCss, whose stand-in
+    /// refuses.)</summary>
+    [Fact]
+    public async Task AFormLayoutSavedIsPreviewedWithItsFieldsForTheFormAndForTheTask()
+    {
+        var (c, rtId, rtt) = await MbOrders();
+        var fill = (await WebApp.Post(c, $"/api/MbFunc/PreviewForm?rtId={rtId}&db=ESApp1"))["data"];
+        Assert.True("MbOrders" == (string)fill["mbFuncName"], fill.ToString());
+        Assert.Equal("Admin", (string)fill["linkUserName"]);
+        var items = fill["layouts"][0]["parts"].SelectMany(p => p["items"]).ToArray();
+        Assert.Equal(new[] { "Item", "Qty" }, items.Select(i => (string)i["label"]));
+        Assert.Equal(new[] { "tel", "number" }, items.Select(i => (string)i["sty"]));
+        Assert.Equal(new[] { 2, 1 }, items.Select(i => (int)i["bt"]));
+        var task = (await WebApp.Post(c, $"/api/MbFunc/PreviewForm?rtId={rtId}&db=ESApp1&wftid=91"))["data"];
+        Assert.Equal(new[] { "Qty" }, task["layouts"][0]["parts"].SelectMany(p => p["items"]).Select(i => (string)i["label"]));
+    }
+
+    /// <summary>The template's mobile list (MbForm/GetInventory) names its telephone field (an item of input style tel,
+    /// GetTelRtfIds over ES_MbRangeItem), and the designer's function tree (GetFuncsTree) has the enabled function.</summary>
+    [Fact]
+    public async Task TheMobileListNamesItsTelephoneFieldAndTheTreeHasTheFunction()
+    {
+        var (c, rtId, rtt) = await MbOrders();
+        var list = await WebApp.Post(c, "/api/MbForm/GetInventory", ("rtId", rtId), ("pageId", "1"), ("pageSize", "10"));
+        Assert.True(list["data"]?["telRtfIds"]?.Select(i => (int)i).SequenceEqual(new[] { rtt.Fields[0].Id }) == true, list.ToString());
+        var tree = await WebApp.Post(c, "/api/MbFunc/GetFuncsTree");
+        Assert.True(tree["data"]?["funcClasses"]?.Any(f => (string)f["linkId"] == rtId) == true, tree.ToString());
+    }
+
+    /// <summary>A KPI saved on the template (SaveKpi: Qty summed by Item) is listed (GetAllKpi) and read again (ReloadKpi)
+    /// with its items' full names, base types and fields (ES_v_MbKpiItem) and its template's name and icon (ES_v_MbKpi).</summary>
+    [Fact]
+    public async Task AKpiSavedIsListedWithItsFields()
+    {
+        var (c, rtId, rtt) = await MbOrders();
+        string dt = (string)TestDb.Scalar("es_web", $"select DtName from esapp1.ES_DataTable where DtId = {rtt.DtId}");
+        string F(int i) => rtt.DtId + "." + rtt.Fields[i].BaseFldId;
+        var kpi = new JObject { ["chart"] = "bar", ["rtId"] = rtId, ["name"] = "Qty by item", ["dts"] = dt,
+            ["targets"] = new JArray(new JObject { ["dtName"] = dt, ["fldLongId"] = F(1), ["fullName"] = dt + ".Qty", ["op"] = "sum" }),
+            ["grpFlds"] = new JArray(new JObject { ["dtName"] = dt, ["fldLongId"] = F(0), ["fullName"] = dt + ".Item" }) };
+        var saved = await WebApp.Post(c, "/api/MbFunc/SaveKpi", ("saveToDb", "1"), ("PostStr", kpi.ToString()));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var listed = (await WebApp.Post(c, "/api/MbFunc/GetAllKpi", ("rtId", rtId)))["data"].Single();
+        var read = (await WebApp.Post(c, "/api/MbFunc/ReloadKpi", ("kPId", (string)saved["data"]["id"])))["data"];
+        foreach (var k in new[] { listed, read })
+        {
+            Assert.True("MbOrders" == (string)k["rtName"], k.ToString());
+            Assert.Equal("Box", (string)k["chartIcon"]);
+            var grp = k["targets"].Single();
+            Assert.Equal((dt + ".Item", F(0), 2), ((string)grp["fullName"], (string)grp["fldId"], (int)grp["baseType"]));
+            var sum = k["analysisItems"].Single();
+            Assert.Equal((dt + ".Qty", F(1), 1), ((string)sum["fullName"], (string)sum["fldId"], (int)sum["baseType"]));
+        }
+    }
+}
