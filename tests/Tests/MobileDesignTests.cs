@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 using Xunit;
 
 /// <summary>The mobile designer (api/MbFunc, from the designer's page) and the mobile routes that read what it saves
-/// (issue 51, 7 to 9).</summary>
+/// (issue 51, 6 to 9).</summary>
 [Collection("Web")]
 public class MobileDesignTests
 {
@@ -108,5 +108,23 @@ public class MobileDesignTests
             var sum = k["analysisItems"].Single();
             Assert.Equal((dt + ".Qty", F(1), 1), ((string)sum["fullName"], (string)sum["fldId"], (int)sum["baseType"]));
         }
+    }
+
+    /// <summary>The Admin acting for a user who made him his agent (Mb/AgentLogin with the user's id) and back (id 0) has
+    /// his administrator's rights again (ES_v_UserSysRole: his administrators role), so MbSys/GetGlobalConfig answers.</summary>
+    [Fact]
+    public async Task BackFromActingForAUserTheAdministratorKeepsHisRights()
+    {
+        foreach (string sql in new[] {
+            "insert into esapp1.ES_User (userId, userLogin, userPwd, UserName, DispName, BuiltIn, AccState, UType) values (71, 'boss71', '', 'Boss', 'Boss', 0, 0, 0)",
+            "insert into esapp1.ES_AgentSet (UserId, BeginTime, State) values (71, now() - interval '1 day', 0)",
+            "insert into esapp1.ES_AgentUser (AgentUserId, UserId) values (1, 71)" })
+            TestDb.Scalar("es_web", sql);
+        var c = await _app.LoggedIn();
+        Assert.Equal(200, (int)(await c.GetAsync("/api/MbSys/GetGlobalConfig")).StatusCode);
+        await c.PostAsync("/api/Mb/AgentLogin?id=71", null);
+        Assert.Equal(403, (int)(await c.GetAsync("/api/MbSys/GetGlobalConfig")).StatusCode);
+        await c.PostAsync("/api/Mb/AgentLogin?id=0", null);
+        Assert.Equal(200, (int)(await c.GetAsync("/api/MbSys/GetGlobalConfig")).StatusCode);
     }
 }

@@ -722,7 +722,18 @@ create or replace view ES_v_usershortcut as
 select b.UserId, b.RtId, t.RtNo::text as RtNo, t.RtName::text as RtName
 from ES_NewRepBar b left join ES_Tmp t on t.RtId = b.RtId
 ;
-create or replace view ES_v_usersysrole as select * from ES_UserRole
+-- A user's roles with his system role flags (ESUserRepo reads the first row of the user): administrator when one of his
+-- roles is the built-in administrators role (no role holds the other flags). Dropped first: the view of a database made
+-- before ends with the column ES_BITables.sql adds to the table (userdeptname), which this one does not give.
+drop view if exists ES_v_usersysrole
+;
+create or replace view ES_v_usersysrole as
+select ur.RoleId, ur.UserId, ur.DeptScope, ur.DeptIds, ur.UpdTime, ur.RoleName, ur.AccState, ur.UserName, ur.UserLogin, ur.DeptId, ur.DeptName,
+  ur.UserDeptId, ur.RoleBuiltIn, ur.DeptNo, ur.DeptFullName, ur.UType, ur.BuiltIn, ur.BuiltInId, ur.Path, ur.DispName, ur.OrdNum,
+  max(case when r.BuiltIn = 1 and r.roleName = 'Administrators' then 1 else 0 end) over (partition by ur.UserId) as IsAdmin, ur.IsDesigner,
+  ur.IsDeptAdmin, ur.IsDBAdmin, ur.IsAuthAdmin, ur.IsProcAdmin, ur.IsNoticeAdmin, ur.IsDocAdmin, ur.IsDocUser, ur.IsOwner, ur.IsLogAdmin,
+  ur.IsNFSAdmin, ur.IsDeptNFSAdmin, ur.IsAIUser
+from ES_UserRole ur left join ES_Role r on r.RoleId = ur.RoleId
 ;
 create or replace view ES_v_validagent as select * from ES_User
 ;
