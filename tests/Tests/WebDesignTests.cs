@@ -362,6 +362,25 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal(0, (int)(await WebApp.Post(c, "/api/Component/GetStdAll", ("type", type), ("parent", "0")))["data"].Single(s => (string)s["name"] == "InvNo")["classId"]);
     }
 
+    /// <summary>A standard set on a template's field (api/TmpDesign/SaveStd) lists the template and the field among its
+    /// uses (Component/StdRef).</summary>
+    [Fact]
+    public async Task AStandardSetOnAFieldListsItsTemplateAmongItsUses()
+    {
+        var c = await _app.LoggedIn();
+        var (_, table) = await NewTmp(c, "StdTpl");
+        var saved = await WebApp.Post(c, "/api/Component/SaveStdDropdown", ("id", "0"), ("name", "Sizes"), ("parent", "0"), ("otherCanUpd", "true"),
+            ("ds.DsType", "0"), ("valSet[0].Val", "S"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        string std = (string)(await WebApp.Post(c, "/api/Component/GetStdAll", ("type", ((int)CESEnum_StdType.StdDropDown).ToString()), ("parent", "0")))["data"]
+            .Single(s => (string)s["name"] == "Sizes")["id"];
+        string item = (string)table["fields"].Single(f => (string)f["name"] == "Item")["id"];
+        var set = await WebApp.Post(c, "/api/TmpDesign/SaveStd", ("no", "-1"), ("RttId", (string)table["id"]), ("RtfId", item), ("postJson", "{\"StdId\":" + std + "}"));
+        Assert.True(0 == (int)set["ret"], set.ToString());
+        var use = (await WebApp.Post(c, "/api/Component/StdRef", ("id", std), ("noref", "false")))["data"].Single();
+        Assert.Equal(("StdTpl", "StdTpl_Orders.Item"), ((string)use["rtname"], (string)use["objname"]));
+    }
+
     /// <summary>A field deleted from a template's table (api/TmpDesign/DelFlds) is no longer read back (GetDataFlds).</summary>
     [Fact]
     public async Task AFieldDeletedFromATableIsGone()
@@ -404,6 +423,25 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.True(0 == (int)saved["ret"], saved.ToString());
         var read = (await WebApp.Post(c, "/api/TmpDesign/GetRTField", ("RtId", rtId), ("RttId", rttId), ("RtfId", item)))["data"];
         Assert.Equal(("Article", true), ((string)read["alias"], (bool)read["locked"]));
+    }
+
+    /// <summary>A template's table is found from what reads the tables: its fields are offered to an expression on it
+    /// (api/Module/GetExpOpt), it is listed among the application's tables with its template (Component/GetDbTable, type 1)
+    /// and its templates have no flow (TmpDesign/AllTmpsNotHasWf); a data source holding a registered table is not
+    /// unregistered (Component/UnregDs).</summary>
+    [Fact]
+    public async Task ATemplatesTableIsFoundWithItsFieldsAndTemplates()
+    {
+        var c = await _app.LoggedIn();
+        var (_, table) = await NewTmp(c, "DtTpl");
+        string dt = (string)table["name"];
+        Assert.Contains(dt + ".Qty", (await WebApp.Post(c, "/api/Module/GetExpOpt", ("useFor", "7"), ("rtId", ""), ("tabs", dt))).ToString());
+        var tables = (await WebApp.Post(c, "/api/Component/GetDbTable", ("type", "1")))["data"]["adts"];
+        Assert.Equal("DtTpl", (string)tables.Single(t => (string)t["tblName"] == dt)["referenceTbs"]);
+        Assert.False((bool)(await WebApp.Post(c, "/api/TmpDesign/AllTmpsNotHasWf", ("dtName", dt)))["data"]);
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DataSource (DsId, DsName, DsType, DbmsType) values (90, 'Parts', 0, 15);" +
+            " insert into esapp1.ES_DataTable (DtId, DtName, RealName, State, DsId) values (900, 'Ext_Parts', 'parts', 1, 90)");
+        Assert.NotEqual(0, (int)(await WebApp.Post(c, "/api/Component/UnregDs", ("dsId", "90")))["ret"]);
     }
 
     /// <summary>A notice on a field of the template's own table (api/TmpDesign/SaveTmpNotice) is read back

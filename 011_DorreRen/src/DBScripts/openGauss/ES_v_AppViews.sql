@@ -71,9 +71,17 @@ create or replace view ES_v_caxwriterlist as select * from ES_CAXWriter
 ;
 create or replace view ES_v_datadomain as select * from ES_DataDomain
 ;
-create or replace view ES_v_datafield as select * from ES_DataField
+create or replace view ES_v_datafield as
+select f.FldId, f.DataType, f.DtId, f.FldName, f.FldNo, f.BaseType, f.InnerType, f.RealName, f.L, f.UpdTime, f.IsIdentity, f.NotNull, f.IfPk,
+  f.IdxId, f.PicType, f.Expr, t.DtName::text as DtName, f.D, t.RealName::text as TabRealName, f.IsVirtual, f.DataEncrypt, f.DataDecrypt,
+  f.DataFormat, (t.DtName || '.' || f.FldName)::text as FldFullName, f.RealName::text as FldRealName, f.IfPk as IsPk, t.State, t.IsView,
+  t.BuiltIn, t.DsId, f.ObjId, f.RefType, f.RefId, f.RefName, f.RtId, f.RtName, t.IfCanMap, t.IsWebApi
+from ES_DataField f left join ES_DataTable t on t.DtId = f.DtId
 ;
-create or replace view ES_v_datafieldref as select * from ES_DataField
+-- Dropped first: the view of a database made before has the field's columns, not the references'.
+drop view if exists ES_v_datafieldref
+;
+create or replace view ES_v_datafieldref as select ObjId, RefType, RefId, cast(null as int) as RefName, cast(null as text) as RtId, RtName from ES_DataRef where ObjType = 2
 ;
 create or replace view ES_v_dataref as select r.*, case r.ObjType when 1 then d.DtName when 2 then fd.DtName || '.' || f.FldName end as ObjName
   from ES_DataRef r left join ES_DataTable d on r.ObjType = 1 and d.DtId = r.ObjId left join ES_DataField f on r.ObjType = 2 and f.FldId = r.ObjId
@@ -81,7 +89,10 @@ create or replace view ES_v_dataref as select r.*, case r.ObjType when 1 then d.
 ;
 create or replace view ES_v_dataref_1 as select * from ES_DataRef
 ;
-create or replace view ES_v_datasource as select * from ES_DataSource
+create or replace view ES_v_datasource as
+select s.DsId, s.DsName, s.DsType, s.DbmsType, s.DataSrc, s.Port, s.UId, s.Pwd, s.Db, s.LnkServerName, s.SubType, s.SupportTrans, s.CreTime,
+  s.State, s.JoinType, s.UpdTime, s.Provider, (select count(*) from ES_DataTable t where t.DsId = s.DsId)::int as NumReg
+from ES_DataSource s
 ;
 -- Dropped first: the view of a database made before ends with the column ES_BITables.sql adds to the table (DsName),
 -- which this one does not give.
@@ -114,7 +125,10 @@ create or replace view ES_v_designacl as select a.userid, a.objid, a.dgn, a.qry,
 ;
 create or replace view ES_v_designermenu as select * from ES_Tmp
 ;
-create or replace view ES_v_dftnfsfolder as select * from ES_NFSFolder
+create or replace view ES_v_dftnfsfolder as
+select f.FolderId, f.AppId, f.IsHostDir, f.ServerId, f.FolderName, f.FolderDesc, f.Path, f.UseFor, f.DftAttSpace, f.HostDirId,
+  f.UpdTime, s.ServerName, s.Ip, s.WinUser, s.WinUserPwd, s.Port, f.SaveFileInNFS
+from ES_NFSFolder f left join ES_NFSServer s on s.ServerId = f.ServerId where f.DftAttSpace = 1
 ;
 create or replace view ES_v_dingapp as select * from ES_DingApp
 ;
@@ -123,7 +137,15 @@ select a.AUTH_ID, a.FOLDER_ID, a.USER_OR_ROLE, a.USER_ID, a.ROLE_ID, a.DEPT_SCOP
   r.roleName::text as ROLE_NAME, u.UserName::text as USER_NAME
 from ES_DMAUTH a left join ES_Role r on r.RoleId = a.ROLE_ID left join ES_User u on u.UserId = a.USER_ID
 ;
-create or replace view ES_v_dmauth_all as select * from ES_DMAUTH
+-- A folder's grants and those of the folders it inherits from (its parent's while INHERIT_SUPER is 1, and on up).
+create or replace view ES_v_dmauth_all as
+with recursive s(FOLDER_ID, FROM_ID) as (
+  select FOLDER_ID, FOLDER_ID from ES_DMFOLDER
+  union all
+  select s.FOLDER_ID, f.PARENT_FOLDER_ID from s join ES_DMFOLDER f on f.FOLDER_ID = s.FROM_ID where f.INHERIT_SUPER = 1 and f.PARENT_FOLDER_ID > 0)
+select a.AUTH_ID, s.FOLDER_ID, a.USER_OR_ROLE, a.USER_ID, a.ROLE_ID, a.DEPT_SCOPE, a.DEPT_IDS, a.R, a.C, a.U, a.D, a.SaveAs, a.OnlineR,
+  r.roleName::text as ROLE_NAME, u.UserName::text as USER_NAME
+from s join ES_DMAUTH a on a.FOLDER_ID = s.FROM_ID left join ES_Role r on r.RoleId = a.ROLE_ID left join ES_User u on u.UserId = a.USER_ID
 ;
 create or replace view ES_v_dmdoc as
 select d.DOC_ID, d.REVISION, d.REPOSITORY_ID, d.FOLDER_ID, d.DOC_NAME, d.FILENAME_USER, d.PHYURL, d.VERSION, d.CAXDOCTYPE, d.OPERATOR_ID, d.OPERATOR_NAME,
@@ -226,13 +248,27 @@ from ES_DMLOG a join ES_DMLOG_DETAIL b on b.LOG_ID = a.LOG_ID
 create or replace view ES_v_dmmanage as
 select m.REPOSITORY_ID, m.USER_ID, u.UserName as USER_NAME from ES_DMMANAGE m left join ES_User u on u.UserId = m.USER_ID
 ;
-create or replace view ES_v_dmmanage_folder_rw as select * from ES_DMMANAGE
+-- The repository's managers (USER_OR_ROLE 2) with every right on each of its folders.
+create or replace view ES_v_dmmanage_folder_rw as
+select m.REPOSITORY_ID, m.USER_ID, u.UserName::text as USER_NAME, 0 as AUTH_ID, f.FOLDER_ID, 2 as USER_OR_ROLE, 0 as ROLE_ID, 0 as DEPT_SCOPE,
+  cast(null as varchar(500)) as DEPT_IDS, 1 as R, 1 as C, 1 as U, 1 as D, 1 as SaveAs, 1 as OnlineR, cast(null as text) as ROLE_NAME
+from ES_DMMANAGE m join ES_DMFOLDER f on f.REPOSITORY_ID = m.REPOSITORY_ID left join ES_User u on u.UserId = m.USER_ID
 ;
 create or replace view ES_v_done as select * from ES_WorkItem
 ;
 create or replace view ES_v_dtdesignacl as select * from ES_DtDesignAcl
 ;
-create or replace view ES_v_dtonsamert as select * from ES_DataTable
+-- Each pair of tables on one template (a table with itself too); dropped first: the view of a database made before ends
+-- with the column ES_BITables.sql adds to the table (DsName), which this one does not give.
+drop view if exists ES_v_dtonsamert
+;
+create or replace view ES_v_dtonsamert as
+select t.DtId, t.DtName, t.State, t.RealName, t.UpdTime, t.DsId, t.CreDate, t.Schem, t.Catalog, t.RefName, t.IsView, t.IfReadOnly,
+  t.IfCanMap, t.BuiltIn, t.CreUId, t.CreUName, t.UpdUId, t.UpdUName, t.FDsId, t.FDsName, t.DbmsType, t.SupportTrans, t.Path, t.DataSrc,
+  t.IsWebApi, t.WebApiClassPath, t.RefNameBak, r1.RtId::text as RtId, t.DtId as DtId1, t.DtName::text as DtName1, t.State as State1,
+  t2.DtId as DtId2, t2.DtName::text as DtName2, t2.State as State2, t.MapByRtNames, t.RowCount, t.TotalKB, t.TotalMB, t.UsedKB, t.UsedMB,
+  t.UnusedKB, t.UnusedMB
+from ES_Rtts r1 join ES_DataTable t on t.DtId = r1.DtId join ES_Rtts r2 on r2.RtId = r1.RtId join ES_DataTable t2 on t2.DtId = r2.DtId
 ;
 -- Dropped first: the view of a database made before ends with the column ES_BITables.sql adds to the table (mia),
 -- which this one does not give.
@@ -555,7 +591,28 @@ create or replace view ES_v_stdqrysubtab as
 select s.StdId, s.DtId, s.Alias, s.LabelColor, s.Expr, s.JoinCond, s.Num, s.IsDistinct, s.UpdTime, d.DtName::text as DtName
 from ES_StdQrySubTab s left join ES_DataTable d on d.DtId = s.DtId
 ;
-create or replace view ES_v_stdref as select * from ES_FillStd
+-- Where each standard is used (as ESFillStdRepo.GetNoRefInfo counts it): ObjType the user's kind (Enum_DataRef_ObjType: 4 a
+-- template's field, 2 a table's field, 3 a Word template's parameter), RtName its template, ObjName its name; dropped first: the
+-- view of a database made before has the standard's columns.
+drop view if exists ES_v_stdref
+;
+create or replace view ES_v_stdref as
+select 4 as ObjType, t.RtName::text as RtName, (d.DtName || '.' || f.FldName)::text as ObjName, r.StdId
+from ES_Rtfs r join ES_Tmp t on t.RtId = r.RtId left join ES_DataField f on f.FldId = r.FldId left join ES_DataTable d on d.DtId = f.DtId
+union
+select 4, t.RtName, d.DtName || '.' || f.FldName, s.StdId
+from ES_RTF_STD s join ES_Rtfs r on r.RtfId = s.RtfId join ES_Tmp t on t.RtId = r.RtId left join ES_DataField f on f.FldId = r.FldId
+  left join ES_DataTable d on d.DtId = f.DtId
+union
+select 2, null, d.DtName || '.' || f.FldName, s.TreeId
+from ES_StdFld s join ES_FillStd l on l.StdId = s.StdId left join ES_DataField f on f.FldId = s.FldId left join ES_DataTable d on d.DtId = f.DtId
+where s.TreeId <> 0
+union
+select 2, null, d.DtName || '.' || f.FldName, p.StdId
+from (select FldId, StdId from ES_UserAddPropSetting union select FldId, StdId from ES_DeptAddPropSetting) p
+  join ES_DataField f on f.FldId = p.FldId left join ES_DataTable d on d.DtId = f.DtId
+union
+select 3, t.RtName, w.ParamName, w.StdId from ES_WordParam w join ES_Tmp t on t.RtId = w.RtId
 ;
 create or replace view ES_v_stdtree as
   select f.StdId, f.StdName, f.StdType, f.CreUId, f.CreUName, f.CreTime, f.UpdUId, f.UpdUName, f.UpdTime, f.OtherCanUpd, f.ClassId, f.BuiltIn, f.BuiltInId, f.DsType, f.DtId, f.Filter, f.Expr, f.UseIsNull, f.SortFlds, c.Path, c.FullName as ClassFullName, (select d.DtName from ES_DataTable d where d.DtId = f.DtId) as DtName,
@@ -650,7 +707,24 @@ create or replace view ES_v_useragent as select * from ES_User
 ;
 create or replace view ES_v_userdatafilter as select * from ES_UserDataFilter
 ;
-create or replace view ES_v_userdbtableinfo as select * from ES_DataTable
+-- The created tables of the application (not built in, not views, not on another data source) with the templates that map them
+-- and their rows and size on the server (all of it used: PostgreSQL keeps no space for a table beyond its pages); dropped first:
+-- the view of a database made before ends with the column ES_BITables.sql adds to the table (DsName), which this one does not give.
+drop view if exists ES_v_userdbtableinfo
+;
+create or replace view ES_v_userdbtableinfo as
+select t.DtId, t.DtName, t.State, t.RealName, t.UpdTime, t.DsId, t.CreDate, t.Schem, t.Catalog, t.RefName, t.IsView, t.IfReadOnly,
+  t.IfCanMap, t.BuiltIn, t.CreUId, t.CreUName, t.UpdUId, t.UpdUName, t.FDsId, t.FDsName, t.DbmsType, t.SupportTrans, t.Path, t.DataSrc,
+  t.IsWebApi, t.WebApiClassPath, t.RefNameBak, t.RtId, t.DtId1, t.DtName1, t.State1, t.DtId2, t.DtName2, t.State2,
+  (select string_agg(distinct m.RtName, ',') from ES_Rtts r join ES_Tmp m on m.RtId = r.RtId where r.DtId = t.DtId)::text as MapByRtNames,
+  st.n_live_tup::int as RowCount, pg_total_relation_size(c.oid) / 1024.0 as TotalKB, pg_total_relation_size(c.oid) / 1048576.0 as TotalMB,
+  pg_total_relation_size(c.oid) / 1024.0 as UsedKB, pg_total_relation_size(c.oid) / 1048576.0 as UsedMB, 0::numeric as UnusedKB,
+  0::numeric as UnusedMB
+from ES_DataTable t
+  left join pg_class c on c.relname = lower(t.RealName) and c.relkind = 'r'
+    and c.relnamespace = (select relnamespace from pg_class where oid = 'ES_DataTable'::regclass)
+  left join pg_stat_user_tables st on st.relid = c.oid
+where t.State = 1 and coalesce(t.BuiltIn, 0) = 0 and coalesce(t.IsView, 0) = 0 and coalesce(t.DsId, 0) = 0
 ;
 create or replace view ES_v_userdeptshouldbe as select * from ES_User
 ;
@@ -710,7 +784,10 @@ from ES_WebApi w left join ES_WebApiClass c on c.ClassId = w.ClassId
 ;
 create or replace view ES_v_webapiclass as select * from ES_WebApiClass
 ;
-create or replace view ES_v_webapifld as select * from ES_WebApiFld
+create or replace view ES_v_webapifld as
+select w.ApiTId, w.ApiFId, w.FldPath, w.FldName, w.DefaultVal, w.IsShow, w.SuccCode, w.UpdTime, w.BaseType, w.InnerType, w.DataType, w.L,
+  w.FldId, w.IgnoreQuotation, d.D
+from ES_WebApiFld w left join ES_DataDomain d on d.DomainName = w.DataType
 ;
 create or replace view ES_v_webapilog as
 select l.LogId, l.WebApiId, l.State, l.OpTime, l.UserId, l.UserLogin, l.UserName, l.Computer, l.Ip, l.OpDesc, l.AppNo, l.AgentId,
