@@ -500,11 +500,14 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
 
     /// <summary>An image for a new case's picture cell (behind the template permit, as the others): uploaded (RepFile/FileUpload),
     /// shown from the path it answers, put into the cell (RepCase/UpdateFile) and saved; the case's picture comes back
-    /// byte for byte through File/GetPic by the number the row keeps.</summary>
+    /// byte for byte through File/GetPic by the number the row keeps. A file server folder that is not the default
+    /// attachment space does not take it: it is kept in the database.</summary>
     [Fact]
     public async System.Threading.Tasks.Task AnImageOfACaseCellIsSavedAndComesBack()
     {
         var st = _app.St;
+        TestDb.Scalar("es_web", "insert into esapp1.ES_NFSServer (ServerId, ServerName, Ip, Port) values (1, 'Files', '127.0.0.1', 8888);" +
+            " insert into esapp1.ES_NFSFolder (FolderId, ServerId, FolderName, Path, UseFor, DftAttSpace) values (1, 1, 'Shared', '/shared', 0, 0)");
         var tmp = Tmp("Pics", out ESRtTable rtt, out string css, new ESCore.ESRtField { Name = "Photo", RealName = "Photo", BaseType = CESEnum_BaseType.esBaseTypePic, L = 100 });
         var c = await _app.LoggedIn();
         var (kk, rcId, _, _) = New(ref st, tmp, css, 3);
@@ -525,6 +528,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
         Assert.True(0 == (int)saved["ret"], saved.ToString());
         string no = "" + TestDb.Scalar("es_web", $"select photo from esapp1.pics where ExcelServerRcId = '{rcId}'");
+        Assert.Equal(0, Convert.ToInt32(TestDb.Scalar("es_web", $"select coalesce(SaveInto, 0) from esapp1.ES_CasePic where RcId = '{rcId}'")));
         var pic = await WebApp.Post(c, "/api/File/GetPic", ("no", no), ("tk", EsWeb::EsWeb.Util.Md5(no + st.loginInfo.sesId)));
         Assert.True(0 == (int)pic["ret"], pic.ToString());
         var again = await c.GetAsync("/" + (string)pic["data"]["path"]);
