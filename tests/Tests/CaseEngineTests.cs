@@ -102,7 +102,7 @@ public class CaseEngineTests
     /// read-only, if asked; of the given manner), saved at its first step and sent to the Admin (or the users to);
     /// returns its RcId.</summary>
     internal static string SaveFirstStep(CESTypeConnState st, out cWfTask check, out string wiId, ESBaseComm.CESType_wftNotice notice = null, string name = "Orders",
-        bool readOnly = false, CESEnum_wftaskCoManner flag = CESEnum_wftaskCoManner.Exclusive, string to = "1")
+        bool readOnly = false, CESEnum_wftaskCoManner flag = CESEnum_wftaskCoManner.Exclusive, string to = "1", Action<cWorkflow> more = null)
     {
         check = new cWfTask { TName = "Check", ShapeName = "t2", TType = CESEnum_wfTaskType.normalTask, Flag = flag, IfReadOnly = readOnly };
         check.Auth.AuthType = CESEnum_wfAuthType.Assign;
@@ -114,6 +114,7 @@ public class CaseEngineTests
             wf.AddTask(new cWfTask { TName = "Fill", ShapeName = "t1", TType = CESEnum_wfTaskType.startTask });
             wf.AddTask(chk);
             wf.AddRoute(new cWfLink { ShapeName = "r1", FromTaskName = "Fill", ToTaskName = "Check" });
+            more?.Invoke(wf);
             var wfRepo = new cWorkflowRepo();
             wfRepo.Connect(st);
             Assert.True(wfRepo.Save(ref wf), wfRepo.ErrDescription);

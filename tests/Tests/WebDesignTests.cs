@@ -149,6 +149,29 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal((int)CESEnum_wftNoticeType.news, (int)check["notices"].Single()["noticeType"]);
     }
 
+    /// <summary>The designer's test of a step's users (api/TmpDesign/TestTaskUser) for the role Approvers of the starter's department
+    /// and the role Checkers of the sender's, with Starter of Sales and Sender of Stores: Approver (an approver of Sales) and
+    /// Checker (a checker of Stores), not Approver2 of Stores nor Checker2 of Sales.</summary>
+    [Fact]
+    public async Task AStepsUsersByRoleAreThoseOfTheStartersAndTheSendersDepartments()
+    {
+        var c = await _app.LoggedIn();
+        var depts = new ESDeptRepo();
+        depts.Connect(_app.St);
+        int Dept(string no) { Assert.True(depts.Save(new ESDept { No = no, Name = no }), depts.ErrDescription); return depts.MyObj.Id; }
+        int sales = Dept("Sales"), stores = Dept("Stores");
+        int User(string login, int dept) => WebWorkTests.NewUser(_app.St, login, dept);
+        int starter = User("Starter", sales), sender = User("Sender", stores);
+        TestDb.Scalar("es_web", "insert into esapp1.ES_Role (RoleId, RoleName) values (5301, 'Approvers'), (5302, 'Checkers');" +
+            $" insert into esapp1.ES_UserRole (RoleId, UserId) values (5301, {User("Approver", sales)}), (5301, {User("Approver2", stores)})," +
+            $" (5302, {User("Checker", stores)}), (5302, {User("Checker2", sales)})");
+        string auth = $"{{\"AuthType\":{(int)CESEnum_wfAuthType.InAuthScopes},\"Scopes\":[{{\"ScopeType\":{(int)CESEnum_wfScopeType.job}}}]," +
+            $"\"Roles\":[{{\"RoleId\":5301,\"DeptScope\":{(int)CESEnum_wfDeptScope.sameDeptAsCreator}}},{{\"RoleId\":5302,\"DeptScope\":{(int)CESEnum_wfDeptScope.sameDept}}}]}}";
+        var found = await WebApp.Post(c, "/api/TmpDesign/TestTaskUser", ("wfAuth", auth), ("starterId", starter.ToString()), ("senderId", sender.ToString()));
+        Assert.True(0 == (int)found["ret"], found.ToString());
+        Assert.Equal(new[] { "Approver", "Checker" }, ((string)found["data"]["jsonStr"]).Split(',').Order());
+    }
+
     /// <summary>A smart query saved (api/Module/SaveSmQry) is found again by its object id (GetSmQry) with its fills.</summary>
     [Fact]
     public async Task ASmartQuerySavedIsReadBack()

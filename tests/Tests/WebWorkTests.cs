@@ -103,6 +103,48 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.Equal(bWi, (string)Rows(Ok(await WebApp.Post(b, "/api/Wi/GetDoing"))).Single(r => (string)r["_rcId"] == rcId)["_wiId"]);
     }
 
+    /// <summary>A case of a flow "Fill" -> "Check" (Sender) -> "Recheck" (Sender again, going on by itself when its user sent
+    /// it) -> "Approve" (the case's starter), started by Starter and sent on by Sender (DoWis): Recheck is committed at once and
+    /// the case is in Starter's to-do list at Approve, not in Sender's; Approve's description (the template's index
+    /// "&lt;{vStarter}&gt;", worked out at each save) names Starter; the process state (ProcessState) gives the line from Check
+    /// its route's description.</summary>
+    [Fact]
+    public async Task ACaseSentOnToItsSenderGoesOnByItselfToItsStarter()
+    {
+        await _app.LoggedIn();
+        var st = AsAdmin();
+        int starter = NewUser(st, "Starter"), sender = NewUser(st, "Sender");
+        // The session's row (ES_SesLog, as the login writes it) names Starter, the operator cESM takes.
+        await _app.LoggedIn(starter, "Starter");
+        string rtId = "";
+        string rcId = CaseEngineTests.SaveFirstStep(st, out _, out _, name: "Approvals", to: sender.ToString(), more: wf =>
+        {
+            rtId = wf.RtId;
+            TestDb.Scalar("es_web", $"update esapp1.ES_Tmp set IndexSpec = '<{{vStarter}}>' where RtId = '{rtId}'");
+            var recheck = new cWfTask { TName = "Recheck", ShapeName = "t3", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive,
+                SenderIsSelfAutoCommit = true };
+            recheck.Auth.AuthType = CESEnum_wfAuthType.InAuthScopes;
+            recheck.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.User, UserIds = sender.ToString() });
+            var approve = new cWfTask { TName = "Approve", ShapeName = "t4", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive };
+            approve.Auth.AuthType = CESEnum_wfAuthType.InAuthScopes;
+            approve.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.Actor, ActorType = CESEnum_wftActorType.initiator });
+            wf.AddTask(recheck);
+            wf.AddTask(approve);
+            wf.AddRoute(new cWfLink { ShapeName = "r2", FromTaskName = "Check", ToTaskName = "Recheck", LinkDesc = "Checked" });
+            wf.AddRoute(new cWfLink { ShapeName = "r3", FromTaskName = "Recheck", ToTaskName = "Approve" });
+        });
+
+        var c = await _app.LoggedIn(sender, "Sender");
+        string checkWi = (string)Rows(await WebApp.Post(c, "/api/Wi/GetTodo")).Single(r => (string)r["_rcId"] == rcId)["_wiId"];
+        Ok(await WebApp.Post(c, "/api/Wi/DoWis", ("dowi.RtId", rtId), ("dowi.Items[0].RcId", rcId), ("dowi.Items[0].WiId", checkWi)));
+        Assert.DoesNotContain(Rows(await WebApp.Post(c, "/api/Wi/GetTodo")), r => (string)r["_rcId"] == rcId);
+        var todo = (JObject)Rows(await WebApp.Post(await _app.LoggedIn(starter, "Starter"), "/api/Wi/GetTodo")).SingleOrDefault(r => (string)r["_rcId"] == rcId);
+        Assert.Equal("Approve", (string)todo?["tname"]);
+        Assert.Contains("Approve: Starter", todo.Properties().Select(p => p.Value.ToString()));
+        var att = Ok(await WebApp.Post(c, "/api/Wi/ProcessState", ("wiId", checkWi)))["data"]["att"];
+        Assert.Contains(att.Children<JProperty>(), p => p.Name.StartsWith(checkWi + ":") && (string)p.Value == "Checked");
+    }
+
     /// <summary>A case at its step "Check" on the Admin: the work item menu (GetWiMenus, to-do and done as the user's
     /// options show them) lists the task under its template.</summary>
     [Fact]
@@ -172,6 +214,16 @@ public class WebWorkTests : IClassFixture<WebApp>
         CaseEngineTests.SaveFirstStep(AsAdmin(), out _, out string wiId, name: "Steps");
         var nodes = Ok(await WebApp.Post(c, "/api/Mb/WiProc", ("wiId", wiId)))["data"]["nodes"];
         Assert.Equal(new[] { "Fill:", "Check:Admin" }, nodes.Select(n => $"{n["taskName"]}:{n["toDoUser"]}"));
+    }
+
+    /// <summary>A user login (named so too) of the department deptId (0: none), saved as the user list saves one; returns its id.</summary>
+    internal static int NewUser(CESTypeConnState st, string login, int deptId = 0)
+    {
+        var users = new ESUserRepo();
+        users.Connect(st);
+        var u = new ES.ESUser { Login = login, Name = login, DispName = login, DeptId = deptId };
+        Assert.True(users.Save(ref u), users.ErrDescription);
+        return u.Id;
     }
 
     CESTypeConnState AsAdmin()

@@ -745,9 +745,17 @@ create or replace view ES_v_webapiref as
 ;
 create or replace view ES_v_wfselfacluser as select * from ES_WfSelfAcl
 ;
-create or replace view ES_v_wfstarter as select * from ES_WorkFlow
+-- Each process instance (ES_WfCase) with its workflow, its starter (InitUser) and his department, organisation (the last of
+-- his department's by OrgPath, as a user's) and name, and the case of its first work item, which nothing writes in ES_WorkFlow:
+-- the steps whose users are worked out from the starter read him by PiId, a case's save its starter by RcId.
+create or replace view ES_v_wfstarter as
+select c.PId::int as PId, w.PSpec, w.RtId, c.PiId::text as PiId, c.InitUser as UserId, u.DeptId::numeric as DeptId,
+  (select o.OrgId from ES_v_DeptOrg o where o.DeptId = u.DeptId order by o.OrgPath desc limit 1)::numeric as OrgId,
+  u.UserName::text as CreByName, f.RcId::text as RcId, w.PName, w.PDesc, w.Enable, w.ShowAll, w.ShowSelf
+from ES_WfCase c left join ES_WorkFlow w on w.PId = c.PId left join ES_User u on u.UserId = c.InitUser
+  left join ES_WorkItem f on f.PiId = c.PiId and f.IsFirst > 0
 ;
-create or replace view ES_v_wfstarterbyrc as select * from ES_WorkFlow
+create or replace view ES_v_wfstarterbyrc as select * from ES_v_wfstarter
 ;
 create or replace view ES_v_wftfinishedbefore as select * from ES_WfTask
 ;
@@ -757,14 +765,29 @@ create or replace view ES_v_wftrules as
 select w.RuleId, w.TId, t.tName::text as TName, w.UpdTime
 from ES_WftRules w left join ES_WfTask t on t.tId = w.TId
 ;
-create or replace view ES_v_wftuserrole as select * from ES_WfTask
+-- Each user of each role (ES_UserRole) with the role's BuiltInId and the user's account state and department, which the steps
+-- whose users a role gives read by RoleId; every column of ES_WfTask in its place (ES_BITables.sql's too), the others empty.
+do $$
+begin
+  execute (select 'create or replace view ES_v_wftuserrole as select ' || string_agg(coalesce(case a.attname when 'userid' then 'ur.UserId'
+      when 'roleid' then 'ur.RoleId' when 'builtinid' then 'coalesce(r.BuiltInId, 0)' when 'accstate' then 'u.AccState' when 'deptid' then 'u.DeptId' end,
+      'null') || '::' || format_type(a.atttypid, a.atttypmod) || ' as ' || quote_ident(a.attname), ', ' order by a.attnum)
+    || ' from ES_UserRole ur join ES_User u on u.UserId = ur.UserId left join ES_Role r on r.RoleId = ur.RoleId'
+    from pg_attribute a where a.attrelid = 'ES_WfTask'::regclass and a.attnum > 0 and not a.attisdropped);
+end
+$$
 ;
 -- Views giving every column of ES_WorkItem in its place, those that nothing writes in ES_WorkItem taken from their sources
 -- and cast to the column's type: ES_v_prevwilstcomdate each work item with the last completion time of the items before
 -- it (a case's steps are shown in that order); ES_v_wi_done the work items a user finished (ComBy), ES_v_wi_open those he
 -- has open (CheckoutBy), each with its task's name, its case's template and locks and the user's rights on the template,
 -- as cGetData.GetData_done lists them; ES_v_wiopenstate each work item with its case's open state (ES_RepCase) and its
--- task's read-only flag (MarkOpen).
+-- task's read-only flag (MarkOpen); ES_v_wiautocommit the open work items whose task commits them by itself now, one a to-do
+-- user (UserId, OrdNum), as the task's TSpec sets it: AutoCommitType 1 a data writer's task (commitByData) once a rule wrote
+-- to its case (CommitByDataWriter), 2 a task going on when its to-do user sent it (SenderIsSelfAutoCommit), 0 (the server's)
+-- a task due (DeadLine's AutoCommit), with whether the queries before the save run (ExecRuleQry); ES_v_wiuserinfo each user
+-- (no work item) with his department and organisation (the last of his department's by OrgPath, as a user's), which the
+-- steps whose users are worked out from the starter or the sender read.
 do $$
 declare v record;
 begin
@@ -782,7 +805,16 @@ begin
       "_canwatchwfproc": "coalesce((select max(a.CanWatchWfProc) from ES_v_TmpAclUser a where a.RtId = rc.RtId and a.UserId = w.CheckoutBy), 0)"}', '',
       'ES_WorkItem w left join ES_WfTask t on t.TId = w.TId left join ES_RepCase rc on rc.RcId = w.RcId where w.State = 1'),
     ('ES_v_wiopenstate', '{"openstate": "rc.OpenState", "openbyname": "rc.OpenByName", "openbyid": "rc.OpenBy", "ifreadonly": "t.IfReadOnly"}', '',
-      'ES_WorkItem w left join ES_WfTask t on t.TId = w.TId left join ES_RepCase rc on rc.RcId = w.RcId')) s(name, cols, tail, src)
+      'ES_WorkItem w left join ES_WfTask t on t.TId = w.TId left join ES_RepCase rc on rc.RcId = w.RcId'),
+    ('ES_v_wiautocommit', '{"rtid": "t.RtId", "tname": "t.TName", "userid": "d.UserId", "ordnum": "d.OrdNum", "autocommittype": "m.Type",
+      "execruleqry": "case m.Type when 1 then m.ByDataQry when 0 then m.DlQry else 0 end"}', '',
+      'ES_WorkItem w join ES_WiTodo d on d.WiId = w.WiId join ES_WfTask t on t.TId = w.TId left join ES_RepCase rc on rc.RcId = w.RcId
+      cross join lateral (select case when t.TSpec like ''% commitByData="1"%'' and rc.CommitByDataWriter = 1 then 1
+        when t.TSpec like ''% SenderIsSelfAutoCommit="1"%'' and d.UserId = w.CreBy then 2 when t.TSpec like ''% AutoCommit="1"%'' and w.DlDate <= now() then 0
+        end as Type, (t.TSpec like ''% CommitByDataExecRuleQry="1"%'')::int as ByDataQry, (t.TSpec like ''% AutoCommitExecRuleQry="1"%'')::int as DlQry) m
+      where w.State in (0, 1) and m.Type is not null'),
+    ('ES_v_wiuserinfo', '{"userid": "u.UserId", "deptid": "u.DeptId",
+      "orgid": "select o.OrgId from ES_v_DeptOrg o where o.DeptId = u.DeptId order by o.OrgPath desc limit 1"}', '', 'ES_User u left join ES_WorkItem w on false')) s(name, cols, tail, src)
   loop
     execute (select 'create or replace view ' || v.name || ' as select ' || string_agg(coalesce('(' || (v.cols::jsonb ->> a.attname) || ')::'
         || format_type(a.atttypid, a.atttypmod), 'w.' || quote_ident(a.attname)) || ' as ' || quote_ident(a.attname), ', ' order by a.attnum)
@@ -801,9 +833,12 @@ from ES_WorkItem wi join ES_WiTodo td on td.WiId = wi.WiId
   left join ES_WfTask t on t.TId = wi.TId left join ES_RepCase rc on rc.RcId = wi.RcId
 where wi.State in (0, 1)
 ;
-create or replace view ES_v_wiautocommit as select * from ES_WorkItem
-;
-create or replace view ES_v_wilinkdesc as select * from ES_WiLink
+-- The links between work items with their process and the description of the route between their tasks (ES_WfLink), which
+-- nothing writes in ES_WiLink (the process state shows it on the line).
+create or replace view ES_v_wilinkdesc as
+select l.WiId, l.PrevWiId, w.PiId::text as PiId, r.LinkDesc::text as LinkDesc, l.FromRcId, l.ToRcId
+from ES_WiLink l join ES_WorkItem w on w.WiId = l.WiId join ES_WorkItem p on p.WiId = l.PrevWiId
+  left join ES_WfLink r on r.TId = p.TId and r.TTId = w.TId
 ;
 -- The links from a work item of one case to one of another (a parallel step's copy of the case, a step going on in another
 -- case): the process and the two cases, which nothing writes in ES_WiLink.
@@ -829,8 +864,6 @@ create or replace view ES_v_WiTodoS as select u.userLogin as UserLoginName, u.Us
     when 1 then '%opened%(' || coalesce(w.CheckoutByName, '') || ')' when 2 then '%finished%' when 3 then '%notdeal%' else '' end) as StateDesc, w.RcId
   from ES_WiTodo d join ES_WorkItem w on w.WiId = d.WiId join ES_User u on u.userId = d.UserId left join ES_RepCase r on r.RcId = w.RcId
   left join ES_Tmp m on m.RtId = r.RtId left join ES_WfTask t on t.tId = w.TId left join ES_User fu on fu.userId = r.FillUser left join ES_User cu on cu.userId = w.CreBy
-;
-create or replace view ES_v_wiuserinfo as select * from ES_WorkItem
 ;
 create or replace view ES_v_wordparam as
 select p.ParamId, p.RtId, p.ParamName, p.ParamDesc, p.ParamType, p.ParamNo, p.MultiLine, p.ListFill, p.StdId, f.StdName, f.StdType,
