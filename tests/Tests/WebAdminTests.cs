@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -108,6 +109,24 @@ public class WebAdminTests : IClassFixture<WebApp>
         Assert.True("S" == (string)user["resultInfo"]["ESB"]["RESULT"], user.ToString());
         Assert.Equal(deptId.ToString(), TestDb.Scalar("es_web", "select DeptId from esapp1.ES_User where userLogin = 'mdm1'").ToString());
         Assert.Equal("2", TestDb.Scalar("es_web", "select AccState from esapp1.ES_User where userLogin = 'mdm1'").ToString());
+    }
+
+    /// <summary>The users offered to a user (Module/GetUsers) keep to his organisation where the safety settings say so
+    /// (AssRWDeptSet 2; issue 53): ann of A1 below the organisation OA, whose built-in role 8 gives her department
+    /// (ES_v_UserRole), is offered the users of OA (ES_v_DeptOrg), herself and bob, not cat of OB.</summary>
+    [Fact]
+    public async Task TheUsersOfferedKeepToTheUsersOrganisation()
+    {
+        TestDb.Scalar("es_web", "insert into esapp1.ES_Dept (DeptId, DeptNo, DeptName, SuperId, Path, IsOrg) values (530, 'OA', 'OA', 0, '.530.', 1), " +
+            "(531, 'A1', 'A1', 530, '.530.531.', 0), (532, 'OB', 'OB', 0, '.532.', 1); insert into esapp1.ES_User (UserId, UserLogin, UserName, DeptId, AccState) " +
+            "values (53, 'ann', 'ann', 531, 0), (54, 'bob', 'bob', 530, 0), (55, 'cat', 'cat', 532, 0); insert into esapp1.ES_Role (RoleId, roleName, BuiltIn, " +
+            "BuiltInId) values (58, 'Staff', 1, 8); insert into esapp1.ES_UserRole (RoleId, UserId) values (58, 53); update esapp1.ES_GlobalSafe set AssRWDeptSet = 2");
+        try
+        {
+            var users = await WebApp.Post(await _app.LoggedIn(53, "ann"), "/api/Module/GetUsers");
+            Assert.True("ann,bob" == string.Join(",", users["data"]["data"].Select(u => (string)u["userlogin"]).OrderBy(u => u)), users.ToString());
+        }
+        finally { TestDb.Scalar("es_web", "update esapp1.ES_GlobalSafe set AssRWDeptSet = null"); }
     }
 
     static async Task<JObject> Push(HttpClient c, string url, string json)

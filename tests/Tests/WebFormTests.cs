@@ -274,6 +274,47 @@ public class WebFormTests : IClassFixture<WebApp>
         }
         finally { await Set(""); }
     }
+
+    /// <summary>The templates the user lately made cases of (Form/GetRecentNewCase; issue 53) are those kept as new cases
+    /// (ESUserRepo.SaveURecent) and fillable on the web, each once with its name (ES_v_RecentNewCase), not those opened.</summary>
+    [Fact]
+    public async Task TheTemplatesLatelyMadeCasesOfAreListedWithTheirNames()
+    {
+        var (c, rtId, _, _) = await Orders();
+        TestDb.Scalar("es_web", $"update esapp1.ES_TmpProp set WebFillable = 1 where RtId = '{rtId}'");
+        var users = new ESUserRepo();
+        users.Connect(_app.St);
+        users.SaveURecent(1, Enum_URecType.eRecTmpNewCase, rtId);
+        users.SaveURecent(1, Enum_URecType.eRecTmpOpen, rtId);
+        var recent = await WebApp.Post(c, "/api/Form/GetRecentNewCase");
+        Assert.True(rtId + " Orders" == string.Join(",", recent["data"].Select(t => t["id"] + " " + t["name"])), recent.ToString());
+    }
+
+    /// <summary>Read scopes of the list (issue 53): a case saved by ann of department A1 has A1 as its filler's department (the
+    /// session's user's, ES_v_SessionUser); bob of organisation OA above A1 and reading his organisation's cases lists it
+    /// (ES_v_DeptOrg_1), cat of OB does not, dan of OB lists it as his role serves A1 (ES_v_UserRole_0).</summary>
+    [Fact]
+    public async Task ACaseIsListedForItsFillersOrganisationAndForTheUsersServingItsDepartment()
+    {
+        var st = _app.St;
+        st.loginInfo.userName = "Admin";
+        TestDb.Scalar("es_web", "insert into esapp1.ES_Dept (DeptId, DeptNo, DeptName, SuperId, Path, IsOrg) values (530, 'OA', 'OA', 0, '.530.', 1), " +
+            "(531, 'A1', 'A1', 530, '.530.531.', 0), (532, 'OB', 'OB', 0, '.532.', 1); insert into esapp1.ES_User (UserId, UserLogin, UserName, DeptId, AccState) " +
+            "values (53, 'ann', 'ann', 531, 0), (54, 'bob', 'bob', 530, 0), (55, 'cat', 'cat', 532, 0), (56, 'dan', 'dan', 532, 0); insert into esapp1.ES_Role " +
+            "(RoleId, roleName) values (53, 'A1 clerks'); insert into esapp1.ES_UserRole (RoleId, UserId, DeptScope, DeptIds) values (53, 56, 1, '531'); " +
+            "insert into esapp1.ES_UserRole_Dept (RoleId, UserId, DeptScope, DeptId) values (53, 56, 1, 531)");
+        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, null, "Visits");
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, AuthBy, UserId, R, Oper, C, ReadScope) values ({tmp.ObjId}, '{tmp.RtId}', 1, 53, 1, 1, 1, 1), " +
+            $"({tmp.ObjId}, '{tmp.RtId}', 1, 54, 1, 1, 0, 3), ({tmp.ObjId}, '{tmp.RtId}', 1, 55, 1, 1, 0, 3), ({tmp.ObjId}, '{tmp.RtId}', 1, 56, 1, 1, 0, 5)");
+        await _app.LoggedIn(53, "ann");
+        string rcId = CaseEngineTests.SaveCase(st, tmp, rtt, "visit1", "Pen", 3);
+        Assert.Equal("531 A1", TestDb.Scalar("es_web", $"select FillDept || ' ' || FillDeptName from esapp1.ES_RepCase where RcId = '{rcId}'"));
+        foreach (var (uid, login, listed) in new[] { (54, "bob", true), (55, "cat", false), (56, "dan", true) })
+        {
+            var list = await WebApp.Post(await _app.LoggedIn(uid, login), "/api/Form/GetData", ("rtId", tmp.RtId));
+            Assert.True(0 == (int)list["ret"] && listed == list["data"]["data"].Any(r => (string)((JObject)r).GetValue("_rcId", System.StringComparison.OrdinalIgnoreCase) == rcId), login + ": " + list);
+        }
+    }
 }
 
 /// <summary>A Word template (issue 18) designed through the web (api/Component/SaveDataType, api/File/Upload,

@@ -114,9 +114,22 @@ from ES_DeptAddPropSetting p left join ES_FillStd f on f.StdId = p.StdId
 ;
 create or replace view ES_v_deptadmin as select * from ES_DeptAdmin
 ;
-create or replace view ES_v_deptorg as select * from ES_Dept
-;
-create or replace view ES_v_deptorg_1 as select * from ES_Dept
+-- Every column of ES_Dept (ES_BITables.sql's too), the Org columns, which nothing writes in ES_Dept, from the organisation
+-- (IsOrg 1) of the department's superior chain, itself included: ES_v_deptorg a row for each (a user's organisation is the one
+-- of the longest OrgPath; the sameOrg scopes take the departments under an organisation), ES_v_deptorg_1 one for the nearest.
+do $$
+declare
+  cols text := (select string_agg(case when a.attname in ('orgno', 'orgfullname', 'orgid', 'orgname', 'orgpath')
+      then 'o.' || case a.attname when 'orgno' then 'DeptNo' when 'orgid' then 'DeptId' when 'orgname' then 'DeptName' else substr(a.attname, 4) end
+        || '::' || format_type(a.atttypid, a.atttypmod) || ' as ' || a.attname
+      else 'd.' || quote_ident(a.attname) end, ', ' order by a.attnum)
+    from pg_attribute a where a.attrelid = 'ES_Dept'::regclass and a.attnum > 0 and not a.attisdropped);
+begin
+  execute 'create or replace view ES_v_deptorg as select ' || cols || ' from ES_Dept d join ES_Dept o on o.IsOrg = 1 and d.Path like o.Path || ''%''';
+  execute 'create or replace view ES_v_deptorg_1 as select ' || cols || ' from ES_Dept d join ES_Dept o on o.DeptId = (select p.DeptId'
+    || ' from ES_Dept p where p.IsOrg = 1 and d.Path like p.Path || ''%'' order by length(p.Path) desc limit 1)';
+end
+$$
 ;
 create or replace view ES_v_designacl as select a.userid, a.objid, a.dgn, a.qry, a.rewrite, a.map, coalesce(u.UserName, a.username) as username, a.updtime from ES_DesignAcl a left join ES_User u on u.UserId = a.UserId
 ;
@@ -466,7 +479,11 @@ select a.RcId, a.XlsFile, a.FileType, a.SaveInto, a.NfsFolderId, a.NfsFolder, a.
   s.Ip, s.Port, s.WinUser, s.WinUserPwd
 from ES_RcAdd a left join ES_NFSFolder f on f.FolderId = a.NfsFolderId left join ES_NFSServer s on s.ServerId = f.ServerId
 ;
-create or replace view ES_v_recentnewcase as select * from ES_URecent
+-- The templates a user lately made cases of: the rows of RecType 1 (Enum_URecType.eRecTmpNewCase) with their names and web mark.
+create or replace view ES_v_recentnewcase as
+select r.UserId, r.RecType, r.RecNo, r.Pk1, r.RecTime, r.Pk1::text as RtId, t.RtName::text as RtName, p.WebFillable
+from ES_URecent r left join ES_Tmp t on t.RtId = r.Pk1 left join ES_TmpProp p on p.RtId = r.Pk1
+where r.RecType = '1'
 ;
 create or replace view ES_v_recentopentmp as select * from ES_URecent
 ;
@@ -578,7 +595,10 @@ from ES_RuleWebApiWriter d left join ES_WebApi w on w.WebApiId = d.WebApiIdDest
 ;
 create or replace view ES_v_seslog as select * from ES_SesLog
 ;
-create or replace view ES_v_sessionuser as select * from ES_SesLog
+create or replace view ES_v_sessionuser as
+select s.UserId, s.SesId, s.AppId, s.Computer, s.Ip, s.BeginTime, s.UserLogin, s.UserName, s.AgentId, s.AgentName, s.LastActTime, s.ModuName,
+  s.LoginType, s.ServerName, s.AppName, s.AppAlias, s.Db, s.AuthToken, s.ModublName, u.DeptId, d.DeptName
+from ES_SesLog s left join ES_User u on u.UserId = s.UserId left join ES_Dept d on d.DeptId = u.DeptId
 ;
 create or replace view ES_v_smcmdfill as select * from ES_SmFill
 ;
@@ -734,9 +754,28 @@ create or replace view ES_v_usermustchgpwd as select * from ES_User
 ;
 create or replace view ES_v_useroption as select * from ES_UserOption
 ;
-create or replace view ES_v_userrole as select * from ES_UserRole
-;
-create or replace view ES_v_userrole_0 as select * from ES_UserRole
+-- Every column of ES_UserRole (ES_BITables.sql's too; it remakes ES_v_userrole as select * before this script runs), those
+-- that nothing writes in ES_UserRole from the role, the user and the department: ES_v_userrole a row for each of the user's
+-- roles with the user's department, ES_v_userrole_0 one for each department the user serves in the role (scope 1 those of
+-- ES_UserRole_Dept, else the user's own); UserDeptId and UserDeptName are the user's department.
+do $$
+declare
+  cols text := (select string_agg(coalesce(c.expr || '::' || format_type(a.atttypid, a.atttypmod) || ' as ' || a.attname,
+      'ur.' || quote_ident(a.attname)), ', ' order by a.attnum)
+    from pg_attribute a left join (values ('rolename', 'r.roleName'), ('accstate', 'u.AccState'), ('username', 'u.UserName'),
+      ('userlogin', 'u.userLogin'), ('deptid', 'd.DeptId'), ('deptname', 'd.DeptName'), ('userdeptid', 'u.DeptId'), ('rolebuiltin', 'r.BuiltIn'),
+      ('deptno', 'd.DeptNo'), ('deptfullname', 'd.FullName'), ('utype', 'u.UType'), ('builtin', 'u.BuiltIn'), ('builtinid', 'r.BuiltInId'),
+      ('path', 'd.Path'), ('dispname', 'u.DispName'), ('ordnum', 'u.OrdNum'), ('userdeptname', 'ud.DeptName')) c(col, expr) on c.col = a.attname
+    where a.attrelid = 'ES_UserRole'::regclass and a.attnum > 0 and not a.attisdropped);
+  src text := ' from ES_UserRole ur left join ES_Role r on r.RoleId = ur.RoleId left join ES_User u on u.UserId = ur.UserId'
+    || ' left join ES_Dept ud on ud.DeptId = u.DeptId';
+begin
+  execute 'create or replace view ES_v_userrole as select ' || cols || src || ' left join ES_Dept d on d.DeptId = u.DeptId';
+  execute 'create or replace view ES_v_userrole_0 as select ' || cols || src
+    || ' left join ES_UserRole_Dept urd on ur.DeptScope = 1 and urd.UserId = ur.UserId and urd.RoleId = ur.RoleId'
+    || ' left join ES_Dept d on d.DeptId = case when ur.DeptScope = 1 then urd.DeptId else u.DeptId end';
+end
+$$
 ;
 create or replace view ES_v_userrs as select * from ES_User
 ;
