@@ -382,19 +382,21 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal((25, (string)table["name"]), ((int)read["pageSize"], (string)read["ds"]["dtName"]));
     }
 
-    /// <summary>A list standard's second page (api/MbForm/ViewPopList) gives its fields' values and ids, not the paging SQL's row-number column.</summary>
+    /// <summary>A list standard's second page (api/MbForm/ViewPopList) gives its fields' values and ids (the columns' names are the
+    /// database's lower-case ones), not the paging SQL's row-number column, and no error; the hidden field is left out of the entry's text.</summary>
     [Fact]
     public async Task AListStandardsSecondPageGivesItsFieldsOnly()
     {
         var c = await _app.LoggedIn();
         var (_, table) = await NewTmp(c, "Tpl47");
         var sv = await WebApp.Post(c, "/api/Component/SaveStdList", new[] { ("name", "Crates"), ("ds.DsType", "1"), ("ds.DtId", (string)table["dtId"]), ("ds.DtName", (string)table["name"]), ("byPage", "true"),
-            ("pageSize", "20") }.Concat(table["fields"].SelectMany((f, i) => new[] { ($"flds[{i}].FldId", (string)f["baseFldId"]), ($"flds[{i}].FldName", (string)f["name"]), ($"flds[{i}].DispName", (string)f["name"]) })).ToArray());
+            ("pageSize", "20"), ("flds[1].Hidden", "true") }.Concat(table["fields"].SelectMany((f, i) => new[] { ($"flds[{i}].FldId", (string)f["baseFldId"]), ($"flds[{i}].FldName", (string)f["name"]), ($"flds[{i}].DispName", (string)f["name"]) })).ToArray());
         Assert.True(0 == (int)sv["ret"], sv.ToString());
         string lId = (string)(await WebApp.Post(c, "/api/Component/GetStdAll", ("type", ((int)CESEnum_StdType.StdList).ToString()), ("parent", "0")))["data"].Single(l => (string)l["name"] == "Crates")["id"];
         TestDb.Scalar("es_web", $"insert into esapp1.{table["name"]} (Item, Qty) select 'Crate-' || n, n from generate_series(1, 21) n");
         var page = (await WebApp.Post(c, "/api/MbForm/ViewPopList", ("stdId", lId), ("page", "2")))["data"];
-        Assert.True("[\"Crate-21\",21]" == page["list"][0]["a"].ToString(Newtonsoft.Json.Formatting.None) && page["fids"].Count() == 2, page.ToString());
+        Assert.True("[\"Crate-21\",21]" == page["list"][0]["a"].ToString(Newtonsoft.Json.Formatting.None) && "Crate-21" == (string)page["list"][0]["v"] && page["err"] == null
+            && page["fids"].Select(i => (string)i).SequenceEqual(table["fields"].Select(f => (string)f["baseFldId"])), page.ToString());
     }
 
     /// <summary>A standards class deleted (api/Component/DeleteStdClass) is gone and the standard filed under it is

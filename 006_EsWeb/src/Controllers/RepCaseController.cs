@@ -1822,7 +1822,7 @@ namespace EsWeb.Controllers
                     // visited. Kept group columns are renamed "F<id>".
                     for (int i = dt1.Columns.Count - 1; i >= 0; i--)
                     {
-                        var fld = list.GetStdFlds().Where(t => t.DispName == dt1.Columns[i].ColumnName && t.IsGrp).FirstOrDefault();
+                        var fld = list.GetStdFlds().Where(t => string.Equals(t.DispName, dt1.Columns[i].ColumnName, StringComparison.OrdinalIgnoreCase) && t.IsGrp).FirstOrDefault();
                         if (fld == null)
                         {
                             dt1.Columns.RemoveAt(i);

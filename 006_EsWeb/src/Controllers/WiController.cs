@@ -911,7 +911,7 @@ namespace EsWeb.Controllers
                 // Group columns are renamed "F<FldId>", and every other column is dropped.
                 for (int i = dt.Columns.Count - 1; i >= 0; i--)
                 {
-                    var it = list.GetStdFlds().Where(t => t.DispName == dt.Columns[i].ColumnName && t.IsGrp).FirstOrDefault();
+                    var it = list.GetStdFlds().Where(t => string.Equals(t.DispName, dt.Columns[i].ColumnName, StringComparison.OrdinalIgnoreCase) && t.IsGrp).FirstOrDefault();
                     if (it == null)
                     {
                         dt.Columns.RemoveAt(i);

@@ -57,7 +57,7 @@ namespace ESWeb10
         public bool multi, mergeFill;
         public string name = "", separatorChar = "";
         public int limitNum, page, totalPage, rowCount;
-        public DataTreeToMb treeNodes;
+        public DataTreeToMb treeNodes = new DataTreeToMb();
         public ArrayList fillInfo;
         public object fmts, flds;
         public List<int> fIds;

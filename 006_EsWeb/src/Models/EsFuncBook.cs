@@ -687,7 +687,7 @@ namespace EsWeb.Models
                 {
                     for (int i = dt.Columns.Count - 1; i >= 0; --i)
                     {
-                        if (list.GetStdFlds().Where(t => t.DispName == dt.Columns[i].ColumnName && t.IsGrp).FirstOrDefault() == null)
+                        if (list.GetStdFlds().Where(t => string.Equals(t.DispName, dt.Columns[i].ColumnName, StringComparison.OrdinalIgnoreCase) && t.IsGrp).FirstOrDefault() == null)
                         {
                             dt.Columns.RemoveAt(i);
                         }
@@ -1011,7 +1011,7 @@ namespace EsWeb.Models
                         cellVal = "";
                     }
 
-                    if (!hideFlds.Contains(col.ColumnName))
+                    if (!hideFlds.Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
                     {
                         // Only visible columns go into the comma-joined index text. Hidden columns
                         // still appear in item.v.
@@ -1047,7 +1047,7 @@ namespace EsWeb.Models
 
             // Columns are matched to list fields by DispName only. A column with no field of that
             // DispName gets id 0.
-            oData.fIds = dt.Columns.Cast<DataColumn>().Where(col => !string.Equals(col.ColumnName, "_rowNum", StringComparison.OrdinalIgnoreCase)).Select(col => list.GetStdFlds().Where(f => f.DispName == col.ColumnName).Select(f => f.FldId).FirstOrDefault()).ToList();
+            oData.fIds = dt.Columns.Cast<DataColumn>().Where(col => !string.Equals(col.ColumnName, "_rowNum", StringComparison.OrdinalIgnoreCase)).Select(col => list.GetStdFlds().Where(f => string.Equals(f.DispName, col.ColumnName, StringComparison.OrdinalIgnoreCase)).Select(f => f.FldId).FirstOrDefault()).ToList();
             oData.name = list.Name;
 
             #region 列表布局
@@ -1259,7 +1259,7 @@ namespace EsWeb.Models
                         cellVal = "";
                     }
 
-                    if (!hideFlds.Contains(col.ColumnName))
+                    if (!hideFlds.Contains(col.ColumnName, StringComparer.OrdinalIgnoreCase))
                     {
                         Pubfunc.f_appItemToList(cellVal.ToString()!, ref indexText, ",");
                     }
@@ -1290,7 +1290,7 @@ namespace EsWeb.Models
                 oData.links = CacheHelper.GetLinks(st, listLinks);
             }
 
-            oData.fIds = dt.Columns.Cast<DataColumn>().Where(col => !string.Equals(col.ColumnName, "_rowNum", StringComparison.OrdinalIgnoreCase)).Select(col => list.GetStdFlds().Where(f => f.DispName == col.ColumnName).Select(f => f.FldId).FirstOrDefault()).ToList();
+            oData.fIds = dt.Columns.Cast<DataColumn>().Where(col => !string.Equals(col.ColumnName, "_rowNum", StringComparison.OrdinalIgnoreCase)).Select(col => list.GetStdFlds().Where(f => string.Equals(f.DispName, col.ColumnName, StringComparison.OrdinalIgnoreCase)).Select(f => f.FldId).FirstOrDefault()).ToList();
             oData.name = list.Name;
 
             #region 列表布局
