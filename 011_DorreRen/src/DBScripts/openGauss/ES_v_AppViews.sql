@@ -274,7 +274,26 @@ select m.REPOSITORY_ID, m.USER_ID, u.UserName::text as USER_NAME, 0 as AUTH_ID, 
   cast(null as varchar(500)) as DEPT_IDS, 1 as R, 1 as C, 1 as U, 1 as D, 1 as SaveAs, 1 as OnlineR, cast(null as text) as ROLE_NAME
 from ES_DMMANAGE m join ES_DMFOLDER f on f.REPOSITORY_ID = m.REPOSITORY_ID left join ES_User u on u.UserId = m.USER_ID
 ;
-create or replace view ES_v_done as select * from ES_WorkItem
+-- A user's done work items (MbDoneList: Mb/DoneList by TaskId and ComBy): his finished normal work items (state 2, type <= 2,
+-- as cGetData.GetData_done takes them) with their task, template and case, his rights on the template (as ES_v_TmpAclUser gives
+-- them, which stands after this view) and the case's process state (_procState, as GetData_done gives it), which nothing writes
+-- in ES_WorkItem.
+create or replace view ES_v_done as
+select w.WiId, w.PiId, w.State, w.CheckoutBySesId, w.CheckoutBy, w.CheckoutByName, w.RcId, w.IsFirst, w.TId, w.State1, w.DlDate, w.ComDate, w.WiType,
+  w.CreBy, w.CreByName, w.CreBy_A, w.CreByName_A, w.CreDate, w.WiDesc, w.ComBy, w.ComByName, w.ComBy_A, w.ComByName_A, w.RtnBy, w.RtnByName,
+  w.RtnTime, w.RmdTime, w.Temp1, w.AutoCommit, w.RemindText, w.prevWiId, w.SubWiId, w.lastWi, w.TName, t.tName::text as TaskName, w.PId,
+  r.RtId::text as RtId, t.IfReadOnly::numeric as IfReadOnly, w.IfRemind, w.ReUnit, w.ReNum, w.DelFlag, w.HasGrp, w.LogoutAfterCommit, w.SaveRetData,
+  w.NextWi, w.UserId, w.DeptId, w.OrgId, w.AutoCommitType, w.ExecRuleQry, w.CondSpec, w.TId::int as TaskId, w.UserLogin, w.UserName,
+  m.RtName::text as RtName, w.Num, w.IconProp, w.ReadCount, r.LstFiller, w.Undo,
+  coalesce(acl.D, 0) as _del, coalesce(acl.CanWatchWfProc, 0) as CanWatchWfProc,
+  w.PrevLstComDate, w.TodoUserId, w._rcId, w._wiId, w._state1, w._dlDate, w._First, r.LockState as _lockState, r.LockDeleteState as _lockDeleteState,
+  w._lstFiller, w._canWatchWfProc, w._read, w._tId, w._canReturn, w._saveRetData, t.TodoUserCanDel as _todoUserCanDel, w._comDate, w.openstate,
+  w.openByName, w.openById, w.OrdNum, coalesce(c.State, 0)::int as _procState
+from ES_WorkItem w left join ES_RepCase r on r.RcId = w.RcId left join ES_Tmp m on m.RtId = r.RtId left join ES_WfTask t on t.tId = w.TId
+  left join ES_WfCase c on c.PiId = w.PiId
+  left join (select a.ObjId, case when a.AuthBy = 0 then ur.UserId else a.UserId end as UserId, max(a.D) as D, max(a.CanWatchWfProc) as CanWatchWfProc
+    from ES_Acl a left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId group by 1, 2) acl on acl.ObjId = m.ObjId and acl.UserId = w.ComBy
+where w.State = 2 and w.WiType <= 2
 ;
 create or replace view ES_v_dtdesignacl as select * from ES_DtDesignAcl
 ;
@@ -347,7 +366,23 @@ create or replace view ES_v_loginlog as
 select l.LogId, l.OpTime, l.UserId, l.UserLogin, l.Computer, l.Ip, l.LoginType, l.LoginTypeDesc, l.State, l.StateDesc, l.ErrMsg, u.DeptId, u.UserName::varchar(500)
 from ES_LoginLog l left join ES_User u on u.UserId = l.UserId
 ;
-create or replace view ES_v_mbdonenum as select * from ES_WorkItem
+-- The mobile in-hand summary (MbTodoList.GetDoingList: Mb/DoingSummary): the normal work items each user has open (checked out,
+-- state 1) with their task and template.
+create or replace view ES_v_MbDoing as select wi.CheckoutBy, rc.RtId, t.RtName, wi.TId, wft.TName, wi.WiDesc, wi.IconProp
+  from ES_WorkItem wi join ES_RepCase rc on rc.RcId = wi.RcId
+  join ES_Tmp t on t.RtId = rc.RtId join ES_WfTask wft on wft.TId = wi.TId
+  where wi.State = 1 and wi.WiType <= 2
+;
+-- The mobile done summary (DoneNumRepository: Mb/DoneSummary): per user and task the normal work items he finished (state 2,
+-- as cGetData.GetData_done takes them) and when he last did. Dropped first: the view of a database made before is ES_WorkItem's.
+drop view if exists ES_v_mbdonenum
+;
+create or replace view ES_v_mbdonenum as select wi.ComBy, rc.RtId, t.RtName, wi.TId as TaskId, wft.TName as TaskName,
+  count(*) as Num, max(wi.IconProp) as IconProp, max(wi.ComDate) as LastComDate
+  from ES_WorkItem wi join ES_RepCase rc on rc.RcId = wi.RcId
+  join ES_Tmp t on t.RtId = rc.RtId join ES_WfTask wft on wft.TId = wi.TId
+  where wi.State = 2 and wi.WiType <= 2
+  group by wi.ComBy, rc.RtId, t.RtName, wi.TId, wft.TName
 ;
 -- A mobile function (MbFuncInfoRepository) with its template's or query's name, class (ES_BO, ES_TmpClass) and query-only
 -- switch (ES_Tmp), and its fill-in user's name, which nothing writes in ES_MbFunc.
@@ -794,10 +829,11 @@ create or replace view ES_v_usermenu as
   select a.UserId, 1 as ObjType, t.ObjId, t.RtId as Id, t.RtId, t.RtName as Name, '' as Menu, '' as MenuPath, '' as MenuIdPath,
     0 as HasGrp, '' as OrdPath, t.OrdNum, t.OrdNum as TmpOrdNum, t.RtNo, a.C, a.R,
     (case when a.C > 0 then 'C' else '' end) || (case when a.R > 0 then 'R' else '' end) || (case when a.U > 0 then 'U' else '' end) || (case when a.D > 0 then 'D' else '' end) as ItmType,
-    (select b.BoOrdNum from ES_BO b where b.ObjId = t.ObjId) as BoOrdNum
+    (select b.BoOrdNum from ES_BO b where b.ObjId = t.ObjId) as BoOrdNum, (select b.LogoImgData from ES_BO b where b.ObjId = t.ObjId) as LogoImgData
   from ES_Tmp t join ES_Acl a on a.ObjId = t.ObjId
   union all
-  select a.UserId, 2, a.ObjId, cast(q.StdId as varchar), '', f.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R', (select b.BoOrdNum from ES_BO b where b.ObjId = q.ObjId)
+  select a.UserId, 2, a.ObjId, cast(q.StdId as varchar), '', f.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R', (select b.BoOrdNum from ES_BO b where b.ObjId = q.ObjId),
+    (select b.LogoImgData from ES_BO b where b.ObjId = q.ObjId)
   from ES_StdQry q join ES_Acl a on q.ObjId = a.ObjId left join ES_FillStd f on f.StdId = q.StdId
 ;
 create or replace view ES_v_usermgr as select * from ES_UserMgr
@@ -1006,7 +1042,18 @@ create or replace view ES_v_wxapp as select * from ES_WxApp
 ;
 create or replace view ES_v_wxfunc as select * from ES_MbFunc
 ;
-create or replace view ES_v_wxfuncrecent as select * from ES_MbFunc
+-- A user's recent mobile functions (MbFuncInfoRepository.GetRecentFuncIds: Mb/GetRecent and Mb/GetDesk, by UserId, latest first by
+-- OrdNum): the functions of the templates and queries he last used on the mobile (ES_URecent of type 1: MbForm/NewForm's new
+-- cases, MbQry/ShowQry's queries), OrdNum the recent's RecNo. Dropped first: OrdNum is a number here (the reader orders by it;
+-- the table's text would put 10 before 9).
+drop view if exists ES_v_wxfuncrecent
+;
+create or replace view ES_v_wxfuncrecent as
+select f.FuncId, f.LinkType, f.LinkId, f.FuncName, f.ListId, f.UpdTime, f.Enable, f.FuncNo, f.OpType, f.Version, f.LinkName, f.ClassId,
+  f.ClassName, f.Path, f.MpId, f.Icon, f.DirectFill, f.DirectFillName, f.IsOuterLink, f.LinkUserId, f.LinkUserName, f.Visitor,
+  f.WaterMarkingUseType, f.WaterMarkingUseRange, f.IconProp, f.QryOnly, f.PrtCfg, f.ApplyConditionFormat, u.RecNo as OrdNum, u.UserId::text as UserId, f.ObjType,
+  f.ObjId, f.ObjName, f.RtId, f.QryId, f.W
+from ES_MbFunc f join ES_URecent u on u.Pk1 = f.LinkId and u.RecType = '1'
 ;
 create or replace view ES_v_wxmp as select * from ES_WxMp
 ;
@@ -1014,9 +1061,34 @@ create or replace view ES_v_wxsysvar as select * from ES_User
 ;
 create or replace view ES_v_wxwfselfacluser as select * from ES_WfSelfAcl
 ;
-create or replace view ES_v_wxwftask as select * from ES_WfTask
+-- A workflow's tasks on the mobile (WfTaskRepository: Mb/TodoList's and Mb/DoneList's title and batch flag) with their template's
+-- name (ES_Tmp) and the batch flag of their definition (TSpec), which nothing writes in ES_WfTask. Dropped first: the view of a
+-- database made before ends with the columns ES_BITables.sql adds to the table, which nothing reads through it.
+drop view if exists ES_v_wxwftask
 ;
-create or replace view ES_v_wxwftfld as select * from ES_WfTask
+create or replace view ES_v_wxwftask as
+select t.rtId, m.RtName::text as rtName, t.tId, t.tName, t.TType, t.DelFlag, t.CanReturn, t.SaveRetData,
+  case when xml_is_well_formed_document(t.TSpec) then (xpath('/Task/@CanBatchDealWi', t.TSpec::xml))[1]::text::int end as CanBatchDealWi,
+  t._dealPrt, t._readPrt, t.PrtEnabled, t.PrtReadEnabled, t.PId, t.TDesc, t.Flag, t.IfReadOnly, t.SavePrompt, t.LogoutAfterCommit, t.BackData,
+  t.OtherVisible, t.rtIdNew, t.pIdNew, t.RttId, t.RtfId, t.DtName, t.FldName, t.BaseType, t.SpecialBaseType, t.L, t.StdName, t.StdType, t.StdId,
+  t.WiId, t.UserId, t.RoleId, t.BuiltInId, t.AccState, t.deptId, t.rtfs, t.ShapeName, t.PrintTimes, t.TSpec, t.TodoUserCanDel
+from ES_WfTask t left join ES_Tmp m on m.RtId = t.rtId
+;
+-- The fields a user fills at a step on the mobile (WiDealer: Mb/DoWis, by RtId and TId, ordered by RttId): one row per task and
+-- field its definition (TSpec's Flds) marks editable, with the template field's table and field (ES_Rtts, ES_DataTable, ES_Rtfs,
+-- ES_DataField) and its first standard (ES_RTF_STD, ES_FillStd). Dropped first, as ES_v_wxwftask.
+drop view if exists ES_v_wxwftfld
+;
+create or replace view ES_v_wxwftfld as
+select t.rtId, t.rtName, t.tId, t.tName, t.TType, t.DelFlag, t.CanReturn, t.SaveRetData, t.CanBatchDealWi, t._dealPrt, t._readPrt, t.PrtEnabled,
+  t.PrtReadEnabled, t.PId, t.TDesc, t.Flag, t.IfReadOnly, t.SavePrompt, t.LogoutAfterCommit, t.BackData, t.OtherVisible, t.rtIdNew, t.pIdNew,
+  r.RttId::text as RttId, r.RtfId::text as RtfId, d.DtName::text as DtName, f.FldName::text as FldName, f.BaseType::text as BaseType,
+  t.SpecialBaseType, f.L::text as L, s.StdName::text as StdName, s.StdType::text as StdType, s.StdId::text as StdId, t.WiId, t.UserId,
+  t.RoleId, t.BuiltInId, t.AccState, t.deptId, t.rtfs, t.ShapeName, t.PrintTimes, t.TSpec, t.TodoUserCanDel
+from (select w.*, unnest(xpath('/Task/Flds/Fld[@EditAble="1"]', w.TSpec::xml)) as Fld from ES_WfTask w where xml_is_well_formed_document(w.TSpec)) t
+  join ES_Rtts rt on rt.RtId = t.rtId join ES_DataTable d on d.DtId = rt.DtId and d.DtName = (xpath('/Fld/@DTName', t.Fld))[1]::text
+  join ES_Rtfs r on r.RttId = rt.RttId join ES_DataField f on f.FldId = r.FldId and f.FldName = (xpath('/Fld/@rtfName', t.Fld))[1]::text
+  left join ES_FillStd s on s.StdId = (select rs.StdId from ES_RTF_STD rs where rs.RtfId = r.RtfId order by rs.No, rs.StdId limit 1)
 ;
 create or replace view ES_v_wxworkitems as select w.PiId, coalesce(l.PrevWiId, '') as prevwi, w.WiId, t.tName, w.WiDesc, w.State, w.ComDate, w.ComByName,
   w.RcId, w.CreBy, w.CreByName, w.CreDate, d.UserId, coalesce(u.UserName, '') as userName, w.ComBy,
