@@ -4,7 +4,7 @@ using ESBaseComm;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-/// <summary>The mobile web routes (issue 51): the work items of a flow and the desk's functions.</summary>
+/// <summary>The mobile web routes (issue 51): the work items of a flow, the desk's functions and the apps of an application.</summary>
 [Collection("Web")]
 public class MobileWebTests
 {
@@ -50,7 +50,7 @@ public class MobileWebTests
 
     /// <summary>A template the Admin has rights on, with its mobile function (MbForm/GetInventoryStyle makes it): a new case of it on
     /// the mobile (recorded as MbForm/NewForm records it; the form itself stays behind the licence check) makes it his recent function
-    /// (GetRecent, GetDesk's recent part).</summary>
+    /// (GetRecent, GetDesk's recent part), and a case of it that does not open leaves him the function (ShowForm: not print only).</summary>
     [Fact]
     public async Task ATemplateFilledOnTheMobileIsTheUsersRecentFunction()
     {
@@ -64,5 +64,23 @@ public class MobileWebTests
         Assert.True(esm.SaveURecent(1, Enum_URecType.Case, tmp.RtId), esm.ErrDescription); // as MbForm/NewForm's new case (EsFuncBook.MakeFuncBook) does
         Assert.Equal(tmp.RtId, (string)Ok(await WebApp.Post(c, "/api/Mb/GetRecent")).Single()["rtId"]);
         Assert.Equal(tmp.RtId, (string)Ok(await WebApp.Post(c, "/api/Mb/GetDesk"))["recent"].Single()["rtId"]);
+        var shown = await WebApp.Post(c, "/api/MbForm/ShowForm", ("rtId", tmp.RtId), ("rcId", "none"));
+        Assert.False((bool)shown["data"]["prtOnly"], shown.ToString());
+    }
+
+    /// <summary>An application's WeChat official account (MbSys/SaveMpApp, read back by GetMpApp) and work app (SaveWxApp) go to the
+    /// application's database: the account's Db, the work app's login page (Mb/Login from its agent).</summary>
+    [Fact]
+    public async Task AnApplicationsWeChatAppsGoToItsDatabase()
+    {
+        var c = await _app.LoggedIn();
+        var mp = Ok(await WebApp.Post(c, "/api/MbSys/SaveMpApp", ("id", "0"), ("mpType", "1"), ("name", "Orders"), ("wxAccount", "gh_mb1"), ("wxAppId", "wx_mb1"),
+            ("wxAppSecret", "s"), ("token", "t"), ("encodingAESKey", "k"), ("url", "http://127.0.0.1/MpWxlink/gh_mb1")));
+        Assert.Equal("ESApp1", (string)Ok(await WebApp.Post(c, "/api/MbSys/GetMpApp", ("id", (string)mp["id"])))["db"]);
+        var shown = Ok(await WebApp.Post(c, "/api/MbSys/GetWxApp")); // the page's web address settings, saved back as shown
+        Ok(await WebApp.Post(c, "/api/MbSys/SaveWxApp", ("corpId", "corp1"), ("agentId", "1000002"), ("secret", "s"), ("domain", (string)shown["webUrl"]),
+            ("ip", (string)shown["ip"]), ("url", "http://127.0.0.1/WxLink/"), ("scanLogin", "false")));
+        var login = await c.GetAsync("/api/Mb/Login?agentId=1000002&fromOtherApp=1");
+        Assert.Contains("db=ESApp1&", login.RequestMessage.RequestUri.Query);
     }
 }

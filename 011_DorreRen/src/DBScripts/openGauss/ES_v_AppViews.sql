@@ -1040,7 +1040,15 @@ from ES_WordStd w left join ES_FillStd f on f.StdId = w.StdId
 ;
 create or replace view ES_v_wxapp as select * from ES_WxApp
 ;
-create or replace view ES_v_wxfunc as select * from ES_MbFunc
+-- The mobile functions of templates with each user who has rights on the template (MbFormHelper.HasFunc: UserHasHunc reads ObjId
+-- by RtId and UserId): the template's object and the users of its rights (ES_v_TmpAclUser), which nothing writes in ES_MbFunc.
+create or replace view ES_v_wxfunc as
+select f.FuncId, f.LinkType, f.LinkId, f.FuncName, f.ListId, f.UpdTime, f.Enable, f.FuncNo, f.OpType, f.Version, f.LinkName, f.ClassId,
+  f.ClassName, f.Path, f.MpId, f.Icon, f.DirectFill, f.DirectFillName, f.IsOuterLink, f.LinkUserId, f.LinkUserName, f.Visitor,
+  f.WaterMarkingUseType, f.WaterMarkingUseRange, f.IconProp, f.QryOnly, f.PrtCfg, f.ApplyConditionFormat, f.OrdNum, a.UserId::text as UserId, f.ObjType,
+  a.ObjId::text as ObjId, f.ObjName, a.RtId::text as RtId, f.QryId, f.W
+from ES_MbFunc f join ES_v_TmpAclUser a on a.RtId = f.LinkId
+where f.LinkType = 0
 ;
 -- A user's recent mobile functions (MbFuncInfoRepository.GetRecentFuncIds: Mb/GetRecent and Mb/GetDesk, by UserId, latest first by
 -- OrdNum): the functions of the templates and queries he last used on the mobile (ES_URecent of type 1: MbForm/NewForm's new

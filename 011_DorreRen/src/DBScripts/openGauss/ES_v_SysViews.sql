@@ -89,7 +89,11 @@ create or replace view ES_v_wfstarter as select * from ES_WorkFlow
 ;
 create or replace view ES_v_wfstarterbyrc as select * from ES_WorkFlow
 ;
-create or replace view ES_v_wxmp as select * from ES_WxMp
+-- The WeChat official accounts (WxMpRepository) with their application's database (Db: the account's login goes to it), which
+-- nothing writes in ES_WxMp.
+create or replace view ES_v_wxmp as
+select m.Id, m.Name, m.EsAppId, m.MpType, m.WxAccount, m.WxAppId, m.WxAppSecret, m.Token, m.EncodingAESKey, m.Url, m.DefaultReply, a.Db::text as Db
+from ES_WxMp m left join ES_Application a on a.appId = m.EsAppId
 ;
 create or replace view ES_v_wxsysvar as select u.*, d.DeptNo, d.DeptName, d.FullName as DeptFullName, d.Path
   from ES_User u left join ES_Dept d on d.DeptId = u.DeptId
@@ -116,5 +120,10 @@ create or replace view ES_v_DingApp as
 select d.Id, d.AppId, a.Db, d.CorpId, d.AgentId, d.DingAppName, d.Secret, d.AppKey, d.Token, d.EncodingAESKey, d.Url, d.CustomMenu, d.ScanLogin
 from ES_DingApp d left join ES_Application a on a.appId = d.AppId
 ;
-create or replace view ES_v_WxApp as select * from ES_WxApp
+-- The WeChat work apps (WxAppRepository) with their application's database (Db: the app's login goes to it), which its save
+-- (MbSys/SaveWxApp) never gives, as ES_v_DingApp and ES_v_FsApp give theirs.
+create or replace view ES_v_WxApp as
+select w.Id, w.AppId, a.Db::text as Db, w.CorpId, w.AgentId, w.WxAppName, w.Secret, w.AdminSecret, w.Token, w.EncodingAESKey, w.CustomMenu,
+  w.RedirectDomain, w.Url, w.ScanLogin, w.AppType, w.UpdTime
+from ES_WxApp w left join ES_Application a on a.appId = w.AppId
 ;
