@@ -948,7 +948,7 @@ public partial class cProcInstRepo : BOSet1
         ref string nextWftIds, ref cWorkflow p, bool assignedTaskOnly = false)
     {
         cWorkflowRepo rfRepo = new cWorkflowRepo();
-        rfRepo.Connect(m_oDba2Local);
+        rfRepo.Connect(m_oDba2Server);
         p = rfRepo.GetNextSteps_(rtId, wftId);
         if (p == null)
             ThrowError(rfRepo.ErrInfo);

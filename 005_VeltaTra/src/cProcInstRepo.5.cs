@@ -426,7 +426,7 @@ public partial class cProcInstRepo : BOSet1
 
             #region 下一任务
             cWorkflowRepo oWfRepo0 = new cWorkflowRepo();
-            oWfRepo0.Connect(m_oDba2Local);
+            oWfRepo0.Connect(m_oDba2Server);
             cWorkflow wf = oWfRepo0.GetNextSteps_(wft.RtIdNew, wft.TIdNew);
             cWfTask wftNext = wf.Tasks.ItemById(wft.TIdNew);
 

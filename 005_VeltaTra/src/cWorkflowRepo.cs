@@ -7,7 +7,8 @@ using CLDBCommon;
 // (PSpec holds its whole definition as cWorkflow.ToXml writes it, encrypted as the installer's
 // resave of PSpec expects), one ES_WfTask row per task (the columns the lists query, and TSpec
 // with the task's own definition) and one ES_WfLink row per route. The local case cache holds
-// copies of these tables, so every read works on either.
+// copies of these tables, so every read works on either, but for the tasks' detail: its roles and
+// departments are the server's alone.
 
 /// <summary>
 /// 工作流定义的数据仓库
@@ -154,8 +155,8 @@ public class cWorkflowRepo : BOSet
     /// <summary>
     /// The workflow of template rtId with its drawing and each task's rights, rules, notices and data passing, which the
     /// designer, both sides of a copy, the export and the resave use; withDeleted adds the deleted tasks. withAutoTasks (the
-    /// copy's target asks for the auto-generated tasks) and forExport read no other tasks: all are read. Null when the
-    /// template has none or on an error.
+    /// copy's target asks for the auto-generated tasks) and forExport read no other tasks: all are read. On the local case
+    /// cache (the case start's reads) the tasks come without their detail. Null when the template has none or on an error.
     /// </summary>
     public cWorkflow GetOne(string rtId, bool withAutoTasks = false, bool forExport = false, bool withDeleted = false, bool enabledOnly = false)
     {
@@ -165,7 +166,7 @@ public class cWorkflowRepo : BOSet
             MainTable.SetFilter("RtId", rtId);
             if (enabledOnly)
                 MainTable.SetFilter("Enable", 1);
-            return _GetOne(true, withDeleted);
+            return _GetOne(m_oDba.DBMSType != DBMSTypes.Sqlite, withDeleted);
         }
         catch (Exception e)
         {
@@ -379,8 +380,8 @@ public class cWorkflowRepo : BOSet
     }
 
     /// <summary>
-    /// Task tId with the tasks that follow it and the routes from it; rtId may be empty, as the
-    /// task names its workflow.
+    /// Task tId with the tasks that follow it and the routes from it, with their detail (its callers
+    /// read it on the server, for the roles); rtId may be empty, as the task names its workflow.
     /// </summary>
     public cWorkflow GetNextSteps_(string rtId, int tId)
     {

@@ -145,6 +145,31 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.Contains(att.Children<JProperty>(), p => p.Name.StartsWith(checkWi + ":") && (string)p.Value == "Checked");
     }
 
+    /// <summary>A case of a flow whose step "Check" goes to the users of the role Reviewers (a job scope, saved in the task's TSpec by
+    /// role name), started (cESM.CaseNew reads the workflow in the session's local store) and sent on with no user named: the
+    /// case is in the to-do list of Reviewer, the role's user.</summary>
+    [Fact]
+    public async Task ACaseIsStartedAndSentOnToTheUserOfAStepsRole()
+    {
+        await _app.LoggedIn();
+        var st = AsAdmin();
+        int reviewer = NewUser(st, "Reviewer");
+        var roles = new VELTATRA.ESRoleRepo();
+        roles.Connect(st);
+        var role = new GARNEDOR.VeltaTra.ESRole { Name = "Reviewers" };
+        Assert.True(roles.Save(role), roles.ErrDescription);
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_UserRole (RoleId, UserId) values ({role.Id}, {reviewer})");
+        string rcId = CaseEngineTests.SaveFirstStep(st, out _, out _, name: "Reviews", to: "", more: wf =>
+        {
+            var auth = wf.Tasks.Item("Check").Auth;
+            auth.AuthType = CESEnum_wfAuthType.InAuthScopes;
+            auth.Roles.Add(new CESType_wftRole { RoleId = role.Id, RoleName = role.Name });
+            auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.job });
+        });
+        var todo = await WebApp.Post(await _app.LoggedIn(reviewer, "Reviewer"), "/api/Wi/GetTodo");
+        Assert.Contains(Rows(todo), r => (string)r["_rcId"] == rcId);
+    }
+
     /// <summary>A case at its step "Check" on the Admin: the work item menu (GetWiMenus, to-do and done as the user's
     /// options show them) lists the task under its template.</summary>
     [Fact]

@@ -1900,7 +1900,7 @@ namespace CoreRes.Data
             bool ret = false;
 
             var wfm = new cWorkflowRepo();
-            wfm.ConnectLocal(this.m_sLocalDbKey);
+            wfm.Connect(m_oDba);
             wf = wfm.GetNextSteps_("", vtId);
             //若无后继连接，则表示就是要完成上及任务
             if (wf.TaskCount == 0)
