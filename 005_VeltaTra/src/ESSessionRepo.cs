@@ -877,6 +877,10 @@ public class ESSessionRepo : BOSet
                 // parameter types.
                 sql = "call ES_p_newSession (?::nvarchar,?::nvarchar,?::nvarchar,?::int,?::int,?::nvarchar,?::nvarchar,?::datetime,?::nvarchar)";
             }
+            else if (dba.DBMSType == DBMSTypes.OpenGauss)
+            {
+                sql = "call ES_p_newSession (?,?,?,?,?,?,?,?,?)";
+            }
             param.SetText(0, "computer", ses.Computer);
             param.SetText(1, "ip", ses.Ip);
             param.SetText(2, "appDb", ses.Db);

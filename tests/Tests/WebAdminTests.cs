@@ -1,3 +1,4 @@
+extern alias EsWeb;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -31,6 +32,27 @@ public class WebAdminTests : IClassFixture<WebApp>
         Assert.True(0 == (int)del["ret"], del.ToString());
         Assert.Null(TestDb.Scalar("es_web", "select appId from essystem.ES_Application where Db = 'ESApp2'"));
         Assert.Null(TestDb.Scalar("es_web", "select 1 from information_schema.schemata where schema_name = 'esapp2'"));
+    }
+
+    /// <summary>The system admin enters an application (SysAdmin/AdminEnterApp): ES_p_newSession gives the session a new id
+    /// and its row in ESSystem's ES_SesLog (the application, the user's login and name, the token), the answer carries the
+    /// token of that session, and the next route of the session, on the application, answers.</summary>
+    [Fact]
+    public async Task TheSystemAdminEntersAnApplication()
+    {
+        var c = _app.CreateClient();
+        c.DefaultRequestHeaders.Add("estoken", await c.GetStringAsync("/test/login?db=ESSystem"));
+        var r = await c.PostAsync("/api/SysAdmin/AdminEnterApp", new FormUrlEncodedContent(new[] { new System.Collections.Generic.KeyValuePair<string, string>("AppId", "1") }));
+        var entered = JObject.Parse(await r.Content.ReadAsStringAsync());
+        Assert.True(0 == (int)entered["ret"], entered.ToString());
+        string token = r.Headers.TryGetValues("estoken", out var t) ? t.Single() : null;
+        Assert.NotNull(token);
+        string ses = EsWeb::EsWeb.JwtHelper.VefifyToken<EsWeb::EsWeb.Models.JwtUser>(token).ses;
+        Assert.Equal("1 ESApp1 Admin Admin", TestDb.Scalar("es_web", $"select AppId || ' ' || Db || ' ' || UserLogin || ' ' || UserName from essystem.ES_SesLog where SesId = '{ses}' and AuthToken <> ''"));
+        c.DefaultRequestHeaders.Remove("estoken");
+        c.DefaultRequestHeaders.Add("estoken", token);
+        var next = await WebApp.Post(c, "/api/Mb/TodoSummary");
+        Assert.True(0 == (int)next["ret"], next.ToString());
     }
 
     /// <summary>An application's option "direct SQL" set by the system admin (SaveSysOpt, kept in the application's

@@ -58,6 +58,7 @@ public class WebApp : WebApplicationFactory<EsWeb::EsWeb.Controllers.UserControl
         public BehindTheCheck(CESTypeConnState st) { _st = st; }
         public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
         {
+            app.Use((ctx, n) => { ctx.Connection.RemoteIpAddress ??= System.Net.IPAddress.Loopback; return n(); }); // the in-process server has no network connection: requests come from this machine
             next(app);
             app.Map("/test/login", a => a.Run(async ctx =>
             {

@@ -1882,6 +1882,7 @@ namespace EsWeb.Controllers
                 return Api(-1, oSesRepo.ErrDescription);
             }
             thisConn.m_stateForBradeTix.loginInfo.sesId = sSesId;
+            MakeJWT();
             thisConn.m_stateForBradeTix.loginInfo.workDir = Util.MapPath("~/chart") + @"\" + thisConn.m_stateForBradeTix.loginInfo.sesId;
             if (!Directory.Exists(thisConn.m_stateForBradeTix.loginInfo.workDir))
                 Directory.CreateDirectory(thisConn.m_stateForBradeTix.loginInfo.workDir);

@@ -34,6 +34,33 @@ begin
 end
 $$
 ;
+-- ES_p_newSession(computer, ip, appDb, userId, loginType, openId, authToken, authTokenExpire, serverName): a new session
+-- of the user in the application whose Db is appDb (ESSessionRepo.BeginOne, on ESSystem): its id from the session-id
+-- counter (ES_SysId 14), its ES_SesLog row with the application (ES_Application by its Db), the user's login and name
+-- (the application's ES_User), the times, the token and its expiry; answers one row with the id. A function, as GetNewId_s.
+create or replace function ES_p_newSession(p_computer varchar, p_ip varchar, p_appDb varchar, p_userId int, p_loginType int,
+  p_openId varchar, p_authToken varchar, p_authTokenExpire timestamp, p_serverName varchar)
+returns table (newSesId varchar)
+language plpgsql
+as $$
+declare
+  v_sesId varchar;
+  v_login varchar;
+  v_name varchar;
+begin
+  update ES_SysId set MaxId = coalesce(MaxId, 0) + 1 where IdName = 14 returning MaxId::varchar into v_sesId;
+  if not found then
+    raise exception 'The SysId % is not defined', 14;
+  end if;
+  execute format('select userLogin, UserName from %I.ES_User where userId = $1', lower(p_appDb)) into v_login, v_name using p_userId;
+  insert into ES_SesLog (SesId, AppId, Db, Computer, Ip, BeginTime, LastActTime, UserId, UserLogin, UserName, LoginType, OpenId,
+    AuthToken, AuthTokenExpire, ServerName)
+  values (v_sesId, (select a.appId from ES_Application a where a.Db = p_appDb), p_appDb, p_computer, p_ip, localtimestamp, localtimestamp,
+    p_userId, v_login, v_name, p_loginType, p_openId, p_authToken, p_authTokenExpire, p_serverName);
+  return query select v_sesId;
+end
+$$
+;
 -- isnull(value, default): the SQL that rules keep in their specs is written in SQL Server's form
 -- (cRuleBase's DbType), ISNULL included.
 create or replace function isnull(p_v anyelement, p_default anyelement) returns anyelement
