@@ -1968,11 +1968,13 @@ public class BOTable : BaseDBOperator
                     case "is null": case "is not null":
                         sTmp = sCol + " " + bf.Filter.op;
                         break;
-                    // The "empty" filter is written as plain text with no "?" marker. The op
-                    // string given to _SetCol carries the condition itself.
+                    // The "empty" filter is written as plain text with no "?" marker, so it
+                    // takes no parameter; only UpdateByFilter, whose condition is built from the
+                    // parameters, gets one, whose op string carries the condition itself.
                     case "empty":
                         sTmp = string.Format("{0} is null or {0}=''", sCol);
-                        _SetCol(ref wheres, sFld, "", bf.DataType, false, "is null or " + sCol + "=''", plainText:true);
+                        if (callByUpdateByFilter)
+                            _SetCol(ref wheres, sFld, "", bf.DataType, false, "is null or " + sCol + "=''", plainText:true);
                         break;
                     // Other operators, such as "=" and "<>", OR every extra value onto the same
                     // column.

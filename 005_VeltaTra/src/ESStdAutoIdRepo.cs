@@ -663,12 +663,12 @@ public class ESStdAutoIdRepo:BOSet
         string prefix = x.GetPrefix_(m_sysVar,false);
         string strSql= "ES_p_AutoIdNum ?,?,?";
         // The call syntax differs by database type: bare parameters for SQL Server, parentheses
-        // for Oracle, an escape block for ODBC, and call for HANA.
+        // for Oracle, an escape block for ODBC, and call for HANA and openGauss.
         if (dba.DBMSType == DBMSTypes.Oracle)
             strSql = "ES_p_AutoIdNum (?,?,?)";
         else if (dba.DBMSType == DBMSTypes.ODBC)
             strSql = "{call ES_p_AutoIdNum (?,?,?)}";
-        else if (dba.DBMSType == DBMSTypes.HANA)
+        else if (dba.DBMSType == DBMSTypes.HANA || dba.DBMSType == DBMSTypes.OpenGauss)
             strSql = "call ES_p_AutoIdNum (?,?,?)";
         cESParams p1 = new cESParams();
         DBHelper.SetCol(ref p1, "stdId", x.Id, ESDataTypes.Int);

@@ -2565,9 +2565,13 @@ public enum CESEnum_SmPri
     smWi,
 }
 
+/// <summary>
+/// A template table's style as a new case's fields are filled: form_Zb is the cross table, whose fields lie in
+/// one local table per head mark (cESM names them T&lt;rttId&gt;_&lt;headMark&gt;, as the numbering of cESM.3 does for style 4).
+/// </summary>
 public enum CESEnum_RtStyle
 {
-    form_Zb,
+    form_Zb = CESEnum_TabStyle.cross,
 }
 
 public enum CESEnum_ProcInstState

@@ -2197,11 +2197,11 @@ public static partial class DBHelper
             return true;
         }
         //根据userId动态的获取相关的依赖DeptId等的信息，这些依赖的信息根据userId来进行动态的变化
-        //完整字段 "vDate,cast(vNow as nvarchar(50)) as vNow,vUserName as UserName,vUserLogin as UserLogin,vDispName as DispName,vDeptNo as DeptNo,vDept as DeptName,vDeptFullName as DeptFullName, vOrgNo as OrgNo,vOrg as OrgName,vOrgFullName as OrgFullName"
+        //完整字段 "vDate,cast(vNow as nvarchar(50)) as vNow,vUserName as UserName,vUserLogin as UserLogin,vUserDisp as DispName,vDeptNo as DeptNo,vDept as DeptName,vDeptFullName as DeptFullName, vOrgNo as OrgNo,vOrg as OrgName,vOrgFullName as OrgFullName"
         //2024-6-18 仅仅需要这几个信息. 查询vNow时会出现 “ Cast Operator is not supported ”（POSTGRES需用char代替），4500+record每次都需要0.6s或更多，若去掉cast快一倍
         p.Clear();
         SetCol(ref p, "UserId", userId, ESDataTypes.esInt);
-        rs = dba.SelectTable("ES_v_sysVar_User1", "vDate,vNow,vUserName as UserName,vUserLogin as UserLogin,vDispName as DispName,vDeptNo as DeptNo,vDept as DeptName,vDeptFullName as DeptFullName, vOrgNo as OrgNo,vOrg as OrgName,vOrgFullName as OrgFullName", p, "", "", "", false);//对于预登陆的情况
+        rs = dba.SelectTable("ES_v_sysVar_User1", "vDate,vNow,vUserName as UserName,vUserLogin as UserLogin,vUserDisp as DispName,vDeptNo as DeptNo,vDept as DeptName,vDeptFullName as DeptFullName, vOrgNo as OrgNo,vOrg as OrgName,vOrgFullName as OrgFullName", p, "", "", "", false);//对于预登陆的情况
         if (rs == null)
             throw new ESDBException(40202, new string[] { dba.errDescription });
         if (rs.eof)

@@ -396,6 +396,47 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         return rcId;
     }
 
+    /// <summary>Automatic numbers of new cases: "InvoiceNo" (INV and 5 digits, api/Component/SaveStdAutoId) bound to a field of
+    /// a template (TmpDesign/SaveStd) gives each new case (CaseNew behind the template permit) the next number in that field,
+    /// which the form shows (the book's cell, as MakeArrv fills a new case's changed fields) and the save keeps (CaseSave):
+    /// INV00001, INV00002, its counter in ES_IdRec and each number in ES_IdUsed; "LotNo" (LOT- and 4 digits) bound to a
+    /// field of a second template gives its first case LOT-0001.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task NewCasesGetTheNextAutomaticNumberInTheirField()
+    {
+        var c = await _app.LoggedIn();
+        async System.Threading.Tasks.Task<(VeltaTra.cTmp, ESRtTable, string, string)> Numbered(string name, string std, string fix, int len)
+        {
+            var saved = await WebApp.Post(c, "/api/Component/SaveStdAutoId", ("id", "0"), ("name", std), ("parent", "0"), ("pattern", ""), ("reuse", "0"), ("otherCanUpd", "true"),
+                ("parts[0].PartType", "1"), ("parts[0].FixText", fix), ("parts[1].PartType", "4"), ("parts[1].NumLen", len.ToString()));
+            Assert.True(0 == (int)saved["ret"], saved.ToString());
+            string stdId = (string)(await WebApp.Post(c, "/api/Component/GetStdAll", ("type", ((int)CESEnum_StdType.StdAutoId).ToString()), ("parent", "0")))["data"].Single(s => (string)s["name"] == std)["id"];
+            var tmp = Tmp(name, out ESRtTable rtt, out string css, new ESCore.ESRtField { Name = "Ref", RealName = "Ref", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 });
+            var bound = await WebApp.Post(c, "/api/TmpDesign/SaveStd", ("no", "-1"), ("RttId", rtt.Id.ToString()), ("RtfId", rtt.Fields[2].Id.ToString()),
+                ("postJson", "{\"StdId\":" + stdId + ",\"StdType\":" + (int)CESEnum_StdType.StdAutoId + "}"));
+            Assert.True(0 == (int)bound["ret"], bound.ToString());
+            return (tmp, rtt, css, stdId);
+        }
+        async System.Threading.Tasks.Task<string> SavedRef(VeltaTra.cTmp tmp, ESRtTable rtt, string css, string item)
+        {
+            var st = _app.St;
+            var (kk, rcId, local, book) = New(ref st, tmp, css, 3);
+            book.xlBookData.cells[0][1][2].v = local.ExecQuery($"select F{rtt.Fields[2].Id} from T{rtt.Id} where kk = '{kk}'").get_fieldsText(0);
+            var verified = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", $"[{{\"t\":0,\"r\":1,\"c\":0,\"v\":\"{item}\"}}]"));
+            Assert.True(0 == (int)verified["ret"], verified.ToString());
+            var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
+            Assert.True(0 == (int)saved["ret"], saved.ToString());
+            return "" + TestDb.Scalar("es_web", $"select ref from esapp1.{tmp.RtName.ToLower()} where ExcelServerRcId = '{rcId}'");
+        }
+        var (inv, invRtt, invCss, invStd) = await Numbered("Invoices", "InvoiceNo", "INV", 5);
+        Assert.Equal("INV00001", await SavedRef(inv, invRtt, invCss, "Pen"));
+        Assert.Equal("INV00002", await SavedRef(inv, invRtt, invCss, "Ink"));
+        Assert.Equal("INV 2", TestDb.Scalar("es_web", $"select Prefix || ' ' || MaxNum from esapp1.ES_IdRec where StdId = {invStd}"));
+        Assert.Equal("INV00001,INV00002", TestDb.Scalar("es_web", $"select string_agg(TheId, ',' order by TheId) from esapp1.ES_IdUsed where StdId = {invStd}"));
+        var (lots, lotRtt, lotCss, _) = await Numbered("Lots", "LotNo", "LOT-", 4);
+        Assert.Equal("LOT-0001", await SavedRef(lots, lotRtt, lotCss, "Tea"));
+    }
+
     /// <summary>A table by rows of a new case filled on the form and saved keeps every field of its rows.</summary>
     [Fact]
     public async System.Threading.Tasks.Task EveryFieldOfATableByRowsIsSaved()

@@ -301,7 +301,7 @@ public class WebDesignTests : IClassFixture<WebApp>
     }
 
     /// <summary>An automatic number (api/Component/SaveStdAutoId) and a standard tree (SaveStdTree) are each listed under
-    /// their own kind only (GetStdAll); the number's parts give its sample and the tree reads back its items.</summary>
+    /// their own kind only (GetStdAll); the number's parts give its sample (with the user's login too) and the tree reads back its items.</summary>
     [Fact]
     public async Task AnAutoIdAndATreeAreListedUnderTheirKind()
     {
@@ -310,6 +310,8 @@ public class WebDesignTests : IClassFixture<WebApp>
         var id = await WebApp.Post(c, "/api/Component/SaveStdAutoId", new[] { ("id", "0"), ("name", "OrderNo"), ("parent", "0"), ("pattern", ""), ("reuse", "0"), ("otherCanUpd", "true") }.Concat(parts).ToArray());
         Assert.True(0 == (int)id["ret"], id.ToString());
         Assert.Equal("PO-0001", (string)(await WebApp.Post(c, "/api/Component/GetStdAutoIdSample", parts.Prepend(("id", "0")).ToArray()))["data"]["value"]);
+        var login = new[] { parts[0], parts[1], ("parts[1].PartType", "2"), ("parts[1].SysVar", "10"), ("parts[2].PartType", "4"), ("parts[2].NumLen", "4") }; // with the user's login, a system variable (DBHelper.GetSysVar)
+        Assert.Equal("PO-Admin0001", (string)(await WebApp.Post(c, "/api/Component/GetStdAutoIdSample", login.Prepend(("id", "0")).ToArray()))["data"]["value"]);
         var tree = await WebApp.Post(c, "/api/Component/SaveStdTree", ("id", "0"), ("name", "Regions"), ("parent", "0"), ("ds.DsType", "0"), ("style", "0"),
             ("items[0].Id", "1"), ("items[0].Name", "North"), ("items[0].Children[0].Id", "11"), ("items[0].Children[0].Name", "Hills"));
         Assert.True(0 == (int)tree["ret"], tree.ToString());

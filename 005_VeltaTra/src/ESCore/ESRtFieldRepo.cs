@@ -367,16 +367,17 @@ public class ESRtFieldRepo : BOSet
     /// <summary>
     /// The fields of rtId that a new case fills by itself (automatic numbers, signatures and
     /// the other standards bound to the field); fldsHasAuth, when given, limits them to the fields
-    /// the user may fill. A batch leaves out the standards that read the current values again.
+    /// the user may fill ("*": every field). A batch leaves out the standards that read the current values again.
     /// </summary>
     internal List<CESType_FldInitOnNewCase> GetFldsTobeInitialized_(string rtId, string fldsHasAuth, bool isBatch)
     {
         List<CESType_FldInitOnNewCase> re = new List<CESType_FldInitOnNewCase>();
-        foreach (ESRtField f in GetAllFldsInTmp(rtId))
+        foreach (ESRtTable t in new ESDCore.ESRtTableRepo().GetAll_Local(rtId, m_oDba))
+        foreach (ESRtField f in t.Fields)
         {
             if (f.FldStdList.Count == 0)
                 continue;
-            if (!string.IsNullOrEmpty(fldsHasAuth) && !Pubfunc.f_itemExists(f.Id.ToString(), fldsHasAuth, ","))
+            if (!string.IsNullOrEmpty(fldsHasAuth) && fldsHasAuth != "*" && !Pubfunc.f_itemExists(f.Id.ToString(), fldsHasAuth, ","))
                 continue;
             ESRtFldStd s = f.FldStdList[0];
             if (isBatch && s.StdValRefresh)
@@ -384,7 +385,7 @@ public class ESRtFieldRepo : BOSet
             re.Add(new CESType_FldInitOnNewCase
             {
                 rttId = f.RttId, rtfId = f.Id, stdType = s.StdType, stdName = s.StdName, baseType = f.BaseType,
-                builtInId = s.StdId, stdValRefresh = s.StdValRefresh ? 1 : 0, headMark = f.HeadMark, l = f.L, d = f.D
+                builtInId = s.StdId, stdValRefresh = s.StdValRefresh ? 1 : 0, headMark = f.HeadMark, style = (int)t.Style, l = f.L, d = f.D
             });
         }
         return re;

@@ -2474,7 +2474,8 @@ create table if not exists ES_RTF_STD (
   StdValRefresh int,
   FilterNoMatch int,
   StdName varchar(200),
-  LinkRtId text
+  LinkRtId text,
+  AutoIdGen int
 )
 ;
 create table if not exists ES_RTF_IDBIND (

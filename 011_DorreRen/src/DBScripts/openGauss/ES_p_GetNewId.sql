@@ -34,6 +34,27 @@ begin
 end
 $$
 ;
+-- ES_p_AutoIdNum(stdId, prefix, n): reserves n numbers of automatic number stdId under prefix (ESStdAutoIdRepo._GenerateNewId,
+-- before its transaction writes them to ES_IdUsed): ES_IdRec's MaxNum of (StdId, Prefix) moves on by n, the row made when there
+-- is none; answers one row with the counter before the move. The standard's lock keeps two first calls from making two rows.
+create or replace function ES_p_AutoIdNum(p_stdId int, p_prefix varchar, p_n int)
+returns table (oldMaxNum int)
+language plpgsql
+as $$
+declare
+  v_max int;
+begin
+  perform pg_advisory_xact_lock(p_stdId);
+  update ES_IdRec set MaxNum = coalesce(MaxNum, 0) + p_n, GenDate = localtimestamp where StdId = p_stdId and Prefix = p_prefix
+  returning MaxNum - p_n into v_max;
+  if not found then
+    v_max := 0;
+    insert into ES_IdRec (StdId, Prefix, MaxNum, GenDate) values (p_stdId, p_prefix, p_n, localtimestamp);
+  end if;
+  return query select v_max;
+end
+$$
+;
 -- ES_p_newSession(computer, ip, appDb, userId, loginType, openId, authToken, authTokenExpire, serverName): a new session
 -- of the user in the application whose Db is appDb (ESSessionRepo.BeginOne, on ESSystem): its id from the session-id
 -- counter (ES_SysId 14), its ES_SesLog row with the application (ES_Application by its Db), the user's login and name

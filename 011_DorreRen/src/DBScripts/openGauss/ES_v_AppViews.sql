@@ -577,8 +577,14 @@ from ES_RtfLink l left join ES_Tmp t on t.RtId = l.RtId
 ;
 create or replace view ES_v_rtfmatchonsamefld as select * from ES_Rtfs
 ;
+-- The template's fields with their table field's and data type's settings, and the field's standard (StdId, StdType):
+-- its AutoIdGen and StdMia (ES_RTF_STD) and its StdName (ES_FillStd); no column holds a template field's SpecialBaseType.
 create or replace view ES_v_rtfs as select r.RtfId, r.RtId, r.SheetId, r.FldId, r.RttId, r.RtfNo, r.DataRng, r.Rf, r.Rt, r.Cf, r.Ct, d.DtName || '.' || f.FldName as FullName, r.FldAlias, r.HeadMark, f.FldName as FldName, f.RealName as RealName, f.BaseType as BaseType, f.L as L, f.D as D, f.IfPk as IfPk, f.InnerType as InnerType, r.UpdTime, r.IfHidden, r.OrdNo, r.OrdType, r.GrpNo, r.GrpOrdType, r.GrpSortFlds, r.DataFormat, r.DFApplyToStdList, f.DataType as DataType, f.DtId as DtId, f.FldNo as FldNo, f.IsIdentity as IsIdentity, f.PicType as PicType, r.RtName, d.DtName as DtName, r.State, r.Style, f.DataEncrypt as DataEncrypt, r.StdId, r.OccurNo, r.IsIndex, r."notnull", r.NoClear, r.Locked, r.FldPrompt, r.FillPrompt, r.LinkType, r.LinkRtFld, r.TreeFilter, r.TreeFilterSpec, r.ListGrpSpec, r.TreeSeparateFill, r.StdLstIsMultiSel, r.ListFill, r.Overprint, r.NotPrint, r.IsFindFld, r.LogUpd, r.IsMerge, r.InExprWfLink, r.InExprTmpLock, r.InExprTmpNotice, r.ListFillSpec, r.LinkRt, r.LinkFld, r.StdValRefresh, r.FldSpecial, r.StdType, r.InputFingerPrint, r.RtnTypeOnFpMatched, r.RtnOnFpMatched, r.RtnOnFpMatchFail, r.ScopeOfFpMatch, r.RtfIdForFpMatch, r.FldMeanForFpMatch, r.LinkOpSpec, r.FpTmpSource, r.FpTmpDtId, r.FpTmpFldId, r.ShowFldId, r.MergeDependFld, f.IsVirtual as IsVirtual, r.LinkId, r.ScenarioType, r.TId, r.RtId1, r.RtName1, r.NotNullCond, r.NotNullSpec, r.NotNullDistinct, f.DataDecrypt as DataDecrypt
- , dm.IsUrl, dm.FileSizeLimit, dm.FileExt, dm.TimeFmt, dm.AutoCompress from ES_Rtfs r left join ES_DataField f on f.FldId = r.FldId left join ES_DataTable d on d.DtId = f.DtId left join ES_DataDomain dm on dm.DomainName = f.DataType
+ , dm.IsUrl, dm.FileSizeLimit, dm.FileExt, dm.TimeFmt, dm.AutoCompress
+ , s.AutoIdGen, fs.StdName, s.StdMia, null::int as SpecialBaseType
+ from ES_Rtfs r left join ES_DataField f on f.FldId = r.FldId left join ES_DataTable d on d.DtId = f.DtId left join ES_DataDomain dm on dm.DomainName = f.DataType
+ left join lateral (select s.AutoIdGen, s.StdMia from ES_RTF_STD s where s.RtfId = r.RtfId and s.StdId = r.StdId order by s.No limit 1) s on true
+ left join ES_FillStd fs on fs.StdId = r.StdId
 ;
 -- Every column of ES_RTF_STD, ES_BITables.sql's too (it remakes this view as select * before this script runs),
 -- with the standard's StdName from ES_FillStd, which nothing writes in ES_RTF_STD.
@@ -753,7 +759,12 @@ create or replace view ES_v_tmpacluser as
 ;
 create or replace view ES_v_tmpacluser_r as select * from ES_v_tmpacluser
 ;
-create or replace view ES_v_tmpacluser_rf as select * from ES_Acl
+-- The fields a user may fill and those hidden from him, and his rights on the cases (cESM, cACMgr): the rows of ES_v_tmpacluser
+-- (the user's by himself and by his roles), CU (may create or update: the fields of a new case are filled by it) from C and U.
+create or replace view ES_v_tmpacluser_rf as
+  select a.AuthId, a.ObjId, a.AuthBy, a.UserId, a.RoleId, a.DeptScope, a.DeptIds, a.R, a.Export, a.ExportList, a.C, a.U, a.D, a.ReadScope, a.PartInProc, a.FillBySub, a.FillBySuper, a.SelfUpd, a.Prt, a.SaveLocal, a.FillFlds, a.HiddenFlds, a.ByFlds, a.ExpDesc, a.ExpSpec, a.ExpDts, a.ExpJoinCond, a.Lock, a.Unlock, a.InitData, a.DeleteDetails, a.InitPic, a.CreateWord, a.CanWatchWfProc, a.RelaDoc, a.batchUpd, a.UpdTime, a.RoleName, a.UserName, a.AccState, a.RtId::text as RtId,
+  case when coalesce(a.C, 0) > 0 or coalesce(a.U, 0) > 0 then 1 else 0 end as CU, a.W, a.Oper, a.Dgn, a.StdId, a.ObjName, a.ObjType, a.CmdId, a.CmdName, a.MobilePhone, a.TName
+  from ES_v_tmpacluser a
 ;
 create or replace view ES_v_tmpclass as select * from ES_TmpClass
 ;
