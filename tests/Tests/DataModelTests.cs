@@ -19,11 +19,13 @@ public class DataModelTests
         while (!File.Exists(Path.Combine(dir, "Program.slnx"))) dir = Path.GetDirectoryName(dir);
         dir = Path.Combine(dir, "011_DorreRen", "src", "DBScripts", "openGauss");
         TestDb.Fresh(database);
-        using (var c = new NpgsqlConnection(TestDb.ConnString(database) + ";Search Path=esapp1"))
+        // ESSystem's tables first, as the installer makes them before an application (its views read some).
+        foreach (var (schema, files) in new[] { ("essystem", new[] { "ES_SysTables" }), ("esapp1", new[] { "ES_AppTables", "ES_v_AppViews", "ES_p_GetNewId", "data_App" }) })
         {
+            using var c = new NpgsqlConnection(TestDb.ConnString(database) + ";Search Path=" + schema);
             c.Open();
-            new NpgsqlCommand("create schema esapp1", c).ExecuteNonQuery();
-            foreach (string f in new[] { "ES_AppTables", "ES_v_AppViews", "ES_p_GetNewId", "data_App" })
+            new NpgsqlCommand("create schema " + schema, c).ExecuteNonQuery();
+            foreach (string f in files)
                 foreach (string s in File.ReadAllText(Path.Combine(dir, f + ".sql")).Split("\n;\n"))
                     if (s.Split('\n').Any(l => l.Trim() != "" && !l.TrimStart().StartsWith("--")))
                         new NpgsqlCommand(s, c).ExecuteNonQuery();

@@ -65,6 +65,44 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.True(0 == (int)added["ret"], added.ToString());
         var list = await WebApp.Post(c, "/api/TmpDesign/GetRuleList", ("rtid", rtId));
         Assert.Contains("QtyPositive", list["data"]["esRules"].Select(r => (string)r["ruleName"]));
+        var rules = new BRARIMEX.Core.RuleBase.cRuleBaseRepo(); // the template's update rules as a form of it reads them (WebBookRepo.GetTmpDesignInfo)
+        rules.Connect(_app.St);
+        var upd = rules.GetAll(new ESMetaDLL.Core20.CESType_FilterRule { rtIds = rtId, RuleType = "", SuperRuleType = 2 }).Cast<cRuleBase>().Single();
+        Assert.Equal(("QtyPositive", dt), (upd.RuleName, upd.DtNameDest));
+    }
+
+    /// <summary>A procedure rule (TmpDesign/SaveRuleProcedure) whose output parameter fills Qty is read back (GetRuleProcedure)
+    /// with its name, its destination table and its parameter's field.</summary>
+    [Fact]
+    public async Task AProcedureRuleSavedIsReadBackWithItsTableAndParameter()
+    {
+        var c = await _app.LoggedIn();
+        var (rtId, table) = await NewTmp(c, "ProcTpl");
+        int qty = (int)table["fields"].Single(f => (string)f["name"] == "Qty")["id"];
+        string rule = new JObject { ["RuleName"] = "QtyByProc", ["RttIdDest"] = table["id"], ["SqlObjectInfo"] = new JObject { ["Name"] = "es_p_qty" },
+            ["ParamSet"] = new JArray(new JObject { ["Name"] = "q", ["DataType"] = "int", ["IsOutput"] = true, ["FillItem"] = new JObject { ["RtfIdDest"] = qty } }) }.ToString();
+        var saved = await WebApp.Post(c, "/api/TmpDesign/SaveRuleProcedure", ("rtId", rtId), ("ruleId", ""), ("ruleType", ((int)Enum_RuleType.eRuleProcedureQry).ToString()),
+            ("rule", System.Web.HttpUtility.UrlEncode(rule)), ("conds", "[]"), ("tabs", "[]"), ("fillMannerInfo", "{}"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        string ruleId = (string)TestDb.Scalar("es_web", $"select RuleId from esapp1.ES_Rules where RtId = '{rtId}' and RuleName = 'QtyByProc'");
+        var read = await WebApp.Post(c, "/api/TmpDesign/GetRuleProcedure", ("ruleId", ruleId), ("rtId", rtId), ("ruleType", ((int)Enum_RuleType.eRuleProcedureQry).ToString()));
+        Assert.True(0 == (int)read["ret"], read.ToString());
+        var got = read["data"]["rule"];
+        Assert.Equal(("QtyByProc", (string)table["name"], "Qty"), ((string)got["ruleName"], (string)got["dtNameDest"], (string)got["paramSet"].Single()["fillItem"]["fldName"]));
+    }
+
+    /// <summary>A text-message fill command saved on a template's table (Module/SaveSmFill) is read back with the template
+    /// (GetSmFill) under its name.</summary>
+    [Fact]
+    public async Task ATextMessageFillCommandSavedIsReadBackByName()
+    {
+        var c = await _app.LoggedIn();
+        var (rtId, table) = await NewTmp(c, "SmsTpl");
+        string spec = table["id"] + "," + string.Join(",", table["fields"].Select(f => (string)f["id"]));
+        var saved = await WebApp.Post(c, "/api/Module/SaveSmFill", ("cmdId", "0"), ("rtId", rtId), ("cmd", "ORDER"), ("spec", spec), ("t", ";"), ("r", "/"), ("f", ","));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var read = await WebApp.Post(c, "/api/Module/GetSmFill", ("rtId", rtId));
+        Assert.Equal("ORDER", (string)read["data"]["fill"]["name"]);
     }
 
     /// <summary>A workflow drawn in the designer, "Fill" then "Check" with a blue line between them, saved (api/TmpDesign/SaveWorkFlow);

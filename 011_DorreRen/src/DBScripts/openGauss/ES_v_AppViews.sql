@@ -7,7 +7,26 @@ create or replace view ES_v_acldept as
 select a.AuthId, a.DeptId, a.ObjId, a.UpdTime, d.DeptName::text as DeptName
 from ES_AclDept a left join ES_Dept d on d.DeptId = a.DeptId
 ;
-create or replace view ES_v_allupdrules as select * from ES_RuleUpd
+-- Every rule but the query kinds (query, procedure query, web API reader, CAX query, calculation, data check, simple query),
+-- with the destination its own table holds: the data table (with its data source and transactions) or the template.
+create or replace view ES_v_allupdrules as
+select r.RuleId, q.DtIdDest, d.DtName::text as DtName, r.UpdTime, r.RtId::text as RtId, r.RuleName::text as RuleName, r.RuleDesc, r.RuleType,
+  r.RuleSpec, r.AppOrder, r.Op::text as Op, r.FilterCond, r.DbType, r.TIds::text as TIds, r.CreTime, r.CreUId, r.CreUName::text as CreUName, r.UpdUId,
+  r.UpdUName::text as UpdUName, r.Ver, r.UseIsNull, d.DsId, d.SupportTrans as UseTrans, q.RtIdDest::text as RtIdDest, null::int as IsRollback,
+  r.NotAddRcIdRel, r.AppHide, r.AppMenu, r.AppVBA, q.DistinctFromSelf, r.UpdTmpCase, d.DtName::text as DtNameDest, r.UpdWfHisData, r.NotTriggerWi,
+  r.RuleRemark::text as RuleRemark, r.ReSave, r.ExecCond::text as ExecCond, null::int as FldIdDest, null::int as RefType, null::int as WftId
+from ES_Rules r left join (
+    select RuleId, DtIdDest, null::varchar(20) as RtIdDest, null::int as DistinctFromSelf from ES_RuleUpd
+    union all select RuleId, DtIdDest, RtIdDest, DistinctFromSelf from ES_RuleInsDetail
+    union all select RuleId, DtIdDest, RtIdDest, null from ES_RuleDelDetail
+    union all select RuleId, DtIdDest, null, DistinctFromSelf from ES_RuleInsDT
+    union all select RuleId, null, RtIdDest, DistinctFromSelf from ES_RuleNewCase
+    union all select RuleId, null, RtIdDest, null from ES_RuleDelCase
+    union all select RuleId, null, RtIdDest, DistinctFromSelf from ES_RuleNewWord
+    union all select RuleId, null, null, DistinctFromSelf from ES_RuleWebApiWriter
+  ) q on q.RuleId = r.RuleId
+  left join ES_DataTable d on d.DtId = q.DtIdDest
+where r.RuleType not in (0, 11, 13, 15, 17, 18, 19)
 ;
 create or replace view ES_v_attchfld as select a.*, r.DtId, b.FldId, d.DtName || '.' || a.Name as FullName
   from ES_AttchFld a left join ES_Rtts r on r.RttId = a.RttId left join ES_DataTable d on d.DtId = r.DtId left join ES_Rtfs b on b.RtfId = a.BindRtfId
@@ -418,7 +437,13 @@ create or replace view ES_v_roleacl as select * from ES_Acl
 ;
 create or replace view ES_v_roleclass as select * from ES_RoleClass
 ;
-create or replace view ES_v_rtfidbind as select * from ES_Rtfs
+-- The template fields' automatic-number parts bound to a field (ES_RTF_IDBIND), with the field's template and table and
+-- the part's kind; dropped first, as a database made before has ES_Rtfs's columns in it.
+drop view if exists ES_v_rtfidbind
+;
+create view ES_v_rtfidbind as
+select b.StdId, b.RtfId, b.PartId, b.BindRtfId, b.BindRttId, r.RtId, r.RttId, p.PartType
+from ES_RTF_IDBIND b left join ES_Rtfs r on r.RtfId = b.RtfId left join ES_IdPart p on p.StdId = b.StdId and p.PartId = b.PartId
 ;
 create or replace view ES_v_rtflink as
 select l.RtfId, l.RtId, l.No, l.Url, l.Para, l.EditMode, l.LinkIgnoreFill, l.OpCond, l.CheckAuth, l.CloseOriCase, l.SaveOriCase,
@@ -473,7 +498,13 @@ create or replace view ES_v_rulenewword as
 select d.RuleId, d.RtIdDest, d.DistinctFromSelf, d.IfQuickOpen, d.UpdTime, t.RtName::text as RtNameDest
 from ES_RuleNewWord d left join ES_Tmp t on t.RtId = d.RtIdDest
 ;
-create or replace view ES_v_ruleprocedure as select * from ES_RuleProcedure
+create or replace view ES_v_ruleprocedure as
+select p.RuleId, p.RttIdDest, p.SDts, p.JoinCond, p.HInterval, p.IntervalUnit, p.StartCondText, p.StartCondSpec, p.StopCondText, p.StopCondSpec,
+  p.StopCondJudgeAt, p.ProcedureName, p.SqlObjectType, p.RecordsetCols, p.IfClearDataFld, p.IfDelRow, p.FillIfNotMatch, p.FillAtTop,
+  p.DistinctFromSelf, r.UpdTime, r.RtId::text as RtId, r.RuleName, r.RuleDesc, r.RuleType, r.RuleSpec, r.AppOrder, r.Op, r.FilterCond, r.TIds,
+  r.CreTime, r.CreUId, r.CreUName, r.UpdUId, r.UpdUName, r.Ver, r.UseIsNull, r.RuleRemark, r.UnFilterBeforeClear, r.AppHide, r.AppMenu, r.AppVBA,
+  r.ExecCond, dt.DtName::text as DtName, t.Style
+from ES_RuleProcedure p join ES_Rules r on r.RuleId = p.RuleId left join ES_Rtts t on t.RttId = p.RttIdDest left join ES_DataTable dt on dt.DtId = t.DtId
 ;
 create or replace view ES_v_ruleqry as
 select r.RuleId, r.RtId, r.RuleName, r.RuleDesc, r.RuleType, r.RuleSpec, r.AppOrder, r.Op, r.FilterCond, r.DbType, r.TIds, r.CreTime, r.CreUId, r.CreUName,
@@ -518,7 +549,11 @@ create or replace view ES_v_seslog as select * from ES_SesLog
 ;
 create or replace view ES_v_sessionuser as select * from ES_SesLog
 ;
-create or replace view ES_v_smcmdfill as select * from ES_SmFill
+-- The command's name, type and application are ESSystem's (ES_SmCmd, ES_Application), where the command is saved.
+create or replace view ES_v_smcmdfill as
+select f.CmdId, f.RtId, f.Spec, f.SepaT, f.SepaR, f.SepaF, f.UpdTime, c.AppId, c.CmdName::text as CmdName, c.CmdType, c.CmdDesc::text as CmdDesc,
+  a.Db::text as Db
+from ES_SmFill f left join ESSystem.ES_SmCmd c on c.CmdId = f.CmdId left join ESSystem.ES_Application a on a.appId = c.AppId
 ;
 create or replace view ES_v_smq as select * from ES_SmQSend
 ;
@@ -810,7 +845,9 @@ create or replace view ES_v_wxworkitems as select w.PiId, coalesce(l.PrevWiId, '
 ;
 create or replace view ES_v_Rtf_PropBind as select * from ES_Rtf_PropBind
 ;
-create or replace view ES_v_RuleProcedureParam as select * from ES_RuleProcedureParam
+create or replace view ES_v_RuleProcedureParam as
+select p.RuleId, p.Name, p.DataType, p.L, p.D, p.IsOutput, p.InputExpr, p.Num, p.RtfIdDest, p.UpdTime, f.FldName::text as FldName, f.BaseType
+from ES_RuleProcedureParam p left join ES_Rtfs r on r.RtfId = p.RtfIdDest left join ES_DataField f on f.FldId = r.FldId
 ;
 create or replace view ES_v_WfLink as select l.*, w.RtId from ES_WfLink l join ES_WorkFlow w on w.PId = l.PId
 ;
