@@ -248,11 +248,11 @@ public class ESSmCmdFillRepo : BOSet
         {
             return false;
         }
-        // A new command gets its id from the system id sequence and the app id of the current
-        // login before it is written.
+        // A new command gets its id from ESSystem's id sequence (ES_SmCmd is ESSystem's, as for
+        // the query commands) and the app id of the current login before it is written.
         if (!x.ExistsInDB)
         {
-            x.CmdId = DBHelper.GetSysId(this.m_oDba, CESEnum_SysId.SysIdSmCmdId);
+            x.CmdId = DBHelper.GetSysId(m_oConnState, CESEnum_SysId.SysIdSmCmdId, 1, "ESSystem");
             x.AppId = m_oConnState.loginInfo.appId;
         }
         x.RefreshDesigner_(m_oConnState);
