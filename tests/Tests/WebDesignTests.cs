@@ -275,7 +275,8 @@ public class WebDesignTests : IClassFixture<WebApp>
         string newId = (string)(await Finished(c, key))["name"];
         Assert.NotEqual(rtId, newId);
         var read = await WebApp.Post(c, "/api/TmpDesign/GetDataFlds", ("RtId", newId));
-        Assert.Equal(new[] { "Item", "Qty" }, read["data"].Single()["fields"].Select(f => (string)f["name"]).ToArray());
+        // The fields come in the rows' order in ES_Rtfs, which the repository leaves to the database (no order by).
+        Assert.Equal(new[] { "Item", "Qty" }, read["data"].Single()["fields"].Select(f => (string)f["name"]).Order().ToArray());
     }
 
     /// <summary>A right on a query saved by the designer (api/Module/SaveQryAuth) is read back with the user's name
