@@ -459,11 +459,20 @@ select i.ItemId, i.KPId, i.FldId, i.ItemType, i.StaticType, i.GrpType, i.OrdNum,
   f.BaseType, f.DtId
 from ES_MbKpiItem i left join ES_DataField f on f.FldId = i.FldId left join ES_DataTable d on d.DtId = f.DtId
 ;
-create or replace view ES_v_mblistitemgrid as select * from ES_MbListItemGrid
+-- A grid list item's columns (MbListItemGridRepository) with their field's name: on a template's list the template's field
+-- (ES_Rtfs), on a query's list (ForQry) a data field.
+create or replace view ES_v_mblistitemgrid as
+select g.ListItemId, g.FldIndex, g.TabId, g.FldId, f.FldName::text as FldName, g.UpdTime
+from ES_MbListItemGrid g left join ES_Rtfs r on r.RtfId = g.FldId left join ES_DataField f on f.FldId = r.FldId
 ;
-create or replace view ES_v_mblistitemgridforqry as select * from ES_MbListItemGrid
+create or replace view ES_v_mblistitemgridforqry as
+select g.ListItemId, g.FldIndex, g.TabId, g.FldId, f.FldName::text as FldName, g.UpdTime
+from ES_MbListItemGrid g left join ES_DataField f on f.FldId = g.FldId
 ;
-create or replace view ES_v_mbmenurangefuncitem as select * from ES_MbMenuRangeFuncItem
+-- A menu section's function items (MbMenuRangeFuncItemRepo) with their section's title.
+create or replace view ES_v_mbmenurangefuncitem as
+select i.ItemId, i.MRId, i.RtId, i.Name, i.Act, i.Link, i.Style, i.IconProp, m.Title as RangeTitle, i.OrdNum, i.Icon
+from ES_MbMenuRangeFuncItem i left join ES_MbMenuRange m on m.MRId = i.MRId
 ;
 create or replace view ES_v_mbmenurangelist as
 select l.MRId, l.FuncId, l.RecNum, l.Title, f.LinkId::text as LinkId, l.ShowType, f.LinkName
