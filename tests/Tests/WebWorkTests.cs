@@ -423,6 +423,46 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.Equal(new[] { "2:1:True", "1:1:False" }, auth.Select(a => $"{a["userOrRole"]}:{a["userId"]}:{a["c"]}").ToArray());
     }
 
+    /// <summary>Repository Harbourworks, the Admin its manager: a user grant saved on Drawings (SaveDMFolderAcl) is stored
+    /// and listed; Reports, inheriting the root's grant to rolf, is in rolf's tree and its document opens for him; nils, with
+    /// no right, sees no document of it listed or found; the Admin's listing with sub-folders gives it; a check-out
+    /// undone and a rename leave Open giving the file server's document under its new name.</summary>
+    [Fact]
+    public async Task AFoldersGrantIsSavedAndInheritedAndADocumentIsHiddenFromAUserWithNoRight()
+    {
+        string tmp = Path.Combine(Path.GetTempPath(), "web-dmacl-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", tmp);
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMREPOSITORY(REPOSITORY_ID,NAME,SERVER,PORT,PHYPATH,FOLDER_ID,SetFileReadOnly) values (60,'Harbourworks','127.0.0.1',8888,'/dm/harbour',60,0)");
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMFOLDER(FOLDER_ID,FOLDER_NAME,PARENT_FOLDER_ID,PATH_ID,PATH_NAME,FOLDER_LEVEL,INHERIT_SUPER,REPOSITORY_ID) values (60,'Harbourworks',0,'.60.','Harbourworks',1,0,60)");
+        TestDb.Scalar("es_web", "update esapp1.ES_SysId set MaxId = 60 where IdName = 48");
+        int rolf = NewUser(_app.St, "rolf"), nils = NewUser(_app.St, "nils");
+        var c = await _app.LoggedIn();
+        Ok(await WebApp.Post(c, "/api/DM/SetRepoAdmin", ("repoId", "60"), ("userIds", "1")));
+        string drawings = (string)Ok(await WebApp.Post(c, "/api/DM/CreateFolder", ("fid", "60"), ("folderName", "Drawings")))["data"]["id"];
+        string reports = (string)Ok(await WebApp.Post(c, "/api/DM/CreateFolder", ("fid", "60"), ("folderName", "Reports")))["data"]["id"];
+        string grant = $"[{{\"UserOrRole\":1,\"UserId\":{rolf},\"R\":true,\"DeptIds\":\"\"}}]";
+        foreach (string fid in new[] { "60", drawings })
+            Ok(await WebApp.Post(c, "/api/DM/SaveDMFolderAcl", ("fid", fid), ("isInheritance", "false"), ("auth", grant)));
+        Assert.Contains(Ok(await WebApp.Post(c, "/api/DM/GetDMFolder", ("fid", drawings)))["data"]["f"]["auth"], a => (int)a["userId"] == rolf);
+        Ok(await PostFile(c, "/api/DM/UploadNew", "the harbour report", ("fid", reports)));
+        string docId = (string)Ok(await WebApp.Post(c, "/api/DM/AddFile", ("fid", reports), ("fn", "spec.txt"), ("type", "0"), ("name", "Report"), ("chkout", "false")))["data"]["docId"];
+        Assert.Contains(Ok(await WebApp.Post(c, "/api/DM/GetDocs", ("fid", "60"), ("subDir", "1"), ("pageId", "1"), ("pageSize", "10")))["data"]["docs"], d => (string)d["id"] == docId);
+        Ok(await WebApp.Post(c, "/api/DM/CheckOut", ("docId", docId)));
+        Ok(await PostFile(c, "/api/DM/Upload", "discarded", ("docId", docId)));
+        Ok(await WebApp.Post(c, "/api/DM/CancelCheckOut", ("docId", docId)));
+        Ok(await WebApp.Post(c, "/api/DM/RenameDoc", ("list[0].DocId", docId), ("list[0].DocName", "Report"), ("list[0].FilenameUser", "report.txt")));
+        var opened = await c.PostAsync($"/api/DM/Open?docId={docId}", null);
+        Assert.Equal(("the harbour report", "report.txt"), (await opened.Content.ReadAsStringAsync(), opened.Content.Headers.ContentDisposition.FileName));
+
+        c = await _app.LoggedIn(rolf, "rolf");
+        Assert.Contains(Ok(await WebApp.Post(c, "/api/DM/GetFolders"))["data"]["treeData"], f => (string)f["id"] == reports);
+        Assert.Equal("the harbour report", await (await c.PostAsync($"/api/DM/Open?docId={docId}", null)).Content.ReadAsStringAsync());
+        c = await _app.LoggedIn(nils, "nils");
+        Assert.Empty(Ok(await WebApp.Post(c, "/api/DM/GetDocs", ("fid", reports), ("subDir", "0"), ("pageId", "1"), ("pageSize", "10")))["data"]["docs"]);
+        Assert.Empty(Ok(await WebApp.Post(c, "/api/DM/GetDocs", ("query", "1"), ("dn", "%Report%"), ("pageId", "1"), ("pageSize", "10")))["data"]["docs"]);
+        Directory.Delete(tmp, true);
+    }
+
     /// <summary>A shared folder on a file server, granted to the user as the console grants it (NFSFolderRepo.SetAcl), is
     /// listed by its name (Nfs/GetServers) and browsed (Nfs/List).</summary>
     [Fact]

@@ -476,7 +476,7 @@ namespace EsWeb.Controllers
             string tempFileName = "";
             if (ver == -1)
             {
-                if (!System.IO.File.Exists(doc.LocalPath) || doc.Revision != doc.LocalRevision)
+                if (!System.IO.File.Exists(doc.LocalPath) || doc.Revision != doc.LocalRevision || doc.CheckoutById != st.loginInfo.userId)
                 {
                     if (!r.DownLoad(doc, sesWorkDir, true, false))
                     {
@@ -2893,7 +2893,7 @@ namespace EsWeb.Controllers
                                 }
 
                                 string fullFilePath = "";
-                                if (!System.IO.File.Exists(doc.LocalPath) || doc.Revision != doc.LocalRevision)
+                                if (!System.IO.File.Exists(doc.LocalPath) || doc.Revision != doc.LocalRevision || doc.CheckoutById != st.loginInfo.userId)
                                 {
                                     if (!dr.DownLoad(doc, GetWorkDir(), true, false))
                                     {

@@ -60,7 +60,8 @@ public enum Enum_Auto
 
 public enum CESEnum_AuthType
 {
-    ESAUTH_TYPE_USER, ESAUTH_TYPE_DEPT,
+    // a folder grant's USER_OR_ROLE (ESDmAuth: 0 role, 1 user, 2 manager); a department is none of them
+    ESAUTH_TYPE_USER = 1, ESAUTH_TYPE_DEPT = 3,
 }
 
 public enum CESEnum_definedOpType

@@ -1148,7 +1148,7 @@ namespace DataModel
                         //先删除临时表
                         //临时表名称取6位随机数（如果被占用被创建的表会抛异常）
                         tempFolderTable = "##DmFolder" + Pubfunc.RandomNumber(6);
-                        if (dba.DBMSType == DBMSTypes.ES_DB_ORACLE || dba.DBMSType == DBMSTypes.ES_DB_POSTGRESQL)
+                        if (dba.DBMSType == DBMSTypes.ES_DB_ORACLE || dba.DBMSType == DBMSTypes.ES_DB_POSTGRESQL || dba.DBMSType == DBMSTypes.OpenGauss)
                         {
                             tempFolderTable = "\"" + tempFolderTable + "\"";
                         }
@@ -1223,7 +1223,7 @@ namespace DataModel
                 else
                 {
                     dataFilter = "select a.* from ES_V_DMDOC a, ES_V_DMFOLDER_WITHAUTH b where a.FOLDER_ID = b.FOLDER_ID and a.FOLDER_ID = "
-                        + folderId.ToString() + " and b.USER_ID = ? " ;
+                        + folderId.ToString() + " and b.USER_ID = ? and (b.R > 0 or " + (useOnlineDm ? "b.OnlineR > 0" : "1=2") + ") ";
                     curParams.SetInt(0, "USER_ID", userId);
                 }
 
@@ -1301,7 +1301,7 @@ namespace DataModel
                 string strPath1;
                 string typeStr = "";
 
-                string sql_p = "a.FOLDER_ID in (select b.FOLDER_ID from ES_V_DMFOLDER_WITHAUTH b where b.User_Id = ? and b.REPOSITORY_ID = a.REPOSITORY_ID)";
+                string sql_p = "a.FOLDER_ID in (select b.FOLDER_ID from ES_V_DMFOLDER_WITHAUTH b where b.User_Id = ? and b.REPOSITORY_ID = a.REPOSITORY_ID and b.R > 0)";
                 int typePos = 0;
                 curParams.SetInt(typePos, "USER_ID", findCond.UserId);
                 // Parameters are positional. typePos must advance in the same order as the '?'
