@@ -310,7 +310,8 @@ public static class RouteConfig {
 			{
 				FileProvider = new PhysicalFileProvider(
 					 pPath),
-				RequestPath = new PathString("/" + dir)
+				RequestPath = new PathString("/" + dir),
+				ServeUnknownFileTypes = true // a signature's picture is written under its name, which has no extension of its own
 			});
 			Console.WriteLine(string.Format("UseStaticFiles {0}: {1}",dir, pPath));
 		}

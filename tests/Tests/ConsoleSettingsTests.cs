@@ -169,7 +169,7 @@ public class ConsoleSettingsTests
     }
 
     /// <summary>A minimal SMTP listener: answers the test connection, then takes one mail and returns what it got.</summary>
-    static string Smtp(TcpListener listener)
+    internal static string Smtp(TcpListener listener)
     {
         var all = new System.Text.StringBuilder();
         while (true)

@@ -1,9 +1,13 @@
 extern alias EsWeb;
+using System;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using VeltaTra;
 using Xunit;
 
 /// <summary>The web API's system administration, mobile and master-data routes (issue 20).</summary>
@@ -155,5 +159,80 @@ public class WebAdminTests : IClassFixture<WebApp>
     {
         var r = await c.PostAsync(url, new StringContent(json, Encoding.UTF8, "application/json"));
         return JObject.Parse(await r.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>Switches the system admin saves in ESSystem hold in the application: "users may register" (SaveSysOpt, the
+    /// console's global address book on) and SMS login (SaveSmsSetting) show on ESApp1's login page, and a user registers
+    /// there (Reg); over the console's mail settings (on, limit 9), SaveMailSetting keeps the mail on with its limit 3, and a
+    /// user with an address gets a code by mail (GetVerifyCode 2); the login log's "today" and "yesterday" give their day's rows.</summary>
+    [Fact]
+    public async Task SwitchesSavedInESSystemHoldInTheApplication()
+    {
+        TestDb.Scalar("es_web", "update essystem.ES_SysInfo set MaintainUser = 1"); // the global address book: no program here writes it
+        var sys = new ESSysSettingRepo();
+        sys.Connect(_app.St, "ESSystem");
+        Assert.True(sys.SetSmtp(new ESSmtpSetting { UseSmtp = true, SmtpMaxNum = 9, SmtpServer = "127.0.0.1", SmtpPort = 25 }), sys.ErrDescription);
+        var smtp = new TcpListener(IPAddress.Loopback, 0);
+        smtp.Start();
+        _ = Task.Run(() => ConsoleSettingsTests.Smtp(smtp));
+        var c = _app.CreateClient();
+        c.DefaultRequestHeaders.Add("estoken", await c.GetStringAsync("/test/login?db=ESSystem"));
+        WebWorkTests.Ok(await WebApp.Post(c, "/api/SysAdmin/SaveSysOpt", ("timeOut", "0"), ("regUserEnabled", "true")));
+        WebWorkTests.Ok(await WebApp.Post(c, "/api/SysAdmin/SaveSmsSetting", ("ifUse", "true"), ("smsLogin", "true")));
+        WebWorkTests.Ok(await WebApp.Post(c, "/api/SysAdmin/SaveMailSetting", ("smtpServer", "127.0.0.1"), ("smtpPort", ((IPEndPoint)smtp.LocalEndpoint).Port.ToString()),
+            ("emailAddress", "admin@test.local"), ("smtpAuth", "0"), ("useSSL", "false"), ("smtpMaxNum", "3")));
+        var mail = WebWorkTests.Ok(await WebApp.Post(c, "/api/SysAdmin/GetMailSetting"))["data"]["smtpSetting"];
+        Assert.Equal((true, 3), ((bool)mail["useSmtp"], (int)mail["smtpMaxNum"]));
+        TestDb.Scalar("es_web", "insert into esapp1.ES_LoginLog (LogId, OpTime, UserId, UserLogin, UserName) values ('t', now(), 1, 'Admin', 'today')," +
+            " ('y', now() - interval '1 day', 1, 'Admin', 'yesterday'), ('o', now() - interval '40 days', 1, 'Admin', 'older')"); // the app server's logins
+        foreach (var (day, date) in new[] { ("today", DateTime.Now), ("yesterday", DateTime.Now.AddDays(-1)) })
+            Assert.StartsWith(date.ToString("yyyy-MM-dd"), (string)WebWorkTests.Ok(await WebApp.Post(c, "/api/SysAdmin/GetLoginLog", ("dateType", day), ("db", "ESApp1"), ("pageId", "1"), ("pageSize", "10")))["data"]["data"].Single()["optime"]);
+
+        var anyone = _app.CreateClient();
+        var page = WebWorkTests.Ok(await WebApp.Post(anyone, "/api/User/LoginPage", ("app", "ESApp1")))["data"];
+        Assert.True((bool)page["regUserEnabled"], page.ToString());
+        Assert.Contains("sms", page["loginQrs"]["types"].Values<string>());
+        WebWorkTests.Ok(await WebApp.Post(anyone, "/api/User/Reg", ("app", "ESApp1"), ("fst", "Ruth"), ("lst", "Berg"), ("name", "Ruth Berg"), ("un", "ruth"), ("pw", "Ruth-2026")));
+        Assert.NotNull(TestDb.Scalar("es_web", "select 1 from esapp1.ES_User where UserLogin = 'ruth'"));
+        var users = new ESUserRepo();
+        users.Connect(_app.St);
+        var u = new ES.ESUser { Login = "mailed", Name = "mailed", DispName = "mailed", Email = "mailed@test.local" };
+        Assert.True(users.Save(ref u), users.ErrDescription);
+        WebWorkTests.Ok(await WebApp.Post(anyone, "/api/User/GetVerifyCode", ("uid", "mailed"), ("db", "ESApp1"), ("type", "2")));
+        smtp.Stop();
+    }
+
+    /// <summary>A user's own settings: two templates saved as favourites (User/SaveOpt) are listed (GetOpt, GetUserInfo); the
+    /// password is changed twice with the right old one (ChangePw), and "abc" is refused under the rule the system admin
+    /// saves in ESSystem (SaveLoginRule); the profile's mobile and email are saved (SaveInfo, no added property posted); a
+    /// signature "Ilka sign" uploaded and saved with the options is served at its address.</summary>
+    [Fact]
+    public async Task AUsersOwnSettingsAreSavedAndRead()
+    {
+        var st = _app.St;
+        st.loginInfo.userId = 1;
+        st.loginInfo.userName = "Admin";
+        string[] rtIds = { CaseEngineTests.NewTmp(st, out _, name: "Bolts").RtId, CaseEngineTests.NewTmp(st, out _, name: "Nuts").RtId };
+        int id = WebWorkTests.NewUser(st, "ilka");
+        var sa = _app.CreateClient();
+        sa.DefaultRequestHeaders.Add("estoken", await sa.GetStringAsync("/test/login?db=ESSystem"));
+        WebWorkTests.Ok(await WebApp.Post(sa, "/api/SysAdmin/SaveLoginRule", ("pwdMinLen", "6")));
+        var c = await _app.LoggedIn(id, "ilka");
+
+        WebWorkTests.Ok(await WebApp.Post(c, "/api/User/ChangePw", ("oldpw", ""), ("newpw", "first-1")));
+        WebWorkTests.Ok(await WebApp.Post(c, "/api/User/ChangePw", ("oldpw", "first-1"), ("newpw", "second-2")));
+        Assert.NotEqual(0, (int)(await WebApp.Post(c, "/api/User/ChangePw", ("oldpw", "second-2"), ("newpw", "abc")))["ret"]);
+        WebWorkTests.Ok(await WebApp.Post(c, "/api/User/SaveInfo", ("mobile", "5550101"), ("email", "ilka@test.local")));
+        Assert.Equal("5550101 ilka@test.local", TestDb.Scalar("es_web", $"select MobilePhone || ' ' || Email from esapp1.ES_User where UserId = {id}"));
+
+        var pic = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 137, 80, 78, 71 }), "file", "sign.png" } };
+        string path = (string)WebWorkTests.Ok(JObject.Parse(await (await c.PostAsync("/api/User/UploadFile", pic)).Content.ReadAsStringAsync()))["data"]["path"];
+        WebWorkTests.Ok(await WebApp.Post(c, "/api/User/SaveOpt", ("shortCuts[0]", rtIds[0]), ("shortCuts[1]", rtIds[1]),
+            ("signs[0].id", "0"), ("signs[0].name", "Ilka sign"), ("signs[0].path", path)));
+        var saved = WebWorkTests.Ok(await WebApp.Post(c, "/api/User/GetOpt"))["data"];
+        Assert.Equal(rtIds, saved["shortCuts"].Select(s => (string)s["rtId"]));
+        Assert.Equal(rtIds, WebWorkTests.Ok(await WebApp.Post(c, "/api/User/GetUserInfo"))["data"]["shortCuts"].Select(s => (string)s["rtId"]));
+        var sign = saved["signs"].Single();
+        Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/" + ((string)sign["path"]).TrimStart('/').Replace(" ", "%20"))).StatusCode);
     }
 }

@@ -20,7 +20,7 @@ public class WebWorkTests : IClassFixture<WebApp>
     readonly WebApp _app;
     public WebWorkTests(WebApp app) { _app = app; }
 
-    static JObject Ok(JObject r)
+    internal static JObject Ok(JObject r)
     {
         Assert.True(0 == (int)r["ret"], r.ToString());
         return r;
@@ -92,6 +92,10 @@ public class WebWorkTests : IClassFixture<WebApp>
         var again = Rows(await WebApp.Post(admin, "/api/Wi/GetTodo")).Single(r => (string)r["_rcId"] == rcId);
         Ok(await WebApp.Post(admin, "/api/Wi/DoWis", ("dowi.RtId", tmp.RtId), ("dowi.Items[0].RcId", rcId), ("dowi.Items[0].WiId", (string)again["_wiId"])));
         Assert.Contains(Rows(await WebApp.Post(b, "/api/Wi/GetTodo")), r => (string)r["_rcId"] == rcId);
+        // all of B's to-dos marked read (SetRead): none is unread
+        Assert.NotEqual(0, (int)Ok(await WebApp.Post(b, "/api/Wi/GetTodoNum", ("unread", "true")))["data"]["todoCount"]);
+        Ok(await WebApp.Post(b, "/api/Wi/SetRead"));
+        Assert.Equal(0, (int)Ok(await WebApp.Post(b, "/api/Wi/GetTodoNum", ("unread", "true")))["data"]["todoCount"]);
         var steps = Ok(await WebApp.Post(admin, "/api/Wi/ProcessState", ("wiId", (string)again["_wiId"])))["data"]["xml"].ToString();
         Assert.Contains("Fill", steps);
         Assert.Contains("Check", steps);

@@ -128,7 +128,7 @@ namespace ES
 
 
     public class ESUser : BOItem {
-        private const string cstDBPwdSM4 = "<db-pwd-sm4-key>";
+        private const string cstDBPwdSM4 = ESUser1.cstKey_esUserPwd; // the key ESUser1._VerifyPwd checks the password with
 
         public int Id { get; set; }
         internal int Id_0 { get; set; }

@@ -183,7 +183,7 @@ namespace EsWeb.Controllers
             {
                 var userRepo = new ESUserRepo();
                 userRepo.Connect(st);
-                user = userRepo.GetOne(UserId, null, true, false, true, false);
+                user = userRepo.GetOne(UserId, null, true, true, true, false);
                 if (user == null)
                 {
                     EchoError(userRepo);
@@ -230,7 +230,7 @@ namespace EsWeb.Controllers
             {
                 var userRepo = new ESUserRepo();
                 userRepo.Connect(st);
-                user = userRepo.GetOne(UserId, null, true, false, true, false);
+                user = userRepo.GetOne(UserId, null, true, true, true, false);
                 if (user == null)
                 {
                     EchoError(userRepo);

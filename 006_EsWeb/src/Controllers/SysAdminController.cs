@@ -2815,6 +2815,7 @@ namespace EsWeb.Controllers
             opt.NickName = nickName;
             opt.SmtpAuth = smtpAuth;
             opt.UseSSL = useSSL;
+            opt.SmtpMaxNum = smtpMaxNum;
             var msg = "";
             try
             {
@@ -2825,6 +2826,7 @@ namespace EsWeb.Controllers
 
                 var repo = new ESSysSettingRepo();
                 repo.Connect(st, "", "");
+                opt.UseSmtp = repo.GetSmtp().UseSmtp; // the mail switch is saved with the settings, as they stand
                 if (!repo.SetSmtp(opt))
                 {
                     EchoError(repo);
@@ -4165,26 +4167,26 @@ namespace EsWeb.Controllers
                 switch (dateType)
                 {
                     case "today":
-                        startDate = ConvertHelper.ToDateTime(startDate.ToString("D"));
+                        startDate = ConvertHelper.ToDateTime(startDate.ToString("yyyy-MM-dd"));
                         endDate = startDate;
                         break;
                     case "yesterday":
                         startDate = startDate.AddDays(-1);
-                        startDate = ConvertHelper.ToDateTime(startDate.ToString("D"));
+                        startDate = ConvertHelper.ToDateTime(startDate.ToString("yyyy-MM-dd"));
                         endDate = startDate;
                         break;
                     case "week":
                         int weekDay = ConvertHelper.ToInt32(startDate.DayOfWeek.ToString("d"));
                         startDate = startDate.AddDays(1 - (weekDay == 0 ? 7 : weekDay));
-                        startDate = ConvertHelper.ToDateTime(startDate.ToString("D"));
+                        startDate = ConvertHelper.ToDateTime(startDate.ToString("yyyy-MM-dd"));
                         endDate = startDate.AddDays(6);
-                        endDate = ConvertHelper.ToDateTime(endDate.ToString("D"));
+                        endDate = ConvertHelper.ToDateTime(endDate.ToString("yyyy-MM-dd"));
                         break;
                     case "month":
                         startDate = startDate.AddDays(1 - startDate.Day);
-                        startDate = ConvertHelper.ToDateTime(startDate.ToString("D"));
+                        startDate = ConvertHelper.ToDateTime(startDate.ToString("yyyy-MM-dd"));
                         endDate = startDate.AddMonths(1).AddDays(-1);
-                        endDate = ConvertHelper.ToDateTime(endDate.ToString("D"));
+                        endDate = ConvertHelper.ToDateTime(endDate.ToString("yyyy-MM-dd"));
                         break;
                     case "all":
                         startDate = new DateTime(1900, 1, 1);

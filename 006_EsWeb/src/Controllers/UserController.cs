@@ -1730,7 +1730,7 @@ namespace EsWeb.Controllers
             });
         }
 
-        public ApiResult SaveInfo(string mobile, string email, Dictionary<string, string> props)
+        public ApiResult SaveInfo(string mobile, string email, [Bind(Prefix = "props")] Dictionary<string, string> props)
         {
 
             ESAddPropSettingRepo settingRepo = new ESAddPropSettingRepo();

@@ -2674,7 +2674,7 @@ namespace CoreRes.Data
             string sql = "update ES_WiTodo set HaveRead=1 ";
             sql += " from ES_WorkItem wi inner join ES_RepCase rc on wi.rcId=rc.rcId and rc.HidState=0 ";
             sql += " where ES_WiTodo.wiId = wi.wiId and HaveRead = 0 ";
-            sql += " and userId =<userId>";
+            sql += " and ES_WiTodo.userId =<userId>";
             DBHelper.SetCol(ref oESParams, "<userId>", userId, ESDataTypes.ES_Long, false, null);
 
             if (!string.IsNullOrEmpty(likeStr))

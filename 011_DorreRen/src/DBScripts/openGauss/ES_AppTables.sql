@@ -3858,6 +3858,9 @@ create table if not exists ES_UserAddProp (
   UpdTime timestamp
 )
 ;
+-- APF01..APF50: a user's added properties (ESUserRepo.GetAddPropTable; a property's setting gives its column its type), on a database made before too.
+do $$ begin for i in 1..50 loop execute format('alter table ES_UserAddProp add column if not exists APF%s varchar(50)', lpad(i::text, 2, '0')); end loop; end $$
+;
 create table if not exists ES_UserAddPropSetting (
   FldId int,
   DefaultVal varchar(200),

@@ -358,7 +358,22 @@ from ES_FillStd f left join ES_StdClass c on c.ClassId = f.ClassId left join ES_
 ;
 create or replace view ES_v_fsapp as select * from ES_FsApp
 ;
-create or replace view ES_v_homeinfo as select h.*, g.DirectSql from ES_HomeInfo h left join ES_GlobalSafe g on g.Id = h.Id
+-- The switches the administrator saves in ESSystem (ES_SysInfo, as its own ES_v_homeinfo gives them) in place of the application's columns, which nothing writes.
+create or replace view ES_v_homeinfo as
+select h.version, h.ShowErrorOnUpgradeDB, h.appId, h.Id, h.UseNfs, h.SaveFileInNfs, h.UpdTime, h.CompanyName, h.Address, h.Zip, h.Tel, h.Fax,
+  h.Email, h.WebUrl, h.BankName, h.BankAccount, h.TaxNo, h.JPerson, h.AcctMonth_Type, h.AcctMonth, h.AcctDay, h.AcctTime, h.CaseDesc,
+  h.DBName, h.DomainUser, h.RoleGrp, h.AllowOuter, h.LdEnable, h.LdHost, h.LdPort, h.LdBaseDn, h.LdBindDn, h.LdPasswd, h.LDUidFirst,
+  h.LDLoginNameProp, h.LDFilter, h.AttLimit, h.MenuStyle, h.HideHead, h.HideGridline, h.HideEditbox, h.WorkSectionPromptStyle,
+  h.FillCaseOpenPrompt, h.ExecRulePrompt, h.FillSecurity, h.WfConExec, h.ShowAppTitle, h.AppTitle, h.AppWindowCaption, h.UseFingerPrint,
+  h.NfsMenuEnable, h.SmsVerify, h.SmsValidPeriod, h.EmailVerify, h.EmailValidPeriod, h.PrimaryTitle, h.PrimaryContentType, h.PrimaryContent,
+  h.DisplayAssistant, h.AssistantTitle, h.AssistantContentType, h.AssistantContent, h.CustomAppTitle, h.AppBackgroundImage, h.TodoOrderBy,
+  h.TodoOrd, h.MultiPage, h.PageSize, h.ShowDoneWi, h.WiDateUnit, h.WiDateNum, h.ShowRecentUse, h.RecentUseNum, h.ShowTodo, h.ShowDoing,
+  h.ShowOffLineFillIn, h.MbFirstPage, h.UseDateObj, h.UseTreeObj, h.UsePicObj, h.GridStyle, h.DirLogoImgData, h.CloseBookAutoRefresh,
+  h.DftBanner, h.DftRtId, h.EnableUserAutoTask, h.TmpFirst, h.TodoShowTmpClass, h.UseBI, h.BIUrl, h.WebSetting, h.UseNotice,
+  h.TencentCloudSecretId, h.TencentCloudSecretKey, h.WaterMarkingUseforWeb, h.SynLogin, h.ExitOnNewLogin, h.ESWebUrl, s.UseSmtp,
+  s.UseSMS as UseSms, s.UseOtpAuth, s.RegUserEnabled, s.ResetPwd, s.ConsolidatedAccount, s.MaintainUser, s.SmsLogin, s.AdminCantViewLog,
+  s.AdminCantDelLog, h.MultiPwd, h.UseSync, h.SyncRole, g.DirectSql
+from ES_HomeInfo h left join ES_GlobalSafe g on g.Id = h.Id left join ESSystem.ES_SysInfo s on s.Id = h.Id
 ;
 create or replace view ES_v_idused as select * from ES_IdUsed
 ;

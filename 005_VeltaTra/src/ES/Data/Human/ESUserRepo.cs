@@ -574,14 +574,14 @@ using System.Data;
         /// <returns></returns>
         private bool _CheckPwd(string pwd, int userId)
         {
-            // Users with a positive LinkId take their login rule and password history from the
-            // ESSystem database rather than the current one.
+            // The login rule is ESSystem's, where the administrator saves it; users with a positive
+            // LinkId take their password history from there too, rather than the current database.
             bool isOut = false;
             ESGlobalSafeRepo rep = new ESGlobalSafeRepo();
             // A new user has no ID, so only the login rule applies and no history is checked.
             if (userId == 0)
             {
-                rep.JoinTrans(m_oDba);
+                rep.Connect(m_oConnState, "ESSystem", "");
             }
             else
             {
@@ -597,7 +597,7 @@ using System.Data;
                 }
                 else
                 {
-                    rep.JoinTrans(m_oDba);
+                    rep.Connect(m_oConnState, "ESSystem", "");
                 }
             }
 
