@@ -27,7 +27,8 @@ public class WebFormTests : IClassFixture<WebApp>
         string pen = CaseEngineTests.SaveCase(st, tmp, rtt, "lst1", "Pen", 3);
         string ink = CaseEngineTests.SaveCase(st, tmp, rtt, "lst2", "Ink", 7);
         CaseEngineTests.SaveCase(st, tmp, rtt, "lst3", "Pad", 9);
-        TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, UserId, R, C, U, D, Oper, Export) values ({tmp.ObjId}, '{tmp.RtId}', 1, 1, 1, 1, 1, 1, 1)");
+        await Grant(c, tmp.RtId, ("auths[0].AuthBy", "1"), ("auths[0].Id", "1"), ("auths[0].R", "true"), ("auths[0].C", "true"), ("auths[0].U", "true"),
+            ("auths[0].D", "true"), ("auths[0].Export", "true"));
 
         string tid = rtt.Id.ToString(), item = rtt.Fields[0].Id.ToString(), qty = rtt.Fields[1].Id.ToString();
         var set = await WebApp.Post(c, "/api/Form/SetCondFilter", ("rtId", tmp.RtId), ("isQry", "false"), ("filter", ""),
@@ -38,6 +39,13 @@ public class WebFormTests : IClassFixture<WebApp>
         Assert.True(0 == (int)set["ret"], set.ToString());
         _orders = (tmp.RtId, pen, ink, (string)set["data"]["filter"], rtt.Id, rtt.Fields[1].Id, rtt.DtId, rtt.Fields[0].BaseFldId);
         return (c, _orders.rtId, _orders.ink, _orders.filter);
+    }
+
+    /// <summary>The template's rights as the designer saves them (api/Module/SaveTmpAuth), "auths[i].X" pairs.</summary>
+    static async Task Grant(HttpClient c, string rtId, params (string, string)[] auths)
+    {
+        var saved = await WebApp.Post(c, "/api/Module/SaveTmpAuth", auths.Prepend(("rtId", rtId)).ToArray());
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
     }
 
     [Fact]
@@ -139,7 +147,7 @@ public class WebFormTests : IClassFixture<WebApp>
             new ESRtField { Name = "Code", RealName = "Code", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", IsPk = true },
             new ESRtField { Name = "Title", RealName = "Title", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50, InnerType = "nvarchar(50)" });
         await Import(c, tmp.RtId, rtt, "Stock", new[] { new[] { "Code", "Title" }, new[] { "A1", "Pen" }, new[] { "A2", "Ink" } });
-        TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, UserId, R, Oper) values ({tmp.ObjId}, '{tmp.RtId}', 1, 1, 1)");
+        await Grant(c, tmp.RtId, ("auths[0].AuthBy", "1"), ("auths[0].Id", "1"), ("auths[0].R", "true"));
         var list = await WebApp.Post(c, "/api/Form/GetData", ("rtId", tmp.RtId));
         Assert.True(0 == (int)list["ret"], list.ToString());
         Assert.Equal("A1 Pen,A2 Ink", string.Join(",", list["data"]["data"].Select(r => r["code"] + " " + r["title"]).OrderBy(r => r)));
@@ -304,8 +312,8 @@ public class WebFormTests : IClassFixture<WebApp>
             "(RoleId, roleName) values (53, 'A1 clerks'); insert into esapp1.ES_UserRole (RoleId, UserId, DeptScope, DeptIds) values (53, 56, 1, '531'); " +
             "insert into esapp1.ES_UserRole_Dept (RoleId, UserId, DeptScope, DeptId) values (53, 56, 1, 531)");
         var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, null, "Visits");
-        TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, AuthBy, UserId, R, Oper, C, ReadScope) values ({tmp.ObjId}, '{tmp.RtId}', 1, 53, 1, 1, 1, 1), " +
-            $"({tmp.ObjId}, '{tmp.RtId}', 1, 54, 1, 1, 0, 3), ({tmp.ObjId}, '{tmp.RtId}', 1, 55, 1, 1, 0, 3), ({tmp.ObjId}, '{tmp.RtId}', 1, 56, 1, 1, 0, 5)");
+        await Grant(await _app.LoggedIn(), tmp.RtId, new[] { (53, 1, "true"), (54, 3, "false"), (55, 3, "false"), (56, 5, "false") }.SelectMany((g, i) => new[] {
+            ($"auths[{i}].AuthBy", "1"), ($"auths[{i}].Id", g.Item1.ToString()), ($"auths[{i}].R", "true"), ($"auths[{i}].C", g.Item3), ($"auths[{i}].ReadScope", g.Item2.ToString()) }).ToArray());
         await _app.LoggedIn(53, "ann");
         string rcId = CaseEngineTests.SaveCase(st, tmp, rtt, "visit1", "Pen", 3);
         Assert.Equal("531 A1", TestDb.Scalar("es_web", $"select FillDept || ' ' || FillDeptName from esapp1.ES_RepCase where RcId = '{rcId}'"));
