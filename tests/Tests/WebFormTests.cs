@@ -100,6 +100,35 @@ public class WebFormTests : IClassFixture<WebApp>
         Assert.Equal(("Big", "filter", (string)saved["data"]["filter"]), ((string)filter["name"], (string)filter["type"], "filter:" + (string)filter["id"]));
     }
 
+    /// <summary>A template and a query granted to two roles of eve's (Module/SaveTmpAuth, SaveQryAuth) are in eve's menus
+    /// (ES_v_UserMenu), each once: the web menu (Form/GetTempMenus) and, for the template with a web page and its mobile function
+    /// (MbForm/GetInventoryStyle), the mobile desk (Mb/GetDesk).</summary>
+    [Fact]
+    public async Task ATemplateAndAQueryGrantedToARoleAreInItsUsersMenus()
+    {
+        var (c, id) = await OrdersQry("RoleQry", "RQ1");
+        TestDb.Scalar("es_web", "insert into esapp1.ES_User (UserId, UserLogin, UserName, AccState) values (57, 'eve', 'eve', 0); " +
+            "insert into esapp1.ES_Role (RoleId, RoleName) values (57, 'Menus'), (58, 'Desks'); insert into esapp1.ES_UserRole (RoleId, UserId) values (57, 57), (58, 57)");
+        var st = _app.St;
+        st.loginInfo.userName = "Admin";
+        var tmp = CaseEngineTests.NewTmp(st, out _, null, "Roles");
+        (string, string)[] both = { ("auths[0].AuthBy", "0"), ("auths[0].Id", "57"), ("auths[0].R", "true"), ("auths[1].AuthBy", "0"), ("auths[1].Id", "58"), ("auths[1].R", "true") };
+        await Grant(c, tmp.RtId, both);
+        var right = await WebApp.Post(c, "/api/Module/SaveQryAuth", both.Prepend(("id", id)).ToArray());
+        Assert.True(0 == (int)right["ret"], right.ToString());
+        var tmps = new cTmpRepo();
+        tmps.Connect(st);
+        Assert.True(tmps.UpdatePropMakeWeb(tmp.RtId, true), tmps.ErrDescription); // as the designer's save of its web page
+        var style = await WebApp.Post(c, "/api/MbForm/GetInventoryStyle", ("rtId", tmp.RtId));
+        Assert.True(0 == (int)style["ret"], style.ToString());
+        var eve = await _app.LoggedIn(57, "eve");
+        var menu = await WebApp.Post(eve, "/api/Form/GetTempMenus");
+        var ids = menu["data"]?["tree"]?.SelectMany(m => m["children"]).Select(m => (string)m["id"]).ToArray();
+        Assert.True(ids != null && ids.Count(x => x == tmp.RtId) == 1 && ids.Count(x => x == id) == 1, menu.ToString());
+        var desk = await WebApp.Post(eve, "/api/Mb/GetDesk");
+        Assert.True(0 == (int)desk["ret"] && desk["data"]["desk"]["sub"].SelectMany(b => b["sub"]).Any(f => (string)f["rtId"] == tmp.RtId), desk.ToString());
+    }
+
     /// <summary>A case's records (GetDetail) are its own.</summary>
     [Fact]
     public async Task TheDetailOfACaseIsItsRecord()

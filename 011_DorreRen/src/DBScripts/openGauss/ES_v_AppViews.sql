@@ -903,16 +903,19 @@ where t.State = 1 and coalesce(t.BuiltIn, 0) = 0 and coalesce(t.IsView, 0) = 0 a
 ;
 create or replace view ES_v_userdeptshouldbe as select * from ES_User
 ;
+-- A user's menu: the templates and queries he has rights on by himself and through his roles (ES_v_boacluser), each once.
 create or replace view ES_v_usermenu as
   select a.UserId, 1 as ObjType, t.ObjId, t.RtId as Id, t.RtId, t.RtName as Name, '' as Menu, '' as MenuPath, '' as MenuIdPath,
     0 as HasGrp, '' as OrdPath, t.OrdNum, t.OrdNum as TmpOrdNum, t.RtNo, a.C, a.R,
     (case when a.C > 0 then 'C' else '' end) || (case when a.R > 0 then 'R' else '' end) || (case when a.U > 0 then 'U' else '' end) || (case when a.D > 0 then 'D' else '' end) as ItmType,
     (select b.BoOrdNum from ES_BO b where b.ObjId = t.ObjId) as BoOrdNum, (select b.LogoImgData from ES_BO b where b.ObjId = t.ObjId) as LogoImgData
-  from ES_Tmp t join ES_Acl a on a.ObjId = t.ObjId
+  from ES_Tmp t join (select UserId, ObjId, max(C) as C, max(R) as R, max(U) as U, max(D) as D from ES_v_boacluser group by UserId, ObjId) a
+    on a.ObjId = t.ObjId
   union all
   select a.UserId, 2, a.ObjId, cast(q.StdId as varchar), '', f.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R', (select b.BoOrdNum from ES_BO b where b.ObjId = q.ObjId),
     (select b.LogoImgData from ES_BO b where b.ObjId = q.ObjId)
-  from ES_StdQry q join ES_Acl a on q.ObjId = a.ObjId left join ES_FillStd f on f.StdId = q.StdId
+  from ES_StdQry q join (select UserId, ObjId, max(R) as R from ES_v_boacluser group by UserId, ObjId) a on q.ObjId = a.ObjId
+    left join ES_FillStd f on f.StdId = q.StdId
 ;
 create or replace view ES_v_usermgr as select * from ES_UserMgr
 ;
