@@ -400,14 +400,15 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
     /// a template (TmpDesign/SaveStd) gives each new case (CaseNew behind the template permit) the next number in that field,
     /// which the form shows (the book's cell, as MakeArrv fills a new case's changed fields) and the save keeps (CaseSave):
     /// INV00001, INV00002, its counter in ES_IdRec and each number in ES_IdUsed; "LotNo" (LOT- and 4 digits) bound to a
-    /// field of a second template gives its first case LOT-0001.</summary>
+    /// field of a second template gives its first case LOT-0001; it is renewed yearly, and LOT-0001 and LOT-0003 of cases deleted
+    /// (Form/Delete, each form closed after its save) are its free numbers (Component/GetStdAutoId) and given again, the least first.</summary>
     [Fact]
     public async System.Threading.Tasks.Task NewCasesGetTheNextAutomaticNumberInTheirField()
     {
         var c = await _app.LoggedIn();
-        async System.Threading.Tasks.Task<(VeltaTra.cTmp, ESRtTable, string, string)> Numbered(string name, string std, string fix, int len)
+        async System.Threading.Tasks.Task<(VeltaTra.cTmp, ESRtTable, string, string)> Numbered(string name, string std, string fix, int len, CESEnum_IdReuse reuse)
         {
-            var saved = await WebApp.Post(c, "/api/Component/SaveStdAutoId", ("id", "0"), ("name", std), ("parent", "0"), ("pattern", ""), ("reuse", "0"), ("otherCanUpd", "true"),
+            var saved = await WebApp.Post(c, "/api/Component/SaveStdAutoId", ("id", "0"), ("name", std), ("parent", "0"), ("pattern", ""), ("reuse", ((int)reuse).ToString()), ("otherCanUpd", "true"),
                 ("parts[0].PartType", "1"), ("parts[0].FixText", fix), ("parts[1].PartType", "4"), ("parts[1].NumLen", len.ToString()));
             Assert.True(0 == (int)saved["ret"], saved.ToString());
             string stdId = (string)(await WebApp.Post(c, "/api/Component/GetStdAll", ("type", ((int)CESEnum_StdType.StdAutoId).ToString()), ("parent", "0")))["data"].Single(s => (string)s["name"] == std)["id"];
@@ -426,15 +427,23 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
             Assert.True(0 == (int)verified["ret"], verified.ToString());
             var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
             Assert.True(0 == (int)saved["ret"], saved.ToString());
+            Assert.True(0 == (int)(await WebApp.Post(c, "/api/RepCase/CheckInAtLeave", ("kk", kk)))["ret"]); // the form closed
             return "" + TestDb.Scalar("es_web", $"select ref from esapp1.{tmp.RtName.ToLower()} where ExcelServerRcId = '{rcId}'");
         }
-        var (inv, invRtt, invCss, invStd) = await Numbered("Invoices", "InvoiceNo", "INV", 5);
+        var (inv, invRtt, invCss, invStd) = await Numbered("Invoices", "InvoiceNo", "INV", 5, CESEnum_IdReuse.none);
         Assert.Equal("INV00001", await SavedRef(inv, invRtt, invCss, "Pen"));
         Assert.Equal("INV00002", await SavedRef(inv, invRtt, invCss, "Ink"));
         Assert.Equal("INV 2", TestDb.Scalar("es_web", $"select Prefix || ' ' || MaxNum from esapp1.ES_IdRec where StdId = {invStd}"));
         Assert.Equal("INV00001,INV00002", TestDb.Scalar("es_web", $"select string_agg(TheId, ',' order by TheId) from esapp1.ES_IdUsed where StdId = {invStd}"));
-        var (lots, lotRtt, lotCss, _) = await Numbered("Lots", "LotNo", "LOT-", 4);
+        var (lots, lotRtt, lotCss, lotStd) = await Numbered("Lots", "LotNo", "LOT-", 4, CESEnum_IdReuse.yearly);
         Assert.Equal("LOT-0001", await SavedRef(lots, lotRtt, lotCss, "Tea"));
+        Assert.Equal("LOT-0002 LOT-0003", await SavedRef(lots, lotRtt, lotCss, "Rice") + " " + await SavedRef(lots, lotRtt, lotCss, "Salt"));
+        var deleted = await WebApp.Post(c, "/api/Form/Delete", ("rtId", lots.RtId), ("rcIds[0]", (string)TestDb.Scalar("es_web", "select ExcelServerRcId from esapp1.lots where ref = 'LOT-0001'")),
+            ("rcIds[1]", (string)TestDb.Scalar("es_web", "select ExcelServerRcId from esapp1.lots where ref = 'LOT-0003'")));
+        Assert.True(0 == (int)deleted["ret"], deleted.ToString());
+        var free = await WebApp.Post(c, "/api/Component/GetStdAutoId", ("id", lotStd));
+        Assert.Equal("LOT-0001,LOT-0003", string.Join(",", free["data"]["freeIds"].Select(f => (string)f["id"]).OrderBy(f => f)));
+        Assert.Equal("LOT-0001", await SavedRef(lots, lotRtt, lotCss, "Oil"));
     }
 
     /// <summary>A table by rows of a new case filled on the form and saved keeps every field of its rows.</summary>

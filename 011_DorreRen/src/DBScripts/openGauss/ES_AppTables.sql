@@ -1461,8 +1461,14 @@ create table if not exists ES_IdDel (
   Yy int,
   Mm int,
   Dd int,
-  RcId varchar(20)
+  RcId varchar(20) default ''
 )
+;
+-- RcId: '' for a free number, as ESStdAutoIdRepo's readers (GetFreeIds, _SelectFreeIds) ask, which its writers leave out; on a
+-- database made before too, with its free numbers.
+alter table ES_IdDel alter column RcId set default ''
+;
+update ES_IdDel set RcId = '' where RcId is null
 ;
 create table if not exists ES_IdPart (
   PartId int,
