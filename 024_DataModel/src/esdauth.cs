@@ -369,9 +369,9 @@ internal class ESDmAuthRepo : BOSet
             if(a == null) { return false; }
             if(a.Count > 0)
             {
-                // Rows are appended to the caller's list. ESDmAuths.Add still drops entries whose
-                // key is already present there.
-                auths.AddRange(a);
+                // Rows are appended to the caller's list through ESDmAuths.Add, which drops entries
+                // whose key is already present there.
+                foreach (ESDmAuth x in a) { auths.Add(x); }
             }
             return true;
         }
