@@ -110,6 +110,37 @@ public class MobileDesignTests
         }
     }
 
+    /// <summary>A query of MbOrders' Item and Qty (Module/SaveQry) has its layout saved (MbFunc/SaveQryLayout: Item as a telephone
+    /// field, Qty, each by its data field's id) and read back (GetQryLayout) and previewed (PreviewQry) with each item's base type
+    /// and name from its data field (ES_v_MbRangeItem), as before the save, and its style.</summary>
+    [Fact]
+    public async Task AQueryLayoutSavedIsReadBackAndPreviewedWithItsFields()
+    {
+        var (c, _, rtt) = await MbOrders();
+        string t = "tbls[t" + rtt.DtId + "].Flds[";
+        var qry = await WebApp.Post(c, "/api/Module/SaveQry", ("name", "MbOrdersQry"), ("no", "MQ2"), ("parent", "0"), ("ds.DtId", rtt.DtId.ToString()), ("ds.DtName", "MbOrders"),
+            (t + "0].FldId", rtt.Fields[0].BaseFldId.ToString()), (t + "0].FldName", "Item"), (t + "0].BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()),
+            (t + "1].FldId", rtt.Fields[1].BaseFldId.ToString()), (t + "1].FldName", "Qty"), (t + "1].BaseType", ((int)CESEnum_BaseType.esBaseTypeNum).ToString()));
+        Assert.True(0 == (int)qry["ret"], qry.ToString());
+        string id = (string)qry["data"]["id"];
+        c.DefaultRequestHeaders.Referrer = new Uri("http://localhost/m/"); // the mobile designer's page (the design right's list of objects is kept from before the query)
+        JObject Fld(int i, string sty) => new JObject { ["typ"] = 0, ["id"] = rtt.DtId + "." + rtt.Fields[i].BaseFldId, ["label"] = "", ["sty"] = sty };
+        var layout = new JObject { ["layouts"] = new JArray(new JObject { ["ShowType"] = 2, ["parts"] = new JArray(new JObject { ["items"] = new JArray(Fld(0, "tel"), Fld(1, "")) }) }) };
+        async Task Read(string[] expected, params string[] urls)
+        {
+            foreach (string url in urls)
+            {
+                var read = await WebApp.Post(c, url);
+                var items = read["data"]?["layouts"]?[0]["parts"].SelectMany(p => p["items"]).Select(i => $"{i["label"]} {i["bt"]} {i["sty"]}");
+                Assert.True(items?.SequenceEqual(expected) == true, read.ToString());
+            }
+        }
+        await Read(new[] { "Item 2 ", "Qty 1 " }, $"/api/MbFunc/GetQryLayout?qryId={id}"); // the designer's page opened: the query's function and its fields
+        var saved = await WebApp.Post(c, "/api/MbFunc/SaveQryLayout", ("qryId", id), ("PostStr", layout.ToString()));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        await Read(new[] { "Item 2 tel", "Qty 1 number" }, $"/api/MbFunc/GetQryLayout?qryId={id}", $"/api/MbFunc/PreviewQry?qryId={id}&db=ESApp1");
+    }
+
     /// <summary>The Admin acting for a user who made him his agent (Mb/AgentLogin with the user's id) and back (id 0) has
     /// his administrator's rights again (ES_v_UserSysRole: his administrators role), so MbSys/GetGlobalConfig answers.</summary>
     [Fact]

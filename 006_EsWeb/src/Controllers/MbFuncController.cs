@@ -3316,7 +3316,7 @@ namespace EsWeb.Controllers
                     }
                     var name = !string.IsNullOrWhiteSpace(rng.RangeTitle) ? rng.RangeTitle : (qryObj != null ? qryObj.Name : "");
 
-                    parts.Add(MbRange2LayoutPart(items, rng.TabId, name, listTitleFldName, parts.Count + 1, rng, null));
+                    parts.Add(MbRange2LayoutPart(items, rng.TabId, name, listTitleFldName, parts.Count + 1, rng, null, qryObj));
                 }
             }
 

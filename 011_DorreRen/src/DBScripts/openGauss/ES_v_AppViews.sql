@@ -479,7 +479,8 @@ select l.MRId, l.FuncId, l.RecNum, l.Title, f.LinkId::text as LinkId, l.ShowType
 from ES_MbMenuRangeList l left join ES_v_mbfunc f on f.FuncId = l.FuncId
 ;
 -- A mobile layout's items (MbRangeItemRepository) with their template field's table, base type, head mark, not-null switch, name
--- (its alias when it has one), data type and standard (ES_RTF_STD: the first one's id; dynamic, 6, with several or a condition).
+-- (its alias when it has one), data type and standard (ES_RTF_STD: the first one's id; dynamic, 6, with several or a condition);
+-- a query's items (its function's LinkType 1) hold a data field's id, and take its base type, name and data type.
 create or replace view ES_v_mbrangeitem as
 select i.ItemId, i.RangeId, i.RtfId, i.Title, i.UpdTime, i.Expand, i.FldOrder, r.RttId, i.ListId, i.Style, i.TitleStyle, i.Attrs, i.OnlyCamera,
   f.BaseType, i.Hidden, i.ColSpan, i.InputStyle, i.DynamicLayout, i.HideLabel, i.FontSize, r.HeadMark::int as HeadMark,
@@ -487,7 +488,9 @@ select i.ItemId, i.RangeId, i.RtfId, i.Title, i.UpdTime, i.Expand, i.FldOrder, r
   (select case when count(*) > 1 or max(s.OpCond) <> '' then 6 else max(s.stdType) end from ES_RTF_STD s where s.RtfId = i.RtfId) as StdType,
   coalesce(nullif(r.FldAlias, ''), f.FldName)::text as FldName, i.ShowType, f.DataType::text as DataType, i.ChartId, i.SwitchOpt, i.TAOpt,
   i.StyleFactor, i.Phone
-from ES_MbRangeItem i left join ES_Rtfs r on r.RtfId = i.RtfId left join ES_DataField f on f.FldId = r.FldId
+from ES_MbRangeItem i left join ES_MbRange g on g.RangeId = i.RangeId left join ES_MbScenario s on s.ScenarioId = g.ScenarioId
+  left join ES_MbFunc m on m.FuncId = s.FuncId left join ES_Rtfs r on r.RtfId = i.RtfId and m.LinkType is distinct from 1
+  left join ES_DataField f on f.FldId = coalesce(r.FldId, case when m.LinkType = 1 then i.RtfId end)
 ;
 -- A mobile function's layouts (MbScenarioRepository) with the task each is linked to (ES_MbScenarioLink, 0 for none) and
 -- its name, and the function's name, link and link type.
