@@ -231,17 +231,33 @@ public class WebFormTests : IClassFixture<WebApp>
 
     /// <summary>A query of Orders' items saved by the designer (api/Module/SaveQry), which the Admin may run and export
     /// (SaveQryAuth); returns the client and its id.</summary>
-    async Task<(HttpClient c, string id)> OrdersQry(string name, string no)
+    async Task<(HttpClient c, string id)> OrdersQry(string name, string no, bool grp = false)
     {
         var (c, _, _, _) = await Orders();
-        string t = "tbls[t" + _orders.dtId + "].Flds[0].";
-        var qry = await WebApp.Post(c, "/api/Module/SaveQry", ("name", name), ("no", no), ("parent", "0"), ("ds.DtId", _orders.dtId.ToString()),
-            ("ds.DtName", "Orders"), (t + "FldId", _orders.itemFldId.ToString()), (t + "FldName", "Item"), (t + "BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()));
+        var qry = await WebApp.Post(c, "/api/Module/SaveQry", OrdersQryDs(grp).Concat(new[] { ("name", name), ("no", no), ("parent", "0") }).ToArray());
         Assert.True(0 == (int)qry["ret"], qry.ToString());
         string id = (string)qry["data"]["id"];
         var right = await WebApp.Post(c, "/api/Module/SaveQryAuth", ("id", id), ("auths[0].AuthBy", "1"), ("auths[0].Id", "1"), ("auths[0].Export", "true"));
         Assert.True(0 == (int)right["ret"], right.ToString());
         return (c, id);
+    }
+
+    /// <summary>The data source and field of the queries of Orders' items (Module/SaveQry, PreviewQry), the item a group field or not.</summary>
+    static (string, string)[] OrdersQryDs(bool grp)
+    {
+        string t = "tbls[t" + _orders.dtId + "].Flds[0].";
+        return new[] { ("ds.DtId", _orders.dtId.ToString()), ("ds.DtName", "Orders"), (t + "FldId", _orders.itemFldId.ToString()), (t + "FldName", "Item"),
+            (t + "BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()), (t + "IsGrp", grp.ToString()) };
+    }
+
+    /// <summary>A query grouped by its item (Module/SaveQry) gives the items' group tree (Form/QryGrp), as the designer's preview
+    /// of it does (Module/PreviewQry, isGrp): the database gives the columns' names in lower case.</summary>
+    [Fact]
+    public async Task AQueryGroupedByItemGivesItsGroupTree()
+    {
+        var (c, id) = await OrdersQry("GrpOrdersQry", "GQ1", true);
+        foreach (var tree in new[] { await WebApp.Post(c, "/api/Form/QryGrp", ("id", id)), await WebApp.Post(c, "/api/Module/PreviewQry", OrdersQryDs(true).Append(("isGrp", "true")).ToArray()) })
+            Assert.True("Ink,Pad,Pen" == string.Join(",", tree["data"].Select(n => (string)n["name"]).OrderBy(n => n)), tree.ToString());
     }
 
     /// <summary>A query opened on the mobile (MbQry/GetQryInventoryStyle makes its mobile function and list) lists its cases

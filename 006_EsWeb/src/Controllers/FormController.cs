@@ -681,7 +681,7 @@ namespace EsWeb.Controllers
             //把Fxx变成FxxG
             for ( int i = dt.Columns.Count -1 ; i >= 0  ; i -- )
             {
-                var fld = qry.Flds.Find(t => (!string.IsNullOrEmpty(t.Alias) ? t.Alias : t.FldName) == dt.Columns[i].ColumnName );
+                var fld = qry.Flds.Find(t => string.Equals(!string.IsNullOrEmpty(t.Alias) ? t.Alias : t.FldName, dt.Columns[i].ColumnName, StringComparison.OrdinalIgnoreCase));
                 if (fld == null || !fld.IsGrp )
                 {
                     dt.Columns.RemoveAt(i);

@@ -512,7 +512,7 @@ namespace EsWeb.Controllers
             {
                 for (int j = dt.Columns.Count - 1; j >= 0; j--)
                 {
-                    var fld = qry.Flds.Find(t => (!string.IsNullOrEmpty(t.Alias) ? t.Alias : t.FldName) == dt.Columns[j].ColumnName);
+                    var fld = qry.Flds.Find(t => string.Equals(!string.IsNullOrEmpty(t.Alias) ? t.Alias : t.FldName, dt.Columns[j].ColumnName, StringComparison.OrdinalIgnoreCase));
                     if (fld == null || !fld.IsGrp)
                     {
                         dt.Columns.RemoveAt(j);
