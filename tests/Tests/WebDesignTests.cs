@@ -60,6 +60,23 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal(rtId, (string)all["menus"][0]["children"].Single(m => (string)m["name"] == "DgnCls")["children"].Single()["id"]);
     }
 
+    /// <summary>A class's name (api/Module/SaveClass) is refused for a second class at the top level as under a parent, and a class
+    /// deleted (DeleteClass) is gone (GetClass).</summary>
+    [Fact]
+    public async Task AClassNameIsUniqueAtTheTopAndAClassDeletedIsGone()
+    {
+        var c = await _app.LoggedIn();
+        Task<JObject> Save(string name, string parent) => WebApp.Post(c, "/api/Module/SaveClass", ("name", name), ("parent", parent));
+        string top = (string)(await Save("Regions", "0"))["data"]["id"], north = (string)(await Save("North", top))["data"]["id"];
+        Assert.Equal((-1, -1), ((int)(await Save("Regions", "0"))["ret"], (int)(await Save("North", top))["ret"]));
+        foreach (string id in new[] { north, top })
+        {
+            var deleted = await WebApp.Post(c, "/api/Module/DeleteClass", ("id", id));
+            Assert.True(0 == (int)deleted["ret"], deleted.ToString());
+            Assert.Equal("", (string)(await WebApp.Post(c, "/api/Module/GetClass", ("id", id)))["data"]["name"]);
+        }
+    }
+
     /// <summary>A subject (Frame/SaveSubject) whose item, a template, is filtered by one of its fields shows the field by
     /// its name (GetSubject).</summary>
     [Fact]

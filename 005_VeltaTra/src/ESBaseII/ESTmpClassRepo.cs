@@ -427,7 +427,7 @@ namespace ESBaseII
                 ClearValuesAndFilter();
                 BeginTrans(ref inTrans);
                 MainTable.SetFilter("ClassId", id);
-                if (Delete() == false)
+                if (Delete(true) == false)
                     return false;
                 bool retValue = CommitTrans(ref inTrans);
                 if (retValue)
@@ -534,6 +534,17 @@ namespace ESBaseII
         public bool CheckUnique(ESTmpClass tmpClass)
         {
             ClearValuesAndFilter();
+            // A top-level class is stored with SuperId null (_SetBO), which the key check's "SuperId=?" does not find.
+            if (tmpClass.SuperId == 0)
+            {
+                MainTable.SetFilter("SuperId", null, "is null");
+                MainTable.SetFilter("ClassName", tmpClass.ClassName);
+                MainTable.SetFilter("ClassId", tmpClass.ClassId, "<>");
+                if (MainTable.GetList(false, "ClassId") && MainTable.RecordNum == 0)
+                    return true;
+                SetErr(1414, MainTable.ErrNumber != 0 ? MainTable.ErrDescription : tmpClass.ClassName);
+                return false;
+            }
             MainTable.SetFldValue("SuperId", tmpClass.SuperId, tmpClass.SuperId_0, 0);
             MainTable.SetFldValue("ClassName", tmpClass.ClassName, tmpClass.ClassName_0);
             // The old values tell the key check which row is being edited, so a class is not
