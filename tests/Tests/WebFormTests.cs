@@ -27,7 +27,8 @@ public class WebFormTests : IClassFixture<WebApp>
         string pen = CaseEngineTests.SaveCase(st, tmp, rtt, "lst1", "Pen", 3);
         string ink = CaseEngineTests.SaveCase(st, tmp, rtt, "lst2", "Ink", 7);
         CaseEngineTests.SaveCase(st, tmp, rtt, "lst3", "Pad", 9);
-        TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, UserId, R, C, U, D, Oper, Export) values ({tmp.ObjId}, '{tmp.RtId}', 1, 1, 1, 1, 1, 1, 1)");
+        await Grant(c, tmp.RtId, ("auths[0].AuthBy", "1"), ("auths[0].Id", "1"), ("auths[0].R", "true"), ("auths[0].C", "true"), ("auths[0].U", "true"),
+            ("auths[0].D", "true"), ("auths[0].Export", "true"));
 
         string tid = rtt.Id.ToString(), item = rtt.Fields[0].Id.ToString(), qty = rtt.Fields[1].Id.ToString();
         var set = await WebApp.Post(c, "/api/Form/SetCondFilter", ("rtId", tmp.RtId), ("isQry", "false"), ("filter", ""),
@@ -38,6 +39,13 @@ public class WebFormTests : IClassFixture<WebApp>
         Assert.True(0 == (int)set["ret"], set.ToString());
         _orders = (tmp.RtId, pen, ink, (string)set["data"]["filter"], rtt.Id, rtt.Fields[1].Id, rtt.DtId, rtt.Fields[0].BaseFldId);
         return (c, _orders.rtId, _orders.ink, _orders.filter);
+    }
+
+    /// <summary>The template's rights as the designer saves them (api/Module/SaveTmpAuth), "auths[i].X" pairs.</summary>
+    static async Task Grant(HttpClient c, string rtId, params (string, string)[] auths)
+    {
+        var saved = await WebApp.Post(c, "/api/Module/SaveTmpAuth", auths.Prepend(("rtId", rtId)).ToArray());
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
     }
 
     [Fact]
@@ -92,6 +100,35 @@ public class WebFormTests : IClassFixture<WebApp>
         Assert.Equal(("Big", "filter", (string)saved["data"]["filter"]), ((string)filter["name"], (string)filter["type"], "filter:" + (string)filter["id"]));
     }
 
+    /// <summary>A template and a query granted to two roles of eve's (Module/SaveTmpAuth, SaveQryAuth) are in eve's menus
+    /// (ES_v_UserMenu), each once: the web menu (Form/GetTempMenus) and, for the template with a web page and its mobile function
+    /// (MbForm/GetInventoryStyle), the mobile desk (Mb/GetDesk).</summary>
+    [Fact]
+    public async Task ATemplateAndAQueryGrantedToARoleAreInItsUsersMenus()
+    {
+        var (c, id) = await OrdersQry("RoleQry", "RQ1");
+        TestDb.Scalar("es_web", "insert into esapp1.ES_User (UserId, UserLogin, UserName, AccState) values (57, 'eve', 'eve', 0); " +
+            "insert into esapp1.ES_Role (RoleId, RoleName) values (57, 'Menus'), (58, 'Desks'); insert into esapp1.ES_UserRole (RoleId, UserId) values (57, 57), (58, 57)");
+        var st = _app.St;
+        st.loginInfo.userName = "Admin";
+        var tmp = CaseEngineTests.NewTmp(st, out _, null, "Roles");
+        (string, string)[] both = { ("auths[0].AuthBy", "0"), ("auths[0].Id", "57"), ("auths[0].R", "true"), ("auths[1].AuthBy", "0"), ("auths[1].Id", "58"), ("auths[1].R", "true") };
+        await Grant(c, tmp.RtId, both);
+        var right = await WebApp.Post(c, "/api/Module/SaveQryAuth", both.Prepend(("id", id)).ToArray());
+        Assert.True(0 == (int)right["ret"], right.ToString());
+        var tmps = new cTmpRepo();
+        tmps.Connect(st);
+        Assert.True(tmps.UpdatePropMakeWeb(tmp.RtId, true), tmps.ErrDescription); // as the designer's save of its web page
+        var style = await WebApp.Post(c, "/api/MbForm/GetInventoryStyle", ("rtId", tmp.RtId));
+        Assert.True(0 == (int)style["ret"], style.ToString());
+        var eve = await _app.LoggedIn(57, "eve");
+        var menu = await WebApp.Post(eve, "/api/Form/GetTempMenus");
+        var ids = menu["data"]?["tree"]?.SelectMany(m => m["children"]).Select(m => (string)m["id"]).ToArray();
+        Assert.True(ids != null && ids.Count(x => x == tmp.RtId) == 1 && ids.Count(x => x == id) == 1, menu.ToString());
+        var desk = await WebApp.Post(eve, "/api/Mb/GetDesk");
+        Assert.True(0 == (int)desk["ret"] && desk["data"]["desk"]["sub"].SelectMany(b => b["sub"]).Any(f => (string)f["rtId"] == tmp.RtId), desk.ToString());
+    }
+
     /// <summary>A case's records (GetDetail) are its own.</summary>
     [Fact]
     public async Task TheDetailOfACaseIsItsRecord()
@@ -139,7 +176,7 @@ public class WebFormTests : IClassFixture<WebApp>
             new ESRtField { Name = "Code", RealName = "Code", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", IsPk = true },
             new ESRtField { Name = "Title", RealName = "Title", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50, InnerType = "nvarchar(50)" });
         await Import(c, tmp.RtId, rtt, "Stock", new[] { new[] { "Code", "Title" }, new[] { "A1", "Pen" }, new[] { "A2", "Ink" } });
-        TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, UserId, R, Oper) values ({tmp.ObjId}, '{tmp.RtId}', 1, 1, 1)");
+        await Grant(c, tmp.RtId, ("auths[0].AuthBy", "1"), ("auths[0].Id", "1"), ("auths[0].R", "true"));
         var list = await WebApp.Post(c, "/api/Form/GetData", ("rtId", tmp.RtId));
         Assert.True(0 == (int)list["ret"], list.ToString());
         Assert.Equal("A1 Pen,A2 Ink", string.Join(",", list["data"]["data"].Select(r => r["code"] + " " + r["title"]).OrderBy(r => r)));
@@ -194,17 +231,33 @@ public class WebFormTests : IClassFixture<WebApp>
 
     /// <summary>A query of Orders' items saved by the designer (api/Module/SaveQry), which the Admin may run and export
     /// (SaveQryAuth); returns the client and its id.</summary>
-    async Task<(HttpClient c, string id)> OrdersQry(string name, string no)
+    async Task<(HttpClient c, string id)> OrdersQry(string name, string no, bool grp = false)
     {
         var (c, _, _, _) = await Orders();
-        string t = "tbls[t" + _orders.dtId + "].Flds[0].";
-        var qry = await WebApp.Post(c, "/api/Module/SaveQry", ("name", name), ("no", no), ("parent", "0"), ("ds.DtId", _orders.dtId.ToString()),
-            ("ds.DtName", "Orders"), (t + "FldId", _orders.itemFldId.ToString()), (t + "FldName", "Item"), (t + "BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()));
+        var qry = await WebApp.Post(c, "/api/Module/SaveQry", OrdersQryDs(grp).Concat(new[] { ("name", name), ("no", no), ("parent", "0") }).ToArray());
         Assert.True(0 == (int)qry["ret"], qry.ToString());
         string id = (string)qry["data"]["id"];
         var right = await WebApp.Post(c, "/api/Module/SaveQryAuth", ("id", id), ("auths[0].AuthBy", "1"), ("auths[0].Id", "1"), ("auths[0].Export", "true"));
         Assert.True(0 == (int)right["ret"], right.ToString());
         return (c, id);
+    }
+
+    /// <summary>The data source and field of the queries of Orders' items (Module/SaveQry, PreviewQry), the item a group field or not.</summary>
+    static (string, string)[] OrdersQryDs(bool grp)
+    {
+        string t = "tbls[t" + _orders.dtId + "].Flds[0].";
+        return new[] { ("ds.DtId", _orders.dtId.ToString()), ("ds.DtName", "Orders"), (t + "FldId", _orders.itemFldId.ToString()), (t + "FldName", "Item"),
+            (t + "BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()), (t + "IsGrp", grp.ToString()) };
+    }
+
+    /// <summary>A query grouped by its item (Module/SaveQry) gives the items' group tree (Form/QryGrp), as the designer's preview
+    /// of it does (Module/PreviewQry, isGrp): the database gives the columns' names in lower case.</summary>
+    [Fact]
+    public async Task AQueryGroupedByItemGivesItsGroupTree()
+    {
+        var (c, id) = await OrdersQry("GrpOrdersQry", "GQ1", true);
+        foreach (var tree in new[] { await WebApp.Post(c, "/api/Form/QryGrp", ("id", id)), await WebApp.Post(c, "/api/Module/PreviewQry", OrdersQryDs(true).Append(("isGrp", "true")).ToArray()) })
+            Assert.True("Ink,Pad,Pen" == string.Join(",", tree["data"].Select(n => (string)n["name"]).OrderBy(n => n)), tree.ToString());
     }
 
     /// <summary>A query opened on the mobile (MbQry/GetQryInventoryStyle makes its mobile function and list) lists its cases
@@ -304,8 +357,8 @@ public class WebFormTests : IClassFixture<WebApp>
             "(RoleId, roleName) values (53, 'A1 clerks'); insert into esapp1.ES_UserRole (RoleId, UserId, DeptScope, DeptIds) values (53, 56, 1, '531'); " +
             "insert into esapp1.ES_UserRole_Dept (RoleId, UserId, DeptScope, DeptId) values (53, 56, 1, 531)");
         var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, null, "Visits");
-        TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, AuthBy, UserId, R, Oper, C, ReadScope) values ({tmp.ObjId}, '{tmp.RtId}', 1, 53, 1, 1, 1, 1), " +
-            $"({tmp.ObjId}, '{tmp.RtId}', 1, 54, 1, 1, 0, 3), ({tmp.ObjId}, '{tmp.RtId}', 1, 55, 1, 1, 0, 3), ({tmp.ObjId}, '{tmp.RtId}', 1, 56, 1, 1, 0, 5)");
+        await Grant(await _app.LoggedIn(), tmp.RtId, new[] { (53, 1, "true"), (54, 3, "false"), (55, 3, "false"), (56, 5, "false") }.SelectMany((g, i) => new[] {
+            ($"auths[{i}].AuthBy", "1"), ($"auths[{i}].Id", g.Item1.ToString()), ($"auths[{i}].R", "true"), ($"auths[{i}].C", g.Item3), ($"auths[{i}].ReadScope", g.Item2.ToString()) }).ToArray());
         await _app.LoggedIn(53, "ann");
         string rcId = CaseEngineTests.SaveCase(st, tmp, rtt, "visit1", "Pen", 3);
         Assert.Equal("531 A1", TestDb.Scalar("es_web", $"select FillDept || ' ' || FillDeptName from esapp1.ES_RepCase where RcId = '{rcId}'"));

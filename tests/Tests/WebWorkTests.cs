@@ -436,21 +436,21 @@ public class WebWorkTests : IClassFixture<WebApp>
     {
         string tmp = Path.Combine(Path.GetTempPath(), "web-dmacl-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("ES_NFS_ROOT", tmp);
-        TestDb.Scalar("es_web", "insert into esapp1.ES_DMREPOSITORY(REPOSITORY_ID,NAME,SERVER,PORT,PHYPATH,FOLDER_ID,SetFileReadOnly) values (60,'Harbourworks','127.0.0.1',8888,'/dm/harbour',60,0)");
-        TestDb.Scalar("es_web", "insert into esapp1.ES_DMFOLDER(FOLDER_ID,FOLDER_NAME,PARENT_FOLDER_ID,PATH_ID,PATH_NAME,FOLDER_LEVEL,INHERIT_SUPER,REPOSITORY_ID) values (60,'Harbourworks',0,'.60.','Harbourworks',1,0,60)");
-        TestDb.Scalar("es_web", "update esapp1.ES_SysId set MaxId = 60 where IdName = 48");
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMREPOSITORY(REPOSITORY_ID,NAME,SERVER,PORT,PHYPATH,FOLDER_ID,SetFileReadOnly) values (70,'Harbourworks','127.0.0.1',8888,'/dm/harbour',70,0)");
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMFOLDER(FOLDER_ID,FOLDER_NAME,PARENT_FOLDER_ID,PATH_ID,PATH_NAME,FOLDER_LEVEL,INHERIT_SUPER,REPOSITORY_ID) values (70,'Harbourworks',0,'.70.','Harbourworks',1,0,70)");
+        TestDb.Scalar("es_web", "update esapp1.ES_SysId set MaxId = 70 where IdName = 48");
         int rolf = NewUser(_app.St, "rolf"), nils = NewUser(_app.St, "nils");
         var c = await _app.LoggedIn();
-        Ok(await WebApp.Post(c, "/api/DM/SetRepoAdmin", ("repoId", "60"), ("userIds", "1")));
-        string drawings = (string)Ok(await WebApp.Post(c, "/api/DM/CreateFolder", ("fid", "60"), ("folderName", "Drawings")))["data"]["id"];
-        string reports = (string)Ok(await WebApp.Post(c, "/api/DM/CreateFolder", ("fid", "60"), ("folderName", "Reports")))["data"]["id"];
+        Ok(await WebApp.Post(c, "/api/DM/SetRepoAdmin", ("repoId", "70"), ("userIds", "1")));
+        string drawings = (string)Ok(await WebApp.Post(c, "/api/DM/CreateFolder", ("fid", "70"), ("folderName", "Drawings")))["data"]["id"];
+        string reports = (string)Ok(await WebApp.Post(c, "/api/DM/CreateFolder", ("fid", "70"), ("folderName", "Reports")))["data"]["id"];
         string grant = $"[{{\"UserOrRole\":1,\"UserId\":{rolf},\"R\":true,\"DeptIds\":\"\"}}]";
-        foreach (string fid in new[] { "60", drawings })
+        foreach (string fid in new[] { "70", drawings })
             Ok(await WebApp.Post(c, "/api/DM/SaveDMFolderAcl", ("fid", fid), ("isInheritance", "false"), ("auth", grant)));
         Assert.Contains(Ok(await WebApp.Post(c, "/api/DM/GetDMFolder", ("fid", drawings)))["data"]["f"]["auth"], a => (int)a["userId"] == rolf);
         Ok(await PostFile(c, "/api/DM/UploadNew", "the harbour report", ("fid", reports)));
         string docId = (string)Ok(await WebApp.Post(c, "/api/DM/AddFile", ("fid", reports), ("fn", "spec.txt"), ("type", "0"), ("name", "Report"), ("chkout", "false")))["data"]["docId"];
-        Assert.Contains(Ok(await WebApp.Post(c, "/api/DM/GetDocs", ("fid", "60"), ("subDir", "1"), ("pageId", "1"), ("pageSize", "10")))["data"]["docs"], d => (string)d["id"] == docId);
+        Assert.Contains(Ok(await WebApp.Post(c, "/api/DM/GetDocs", ("fid", "70"), ("subDir", "1"), ("pageId", "1"), ("pageSize", "10")))["data"]["docs"], d => (string)d["id"] == docId);
         Ok(await WebApp.Post(c, "/api/DM/CheckOut", ("docId", docId)));
         Ok(await PostFile(c, "/api/DM/Upload", "discarded", ("docId", docId)));
         Ok(await WebApp.Post(c, "/api/DM/CancelCheckOut", ("docId", docId)));
@@ -465,6 +465,23 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.Empty(Ok(await WebApp.Post(c, "/api/DM/GetDocs", ("fid", reports), ("subDir", "0"), ("pageId", "1"), ("pageSize", "10")))["data"]["docs"]);
         Assert.Empty(Ok(await WebApp.Post(c, "/api/DM/GetDocs", ("query", "1"), ("dn", "%Report%"), ("pageId", "1"), ("pageSize", "10")))["data"]["docs"]);
         Directory.Delete(tmp, true);
+    }
+
+    /// <summary>A sub-folder that inherits its parent's rights and holds a grant of its own (rows the web's SaveDMFolderAcl does not
+    /// make, as it keeps none while a folder inherits) lists each grant once (GetDMFolder): the manager, its own, the parent's.</summary>
+    [Fact]
+    public async Task AFoldersRightsListItsOwnGrantOnceBesideThoseItInherits()
+    {
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMREPOSITORY(REPOSITORY_ID,NAME,SERVER,PORT,PHYPATH,FOLDER_ID,SetFileReadOnly) values (60,'Yards','127.0.0.1',8888,'/dm/yards',60,0)");
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMFOLDER(FOLDER_ID,FOLDER_NAME,PARENT_FOLDER_ID,PATH_ID,PATH_NAME,FOLDER_LEVEL,INHERIT_SUPER,REPOSITORY_ID) values" +
+            " (60,'Yards',0,'.60.','Yards',1,0,60), (61,'East',60,'.60.61.','Yards\\East',2,1,60)");
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMAUTH(AUTH_ID,FOLDER_ID,USER_OR_ROLE,USER_ID,ROLE_ID,DEPT_SCOPE,R,C,U,D,SaveAs,OnlineR) values" +
+            " (60,60,1,2,0,0,1,0,0,0,0,0), (61,61,1,1,0,0,1,1,0,0,0,0)");
+        var c = await _app.LoggedIn();
+        Ok(await WebApp.Post(c, "/api/DM/SetRepoAdmin", ("repoId", "60"), ("userIds", "1")));
+
+        var auth = Ok(await WebApp.Post(c, "/api/DM/GetDMFolder", ("fid", "61")))["data"]["f"]["auth"];
+        Assert.Equal(new[] { "2:1:True", "1:1:True", "1:2:False" }, auth.Select(a => $"{a["userOrRole"]}:{a["userId"]}:{a["c"]}").ToArray());
     }
 
     /// <summary>A shared folder on a file server, granted to the user as the console grants it (NFSFolderRepo.SetAcl), is

@@ -494,7 +494,8 @@ select l.MRId, l.FuncId, l.RecNum, l.Title, f.LinkId::text as LinkId, l.ShowType
 from ES_MbMenuRangeList l left join ES_v_mbfunc f on f.FuncId = l.FuncId
 ;
 -- A mobile layout's items (MbRangeItemRepository) with their template field's table, base type, head mark, not-null switch, name
--- (its alias when it has one), data type and standard (ES_RTF_STD: the first one's id; dynamic, 6, with several or a condition).
+-- (its alias when it has one), data type and standard (ES_RTF_STD: the first one's id; dynamic, 6, with several or a condition);
+-- a query's items (its function's LinkType 1) hold a data field's id, and take its base type, name and data type.
 create or replace view ES_v_mbrangeitem as
 select i.ItemId, i.RangeId, i.RtfId, i.Title, i.UpdTime, i.Expand, i.FldOrder, r.RttId, i.ListId, i.Style, i.TitleStyle, i.Attrs, i.OnlyCamera,
   f.BaseType, i.Hidden, i.ColSpan, i.InputStyle, i.DynamicLayout, i.HideLabel, i.FontSize, r.HeadMark::int as HeadMark,
@@ -502,7 +503,9 @@ select i.ItemId, i.RangeId, i.RtfId, i.Title, i.UpdTime, i.Expand, i.FldOrder, r
   (select case when count(*) > 1 or max(s.OpCond) <> '' then 6 else max(s.stdType) end from ES_RTF_STD s where s.RtfId = i.RtfId) as StdType,
   coalesce(nullif(r.FldAlias, ''), f.FldName)::text as FldName, i.ShowType, f.DataType::text as DataType, i.ChartId, i.SwitchOpt, i.TAOpt,
   i.StyleFactor, i.Phone
-from ES_MbRangeItem i left join ES_Rtfs r on r.RtfId = i.RtfId left join ES_DataField f on f.FldId = r.FldId
+from ES_MbRangeItem i left join ES_MbRange g on g.RangeId = i.RangeId left join ES_MbScenario s on s.ScenarioId = g.ScenarioId
+  left join ES_MbFunc m on m.FuncId = s.FuncId left join ES_Rtfs r on r.RtfId = i.RtfId and m.LinkType is distinct from 1
+  left join ES_DataField f on f.FldId = coalesce(r.FldId, case when m.LinkType = 1 then i.RtfId end)
 ;
 -- A mobile function's layouts (MbScenarioRepository) with the task each is linked to (ES_MbScenarioLink, 0 for none) and
 -- its name, and the function's name, link and link type.
@@ -812,8 +815,11 @@ create or replace view ES_v_tasksche as select * from ES_TaskSche
 ;
 create or replace view ES_v_tmp as select t.*, b.OrdPath from ES_Tmp t left join ES_BO b on b.ObjId = t.ObjId
 ;
+-- A template's rights by user (his own and his roles'), Oper (he may work on its cases: lists them, cESM.GetTmpAcl_withUser) from
+-- R, C, U and D, which nothing writes in ES_Acl.Oper.
 create or replace view ES_v_tmpacluser as
-  select a.AuthId, a.ObjId, a.AuthBy, case when a.AuthBy = 0 then ur.UserId else a.UserId end as UserId, a.RoleId, a.DeptScope, a.DeptIds, a.R, a.Export, a.ExportList, a.C, a.U, a.D, a.ReadScope, a.PartInProc, a.FillBySub, a.FillBySuper, a.SelfUpd, a.Prt, a.SaveLocal, a.FillFlds, a.HiddenFlds, a.ByFlds, a.ExpDesc, a.ExpSpec, a.ExpDts, a.ExpJoinCond, a.Lock, a.Unlock, a.InitData, a.DeleteDetails, a.InitPic, a.CreateWord, a.CanWatchWfProc, a.RelaDoc, a.batchUpd, a.UpdTime, a.RoleName, a.UserName, a.AccState, t.RtId, a.CU, a.W, a.Oper, a.Dgn, a.StdId, a.ObjName, a.ObjType, a.CmdId, a.CmdName, a.MobilePhone, a.TName
+  select a.AuthId, a.ObjId, a.AuthBy, case when a.AuthBy = 0 then ur.UserId else a.UserId end as UserId, a.RoleId, a.DeptScope, a.DeptIds, a.R, a.Export, a.ExportList, a.C, a.U, a.D, a.ReadScope, a.PartInProc, a.FillBySub, a.FillBySuper, a.SelfUpd, a.Prt, a.SaveLocal, a.FillFlds, a.HiddenFlds, a.ByFlds, a.ExpDesc, a.ExpSpec, a.ExpDts, a.ExpJoinCond, a.Lock, a.Unlock, a.InitData, a.DeleteDetails, a.InitPic, a.CreateWord, a.CanWatchWfProc, a.RelaDoc, a.batchUpd, a.UpdTime, a.RoleName, a.UserName, a.AccState, t.RtId, a.CU, a.W,
+  case when coalesce(a.R, 0) > 0 or coalesce(a.C, 0) > 0 or coalesce(a.U, 0) > 0 or coalesce(a.D, 0) > 0 then 1 else 0 end as Oper, a.Dgn, a.StdId, a.ObjName, a.ObjType, a.CmdId, a.CmdName, a.MobilePhone, a.TName
   from ES_Acl a join ES_Tmp t on t.ObjId = a.ObjId left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId
 ;
 create or replace view ES_v_tmpacluser_r as select * from ES_v_tmpacluser
@@ -915,16 +921,19 @@ where t.State = 1 and coalesce(t.BuiltIn, 0) = 0 and coalesce(t.IsView, 0) = 0 a
 ;
 create or replace view ES_v_userdeptshouldbe as select * from ES_User
 ;
+-- A user's menu: the templates and queries he has rights on by himself and through his roles (ES_v_boacluser), each once.
 create or replace view ES_v_usermenu as
   select a.UserId, 1 as ObjType, t.ObjId, t.RtId as Id, t.RtId, t.RtName as Name, '' as Menu, '' as MenuPath, '' as MenuIdPath,
     0 as HasGrp, '' as OrdPath, t.OrdNum, t.OrdNum as TmpOrdNum, t.RtNo, a.C, a.R,
     (case when a.C > 0 then 'C' else '' end) || (case when a.R > 0 then 'R' else '' end) || (case when a.U > 0 then 'U' else '' end) || (case when a.D > 0 then 'D' else '' end) as ItmType,
     (select b.BoOrdNum from ES_BO b where b.ObjId = t.ObjId) as BoOrdNum, (select b.LogoImgData from ES_BO b where b.ObjId = t.ObjId) as LogoImgData
-  from ES_Tmp t join ES_Acl a on a.ObjId = t.ObjId
+  from ES_Tmp t join (select UserId, ObjId, max(C) as C, max(R) as R, max(U) as U, max(D) as D from ES_v_boacluser group by UserId, ObjId) a
+    on a.ObjId = t.ObjId
   union all
   select a.UserId, 2, a.ObjId, cast(q.StdId as varchar), '', f.StdName, '', '', '', 0, '', 0, 0, q.QryNo, 0, a.R, 'R', (select b.BoOrdNum from ES_BO b where b.ObjId = q.ObjId),
     (select b.LogoImgData from ES_BO b where b.ObjId = q.ObjId)
-  from ES_StdQry q join ES_Acl a on q.ObjId = a.ObjId left join ES_FillStd f on f.StdId = q.StdId
+  from ES_StdQry q join (select UserId, ObjId, max(R) as R from ES_v_boacluser group by UserId, ObjId) a on q.ObjId = a.ObjId
+    left join ES_FillStd f on f.StdId = q.StdId
 ;
 create or replace view ES_v_usermgr as select * from ES_UserMgr
 ;
