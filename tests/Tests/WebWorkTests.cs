@@ -241,6 +241,45 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.Equal(new[] { "Fill:", "Check:Admin" }, nodes.Select(n => $"{n["taskName"]}:{n["toDoUser"]}"));
     }
 
+    /// <summary>A case sent to a countersign step "Check" (MultiFill) of two signers, then "Approve" (the Admin): sent on by
+    /// the first signer (DoWis) it waits, and goes on to Approve only after the second; a second case sent back (BackWi) by
+    /// a signer is the Admin's to do again at its first step.</summary>
+    [Fact]
+    public async Task ACountersignStepGoesOnOnlyAfterItsLastSigner()
+    {
+        await _app.LoggedIn();
+        var st = AsAdmin();
+        int s1 = NewUser(st, "Signer1"), s2 = NewUser(st, "Signer2");
+        string Case(string name) => CaseEngineTests.SaveFirstStep(AsAdmin(), out _, out _, name: name, flag: CESEnum_wftaskCoManner.MultiFill, to: $"{s1},{s2}", more: wf =>
+        {
+            var approve = new cWfTask { TName = "Approve", ShapeName = "t3", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive };
+            approve.Auth.AuthType = CESEnum_wfAuthType.InAuthScopes;
+            approve.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.User, UserIds = "1" });
+            wf.AddTask(approve);
+            wf.AddRoute(new cWfLink { ShapeName = "r2", FromTaskName = "Check", ToTaskName = "Approve" });
+            wf.Tasks.Item("Check").ReturnType = CESEnum_wfTaskReturnType.backToSender;
+        });
+        async Task<JObject> Act(int uid, string login, string rcId, string url)
+        {
+            var c = await _app.LoggedIn(uid, login);
+            string wiId = (string)Rows(await WebApp.Post(c, "/api/Wi/GetTodo")).Single(r => (string)r["_rcId"] == rcId)["_wiId"];
+            string rtId = (string)TestDb.Scalar("es_web", $"select RtId from esapp1.ES_RepCase where RcId = '{rcId}'");
+            return await WebApp.Post(c, url, ("rtId", rtId), ("rcId", rcId), ("wiId", wiId), ("dowi.RtId", rtId), ("dowi.Items[0].RcId", rcId), ("dowi.Items[0].WiId", wiId));
+        }
+        async Task<string> AdminsStep(string rcId) => (string)Rows(await WebApp.Post(await _app.LoggedIn(), "/api/Wi/GetTodo")).SingleOrDefault(r => (string)r["_rcId"] == rcId)?["tname"];
+
+        string signed = Case("Signs");
+        Ok(await Act(s1, "Signer1", signed, "/api/Wi/DoWis"));
+        Assert.Null(await AdminsStep(signed));
+        Ok(await Act(s2, "Signer2", signed, "/api/Wi/DoWis"));
+        Assert.Equal("Approve", await AdminsStep(signed));
+
+        string back = Case("Returns");
+        Ok(await Act(s2, "Signer2", back, "/api/Wi/BackWi"));
+        Assert.Equal("Fill", await AdminsStep(back));
+        Assert.DoesNotContain(Rows(await WebApp.Post(await _app.LoggedIn(s1, "Signer1"), "/api/Wi/GetTodo")), r => (string)r["_rcId"] == back);
+    }
+
     /// <summary>A user login (named so too) of the department deptId (0: none), saved as the user list saves one; returns its id.</summary>
     internal static int NewUser(CESTypeConnState st, string login, int deptId = 0)
     {

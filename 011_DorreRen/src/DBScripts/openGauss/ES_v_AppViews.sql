@@ -977,8 +977,8 @@ create or replace view ES_v_viewclass as select * from ES_ViewClass
 create or replace view ES_v_virtualwi as select * from ES_VirtualWi
 ;
 create or replace view ES_v_vwigroup as
-select g.SubWiId, g.WiId, g.TId, w.State as SubState
-from ES_VWiGroup g left join ES_WorkItem w on w.WiId = g.SubWiId
+select g.SubWiId, g.WiId, v.TId::int as TId, w.State as SubState
+from ES_VWiGroup g left join ES_WorkItem w on w.WiId = g.SubWiId left join ES_WorkItem v on v.WiId = g.WiId
 ;
 create or replace view ES_v_webapi as
 select w.WebApiId, w.WebApiName, w.CreUId, w.CreUName, w.CreTime, w.UpdUId, w.UpdUName, w.UpdTime, w.OtherCanUpd, w.ClassId, w.RequestData,
