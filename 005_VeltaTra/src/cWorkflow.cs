@@ -405,11 +405,11 @@ public class cWorkflow : BOItem
                 // A parallel task must reach a JointTask going forward. Otherwise its branches are
                 // never merged.
                 if(fromTask.Flag == CESEnum_wftaskCoManner.parallel 
-                    && this.CheckTaskExists_(fromTask.ShapeName, false, ref existNames, CESEnum_wfTaskType.JointTask))
+                    && !this.CheckTaskExists_(fromTask.ShapeName, false, ref existNames, CESEnum_wfTaskType.JointTask))
                     ThrowError(33704, fromTask.TName);
 
                 // A joint must have a parallel task somewhere upstream of it.
-                if(toTask.TType == CESEnum_wfTaskType.JointTask && this.CheckTaskExists_(toTask.ShapeName, true, ref existNames, CESEnum_wfTaskType.unknown, CESEnum_wftaskCoManner.parallel))
+                if(toTask.TType == CESEnum_wfTaskType.JointTask && !this.CheckTaskExists_(toTask.ShapeName, true, ref existNames, CESEnum_wfTaskType.unknown, CESEnum_wftaskCoManner.parallel))
                     ThrowError(33712, toTask.TName);
                 
                 if(toTask.TType == CESEnum_wfTaskType.JointTask)

@@ -446,7 +446,8 @@ public class cWorkflowRepo : BOSet
     }
 
     /// <summary>
-    /// The routes leaving the branch point where the joint task tId starts.
+    /// The routes from the branch point where the joint task tId starts to the joint, each the
+    /// ids of its tasks (comma-separated), one for each way along the links leaving the point.
     /// </summary>
     internal bool FindStartOfJoint_(int tId, ref List<string> startRoutes)
     {
@@ -462,10 +463,28 @@ public class cWorkflowRepo : BOSet
             foreach (cWfLink l in wf.Links)
             {
                 if (l.TId == s.TId)
-                    startRoutes.Add(l.ShapeName);
+                    _RoutesToJoint(wf, s.TId + "," + l.TTId, l.TTId, tId, startRoutes);
             }
         }
         return startRoutes.Count > 0;
+    }
+
+    /// <summary>
+    /// Adds to routes each way that goes on from route (task ids, its last one tId) along the
+    /// links to the joint task jointTId, passing no task twice.
+    /// </summary>
+    private static void _RoutesToJoint(cWorkflow wf, string route, int tId, int jointTId, List<string> routes)
+    {
+        if (tId == jointTId)
+        {
+            routes.Add(route);
+            return;
+        }
+        foreach (cWfLink l in wf.Links)
+        {
+            if (l.TId == tId && !Pubfunc.f_itemExists(l.TTId.ToString(), route))
+                _RoutesToJoint(wf, route + "," + l.TTId, l.TTId, jointTId, routes);
+        }
     }
 
     /// <summary>

@@ -119,16 +119,23 @@ public class CaseEngineTests
             wfRepo.Connect(st);
             Assert.True(wfRepo.Save(ref wf), wfRepo.ErrDescription);
         });
+        return StartCase(st, tmp.RtId, $"{check.TId}-{to}", out wiId);
+    }
+
+    /// <summary>A new case of template rtId, saved at its first step and sent on as nextWfts ("task id-user ids") says;
+    /// returns its RcId (and the first step's work item).</summary>
+    internal static string StartCase(CESTypeConnState st, string rtId, string nextWfts, out string wiId)
+    {
         var esm = new cESM();
         esm.Connect(st, "", "flow1");
         wiId = "";
         string file = "", rcId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
         int wftId = 0;
         bool logout = false;
-        Assert.True(esm.CaseNew(tmp.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), esm.ErrDescription);
+        Assert.True(esm.CaseNew(rtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), esm.ErrDescription);
         Assert.NotEqual("", wiId);
         string s1 = "", s2 = "", s3 = "", s4 = "", s5 = "";
-        Assert.True(esm.CaseSave(kk, tmp.RtId, rcId, ref s1, ref s2, ref s3, ref s4, ref s5, true, wiId, wftId, wftName, nextWfts: $"{check.TId}-{to}"), esm.ErrDescription);
+        Assert.True(esm.CaseSave(kk, rtId, rcId, ref s1, ref s2, ref s3, ref s4, ref s5, true, wiId, wftId, wftName, nextWfts: nextWfts), esm.ErrDescription);
         return rcId;
     }
 

@@ -10,6 +10,7 @@ using ESBaseComm;
 using ESCore;
 using ESDCore;
 using VeltaTra;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -278,6 +279,56 @@ public class WebWorkTests : IClassFixture<WebApp>
         Ok(await Act(s2, "Signer2", back, "/api/Wi/BackWi"));
         Assert.Equal("Fill", await AdminsStep(back));
         Assert.DoesNotContain(Rows(await WebApp.Post(await _app.LoggedIn(s1, "Signer1"), "/api/Wi/GetTodo")), r => (string)r["_rcId"] == back);
+    }
+
+    /// <summary>A case of a flow "Fill" -> "Check1" (Branch1) and "Check2" (Branch2), parallel steps, -> a joint -> "Release" (the
+    /// Admin), saved as the web designer saves it (SaveFlow): with Branch1's step sent on (DoWis) the case waits at the joint,
+    /// and it goes on to Release only after Branch2's.</summary>
+    [Fact]
+    public async Task ParallelBranchesJoinBeforeTheNextStep()
+    {
+        var c = await _app.LoggedIn();
+        var st = AsAdmin();
+        int b1 = NewUser(st, "Branch1"), b2 = NewUser(st, "Branch2");
+        cTmp tmp = CaseEngineTests.NewTmp(st, out _, name: "Joins");
+        var wf = new cWorkflow { RtId = tmp.RtId, PName = "Joins flow" };
+        wf.AddTask(new cWfTask { TName = "Fill", ShapeName = "t1", TType = CESEnum_wfTaskType.startTask });
+        foreach (string name in new[] { "Check1", "Check2" })
+        {
+            var check = new cWfTask { TName = name, ShapeName = name, TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.parallel };
+            check.Auth.AuthType = CESEnum_wfAuthType.Assign;
+            wf.AddTask(check);
+            wf.AddRoute(new cWfLink { ShapeName = "l" + name, FromTaskName = "Fill", ToTaskName = name });
+            wf.AddRoute(new cWfLink { ShapeName = "j" + name, FromTaskName = name, ToTaskName = "Join" });
+        }
+        wf.AddTask(new cWfTask { TName = "Join", ShapeName = "t3", TType = CESEnum_wfTaskType.JointTask });
+        var release = new cWfTask { TName = "Release", ShapeName = "t4", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive };
+        release.Auth.AuthType = CESEnum_wfAuthType.InAuthScopes;
+        release.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.User, UserIds = "1" });
+        wf.AddTask(release);
+        wf.AddRoute(new cWfLink { ShapeName = "l3", FromTaskName = "Join", ToTaskName = "Release" });
+        int[] tIds = await SaveFlow(c, wf, "Check1", "Check2");
+        CaseEngineTests.StartCase(AsAdmin(), tmp.RtId, $"{tIds[0]}-{b1}|{tIds[1]}-{b2}", out _);
+
+        async Task Branch(int uid, string login)
+        {
+            var u = await _app.LoggedIn(uid, login);
+            var item = Rows(await WebApp.Post(u, "/api/Wi/GetTodo")).Single();
+            Ok(await WebApp.Post(u, "/api/Wi/DoWis", ("dowi.RtId", tmp.RtId), ("dowi.Items[0].RcId", (string)item["_rcId"]), ("dowi.Items[0].WiId", (string)item["_wiId"])));
+        }
+        async Task<bool> Released() => Rows(await WebApp.Post(await _app.LoggedIn(), "/api/Wi/GetTodo")).Any(r => (string)r["tname"] == "Release");
+        await Branch(b1, "Branch1");
+        Assert.False(await Released());
+        await Branch(b2, "Branch2");
+        Assert.True(await Released());
+    }
+
+    /// <summary>wf saved as the web designer saves a new workflow on its template (TmpDesign/SaveWorkFlow); returns the saved ids of its tasks tNames.</summary>
+    static async Task<int[]> SaveFlow(HttpClient c, cWorkflow wf, params string[] tNames)
+    {
+        Ok(await WebApp.Post(c, "/api/TmpDesign/SaveWorkFlow", ("rtId", wf.RtId), ("pId", "0"), ("wfJson", JsonConvert.SerializeObject(new { wf.RtId, wf.PName, Links = wf.Links.ToList() })),
+            ("wtJson", JsonConvert.SerializeObject(wf.Tasks.ToList())), ("graphic", "{\"shapes\":[],\"lines\":[]}")));
+        return tNames.Select(t => Convert.ToInt32(TestDb.Scalar("es_web", $"select TId from esapp1.ES_WfTask where RtId = '{wf.RtId}' and TName = '{t}'"))).ToArray();
     }
 
     /// <summary>A user login (named so too) of the department deptId (0: none), saved as the user list saves one; returns its id.</summary>
