@@ -743,6 +743,12 @@ public class cWorkflowRepo : BOSet
             MainTable.SetFldValue("PSpec", DBHelper.EncryptSM4(xml, cstSpecKey));
             if (!(isNew ? Add(false, "", false) : Update(false)))
                 return false;
+            if (isNew)
+            {
+                ESRtTableRepo rtRepo = new ESRtTableRepo();
+                rtRepo.JoinTrans(this);
+                rtRepo.CreateWiTables_(x.RtId);
+            }
             XmlDocument doc = new XmlDocument();
             BOTable t = SubTable("ES_WfTask");
             t.ClearValuesAndFilter();

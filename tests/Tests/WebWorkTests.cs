@@ -192,16 +192,27 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.Contains(Rows(Ok(todo)), r => (string)r["_rcId"] == rcId);
     }
 
-    /// <summary>A case's step "Check" finished (DoWis) and undone (Undo): the case points at its last finished step again, "Fill".</summary>
+    /// <summary>A case's step "Check" finished (DoWis) and undone (Undo): the case points at its last finished step again, "Fill";
+    /// so too on a template whose workflow was saved after its table, in the web designer's order (SaveFlow).</summary>
     [Fact]
     public async Task AStepFinishedAndUndoneLeavesTheCaseAtItsLastFinishedStep()
     {
         var c = await _app.LoggedIn();
         string rcId = CaseEngineTests.SaveFirstStep(AsAdmin(), out cWfTask check, out string fill, name: "Undos");
-        string wiId = (string)Rows(await WebApp.Post(c, "/api/Wi/GetTodo")).Single(r => (string)r["_rcId"] == rcId)["_wiId"];
-        Ok(await WebApp.Post(c, "/api/Wi/DoWis", ("dowi.RtId", check.RtId), ("dowi.Items[0].RcId", rcId), ("dowi.Items[0].WiId", wiId)));
-        Ok(await WebApp.Post(c, "/api/Wi/Undo", ("rcId", rcId), ("wiId", wiId)));
-        Assert.Equal(fill, TestDb.Scalar("es_web", $"select WiId from esapp1.ES_RepCase where RcId = '{rcId}'"));
+        cTmp tmp = CaseEngineTests.NewTmp(AsAdmin(), out _, name: "Redos");
+        var wf = new cWorkflow { RtId = tmp.RtId, PName = "Redos flow" };
+        wf.AddTask(new cWfTask { TName = "Fill", ShapeName = "t1", TType = CESEnum_wfTaskType.startTask });
+        wf.AddTask(new cWfTask { TName = "Check", ShapeName = "t2", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive });
+        wf.Tasks.Item("Check").Auth.AuthType = CESEnum_wfAuthType.Assign;
+        wf.AddRoute(new cWfLink { ShapeName = "r1", FromTaskName = "Fill", ToTaskName = "Check" });
+        string rcId2 = CaseEngineTests.StartCase(AsAdmin(), tmp.RtId, $"{(await SaveFlow(c, wf, "Check"))[0]}-1", out string fill2);
+        foreach (var (rtId, rc, first) in new[] { (check.RtId, rcId, fill), (tmp.RtId, rcId2, fill2) })
+        {
+            string wiId = (string)Rows(await WebApp.Post(c, "/api/Wi/GetTodo")).Single(r => (string)r["_rcId"] == rc)["_wiId"];
+            Ok(await WebApp.Post(c, "/api/Wi/DoWis", ("dowi.RtId", rtId), ("dowi.Items[0].RcId", rc), ("dowi.Items[0].WiId", wiId)));
+            Ok(await WebApp.Post(c, "/api/Wi/Undo", ("rcId", rc), ("wiId", wiId)));
+            Assert.Equal(first, TestDb.Scalar("es_web", $"select WiId from esapp1.ES_RepCase where RcId = '{rc}'"));
+        }
     }
 
     /// <summary>A read-only step's work item opens (MakeOpen) while another user has its case open to edit.</summary>

@@ -2240,6 +2240,18 @@ namespace ESDCore
                 this.EndTrans(k);
             }
         }
+        /// <summary>
+        /// Makes the work-item copy (_wi) of each created table of template rtId, whose workflow
+        /// is added after them.
+        /// </summary>
+        internal void CreateWiTables_(string rtId)
+        {
+            var ts = this.GetAll(rtId, true, true);
+            if (ts == null)
+                ThrowError(this.ErrInfo);
+            foreach (var t in ts)
+                _CreateWiTable(t);
+        }
         internal bool RefreshSpecOnFlds_(ref ESRtTables ts,string rtfIds)
         {
             return this.m_oFldRepo.RefreshSpecOnFlds_(ref ts, rtfIds);
