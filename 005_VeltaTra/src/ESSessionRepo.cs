@@ -45,6 +45,15 @@ public class ESSessionRepo : BOSet
         AddFldInSub("ES_User", "UserName", ESDataTypes.cString, "", "", 0);
         AddFldInSub("ES_User", "UserLogin", ESDataTypes.cString, "", "", 0);
 
+        // The application's session row, whose user cESM takes as the operator (ES_v_SessionUser).
+        AddSubTable("ES_SesLog", "", "", "", false, BOSet.Enum_SaveAction.none, BOSet.Enum_RelaType.One2Many, m_sAppDb);
+        AddFldInSub("ES_SesLog", "SesId", ESDataTypes.cString, "", "", 20, true);
+        AddFldInSub("ES_SesLog", "UserLogin", ESDataTypes.cString, "", "", 50);
+        AddFldInSub("ES_SesLog", "UserId", ESDataTypes.cInt, "", "", 0);
+        AddFldInSub("ES_SesLog", "UserName", ESDataTypes.cString, "", "", 300);
+        AddFldInSub("ES_SesLog", "AgentId", ESDataTypes.cInt, "", "", 0);
+        AddFldInSub("ES_SesLog", "AgentName", ESDataTypes.cString, "", "", 300);
+
         AddSubTable("ES_IdUsed", "ES_v_IdUsed", "", "", false, BOSet.Enum_SaveAction.none, BOSet.Enum_RelaType.One2Many, m_sAppDb);
         AddFldInSub("ES_IdUsed", "TheId", ESDataTypes.cString, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 200, true);
         AddFldInSub("ES_IdUsed", "StdId", ESDataTypes.cInt, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0, true);
@@ -351,24 +360,28 @@ public class ESSessionRepo : BOSet
         bool ret = false;
         try
         {
-            MainTable.ClearValues();
-            MainTable.SetFldValue("SesId", sesId, sesId);
-            // plainText makes the value a column expression. The SQL UPDATE reads the old UserId
-            // and UserName, so the acting user moves into AgentId and AgentName in the same
-            // statement that overwrites UserId.
-            MainTable.SetFldValue("AgentId", "UserId", 0, false, null, Enum_FldValueState.plainText, true, false, true);
-            MainTable.SetFldValue("AgentName", "UserName", 0, false, null, Enum_FldValueState.plainText, true, false, true);
-            MainTable.SetFldValue("UserId", clientId, 0, false, null, Enum_FldValueState.normal, true, false, true);
-            MainTable.SetFldValue("UserName", clientName, 0, false, null, Enum_FldValueState.normal, true, false, true);
-            MainTable.SetFldValue("UserLogin", clientLogin, 0, false, null, Enum_FldValueState.normal, true, false, true);
-
             BeginTrans(ref ret);
-            // Only the five listed columns are written, and the rest of the session row is left
-            // unchanged.
-            if (!MainTable.Update2DB(-1, "", "AgentId,AgentName,UserId,UserName,UserLogin"))
+            // ESSystem's session row and the application's are written alike.
+            foreach (BOTable t in new[] { MainTable, SubTable("ES_SesLog") })
             {
-                SetErr(MainTable.ErrInfo);
-                return false;
+                t.ClearValues();
+                t.SetFldValue("SesId", sesId, sesId);
+                // plainText makes the value a column expression. The SQL UPDATE reads the old UserId
+                // and UserName, so the acting user moves into AgentId and AgentName in the same
+                // statement that overwrites UserId.
+                t.SetFldValue("AgentId", "UserId", 0, false, null, Enum_FldValueState.plainText, true, false, true);
+                t.SetFldValue("AgentName", "UserName", 0, false, null, Enum_FldValueState.plainText, true, false, true);
+                t.SetFldValue("UserId", clientId, 0, false, null, Enum_FldValueState.normal, true, false, true);
+                t.SetFldValue("UserName", clientName, 0, false, null, Enum_FldValueState.normal, true, false, true);
+                t.SetFldValue("UserLogin", clientLogin, 0, false, null, Enum_FldValueState.normal, true, false, true);
+
+                // Only the five listed columns are written, and the rest of the session row is left
+                // unchanged.
+                if (!t.Update2DB(-1, "", "AgentId,AgentName,UserId,UserName,UserLogin"))
+                {
+                    SetErr(t.ErrInfo);
+                    return false;
+                }
             }
 
             return CommitTrans(ref ret);
@@ -407,19 +420,23 @@ public class ESSessionRepo : BOSet
         bool ret = false;
         try
         {
-            MainTable.ClearValues();
-            MainTable.SetFldValue("SesId", sesId, sesId);
-            MainTable.SetFldValue("AgentId", null, 0, false, null, Enum_FldValueState.normal, true, false, true);
-            MainTable.SetFldValue("AgentName", null, 0, false, null, Enum_FldValueState.normal, true, false, true);
-            MainTable.SetFldValue("UserId", userId, 0, false, null, Enum_FldValueState.normal, true, false, true);
-            MainTable.SetFldValue("UserName", clientName, 0, false, null, Enum_FldValueState.normal, true, false, true);
-            MainTable.SetFldValue("UserLogin", clientLogin, 0, false, null, Enum_FldValueState.normal, true, false, true);
-
             BeginTrans(ref ret);
-            if (!MainTable.Update2DB(-1, "", "AgentId,AgentName,UserId,UserName,UserLogin"))
+            // As OnBehalf, ESSystem's session row and the application's.
+            foreach (BOTable t in new[] { MainTable, SubTable("ES_SesLog") })
             {
-                SetErr(MainTable.ErrInfo);
-                return false;
+                t.ClearValues();
+                t.SetFldValue("SesId", sesId, sesId);
+                t.SetFldValue("AgentId", null, 0, false, null, Enum_FldValueState.normal, true, false, true);
+                t.SetFldValue("AgentName", null, 0, false, null, Enum_FldValueState.normal, true, false, true);
+                t.SetFldValue("UserId", userId, 0, false, null, Enum_FldValueState.normal, true, false, true);
+                t.SetFldValue("UserName", clientName, 0, false, null, Enum_FldValueState.normal, true, false, true);
+                t.SetFldValue("UserLogin", clientLogin, 0, false, null, Enum_FldValueState.normal, true, false, true);
+
+                if (!t.Update2DB(-1, "", "AgentId,AgentName,UserId,UserName,UserLogin"))
+                {
+                    SetErr(t.ErrInfo);
+                    return false;
+                }
             }
 
             return CommitTrans(ref ret);

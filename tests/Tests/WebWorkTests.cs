@@ -334,6 +334,30 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.True(await Released());
     }
 
+    /// <summary>A case at its step "Check" on Client, who made Agent his agent (User/SaveAgent: until revoked, all templates): working
+    /// for Client (AgentLogin), Agent has the step in his to-do list and sends it on (DoWis); it is recorded as done by Client
+    /// (ComBy) through Agent (ComBy_A); back to himself, Agent is the session's user again.</summary>
+    [Fact]
+    public async Task AnAgentFinishesHisClientsStepForHim()
+    {
+        await _app.LoggedIn();
+        var st = AsAdmin();
+        int client = NewUser(st, "Client"), agent = NewUser(st, "Agent");
+        string rcId = CaseEngineTests.SaveFirstStep(st, out cWfTask check, out _, name: "Agents", to: client.ToString());
+        Ok(await WebApp.Post(await _app.LoggedIn(client, "Client"), "/api/User/SaveAgent", ("agent.Type", "1"),
+            ("agent.BeginTime", DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd")), ("agent.AgentUsers[0].AgentUserID", agent.ToString())));
+        var a = await _app.LoggedIn(agent, "Agent");
+        Ok(await WebApp.Post(a, "/api/User/AgentLogin", ("id", client.ToString())));
+        var todo = await WebApp.Post(a, "/api/Wi/GetTodo");
+        string wiId = (string)Rows(todo).SingleOrDefault(r => (string)r["_rcId"] == rcId)?["_wiId"];
+        Assert.True(wiId != null, todo.ToString());
+        Ok(await WebApp.Post(a, "/api/Wi/DoWis", ("dowi.RtId", check.RtId), ("dowi.Items[0].RcId", rcId), ("dowi.Items[0].WiId", wiId)));
+        Assert.Equal($"{client},{agent}", TestDb.Scalar("es_web", $"select ComBy || ',' || ComBy_A from esapp1.ES_WorkItem where WiId = '{wiId}'"));
+        // Back to himself (AgentLogin), Agent is the session's user again.
+        Ok(await WebApp.Post(a, "/api/User/AgentLogin"));
+        Assert.Equal(agent, TestDb.Scalar("es_web", $"select UserId from esapp1.ES_v_SessionUser where SesId = '{_app.St.loginInfo.sesId}'"));
+    }
+
     /// <summary>wf saved as the web designer saves a new workflow on its template (TmpDesign/SaveWorkFlow); returns the saved ids of its tasks tNames.</summary>
     static async Task<int[]> SaveFlow(HttpClient c, cWorkflow wf, params string[] tNames)
     {

@@ -875,7 +875,24 @@ create or replace view ES_v_useraddpropsetting as
 select p.FldId, p.DefaultVal, p.StdId, f.StdName, p.PersonalCanUpd, p.ShowInList, p.UpdTime
 from ES_UserAddPropSetting p left join ES_FillStd f on f.StdId = p.StdId
 ;
-create or replace view ES_v_useragent as select * from ES_User
+-- The clients (their ES_User row) whose work the agent AgentUserId does in each template or query RtId, from the agent
+-- settings in force (open, begun and, when they end by time, not due): in all of them (TmpScope 0) or in those of TmpIds.
+create or replace view ES_v_useragent as
+select u.userId, u.userLogin, u.userPwd, u.imId, u.PwdType, u.P2, u.AddPwd, u.AddPwdType, u.UserName, u.MobilePhone, u.UType, u.DeptId,
+  u.BuiltIn, u.DeptNo, u.DeptName, u.DeptFullName, u.Path, u.FirstName, u.LastName, u.DispName, u.Email, u.PwdDate, u.AccState,
+  u.RegState, u.LockDate, u.Domain, u.LdDn, u.IpList, u.MacList, u.SynLogin, u.ExitOnNewLogin, u.IsOuter, u.OCompany, u.OAddress,
+  u.OZipcode, u.OTelephone, u.PwdNoChange, u.UseOtpAuth, u.OtpTokenId, u.NoAgent, u.ImSignature, u.RoleNames, u.LoginCheckType,
+  u.FpEnabled, u.FpGathered, u.SmsVerify, u.SmsVCode, u.SmsVCodeTime, u.EmailVerify, u.EmailVCode, u.EmailVCodeTime, u.WxAccount,
+  u.LstLoginTime, u.OrdNum, u.WxUserId, u.DingUserId, u.FsUserId, u.OpenId, u.UpdTime, u.FpTemplate1, u.FpTemplate2, u.SleepMn,
+  u.LinkId, u.MailAccount, u.MailAccountPwd, u.AccessToken, u.XDomainX, u.UserToken, u.ChgPwdAtFstLogin, u.vDate, u.vNow, u.vUserName,
+  u.vUserLogin, u.vDispName, u.vDeptNo, u.vDept, u.vDeptFullName, u.vOrgNo, u.vOrg, u.vOrgFullName, u.SesId, u.vUserDisp,
+  u.vUserMobilePhone, u.vUserPwd, u.vTimeStamp, u.StdId, u.V, u.RoleId, u.RoleName, u.UserDeptIdShouldBe, u.BuiltInDesc, u.AccStateDesc,
+  u.FpEnabledDesc, u.FpGatheredDesc, u.UserDesc, u.NoPassReason, u.UTypeDesc, u.LinkIdDesc, u.Approver, u.DealTime, u.NotSynLogin,
+  g.AgentUserId, o.RtId::text as RtId, u.userId1, u.agentId
+from ES_AgentSet s join ES_AgentUser g on g.UserId = s.UserId join ES_User u on u.UserId = s.UserId
+  join (select RtId from ES_Tmp union all select cast(StdId as varchar) from ES_StdQry) o
+    on g.TmpScope = 0 or position(',' || o.RtId || ',' in ',' || g.TmpIds || ',') > 0
+where s.State = 0 and s.BeginTime <= localtimestamp and (s.RevokeStyle <> 0 or s.DueTime >= localtimestamp)
 ;
 create or replace view ES_v_userdatafilter as select * from ES_UserDataFilter
 ;
