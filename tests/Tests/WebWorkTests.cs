@@ -10,6 +10,7 @@ using ESBaseComm;
 using ESCore;
 using ESDCore;
 using VeltaTra;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -195,16 +196,27 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.Contains(Rows(Ok(todo)), r => (string)r["_rcId"] == rcId);
     }
 
-    /// <summary>A case's step "Check" finished (DoWis) and undone (Undo): the case points at its last finished step again, "Fill".</summary>
+    /// <summary>A case's step "Check" finished (DoWis) and undone (Undo): the case points at its last finished step again, "Fill";
+    /// so too on a template whose workflow was saved after its table, in the web designer's order (SaveFlow).</summary>
     [Fact]
     public async Task AStepFinishedAndUndoneLeavesTheCaseAtItsLastFinishedStep()
     {
         var c = await _app.LoggedIn();
         string rcId = CaseEngineTests.SaveFirstStep(AsAdmin(), out cWfTask check, out string fill, name: "Undos");
-        string wiId = (string)Rows(await WebApp.Post(c, "/api/Wi/GetTodo")).Single(r => (string)r["_rcId"] == rcId)["_wiId"];
-        Ok(await WebApp.Post(c, "/api/Wi/DoWis", ("dowi.RtId", check.RtId), ("dowi.Items[0].RcId", rcId), ("dowi.Items[0].WiId", wiId)));
-        Ok(await WebApp.Post(c, "/api/Wi/Undo", ("rcId", rcId), ("wiId", wiId)));
-        Assert.Equal(fill, TestDb.Scalar("es_web", $"select WiId from esapp1.ES_RepCase where RcId = '{rcId}'"));
+        cTmp tmp = CaseEngineTests.NewTmp(AsAdmin(), out _, name: "Redos");
+        var wf = new cWorkflow { RtId = tmp.RtId, PName = "Redos flow" };
+        wf.AddTask(new cWfTask { TName = "Fill", ShapeName = "t1", TType = CESEnum_wfTaskType.startTask });
+        wf.AddTask(new cWfTask { TName = "Check", ShapeName = "t2", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive });
+        wf.Tasks.Item("Check").Auth.AuthType = CESEnum_wfAuthType.Assign;
+        wf.AddRoute(new cWfLink { ShapeName = "r1", FromTaskName = "Fill", ToTaskName = "Check" });
+        string rcId2 = CaseEngineTests.StartCase(AsAdmin(), tmp.RtId, $"{(await SaveFlow(c, wf, "Check"))[0]}-1", out string fill2);
+        foreach (var (rtId, rc, first) in new[] { (check.RtId, rcId, fill), (tmp.RtId, rcId2, fill2) })
+        {
+            string wiId = (string)Rows(await WebApp.Post(c, "/api/Wi/GetTodo")).Single(r => (string)r["_rcId"] == rc)["_wiId"];
+            Ok(await WebApp.Post(c, "/api/Wi/DoWis", ("dowi.RtId", rtId), ("dowi.Items[0].RcId", rc), ("dowi.Items[0].WiId", wiId)));
+            Ok(await WebApp.Post(c, "/api/Wi/Undo", ("rcId", rc), ("wiId", wiId)));
+            Assert.Equal(first, TestDb.Scalar("es_web", $"select WiId from esapp1.ES_RepCase where RcId = '{rc}'"));
+        }
     }
 
     /// <summary>A read-only step's work item opens (MakeOpen) while another user has its case open to edit.</summary>
@@ -243,6 +255,119 @@ public class WebWorkTests : IClassFixture<WebApp>
         CaseEngineTests.SaveFirstStep(AsAdmin(), out _, out string wiId, name: "Steps");
         var nodes = Ok(await WebApp.Post(c, "/api/Mb/WiProc", ("wiId", wiId)))["data"]["nodes"];
         Assert.Equal(new[] { "Fill:", "Check:Admin" }, nodes.Select(n => $"{n["taskName"]}:{n["toDoUser"]}"));
+    }
+
+    /// <summary>A case sent to a countersign step "Check" (MultiFill) of two signers, then "Approve" (the Admin): sent on by
+    /// the first signer (DoWis) it waits, and goes on to Approve only after the second; a second case sent back (BackWi) by
+    /// a signer is the Admin's to do again at its first step.</summary>
+    [Fact]
+    public async Task ACountersignStepGoesOnOnlyAfterItsLastSigner()
+    {
+        await _app.LoggedIn();
+        var st = AsAdmin();
+        int s1 = NewUser(st, "Signer1"), s2 = NewUser(st, "Signer2");
+        string Case(string name) => CaseEngineTests.SaveFirstStep(AsAdmin(), out _, out _, name: name, flag: CESEnum_wftaskCoManner.MultiFill, to: $"{s1},{s2}", more: wf =>
+        {
+            var approve = new cWfTask { TName = "Approve", ShapeName = "t3", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive };
+            approve.Auth.AuthType = CESEnum_wfAuthType.InAuthScopes;
+            approve.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.User, UserIds = "1" });
+            wf.AddTask(approve);
+            wf.AddRoute(new cWfLink { ShapeName = "r2", FromTaskName = "Check", ToTaskName = "Approve" });
+            wf.Tasks.Item("Check").ReturnType = CESEnum_wfTaskReturnType.backToSender;
+        });
+        async Task<JObject> Act(int uid, string login, string rcId, string url)
+        {
+            var c = await _app.LoggedIn(uid, login);
+            string wiId = (string)Rows(await WebApp.Post(c, "/api/Wi/GetTodo")).Single(r => (string)r["_rcId"] == rcId)["_wiId"];
+            string rtId = (string)TestDb.Scalar("es_web", $"select RtId from esapp1.ES_RepCase where RcId = '{rcId}'");
+            return await WebApp.Post(c, url, ("rtId", rtId), ("rcId", rcId), ("wiId", wiId), ("dowi.RtId", rtId), ("dowi.Items[0].RcId", rcId), ("dowi.Items[0].WiId", wiId));
+        }
+        async Task<string> AdminsStep(string rcId) => (string)Rows(await WebApp.Post(await _app.LoggedIn(), "/api/Wi/GetTodo")).SingleOrDefault(r => (string)r["_rcId"] == rcId)?["tname"];
+
+        string signed = Case("Signs");
+        Ok(await Act(s1, "Signer1", signed, "/api/Wi/DoWis"));
+        Assert.Null(await AdminsStep(signed));
+        Ok(await Act(s2, "Signer2", signed, "/api/Wi/DoWis"));
+        Assert.Equal("Approve", await AdminsStep(signed));
+
+        string back = Case("Returns");
+        Ok(await Act(s2, "Signer2", back, "/api/Wi/BackWi"));
+        Assert.Equal("Fill", await AdminsStep(back));
+        Assert.DoesNotContain(Rows(await WebApp.Post(await _app.LoggedIn(s1, "Signer1"), "/api/Wi/GetTodo")), r => (string)r["_rcId"] == back);
+    }
+
+    /// <summary>A case of a flow "Fill" -> "Check1" (Branch1) and "Check2" (Branch2), parallel steps, -> a joint -> "Release" (the
+    /// Admin), saved as the web designer saves it (SaveFlow): with Branch1's step sent on (DoWis) the case waits at the joint,
+    /// and it goes on to Release only after Branch2's.</summary>
+    [Fact]
+    public async Task ParallelBranchesJoinBeforeTheNextStep()
+    {
+        var c = await _app.LoggedIn();
+        var st = AsAdmin();
+        int b1 = NewUser(st, "Branch1"), b2 = NewUser(st, "Branch2");
+        cTmp tmp = CaseEngineTests.NewTmp(st, out _, name: "Joins");
+        var wf = new cWorkflow { RtId = tmp.RtId, PName = "Joins flow" };
+        wf.AddTask(new cWfTask { TName = "Fill", ShapeName = "t1", TType = CESEnum_wfTaskType.startTask });
+        foreach (string name in new[] { "Check1", "Check2" })
+        {
+            var check = new cWfTask { TName = name, ShapeName = name, TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.parallel };
+            check.Auth.AuthType = CESEnum_wfAuthType.Assign;
+            wf.AddTask(check);
+            wf.AddRoute(new cWfLink { ShapeName = "l" + name, FromTaskName = "Fill", ToTaskName = name });
+            wf.AddRoute(new cWfLink { ShapeName = "j" + name, FromTaskName = name, ToTaskName = "Join" });
+        }
+        wf.AddTask(new cWfTask { TName = "Join", ShapeName = "t3", TType = CESEnum_wfTaskType.JointTask });
+        var release = new cWfTask { TName = "Release", ShapeName = "t4", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive };
+        release.Auth.AuthType = CESEnum_wfAuthType.InAuthScopes;
+        release.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.User, UserIds = "1" });
+        wf.AddTask(release);
+        wf.AddRoute(new cWfLink { ShapeName = "l3", FromTaskName = "Join", ToTaskName = "Release" });
+        int[] tIds = await SaveFlow(c, wf, "Check1", "Check2");
+        CaseEngineTests.StartCase(AsAdmin(), tmp.RtId, $"{tIds[0]}-{b1}|{tIds[1]}-{b2}", out _);
+
+        async Task Branch(int uid, string login)
+        {
+            var u = await _app.LoggedIn(uid, login);
+            var item = Rows(await WebApp.Post(u, "/api/Wi/GetTodo")).Single();
+            Ok(await WebApp.Post(u, "/api/Wi/DoWis", ("dowi.RtId", tmp.RtId), ("dowi.Items[0].RcId", (string)item["_rcId"]), ("dowi.Items[0].WiId", (string)item["_wiId"])));
+        }
+        async Task<bool> Released() => Rows(await WebApp.Post(await _app.LoggedIn(), "/api/Wi/GetTodo")).Any(r => (string)r["tname"] == "Release");
+        await Branch(b1, "Branch1");
+        Assert.False(await Released());
+        await Branch(b2, "Branch2");
+        Assert.True(await Released());
+    }
+
+    /// <summary>A case at its step "Check" on Client, who made Agent his agent (User/SaveAgent: until revoked, all templates): working
+    /// for Client (AgentLogin), Agent has the step in his to-do list and sends it on (DoWis); it is recorded as done by Client
+    /// (ComBy) through Agent (ComBy_A); back to himself, Agent is the session's user again.</summary>
+    [Fact]
+    public async Task AnAgentFinishesHisClientsStepForHim()
+    {
+        await _app.LoggedIn();
+        var st = AsAdmin();
+        int client = NewUser(st, "Client"), agent = NewUser(st, "Agent");
+        string rcId = CaseEngineTests.SaveFirstStep(st, out cWfTask check, out _, name: "Agents", to: client.ToString());
+        Ok(await WebApp.Post(await _app.LoggedIn(client, "Client"), "/api/User/SaveAgent", ("agent.Type", "1"),
+            ("agent.BeginTime", DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd")), ("agent.AgentUsers[0].AgentUserID", agent.ToString())));
+        var a = await _app.LoggedIn(agent, "Agent");
+        Ok(await WebApp.Post(a, "/api/User/AgentLogin", ("id", client.ToString())));
+        var todo = await WebApp.Post(a, "/api/Wi/GetTodo");
+        string wiId = (string)Rows(todo).SingleOrDefault(r => (string)r["_rcId"] == rcId)?["_wiId"];
+        Assert.True(wiId != null, todo.ToString());
+        Ok(await WebApp.Post(a, "/api/Wi/DoWis", ("dowi.RtId", check.RtId), ("dowi.Items[0].RcId", rcId), ("dowi.Items[0].WiId", wiId)));
+        Assert.Equal($"{client},{agent}", TestDb.Scalar("es_web", $"select ComBy || ',' || ComBy_A from esapp1.ES_WorkItem where WiId = '{wiId}'"));
+        // Back to himself (AgentLogin), Agent is the session's user again.
+        Ok(await WebApp.Post(a, "/api/User/AgentLogin"));
+        Assert.Equal(agent, TestDb.Scalar("es_web", $"select UserId from esapp1.ES_v_SessionUser where SesId = '{_app.St.loginInfo.sesId}'"));
+    }
+
+    /// <summary>wf saved as the web designer saves a new workflow on its template (TmpDesign/SaveWorkFlow); returns the saved ids of its tasks tNames.</summary>
+    static async Task<int[]> SaveFlow(HttpClient c, cWorkflow wf, params string[] tNames)
+    {
+        Ok(await WebApp.Post(c, "/api/TmpDesign/SaveWorkFlow", ("rtId", wf.RtId), ("pId", "0"), ("wfJson", JsonConvert.SerializeObject(new { wf.RtId, wf.PName, Links = wf.Links.ToList() })),
+            ("wtJson", JsonConvert.SerializeObject(wf.Tasks.ToList())), ("graphic", "{\"shapes\":[],\"lines\":[]}")));
+        return tNames.Select(t => Convert.ToInt32(TestDb.Scalar("es_web", $"select TId from esapp1.ES_WfTask where RtId = '{wf.RtId}' and TName = '{t}'"))).ToArray();
     }
 
     /// <summary>A user login (named so too) of the department deptId (0: none), saved as the user list saves one; returns its id.</summary>
