@@ -524,11 +524,11 @@ namespace EsWeb.Models
             var F = T.Fld(EsWeb.Utility.ESWebCore.XlField.MakeLocalName(fId));
             r = F.Rng.r1;
             c = F.Rng.c1;
-            if (T.Style == CESEnum_TabStyle.Vertical)
+            if (T.Style == CESEnum_TabStyle.byRow)
             {
                 r += pos;
             }
-            else if (T.Style == CESEnum_TabStyle.Horizontal)
+            else if (T.Style == CESEnum_TabStyle.byCol)
             {
                 c += pos;
             }
@@ -924,15 +924,15 @@ namespace EsWeb.Models
                 // many entries as there are rows or columns left from the clicked one. For
                 // example, r2 = 20 and a click on row 15 give a limit of 6. Cross tables look up
                 // the sub-table named by the field's headMark.
-                if ((Rt.Style == CESEnum_TabStyle.Vertical && !Rt.ExtDownward) || (Rt.Style == CESEnum_TabStyle.Horizontal && !Rt.ExtRightward) || (Rt.Style == CESEnum_TabStyle.Cross && ((fld.HeadMark == 1 && !Rt.ExtDownward) || (fld.HeadMark == 2 && !Rt.ExtRightward))))
+                if ((Rt.Style == CESEnum_TabStyle.byRow && !Rt.ExtDownward) || (Rt.Style == CESEnum_TabStyle.byCol && !Rt.ExtRightward) || (Rt.Style == CESEnum_TabStyle.Cross && ((fld.HeadMark == 1 && !Rt.ExtDownward) || (fld.HeadMark == 2 && !Rt.ExtRightward))))
                 {
                     XlTable xlt = webBook.xlTables.GetByName("T" + Rt.Id.ToString() + (Rt.Style == CESEnum_TabStyle.Cross ? ("_" + fld.HeadMark) : ""))!;
                     int iLimit = 1;
-                    if (xlt.Style == CESEnum_TabStyle.Vertical)
+                    if (xlt.Style == CESEnum_TabStyle.byRow)
                     {
                         iLimit = xlt.Rng.r2 - iRtfRow + 1;
                     }
-                    if (xlt.Style == CESEnum_TabStyle.Horizontal)
+                    if (xlt.Style == CESEnum_TabStyle.byCol)
                     {
                         iLimit = xlt.Rng.c2 - iRtfCol + 1;
                     }
@@ -2135,7 +2135,7 @@ namespace EsWeb.Models
 
             //要插行或列
             string sRowOrColumn = "r";
-            if (Util.GetAttributeInt(tElement, "s", 0) == (int)CESEnum_TabStyle.Horizontal)
+            if (Util.GetAttributeInt(tElement, "s", 0) == (int)CESEnum_TabStyle.byCol)
             {
                 sRowOrColumn = "c";
             }
@@ -2176,7 +2176,7 @@ namespace EsWeb.Models
         {
             m_oBaseBook = webBook;
             // row is a zero-based offset from the table's first row or column.
-            return GetResponseAfterAddRow_(m_oBaseBook, t.Style == CESEnum_TabStyle.Vertical ? "r" : "c", (t.Style == CESEnum_TabStyle.Vertical ? t.Rng.r1 : t.Rng.c1) + row);
+            return GetResponseAfterAddRow_(m_oBaseBook, t.Style == CESEnum_TabStyle.byRow ? "r" : "c", (t.Style == CESEnum_TabStyle.byRow ? t.Rng.r1 : t.Rng.c1) + row);
         }
 
         /// <summary>
@@ -2227,7 +2227,7 @@ namespace EsWeb.Models
             int iRcCount = 0;
             int iDelRC = 0;//删除的行的绝对下标，要传绝对下标
             string sRowOrCol = "";
-            if (xlt.Style == CESEnum_TabStyle.Vertical)
+            if (xlt.Style == CESEnum_TabStyle.byRow)
             {
                 sRowOrCol = "r";
                 iRcCount = xlt.Rng.r2;
@@ -2235,7 +2235,7 @@ namespace EsWeb.Models
                 // sheet row 7.
                 iDelRC = xlt.Rng.r1 + rnBaseZero;
             }
-            else if (xlt.Style == CESEnum_TabStyle.Horizontal)
+            else if (xlt.Style == CESEnum_TabStyle.byCol)
             {
                 sRowOrCol = "c";
                 iRcCount = xlt.Rng.c2;
@@ -2639,11 +2639,11 @@ namespace EsWeb.Models
             // beginRow becomes endRow + 1 and the table is sent with its fields but no rows.
             if (!string.IsNullOrEmpty(rcFlag) && xlt.Style != CESEnum_TabStyle.Single)
             {
-                if (rcFlag == "r" && xlt.Style == CESEnum_TabStyle.Vertical && beginRC >= xlt.Rng.r1 && beginRC <= xlt.Rng.r2)
+                if (rcFlag == "r" && xlt.Style == CESEnum_TabStyle.byRow && beginRC >= xlt.Rng.r1 && beginRC <= xlt.Rng.r2)
                 {
                     beginRow = beginRC - xlt.Rng.r1 + 1;
                 }
-                else if (rcFlag == "c" && xlt.Style == CESEnum_TabStyle.Horizontal && beginRC >= xlt.Rng.c1 && beginRC <= xlt.Rng.c2)
+                else if (rcFlag == "c" && xlt.Style == CESEnum_TabStyle.byCol && beginRC >= xlt.Rng.c1 && beginRC <= xlt.Rng.c2)
                 {
                     beginRow = beginRC - xlt.Rng.c1 + 1;
                 }
@@ -2677,11 +2677,11 @@ namespace EsWeb.Models
                         XlField indexFld = xlt.Fld(XlField.MakeLocalName(fldId));
                         int r = indexFld.Rng.r1;
                         int c = indexFld.Rng.c1;
-                        if (xlt.Style == CESEnum_TabStyle.Vertical)
+                        if (xlt.Style == CESEnum_TabStyle.byRow)
                         {
                             r += row - 1;
                         }
-                        else if (xlt.Style == CESEnum_TabStyle.Horizontal)
+                        else if (xlt.Style == CESEnum_TabStyle.byCol)
                         {
                             c += row - 1;
                         }
@@ -2733,11 +2733,11 @@ namespace EsWeb.Models
                     int c = xlFld.Rng.c1;
                     if (xlt.Style != CESEnum_TabStyle.Single)
                     {
-                        if (xlt.Style == CESEnum_TabStyle.Vertical)
+                        if (xlt.Style == CESEnum_TabStyle.byRow)
                         {
                             r += row - 1;
                         }
-                        else if (xlt.Style == CESEnum_TabStyle.Horizontal)
+                        else if (xlt.Style == CESEnum_TabStyle.byCol)
                         {
                             c += row - 1;
                         }
@@ -2892,11 +2892,11 @@ namespace EsWeb.Models
                             XlField indexFld = rowTab.Fld(fldName) ?? colTab.Fld(fldName) ?? dataTab.Fld(fldName);
                             int r = indexFld.Rng.r1;
                             int c = indexFld.Rng.c1;
-                            if (indexFld.Parent!.Style == CESEnum_TabStyle.Vertical)
+                            if (indexFld.Parent!.Style == CESEnum_TabStyle.byRow)
                             {
                                 r += row - 1;
                             }
-                            else if (indexFld.Parent.Style == CESEnum_TabStyle.Horizontal)
+                            else if (indexFld.Parent.Style == CESEnum_TabStyle.byCol)
                             {
                                 c += col - 1;
                             }
@@ -2972,11 +2972,11 @@ namespace EsWeb.Models
                         ESWeb10.DataTable.DataRow dataRow = (ESWeb10.DataTable.DataRow)table.rows[(col - 1) * rowCount + row - 1]!;
                         int r = xlFld.Rng.r1;
                         int c = xlFld.Rng.c1;
-                        if (xlFld.Parent!.Style == CESEnum_TabStyle.Vertical)
+                        if (xlFld.Parent!.Style == CESEnum_TabStyle.byRow)
                         {
                             r += row - 1;
                         }
-                        else if (xlFld.Parent.Style == CESEnum_TabStyle.Horizontal)
+                        else if (xlFld.Parent.Style == CESEnum_TabStyle.byCol)
                         {
                             c += col - 1;
                         }
@@ -3055,12 +3055,12 @@ namespace EsWeb.Models
             var rl = ((System.Collections.Generic.List<ESRtFldLink>)rtf!.FldLinks)[0];
             // rowIndex shifts rows in vertical tables and columns in horizontal ones. Single
             // tables are unchanged.
-            if (rtt.Style == CESEnum_TabStyle.Vertical)
+            if (rtt.Style == CESEnum_TabStyle.byRow)
             {
                 r += rowIndex;
             }
 
-            if (rtt.Style == CESEnum_TabStyle.Horizontal)
+            if (rtt.Style == CESEnum_TabStyle.byCol)
             {
                 c += rowIndex;
             }

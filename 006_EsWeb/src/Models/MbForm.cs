@@ -207,7 +207,7 @@ namespace EsWeb.Models
             int rttId = RttIdOf(rtfId);
             r = 0; c = 0;
             innerBook.GetRCByFldId(book.xlTables, rttId, rtfId, index, ref r, ref c);
-            sh = book.xlTables.Tables.First(t => t.TabId == rttId).Fld(XlField.MakeLocalName(rtfId)).Rng.sheetIdx;
+            sh = book.xlTables.Tables.First(t => t.TabId == rttId).Fld(XlField.MakeLocalName(rtfId)).Rng.sheetIdx - 1;
         }
 
         private string ActiveId(WebBookRepo book, int rtfId, int index)
@@ -234,7 +234,7 @@ namespace EsWeb.Models
                         XlTable xt = book.xlTables.Tables.FirstOrDefault(x => x.TabId == t.RttId);
                         var cells = book.m_oXlBookData.cells;
                         if (xt == null || r < 1 || c < 1) continue;
-                        int sh = xt.Fld(XlField.MakeLocalName(f.RtfId)).Rng.sheetIdx;
+                        int sh = xt.Fld(XlField.MakeLocalName(f.RtfId)).Rng.sheetIdx - 1;
                         if (sh < cells.Count && r - 1 < cells[sh].Count && c - 1 < cells[sh][r - 1].Count)
                             act(t, f, i, cells[sh][r - 1][c - 1]);
                     }
@@ -337,7 +337,8 @@ namespace EsWeb.Models
             DataAddRowToMb res = innerBook.AddRow(WebBook, rttId, crossTabInput, num);
             if (res == null)
                 return new { noErr = -1, err = ErrInfo.ToString() };
-            Tables[MbFormData.GetTableNameByRttId(rttId)].RecordNum += num;
+            for (int i = 0; i < num; i++)
+                Tables[MbFormData.GetTableNameByRttId(rttId)].AddRow();
             PullData();
             return new { noErr = 0, tables = res.tables, data = MbFormData.JsonStrDtData() };
         }

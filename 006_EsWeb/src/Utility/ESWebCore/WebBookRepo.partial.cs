@@ -562,7 +562,7 @@ namespace EsWeb.Utility.ESWebCore
 
                         // Left loop: one cell per row. Columns c1..c2 are merged per row, and only
                         // the first row counts as firstRow.
-                        case CESEnum_TabStyle.ts_LeftLoop:
+                        case CESEnum_TabStyle.byRow:
                             mergeCell = c2 > c1;
                             for (i = r1; i <= r2; i++)
                             {
@@ -576,7 +576,7 @@ namespace EsWeb.Utility.ESWebCore
                             break;
 
                         // Top loop: one cell per column, with rows r1..r2 merged per column.
-                        case CESEnum_TabStyle.ts_TopLoop:
+                        case CESEnum_TabStyle.byCol:
                             mergeCell = r2 > r1;
                             for (j = c1; j <= c2; j++)
                             {

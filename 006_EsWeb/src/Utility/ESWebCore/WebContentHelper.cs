@@ -3134,7 +3134,8 @@ namespace EsWeb.Utility.ESWebCore
                 para.SetInt(0, "deep", deeps[key]);
                 para.SetText(1, "key", key);
             }
-            m_oDba.ExecSql(ref sql, para);
+            if (deeps.Count > 0)
+                m_oDba.ExecSql(ref sql, para);
         }
 
         /// <summary>
