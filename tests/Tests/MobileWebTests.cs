@@ -1,3 +1,5 @@
+extern alias EsWeb;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using ESBaseComm;
@@ -82,5 +84,80 @@ public class MobileWebTests
             ("ip", (string)shown["ip"]), ("url", "http://127.0.0.1/WxLink/"), ("scanLogin", "false")));
         var login = await c.GetAsync("/api/Mb/Login?agentId=1000002&fromOtherApp=1");
         Assert.Contains("db=ESApp1&", login.RequestMessage.RequestUri.Query);
+    }
+
+    /// <summary>Two cases filled on the mobile (MbForm; a template with a main table and a table by rows, its mobile function from
+    /// GetInventoryStyle) behind the template permit, which the permit's stand-in grants no one: the session applies as the one
+    /// client GetCss exempts for the opens (NewForm, ShowForm) only. Each new case gets its main fields (FldChanged, and the others
+    /// posted with SaveForm) and two rows (AcceptDetEntry, the second after AddEmptyRow), is saved as entered and listed
+    /// (GetInventory); ShowForm gives its values, a field changed there is saved, a read-only open shows them and does not save, and a
+    /// case deleted (DeleteForm) leaves the list.</summary>
+    [Fact]
+    public async Task CasesFilledOnTheMobileAreSavedListedAndOpened()
+    {
+        var c = await _app.LoggedIn();
+        var st = AsAdmin();
+        var more = new WebCaseMoreTests(_app);
+        var tmp = more.Tmp("MbCrops", out ESRtTable rtt, out string css, new ESCore.ESRtField { Name = "Grower", RealName = "Grower", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50, NotNull = true },
+            new ESCore.ESRtField { Name = "Picked", RealName = "Picked", BaseType = CESEnum_BaseType.esBaseTypeDate });
+        var det = more.Rows(tmp);
+        var tmpRepo = new cTmpRepo();
+        tmpRepo.Connect(st);
+        Assert.True(tmpRepo.SaveCss(tmp.RtId, css.Replace("rn=\"2\"", "rn=\"6\"").Replace("<sts/>", "<sts/><charts/>")), tmpRepo.ErrDescription); // the sheet down to the rows, as the designer saves it
+        Ok(await WebApp.Post(c, "/api/MbForm/GetInventoryStyle", ("rtId", tmp.RtId)));
+        var online = EsWeb::EsWeb.Utility.CacheHelper.WebCache.Get<Dictionary<string, string>>("_online_");
+        var ses = (Dictionary<string, object>)Microsoft.Extensions.Caching.Memory.CacheExtensions.Get(EsWeb::EsWeb.Utility.CacheHelper.WebCache.InnerMemoryCache, online.Last(o => o.Value == st.loginInfo.sesId).Key);
+        var conn = (EsWeb::EsWeb.Models.ConnInfo)ses["thisConn"];
+        async Task<JToken> Permitted(string url, params (string, string)[] form)
+        {
+            conn.m_stateForBradeTix.loginInfo.appNo = (int)CESEnum_AppNo.SylkBrowser;
+            try { return Ok(await WebApp.Post(c, url, form)); }
+            finally { conn.m_stateForBradeTix.loginInfo.appNo = (int)CESEnum_AppNo.Web; }
+        }
+        string F(int i) => rtt.Fields[i].Id.ToString();
+        string D(int i) => det.Fields[i].Id.ToString();
+        async Task<string> Filled(string item, string qty, string grower, params (string goods, string crates, string weight)[] rows)
+        {
+            var form = await Permitted("/api/MbForm/NewForm", ("rtId", tmp.RtId));
+            string kk = (string)form["pages"][0]["formKey"];
+            Ok(await WebApp.Post(c, "/api/MbForm/FldChanged", ("kk", kk), ("rtfId", F(0)), ("rowIndex", "0"), ("v", item)));
+            for (int i = 0; i < rows.Length; i++)
+            {
+                if (i > 0) Ok(await WebApp.Post(c, "/api/MbForm/AddEmptyRow", ("kk", kk), ("rttId", det.Id.ToString())));
+                var row = Ok(await WebApp.Post(c, "/api/MbForm/AcceptDetEntry", ("kk", kk), ("rttId", det.Id.ToString()), ("rowIndex", i.ToString()),
+                    ("F" + D(0), rows[i].goods), ("F" + D(1), rows[i].crates), ("F" + D(2), rows[i].weight)));
+                Assert.Equal($"{rows[i].goods},{rows[i].crates},{rows[i].weight}", (string)row["desc"]);
+            }
+            var saved = Ok(await WebApp.Post(c, "/api/MbForm/SaveForm", ("kk", kk), ("F" + F(1), qty), ("F" + F(2), grower), ("F" + F(3), "2024-09-14")));
+            Assert.Equal("保存成功！", (string)saved["okDesc"]);
+            Ok(await WebApp.Post(c, "/api/MbForm/CloseForm", ("lastKK", kk)));
+            return (string)form["rcId"];
+        }
+        string pear = await Filled("Pear", "12", "Ina Berg", ("Kordia", "3", "11"), ("Conference", "2", "9"));
+        string plum = await Filled("Plum", "7", "Ola Dahl", ("Opal", "1", "4"), ("Victoria", "5", "20"));
+        Assert.Equal("Pear 12 Ina Berg 2024-09-14,Plum 7 Ola Dahl 2024-09-14", TestDb.Scalar("es_web",
+            "select string_agg(item || ' ' || qty::float || ' ' || grower || ' ' || to_char(picked, 'YYYY-MM-DD'), ',' order by item) from esapp1.mbcrops"));
+        Assert.Equal(("Kordia|3|11,Conference|2|9", "Opal|1|4,Victoria|5|20"), (await WebCaseMoreTests.Detail(c, tmp, pear, det), await WebCaseMoreTests.Detail(c, tmp, plum, det)));
+        async Task<string> Listed() => string.Join(",", Ok(await WebApp.Post(c, "/api/MbForm/GetInventory", ("rtId", tmp.RtId), ("pageId", "1"), ("pageSize", "10")))["table"]
+            .Select(r => (string)r["rc"] + " " + r["f1"]).OrderBy(r => r));
+        Assert.Equal($"{pear} Pear,{plum} Plum", await Listed());
+
+        async Task<(string kk, string values)> Shown(string op)
+        {
+            var form = await Permitted("/api/MbForm/ShowForm", ("rtId", tmp.RtId), ("rcId", pear), ("op", op), ("u", "1"));
+            return ((string)form["pages"][0]["formKey"], string.Join("|", form["pages"][0]["ranges"][0]["items"].Select(i => (string)i["v"])));
+        }
+        var (opened, values) = await Shown("1");
+        Assert.Equal("Pear|12|Ina Berg|2024-09-14 00:00:00", values);
+        Ok(await WebApp.Post(c, "/api/MbForm/FldChanged", ("kk", opened), ("rtfId", F(1)), ("rowIndex", "0"), ("v", "15")));
+        Ok(await WebApp.Post(c, "/api/MbForm/SaveForm", ("kk", opened)));
+        Ok(await WebApp.Post(c, "/api/MbForm/CloseForm", ("lastKK", opened)));
+        var (looked, shown) = await Shown("0");
+        Assert.Equal("Pear|15|Ina Berg|2024-09-14 00:00:00", shown);
+        var refused = await WebApp.Post(c, "/api/MbForm/SaveForm", ("kk", looked), ("F" + F(1), "99"));
+        Assert.True(0 != (int)refused["ret"], refused.ToString());
+        Assert.Equal("15", "" + TestDb.Scalar("es_web", $"select qty::float from esapp1.mbcrops where ExcelServerRcId = '{pear}'"));
+        Ok(await WebApp.Post(c, "/api/MbForm/DeleteForm", ("rtId", tmp.RtId), ("rcId", plum)));
+        Assert.Equal($"{pear} Pear", await Listed());
     }
 }

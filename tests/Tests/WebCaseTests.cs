@@ -264,7 +264,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
     }
 
     /// <summary>A template name (a table Item/Qty at A2:B2, its layout and the user's rights) as the designer leaves it.</summary>
-    VeltaTra.cTmp Tmp(string name, out ESRtTable rtt, out string css, params ESCore.ESRtField[] more)
+    internal VeltaTra.cTmp Tmp(string name, out ESRtTable rtt, out string css, params ESCore.ESRtField[] more)
     {
         var st = _app.St;
         st.loginInfo.userId = 1;
@@ -281,7 +281,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
     }
 
     /// <summary>A table by rows (Goods, Crates, Weight) of three rows at A4:C6 added to tmp, as the designer leaves it.</summary>
-    ESRtTable Rows(VeltaTra.cTmp tmp)
+    internal ESRtTable Rows(VeltaTra.cTmp tmp)
     {
         var det = new ESRtTable { RtId = tmp.RtId, Name = tmp.RtName + "Rows", Style = CESEnum_TabStyle.byRow };
         det.Fields.Add(new ESCore.ESRtField { Name = "Goods", RealName = "Goods", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50 });
@@ -296,7 +296,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
     }
 
     /// <summary>The records of a case's table by rows as its detail lists them (Form/GetDetail): goods|crates|weight, comma-joined.</summary>
-    static async System.Threading.Tasks.Task<string> Detail(System.Net.Http.HttpClient c, VeltaTra.cTmp tmp, string rcId, ESRtTable det)
+    internal static async System.Threading.Tasks.Task<string> Detail(System.Net.Http.HttpClient c, VeltaTra.cTmp tmp, string rcId, ESRtTable det)
     {
         var detail = await WebApp.Post(c, "/api/Form/GetDetail", ("rtId", tmp.RtId), ("rcId", rcId), ("wiId", ""), ("tabId", det.Id.ToString()));
         Assert.True(0 == (int)detail["ret"], detail.ToString());

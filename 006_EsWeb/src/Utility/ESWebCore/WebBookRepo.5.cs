@@ -93,17 +93,17 @@ namespace EsWeb.Utility.ESWebCore
         {
             XlRng r = new XlRng();
             int r1, cn1, r2, cn2;
-            if (style == CESEnum_TabStyle.Col)
+            if (style == CESEnum_TabStyle.byRow)
             {
                 // startRn shifts the start along the record direction and RnNum is the count.
-                // Example: Rng.r1 5, startRn 3 and RnNum 4 give rows 7..10. For Row style the same
+                // Example: Rng.r1 5, startRn 3 and RnNum 4 give rows 7..10. For byCol the same
                 // arithmetic runs across columns.
                 r1 = f.Rng.r1 + startRn - 1;
                 r2 = r1 + RnNum - 1;
                 cn1 = f.Rng.c1;
                 cn2 = f.Rng.c2;
             }
-            else if (style == CESEnum_TabStyle.Row)
+            else if (style == CESEnum_TabStyle.byCol)
             {
                 cn1 = f.Rng.c1 + startRn - 1;
                 cn2 = cn1 + RnNum - 1;
@@ -173,7 +173,7 @@ namespace EsWeb.Utility.ESWebCore
                 if (RecsOffSet > 0)
                 {
                     int tr2 = 0;
-                    tr2 = (Style == CESEnum_TabStyle.Col) ? t.Rng.r2 : t.Rng.c2; // 在第一行时
+                    tr2 = (Style == CESEnum_TabStyle.byRow) ? t.Rng.r2 : t.Rng.c2; // 在第一行时
                     // When loading starts before the last slot of a table that has more than two
                     // records, the new rows are inserted one position earlier, before its last row
                     // rather than after it.
@@ -183,14 +183,14 @@ namespace EsWeb.Utility.ESWebCore
                     }
 
                     System.Xml.XmlElement oXN = moTsNode.SelectSingleNode("t[@i='" + t.TabId + "']") as System.Xml.XmlElement;
-                    ExpandForm(Style == CESEnum_TabStyle.Col ? "r" : "c", RecsOffSet, tr2, oXN, true, false, true);
+                    ExpandForm(Style == CESEnum_TabStyle.byRow ? "r" : "c", RecsOffSet, tr2, oXN, true, false, true);
                 }
                 else if (delBlankRows && RecsOffSet < 0)
                 {
                     // When there are fewer records than slots, the surplus is removed from the end
                     // of field 0's range. Example: 5 slots, 3 records and startRn 1 give an offset
                     // of -2, so 2 rows are deleted starting at r2 - 1.
-                    DelRC(Style == CESEnum_TabStyle.Col ? "r" : "c", RecsOffSet * -1, (t.Style == CESEnum_TabStyle.Col ? t.Fld(0).Rng.r2 : t.Fld(0).Rng.c2) + RecsOffSet + 1, t.Fld(0).fldId, 0, 0, 0, true);
+                    DelRC(Style == CESEnum_TabStyle.byRow ? "r" : "c", RecsOffSet * -1, (t.Style == CESEnum_TabStyle.byRow ? t.Fld(0).Rng.r2 : t.Fld(0).Rng.c2) + RecsOffSet + 1, t.Fld(0).fldId, 0, 0, 0, true);
                 }
 
                 // GetRows returns the array indexed as [field, record], so the loops below read
@@ -242,7 +242,7 @@ namespace EsWeb.Utility.ESWebCore
                     // The loops below use the third and fourth outputs as the last row and column
                     // index, inclusive. rsIdx counts records from 0 in step with them.
                     rng.GetRngInfo(ref RowIdx, ref ColIdx, ref rwspan, ref cnspan, ref shIdx); // Models.cell 的 行列索引从 0 开始
-                    if (t.Style == CESEnum_TabStyle.Col)
+                    if (t.Style == CESEnum_TabStyle.byRow)
                     {
                         for (; RowIdx <= rwspan; RowIdx++)
                         {
@@ -428,7 +428,7 @@ namespace EsWeb.Utility.ESWebCore
             Models.cell oCell;
             List<List<Models.cell>> tab = m_oXlBookData.cells[sh];
             xlRng.GetRngInfo(ref r1, ref c1, ref r2, ref c2, ref sh);
-            if (flag == CESEnum_TabStyle.Col)
+            if (flag == CESEnum_TabStyle.byRow)
             {
                 int r = r1;
                 int tempR = r1;
@@ -464,7 +464,7 @@ namespace EsWeb.Utility.ESWebCore
                     xlRng.r2 = tempR;
                 }
             }
-            else if (flag == CESEnum_TabStyle.Row)
+            else if (flag == CESEnum_TabStyle.byCol)
             {
                 int c = c1;
                 int tempC = c1;
@@ -584,7 +584,7 @@ namespace EsWeb.Utility.ESWebCore
             int iRwSpan = Util.IntVal(oCellTopLeft.rowSpan, 1);
             int iColSpan = Util.IntVal(oCellTopLeft.colSpan, 1);
 
-            if (flag == CESEnum_TabStyle.Col)
+            if (flag == CESEnum_TabStyle.byRow)
             {
                 // rowSpan改造
                 oCellTopLeft.rowSpan = "";
@@ -601,20 +601,20 @@ namespace EsWeb.Utility.ESWebCore
             if (mhResult!=null)
             {
                 // css 不用改变：基本单元格的css 才对
-                PushMerge(ref mhResult, sh, r1, c1, v, txt, "", flag == CESEnum_TabStyle.Col ? 0 : -1, flag == CESEnum_TabStyle.Row ? 0 : -1);
+                PushMerge(ref mhResult, sh, r1, c1, v, txt, "", flag == CESEnum_TabStyle.byRow ? 0 : -1, flag == CESEnum_TabStyle.byCol ? 0 : -1);
             }
 
-            // For Col the anchor row is skipped (i starts at 1), and for Row the anchor column is
-            // skipped (j starts at 1). Only the first column (Col) or first row (Row) of the old
+            // For byRow the anchor row is skipped (i starts at 1), and for byCol the anchor column is
+            // skipped (j starts at 1). Only the first column (byRow) or first row (byCol) of the old
             // block gets clones; the other cells only have their span and merged marks cleared.
-            for (i = (flag == CESEnum_TabStyle.Col ? 1 : 0); i < iRwSpan; i++)
+            for (i = (flag == CESEnum_TabStyle.byRow ? 1 : 0); i < iRwSpan; i++)
             {
-                for (j = (flag == CESEnum_TabStyle.Row ? 1 : 0); j < iColSpan; j++)
+                for (j = (flag == CESEnum_TabStyle.byCol ? 1 : 0); j < iColSpan; j++)
                 {
                     oCell = Util.GetCell(arrTab, r1 + i, c1 + j);
                     if (!(i == 0 && j == 0)) // 非左上角
                     {
-                        if (j == 0 && flag == CESEnum_TabStyle.Col || i == 0 && flag == CESEnum_TabStyle.Row)
+                        if (j == 0 && flag == CESEnum_TabStyle.byRow || i == 0 && flag == CESEnum_TabStyle.byCol)
                         {
                             // The clone is taken after the anchor's span in the unmerge direction
                             // has been cleared. Each newly uncovered cell therefore gets the
@@ -626,13 +626,13 @@ namespace EsWeb.Utility.ESWebCore
                             Util.SetCell(arrTab, r1 + i, c1 + j, tempCell);
                             if (mhResult!=null)
                             {
-                                PushMerge(ref mhResult, sh, r1 + i, c1 + j, v, txt, s, flag == CESEnum_TabStyle.Row ? iRwSpan : -1, flag == CESEnum_TabStyle.Col ? iColSpan : -1, css);
+                                PushMerge(ref mhResult, sh, r1 + i, c1 + j, v, txt, s, flag == CESEnum_TabStyle.byCol ? iRwSpan : -1, flag == CESEnum_TabStyle.byRow ? iColSpan : -1, css);
                             }
                         }
                     }
 
                     // 去除合并
-                    if (flag == CESEnum_TabStyle.Col)
+                    if (flag == CESEnum_TabStyle.byRow)
                     {
                         oCell.rowSpan = "";
                         oCell.mergedR = "";
@@ -681,7 +681,7 @@ namespace EsWeb.Utility.ESWebCore
                 xlRngMerge.GetRngInfo(ref mergeR1, ref mergeC1, ref mergeR2, ref mergeC2, ref sh);
             }
 
-            if (flag == CESEnum_TabStyle.Col)
+            if (flag == CESEnum_TabStyle.byRow)
             {
                 vBegin = "";
                 vCompare = "";
@@ -706,7 +706,7 @@ namespace EsWeb.Utility.ESWebCore
                     if (hasMergeDepend)
                     {
                         // The depend value is read in the same row, from the depend range's first
-                        // column. In Row style it comes from the same column, in the depend
+                        // column. In byCol it comes from the same column, in the depend
                         // range's first row.
                         Models.cell oCell2 = Util.GetCell(tab, i, mergeC1);
                         int iMergeDependRowCnt = string.IsNullOrEmpty(oCell2.mergedR) ? -1 : Convert.ToInt32(oCell2.mergedR);
@@ -744,7 +744,7 @@ namespace EsWeb.Utility.ESWebCore
                     setMergeCell(sh, idxBegin, cn1, idxLast, cn2);
                 }
             }
-            else if (flag == CESEnum_TabStyle.Row)
+            else if (flag == CESEnum_TabStyle.byCol)
             {
                 vBegin = "";
                 vCompare = "";
@@ -885,7 +885,7 @@ namespace EsWeb.Utility.ESWebCore
                         object objV = values.GetValue(j, reccount);
                         string strV = objV == null ? string.Empty : objV.ToString();
                         // compute rr,cc for this recording
-                        if (Style == CESEnum_TabStyle.Col)
+                        if (Style == CESEnum_TabStyle.byRow)
                         {
                             // Each record goes to the slot named by its own rn, counted from the
                             // field's first row: rn 1 lands on Rng.r1 and rn 4 on Rng.r1 + 3. Gaps
@@ -893,7 +893,7 @@ namespace EsWeb.Utility.ESWebCore
                             rr = Convert.ToInt32(values.GetValue(0, reccount)) + tp_fld.Rng.r1 - 1;
                             cc = tp_fld.Rng.c1;
                         }
-                        else if (Style == CESEnum_TabStyle.Row)
+                        else if (Style == CESEnum_TabStyle.byCol)
                         {
                             rr = tp_fld.Rng.r1;
                             cc = Convert.ToInt32(values.GetValue(0, reccount)) + tp_fld.Rng.c1 - 1;
