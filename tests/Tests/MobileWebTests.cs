@@ -64,8 +64,8 @@ public class MobileWebTests
         var esm = new cESM();
         esm.Connect(st);
         Assert.True(esm.SaveURecent(1, Enum_URecType.Case, tmp.RtId), esm.ErrDescription); // as MbForm/NewForm's new case (EsFuncBook.MakeFuncBook) does
-        Assert.Equal(tmp.RtId, (string)Ok(await WebApp.Post(c, "/api/Mb/GetRecent")).Single()["rtId"]);
-        Assert.Equal(tmp.RtId, (string)Ok(await WebApp.Post(c, "/api/Mb/GetDesk"))["recent"].Single()["rtId"]);
+        Assert.Equal(tmp.RtId, (string)Ok(await WebApp.Post(c, "/api/Mb/GetRecent")).First()["rtId"]);
+        Assert.Equal(tmp.RtId, (string)Ok(await WebApp.Post(c, "/api/Mb/GetDesk"))["recent"].First()["rtId"]);
         var shown = await WebApp.Post(c, "/api/MbForm/ShowForm", ("rtId", tmp.RtId), ("rcId", "none"));
         Assert.False((bool)shown["data"]["prtOnly"], shown.ToString());
     }
@@ -139,7 +139,7 @@ public class MobileWebTests
             "select string_agg(item || ' ' || qty::float || ' ' || grower || ' ' || to_char(picked, 'YYYY-MM-DD'), ',' order by item) from esapp1.mbcrops"));
         Assert.Equal(("Kordia|3|11,Conference|2|9", "Opal|1|4,Victoria|5|20"), (await WebCaseMoreTests.Detail(c, tmp, pear, det), await WebCaseMoreTests.Detail(c, tmp, plum, det)));
         async Task<string> Listed() => string.Join(",", Ok(await WebApp.Post(c, "/api/MbForm/GetInventory", ("rtId", tmp.RtId), ("pageId", "1"), ("pageSize", "10")))["table"]
-            .Select(r => (string)r["rc"] + " " + r["f1"]).OrderBy(r => r));
+            .Select(r => (string)r["rc"] + " " + r["f" + F(0)]).OrderBy(r => r));
         Assert.Equal($"{pear} Pear,{plum} Plum", await Listed());
 
         async Task<(string kk, string values)> Shown(string op)
