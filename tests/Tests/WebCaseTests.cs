@@ -437,6 +437,43 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal("LOT-0001", await SavedRef(lots, lotRtt, lotCss, "Tea"));
     }
 
+    /// <summary>An automatic number "ShelfNo" (SH-, a part taken from a field, -, 3 digits) bound to ShelfRef with its part from
+    /// Aisle (TmpDesign/SaveStd with its BindList) is read back (GetAutoIdPart); new cases saved with aisle A, B, A count on
+    /// the aisle's own counter: SH-A-001, SH-B-001, SH-A-002.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AnAutomaticNumbersPartTakenFromAFieldCountsPerValue()
+    {
+        var c = await _app.LoggedIn();
+        var saved = await WebApp.Post(c, "/api/Component/SaveStdAutoId", ("id", "0"), ("name", "ShelfNo"), ("parent", "0"), ("pattern", ""), ("reuse", "0"), ("otherCanUpd", "true"),
+            ("parts[0].PartType", "1"), ("parts[0].FixText", "SH-"), ("parts[1].PartType", "5"), ("parts[2].PartType", "1"), ("parts[2].FixText", "-"), ("parts[3].PartType", "4"), ("parts[3].NumLen", "3"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        string stdId = (string)(await WebApp.Post(c, "/api/Component/GetStdAll", ("type", ((int)CESEnum_StdType.StdAutoId).ToString()), ("parent", "0")))["data"].Single(s => (string)s["name"] == "ShelfNo")["id"];
+        var tmp = Tmp("Shelves", out ESRtTable rtt, out string css, new ESCore.ESRtField { Name = "Aisle", RealName = "Aisle", BaseType = CESEnum_BaseType.esBaseTypeString, L = 5 },
+            new ESCore.ESRtField { Name = "ShelfRef", RealName = "ShelfRef", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 });
+        var bound = await WebApp.Post(c, "/api/TmpDesign/SaveStd", ("no", "-1"), ("RttId", rtt.Id.ToString()), ("RtfId", rtt.Fields[3].Id.ToString()), ("postJson", "{\"StdId\":" + stdId +
+            ",\"StdType\":" + (int)CESEnum_StdType.StdAutoId + $",\"BindList\":[{{\"PartId\":2,\"Type\":5,\"BindRtfId\":{rtt.Fields[2].Id},\"BindRttId\":{rtt.Id}}}]}}"));
+        Assert.True(0 == (int)bound["ret"], bound.ToString());
+        var part = Assert.Single((await WebApp.Post(c, "/api/TmpDesign/GetAutoIdPart", ("StdId", stdId)))["data"]);
+        Assert.Equal((2, rtt.Fields[2].Id), ((int)part["partId"], (int)part["bindRtfId"]));
+        var refs = new List<string>();
+        foreach (var aisle in new[] { "A", "B", "A" })
+        {
+            var st = _app.St;
+            var (kk, rcId, local, book) = New(ref st, tmp, css, 4);
+            book.xlBookData.cells[0][1][3].v = local.ExecQuery($"select F{rtt.Fields[3].Id} from T{rtt.Id} where kk = '{kk}'").get_fieldsText(0); // as the form shows it
+            book.xlBookData.sheets = new List<sheet> { new sheet() }; // its sheet, where the form shows what changed
+            var typed = await WebApp.Post(c, "/api/RepCase/RequestCal", ("kk", kk), ("useBy", "first"), ("t", "0"), ("r", "1"), ("c", "2"), ("auto", "32"), // the aisle typed: its number made again
+                ("data", $"[{{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Pen\"}},{{\"t\":0,\"r\":1,\"c\":2,\"v\":\"{aisle}\"}}]"));
+            Assert.True(0 == (int)typed["ret"], typed.ToString());
+            var verified = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk));
+            Assert.True(0 == (int)verified["ret"], verified.ToString());
+            var done = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
+            Assert.True(0 == (int)done["ret"], done.ToString());
+            refs.Add("" + TestDb.Scalar("es_web", $"select shelfref from esapp1.shelves where ExcelServerRcId = '{rcId}'"));
+        }
+        Assert.Equal(new[] { "SH-A-001", "SH-B-001", "SH-A-002" }, refs);
+    }
+
     /// <summary>A table by rows of a new case filled on the form and saved keeps every field of its rows.</summary>
     [Fact]
     public async System.Threading.Tasks.Task EveryFieldOfATableByRowsIsSaved()

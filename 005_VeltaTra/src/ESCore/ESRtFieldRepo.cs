@@ -136,6 +136,14 @@ public class ESRtFieldRepo : BOSet
         AddFldInSub("ES_RtfLink", "SaveOriCase", ESDataTypes.Int);
         AddFldInSub("ES_RtfLink", "RtName", ESDataTypes.String, "", "", 0, false, CESEnum_SysId.none, true);
         AddFk("ES_RtfLink", "RtfId", "RtfId", Enum_DelAction.cascade);
+
+        AddSubTable("ES_RTF_IDBIND", "ES_v_RtfIdBind", "", "", false, Enum_SaveAction.none, Enum_RelaType.One2Many, "", "PartId");
+        AddFldInSub("ES_RTF_IDBIND", "StdId", ESDataTypes.Int, "", "", 0, true);
+        AddFldInSub("ES_RTF_IDBIND", "RtfId", ESDataTypes.Int, "", "", 0, true);
+        AddFldInSub("ES_RTF_IDBIND", "PartId", ESDataTypes.Int, "", "", 0, true);
+        AddFldInSub("ES_RTF_IDBIND", "BindRtfId", ESDataTypes.Int);
+        AddFldInSub("ES_RTF_IDBIND", "BindRttId", ESDataTypes.Int);
+        AddFk("ES_RTF_IDBIND", "RtfId", "RtfId", Enum_DelAction.cascade);
     }
 
     protected override void SetBO_() { }
@@ -258,6 +266,15 @@ public class ESRtFieldRepo : BOSet
             s.StdName = std.GetFldValue<string>("StdName", j);
             x.FldStdList.Add(s);
         }
+        BOTable bind = SubTable("ES_RTF_IDBIND");
+        for (int j = 0; j < bind.RecordNum; j++)
+        {
+            if (bind.GetFldValue<int>("RtfId", j) != x.Id)
+                continue;
+            foreach (ESRtFldStd s in x.FldStdList)
+                if (s.StdId == bind.GetFldValue<int>("StdId", j))
+                    _AddBind(s, bind.GetFldValue<int>("PartId", j), bind.GetFldValue<int>("BindRtfId", j), bind.GetFldValue<int>("BindRttId", j));
+        }
         BOTable link = SubTable("ES_RtfLink");
         for (int j = 0; j < link.RecordNum; j++)
         {
@@ -282,7 +299,7 @@ public class ESRtFieldRepo : BOSet
 
     private ESRtFields _GetList(bool basicPropOnly = false)
     {
-        if (!GetList(true, false, "RttId,OrdNo,RtfNo", false, "", basicPropOnly ? "" : "ES_RTF_STD,ES_RtfLink"))
+        if (!GetList(true, false, "RttId,OrdNo,RtfNo", false, "", basicPropOnly ? "" : "ES_RTF_STD,ES_RtfLink,ES_RTF_IDBIND"))
             ThrowError(ErrInfo);
         ESRtFields xs = new ESRtFields();
         for (int i = 0; i < MainTable.RecordNum; i++)
@@ -565,6 +582,27 @@ public class ESRtFieldRepo : BOSet
         if (i > 0 && !std.Add2DB())
         {
             SetErr(std.ErrInfo);
+            return false;
+        }
+        BOTable bind = SubTable("ES_RTF_IDBIND");
+        bind.ClearValuesAndFilter();
+        bind.SetFilter("RtfId", x.Id);
+        bind.Delete(true);
+        bind.ClearValuesAndFilter();
+        i = 0;
+        foreach (ESRtFldStd s in x.FldStdList)
+            foreach (ESRtFldStd_BindTo b in s.BindList)
+            {
+                bind.SetFldValue("StdId", s.StdId, i);
+                bind.SetFldValue("RtfId", x.Id, i);
+                bind.SetFldValue("PartId", b.PartId, i);
+                bind.SetFldValue("BindRtfId", b.BindRtfId, i);
+                bind.SetFldValue("BindRttId", b.BindRttId, i);
+                i++;
+            }
+        if (i > 0 && !bind.Add2DB())
+        {
+            SetErr(bind.ErrInfo);
             return false;
         }
         BOTable link = SubTable("ES_RtfLink");
@@ -854,15 +892,7 @@ public class ESRtFieldRepo : BOSet
                 ThrowError(bind.ErrInfo);
             ESRtFldStd s = new ESRtFldStd { StdId = stdId, StdType = type };
             for (int i = 0; i < bind.RecordNum; i++)
-            {
-                int partId = bind.GetFldValue<int>("PartId", i);
-                int rtfId = bind.GetFldValue<int>("BindRtfId", i);
-                int rttId = bind.GetFldValue<int>("BindRttId", i);
-                if (type == CESEnum_StdType.stdAutoId)
-                    s.BindList.Add(partId, CESEnum_IdPartType.thisCaseVar, bindRtfId: rtfId, bindRttId: rttId);
-                else
-                    s.BindList.Add(partId, "", rtfId, "", rttId);
-            }
+                _AddBind(s, bind.GetFldValue<int>("PartId", i), bind.GetFldValue<int>("BindRtfId", i), bind.GetFldValue<int>("BindRttId", i));
             x.FldStdList.Clear();
             x.FldStdList.Add(s);
             return true;
@@ -872,6 +902,17 @@ public class ESRtFieldRepo : BOSet
             SetErr("Error in ESRtFieldRepo.GetIdPart: " + e.Message, CESEnum_ErrType.Customed);
             return false;
         }
+    }
+    /// <summary>
+    /// A part of standard s taken from field rtfId of table rttId: an automatic number's part is
+    /// the case's variable.
+    /// </summary>
+    private static void _AddBind(ESRtFldStd s, int partId, int rtfId, int rttId)
+    {
+        if (s.StdType == CESEnum_StdType.stdAutoId)
+            s.BindList.Add(partId, CESEnum_IdPartType.thisCaseVar, bindRtfId: rtfId, bindRttId: rttId);
+        else
+            s.BindList.Add(partId, "", rtfId, "", rttId);
     }
     #endregion
 

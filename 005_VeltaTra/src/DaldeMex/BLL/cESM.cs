@@ -505,6 +505,10 @@ using CLDBCommon;
                     else
                     {
                         oRs.MoveNext();
+                        if (oRs.eof)
+                        {
+                            break;
+                        }
                     }
                     // Column 1 is the current value of the auto-number field, because rowIdName
                     // always lists the row key first and the field second. Any bound-variable

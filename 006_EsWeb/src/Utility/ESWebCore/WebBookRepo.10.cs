@@ -41,6 +41,13 @@ namespace EsWeb.Utility.ESWebCore
                         }
                     }
                 }
+                // A field that an automatic number takes a part from makes that number again when it
+                // changes (MakeAutoIdByPosition): T{rttId}.F{rtfId} of each such number.
+                foreach (ESRtTable oTab in m_oESTabs)
+                    foreach (ESRtField rf in oTab.Fields)
+                        foreach (ESRtFldStd_BindTo b in rf.FldIdBinds)
+                            if (b.Type == CESEnum_IdPartType.thisCaseVar && m_oTabs.GetFld(b.BindRtfId) is XlField src)
+                                Pubfunc.f_appItemToList("T" + oTab.Id + ".F" + rf.Id, ref src.TriggerAutoId, ",");
             }
             AdjustXlDtRngFromXml();
             moCalculator?.SetXlTables(m_oTabs);
