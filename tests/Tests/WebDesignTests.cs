@@ -303,7 +303,8 @@ public class WebDesignTests : IClassFixture<WebApp>
 
     /// <summary>A data type of 100 characters (api/Component/SaveDataType) is listed (GetDataTypeAll); an outbound web API
     /// with a path parameter and two response fields of that type (api/Module/SaveWebApi), in a folder (SaveWebApiClass), is
-    /// listed under the folder with its name (GetWebApiList) and read back with its fields (GetWebApi), and the web API log setting is saved and read back.</summary>
+    /// listed under the folder with its name (GetWebApiList) and read back with its fields (GetWebApi), and the web API log setting is saved and read back;
+    /// a web API run from its designer (ExecWebApi) answers the server's reply.</summary>
     [Fact]
     public async Task AWebApiDefinedIsReadBackWithItsFields()
     {
@@ -326,6 +327,19 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal(new[] { "a:Api_Str", "b:Api_Str" }, read["data"]["result"]["responseTabs"].Select(t => (string)t["fldName"] + ":" + (string)t["dataType"]).ToArray());
         Assert.True(0 == (int)(await WebApp.Post(c, "/api/Module/SaveWebApiLogSetting", ("keepTimeDays", "9"), ("saveResponse", "true")))["ret"]);
         Assert.Equal(9, (int)(await WebApp.Post(c, "/api/Module/GetWebApiLogSetting"))["data"]["keepTimeDays"]);
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        using var http = new System.Net.HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        _ = Task.Run(async () => { var ctx = await http.GetContextAsync(); ctx.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes("{\"shelves\":3}")); ctx.Response.Close(); });
+        Assert.True(0 == (int)(await WebApp.Post(c, "/api/Module/SaveWebApi", ("id", "0"), ("name", "Api2"), ("classId", cls), ("apiUrl", $"http://127.0.0.1:{port}/shelves"),
+            ("method", "GET"), ("otherCanDesign", "true"), ("isDataSource", "false")))["ret"]);
+        string id2 = (string)(await WebApp.Post(c, "/api/Module/GetWebApiList", ("parent", "0")))["data"].Single(a => (string)a["name"] == "Api2")["id"];
+        var run = await WebApp.Post(c, "/api/Module/ExecWebApi", ("id", id2));
+        Assert.True("{\"shelves\":3}" == (string)run["data"]?["result"], run.ToString());
     }
 
     /// <summary>An OpenApi key saved (api/Module/SaveOpenApi) is listed with GetToken put before its APIs (GetAllOpenApi).</summary>

@@ -602,7 +602,7 @@ string requestStr = "";
 string responseStr = "";
 // Runs with the stored RequestData and no extra headers; the built request text is dropped and
 // only the response is returned.
-webapi.Call(string.Empty,webapi.RequestData,new Dictionary<string, string>(),ref requestStr, ref responseStr);
+webapi.Call(string.Empty,webapi.RequestData,new Dictionary<string, string>(),ref responseStr, ref requestStr);
 return Api(new { result = responseStr });
 }
 catch(Exception ex)
