@@ -438,8 +438,8 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
     }
 
     /// <summary>An automatic number "ShelfNo" (SH-, a part taken from a field, -, 3 digits) bound to ShelfRef with its part from
-    /// Aisle (TmpDesign/SaveStd with its BindList) is read back (GetAutoIdPart); new cases saved with aisle A, B, A count on
-    /// the aisle's own counter: SH-A-001, SH-B-001, SH-A-002.</summary>
+    /// Aisle (TmpDesign/SaveStd with its BindList) is read back (GetAutoIdPart); new cases (each numbered SH-?-, the aisle
+    /// empty) saved with aisle A, B, A typed (RepCase/RequestCal, its auto id flag) count on the aisle's own counter: SH-A-001, SH-B-001, SH-A-002.</summary>
     [Fact]
     public async System.Threading.Tasks.Task AnAutomaticNumbersPartTakenFromAFieldCountsPerValue()
     {
@@ -472,6 +472,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
             refs.Add("" + TestDb.Scalar("es_web", $"select shelfref from esapp1.shelves where ExcelServerRcId = '{rcId}'"));
         }
         Assert.Equal(new[] { "SH-A-001", "SH-B-001", "SH-A-002" }, refs);
+        Assert.Equal("SH-?- 3,SH-A- 2,SH-B- 1", TestDb.Scalar("es_web", $"select string_agg(Prefix || ' ' || MaxNum, ',' order by Prefix) from esapp1.ES_IdRec where StdId = {stdId}")); // one number a new case
     }
 
     /// <summary>A table by rows of a new case filled on the form and saved keeps every field of its rows.</summary>
