@@ -516,6 +516,27 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal("Ink 7", TestDb.Scalar("es_web", $"select item || ' ' || qty::float from esapp1.offline where ExcelServerRcId = '{rcId}'"));
         Assert.Equal("Tea|5|12,Rice|2|40", await Detail(c, tmp, rcId, det));
     }
+    /// <summary>An update rule of Intake run at its cases' save (Op after save, cRuleUpdRepo): Depot.Qty = Depot.Qty + Intake.Qty
+    /// where Depot.Item = Intake.Item, on the Depot case with rows and on the one without.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AnUpdateRuleAddsEachIntakeToItsDepotCase()
+    {
+        var depot = Tmp("Depot", out ESRtTable dep, out string depCss);
+        Rows(depot);
+        var intake = Tmp("Intake", out _, out string css);
+        var c = await _app.LoggedIn();
+        await Saved(c, depot, depCss, 5, (1, 0, "Bolt"), (1, 1, "100"), (3, 0, "Tea"), (3, 1, "5"), (3, 2, "12"));
+        await Saved(c, depot, depCss, 5, (1, 0, "Nut"), (1, 1, "50"));
+        var rule = new ES.cRuleUpd { RtId = intake.RtId, RuleName = "Stock", Op = "1", DtIdDest = dep.DtId, DtNameDest = "Depot", FilterCond = "Depot.Item = Intake.Item" };
+        rule.SetManner.Add(dep.Fields[1].BaseFldId, "Qty", "Depot.Qty + Intake.Qty", CESEnum_BaseType.esBaseTypeNum);
+        var repo = new ESBasic.Repositories.BusinessObjs.cRuleUpdRepo();
+        repo.Connect(_app.St);
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        foreach (var (item, qty) in new[] { ("Bolt", "30"), ("Nut", "20"), ("Bolt", "5") })
+            await Saved(c, intake, css, 2, (1, 0, item), (1, 1, qty));
+        Assert.Equal("Bolt 135,Nut 70", TestDb.Scalar("es_web", "select string_agg(item || ' ' || qty::float, ',' order by item) from esapp1.depot"));
+    }
+
     /// <summary>A picture cell whose data type takes only jpg files (api/Component/SaveDataType): RepFile/FileUpload refuses
     /// a png for it and takes a jpg (the field reads its type's limits through ES_v_Rtfs).</summary>
     [Fact]

@@ -312,7 +312,7 @@ namespace ES
                 sFrom = " from " + Set2String_(hFrom, ",", true, DbType == CLDBCommon.DBMSTypes.esAccess ? " as " : " ");
             }
 
-            // The SQL Server/MySQL "update T set ... from" form must not list T again in FROM, so
+            // The SQL Server/MySQL/PostgreSQL-kind "update T set ... from" form must not list T again in FROM, so
             // it is removed from the copy used for that form. sFrom keeps it for the select and
             // resave queries.
             if (hFrom.ContainsKey(sDtName))
@@ -346,7 +346,8 @@ namespace ES
                         sqlUpdate = sqlUpdate + "," + _sysFldName(CESEnum_SysFld.sysChanged) + "=1";
                     }
 
-                    if (DBMSType2 == CLDBCommon.DBMSTypes.esMsSQL || DBMSType2 == CLDBCommon.DBMSTypes.esMySQL)
+                    if (DBMSType2 == CLDBCommon.DBMSTypes.esMsSQL || DBMSType2 == CLDBCommon.DBMSTypes.esMySQL
+                        || DBMSType2 == CLDBCommon.DBMSTypes.PostgreSQL || DBMSType2 == CLDBCommon.DBMSTypes.KingbaseES || DBMSType2 == CLDBCommon.DBMSTypes.OpenGauss)
                     {
                         sqlUpdate = sqlUpdate + (sFrom4Sqlsvr == "" ? "" : " from " + sFrom4Sqlsvr) + sWhere;
                     }
@@ -394,7 +395,7 @@ namespace ES
         {
             if (hFrom.Count == 0)
             {
-                getSql_getFrom(ref hFrom);
+                getSql_getFrom(ref hFrom, true);
             }
 
             if (!addTarget && !removeTarget)
