@@ -252,7 +252,7 @@ public class cRuleNewCaseRepo : cRuleBaseRepo
             MainTable.SetFilter("RuleId", ruleId);
 
             BeginTrans(ref oldTrans);
-            if (!Delete()) return false;
+            if (!Delete(true)) return false;
             this.LogAction(35845, GetErrMsg(35846, ruleId), CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation);
             return CommitTrans(ref oldTrans);
         }

@@ -2246,7 +2246,7 @@ public enum Enum_TabLockIndex
 
 public enum Enum_RuleSuperType
 {
-    RuleSPT_Local,
+    RuleSPT_Local = 2,
 }
 
 public enum Enum_NoticeType

@@ -537,6 +537,27 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal("Bolt 135,Nut 70", TestDb.Scalar("es_web", "select string_agg(item || ' ' || qty::float, ',' order by item) from esapp1.depot"));
     }
 
+    /// <summary>A new-case rule of Orders6 run at its cases' save (cRuleNewCaseRepo): a Shipments case for each, Item = Orders6.Item,
+    /// Qty = Orders6.Qty * 2; the rule deleted is gone.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ANewCaseRuleMakesACaseOfItsTemplateForEachSave()
+    {
+        var ships = Tmp("Shipments", out ESRtTable dest, out _);
+        var orders = Tmp("Orders6", out _, out string css);
+        var rule = new ES.cRuleNewCase { RtId = orders.RtId, RuleName = "Ship", Op = "1", RtIdDest = ships.RtId };
+        rule.FillManner.Add(dest.Fields[0].Id, "Item", "Orders6.Item", false, CESEnum_BaseType.esBaseTypeString, dest.Id);
+        rule.FillManner.Add(dest.Fields[1].Id, "Qty", "Orders6.Qty * 2", false, CESEnum_BaseType.esBaseTypeNum, dest.Id);
+        var repo = new cRuleNewCaseRepo();
+        repo.Connect(_app.St);
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        var c = await _app.LoggedIn();
+        foreach (var (item, qty) in new[] { ("Pen", "3"), ("Ink", "7") })
+            await Saved(c, orders, css, 2, (1, 0, item), (1, 1, qty));
+        Assert.Equal("Ink 14,Pen 6", TestDb.Scalar("es_web", "select string_agg(item || ' ' || qty::float, ',' order by item) from esapp1.shipments"));
+        Assert.True(repo.Delete(rule.RuleId), repo.ErrDescription);
+        Assert.Equal(0L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_Rules where RuleId = '{rule.RuleId}'"));
+    }
+
     /// <summary>A picture cell whose data type takes only jpg files (api/Component/SaveDataType): RepFile/FileUpload refuses
     /// a png for it and takes a jpg (the field reads its type's limits through ES_v_Rtfs).</summary>
     [Fact]

@@ -97,7 +97,7 @@ using System.Text.Encodings.Web;
                 {
                     // The response rows are cached in a local table named after the rule id. The
                     // per-table lookup below reads them back from that table.
-                    _URuleApply_NewCase_Rs2LocalDB(ruleId, rs);
+                    _URuleApply_NewCase_Rs2LocalDB("t_" + ruleId, rs);
                 }
                 string kkLiteral = kk?.Replace("'", "''");
                 string sql1 = "select {0} from {1} where kk='{2}'";
@@ -129,7 +129,7 @@ using System.Text.Encodings.Web;
                                     Pubfunc.f_appItemToList($"{rs.get_fieldName(i)}=?", ref where2, " and ");
                                     DBHelper.SetColObject(ref p, rs.get_fieldName(i), rs.get_fields(i), rs.get_fieldType(i));
                                 }
-                                sql = string.Format(sql2, apiT[api], ruleId, where2);
+                                sql = string.Format(sql2, apiT[api], "t_" + ruleId, where2);
                                 rs2 = m_oDba2Local.ExecQuery(sql, p);
                                 // When no cached response row matches the key values, this table
                                 // is left unchanged and the next table is tried.

@@ -35,7 +35,7 @@ using SpireHelper;
             }
 
             string destTabType = rule.RtIdDest;
-            string ruleId = rule.RuleId;
+            string ruleId = "t_" + rule.RuleId; // the local table of the rule's rows (a bare RuleId is no table name)
 
             //原始数据导入local                                   
             BOTable oSourceTable = _URuleApply_NewCase_Rs2LocalDB(ruleId, rs);
@@ -398,7 +398,7 @@ using SpireHelper;
             // No source rows means no document is produced and the picture folder is left alone.
             if (rs.eof) return;
 
-            string destTabType = rule.RuleId;
+            string destTabType = "t_" + rule.RuleId;
 
             //原始数据导入local                   
             BOTable oSourceTable = _URuleApply_NewCase_Rs2LocalDB(destTabType, rs);
