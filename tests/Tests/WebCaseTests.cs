@@ -554,6 +554,48 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal("Ink 7", TestDb.Scalar("es_web", $"select item || ' ' || qty::float from esapp1.offline where ExcelServerRcId = '{rcId}'"));
         Assert.Equal("Tea|5|12,Rice|2|40", await Detail(c, tmp, rcId, det));
     }
+    /// <summary>An update rule of Intake run at its cases' save (Op after save, cRuleUpdRepo): Depot.Qty = Depot.Qty + Intake.Qty
+    /// where Depot.Item = Intake.Item, on the Depot case with rows and on the one without.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AnUpdateRuleAddsEachIntakeToItsDepotCase()
+    {
+        var depot = Tmp("Depot", out ESRtTable dep, out string depCss);
+        Rows(depot);
+        var intake = Tmp("Intake", out _, out string css);
+        var c = await _app.LoggedIn();
+        await Saved(c, depot, depCss, 5, (1, 0, "Bolt"), (1, 1, "100"), (3, 0, "Tea"), (3, 1, "5"), (3, 2, "12"));
+        await Saved(c, depot, depCss, 5, (1, 0, "Nut"), (1, 1, "50"));
+        var rule = new ES.cRuleUpd { RtId = intake.RtId, RuleName = "Stock", Op = "1", DtIdDest = dep.DtId, DtNameDest = "Depot", FilterCond = "Depot.Item = Intake.Item" };
+        rule.SetManner.Add(dep.Fields[1].BaseFldId, "Qty", "Depot.Qty + Intake.Qty", CESEnum_BaseType.esBaseTypeNum);
+        var repo = new ESBasic.Repositories.BusinessObjs.cRuleUpdRepo();
+        repo.Connect(_app.St);
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        foreach (var (item, qty) in new[] { ("Bolt", "30"), ("Nut", "20"), ("Bolt", "5") })
+            await Saved(c, intake, css, 2, (1, 0, item), (1, 1, qty));
+        Assert.Equal("Bolt 135,Nut 70", TestDb.Scalar("es_web", "select string_agg(item || ' ' || qty::float, ',' order by item) from esapp1.depot"));
+    }
+
+    /// <summary>A new-case rule of Orders6 run at its cases' save (cRuleNewCaseRepo): a Shipments case for each, Item = Orders6.Item,
+    /// Qty = Orders6.Qty * 2; the rule deleted is gone.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ANewCaseRuleMakesACaseOfItsTemplateForEachSave()
+    {
+        var ships = Tmp("Shipments", out ESRtTable dest, out _);
+        var orders = Tmp("Orders6", out _, out string css);
+        var rule = new ES.cRuleNewCase { RtId = orders.RtId, RuleName = "Ship", Op = "1", RtIdDest = ships.RtId };
+        rule.FillManner.Add(dest.Fields[0].Id, "Item", "Orders6.Item", false, CESEnum_BaseType.esBaseTypeString, dest.Id);
+        rule.FillManner.Add(dest.Fields[1].Id, "Qty", "Orders6.Qty * 2", false, CESEnum_BaseType.esBaseTypeNum, dest.Id);
+        var repo = new cRuleNewCaseRepo();
+        repo.Connect(_app.St);
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        var c = await _app.LoggedIn();
+        foreach (var (item, qty) in new[] { ("Pen", "3"), ("Ink", "7") })
+            await Saved(c, orders, css, 2, (1, 0, item), (1, 1, qty));
+        Assert.Equal("Ink 14,Pen 6", TestDb.Scalar("es_web", "select string_agg(item || ' ' || qty::float, ',' order by item) from esapp1.shipments"));
+        Assert.True(repo.Delete(rule.RuleId), repo.ErrDescription);
+        Assert.Equal(0L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_Rules where RuleId = '{rule.RuleId}'"));
+    }
+
     /// <summary>A picture cell whose data type takes only jpg files (api/Component/SaveDataType): RepFile/FileUpload refuses
     /// a png for it and takes a jpg (the field reads its type's limits through ES_v_Rtfs).</summary>
     [Fact]
