@@ -1552,7 +1552,8 @@ public enum CESEnum_Feature
 /// <summary>
 /// Kind of a rule (ES_Rule.RuleType); 0 is the query rule (cESM.3.cs filters on it) and 6 the rule
 /// that inserts into a data table (WebBookRepo.7.cs). The names below them are those the form
-/// designer and the module designer use.
+/// designer and the module designer use; the web designer's (CELL_JS to CREATE_ROW, TmpDesign/SaveWBFormula)
+/// are the engine's kinds of the rules it saves, as GetWBFormula reads them back.
 /// </summary>
 public enum Enum_RuleType
 {
@@ -1581,8 +1582,8 @@ public enum Enum_RuleType
     NewDT4FlowUser = 22,
     NewHistDT = 23,
     BackSelect = 24,
-    CELL_JS = 30, CELL_INS = 31, CELL_DEL = 32, ROW_JS = 33, ROW_DEL = 34, ROW_INS_DT = 35, ROW_UPD_DT = 36,
-    UPD_COPY_TAB = 37, ROW_UPD_SYSTAB = 38, CREATE_ROW = 39,
+    CELL_JS = eRuleUpd, CELL_INS = eRuleInsDetail, CELL_DEL = eRuleDelDetail, ROW_JS = eRuleNewCase, ROW_DEL = eRuleDelCase,
+    ROW_INS_DT = eRuleUser, ROW_UPD_DT = Ins2NewDT, UPD_COPY_TAB = NewDT4FlowUser, ROW_UPD_SYSTAB = NewHistDT, CREATE_ROW = eRuleNewWord,
     GetByConn = 40, AddNew = 41, CopyData = 42, MultiCopy = 43, ClearData = 44, GetValue = 45, GetByMatching = 46,
     GetPic = 47, BoolOp = 48, CalData = 49, CustomEx = 50, Excel = 51, AutoIdent = 52, SaveBefore = 53,
     编辑验证 = 54, 编辑保存验证 = 55, 自动操作 = 56, CreateWordFileOnSaveOrNew = 57, cstOpTable = 58,

@@ -475,6 +475,43 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal("SH-?- 3,SH-A- 2,SH-B- 1", TestDb.Scalar("es_web", $"select string_agg(Prefix || ' ' || MaxNum, ',' order by Prefix) from esapp1.ES_IdRec where StdId = {stdId}")); // one number a new case
     }
 
+    /// <summary>Rules of Returns made in the web designer (TmpDesign/SaveWBFormula) run at its cases' saves as the engine's kinds: the
+    /// update (CELL_JS) takes Bins.Qty - Returns.Qty into the Bins case of the same item, the insert-detail (CELL_INS) adds a row
+    /// to that case's table by rows (Goods, Crates); two Returns saves. The designer reads each back as its kind (GetRuleList, GetWBFormula).</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task RulesMadeInTheWebDesignerRunAtTheSaveAsTheirKind()
+    {
+        var bins = Tmp("Bins", out ESRtTable bt, out string binCss);
+        var rows = Rows(bins);
+        var returns = Tmp("Returns", out _, out string css);
+        var c = await _app.LoggedIn();
+        await Saved(c, bins, binCss, 5, (1, 0, "Bolt"), (1, 1, "100"));
+        await Saved(c, bins, binCss, 5, (1, 0, "Nut"), (1, 1, "50"));
+        Newtonsoft.Json.Linq.JObject Set(ESCore.ESRtField f, string expr) => new Newtonsoft.Json.Linq.JObject { ["FldIdDest"] = f.BaseFldId, ["FldName"] = f.Name, ["Expr"] = expr, ["BaseType"] = (int)f.BaseType };
+        foreach (var (kind, rule) in new[] {
+            (Enum_RuleType.CELL_JS, new Newtonsoft.Json.Linq.JObject { ["RuleName"] = "Back", ["Op"] = "1", ["DtIdDest"] = bt.DtId, ["DtNameDest"] = "Bins", ["FilterCond"] = "Bins.Item = Returns.Item",
+                ["SetManner"] = new Newtonsoft.Json.Linq.JArray(Set(bt.Fields[1], "Bins.Qty - Returns.Qty")) }),
+            (Enum_RuleType.CELL_INS, new Newtonsoft.Json.Linq.JObject { ["RuleName"] = "Log", ["Op"] = "1", ["RtIdDest"] = bins.RtId, ["DtIdDest"] = rows.DtId, ["DtNameDest"] = rows.Name,
+                ["Matcher"] = "Bins.Item = Returns.Item", ["SetManner"] = new Newtonsoft.Json.Linq.JArray(Set(rows.Fields[0], "Returns.Item"), Set(rows.Fields[1], "Returns.Qty")) }) })
+        {
+            var saved = await WebApp.Post(c, "/api/TmpDesign/SaveWBFormula", ("ruleType", ((int)kind).ToString()), ("rtId", returns.RtId), ("ruleId", ""),
+                ("rule", System.Web.HttpUtility.UrlEncode(rule.ToString())), ("tabs", "[]"));
+            Assert.True(0 == (int)saved["ret"], saved.ToString());
+        }
+        var listed = (await WebApp.Post(c, "/api/TmpDesign/GetRuleList", ("rtid", returns.RtId)))["data"]["esRules"]; // each read back by the designer as its kind
+        foreach (var (name, key) in new[] { ("Back", "ruleUpd"), ("Log", "ruleInsDetail") })
+        {
+            var r = listed.Single(x => (string)x["ruleName"] == name);
+            var read = await WebApp.Post(c, "/api/TmpDesign/GetWBFormula", ("ruleId", (string)r["ruleId"]), ("rtId", returns.RtId), ("ruleType", (string)r["ruleType"]));
+            Assert.True(name == (string)read["data"]?[key]?["ruleName"], read.ToString());
+        }
+        foreach (var (item, qty) in new[] { ("Bolt", "30"), ("Nut", "20") })
+            await Saved(c, returns, css, 2, (1, 0, item), (1, 1, qty));
+        Assert.Equal("Bolt 70,Nut 30", TestDb.Scalar("es_web", "select string_agg(item || ' ' || qty::float, ',' order by item) from esapp1.bins"));
+        Assert.Equal("Bolt Bolt 30,Nut Nut 20", TestDb.Scalar("es_web", "select string_agg(s.item || ' ' || r.goods || ' ' || r.crates::float, ',' order by s.item) " +
+            "from esapp1.binsrows r join esapp1.bins s on s.ExcelServerRcId = r.ExcelServerRcId"));
+    }
+
     /// <summary>A table by rows of a new case filled on the form and saved keeps every field of its rows.</summary>
     [Fact]
     public async System.Threading.Tasks.Task EveryFieldOfATableByRowsIsSaved()
