@@ -339,7 +339,7 @@ public partial class cESM : BaseDBOperator
 		string errMsg = "";
 		ESRtField autoIdField = rtTable.Fields.ItemById(fldInit.rtfId);
 		cGetData getData = new cGetData();
-		getData.Connect(this.m_oDba);
+		getData.Connect(this.m_oConnState, "", "");
 		CLDBCommon.IESRecordset rs = getData.GetData(rtTable, ref recCount, ref errMsg, rcId, wiId, 0, 0, "", CESEnum_OrdType.eOrderByNone, "", "", "", (ESRtTables)null, (CESType_UserOption)null, 0, false);
 		// With NewIdBindChg set, a record that already has a number keeps it even when bound
 		// fields change.

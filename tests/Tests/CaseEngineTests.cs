@@ -98,17 +98,17 @@ public class CaseEngineTests
         Assert.Equal((1, "Orders"), (cases.rowCount, cases.get_fieldsText("RtName")));
     }
 
-    /// <summary>A case of a template "Orders" (or name) with a flow "Fill" -> "Check" (with the notice, if one is given;
+    /// <summary>A case of a template "Orders" (or name; with the fields flds after Item and Qty) with a flow "Fill" -> "Check" (with the notice, if one is given;
     /// read-only, if asked; of the given manner), saved at its first step and sent to the Admin (or the users to);
     /// returns its RcId.</summary>
     internal static string SaveFirstStep(CESTypeConnState st, out cWfTask check, out string wiId, ESBaseComm.CESType_wftNotice notice = null, string name = "Orders",
-        bool readOnly = false, CESEnum_wftaskCoManner flag = CESEnum_wftaskCoManner.Exclusive, string to = "1", Action<cWorkflow> more = null)
+        bool readOnly = false, CESEnum_wftaskCoManner flag = CESEnum_wftaskCoManner.Exclusive, string to = "1", Action<cWorkflow> more = null, params ESRtField[] flds)
     {
         check = new cWfTask { TName = "Check", ShapeName = "t2", TType = CESEnum_wfTaskType.normalTask, Flag = flag, IfReadOnly = readOnly };
         check.Auth.AuthType = CESEnum_wfAuthType.Assign;
         if (notice != null) check.Notices.Add(notice);
         cWfTask chk = check;
-        cTmp tmp = NewTmp(st, out ESRtTable rtt, name: name, beforeTables: t =>
+        cTmp tmp = NewTmp(st, out ESRtTable rtt, more: flds, name: name, beforeTables: t =>
         {
             var wf = new cWorkflow { RtId = t.RtId, PName = "Orders flow" };
             wf.AddTask(new cWfTask { TName = "Fill", ShapeName = "t1", TType = CESEnum_wfTaskType.startTask });

@@ -473,6 +473,22 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         }
         Assert.Equal(new[] { "SH-A-001", "SH-B-001", "SH-A-002" }, refs);
         Assert.Equal("SH-?- 3,SH-A- 2,SH-B- 1", TestDb.Scalar("es_web", $"select string_agg(Prefix || ' ' || MaxNum, ',' order by Prefix) from esapp1.ES_IdRec where StdId = {stdId}")); // one number a new case
+        // A case of a flow saved at its first step with no aisle, its number bound to be made again when the aisle changes (AutoIdGen 2),
+        // the aisle set in a batch at the next step (Wi/DoWis): SH-C-001 (cESM.NeedRefreshNewAutoId).
+        var fst = _app.St;
+        fst.loginInfo.userName = "Admin";
+        string rcId2 = CaseEngineTests.SaveFirstStep(fst, out cWfTask check, out _, name: "Racks", flds: new[] {
+            new ESCore.ESRtField { Name = "Aisle", RealName = "Aisle", BaseType = CESEnum_BaseType.esBaseTypeString, L = 5 },
+            new ESCore.ESRtField { Name = "RackRef", RealName = "RackRef", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 } });
+        string Of(string sql) => "" + TestDb.Scalar("es_web", sql.Replace("@rt", $"'{check.RtId}'"));
+        string aisle2 = Of("select RtfId from esapp1.ES_v_Rtfs where RtId = @rt and FldName = 'Aisle'"), rtt2 = Of("select RttId from esapp1.ES_Rtts where RtId = @rt");
+        var bound2 = await WebApp.Post(c, "/api/TmpDesign/SaveStd", ("no", "-1"), ("RttId", rtt2), ("RtfId", Of("select RtfId from esapp1.ES_v_Rtfs where RtId = @rt and FldName = 'RackRef'")),
+            ("postJson", "{\"StdId\":" + stdId + ",\"StdType\":" + (int)CESEnum_StdType.StdAutoId + $",\"AutoIdGen\":2,\"BindList\":[{{\"PartId\":2,\"Type\":5,\"BindRtfId\":{aisle2},\"BindRttId\":{rtt2}}}]}}"));
+        Assert.True(0 == (int)bound2["ret"], bound2.ToString());
+        string wi = (string)(await WebApp.Post(c, "/api/Wi/GetTodo"))["data"]["data"].Single(r => (string)r["_rcId"] == rcId2)["_wiId"];
+        var dealt = await WebApp.Post(c, "/api/Wi/DoWis", ("dowi.RtId", check.RtId), ("dowi.Items[0].RcId", rcId2), ("dowi.Items[0].WiId", wi), ("dowi.Flds[0].Id", aisle2), ("dowi.Flds[0].Val", "C"));
+        Assert.True(0 == (int)dealt["ret"], dealt.ToString());
+        Assert.Equal("C SH-C-001", Of($"select aisle || ' ' || rackref from esapp1.racks where ExcelServerRcId = '{rcId2}'"));
     }
 
     /// <summary>Rules of Returns made in the web designer (TmpDesign/SaveWBFormula) run at its cases' saves as the engine's kinds: the

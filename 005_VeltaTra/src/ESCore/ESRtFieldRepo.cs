@@ -118,6 +118,9 @@ public class ESRtFieldRepo : BOSet
         AddFldInSub("ES_RTF_STD", "ListFill", ESDataTypes.String, "", "", -1);
         AddFldInSub("ES_RTF_STD", "StdValRefresh", ESDataTypes.Int);
         AddFldInSub("ES_RTF_STD", "FilterNoMatch", ESDataTypes.Int);
+        AddFldInSub("ES_RTF_STD", "AutoIdGen", ESDataTypes.Int);
+        AddFldInSub("ES_RTF_STD", "NoBindNoId", ESDataTypes.Int);
+        AddFldInSub("ES_RTF_STD", "NewIdBindChg", ESDataTypes.Int);
         AddFldInSub("ES_RTF_STD", "UpdTime", ESDataTypes.DateTime);
         AddFldInSub("ES_RTF_STD", "StdName", ESDataTypes.String, "", "", 0, false, CESEnum_SysId.none, true);
         AddFk("ES_RTF_STD", "RtfId", "RtfId", Enum_DelAction.cascade);
@@ -263,6 +266,9 @@ public class ESRtFieldRepo : BOSet
             s.ListFill = std.GetFldValue<string>("ListFill", j);
             s.StdValRefresh = std.GetFldValue<int>("StdValRefresh", j) == 1;
             s.FilterNoMatch = std.GetFldValue<int>("FilterNoMatch", j) == 1;
+            s.AutoIdGen = (CesEnum_AutoIdGen)std.GetFldValue<int>("AutoIdGen", j);
+            s.NoBindNoId = std.GetFldValue<int>("NoBindNoId", j) == 1;
+            s.NewIdBindChg = std.GetFldValue<int>("NewIdBindChg", j) == 1;
             s.StdName = std.GetFldValue<string>("StdName", j);
             x.FldStdList.Add(s);
         }
@@ -576,6 +582,9 @@ public class ESRtFieldRepo : BOSet
             std.SetFldValue("ListFill", s.ListFill, i);
             std.SetFldValue("StdValRefresh", s.StdValRefresh ? 1 : 0, i);
             std.SetFldValue("FilterNoMatch", s.FilterNoMatch ? 1 : 0, i);
+            std.SetFldValue("AutoIdGen", (int)s.AutoIdGen, i);
+            std.SetFldValue("NoBindNoId", s.NoBindNoId ? 1 : 0, i);
+            std.SetFldValue("NewIdBindChg", s.NewIdBindChg ? 1 : 0, i);
             std.SetFldValueCurrentTime("UpdTime", i);
             i++;
         }

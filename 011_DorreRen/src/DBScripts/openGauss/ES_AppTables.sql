@@ -2475,8 +2475,16 @@ create table if not exists ES_RTF_STD (
   FilterNoMatch int,
   StdName varchar(200),
   LinkRtId text,
-  AutoIdGen int
+  AutoIdGen int,
+  NoBindNoId int,
+  NewIdBindChg int
 )
+;
+-- NoBindNoId, NewIdBindChg: an automatic number's settings on its field, that ESRtFieldRepo keeps and
+-- cESM.NeedRefreshNewAutoId reads, on a database made before too.
+alter table ES_RTF_STD add column if not exists NoBindNoId int
+;
+alter table ES_RTF_STD add column if not exists NewIdBindChg int
 ;
 create table if not exists ES_RTF_IDBIND (
   StdId int,
