@@ -446,6 +446,97 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal("LOT-0001", await SavedRef(lots, lotRtt, lotCss, "Oil"));
     }
 
+    /// <summary>An automatic number "ShelfNo" (SH-, a part taken from a field, -, 3 digits) bound to ShelfRef with its part from
+    /// Aisle (TmpDesign/SaveStd with its BindList) is read back (GetAutoIdPart); new cases (each numbered SH-?-, the aisle
+    /// empty) saved with aisle A, B, A typed (RepCase/RequestCal, its auto id flag) count on the aisle's own counter: SH-A-001, SH-B-001, SH-A-002.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AnAutomaticNumbersPartTakenFromAFieldCountsPerValue()
+    {
+        var c = await _app.LoggedIn();
+        var saved = await WebApp.Post(c, "/api/Component/SaveStdAutoId", ("id", "0"), ("name", "ShelfNo"), ("parent", "0"), ("pattern", ""), ("reuse", "0"), ("otherCanUpd", "true"),
+            ("parts[0].PartType", "1"), ("parts[0].FixText", "SH-"), ("parts[1].PartType", "5"), ("parts[2].PartType", "1"), ("parts[2].FixText", "-"), ("parts[3].PartType", "4"), ("parts[3].NumLen", "3"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        string stdId = (string)(await WebApp.Post(c, "/api/Component/GetStdAll", ("type", ((int)CESEnum_StdType.StdAutoId).ToString()), ("parent", "0")))["data"].Single(s => (string)s["name"] == "ShelfNo")["id"];
+        var tmp = Tmp("Shelves", out ESRtTable rtt, out string css, new ESCore.ESRtField { Name = "Aisle", RealName = "Aisle", BaseType = CESEnum_BaseType.esBaseTypeString, L = 5 },
+            new ESCore.ESRtField { Name = "ShelfRef", RealName = "ShelfRef", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 });
+        var bound = await WebApp.Post(c, "/api/TmpDesign/SaveStd", ("no", "-1"), ("RttId", rtt.Id.ToString()), ("RtfId", rtt.Fields[3].Id.ToString()), ("postJson", "{\"StdId\":" + stdId +
+            ",\"StdType\":" + (int)CESEnum_StdType.StdAutoId + $",\"BindList\":[{{\"PartId\":2,\"Type\":5,\"BindRtfId\":{rtt.Fields[2].Id},\"BindRttId\":{rtt.Id}}}]}}"));
+        Assert.True(0 == (int)bound["ret"], bound.ToString());
+        var part = Assert.Single((await WebApp.Post(c, "/api/TmpDesign/GetAutoIdPart", ("StdId", stdId)))["data"]);
+        Assert.Equal((2, rtt.Fields[2].Id), ((int)part["partId"], (int)part["bindRtfId"]));
+        var refs = new List<string>();
+        foreach (var aisle in new[] { "A", "B", "A" })
+        {
+            var st = _app.St;
+            var (kk, rcId, local, book) = New(ref st, tmp, css, 4);
+            book.xlBookData.cells[0][1][3].v = local.ExecQuery($"select F{rtt.Fields[3].Id} from T{rtt.Id} where kk = '{kk}'").get_fieldsText(0); // as the form shows it
+            book.xlBookData.sheets = new List<sheet> { new sheet() }; // its sheet, where the form shows what changed
+            var typed = await WebApp.Post(c, "/api/RepCase/RequestCal", ("kk", kk), ("useBy", "first"), ("t", "0"), ("r", "1"), ("c", "2"), ("auto", "32"), // the aisle typed: its number made again
+                ("data", $"[{{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Pen\"}},{{\"t\":0,\"r\":1,\"c\":2,\"v\":\"{aisle}\"}}]"));
+            Assert.True(0 == (int)typed["ret"], typed.ToString());
+            var verified = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk));
+            Assert.True(0 == (int)verified["ret"], verified.ToString());
+            var done = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
+            Assert.True(0 == (int)done["ret"], done.ToString());
+            refs.Add("" + TestDb.Scalar("es_web", $"select shelfref from esapp1.shelves where ExcelServerRcId = '{rcId}'"));
+        }
+        Assert.Equal(new[] { "SH-A-001", "SH-B-001", "SH-A-002" }, refs);
+        Assert.Equal("SH-?- 3,SH-A- 2,SH-B- 1", TestDb.Scalar("es_web", $"select string_agg(Prefix || ' ' || MaxNum, ',' order by Prefix) from esapp1.ES_IdRec where StdId = {stdId}")); // one number a new case
+        // A case of a flow saved at its first step with no aisle, its number bound to be made again when the aisle changes (AutoIdGen 2),
+        // the aisle set in a batch at the next step (Wi/DoWis): SH-C-001 (cESM.NeedRefreshNewAutoId).
+        var fst = _app.St;
+        fst.loginInfo.userName = "Admin";
+        string rcId2 = CaseEngineTests.SaveFirstStep(fst, out cWfTask check, out _, name: "Racks", flds: new[] {
+            new ESCore.ESRtField { Name = "Aisle", RealName = "Aisle", BaseType = CESEnum_BaseType.esBaseTypeString, L = 5 },
+            new ESCore.ESRtField { Name = "RackRef", RealName = "RackRef", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 } });
+        string Of(string sql) => "" + TestDb.Scalar("es_web", sql.Replace("@rt", $"'{check.RtId}'"));
+        string aisle2 = Of("select RtfId from esapp1.ES_v_Rtfs where RtId = @rt and FldName = 'Aisle'"), rtt2 = Of("select RttId from esapp1.ES_Rtts where RtId = @rt");
+        var bound2 = await WebApp.Post(c, "/api/TmpDesign/SaveStd", ("no", "-1"), ("RttId", rtt2), ("RtfId", Of("select RtfId from esapp1.ES_v_Rtfs where RtId = @rt and FldName = 'RackRef'")),
+            ("postJson", "{\"StdId\":" + stdId + ",\"StdType\":" + (int)CESEnum_StdType.StdAutoId + $",\"AutoIdGen\":2,\"BindList\":[{{\"PartId\":2,\"Type\":5,\"BindRtfId\":{aisle2},\"BindRttId\":{rtt2}}}]}}"));
+        Assert.True(0 == (int)bound2["ret"], bound2.ToString());
+        string wi = (string)(await WebApp.Post(c, "/api/Wi/GetTodo"))["data"]["data"].Single(r => (string)r["_rcId"] == rcId2)["_wiId"];
+        var dealt = await WebApp.Post(c, "/api/Wi/DoWis", ("dowi.RtId", check.RtId), ("dowi.Items[0].RcId", rcId2), ("dowi.Items[0].WiId", wi), ("dowi.Flds[0].Id", aisle2), ("dowi.Flds[0].Val", "C"));
+        Assert.True(0 == (int)dealt["ret"], dealt.ToString());
+        Assert.Equal("C SH-C-001", Of($"select aisle || ' ' || rackref from esapp1.racks where ExcelServerRcId = '{rcId2}'"));
+    }
+
+    /// <summary>Rules of Returns made in the web designer (TmpDesign/SaveWBFormula) run at its cases' saves as the engine's kinds: the
+    /// update (CELL_JS) takes Bins.Qty - Returns.Qty into the Bins case of the same item, the insert-detail (CELL_INS) adds a row
+    /// to that case's table by rows (Goods, Crates); two Returns saves. The designer reads each back as its kind (GetRuleList, GetWBFormula).</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task RulesMadeInTheWebDesignerRunAtTheSaveAsTheirKind()
+    {
+        var bins = Tmp("Bins", out ESRtTable bt, out string binCss);
+        var rows = Rows(bins);
+        var returns = Tmp("Returns", out _, out string css);
+        var c = await _app.LoggedIn();
+        await Saved(c, bins, binCss, 5, (1, 0, "Bolt"), (1, 1, "100"));
+        await Saved(c, bins, binCss, 5, (1, 0, "Nut"), (1, 1, "50"));
+        Newtonsoft.Json.Linq.JObject Set(ESCore.ESRtField f, string expr) => new Newtonsoft.Json.Linq.JObject { ["FldIdDest"] = f.BaseFldId, ["FldName"] = f.Name, ["Expr"] = expr, ["BaseType"] = (int)f.BaseType };
+        foreach (var (kind, rule) in new[] {
+            (Enum_RuleType.CELL_JS, new Newtonsoft.Json.Linq.JObject { ["RuleName"] = "Back", ["Op"] = "1", ["DtIdDest"] = bt.DtId, ["DtNameDest"] = "Bins", ["FilterCond"] = "Bins.Item = Returns.Item",
+                ["SetManner"] = new Newtonsoft.Json.Linq.JArray(Set(bt.Fields[1], "Bins.Qty - Returns.Qty")) }),
+            (Enum_RuleType.CELL_INS, new Newtonsoft.Json.Linq.JObject { ["RuleName"] = "Log", ["Op"] = "1", ["RtIdDest"] = bins.RtId, ["DtIdDest"] = rows.DtId, ["DtNameDest"] = rows.Name,
+                ["Matcher"] = "Bins.Item = Returns.Item", ["SetManner"] = new Newtonsoft.Json.Linq.JArray(Set(rows.Fields[0], "Returns.Item"), Set(rows.Fields[1], "Returns.Qty")) }) })
+        {
+            var saved = await WebApp.Post(c, "/api/TmpDesign/SaveWBFormula", ("ruleType", ((int)kind).ToString()), ("rtId", returns.RtId), ("ruleId", ""),
+                ("rule", System.Web.HttpUtility.UrlEncode(rule.ToString())), ("tabs", "[]"));
+            Assert.True(0 == (int)saved["ret"], saved.ToString());
+        }
+        var listed = (await WebApp.Post(c, "/api/TmpDesign/GetRuleList", ("rtid", returns.RtId)))["data"]["esRules"]; // each read back by the designer as its kind
+        foreach (var (name, key) in new[] { ("Back", "ruleUpd"), ("Log", "ruleInsDetail") })
+        {
+            var r = listed.Single(x => (string)x["ruleName"] == name);
+            var read = await WebApp.Post(c, "/api/TmpDesign/GetWBFormula", ("ruleId", (string)r["ruleId"]), ("rtId", returns.RtId), ("ruleType", (string)r["ruleType"]));
+            Assert.True(name == (string)read["data"]?[key]?["ruleName"], read.ToString());
+        }
+        foreach (var (item, qty) in new[] { ("Bolt", "30"), ("Nut", "20") })
+            await Saved(c, returns, css, 2, (1, 0, item), (1, 1, qty));
+        Assert.Equal("Bolt 70,Nut 30", TestDb.Scalar("es_web", "select string_agg(item || ' ' || qty::float, ',' order by item) from esapp1.bins"));
+        Assert.Equal("Bolt Bolt 30,Nut Nut 20", TestDb.Scalar("es_web", "select string_agg(s.item || ' ' || r.goods || ' ' || r.crates::float, ',' order by s.item) " +
+            "from esapp1.binsrows r join esapp1.bins s on s.ExcelServerRcId = r.ExcelServerRcId"));
+    }
+
     /// <summary>A table by rows of a new case filled on the form and saved keeps every field of its rows.</summary>
     [Fact]
     public async System.Threading.Tasks.Task EveryFieldOfATableByRowsIsSaved()
@@ -525,6 +616,48 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal("Ink 7", TestDb.Scalar("es_web", $"select item || ' ' || qty::float from esapp1.offline where ExcelServerRcId = '{rcId}'"));
         Assert.Equal("Tea|5|12,Rice|2|40", await Detail(c, tmp, rcId, det));
     }
+    /// <summary>An update rule of Intake run at its cases' save (Op after save, cRuleUpdRepo): Depot.Qty = Depot.Qty + Intake.Qty
+    /// where Depot.Item = Intake.Item, on the Depot case with rows and on the one without.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AnUpdateRuleAddsEachIntakeToItsDepotCase()
+    {
+        var depot = Tmp("Depot", out ESRtTable dep, out string depCss);
+        Rows(depot);
+        var intake = Tmp("Intake", out _, out string css);
+        var c = await _app.LoggedIn();
+        await Saved(c, depot, depCss, 5, (1, 0, "Bolt"), (1, 1, "100"), (3, 0, "Tea"), (3, 1, "5"), (3, 2, "12"));
+        await Saved(c, depot, depCss, 5, (1, 0, "Nut"), (1, 1, "50"));
+        var rule = new ES.cRuleUpd { RtId = intake.RtId, RuleName = "Stock", Op = "1", DtIdDest = dep.DtId, DtNameDest = "Depot", FilterCond = "Depot.Item = Intake.Item" };
+        rule.SetManner.Add(dep.Fields[1].BaseFldId, "Qty", "Depot.Qty + Intake.Qty", CESEnum_BaseType.esBaseTypeNum);
+        var repo = new ESBasic.Repositories.BusinessObjs.cRuleUpdRepo();
+        repo.Connect(_app.St);
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        foreach (var (item, qty) in new[] { ("Bolt", "30"), ("Nut", "20"), ("Bolt", "5") })
+            await Saved(c, intake, css, 2, (1, 0, item), (1, 1, qty));
+        Assert.Equal("Bolt 135,Nut 70", TestDb.Scalar("es_web", "select string_agg(item || ' ' || qty::float, ',' order by item) from esapp1.depot"));
+    }
+
+    /// <summary>A new-case rule of Orders6 run at its cases' save (cRuleNewCaseRepo): a Shipments case for each, Item = Orders6.Item,
+    /// Qty = Orders6.Qty * 2; the rule deleted is gone.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ANewCaseRuleMakesACaseOfItsTemplateForEachSave()
+    {
+        var ships = Tmp("Shipments", out ESRtTable dest, out _);
+        var orders = Tmp("Orders6", out _, out string css);
+        var rule = new ES.cRuleNewCase { RtId = orders.RtId, RuleName = "Ship", Op = "1", RtIdDest = ships.RtId };
+        rule.FillManner.Add(dest.Fields[0].Id, "Item", "Orders6.Item", false, CESEnum_BaseType.esBaseTypeString, dest.Id);
+        rule.FillManner.Add(dest.Fields[1].Id, "Qty", "Orders6.Qty * 2", false, CESEnum_BaseType.esBaseTypeNum, dest.Id);
+        var repo = new cRuleNewCaseRepo();
+        repo.Connect(_app.St);
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        var c = await _app.LoggedIn();
+        foreach (var (item, qty) in new[] { ("Pen", "3"), ("Ink", "7") })
+            await Saved(c, orders, css, 2, (1, 0, item), (1, 1, qty));
+        Assert.Equal("Ink 14,Pen 6", TestDb.Scalar("es_web", "select string_agg(item || ' ' || qty::float, ',' order by item) from esapp1.shipments"));
+        Assert.True(repo.Delete(rule.RuleId), repo.ErrDescription);
+        Assert.Equal(0L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_Rules where RuleId = '{rule.RuleId}'"));
+    }
+
     /// <summary>A picture cell whose data type takes only jpg files (api/Component/SaveDataType): RepFile/FileUpload refuses
     /// a png for it and takes a jpg (the field reads its type's limits through ES_v_Rtfs).</summary>
     [Fact]
