@@ -1088,10 +1088,10 @@ public class cRuleBase : BOItem
         foreach (ESDBTable dt in this.m_oDBTabs)
         {
             curDtName = this._AddSquareBrackets(dt.Name);
-            // A table counts as used when a field node's text contains "<bracketed name>.". This
-            // is a substring test, so a table whose name ends with another table's name can match
-            // both.
-            specNodes = exprRoot.SelectNodes(".//*[@symbol=" + ((int)ESRuleSymbolType.esRsymFld).ToString() + " and contains(@text,'" + curDtName + ".')]");
+            // A table counts as used when a field node's text contains "<name>.", bracketed or as
+            // written. This is a substring test, so a table whose name ends with another table's
+            // name can match both.
+            specNodes = exprRoot.SelectNodes(".//*[@symbol=" + ((int)ESRuleSymbolType.esRsymFld).ToString() + " and (contains(@text,'" + curDtName + ".') or contains(@text,'" + dt.Name + ".'))]");
             if (specNodes.Count == 0 && onlyIncludeUsedDBTab)
             {
                 continue;

@@ -558,6 +558,29 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal(0L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_Rules where RuleId = '{rule.RuleId}'"));
     }
 
+    /// <summary>A delete-case rule of Closer run at its cases' save (cRuleDelCaseRepo, Tickets.Item = Closer.Item): each save deletes
+    /// its Tickets case, the third is kept; the rule deleted is gone.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ADeleteCaseRuleDeletesTheCasesItsFilterMeets()
+    {
+        var tickets = Tmp("Tickets", out _, out string tCss);
+        var closer = Tmp("Closer", out _, out string css);
+        var c = await _app.LoggedIn();
+        var esm = new cESM();
+        esm.Connect(_app.St);
+        foreach (var item in new[] { "Bolt", "Nut", "Gear" })
+            Assert.True(esm.CheckIn(await Saved(c, tickets, tCss, 2, (1, 0, item), (1, 1, "1")), ""), esm.ErrDescription); // each form closed after its save
+        var rule = new ESCore.cRuleDelCase { RtId = closer.RtId, RuleName = "Close", Op = "1", RtIdDest = tickets.RtId, FilterCond = "Tickets.Item = Closer.Item" };
+        var repo = new ES.cRuleDelCaseRepo();
+        repo.Connect(_app.St);
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        foreach (var item in new[] { "Bolt", "Nut" })
+            await Saved(c, closer, css, 2, (1, 0, item), (1, 1, "1"));
+        Assert.Equal("Gear", TestDb.Scalar("es_web", "select string_agg(item, ',') from esapp1.tickets"));
+        Assert.True(repo.Delete(rule.RuleId), repo.ErrDescription);
+        Assert.Equal(0L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_Rules where RuleId = '{rule.RuleId}'"));
+    }
+
     /// <summary>A picture cell whose data type takes only jpg files (api/Component/SaveDataType): RepFile/FileUpload refuses
     /// a png for it and takes a jpg (the field reads its type's limits through ES_v_Rtfs).</summary>
     [Fact]

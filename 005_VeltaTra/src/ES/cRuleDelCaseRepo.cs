@@ -196,7 +196,7 @@ namespace ES
                 MainTable.SetFilter("RuleId", ruleId);
                 BeginTrans(ref loop);
                 // The sub-table row goes with the main row through the cascade foreign key.
-                if (!Delete())
+                if (!Delete(true))
                     return false;
                 LogAction(35821, GetErrMsg(35822, ruleId), CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation);
 

@@ -223,7 +223,7 @@ namespace ESCore
 
             string wh = "";
             string hv = "";
-            _ParseExpression(ref m_oAllExpr, exp, ClESRule.ESRuleDataType.eTypeBool, ref wh, ref hv);
+            _ParseExpression(ref m_oAllExpr, exp, ClESRule.ESRuleDataType.eTypeBool, ref wh, ref hv, "where");
 
             // where and having
             if (!string.IsNullOrEmpty(wh)) coWhere.Add(wh);

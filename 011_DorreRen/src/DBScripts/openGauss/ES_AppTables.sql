@@ -1612,7 +1612,7 @@ create table if not exists ES_Log (
   Computer varchar(50),
   AppName text,
   Ip varchar(2000),
-  FuncName varchar(50),
+  FuncName text,
   OpDesc varchar(500),
   RtId text,
   RtName text,

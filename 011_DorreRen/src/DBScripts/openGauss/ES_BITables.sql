@@ -118,6 +118,9 @@ begin
 end
 $$
 ;
+-- A case deleted by a rule is logged under its function's name with the rule's name (cESM.CaseDelete; RuleName is 100 long).
+select ES_BI_Col('ES_Log', 'funcname', 'text')
+;
 select ES_BI_Col('ES_Tmp', 'creuname', 'character varying(300)'), ES_BI_Col('ES_Tmp', 'upduid', 'integer'),
   ES_BI_Col('ES_Tmp', 'upduname', 'character varying(300)'), ES_BI_Col('ES_Tmp', 'cretime', 'timestamp without time zone'),
   ES_BI_Col('ES_UserRole', 'userdeptname', 'character varying(300)')
