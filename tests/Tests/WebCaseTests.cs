@@ -581,6 +581,27 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal(0L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_Rules where RuleId = '{rule.RuleId}'"));
     }
 
+    /// <summary>A delete-detail rule of Issues run at its cases' save (cRuleDelDetailRepo on DepotRows, DepotRows.Goods = Issues.Item):
+    /// each save deletes its row of the Depot cases, the third row is kept.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ADeleteDetailRuleDeletesTheRowsItsFilterMeets()
+    {
+        var depot = Tmp("Stores", out _, out string depCss);
+        var rows = Rows(depot);
+        var issues = Tmp("Issues", out _, out string css);
+        var c = await _app.LoggedIn();
+        string tea = await Saved(c, depot, depCss, 5, (1, 0, "Tea"), (3, 0, "Tea"), (3, 1, "5"), (3, 2, "12"), (4, 0, "Rice"), (4, 1, "2"), (4, 2, "40"));
+        string salt = await Saved(c, depot, depCss, 5, (1, 0, "Salt"), (3, 0, "Salt"), (3, 1, "1"), (3, 2, "9"));
+        var rule = new ES.cRuleDelDetail { RtId = issues.RtId, RuleName = "Issue", Op = "1", RtIdDest = depot.RtId, DtIdDest = rows.DtId, DtNameDest = rows.Name, FilterCond = "StoresRows.Goods = Issues.Item" };
+        var repo = new cRuleDelDetailRepo();
+        repo.Connect(_app.St);
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        foreach (var item in new[] { "Tea", "Salt" })
+            await Saved(c, issues, css, 2, (1, 0, item), (1, 1, "1"));
+        Assert.Equal("Rice|2|40", await Detail(c, depot, tea, rows));
+        Assert.Equal("", await Detail(c, depot, salt, rows));
+    }
+
     /// <summary>A picture cell whose data type takes only jpg files (api/Component/SaveDataType): RepFile/FileUpload refuses
     /// a png for it and takes a jpg (the field reads its type's limits through ES_v_Rtfs).</summary>
     [Fact]

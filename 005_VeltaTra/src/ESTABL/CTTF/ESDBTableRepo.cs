@@ -1181,7 +1181,7 @@ namespace ESTABL.CTTF
                 }
                 else
                 {
-                    dtType = fld.InnerType;
+                    dtType = string.IsNullOrEmpty(fld.InnerType) ? DBHelper.InnerType(m_oDba.DBMSType, DBHelper.BaseType2DataType(fld.BaseType, fld.L, fld.DataDec), fld.L, fld.DataDec) : fld.InnerType;
                     if (fld.IsIdentity || (x.DsId != 0 && fld.InnerType.IndexOf("identity", StringComparison.OrdinalIgnoreCase) >= 0))
                     {
                         dtType = "int";
