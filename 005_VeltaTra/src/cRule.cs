@@ -211,7 +211,7 @@ public class cRuleInsDT : cRuleBase
         // select
         s = "select ";
 
-        s += Set2String_(hSel, ",", true);
+        s += Set2String_(hSel, ",", true, " as ");
 
         // from
         if (hFrom.Count > 0)

@@ -38,7 +38,7 @@ public class cRuleInsDTRepo : cRuleBaseRepo
         AddFldInSub("ES_RuleInsDT", "DistinctFromSelf", ESDataTypes.cdeInteger);
         // The trailing-flag fields below are derived, read-only properties taken from the view.
         // They are loaded but never written back in _SetBO.
-        AddFldInSub("ES_RuleInsDT", "UpdTime");
+        AddFldInSub("ES_RuleInsDT", "UpdTime", ESDataTypes.DateTime);
         //从属性
         AddFldInSub("ES_RuleInsDT", "DtName", ESDataTypes.cdeString, "", "", 0, false, CESEnum_SysId.none, true);
 
@@ -56,7 +56,7 @@ public class cRuleInsDTRepo : cRuleBaseRepo
         //从属性
         AddFldInSub("ES_URuleFill", "FldName", ESDataTypes.cdeString, "", "", 0, false, CESEnum_SysId.none, true);
         AddFldInSub("ES_URuleFill", "BaseType", ESDataTypes.cdeInteger, "", "", 0, false, CESEnum_SysId.none, true);
-        AddFldInSub("ES_URuleFill", "UpdTime");
+        AddFldInSub("ES_URuleFill", "UpdTime", ESDataTypes.DateTime);
 
 
         AddFk("ES_URuleFill", "RuleId", "RuleId", BOSet.Enum_DelAction.cascade, BOSet.Enum_DelAction.none);

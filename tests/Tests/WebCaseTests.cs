@@ -602,6 +602,33 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal("", await Detail(c, depot, salt, rows));
     }
 
+    /// <summary>A user rule and a mail rule of Staff run at its cases' save (cRuleInsDTRepo): each save makes the user its form names
+    /// (UserName and UserLogin Staff.Item, Email Staff.Mail) and queues a mail to him (MailTo, EmSubject, EmBody, named by the
+    /// fields of the Mails table); a second save of a user the rule does not update (UpdWhenExists) changes nothing.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task UserAndMailRulesMakeTheUsersAndQueueTheMails()
+    {
+        var staff = Tmp("Staff", out _, out string css, new ESCore.ESRtField { Name = "Mail", RealName = "Mail", BaseType = CESEnum_BaseType.esBaseTypeString, L = 100 });
+        Tmp("Mails", out ESRtTable mails, out _, new[] { "MailTo", "EmSubject", "EmBody" }.Select(n => new ESCore.ESRtField { Name = n, RealName = n, BaseType = CESEnum_BaseType.esBaseTypeString, L = 200 }).ToArray());
+        var user = new cRuleInsDT { RtId = staff.RtId, RuleName = "Users", Op = "1", RuleType = Enum_RuleType.eRuleUser };
+        var fields = user.MakeRuleUserTable().Fields;
+        foreach (var (id, expr) in new[] { (1, "Staff.Item"), (4, "Staff.Item"), (7, "Staff.Mail") })
+            user.SetManner.Add(id, fields.ItemById(id).Name, expr, CESEnum_BaseType.esBaseTypeString);
+        var mail = new cRuleInsDT { RtId = staff.RtId, RuleName = "Welcome", Op = "1", RuleType = Enum_RuleType.eRuleMail, DtIdDest = mails.DtId, DtNameDest = "Mails" };
+        foreach (var (i, expr) in new[] { (2, "Staff.Mail"), (3, "\"Welcome\""), (4, "Staff.Item") })
+            mail.SetManner.Add(mails.Fields[i].BaseFldId, mails.Fields[i].Name, expr, CESEnum_BaseType.esBaseTypeString);
+        var repo = new cRuleInsDTRepo();
+        repo.Connect(_app.St);
+        Assert.True(repo.Add(ref user), repo.ErrDescription);
+        Assert.True(repo.Add(ref mail), repo.ErrDescription);
+        var c = await _app.LoggedIn();
+        foreach (var (name, to) in new[] { ("ann", "ann@x.org"), ("bob", "bob@x.org"), ("ann", "ann@y.org") })
+            await Saved(c, staff, css, 3, (1, 0, name), (1, 1, "1"), (1, 2, to));
+        Assert.Equal("ann ann@x.org,bob bob@x.org", TestDb.Scalar("es_web", "select string_agg(UserLogin || ' ' || Email, ',' order by UserLogin) from esapp1.ES_User where UserName in ('ann', 'bob')"));
+        Assert.Equal("ann@x.org Welcome ann 2 1,ann@y.org Welcome ann 2 1,bob@x.org Welcome bob 2 1",
+            TestDb.Scalar("es_web", "select string_agg(MailTo || ' ' || EmSubject || ' ' || EmBody || ' ' || EmType || ' ' || AppId, ',' order by MailTo) from essystem.ES_MailQ"));
+    }
+
     /// <summary>A picture cell whose data type takes only jpg files (api/Component/SaveDataType): RepFile/FileUpload refuses
     /// a png for it and takes a jpg (the field reads its type's limits through ES_v_Rtfs).</summary>
     [Fact]
