@@ -558,29 +558,6 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal(0L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_Rules where RuleId = '{rule.RuleId}'"));
     }
 
-    /// <summary>A delete-case rule of Closer run at its cases' save (cRuleDelCaseRepo, Tickets.Item = Closer.Item): each save deletes
-    /// its Tickets case, the third is kept; the rule deleted is gone.</summary>
-    [Fact]
-    public async System.Threading.Tasks.Task ADeleteCaseRuleDeletesTheCasesItsFilterMeets()
-    {
-        var tickets = Tmp("Tickets", out _, out string tCss);
-        var closer = Tmp("Closer", out _, out string css);
-        var c = await _app.LoggedIn();
-        var esm = new cESM();
-        esm.Connect(_app.St);
-        foreach (var item in new[] { "Bolt", "Nut", "Gear" })
-            Assert.True(esm.CheckIn(await Saved(c, tickets, tCss, 2, (1, 0, item), (1, 1, "1")), ""), esm.ErrDescription); // each form closed after its save
-        var rule = new ESCore.cRuleDelCase { RtId = closer.RtId, RuleName = "Close", Op = "1", RtIdDest = tickets.RtId, FilterCond = "Tickets.Item = Closer.Item" };
-        var repo = new ES.cRuleDelCaseRepo();
-        repo.Connect(_app.St);
-        Assert.True(repo.Add(ref rule), repo.ErrDescription);
-        foreach (var item in new[] { "Bolt", "Nut" })
-            await Saved(c, closer, css, 2, (1, 0, item), (1, 1, "1"));
-        Assert.Equal("Gear", TestDb.Scalar("es_web", "select string_agg(item, ',') from esapp1.tickets"));
-        Assert.True(repo.Delete(rule.RuleId), repo.ErrDescription);
-        Assert.Equal(0L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_Rules where RuleId = '{rule.RuleId}'"));
-    }
-
     /// <summary>A delete-detail rule of Issues run at its cases' save (cRuleDelDetailRepo on DepotRows, DepotRows.Goods = Issues.Item):
     /// each save deletes its row of the Depot cases, the third row is kept.</summary>
     [Fact]
@@ -602,9 +579,32 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal("", await Detail(c, depot, salt, rows));
     }
 
+    /// <summary>A delete-case rule of Closer run at its cases' save (cRuleDelCaseRepo, Tickets.Item = Closer.Item): each save deletes
+    /// its Tickets case, the third is kept; the rule deleted is gone.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ADeleteCaseRuleDeletesTheCasesItsFilterMeets()
+    {
+        var tickets = Tmp("Tickets", out _, out string tCss);
+        var closer = Tmp("Closer", out _, out string css);
+        var rule = new ESCore.cRuleDelCase { RtId = closer.RtId, RuleName = "Close", Op = "1", RtIdDest = tickets.RtId, FilterCond = "Tickets.Item = Closer.Item" };
+        var repo = new ES.cRuleDelCaseRepo();
+        repo.Connect(_app.St);
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        var c = await _app.LoggedIn();
+        var esm = new cESM();
+        esm.Connect(_app.St);
+        foreach (var item in new[] { "Bolt", "Nut", "Gear" })
+            Assert.True(esm.CheckIn(await Saved(c, tickets, tCss, 2, (1, 0, item), (1, 1, "1")), ""), esm.ErrDescription); // each form closed after its save
+        foreach (var item in new[] { "Bolt", "Nut" })
+            await Saved(c, closer, css, 2, (1, 0, item), (1, 1, "1"));
+        Assert.Equal("Gear", TestDb.Scalar("es_web", "select string_agg(item, ',') from esapp1.tickets"));
+        Assert.True(repo.Delete(rule.RuleId), repo.ErrDescription);
+        Assert.Equal(0L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_Rules where RuleId = '{rule.RuleId}'"));
+    }
+
     /// <summary>A user rule and a mail rule of Staff run at its cases' save (cRuleInsDTRepo): each save makes the user its form names
     /// (UserName and UserLogin Staff.Item, Email Staff.Mail) and queues a mail to him (MailTo, EmSubject, EmBody, named by the
-    /// fields of the Mails table); a second save of a user the rule does not update (UpdWhenExists) changes nothing.</summary>
+    /// fields of the Mails table, the rule read back with them); a second save of a user the rule does not update (UpdWhenExists) changes nothing.</summary>
     [Fact]
     public async System.Threading.Tasks.Task UserAndMailRulesMakeTheUsersAndQueueTheMails()
     {
@@ -621,6 +621,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         repo.Connect(_app.St);
         Assert.True(repo.Add(ref user), repo.ErrDescription);
         Assert.True(repo.Add(ref mail), repo.ErrDescription);
+        Assert.Equal(("Mails", 3), (repo.GetOne(mail.RuleId).DtNameDest, repo.GetOne(mail.RuleId).SetManner.Count)); // read back as the designer does
         var c = await _app.LoggedIn();
         foreach (var (name, to) in new[] { ("ann", "ann@x.org"), ("bob", "bob@x.org"), ("ann", "ann@y.org") })
             await Saved(c, staff, css, 3, (1, 0, name), (1, 1, "1"), (1, 2, to));
