@@ -658,6 +658,78 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal(0L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_Rules where RuleId = '{rule.RuleId}'"));
     }
 
+    /// <summary>A delete-detail rule of Issues run at its cases' save (cRuleDelDetailRepo on DepotRows, DepotRows.Goods = Issues.Item):
+    /// each save deletes its row of the Depot cases, the third row is kept.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ADeleteDetailRuleDeletesTheRowsItsFilterMeets()
+    {
+        var depot = Tmp("Stores", out _, out string depCss);
+        var rows = Rows(depot);
+        var issues = Tmp("Issues", out _, out string css);
+        var c = await _app.LoggedIn();
+        string tea = await Saved(c, depot, depCss, 5, (1, 0, "Tea"), (3, 0, "Tea"), (3, 1, "5"), (3, 2, "12"), (4, 0, "Rice"), (4, 1, "2"), (4, 2, "40"));
+        string salt = await Saved(c, depot, depCss, 5, (1, 0, "Salt"), (3, 0, "Salt"), (3, 1, "1"), (3, 2, "9"));
+        var rule = new ES.cRuleDelDetail { RtId = issues.RtId, RuleName = "Issue", Op = "1", RtIdDest = depot.RtId, DtIdDest = rows.DtId, DtNameDest = rows.Name, FilterCond = "StoresRows.Goods = Issues.Item" };
+        var repo = new cRuleDelDetailRepo();
+        repo.Connect(_app.St);
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        foreach (var item in new[] { "Tea", "Salt" })
+            await Saved(c, issues, css, 2, (1, 0, item), (1, 1, "1"));
+        Assert.Equal("Rice|2|40", await Detail(c, depot, tea, rows));
+        Assert.Equal("", await Detail(c, depot, salt, rows));
+    }
+
+    /// <summary>A delete-case rule of Closer run at its cases' save (cRuleDelCaseRepo, Tickets.Item = Closer.Item): each save deletes
+    /// its Tickets case, the third is kept; the rule deleted is gone.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ADeleteCaseRuleDeletesTheCasesItsFilterMeets()
+    {
+        var tickets = Tmp("Tickets", out _, out string tCss);
+        var closer = Tmp("Closer", out _, out string css);
+        var rule = new ESCore.cRuleDelCase { RtId = closer.RtId, RuleName = "Close", Op = "1", RtIdDest = tickets.RtId, FilterCond = "Tickets.Item = Closer.Item" };
+        var repo = new ES.cRuleDelCaseRepo();
+        repo.Connect(_app.St);
+        Assert.True(repo.Add(ref rule), repo.ErrDescription);
+        var c = await _app.LoggedIn();
+        var esm = new cESM();
+        esm.Connect(_app.St);
+        foreach (var item in new[] { "Bolt", "Nut", "Gear" })
+            Assert.True(esm.CheckIn(await Saved(c, tickets, tCss, 2, (1, 0, item), (1, 1, "1")), ""), esm.ErrDescription); // each form closed after its save
+        foreach (var item in new[] { "Bolt", "Nut" })
+            await Saved(c, closer, css, 2, (1, 0, item), (1, 1, "1"));
+        Assert.Equal("Gear", TestDb.Scalar("es_web", "select string_agg(item, ',') from esapp1.tickets"));
+        Assert.True(repo.Delete(rule.RuleId), repo.ErrDescription);
+        Assert.Equal(0L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_Rules where RuleId = '{rule.RuleId}'"));
+    }
+
+    /// <summary>A user rule and a mail rule of Staff run at its cases' save (cRuleInsDTRepo): each save makes the user its form names
+    /// (UserName and UserLogin Staff.Item, Email Staff.Mail) and queues a mail to him (MailTo, EmSubject, EmBody, named by the
+    /// fields of the Mails table, the rule read back with them); a second save of a user the rule does not update (UpdWhenExists) changes nothing.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task UserAndMailRulesMakeTheUsersAndQueueTheMails()
+    {
+        var staff = Tmp("Staff", out _, out string css, new ESCore.ESRtField { Name = "Mail", RealName = "Mail", BaseType = CESEnum_BaseType.esBaseTypeString, L = 100 });
+        Tmp("Mails", out ESRtTable mails, out _, new[] { "MailTo", "EmSubject", "EmBody" }.Select(n => new ESCore.ESRtField { Name = n, RealName = n, BaseType = CESEnum_BaseType.esBaseTypeString, L = 200 }).ToArray());
+        var user = new cRuleInsDT { RtId = staff.RtId, RuleName = "Users", Op = "1", RuleType = Enum_RuleType.eRuleUser };
+        var fields = user.MakeRuleUserTable().Fields;
+        foreach (var (id, expr) in new[] { (1, "Staff.Item"), (4, "Staff.Item"), (7, "Staff.Mail") })
+            user.SetManner.Add(id, fields.ItemById(id).Name, expr, CESEnum_BaseType.esBaseTypeString);
+        var mail = new cRuleInsDT { RtId = staff.RtId, RuleName = "Welcome", Op = "1", RuleType = Enum_RuleType.eRuleMail, DtIdDest = mails.DtId, DtNameDest = "Mails" };
+        foreach (var (i, expr) in new[] { (2, "Staff.Mail"), (3, "\"Welcome\""), (4, "Staff.Item") })
+            mail.SetManner.Add(mails.Fields[i].BaseFldId, mails.Fields[i].Name, expr, CESEnum_BaseType.esBaseTypeString);
+        var repo = new cRuleInsDTRepo();
+        repo.Connect(_app.St);
+        Assert.True(repo.Add(ref user), repo.ErrDescription);
+        Assert.True(repo.Add(ref mail), repo.ErrDescription);
+        Assert.Equal(("Mails", 3), (repo.GetOne(mail.RuleId).DtNameDest, repo.GetOne(mail.RuleId).SetManner.Count)); // read back as the designer does
+        var c = await _app.LoggedIn();
+        foreach (var (name, to) in new[] { ("ann", "ann@x.org"), ("bob", "bob@x.org"), ("ann", "ann@y.org") })
+            await Saved(c, staff, css, 3, (1, 0, name), (1, 1, "1"), (1, 2, to));
+        Assert.Equal("ann ann@x.org,bob bob@x.org", TestDb.Scalar("es_web", "select string_agg(UserLogin || ' ' || Email, ',' order by UserLogin) from esapp1.ES_User where UserName in ('ann', 'bob')"));
+        Assert.Equal("ann@x.org Welcome ann 2 1,ann@y.org Welcome ann 2 1,bob@x.org Welcome bob 2 1",
+            TestDb.Scalar("es_web", "select string_agg(MailTo || ' ' || EmSubject || ' ' || EmBody || ' ' || EmType || ' ' || AppId, ',' order by MailTo) from essystem.ES_MailQ"));
+    }
+
     /// <summary>A picture cell whose data type takes only jpg files (api/Component/SaveDataType): RepFile/FileUpload refuses
     /// a png for it and takes a jpg (the field reads its type's limits through ES_v_Rtfs).</summary>
     [Fact]
