@@ -2,7 +2,7 @@
 // CESRulePINVOKE), written from its callers (005 cRule*, cExpressionWrapper, StdMgrAssist,
 // ESAttchFieldRepo; 006 ModuleController). It parses the rule language (fields "table.field",
 // numbers, "text", #dates#, system variables, functions, + - * / &, comparisons, IN, LIKE,
-// IS NULL, NOT/AND/OR), checks it (Verify), writes it as XML with one element per symbol (its
+// IS NULL, NOT/AND/OR, and the words and functions as the program writes them), checks it (Verify), writes it as XML with one element per symbol (its
 // ESRuleSymbolType number in @symbol, its source in @text), turns that XML into SQL for a DBMS
 // (GetSpec, Compose), and renames tables and fields in expressions. A name of a field of the form
 // that SetRt names (its table and field, read through the Connect session from ES_v_Rtfs) is the
@@ -131,8 +131,21 @@ internal class RuleEngine
     Dictionary<string, string> m_tabs = new(StringComparer.OrdinalIgnoreCase), m_flds = new(StringComparer.OrdinalIgnoreCase);
 
     public static readonly string[] Operators = { "+", "-", "*", "/", "&", "=", "<>", ">", ">=", "<", "<=", "and", "or", "not", "in", "like", "is null" };
-    public static readonly HashSet<string> GroupFuncs = new(StringComparer.OrdinalIgnoreCase) { "SUM", "COUNT", "AVG", "MAX", "MIN" };
-    public static readonly string[] Funcs = { "SUM", "COUNT", "AVG", "MAX", "MIN", "LEN", "LEFT", "RIGHT", "MID", "UPPER", "LOWER", "TRIM", "ROUND", "ABS", "YEAR", "MONTH", "DAY", "ISNULL" };
+    public static readonly HashSet<string> GroupFuncs = new(StringComparer.OrdinalIgnoreCase) { "SUM", "COUNT", "AVG", "MAX", "MIN", "合计", "平均", "最大值", "最小值", "计数" };
+    /// <summary>The rule language's words as the program writes them (ResourceExternal 6304-6309, 6330 and their
+    /// defaults), read as the keywords below; "有值" is "is not null", "x 介于 a 并且 b" is BETWEEN.</summary>
+    public static readonly Dictionary<string, string> Words = new() { ["并且"] = "and", ["或者"] = "or", ["不满足"] = "not", ["形如"] = "like", ["属于"] = "in", ["介于"] = "between", ["有值"] = "is not null" };
+    /// <summary>The functions as the program writes them (MbKpi), each with its SQL for PostgreSQL/openGauss
+    /// ({0}, {1}... its arguments) and its result's type; a date part (dd, mm...) stands as its name.</summary>
+    public static readonly Dictionary<string, (string Sql, char Type)> Fn = new()
+    {
+        ["合计"] = ("SUM({0})", 'n'), ["平均"] = ("AVG({0})", 'n'), ["最大值"] = ("MAX({0})", '?'), ["最小值"] = ("MIN({0})", '?'), ["计数"] = ("COUNT({0})", 'n'),
+        ["转文字"] = ("TO_CHAR({0},{1})", 's'), ["年份值"] = ("EXTRACT(YEAR FROM {0})", 'n'), ["月份值"] = ("EXTRACT(MONTH FROM {0})", 'n'),
+        ["季度值"] = ("EXTRACT(QUARTER FROM {0})", 'n'), ["星期"] = ("EXTRACT(DOW FROM {0})", 'n'), ["日期值"] = ("CAST({0} AS DATE)", 'd'),
+        ["日期加减"] = ("({2}+({1})*INTERVAL '1 {0}')", 'd'),
+    };
+    static readonly Dictionary<string, string> DateParts = new(StringComparer.OrdinalIgnoreCase) { ["yy"] = "year", ["qq"] = "quarter", ["mm"] = "month", ["wk"] = "week", ["dd"] = "day", ["hh"] = "hour", ["mi"] = "minute", ["ss"] = "second" };
+    public static readonly string[] Funcs = new[] { "SUM", "COUNT", "AVG", "MAX", "MIN", "LEN", "LEFT", "RIGHT", "MID", "UPPER", "LOWER", "TRIM", "ROUND", "ABS", "YEAR", "MONTH", "DAY", "ISNULL" }.Concat(Fn.Keys).ToArray();
     public static readonly Dictionary<string, (ESRuleSymbolType Sym, string Spec)> SysVars = new(StringComparer.OrdinalIgnoreCase)
     {
         ["user_name"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vUserName}"), ["login_name"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vUserLogin}"),
@@ -143,6 +156,7 @@ internal class RuleEngine
         ["user_agent"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vUserAgentName}"), ["current_date"] = (ESRuleSymbolType.kSysvarSymbol, "{vDate}"),
         ["current_datetime"] = (ESRuleSymbolType.kSysvarSymbol, "{vNow}"), ["web_api"] = (ESRuleSymbolType.kSysvarSymbol, "{vWebApi}"),
         ["current_task"] = (ESRuleSymbolType.kSysvarCaseSymbol, "{vTask}"), ["current_rcid"] = (ESRuleSymbolType.kSysvarCaseSymbol, "<rcid>"),
+        ["系统变量.当前日期"] = (ESRuleSymbolType.kSysvarSymbol, "{vDate}"),
     };
 
     class RuleException : Exception { public RuleException(string m) : base(m) { } }
@@ -211,7 +225,8 @@ internal class RuleEngine
     // ---------- parser: builds the XML tree ----------
     List<Tok> m_t; int m_i; XmlDocument m_doc;
     Tok Peek => m_t[m_i];
-    bool IsWord(string w) => Peek.K == 'w' && string.Equals(Peek.T, w, StringComparison.OrdinalIgnoreCase);
+    static string Kw(Tok t) => t.K != 'w' ? null : Words.TryGetValue(t.T, out var k) ? k : t.T.ToLowerInvariant();
+    bool IsWord(string w) => Kw(Peek) == w;
     XmlElement Node(string name, ESRuleSymbolType sym, string text, char type, params XmlElement[] kids)
     {
         var e = m_doc.CreateElement(name);
@@ -262,7 +277,15 @@ internal class RuleEngine
             m_i++;
             return Node("op", ESRuleSymbolType.kIsNullOperator, neg ? "is not null" : "is null", 'b', l);
         }
-        bool not = IsWord("not") && m_i + 1 < m_t.Count && m_t[m_i + 1].K == 'w' && m_t[m_i + 1].T.ToLower() is "in" or "like";
+        if (IsWord("is not null")) { m_i++; return Node("op", ESRuleSymbolType.kIsNullOperator, "is not null", 'b', l); }
+        if (IsWord("between"))
+        {
+            m_i++; var a = Cat();
+            if (!IsWord("and")) throw new RuleException($"AND expected at position {Peek.P + 1}.");
+            m_i++;
+            return Node("op", ESRuleSymbolType.kComparisonOperator, "between", 'b', l, a, Cat());
+        }
+        bool not = IsWord("not") && m_i + 1 < m_t.Count && Kw(m_t[m_i + 1]) is "in" or "like";
         if (not) m_i++;
         if (IsWord("like")) { m_i++; return Node("op", ESRuleSymbolType.kComparisonOperator, not ? "not like" : "like", 'b', l, Cat()); }
         if (IsWord("in"))
@@ -340,8 +363,8 @@ internal class RuleEngine
                 m_i++;
                 if (Peek.K == '(')
                 {
-                    string f = t.T.ToUpperInvariant();
-                    var n = Node("func", ESRuleSymbolType.kFuncSymbol, f, f is "COUNT" or "SUM" or "AVG" or "LEN" or "ROUND" or "ABS" or "YEAR" or "MONTH" or "DAY" ? 'n' : '?');
+                    string f = Fn.ContainsKey(t.T) ? t.T : t.T.ToUpperInvariant();
+                    var n = Node("func", ESRuleSymbolType.kFuncSymbol, f, Fn.TryGetValue(f, out var fn) ? fn.Type : f is "COUNT" or "SUM" or "AVG" or "LEN" or "ROUND" or "ABS" or "YEAR" or "MONTH" or "DAY" ? 'n' : '?');
                     if (GroupFuncs.Contains(f)) n.SetAttribute("ifgrpby", "1");
                     foreach (var a in Args()) n.AppendChild(a);
                     return n;
@@ -355,7 +378,8 @@ internal class RuleEngine
         string w = t.T, lw = w.ToLowerInvariant();
         if (lw is "true" or "false") return Node("const", ESRuleSymbolType.kConstKeywordSymbol, lw, 'b');
         if (lw == "null") return Node("const", ESRuleSymbolType.kConstKeywordSymbol, "null", '?');
-        if (SysVars.TryGetValue(w, out var sv)) return Node("sysvar", sv.Sym, lw, lw.StartsWith("current_date") ? 'd' : 's');
+        if (SysVars.TryGetValue(w, out var sv)) return Node("sysvar", sv.Sym, lw, sv.Spec is "{vDate}" or "{vNow}" ? 'd' : 's');
+        if (DateParts.ContainsKey(w)) return Node("const", ESRuleSymbolType.kConstKeywordSymbol, lw, 'u');
         if (lw.StartsWith("@@input.")) return Node("var", ESRuleSymbolType.kInputSymbol, w, '?');
         if (lw.StartsWith("@@sms.")) return Node("var", ESRuleSymbolType.kSmsSymbol, w, '?');
         if (w.StartsWith("{") && w.EndsWith("}")) return Node("const", ESRuleSymbolType.kConstantSymbol, w, '?');
@@ -451,7 +475,7 @@ internal class RuleEngine
         switch (e.Name)
         {
             case "const":
-                s = T(e) switch { 'n' => t, 's' => "'" + t.Replace("'", "''") + "'", 'd' => "'" + t + "'", 'b' => t == "true" ? "1" : "0", _ => t == "null" ? "NULL" : t };
+                s = T(e) switch { 'n' => t, 's' => "'" + t.Replace("'", "''") + "'", 'd' => "'" + t + "'", 'b' => t == "true" ? "1" : "0", 'u' => DateParts[t], _ => t == "null" ? "NULL" : t };
                 break;
             case "sysvar": s = SysVars[t].Spec; break;
             case "fld": s = t; break;
@@ -464,6 +488,7 @@ internal class RuleEngine
             case "func":
                 var a = k.Select(Sql).ToList();
                 string f = t;
+                if (Fn.TryGetValue(t, out var fn)) { s = string.Format(fn.Sql, a.ToArray()); break; }
                 if (!PlusJoins) f = t switch { "LEN" => "LENGTH", "MID" => "SUBSTRING", "ISNULL" => "COALESCE", _ => t };
                 else if (t == "MID") f = "SUBSTRING";
                 s = f + "(" + string.Join(",", a) + ")";
@@ -477,6 +502,7 @@ internal class RuleEngine
                     case "is null": case "is not null": s = ks[0] + " " + t.ToUpperInvariant(); break;
                     case "in": case "not in": s = ks[0] + " " + t.ToUpperInvariant() + " (" + string.Join(",", ks.Skip(1)) + ")"; break;
                     case "like": case "not like": s = ks[0] + " " + t.ToUpperInvariant() + " " + ks[1]; break;
+                    case "between": s = ks[0] + " BETWEEN " + ks[1] + " AND " + ks[2]; break;
                     case "&": s = Dbms == DBMSTypes.esDsMySql ? "CONCAT(" + ks[0] + "," + ks[1] + ")" : ks[0] + (PlusJoins ? "+" : "||") + ks[1]; break;
                     case "-" when ks.Count == 1: s = "-" + ks[0]; break;
                     default: s = ks[0] + t + ks[1]; break;
@@ -646,6 +672,7 @@ internal class RuleEngine
             {
                 "not" => "not " + k[0],
                 "is null" or "is not null" => k[0] + " " + t,
+                "between" => k[0] + " between " + k[1] + " and " + k[2],
                 "in" or "not in" => k[0] + " " + t + " (" + string.Join(",", k.Skip(1)) + ")",
                 "-" when k.Count == 1 => "-" + k[0],
                 _ => k[0] + " " + t + " " + k[1],

@@ -576,4 +576,33 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("es_web", $"select coalesce(LockState, 0) from esapp1.ES_RepCase where RcId = '{pen}'")));
         Assert.Equal(0, Convert.ToInt32(TestDb.Scalar("es_web", $"select coalesce(LockState, 0) from esapp1.ES_RepCase where RcId = '{ink}'")));
     }
+
+    /// <summary>Conditions the program writes in the rule language's own words: an attached field joined on two
+    /// conditions (api/TmpDesign/SaveAttchJoinFields joins them with "并且") is saved with its SQL for this database
+    /// (GetAttchField), and an init-data task whose key filter says "有值" and "并且" (SaveInitDataTask) is saved; the
+    /// route then tells the application server, whose stand-in refuses (39300, a missing resource string).</summary>
+    [Fact]
+    public async Task ConditionsInTheRuleLanguagesWordsAreSaved()
+    {
+        var st = _app.St;
+        st.loginInfo.userId = 1;
+        st.loginInfo.userName = "Admin";
+        CaseEngineTests.NewTmp(st, out _, name: "JVendors");
+        var pur = CaseEngineTests.NewTmp(st, out ESRtTable pt, name: "JPurchase");
+        var c = await _app.LoggedIn();
+        var saved = await WebApp.Post(c, "/api/TmpDesign/SaveAttchJoinFields", ("id", "0"), ("rttId", pt.Id.ToString()), ("dt", "JVendors"),
+            ("conds[0].Left", "JVendors.Item"), ("conds[0].Op", "="), ("conds[0].Right", "JPurchase.Item"),
+            ("conds[1].Left", "JVendors.Qty"), ("conds[1].Op", "="), ("conds[1].Right", "JPurchase.Qty"),
+            ("flds[0].Name", "VLabel"), ("flds[0].Expr", "JVendors.Item & \"-\" & JVendors.Qty"), ("flds[0].BindRtfId", "0"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var repo = new ESAttchFieldRepo();
+        repo.Connect(st);
+        repo.GetAll(pt);
+        var read = await WebApp.Post(c, "/api/TmpDesign/GetAttchField", ("id", pt.AttchFields.Single().Id.ToString()), ("rttId", pt.Id.ToString()));
+        Assert.Equal("JVendors.Item||'-'||JVendors.Qty", (string)read["data"]["field"]["attchExprSpec"]);
+        var task = await WebApp.Post(c, "/api/TmpDesign/SaveInitDataTask", ("RtId", pur.RtId), ("Cycle", "0"),
+            ("postJson", "{\"Schedule\":{},\"XmlData\":\"<task><para mt='JPurchase' pk='Qty,Item' tp='1,2'/></task>\"}"));
+        Assert.True(((string)task["msg"]).Contains("39300"), task.ToString());
+        Assert.Equal(1L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_InitDataTask where RtId = '{pur.RtId}'"));
+    }
 }

@@ -238,7 +238,7 @@ namespace ESCore
             string exprInner = "";
             string exprTxt = "";
             string exprSpec = "";
-            if (!m_oExp.GetSpec(exprNomalize, 0, ref exprInner, ref exprTxt, ref exprSpec, true))
+            if (!m_oExp.GetSpec(exprNomalize, (int)st.dbmsType, ref exprInner, ref exprSpec, ref exprTxt, true))
             {
                 throw new ESUserInputException(m_oExp.ErrDescription);
             }
@@ -291,7 +291,7 @@ namespace ESCore
                 {
                     throw new ESUserInputException(m_oExp.ErrDescription);
                 }
-                if (!m_oExp.GetSpec(exprNomalize, 0, ref exprInner, ref exprTxt, ref exprSpec, true))
+                if (!m_oExp.GetSpec(exprNomalize, (int)st.dbmsType, ref exprInner, ref exprSpec, ref exprTxt, true))
                 {
                     throw new ESUserInputException(m_oExp.ErrDescription);
                 }

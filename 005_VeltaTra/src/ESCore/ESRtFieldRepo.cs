@@ -897,7 +897,7 @@ public class ESRtFieldRepo : BOSet
         if (!m_oExp.Verify((ClESRule.ESRuleDataType)4, expr, ref norm))
             throw new ESUserInputException(m_oExp.ErrDescription);
         string inner = "", txt = "", spec = "";
-        if (!m_oExp.GetSpec(norm, 0, ref inner, ref txt, ref spec, true))
+        if (!m_oExp.GetSpec(norm, (int)st.dbmsType, ref inner, ref spec, ref txt, true))
             throw new ESUserInputException(m_oExp.ErrDescription);
         XmlDocument doc = new XmlDocument();
         doc.LoadXml(inner);
