@@ -306,7 +306,8 @@ public class MbKpi : BOItem
             ruleQry.FilterCond = filterCond;
         }
 
-        string spec = ruleQry.GetSpec_(st, replaceDtName, replaceFldNames,true);
+        // A count of all rows alone (StaticType 19) names no field, so it reads all the KPI's tables.
+        string spec = ruleQry.GetSpec_(st, replaceDtName, replaceFldNames, groups.Length > 0 || statics.Any(o => o.StaticType != 19));
         // An empty spec is treated as failure and throws with the rule query's error.
         if (string.IsNullOrEmpty(spec))
         {

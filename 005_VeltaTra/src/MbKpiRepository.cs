@@ -197,14 +197,10 @@ public class MbKpiRepository : BOSet
         {
             this.BeginTrans(ref bTrans);
 
-            // New objects derive Spec only on import. A normal add keeps the Spec the caller
-            // built, while an update always rebuilds it.
+            // The Spec is built again on an add as on an update.
             if (!x.ExistsInDB)
             {
-                if (forImport)
-                {
-                    x.GetSpec_(st);
-                }
+                x.GetSpec_(st);
                 this.Add_(x);
             }
             else

@@ -2141,7 +2141,8 @@ public enum Enum_LinkOperator
 
 public enum Enum_KpiGrpType
 {
-    Date, MonthByDate, QuarterByDate, YearByDate,
+    // As MbKpiRepository.GrpDicInt stores a group's cycle (d 1, m 2, y 3, q 4); 0 is no cycle.
+    Date = 1, MonthByDate = 2, YearByDate = 3, QuarterByDate = 4,
 }
 
 public enum CesEnum_OnlineDocOp
@@ -2256,7 +2257,8 @@ public enum Enum_NoticeType
 
 public enum Enum_MbKpiItemType
 {
-    Static, Group,
+    // As MbFuncController.SaveKpi stores an item: a statistic 1, a group field 2.
+    Static = 1, Group = 2,
 }
 
 public enum Enum_LockOP

@@ -24,10 +24,11 @@ public enum DBMSTypes {
   esDsKingbaseES,
   esDsOpenGauss,
   // Names the callers use for the members above, and three DBMS that have no member of their own.
-  Unknown = esDsUnKnown, eNone = esDsUnKnown, eDBMSnull = esDsUnKnown, DBMS_NONE = esDsUnKnown, ANY = esDsUnKnown,
+  Unknown = esDsUnKnown, eNone = esDsUnKnown, DBMS_NONE = esDsUnKnown, ANY = esDsUnKnown,
   SQLite = esDsSqlite, Sqlite = esDsSqlite, DBMS_SQLITE = esDsSqlite, esSQLite = esDsSqlite, ESC_SQLITE = esDsSqlite,
   Undefined = esDsSqlite, none = esDsSqlite, DBMSTYPE_ESENTERPRISE_FILEDB = esDsSqlite,
-  SQLServer = esDsSqlServer, SqlServer = esDsSqlServer, mssql = esDsSqlServer, MSSQL = esDsSqlServer,
+  // eDBMSnull: a rule's own database (cRuleQry), the value cRuleBase gives it as MSSQLSERVER.
+  eDBMSnull = esDsSqlServer, SQLServer = esDsSqlServer, SqlServer = esDsSqlServer, mssql = esDsSqlServer, MSSQL = esDsSqlServer,
   dbmsMSSQLServer = esDsSqlServer, MSSQLSERVER = esDsSqlServer, SQLServerDBMS = esDsSqlServer,
   SQLSERVER = esDsSqlServer, MSSql = esDsSqlServer, sqlserver = esDsSqlServer, dbmsSqlServer = esDsSqlServer,
   dbmsMSSQL = esDsSqlServer, ES_DB_MSSQL = esDsSqlServer, esdbmsSqlSvr = esDsSqlServer, eMsSqlServer = esDsSqlServer,

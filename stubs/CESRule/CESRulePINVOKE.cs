@@ -55,7 +55,7 @@ internal static class CESRulePINVOKE
     public static void CESExpresstion_Connect(HandleRef h, string ip, int port, string proxyInfo, string db, string token, int dbms, int driver, bool isLocal, bool isWeb, string sesId)
     {
         var e = E(h);
-        e.Dbms = (DBMSTypes)dbms;
+        e.Dbms = (DBMSTypes)dbms; e.ConnDbms = (DBMSTypes)dbms;
         e.Conn = () => cDBAccessorCreator.instance().CreateAccessor(ip, port, null, db, token, (DBMSTypes)dbms, (EnumDriverType)driver, isLocal, isWeb, sesId);
         e.Form = null;
     }
@@ -124,6 +124,8 @@ internal class RuleEngine
     public string Lang = "", RtId = "", Dts = "", CaxDD = "";
     public int FormDataIn; public bool UseIsNull, ThisCaseOn1RcId;
     public DBMSTypes Dbms = DBMSTypes.esDsSqlServer;
+    /// <summary>The database Connect names, whose brackets a data field's table takes; none before Connect.</summary>
+    public DBMSTypes? ConnDbms;
     public Func<IDBAccessor> Conn;
     /// <summary>The fields of the form RtId names, by "Table.Field"; read once when first needed.</summary>
     public Dictionary<string, FormFld> Form;
@@ -153,10 +155,10 @@ internal class RuleEngine
         ["depart_for_work"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vUserWorkDept}"), ["depart_id"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vDeptNo}"),
         ["org_name"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vOrg}"), ["depart_for_work_path"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vDeptFullName}"),
         ["org_for_work_path"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vOrgFullName}"), ["mobile_phone"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vUserMobilePhone}"),
-        ["user_agent"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vUserAgentName}"), ["current_date"] = (ESRuleSymbolType.kSysvarSymbol, "{vDate}"),
-        ["current_datetime"] = (ESRuleSymbolType.kSysvarSymbol, "{vNow}"), ["web_api"] = (ESRuleSymbolType.kSysvarSymbol, "{vWebApi}"),
+        ["user_agent"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vUserAgentName}"), ["current_date"] = (ESRuleSymbolType.kConstantSymbol, "{vDate}"),
+        ["current_datetime"] = (ESRuleSymbolType.kConstantSymbol, "{vNow}"), ["web_api"] = (ESRuleSymbolType.kSysvarSymbol, "{vWebApi}"),
         ["current_task"] = (ESRuleSymbolType.kSysvarCaseSymbol, "{vTask}"), ["current_rcid"] = (ESRuleSymbolType.kSysvarCaseSymbol, "<rcid>"),
-        ["系统变量.当前日期"] = (ESRuleSymbolType.kSysvarSymbol, "{vDate}"),
+        ["系统变量.当前日期"] = (ESRuleSymbolType.kConstantSymbol, "{vDate}"),
     };
 
     class RuleException : Exception { public RuleException(string m) : base(m) { } }
@@ -378,7 +380,14 @@ internal class RuleEngine
         string w = t.T, lw = w.ToLowerInvariant();
         if (lw is "true" or "false") return Node("const", ESRuleSymbolType.kConstKeywordSymbol, lw, 'b');
         if (lw == "null") return Node("const", ESRuleSymbolType.kConstKeywordSymbol, "null", '?');
-        if (SysVars.TryGetValue(w, out var sv)) return Node("sysvar", sv.Sym, lw, sv.Spec is "{vDate}" or "{vNow}" ? 'd' : 's');
+        // The date and time are constants by their specs ("{vDate}") with their data type, as cRuleBase finds the
+        // parameters a rule needs.
+        if (SysVars.TryGetValue(w, out var sv))
+        {
+            var v = Node("sysvar", sv.Sym, sv.Sym == ESRuleSymbolType.kConstantSymbol ? sv.Spec : lw, sv.Spec is "{vDate}" or "{vNow}" ? 'd' : 's');
+            v.SetAttribute("dataType", T(v) == 'd' ? "3" : "2");
+            return v;
+        }
         if (DateParts.ContainsKey(w)) return Node("const", ESRuleSymbolType.kConstKeywordSymbol, lw, 'u');
         if (lw.StartsWith("@@input.")) return Node("var", ESRuleSymbolType.kInputSymbol, w, '?');
         if (lw.StartsWith("@@sms.")) return Node("var", ESRuleSymbolType.kSmsSymbol, w, '?');
@@ -398,8 +407,10 @@ internal class RuleEngine
             f.SetAttribute("dataType", (ff.BaseType is 1 or 2 or 3 or 8 ? ff.BaseType : 2).ToString());
             return f;
         }
+        // A data field's text is its SQL: the table in the connected database's brackets, as cRuleBase
+        // (getFrom_DTs_) finds a table's fields and cGetData an attached field's table.
         dot = DotAt(full);
-        var n = Node("fld", ESRuleSymbolType.kDataFieldSymbol, full, '?');
+        var n = Node("fld", ESRuleSymbolType.kDataFieldSymbol, (ConnDbms == null ? full[..dot] : SqlHelper.AddSquareBrackets(full[..dot], ConnDbms.Value)) + full[dot..], '?');
         n.SetAttribute("dt", full[..dot]);
         n.SetAttribute("df", full[(dot + 1)..]);
         return n;
@@ -477,7 +488,10 @@ internal class RuleEngine
             case "const":
                 s = T(e) switch { 'n' => t, 's' => "'" + t.Replace("'", "''") + "'", 'd' => "'" + t + "'", 'b' => t == "true" ? "1" : "0", 'u' => DateParts[t], _ => t == "null" ? "NULL" : t };
                 break;
-            case "sysvar": s = SysVars[t].Spec; break;
+            case "sysvar":
+                s = SysVars.TryGetValue(t, out var v) ? v.Spec : t;
+                if (T(e) == 'd' && !PlusJoins) s = "CAST(" + s + " AS TIMESTAMP)";   // the rule agent gives the date as its text
+                break;
             case "fld": s = t; break;
             // The form's own field: its column in the form's table when the form's data is in the
             // database (FormDataIn) and the field is created there, else its parameter.
@@ -546,7 +560,8 @@ internal class RuleEngine
     {
         try
         {
-            Dbms = dbms;
+            // Database 0 is the rule's own database (cRuleQry's eDBMSnull): the one Connect names.
+            Dbms = dbms == DBMSTypes.esDsSqlServer && ConnDbms != null ? ConnDbms.Value : dbms;
             var doc = new XmlDocument();
             doc.LoadXml(parsedXml);
             var x = (XmlElement)doc.DocumentElement.FirstChild;
@@ -668,6 +683,7 @@ internal class RuleEngine
             "const" => T(e) switch { 's' => "\"" + t.Replace("\"", "\"\"") + "\"", 'd' => "#" + t + "#", _ => t },
             "func" => t + "(" + string.Join(",", k) + ")",
             "form" => e.GetAttribute("content").TrimStart('.'),
+            "fld" => e.GetAttribute("dt") + "." + e.GetAttribute("df"),
             "op" => t switch
             {
                 "not" => "not " + k[0],

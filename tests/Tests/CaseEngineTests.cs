@@ -42,7 +42,7 @@ public class CaseEngineTests
 
     /// <summary>A new case of tmp through cESM, with the values the form's client writes into the case's
     /// local table (T&lt;table id&gt;, F&lt;field id&gt;); returns its RcId.</summary>
-    internal static string SaveCase(CESTypeConnState st, cTmp tmp, ESRtTable rtt, string localKey, string item, int qty)
+    internal static string SaveCase(CESTypeConnState st, cTmp tmp, ESRtTable rtt, string localKey, string item, int qty, DateTime? day = null)
     {
         var esm = new cESM();
         esm.Connect(st, "", localKey);
@@ -50,7 +50,7 @@ public class CaseEngineTests
         int wftId = 0;
         bool logout = false;
         Assert.True(esm.CaseNew(tmp.RtId, ref file, ref rcId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), esm.ErrDescription);
-        string sql = $"update T{rtt.Id} set F{rtt.Fields[0].Id} = '{item}', F{rtt.Fields[1].Id} = {qty} where kk = '{kk}'";
+        string sql = $"update T{rtt.Id} set F{rtt.Fields[0].Id} = '{item}', F{rtt.Fields[1].Id} = {qty}{(day == null ? "" : $", F{rtt.Fields[2].Id} = '{day:yyyy-MM-dd}'")} where kk = '{kk}'";
         DBHelper.CreateDba2Local(localKey).ExecSql(ref sql);
         string s1 = "", s2 = "", s3 = "", s4 = "", s5 = "";
         Assert.True(esm.CaseSave(kk, tmp.RtId, rcId, ref s1, ref s2, ref s3, ref s4, ref s5, true), esm.ErrDescription);

@@ -110,6 +110,51 @@ public class MobileDesignTests
         }
     }
 
+    /// <summary>KPIs of a template's cases (Taproom: Ale 3 today, Lager 5 today, Lager 7 a year ago, Mead 10 two years ago)
+    /// made through SaveKpi give their values (GetKpi) in the designer's preview (saveToDb 0, then kPId 0 with dgn 1), saved,
+    /// and saved again: sums and counts by Item, all rows ("*"), the greatest Qty, sums and averages by the day, month,
+    /// quarter (of any year) and year of Day; and Qty by Item of this year, quarter, month, week and day (Ale 3, Lager 5).</summary>
+    [Fact]
+    public async Task AKpiGivesItsValuesPreviewedAndSaved()
+    {
+        var c = await Designer();
+        var st = _app.St;
+        (st.loginInfo.userId, st.loginInfo.userName) = (1, "Admin");
+        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, name: "Taproom", more: new ESRtField { Name = "Day", RealName = "Day", BaseType = CESEnum_BaseType.esBaseTypeDate });
+        DateTime now = DateTime.Today, ago = now.AddYears(-1), ago2 = now.AddYears(-2);
+        foreach (var (item, qty, day) in new[] { ("Ale", 3, now), ("Lager", 5, now), ("Lager", 7, ago), ("Mead", 10, ago2) })
+            CaseEngineTests.SaveCase(st, tmp, rtt, "kpi" + qty, item, qty, day);
+        JObject Fld(int i, string key, string value) => new JObject { ["dtName"] = "Taproom", ["fldLongId"] = rtt.DtId + "." + rtt.Fields[i].BaseFldId,
+            ["fullName"] = "Taproom." + rtt.Fields[i].Name, [key] = value };
+        async Task<string> Kpi(JObject stat, JObject grp = null, string scope = "all")
+        {
+            var kpi = new JObject { ["chart"] = "bar", ["rtId"] = tmp.RtId, ["name"] = "K", ["dts"] = "Taproom", ["dataScope"] = scope, ["filterSpec"] = "Taproom.Day",
+                ["targets"] = new JArray(stat), ["grpFlds"] = grp == null ? new JArray() : new JArray(grp) };
+            string Values(JToken r) => string.Join(";", r["data"]["data"].Skip(1).Select(v => string.Join(" ", v.Select(x => (string)x))).Order());
+            var preview = await WebApp.Post(c, "/api/MbFunc/SaveKpi", ("saveToDb", "0"), ("PostStr", kpi.ToString()));
+            Assert.True(0 == (int)preview["ret"], preview.ToString());
+            string seen = Values(await WebApp.Post(c, "/api/MbFunc/GetKpi", ("kPId", "0"), ("dgn", "1")));
+            foreach (int save in new[] { 1, 2 })
+            {
+                var saved = await WebApp.Post(c, "/api/MbFunc/SaveKpi", ("saveToDb", "1"), ("PostStr", kpi.ToString()));
+                Assert.True(0 == (int)saved["ret"], saved.ToString());
+                kpi["id"] = saved["data"]["id"];
+                Assert.Equal(seen, Values(await WebApp.Post(c, "/api/MbFunc/GetKpi", ("kPId", (string)kpi["id"]))));
+            }
+            return seen;
+        }
+        Assert.Equal("Ale 3;Lager 12;Mead 10", await Kpi(Fld(1, "op", "sum"), Fld(0, "tmCycle", "")));
+        Assert.Equal("Ale 1;Lager 2;Mead 1", await Kpi(Fld(0, "op", "count"), Fld(0, "tmCycle", "")));
+        Assert.Equal(" 4", await Kpi(new JObject { ["fullName"] = "*" }));
+        Assert.Equal(" 10", await Kpi(Fld(1, "op", "max")));
+        Assert.Equal($"{ago2:yyyy-MM-dd} 10;{ago:yyyy-MM-dd} 7;{now:yyyy-MM-dd} 8", await Kpi(Fld(1, "op", "sum"), Fld(2, "tmCycle", "d")));
+        Assert.Equal($"{ago2:yyyyMM} 10;{ago:yyyyMM} 7;{now:yyyyMM} 4", await Kpi(Fld(1, "op", "avg"), Fld(2, "tmCycle", "m")));
+        Assert.Equal($"{(now.Month + 2) / 3} 25", await Kpi(Fld(1, "op", "sum"), Fld(2, "tmCycle", "q")));
+        Assert.Equal($"{ago2.Year} 10;{ago.Year} 7;{now.Year} 8", await Kpi(Fld(1, "op", "sum"), Fld(2, "tmCycle", "y")));
+        foreach (string scope in new[] { "y", "q", "m", "w", "d" })
+            Assert.Equal("Ale 3;Lager 5", await Kpi(Fld(1, "op", "sum"), Fld(0, "tmCycle", ""), scope));
+    }
+
     /// <summary>The Admin acting for a user who made him his agent (Mb/AgentLogin with the user's id) and back (id 0) has
     /// his administrator's rights again (ES_v_UserSysRole: his administrators role), so MbSys/GetGlobalConfig answers.</summary>
     [Fact]

@@ -16,6 +16,18 @@ public class RuleTests
         Assert.Contains("ifgrpby=\"1\"", final);
     }
 
+    /// <summary>The words the desktop expression editor writes (ExpViewModel: 不满足, 形如, 或者, 属于, 并且, 介于) are read as NOT,
+    /// LIKE, OR, IN, AND and BETWEEN.</summary>
+    [Fact]
+    public void TheExpressionEditorsWordsAreReadAsSql()
+    {
+        using var e = new CESExpresstion();
+        string parsed = "", final = "", where = "", having = "";
+        Assert.True(e.Verify(ESRuleDataType.esBool, "不满足 T1.F1 形如 \"a%\" 或者 T1.F2 属于 (1, 2) 并且 T1.F3 介于 1 并且 5", ref parsed), e.ErrDescription);
+        Assert.True(e.GetSpec(parsed, DBMSTypes.esDsPostgreSQL, ref final, ref where, ref having, false));
+        Assert.Equal("NOT T1.F1 LIKE 'a%' OR T1.F2 IN (1,2) AND T1.F3 BETWEEN 1 AND 5", where);
+    }
+
     [Fact]
     public void WrongExpressionsAreRefused()
     {

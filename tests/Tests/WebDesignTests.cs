@@ -599,7 +599,7 @@ public class WebDesignTests : IClassFixture<WebApp>
         repo.Connect(st);
         repo.GetAll(pt);
         var read = await WebApp.Post(c, "/api/TmpDesign/GetAttchField", ("id", pt.AttchFields.Single().Id.ToString()), ("rttId", pt.Id.ToString()));
-        Assert.Equal("JVendors.Item||'-'||JVendors.Qty", (string)read["data"]["field"]["attchExprSpec"]);
+        Assert.Equal("\"JVendors\".Item||'-'||\"JVendors\".Qty", (string)read["data"]["field"]["attchExprSpec"]);
         var task = await WebApp.Post(c, "/api/TmpDesign/SaveInitDataTask", ("RtId", pur.RtId), ("Cycle", "0"),
             ("postJson", "{\"Schedule\":{},\"XmlData\":\"<task><para mt='JPurchase' pk='Qty,Item' tp='1,2'/></task>\"}"));
         Assert.True(((string)task["msg"]).Contains("39300"), task.ToString());
