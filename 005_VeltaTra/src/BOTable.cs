@@ -775,10 +775,16 @@ public class BOTable : BaseDBOperator
 					}
 
 					BeginTrans(ref needEndTrans);
+					int ret;
 					if (useTrans != -1)
-						m_oDba.InsertTable(TableName, cols, m_sDb, "", useTrans);
+						ret = m_oDba.InsertTable(TableName, cols, m_sDb, "", useTrans);
 					else
-                        m_oDba.InsertTable(TableName, cols, m_sDb, "");
+                        ret = m_oDba.InsertTable(TableName, cols, m_sDb, "");
+					if (ret != 0)
+					{
+						SetErr(m_oDba.errDescription, m_oDba.errNumber, CESEnum_ErrType.Customed);
+						return false;
+					}
 
                     CommitTrans(ref needEndTrans);
 				}
@@ -816,10 +822,13 @@ public class BOTable : BaseDBOperator
 
             BeginTrans(ref bNeedEndTrans);
 
+			int ret;
 			if (useTrans != -1)
-				m_oDba.InsertTable(this.TableName, cols, this.Db, "", useTrans);
+				ret = m_oDba.InsertTable(this.TableName, cols, this.Db, "", useTrans);
 			else
-				m_oDba.InsertTable(TableName, cols, m_sDb);
+				ret = m_oDba.InsertTable(TableName, cols, m_sDb);
+			if (ret != 0)
+				throw new ESDBException(m_oDba.errDescription);
 
             // The blob write needs a where clause by primary key at this index. That is why it
             // runs after the insert and after sys ids have been filled into the key fields.

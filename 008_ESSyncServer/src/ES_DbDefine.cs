@@ -2203,7 +2203,7 @@ public enum Enum_BuiltIn_Banner
 
 public enum CESEnum_StdDsType
 {
-    expr,
+    expr = 1,
 }
 
 /// <summary>

@@ -2350,6 +2350,7 @@ public static partial class DBHelper
         string s = "";
         switch (dbms)
         {
+            case DBMSTypes.SQLite:
             case DBMSTypes.MDB:
                 s = _InnerType_SQLite(dataType, len, dec);
                 break;

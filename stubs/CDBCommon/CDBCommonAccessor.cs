@@ -50,7 +50,7 @@ internal static partial class CDBCommonPINVOKE {
         var schema = rd.GetColumnSchema();
         for (int i = 0; i < n; i++) { rs.Types[i] = TypeOf(rd.GetFieldType(i)); rs.Scales[i] = schema[i].NumericScale ?? 0; }
       }
-      for (int i = 0; i < n; i++) rs.Names[i] = rd.GetName(i);
+      for (int i = 0; i < n; i++) { rs.Names[i] = rd.GetName(i); if (rd is SqliteDataReader) decl[i] = rd.GetDataTypeName(i) == "BLOB" ? null : rd.GetDataTypeName(i); }
       var all = new List<object[]>();
       while (rd.Read()) {
         var row = new object[n];
@@ -189,6 +189,7 @@ internal static partial class CDBCommonPINVOKE {
         Arg a = args[k++];
         if (a.Plain) { sb.Append(Txt(a.V, "")); continue; }
         object v = Typed(a.V, a.T);
+        if (sql.StartsWith("do $es$")) { sb.Append(v == null ? "null" : "'" + Txt(v, "").Replace("'", "''") + "'"); continue; } // a block takes no parameters: its values are written in
         int n = cmd.Parameters.Count + 1;
         if (Sqlite) {
           sb.Append("$p").Append(n);
@@ -211,8 +212,8 @@ internal static partial class CDBCommonPINVOKE {
     /// a table's columns take the types of the databases the program creates (dbcompatibility 'B'):
     /// nvarchar, datetime, blob and int AUTO_INCREMENT, and a cast takes nvarchar; the MySQL collation utf8_general_ci
     /// is taken (and left out here); length() takes a number (as its text); an update's SET may name its columns
-    /// under the table's alias ("update t a set a.col = ..."); an anonymous block ([declare] begin ... end) runs as a do block,
-    /// its "execute immediate '...'" as execute of that SQL taken as above.</summary>
+    /// under the table's alias ("update t a set a.col = ..."); an anonymous block ([declare ...] begin ... end) runs as a do block,
+    /// its "execute immediate '...'" as execute of that SQL taken as above, as its own table statements are, its values written in.</summary>
     string OpenGaussOnly(string sql) {
       if (Sqlite || Kind != dsOpenGauss) return sql;
       const RegexOptions i = RegexOptions.IgnoreCase;
@@ -262,8 +263,9 @@ internal static partial class CDBCommonPINVOKE {
         sql = sql.Remove(m.Groups[2].Index, m.Groups[2].Length);
       }
       sql = Regex.Replace(sql, @"^\s*delete(?>\s+)(?!from\b)", "delete from ", i);
-      if (Regex.IsMatch(sql, @"^\s*(declare\s+)?begin\s+.*\bend\s*;?\s*$", i | RegexOptions.Singleline))
-        return "do $es$ " + Regex.Replace(sql, @"\bexecute\s+immediate\s+'((?:[^']|'')*)'", m => "execute '" + OpenGaussOnly(m.Groups[1].Value.Replace("''", "'")).Replace("'", "''") + "'", i) + " $es$";
+      if (Regex.IsMatch(sql, @"^\s*(declare\b.*?)?begin\s+.*\bend\s*;?\s*$", i | RegexOptions.Singleline))
+        return "do $es$ " + Regex.Replace(Regex.Replace(sql, @"\bexecute\s+immediate\s+'((?:[^']|'')*)'", m => "execute '" + OpenGaussOnly(m.Groups[1].Value.Replace("''", "'")).Replace("'", "''") + "'", i),
+          @"(?<=(;|\bthen|\bbegin)\s*)(create|alter)\s+table\b[^;]*", m => OpenGaussOnly(m.Value), i) + " $es$";
       var exec = Regex.Match(sql, @"^\s*exec\s+(\w+)\s*(.*?)\s*$", i | RegexOptions.Singleline);
       if (exec.Success) sql = "call " + exec.Groups[1].Value + " (" + exec.Groups[2].Value.Trim('(', ')') + ")";
       Match call = Regex.Match(sql, @"^\s*call\s+([\w.""]+)\s*\(", i);

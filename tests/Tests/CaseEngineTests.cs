@@ -119,6 +119,7 @@ public class CaseEngineTests
             wfRepo.Connect(st);
             Assert.True(wfRepo.Save(ref wf), wfRepo.ErrDescription);
         });
+        new cDBAccessorCreator().RemoveAccessor("flow1"); // a database made before left its templates, by the same ids, in this local store
         var esm = new cESM();
         esm.Connect(st, "", "flow1");
         wiId = "";

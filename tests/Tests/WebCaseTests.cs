@@ -575,4 +575,142 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         var again = await c.GetAsync("/" + (string)pic["data"]["path"]);
         Assert.Equal(bytes, await again.Content.ReadAsByteArrayAsync());
     }
+
+    /// <summary>A form's dropdowns (issue 63.1): "Hues" (red, green, blue) and "OsloSup" (the SCode of the Suppliers whose City is Oslo),
+    /// saved as standards (Component/SaveStdDropdown) and bound to Colour and Picked (TmpDesign/SaveStd), give a new case's form
+    /// their values (case_dd_v, which the form's dropdowns are read from, GetCboDatas).</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ANewCasesDropdownsGiveTheirValues()
+    {
+        var st = _app.St;
+        var c = await _app.LoggedIn();
+        var sup = Tmp("Suppliers", out ESRtTable supRtt, out _, new ESCore.ESRtField { Name = "SCode", RealName = "SCode", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", IsPk = true },
+            new ESCore.ESRtField { Name = "City", RealName = "City", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)" });
+        await WebFormTests.Import(c, sup.RtId, supRtt, "Suppliers", new[] { new[] { "SCode", "City" }, new[] { "Nut", "Oslo" }, new[] { "Bolt", "Bergen" }, new[] { "Pin", "Oslo" } });
+        var tmp = Tmp("Orders", out ESRtTable rtt, out string css, new ESCore.ESRtField { Name = "Colour", RealName = "Colour", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 },
+            new ESCore.ESRtField { Name = "Picked", RealName = "Picked", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50 });
+        var stds = new List<string>();
+        foreach (var (name, fld, ds) in new[] { ("Hues", 2, new[] { ("ds.DsType", "0"), ("valSet[0].Val", "red"), ("valSet[1].Val", "green"), ("valSet[2].Val", "blue") }),
+            ("OsloSup", 3, new[] { ("ds.DsType", "1"), ("ds.DtId", supRtt.DtId.ToString()), ("ds.DtName", "Suppliers"), ("vFldId", supRtt.Fields[2].BaseFldId.ToString()), ("vFldName", "SCode"), ("ds.DtFilter", "Suppliers.City = 'Oslo'") }) })
+        {
+            var saved = await WebApp.Post(c, "/api/Component/SaveStdDropdown", new[] { ("id", "0"), ("name", name), ("parent", "0"), ("otherCanUpd", "true") }.Concat(ds).ToArray());
+            Assert.True(0 == (int)saved["ret"], saved.ToString());
+            string std = (string)(await WebApp.Post(c, "/api/Component/GetStdAll", ("type", ((int)CESEnum_StdType.StdDropDown).ToString()), ("parent", "0")))["data"].Single(s => (string)s["name"] == name)["id"];
+            var bound = await WebApp.Post(c, "/api/TmpDesign/SaveStd", ("no", "-1"), ("RttId", rtt.Id.ToString()), ("RtfId", rtt.Fields[fld].Id.ToString()),
+                ("postJson", "{\"StdId\":" + std + ",\"StdType\":" + (int)CESEnum_StdType.StdDropDown + "}"));
+            Assert.True(0 == (int)bound["ret"], bound.ToString());
+            stds.Add(std);
+        }
+        var (kk, _, local, _) = New(ref st, tmp, css, 4);
+        var rs = local.ExecQuery($"select cboName, v from case_dd_v where kk = '{kk}'");
+        var vals = new List<string>();
+        for (; !rs.eof; rs.MoveNext()) vals.Add(rs.get_fieldsText(0) + " " + rs.get_fieldsText(1));
+        Assert.Equal(new[] { stds[0] + "_0 red", stds[0] + "_0 green", stds[0] + "_0 blue", stds[1] + "_0 Nut", stds[1] + "_0 Pin" }, vals);
+    }
+
+    /// <summary>A save the database refuses (issue 63.2): a Staff case whose Code another case has (a unique index, Component/SaveDtIndex),
+    /// one whose Note is longer than its 10 characters and one whose two rows (of a table by rows, written together) have the same Goods
+    /// (a unique index) are refused by RepCase/CaseSave with the database's error, and leave no saved case.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ACaseTheDatabaseRefusesIsNotSaved()
+    {
+        var st = _app.St;
+        var tmp = Tmp("Staff", out ESRtTable rtt, out string css, new ESCore.ESRtField { Name = "Code", RealName = "Code", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 },
+            new ESCore.ESRtField { Name = "Note", RealName = "Note", BaseType = CESEnum_BaseType.esBaseTypeString, L = 10 });
+        var det = Rows(tmp);
+        var c = await _app.LoggedIn();
+        foreach (var (t, f) in new[] { (rtt, 2), (det, 0) })
+        {
+            var idx = await WebApp.Post(c, "/api/Component/SaveDtIndex", ("id", t.DtId.ToString()), ("list[0].Id", "0"), ("list[0].Name", "IX_" + t.Name), ("list[0].IsUnique", "true"),
+                ("list[0].IdxFlds[0].FldId", t.Fields[f].BaseFldId.ToString()), ("list[0].IdxFlds[0].OrderBy", ((int)CESEnum_OrdType.eOrderByAsc).ToString()));
+            Assert.True(0 == (int)idx["ret"], idx.ToString());
+        }
+        await Saved(c, tmp, css, 7, (1, 0, "Ann"), (1, 2, "S1"), (1, 3, "ok"));
+        foreach (var (code, note, goods, err) in new[] { ("S1", "ok", "Tea", "duplicate key"), ("S2", "nineteen characters", "Tea", "too long"), ("S3", "ok", "Rice", "duplicate key") })
+        {
+            var (kk, rcId, _, _) = New(ref st, tmp, css, 7);
+            var verified = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", $"[{{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Bob\"}},{{\"t\":0,\"r\":1,\"c\":2,\"v\":\"{code}\"}},{{\"t\":0,\"r\":1,\"c\":3,\"v\":\"{note}\"}},"
+                + $"{{\"t\":0,\"r\":3,\"c\":0,\"v\":\"Rice\"}},{{\"t\":0,\"r\":4,\"c\":0,\"v\":\"{goods}\"}}]"));
+            Assert.True(0 == (int)verified["ret"], verified.ToString());
+            var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
+            Assert.True(0 != (int)saved["ret"] && ((string)saved["msg"]).Contains(err), saved.ToString());
+            Assert.Equal("-1", "" + TestDb.Scalar("es_web", $"select State from esapp1.ES_RepCase where RcId = '{rcId}'")); // unsaved, as CaseNew left it
+        }
+        Assert.Equal("Ann S1", TestDb.Scalar("es_web", "select string_agg(item || ' ' || code, ',') from esapp1.staff"));
+    }
+
+    /// <summary>A field added to a template that has cases (issue 63.3), as the designer's save adds it (ESRtTableRepo.UpdateFlds: its column
+    /// added to the case tables by DBHelper.AddFld's block): a new case saves it, and the old case opens (cESM.CaseOpen behind the
+    /// template permit) and is listed with the new one (Form/GetData).</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AFieldAddedToATemplateWithCasesIsSavedAndTheOldCasesOpen()
+    {
+        var st = _app.St;
+        var tmp = Tmp("Adds", out ESRtTable rtt, out _);
+        var c = await _app.LoggedIn();
+        string old = CaseEngineTests.SaveCase(st, tmp, rtt, "web_adds", "Pen", 3);
+        rtt.Fields.Add(new ESCore.ESRtField { Name = "Phone", RealName = "Phone", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", DtName = rtt.Name }); // as the designer's save makes it (FromXml)
+        var repo = new ESDCore.ESRtTableRepo();
+        repo.Connect(st);
+        Assert.True(repo.UpdateFlds(ref rtt, true), repo.ErrDescription);
+        TestDb.Scalar("es_web", $"update esapp1.ES_Rtfs set SheetId = 1, Rf = 2, Rt = 2, Cf = 3, Ct = 3 where RtfId = {rtt.Fields[2].Id}");
+        string css = "<WebContent ver=\"1.1\"><bk><sh i=\"1\" n=\"Adds\" rn=\"2\" cn=\"3\"><att><standard height=\"15\" width=\"80\"/></att></sh></bk><cs><cssh i=\"1\"/></cs><css/><sts/></WebContent>";
+        string rcId = await Saved(c, tmp, css, 3, (1, 0, "Ink"), (1, 2, "555"));
+        Assert.Equal("Ink 555", TestDb.Scalar("es_web", $"select item || ' ' || phone from esapp1.adds where ExcelServerRcId = '{rcId}'"));
+        var esm = new cESM();
+        esm.Connect(st);
+        Assert.True(esm.CheckIn(old, ""), esm.ErrDescription);
+        st.webLocalDBKey = st.loginInfo.sesId + " " + st.db;
+        esm.Connect(st, "", st.webLocalDBKey);
+        bool readOnly = false;
+        Assert.True(esm.MarkOpen(old, "", false, ref readOnly), esm.ErrDescription);
+        var opened = new cOpenResult();
+        Assert.True(esm.CaseOpen(ref opened, old, false), esm.ErrDescription);
+        TestDb.Scalar("es_web", $"update esapp1.ES_Acl set Oper = 1 where RtId = '{tmp.RtId}'"); // the list's right, as the other lists' tests give it
+        var list = await WebApp.Post(c, "/api/Form/GetData", ("rtId", tmp.RtId));
+        Assert.True(0 == (int)list["ret"], list.ToString());
+        Assert.Equal("Ink 555,Pen ", string.Join(",", list["data"]["data"].Select(r => r["item"] + " " + r["phone"]).OrderBy(r => r)));
+    }
+
+    /// <summary>Field rights in the opened form (issue 63.4): with the rights saved by Module/SaveTmpAuth (Secret hidden from eve, only Item,
+    /// Qty and Note fillable by fay), a new case's form (cESM.CaseNew behind the template permit) and an opened one's (CaseOpen) hide
+    /// Secret from eve and lock it for fay.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task TheFormHidesAndLocksTheFieldsOfTheUsersRights()
+    {
+        var st = _app.St;
+        var tmp = Tmp("Rights", out ESRtTable rtt, out _, new ESCore.ESRtField { Name = "Note", RealName = "Note", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 },
+            new ESCore.ESRtField { Name = "Secret", RealName = "Secret", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 });
+        TestDb.Scalar("es_web", "insert into esapp1.ES_User (UserId, UserLogin, UserName, AccState) values (63, 'eve', 'eve', 0), (64, 'fay', 'fay', 0)");
+        var c = await _app.LoggedIn();
+        string secret = $"{rtt.Id}:{rtt.Fields[3].Id}";
+        var auths = new List<(string, string)> { ("rtId", tmp.RtId) };
+        foreach (var (k, uid, name, fld, val) in new[] { (0, 1, "Admin", "", ""), (1, 63, "eve", "HiddenFlds", rtt.Fields[3].Id.ToString()), (2, 64, "fay", "FillFlds", string.Join(",", rtt.Fields.Take(3).Select(f => f.Id))) })
+            auths.AddRange(new[] { ($"auths[{k}].AuthBy", "1"), ($"auths[{k}].Id", uid.ToString()), ($"auths[{k}].Name", name), ($"auths[{k}].R", "true"), ($"auths[{k}].C", "true"),
+                ($"auths[{k}].U", "true"), ($"auths[{k}].{fld}", val) }.Where(a => a.Item1 != $"auths[{k}]."));
+        var saved = await WebApp.Post(c, "/api/Module/SaveTmpAuth", auths.ToArray());
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        string rcId = CaseEngineTests.SaveCase(st, tmp, rtt, "web_rights", "Pen", 3);
+        var closer = new cESM();
+        closer.Connect(st);
+        Assert.True(closer.CheckIn(rcId, ""), closer.ErrDescription); // its form closed after its save
+        foreach (var (uid, login, hides, locks) in new[] { (63, "eve", secret, ""), (64, "fay", "", rtt.Fields[3].Id.ToString()) })
+        {
+            await _app.LoggedIn(uid, login);
+            st.loginInfo.userId = uid;
+            st.webLocalDBKey = st.loginInfo.sesId + " " + st.db;
+            var esm = new cESM();
+            esm.Connect(st, "", st.webLocalDBKey);
+            string file = "", newId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
+            int wftId = 0;
+            bool logout = false, readOnly = false;
+            Assert.True(esm.CaseNew(tmp.RtId, ref file, ref newId, ref wiId, ref piId, ref wftId, ref wftName, ref kk, ref lockFlds, ref hidden, ref changed, ref logout), esm.ErrDescription);
+            Assert.Equal((hides, locks), (hidden, lockFlds));
+            Assert.True(esm.MarkOpen(rcId, "", false, ref readOnly), esm.ErrDescription);
+            var opened = new cOpenResult();
+            Assert.True(esm.CaseOpen(ref opened, rcId, false), esm.ErrDescription);
+            Assert.Equal((hides, locks), (opened.hideFlds, opened.lockFlds));
+            Assert.True(esm.CheckIn(rcId, ""), esm.ErrDescription);
+        }
+    }
 }

@@ -74,6 +74,8 @@ public class ESRtFieldRepo : BOSet
         AddFldInMain("ShowFldId", ESDataTypes.Int);
         AddFldInMain("LinkType", ESDataTypes.Int);
         AddFldInMain("LinkOpSpec", ESDataTypes.String, "", "", -1);
+        AddFldInMain("StdId", ESDataTypes.Int);
+        AddFldInMain("StdType", ESDataTypes.Int);
         AddFldInMain("UpdTime", ESDataTypes.DateTime);
         // Columns of the table field, read through the view.
         AddFldInMain("FldName", ESDataTypes.String, "", "", 0, false, CESEnum_SysId.none, true);
@@ -480,6 +482,8 @@ public class ESRtFieldRepo : BOSet
         m.SetFldValue("ShowFldId", x.ShowFld, index);
         m.SetFldValue("LinkType", (int)x.LinkType, index);
         m.SetFldValue("LinkOpSpec", x.OpCondSpecLinkRt, index);
+        m.SetFldValue("StdId", x.StdId, index);
+        m.SetFldValue("StdType", (int)x.StdType, index);
         m.SetFldValueCurrentTime("UpdTime", index);
     }
 
@@ -788,6 +792,7 @@ public class ESRtFieldRepo : BOSet
             BeginTrans(ref trans);
             if (!_SaveSubs(x))
                 return false;
+            UpdateProp_(x, "StdId,StdType");
             return CommitTrans(ref trans);
         }
         catch (Exception e)
