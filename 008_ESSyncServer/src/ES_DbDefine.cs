@@ -2205,7 +2205,7 @@ public enum Enum_BuiltIn_Banner
 
 public enum CESEnum_StdDsType
 {
-    expr,
+    expr = 1,
 }
 
 /// <summary>
