@@ -119,6 +119,7 @@ public class CaseEngineTests
             wfRepo.Connect(st);
             Assert.True(wfRepo.Save(ref wf), wfRepo.ErrDescription);
         });
+        new cDBAccessorCreator().RemoveAccessor("flow1"); // a database made before left its templates, by the same ids, in this local store
         return StartCase(st, tmp.RtId, $"{check.TId}-{to}", out wiId);
     }
 
@@ -126,7 +127,6 @@ public class CaseEngineTests
     /// returns its RcId (and the first step's work item).</summary>
     internal static string StartCase(CESTypeConnState st, string rtId, string nextWfts, out string wiId)
     {
-        new cDBAccessorCreator().RemoveAccessor("flow1"); // a database made before left its templates, by the same ids, in this local store
         var esm = new cESM();
         esm.Connect(st, "", "flow1");
         wiId = "";
