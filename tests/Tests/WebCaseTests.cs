@@ -880,7 +880,6 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.True(esm.MarkOpen(old, "", false, ref readOnly), esm.ErrDescription);
         var opened = new cOpenResult();
         Assert.True(esm.CaseOpen(ref opened, old, false), esm.ErrDescription);
-        TestDb.Scalar("es_web", $"update esapp1.ES_Acl set Oper = 1 where RtId = '{tmp.RtId}'"); // the list's right, as the other lists' tests give it
         var list = await WebApp.Post(c, "/api/Form/GetData", ("rtId", tmp.RtId));
         Assert.True(0 == (int)list["ret"], list.ToString());
         Assert.Equal("Ink 555,Pen ", string.Join(",", list["data"]["data"].Select(r => r["item"] + " " + r["phone"]).OrderBy(r => r)));
