@@ -1181,7 +1181,7 @@ public partial class cESM : BaseDBOperator
             cond.ExcludeHidden = excludeHidden;
             cond.RtId = rtId;
 
-            tabs = repo.GetAll(cond, withFlds: true);
+            tabs = repo.GetAll(cond, withFlds: true, getAttchFlds: true);
 
             foreach (ESRtTable tab in tabs)
             {

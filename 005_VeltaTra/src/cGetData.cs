@@ -210,7 +210,7 @@ public class cGetData : BOSet
                 {
                     f2.AttchExprSpec = f2.AttchExprSpec.Replace(
                         SqlHelper.AddSquareBrackets(f1.Dt, dba.DBMSType),
-                        SqlHelper.AddSquareBrackets(jt, dba.DBMSType));
+                        SqlHelper.AddSquareBrackets(jt, dba.DBMSType)).Replace(f1.Dt + ".", jt + ".");
                 }
 
                 string join = String.Format(" left join {0} {1} on ", f1.Dt, jt);
@@ -236,7 +236,7 @@ public class cGetData : BOSet
             {
                 f3.AttchExprSpec = f3.AttchExprSpec.Replace(
                     dt.ViewName,
-                    "dt");
+                    "dt").Replace(t.Name + ".", "dt.");
 
                 if (f3.AttchExprSpec.IndexOf("{") > -1)
                 {

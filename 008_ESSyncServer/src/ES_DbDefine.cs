@@ -93,7 +93,7 @@ public enum CESEnum_AttchFldType
     None = 0,  //不是比例尺或比例联动字段
     ComputeFld = 1,  //比例尺字段
     JoinFld = 2,  //比例联动字段
-    Computed = ComputeFld, Static = None,
+    Computed = ComputeFld, Static = JoinFld,
 }
 
 /// <summary>

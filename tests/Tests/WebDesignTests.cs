@@ -16,16 +16,17 @@ public class WebDesignTests : IClassFixture<WebApp>
 
     /// <summary>A new template (api/Module/SaveTmp, from the blank workbook) with a table "Orders" of two fields,
     /// as the spreadsheet designer adds it (the web API has no route that adds a table); the web designer
-    /// sets the table's alias (SaveTable) and reads the table back (GetDataFlds). Returns the template id
-    /// and the table.</summary>
-    async Task<(string rtId, JObject table)> NewTmp(System.Net.Http.HttpClient c, string name, string parent = "0")
+    /// sets the table's alias (SaveTable) and reads the table back (GetDataFlds). The fields given stand for Item and Qty.
+    /// Returns the template id and the table.</summary>
+    async Task<(string rtId, JObject table)> NewTmp(System.Net.Http.HttpClient c, string name, string parent = "0", params ESRtField[] fields)
     {
         var saved = await WebApp.Post(c, "/api/Module/SaveTmp", ("name", name), ("no", name), ("parent", parent));
         Assert.True(0 == (int)saved["ret"], saved.ToString());
         string rtId = (string)saved["data"]["rtId"];
         var rtt = new ESRtTable { RtId = rtId, Name = name + "_Orders", Style = CESEnum_TabStyle.simple };
-        rtt.Fields.Add(new ESRtField { Name = "Item", RealName = "Item", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50 });
-        rtt.Fields.Add(new ESRtField { Name = "Qty", RealName = "Qty", BaseType = CESEnum_BaseType.esBaseTypeNum });
+        foreach (var fld in fields.Length > 0 ? fields : new[] { new ESRtField { Name = "Item", RealName = "Item", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50 },
+            new ESRtField { Name = "Qty", RealName = "Qty", BaseType = CESEnum_BaseType.esBaseTypeNum } })
+            rtt.Fields.Add(fld);
         var rtRepo = new ESRtTableRepo();
         rtRepo.Connect(_app.St);
         Assert.True(rtRepo.Add(ref rtt, true), rtRepo.ErrDescription);
@@ -33,6 +34,35 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.True(0 == (int)set["ret"], set.ToString());
         var read = await WebApp.Post(c, "/api/TmpDesign/GetDataFlds", ("RtId", rtId));
         return (rtId, (JObject)((JArray)read["data"]).Single());
+    }
+
+    /// <summary>An init-data task (issue 61): the workbook's rows set as the task of Stores, whose key Sku is a number (Form/SaveInitData
+    /// by a task), saved (TmpDesign/SaveInitDataTask) under the template's name, read back (GetInitDataTask), saved again as the same
+    /// task, and run as the task server runs it (ESWebBook.InitData) make a case of each row.</summary>
+    [Fact]
+    public async Task AnInitDataTaskIsSavedReadBackSavedAgainAndRun()
+    {
+        var c = await _app.LoggedIn();
+        var st = _app.St;
+        var (rtId, table) = await NewTmp(c, "Stores", "0", new ESRtField { Name = "Sku", RealName = "Sku", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = "int", IsPk = true },
+            new ESRtField { Name = "Site", RealName = "Site", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)" });
+        var rtRepo = new ESRtTableRepo();
+        rtRepo.Connect(st);
+        var set = await WebFormTests.Import(c, rtId, rtRepo.GetOne((int)table["id"]), "Stores", new[] { new[] { "Sku", "Site" }, new[] { "101", "North" }, new[] { "102", "South" } }, ("callByTask", "true"));
+        var json = new JObject { ["XmlData"] = System.Uri.EscapeDataString((string)set["data"]["taskId"]), ["Schedule"] = new JObject { ["Cycle"] = 0 } };
+        string name = $"tmp_dgn_initdatatask_{rtId}(Stores)";
+        for (int i = 0; i < 2; i++) // saved, and saved again as the same task
+        {
+            var saved = await WebApp.Post(c, "/api/TmpDesign/SaveInitDataTask", ("RtId", rtId), ("Cycle", "0"), ("postJson", System.Uri.EscapeDataString(json.ToString())));
+            Assert.True("Undefined Resource R39300" == (string)saved["msg"], saved.ToString()); // the notice to the application server after the save, refused here
+            Assert.Equal(1L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_AutoTask where TaskName = '{name}'"));
+        }
+        var read = await WebApp.Post(c, "/api/TmpDesign/GetInitDataTask", ("RtId", rtId));
+        Assert.True(name == (string)read["data"]["name"], read.ToString());
+        var book = new EsWeb::EsWeb.Utility.ESWebBook();
+        book.connect(st);
+        Assert.True(book.InitData(st.db, 1, rtId, (string)read["data"]["xmlData"]), book.errDesc());
+        Assert.Equal("101 North,102 South", TestDb.Scalar("es_web", "select string_agg(sku || ' ' || site, ',' order by sku) from esapp1.stores_orders where excelserverrcid is not null"));
     }
 
     [Fact]

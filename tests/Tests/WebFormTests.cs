@@ -103,8 +103,8 @@ public class WebFormTests : IClassFixture<WebApp>
     }
 
     /// <summary>The rows as a workbook's sheet uploaded (File/Upload), read for the table (GetExcelData) and imported
-    /// (SaveInitData from the workbook, dataSource 1, with the options given).</summary>
-    internal static async Task Import(HttpClient c, string rtId, ESRtTable rtt, string sheet, string[][] rows, params (string, string)[] options)
+    /// (SaveInitData from the workbook, dataSource 1, with the options given); its answer.</summary>
+    internal static async Task<JObject> Import(HttpClient c, string rtId, ESRtTable rtt, string sheet, string[][] rows, params (string, string)[] options)
     {
         var wb = new XSSFWorkbook();
         var sh = wb.CreateSheet(sheet);
@@ -125,6 +125,7 @@ public class WebFormTests : IClassFixture<WebApp>
         Assert.True(0 == (int)read["ret"], read.ToString());
         var saved = await WebApp.Post(c, "/api/Form/SaveInitData", new[] { ("rtId", rtId), ("dataSource", "1") }.Concat(options).ToArray());
         Assert.True(0 == (int)saved["ret"], saved.ToString());
+        return saved;
     }
 
     /// <summary>A workbook uploaded (File/Upload), read for the template's table (GetExcelData) and imported
@@ -143,6 +144,49 @@ public class WebFormTests : IClassFixture<WebApp>
         var list = await WebApp.Post(c, "/api/Form/GetData", ("rtId", tmp.RtId));
         Assert.True(0 == (int)list["ret"], list.ToString());
         Assert.Equal("A1 Pen,A2 Ink", string.Join(",", list["data"]["data"].Select(r => r["code"] + " " + r["title"]).OrderBy(r => r)));
+    }
+
+    /// <summary>Attached fields of Purchase (TmpDesign/SaveAttchJoinFields, SaveAttchComputeField; issue 61): VPhone, Vendors' Phone of
+    /// the same VCode, VName, Vendors' Name of the same VCode and Region, Amount (Count * Price) and Label (Part-VCode) are columns
+    /// of the case list (Form/GetData) and of an opened case's table (GetDetail), from the cases imported into both.</summary>
+    [Fact]
+    public async Task TheAttachedFieldsOfATemplateAreListedAndShownInItsCases()
+    {
+        var (c, _, _, _) = await Orders();
+        var st = _app.St;
+        st.loginInfo.userName = "Admin";
+        ESRtField Fld(string name, bool key = false, string type = "nvarchar(20)") => new ESRtField { Name = name, RealName = name, L = 20, InnerType = type, IsPk = key,
+            BaseType = type == "int" ? CESEnum_BaseType.esBaseTypeNum : CESEnum_BaseType.esBaseTypeString };
+        var vendors = CaseEngineTests.NewTmp(st, out ESRtTable vt, null, "Vendors", Fld("VCode", true), Fld("Name"), Fld("Region"), Fld("Phone"));
+        await Import(c, vendors.RtId, vt, "Vendors", new[] { new[] { "VCode", "Name", "Region", "Phone" }, new[] { "V1", "Acme", "North", "555-0101" },
+            new[] { "V2", "Bolt Co", "South", "555-0202" }, new[] { "V3", "Crane", "West", "555-0303" } });
+        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable pt, null, "Purchase", Fld("Part"), Fld("Count", type: "int"), Fld("Price", type: "int"), Fld("VCode", true), Fld("Region"));
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, UserId, R, Oper) values ({tmp.ObjId}, '{tmp.RtId}', 1, 1, 1)");
+        string tid = pt.Id.ToString();
+        foreach (var (name, expr, conds) in new[] { ("VPhone", "Vendors.Phone", new[] { "VCode" }), ("VName", "Vendors.Name", new[] { "VCode", "Region" }) })
+        {
+            var join = await WebApp.Post(c, "/api/TmpDesign/SaveAttchJoinFields", conds.SelectMany((f, i) => new[] { ($"conds[{i}].Left", "Vendors." + f), ($"conds[{i}].Op", "="),
+                ($"conds[{i}].Right", "Purchase." + f) }).Concat(new[] { ("id", "0"), ("rttId", tid), ("dt", "Vendors"), ("flds[0].Name", name), ("flds[0].Expr", expr) }).ToArray());
+            Assert.True(0 == (int)join["ret"], join.ToString());
+        }
+        foreach (var (name, expr) in new[] { ("Amount", "Purchase.Count * Purchase.Price"), ("Label", "Purchase.Part & \"-\" & Purchase.VCode") })
+        {
+            var computed = await WebApp.Post(c, "/api/TmpDesign/SaveAttchComputeField", ("id", "0"), ("rttId", tid), ("name", name), ("expr", expr));
+            Assert.True(0 == (int)computed["ret"], computed.ToString());
+        }
+        await Import(c, tmp.RtId, pt, "Purchase", new[] { new[] { "Part", "Count", "Price", "VCode", "Region" }, new[] { "Gear", "4", "3", "V1", "North" },
+            new[] { "Belt", "10", "2", "V2", "South" }, new[] { "Chain", "7", "5", "V3", "East" } });
+        string Row(JToken r) => string.Join("|", new[] { "part", "vphone", "vname", "amount", "label" }.Select(f => (string)r[f]));
+        var list = await WebApp.Post(c, "/api/Form/GetData", ("rtId", tmp.RtId));
+        Assert.True(0 == (int)list["ret"], list.ToString());
+        Assert.Equal(new[] { "Belt|555-0202|Bolt Co|20|Belt-V2", "Chain|555-0303||35|Chain-V3", "Gear|555-0101|Acme|12|Gear-V1" }, list["data"]["data"].Select(Row).OrderBy(r => r));
+        string gear = (string)((JObject)list["data"]["data"].Single(r => (string)r["part"] == "Gear")).GetValue("_rcId", System.StringComparison.OrdinalIgnoreCase);
+        foreach (var tab in new[] { "0", tid })
+        {
+            var detail = await WebApp.Post(c, "/api/Form/GetDetail", ("rtId", tmp.RtId), ("rcId", gear), ("wiId", ""), ("tabId", tab));
+            Assert.True(0 == (int)detail["ret"], detail.ToString());
+            Assert.Equal("Gear|555-0101|Acme|12|Gear-V1", Row(detail["data"]["data"].Single()));
+        }
     }
 
     /// <summary>A workbook imported into a template with a flow (SaveInitData, wftType 1 and its start task) starts the

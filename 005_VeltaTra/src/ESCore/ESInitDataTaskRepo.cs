@@ -600,7 +600,7 @@ namespace ESCore
                 ClearValuesAndFilter();
                 // Looks for names starting with the fixed prefix, the rt id and "(" ; the first
                 // match by TaskId is used.
-                MainTable.SetFilter("TaskName", "tmp_dgn_initDatatask_" + rtId+"(%", "like");
+                MainTable.SetFilter("TaskName", "tmp_dgn_initdatatask_" + rtId+"(%", "like");
                 MainTable.SetFilter("TaskType", CESEnum_AutoTaskType.InitData, "=");
 
                 if (MainTable.GetOne("TaskId") == false)

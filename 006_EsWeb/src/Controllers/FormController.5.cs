@@ -178,6 +178,8 @@ namespace EsWeb.Controllers
             }
             // Several key fields are joined with commas, for example "Code,Year".
             root.SetAttribute("pk", string.Join(",", pkfs.Select(f => f.Name).ToArray()));
+            // Each key field's base type, in the order of pk: a number (1) is filtered by having a value.
+            root.SetAttribute("tp", string.Join(",", pkfs.Select(f => (int)f.BaseType)));
             root.SetAttribute("rtid", rtId);
             root.SetAttribute("mt", mt.Name);
             root.SetAttribute("fillerOption", filler.ToString());
