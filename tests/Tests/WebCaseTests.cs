@@ -822,14 +822,14 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal(new[] { stds[0] + "_0 red", stds[0] + "_0 green", stds[0] + "_0 blue", stds[1] + "_0 Nut", stds[1] + "_0 Pin" }, vals);
     }
 
-    /// <summary>A save the database refuses (issue 63.2): a Staff case whose Code another case has (a unique index, Component/SaveDtIndex),
+    /// <summary>A save the database refuses (issue 63.2): a Crew case whose Code another case has (a unique index, Component/SaveDtIndex),
     /// one whose Note is longer than its 10 characters and one whose two rows (of a table by rows, written together) have the same Goods
     /// (a unique index) are refused by RepCase/CaseSave with the database's error, and leave no saved case.</summary>
     [Fact]
     public async System.Threading.Tasks.Task ACaseTheDatabaseRefusesIsNotSaved()
     {
         var st = _app.St;
-        var tmp = Tmp("Staff", out ESRtTable rtt, out string css, new ESCore.ESRtField { Name = "Code", RealName = "Code", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 },
+        var tmp = Tmp("Crew", out ESRtTable rtt, out string css, new ESCore.ESRtField { Name = "Code", RealName = "Code", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 },
             new ESCore.ESRtField { Name = "Note", RealName = "Note", BaseType = CESEnum_BaseType.esBaseTypeString, L = 10 });
         var det = Rows(tmp);
         var c = await _app.LoggedIn();
@@ -850,7 +850,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
             Assert.True(0 != (int)saved["ret"] && ((string)saved["msg"]).Contains(err), saved.ToString());
             Assert.Equal("-1", "" + TestDb.Scalar("es_web", $"select State from esapp1.ES_RepCase where RcId = '{rcId}'")); // unsaved, as CaseNew left it
         }
-        Assert.Equal("Ann S1", TestDb.Scalar("es_web", "select string_agg(item || ' ' || code, ',') from esapp1.staff"));
+        Assert.Equal("Ann S1", TestDb.Scalar("es_web", "select string_agg(item || ' ' || code, ',') from esapp1.crew"));
     }
 
     /// <summary>A field added to a template that has cases (issue 63.3), as the designer's save adds it (ESRtTableRepo.UpdateFlds: its column
