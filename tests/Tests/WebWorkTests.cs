@@ -536,20 +536,22 @@ public class WebWorkTests : IClassFixture<WebApp>
         Directory.Delete(tmp, true);
     }
 
-    /// <summary>A folder's rights (GetDMFolder) list the repository's manager (SetRepoAdmin) and, as the folder inherits,
-    /// the grant its parent holds.</summary>
+    /// <summary>A folder's rights (GetDMFolder) list the repository's manager (SetRepoAdmin), its own grant once, and, as the
+    /// folder inherits, the grant its parent holds (rows the web's SaveDMFolderAcl does not make together: it keeps none while a
+    /// folder inherits).</summary>
     [Fact]
     public async Task AFoldersRightsListItsManagerAndTheGrantItInherits()
     {
         TestDb.Scalar("es_web", "insert into esapp1.ES_DMREPOSITORY(REPOSITORY_ID,NAME,SERVER,PORT,PHYPATH,FOLDER_ID,SetFileReadOnly) values (50,'Sites','127.0.0.1',8888,'/dm/sites',50,0)");
         TestDb.Scalar("es_web", "insert into esapp1.ES_DMFOLDER(FOLDER_ID,FOLDER_NAME,PARENT_FOLDER_ID,PATH_ID,PATH_NAME,FOLDER_LEVEL,INHERIT_SUPER,REPOSITORY_ID) values" +
             " (50,'Sites',0,'.50.','Sites',1,0,50), (51,'North',50,'.50.51.','Sites\\North',2,1,50)");
-        TestDb.Scalar("es_web", "insert into esapp1.ES_DMAUTH(AUTH_ID,FOLDER_ID,USER_OR_ROLE,USER_ID,ROLE_ID,DEPT_SCOPE,R,C,U,D,SaveAs,OnlineR) values (50,50,1,1,0,0,1,0,0,0,0,0)");
+        TestDb.Scalar("es_web", "insert into esapp1.ES_DMAUTH(AUTH_ID,FOLDER_ID,USER_OR_ROLE,USER_ID,ROLE_ID,DEPT_SCOPE,R,C,U,D,SaveAs,OnlineR) values" +
+            " (50,50,1,2,0,0,1,0,0,0,0,0), (51,51,1,1,0,0,1,1,0,0,0,0)");
         var c = await _app.LoggedIn();
         Ok(await WebApp.Post(c, "/api/DM/SetRepoAdmin", ("repoId", "50"), ("userIds", "1")));
 
         var auth = Ok(await WebApp.Post(c, "/api/DM/GetDMFolder", ("fid", "51")))["data"]["f"]["auth"];
-        Assert.Equal(new[] { "2:1:True", "1:1:False" }, auth.Select(a => $"{a["userOrRole"]}:{a["userId"]}:{a["c"]}").ToArray());
+        Assert.Equal(new[] { "2:1:True", "1:1:True", "1:2:False" }, auth.Select(a => $"{a["userOrRole"]}:{a["userId"]}:{a["c"]}").ToArray());
     }
 
     /// <summary>Repository Harbourworks, the Admin its manager: a user grant saved on Drawings (SaveDMFolderAcl) is stored
@@ -592,25 +594,6 @@ public class WebWorkTests : IClassFixture<WebApp>
         Directory.Delete(tmp, true);
     }
 
-    /// <summary>A sub-folder that inherits its parent's rights and holds a grant of its own (rows the web's SaveDMFolderAcl does not
-    /// make, as it keeps none while a folder inherits) lists each grant once (GetDMFolder): the manager, its own, the parent's.</summary>
-    [Fact]
-    public async Task AFoldersRightsListItsOwnGrantOnceBesideThoseItInherits()
-    {
-        TestDb.Scalar("es_web", "insert into esapp1.ES_DMREPOSITORY(REPOSITORY_ID,NAME,SERVER,PORT,PHYPATH,FOLDER_ID,SetFileReadOnly) values (60,'Yards','127.0.0.1',8888,'/dm/yards',60,0)");
-        TestDb.Scalar("es_web", "insert into esapp1.ES_DMFOLDER(FOLDER_ID,FOLDER_NAME,PARENT_FOLDER_ID,PATH_ID,PATH_NAME,FOLDER_LEVEL,INHERIT_SUPER,REPOSITORY_ID) values" +
-            " (60,'Yards',0,'.60.','Yards',1,0,60), (61,'East',60,'.60.61.','Yards\\East',2,1,60)");
-        TestDb.Scalar("es_web", "insert into esapp1.ES_DMAUTH(AUTH_ID,FOLDER_ID,USER_OR_ROLE,USER_ID,ROLE_ID,DEPT_SCOPE,R,C,U,D,SaveAs,OnlineR) values" +
-            " (60,60,1,2,0,0,1,0,0,0,0,0), (61,61,1,1,0,0,1,1,0,0,0,0)");
-        var c = await _app.LoggedIn();
-        Ok(await WebApp.Post(c, "/api/DM/SetRepoAdmin", ("repoId", "60"), ("userIds", "1")));
-
-        var auth = Ok(await WebApp.Post(c, "/api/DM/GetDMFolder", ("fid", "61")))["data"]["f"]["auth"];
-        Assert.Equal(new[] { "2:1:True", "1:1:True", "1:2:False" }, auth.Select(a => $"{a["userOrRole"]}:{a["userId"]}:{a["c"]}").ToArray());
-    }
-
-    /// <summary>A shared folder on a file server, granted to the user as the console grants it (NFSFolderRepo.SetAcl), is
-    /// listed by its name (Nfs/GetServers) and browsed (Nfs/List).</summary>
     [Fact]
     public async Task ASharedFolderGrantedToTheUserIsListedAndBrowsed()
     {
