@@ -147,22 +147,22 @@ public class ESRtTable : BOItem
 	/// <summary>
 	/// 报表表区域起始行
 	/// </summary>
-	public int Rf = 0;
+	public int Rf => Fields.Where(f => f.Rf > 0).Select(f => f.Rf).DefaultIfEmpty().Min(); // the range its fields span (ES_Rtts keeps none)
 
 	/// <summary>
 	/// 报表表区域结束行
 	/// </summary>
-	public int Rt = 0;
+	public int Rt => Fields.Select(f => f.Rt).DefaultIfEmpty().Max();
 
 	/// <summary>
 	/// 报表表区域起始列
 	/// </summary>
-	public int Cf = 0;
+	public int Cf => Fields.Where(f => f.Cf > 0).Select(f => f.Cf).DefaultIfEmpty().Min();
 
 	/// <summary>
 	/// 报表表区域结束列
 	/// </summary>
-	public int Ct = 0;
+	public int Ct => Fields.Select(f => f.Ct).DefaultIfEmpty().Max();
 
 	/// <summary>
 	/// 获取数据表的数据库类型

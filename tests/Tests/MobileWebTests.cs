@@ -90,8 +90,8 @@ public class MobileWebTests
     /// GetInventoryStyle) behind the template permit, which the permit's stand-in grants no one: the session applies as the one
     /// client GetCss exempts for the opens (NewForm, ShowForm) only. Each new case gets its main fields (FldChanged, and the others
     /// posted with SaveForm) and two rows (AcceptDetEntry, the second after AddEmptyRow), is saved as entered and listed
-    /// (GetInventory); ShowForm gives its values, a field changed there is saved, a read-only open shows them and does not save, and a
-    /// case deleted (DeleteForm) leaves the list.</summary>
+    /// (GetInventory); ShowForm gives its values and rows, a field changed, a row added and a row removed there (RemoveRow) are saved,
+    /// a read-only open shows them and does not save, and a case deleted (DeleteForm) leaves the list.</summary>
     [Fact]
     public async Task CasesFilledOnTheMobileAreSavedListedAndOpened()
     {
@@ -145,15 +145,20 @@ public class MobileWebTests
         async Task<(string kk, string values)> Shown(string op)
         {
             var form = await Permitted("/api/MbForm/ShowForm", ("rtId", tmp.RtId), ("rcId", pear), ("op", op), ("u", "1"));
-            return ((string)form["pages"][0]["formKey"], string.Join("|", form["pages"][0]["ranges"][0]["items"].Select(i => (string)i["v"])));
+            var ranges = form["pages"][0]["ranges"]; // the main fields, then the rows
+            return ((string)form["pages"][0]["formKey"], string.Join(",", ranges[1]["items"].Prepend(ranges[0]["items"]).Select(r => string.Join("|", r.Select(i => (string)i["v"])))));
         }
         var (opened, values) = await Shown("1");
-        Assert.Equal("Pear|12|Ina Berg|2024-09-14 00:00:00", values);
+        Assert.Equal("Pear|12|Ina Berg|2024-09-14 00:00:00,Kordia|3|11,Conference|2|9", values);
         Ok(await WebApp.Post(c, "/api/MbForm/FldChanged", ("kk", opened), ("rtfId", F(1)), ("rowIndex", "0"), ("v", "15")));
+        Ok(await WebApp.Post(c, "/api/MbForm/AddEmptyRow", ("kk", opened), ("rttId", det.Id.ToString())));
+        Ok(await WebApp.Post(c, "/api/MbForm/AcceptDetEntry", ("kk", opened), ("rttId", det.Id.ToString()), ("rowIndex", "2"), ("F" + D(0), "Bosc"), ("F" + D(1), "4"), ("F" + D(2), "13")));
+        Ok(await WebApp.Post(c, "/api/MbForm/RemoveRow", ("kk", opened), ("rttId", det.Id.ToString()), ("i", "0")));
         Ok(await WebApp.Post(c, "/api/MbForm/SaveForm", ("kk", opened)));
         Ok(await WebApp.Post(c, "/api/MbForm/CloseForm", ("lastKK", opened)));
         var (looked, shown) = await Shown("0");
-        Assert.Equal("Pear|15|Ina Berg|2024-09-14 00:00:00", shown);
+        Assert.Equal("Pear|15|Ina Berg|2024-09-14 00:00:00,Conference|2|9,Bosc|4|13", shown);
+        Assert.Equal("Conference|2|9,Bosc|4|13", await WebCaseMoreTests.Detail(c, tmp, pear, det));
         var refused = await WebApp.Post(c, "/api/MbForm/SaveForm", ("kk", looked), ("F" + F(1), "99"));
         Assert.True(0 != (int)refused["ret"], refused.ToString());
         Assert.Equal("15", "" + TestDb.Scalar("es_web", $"select qty::float from esapp1.mbcrops where ExcelServerRcId = '{pear}'"));
