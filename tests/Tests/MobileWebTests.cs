@@ -86,6 +86,18 @@ public class MobileWebTests
         Assert.Contains("db=ESApp1&", login.RequestMessage.RequestUri.Query);
     }
 
+    /// <summary>A form route posted by c, the session last logged in, behind the template permit, which the permit's stand-in grants
+    /// no one: the session applies as the one client GetCss exempts for this request only.</summary>
+    async Task<JToken> Permitted(System.Net.Http.HttpClient c, string url, params (string, string)[] form)
+    {
+        var online = EsWeb::EsWeb.Utility.CacheHelper.WebCache.Get<Dictionary<string, string>>("_online_");
+        var ses = (Dictionary<string, object>)Microsoft.Extensions.Caching.Memory.CacheExtensions.Get(EsWeb::EsWeb.Utility.CacheHelper.WebCache.InnerMemoryCache, online.Last(o => o.Value == _app.St.loginInfo.sesId).Key);
+        var conn = (EsWeb::EsWeb.Models.ConnInfo)ses["thisConn"];
+        conn.m_stateForBradeTix.loginInfo.appNo = (int)CESEnum_AppNo.SylkBrowser;
+        try { return Ok(await WebApp.Post(c, url, form)); }
+        finally { conn.m_stateForBradeTix.loginInfo.appNo = (int)CESEnum_AppNo.Web; }
+    }
+
     /// <summary>Two cases filled on the mobile (MbForm; a template with a main table and a table by rows, its mobile function from
     /// GetInventoryStyle) behind the template permit, which the permit's stand-in grants no one: the session applies as the one
     /// client GetCss exempts for the opens (NewForm, ShowForm) only. Each new case gets its main fields (FldChanged, and the others
@@ -105,20 +117,11 @@ public class MobileWebTests
         tmpRepo.Connect(st);
         Assert.True(tmpRepo.SaveCss(tmp.RtId, css.Replace("rn=\"2\"", "rn=\"6\"").Replace("<sts/>", "<sts/><charts/>")), tmpRepo.ErrDescription); // the sheet down to the rows, as the designer saves it
         Ok(await WebApp.Post(c, "/api/MbForm/GetInventoryStyle", ("rtId", tmp.RtId)));
-        var online = EsWeb::EsWeb.Utility.CacheHelper.WebCache.Get<Dictionary<string, string>>("_online_");
-        var ses = (Dictionary<string, object>)Microsoft.Extensions.Caching.Memory.CacheExtensions.Get(EsWeb::EsWeb.Utility.CacheHelper.WebCache.InnerMemoryCache, online.Last(o => o.Value == st.loginInfo.sesId).Key);
-        var conn = (EsWeb::EsWeb.Models.ConnInfo)ses["thisConn"];
-        async Task<JToken> Permitted(string url, params (string, string)[] form)
-        {
-            conn.m_stateForBradeTix.loginInfo.appNo = (int)CESEnum_AppNo.SylkBrowser;
-            try { return Ok(await WebApp.Post(c, url, form)); }
-            finally { conn.m_stateForBradeTix.loginInfo.appNo = (int)CESEnum_AppNo.Web; }
-        }
         string F(int i) => rtt.Fields[i].Id.ToString();
         string D(int i) => det.Fields[i].Id.ToString();
         async Task<string> Filled(string item, string qty, string grower, params (string goods, string crates, string weight)[] rows)
         {
-            var form = await Permitted("/api/MbForm/NewForm", ("rtId", tmp.RtId));
+            var form = await Permitted(c, "/api/MbForm/NewForm", ("rtId", tmp.RtId));
             string kk = (string)form["pages"][0]["formKey"];
             Ok(await WebApp.Post(c, "/api/MbForm/FldChanged", ("kk", kk), ("rtfId", F(0)), ("rowIndex", "0"), ("v", item)));
             for (int i = 0; i < rows.Length; i++)
@@ -144,7 +147,7 @@ public class MobileWebTests
 
         async Task<(string kk, string values)> Shown(string op)
         {
-            var form = await Permitted("/api/MbForm/ShowForm", ("rtId", tmp.RtId), ("rcId", pear), ("op", op), ("u", "1"));
+            var form = await Permitted(c, "/api/MbForm/ShowForm", ("rtId", tmp.RtId), ("rcId", pear), ("op", op), ("u", "1"));
             var ranges = form["pages"][0]["ranges"]; // the main fields, then the rows
             return ((string)form["pages"][0]["formKey"], string.Join(",", ranges[1]["items"].Prepend(ranges[0]["items"]).Select(r => string.Join("|", r.Select(i => (string)i["v"])))));
         }
@@ -164,5 +167,47 @@ public class MobileWebTests
         Assert.Equal("15", "" + TestDb.Scalar("es_web", $"select qty::float from esapp1.mbcrops where ExcelServerRcId = '{pear}'"));
         Ok(await WebApp.Post(c, "/api/MbForm/DeleteForm", ("rtId", tmp.RtId), ("rcId", plum)));
         Assert.Equal($"{pear} Pear", await Listed());
+    }
+
+    /// <summary>A case of a template with a flow "Fill" -> "Check" (user MbB) filled on the mobile (behind the template permit) and
+    /// sent on: SaveForm names the next step, and with its user chosen sends the case on; it is in MbB's mobile to-do (TodoSummary,
+    /// TodoList) and opens there from the list's address (ShowForm with the work item) with its values.</summary>
+    [Fact]
+    public async Task ACaseSentOnFromTheMobileOpensInTheNextUsersMobileToDo()
+    {
+        var c = await _app.LoggedIn();
+        var st = AsAdmin();
+        int b = WebWorkTests.NewUser(st, "MbB");
+        var tmp = new WebCaseMoreTests(_app).Tmp("MbFlow", out ESRtTable rtt, out _);
+        var check = new cWfTask { TName = "Check", ShapeName = "t2", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive };
+        check.Auth.AuthType = CESEnum_wfAuthType.InAuthScopes;
+        check.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.User, UserIds = b.ToString() });
+        var wf = new cWorkflow { RtId = tmp.RtId, PName = "MbFlow flow" };
+        wf.AddTask(new cWfTask { TName = "Fill", ShapeName = "t1", TType = CESEnum_wfTaskType.startTask });
+        wf.AddTask(check);
+        wf.AddRoute(new cWfLink { ShapeName = "r1", FromTaskName = "Fill", ToTaskName = "Check" });
+        var wfRepo = new cWorkflowRepo();
+        wfRepo.Connect(st);
+        Assert.True(wfRepo.Save(ref wf), wfRepo.ErrDescription);
+        Ok(await WebApp.Post(c, "/api/MbForm/GetInventoryStyle", ("rtId", tmp.RtId)));
+
+        var form = await Permitted(c, "/api/MbForm/NewForm", ("rtId", tmp.RtId));
+        string kk = (string)form["pages"][0]["formKey"], rcId = (string)form["rcId"];
+        Ok(await WebApp.Post(c, "/api/MbForm/FldChanged", ("kk", kk), ("rtfId", rtt.Fields[0].Id.ToString()), ("rowIndex", "0"), ("v", "Quince")));
+        var next = Ok(await WebApp.Post(c, "/api/MbForm/SaveForm", ("kk", kk), ("F" + rtt.Fields[1].Id, "4")))["tasks"].Single();
+        Assert.Equal(("Check", check.TId.ToString()), ((string)next["name"], (string)next["id"]));
+        var user = Ok(await WebApp.Post(c, "/api/MbForm/GetUserList", ("kk", kk), ("type", "Role"), ("cls", ""), ("position", "1"))).Single();
+        Assert.Equal((b.ToString(), "MbB"), ((string)user["k"], (string)user["v"]));
+        var sent = await WebApp.Post(c, "/api/MbForm/SaveForm", ("kk", kk), ("selectedUsers", $"{check.TId}-{b}"));
+        Assert.True(-1 == (int)sent["ret"] && ((string)sent["msg"]).Contains("39300"), sent.ToString()); // sent on, the application server's stand-in refuses its notice
+        Ok(await WebApp.Post(c, "/api/MbForm/CloseForm", ("lastKK", kk)));
+
+        var mbB = await _app.LoggedIn(b, "MbB");
+        var task = Ok(await WebApp.Post(mbB, "/api/Mb/TodoSummary")).Single(t => (string)t["rtId"] == tmp.RtId);
+        Assert.Equal(("Check", 1), ((string)task["taskName"], (int)task["num"]));
+        var wi = Ok(await WebApp.Post(mbB, "/api/Mb/TodoList", ("taskId", (string)task["taskId"])))["wis"].Single();
+        Assert.Equal(rcId, (string)wi["rcId"]);
+        var opened = await Permitted(mbB, "/api/MbForm/ShowForm", ((string)wi["url"]).Split('&').Select(p => (p.Split('=')[0], p.Split('=')[1])).ToArray());
+        Assert.Equal("Quince|4", string.Join("|", opened["pages"][0]["ranges"][0]["items"].Select(i => (string)i["v"])));
     }
 }
