@@ -182,13 +182,7 @@ public class MobileWebTests
         var check = new cWfTask { TName = "Check", ShapeName = "t2", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive };
         check.Auth.AuthType = CESEnum_wfAuthType.InAuthScopes;
         check.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.User, UserIds = b.ToString() });
-        var wf = new cWorkflow { RtId = tmp.RtId, PName = "MbFlow flow" };
-        wf.AddTask(new cWfTask { TName = "Fill", ShapeName = "t1", TType = CESEnum_wfTaskType.startTask });
-        wf.AddTask(check);
-        wf.AddRoute(new cWfLink { ShapeName = "r1", FromTaskName = "Fill", ToTaskName = "Check" });
-        var wfRepo = new cWorkflowRepo();
-        wfRepo.Connect(st);
-        Assert.True(wfRepo.Save(ref wf), wfRepo.ErrDescription);
+        WebWorkTests.SaveFlow(st, tmp.RtId, check);
         Ok(await WebApp.Post(c, "/api/MbForm/GetInventoryStyle", ("rtId", tmp.RtId)));
 
         var form = await Permitted(c, "/api/MbForm/NewForm", ("rtId", tmp.RtId));

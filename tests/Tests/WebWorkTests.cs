@@ -59,16 +59,7 @@ public class WebWorkTests : IClassFixture<WebApp>
             ReturnType = CESEnum_wfTaskReturnType.backToSender };
         check.Auth.AuthType = CESEnum_wfAuthType.InAuthScopes;
         check.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.User, UserIds = userB.Id.ToString() });
-        cTmp tmp = CaseEngineTests.NewTmp(st, out _, t =>
-        {
-            var wf = new cWorkflow { RtId = t.RtId, PName = "Orders flow" };
-            wf.AddTask(new cWfTask { TName = "Fill", ShapeName = "t1", TType = CESEnum_wfTaskType.startTask });
-            wf.AddTask(check);
-            wf.AddRoute(new cWfLink { ShapeName = "r1", FromTaskName = "Fill", ToTaskName = "Check" });
-            var wfRepo = new cWorkflowRepo();
-            wfRepo.Connect(st);
-            Assert.True(wfRepo.Save(ref wf), wfRepo.ErrDescription);
-        });
+        cTmp tmp = CaseEngineTests.NewTmp(st, out _, t => SaveFlow(st, t.RtId, check));
         var esm = new cESM();
         esm.Connect(st, "", "wf1");
         string file = "", rcId = "", wiId = "", piId = "", wftName = "", kk = "", lockFlds = "", hidden = "", changed = "";
@@ -242,6 +233,18 @@ public class WebWorkTests : IClassFixture<WebApp>
     }
 
     /// <summary>A user login (named so too) of the department deptId (0: none), saved as the user list saves one; returns its id.</summary>
+    /// <summary>A flow "Fill" -> check ("Check") of the template rtId, as the designer saves it.</summary>
+    internal static void SaveFlow(CESTypeConnState st, string rtId, cWfTask check)
+    {
+        var wf = new cWorkflow { RtId = rtId, PName = "Orders flow" };
+        wf.AddTask(new cWfTask { TName = "Fill", ShapeName = "t1", TType = CESEnum_wfTaskType.startTask });
+        wf.AddTask(check);
+        wf.AddRoute(new cWfLink { ShapeName = "r1", FromTaskName = "Fill", ToTaskName = "Check" });
+        var wfRepo = new cWorkflowRepo();
+        wfRepo.Connect(st);
+        Assert.True(wfRepo.Save(ref wf), wfRepo.ErrDescription);
+    }
+
     internal static int NewUser(CESTypeConnState st, string login, int deptId = 0)
     {
         var users = new ESUserRepo();
