@@ -361,7 +361,6 @@ public class WebWorkTests : IClassFixture<WebApp>
         return tNames.Select(t => Convert.ToInt32(TestDb.Scalar("es_web", $"select TId from esapp1.ES_WfTask where RtId = '{wf.RtId}' and TName = '{t}'"))).ToArray();
     }
 
-    /// <summary>A user login (named so too) of the department deptId (0: none), saved as the user list saves one; returns its id.</summary>
     /// <summary>A flow "Fill" -> check ("Check") of the template rtId, as the designer saves it.</summary>
     internal static void SaveFlow(CESTypeConnState st, string rtId, cWfTask check)
     {
@@ -374,6 +373,7 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.True(wfRepo.Save(ref wf), wfRepo.ErrDescription);
     }
 
+    /// <summary>A user login (named so too) of the department deptId (0: none), saved as the user list saves one; returns its id.</summary>
     internal static int NewUser(CESTypeConnState st, string login, int deptId = 0)
     {
         var users = new ESUserRepo();
