@@ -216,7 +216,7 @@ public class cRuleInsDT : cRuleBase
         // from
         if (hFrom.Count > 0)
         {
-            s = s + " from " + Set2String_(hFrom, ",", true);
+            s = s + " from " + Set2String_(hFrom, ",", true, " as ");
         }
 
         // where

@@ -281,7 +281,7 @@ public class cRuleInsDTRepo : cRuleBaseRepo
     /// </summary>
     private string GetSysUserFld()
     {
-        var strSql = "select FldFullName from ES_v_DataField where TabRealName='ES_v_User1' and FldRealName='{0}userName{1}'";
+        var strSql = "select FldFullName from ES_v_DataField where TabRealName='ES_v_User1' and FldRealName='{0}username{1}'";
         strSql = string.Format(strSql, SqlHelper.LeftSquareBrackets(m_oDba.DBMSType), SqlHelper.RightSquareBrackets(m_oDba.DBMSType));
         var rs = m_oDba.ExecQuery(strSql);
         // On eof the recordset is returned from without disposal; only the non-empty path goes

@@ -189,7 +189,7 @@ public class cRuleNewWord : cRuleBase
         this.getSql_getGroupBy(ref ifHaveGroup, ref coGroupBy);
 
         string sql = "select ";
-        sql += this.Set2String_(hSel);
+        sql += this.Set2String_(hSel, ",", true, " as ");
 
         if (hFrom.Count > 0) sql += " from " + this.Set2String_(hFrom);
 

@@ -19,7 +19,7 @@ public class BiApiTests
     {
         await BiApp.Post(_app.Browser(), "/api/Setup/InitBI");
         var c = await _app.LoggedIn();
-        return (c, (int)TestDb.Scalar("esmasterdb", "select tableid from esapp1.es_bitable where dtid = 3"));
+        return (c, (int)TestDb.Scalar("esmasterdb", "select tableid from esapp1.es_bitable where dtid = 4"));
     }
 
     static int FieldId(int tableId, string name) => (int)TestDb.Scalar("esmasterdb",

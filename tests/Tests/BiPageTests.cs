@@ -30,7 +30,7 @@ public class BiPageTests
     {
         await BiApp.Post(_app.Browser(), "/api/Setup/InitBI");
         var c = await _app.LoggedIn();
-        int orders = (int)TestDb.Scalar("esmasterdb", "select tableid from esapp1.es_bitable where dtid = 3");
+        int orders = (int)TestDb.Scalar("esmasterdb", "select tableid from esapp1.es_bitable where dtid = 4");
         var b = await BiApp.Post(c, "/api/Analysis/AutoCreateBoard", ("tableId", orders.ToString()), ("BoardName", "quarter"), ("selFld", "[{\"fld\":" + TestDb.Scalar("esmasterdb", $"select min(tablefldid) from esapp1.es_bitablefield where tableid = {orders}") + ",\"fldname\":\"id\",\"fldtype\":1,\"sum\":0}]"));
         string page = await c.GetStringAsync("/Analysis/Design?objId=" + (int)b["data"]["objId"]);
         Assert.Contains("<h2>quarter</h2>", page);

@@ -33,8 +33,8 @@ public class BiSetupTests
         var r = await BiApp.Post(_app.Browser(), "/api/Setup/InitBI");
         Assert.Equal((int)ErrCode.Normal, (int)r["status"]);
         Assert.Equal("SELECT \"orders\".\"id\",\"orders\".\"region\",\"orders\".\"amount\" FROM \"orders\"",
-            TestDb.Scalar("esmasterdb", "select dataview from esapp1.es_bitable where dtid = 3"));
-        Assert.Equal(3L, TestDb.Scalar("esmasterdb", "select count(*) from esapp1.es_bitablefield f join esapp1.es_bitable t on t.tableid = f.tableid where t.dtid = 3"));
+            TestDb.Scalar("esmasterdb", "select dataview from esapp1.es_bitable where dtid = 4"));
+        Assert.Equal(3L, TestDb.Scalar("esmasterdb", "select count(*) from esapp1.es_bitablefield f join esapp1.es_bitable t on t.tableid = f.tableid where t.dtid = 4"));
     }
 
     [Fact]

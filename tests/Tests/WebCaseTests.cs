@@ -630,6 +630,50 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
             TestDb.Scalar("es_web", "select string_agg(MailTo || ' ' || EmSubject || ' ' || EmBody || ' ' || EmType || ' ' || AppId, ',' order by MailTo) from essystem.ES_MailQ"));
     }
 
+    /// <summary>A message rule and a new-Word rule of Notes run at its cases' save: each save queues a message to the user its form names
+    /// (the IM queue as the install registers it, UserName = Notes.Item, ImBody = Notes.Memo) with its text, from a rule (source type 1) to
+    /// the client (target 0), and fills the tags of a .docx Word template (designed through the web) with the case's values, the document
+    /// the user then takes (RepCase/GetRuleWordFile).</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task MessageAndWordRulesQueueTheMessagesAndFillTheDocuments()
+    {
+        var users = new ESUserRepo();
+        users.Connect(_app.St);
+        var cy = new ES.ESUser { Login = "cy", Name = "cy" };
+        Assert.True(users.Save(ref cy), users.ErrDescription);
+        var notes = Tmp("Notes", out _, out string css, new ESCore.ESRtField { Name = "Memo", RealName = "Memo", BaseType = CESEnum_BaseType.esBaseTypeString, L = 200 });
+        var tables = new ESTABL.CTTF.ESDBTableRepo();
+        tables.Connect(_app.St);
+        var imq = tables.GetOne("ES_ImQ");
+        Assert.True(imq != null, tables.ErrDescription);
+        var msg = new cRuleInsDT { RtId = notes.RtId, RuleName = "Notify", Op = "1", RuleType = Enum_RuleType.eRuleMessage, DtIdDest = imq.Id, DtNameDest = imq.Name };
+        foreach (var (fld, expr) in new[] { ("UserName", "Notes.Item"), ("ImBody", "Notes.Memo") })
+            msg.SetManner.Add(imq.Fields.Item(fld).Id, fld, expr, CESEnum_BaseType.esBaseTypeString);
+        var repo = new cRuleInsDTRepo();
+        repo.Connect(_app.St);
+        Assert.True(repo.Add(ref msg), repo.ErrDescription);
+        var c = await _app.LoggedIn();
+        string note = await WebWordTests.Designed(c, "Line50", "W2", "Note", "Dear {Name}: {Text}");
+        var rtRepo = new ESDCore.ESRtTableRepo();
+        rtRepo.Connect(_app.St);
+        var wt = rtRepo.GetAll(note, true, false, false, false)[0];
+        var word = new cRuleNewWord { RtId = notes.RtId, RuleName = "Letter", Op = "1", RtIdDest = note };
+        foreach (var (i, expr) in new[] { (0, "Notes.Item"), (1, "Notes.Memo") })
+            word.FillManner.Add(wt.Fields[i].Id, wt.Fields[i].Name, expr, false, CESEnum_BaseType.esBaseTypeString, wt.Id);
+        var wRepo = new cRuleNewWordRepo();
+        wRepo.Connect(_app.St);
+        Assert.True(wRepo.Add(ref word), wRepo.ErrDescription);
+        foreach (var (name, memo) in new[] { ("Admin", "Stock is low"), ("cy", "Order shipped") })
+        {
+            await Saved(c, notes, css, 3, (1, 0, name), (1, 1, "1"), (1, 2, memo));
+            var got = await c.GetAsync("/api/RepCase/GetRuleWordFile");
+            Assert.True(got.IsSuccessStatusCode, got.StatusCode.ToString());
+            Assert.Equal($"Dear {name}: {memo}", new NPOI.XWPF.UserModel.XWPFDocument(await got.Content.ReadAsStreamAsync()).Paragraphs[0].Text);
+        }
+        Assert.Equal($"{cy.Id} cy Order shipped 1 0,1 Admin Stock is low 1 0",
+            TestDb.Scalar("es_web", "select string_agg(UserId || ' ' || UserLogin || ' ' || ImBody || ' ' || SourceType || ' ' || Target, ',' order by ImBody) from essystem.ES_ImQ where FromDisp = 'system'"));
+    }
+
     /// <summary>A picture cell whose data type takes only jpg files (api/Component/SaveDataType): RepFile/FileUpload refuses
     /// a png for it and takes a jpg (the field reads its type's limits through ES_v_Rtfs).</summary>
     [Fact]

@@ -330,25 +330,7 @@ public class WebWordTests : IClassFixture<WebApp>
     public async Task AWordTemplateIsFilledWithTheValuesGiven()
     {
         var c = await _app.LoggedIn();
-        var dom = await WebApp.Post(c, "/api/Component/SaveDataType", ("id", "0"), ("name", "Text50"), ("baseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()),
-            ("dataLen", "50"), ("ignoreChar", ""), ("dataDec", "0"), ("matchPattern", ""), ("fileSizeLimit", ""), ("fileExt", ""), ("timeFmt", "0"), ("description", ""), ("otherCanDesign", "true"), ("autoCompress", "false"));
-        Assert.True(0 == (int)dom["ret"], dom.ToString());
-        var doc = new NPOI.XWPF.UserModel.XWPFDocument();
-        doc.CreateParagraph().CreateRun().SetText("Customer {Name}");
-        var ms = new System.IO.MemoryStream();
-        doc.Write(ms);
-        var form = new MultipartFormDataContent { { new ByteArrayContent(ms.ToArray()), "file", "letter.docx" } };
-        var up = JObject.Parse(await (await c.PostAsync("/api/File/Upload", form)).Content.ReadAsStringAsync());
-        Assert.True(0 == (int)up["ret"], up.ToString());
-        string key = (string)up["data"]["key"];
-        var tbls = await WebApp.Post(c, "/api/Module/FindWordTbls", ("filekey", key), ("start", "{"), ("end", "}"));
-        Assert.True(0 == (int)tbls["ret"], tbls.ToString());
-        var t = tbls["data"]["tbls"][0];
-        var saved = await WebApp.Post(c, "/api/Module/SaveWordTmp", ("rtId", ""), ("no", "W1"), ("name", "Letter"), ("parent", "0"), ("filekey", key),
-            ("mm", "false"), ("r", "0"), ("c", "0"), ("fileFormat", "0"), ("tbls[0].Name", (string)t["name"]), ("tbls[0].Style", (string)t["style"]),
-            ("tbls[0].Flds[0].Name", "Name"), ("tbls[0].Flds[0].Type", (string)t["flds"][0]["type"]));
-        Assert.True(0 == (int)saved["ret"], saved.ToString());
-        string rtId = (string)saved["data"]["rtId"];
+        string rtId = await Designed(c, "Text50", "W1", "Letter", "Customer {Name}");
         string rttId = TestDb.Scalar("es_web", $"select RttId from esapp1.ES_Rtts where RtId = '{rtId}'").ToString();
         var made = await WebApp.Post(c, "/api/TmpDesign/CreateTable", ("RttId", rttId)); // the table the filled values are kept in
         Assert.True(0 == (int)made["ret"], made.ToString());
@@ -360,6 +342,33 @@ public class WebWordTests : IClassFixture<WebApp>
         var byRc = await WebApp.Post(c, "/api/Form/ExportWordByRcAsync", ("rtId", rtId), ("rcIds[0]", rcId));
         Assert.True(0 == (int)byRc["ret"], byRc.ToString());
         Assert.Contains("Customer Acme", await Text(c, (string)byRc["data"]["token"]));
+    }
+
+    /// <summary>A .docx Word template of one paragraph designed through the web: a string data type dom (api/Component/SaveDataType)
+    /// for the tags of its text, the file uploaded (api/File/Upload), its tags found (api/Module/FindWordTbls) and saved (SaveWordTmp) as
+    /// the one table of the template; its rtId.</summary>
+    internal static async Task<string> Designed(HttpClient c, string dom, string no, string name, string text)
+    {
+        var made = await WebApp.Post(c, "/api/Component/SaveDataType", ("id", "0"), ("name", dom), ("baseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()),
+            ("dataLen", "50"), ("ignoreChar", ""), ("dataDec", "0"), ("matchPattern", ""), ("fileSizeLimit", ""), ("fileExt", ""), ("timeFmt", "0"), ("description", ""), ("otherCanDesign", "true"), ("autoCompress", "false"));
+        Assert.True(0 == (int)made["ret"], made.ToString());
+        var doc = new NPOI.XWPF.UserModel.XWPFDocument();
+        doc.CreateParagraph().CreateRun().SetText(text);
+        var ms = new System.IO.MemoryStream();
+        doc.Write(ms);
+        var form = new MultipartFormDataContent { { new ByteArrayContent(ms.ToArray()), "file", no + ".docx" } };
+        var up = JObject.Parse(await (await c.PostAsync("/api/File/Upload", form)).Content.ReadAsStringAsync());
+        Assert.True(0 == (int)up["ret"], up.ToString());
+        string key = (string)up["data"]["key"];
+        var tbls = await WebApp.Post(c, "/api/Module/FindWordTbls", ("filekey", key), ("start", "{"), ("end", "}"));
+        Assert.True(0 == (int)tbls["ret"], tbls.ToString());
+        var t = tbls["data"]["tbls"][0];
+        string type = (string)tbls["data"]["doms"].Single(d => (string)d["name"] == dom)["id"];
+        var saved = await WebApp.Post(c, "/api/Module/SaveWordTmp", new[] { ("rtId", ""), ("no", no), ("name", name), ("parent", "0"), ("filekey", key), ("mm", "false"), ("r", "0"),
+            ("c", "0"), ("fileFormat", "0"), ("tbls[0].Name", (string)t["name"]), ("tbls[0].Style", (string)t["style"]) }
+            .Concat(t["flds"].SelectMany((f, i) => new[] { ($"tbls[0].Flds[{i}].Name", (string)f["name"]), ($"tbls[0].Flds[{i}].Type", type) })).ToArray());
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        return (string)saved["data"]["rtId"];
     }
 
     /// <summary>The paragraphs of the docx an export left under its token.</summary>

@@ -358,8 +358,6 @@ using System.Web;
             string tmpPath = "";
             try
             {
-                BeginTrans(ref trans);
-
                 //临时上传一批数据，只上传到当前app及BaseData
                 CESType_FilterRtTable rep = new CESType_FilterRtTable();
                 rep.CreatedOnly = true;
@@ -371,12 +369,14 @@ using System.Web;
                 {
                     throw new Exception(rtTableRepo.ErrDescription);
                 }
-                // A template with no created tables imports nothing. The early return still runs
-                // finally, which ends the transaction begun above.
+                // A template with no created tables imports nothing. It returns before its
+                // transaction begins, so the transaction of a caller on the same session (a case's
+                // save running a new-Word rule) is not ended with it.
                 if (tabs.Count == 0)
                 {
                      return;
                 }
+                BeginTrans(ref trans);
                 string kk = Pubfunc.GetRndName();
                 string rcId = DBHelper.GetSysId_s(st, CESEnum_SysId.SysIdRcId);
 

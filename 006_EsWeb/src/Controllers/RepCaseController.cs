@@ -2706,7 +2706,7 @@ namespace EsWeb.Controllers
                 System.IO.File.Move(fileArr[0], toDownload);
 
 
-                return this.PhysicalFile(toDownload, "application:octet-stream", filename);
+                return this.PhysicalFile(toDownload, "application/octet-stream", filename);
 
             }
             else
@@ -2726,7 +2726,7 @@ namespace EsWeb.Controllers
                 }
 
             }
-            return this.PhysicalFile(toDownload, "application:octet-stream", "word.zip");
+            return this.PhysicalFile(toDownload, "application/octet-stream", "word.zip");
         }
 
         public ApiResult SignContent(string kk, int fid, int signid)
