@@ -907,11 +907,11 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         var tmp = Tmp("Adds", out ESRtTable rtt, out _);
         var c = await _app.LoggedIn();
         string old = CaseEngineTests.SaveCase(st, tmp, rtt, "web_adds", "Pen", 3);
-        rtt.Fields.Add(new ESCore.ESRtField { Name = "Phone", RealName = "Phone", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", DtName = rtt.Name }); // as the designer's save makes it (FromXml)
+        rtt.Fields.Add(new ESCore.ESRtField { Name = "Phone", RealName = "Phone", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", DtName = rtt.Name,
+            SheetId = 1, Rf = 2, Rt = 2, Cf = 3, Ct = 3 }); // as the designer's save makes it (FromXml), in its cell
         var repo = new ESDCore.ESRtTableRepo();
         repo.Connect(st);
         Assert.True(repo.UpdateFlds(ref rtt, true), repo.ErrDescription);
-        TestDb.Scalar("es_web", $"update esapp1.ES_Rtfs set SheetId = 1, Rf = 2, Rt = 2, Cf = 3, Ct = 3 where RtfId = {rtt.Fields[2].Id}");
         string css = "<WebContent ver=\"1.1\"><bk><sh i=\"1\" n=\"Adds\" rn=\"2\" cn=\"3\"><att><standard height=\"15\" width=\"80\"/></att></sh></bk><cs><cssh i=\"1\"/></cs><css/><sts/></WebContent>";
         string rcId = await Saved(c, tmp, css, 3, (1, 0, "Ink"), (1, 2, "555"));
         Assert.Equal("Ink 555", TestDb.Scalar("es_web", $"select item || ' ' || phone from esapp1.adds where ExcelServerRcId = '{rcId}'"));
@@ -938,11 +938,11 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         var st = _app.St;
         var tmp = Tmp("Rights", out ESRtTable rtt, out _, new ESCore.ESRtField { Name = "Note", RealName = "Note", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 },
             new ESCore.ESRtField { Name = "Secret", RealName = "Secret", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 });
-        TestDb.Scalar("es_web", "insert into esapp1.ES_User (UserId, UserLogin, UserName, AccState) values (63, 'eve', 'eve', 0), (64, 'fay', 'fay', 0)");
+        int eve = WebWorkTests.NewUser(st, "eve"), fay = WebWorkTests.NewUser(st, "fay");
         var c = await _app.LoggedIn();
         string secret = $"{rtt.Id}:{rtt.Fields[3].Id}";
         var auths = new List<(string, string)> { ("rtId", tmp.RtId) };
-        foreach (var (k, uid, name, fld, val) in new[] { (0, 1, "Admin", "", ""), (1, 63, "eve", "HiddenFlds", rtt.Fields[3].Id.ToString()), (2, 64, "fay", "FillFlds", string.Join(",", rtt.Fields.Take(3).Select(f => f.Id))) })
+        foreach (var (k, uid, name, fld, val) in new[] { (0, 1, "Admin", "", ""), (1, eve, "eve", "HiddenFlds", rtt.Fields[3].Id.ToString()), (2, fay, "fay", "FillFlds", string.Join(",", rtt.Fields.Take(3).Select(f => f.Id))) })
             auths.AddRange(new[] { ($"auths[{k}].AuthBy", "1"), ($"auths[{k}].Id", uid.ToString()), ($"auths[{k}].Name", name), ($"auths[{k}].R", "true"), ($"auths[{k}].C", "true"),
                 ($"auths[{k}].U", "true"), ($"auths[{k}].{fld}", val) }.Where(a => a.Item1 != $"auths[{k}]."));
         var saved = await WebApp.Post(c, "/api/Module/SaveTmpAuth", auths.ToArray());
@@ -951,7 +951,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         var closer = new cESM();
         closer.Connect(st);
         Assert.True(closer.CheckIn(rcId, ""), closer.ErrDescription); // its form closed after its save
-        foreach (var (uid, login, hides, locks) in new[] { (63, "eve", secret, ""), (64, "fay", "", rtt.Fields[3].Id.ToString()) })
+        foreach (var (uid, login, hides, locks) in new[] { (eve, "eve", secret, ""), (fay, "fay", "", rtt.Fields[3].Id.ToString()) })
         {
             await _app.LoggedIn(uid, login);
             st.loginInfo.userId = uid;

@@ -107,12 +107,17 @@ public class WebFormTests : IClassFixture<WebApp>
     public async Task ATemplateAndAQueryGrantedToARoleAreInItsUsersMenus()
     {
         var (c, id) = await OrdersQry("RoleQry", "RQ1");
-        TestDb.Scalar("es_web", "insert into esapp1.ES_User (UserId, UserLogin, UserName, AccState) values (57, 'eve', 'eve', 0); " +
-            "insert into esapp1.ES_Role (RoleId, RoleName) values (57, 'Menus'), (58, 'Desks'); insert into esapp1.ES_UserRole (RoleId, UserId) values (57, 57), (58, 57)");
         var st = _app.St;
         st.loginInfo.userName = "Admin";
+        int eve = WebWorkTests.NewUser(st, "eve");
+        var roles = new VELTATRA.ESRoleRepo();
+        roles.Connect(st);
+        var menus = new GARNEDOR.VeltaTra.ESRole { Name = "Menus" };
+        var desks = new GARNEDOR.VeltaTra.ESRole { Name = "Desks" };
+        Assert.True(roles.Save(menus) && roles.Save(desks), roles.ErrDescription);
+        TestDb.Scalar("es_web", $"insert into esapp1.ES_UserRole (RoleId, UserId) values ({menus.Id}, {eve}), ({desks.Id}, {eve})"); // as WebWorkTests gives a role its user
         var tmp = CaseEngineTests.NewTmp(st, out _, null, "Roles");
-        (string, string)[] both = { ("auths[0].AuthBy", "0"), ("auths[0].Id", "57"), ("auths[0].R", "true"), ("auths[1].AuthBy", "0"), ("auths[1].Id", "58"), ("auths[1].R", "true") };
+        (string, string)[] both = { ("auths[0].AuthBy", "0"), ("auths[0].Id", menus.Id.ToString()), ("auths[0].R", "true"), ("auths[1].AuthBy", "0"), ("auths[1].Id", desks.Id.ToString()), ("auths[1].R", "true") };
         await Grant(c, tmp.RtId, both);
         var right = await WebApp.Post(c, "/api/Module/SaveQryAuth", both.Prepend(("id", id)).ToArray());
         Assert.True(0 == (int)right["ret"], right.ToString());
@@ -121,11 +126,11 @@ public class WebFormTests : IClassFixture<WebApp>
         Assert.True(tmps.UpdatePropMakeWeb(tmp.RtId, true), tmps.ErrDescription); // as the designer's save of its web page
         var style = await WebApp.Post(c, "/api/MbForm/GetInventoryStyle", ("rtId", tmp.RtId));
         Assert.True(0 == (int)style["ret"], style.ToString());
-        var eve = await _app.LoggedIn(57, "eve");
-        var menu = await WebApp.Post(eve, "/api/Form/GetTempMenus");
+        var asEve = await _app.LoggedIn(eve, "eve");
+        var menu = await WebApp.Post(asEve, "/api/Form/GetTempMenus");
         var ids = menu["data"]?["tree"]?.SelectMany(m => m["children"]).Select(m => (string)m["id"]).ToArray();
         Assert.True(ids != null && ids.Count(x => x == tmp.RtId) == 1 && ids.Count(x => x == id) == 1, menu.ToString());
-        var desk = await WebApp.Post(eve, "/api/Mb/GetDesk");
+        var desk = await WebApp.Post(asEve, "/api/Mb/GetDesk");
         Assert.True(0 == (int)desk["ret"] && desk["data"]["desk"]["sub"].SelectMany(b => b["sub"]).Any(f => (string)f["rtId"] == tmp.RtId), desk.ToString());
     }
 
@@ -198,7 +203,7 @@ public class WebFormTests : IClassFixture<WebApp>
         await Import(c, vendors.RtId, vt, "Vendors", new[] { new[] { "VCode", "Name", "Region", "Phone" }, new[] { "V1", "Acme", "North", "555-0101" },
             new[] { "V2", "Bolt Co", "South", "555-0202" }, new[] { "V3", "Crane", "West", "555-0303" } });
         var tmp = CaseEngineTests.NewTmp(st, out ESRtTable pt, null, "Purchase", Fld("Part"), Fld("Count", type: "int"), Fld("Price", type: "int"), Fld("VCode", true), Fld("Region"));
-        TestDb.Scalar("es_web", $"insert into esapp1.ES_Acl (ObjId, RtId, UserId, R, Oper) values ({tmp.ObjId}, '{tmp.RtId}', 1, 1, 1)");
+        await Grant(c, tmp.RtId, ("auths[0].AuthBy", "1"), ("auths[0].Id", "1"), ("auths[0].R", "true"));
         string tid = pt.Id.ToString();
         foreach (var (name, expr, conds) in new[] { ("VPhone", "Vendors.Phone", new[] { "VCode" }), ("VName", "Vendors.Name", new[] { "VCode", "Region" }) })
         {
