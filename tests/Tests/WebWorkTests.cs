@@ -289,7 +289,9 @@ public class WebWorkTests : IClassFixture<WebApp>
 
     /// <summary>A case of a flow "Fill" -> "Check1" (Branch1) and "Check2" (Branch2), parallel steps, -> a joint -> "Release" (the
     /// Admin), saved as the web designer saves it (SaveFlow): with Branch1's step sent on (DoWis) the case waits at the joint,
-    /// and it goes on to Release only after Branch2's.</summary>
+    /// and it goes on to Release only after Branch2's. Branches of more than one step (issue 71): "Start" -> "PathX" (ravi) ->
+    /// "PathX2" (xena) and "PathY" (sana) -> a joint -> "Wrap" (gus): in each order of the three steps, gus has the case's Wrap
+    /// only after the last of them.</summary>
     [Fact]
     public async Task ParallelBranchesJoinBeforeTheNextStep()
     {
@@ -297,36 +299,63 @@ public class WebWorkTests : IClassFixture<WebApp>
         var st = AsAdmin();
         int b1 = NewUser(st, "Branch1"), b2 = NewUser(st, "Branch2");
         cTmp tmp = CaseEngineTests.NewTmp(st, out _, name: "Joins");
-        var wf = new cWorkflow { RtId = tmp.RtId, PName = "Joins flow" };
-        wf.AddTask(new cWfTask { TName = "Fill", ShapeName = "t1", TType = CESEnum_wfTaskType.startTask });
-        foreach (string name in new[] { "Check1", "Check2" })
+        cWfTask Step(string name, string shape, int uid)
         {
-            var check = new cWfTask { TName = name, ShapeName = name, TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.parallel };
-            check.Auth.AuthType = CESEnum_wfAuthType.Assign;
-            wf.AddTask(check);
-            wf.AddRoute(new cWfLink { ShapeName = "l" + name, FromTaskName = "Fill", ToTaskName = name });
-            wf.AddRoute(new cWfLink { ShapeName = "j" + name, FromTaskName = name, ToTaskName = "Join" });
+            var step = new cWfTask { TName = name, ShapeName = shape, TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive };
+            step.Auth.AuthType = CESEnum_wfAuthType.InAuthScopes;
+            step.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.User, UserIds = uid.ToString() });
+            return step;
         }
-        wf.AddTask(new cWfTask { TName = "Join", ShapeName = "t3", TType = CESEnum_wfTaskType.JointTask });
-        var release = new cWfTask { TName = "Release", ShapeName = "t4", TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.Exclusive };
-        release.Auth.AuthType = CESEnum_wfAuthType.InAuthScopes;
-        release.Auth.Scopes.Add(new CESType_wftAuthScope { ScopeType = CESEnum_wfScopeType.User, UserIds = "1" });
-        wf.AddTask(release);
-        wf.AddRoute(new cWfLink { ShapeName = "l3", FromTaskName = "Join", ToTaskName = "Release" });
-        int[] tIds = await SaveFlow(c, wf, "Check1", "Check2");
+        // A flow of t saved as the designer saves it: start -> the parallel steps branches (their users given at the start), the steps
+        // more, the joint join -> next, linked also by routes; returns the branches' ids.
+        async Task<int[]> Flow(cTmp t, string start, string[] branches, string join, cWfTask next, (string, string)[] routes, params cWfTask[] more)
+        {
+            var wf = new cWorkflow { RtId = t.RtId, PName = t.RtName + " flow" };
+            wf.AddTask(new cWfTask { TName = start, ShapeName = "t1", TType = CESEnum_wfTaskType.startTask });
+            foreach (string name in branches)
+            {
+                var check = new cWfTask { TName = name, ShapeName = name, TType = CESEnum_wfTaskType.normalTask, Flag = CESEnum_wftaskCoManner.parallel };
+                check.Auth.AuthType = CESEnum_wfAuthType.Assign;
+                wf.AddTask(check);
+                wf.AddRoute(new cWfLink { ShapeName = "l" + name, FromTaskName = start, ToTaskName = name });
+            }
+            wf.AddTask(new cWfTask { TName = join, ShapeName = "t3", TType = CESEnum_wfTaskType.JointTask });
+            foreach (cWfTask task in more.Append(next))
+                wf.AddTask(task);
+            foreach (var (from, to) in routes.Append((join, next.TName)))
+                wf.AddRoute(new cWfLink { ShapeName = from + to, FromTaskName = from, ToTaskName = to });
+            return await SaveFlow(c, wf, branches);
+        }
+        int[] tIds = await Flow(tmp, "Fill", new[] { "Check1", "Check2" }, "Join", Step("Release", "t4", 1), new[] { ("Check1", "Join"), ("Check2", "Join") });
         CaseEngineTests.StartCase(AsAdmin(), tmp.RtId, $"{tIds[0]}-{b1}|{tIds[1]}-{b2}", out _);
 
-        async Task Branch(int uid, string login)
+        async Task Branch(int uid, string login, string rtId)
         {
             var u = await _app.LoggedIn(uid, login);
             var item = Rows(await WebApp.Post(u, "/api/Wi/GetTodo")).Single();
-            Ok(await WebApp.Post(u, "/api/Wi/DoWis", ("dowi.RtId", tmp.RtId), ("dowi.Items[0].RcId", (string)item["_rcId"]), ("dowi.Items[0].WiId", (string)item["_wiId"])));
+            Ok(await WebApp.Post(u, "/api/Wi/DoWis", ("dowi.RtId", rtId), ("dowi.Items[0].RcId", (string)item["_rcId"]), ("dowi.Items[0].WiId", (string)item["_wiId"])));
         }
-        async Task<bool> Released() => Rows(await WebApp.Post(await _app.LoggedIn(), "/api/Wi/GetTodo")).Any(r => (string)r["tname"] == "Release");
-        await Branch(b1, "Branch1");
-        Assert.False(await Released());
-        await Branch(b2, "Branch2");
-        Assert.True(await Released());
+        async Task<int> Todos(int uid, string login, string tName) => Rows(await WebApp.Post(await _app.LoggedIn(uid, login), "/api/Wi/GetTodo")).Count(r => (string)r["tname"] == tName);
+        await Branch(b1, "Branch1", tmp.RtId);
+        Assert.Equal(0, await Todos(1, "Admin", "Release"));
+        await Branch(b2, "Branch2", tmp.RtId);
+        Assert.Equal(1, await Todos(1, "Admin", "Release"));
+
+        var ids = new[] { "ravi", "xena", "sana", "gus" }.ToDictionary(n => n, n => NewUser(st, n));
+        cTmp paths = CaseEngineTests.NewTmp(st, out _, name: "Paths");
+        tIds = await Flow(paths, "Start", new[] { "PathX", "PathY" }, "Merge", Step("Wrap", "t4", ids["gus"]),
+            new[] { ("PathX", "PathX2"), ("PathX2", "Merge"), ("PathY", "Merge") }, Step("PathX2", "t2", ids["xena"]));
+        int wraps = 0;
+        foreach (string[] order in new[] { new[] { "ravi", "sana", "xena" }, new[] { "sana", "ravi", "xena" }, new[] { "ravi", "xena", "sana" } })
+        {
+            CaseEngineTests.StartCase(AsAdmin(), paths.RtId, $"{tIds[0]}-{ids["ravi"]}|{tIds[1]}-{ids["sana"]}", out _);
+            foreach (string login in order)
+            {
+                Assert.Equal(wraps, await Todos(ids["gus"], "gus", "Wrap"));
+                await Branch(ids[login], login, paths.RtId);
+            }
+            Assert.Equal(++wraps, await Todos(ids["gus"], "gus", "Wrap"));
+        }
     }
 
     /// <summary>A case at its step "Check" on Client, who made Agent his agent (User/SaveAgent: until revoked, all templates): working

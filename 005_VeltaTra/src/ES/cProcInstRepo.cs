@@ -776,11 +776,14 @@ using System.Text.RegularExpressions;
             {
                 newWiId = nWi.WiId;
                 // The branch is added only when it is not already listed, so the same item is not
-                // recorded twice.
+                // recorded twice. A listed branch is already among the finished (_GetVirtualWis), and
+                // _CheckJointOk counts the arriving branch, so it is taken off here.
                 if (!Pubfunc.f_itemExists(prevWiId, nWi.SubWiIds))
                 {
                     m_oWiRepo.AddSubWi2Group_(ref nWi, prevWiId);
                 }
+                else
+                    nWi.SubWiFinishedNum--;
             }
             m_oWiRepo._CheckJointOk(opUser, wft, nWi, ref nextTIds, ref wf, kk);
 
