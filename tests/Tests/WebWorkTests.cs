@@ -597,6 +597,76 @@ public class WebWorkTests : IClassFixture<WebApp>
         Directory.Delete(tmp, true);
     }
 
+    /// <summary>A repository saved (SaveRepo, ids past 80 or 90, which no other test here takes), the Admin its manager; returns its root folder's id.</summary>
+    async Task<string> NewRepo(HttpClient c, string name, int fromId)
+    {
+        TestDb.Scalar("es_web", $"update esapp1.ES_SysId set MaxId = {fromId} where IdName in (44, 48)");
+        var repo = Ok(await WebApp.Post(c, "/api/DM/SaveRepo", ("repoId", "0"), ("server", "127.0.0.1"), ("port", "8888"), ("name", name),
+            ("phypath", "/dm/" + name), ("HistoryAll", "true")))["data"];
+        Ok(await WebApp.Post(c, "/api/DM/SetRepoAdmin", ("repoId", (string)repo["id"]), ("userIds", "1")));
+        return (string)repo["fid"];
+    }
+
+    /// <summary>Repository Quarry, its root folder granted R and C to the role Blasters (SaveDMFolderAcl), the sub-folders Blasting and
+    /// Fuses inheriting: vik, saved in the role (ESRoleRepo), has the three in his tree (GetFolders), lists Blasting's document
+    /// (GetDocs) and adds one to Fuses (UploadNew, AddFile).</summary>
+    [Fact]
+    public async Task AFolderGrantedToARoleIsTheRightOfTheRolesUsers()
+    {
+        string tmp = Path.Combine(Path.GetTempPath(), "web-dmrole-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", tmp);
+        var c = await _app.LoggedIn();
+        string quarry = await NewRepo(c, "Quarry", 80);
+        string blasting = (string)Ok(await WebApp.Post(c, "/api/DM/CreateFolder", ("fid", quarry), ("folderName", "Blasting")))["data"]["id"];
+        string fuses = (string)Ok(await WebApp.Post(c, "/api/DM/CreateFolder", ("fid", quarry), ("folderName", "Fuses")))["data"]["id"];
+        var st = AsAdmin();
+        int vik = NewUser(st, "vik");
+        var roles = new VELTATRA.ESRoleRepo();
+        roles.Connect(st);
+        var role = new GARNEDOR.VeltaTra.ESRole { Name = "Blasters" };
+        role.Users.Add(new GARNEDOR.VeltaTra.ESRoleUser { UserId = vik });
+        Assert.True(roles.Save(role), roles.ErrDescription);
+        string grant = $"[{{\"UserOrRole\":0,\"RoleId\":{role.Id},\"R\":true,\"C\":true,\"DeptIds\":\"\"}}]";
+        Ok(await WebApp.Post(c, "/api/DM/SaveDMFolderAcl", ("fid", quarry), ("isInheritance", "false"), ("auth", grant)));
+        Ok(await PostFile(c, "/api/DM/UploadNew", "charges", ("fid", blasting)));
+        string docId = (string)Ok(await WebApp.Post(c, "/api/DM/AddFile", ("fid", blasting), ("fn", "spec.txt"), ("type", "0"), ("name", "Charges"), ("chkout", "false")))["data"]["docId"];
+
+        c = await _app.LoggedIn(vik, "vik");
+        var tree = Ok(await WebApp.Post(c, "/api/DM/GetFolders"))["data"]["treeData"];
+        Assert.All(new[] { quarry, blasting, fuses }, id => Assert.Contains(tree, f => (string)f["id"] == id));
+        Assert.Contains(Ok(await WebApp.Post(c, "/api/DM/GetDocs", ("fid", blasting), ("subDir", "0"), ("pageId", "1"), ("pageSize", "10")))["data"]["docs"], d => (string)d["id"] == docId);
+        Ok(await PostFile(c, "/api/DM/UploadNew", "fuse list", ("fid", fuses)));
+        Ok(await WebApp.Post(c, "/api/DM/AddFile", ("fid", fuses), ("fn", "spec.txt"), ("type", "0"), ("name", "Fuse list"), ("chkout", "false")));
+        Directory.Delete(tmp, true);
+    }
+
+    /// <summary>Repository Kilns: glazes (spec.txt) checked in twice, then renamed glaze-book.csv (RenameDoc): from another session,
+    /// Open of version 1 and of 2 gives each version's content under its own name, and SaveAs of version 1 its content.</summary>
+    [Fact]
+    public async Task AVersionFromBeforeARenameOpensAndIsSavedAs()
+    {
+        string tmp = Path.Combine(Path.GetTempPath(), "web-dmver-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", tmp);
+        var c = await _app.LoggedIn();
+        string kilns = await NewRepo(c, "Kilns", 90);
+        Ok(await PostFile(c, "/api/DM/UploadNew", "celadon", ("fid", kilns)));
+        string docId = (string)Ok(await WebApp.Post(c, "/api/DM/AddFile", ("fid", kilns), ("fn", "spec.txt"), ("type", "0"), ("name", "Glazes"), ("chkout", "false")))["data"]["docId"];
+        Ok(await WebApp.Post(c, "/api/DM/CheckOut", ("docId", docId)));
+        Ok(await PostFile(c, "/api/DM/Upload", "celadon, tenmoku", ("docId", docId)));
+        Ok(await WebApp.Post(c, "/api/DM/CheckIn", ("docId", docId), ("mark", "tenmoku"), ("kc", "false")));
+        Ok(await WebApp.Post(c, "/api/DM/RenameDoc", ("list[0].DocId", docId), ("list[0].DocName", "Glazes"), ("list[0].FilenameUser", "glaze-book.csv")));
+
+        c = await _app.LoggedIn();
+        foreach (var (ver, text) in new[] { (1, "celadon"), (2, "celadon, tenmoku") })
+        {
+            var opened = await c.PostAsync($"/api/DM/Open?docId={docId}&ver={ver}", null);
+            Assert.Equal((text, "spec.txt"), (await opened.Content.ReadAsStringAsync(), opened.Content.Headers.ContentDisposition?.FileName));
+        }
+        var saved = Ok(await WebApp.Post(c, "/api/DM/SaveAs", ("ids[0]", docId), ("ver", "1")));
+        Assert.Equal("celadon", new StreamReader(await WebFormTests.Exported(c, (string)saved["data"]["token"])).ReadToEnd());
+        Directory.Delete(tmp, true);
+    }
+
     [Fact]
     public async Task ASharedFolderGrantedToTheUserIsListedAndBrowsed()
     {

@@ -487,11 +487,12 @@ namespace EsWeb.Controllers
             }
             else
             {
-                if (!r.DownloadFile(docId, ver, sesWorkDir))
+                string fileName = "";
+                if (!r.DownloadFile(docId, ver, sesWorkDir, ref fileName))
                 {
                     EchoError(r.ErrNumber, r.ErrDescription);
                 }
-                tempFileName = sesWorkDir + Path.DirectorySeparatorChar + doc.FilenameUser;
+                tempFileName = sesWorkDir + Path.DirectorySeparatorChar + fileName;
             }
 
             if (forMb)
@@ -2940,12 +2941,12 @@ namespace EsWeb.Controllers
                             throw new FileNotFoundException();
                         }
 
-                        string fullFilePath = "";
-                        if (!dr.DownloadFile(doc.DocId, ver, GetWorkDir()))
+                        string fullFilePath = "", fileName = "";
+                        if (!dr.DownloadFile(doc.DocId, ver, GetWorkDir(), ref fileName))
                         {
                             EchoError(dr.ErrNumber, dr.ErrDescription);
                         }
-                        fullFilePath = GetWorkDir() + Path.DirectorySeparatorChar + doc.FilenameUser;
+                        fullFilePath = GetWorkDir() + Path.DirectorySeparatorChar + fileName;
 
                         Util.SaveFile(Cache, null, Path.GetFileName(fullFilePath), "application/octet-stream", tk, 100, "", "", fullFilePath);
                         wait.Set();

@@ -729,7 +729,7 @@ namespace DataModel
         /// <summary>
         /// 下载文档
         /// </summary>
-        public bool DownloadFile(int docId,int revision, string localFolder)
+        public bool DownloadFile(int docId,int revision, string localFolder, ref string fileName)
         {
             try
             {
@@ -758,6 +758,7 @@ namespace DataModel
                     string curServer = rsLowner.get_fieldsText("SERVER");
                     int curPort = rsLowner.get_fieldsInt("PORT");
                     string curFileNameUser = rsLowner.get_fieldsText("FILENAME_USER");
+                    fileName = curFileNameUser;
                     string curWinUser = rsLowner.get_fieldsText("WinUser");
                     string curWinPwd = rsLowner.get_fieldsText("WinUserPWd");
                     // PHYURL begins with a backslash, as MakeRelativeUrl builds it, so joining it

@@ -237,7 +237,8 @@ select f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f
   case when max(mg.USER_ID) is not null then 1 else coalesce(max(a.SaveAs), 0) end as SaveAs,
   case when max(mg.USER_ID) is not null then 1 else coalesce(max(a.OnlineR), 0) end as OnlineR
 from ES_DMFOLDER f cross join ES_User u
-  left join ES_v_dmauth_all a on a.FOLDER_ID = f.FOLDER_ID and a.USER_OR_ROLE = 1 and a.USER_ID = u.UserId
+  left join ES_UserRole ur on ur.UserId = u.UserId
+  left join ES_v_dmauth_all a on a.FOLDER_ID = f.FOLDER_ID and (a.USER_OR_ROLE = 1 and a.USER_ID = u.UserId or a.USER_OR_ROLE = 0 and a.ROLE_ID = ur.RoleId)
   left join ES_DMMANAGE mg on mg.REPOSITORY_ID = f.REPOSITORY_ID and mg.USER_ID = u.UserId
 group by f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f.FOLDER_LEVEL, f.INHERIT_SUPER, f.REPOSITORY_ID, u.UserId
 ;
