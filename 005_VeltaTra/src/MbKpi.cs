@@ -297,12 +297,12 @@ public class MbKpi : BOItem
             }
         }
 
-        // The query's own data filter is joined to the KPI filter with "并且". If the KPI has no
-        // filter, the data filter is used alone.
+        // The query's own data filter is joined to the KPI filter with "并且", each in brackets. If the
+        // KPI has no filter, the data filter is used alone.
         if (this.IsStdQry && !string.IsNullOrEmpty(dataFilter))
         {
-            string filterCond= ruleQry.FilterCond;
-            Pubfunc.f_appItemToList(dataFilter, ref filterCond, " " + ResourceExternal.LoadResString(6306,"并且")+" ");
+            string filterCond = string.IsNullOrEmpty(ruleQry.FilterCond) ? "" : "(" + ruleQry.FilterCond + ")";
+            Pubfunc.f_appItemToList("(" + dataFilter + ")", ref filterCond, " " + ResourceExternal.LoadResString(6306,"并且")+" ");
             ruleQry.FilterCond = filterCond;
         }
 

@@ -52,6 +52,19 @@ public class MobileDesignTests
         return (c, tmp.RtId, rtt);
     }
 
+    /// <summary>The designer's client and a template name (Item, Qty and the date field day) with a case of each of cases (saved
+    /// through cESM).</summary>
+    async Task<(HttpClient c, VeltaTra.cTmp tmp, ESRtTable rtt)> Dated(string name, string day, params (string item, int qty, DateTime day)[] cases)
+    {
+        var c = await Designer();
+        var st = _app.St;
+        (st.loginInfo.userId, st.loginInfo.userName) = (1, "Admin");
+        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, name: name, more: new ESRtField { Name = day, RealName = day, BaseType = CESEnum_BaseType.esBaseTypeDate });
+        foreach (var (item, qty, d) in cases)
+            CaseEngineTests.SaveCase(st, tmp, rtt, name + qty, item, qty, d);
+        return (c, tmp, rtt);
+    }
+
     /// <summary>The layouts saved are previewed (PreviewForm) with their items as stored (ES_MbRangeItem, its UpdTime a
     /// timestamp) and each item's base type, label and style from its template field (ES_v_MbRangeItem), under the
     /// template's name and the fill-in user's (ES_v_MbFunc); task 91's preview is its own layout (ES_v_MbScenario's TId).
@@ -148,13 +161,8 @@ public class MobileDesignTests
     [Fact]
     public async Task AKpiGivesItsValuesPreviewedAndSaved()
     {
-        var c = await Designer();
-        var st = _app.St;
-        (st.loginInfo.userId, st.loginInfo.userName) = (1, "Admin");
-        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, name: "Taproom", more: new ESRtField { Name = "Day", RealName = "Day", BaseType = CESEnum_BaseType.esBaseTypeDate });
         DateTime now = DateTime.Today, ago = now.AddYears(-1), ago2 = now.AddYears(-2);
-        foreach (var (item, qty, day) in new[] { ("Ale", 3, now), ("Lager", 5, now), ("Lager", 7, ago), ("Mead", 10, ago2) })
-            CaseEngineTests.SaveCase(st, tmp, rtt, "kpi" + qty, item, qty, day);
+        var (c, tmp, rtt) = await Dated("Taproom", "Day", ("Ale", 3, now), ("Lager", 5, now), ("Lager", 7, ago), ("Mead", 10, ago2));
         JObject Fld(int i, string key, string value) => new JObject { ["dtName"] = "Taproom", ["fldLongId"] = rtt.DtId + "." + rtt.Fields[i].BaseFldId,
             ["fullName"] = "Taproom." + rtt.Fields[i].Name, [key] = value };
         async Task<string> Kpi(JObject stat, JObject grp = null, string scope = "all")
@@ -184,6 +192,29 @@ public class MobileDesignTests
         Assert.Equal($"{ago2.Year} 10;{ago.Year} 7;{now.Year} 8", await Kpi(Fld(1, "op", "sum"), Fld(2, "tmCycle", "y")));
         foreach (string scope in new[] { "y", "q", "m", "w", "d" })
             Assert.Equal("Ale 3;Lager 5", await Kpi(Fld(1, "op", "sum"), Fld(0, "tmCycle", ""), scope));
+    }
+
+    /// <summary>A KPI (issue 70.3) on the query VineQry70 of Vineyard70 (Merlot 4 and 12 picked in 2026, Gamay 5 and 20 and
+    /// Syrah 6 in 2020), whose own filter keeps Qty 3 to 10, with a KPI filter holding 或者 (picked in 2026 or Gamay): Qty
+    /// summed by Item (GetKpi of the KPI saved) takes the rows both filters keep, Gamay 5 and Merlot 4.</summary>
+    [Fact]
+    public async Task AKpiOnAFilteredQueryKeepsBothFilters()
+    {
+        DateTime y2026 = new DateTime(2026, 9, 1), y2020 = new DateTime(2020, 9, 1);
+        var (c, _, rtt) = await Dated("Vineyard70", "Picked", ("Merlot", 4, y2026), ("Merlot", 12, y2026), ("Gamay", 5, y2020), ("Gamay", 20, y2020), ("Syrah", 6, y2020));
+        string t = "tbls[t" + rtt.DtId + "].Flds[";
+        var qry = await WebApp.Post(c, "/api/Module/SaveQry", ("name", "VineQry70"), ("no", "VQ70"), ("parent", "0"), ("ds.DtId", rtt.DtId.ToString()), ("ds.DtName", "Vineyard70"),
+            ("ds.DtFilter", "Vineyard70.Qty 介于 3 并且 10"), (t + "0].FldId", rtt.Fields[0].BaseFldId.ToString()), (t + "0].FldName", "Item"), (t + "0].BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()),
+            (t + "1].FldId", rtt.Fields[1].BaseFldId.ToString()), (t + "1].FldName", "Qty"), (t + "1].BaseType", ((int)CESEnum_BaseType.esBaseTypeNum).ToString()));
+        Assert.True(0 == (int)qry["ret"], qry.ToString());
+        JObject Fld(int i, string key, string value) => new JObject { ["dtName"] = "Vineyard70", ["fldLongId"] = rtt.DtId + "." + rtt.Fields[i].BaseFldId,
+            ["fullName"] = "Vineyard70." + rtt.Fields[i].Name, [key] = value };
+        var kpi = new JObject { ["chart"] = "bar", ["rtId"] = (string)qry["data"]["id"], ["name"] = "K70", ["dts"] = "Vineyard70", ["dataScope"] = "cond",
+            ["filterSpec"] = "年份值(Vineyard70.Picked) = 2026 或者 Vineyard70.Item = 'Gamay'", ["targets"] = new JArray(Fld(1, "op", "sum")), ["grpFlds"] = new JArray(Fld(0, "tmCycle", "")) };
+        var saved = await WebApp.Post(c, "/api/MbFunc/SaveKpi", ("saveToDb", "1"), ("PostStr", kpi.ToString()));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var values = await WebApp.Post(c, "/api/MbFunc/GetKpi", ("kPId", (string)saved["data"]["id"]));
+        Assert.True("Gamay 5;Merlot 4" == string.Join(";", values["data"]["data"].Skip(1).Select(v => string.Join(" ", v.Select(x => (string)x))).Order()), values.ToString());
     }
 
     /// <summary>The Admin acting for a user who made him his agent (Mb/AgentLogin with the user's id) and back (id 0) has

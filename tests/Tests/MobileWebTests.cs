@@ -169,6 +169,42 @@ public class MobileWebTests
         Assert.Equal($"{pear} Pear", await Listed());
     }
 
+    /// <summary>A picture and a file put into the fields of a new mobile case (issue 70.4; MbForm/UploadFile of gate.png into Gate,
+    /// route.txt into Route, behind the template permit as the others) are saved with it: each field holds the number of its
+    /// stored file (ES_CasePic, ES_CaseLink, the file's bytes kept under its name), and the case opened (ShowForm) shows them,
+    /// the picture served byte for byte (File/GetPic).</summary>
+    [Fact]
+    public async Task APictureAndAFileOfAMobileCaseAreSavedAndOpened()
+    {
+        var c = await _app.LoggedIn();
+        var st = AsAdmin();
+        var tmp = new WebCaseMoreTests(_app).Tmp("VineGate70", out ESRtTable rtt, out _, new ESCore.ESRtField { Name = "Gate", RealName = "Gate", BaseType = CESEnum_BaseType.esBaseTypePic, L = 100 },
+            new ESCore.ESRtField { Name = "Route", RealName = "Route", BaseType = CESEnum_BaseType.esBaseTypeLink, L = 100 });
+        Ok(await WebApp.Post(c, "/api/MbForm/GetInventoryStyle", ("rtId", tmp.RtId)));
+        var form = await Permitted(c, "/api/MbForm/NewForm", ("rtId", tmp.RtId));
+        string kk = (string)form["pages"][0]["formKey"], rcId = (string)form["rcId"];
+        var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 7, 0, 7 };
+        var txt = System.Text.Encoding.ASCII.GetBytes("north gate, then the east row");
+        foreach (var (bytes, name, fld) in new[] { (png, "gate.png", 2), (txt, "route.txt", 3) })
+        {
+            var up = new System.Net.Http.MultipartFormDataContent { { new System.Net.Http.ByteArrayContent(bytes), "file", name } };
+            foreach (var (k, v) in new[] { ("kk", kk), ("rtfId", rtt.Fields[fld].Id.ToString()), ("rowIndex", "0") })
+                up.Add(new System.Net.Http.StringContent(v), k);
+            Ok(JObject.Parse(await (await c.PostAsync("/api/MbForm/UploadFile", up)).Content.ReadAsStringAsync()));
+        }
+        Ok(await WebApp.Post(c, "/api/MbForm/SaveForm", ("kk", kk), ("F" + rtt.Fields[0].Id, "Row 7"), ("F" + rtt.Fields[1].Id, "3")));
+        Ok(await WebApp.Post(c, "/api/MbForm/CloseForm", ("lastKK", kk)));
+        string pic = (string)TestDb.Scalar("es_web", $"select PicNo from esapp1.ES_CasePic where RcId = '{rcId}'");
+        string link = (string)TestDb.Scalar("es_web", $"select LinkNo from esapp1.ES_CaseLink where RcId = '{rcId}'");
+        Assert.Equal($"{pic} {link}", "" + TestDb.Scalar("es_web", $"select gate || ' ' || route from esapp1.vinegate70 where ExcelServerRcId = '{rcId}'"));
+
+        var opened = await Permitted(c, "/api/MbForm/ShowForm", ("rtId", tmp.RtId), ("rcId", rcId), ("op", "0"), ("u", "1"));
+        Assert.Equal($"Row 7|3|{pic}|{link}", string.Join("|", opened["pages"][0]["ranges"][0]["items"].Select(i => (string)i["v"])));
+        var shown = Ok(await WebApp.Post(c, "/api/File/GetPic", ("no", pic), ("tk", EsWeb::EsWeb.Util.Md5(pic + st.loginInfo.sesId))));
+        Assert.Equal(png, await c.GetByteArrayAsync("/" + (string)shown["path"]));
+        Assert.Equal(txt, (byte[])TestDb.Scalar("es_web", $"select Data from esapp1.ES_CaseLink where LinkNo = '{link}' and FileName = 'route.txt'"));
+    }
+
     /// <summary>A case of a template with a flow "Fill" -> "Check" (user MbB) filled on the mobile (behind the template permit) and
     /// sent on: SaveForm names the next step, and with its user chosen sends the case on; it is in MbB's mobile to-do (TodoSummary,
     /// TodoList) and opens there from the list's address (ShowForm with the work item) with its values.</summary>

@@ -118,9 +118,10 @@ namespace EsWeb.Models
             int r = 0, c = 0;
             innerBook.GetRCByFldId(book.xlTables, rttId, rtfId, index, ref r, ref c);
             XlTable tab = book.xlTables.Tables.First(t => t.TabId == rttId);
-            int sh = tab.Fld(XlField.MakeLocalName(rtfId)).Rng.sheetIdx;
+            int sh = tab.Fld(XlField.MakeLocalName(rtfId)).Rng.sheetIdx - 1;
             string name = string.IsNullOrEmpty(displayName) ? Path.GetFileName(path) : displayName;
             book.UpdateFile(fld.BaseType == CESEnum_BaseType.图像 ? "pic" : "file", sh, r - 1, c - 1, name, path, name);
+            SetFldValue(name, rtfId, index);
             return book.ErrNumber == 0;
         }
     
