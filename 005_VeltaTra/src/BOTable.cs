@@ -903,14 +903,17 @@ public class BOTable : BaseDBOperator
                     throw new ESDBException(m_oDba.errDescription);
                 }
             }
+            int ret;
             if (useTrans != -1)
             {               
-                m_oDba.UpdateTable(TableName, cols, whereParas, Db, "", useTrans);
+                ret = m_oDba.UpdateTable(TableName, cols, whereParas, Db, "", useTrans);
             }
             else
             {
-                m_oDba.UpdateTable(TableName, cols, whereParas, Db, "", 1);                
+                ret = m_oDba.UpdateTable(TableName, cols, whereParas, Db, "", 1);                
             }
+            if (ret != 0)
+                throw new ESDBException(m_oDba.errDescription);
 
             return CommitTrans(ref bStartTrans);
         }
@@ -963,7 +966,8 @@ public class BOTable : BaseDBOperator
             }
             if (cols.count > 0)
             {
-                m_oDba.UpdateTable(TableName, cols, whereParas, Db, "", 1);
+                if (m_oDba.UpdateTable(TableName, cols, whereParas, Db, "", 1) != 0)
+                    throw new ESDBException(m_oDba.errDescription);
             }
 
             CommitTrans(ref needEndTrans);

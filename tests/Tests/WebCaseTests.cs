@@ -321,6 +321,22 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         return (kk, rcId, local, book);
     }
 
+    /// <summary>A saved case of tmp, its form closed, opened as RepCase/CaseOpen opens it behind the template permit (cESM.MarkOpen and
+    /// CaseOpen in the session's local store), its book kept with vals as the open shows them: its kk.</summary>
+    internal static string Opened(ref CESTypeConnState st, VeltaTra.cTmp tmp, string css, string rcId, int flds, params string[] vals)
+    {
+        st.webLocalDBKey = st.loginInfo.sesId + " " + st.db; // the session's local store, as the login leaves it
+        var local = localDB.NewDB(st);
+        var esm = new cESM();
+        esm.Connect(st, "", st.webLocalDBKey);
+        bool readOnly = false;
+        Assert.True(esm.MarkOpen(rcId, "", false, ref readOnly), esm.ErrDescription);
+        var opened = new cOpenResult();
+        Assert.True(esm.CaseOpen(ref opened, rcId, false), esm.ErrDescription);
+        WebCaseFillTests.Keep(st, tmp.RtId, css, opened.kk, rcId, opened.fileName, false, local, flds, vals);
+        return opened.kk;
+    }
+
     /// <summary>RepCase/CaseOpen stops at the template permit; behind it (the case of cESM.CaseOpen in the session's
     /// local store, its book kept) the quantity changed and saved again updates the case's row.</summary>
     [Fact]
@@ -336,17 +352,10 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         var refused = await WebApp.Post(c, "/api/RepCase/CaseOpen", ("rcId", rcId));
         Assert.True(0 != (int)refused["ret"], refused.ToString());
 
-        st.webLocalDBKey = st.loginInfo.sesId + " " + st.db; // the session's local store, as the login leaves it
-        var local = localDB.NewDB(st);
-        esm.Connect(st, "", st.webLocalDBKey);
-        bool readOnly = false;
-        Assert.True(esm.MarkOpen(rcId, "", false, ref readOnly), esm.ErrDescription);
-        var opened = new cOpenResult();
-        Assert.True(esm.CaseOpen(ref opened, rcId, false), esm.ErrDescription);
-        WebCaseFillTests.Keep(st, tmp.RtId, css, opened.kk, rcId, opened.fileName, false, local, 2, "Pen", "3"); // as the open shows them
-        var verified = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", opened.kk), ("data", "[{\"t\":0,\"r\":1,\"c\":1,\"v\":\"5\"}]"));
+        string kk = Opened(ref st, tmp, css, rcId, 2, "Pen", "3");
+        var verified = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", "[{\"t\":0,\"r\":1,\"c\":1,\"v\":\"5\"}]"));
         Assert.True(0 == (int)verified["ret"], verified.ToString());
-        var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", opened.kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
+        var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
         Assert.True(0 == (int)saved["ret"], saved.ToString());
         Assert.Equal("Pen 5", TestDb.Scalar("es_web", "select string_agg(item || ' ' || qty::float, ',') from esapp1.again"));
     }
@@ -969,5 +978,77 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
             Assert.Equal((hides, locks), (opened.hideFlds, opened.lockFlds));
             Assert.True(esm.CheckIn(rcId, ""), esm.ErrDescription);
         }
+    }
+
+    /// <summary>A change the database refuses (issue 70.1): the opened Roster70 case of B-702 (MarkOpen, CaseOpen behind the template permit),
+    /// its Badge (a unique index, Component/SaveDtIndex) changed to B-701, which another case holds, is refused by RepCase/CaseSave with the
+    /// database's error and keeps B-702 (BOTable.UpdateByFilter); a computed field of Roster70 renamed (TmpDesign/SaveAttchComputeField) past
+    /// its column's 100 characters is refused with the database's error and keeps its name (BOTable.Update2DB).</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AChangeTheDatabaseRefusesIsNotAnsweredAsSaved()
+    {
+        var st = _app.St;
+        var tmp = Tmp("Roster70", out ESRtTable rtt, out string css, new ESCore.ESRtField { Name = "Badge", RealName = "Badge", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 });
+        var c = await _app.LoggedIn();
+        var idx = await WebApp.Post(c, "/api/Component/SaveDtIndex", ("id", rtt.DtId.ToString()), ("list[0].Id", "0"), ("list[0].Name", "IX_Roster70"), ("list[0].IsUnique", "true"),
+            ("list[0].IdxFlds[0].FldId", rtt.Fields[2].BaseFldId.ToString()), ("list[0].IdxFlds[0].OrderBy", ((int)CESEnum_OrdType.eOrderByAsc).ToString()));
+        Assert.True(0 == (int)idx["ret"], idx.ToString());
+        await Saved(c, tmp, css, 3, (1, 0, "Even"), (1, 2, "B-701"));
+        string rcId = await Saved(c, tmp, css, 3, (1, 0, "Odd"), (1, 2, "B-702"));
+        var esm = new cESM();
+        esm.Connect(st);
+        Assert.True(esm.CheckIn(rcId, ""), esm.ErrDescription); // the form closed after its save
+        string kk = Opened(ref st, tmp, css, rcId, 3, "Odd", "", "B-702");
+        var verified = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", "[{\"t\":0,\"r\":1,\"c\":2,\"v\":\"B-701\"}]"));
+        Assert.True(0 == (int)verified["ret"], verified.ToString());
+        var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
+        Assert.True(0 != (int)saved["ret"] && ((string)saved["msg"]).Contains("duplicate key"), saved.ToString());
+        Assert.Equal("B-702", TestDb.Scalar("es_web", $"select badge from esapp1.roster70 where ExcelServerRcId = '{rcId}'"));
+        var twice = await WebApp.Post(c, "/api/TmpDesign/SaveAttchComputeField", ("id", "0"), ("rttId", rtt.Id.ToString()), ("name", "Twice"), ("expr", "Roster70.Qty * 2"));
+        Assert.True(0 == (int)twice["ret"], twice.ToString());
+        var renamed = await WebApp.Post(c, "/api/TmpDesign/SaveAttchComputeField", ("id", (string)twice["data"]["id"]), ("rttId", rtt.Id.ToString()), ("name", new string('T', 101)), ("expr", "Roster70.Qty * 2"));
+        Assert.True(0 != (int)renamed["ret"] && ((string)renamed["msg"]).Contains("too long"), renamed.ToString());
+        Assert.Equal("Twice", TestDb.Scalar("es_web", $"select name from esapp1.ES_AttchFld where Id = {(string)twice["data"]["id"]}"));
+    }
+
+    /// <summary>Attached fields right after their save (issue 70.2): Attach70's case list (Form/GetData) read first, then STel (Sup70's Tel of the
+    /// same SCode, TmpDesign/SaveAttchJoinFields) saved: the list gives it; Total (Qty * Cost, SaveAttchComputeField) saved: the list and the
+    /// case's detail (GetDetail) give both; Total put before STel (SaveAttchFieldOrds): the list gives it before STel.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AttachedFieldsReachTheListAndTheCaseRightAfterTheirSave()
+    {
+        var c = await _app.LoggedIn();
+        var sup = Tmp("Sup70", out ESRtTable supRtt, out _, new ESCore.ESRtField { Name = "SCode", RealName = "SCode", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", IsPk = true },
+            new ESCore.ESRtField { Name = "Tel", RealName = "Tel", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)" });
+        await WebFormTests.Import(c, sup.RtId, supRtt, "Sup70", new[] { new[] { "SCode", "Tel" }, new[] { "V1", "555-0101" } });
+        var tmp = Tmp("Attach70", out ESRtTable rtt, out string css, new ESCore.ESRtField { Name = "SCode", RealName = "SCode", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 },
+            new ESCore.ESRtField { Name = "Cost", RealName = "Cost", BaseType = CESEnum_BaseType.esBaseTypeNum });
+        string rcId = await Saved(c, tmp, css, 4, (1, 0, "Gear"), (1, 1, "4"), (1, 2, "V1"), (1, 3, "3"));
+        async System.Threading.Tasks.Task<Newtonsoft.Json.Linq.JObject> Listed()
+        {
+            var list = await WebApp.Post(c, "/api/Form/GetData", ("rtId", tmp.RtId));
+            Assert.True(0 == (int)list["ret"], list.ToString());
+            return (Newtonsoft.Json.Linq.JObject)list["data"]["data"].Single();
+        }
+        var cleared = await WebApp.Post(c, "/api/TmpDesign/ClearStd", ("RtfId", rtt.Fields[3].Id.ToString())); // a design save: the template's version 1, as a designed one's
+        Assert.True(0 == (int)cleared["ret"], cleared.ToString());
+        await Listed();
+        string tid = rtt.Id.ToString();
+        var join = await WebApp.Post(c, "/api/TmpDesign/SaveAttchJoinFields", ("id", "0"), ("rttId", tid), ("dt", "Sup70"), ("conds[0].Left", "Sup70.SCode"), ("conds[0].Op", "="),
+            ("conds[0].Right", "Attach70.SCode"), ("flds[0].Name", "STel"), ("flds[0].Expr", "Sup70.Tel"));
+        Assert.True(0 == (int)join["ret"], join.ToString());
+        Assert.Equal("555-0101", (string)(await Listed())["stel"]);
+        var total = await WebApp.Post(c, "/api/TmpDesign/SaveAttchComputeField", ("id", "0"), ("rttId", tid), ("name", "Total"), ("expr", "Attach70.Qty * Attach70.Cost"));
+        Assert.True(0 == (int)total["ret"], total.ToString());
+        var row = await Listed();
+        Assert.Equal("Gear 555-0101 12", $"{row["item"]} {row["stel"]} {row["total"]}");
+        var detail = await WebApp.Post(c, "/api/Form/GetDetail", ("rtId", tmp.RtId), ("rcId", rcId), ("wiId", ""), ("tabId", "0"));
+        Assert.True(0 == (int)detail["ret"], detail.ToString());
+        var shown = detail["data"]["data"].Single();
+        Assert.Equal("Gear 555-0101 12", $"{shown["item"]} {shown["stel"]} {shown["total"]}");
+        string stel = "" + TestDb.Scalar("es_web", $"select Id from esapp1.ES_AttchFld where RttId = {tid} and Name = 'STel'");
+        var ords = await WebApp.Post(c, "/api/TmpDesign/SaveAttchFieldOrds", ("rttId", tid), ("ords[0].Id", (string)total["data"]["id"]), ("ords[0].No", "5"), ("ords[1].Id", stel), ("ords[1].No", "6"));
+        Assert.True(0 == (int)ords["ret"], ords.ToString());
+        Assert.Equal("total,stel", string.Join(",", (await Listed()).Properties().Select(p => p.Name).Where(n => n == "total" || n == "stel")));
     }
 }

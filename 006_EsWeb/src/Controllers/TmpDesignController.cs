@@ -576,6 +576,7 @@ namespace EsWeb.Controllers
             {
                 EchoError(esAR);
             }
+            CacheHelper.ClearTmpCache(erts.RtId, st, Cache);
             return Api();
         }
 
@@ -646,6 +647,7 @@ namespace EsWeb.Controllers
             {
                 EchoError(esAR);
             }
+            CacheHelper.ClearTmpCache(field.RtId, st, Cache);
             return Api(field);
         }
 
@@ -725,6 +727,7 @@ namespace EsWeb.Controllers
             {
                 EchoError(esAR);
             }
+            CacheHelper.ClearTmpCache(rt.RtId, st, Cache);
             return Api();
         }
         #endregion 常规模型的设计
