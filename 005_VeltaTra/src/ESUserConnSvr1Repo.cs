@@ -505,7 +505,7 @@ public class ESUserConnSvr1Repo : BaseDBOperator
 			if (accState == (int)ESEnum_oS_LoginLockType.sltLockedByError)
 			{
 				//需先判断是否达到自动解锁时间
-				int sleepMinutes = GetGlobalSafeSleepMinutes(oUser.LinkId > 0 ? "ESSystem" : db);
+				int sleepMinutes = GetGlobalSafeSleepMinutes("ESSystem");
 
                 if (sleepMinutes == 0 || oUser.SleepMn < sleepMinutes)
 				{

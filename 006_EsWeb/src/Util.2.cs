@@ -3536,10 +3536,10 @@ namespace EsWeb
             return "";
         }
 
-        public static string GetPwdTip(CESTypeConnState st, string db = "")
+        public static string GetPwdTip(CESTypeConnState st)
         {
             var repo = new ESGlobalSafeRepo();
-            repo.Connect(st, db);
+            repo.Connect(st, "ESSystem");
             var rule = repo.GetLoginRule();
             if (rule != null)
             {

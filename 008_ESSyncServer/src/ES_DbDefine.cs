@@ -2399,9 +2399,12 @@ public enum CESEnum_RoleBuiltIn
     noneBuiltIn,
 }
 
+/// <summary>
+/// The RegState of an account that may not be used yet: a registration waiting for its audit (CESEnum_UserRegState).
+/// </summary>
 public enum enumRegState
 {
-    EN_ACCOUNT_CANUSE,
+    EN_ACCOUNT_CANUSE = CESEnum_UserRegState.waiting,
 }
 
 public enum CESEnum_rcState

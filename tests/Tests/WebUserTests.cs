@@ -2,11 +2,16 @@ using CLDBCommon;
 using ClVeltaTra;
 using System;
 using System.IO;
+using System.Reflection;
+using System.Threading.Tasks;
 using Xunit;
 
 /// <summary>The rules the web's change-password and register jobs rest on (the user repositories call them).</summary>
-public class WebUserTests
+public class WebUserTests : IClassFixture<WebApp>
 {
+    readonly WebApp _app;
+    public WebUserTests(WebApp app) { _app = app; }
+
     [Fact]
     public void APasswordMustKeepTheLoginRule()
     {
@@ -35,5 +40,47 @@ public class WebUserTests
         var repo = new ESUserConnSvr1Repo();
         Assert.False(repo.LoginOnServer(ESUserConnHelper.LoginInfoSeria(apply), "", "", ini, out _, out _, out _));
         Assert.Contains("ESDBWrapper", repo.ErrDescription);
+    }
+
+    /// <summary>Behind the licence check (the server's LoginAuth and the login's ChgPwd, as LoginOnServer calls them) the login
+    /// applies the rules the system admin saves in ESSystem (SaveLoginRule: 7 characters, numbers and letters, 30 days, unlock
+    /// after 5 minutes): lena, made by the user list, logs in with her password and is refused with a wrong one; "ab1" is
+    /// refused at the login's change; locked by her errors she stays locked, and 6 minutes after the lock she is let in;
+    /// her password of 40 days is expired (10 days ago); the login page's hint gives the rule.</summary>
+    [Fact]
+    public async Task TheLoginAppliesTheRulesTheAdministratorSaves()
+    {
+        var sa = _app.CreateClient();
+        sa.DefaultRequestHeaders.Add("estoken", await sa.GetStringAsync("/test/login?db=ESSystem"));
+        WebWorkTests.Ok(await WebApp.Post(sa, "/api/SysAdmin/SaveLoginRule", ("pwdMinLen", "7"), ("pwdNumCharMixed", "true"), ("pwdMaxDay", "30"),
+            ("pwdExpNotLogin", "true"), ("errTimesAllowed", "3"), ("awakeAutomatically", "true"), ("sleepMinutes", "5")));
+        var users = new ESUserRepo();
+        users.Connect(_app.St);
+        var u = new ES.ESUser { Login = "lena", Name = "lena", DispName = "lena", Pwd = "lena-2026" };
+        Assert.True(users.Save(ref u), users.ErrDescription);
+
+        var server = new ESUserConnSvr1Repo();
+        server.Connect(_app.St, "ESSystem");
+        var logins = new ES.ESUser1Repo();
+        logins.Connect(_app.St);
+        bool Login(string pwd) => (bool)typeof(ESUserConnSvr1Repo).GetMethod("LoginAuth", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(server,
+            new object[] { logins, null, "lena", pwd, 0, false, CESEnum_LoginErrResult.kLoginPwdError, "", 0, Type.Missing, 0, "", CESEnum_LoginType.logESWeb, "ESApp1", "" });
+        Assert.True(Login("lena-2026"), server.ErrDescription);
+        Assert.False(Login("lena-2027"));
+        Assert.False(logins.ChgPwd("lena-2026", "ab1", "lena"));
+
+        typeof(ES.ESUser1Repo).GetMethod("LockUser", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(logins, new object[] { "lena" });
+        Assert.False(Login("lena-2026"));
+        Assert.Equal(1132, server.ErrNumber);
+        u = users.GetOne(u.Id);
+        u.LockDate = DateTime.Now.AddMinutes(-6);
+        typeof(ES.ESUser).GetField("PwdDate", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(u, DateTime.Today.AddDays(-40)); // the password's age
+        Assert.True(users.Save(ref u), users.ErrDescription);
+        Assert.True(Login("lena-2026"), server.ErrDescription);
+        Assert.True(users.VerifyPwdExpried(users.GetOne(u.Id)));
+        Assert.Equal(-10, users.GetPwExpireDay(u.Id));
+
+        var page = WebWorkTests.Ok(await WebApp.Post(_app.CreateClient(), "/api/User/LoginPage", ("app", "ESApp1")))["data"];
+        Assert.Equal(new CESType_LoginRule { PwdMinLen = 7, PwdNumCharMixed = true }.GetPwdRuleTip(), (string)page["pwdTip"]);
     }
 }

@@ -383,16 +383,8 @@ namespace ES
                 return false;
             }
 
-            // Linked users take their password policy from the ESSystem database, other users from
-            // the current one.
-            if (user.LinkId > 0)
-            {
-               _safeSetting.Connect(m_oConnState, "ESSystem");
-            }
-            else  
-            {
-                _safeSetting.Connect(m_oConnState);
-            }
+            // The password policy is ESSystem's, where the administrator saves it.
+            _safeSetting.Connect(m_oConnState, "ESSystem");
 
             CESType_LoginRule loginRule = _safeSetting.GetLoginRule();
             if(loginRule == null)

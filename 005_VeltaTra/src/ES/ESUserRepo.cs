@@ -44,7 +44,7 @@ using CLDBCommon;
             AddFldInMain("AccState", ESDataTypes.Integer, GetDisplayName(Enum_DispName.ES_User_AccState), "", 0); //账户状态, 0-正常, 1-禁用, 2-未激活, 3-已冻结, 4-已删除
             // Only ordinary users go through registration review, so administrators keep the value
             // unused.
-            AddFldInMain("RegState", ESDataTypes.Integer, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0); //注册状态,普通用户才有注册审核用，0-注册待审核, 1-注册审核通过, 2-注册审核不通过
+            AddFldInMain("RegState", ESDataTypes.Integer, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0); //注册状态,普通用户才有注册审核用 (CESEnum_UserRegState: 0 none, 1 waiting for the audit, 2 passed, 3 rejected)
             AddFldInMain("LockDate", ESDataTypes.DateTime, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0);
             AddFldInMain("Domain", ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 200);
             AddFldInMain("LdDn", ESDataTypes.String, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "",

@@ -19,11 +19,10 @@ using System.Security.Principal;
             //获取登录策略
 
             ESGlobalSafeRepo safeSet = new ESGlobalSafeRepo();
-            safeSet.Connect(this.st, "", "");
+            safeSet.Connect(this.st, "ESSystem", "");
             ESUser user =this.GetOne(userId);
             if (user.LinkId > 0)
             {
-                safeSet.Connect(this.st, "ESSystem", "");
                 ESUserRepo userSet = new ESUserRepo();
                 userSet.Connect(this.st, "ESSystem", "");
                 user = userSet.GetOne(user.Login, CESEnum_KeyName.esByNo);
@@ -385,14 +384,7 @@ using System.Security.Principal;
         {
 			//获取登录策略
             ESGlobalSafeRepo safeSet = new ESGlobalSafeRepo();
-            if (user.LinkId > 0)
-            {
-                safeSet.Connect(this.st, "ESSystem", "");
-            }
-            else{
-                safeSet.Connect(this.st, "", "");
-
-            }
+            safeSet.Connect(this.st, "ESSystem", "");
 			CESType_LoginRule safe = safeSet.GetLoginRule();
 
             if (safe.PwdMaxDay > 0)

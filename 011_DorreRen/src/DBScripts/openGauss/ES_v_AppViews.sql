@@ -876,6 +876,7 @@ select u.RuleId, u.RtfIdDest, u.Expr, u.TabType, u.ApiTid, f.FldName::text as Fl
   u.RtfNo
 from ES_URuleFillRt u left join ES_Rtfs r on r.RtfId = u.RtfIdDest left join ES_DataField f on f.FldId = r.FldId left join ES_Rtts t on t.RttId = r.RttId
 ;
+-- SleepMn: the minutes since the user was locked (LockDate), which the login's automatic unlock compares with LoginSleepMn.
 create or replace view ES_v_user as
 select u.userId, u.userLogin, u.userPwd, u.imId, u.PwdType, u.P2, u.AddPwd, u.AddPwdType, u.UserName, u.MobilePhone, u.UType, u.DeptId,
   u.BuiltIn, d.DeptNo::text as DeptNo, d.DeptName::text as DeptName, d.FullName::text as DeptFullName, d.Path, u.FirstName, u.LastName,
@@ -883,7 +884,7 @@ select u.userId, u.userLogin, u.userPwd, u.imId, u.PwdType, u.P2, u.AddPwd, u.Ad
   u.IsOuter, u.OCompany, u.OAddress, u.OZipcode, u.OTelephone, u.PwdNoChange, u.UseOtpAuth, u.OtpTokenId, u.NoAgent, u.ImSignature,
   u.RoleNames, u.LoginCheckType, u.FpEnabled, u.FpGathered, u.SmsVerify, u.SmsVCode, u.SmsVCodeTime, u.EmailVerify, u.EmailVCode,
   u.EmailVCodeTime, u.WxAccount, u.LstLoginTime, u.OrdNum, u.WxUserId, u.DingUserId, u.FsUserId, u.OpenId, u.UpdTime,
-  o.FpTemplate1::text as FpTemplate1, o.FpTemplate2::text as FpTemplate2, u.SleepMn, u.LinkId, u.MailAccount, u.MailAccountPwd,
+  o.FpTemplate1::text as FpTemplate1, o.FpTemplate2::text as FpTemplate2, floor(extract(epoch from localtimestamp - u.LockDate) / 60)::int as SleepMn, u.LinkId, u.MailAccount, u.MailAccountPwd,
   u.AccessToken, u.XDomainX, u.UserToken, u.ChgPwdAtFstLogin, u.vDate, u.vNow, u.vUserName, u.vUserLogin, u.vDispName, u.vDeptNo, u.vDept,
   u.vDeptFullName, u.vOrgNo, u.vOrg, u.vOrgFullName, u.SesId, u.vUserDisp, u.vUserMobilePhone, u.vUserPwd, u.vTimeStamp, u.StdId, u.V,
   u.RoleId, u.RoleName, u.UserDeptIdShouldBe, u.BuiltInDesc, u.AccStateDesc, u.FpEnabledDesc, u.FpGatheredDesc, u.UserDesc, u.NoPassReason,
