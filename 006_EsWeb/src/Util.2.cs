@@ -3536,7 +3536,7 @@ namespace EsWeb
             return "";
         }
 
-        public static string GetPwdTip(CESTypeConnState st)
+        public static string GetPwdTip(CESTypeConnState st, string db = "")
         {
             var repo = new ESGlobalSafeRepo();
             repo.Connect(st, "ESSystem");

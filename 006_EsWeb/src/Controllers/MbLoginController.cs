@@ -284,7 +284,7 @@ namespace EsWeb.Controllers
                 FuncOrg = FuncOrg,
                 scan = scan,
                 getTaskList = getTaskList,
-                pwdTip = Util.GetPwdTip(mbRepo.st)
+                pwdTip = Util.GetPwdTip(mbRepo.st, dbApp.Db)
             }));
         }
 
