@@ -129,7 +129,7 @@ public class WebAdminTests : IClassFixture<WebApp>
         object deptId = TestDb.Scalar("es_web", "select DeptId from esapp1.ES_Dept where DeptNo = 'D10' and DeptName = 'Sales'");
         Assert.NotNull(deptId);
 
-        TestDb.Scalar("es_web", "insert into esapp1.ES_User (userId, userLogin, userPwd, UserName, DispName, BuiltIn, AccState, UType) values (90, 'mdm1', '', 'M', 'M', 0, 0, 0)"); // an id the users made by the class's other tests don't take
+        WebWorkTests.NewUser(_app.St, "mdm1");
         var user = await Push(c, "/MDMUser", "{\"esbInfo\":{\"instId\":\"i2\"},\"requestInfo\":{\"ESB\":{\"DATA\":{\"DATAINFOS\":{\"PUUID\":\"p2\"," +
             "\"DATAINFO\":[{\"CODE\":\"U1\",\"UUID\":\"u2\",\"DESC6\":\"mdm1\",\"DESC8\":\"D10\",\"DESC9\":\"LOFF\"}]}}}}}");
         Assert.True("S" == (string)user["resultInfo"]["ESB"]["RESULT"], user.ToString());

@@ -114,8 +114,9 @@ public class WebFormTests : IClassFixture<WebApp>
         roles.Connect(st);
         var menus = new GARNEDOR.VeltaTra.ESRole { Name = "Menus" };
         var desks = new GARNEDOR.VeltaTra.ESRole { Name = "Desks" };
+        menus.Users.Add(new GARNEDOR.VeltaTra.ESRoleUser { UserId = eve });
+        desks.Users.Add(new GARNEDOR.VeltaTra.ESRoleUser { UserId = eve });
         Assert.True(roles.Save(menus) && roles.Save(desks), roles.ErrDescription);
-        TestDb.Scalar("es_web", $"insert into esapp1.ES_UserRole (RoleId, UserId) values ({menus.Id}, {eve}), ({desks.Id}, {eve})"); // as WebWorkTests gives a role its user
         var tmp = CaseEngineTests.NewTmp(st, out _, null, "Roles");
         (string, string)[] both = { ("auths[0].AuthBy", "0"), ("auths[0].Id", menus.Id.ToString()), ("auths[0].R", "true"), ("auths[1].AuthBy", "0"), ("auths[1].Id", desks.Id.ToString()), ("auths[1].R", "true") };
         await Grant(c, tmp.RtId, both);

@@ -595,21 +595,18 @@ public class WebWorkTests : IClassFixture<WebApp>
     {
         string tmp = Path.Combine(Path.GetTempPath(), "web-dmacl-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("ES_NFS_ROOT", tmp);
-        TestDb.Scalar("es_web", "insert into esapp1.ES_DMREPOSITORY(REPOSITORY_ID,NAME,SERVER,PORT,PHYPATH,FOLDER_ID,SetFileReadOnly) values (70,'Harbourworks','127.0.0.1',8888,'/dm/harbour',70,0)");
-        TestDb.Scalar("es_web", "insert into esapp1.ES_DMFOLDER(FOLDER_ID,FOLDER_NAME,PARENT_FOLDER_ID,PATH_ID,PATH_NAME,FOLDER_LEVEL,INHERIT_SUPER,REPOSITORY_ID) values (70,'Harbourworks',0,'.70.','Harbourworks',1,0,70)");
-        TestDb.Scalar("es_web", "update esapp1.ES_SysId set MaxId = 70 where IdName = 48");
         int rolf = NewUser(_app.St, "rolf"), nils = NewUser(_app.St, "nils");
         var c = await _app.LoggedIn();
-        Ok(await WebApp.Post(c, "/api/DM/SetRepoAdmin", ("repoId", "70"), ("userIds", "1")));
-        string drawings = (string)Ok(await WebApp.Post(c, "/api/DM/CreateFolder", ("fid", "70"), ("folderName", "Drawings")))["data"]["id"];
-        string reports = (string)Ok(await WebApp.Post(c, "/api/DM/CreateFolder", ("fid", "70"), ("folderName", "Reports")))["data"]["id"];
+        string root = await NewRepo(c, "Harbourworks", 70);
+        string drawings = (string)Ok(await WebApp.Post(c, "/api/DM/CreateFolder", ("fid", root), ("folderName", "Drawings")))["data"]["id"];
+        string reports = (string)Ok(await WebApp.Post(c, "/api/DM/CreateFolder", ("fid", root), ("folderName", "Reports")))["data"]["id"];
         string grant = $"[{{\"UserOrRole\":1,\"UserId\":{rolf},\"R\":true,\"DeptIds\":\"\"}}]";
-        foreach (string fid in new[] { "70", drawings })
+        foreach (string fid in new[] { root, drawings })
             Ok(await WebApp.Post(c, "/api/DM/SaveDMFolderAcl", ("fid", fid), ("isInheritance", "false"), ("auth", grant)));
         Assert.Contains(Ok(await WebApp.Post(c, "/api/DM/GetDMFolder", ("fid", drawings)))["data"]["f"]["auth"], a => (int)a["userId"] == rolf);
         Ok(await PostFile(c, "/api/DM/UploadNew", "the harbour report", ("fid", reports)));
         string docId = (string)Ok(await WebApp.Post(c, "/api/DM/AddFile", ("fid", reports), ("fn", "spec.txt"), ("type", "0"), ("name", "Report"), ("chkout", "false")))["data"]["docId"];
-        Assert.Contains(Ok(await WebApp.Post(c, "/api/DM/GetDocs", ("fid", "70"), ("subDir", "1"), ("pageId", "1"), ("pageSize", "10")))["data"]["docs"], d => (string)d["id"] == docId);
+        Assert.Contains(Ok(await WebApp.Post(c, "/api/DM/GetDocs", ("fid", root), ("subDir", "1"), ("pageId", "1"), ("pageSize", "10")))["data"]["docs"], d => (string)d["id"] == docId);
         Ok(await WebApp.Post(c, "/api/DM/CheckOut", ("docId", docId)));
         Ok(await PostFile(c, "/api/DM/Upload", "discarded", ("docId", docId)));
         Ok(await WebApp.Post(c, "/api/DM/CancelCheckOut", ("docId", docId)));
@@ -626,7 +623,7 @@ public class WebWorkTests : IClassFixture<WebApp>
         Directory.Delete(tmp, true);
     }
 
-    /// <summary>A repository saved (SaveRepo, ids past 80 or 90, which no other test here takes), the Admin its manager; returns its root folder's id.</summary>
+    /// <summary>A repository saved (SaveRepo, ids past 70, 80 or 90, which no other test here takes), the Admin its manager; returns its root folder's id.</summary>
     async Task<string> NewRepo(HttpClient c, string name, int fromId)
     {
         TestDb.Scalar("es_web", $"update esapp1.ES_SysId set MaxId = {fromId} where IdName in (44, 48)");
