@@ -843,6 +843,40 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal(bytes, await again.Content.ReadAsByteArrayAsync());
     }
 
+    /// <summary>A picture and a file put into a new case's cells as the web client does (issue 76: RepFile/FileUpload, RepCase/UpdateFile,
+    /// saved): the fields hold a picture's number (P...) and a link's (L...), and each comes back byte for byte, the picture through
+    /// File/GetPic, the file through Form/GetPicLink.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task APictureAndAFileOfACaseComeBackEachItsOwn()
+    {
+        var st = _app.St;
+        var tmp = Tmp("Berth76", out ESRtTable rtt, out string css, new ESCore.ESRtField { Name = "Chart", RealName = "Chart", BaseType = CESEnum_BaseType.esBaseTypePic, L = 100 },
+            new ESCore.ESRtField { Name = "Log", RealName = "Log", BaseType = CESEnum_BaseType.esBaseTypeLink, L = 100 });
+        var c = await _app.LoggedIn();
+        var (kk, rcId, _, _) = New(ref st, tmp, css, 4);
+        byte[] png = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 7, 6 }, txt = System.Text.Encoding.ASCII.GetBytes("high tide at six");
+        var cells = "{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Pier\"}";
+        foreach (var (bytes, name, col, op, type) in new[] { (png, "crate.png", 2, "InsertImage", "pic"), (txt, "tide.txt", 3, "InsertFile", "link") })
+        {
+            var form = new System.Net.Http.MultipartFormDataContent { { new System.Net.Http.ByteArrayContent(bytes), "file", name } };
+            foreach (var (k, v) in new[] { ("OpType", op), ("ExtraParas", $"r{col}|0-1-{col}-{col + 4}"), ("fldId", rtt.Fields[col].Id.ToString()), ("kk", kk) })
+                form.Add(new System.Net.Http.StringContent(v), k);
+            var up = Newtonsoft.Json.Linq.JObject.Parse(await (await c.PostAsync("/api/RepFile/FileUpload", form)).Content.ReadAsStringAsync());
+            var upd = await WebApp.Post(c, "/api/RepCase/UpdateFile", ("kk", kk), ("type", type), ("sh", "0"), ("r", "1"), ("c", col.ToString()), ("vpath", (string)up["data"]["pth"]), ("disp", ""));
+            Assert.True(0 == (int)upd["ret"], upd.ToString());
+            cells += ",{\"t\":0,\"r\":1,\"c\":" + col + ",\"v\":\"" + upd["data"]["val"] + "\"}";
+        }
+        Assert.True(0 == (int)(await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", "[" + cells + "]")))["ret"]);
+        var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        string held = "" + TestDb.Scalar("es_web", $"select chart || ' ' || log from esapp1.berth76 where ExcelServerRcId = '{rcId}'");
+        Assert.Matches("^P[0-9]+ L[0-9]+$", held);
+        var nos = held.Split(' ');
+        var pic = await WebApp.Post(c, "/api/File/GetPic", ("no", nos[0]), ("tk", EsWeb::EsWeb.Util.Md5(nos[0] + st.loginInfo.sesId)));
+        Assert.Equal(png, await c.GetByteArrayAsync("/" + (string)pic["data"]["path"]));
+        Assert.Equal(txt, await c.GetByteArrayAsync($"/api/Form/GetPicLink?type=2&no={nos[1]}&tk=" + EsWeb::EsWeb.Util.Md5(nos[1] + st.loginInfo.sesId)));
+    }
+
     /// <summary>A form's dropdowns (issue 63.1): "Hues" (red, green, blue) and "OsloSup" (the SCode of the Suppliers whose City is Oslo),
     /// saved as standards (Component/SaveStdDropdown) and bound to Colour and Picked (TmpDesign/SaveStd), give a new case's form
     /// their values (case_dd_v, which the form's dropdowns are read from, GetCboDatas).</summary>

@@ -18,8 +18,8 @@ end
 $$
 ;
 -- GetNewId_s(idName, n): like GetNewId, but the counter starts again each day; returns the first id,
--- the day, the digit count (0: the caller's default) and the prefix. It is a function, which
--- openGauss's call runs; PostgreSQL runs it as "select * from GetNewId_s(...)".
+-- the day, the digit count (0: the caller's default) and the prefix ("P" for pictures' numbers, "L" for links', which the
+-- program tells apart by it). It is a function, which openGauss's call runs; PostgreSQL runs it as "select * from GetNewId_s(...)".
 create or replace function GetNewId_s(p_idName int, p_n int)
 returns table (newId int, idDate timestamp, noNum int, prefix varchar)
 language plpgsql
@@ -30,7 +30,7 @@ begin
       MaxId = case when MaxDate is null or MaxDate::date <> current_date then p_n else coalesce(MaxId, 0) + p_n end,
       MaxDate = current_date
     where IdName = p_idName
-    returning MaxId - p_n + 1, MaxDate, 0, ''::varchar;
+    returning MaxId - p_n + 1, MaxDate, 0, (case p_idName when 33 then 'P' when 34 then 'L' else '' end)::varchar;
 end
 $$
 ;

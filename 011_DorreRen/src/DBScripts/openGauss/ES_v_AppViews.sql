@@ -75,9 +75,12 @@ select n.nodeId, n.nodeName, n.mapId, n.objId, n.pic, n.op, n.bannerObjId, n.run
   n.BannerObjName, n.UpdTime, n.Params
 from ES_MapNode n left join ES_BO o on o.ObjId = n.objId
 ;
+-- Dropped first: the view of a database made before has ES_CaseLink's own Img (text) where the file's bytes (Data) now stand.
+drop view if exists ES_v_caselink
+;
 create or replace view ES_v_caselink as
 select l.LinkNo, l.RcId, l.Data, l.FileType, l.RtfId, l.Sh, l.R, l.C, l.IsNew, l.Display, l.FileName, l.SaveInto, l.NfsFolderId,
-  l.NfsFolder, l.RelaFolder, l.PhyFileName, l.Img, l.Rng, l.Style, l.HeadMark, f.Path as FolderPath, s.Ip, s.Port, s.WinUser,
+  l.NfsFolder, l.RelaFolder, l.PhyFileName, l.Data as Img, l.Rng, l.Style, l.HeadMark, f.Path as FolderPath, s.Ip, s.Port, s.WinUser,
   s.WinUserPwd, l.LinkNo as No
 from ES_CaseLink l left join ES_NFSFolder f on f.FolderId = l.NfsFolderId left join ES_NFSServer s on s.ServerId = f.ServerId
 ;
