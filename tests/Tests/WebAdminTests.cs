@@ -235,4 +235,47 @@ public class WebAdminTests : IClassFixture<WebApp>
         var sign = saved["signs"].Single();
         Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/" + ((string)sign["path"]).TrimStart('/').Replace(" ", "%20"))).StatusCode);
     }
+
+    /// <summary>Behind the licence check, with the SMS centre and SMS login on (SaveSmsSetting; issue 78): tarn's mobile number
+    /// and his e-mail address get him a code (User/GetVerifyCodeSMS), an unknown number none; LoginBySMS with his number and
+    /// the code goes on to the login (refused by the application server's stand-in), with a wrong code it is refused (-16).
+    /// With the password reset on (ES_SysInfo.ResetPwd, which no route sets), ResetPwInfo's smsBind and SetVerCode follow
+    /// the reset by SMS that the administrator saves (SaveLoginRule).</summary>
+    [Fact]
+    public async Task TheSmsLoginFindsTheUserByHisNumber()
+    {
+        var sa = _app.CreateClient();
+        sa.DefaultRequestHeaders.Add("estoken", await sa.GetStringAsync("/test/login?db=ESSystem"));
+        WebWorkTests.Ok(await WebApp.Post(sa, "/api/SysAdmin/SaveSmsSetting", ("ifUse", "true"), ("smsLogin", "true")));
+        var users = new ESUserRepo();
+        users.Connect(_app.St);
+        var u = new ES.ESUser { Login = "tarn", Name = "tarn", DispName = "tarn", MobilePhone = "5550801", Email = "tarn@test.local" };
+        Assert.True(users.Save(ref u), users.ErrDescription);
+        string Code() => TestDb.Scalar("es_web", "select SmsVCode from esapp1.ES_User where UserLogin = 'tarn'") as string;
+        var anyone = _app.CreateClient();
+        foreach (string to in new[] { "tarn@test.local", "5550801" })
+        {
+            TestDb.Scalar("es_web", "update esapp1.ES_User set SmsVCode = null where UserLogin = 'tarn'");
+            WebWorkTests.Ok(await WebApp.Post(anyone, "/api/User/GetVerifyCodeSMS", ("app", "ESApp1"), ("phone", to)));
+            Assert.False(string.IsNullOrEmpty(Code()), to);
+        }
+        Assert.Equal(1L, TestDb.Scalar("es_web", "select count(*) from essystem.ES_SmQSend where MobilePhone = '5550801'"));
+        WebWorkTests.Ok(await WebApp.Post(anyone, "/api/User/GetVerifyCodeSMS", ("app", "ESApp1"), ("phone", "5550809")));
+        Assert.Equal(0L, TestDb.Scalar("es_web", "select count(*) from essystem.ES_SmQSend where MobilePhone = '5550809'"));
+        Assert.Equal(-16, (int)(await WebApp.Post(anyone, "/api/User/LoginBySMS", ("app", "ESApp1"), ("phone", "5550801"), ("code", "x" + Code())))["ret"]);
+        var login = await WebApp.Post(anyone, "/api/User/LoginBySMS", ("app", "ESApp1"), ("phone", "5550801"), ("code", Code()));
+        Assert.Contains("application server", (string)login["msg"]); // the login goes on; its server, a stand-in here, refuses
+
+        TestDb.Scalar("es_web", "update essystem.ES_SysInfo set ResetPwd = 1");
+        foreach (bool on in new[] { true, false })
+        {
+            WebWorkTests.Ok(await WebApp.Post(sa, "/api/SysAdmin/SaveLoginRule", ("resetPwdBySMS", on.ToString())));
+            var info = WebWorkTests.Ok(await WebApp.Post(anyone, "/api/User/ResetPwInfo", ("app", "ESApp1"), ("un", "tarn")))["data"];
+            Assert.Equal(on, (bool)info["smsBind"]);
+            string vc = "";
+            bool bySms = !on;
+            Assert.True(users.SetVerCode("tarn", 5, ref vc, ref bySms), users.ErrDescription);
+            Assert.Equal(on, bySms);
+        }
+    }
 }

@@ -212,14 +212,7 @@ using System.Security.Principal;
                 ESGlobalSafeRepo safeSet = new ESGlobalSafeRepo();
                 ESUser userInfo = GetOne(userLogin, CESEnum_KeyName.esByNo);
                 linkId = userInfo.LinkId;
-                if (userInfo.LinkId > 0)
-                {
-                    safeSet.Connect(this.m_oConnState, "ESSystem", "");
-                }
-                else
-                {
-                    safeSet.Connect(this.m_oConnState, "", "");
-                }
+                safeSet.Connect(this.m_oConnState, "ESSystem", "");
         
                 CESType_LoginRule safe = safeSet.GetLoginRule();
                 sendSMS = safe.ResetPwdBySMS;
@@ -256,14 +249,7 @@ using System.Security.Principal;
             }
             //获取登录策略
             ESGlobalSafeRepo safeSet = new ESGlobalSafeRepo();
-            if (linkId > 0)
-            {
-                safeSet.Connect(this.m_oConnState, "ESSystem", "");
-            }
-            else
-            {
-                safeSet.Connect(this.m_oConnState, "", "");
-            }
+            safeSet.Connect(this.m_oConnState, "ESSystem", "");
            
             CESType_LoginRule safe = safeSet.GetLoginRule();
             return safe.ResetPwdBySMS;

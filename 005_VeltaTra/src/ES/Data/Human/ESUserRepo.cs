@@ -1058,6 +1058,9 @@ using System.Data;
                 case CESEnum_UserFilterType.openId:
                     fldName = "OpenId";
                     break;
+                case CESEnum_UserFilterType.emailOrPhone:
+                    fldName = info.Contains('@') ? "Email" : "MobilePhone";
+                    break;
             }
             MainTable.SetFilter(fldName, info);
             if (GetOne(false))
