@@ -623,7 +623,7 @@ public class WebWorkTests : IClassFixture<WebApp>
         Directory.Delete(tmp, true);
     }
 
-    /// <summary>A repository saved (SaveRepo, ids past 70, 80 or 90, which no other test here takes), the Admin its manager; returns its root folder's id.</summary>
+    /// <summary>A repository saved (SaveRepo, ids past 70, 80, 90 or 110, which no other test here takes), the Admin its manager; returns its root folder's id.</summary>
     async Task<string> NewRepo(HttpClient c, string name, int fromId)
     {
         TestDb.Scalar("es_web", $"update esapp1.ES_SysId set MaxId = {fromId} where IdName in (44, 48)");
@@ -664,6 +664,43 @@ public class WebWorkTests : IClassFixture<WebApp>
         Ok(await PostFile(c, "/api/DM/UploadNew", "fuse list", ("fid", fuses)));
         Ok(await WebApp.Post(c, "/api/DM/AddFile", ("fid", fuses), ("fn", "spec.txt"), ("type", "0"), ("name", "Fuse list"), ("chkout", "false")));
         Directory.Delete(tmp, true);
+    }
+
+    /// <summary>Departments Casting, Core shop (under Casting) and Finishing (ESDeptRepo), the role Smiths (ESRoleRepo) with tove of Casting,
+    /// yan of Core shop, ulf of Finishing and ivo of Finishing holding the role for Core shop, repository Vault's root folder granted to
+    /// Smiths (SaveDMFolderAcl): R and C for Casting are tove's, yan's and ivo's (perm in GetFolders) and not ulf's; R for Casting and R
+    /// and C for Finishing give each department its own; a grant with no departments reaches every user of the role.</summary>
+    [Fact]
+    public async Task AFolderGrantedToARoleForDepartmentsIsTheRightOfTheRolesUsersThere()
+    {
+        var c = await _app.LoggedIn();
+        string vault = await NewRepo(c, "Vault", 110);
+        var st = AsAdmin();
+        var depts = new ESDeptRepo();
+        depts.Connect(st);
+        int Dept(string name, int super = 0) { Assert.True(depts.Save(new ESDept { No = name, Name = name, SuperId = super }), depts.ErrDescription); return depts.MyObj.Id; }
+        int casting = Dept("Casting"), core = Dept("Core shop", casting), finishing = Dept("Finishing");
+        var users = new[] { ("tove", casting), ("yan", core), ("ulf", finishing), ("ivo", finishing) }.Select(u => (id: NewUser(st, u.Item1, u.Item2), login: u.Item1)).ToArray();
+        var roles = new VELTATRA.ESRoleRepo();
+        roles.Connect(st);
+        var role = new GARNEDOR.VeltaTra.ESRole { Name = "Smiths" };
+        foreach (var u in users) role.Users.Add(new GARNEDOR.VeltaTra.ESRoleUser { UserId = u.id, DeptScope = u.login == "ivo" ? 1 : 0, DeptIds = $"{core}" });
+        Assert.True(roles.Save(role), roles.ErrDescription);
+        async Task<string[]> Rights(params (string deptIds, bool c)[] grants)
+        {
+            string auth = "[" + string.Join(",", grants.Select(g => $"{{\"UserOrRole\":0,\"RoleId\":{role.Id},\"R\":true,\"C\":{(g.c ? "true" : "false")},\"DeptIds\":\"{g.deptIds}\"}}")) + "]";
+            Ok(await WebApp.Post(c, "/api/DM/SaveDMFolderAcl", ("fid", vault), ("isInheritance", "false"), ("auth", auth)));
+            var seen = new System.Collections.Generic.List<string>();
+            foreach (var u in users)
+            {
+                var f = Ok(await WebApp.Post(await _app.LoggedIn(u.id, u.login), "/api/DM/GetFolders"))["data"]["treeData"].FirstOrDefault(f => (string)f["id"] == vault);
+                seen.Add(f == null ? "" : ((bool)f["perm"]["r"] ? "R" : "") + ((bool)f["perm"]["c"] ? "C" : ""));
+            }
+            return seen.ToArray();
+        }
+        Assert.Equal(new[] { "RC", "RC", "", "RC" }, await Rights(($"{casting}", true)));
+        Assert.Equal(new[] { "R", "R", "RC", "R" }, await Rights(($"{casting}", false), ($"{finishing}", true)));
+        Assert.Equal(new[] { "R", "R", "R", "R" }, await Rights(("", false)));
     }
 
     /// <summary>Repository Kilns: glazes (spec.txt) checked in twice, then renamed glaze-book.csv (RenameDoc): from another session,

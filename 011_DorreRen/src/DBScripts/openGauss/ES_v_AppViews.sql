@@ -227,6 +227,8 @@ select f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f
   r.NAME::text as REPOSITORY_NAME, f.r, f.c, f.u, f.d, f.m, f.SaveAs, f.OnlineR, f.USER_ID, f.X
 from ES_DMFOLDER f left join ES_DMFOLDER p on p.FOLDER_ID = f.PARENT_FOLDER_ID left join ES_DMREPOSITORY r on r.REPOSITORY_ID = f.REPOSITORY_ID
 ;
+-- A role's grant naming departments (DEPT_IDS) is the right of the role's users in them (DEPT_SCOPE 1: and under them), each
+-- user in the departments he serves in the role as ES_v_userrole_0 gives them.
 create or replace view ES_v_dmfolder_withauth as
 select f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f.FOLDER_LEVEL, f.INHERIT_SUPER, f.REPOSITORY_ID, u.UserId as USER_ID,
   case when max(mg.USER_ID) is not null then 1 else coalesce(max(a.R), 0) end as r,
@@ -238,7 +240,11 @@ select f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f
   case when max(mg.USER_ID) is not null then 1 else coalesce(max(a.OnlineR), 0) end as OnlineR
 from ES_DMFOLDER f cross join ES_User u
   left join ES_UserRole ur on ur.UserId = u.UserId
-  left join ES_v_dmauth_all a on a.FOLDER_ID = f.FOLDER_ID and (a.USER_OR_ROLE = 1 and a.USER_ID = u.UserId or a.USER_OR_ROLE = 0 and a.ROLE_ID = ur.RoleId)
+  left join ES_UserRole_Dept urd on ur.DeptScope = 1 and urd.UserId = ur.UserId and urd.RoleId = ur.RoleId
+  left join ES_Dept ud on ud.DeptId = case when ur.DeptScope = 1 then urd.DeptId else u.DeptId end
+  left join ES_v_dmauth_all a on a.FOLDER_ID = f.FOLDER_ID and (a.USER_OR_ROLE = 1 and a.USER_ID = u.UserId or a.USER_OR_ROLE = 0 and a.ROLE_ID = ur.RoleId
+    and (coalesce(a.DEPT_SCOPE, 0) = 0 or coalesce(a.DEPT_IDS, '') = '' or string_to_array(a.DEPT_IDS, ',')
+      && case when a.DEPT_SCOPE = 1 then string_to_array(trim(ud.Path, '.'), '.') else array[ud.DeptId::text] end))
   left join ES_DMMANAGE mg on mg.REPOSITORY_ID = f.REPOSITORY_ID and mg.USER_ID = u.UserId
 group by f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f.FOLDER_LEVEL, f.INHERIT_SUPER, f.REPOSITORY_ID, u.UserId
 ;
