@@ -255,9 +255,9 @@ public class WebAdminTests : IClassFixture<WebApp>
         var anyone = _app.CreateClient();
         foreach (string to in new[] { "tarn@test.local", "5550801" })
         {
-            TestDb.Scalar("es_web", "update esapp1.ES_User set SmsVCode = null where UserLogin = 'tarn'");
+            string before = Code();
             WebWorkTests.Ok(await WebApp.Post(anyone, "/api/User/GetVerifyCodeSMS", ("app", "ESApp1"), ("phone", to)));
-            Assert.False(string.IsNullOrEmpty(Code()), to);
+            Assert.NotEqual(before, Code()); // a new code
         }
         Assert.Equal(1L, TestDb.Scalar("es_web", "select count(*) from essystem.ES_SmQSend where MobilePhone = '5550801'"));
         WebWorkTests.Ok(await WebApp.Post(anyone, "/api/User/GetVerifyCodeSMS", ("app", "ESApp1"), ("phone", "5550809")));
