@@ -1014,6 +1014,23 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         }
     }
 
+    /// <summary>RepCase/CaseNew's write right (issue 81.1), as Module/SaveTmpAuth saves the rights: wcal, granted C, passes it and stops at
+    /// the template permit (R84217); wrod, granted R only, and wnob, granted nothing, are refused (R80716).</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ANewCaseIsOpenedOnlyForTheUsersWhoMayWriteIt()
+    {
+        var st = _app.St;
+        var tmp = Tmp("Writes", out _, out _);
+        int cal = WebWorkTests.NewUser(st, "wcal"), rod = WebWorkTests.NewUser(st, "wrod"), nob = WebWorkTests.NewUser(st, "wnob");
+        await WebFormTests.Grant(await _app.LoggedIn(), tmp.RtId, ("auths[0].AuthBy", "1"), ("auths[0].Id", cal.ToString()), ("auths[0].C", "true"),
+            ("auths[1].AuthBy", "1"), ("auths[1].Id", rod.ToString()), ("auths[1].R", "true"));
+        foreach (var (uid, login, msg) in new[] { (cal, "wcal", "Undefined Resource R84217"), (rod, "wrod", "当前用户没有权限"), (nob, "wnob", "当前用户没有权限") })
+        {
+            var made = await WebApp.Post(await _app.LoggedIn(uid, login), "/api/RepCase/CaseNew", ("rtId", tmp.RtId));
+            Assert.True(-1 == (int)made["ret"] && msg == (string)made["msg"], login + made);
+        }
+    }
+
     /// <summary>A change the database refuses (issue 70.1): the opened Roster70 case of B-702 (MarkOpen, CaseOpen behind the template permit),
     /// its Badge (a unique index, Component/SaveDtIndex) changed to B-701, which another case holds, is refused by RepCase/CaseSave with the
     /// database's error and keeps B-702 (BOTable.UpdateByFilter); a computed field of Roster70 renamed (TmpDesign/SaveAttchComputeField) past

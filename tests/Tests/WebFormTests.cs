@@ -42,7 +42,7 @@ public class WebFormTests : IClassFixture<WebApp>
     }
 
     /// <summary>The template's rights as the designer saves them (api/Module/SaveTmpAuth), "auths[i].X" pairs.</summary>
-    static async Task Grant(HttpClient c, string rtId, params (string, string)[] auths)
+    internal static async Task Grant(HttpClient c, string rtId, params (string, string)[] auths)
     {
         var saved = await WebApp.Post(c, "/api/Module/SaveTmpAuth", auths.Prepend(("rtId", rtId)).ToArray());
         Assert.True(0 == (int)saved["ret"], saved.ToString());

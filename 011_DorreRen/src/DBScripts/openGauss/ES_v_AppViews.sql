@@ -825,10 +825,10 @@ create or replace view ES_v_tasksche as select * from ES_TaskSche
 ;
 create or replace view ES_v_tmp as select t.*, b.OrdPath from ES_Tmp t left join ES_BO b on b.ObjId = t.ObjId
 ;
--- A template's rights by user (his own and his roles'), Oper (he may work on its cases: lists them, cESM.GetTmpAcl_withUser) from
--- R, C, U and D, which nothing writes in ES_Acl.Oper.
+-- A template's rights by user (his own and his roles'), W (he may write its cases: create or update, RepCase/CaseNew) from C and U
+-- and Oper (he may work on its cases: lists them, cESM.GetTmpAcl_withUser) from R, C, U and D, which nothing writes in ES_Acl.W and Oper.
 create or replace view ES_v_tmpacluser as
-  select a.AuthId, a.ObjId, a.AuthBy, case when a.AuthBy = 0 then ur.UserId else a.UserId end as UserId, a.RoleId, a.DeptScope, a.DeptIds, a.R, a.Export, a.ExportList, a.C, a.U, a.D, a.ReadScope, a.PartInProc, a.FillBySub, a.FillBySuper, a.SelfUpd, a.Prt, a.SaveLocal, a.FillFlds, a.HiddenFlds, a.ByFlds, a.ExpDesc, a.ExpSpec, a.ExpDts, a.ExpJoinCond, a.Lock, a.Unlock, a.InitData, a.DeleteDetails, a.InitPic, a.CreateWord, a.CanWatchWfProc, a.RelaDoc, a.batchUpd, a.UpdTime, a.RoleName, a.UserName, a.AccState, t.RtId, a.CU, a.W,
+  select a.AuthId, a.ObjId, a.AuthBy, case when a.AuthBy = 0 then ur.UserId else a.UserId end as UserId, a.RoleId, a.DeptScope, a.DeptIds, a.R, a.Export, a.ExportList, a.C, a.U, a.D, a.ReadScope, a.PartInProc, a.FillBySub, a.FillBySuper, a.SelfUpd, a.Prt, a.SaveLocal, a.FillFlds, a.HiddenFlds, a.ByFlds, a.ExpDesc, a.ExpSpec, a.ExpDts, a.ExpJoinCond, a.Lock, a.Unlock, a.InitData, a.DeleteDetails, a.InitPic, a.CreateWord, a.CanWatchWfProc, a.RelaDoc, a.batchUpd, a.UpdTime, a.RoleName, a.UserName, a.AccState, t.RtId, a.CU, case when coalesce(a.C, 0) > 0 or coalesce(a.U, 0) > 0 then 1 else 0 end as W,
   case when coalesce(a.R, 0) > 0 or coalesce(a.C, 0) > 0 or coalesce(a.U, 0) > 0 or coalesce(a.D, 0) > 0 then 1 else 0 end as Oper, a.Dgn, a.StdId, a.ObjName, a.ObjType, a.CmdId, a.CmdName, a.MobilePhone, a.TName
   from ES_Acl a join ES_Tmp t on t.ObjId = a.ObjId left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId
 ;
