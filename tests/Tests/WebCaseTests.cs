@@ -843,20 +843,25 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal(bytes, await again.Content.ReadAsByteArrayAsync());
     }
 
-    /// <summary>A picture and a file put into a new case's cells as the web client does (issue 76: RepFile/FileUpload, RepCase/UpdateFile,
-    /// saved): the fields hold a picture's number (P...) and a link's (L...), and each comes back byte for byte, the picture through
-    /// File/GetPic, the file through Form/GetPicLink.</summary>
+    /// <summary>Pictures and a file put into a new case's cells as the web client does (issue 76: RepFile/FileUpload, RepCase/UpdateFile,
+    /// saved): the fields hold pictures' numbers (P...) and a link's (L...), and each comes back byte for byte, a picture through
+    /// File/GetPic, the file through Form/GetPicLink, and each picture, fetched twice, through Form/GetPicLink, RepCase/WpsGetPicLink,
+    /// RepCase/FillFileOrPic and File/GetMultiFiles, not its thumbnail (P..._1.png) that the first fetch leaves beside it (issue 83).</summary>
     [Fact]
     public async System.Threading.Tasks.Task APictureAndAFileOfACaseComeBackEachItsOwn()
     {
         var st = _app.St;
-        var tmp = Tmp("Berth76", out ESRtTable rtt, out string css, new ESCore.ESRtField { Name = "Chart", RealName = "Chart", BaseType = CESEnum_BaseType.esBaseTypePic, L = 100 },
-            new ESCore.ESRtField { Name = "Log", RealName = "Log", BaseType = CESEnum_BaseType.esBaseTypeLink, L = 100 });
+        string[] more = { "Map", "Deck", "Hull", "Mast", "Keel", "Sail", "Helm" }; // more pictures, as each is listed before or after its thumbnail by chance
+        var tmp = Tmp("Berth76", out ESRtTable rtt, out string css, new[] { new ESCore.ESRtField { Name = "Chart", RealName = "Chart", BaseType = CESEnum_BaseType.esBaseTypePic, L = 100 },
+            new ESCore.ESRtField { Name = "Log", RealName = "Log", BaseType = CESEnum_BaseType.esBaseTypeLink, L = 100 } }
+            .Concat(more.Select(n => new ESCore.ESRtField { Name = n, RealName = n, BaseType = CESEnum_BaseType.esBaseTypePic, L = 100 })).ToArray());
         var c = await _app.LoggedIn();
-        var (kk, rcId, _, _) = New(ref st, tmp, css, 4);
-        byte[] png = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 7, 6 }, txt = System.Text.Encoding.ASCII.GetBytes("high tide at six");
+        var (kk, rcId, _, _) = New(ref st, tmp, css, 4 + more.Length);
+        var pngs = Enumerable.Range(1, 1 + more.Length).Select(w => { using var bmp = new System.Drawing.Bitmap(w, 1); var ms = new MemoryStream(); bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png); return ms.ToArray(); }).ToArray();
+        byte[] png = pngs[0], txt = System.Text.Encoding.ASCII.GetBytes("high tide at six");
         var cells = "{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Pier\"}";
-        foreach (var (bytes, name, col, op, type) in new[] { (png, "crate.png", 2, "InsertImage", "pic"), (txt, "tide.txt", 3, "InsertFile", "link") })
+        foreach (var (bytes, name, col, op, type) in new[] { (png, "crate.png", 2, "InsertImage", "pic"), (txt, "tide.txt", 3, "InsertFile", "link") }
+            .Concat(pngs.Skip(1).Select((p, i) => (p, "crate.png", i + 4, "InsertImage", "pic"))))
         {
             var form = new System.Net.Http.MultipartFormDataContent { { new System.Net.Http.ByteArrayContent(bytes), "file", name } };
             foreach (var (k, v) in new[] { ("OpType", op), ("ExtraParas", $"r{col}|0-1-{col}-{col + 4}"), ("fldId", rtt.Fields[col].Id.ToString()), ("kk", kk) })
@@ -869,12 +874,24 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.True(0 == (int)(await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", "[" + cells + "]")))["ret"]);
         var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
         Assert.True(0 == (int)saved["ret"], saved.ToString());
-        string held = "" + TestDb.Scalar("es_web", $"select chart || ' ' || log from esapp1.berth76 where ExcelServerRcId = '{rcId}'");
-        Assert.Matches("^P[0-9]+ L[0-9]+$", held);
+        string held = "" + TestDb.Scalar("es_web", $"select concat_ws(' ', chart, log, {string.Join(", ", more)}) from esapp1.berth76 where ExcelServerRcId = '{rcId}'");
+        Assert.Matches("^P[0-9]+ L[0-9]+( P[0-9]+){" + more.Length + "}$", held);
         var nos = held.Split(' ');
         var pic = await WebApp.Post(c, "/api/File/GetPic", ("no", nos[0]), ("tk", EsWeb::EsWeb.Util.Md5(nos[0] + st.loginInfo.sesId)));
         Assert.Equal(png, await c.GetByteArrayAsync("/" + (string)pic["data"]["path"]));
         Assert.Equal(txt, await c.GetByteArrayAsync($"/api/Form/GetPicLink?type=2&no={nos[1]}&tk=" + EsWeb::EsWeb.Util.Md5(nos[1] + st.loginInfo.sesId)));
+        var picNos = nos.Skip(2).Prepend(nos[0]).ToArray();
+        for (int round = 0; round < 2; round++)
+            for (int i = 0; i < pngs.Length; i++)
+            {
+                string no = picNos[i], tk = EsWeb::EsWeb.Util.Md5(no + st.loginInfo.sesId);
+                Assert.Equal(pngs[i], await c.GetByteArrayAsync($"/api/Form/GetPicLink?type=1&no={no}&tk={tk}"));
+                var wps = await WebApp.Post(c, "/api/RepCase/WpsGetPicLink", ("no", no), ("tk", tk), ("type", "1"));
+                var fill = await WebApp.Post(c, "/api/RepCase/FillFileOrPic", ("kk", kk), ("sh", "0"), ("r", "1"), ("c", (i == 0 ? 2 : i + 3).ToString()), ("tk", tk), ("no", no));
+                foreach (var path in new[] { wps["data"]["path"], fill["data"]["vpath"] })
+                    Assert.Equal(pngs[i], await c.GetByteArrayAsync("/" + path));
+                Assert.Equal(pngs[i].Length, (int)(await WebApp.Post(c, "/api/File/GetMultiFiles", ("no", no), ("tk", tk)))["data"]["list"][0]["size"]);
+            }
     }
 
     /// <summary>A form's dropdowns (issue 63.1): "Hues" (red, green, blue) and "OsloSup" (the SCode of the Suppliers whose City is Oslo),

@@ -305,7 +305,7 @@ namespace EsWeb.Controllers
                 {
                     throw new FileNotFoundException();
                 }
-                var s = Directory.GetFiles(st.loginInfo.workDir).Where(t => Path.GetFileName(t).StartsWith(no)).FirstOrDefault();
+                var s = Directory.GetFiles(st.loginInfo.workDir).Where(t => Path.GetFileName(t).StartsWith(no)).OrderBy(t => t, StringComparer.Ordinal).FirstOrDefault();
                 if (string.IsNullOrEmpty(s))
                 {
                     var cl = new cESM();

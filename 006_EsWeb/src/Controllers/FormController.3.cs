@@ -712,7 +712,7 @@ namespace EsWeb.Controllers
             {
                 throw new FileNotFoundException();
             }
-            var pfile = Directory.GetFiles(st.loginInfo.workDir).Where(t => Path.GetFileName(t).StartsWith(no)).FirstOrDefault();
+            var pfile = Directory.GetFiles(st.loginInfo.workDir).Where(t => Path.GetFileName(t).StartsWith(no)).OrderBy(t => t, StringComparer.Ordinal).FirstOrDefault();
             if (string.IsNullOrEmpty(pfile))
             {
                 var cmd = new cESM();

@@ -2163,7 +2163,7 @@ namespace EsWeb.Controllers
             // A file in the session work directory whose name starts with no is reused. With
             // reload set, or when no such file exists, it is fetched again. Numbers starting with
             // "P" are fetched as pictures, all others as links.
-            var picFile = Directory.GetFiles(Util.SesWorkDir(this.st)).Where(t => Path.GetFileName(t).StartsWith(no)).FirstOrDefault();
+            var picFile = Directory.GetFiles(Util.SesWorkDir(this.st)).Where(t => Path.GetFileName(t).StartsWith(no)).OrderBy(t => t, StringComparer.Ordinal).FirstOrDefault();
             if (string.IsNullOrEmpty(picFile) | reload)
             {
                 var dao = new cESM();
@@ -3036,7 +3036,7 @@ namespace EsWeb.Controllers
             {
                 throw new FileNotFoundException();
             }
-            var picFile = Directory.GetFiles(this.st.loginInfo.workDir).Where(t => Path.GetFileName(t).StartsWith(no)).FirstOrDefault();
+            var picFile = Directory.GetFiles(this.st.loginInfo.workDir).Where(t => Path.GetFileName(t).StartsWith(no)).OrderBy(t => t, StringComparer.Ordinal).FirstOrDefault();
             if (string.IsNullOrEmpty(picFile))
             {
                 var dao = new cESM();
