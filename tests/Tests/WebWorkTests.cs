@@ -675,20 +675,11 @@ public class WebWorkTests : IClassFixture<WebApp>
     {
         var c = await _app.LoggedIn();
         string vault = await NewRepo(c, "Vault", 110);
-        var st = AsAdmin();
-        var depts = new ESDeptRepo();
-        depts.Connect(st);
-        int Dept(string name, int super = 0) { Assert.True(depts.Save(new ESDept { No = name, Name = name, SuperId = super }), depts.ErrDescription); return depts.MyObj.Id; }
-        int casting = Dept("Casting"), core = Dept("Core shop", casting), finishing = Dept("Finishing");
-        var users = new[] { ("tove", casting), ("yan", core), ("ulf", finishing), ("ivo", finishing) }.Select(u => (id: NewUser(st, u.Item1, u.Item2), login: u.Item1)).ToArray();
-        var roles = new VELTATRA.ESRoleRepo();
-        roles.Connect(st);
-        var role = new GARNEDOR.VeltaTra.ESRole { Name = "Smiths" };
-        foreach (var u in users) role.Users.Add(new GARNEDOR.VeltaTra.ESRoleUser { UserId = u.id, DeptScope = u.login == "ivo" ? 1 : 0, DeptIds = $"{core}" });
-        Assert.True(roles.Save(role), roles.ErrDescription);
+        var (depts, users, role) = RoleInDepts("Smiths", new[] { "Casting", "Core shop", "Finishing" }, new[] { "tove", "yan", "ulf", "ivo" }, 1);
+        int casting = depts[0], finishing = depts[2];
         async Task<string[]> Rights(params (string deptIds, bool c)[] grants)
         {
-            string auth = "[" + string.Join(",", grants.Select(g => $"{{\"UserOrRole\":0,\"RoleId\":{role.Id},\"R\":true,\"C\":{(g.c ? "true" : "false")},\"DeptIds\":\"{g.deptIds}\"}}")) + "]";
+            string auth = "[" + string.Join(",", grants.Select(g => $"{{\"UserOrRole\":0,\"RoleId\":{role},\"R\":true,\"C\":{(g.c ? "true" : "false")},\"DeptIds\":\"{g.deptIds}\"}}")) + "]";
             Ok(await WebApp.Post(c, "/api/DM/SaveDMFolderAcl", ("fid", vault), ("isInheritance", "false"), ("auth", auth)));
             var seen = new System.Collections.Generic.List<string>();
             foreach (var u in users)
@@ -701,6 +692,96 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.Equal(new[] { "RC", "RC", "", "RC" }, await Rights(($"{casting}", true)));
         Assert.Equal(new[] { "R", "R", "RC", "R" }, await Rights(($"{casting}", false), ($"{finishing}", true)));
         Assert.Equal(new[] { "R", "R", "R", "R" }, await Rights(("", false)));
+    }
+
+    /// <summary>Departments top, sub (under top) and other (ESDeptRepo; names given in that order) and a role (ESRoleRepo) of four users
+    /// (logins given): of top, of sub, of other, and of other holding the role for the department served (0 top, 1 sub); returns the
+    /// departments' ids, the users and the role's id.</summary>
+    (int[] depts, (int id, string login)[] users, int role) RoleInDepts(string name, string[] deptNames, string[] logins, int served)
+    {
+        var st = AsAdmin();
+        var repo = new ESDeptRepo();
+        repo.Connect(st);
+        int Dept(string n, int super = 0) { Assert.True(repo.Save(new ESDept { No = n, Name = n, SuperId = super }), repo.ErrDescription); return repo.MyObj.Id; }
+        int top = Dept(deptNames[0]);
+        int[] depts = { top, Dept(deptNames[1], top), Dept(deptNames[2]) };
+        var users = logins.Select((l, i) => (id: NewUser(st, l, depts[Math.Min(i, 2)]), login: l)).ToArray();
+        var roles = new VELTATRA.ESRoleRepo();
+        roles.Connect(st);
+        var role = new GARNEDOR.VeltaTra.ESRole { Name = name };
+        foreach (var u in users) role.Users.Add(new GARNEDOR.VeltaTra.ESRoleUser { UserId = u.id, DeptScope = u == users[3] ? 1 : 0, DeptIds = $"{depts[served]}" });
+        Assert.True(roles.Save(role), roles.ErrDescription);
+        return (depts, users, role.Id);
+    }
+
+    /// <summary>Issue 81: the role Skippers (RoleInDepts: anna of Quay, pia of Pilotage under Quay, bo of Customs, carl of Customs holding
+    /// the role for Quay; dora of Quay outside it), template Manifest (a flow; a case started by each user) granted R, C and
+    /// CanWatchWfProc by Module/SaveTmpAuth, subject Deck (Frame/SaveSubject), mobile menu Berths (MbMenu/SaveMenuAcl) and query Ladings
+    /// (Module/SaveQryAuth, read back with its departments by GetQry) granted to Skippers for Quay: anna, pia and carl list the
+    /// template's cases (L, Form/GetData), have it and the query in the menu (M, Q: GetTempMenus), may fill it (F, User/GetTmps), open a
+    /// case up to the template permit (O, RepCase/CaseOpen's R84217, not the right's R53112), see the flow of their done item (W,
+    /// Mb/DoneList), have the subject (S, User/GetOpt), the menu (V, Mb/Valid) and the query's print (P, Form/QryData); bo none of these.
+    /// Granted for Customs they are bo's alone, with no departments the four's.</summary>
+    [Fact]
+    public async Task GrantsToARoleForDepartmentsAreTheRightsOfTheRolesUsersThere()
+    {
+        await _app.LoggedIn(); // the designer's session
+        var st = AsAdmin();
+        var (depts, users, role) = RoleInDepts("Skippers", new[] { "Quay", "Pilotage", "Customs" }, new[] { "anna", "pia", "bo", "carl" }, 0);
+        users = users.Append((NewUser(st, "dora", depts[0]), "dora")).ToArray();
+        var check = new cWfTask { TName = "Check", ShapeName = "t2", TType = CESEnum_wfTaskType.normalTask };
+        check.Auth.AuthType = CESEnum_wfAuthType.Assign;
+        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, t => SaveFlow(st, t.RtId, check), "Manifest");
+        var cases = new System.Collections.Generic.List<string>();
+        foreach (var u in users)
+        {
+            await _app.LoggedIn(u.id, u.login); // the operator cESM finds by the session
+            cases.Add(CaseEngineTests.StartCase(st, tmp.RtId, $"{check.TId}-1", out _));
+        }
+        string fill = (string)Ok(await WebApp.Post(await _app.LoggedIn(users[0].id, users[0].login), "/api/Mb/DoneSummary"))["data"].Single(d => (string)d["rtName"] == "Manifest")["taskId"];
+        var c = await _app.LoggedIn();
+        c.DefaultRequestHeaders.Referrer = new Uri("http://localhost/m/"); // the mobile designer's page
+        Ok(await WebApp.Post(c, "/api/MbMenu/SaveMenu", ("menuStr", "{\"MenuName\":\"Berths\",\"Valid\":true}")));
+        string menu = (string)Ok(await WebApp.Post(c, "/api/MbMenu/GetMenus"))["data"].Single(m => (string)m["menuName"] == "Berths")["menuId"];
+        (string, string)[] deck = { ("name", "Deck"), ("designers[0].Id", "1"), ("designers[0].Name", "Admin"), ("designers[0].Dgn", "true") };
+        Ok(await WebApp.Post(c, "/api/Frame/SaveSubject", deck.Append(("id", "0")).ToArray()));
+        string subject = (string)Ok(await WebApp.Post(c, "/api/Frame/GetSubjects"))["data"].Single(s => (string)s["name"] == "Deck")["id"];
+        string f = "tbls[t" + rtt.DtId + "].Flds[0].";
+        string qry = (string)Ok(await WebApp.Post(c, "/api/Module/SaveQry", ("name", "Ladings"), ("no", "LD1"), ("parent", "0"), ("ds.DtId", rtt.DtId.ToString()), ("ds.DtName", rtt.Name),
+            (f + "FldId", rtt.Fields[0].BaseFldId.ToString()), (f + "FldName", "Item"), (f + "BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString())))["data"]["id"];
+        async Task<string[]> Rights(string deptIds)
+        {
+            (string, string)[] auth = { ("auths[0].AuthBy", "0"), ("auths[0].Id", $"{role}"), ("auths[0].DeptScope", deptIds == "" ? "0" : "1"), ("auths[0].DeptIds", deptIds),
+                ("auths[0].R", "true"), ("auths[0].C", "true"), ("auths[0].CanWatchWfProc", "true"), ("auths[0].Prt", "true") };
+            Ok(await WebApp.Post(c, "/api/Module/SaveTmpAuth", auth.Append(("rtId", tmp.RtId)).ToArray()));
+            Ok(await WebApp.Post(c, "/api/Frame/SaveSubject", auth.Concat(deck).Append(("id", subject)).ToArray()));
+            Ok(await WebApp.Post(c, "/api/MbMenu/SaveMenuAcl", auth.Append(("menuId", menu)).Append(("useAuth", "true")).ToArray()));
+            Ok(await WebApp.Post(c, "/api/Module/SaveQryAuth", auth.Append(("id", qry)).ToArray()));
+            Assert.Equal(deptIds, (string)Assert.Single(Ok(await WebApp.Post(c, "/api/Module/GetQry", ("id", qry)))["data"]["acl"])["deptIds"]);
+            var seen = new System.Collections.Generic.List<string>();
+            foreach (var u in users)
+            {
+                var uc = await _app.LoggedIn(u.id, u.login);
+                var menus = (await WebApp.Post(uc, "/api/Form/GetTempMenus"))["data"]?["tree"]?.SelectMany(m => m["children"]).Select(m => (string)m["id"]).ToArray() ?? new string[0];
+                var open = await WebApp.Post(uc, "/api/RepCase/CaseOpen", ("rcId", cases[0]), ("read", "1"));
+                Assert.True((string)open["msg"] is "Undefined Resource R84217" or "Undefined Resource R53112", open.ToString());
+                bool[] has = {
+                    (await WebApp.Post(uc, "/api/Form/GetData", ("rtId", tmp.RtId)))["data"]?["data"]?.Any(r => (string)((JObject)r).GetValue("_rcId", StringComparison.OrdinalIgnoreCase) == cases[0]) == true,
+                    menus.Contains(tmp.RtId),
+                    Ok(await WebApp.Post(uc, "/api/User/GetTmps"))["data"]["tmps"].Any(t => (string)t["rtId"] == tmp.RtId),
+                    (string)open["msg"] == "Undefined Resource R84217",
+                    ((string)Ok(await WebApp.Post(uc, "/api/Mb/DoneList", ("taskId", fill)))["data"]["wis"].Single()["url"]).Contains("canWatchWfProc=1"),
+                    Ok(await WebApp.Post(uc, "/api/User/GetOpt"))["data"]["banners"].Any(b => (string)b["bannerName"] == "Deck"),
+                    Ok(await WebApp.Post(uc, "/api/Mb/Valid"))["data"]["menus"].Any(m => (string)m["menuName"] == "Berths"),
+                    menus.Contains(qry),
+                    (await WebApp.Post(uc, "/api/Form/QryData", ("id", qry)))["data"]?["print"]?.Value<bool>() == true }; // no row of his rights: no query (R37201)
+                seen.Add(string.Concat(has.Select((h, i) => h ? "LMFOWSVQP"[i].ToString() : "")));
+            }
+            return seen.ToArray();
+        }
+        Assert.Equal(new[] { "LMFOWSVQP", "LMFOWSVQP", "", "LMFOWSVQP", "" }, await Rights($"{depts[0]}"));
+        Assert.Equal(new[] { "", "", "LMFOWSVQP", "", "" }, await Rights($"{depts[2]}"));
+        Assert.Equal(new[] { "LMFOWSVQP", "LMFOWSVQP", "LMFOWSVQP", "LMFOWSVQP", "" }, await Rights(""));
     }
 
     /// <summary>Repository Kilns: glazes (spec.txt) checked in twice, then renamed glaze-book.csv (RenameDoc): from another session,

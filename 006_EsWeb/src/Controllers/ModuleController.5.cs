@@ -631,6 +631,7 @@ namespace EsWeb.Controllers
                     aci.RoleName = role.AuthBy == 0 ? qry.Name : "";
                     aci.UserId = role.AuthBy == 1 ? role.Id : 0;
                     aci.UserName = role.AuthBy == 1 ? qry.Name : "";
+                    aci.DeptScope = string.IsNullOrEmpty(role.DeptIds) ? 0 : 1;
                     aci.DeptIds = role.DeptIds;
                     aci.DeptNames = role.DeptNames;
                     aci.R = true;

@@ -81,7 +81,7 @@ $$
 ;
 create or replace view ES_v_boacluser as
   select a.AuthId, a.ObjId, a.AuthBy, case when a.AuthBy = 0 then ur.UserId else a.UserId end as UserId, a.RoleId, a.DeptScope, a.DeptIds, a.R, a.Export, a.ExportList, a.C, a.U, a.D, a.ReadScope, a.PartInProc, a.FillBySub, a.FillBySuper, a.SelfUpd, a.Prt, a.SaveLocal, a.FillFlds, a.HiddenFlds, a.ByFlds, a.ExpDesc, a.ExpSpec, a.ExpDts, a.ExpJoinCond, a.Lock, a.Unlock, a.InitData, a.DeleteDetails, a.InitPic, a.CreateWord, a.CanWatchWfProc, a.RelaDoc, a.batchUpd, a.UpdTime, a.RoleName, a.UserName, a.AccState, a.RtId, a.CU, a.W, a.Oper, a.Dgn, a.StdId, a.ObjName, a.ObjType, a.CmdId, a.CmdName, a.MobilePhone, a.TName
-  from ES_Acl a left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId
+  from ES_Acl a left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId and ES_p_InRoleGrantDepts(ur.UserId, ur.RoleId, a.DeptScope, a.DeptIds)
 ;
 create or replace view ES_v_boacluser_0 as select * from ES_Acl
 ;
@@ -345,7 +345,8 @@ select w.WiId, w.PiId, w.State, w.CheckoutBySesId, w.CheckoutBy, w.CheckoutByNam
 from ES_WorkItem w left join ES_RepCase r on r.RcId = w.RcId left join ES_Tmp m on m.RtId = r.RtId left join ES_WfTask t on t.tId = w.TId
   left join ES_WfCase c on c.PiId = w.PiId
   left join (select a.ObjId, case when a.AuthBy = 0 then ur.UserId else a.UserId end as UserId, max(a.D) as D, max(a.CanWatchWfProc) as CanWatchWfProc
-    from ES_Acl a left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId group by 1, 2) acl on acl.ObjId = m.ObjId and acl.UserId = w.ComBy
+    from ES_Acl a left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId and ES_p_InRoleGrantDepts(ur.UserId, ur.RoleId, a.DeptScope, a.DeptIds)
+    group by 1, 2) acl on acl.ObjId = m.ObjId and acl.UserId = w.ComBy
 where w.State = 2 and w.WiType <= 2
 ;
 create or replace view ES_v_dtdesignacl as select * from ES_DtDesignAcl
@@ -605,7 +606,7 @@ create or replace view ES_v_qry as
 ;
 create or replace view ES_v_qryacluser as
   select q.StdId, a.RoleId, case when a.AuthBy = 0 then ur.UserId else a.UserId end as UserId, a.R, a.Export, a.Prt
-  from ES_Acl a join ES_StdQry q on q.ObjId = a.ObjId left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId
+  from ES_Acl a join ES_StdQry q on q.ObjId = a.ObjId left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId and ES_p_InRoleGrantDepts(ur.UserId, ur.RoleId, a.DeptScope, a.DeptIds)
 ;
 create or replace view ES_v_qryfldlink as
 select l.FldId, l.StdId, l.No, l.RtId, l.Url, l.Para, l.EditMode, l.LinkIgnoreFill, l.OpCond, l.CheckAuth, t.RtName::text as RtName,
@@ -841,7 +842,7 @@ create or replace view ES_v_tmp as select t.*, b.OrdPath from ES_Tmp t left join
 create or replace view ES_v_tmpacluser as
   select a.AuthId, a.ObjId, a.AuthBy, case when a.AuthBy = 0 then ur.UserId else a.UserId end as UserId, a.RoleId, a.DeptScope, a.DeptIds, a.R, a.Export, a.ExportList, a.C, a.U, a.D, a.ReadScope, a.PartInProc, a.FillBySub, a.FillBySuper, a.SelfUpd, a.Prt, a.SaveLocal, a.FillFlds, a.HiddenFlds, a.ByFlds, a.ExpDesc, a.ExpSpec, a.ExpDts, a.ExpJoinCond, a.Lock, a.Unlock, a.InitData, a.DeleteDetails, a.InitPic, a.CreateWord, a.CanWatchWfProc, a.RelaDoc, a.batchUpd, a.UpdTime, a.RoleName, a.UserName, a.AccState, t.RtId, a.CU, a.W,
   case when coalesce(a.R, 0) > 0 or coalesce(a.C, 0) > 0 or coalesce(a.U, 0) > 0 or coalesce(a.D, 0) > 0 then 1 else 0 end as Oper, a.Dgn, a.StdId, a.ObjName, a.ObjType, a.CmdId, a.CmdName, a.MobilePhone, a.TName
-  from ES_Acl a join ES_Tmp t on t.ObjId = a.ObjId left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId
+  from ES_Acl a join ES_Tmp t on t.ObjId = a.ObjId left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId and ES_p_InRoleGrantDepts(ur.UserId, ur.RoleId, a.DeptScope, a.DeptIds)
 ;
 create or replace view ES_v_tmpacluser_r as select * from ES_v_tmpacluser
 ;
