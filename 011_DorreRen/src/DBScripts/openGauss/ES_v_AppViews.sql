@@ -64,6 +64,21 @@ create or replace view ES_v_bkplan as select * from ES_BkPlan
 ;
 create or replace view ES_v_bo as select b.objid, b.objname, b.objtype, b.classid, b.optype, b.objno, b.qryonly, b.creuid, b.creuname, b.cretime, b.upduid, b.upduname, b.updtime, b.boordnum, b.logoimgdata, b.classname, b.fullname, b.level, b.ordnum, b.ordpath, b.path, coalesce(t.RtId, b.rtid) as rtid, b.ifcheckout, b.tmpordnum, b.checkoutbyname from ES_BO b left join ES_Tmp t on t.ObjId = b.ObjId
 ;
+-- ES_p_InRoleGrantDepts(userId, roleId, deptScope, deptIds): whether a role's grant reaches the user of the role: always when it
+-- names no departments (scope 0 or an empty list), else when he serves in the role in one it names (deptIds, a comma list;
+-- scope 1: or in one under it, by ES_Dept.Path ".1.5."), in the departments ES_v_userrole_0 gives him (his ES_UserRole_Dept
+-- ones when he holds the role for some, else his own). The rights views join a role's grant to its users by it.
+create or replace function ES_p_InRoleGrantDepts(p_userId int, p_roleId int, p_deptScope int, p_deptIds text) returns boolean
+language sql stable
+as $$
+  select coalesce(p_deptScope, 0) = 0 or coalesce(p_deptIds, '') = '' or exists (select 1
+    from ES_UserRole ur join ES_User u on u.UserId = ur.UserId
+      left join ES_UserRole_Dept urd on ur.DeptScope = 1 and urd.UserId = ur.UserId and urd.RoleId = ur.RoleId
+      join ES_Dept d on d.DeptId = case when ur.DeptScope = 1 then urd.DeptId else u.DeptId end
+    where ur.UserId = p_userId and ur.RoleId = p_roleId and string_to_array(p_deptIds, ',')
+      && case when p_deptScope = 1 then string_to_array(trim(d.Path, '.'), '.') else array[d.DeptId::text] end)
+$$
+;
 create or replace view ES_v_boacluser as
   select a.AuthId, a.ObjId, a.AuthBy, case when a.AuthBy = 0 then ur.UserId else a.UserId end as UserId, a.RoleId, a.DeptScope, a.DeptIds, a.R, a.Export, a.ExportList, a.C, a.U, a.D, a.ReadScope, a.PartInProc, a.FillBySub, a.FillBySuper, a.SelfUpd, a.Prt, a.SaveLocal, a.FillFlds, a.HiddenFlds, a.ByFlds, a.ExpDesc, a.ExpSpec, a.ExpDts, a.ExpJoinCond, a.Lock, a.Unlock, a.InitData, a.DeleteDetails, a.InitPic, a.CreateWord, a.CanWatchWfProc, a.RelaDoc, a.batchUpd, a.UpdTime, a.RoleName, a.UserName, a.AccState, a.RtId, a.CU, a.W, a.Oper, a.Dgn, a.StdId, a.ObjName, a.ObjType, a.CmdId, a.CmdName, a.MobilePhone, a.TName
   from ES_Acl a left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId
@@ -230,8 +245,7 @@ select f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f
   r.NAME::text as REPOSITORY_NAME, f.r, f.c, f.u, f.d, f.m, f.SaveAs, f.OnlineR, f.USER_ID, f.X
 from ES_DMFOLDER f left join ES_DMFOLDER p on p.FOLDER_ID = f.PARENT_FOLDER_ID left join ES_DMREPOSITORY r on r.REPOSITORY_ID = f.REPOSITORY_ID
 ;
--- A role's grant naming departments (DEPT_IDS) is the right of the role's users in them (DEPT_SCOPE 1: and under them), each
--- user in the departments he serves in the role as ES_v_userrole_0 gives them.
+-- A role's grant naming departments (DEPT_IDS) is the right of the role's users in them (ES_p_InRoleGrantDepts).
 create or replace view ES_v_dmfolder_withauth as
 select f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f.FOLDER_LEVEL, f.INHERIT_SUPER, f.REPOSITORY_ID, u.UserId as USER_ID,
   case when max(mg.USER_ID) is not null then 1 else coalesce(max(a.R), 0) end as r,
@@ -243,11 +257,8 @@ select f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f
   case when max(mg.USER_ID) is not null then 1 else coalesce(max(a.OnlineR), 0) end as OnlineR
 from ES_DMFOLDER f cross join ES_User u
   left join ES_UserRole ur on ur.UserId = u.UserId
-  left join ES_UserRole_Dept urd on ur.DeptScope = 1 and urd.UserId = ur.UserId and urd.RoleId = ur.RoleId
-  left join ES_Dept ud on ud.DeptId = case when ur.DeptScope = 1 then urd.DeptId else u.DeptId end
   left join ES_v_dmauth_all a on a.FOLDER_ID = f.FOLDER_ID and (a.USER_OR_ROLE = 1 and a.USER_ID = u.UserId or a.USER_OR_ROLE = 0 and a.ROLE_ID = ur.RoleId
-    and (coalesce(a.DEPT_SCOPE, 0) = 0 or coalesce(a.DEPT_IDS, '') = '' or string_to_array(a.DEPT_IDS, ',')
-      && case when a.DEPT_SCOPE = 1 then string_to_array(trim(ud.Path, '.'), '.') else array[ud.DeptId::text] end))
+    and ES_p_InRoleGrantDepts(u.UserId, ur.RoleId, a.DEPT_SCOPE, a.DEPT_IDS))
   left join ES_DMMANAGE mg on mg.REPOSITORY_ID = f.REPOSITORY_ID and mg.USER_ID = u.UserId
 group by f.FOLDER_ID, f.FOLDER_NAME, f.PARENT_FOLDER_ID, f.PATH_ID, f.PATH_NAME, f.FOLDER_LEVEL, f.INHERIT_SUPER, f.REPOSITORY_ID, u.UserId
 ;
