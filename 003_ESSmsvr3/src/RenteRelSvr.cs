@@ -209,7 +209,8 @@ public class RenteRelSvr
     private bool DealRecvMsg()
     {
         string text = "";
-        text = "select a.smId,a.mobilePhone,a.smText,b.cmdType";
+        // db: the command's application database, where its query, grants and users are.
+        text = "select a.smId,a.mobilePhone,a.smText,b.cmdType,(select c.db from ES_Application c where c.appId = b.appId) as db";
         text += " from ES_SmQRecv a,ES_SmCmd b";
         text += " where a.state = ? and b.cmdId = a.cmdId";
         cESParams cESParams = new cESParams();
@@ -238,7 +239,7 @@ public class RenteRelSvr
                     continue;
                 }
                 // Command type 0 runs a query; any other type starts a new case.
-                bool flag = ((num == 0) ? DealQueryMsg(val.get_fieldsText("smText", ""), val.get_fieldsText("mobilePhone", "")) : DealFillMsg(val.get_fieldsText("smText", ""), val.get_fieldsText("mobilePhone", "")));
+                bool flag = ((num == 0) ? DealQueryMsg(val.get_fieldsText("smText", ""), val.get_fieldsText("mobilePhone", ""), val.get_fieldsText("db", "")) : DealFillMsg(val.get_fieldsText("smText", ""), val.get_fieldsText("mobilePhone", "")));
                 text = "update ES_SmQRecv set state=? where smId=?";
                 cESParams.Clear();
                 DBHelper.SetCol(ref cESParams, "state", flag ? 2 : 3, ESDataTypes.ESInt);
@@ -260,14 +261,16 @@ public class RenteRelSvr
         }
     }
 
-    private bool DealQueryMsg(string smText, string mobilePhone)
+    private bool DealQueryMsg(string smText, string mobilePhone, string db)
     {
         if (string.IsNullOrEmpty(smText) || string.IsNullOrEmpty(mobilePhone))
         {
             return false;
         }
         ESSmCmdQryRepo eSSmCmdQryRepo = new ESSmCmdQryRepo();
-        eSSmCmdQryRepo.Connect(m_oState);
+        CESTypeConnState st = m_oState;
+        st.db = db;
+        eSSmCmdQryRepo.Connect(st);
         if (!eSSmCmdQryRepo.Execute(smText, mobilePhone))
         {
             m_oErr.SetErr(((ESBaseObj)eSSmCmdQryRepo).ErrDescription);

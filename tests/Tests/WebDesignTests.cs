@@ -271,6 +271,59 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal(dt + ".Item", (string)read["data"]["qry"]["fills"]["items"]["v1"]);
     }
 
+    /// <summary>Issue 82: the special query TIDE (SaveSmQry, "Level ${v1}" from the Qty of the Neap row) granted (SaveSmQryAuth) to anna
+    /// and to the role Pilots for Harbour, texted to the SMS centre (RenteRelSvr, with SaveSmsSetting's centre on) as it takes a received
+    /// message: anna and rolf (Pilots, Harbour) get the answer queued to their numbers; siv (Pilots, Dock), ivar and an unknown number the
+    /// refusal (R29203).</summary>
+    [Fact]
+    public async Task ASpecialQueryAnswersBySmsTheUsersItIsGrantedTo()
+    {
+        var c = await _app.LoggedIn();
+        var (rtId, table) = await NewTmp(c, "Tide", "0", new ESRtField { Name = "Item", RealName = "Item", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", IsPk = true },
+            new ESRtField { Name = "Qty", RealName = "Qty", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = "int" });
+        string dt = (string)table["name"];
+        var rtRepo = new ESRtTableRepo();
+        rtRepo.Connect(_app.St);
+        await WebFormTests.Import(c, rtId, rtRepo.GetOne((int)table["id"]), "Tide", new[] { new[] { "Item", "Qty" }, new[] { "Neap", "3" }, new[] { "Spring", "8" } });
+        var saved = WebWorkTests.Ok(await WebApp.Post(c, "/api/Module/SaveSmQry", ("id", "0"), ("cmd", "TIDE"), ("result", "Level ${v1}"), ("ds", dt),
+            ("filter", dt + ".Item = 'Neap'"), ("fills.Items[v1]", dt + ".Qty")));
+        string cmdId = (string)WebWorkTests.Ok(await WebApp.Post(c, "/api/Module/GetSmQry", ("objId", (string)saved["data"]["id"])))["data"]["qry"]["id"];
+        var depts = new ESDeptRepo();
+        depts.Connect(_app.St);
+        int Dept(string name) { Assert.True(depts.Save(new ESDept { No = name, Name = name }), depts.ErrDescription); return depts.MyObj.Id; }
+        int harbour = Dept("Harbour"), dock = Dept("Dock");
+        var users = new ESUserRepo();
+        users.Connect(_app.St);
+        int User(string login, int dept, string phone)
+        {
+            var u = new ES.ESUser { Login = login, Name = login, DispName = login, DeptId = dept, MobilePhone = phone };
+            Assert.True(users.Save(ref u), users.ErrDescription);
+            return u.Id;
+        }
+        int anna = User("anna", harbour, "5550821");
+        var role = new GARNEDOR.VeltaTra.ESRole { Name = "Pilots" };
+        role.Users.Add(new GARNEDOR.VeltaTra.ESRoleUser { UserId = User("rolf", harbour, "5550822") });
+        role.Users.Add(new GARNEDOR.VeltaTra.ESRoleUser { UserId = User("siv", dock, "5550823") });
+        User("ivar", harbour, "5550824");
+        var roles = new VELTATRA.ESRoleRepo();
+        roles.Connect(_app.St);
+        Assert.True(roles.Save(role), roles.ErrDescription);
+        WebWorkTests.Ok(await WebApp.Post(c, "/api/Module/SaveSmQryAuth", ("id", cmdId), ("onlyAuth", "true"), ("auths[0].AuthBy", "1"), ("auths[0].Id", anna.ToString()),
+            ("auths[0].Name", "anna"), ("auths[1].AuthBy", "0"), ("auths[1].Id", role.Id.ToString()), ("auths[1].Name", "Pilots"), ("auths[1].DeptIds", harbour.ToString())));
+        var sa = _app.CreateClient();
+        sa.DefaultRequestHeaders.Add("estoken", await sa.GetStringAsync("/test/login?db=ESSystem"));
+        WebWorkTests.Ok(await WebApp.Post(sa, "/api/SysAdmin/SaveSmsSetting", ("ifUse", "true")));
+        string[] phones = { "5550821", "5550822", "5550823", "5550824", "5550829" };
+        // The messages as the centre receives them (no route writes ES_SmQRecv).
+        foreach (string p in phones)
+            TestDb.Scalar("es_web", $"insert into essystem.ES_SmQRecv (MobilePhone, SmText, CmdId, AppId, State) values ('{p}', 'TIDE', {cmdId}, 1, 1)");
+        var svr = new EsWeb::ESSmsvr3.RenteRelSvr();
+        Assert.True(svr.Init(), svr.ErrDesc);
+        Assert.True(svr.SendSms(true));
+        Assert.Equal(new[] { "Level 3", "Level 3", "Undefined Resource R29203", "Undefined Resource R29203", "Undefined Resource R29203" },
+            phones.Select(p => TestDb.Scalar("es_web", $"select string_agg(SmText, '|') from essystem.ES_SmQSend where MobilePhone = '{p}'") as string).ToArray());
+    }
+
     /// <summary>A standard dropdown list of fixed values (api/Component/SaveStdDropdown) is found among the
     /// standards (GetStdAll) and lists its items (ExecStdDropDown).</summary>
     [Fact]

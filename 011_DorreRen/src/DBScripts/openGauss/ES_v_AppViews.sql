@@ -764,7 +764,16 @@ from ES_SmFill f left join ESSystem.ES_SmCmd c on c.CmdId = f.CmdId left join ES
 ;
 create or replace view ES_v_smq as select * from ES_SmQSend
 ;
-create or replace view ES_v_smqryacluser as select * from ES_Acl
+-- Each special query's command (its ObjName, as ESSmCmdQryRepo.GetOne(name) finds it) with each user it is granted to (ES_Acl, as
+-- cBORepo saves SaveSmQryAuth's grants), by himself or through his roles (ES_p_InRoleGrantDepts); the SMS centre checks the
+-- sender's right by it. Dropped first: the view of a database made before has ES_Acl's columns.
+drop view if exists ES_v_smqryacluser
+;
+create or replace view ES_v_smqryacluser as
+select distinct q.CmdId, b.ObjName::text as CmdName, u.UserId, u.UserName::text as UserName, u.MobilePhone::text as MobilePhone
+from ES_SmQry q join ES_BO b on b.ObjId = q.ObjId join ES_Acl a on a.ObjId = q.ObjId
+  left join ES_UserRole ur on a.AuthBy = 0 and ur.RoleId = a.RoleId and ES_p_InRoleGrantDepts(ur.UserId, ur.RoleId, a.DeptScope, a.DeptIds)
+  join ES_User u on u.UserId = case when a.AuthBy = 0 then ur.UserId else a.UserId end
 ;
 create or replace view ES_v_std2dbarcode as
   select f.StdId, f.StdName, f.StdType, f.CreUId, f.CreUName, f.CreTime, f.UpdUId, f.UpdUName, f.UpdTime, f.OtherCanUpd, f.ClassId, c.Path, c.FullName as ClassFullName,
