@@ -1462,28 +1462,31 @@ public enum Enum_RuleFillOp
 }
 
 /// <summary>
-/// Kind of a scheduled task (ES_AutoTask.TaskType), in the order ESAutoTask.GetTaskTypeName lists
-/// them (7 is the data sync, as ESAutoTaskRepo's SQL lists it). All and None are filter values. The
-/// other names are those the servers and consoles use.
+/// Kind of a scheduled task (ES_AutoTask.TaskType), numbered as the callers store and filter them:
+/// the console's task filter lists 2 backup, 3 auto-fill, 4 delete data ... 14 log backup (ESBKPlanRepo
+/// stores 2, ESAFPlanRepo 3, ESAutoTaskRepo's SQL 7 the data sync and 8 the workflow deadline), and
+/// the error reminders list 2 to 14 without 9, the recycle bin's. All and None are the filters' 0.
+/// LdapSAMAcc is the sync the task servers run as LdapNotUpdateDept; no caller gives Custom's number.
+/// The other names are those the servers and consoles use.
 /// </summary>
 public enum CESEnum_AutoTaskType
 {
-    eAutoTask_All = -1,
+    eAutoTask_All = 0,
     None = 0,
-    AutoFill = 1,
+    AutoFill = 3,
     BackupDB = 2,
-    DelData = 3,
-    Qry = 4,
-    Ldap = 5,
-    LdapNotUpdateDept = 6,
+    DelData = 4,
+    Qry = 5,
+    Ldap = 6,
+    LdapNotUpdateDept = 15,
     AppSync = 7,
     WfDeadline = 8,
-    TmpRmd = 9,
-    Resave = 10,
-    InitData = 11,
-    RepairData = 12,
-    BackupLog = 13,
-    Custom = 14,
+    TmpRmd = 10,
+    Resave = 11,
+    InitData = 12,
+    RepairData = 13,
+    BackupLog = 14,
+    Custom = 16,
     LdapSAMAcc = 15,
     eTypeAll = eAutoTask_All, auto_None = None, none = None, dbSync = AppSync,
     esATBackup = BackupDB, esATNewCaseNotify = AutoFill, esATQryNotify = Qry, esATDelTask = DelData, esATTmpRemind = TmpRmd,
@@ -1495,7 +1498,7 @@ public enum CESEnum_AutoTaskType
     bkPlan = BackupDB, arPlan = AutoFill, reminder = Qry, delTask = DelData, smtTempReminder = TmpRmd, syncOrg = Ldap,
     syncOrgERP = LdapNotUpdateDept, reSave = Resave, initTask = InitData, repair = RepairData, trunkLog = BackupLog,
     TMP_REMIND = TmpRmd, ExtTask_Delete = DelData, ExtTask_Resave = Resave, ExtTask_InitData = InitData,
-    ExtTask_TmpRmd = TmpRmd, ExpData = Qry, PublishReport = AutoFill, ClearRecycle = DelData,
+    ExtTask_TmpRmd = TmpRmd, ExpData = BackupDB, PublishReport = BackupLog, ClearRecycle = 9,
     bkLog = BackupLog,
 }
 

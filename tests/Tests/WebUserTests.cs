@@ -1,7 +1,9 @@
 using CLDBCommon;
 using ClVeltaTra;
+using ESCore;
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Xunit;
@@ -82,5 +84,27 @@ public class WebUserTests : IClassFixture<WebApp>
 
         var page = WebWorkTests.Ok(await WebApp.Post(_app.CreateClient(), "/api/User/LoginPage", ("app", "ESApp1")))["data"];
         Assert.Equal(new CESType_LoginRule { PwdMinLen = 7, PwdNumCharMixed = true }.GetPwdRuleTip(), (string)page["pwdTip"]);
+    }
+
+    /// <summary>A user's scheduled tasks (User/SaveTask, auto-fill plans): GetTaskList lists his own, with all=1 every user's,
+    /// and a saved name is found taken (CheckUnique).</summary>
+    [Fact]
+    public async Task AUsersSavedTasksAreListed()
+    {
+        var admin = await _app.LoggedIn();
+        var anna = await _app.LoggedIn(2, "anna");
+        foreach (var (c, name) in new[] { (admin, "stock daily"), (anna, "anna daily") })
+        {
+            var saved = await WebApp.Post(c, "/api/User/SaveTask", ("name", name), ("schedule.Cycle", "4"), ("schedule.CycleNum", "1"), ("schedule.TimesOneDay", "1"),
+                ("schedule.StartTime", "2026-01-01 08:00:00"));
+            Assert.True("Undefined Resource R39300" == (string)saved["msg"], saved.ToString()); // the notice to the application server after the save, refused here
+        }
+        async Task<string> Names(params (string, string)[] form) => string.Join(",",
+            WebWorkTests.Ok(await WebApp.Post(anna, "/api/User/GetTaskList", form))["data"].Select(t => (string)t["name"]).OrderBy(n => n));
+        Assert.Equal("anna daily", await Names());
+        Assert.Equal("anna daily,stock daily", await Names(("all", "1")));
+        var plans = new ESAFPlanRepo();
+        plans.Connect(_app.St);
+        Assert.False(plans.CheckUnique("stock daily"));
     }
 }
