@@ -61,12 +61,17 @@ public class InstallSchemaTests
             dba.CommitTrans();
             RunList(dba, list);
         }
-        // A database made before: ES_IdDel.RcId without its default, and a free number whose RcId the writer left null.
+        // A database made before: ES_IdDel.RcId without its default, and a free number whose RcId the writer left null; ES_TaskSche.State
+        // without its default, and a pending run whose State the writer left null.
         TestDb.Scalar(main, "alter table esapp1.es_iddel alter column rcid drop default; insert into esapp1.es_iddel (stdid, theid) values (1, 'A1')");
+        foreach (string s in new[] { "essystem", "esapp1" })
+            TestDb.Scalar(main, $"alter table {s}.es_tasksche alter column state drop default; insert into {s}.es_tasksche (schno, taskid) values (1, 1)");
         RunList(Db(main, "ESSystem"), "openGauss/PackSysDB.ini");
         RunList(Db(main, "ESApp1"), "openGauss/PackAppDB.ini");
         TestDb.Scalar(main, "insert into esapp1.es_iddel (stdid, theid) values (1, 'A2')");
         Assert.Equal(2L, TestDb.Scalar(main, "select count(*) from esapp1.es_iddel where rcid = ''"));
+        foreach (string s in new[] { "essystem", "esapp1" })
+            Assert.Equal(2L, TestDb.Scalar(main, $"insert into {s}.es_tasksche (schno, taskid) values (2, 1); select count(*) from {s}.es_tasksche where state = 0"));
 
         var app = Db(main, "ESApp1");
         var rs = app.SelectTable("ES_User", "userId,userLogin,userPwd", new cESParams(), "", "ESApp1");

@@ -72,17 +72,29 @@ public class WebAdminTests : IClassFixture<WebApp>
         Assert.True(true == (bool?)opt["data"]?["directSqlOpt"]?["ESApp1"], opt.ToString());
     }
 
-    /// <summary>A log backup plan saved by the system admin is listed (ESSystem's ES_v_LogBkPlan); the save's notice to
-    /// the application server after it is refused here, so its answer is that error.</summary>
+    /// <summary>A log backup plan saved by the system admin with its scope (issue 89: 1 the operation log + 2 the login log) is listed
+    /// (ESSystem's ES_v_LogBkPlan) and read back with that scope, and run with the form's values (ExecLogBakPlan) writes ESApp1's operation log (an operation
+    /// logged by Module/AddActLog) and login log; the save's notice to the application server after it is refused here, so its answer
+    /// is that error.</summary>
     [Fact]
     public async Task ALogBackupPlanIsSavedAndListed()
     {
         var c = _app.CreateClient();
         c.DefaultRequestHeaders.Add("estoken", await c.GetStringAsync("/test/login?db=ESSystem"));
-        await WebApp.Post(c, "/api/SysAdmin/SaveLogBakPlan", ("taskId", "0"), ("taskName", "logs1"), ("appIds", "1"), ("path", "/tmp"));
+        string dir = System.IO.Path.Combine(AppContext.BaseDirectory, "logbk");
+        if (System.IO.Directory.Exists(dir)) System.IO.Directory.Delete(dir, true);
+        await WebApp.Post(await _app.LoggedIn(), "/api/Module/AddActLog", ("act", "deltmp"), ("type", "click"), ("name", "Nut")); // an operation logged
+        var plan = new[] { ("taskId", "0"), ("taskName", "logs1"), ("appIds", "1"), ("path", dir), ("scope", "3") };
+        await WebApp.Post(c, "/api/SysAdmin/SaveLogBakPlan", plan);
         var list = await WebApp.Post(c, "/api/SysAdmin/GetLogBakPlanList");
         Assert.True(0 == (int)list["ret"], list.ToString());
         Assert.Equal("logs1", (string)list["data"]?[0]?["taskName"]);
+        var read = await WebApp.Post(c, "/api/SysAdmin/GetLogBakPlan", ("taskId", (string)list["data"][0]["taskId"]));
+        Assert.True("3" == (string)read["data"]?["data"]?["scope"], read.ToString());
+        var run = await WebApp.Post(c, "/api/SysAdmin/ExecLogBakPlan", plan); // run at once with the form's values
+        Assert.True(0 == (int)run["ret"], run.ToString());
+        Assert.Equal(new[] { "ESLoginLogBackup_ESApp1", "ESOptLogBackup_ESApp1" },
+            System.IO.Directory.GetFiles(dir, "*.txt", System.IO.SearchOption.AllDirectories).Select(f => System.IO.Path.GetFileName(f)[..^19]).OrderBy(f => f));
     }
 
     /// <summary>The mobile login's verification code (before the login, found by the mobile phone): the user gets a code

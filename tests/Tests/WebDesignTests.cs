@@ -37,8 +37,9 @@ public class WebDesignTests : IClassFixture<WebApp>
     }
 
     /// <summary>An init-data task (issue 61): the workbook's rows set as the task of Stores, whose key Sku is a number (Form/SaveInitData
-    /// by a task), saved (TmpDesign/SaveInitDataTask) under the template's name, read back (GetInitDataTask), saved again as the same
-    /// task, and run as the task server runs it (ESWebBook.InitData) make a case of each row.</summary>
+    /// by a task), saved (TmpDesign/SaveInitDataTask, daily) under the template's name, read back (GetInitDataTask), saved again as the
+    /// same task with one pending run (issue 89), and run as the task server runs it (ESTaskScheRepo's own selection, behind the licence
+    /// feature check) make a case of each row; its next run is pending and found again.</summary>
     [Fact]
     public async Task AnInitDataTaskIsSavedReadBackSavedAgainAndRun()
     {
@@ -49,19 +50,28 @@ public class WebDesignTests : IClassFixture<WebApp>
         var rtRepo = new ESRtTableRepo();
         rtRepo.Connect(st);
         var set = await WebFormTests.Import(c, rtId, rtRepo.GetOne((int)table["id"]), "Stores", new[] { new[] { "Sku", "Site" }, new[] { "101", "North" }, new[] { "102", "South" } }, ("callByTask", "true"));
-        var json = new JObject { ["XmlData"] = System.Uri.EscapeDataString((string)set["data"]["taskId"]), ["Schedule"] = new JObject { ["Cycle"] = 0 } };
+        var json = new JObject { ["XmlData"] = System.Uri.EscapeDataString((string)set["data"]["taskId"]), ["Schedule"] = new JObject { ["Cycle"] = 4 } };
         string name = $"tmp_dgn_initdatatask_{rtId}(Stores)";
         for (int i = 0; i < 2; i++) // saved, and saved again as the same task
         {
-            var saved = await WebApp.Post(c, "/api/TmpDesign/SaveInitDataTask", ("RtId", rtId), ("Cycle", "0"), ("postJson", System.Uri.EscapeDataString(json.ToString())));
+            var saved = await WebApp.Post(c, "/api/TmpDesign/SaveInitDataTask", ("RtId", rtId), ("Cycle", "4"), ("CycleNum", "1"), ("TimesOneDay", "1"), ("postJson", System.Uri.EscapeDataString(json.ToString())));
             Assert.True("Undefined Resource R39300" == (string)saved["msg"], saved.ToString()); // the notice to the application server after the save, refused here
             Assert.Equal(1L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_AutoTask where TaskName = '{name}'"));
         }
+        string pending = $"select count(*) from essystem.ES_TaskSche where State = 0 and TaskId = (select TaskId from esapp1.ES_AutoTask where TaskName = '{name}')";
+        Assert.Equal(1L, TestDb.Scalar("es_web", pending));
         var read = await WebApp.Post(c, "/api/TmpDesign/GetInitDataTask", ("RtId", rtId));
         Assert.True(name == (string)read["data"]["name"], read.ToString());
-        var book = new EsWeb::EsWeb.Utility.ESWebBook();
-        book.connect(st);
-        Assert.True(book.InitData(st.db, 1, rtId, (string)read["data"]["xmlData"]), book.errDesc());
+        (st.db, st.loginInfo.feature) = ("ESSystem", 7); // the server's state once the licence check passed
+        var sche = new EsWeb::ESTaskScheRepo();
+        sche.Connect(st);
+        Assert.True(sche.getFstSch(true) > 0 && sche.DB == "ESApp1", sche.ErrDescription);
+        double first = sche.pTime;
+        int rmd = 0;
+        string wiMsg = "";
+        Assert.True(sche.Exec(ref rmd, ref wiMsg), sche.ErrDescription);
+        Assert.True(sche.getFstSch(true) > 0 && sche.pTime > first, sche.ErrDescription);
+        Assert.Equal(1L, TestDb.Scalar("es_web", pending));
         Assert.Equal("101 North,102 South", TestDb.Scalar("es_web", "select string_agg(sku || ' ' || site, ',' order by sku) from esapp1.stores_orders where excelserverrcid is not null"));
     }
 

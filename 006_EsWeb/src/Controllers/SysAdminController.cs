@@ -3625,7 +3625,7 @@ namespace EsWeb.Controllers
                 delUnit = oBackupPlan.DelUnit,
                 path = oBackupPlan.Path,
                 clearLog = oBackupPlan.ClearLog,
-                scope = "",
+                scope = oBackupPlan.LogScope,
                 schedule = Util.ToJsonObj(oBackupPlan.Schedule)
             };
             var sIniPath = new ServerIni();
@@ -3657,6 +3657,7 @@ namespace EsWeb.Controllers
             oPlan.AppIds = appIds;
             oPlan.Path = path;
             oPlan.ClearLog = clearLog;
+            oPlan.LogScope = scope;
             oPlan.DelNum = delNum;
             oPlan.DelOld = delOld;
             oPlan.DelUnit = delUnit;
@@ -3712,6 +3713,7 @@ namespace EsWeb.Controllers
             oPlan.AppIds = appIds;
             oPlan.Path = path;
             oPlan.ClearLog = clearLog;
+            oPlan.LogScope = scope;
             oPlan.DelNum = delNum;
             oPlan.DelOld = delOld;
             oPlan.DelUnit = delUnit;

@@ -3363,7 +3363,7 @@ create table if not exists ES_SysId (
 )
 ;
 create table if not exists ES_TaskSche (
-  State int,
+  State int default 0,
   Msg varchar(1000),
   ETime timestamp,
   SchNo int,
@@ -3372,6 +3372,12 @@ create table if not exists ES_TaskSche (
   Db varchar(256),
   AppId int
 )
+;
+-- State: 0 for a pending row, as the task server's selection (ESTaskScheRepo.getNextSchRs) asks, which its writers
+-- (ESAutoTaskRepo.SaveSche_, the NewSche after a run) leave out; on a database made before too, with its pending rows.
+alter table ES_TaskSche alter column State set default 0
+;
+update ES_TaskSche set State = 0 where State is null
 ;
 create table if not exists ES_Tmp (
   RtPWd varchar(500),
