@@ -150,12 +150,12 @@ internal class RuleEngine
     public static readonly string[] Funcs = new[] { "SUM", "COUNT", "AVG", "MAX", "MIN", "LEN", "LEFT", "RIGHT", "MID", "UPPER", "LOWER", "TRIM", "ROUND", "ABS", "YEAR", "MONTH", "DAY", "ISNULL" }.Concat(Fn.Keys).ToArray();
     public static readonly Dictionary<string, (ESRuleSymbolType Sym, string Spec)> SysVars = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["user_name"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vUserName}"), ["login_name"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vUserLogin}"),
-        ["display_name"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vUserDisp}"), ["depart_name"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vDept}"),
-        ["depart_for_work"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vUserWorkDept}"), ["depart_id"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vDeptNo}"),
-        ["org_name"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vOrg}"), ["depart_for_work_path"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vDeptFullName}"),
-        ["org_for_work_path"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vOrgFullName}"), ["mobile_phone"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vUserMobilePhone}"),
-        ["user_agent"] = (ESRuleSymbolType.kSysvarUserSymbol, "{vUserAgentName}"), ["current_date"] = (ESRuleSymbolType.kConstantSymbol, "{vDate}"),
+        ["user_name"] = (ESRuleSymbolType.esRsymReverTypeIns, "{vUserName}"), ["login_name"] = (ESRuleSymbolType.esRsymReverTypeIns, "{vUserLogin}"),
+        ["display_name"] = (ESRuleSymbolType.esRsymReverTypeIns, "{vUserDisp}"), ["depart_name"] = (ESRuleSymbolType.esRsymReverTypeIns, "{vDept}"),
+        ["depart_for_work"] = (ESRuleSymbolType.esRsymReverTypeIns, "{vUserWorkDept}"), ["depart_id"] = (ESRuleSymbolType.esRsymReverTypeIns, "{vDeptNo}"),
+        ["org_name"] = (ESRuleSymbolType.esRsymReverTypeIns, "{vOrg}"), ["depart_for_work_path"] = (ESRuleSymbolType.esRsymReverTypeIns, "{vDeptFullName}"),
+        ["org_for_work_path"] = (ESRuleSymbolType.esRsymReverTypeIns, "{vOrgFullName}"), ["mobile_phone"] = (ESRuleSymbolType.esRsymReverTypeIns, "{vUserMobilePhone}"),
+        ["user_agent"] = (ESRuleSymbolType.esRsymReverTypeIns, "{vUserAgentName}"), ["current_date"] = (ESRuleSymbolType.kConstantSymbol, "{vDate}"),
         ["current_datetime"] = (ESRuleSymbolType.kConstantSymbol, "{vNow}"), ["web_api"] = (ESRuleSymbolType.kSysvarSymbol, "{vWebApi}"),
         ["current_task"] = (ESRuleSymbolType.kSysvarCaseSymbol, "{vTask}"), ["current_rcid"] = (ESRuleSymbolType.kSysvarCaseSymbol, "<rcid>"),
         ["系统变量.当前日期"] = (ESRuleSymbolType.kConstantSymbol, "{vDate}"),
@@ -380,16 +380,23 @@ internal class RuleEngine
         string w = t.T, lw = w.ToLowerInvariant();
         if (lw is "true" or "false") return Node("const", ESRuleSymbolType.kConstKeywordSymbol, lw, 'b');
         if (lw == "null") return Node("const", ESRuleSymbolType.kConstKeywordSymbol, "null", '?');
-        // The date and time are constants by their specs ("{vDate}") with their data type, as cRuleBase finds the
-        // parameters a rule needs.
+        // The date and time are constants, the user's variables reserved words, by their specs ("{vDate}", "{vUserName}")
+        // with their data type, as cRuleBase finds the parameters a rule needs.
         if (SysVars.TryGetValue(w, out var sv))
         {
-            var v = Node("sysvar", sv.Sym, sv.Sym == ESRuleSymbolType.kConstantSymbol ? sv.Spec : lw, sv.Spec is "{vDate}" or "{vNow}" ? 'd' : 's');
+            var v = Node("sysvar", sv.Sym, sv.Sym is ESRuleSymbolType.kConstantSymbol or ESRuleSymbolType.esRsymReverTypeIns ? sv.Spec : lw, sv.Spec is "{vDate}" or "{vNow}" ? 'd' : 's');
             v.SetAttribute("dataType", T(v) == 'd' ? "3" : "2");
             return v;
         }
         if (DateParts.ContainsKey(w)) return Node("const", ESRuleSymbolType.kConstKeywordSymbol, lw, 'u');
-        if (lw.StartsWith("@@input.")) return Node("var", ESRuleSymbolType.kInputSymbol, w, '?');
+        // An input is its placeholder in the SQL, as cRuleBase (_addParam_input) reads it: its name and type tag ("@@input.item[S]") and data type.
+        if (lw.StartsWith("@@input."))
+        {
+            var i = Node("var", ESRuleSymbolType.kInputSymbol, w, '?');
+            i.SetAttribute("content", w);
+            i.SetAttribute("dataType", lw.EndsWith("[n]") ? "1" : lw.EndsWith("[d]") ? "3" : "2");
+            return i;
+        }
         if (lw.StartsWith("@@sms.")) return Node("var", ESRuleSymbolType.kSmsSymbol, w, '?');
         if (w.StartsWith("{") && w.EndsWith("}")) return Node("const", ESRuleSymbolType.kConstantSymbol, w, '?');
         int dot = DotAt(w);
@@ -492,7 +499,7 @@ internal class RuleEngine
                 s = SysVars.TryGetValue(t, out var v) ? v.Spec : t;
                 if (T(e) == 'd' && !PlusJoins) s = "CAST(" + s + " AS TIMESTAMP)";   // the rule agent gives the date as its text
                 break;
-            case "fld": s = t; break;
+            case "fld": case "var": s = t; break;
             // The form's own field: its column in the form's table when the form's data is in the
             // database (FormDataIn) and the field is created there, else its parameter.
             case "form":

@@ -511,7 +511,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
 
     /// <summary>Rules of Returns made in the web designer (TmpDesign/SaveWBFormula) run at its cases' saves as the engine's kinds: the
     /// update (CELL_JS) takes Bins.Qty - Returns.Qty into the Bins case of the same item, the insert-detail (CELL_INS) adds a row
-    /// to that case's table by rows (Goods, Crates); two Returns saves. The designer reads each back as its kind (GetRuleList, GetWBFormula).</summary>
+    /// to that case's table by rows (Goods, Crates), Goods the saving user's name (issue 86); two Returns saves. The designer reads each back as its kind (GetRuleList, GetWBFormula).</summary>
     [Fact]
     public async System.Threading.Tasks.Task RulesMadeInTheWebDesignerRunAtTheSaveAsTheirKind()
     {
@@ -526,7 +526,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
             (Enum_RuleType.CELL_JS, new Newtonsoft.Json.Linq.JObject { ["RuleName"] = "Back", ["Op"] = "1", ["DtIdDest"] = bt.DtId, ["DtNameDest"] = "Bins", ["FilterCond"] = "Bins.Item = Returns.Item",
                 ["SetManner"] = new Newtonsoft.Json.Linq.JArray(Set(bt.Fields[1], "Bins.Qty - Returns.Qty")) }),
             (Enum_RuleType.CELL_INS, new Newtonsoft.Json.Linq.JObject { ["RuleName"] = "Log", ["Op"] = "1", ["RtIdDest"] = bins.RtId, ["DtIdDest"] = rows.DtId, ["DtNameDest"] = rows.Name,
-                ["Matcher"] = "Bins.Item = Returns.Item", ["SetManner"] = new Newtonsoft.Json.Linq.JArray(Set(rows.Fields[0], "Returns.Item"), Set(rows.Fields[1], "Returns.Qty")) }) })
+                ["Matcher"] = "Bins.Item = Returns.Item", ["SetManner"] = new Newtonsoft.Json.Linq.JArray(Set(rows.Fields[0], "user_name"), Set(rows.Fields[1], "Returns.Qty")) }) })
         {
             var saved = await WebApp.Post(c, "/api/TmpDesign/SaveWBFormula", ("ruleType", ((int)kind).ToString()), ("rtId", returns.RtId), ("ruleId", ""),
                 ("rule", System.Web.HttpUtility.UrlEncode(rule.ToString())), ("tabs", "[]"));
@@ -542,7 +542,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         foreach (var (item, qty) in new[] { ("Bolt", "30"), ("Nut", "20") })
             await Saved(c, returns, css, 2, (1, 0, item), (1, 1, qty));
         Assert.Equal("Bolt 70,Nut 30", TestDb.Scalar("es_web", "select string_agg(item || ' ' || qty::float, ',' order by item) from esapp1.bins"));
-        Assert.Equal("Bolt Bolt 30,Nut Nut 20", TestDb.Scalar("es_web", "select string_agg(s.item || ' ' || r.goods || ' ' || r.crates::float, ',' order by s.item) " +
+        Assert.Equal("Bolt Admin 30,Nut Admin 20", TestDb.Scalar("es_web", "select string_agg(s.item || ' ' || r.goods || ' ' || r.crates::float, ',' order by s.item) " +
             "from esapp1.binsrows r join esapp1.bins s on s.ExcelServerRcId = r.ExcelServerRcId"));
     }
 

@@ -271,8 +271,9 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal(dt + ".Item", (string)read["data"]["qry"]["fills"]["items"]["v1"]);
     }
 
-    /// <summary>Issue 82: the special query TIDE (SaveSmQry, "Level ${v1}" from the Qty of the Neap row) granted (SaveSmQryAuth) to anna
-    /// and to the role Pilots for Harbour, texted to the SMS centre (RenteRelSvr, with SaveSmsSetting's centre on) as it takes a received
+    /// <summary>Issue 82: the special query TIDE (SaveSmQry, "Level ${v1}" from the Qty of the row its typed item and minimum pick, issue 86, tried
+    /// first by ExecSmQry) granted (SaveSmQryAuth) to anna
+    /// and to the role Pilots for Harbour, texted to the SMS centre (RenteRelSvr, with SaveSmsSetting's centre on, run as the README's host runs it) as it takes a received
     /// message: anna and rolf (Pilots, Harbour) get the answer queued to their numbers; siv (Pilots, Dock), ivar and an unknown number the
     /// refusal (R29203).</summary>
     [Fact]
@@ -285,8 +286,10 @@ public class WebDesignTests : IClassFixture<WebApp>
         var rtRepo = new ESRtTableRepo();
         rtRepo.Connect(_app.St);
         await WebFormTests.Import(c, rtId, rtRepo.GetOne((int)table["id"]), "Tide", new[] { new[] { "Item", "Qty" }, new[] { "Neap", "3" }, new[] { "Spring", "8" } });
-        var saved = WebWorkTests.Ok(await WebApp.Post(c, "/api/Module/SaveSmQry", ("id", "0"), ("cmd", "TIDE"), ("result", "Level ${v1}"), ("ds", dt),
-            ("filter", dt + ".Item = 'Neap'"), ("fills.Items[v1]", dt + ".Qty")));
+        (string, string)[] tide = { ("cmd", "TIDE"), ("inputs.Items[item]", "2"), ("inputs.Items[min]", "1"), ("result", "Level ${v1}"), ("ds", dt),
+            ("filter", dt + ".Item = @@input.item[S] and " + dt + ".Qty > @@input.min[N]"), ("fills.Items[v1]", dt + ".Qty") };
+        Assert.Equal("Level 8", (string)WebWorkTests.Ok(await WebApp.Post(c, "/api/Module/ExecSmQry", tide.Append(("input", "TIDE#Spring#5")).ToArray()))["data"]["output"]);
+        var saved = WebWorkTests.Ok(await WebApp.Post(c, "/api/Module/SaveSmQry", tide.Append(("id", "0")).ToArray()));
         string cmdId = (string)WebWorkTests.Ok(await WebApp.Post(c, "/api/Module/GetSmQry", ("objId", (string)saved["data"]["id"])))["data"]["qry"]["id"];
         var depts = new ESDeptRepo();
         depts.Connect(_app.St);
@@ -314,14 +317,19 @@ public class WebDesignTests : IClassFixture<WebApp>
         sa.DefaultRequestHeaders.Add("estoken", await sa.GetStringAsync("/test/login?db=ESSystem"));
         WebWorkTests.Ok(await WebApp.Post(sa, "/api/SysAdmin/SaveSmsSetting", ("ifUse", "true")));
         string[] phones = { "5550821", "5550822", "5550823", "5550824", "5550829" };
-        // The messages as the centre receives them (no route writes ES_SmQRecv).
-        foreach (string p in phones)
-            TestDb.Scalar("es_web", $"insert into essystem.ES_SmQRecv (MobilePhone, SmText, CmdId, AppId, State) values ('{p}', 'TIDE', {cmdId}, 1, 1)");
+        // The messages as the centre receives them (no route writes ES_SmQRecv); anna's typed inputs pick the row, a wrong number is refused.
+        foreach (var (p, text) in phones.Select(p => (p, "TIDE#Neap#1")).Concat(new[] { ("5550821", "TIDE#Spring#5"), ("5550821", "TIDE#Spring#x") }))
+            TestDb.Scalar("es_web", $"insert into essystem.ES_SmQRecv (MobilePhone, SmText, CmdId, AppId, State) values ('{p}', '{text}', {cmdId}, 1, 1)");
         var svr = new EsWeb::ESSmsvr3.RenteRelSvr();
         Assert.True(svr.Init(), svr.ErrDesc);
-        Assert.True(svr.SendSms(true));
-        Assert.Equal(new[] { "Level 3", "Level 3", "Undefined Resource R29203", "Undefined Resource R29203", "Undefined Resource R29203" },
-            phones.Select(p => TestDb.Scalar("es_web", $"select string_agg(SmText, '|') from essystem.ES_SmQSend where MobilePhone = '{p}'") as string).ToArray());
+        // The centre as the README's SMS host runs it: each SendSms call of its program, in order.
+        string dir = AppContext.BaseDirectory;
+        while (!System.IO.File.Exists(System.IO.Path.Combine(dir, "Program.slnx"))) dir = System.IO.Path.GetDirectoryName(dir);
+        string host = System.IO.File.ReadAllText(System.IO.Path.Combine(dir, "README.md")).Split("new ESSmsvr3.RenteRelSvr();")[1].Split("EOF")[0];
+        foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(host, @"svr\.SendSms\((true)?\)"))
+            Assert.True(svr.SendSms(m.Groups[1].Success));
+        Assert.Equal(new[] { "Level 3|Level 8|Undefined Resource R29204", "Level 3", "Undefined Resource R29203", "Undefined Resource R29203", "Undefined Resource R29203" },
+            phones.Select(p => TestDb.Scalar("es_web", $"select string_agg(SmText, '|' order by SmText) from essystem.ES_SmQSend where MobilePhone = '{p}'") as string).ToArray());
     }
 
     /// <summary>A standard dropdown list of fixed values (api/Component/SaveStdDropdown) is found among the
@@ -380,25 +388,39 @@ public class WebDesignTests : IClassFixture<WebApp>
     }
 
     /// <summary>A right on a query saved by the designer (api/Module/SaveQryAuth) is read back with the user's name
-    /// (GetQry) and, for that user running the query, as its print right (api/Form/QryData).</summary>
+    /// (GetQry) and, for that user running the query, as its print right (api/Form/QryData). Issue 86: the query filtered on the
+    /// running user's name or department gives mara (North10), tomas (South10) and the Admin each his own of Ledger10's imported cases.</summary>
     [Fact]
     public async Task AQueryRightSavedIsReadBackForItsUser()
     {
-        var st = _app.St;
-        st.loginInfo.userId = 1;
-        st.loginInfo.userName = "Admin";
-        CaseEngineTests.NewTmp(st, out ESRtTable rtt, name: "QryAuthTpl");
         var c = await _app.LoggedIn();
+        var (rtId, table) = await NewTmp(c, "Ledger10", "0", new[] { "Item", "Clerk", "Unit" }.Select(n => new ESRtField { Name = n, RealName = n, BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", IsPk = n == "Item" }).ToArray());
+        var rtRepo = new ESRtTableRepo();
+        rtRepo.Connect(_app.St);
+        var rtt = rtRepo.GetOne((int)table["id"]);
+        await WebFormTests.Import(c, rtId, rtt, "Ledger10", new[] { new[] { "Item", "Clerk", "Unit" }, new[] { "Bolt", "mara", "North10" }, new[] { "Cog", "tomas", "North10" },
+            new[] { "Gear", "tomas", "South10" }, new[] { "Pin", "Admin", "South10" } });
+        var depts = new ESDeptRepo();
+        depts.Connect(_app.St);
+        int Dept(string name) { Assert.True(depts.Save(new ESDept { No = name, Name = name }), depts.ErrDescription); return depts.MyObj.Id; }
+        var users = new (int id, string login)[] { (1, "Admin"), (WebWorkTests.NewUser(_app.St, "mara", Dept("North10")), "mara"), (WebWorkTests.NewUser(_app.St, "tomas", Dept("South10")), "tomas") };
         string t = "tbls[t" + rtt.DtId + "].Flds[0].";
-        var qry = await WebApp.Post(c, "/api/Module/SaveQry", ("name", "QryAuth1"), ("no", "QA1"), ("parent", "0"), ("ds.DtId", rtt.DtId.ToString()),
-            ("ds.DtName", rtt.Name), (t + "FldId", rtt.Fields[0].BaseFldId.ToString()), (t + "FldName", "Item"), (t + "BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()));
+        var qry = await WebApp.Post(c, "/api/Module/SaveQry", ("name", "QryAuth1"), ("no", "QA1"), ("parent", "0"), ("ds.DtId", rtt.DtId.ToString()), ("ds.DtName", rtt.Name),
+            ("ds.DtFilter", $"{rtt.Name}.Clerk = user_name or {rtt.Name}.Unit = depart_name"), (t + "FldId", rtt.Fields[0].BaseFldId.ToString()), (t + "FldName", "Item"), (t + "BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()));
         Assert.True(0 == (int)qry["ret"], qry.ToString());
         string id = (string)qry["data"]["id"];
-        var saved = await WebApp.Post(c, "/api/Module/SaveQryAuth", ("id", id), ("auths[0].AuthBy", "1"), ("auths[0].Id", "1"), ("auths[0].Prt", "true"));
+        var saved = await WebApp.Post(c, "/api/Module/SaveQryAuth", users.SelectMany((u, i) => new[] { ($"auths[{i}].AuthBy", "1"), ($"auths[{i}].Id", u.id.ToString()), ($"auths[{i}].Prt", "true") })
+            .Append(("id", id)).ToArray());
         Assert.True(0 == (int)saved["ret"], saved.ToString());
-        Assert.Equal("Admin", (string)Assert.Single((await WebApp.Post(c, "/api/Module/GetQry", ("id", id)))["data"]["acl"])["name"]);
-        var data = await WebApp.Post(c, "/api/Form/QryData", ("id", id));
-        Assert.True((bool)data["data"]["print"], data.ToString());
+        Assert.Equal(users.Select(u => u.login), (await WebApp.Post(c, "/api/Module/GetQry", ("id", id)))["data"]["acl"].Select(a => (string)a["name"]).Order());
+        var rows = new System.Collections.Generic.List<string>();
+        foreach (var u in users)
+        {
+            var data = await WebApp.Post(await _app.LoggedIn(u.id, u.login), "/api/Form/QryData", ("id", id));
+            Assert.True(data["data"]?["print"]?.Value<bool>() == true, data.ToString());
+            rows.Add(string.Join(",", data["data"]["data"].Select(r => (string)r.First.First).Order()));
+        }
+        Assert.Equal(new[] { "Pin", "Bolt,Cog", "Cog,Gear,Pin" }, rows);
     }
 
     /// <summary>A data type of 100 characters (api/Component/SaveDataType) is listed (GetDataTypeAll); an outbound web API
