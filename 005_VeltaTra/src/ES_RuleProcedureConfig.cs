@@ -80,7 +80,6 @@ public class ESRuleProcedure_ParamSet : BOList<ESRuleProcedure_Param>
             {ESDataTypes.esInteger,0.ToString()},
             {ESDataTypes.esDouble,0m.ToString()},
             {ESDataTypes.esTime,"'"+ new DateTime(2000,1,1).ToString()+"'"},
-            {ESDataTypes.esText,"''"},
     };
 
     public void Add(ESRuleProcedure_Param item)

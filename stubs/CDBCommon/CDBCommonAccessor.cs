@@ -211,7 +211,8 @@ internal static partial class CDBCommonPINVOKE {
     /// takes the first N rows; the pseudo-column rownum numbers the rows as they come; "delete table" needs no "from"; "alter table ... modify column type" changes the column's type; "exec procedure args" is a call, and "call" runs a function as well as a procedure;
     /// a table's columns take the types of the databases the program creates (dbcompatibility 'B'):
     /// nvarchar, datetime, blob and int AUTO_INCREMENT, and a cast takes nvarchar; the MySQL collation utf8_general_ci
-    /// is taken (and left out here); length() takes a number (as its text); an update's SET may name its columns
+    /// is taken (and left out here); length() takes a number (as its text); pg_proc's boolean proretset compared with 0 or 1 is
+    /// false or true (int4 casts to boolean implicitly); "from table(f(...))" selects from the table function f; an update's SET may name its columns
     /// under the table's alias ("update t a set a.col = ..."); an anonymous block ([declare ...] begin ... end) runs as a do block,
     /// its "execute immediate '...'" as execute of that SQL taken as above, as its own table statements are, its values written in.</summary>
     string OpenGaussOnly(string sql) {
@@ -232,6 +233,8 @@ internal static partial class CDBCommonPINVOKE {
         " type " + (m.Groups[3].Value == "" ? "" : char.ToLowerInvariant(m.Groups[3].Value[0]) == 'n' ? "varchar(" : "timestamp"), i);
       sql = Regex.Replace(sql, @"\s+collate\s+'?utf8_general_ci'?", "", i);
       sql = Regex.Replace(sql, @"\blength\s*\(([\w.]+\s*[-+][^()']*)\)", "length(cast(($1) as text))", i);
+      sql = Regex.Replace(sql, @"\bproretset\s*=\s*([01])\b", "proretset = $1::boolean", i);
+      sql = Regex.Replace(sql, @"(\bfrom\s+)table\s*\(((?>[^()]+|\((?<d>)|\)(?<-d>))*(?(d)(?!)))\)", "$1$2", i);
       Match upd = Regex.Match(sql, @"^\s*update\s+[\w.""]+\s+(?:as\s+)?(?!set\b)(\w+)\s+set\s+", i);
       string alias = upd.Groups[1].Value + ".";
       for (int k = upd.Index + upd.Length, depth = 0, item = k; upd.Success && k < sql.Length; k++) {

@@ -7,6 +7,7 @@ using System.Xml;
 using CLDBCommon;
 using EsWeb::EsWeb.Models;
 using EsWeb::EsWeb.Utility.ESWebCore;
+using Newtonsoft.Json.Linq;
 using NPOI.XSSF.UserModel;
 using Xunit;
 
@@ -1118,5 +1119,108 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         var ords = await WebApp.Post(c, "/api/TmpDesign/SaveAttchFieldOrds", ("rttId", tid), ("ords[0].Id", (string)total["data"]["id"]), ("ords[0].No", "5"), ("ords[1].Id", stel), ("ords[1].No", "6"));
         Assert.True(0 == (int)ords["ret"], ords.ToString());
         Assert.Equal("total,stel", string.Join(",", (await Listed()).Properties().Select(p => p.Name).Where(n => n == "total" || n == "stel")));
+    }
+
+    /// <summary>A rule of tmp that its start condition sets off (Op 1), saved by the designer's route (TmpDesign/SaveQry or SaveRuleProcedure)
+    /// with rule's fills into dest, reading the tables from: its id.</summary>
+    async System.Threading.Tasks.Task<string> Rule(System.Net.Http.HttpClient c, string route, VeltaTra.cTmp tmp, Enum_RuleType type, JObject rule, ESRtTable dest, params ESRtTable[] from)
+    {
+        rule["Op"] = "1";
+        var saved = await WebApp.Post(c, "/api/TmpDesign/" + route, ("rtId", tmp.RtId), ("ruleId", ""), ("ruleType", ((int)type).ToString()), ("rule", System.Web.HttpUtility.UrlEncode(rule.ToString())),
+            ("conds", "[]"), ("tabs", new JArray(from.Select(t => new JObject { ["Id"] = t.DtId, ["Name"] = t.Name })).ToString()),
+            ("fillMannerInfo", new JObject { ["RttIdDest"] = dest.Id, ["DtNameDest"] = dest.Name, ["DestTabStyle"] = (int)dest.Style }.ToString()));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        return (string)TestDb.Scalar("es_web", $"select RuleId from esapp1.ES_Rules where RtId = '{tmp.RtId}' and RuleName = '{rule["RuleName"]}'");
+    }
+
+    /// <summary>The rules (ids) applied (RepCase/ApplyRules) to the case kk once the form has the cells (RepCase/Verify).</summary>
+    static async System.Threading.Tasks.Task<JObject> Applied(System.Net.Http.HttpClient c, string kk, string cells, params string[] rules)
+    {
+        Assert.True(0 == (int)(await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", cells)))["ret"]);
+        return await WebApp.Post(c, "/api/RepCase/ApplyRules", rules.Select((r, i) => ($"rules[{i}]", r)).Prepend(("kk", kk)).Prepend(("useBy", "first")).ToArray());
+    }
+
+    /// <summary>Fills of a rule: each the destination field (of dest) and the expression, the order for a query's rows.</summary>
+    static JArray Fills(ESRtTable dest, params (int fld, string expr, CESEnum_OrdType ord)[] fills) =>
+        new JArray(fills.Select(f => new JObject { ["RtfIdDest"] = dest.Fields[f.fld].Id, ["FldName"] = dest.Fields[f.fld].Name, ["Expr"] = f.expr,
+            ["Ord"] = (int)f.ord, ["BaseType"] = (int)dest.Fields[f.fld].BaseType }));
+
+    /// <summary>Query rules of Order10 (TmpDesign/SaveQry), where Stock10.Item = Order10.Item: HeadFill (Qty, Price) and RowsFill (Goods, Crates,
+    /// Weight of Stock10Rows, the top 2 by Crates descending, into Order10's rows). The Item's change to Bolt (RepCase/RequestCal) and
+    /// RepCase/ApplyRules for Nut fill the head and the rows on the form, saved with each case.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task QueryRulesFillTheHeadAndTheRowsOfAForm()
+    {
+        var st = _app.St;
+        ESCore.ESRtField Price() => new ESCore.ESRtField { Name = "Price", RealName = "Price", BaseType = CESEnum_BaseType.esBaseTypeNum };
+        var stock = Tmp("Stock10", out ESRtTable sh, out string stockCss, Price());
+        var sr = Rows(stock);
+        var order = Tmp("Order10", out ESRtTable oh, out string css, Price());
+        var or = Rows(order);
+        var c = await _app.LoggedIn();
+        await Saved(c, stock, stockCss, 6, (1, 0, "Bolt"), (1, 1, "100"), (1, 2, "25"), (3, 0, "Tape"), (3, 1, "4"), (3, 2, "1"), (4, 0, "Glue"), (4, 1, "6"), (4, 2, "2"), (5, 0, "Rope"), (5, 1, "8"), (5, 2, "3"));
+        await Saved(c, stock, stockCss, 6, (1, 0, "Nut"), (1, 1, "50"), (1, 2, "8"), (3, 0, "Pin"), (3, 1, "3"), (3, 2, "1"));
+        JObject Qry(string name) => new JObject { ["RuleName"] = name, ["FilterCond"] = "Stock10.Item = Order10.Item", ["StartCondText"] = "Order10.Item <> \"\"" };
+        string head = await Rule(c, "SaveQry", order, Enum_RuleType.eRuleQry, new JObject(Qry("HeadFill")) { ["FillManner"] = Fills(oh, (1, "Stock10.Qty", 0), (2, "Stock10.Price", 0)) }, oh, sh);
+        string rows = await Rule(c, "SaveQry", order, Enum_RuleType.eRuleQry, new JObject(Qry("RowsFill")) { ["TopN"] = 2,
+            ["FillManner"] = Fills(or, (0, "Stock10Rows.Goods", 0), (1, "Stock10Rows.Crates", CESEnum_OrdType.eOrderByDesc), (2, "Stock10Rows.Weight", 0)) }, or, sh, sr);
+        foreach (var item in new[] { "Bolt", "Nut" })
+        {
+            var (kk, rcId, _, book) = New(ref st, order, css, 6);
+            book.xlBookData.sheets = new List<sheet> { new sheet() }; // its sheet, where the form shows what the rules filled
+            string cell = "[{\"t\":0,\"r\":1,\"c\":0,\"v\":\"" + item + "\"}]";
+            var filled = item == "Bolt" ? await WebApp.Post(c, "/api/RepCase/RequestCal", ("kk", kk), ("useBy", "first"), ("t", "0"), ("r", "1"), ("c", "0"), ("auto", "2"), ("data", cell))
+                : await Applied(c, kk, cell, head, rows);
+            Assert.True(0 == (int)filled["ret"], filled.ToString());
+            var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
+            Assert.True(0 == (int)saved["ret"], saved.ToString());
+            Assert.Equal(item == "Bolt" ? "100 25 Rope|8|3,Glue|6|2" : "50 8 Pin|3|1",
+                TestDb.Scalar("es_web", $"select qty::float || ' ' || price::float from esapp1.order10 where ExcelServerRcId = '{rcId}'") + " " + await Detail(c, order, rcId, or));
+        }
+    }
+
+    /// <summary>Procedure rules of Furnace10 on functions of the user's own in the application database: heat10 and lots10 read by the
+    /// designer (TmpDesign/GetSqlObjectInfo) with their parameters and columns and saved (SaveRuleProcedure) as HeatByProc (Heat from
+    /// heat10(Furnace10.Charge)) and LotsByProc (the rows from lots10), log10 as LogByProc (run at the save, it = Item, h = Charge * 10 + 5).
+    /// The Charge's change to 3 (RepCase/RequestCal) fills Heat 35 and the rows L1|3, L2|6, and the save logs Ore 35 in heatlog10;
+    /// RepCase/ApplyRules for Charge 4 fills Heat 45.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ProcedureRulesRunTheUsersFunctions()
+    {
+        TestDb.Scalar("es_web", "create or replace function esapp1.heat10(ch numeric) returns numeric language sql as 'select ch * 10 + 5';"
+            + "create or replace function esapp1.lots10(ch numeric) returns table(lot varchar, n numeric) language sql as $$ select 'L1'::varchar, ch union all select 'L2', 2 * ch $$;"
+            + "create table if not exists esapp1.heatlog10 (it varchar(50), h numeric);"
+            + "create or replace function esapp1.log10(it varchar, h numeric) returns void language sql as 'insert into esapp1.heatlog10 values (it, h)'");
+        var st = _app.St;
+        ESCore.ESRtField Num(string n) => new ESCore.ESRtField { Name = n, RealName = n, BaseType = CESEnum_BaseType.esBaseTypeNum };
+        var furnace = Tmp("Furnace10", out ESRtTable fh, out string css, Num("Charge"), Num("Heat"));
+        var fr = Rows(furnace);
+        var c = await _app.LoggedIn();
+        async System.Threading.Tasks.Task<string> Proc(string name, string proc, Enum_RuleType type, string pars, string cols, ESRtTable dest, JArray fills, params string[] inputs)
+        {
+            var read = await WebApp.Post(c, "/api/TmpDesign/GetSqlObjectInfo", ("ruleId", ""), ("ruleType", ((int)type).ToString()), ("procName", proc));
+            Assert.True(0 == (int)read["ret"], read.ToString());
+            var rule = read["data"]["rule"];
+            Assert.Equal((pars, cols), (string.Join(",", rule["paramSet"].Select(p => (string)p["name"])), (string)rule["sqlObjectInfo"]["recordsetCols"]));
+            for (int i = 0; i < inputs.Length; i++) rule["paramSet"][i]["inputExpr"] = inputs[i];
+            return await Rule(c, "SaveRuleProcedure", furnace, type, new JObject { ["RuleName"] = name, ["SqlObjectInfo"] = rule["sqlObjectInfo"], ["ParamSet"] = rule["paramSet"],
+                ["FillManner"] = fills, ["RttIdDest"] = dest.Id, ["StartCondText"] = "Furnace10.Charge > 0" }, dest);
+        }
+        string heat = await Proc("HeatByProc", "heat10", Enum_RuleType.eRuleProcedureQry, "ch", "col", fh, Fills(fh, (3, "col", 0)), "Furnace10.Charge");
+        await Proc("LotsByProc", "lots10", Enum_RuleType.eRuleProcedureQry, "ch", "lot,n", fr, Fills(fr, (0, "lot", 0), (1, "n", 0)), "Furnace10.Charge");
+        await Proc("LogByProc", "log10", Enum_RuleType.eRuleProcedureExec, "it,h", "", fh, Fills(fh), "Furnace10.Item", "Furnace10.Charge * 10 + 5");
+        var (kk, rcId, _, book) = New(ref st, furnace, css, 7);
+        book.xlBookData.sheets = new List<sheet> { new sheet() }; // its sheet, where the form shows what the rules filled
+        var cal = await WebApp.Post(c, "/api/RepCase/RequestCal", ("kk", kk), ("useBy", "first"), ("t", "0"), ("r", "1"), ("c", "2"), ("auto", "2"), ("data", "[{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Ore\"},{\"t\":0,\"r\":1,\"c\":2,\"v\":\"3\"}]"));
+        Assert.True(0 == (int)cal["ret"], cal.ToString());
+        var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        Assert.Equal("35 L1|3|,L2|6|", TestDb.Scalar("es_web", $"select heat::float from esapp1.furnace10 where ExcelServerRcId = '{rcId}'") + " " + await Detail(c, furnace, rcId, fr));
+        Assert.Equal("Ore 35", TestDb.Scalar("es_web", "select string_agg(it || ' ' || h::float, ',') from esapp1.heatlog10"));
+        (kk, _, _, book) = New(ref st, furnace, css, 7);
+        book.xlBookData.sheets = new List<sheet> { new sheet() };
+        var applied = await Applied(c, kk, "[{\"t\":0,\"r\":1,\"c\":2,\"v\":\"4\"}]", heat);
+        Assert.True(0 == (int)applied["ret"], applied.ToString());
+        Assert.Contains(applied["data"]["cells"], x => (string)x["v"] == "45");
     }
 }

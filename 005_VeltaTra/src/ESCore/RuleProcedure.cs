@@ -729,6 +729,7 @@ namespace ESCore
                     //如果是函数，直接使用之前生成的Sql
                     sProcCall = hFrom[this.SqlObjectInfo.ResTabName];
                 }
+                sName = sProcCall;
             }
             else
             {

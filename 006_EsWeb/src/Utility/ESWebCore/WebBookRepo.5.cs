@@ -241,7 +241,7 @@ namespace EsWeb.Utility.ESWebCore
                     int rsIdx = -1;
                     // The loops below use the third and fourth outputs as the last row and column
                     // index, inclusive. rsIdx counts records from 0 in step with them.
-                    rng.GetRngInfo(ref RowIdx, ref ColIdx, ref rwspan, ref cnspan, ref shIdx); // Models.cell 的 行列索引从 0 开始
+                    rng.GetRngInfo(ref RowIdx, ref ColIdx, ref rwspan, ref cnspan); // Models.cell 的 行列索引从 0 开始
                     if (t.Style == CESEnum_TabStyle.byRow)
                     {
                         for (; RowIdx <= rwspan; RowIdx++)

@@ -728,6 +728,10 @@ from ES_Rules r left join (
     select RuleId, RttIdDest, SDts, JoinCond, null, InputVars, IsDistinct, TopN, ExecCondition, ExecConSpec, IfClearDataFld, IfDelRow, FillIfNotMatch,
       FillAtTop, IfReOrder, DistinctFromSelf, HInterval, IntervalUnit, StartCondText, StartCondSpec, StopCondText, StopCondSpec, StopCondJudgeAt, null,
       null, null, null, null, OrdBySpec, OrdBy, null, IsNullLock, IsUnLock, WebApiIdDest from ES_RuleWebApiReader
+    union all
+    select RuleId, RttIdDest, SDts, JoinCond, null, null, null, null, null, null, IfClearDataFld, IfDelRow, FillIfNotMatch,
+      FillAtTop, null, DistinctFromSelf, HInterval, IntervalUnit, StartCondText, StartCondSpec, StopCondText, StopCondSpec, StopCondJudgeAt, null,
+      null, null, null, null, null, null, null, null, null, null from ES_RuleProcedure
   ) q on q.RuleId = r.RuleId
   left join ES_Rtts t on t.RttId = q.RttIdDest left join ES_DataTable dt on dt.DtId = t.DtId left join ES_WebApi w on w.WebApiId = q.WebApiIdDest
 ;
