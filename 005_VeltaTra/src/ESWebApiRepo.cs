@@ -103,6 +103,7 @@ public class ESWebApiRepo:BOSet //Repository
         AddFldInSub("ES_DataTable", "State", ESDataTypes.esDataTypeInteger, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0);
         AddFldInSub("ES_DataTable", "RealName", ESDataTypes.esDataTypeText, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0);
         AddFldInSub("ES_DataTable", "UpdTime", ESDataTypes.esDataTypeDateTime, GetDisplayName(Enum_DispName.ES_HomeInfo_Id), "", 0);
+        AddFldInSub("ES_DataTable", "IsWebApi", ESDataTypes.esDataTypeInteger, "", "", 0);
         // A response table's DtId links it to the generated data table definition, and deletes
         // cascade along that link.
         AddFk("ES_WebApiTab", "ES_DataTable", "DtId", "DtId", BOSet.Enum_DelAction.cascade);
@@ -472,6 +473,7 @@ public class ESWebApiRepo:BOSet //Repository
         btDt.SetFldValue("DtName", t.TabName, index);
         btDt.SetFldValue("State", 1, index);
         btDt.SetFldValue("RealName", t.TabName, index);
+        btDt.SetFldValue("IsWebApi", 1, index);
 
         int i = 0;
         for (i = 0; i < t.Flds.Count; i++)
@@ -2010,9 +2012,8 @@ public class ESWebApiRepo:BOSet //Repository
             {
                 // Responses are stored through a separate connection and repository, so they
                 // commit independently of any transaction open on this one.
-                var dba = DBHelper.CreateDba(st);
                 ESWebApiRepo repo = new ESWebApiRepo();
-                repo.Connect(dba);
+                repo.Connect(st);
                 if (!repo.SaveResp2DB(webApi, resp, rcId))
                 {
                     ThrowError(repo.ErrInfo);

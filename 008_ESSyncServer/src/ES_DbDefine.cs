@@ -2132,7 +2132,7 @@ public static class CESEnum_AccountState
 
 public enum enum_formDataIn
 {
-    formDataInDB, formDataInVirtual,
+    formDataInVirtual, formDataInDB,
 }
 
 public enum Enum_LinkOperator

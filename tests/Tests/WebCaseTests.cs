@@ -667,6 +667,134 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal(0L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_Rules where RuleId = '{rule.RuleId}'"));
     }
 
+    /// <summary>A web server of the test's own on 127.0.0.1 (its url): each request ("METHOD /path?query body") is put into got
+    /// and answered by reply (HTTP status, JSON).</summary>
+    static System.Net.HttpListener Serve(List<string> got, Func<System.Net.HttpListenerRequest, (int, string)> reply, out string url)
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        url = $"http://127.0.0.1:{((System.Net.IPEndPoint)l.LocalEndpoint).Port}/";
+        l.Stop();
+        var http = new System.Net.HttpListener();
+        http.Prefixes.Add(url);
+        http.Start();
+        _ = System.Threading.Tasks.Task.Run(async () =>
+        {
+            while (http.IsListening)
+            {
+                var ctx = await http.GetContextAsync();
+                lock (got) got.Add((ctx.Request.HttpMethod + " " + ctx.Request.Url.PathAndQuery + " " + new StreamReader(ctx.Request.InputStream).ReadToEnd()).Trim());
+                var (status, json) = reply(ctx.Request);
+                ctx.Response.StatusCode = status;
+                ctx.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes(json));
+                ctx.Response.Close();
+            }
+        });
+        return http;
+    }
+
+    /// <summary>A web API saved as its designer saves it (Module/SaveWebApi, with a text and a number data type of its own), each field
+    /// (list: queryParams, reqFlds or resFlds; its table, JSON path (rows at "[0]"), number or text, success code):
+    /// its id and its request fields' ids by name (TmpDesign/GetWebApiTabs).</summary>
+    async System.Threading.Tasks.Task<(int, Dictionary<string, int>)> WebApi(System.Net.Http.HttpClient c, string name, string url, string method, bool source,
+        params (string list, string tab, string path, bool num, string succ)[] flds)
+    {
+        foreach (var (t, bt) in new[] { ("s", CESEnum_BaseType.FLD_CHAR), ("n", CESEnum_BaseType.esBaseTypeNum) })
+            Assert.True(0 == (int)(await WebApp.Post(c, "/api/Component/SaveDataType", ("id", "0"), ("name", name + t), ("baseType", ((int)bt).ToString()), ("dataLen", "100"), ("ignoreChar", ""),
+                ("dataDec", "0"), ("matchPattern", ""), ("fileSizeLimit", ""), ("fileExt", ""), ("timeFmt", "0"), ("description", ""), ("otherCanDesign", "true"), ("autoCompress", "false")))["ret"]);
+        var f = new List<(string, string)> { ("id", "0"), ("name", name), ("classId", "0"), ("apiUrl", url), ("method", method), ("otherCanDesign", "true"), ("isDataSource", source.ToString()) };
+        var n = new Dictionary<string, int>();
+        foreach (var x in flds)
+        {
+            string k = $"{x.list}[{n[x.list] = n.GetValueOrDefault(x.list, -1) + 1}].";
+            int rows = x.path.LastIndexOf("[0]");
+            f.AddRange(new[] { (k + "TabPath", rows < 0 ? "sample" : x.path.Substring(0, rows)), (k + "TabName", x.tab), (k + "TabType", rows < 0 ? "0" : "1"), (k + "FldPath", x.path), (k + "FldName", x.path.Split('.').Last()),
+                (k + "DataType", name + (x.num ? "n" : "s")), (k + "SuccCode", x.succ) });
+        }
+        var saved = await WebApp.Post(c, "/api/Module/SaveWebApi", f.ToArray());
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        int id = (int)(await WebApp.Post(c, "/api/Module/GetWebApiList", ("parent", "0")))["data"].Single(a => (string)a["name"] == name)["id"];
+        var tabs = await WebApp.Post(c, "/api/TmpDesign/GetWebApiTabs", ("id", id.ToString()));
+        return (id, tabs["data"]["webApiTabs"].Where(t => (bool)t["isRequest"]).SelectMany(t => t["flds"]).ToDictionary(x => (string)x["fldName"], x => (int)x["apiFId"]));
+    }
+
+    /// <summary>Web API reader rules of Quotes10 (TmpDesign/SaveWebApiReader) on Pricer10, a data source (GET /price?sku=, its answer in
+    /// prc_head and prc_lots, success code 0): PriceIt sends sku = Quotes10.Item and fills Echo and Price from prc_head, LotsIt the
+    /// rows from prc_lots. Run on a case (RepCase/ApplyRules) with Bolt, the case saved has Bolt's answer; a second case with Washer
+    /// gets only its own rows; an answer with code 9 or HTTP 500 is refused with the call's text.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AWebApiReaderRuleFillsACaseWithItsOwnAnswer()
+    {
+        var got = new List<string>();
+        using var http = Serve(got, q => q.QueryString["sku"] is var s && s == "Bad" ? (500, "down") : (200, $"{{\"code\":{(s == "Nail" ? 9 : 0)},\"sku\":\"{s}\",\"price\":{s.Length * 10}," +
+            $"\"lots\":[{{\"lot\":\"{s}-A\",\"qty\":{s.Length}}},{{\"lot\":\"{s}-B\",\"qty\":{s.Length * 2}}}]}}"), out string url);
+        var c = await _app.LoggedIn();
+        var (api, fids) = await WebApi(c, "Pricer10", url + "price", "GET", true, ("queryParams", "urlParam", "sku", false, ""),
+            ("resFlds", "prc_head", "code", true, "{\"op\":\"=\",\"v\":\"0\"}"), ("resFlds", "prc_head", "sku", false, ""), ("resFlds", "prc_head", "price", true, ""),
+            ("resFlds", "prc_lots", "lots[0].lot", false, ""), ("resFlds", "prc_lots", "lots[0].qty", true, ""));
+        var tmp = Tmp("Quotes10", out ESRtTable rtt, out string css, new ESCore.ESRtField { Name = "Echo", RealName = "Echo", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50 },
+            new ESCore.ESRtField { Name = "Price", RealName = "Price", BaseType = CESEnum_BaseType.esBaseTypeNum });
+        var rows = Rows(tmp);
+        Newtonsoft.Json.Linq.JObject Fill(ESCore.ESRtField f, string expr) => new Newtonsoft.Json.Linq.JObject { ["FldName"] = f.Name, ["Expr"] = expr, ["RtfIdDest"] = f.Id, ["BaseType"] = (int)f.BaseType };
+        foreach (var (name, dest, fill) in new[] { ("PriceIt", rtt, new[] { Fill(rtt.Fields[2], "prc_head.sku"), Fill(rtt.Fields[3], "prc_head.price") }),
+            ("LotsIt", rows, new[] { Fill(rows.Fields[0], "prc_lots.lot"), Fill(rows.Fields[1], "prc_lots.qty") }) })
+        {
+            var rule = new Newtonsoft.Json.Linq.JObject { ["RuleName"] = name, ["WebApiIdDest"] = api, ["Op"] = "", ["FillManner"] = new Newtonsoft.Json.Linq.JArray(fill),
+                ["FillMannerReq"] = new Newtonsoft.Json.Linq.JArray(new Newtonsoft.Json.Linq.JObject { ["WebApiApiFIdDest"] = fids["sku"], ["WebApiFldName"] = "sku", ["Expr"] = "Quotes10.Item" }) };
+            var saved = await WebApp.Post(c, "/api/TmpDesign/SaveWebApiReader", ("ruleId", ""), ("rtId", tmp.RtId), ("rule", System.Web.HttpUtility.UrlEncode(rule.ToString())),
+                ("fillMannerInfo", System.Web.HttpUtility.UrlEncode(new Newtonsoft.Json.Linq.JObject { ["DtNameDest"] = dest.Name }.ToString())), ("tabs", "[]"), ("conds", "[]"));
+            Assert.True(0 == (int)saved["ret"], saved.ToString());
+        }
+        var ids = (await WebApp.Post(c, "/api/TmpDesign/GetRuleList", ("rtid", tmp.RtId)))["data"]["esRules"].Select(r => (string)r["ruleId"]).ToArray();
+        async System.Threading.Tasks.Task<(Newtonsoft.Json.Linq.JObject, string)> Run(string item)
+        {
+            var st = _app.St;
+            var (kk, rcId, _, book) = New(ref st, tmp, css, 7);
+            book.xlBookData.sheets = new List<sheet> { new sheet(), new sheet() }; // its sheets, where the form shows what the rules fill (a table by rows finds its own by its sheet number, 1)
+            Assert.True(0 == (int)(await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", $"[{{\"t\":0,\"r\":1,\"c\":0,\"v\":\"{item}\"}}]")))["ret"]);
+            var run = await WebApp.Post(c, "/api/RepCase/ApplyRules", ("useBy", "first"), ("kk", kk), ("rules[0]", ids[0]), ("rules[1]", ids[1]));
+            if (0 == (int)run["ret"])
+                Assert.True(0 == (int)(await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0")))["ret"]);
+            return (run, rcId);
+        }
+        foreach (var (item, price, lots) in new[] { ("Bolt", "40", "Bolt-A|4|,Bolt-B|8|"), ("Washer", "60", "Washer-A|6|,Washer-B|12|") })
+        {
+            var (run, rcId) = await Run(item);
+            Assert.True(0 == (int)run["ret"], run.ToString());
+            Assert.Equal($"{item} {price}", TestDb.Scalar("es_web", $"select echo || ' ' || price::float from esapp1.quotes10 where ExcelServerRcId = '{rcId}'"));
+            Assert.Equal(lots, await Detail(c, tmp, rcId, rows));
+            Assert.Contains("GET /price?sku=" + item, got);
+        }
+        foreach (var (item, text) in new[] { ("Nail", "\"code\":9"), ("Bad", "500") })
+        {
+            var (run, _) = await Run(item);
+            Assert.True(-1 == (int)run["ret"] && ((string)run["msg"]).Contains(text), run.ToString());
+        }
+    }
+
+    /// <summary>A web API writer rule of Orders10 (TmpDesign/SaveWebApiWriter, Op 1: at the save) on Shipper10 (POST /ship?wh=, body
+    /// item/qty/note): each case saved (RepCase/CaseSave) is stored and sends its values, qty = Orders10.Qty * 2.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AWebApiWriterRuleSendsEachSavedCase()
+    {
+        var got = new List<string>();
+        using var http = Serve(got, q => (200, "{}"), out string url);
+        var c = await _app.LoggedIn();
+        var (api, fids) = await WebApi(c, "Shipper10", url + "ship", "POST", false, ("queryParams", "urlParam", "wh", false, ""),
+            ("reqFlds", "ship_req", "item", false, ""), ("reqFlds", "ship_req", "qty", true, ""), ("reqFlds", "ship_req", "note", false, ""));
+        var tmp = Tmp("Orders10", out _, out string css, new ESCore.ESRtField { Name = "Note", RealName = "Note", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50 },
+            new ESCore.ESRtField { Name = "Wh", RealName = "Wh", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50 });
+        var fill = new Newtonsoft.Json.Linq.JArray(new[] { ("item", "Orders10.Item"), ("qty", "Orders10.Qty * 2"), ("note", "Orders10.Note"), ("wh", "Orders10.Wh") }
+            .Select(x => new Newtonsoft.Json.Linq.JObject { ["WebApiApiFIdDest"] = fids[x.Item1], ["WebApiFldName"] = x.Item1, ["Expr"] = x.Item2 }));
+        var rule = new Newtonsoft.Json.Linq.JObject { ["RuleName"] = "SendIt", ["WebApiIdDest"] = api, ["Op"] = "1", ["FillManner"] = fill };
+        var saved = await WebApp.Post(c, "/api/TmpDesign/SaveWebApiWriter", ("ruleId", ""), ("rtId", tmp.RtId), ("rule", System.Web.HttpUtility.UrlEncode(rule.ToString())), ("tabs", "[]"), ("conds", "[]"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        foreach (var (item, qty, note, wh) in new[] { ("Pen", "3", "red ink", "north"), ("Lamp", "7", "desk", "south") })
+            await Saved(c, tmp, css, 4, (1, 0, item), (1, 1, qty), (1, 2, note), (1, 3, wh));
+        Assert.Equal("Lamp 7 desk south,Pen 3 red ink north", TestDb.Scalar("es_web", "select string_agg(item || ' ' || qty::float || ' ' || note || ' ' || wh, ',' order by item) from esapp1.orders10"));
+        Assert.Equal(new[] { "POST /ship?wh=north {\"item\":\"Pen\",\"qty\":6.0,\"note\":\"red ink\"}", "POST /ship?wh=south {\"item\":\"Lamp\",\"qty\":14.0,\"note\":\"desk\"}" }, got);
+    }
+
     /// <summary>A delete-detail rule of Issues run at its cases' save (cRuleDelDetailRepo on DepotRows, DepotRows.Goods = Issues.Item):
     /// each save deletes its row of the Depot cases, the third row is kept.</summary>
     [Fact]
