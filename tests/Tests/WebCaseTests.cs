@@ -751,7 +751,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         {
             var st = _app.St;
             var (kk, rcId, _, book) = New(ref st, tmp, css, 7);
-            book.xlBookData.sheets = new List<sheet> { new sheet(), new sheet() }; // its sheets, where the form shows what the rules fill (a table by rows finds its own by its sheet number, 1)
+            book.xlBookData.sheets = new List<sheet> { new sheet() }; // its sheet, where the form shows what the rules fill
             Assert.True(0 == (int)(await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", $"[{{\"t\":0,\"r\":1,\"c\":0,\"v\":\"{item}\"}}]")))["ret"]);
             var run = await WebApp.Post(c, "/api/RepCase/ApplyRules", ("useBy", "first"), ("kk", kk), ("rules[0]", ids[0]), ("rules[1]", ids[1]));
             if (0 == (int)run["ret"])
