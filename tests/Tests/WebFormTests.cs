@@ -1,3 +1,4 @@
+extern alias EsWeb;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -417,6 +418,56 @@ public class WebFormTests : IClassFixture<WebApp>
             var list = await WebApp.Post(await _app.LoggedIn(uid, login), "/api/Form/GetData", ("rtId", tmp.RtId));
             Assert.True(0 == (int)list["ret"] && listed == list["data"]["data"].Any(r => (string)((JObject)r).GetValue("_rcId", System.StringComparison.OrdinalIgnoreCase) == rcId), login + ": " + list);
         }
+    }
+
+    /// <summary>Issue 89: a query reminder of Depot10 (Module/SaveQry with "Depot10.Qty > 100", SaveQryAuth, SaveQryRmd) and a template
+    /// reminder (TmpDesign/SaveTmpRmd: "Qty < 50"), both granted to anna and ben (noticed by mail, SMS and IM: User/SaveOpt), are found by
+    /// the task server's own selection (ESTaskScheRepo, behind the licence feature check) and run, queuing their mail, SMS and IM to both;
+    /// their next runs are pending and found again.</summary>
+    [Fact]
+    public async Task RemindersSavedAreRunByTheTaskServer()
+    {
+        var st = _app.St;
+        (st.loginInfo.userId, st.loginInfo.userName) = (1, "Admin");
+        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, name: "Depot10");
+        foreach (var (item, qty) in new[] { ("Bolt", 120), ("Gear", 300), ("Nut", 40) })
+            CaseEngineTests.SaveCase(st, tmp, rtt, "depot" + qty, item, qty);
+        var users = new ESUserRepo();
+        users.Connect(st);
+        var acl = new System.Collections.Generic.List<(string, string)>();
+        foreach (var login in new[] { "anna", "ben" })
+        {
+            var u = new ES.ESUser { Login = login, Name = login, DispName = login, Email = login + "@depot.test", MobilePhone = "555-" + login };
+            Assert.True(users.Save(ref u), users.ErrDescription);
+            WebWorkTests.Ok(await WebApp.Post(await _app.LoggedIn(u.Id, login), "/api/User/SaveOpt", ("noticeByMail", "true"), ("noticeBySm", "true"), ("noticeByIm", "true")));
+            acl.AddRange(new[] { ($"auths[{acl.Count / 3}].AuthBy", "1"), ($"auths[{acl.Count / 3}].Id", u.Id.ToString()), ($"auths[{acl.Count / 3}].R", "true") });
+        }
+        var c = await _app.LoggedIn();
+        string f = "tbls[t" + rtt.DtId + "].Flds[";
+        string qry = (string)WebWorkTests.Ok(await WebApp.Post(c, "/api/Module/SaveQry", ("name", "BigStock"), ("no", "BS10"), ("parent", "0"), ("ds.DtId", rtt.DtId.ToString()),
+            ("ds.DtName", "Depot10"), ("ds.DtFilter", "Depot10.Qty > 100"), (f + "0].FldId", rtt.Fields[0].BaseFldId.ToString()), (f + "0].FldName", "Item"),
+            (f + "0].BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()), (f + "1].FldId", rtt.Fields[1].BaseFldId.ToString()), (f + "1].FldName", "Qty"),
+            (f + "1].BaseType", ((int)CESEnum_BaseType.esBaseTypeNum).ToString())))["data"]["id"];
+        WebWorkTests.Ok(await WebApp.Post(c, "/api/Module/SaveQryAuth", acl.Append(("id", qry)).ToArray()));
+        WebWorkTests.Ok(await WebApp.Post(c, "/api/Module/SaveTmpAuth", acl.Append(("rtId", tmp.RtId)).ToArray()));
+        string big = "Big stock <Depot10.Item> <Depot10.Qty>";
+        WebWorkTests.Ok(await WebApp.Post(c, "/api/Module/SaveQryRmd", ("id", qry), ("autoRmd", "true"), ("rmdByMail", "true"), ("rmdByIm", "true"), ("rmdBySm", "true"),
+            ("smSpec", big), ("imSpec", big), ("emailTitle", "Big stock"), ("emailBody", big), ("schedule.Cycle", "4"), ("schedule.CycleNum", "1"), ("schedule.TimesOneDay", "1")));
+        var rmd = new JObject { ["RmdName"] = "LowStock", ["TriggerType"] = 1, ["TriggerCond"] = "Depot10.Qty < 50", ["Title"] = "Low stock", ["Body"] = "Low stock <Depot10.Item>=<Depot10.Qty>",
+            ["Task"] = new JObject { ["Schedule"] = new JObject { ["Cycle"] = 4, ["CycleNum"] = 1, ["TimesOneDay"] = 1 } } };
+        WebWorkTests.Ok(await WebApp.Post(c, "/api/TmpDesign/SaveTmpRmd", ("RtId", tmp.RtId), ("postJson", rmd.ToString())));
+        (st.db, st.loginInfo.feature) = ("ESSystem", 7); // the server's state once the licence check passed
+        var sche = new EsWeb::ESTaskScheRepo();
+        sche.Connect(st);
+        for (int i = 0, has = 0; i < 2; i++) // each reminder found and run as the server runs it
+        {
+            string wiMsg = "";
+            Assert.True(sche.getFstSch(i == 0) > 0 && sche.Exec(ref has, ref wiMsg), sche.ErrDescription);
+        }
+        Assert.Equal(2, sche.getFstSch(true)); // both next runs, pending
+        string queued = "anna Big stock Bolt,Gear 120,300|anna Low stock Nut=40|ben Big stock Bolt,Gear 120,300|ben Low stock Nut=40";
+        foreach (var (to, text, q) in new[] { ("split_part(MailTo, '@', 1)", "EmBody", "ES_MailQ"), ("substr(MobilePhone, 5)", "SmText", "ES_SmQSend"), ("UserLogin", "ImBody", "ES_ImQ") })
+            Assert.Equal(queued, TestDb.Scalar("es_web", $"select string_agg({to} || ' ' || {text}, '|' order by {to}, {text}) from essystem.{q}"));
     }
 }
 
