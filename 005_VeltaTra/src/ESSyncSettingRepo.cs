@@ -1346,6 +1346,7 @@ public class ESSyncSettingRepo : BOSet
                             SetErr(MainTable.ErrInfo);
                             return false;
                         }
+                        s.SubServerNo = no;
                     }
 
 
@@ -2031,7 +2032,7 @@ public class ESSyncSettingRepo : BOSet
 
 
                     //上传文件夹
-                    string remotePath = string.Join(Path.DirectorySeparatorChar.ToString(), setting.DistServer.RootPath, "SysData", setting.DB);
+                    string remotePath = string.Join(Path.DirectorySeparatorChar.ToString(), setting.DistServer.RootPath, "SysData", setting.DB, copyToPaht);
 
                     if (!m_oNFSCmd.UploadFolder(setting.DistServer.DistServerIp, setting.DistServer.DistServerPort, setting.DistServer.WinLogin, setting.DistServer.WinPwd, localPath, remotePath, false, 0, ref wTimeout))
                     {
@@ -2322,7 +2323,7 @@ public class ESSyncSettingRepo : BOSet
 
             string sql;
             string schemaSql = @"select column_name from information_schema.KEY_COLUMN_USAGE where TABLE_NAME='{0}'";
-            string updSql = @"select 1 from [{0}] where {1}";
+            string updSql = @"select 1 from {0} where {1}";
             string tabName, fldName, fldVal;
             ESDataTypes fldDType;
             bool isLimited;
@@ -2336,9 +2337,6 @@ public class ESSyncSettingRepo : BOSet
 
             CESTypeConnState dbaSt = this.st;
 
-            ESDBTableRepo tabRepo = new ESDBTableRepo();
-            // dba is still null when this join happens.
-            tabRepo.JoinTrans(dba);
             foreach (object file in xnl)
             {
              
@@ -2360,7 +2358,7 @@ public class ESSyncSettingRepo : BOSet
                     throw new ESProgException(43702, "(" + m_oNFSCmd.ErrNumber + ")" + m_oNFSCmd.ErrDesc);
                 }
                 if (!m_oNFSCmd.DownloadFolder(s.DistServer.DistServerIp, s.DistServer.DistServerPort, s.DistServer.WinLogin, s.DistServer.WinPwd, 
-                                                remotePath.Replace(".xml", ""), localPath, false, 0, ref wTimeout))
+                                                remotePath.Replace(".xml", ""), localFolder, false, 0, ref wTimeout))
                 {
                     if (m_oNFSCmd.ErrNumber != 0 && m_oNFSCmd.ErrDesc.IndexOf("No such") == -1)
                     {
@@ -2370,6 +2368,8 @@ public class ESSyncSettingRepo : BOSet
 
                 m_oXml.Load(Pubfunc.FileSpec(localPath, xmlFile));
                 m_oRoot = (XmlElement)m_oXml.SelectSingleNode("Root");
+                // Tables and fields are named as the publisher's DBMS gives them (lower case on openGauss); they are matched in lower case.
+                foreach (XmlAttribute name in m_oRoot.SelectNodes("Database/Table/@Name|Database/Table/Rec/Fld/@Name")) name.Value = name.Value.ToLower();
                 try
                 {
 
@@ -2484,7 +2484,7 @@ public class ESSyncSettingRepo : BOSet
                                     }
                                     else
                                     {
-                                        DBHelper.SetCol(ref rec, fldName, fldVal, fldDType);
+                                        DBHelper.SetCol(ref rec, SqlHelper.AddSquareBrackets(fldName, st.dbmsType), fldVal, fldDType);
                                     }
 
                                     // Key fields build both the WHERE clause, for example "[Id]=?
@@ -2508,7 +2508,7 @@ public class ESSyncSettingRepo : BOSet
                                 }
                                 else
                                 {
-                                    sql = string.Format(updSql, tabName.Replace("]", "]]"), strWhere);
+                                    sql = string.Format(updSql, SqlHelper.AddSquareBrackets(tabName, st.dbmsType), strWhere);
                                     using (IESRecordset updRs = dba.CommitQuery(sql, knl))
                                     {
                                         if (!updRs.eof)
@@ -2625,7 +2625,7 @@ public class ESSyncSettingRepo : BOSet
 
         ESDBFields ret = new ESDBFields();
 
-        XmlNodeList xnl = node.SelectNodes(string.Format("Table[@Name='{0}']/Rec/Fld[@Name='{1}']", "ES_DataField", "FldId"));
+        XmlNodeList xnl = node.SelectNodes(string.Format("Table[@Name='{0}']/Rec/Fld[@Name='{1}']", "es_datafield", "fldid"));
         if(xnl.Count == 0)
         {
             return ret;
@@ -2664,7 +2664,7 @@ public class ESSyncSettingRepo : BOSet
         string rtId = "";
         foreach (object x in node.ChildNodes)
         {
-            rtId = Pubfunc.getNodeAttr(((XmlNode)x).SelectSingleNode(string.Format("Fld[@Name='{0}']", "RtId")),"Val");
+            rtId = Pubfunc.getNodeAttr(((XmlNode)x).SelectSingleNode(string.Format("Fld[@Name='{0}']", "rtid")),"Val");
             filter.rtId = rtId;
             tabs = tabRepo.GetAll(filter);
             if (tabs.Count == 0)
@@ -2692,7 +2692,7 @@ public class ESSyncSettingRepo : BOSet
         string rtId = "";
         foreach (object x in node.ChildNodes)
         {
-            rtId = Pubfunc.getNodeAttr(((XmlNode)x).SelectSingleNode(string.Format("Fld[@Name='{0}']", "RtIdDest")),"Val");
+            rtId = Pubfunc.getNodeAttr(((XmlNode)x).SelectSingleNode(string.Format("Fld[@Name='{0}']", "rtiddest")),"Val");
             filter.rtId = rtId;
             tabs = tabRepo.GetAll(filter);
             if(tabs.Count == 0)
@@ -2733,19 +2733,19 @@ public class ESSyncSettingRepo : BOSet
         Dictionary<int, ESDBTable> oDts = new Dictionary<int, ESDBTable>();
 
         //处理失效的表
-        XmlNodeList tabNodes = databaseNode.SelectNodes(string.Format("Table[@Name='{0}']/Rec", "ES_DataTable_d_"));
+        XmlNodeList tabNodes = databaseNode.SelectNodes(string.Format("Table[@Name='{0}']/Rec", "es_datatable_d_"));
         if (tabNodes != null && tabNodes.Count > 0)
         {
             foreach (XmlNode tabNode in tabNodes)
             {
 
-                dtName = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='DtName']"), "Val", "");
+                dtName = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='dtname']"), "Val", "");
                 if (string.IsNullOrEmpty(dtName))
                 {
                     continue;
                 }
 
-                dsId = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='DsId']"), "Val", 0);
+                dsId = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='dsid']"), "Val", 0);
                 // Only tables with DsId 0 have physical tables here, so only those are dropped.
                 if (dsId == 0)
                 {
@@ -2757,13 +2757,13 @@ public class ESSyncSettingRepo : BOSet
         }
 
         //删除字段
-        tabNodes = databaseNode.SelectNodes(string.Format("Table[@Name='{0}']/Rec", "ES_DataField_d_"));
+        tabNodes = databaseNode.SelectNodes(string.Format("Table[@Name='{0}']/Rec", "es_datafield_d_"));
         if (tabNodes != null && tabNodes.Count > 0)
         {
             foreach (XmlNode tabNode in tabNodes)
             {
-                dtId = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='DtId']"), "Val", 0);
-                fldName = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='RealName']"), "Val", "");
+                dtId = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='dtid']"), "Val", 0);
+                fldName = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='realname']"), "Val", "");
                 if (dtId == 0 || string.IsNullOrEmpty(fldName))
                 {
                     continue;
@@ -2789,17 +2789,17 @@ public class ESSyncSettingRepo : BOSet
             }
         }
 
-        tabNodes = databaseNode.SelectNodes(string.Format("Table[@Name='{0}']/Rec", "ES_DataTable"));
+        tabNodes = databaseNode.SelectNodes(string.Format("Table[@Name='{0}']/Rec", "es_datatable"));
         if (tabNodes != null && tabNodes.Count > 0)
         {
             foreach (XmlNode tabNode in tabNodes)
             {
 
 
-                dtId = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='DtId']"), "Val", 0);
-                dtName = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='DtName']"), "Val");
-                state = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='State']"), "Val", 0) == 1;
-                dsId = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='DsId']"), "Val", 0);
+                dtId = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='dtid']"), "Val", 0);
+                dtName = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='dtname']"), "Val");
+                state = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='state']"), "Val", 0) == 1;
+                dsId = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='dsid']"), "Val", 0);
 
                 if (dtId == 0 || string.IsNullOrEmpty(dtName))
                 {
@@ -2863,13 +2863,13 @@ public class ESSyncSettingRepo : BOSet
         // The cache is cleared so that the field pass below reloads each table with its fields as
         // imported; only tables seen in that pass go on to UpdatePK.
         oDts.Clear();
-        tabNodes = databaseNode.SelectNodes(string.Format("Table[@Name='{0}']/Rec", "ES_DataField"));
+        tabNodes = databaseNode.SelectNodes(string.Format("Table[@Name='{0}']/Rec", "es_datafield"));
         if (tabNodes != null && tabNodes.Count > 0)
         {
             foreach (XmlNode tabNode in tabNodes)
             {
-                dtId = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='DtId']"), "Val", 0);
-                fldId = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='FldId']"), "Val", 0);
+                dtId = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='dtid']"), "Val", 0);
+                fldId = Pubfunc.getNodeAttr(tabNode.SelectSingleNode("Fld[@Name='fldid']"), "Val", 0);
 
                 if (dtId == 0 || fldId == 0)
                 {

@@ -87,7 +87,7 @@ namespace GaldeNix
             Do(h, () =>
             {
                 var dir = new DirectoryInfo(Local(path));
-                if (!dir.Exists) throw new DirectoryNotFoundException("Folder not found: " + path);
+                if (!dir.Exists) throw new DirectoryNotFoundException("No such file or directory: " + path);
                 string sep = Sep(path), pre = path.EndsWith(sep) ? path : path + sep;
                 var sb = new StringBuilder("<directory_list>");
                 foreach (var i in folders ? dir.GetDirectories().Cast<FileSystemInfo>() : dir.GetFiles())
@@ -110,8 +110,8 @@ namespace GaldeNix
             {
                 try
                 {
+                    if (folder ? !Directory.Exists(from) : !File.Exists(from)) throw new FileNotFoundException("No such file or directory: " + from);
                     var files = folder ? Directory.GetFiles(from, "*", SearchOption.AllDirectories) : new[] { from };
-                    if (!folder && !File.Exists(from)) throw new FileNotFoundException("File not found: " + from);
                     st.total_size = files.Sum(f => new FileInfo(f).Length);
                     var buf = new byte[81920];
                     foreach (var f in files)
@@ -169,7 +169,7 @@ namespace GaldeNix
         }
         public static int NFS_Cmd_delFile(HandleRef h, string ip, int port, string u, string p, string file) => Do(h, () =>
         {
-            if (!File.Exists(Local(file))) throw new FileNotFoundException("File not found: " + file);
+            if (!File.Exists(Local(file))) throw new FileNotFoundException("No such file or directory: " + file);
             File.Delete(Local(file));
         });
         public static int NFS_Cmd_renameFile(HandleRef h, string ip, int port, string u, string p, string oldName, string newName) => Do(h, () => File.Move(Local(oldName), Local(newName)));
@@ -181,7 +181,7 @@ namespace GaldeNix
             string l = Local(path);
             if (Directory.Exists(l)) Directory.Delete(l, true);
             else if (File.Exists(l)) File.Delete(l);
-            else throw new DirectoryNotFoundException("Not found: " + path);
+            else throw new DirectoryNotFoundException("No such file or directory: " + path);
         });
         public static int NFS_Cmd_copy(HandleRef h, string ip, int port, string u, string p, string from, string to) => Do(h, () =>
         {
@@ -203,7 +203,7 @@ namespace GaldeNix
         }
         public static void NFS_Cmd_getSpace(HandleRef h, string ip, int port, string u, string p, string path) => Do(h, () =>
         {
-            if (!Directory.Exists(Local(path))) throw new DirectoryNotFoundException("Folder not found: " + path);
+            if (!Directory.Exists(Local(path))) throw new DirectoryNotFoundException("No such file or directory: " + path);
         });
 
         public static int NFS_Cmd_upload__SWIG_0(HandleRef h, string ip, int port, string u, string p, string local, string remote, ref int index, bool asynchronous)

@@ -38,7 +38,7 @@ public class BiApp : WebApplicationFactory<MiviBex.Web.Controllers.Api.SetupCont
             "set search_path = esapp1; create table orders (id int primary key, region varchar(20), amount numeric(10,2));" +
             "insert into orders values (1, 'north', 10), (2, 'south', 20), (3, 'north', 5);" +
             "insert into ES_BO (ObjId, ObjName, ObjType, ClassId) values (1, 'Orders', 1, 0);" +
-            "insert into ES_Tmp (objId, RtId) values (1, 'R1'); insert into ES_RTTS (RtId, DtId) values ('R1', 4);" +
+            "insert into ES_Tmp (objId, RtId) values (1, 'R1'); insert into ES_RTTS (RttId, RtId, DtId) values (1, 'R1', 4);" +
             "insert into ES_DataTable (DtId, DsId, DtName, RealName, State, BuiltIn, IsView) values (4, 0, 'orders', 'orders', 1, 0, 0);" +
             "insert into ES_DataField (FldId, DtId, FldName, FldNo, BaseType, RealName, IsVirtual) values" +
             " (11, 4, 'id', 1, 1, 'id', 0), (12, 4, 'region', 2, 0, 'region', 0), (13, 4, 'amount', 3, 2, 'amount', 0)");

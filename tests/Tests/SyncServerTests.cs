@@ -22,12 +22,33 @@ public class SyncServerTests
             $"[SERVER]\nSERVER=127.0.0.1\nPORT=7777\n[DB]\nDBType={(int)DBMSTypes.esDsOpenGauss}\nDBServer=127.0.0.1\n" +
             $"DBPort={TestDb.Port}\nUID=postgres\nPWD=\nPWDType=1\nDB=ESSystem\nDriverType=0\nMainDatabase={db}\n[FW]\nInterval=1\n");
         new cDBAccessorCreator().clearSqlServerConns();
+        Pin(db);
+    }
+
+    static void Pin(string db)
+    {
         foreach (string name in new[] { "ESSystem", "ESApp1" })
         {
             var ds = new ESDataSource("", DBMSTypes.esDsOpenGauss, "127.0.0.1", TestDb.Port, name, "postgres", "", false);
             ds.m_sMainDataBase = db;
             new cDBAccessorCreator().CreateAccessor("127.0.0.1", 7777, null, name, "", DBMSTypes.esDsOpenGauss, EnumDriverType.esODBC, true, false, "", ds.enlist());
         }
+    }
+
+    /// <summary>The port of the sync server's listener (cMsgAgent) of the tests: one for all, as the program's agents share
+    /// one message queue (modMQ), where a second one's thread would take the first's messages.</summary>
+    public static readonly int Port = FreePort();
+    static readonly System.Collections.Concurrent.BlockingCollection<Action> s_listener = new();
+    static SyncServer::cMsgAgent s_agent;
+
+    /// <summary>The listener, made (on the first call, from the publisher setting on Port that database db holds) on a
+    /// thread of its own, whose accessors go to db until server.ini is pointed elsewhere.</summary>
+    internal static void Listen(string db)
+    {
+        if (s_agent == null) new System.Threading.Thread(() => { foreach (var a in s_listener.GetConsumingEnumerable()) a(); }) { IsBackground = true }.Start();
+        var done = new System.Threading.ManualResetEventSlim();
+        s_listener.Add(() => { Pin(db); s_agent ??= new SyncServer::cMsgAgent(); done.Set(); });
+        done.Wait();
     }
 
     public static int FreePort()
@@ -64,32 +85,112 @@ public class SyncServerTests
             sche.OkCommand.Execute(null);
             sync.SyncModel.Sche = sche.ScheDesc;
         }, System.Threading.CancellationToken.None);
-        int port = FreePort();
-        Sql("es_sync_reg", "insert into essystem.ES_SyncSetting (SyncId, UseSync, DB, SyncRole, ListenPort, DistServerId) values (1, 1, 'ESApp1', 0, " + port + ", 5);" +
+        Sql("es_sync_reg", "insert into essystem.ES_SyncSetting (SyncId, UseSync, DB, SyncRole, ListenPort, DistServerId) values (1, 1, 'ESApp1', 0, " + Port + ", 5);" +
             "insert into essystem.ES_DistServer values (5, 'dist1', '127.0.0.1', 9000, 'u', 'p', '/sync')");
 
-        var agent = new SyncServer::cMsgAgent();
-        try
-        {
-            sync.SyncModel.SyncChecked = true;
-            sync.SyncModel.RoleListSelected = sync.SyncModel.RoleList[1];
-            sync.SyncModel.MainIp = "127.0.0.1";
-            sync.SyncModel.MainPort = port.ToString();
-            sync.SyncModel.SubscriberName = "branch1";
-            var sent = await ConsoleTests.Messages(sync, () => sync.OkCommand.Execute(null));
-            Assert.True(sent.Any(m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK), string.Join("; ", sent.Select(m => (m.Data as DorreRen.Public.MessageInfo)?.Text)));
-        }
-        finally
-        {
-            agent.Dispose();
-        }
+        Listen("es_sync_reg");
+        sync.SyncModel.SyncChecked = true;
+        sync.SyncModel.RoleListSelected = sync.SyncModel.RoleList[1];
+        sync.SyncModel.MainIp = "127.0.0.1";
+        sync.SyncModel.MainPort = Port.ToString();
+        sync.SyncModel.SubscriberName = "branch1";
+        var sent = await ConsoleTests.Messages(sync, () => sync.OkCommand.Execute(null));
+        Assert.True(sent.Any(m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK), string.Join("; ", sent.Select(m => (m.Data as DorreRen.Public.MessageInfo)?.Text)));
         Assert.Equal("ESApp1", TestDb.Scalar("es_sync_reg", "select DB from essystem.ES_SyncSubServer where SubServerName = 'branch1'"));
         Assert.Equal(5, TestDb.Scalar("es_sync_reg", "select DistServerId from essystem.ES_SyncSetting where SyncRole = 1 and SubServerName = 'branch1'"));
     }
 }
 
-public class SyncScheduleTests
+public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
 {
+    readonly WebApp _app;
+    public SyncScheduleTests(WebApp app) { _app = app; }
+
+    /// <summary>A schedule run of database db's sync server as cScheAgent runs it, in the state a passed edition check leaves.</summary>
+    static void Run(string db)
+    {
+        SyncServerTests.PointServerIni(db);
+        new cDBAccessorCreator().RemoveAccessor("ESApp1"); // the local store of ESApp1 (templates by RtId), as db's own sync server starts it
+        SyncServerTests.Sql(db, "update essystem.ES_SyncSche set PTime = now() - interval '1 minute' where State = 0"); // the next run is due
+        var sync = Passed(new ESSync.ESSync());
+        Assert.True(sync.ExecSche(), sync.ErrDesc);
+        Assert.Equal("", TestDb.Scalar(db, "select coalesce(string_agg(Msg, ';'), '') from essystem.ES_SyncSche where State = 2"));
+    }
+
+    static ESSync.ESSync Passed(ESSync.ESSync sync)
+    {
+        // The state a passed edition check leaves: the edition tier (7 and up may sync).
+        var f = typeof(ESSync.ESSync).GetField("m_stateSystem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        object st = f.GetValue(sync), login = st.GetType().GetField("loginInfo").GetValue(st);
+        login.GetType().GetField("feature").SetValue(login, 7);
+        st.GetType().GetField("loginInfo").SetValue(st, login);
+        f.SetValue(sync, st);
+        return sync;
+    }
+
+    /// <summary>Issue 90: a publisher (ESApp1 of the web's database) and a subscriber on a second main database, set through
+    /// SysAdmin's routes (the subscriber registered with the sync server's listener), template Harbor10 in the scope of
+    /// sub-server QS7, its cases saved through the form: the subscriber's runs receive the template, the cases and a change;
+    /// runs with nothing uploaded yet succeed.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task ASubscriberReceivesThePublishersTemplateAndCases()
+    {
+        string pub = "es_web", sub = "es_sync_sub", harbour = Path.Combine(AppContext.BaseDirectory, "nfs", "harbour");
+        AreaDb.St(sub); // its ESSystem and ESApp1, application 1 as the web's
+        SyncServerTests.Sql(sub, "insert into essystem.ES_Application (Db, AppId, AppName) values ('ESApp1', 1, 'App1'); update essystem.ES_SysId set MaxId = 1 where IdName = 1");
+        if (Directory.Exists(harbour)) Directory.Delete(harbour, true);
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", Path.GetDirectoryName(harbour));
+        SyncServerTests.PointServerIni(pub);
+        var sys = _app.CreateClient();
+        sys.DefaultRequestHeaders.Add("estoken", await sys.GetStringAsync("/test/login?db=ESSystem"));
+        async System.Threading.Tasks.Task<Newtonsoft.Json.Linq.JObject> Post(string route, params (string, string)[] form)
+        {
+            var r = await WebApp.Post(sys, "/api/SysAdmin/" + route, form);
+            Assert.True(0 == (int)r["ret"], r.ToString());
+            return r;
+        }
+        await Post("SaveDistServer", ("Cycle", "4"), ("CycleNum", "1"), ("TimesOneDay", "1"), ("postJson", "{\"UseSync\":true,\"SyncRole\":0,\"DB\":\"ESApp1\",\"ListenPort\":" + SyncServerTests.Port +
+            ",\"DistServer\":{\"DistServerName\":\"dist1\",\"DistServerIp\":\"127.0.0.1\",\"DistServerPort\":9000,\"WinLogin\":\"u\",\"WinPwd\":\"p\",\"RootPath\":\"harbour\"}}"));
+        SyncServerTests.PointServerIni(sub); // the web on the subscriber's database, the listener on the publisher's
+        SyncServerTests.Listen(pub);
+        await Post("RegSubServer", ("AppId", "1"), ("SyncRole", "1"), ("UseSync", "true"), ("mainServerIp", "127.0.0.1"), ("mainServerPort", SyncServerTests.Port.ToString()),
+            ("subServerName", "branch1"), ("postJson", "{\"Schedule\":{\"Cycle\":4,\"CycleNum\":1,\"TimesOneDay\":1}}"));
+        Run(sub);
+        Run(pub);
+
+        var tmp = new WebCaseMoreTests(_app).Tmp("Harbor10", out _, out string css);
+        var set = (await Post("GetSyncSetting", ("AppId", "1")))["data"];
+        string syncId = (string)set["syncSetting"]["SyncId"], subId = (string)set["subServers"][0]["subServerId"];
+        await Post("SaveTmpToScope", ("AppId", "1"), ("SyncId", syncId), ("subServerId", subId), ("postJson", "[{\"RtId\":\"" + tmp.RtId + "\"}]"));
+        var scope = (await Post("GetSyncScope", ("AppId", "1"), ("SubServerId", subId)))["data"]["subScope"];
+        await Post("SaveTmpScope", ("AppId", "1"), ("SubServerId", subId), ("SubAll", "false"), ("SubServerNo", "QS7"), ("postJson", scope.ToString()));
+
+        // As in a program started after sync was set: earlier tests' cases found ESApp1 of their databases without it (DBHelper's cache).
+        ((System.Collections.IDictionary)typeof(DBHelper).GetField("m_hNeedSync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+        var c = await _app.LoggedIn();
+        var st = _app.St;
+        async System.Threading.Tasks.Task Save(string kk, string item, string qty)
+        {
+            var verified = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", $"[{{\"t\":0,\"r\":1,\"c\":0,\"v\":\"{item}\"}},{{\"t\":0,\"r\":1,\"c\":1,\"v\":\"{qty}\"}}]"));
+            var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
+            Assert.True(0 == (int)verified["ret"] && 0 == (int)saved["ret"], verified.ToString() + saved);
+            await WebApp.Post(c, "/api/RepCase/CheckInAtLeave", ("kk", kk)); // the form closed
+        }
+        await Save(WebCaseMoreTests.New(ref st, tmp, css, 2).kk, "Anchor chain", "4");
+        await Save(WebCaseMoreTests.New(ref st, tmp, css, 2).kk, "Buoy light", "11");
+        string buoy = (string)TestDb.Scalar(pub, "select ExcelServerRcId from esapp1.harbor10 where item = 'Buoy light'");
+        Run(pub);
+        Run(sub);
+        string got = "select (select count(*) from esapp1.ES_Tmp where RtName = 'Harbor10') || ' ' || (select count(*) from esapp1.ES_Rtts) || ' ' || " +
+            "(select count(*) from esapp1.ES_Rtfs) || ' ' || (select string_agg(item || '/' || qty::float, ',' order by item) from esapp1.harbor10)";
+        Assert.Equal("1 1 2 Anchor chain/4,Buoy light/11", TestDb.Scalar(sub, got));
+        SyncServerTests.PointServerIni(pub);
+        await Save(WebCaseMoreTests.Opened(ref st, tmp, css, buoy, 2, "Buoy light", "11"), "Buoy light", "17");
+        Run(pub);
+        Run(sub);
+        Assert.Equal("1 1 2 Anchor chain/4,Buoy light/17", TestDb.Scalar(sub, got));
+    }
+
     [Fact]
     public void AScheduleRunBehindTheEditionCheckExportsAQueuedChangeToTheDistributionServer()
     {
@@ -110,14 +211,7 @@ public class SyncScheduleTests
         Assert.False(sync.ExecSche());
         Assert.Equal("Can't use sync server.", sync.ErrDesc);
 
-        // The state a passed edition check leaves: the edition tier (7 and up may sync).
-        var f = typeof(ESSync.ESSync).GetField("m_stateSystem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-        object st = f.GetValue(sync), login = st.GetType().GetField("loginInfo").GetValue(st);
-        login.GetType().GetField("feature").SetValue(login, 7);
-        st.GetType().GetField("loginInfo").SetValue(st, login);
-        f.SetValue(sync, st);
-
-        Assert.True(sync.ExecSche(), sync.ErrDesc);
+        Assert.True(Passed(sync).ExecSche(), sync.ErrDesc);
         Assert.True(1.Equals(TestDb.Scalar("es_sync_sche", "select State from essystem.ES_SyncSche where SchNo = 1")), (string)TestDb.Scalar("es_sync_sche", "select Msg from essystem.ES_SyncSche where SchNo = 1"));
         Assert.Equal(0L, TestDb.Scalar("es_sync_sche", "select count(*) from esapp1.ES_SyncQueue"));
         Assert.Equal("RC1", TestDb.Scalar("es_sync_sche", "select RcId from esapp1.ES_SyncQueue_bak where QueueId = 21"));

@@ -1173,15 +1173,15 @@ namespace ESTABL.CTTF
                     continue;
                 }
                 sql += ",";
+                dtType = string.IsNullOrEmpty(fld.InnerType) ? DBHelper.InnerType(m_oDba.DBMSType, DBHelper.BaseType2DataType(fld.BaseType, fld.L, fld.DataDec), fld.L, fld.DataDec) : fld.InnerType;
                 // The copy tables make every column nullable and turn identity into a plain int.
                 // That way, copied values can be inserted as they are.
                 if (flag == 0)
                 {
-                    sql += $"{SqlHelper.AddSquareBrackets(fld.Name, DBMSType2)} {fld.InnerType} {(fld.IsPk || fld.IsIdentity ? "not null" : "null")}";
+                    sql += $"{SqlHelper.AddSquareBrackets(fld.Name, DBMSType2)} {dtType} {(fld.IsPk || fld.IsIdentity ? "not null" : "null")}";
                 }
                 else
                 {
-                    dtType = string.IsNullOrEmpty(fld.InnerType) ? DBHelper.InnerType(m_oDba.DBMSType, DBHelper.BaseType2DataType(fld.BaseType, fld.L, fld.DataDec), fld.L, fld.DataDec) : fld.InnerType;
                     if (fld.IsIdentity || (x.DsId != 0 && fld.InnerType.IndexOf("identity", StringComparison.OrdinalIgnoreCase) >= 0))
                     {
                         dtType = "int";

@@ -4655,3 +4655,9 @@ create table if not exists ES_WxReplyRuleFill (
   UpdTime timestamp
 )
 ;
+-- The keys by which data sync matches the rows it carries (ESSyncSettingRepo.ImportSysTab); added once, also on an upgrade
+do $$ declare k text; begin foreach k in array array['ES_Tmp (RtId)', 'ES_TmpAdd (RtId)', 'ES_TmpProp (RtId)', 'ES_BO (ObjId)', 'ES_DesignAcl (UserId, ObjId)',
+  'ES_Rtts (RttId)', 'ES_Rtfs (RtfId)', 'ES_DataTable (DtId)', 'ES_DataField (FldId)'] loop
+  begin execute 'alter table ' || replace(k, ' (', ' add primary key ('); exception when invalid_table_definition then null; end;
+end loop; end $$
+;

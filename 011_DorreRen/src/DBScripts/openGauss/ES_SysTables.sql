@@ -1049,3 +1049,6 @@ create table if not exists ES_OAuthToken (
   AuthRequestContext varchar(4000)
 )
 ;
+-- The keys by which data sync matches the rows it carries (ESSyncSettingRepo.ImportSysTab); added once, also on an upgrade
+do $$ begin alter table ES_SysOpInterval add primary key (OpId); exception when invalid_table_definition then null; end $$
+;
