@@ -721,8 +721,8 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
 
     /// <summary>Web API reader rules of Quotes10 (TmpDesign/SaveWebApiReader) on Pricer10, a data source (GET /price?sku=, its answer in
     /// prc_head and prc_lots, success code 0): PriceIt sends sku = Quotes10.Item and fills Echo and Price from prc_head, LotsIt the
-    /// rows from prc_lots. Run on a case (RepCase/ApplyRules) with Bolt, the case saved has Bolt's answer; a second case with Washer
-    /// gets only its own rows; an answer with code 9 or HTTP 500 is refused with the call's text.</summary>
+    /// rows from prc_lots. The Item's change to Bolt (RepCase/RequestCal) fills the case saved with Bolt's answer; a second case with Washer
+    /// (RepCase/ApplyRules) gets only its own rows; an answer with code 9 or HTTP 500 is refused with the call's text.</summary>
     [Fact]
     public async System.Threading.Tasks.Task AWebApiReaderRuleFillsACaseWithItsOwnAnswer()
     {
@@ -740,7 +740,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         foreach (var (name, dest, fill) in new[] { ("PriceIt", rtt, new[] { Fill(rtt.Fields[2], "prc_head.sku"), Fill(rtt.Fields[3], "prc_head.price") }),
             ("LotsIt", rows, new[] { Fill(rows.Fields[0], "prc_lots.lot"), Fill(rows.Fields[1], "prc_lots.qty") }) })
         {
-            var rule = new Newtonsoft.Json.Linq.JObject { ["RuleName"] = name, ["WebApiIdDest"] = api, ["Op"] = "", ["FillManner"] = new Newtonsoft.Json.Linq.JArray(fill),
+            var rule = new Newtonsoft.Json.Linq.JObject { ["RuleName"] = name, ["WebApiIdDest"] = api, ["Op"] = "1", ["StartCondText"] = "Quotes10.Item <> \"\"", ["FillManner"] = new Newtonsoft.Json.Linq.JArray(fill),
                 ["FillMannerReq"] = new Newtonsoft.Json.Linq.JArray(new Newtonsoft.Json.Linq.JObject { ["WebApiApiFIdDest"] = fids["sku"], ["WebApiFldName"] = "sku", ["Expr"] = "Quotes10.Item" }) };
             var saved = await WebApp.Post(c, "/api/TmpDesign/SaveWebApiReader", ("ruleId", ""), ("rtId", tmp.RtId), ("rule", System.Web.HttpUtility.UrlEncode(rule.ToString())),
                 ("fillMannerInfo", System.Web.HttpUtility.UrlEncode(new Newtonsoft.Json.Linq.JObject { ["DtNameDest"] = dest.Name }.ToString())), ("tabs", "[]"), ("conds", "[]"));
@@ -752,8 +752,9 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
             var st = _app.St;
             var (kk, rcId, _, book) = New(ref st, tmp, css, 7);
             book.xlBookData.sheets = new List<sheet> { new sheet() }; // its sheet, where the form shows what the rules fill
-            Assert.True(0 == (int)(await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", $"[{{\"t\":0,\"r\":1,\"c\":0,\"v\":\"{item}\"}}]")))["ret"]);
-            var run = await WebApp.Post(c, "/api/RepCase/ApplyRules", ("useBy", "first"), ("kk", kk), ("rules[0]", ids[0]), ("rules[1]", ids[1]));
+            string cell = $"[{{\"t\":0,\"r\":1,\"c\":0,\"v\":\"{item}\"}}]";
+            var run = item == "Bolt" ? await WebApp.Post(c, "/api/RepCase/RequestCal", ("kk", kk), ("useBy", "first"), ("t", "0"), ("r", "1"), ("c", "0"), ("auto", "2"), ("data", cell))
+                : await Applied(c, kk, cell, ids);
             if (0 == (int)run["ret"])
                 Assert.True(0 == (int)(await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0")))["ret"]);
             return (run, rcId);
