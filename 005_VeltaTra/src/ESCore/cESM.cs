@@ -35,7 +35,7 @@ using SpireHelper;
             }
 
             string destTabType = rule.RtIdDest;
-            string ruleId = "t_" + rule.RuleId; // the local table of the rule's rows (a bare RuleId is no table name)
+            string ruleId = "t_" + rule.RuleId; // the local table of the rule's rows
 
             //原始数据导入local                                   
             BOTable oSourceTable = _URuleApply_NewCase_Rs2LocalDB(ruleId, rs);
@@ -924,7 +924,7 @@ using SpireHelper;
         #region 分发WebApi
         internal void _URuleApply_WebApi(IESRecordset rs, string ruleId, bool isReader, string rcId, Enum_DataIn iDataIn = Enum_DataIn.eDataInLocalDB)
         {
-            string sourceTabName = "t_" + ruleId; // the local table of the rule's rows (a bare RuleId is no table name)
+            string sourceTabName = "t_" + ruleId; // the local table of the rule's rows
             BOTable oSourceTable = null;
             // A null recordset means no source rows are loaded and no groups are built.
             if (rs != null)
