@@ -1269,6 +1269,14 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         return await WebApp.Post(c, "/api/RepCase/ApplyRules", rules.Select((r, i) => ($"rules[{i}]", r)).Prepend(("kk", kk)).Prepend(("useBy", "first")).ToArray());
     }
 
+    /// <summary>The case kk saved (RepCase/CaseSave) once the form's cells are in the local store (RepCase/Verify), as the form saves it.</summary>
+    static async System.Threading.Tasks.Task VerifiedAndSaved(System.Net.Http.HttpClient c, string kk)
+    {
+        Assert.True(0 == (int)(await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk)))["ret"]);
+        var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+    }
+
     /// <summary>Fills of a rule: each the destination field (of dest) and the expression, the order for a query's rows.</summary>
     static JArray Fills(ESRtTable dest, params (int fld, string expr, CESEnum_OrdType ord)[] fills) =>
         new JArray(fills.Select(f => new JObject { ["RtfIdDest"] = dest.Fields[f.fld].Id, ["FldName"] = dest.Fields[f.fld].Name, ["Expr"] = f.expr,
@@ -1276,7 +1284,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
 
     /// <summary>Query rules of Order10 (TmpDesign/SaveQry), where Stock10.Item = Order10.Item: HeadFill (Qty, Price) and RowsFill (Goods, Crates,
     /// Weight of Stock10Rows, the top 2 by Crates descending, into Order10's rows). The Item's change to Bolt (RepCase/RequestCal) and
-    /// RepCase/ApplyRules for Nut fill the head and the rows on the form, saved with each case.</summary>
+    /// RepCase/ApplyRules for Nut on a second form that Bolt filled fill the head and the rows on the form, saved with each case as the rules left it.</summary>
     [Fact]
     public async System.Threading.Tasks.Task QueryRulesFillTheHeadAndTheRowsOfAForm()
     {
@@ -1297,12 +1305,11 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         {
             var (kk, rcId, _, book) = New(ref st, order, css, 6);
             book.xlBookData.sheets = new List<sheet> { new sheet() }; // its sheet, where the form shows what the rules filled
-            string cell = "[{\"t\":0,\"r\":1,\"c\":0,\"v\":\"" + item + "\"}]";
-            var filled = item == "Bolt" ? await WebApp.Post(c, "/api/RepCase/RequestCal", ("kk", kk), ("useBy", "first"), ("t", "0"), ("r", "1"), ("c", "0"), ("auto", "2"), ("data", cell))
-                : await Applied(c, kk, cell, head, rows);
+            string Cell(string v) => "[{\"t\":0,\"r\":1,\"c\":0,\"v\":\"" + v + "\"}]";
+            var filled = await WebApp.Post(c, "/api/RepCase/RequestCal", ("kk", kk), ("useBy", "first"), ("t", "0"), ("r", "1"), ("c", "0"), ("auto", "2"), ("data", Cell("Bolt")));
+            if (item == "Nut") filled = await Applied(c, kk, Cell(item), head, rows); // Bolt's two rows filled again with Nut's one
             Assert.True(0 == (int)filled["ret"], filled.ToString());
-            var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
-            Assert.True(0 == (int)saved["ret"], saved.ToString());
+            await VerifiedAndSaved(c, kk);
             Assert.Equal(item == "Bolt" ? "100 25 Rope|8|3,Glue|6|2" : "50 8 Pin|3|1",
                 TestDb.Scalar("es_web", $"select qty::float || ' ' || price::float from esapp1.order10 where ExcelServerRcId = '{rcId}'") + " " + await Detail(c, order, rcId, or));
         }
@@ -1312,12 +1319,12 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
     /// designer (TmpDesign/GetSqlObjectInfo) with their parameters and columns and saved (SaveRuleProcedure) as HeatByProc (Heat from
     /// heat10(Furnace10.Charge)) and LotsByProc (the rows from lots10), log10 as LogByProc (run at the save, it = Item, h = Charge * 10 + 5).
     /// The Charge's change to 3 (RepCase/RequestCal) fills Heat 35 and the rows L1|3, L2|6, and the save logs Ore 35 in heatlog10;
-    /// RepCase/ApplyRules for Charge 4 fills Heat 45.</summary>
+    /// on a second form that Charge 3 filled, RepCase/ApplyRules for Charge 4 saves Heat 45 and the one row L1|4.</summary>
     [Fact]
     public async System.Threading.Tasks.Task ProcedureRulesRunTheUsersFunctions()
     {
         TestDb.Scalar("es_web", "create or replace function esapp1.heat10(ch numeric) returns numeric language sql as 'select ch * 10 + 5';"
-            + "create or replace function esapp1.lots10(ch numeric) returns table(lot varchar, n numeric) language sql as $$ select 'L1'::varchar, ch union all select 'L2', 2 * ch $$;"
+            + "create or replace function esapp1.lots10(ch numeric) returns table(lot varchar, n numeric) language sql as $$ select 'L1'::varchar, ch union all select 'L2', 2 * ch where ch < 4 $$;"
             + "create table if not exists esapp1.heatlog10 (it varchar(50), h numeric);"
             + "create or replace function esapp1.log10(it varchar, h numeric) returns void language sql as 'insert into esapp1.heatlog10 values (it, h)'");
         var st = _app.St;
@@ -1336,20 +1343,22 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
                 ["FillManner"] = fills, ["RttIdDest"] = dest.Id, ["StartCondText"] = "Furnace10.Charge > 0" }, dest);
         }
         string heat = await Proc("HeatByProc", "heat10", Enum_RuleType.eRuleProcedureQry, "ch", "col", fh, Fills(fh, (3, "col", 0)), "Furnace10.Charge");
-        await Proc("LotsByProc", "lots10", Enum_RuleType.eRuleProcedureQry, "ch", "lot,n", fr, Fills(fr, (0, "lot", 0), (1, "n", 0)), "Furnace10.Charge");
+        string lots = await Proc("LotsByProc", "lots10", Enum_RuleType.eRuleProcedureQry, "ch", "lot,n", fr, Fills(fr, (0, "lot", 0), (1, "n", 0)), "Furnace10.Charge");
         await Proc("LogByProc", "log10", Enum_RuleType.eRuleProcedureExec, "it,h", "", fh, Fills(fh), "Furnace10.Item", "Furnace10.Charge * 10 + 5");
         var (kk, rcId, _, book) = New(ref st, furnace, css, 7);
         book.xlBookData.sheets = new List<sheet> { new sheet() }; // its sheet, where the form shows what the rules filled
         var cal = await WebApp.Post(c, "/api/RepCase/RequestCal", ("kk", kk), ("useBy", "first"), ("t", "0"), ("r", "1"), ("c", "2"), ("auto", "2"), ("data", "[{\"t\":0,\"r\":1,\"c\":0,\"v\":\"Ore\"},{\"t\":0,\"r\":1,\"c\":2,\"v\":\"3\"}]"));
         Assert.True(0 == (int)cal["ret"], cal.ToString());
-        var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
-        Assert.True(0 == (int)saved["ret"], saved.ToString());
-        Assert.Equal("35 L1|3|,L2|6|", TestDb.Scalar("es_web", $"select heat::float from esapp1.furnace10 where ExcelServerRcId = '{rcId}'") + " " + await Detail(c, furnace, rcId, fr));
+        await VerifiedAndSaved(c, kk);
+        async System.Threading.Tasks.Task<string> Kept(string id) => TestDb.Scalar("es_web", $"select heat::float from esapp1.furnace10 where ExcelServerRcId = '{id}'") + " " + await Detail(c, furnace, id, fr);
+        Assert.Equal("35 L1|3|,L2|6|", await Kept(rcId));
         Assert.Equal("Ore 35", TestDb.Scalar("es_web", "select string_agg(it || ' ' || h::float, ',') from esapp1.heatlog10"));
-        (kk, _, _, book) = New(ref st, furnace, css, 7);
+        (kk, rcId, _, book) = New(ref st, furnace, css, 7);
         book.xlBookData.sheets = new List<sheet> { new sheet() };
-        var applied = await Applied(c, kk, "[{\"t\":0,\"r\":1,\"c\":2,\"v\":\"4\"}]", heat);
+        Assert.True(0 == (int)(await WebApp.Post(c, "/api/RepCase/RequestCal", ("kk", kk), ("useBy", "first"), ("t", "0"), ("r", "1"), ("c", "2"), ("auto", "2"), ("data", "[{\"t\":0,\"r\":1,\"c\":2,\"v\":\"3\"}]")))["ret"]);
+        var applied = await Applied(c, kk, "[{\"t\":0,\"r\":1,\"c\":2,\"v\":\"4\"}]", heat, lots);
         Assert.True(0 == (int)applied["ret"], applied.ToString());
-        Assert.Contains(applied["data"]["cells"], x => (string)x["v"] == "45");
+        await VerifiedAndSaved(c, kk);
+        Assert.Equal("45 L1|4|", await Kept(rcId));
     }
 }

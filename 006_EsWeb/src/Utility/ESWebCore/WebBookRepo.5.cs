@@ -343,6 +343,10 @@ namespace EsWeb.Utility.ESWebCore
                             }
                         }
                     }
+                    // The field's slots after the records are blanked, so the table shows the records and no more.
+                    XlRng rest = oXlField.Rng.Clone();
+                    if (t.Style == CESEnum_TabStyle.byRow) rest.r1 = rng.r2 + 1; else rest.c1 = rng.c2 + 1;
+                    ClearRngVal(oXlField, rest);
                 }// 每个字段
                 // Formulas are registered once, after every field has been written, then
                 // auto-changes and formula depth are refreshed in that order.
