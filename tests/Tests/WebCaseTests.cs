@@ -775,7 +775,8 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
     }
 
     /// <summary>A web API writer rule of Orders10 (TmpDesign/SaveWebApiWriter, Op 1: at the save) on Shipper10 (POST /ship?wh=, body
-    /// item/qty/note): each case saved (RepCase/CaseSave) is stored and sends its values, qty = Orders10.Qty * 2.</summary>
+    /// item/qty/note): each case saved (RepCase/CaseSave) is stored and sends its values, qty = Orders10.Qty * 2; each call is logged
+    /// with its time (Module/GetWebApiLog), and with 9 days kept (SaveWebApiLogSetting) a call of 10 days ago is cleared at the next.</summary>
     [Fact]
     public async System.Threading.Tasks.Task AWebApiWriterRuleSendsEachSavedCase()
     {
@@ -791,10 +792,16 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         var rule = new Newtonsoft.Json.Linq.JObject { ["RuleName"] = "SendIt", ["WebApiIdDest"] = api, ["Op"] = "1", ["FillManner"] = fill };
         var saved = await WebApp.Post(c, "/api/TmpDesign/SaveWebApiWriter", ("ruleId", ""), ("rtId", tmp.RtId), ("rule", System.Web.HttpUtility.UrlEncode(rule.ToString())), ("tabs", "[]"), ("conds", "[]"));
         Assert.True(0 == (int)saved["ret"], saved.ToString());
+        Assert.True(0 == (int)(await WebApp.Post(c, "/api/Module/SaveWebApiLogSetting", ("keepTimeDays", "9"), ("saveResponse", "false")))["ret"]);
         foreach (var (item, qty, note, wh) in new[] { ("Pen", "3", "red ink", "north"), ("Lamp", "7", "desk", "south") })
+        {
+            TestDb.Scalar("es_web", $"update esapp1.ES_WebApiLog set OpTime = OpTime - interval '10 days' where WebApiId = {api}"); // no route dates a call
             await Saved(c, tmp, css, 4, (1, 0, item), (1, 1, qty), (1, 2, note), (1, 3, wh));
+        }
         Assert.Equal("Lamp 7 desk south,Pen 3 red ink north", TestDb.Scalar("es_web", "select string_agg(item || ' ' || qty::float || ' ' || note || ' ' || wh, ',' order by item) from esapp1.orders10"));
         Assert.Equal(new[] { "POST /ship?wh=north {\"item\":\"Pen\",\"qty\":6.0,\"note\":\"red ink\"}", "POST /ship?wh=south {\"item\":\"Lamp\",\"qty\":14.0,\"note\":\"desk\"}" }, got);
+        var log = (await WebApp.Post(c, "/api/Module/GetWebApiLog"))["data"]["data"].Where(r => (string)r["webapiname"] == "Shipper10").ToArray();
+        Assert.True(log.Length == 1 && DateTime.TryParse((string)log[0]["optime"], out _), string.Join(",", log.Select(r => r.ToString())));
     }
 
     /// <summary>A delete-detail rule of Issues run at its cases' save (cRuleDelDetailRepo on DepotRows, DepotRows.Goods = Issues.Item):

@@ -4182,7 +4182,7 @@ create table if not exists ES_WebApiLog (
   LogId text,
   WebApiId int,
   State int,
-  OpTime timestamp,
+  OpTime timestamp default now(),
   UserId int,
   UserLogin varchar(50),
   UserName varchar(300),
@@ -4199,6 +4199,10 @@ create table if not exists ES_WebApiLog (
   StateDesc text,
   AppName text
 )
+;
+-- OpTime: the call's time, as ES_Log's, which its writer (ESWebApiRepo.AddLog) leaves out and the log's list and its clearing
+-- (GetLog, ClearLog) read; on a database made before too.
+alter table ES_WebApiLog alter column OpTime set default now()
 ;
 create table if not exists ES_WebApiLogSetting (
   Id int,
