@@ -327,6 +327,11 @@ public class ESSyncQueueRepo : BOSet
             foreach (int subServerId in haNewQueueSet.Keys)
             {
                 InitXml();
+                sourceFile = Pubfunc.FileSpec(AppDomain.CurrentDomain.BaseDirectory, "PicLink");
+                if (Directory.Exists(sourceFile))
+                {
+                    Directory.Delete(sourceFile, true);
+                }
                 l = haNewQueueSet[subServerId];
                 foreach (ESSyncQueue q in l)
                 {
@@ -394,7 +399,7 @@ public class ESSyncQueueRepo : BOSet
                 {
                     Directory.Move(sourceFile, Pubfunc.FileSpec(AppDomain.CurrentDomain.BaseDirectory, fileNameWithoutExt));
                     sourceFile = Pubfunc.FileSpec(AppDomain.CurrentDomain.BaseDirectory, fileNameWithoutExt);
-                    destDir = String.Join(Path.DirectorySeparatorChar.ToString(), new string[] { s.DistServer.RootPath, "AppData", s.DB });
+                    destDir = String.Join(Path.DirectorySeparatorChar.ToString(), new string[] { s.DistServer.RootPath, "AppData", s.DB, fileNameWithoutExt });
                     if (!m_oNFSCmd.UploadFolder(s.DistServer.DistServerIp, s.DistServer.DistServerPort,
                        s.DistServer.WinLogin, s.DistServer.WinPwd, sourceFile, destDir, false, 0, ref nfsErr))
                     {
@@ -685,10 +690,6 @@ public class ESSyncQueueRepo : BOSet
             }
         }
         string localDir = Pubfunc.FileSpec(AppDomain.CurrentDomain.BaseDirectory, "PicLink") + Path.DirectorySeparatorChar.ToString();
-        if (Directory.Exists(localDir))
-        {
-            Directory.Delete(localDir, true);
-        }
         Dictionary<string, string> DicPics = new Dictionary<string, string>();
         Dictionary<string, string> DicLinks = new Dictionary<string, string>();
         if (!string.IsNullOrEmpty(picList))
@@ -828,7 +829,7 @@ public class ESSyncQueueRepo : BOSet
                     }
                     //取相关图像文件，没有不算错
                     if (!m_oNFSCmd.DownloadFolder(s.DistServer.DistServerIp, s.DistServer.DistServerPort,
-                        s.DistServer.WinLogin, s.DistServer.WinPwd, destFile.Replace(".xml", ""), sourceFile, false, 0, ref nfsErr))
+                        s.DistServer.WinLogin, s.DistServer.WinPwd, destFile.Replace(".xml", ""), localFdr, false, 0, ref nfsErr))
                     {
                         if (m_oNFSCmd.ErrNumber != 0 && m_oNFSCmd.ErrDesc.IndexOf("No such") == -1)
                         {
@@ -977,15 +978,16 @@ public class ESSyncQueueRepo : BOSet
                         if (tabName.ToLower() == "es_casepic" || tabName.ToLower() == "es_caselink")
                         {
                             bool isPic = tabName.ToLower() == "es_casepic";
-                            int saveInto = Pubfunc.getNodeAttr(eleRec.SelectSingleNode("SaveInto"), "val", 0);
+                            // Columns are named as the publisher's DBMS gives them (lower case on openGauss).
+                            int saveInto = Pubfunc.getNodeAttr(eleRec.SelectSingleNode("SaveInto|saveinto"), "val", 0);
                             string picNo;
                             if (isPic)
                             {
-                                picNo = Pubfunc.getNodeAttr(eleRec.SelectSingleNode("PicNo"), "val");
+                                picNo = Pubfunc.getNodeAttr(eleRec.SelectSingleNode("PicNo|picno"), "val");
                             }
                             else
                             {
-                                picNo = Pubfunc.getNodeAttr(eleRec.SelectSingleNode("LinkNo"), "val");
+                                picNo = Pubfunc.getNodeAttr(eleRec.SelectSingleNode("LinkNo|linkno"), "val");
                             }
                             if (!String.IsNullOrEmpty(picNo))
                             {

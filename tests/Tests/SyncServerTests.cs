@@ -169,9 +169,9 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         ((System.Collections.IDictionary)typeof(DBHelper).GetField("m_hNeedSync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
         var c = await _app.LoggedIn();
         var st = _app.St;
-        async System.Threading.Tasks.Task Save(string kk, string item, string qty)
+        async System.Threading.Tasks.Task Save(string kk, string item, string qty, string more = "")
         {
-            var verified = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", $"[{{\"t\":0,\"r\":1,\"c\":0,\"v\":\"{item}\"}},{{\"t\":0,\"r\":1,\"c\":1,\"v\":\"{qty}\"}}]"));
+            var verified = await WebApp.Post(c, "/api/RepCase/Verify", ("kk", kk), ("data", $"[{{\"t\":0,\"r\":1,\"c\":0,\"v\":\"{item}\"}},{{\"t\":0,\"r\":1,\"c\":1,\"v\":\"{qty}\"}}{more}]"));
             var saved = await WebApp.Post(c, "/api/RepCase/CaseSave", ("kk", kk), ("submit", "btnSave"), ("sNextWfts", ""), ("hidMbHasNextTask", "0"));
             Assert.True(0 == (int)verified["ret"] && 0 == (int)saved["ret"], verified.ToString() + saved);
             await WebApp.Post(c, "/api/RepCase/CheckInAtLeave", ("kk", kk)); // the form closed
@@ -189,6 +189,37 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         Run(pub);
         Run(sub);
         Assert.Equal("1 1 2 Anchor chain/4,Buoy light/17", TestDb.Scalar(sub, got));
+
+        // Issue 93.1: Crane11's cases Hook/2 (hook.png, manifest.txt) and Jib/5 (jib.png), their picture and file uploaded as the form
+        // uploads them, in QS7's scope: the pictures and the file arrive byte-equal with their case, and later runs succeed on both sides.
+        SyncServerTests.PointServerIni(pub);
+        var crane = new WebCaseMoreTests(_app).Tmp("Crane11", out var crt, out string ccss, new ESCore.ESRtField { Name = "Photo", RealName = "Photo", BaseType = CESEnum_BaseType.esBaseTypePic, L = 100 },
+            new ESCore.ESRtField { Name = "Manifest", RealName = "Manifest", BaseType = CESEnum_BaseType.esBaseTypeLink, L = 100 });
+        await Post("SaveTmpToScope", ("AppId", "1"), ("SyncId", syncId), ("subServerId", subId), ("postJson", $"[{{\"RtId\":\"{tmp.RtId}\"}},{{\"RtId\":\"{crane.RtId}\"}}]"));
+        await Post("SaveTmpScope", ("AppId", "1"), ("SubServerId", subId), ("SubAll", "false"), ("SubServerNo", "QS7"), ("postJson", (await Post("GetSyncScope", ("AppId", "1"), ("SubServerId", subId)))["data"]["subScope"].ToString()));
+        byte[] Png(int w) { using var bmp = new System.Drawing.Bitmap(w, 1); var ms = new MemoryStream(); bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png); return ms.ToArray(); }
+        var files = new[] { ("Hook", "2", 2, "hook.png", Png(2)), ("Hook", "2", 3, "manifest.txt", Encoding.ASCII.GetBytes("hook block 2 t")), ("Jib", "5", 2, "jib.png", Png(5)) };
+        foreach (var one in files.GroupBy(f => (f.Item1, f.Item2)))
+        {
+            string kk = WebCaseMoreTests.New(ref st, crane, ccss, 4).kk, cells = "";
+            foreach (var (_, _, col, name, bytes) in one)
+            {
+                var form = new System.Net.Http.MultipartFormDataContent { { new System.Net.Http.ByteArrayContent(bytes), "file", name } };
+                foreach (var (k, v) in new[] { ("OpType", col == 2 ? "InsertImage" : "InsertFile"), ("ExtraParas", $"r{col}|0-1-{col}-{col + 4}"), ("fldId", crt.Fields[col].Id.ToString()), ("kk", kk) })
+                    form.Add(new System.Net.Http.StringContent(v), k);
+                var up = Newtonsoft.Json.Linq.JObject.Parse(await (await c.PostAsync("/api/RepFile/FileUpload", form)).Content.ReadAsStringAsync());
+                var upd = await WebApp.Post(c, "/api/RepCase/UpdateFile", ("kk", kk), ("type", col == 2 ? "pic" : "link"), ("sh", "0"), ("r", "1"), ("c", col.ToString()), ("vpath", (string)up["data"]["pth"]), ("disp", ""));
+                cells += ",{\"t\":0,\"r\":1,\"c\":" + col + ",\"v\":\"" + upd["data"]["val"] + "\"}";
+            }
+            await Save(kk, one.Key.Item1, one.Key.Item2, cells);
+        }
+        Run(pub);
+        Run(sub);
+        foreach (var (item, _, col, _, bytes) in files)
+            Assert.Equal(bytes, TestDb.Scalar(sub, col == 2 ? $"select p.Img from esapp1.ES_CasePic p join esapp1.crane11 c on c.ExcelServerRcId = p.RcId and c.photo = p.PicNo where c.item = '{item}'"
+                : $"select l.Data from esapp1.ES_CaseLink l join esapp1.crane11 c on c.ExcelServerRcId = l.RcId and c.manifest = l.LinkNo where c.item = '{item}'"));
+        Run(pub);
+        Run(sub);
     }
 
     [Fact]
