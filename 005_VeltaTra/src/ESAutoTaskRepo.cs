@@ -332,7 +332,7 @@ public class ESAutoTaskRepo : BOSet
             DeleteUnFinishedSche_(taskId);
             MainTable.SetFilter("TaskId", taskId);
 
-            if (!Delete())
+            if (!Delete(true))
                 ThrowError(MainTable.ErrInfo);
 
             return CommitTrans(ref tsact);

@@ -64,8 +64,8 @@ public partial class cESM: BaseDBOperator
 			ESApplicationRepo oAppRepo = new ESApplicationRepo();
 			oAppRepo.Connect(m_oConnState, "", "");
 			cESApplication objApp = null;
-			//如果未给 db、那么按管理员日志的方式来进行。
-			if (string.IsNullOrEmpty(db))
+			//如果未给 db 或为系统库 ESSystem、那么按管理员日志的方式来进行。
+			if (string.IsNullOrEmpty(db) || db == "ESSystem")
 			{
 				cESApplications objApps = oAppRepo.GetList("");
 				if (objApps == null)

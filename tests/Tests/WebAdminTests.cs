@@ -75,7 +75,7 @@ public class WebAdminTests : IClassFixture<WebApp>
     /// <summary>A log backup plan saved by the system admin with its scope (issue 89: 1 the operation log + 2 the login log) is listed
     /// (ESSystem's ES_v_LogBkPlan) and read back with that scope, and run with the form's values (ExecLogBakPlan) writes ESApp1's operation log (an operation
     /// logged by Module/AddActLog) and login log; the save's notice to the application server after it is refused here, so its answer
-    /// is that error.</summary>
+    /// is that error. Issue 95: a failing log backup and backup run by the task server queue the error reminders set (SaveTaskErrRemind).</summary>
     [Fact]
     public async Task ALogBackupPlanIsSavedAndListed()
     {
@@ -95,6 +95,26 @@ public class WebAdminTests : IClassFixture<WebApp>
         Assert.True(0 == (int)run["ret"], run.ToString());
         Assert.Equal(new[] { "ESLoginLogBackup_ESApp1", "ESOptLogBackup_ESApp1" },
             System.IO.Directory.GetFiles(dir, "*.txt", System.IO.SearchOption.AllDirectories).Select(f => System.IO.Path.GetFileName(f)[..^19]).OrderBy(f => f));
+        // Issue 95: log backups (14) and backups (2) set to remind Admin by IM on error; both, into a file's path, fail as the server runs them
+        var sys = new ESSysSettingRepo();
+        sys.Connect(_app.St, "ESSystem");
+        Assert.True(sys.SetIm(new ESImSetting { UseIm = true }), sys.ErrDescription);
+        WebWorkTests.Ok(await WebApp.Post(c, "/api/SysAdmin/SaveTaskErrRemind", ("list", "[{TaskType:14,News:true,SendToAdmin:true},{TaskType:2,News:true,SendToAdmin:true}]")));
+        string bad = System.IO.Path.Combine(dir, "file");
+        System.IO.File.WriteAllText(bad, "");
+        var daily = new[] { ("taskId", "0"), ("appIds", "1"), ("path", bad), ("scope", "3"), ("schedule.Cycle", "4"), ("schedule.CycleNum", "1"), ("schedule.TimesOneDay", "1") };
+        await WebApp.Post(c, "/api/SysAdmin/SaveLogBakPlan", daily.Append(("taskName", "logs2")).ToArray());
+        await WebApp.Post(c, "/api/SysAdmin/SaveBakPlan", daily.Append(("taskName", "bk2")).ToArray());
+        var st = _app.St;
+        (st.db, st.loginInfo.feature) = ("ESSystem", 7); // the server's state once the licence check passed
+        var sche = new EsWeb::ESTaskScheRepo();
+        sche.Connect(st);
+        for (int i = 0, has = 0; i < 2; i++) // both found and run as the server runs them, and failing
+        {
+            string wiMsg = "";
+            Assert.True(sche.getFstSch(i == 0) > 0 && !sche.Exec(ref has, ref wiMsg), sche.ErrDescription);
+        }
+        Assert.Equal("Admin bk2|Admin logs2", TestDb.Scalar("es_web", "select string_agg(UserLogin || ' ' || split_part(ImBody, ':', 1), '|' order by ImBody) from essystem.ES_ImQ"));
     }
 
     /// <summary>The mobile login's verification code (before the login, found by the mobile phone): the user gets a code

@@ -468,6 +468,11 @@ public class WebFormTests : IClassFixture<WebApp>
         string queued = "anna Big stock Bolt,Gear 120,300|anna Low stock Nut=40|ben Big stock Bolt,Gear 120,300|ben Low stock Nut=40";
         foreach (var (to, text, q) in new[] { ("split_part(MailTo, '@', 1)", "EmBody", "ES_MailQ"), ("substr(MobilePhone, 5)", "SmText", "ES_SmQSend"), ("UserLogin", "ImBody", "ES_ImQ") })
             Assert.Equal(queued, TestDb.Scalar("es_web", $"select string_agg({to} || ' ' || {text}, '|' order by {to}, {text}) from essystem.{q}"));
+        // Issue 95: the template reminder deleted (DelTmpRmd) takes its task, so its name saves anew; saved again it is taken, and the task's refusal answers
+        WebWorkTests.Ok(await WebApp.Post(c, "/api/TmpDesign/DelTmpRmd", ("rmdIds", TestDb.Scalar("es_web", "select RmdId from esapp1.ES_TmpRmd").ToString())));
+        WebWorkTests.Ok(await WebApp.Post(c, "/api/TmpDesign/SaveTmpRmd", ("RtId", tmp.RtId), ("postJson", rmd.ToString())));
+        var taken = await WebApp.Post(c, "/api/TmpDesign/SaveTmpRmd", ("RtId", tmp.RtId), ("postJson", rmd.ToString()));
+        Assert.True(((string)taken["msg"]).StartsWith("(10104)"), taken.ToString());
     }
 }
 

@@ -106,7 +106,7 @@ namespace EsWeb.Controllers
 			// The task is saved first so its Id can be stored as TaskId before the uniqueness
 			// check and the reminder save.
 			if (!taskRepo.Save(ref obj.Task, true)) 
-					EchoError(repo);
+					EchoError(taskRepo);
 			obj.TaskId = obj.Task.Id;
 			obj.RtId = rtId;
 			if (!repo.CheckUnique(obj)) EchoError(repo);
