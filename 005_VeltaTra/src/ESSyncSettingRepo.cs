@@ -2277,7 +2277,7 @@ public class ESSyncSettingRepo : BOSet
 
 
     /// <summary>
-    /// Receiving side: downloads each SysData XML file and its blob folder, then upserts every
+    /// Receiving side: downloads each SysData XML file of this sub-server and its blob folder, then upserts every
     /// record by primary key, applies deletions from _d_ tables, and updates physical tables. Each
     /// file is deleted remotely only after it has been fully applied.
     /// </summary>
@@ -2342,6 +2342,8 @@ public class ESSyncSettingRepo : BOSet
              
 
                 xmlFile = ((XmlElement)file).GetAttribute("name");
+                // ExportSysTab names each sub-server's file <SubServerNo>_<timestamp>.xml; the others' are left for them.
+                if (!xmlFile.StartsWith(s.SubServerNo + "_")) { continue; }
                 localPath = AppDomain.CurrentDomain.BaseDirectory;
                 localFolder = Pubfunc.FileSpec(localPath, xmlFile.Replace(".xml", ""));
                 remotePath = string.Join(Path.DirectorySeparatorChar.ToString(), s.DistServer.RootPath, "SysData", s.DB, xmlFile);

@@ -191,6 +191,48 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         Assert.Equal("1 1 2 Anchor chain/4,Buoy light/17", TestDb.Scalar(sub, got));
     }
 
+    /// <summary>Issue 93: a publisher on a main database of its own and two subscribers, numbered QS8 and QS9 (as their databases)
+    /// through SysAdmin's routes: each subscriber imports the SysData file written for it, so both receive template Pier11.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task TwoSubscribersEachReceiveThePublishersTemplate()
+    {
+        string pub = "es_sync_pub2", wharf = Path.Combine(AppContext.BaseDirectory, "nfs", "wharf");
+        string[] subs = { "es_sync_qs8", "es_sync_qs9" };
+        var st = CaseEngineTests.St(pub);
+        SyncServerTests.Sql(pub, "insert into essystem.ES_Application (Db, AppId, AppName) values ('ESApp1', 1, 'App1')");
+        if (Directory.Exists(wharf)) Directory.Delete(wharf, true);
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", Path.GetDirectoryName(wharf));
+        SyncServerTests.PointServerIni(pub);
+        var sys = _app.CreateClient();
+        sys.DefaultRequestHeaders.Add("estoken", await sys.GetStringAsync("/test/login?db=ESSystem"));
+        async System.Threading.Tasks.Task<Newtonsoft.Json.Linq.JObject> Post(string route, params (string, string)[] form)
+        {
+            var r = await WebApp.Post(sys, "/api/SysAdmin/" + route, form);
+            Assert.True(0 == (int)r["ret"], r.ToString());
+            return r;
+        }
+        await Post("SaveDistServer", ("Cycle", "4"), ("CycleNum", "1"), ("TimesOneDay", "1"), ("postJson", "{\"UseSync\":true,\"SyncRole\":0,\"DB\":\"ESApp1\",\"ListenPort\":" + SyncServerTests.Port +
+            ",\"DistServer\":{\"DistServerName\":\"dist1\",\"DistServerIp\":\"127.0.0.1\",\"DistServerPort\":9000,\"WinLogin\":\"u\",\"WinPwd\":\"p\",\"RootPath\":\"wharf\"}}"));
+        foreach (string sub in subs)
+        {
+            AreaDb.St(sub);
+            // The listener, in this one process, draws the sub-server's id (SysIdDistServerId, 69) from the database the web is on: set apart.
+            SyncServerTests.Sql(sub, "insert into essystem.ES_Application (Db, AppId, AppName) values ('ESApp1', 1, 'App1'); update essystem.ES_SysId set MaxId = 1 where IdName = 1;" +
+                "update essystem.ES_SysId set MaxId = " + sub[^1] + "0 where IdName = 69");
+            SyncServerTests.PointServerIni(sub);
+            SyncServerTests.Listen(pub);
+            await Post("RegSubServer", ("AppId", "1"), ("SyncRole", "1"), ("UseSync", "true"), ("mainServerIp", "127.0.0.1"), ("mainServerPort", SyncServerTests.Port.ToString()),
+                ("subServerName", sub), ("postJson", "{\"Schedule\":{\"Cycle\":4,\"CycleNum\":1,\"TimesOneDay\":1}}"));
+        }
+        SyncServerTests.PointServerIni(pub);
+        foreach (var s in (await Post("GetSyncSetting", ("AppId", "1")))["data"]["subServers"])
+            await Post("SaveTmpScope", ("AppId", "1"), ("SubServerId", (string)s["subServerId"]), ("SubAll", "true"), ("SubServerNo", ((string)s["subServerName"])[8..].ToUpper()), ("postJson", "[]"));
+        CaseEngineTests.NewTmp(st, out _, null, "Pier11");
+        Run(pub);
+        foreach (string sub in subs) Run(sub);
+        Assert.Equal("1 1", string.Join(" ", subs.Select(sub => TestDb.Scalar(sub, "select count(*) from esapp1.ES_Tmp where RtName = 'Pier11'"))));
+    }
+
     [Fact]
     public void AScheduleRunBehindTheEditionCheckExportsAQueuedChangeToTheDistributionServer()
     {
