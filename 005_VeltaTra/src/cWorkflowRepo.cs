@@ -33,6 +33,7 @@ public class cWorkflowRepo : BOSet
         AddFldInMain("ShowAll", ESDataTypes.Int);
         AddFldInMain("ShowSelf", ESDataTypes.Int);
         AddFldInMain("PSpec", ESDataTypes.String, "", "", -1);
+        AddFldInMain("UpdTime", ESDataTypes.DateTime);
 
         AddSubTable("ES_WfTask");
         AddFldInSub("ES_WfTask", "TId", ESDataTypes.Int, "", "", 0, true);
@@ -53,6 +54,7 @@ public class cWorkflowRepo : BOSet
         AddFldInSub("ES_WfTask", "OtherVisible", ESDataTypes.Int);
         AddFldInSub("ES_WfTask", "PrintTimes", ESDataTypes.Int);
         AddFldInSub("ES_WfTask", "TSpec", ESDataTypes.String, "", "", -1);
+        AddFldInSub("ES_WfTask", "UpdTime", ESDataTypes.DateTime);
         AddFk("ES_WfTask", "PId", "PId", Enum_DelAction.cascade);
 
         AddSubTable("ES_WfLink");
@@ -68,6 +70,7 @@ public class cWorkflowRepo : BOSet
         AddFldInSub("ES_WfLink", "JointType", ESDataTypes.Int);
         AddFldInSub("ES_WfLink", "JointNum", ESDataTypes.Int);
         AddFldInSub("ES_WfLink", "JointNumType", ESDataTypes.Int);
+        AddFldInSub("ES_WfLink", "UpdTime", ESDataTypes.DateTime);
         AddFk("ES_WfLink", "PId", "PId", Enum_DelAction.cascade);
     }
 

@@ -158,7 +158,7 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         Run(sub);
         Run(pub);
 
-        var tmp = new WebCaseMoreTests(_app).Tmp("Harbor10", out _, out string css);
+        var tmp = new WebCaseMoreTests(_app).Tmp("Harbor10", out ESRtTable rtt, out string css);
         var set = (await Post("GetSyncSetting", ("AppId", "1")))["data"];
         string syncId = (string)set["syncSetting"]["SyncId"], subId = (string)set["subServers"][0]["subServerId"];
         await Post("SaveTmpToScope", ("AppId", "1"), ("SyncId", syncId), ("subServerId", subId), ("postJson", "[{\"RtId\":\"" + tmp.RtId + "\"}]"));
@@ -189,6 +189,37 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         Run(pub);
         Run(sub);
         Assert.Equal("1 1 2 Anchor chain/4,Buoy light/17", TestDb.Scalar(sub, got));
+
+        // Issue 93 (2, 3): a department (POST /MDMDept), a user with his option, manager and role rows (ESUserRepo.Save), a query (Module/SaveQry),
+        // a workflow (TmpDesign/SaveWorkFlow) and a field added to Harbor10 (ESRtTableRepo.UpdateFlds, as the designer's save) arrive.
+        SyncServerTests.PointServerIni(pub);
+        var dept = await WebAdminTests.Push(_app.CreateClient(), "/MDMDept", "{\"esbInfo\":{\"instId\":\"i93\"},\"requestInfo\":{\"ESB\":{\"DATA\":{\"DATAINFOS\":{\"PUUID\":\"p93\"," +
+            "\"NOTDELNOGIVE\":1,\"DATAINFO\":[{\"CODE\":\"D93\",\"UUID\":\"u93\",\"DESC1\":\"D93\",\"DESC3\":\"Quay\",\"DESC12\":\"false\"}]}}}}}");
+        Assert.True("S" == (string)dept["resultInfo"]["ESB"]["RESULT"], dept.ToString());
+        var users = new ESUserRepo();
+        users.Connect(st);
+        var user = new ES.ESUser { Login = "docker93", Name = "docker93", DispName = "docker93", DeptId = (int)TestDb.Scalar(pub, "select DeptId from esapp1.ES_Dept where DeptNo = 'D93'") };
+        user.Roles.Add("1", new ESCore.ESUserRole { RoleId = 1 });
+        Assert.True(users.Save(ref user, false, false, true), users.ErrDescription);
+        string t = "tbls[t" + rtt.DtId + "].Flds[0].";
+        var qry = await WebApp.Post(c, "/api/Module/SaveQry", ("name", "HarborQry"), ("no", "HQ93"), ("parent", "0"), ("ds.DtId", rtt.DtId.ToString()), ("ds.DtName", "Harbor10"),
+            (t + "FldId", rtt.Fields[0].BaseFldId.ToString()), (t + "FldName", "Item"), (t + "BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()));
+        Assert.True(0 == (int)qry["ret"], qry.ToString());
+        await WebDesignTests.SaveFlow(c, tmp.RtId);
+        rtt.Fields.Add(new ESCore.ESRtField { Name = "Berth", RealName = "Berth", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", DtName = rtt.Name,
+            SheetId = 1, Rf = 2, Rt = 2, Cf = 3, Ct = 3 });
+        var design = new ESDCore.ESRtTableRepo();
+        design.Connect(st);
+        Assert.True(design.UpdateFlds(ref rtt, true), design.ErrDescription);
+        Run(pub);
+        Run(sub);
+        string rows = "select (select DeptName from esapp1.ES_Dept where DeptNo = 'D93') || ' ' || (select u.DeptId = d.DeptId from esapp1.ES_User u, esapp1.ES_Dept d where u.UserLogin = 'docker93' and d.DeptNo = 'D93') || ' ' || " +
+            "(select count(*) from esapp1.ES_UserOption join esapp1.ES_UserMgr using (UserId) join esapp1.ES_UserRole using (UserId) join esapp1.ES_User u using (UserId) where u.UserLogin = 'docker93') || ' ' || " +
+            "(select count(*) from essystem.ES_ImUser where ImId = 'docker93@ESApp1') || ' ' || (select s.StdName || '/' || (select count(*) from esapp1.ES_StdFld f where f.StdId = s.StdId) || '/' || " +
+            "(select count(*) from esapp1.ES_DataRef r where r.RefId = s.StdId::text) from esapp1.ES_FillStd s join esapp1.ES_StdQry q using (StdId) where q.QryNo = 'HQ93') || ' ' || " +
+            "(select PName || '/' || (select string_agg(TName, ',' order by TName) from esapp1.ES_WfTask k where k.PId = w.PId) || '/' || (select count(*) from esapp1.ES_WfLink l where l.PId = w.PId) " +
+            "from esapp1.ES_WorkFlow w where RtId = '" + tmp.RtId + "') || ' ' || (select count(*) from information_schema.columns where table_schema = 'esapp1' and table_name = 'harbor10' and column_name = 'berth')";
+        Assert.Equal("Quay true 1 1 HarborQry/1/1 Orders flow/Check,Fill/1 1", TestDb.Scalar(sub, rows));
     }
 
     [Fact]

@@ -167,7 +167,7 @@ public class WebAdminTests : IClassFixture<WebApp>
         finally { TestDb.Scalar("es_web", "update esapp1.ES_GlobalSafe set AssRWDeptSet = null"); }
     }
 
-    static async Task<JObject> Push(HttpClient c, string url, string json)
+    internal static async Task<JObject> Push(HttpClient c, string url, string json)
     {
         var r = await c.PostAsync(url, new StringContent(json, Encoding.UTF8, "application/json"));
         return JObject.Parse(await r.Content.ReadAsStringAsync());

@@ -194,7 +194,7 @@ public class WebDesignTests : IClassFixture<WebApp>
 
     /// <summary>A workflow drawn in the designer, "Fill" then "Check" with a blue line between them, saved (api/TmpDesign/SaveWorkFlow);
     /// checkAuth, checkDl and checkNotices are the rights, deadline and notices of "Check" as the designer sends them.</summary>
-    static async Task SaveFlow(System.Net.Http.HttpClient c, string rtId, string checkAuth = "{\"Scopes\":[]}", string checkDl = "{}", string checkNotices = "[]")
+    internal static async Task SaveFlow(System.Net.Http.HttpClient c, string rtId, string checkAuth = "{\"Scopes\":[]}", string checkDl = "{}", string checkNotices = "[]")
     {
         string Task(string name, string shape, CESEnum_wfTaskType type, string auth, string dl, string notices) => $"{{\"TName\":\"{name}\",\"ShapeName\":\"{shape}\",\"TType\":{(int)type}," +
             $"\"Auth\":{auth},\"Rules\":[],\"DataTrans\":[],\"Flds\":[],\"Notices\":{notices},\"DLType\":{dl}}}";

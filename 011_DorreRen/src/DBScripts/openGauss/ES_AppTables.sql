@@ -3196,7 +3196,7 @@ create table if not exists ES_StdClass (
 create table if not exists ES_StdFld (
   FldId int,
   StdId int,
-  Op int,
+  Op int default 0,
   OrdType int,
   UpdTime timestamp,
   GrpInList text,
@@ -3219,6 +3219,12 @@ create table if not exists ES_StdFld (
   TreeFldId int,
   TreeName text
 )
+;
+-- Op: 0 for a query's field, which ESQryRepo's save leaves out, as the key of the standards' fields (FldId, StdId, Op) asks; on a
+-- database made before too, with its queries' fields.
+alter table ES_StdFld alter column Op set default 0
+;
+update ES_StdFld set Op = 0 where Op is null
 ;
 create table if not exists ES_StdFormControl (
   StdId bigint,
@@ -4297,8 +4303,13 @@ create table if not exists ES_WfLink (
   LinkDesc varchar(500),
   JointType int,
   JointNum int,
-  JointNumType int
+  JointNumType int,
+  UpdTime timestamp
 )
+;
+-- UpdTime: the time cWorkflowRepo's save stamps, by which data sync exports the workflow (ESSyncSettingRepo.ExportSysTab),
+-- on a database made before too.
+alter table ES_WfLink add column if not exists UpdTime timestamp
 ;
 create table if not exists ES_WfSelfAcl (
   piId text,
@@ -4351,8 +4362,13 @@ create table if not exists ES_WfTask (
   ShapeName varchar(50),
   PrintTimes int,
   TSpec text,
-  TodoUserCanDel int
+  TodoUserCanDel int,
+  UpdTime timestamp
 )
+;
+-- UpdTime: the time cWorkflowRepo's save stamps, by which data sync exports the workflow (ESSyncSettingRepo.ExportSysTab),
+-- on a database made before too.
+alter table ES_WfTask add column if not exists UpdTime timestamp
 ;
 create table if not exists es_wftauthscope (
   tId int,
@@ -4469,8 +4485,13 @@ create table if not exists ES_WorkFlow (
   PDesc varchar(500),
   Enable int,
   ShowAll int,
-  ShowSelf int
+  ShowSelf int,
+  UpdTime timestamp
 )
+;
+-- UpdTime: the time cWorkflowRepo's save stamps, by which data sync exports the workflow (ESSyncSettingRepo.ExportSysTab),
+-- on a database made before too.
+alter table ES_WorkFlow add column if not exists UpdTime timestamp
 ;
 create table if not exists ES_WorkItem (
   WiId varchar(20),
@@ -4663,7 +4684,9 @@ create table if not exists ES_WxReplyRuleFill (
 ;
 -- The keys by which data sync matches the rows it carries (ESSyncSettingRepo.ImportSysTab); added once, also on an upgrade
 do $$ declare k text; begin foreach k in array array['ES_Tmp (RtId)', 'ES_TmpAdd (RtId)', 'ES_TmpProp (RtId)', 'ES_BO (ObjId)', 'ES_DesignAcl (UserId, ObjId)',
-  'ES_Rtts (RttId)', 'ES_Rtfs (RtfId)', 'ES_DataTable (DtId)', 'ES_DataField (FldId)'] loop
+  'ES_Rtts (RttId)', 'ES_Rtfs (RtfId)', 'ES_DataTable (DtId)', 'ES_DataField (FldId)', 'ES_Dept (DeptId)', 'ES_User (userId)', 'ES_UserOption (UserId)',
+  'ES_UserMgr (UserId)', 'ES_UserRole (RoleId, UserId)', 'ES_StdQry (StdId)', 'ES_StdFld (FldId, StdId, Op)', 'ES_FillStd (StdId)',
+  'ES_DataRef (ObjType, ObjId, RefType, RefId, MainRefId)', 'ES_WorkFlow (PId)', 'ES_WfTask (TId)', 'ES_WfLink (RouteId)'] loop
   begin execute 'alter table ' || replace(k, ' (', ' add primary key ('); exception when invalid_table_definition then null; end;
 end loop; end $$
 ;

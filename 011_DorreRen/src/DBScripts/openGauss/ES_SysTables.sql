@@ -1058,3 +1058,5 @@ create table if not exists ES_OAuthToken (
 -- The keys by which data sync matches the rows it carries (ESSyncSettingRepo.ImportSysTab); added once, also on an upgrade
 do $$ begin alter table ES_SysOpInterval add primary key (OpId); exception when invalid_table_definition then null; end $$
 ;
+do $$ begin alter table ES_ImUser add primary key (ImId); exception when invalid_table_definition then null; end $$
+;

@@ -1282,6 +1282,9 @@ create or replace view ES_v_RuleProcedureParam as
 select p.RuleId, p.Name, p.DataType, p.L, p.D, p.IsOutput, p.InputExpr, p.Num, p.RtfIdDest, p.UpdTime, f.FldName::text as FldName, f.BaseType
 from ES_RuleProcedureParam p left join ES_Rtfs r on r.RtfId = p.RtfIdDest left join ES_DataField f on f.FldId = r.FldId
 ;
+-- Dropped first: the view of a database made before ends with RtId where ES_WfLink's UpdTime now stands.
+drop view if exists ES_v_WfLink
+;
 create or replace view ES_v_WfLink as select l.*, w.RtId from ES_WfLink l join ES_WorkFlow w on w.PId = l.PId
 ;
 create or replace view ES_v_WfStarterAssign as select * from ES_WfTask
