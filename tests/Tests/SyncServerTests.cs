@@ -128,6 +128,29 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         return sync;
     }
 
+    /// <summary>A SysAdmin route's answer, which must succeed.</summary>
+    static async System.Threading.Tasks.Task<Newtonsoft.Json.Linq.JObject> SysAdmin(System.Net.Http.HttpClient sys, string route, params (string, string)[] form)
+    {
+        var r = await WebApp.Post(sys, "/api/SysAdmin/" + route, form);
+        Assert.True(0 == (int)r["ret"], r.ToString());
+        return r;
+    }
+
+    /// <summary>SysAdmin logged in on the web of database pub, and pub's ESApp1 set as a publisher through it, its files in the
+    /// distribution server's folder root (emptied first).</summary>
+    async System.Threading.Tasks.Task<System.Net.Http.HttpClient> Publisher(string pub, string root)
+    {
+        string dir = Path.Combine(AppContext.BaseDirectory, "nfs", root);
+        if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", Path.GetDirectoryName(dir));
+        SyncServerTests.PointServerIni(pub);
+        var sys = _app.CreateClient();
+        sys.DefaultRequestHeaders.Add("estoken", await sys.GetStringAsync("/test/login?db=ESSystem"));
+        await SysAdmin(sys, "SaveDistServer", ("Cycle", "4"), ("CycleNum", "1"), ("TimesOneDay", "1"), ("postJson", "{\"UseSync\":true,\"SyncRole\":0,\"DB\":\"ESApp1\",\"ListenPort\":" + SyncServerTests.Port +
+            ",\"DistServer\":{\"DistServerName\":\"dist1\",\"DistServerIp\":\"127.0.0.1\",\"DistServerPort\":9000,\"WinLogin\":\"u\",\"WinPwd\":\"p\",\"RootPath\":\"" + root + "\"}}"));
+        return sys;
+    }
+
     /// <summary>Issue 90: a publisher (ESApp1 of the web's database) and a subscriber on a second main database, set through
     /// SysAdmin's routes (the subscriber registered with the sync server's listener), template Harbor10 in the scope of
     /// sub-server QS7, its cases saved through the form: the subscriber's runs receive the template, the cases and a change;
@@ -135,22 +158,11 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
     [Fact]
     public async System.Threading.Tasks.Task ASubscriberReceivesThePublishersTemplateAndCases()
     {
-        string pub = "es_web", sub = "es_sync_sub", harbour = Path.Combine(AppContext.BaseDirectory, "nfs", "harbour");
+        string pub = "es_web", sub = "es_sync_sub";
         AreaDb.St(sub); // its ESSystem and ESApp1, application 1 as the web's
         SyncServerTests.Sql(sub, "insert into essystem.ES_Application (Db, AppId, AppName) values ('ESApp1', 1, 'App1'); update essystem.ES_SysId set MaxId = 1 where IdName = 1");
-        if (Directory.Exists(harbour)) Directory.Delete(harbour, true);
-        Environment.SetEnvironmentVariable("ES_NFS_ROOT", Path.GetDirectoryName(harbour));
-        SyncServerTests.PointServerIni(pub);
-        var sys = _app.CreateClient();
-        sys.DefaultRequestHeaders.Add("estoken", await sys.GetStringAsync("/test/login?db=ESSystem"));
-        async System.Threading.Tasks.Task<Newtonsoft.Json.Linq.JObject> Post(string route, params (string, string)[] form)
-        {
-            var r = await WebApp.Post(sys, "/api/SysAdmin/" + route, form);
-            Assert.True(0 == (int)r["ret"], r.ToString());
-            return r;
-        }
-        await Post("SaveDistServer", ("Cycle", "4"), ("CycleNum", "1"), ("TimesOneDay", "1"), ("postJson", "{\"UseSync\":true,\"SyncRole\":0,\"DB\":\"ESApp1\",\"ListenPort\":" + SyncServerTests.Port +
-            ",\"DistServer\":{\"DistServerName\":\"dist1\",\"DistServerIp\":\"127.0.0.1\",\"DistServerPort\":9000,\"WinLogin\":\"u\",\"WinPwd\":\"p\",\"RootPath\":\"harbour\"}}"));
+        var sys = await Publisher(pub, "harbour");
+        System.Threading.Tasks.Task<Newtonsoft.Json.Linq.JObject> Post(string route, params (string, string)[] form) => SysAdmin(sys, route, form);
         SyncServerTests.PointServerIni(sub); // the web on the subscriber's database, the listener on the publisher's
         SyncServerTests.Listen(pub);
         await Post("RegSubServer", ("AppId", "1"), ("SyncRole", "1"), ("UseSync", "true"), ("mainServerIp", "127.0.0.1"), ("mainServerPort", SyncServerTests.Port.ToString()),
@@ -158,7 +170,7 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         Run(sub);
         Run(pub);
 
-        var tmp = new WebCaseMoreTests(_app).Tmp("Harbor10", out _, out string css);
+        var tmp = new WebCaseMoreTests(_app).Tmp("Harbor10", out ESRtTable rtt, out string css);
         var set = (await Post("GetSyncSetting", ("AppId", "1")))["data"];
         string syncId = (string)set["syncSetting"]["SyncId"], subId = (string)set["subServers"][0]["subServerId"];
         await Post("SaveTmpToScope", ("AppId", "1"), ("SyncId", syncId), ("subServerId", subId), ("postJson", "[{\"RtId\":\"" + tmp.RtId + "\"}]"));
@@ -218,8 +230,36 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         foreach (var (item, _, col, _, bytes) in files)
             Assert.Equal(bytes, TestDb.Scalar(sub, col == 2 ? $"select p.Img from esapp1.ES_CasePic p join esapp1.crane11 c on c.ExcelServerRcId = p.RcId and c.photo = p.PicNo where c.item = '{item}'"
                 : $"select l.Data from esapp1.ES_CaseLink l join esapp1.crane11 c on c.ExcelServerRcId = l.RcId and c.manifest = l.LinkNo where c.item = '{item}'"));
+        // Issue 93 (2, 3), in runs after the pictures' (which go on succeeding): a department (POST /MDMDept), a user with his option, manager and role rows (ESUserRepo.Save), a query (Module/SaveQry),
+        // a workflow (TmpDesign/SaveWorkFlow) and a field added to Harbor10 (ESRtTableRepo.UpdateFlds, as the designer's save) arrive.
+        SyncServerTests.PointServerIni(pub);
+        var dept = await WebAdminTests.Push(_app.CreateClient(), "/MDMDept", "{\"esbInfo\":{\"instId\":\"i93\"},\"requestInfo\":{\"ESB\":{\"DATA\":{\"DATAINFOS\":{\"PUUID\":\"p93\"," +
+            "\"NOTDELNOGIVE\":1,\"DATAINFO\":[{\"CODE\":\"D93\",\"UUID\":\"u93\",\"DESC1\":\"D93\",\"DESC3\":\"Quay\",\"DESC12\":\"false\"}]}}}}}");
+        Assert.True("S" == (string)dept["resultInfo"]["ESB"]["RESULT"], dept.ToString());
+        var users = new ESUserRepo();
+        users.Connect(st);
+        var user = new ES.ESUser { Login = "docker93", Name = "docker93", DispName = "docker93", DeptId = (int)TestDb.Scalar(pub, "select DeptId from esapp1.ES_Dept where DeptNo = 'D93'") };
+        user.Roles.Add("1", new ESCore.ESUserRole { RoleId = 1 });
+        Assert.True(users.Save(ref user, false, false, true), users.ErrDescription);
+        string t = "tbls[t" + rtt.DtId + "].Flds[0].";
+        var qry = await WebApp.Post(c, "/api/Module/SaveQry", ("name", "HarborQry"), ("no", "HQ93"), ("parent", "0"), ("ds.DtId", rtt.DtId.ToString()), ("ds.DtName", "Harbor10"),
+            (t + "FldId", rtt.Fields[0].BaseFldId.ToString()), (t + "FldName", "Item"), (t + "BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()));
+        Assert.True(0 == (int)qry["ret"], qry.ToString());
+        await WebDesignTests.SaveFlow(c, tmp.RtId);
+        rtt.Fields.Add(new ESCore.ESRtField { Name = "Berth", RealName = "Berth", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", DtName = rtt.Name,
+            SheetId = 1, Rf = 2, Rt = 2, Cf = 3, Ct = 3 });
+        var design = new ESDCore.ESRtTableRepo();
+        design.Connect(st);
+        Assert.True(design.UpdateFlds(ref rtt, true), design.ErrDescription);
         Run(pub);
         Run(sub);
+        string rows = "select (select DeptName from esapp1.ES_Dept where DeptNo = 'D93') || ' ' || (select u.DeptId = d.DeptId from esapp1.ES_User u, esapp1.ES_Dept d where u.UserLogin = 'docker93' and d.DeptNo = 'D93') || ' ' || " +
+            "(select count(*) from esapp1.ES_UserOption join esapp1.ES_UserMgr using (UserId) join esapp1.ES_UserRole using (UserId) join esapp1.ES_User u using (UserId) where u.UserLogin = 'docker93') || ' ' || " +
+            "(select count(*) from essystem.ES_ImUser where ImId = 'docker93@ESApp1') || ' ' || (select s.StdName || '/' || (select count(*) from esapp1.ES_StdFld f where f.StdId = s.StdId) || '/' || " +
+            "(select count(*) from esapp1.ES_DataRef r where r.RefId = s.StdId::text) from esapp1.ES_FillStd s join esapp1.ES_StdQry q using (StdId) where q.QryNo = 'HQ93') || ' ' || " +
+            "(select PName || '/' || (select string_agg(TName, ',' order by TName) from esapp1.ES_WfTask k where k.PId = w.PId) || '/' || (select count(*) from esapp1.ES_WfLink l where l.PId = w.PId) " +
+            "from esapp1.ES_WorkFlow w where RtId = '" + tmp.RtId + "') || ' ' || (select count(*) from information_schema.columns where table_schema = 'esapp1' and table_name = 'harbor10' and column_name = 'berth')";
+        Assert.Equal("Quay true 1 1 HarborQry/1/1 Orders flow/Check,Fill/1 1", TestDb.Scalar(sub, rows));
     }
 
     /// <summary>Issue 93: a publisher on a main database of its own and two subscribers, numbered QS8 and QS9 (as their databases)
@@ -227,23 +267,12 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
     [Fact]
     public async System.Threading.Tasks.Task TwoSubscribersEachReceiveThePublishersTemplate()
     {
-        string pub = "es_sync_pub2", wharf = Path.Combine(AppContext.BaseDirectory, "nfs", "wharf");
+        string pub = "es_sync_pub2";
         string[] subs = { "es_sync_qs8", "es_sync_qs9" };
         var st = CaseEngineTests.St(pub);
         SyncServerTests.Sql(pub, "insert into essystem.ES_Application (Db, AppId, AppName) values ('ESApp1', 1, 'App1')");
-        if (Directory.Exists(wharf)) Directory.Delete(wharf, true);
-        Environment.SetEnvironmentVariable("ES_NFS_ROOT", Path.GetDirectoryName(wharf));
-        SyncServerTests.PointServerIni(pub);
-        var sys = _app.CreateClient();
-        sys.DefaultRequestHeaders.Add("estoken", await sys.GetStringAsync("/test/login?db=ESSystem"));
-        async System.Threading.Tasks.Task<Newtonsoft.Json.Linq.JObject> Post(string route, params (string, string)[] form)
-        {
-            var r = await WebApp.Post(sys, "/api/SysAdmin/" + route, form);
-            Assert.True(0 == (int)r["ret"], r.ToString());
-            return r;
-        }
-        await Post("SaveDistServer", ("Cycle", "4"), ("CycleNum", "1"), ("TimesOneDay", "1"), ("postJson", "{\"UseSync\":true,\"SyncRole\":0,\"DB\":\"ESApp1\",\"ListenPort\":" + SyncServerTests.Port +
-            ",\"DistServer\":{\"DistServerName\":\"dist1\",\"DistServerIp\":\"127.0.0.1\",\"DistServerPort\":9000,\"WinLogin\":\"u\",\"WinPwd\":\"p\",\"RootPath\":\"wharf\"}}"));
+        var sys = await Publisher(pub, "wharf");
+        System.Threading.Tasks.Task<Newtonsoft.Json.Linq.JObject> Post(string route, params (string, string)[] form) => SysAdmin(sys, route, form);
         foreach (string sub in subs)
         {
             AreaDb.St(sub);
