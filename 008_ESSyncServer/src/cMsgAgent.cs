@@ -115,7 +115,8 @@ public class cMsgAgent
         {
             if (modMQ.Count() == 0)
             {
-                Thread.Sleep(1000);
+                // Polled well within the one second a subscriber waits for its answer (SyncHelper.NotifyMainServer).
+                Thread.Sleep(100);
             }
             else
             {
