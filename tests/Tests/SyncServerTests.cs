@@ -234,7 +234,8 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         // a workflow (TmpDesign/SaveWorkFlow) and a field added to Harbor10 (ESRtTableRepo.UpdateFlds, as the designer's save) arrive.
         SyncServerTests.PointServerIni(pub);
         var dept = await WebAdminTests.Push(_app.CreateClient(), "/MDMDept", "{\"esbInfo\":{\"instId\":\"i93\"},\"requestInfo\":{\"ESB\":{\"DATA\":{\"DATAINFOS\":{\"PUUID\":\"p93\"," +
-            "\"NOTDELNOGIVE\":1,\"DATAINFO\":[{\"CODE\":\"D93\",\"UUID\":\"u93\",\"DESC1\":\"D93\",\"DESC3\":\"Quay\",\"DESC12\":\"false\"}]}}}}}");
+            "\"NOTDELNOGIVE\":1,\"DATAINFO\":[{\"CODE\":\"D93\",\"UUID\":\"u93\",\"DESC1\":\"D93\",\"DESC3\":\"Quay\",\"DESC12\":\"false\"}," +
+            "{\"CODE\":\"D98\",\"UUID\":\"u98\",\"DESC1\":\"D98\",\"DESC3\":\"Slip\",\"DESC12\":\"false\"}]}}}}}");
         Assert.True("S" == (string)dept["resultInfo"]["ESB"]["RESULT"], dept.ToString());
         var users = new ESUserRepo();
         users.Connect(st);
@@ -260,6 +261,41 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
             "(select PName || '/' || (select string_agg(TName, ',' order by TName) from esapp1.ES_WfTask k where k.PId = w.PId) || '/' || (select count(*) from esapp1.ES_WfLink l where l.PId = w.PId) " +
             "from esapp1.ES_WorkFlow w where RtId = '" + tmp.RtId + "') || ' ' || (select count(*) from information_schema.columns where table_schema = 'esapp1' and table_name = 'harbor10' and column_name = 'berth')";
         Assert.Equal("Quay true 1 1 HarborQry/1/1 Orders flow/Check,Fill/1 1", TestDb.Scalar(sub, rows));
+
+        // Issue 98: deletions arrive. Harbor10's workflow saved again as the designer saves it, Check renamed Survey and a task Log added
+        // after it, then Log removed with its route; Berth removed (TmpDesign/DelFlds); department D98 revoked (POST /MDMDept).
+        SyncServerTests.PointServerIni(pub);
+        object pId = TestDb.Scalar(pub, "select PId from esapp1.ES_WorkFlow where RtId = '" + tmp.RtId + "'");
+        string TId(string name) => TestDb.Scalar(pub, $"select coalesce(max(TId), 0) from esapp1.ES_WfTask where PId = {pId} and TName = '{name}'").ToString();
+        async System.Threading.Tasks.Task Flow(bool log)
+        {
+            string Task(string name, string id, int type, bool del = false) => $"{{\"TId\":{id},\"PId\":{pId},\"TName\":\"{name}\",\"ShapeName\":\"{name}\",\"TType\":{type},\"IfDel\":{(del ? "true" : "false")}," +
+                "\"Auth\":{\"Scopes\":[]},\"Rules\":[],\"DataTrans\":[],\"Flds\":[],\"Notices\":[],\"DLType\":{}}";
+            string Link(string from, string to) => $",{{\"ShapeName\":\"{to}\",\"FromTaskName\":\"{from}\",\"ToTaskName\":\"{to}\"}}";
+            var saved = await WebApp.Post(c, "/api/TmpDesign/SaveWorkFlow", ("rtId", tmp.RtId), ("pId", pId.ToString()), ("graphic", "{\"w\":800,\"h\":600,\"shapes\":[],\"lines\":[]}"),
+                ("wfJson", $"{{\"RtId\":\"{tmp.RtId}\",\"PName\":\"Orders flow\",\"Links\":[{Link("Fill", "Survey")[1..]}{(log ? Link("Survey", "Log") : "")}]}}"),
+                ("wtJson", $"[{Task("Fill", TId("Fill"), (int)CESEnum_wfTaskType.startTask)},{Task("Survey", TId(TId("Survey") == "0" ? "Check" : "Survey"), (int)CESEnum_wfTaskType.normalTask)}" +
+                    $",{Task("Log", TId("Log"), (int)CESEnum_wfTaskType.normalTask, !log)}]"));
+            Assert.True(0 == (int)saved["ret"], saved.ToString());
+        }
+        string flow = $"select (select string_agg(TId || TName || DelFlag, ',' order by TId) from esapp1.ES_WfTask where PId = {pId}) || ' ' || " +
+            $"(select string_agg(RouteId || ':' || TId || '>' || TTId, ',' order by RouteId) from esapp1.ES_WfLink where PId = {pId})";
+        await Flow(true);
+        Run(pub);
+        Run(sub);
+        SyncServerTests.PointServerIni(pub);
+        await Flow(false);
+        var del = await WebApp.Post(c, "/api/TmpDesign/DelFlds", ("RtId", tmp.RtId), ("RttId", rtt.Id.ToString()), ("fldIds", rtt.Fields[2].Id.ToString()));
+        Assert.True(0 == (int)del["ret"], del.ToString());
+        dept = await WebAdminTests.Push(_app.CreateClient(), "/MDMDept", "{\"esbInfo\":{\"instId\":\"i98\"},\"requestInfo\":{\"ESB\":{\"DATA\":{\"DATAINFOS\":{\"PUUID\":\"p98\"," +
+            "\"NOTDELNOGIVE\":1,\"DATAINFO\":[{\"CODE\":\"D98\",\"UUID\":\"u98\",\"DESC1\":\"D98\",\"DESC3\":\"Slip\",\"DESC12\":\"true\"}]}}}}}");
+        Assert.True("S" == (string)dept["resultInfo"]["ESB"]["RESULT"], dept.ToString());
+        Run(pub);
+        Run(sub);
+        Assert.Matches("^[0-9]+Fill0,[0-9]+Survey0,[0-9]+Log1 [0-9]+:[0-9]+>[0-9]+$", (string)TestDb.Scalar(pub, flow));
+        Assert.Equal(TestDb.Scalar(pub, flow), TestDb.Scalar(sub, flow));
+        Assert.Equal("2 0", TestDb.Scalar(sub, $"select (select count(*) from esapp1.ES_Rtfs where RttId = {rtt.Id}) || ' ' || " +
+            "(select count(*) from esapp1.ES_Dept where DeptNo = 'D98')"));
     }
 
     /// <summary>Issue 93: a publisher on a main database of its own and two subscribers, numbered QS8 and QS9 (as their databases)

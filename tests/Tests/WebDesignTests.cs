@@ -127,7 +127,7 @@ public class WebDesignTests : IClassFixture<WebApp>
         var objId = TestDb.Scalar("es_web", $"select ObjId from esapp1.ES_Tmp where RtId = '{rtId}'");
         var saved = await WebApp.Post(c, "/api/Frame/SaveSubject", ("id", "0"), ("name", "Sales"), ("auths[0].AuthBy", "1"), ("auths[0].Id", "1"),
             ("designers[0].Id", "1"), ("designers[0].Name", "Admin"), ("designers[0].Dgn", "true"), ("items[0].Id", objId.ToString()), ("items[0].Name", "Subjects"),
-            ("items[0].FilterFldId", (string)table["fields"][0]["id"]));
+            ("items[0].FilterFldId", (string)table["fields"].Single(f => (string)f["name"] == "Item")["id"]));
         Assert.True(0 == (int)saved["ret"], saved.ToString());
         var id = TestDb.Scalar("es_web", "select BannerId from esapp1.ES_Banner where BannerName = 'Sales'");
         var subject = await WebApp.Post(c, "/api/Frame/GetSubject", ("id", id.ToString()));

@@ -1680,7 +1680,8 @@ namespace ESCore.DB
 
                 // First every value that does not end in a comma gets one, so each list has a
                 // trailing separator. For example "a,b" becomes "a,b,".
-                tmpSql = string.Format("update {0} set {1}={1}+ ',' where {1} not like '%,'", rela.TableSpec(m_oDba.DBMSType), actualFld);
+                tmpSql = string.Format("update {0} set {1}={1}{2} ',' where {1} not like '%,'", rela.TableSpec(m_oDba.DBMSType), actualFld,
+                    m_oDba.DBMSType == DBMSTypes.SqlServer2005 || m_oDba.DBMSType == DBMSTypes.SqlServer2000 ? "+" : "||");
                 m_oDba.ExecSql(ref tmpSql, arrW);
                 
                 if (m_oDba.DBMSType == DBMSTypes.SqlServer2005 || m_oDba.DBMSType == DBMSTypes.SqlServer2000)
@@ -1694,9 +1695,9 @@ namespace ESCore.DB
                          rela.TableSpec(m_oDba.DBMSType), actualFld, tmpFunc, tmpFunc, actualFld, delVal);
 
                 }
-                else if (m_oDba.DBMSType == DBMSTypes.Oracle || m_oDba.DBMSType == DBMSTypes.OleDb)
+                else if (m_oDba.DBMSType == DBMSTypes.Oracle || m_oDba.DBMSType == DBMSTypes.OleDb || m_oDba.DBMSType == DBMSTypes.OpenGauss || m_oDba.DBMSType == DBMSTypes.Pgsql)
                 {
-                    // Oracle and OleDb use the same wrapping and trimming, written with || and
+                    // Oracle, OleDb, openGauss and PostgreSQL use the same wrapping and trimming, written with || and
                     // substr/length.
                     tmpFunc = string.Format("replace(','||{0}||',', ',{1},',',')", actualFld, delVal);
                     tmpSql = string.Format("update {0} set {1}=substr({2},2,length({3})-2) where ','||{4}||',' like '%,{5},%'",
@@ -1710,7 +1711,7 @@ namespace ESCore.DB
                 }
                 else
                 {
-                    // Any DBMS other than SqlServer2000/2005, Oracle, OleDb or Sqlite throws.
+                    // Any DBMS other than SqlServer2000/2005, Oracle, OleDb, Sqlite, openGauss or PostgreSQL throws.
                     // Because this runs inside Delete's transaction, the whole delete fails.
                     throw new ESProgException ("_DelActualRela Not Supported");
                 }
@@ -1720,7 +1721,7 @@ namespace ESCore.DB
                 {
                     whereCond = string.Format("','+{0}+',' like '%,{1},%'", actualFld, delVal);
                 }
-                else if (m_oDba.DBMSType == DBMSTypes.Oracle || m_oDba.DBMSType == DBMSTypes.OleDb||m_oDba.DBMSType == DBMSTypes.Sqlite)
+                else if (m_oDba.DBMSType == DBMSTypes.Oracle || m_oDba.DBMSType == DBMSTypes.OleDb||m_oDba.DBMSType == DBMSTypes.Sqlite || m_oDba.DBMSType == DBMSTypes.OpenGauss || m_oDba.DBMSType == DBMSTypes.Pgsql)
                 {
                     whereCond = string.Format("','||{0}||',' like '%,{1},%'", actualFld, delVal);                    
                 }
