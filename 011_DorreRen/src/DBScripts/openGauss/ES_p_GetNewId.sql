@@ -188,8 +188,9 @@ do $$ declare t text; c record; begin
 for t in select table_name from information_schema.columns join information_schema.tables using (table_schema, table_name)
   where table_schema = current_schema and table_type = 'BASE TABLE' and column_name = 'updtime' and table_name like 'es\_%' and table_name not like '%\_d\_' loop
   execute format('create table if not exists %I (like %I)', t || '_d_', t);
-  for c in select attname, format_type(atttypid, atttypmod) ty from pg_attribute where attrelid = format('%I', t)::regclass and attnum > 0 and not attisdropped order by attnum loop
-    execute format('alter table %I add column if not exists %I %s', t || '_d_', c.attname, c.ty);
+  for c in select attname, format_type(atttypid, atttypmod) ty from pg_attribute where attrelid = format('%I', t)::regclass and attnum > 0 and not attisdropped
+    and attname not in (select column_name from information_schema.columns where table_schema = current_schema and table_name = t || '_d_') order by attnum loop
+    execute format('alter table %I add column %I %s', t || '_d_', c.attname, c.ty);
   end loop;
 end loop; end $$
 ;
