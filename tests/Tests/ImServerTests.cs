@@ -48,7 +48,13 @@ public sealed class ImServerRun
                 catch (Exception) { }
             }
         }) { IsBackground = true }.Start();
-        Assert.True(service.Start());
+        // Started on a thread of its own that lives on, as the host's: the server's ESSystem connection belongs to the thread that
+        // made it (CLDBCommon's accessors are per thread), which a later test on a thread of the same id would share or remove.
+        bool started = false;
+        var up = new ManualResetEventSlim();
+        new Thread(() => { started = service.Start(); up.Set(); Thread.Sleep(Timeout.Infinite); }) { IsBackground = true }.Start();
+        up.Wait();
+        Assert.True(started);
         // The start queues one delivery round: let it pass before the tests queue their messages.
         while (ImServer::modMQ.Count() > 0) Thread.Sleep(100);
         Thread.Sleep(1000);
