@@ -2788,6 +2788,8 @@ public class ESSyncSettingRepo : BOSet
                 }
 
                 DBHelper.DeleteFlds(dba, dtName, fldName);
+                DBHelper.DeleteFlds(dba, dtName + "_bak", fldName);
+                DBHelper.DeleteFlds(dba, dtName + "_wi", fldName);
             }
         }
 

@@ -247,11 +247,15 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
             (t + "FldId", rtt.Fields[0].BaseFldId.ToString()), (t + "FldName", "Item"), (t + "BaseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()));
         Assert.True(0 == (int)qry["ret"], qry.ToString());
         await WebDesignTests.SaveFlow(c, tmp.RtId);
-        rtt.Fields.Add(new ESCore.ESRtField { Name = "Berth", RealName = "Berth", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", DtName = rtt.Name,
-            SheetId = 1, Rf = 2, Rt = 2, Cf = 3, Ct = 3 });
         var design = new ESDCore.ESRtTableRepo();
         design.Connect(st);
-        Assert.True(design.UpdateFlds(ref rtt, true), design.ErrDescription);
+        void Berth(ref ESRtTable t)
+        {
+            t.Fields.Add(new ESCore.ESRtField { Name = "Berth", RealName = "Berth", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)", DtName = t.Name,
+                SheetId = 1, Rf = 2, Rt = 2, Cf = 3, Ct = 3 });
+            Assert.True(design.UpdateFlds(ref t, true), design.ErrDescription);
+        }
+        Berth(ref rtt);
         Run(pub);
         Run(sub);
         string rows = "select (select DeptName from esapp1.ES_Dept where DeptNo = 'D93') || ' ' || (select u.DeptId = d.DeptId from esapp1.ES_User u, esapp1.ES_Dept d where u.UserLogin = 'docker93' and d.DeptNo = 'D93') || ' ' || " +
@@ -264,6 +268,8 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
 
         // Issue 98: deletions arrive. Harbor10's workflow saved again as the designer saves it, Check renamed Survey and a task Log added
         // after it, then Log removed with its route; Berth removed (TmpDesign/DelFlds); department D98 revoked (POST /MDMDept).
+        // Issue 101: D93 revoked with its user docker93; user purser101 added and deleted through /UserManage.asmx, then added again
+        // after a run; Berth added again after the runs that removed it.
         SyncServerTests.PointServerIni(pub);
         object pId = TestDb.Scalar(pub, "select PId from esapp1.ES_WorkFlow where RtId = '" + tmp.RtId + "'");
         string TId(string name) => TestDb.Scalar(pub, $"select coalesce(max(TId), 0) from esapp1.ES_WfTask where PId = {pId} and TName = '{name}'").ToString();
@@ -281,21 +287,37 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         string flow = $"select (select string_agg(TId || TName || DelFlag, ',' order by TId) from esapp1.ES_WfTask where PId = {pId}) || ' ' || " +
             $"(select string_agg(RouteId || ':' || TId || '>' || TTId, ',' order by RouteId) from esapp1.ES_WfLink where PId = {pId})";
         await Flow(true);
+        var ws = _app.CreateClient();
+        await WebApiTests.Soap(ws, "AddUser", "purser101", "Purser");
+        await WebApiTests.Soap(ws, "DeleteUser", "purser101", "Purser");
         Run(pub);
         Run(sub);
         SyncServerTests.PointServerIni(pub);
         await Flow(false);
         var del = await WebApp.Post(c, "/api/TmpDesign/DelFlds", ("RtId", tmp.RtId), ("RttId", rtt.Id.ToString()), ("fldIds", rtt.Fields[2].Id.ToString()));
         Assert.True(0 == (int)del["ret"], del.ToString());
+        await WebApiTests.Soap(ws, "AddUser", "purser101", "Purser");
         dept = await WebAdminTests.Push(_app.CreateClient(), "/MDMDept", "{\"esbInfo\":{\"instId\":\"i98\"},\"requestInfo\":{\"ESB\":{\"DATA\":{\"DATAINFOS\":{\"PUUID\":\"p98\"," +
-            "\"NOTDELNOGIVE\":1,\"DATAINFO\":[{\"CODE\":\"D98\",\"UUID\":\"u98\",\"DESC1\":\"D98\",\"DESC3\":\"Slip\",\"DESC12\":\"true\"}]}}}}}");
+            "\"NOTDELNOGIVE\":1,\"DATAINFO\":[{\"CODE\":\"D98\",\"UUID\":\"u98\",\"DESC1\":\"D98\",\"DESC3\":\"Slip\",\"DESC12\":\"true\"}," +
+            "{\"CODE\":\"D93\",\"UUID\":\"u93\",\"DESC1\":\"D93\",\"DESC3\":\"Quay\",\"DESC12\":\"true\"}]}}}}}");
         Assert.True("S" == (string)dept["resultInfo"]["ESB"]["RESULT"], dept.ToString());
         Run(pub);
         Run(sub);
         Assert.Matches("^[0-9]+Fill0,[0-9]+Survey0,[0-9]+Log1 [0-9]+:[0-9]+>[0-9]+$", (string)TestDb.Scalar(pub, flow));
         Assert.Equal(TestDb.Scalar(pub, flow), TestDb.Scalar(sub, flow));
-        Assert.Equal("2 0", TestDb.Scalar(sub, $"select (select count(*) from esapp1.ES_Rtfs where RttId = {rtt.Id}) || ' ' || " +
-            "(select count(*) from esapp1.ES_Dept where DeptNo = 'D98')"));
+        string berth = $"(select count(*) from esapp1.ES_DataField where DtId = {rtt.DtId} and FldName = 'Berth') || ' ' || " +
+            "(select count(*) from information_schema.columns where table_schema = 'esapp1' and table_name = 'harbor10' and column_name = 'berth')";
+        foreach (string db in new[] { pub, sub })
+            Assert.Equal("2 0 _root 0 0 1", TestDb.Scalar(db, $"select (select count(*) from esapp1.ES_Rtfs where RttId = {rtt.Id}) || ' ' || " +
+                "(select count(*) from esapp1.ES_Dept where DeptNo in ('D93', 'D98')) || ' ' || (select d.DeptNo from esapp1.ES_User u join esapp1.ES_Dept d using (DeptId) where u.UserLogin = 'docker93') || ' ' || " +
+                berth + " || ' ' || (select count(*) from essystem.ES_ImUser where ImId = 'purser101@ESApp1')"));
+        Assert.Equal(0L, TestDb.Scalar(pub, "select count(*) from essystem.es_imuser_d_"));
+        SyncServerTests.PointServerIni(pub);
+        var again = design.GetAll(tmp.RtId).First(o => o.Id == rtt.Id);
+        Berth(ref again);
+        Run(pub);
+        Run(sub);
+        Assert.Equal("1 1 1", TestDb.Scalar(sub, "select " + berth + " || ' ' || (select count(*) from essystem.ES_ImUser where ImId = 'purser101@ESApp1')"));
     }
 
     /// <summary>Issue 93: a publisher on a main database of its own and two subscribers, numbered QS8 and QS9 (as their databases)

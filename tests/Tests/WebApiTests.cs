@@ -153,21 +153,24 @@ public class WebApiTests
     [Fact]
     public async Task ASoapCallAddsAUser()
     {
-        string json = "{\"esbInfo\":{\"instId\":\"i1\"},\"requestInfo\":{\"UserLogin\":\"soapuser\",\"UserName\":\"Soap User\"}}";
-        string soap = "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Header><header xmlns=\"http://www.dormero.com/\">" +
-            "<User>wsuser</User><Password>wspass</Password></header></s:Header><s:Body><AddUser xmlns=\"http://www.dormero.com/\"><json>" +
-            System.Security.SecurityElement.Escape(json) + "</json></AddUser></s:Body></s:Envelope>";
         var c = _app.CreateClient();
-        var req = new HttpRequestMessage(HttpMethod.Post, "/UserManage.asmx") { Content = new StringContent(soap, Encoding.UTF8, "text/xml") };
-        req.Headers.Add("SOAPAction", "http://www.dormero.com/AddUser");
-        var r = await c.SendAsync(req);
-        string body = await r.Content.ReadAsStringAsync();
-        Assert.True(body.Replace("\"", "&quot;").Contains("&quot;returnStatus&quot;:&quot;S&quot;"), body);
+        await Soap(c, "AddUser", "soapuser", "Soap User");
         Assert.Equal("Soap User", TestDb.Scalar("es_web", "select UserName from esapp1.ES_User where UserLogin = 'soapuser'"));
-        req = new HttpRequestMessage(HttpMethod.Post, "/UserManage.asmx") { Content = new StringContent(soap.Replace("AddUser", "DisableUser"), Encoding.UTF8, "text/xml") };
-        req.Headers.Add("SOAPAction", "http://www.dormero.com/DisableUser");
-        body = await (await c.SendAsync(req)).Content.ReadAsStringAsync();
+        await Soap(c, "DisableUser", "soapuser", "Soap User");
         Assert.Equal(1, TestDb.Scalar("es_web", "select AccState from esapp1.ES_User where UserLogin = 'soapuser'"));
+    }
+
+    /// <summary>A /UserManage.asmx call op for user login with the header user of WebServiceConfig.config, which must answer S.</summary>
+    internal static async Task Soap(HttpClient c, string op, string login, string name)
+    {
+        string json = "{\"esbInfo\":{\"instId\":\"i1\"},\"requestInfo\":{\"UserLogin\":\"" + login + "\",\"UserName\":\"" + name + "\"}}";
+        string soap = "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Header><header xmlns=\"http://www.dormero.com/\">" +
+            "<User>wsuser</User><Password>wspass</Password></header></s:Header><s:Body><" + op + " xmlns=\"http://www.dormero.com/\"><json>" +
+            System.Security.SecurityElement.Escape(json) + "</json></" + op + "></s:Body></s:Envelope>";
+        var req = new HttpRequestMessage(HttpMethod.Post, "/UserManage.asmx") { Content = new StringContent(soap, Encoding.UTF8, "text/xml") };
+        req.Headers.Add("SOAPAction", "http://www.dormero.com/" + op);
+        string body = await (await c.SendAsync(req)).Content.ReadAsStringAsync();
+        Assert.True(body.Replace("\"", "&quot;").Contains("&quot;returnStatus&quot;:&quot;S&quot;"), body);
     }
 
     /// <summary>A page that listens on the push server ("0|session id") hears of its session's logout.</summary>

@@ -687,13 +687,22 @@ public class ESRtFieldRepo : BOSet
             BeginTrans(ref trans);
             if (!Delete(true))
                 return false;
+            ESDBFieldRepo dbFlds = new ESDBFieldRepo();
+            dbFlds.JoinTrans(this);
             // result lists the ids of the deleted fields (ESRtTableRepo.DeleteFlds drops them from its table by id).
             foreach (ESRtField f in flds)
             {
                 Pubfunc.f_appItemToList(f.Id.ToString(), ref result, ",");
-                if (keepColumns || f.IsVirtual || string.IsNullOrEmpty(f.DtName) || !DBHelper.CheckTableExists(m_oDba, f.DtName))
+                if (keepColumns)
+                    continue;
+                // What saving the field made goes: its column row and its column in the table and its two copies.
+                if (!dbFlds.Delete(f.DtId, f.BaseFldId.ToString()))
+                    ThrowError(dbFlds.ErrInfo);
+                if (f.IsVirtual || string.IsNullOrEmpty(f.DtName) || !DBHelper.CheckTableExists(m_oDba, f.DtName))
                     continue;
                 DBHelper.DeleteFlds(m_oDba, f.DtName, f.Name);
+                DBHelper.DeleteFlds(m_oDba, f.DtName + "_wi", f.Name);
+                DBHelper.DeleteFlds(m_oDba, f.DtName + "_bak", f.Name);
             }
             return CommitTrans(ref trans);
         }

@@ -127,7 +127,7 @@ namespace EsWeb.Controllers
                             ESDepts depts = repo.GetList(-1);
 
                             ESUserRepo userRepo = new ESUserRepo();
-                            userRepo.Connect(dba);
+                            userRepo.Connect(conn1);
 
                             ESDepts delDepts = new ESDepts();
 

@@ -28,11 +28,12 @@ namespace EsWeb.WebService
 
         private CESTypeConnState GetSt(string db)
         {
-            // Every repository here connects through this shared state, with db switched and
-            // userId forced to 1.
+            // Every repository here connects through this shared state, with db switched,
+            // userId forced to 1 and the application of db (its id is written with the user's IM row).
             var st = Models.StateManager.StaticConn;
             st.db = db;
             st.loginInfo.userId = 1;
+            DBHelper._GetLoginDb(db, st, ref st.loginInfo.appId, ref st.loginInfo.appName);
             return st;
         }
 
