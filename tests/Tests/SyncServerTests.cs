@@ -268,7 +268,7 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
 
         // Issue 98: deletions arrive. Harbor10's workflow saved again as the designer saves it, Check renamed Survey and a task Log added
         // after it, then Log removed with its route; Berth removed (TmpDesign/DelFlds); department D98 revoked (POST /MDMDept).
-        // Issue 101: D93 revoked with its user docker93; user purser101 added and deleted through /UserManage.asmx, then added again
+        // Issue 101: D93 revoked with its user docker93 (whose IM row keeps its application, issue 104); user purser101 added and deleted through /UserManage.asmx, then added again
         // after a run; Berth added again after the runs that removed it.
         SyncServerTests.PointServerIni(pub);
         object pId = TestDb.Scalar(pub, "select PId from esapp1.ES_WorkFlow where RtId = '" + tmp.RtId + "'");
@@ -308,8 +308,9 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         string berth = $"(select count(*) from esapp1.ES_DataField where DtId = {rtt.DtId} and FldName = 'Berth') || ' ' || " +
             "(select count(*) from information_schema.columns where table_schema = 'esapp1' and table_name = 'harbor10' and column_name = 'berth')";
         foreach (string db in new[] { pub, sub })
-            Assert.Equal("2 0 _root 0 0 1", TestDb.Scalar(db, $"select (select count(*) from esapp1.ES_Rtfs where RttId = {rtt.Id}) || ' ' || " +
+            Assert.Equal("2 0 _root 1 0 0 1", TestDb.Scalar(db, $"select (select count(*) from esapp1.ES_Rtfs where RttId = {rtt.Id}) || ' ' || " +
                 "(select count(*) from esapp1.ES_Dept where DeptNo in ('D93', 'D98')) || ' ' || (select d.DeptNo from esapp1.ES_User u join esapp1.ES_Dept d using (DeptId) where u.UserLogin = 'docker93') || ' ' || " +
+                "(select string_agg(AppId::text, ',') from essystem.ES_ImUser where ImId = 'docker93@ESApp1') || ' ' || " +
                 berth + " || ' ' || (select count(*) from essystem.ES_ImUser where ImId = 'purser101@ESApp1')"));
         Assert.Equal(0L, TestDb.Scalar(pub, "select count(*) from essystem.es_imuser_d_"));
         SyncServerTests.PointServerIni(pub);

@@ -118,6 +118,7 @@ namespace EsWeb.Controllers
 
                             CESTypeConnState conn1 = conn;
                             conn1.db = app.Db;
+                            conn1.loginInfo.appId = app.AppId;
 
                             IDBAccessor dba = DBHelper.CreateDba(conn1);
 
