@@ -106,8 +106,8 @@ public class RenteRelSvr
             while (result && !m_bStop)
             {
                 result = sendOneMsg();
-                // TimeSpan ticks are 100 ns, so TimeSpace 5 gives 5000 ticks, half a millisecond.
-                Thread.Sleep(new TimeSpan(num * long.Parse("1000")));
+                // TimeSpace is taken as seconds, so TimeSpace 5 gives a 5000 ms pause.
+                Thread.Sleep(TimeSpan.FromMilliseconds(num * long.Parse("1000")));
             }
         }
         // The bound is inclusive, so MaxNum 10 allows up to 11 sends in one call.
@@ -115,7 +115,7 @@ public class RenteRelSvr
         {
             result = sendOneMsg();
             num3++;
-            Thread.Sleep(new TimeSpan(num * long.Parse("1000")));
+            Thread.Sleep(TimeSpan.FromMilliseconds(num * long.Parse("1000")));
         }
         return true;
     }
