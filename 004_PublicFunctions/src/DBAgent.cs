@@ -204,26 +204,26 @@ public class DBAgent
         System.Collections.Generic.List<UserInfo> list = new System.Collections.Generic.List<UserInfo>();
         try
         {
-            // Every id is written to parameter slot 0, so each pass replaces the previous one;
-            // with "a,b,c" only "c" is left as the filter.
+            // Each id is queried on its own, so every listed session is looked up.
             var arr = sesIds.Split(',');
             var ps = new cESParams();
             for (int i = 0; i < arr.Length; i++)
             {
+                ps = new cESParams();
                 ps.SetText(0, "sessionId", arr[i]);
-            }
-            var rs = m_oLocalDba.SelectTable("t_conn", "", ps);
-            using (rs)
-            {
-                while (!rs.eof)
+                var rs = m_oLocalDba.SelectTable("t_conn", "", ps);
+                using (rs)
                 {
-                    var uif = this.GetBO_User(rs);
-                    if (uif != null)
+                    while (!rs.eof)
                     {
-                        list.Add(uif);
-                    }
+                        var uif = this.GetBO_User(rs);
+                        if (uif != null)
+                        {
+                            list.Add(uif);
+                        }
 
-                    rs.MoveNext();
+                        rs.MoveNext();
+                    }
                 }
             }
             return list;
@@ -668,7 +668,7 @@ public class DBAgent
             // At most 1000 notifications per call, newest first; the two branches below rewrite
             // the SQL Server form for other databases.
             string sSql = "select top 1000 " + sFields + " from " + sTab + " where " + sCmd + " order by " + sOrder;
-            if (m_oDba.DBMSType == DBMSTypes.MYSQL)
+            if (m_oDba.DBMSType == DBMSTypes.MYSQL || m_oDba.DBMSType == DBMSTypes.MYOLE)
             {
                 sSql = "select " + sFields + " from " + sTab + " where " + sCmd + " order by " + sOrder + " limit 1000";
             }
@@ -677,6 +677,8 @@ public class DBAgent
             {
                 // DB2 has no WITH(NOLOCK); WITH UR gives the same uncommitted read.
                 sSql = sSql.Replace("WITH(NOLOCK)", "");
+                sSql = sSql.Replace("top 1000 ", "");
+                sSql += " fetch first 1000 rows only";
                 sSql += " WITH UR";
             }
             else if (m_oDba.DBMSType == DBMSTypes.MYOLE || m_oDba.DBMSType == DBMSTypes.MYSQL || m_oDba.DBMSType == DBMSTypes.OpenGauss)

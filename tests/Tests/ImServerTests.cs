@@ -76,10 +76,10 @@ public class ImServerTests
     }
 
     /// <summary>A client of user uid logged in as the client logs in (session ses), once the server holds its session.</summary>
-    TcpClient LoggedIn(string ses, int uid)
+    TcpClient LoggedIn(string ses, int uid, int isIm = 0)
     {
         var client = new TcpClient("127.0.0.1", run.Port);
-        byte[] login = Encoding.UTF8.GetBytes($"<Message><UserInfo SessionId=\"{ses}\" Uid=\"{uid}\" Server=\"127.0.0.1\" Db=\"ESApp1\" UserLogin=\"u{uid}\" IsIm=\"0\" /><MsgInfo ESop=\"1\" /></Message>");
+        byte[] login = Encoding.UTF8.GetBytes($"<Message><UserInfo SessionId=\"{ses}\" Uid=\"{uid}\" Server=\"127.0.0.1\" Db=\"ESApp1\" UserLogin=\"u{uid}\" IsIm=\"{isIm}\" /><MsgInfo ESop=\"1\" /></Message>");
         client.GetStream().Write(login, 0, login.Length);
         for (int i = 0; i < 100 && ImServer::Global.g_DBAgent.GetOne(ses) == null; i++) Thread.Sleep(200);
         return client;
@@ -132,6 +132,23 @@ public class ImServerTests
         Assert.Contains("SourceType=\"3\"", got);
         Assert.Single(got.Split("</Message>"), m => m != "");
         Assert.Equal(0, client.Available);
+    }
+
+    /// <summary>An instant message from an IM client to two sessions (ToJid "a,b") reaches both sessions' clients.</summary>
+    [Fact]
+    public void AnInstantMessageToTwoSessionsReachesBoth()
+    {
+        using var a = LoggedIn("ses21", 21, 1);
+        using var b = LoggedIn("ses22", 22, 1);
+        byte[] im = Encoding.UTF8.GetBytes("<Message><UserInfo SessionId=\"ses23\" Uid=\"23\" Db=\"ESApp1\" ToJid=\"ses21,ses22\" /><MsgInfo ESop=\"12\"><Body>Lunch at 12</Body></MsgInfo></Message>");
+        using (var sender = new TcpClient("127.0.0.1", run.Port)) sender.GetStream().Write(im, 0, im.Length);
+
+        foreach (var client in new[] { a, b })
+        {
+            string got = "";
+            for (int i = 0; i < 5 && !got.Contains("Lunch at 12"); i++) got += Received(client);
+            Assert.Contains("<Body>Lunch at 12</Body>", got);
+        }
     }
 
     [Fact]
