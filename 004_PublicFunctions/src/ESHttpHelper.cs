@@ -88,6 +88,7 @@ public static class ESHttpHelper
                                 ((el as XmlSchemaComplexType) != null ? el as System.Xml.Schema.XmlSchemaComplexType : null));
                             // Assumes the complex type's particle is a sequence. A choice or all
                             // group leaves the cast null and the foreach throws.
+                            if (type.Particle != null)
                             foreach (System.Xml.Schema.XmlSchemaElement ele in ((type.Particle as System.Xml.Schema.XmlSchemaSequence).Items))
                             {
                                 // Duplicate child names throw here, because Dictionary.Add rejects
