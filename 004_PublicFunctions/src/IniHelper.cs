@@ -30,9 +30,10 @@ public class IniHelper
 	private void ReadFile()
 	{
 		StringIniParser stringIniParser = new StringIniParser();
-		// With no file, m_oIniData stays null and any later read or write throws.
+		// With no file, start from empty data so it can be written and saved.
 		if (!File.Exists(m_sInipath))
 		{
+			m_oIniData = new IniData();
 			return;
 		}
 		using TextReader textReader = new StreamReader(m_sInipath, Encoding.UTF8);

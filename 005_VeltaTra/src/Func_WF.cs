@@ -80,12 +80,16 @@ public class IniHelper
     }
 
     /// <summary>
-    /// If the file does not exist, the data is not loaded here and stays as it was.
+    /// If the file does not exist, the data starts empty so it can be written and saved.
     /// </summary>
     private void ReadFile()
     {
         IniParser.StringIniParser parser = new IniParser.StringIniParser();
-        if (File.Exists(m_sInipath))
+        if (!File.Exists(m_sInipath))
+        {
+            m_oIniData = new IniParser.Model.IniData();
+        }
+        else
         {
             using (TextReader tr = new StreamReader(m_sInipath, System.Text.Encoding.UTF8))
             {

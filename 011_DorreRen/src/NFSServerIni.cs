@@ -61,7 +61,7 @@ public class NFSServerIni : IniHelper
     public void Write(string iniFile)
     {
         // Init re-reads the existing file, so keys not written here are preserved; a missing file
-        // leaves no data to write into.
+        // starts from empty data.
         this.Init(iniFile);
 
         IniWrite("SERVER", "CMDPORT", CmdPort.ToString());
