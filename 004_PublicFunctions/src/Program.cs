@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 public class cImAgent
@@ -294,6 +295,7 @@ public class cMsgAgent
         }
     }
     /// <param name="type">type=0为检查遗漏的所以</param>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private void _DealSendMsg(CESEnum_IMesop type)
     {
         try
@@ -766,12 +768,15 @@ public class cSocket
     {
         try
         {
+            lock (dict)
+            {
             foreach (System.Net.Sockets.Socket client in dict.Values)
             {
                 if (client != null && client.Connected)
                 {
                     client.Shutdown(System.Net.Sockets.SocketShutdown.Both);
                 }
+            }
             }
         }
         catch (Exception ex)
@@ -799,6 +804,9 @@ public class cSocket
                 System.Net.Sockets.Socket client = socketWatch.Accept();
                 string key = client.RemoteEndPoint.ToString();
 
+                Thread oldThread = null;
+                lock (dict)
+                {
                 if (dict.ContainsKey(key))
                 {
                     dict[key] = client;
@@ -813,13 +821,7 @@ public class cSocket
                 newThread.Start(client);
                 if (dictThread.ContainsKey(key))
                 {
-                    try
-                    {
-                        dictThread[key].Abort();
-                    }
-                    catch
-                    { }
-
+                    oldThread = dictThread[key];
                     dictThread[key] = newThread;
                 }
                 else
@@ -852,6 +854,16 @@ public class cSocket
                 {
                     dictThread.Remove(item);
                 }
+                }
+                if (oldThread != null)
+                {
+                    try
+                    {
+                        oldThread.Abort();
+                    }
+                    catch
+                    { }
+                }
             }
             catch (Exception ex)
             {
@@ -867,6 +879,7 @@ public class cSocket
         string remote = clientSocket.RemoteEndPoint.ToString();
         //每个线程都要一个完整的数据包
         string tmp = "";
+        System.Text.Decoder decoder = System.Text.Encoding.UTF8.GetDecoder();
         byte[] arrServerRecBytes = null;
         string strRecData = "";
         int iCount = -1;
@@ -886,7 +899,9 @@ public class cSocket
                 else
                 {
                     // 将机器接受到的字节数组转换为人可以读懂的字符串
-                    strRecData = System.Text.Encoding.UTF8.GetString(arrServerRecBytes, 0, iCount);
+                    char[] arrChars = new char[decoder.GetCharCount(arrServerRecBytes, 0, iCount)];
+                    decoder.GetChars(arrServerRecBytes, 0, iCount, arrChars, 0);
+                    strRecData = new string(arrChars);
                 }
 
                 tmp += strRecData;
@@ -946,13 +961,18 @@ public class cSocket
         byte[] arrSendMsg = System.Text.Encoding.UTF8.GetBytes(msg);
         try
         {
-            if (!CheckClientExist(clientKey))
+            System.Net.Sockets.Socket client = null;
+            lock (dict)
+            {
+                if (CheckClientExist(clientKey)) client = dict[clientKey];
+            }
+            if (client == null)
             {
                 modLogFile.WriteLog_("发送失败：" + clientKey + "已丢失连接");
                 RemoveSocketClient(clientKey);
                 return;
             }
-            dict[clientKey].Send(arrSendMsg);
+            client.Send(arrSendMsg);
         }
         catch (Exception ex)
         {
@@ -971,26 +991,29 @@ public class cSocket
     {
         try
         {
+            System.Net.Sockets.Socket oClient = null;
+            Thread oThread = null;
+            lock (dict)
+            {
+                if (dict.ContainsKey(key)) oClient = dict[key];
+                if (dictThread.ContainsKey(key)) oThread = dictThread[key];
+            }
             try
             {
-                if (dict.ContainsKey(key))
+                if (oClient != null && oClient.Connected)
                 {
-                    if (dict[key] != null && dict[key].Connected)
-                    {
-                        dict[key].Shutdown(System.Net.Sockets.SocketShutdown.Both);
-                    }
+                    oClient.Shutdown(System.Net.Sockets.SocketShutdown.Both);
                 }
-                if (dictThread.ContainsKey(key))
+                if (oThread != null && oThread != Thread.CurrentThread)
                 {
-                    if (dictThread[key] != null)
-                    {
-                        dictThread[key].Abort();
-                    }
+                    oThread.Abort();
                 }
             }
             catch { }
             finally
             {
+                lock (dict)
+                {
                 if (dict.ContainsKey(key))
                 {
                     dict[key] = null;
@@ -998,6 +1021,7 @@ public class cSocket
                 if (dictThread.ContainsKey(key))
                 {
                     dictThread[key] = null;
+                }
                 }
             }
 

@@ -55,12 +55,15 @@ public class cSocket
     {
         try
         {
+            lock (dict)
+            {
             foreach (Socket client in dict.Values)
             {
                 if (client != null && client.Connected)
                 {
                     client.Shutdown(SocketShutdown.Both);
                 }
+            }
             }
         }
         catch (Exception ex)
@@ -81,13 +84,13 @@ public class cSocket
         {
 
             Socket sokConnection = socketWatch.Accept();
-            dict.Add(sokConnection.RemoteEndPoint.ToString(), sokConnection);
+            lock (dict) dict.Add(sokConnection.RemoteEndPoint.ToString(), sokConnection);
 
             Thread th = new Thread(RecMsg);
             th.IsBackground = true;
             th.Start(sokConnection);
 
-            dictThread.Add(sokConnection.RemoteEndPoint.ToString(), th);
+            lock (dict) dictThread.Add(sokConnection.RemoteEndPoint.ToString(), th);
       
         }
     }
@@ -100,6 +103,7 @@ public class cSocket
         string sClientKey = s.RemoteEndPoint.ToString();
         
         string localStr = "";
+        Decoder decoder = Encoding.UTF8.GetDecoder();
         while (true)
         {
             byte[] arrMsgRec = new byte[1048576];
@@ -122,7 +126,9 @@ public class cSocket
                 break;
             }
 
-            string strSRec = Encoding.UTF8.GetString(arrMsgRec, 0, length);
+            char[] arrChars = new char[decoder.GetCharCount(arrMsgRec, 0, length)];
+            decoder.GetChars(arrMsgRec, 0, length, arrChars, 0);
+            string strSRec = new string(arrChars);
 
             localStr += strSRec;
 
@@ -163,14 +169,19 @@ public class cSocket
         byte[] arrSendMsg = Encoding.UTF8.GetBytes(msg);
         try
         {
-            if (!CheckClientExist(clientKey))
+            Socket client = null;
+            lock (dict)
+            {
+                if (CheckClientExist(clientKey)) client = dict[clientKey];
+            }
+            if (client == null)
             {
                 modLogFile.WriteLog_("发送失败：" + clientKey + "已丢失连接");
                 RemoveSocketClient(clientKey);
                 return;
             }
 
-            dict[clientKey].Send(arrSendMsg);
+            client.Send(arrSendMsg);
         }
         catch (Exception e)
         {
@@ -208,6 +219,8 @@ public class cSocket
     {
         try
         {
+            lock (dict)
+            {
             if (dict.ContainsKey(key) && dict[key] != null && dict[key].Connected)
             {
                 dict[key].Shutdown(SocketShutdown.Both);
@@ -215,6 +228,7 @@ public class cSocket
 
             dict.Remove(key);
             dictThread.Remove(key);
+            }
         }
         catch (Exception ex)
         {
