@@ -80,6 +80,7 @@ public class ServerIni : IniHelper
 		dtcHost = IniRead("DB", "DTCHOST");
 		dbmsType = (CLDBCommon.DBMSTypes)IniRead_int("DB", "DBType");
 		dbServer = IniRead("DB", "DBServer");
+		db = IniRead("DB", "DB");
 		dbPort = IniRead_int("DB", "DBPort");
 		dbUid = IniRead("DB", "UID");
 		dbPwd = IniRead("DB", "PWD");
@@ -156,8 +157,8 @@ public class ServerIni : IniHelper
 		{
 			IniWrite("DB", "Driver", driverName);
 			IniWrite("DB", "ConnStrTemplate", connStrTemplate);
-			// This writes key DBEncoding, while Read takes Encoding.
-			IniWrite("DB", "DBEncoding", encoding);
+			// This writes key Encoding, the key Read takes.
+			IniWrite("DB", "Encoding", encoding);
 			IniWrite("DB", "MainDatabase", mainDatabase);
 			IniWrite("DB", "EntryDb", entryDb);
 		}

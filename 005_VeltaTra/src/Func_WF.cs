@@ -162,6 +162,7 @@ public class ServerIni : IniHelper
         dtcHost = IniRead("DB", "DTCHOST");
         dbmsType = (CLDBCommon.DBMSTypes)IniRead_int("DB", "DBType");
         dbServer = IniRead("DB", "DBServer");
+        db = IniRead("DB", "DB");
         dbPort = IniRead_int("DB", "DBPort");
         dbUid = IniRead("DB", "UID");
         dbPwd = IniRead("DB", "PWD");

@@ -41,7 +41,7 @@ public partial class FoundationTests
         File.WriteAllText(f, "");
         new ServerIni { server = "127.0.0.1", dbServer = "127.0.0.1", dbPort = 5432, dbUid = "postgres", dbPwd = "p", dbPwd2 = "p",
             dbPwdType = "1", dbmsType = DBMSTypes.esDsOpenGauss, driverType = EnumDriverType.esODBC, driverName = "PostgreSQL Unicode",
-            encoding = "UTF8", mainDatabase = "esmasterdb", entryDb = "postgres" }.Write(f);
+            encoding = "UTF8", mainDatabase = "esmasterdb", entryDb = "postgres", db = "ESApp1" }.Write(f);
 
         var r = new ServerIni();
         r.Read(f);
@@ -49,6 +49,7 @@ public partial class FoundationTests
         Assert.Equal(("127.0.0.1", 5432, "postgres", "p"), (r.dbServer, r.dbPort, r.dbUid, r.dbPwd));
         Assert.Equal(DBMSTypes.esDsOpenGauss, r.dbmsType);
         Assert.Equal(("PostgreSQL Unicode", "UTF8", "esmasterdb"), (r.driverName, r.encoding, r.mainDatabase));
+        Assert.Equal("ESApp1", r.db);
     }
 
     [Fact]
