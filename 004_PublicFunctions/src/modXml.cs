@@ -37,14 +37,14 @@ public class modXml
 			for (int i = 0; i < xmlNodeList.Count; i++)
 			{
 				XmlElement xmlElement = (XmlElement)xmlNodeList.Item(i);
-				// url keeps the last ws value read, even one skipped below, so the final url may
-				// differ from the one whose methods were matched.
-				url = xmlElement.GetAttribute("url");
+				// url keeps the last ws value whose path matches below.
+				string text2 = xmlElement.GetAttribute("url");
 				// The match on the controller path ignores case.
-				if (string.IsNullOrEmpty(url) || url.ToLower().IndexOf("/api/mbopeninterface".ToLower()) == -1)
+				if (string.IsNullOrEmpty(text2) || text2.ToLower().IndexOf("/api/mbopeninterface".ToLower()) == -1)
 				{
 					continue;
 				}
+				url = text2;
 				XmlElement xmlElement2 = (XmlElement)xmlElement.SelectSingleNode("method");
 				if (xmlElement2 != null && xmlElement2.HasAttribute("name"))
 				{
@@ -58,7 +58,7 @@ public class modXml
 					}
 				}
 			}
-			// Catches a file with no ws element at all, where url keeps its incoming value.
+			// Catches a file with no matching ws element, where url keeps its incoming value.
 			if (string.IsNullOrEmpty(url))
 			{
 				throw new Exception("The content of the file ServerConfigWS.xml is incorrect");
