@@ -729,7 +729,7 @@ public class BOTable : BaseDBOperator
 		{
 			bool succFlag=true;
 			//需要更新所有新增行
-			string sFlds =flds==""?FldNames(EnumFldPrefix.none, false, false, true, false, "", false, false, true, false, true): flds;
+			string sFlds =flds==""?FldNames(EnumFldPrefix.none, false, false, true, false, "", false, false, true, false, true, false): flds;
 
 			//如果包含blob列，则不能使用多条 insert 语句一次性插入
 			bool containsBlobs = false;
@@ -757,9 +757,8 @@ public class BOTable : BaseDBOperator
 				{
 					for (int i=0; i<m_iRecordNum; i++)
 					{
-						// The uniqueness check here is always made against record 0, whatever i
-						// is.
-						if (checkUnique && !CheckUnique(0))
+						// The uniqueness check here is made against record i.
+						if (checkUnique && !CheckUnique(i))
 						{
 							succFlag = false;
 							continue;
@@ -812,10 +811,10 @@ public class BOTable : BaseDBOperator
         bool bNeedEndTrans = false;
         try
         {
-            if (checkUnique && !CheckUnique(0))
+            if (checkUnique && !CheckUnique(index))
                 return false;
             CLDBCommon.cESParams cols = new CLDBCommon.cESParams(), blobCols = new CLDBCommon.cESParams();
-            string sFlds =flds==""? FldNames(EnumFldPrefix.none, false, false, true, false, "", false, false, true, false, true) : flds;
+            string sFlds =flds==""? FldNames(EnumFldPrefix.none, false, false, true, false, "", false, false, true, false, true, false) : flds;
             bool bHasBlobs = false;
             if (!_GatherValueIntoParams(sFlds, ref cols, ref blobCols, ref bHasBlobs, index, EnumValueType.useValue))
                 return false;
@@ -1397,9 +1396,14 @@ public class BOTable : BaseDBOperator
 			{
                 sSql = string.Format("create index if not exists {0} on {1} ({2})", idxName, TableName, idxFlds);
 			}
+			else if (m_oDba.DBMSType == CLDBCommon.DBMSTypes.SQLite || m_oDba.DBMSType == CLDBCommon.DBMSTypes.MySql
+				|| m_oDba.DBMSType == CLDBCommon.DBMSTypes.ORACLE)
+			{
+				sSql = string.Format("create {0} index {1} on {2} ({3})", isUnique?"unique":"", idxName, TableName, idxFlds);
+			}
 			else
 			{
-				// Everything except Undefined uses MSSql-style syntax with "on primary".
+				// Other databases use MSSql-style syntax with "on primary".
 				sSql=string.Format("create {0} {1} index {2} on {3} ({4}) on primary",
 					isUnique?"unique":"", clustered?"clustered":"", idxName, TableName, idxFlds);
 			}
