@@ -732,6 +732,8 @@ using CLDBCommon;
                 if (string.IsNullOrEmpty(userIds)) return;
 
                 if (!IsConsolidatedAccount()) return;
+                ClearValuesAndFilter();
+                this.MainTable.SetFilterIn("UserId", userIds, false);
                 if (!this.MainTable.GetList(false, "UserName,UserLogin", "", false)) return;
                 if (this.MainTable.RecordNum == 0) return;
 
