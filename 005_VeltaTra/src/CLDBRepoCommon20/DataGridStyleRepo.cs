@@ -329,7 +329,10 @@ public class DataGridStyleRepo : BOSet
                 // The name is forced to "defineSelf" on both paths, so whatever name the caller
                 // supplied is not stored.
                 style.Name = "defineSelf";
-                this.Add(style);
+                if (!this.Add(style))
+                {
+                    ThrowError(this.ErrInfo);
+                }
                 
             }
             else
@@ -339,7 +342,10 @@ public class DataGridStyleRepo : BOSet
                 style.Id = this.MainTable.GetFldValue<int>("SId");
                 style.Id_0 = style.Id;
                 style.Name = "defineSelf";
-                this.Update(style);
+                if (!this.Update(style))
+                {
+                    ThrowError(this.ErrInfo);
+                }
             }
 
             var logRepo = new ESSysLogRepo();
