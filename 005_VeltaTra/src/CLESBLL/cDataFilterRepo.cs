@@ -182,6 +182,8 @@ namespace CLESBLL
                 // the old values.
                 if (ok)
                     x.AfterSave_();
+                else if (isNew)
+                    x.DfId = 0;
                 return ok;
             }
             catch (Exception ex)
