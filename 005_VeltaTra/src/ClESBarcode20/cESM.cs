@@ -260,7 +260,7 @@ using System.IO.Compression;
                     ThrowError(repo.ErrInfo);
                 }
 
-                if (bDefChanged && f.IsPk)
+                if (bDefChanged && (f.IsPk || f.BaseFld_.IsPk_0) && t.PkFlds != "")
                 {
                     // The key is recreated under the name "pk_" plus the table id, e.g. "pk_42",
                     // from the table's full set of key fields.
@@ -526,9 +526,16 @@ using System.IO.Compression;
                     }
                 }
 
-                // This is reached only on the success path, whether or not the database commit
-                // returned true.
-                m_oESPic.CommitTransOfDel_();
+                // This is reached only on the success path; the file deletion is committed only
+                // when the database commit returned true.
+                if (bRes == true)
+                {
+                    m_oESPic.CommitTransOfDel_();
+                }
+                else
+                {
+                    m_oESPic.RollbackTransOfDel_();
+                }
                 return bRes;
             }
             catch (Exception ex)
@@ -805,6 +812,10 @@ using System.IO.Compression;
             {
                 SetErr("Error in cESM.CaseNew: " + ex.Message, CESEnum_ErrType.Customed);
                 return false;
+            }
+            finally
+            {
+                EndTrans(bTrans);
             }
         }
 
