@@ -221,10 +221,10 @@ using static System.Net.WebRequestMethods;
             // merged with ',' so an id produced by more than one step appears once.
             Pubfunc.f_mergeSet(_ChangeName_linkOpCond(sName, sOldName, dtIdTmp, fldIdsTmp), ref sNamePairs, ',');
             ////2.系统字段，算子，行 FILL_EACHROW_STD 对应的标准，
-            Pubfunc.f_mergeSet(_ChangeName_StdOpCond(sName, sOldName, dtIdTmp, fldIds), ref sNamePairs, ',');
-            _ChangeName_DelTask(sName, sOldName, dtIdTmp, fldIds);
-            _ChangeName_ResaveTask(sName, sOldName, dtIdTmp, fldIds);
-            _ChangeName_InitDataTask(sName, sOldName, dtIdTmp, fldIds);
+            Pubfunc.f_mergeSet(_ChangeName_StdOpCond(sName, sOldName, dtIdTmp, fldIdsTmp), ref sNamePairs, ',');
+            _ChangeName_DelTask(sName, sOldName, dtIdTmp, fldIdsTmp);
+            _ChangeName_ResaveTask(sName, sOldName, dtIdTmp, fldIdsTmp);
+            _ChangeName_InitDataTask(sName, sOldName, dtIdTmp, fldIdsTmp);
             _ChangeName_CustomAuth(sName, sOldName, dtIdTmp, fldIdsTmp); //配置自定义权限时的SQL
             _ChangeName_Rules(sName, sOldName, dtIdTmp, fldIdsTmp);
             _ChangeName_Qry(sName, sOldName, dtIdTmp, fldIdsTmp);
