@@ -375,6 +375,7 @@ using Newtonsoft.Json;
                 SetErr(ex);
                 return false;
             }
+            finally { EndTrans(needCommit); }
         }
 
         private void _SetGlobalBO(ESUser x, bool withRegInfo = false, bool withMgr = false, int index = 0,
@@ -511,7 +512,7 @@ using Newtonsoft.Json;
                 BeginTrans(ref needCommit);
                 // An empty key list keys the update on the value set with a key above, UserId; the
                 // listed columns choose what is written.
-                if (!MainTable.Update2DB(-1, "", "UserPwd,PwdDate,AccessToken"))
+                if (!MainTable.Update2DB(-1, "", "UserPwd,PwdType,P2,PwdDate,AccessToken"))
                 {
                     SetErr(MainTable.ErrInfo);
                     return false;
@@ -525,6 +526,7 @@ using Newtonsoft.Json;
                 SetErr("Error in ESUserRepo.ChgGlobalUserPwd: " + ex.Message);
                 return false;
             }
+            finally { EndTrans(needCommit); }
         }
 
         public bool SaveGlobalUser(ref ESUser x, IDBAccessor dba = null, bool synchronousUser = true,
@@ -613,8 +615,13 @@ using Newtonsoft.Json;
                         MainTable.SetFldValue("MailAccount", mailAct);
                         MainTable.SetFldValue("MailAccountPwd", mailPwd);
                         BeginTrans(ref needCommit);
-                        MainTable.Update2DB();
-                        CommitTrans(ref needCommit);
+                        if (!MainTable.Update2DB())
+                        {
+                            SetErr(MainTable.ErrInfo);
+                            return false;
+                        }
+                        if (!CommitTrans(ref needCommit))
+                            return false;
                         x.MailAccount = mailAct;
                         x.MailAccountPwd = mailPwd;
                     }
