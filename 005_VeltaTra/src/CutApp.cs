@@ -121,7 +121,7 @@ public class TextCfgFile
 				stack.Push("{");
 			}
 
-			if (line.EndsWith("}"))
+			if (line.EndsWith("}") && !line.Contains("{"))
 			{
 				stack.Pop();
 			}
@@ -192,7 +192,7 @@ public class TextCfgFile
 	private int GetLine(Section sec, string key)
 	{
 		string reg = GetKeyRegex(key);
-		for (int i = sec.start, len = sec.end; i < len; i++)
+		for (int i = sec.start, len = sec.end; i <= len; i++)
 		{
 			if (Regex.IsMatch(lines[i], reg))
 			{
@@ -261,23 +261,23 @@ public class TextCfgFile
 			return false;
 		}
 		string key = keys[keys.Length - 1];
-		// This searches the whole file, not only the section found above. When the key is not
+		// This searches only the section found above. When the key is not
 		// there, a line starting with "#" plus the key is tried.
-		var l = GetLine(whole, key);
+		var l = GetLine(sec, key);
 		if (l == -1)
 		{
-			l = GetLine(whole, "#" + key);
+			l = GetLine(sec, "#" + key);
 		}
 		if (l == -1)
 		{
 			// A new line copies the indent of the second-to-last line and goes in before it; a
 			// disabled entry starts with '#'.
-			string line = lines[whole.end - 1].Substring(0, lines[whole.end - 1].Length - lines[whole.end - 1].TrimStart().Length) + (enable ? "" : "#") + key;
+			string line = (whole.end >= 1 ? lines[whole.end - 1].Substring(0, lines[whole.end - 1].Length - lines[whole.end - 1].TrimStart().Length) : "") + (enable ? "" : "#") + key;
 			if (!line.TrimEnd().EndsWith(";"))
 			{
 				line += ";";
 			}
-			lines.Insert(whole.end - 1, line);
+			lines.Insert(Math.Max(whole.end - 1, 0), line);
 		}
 		else
 		{
@@ -317,13 +317,13 @@ public class TextCfgFile
 		var l = GetLine(sec, key);
 		if (l == -1)
 		{
-			// A new key is added just after the last line of the file, not inside the section.
-			string line = lines[whole.end - 1].Substring(0, lines[whole.end - 1].Length - lines[whole.end - 1].TrimStart().Length) + key + " " + value;
+			// A new key is added just before the last line of the section.
+			string line = (sec.end >= 1 ? lines[sec.end - 1].Substring(0, lines[sec.end - 1].Length - lines[sec.end - 1].TrimStart().Length) : "") + key + " " + value;
 			if (!line.TrimEnd().EndsWith(";"))
 			{
 				line += ";";
 			}
-			lines.Insert(whole.end, line);
+			lines.Insert(Math.Max(sec.end, 0), line);
 		}
 		else
 		{
@@ -369,7 +369,7 @@ public class TextCfgFile
 	{
 		// Creates the folder if needed, then replaces the file completely. The bom flag decides
 		// whether the file starts with a UTF-8 BOM.
-		if (!Directory.Exists(Path.GetDirectoryName(path)))
+		if (!string.IsNullOrEmpty(Path.GetDirectoryName(path)) && !Directory.Exists(Path.GetDirectoryName(path)))
 		{
 			Directory.CreateDirectory(Path.GetDirectoryName(path));
 		}

@@ -520,7 +520,7 @@ namespace DorreRen.ViewModels
                     {
                         stk.Push("{");
                     }
-                    if (line.EndsWith("}"))
+                    if (line.EndsWith("}") && !line.Contains("{"))
                     {
                         stk.Pop();
                     }
@@ -598,7 +598,7 @@ namespace DorreRen.ViewModels
             private int GetLine(Section? sec, string key)
             {
                 string regex = GetKeyRegex(key);
-                for (int i = sec!.start, j = sec.end; i < j; i++)
+                for (int i = sec!.start, j = sec.end; i <= j; i++)
                 {
                     if (Regex.IsMatch(lines[i], regex))
                     {
@@ -664,23 +664,23 @@ namespace DorreRen.ViewModels
                 }
 
                 string name = keys[keys.Length - 1];
-                int i = GetLine(sec, name);
+                int i = GetLine(keySec, name);
                 if (i == -1)
                 {
-                    i = GetLine(sec, "#" + name);
+                    i = GetLine(keySec, "#" + name);
                 }
                 if (i == -1)
                 {
                     // A new directive copies the indentation of the line just before the block's
                     // closing line, so it lines up with the existing directives.
-                    string line = lines[sec.end - 1].Substring(0, lines[sec.end - 1].Length - lines[sec.end - 1].TrimStart().Length)
+                    string line = (sec.end >= 1 ? lines[sec.end - 1].Substring(0, lines[sec.end - 1].Length - lines[sec.end - 1].TrimStart().Length) : "")
                             + (enable ? "" : "#") + name;
 
                     if (line.TrimEnd().EndsWith(";") == false)
                     {
                         line += ";";
                     }
-                    lines.Insert(sec.end - 1, line);
+                    lines.Insert(Math.Max(sec.end - 1, 0), line);
                 }
                 else
                 {
@@ -728,13 +728,13 @@ namespace DorreRen.ViewModels
                 int i = GetLine(keySec, name);
                 if (i == -1)
                 {
-                    string line = lines[sec.end - 1].Substring(0, lines[sec.end - 1].Length - lines[sec.end - 1].TrimStart().Length)
+                    string line = (keySec.end >= 1 ? lines[keySec.end - 1].Substring(0, lines[keySec.end - 1].Length - lines[keySec.end - 1].TrimStart().Length) : "")
                             + name + " " + value;
                     if (line.TrimEnd().EndsWith(";") == false)
                     {
                         line += ";";
                     }
-                    lines.Insert(sec.end, line);
+                    lines.Insert(Math.Max(keySec.end, 0), line);
                 }
                 else
                 {
@@ -786,7 +786,7 @@ namespace DorreRen.ViewModels
 
             public void Save(bool bom = true)
             {
-                if (!Directory.Exists(Path.GetDirectoryName(path)!))
+                if (!string.IsNullOrEmpty(Path.GetDirectoryName(path)) && !Directory.Exists(Path.GetDirectoryName(path)!))
                 {
                     Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 }
