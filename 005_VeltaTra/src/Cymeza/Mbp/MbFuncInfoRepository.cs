@@ -644,9 +644,13 @@ namespace Cymeza.Mbp
                 this.ClearValuesAndFilter();
                 this.MainTable.SetFilter("LinkId", rtId);
                 this.MainTable.GetList();
+                List<MbFuncInfo> funcs = new List<MbFuncInfo>();
                 for (int i = 0; i < this.MainTable.RecordNum; i++)
                 {
-                    MbFuncInfo mbFuncInfo = this._GetBO(i);
+                    funcs.Add(this._GetBO(i));
+                }
+                foreach (MbFuncInfo mbFuncInfo in funcs)
+                {
                     if (!this.Delete(mbFuncInfo))
                     {
                         return false;
@@ -950,7 +954,8 @@ namespace Cymeza.Mbp
                 // into text for comparison with LinkId.
                 if (this.dba.DBMSType == CLDBCommon.DBMSTypes.DBMS_MYSQL || this.dba.DBMSType == CLDBCommon.DBMSTypes.DBMS_PostgreSQL || this.dba.DBMSType == CLDBCommon.DBMSTypes.OpenGauss)
                 {
-                    sql = @"(select func.FuncId, func.FuncName, func.LinkType, func.LinkId, bo.ClassId from ES_MbFunc func inner join ES_StdQry qry on cast(qry.StdId as nvarchar) = func.LinkId inner join ES_BO bo on  qry.objId = bo.objId {0})
+                    string castType = this.dba.DBMSType == CLDBCommon.DBMSTypes.DBMS_MYSQL ? "char" : "varchar";
+                    sql = @"(select func.FuncId, func.FuncName, func.LinkType, func.LinkId, bo.ClassId from ES_MbFunc func inner join ES_StdQry qry on cast(qry.StdId as " + castType + @") = func.LinkId inner join ES_BO bo on  qry.objId = bo.objId {0})
                 union all (select func.FuncId, func.FuncName, func.LinkType, func.LinkId, bo.ClassId from ES_MbFunc func inner join ES_Tmp tmp on tmp.RtId= func.LinkId inner join ES_BO bo on  tmp.objId = bo.objId {0})";
                 }
                 string enableFilter = onlyEnable ? "where func.Enable = 1" : "";
@@ -1312,6 +1317,7 @@ namespace Cymeza.Mbp
                 sql += "insert into ES_MbInventoryItemAdv (ItemId,FldId,ListId,OrdNum,SysVar,Title,ShowType) select ListItemId, FldId, ListId,FldIndex,SysVar,PreviewContent, (case when FldId > 0 then 0 else 2 end) from ES_MbListItem where ListId={0} and CustomContentInnerSpec='';";
                 sql = string.Format(sql, listId.ToString());
                 this.m_oDba.ExecSql(ref sql);
+                x.FormList = listId;
             }else
             {
                 var listNode = (XmlElement)node.SelectSingleNode("MbInventoryList");
