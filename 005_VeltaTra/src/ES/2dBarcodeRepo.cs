@@ -301,6 +301,9 @@ namespace ES {
             if (!GetOne(false)) {
                 return null;
             }
+            if (MainTable.RecordNum == 0) {
+                return null;
+            }
             return _GetBO();
         }
         public ESStd2dBarCode GetOne(string name) {
