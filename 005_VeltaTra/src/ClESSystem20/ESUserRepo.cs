@@ -540,7 +540,7 @@ using Newtonsoft.Json;
             try
             {
                 BeginTrans(ref needCommit);
-                if (x.PwdBeenSet && !_CheckPwd(x.PwdOrigen, x.Id))
+                if (x.PwdBeenSet && !_CheckPwd(x.PwdOrigen, (x.Id == 0 || !x.ExistsInDB) ? 0 : x.Id))
                     return false;
                 // A user is new either with no id yet or with an id that has no row; in the second
                 // case the id is kept and sysId stays 0, so OrdNum becomes 0.
@@ -604,10 +604,10 @@ using Newtonsoft.Json;
                 if (b)
                     x.AfterSave_();
 
-                // A mail account is requested only after the main commit, for active users who
+                // A mail account is requested only after a successful main commit, for new active users who
                 // have none; if the request fails the method returns false although the user is
                 // already saved.
-                if (string.IsNullOrEmpty(x.MailAccount) && x.AccState == 0 && NeedRequestMailAccount())
+                if (isNew && b && string.IsNullOrEmpty(x.MailAccount) && x.AccState == 0 && NeedRequestMailAccount())
                 {
                     string mailAct = "", mailPwd = "";
                     if (RequestMailAccount(x.Id, ref mailAct, ref mailPwd))

@@ -282,7 +282,7 @@ using System.Data;
                 // The new password is checked against the login rule and the user's password
                 // history before anything is written. A rejected password ends the save, and the
                 // finally block ends the transaction.
-                if (x.PwdBeenSet && (!_CheckPwd(x.PwdOrigen, x.Id)))
+                if (x.PwdBeenSet && (!_CheckPwd(x.PwdOrigen, (x.Id == 0 || (!x.ExistsInDB)) ? 0 : x.Id)))
                 {
                     return false;
                 }
@@ -431,7 +431,7 @@ using System.Data;
                 }
 
                 //华为邮箱根据是否配置对应参数新建用户时自动发请求
-                if (string.IsNullOrEmpty(x.MailAccount) && x.AccState == 0 && NeedRequestMailAccount())
+                if (isNew && blRes && string.IsNullOrEmpty(x.MailAccount) && x.AccState == 0 && NeedRequestMailAccount())
                 {
                     string acount = "";
                     string pwd = "";
@@ -502,7 +502,12 @@ using System.Data;
 
             //-------生成要请求的相关信息-------------
             mailAccount = (m_oConnState.db + "_" + userId.ToString()).ToLower() + "@mail.example";
-            mailPwd = "YOUR_PWD_PREFIX" + t;
+            byte[] rnd = new byte[8];
+            using (RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider())
+            {
+                rng.GetBytes(rnd);
+            }
+            mailPwd = "YOUR_PWD_PREFIX" + BitConverter.ToString(rnd).Replace("-", "");
 
             string loadStr = "action=createUser";
             loadStr += "&appid=" + "YOUR_APP_ID";
@@ -754,6 +759,10 @@ using System.Data;
                     }
                     IdsDeleted = IdsDeleted + arr[i].ToString();
                 }
+                    if (isFirst)
+                    {
+                        return true;
+                    }
                     // ------------------------------------------
                     //20200813 调整为删除一起调用（这样不会提交失败在接下来接着删除之前受限删除不成功的）
 
