@@ -347,16 +347,16 @@ namespace ES.DataAccess
 
                 {
                     //执行SQL，并修改相关表中列的数据类型
+                    if (x.InnerType == x.InnerType_0) return true;
                     oDSTab.ClearValues();
-                    // Runs after the rename above, yet still filters on the old name. The column
+                    // Runs after the rename above, so it filters on the new name. The column
                     // change is limited to user fields (BuiltIn 0) on tables rather than views,
-                    // with State 1, DsId 0, and a stored InnerType that differs from the new one.
-                    oDSTab.SetFilter("DataType", x.Name_0);
+                    // with State 1 and DsId 0, and only when the domain's InnerType changed.
+                    oDSTab.SetFilter("DataType", x.Name);
                     oDSTab.SetFilter("BuiltIn", 0);
                     oDSTab.SetFilter("IsView", 0);
                     oDSTab.SetFilter("State", 1);
                     oDSTab.SetFilter("DsId",0);
-                    oDSTab.SetFilter("InnerType", x.InnerType,"<>");
                     if (!oDSTab.GetList(false, "TabRealName,FldRealName,IsPk"))
                     {
                         return false;
@@ -421,6 +421,7 @@ namespace ES.DataAccess
         public ESDataDomains GetAll(string names = "")
         {
             var domains = new ESDataDomains();
+            ClearValuesAndFilter();
             if (!string.IsNullOrEmpty(names))
             {
                 MainTable.SetFilterIn("DomainName", names, false, ',');
