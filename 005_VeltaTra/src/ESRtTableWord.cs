@@ -81,7 +81,7 @@ public class ESRtTableWord : BOItem
     /// <summary>
     /// 取关联的数据表或视图的原ID
     /// </summary>
-    internal int DtId_0 { get { return m_oDBTable.Id_0; }}
+    internal int DtId_0 { get { return m_oDBTable.Id_0; } set { m_oDBTable.Id_0 = value; } }
     /// <summary>
     /// <para>取/设关联的数据表(或视图)名称</para>
     /// <para>如果是复杂类型(关联下层字段的字段)则返回或设置的是由前缀+表名或视图名组成的</para>

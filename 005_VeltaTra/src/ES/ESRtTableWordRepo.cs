@@ -166,6 +166,7 @@ namespace ES
             x.SheetName = MainTable.GetFldValue<string>("SheetName", index);
         
             x.DtId = MainTable.GetFldValue<int>("DtId", index);
+            x.DtId_0 = x.DtId;
 
         
             x.Style = (CESEnum_TabStyle)MainTable.GetFldValue<int>("Style", index);
@@ -628,15 +629,14 @@ namespace ES
                     {
                         bOk = MainTable.Add2DB();
                     }
-                    if (x.Created)
-                        Create(ref x);
+                    if (x.Created && !Create(ref x))
+                        return false;
                 }
                 else
                 {
                     if (withField)
                     {
-                        bOk = Update(false);
-                        UpdateFlds(ref x, dba);
+                        bOk = Update(false) && UpdateFlds(ref x, dba);
                     }
                     else
                     {
@@ -644,8 +644,8 @@ namespace ES
                     }
                     if (x.Created)
                     {
-                        if(!bExists)
-                            Create(ref x);
+                        if(!bExists && !Create(ref x))
+                            return false;
                     }
                     else
                     {
