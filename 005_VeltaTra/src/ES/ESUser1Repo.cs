@@ -346,7 +346,11 @@ namespace ES
 
                 // Only the password columns are written; the filter on UserLogin set above decides
                 // which row changes.
-                MainTable.Update2DB(-1, "", "UserPwd,PwdDate,PwdType,P2");
+                if (!MainTable.Update2DB(-1, "", "UserPwd,PwdDate,PwdType,P2"))
+                {
+                    SetErr(MainTable.ErrInfo);
+                    return false;
+                }
                 // The history row is added in the same transaction, so a failed insert rolls back
                 // the password change as well.
                 tb.Add2DB(-1, "UserId,Pwd,PwdType",false,-1,false,true);
