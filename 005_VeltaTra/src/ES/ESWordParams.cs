@@ -85,7 +85,7 @@ namespace ES
 
                 oItem = doc_.CreateElement("param");
 
-                // ParamId, RtId, the standard fields and ListFill are not written, so FromXml
+                // ParamId, RtId and the standard fields are not written, so FromXml
                 // cannot restore them.
                 oItem.SetAttribute("paramName", oParam.ParamName);
 
@@ -96,6 +96,7 @@ namespace ES
                 oItem.SetAttribute("paramNo", oParam.ParamNo.ToString());
 
                 oItem.SetAttribute("MultiLine", oParam.MultiLine ? "1" : "0");
+                oItem.SetAttribute("ListFill", oParam.ListFill);
                 oItem.SetAttribute("ListFillDesc", oParam.ListFillDesc);
 
                 // The standard text is loaded into the same document that owns oItem, so its root
@@ -144,7 +145,10 @@ namespace ES
                     oParam.ParamNo = Pubfunc.getNodeAttr(oItem, "paramNo", 0);
                     // Only the value 1 means multi-line, matching the "1"/"0" written by ToXml.
                     oParam.MultiLine = Pubfunc.getNodeAttr(oItem, "MultiLine", 0) == 1;
+                    oParam.ListFill = Pubfunc.getNodeAttr(oItem, "ListFill", "");
                     oParam.ListFillDesc = Pubfunc.getNodeAttr(oItem, "ListFillDesc", "");
+                    if (oItem.FirstChild is XmlElement)
+                        oParam.StdXml_ = oItem.FirstChild.OuterXml;
 
                     // Items are keyed by parameter name, so two parameters with the same name
                     // depend on how BOList handles duplicate keys.
