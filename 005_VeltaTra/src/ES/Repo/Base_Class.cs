@@ -264,18 +264,19 @@ namespace ES.Repo
 						fName = _AddIsNull(iType, fName, dbms, true);
 						count++;
 						p1 = "<@COND_" + count + ">";
-							// An empty v1 makes Substring throw here. A value in double quotes is
+							// A value of fewer than two characters is not treated as quoted. A value in double quotes is
 							// treated as a single literal, and for like it is wrapped in % unless
 							// either end already has one.
-							if (v1.Substring(0, 1) == "\"" && v1.Substring(v1.Length - 1) == "\"")
+							if (v1.Length > 1 && v1.Substring(0, 1) == "\"" && v1.Substring(v1.Length - 1) == "\"")
 							{
 								v1 = v1.Substring(1, v1.Length - 2);//去除"
-								if (op == CESEnum_CompOp.opLike && v1.Substring(0, 1) != "%" && v1.Substring(v1.Length - 1) != "%") 
+								if (op == CESEnum_CompOp.opLike && !v1.StartsWith('%') && !v1.EndsWith('%')) 
 								{
 									v1 = "%" + v1 + "%";
 								}
 								col = string.Format(" ({0} {1} {2})", fName, op1, p1);
 								DBHelper.SetCol(ref arrW, p1, v1,DBHelper.ConvertExpType2DataType(iType),false,op1,false);
+								break;
 							}
 				
 						//可以查找多个值，但数字1的查询会连带"10"，因此会查到100上去
