@@ -156,7 +156,14 @@ namespace ES.STDFrame
             BOTable stb = null;
             stb = base.SubTable("ES_RTF_STD");
             // Counts the filter rows stored for this list in ES_RTF_STD.
-            x.RefByFldNum = stb.RecordNum;
+            x.RefByFldNum = 0;
+            for (int r = 0; r < stb.RecordNum; r++)
+            {
+                if (stb.GetFldValue<int>("StdId", r) == x.Id)
+                {
+                    x.RefByFldNum++;
+                }
+            }
 
             stb = base.SubTable("ES_StdFld");
             CESType_ListFld fld = null;
@@ -417,10 +424,14 @@ namespace ES.STDFrame
                 }
                 if (x.ExpSpec != oldSpec)
                 {
+                    string dtName = x.Ds.DtName;
                     if (!_RefreshFilterOnRtf(x))
                     {
                         return false;
                     }
+                    x.Ds.DtName = dtName;
+                    x.Rela.Clear();
+                    x.GetSpec_(m_oConnState);
                 }
                 if (!m_oDataRef.SetDataRef(Enum_DataRef_RefType.eRefInFillStd, x.Id.ToString(),
                     x.Rela.RelaRtts, x.Rela.RelaRtfs, x.Rela.RelaDataTables, x.Rela.RelaDataFields))

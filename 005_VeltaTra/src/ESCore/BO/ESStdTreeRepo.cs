@@ -155,9 +155,15 @@ namespace ESCore.BO
 			//过滤规则存储
 			BOTable _tb = null;
 			_tb = SubTable("ES_RTF_STD");
-			// RefByFldNum counts all loaded filter-rule rows, without filtering by StdId, so after
-			// a multi-row load it is not per standard.
-			x.RefByFldNum = _tb.RecordNum;
+			// RefByFldNum counts the loaded filter-rule rows of this standard (by StdId).
+			x.RefByFldNum = 0;
+			for (int r = 0; r < _tb.RecordNum; r++)
+			{
+				if (_tb.GetFldValue<int>("StdId", r) == x.Id)
+				{
+					x.RefByFldNum++;
+				}
+			}
 
 			if (x.Ds.DsType == 0) //固定值
 			{
@@ -552,6 +558,7 @@ namespace ESCore.BO
 					{
 						return _Update2Return;
 					}
+					x.GetSpec_(m_oConnState);
 				}
 				if (! m_oDataRef.SetDataRef(Enum_DataRef_RefType.eRefInFillStd, x.Id.ToString(), x.Rela.RelaRtts, x.Rela.RelaRtfs, x.Rela.RelaDataTables, x.Rela.RelaDataFields, ""))
 				{
