@@ -472,7 +472,7 @@
                     // The default attachment name is the record id plus the workbook extension,
                     // for example "R1" plus ".xlsx" gives "R1.xlsx".
                     fileName = rcId + wkExt;
-                    if (attFileName && ((object)rs.get_fields("XlsFileName", null)).ToString() != "")
+                    if (attFileName && Convert.ToString((object)rs.get_fields("XlsFileName", null)) != "")
                     {
                         fileName = ((object)rs.get_fields("XlsFileName", null)).ToString() + wkExt;
                     }
