@@ -87,8 +87,8 @@ namespace ES
                 // Clears state left by an earlier call so the "Name" filter below is the only one
                 // applied.
                 ClearValuesAndFilter();
-                // Connects the main table to the database being checked. This method does not
-                // switch it back afterwards.
+                // Connects the main table to the database being checked. It is switched back to
+                // this object's database in finally.
                 MainTable.Connect(st, db);
                 // Looks for a row whose logical name is the database name with a "_data" suffix.
                 // Example: db "App1" is matched against "App1_data".
@@ -113,6 +113,10 @@ namespace ES
             {
                 SetErr("Error in ESRestore.CheckDBExists:" + e.Message);
                 return false;
+            }
+            finally
+            {
+                MainTable.Connect(st, m_oConnState.db);
             }
         }
 
