@@ -531,13 +531,19 @@ namespace ES
 
 			bool bDealTrans = false;
 
-			// Unlike the other methods this one has no try/catch, and the results of Delete are
-			// not checked; it returns true after committing.
+			// Unlike the other methods this one has no try/catch; a failed Delete rolls back
+			// and returns false, otherwise the commit result is returned.
 			BeginTrans(ref bDealTrans);
 
 			//关联表是主表保存
 			MainTable.SetFilter("DOC_ID", docId);
-			MainTable.Delete();
+			if(MainTable.Delete() == false)
+			{
+				SetErr(MainTable.ErrInfo);
+				RollbackTrans(ref bDealTrans);
+				EndTrans(bDealTrans);
+				return false;
+			}
 
 			// Values and filters are cleared between deletes so that the DOC_ID filter from one
 			// step does not carry into the next.
@@ -546,16 +552,29 @@ namespace ES
 			//删除档案指向其他档案的关联
 			var subTable = SubTable("ES_DMDOC_LINK");
 			subTable.SetFilter("DOC_ID", docId);
-			subTable.Delete();
+			if(subTable.Delete() == false)
+			{
+				SetErr(subTable.ErrInfo);
+				RollbackTrans(ref bDealTrans);
+				EndTrans(bDealTrans);
+				return false;
+			}
 
 			ClearValuesAndFilter();
 			//删除其他档案指向档案的关联
 			subTable.SetFilter("LINKTO_DOC_ID", docId);
-			subTable.Delete();
+			if(subTable.Delete() == false)
+			{
+				SetErr(subTable.ErrInfo);
+				RollbackTrans(ref bDealTrans);
+				EndTrans(bDealTrans);
+				return false;
+			}
 
-			CommitTrans(ref bDealTrans);
+			bool ok = CommitTrans(ref bDealTrans);
+			EndTrans(bDealTrans);
 
-			return true;
+			return ok;
 		}
 
 	}
