@@ -195,10 +195,10 @@ namespace ES
             sSql_ = sSql_.Replace(cst_SysVar_RcId, string.Format("{0}.RcId", sTab));
 
             // final sql
-            finalSql = string.Format("select {0} as ExcelServerRCID from {1} where {2}"
+            finalSql = string.Format("select {0} as ExcelServerRCID from {1}{2}"
                 , sRcId
                 , Set2String_(hFrom, ",", true, " as ")
-                , sSql_
+                , string.IsNullOrEmpty(sSql_) ? "" : " where " + sSql_
                );
 
         }
