@@ -1383,6 +1383,10 @@ public class ESApplicationRepo : BOSet
             SetErr("Error in ESApplicationRepo.Attach:" + Err.Message);
             return false;
         }
+        finally
+        {
+            EndTrans(bTrans);
+        }
     }
 
     /// <summary>
