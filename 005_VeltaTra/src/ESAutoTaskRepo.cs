@@ -281,8 +281,8 @@ public class ESAutoTaskRepo : BOSet
 
         var st = m_oConnState;
         // The schedule number is drawn against the sub table's database, so st.db is set to match
-        // before GetSysId. st refers to the same connection state, so the change affects later
-        // calls.
+        // before GetSysId. st is a copy of the connection state (a struct), so the change does
+        // not affect later calls.
         if (st.db != tSupplement.Db)
             st.db = tSupplement.Db;
 
@@ -776,9 +776,9 @@ public class ESAutoTaskRepo : BOSet
             {
                 pTime = task.Schedule.GetNextTime(DateTime.Now);
             }
-            // NewSche's boolean result is not checked. The commit below goes ahead even if the
-            // insert failed.
-            NewSche(task.Id, pTime);
+            // If NewSche fails, the transaction is not committed and the finally block ends it.
+            if (!NewSche(task.Id, pTime))
+                return false;
             return CommitTrans(ref tsact);
         }
         catch(Exception ex)
