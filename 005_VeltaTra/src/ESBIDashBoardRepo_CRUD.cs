@@ -2309,6 +2309,10 @@ and CharIndex('sys_',dtName) = 0", dtId, m_oDba.DBMSType == DBMSTypes.ACCESS ? "
             for (int m = 0; m < tab.LogicsList.Count; m++)
             {
                 l = tab.LogicsList.Item(m);
+                if (l.SrcTableId_0 == 0 && l.DesTableId_0 == 0)
+                {
+                    continue;
+                }
                 l.SrcTableId = GetNewTableId(l.SrcTableId_0);
                 l.DesTableId = GetNewTableId(l.DesTableId_0);
                 this._SetBO_Logic(l, i);
@@ -2679,7 +2683,7 @@ and CharIndex('sys_',dtName) = 0", dtId, m_oDba.DBMSType == DBMSTypes.ACCESS ? "
         {
             return;
         }
-        if (!table.Update2DB(-1, "ManualId", "ActionAFId"))
+        if (!table.Update2DB(-1, "ManualId", "ActionAFId,DesCId,DesChildCId"))
         {
             this.ThrowError(table.ErrInfo);
         }
@@ -2752,6 +2756,10 @@ and CharIndex('sys_',dtName) = 0", dtId, m_oDba.DBMSType == DBMSTypes.ACCESS ? "
     /// <returns></returns>
     private  int GetNewTableId(int oldId)
     {
+        if (oldId == 0)
+        {
+            return 0;
+        }
         if (this.m_oBITables == null)
         {
             return 0;
