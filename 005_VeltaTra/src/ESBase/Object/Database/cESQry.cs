@@ -218,7 +218,7 @@ namespace ESBase.Object.Database
             {
                 if (f.FldId == fldId)
                 {
-                    fullName = this.Name + "." + f.FldName;
+                    fullName = this.Ds.DtName + "." + f.FldName;
                     dtId = this.Ds.DtId;
                     return;
                 }
