@@ -309,11 +309,10 @@ namespace ESBase.Repository
                     string ff = rs2.get_fieldsText("folderPath") + Path.DirectorySeparatorChar +
                                     rs2.get_fieldsText("RelaFolder") + Path.DirectorySeparatorChar +
                                     rs2.get_fieldsText("PhyFileName");
-                    // The download is saved under the display name f1, without the appended type,
-                    // while fileName may carry the type suffix.
+                    // The download is saved under the same name as fileName, type suffix included.
                     if (!NFSCmd.g_oNFSCmd.Download(rs2.get_fieldsText("Ip"), rs2.get_fieldsInt("Port"),
                                                     rs2.get_fieldsText("WinUser", ""), rs2.get_fieldsText("winUserPwd", ""),
-                                                    ff, m_sWkDir, f1, false, ref iSeq))
+                                                    ff, m_sWkDir, fileName.Substring(m_sWkDir.Length + 1), false, ref iSeq))
                     {
                         this.SetErr(55105, new string[] { NFSCmd.g_oNFSCmd.ErrDesc });
                         return false;
