@@ -193,27 +193,29 @@ public class WebDesignTests : IClassFixture<WebApp>
     }
 
     /// <summary>A workflow drawn in the designer, "Fill" then "Check" with a blue line between them, saved (api/TmpDesign/SaveWorkFlow);
-    /// checkAuth, checkDl and checkNotices are the rights, deadline and notices of "Check" as the designer sends them.</summary>
-    internal static async Task SaveFlow(System.Net.Http.HttpClient c, string rtId, string checkAuth = "{\"Scopes\":[]}", string checkDl = "{}", string checkNotices = "[]")
+    /// checkAuth, checkDl, checkNotices and checkTrans are the rights, deadline, notices and data updates (of a transfer step) of "Check" as the designer sends them.</summary>
+    internal static async Task SaveFlow(System.Net.Http.HttpClient c, string rtId, string checkAuth = "{\"Scopes\":[]}", string checkDl = "{}", string checkNotices = "[]", string checkTrans = "[]")
     {
-        string Task(string name, string shape, CESEnum_wfTaskType type, string auth, string dl, string notices) => $"{{\"TName\":\"{name}\",\"ShapeName\":\"{shape}\",\"TType\":{(int)type}," +
-            $"\"Auth\":{auth},\"Rules\":[],\"DataTrans\":[],\"Flds\":[],\"Notices\":{notices},\"DLType\":{dl}}}";
+        string Task(string name, string shape, CESEnum_wfTaskType type, string auth, string dl, string notices, string trans = "[]") => $"{{\"TName\":\"{name}\",\"ShapeName\":\"{shape}\",\"TType\":{(int)type}," +
+            $"\"Auth\":{auth},\"Rules\":[],\"DataTrans\":{trans},\"Flds\":[],\"Notices\":{notices},\"DLType\":{dl}}}";
         string Shape(string key, int x) => $"{{\"key\":\"{key}\",\"x\":{x},\"y\":10,\"w\":80,\"h\":40,\"lines\":\"r1\"}}";
         var saved = await WebApp.Post(c, "/api/TmpDesign/SaveWorkFlow", ("rtId", rtId), ("pId", "0"),
             ("wfJson", $"{{\"RtId\":\"{rtId}\",\"PName\":\"Orders flow\",\"Links\":[{{\"ShapeName\":\"r1\",\"FromTaskName\":\"Fill\",\"ToTaskName\":\"Check\"}}]}}"),
-            ("wtJson", $"[{Task("Fill", "t1", CESEnum_wfTaskType.startTask, "{\"Scopes\":[]}", "{}", "[]")},{Task("Check", "t2", CESEnum_wfTaskType.normalTask, checkAuth, checkDl, checkNotices)}]"),
+            ("wtJson", $"[{Task("Fill", "t1", CESEnum_wfTaskType.startTask, "{\"Scopes\":[]}", "{}", "[]")},{Task("Check", "t2", checkTrans == "[]" ? CESEnum_wfTaskType.normalTask : CESEnum_wfTaskType.transTask, checkAuth, checkDl, checkNotices, checkTrans)}]"),
             ("graphic", $"{{\"w\":800,\"h\":600,\"shapes\":[{Shape("t1", 10)},{Shape("t2", 200)}],\"lines\":[{{\"key\":\"r1\",\"startKey\":\"t1\",\"endKey\":\"t2\",\"movePoint\":[90,30,200,30],\"lColor\":\"#0000ff\"}}]}}"));
         Assert.True(0 == (int)saved["ret"], saved.ToString());
     }
 
     /// <summary>A workflow saved with an IM notice on "Check" (SaveFlow) is read back (GetWorkFlow) with its tasks, its line and its
-    /// drawing, and the task's notice with the title and text saved.</summary>
+    /// drawing, and the task's notice with the title and text saved, and its data update with its source table and field apart (issue 107).</summary>
     [Fact]
     public async Task AWorkflowSavedIsReadBackWithItsDrawing()
     {
         var c = await _app.LoggedIn();
-        var (rtId, _) = await NewTmp(c, "FlowTpl");
-        await SaveFlow(c, rtId, checkNotices: $"[{{\"NoticeType\":{(int)CESEnum_wftNoticeType.news},\"NoticeTitle\":\"Order to check\",\"NoticeSpec\":\"Please check the order\"}}]");
+        var (rtId, table) = await NewTmp(c, "FlowTpl");
+        string tName = (string)table["name"];
+        await SaveFlow(c, rtId, checkNotices: $"[{{\"NoticeType\":{(int)CESEnum_wftNoticeType.news},\"NoticeTitle\":\"Order to check\",\"NoticeSpec\":\"Please check the order\"}}]",
+            checkTrans: $"[{{\"DtNameFrom\":\"{tName}\",\"RtfNameFrom\":\"Item\",\"DtName\":\"{tName}\",\"RtfNameTo\":\"Qty\"}}]");
         var read = await WebApp.Post(c, "/api/TmpDesign/GetWorkFlow", ("rtId", rtId));
         var wf = read["data"];
         Assert.True(wf?["oGraphic"]?.HasValues == true, read.ToString());
@@ -223,6 +225,12 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal("Fill Check", (string)wf["wfInDb"]["links"].Single()["fromTaskName"] + " " + wf["wfInDb"]["links"].Single()["toTaskName"]);
         var news = wf["wfInDb"]["tasks"].Single(t => (string)t["tName"] == "Check")["notices"].Single();
         Assert.Equal(("Order to check", "Please check the order"), ((string)news["noticeTitle"], (string)news["noticeSpec"]));
+        var tran = wf["wfInDb"]["tasks"].Single(t => (string)t["tName"] == "Check")["dataTrans"].Single();
+        Assert.Equal((tName, "Item"), ((string)tran["dtNameFrom"], (string)tran["rtfNameFrom"]));
+        var (to, _) = await NewTmp(c, "FlowTo");
+        var copy = await WebApp.Post(c, "/api/TmpDesign/CopyWorkFlow", ("rtId", to), ("cpyRtId", rtId));
+        tran = copy["data"]["wfCpy"]["tasks"].Single(t => (string)t["tName"] == "Check")["dataTrans"].Single();
+        Assert.Equal((tName, "Item"), ((string)tran["dtNameFrom"], (string)tran["rtfNameFrom"]));
     }
 
     /// <summary>A workflow copied (api/TmpDesign/CopyWorkFlow) into a template that has none yet gives the copy, of the source's name,

@@ -1000,6 +1000,8 @@ namespace ESBaseComm
                     dataTran.RtfIdTo = Pubfunc.getNodeAttr(elem, "rtfIdTo", 0);
                 }
                 Pubfunc.SplitStr(dataTran.RtfNameFrom,".",ref tabName,ref  fldName);
+                dataTran.DtNameFrom = tabName;
+                dataTran.RtfNameFrom = fldName;
                 rtf = rtts.FindFld(tabName,fldName);
                 // Entries whose source field no longer resolves are skipped.
                 if (rtf == null)

@@ -278,6 +278,7 @@ namespace EsWeb.Models
                 CESType_wftDataTran dataT = new CESType_wftDataTran();
 
                 dataT.RtfNameFrom = dataF.RtfNameFrom;
+                dataT.DtNameFrom = dataF.DtNameFrom;
                 dataT.RtfIdFrom = dataF.RtfIdFrom;
                 dataT.DtName = dataF.DtName;
                 dataT.RtfNameTo = dataF.RtfNameTo;
