@@ -100,8 +100,8 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal(rtId, (string)all["menus"][0]["children"].Single(m => (string)m["name"] == "DgnCls")["children"].Single()["id"]);
     }
 
-    /// <summary>A class's name (api/Module/SaveClass) is refused for a second class at the top level as under a parent, and a class
-    /// deleted (DeleteClass) is gone (GetClass).</summary>
+    /// <summary>A class's name (api/Module/SaveClass) is refused for a second class at the top level as under a parent, a class
+    /// renamed keeps its creation time (issue 107), and a class deleted (DeleteClass) is gone (GetClass).</summary>
     [Fact]
     public async Task AClassNameIsUniqueAtTheTopAndAClassDeletedIsGone()
     {
@@ -109,6 +109,11 @@ public class WebDesignTests : IClassFixture<WebApp>
         Task<JObject> Save(string name, string parent) => WebApp.Post(c, "/api/Module/SaveClass", ("name", name), ("parent", parent));
         string top = (string)(await Save("Regions", "0"))["data"]["id"], north = (string)(await Save("North", top))["data"]["id"];
         Assert.Equal((-1, -1), ((int)(await Save("Regions", "0"))["ret"], (int)(await Save("North", top))["ret"]));
+        // The program reads the time to the millisecond, and writes it back so.
+        string creTime = $"select to_char(CreTime, 'YYYY-MM-DD HH24:MI:SS.MS') from esapp1.ES_TmpClass where ClassId = {north}";
+        var cre = TestDb.Scalar("es_web", creTime);
+        Assert.Equal(0, (int)(await WebApp.Post(c, "/api/Module/SaveClass", ("name", "North1"), ("parent", top), ("id", north)))["ret"]);
+        Assert.Equal(cre, TestDb.Scalar("es_web", creTime));
         foreach (string id in new[] { north, top })
         {
             var deleted = await WebApp.Post(c, "/api/Module/DeleteClass", ("id", id));

@@ -69,9 +69,9 @@ namespace ESBaseII
             MainTable.SetFldValue("FullName", x.FullName, index);
             MainTable.SetFldValue("CreUId", x.CreUid, index);
             MainTable.SetFldValue("CreUName", x.CreUName, index);
-            // Creation time takes the database clock when ExistsInDB is set and the value carried
+            // Creation time takes the database clock for a new class and keeps the value carried
             // by the object otherwise; UpdTime below always takes the current time.
-            if (x.ExistsInDB)
+            if (!x.ExistsInDB)
                 MainTable.SetFldValueCurrentTime("CreTime", index);
             else
                 MainTable.SetFldValue("CreTime", x.CreTime, index);
@@ -219,10 +219,10 @@ namespace ESBaseII
             // This finds the stored class whose FullName is the longest prefix of the requested
             // path, ordered by Level and then by length, taking only the first row. For "A,B,C"
             // with only "A,B" stored, that class is the best match.
-            string sql = "select {2} * from ES_v_TmpClass where ? like FullName+'%' ESCAPE ''''  order by {0} desc, {1} desc {3}";
+            string sql = "select {2} * from ES_v_TmpClass where ?+',' like FullName+',%' ESCAPE ''''  order by {0} desc, {1} desc {3}";
             if (DBMSType2 != DBMSTypes.SQLServer)
-                sql = "select {2} * from ES_v_TmpClass where ? like CONCAT(FullName,'%') ESCAPE ''''  order by {0} desc, {1} desc {3}";
-            sql = string.Format(sql, SqlHelper.AddSquareBrackets("Level", DBMSType2), DBMSType2 == DBMSTypes.PostgreSQL || DBMSType2 == DBMSTypes.MySQL ? "length(FullName)" : "len(FullName)", DBMSType2 != DBMSTypes.MySQL ? "top 1" : "", DBMSType2 == DBMSTypes.MySQL ? "limit 1" : "");
+                sql = "select {2} * from ES_v_TmpClass where CONCAT(?,',') like CONCAT(FullName,',%') ESCAPE ''''  order by {0} desc, {1} desc {3}";
+            sql = string.Format(sql, SqlHelper.AddSquareBrackets("Level", DBMSType2), DBMSType2 == DBMSTypes.PostgreSQL || DBMSType2 == DBMSTypes.MySQL ? "length(FullName)" : "len(FullName)", DBMSType2 != DBMSTypes.MySQL && DBMSType2 != DBMSTypes.PostgreSQL ? "top 1" : "", DBMSType2 == DBMSTypes.MySQL || DBMSType2 == DBMSTypes.PostgreSQL ? "limit 1" : "");
             IESRecordset recordset = m_oDba.ExecQuery(sql, Params);
             string bestMatchFullName = "";
             int bestMatchClassId = 0;
