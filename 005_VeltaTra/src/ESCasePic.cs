@@ -303,6 +303,7 @@ public class ESCasePic : BOSet1
             while (!rs.eof)
             {
                 LocalFileName = "";
+                bIsNull = false;
                 thumbnailpath = "";
                 fileType = "";
                 fileName = "";
@@ -1742,7 +1743,7 @@ public class ESCasePic : BOSet1
             while (!rs.eof)
             {
                 string no = rs.get_fieldsText("PicNo");
-                rst.Remove(no);
+                rst.RemoveAll(x => x == no);
                 rs.MoveNext();
             }
             rs.Close();
@@ -1756,7 +1757,7 @@ public class ESCasePic : BOSet1
             while (!rs.eof)
             {
                 string no = rs.get_fieldsText("LinkNo");
-                rst.Remove(no);
+                rst.RemoveAll(x => x == no);
                 rs.MoveNext();
             }
             rs.Close();
@@ -2112,10 +2113,12 @@ public class ESCasePic : BOSet1
                 rs = this.m_oDba.ExecQuery(sql);
                 bool bIsNull = false;
                 string LocalFileName = "", fileType = "", dispName = "";
+                var outDir = string.IsNullOrEmpty(localPath) ? DBHelper.GetKKWkDir(m_oConnState, kk) : localPath;
 
                 for (int i = 0; i < rs.rowCount; i++)
                 {
-                    this._WriteFileToLocal(rs, ref bIsNull, ref fileType, ref LocalFileName, ref localPath, ref dispName, true, true, false);
+                    var filePath = outDir;
+                    this._WriteFileToLocal(rs, ref bIsNull, ref fileType, ref LocalFileName, ref filePath, ref dispName, true, true, false);
                     rs.MoveNext();
                 }
 
@@ -2664,12 +2667,14 @@ public class ESCasePic : BOSet1
     public void SaveRcFile_(string rtId, string rcId, string fileName)
     {
         var b = false;
-        this.BeginTrans(ref b);
         //删除原有关联文件
         if (string.IsNullOrEmpty(fileName))
         {
             return;
         }
+        this.BeginTrans(ref b);
+        try
+        {
 
         var t = this.SubTable("ES_RcAdd");
         t.SetFilter("RcId", rcId);
@@ -2725,6 +2730,16 @@ public class ESCasePic : BOSet1
         }
 
         this.CommitTrans(ref b);
+        }
+        catch
+        {
+            this.RollbackTrans(ref b);
+            throw;
+        }
+        finally
+        {
+            this.EndTrans(b);
+        }
     }
 
     #region 提交前检查是否合法
@@ -3882,9 +3897,14 @@ public class ESCasePic : BOSet1
 
         int saveInto = 0;
         string relaFolder = "", phyFileName = "";
+        var delRcIds = new List<string>();
         foreach (var info in infos)
         {
-            this._DelPic(CESEnum_PicOrLink.ePic, info.rcId);
+            if (!delRcIds.Contains(info.rcId))
+            {
+                delRcIds.Add(info.rcId);
+                this._DelPic(CESEnum_PicOrLink.ePic, info.rcId);
+            }
             if (File.Exists(info.sourcePath))
             {
                 this._InsPic2DB(CESEnum_PicOrLink.ePic, info.rcId, info.no, "", info.isNew, info.fileType, info.sourcePath, info.rtfId, info.sh, info.r, info.c,
@@ -3976,12 +3996,12 @@ public class ESCasePic : BOSet1
 
                 var relaFolder = t.GetFldText("RelaFolder");
                 var fileName = t.GetFldText("PhyFileName");
-                var tempFolderPath = this.m_oDftFolder.Path;
+                var tempFolderPath = t.GetFldText("FolderPath");
                 var tempPath = Extensions.PathCombine(tempFolderPath, relaFolder, fileName);
 
                 int prog = 0;
 
-                if (!this.m_oNFSCmd.Upload(this.m_oDftFolder.ip, this.m_oDftFolder.port, this.m_oDftFolder.winUser, this.m_oDftFolder.winUserPwd,
+                if (!this.m_oNFSCmd.Upload(t.GetFldText("Ip"), t.GetFldValue<int>("Port"), t.GetFldText("WinUser"), t.GetFldText("WinUserPwd"),
                         filePath, tempPath, false, ref prog))
                 {
                     this.ThrowError("(" + this.m_oNFSCmd.ErrNumber.ToString() + ")" + this.m_oNFSCmd.ErrDesc);
