@@ -154,8 +154,10 @@ namespace ESCore.BO.DocEdit
                     cESParams oT2 = new cESParams();
                     SetCol(ref oT2, "RcId", rcid);
                     IESRecordset oRst2 = m_oDba.SelectTable("ES_ShareDocState", "OpenBy,OpenByName,SesId,OpenTime", oT2);
-                    // This reads before the delete below, so the holder found may be one of the
-                    // sessions being released.
+                    // This reads before the delete below, so rows of the sessions being released
+                    // are passed over.
+                    while (!oRst2.eof && f_itemExists(oRst2.get_fieldsText("SesId"), sesIds))
+                        oRst2.MoveNext();
                     if (!oRst2.eof)
                     {
                         ESShareDocState ss = new ESShareDocState()
