@@ -141,10 +141,11 @@ namespace ESCore.BO.ES
                     return null;
                 }
 
-                // The using statement disposes the stream as soon as the method returns, while the
-                // returned Bitmap still depends on it.
+                // The using statements dispose the stream as soon as the method returns, so the
+                // returned Bitmap is a copy that does not depend on it.
                 using var ms = new MemoryStream(Convert.FromBase64String(s));
-                return new Bitmap(ms);
+                using var tmp = new Bitmap(ms);
+                return new Bitmap(tmp);
             }
             catch { }
             return null;
