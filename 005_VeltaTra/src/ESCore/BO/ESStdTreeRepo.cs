@@ -696,9 +696,8 @@ namespace ESCore.BO
 					return _Delete2Return;
 				}
 				bool _tempVal = CommitTrans(ref _bInTrans);
-				// true is returned once commit has been called, even when the commit reports
-				// failure.
-				_Delete2Return = true;
+				// The result of the commit is returned.
+				_Delete2Return = _tempVal;
 				if (_tempVal)
 				{
 					LogAction((int) ErrCode.del_logFunc, GetErrMsg((int) ErrCode.del_logDesc, ""));
