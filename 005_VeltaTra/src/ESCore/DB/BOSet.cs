@@ -453,6 +453,10 @@ namespace ESCore.DB
                             break;
                         }
                     }
+                    if (!m_lRelations.Contains(rela))
+                    {
+                        m_lRelations.Add(rela);
+                    }
                 }
             }
             if (!m_hFk.ContainsKey(subTable))
@@ -1126,8 +1130,11 @@ namespace ESCore.DB
                 }
                 if (hasBatchQry)
                 {
-                    // Unlike GetOne, a failed batch here is not checked.
-                    m_oDba.ExecQueryBatch();
+                    // As in GetOne, a failed batch is reported as an error.
+                    if (!m_oDba.ExecQueryBatch())
+                    {
+                        throw new ESDBException(m_oDba.errDescription);
+                    }
                     if (m_oDba.rsListLengh > 0)
                     {
                         BOTable subTable;
