@@ -390,6 +390,7 @@ namespace ESCore
         {
             try
             {
+                this.ClearValuesAndFilter();
                 BOTable subTable = this.SubTable("ES_AFPlan");
                
                 
