@@ -662,10 +662,16 @@ namespace ESCore
                 BOTable tab = this.SubTable("ES_RtfLink");
                 tab.ClearFilter();
                 tab.SetFilter("RtfId", x.Id);
-                tab.Delete(true);
+                if (!tab.Delete(true))
+                {
+                    ThrowError(tab.ErrInfo);
+                }
                 tab.ClearFilter();
                 this._SetBO_Link(x);
-                tab.Add2DB();
+                if (!tab.Add2DB())
+                {
+                    ThrowError(tab.ErrInfo);
+                }
 
                 return this.CommitTrans(ref startTrans);
             }
