@@ -298,12 +298,21 @@ namespace ESCore
             ESDBIndexs idxs = this._GetList();
             if (idxs.Count == 0)
                 return;
+            ClearValuesAndFilter();
+            MainTable.SetFilter(ID.IdxId.ToString(), idxs.Item(0).Id, "in");
+            for (int i = 1; i < idxs.Count; i++)
+                MainTable.AddValue2Filter(ID.IdxId.ToString(), idxs.Item(i).Id);
+            if (!GetList(true))
+                ThrowError(this.ErrInfo);
+            idxs = this._GetList();
             foreach (ESDBIndex x in idxs)
             {
                 x.RemoveFldId_(fldId);
                 if (x.IsUnique)
                     x.IsUnique = false;
-                if (!this.UpdIndex(x))
+                x.IsChange = true;
+                ESDBIndex y = x;
+                if (!this.Save(ref y, false))
                     this.ThrowError(this.ErrInfo);
             }
         }
