@@ -357,6 +357,7 @@ namespace ESCore
 
             XmlElement para = (XmlElement)root.SelectSingleNode("para")!;
             string sMt = Pubfunc.getNodeAttr(para, "mt", "");
+            string sMtOld = sMt;
             string sPk = Pubfunc.getNodeAttr(para, "pk", "");
             string sTp = Pubfunc.getNodeAttr(para, "tp", "");
             // pk and tp are parallel comma lists; tp must have at least as many items as pk and
@@ -427,8 +428,8 @@ namespace ESCore
                             // Each pair needs a colon; an item without one throws on index 1.
                             s = arrItem[1];
                             // sMt may already hold the new name here, so pk matches use the
-                            // renamed main table.
-                            if (arrItem[0] == sMt + "." + Pubfunc.getNodeAttr(xmlJoin, "pk", ""))
+                            // original main-table name.
+                            if (arrItem[0] == sMtOld + "." + Pubfunc.getNodeAttr(xmlJoin, "pk", ""))
                             {
                                 xmlJoin.SetAttribute("pk", s);
                             }
