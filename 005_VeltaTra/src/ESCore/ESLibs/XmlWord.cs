@@ -1200,7 +1200,11 @@ namespace ESCore.ESLibs
                 {
                     tabStyle = CESEnum_TabStyle.byCol;
                 }
-                maps.Add(dc.ColumnName, MakeXmlNodeByMark(cstES_Prefix + dc.ColumnName));
+                XmlNode markNode = MakeXmlNodeByMark(cstES_Prefix + dc.ColumnName);
+                if (markNode != null)
+                {
+                    maps.Add(dc.ColumnName, markNode);
+                }
             }
             // Column expansion adds one w:tc per row. The 63 limit guards the per-table column
             // count.
@@ -1209,7 +1213,7 @@ namespace ESCore.ESLibs
                 throw new System.Exception(ResourceExternal.Name(53144));
             }
             // A single row is filled in place with no table expansion.
-            if (dt.Rows.Count == 1)
+            if (dt.Rows.Count == 1 || maps.Count == 0)
             {
                 tabStyle = CESEnum_TabStyle.simple;
             }
@@ -1762,7 +1766,7 @@ namespace ESCore.ESLibs
                     ArrayList l = fs[f] as ArrayList;
                     // Columns may hold lists of different lengths. Rows are created on demand, so
                     // the row count is the longest list.
-                    for (int i = 0; i < (isForm1 ? 1 : l.Count); i++)
+                    for (int i = 0; i < (isForm1 ? Math.Min(1, l.Count) : l.Count); i++)
                     {
                         if (d.Rows.Count < i + 1)
                         {
@@ -2183,11 +2187,11 @@ namespace ESCore.ESLibs
             if (ext == CESEnum_ExportFileType.PdfOnly || ext == CESEnum_ExportFileType.All)
             {
                 string pdfPath = Path.GetDirectoryName(outPath) + Path.DirectorySeparatorChar + Path.GetFileNameWithoutExtension(outPath) + ".pdf";
-                // If PDF conversion fails, the intermediate document is deleted and -2 is
-                // returned. A failed docx conversion returns -1.
+                // If PDF conversion fails, -2 is returned; the intermediate document is deleted only
+                // when the PDF alone was asked for. A failed docx conversion returns -1.
                 if (!WordToPdf(outPath2, pdfPath))
                 {
-                    if (File.Exists(outPath2))
+                    if (ext == CESEnum_ExportFileType.PdfOnly && File.Exists(outPath2))
                     {
                         File.Delete(outPath2);
                     }
@@ -2654,7 +2658,7 @@ namespace ESCore.ESLibs
             AppendChild(ext1, "a14:useLocalDpi", "http://schemas.microsoft.com/office/drawing/2010/main", new Dictionary<string, string>() { 
                 {"val","0"}
             });
-            XmlNode stretch = AppendChild(blip, "a:stretch");
+            XmlNode stretch = AppendChild(blipFill, "a:stretch");
             AppendChild(stretch, "a:fillRect");
             XmlNode spPr = AppendChild(pic, "pic:spPr");
             XmlNode xfrm = AppendChild(spPr, "a:xfrm");
