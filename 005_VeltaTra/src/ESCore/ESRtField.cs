@@ -755,8 +755,9 @@ public class ESRtField : BOItem
             // FldStd node.
             if (!string.IsNullOrEmpty(fldStd.StdXml_))
             {
-                xml.LoadXml(fldStd.StdXml_);
-                stdNode.AppendChild(xml.DocumentElement);
+                var stdDoc = new XmlDocument();
+                stdDoc.LoadXml(fldStd.StdXml_);
+                stdNode.AppendChild(xml.ImportNode(stdDoc.DocumentElement, true));
             }
         }
 
@@ -841,6 +842,7 @@ public class ESRtField : BOItem
         ScopeOfFpMatch = (CESEnum_ScopeOfFpMatch)Pubfunc.getNodeAttr(fldNode, "ScopeOfFpMatch", 0);
         FldMeanForFpMatch = (CESEnum_FldMeanForFpMatch)Pubfunc.getNodeAttr(fldNode, "FldMeanForFpMatch", 0);
         FpTmpSource = Pubfunc.getNodeAttr(fldNode, "FpTmpSource", 0);
+        FpTmpTableName = Pubfunc.getNodeAttr(fldNode, "FpTmpTable", "");
         FpTmpFldName = Pubfunc.getNodeAttr(fldNode, "FpTmpFld", "");
         ShowFldName = Pubfunc.getNodeAttr(fldNode, "ShowFld", "");
         FldSpecial = Pubfunc.getNodeAttr(fldNode, "FldSpecial", 0) == 1;
