@@ -69,10 +69,15 @@ namespace ESCore
                 // Rows are staged before the transaction, then the existing rows matching the
                 // filter are deleted and the staged rows are added, so the save replaces the whole
                 // set.
+                if (!byUser && !byRole)
+                {
+                    this.SetErr("Error in ESUserRoles.Save: byUser or byRole must be set.");
+                    return false;
+                }
                 _SetBO(xs);
                 BeginTrans(ref existTransation);
                 MainTable.ClearFilter();
-                // If neither byUser nor byRole is set, no filter is applied before the delete.
+                // byUser filters the delete by UserId, byRole by RoleId.
                 if (byUser)
                 {
                     MainTable.SetFilter("UserId", id);
