@@ -207,10 +207,9 @@ public class MbRangeRepository : BOSet
         // All items for the scenario are read in one query by a comma-joined id list rather than
         // once per range. The items are then split per range in memory.
         List<MbRangeItem> itemList = m_oMbRangeItemRep.GetAll(string.Join(",", rangeIds));
-        // When there are no items for any range in the scenario, this overload returns an empty
-        // list even though range rows exist. The string-id overload below instead returns ranges
-        // with empty item lists.
-        if (itemList.Count > 0)
+        // When there are no items for any range in the scenario, the ranges are still returned,
+        // each with an empty item list, as in the string-id overload below.
+        if (rangeIds.Count > 0)
         {
             for (int i = 0; i < MainTable.RecordNum; i++)
             {
@@ -700,7 +699,7 @@ public class MbRangeRepository : BOSet
     {
         try
         {
-            // This overload skips scenario ranges when their items are all missing, as noted above
+            // Scenario ranges are included even when their items are all missing, as noted above
             // GetAll(int scenarioId).
             var items = GetAll(scenarioId);
             if(items.Count == 0)
