@@ -313,12 +313,15 @@ public class cMenuRepo : BOSet
             while (!rs.eof)
             {
                 objId = rs.get_fieldsInt("ObjId");
-                // The key built here must match the key cMenus.Add builds. Here "V" items get no
-                // prefix, while Add prefixes them. So a duplicate view is not caught by
-                // ContainsKey, and adding it again depends on what BOList does.
+                // The key built here must match the key cMenus.Add builds, so "M" and "V" items get
+                // the same prefix here as in Add.
                 if (rs.get_fieldsText("ItmType") == "M")
                 {
                     itemId = "M" + rs.get_fieldsText("Id");
+                }
+                else if (rs.get_fieldsText("ItmType") == "V")
+                {
+                    itemId = "V" + rs.get_fieldsText("Id");
                 }
                 else
                 {
@@ -404,7 +407,7 @@ public class cMenuRepo : BOSet
             item.Path = myTable.GetFldValue<string>("Path", i);
             if (userId == 0)
             {
-                if(!Instance.ContainsKey(item.Id))
+                if(!Instance.ContainsKey(item.ItmType == "M" || item.ItmType == "V" ? item.ItmType + item.Id : item.Id))
                 {
                     Instance.Add(item);
                 }
