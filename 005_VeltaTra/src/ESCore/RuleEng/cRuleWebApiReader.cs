@@ -815,21 +815,21 @@ namespace ESCore.RuleEng
 
             if (coHaving.Count > 0)
             {
-                sSql = $"{sSql} having {Set2String_(coHaving, ",")}";
+                sSql = $"{sSql} having {Set2String_(coHaving, " and ")}";
             }
 
             //如果没有匹配到记录，填入空行。改成这样：select a.*,nvl(b.rn,0) as b.rn from ([原始语句]) a left outer join DT b on a.匹配字段=b.匹配字段
             _getSql_fillNotMatched(ref sSql, ref coOrderBy);
 
+            if (coOrderBy.Count > 0)
+            {
+                sSql = $"{sSql} order by {Set2String_(coOrderBy, ",")}";
+            }
+
             if (TopN > 0 && dbms == CLDBCommon.DBMSTypes.msSqlViaDAO)
             {
                 //不使用TOP的数据库，改用limit限定返回记录数。
                 sSql = $"{sSql} limit {TopN}";
-            }
-
-            if (coOrderBy.Count > 0)
-            {
-                sSql = $"{sSql} order by {Set2String_(coOrderBy, ",")}";
             }
 
             finalSql = sSql;
