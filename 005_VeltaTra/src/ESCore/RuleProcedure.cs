@@ -961,7 +961,7 @@ namespace ESCore
                 }
                 if (coHaving.Count > 0)
                 {
-                    sName = sName + " having " + Set2String_(coHaving, ",");
+                    sName = sName + " having " + Set2String_(coHaving, " and ");
                 }
                 // Must run after WHERE, GROUP BY and HAVING are complete, because the whole
                 // statement becomes a derived table.
