@@ -212,9 +212,9 @@ using CLDBCommon;
                 sql = string.Format(sql,
                     tmf_save, 
                     fldModel, 
-                    ((!allRows && m_oDba.DBMSType != DBMSTypes.Gauss) ? " top " + pageSize.ToString() : ""),
+                    ((!allRows && m_oDba.DBMSType != DBMSTypes.Gauss && m_oDba.DBMSType != DBMSTypes.MySQL) ? " top " + pageSize.ToString() : ""),
                     tmf,
-                    ((!allRows && m_oDba.DBMSType == DBMSTypes.Gauss) ? " limit " + pageSize.ToString() : ""));
+                    ((!allRows && (m_oDba.DBMSType == DBMSTypes.Gauss || m_oDba.DBMSType == DBMSTypes.MySQL)) ? " limit " + pageSize.ToString() : ""));
                 m_oDba.ExecSql(ref sql, parasql);
 
                 string ser_r = "";
@@ -392,6 +392,8 @@ using CLDBCommon;
                     //横向子表
                     if (childrt.Style == CESEnum_TabStyle.cross)
                     {
+                        flds_h_tmp = ""; flds_w_tmp = ""; flds_h = ""; flds_w = "";
+                        fldmodel_h = ""; fldmodel_w = ""; fldmap_h = ""; fldmap_w = "";
                         foreach (ESRtField curField in childrt.Fields)
                         {
                             if (curField.HeadMark == 1)//横向子表的横向字段
@@ -629,6 +631,12 @@ using CLDBCommon;
                     }
 
                     bc = CommitTrans(ref Transed);
+
+                    if (bc)
+                    {
+                        Pubfunc.f_appItemToList(tmpwiIds, ref wiIds, ",", false);
+                        Pubfunc.f_appItemToList(tmprcIds, ref rcIds, ",", false);
+                    }
 
                     if (m_iNotifyImServer != CESEnum_IMesop.None)
                     {
