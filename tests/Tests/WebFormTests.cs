@@ -503,10 +503,41 @@ public class WebWordTests : IClassFixture<WebApp>
         Assert.Contains("Customer Acme", await Text(c, (string)byRc["data"]["token"]));
     }
 
+    /// <summary>Two cases of a template exported by record at once (ExportWordByRcAsync) give a file each, each with its own
+    /// values.</summary>
+    [Fact]
+    public async Task TwoCasesExportedByRecordGiveAFileEachWithItsValues()
+    {
+        var c = await _app.LoggedIn();
+        string rtId = await Designed(c, "Text51", "W2", "Letters", "Customer {Name}", "Letters");
+        string rttId = TestDb.Scalar("es_web", $"select RttId from esapp1.ES_Rtts where RtId = '{rtId}'").ToString();
+        var made = await WebApp.Post(c, "/api/TmpDesign/CreateTable", ("RttId", rttId));
+        Assert.True(0 == (int)made["ret"], made.ToString());
+        foreach (string name in new[] { "Acme", "Bolt" })
+        {
+            var word = await WebApp.Post(c, "/api/Form/ExportWord", ("rtId", rtId), ("stds[0].Name", "Name"), ("stds[0].Value", name));
+            Assert.True(0 == (int)word["ret"], word.ToString());
+        }
+        string[] rcIds = TestDb.Scalar("es_web", $"select string_agg(RcId, ',' order by RcId) from esapp1.ES_RepCase where RtId = '{rtId}'").ToString().Split(',');
+        var byRc = await WebApp.Post(c, "/api/Form/ExportWordByRcAsync", ("rtId", rtId), ("rcIds[0]", rcIds[0]), ("rcIds[1]", rcIds[1]));
+        Assert.True(0 == (int)byRc["ret"], byRc.ToString());
+        using var zip = new System.IO.Compression.ZipArchive(await WebFormTests.Exported(c, (string)byRc["data"]["token"]));
+        string[] texts = zip.Entries.Select(e =>
+        {
+            var ms = new System.IO.MemoryStream();
+            using (var s = e.Open()) s.CopyTo(ms);
+            ms.Position = 0;
+            return string.Join("\n", new NPOI.XWPF.UserModel.XWPFDocument(ms).Paragraphs.Select(p => p.Text));
+        }).OrderBy(t => t).ToArray();
+        Assert.Equal(2, texts.Length);
+        Assert.Contains("Customer Acme", texts[0]);
+        Assert.Contains("Customer Bolt", texts[1]);
+    }
+
     /// <summary>A .docx Word template of one paragraph designed through the web: a string data type dom (api/Component/SaveDataType)
     /// for the tags of its text, the file uploaded (api/File/Upload), its tags found (api/Module/FindWordTbls) and saved (SaveWordTmp) as
-    /// the one table of the template; its rtId.</summary>
-    internal static async Task<string> Designed(HttpClient c, string dom, string no, string name, string text)
+    /// the one table of the template (named tbl if given); its rtId.</summary>
+    internal static async Task<string> Designed(HttpClient c, string dom, string no, string name, string text, string tbl = null)
     {
         var made = await WebApp.Post(c, "/api/Component/SaveDataType", ("id", "0"), ("name", dom), ("baseType", ((int)CESEnum_BaseType.esBaseTypeString).ToString()),
             ("dataLen", "50"), ("ignoreChar", ""), ("dataDec", "0"), ("matchPattern", ""), ("fileSizeLimit", ""), ("fileExt", ""), ("timeFmt", "0"), ("description", ""), ("otherCanDesign", "true"), ("autoCompress", "false"));
@@ -524,7 +555,7 @@ public class WebWordTests : IClassFixture<WebApp>
         var t = tbls["data"]["tbls"][0];
         string type = (string)tbls["data"]["doms"].Single(d => (string)d["name"] == dom)["id"];
         var saved = await WebApp.Post(c, "/api/Module/SaveWordTmp", new[] { ("rtId", ""), ("no", no), ("name", name), ("parent", "0"), ("filekey", key), ("mm", "false"), ("r", "0"),
-            ("c", "0"), ("fileFormat", "0"), ("tbls[0].Name", (string)t["name"]), ("tbls[0].Style", (string)t["style"]) }
+            ("c", "0"), ("fileFormat", "0"), ("tbls[0].Name", tbl ?? (string)t["name"]), ("tbls[0].Style", (string)t["style"]) }
             .Concat(t["flds"].SelectMany((f, i) => new[] { ($"tbls[0].Flds[{i}].Name", (string)f["name"]), ($"tbls[0].Flds[{i}].Type", type) })).ToArray());
         Assert.True(0 == (int)saved["ret"], saved.ToString());
         return (string)saved["data"]["rtId"];

@@ -583,11 +583,6 @@ using System.Web;
                 //刷新临时表
                 m_oSqliteDB.CreateLocalTable_();
                 IDBAccessor dba = new IDBAccessor();
-                if (!rtTableRepo.GetRtData(ref dba, tmpWord.RtId, tabs, false, rcIds))
-                {
-                    SetErr(rtTableRepo.ErrInfo);
-                    return false;
-                }
 
                 //1.2、create datatables
                 //为转换成每个datatable所需要的数据，准备的中间数据结构对象
@@ -601,6 +596,11 @@ using System.Web;
                 // files already written stay on disk.
                 foreach (var rcId in rcIds.Split(','))
                 {
+                    if (!rtTableRepo.GetRtData(ref dba, tmpWord.RtId, tabs, false, rcId))
+                    {
+                        SetErr(rtTableRepo.ErrInfo);
+                        return false;
+                    }
                     data = CreateWordByRc_MakeData(rcId, tabs, dba);
                     //文件名的生成
                     newFileName = tmpWord.MakeFileName(CESEnum_TmpWordNamingRule.reCreate, data, rcId, tabs) +  "." + ext;
@@ -1118,9 +1118,15 @@ using System.Web;
 
                     // Only the picture field is written, keyed by the RtId/RcId system fields
                     // selected above.
-                    bo.Update2DB(-1, selFlds, fld);
+                    if (!bo.Update2DB(-1, selFlds, fld))
+                    {
+                        ThrowError(bo.ErrInfo);
+                    }
 
-                    CommitTrans(ref trans);
+                    if (!CommitTrans(ref trans))
+                    {
+                        throw new Exception(ErrInfo.ErrDescription);
+                    }
 
                     // Re-query after commit: rows already converted have dropped out of the "P%"
                     // filter, so this returns the next batch of up to 100 rows, or none when done.
