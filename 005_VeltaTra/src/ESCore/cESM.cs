@@ -233,9 +233,8 @@ using SpireHelper;
                 kk = oNewForm.kk;
                 if (hasInitData)
                 {
-                    // tmpFrom still refers to the last group visited earlier, not to oNewForm, so
-                    // every group passes that same filler id here.
-                    case_initData_fill(destTabType, kk, tmpFrom.fillerId, m_oFillProp.fldsHasAuth, m_oConnState.loginInfo.sesId, newRcid, ref tmpStr, newWiId, FldInitOnNewCase);
+                    // Each group passes its own filler id here.
+                    case_initData_fill(destTabType, kk, oNewForm.fillerId, m_oFillProp.fldsHasAuth, m_oConnState.loginInfo.sesId, newRcid, ref tmpStr, newWiId, FldInitOnNewCase);
                 }
 
                 // The one result object is reused for every group, so it is cleared before each
