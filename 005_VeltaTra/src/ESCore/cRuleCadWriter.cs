@@ -416,7 +416,7 @@ namespace ESCore
             }
             if (coHaving.Count > 0)
             {
-                strSql = strSql + " having " + Set2String_(coHaving);
+                strSql = strSql + " having " + Set2String_(coHaving, " and ");
             }
             if (oOrders.Count > 0)
             {
