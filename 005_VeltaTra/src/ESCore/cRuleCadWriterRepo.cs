@@ -346,7 +346,10 @@ namespace ESCore
 
                 BeginTrans(ref lDBTrans);
                 //  delete data, if table has foregin key with cascade delete, will delete record related
-                Delete(true);
+                if (!Delete(true))
+                {
+                    return false;
+                }
 
                 // write to ES_Log
                 LogAction((int)Enum_DispName.ES_Prompt_DeleteRule, GetErrMsg((int)Enum_DispName.ES_Result_DeleteRule_Success, new string[] { ruleId }),
