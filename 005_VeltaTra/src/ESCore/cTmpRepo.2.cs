@@ -404,12 +404,12 @@ using SpireHelper;
                     }
                     // A token is split at its first dot into table and field parts.
                     secondIndex = formula.IndexOf('.');
-                    tableClmn = formula.Substring(0, secondIndex);
-                    fldClmn = formula.Substring(secondIndex + 1);
+                    tableClmn = secondIndex < 0 ? formula : formula.Substring(0, secondIndex);
+                    fldClmn = secondIndex < 0 ? "" : formula.Substring(secondIndex + 1);
                     // A table part like "T12" is numeric after its first character and is taken as
                     // already id-based. Anything else is looked up by name. Example:
                     // "<Orders.Amount>", with table id 3 and field id 7, becomes "<T3.F7>".
-                    if (!Pubfunc.IsNumeric(tableClmn.Substring(1)))
+                    if (secondIndex < 0 || !Pubfunc.IsNumeric(tableClmn.Substring(1)))
                     {
                         ESRtField fld = tables.FindFld(tableClmn, fldClmn);
                         if (fld != null)
