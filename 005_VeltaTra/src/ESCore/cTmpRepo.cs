@@ -877,7 +877,10 @@ using CLDBCommon;
                 // file stays in the work directory.
                 if (getFile)
                 {
-                    _GetTmpFile(rtId, ref fileName, workDir, _FileExt((CESEnum_fileFormat)fileFormat));
+                    if (!_GetTmpFile(rtId, ref fileName, workDir, _FileExt((CESEnum_fileFormat)fileFormat)))
+                    {
+                        return false;
+                    }
                 }
 
 
