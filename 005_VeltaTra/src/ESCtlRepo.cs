@@ -133,7 +133,7 @@ public class Ad
                 clsName = clsName.substring(1);
                 var arr = el.className.split("" "");
                 var cls = """";
-                for (i = 0; i < arr.length; i++) {
+                for (var i = 0; i < arr.length; i++) {
                     if (arr[i] && arr[i] == clsName) return true;
                 }
                 return false;
@@ -188,6 +188,7 @@ public class Ad
                 changePage(true);
                 timer = setTimeout(func, 3000);
             };
+            timer = setTimeout(func, 3000);
             var el = getbycls("".carousel"");
             el.onmouseover = function () {
                 stop = true;
