@@ -67,7 +67,7 @@ public partial class ESCustomFormat
 				DateTime dtValue = DateTime.Parse(txt);
 				// Order matters: longer tags come before their prefixes, so "mmmm" is taken before
 				// "mm" and "m" and each position is claimed only once.
-				string[] aTags = { "mmmmm", "mmmm", "mmm", "mm", "m", "ss", "s", "dddd", "ddd", "dd", "d", "yyyy", "yy", "hh", "h", "ss", "s", ".000", ".00", ".0", "aaaa", "aaa", "上午/下午", "AM/PM", "am/pm", "A/P", "a/p", "MM", "M" };
+				string[] aTags = { "am/pm", "mmmmm", "mmmm", "mmm", "mm", "m", "ss", "s", "dddd", "ddd", "dd", "d", "yyyy", "yy", "hh", "h", "ss", "s", ".000", ".00", ".0", "aaaa", "aaa", "上午/下午", "AM/PM", "A/P", "a/p", "MM", "M" };
                 string fd = fm;
                 SortedList<int, string> marks = new SortedList<int, string>();
                 foreach (string v in aTags)
@@ -149,17 +149,13 @@ public partial class ESCustomFormat
                 {
                     if (d.ContainsKey("hh"))
                     {
-                        if (int.Parse(d["hh"]) >= 12)
-                        {
-                            d["hh"] = (int.Parse(d["hh"]) - 12).ToString("00");
-                        }
+                        int hv = int.Parse(d["hh"]) % 12;
+                        d["hh"] = (hv == 0 ? 12 : hv).ToString("00");
                     }
                     if (d.ContainsKey("h"))
                     {
-                        if (int.Parse(d["h"]) >= 12)
-                        {
-                            d["h"] = (int.Parse(d["h"]) - 12).ToString();
-                        }
+                        int hv = int.Parse(d["h"]) % 12;
+                        d["h"] = (hv == 0 ? 12 : hv).ToString();
                     }
                 }
 
@@ -258,6 +254,7 @@ public partial class ESCustomFormat
     private static string getDbnum1ForDateTime(int value, bool year)
     {
         if (year) return getDbnum1(value, false);
+        if (value == 0) return getDbnum1(value, false);
         // Trailing zero digits are trimmed off month, day and time parts, so 20 reads "二十" and not
         // "二十〇".
         return getDbnum1(value, true).TrimEnd((getDbnum1(0, false))[0]);
@@ -271,9 +268,9 @@ public partial class ESCustomFormat
 		{
 			return m_V;
 		}
-		// Only the part before the first ";" is kept here. The section split further down then
-		// only gets more than one part on recursive calls.
-		Match match = Regex.Match(sNfl, @"^([^;]+);");
+		// Only the first three sections are kept here; any further section is dropped before the
+		// section split further down.
+		Match match = Regex.Match(sNfl, @"^([^;]*;[^;]*;[^;]*);");
 		if (match.Success)
 		{
 			sNfl = match.Groups[1].ToString();
@@ -294,7 +291,7 @@ public partial class ESCustomFormat
 		{
 			if (value < 0.0)
 			{
-				result = numberFormat(m_V, sections[1]);
+				result = numberFormat(m_V.Trim().TrimStart('-'), sections[1]);
 			}
 			else
 			{
@@ -305,7 +302,7 @@ public partial class ESCustomFormat
 		{
 			if (value < 0.0)
 			{
-				result = numberFormat(m_V, sections[1]);
+				result = numberFormat(m_V.Trim().TrimStart('-'), sections[1]);
 			}
 			else if (value == 0.0)
 			{
