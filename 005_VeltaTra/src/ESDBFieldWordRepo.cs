@@ -230,8 +230,9 @@ public class ESDBFieldWordRepo: BOSet
 					return false;
 			}
 
-			// Its result is ignored, so a failed link update still lets the column save commit.
-			UpdateStd(x);
+			// A failed link update fails the save, so the column is not committed without it.
+			if (!UpdateStd(x))
+				return false;
 
 			if (!CommitTrans(ref ownTrans))
 				return false;
