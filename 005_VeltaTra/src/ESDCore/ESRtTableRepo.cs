@@ -1407,7 +1407,7 @@ namespace ESDCore
             if (m_oDba.DBMSType == DBMSTypes.Sqlite)
                 sql = @"update ES_Tmp a set a.HasGrp = COALESCE((select b.HasGrp from ES_Rtts b,ES_Datatable c where b.RtId = a.RtId and c.DtId = b.DtId and c.State = 1 and b.IfHidden = 0 order by b.Num,b.Style,b.RttId limit 1),0 ),UpdTime=now() where a.RtId = ?";
             else if(m_oDba.DBMSType!=DBMSTypes.SQLServer)
-                sql = @"update ES_Tmp a set a.HasGrp = COALESCE((select top 1 b.HasGrp from ES_Rtts b,ES_Datatable c where b.RtId = a.RtId and c.DtId = b.DtId and c.State = 1 and b.IfHidden = 0 order by b.Num,b.Style,b.RttId),0 ),UpdTime=now() where a.RtId = ?";
+                sql = @"update ES_Tmp a set a.HasGrp = COALESCE((select b.HasGrp from ES_Rtts b,ES_Datatable c where b.RtId = a.RtId and c.DtId = b.DtId and c.State = 1 and b.IfHidden = 0 order by b.Num,b.Style,b.RttId limit 1),0 ),UpdTime=now() where a.RtId = ?";
             else
                 sql = @"update a set a.HasGrp = isNull((select top 1 b.HasGrp from ES_Rtts b,ES_Datatable c where b.RtId = a.RtId and c.DtId = b.DtId and c.State = 1 and b.IfHidden = 0 order by b.Num,b.Style,b.RttId),0 ),UpdTime=getdate() from ES_Tmp a where a.RtId = ?";
             cESParams p = new cESParams();
@@ -1424,6 +1424,7 @@ namespace ESDCore
             try
             {
                 var tabsInDB = this.GetAll(rtId,true);
+                this.BeginTrans(ref k);
 
                 ESRtField t = null;
                 string message = "",rngInDB="",rngChanged="",fldsChanged="";
@@ -1524,7 +1525,7 @@ namespace ESDCore
                 {
                     if (!this.ValidFldsRng(tabsInDB.Item(i))) {
                            echoMsg = GetErrMsg(23812, new string[] { fldsChanged, base.ErrDescription });
-                          return true;
+                          return false;
                     }
                 }
                 echoMsg = message;
@@ -2114,7 +2115,7 @@ namespace ESDCore
                 {
                     bo = _GetBO(i);
                     //名字对于Dt无法做唯一建，需要扩展为唯一建
-                    nameKey = nameKey + "(" + bo.RtName + ")";
+                    nameKey = bo.Name + "(" + bo.RtName + ")";
                     all.Add(nameKey, bo, bo.Id);
                 }
                 return all;
@@ -2458,7 +2459,7 @@ namespace ESDCore
                 sql = sql + " where not exists(select 1 from " + cellTab + " where D.kk=R.kk)";
                 sql = sql + " and not exists(select 1 from " + colTab + " where C.kk=R.kk)";
                 sql = sql + " union";
-                sql = sql + " select kk,rn,1 as cn," + rowNull + "," + col + "," + cellNull;
+                sql = sql + " select kk,1 as rn,rn as cn," + rowNull + "," + col + "," + cellNull;
                 sql = sql + " from " + colTab;
                 sql = sql + " where not exists(select 1 from " + cellTab + " where D.kk=C.kk)";
                 sql = sql + " and not exists(select 1 from " + rowTab + " where C.kk=R.kk)";
