@@ -308,6 +308,8 @@ internal class ESDataRef : BOSet
         Pubfunc.SplitStr(objIds, ":", ref tabIds, ref fldIds);
         tabIds = _SafeIdList(tabIds);
         fldIds = _SafeIdList(fldIds);
+        if (string.IsNullOrEmpty(tabIds)) tabIds = "null";
+        if (string.IsNullOrEmpty(fldIds)) fldIds = "null";
 
         string sSQL = "";
         // Every "?" is positional. There are 32 placeholders for RefType 1 to 22 and 24 to 33 (23
@@ -351,7 +353,7 @@ internal class ESDataRef : BOSet
             " where ((objType={0} and objId in ({1})) or (objType={2} and objId in ({3}))) order by RefType";
 
         // bTab picks table and RT ids (DT plus RT), otherwise field ids (DF plus RF). An empty id
-        // list after filtering yields "in ()", which the database rejects.
+        // list after filtering becomes "in (null)", which matches no row.
         if (bTab)
         {
             sSQL = string.Format(sSQL, (int)Enum_DataRef_ObjType.eObjIsDT, tabIds, (int)Enum_DataRef_ObjType.eObjIsRT, fldIds);
