@@ -911,7 +911,7 @@ namespace EsWeb.Models
             // the same value. Local now minus the local 1970 epoch gives Unix seconds; one day
             // after the epoch gives 86400.
             long timestamp = Convert.ToInt64((DateTime.Now - start).TotalSeconds);            
-            string date = DateTime.Now.ToString("yyyy-MM-dd");
+            string date = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(timestamp).ToString("yyyy-MM-dd");
 
             // ************* 步骤 1：拼接规范请求串 *************
             string httpRequestMethod = "POST";

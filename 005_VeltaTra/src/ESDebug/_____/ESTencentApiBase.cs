@@ -40,9 +40,9 @@ namespace ESDebug.测试类目录
                 string algorithm = "TC3-HMAC-SHA256";
                 string timestamp = Convert.ToInt64((DateTime.Now - startTime).TotalSeconds).ToString();
 
-            // The credential scope date uses local time. Near midnight it can differ from the UTC
-            // date that the timestamp implies.
-            string date = DateTime.Now.ToString("yyyy-MM-dd");
+            // The credential scope date uses the UTC date, which matches the date that the
+            // timestamp implies.
+            string date = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(Convert.ToInt64(timestamp)).ToString("yyyy-MM-dd");
             string httpRequestMethod = "POST";
             string canonicalURI = "/";
             string canonicalQueryString = "";
