@@ -731,7 +731,7 @@ namespace EsWeb.Models
             try
             {
                 string base64 = ImageToBase64(imgPath);
-                string apRes = IDCardPost("ap-beijing", base64);
+                string apRes = IDCardPost("ap-beijing", base64, string.IsNullOrEmpty(FrontOrBack) ? "FRONT" : FrontOrBack.ToUpperInvariant());
                 var resJson = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(apRes);
 
                 var content = Newtonsoft.Json.JsonConvert.DeserializeObject<Newtonsoft.Json.Linq.JObject>(resJson["Response"].ToString());
@@ -897,7 +897,7 @@ namespace EsWeb.Models
             return BitConverter.ToString(hashbytes).ToLower().Replace("-", "");
         }
 
-        public string IDCardPost(string ap, string imgBase64)
+        public string IDCardPost(string ap, string imgBase64, string cardSide = "FRONT")
         {
             DateTime start = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1));
 
@@ -925,7 +925,7 @@ namespace EsWeb.Models
 
             // Config is serialized on its own first, so it goes in as a string holding JSON, e.g.
             // "{\"quality_control\":true,...}", not as a nested object.
-            var sendData = Newtonsoft.Json.JsonConvert.SerializeObject(new { CardSide = "FRONT", Config = Newtonsoft.Json.JsonConvert.SerializeObject(new { quality_control = true, copy_warn = true, warn_mockup = true, warn_reshoot = true }), ImageBase64 = imgBase64 });
+            var sendData = Newtonsoft.Json.JsonConvert.SerializeObject(new { CardSide = cardSide, Config = Newtonsoft.Json.JsonConvert.SerializeObject(new { quality_control = true, copy_warn = true, warn_mockup = true, warn_reshoot = true }), ImageBase64 = imgBase64 });
 
             // The payload hash covers sendData exactly. The body sent later is the UTF-8 bytes of
             // this same string, so it must not change after hashing.

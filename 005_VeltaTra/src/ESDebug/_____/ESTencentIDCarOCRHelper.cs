@@ -62,7 +62,7 @@ namespace ESDebug.测试类目录
 
     }
     /// <summary>
-    /// Reads the front of an ID card through Tencent OCR, saves the cropped portrait and turns
+    /// Reads the requested side of an ID card through Tencent OCR, saves the cropped portrait and turns
     /// warning codes into a message.
     /// </summary>
     public class IDCarOcrHelper : ESTencentApiBase
@@ -81,7 +81,7 @@ namespace ESDebug.测试类目录
                 // The region is fixed to ap-beijing. If the response lacks "Response", for example
                 // an error string from ApiPost, parsing throws here and the message ends up in
                 // Error.
-                string post = IDCardPost("ap-beijing", imgb64);
+                string post = IDCardPost("ap-beijing", imgb64, string.IsNullOrEmpty(FrontOrBack) ? "FRONT" : FrontOrBack.ToUpperInvariant());
                 string response = JsonConvert.DeserializeObject<JObject>(post)["Response"].ToString();
                 var json = JsonConvert.DeserializeObject<JObject>(response);
                 var advInfo = JsonConvert.DeserializeObject<JObject>(json["AdvancedInfo"].ToString());
@@ -145,13 +145,18 @@ namespace ESDebug.测试类目录
         /// </summary>
         public string IDCardPost(string ap, string imgBase64 )
         {
+            return IDCardPost(ap, imgBase64, "FRONT");
+        }
+
+        private string IDCardPost(string ap, string imgBase64, string cardSide)
+        {
             string host = "ocr.tencentcloudapi.com";
             string service = "ocr";
             string action = "IDCardOCR";
             // 签名中使用的请求payload
             var data = new
             {
-                CardSide = "FRONT",
+                CardSide = cardSide,
                 Config = JsonConvert.SerializeObject(new
                 {
                     CropPortrait = true,
