@@ -216,10 +216,12 @@ public class ESDelTaskRepo: ESAutoTaskRepo
             for (int i = 0; i < taskList.Count; i++)
             {
                 delTask = taskList.Item(i);
-                // A plan whose only step uses this template is deleted whole; its steps go by
-                // cascade. Plans with more steps lose only the matching step, in one batched
+                ESDelTask fullTask = GetOne(delTask.Id);
+                if (fullTask == null) return false;
+                // A plan whose steps all use this template is deleted whole; its steps go by
+                // cascade. Plans with other steps lose only the matching steps, in one batched
                 // delete below.
-                if (delTask.Steps.Count == 1)
+                if (fullTask.Steps.Count == delTask.Steps.Count)
                 {
                     // 删除主表，子表已经设置级联删除，此处直接删除主表
                     if (!Delete(delTask.Id)) return false;
@@ -504,7 +506,7 @@ public class ESDelTaskRepo: ESAutoTaskRepo
     /// <summary>
     /// Runs one deletion step for one form template inside the caller's transaction. Order matters:
     /// it collects the record ids, logs them, clears workflow items, auto-numbers and table rows,
-    /// then ES_RepCase, then notes, links, formats and notices. Any failure is rethrown so Execute
+    /// then notes, links, formats and notices, then ES_RepCase. Any failure is rethrown so Execute
     /// rolls back the whole plan.
     /// </summary>
     private void _ExecuteStep(string rtId, string spec, string taskName)
@@ -650,6 +652,7 @@ public class ESDelTaskRepo: ESAutoTaskRepo
                 else
                 {
                     // 创建临时表 mssql
+                    isTmpTable = true;
                     tmpTable = $"[#t{_TableNamePart(rtId)}]";
                     sql = "select * into {0} from ({1}) b";
                     sql = string.Format(sql, tmpTable, tableAries);
@@ -757,20 +760,6 @@ public class ESDelTaskRepo: ESAutoTaskRepo
                     m_oDba.ExecSql(ref sql, parms);
                 }
             }
-            // 删除报表数据记录
-            if (needTmpTable)
-            {
-                // With a temp table, ES_RepCase is cleared after the form tables. In the default
-                // path the form tables joined ES_RepCase, so this delete must follow them.
-                sql = "delete {1} from ES_RepCase a where exists(select 1 from {0} _rep where _rep.rcId=a.rcId)";
-                sql = string.Format(sql, tmpTable, m_oDba.DBMSType == DBMSTypes.SQLServerDBMS ? "a" : "");
-            }
-            else
-            {
-                sql = "delete from ES_RepCase where rtId = '" + rtIdSql + "'";
-            }
-            m_oDba.ExecSql(ref sql, parms);
-
             // - 清理批注
             sql = "delete {2} from ES_CasePic a where exists (select 1 from {0} _rep where a.rcId = _rep.rcId {1})";
             sql = string.Format(sql, tmpTable, repSets, m_oDba.DBMSType == DBMSTypes.SQLServerDBMS ? "a" : "");
@@ -796,6 +785,20 @@ public class ESDelTaskRepo: ESAutoTaskRepo
             }
             DBHelper.SetCol(ref parms, "appId", m_oConnState.loginInfo.appId, ESDataTypes.eInt);
             m_oDba.ExecSql(ref sql, parms);
+
+            // 删除报表数据记录
+            if (needTmpTable)
+            {
+                // With a temp table, ES_RepCase is cleared after the form tables. In the default
+                // path the form tables joined ES_RepCase, so this delete must follow them.
+                sql = "delete {1} from ES_RepCase a where exists(select 1 from {0} _rep where _rep.rcId=a.rcId)";
+                sql = string.Format(sql, tmpTable, m_oDba.DBMSType == DBMSTypes.SQLServerDBMS ? "a" : "");
+            }
+            else
+            {
+                sql = "delete from ES_RepCase where rtId = '" + rtIdSql + "'";
+            }
+            m_oDba.ExecSql(ref sql);
             
 
             // - 操作日志、共享、关联、效验、流程、表权限、操作尝试、提供数据
