@@ -353,7 +353,7 @@ public class ESImQ : BOSet
             {
                 if (filter.StartDate > dt)
                 {
-                    if (filter.EndDate > filter.StartDate)
+                    if (filter.EndDate >= filter.StartDate)
                         bt.SetFilter("SendTime", filter.StartDate, "between", filter.EndDate.AddDays(1));
                     else
                         bt.SetFilter("SendTime", filter.StartDate, ">=");
@@ -494,7 +494,7 @@ public class ESImQ : BOSet
         rtn.UserName = bt1.GetFldValue<string>("UserName", index);
         rtn.SourceType = (CESEnum_ImQSourceType)bt1.GetFldValue<int>("SourceType", index);
         rtn.SourceId = bt1.GetFldValue<string>("SourceId", index);
-        rtn.SendTime = bt1.GetFldValue<DateTime>("SendTime", index);
+        rtn.UserLogin = bt1.GetFldValue<string>("UserLogin", index);
         rtn.ErrDesc = bt1.GetFldValue<string>("ErrDesc", index);
         rtn.Target = (CESEnum_ImQTarget)bt1.GetFldValue<int>("Target", index);
         rtn.FromDisp = bt1.GetFldValue<string>("FromDisp", index);

@@ -182,7 +182,7 @@ public class ConsoleQueueTests
 
     /// <summary>With IM on, the tree built after login holds the IM node; the IM queue's waiting node lists the queue newest first,
     /// each row with its application's name; frm_ImFilter's search by text shows one
-    /// message under the results node, and clearing the waiting node (its menu, the confirmation agreed to) empties the queue.</summary>
+    /// message under the results node, clearing the results of a one-day search two days back keeps today's messages, and clearing the waiting node (its menu, the confirmation agreed to) empties the queue.</summary>
     [Fact]
     public async Task TheImQueueIsListedFilteredAndCleared()
     {
@@ -212,6 +212,21 @@ public class ConsoleQueueTests
         Assert.Contains("hello bob", waiting[0]);
         Assert.All(waiting, r => Assert.Contains("|App1|", r));
         Assert.Contains("hello alice", Assert.Single(found));
+        // Clearing the results of a search on one day (two days back) leaves today's messages.
+        var day = new ImFilterViewModel();
+        day.Init(new ESBase.CESType_ImFilter());
+        day.StartDate = day.EndDate = DateTime.Today.AddDays(-2);
+        day.NotSendChecked = true;
+        await ConsoleTests.Messages(day, () => day.OkCommand.Execute(null));
+        await AvaloniaTestApp.Session.Dispatch(async () =>
+        {
+            var vm = Main();
+            vm.ImFilter = day.Filter;
+            vm.TvSelectionChanged(TvNodeKey.NodeKey(35, (int)NodeType.nodImResult));
+            await vm.ClearIm();
+            return 0;
+        }, CancellationToken.None);
+        Assert.Equal(2L, TestDb.Scalar("es_console_imq", "select count(*) from essystem.ES_ImQ"));
         await AvaloniaTestApp.Session.Dispatch(async () =>
         {
             var w = await ConsoleTests.Shown();
