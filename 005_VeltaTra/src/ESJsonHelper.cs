@@ -193,36 +193,36 @@ public static class ESJsonHelper
     {
         JToken jtFld = jt.SelectToken(path, errorWhenNoMatch);
         // Object or array targets are left unchanged, so only leaf values get replaced. With
-        // errorWhenNoMatch false, a missing path gives null here and throws.
-        if (jtFld.HasValues) return;
+        // errorWhenNoMatch false, a missing path gives null here and nothing is set.
+        if (jtFld == null || jtFld.HasValues) return;
         jtFld.Replace(v);
     }
 
     public static void SetV_1_long(JToken jt, string path, long v, bool errorWhenNoMatch = true)
     {
         JToken jtFld = jt.SelectToken(path, errorWhenNoMatch);
-        if (jtFld.HasValues) return;
+        if (jtFld == null || jtFld.HasValues) return;
         jtFld.Replace(v);
     }
 
     public static void SetV_1_decimal(JToken jt, string path, decimal v, bool errorWhenNoMatch = true)
     {
         JToken jtFld = jt.SelectToken(path, errorWhenNoMatch);
-        if (jtFld.HasValues) return;
+        if (jtFld == null || jtFld.HasValues) return;
         jtFld.Replace(v);
     }
 
     public static void SetV_1_string(JToken jt, string path, string v, bool errorWhenNoMatch = true)
     {
         JToken jtFld = jt.SelectToken(path, errorWhenNoMatch);
-        if (jtFld.HasValues) return;
+        if (jtFld == null || jtFld.HasValues) return;
         jtFld.Replace(v.ToString());
     }
 
     public static void SetV_1_bool(JToken jt, string path, object v, bool errorWhenNoMatch = true)
     {
         JToken jtFld = jt.SelectToken(path, errorWhenNoMatch);
-        if (jtFld.HasValues) return;
+        if (jtFld == null || jtFld.HasValues) return;
         bool rtv = false;
         // A null or unparseable value stays false. Only text bool.TryParse accepts, such as "True"
         // or "false", sets true.
@@ -318,16 +318,15 @@ public static class ESJsonHelper
                         //最后一个
                         if (fld.StartsWith("[0]["))
                         {
-                            // jt still holds the token from the deeper segment, and the new empty
-                            // inner array is appended to it.
-                            if (jt == null) jt = new JArray();
+                            // The token from the deeper segment becomes the item of a new inner
+                            // array, which is wrapped in the outer array.
                             //形如： "Rs.Rows[0][0].item.text"
-                            ((JArray)jt).Add(new JArray(""));
+                            jt = new JArray(new JArray(jtChild == null ? "" : jtChild));
                         }
                         else
                         {
                             //形如：Rs.Rows[0].RowNo
-                            jt = new JArray();
+                            jt = jtChild == null ? new JArray() : new JArray(jtChild);
                         }
                     }
                     else
