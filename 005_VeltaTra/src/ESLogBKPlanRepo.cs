@@ -298,8 +298,8 @@ using System.Text.RegularExpressions;
         }
 
         /// <summary>
-        /// Filters by TaskName and loads only the main table. Subtable values come from whatever is
-        /// already loaded, and ClearValuesAndFilter has just cleared them.
+        /// Filters by TaskName and loads the main table together with its subtables, as GetOne by
+        /// id does.
         /// </summary>
         public ESLogBKPlan GetOne(string taskName)
         {
@@ -307,8 +307,8 @@ using System.Text.RegularExpressions;
             {
                 this.ClearValuesAndFilter();
                 this.MainTable.SetFilter("TaskName", taskName);
-                if (!this.MainTable.GetOne())
-                { this.ThrowError(this.MainTable.ErrInfo); }
+                if (!this.GetOne())
+                { this.ThrowError(this.ErrInfo); }
                 return this._GetBO();
             }
             catch (Exception ex)
