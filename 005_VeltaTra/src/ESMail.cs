@@ -183,11 +183,8 @@ public class ESSmtpClient
 
             this.SmtpStream.Write(cmd);
 
-            foreach (string receipt in receipts)
-            {
-                cmd = string.Format("To: <{0}>", receipt);
-                this.SmtpStream.Write(cmd);
-            }
+            cmd = string.Format("To: <{0}>", string.Join(">, <", receipts));
+            this.SmtpStream.Write(cmd);
 
             cmd = string.Format("Subject:=?utf-8?B?{0}?=", AuthStream(mailMessage.Subject));
             this.SmtpStream.Write(cmd);
@@ -384,7 +381,7 @@ public class SmtpSslConnection : ISmtpConnection
 
         try
         {
-            SslStream.AuthenticateAsClient(host, null, SslProtocols.Default, false);
+            SslStream.AuthenticateAsClient(host, null, SslProtocols.Default | SslProtocols.Tls11 | SslProtocols.Tls12, false);
 
             Byte[] buffer = new Byte[1024];
 
