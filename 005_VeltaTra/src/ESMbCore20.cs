@@ -803,6 +803,10 @@ public class ESMbCore20:BOSet
             bool isDate = Pubfunc.IsDate(sKw);
             bool isNum = Pubfunc.IsNumeric(sKw);
 
+            if (string.IsNullOrWhiteSpace(filter.fid) || filter.fid.IndexOf('.') < 0)
+            {
+                continue;
+            }
             var tf = t.Fields.FirstOrDefault(o => o.Id == Convert.ToInt32(filter.fid.Split('.')[1]));
             if (tf != null && tf.IsFindFld)
             {
@@ -894,7 +898,7 @@ public class ESMbCore20:BOSet
         {
             if (this.dba.DBMSType != CLDBCommon.DBMSTypes.DBMSTYPE_SQLSERVER2000)
             {
-                s = string.Format("to_char({0},'HH:mi:ss')", s);
+                s = string.Format("to_char({0},'HH24:mi:ss')", s);
             }
             else
             {
