@@ -350,7 +350,7 @@ namespace ESNetwork20
             string withWhat = "";
             if (withFlds == true)
             {
-                withWhat += ",ES_DataField";
+                withWhat += ",ES_DataField,ES_WordStd";
             }
             if (withRts == true)
             {
@@ -552,11 +552,11 @@ namespace ESNetwork20
                 BeginTrans(ref bJoin);
                 if (bNew)
                 {
-                    // For a new table the return value of UpdateFlds is not checked, so only the
-                    // result of Add decides whether the transaction is committed.
+                    // For a new table the fields are saved only after Add succeeds, and both
+                    // results decide whether the transaction is committed.
                     bR = this.Add(false, "", true);
-                    if (withFlds)
-                        UpdateFlds(ref x, true, false);
+                    if (bR && withFlds)
+                        bR = UpdateFlds(ref x, true, false);
                 }
                 else
                 {
@@ -794,15 +794,6 @@ namespace ESNetwork20
                 if (dps == null)
                     this.ThrowError(rDrop.ErrInfo);
             }
-            if (!string.IsNullOrEmpty(stdIds2))
-            {
-                filterStd.Ids = stdIds2;
-                ESStdTreeRepo rTree = new ESStdTreeRepo();
-                ((BOSet)rTree).Connect(this.m_oDba);
-                trs = rTree.GetAll(filterStd, true);
-                if (trs == null)
-                    this.ThrowError(rTree.ErrInfo);
-            }
 
             ESStdLists lists = new ESStdLists();
             if (!string.IsNullOrEmpty(stdIds3))
@@ -814,7 +805,7 @@ namespace ESNetwork20
                 if (lists == null)
                     this.ThrowError(rList.ErrInfo);
                 // Tree standards referenced by list columns in GrpOther lists are added to stdIds2
-                // only after the tree query above has run, so those trees are not loaded here.
+                // before the trees are queried below, so those trees are loaded too.
                 foreach(ESStdList list in lists)
                 {
                     if (list.GrpType == CESEnum_ListGrpType.GrpOther)
@@ -826,6 +817,15 @@ namespace ESNetwork20
                         }
                     }
                 }
+            }
+            if (!string.IsNullOrEmpty(stdIds2))
+            {
+                filterStd.Ids = stdIds2;
+                ESStdTreeRepo rTree = new ESStdTreeRepo();
+                ((BOSet)rTree).Connect(this.m_oDba);
+                trs = rTree.GetAll(filterStd, true);
+                if (trs == null)
+                    this.ThrowError(rTree.ErrInfo);
             }
 
             foreach (ESDBTableWord dt in x)
@@ -961,7 +961,10 @@ namespace ESNetwork20
                         rList.Connect(this.m_oConnState);
                         stdId = rList.FromXml_(nodeO as XmlElement, stdName, ref list);
                         if (stdId == 0)
+                        {
                             this.SetErr(rList.ErrInfo);
+                            break;
+                        }
                         string listFillDesc = Pubfunc.getNodeAttr(nodeO_, "ListFillDesc", "");
                         if (!string.IsNullOrEmpty(listFillDesc))
                         {
