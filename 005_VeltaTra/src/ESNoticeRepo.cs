@@ -295,6 +295,7 @@ public class ESNoticeRepo : BOSet {
                 DBHelper.SetCol(ref p, "rcId", rcId, ESDataTypes.dtStr);
                 m_oDba.ExecSql(ref sql, p);
             } else if ((nType == 3 || nType == 4)) {
+                MainTable.ClearValuesAndFilter();
                 MainTable.SetFilter("RcId", rcId);
                 MainTable.SetFilter("AppId", m_oConnState.loginInfo.appId);
                 if (!MainTable.Delete(true))
