@@ -71,6 +71,7 @@ namespace ESPub
             MbChart x = new MbChart();
             x.ChartId = MainTable.GetFldValue<int>("ChartId", i);
             x.TabId = MainTable.GetFldValue<int>("TabId", i);
+            x.PageId = MainTable.GetFldValue<int>("PageId", i);
             x.RangeId = MainTable.GetFldValue<int>("RangeId", i);
             x.ShowTitle = MainTable.GetFldValue<int>("ShowTitle", i);
             x.Exchange = MainTable.GetFldValue<int>("Exchange", i);
@@ -85,8 +86,8 @@ namespace ESPub
             return x;
         }
         /// <summary>
-        /// Writes PageId, which _GetBO does not read back, so charts loaded from the database have
-        /// PageId 0.
+        /// Writes PageId, which _GetBO reads back, so charts loaded from the database keep their
+        /// page.
         /// </summary>
         private void _SetBO(MbChart x)
         {
@@ -222,11 +223,10 @@ namespace ESPub
                     return false;
                 }
 
-                // With no items the method returns before CommitTrans, so the chart delete ends
-                // through EndTrans without a commit.
+                // With no items the chart delete is committed at once.
                 if(x.Items == null)
                 {
-                    return true;
+                    return CommitTrans(ref bInTrans);
                 }    
 
                 foreach (MbChartItem v in x.Items)
@@ -329,6 +329,9 @@ namespace ESPub
             x.Type = node.GetAttribute("Type");
             x.Style = node.GetAttribute("Style");
             x.Ind = Int32.Parse(node.GetAttribute("Ind"));
+            int iExchange;
+            Int32.TryParse(node.GetAttribute("Exchange"), out iExchange);
+            x.Exchange = iExchange;
            
             XmlElement oXmlElement = (XmlElement)node.SelectSingleNode("MbChartItems");
             MbChartItemRepository oRep = new MbChartItemRepository(this.st);
