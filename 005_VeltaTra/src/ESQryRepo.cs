@@ -1055,8 +1055,11 @@ public class ESQryRepo : cBORepo
                         }
                     }
                 }
-                if (!string.IsNullOrEmpty(sqlCondGrp)) { sqlCondGrp = sqlCondGrp + " and "; }
-                sqlCondGrp = sqlCondGrp + "(" + tmpCond + ")";
+                if (!string.IsNullOrEmpty(tmpCond))
+                {
+                    if (!string.IsNullOrEmpty(sqlCondGrp)) { sqlCondGrp = sqlCondGrp + " and "; }
+                    sqlCondGrp = sqlCondGrp + "(" + tmpCond + ")";
+                }
             }
             else
             {
@@ -1503,7 +1506,10 @@ public class ESQryRepo : cBORepo
                         joinCon.Add(item.TName, sJoin);
                     }
                 }
-                Pubfunc.f_appItemToList(item.TName, ref tableName);
+                if (!Pubfunc.f_itemExists(item.TName, tableName))
+                {
+                    Pubfunc.f_appItemToList(item.TName, ref tableName);
+                }
             }
 
             strItem2 = " or ";
@@ -2123,6 +2129,7 @@ public class ESQryRepo : cBORepo
                 string uLogin = userRs.get_fieldsText("UserLogin");
                 // Passing the user id makes GetData run the rule as that user, so each recipient
                 // gets their own rows.
+                ClearErr();
                 tmpRs = GetData(x, ref count, ref selCond, 0, 1, "", "", false, "", CESEnum_OrdType.eOrderByNone, "", uId);
                 if (!m_err.HasError())
                 {
