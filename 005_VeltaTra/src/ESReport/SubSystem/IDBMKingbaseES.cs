@@ -70,7 +70,7 @@ namespace ESReport.SubSystem
 
             try
             {
-                var sql = "create database " + db + @" with owner = ""system"" template template0;";
+                var sql = "create database \"" + db.Replace("\"", "\"\"") + @""" with owner = ""system"" template template0;";
                 m_oDba.ExecSql(ref sql, null);//必须是null而不是new cESParams(); ///https://kf.kingbase.com.cn/kf/web/search.html?key=%E4%B8%8D%E8%83%BD%E5%9C%A8%E4%BA%8B%E5%8A%A1%E5%9D%97%E5%86%85%E9%83%A8%E6%89%A7%E8%A1%8C&docType=faq&productType=0
                 m_oDba.CommitTrans();
                 if (m_oDba.errNumber != 0)
@@ -318,7 +318,7 @@ namespace ESReport.SubSystem
                 BeginTrans(ref blnOpened);
 
                 cESParams ps = new cESParams();
-                var sql = string.Format($"drop schema if exists {dbName} cascade ");
+                var sql = string.Format("drop schema if exists \"{0}\" cascade ", dbName.Replace("\"", "\"\""));
                 if (!m_oDba.ExecSql(ref sql, ps, "", false, 1, 0))
                 {
                     SetErr(m_oDba.errDescription, m_oDba.errNumber, CESEnum_ErrType.Customed);
@@ -354,7 +354,7 @@ namespace ESReport.SubSystem
                 BeginTrans(ref blnOpened);
 
                 cESParams ps = new cESParams();
-                var sql = string.Format("create schema if not exists {0}", db);
+                var sql = string.Format("create schema if not exists \"{0}\"", db.Replace("\"", "\"\""));
                 if (!m_oDba.ExecSql(ref sql, ps, "", false, 1, 0))
                 {
                     SetErr(m_oDba.errDescription, m_oDba.errNumber, CESEnum_ErrType.Customed);
