@@ -71,7 +71,7 @@ public class ESRoleGroupRepo : BOSet
         base.AddFldInMain("GName", ESDataTypes.edtVarChar, "", "", 50, false);
         base.AddFldInMain("UpdTime", ESDataTypes.edtDateTime, "", "", 0, false);
 
-        base.MainTable.AddAk("RoleName");
+        base.MainTable.AddAk("GName");
 
         // Member rows are saved with the group; deleting a group cascades to its ES_GrpRole rows.
         base.AddSubTable("ES_GrpRole", "", "", "", true, Enum_SaveAction.add_upd);
@@ -203,9 +203,10 @@ public class ESRoleGroupRepo : BOSet
     }
     public ESRoleGroup GetOne(int id)
     {
-        // Only values are cleared here, not the filter, so a filter set by an earlier call may
-        // still apply.
+        // Values and the filter are both cleared here, so a filter set by an earlier call does
+        // not apply.
         base.ClearValues();
+        this.MainTable.ClearFilter();
         this.MainTable.SetFilter("GId", id);
 
         return this._GetOne();
@@ -213,6 +214,7 @@ public class ESRoleGroupRepo : BOSet
     public ESRoleGroup GetOne(string name)
     {
         base.ClearValues();
+        this.MainTable.ClearFilter();
         this.MainTable.SetFilter("GName", name);
 
         return this._GetOne();
