@@ -212,7 +212,7 @@ using System.Data.Common;
             BOTable oSubTable = SubTable(sSubTblName);
 
             // The filter and GetList reload this subtable for this user only. The row number n was
-            // taken before the reload, so it must still point at the same record afterwards.
+            // taken before the reload, so the flags are read from the first reloaded row instead.
             oSubTable.SetFilter("UserId", u.Id);
             if (oSubTable.GetList(false, "", "") == false)
             {
@@ -223,11 +223,11 @@ using System.Data.Common;
                 return;
             }
 
+            n = 0;
             u.IsAdministrator = oSubTable.GetFldValue<Int32>("IsAdmin", n) == 1;
             // Administrator implies every other system role, so each flag below is forced true
             // when IsAdministrator is set.
             u.IsDesigner = u.IsAdministrator || oSubTable.GetFldValue<Int32>("IsDesigner", n) == 1;
-            // IsOwner reads row 0 rather than row n, unlike the other flags.
             u.IsOwner = u.IsAdministrator || oSubTable.GetFldValue<Int32>("IsOwner", 0) == 1;
             u.IsDeptAdmin = u.IsAdministrator || oSubTable.GetFldValue<Int32>("IsDeptAdmin", n) == 1;
             u.IsProcAdmin = u.IsAdministrator || oSubTable.GetFldValue<Int32>("IsProcAdmin", n) == 1;
