@@ -93,9 +93,8 @@ namespace ESService
         
         public static void SendMsgNotify(CESTypeConnState st, CESEnum_IMesop msgType)
         {
-            // Unlike SendTerminateSessionMsg2ESImServer there is no null check on st.proxy, so a
-            // null proxy throws here.
-            if (st.proxy.type != ProxyType.Disable && !m_setProxyDone)
+            // As in SendTerminateSessionMsg2ESImServer, a null st.proxy is treated as no proxy.
+            if (st.proxy != null && st.proxy.type != ProxyType.Disable && !m_setProxyDone)
             {
                 lock (m_proxy)
                 {
@@ -116,7 +115,7 @@ namespace ESService
 
         public static void SendMsgNotify(CESTypeConnState st, cMsgInfoNew m)
         {
-            if (st.proxy.type != ProxyType.Disable && !m_setProxyDone)
+            if (st.proxy != null && st.proxy.type != ProxyType.Disable && !m_setProxyDone)
             {
                 lock (m_proxy)
                 {
@@ -167,9 +166,9 @@ namespace ESService
 
         private static void Send2Server(object param)
         {
-            // Only the first three pieces are used, so a "|" inside the XML payload would truncate
-            // the message at that point.
-            string[] pa = param.ToString().Split('|');
+            // At most three pieces are split off, so a "|" inside the XML payload stays in the
+            // message.
+            string[] pa = param.ToString().Split(new char[] { '|' }, 3);
             _Send2Server(pa[0], int.Parse(pa[1]), pa[2]);
         }
 
