@@ -282,8 +282,15 @@ public class ESSignRcRepo : BOSet
         ClearValuesAndFilter();
         MainTable.SetFilter("RcId", rcId);
         MainTable.SetFilter("RtfId", rtfId);
-        // No fetch is made before reading field values, so the result depends on whatever row data
-        // MainTable still holds.
+        // The row is fetched before reading field values; a missing row gives an empty object.
+        if (!MainTable.GetList())
+        {
+            ThrowError(MainTable.ErrInfo);
+        }
+        if (MainTable.RecordNum == 0)
+        {
+            return new ESSignRcInfo();
+        }
         return _GetBO();
     }
 
