@@ -326,7 +326,11 @@ public class ESSmCmdFillRepo : BOSet
             strsArr = specArr[k].Split(',');
             for (int j = 0; j < strsArr.Length; j++)
             {
-                iId = int.Parse(strsArr[j]);
+                if (!int.TryParse(strsArr[j], out iId))
+                {
+                    SetErr(28101);
+                    return false;
+                }
 
                 // The first number in each segment must be a table id; the numbers after it must
                 // be field ids.
@@ -500,9 +504,9 @@ public class ESSmCmdFillRepo : BOSet
         
 
         int len = ContentStr.IndexOf(conSignalSharp);
-        // The separators are regular expression patterns matched without regard to case, so
-        // characters such as "|" or "." in SepaT, SepaR or SepaF act as regex syntax.
-        string[] firstArr = System.Text.RegularExpressions.Regex.Split(ContentStr.Substring(len + 1).Trim(), x.SepaSigT, RegexOptions.IgnoreCase);
+        // The separators are matched as literal text without regard to case, so characters such
+        // as "|" or "." in SepaT, SepaR or SepaF are taken as they are.
+        string[] firstArr = System.Text.RegularExpressions.Regex.Split(ContentStr.Substring(len + 1).Trim(), Regex.Escape(x.SepaSigT), RegexOptions.IgnoreCase);
         string[] specArr = x.Spec.Split('|');
         string[] strsArr = null, secondArr = null, thirdArr = null;
 
@@ -513,7 +517,7 @@ public class ESSmCmdFillRepo : BOSet
             strsArr = specArr[k].Split(',');
             // Spec segment k matches part k of the body. Each part is split into rows by SepaR and
             // each row into fields by SepaF.
-            secondArr = System.Text.RegularExpressions.Regex.Split(firstArr[k],x.SepaSigR, RegexOptions.IgnoreCase);
+            secondArr = System.Text.RegularExpressions.Regex.Split(firstArr[k],Regex.Escape(x.SepaSigR), RegexOptions.IgnoreCase);
             rttE = d.CreateElement("t");
             root.AppendChild(rttE);
             rttE.SetAttribute("i", strsArr[0]);
@@ -523,7 +527,7 @@ public class ESSmCmdFillRepo : BOSet
                 rttE.AppendChild(rawE);
                 // Rows are numbered from 1 in the "n" attribute.
                 rawE.SetAttribute("n", (i+1).ToString());
-                thirdArr = System.Text.RegularExpressions.Regex.Split(secondArr[i], x.SepaSigF, RegexOptions.IgnoreCase);
+                thirdArr = System.Text.RegularExpressions.Regex.Split(secondArr[i], Regex.Escape(x.SepaSigF), RegexOptions.IgnoreCase);
                 for (int j = 1; j < strsArr.Length; j++)
                 {
                     fldE = d.CreateElement("f");
@@ -575,7 +579,7 @@ public class ESSmCmdFillRepo : BOSet
             return false;
         }
 
-        string[] contentArr = System.Text.RegularExpressions.Regex.Split(conStr, xx.SepaSigT, RegexOptions.IgnoreCase);
+        string[] contentArr = System.Text.RegularExpressions.Regex.Split(conStr, Regex.Escape(xx.SepaSigT), RegexOptions.IgnoreCase);
         string[] specArr = xx.Spec.Split('|');
 
         if (contentArr.Length != specArr.Length)
@@ -587,7 +591,7 @@ public class ESSmCmdFillRepo : BOSet
         {
             if (!string.IsNullOrEmpty(contentArr[c]))
             {
-                splArr = System.Text.RegularExpressions.Regex.Split(contentArr[c],  xx.SepaSigR, RegexOptions.IgnoreCase);
+                splArr = System.Text.RegularExpressions.Regex.Split(contentArr[c],  Regex.Escape(xx.SepaSigR), RegexOptions.IgnoreCase);
                 for (int d = 0; d < splArr.Length; d++)
                 {
                     // Each row needs one SepaF fewer than its segment has commas. For segment
@@ -605,7 +609,7 @@ public class ESSmCmdFillRepo : BOSet
     }
 
     /// <summary>
-    /// Counts occurrences that do not overlap by taking literal text, unlike the regex splits. An
+    /// Counts occurrences that do not overlap by taking literal text, as the splits do. An
     /// empty Signal would never end the loop.
     /// </summary>
     private int _SepaSignalNum(string Signal, string str)
