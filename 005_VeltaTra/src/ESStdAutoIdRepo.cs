@@ -505,7 +505,7 @@ public class ESStdAutoIdRepo:BOSet
     /// </summary>
     public string NewId(string idName, string sesId,string rcId,string wiId="",int n=1,int userId=0)
     {
-        if (m_oIdObj.Name != idName)
+        if (m_oIdObj == null || m_oIdObj.Name != idName)
         {
             m_oIdObj = GetOne(idName);
         }
@@ -858,6 +858,8 @@ public class ESStdAutoIdRepo:BOSet
     public bool FreeOrdered(string rcId = "", string wiIds = "",string sesIds="",IDBAccessor dba = null)
     {
         bool ret = false;
+        if (dba != null)
+            JoinTrans(dba);
         if (wiIds != "")
         {
             ret = _FreeOrdered_ByIds("WiId", wiIds);
@@ -1059,8 +1061,7 @@ public class ESStdAutoIdRepo:BOSet
             strSql = SqlHelper.MakeSql(strSql, p, m_oDba.DBMSType);
             m_oDba.ExecSql(ref strSql, p);
 
-            CommitTrans(ref inSameTrans);
-            return true;
+            return CommitTrans(ref inSameTrans);
         }
         catch (Exception ex)
         {
@@ -1448,7 +1449,7 @@ public class ESStdAutoIdRepo:BOSet
     /// </summary>
     internal void SetPartText_(int stdId, string v, int i)
     {
-        if (m_oIdObj.Id != stdId)
+        if (m_oIdObj == null || m_oIdObj.Id != stdId)
             m_oIdObj = GetOne(stdId);
         if (m_oIdObj == null)
             ThrowError(1512);
@@ -1788,6 +1789,8 @@ public class ESStdAutoIdRepo:BOSet
         cESParams p = new cESParams();
         DBHelper.SetCol(ref p, "<rcId>", rcId, ESDataTypes.NVarchar);
         m_oDba.BeginTrans();
+        try
+        {
         string name = "";
         for (int i = 0; i < flds.Count; i++)
         {
@@ -1822,5 +1825,11 @@ public class ESStdAutoIdRepo:BOSet
 
         }
         m_oDba.CommitTrans();
+        }
+        catch
+        {
+            m_oDba.RollbackTrans();
+            throw;
+        }
     }
 }
