@@ -176,6 +176,8 @@ public class ESStdDropdownRepo : BOSet
         // StdType is always Dropdown. Together with StdName it forms the alternate key, so the
         // same name can still be used for a different standard type.
         MainTable.SetFldValue("StdType", (int)Enum_esStdType.Dropdown, (int)Enum_esStdType.Dropdown, 0);
+        MainTable.SetFldValue("BuiltIn", x.BuiltIn ? 1 : 0);
+        MainTable.SetFldValue("BuiltInId", x.BuiltInId);
         MainTable.SetFldValue("DsType", x.Ds.DsType);
         MainTable.SetFldValue("DtId", x.Ds.DtId);
         MainTable.SetFldValue("Filter", x.Ds.DtFilter);
@@ -403,14 +405,14 @@ public class ESStdDropdownRepo : BOSet
                 return false;
             }
 
-            // If the commit fails, only the log entry is skipped, and the method still returns
-            // true.
-            if (CommitTrans(ref bHasOwnTran))
+            // If the commit fails, the log entry is skipped and the method returns false.
+            bool bRst = CommitTrans(ref bHasOwnTran);
+            if (bRst)
             {
                 LogAction((int)ErrCode.del_logFunc, GetErrMsg((int)ErrCode.del_logDesc, ""));
             }
 
-            return true;
+            return bRst;
         }
         catch (Exception ex)
         {
