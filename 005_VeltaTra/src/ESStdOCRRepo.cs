@@ -124,6 +124,8 @@ public class ESStdOCRRepo : BOSet
       return null;
     if (MainTable.RecordNum == 0)
       return null;
+    if (MainTable.RecordNum > 1)
+      return GetOne(MainTable.GetFldValue<int>("StdId", 0));
     return _GetBO();
   }
 
