@@ -160,7 +160,8 @@ public class ESSysLogRepo : BOSet
             BeginTrans(ref bTran);
             if (saveBackUp)
             {
-                this.SaveSysLog(bkFilePath);
+                if (!this.SaveSysLog(bkFilePath))
+                    throw new Exception("Backup of the system log could not be saved.");
             }
             if (!this.MainTable.Delete(true, 0))
                 ThrowError(MainTable.ErrInfo);

@@ -620,9 +620,10 @@ public class ESSysLogRepo : BOSet
             BeginTrans(ref b_1_new);
             if (saveBackUp)
             {
-                // The backup runs inside the same transaction and before the delete. Its result is
-                // not checked here.
-                SaveSysLog(bkFilePath);
+                // The backup runs inside the same transaction and before the delete. A failed
+                // backup stops the clear.
+                if (!SaveSysLog(bkFilePath))
+                    ThrowError(ErrInfo);
             }
             // The delete and the new entry recording the clear are committed together. If either
             // fails, the exception path leaves the transaction uncommitted.
