@@ -411,8 +411,11 @@ namespace ESTABL.CTTF
                     if (!rtn) { return false; }
 
                     // Fields are saved inside the same transaction, with commit false, only on
-                    // update. On add, only the main row is written here.
-                    rtn = UpdateFlds(ref x, false, false);
+                    // update and when withFlds is set. On add, only the main row is written here.
+                    if (withFlds)
+                    {
+                        rtn = UpdateFlds(ref x, false, false);
+                    }
                 }
 
                 if (!rtn)
