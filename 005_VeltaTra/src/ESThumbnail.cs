@@ -30,9 +30,9 @@ public static class ESThumbnail
         int _width = image.Width;
         int _height = image.Height;
 
-        // Only the longer side is scaled to fit, and the other is set to keep the aspect ratio.
+        // The side that limits the fit is scaled to the box, and the other is set to keep the aspect ratio.
         // For 800x400 fitted into 100x100, the drawn size is 100x50.
-        if (_width > _height) //如果原始文件宽的比高的大，说明高的需要缩小，则用宽的高度等比缩小来作为缩略图的高
+        if ((long)_width * height > (long)_height * width) //如果原始文件的宽高比比缩略图的大，说明高的需要缩小，则用宽的比例等比缩小来作为缩略图的高
         {
             newHeight = image.Height * width / image.Width;
         }
