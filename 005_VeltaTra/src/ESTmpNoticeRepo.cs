@@ -295,9 +295,9 @@ public class ESTmpNoticeRepo : BOSet
                 ThrowError(bt.ErrInfo);
             }
 
-            // Records which types, fields and tables the condition uses. The relation stays empty
-            // when Spec was not recompiled.
-            if (!m_oDataRef.SetDataRef(Enum_DataRef_RefType.eRefInNoticeExp, x.RtId, relation.RelaRtts, relation.RelaRtfs, relation.RelaDataTables, relation.RelaDataFields))
+            // Records which types, fields and tables the condition uses. The references are kept
+            // as they are when Spec was not recompiled.
+            if (bNeedSpec && !m_oDataRef.SetDataRef(Enum_DataRef_RefType.eRefInNoticeExp, x.RtId, relation.RelaRtts, relation.RelaRtfs, relation.RelaDataTables, relation.RelaDataFields))
             {
                 ThrowError(m_oDataRef.ErrInfo);
             }

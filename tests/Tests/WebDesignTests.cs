@@ -715,6 +715,13 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal("NoticeTpl.Item = \"Pen\"", (string)(await WebApp.Post(c, "/api/TmpDesign/GetTmpNotice", ("RtId", tmp.RtId)))["data"]["expr"]);
         Assert.NotEqual(0, Convert.ToInt32(TestDb.Scalar("es_web", $"select coalesce(NoticeState, 0) from esapp1.ES_RepCase where RcId = '{pen}'")));
         Assert.Equal(0, Convert.ToInt32(TestDb.Scalar("es_web", $"select coalesce(NoticeState, 0) from esapp1.ES_RepCase where RcId = '{ink}'")));
+        // Saved again with its condition unchanged (only an end time), the notice keeps the data it refers to.
+        string refs = $"select count(*) from esapp1.ES_DataRef where RefId = '{tmp.RtId}'";
+        long before = Convert.ToInt64(TestDb.Scalar("es_web", refs));
+        Assert.True(before > 0);
+        saved = await WebApp.Post(c, "/api/TmpDesign/SaveTmpNotice", ("RtId", tmp.RtId), ("Expr", "NoticeTpl.Item = \"Pen\""), ("HasEndTime", "true"), ("validDays", "3"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        Assert.Equal(before, Convert.ToInt64(TestDb.Scalar("es_web", refs)));
     }
 
     /// <summary>A lock condition on a field of the template's own table (api/TmpDesign/SaveTmpLockExp) is read
