@@ -36,7 +36,8 @@ public partial class ESUserRepo : BOSet
             {
                 if (dept.Path.Trim('.').Split('.').Contains(d.ToString()))
                 {
-                    appList_.Add(app);
+                    if (!appList_.Contains(app))
+                        appList_.Add(app);
                 }
                 if (dept.Id != oldDeptId && oldDeptId > 0 && oldDept != null && !string.IsNullOrWhiteSpace(oldDept.Path) && oldDept.Path.Trim('.').Split('.').Contains(d.ToString()))
                 {
