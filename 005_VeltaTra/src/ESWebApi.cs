@@ -796,7 +796,7 @@ public class ESWebApi : BOItem
                                     vo = "";
                                 break;
                         }
-                        Pubfunc.f_appItemToList(string.Format("{0}={1}", fld.FldPath, vo.ToString()), ref body, "&", false);
+                        Pubfunc.f_appItemToList(string.Format("{0}={1}", fld.FldPath, Uri.EscapeDataString(vo.ToString())), ref body, "&", false);
                     }
                 }
             }
