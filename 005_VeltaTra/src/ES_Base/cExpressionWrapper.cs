@@ -420,9 +420,8 @@ namespace ES_Base
                     // The part before the dot is checked first, so "T1.fld" matches when keys is
                     // "T1,T2". For a bracketed form such as "n[T1]", the text between '[' and the
                     // last character is taken instead. This assumes the token ends with ']'.
-                    if (Pubfunc.SplitStr(token, '.', ref dt, ref fld))
                     {
-                        contain = Pubfunc.f_itemExists(dt,keys,",");
+                        contain = Pubfunc.SplitStr(token, '.', ref dt, ref fld) && Pubfunc.f_itemExists(dt,keys,",");
                         if (!contain)
                         {
                             i = token.IndexOf('[');
@@ -505,6 +504,7 @@ namespace ES_Base
                             }
                             break;
                         case 3:
+                            break;
                         case 4:
                             pos--;
                             find = true;
