@@ -158,7 +158,8 @@ public class FWRepo : BOSet
             // it.
             x.NotifyId = DBHelper.GetSysId(dba, CESEnum_SysId.SysIdFWNotify);
             _SetBO(x);
-            Add(true, "", true);
+            if (!Add(true, "", true))
+                ThrowError(MainTable.ErrInfo);
             return CommitTrans(ref trans);
         }
         catch (Exception ex)
