@@ -658,6 +658,7 @@ public abstract partial class IDBM20 : BOSet
     /// </summary>
     private string _DBRepair_SquareBrackets(IDBAccessor dba)
     {
+        bool inTrans = false;
         try
         {
             if (CheckSquareBrackets(dba) == false)
@@ -665,6 +666,7 @@ public abstract partial class IDBM20 : BOSet
                 string sql = "";
                 cESParams ps = new cESParams();
                 dba.BeginTrans();
+                inTrans = true;
                 // On SQL Server, [Name] and "Name" both become Name and then [Name]. '[[]%]'
                 // escapes the opening bracket, because in a SQL Server LIKE pattern [ starts a
                 // character set.
@@ -721,6 +723,7 @@ public abstract partial class IDBM20 : BOSet
             
             // Runs even when the delimiters were already right. NText data domains whose InnerType
             // differs from this engine's type spec are saved again.
+            inTrans = false;
             ESDataDomainRepo ddRep = new ESDataDomainRepo();
             ddRep.Connect(dba);
             ESDataDomains dds = ddRep.GetAll();
@@ -744,6 +747,10 @@ public abstract partial class IDBM20 : BOSet
         }
         catch (Exception ex)
         {
+            if (inTrans)
+            {
+                dba.RollbackTrans();
+            }
             return ex.Message;
         }
     }
