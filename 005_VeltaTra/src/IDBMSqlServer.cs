@@ -318,6 +318,15 @@ public class IDBMSqlServer : IDBM20
     }
 
     /// <summary>
+    /// Records the given error text and returns false.
+    /// </summary>
+    private bool FailWith(string errDescription)
+    {
+        SetErr(errDescription, CESEnum_ErrType.Customed, "");
+        return false;
+    }
+
+    /// <summary>
     /// 压缩数据库
     /// </summary>
     /// <param name="dbName">数据库名称</param>
@@ -463,7 +472,7 @@ public class IDBMSqlServer : IDBM20
             // 在备份之后加上verifyonly重读备份文件，避免备份的文件不完整
             BeginTrans(ref adoGoOn);
             stSql = string.Format("restore verifyonly from disk = '{0}'", QuoteLiteral(bkFile));
-            m_oDba.ExecSql(ref stSql);
+            if (!m_oDba.ExecSql(ref stSql)) return FailWith(m_oDba.errDescription);
             return CommitTrans(ref adoGoOn);
         }
         catch (System.Exception e)
@@ -574,7 +583,7 @@ public class IDBMSqlServer : IDBM20
             string stSql = "sp_dropserver ? , 'droplogins'";
             vProvStr.SetText(0, "server", name, false, false, "=");
 
-            m_oDba.ExecSql(ref stSql, vProvStr);
+            if (!m_oDba.ExecSql(ref stSql, vProvStr)) return FailWith(m_oDba.errDescription);
             return m_oDba.CommitTrans();
         }
         catch (System.Exception e)
@@ -613,7 +622,7 @@ public class IDBMSqlServer : IDBM20
                     vProvStr.SetText(0, "server", name, false, false, "=");
                     vProvStr.SetText(1, "datasrc", dataSrc, false, false, "=");
                     vProvStr.SetText(2, "catalog", db, false, false, "=");
-                    m_oDba.ExecSql(ref stSql, vProvStr);
+                    if (!m_oDba.ExecSql(ref stSql, vProvStr)) return FailWith(m_oDba.errDescription);
                     break;
                 case DBMSTypes.MSAccess:
                 {
@@ -643,7 +652,7 @@ public class IDBMSqlServer : IDBM20
                         vProvStr.SetText(3, "provstr", ":pwd = " + pwd, false, false, "=");
                     }
                 
-                    m_oDba.ExecSql(ref stSql, vProvStr);
+                    if (!m_oDba.ExecSql(ref stSql, vProvStr)) return FailWith(m_oDba.errDescription);
                     break;
                 }
                 case DBMSTypes.Oracle:
@@ -652,7 +661,7 @@ public class IDBMSqlServer : IDBM20
                     vProvStr.SetText(0, "name", name, false, false, "=");
                     vProvStr.SetText(1, "dataSrc", dataSrc, false, false, "=");
                     vProvStr.SetText(2, "cataLog", db, false, false, "=");
-                    m_oDba.ExecSql(ref stSql, vProvStr);
+                    if (!m_oDba.ExecSql(ref stSql, vProvStr)) return FailWith(m_oDba.errDescription);
                     break;
                 case DBMSTypes.Oracle10: 
                     //MS Oracle
@@ -666,13 +675,13 @@ public class IDBMSqlServer : IDBM20
                     vProvStr.SetText(0, "name", name, false, false, "=");
                     vProvStr.SetText(1, "dataSrc", dataSrc, false, false, "=");
                     vProvStr.SetText(2, "catalog", db, false, false, "=");
-                    m_oDba.ExecSql(ref stSql, vProvStr);
+                    if (!m_oDba.ExecSql(ref stSql, vProvStr)) return FailWith(m_oDba.errDescription);
                     // 'rpc out' allows remote procedure calls to be made through the linked
                     // server.
                     stSql = "sp_serveroption @server=?, @optname=N'rpc out', @optvalue=N'true'";//允许执行存储过程，执行事物回滚
                     vProvStr.Clear();
                     vProvStr.SetText(0, "name", name, false, false, "=");
-                    m_oDba.ExecSql(ref stSql, vProvStr);
+                    if (!m_oDba.ExecSql(ref stSql, vProvStr)) return FailWith(m_oDba.errDescription);
                     break;
                 case DBMSTypes.Sybase:
                     //MS Sybase
@@ -696,7 +705,7 @@ public class IDBMSqlServer : IDBM20
                     vProvStr.SetText(0, "name", name, false, false, "=");
                     vProvStr.SetText(1, "provstr", stProc, false, false, "=");
                     vProvStr.SetText(2, "cataLog", db, false, false, "=");
-                    m_oDba.ExecSql(ref stSql, vProvStr);
+                    if (!m_oDba.ExecSql(ref stSql, vProvStr)) return FailWith(m_oDba.errDescription);
                     break;
                 case DBMSTypes.Informix:
                 case DBMSTypes.MySql:
@@ -710,13 +719,13 @@ public class IDBMSqlServer : IDBM20
                     // ODBC and Teradata are added with an empty catalog. The other types here pass
                     // db.
                     vProvStr.SetText(2, "catalog", ((dbmsType == DBMSTypes.ODBC) || (dbmsType == DBMSTypes.Teradata)) ? "" : db, false, false, "=");
-                    m_oDba.ExecSql(ref stSql, vProvStr);
+                    if (!m_oDba.ExecSql(ref stSql, vProvStr)) return FailWith(m_oDba.errDescription);
                     break;
                 case DBMSTypes.SQLAnywhere:
                     stSql = "sp_addlinkedserver @server=?,@srvproduct='',@provider='ASAProv.90',@datasrc=?";
                     vProvStr.SetText(0, "name", name, false, false, "=");
                     vProvStr.SetText(1, "dataSrc", dataSrc, false, false, "=");
-                    dba.ExecSql(ref stSql, vProvStr);
+                    if (!dba.ExecSql(ref stSql, vProvStr)) return FailWith(dba.errDescription);
                     break;
             }
     
@@ -724,17 +733,14 @@ public class IDBMSqlServer : IDBM20
             // the remote credentials instead of its own.
             if (!string.IsNullOrEmpty(uid))
             {
-                stSql = "sp_addlinkedsrvlogin @rmtsrvname = ?, @useself = 'False', @locallogin = NULL";
+                stSql = "sp_addlinkedsrvlogin @rmtsrvname = ?, @useself = 'False', @locallogin = NULL, @rmtuser = ?, @rmtpassword = ?";
+                vProvStr.Clear();
                 vProvStr.SetText(0, "name", name, false, false, "=");
-                if (dbmsType == DBMSTypes.MSAccess)
-                {
-                    vProvStr.SetText(1, "uid", uid, false, false, "=");
-                    vProvStr.SetText(2, "pwd", pwd, false, false, "=");
-                }
-                m_oDba.ExecSql(ref stSql, vProvStr);
+                vProvStr.SetText(1, "uid", uid, false, false, "=");
+                vProvStr.SetText(2, "pwd", pwd, false, false, "=");
+                if (!m_oDba.ExecSql(ref stSql, vProvStr)) return FailWith(m_oDba.errDescription);
             }       
-            m_oDba.CommitTrans();
-            return true;
+            return m_oDba.CommitTrans();
         }
         catch (System.Exception e)
         {
