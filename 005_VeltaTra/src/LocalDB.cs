@@ -1201,7 +1201,7 @@ public class LocalDB : ESBaseObj
                 {
 
                     string sql2 = qrySql;
-                    if (tableName.ToLower() == "es_tmp")
+                    if (tableName.ToLower() == "es_tmp" && qrySql.IndexOf("ver as TableVer") < 0)
                     {
                         // For es_tmp only the row with the highest TableVer per RtId is copied, so
                         // a report that has several local rows ends up as one row in the target
@@ -1661,13 +1661,15 @@ public class LocalDB : ESBaseObj
 
     /// <summary>
     /// Refetches only the template definition tables for a report and records verServer as
-    /// TableVer. The local transaction is opened and committed here unconditionally, and nothing
-    /// here rolls it back when an error occurs.
+    /// TableVer. The local transaction is opened here unconditionally, committed on success and
+    /// rolled back when an error occurs.
     /// </summary>
     internal void TmpTableDef2Local(string rtId,int verServer, bool tableChanged)
     {
 
         m_oLocalDba.BeginTrans();
+        try
+        {
 
         List<string> tableNameList = new List<string>();
         List<string> whereClauseList = new List<string>();
@@ -1675,11 +1677,11 @@ public class LocalDB : ESBaseObj
         m_oDba.BeginQueryBatch();
 
         cESParams rtIdWheres = new cESParams();
-        // ES_Tmp is refetched only when the table version changed. The RtId parameter is added
-        // only in that case, and _TmpTableDef2Local builds its own parameters for the rest.
+        // ES_Tmp is refetched only when the table version changed. The RtId parameter is always
+        // added for the local deletes, and _TmpTableDef2Local builds its own parameters for the rest.
+        DBHelper.SetCol(ref rtIdWheres, "RtId", rtId, ESDataTypes.ES_text, false);
         if (tableChanged)
         {
-            DBHelper.SetCol(ref rtIdWheres, "RtId", rtId, ESDataTypes.ES_text, false);
             transTable(tableNameList, whereClauseList, "ES_Tmp", rtIdWheres);
         }
 
@@ -1699,6 +1701,14 @@ public class LocalDB : ESBaseObj
         _UpdateESTmpTableVer(verServer, rtId, tableChanged);
 
         m_oLocalDba.CommitTrans();
+        }
+        finally
+        {
+            if (m_oLocalDba.inTrans)
+            {
+                m_oLocalDba.RollbackTrans();
+            }
+        }
     }
 
     /// <summary>
@@ -1917,6 +1927,10 @@ public class LocalDB : ESBaseObj
             if (m_hLocalTables.ContainsKey(tableName2))
             {
                 tab = m_hLocalTables[tableName2];
+            }
+            else if (m_hLocalTables.ContainsKey(tableName))
+            {
+                tab = m_hLocalTables[tableName];
             }
         }
         // This uses a non-short-circuit &, which has the same result here because both operands
