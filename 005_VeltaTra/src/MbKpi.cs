@@ -178,7 +178,7 @@ public class MbKpi : BOItem
                 {
                     // A sub table's join is taken when an item uses that table, or when the KPI's
                     // own JoinCond does not mention it. This keeps a join from being added twice.
-                    if (Pubfunc.f_itemExists(dt.DtName, usingDataTables) || !this.JoinCond.Contains("\"" + dt.DtName + "."))
+                    if (Pubfunc.f_itemExists(dt.DtName, usingDataTables) || !(this.JoinCond ?? "").Contains("\"" + dt.DtName + "."))
                     {                        
                         // The <joins> wrappers are stripped so several conditions can be
                         // concatenated and wrapped once below.
