@@ -157,9 +157,6 @@ public class MbKpiRepository : BOSet
         // A new id is always drawn from the system id sequence here, so any KPId set by the caller
         // is ignored on insert.
         r.KPId = DBHelper.GetSysId(this.m_oConnState, CESEnum_SysId.SysIdMbKpi);
-        // The new id is appended to the title, so an imported or new KPI titled "Sales" with id 42
-        // is stored as "Sales42".
-        r.Title = r.Title + r.KPId;
         this._SetBO(ref r);
         if (!this.Add(true))
         {
@@ -258,11 +255,10 @@ public class MbKpiRepository : BOSet
                 return false;
             }
             
-            // With no loaded items, the method returns before CommitTrans, so the data references
-            // are not cleared here.
+            // With no loaded items, the method commits without clearing the data references.
             if(x.Items == null)
             {
-                return true;
+                return this.CommitTrans(ref bTrans);
             }
 
             foreach (var item in x.Items)
@@ -382,15 +378,15 @@ public class MbKpiRepository : BOSet
     };
 
     /// <summary>
-    /// The codes here pair 1 with year-month and 2 with year-month-day. GrpDicStrCh uses the
-    /// reverse pairing, so the two tables should be compared before either is changed.
+    /// The codes here pair 1 with year-month-day and 2 with year-month, the same pairing as
+    /// GrpDicStrCh, so the two tables should be compared before either is changed.
     /// </summary>
     public string GetDateGroupTypeRazorName(int dateGroupType)
     {
         switch (dateGroupType)
         {
-            case 1: return "(" + ResourceExternal.LoadResString("R65406","年月") + ")";
-            case 2: return "(" + ResourceExternal.LoadResString("R65459","年月日") + ")";
+            case 1: return "(" + ResourceExternal.LoadResString("R65459","年月日") + ")";
+            case 2: return "(" + ResourceExternal.LoadResString("R65406","年月") + ")";
             case 3: return "(" + ResourceExternal.LoadResString("R65417","年") + ")";
             case 4: return "(" + ResourceExternal.LoadResString("R65460","年季度") + ")";
             default: return "";

@@ -115,6 +115,7 @@ public class MobileDesignTests
         foreach (var k in new[] { listed, read })
         {
             Assert.True("MbOrders" == (string)k["rtName"], k.ToString());
+            Assert.Equal("Qty by item", (string)k["title"]);
             Assert.Equal("Box", (string)k["chartIcon"]);
             var grp = k["targets"].Single();
             Assert.Equal((dt + ".Item", F(0), 2), ((string)grp["fullName"], (string)grp["fldId"], (int)grp["baseType"]));
