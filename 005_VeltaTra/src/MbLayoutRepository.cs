@@ -124,12 +124,12 @@ public class MbListRepository : BOSet {
             // The function info is pointed at this list after the list row exists, so a newly
             // added list has its generated ListId by now.
             item.FormList = x.ListId;
-            m_oMbFuncInfoRep.Save(ref item, false);
+            if (!m_oMbFuncInfoRep.Save(ref item, false)) { SetErr(m_oMbFuncInfoRep.ErrInfo); return false; }
 
             //save es_mblistitem and listitemgrid
             foreach (var listitem in x.Items) {
                 listitem.ListId = x.ListId;
-                m_oMbListItemRep.Save(listitem);
+                if (!m_oMbListItemRep.Save(listitem)) { SetErr(m_oMbListItemRep.ErrInfo); return false; }
             }
 
             if (item.LinkType == 0) {
@@ -292,7 +292,7 @@ public class MbListRepository : BOSet {
         foreach(var s in sRtfIds.Split(',')) {
             if(int.TryParse(s,out id)){
                 var x = GetOne(id);
-                UpdateFldSpec(x, tableNamePair, fldNamePairs);
+                if (x != null) UpdateFldSpec(x, tableNamePair, fldNamePairs);
             }
         }
     }
