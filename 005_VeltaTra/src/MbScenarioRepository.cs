@@ -48,6 +48,7 @@ public class MbScenarioRepository : BOSet
     {
         base.JoinTrans(x);
         _ConnectTablesToDba();
+        m_oMbPageRep.JoinTrans(x);
         m_oMbRangeRep.JoinTrans(x);
         m_oScenarioLinkRepo.JoinTrans(x);
     }
@@ -94,6 +95,7 @@ public class MbScenarioRepository : BOSet
         MainTable.SetFldValue("FuncId", x.FuncId);
         MainTable.SetFldValue("ScenarioType", x.ScenarioType);
         MainTable.SetFldValue("ShowType", x.ShowType);
+        MainTable.SetFldValue("State", x.State);
         MainTable.SetFldValue("Layout", x.Layout);
         MainTable.SetFldValue("ActionBar", x.ActionBar);
     }
