@@ -58,6 +58,7 @@ public class ESRuleNewC_FillManner : BOList<CESType_URuleFillRt>
         fm.Style = style;
         // The key is the id as text, so adding the same rtfIdDest twice collides.
         Add(rtfIdDest.ToString(), fm, rtfIdDest);
+        m_sFillMannerDesc = "";
     }
 
     /// <summary>

@@ -16,8 +16,8 @@ public class ESRuleNewWord_FillManner : BOList<CESType_URuleFillRt>
     {
         get
         {
-            // The description is built on first read and then cached; after changing the list,
-            // call MakeDesc or the old text is returned.
+            // The description is built on first read and then cached; Add clears the cache, so
+            // the next read rebuilds it.
             if (Count > 0 && string.IsNullOrEmpty(m_sFillMannerDesc)) MakeDesc();
             return m_sFillMannerDesc;
         }
@@ -35,6 +35,7 @@ public class ESRuleNewWord_FillManner : BOList<CESType_URuleFillRt>
         x.RttId = rttId;
         x.Style = style;
         this.Add(rtfIdDest.ToString(), x, rtfIdDest);
+        m_sFillMannerDesc = "";
     }
 
     private string m_sFillMannerDesc = "";

@@ -76,6 +76,7 @@ public class ESRuleApi_FillManner : BOList<CESType_RuleFillApi_Req>
     // The key is the destination field id as text, so the collection holds one request per field
     // id.
     base.Add(webApiFIdDest.ToString(), a_req, webApiFIdDest);
+    this.m_sFillMannerDesc = "";
   }
 
   /// <summary>
