@@ -76,7 +76,13 @@ public static class SqlHelper
         int p = sql1.ToUpper().LastIndexOf(" WHERE ");
         if (p > 0)
         {
-            sql1 = sql1.Substring(0, p) + " WHERE " + condSql + " and " + sql1.Substring(p + " WHERE ".Length);
+            string rest = sql1.Substring(p + " WHERE ".Length);
+            int q = rest.ToUpper().IndexOf(" GROUP BY ");
+            if (q < 0)
+                q = rest.ToUpper().LastIndexOf(" ORDER BY ");
+            if (q < 0)
+                q = rest.Length;
+            sql1 = sql1.Substring(0, p) + " WHERE (" + condSql + ") and (" + rest.Substring(0, q) + ")" + rest.Substring(q);
         }
         else
         {
@@ -224,7 +230,7 @@ public static class SqlHelper
                 if (revertOrder)
                 {
                     tNum = recordCount - (pageNo - 1) * pageSize;
-                    if (tNum < 0)
+                    if (tNum <= 0)
                     {
                         //如果当前页号超过最大页号，则与永远不得返回数据条件做And逻辑
                         tNum = 1;
@@ -402,7 +408,7 @@ public static class SqlHelper
                     sqlList.Add(sb.ToString());
                 }
             }
-            else if (dba.DBMSType == DBMSTypes.dbmsMSSQLServer && dbVer >= 611)
+            else if (dba.DBMSType == DBMSTypes.dbmsMSSQLServer && dbVer >= 611 && !string.IsNullOrWhiteSpace(orderPart))
             {
                 sql = MakeSql(selectPart, fromPart, wherePart, null, false, hasDistinct);
                 sb.Remove(0, sb.Length);
@@ -813,7 +819,7 @@ public static class SqlHelper
             {
                 pVal1 = (dbms == DBMSTypes.dbmsMSSQLServer  ? "N" : "")
                     + (inQuot ? "''" : "'") +
-                    _insteadQuotes(pVal) + (inQuot ? "''" : "'");
+                    (inQuot ? _insteadQuotes(_insteadQuotes(pVal)) : _insteadQuotes(pVal)) + (inQuot ? "''" : "'");
             }
             srcString = srcString.Replace(pName, pVal1);
         }
@@ -1400,7 +1406,7 @@ public static class SqlHelper
                 cNum += 2;
                 pName = "<@COND_" + (cNum - 1).ToString() + ">";
                 pName1 = "<@COND_" + (cNum).ToString() + ">";
-                col = "(" + fName + " < " + pName + " and " + fName + " >= " + pName1 + ")";
+                col = "(" + fName + " < " + pName + " or " + fName + " >= " + pName1 + ")";
 
                 DBHelper.SetCol(ref arrW, pName, v,
                     ESDataTypes.ES_DateTime,false, "<");
