@@ -76,7 +76,7 @@ public class TodoRepository : BOSet
             }
             else
             {
-                sql += "?)";
+                sql += "?) ORDER BY todo.WiId";
             }
         }
 
