@@ -94,10 +94,10 @@ namespace VeltaTra
             MainTable.SetFldValue("Pwd", source.Pwd, index);
             MainTable.SetFldValue("Db", source.Db, index);
             MainTable.SetFldValue("SubType", source.SubType, index);
-            if (source.CreTime != DateTime.MinValue)
+            if (source.CreTime == DateTime.MinValue)
                 MainTable.SetFldValueCurrentTime("CreTime", index);
             else
-                MainTable.SetFldValue("CreTime", source.CreTime, 0, false);
+                MainTable.SetFldValue("CreTime", source.CreTime, index);
             MainTable.SetFldValue("LnkServerName", source.SqlHomeInst ? "" : source.Name, index);
             MainTable.SetFldValue("SupportTrans", (int)source.TransType, index);
             MainTable.SetFldValue("JoinType", (int)source.JoinType, index);
@@ -200,6 +200,7 @@ namespace VeltaTra
                 SetErr("Error in ESDataSourceRepo.Delete:" + e.Message, CESEnum_ErrType.Customed);
                 return false;
             }
+            finally { EndTrans(bTrans); }
         }
 
 
@@ -1187,6 +1188,8 @@ namespace VeltaTra
                     sqlcmd = sqlcmd.Replace("<db>", _sqlStr(_sqlStr(db)));
                     sqlcmd = sqlcmd.Replace("<table>", _sqlStr(_sqlStr(table)));
                 }
+                rs.Close();
+                rs = null;
                 rs = aDb.ExecQuery(sqlcmd, prms);
                 CESType_DDColumn x;
                 double v;
