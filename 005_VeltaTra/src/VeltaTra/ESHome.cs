@@ -330,8 +330,9 @@ namespace VeltaTra
                 ldapErrMessage = string.Format("({0}) {1}", lex.ErrorCode, lex.Message);
                 return "";
             }
-            catch (System.Exception)
+            catch (System.Exception e)
             {
+                ldapErrMessage = e.Message;
                 return "";
             }
 
