@@ -143,6 +143,7 @@ public class ESDelTaskRepo: ESAutoTaskRepo
     {
         ClearValuesAndFilter();
         MainTable.SetFilter("TaskName", taskname);
+        MainTable.SetFilter("TaskType", (int)CESEnum_AutoTaskType.DelData);
         if (!GetOne()) return null;
         return _GetBO();
     }

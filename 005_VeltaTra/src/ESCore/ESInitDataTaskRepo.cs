@@ -168,6 +168,7 @@ namespace ESCore
         {
             ClearValuesAndFilter();
             MainTable.SetFilter("TaskName", taskname, "=");
+            MainTable.SetFilter("TaskType", (int)CESEnum_AutoTaskType.InitData, "=");
             if (GetOne(false) ==false)
             {
                 return null;

@@ -309,6 +309,7 @@ namespace VeltaTra
             ClearValuesAndFilter();
             // set filter by name
             MainTable.SetFilter("TaskName", taskname);
+            MainTable.SetFilter("TaskType", (int)CESEnum_AutoTaskType.RepairData);
             // just get one
             if (!GetOne())
             {

@@ -308,6 +308,7 @@ namespace VeltaTra
             ClearValuesAndFilter();
             // set filter by name
             MainTable.SetFilter("TaskName", taskname);
+            MainTable.SetFilter("TaskType", (int)CESEnum_AutoTaskType.Resave);
             // just get one
             if (!GetOne())
             {
