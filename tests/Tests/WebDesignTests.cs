@@ -410,6 +410,29 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal(new[] { "Item", "Qty" }, read["data"].Single()["fields"].Select(f => (string)f["name"]).Order().ToArray());
     }
 
+    /// <summary>A template deleted (DeleteTmp) takes its steps out of the console's resave tasks: a task whose one step is on it goes,
+    /// a task with a step on another template too keeps that step, and a one-step task on the other template stays as it was.</summary>
+    [Fact]
+    public async Task ADeletedTemplateLeavesTheResaveStepsOfOtherTemplates()
+    {
+        var c = await _app.LoggedIn();
+        var (rtA, _) = await NewTmp(c, "Resave1");
+        var (rtB, _) = await NewTmp(c, "Resave2");
+        var tasks = new VeltaTra.ESResaveTaskRepo();
+        tasks.Connect(_app.St);
+        foreach (var (name, rtIds) in new[] { ("ResaveA", new[] { rtA }), ("ResaveAB", new[] { rtA, rtB }), ("ResaveB", new[] { rtB }) })
+        {
+            var t = new VeltaTra.ESResaveTask { Name = name, TaskType = CESEnum_AutoTaskType.Resave,
+                Schedule = new ZENMEFEN.ESCore.ESSchedule { Cycle = CESEnum_TimeUnit.tuDay, TimesOneDay = 1, StartTime = new DateTime(2000, 1, 1, 8, 0, 0) } };
+            t.Steps.AddRange(rtIds.Select(r => new VeltaTra.CESType_ResaveStep { RtId = r }));
+            Assert.True(tasks.Save(ref t), tasks.ErrDescription);
+        }
+        var del = await WebApp.Post(c, "/api/Module/DeleteTmp", ("rtId", rtA), ("rtName", "Resave1"), ("pwd", ""));
+        Assert.True(0 == (int)del["ret"], del.ToString());
+        Assert.Equal($"ResaveAB {rtB},ResaveB {rtB}", TestDb.Scalar("es_web", "select string_agg(a.TaskName || ' ' || coalesce(s.RtId, '-'), ',' order by a.TaskName) " +
+            "from esapp1.ES_AutoTask a left join esapp1.ES_ResaveStep s on s.TaskId = a.TaskId where a.TaskName like 'Resave%'"));
+    }
+
     /// <summary>A right on a query saved by the designer (api/Module/SaveQryAuth) is read back with the user's name
     /// (GetQry) and, for that user running the query, as its print right (api/Form/QryData). Issue 86: the query filtered on the
     /// running user's name or department gives mara (North10), tomas (South10) and the Admin each his own of Ledger10's imported cases.</summary>

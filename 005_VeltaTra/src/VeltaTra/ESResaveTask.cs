@@ -366,8 +366,8 @@ namespace VeltaTra
             BOTable sub = SubTable("ES_ResaveStep");
             sub.SetFilter("RtId", rtId);
             // The sub-table filter on RtId narrows the main rows to tasks that have a step for
-            // this template.
-            if (!GetList(selectMainOnly: true))
+            // this template, and loads only those steps.
+            if (!GetList(false))
             {
                 return false;
             }
@@ -390,9 +390,13 @@ namespace VeltaTra
                 for (int i=0;i<tasks.Count;i++)
                 {
                     task = tasks.Item(i);
-                    // Steps are counted from the loaded rows, which may hold only rows matching
-                    // rtId, so this count can be lower than the task's full step count.
-                    if (task.Steps.Count == 1)
+                    // A task whose steps all use this template is deleted whole.
+                    ESResaveTask fullTask = GetOne(task.Id);
+                    if (fullTask == null)
+                    {
+                        return false;
+                    }
+                    if (fullTask.Steps.Count == task.Steps.Count)
                     {
                         // Delete joins the transaction begun here, so a failure in any task undoes
                         // the whole batch.
