@@ -320,8 +320,8 @@ namespace VELTATRA
             x.SuperDeptName = MainTable.GetFldValue<string>("SuperDeptName", index);
             x.RestrictDept = MainTable.GetFldValue<int>("DeptScope", index);
             // The department lists are joined only for scope 1. Otherwise RestrictDeptIds and
-            // RestrictDeptNames keep the defaults of ESRole. All ES_Job records currently loaded
-            // are joined, whatever main row index points at.
+            // RestrictDeptNames keep the defaults of ESRole. Only the loaded ES_Job records whose
+            // RoleId matches this role are joined.
             if (x.RestrictDept == 1)
             {
                 StringBuilder sbDeptId = new StringBuilder();
@@ -329,7 +329,11 @@ namespace VELTATRA
                 BOTable tbl = this.SubTable("ES_Job");
                 for (int i = 0; i < tbl.RecordNum; i++)
                 {
-                    if (i > 0)
+                    if (tbl.GetFldValue<int>("RoleId", i) != x.Id)
+                    {
+                        continue;
+                    }
+                    if (sbDeptId.Length > 0)
                     {
                         sbDeptId.Append(",");
                         sbDeptName.Append(",");
