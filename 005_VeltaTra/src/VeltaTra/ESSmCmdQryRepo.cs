@@ -469,11 +469,12 @@ namespace VeltaTra
 
                 if (cmdName != m_oLastCmd.Name)
                 {
-                    m_oLastCmd = GetOne(cmdName);
-                    if (m_oLastCmd == null)
+                    ESSmCmdQry oCmd = GetOne(cmdName);
+                    if (oCmd == null)
                     {
                         ThrowError(29204);
                     }
+                    m_oLastCmd = oCmd;
                 }
 
                 // The count must match exactly. For example, "Stock#A1" has one parameter and fits
