@@ -428,9 +428,12 @@ public class ESStdClassRepo:BOSet
                 {
                     s.FullName = s.Name;
                 }
-                // The result of AddItem is ignored. If it fails, s.Id has still been assigned from
-                // the system counter, and that id is what the next level uses as its parent.
-                AddItem(ref s);
+                // If AddItem fails, the import stops and returns 0, so an id reserved for a row
+                // that was never stored does not become the parent of the next level.
+                if (!AddItem(ref s))
+                {
+                    return 0;
+                }
                 super = s;
             }
             return s.Id;
