@@ -121,8 +121,13 @@ namespace VeltaTra
             {
                 return null;
             }
-            // The Ldap query's result is replaced by this second query, so only LdapSAMAcc rows
-            // end up in the returned list.
+            ESSyncLdaps xs = new ESSyncLdaps();
+            for (int i = 0; i < MainTable.RecordNum; i++)
+            {
+                xs.Add(_GetBO(i));
+            }
+            // The Ldap rows are collected first, then the LdapSAMAcc rows from this second query
+            // are appended to the returned list.
             ClearValuesAndFilter();
             MainTable.SetFilter("TaskType", (int)CESEnum_AutoTaskType.LdapSAMAcc, "=");
             if (!GetList(true))
@@ -130,7 +135,6 @@ namespace VeltaTra
                 return null;
             }
             ESSyncLdap x = null;
-            ESSyncLdaps xs = new ESSyncLdaps();
             for (int i = 0; i < MainTable.RecordNum; i++)
             {
                 x = _GetBO(i);
@@ -271,7 +275,7 @@ namespace VeltaTra
                     {
                         ThrowError(GetErrMsg(55606));
                     }
-                    else
+                    else if (!string.IsNullOrEmpty(errMsg))
                     {
                         ThrowError(errMsg);
                     }
