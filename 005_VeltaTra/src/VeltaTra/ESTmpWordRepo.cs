@@ -1018,7 +1018,7 @@ namespace VeltaTra
 
                                 Pubfunc.SplitStr(arr_item[i], "->", ref fldName, ref paramName2);
 
-                                paramId = x.Params.Item(paramName2).ParamId;
+                                paramId = x.Params.Item(paramName2) == null ? 0 : x.Params.Item(paramName2).ParamId;
                                 fldId = 0;
 
                                 for (int j = 0; j < newList.CountListFld; j++)
