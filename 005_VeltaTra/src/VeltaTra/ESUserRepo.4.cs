@@ -87,7 +87,11 @@
                 BOTable t = SubTable("ES_UserRegInfoHis");
                 t.ClearValuesAndFilter();
                 t.SetFilterIn("UserId", userIds, false, ',');
-                t.Delete(true);
+                if (!t.Delete(true))
+                {
+                    SetErr(t.ErrInfo);
+                    return false;
+                }
 
                 return CommitTrans(ref usedJoinTrans);
             }
@@ -837,9 +841,12 @@
                     MainTable.SetFldValue("UserId", u.Id, u.Id, i);
                     MainTable.SetFldValue("OrdNum", u.OrdNum, i, false, null, Enum_FldValueState.normal, true, false, true);
                 }
-                // Only OrdNum is written; the result of Update2DB is not checked, only the commit
-                // result is.
-                MainTable.Update2DB(-1, "", "OrdNum");
+                // Only OrdNum is written.
+                if (!MainTable.Update2DB(-1, "", "OrdNum"))
+                {
+                    SetErr(MainTable.ErrInfo);
+                    return false;
+                }
 
                 bool ret = CommitTrans(ref usedJoinTrans);
                 if (!ret)
@@ -1068,8 +1075,11 @@
                     }
                     t.SetFldValue(fldName, val, r, false, null, Enum_FldValueState.normal, true, false, true);
                 }
-                // The result of saving the pictures is not checked.
-                SaveAddProp_Pic(picFiles);
+                // The pictures are saved before the property row is written.
+                if (!SaveAddProp_Pic(picFiles))
+                {
+                    return false;
+                }
 
                 if (isNew)
                 {
@@ -1122,9 +1132,11 @@
 
                 foreach (ESUser u in users)
                 {
-                    // u.Id_0 == 0 marks a user not yet in the database as new; the return value of
-                    // SetAddProp is ignored.
-                    SetAddProp(u.AddProp, u.Id, settings, u.Id_0 == 0);
+                    // u.Id_0 == 0 marks a user not yet in the database as new.
+                    if (!SetAddProp(u.AddProp, u.Id, settings, u.Id_0 == 0))
+                    {
+                        return false;
+                    }
                 }
 
                 return CommitTrans(ref usedJoinTrans);
