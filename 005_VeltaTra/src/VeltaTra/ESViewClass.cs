@@ -371,7 +371,7 @@ namespace VeltaTra
                     {
                         temp.FullName = temp.Name;
                     }
-                    AddItem(ref temp);
+                    if (!AddItem(ref temp)) return 0;
                     parent = temp;
                 }
             }
