@@ -309,7 +309,8 @@ public class ESWebApiClassRepo : BOSet
                 x1.FullName = x1.Name;
             }
 
-            AddItem(ref x1);
+            if (!AddItem(ref x1))
+                return 0;
             x2 = x1;
         }
 
