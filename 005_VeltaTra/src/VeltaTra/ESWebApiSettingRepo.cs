@@ -115,7 +115,13 @@ public class ESWebApiSettingRepo : BOSet
                 }
             }
 
-            return CommitTrans(ref transBegan);
+            bool committed = CommitTrans(ref transBegan);
+            if (committed)
+            {
+                x.ExistsInDB = true;
+                x.Id_0 = x.Id;
+            }
+            return committed;
         }
         catch (Exception ex)
         {
@@ -214,9 +220,9 @@ public class ESWebApiSettingRepo : BOSet
     /// </summary>
     public ESWebApiSettings GetList(bool onlyEnable = false)
     {
-        // Only values are cleared here, not the filter, so a call with onlyEnable false may still
+        // Values and filter are both cleared here, so a call with onlyEnable false does not
         // carry a filter left by an earlier lookup.
-        ClearValues();
+        ClearValuesAndFilter();
 
         try
         {
@@ -252,9 +258,9 @@ public class ESWebApiSettingRepo : BOSet
     {
         ClearErr();
 
-        // ClearValues runs before the filter and values are set, so nothing left over from an
+        // ClearValuesAndFilter runs before the filter and values are set, so nothing left over from an
         // earlier call goes into the update.
-        ClearValues();
+        ClearValuesAndFilter();
         MainTable.SetFilter("AppKey", appKey);
         MainTable.SetFldValue("Token", token);
         MainTable.SetFldValue("TokenExpDate", expDate);
