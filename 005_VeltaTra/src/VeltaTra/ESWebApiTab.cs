@@ -194,11 +194,11 @@ namespace VeltaTra
             if (fldLast.IndexOf("']") > -1)
             {
                 var i = parts.Length - 1;
-                do
+                while (fldLast.IndexOf("['") == -1 && i > 0)
                 {
                     fldLast = parts[i - 1] + "." + fldLast;
                     i = i - 1;
-                } while (fldLast.IndexOf("['") == -1);
+                }
                 fldLast = fldLast.Replace("['", "");
                 fldLast = fldLast.Replace("']", "");
             }
