@@ -372,7 +372,7 @@ namespace VeltaTra
                 }
                 if (!string.IsNullOrEmpty(filter.ExceptNames))
                 {
-                    MainTable.SetFilter("FolderName", filter.ExceptNames, "in");
+                    MainTable.SetFilter("FolderName", filter.ExceptNames, "not in");
                 }
                 if (!MainTable.GetList(false))
                 {
@@ -497,6 +497,10 @@ namespace VeltaTra
             {
                 SetErr("Error in NFSFolderRepo.Save:" + ex.Message, CESEnum_ErrType.Customed, "");
                 return false;
+            }
+            finally
+            {
+                EndTrans(bInnerTrans);
             }
         }
 
