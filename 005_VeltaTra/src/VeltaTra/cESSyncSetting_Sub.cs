@@ -99,6 +99,10 @@ namespace VeltaTra
                     return true;
                 }
             }
+            else if (!this.Scopes.ContainsKey(subServerId))
+            {
+                return false;
+            }
             else if (this.Scopes[subServerId] == null)
             {
                 return true;
