@@ -352,6 +352,7 @@ namespace VeltaTra
                     // finally block still runs EndTrans.
                     return false;
                 }
+                smsSetting.AfterSave_();
                 //增加审计日志
                 ESLogItem item = new ESLogItem(ResourceExternal.Name(36607), ResourceExternal.Name(36607), CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation);
                 this.m_oESSysLogRepo.Add(item);
