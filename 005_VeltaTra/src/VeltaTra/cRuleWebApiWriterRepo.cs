@@ -589,6 +589,7 @@ namespace VeltaTra
             string sFldName = "";
             x.FillManner.Clear();
             CESEnum_BaseType oType = CESEnum_BaseType.esBaseTypeString;
+            if (oFillWayRoot_ != null)
             foreach (XmlElement n in oFillWayRoot_.ChildNodes)
             {
                 sFldName = Pubfunc.getNodeAttr(n, "FldName", "");
