@@ -75,9 +75,10 @@ namespace VeltaTra
             {
                 sRet = uid.ToString() + "@";
             }
+            sRet += server;
             if (db != "")
             {
-                sRet += server + "|" + db;
+                sRet += "|" + db;
             }
             if (sesId != "")
             {

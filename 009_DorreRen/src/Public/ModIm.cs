@@ -19,9 +19,10 @@ namespace DorreRen.Public
             {
                 sRet = uid + "@";
             }
+            sRet += server;
             if (!string.IsNullOrEmpty(db))
             {
-                sRet += server + "|" + db;
+                sRet += "|" + db;
             }
             if (!string.IsNullOrEmpty(sesId))
             {
