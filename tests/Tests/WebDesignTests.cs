@@ -394,6 +394,14 @@ public class WebDesignTests : IClassFixture<WebApp>
         var tmps = new cTmpRepo();
         tmps.Connect(_app.St);
         Assert.True(tmps.UpdatePropMakeWeb(rtId, false), tmps.ErrDescription);
+        // An action on Item that jumps to the field Qty and triggers the linked actions goes with the template.
+        var rtRepo = new ESRtTableRepo();
+        rtRepo.Connect(_app.St);
+        var flds = rtRepo.GetRtTablesOnRt(rtId).SelectMany(tt => tt.Fields.ToList()).ToList();
+        var acts = new VeltaTra.cTmpActionRepo();
+        acts.Connect(_app.St);
+        Assert.True(acts.Save(rtId, new System.Collections.Generic.List<TmpAction> { new TmpAction { ObjType = CESEnum_TmpActObjType.Fld, ObjId = flds.Single(f => f.Name == "Item").Id,
+            Type = CESEnum_TmpActType.Page, JumpType = CESEnum_TmpActJumpType.ToField, Target = flds.Single(f => f.Name == "Qty").Id.ToString(), TriggerLink = true, Enable = true } }), acts.ErrDescription);
         var exp = await WebApp.Post(c, "/api/Module/ExportTmpAsync", ("rtId", rtId));
         string tk = (string)(await Finished(c, (string)exp["data"]["token"]))["token"];
         var zip = await c.GetByteArrayAsync("/api/File/DownloadFile?tk=" + tk);
@@ -408,6 +416,7 @@ public class WebDesignTests : IClassFixture<WebApp>
         var read = await WebApp.Post(c, "/api/TmpDesign/GetDataFlds", ("RtId", newId));
         // The fields come in the rows' order in ES_Rtfs, which the repository leaves to the database (no order by).
         Assert.Equal(new[] { "Item", "Qty" }, read["data"].Single()["fields"].Select(f => (string)f["name"]).Order().ToArray());
+        Assert.True(Assert.Single(acts.GetList(newId)).TriggerLink);
     }
 
     /// <summary>A template deleted (DeleteTmp) takes its steps out of the console's resave tasks: a task whose one step is on it goes,

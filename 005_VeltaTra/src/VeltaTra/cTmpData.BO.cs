@@ -306,6 +306,8 @@ namespace VeltaTra
                     n.SetAttribute("TargetFieldName", fld.FullName);
                 }
                 n.SetAttribute("Target", it.Target);
+                n.SetAttribute("JumpType", ((int)(it.JumpType)).ToString());
+                n.SetAttribute("TriggerLink", it.TriggerLink ? "1" : "0");
                 n.SetAttribute("Enable", it.Enable ? "1" : "0");
                 el.AppendChild(n);
             }
@@ -338,6 +340,11 @@ namespace VeltaTra
                 oAct.ObjType = (CESEnum_TmpActObjType)int.Parse(it.GetAttribute("ObjType"));
                 oAct.Type = (CESEnum_TmpActType)int.Parse(it.GetAttribute("Type"));
                 oAct.Trigger = (CESEnum_TmpActTrigger)int.Parse(it.GetAttribute("Trigger"));
+                if (it.HasAttribute("JumpType"))
+                {
+                    oAct.JumpType = (CESEnum_TmpActJumpType)int.Parse(it.GetAttribute("JumpType"));
+                }
+                oAct.TriggerLink = it.GetAttribute("TriggerLink") == "1";
                 oAct.SheetName = it.GetAttribute("SheetName");
                 if (oAct.ObjType == CESEnum_TmpActObjType.Fld)
                 {
