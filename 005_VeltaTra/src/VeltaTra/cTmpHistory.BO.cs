@@ -282,10 +282,27 @@ namespace VeltaTra
             {
                 System.IO.Directory.CreateDirectory(directory);
             }
+            var index = -1;
+            for (var i = 0; i < MainTable.RecordNum; i++)
+            {
+                if (MainTable.GetFldValue<int>("Id", i) == history.Id)
+                {
+                    index = i;
+                    break;
+                }
+            }
+            if (index < 0)
+            {
+                if (GetOne(history.Id) == null)
+                {
+                    return false;
+                }
+                index = 0;
+            }
             // Blob sources are resolved relative to the work directory, so GetFldSource returns a
-            // path under rootDir. This reads row 0 of whatever the main table last loaded.
+            // path under rootDir. This reads the row of the passed history, loading it if needed.
             MainTable.SourceFilePath = rootDir;
-            var file = MainTable.GetFldSource("TmpFile", 0);
+            var file = MainTable.GetFldSource("TmpFile", index);
             if (string.IsNullOrEmpty(file))
             {
                 SetErr(52805, history.RtId);
