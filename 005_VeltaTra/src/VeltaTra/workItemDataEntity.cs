@@ -198,17 +198,18 @@ namespace VeltaTra
                 flgs[1] = this.ComDate > wi.ComDate || (!this.Completed && wi.Completed);
                 // Two open items with the same ComDate tie here and fall through to the type
                 // order.
-                equs[1] = this.ComDate == wi.ComDate;
+                equs[1] = this.Completed == wi.Completed && this.ComDate == wi.ComDate;
                 crts[2] = this.WiTyprOrder < wi.WiTyprOrder;
                 flgs[2] = this.WiTyprOrder > wi.WiTyprOrder;
                 equs[2] = this.WiTyprOrder == wi.WiTyprOrder;
-                // Uses <= so equal creation dates also give -1, and the method never returns 0;
-                // two fully equal items each compare as smaller than the other.
-                crts[3] = this.CreDate <= wi.CreDate;
+                // Two items equal on every key compare as 0.
+                crts[3] = this.CreDate < wi.CreDate;
                 equs[3] = this.CreDate == wi.CreDate;
                 if(crts[0] || (equs[0] && crts[1]) || (equs[0] && equs[1] && crts[2]) || (equs[0] && equs[1] && equs[2] && crts[3]))
                 {
                     ret = -1;
+                }else if (equs[0] && equs[1] && equs[2] && equs[3]){
+                    ret = 0;
                 }else{
                     ret = 1;
                 }
