@@ -293,6 +293,10 @@ public class WxMpReplyRepository : BOSet
 		if (!MainTable.CheckUnique())
 		{
 			SetErr(MainTable.ErrInfo);
+			if (isadd)
+			{
+				x.Id = 0;
+			}
 			return false;
 		}
 		bool needrb = false;
@@ -303,6 +307,7 @@ public class WxMpReplyRepository : BOSet
 			{
 				if (!Add())
 				{
+					x.Id = 0;
 					return false;
 				}
 			}
@@ -323,6 +328,10 @@ public class WxMpReplyRepository : BOSet
 		catch (Exception ex)
 		{
 			SetErr("Error in WxMpReplyRepository.Save: " + ex.Message);
+			if (isadd)
+			{
+				x.Id = 0;
+			}
 			return false;
 		}
 		finally
@@ -346,6 +355,7 @@ public class WxMpReplyRepository : BOSet
 			// A null Fills list throws here. The catch records the error and returns false.
 			if (it.Fills.Count == 0)
 			{
+				it.Spec = "";
 				return true;
 			}
 
@@ -419,9 +429,12 @@ public class WxMpReplyRepository : BOSet
 			string content = it.ReplyContent;
 			foreach (WxMpReplyFill f in it.Fills)
 			{
-				// A fill field that reads as null throws a NullReferenceException at ToString, and
-				// this method does not catch it.
-				content = content.Replace("{" + f.Name + "}", rs.get_fields(f.Name, null).ToString());
+				if (string.IsNullOrEmpty(f.Expr))
+				{
+					continue;
+				}
+				// A fill field that reads as null is replaced with an empty string.
+				content = content.Replace("{" + f.Name + "}", Convert.ToString(rs.get_fields(f.Name, null)));
 			}
 			sb.Append(content + "\n");
 			rs.MoveNext();
