@@ -447,10 +447,10 @@ namespace ZENMEFEN.ESCore
                             // month's last day. Example: Feb 28 plus one month is Mar 28, which
                             // becomes Mar 31.
                             dTime = dTime.AddMonths(CycleNum);
-                            if (MonthDay == 0)
+                            if (MonthDay == 0 || MonthDay > dTime.Day)
                             {
                                 dTempDate = dTime.AddMonths(1);
-                                dTime = new DateTime(dTime.Year, dTime.Month, new DateTime(dTempDate.Year, dTempDate.Month, 1).AddDays(-1).Day, dTime.Hour, dTime.Minute, dTime.Second);
+                                dTime = new DateTime(dTime.Year, dTime.Month, Math.Min(MonthDay == 0 ? 32 : MonthDay, new DateTime(dTempDate.Year, dTempDate.Month, 1).AddDays(-1).Day), dTime.Hour, dTime.Minute, dTime.Second);
                             }
                         }
                         break;
