@@ -187,11 +187,11 @@ public class cACMgr : BaseDBOperator
     /// </summary>
     internal bool OpenAuthForRcIdByUser_(ref string hiddendFlds, string rtId, string rcId, int userId, bool readOnly = true, ESRtTables rtts = null)
     {
+        CLDBCommon.IESRecordset rs = null;
         try
         {
             string sql = "";
             CLDBCommon.cESParams op = new CLDBCommon.cESParams();
-            CLDBCommon.IESRecordset rs = null;
 
 
             // 取得有效只读权限幅度以及对应的隐藏列
@@ -327,6 +327,8 @@ public class cACMgr : BaseDBOperator
 
             // op is empty here. Every value has already been written into the text, with strings
             // escaped by _SqlStr.
+            rs.Close();
+            rs = null;
             rs = m_oDba.ExecQuery(sql, op, "");
             return !rs.eof;
         }
@@ -334,6 +336,11 @@ public class cACMgr : BaseDBOperator
         {
             ThrowError("Error in cACMgr.OpenAuthForRcIdByUser: " + ke.Message);
             return false;
+        }
+        finally
+        {
+            if (rs != null)
+                rs.Close();
         }
     }
 
