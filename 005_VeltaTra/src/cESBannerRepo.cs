@@ -767,6 +767,7 @@ public class cESBannerRepo : cBORepo
         {
 
             Dictionary<string, _TvNode> tree = GetDynamicMenu_Tree(treeId);
+            if (tree == null) return null;
 
             Dictionary<string, List<_TvNode>> leafDic = new Dictionary<string, List<_TvNode>>();
 
@@ -900,6 +901,7 @@ public class cESBannerRepo : cBORepo
     {
 
         Dictionary<string, _TvNode> tree = GetDynamicMenu_Tree(stdId);
+        if (tree == null) return null;
 
         List<_TvNode> leafNodes = new List<_TvNode>();
 
