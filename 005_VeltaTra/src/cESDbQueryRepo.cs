@@ -173,7 +173,7 @@ public class cESDbQueryRepo : BaseDBOperator
                                     pms.SetText(iParamIndex, fldName, valueStr, false, false, op);
                                     break;
                             }
-                            Pubfunc.f_appItemToList(fldName + op + "'" + valueStr.Replace("'", "''") + "'", ref sWhere, " and ", false);
+                            Pubfunc.f_appItemToList(fldName + " " + op + " '" + valueStr.Replace("'", "''") + "'", ref sWhere, " and ", false);
                         }
                         iParamIndex++;
                     }
@@ -852,7 +852,7 @@ public class cESDbQueryRepo : BaseDBOperator
             //获取表信息
             oDbRepo = new ESDBTableRepo();
             oDbRepo.Connect(st, "", "");
-            ESDBTables oTabs = oDbRepo.GetAll(new CESType_FilterTable() { dtNames = string.Join(",", pickFields.Keys) }, true, false);
+            ESDBTables oTabs = oDbRepo.GetAll(new CESType_FilterTable() { dtNames = string.Join(",", pickFields.Keys.Union(dConds.Keys)) }, true, false);
             Dictionary<string, string> dRealTabNames = oTabs.ToDictionary(t => t.Name, t => t.RealName);
             //取主表数据
             string which = "";
@@ -922,7 +922,7 @@ public class cESDbQueryRepo : BaseDBOperator
                             {
                                 on = dJoinFlds[oSub.DtName];
                             }
-                            Pubfunc.f_appItemToList(string.Format("exists (select 1 from {0} where {1} and {2})", SqlHelper.AddSquareBrackets(key, dba.DBMSType), on, dConds[key]), ref where, " and ", false);
+                            Pubfunc.f_appItemToList(string.Format("exists (select 1 from {0} as {3} where {1} and {2})", SqlHelper.AddSquareBrackets(dRealTabNames[key], dba.DBMSType), on, dConds[key], SqlHelper.AddSquareBrackets(key, dba.DBMSType)), ref where, " and ", false);
                         }
                     }
                 }
@@ -973,7 +973,7 @@ public class cESDbQueryRepo : BaseDBOperator
                         foreach (string key in joinMainFlds[oSub.DtName].Keys)
                         {
                             //转化字段名
-                            ESDBField fld = oTabs.FindFld(oSub.DtName, key);
+                            ESDBField fld = oTabs.FindFld(oSub.DtName, joinMainFlds[oSub.DtName][key]);
                             CESType_DataFilterCondItem condFld = new CESType_DataFilterCondItem()
                             {
                                 Logic = "and",

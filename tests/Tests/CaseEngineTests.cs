@@ -96,6 +96,10 @@ public class CaseEngineTests
         IESRecordset cases = repo.GetReports($"<p><c name=\"RcId\" value=\"{ink}\"/></p>", "", "", 0, 0);
         Assert.True(cases != null, repo.ErrDescription);
         Assert.Equal((1, "Orders"), (cases.rowCount, cases.get_fieldsText("RtName")));
+
+        IESRecordset liked = repo.GetReports($"<p><c name=\"RcId\" value=\"{ink}\" op=\"like\"/></p>", "", "", 10, 1);
+        Assert.True(liked != null, repo.ErrDescription);
+        Assert.Equal(1, liked.rowCount);
     }
 
     /// <summary>A case of a template "Orders" (or name; with the fields flds after Item and Qty) with a flow "Fill" -> "Check" (with the notice, if one is given;
