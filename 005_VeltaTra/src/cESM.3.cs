@@ -379,6 +379,16 @@ public partial class cESM : BaseDBOperator
 	}
 	private void _CreateLocalDataBatch(string[] arrRcId, string[] arrWiId, string rtId, int userId, Dictionary<int, string> hInputFldValue = null, List<CESType_FldInitOnNewCase> fldsInit = null, bool dataFromSnapShot = false)
 	{
+		if (hInputFldValue != null)
+		{
+			foreach (int key in hInputFldValue.Keys)
+			{
+				if (this.m_oTabs.FindFld(key) == null)
+				{
+					this.ThrowError(string.Format("There is no field with rtfId of {0} on template {1}", key, rtId));
+				}
+			}
+		}
 		// Loading all items runs in one local transaction; the default filling below runs in a
 		// second one.
 		this.m_oDba2Local.BeginTrans();
