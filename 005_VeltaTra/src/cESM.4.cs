@@ -129,6 +129,7 @@ public partial class cESM : BaseDBOperator
                     roleIds = "";
                     deptIds = "";
                     AllUser = false;
+                    AssignedInOther = false;
                     if (oWft.Auth.AuthType == CESEnum_wfAuthType.Assign)
                     {
                         // For assigned tasks no user list is worked out here, so AssignedUsers,
@@ -619,6 +620,7 @@ public partial class cESM : BaseDBOperator
                     // The inBatch flag is true and this call shares the outer transaction, so
                     // BackWorkItem neither commits nor notifies the engine. The item's id is
                     // passed as kk, and the step it went back to comes out in delRcIds.
+                    delId = "";
                     BackWorkItem(aWiIds[i], ref delId, aRcIds[i], rtId, aWiIds[i], ref delRcIds, ref saveResult, true);
                     // The first failing item stops the batch.
                     if (m_err.ErrNumber != 0)
