@@ -91,6 +91,7 @@ public partial class cESM : BaseDBOperator
       //[RepCase]
       var casesRepo = new cRepCaseRepo();
       casesRepo.JoinTrans(this);
+      var rcIds = casesRepo.GetRcIds(rtId); //rcIds  This is the main table which must be deleted at the last for the integration.
       casesRepo.DeleteByRt_(rtId);
 
       if (writeLog)
@@ -100,9 +101,8 @@ public partial class cESM : BaseDBOperator
                         rtId, "", "", CESEnum_LogType.UserOperation);
       }
 
-      // The case ids are read after DeleteByRt_, and the files are queued for deletion. The files
+      // The case ids are read before DeleteByRt_, and the files are queued for deletion. The files
       // are removed only if the database commit succeeds.
-      var rcIds = casesRepo.GetRcIds(rtId); //rcIds  This is the main table which must be deleted at the last for the integration.
       m_oESPic.BeginTransOfDel();
       m_oESPic.GetFilesWaitingDel_(rcIds);//[files]
       var r = CommitTrans(ref isTransOpen);
@@ -266,10 +266,11 @@ public partial class cESM : BaseDBOperator
 
   public bool SavePicOrLinkToDB(string rtId, string rcId)
   {
-    // CommitTransOfDel_ always runs in finally, so anything queued is committed even after a
-    // failed or thrown save.
+    // CommitTransOfDel_ runs in finally only after both saves succeed; otherwise the queued
+    // deletions are rolled back.
     m_oESPic.BeginTransOfDel();
     ClearErr();
+    var saved = false;
     try
     {
       //------------------------------File-------------------------------
@@ -286,6 +287,7 @@ public partial class cESM : BaseDBOperator
         SetErr(m_oESPic.ErrInfo);
         return false;
       }
+      saved = true;
       //------------------------------------------------------------------------
     }
     catch (Exception err)
@@ -295,7 +297,14 @@ public partial class cESM : BaseDBOperator
     }
     finally
     {
-      m_oESPic.CommitTransOfDel_();
+      if (saved)
+      {
+        m_oESPic.CommitTransOfDel_();
+      }
+      else
+      {
+        m_oESPic.RollbackTransOfDel_();
+      }
     }
     return true;
   }
