@@ -426,6 +426,7 @@ public partial class cESM : BaseDBOperator
         catch (Exception ex)
         {
             SetErr("Error in cESM.HandoverJob: " + ex.Message);
+            RollbackTrans(ref needLeave);
             return false;
         }
         finally
