@@ -56,7 +56,8 @@ public partial class cESM
             cases = new List<string>();
             // Each pass re-reads the pending items at its end, so work items created by a commit
             // are picked up in a later pass. The loop ends only when a fetch returns nothing, or
-            // when a pass with no autoCommitOnServer processes zero items.
+            // when a pass processes zero items and (with autoCommitOnServer) the fallback fetch
+            // holds only items that already failed.
             while (wfIAutoCommits.Count > 0)
             {
                 this.BeginTrans(ref bTrans);
@@ -70,10 +71,6 @@ public partial class cESM
                 foreach (var rtIdTemp in wfIAutoCommits.Keys)
                 {
                     oTmp.RefreshTmp_(m_oSqliteDB, rtIdTemp);
-
-                    // tId here still holds the value from the previous work item (0 on the first
-                    // one), because it is only parsed from the item string further down.
-                    ruleQrys = GetBeforeSaveRuleQrys(rtIdTemp, tId);
 
                     this.m_oTabs = this._Case_GetTabs_(rtIdTemp); //对应的业务数据表
 
@@ -100,6 +97,7 @@ public partial class cESM
                         wiDesc = arr[5];
                         execReload = arr[6] == "1";
                         autoCommitType = (Enum_AutoCommitType)int.Parse(arr[7]);
+                        ruleQrys = GetBeforeSaveRuleQrys(rtIdTemp, tId);
                         // The work item id doubles as the sheet name of the local data created for
                         // it.
                         sheetName = wiId;
@@ -252,7 +250,7 @@ public partial class cESM
                     if (allCount == 0)
                     {
                         wfIAutoCommits = this.GetWisCommitByURule_(m_oOpUser.UserId);
-                        if (wfIAutoCommits.Count == 0) break;
+                        if (wfIAutoCommits.Count == 0 || wfIAutoCommits.Values.SelectMany(v => v.Split(new[] { "##@@" }, StringSplitOptions.None)).All(cases.Contains)) break;
                     }
                     else
                     {
@@ -662,14 +660,20 @@ public partial class cESM
                 // All three lock updates for one database share a single transaction committed
                 // together. A failure leaves that database uncommitted and moves on.
                 var allDba = DBHelper.CreateDba(tempConn, "");
+                try
+                {
+                    var repTmp = new cTmpRepo();
+                    repTmp.JoinTrans(allDba);
+                    repTmp.SetLock_Server_();
+                    repTmp.SetLockDel_Server_();
+                    repTmp.SetHid_Server_();
 
-                var repTmp = new cTmpRepo();
-                repTmp.JoinTrans(allDba);
-                repTmp.SetLock_Server_();
-                repTmp.SetLockDel_Server_();
-                repTmp.SetHid_Server_();
-
-                allDba.CommitTrans();
+                    allDba.CommitTrans();
+                }
+                finally
+                {
+                    allDba.CloseConn();
+                }
             }
             catch (Exception ee)
             {
