@@ -245,7 +245,7 @@ public class cGetData : BOSet
                         , st.loginInfo.sesId);
                     foreach (string key in hUser.Keys)
                     {
-                        f3.AttchExprSpec = f3.AttchExprSpec.Replace(key, "'" + hUser[key].ToString() + "'");
+                        f3.AttchExprSpec = f3.AttchExprSpec.Replace(key, "'" + hUser[key].ToString().Replace("'", "''") + "'");
                     }
                 }
 
@@ -351,7 +351,7 @@ public class cGetData : BOSet
         {
             foreach (ESRtField fld in t.Fields)
             {
-                if (fld.OrdNo != 0)
+                if (fld.OrdNo != 0 && fld.OrdNo <= c)
                 {
                     arrOrd[fld.OrdNo - 1] = SqlHelper.AddSquareBrackets(fromMobile ? ("F" + fld.Id) :
                         (fld.Alias == "" ? fld.Name : fld.Alias), dba.DBMSType) + (fld.OrdType == CESEnum_OrdType.eOrderByAsc ? " asc" : " desc");
@@ -1102,7 +1102,7 @@ public class cGetData : BOSet
                 }
                 else
                 {
-                    tableRcIds = "CREATE TABLE #temp(Rcid nvarchar(30))";
+                    tableRcIds = "IF OBJECT_ID('tempdb..#temp') IS NOT NULL DROP TABLE #temp; CREATE TABLE #temp(Rcid nvarchar(30))";
 
                     m_oDba.ExecSql(ref tableRcIds, cesParams, "", false, 1, 0);
 
@@ -2142,7 +2142,7 @@ public class cGetData : BOSet
 
                 Pubfunc.f_appItemToList(string.Format("{0} as {1}", SqlHelper.AddSquareBrackets(arrOther[i], m_oDba.DBMSType), tn1), ref f, ",", false);
                 Pubfunc.f_appItemToList(string.Format("{0} as {1}", SqlHelper.AddSquareBrackets(arrOther[i] + "_wi", m_oDba.DBMSType), tn1), ref fdef, ",", false);
-                Pubfunc.f_appItemToList(string.Format("dt.ExcelServerRcId={0}.ExcelServerRcId", tn1, " and "), ref fwhere, ",", false);
+                Pubfunc.f_appItemToList(string.Format("dt.ExcelServerRcId={0}.ExcelServerRcId", tn1), ref fwhere, " and ", false);
 
             }
 
