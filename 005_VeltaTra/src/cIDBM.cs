@@ -432,6 +432,7 @@ public class cIDBM : BOSet {
         try {
             string sql = "";
             cESParams prams = new cESParams();
+            bool blnOk = true;
             // Each branch registers the server with the provider that CheckLinkSvrExists maps back
             // to the same type, so a new provider needs a matching case in both places.
             if (dbmsType == DBMSTypes.MSSQL) {
@@ -439,7 +440,7 @@ public class cIDBM : BOSet {
                 prams.SetText(0, "server", name, false, false, "=");
                 prams.SetText(1, "datasrc", dataSrc, false, false, "=");
                 prams.SetText(2, "catalog", db, false, false, "=");
-                m_oDba.ExecSql(ref sql, prams);
+                blnOk &= m_oDba.ExecSql(ref sql, prams);
             } else if (dbmsType == DBMSTypes.Access) {
                 string strProvidor = "";
                 if (dataSrc.EndsWith(".accdb")) {
@@ -456,14 +457,14 @@ public class cIDBM : BOSet {
                     sql += ",@provstr = ? ";
                     prams.SetText(3, "provstr", ":pwd = " + pwd, false, false, "=");
                 }
-                m_oDba.ExecSql(ref sql, prams);
+                blnOk &= m_oDba.ExecSql(ref sql, prams);
 
             } else if (dbmsType == DBMSTypes.Oracle) {
                 sql = "sp_addlinkedserver @server=?,@srvproduct='Oracle',@provider='MSDAORA',@datasrc=?,@catalog=?";
                 prams.SetText(0, "name", name, false, false, "=");
                 prams.SetText(1, "dataSrc", dataSrc, false, false, "=");
                 prams.SetText(2, "cataLog", db, false, false, "=");
-                m_oDba.ExecSql(ref sql, prams);
+                blnOk &= m_oDba.ExecSql(ref sql, prams);
             } else if (dbmsType == DBMSTypes.OracleOLEDB) {
                 // These provider options are set and committed before the linked server is
                 // created.
@@ -477,13 +478,13 @@ public class cIDBM : BOSet {
                 prams.SetText(1, "dataSrc", dataSrc, false, false, "=");
                 prams.SetText(2, "catalog", db, false, false, "=");
 
-                m_oDba.ExecSql(ref sql, prams);
+                blnOk &= m_oDba.ExecSql(ref sql, prams);
                 // prams is cleared because this call takes only the server name, and leftover
                 // values from the earlier parameters would remain set.
                 sql = "sp_serveroption @server=?, @optname=N'rpc out', @optvalue=N'true'";
                 prams.Clear();
                 prams.SetText(0, "name", name, false, false, "=");
-                m_oDba.ExecSql(ref sql, prams);
+                blnOk &= m_oDba.ExecSql(ref sql, prams);
             } else if (dbmsType == DBMSTypes.SAP) {
                 int I_Port = 0;
                 // With no port, 5000 is used.
@@ -506,33 +507,35 @@ public class cIDBM : BOSet {
                 prams.SetText(0, "name", name, false, false, "=");
                 prams.SetText(1, "provstr", I_PrvStr, false, false, "=");
                 prams.SetText(2, "cataLog", db, false, false, "=");
-                m_oDba.ExecSql(ref sql, prams);
+                blnOk &= m_oDba.ExecSql(ref sql, prams);
             } else if ((dbmsType == DBMSTypes.General) || (dbmsType == DBMSTypes.DB2) || (dbmsType == DBMSTypes.MySQL) || (dbmsType == DBMSTypes.ODBC) || (dbmsType == DBMSTypes.Informix)) {
                 sql = "sp_addlinkedserver @server=?,@srvproduct='',@provider=MSDASQL,@datasrc=?,@catalog=?";
                 prams.SetText(0, "name", name, false, false, "=");
                 prams.SetText(1, "dataSrc", dataSrc, false, false, "=");
                 // General and MySQL connections get an empty catalog even when db is given.
                 prams.SetText(2, "catalog", dbmsType == DBMSTypes.General || dbmsType == DBMSTypes.MySQL ? "" : db, false, false, "=");
-                m_oDba.ExecSql(ref sql, prams);
+                blnOk &= m_oDba.ExecSql(ref sql, prams);
             } else if (dbmsType == DBMSTypes.SQLAnyWhere) {
                 sql = "sp_addlinkedserver @server=?,@srvproduct='',@provider='ASAProv.90',@datasrc=?";
                 prams.SetText(0, "name", name, false, false, "=");
                 prams.SetText(1, "dataSrc", dataSrc, false, false, "=");
-                dba.ExecSql(ref sql, prams);
+                blnOk &= dba.ExecSql(ref sql, prams);
             }
             // A remote login is mapped only when a user id is given; user and password are bound
-            // only for Access.
+            // for every type.
             if (!string.IsNullOrEmpty(uid)) {
-                sql = "sp_addlinkedsrvlogin @rmtsrvname = ?, @useself = 'False', @locallogin = NULL";
+                sql = "sp_addlinkedsrvlogin @rmtsrvname = ?, @useself = 'False', @locallogin = NULL, @rmtuser = ?, @rmtpassword = ?";
+                prams.Clear();
                 prams.SetText(0, "name", name, false, false, "=");
-                if (dbmsType == DBMSTypes.Access) {
-                    prams.SetText(1, "uid", uid, false, false, "=");
-                    prams.SetText(2, "pwd", pwd, false, false, "=");
-                }
-                m_oDba.ExecSql(ref sql, prams);
+                prams.SetText(1, "uid", uid, false, false, "=");
+                prams.SetText(2, "pwd", pwd, false, false, "=");
+                blnOk &= m_oDba.ExecSql(ref sql, prams);
             }
-            m_oDba.CommitTrans();
-            return true;
+            if (!blnOk) {
+                SetErr(m_oDba.errDescription, CESEnum_ErrType.Customed);
+                return false;
+            }
+            return m_oDba.CommitTrans();
         } catch (Exception ex) {
             SetErr("Error in IDBM.AddLinkSrv:" + ex.Message, CESEnum_ErrType.Customed, "");
             return false;
