@@ -64,6 +64,6 @@ public class cNFSServer : BOItem
 	/// </summary>
 	public string DecrpytWinUserPwd(string pwd)
 	{
-		return DBHelper.DecryptMessage(pwd, cNFSServer.cstWinUserPwdKey);
+		return DBHelper.DecryptSM4(pwd, cNFSServer.cstWinUserPwdKey);
 	}
 }
