@@ -441,10 +441,12 @@ public partial class cProcInstRepo : BOSet1
         #region
 
         string fldNames = "";
-        // Virtual and identity fields are included as well, unlike in the other copy direction.
+        // Identity fields are included as well, unlike in the other copy direction.
         for (int i = 0; i < t.Fields.Count; i++)
         {
-            if (i > 0)
+            if (t.Fields.Item(i).IsVirtual)
+                continue;
+            if (fldNames != "")
                 fldNames += ",";
             fldNames += t.Fields.Item(i).RealName;
         }
@@ -811,7 +813,7 @@ public partial class cProcInstRepo : BOSet1
         }
         cWorkflowRepo wf = new cWorkflowRepo();
         wf.Connect(st);
-        cWfTask tmpTask = wf.GetOneTask(wftId, true);
+        cWfTask tmpTask = wf.GetOneTask(wi.TId, true);
         _makeEmailToWitodo(opUser, tmpTask, wi, kk, RcDesc);
         IsFstSaveWi = m_oWiRepo.CheckUniqueComWi(wi, opUser.UserId);
 
