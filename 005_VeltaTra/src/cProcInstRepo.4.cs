@@ -139,6 +139,10 @@ public partial class cProcInstRepo : BOSet1
                         {
                             _todoUserIds_1 = _todoUserIds;
                         }
+                        else
+                        {
+                            _todoUserIds_1 = "";
+                        }
                         // The first branch gets parallelNewRc false. After a parallel start or
                         // normal branch has been created, every later branch gets true.
                         wiId = this._CreateWorkItem(opUser, rcId, joinWiId, piId, joinTaskId, wfTmp_1, kk, _todoUserIds_1, rcDesc, null, !newParaRcForBranch);
