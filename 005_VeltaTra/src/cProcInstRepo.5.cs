@@ -265,6 +265,7 @@ public partial class cProcInstRepo : BOSet1
 
                 // {0} takes the set list and {1} takes the table name. If a table has no copied
                 // fields, sets stays empty.
+                if (string.IsNullOrEmpty(sets)) continue;
                 sql0 = string.Format(sql, sets, oRtt.RefName);
                 m_oDba.ExecSql(ref sql0, oPar);
             }
@@ -1033,9 +1034,8 @@ public partial class cProcInstRepo : BOSet1
                 isnull ? Enum_FldValueState.clear : Enum_FldValueState.normal);
         }
 
-        // kk and rn are written to record 0 while the field values go to recNo. These are the same
-        // only when the buffer was empty.
-        dt.SetFldValue("kk", (newKk), 0, false, null, Enum_FldValueState.normal);
-        dt.SetFldValue("rn", recNo + 1, 0, false, null, Enum_FldValueState.normal);
+        // kk and rn are written to the same record recNo as the field values.
+        dt.SetFldValue("kk", (newKk), recNo, false, null, Enum_FldValueState.normal);
+        dt.SetFldValue("rn", recNo + 1, recNo, false, null, Enum_FldValueState.normal);
     }
 }
