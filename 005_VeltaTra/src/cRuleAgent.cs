@@ -744,6 +744,7 @@ public class cRuleAgent : BaseDBOperator
 	}
 	public bool ApplyQry(bool hasMatchRng, ref bool needFill, ref bool bFillNotMatched, ref string insBatch, ref bool expanded, ref int totalNo,bool expandThenReturn = false,int blankRowsCount = 0, string caxLocalDb = "",object caxCaller = null,int pageSize = 0,int pageNo = 0,bool getLinkFile = false)
 	{
+		bool hasTran = true;
 		try
 		{
 			needFill = false;
@@ -877,7 +878,7 @@ public class cRuleAgent : BaseDBOperator
 			}
 
 			_GetLocalDba();
-			bool hasTran = false;
+			hasTran = false;
 			hasTran = m_oLocalDba.inTrans;
 			if(!hasTran)
 				m_oLocalDba.BeginTrans();
@@ -904,6 +905,8 @@ public class cRuleAgent : BaseDBOperator
 				}
 				if (expandThenReturn & expanded)
 				{
+					if (!hasTran && m_oLocalDba.inTrans)
+						m_oLocalDba.RollbackTrans();
 					return true;
 				}
 				ApplyFill_n_(rs2, ref expanded, ref picNos, ref linkNos, ref insBatch, ref bFillNotMatched);
@@ -956,6 +959,8 @@ public class cRuleAgent : BaseDBOperator
 
 					if (!cp.ApplyFill_PicOrLink(m_oLocalDba, m_tCaseInfo.kk, picArrV[item], true))
 					{
+						if (!hasTran && m_oLocalDba.inTrans)
+							m_oLocalDba.RollbackTrans();
 						SetErr(cp.ErrInfo);
 						return false;
 					}
@@ -995,6 +1000,8 @@ public class cRuleAgent : BaseDBOperator
 					}
 					if (!cp.ApplyFill_PicOrLink(m_oLocalDba, m_tCaseInfo.kk, linkArrV[item],false,getLinkFile))
 					{
+						if (!hasTran && m_oLocalDba.inTrans)
+							m_oLocalDba.RollbackTrans();
 						SetErr(cp.ErrInfo);
 						return false;
 					}
@@ -1015,11 +1022,15 @@ public class cRuleAgent : BaseDBOperator
 		catch (ESUserInputException exp0)
 		{
 			SetErr("Error in cRuleAgent.ApplyQry: " + exp0.Message, CESEnum_ErrType.Customed);
+			if (!hasTran && m_oLocalDba != null && m_oLocalDba.inTrans)
+				m_oLocalDba.RollbackTrans();
 			return false;
 		}
 		catch (System.Exception exp)
 		{
 			SetErr("Error in cRuleAgent.ApplyQry: " + exp.Message + "\n  StackTrace:  "+exp.StackTrace, CESEnum_ErrType.Customed);
+			if (!hasTran && m_oLocalDba != null && m_oLocalDba.inTrans)
+				m_oLocalDba.RollbackTrans();
 			return false;
 		}
 	}
@@ -1583,7 +1594,7 @@ public class cRuleAgent : BaseDBOperator
 				dd.SetFldValue("canEdit", m_oRuleNow.FillOp == Enum_RuleFillOp.esFillOpEditOption ? 1 : 0, i_dd);
 				dd.SetFldValue("baseType", (int)baseType, i_dd);
 				dd.SetFldValue("waiting", 1, i_dd);
-				dd.SetFldValue("SpecialBaseType", (int)spType, 0);
+				dd.SetFldValue("SpecialBaseType", (int)spType, i_dd);
 
 				dd_rf.SetFldValue("kk", m_tCaseInfo.kk, i_dd);
 				dd_rf.SetFldValue("cboName", ddName1, i_dd);
@@ -3182,7 +3193,7 @@ public class cRuleAgent : BaseDBOperator
 						return source1;
 					for (int fIndex = 0; fIndex < rs0.fieldCount; fIndex++)
 					{
-						vars.Add($"T{rtt0}.{rs0.get_fieldName(fIndex)}", rs0.get_fields(fIndex).ToString());
+						vars.Add($"T{rtt0}.{rs0.get_fieldName(fIndex)}", rs0.get_fields(fIndex)?.ToString());
 					}
 				}
 			}
