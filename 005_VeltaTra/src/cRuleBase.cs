@@ -788,8 +788,8 @@ public class cRuleBase : BOItem
                             // Where 条件选取次序最高优先级
                             foreach (string cond in KeyValuePairs[key])
                             {
-                                // The foreach does not break after a match, so a key with several
-                                // shared slaves is added to startTable several times. Its left
+                                // The foreach breaks after the first match, so a key with several
+                                // shared slaves is added to startTable only once. Its left
                                 // joins are still emitted only once, because of the joinTables
                                 // check.
                                 if (allSlaveTables.Contains(cond))
@@ -797,6 +797,7 @@ public class cRuleBase : BOItem
                                     foundNewMasterTables = true;
                                     startTable.Add(key);
                                     allSlaveTables.AddRange(KeyValuePairs[key]);
+                                    break;
                                 }
                             }
                         }
@@ -1491,9 +1492,8 @@ public class cRuleBase : BOItem
         int isNullPos = curField.ToLower().IndexOf(SqlHelper.IsNullFunc(this.DBMSType2).ToLower() + "(");
         if (isNullPos >= 0)
         {
-            // The offset of 7 is the length of "isnull(", so this assumes the null function's name
-            // is six characters long.
-            curField = curField.Substring(isNullPos + 7);
+            // The offset is the length of the null function's name plus the "(".
+            curField = curField.Substring(isNullPos + SqlHelper.IsNullFunc(this.DBMSType2).Length + 1);
             isNullPos = curField.IndexOf(",");
             curField = curField.Substring(0, isNullPos);
         }
