@@ -159,9 +159,13 @@ public class cRuleChgFormState : cRuleBase
         {
             sExpWhere = "where " + this.Set2String_(_Exps, " and ");
             // The system RcId variable is bound to the target alias, and the @rcId parameter
-            // limits the update to one form. This restriction is added only when conditions exist.
+            // limits the update to one form. This restriction is added whether or not conditions exist.
             sExpWhere = sExpWhere.Replace(cst_SysVar_RcId, string.Format("{0}.RcId", sExp2));
             sExpWhere += string.Format(" and {0}.RcId=@rcId", sExp2);
+        }
+        else
+        {
+            sExpWhere = string.Format("where {0}.RcId=@rcId", sExp2);
         }
 
 
