@@ -481,6 +481,7 @@ public class cRuleNewCaseRepo : cRuleBaseRepo
         var rtfR = new ESRtFieldRepo();
         rtfR.Connect(m_oDba);
         int rtfId = 0;
+        x.FillerRtfId = 0;
         if (!string.IsNullOrEmpty(x.FillerRtfName))
         {
             // The filler field is looked up in the source record type rtId, but fill fields are
