@@ -522,7 +522,7 @@ public class BOTable : BaseDBOperator {
         if (index == -1)
         {
             bool allResult = true;
-            string tmpFlds = flds == "" ? FldNames(EnumFldPrefix.none, false, false, true, false, "", false, false, true, false, true, false) : flds;
+            string tmpFlds = flds == "" ? FldNames(EnumFldPrefix.none, false, false, true, false, "", false, false, true, false, true) : flds;
             bool hasBlob = false;
             string[] ss = tmpFlds.ToLower().Split(cstSplitChar);
             BOFld fld;
@@ -588,7 +588,7 @@ public class BOTable : BaseDBOperator {
 
             cESParams cols = new cESParams();
             cESParams blobCols = new cESParams();
-            string tmp = flds == "" ? FldNames(EnumFldPrefix.none, false, false, true, false, "", false, false, true, false, true, false) : flds;
+            string tmp = flds == "" ? FldNames(EnumFldPrefix.none, false, false, true, false, "", false, false, true, false, true) : flds;
             bool hasNotNullBlob = false;
             if (!_GatherValueIntoParams(tmp, ref cols, ref blobCols, ref hasNotNullBlob, index, EnumValueType.useValue, true, false)) return false;
 
@@ -1004,11 +1004,6 @@ public class BOTable : BaseDBOperator {
             switch(m_oDba.DBMSType) {
                 case DBMSTypes.none:
                     sql = string.Format("create index if not exists {0} on {1} ({2})", idxName, TableName, idxFlds);
-                    break;
-                case DBMSTypes.SQLite:
-                case DBMSTypes.MySql:
-                case DBMSTypes.ORACLE:
-                    sql = string.Format("create {0} index {1} on {2} ({3})", (isUnique ? "unique" : ""), idxName, TableName, idxFlds);
                     break;
                 default:
                     sql = String.Format(

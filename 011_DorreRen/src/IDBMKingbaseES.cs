@@ -44,7 +44,7 @@ public class IDBMKingbaseES : IDBM20
         ClearErr();
         try
         {
-            string sql = "create database \"" + db.Replace("\"", "\"\"") + "\" with owner = \"system\" template template0;";
+            string sql = "create database " + db + " with owner = \"system\" template template0;";
             m_oDba.ExecSql(ref sql);
             m_oDba.CommitTrans();
             if (m_oDba.errNumber != 0)
@@ -242,7 +242,7 @@ public class IDBMKingbaseES : IDBM20
             BeginTrans(ref blnBeginTrans);
 
             cESParams _params = new cESParams();
-            string strSql = "drop schema if exists \"" + dbName.Replace("\"", "\"\"") + "\" cascade ";
+            string strSql = "drop schema if exists " + dbName + " cascade ";
             bool success = m_oDba.ExecSql(ref strSql, _params);
             if (!success)
             {
@@ -272,7 +272,7 @@ public class IDBMKingbaseES : IDBM20
             BeginTrans(ref blnBeginTrans);
 
             cESParams _params = new cESParams();
-            string strSql = "create schema if not exists \"" + db.Replace("\"", "\"\"") + "\"";
+            string strSql = "create schema if not exists " + db;
             bool success = m_oDba.ExecSql(ref strSql, _params);
             if (!success)
             {

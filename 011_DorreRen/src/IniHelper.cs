@@ -34,12 +34,9 @@ public class IniHelper
     private void ReadFile()
     {
         StringIniParser parser = new StringIniParser();
-        // When the file is missing, start from empty data so it can be written and saved.
-        if (!File.Exists(m_sInipath))
-        {
-            m_oIniData = new IniData();
-        }
-        else
+        // When the file is missing, m_oIniData stays null, so later reads and writes on this
+        // instance throw.
+        if (File.Exists(m_sInipath))
         {
             using (TextReader tr = new StreamReader(m_sInipath, Encoding.UTF8))
             {

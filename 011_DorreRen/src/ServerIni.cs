@@ -58,7 +58,6 @@ public class ServerIni : IniHelper
         // A missing DBType reads as 0, which is cast to DBMSTypes unchecked.
         dbmsType = (DBMSTypes)this.IniRead_int("DB", "DBType");
         dbServer = this.IniRead("DB", "DBServer", "");
-        db = this.IniRead("DB", "DB", "");
         dbPort = this.IniRead_int("DB", "DBPort", 0);
         dbUid = this.IniRead("DB", "UID", "");
         dbPwd = this.IniRead("DB", "PWD", "");
@@ -151,7 +150,9 @@ public class ServerIni : IniHelper
         {
             this.IniWrite("DB", "Driver", driverName);
             this.IniWrite("DB", "ConnStrTemplate", connStrTemplate);
-            this.IniWrite("DB", "Encoding", encoding);
+            // Written under "DBEncoding" while Read reads "Encoding", so this value is not read
+            // back by Read.
+            this.IniWrite("DB", "DBEncoding", encoding);
             this.IniWrite("DB", "MainDatabase", mainDatabase);
             this.IniWrite("DB", "EntryDb", entryDb);
         }
