@@ -918,7 +918,13 @@ public class cRuleWebApiReaderRepo : cRuleBaseRepo
 		a.WebApiNameDest = (Pubfunc.getNodeAttr(ruleNode, "WebApiNameDest", ""));
 		// The destination service is resolved by name against the full list loaded above, so the
 		// XML carries names and never database ids.
-		a.WebApiIdDest = wALs.Item(a.WebApiNameDest).Id;
+		var wa_ = wALs.Item(a.WebApiNameDest);
+		if (wa_ == null)
+		{
+			SetErr("Error in cRuleWebApiReader.FromXml_: WebApiNameDest not found: " + a.WebApiNameDest, CESEnum_ErrType.Customed);
+			return null;
+		}
+		a.WebApiIdDest = wa_.Id;
 		//
 		// fillmanner
 		//
