@@ -123,6 +123,7 @@ public partial class cTmpRepo : cBORepo
                     else
                     {
                         flds = Pubfunc.f_setMixed(flds1, flds);
+                        fldsFinded = string.IsNullOrEmpty(flds);
                     }
                 }
             }

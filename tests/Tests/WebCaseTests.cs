@@ -1168,6 +1168,37 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         }
     }
 
+    /// <summary>Hidden fields of three rights of gus's (Module/SaveTmpAuth: his own hides Item, his roles' hide Note and Secret): no field is
+    /// hidden by all three, so his rights on the template (cTmpRepo.GetUserAuthData_) hide none.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AFieldIsHiddenOnlyWhereEveryRightHidesIt()
+    {
+        var st = _app.St;
+        var tmp = Tmp("Rights3", out ESRtTable rtt, out _, new ESCore.ESRtField { Name = "Note", RealName = "Note", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 },
+            new ESCore.ESRtField { Name = "Secret", RealName = "Secret", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20 });
+        int gus = WebWorkTests.NewUser(st, "gus");
+        var roles = new VELTATRA.ESRoleRepo();
+        roles.Connect(st);
+        var r = new[] { "Notes", "Secrets" }.Select(name => new GARNEDOR.VeltaTra.ESRole { Name = name }).ToArray();
+        foreach (var role in r)
+        {
+            role.Users.Add(new GARNEDOR.VeltaTra.ESRoleUser { UserId = gus });
+            Assert.True(roles.Save(role), roles.ErrDescription);
+        }
+        var auths = new List<(string, string)> { ("rtId", tmp.RtId) };
+        foreach (var (k, by, id, fld) in new[] { (0, 1, gus, 0), (1, 0, r[0].Id, 2), (2, 0, r[1].Id, 3) })
+            auths.AddRange(new[] { ($"auths[{k}].AuthBy", by.ToString()), ($"auths[{k}].Id", id.ToString()), ($"auths[{k}].R", "true"),
+                ($"auths[{k}].HiddenFlds", rtt.Fields[fld].Id.ToString()) });
+        var saved = await WebApp.Post(await _app.LoggedIn(), "/api/Module/SaveTmpAuth", auths.ToArray());
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var repo = new cTmpRepo();
+        repo.Connect(st);
+        string hidden = "";
+        var acl = new cUserTmpAcl();
+        repo.GetUserAuthData_(tmp.RtId, gus, 0, ref hidden, ref acl);
+        Assert.Equal("", hidden);
+    }
+
     /// <summary>RepCase/CaseNew's write right (issue 81.1), as Module/SaveTmpAuth saves the rights: wcal, granted C, passes it and stops at
     /// the template permit (R84217); wrod, granted R only, and wnob, granted nothing, are refused (R80716).</summary>
     [Fact]
