@@ -410,10 +410,10 @@ public partial class cTmpRmdRepo : ESQryRepo
             else
             {
                 // Day offset for the date match: type 1 uses RmdTimeNum as given, any other
-                // non-zero type uses its own value negated, so type 2 gives -2 and the date
-                // compared is two days before today. The same offset is reused below as hours or
+                // non-zero type uses RmdTimeNum negated, so the date compared is that many days
+                // before today. The same offset is reused below as hours or
                 // minutes.
-                var kk = (qry.RmdTimeType == 1) ? qry.RmdTimeNum : qry.RmdTimeType * -1;
+                var kk = (qry.RmdTimeType == 1) ? qry.RmdTimeNum : qry.RmdTimeNum * -1;
                 qry.Cond = qry.Cond + $"{sql1}({NameField},'YYYY-MM-DD')= '{DateTime.Now.AddDays(kk).ToString("yyyy-MM-dd")}'";
                 if (qry.RmdTimeUnit == 3)
                 {
