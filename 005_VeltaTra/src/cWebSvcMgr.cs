@@ -157,9 +157,8 @@ class cWebSvcMgr : BaseDBOperator
             sql += "0 as state,wi.state1,wi.isFirst,wi.comDate, ";
             sql += "u.userId as comBy,u.UserName as comByName,u.userLogin as comLogin ";
             sql += "from ES_WorkItem wi, ES_Witodo todo, ES_User u, ES_User creU ";
-            // The ID list is used inside a single quoted literal. A value like "A,B" stays as the
-            // one string 'A,B', whereas the link query below splits on commas.
-            sql += "where wi.state=0 and wi.wiid in ('" + wiIdsIsNew.Replace("'", "''") + "') and ";
+            // The ID list is split on commas into separate quoted literals, as in the link query below.
+            sql += "where wi.state=0 and wi.wiid in ('" + wiIdsIsNew.Replace("'", "''").Replace(",", "','") + "') and ";
             sql += " wi.wiId = todo.wiId And u.userId=todo.userId";
             sql += " and wi.creBy=creU.userId";
 
@@ -169,7 +168,7 @@ class cWebSvcMgr : BaseDBOperator
             sql += "1 as state,wi.state1,wi.isFirst,wi.comDate, ";
             sql += "wi.comBy,wi.comByName,creU.userLogin as comLogin ";
             sql += "from ES_WorkItem wi, ES_User creU ";
-            sql += "where wi.state=2 and wi.wiid in ('" + wiIdsIsNew.Replace("'", "''") + "') ";
+            sql += "where wi.state=2 and wi.wiid in ('" + wiIdsIsNew.Replace("'", "''").Replace(",", "','") + "') ";
             sql += " and wi.creBy=creU.userId";
         }
 
@@ -188,7 +187,7 @@ class cWebSvcMgr : BaseDBOperator
             sql += "1 as state,wi.state1,wi.isFirst,wi.comDate, ";
             sql += "wi.comBy,wi.comByName,'' as comLogin ";
             sql += "from ES_WorkItem wi, ES_User creU ";
-            sql += "where wi.state=2 and wi.wiid in ('" + wiIds2.Replace("'", "''") + "') ";
+            sql += "where wi.state=2 and wi.wiid in ('" + wiIds2.Replace("'", "''").Replace(",", "','") + "') ";
             sql += " and wi.creBy=creU.userId";
         }
 
@@ -319,9 +318,8 @@ class cWebSvcMgr : BaseDBOperator
                 continue;
             }
 
-            // FileInfo.Extension includes the leading dot, so it never equals "xml". Every file is
-            // skipped.
-            if (fI.Extension != "xml")
+            // FileInfo.Extension includes the leading dot. Files other than .xml are skipped.
+            if (fI.Extension != ".xml")
             {
                 continue;
             }
