@@ -103,8 +103,7 @@ public static class xlFunc
 			return false;
 		}
 
-		// The letters are not checked. An address with no letters gives column 0, and lower-case
-		// letters give wrong numbers.
+		// The letters are not checked. An address with no letters gives column 0.
 		cn = ColInterpreter(rA);
 
 		return true;
@@ -129,7 +128,7 @@ public static class xlFunc
 		int A=65;
 		for (int i=0; i<s.Length; i++)
 		{
-			c = s[i];
+			c = char.ToUpperInvariant(s[i]);
 			// Column letters are read as base 26 with A=1: "AB" is 1*26+2 = 28.
 			col= col*26 + (int)(c-A+1);
 		}
