@@ -160,7 +160,8 @@ namespace EsWeb
         //可访问该资源的角色，以，分割
         public string Roles { get; set; }
         //用户的Session
-        protected ConnInfo thisConn { get; set; }
+        private readonly System.Threading.AsyncLocal<ConnInfo> _thisConn = new System.Threading.AsyncLocal<ConnInfo>();
+        protected ConnInfo thisConn { get { return _thisConn.Value; } set { _thisConn.Value = value; } }
         public void OnAuthorization(AuthorizationFilterContext filterContext)
         {
             //匿名访问
@@ -355,7 +356,7 @@ namespace EsWeb
                 //拥有设计权限
                 userId = 0;
             }
-            if (context.Request.AbsoluteUri().Contains("/TmpDesign/GetDataFlds"))
+            if (context.Request.Path.ToString().Contains("/TmpDesign/GetDataFlds"))
             {
                 return true;
             }
