@@ -236,11 +236,11 @@ namespace EsWeb.Controllers
             }
             if (userLanguages != null && userLanguages.Length > 0)
             {
-                foreach (string userLang in userLanguages)
+                foreach (string userLang in userLanguages.SelectMany(s => s.Split(',')))
                 {
                     try
                     {
-                        var lang_str = Regex.Replace(userLang, ";q=.*?$", "");
+                        var lang_str = Regex.Replace(userLang.Trim(), ";q=.*?$", "");
                         var lang_item = System.Globalization.CultureInfo.CreateSpecificCulture(lang_str);
                         if (lang_item.Name.StartsWith("en-"))
                             lang_item = System.Globalization.CultureInfo.CreateSpecificCulture("en-us");
