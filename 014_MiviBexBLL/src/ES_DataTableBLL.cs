@@ -362,7 +362,7 @@ namespace MiviBex.BLL
                     field.Name = col.columnName;
                     field.RealName = col.columnName;
                     field.InnerType = col.mapType;
-                    field.NotNull = col.nullable;
+                    field.NotNull = !col.nullable;
                     field.BaseType = col.baseType;
                     field.PicType = "";
                     field.DataType = "";

@@ -1474,6 +1474,7 @@ namespace EsWeb.Controllers
 			if (string.IsNullOrEmpty(logoPath))
 			{
 				hasLogo = false;
+				logoPath = "";
 			}
 			if (!logoPath.StartsWith("imgs/dynamic/") || !hasLogo)
 			{
@@ -1796,6 +1797,7 @@ namespace EsWeb.Controllers
 					baseType = CESEnum_BaseType.FLD_FILE;
 					item.IsMulti = true;
 				}
+				else { item.IsMulti = false; }
 				item.BaseType = baseType;
 				switch (item.BaseType)
 				{
@@ -2692,7 +2694,7 @@ namespace EsWeb.Controllers
 
 				c.RealName = t.ColumnName;
 				c.InnerType = t.MapType;
-				c.NotNull = t.Nullable;
+				c.NotNull = !t.Nullable;
 				c.BaseType = t.BaseType;
 				c.PicType = t.FldPicType;
 				if (c.BaseType == CESEnum_BaseType.FLD_CHAR)
@@ -2817,7 +2819,7 @@ namespace EsWeb.Controllers
 
 					c.RealName = t.ColumnName;
 					c.InnerType = t.MapType;
-					c.NotNull = t.Nullable;
+					c.NotNull = !t.Nullable;
 					c.BaseType = t.BaseType;
 					c.PicType = t.FldPicType;
 					if (c.BaseType == CESEnum_BaseType.FLD_CHAR)
@@ -2956,7 +2958,7 @@ namespace EsWeb.Controllers
 				foreach (var node in nodes)
 				{
 					// 把原图像路径修改为真正可显示的路径
-					if (!string.IsNullOrEmpty(node["imgPath"]))
+					if (node.ContainsKey("imgPath") && !string.IsNullOrEmpty(node["imgPath"]))
 					{
 						node["imgPath"] = Util.DynamicImgPath(node["imgPath"]);
 					}
