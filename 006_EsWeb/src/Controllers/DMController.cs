@@ -78,7 +78,7 @@ namespace EsWeb.Controllers
                     folders1.Add(folder.FolderId.ToString(), folder, folder.FolderId);
                     if (folder.FolderLevel != 1)
                     {
-                        parentId = int.Parse(folder.ParentPathId.Split(pathDiv)[1]);
+                        parentId = int.Parse(folder.ParentPathId.Trim(pathDiv).Split(pathDiv).Last());
                         if (!folders1.ContainsId(parentId))
                         {
                             string[] arrP = folder.PathId.Substring(1, folder.PathId.Length - 2).Split(pathDiv);
@@ -1100,7 +1100,10 @@ namespace EsWeb.Controllers
                     return Api(-1, mRm.GetString("R84061"));
                 }
 
-                r.CheckIn(doc, doc.LocalPath, _kc, mark1);
+                if (!r.CheckIn(doc, doc.LocalPath, _kc, mark1))
+                {
+                    return Api(-1, r.ErrDescription);
+                }
             }
 
             return Api();
@@ -1344,7 +1347,12 @@ namespace EsWeb.Controllers
                         fr.GetUseAuth(ref auth, thisConn.m_stateForBradeTix.loginInfo.userId, doc.FolderId);
                         foldersAuth.Add(doc.FolderId, auth);
                     }
-                    docs.Add(doc);
+                    auth = foldersAuth[doc.FolderId];
+                    DocAuth docAuth = GetDocAuth(doc, auth.c, auth.u, auth.d, auth.m, auth.saveAs);
+                    if (docAuth.CanMove)
+                    {
+                        docs.Add(doc);
+                    }
                 }
             }
 
