@@ -59,9 +59,9 @@ namespace EsWeb.Controllers
 
         public ActionResult Login(long agentId, string code, string wiId = "")
         {
-            var uid = _GetUid(agentId,code);
+            var uid = _GetUid(agentId,code ?? "");
 
-            if (uid=="" && code == "")
+            if (uid=="" && string.IsNullOrEmpty(code))
             {
                 return Redirect(_OAuthUrl());
             }
