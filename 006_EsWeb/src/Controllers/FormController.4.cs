@@ -279,11 +279,11 @@ namespace EsWeb.Controllers
 			if (mainId != tblId && rels != null && rels.Count > 0)
 			{
 				var mainDt = datas.Tables[mainId];
-				var condform = string.Join(" and ", rels.Select((r, i) => Util.FormatFldName(FormPos.Selecter, r.MainFld) + " = {" + i + "}"));
+				var condform = string.Join(" and ", rels.Select((r, i) => Util.FormatFldName(FormPos.Selecter, r.MainFld) + " = '{" + i + "}'"));
 				for (var index = dt.Rows.Count - 1; index >= 0; index--)
 				{
 					var row = dt.Rows[index];
-					var cond = string.Format(condform, rels.Select(r => row[r.SubFld]).ToArray());
+					var cond = string.Format(condform, rels.Select(r => row[r.SubFld].ToString().Replace("'", "''")).ToArray());
 					if (mainDt.Select(cond).Count() == 0)
 					{
 						dt.Rows.RemoveAt(index);
@@ -295,7 +295,8 @@ namespace EsWeb.Controllers
 			if (hasDefPk)
 			{
 				var flds = new List<string>();
-				var pkList = tbl.Fields.Where(f => f.IsPk).Select(f => f.Name);
+				var pkList = tbl.Fields.Where(f => f.IsPk).Select(f => string.IsNullOrEmpty(f.Alias) ? f.Name : f.Alias);
+				var pkNames = tbl.Fields.Where(f => f.IsPk).Select(f => f.Name);
 				var keyDatas = new List<string>();
 				foreach (DataRow r in dt.Rows)
 				{
@@ -314,7 +315,7 @@ namespace EsWeb.Controllers
 				var dba = DBHelper.CreateDba(st, "");
 				foreach (DataRow r in Util.ToDataTable(dba.ExecQuery("select " + allFlds + " from " + tbl.Name, new CLDBCommon.cESParams(), ""), null).Rows)
 				{
-					var vals = string.Join(", ", pkList.Select(n => r[n]).ToArray());
+					var vals = string.Join(", ", pkNames.Select(n => r[n]).ToArray());
 					if (keyDatas.Contains(vals))
 					{
 						dups.Add(vals);
@@ -592,10 +593,13 @@ namespace EsWeb.Controllers
 
 					insertSql += " where " + cond;
 					var m = 0;
+					var tmpCreated = false;
 					try
 					{
 						while (m <= dt.Rows.Count - 1)
 						{
+							tempTblBo = _tempTableDef(tmpTblName, fields, ref createSql, dba.DBMSType);
+							tempTblBo.JoinTrans(dba);
 							for (var n = 0; n < 5000 && m < dt.Rows.Count; n++, m++)
 							{
 								foreach (var f in fields)
@@ -610,7 +614,11 @@ namespace EsWeb.Controllers
 
 							dba.BeginTrans();
 
-							dba.ExecSql(ref createSql, ps);
+							if (!tmpCreated)
+							{
+								dba.ExecSql(ref createSql, ps);
+								tmpCreated = true;
+							}
 
 							if (tempTblBo.RecordNum > 0)
 							{
@@ -621,6 +629,8 @@ namespace EsWeb.Controllers
 							}
 
 							dba.ExecSql(ref insertSql, ps);
+							var clearSql = "delete from " + tmpTblName;
+							dba.ExecSql(ref clearSql, ps);
 							try
 							{
 								dba.CommitTrans();
