@@ -136,11 +136,12 @@ namespace EsWeb.Controllers
             }
             catch (System.Exception ex)
             {
+                ds = 0;
                 this.EchoError(-1, ex.Message);
             }
             finally
             {
-                // This cleanup runs even after an early return or an exception: with ds=1 it
+                // This cleanup runs even after an early return, but not after an exception: with ds=1 it
                 // deletes the unlinked rows from every table already added to delNames, then
                 // commits. When the main table had no such rows, delNames is empty and only the
                 // commit runs.
@@ -367,8 +368,14 @@ namespace EsWeb.Controllers
             var handler = new ManualResetEvent(false);
             Action<object> act = (obj) =>
             {
-                ExportWordByRc(rtId, rcIds, key);
-                handler.Set();
+                try
+                {
+                    ExportWordByRc(rtId, rcIds, key);
+                    handler.Set();
+                }
+                catch (Exception)
+                {
+                }
             };
             // The empty progress entry is written before the thread starts, so a poll made
             // straight after this call finds the key.
@@ -704,7 +711,7 @@ namespace EsWeb.Controllers
                             // Values are kept per field name as an ArrayList of WordData, one
                             // entry per row. The padding below repeats the new value so the field
                             // has as many rows as one already in the table.
-                            var fNameItem1 = tabRow.Values.GetEnumerator().Current;
+                            var fNameItem1 = tabRow.Values.FirstOrDefault();
                             if (fNameItem1 != null)
                             {
                                 for (int i = 1; i < (fNameItem1 as ArrayList).Count; i++)
