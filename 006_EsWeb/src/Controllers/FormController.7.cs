@@ -160,7 +160,7 @@ namespace EsWeb.Controllers
 
             //各种情况都可能是基于链接属性的字段的值来控制相应的动作
             //找到每个分组键中的，基于链接属性的所有字段
-            foreach (string linkStr in oLink.LinkPara.Split(','))
+            foreach (string linkStr in oLink.LinkPara.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 //10003:0:0,8014:1:0
                 string[] LinkParaRecord = linkStr.Split(':');
@@ -482,7 +482,7 @@ namespace EsWeb.Controllers
         {
             List<LinkPara> linkParams = new List<LinkPara>();
 
-            foreach (string linkStr in fldLink.LinkPara.Split(new char[] { ',' }))
+            foreach (string linkStr in fldLink.LinkPara.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 //10003:0:0,8014:1:0
                 string[] LinkParaRecord = linkStr.Split(':');
@@ -585,7 +585,7 @@ namespace EsWeb.Controllers
                 var isNum = fi != null && fi.BaseType == CESEnum_BaseType.NumBT;
                 opCondSpecLinkRt = opCondSpecLinkRt.Replace(m.Value, string.Format(
                     isNum ? "{0}" : "'{0}'"
-                    , linkval));
+                    , isNum ? linkval : linkval.Replace("'", "''")));
             }
 
             cRuleAgent ruleAgent = new cRuleAgent();
@@ -613,7 +613,7 @@ namespace EsWeb.Controllers
                 int fldId = int.Parse(m.Result("${fid}"));
 
                 var flq = flds.FirstOrDefault(f => f.FldId == fldId);
-                string fldName = string.IsNullOrEmpty(flq.Alias) ? flq.FldName : flq.Alias;
+                string fldName = flq == null ? "" : (string.IsNullOrEmpty(flq.Alias) ? flq.FldName : flq.Alias);
                 if (!val.ContainsKey(fldName))
                 {
                     linkval = "";

@@ -3307,7 +3307,7 @@ namespace EsWeb.Models
                 oFldLi = ((System.Collections.Generic.List<cQryFldLink>)oQryFld.FldLinks)[0];
             }
 
-            string[] sFldArr = oFldLi!.LinkPara.Split(',');
+            string[] sFldArr = oFldLi!.LinkPara.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             int iPartCount = sFldArr.Length;
             int allowEdit = -1;
             // Row 0 holds the parameter name, 1 the base type, 2 the value, and 3 and 4 flags. Row

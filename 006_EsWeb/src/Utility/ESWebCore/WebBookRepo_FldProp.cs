@@ -393,7 +393,7 @@ public partial class WebBookRepo:ESBaseObj
 
         List<LinkPara> listLinkPara = new List<LinkPara>();
 
-        foreach (string strpar in rtLink.LinkPara.Split(','))
+        foreach (string strpar in rtLink.LinkPara.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
         {
             string[] lPara = strpar.Split(':');
             string[] paraField = lPara[0].Split('=');
