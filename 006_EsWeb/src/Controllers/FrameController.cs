@@ -534,8 +534,9 @@ namespace EsWeb.Controllers
                 else if (!string.IsNullOrEmpty(layout.Icon) && !layout.Icon.StartsWith("data:image"))
                 {
                     //save overide file icon
-                    var p = Util.MapPath("~/" + layout.Icon);
-                    setting.Layout.Icon = ToBase64(p);
+                    var p = System.IO.Path.GetFullPath(Util.MapPath("~/" + layout.Icon));
+                    var root = System.IO.Path.GetFullPath(Util.MapPath("~/")).TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
+                    setting.Layout.Icon = p.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? ToBase64(p) : "";
                 }
                 setting.Layout.Theme = layout.Theme;
                 setting.Layout.MenuPosition = layout.MenuPosition;
@@ -547,6 +548,7 @@ namespace EsWeb.Controllers
             });
         }
 
+        [NonAction]
         public string ToBase64(string path)
         {
             if (!System.IO.File.Exists(path))
