@@ -11,6 +11,8 @@ namespace EsWeb.Controllers
     {
         public const string URL = "https://accounts.feishu.cn/";
 
+        private string _fsAppId = "";
+
         /// <summary>
         /// 返回Todo首页
         /// </summary>
@@ -60,6 +62,7 @@ namespace EsWeb.Controllers
             if (uid == "" && code == "")
             {
                 this.Response.ContentType = "application/x-www-form-urlencoded";
+                _fsAppId = appId;
                 return Redirect(_OAuthUrl());
             }
 
@@ -181,7 +184,7 @@ namespace EsWeb.Controllers
                           "&response_type=code" +
                           "&redirect_uri={1}" +
                           "&state={2}"
-                           , Models.StateManager.AllFsApps.FirstItem().FsAppId, System.Web.HttpUtility.UrlEncode(_GetRedirectUrl(), System.Text.Encoding.UTF8),
+                           , _fsAppId, System.Web.HttpUtility.UrlEncode(_GetRedirectUrl(), System.Text.Encoding.UTF8),
                           Pubfunc.RandomString(10));
             Models.StateManager.log.log(url);
             return url;
