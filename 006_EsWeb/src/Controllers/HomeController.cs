@@ -17,7 +17,10 @@ namespace EsWeb.Controllers
                 id = "index";
             if (id == "page")
                 id = "wps-ribbon/page";
-            var p = Util.MapPath("~/wwwroot/" + id + ".html");
+            var root = Path.GetFullPath(Util.MapPath("~/wwwroot/")).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var p = Path.GetFullPath(Util.MapPath("~/wwwroot/" + id + ".html"));
+            if (!p.StartsWith(root, StringComparison.Ordinal))
+                return NotFound();
             if (System.IO.File.Exists(p))
                 return PhysicalFile(p, "text/html");
             return NotFound();
