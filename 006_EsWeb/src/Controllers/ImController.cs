@@ -112,7 +112,12 @@ namespace EsWeb.Controllers
                 {
                     msgs = new Dictionary<DateTime, object>();
                 }
-                msgs.Add(DateTime.Now, oMsgModel);
+                var key = DateTime.Now;
+                while (msgs.ContainsKey(key))
+                {
+                    key = key.AddTicks(1);
+                }
+                msgs.Add(key, oMsgModel);
                 Cache.Set("ImMsg", msgs);
             }
             else if (Util.GetSetting("WebSocketType", "0") == "1")
