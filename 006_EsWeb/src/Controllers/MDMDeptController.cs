@@ -408,7 +408,6 @@ namespace EsWeb.Controllers
 
         // 测试
         [HttpGet]
-        [AllowAnonymous]
         public string TestPost()
         {
             string url = "http://localhost:8080/api/MDMDept/add";
