@@ -627,7 +627,12 @@ namespace EsWeb.Controllers
         MiniOpenId = openId,
         WxUid = !reLogin && fromOtherApp == CESEnum_FromOtherApp.Wx ? uid : ""
       };
-      return Redirect("~/iesweb/m/login.html?db=" + db + "&wxAgentId=" + param.WxAgentId.ToString() + "&dingAgentId=" + param.DingAgentId.ToString() + "&uid=" + param.Uid + "&fromMenuId=" + param.FromMenuId + "&appServer=" + param.AppServer + "&newsUrl=" + param.NewsUrl + "&miniOpenId=" + param.MiniOpenId + "&wxUid=" + param.WxUid + "&dbList=" + ConvertHelper.ToJson(param.DbList) + "&fsAppId=" + param.FsAppId);
+      return Redirect("~/iesweb/m/login.html?db=" + EncQry(db) + "&wxAgentId=" + param.WxAgentId.ToString() + "&dingAgentId=" + param.DingAgentId.ToString() + "&uid=" + EncQry(param.Uid) + "&fromMenuId=" + EncQry(param.FromMenuId) + "&appServer=" + EncQry(param.AppServer) + "&newsUrl=" + EncQry(param.NewsUrl) + "&miniOpenId=" + EncQry(param.MiniOpenId) + "&wxUid=" + EncQry(param.WxUid) + "&dbList=" + EncQry(ConvertHelper.ToJson(param.DbList)) + "&fsAppId=" + EncQry(param.FsAppId));
+    }
+
+    private static string EncQry(string s)
+    {
+      return string.IsNullOrEmpty(s) ? "" : Uri.EscapeDataString(s);
     }
 
     // 代理登录/退出代理，id=0 时退出代理
