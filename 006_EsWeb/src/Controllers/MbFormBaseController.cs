@@ -94,6 +94,8 @@ namespace EsWeb.Controllers
             {
                 if (inventory.ItemAdvs == null || inventory.ItemAdvs.Count == 0)
                 {
+                    if (inventory.ItemAdvs == null)
+                        inventory.ItemAdvs = new List<MbInventoryItemAdv>();
                     Dictionary<int, int> ioMap = new Dictionary<int, int>();
                     foreach (var rtt in tableList)
                     {
