@@ -1419,15 +1419,16 @@ namespace EsWeb.Controllers
       }
       else
       {
-        newNo = picNo;
         workDirTmp = fm.GetFldSource(rtfId, rowIndex);
         if (string.IsNullOrEmpty(workDirTmp))
         {
           return false;
         }
         fileType = Path.GetExtension(workDirTmp);
+        string newFile = WorkDir + Path.DirectorySeparatorChar + newNo + fileType;
+        System.IO.File.Copy(workDirTmp, newFile);
 
-        return true;
+        return fm.SetFile2Fld(newFile, rtfId, rowIndex, "", "");
       }
 
     }
@@ -2121,7 +2122,7 @@ namespace EsWeb.Controllers
                 {
                   using (MemoryStream imageStream = ExportUtil.GetMemoryStream(imagePath))
                   {
-                    wm.Image = new Bitmap(imageStream);
+                    wm.Image = new Bitmap(new Bitmap(imageStream));
                   }
                 }
                 wm.Height = bmp.Height;
@@ -3157,6 +3158,10 @@ namespace EsWeb.Controllers
         int rtfId = ConvertHelper.ToInt32(Request["rtfId"]);
         int signId = ConvertHelper.ToInt32(Request["signId"]);
         string wImg = Util.MapPath(Redirect_Host + Request["signPath"].TrimStart('/'));
+        if (!IsUnderDir(WorkDir, wImg))
+        {
+          return Api(-1, "forbidden 403", null, 403);
+        }
 
         MbForm fm = MbFormHelper._GetCurrentFm(kk, this.HttpContext, Session);
         if (!fm.SetSignContent(rtfId, signId, rowIndex)
@@ -3310,7 +3315,7 @@ namespace EsWeb.Controllers
 
       cTmpRepo tr = new cTmpRepo();
       tr.Connect(st, "", "");
-      cTmp tmp = tr.GetOne_Local(rtId, st.webLocalDBKey);
+      cTmp tmp = tr.GetOne_Local(fInfo.LinkId, st.webLocalDBKey);
 
       List<object> fds = new List<object>();
       foreach (ESRtTable rt in flds)
