@@ -656,8 +656,8 @@ namespace EsWeb.Controllers
             else
             {
                 var fileName = System.IO.Path.GetFileName(file.FileName);
-                var extName = fileName.Substring(fileName.LastIndexOf('.'));
-                var path = st.loginInfo.workDir + Path.DirectorySeparatorChar + fileName.Replace(extName, RandomHelper.RandCode(10)) + extName;
+                var extName = fileName.LastIndexOf('.') < 0 ? "" : fileName.Substring(fileName.LastIndexOf('.'));
+                var path = st.loginInfo.workDir + Path.DirectorySeparatorChar + (extName.Length == 0 ? fileName + RandomHelper.RandCode(10) : fileName.Replace(extName, RandomHelper.RandCode(10))) + extName;
                 file.SaveAs(path);
                 return this.Api(new { fileName = file.FileName, contentType = file.ContentType, filePath = Util.MakeRelative(path) });
             }
