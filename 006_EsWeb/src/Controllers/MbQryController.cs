@@ -184,10 +184,10 @@ namespace EsWeb.Controllers
             //正常执行时 获取查询字符串
             Dictionary<int, string> mainTabData = JsonConvert.DeserializeObject<Dictionary<string, string>>(allFlds).ToDictionary(it => int.Parse(it.Key.Substring(1)), it => it.Value);
             // Query data is kept under the fixed key "QryData", and Init runs only when nothing is
-            // cached. Sub-table data is reloaded for rcId on every call. Storing the object back
+            // cached for this qryId. Sub-table data is reloaded for rcId on every call. Storing the object back
             // lets QryOpenLink read the same one.
             ESQryData qryData = Cache.Get<ESQryData>("QryData");
-            if (qryData == null)
+            if (qryData == null || qryData.Qry20 == null || qryData.Qry20.Id != qryId)
             {
                 qryData = new ESQryData(thisConn);
                 if (!qryData.Init(qryId, st.loginInfo.userId))
@@ -545,6 +545,10 @@ namespace EsWeb.Controllers
             int fldId = ConvertHelper.ToInt32(Request["fldId"]);
             int rowIndex = ConvertHelper.ToInt32(Request["rowIndex"]);
             ESQryData qry = Cache.Get<ESQryData>("QryData");
+            if (qry == null)
+            {
+                return Api(-1, mRm.GetString("R83186", "连接不存在"));
+            }
             string qryStyle = ""; 
             // OpenLink works on the ESQryData cached by ShowQry or GetQryInventory, so the row
             // index refers to whichever of those stored it last. When qryStyle comes back as
@@ -849,9 +853,9 @@ namespace EsWeb.Controllers
             {
                 var inventoryListRepo = new MbInventoryListRepository(st);
                 inventory = inventoryListRepo.GetOne(funcInfo.FormList);
-                if (qry == null)
+                if (inventory == null)
                 {
-                    EchoError(repo);
+                    EchoError(inventoryListRepo);
                 }
                 // An empty list gets the first three field ids, its advanced items are cleared and
                 // the result is saved, so this read persists a default list. A query with no

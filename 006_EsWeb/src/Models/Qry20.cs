@@ -23,10 +23,16 @@ namespace EsWeb.Models
         public Qry20(cESQry qry)
         {
             // Subtables are rebuilt as QrySubTab20 lists so the result serializes as plain lists.
+            Id = qry.Id;
             Ds = qry.Ds;
             Flds = new QryFlds20(qry.Flds);
             SubTabs = new List<QrySubTab20>(qry.SubTabs.Select(t => new QrySubTab20(t)));
         }
+
+        /// <summary>
+        /// 查询编号
+        /// </summary>
+        public int Id { get; set; }
 
         /// <summary>
         /// 主表信息
