@@ -86,6 +86,22 @@ public class MobileWebTests
         Assert.Contains("db=ESApp1&", login.RequestMessage.RequestUri.Query);
     }
 
+    /// <summary>Another application's official account (MbSys/GetMpApp, SaveMpApp by its id) is neither shown nor changed.</summary>
+    [Fact]
+    public async Task AnotherApplicationsWeChatAccountIsNeitherShownNorChanged()
+    {
+        string id = (string)Ok(await WebApp.Post(await _app.LoggedIn(), "/api/MbSys/SaveMpApp", ("id", "0"), ("mpType", "1"), ("name", "Depot"), ("wxAccount", "gh_mb2"),
+            ("wxAppId", "wx_mb2"), ("wxAppSecret", "sec-2"), ("token", "t"), ("encodingAESKey", "k"), ("url", "http://127.0.0.1/MpWxlink/gh_mb2")))["id"];
+        var c = await _app.LoggedIn();
+        var online = EsWeb::EsWeb.Utility.CacheHelper.WebCache.Get<Dictionary<string, string>>("_online_");
+        var ses = (Dictionary<string, object>)Microsoft.Extensions.Caching.Memory.CacheExtensions.Get(EsWeb::EsWeb.Utility.CacheHelper.WebCache.InnerMemoryCache, online.Last(o => o.Value == _app.St.loginInfo.sesId).Key);
+        ((EsWeb::EsWeb.Models.ConnInfo)ses["thisConn"]).m_stateForBradeTix.loginInfo.appId = 2; // c: a session of application 2
+        Assert.DoesNotContain("sec-2", (await WebApp.Post(c, "/api/MbSys/GetMpApp", ("id", id))).ToString());
+        Ok(await WebApp.Post(c, "/api/MbSys/SaveMpApp", ("id", id), ("mpType", "1"), ("name", "Depot"), ("wxAccount", "gh_mb2"), ("wxAppId", "wx_mb2"),
+            ("wxAppSecret", "x"), ("token", "t"), ("encodingAESKey", "k"), ("url", "http://127.0.0.1/MpWxlink/gh_mb2")));
+        Assert.Equal("sec-2", TestDb.Scalar("es_web", $"select WxAppSecret from essystem.ES_WxMp where Id = {id}"));
+    }
+
     /// <summary>A form route posted by c, the session last logged in, behind the template permit, which the permit's stand-in grants
     /// no one: the session applies as the one client GetCss exempts for this request only.</summary>
     async Task<JToken> Permitted(System.Net.Http.HttpClient c, string url, params (string, string)[] form)

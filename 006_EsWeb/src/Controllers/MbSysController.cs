@@ -231,6 +231,7 @@ namespace EsWeb.Controllers
         {
             var conn = this.st;
             WxMp app = new WxMpRepository(conn).GetOne(id);
+            if (app != null && app.Id != 0 && app.EsAppId != st.loginInfo.appId) { return Api(); }
             if (app == null || app.Id == 0) { app = new WxMp(); }
             if (app.Id == 0)
             { // 新建时，随机设个43位 encodingaeskey
@@ -244,6 +245,7 @@ namespace EsWeb.Controllers
         {
             WxMpRepository repo = new WxMpRepository(st);
             WxMp app = repo.GetOne(id);
+            if (app != null && app.Id != 0 && app.EsAppId != st.loginInfo.appId) { return Api(); }
             if (app == null || app.Id == 0) { app = new WxMp() { EsAppId = st.loginInfo.appId }; }
             app.MpType = mpType;
             app.Name = name;
