@@ -125,13 +125,15 @@ namespace EsWeb.Controllers
                 }
 
 
-                // This runs inside the per-table loop, so each pass walks every table node
-                // appended to dElement so far.
+            }
+
+                // This runs once after the per-table loop and walks every table node
+                // appended to dElement.
                 if (dElement.HasChildNodes)
                 {
                     foreach (XmlNode item1 in dElement.ChildNodes)
                     {
-                        node = (item1 as XmlElement)!;
+                        var node = (item1 as XmlElement)!;
                         foreach (XmlElement fNode in item1.SelectSingleNode("Fields")!.ChildNodes)
                         {
                             // Table names in field link settings, filters and id parts are
@@ -176,7 +178,7 @@ namespace EsWeb.Controllers
                                         {
                                             if(arr[0] == item2a.Substring(0, item2a.IndexOf(":")))
                                             {
-                                                v=v.Replace(arr[0], item2a.Substring(item2a.IndexOf(":") + 1));
+                                                v = item2a.Substring(item2a.IndexOf(":") + 1) + v.Substring(arr[0].Length);
                                                 node1.SetAttribute("bindRtfName", v);
                                                 break;
                                             }
@@ -189,12 +191,11 @@ namespace EsWeb.Controllers
 
                         // The ESRtTable built by FromXml is found again by its new Name, which the
                         // loop set on the node.
-                        item2 = tabs.Item(Util.GetAttribute(item1, "Name"));
+                        var item2 = tabs.Item(Util.GetAttribute(item1, "Name"));
                         if (!oRepo.FldPropFromSXml(item1.OuterXml, st.loginInfo.workDir, ref item2, ""))
                             EchoError(oRepo);
                     }
                 }
-            }
         }
 
         private void CopyProcess(string rtId, string sourceRtId, ClESRule.CESExpresstion oExp,string replaceTabs, string wfName, string wfDesc)
@@ -242,7 +243,7 @@ namespace EsWeb.Controllers
                     }
                 }
             }
-            if(links != null)
+            if(tasks != null)
             {
                 foreach (XmlNode item in tasks!.ChildNodes)
                 {
