@@ -88,7 +88,7 @@ namespace EsWeb.Controllers
                 }
                 if (one == null)
                 {
-                    ESTmpWord one2 = ESTmpWordRepo.GetOne(rtId, CESEnum_KeyName.objNo);
+                    ESTmpWord one2 = ESTmpWordRepo.GetOne(n.Id, CESEnum_KeyName.objNo);
                     if (one2 != null)
                     {
                         n.Name = one2.RtName;
@@ -97,11 +97,11 @@ namespace EsWeb.Controllers
                             EchoError(ESTmpWordRepo);
                         }
                     }
-                    if (one2 == null && Util.IsNumeric(rtId))
+                    if (one2 == null && Util.IsNumeric(n.Id))
                     {
                         ESBIDashBoardRepo ESBIDashBoardRepo = new ESBIDashBoardRepo();
                         ESBIDashBoardRepo.Connect(st);
-                        ESBIDashBoard one3 = ESBIDashBoardRepo.GetOne(int.Parse(rtId));
+                        ESBIDashBoard one3 = ESBIDashBoardRepo.GetOne(int.Parse(n.Id));
                         if (one3 != null)
                         {
                             n.Name = one3.Name;
