@@ -415,7 +415,7 @@ namespace EsWeb.Controllers
                     }
                     if (conds != null)
                     {
-                        t.JoinCond = LinkCondParam.ToXml(conds.Where(c => c.Left.StartsWith(qry.Ds.DtName) && c.Right.StartsWith(t.DtName)).ToList());
+                        t.JoinCond = LinkCondParam.ToXml(conds.Where(c => c.Left.StartsWith(qry.Ds.DtName + ".") && c.Right.StartsWith(t.DtName + ".")).ToList());
                     }
                     foreach (var f in tbls["t" + t.DtId].Flds)
                     {
