@@ -529,7 +529,11 @@ namespace EsWeb.Controllers
                     oRtField.RtfNo = oField.No;
                     if (tbl != null)
                     {
-                        oRtField.Hidden = tbl.Flds.Where(it => it.Id == oField.Id).FirstOrDefault().Hidden;
+                        var tblFld = tbl.Flds.Where(it => it.Id == oField.Id).FirstOrDefault();
+                        if (tblFld != null)
+                        {
+                            oRtField.Hidden = tblFld.Hidden;
+                        }
                     }
                 }
 
