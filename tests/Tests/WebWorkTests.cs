@@ -831,6 +831,7 @@ public class WebWorkTests : IClassFixture<WebApp>
 
         Assert.Contains(Ok(await WebApp.Post(c, "/api/Nfs/GetServers"))["data"], f => (string)f["name"] == "Team");
         Assert.Contains(Ok(await WebApp.Post(c, "/api/Nfs/List", ("path", "Team")))["data"]["list"], f => (string)f["name"] == "plan.txt");
+        Assert.Equal("plan", await c.GetStringAsync("/api/Nfs/Open?type=link&path=Team/plan.txt")); // a link to it opens it
         Directory.Delete(tmp, true);
     }
 

@@ -122,11 +122,20 @@ namespace EsWeb.Controllers
                 return Api(-1, "forbidden 403", null, 403); // 403 禁用
 
             string tmp = Path.GetTempFileName();
-            file.SaveAs(tmp);
+            bool uploaded;
+            try
+            {
+                file.SaveAs(tmp);
 
-            // Only the name part of the client file name is kept, so "dir/b.txt" is stored as
-            // "b.txt" under path.
-            if (!Nfs.Upload(tmp, path, Path.GetFileName(file.FileName)))
+                // Only the name part of the client file name is kept, so "dir/b.txt" is stored as
+                // "b.txt" under path.
+                uploaded = Nfs.Upload(tmp, path, Path.GetFileName(file.FileName));
+            }
+            finally
+            {
+                System.IO.File.Delete(tmp);
+            }
+            if (!uploaded)
                 return JsonError();
 
             return Api(new
@@ -176,7 +185,7 @@ namespace EsWeb.Controllers
                     {
                         string sName = s["name"];
                         if (path.StartsWith(sName))
-                            if (path.Length == sName.Length || path.Substring(sName.Length - 1, 1) == Path.DirectorySeparatorChar.ToString())
+                            if (path.Length == sName.Length || path.Substring(sName.Length, 1) == Path.DirectorySeparatorChar.ToString())
                             {
                                 // The remainder keeps its leading separator, so "srv\a\b.txt"
                                 // becomes "srv|\a\b.txt", the server|path form the helper takes.
@@ -193,7 +202,7 @@ namespace EsWeb.Controllers
                                         {
                                             // When the link points at a folder, the parent
                                             // directory is used as the path.
-                                            if (x["type"] == "1") // 是文件夹
+                                            if (x["type"] == "0") // 是文件夹
                                                 path = dir;
                                             ok = true;
                                         }
@@ -223,8 +232,8 @@ namespace EsWeb.Controllers
             if (file == null)
             {
                 string srvResult = "";
-                if (Nfs.GetLastError(ref srvResult) == 0)
-                    EchoError(-1, mRm.GetString("R84053"));
+                int ierr = Nfs.GetLastError(ref srvResult);
+                EchoError(-1, ierr == 0 ? mRm.GetString("R84053") : ierr.ToString() + ", " + srvResult);
             }
 
             // The path must contain "|". The download name is the last segment after it.
