@@ -79,7 +79,7 @@ namespace EsWeb.Controllers
                 return;
             }
             if (pos + size > items.length) {
-                var next = items.slice(pos, items.length - 1);
+                var next = items.slice(pos, items.length);
                 pos = size - next.length;
                 var tmp = items.slice(0, pos);
                 for (var i = 0; i < tmp.length; i++)
@@ -90,7 +90,6 @@ namespace EsWeb.Controllers
                     for (var i = 0; i < size; i++)
                         li.removeChild(li.childNodes[0]);
                 }
-                pos += size;
                 setHalfScroll();
             } else {
                 var next = items.slice(pos, pos + size);
