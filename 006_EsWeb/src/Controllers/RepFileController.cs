@@ -186,7 +186,7 @@ namespace EsWeb.Controllers
                     ExtName = Path.GetExtension(FileName);
                     // The random prefix keeps same-named uploads to different cells from
                     // overwriting each other.
-                    sQueryFileName = sRandomFileName + "_" + FileName;
+                    sQueryFileName = Path.GetFileName(sRandomFileName) + "_" + FileName;
                     fileFullPath = st.loginInfo.workDir + System.IO.Path.DirectorySeparatorChar + sQueryFileName;
                     EsWeb.Utility.Extensions.SaveAs(file, fileFullPath);
                     FileInfo fileInfo = new FileInfo(fileFullPath);
@@ -330,7 +330,7 @@ namespace EsWeb.Controllers
                 return Api(-1, "Wrong OpType");
             }
 
-            if (Util.IsForbiddonUploadFile(file.FileName))
+            if (file != null && Util.IsForbiddonUploadFile(file.FileName))
             {
                 return Api(-1, "forbidden 403", null, (int)HttpStatusCode.Forbidden);
             }
