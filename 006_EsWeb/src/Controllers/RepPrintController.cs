@@ -442,6 +442,8 @@ namespace EsWeb.Controllers
                         double h = Util.ParseDftDouble(Util.GetAttribute(node, "height"), 0);
                         double w = Util.ParseDftDouble(Util.GetAttribute(node, "width"), 0);
                         SheetSize oSheetSize = sheetsSize[i];
+                        rchs.Clear();
+                        cwts.Clear();
                         for (int j = 1; j < oSheetSize.Rows.Count; j++)
                         {//从第一行开始的，角标0的字典是第一行            
                             double rowHr = ConvertHelper.ToDouble((oSheetSize.Rows[j].rowHeight * 0.75).ToString("0.00"));
@@ -913,7 +915,7 @@ namespace EsWeb.Controllers
                 string reppickno = ConvertHelper.ToString(Request["kk"]);
 
                 Dictionary<string, EsWeb.Utility.ESWebCore.SessionCaseBook> esRepCases = Session.Get<Dictionary<string, EsWeb.Utility.ESWebCore.SessionCaseBook>>("ESRepcases");
-                EsWeb.Utility.ESWebCore.SessionCaseBook sessionCase = esRepCases[reppickno];
+                esRepCases.TryGetValue(reppickno, out EsWeb.Utility.ESWebCore.SessionCaseBook sessionCase);
                 if (sessionCase == null)
                 {
                     return Api(-1, mRm.GetString("R84032"));
