@@ -2240,6 +2240,7 @@ namespace EsWeb.Controllers
                 ctl("ES_Sync_Server");
 
                 var setting = new ESSysSettingRepo();
+                setting.Connect(st, "", "");
                 if (setting.GetIm().UseIm)
                 {
                     ctl("ES_Im_Server");
@@ -3838,7 +3839,7 @@ namespace EsWeb.Controllers
                     System.IO.File.Copy(Global.m_oSysSetting.LoginImage, originImg);
                     System.IO.File.Delete(Global.m_oSysSetting.LoginImage);
                 }
-                sRealPath = Util.MakeRelative(sRealPath);
+                sRealPath = Util.MakeRelative(originImg);
             }
             var ads = JsonConvert.DeserializeObject<List<Ad>>(string.IsNullOrEmpty(Global.m_oSysSetting.Ads) ? "[]" : Global.m_oSysSetting.Ads);
 
