@@ -322,7 +322,7 @@ namespace EsWeb.Controllers
                     // The first destination template table supplies RttIdDest. When GetAll returns
                     // null, the id of a fresh ESRtTable is used.
                     ESRtTables ts2 = tRepo.GetAll(model2.RtIdDest, true);
-                    ESRtTable t2 = ts2 != null ? ts2.FirstOrDefault() : new ESRtTable();
+                    ESRtTable t2 = (ts2 != null ? ts2.FirstOrDefault() : null) ?? new ESRtTable();
                     FillMannerInfo fillManner2 = new FillMannerInfo(model2.FillManner);
                     fillManner2.RttIdDest = t2.Id;
                     return Api(new
@@ -504,7 +504,7 @@ namespace EsWeb.Controllers
                             EchoError(repo17);
                     }
                     ESRtTables ts17 = tRepo.GetAll(model17.RtIdDest, true);
-                    ESRtTable t17 = ts17 != null ? ts17.FirstOrDefault() : new ESRtTable();
+                    ESRtTable t17 = (ts17 != null ? ts17.FirstOrDefault() : null) ?? new ESRtTable();
                     FillMannerInfo fillManner17 = new FillMannerInfo(model17.FillManner);
                     fillManner17.RttIdDest = t17.Id;
                     return Api(new
