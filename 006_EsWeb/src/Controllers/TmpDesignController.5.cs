@@ -287,8 +287,8 @@ namespace EsWeb.Controllers
                     ru5.AttShowRtfNames = o5.AttShowRtfNames;
                     ru5.MsgTarget = o5.MsgTarget;
                     // For the first three types the destination table name comes from a resource
-                    // string, and the posted DtNameDest is not used. ROW_UPD_SYSTAB keeps the name
-                    // already on ru5 and takes UpdWhenExists instead.
+                    // string, and the posted DtNameDest is not used. ROW_UPD_SYSTAB takes the
+                    // posted name and id along with UpdWhenExists.
                     if (emType == Enum_RuleType.ROW_INS_DT)
                     {
                         ru5.DtNameDest = mRm.GetString("R84101");
@@ -303,11 +303,12 @@ namespace EsWeb.Controllers
                     }
                     else
                     {
+                        ru5.DtNameDest = o5.DtNameDest;
+                        ru5.DtIdDest = o5.DtIdDest;
                         ru5.UpdWhenExists = o5.UpdWhenExists;
                     }
-                    // The destination id is looked up from that name, so DtIdDest is never taken
-                    // from the request in this branch. For ROW_UPD_SYSTAB it keeps whatever ru5
-                    // already holds.
+                    // For the first three types the destination id is looked up from that name.
+                    // For ROW_UPD_SYSTAB it was taken from the request above.
                     if (emType != Enum_RuleType.ROW_UPD_SYSTAB)
                     {
                         ESDBTableRepo r6 = new ESDBTableRepo();
@@ -603,7 +604,7 @@ namespace EsWeb.Controllers
                     tab = rtts.Item(tn);
                     f = tab.Fields.Item(fn);
 
-                    if (i != 0)
+                    if (tab2 != null)
                     {
                         // A row is written whenever the table name changes or, for VarRow tables,
                         // the HeadMark changes. Items for one table and HeadMark must therefore be
