@@ -573,7 +573,7 @@ namespace EsWeb.Controllers
             // hex digits must follow the "#".
             foreach (var item in graphic.lines)
             {
-                if (item.lColor.StartsWith("#"))
+                if (!string.IsNullOrEmpty(item.lColor) && item.lColor.StartsWith("#"))
                 {
                     Color colorC = Color.FromArgb(int.Parse(item.lColor.Substring(1, 2), System.Globalization.NumberStyles.HexNumber), int.Parse(item.lColor.Substring(3, 2), System.Globalization.NumberStyles.HexNumber), int.Parse(item.lColor.Substring(5, 2), System.Globalization.NumberStyles.HexNumber));
                     item.lColor = colorC.ToArgb().ToString();
@@ -719,11 +719,14 @@ namespace EsWeb.Controllers
             else
             {
                 //要从前端传建的对象覆盖数据库，这个工作流maybe在数据库中有任务信息
-                wfInDb.Links.Clear();
-                //自动加入的任务线条
-                foreach (var item in jsonWf.Links)
+                if (!ReferenceEquals(wfInDb, jsonWf))
                 {
-                    wfInDb.Links.Add(item.ShapeName, item);
+                    wfInDb.Links.Clear();
+                    //自动加入的任务线条
+                    foreach (var item in jsonWf.Links)
+                    {
+                        wfInDb.Links.Add(item.ShapeName, item);
+                    }
                 }
                 wfInDb.Tasks.Clear();
                 foreach (var item in jsonWtList)
