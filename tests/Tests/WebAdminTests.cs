@@ -236,7 +236,8 @@ public class WebAdminTests : IClassFixture<WebApp>
 
     /// <summary>A user's own settings: two templates saved as favourites (User/SaveOpt) are listed (GetOpt, GetUserInfo); the
     /// password is changed twice with the right old one (ChangePw), and "abc" is refused under the rule the system admin
-    /// saves in ESSystem (SaveLoginRule); the profile's mobile and email are saved (SaveInfo, no added property posted); a
+    /// saves in ESSystem (SaveLoginRule); the profile's mobile and email are saved (SaveInfo, no added property posted); her first
+    /// display columns of a report are saved and read (SetDisplayCols, GetDisplayCols); a
     /// signature "Ilka sign" uploaded and saved with the options is served at its address.</summary>
     [Fact]
     public async Task AUsersOwnSettingsAreSavedAndRead()
@@ -256,6 +257,8 @@ public class WebAdminTests : IClassFixture<WebApp>
         Assert.NotEqual(0, (int)(await WebApp.Post(c, "/api/User/ChangePw", ("oldpw", "second-2"), ("newpw", "abc")))["ret"]);
         WebWorkTests.Ok(await WebApp.Post(c, "/api/User/SaveInfo", ("mobile", "5550101"), ("email", "ilka@test.local")));
         Assert.Equal("5550101 ilka@test.local", TestDb.Scalar("es_web", $"select MobilePhone || ' ' || Email from esapp1.ES_User where UserId = {id}"));
+        WebWorkTests.Ok(await WebApp.Post(c, "/api/User/SetDisplayCols", ("rtId", rtIds[0]), ("cols[0].Name", "report"), ("cols[0].Value[0].Name", "Item"), ("cols[0].Value[0].Value", "true")));
+        Assert.Equal("Item", (string)WebWorkTests.Ok(await WebApp.Post(c, "/api/User/GetDisplayCols", ("rtId", rtIds[0])))["data"]["cols"]["report"].Single()["name"]);
 
         var pic = new MultipartFormDataContent { { new ByteArrayContent(new byte[] { 137, 80, 78, 71 }), "file", "sign.png" } };
         string path = (string)WebWorkTests.Ok(JObject.Parse(await (await c.PostAsync("/api/User/UploadFile", pic)).Content.ReadAsStringAsync()))["data"]["path"];

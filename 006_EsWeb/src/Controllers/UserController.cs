@@ -1888,7 +1888,7 @@ namespace EsWeb.Controllers
             }
 
 
-            if(Util.IsForbiddonUploadFile(file.FileName))
+            if(Util.IsForbiddonUploadFile(file.FileName) || (!string.IsNullOrEmpty(name) && Util.IsForbiddonUploadFile(name)))
             {
                 return Api(-1, "forbidden 403",null, 403);
             }
@@ -2237,7 +2237,7 @@ namespace EsWeb.Controllers
             {
                 thisConn.m_oUserOption = userRepo.GetOption(st.loginInfo.userId);
                 var nf = thisConn.m_oUserOption.ShowField;
-                xd.LoadXml(nf);
+                xd.LoadXml(string.IsNullOrEmpty(nf) ? @"<fields></fields>" : nf);
                 flds = (XmlElement)xd.SelectSingleNode("fields");
                 var oNode = flds.SelectSingleNode($"field[@name='report_{rtId}']");
                 if(oNode != null)
@@ -2870,7 +2870,7 @@ namespace EsWeb.Controllers
 
             }
 
-            verify = int.Parse(Util.GetSetting("externalVerify", verify.ToString()));
+            verify = int.Parse(Util.GetSetting("externalVerify", verify == 2 ? "2" : "1"));
             if (verify == 2)//domain
             {
                 string un = "";
