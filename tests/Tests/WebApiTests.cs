@@ -67,6 +67,9 @@ public class WebApiTests
         Assert.True(esm.CheckIn(rcId, ""), esm.ErrDescription);
         var upd = await Call("UpdateCase", "{\"rtName\":\"Orders\",\"records\":[{\"rcId\":\"" + rcId + "\",\"dts\":[{\"dtName\":\"Orders\",\"datas\":[{\"flds\":[{\"fldName\":\"Item\",\"value\":\"Ink\"}]}]}]}]}", sign);
         Assert.True(0 == (int)upd["errcode"], upd.ToString());
+        // The row marker rn is no field of the table, but the update takes it.
+        upd = await Call("UpdateCase", "{\"rtName\":\"Orders\",\"records\":[{\"rcId\":\"" + rcId + "\",\"dts\":[{\"dtName\":\"Orders\",\"datas\":[{\"flds\":[{\"fldName\":\"rn\",\"value\":\"1\"},{\"fldName\":\"Item\",\"value\":\"Ink\"}]}]}]}]}", sign);
+        Assert.True(0 == (int)upd["errcode"], upd.ToString());
         var rows = await Call("GetQryData", "{\"qryName\":\"OrderList\",\"pageNo\":1}", sign);
         Assert.True(0 == (int)rows["errcode"], rows.ToString());
         Assert.Equal("Ink", (string)Assert.Single(rows["records"])["dts"][0]["datas"][0]["flds"][0]["value"]);

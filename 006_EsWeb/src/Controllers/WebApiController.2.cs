@@ -518,6 +518,7 @@ namespace EsWeb.Controllers
                                         if (user == null || user.AccState == 2)
                                         {
 											Pubfunc.f_appItemToList(string.Format(Util.GetString(Resources.res.ResourceManager, "R84726", "第 {0} 条数据的填报人 {1} 不存在或已停用"), index.ToString(), value), ref errDesc, "|", false);
+                                            iUserId = -1;
                                         }
                                         else
                                         {
@@ -529,6 +530,11 @@ namespace EsWeb.Controllers
                         }
                     }
 					
+                    if (iUserId == -1)
+                    {
+                        continue;
+                    }
+
                     if (!oBook.NewCase(st.db, oTmp.RtId, iUserId, ref sCaseMsg, fldValues, 0, false, reqData.wfOption == 1, true, iWfTId))
                     {
                         Pubfunc.f_appItemToList(string.Format(Util.GetString(Resources.res.ResourceManager, "R84727", "第 {0} 条数据保存出错：{1}"), index.ToString(), oBook.errDesc()), ref errDesc, "|", false);
@@ -794,6 +800,11 @@ namespace EsWeb.Controllers
                         {
                             foreach (var item3 in item2.flds)
                             {
+                                if (item3.fldName == "rn" || item3.fldName == "cn")
+                                {
+                                    continue;
+                                }
+
                                 ESRtField oRf = oRt.Fields.Item(item3.fldName);
 
                                 if (oRf == null)
