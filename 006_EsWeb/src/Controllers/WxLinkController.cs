@@ -84,7 +84,7 @@ namespace EsWeb.Controllers
 
                 if (uid == "" && code == "")
                 {
-                    Response.Redirect(_OAuthUrl(agentId));
+                    return this.Redirect(_OAuthUrl(agentId));
                 }
                 // 检查是否已经登录过了
                 var jwtToken = "";
@@ -125,7 +125,7 @@ namespace EsWeb.Controllers
             var uid = _GetUid(agentId, code);
             if (uid == "" && code == "")
             {
-                Response.Redirect(_OAuthUrl(agentId));
+                return this.Redirect(_OAuthUrl(agentId));
             }
             // 检查是否已经登录过了
             var url = "";
@@ -302,7 +302,7 @@ namespace EsWeb.Controllers
             var user = bo.GetOne(openId, CESEnum_UserFilterType.WxUserId);
             CESEnum_LoginErrResult err = CESEnum_LoginErrResult.ESLE_SUCCESS;
             var jwtToken = "";
-            if(!LoginFromMobile(ref jwtToken, ref user, StateManager.ServerInfo.Host, StateManager.ServerInfo.Port, StateManager.AllWxApps[cstMiniAgentId].Db, user.Login, "", ref isMobileInit, ref err, CESEnum_LoginType.SecondaryIdentify, 2, cstMiniAgentId))
+            if(user == null || !LoginFromMobile(ref jwtToken, ref user, StateManager.ServerInfo.Host, StateManager.ServerInfo.Port, StateManager.AllWxApps[cstMiniAgentId].Db, user.Login, "", ref isMobileInit, ref err, CESEnum_LoginType.SecondaryIdentify, 2, cstMiniAgentId))
             {
                 return Redirect($"{ WebUtility.GetAppRoot(Request)}api/mb/index/?agentId={cstMpAgentId}&uid=&from=1&openId=" + openId);
             }
@@ -447,6 +447,12 @@ namespace EsWeb.Controllers
             if (echostr == "")
             {
                 // POST
+                var postMp = StateManager.GetWxMpById(appId);
+                var postSha1 = "";
+                if (postMp == null || WXBizMsgCrypt.GenarateSinature(postMp.Token, timestamp, nonce, "", ref postSha1) != 0 || postSha1 != signature)
+                {
+                    return "";
+                }
                 var postStr = this.HttpContext.Request.GetBody();
                 Log.Instance().log(postStr);
                 return ProcMsgFromWx(postStr, appId);
