@@ -2765,7 +2765,7 @@ namespace EsWeb.Controllers
             }
             if (!VerifyUrlReferrer())
             {
-                return _External(-3, Request.UrlReferrer.AbsolutePath.ToLower(),new {homeUrl=homeUrl });
+                return _External(-3, Request.UrlReferrer?.AbsolutePath.ToLower(),new {homeUrl=homeUrl });
             }
 
             if (string.IsNullOrEmpty(db) && Util.GetSetting("PortalSource", "") == "")

@@ -257,6 +257,8 @@ namespace EsWeb.Controllers
             {
                 string sTmp = refr.Substring(idx + 1);
                 idx = sTmp.IndexOf(".html", StringComparison.OrdinalIgnoreCase);
+                if (idx < 0)
+                    idx = sTmp.Length;
 
                 int pn = sTmp.Substring(0, idx).Split('/').Length - 1;
                 string st = string.Concat(Enumerable.Repeat("../", pn));
@@ -336,7 +338,7 @@ namespace EsWeb.Controllers
 
         internal bool HasMobileDgnAuth()
         {
-            string d = Request.UrlReferrer.AbsolutePath;
+            string d = Request.UrlReferrer?.AbsolutePath ?? "";
             if (d.EndsWith("/m") || d.Contains("/m.html") || d.Contains("/m/"))
                 return true;
 
