@@ -6,7 +6,7 @@ namespace DorreRen.Public
 
     /// <summary>
     /// Controls Linux services through systemctl run by bash. Outcomes are judged by matching text
-    /// in the command's standard output.
+    /// in the command's standard output and standard error.
     /// </summary>
     public static class Service
     {
@@ -166,7 +166,7 @@ namespace DorreRen.Public
         public static string ExecuteBashCommand(string command)
         {
             // The command is wrapped in double quotes as the -c argument, so it must not contain
-            // double quotes itself. Only standard output is returned. Output is read to the end
+            // double quotes itself. Standard output is returned, followed by standard error. Both are read to the end
             // before WaitForExit, so the child never blocks on a full pipe.
             using (Process process = new Process())
             {
@@ -185,9 +185,11 @@ namespace DorreRen.Public
                 // 启动进程
                 process.Start();
                 // 读取输出
+                var errorTask = process.StandardError.ReadToEndAsync();
                 string result = process.StandardOutput.ReadToEnd();
                 // 等待进程结束
                 process.WaitForExit();
+                result += errorTask.Result;
                 process.Close();
 
                 return result;
