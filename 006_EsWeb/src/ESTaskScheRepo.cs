@@ -125,7 +125,7 @@ public class ESTaskScheRepo : BaseDBOperator
                         msg = oESBKPlan.TaskName + ": succeeded.";
                     }
                 }
-                oNextTime = oESBKPlan.Schedule.GetNextTime(oNextTime); //防止停电、软件关闭等造成的记录残留
+                if (oESBKPlan != null) oNextTime = oESBKPlan.Schedule.GetNextTime(oNextTime); //防止停电、软件关闭等造成的记录残留
             }
             else if (this.m_oSche.m_itType == CESEnum_AutoTaskType.arPlan)
             {
@@ -257,7 +257,7 @@ public class ESTaskScheRepo : BaseDBOperator
                             }
                         }
                     }
-                    oNextTime = oAFP.Schedule.GetNextTime(oNextTime); //防止停电、软件关闭等造成的记录残留
+                    if (oAFP != null) oNextTime = oAFP.Schedule.GetNextTime(oNextTime); //防止停电、软件关闭等造成的记录残留
                 }
             }
             else if (this.m_oSche.m_itType == CESEnum_AutoTaskType.reminder)
@@ -542,7 +542,7 @@ public class ESTaskScheRepo : BaseDBOperator
                         msg = oLogBKPlan.TaskName + ": succeeded.";
                     }
                 }
-                oNextTime = oLogBKPlan.Schedule.GetNextTime(oNextTime); //防止停电、软件关闭等造成的记录残留
+                if (oLogBKPlan != null) oNextTime = oLogBKPlan.Schedule.GetNextTime(oNextTime); //防止停电、软件关闭等造成的记录残留
             }
 
             //-----------------------保存当前执行记录-----------------------
