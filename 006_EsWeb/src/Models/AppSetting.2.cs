@@ -30,11 +30,14 @@ namespace EsWeb.Models
         {
             get
             {
-                if (!AppSettings.ContainsKey(db))
+                lock (AppSettings)
                 {
-                    AppSettings.Add(db, GetAppSetting(db));
+                    if (!AppSettings.ContainsKey(db))
+                    {
+                        AppSettings.Add(db, GetAppSetting(db));
+                    }
+                    return AppSettings[db];
                 }
-                return AppSettings[db];
             }
         }
 
@@ -62,7 +65,10 @@ namespace EsWeb.Models
         /// </summary>
         public void ReLoad()
         {
-            AppSettings.Clear();
+            lock (AppSettings)
+            {
+                AppSettings.Clear();
+            }
         }
 
     }
