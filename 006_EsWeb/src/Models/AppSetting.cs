@@ -102,10 +102,10 @@ namespace EsWeb.Models {
                 bool needInit = !string.IsNullOrEmpty(_localDBKey) && _localDba == null;
                 // With Redis, the accessor is rebuilt here, and the local database check decides
                 // whether set-up runs.
-                if (App.UseRedis && !needInit) {
+                if (App.UseRedis && needInit) {
                     // 2020.3.2这里有个严重的问题，访问数据库需要读取状态
                     _localDba = DBHelper.CreateDba2Local(_localDBKey);
-                    needInit = localDB.LocalDBIsInit(_localDba, null);
+                    needInit = !localDB.LocalDBIsInit(_localDba, null);
                 }
                 // The order matters: connect with the key, open the local DB, then build the
                 // accessor and create the tables through it.
