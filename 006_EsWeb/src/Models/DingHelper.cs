@@ -199,7 +199,7 @@ namespace EsWeb.Models
                 string result = "";
                 var param = new
                 {
-                    call_back_tag = "[user_add_org, user_modify_org,user_leave_org]",
+                    call_back_tag = new[] { "user_add_org", "user_modify_org", "user_leave_org" },
                     token = token,
                     aes_key = aeskey,
                     url = urlCallBack
@@ -536,7 +536,7 @@ namespace EsWeb.Models
                     return false;
                 }
 
-                string url = string.Format("https://oapi.dingtalk.com/user/delete?access_token={0}&id={1}",
+                string url = string.Format("https://oapi.dingtalk.com/user/delete?access_token={0}&userid={1}",
                    m_sAccessToken, userId);
 
                 string result = "";
@@ -574,7 +574,7 @@ namespace EsWeb.Models
                     return false;
                 }
 
-                string url = string.Format("https://oapi.dingtalk.com/user/update?access_token={0}",
+                string url = string.Format("https://oapi.dingtalk.com/user/batchdelete?access_token={0}",
                         m_sAccessToken);
 
                 string result = "";
