@@ -282,6 +282,8 @@ namespace EsWeb.Models
                         fld.UiProp.Link =qryfld.LinkType!=Enum_LinkType.None? tab.DtId + ":" + qryfld.FldId:"";
                         subTable.AddField(fld);
                     }
+                    filter = xmlDoc.CreateElement("filter");
+                    filter.SetAttribute("op", "and");
                     for (int k = 0; k < list.Count(); k++)
                     {
                         // Only join fields present in map become conditions, each as <cond
@@ -311,7 +313,7 @@ namespace EsWeb.Models
                             //图片
                             if (subTable.Flds(j).BaseType == CESEnum_BaseType.cImgFld)
                             {
-                                path = GetPicFldPath(resDt.get_fields(j, null).ToString());
+                                path = GetPicFldPath(resDt.get_fields(j, null)?.ToString());
                             }
                             string sNo;
                             if (resDt.get_fields(j, null) == null)
