@@ -1769,7 +1769,7 @@ namespace EsWeb.Models
             // signatures, then the save. A rule failure ends the save with null and leaves the
             // error in m_err.
             m_oBaseBook.CalFormulasOnAutoIdsBeforeSave(dataSaveCaseToMb.dataCal.resArrV);
-            if (!ApplyRuleBeforeCaseSave(dataSaveCaseToMb.dataCal.ops, dataSaveCaseToMb.dataCal.tables, dataSaveCaseToMb.dataCal.resArrV))
+            if (!ApplyRuleBeforeCaseSave(ref dataSaveCaseToMb.dataCal.ops, dataSaveCaseToMb.dataCal.tables, ref dataSaveCaseToMb.dataCal.resArrV))
             {
                 return null;
             }
@@ -2061,7 +2061,7 @@ namespace EsWeb.Models
         /// <summary>
         /// 在保存之前先检查是否需要执行保存前规则。
         /// </summary>
-        private bool ApplyRuleBeforeCaseSave(System.Collections.Generic.Dictionary<string, System.Collections.ArrayList> ops, System.Collections.ArrayList dataTabels, System.Collections.ArrayList resArrV)
+        private bool ApplyRuleBeforeCaseSave(ref System.Collections.Generic.Dictionary<string, System.Collections.ArrayList> ops, System.Collections.ArrayList dataTabels, ref System.Collections.ArrayList resArrV)
         {
             // Only auto-identify and before-save rules for this template, step and add/update
             // operation are run. With none, the auto-id rules are skipped too.
