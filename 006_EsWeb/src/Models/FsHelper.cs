@@ -558,7 +558,7 @@ namespace EsWeb.Models
 
 
         /// <summary>
-        /// 获取正确 redirect_uri：腾讯API 的 Uri是按HttpUtility.UrlDecode()解码，所以，要把 & 替换成 &&
+        /// 获取正确 redirect_uri：去掉 code、state 参数及默认端口，其余参数原样保留
         /// </summary>
         /// <param name="url"></param>
         /// <returns></returns>
@@ -588,8 +588,8 @@ namespace EsWeb.Models
                 {
                     ub.Port = -1;
                 }
-                // Every & is doubled; for example, ?a=1&b=2 becomes ?a=1&&b=2.
-                return ub.ToString().Replace("&", "&&");
+                // The remaining query is kept as built; for example, ?a=1&b=2 stays ?a=1&b=2.
+                return ub.ToString();
             }
             catch (Exception ex)
             {
