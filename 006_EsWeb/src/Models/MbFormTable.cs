@@ -49,13 +49,12 @@ namespace EsWeb.Models
                         m_oDt.RemoveAt(value);
                     }
                 }
-                // Rows added here are plain dictionaries and get no UI prop entries. AddRow is the
-                // path that also fills the UI props.
+                // Rows added here go through AddRow, so they also get the fields' default UI props.
                 if (num > 0)
                 {
                     while (m_oDt.Count < value)
                     {
-                        m_oDt.Add(new Dictionary<string, FldV>());
+                        AddRow();
                     }
                 }
             }
@@ -309,12 +308,18 @@ namespace EsWeb.Models
         public int InsertRow(int at, bool before = true, int num = 1)
         {
             // All num rows are inserted at the same index, so they end up next to each other. With
-            // at = 3 and before false, they start at 4. Only data rows move, and the UI prop lists
-            // keep their old indices.
+            // at = 3 and before false, they start at 4. Each field's UI prop list gets the field's
+            // default prop at the same index.
             var index = before ? at : at + 1;
             for (int i = 0; i < num; i++)
             {
                 m_oDt.Insert(index, new Dictionary<string, FldV>());
+                foreach (var fld in Flds())
+                {
+                    var props = m_hUiProp[fld.FldName];
+                    if (index <= props.Count)
+                        props.Insert(index, fld.UiProp);
+                }
             }
             return index;
         }
@@ -326,6 +331,11 @@ namespace EsWeb.Models
             for (int i = 0; i < num; i++)
             {
                 m_oDt.RemoveAt(at);
+                foreach (var props in m_hUiProp.Values)
+                {
+                    if (at < props.Count)
+                        props.RemoveAt(at);
+                }
             }
         }
         //Save data to database, don't use it
