@@ -136,12 +136,12 @@ namespace EsWeb.Models
                 serieData = new List<object>();
                 var pieLegend = new { data = new List<string>() };
                 // Without exchange, there is one slice per value field and all of them read row 0,
-                // so a table with no rows throws. With exchange, there is one slice per row from
+                // so a table with no rows gives no slices. With exchange, there is one slice per row from
                 // the first name field and the first value field, and both must exist.
                 if (chart.Exchange != 1)
                 {
                     var paramData = from t in chart.Items
-                                    where t.Type == "valuefield"
+                                    where t.Type == "valuefield" && dt.Rows.Count > 0
                                     select new { name = t.Title, value = dt.Rows[0][fieldsmap[t.RtfId]].ToString() };
                     serieData.AddRange(paramData.ToArray());
                     pieLegend.data.AddRange(from n in paramData select n.name);
