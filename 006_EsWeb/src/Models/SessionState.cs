@@ -62,11 +62,13 @@ namespace EsWeb.Models {
             if (!Instance.isStart) {
                 return;
             }
-            if (!Instance.LastAct.ContainsKey(st.loginInfo.sesId)) {
-                Instance.LastAct.Add(st.loginInfo.sesId, DateTime.Now);
-            }
-            else {
-                Instance.LastAct[st.loginInfo.sesId] = DateTime.Now;
+            lock (Instance.LastAct) {
+                if (!Instance.LastAct.ContainsKey(st.loginInfo.sesId)) {
+                    Instance.LastAct.Add(st.loginInfo.sesId, DateTime.Now);
+                }
+                else {
+                    Instance.LastAct[st.loginInfo.sesId] = DateTime.Now;
+                }
             }
         }
         public void Dispose() {
@@ -96,13 +98,18 @@ namespace EsWeb.Models {
                 sesRepo.Connect(st);
                 // Browser sessions with no recorded activity count as idle and are logged out on
                 // the next sweep.
-                foreach (var m in sesRepo.GetList(0).Where(m => m.LoginType == CESEnum_LoginType.Browser &&
-                    (!Instance.LastAct.ContainsKey(m.Id) || Instance.LastAct[m.Id] < DateTime.Now.AddMinutes(-Interval)))) {
+                var idle = sesRepo.GetList(0).Where(m => m.LoginType == CESEnum_LoginType.Browser).ToList();
+                lock (Instance.LastAct) {
+                    idle = idle.Where(m => !Instance.LastAct.ContainsKey(m.Id) || Instance.LastAct[m.Id] < DateTime.Now.AddMinutes(-Interval)).ToList();
+                }
+                foreach (var m in idle) {
                     // Each logout runs against the session's own database.
                     st.db = m.Db;
                     WebCore.Logout(st, null, m, "Close Browser2," + m.Id);
-                    if (Instance.LastAct.ContainsKey(m.Id)) {
-                        Instance.LastAct.Remove(m.Id);
+                    lock (Instance.LastAct) {
+                        if (Instance.LastAct.ContainsKey(m.Id)) {
+                            Instance.LastAct.Remove(m.Id);
+                        }
                     }
                     hasClosed = true;
                 }
