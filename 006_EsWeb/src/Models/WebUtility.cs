@@ -481,6 +481,7 @@ namespace EsWeb.Models
         public static void SetCookieSameSite(HttpContext context, SameSiteMode sameSite = SameSiteMode.None)
         {
             var cookie = context.Request.Cookies[ASPNET_COOKIE_ID];
+            if (cookie == null) return;
             // Browsers only accept SameSite=None together with Secure, so the session cookie is
             // re-issued with both.
             context.Response.Cookies.Append(ASPNET_COOKIE_ID, cookie, new CookieOptions() { SameSite = sameSite, Secure = true });
