@@ -167,7 +167,7 @@ namespace EsWeb.Models
                 fld.StdId = qry.GetFldValue<int>("StdId", i, false);
                 fld.StdName = qry.GetFldValue<string>("StdName", i, false);
 
-                fld.UiProp.Init((int)fld.SpecialBaseType, _GetInputDsTypeFromStdType(fld.StdType), fld.StdName, 0);
+                fld.UiProp.Init(qry.GetFldValue<int>("SpecialBaseType", i, false), _GetInputDsTypeFromStdType(fld.StdType), fld.StdName, 0);
                 // Required follows the NotNull flag of the matching field in the runtime table
                 // definition for dtName.
                 fld.Required = tables.Item(dtName).Fields.Item(fld.FldName).NotNull;
@@ -176,24 +176,28 @@ namespace EsWeb.Models
 
             }
 
-            // AddRow and the desk pre-fill below apply to oFrm, which is the last table opened in
-            // the loop. The new row is row 0.
-            oFrm.AddRow();
-            var desks = from x in oFrm.Flds()
-                        where x.StdType == (int)CESEnum_StdType.desk
-                        select x;
-
-            foreach (RtFld fld in desks)
+            // AddRow and the desk pre-fill below apply to every table opened in the loop. The new
+            // row is row 0.
+            foreach (IESFormTable frm in m_oDts.Values)
             {
-                // Called once per desk field, but the query runs only once per instance because of
-                // m_bGotSysVar. With no desk fields, no query runs.
-                _GetSysVar();
+                oFrm = frm;
+                oFrm.AddRow();
+                var desks = from x in oFrm.Flds()
+                            where x.StdType == (int)CESEnum_StdType.desk
+                            select x;
 
-                if (m_hSysVar.ContainsKey(fld.StdId))
+                foreach (RtFld fld in desks)
                 {
-                    // Only StdIds the user has a value for are filled. Other desk fields keep
-                    // their empty value.
-                    oFrm.SetFldValue(m_hSysVar[fld.StdId], fld.RtfId, 0);
+                    // Called once per desk field, but the query runs only once per instance because of
+                    // m_bGotSysVar. With no desk fields, no query runs.
+                    _GetSysVar();
+
+                    if (m_hSysVar.ContainsKey(fld.StdId))
+                    {
+                        // Only StdIds the user has a value for are filled. Other desk fields keep
+                        // their empty value.
+                        oFrm.SetFldValue(m_hSysVar[fld.StdId], fld.RtfId, 0);
+                    }
                 }
             }
             
