@@ -6,6 +6,7 @@ using ESBasic.Loggers;
 using System;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace EsWeb.Models
 {
@@ -328,8 +329,8 @@ namespace EsWeb.Models
                         string str = "T" + fldF.RttId.ToString() + ".F" + fldF.RtfId.ToString();
                         // The text is edited on the source notice ntfF itself, and only afterwards
                         // copied to ntf.
-                        ntfF.NoticeSpec = ntfF.NoticeSpec.Replace(str, "");
-                        ntfF.NoticeTitle = ntfF.NoticeSpec.Replace(str, "");
+                        ntfF.NoticeSpec = Regex.Replace(ntfF.NoticeSpec, Regex.Escape(str) + @"(?!\d)", "");
+                        ntfF.NoticeTitle = Regex.Replace(ntfF.NoticeTitle, Regex.Escape(str) + @"(?!\d)", "");
                     }
 
 
