@@ -290,8 +290,8 @@ namespace EsWeb.Models
                     data = ReturnTextMsg("回复："+wxMsg.Content + "\n  你好", toUser, wxMsg.ToUserName);
                     break;
                 case "2":
-                    // This reply's sender is cstMpId, not wxMsg.ToUserName.
-                    data = ReturnMaterialMsg(toUser);
+                    // This reply's sender is the message's recipient, wxMsg.ToUserName.
+                    data = ReturnMaterialMsg(toUser, wxMsg.ToUserName);
                     break;
                 default:
 					data = ReturnTextMsg("输入如下内容：\n1: 返回文字消息\n2: 返回图文消息\n", toUser, wxMsg.ToUserName);
@@ -303,9 +303,14 @@ namespace EsWeb.Models
 
         public string ReturnMaterialMsg(string toUser)
         {
+            return ReturnMaterialMsg(toUser, cstMpId);
+        }
+
+        private string ReturnMaterialMsg(string toUser, string fmUser)
+        {
 			WxNewsMsg newsMsg = new WxNewsMsg();
 			newsMsg.ToUserName = toUser;
-			newsMsg.FromUserName = cstMpId;
+			newsMsg.FromUserName = fmUser;
 			// Set by hand; it must match the number of Articles added below (two).
 			newsMsg.ArticleCount = 2;
 
