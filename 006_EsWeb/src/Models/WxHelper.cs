@@ -137,6 +137,7 @@ namespace EsWeb.Models
                     {
                         StateManager.log.log("WxHelper.GetAccessToken出错，Errcode:" + jobj["errcode"].ToString()
                                             + ", ErrMsg:" + jobj["errmsg"].ToString());
+                        return false;
                     }
                 }
                 else
@@ -184,6 +185,7 @@ namespace EsWeb.Models
                 {
                     StateManager.log.log("WxHelper.GetAdminAccessToken出错，Errcode:" + jobj["errcode"].ToString()
                             + ", ErrMsg:" + jobj["errmsg"].ToString());
+                    return false;
                 }
                 return true;
             }
@@ -348,6 +350,7 @@ namespace EsWeb.Models
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(msgRet);
             XmlNode node = doc.FirstChild;
+            msg.MsgType = node["MsgType"].InnerText;
 
             if(msg.MsgType == "event")
             {
@@ -438,6 +441,10 @@ namespace EsWeb.Models
             }
 
             string result = WebUtility.GetData(ref m_err, url);
+            if (string.IsNullOrEmpty(result))
+            {
+                return false;
+            }
             JObject jobj = JObject.Parse(result);
             int errcode = (int)jobj["errcode"];
             string errmsg = jobj["errmsg"].ToString();
