@@ -63,8 +63,8 @@ namespace EsWeb
         /// <returns></returns>
         public static int GetAttributeInt(this XmlNode node, string name, int defaultVal = 0)
         {
-            int.TryParse(node.GetAttribute(name), out defaultVal);
-            return defaultVal;
+            if (!int.TryParse(node.GetAttribute(name), out int v)) return defaultVal;
+            return v;
         }
 
         public static string GetAttribute(this XmlNode node, string name)
@@ -211,8 +211,8 @@ namespace EsWeb
             {
                 return defaultVal;
             }
-            int.TryParse(val, out defaultVal);
-            return defaultVal;
+            if (!int.TryParse(val, out int v)) return defaultVal;
+            return v;
         }
 
         /// <summary>
@@ -1668,6 +1668,7 @@ namespace EsWeb
             MemoryStream ms2 = new MemoryStream();
 
             ms.WriteTo(ms2);
+            ms2.Position = 0;
             sourceImg = Image.FromStream(ms2);
             var encoder = GetEncoder(ImageFormat.Jpeg);
             // Create an Encoder object based on the GUID  
@@ -2913,7 +2914,14 @@ namespace EsWeb
                                 }
                             }
                         }
-                        startRow = sheet.FirstRowNum + 1;
+                        else
+                        {
+                            for (int i = 0; i < cellCount; i++)
+                            {
+                                data.Columns.Add(new DataColumn());
+                            }
+                        }
+                        startRow = isFirstRowColumn ? sheet.FirstRowNum + 1 : sheet.FirstRowNum;
 
                         int rowCount = sheet.LastRowNum;
                         for (int i = startRow; i <= rowCount; i++)
@@ -3238,8 +3246,8 @@ namespace EsWeb
             {
                 return defaultVal;
             }
-            int.TryParse(val, out defaultVal);
-            return defaultVal;
+            if (!int.TryParse(val, out int v)) return defaultVal;
+            return v;
         }
 
 
