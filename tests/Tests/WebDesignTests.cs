@@ -39,19 +39,22 @@ public class WebDesignTests : IClassFixture<WebApp>
     /// <summary>An init-data task (issue 61): the workbook's rows set as the task of Stores, whose key Sku is a number (Form/SaveInitData
     /// by a task), saved (TmpDesign/SaveInitDataTask, daily) under the template's name, read back (GetInitDataTask), saved again as the
     /// same task with one pending run (issue 89), and run as the task server runs it (ESTaskScheRepo's own selection, behind the licence
-    /// feature check) make a case of each row; its next run is pending and found again.</summary>
-    [Fact]
-    public async Task AnInitDataTaskIsSavedReadBackSavedAgainAndRun()
+    /// feature check) make a case of each row; its next run is pending and found again. So too for more rows than one batch of the load.</summary>
+    [Theory]
+    [InlineData("Stores", 2)]
+    [InlineData("Depots", 5001)]
+    public async Task AnInitDataTaskIsSavedReadBackSavedAgainAndRun(string tmp, int n)
     {
         var c = await _app.LoggedIn();
         var st = _app.St;
-        var (rtId, table) = await NewTmp(c, "Stores", "0", new ESRtField { Name = "Sku", RealName = "Sku", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = "int", IsPk = true },
+        var (rtId, table) = await NewTmp(c, tmp, "0", new ESRtField { Name = "Sku", RealName = "Sku", BaseType = CESEnum_BaseType.esBaseTypeNum, InnerType = "int", IsPk = true },
             new ESRtField { Name = "Site", RealName = "Site", BaseType = CESEnum_BaseType.esBaseTypeString, L = 20, InnerType = "nvarchar(20)" });
         var rtRepo = new ESRtTableRepo();
         rtRepo.Connect(st);
-        var set = await WebFormTests.Import(c, rtId, rtRepo.GetOne((int)table["id"]), "Stores", new[] { new[] { "Sku", "Site" }, new[] { "101", "North" }, new[] { "102", "South" } }, ("callByTask", "true"));
+        var rows = Enumerable.Range(101, n).Select(i => new[] { i.ToString(), i % 2 == 1 ? "North" : "South" }).ToArray();
+        var set = await WebFormTests.Import(c, rtId, rtRepo.GetOne((int)table["id"]), tmp, rows.Prepend(new[] { "Sku", "Site" }).ToArray(), ("callByTask", "true"));
         var json = new JObject { ["XmlData"] = System.Uri.EscapeDataString((string)set["data"]["taskId"]), ["Schedule"] = new JObject { ["Cycle"] = 4 } };
-        string name = $"tmp_dgn_initdatatask_{rtId}(Stores)";
+        string name = $"tmp_dgn_initdatatask_{rtId}({tmp})";
         for (int i = 0; i < 2; i++) // saved, and saved again as the same task
         {
             var saved = await WebApp.Post(c, "/api/TmpDesign/SaveInitDataTask", ("RtId", rtId), ("Cycle", "4"), ("CycleNum", "1"), ("TimesOneDay", "1"), ("postJson", System.Uri.EscapeDataString(json.ToString())));
@@ -72,7 +75,7 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.True(sche.Exec(ref rmd, ref wiMsg), sche.ErrDescription);
         Assert.True(sche.getFstSch(true) > 0 && sche.pTime > first, sche.ErrDescription);
         Assert.Equal(1L, TestDb.Scalar("es_web", pending));
-        Assert.Equal("101 North,102 South", TestDb.Scalar("es_web", "select string_agg(sku || ' ' || site, ',' order by sku) from esapp1.stores_orders where excelserverrcid is not null"));
+        Assert.Equal(string.Join(",", rows.Select(r => r[0] + " " + r[1])), TestDb.Scalar("es_web", $"select string_agg(sku || ' ' || site, ',' order by sku) from esapp1.{tmp.ToLower()}_orders where excelserverrcid is not null"));
     }
 
     [Fact]

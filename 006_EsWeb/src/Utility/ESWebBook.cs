@@ -90,9 +90,9 @@ namespace EsWeb.Utility
             XmlElement xmlEle = myXmlDoc.DocumentElement;
             foreach (XmlElement childele in xmlEle.ChildNodes)
             {
-                foreach (XmlElement chaeele in xmlEle.ChildNodes)
+                foreach (XmlElement chaeele in childele.ChildNodes)
                 {
-                    foreach (XmlElement chchele in xmlEle.ChildNodes)
+                    foreach (XmlElement chchele in chaeele.ChildNodes)
                     {
                         // Values are appended, never replaced, so a key that appears more than
                         // once keeps all its values in order.
@@ -365,9 +365,9 @@ namespace EsWeb.Utility
                             table = "#" + rtt.Name;
                         }
                         string createSql = "";
-                        // Only fields whose alias (or name, if there is no alias) appears as a
-                        // column in the imported data are copied.
-                        var flds = rtt.Fields.Where(f => init.Tables[tblId].Columns.Contains(string.IsNullOrEmpty(f.Alias) ? f.Name : f.Alias));
+                        // Only fields whose name appears as a column in the imported data are
+                        // copied.
+                        var flds = rtt.Fields.Where(f => init.Tables[tblId].Columns.Contains(f.Name));
                         var tmptbl = _tempTableDef(table, flds, ref createSql, esm.dba.DBMSType);
                         tmptbl.JoinTrans(esm.dba);
                         // "select *" depends on the temporary table's column order: the fields in
@@ -393,13 +393,18 @@ namespace EsWeb.Utility
                             rel_sql += " and main.excelserverrcid Is null";
                             s1 += $"{(s1.Length > 0 ? " and " : "")} exists (select 1 from {SqlHelper.AddSquareBrackets(main_tbl.Name, esm.dba.DBMSType)} as main where {rel_sql})";
                         }
-                        insertSql += $" where {s1}";
+                        if (s1.Length > 0)
+                        {
+                            insertSql += $" where {s1}";
+                        }
                         int dataIndex = 0;
+                        bool tblCreated = false;
                         try
                         {
                             //分区域批量修改导入数据比较大按5000条记录插入处理
                             while (dataIndex <= data.Rows.Count - 1)
                             {
+                                tmptbl.ClearValues();
                                 // i is the row position inside the current batch and dataIndex
                                 // runs over all rows. ExcelServerRn stores dataIndex + 1, the
                                 // 1-based row number in the import, so the second batch writes
@@ -408,19 +413,33 @@ namespace EsWeb.Utility
                                 {
                                     foreach (var fld in flds)
                                     {
-                                        var val = data.Rows[dataIndex][string.IsNullOrEmpty(fld.Alias) ? fld.Name : fld.Alias];
+                                        var val = data.Rows[dataIndex][fld.Name];
                                         IgnoreChar(fld.IgnoreChar, ref val);
                                         tmptbl.SetFldValue(fld.Name, val, i);
                                     }
                                     tmptbl.SetFldValue("ExcelServerRn", dataIndex + 1, i);
                                 }
-                                // Each batch runs the create statement, the bulk add and the
-                                // insert in one transaction.
+                                // The first batch runs the create statement, later ones empty the
+                                // table. Each batch runs the bulk add and the insert in one
+                                // transaction.
                                 esm.dba.BeginTrans();
-                                esm.dba.ExecSql(ref createSql, ps);
+                                if (!tblCreated)
+                                {
+                                    esm.dba.ExecSql(ref createSql, ps);
+                                    tblCreated = true;
+                                }
+                                else
+                                {
+                                    string delSql = $"delete from {table}";
+                                    esm.dba.ExecSql(ref delSql, ps);
+                                }
                                 if (tmptbl.RecordNum > 0 && !tmptbl.Add2DB(-1, "", false, -1, false, true))
                                 {
                                     this.pushErr_(tmptbl.ErrInfo.ErrNumber, string.Format(errMsg, "InitData", db, rtId, tmptbl.ErrInfo.ErrDescription));
+                                    if (esm.dba.DBMSType == DBMSTypes.SQLServer)
+                                    {
+                                        esm.dba.CommitTrans();
+                                    }
                                     return false;
                                 }
 
@@ -444,7 +463,7 @@ namespace EsWeb.Utility
                                             {
                                                 for (int i = dataIndex - tmptbl.RecordNum - 1; i < dataIndex; i++)
                                                 {
-                                                    string fldName = string.IsNullOrEmpty(item.Alias) ? item.Name : item.Alias;
+                                                    string fldName = item.Name;
                                                     string val = data.Rows[i][fldName].ToString();
                                                     if (val.Length > item.L)
                                                     {
