@@ -619,6 +619,7 @@ namespace EsWeb.Utility.ESWebCore
                         {
                             if (xl_2_localDb_1(t) == false)
                             {
+                                m_oDba.RollbackTrans();
                                 return false;
                             }
                         }
@@ -626,6 +627,7 @@ namespace EsWeb.Utility.ESWebCore
                         {
                             if (xl_2_localDb_nx(t, "", hasMatchRng:hasMatchRng, rngLimit:rngLimit, false) == false)
                             {
+                                m_oDba.RollbackTrans();
                                 return false;
                             }
                         }
