@@ -83,6 +83,7 @@ namespace EsWeb.Utility.ESWebCore
                     string flds = "";
                     string chgFlds = "";
                     string sTab = "T" + tab.Id;
+                    fldsForMp = new string[] { "", "", "" };
                     for (int i = 0; i < tab.Fields.Count; i++)
                     {//普通表清单中非清字段处理：保存当前带出的值。
                         ESRtField fld = tab.Fields.Item(i);
@@ -133,10 +134,11 @@ namespace EsWeb.Utility.ESWebCore
                         for (int j = 0; j <= iMax; j++)
                         {
 
+                            string sPartTab = sTab;
                             if (tab.Style == CESEnum_TabStyle.ESS_MULTPARA)
                             {
                                 flds = fldsForMp[j];
-                                sTab += "_" + j;
+                                sPartTab = sTab + "_" + j;
                             }
 
                             if (!string.IsNullOrEmpty(flds))
@@ -154,7 +156,7 @@ namespace EsWeb.Utility.ESWebCore
                                 // line up by position. Only kk is replaced with the new record's
                                 // key.
                                 string sSql = "insert into @t (kk,@f) select '@kk1',@f from @t where kk='@kk0' ";
-                                sSql = sSql.Replace("@t", sTab);
+                                sSql = sSql.Replace("@t", sPartTab);
                                 sSql = sSql.Replace("@f", flds);
                                 sSql = sSql.Replace("@kk0", sLastKK.Replace("'", "''"));
                                 sSql = sSql.Replace("@kk1", kk);
