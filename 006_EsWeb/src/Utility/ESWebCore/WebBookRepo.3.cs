@@ -43,7 +43,7 @@ namespace EsWeb.Utility.ESWebCore
             {
                 xd.LoadXml(Css);
             }
-            catch (Exception e) { m_err.SetError(-1, mRm.GetString("R84218") + e.Message, "", CESEnum_ErrType.None); }
+            catch (Exception e) { m_err.SetError(-1, mRm.GetString("R84218") + e.Message, "", CESEnum_ErrType.None); return false; }
             XmlElement dRoot;
             dRoot = xd.DocumentElement;
             TpRoot = xd.CreateElement("tp");
