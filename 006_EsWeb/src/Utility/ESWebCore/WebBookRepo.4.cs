@@ -134,7 +134,7 @@ namespace EsWeb.Utility.ESWebCore
                     var col = Util.Clone(src);
                     if (isTabC)
                     {
-                        col.mergedC = col.mergedC + i.ToString();
+                        col.mergedC = (Util.IntVal(col.mergedC, 0) + i).ToString();
                     }
 
                     Util.InsertCell(row, at, col);
@@ -550,7 +550,7 @@ namespace EsWeb.Utility.ESWebCore
                             {
                                 for (int m = 0; m <= colSkipNum; m++)
                                 {
-                                    sheetCellsArr[baseRC + delNum + n][i + m].mergedR = (Util.IntVal(cell.mergedR, 0) - delNum).ToString();
+                                    sheetCellsArr[baseRC + delNum + n][i + m].mergedR = (Util.IntVal(sheetCellsArr[baseRC + delNum + n][i + m].mergedR, 0) - delNum).ToString();
 
                                 }
                             }
@@ -647,7 +647,7 @@ namespace EsWeb.Utility.ESWebCore
 
 
                         int cs = Util.IntVal(srcCell.colSpan, 0);
-                        int maxCs = cs - Util.IntVal(cell.mergedC, 0) - delNum;
+                        int maxCs = cs - Util.IntVal(cell.mergedC, 0) - delNum - 1;
                         cs -= delNum;
 
                         srcCell.colSpan = cs > 1 ? cs.ToString() : null;
