@@ -31,7 +31,7 @@ namespace EsWeb.Utility.ESWebCore
             // OneRecTall measures the whole range, OneRecWide only its first row,
             // OneRecWideTransPose only its first column.
             if (oFld.Parent.Style == CESEnum_TabStyle.OneRecTall) { newSize = GetCellSize(oFld.sheetId, oFld.Rng.r1, oFld.Rng.c1, oFld.Rng.r2, oFld.Rng.c2); } else if (oFld.Parent.Style == CESEnum_TabStyle.OneRecWide) { newSize = GetCellSize(oFld.sheetId, oFld.Rng.r1, oFld.Rng.c1, oFld.Rng.r1, oFld.Rng.c2); } else if (oFld.Parent.Style == CESEnum_TabStyle.OneRecWideTransPose) { newSize = GetCellSize(oFld.sheetId, oFld.Rng.r1, oFld.Rng.c1, oFld.Rng.r2, oFld.Rng.c1); }
-            else { newSize = GetCellSize(oFld.Rng.r1, oFld.Rng.c1, oFld.Rng.r1, oFld.Rng.c1, 0); }
+            else { newSize = GetCellSize(oFld.sheetId, oFld.Rng.r1, oFld.Rng.c1, oFld.Rng.r1, oFld.Rng.c1); }
             return fld + "|" + (newSize.Width - 2).ToString() + "\\" + (newSize.Height - 2).ToString();
         }
 
@@ -463,7 +463,7 @@ namespace EsWeb.Utility.ESWebCore
             {
                 rootR = r - ConvertHelper.ToInt32(oCell.mergedR);
                 rootCell = arrTab[rootR][c - ConvertHelper.ToInt32(oCell.mergedC)];
-                if (string.IsNullOrWhiteSpace(oCell.colSpan))
+                if (string.IsNullOrWhiteSpace(rootCell.colSpan))
                 {
                     return false;
                 }
