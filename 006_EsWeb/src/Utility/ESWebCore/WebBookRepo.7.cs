@@ -620,7 +620,7 @@ namespace EsWeb.Utility.ESWebCore
                     else //格表
                     {
                         r = fld.Rng.r1 + offSet;
-                        c = fld.Rng.c1 + offSet;
+                        c = fld.Rng.c1 + Convert.ToInt32(prs.get_fields(1, 1)) - 1;
                     }
 
                     Dictionary<string, object> pError = new Dictionary<string, object>();
@@ -676,9 +676,9 @@ namespace EsWeb.Utility.ESWebCore
                     using (CLDBCommon.IESRecordset prs = this.m_oLocalDba.ExecQuery(sql, pParams, "", 0, 0, 0))
                     {
                         // Here the column is already non-empty. For pictures and linked files the
-                        // field counts as filled only when exactly one attachment row with a path,
+                        // field counts as filled only when at least one attachment row with a path,
                         // source or number exists.
-                        has = prs.get_fieldsInt(0, 0) == 1;
+                        has = prs.get_fieldsInt(0, 0) > 0;
                     }
                 }
             }
@@ -966,6 +966,10 @@ namespace EsWeb.Utility.ESWebCore
             if (returnWi) filter.Op = (8).ToString();
             if (thisBook.wftId > 0) filter.wftId = thisBook.wftId;
             list = this.GetRulesMail(filter);
+            if (list == null)
+            {
+                return "";
+            }
 
             ESCasePic pPresPic = new ESCasePic();
             pPresPic.Connect(m_conn, "", "");
@@ -1075,6 +1079,7 @@ namespace EsWeb.Utility.ESWebCore
             {
                 return;
             }
+            bool rolledBack = false;
             try
             {
                 if (localDba == null)
@@ -1111,10 +1116,14 @@ namespace EsWeb.Utility.ESWebCore
             catch (Exception)
             {
                 localDba.RollbackTrans();
+                rolledBack = true;
             }
             finally
             {
-                localDba.CommitTrans();
+                if (!rolledBack)
+                {
+                    localDba.CommitTrans();
+                }
             }
         }
 
