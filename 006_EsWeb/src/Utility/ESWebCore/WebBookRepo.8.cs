@@ -41,6 +41,8 @@ namespace EsWeb.Utility.ESWebCore
 
             foreach (var oBind in baseFld.m_oFldIdBinds)
             {
+                whr = new cESParams();
+                whr.SetText(0, "kk", thisBook.kk);
                 var iRtfId = oBind.BindRtfId;
                 if (iRtfId == 0) continue;
                 var oTargetFld = m_oTabs.GetFld(iRtfId);
@@ -816,10 +818,11 @@ namespace EsWeb.Utility.ESWebCore
         #region 附件
         private string GetPicOrLinkFile(string no, CESEnum_PicOrLink type)
         {
-            // The first file in workDir whose name starts with no is taken. This is a prefix
-            // match, so "12" also matches "123…". When none is found the file is fetched, and ""
+            // The first file in workDir whose name starts with no, not followed by another digit,
+            // is taken, so "12" does not match "123…". When none is found the file is fetched, and ""
             // is returned if that also fails.
-            var path = Directory.GetFiles(m_conn.loginInfo.workDir).Where(t => Path.GetFileName(t).StartsWith(no))
+            var path = Directory.GetFiles(m_conn.loginInfo.workDir).Where(t => Path.GetFileName(t).StartsWith(no)
+                    && (Path.GetFileName(t).Length == no.Length || !char.IsDigit(Path.GetFileName(t)[no.Length])))
                 .FirstOrDefault();
             if (string.IsNullOrEmpty(path))
             {
