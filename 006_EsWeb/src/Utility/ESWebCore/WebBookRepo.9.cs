@@ -116,11 +116,10 @@ namespace EsWeb.Utility.ESWebCore
                                     destCell.txt = cell.txt;
                                     if (!String.IsNullOrEmpty(destCell.v))
                                     {
-                                        // destCell.src here is still the destination's old value,
-                                        // so the picture is copied only when the destination
-                                        // already had one. v becomes a new tick-based key that
+                                        // The picture is copied only when the source cell
+                                        // has a picture file. v becomes a new tick-based key that
                                         // names the copied file.
-                                        if (srcFld.BaseType == CESEnum_BaseType.图片 && !String.IsNullOrEmpty(destCell.src))
+                                        if (srcFld.BaseType == CESEnum_BaseType.图片 && !String.IsNullOrEmpty(cell.src))
                                         {
                                             destCell.v = DateTime.Now.Ticks.ToString();
                                             destCell.src = cell.src;
