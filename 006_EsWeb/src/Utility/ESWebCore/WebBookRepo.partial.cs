@@ -248,7 +248,7 @@ namespace EsWeb.Utility.ESWebCore
 
             string vAtt = v;
             // When nothing is pushed, the text already shown is reused rather than reformatted.
-            string txt = bToPush ? vAtt : oCell.v;
+            string txt = bToPush ? vAtt : oCell.txt;
             int fld_id = f.fldId;
             Enum_baseType bt = f.BaseType;
             string ossrc = "";
@@ -942,14 +942,14 @@ namespace EsWeb.Utility.ESWebCore
             {
                 r = r1 + i;
                 List<cell> rowXl;
-                if (r >= cells.Count) break;
+                if (r > cells.Count) break;
                 rowXl = cells[r - 1];
                 for (j = 0; j <= c2 - c1; j++)
                 {
                     if (i != 0 || j != 0)
                     {
                         c = c1 + j;
-                        if (c >= rowXl.Count()) break;
+                        if (c > rowXl.Count()) break;
                         cell oCellM = Util.GetCell(cells,r,c);
                         oCellM.s = ((int)editStyle.notInTable).ToString();
                         oCellM.v = null;
