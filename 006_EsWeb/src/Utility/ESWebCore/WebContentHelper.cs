@@ -1409,11 +1409,11 @@ namespace EsWeb.Utility.ESWebCore
             else
             {
                 // The deleted columns are c+1 .. c-n, and references starting after them move left
-                // by -n. No statement in this branch sets flag.
-                sql = string.Format("update wc_fm_pa set c1_pc=c1_pc+{0},c2_pc=c2_pc+{0} where sh_pc={1} and kk='{2}' and c1_pc>{3}", n, sh, kk, c - n);
+                // by -n. The first statement sets flag so the next one skips what it has moved.
+                sql = string.Format("update wc_fm_pa set c1_pc=c1_pc+{0},c2_pc=c2_pc+{0},flag=1 where sh_pc={1} and kk='{2}' and c1_pc>{3} and (flag is null or flag=0)", n, sh, kk, c - n);
                 m_oDba.ExecSql(ref sql);
                 //参照列（c1为单列引用，c2为双列引用）区域往上移
-                sql = string.Format("update wc_fm_pa set c1_pc=c1_pc-(c1_pc-{0}),c2_pc=c2_pc+{1} where sh_pc={2} and kk='{3}' and c1_pc>{4} and c1_pc<={5} and c2_pc>{5}",
+                sql = string.Format("update wc_fm_pa set c1_pc=c1_pc-(c1_pc-{0}),c2_pc=c2_pc+{1} where sh_pc={2} and kk='{3}' and c1_pc>{4} and c1_pc<={5} and c2_pc>{5} and (flag is null or flag=0)",
                     c + 1, n, sh, kk, c, c - n
                     );
                 // The statement above handles a range that starts inside the deleted columns and
@@ -1425,6 +1425,9 @@ namespace EsWeb.Utility.ESWebCore
                 m_oDba.ExecSql(ref sql);
                 //参照列（c1为单列引用，c2为双列引用）引用范围往r1靠拢
                 sql = string.Format("update wc_fm_pa set c2_pc=c2_pc-(c2_pc-{0}) where sh_pc={1} and kk='{2}' and c1_pc<={3} and c2_pc>{3} and c2_pc<{4}", c, sh, kk, c, c - n);
+                m_oDba.ExecSql(ref sql);
+
+                sql = string.Format("update wc_fm_pa set flag=0 where kk='{0}' and flag=1", kk);
                 m_oDba.ExecSql(ref sql);
             }
 
@@ -2674,12 +2677,13 @@ namespace EsWeb.Utility.ESWebCore
             }
             insertRowNum = System.Math.Abs(insertRowNum);
             ts1 = propNode.SelectNodes("Prop[@" + insertAt + "1>=" + iOldR2.ToString() + " and @" + insertAt + "1<" + (iOldR2 + insertRowNum).ToString() + " and (not(@" + insertAt + "2) or @" + insertAt + "2>=" + iOldR2.ToString() + " and @" + insertAt + "2<" + (iOldR2 + insertRowNum).ToString() + " ) ]");
+            for (int i = 0; i < ts1.Count; i++) propNode.RemoveChild(ts1.Item(i));
             //原生成规则的判断——格式属性可能是在一行上，尽管有1行的删除，那么引用该区域的取值公式可能就变成了跨行了，所以要跟着相应调整
             ts1 = propNode.SelectNodes("Prop[@" + insertAt + "1<" + iOldR2.ToString() + " and @" + insertAt + "2>=" + iOldR2.ToString() + "]");
             if (ts1.Count > 0) delRc_procNode(ts1, insertAt, iOldR2, insertRowNum, "up");
 
             //对中间行删除处理（跟excel处理不一致的地方），为实现区块本身的上移
-            ts1 = propNode.SelectNodes("c[@" + insertAt + "1>=" + iOldR2.ToString() + "and @" + insertAt + "1<" + (iOldR2 + insertRowNum).ToString() + " and @" + insertAt + "2>=" + (iOldR2 + insertRowNum).ToString() + "]");
+            ts1 = propNode.SelectNodes("Prop[@" + insertAt + "1>=" + iOldR2.ToString() + "and @" + insertAt + "1<" + (iOldR2 + insertRowNum).ToString() + " and @" + insertAt + "2>=" + (iOldR2 + insertRowNum).ToString() + "]");
             if (ts1.Count > 0) delRc_procNode(ts1, insertAt, iOldR2, insertRowNum, "middle");
 
             //表单头向上移动
@@ -2826,7 +2830,7 @@ namespace EsWeb.Utility.ESWebCore
                     else
                     {
                         t.SetAttribute(insertAt + "1", (oldR2 + 1).ToString());
-                        t.SetAttribute(insertAt + "2", (int.Parse(t.GetAttribute(insertAt + "1")) - insertRowNum).ToString());
+                        t.SetAttribute(insertAt + "2", (int.Parse(t.GetAttribute(insertAt + "2")) - insertRowNum).ToString());
                         if (int.Parse(t.GetAttribute(insertAt + "2")) <= int.Parse(t.GetAttribute(insertAt + "1")))
                             t.RemoveAttribute(insertAt + "2");
                     }
