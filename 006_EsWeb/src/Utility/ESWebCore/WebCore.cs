@@ -17,7 +17,11 @@ namespace EsWeb.Utility.ESWebCore
 		static void TerminateSession(CESTypeConnState st, IDBAccessor localDba, string mark = "")
 		{
 			// Static connections have no server session to terminate.
-			if (cESM.IsStaticConn(st)) return;
+			if (cESM.IsStaticConn(st))
+			{
+				try { if (localDba != null) localDba.CloseConn(); } catch { }
+				return;
+			}
 			try
 			{
 				cESM client = new cESM();
@@ -462,7 +466,7 @@ namespace EsWeb.Utility.ESWebCore
 					{
 						if (sty == CESEnum_TabStyle.Horizontal)
 						{
-							int colCount = valsNoNull.Max(t => t.ind2);//列数为自由表列数
+							int colCount = valsNoNull.Select(t => t.ind2).DefaultIfEmpty(-1).Max();//列数为自由表列数
 							foreach (var v in valsNoNull)
 							{
 								if (v.ind > base0) v.ind += num;
@@ -480,7 +484,7 @@ namespace EsWeb.Utility.ESWebCore
 						}
 						else
 						{
-							int rowCount = valsNoNull.Max(t => t.ind);//行数为自由表行数
+							int rowCount = valsNoNull.Select(t => t.ind).DefaultIfEmpty(-1).Max();//行数为自由表行数
 							foreach (var v in valsNoNull)
 							{
 								if (v.ind2 > base0) v.ind2 += num;
