@@ -774,8 +774,23 @@ namespace EsWeb.Utility.ESWebCore
                 CLDBCommon.cESParams c = new();
                 c.SetText(0, "kk", thisBook.kk);
                 // The table is rewritten for this kk: every old row is deleted, then the rows
-                // built from the current values are inserted.
-                m_oDba.DeleteTable(tn, c);
+                // built from the current values are inserted. A matched range rebuilds only its
+                // own records, so only their rn values are deleted.
+                if (hasMatchRng && t.Style != CESEnum_TabStyle.TbMulti)
+                {
+                    var rng = getFinalRng(t, t.Fld(0), hasMatchRng, rngLimit);
+                    int skipRc = t.Style == CESEnum_TabStyle.TbSingleCol ? rng.r1 - t.Fld(0).Rng.r1 : rng.c1 - t.Fld(0).Rng.c1;
+                    CLDBCommon.cESParams cRn = new();
+                    cRn.SetText(0, "kk", thisBook.kk);
+                    cRn.SetInt(1, "rn", skipRc + 1);
+                    cRn.SetInt(2, "rn", skipRc + (t.Style == CESEnum_TabStyle.TbSingleCol ? rng.r2 - rng.r1 + 1 : rng.c2 - rng.c1 + 1));
+                    string delSql = "delete from " + tn + " where kk=? and rn>=? and rn<=?";
+                    m_oDba.ExecSql(ref delSql, cRn);
+                }
+                else
+                {
+                    m_oDba.DeleteTable(tn, c);
+                }
                 CLDBCommon.cESParams oCols = null;
                 recNum = 0;
                 if (t.Style != CESEnum_TabStyle.TbMulti)

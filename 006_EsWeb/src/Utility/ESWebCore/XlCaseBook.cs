@@ -60,12 +60,12 @@ namespace EsWeb.Utility.ESWebCore
                     t = m_oTabs.Item(r);
                     if (t.Style == CESEnum_TabStyle.eTabStyle_Single)
                     {
-                        if (!xl_2_localDb_1(t, "")) return false;
+                        if (!xl_2_localDb_1(t, "")) { m_oDba.RollbackTrans(); return false; }
                     }
                     else
                     {
                         if (string.IsNullOrEmpty(detailTabs) || Util.ItemExists(detailTabs, t.LocalName, ","))
-                            if (!xl_2_localDb_nx(t, "", hasMatchRng, rngLimit)) return false;
+                            if (!xl_2_localDb_nx(t, "", hasMatchRng, rngLimit)) { m_oDba.RollbackTrans(); return false; }
                     }
                 }
                 m_oDba.CommitTrans();
@@ -166,10 +166,11 @@ namespace EsWeb.Utility.ESWebCore
         }
 
         /// <summary>
-        /// Rebuilds a list or grid table for this case. It deletes all kk rows, rebuilds them from
-        /// the cells, inserts them, then raises MaxRn. When ruleExecCon is true, a table with no
-        /// filled record still gets one row carrying kk (plus rn and cn for grids). Errors go to
-        /// SetErr and the method returns false; nothing is rethrown.
+        /// Rebuilds a list or grid table for this case. It deletes all kk rows (under a matched
+        /// range only those inside it), rebuilds them from the cells, inserts them, then raises
+        /// MaxRn. When ruleExecCon is true, a table with no filled record still gets one row
+        /// carrying kk (plus rn and cn for grids). Errors go to SetErr and the method returns
+        /// false; nothing is rethrown.
         /// </summary>
         internal bool xl_2_localDb_nx(XlTable t, string fldIds = "", bool hasMatchRng = false, XlRng rngLimit = null, bool ruleExecCon = false)
         {
@@ -207,7 +208,19 @@ namespace EsWeb.Utility.ESWebCore
                 string TableName = t.LocalName;
                 cESParams cond = new cESParams();
                 cond.SetText(0, "kk", thisBook.kk);
-                m_oDba.DeleteTable(TableName, cond);
+                if (hasMatchRng && t.Style != CESEnum_TabStyle.eTabStyle_Grid)
+                {
+                    // Only the records inside the limit are rebuilt, so only their rn values are removed.
+                    XlRng lim = getFinalRng(t, t.Fld(0), true, rngLimit);
+                    bool isHorizon = t.Style == CESEnum_TabStyle.eTabStyle_Horizon;
+                    int rnFrom = isHorizon ? lim.r1 - t.Fld(0).Rng.r1 + 1 : lim.c1 - t.Fld(0).Rng.c1 + 1;
+                    cond.SetInt(1, "rn", rnFrom);
+                    cond.SetInt(2, "rn", rnFrom + (isHorizon ? lim.r2 - lim.r1 : lim.c2 - lim.c1));
+                    string delSql = "delete from " + TableName + " where kk=? and rn>=? and rn<=?";
+                    m_oDba.ExecSql(ref delSql, cond);
+                }
+                else
+                    m_oDba.DeleteTable(TableName, cond);
 
                 cESParams oCols = null;
                 int realRecNum = 0;
