@@ -316,7 +316,7 @@ namespace EsWeb.Utility.ESWebCore
                     // Standard tables hold a single record, so only the first row node is read.
                     if (t.Style == CESEnum_TabStyle.cestsStandard)
                     {
-                        if (oTNode.FirstChild.ChildNodes.Count == 0) return;
+                        if (oTNode.FirstChild.ChildNodes.Count == 0) continue;
                         RcXml2LocalDB_1(conn, t, (XmlElement)oTNode.FirstChild, kk, onSaveByXl, attrs);
                     }
                     else if (t.Style != CESEnum_TabStyle.cestsTable)
