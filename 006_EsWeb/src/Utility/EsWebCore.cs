@@ -60,12 +60,14 @@ namespace EsWeb.Utility
                         return;
                     }
                     WebCore.Logout(thisConn.m_stateForBradeTix);
-                    // The session is cleared only after WebCore.Logout returns. If that throws,
-                    // the exception is swallowed and the session is left as it was.
+                    // The session is cleared after WebCore.Logout returns. If that throws,
+                    // the session is still cleared and the exception is passed on.
                     Session.Clear();
                 }
                 catch (Exception ee)
                 {
+                    Session.Clear();
+                    throw;
                 }
             }
         }
