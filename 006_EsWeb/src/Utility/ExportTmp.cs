@@ -783,22 +783,11 @@ namespace EsWeb.Utility
         }
 
         /// <summary>
-        /// The finalizer disposes every stream in the dictionary. After Import, that dictionary is
-        /// the one the caller passed in, so the caller's streams are disposed too.
+        /// The dictionary is handed to the caller by Export, or passed in by the caller to Import,
+        /// so its streams belong to the caller and the finalizer leaves them open.
         /// </summary>
         ~ExportTmp()
         {
-            if (files.Count > 0)
-            {
-                foreach (var item in files.Values)
-                {
-                    if (item != null)
-                    {
-                        item.Dispose();
-                    }
-                }
-                files.Clear();
-            }
         }
         private void AddExportResult(string title, string msg = "")
         {
@@ -1270,6 +1259,10 @@ namespace EsWeb.Utility
             // The template is looked up by rtName, which finds the one created in the first pass
             // of Import.
             cTmp oTmp = repo.GetOne(Util.GetAttribute(v, "rtName"), CESEnum_KeyName.Rt_Std);
+            if (oTmp == null)
+            {
+                return;
+            }
 
             //导入表的锁定公式
             string lockExp = Util.GetAttribute(v, "LockExpText");
@@ -1988,7 +1981,7 @@ namespace EsWeb.Utility
                 ImportFldProp(t);
 
                 //导入计算公式定义
-                ImportRules(t);
+                ImportRules(t, delQry);
 
                 //导入操作组
                 ImportOpGroup(t);
