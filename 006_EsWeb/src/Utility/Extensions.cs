@@ -118,7 +118,9 @@ namespace EsWeb.Utility
             _saveToSes.AddOrUpdate( session.Id(), (sesid)=> {
                 return new List<Action>() { act };
             }, (sesid, acts)=> {
-                acts.Add( act );
+                lock( acts ) {
+                    acts.Add( act );
+                }
                 return acts;
             } );
         }
@@ -131,8 +133,11 @@ namespace EsWeb.Utility
             var sesid = session.Id();
             List<Action> acts = null;
             if( _saveToSes.TryGetValue( sesid, out acts ) ) {
-                var envs = acts.ToList();
-                acts.Clear();
+                List<Action> envs;
+                lock( acts ) {
+                    envs = acts.ToList();
+                    acts.Clear();
+                }
                 foreach( var i in envs ) {
                     i();
                 }
@@ -159,9 +164,12 @@ namespace EsWeb.Utility
             ESWebCore.SessionCaseBook bk = null;
             // Under Redis a book still alive from an earlier request is reused instead of
             // deserialized again, so changes made to it in memory carry over. _reps is keyed by
-            // the book key alone, shared by all sessions.
-            if( App.UseRedis && _reps.ContainsKey( kk ) && _reps[kk].IsAlive ) {
-                bk = _reps[kk].Target as ESWebCore.SessionCaseBook;
+            // the session Id together with the book key.
+            var rk = session.Id() + "|" + kk;
+            lock( _reps ) {
+                if( App.UseRedis && _reps.ContainsKey( rk ) && _reps[rk].IsAlive ) {
+                    bk = _reps[rk].Target as ESWebCore.SessionCaseBook;
+                }
             }
             if(bk != null ) {
                 _addUpdateAct(session, ()=> {
@@ -173,7 +181,9 @@ namespace EsWeb.Utility
                 return null;
             }
             if( App.UseRedis ) {
-                _reps[kk] = new WeakReference( bk );
+                lock( _reps ) {
+                    _reps[rk] = new WeakReference( bk );
+                }
                 _addUpdateAct(session, ()=> {
                     session.SetCaseBook( kk, bk );
                 });
@@ -461,7 +471,7 @@ namespace EsWeb.Utility
         }
         public static void Write( this HttpResponse Response, string text )
         {
-            Response.WriteAsync( text );
+            Response.WriteAsync( text ).GetAwaiter().GetResult();
         }
         public static void AppendCookie( this HttpResponse response, string name, string value )
         {
