@@ -158,6 +158,7 @@ namespace EsWeb
         private string RecMsg()
         {
             string str = "";
+            Decoder decoder = Encoding.UTF8.GetDecoder();
             try
             {
                 while (true)
@@ -174,7 +175,8 @@ namespace EsWeb
                     {
                         break;
                     }
-                    string recv = Encoding.UTF8.GetString(outBuffer, 0, iRead);
+                    char[] chars = new char[decoder.GetCharCount(outBuffer, 0, iRead)];
+                    string recv = new string(chars, 0, decoder.GetChars(outBuffer, 0, iRead, chars, 0));
                     str += recv;
                     str = UnPack(str);
                 }

@@ -787,6 +787,7 @@ namespace DorreRen.ViewModels
             try
             {
                 string msg = "";
+                Decoder decoder = Encoding.UTF8.GetDecoder();
                 while (true)
                 {
                     byte[] data = new byte[1024 * 1024 * 2]; //缓冲区
@@ -796,9 +797,8 @@ namespace DorreRen.ViewModels
                     int length = m_oSocket.Receive(data, 0, data.Length, 0); //将接收到客户端的信息保存到缓冲区中,并返回接受到的字节数   
                     if (length == 0)
                         break; ;
-                    // Each chunk is decoded on its own, so a multi-byte UTF-8 character split
-                    // across two Receive calls is decoded as two broken pieces.
-                    string str = Encoding.UTF8.GetString(data, 0, length);
+                    char[] chars = new char[decoder.GetCharCount(data, 0, length)];
+                    string str = new string(chars, 0, decoder.GetChars(data, 0, length, chars, 0));
                     msg += str;
                     msg = UnPack(msg);
                 }

@@ -67,6 +67,7 @@ namespace EsWeb.Utility.Im
             try
             {
                 string before = "";
+                Decoder decoder = Encoding.UTF8.GetDecoder();
                 while (true)
                 {
                     byte[] buffer = new byte[4096];
@@ -79,7 +80,9 @@ namespace EsWeb.Utility.Im
                         break;
                     }
                     //将网络字节流解码为字符串
-                    before = before + Encoding.UTF8.GetString(buffer, 0, count);
+                    char[] chars = new char[decoder.GetCharCount(buffer, 0, count)];
+                    int charCount = decoder.GetChars(buffer, 0, count, chars, 0);
+                    before = before + new string(chars, 0, charCount);
                     //解包
                     before = UnPack(before);
                 }
