@@ -347,6 +347,7 @@ namespace EsWeb.Utility
                         fldName = rs.get_fieldName(i);
                         if (string.Equals(fldName, "_rowNum", StringComparison.OrdinalIgnoreCase)) continue; //rowNum为第一列，已加 
                         //只要是数字，都去尝试转字段（考虑业务模型字段属性被修改，类型不再是字段）
+                        cESRtField = null;
                         if (int.TryParse(fldName.Substring(1), out fldIndex))
                         {
                             //针对报表业务模型，取ESRtField会报错(因为报表会自动生成别名，想要实时获取ESRtField类型，通过别名这点冒似走不通），只要字段没有DataFormat，之前的取值方式也就是原生的取值方式，所以，此处不用非得取ESRtField
@@ -464,12 +465,22 @@ namespace EsWeb.Utility
                 if (cESRtField.BaseType != CESEnum_BaseType.smileBaseType_linkSelect)
                     return v;
                 IESRecordset crs = repo.GetCaseLinkByLinkNos(v);
-                // A link-select code with no matching link gives an empty name rather than the
-                // code.
-                if (crs.eof)
-                    return "";
-                else
-                    return "LXXX_" + crs.get_fieldsText("display", v);
+                try
+                {
+                    // A link-select code with no matching link gives an empty name rather than the
+                    // code.
+                    if (crs.eof)
+                        return "";
+                    else
+                        return "LXXX_" + crs.get_fieldsText("display", v);
+                }
+                finally
+                {
+                    if (crs != null)
+                    {
+                        crs.Dispose();
+                    }
+                }
             }
             catch (Exception)
             {
