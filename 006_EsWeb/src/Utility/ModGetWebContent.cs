@@ -976,11 +976,11 @@ public class ModGetWebContent
 
                         if (!(ifstsNode.SelectSingleNode("st[contains(@flds,'" + fldId + "')]") is XmlElement))
                         {
-                            f_getCellFormat(c, ref ifstsNode, fldId, pConditon);
+                            f_getCellFormat(c, ref ifstsNode, fldId, null);
                         }
                         else if (st == null)
                         {
-                            f_getCellFormat(c, ref ifstsNode, fldId, pConditon);
+                            f_getCellFormat(c, ref ifstsNode, fldId, null);
                         }
                     }
                 }
@@ -4462,9 +4462,9 @@ public class ModGetWebContent
             iNewP = iNewP + fmla.Length - sRefA.Length;
         }
 
-        // A token that is not a reference but matches msFunc by substring marks the parent node
+        // A token that is not a reference but names a function in msFunc marks the parent node
         // with t = 1. Validation formulas never set this mark.
-        if (!found && Strings.InStr(msFunc, rcV.Trim().ToUpper(), CompareMethod.Binary) > 0 && !isValidate)
+        if (!found && Strings.InStr(msFunc, "|" + rcV.Trim().ToUpper() + "|", CompareMethod.Binary) > 0 && !isValidate)
         {
             XmlElement parentNode = PasNode.ParentNode as XmlElement;
             Util.SetAttribute(parentNode, "t", 1);
