@@ -816,7 +816,7 @@ public class WebWorkTests : IClassFixture<WebApp>
     {
         string tmp = Path.Combine(Path.GetTempPath(), "web-nfs-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("ES_NFS_ROOT", tmp);
-        Directory.CreateDirectory(Path.Combine(tmp, "share", "team"));
+        Directory.CreateDirectory(Path.Combine(tmp, "share", "team", "share", "team"));
         File.WriteAllText(Path.Combine(tmp, "share", "team", "plan.txt"), "plan");
         var c = await _app.LoggedIn();
         var servers = new NFSServerRepo();
@@ -832,6 +832,8 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.Contains(Ok(await WebApp.Post(c, "/api/Nfs/GetServers"))["data"], f => (string)f["name"] == "Team");
         Assert.Contains(Ok(await WebApp.Post(c, "/api/Nfs/List", ("path", "Team")))["data"]["list"], f => (string)f["name"] == "plan.txt");
         Assert.Equal("plan", await c.GetStringAsync("/api/Nfs/Open?type=link&path=Team/plan.txt")); // a link to it opens it
+        // A folder in it named as the share's own path keeps its path under the share.
+        Assert.Contains(Ok(await WebApp.Post(c, "/api/Nfs/List", ("path", "Team|/share")))["data"]["list"], f => (string)f["path"] == "Team|/share/team");
         Directory.Delete(tmp, true);
     }
 

@@ -215,7 +215,8 @@ namespace EsWeb.Utility
         {
             foreach (var t in list)
             {
-                t["path"] = t["path"].Replace(path, name + "|");
+                if (t["path"].StartsWith(path, StringComparison.Ordinal))
+                    t["path"] = name + "|" + t["path"].Substring(path.Length);
                 if (!string.IsNullOrWhiteSpace(t["ctime"]))
                     t["ctime"] = DateTime.FromOADate(ConvertHelper.ToDouble(t["ctime"])).ToString();
                 if (!string.IsNullOrWhiteSpace(t["mtime"]))
