@@ -30,21 +30,27 @@ namespace EsWeb.Utility
         }
         private void _SaveKeys(string key)
         {
-            if (!Keys.ContainsKey(Pre))
-                Keys.Add(Pre, new HashSet<string>());
-            if (!Keys[Pre].Contains(key))
-                Keys[Pre].Add(key);
+            lock (Keys)
+            {
+                if (!Keys.ContainsKey(Pre))
+                    Keys.Add(Pre, new HashSet<string>());
+                if (!Keys[Pre].Contains(key))
+                    Keys[Pre].Add(key);
+            }
         }
 
         public void Clear()
         {
-            if (!Keys.ContainsKey(Pre)) return;
-            foreach(var k in Keys[Pre])
+            lock (Keys)
             {
-                WebCache.Remove(k);
+                if (!Keys.ContainsKey(Pre)) return;
+                foreach(var k in Keys[Pre])
+                {
+                    WebCache.Remove(k);
+                }
+                Keys[Pre].Clear();
+                Keys.Remove(Pre);
             }
-            Keys[Pre].Clear();
-            Keys.Remove(Pre);
         }
 
         public void Set<T>(T obj)
