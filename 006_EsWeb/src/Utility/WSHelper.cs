@@ -46,16 +46,16 @@ namespace EsWeb.Utility
         private static XmlDocument QuerySoapWebService(string URL, string MethodName,
             Hashtable Pars, string XmlNs)
         {
-            _xmlNamespaces[URL] = XmlNs;
+            lock (_xmlNamespaces) { _xmlNamespaces[URL] = XmlNs; }
             HttpWebRequest webReq;
             XmlDocument doc = new XmlDocument();
             XmlDocument res = new XmlDocument();
             webReq = WebRequest.Create(URL) as HttpWebRequest;
             webReq.Method = "POST";
             webReq.ContentType = "text/xml;charset=utf-8";
-            // SOAPAction is the namespace and method joined by a single slash in single quotes.
-            // "urn:calc" and "Add" give 'urn:calc/Add'.
-            webReq.Headers.Add("SOAPAction", "'" + XmlNs + (XmlNs.EndsWith("/") ? "" : "/") + MethodName + "'");
+            // SOAPAction is the namespace and method joined by a single slash in double quotes.
+            // "urn:calc" and "Add" give "urn:calc/Add" with the quotes included.
+            webReq.Headers.Add("SOAPAction", "\"" + XmlNs + (XmlNs.EndsWith("/") ? "" : "/") + MethodName + "\"");
             webReq.Credentials = CredentialCache.DefaultCredentials;
             webReq.Timeout = 6000;
             byte[] data = EncodePrasToSoap(Pars, XmlNs, MethodName);
@@ -82,9 +82,12 @@ namespace EsWeb.Utility
 
         private static XmlDocument QuerySoapWebService(string URL, string MethodName, Hashtable Pars)
         {
-            if (_xmlNamespaces.ContainsKey(URL))
+            string ns;
+            bool found;
+            lock (_xmlNamespaces) { found = _xmlNamespaces.TryGetValue(URL, out ns); }
+            if (found)
             {
-                return QuerySoapWebService(URL, MethodName, Pars, _xmlNamespaces[URL].ToString());
+                return QuerySoapWebService(URL, MethodName, Pars, ns);
             }
             else
             {
