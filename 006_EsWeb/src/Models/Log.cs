@@ -17,6 +17,7 @@ namespace EsWeb.Models
         private FileStream m_oFileStream;
 
         private static Log m_oInstance = null;
+        private static readonly object m_oLock = new object();
 
         public Log()
         {
@@ -46,6 +47,8 @@ namespace EsWeb.Models
         // 记日志
         public void log(string info)
         {
+            lock (m_oLock)
+            {
             try
             {
                 // The path is rebuilt on every call from the content root and the current day's
@@ -89,6 +92,7 @@ namespace EsWeb.Models
                     m_oFileStream.Close();
                     m_oFileStream.Dispose();
                 }
+            }
             }
         }
 

@@ -14,6 +14,7 @@ namespace EsWeb.WebService
         private static Log m_oInstance;
         private StreamWriter m_oWriter;
         private FileStream m_oFileStream;
+        private static readonly object m_oLock = new object();
         //  Default fn
         public Log()
         {
@@ -64,6 +65,8 @@ namespace EsWeb.WebService
         //  Log Main routing
         public void log(string info)
         {
+            lock (m_oLock)
+            {
             try
             {
                 // The default path is fixed by the date of the first call; the instance keeps
@@ -104,6 +107,7 @@ namespace EsWeb.WebService
                     m_oFileStream.Close();
                     m_oFileStream.Dispose();
                 }
+            }
             }
         }
 
