@@ -63,12 +63,20 @@ namespace EsWeb.WebService
             {
                 enableService = Util.GetAttributeInt(node, "enableWebService", 0) == 1;
             }
+            else
+            {
+                enableService = false;
+            }
 
             if (!enableService) { return; }
             var sec = node.SelectSingleNode("Security");
             if (sec != null)
             {
                 enableValid = Util.GetAttributeInt(sec, "enableUserAuthentication", 0) == 1;
+            }
+            else
+            {
+                enableValid = false;
             }
 
             if (!enableValid) { return; }
@@ -91,7 +99,16 @@ namespace EsWeb.WebService
         {
             if (e.Name == "WebServiceConfig.config")
             {
-                this.LoadConfig(e.FullPath);
+                try
+                {
+                    this.LoadConfig(e.FullPath);
+                }
+                catch (IOException)
+                {
+                }
+                catch (XmlException)
+                {
+                }
             }
         }
     }
