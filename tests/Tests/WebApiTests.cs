@@ -163,6 +163,18 @@ public class WebApiTests
         Assert.Equal(1, TestDb.Scalar("es_web", "select AccState from esapp1.ES_User where UserLogin = 'soapuser'"));
     }
 
+    /// <summary>A /DataQuery.asmx call without a SOAP header reaches the service, which answers it with the credentials error.</summary>
+    [Fact]
+    public async Task ASoapCallWithoutAHeaderIsAnswered()
+    {
+        var req = new HttpRequestMessage(HttpMethod.Post, "/DataQuery.asmx") { Content = new StringContent("<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body>" +
+            "<GetReportData xmlns=\"http://www.dormero.com/\"><db>ESApp1</db><rcId>none</rcId></GetReportData></s:Body></s:Envelope>", Encoding.UTF8, "text/xml") };
+        req.Headers.Add("SOAPAction", "http://www.dormero.com/GetReportData");
+        var r = await _app.CreateClient().SendAsync(req);
+        string body = await r.Content.ReadAsStringAsync();
+        Assert.True(r.IsSuccessStatusCode && body.Contains("errMsg"), r.StatusCode + " " + body);
+    }
+
     /// <summary>A /UserManage.asmx call op for user login with the header user of WebServiceConfig.config, which must answer S.</summary>
     internal static async Task Soap(HttpClient c, string op, string login, string name)
     {

@@ -12,7 +12,10 @@ namespace EsWeb.WebService
         {
             // Only the first SOAP header is stored, so the credential header has to come first in
             // the message.
-            context.Session.SetString("header", message.Headers[0].ToString());
+            if (message.Headers.Count > 0)
+            {
+                context.Session.SetString("header", message.Headers[0].ToString());
+            }
             return next(message);
         }
     }
