@@ -470,7 +470,7 @@ namespace EsWeb.WebService
                 oCase.AppDataValidation(ref dErr);
                 if (dErr.Count != 0)
                 {
-
+                    errMsg = JsonConvert.SerializeObject(dErr);
                     return false;
                 }
             }
