@@ -24,6 +24,8 @@ namespace EsWeb
         /// </summary>
         static Dictionary<string, IWebSocketConnection> m_oUserSocket = new Dictionary<string, IWebSocketConnection>();
 
+        private static readonly object m_oLock = new object();
+
         public static void Init()
         {
             string wsType = Util.GetSetting("WebSocketType", "1");
@@ -57,16 +59,22 @@ namespace EsWeb
             {
                 socket.OnOpen = () =>
                 {
-                    IWebSocketConnection tempSocket = null;
-                    if (m_oUserSocket.TryGetValue(socket.Addr(), out tempSocket))
+                    lock (m_oLock)
                     {
-                        m_oUserSocket.Remove(socket.Addr());
+                        IWebSocketConnection tempSocket = null;
+                        if (m_oUserSocket.TryGetValue(socket.Addr(), out tempSocket))
+                        {
+                            m_oUserSocket.Remove(socket.Addr());
+                        }
+                        m_oUserSocket.Add(socket.Addr(), socket);
                     }
-                    m_oUserSocket.Add(socket.Addr(), socket);
                 };
                 socket.OnClose = () => {
-                    m_oUserSocket.Remove(socket.Addr());
-                    StartTimerWaitTerminate(m_oUserAddr.FirstOrDefault(q => q.Value == socket.Addr()).Key);
+                    lock (m_oLock)
+                    {
+                        m_oUserSocket.Remove(socket.Addr());
+                        StartTimerWaitTerminate(m_oUserAddr.FirstOrDefault(q => q.Value == socket.Addr()).Key);
+                    }
                 };
                 socket.OnMessage = message => { DealRecMeg(message, socket.Addr()); };
             });
@@ -83,21 +91,24 @@ namespace EsWeb
             try
             {
                 string[] temps = message.Split('|', System.StringSplitOptions.None);
-                if (temps[0] == "0")
-                {//ning进入监听
-                    string sessionId = temps[1];
-                    if (m_oUserAddr.ContainsKey(sessionId))
-                        m_oUserAddr[sessionId] = addr;
-                    else
-                        m_oUserAddr.Add(sessionId, addr);
-                }
-                else if (temps[0] == "1" && m_oUserSocket.ContainsKey(addr))
-                {//ning退出监听
-                    m_oUserAddr.Remove(m_oUserAddr.FirstOrDefault(q => q.Value == addr).Key);
+                lock (m_oLock)
+                {
+                    if (temps[0] == "0")
+                    {//ning进入监听
+                        string sessionId = temps[1];
+                        if (m_oUserAddr.ContainsKey(sessionId))
+                            m_oUserAddr[sessionId] = addr;
+                        else
+                            m_oUserAddr.Add(sessionId, addr);
+                    }
+                    else if (temps[0] == "1" && m_oUserSocket.ContainsKey(addr))
+                    {//ning退出监听
+                        m_oUserAddr.Remove(m_oUserAddr.FirstOrDefault(q => q.Value == addr).Key);
 
-                    IWebSocketConnection tempSocket = m_oUserSocket[addr];
-                    m_oUserSocket.Remove(addr);
-                    tempSocket.Close();
+                        IWebSocketConnection tempSocket = m_oUserSocket[addr];
+                        m_oUserSocket.Remove(addr);
+                        tempSocket.Close();
+                    }
                 }
             }
             catch
@@ -121,12 +132,15 @@ namespace EsWeb
                 if (sessionId == null || string.IsNullOrEmpty(sessionId.ToString())) return;
                 string sessionKey = sessionId.ToString();
                 string addr = "";
-                if (!m_oUserAddr.TryGetValue(sessionKey, out addr)) return;
-                if (!_CheckNeedTerminate(addr)) return;
+                lock (m_oLock)
+                {
+                    if (!m_oUserAddr.TryGetValue(sessionKey, out addr)) return;
+                    if (!_CheckNeedTerminate(addr)) return;
 
-                //终止会话
-                if (m_oUserSocket.ContainsKey(addr)) m_oUserSocket.Remove(addr);
-                m_oUserAddr.Remove(sessionKey);
+                    //终止会话
+                    if (m_oUserSocket.ContainsKey(addr)) m_oUserSocket.Remove(addr);
+                    m_oUserAddr.Remove(sessionKey);
+                }
                 TerminateSession(sessionKey);
             }
             catch { }
@@ -169,13 +183,16 @@ namespace EsWeb
             {
                 try
                 {
-                    if (m_oUserAddr.ContainsKey(sesId))
+                    lock (m_oLock)
                     {
-                        string addr = m_oUserAddr[sesId];
-                        if (m_oUserSocket.ContainsKey(addr) && m_oUserSocket[addr].IsAvailable)
+                        if (m_oUserAddr.ContainsKey(sesId))
                         {
-                            m_oUserSocket[addr].Send(msg);
-                            return true;
+                            string addr = m_oUserAddr[sesId];
+                            if (m_oUserSocket.ContainsKey(addr) && m_oUserSocket[addr].IsAvailable)
+                            {
+                                m_oUserSocket[addr].Send(msg);
+                                return true;
+                            }
                         }
                     }
                 }
