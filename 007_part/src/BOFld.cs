@@ -185,12 +185,12 @@ public class BOFld
          return;
       }
 
-      // Only three of the four parallel lists are extended here; the source list is left
-      // unchanged.
+      // All four parallel lists are extended here; the source list gets an empty entry.
       for (int _i = 0; _i < num; _i++)
       {
          m_lValues.Insert(_at, _v);
          m_lValues0.Insert(_at, null);
+         m_lSources.Insert(_at, null);
          m_lValueState.Insert(_at, Enum_FldValueState.normal);
       }
    }
@@ -208,6 +208,7 @@ public class BOFld
          {
             m_lValues.RemoveAt(at + _i);
             m_lValues0.RemoveAt(at + _i);
+            m_lSources.RemoveAt(at + _i);
             m_lValueState.RemoveAt(at + _i);
          }
       }
