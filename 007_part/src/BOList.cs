@@ -106,6 +106,10 @@ public abstract class BOList<T> : List<T>
          return;
       }
       if (index < 0) index = 0;
+      if (m_lKeyIndex.ContainsKey(key))
+      {
+         throw new ESProgException(string.Format("The key {0} already exists in set", key));
+      }
 
       string[] _strKeys = new string[m_lKeyIndex.Count];
       m_lKeyIndex.Keys.CopyTo(_strKeys, 0);
