@@ -84,7 +84,7 @@ namespace DorreRen.Public
         {
             // Success is judged by the absence of error words in the captured text, compared in
             // lowercase.
-            string returnMsg = ExecuteBashCommand("sudo systemctl restart " + SafeServiceName(serviceName));
+            string returnMsg = ExecuteBashCommand("sudo systemctl restart " + SafeServiceName(serviceName) + " 2>&1");
             return (returnMsg.ToLower().IndexOf("failed") == -1 && returnMsg.ToLower().IndexOf("not found") == -1
                     && returnMsg.ToLower().IndexOf("not loaded") == -1);
         }
@@ -98,7 +98,7 @@ namespace DorreRen.Public
             // Stopping a service that is not running returns true without calling systemctl.
             if (CheckServiceRunning(serviceName))
             {
-                string returnMsg = ExecuteBashCommand("sudo systemctl stop " + SafeServiceName(serviceName));
+                string returnMsg = ExecuteBashCommand("sudo systemctl stop " + SafeServiceName(serviceName) + " 2>&1");
                 return (returnMsg.ToLower().IndexOf("failed") == -1 && returnMsg.ToLower().IndexOf("not loaded") == -1);
             }
             return true;
@@ -109,7 +109,7 @@ namespace DorreRen.Public
         /// </summary>
         public static bool Start(string serviceName, bool WaitForStatus = true)
         {
-            string returnMsg = ExecuteBashCommand("sudo systemctl start " + SafeServiceName(serviceName));
+            string returnMsg = ExecuteBashCommand("sudo systemctl start " + SafeServiceName(serviceName) + " 2>&1");
             return (returnMsg.ToLower().IndexOf("failed") == -1 && returnMsg.ToLower().IndexOf("not found") == -1);
         }
 
