@@ -4,6 +4,7 @@ using System.Collections.Generic;
 public class modMQ
 {
     static Queue<SyncMsg> q;
+    static readonly object qLock = new object();
 
     public static void Init()
     {
@@ -19,7 +20,7 @@ public class modMQ
             mi.FromXml(msg);
             mi.ClientIp = client[0];
             mi.ClientPort = int.Parse(client[1]);
-            q.Enqueue(mi);
+            lock (qLock) { q.Enqueue(mi); }
 
 
         }
@@ -31,16 +32,16 @@ public class modMQ
 
     public static void Enqueue(SyncMsg mi)
     {
-        q.Enqueue(mi);
+        lock (qLock) { q.Enqueue(mi); }
     }
     public static SyncMsg Dequeue()
     {
-        return q.Dequeue();
+        lock (qLock) { return q.Dequeue(); }
     }
 
     public static int Count()
     {
-        return q.Count;
+        lock (qLock) { return q.Count; }
     }
 
 }
