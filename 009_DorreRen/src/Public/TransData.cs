@@ -67,8 +67,8 @@ namespace DorreRen.Public
                         value = rs.get_fields(i, null);
                         if (!string.IsNullOrEmpty(linkCols))
                         {
-                            // iLinkCol moves on only for non-null linked cells, so null cells
-                            // shift the index into linkNos.
+                            // iLinkCol moves on for every linked cell, null or not, so it stays
+                            // in step with linkNos.
                             if (Pubfunc.f_itemExists((i + 1).ToString(), linkCols))
                             {
                                 if (!string.IsNullOrEmpty(value.ToString()) && !string.IsNullOrEmpty(linkNos[iRow, iLinkCol]))
@@ -93,6 +93,10 @@ namespace DorreRen.Public
                                 value = Convert.DBNull;
                             }
                         }
+                    }
+                    else if (!string.IsNullOrEmpty(linkCols) && Pubfunc.f_itemExists((i + 1).ToString(), linkCols))
+                    {
+                        iLinkCol++;
                     }
 
                     items.Add(value);
