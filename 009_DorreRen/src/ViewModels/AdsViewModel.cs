@@ -258,8 +258,9 @@ public partial class AdsViewModel : ViewModelBase
         Ads.RemoveAt(idx);
         var row = grd.CurrentRowIndex;
         SetGrdData();
-        // Restores the old row number; after deleting the last row this points past the end.
-        grd.CurrentRowIndex = row;
+        // Restores the old row number, moved back to the last row when the deleted row was last.
+        grd.CurrentRowIndex = Math.Max(0, Math.Min(row, grd.RowCount - 1));
+        SetBtnEnable();
     }
 
     [RelayCommand]
