@@ -151,7 +151,7 @@ namespace DorreRen.ViewModels
         void CreateTypeChange(object v)
         {
             // A value of 0 means a new database; any other value picks an existing one. That
-            // branch reads DBList[0], so it needs a non-empty list.
+            // branch reads DBList[0] only when the list is non-empty.
             if (int.Parse(v.ToString()) == 0)
             {
                 AppNewModel.DBPath = "";
@@ -159,8 +159,11 @@ namespace DorreRen.ViewModels
             }
             else
             {
-                AppNewModel.DBListSelected = AppNewModel.DBList[0];
-                AppNewModel.DBPath = AppNewModel.DBListSelected.key.ToString();
+                if (AppNewModel.DBList.Count > 0)
+                {
+                    AppNewModel.DBListSelected = AppNewModel.DBList[0];
+                    AppNewModel.DBPath = AppNewModel.DBListSelected.key.ToString();
+                }
                 ChangeState(false);
             }
         }
@@ -370,9 +373,9 @@ namespace DorreRen.ViewModels
 
                 ESUserRepo oUserRepo = new ESUserRepo();
                 oUserRepo.Connect(Global.g_connState);
-                // Uses DBName even when an existing database was chosen, where oEsApp.Db came from
-                // the list instead.
-                if(!oUserRepo.SynchronousUserToThisdb(AppNewModel.DBName.Trim()))
+                // Uses DBName for a new database and the selected list item's value for an
+                // existing one, matching oEsApp.Db.
+                if(!oUserRepo.SynchronousUserToThisdb(AppNewModel.Newdb ? AppNewModel.DBName.Trim() : AppNewModel.DBListSelected.value.ToString()))
                     throw new Exception(oUserRepo.ErrDescription);
             }
             catch (System.Exception)
