@@ -214,12 +214,13 @@ namespace DorreRen.ViewModels
                     sFilePath = "";
                 }
 
-                // When database backup is off, nothing is run here and the dialog closes as OK,
-                // even if file backup is checked.
-                if (BackUpModel.BackupDBChecked)//可以不备份数据库，只备份文件
+                // When neither database nor file backup is checked, nothing is run here and the
+                // dialog closes as OK.
+                if (BackUpModel.BackupDBChecked || BackUpModel.BackUpFileChecked)//可以不备份数据库，只备份文件
                 {
                     // Checked but with no folder: returns silently, leaving the dialog open.
-                    if (string.IsNullOrEmpty(sDBPath)) return;//选择本地备份，但实际也无本地备份的路径，返回
+                    if (BackUpModel.BackupDBChecked && string.IsNullOrEmpty(sDBPath)) return;//选择本地备份，但实际也无本地备份的路径，返回
+                    if (string.IsNullOrEmpty(sDBPath) && string.IsNullOrEmpty(sFilePath)) return;
                     bool ret = await ExecuteWaitingMethod(async () =>
                     {
                         if (m_iAppId == 0)//备份整个系统

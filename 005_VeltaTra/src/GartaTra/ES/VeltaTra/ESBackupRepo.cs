@@ -305,6 +305,8 @@ namespace GartaTra.ES.VeltaTra
         /// <param name="manageTool">数据库备份工具,postgresql专用</param>
         private bool BackupDB(string db, string fileName,string path, string manageTool)
         {
+            // No folder means the database is not backed up, only the files.
+            if (string.IsNullOrEmpty(path)) return true;
             try
             {
                 IDBM20 idbm = IDBMFactory.CreateIDBM(st.dbmsType, st);
