@@ -27,7 +27,7 @@ namespace DorreRen.ViewModels
 		/// </summary>
 		[ObservableProperty]
 		private ExpModel _ExpModel=new ExpModel();
-		private cExpressionWrapper m_oExp;
+		private cExpressionWrapper m_oExp = new cExpressionWrapper();
 
 		private CESType_ExpOptionExists m_oExpOptionExists;
 
