@@ -362,6 +362,36 @@ public class ConsoleTests
         Assert.Equal(new[] { "Sales", "Sales-East" }, rows.Select(r => r[3].ToString()).OrderBy(x => x));
     }
 
+    /// <summary>frm_ImportUser over two users whose department numbers differ but whose department full name
+    /// is the same (the default match): the department is made once and both users go into it.</summary>
+    [Fact]
+    public async Task UsersOfTwoDepartmentNumbersWithOneFullNameAreImportedIntoOneDepartment()
+    {
+        Install("es_console_import2");
+        SyncServerTests.Sql("es_console_import2", "insert into essystem.ES_Application (AppId, AppName, Db) values (1, 'App1', 'ESApp1')");
+        string file = Path.Combine(Directory.CreateTempSubdirectory("import2").FullName, "users.xlsx");
+        var sheet = new System.Data.DataTable("User");
+        foreach (string c in ("姓名,显示名,登录名,部门,部门编号,密码,手机,电子邮件,微信号,角色,是否是LDAP账户,电子签章,部门全称,只能从以下IP登录,不能多点同时登录,登录后自动中断已有连接," +
+            "不允许用户自己修改口令,不允许设置代理人,登录时需要短信验证码验证,企业微信账号,钉钉UserId,飞书UserId,登录时需要邮件验证码验证,状态").Split(','))
+            sheet.Columns.Add(c);
+        sheet.Rows.Add("Li", "Li", "li", "Sales", "S1", "Pw-1", "", "", "", "", "", "", "Sales");
+        sheet.Rows.Add("Wang", "Wang", "wang", "Sales", "S2", "Pw-2", "", "", "", "", "", "", "Sales");
+        new ExcelOperator().Export(sheet, file);
+        var vm = new ImportUserViewModel();
+        var got = await Messages(vm, () =>
+        {
+            vm.grd = new UC_DataGrid();
+            vm.Init();
+            vm.ImportUserModel.SelectFile = file;
+            typeof(ImportUserViewModel).GetMethod("ReadExcel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(vm, new object[] { file });
+            for (int i = 0; i < 3; i++) vm.NextCommand.Execute(null);
+        });
+        Assert.Contains(got, m => m.Command == CESEnum_WinMessageCommand.OK);
+        var repo = new ESUserRepo();
+        repo.Connect(Global.g_connState);
+        Assert.Equal("Sales", repo.GetOne("wang", CESEnum_KeyName.KeyName_login)?.DeptName);
+    }
+
     [Fact]
     public void HelpPrintsTheCommandsAndExitsWithZero()
     {

@@ -158,11 +158,16 @@ namespace DorreRen.ViewModels
             foreach (ESUser item in users)
             {
                 dt.Rows.Add(item.Name, item.DispName, item.Login, item.DeptName, item.DeptNo,"", item.MobilePhone, 
-                    item.Email, item.WxAccount, item.RoleNames, "", "", item.DeptFullName, item.IpList, !item.SynLogin, 
-                    item.ExitOnNewLogin, item.PwdNoChange, item.NoAgent, item.SmsVerify, item.WxUserId, item.DingUserId, 
-                    item.FsUserId, item.EmailVerify, "", item.Name, "", "");
+                    item.Email, item.WxAccount, item.RoleNames, "", "", item.DeptFullName, item.IpList, YesText(!item.SynLogin), 
+                    YesText(item.ExitOnNewLogin), YesText(item.PwdNoChange), YesText(item.NoAgent), YesText(item.SmsVerify), item.WxUserId, item.DingUserId, 
+                    item.FsUserId, YesText(item.EmailVerify), "", item.Name, "", "");
             }
 
+        }
+
+        private static string YesText(bool value)
+        {
+            return value ? ResourceControl.LoadResString("R51845", "是") : "";
         }
 
         /// <summary>
@@ -201,9 +206,10 @@ namespace DorreRen.ViewModels
                     case 2:
                         if (!string.IsNullOrWhiteSpace(dt.Rows[row][6].ToString()) || !string.IsNullOrWhiteSpace(dt.Rows[row][7].ToString()))
                         {
-                            // This compares mobile and email joined together. For example, "138"
-                            // plus "a@x" matches a stored user only when both fields are the same.
-                            user = users.FirstOrDefault(o => o.MobilePhone + o.Email == dt.Rows[row][6].ToString() + dt.Rows[row][7].ToString());
+                            // A stored user matches when either the non-blank mobile or the
+                            // non-blank email is the same.
+                            user = users.FirstOrDefault(o => (!string.IsNullOrWhiteSpace(dt.Rows[row][6].ToString()) && o.MobilePhone == dt.Rows[row][6].ToString())
+                                || (!string.IsNullOrWhiteSpace(dt.Rows[row][7].ToString()) && o.Email == dt.Rows[row][7].ToString()));
                         }
                         break;
                     case 3:
@@ -381,7 +387,8 @@ namespace DorreRen.ViewModels
                 }
                 // Users are linked through the department number that ImportDept resolved, not the
                 // one in the file, because that method may have created or renamed the department.
-                var importDept = excelDeptList.FirstOrDefault(o => o.ExcelDeptNo == deptNo);
+                var importDept = excelDeptList.FirstOrDefault(o => o.ExcelDeptNo == deptNo)
+                    ?? excelDeptList.FirstOrDefault(o => o.FullName == dr[12].ToString() && o.NewDeptNo != null);
                 // deptList was reloaded after ImportDept so that departments created there can be
                 // found here; if none matches, the user gets DeptId 0 and an empty department
                 // name.
@@ -724,8 +731,7 @@ namespace DorreRen.ViewModels
             {
                 return;
             }
-            ImportUserModel.SelectFile = select;
-            ReadExcel(select);
+            ImportUserModel.SelectFile = ReadExcel(select) ? select : "";
 
         }
 
