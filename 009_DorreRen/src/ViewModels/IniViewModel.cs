@@ -250,7 +250,7 @@ namespace DorreRen.ViewModels
                     CLDBCommon.DBAgent ctlDBAccess1 = new CLDBCommon.DBAgent();
                     if (!ctlDBAccess1.CanConnect(iDBType, IniModel.DBServer.Trim(),
                         Int32.Parse(IniModel.DBPort.Trim()), "", IniModel.Uid.Trim(), cryptedPwd, true,
-                         Global.g_connState.dbDriverType, IniModel.DriverSelected, "", "", iDBType == CLDBCommon.DBMSTypes.openGauss ? "postgres" : "security"))
+                         Global.g_connState.dbDriverType, IniModel.DriverSelected, "", "", !string.IsNullOrEmpty(IniModel.EntryDb) ? IniModel.EntryDb : (iDBType == CLDBCommon.DBMSTypes.openGauss ? "postgres" : "security")))
                     {
                         IniModel.Message = ResourceControl.LoadResString(26316, "连接不成功。") + ctlDBAccess1.ErrDesc;
                         return false;
