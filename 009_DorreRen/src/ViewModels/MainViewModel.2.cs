@@ -101,7 +101,7 @@ namespace DorreRen.ViewModels
                         // If resource id strArr[2] has no entry, the text for 52723 is used
                         // instead.
                         string strState = ResourceControl.LoadResString(Convert.ToInt32(strArr[2]), ResourceControl.LoadResString(52723, "未启动"));
-                        grd.SetRow(1, new object[] { strArr[0], strArr[1], strState, strArr[3] });
+                        grd.SetRow(grd.RowCount, new object[] { strArr[0], strArr[1], strState, strArr[3] });
                     }
                     grd.CurrentRowIndex = iRowIndex;
                 }));
