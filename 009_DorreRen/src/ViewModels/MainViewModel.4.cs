@@ -307,7 +307,10 @@ public partial class MainViewModel : ViewModelBase
                     }
                     break;
                 }
-            // AiService has no case here, so restarting it leaves the name as "".
+            // AiService uses the same name here as in start and stop.
+            case ServiceNo.AiService:
+                sServiceName = "ES_AIServer";
+                break;
             case ServiceNo.ESWebService:
                 sServiceName = "ESWeb";
                 break;
