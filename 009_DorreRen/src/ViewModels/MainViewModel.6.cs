@@ -47,11 +47,11 @@ namespace DorreRen.ViewModels
                 lDic.Add(oItem.Orderid, oItem);
             }
             SendWinMessageOk("order");
-            if (g_CurrentDept.ParentId != 0)
+            if (g_CurrentDept != null && g_CurrentDept.ParentId != 0)
             {
                 SelectDeptFromId(g_CurrentDept.ParentId);
             }
-            else
+            else if (g_CurrentDept != null)
             {
                 SelectDeptFromId(g_CurrentDept.ID);
             }
@@ -64,7 +64,7 @@ namespace DorreRen.ViewModels
 
         }
         [RelayCommand]
-        void ImportDept()
+        async Task ImportDept()
         {
 
             #region "导入"
@@ -73,7 +73,7 @@ namespace DorreRen.ViewModels
             */, FileTypeFilter = new List<FilePickerFileType>() { new FilePickerFileType("CSV") { Patterns = new[] { "*.csv" } } } };
 
 
-            var folders = m_oTopLevel.StorageProvider.OpenFilePickerAsync(opt).Result;
+            var folders = await m_oTopLevel.StorageProvider.OpenFilePickerAsync(opt);
             opt.AllowMultiple = false;
             if (folders.Count == 0)
             {return; }
@@ -133,7 +133,7 @@ namespace DorreRen.ViewModels
 
         }
         [RelayCommand]
-        void ImportUser()
+        async Task ImportUser()
         {
 
             #region "导入"
@@ -154,7 +154,7 @@ namespace DorreRen.ViewModels
             FilePickerOpenOptions opt = new FilePickerOpenOptions() { Title = ResourceControl.LoadResString("52705", ""), FileTypeFilter = new List<FilePickerFileType>() { new FilePickerFileType("CSV") { Patterns = new[] { "*.csv" } } } };
 
 
-            var folders = m_oTopLevel.StorageProvider.OpenFilePickerAsync(opt).Result;
+            var folders = await m_oTopLevel.StorageProvider.OpenFilePickerAsync(opt);
             opt.AllowMultiple = false;
             if (folders.Count == 0)    {       return; }     
 
