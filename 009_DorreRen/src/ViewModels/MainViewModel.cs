@@ -137,7 +137,7 @@ namespace DorreRen.ViewModels
         {
             // The message goes through the object created by InitSendMsg, so that method must run
             // before this one.
-            m_oSendMsg.sendESMsg(esop, "", "", "", "", "", "");
+            m_oSendMsg.sendESMsg(esop, subject, body, rcId, wiId, backWis, stopSesIds);
         }
 
         /// <summary>
