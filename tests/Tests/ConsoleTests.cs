@@ -233,6 +233,40 @@ public class ConsoleTests
         Assert.Null(repo.GetOne("zhang", CESEnum_KeyName.KeyName_login));
     }
 
+    /// <summary>The user grid's delete removes the checked users, whom its confirmation names, and not the
+    /// current row's.</summary>
+    [Fact]
+    public async Task TheUserGridDeletesTheCheckedUsers()
+    {
+        Install("es_console_userdel");
+        var depts = new ESDeptRepo();
+        depts.Connect(Global.g_connState);
+        Assert.True(depts.Save(new ESDept { No = "D1", Name = "Sales" }), depts.ErrDescription);
+        int deptId = ((ESDept)depts.MyObj).Id;
+        var repo = new ESUserRepo();
+        repo.Connect(Global.g_connState, "ESSystem");
+        foreach (string login in new[] { "li", "wang", "zhang" })
+        {
+            var u = new ES.ESUser { Name = login, Login = login, DeptId = deptId };
+            Assert.True(repo.SaveGlobalUser(ref u), repo.ErrDescription);
+        }
+        await AvaloniaTestApp.Session.Dispatch(async () =>
+        {
+            var w = await Shown();
+            var main = (MainViewModel)w.DataContext;
+            main.TvSelectionChanged(TvNodeKey.NodeKey((int)NodeType.nodDept, deptId));
+            for (int i = 0; i < main.grd.RowCount; i++)
+                if (main.grd.GetValText(i, 3) == "zhang") main.grd.CurrentRowIndex = i;
+                else main.grd.SetRowChecked(i, true);
+            await Agree(w, "mndel");
+            w.Close();
+            return 0;
+        }, CancellationToken.None);
+        Assert.Null(repo.GetOne("li", CESEnum_KeyName.KeyName_login));
+        Assert.Null(repo.GetOne("wang", CESEnum_KeyName.KeyName_login));
+        Assert.NotNull(repo.GetOne("zhang", CESEnum_KeyName.KeyName_login));
+    }
+
     /// <summary>The pickers as their callers use them: frm_DeptSel (single, as frm_User opens it) returns
     /// the picked department; frm_UserSel (as frm_SafeAcl opens it) lists a department's users and
     /// returns the checked one.</summary>

@@ -716,10 +716,17 @@ Public.TvNodeKey.NodeKey(1, 56), "folder");
         ESUserRepo oESUserRepo = new ESUserRepo();
 
         oESUserRepo.Connect(Public.Global.g_connState);
-        // With no current row nothing is deleted, but the node still refreshes.
-        if (grd.CurrentRowIndex > -1)
+        // Every checked row is deleted; with none checked the current row is used, and with no
+        // current row either nothing is deleted, but the node still refreshes.
+        System.Collections.Generic.List<int> rows = new();
+        for (int i = 0; i < grd.RowCount; i++)
         {
-            int userId = grd.GetValInt(grd.CurrentRowIndex, m_oState.Col_Id);
+            if (grd.GetRowChecked(i)) rows.Add(i);
+        }
+        if (rows.Count == 0 && grd.CurrentRowIndex > -1) rows.Add(grd.CurrentRowIndex);
+        foreach (int row in rows)
+        {
+            int userId = grd.GetValInt(row, m_oState.Col_Id);
             // The user record is loaded before deletion so the sync step can still use its data
             // after the global delete.
             ESUser canceledUser = oESUserRepo.GetOne(userId);
