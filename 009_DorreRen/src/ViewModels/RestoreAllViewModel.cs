@@ -821,7 +821,7 @@ namespace DorreRen.ViewModels
                         // by "nfs", then the database name, version and optional server suffix. It
                         // is pre-filled only when local paths may be chosen.
                         nfsPath = m_sPrefix.Replace("ESDBBak", "nfs");
-                        toPath = Path.Combine(m_sbakPath, nfsPath, oApl.Db);
+                        toPath = Path.Combine(m_sbakPath, nfsPath + oApl.Db);
                     }
                     else
                     {
@@ -1067,7 +1067,11 @@ namespace DorreRen.ViewModels
             string sReply = "";
             XmlDocument oDoc = new XmlDocument();
             // 获取服务器的磁盘分区使用率(不用返回物理内存的使用信息)
-            sReply = NFSCmd.g_oNFSCmd.ListDisk(ip, int.Parse(port), winUser, winUserPwd);
+            if (!int.TryParse(port, out int iPort))
+            {
+                return false;
+            }
+            sReply = NFSCmd.g_oNFSCmd.ListDisk(ip, iPort, winUser, winUserPwd);
             if (string.IsNullOrEmpty(sReply))
             {
                 this.ShowErrorMessage(NFSCmd.g_oNFSCmd.ErrDesc, "", ButtonEnum.Ok, Icon.Error);
