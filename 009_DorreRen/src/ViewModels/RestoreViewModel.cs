@@ -222,15 +222,7 @@ public partial class RestoreViewModel : ViewModelBase
     [RelayCommand]
     private async Task RestoreFileClick()
     {
-        string filter;
-
-        // SQL Server backups are .bak, and every other DBMS uses .dmp.
-        if (Global.g_oIni.dbmsType == DBMSTypes.eMSSQLServer)
-            filter = "*.bak|*.BAK";
-        else
-            filter = "*.dmp|*.DMP";
-
-        string file = await PubHelper.OpenOneFile(Global.MainWnd, filter);
+        string file = await PubHelper.OpenOneFolder(Global.MainWnd);
         if (string.IsNullOrEmpty(file)) return;
 
         RestoreModel.RestoreFilePath = file;
@@ -875,10 +867,9 @@ public partial class RestoreViewModel : ViewModelBase
             serverIp = grd.GetValText(i, (int)CESEnum_GhNfs.eGhServerIp);
             serverPath = grd.GetValText(i, (int)CESEnum_GhNfs.eGhServerName);
             srcPath = grd.GetValText(i, (int)CESEnum_GhNfs.eGhFolderPath);
-            // This keeps the last path segment together with its leading separator. Path.Combine
-            // then treats it as a rooted part, so the result depends on how Combine handles a
-            // second part that starts with a separator.
-            destPath = srcPath.Substring(srcPath.LastIndexOf(Path.DirectorySeparatorChar));
+            // This keeps the last path segment without its leading separator, so Path.Combine
+            // joins it under the restore folder and the server name.
+            destPath = srcPath.Substring(srcPath.LastIndexOf(Path.DirectorySeparatorChar) + 1);
             srcPath = Path.Combine(RestoreModel.RestoreFilePath.Trim(), serverPath, destPath);
             // A local target that already equals the backup folder is not uploaded onto itself.
             // Only the database fix-up below runs for it.
@@ -975,9 +966,9 @@ public partial class RestoreViewModel : ViewModelBase
             dir = ((XmlElement)node);
             filePathComp = dir.GetAttribute("phyPath");
             // The backup copy of a folder lives at RestoreFilePath\serverName\<last segment of
-            // phyPath>. Substring keeps the leading separator, so Path.Combine does not add a
-            // second one. The folder's size is summed recursively to get the space it needs.
-            space = GetDirectorySize(Path.Combine(RestoreModel.RestoreFilePath.Trim(), serverName, filePathComp.Substring(filePathComp.LastIndexOf(Path.DirectorySeparatorChar))));
+            // phyPath>. Substring drops the leading separator, so Path.Combine keeps the earlier
+            // parts. The folder's size is summed recursively to get the space it needs.
+            space = GetDirectorySize(Path.Combine(RestoreModel.RestoreFilePath.Trim(), serverName, filePathComp.Substring(filePathComp.LastIndexOf(Path.DirectorySeparatorChar) + 1)));
             // This drops the separator to get the bare folder name, which is compared against the
             // target path below.
             folderName = filePathComp.Substring(filePathComp.LastIndexOf(Path.DirectorySeparatorChar) + 1);
