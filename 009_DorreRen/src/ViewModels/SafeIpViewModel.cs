@@ -54,9 +54,12 @@ namespace DorreRen.ViewModels
                 }
                 // An unchecked box saves "", which removes the restriction.
                 oSysSetting.IpList = SafeIpModel.IpChecked ? SafeIpModel.Ip : "";
-                // The result of SetOption is not checked here, so the success message is sent
-                // regardless.
-                m_oESSysSettingRepo.SetOption(oSysSetting);
+                // The success message is sent only when SetOption reports success.
+                if (!m_oESSysSettingRepo.SetOption(oSysSetting))
+                {
+                    ShowErrorMessage(m_oESSysSettingRepo.ErrDescription);
+                    return;
+                }
 
                 SendWinMessageOk("");
             }
