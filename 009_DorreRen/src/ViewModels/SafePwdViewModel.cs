@@ -57,7 +57,7 @@ namespace DorreRen.ViewModels
             ESHome oHome = oESHomeRepo.GetOne();
             // SMS reset can only be enabled when SMS is in use. The stored choice is still loaded
             // as it is.
-            SafePwdModel.ResetPwdBySMSEnable = oHome.UseSms;
+            SafePwdModel.ResetPwdBySMSEnable = oHome != null && oHome.UseSms;
             SafePwdModel.ResetPwdBySMS = oLoginRule.ResetPwdBySMS;
 
             SafePwdModel.ErrTimesAllowedChecked = oLoginRule.ErrTimesAllowed > 0;
