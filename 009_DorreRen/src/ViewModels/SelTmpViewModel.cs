@@ -265,7 +265,7 @@ namespace DorreRen.ViewModels
 
         public void GrdSelect_CellClick(int r, int c)
         {
-            if(c != 0)
+            if(c != (int)CESEnum_GSel.Del)
                 return;
 
             string sId = grdSelect.GetValText(r, (int)CESEnum_GSel.RtId);
