@@ -392,6 +392,33 @@ public class ConsoleQueueTests
         var saved = Assert.Single(repo.GetOne("ESApp1").Scopes[11].Cast<ESSubscribeScope>());
         Assert.Equal(("R1", CESEnum_SyncDirection.Upload), (saved.RtId, saved.Direction));
     }
+
+    /// <summary>frm_SyncScope switched from a subscriber with a scope row to one with none: the grid shows the
+    /// second's (none), so restricting the second saves no row of the first under it.</summary>
+    [Fact]
+    public async Task ASyncScopeStaysWithItsSubscriberWhenAnotherIsChosen()
+    {
+        var setting = new VeltaTra.ESSyncSetting { SyncId = 1 };
+        foreach (int id in new[] { 11, 12 })
+        {
+            setting.SubServers.Add("branch" + id, new ESSyncSubServer { SubServerId = id, SubServerName = "branch" + id }, id);
+            setting.Scopes[id] = null;
+        }
+        var scope = new SyncScopeViewModel();
+        await ConsoleTests.Messages(scope, () =>
+        {
+            scope.grd = new UC_DataGrid();
+            scope.Init(11, setting);
+            scope.SyncScopeModel.AllChecked = false;
+            scope.grd.SetRow(scope.grd.RowCount, new object[] { "Orders", "", (int)CESEnum_SyncDirection.Upload, 0, 11, 1, "R1" });
+            scope.SyncScopeModel.SubServerListSelected = scope.SyncScopeModel.SubServerList[1];
+            scope.SubServerSelectionChanged();
+            scope.SyncScopeModel.AllChecked = false;
+            scope.OkCommand.Execute(null);
+        });
+        Assert.Equal("R1", Assert.Single(setting.Scopes[11].Cast<ESSubscribeScope>()).RtId);
+        Assert.Null(setting.Scopes[12]);
+    }
 }
 
 /// <summary>The console's backups (009): the backup plan window with its schedule window, through their

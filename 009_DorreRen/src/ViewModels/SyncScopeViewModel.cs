@@ -83,9 +83,11 @@ namespace DorreRen.ViewModels
         }
         private void ShowGrid() {
 
+            for (int i = grd.RowCount - 1; i >= 0; i--) grd.RemoveAt(i);
+
             ESSubscribeScopes scopes = m_oESSyncSetting.Scopes[m_iSubServerId];
 
-            // When a server has no scopes, the grid is left as it is and no rows are cleared.
+            // When a server has no scopes, the grid is left empty.
             if (scopes == null) return;
 
             int row = 0;
