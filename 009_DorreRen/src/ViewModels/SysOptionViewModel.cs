@@ -132,8 +132,9 @@ namespace DorreRen.ViewModels
             if (!string.IsNullOrEmpty(Global.m_oSysSetting.LoginImage))
             {
                 SysOptionModel.ChkImageChecked = true;
-                // The stored path is opened directly, so a moved or deleted image file throws here
-                // and stops Init before the remaining options are loaded.
+                // The stored path is opened only if the file still exists, so a moved or deleted
+                // image file leaves CustomImage empty and Init goes on to the remaining options.
+                if (File.Exists(Global.m_oSysSetting.LoginImage))
                 using (FileStream stream = new FileStream(Global.m_oSysSetting.LoginImage,FileMode.Open,FileAccess.Read))
                 {
                     SysOptionModel.CustomImage=new Bitmap(stream);
