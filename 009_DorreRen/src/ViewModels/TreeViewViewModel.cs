@@ -89,9 +89,9 @@ namespace DorreRen.ViewModels
             var _node = this.GetNode(key);
             if (_node != null)
             {
-                // Only an empty Fkey counts as a root here, so a node whose unknown parent key
-                // made AddNode place it at the root is looked up as a child.
-                if (_node.Fkey == "")
+                // An empty or unregistered Fkey counts as a root here, matching where AddNode
+                // placed the node.
+                if (string.IsNullOrEmpty(_node.Fkey) || this.GetNode(_node.Fkey) == null)
                 {
                     this.TreeViewModel.Nodes.Remove(_node);
                 }
