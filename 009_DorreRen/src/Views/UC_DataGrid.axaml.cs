@@ -181,7 +181,7 @@ namespace DorreRen.Views
                             {
                                 HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
                                 Margin = new Avalonia.Thickness(5),
-                                Source = (Bitmap)rowView.Row[iCol],
+                                Source = rowView.Row[iCol] as Bitmap,
                             };
 
                             return image;
@@ -396,9 +396,9 @@ namespace DorreRen.Views
         public int GetValInt(int rowIndex, int colIndex)
         {
             var value = GetVal(rowIndex, colIndex);
-            // int.Parse throws when the text is not a whole number. A DBNull value is not null, so
-            // it reaches the parse as well.
-            if (value != null)
+            // int.Parse throws when the text is not a whole number. A DBNull value or empty text
+            // returns zero.
+            if (value != null && value != DBNull.Value && value.ToString() != "")
                 return int.Parse(value.ToString());
             return 0;
         }
