@@ -50,13 +50,13 @@ public partial class UC_LoginLog : UserControl
     {
         // Only reload when the picked date differs from the view model's StartDate, so a change
         // that already matches it does not trigger a second load; any new date restarts at page 1.
-        if ((DateTime)e.AddedItems[0] == ((LoginLogViewModel)DataContext).StartDate) return;
+        if (e.AddedItems.Count == 0 || (DateTime)e.AddedItems[0] == ((LoginLogViewModel)DataContext).StartDate) return;
         ((LoginLogViewModel)DataContext).ShowGrid(1);
     }
     
     private void OnEndDateChanged(object sender, SelectionChangedEventArgs e)
     {
-        if ((DateTime)e.AddedItems[0] == ((LoginLogViewModel)DataContext).EndDate) return;
+        if (e.AddedItems.Count == 0 || (DateTime)e.AddedItems[0] == ((LoginLogViewModel)DataContext).EndDate) return;
         ((LoginLogViewModel)DataContext).ShowGrid(1);
     }
 }
