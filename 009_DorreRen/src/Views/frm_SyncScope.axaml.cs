@@ -79,6 +79,14 @@ namespace DorreRen.Views
         }
 
         /// <summary>
+        /// 判断逗号分隔的列表中是否包含指定的完整项
+        /// </summary>
+        private static bool ContainsId(string list, string id)
+        {
+            return string.IsNullOrEmpty(id) || Array.IndexOf(list.Split(','), id) >= 0;
+        }
+
+        /// <summary>
         /// 窗体异步操作外部请求实现过程
         /// </summary>
         protected override async void DoOperate(WinMessage m)
@@ -126,10 +134,9 @@ namespace DorreRen.Views
                                 // not shift the rows still to be checked.
                                 for (var r = grd.RowCount - 1; r >= 0; r--)
                                 {
-                                    // IndexOf is a substring match on the joined id string, so a
-                                    // row whose id is contained inside another selected id is kept
-                                    // even if it was deselected.
-                                    if (ids.IndexOf(grd.GetValText(r, 7)) == -1)
+                                    // Ids are compared as whole comma-separated items, so a row
+                                    // is kept only when its own id is still selected.
+                                    if (!ContainsId(ids, grd.GetValText(r, 7)))
                                     {
                                         grd.RemoveAt(r);
                                     }
@@ -142,8 +149,8 @@ namespace DorreRen.Views
                                 {
                                     // Only ids absent from the list taken before the picker opened
                                     // get a new row, so existing rows keep their edited filter
-                                    // expressions; the same substring match applies here.
-                                    if (oldIds.IndexOf(idsary[r]) < 0)
+                                    // expressions; the same whole-item match applies here.
+                                    if (!ContainsId(oldIds, idsary[r]))
                                     {
                                         // Writing at index RowCount appends a row; the values are
                                         // name, empty filter expression, two zeros, sub-server id,
