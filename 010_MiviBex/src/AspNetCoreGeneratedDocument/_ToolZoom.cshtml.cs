@@ -194,7 +194,7 @@ namespace AspNetCoreGeneratedDocument
                     WriteLiteral(" = function(){\r\n                var pivotUL = $(\"#component_tool_");
                     Write(component.CId);
                     WriteLiteral("_pivot_output\");\r\n                var min = $.pivotUtilities.aggregatorTemplates.min;\r\n                var tpl = $.pivotUtilities.aggregatorTemplates;\r\n                var data = ");
-                    Write(Html.Raw(json));
+                    Write(Html.Raw(json.Replace("</", "<\\/")));
                     WriteLiteral(";       \r\n                var colorFontList = ");
                     Write(Html.Raw(ConvertHelper.ToJson(colorFontList)));
                     WriteLiteral("; \r\n                var rows = ");
@@ -245,7 +245,7 @@ namespace AspNetCoreGeneratedDocument
                     foreach (var fld in component.AnalyseFldList)
                     {
                         var fldName = ES_BIAnalyseFldBLL.GetFldName(fld);
-                        Write(Html.Raw("'" + fldName + "':function(a,b){ return b-a; },"));
+                        Write(Html.Raw(JsonConvert.SerializeObject(fldName, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeHtml }) + ":function(a,b){ return b-a; },"));
                     }
                     WriteLiteral("                        }\r\n                    }\r\n                );\r\n                if(component");
                     Write(component.CId);
