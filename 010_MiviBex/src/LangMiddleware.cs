@@ -16,7 +16,8 @@ public class LangMiddleware
     {
         // Accept-Language values are tried in header order; q weights are stripped, not used for
         // ranking.
-        var hs = request.Headers.AcceptLanguage.ToArray();
+        var hs = request.Headers.AcceptLanguage.SelectMany(v => (v ?? "").Split(','))
+            .Select(v => v.Trim()).Where(v => v.Length > 0).ToArray();
         // The first "|"-separated entry of Cultures is the fallback, and "zh-cn" when that is
         // empty.
         string defcul = ConfigHelper.GetValue("Cultures", "zh-cn").Split(new char[] { '|' },
