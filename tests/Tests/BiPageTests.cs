@@ -26,6 +26,14 @@ public class BiPageTests
     }
 
     [Fact]
+    public async Task APageWithoutALoginSendsToTheLoginWhateverItsQuerySays()
+    {
+        var c = _app.Browser();
+        Assert.Contains("Help/Msg?code=", await (await c.GetAsync("/Manage/Index?view=about")).Content.ReadAsStringAsync());
+        Assert.DoesNotContain("Help/Msg?code=", await c.GetStringAsync("/Help/Msg?code=none&msg=x&url=..%2fAccount%2fLogin"));
+    }
+
+    [Fact]
     public async Task ABoardPageShowsTheBoardAndItsComponents()
     {
         await BiApp.Post(_app.Browser(), "/api/Setup/InitBI");

@@ -63,12 +63,13 @@ public class BaseController:_Controller
         var req = Request;
         InitBaseParam(req);
 
-        // Any URL whose path or query contains these words skips the check, as substrings, so a
-        // query value such as "about" also passes.
-        if (BaseInfo.UserModel == null && !req.Url.PathAndQuery.ToLower().Contains("login")
-            && !req.Url.PathAndQuery.ToLower().Contains("account")
-            && !req.Url.PathAndQuery.ToLower().Contains("about")
-            && !req.Url.PathAndQuery.ToLower().Contains("/home/share")
+        // Any URL whose path contains these words skips the check, as substrings; the query is
+        // not considered.
+        if (BaseInfo.UserModel == null && !req.Url.AbsolutePath.ToLower().Contains("login")
+            && !req.Url.AbsolutePath.ToLower().Contains("account")
+            && !req.Url.AbsolutePath.ToLower().Contains("about")
+            && !req.Url.AbsolutePath.ToLower().Contains("/home/share")
+            && !req.Url.AbsolutePath.ToLower().Contains("/help/msg")
             )
         {
             // A script redirects the top window so a page shown in a frame also leaves for the
