@@ -155,11 +155,12 @@ namespace MiviBex.Web.Controllers
             ViewBag.CTable = ES_BIComponentBLL.GetTable(dbComponent, BaseInfo.UserModel, ref errMsg);
             ViewBag.ErrMsg = errMsg;
             //加上数据缓存
-            var metaData = QZCache.Get("BackData_" + dbComponent.TableId) as DataTable;
+            string backDataKey = "BackData_" + dbComponent.TableId + "_" + ConvertHelper.ToJson(BaseInfo.UserModel);
+            var metaData = QZCache.Get(backDataKey) as DataTable;
             if (metaData == null)
             {
                 metaData = ES_BITableBLL.GetTable(ES_BITableBLL.Get(new ES_BITableModel() { TableId = dbComponent.TableId }), BaseInfo.UserModel, ref errMsg);
-                QZCache.Set("BackData_" + dbComponent.TableId, metaData, DateTime.Now.AddMinutes(2));
+                QZCache.Set(backDataKey, metaData, DateTime.Now.AddMinutes(2));
             }
             ViewBag.BITable = metaData;
             return PartialView("_CELayOut", ViewBag.Component.Table);
