@@ -54,6 +54,19 @@ public class BiApiTests
     }
 
     [Fact]
+    public async Task ABoardsRightsAreRemovedOnlyThroughThatBoard()
+    {
+        var (c, orders) = await Orders();
+        string fld = $"[{{\"fld\":{FieldId(orders, "region")},\"fldname\":\"region\",\"fldtype\":1,\"sum\":0}}]";
+        int a = (int)(await BiApp.Post(c, "/api/Analysis/AutoCreateBoard", ("tableId", orders.ToString()), ("BoardName", "acl a"), ("selFld", fld)))["data"]["objId"];
+        int b = (int)(await BiApp.Post(c, "/api/Analysis/AutoCreateBoard", ("tableId", orders.ToString()), ("BoardName", "acl b"), ("selFld", fld)))["data"]["objId"];
+        await BiApp.Post(c, "/api/Analysis/BoardAddRole", ("objId", b.ToString()), ("selectRole", "[{\"RoleId\":2}]"));
+        int auth = (int)TestDb.Scalar("esmasterdb", $"select authid from esapp1.es_acl where objid = {b}");
+        await BiApp.Post(c, "/api/Analysis/BoardDelAcl", ("objId", a.ToString()), ("authId", auth.ToString()));
+        Assert.Equal(1L, TestDb.Scalar("esmasterdb", $"select count(*) from esapp1.es_acl where authid = {auth}"));
+    }
+
+    [Fact]
     public async Task AFolderAndAThemeAreMadeAndListed()
     {
         var c = await _app.LoggedIn();

@@ -954,6 +954,12 @@ namespace MiviBex.Web.Controllers.Api
         public object DelDrill()
         {
             _Request r = GetRequest();
+            if (BaseInfo.UserModel == null || BaseInfo.UID < 1)
+            {
+                LogHelper.Info(BaseInfo);
+                return ConvertHelper.ToResMsg(new RetInfo(ErrCode.err101, LangHelper.GetString("R65561")));
+            }
+
             int drillId = r["drillId"].ToInt32();
             if (drillId < 1)
             {
@@ -1271,6 +1277,11 @@ namespace MiviBex.Web.Controllers.Api
                 return ConvertHelper.ToResMsg(new RetInfo(ErrCode.err101, LangHelper.GetString("R65562")));
             }
 
+            if (ES_AclBLL.GetList(new ES_AclModel { ObjId = objId }, false).FirstOrDefault(o => o.AuthId == authId) == null)
+            {
+                return ConvertHelper.ToResMsg(new RetInfo(ErrCode.err101, LangHelper.GetString("R65562")));
+            }
+
             ES_AclDeptBLL.Delete(authId);
             ES_AclBLL.Delete(authId);
 
@@ -1298,6 +1309,11 @@ namespace MiviBex.Web.Controllers.Api
             }
 
             if (dashBoard.CreateUserId != BaseInfo.UID && !ES_DtDesignAclBLL.IsAdmin(BaseInfo.UserModel))
+            {
+                return ConvertHelper.ToResMsg(new RetInfo(ErrCode.err101, LangHelper.GetString("R65562")));
+            }
+
+            if (ES_AclBLL.GetList(new ES_AclModel { ObjId = objId }, false).FirstOrDefault(o => o.AuthId == authId) == null)
             {
                 return ConvertHelper.ToResMsg(new RetInfo(ErrCode.err101, LangHelper.GetString("R65562")));
             }
@@ -1758,11 +1774,22 @@ namespace MiviBex.Web.Controllers.Api
             _Request r = GetRequest();
             int objId = r["objId"].ToInt32();
             int themeId = r["themeId"].ToInt32();
+            if (BaseInfo.UserModel == null || BaseInfo.UID < 1)
+            {
+                LogHelper.Info(BaseInfo);
+                return ConvertHelper.ToResMsg(new RetInfo(ErrCode.err101, LangHelper.GetString("R65561")));
+            }
+
             if (themeId > 0)
             {
                 ES_BIDashBoardModel mdl = ES_BIDashBoardBLL.Get(new ES_BIDashBoardModel { ObjId = objId });
                 if (mdl != null)
                 {
+                    if (mdl.CreateUserId != BaseInfo.UID && !ES_DtDesignAclBLL.IsAdmin(BaseInfo.UserModel))
+                    {
+                        return ConvertHelper.ToResMsg(new RetInfo(ErrCode.err101, LangHelper.GetString("R65562")));
+                    }
+
                     mdl.ThemeId = themeId;
                     ES_BIDashBoardBLL.Update(mdl);
                 }
