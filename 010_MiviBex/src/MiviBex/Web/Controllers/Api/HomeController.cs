@@ -20,6 +20,7 @@ namespace MiviBex.Web.Controllers.Api
     public class HomeController : BaseApiController
     {
         #region 导出
+        [NonAction]
         public IActionResult GetResponse(DataSet ds, String fileName, Int32 pos, Byte[] picArr)
         {
             try
@@ -204,7 +205,10 @@ namespace MiviBex.Web.Controllers.Api
         public Object ExportComponent(Int32 cid)
         {
             ES_BIComponentModel model = ES_BIComponentBLL.Get(new ES_BIComponentModel { CId = cid });
-            return GetDownLoadStream(model);
+            if (CheckRights(new ES_BIDashBoardModel { ObjId = model.ObjId }))
+                return GetDownLoadStream(model);
+            else
+                throw new HttpResponseException(new RetInfo(ErrCode.Invalid, LangHelper.GetString("R65571")).ToResMsg(System.Net.HttpStatusCode.Forbidden));
         }
         [HttpPost]
         public Object ExportBoard(Int32 objId, String type = "xls")
