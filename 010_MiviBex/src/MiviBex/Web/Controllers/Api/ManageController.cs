@@ -170,6 +170,7 @@ namespace MiviBex.Web.Controllers.Api
             var model = new ES_BIThemeModel { ThemeId = themeId };
             if (themeId > 0)
                 model = ES_BIThemeBLL.Get(new ES_BIThemeModel { ThemeId = themeId });
+            if (model == null) return new RetInfo(ErrCode.OpFailure).ToResMsg();
             model.BGPic = ConvertHelper.ToString(request["BGPicVal"]);
             if (model != null && request.Files.Count > 0)
             {
