@@ -739,6 +739,11 @@ public class PrePareController : BaseApiController
             if (reId > 0)
             {
                 var relation = ES_BITableRelationBLL.Get(new ES_BITableRelationModel { ReId = reId });
+                if (relation != null && relation.TableId != table.TableId)
+                {
+                    return false.ToResMsg();
+                }
+
                 if (relation != null)
                 {
                     relation.ReType = retype;
@@ -751,6 +756,7 @@ public class PrePareController : BaseApiController
 
                     foreach (var fl in fldlist)
                     {
+                        fl.ReId = reId;
                         ES_BITableReFldBLL.Add(fl);
                     }
                 }
@@ -811,6 +817,12 @@ public class PrePareController : BaseApiController
 
         if (table != null)
         {
+            var relation = ES_BITableRelationBLL.Get(new ES_BITableRelationModel { ReId = reId });
+            if (relation != null && relation.TableId != table.TableId)
+            {
+                return false.ToResMsg();
+            }
+
             ES_BITableReFldBLL.Delete(reId);
             ES_BITableRelationBLL.Delete(reId);
 
@@ -943,6 +955,15 @@ public class PrePareController : BaseApiController
             table.TableName = tableName;
             table.GenDataView = genDataView;
             int newTableId = 0;
+
+            if (table.GenDataView && !string.IsNullOrWhiteSpace(table.DataView))
+            {
+                var dlist = ES_DataTableBLL.GetList(new ES_DataTableModel { DtName = table.TableName });
+                if (dlist != null && dlist.Where(o => o.DtId != table.DtId).Count() > 0)
+                {
+                    return new RetInfo(ErrCode.errORADuplicateObject, ErrCode.errORADuplicateObject.GetDescription()).ToResMsg();
+                }
+            }
 
             if (saveAs == 0)
             {
