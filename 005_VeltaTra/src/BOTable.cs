@@ -1870,9 +1870,8 @@ public class BOTable : BaseDBOperator
                         sTmp = sCol + " like ? ESCAPE '''' ";
                         sValue = bf.Filter.val1.ToString();
                         // A like value without a leading or trailing % gets both added: abc
-                        // becomes %abc%. The value must not be empty, because sValue[0] is
-                        // indexed.
-                        if (sValue[0] != '%' && sValue[sValue.Length - 1] != '%')
+                        // becomes %abc%, and an empty value becomes %%.
+                        if (sValue.Length == 0 || sValue[0] != '%' && sValue[sValue.Length - 1] != '%')
                             sValue = "%" + sValue + "%";
                         _SetCol(ref wheres, sFld, sValue, bf.DataType, false, "like");
                         // Extra like values are OR'ed together. Extra not-like values below are

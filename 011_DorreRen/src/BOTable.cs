@@ -380,7 +380,7 @@ public class BOTable : BaseDBOperator {
             bool checkValueType = true, bool checkValueLength = false, bool getOldV = true) {
         object oldV = null;
         if (getOldV) { // 一次性载入故意没有设置oldValue
-            if (index >= 0 && index <= RecordNum) {
+            if (index >= 0 && index < RecordNum) {
                 oldV = GetFldValue(fldName, index, true);
             } else {
                 oldV = fromDB ? v : null; // 只从数据库中获取新增加的记录，否则认为无旧记录
@@ -1007,12 +1007,13 @@ public class BOTable : BaseDBOperator {
                     break;
                 default:
                     sql = String.Format(
-                        "create {0} {1} index {2} on {3} ({4}) on primary",
+                        "create {0} {1} index {2} on {3} ({4}){5}",
                         (isUnique ? "unique" : ""),
                         (clustered ? "clustered" : ""),
                         idxName,
                         TableName,
-                        idxFlds
+                        idxFlds,
+                        (m_oDba.DBMSType == DBMSTypes.sqlserver ? " on [primary]" : "")
                     );
                     break;
             }
@@ -1051,7 +1052,7 @@ public class BOTable : BaseDBOperator {
     }
     private void _SetBlobCol(ref cESParams blobCols, ref bool hasNotNullBlob, BOFld f, int index) {
         if (f.DataType != ESDataTypes.DtTypeBlob) { return; }
-        string tmp = f.Source(index).ToString();
+        string tmp = f.Source(index) == null ? "" : f.Source(index).ToString();
         _SetBlobCol(ref blobCols, ref hasNotNullBlob, f.FldName, tmp, f.BlobIsFile, f.IsNull(index));
     }
     private void _SetCol(ref cESParams cols, string name, object v, ESDataTypes dataType, bool isNull = false, string op = null, bool plainText = false, int cIndex = -1) {
@@ -1325,7 +1326,7 @@ public class BOTable : BaseDBOperator {
                 case "like":
                     where = fn + " like ? ESCAPE '''' ";
                     v = f.Filter.val1.ToString();
-                    if (v[0] != '%' && v[v.Length - 1] != '%') v = "%" + v + "%";
+                    if (v.Length == 0 || v[0] != '%' && v[v.Length - 1] != '%') v = "%" + v + "%";
                     _SetCol(ref wheres, name, v, f.DataType, false, "like");
                     for (int num = 0; num < f.Filter.vals.Count; num++) {
                         v = f.Filter.vals[num].ToString();
@@ -1336,7 +1337,7 @@ public class BOTable : BaseDBOperator {
 
                     break;
                 case "not like":
-                    where = fn + "not like ? ESCAPE '''' ";
+                    where = fn + " not like ? ESCAPE '''' ";
                     v = f.Filter.val1.ToString();
                     if (v[0] != '%' && v[v.Length - 1] != '%') v = "%" + v + "%";
                     _SetCol(ref wheres, name, v, f.DataType, false, "not like");
@@ -1344,7 +1345,7 @@ public class BOTable : BaseDBOperator {
                         v = f.Filter.vals[num].ToString();
                         if (v[0] != '%' && v[v.Length - 1] != '%') v = "%" + v + "%";
                         _SetCol(ref wheres, name, v, f.DataType, false, "not like");
-                        where += " and " + fn + "not like ? ESCAPE '''' ";
+                        where += " and " + fn + " not like ? ESCAPE '''' ";
                     }
 
                     break;
