@@ -443,9 +443,9 @@ namespace CLDB_20
         {
             BOTable oT = null;
             if(string.IsNullOrEmpty(tableName)) oT = this.MainTable;
-            if (!m_hSubTables.ContainsKey(tableName))  return;
+            else if (!m_hSubTables.ContainsKey(tableName))  return;
             
-            oT = this.SubTable(tableName);
+            else oT = this.SubTable(tableName);
             oT.AddAk(akFlds, 0);
         }
 
@@ -923,7 +923,7 @@ namespace CLDB_20
                 
                 if(isMuti)
                 {
-                    this.m_oDba.ExecQueryBatch();
+                    if(!this.m_oDba.ExecQueryBatch()) throw new ESDBException(m_oDba.errDescription);
                     if(this.m_oDba.rsListLengh>0)
                     {
                         BOTable winbot;
@@ -1149,6 +1149,15 @@ namespace CLDB_20
                         descField=subT.FldNames(EnumFldPrefix.tableName,false,false,true,false,"",true,true);//subDesc
                         if(string.IsNullOrEmpty(descField)) descField=subT.FldNames(EnumFldPrefix.tableName,false,false,true,false,"",true,false,false);
                     }
+                    else
+                    {
+                        descField="";
+                        for(int i=0;i<rela.Fks.Count;i++)
+                        {
+                            if(descField!="") descField+=",";
+                            descField+=rela.SubTableName+"."+rela.Fks[i]+" as "+rela.Fks[i];
+                        }
+                    }
 
                     splitAry=descField.Split(cstSplitChar);
                     stKeys="";
@@ -1312,7 +1321,7 @@ namespace CLDB_20
                                 // from-list before it is used in "update ... from".
                                 Pubfunc.f_removeItemFromList( SqlHelper.AddSquareBrackets(stSubTable,m_oDba.DBMSType),ref stFrom,",");
                             }
-                            subT=this.SubTable(stSubTable);
+                            subT=rela.DelAction==Enum_DelAction.setdefault?this.SubTable(stSubTable):null;
                             whereComplete="update "+stSubTable+ " set ";
                             for(int i=0;i<rela.Fks.Count;i++)
                             {
