@@ -86,7 +86,7 @@ public static class ComputerHelper
             {
                 sCheck = server.Substring(0, iSlash);
             }
-            if (sCheck.ToLower() == name.ToLower() || sCheck.ToLower() == ".")
+            if (sCheck.ToLower() == name.ToLower() || sCheck.ToLower() == "." || sCheck == "127.0.0.1" || sCheck.ToLower() == "localhost")
             {
                 return true;
             }

@@ -126,7 +126,7 @@ namespace ESCore
 
             // Name comparison ignores case; IP comparison below is exact text against the resolved
             // addresses.
-            if (sTemp.ToLower() == myName.ToLower() || sTemp.ToLower() == ".")
+            if (sTemp.ToLower() == myName.ToLower() || sTemp.ToLower() == "." || sTemp == "127.0.0.1" || sTemp.ToLower() == "localhost")
             {
                 return true;
             }
