@@ -3360,8 +3360,11 @@ public static partial class DBHelper
     private static Dictionary<string, int> m_hNeedSync = new Dictionary<string, int>();
     internal static bool CheckNeedSync(IDBAccessor dba)
     {
-        if (m_hNeedSync.ContainsKey(dba.db.ToLower()))
-            return m_hNeedSync[dba.db.ToLower()] == 1;
+        lock (m_hNeedSync)
+        {
+            if (m_hNeedSync.ContainsKey(dba.db.ToLower()))
+                return m_hNeedSync[dba.db.ToLower()] == 1;
+        }
 
         bool isEsDb = dba.db.ToLower() == "essystem";
 
@@ -3401,8 +3404,11 @@ public static partial class DBHelper
                 }
             }
         }
-        if (!m_hNeedSync.ContainsKey(dba.db.ToLower()))
-            m_hNeedSync.Add(dba.db.ToLower(), bRet ? 1 : 0);
+        lock (m_hNeedSync)
+        {
+            if (!m_hNeedSync.ContainsKey(dba.db.ToLower()))
+                m_hNeedSync.Add(dba.db.ToLower(), bRet ? 1 : 0);
+        }
         return bRet;
     }
 
