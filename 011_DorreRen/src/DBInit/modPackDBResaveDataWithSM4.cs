@@ -550,9 +550,11 @@ namespace DBInit
                     params21.SetText(0, "UserPwd", str1, false, false, "=");
                     params21.SetInt(1, "PwdType", 1, false, "=");
                     params21.SetText(2, "P2", str1, false, false, "=");
-                    // Keyed by UserId only. Every row with that UserId receives this row's
-                    // ciphertext.
+                    // Keyed by UserId, the stored UserPwd and PwdType 0, so only unconverted rows
+                    // holding this same value receive this row's ciphertext.
                     params22.SetInt(0, "UserId", rstemp.get_fieldsInt("UserId"), false, "=");
+                    params22.SetText(1, "UserPwd", rstemp.get_fieldsText("UserPwd", ""), false, false, "=");
+                    params22.SetInt(2, "PwdType", 0, false, "=");
                     dba.UpdateTable("ES_UserRegInfoHis", params21, params22, dbName);
                     rstemp.MoveNext();
                 }
