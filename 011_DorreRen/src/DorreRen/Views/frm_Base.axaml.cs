@@ -74,8 +74,9 @@ public abstract partial class frm_Base : Window
                     }
                 }
 
-                // Waiting-window commands are outside the sender check, so every open frm_Base
-                // reacts to them.
+                // Waiting-window commands are handled only by the window whose DataContext sent
+                // them.
+                if (frm.DataContext!.GetType() == m.Sender!.Target!.GetType())
                 switch (m.Command)
                 {
                     //Waiting画面
