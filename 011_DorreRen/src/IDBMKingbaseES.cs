@@ -44,7 +44,7 @@ public class IDBMKingbaseES : IDBM20
         ClearErr();
         try
         {
-            string sql = "create database " + db + " with owner = \"system\" template template0;";
+            string sql = "create database \"" + db + "\" with owner = \"system\" template template0;";
             m_oDba.ExecSql(ref sql);
             m_oDba.CommitTrans();
             if (m_oDba.errNumber != 0)
@@ -143,12 +143,6 @@ public class IDBMKingbaseES : IDBM20
                 SetErr(ResourceExternal.LoadResString("40816", "您选择的还原文件不正确，请检查。"), CESEnum_ErrType.Customed);
                 return false;
             }
-            // 删除旧数据库
-            if (!DropDB(db)) return false;
-            // 创建数据库
-            if (!CreateDB(db, ""))
-                return false;
-            // 使用sys_restore命令还原数据库
             var t = manageTool;
             if (string.IsNullOrEmpty(t)) t = GetDumpExePath();
             if (t == "")
@@ -156,6 +150,12 @@ public class IDBMKingbaseES : IDBM20
                 SetErr("Not Found manageTool.", CESEnum_ErrType.Customed);
                 return false;
             }
+            // 删除旧数据库
+            if (!DropDB(db)) return false;
+            // 创建数据库
+            if (!CreateDB(db, ""))
+                return false;
+            // 使用sys_restore命令还原数据库
 
             string output = "";
             String strParm = string.Format("-U{0} -9{1} -h{2} -p{3} -dESMasterDB -g\"{4}\" -G\"{5}\" -e \"{6}\"",

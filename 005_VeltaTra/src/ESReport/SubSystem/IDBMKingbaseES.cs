@@ -195,15 +195,6 @@ namespace ESReport.SubSystem
                     SetErr(ResourceExternal.LoadResString("40816", @"您选择的还原文件不正确，请检查。"), CESEnum_ErrType.Customed, "");
                     return false;
                 }
-                if (!DropDB(db))
-                {
-                    return false;
-                }
-                if (!CreateDB(db, ""))
-                {
-                    return false;
-                }
-
                 string sql_exe_string = manageTool;
                 if (string.IsNullOrEmpty(sql_exe_string))
                 {
@@ -212,6 +203,14 @@ namespace ESReport.SubSystem
                 if (sql_exe_string == "")
                 {
                     SetErr("Not Found manageTool.", CESEnum_ErrType.Customed, "");
+                    return false;
+                }
+                if (!DropDB(db))
+                {
+                    return false;
+                }
+                if (!CreateDB(db, ""))
+                {
                     return false;
                 }
 
