@@ -34,8 +34,7 @@ public class IniHelper
     private void ReadFile()
     {
         StringIniParser parser = new StringIniParser();
-        // When the file is missing, m_oIniData stays null, so later reads and writes on this
-        // instance throw.
+        // When the file is missing, m_oIniData starts empty so a new file can be written.
         if (File.Exists(m_sInipath))
         {
             using (TextReader tr = new StreamReader(m_sInipath, Encoding.UTF8))
@@ -44,14 +43,18 @@ public class IniHelper
                 tr.Close();
             }
         }
+        else
+        {
+            m_oIniData = new IniData();
+        }
     }
 
     protected void Init(string iniFile, bool autoSave = true)
     {
         m_sInipath = iniFile;
         this.ReadFile();
-        // Since the flag starts true and is OR-ed, passing false never disables auto-save.
-        m_bAutoSave |= autoSave;
+        // Passing false disables auto-save.
+        m_bAutoSave = autoSave;
     }
 
     public void IniWrite(string Section, string Key, string Value)
