@@ -62,6 +62,7 @@ public class ServerIni : IniHelper
         dbUid = this.IniRead("DB", "UID", "");
         dbPwd = this.IniRead("DB", "PWD", "");
         dbPwdType = this.IniRead("DB", "PWDType", "");
+        db = this.IniRead("DB", "DB", "");
         fwInterval = this.IniRead_int("FW", "Interval", 60);
         fwDisabled = this.IniRead_int("FW", "Disabled", 0) == 1;
         enablePrompt = this.IniRead_int("IM", "ENABLE_PROMPT", 1);
@@ -150,9 +151,8 @@ public class ServerIni : IniHelper
         {
             this.IniWrite("DB", "Driver", driverName);
             this.IniWrite("DB", "ConnStrTemplate", connStrTemplate);
-            // Written under "DBEncoding" while Read reads "Encoding", so this value is not read
-            // back by Read.
-            this.IniWrite("DB", "DBEncoding", encoding);
+            // Written under "Encoding", the same key that Read reads.
+            this.IniWrite("DB", "Encoding", encoding);
             this.IniWrite("DB", "MainDatabase", mainDatabase);
             this.IniWrite("DB", "EntryDb", entryDb);
         }
