@@ -98,11 +98,21 @@ namespace createdb20
                 }
             }
 
-            // Items added without a key are removed directly from the list, and no position
-            // indexes are updated.
+            // Items added without a key are removed directly from the list, and the stored
+            // positions of later keyed items are shifted down by one.
             if (key != "")
                 this.Remove(key);
-            else base.RemoveAt(i);
+            else
+            {
+                base.RemoveAt(i);
+                string[] rgKey = new string[m_lKeyIndex.Count];
+                m_lKeyIndex.Keys.CopyTo(rgKey, 0);
+                foreach (var k in rgKey)
+                {
+                    if (m_lKeyIndex[k] > i)
+                        m_lKeyIndex[k] -= 1;
+                }
+            }
         }
 
         /// <summary>
@@ -175,6 +185,10 @@ namespace createdb20
             {
                 if (index < 0)
                     index = 0;
+                if (m_lKeyIndex.ContainsKey(key))
+                {
+                    throw (new ESProgException(string.Format("The key {0} already exists in set", key)));
+                }
                 string[] rgKey = new string[m_lKeyIndex.Count];
                 m_lKeyIndex.Keys.CopyTo(rgKey, 0);
                 foreach (var k in rgKey)
