@@ -1199,6 +1199,7 @@ namespace createdb20
 
                 //启动程序
                 p.Start();
+                p.BeginErrorReadLine();
 
                 // "&exit" closes cmd.exe after the command runs. Without it, ReadToEnd would wait
                 // on a shell that never exits.
@@ -1258,6 +1259,8 @@ namespace createdb20
 
                 //启动程序
                 p.Start();
+                p.StandardInput.Close();
+                p.BeginErrorReadLine();
 
                 //获取命令行输出
                 result = p.StandardOutput.ReadToEnd();

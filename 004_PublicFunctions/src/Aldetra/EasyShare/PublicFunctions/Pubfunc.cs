@@ -1664,6 +1664,7 @@ namespace Aldetra.EasyShare.PublicFunctions
                 p.StartInfo.RedirectStandardError = true;
                 p.StartInfo.CreateNoWindow = hide; //是否后台运行
                 p.Start();
+                p.BeginErrorReadLine();
 
                 // The appended "&exit" makes cmd quit after the command, so ReadToEnd on its
                 // output can finish.
@@ -1701,9 +1702,10 @@ namespace Aldetra.EasyShare.PublicFunctions
                 p.StartInfo.RedirectStandardError = true;
                 p.StartInfo.CreateNoWindow = hide; //是否后台运行
                 p.Start();
+                p.StandardInput.Close();
+                p.BeginErrorReadLine();
 
-                // Only standard output is read back into result. Standard error is redirected but
-                // never read.
+                // Only standard output is read back into result; standard error is read and dropped.
                 result = p.StandardOutput.ReadToEnd();
 
                 p.WaitForExit();
