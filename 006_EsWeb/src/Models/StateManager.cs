@@ -249,6 +249,7 @@ namespace EsWeb.Models
             // Helpers are keyed by app id plus secret. Changing the secret creates a new helper
             // while the old one stays cached.
             string key = app.WxAppId + app.WxAppSecret;
+            lock (m_hWxMpHelpers)
             if (m_hWxMpHelpers.ContainsKey(key))
             {
                 return m_hWxMpHelpers[key];
@@ -273,6 +274,7 @@ namespace EsWeb.Models
             string key = app.WxAppId + app.WxAppSecret;
             // The key ignores Token and EncodingAESKey, so a change to either alone keeps the
             // earlier caller.
+            lock (m_hWxMpCallers)
             if (m_hWxMpCallers.ContainsKey(key))
             {
                 return m_hWxMpCallers[key];
