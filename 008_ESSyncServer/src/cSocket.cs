@@ -144,7 +144,7 @@ public class cSocket
     string UnPack(string orgStr, string sClientKey)
     {
         int p1 = orgStr.IndexOf("<Message");
-        int p2 = orgStr.IndexOf("</Message>");
+        int p2 = orgStr.IndexOf("</Message>", Math.Max(p1, 0));
         while (p1 !=-1 && p2 != -1)
         {
             string sm = orgStr.Substring(p1, p2 - p1 + 10);
@@ -153,7 +153,7 @@ public class cSocket
             orgStr = orgStr.Substring(p2 + 10);
 
             p1 = orgStr.IndexOf("<Message");
-            p2 = orgStr.IndexOf("</Message>");
+            p2 = orgStr.IndexOf("</Message>", Math.Max(p1, 0));
         }
         return orgStr;
     }
