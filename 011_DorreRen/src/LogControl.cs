@@ -348,8 +348,8 @@ public class ESLogRepo : BOSet
     public bool ClearLog(bool vSaveBackup = false, string vBakFile = "")
     {
         // The backup runs only when a file path is given. It is written before the delete, so the
-        // file holds the rows that are about to be removed.
-        if (vSaveBackup && !string.IsNullOrEmpty(vBakFile)) SaveLog(vBakFile);
+        // file holds the rows that are about to be removed. A failed backup stops the clear.
+        if (vSaveBackup && !string.IsNullOrEmpty(vBakFile) && !SaveLog(vBakFile)) return false;
 
         ClearValuesAndFilter();
         MainTable.SetFilter("LogId", "", "<>");
