@@ -66,7 +66,7 @@ namespace DorreRen.Public
         /// </summary>
         public static bool Restart(string serviceName)
         {
-            var result = ExecuteBashCommand("sudo systemctl restart " + SafeServiceName(serviceName) + " 2>&1");
+            var result = ExecuteBashCommand("sudo systemctl restart " + SafeServiceName(serviceName));
             // Success means none of the failure phrases appear in standard output, compared
             // case-insensitively; empty output counts as success.
             return result.ToLower().IndexOf("failed") == -1 && result.ToLower().IndexOf("not found") == -1 && result.ToLower().IndexOf("not loaded") == -1;
@@ -76,7 +76,7 @@ namespace DorreRen.Public
         {
             if(CheckServiceRunning(serviceName))
             {
-                var result = ExecuteBashCommand("sudo systemctl stop " + SafeServiceName(serviceName) + " 2>&1");
+                var result = ExecuteBashCommand("sudo systemctl stop " + SafeServiceName(serviceName));
                 return result.ToLower().IndexOf("failed") == -1 && result.ToLower().IndexOf("not loaded") == -1;
             }
             // A service that is not running counts as already stopped.
@@ -89,7 +89,7 @@ namespace DorreRen.Public
         /// </summary>
         public static bool Start(string serviceName, bool WaitForStatus = true)
         {
-            var result = ExecuteBashCommand("sudo systemctl start " + SafeServiceName(serviceName) + " 2>&1");
+            var result = ExecuteBashCommand("sudo systemctl start " + SafeServiceName(serviceName));
             return result.ToLower().IndexOf("failed") == -1 && result.ToLower().IndexOf("not found") == -1;
         }
 

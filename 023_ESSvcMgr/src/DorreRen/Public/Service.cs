@@ -63,11 +63,11 @@ namespace DorreRen.Public
 
         /// <summary>
         /// Success means none of the failure phrases appear in stdout, compared in lower case;
-        /// stderr is sent to stdout so its error text is seen too.
+        /// error text that goes only to stderr is not seen here.
         /// </summary>
         public static bool Restart(string serviceName)
         {
-            var result = ExecuteBashCommand("sudo systemctl restart " + SafeServiceName(serviceName) + " 2>&1");
+            var result = ExecuteBashCommand("sudo systemctl restart " + SafeServiceName(serviceName));
             return result.ToLower().IndexOf("failed") == -1 && result.ToLower().IndexOf("not found") == -1 && result.ToLower().IndexOf("not loaded") == -1;
         }
 
@@ -78,7 +78,7 @@ namespace DorreRen.Public
         {
             if (CheckServiceRunning(serviceName))
             {
-                var result = (ExecuteBashCommand("sudo systemctl stop " + SafeServiceName(serviceName) + " 2>&1"));
+                var result = (ExecuteBashCommand("sudo systemctl stop " + SafeServiceName(serviceName)));
                 return result.ToLower().IndexOf("failed") == -1 && result.ToLower().IndexOf("not loaded") == -1;
             }
             else
@@ -92,7 +92,7 @@ namespace DorreRen.Public
         /// </summary>
         public static bool Start(string serviceName, bool WaitForStatus = true)
         {
-            var result = (ExecuteBashCommand("sudo systemctl start " + SafeServiceName(serviceName) + " 2>&1"));
+            var result = (ExecuteBashCommand("sudo systemctl start " + SafeServiceName(serviceName)));
             return result.ToLower().IndexOf("failed") == -1 && result.ToLower().IndexOf("not found") == -1;
         }
 
