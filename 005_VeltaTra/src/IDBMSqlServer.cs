@@ -281,7 +281,7 @@ public class IDBMSqlServer : IDBM20
                             dba.ExecSql(ref stSql);
                             dba.CommitTrans();
 
-                            stSql = string.Format("ALTER AUTHORIZATION ON DATABASE::{0} TO {1};", QuoteName(db), QuoteName(owner));
+                            stSql = string.Format("ALTER AUTHORIZATION ON DATABASE::{0} TO {1};", QuoteName(db), QuoteName("sa"));
                             dba.ExecSql(ref stSql);
                             dba.CommitTrans();
                         }

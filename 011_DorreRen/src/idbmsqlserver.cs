@@ -254,14 +254,14 @@ public class IDBMSqlServer : IDBM20
                         pars.SetText(0, "name", ss);
                         who = dba.ExecQuery(sSql, pars);
                         // When the owner name has no matching user in the restored database,
-                        // ownership is reassigned to that login name.
+                        // ownership is reassigned to sa.
                         if (who.eof)
                         {
                             //不存在则通过sql修复
                             sSql = $"USE {QuoteIdentifier(db)};";
                             dba.ExecSql(ref sSql, null);
                             dba.CommitTrans(); // 切换到数据库
-                            sSql = $"ALTER AUTHORIZATION ON DATABASE::{QuoteIdentifier(db)} TO {QuoteIdentifier(ss)};";
+                            sSql = $"ALTER AUTHORIZATION ON DATABASE::{QuoteIdentifier(db)} TO {QuoteIdentifier("sa")};";
                             dba.ExecSql(ref sSql, null);
                             dba.CommitTrans(); // 修改数据库所有权
                         }
@@ -505,6 +505,12 @@ public class IDBMSqlServer : IDBM20
             var insql = "sp_dropserver @server=?, @droplogins='droplogins'";
             pars.SetText(0, "server", name);
             var bExec = m_oDba.ExecSql(ref insql, pars);
+            if (!bExec)
+            {
+                SetErr(m_oDba.errDescription, CESEnum_ErrType.Customed);
+                return false;
+            }
+
             return m_oDba.CommitTrans();
         }
         catch (Exception ex)
@@ -522,6 +528,7 @@ public class IDBMSqlServer : IDBM20
         {
             var insql = "";
             var pars = new cESParams();
+            var bOk = true;
             //SQLServer
             if (dbmsType == DBMSTypes.msSqlEmb)
             {
@@ -530,7 +537,7 @@ public class IDBMSqlServer : IDBM20
                 pars.SetText(0, "server", name);
                 pars.SetText(1, "datasrc", dataSrc);
                 pars.SetText(2, "catalog", db);
-                m_oDba.ExecSql(ref insql, pars);
+                bOk &= m_oDba.ExecSql(ref insql, pars);
             }
             //Access
             else if (dbmsType == DBMSTypes.msAccess)
@@ -555,7 +562,7 @@ public class IDBMSqlServer : IDBM20
                     pars.SetText(3, "provstr", ":pwd = " + pwd);
                 }
 
-                m_oDba.ExecSql(ref insql, pars);
+                bOk &= m_oDba.ExecSql(ref insql, pars);
             }
             else if (dbmsType == DBMSTypes.oracleDBMS)
             {
@@ -564,7 +571,7 @@ public class IDBMSqlServer : IDBM20
                 pars.SetText(0, "name", name);
                 pars.SetText(1, "dataSrc", dataSrc);
                 pars.SetText(2, "cataLog", db);
-                m_oDba.ExecSql(ref insql, pars);
+                bOk &= m_oDba.ExecSql(ref insql, pars);
             }
             //Oracle12
             else if (dbmsType == DBMSTypes.oracle12)
@@ -581,7 +588,7 @@ public class IDBMSqlServer : IDBM20
                 pars.SetText(0, "name", name);
                 pars.SetText(1, "dataSrc", dataSrc);
                 pars.SetText(2, "catalog", db);
-                m_oDba.ExecSql(ref insql, pars);
+                bOk &= m_oDba.ExecSql(ref insql, pars);
                 // Turning on 'rpc out' allows remote procedure calls to be made through this link.
                 insql = "sp_serveroption @server=?, @optname=N'rpc out', @optvalue=N'true'";
                 pars.Clear();
@@ -613,7 +620,7 @@ public class IDBMSqlServer : IDBM20
                 pars.SetText(0, "name", name);
                 pars.SetText(1, "provstr", sConStr);
                 pars.SetText(2, "cataLog", db);
-                m_oDba.ExecSql(ref insql, pars);
+                bOk &= m_oDba.ExecSql(ref insql, pars);
             }
             else if (dbmsType == DBMSTypes.odbc || dbmsType == DBMSTypes.dmDbms ||
                      dbmsType == DBMSTypes.informix || dbmsType == DBMSTypes.oscarDbms ||
@@ -629,7 +636,7 @@ public class IDBMSqlServer : IDBM20
                 pars.SetText(2, "catalog", dbmsType == DBMSTypes.informix || dbmsType == DBMSTypes.odbc
                     ? ""
                     : db);
-                m_oDba.ExecSql(ref insql, pars);
+                bOk &= m_oDba.ExecSql(ref insql, pars);
             }
             else if (dbmsType == DBMSTypes.sybaseASA)
             {
@@ -637,21 +644,25 @@ public class IDBMSqlServer : IDBM20
                     "sp_addlinkedserver @server=?,@srvproduct='',@provider='ASAProv.90',@datasrc=?";
                 pars.SetText(0, "name", name);
                 pars.SetText(1, "dataSrc", dataSrc);
-                dba.ExecSql(ref insql, pars);
+                bOk &= dba.ExecSql(ref insql, pars);
             }
 
-            // The login mapping reuses pars, so position 0 is overwritten with the server name.
+            // The login mapping uses a cleared pars holding the server name, remote user and password.
             if (!string.IsNullOrEmpty(uid))
             {
-                insql = "sp_addlinkedsrvlogin @rmtsrvname = ?, @useself = 'False', @locallogin = NULL";
+                insql = "sp_addlinkedsrvlogin @rmtsrvname = ?, @useself = 'False', @locallogin = NULL, @rmtuser = ?, @rmtpassword = ?";
+                pars.Clear();
                 pars.SetText(0, "name", name);
-                if (dbmsType == DBMSTypes.msAccess)
-                {
-                    pars.SetText(1, "uid", uid);
-                    pars.SetText(2, "pwd", pwd);
-                }
+                pars.SetText(1, "uid", uid);
+                pars.SetText(2, "pwd", pwd);
 
-                m_oDba.ExecSql(ref insql, pars);
+                bOk &= m_oDba.ExecSql(ref insql, pars);
+            }
+
+            if (!bOk)
+            {
+                SetErr(m_oDba.errDescription, CESEnum_ErrType.Customed);
+                return false;
             }
 
             m_oDba.CommitTrans();
