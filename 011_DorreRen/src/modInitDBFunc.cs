@@ -45,7 +45,7 @@ public class modInitDBFunc
 				dba_ = DBHelper.CreateDba(st2, "");
                 // A sysfile table with rows means the files were stored before, so they are not
                 // written again.
-                var rs_ = dba_.SelectTable("sysfile", "count(*)", null, "", "ESUpg", "", false);
+                var rs_ = dba_.SelectTable("sysfile", "fileId", null, "", "ESUpg", "", false);
                 if (rs_ != null)
                 {
                     if (rs_.rowCount > 0)
@@ -172,8 +172,8 @@ public class modInitDBFunc
                 tmpCode4 = DBHelper.EncryptSM4(tmpDel, "<TMP_ENT_KEY>");
                 Pubfunc.f_appItemToList(fileName, ref ls);
                 n++;
-                // Fields are set at fixed indexes 0–9 on one shared ps, so each line overwrites
-                // the last, and the single insert below stores the final line's values.
+                // Fields are set at fixed indexes 0–9 on one shared ps; setting an index again
+                // adds a row, so the single insert below stores one row for each line.
                 ps.SetInt(0, "fileId", n);
                 ps.SetText(1, "fileName", fileName);
                 ps.SetInt(2, "ifNeedReg", type);

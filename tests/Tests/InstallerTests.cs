@@ -76,7 +76,7 @@ public class InstallerTests
 
     /// <summary>The databases as the installer makes them (from its scripts, behind the licence step that a
     /// fresh install stops at), then CreateDB run over them, which keeps them and writes server.ini.</summary>
-    static (string dir, int code, string output) Installed()
+    static (string dir, int code, string output) Installed(string tool = "CreateDB")
     {
         DropMain();
         string main = TestDb.Fresh("esmasterdb");
@@ -92,7 +92,7 @@ public class InstallerTests
         NpgsqlConnection.ClearAllPools();
         TestDb.Scalar(main, "insert into essystem.ES_Application(AppId,AppName,Db) values (1,'App1','ESApp1'); update essystem.ES_SysInfo set Version = '21.0.0'");
         string dir = Target();
-        var (code, output) = Run("CreateDB", dir, new[] { dir, "21.1.0", "/quiet", Quiet });
+        var (code, output) = Run(tool, dir, new[] { dir, "21.1.0", "/quiet", Quiet });
         return (dir, code, output);
     }
 
@@ -104,6 +104,26 @@ public class InstallerTests
         Assert.True(code == 0, output);
         Assert.StartsWith("OK|", File.ReadAllText(Path.Combine(dir, "InstallDBResult.txt")));
         Assert.Equal("21.1.0", TestDb.Scalar("esmasterdb", "select Version from essystem.ES_SysInfo"));
+    }
+
+    [Fact]
+    public void AnInstallStoresEveryFileThatESUpgFileListsInESUpg()
+    {
+        string from = Path.GetDirectoryName(Tool("CreateDB")), product = Target();
+        foreach (string f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(product, Path.GetRelativePath(from, f))));
+            File.Copy(f, Path.Combine(product, Path.GetRelativePath(from, f)));
+        }
+        File.WriteAllText(Path.Combine(product, "a.txt"), "a");
+        File.WriteAllText(Path.Combine(product, "b.txt"), "b");
+        File.WriteAllText(Path.Combine(product, "ESUpgFile.txt"), "a.txt,0,0,1,a\nb.txt,0,0,1,b\n");
+
+        var (_, code, output) = Installed(Path.Combine(product, "CreateDB.dll"));
+        Directory.Delete(product, true);
+
+        Assert.True(code == 0, output);
+        Assert.Equal(2L, TestDb.Scalar("esmasterdb", "select count(*) from esupg.sysfile"));
     }
 
     [Fact]
