@@ -44,7 +44,11 @@ namespace ESCal3
                 // Shorter inputs are always treated as positive, even when they start with 1.
                 if (Operators.ConditionalCompareObjectEqual(LEN(args[0]), 10, false) && Conversions.ToDouble(Strings.Left(Conversions.ToString(args[0]), 1)) == 1.0)
                 {
-                    result = Operators.ConcatenateObject((object)"FFFFFF", result);
+                    result = Operators.ConcatenateObject((object)"FFFFFF", RIGHT(new object[]
+                    {
+                    result,
+                    4
+                    }));
                 }
                 if (n < 2)
                 {
@@ -252,7 +256,7 @@ namespace ESCal3
                     }
                     else
                     {
-                        result = "1+" + Conversions.ToString(objD2) + str;
+                        result = (Operators.ConditionalCompareObjectLess(objD2, 0, false) ? "1" : "1+") + Conversions.ToString(objD2) + str;
                     }
                 }
                 else if (Operators.ConditionalCompareObjectEqual(objD2, 0, false))
@@ -266,7 +270,7 @@ namespace ESCal3
                 }
                 else
                 {
-                    result = Conversions.ToString(objD1) + "+" + Conversions.ToString(objD2) + str;
+                    result = Conversions.ToString(objD1) + (Operators.ConditionalCompareObjectLess(objD2, 0, false) ? "" : "+") + Conversions.ToString(objD2) + str;
                 }
                 return result;
             }
@@ -362,7 +366,7 @@ namespace ESCal3
                             // Sign fill: the loop pads with 1s up to 9 characters, then one more 1
                             // makes 10. For example, "011" becomes "1111111011", which is -5 in 10
                             // bits.
-                            if (Operators.ConditionalCompareObjectLess(LEN(result), 9, false))
+                            if (Operators.ConditionalCompareObjectLessEqual(LEN(result), 9, false))
                             {
                                 int num3 = Conversions.ToInteger(Operators.SubtractObject(9, LEN(result)));
                                 for (int i = 1; i <= num3; i++)
@@ -642,10 +646,10 @@ namespace ESCal3
                         {
                             num4 -= 7;
                         }
-                        // A negative count means the date belongs to the last week of the previous
+                        // A count of zero or less means the date belongs to the last week of the previous
                         // year. The count is recomputed from the previous Jan 1, with the same
                         // rule applied to that year.
-                        if (num4 < 0)
+                        if (num4 <= 0)
                         {
                             num4 = Conversions.ToInteger(Operators.AddObject(Microsoft.VisualBasic.DateAndTime.DateDiff(DateInterval.Day, Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(objectValue)) - 1, 1, 1), Conversions.ToDate(NewLateBinding.LateGet(objectValue, null, "ToShortDateString", new object[0], null, null, null)), FirstDayOfWeek.Sunday, FirstWeekOfYear.Jan1) + 1L, Operators.ModObject(Operators.SubtractObject(Operators.AddObject(Operators.SubtractObject(WEEKDAY(Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(objectValue)) - 1, 1, 1)), 1), 7), num2), 7)));
                             if ((int)Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(objectValue)) - 1, 1, 1).DayOfWeek > 4 | (int)Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(objectValue)) - 1, 1, 1).DayOfWeek == 0)

@@ -20,4 +20,14 @@ public class FormulaTests
         Assert.Equal("small", c.Calculate("IF(SUM(1,2)>5,\"big\",\"small\")", 0, false));
         Assert.Equal("12", c.Calculate("SUM(1,2,3)*2", 0, false));
     }
+
+    [Fact]
+    public void NegativeConversionsAndComplexTextFollowSpreadsheetRules()
+    {
+        var c = new Calculator();
+        Assert.Equal("FFFFFFFFFF", c.Calculate("BIN2HEX(\"1111111111\")", 0, false));
+        Assert.Equal("1011010100", c.Calculate("DEC2BIN(-300)", 0, false));
+        Assert.Equal("3-4i", c.Calculate("COMPLEX(3,-4)", 0, false));
+        Assert.Equal("53", c.Calculate("WEEKNUM(\"2021-01-03\",21)", 0, false));
+    }
 }
