@@ -70,7 +70,7 @@ namespace ESCal3
                     }
                     else
                     {
-                        dbl1 = Conversions.ToDouble(INT(new object[] { Conversions.ToDecimal(dbl1) }));
+                        dbl1 = Conversions.ToDouble(INT(new object[] { Conversions.ToDecimal(dbl1 + 0.5d * Math.Pow(10, -Conversions.ToInteger(varDec))) }));
                         dbl1 = Conversions.ToDouble(Operators.SubtractObject(dbl1, Operators.ModObject(dbl1, Operators.ExponentObject(10, Operators.MultiplyObject(-1, varDec)))));
                         dbl1 = Conversions.ToDouble(Operators.MultiplyObject(intSgn, dbl1));
                         ROUND1 = dbl1;

@@ -30,4 +30,12 @@ public class FormulaTests
         Assert.Equal("3-4i", c.Calculate("COMPLEX(3,-4)", 0, false));
         Assert.Equal("53", c.Calculate("WEEKNUM(\"2021-01-03\",21)", 0, false));
     }
+
+    [Fact]
+    public void RoundWithNegativeDecimalsRoundsHalfAwayFromZero()
+    {
+        var c = new Calculator();
+        Assert.Equal("200", c.Calculate("ROUND(150,-2)", 0, false));
+        Assert.Equal("100", c.Calculate("ROUND(149,-2)", 0, false));
+    }
 }
