@@ -177,7 +177,8 @@ namespace ESCal3
                 }
                 else
                 {
-                    // n is the upper bound of args, which is one less than the argument count.
+                    // n is the upper bound of args. The calculator passes one empty slot after the
+                    // arguments, so n is the argument count: 2 for two dates, 3 with a basis.
                     int n = Information.UBound(args, 1);
                     // (-)日期a check
                     a = RuntimeHelpers.GetObjectValue(args[0]);
@@ -258,11 +259,11 @@ namespace ESCal3
                         }
                     }
                     // 有基準值,或基準值是0或沒給
-                    if ((n == 3) | (n > 3 & !Conversions.ToBoolean(args[2])))
+                    if ((n == 2) || (n > 2 && !Conversions.ToBoolean(Conversion.Fix(RuntimeHelpers.GetObjectValue(args[2])))))
                     {
                         // This is the DAYS360 path with method flag 0, divided by 360. It runs
-                        // when the upper bound is exactly 3, or above 3 with args[2] converting to
-                        // false (zero).
+                        // when no basis is given (upper bound 2), or when the truncated basis is
+                        // zero.
                         DAYS360_ary[0] = Conversions.ToString(RuntimeHelpers.GetObjectValue(a));
                         DAYS360_ary[1] = Conversions.ToString(RuntimeHelpers.GetObjectValue(b));
                         DAYS360_ary[2] = Conversions.ToString(0);

@@ -4,6 +4,14 @@ using Xunit;
 public class FormulaTests
 {
     [Fact]
+    public void YearFracWithoutBasisUsesThirty360()
+    {
+        var c = new Calculator();
+        Assert.Equal("0.5", c.Calculate("YEARFRAC(\"2024-01-01\",\"2024-07-01\")", 0, false));
+        Assert.Equal("0.5", c.Calculate("YEARFRAC(\"2024-01-01\",\"2024-07-01\",0)", 0, false));
+    }
+
+    [Fact]
     public void ArithmeticFollowsPrecedenceAndParentheses()
     {
         var f = new FormulaExp();
