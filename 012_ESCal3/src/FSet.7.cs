@@ -942,6 +942,7 @@ namespace ESCal3
                 bool flag = true;
                 flag = Microsoft.VisualBasic.CompilerServices.Conversions.ToBoolean(args[1]);
                 string text = "";
+                bool started = false;
                 unchecked
                 {
                     int num = args.Length - 2;
@@ -949,11 +950,12 @@ namespace ESCal3
                     {
                         if (flag == false || string.IsNullOrEmpty(Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[i])) == false)
                         {
-                            // The separator goes before every included item except args[2].
-                            if (i != 2)
+                            // The separator goes before every included item except the first one.
+                            if (started)
                             {
                                 text += a;
                             }
+                            started = true;
                             text =  Microsoft.VisualBasic.CompilerServices.Conversions.ToString(Microsoft.VisualBasic.CompilerServices.Operators.ConcatenateObject(text,args[i]));
                         }
                     }

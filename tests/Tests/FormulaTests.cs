@@ -46,4 +46,11 @@ public class FormulaTests
         Assert.Equal("200", c.Calculate("ROUND(150,-2)", 0, false));
         Assert.Equal("100", c.Calculate("ROUND(149,-2)", 0, false));
     }
+
+    [Fact]
+    public void TextJoinSkipsLeadingEmptyItemWithoutSeparator()
+    {
+        var c = new Calculator();
+        Assert.Equal("a,b", c.Calculate("TEXTJOIN(\",\",1,\"\",\"a\",\"b\")", 0, false));
+    }
 }
