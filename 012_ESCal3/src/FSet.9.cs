@@ -35,14 +35,14 @@ public partial class FSet
                 return "#NUM!";
             }
 
-            // The accepted range is the signed 40-bit span, -2^39 to 2^39-1, so a negative value
-            // always comes out as the ten-digit two's-complement form Hex produces.
+            // The accepted range is the signed 40-bit span, -2^39 to 2^39-1, and a negative value
+            // is given as its ten-digit two's-complement form.
             if (num < -549755813888L || num > 549755813887L)
             {
                 return "#NUM!";
             }
 
-            string Strings = Microsoft.VisualBasic.Conversion.Hex(num);
+            string Strings = Microsoft.VisualBasic.Conversion.Hex(num < 0L ? num + 1099511627776L : num);
             // A positive result wider than the requested width is an error, not a truncation. For
             // example, 255 gives "FF", so a width of 1 returns "#NUM!".
             if (num > 0L && flag && Strings.Length > num2)
@@ -94,7 +94,7 @@ public partial class FSet
                 return "#NUM!";
             }
 
-            string Strings = Microsoft.VisualBasic.Conversion.Oct(num);
+            string Strings = Microsoft.VisualBasic.Conversion.Oct(num < 0L ? num + 1073741824L : num);
             // Here the width check and the padding follow the same rules as DEC2HEX. For example,
             // 8 with width 3 gives "10", which is padded to "010".
             if (num > 0L && flag && Strings.Length > num2)
@@ -144,7 +144,7 @@ public partial class FSet
             string text = "";
             if (flag)
             {
-                text = "N";
+                text = "N" + num;
             }
 
             return X2.ToString(text);
@@ -240,19 +240,19 @@ public partial class FSet
             int Hour = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[0]);
             int Minute = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[1]);
             int Second = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[2]);
-            // Each of these checks rejects any value other than zero. This means every call with a
-            // nonzero hour, minute or second returns "#NUM!".
-            if (Hour < 0 || Hour > 0)
+            // Each of these checks rejects a value outside its clock range, so an hour above 23 or
+            // a minute or second above 59 returns "#NUM!".
+            if (Hour < 0 || Hour > 23)
             {
                 return "#NUM!";
             }
 
-            if (Minute < 0 || Minute > 0)
+            if (Minute < 0 || Minute > 59)
             {
                 return "#NUM!";
             }
 
-            if (Second < 0 || Second > 0)
+            if (Second < 0 || Second > 59)
             {
                 return "#NUM!";
             }
@@ -578,9 +578,9 @@ public partial class FSet
     {
         try
         {
-            // Convert.ToInt32 rounds half to even instead of flooring, so 2.5 gives 2 and -1.5
+            // The value is floored before Convert.ToInt32, so 2.7 gives 2 and -1.5
             // gives -2. Values outside the int range throw, and the catch returns 0.
-            return Convert.ToInt32(Microsoft.VisualBasic.CompilerServices.Conversions.ToDecimal(args[0]));
+            return Convert.ToInt32(Math.Floor(Microsoft.VisualBasic.CompilerServices.Conversions.ToDecimal(args[0])));
         }
         catch (Exception ex)
         {

@@ -53,4 +53,15 @@ public class FormulaTests
         var c = new Calculator();
         Assert.Equal("a,b", c.Calculate("TEXTJOIN(\",\",1,\"\",\"a\",\"b\")", 0, false));
     }
+
+    [Fact]
+    public void HexTimeIntAndFixedFollowTheSpreadsheetDefinitions()
+    {
+        var c = new Calculator();
+        Assert.Equal("FFFFFFFFFF", c.Calculate("DEC2HEX(-1)", 0, false));
+        Assert.Equal("7777777777", c.Calculate("DEC2OCT(-1)", 0, false));
+        Assert.Equal("12.346", c.Calculate("FIXED(12.3456,3,1)", 0, false));
+        Assert.Equal("0.6041666666666666", c.Calculate("TIME(14,30,0)", 0, false));
+        Assert.Equal("2", c.Calculate("INT(2.7)", 0, false));
+    }
 }
