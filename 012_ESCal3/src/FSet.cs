@@ -99,6 +99,8 @@ namespace ESCal3
                 // can give 33.999…, which rounds to 34.
                 int iPart = (int)Math.Round((dblmny - dblInt) * 100);
 
+                strDst = "";
+
                 if (dblInt != 0)
                 {
                     strDst = Conversions.ToString(dblInt);

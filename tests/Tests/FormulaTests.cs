@@ -64,4 +64,10 @@ public class FormulaTests
         Assert.Equal("0.6041666666666666", c.Calculate("TIME(14,30,0)", 0, false));
         Assert.Equal("2", c.Calculate("INT(2.7)", 0, false));
     }
+
+    [Fact]
+    public void MoneyInWordsUnderOneYuanHasNoDigits()
+    {
+        Assert.Equal("叁角整", new Calculator().Calculate("ESF_MNYTOCAP(0.3)", 0, false));
+    }
 }
