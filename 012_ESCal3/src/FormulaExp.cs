@@ -24,7 +24,7 @@ public class FormulaExp
     public List<string> getTokens(string exp)
     {
          var result = new List<string>();
-        var regex = new Regex(@"\d+(\.\d+)?");
+        var regex = new Regex(@"\.?\d+(\.\d+)?");
         int i = -1;
         while (i < exp.Length-1)
         {
@@ -85,7 +85,7 @@ public class FormulaExp
             if (match.Success)
             {
                 result.Add($"{match.Value}");
-                i += match.Value.Length-1;
+                i = match.Index + match.Value.Length-1;
             }
         }
         return result;
@@ -143,7 +143,7 @@ public class FormulaExp
                 var token = TokenQueue.Dequeue();
 
                 if (grp.Contains(token))
-                    token = Eval(RPNStack.Pop(), TokenQueue.Dequeue(), token).ToString();
+                    token = Eval(RPNStack.Count == 0 && token == "-" ? "0" : RPNStack.Pop(), TokenQueue.Dequeue(), token).ToString();
 
                 RPNStack.Push(token);
             }

@@ -70,4 +70,12 @@ public class FormulaTests
     {
         Assert.Equal("叁角整", new Calculator().Calculate("ESF_MNYTOCAP(0.3)", 0, false));
     }
+
+    [Fact]
+    public void LeadingMinusAndLeadingPointAreRead()
+    {
+        var f = new FormulaExp();
+        Assert.Equal("-2", f.Execute("-5+3"));
+        Assert.Equal("1.5", f.Execute("1+.5"));
+    }
 }
