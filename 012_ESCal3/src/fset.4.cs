@@ -130,10 +130,9 @@ namespace ESCal3
                 // This keeps the end day as it was before any adjustment below, because the
                 // February rules test the original value.
                 object objectValue = RuntimeHelpers.GetObjectValue(objArray2[2]);
-                // Day-of-month adjustments apply only here. With three arguments this branch
-                // always runs, whatever the third argument holds. With more arguments it runs when
-                // args[2] is false. With two arguments the raw day difference is used.
-                if ((num == 2) | ((num > 2) & !Conversions.ToBoolean(args[2])))
+                // The US day-of-month adjustments apply here. This branch runs with two
+                // arguments, or when args[2] is false.
+                if ((num == 1) || ((num >= 2) && !Conversions.ToBoolean(args[2])))
                 {
                     // A start day of 31 counts as 30 unless the end day is also 31, which the
                     // else-if below handles.
@@ -202,7 +201,7 @@ namespace ESCal3
                         }
                     }
                 }
-                else if ((num > 2) & !Conversions.ToBoolean(args[2]))
+                else if ((num >= 2) && Conversions.ToBoolean(args[2]))
                 {
                     if (Operators.ConditionalCompareObjectEqual(arrayValue[2], 0x1f, false))
                     {
@@ -299,12 +298,11 @@ namespace ESCal3
                 }
                 // These are the 30-day months.
                 string text = "4,6,9,11";
-                // Only a start day of 31 is clamped here. Another day the target month lacks makes
-                // ToDate throw, so 0 is returned.
-                if (Operators.ConditionalCompareObjectEqual(arrayValue[2], 0x1f, false))
+                // A start day past 28 is clamped here to the last day of the target month.
+                if (Operators.ConditionalCompareObjectGreater(arrayValue[2], 0x1c, false))
                 {
                     // Wrapping both sides in commas stops "1" from matching inside "11".
-                    if (Strings.InStr("," + text + ",", "," + Conversions.ToString(objArray2[1]) + ",", CompareMethod.Binary) != 0)
+                    if (Operators.ConditionalCompareObjectEqual(arrayValue[2], 0x1f, false) && (Strings.InStr("," + text + ",", "," + Conversions.ToString(objArray2[1]) + ",", CompareMethod.Binary) != 0))
                     {
                         objArray2[2] = 30;
                     }

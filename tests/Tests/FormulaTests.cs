@@ -1,4 +1,6 @@
+using System;
 using ESCal3;
+using Microsoft.VisualBasic.CompilerServices;
 using Xunit;
 
 public class FormulaTests
@@ -77,5 +79,13 @@ public class FormulaTests
         var f = new FormulaExp();
         Assert.Equal("-2", f.Execute("-5+3"));
         Assert.Equal("1.5", f.Execute("1+.5"));
+    }
+
+    [Fact]
+    public void Days360EuropeanAndEdateIntoShortFebruary()
+    {
+        var c = new Calculator();
+        Assert.Equal("75", c.Calculate("DAYS360(\"2021-01-15\",\"2021-03-31\",1)", 0, false));
+        Assert.Equal(Conversions.ToString(new DateTime(2021, 2, 28)), c.Calculate("EDATE(\"2021-01-30\",1)", 0, false));
     }
 }
