@@ -116,11 +116,11 @@ internal sealed class modGen
                 num *= 10;
             }
 
-            // The value is scaled by 10^x, 0.5 is added, and then Math.Round is applied, which
-            // moves exact values up by one unit. For example, 1.2 with x=0 gives Round(1.7), which
-            // is 2. The sign is removed first and restored afterwards, so rounding is symmetric
+            // The value is scaled by 10^x, 0.5 is added, and then Math.Floor is applied, so halves
+            // round up. For example, 1.2 with x=0 gives Floor(1.7), which
+            // is 1. The sign is removed first and restored afterwards, so rounding is symmetric
             // about zero. If x is large, the int scale overflows inside checked.
-            v = Math.Round(v * (double)num + 0.5, 0) / (double)num;
+            v = Math.Floor(v * (double)num + 0.5) / (double)num;
             if (flag)
             {
                 v = -1.0 * v;

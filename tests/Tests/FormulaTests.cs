@@ -88,4 +88,10 @@ public class FormulaTests
         Assert.Equal("75", c.Calculate("DAYS360(\"2021-01-15\",\"2021-03-31\",1)", 0, false));
         Assert.Equal(Conversions.ToString(new DateTime(2021, 2, 28)), c.Calculate("EDATE(\"2021-01-30\",1)", 0, false));
     }
+
+    [Fact]
+    public void RoundDownGivesTheExactLowerValue()
+    {
+        Assert.Equal("0.2", new Calculator().Calculate("ROUNDDOWN(0.21,1)", 0, false));
+    }
 }
