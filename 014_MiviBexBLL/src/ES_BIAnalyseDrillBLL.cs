@@ -169,9 +169,10 @@ namespace MiviBex.BLL
                         else if (rtts.HasGrp == 0 && newAnalyseDrill != null)
                         {
                             // When grouping is turned off, the drill is deleted in the database
-                            // but is still in ruleAnalyses, so it still goes into the rebuilt
+                            // and taken out of ruleAnalyses, so it stays out of the rebuilt
                             // list.
                             ES_BIAnalyseDrillBLL.Delete(newAnalyseDrill.DrillId);
+                            ruleAnalyses.Remove(newAnalyseDrill);
                         }
                     }
                 }
@@ -192,13 +193,13 @@ namespace MiviBex.BLL
                 foreach (var o in AnalyseDrillSet)
                 {
                     // A type 4 drill whose StdId is no longer among the reports of any drill
-                    // object is deleted; the check runs again for every object, and the drill
-                    // still stays in AnalyseDrillSet.
+                    // object is deleted, and the drill is then taken out of AnalyseDrillSet.
                     if (!stdIds.Contains(o.StdId))
                     {
                         Delete(o.DrillId);
                     }
                 }
+                AnalyseDrillSet.RemoveAll(o => !stdIds.Contains(o.StdId));
                 foreach (var std in tmpi_feStds)
                 {
                     // A report gets a new drill only if neither its StdId nor its name is already
