@@ -156,7 +156,7 @@ namespace MiviBex.BLL
             // Only an axis 1 date dimension (BaseType 3) with a date grouping gets a grouping
             // suffix, and only when it has no Rename. For example, "Order Date" grouped by week
             // gets the week name added to it.
-            if (fld.Axis == 1 && fld.BITableField.DataField != null && fld.BITableField.DataField.BaseType == 3)//维度
+            if (fld.Axis == 1 && fld.BITableField != null && fld.BITableField.DataField != null && fld.BITableField.DataField.BaseType == 3)//维度
             {
                 if (fld.DateGroupType > 0)
                 {
@@ -173,7 +173,7 @@ namespace MiviBex.BLL
         public static string GetFinalFldName2(string fldName, ES_BIAnalyseFldModel fld)
         {
             // Same rule as GetFinalFldName, except every axis other than 3 counts as a dimension.
-            if (fld.Axis != 3 && fld.BITableField.DataField != null && fld.BITableField.DataField.BaseType == 3)//维度
+            if (fld.Axis != 3 && fld.BITableField != null && fld.BITableField.DataField != null && fld.BITableField.DataField.BaseType == 3)//维度
             {
                 if (fld.DateGroupType > 0)
                 {
