@@ -10,7 +10,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
+using System.Web;
 using System.Text.RegularExpressions;
 
 namespace MiviBex.BLL
@@ -220,7 +222,7 @@ namespace MiviBex.BLL
                             modelBI.Table = ES_BITableBLL.GetList().FirstOrDefault(o => o.TableId == modelBI.TableId);
                             if (modelBI.Table != null)
                             {
-                                modelBI.AnalyseFldList = ES_BIAnalyseFldBLL.GetList(new ES_BIAnalyseFldModel { CId = model.CId, Status = 1 }, modelBI.Table.FieldList).OrderBy(o => o.OrderNum).ToList();
+                                modelBI.AnalyseFldList = ES_BIAnalyseFldBLL.GetList(new ES_BIAnalyseFldModel { CId = modelBI.CId, Status = 1 }, modelBI.Table.FieldList).OrderBy(o => o.OrderNum).ToList();
                             }
                         }
                     }
@@ -751,14 +753,17 @@ namespace MiviBex.BLL
                 if (curDrill != null)
                 {
                     ES_BIAnalyseUserDrillDataModel curData = component.UserDrillData.FirstOrDefault(t => t.DrillId == curDrill.DrillId);
-                    dftField =
-                        new ES_BIAnalyseFldModel
-                        {
-                            AFId = 0,
-                            BITableField = curDrill.DrillFldList[0],
-                            DateGroupType = component.AnalyseFldList.Where(t => t.DrillId == curDrill.DrillId).Select(t => t.DateGroupType).FirstOrDefault()
-                        };
-                    drillDateVal = curData.DrillParams[0].TFValue;
+                    if (curData != null)
+                    {
+                        dftField =
+                            new ES_BIAnalyseFldModel
+                            {
+                                AFId = 0,
+                                BITableField = curDrill.DrillFldList[0],
+                                DateGroupType = component.AnalyseFldList.Where(t => t.DrillId == curDrill.DrillId).Select(t => t.DateGroupType).FirstOrDefault()
+                            };
+                        drillDateVal = curData.DrillParams[0].TFValue;
+                    }
                 }
             }
 
@@ -1075,7 +1080,7 @@ namespace MiviBex.BLL
                                             if (dftField.DateGroupType == (int)RAZOR_DateGroupType.MINUTE) { rpDate = "to_char(dateadd(minute, 1, d." + fldType + "), 'yyyy-MM-dd HH24:mi')"; }
                                             else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.HOUR) { rpDate = "to_char(dateadd(hour, 1, d." + fldType + "), 'yyyy-MM-dd HH24')"; }
                                             else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.YEAR) { rpDate = "to_char(dateadd(year, 1, d." + fldType + "), 'yyyy')"; }
-                                            else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.QUARTER) { rpDate = "(to_char( d." + fldType + ", 'yyyy') + '-' + to_char(to_char(d." + fldType + ", 'q')+1))"; }
+                                            else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.QUARTER) { rpDate = "(to_char(dateadd(quarter, 1, d." + fldType + "), 'yyyy') + '-' + to_char(dateadd(quarter, 1, d." + fldType + "), 'q'))"; }
                                             else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.MONTH) { rpDate = "to_char(dateadd(month, 1, d." + fldType + "), 'yyyy-MM')"; }
                                             else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.DAY) { rpDate = "to_char(dateadd(day, 1, d." + fldType + "), 'yyyy-MM-dd')"; }
                                         }
@@ -1084,7 +1089,7 @@ namespace MiviBex.BLL
                                             if (dftField.DateGroupType == (int)RAZOR_DateGroupType.MINUTE) { rpDate = "to_char(d." + fldType + " + '1 minute'::INTERVAL, 'yyyy-MM-dd HH24:mi')"; }
                                             else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.HOUR) { rpDate = "to_char(d." + fldType + " + '1 hour'::INTERVAL, 'yyyy-MM-dd HH24')"; }
                                             else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.YEAR) { rpDate = "to_char(d." + fldType + " + '1 year'::INTERVAL, 'yyyy')"; }
-                                            else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.QUARTER) { rpDate = "(fCONCAT(to_char( d." + fldType + ", 'yyyy'), '-', to_char(to_char(d." + fldType + ", 'q')+1)))"; }
+                                            else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.QUARTER) { rpDate = "(fCONCAT(to_char(d." + fldType + " + '3 month'::INTERVAL, 'yyyy'), '-', to_char(d." + fldType + " + '3 month'::INTERVAL, 'q')))"; }
                                             else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.MONTH) { rpDate = "to_char(d." + fldType + " + '1 month'::INTERVAL, 'yyyy-MM')"; }
                                             else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.DAY) { rpDate = "to_char(d." + fldType + " + '1 day'::INTERVAL, 'yyyy-MM-dd')"; }
                                         }
@@ -1093,7 +1098,7 @@ namespace MiviBex.BLL
                                             if (dftField.DateGroupType == (int)RAZOR_DateGroupType.MINUTE) { rpDate = "to_char(d." + fldType + " + '1 minute'::INTERVAL, 'yyyy-MM-dd HH24:mi')"; }
                                             else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.HOUR) { rpDate = "to_char(d." + fldType + " + '1 hour'::INTERVAL, 'yyyy-MM-dd HH24')"; }
                                             else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.YEAR) { rpDate = "to_char(d." + fldType + " + '1 year'::INTERVAL, 'yyyy')"; }
-                                            else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.QUARTER) { rpDate = "(CONCAT(to_char( d." + fldType + ", 'yyyy'), '-', to_char(to_char(d." + fldType + ", 'q')+1)))"; }
+                                            else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.QUARTER) { rpDate = "(CONCAT(to_char(d." + fldType + " + '3 month'::INTERVAL, 'yyyy'), '-', to_char(d." + fldType + " + '3 month'::INTERVAL, 'q')))"; }
                                             else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.MONTH) { rpDate = "to_char(d." + fldType + " + '1 month'::INTERVAL, 'yyyy-MM')"; }
                                             else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.DAY) { rpDate = "to_char(d." + fldType + " + '1 day'::INTERVAL, 'yyyy-MM-dd')"; }
                                         }
@@ -1102,7 +1107,7 @@ namespace MiviBex.BLL
                                             if (dftField.DateGroupType == (int)RAZOR_DateGroupType.MINUTE) { rpDate = "convert(varchar(16), dateadd(minute, 1, d." + fldType + "), 20)"; }
                                             else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.HOUR) { rpDate = "convert(varchar(13), dateadd(hour, 1, d." + fldType + "), 20)"; }
                                             else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.YEAR) { rpDate = "convert(varchar(4), dateadd(year, 1, d." + fldType + "), 20)"; }
-                                            else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.QUARTER) { rpDate = "(Convert(varchar(4),YEAR( d." + fldType + ")) + '-' + Convert(varchar(1), (DATEPART(Q, d." + fldType + ") + 1)))"; }
+                                            else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.QUARTER) { rpDate = "(Convert(varchar(4),YEAR(dateadd(quarter, 1, d." + fldType + "))) + '-' + Convert(varchar(1), DATEPART(Q, dateadd(quarter, 1, d." + fldType + "))))"; }
                                             else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.MONTH) { rpDate = "convert(varchar(7), dateadd(month, 1, d." + fldType + "), 20)"; }
                                             else if (dftField.DateGroupType == (int)RAZOR_DateGroupType.DAY) { rpDate = "convert(varchar(10), dateadd(day, 1, d." + fldType + "), 20)"; }
                                         }
@@ -1166,11 +1171,11 @@ namespace MiviBex.BLL
 
                                 if (DBFactory.DBMSType == DBMSTypes.PostgreSQL15)
                                 {
-                                    scalCalSql = "CAST((COALESCE(t." + scalCalName + " + 0.0, 0))/(SELECT case when SUM(" + scalCalName + ")=0 then 1 else SUM(" + scalCalName + ") end FROM ({0}) as dt limit 1 ";
+                                    scalCalSql = "CAST((COALESCE(t." + scalCalName + " + 0.0, 0))/(SELECT case when SUM(" + scalCalName + ")=0 then 1 else SUM(" + scalCalName + ") end FROM ({0}) as dt ";
                                 }
                                 else if (DBFactory.DBMSType == DBMSTypes.PostgreSQL)
                                 {
-                                    scalCalSql = "CAST((COALESCE(t." + scalCalName + " + 0.0, 0))/(SELECT TOP 1 case when SUM(" + scalCalName + ")=0 then 1 else SUM(" + scalCalName + ") end FROM ({0}) as dt ";
+                                    scalCalSql = "CAST((COALESCE(t." + scalCalName + " + 0.0, 0))/(SELECT case when SUM(" + scalCalName + ")=0 then 1 else SUM(" + scalCalName + ") end FROM ({0}) as dt ";
                                 }
                                 else
                                 {
@@ -1194,6 +1199,10 @@ namespace MiviBex.BLL
                                     scalCalSql = scalCalSql + "where " + groupSumClause + " 1=1 ";
                                 }
 
+                                if (DBFactory.DBMSType == DBMSTypes.PostgreSQL15 || DBFactory.DBMSType == DBMSTypes.PostgreSQL)
+                                {
+                                    scalCalSql = scalCalSql + " limit 1 ";
+                                }
                                 scalCalSql = scalCalSql + " ) as decimal(10,2))  AS " + scalCalField;
 
                                 dbFastCalSql.Add(analyseFld.AFId, scalCalSql);
@@ -1688,7 +1697,7 @@ namespace MiviBex.BLL
                                         }
                                         else if (param.TFName.Contains("(" + LangHelper.GetString("R65417", "") + ")"))
                                         {
-                                            if (DBFactory.DBMSType != DBMSTypes.PostgreSQL)
+                                            if (DBFactory.DBMSType != DBMSTypes.SQLServer)
                                             {
                                                 curFldName = "to_char(" + dtField.BITableField.DataField.FldName.AddSquareBrackets() + ", 'yyyy') ";
                                             }
@@ -2031,7 +2040,7 @@ namespace MiviBex.BLL
                                 }
                                 else if (param.TFName.Contains("(" + LangHelper.GetString("R65417", "") + ")"))
                                 {
-                                    if (DBFactory.DBMSType != DBMSTypes.PostgreSQL)
+                                    if (DBFactory.DBMSType != DBMSTypes.SQLServer)
                                     {
                                         curFldName = "to_char(" + srcField.DataField.FldName.AddSquareBrackets() + ", 'yyyy') ";
                                     }
@@ -2212,9 +2221,9 @@ namespace MiviBex.BLL
                     {
                         events[fld.Axis].Add(curCellVal);
 
-                        string postLinkage = "postLinkageData" + component.CId.ToString() + "(" + component.CId.ToString() + ",'" + string.Join("$$$", events[fld.Axis]) + "', " + (fld.Axis == (int)RAZOR_Axis.BEHAVE ? 0 : behaveCount).ToString() + ");";
+                        string postLinkage = "postLinkageData" + component.CId.ToString() + "(" + component.CId.ToString() + ",'" + HttpUtility.JavaScriptStringEncode(string.Join("$$$", events[fld.Axis])) + "', " + (fld.Axis == (int)RAZOR_Axis.BEHAVE ? 0 : behaveCount).ToString() + ");";
                         string evnetTip = fldName + ":" + table.Rows[rIndex][cIndex]?.ToString() + "> " + LangHelper.GetString("R65449", "");
-                        curCellVal = "<span data=\"" + string.Join("$$$", events[fld.Axis]) + "\" onclick=\"" + postLinkage + "\" title=\"" + evnetTip + "\" " + postDrillStyle + " >" + ES_BIAnalyseFldBLL.NumberFMT(curCellVal, fld) + "</span>";
+                        curCellVal = "<span data=\"" + WebUtility.HtmlEncode(string.Join("$$$", events[fld.Axis])) + "\" onclick=\"" + WebUtility.HtmlEncode(postLinkage) + "\" title=\"" + WebUtility.HtmlEncode(evnetTip) + "\" " + postDrillStyle + " >" + ES_BIAnalyseFldBLL.NumberFMT(curCellVal, fld) + "</span>";
 
                         if (fld.BITableField.DataField != null && fld.BITableField.DataField.BaseType == (int)RAZOR_JsonBaseType.DateTime && fld.DateGroupType > 0)
                         {
@@ -2224,9 +2233,9 @@ namespace MiviBex.BLL
 
                     if (fld.DrillId > 0)
                     {
-                        string postDrill = "postDrillData" + component.CId.ToString() + "(" + component.CId.ToString() + ",'" + string.Join("$$$", events[fld.Axis]) + "'," + (fld.Axis == (int)RAZOR_Axis.BEHAVE ? 0 : behaveCount).ToString() + "," + fld.DrillId.ToString() + ", " + drillLevel.ToString() + ");";
+                        string postDrill = "postDrillData" + component.CId.ToString() + "(" + component.CId.ToString() + ",'" + HttpUtility.JavaScriptStringEncode(string.Join("$$$", events[fld.Axis])) + "'," + (fld.Axis == (int)RAZOR_Axis.BEHAVE ? 0 : behaveCount).ToString() + "," + fld.DrillId.ToString() + ", " + drillLevel.ToString() + ");";
                         string drillTip = fldName + ":" + table.Rows[rIndex][cIndex]?.ToString() + "> " + LangHelper.GetString("R65445", "");
-                        curCellVal = curCellVal + " <i class=\"sui-icon icon-pc-bottom pull-right\" onclick=\"" + postDrill + "\" title=\"" + drillTip + "\" " + postDrillStyle + " ></span>";
+                        curCellVal = curCellVal + " <i class=\"sui-icon icon-pc-bottom pull-right\" onclick=\"" + WebUtility.HtmlEncode(postDrill) + "\" title=\"" + WebUtility.HtmlEncode(drillTip) + "\" " + postDrillStyle + " ></span>";
                     }
 
                     if (fld.Axis == (int)RAZOR_Axis.CFLD)

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using MiviBex.Common;
 using Newtonsoft.Json.Linq;
@@ -51,6 +52,18 @@ public class BiApiTests
         Assert.Contains("north", chart);
         Assert.Contains("15", chart);
         Assert.Contains("20", chart);
+    }
+
+    [Fact]
+    public async Task ABoardsDesignListsEachComponentWithItsOwnFields()
+    {
+        var (c, orders) = await Orders();
+        var b = await BiApp.Post(c, "/api/Analysis/AutoCreateBoard", ("tableId", orders.ToString()), ("BoardName", "own fields"),
+            ("selFld", $"[{{\"fld\":{FieldId(orders, "region")},\"fldname\":\"region\",\"fldtype\":1,\"sum\":0}}]"));
+        string page = await c.GetStringAsync("/Analysis/Design?objId=" + (int)b["data"]["objId"]);
+        var list = JArray.Parse(Regex.Match(page, "data-key=\"ComponentList\">(.*?)</script>", RegexOptions.Singleline).Groups[1].Value);
+        Assert.Equal(2, list.Count(o => o["AnalyseFldList"]?.HasValues == true));
+        Assert.All(list, o => Assert.All(o["AnalyseFldList"] ?? new JArray(), f => Assert.Equal((int)o["CId"], (int)f["CId"])));
     }
 
     [Fact]
