@@ -51,7 +51,7 @@ namespace MiviBex.BLL
                 if (role != null)
                 {
                     ES_AclBLL.Add(new ES_AclModel {
-                        ObjId = row,
+                        ObjId = sysId,
                         AuthBy = 1,
                         UserId = model.CreateUserId,
                         RoleId = role.RoleId,
