@@ -590,6 +590,7 @@ namespace MiviBex.BLL
                         }
                         int newTableId = Add(model);
                         int orderNum = 1;
+                        if (std != null)
                         foreach (var fld in ES_DataFieldBLL.GetFieldList(std.StdId))
                         {
                             ES_BITableFieldBLL.Add(new ES_BITableFieldModel()
@@ -855,6 +856,7 @@ namespace MiviBex.BLL
                         }
                         Update(biTable);
                         int orderNum = 1;
+                        if (std != null)
                         foreach (var fld in ES_DataFieldBLL.GetFieldList(std.StdId))
                         {
                             ES_BITableFieldModel oldFld = biTable.FieldList.FirstOrDefault(o => o.DataField != null && o.DataField.FldId == fld.FldId);
