@@ -150,9 +150,10 @@ namespace MiviBex.BLL
             ES_BITableLogicModel logic = new ES_BITableLogicModel();
             if (desTable != null)
             {
-                // Get only loads FldList when a stored link exists. When none exists this is null,
-                // and the FldList calls below depend on Get returning a model.
-                logic = Get(new ES_BITableLogicModel { TableId = srcTable.TableId, SrcTableId = srcTable.TableId, DesTableId = desTable.TableId });
+                // Get only loads FldList when a stored link exists. When none exists an unsaved
+                // model with the default empty FldList is used instead.
+                logic = Get(new ES_BITableLogicModel { TableId = srcTable.TableId, SrcTableId = srcTable.TableId, DesTableId = desTable.TableId })
+                    ?? new ES_BITableLogicModel { TableId = srcTable.TableId, SrcTableId = srcTable.TableId, DesTableId = desTable.TableId };
                 var tableList = ES_BITableBLL.GetList();
                 // Only BuiltIn values 1 and 3 look for joins. For any other value the stored link
                 // is returned as loaded.
