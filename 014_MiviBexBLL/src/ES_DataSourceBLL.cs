@@ -124,6 +124,7 @@ public class ES_DataSourceBLL
             var ds = repo.GetOne(model.DsId);
             ds.SqlHomeInst = model.SubType == 1;
             ds.DsType = (CESEnum_DsType)model.DsType;
+            ds.DbmsType = (CLDBCommon.DBMSTypes)model.DbmsType;
             ds.DataSrc = model.DataSrc;
             ds.Port = model.Port;
             ds.UId = model.UId;

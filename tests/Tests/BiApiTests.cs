@@ -80,6 +80,16 @@ public class BiApiTests
     }
 
     [Fact]
+    public async Task ADataSourceKeepsTheTypeItIsChangedTo()
+    {
+        var c = await _app.LoggedIn();
+        string ds(int id, int type) => $"{{\"DsId\":{id},\"DsName\":\"sales db\",\"DbmsType\":{type},\"SubType\":1,\"DataSrc\":\"127.0.0.1\",\"Db\":\"sales\",\"UId\":\"u\",\"State\":1}}";
+        int id = (int)(await BiApp.Post(c, "/api/Manage/DSource", ("dsId", "0"), ("dataSource", ds(0, 1))))["data"]["dsId"];
+        await BiApp.Post(c, "/api/Manage/DSource", ("dsId", id.ToString()), ("dataSource", ds(id, 2)));
+        Assert.Equal(2, TestDb.Scalar("esmasterdb", $"select dbmstype from esapp1.es_datasource where dsid = {id}"));
+    }
+
+    [Fact]
     public async Task AFolderAndAThemeAreMadeAndListed()
     {
         var c = await _app.LoggedIn();
