@@ -44,10 +44,14 @@ namespace MiviBex.BLL
                     {
                         session = temp;
                         // An expired copy is still assigned to session so that the expiry check
-                        // below logs it off and clears the slot.
+                        // below logs it off; its file is removed, so it is not read again.
                         if (temp.AuthTokenExpire > DateTime.Now)
                         {
                             HttpContext.Current.Session.Set("LoginSession", temp);
+                        }
+                        else
+                        {
+                            FileHelper.DeleteFile(tempPath);
                         }
                     }
                     else
@@ -62,7 +66,7 @@ namespace MiviBex.BLL
             // session and yields null.
             if (null != session && session.AuthTokenExpire <= DateTime.Now)
             {
-                LogOff();
+                LogOff(session);
                 session = null;
             }
             return session;
@@ -176,7 +180,7 @@ namespace MiviBex.BLL
                 return (ErrCode)100;
             }
             ES_UserModel objUser = ES_UserBLL.GetUserById(session.UserId);
-            if (null == objUser)
+            if (null == objUser || null == kbAcls)
             { return (ErrCode)108; }
             // Role grants are AuthBy 0; RoleId 1 admits everyone.
             foreach (ES_AclModel objAcl in kbAcls.Where(o => o.AuthBy == 0))

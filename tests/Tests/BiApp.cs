@@ -134,7 +134,7 @@ public class BiApp : WebApplicationFactory<MiviBex.Web.Controllers.Api.SetupCont
     /// <summary>A browser whose session holds what a passed login leaves for it (the Admin of ESApp1, kept
     /// encrypted in UpFiles/Temp/user_[session id]): the login itself stops at the licence stand-in, so the
     /// test writes it behind the check.</summary>
-    public async Task<HttpClient> LoggedIn()
+    public async Task<HttpClient> LoggedIn(int hours = 2)
     {
         var c = Browser();
         await c.GetAsync("/Account/Login");
@@ -143,7 +143,7 @@ public class BiApp : WebApplicationFactory<MiviBex.Web.Controllers.Api.SetupCont
         var user = new ES_SesLogModel
         {
             SesId = "S1", AppId = 1, AppName = "ESApp1", UserId = 1, UserLogin = "Admin", UserName = "Admin",
-            AuthToken = "t1", AuthTokenExpire = DateTime.Now.AddHours(2),
+            AuthToken = "t1", AuthTokenExpire = DateTime.Now.AddHours(hours),
             Conn = new CLDBCommon.CESTypeConnState { server = "127.0.0.1", port = 7777, db = "ESApp1", dbmsType = CLDBCommon.DBMSTypes.OpenGauss,
                 assigned = 1, isWeb = true, loginInfo = { sesId = "S1", appId = 1, userId = 1, userLogin = "Admin", userName = "Admin", loginOk = true } },
         };

@@ -38,6 +38,17 @@ public class BiSetupTests
     }
 
     [Fact]
+    public async Task AnExpiredLoginIsEndedOnTheServerOnce()
+    {
+        var c = await _app.LoggedIn(-1);
+        string ends = "select count(*) from essystem.ES_LoginStats where AppId = 0";
+        long before = (long)TestDb.Scalar("esmasterdb", ends);
+        for (int i = 0; i < 2; i++)
+            Assert.Contains("Help/Msg?code=", await (await c.GetAsync("/Manage/Index?view=about")).Content.ReadAsStringAsync());
+        Assert.Equal(before + 1, (long)TestDb.Scalar("esmasterdb", ends));
+    }
+
+    [Fact]
     public async Task LoginIsRefusedBehindTheApplicationServerAndLicenceChecks()
     {
         var r = await BiApp.Post(_app.Browser(), "/api/Account/Login", ("db", "ESApp1"), ("loginName", "Admin"), ("pwd", "x"));
