@@ -95,7 +95,7 @@ namespace GaldeNix
         /// </summary>
         public bool DownloadFolder(String ip, Int32 port, String winUser, String winUserPwd, String remoteFolder, String localFolder, bool asynchronous, Int32 finishedFileCount, ref Int32 index)
         {
-            return (0 == downLoadFolder(ip, port, winUser, winUserPwd, remoteFolder, localFolder, ref index));
+            return (0 == downLoadFolder(ip, port, winUser, winUserPwd, remoteFolder, localFolder, ref index, asynchronous, finishedFileCount));
         }
 
         /// <summary>
