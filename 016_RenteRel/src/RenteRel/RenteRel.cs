@@ -247,7 +247,17 @@ namespace RenteRel
                 m_oSp.DiscardOutBuffer();
                 // Output and input are cleared first so the reply read belongs only to this
                 // command.
-                m_oSp.Write(ATCmd + data + chrs);
+                if (data is byte[])
+                {
+                    byte[] raw = (byte[])data;
+                    m_oSp.Write(ATCmd);
+                    m_oSp.Write(raw, 0, raw.Length);
+                    m_oSp.Write(chrs);
+                }
+                else
+                {
+                    m_oSp.Write(ATCmd + data + chrs);
+                }
                 string recTxt = "";
                 TimeSpan ts;
 
@@ -267,8 +277,8 @@ namespace RenteRel
 
                     if (m_oSp.IsOpen)
                     {
-                        // For CDMA reads, each chunk replaces the text read so far instead of
-                        // being added to it.
+                        // For CDMA reads, a short pause lets more of the reply arrive before
+                        // each chunk is added to the text read so far.
                         if (ModemType == CESEnum_ModemType.isCDMA && ATCmd.ToUpper().StartsWith("AT+CMGR="))
                         {
                             Thread.Sleep(50);
@@ -278,7 +288,7 @@ namespace RenteRel
                         {
                             if (ModemType == CESEnum_ModemType.isCDMA && ATCmd.ToUpper().StartsWith("AT+CMGR="))
                             {
-                                recTxt = StrConv(ref bytes);
+                                recTxt += StrConv(ref bytes);
                             }
                             else
                             {
@@ -692,7 +702,7 @@ namespace RenteRel
 
                     string Doby = modSms.GetDAcode(strTmp);
                     // Only the last 11 digits of the sender go into the XML.
-                    node2.SetAttribute("num", Doby.Substring(Doby.Length - 11));
+                    node2.SetAttribute("num", Doby.Length > 11 ? Doby.Substring(Doby.Length - 11) : Doby);
 
                     node2.SetAttribute("time", modSms.GetSCTS(strTmp));
 
@@ -711,8 +721,8 @@ namespace RenteRel
 
                     string cnDCS2 = cnDCS.Substring(0, 2);
 
-                    // For types 06 and 02 no text is decoded, so cnMsg keeps the last message's
-                    // text.
+                    // For types 06 and 02 no text is decoded, so cnMsg stays empty.
+                    cnMsg = "";
                     if (!byType.Equals("06") && !byType.Equals("02"))
                     {
                         strTmp = strTmp.Substring(bySCA_Len + 8);
@@ -740,11 +750,11 @@ namespace RenteRel
                     node2.InnerText = cnMsg;
 
                     // Deletion happens only after the message is in the XML; a failed delete stops
-                    // the loop and drops all results.
+                    // the loop and returns the results collected so far.
                     if (!SendAtCmd(ref strTmp, ref bytes, "AT+CMGD=" + (i + 1).ToString(), "", cstCr))
                     {
                         SetErr(11);
-                        return false;
+                        break;
                     }
                 }
             }
@@ -798,10 +808,11 @@ namespace RenteRel
                     if (start >= 0)
                     {
                         strTmp = strTmp.Substring(start + 6);
+                        start = strTmp.IndexOf("\r\n");
 
                         if (start >= 0)
                         {
-                            // The header length equals the offset of "+CMGR:" in the reply.
+                            // The header runs up to the first line break after "+CMGR:".
                             string strHead = strTmp.Substring(0, start);
                             string strMsg = strTmp.Substring(start + 2);
 
@@ -842,7 +853,7 @@ namespace RenteRel
                                     if (!SendAtCmd(ref strTmp, ref bytes, "AT+CMGD=" + (i + 1).ToString(), "", cstCr))
                                     {
                                         SetErr(11);
-                                        return false;
+                                        break;
                                     }
 
                                 }
