@@ -256,7 +256,14 @@ public class Sms : RenteRel.Base
         // Old unread bytes are discarded first so a reply left over from an earlier command cannot
         // satisfy this command's end check.
         m_oSp.DiscardInBuffer();
-        m_oSp.Write(ATCmd + data + chrs);
+        if (data is byte[] dataBytes)
+        {
+            m_oSp.Write(ATCmd);
+            m_oSp.Write(dataBytes, 0, dataBytes.Length);
+            m_oSp.Write(chrs);
+        }
+        else
+            m_oSp.Write(ATCmd + data + chrs);
 
         string sMsg = "";
         TimeSpan ts;
@@ -282,11 +289,11 @@ public class Sms : RenteRel.Base
 
                 if (m_oSp.BytesToRead > 0)
                 {
-                    // For CDMA reads each chunk replaces the text rather than adding to it, so
-                    // only the last chunk read is kept and checked for the end marker.
+                    // For CDMA reads each chunk is added to the text as well, so the whole reply
+                    // is kept and checked for the end marker.
                     if (ModemType == CESEnum_ModemType.isCDMA && ATCmd.ToUpper().StartsWith("AT+CMGR="))
                     {
-                        sMsg = StrConv(ref bytes);
+                        sMsg += StrConv(ref bytes);
                     }
                     else
                     {
@@ -629,9 +636,9 @@ public class Sms : RenteRel.Base
                 oItem.SetAttribute("num", Strings.Right(MobileNo, 11));
                 oItem.SetAttribute("time", modSms.GetSCTS(backMsg));
                 // Characters 18 to 19 are kept as the encoding marker. When it is "06" or "02" no
-                // text is decoded, and msgText keeps the previous message's text, which is empty
-                // on the first one.
+                // text is decoded, and msgText stays empty.
                 string sMsgEncode = backMsg.Substring(18, 2);
+                msgText = "";
                 backMsg = backMsg.Substring(20);
                 int iPhoneNumLen = Convert.ToInt32(Conversion.Val("&H" + backMsg.Substring(0, 2)));
                 // Phone digits come as nibble pairs, so an odd digit count is rounded up to the
@@ -657,9 +664,10 @@ public class Sms : RenteRel.Base
                 oItem.InnerText = msgText;
 
                 // A message is deleted only after its XML entry has been added, so a failed delete
-                // stops the loop and the messages already collected are not returned.
+                // stops the loop and the messages already collected are returned in resultMsg.
                 if (!SendAtCmd(ref backMsg, ref readBuffer, ATCmd: "AT+CMGD=" + (i + 1).ToString(), "", chrs: cstCr, Symbol: "OK"))
                 {
+                    resultMsg = Item.OuterXml;
                     SetErr(11);
                     return false;
                 }
@@ -750,6 +758,7 @@ public class Sms : RenteRel.Base
                                 itemMsgs.AppendChild(oItem);
                                 if (!SendAtCmd(ref backMsg, ref readBuffer, ATCmd: "AT+CMGD=" + (i + 1).ToString(), "", chrs: cstCr, Symbol: "OK"))
                                 {
+                                    resultMsg = itemMsgs.OuterXml;
                                     SetErr(11);
                                     return false;
                                 }
