@@ -208,7 +208,7 @@ public class modSms
 		if ((msg.Substring(18, 2) == "06") || (msg.Substring(18, 2) == "02"))
 		{
 			sAdr_Len = System.Convert.ToInt32(Microsoft.VisualBasic.Conversion.Val("&H" + msg.Substring(22, 2)));
-			sAdr_Len = sAdr_Len >= 13 ? (sAdr_Len + 1) : (sAdr_Len + 1);
+			sAdr_Len = sAdr_Len % 2 != 0 ? (sAdr_Len + 1) : sAdr_Len;
 			sAdr = msg.Substring(26, sAdr_Len);
 
 			sAdrStr = "";
@@ -218,7 +218,7 @@ public class modSms
 			}
 
 			sAdrStr = sAdrStr.Replace("F", "");
-			sAdrStr = sAdrStr.Substring(sAdrStr.Length - 13);
+			sAdrStr = sAdrStr.Substring(Math.Max(0, sAdrStr.Length - 13));
 			if (msg.Substring(24, 2) == "91")
 			{
 				sAdrStr = "+" + sAdrStr;
@@ -252,7 +252,7 @@ public class modSms
 		}
 
 		sAdrStr = sAdrStr.Replace("F", "");
-		sAdrStr = sAdrStr.Substring(sAdrStr.Length - 11);
+		sAdrStr = sAdrStr.Substring(Math.Max(0, sAdrStr.Length - 11));
 		if (msg.Substring(22, 2) == "91")
 		{
 			sAdrStr = "+" + sAdrStr;
