@@ -110,8 +110,8 @@ class ESTaskScheRepo : BaseDBOperator
                }
                else resultMsg += oP.TaskName + ": succeeded.";
             }
-            // Runs even when oP is null in the branch above.
-            now = oP.Schedule.GetNextTime(now);
+            // Skipped when oP is null in the branch above.
+            if (oP != null) now = oP.Schedule.GetNextTime(now);
          }
          else if (m_oSche.m_itType == CESEnum_AutoTaskType.esATNewCaseNotify)
          {
@@ -230,7 +230,7 @@ class ESTaskScheRepo : BaseDBOperator
                      }
                   }
                }
-               now = oP.Schedule.GetNextTime(now);
+               if (oP != null) now = oP.Schedule.GetNextTime(now);
             }
          }
          else if (m_oSche.m_itType == CESEnum_AutoTaskType.esATQryNotify)
@@ -471,8 +471,8 @@ class ESTaskScheRepo : BaseDBOperator
                }
                else resultMsg += oP.TaskName + ": succeeded.";
             }
-            // Runs even when oP is null in the branch above.
-            now = oP.Schedule.GetNextTime(now);
+            // Skipped when oP is null in the branch above.
+            if (oP != null) now = oP.Schedule.GetNextTime(now);
          }
          oPrms.Clear();
          oPrms1.Clear();
