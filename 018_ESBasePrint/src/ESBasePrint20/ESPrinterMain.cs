@@ -129,7 +129,7 @@ namespace ESBasePrint20
 
         /// <summary>
         /// Reorders a space-separated border id list to fields 2, 0, 3, 1. For example "a b c d"
-        /// becomes "c a db": no space is put between the last two fields. A null borderId throws on
+        /// becomes "c a d b". A null borderId throws on
         /// Trim.
         /// </summary>
         internal string BorderIDTans(string borderId)
@@ -148,7 +148,7 @@ namespace ESBasePrint20
                     return "";
                 }
 
-                return arrBaorder[2] + " " + arrBaorder[0] + " " + arrBaorder[3] + arrBaorder[1];
+                return arrBaorder[2] + " " + arrBaorder[0] + " " + arrBaorder[3] + " " + arrBaorder[1];
             }
         }
 
