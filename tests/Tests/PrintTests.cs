@@ -57,4 +57,13 @@ public class PrintTests
         // The red title row (row 1, 38 to 58 px) heads both pages.
         Assert.All(pages, p => Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), p.GetPixel(230, 48).ToArgb()));
     }
+    // A 40 pt text watermark at the bottom-left position (4), angle 0: it sits wholly on the page,
+    // its lower edge above the bottom (1122 px), not centred on it.
+    [Fact]
+    public void BottomLeftWatermarkStaysOnThePage()
+    {
+        var page = Assert.Single(Printer(1, "<WaterMarking word=\"WM\" type=\"0\" fontName=\"DejaVu Sans\" fontSize=\"40\" fontColor=\"0\" angle=\"0\" position=\"4\" opacity=\"255\"/>").PrintPage());
+        Assert.True(Dark(page, 0, 1040, 200, 1100) > 100);
+        Assert.Equal(0, Dark(page, 0, 1105, 792, 1122));
+    }
 }

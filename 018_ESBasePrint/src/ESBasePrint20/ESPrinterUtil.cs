@@ -204,12 +204,15 @@ namespace ESBasePrint20
                 int _height = 0;
                 if (Type == 0)
                 {
-                    // This is a throwaway surface used only to measure the text. Its bitmap is not
-                    // disposed here.
-                    g = System.Drawing.Graphics.FromImage(new Bitmap(9999, 9999));
+                    // This is a throwaway surface used only to measure the text. Its bitmap is
+                    // disposed after measuring.
+                    Bitmap _measureBitmap = new Bitmap(9999, 9999);
+                    g = System.Drawing.Graphics.FromImage(_measureBitmap);
                     Font _font = new Font(FontName, FontSize == 0 ? 12 : FontSize, FontStyle.Bold);
                     SizeF wordSize = g.MeasureString(Word, _font);
                     g.Dispose();
+                    _font.Dispose();
+                    _measureBitmap.Dispose();
                     _width = (int)wordSize.Width;
                     // The height covers the rotated text's vertical extent: |width * sin(angle)| +
                     // text height, times 1.5 for margin. For example width 100, height 20 and
@@ -645,10 +648,9 @@ namespace ESBasePrint20
             }
 
             Angle = (float)((Angle) / 180.0f * Math.PI);
-            // Bottom-left corner. At angle 0 the Y inset is zero, so the centre sits on the bottom
-            // edge.
-            _position.X = (float)(A / 2 * Math.Cos(Angle) + B / 2 * Math.Cos(Angle));
-            _position.Y = (float)(Height - A / 2 * Math.Sin(Angle) - B / 2 * Math.Sin(Angle));
+            // Bottom-left corner, inset by half the rotated box on both axes.
+            _position.X = (float)(A / 2 * Math.Abs(Math.Cos(Angle)) + B / 2 * Math.Abs(Math.Sin(Angle)));
+            _position.Y = (float)(Height - A / 2 * Math.Abs(Math.Sin(Angle)) - B / 2 * Math.Abs(Math.Cos(Angle)));
             return _position;
         }
 
