@@ -27,7 +27,9 @@ public static class ResourceExternal
 			System.Globalization.CultureInfo ci= System.Threading.Thread.CurrentThread.CurrentUICulture;
 			// The cache key is the culture name plus the ID; a fallback text is never cached, so a
 			// missing ID is looked up again each call.
-			if(!msgDic.TryGetValue(ci.Name+msgId,out s))
+			bool found;
+			lock (msgDic) found = msgDic.TryGetValue(ci.Name+msgId,out s);
+			if(!found)
 			{
 				s= rm.GetString(msgId,ci );
 				if (s == null)
@@ -36,9 +38,8 @@ public static class ResourceExternal
 					else s = "Undefined Resource " + msgId;
 					return s;
 				}
-				// Add throws on a duplicate key if two threads miss at once; the catch then
-				// returns the undefined text instead of the message.
-				msgDic.Add(ci.Name + msgId, s);
+				// Threads that miss at once store the same text under the lock.
+				lock (msgDic) msgDic[ci.Name + msgId] = s;
 			}
 			return s;
 		}

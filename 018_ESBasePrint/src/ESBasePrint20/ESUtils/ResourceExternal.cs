@@ -18,7 +18,7 @@ namespace ESBasePrint20.ESUtils
         /// </summary>
         private static ResourceManager rm = new ResourceManager(Assembly.GetExecutingAssembly().FullName.Split(',')[0].Replace("_x64", "").Replace("_x86", "") + ".Resources.res", Assembly.GetExecutingAssembly());
         /// <summary>
-        /// The cache is a plain Dictionary that is shared and filled from any caller's thread.
+        /// The cache is shared and filled from any caller's thread, so each access locks it.
         /// </summary>
         private static Dictionary<string, string> msgDic = new Dictionary<string, string>();
 
@@ -37,7 +37,12 @@ namespace ESBasePrint20.ESUtils
                 }
                 string rtn = "";
                 CultureInfo ci = Thread.CurrentThread.CurrentUICulture;
-                if (!msgDic.TryGetValue(ci.Name + msgId, out rtn))
+                bool found;
+                lock (msgDic)
+                {
+                    found = msgDic.TryGetValue(ci.Name + msgId, out rtn);
+                }
+                if (!found)
                 {
                     rtn = rm.GetString(msgId, ci);
                     if (rtn == null)
@@ -52,7 +57,10 @@ namespace ESBasePrint20.ESUtils
                         }
                         return rtn;
                     }
-                    msgDic.Add(ci.Name + msgId, rtn);
+                    lock (msgDic)
+                    {
+                        msgDic[ci.Name + msgId] = rtn;
+                    }
                 }
                 return rtn;
             }
