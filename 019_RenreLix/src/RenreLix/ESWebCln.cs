@@ -1130,10 +1130,7 @@ namespace RenreLix
                         adressList.Add(adress, newAdress);
                     }
                 }
-                foreach (string key in adressList.Keys)
-                {
-                    formula = formula.Replace(key, adressList[key]);
-                }
+                formula = m_oRegexExcelAddress.Replace(formula, mt => adressList.ContainsKey(mt.Value) ? adressList[mt.Value] : mt.Value);
                 return formula;
             }
             catch (Exception ex)
@@ -1626,10 +1623,11 @@ namespace RenreLix
             }
             else
             {
-                cell.Hyperlink = new XSSFHyperlink(NPOI.SS.UserModel.HyperlinkType.Unknown) { Address = v };
+                cell.Hyperlink = new XSSFHyperlink(NPOI.SS.UserModel.HyperlinkType.Url) { Address = v };
             }
             // 单独改变字样式
-            NPOI.SS.UserModel.ICellStyle cs = cell.CellStyle; //设置表格样式会出错，所以直接使用原来的
+            NPOI.SS.UserModel.ICellStyle cs = this.m_oBook.CreateCellStyle(); //以原来的样式为基础新建样式
+            cs.CloneStyleFrom(cell.CellStyle);
             NPOI.SS.UserModel.IFont f = cs.GetFont(this.m_oBook);
             NPOI.SS.UserModel.IFont f1 = this.CopyFont(f);
             // 超链接样式
