@@ -66,9 +66,9 @@ namespace DorreRen.Public
         /// </summary>
         public static bool Restart(string serviceName)
         {
-            var result = ExecuteBashCommand("sudo systemctl restart " + SafeServiceName(serviceName));
-            // Success means none of the failure phrases appear in standard output, compared
-            // case-insensitively; empty output counts as success.
+            var result = ExecuteBashCommand("sudo systemctl restart " + SafeServiceName(serviceName) + " 2>&1");
+            // Success means none of the failure phrases appear in standard output or standard error,
+            // compared case-insensitively; empty output counts as success.
             return result.ToLower().IndexOf("failed") == -1 && result.ToLower().IndexOf("not found") == -1 && result.ToLower().IndexOf("not loaded") == -1;
         }
 
@@ -89,7 +89,7 @@ namespace DorreRen.Public
         /// </summary>
         public static bool Start(string serviceName, bool WaitForStatus = true)
         {
-            var result = ExecuteBashCommand("sudo systemctl start " + SafeServiceName(serviceName));
+            var result = ExecuteBashCommand("sudo systemctl start " + SafeServiceName(serviceName) + " 2>&1");
             return result.ToLower().IndexOf("failed") == -1 && result.ToLower().IndexOf("not found") == -1;
         }
 
