@@ -62,12 +62,12 @@ namespace DorreRen.Public
         }
 
         /// <summary>
-        /// Success means none of the failure phrases appear in stdout, compared in lower case;
-        /// error text that goes only to stderr is not seen here.
+        /// Success means none of the failure phrases appear in the output, compared in lower case;
+        /// stderr is merged into stdout so error text is seen here.
         /// </summary>
         public static bool Restart(string serviceName)
         {
-            var result = ExecuteBashCommand("sudo systemctl restart " + SafeServiceName(serviceName));
+            var result = ExecuteBashCommand("sudo systemctl restart " + SafeServiceName(serviceName) + " 2>&1");
             return result.ToLower().IndexOf("failed") == -1 && result.ToLower().IndexOf("not found") == -1 && result.ToLower().IndexOf("not loaded") == -1;
         }
 
@@ -92,7 +92,7 @@ namespace DorreRen.Public
         /// </summary>
         public static bool Start(string serviceName, bool WaitForStatus = true)
         {
-            var result = (ExecuteBashCommand("sudo systemctl start " + SafeServiceName(serviceName)));
+            var result = (ExecuteBashCommand("sudo systemctl start " + SafeServiceName(serviceName) + " 2>&1"));
             return result.ToLower().IndexOf("failed") == -1 && result.ToLower().IndexOf("not found") == -1;
         }
 
