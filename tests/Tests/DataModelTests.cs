@@ -71,4 +71,24 @@ public class DataModelTests
         Assert.Equal(1L, TestDb.Scalar("es_dm_doc", $"select count(*) from esapp1.ES_DMDOC_HISTORY where DOC_ID={x.DocId} and REVISION=1"));
         Directory.Delete(tmp, true);
     }
+
+    /// <summary>A document added with a form link matched by revision links that revision (1).</summary>
+    [Fact]
+    public void AFormLinkByRevisionRecordsTheDocumentsRevision()
+    {
+        string tmp = Path.Combine(Path.GetTempPath(), "dm-test-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", Path.Combine(tmp, "nfs"));
+        var st = Session("es_dm_rc");
+        TestDb.Scalar("es_dm_rc", "insert into esapp1.ES_DMREPOSITORY(REPOSITORY_ID,NAME,SERVER,PORT,PHYPATH,FOLDER_ID,SetFileReadOnly) values (1,'Specs','127.0.0.1',8888,'/dm/specs',1,0)");
+        string local = Path.Combine(tmp, "spec.txt");
+        Directory.CreateDirectory(tmp);
+        File.WriteAllText(local, "first");
+
+        var docs = new ESDmDocRepo(st);
+        var x = new ESDmDoc { RepositoryId = 1, FolderId = 1, DocName = "Spec", FilenameUser = "spec.txt" };
+        Assert.True(docs.Add(x, local, rcId: "R1", rtId: "T1", docMatch: CesEnum_DocMatch.DocMatch_RcIdRev), docs.ErrDescription);
+        Assert.Equal(1, docs.GetOne(x.DocId).Revision);
+        Assert.Equal(1, TestDb.Scalar("es_dm_rc", $"select REVISION from esapp1.ES_DMDOC_RC where DOC_ID={x.DocId} and RC_ID='R1'"));
+        Directory.Delete(tmp, true);
+    }
 }

@@ -870,13 +870,13 @@ namespace DataModel
                 curTable.SetFldValue("DOC_ID", docId, 0);
                 curTable.SetFldValue("CAXFORM", 1, 0);
                 curTable.SetFldValue("RT_ID", rtId, 0);
-                // With DocMatch_RcIdRev the link records the revision that UpdateDmDoc is about to
-                // assign (revision + 1). Otherwise REVISION is 0, meaning the link is not tied to
+                // With DocMatch_RcIdRev the link records the document's current revision as
+                // passed in. Otherwise REVISION is 0, meaning the link is not tied to
                 // a revision.
                 int newrevision = 0;
                 if (docMatch == CesEnum_DocMatch.DocMatch_RcIdRev)
                 {
-                    newrevision = revision + 1;
+                    newrevision = revision;
                 }
 
                 curTable.SetFldValue("REVISION", newrevision, 0);
