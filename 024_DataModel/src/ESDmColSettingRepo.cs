@@ -106,7 +106,7 @@ public class ESDmColSettingRepo : BOSet
             }
 
             // add lack col
-            if (list.Count < defCols.Count)
+            if (list.Count <= defCols.Count)
             {
                 // Missing default columns are appended hidden (ShowCol 0), at ORDER_NO equal to
                 // the current count. For example, with 11 stored rows the two missing columns get

@@ -91,4 +91,15 @@ public class DataModelTests
         Assert.Equal(1, TestDb.Scalar("es_dm_rc", $"select REVISION from esapp1.ES_DMDOC_RC where DOC_ID={x.DocId} and RC_ID='R1'"));
         Directory.Delete(tmp, true);
     }
+
+    /// <summary>A stored layout of thirteen rows, one of them an obsolete key, still gives every default column.</summary>
+    [Fact]
+    public void AColumnLayoutWithAnObsoleteKeyGivesEveryColumn()
+    {
+        var cols = new ESDmColSettingRepo(Session("es_dm_cols"));
+        var layout = new ESDmColSettings { new ESDmColSetting("OLD_COL", 7, 0, 1, 0) };
+        layout.AddRange(cols.GetAll(7).Skip(1));
+        Assert.True(cols.Save(7, layout), cols.ErrDescription);
+        Assert.Contains("DOC_NAME", cols.GetAll(7).Select(c => c.ColKey));
+    }
 }
