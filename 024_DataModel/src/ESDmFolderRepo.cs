@@ -791,7 +791,11 @@ public class ESDmFolderRepo : BOSet
             {
                 strSql = "delete from ES_DMFOLDER where PATH_ID.IsDescendantOf(hierarchyid::Parse(?)) = 1";
                 cp.SetText(0, "PATH_ID", x.PathId ?? "");
-                dba.ExecSql(ref strSql, cp);
+                if (!dba.ExecSql(ref strSql, cp))
+                {
+                    SetErr(dba.errDescription, dba.errNumber);
+                    return false;
+                }
             }
             else
             {
@@ -909,7 +913,7 @@ public class ESDmFolderRepo : BOSet
         {
             sql = string.Format(
                 "select count(*) from ES_DMDOC where STATE=1 " +
-                "and FOLDER_ID in (select FOLDER_ID from ES_DMFOLDER where PATH_ID.IsDescendantOf(hierarchyid::Parse('/{0}/')) = 1)",
+                "and FOLDER_ID in (select f.FOLDER_ID from ES_DMFOLDER f, ES_DMFOLDER p where p.FOLDER_ID={0} and f.PATH_ID.IsDescendantOf(p.PATH_ID) = 1)",
                 folderId.ToString());
         }
         else
