@@ -273,6 +273,7 @@ internal class ESDmAuthRepo : BOSet
     /// </summary>
     internal bool SaveManager(int repositoryId, string userIds)
     {
+        bool bInTrans = false;
         try
         {
             ClearErr();
@@ -285,8 +286,8 @@ internal class ESDmAuthRepo : BOSet
             BOTable t = SubTable("ES_DMMANAGE");
             
             t.SetFilter("REPOSITORY_ID", repositoryId);
-            // Old managers are removed before the new rows are added. No transaction is opened in
-            // this method.
+            // Old managers are removed before the new rows are added, inside one transaction.
+            this.BeginTrans(ref bInTrans);
             if(!t.Delete()) { SetErr(t.ErrInfo); return false; }
             t.ClearValuesAndFilter();
 
@@ -298,9 +299,11 @@ internal class ESDmAuthRepo : BOSet
                 _SetBO_Manage(repositoryId, int.Parse(userIdA[i]), i);
             }
             if (!t.Add2DB()) { SetErr(t.ErrInfo); return false; }
+            if (!this.CommitTrans(ref bInTrans)) { return false; }
             return true;
         }
-        catch (Exception ex) { SetErr(ex); return false; }
+        catch (Exception ex) { SetErr(ex); this.RollbackTrans(ref bInTrans); return false; }
+        finally { this.EndTrans(bInTrans); }
     }
 
     /// <summary>
