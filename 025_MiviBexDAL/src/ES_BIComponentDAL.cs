@@ -65,6 +65,7 @@ namespace MiviBex.DAL
 			}
 			strSql.Append(" Title = @Title , ");
 			strSql.Append(" TitleHtml = @TitleHtml , ");
+			strSql.Append(" ShowTitle = @ShowTitle , ");
 			strSql.Append(" ParentCId = @ParentCId , ");
 			strSql.Append(" BGColor = @BGColor , ");
 			if (string.IsNullOrWhiteSpace(model.HintStyle) == false)
