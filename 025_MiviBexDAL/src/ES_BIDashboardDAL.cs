@@ -87,6 +87,7 @@ namespace MiviBex.DAL
 			sbSql.Append(" SharePublishUrl = @SharePublishUrl , ");
 			sbSql.Append(" OnlinePublish = @OnlinePublish , ");
 			sbSql.Append(" OnlineRefreshSpan = @OnlineRefreshSpan , ");
+			sbSql.Append(" ReportPublish = @ReportPublish , ");
 			sbSql.Append(" Status = @Status , ");
 			if (!string.IsNullOrWhiteSpace(model.CreateUser))
 			{
@@ -108,8 +109,7 @@ namespace MiviBex.DAL
 			if (DBFactory.DBMSType == DBMSTypes.MySQL || DBFactory.DBMSType == DBMSTypes.MariaDB)
 			{
 				sql = sql.Replace("@Status", "case when @Status then b'1' else b'0' end");
-				// @ReportPublish never appears in this statement, so its replacement has no effect
-				// and ReportPublish is never updated.
+				// Each flag parameter is wrapped as in Add, including @ReportPublish.
 				sql = sql.Replace("@SharePublish,", "case when @SharePublish then b'1' else b'0' end,");
 				sql = sql.Replace("@OnlinePublish", "case when @OnlinePublish then b'1' else b'0' end");
 				sql = sql.Replace("@ReportPublish", "case when @ReportPublish then b'1' else b'0' end");
