@@ -256,7 +256,10 @@ namespace MiviBex.DAL
                 DBWrapper.Query<ES_BILinkAgeManualModel, ES_BILinkAgeManualFldModel, ES_BILinkAgeManualModel>(sqlStr.ToString(), dbName,
                    (lm, lmf) =>
                    {
-                       lm.ManualId = lmf.ManualId;
+                       if (lmf != null)
+                       {
+                           lmf.ManualId = lm.ManualId;
+                       }
                        ES_BILinkAgeManualModel entity;
                        if (!dictionary.TryGetValue(lm.ManualId, out entity))
                        {
@@ -269,7 +272,7 @@ namespace MiviBex.DAL
                        }
                        return lm;
                    },
-                   model, splitOn: "ManualId").AsList();
+                   model, splitOn: "TableFldId").AsList();
                 return dictionary.Values.AsList();
             }
             catch (Exception ex)

@@ -80,6 +80,21 @@ public class BiApiTests
     }
 
     [Fact]
+    public async Task AManualLinkageWithoutFieldsListsNone()
+    {
+        var (c, orders) = await Orders();
+        var b = await BiApp.Post(c, "/api/Analysis/AutoCreateBoard", ("tableId", orders.ToString()), ("BoardName", "manual"),
+            ("selFld", $"[{{\"fld\":{FieldId(orders, "region")},\"fldname\":\"region\",\"fldtype\":1,\"sum\":0}}]"));
+        string board = b["data"]["objId"].ToString();
+        string src = TestDb.Scalar("esmasterdb", $"select min(cid) from esapp1.es_bicomponent where objid = {board}").ToString();
+        string des = TestDb.Scalar("esmasterdb", $"select max(cid) from esapp1.es_bicomponent where objid = {board}").ToString();
+        await BiApp.Post(c, "/api/Analysis/LinkageAuto", ("objId", board), ("srcCId", src), ("desCId", des), ("auto", "false"));
+        var r = await BiApp.Post(c, "/api/Analysis/LinkAgeManualSave", ("objId", board), ("srcCId", src), ("desCId", des),
+            ("linkAgeManualList", $"[{{\"ManualName\":\"m\",\"CId\":{src},\"DesCId\":{des}}}]"));
+        Assert.Empty(r["data"]["link"][0]["manualList"][0]["fldList"]);
+    }
+
+    [Fact]
     public async Task ADataSourceKeepsTheTypeItIsChangedTo()
     {
         var c = await _app.LoggedIn();
