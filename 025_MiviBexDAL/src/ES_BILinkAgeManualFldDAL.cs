@@ -70,7 +70,7 @@ namespace MiviBex.DAL
             }
 
             sqlStr.Remove(sqlStr.Length - 2, 2);
-            sqlStr.Append(@" where  ");
+            sqlStr.Append(@" where ManualId = @ManualId and TableFldId = @TableFldId ");
             try
             {
                result=DBWrapper.UpdateModel(sqlStr.ToString(), dbName,model);
