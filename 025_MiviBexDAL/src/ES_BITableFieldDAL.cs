@@ -264,7 +264,7 @@ namespace MiviBex.DAL
 			}
 			catch (Exception ex)
 			{
-				LogHelper.Error($"ES_BITableFieldDAL.Get=>TableFldId:{model.TableFldId.ToString()}, model:{Newtonsoft.Json.JsonConvert.SerializeObject(model)}", ex);
+				LogHelper.Error($"ES_BITableFieldDAL.Get=>TableFldId:{model?.TableFldId.ToString()}, model:{Newtonsoft.Json.JsonConvert.SerializeObject(model)}", ex);
 			}
 
 			return null;
@@ -305,7 +305,7 @@ namespace MiviBex.DAL
 			}
 			catch (Exception ex)
 			{
-				LogHelper.Error($"ES_BITableFieldDAL.GetList=>TableFldId:{model.TableFldId.ToString()}, model:{Newtonsoft.Json.JsonConvert.SerializeObject(model)}", ex);
+				LogHelper.Error($"ES_BITableFieldDAL.GetList=>TableFldId:{model?.TableFldId.ToString()}, model:{Newtonsoft.Json.JsonConvert.SerializeObject(model)}", ex);
 			}
 
 			return null;
