@@ -235,7 +235,7 @@ namespace MiviBex.DAL
         public static List<ES_BITableRelationModel> GetList(ES_BITableRelationModel model, string dbName)
         {
             StringBuilder strSql = new StringBuilder(
-            @"select r.TableId, r.LGroupId, r.LNodeId, r.ReType, r.RGroupId, r.RNodeId, f.ReId, f.LTableFldId, f.RTableFldId  		 	
+            @"select r.TableId, r.LGroupId, r.LNodeId, r.ReType, r.RGroupId, r.RNodeId, coalesce(f.ReId, r.ReId) as ReId, f.LTableFldId, f.RTableFldId  		 	
 				    	from ES_BITableRelation as r with (nolock) 
                         left join ES_BITableReFld as f with (nolock) on r.ReId=f.ReId
 			           where 1=1 ");
@@ -280,8 +280,7 @@ namespace MiviBex.DAL
                     strSql.ToString(), dbName, (r, f) =>
                     {
                         // r.ReId is never selected, so it is copied from f. If the left join found
-                        // no pair and f comes back null, this line throws, and the whole call logs
-                        // the error and returns null.
+                        // no pair, the query fills f.ReId from r.ReId, so f still carries the id.
                         r.ReId = f.ReId;
                         ES_BITableRelationModel rEntry;
                         if (!lookUp.TryGetValue(r.ReId, out rEntry))
@@ -302,7 +301,7 @@ namespace MiviBex.DAL
             }
             catch (System.Exception e)
 			{
-				LogHelper.Error("ES_BITableRelationDAL.GetList=>ReId:" + model.ReId + ", model:" + 
+				LogHelper.Error("ES_BITableRelationDAL.GetList=>ReId:" + (model != null ? model.ReId : 0) + ", model:" + 
 				Newtonsoft.Json.JsonConvert.SerializeObject(model),  e);
 			}
 			return null;

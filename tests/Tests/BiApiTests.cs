@@ -105,6 +105,19 @@ public class BiApiTests
     }
 
     [Fact]
+    public async Task ARelationWithoutFieldPairsGoesWhenItsNodeLeavesTheGroup()
+    {
+        var (c, orders) = await Orders();
+        string t = orders.ToString();
+        async Task<int> Node() => (int)(await BiApp.Post(c, "/api/PrePare/AddReNode", ("tableId", t), ("addTableId", t)))["data"]["renode"]["nodeId"];
+        int l = await Node(), r = await Node();
+        await BiApp.Post(c, "/api/PrePare/UpdateRelation", ("tableId", t), ("reId", "0"), ("reType", "1"), ("tableReFldList", "[]"), ("srcId", $"nodeId_{l}"), ("desId", $"nodeId_{r}"));
+        Assert.Equal(1L, TestDb.Scalar("esmasterdb", $"select count(*) from esapp1.es_bitablerelation where lnodeid = {l}"));
+        await BiApp.Post(c, "/api/PrePare/RemoveFromReGroup", ("tableId", t), ("groupId", "groupId_0"), ("srcNodeId", $"nodeId_{l}"), ("srcNodeMargin", ""));
+        Assert.Equal(0L, TestDb.Scalar("esmasterdb", $"select count(*) from esapp1.es_bitablerelation where lnodeid = {l}"));
+    }
+
+    [Fact]
     public async Task AFolderAndAThemeAreMadeAndListed()
     {
         var c = await _app.LoggedIn();
