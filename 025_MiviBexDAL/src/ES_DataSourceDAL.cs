@@ -96,8 +96,8 @@ namespace MiviBex.DAL
             }
             catch (Exception err)
             {
-                // With a null model this handler throws on model.DsId, leaving the catch.
-                LogHelper.Error("ES_DataSourceDAL.Get=>DsId:" + model.DsId.ToString(), err);
+                // With a null model the DsId part of the message is left empty.
+                LogHelper.Error("ES_DataSourceDAL.Get=>DsId:" + (model == null ? string.Empty : model.DsId.ToString()), err);
             }
             return null;
         }
