@@ -272,8 +272,8 @@ namespace MiviBex.DAL
             }
             catch (Exception err)
             {
-                // A null model makes this handler throw on model.DtId.
-                LogHelper.Error("ES_DataTableDAL.GetList=>DtId:" + model.DtId.ToString() + ", model:" + Newtonsoft.Json.JsonConvert.SerializeObject(model), err);
+                // A null model is logged without a DtId.
+                LogHelper.Error("ES_DataTableDAL.GetList=>DtId:" + (model == null ? "" : model.DtId.ToString()) + ", model:" + Newtonsoft.Json.JsonConvert.SerializeObject(model), err);
             }
             return null;
         }
