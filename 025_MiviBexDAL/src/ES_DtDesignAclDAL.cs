@@ -81,7 +81,7 @@ namespace MiviBex.DAL
 		/// <returns></returns>
 		public static int Delete(int UserId, string dbName)
 		{
-			string strSql="delete from ES_DtDesignAcl where UserId=@UserId and DtId=@DtId ";
+			string strSql="delete from ES_DtDesignAcl where UserId=@UserId ";
 			
 			try {
 			    return Common.DBWrapper.DeleteModel(strSql, dbName, new {UserId = UserId});
