@@ -88,7 +88,7 @@ namespace MiviBex.DAL
             }
             catch(Exception ex)
             {
-                LogHelper.Error("ES_RoleDAL.Get=>RoleId:"+(model.RoleId.ToString())+", model:"+Newtonsoft.Json.JsonConvert.SerializeObject(model), ex);
+                LogHelper.Error("ES_RoleDAL.Get=>RoleId:"+(model==null?"":model.RoleId.ToString())+", model:"+Newtonsoft.Json.JsonConvert.SerializeObject(model), ex);
             }
             // Null covers both "no match" and a logged failure.
             return null;
@@ -166,7 +166,7 @@ namespace MiviBex.DAL
             }
             catch(Exception ex)
             {
-                LogHelper.Error("ES_RoleDAL.GetList=>RoleId:"+(model.RoleId.ToString())+", model:"+Newtonsoft.Json.JsonConvert.SerializeObject(model), ex);
+                LogHelper.Error("ES_RoleDAL.GetList=>RoleId:"+(model==null?"":model.RoleId.ToString())+", model:"+Newtonsoft.Json.JsonConvert.SerializeObject(model), ex);
             }
             // Null means the query failed; no matching rows gives an empty list.
             return null;
