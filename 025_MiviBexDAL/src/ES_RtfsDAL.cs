@@ -291,7 +291,7 @@ namespace MiviBex.DAL
             {
                 // The message reads model.RtfId, so it is only meaningful when a model was passed
                 // in.
-                LogHelper.Error($"{nameof(ES_RtfsDAL)}.Get=>RtfId:{model.RtfId}, model:{JsonConvert.SerializeObject(model)}", ex);
+                LogHelper.Error($"{nameof(ES_RtfsDAL)}.Get=>RtfId:{model?.RtfId}, model:{JsonConvert.SerializeObject(model)}", ex);
             }
             // Callers must check for null. This path is taken only after an exception has been
             // logged.
@@ -568,7 +568,7 @@ namespace MiviBex.DAL
             }
             catch (Exception ex)
             {
-                LogHelper.Error($"{nameof(ES_RtfsDAL)}.GetList=>RtfId:{model.RtfId}, model:{JsonConvert.SerializeObject(model)}", ex);
+                LogHelper.Error($"{nameof(ES_RtfsDAL)}.GetList=>RtfId:{model?.RtfId}, model:{JsonConvert.SerializeObject(model)}", ex);
             }
             // On failure this returns null, not an empty list. Callers must handle both cases.
             return null;
