@@ -18,6 +18,13 @@ namespace MiviBex.DAL
             // from the updated value.
             string sql = @"UPDATE ES_SysId SET maxId = maxId + @n WHERE idName = @idName;
 	                    SELECT maxId - @n + 1 as newId FROM ES_SysId WHERE idName = @idName";
+            if (DBFactory.DBMSType == CLDBCommon.DBMSTypes.SQLServer)
+            {
+                // SQL Server commits each statement of the batch apart, so there the counter is
+                // raised and read back in one statement.
+                sql = @"UPDATE ES_SysId SET maxId = maxId + @n
+	                    OUTPUT inserted.maxId - @n + 1 as newId WHERE idName = @idName;";
+            }
             if (DBFactory.DBMSType == CLDBCommon.DBMSTypes.PostgreSQL)
             {
                 // On PostgreSQL the stored procedure GetNewId does the work and must return the
