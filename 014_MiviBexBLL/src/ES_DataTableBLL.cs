@@ -357,6 +357,8 @@ namespace MiviBex.BLL
                         field = new ESDBField();
                     else
                         field = dt.Fields.Item(pks[erpName]);
+                    string storedName = isNew ? "" : field.Name;
+                    string storedPicType = isNew ? "" : field.PicType;
                     // The raw column name, brackets included, is used first; for existing fields
                     // it is replaced below by the stored name.
                     field.Name = col.columnName;
@@ -384,13 +386,13 @@ namespace MiviBex.BLL
 
                     //编辑已有字段
                     if (!isNew)
-                        field.Name = dt.Fields.Item(pks[erpName]).Name;
+                        field.Name = storedName;
                     //添加新字段
                     if (!isNew)
                     {
                         // Existing fields keep their saved PicType, which the blank value set
                         // above would otherwise wipe.
-                        field.PicType = dt.Fields.Item(pks[erpName]).PicType;
+                        field.PicType = storedPicType;
                         pks.Remove(erpName);
                     }
                     else
