@@ -106,7 +106,7 @@ public class ESDmOnlineRepo : BOSet
         base.ClearErr();
         base.ClearValuesAndFilter();
 
-        base.MainTable.SetFilter("Enable", (int)1);
+        base.MainTable.SetFilter("Enable", 1);
 
         if (!base.MainTable.GetOne())
             return null;

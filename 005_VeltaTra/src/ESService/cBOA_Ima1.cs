@@ -87,7 +87,7 @@ namespace ESService
             thrd.IsBackground = true;
             // Host, port and XML are packed into one "|"-separated string for the thread
             // parameter; Send2Server splits it back on "|".
-            object pa = (object)(GetIp(st.server) + "|" + GetPort(st).ToString() + "|" + oMsg.ToXml());
+            object pa = GetIp(st.server) + "|" + GetPort(st).ToString() + "|" + oMsg.ToXml();
             thrd.Start(pa);
         }
         
@@ -109,7 +109,7 @@ namespace ESService
             // DBAgent不允许嵌套使用，必须使用socket进行通信
             Thread thrd = new Thread(new ParameterizedThreadStart(Send2Server));
             thrd.IsBackground = true;
-            object pa = (object)(GetIp(st.server) + "|" + GetPort(st).ToString() + "|" + oMsg.ToXml());
+            object pa = GetIp(st.server) + "|" + GetPort(st).ToString() + "|" + oMsg.ToXml();
             thrd.Start(pa);
         }
 
@@ -127,7 +127,7 @@ namespace ESService
             // DBAgent不允许嵌套使用，必须使用socket进行通信
             Thread thrd = new Thread(new ParameterizedThreadStart(Send2Server));
             thrd.IsBackground = true;
-            object pa = (object)(GetIp(st.server) + "|" + GetPort(st).ToString() + "|" + m.ToXml());
+            object pa = GetIp(st.server) + "|" + GetPort(st).ToString() + "|" + m.ToXml();
             thrd.Start(pa);
         }
 

@@ -30,7 +30,7 @@ namespace VeltaTra
         /// <summary>
         /// Equals the first ErrCode value, not_found.
         /// </summary>
-        private const int cstErrStart = (int)86100;
+        private const int cstErrStart = 86100;
 
         private ESDataRef m_oDataRef = new ESDataRef();     // 数据引用 接口
         private ESTmpBase m_oTmpRef = new ESTmpBase();      // 临时引用 接口

@@ -474,7 +474,7 @@ namespace VeltaTra
 
                 if (!containDisabled)
                 {
-                    this.MainTable.SetFilter("Op", ((int)9).ToString(), "not like");
+                    this.MainTable.SetFilter("Op", "9", "not like");
                 }
 
                 if(!this.GetList(true))
@@ -550,7 +550,7 @@ namespace VeltaTra
                 }
             }
             x.RuleName = Pubfunc.getNodeAttr(ruleNode, "RuleName", "");
-            x.RuleType = (Enum_RuleType)Pubfunc.getNodeAttr(ruleNode, "RuleType", (int)0);
+            x.RuleType = (Enum_RuleType)Pubfunc.getNodeAttr(ruleNode, "RuleType", 0);
             x.FilterCond = Pubfunc.getNodeAttr(ruleNode, "FilterCond", "");
             x.ExecCond = Pubfunc.getNodeAttr(ruleNode, "ExecCond", "");
             x.JoinCond = Pubfunc.getNodeAttr(ruleNode, "JoinCond", "");

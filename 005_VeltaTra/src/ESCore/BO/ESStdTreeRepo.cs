@@ -1338,19 +1338,19 @@ namespace ESCore.BO
             }
             x = new ESStdTree();
             x.Name = Pubfunc.getNodeAttr(node, "Name");
-            x.OtherCanDesign = Pubfunc.getNodeAttr(node, "otherCanDesign", (int)0) == 1;
-            x.BuiltIn = Pubfunc.getNodeAttr(node, "BuiltIn", (int)0) == 1;
-            x.BuiltInId = Pubfunc.getNodeAttr(node, "BuiltInId", (int)0);
+            x.OtherCanDesign = Pubfunc.getNodeAttr(node, "otherCanDesign", 0) == 1;
+            x.BuiltIn = Pubfunc.getNodeAttr(node, "BuiltIn", 0) == 1;
+            x.BuiltInId = Pubfunc.getNodeAttr(node, "BuiltInId", 0);
             x.Ds.DtName = Pubfunc.getNodeAttr(node, "DTName");
-            x.Ds.DsType = Pubfunc.getNodeAttr(node, "dsType", (int)0);
+            x.Ds.DsType = Pubfunc.getNodeAttr(node, "dsType", 0);
             x.Ds.DtFilter = Pubfunc.getNodeAttr(node, "dtFilter");
-            x.Ds.UseIsNull = Pubfunc.getNodeAttr(node, "useIsNull", (int)0) == 1;
-            x.LeafOnly = Pubfunc.getNodeAttr(node, "leafOnly", (int)0) == 1;
-            x.OrdBy = (CESEnum_TreeOrderBy)Pubfunc.getNodeAttr(node, "ordBy", (int)0);
-            x.OrdType = (CESEnum_OrdType)Pubfunc.getNodeAttr(node, "OrdType", (int)0);
-            x.Style = (CESEnum_TreeStyle)Pubfunc.getNodeAttr(node, "style", (int)0);
+            x.Ds.UseIsNull = Pubfunc.getNodeAttr(node, "useIsNull", 0) == 1;
+            x.LeafOnly = Pubfunc.getNodeAttr(node, "leafOnly", 0) == 1;
+            x.OrdBy = (CESEnum_TreeOrderBy)Pubfunc.getNodeAttr(node, "ordBy", 0);
+            x.OrdType = (CESEnum_OrdType)Pubfunc.getNodeAttr(node, "OrdType", 0);
+            x.Style = (CESEnum_TreeStyle)Pubfunc.getNodeAttr(node, "style", 0);
             x.SplitChar = Pubfunc.getNodeAttr(node, "SplitChar", "");
-            x.Distinct = Pubfunc.getNodeAttr(node, "Distinct", (int)0) == 1;
+            x.Distinct = Pubfunc.getNodeAttr(node, "Distinct", 0) == 1;
             x.SortFlds = Pubfunc.getNodeAttr(node, "SortFlds", "");
             if (x.Ds.DsType == 0)//固定值 
             {
@@ -1386,7 +1386,7 @@ namespace ESCore.BO
                             // numbers stay contiguous.
                             if (td != null)
                             {
-                                x.AddGradeFld(_newGradeNo, td.Id, _sFldName, (CESEnum_OrdType)Pubfunc.getNodeAttr(_node, "OrdType", (int)0));
+                                x.AddGradeFld(_newGradeNo, td.Id, _sFldName, (CESEnum_OrdType)Pubfunc.getNodeAttr(_node, "OrdType", 0));
                                 _newGradeNo = _newGradeNo + 1;
                             }
                         }

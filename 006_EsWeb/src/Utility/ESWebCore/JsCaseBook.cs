@@ -705,7 +705,7 @@ namespace EsWeb.Utility.ESWebCore
             CLDBCommon.cESParams c = new();
             bool bIsNull;
             XlField f;
-            for (i = (int)0, loopTo = fc - 1; i <= loopTo; i += 1)
+            for (i = 0, loopTo = fc - 1; i <= loopTo; i += 1)
             {
                 if (callNormal)
                 {
@@ -750,7 +750,7 @@ namespace EsWeb.Utility.ESWebCore
 
                 // All requested fields are checked before the delete below, so an unknown field id
                 // leaves the table rows untouched.
-                for (i = (int)0, loopTo = fc - 1; i <= loopTo; i += 1)
+                for (i = 0, loopTo = fc - 1; i <= loopTo; i += 1)
                 {
                     XlField f;
                     if (callNormal)
