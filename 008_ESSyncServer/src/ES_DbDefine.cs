@@ -1353,7 +1353,7 @@ public enum CESEnum_ErrType
 }
 
 /// <summary>
-/// State of one value of a BOFld. A null value is passed as 1 (cESM.5.cs casts it), plainText is
+/// State of one value of a BOFld. A null value is passed as 1 (cESM.PicLinkAndImport.cs casts it), plainText is
 /// written into the SQL as it is, and notUsed is a value that is neither checked nor null.
 /// </summary>
 public enum Enum_FldValueState
@@ -1553,7 +1553,7 @@ public enum CESEnum_Feature
 }
 
 /// <summary>
-/// Kind of a rule (ES_Rule.RuleType); 0 is the query rule (cESM.3.cs filters on it) and 6 the rule
+/// Kind of a rule (ES_Rule.RuleType); 0 is the query rule (cESM.DealWorkItems.cs filters on it) and 6 the rule
 /// that inserts into a data table (WebBookRepo.7.cs). The names below them are those the form
 /// designer and the module designer use; the web designer's (CELL_JS to CREATE_ROW, TmpDesign/SaveWBFormula)
 /// are the engine's kinds of the rules it saves, as GetWBFormula reads them back.
@@ -2576,7 +2576,7 @@ public enum CESEnum_SmPri
 
 /// <summary>
 /// A template table's style as a new case's fields are filled: form_Zb is the cross table, whose fields lie in
-/// one local table per head mark (cESM names them T&lt;rttId&gt;_&lt;headMark&gt;, as the numbering of cESM.3 does for style 4).
+/// one local table per head mark (cESM names them T&lt;rttId&gt;_&lt;headMark&gt;, as the numbering of cESM.DealWorkItems does for style 4).
 /// </summary>
 public enum CESEnum_RtStyle
 {
