@@ -1,5 +1,5 @@
 // Stand-in for Spire.Xls (a commercial spreadsheet library, not served here), written from its
-// callers in 006 (TmpDesignController.8's template pictures; other files name the namespaces
+// callers in 006 (TmpDesignController.RemindersAndWps's template pictures; other files name the namespaces
 // only): a workbook loaded from a file or stream, its sheets and their pictures. The work is
 // done over NPOI: pictures are read from each sheet's drawing with their anchors, saved as the
 // image bytes they hold, renamed in the drawing, and the workbook is written back to its file.
