@@ -1554,7 +1554,7 @@ public enum CESEnum_Feature
 
 /// <summary>
 /// Kind of a rule (ES_Rule.RuleType); 0 is the query rule (cESM.3.cs filters on it) and 6 the rule
-/// that inserts into a data table (WebBookRepo.7.cs). The names below them are those the form
+/// that inserts into a data table (WebBookRepo.AutoChangeAndSave.cs). The names below them are those the form
 /// designer and the module designer use; the web designer's (CELL_JS to CREATE_ROW, TmpDesign/SaveWBFormula)
 /// are the engine's kinds of the rules it saves, as GetWBFormula reads them back.
 /// </summary>
