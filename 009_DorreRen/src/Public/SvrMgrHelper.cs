@@ -25,7 +25,7 @@ namespace DorreRen.Public
         private class LocalSvrAdmin : IDorreRen
         {
             /// <summary>
-            /// The service node's rows as the console lists them (MainViewModel.6.cs): number, name,
+            /// The service node's rows as the console lists them (MainViewModel.DeptAndServiceCommands.cs): number, name,
             /// resource id of the enabled state (52780 enabled, 52781 not enabled, 0 where the row has
             /// none) and the run state that the node's menu compares (运行, 停止, or "-" where the row
             /// runs no service). The SMS, mail, network-drive, AI, ESWeb and ESBI rows need a feature
