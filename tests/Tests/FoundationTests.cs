@@ -5,7 +5,7 @@ using CLDBCommon;
 using Npgsql;
 using Xunit;
 
-/// <summary>The foundation classes (issue 4): server.ini, the installer's password rule and system ids
+/// <summary>The foundation classes: server.ini, the installer's password rule and system ids
 /// against PostgreSQL (DBMS openGauss).</summary>
 public partial class FoundationTests
 {

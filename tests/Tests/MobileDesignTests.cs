@@ -6,8 +6,7 @@ using ESCore;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-/// <summary>The mobile designer (api/MbFunc, from the designer's page) and the mobile routes that read what it saves
-/// (issue 51, 6 to 9).</summary>
+/// <summary>The mobile designer (api/MbFunc, from the designer's page) and the mobile routes that read what it saves.</summary>
 [Collection("Web")]
 public class MobileDesignTests
 {
@@ -195,7 +194,7 @@ public class MobileDesignTests
             Assert.Equal("Ale 3;Lager 5", await Kpi(Fld(1, "op", "sum"), Fld(0, "tmCycle", ""), scope));
     }
 
-    /// <summary>A KPI (issue 70.3) on the query VineQry70 of Vineyard70 (Merlot 4 and 12 picked in 2026, Gamay 5 and 20 and
+    /// <summary>A KPI on the query VineQry70 of Vineyard70 (Merlot 4 and 12 picked in 2026, Gamay 5 and 20 and
     /// Syrah 6 in 2020), whose own filter keeps Qty 3 to 10, with a KPI filter holding 或者 (picked in 2026 or Gamay): Qty
     /// summed by Item (GetKpi of the KPI saved) takes the rows both filters keep, Gamay 5 and Merlot 4.</summary>
     [Fact]

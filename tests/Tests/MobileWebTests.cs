@@ -6,7 +6,7 @@ using ESBaseComm;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-/// <summary>The mobile web routes (issue 51): the work items of a flow, the desk's functions and the apps of an application.</summary>
+/// <summary>The mobile web routes: the work items of a flow, the desk's functions and the apps of an application.</summary>
 [Collection("Web")]
 public class MobileWebTests
 {
@@ -185,10 +185,10 @@ public class MobileWebTests
         Assert.Equal($"{pear} Pear", await Listed());
     }
 
-    /// <summary>A picture and a file put into the fields of a new mobile case (issue 70.4; MbForm/UploadFile of gate.png into Gate,
+    /// <summary>A picture and a file put into the fields of a new mobile case (MbForm/UploadFile of gate.png into Gate,
     /// route.txt into Route, behind the template permit as the others) are saved with it: each field holds the number of its
     /// stored file (ES_CasePic, ES_CaseLink, the file's bytes kept under its name), and the case opened (ShowForm) shows them,
-    /// the picture served byte for byte (File/GetPic), the file too (MbForm/DownloadLinkFile, issue 76).</summary>
+    /// the picture served byte for byte (File/GetPic), the file too (MbForm/DownloadLinkFile).</summary>
     [Fact]
     public async Task APictureAndAFileOfAMobileCaseAreSavedAndOpened()
     {
@@ -219,7 +219,7 @@ public class MobileWebTests
         var shown = Ok(await WebApp.Post(c, "/api/File/GetPic", ("no", pic), ("tk", EsWeb::EsWeb.Util.Md5(pic + st.loginInfo.sesId))));
         Assert.Equal(png, await c.GetByteArrayAsync("/" + (string)shown["path"]));
         Assert.Equal(txt, (byte[])TestDb.Scalar("es_web", $"select Data from esapp1.ES_CaseLink where LinkNo = '{link}' and FileName = 'route.txt'"));
-        Assert.Equal(txt, await c.GetByteArrayAsync((string)Ok(await WebApp.Post(c, "/api/MbForm/DownloadLinkFile", ("linkno", link)))["localPath"])); // issue 76
+        Assert.Equal(txt, await c.GetByteArrayAsync((string)Ok(await WebApp.Post(c, "/api/MbForm/DownloadLinkFile", ("linkno", link)))["localPath"]));
     }
 
     /// <summary>A case of a template with a flow "Fill" -> "Check" (user MbB) filled on the mobile (behind the template permit) and

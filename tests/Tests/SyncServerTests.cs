@@ -10,7 +10,7 @@ using CLDBCommon;
 using Npgsql;
 using Xunit;
 
-/// <summary>The sync server (issue 25): sub-servers registering over TCP, and a schedule run behind the
+/// <summary>The sync server: sub-servers registering over TCP, and a schedule run behind the
 /// edition check. Its classes are global in the SyncServer exe, as 004's same-named ones are in ImServer.</summary>
 public class SyncServerTests
 {
@@ -151,7 +151,7 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         return sys;
     }
 
-    /// <summary>Issue 90: a publisher (ESApp1 of the web's database) and a subscriber on a second main database, set through
+    /// <summary>A publisher (ESApp1 of the web's database) and a subscriber on a second main database, set through
     /// SysAdmin's routes (the subscriber registered with the sync server's listener), template Harbor10 in the scope of
     /// sub-server QS7, its cases saved through the form: the subscriber's runs receive the template, the cases and a change;
     /// runs with nothing uploaded yet succeed.</summary>
@@ -202,7 +202,7 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         Run(sub);
         Assert.Equal("1 1 2 Anchor chain/4,Buoy light/17", TestDb.Scalar(sub, got));
 
-        // Issue 93.1: Crane11's cases Hook/2 (hook.png, manifest.txt) and Jib/5 (jib.png), their picture and file uploaded as the form
+        // Crane11's cases Hook/2 (hook.png, manifest.txt) and Jib/5 (jib.png), their picture and file uploaded as the form
         // uploads them, in QS7's scope: the pictures and the file arrive byte-equal with their case, and later runs succeed on both sides.
         SyncServerTests.PointServerIni(pub);
         var crane = new WebCaseMoreTests(_app).Tmp("Crane11", out var crt, out string ccss, new ESCore.ESRtField { Name = "Photo", RealName = "Photo", BaseType = CESEnum_BaseType.esBaseTypePic, L = 100 },
@@ -230,7 +230,7 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         foreach (var (item, _, col, _, bytes) in files)
             Assert.Equal(bytes, TestDb.Scalar(sub, col == 2 ? $"select p.Img from esapp1.ES_CasePic p join esapp1.crane11 c on c.ExcelServerRcId = p.RcId and c.photo = p.PicNo where c.item = '{item}'"
                 : $"select l.Data from esapp1.ES_CaseLink l join esapp1.crane11 c on c.ExcelServerRcId = l.RcId and c.manifest = l.LinkNo where c.item = '{item}'"));
-        // Issue 93 (2, 3), in runs after the pictures' (which go on succeeding): a department (POST /MDMDept), a user with his option, manager and role rows (ESUserRepo.Save), a query (Module/SaveQry),
+        // In runs after the pictures' (which go on succeeding): a department (POST /MDMDept), a user with his option, manager and role rows (ESUserRepo.Save), a query (Module/SaveQry),
         // a workflow (TmpDesign/SaveWorkFlow) and a field added to Harbor10 (ESRtTableRepo.UpdateFlds, as the designer's save) arrive.
         SyncServerTests.PointServerIni(pub);
         var dept = await WebAdminTests.Push(_app.CreateClient(), "/MDMDept", "{\"esbInfo\":{\"instId\":\"i93\"},\"requestInfo\":{\"ESB\":{\"DATA\":{\"DATAINFOS\":{\"PUUID\":\"p93\"," +
@@ -266,9 +266,9 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
             "from esapp1.ES_WorkFlow w where RtId = '" + tmp.RtId + "') || ' ' || (select count(*) from information_schema.columns where table_schema = 'esapp1' and table_name = 'harbor10' and column_name = 'berth')";
         Assert.Equal("Quay true 1 1 HarborQry/1/1 Orders flow/Check,Fill/1 1", TestDb.Scalar(sub, rows));
 
-        // Issue 98: deletions arrive. Harbor10's workflow saved again as the designer saves it, Check renamed Survey and a task Log added
+        // Deletions arrive. Harbor10's workflow saved again as the designer saves it, Check renamed Survey and a task Log added
         // after it, then Log removed with its route; Berth removed (TmpDesign/DelFlds); department D98 revoked (POST /MDMDept).
-        // Issue 101: D93 revoked with its user docker93 (whose IM row keeps its application, issue 104); user purser101 added and deleted through /UserManage.asmx, then added again
+        // D93 revoked with its user docker93 (whose IM row keeps its application); user purser101 added and deleted through /UserManage.asmx, then added again
         // after a run; Berth added again after the runs that removed it.
         SyncServerTests.PointServerIni(pub);
         object pId = TestDb.Scalar(pub, "select PId from esapp1.ES_WorkFlow where RtId = '" + tmp.RtId + "'");
@@ -321,7 +321,7 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         Assert.Equal("1 1 1", TestDb.Scalar(sub, "select " + berth + " || ' ' || (select count(*) from essystem.ES_ImUser where ImId = 'purser101@ESApp1')"));
     }
 
-    /// <summary>Issue 93: a publisher on a main database of its own and two subscribers, numbered QS8 and QS9 (as their databases)
+    /// <summary>A publisher on a main database of its own and two subscribers, numbered QS8 and QS9 (as their databases)
     /// through SysAdmin's routes: each subscriber imports the SysData file written for it, so both receive template Pier11.</summary>
     [Fact]
     public async System.Threading.Tasks.Task TwoSubscribersEachReceiveThePublishersTemplate()

@@ -10,7 +10,7 @@ using Newtonsoft.Json.Linq;
 using VeltaTra;
 using Xunit;
 
-/// <summary>The web API's system administration, mobile and master-data routes (issue 20).</summary>
+/// <summary>The web API's system administration, mobile and master-data routes.</summary>
 public class WebAdminTests : IClassFixture<WebApp>
 {
     readonly WebApp _app;
@@ -72,10 +72,10 @@ public class WebAdminTests : IClassFixture<WebApp>
         Assert.True(true == (bool?)opt["data"]?["directSqlOpt"]?["ESApp1"], opt.ToString());
     }
 
-    /// <summary>A log backup plan saved by the system admin with its scope (issue 89: 1 the operation log + 2 the login log) is listed
+    /// <summary>A log backup plan saved by the system admin with its scope (1 the operation log + 2 the login log) is listed
     /// (ESSystem's ES_v_LogBkPlan) and read back with that scope, and run with the form's values (ExecLogBakPlan) writes ESApp1's operation log (an operation
     /// logged by Module/AddActLog) and login log; the save's notice to the application server after it is refused here, so its answer
-    /// is that error. Issue 95: a failing log backup and backup run by the task server queue the error reminders set (SaveTaskErrRemind).</summary>
+    /// is that error. A failing log backup and backup run by the task server queue the error reminders set (SaveTaskErrRemind).</summary>
     [Fact]
     public async Task ALogBackupPlanIsSavedAndListed()
     {
@@ -95,7 +95,7 @@ public class WebAdminTests : IClassFixture<WebApp>
         Assert.True(0 == (int)run["ret"], run.ToString());
         Assert.Equal(new[] { "ESLoginLogBackup_ESApp1", "ESOptLogBackup_ESApp1" },
             System.IO.Directory.GetFiles(dir, "*.txt", System.IO.SearchOption.AllDirectories).Select(f => System.IO.Path.GetFileName(f)[..^19]).OrderBy(f => f));
-        // Issue 95: log backups (14) and backups (2) set to remind Admin by IM on error; both, into a file's path, fail as the server runs them
+        // Log backups (14) and backups (2) set to remind Admin by IM on error; both, into a file's path, fail as the server runs them
         var sys = new ESSysSettingRepo();
         sys.Connect(_app.St, "ESSystem");
         Assert.True(sys.SetIm(new ESImSetting { UseIm = true }), sys.ErrDescription);
@@ -170,7 +170,7 @@ public class WebAdminTests : IClassFixture<WebApp>
     }
 
     /// <summary>The users offered to a user (Module/GetUsers) keep to his organisation where the safety settings say so
-    /// (AssRWDeptSet 2; issue 53): ann of A1 below the organisation OA, whose built-in role 8 gives her department
+    /// (AssRWDeptSet 2): ann of A1 below the organisation OA, whose built-in role 8 gives her department
     /// (ES_v_UserRole), is offered the users of OA (ES_v_DeptOrg), herself and bob, not cat of OB.</summary>
     [Fact]
     public async Task TheUsersOfferedKeepToTheUsersOrganisation()
@@ -271,7 +271,7 @@ public class WebAdminTests : IClassFixture<WebApp>
         Assert.Equal(HttpStatusCode.OK, (await c.GetAsync("/" + ((string)sign["path"]).TrimStart('/').Replace(" ", "%20"))).StatusCode);
     }
 
-    /// <summary>Behind the licence check, with the SMS centre and SMS login on (SaveSmsSetting; issue 78): tarn's mobile number
+    /// <summary>Behind the licence check, with the SMS centre and SMS login on (SaveSmsSetting): tarn's mobile number
     /// and his e-mail address get him a code (User/GetVerifyCodeSMS), an unknown number none; LoginBySMS with his number and
     /// the code goes on to the login (refused by the application server's stand-in), with a wrong code it is refused (-16).
     /// With the password reset on (ES_SysInfo.ResetPwd, which no route sets), ResetPwInfo's smsBind and SetVerCode follow

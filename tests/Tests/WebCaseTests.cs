@@ -12,7 +12,7 @@ using NPOI.XSSF.UserModel;
 using Xunit;
 
 /// <summary>
-/// The export of an open case (issue 18: RepCase Export, ExportUtil): the case's records as rc xml
+/// The export of an open case (RepCase Export, ExportUtil): the case's records as rc xml
 /// (WebBookRepo.makeRcXml) written into the template workbook (ESWebCln.ExcelOption). The case is the one
 /// the session keeps once CaseOpen has passed the template permit (a book made from its SessionCaseBook).
 /// </summary>
@@ -71,7 +71,7 @@ public class WebCaseTests
     }
 }
 
-/// <summary>Files of a session through api/File (issue 18): an upload kept in the session's work folder comes back
+/// <summary>Files of a session through api/File: an upload kept in the session's work folder comes back
 /// byte for byte as a download.</summary>
 public class WebFileTests : IClassFixture<WebApp>
 {
@@ -98,7 +98,7 @@ public class WebFileTests : IClassFixture<WebApp>
     }
 }
 
-/// <summary>A case of a template through api/RepCase (issue 18), from the book the session keeps once CaseNew has
+/// <summary>A case of a template through api/RepCase, from the book the session keeps once CaseNew has
 /// passed the template permit (the new case of cESM.CaseNew, its layout and tables loaded into the session's local store
 /// as MakeTpRoot_ loads them, the book under its kk): filled, calculated, verified, saved and read back.</summary>
 public class WebCaseFillTests : IClassFixture<WebApp>
@@ -226,7 +226,7 @@ public class WebCaseFillTests : IClassFixture<WebApp>
     }
 }
 
-/// <summary>Saved cases of a template through the web routes (issue 18): deleted, reopened, filled offline; images.</summary>
+/// <summary>Saved cases of a template through the web routes: deleted, reopened, filled offline; images.</summary>
 public class WebCaseMoreTests : IClassFixture<WebApp>
 {
     readonly WebApp _app;
@@ -512,7 +512,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
 
     /// <summary>Rules of Returns made in the web designer (TmpDesign/SaveWBFormula) run at its cases' saves as the engine's kinds: the
     /// update (CELL_JS) takes Bins.Qty - Returns.Qty into the Bins case of the same item, the insert-detail (CELL_INS) adds a row
-    /// to that case's table by rows (Goods, Crates), Goods the saving user's name (issue 86); two Returns saves. The designer reads each back as its kind (GetRuleList, GetWBFormula).</summary>
+    /// to that case's table by rows (Goods, Crates), Goods the saving user's name; two Returns saves. The designer reads each back as its kind (GetRuleList, GetWBFormula).</summary>
     [Fact]
     public async System.Threading.Tasks.Task RulesMadeInTheWebDesignerRunAtTheSaveAsTheirKind()
     {
@@ -980,10 +980,10 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal(bytes, await again.Content.ReadAsByteArrayAsync());
     }
 
-    /// <summary>Pictures and a file put into a new case's cells as the web client does (issue 76: RepFile/FileUpload, RepCase/UpdateFile,
+    /// <summary>Pictures and a file put into a new case's cells as the web client does (RepFile/FileUpload, RepCase/UpdateFile,
     /// saved): the fields hold pictures' numbers (P...) and a link's (L...), and each comes back byte for byte, a picture through
     /// File/GetPic, the file through Form/GetPicLink, and each picture, fetched twice, through Form/GetPicLink, RepCase/WpsGetPicLink,
-    /// RepCase/FillFileOrPic and File/GetMultiFiles, not its thumbnail (P..._1.png) that the first fetch leaves beside it (issue 83).</summary>
+    /// RepCase/FillFileOrPic and File/GetMultiFiles, not its thumbnail (P..._1.png) that the first fetch leaves beside it.</summary>
     [Fact]
     public async System.Threading.Tasks.Task APictureAndAFileOfACaseComeBackEachItsOwn()
     {
@@ -1031,7 +1031,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
             }
     }
 
-    /// <summary>A form's dropdowns (issue 63.1): "Hues" (red, green, blue) and "OsloSup" (the SCode of the Suppliers whose City is Oslo),
+    /// <summary>A form's dropdowns: "Hues" (red, green, blue) and "OsloSup" (the SCode of the Suppliers whose City is Oslo),
     /// saved as standards (Component/SaveStdDropdown) and bound to Colour and Picked (TmpDesign/SaveStd), give a new case's form
     /// their values (case_dd_v, which the form's dropdowns are read from, GetCboDatas).</summary>
     [Fact]
@@ -1063,7 +1063,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal(new[] { stds[0] + "_0 red", stds[0] + "_0 green", stds[0] + "_0 blue", stds[1] + "_0 Nut", stds[1] + "_0 Pin" }, vals);
     }
 
-    /// <summary>A save the database refuses (issue 63.2): a Crew case whose Code another case has (a unique index, Component/SaveDtIndex),
+    /// <summary>A save the database refuses: a Crew case whose Code another case has (a unique index, Component/SaveDtIndex),
     /// one whose Note is longer than its 10 characters and one whose two rows (of a table by rows, written together) have the same Goods
     /// (a unique index) are refused by RepCase/CaseSave with the database's error, and leave no saved case.</summary>
     [Fact]
@@ -1094,7 +1094,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal("Ann S1", TestDb.Scalar("es_web", "select string_agg(item || ' ' || code, ',') from esapp1.crew"));
     }
 
-    /// <summary>A field added to a template that has cases (issue 63.3), as the designer's save adds it (ESRtTableRepo.UpdateFlds: its column
+    /// <summary>A field added to a template that has cases, as the designer's save adds it (ESRtTableRepo.UpdateFlds: its column
     /// added to the case tables by DBHelper.AddFld's block): a new case saves it, and the old case opens (cESM.CaseOpen behind the
     /// template permit) and is listed with the new one (Form/GetData).</summary>
     [Fact]
@@ -1126,7 +1126,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal("Ink 555,Pen ", string.Join(",", list["data"]["data"].Select(r => r["item"] + " " + r["phone"]).OrderBy(r => r)));
     }
 
-    /// <summary>Field rights in the opened form (issue 63.4): with the rights saved by Module/SaveTmpAuth (Secret hidden from eve, only Item,
+    /// <summary>Field rights in the opened form: with the rights saved by Module/SaveTmpAuth (Secret hidden from eve, only Item,
     /// Qty and Note fillable by fay), a new case's form (cESM.CaseNew behind the template permit) and an opened one's (CaseOpen) hide
     /// Secret from eve and lock it for fay.</summary>
     [Fact]
@@ -1199,7 +1199,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal("", hidden);
     }
 
-    /// <summary>RepCase/CaseNew's write right (issue 81.1), as Module/SaveTmpAuth saves the rights: wcal, granted C, passes it and stops at
+    /// <summary>RepCase/CaseNew's write right, as Module/SaveTmpAuth saves the rights: wcal, granted C, passes it and stops at
     /// the template permit (R84217); wrod, granted R only, and wnob, granted nothing, are refused (R80716).</summary>
     [Fact]
     public async System.Threading.Tasks.Task ANewCaseIsOpenedOnlyForTheUsersWhoMayWriteIt()
@@ -1216,7 +1216,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         }
     }
 
-    /// <summary>A change the database refuses (issue 70.1): the opened Roster70 case of B-702 (MarkOpen, CaseOpen behind the template permit),
+    /// <summary>A change the database refuses: the opened Roster70 case of B-702 (MarkOpen, CaseOpen behind the template permit),
     /// its Badge (a unique index, Component/SaveDtIndex) changed to B-701, which another case holds, is refused by RepCase/CaseSave with the
     /// database's error and keeps B-702 (BOTable.UpdateByFilter); a computed field of Roster70 renamed (TmpDesign/SaveAttchComputeField) past
     /// its column's 100 characters is refused with the database's error and keeps its name (BOTable.Update2DB).</summary>
@@ -1247,7 +1247,7 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.Equal("Twice", TestDb.Scalar("es_web", $"select name from esapp1.ES_AttchFld where Id = {(string)twice["data"]["id"]}"));
     }
 
-    /// <summary>Attached fields right after their save (issue 70.2): Attach70's case list (Form/GetData) read first, then STel (Sup70's Tel of the
+    /// <summary>Attached fields right after their save: Attach70's case list (Form/GetData) read first, then STel (Sup70's Tel of the
     /// same SCode, TmpDesign/SaveAttchJoinFields) saved: the list gives it; Total (Qty * Cost, SaveAttchComputeField) saved: the list and the
     /// case's detail (GetDetail) give both; Total put before STel (SaveAttchFieldOrds): the list gives it before STel.</summary>
     [Fact]

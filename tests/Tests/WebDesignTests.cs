@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-/// <summary>The web API's template management, template design and components (issue 17) through its routes,
+/// <summary>The web API's template management, template design and components through its routes,
 /// for the session WebApp makes behind the login check (an edition with design, feature 7).</summary>
 public class WebDesignTests : IClassFixture<WebApp>
 {
@@ -36,9 +36,9 @@ public class WebDesignTests : IClassFixture<WebApp>
         return (rtId, (JObject)((JArray)read["data"]).Single());
     }
 
-    /// <summary>An init-data task (issue 61): the workbook's rows set as the task of Stores, whose key Sku is a number (Form/SaveInitData
+    /// <summary>An init-data task: the workbook's rows set as the task of Stores, whose key Sku is a number (Form/SaveInitData
     /// by a task), saved (TmpDesign/SaveInitDataTask, daily) under the template's name, read back (GetInitDataTask), saved again as the
-    /// same task with one pending run (issue 89), and run as the task server runs it (ESTaskScheRepo's own selection, behind the licence
+    /// same task with one pending run, and run as the task server runs it (ESTaskScheRepo's own selection, behind the licence
     /// feature check) make a case of each row; its next run is pending and found again. So too for more rows than one batch of the load.</summary>
     [Theory]
     [InlineData("Stores", 2)]
@@ -104,7 +104,7 @@ public class WebDesignTests : IClassFixture<WebApp>
     }
 
     /// <summary>A class's name (api/Module/SaveClass) is refused for a second class at the top level as under a parent, a class
-    /// renamed keeps its creation time (issue 107), and a class deleted (DeleteClass) is gone (GetClass).</summary>
+    /// renamed keeps its creation time, and a class deleted (DeleteClass) is gone (GetClass).</summary>
     [Fact]
     public async Task AClassNameIsUniqueAtTheTopAndAClassDeletedIsGone()
     {
@@ -215,7 +215,7 @@ public class WebDesignTests : IClassFixture<WebApp>
     }
 
     /// <summary>A workflow saved with an IM notice on "Check" (SaveFlow) is read back (GetWorkFlow) with its tasks, its line and its
-    /// drawing, and the task's notice with the title and text saved, and its data update with its source table and field apart (issue 107).</summary>
+    /// drawing, and the task's notice with the title and text saved, and its data update with its source table and field apart.</summary>
     [Fact]
     public async Task AWorkflowSavedIsReadBackWithItsDrawing()
     {
@@ -297,7 +297,7 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal(dt + ".Item", (string)read["data"]["qry"]["fills"]["items"]["v1"]);
     }
 
-    /// <summary>Issue 82: the special query TIDE (SaveSmQry, "Level ${v1}" from the Qty of the row its typed item and minimum pick, issue 86, tried
+    /// <summary>The special query TIDE (SaveSmQry, "Level ${v1}" from the Qty of the row its typed item and minimum pick, tried
     /// first by ExecSmQry) granted (SaveSmQryAuth) to anna
     /// and to the role Pilots for Harbour, texted to the SMS centre (RenteRelSvr, with SaveSmsSetting's centre on, run as the README's host runs it) as it takes a received
     /// message: anna and rolf (Pilots, Harbour) get the answer queued to their numbers; siv (Pilots, Dock), ivar and an unknown number the
@@ -446,7 +446,7 @@ public class WebDesignTests : IClassFixture<WebApp>
     }
 
     /// <summary>A right on a query saved by the designer (api/Module/SaveQryAuth) is read back with the user's name
-    /// (GetQry) and, for that user running the query, as its print right (api/Form/QryData). Issue 86: the query filtered on the
+    /// (GetQry) and, for that user running the query, as its print right (api/Form/QryData). The query filtered on the
     /// running user's name or department gives mara (North10), tomas (South10) and the Admin each his own of Ledger10's imported cases.</summary>
     [Fact]
     public async Task AQueryRightSavedIsReadBackForItsUser()

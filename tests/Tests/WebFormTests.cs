@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 using NPOI.XSSF.UserModel;
 using Xunit;
 
-/// <summary>Lists of a template's cases through api/Form (issue 18): a query with a filter, and its Excel export.</summary>
+/// <summary>Lists of a template's cases through api/Form: a query with a filter, and its Excel export.</summary>
 public class WebFormTests : IClassFixture<WebApp>
 {
     readonly WebApp _app;
@@ -190,7 +190,7 @@ public class WebFormTests : IClassFixture<WebApp>
         Assert.Equal("A1 Pen,A2 Ink", string.Join(",", list["data"]["data"].Select(r => r["code"] + " " + r["title"]).OrderBy(r => r)));
     }
 
-    /// <summary>Attached fields of Purchase (TmpDesign/SaveAttchJoinFields, SaveAttchComputeField; issue 61): VPhone, Vendors' Phone of
+    /// <summary>Attached fields of Purchase (TmpDesign/SaveAttchJoinFields, SaveAttchComputeField): VPhone, Vendors' Phone of
     /// the same VCode, VName, Vendors' Name of the same VCode and Region, Amount (Count * Price) and Label (Part-VCode) are columns
     /// of the case list (Form/GetData) and of an opened case's table (GetDetail), from the cases imported into both.</summary>
     [Fact]
@@ -379,7 +379,7 @@ public class WebFormTests : IClassFixture<WebApp>
         finally { await Set(""); }
     }
 
-    /// <summary>The templates the user lately made cases of (Form/GetRecentNewCase; issue 53) are those kept as new cases
+    /// <summary>The templates the user lately made cases of (Form/GetRecentNewCase) are those kept as new cases
     /// (ESUserRepo.SaveURecent) and fillable on the web, each once with its name (ES_v_RecentNewCase), not those opened.</summary>
     [Fact]
     public async Task TheTemplatesLatelyMadeCasesOfAreListedWithTheirNames()
@@ -394,7 +394,7 @@ public class WebFormTests : IClassFixture<WebApp>
         Assert.True(rtId + " Orders" == string.Join(",", recent["data"].Select(t => t["id"] + " " + t["name"])), recent.ToString());
     }
 
-    /// <summary>Read scopes of the list (issue 53): a case saved by ann of department A1 has A1 as its filler's department (the
+    /// <summary>Read scopes of the list: a case saved by ann of department A1 has A1 as its filler's department (the
     /// session's user's, ES_v_SessionUser); bob of organisation OA above A1 and reading his organisation's cases lists it
     /// (ES_v_DeptOrg_1), cat of OB does not, dan of OB lists it as his role serves A1 (ES_v_UserRole_0).</summary>
     [Fact]
@@ -420,7 +420,7 @@ public class WebFormTests : IClassFixture<WebApp>
         }
     }
 
-    /// <summary>Issue 89: a query reminder of Depot10 (Module/SaveQry with "Depot10.Qty > 100", SaveQryAuth, SaveQryRmd) and a template
+    /// <summary>A query reminder of Depot10 (Module/SaveQry with "Depot10.Qty > 100", SaveQryAuth, SaveQryRmd) and a template
     /// reminder (TmpDesign/SaveTmpRmd: "Qty < 50"), both granted to anna and ben (noticed by mail, SMS and IM: User/SaveOpt), are found by
     /// the task server's own selection (ESTaskScheRepo, behind the licence feature check) and run, queuing their mail, SMS and IM to both;
     /// their next runs are pending and found again.</summary>
@@ -468,7 +468,7 @@ public class WebFormTests : IClassFixture<WebApp>
         string queued = "anna Big stock Bolt,Gear 120,300|anna Low stock Nut=40|ben Big stock Bolt,Gear 120,300|ben Low stock Nut=40";
         foreach (var (to, text, q) in new[] { ("split_part(MailTo, '@', 1)", "EmBody", "ES_MailQ"), ("substr(MobilePhone, 5)", "SmText", "ES_SmQSend"), ("UserLogin", "ImBody", "ES_ImQ") })
             Assert.Equal(queued, TestDb.Scalar("es_web", $"select string_agg({to} || ' ' || {text}, '|' order by {to}, {text}) from essystem.{q}"));
-        // Issue 95: the template reminder deleted (DelTmpRmd) takes its task, so its name saves anew; saved again it is taken, and the task's refusal answers
+        // The template reminder deleted (DelTmpRmd) takes its task, so its name saves anew; saved again it is taken, and the task's refusal answers
         WebWorkTests.Ok(await WebApp.Post(c, "/api/TmpDesign/DelTmpRmd", ("rmdIds", TestDb.Scalar("es_web", "select RmdId from esapp1.ES_TmpRmd").ToString())));
         WebWorkTests.Ok(await WebApp.Post(c, "/api/TmpDesign/SaveTmpRmd", ("RtId", tmp.RtId), ("postJson", rmd.ToString())));
         var taken = await WebApp.Post(c, "/api/TmpDesign/SaveTmpRmd", ("RtId", tmp.RtId), ("postJson", rmd.ToString()));
@@ -476,7 +476,7 @@ public class WebFormTests : IClassFixture<WebApp>
     }
 }
 
-/// <summary>A Word template (issue 18) designed through the web (api/Component/SaveDataType, api/File/Upload,
+/// <summary>A Word template designed through the web (api/Component/SaveDataType, api/File/Upload,
 /// api/Module/FindWordTbls and SaveWordTmp) and exported from the form page (api/Form/ExportWord).</summary>
 public class WebWordTests : IClassFixture<WebApp>
 {

@@ -2,7 +2,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xunit;
 
-/// <summary>The web API's user and portal jobs (issue 16) through its routes.</summary>
+/// <summary>The web API's user and portal jobs through its routes.</summary>
 [Collection("Web")]
 public class WebTests
 {

@@ -14,7 +14,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-/// <summary>The web API's work items, documents and messages (issue 19) through its routes.</summary>
+/// <summary>The web API's work items, documents and messages through its routes.</summary>
 [Collection("NFS")]
 public class WebWorkTests : IClassFixture<WebApp>
 {
@@ -289,7 +289,7 @@ public class WebWorkTests : IClassFixture<WebApp>
 
     /// <summary>A case of a flow "Fill" -> "Check1" (Branch1) and "Check2" (Branch2), parallel steps, -> a joint -> "Release" (the
     /// Admin), saved as the web designer saves it (SaveFlow): with Branch1's step sent on (DoWis) the case waits at the joint,
-    /// and it goes on to Release only after Branch2's. Branches of more than one step (issue 71): "Start" -> "PathX" (ravi) ->
+    /// and it goes on to Release only after Branch2's. Branches of more than one step: "Start" -> "PathX" (ravi) ->
     /// "PathX2" (xena) and "PathY" (sana) -> a joint -> "Wrap" (gus): in each order of the three steps, gus has the case's Wrap
     /// only after the last of them.</summary>
     [Fact]
@@ -714,7 +714,7 @@ public class WebWorkTests : IClassFixture<WebApp>
         return (depts, users, role.Id);
     }
 
-    /// <summary>Issue 81: the role Skippers (RoleInDepts: anna of Quay, pia of Pilotage under Quay, bo of Customs, carl of Customs holding
+    /// <summary>The role Skippers (RoleInDepts: anna of Quay, pia of Pilotage under Quay, bo of Customs, carl of Customs holding
     /// the role for Quay; dora of Quay outside it), template Manifest (a flow; a case started by each user) granted R, C and
     /// CanWatchWfProc by Module/SaveTmpAuth, subject Deck (Frame/SaveSubject), mobile menu Berths (MbMenu/SaveMenuAcl) and query Ladings
     /// (Module/SaveQryAuth, read back with its departments by GetQry) granted to Skippers for Quay: anna, pia and carl list the
