@@ -236,7 +236,7 @@ namespace DorreRen.ViewModels
             // their own.
             if (string.IsNullOrEmpty(m_sAppDbNames))
             {
-                m_sAppDbNames = modPackDB_1.GetAppDBs_(m_oDba);
+                m_sAppDbNames = modPackDB.GetAppDBs_(m_oDba);
             }
         }
 
@@ -267,9 +267,9 @@ namespace DorreRen.ViewModels
 				// 是否记录了错误信息
                 bool bHasErrorInLog = false;
 				// 是否记录升级时的错误消息，该标志从2022.06.16开始增加，用于250升级区分显示升级中出现的错误。2022.06.17
-				bool bShowErrorOnUpgradeDB = modPackDB_1.ShowErrorOnUpgradeDB(m_oDba);
+				bool bShowErrorOnUpgradeDB = modPackDB.ShowErrorOnUpgradeDB(m_oDba);
 
-                modPackDB_1.UpgESSystem_(m_sVersion, m_oDba, m_oIDBM, m_oSt.uid, m_sDbPwd, ref sMsg,
+                modPackDB.UpgESSystem_(m_sVersion, m_oDba, m_oIDBM, m_oSt.uid, m_sDbPwd, ref sMsg,
                     ref bHasErrorInLog,
                     lVer);
                 SaveLog(sMsg);
@@ -305,7 +305,7 @@ namespace DorreRen.ViewModels
                 // A missing or empty script list stops the run before any application database is
                 // upgraded. The result is false, but bFailed stays false, so the method itself
                 // still reports success.
-                if (!modPackDB_1.ReadIni2Str(sIniFile, ref sIniList, ref sErr))
+                if (!modPackDB.ReadIni2Str(sIniFile, ref sIniList, ref sErr))
                 {
                     SaveLog("error in opening ini file [" + sIniFile + "], cannot upgrade application database. " + sErr);
                     return false;
@@ -332,7 +332,7 @@ namespace DorreRen.ViewModels
                     string sIniList2 = "";
                     // A failed read of the version-specific list is ignored, and sErr from it is
                     // not logged; only the engine list is required.
-                    if (modPackDB_1.ReadIni2Str(sIniFile, ref sIniList2, ref sErr))
+                    if (modPackDB.ReadIni2Str(sIniFile, ref sIniList2, ref sErr))
                     {
                         if (!string.IsNullOrEmpty(sIniList2))
                         {
@@ -350,7 +350,7 @@ namespace DorreRen.ViewModels
                     ShowMessage(ResourceControl.GetErrMsg(ResourceControl.LoadResString(41105, "升级 @ 数据库 ......"), new string[] { arrAppDb[i] }));
                     // The same sMsg and error flag are passed to every database, so the error flag
                     // accumulates across all databases.
-                    modPackDB_1.UpgAppDB_(m_sVersion, arrAppDb[i], m_oDba, m_oIDBM,
+                    modPackDB.UpgAppDB_(m_sVersion, arrAppDb[i], m_oDba, m_oIDBM,
                         m_oSt.uid, m_sDbPwd, sIniList,
                       ref sMsg,
                       ref bHasErrorInLog);

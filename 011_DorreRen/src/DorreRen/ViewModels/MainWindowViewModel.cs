@@ -975,7 +975,7 @@ public partial class MainWindowViewModel : ViewModelBase
         ShowProgressMessage(ResourceControl.GetErrMsg(ResourceControl.LoadResString(41105, "升级 @ 数据库 ......"), "ESSystem"), 10, false);
 
         bool no_packdb = false;
-        modPackDB_1.UpgESSystem_(m_sVersion, dba, m_oIDBM, TxtUidText, TxtPwdText, ref sLog, ref no_packdb, m_lVer);
+        modPackDB.UpgESSystem_(m_sVersion, dba, m_oIDBM, TxtUidText, TxtPwdText, ref sLog, ref no_packdb, m_lVer);
         WriteLog_(sLog);
 
         UpgApps(dba, m_oIDBM, TxtUidText, TxtPwdText);
@@ -1016,7 +1016,7 @@ public partial class MainWindowViewModel : ViewModelBase
             string sPackAppDBFile = AppPath + Path.DirectorySeparatorChar.ToString() + "PackAppDB.ini";
             string allAppDbs = "";
             string serr = "";
-            if (!modPackDB_1.ReadIni2Str(sPackAppDBFile, ref allAppDbs, ref serr))
+            if (!modPackDB.ReadIni2Str(sPackAppDBFile, ref allAppDbs, ref serr))
             {
                 WriteLog_("error in opening ini file [" + sPackAppDBFile + "], cannot upgrade application database. " + serr);
                 return;
@@ -1040,7 +1040,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 }
 
                 string sSearchDBs = "";
-                if (modPackDB_1.ReadIni2Str(sPackAppDBFile, ref sSearchDBs, ref serr))
+                if (modPackDB.ReadIni2Str(sPackAppDBFile, ref sSearchDBs, ref serr))
                 {
                     if (!string.IsNullOrEmpty(sSearchDBs))
                     {
@@ -1051,14 +1051,14 @@ public partial class MainWindowViewModel : ViewModelBase
 
             // The loop covers the application databases registered in ESSystem. The ini list is
             // only passed through to UpgAppDB_.
-            var appDbsCSV = modPackDB_1.GetAppDBs_(dba);
+            var appDbsCSV = modPackDB.GetAppDBs_(dba);
             var arr = appDbsCSV.Split(',');
             string log = "";
             bool errStop = false;
             for (int i = 0; i < arr.Length; i++)
             {
                 ShowProgressMessage(ResourceControl.GetErrMsg(ResourceControl.LoadResString(41105, "升级 @ 数据库 ......"), arr[i]), 10, false);
-                modPackDB_1.UpgAppDB_(m_sVersion, arr[i], dba, dbm, dbUid, dbPwd, allAppDbs, ref log, ref errStop);
+                modPackDB.UpgAppDB_(m_sVersion, arr[i], dba, dbm, dbUid, dbPwd, allAppDbs, ref log, ref errStop);
                 WriteLog_(log);
             }
         }

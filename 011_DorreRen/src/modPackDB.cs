@@ -3,7 +3,7 @@ using System.IO;
 using CLDBCommon;
 using DBInit;
 
-public class modPackDB_1
+public class modPackDB
 {
     public static void UpgESSystem_(string newVersion,CLDBCommon.IDBAccessor dba,IDBM20 dbm,string dbUid,string dbPwd,ref string logMsg,ref bool hasErrorInLog,long dbmsVersion=8L)
     {
