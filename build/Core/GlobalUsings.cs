@@ -2,17 +2,14 @@
 // them for every file). One line each; keep them sorted.
 global using Aldetra.EasyShare.PublicFunctions;
 global using BRARIMEX.Core.RuleBase;
-global using Brasatro;
 global using CLBOER;
 global using CLDB20;
 global using CLDBCommon;
 global using CLDBRepoCommon20;
 global using CLES;
-global using CLES20;
 global using CLESBLL;
 global using CLESRepo;
 global using ClESRule;
-global using ClESSystem20;
 global using ClVeltaTra;
 global using CoreRes.Data;
 global using createdb20;
@@ -49,7 +46,6 @@ global using ESNetwork20;
 global using ESORMBase.ESBi.MyOpera;
 global using ESPub;
 global using ESReport.SubSystem;
-global using ESServer20;
 global using ESService;
 global using ESTABL.CTTF;
 global using ES_Base;
@@ -88,15 +84,12 @@ global using TyWorkItemSubType = CESEnum_wiType;
 // The namespaces above that 005 files declare, declared here too, so that each global using holds while
 // the files that declare it are still out of the build.
 namespace BRARIMEX.Core.RuleBase { }
-namespace Brasatro { }
 namespace CLBOER { }
 namespace CLDB20 { }
 namespace CLDBRepoCommon20 { }
 namespace CLES { }
-namespace CLES20 { }
 namespace CLESBLL { }
 namespace CLESRepo { }
-namespace ClESSystem20 { }
 namespace ClVeltaTra { }
 namespace CoreRes.Data { }
 namespace createdb20 { }
@@ -133,7 +126,6 @@ namespace ESNetwork20 { }
 namespace ESORMBase.ESBi.MyOpera { }
 namespace ESPub { }
 namespace ESReport.SubSystem { }
-namespace ESServer20 { }
 namespace ESService { }
 namespace ESTABL.CTTF { }
 namespace ES_Base { }

@@ -3,17 +3,14 @@
 // keep them sorted.
 global using Aldetra.EasyShare.PublicFunctions;
 global using BRARIMEX.Core.RuleBase;
-global using Brasatro;
 global using CLBOER;
 global using CLDB20;
 global using CLDBCommon;
 global using CLDBRepoCommon20;
 global using CLES;
-global using CLES20;
 global using CLESBLL;
 global using CLESRepo;
 global using ClESRule;
-global using ClESSystem20;
 global using ClVeltaTra;
 global using CoreRes.Data;
 global using Cymeza.Mbp;
@@ -49,7 +46,6 @@ global using ESNetwork20;
 global using ESORMBase.ESBi.MyOpera;
 global using ESPub;
 global using ESReport.SubSystem;
-global using ESServer20;
 global using ESService;
 global using ESTABL.CTTF;
 global using ES_Base;
@@ -78,17 +74,14 @@ global using CESEnum_ESAPPNo = CESEnum_AppNo;
 // that declare them are still out of its build.
 namespace Aldetra.EasyShare.PublicFunctions { }
 namespace BRARIMEX.Core.RuleBase { }
-namespace Brasatro { }
 namespace CLBOER { }
 namespace CLDB20 { }
 namespace CLDBCommon { }
 namespace CLDBRepoCommon20 { }
 namespace CLES { }
-namespace CLES20 { }
 namespace CLESBLL { }
 namespace CLESRepo { }
 namespace ClESRule { }
-namespace ClESSystem20 { }
 namespace ClVeltaTra { }
 namespace CoreRes.Data { }
 namespace Cymeza.Mbp { }
@@ -124,7 +117,6 @@ namespace ESNetwork20 { }
 namespace ESORMBase.ESBi.MyOpera { }
 namespace ESPub { }
 namespace ESReport.SubSystem { }
-namespace ESServer20 { }
 namespace ESService { }
 namespace ESTABL.CTTF { }
 namespace ES_Base { }
