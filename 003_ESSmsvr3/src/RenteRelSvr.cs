@@ -90,9 +90,9 @@ public class RenteRelSvr
             oRenteRelQ = new RenteRelQ();
             oRenteRelQ.Connect(m_oState);
         }
-        long num = m_oSmsSet.TimeSpace;
-        int num2 = m_oSmsSet.MaxNum;
-        int num3 = 0;
+        long timeSpace = m_oSmsSet.TimeSpace;
+        int maxNum = m_oSmsSet.MaxNum;
+        int sendCount = 0;
         // With this flag set, only incoming command messages are handled and nothing is sent.
         if (dontUseGsmModem)
         {
@@ -101,21 +101,21 @@ public class RenteRelSvr
         }
         // MaxNum 0 means no limit: this loop runs until a send returns false or terminate is
         // called.
-        if (num2 == 0)
+        if (maxNum == 0)
         {
             while (result && !m_bStop)
             {
                 result = sendOneMsg();
                 // TimeSpace is taken as seconds, so TimeSpace 5 gives a 5000 ms pause.
-                Thread.Sleep(TimeSpan.FromMilliseconds(num * long.Parse("1000")));
+                Thread.Sleep(TimeSpan.FromMilliseconds(timeSpace * long.Parse("1000")));
             }
         }
         // The bound is inclusive, so MaxNum 10 allows up to 11 sends in one call.
-        while (result && !m_bStop && num3 <= num2)
+        while (result && !m_bStop && sendCount <= maxNum)
         {
             result = sendOneMsg();
-            num3++;
-            Thread.Sleep(TimeSpan.FromMilliseconds(num * long.Parse("1000")));
+            sendCount++;
+            Thread.Sleep(TimeSpan.FromMilliseconds(timeSpace * long.Parse("1000")));
         }
         return true;
     }
