@@ -16,13 +16,13 @@ public class modXml
 	{
 		try
 		{
-			string text = AppDomain.CurrentDomain.BaseDirectory + "ServerConfigWS.xml";
-			if (!File.Exists(text))
+			string configPath = AppDomain.CurrentDomain.BaseDirectory + "ServerConfigWS.xml";
+			if (!File.Exists(configPath))
 			{
-				throw new Exception("not found file:" + text);
+				throw new Exception("not found file:" + configPath);
 			}
 			XmlDocument xmlDocument = new XmlDocument();
-			xmlDocument.Load(text);
+			xmlDocument.Load(configPath);
 			XmlElement documentElement = xmlDocument.DocumentElement;
 			if (documentElement == null)
 			{
@@ -38,13 +38,13 @@ public class modXml
 			{
 				XmlElement xmlElement = (XmlElement)xmlNodeList.Item(i);
 				// url keeps the last ws value whose path matches below.
-				string text2 = xmlElement.GetAttribute("url");
+				string wsUrl = xmlElement.GetAttribute("url");
 				// The match on the controller path ignores case.
-				if (string.IsNullOrEmpty(text2) || text2.ToLower().IndexOf("/api/mbopeninterface".ToLower()) == -1)
+				if (string.IsNullOrEmpty(wsUrl) || wsUrl.ToLower().IndexOf("/api/mbopeninterface".ToLower()) == -1)
 				{
 					continue;
 				}
-				url = text2;
+				url = wsUrl;
 				XmlElement xmlElement2 = (XmlElement)xmlElement.SelectSingleNode("method");
 				if (xmlElement2 != null && xmlElement2.HasAttribute("name"))
 				{
