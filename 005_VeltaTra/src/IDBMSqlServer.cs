@@ -685,9 +685,9 @@ public class IDBMSqlServer : IDBM20
                     break;
                 case DBMSTypes.Sybase:
                     //MS Sybase
-                    int num0 = 0;
+                    int sybasePort = 0;
                     // A port of 0 means the Sybase default of 5000.
-                    num0 = port==0?5000:port;
+                    sybasePort = port==0?5000:port;
                     string stProc = "Provider=Sybase.ASEOLEDBProvider;";
                     // With no user given, the provider string logs in as sa with an empty
                     // password.
@@ -697,7 +697,7 @@ public class IDBMSqlServer : IDBM20
                         stProc += "User ID = sa;pwd=;";
                     stProc += "Persist Security Info=False;";
                     stProc += "Server Name = " + dataSrc + ";";
-                    stProc += "Server Port Address = " + num0.ToString();
+                    stProc += "Server Port Address = " + sybasePort.ToString();
                     stSql = "sp_addlinkedserver @server=?,@srvproduct='',";
                     stSql += "@provider='Sybase.ASEOLEDBProvider',";
                     stSql += "@datasrc=null,@location=null,";
