@@ -39,7 +39,7 @@ public partial class cESM : BaseDBOperator
 		this.caseFillProp(rtId, this.m_oOpUser.UserId, tId, false);
 		// Items that were saved before, or are on their first step, are loaded from their
 		// work-item snapshot rather than from the bare record (see _CreateLocalDataBatch).
-		bool flag = cWorkItem2.State1 == CESEnum_wiState1.wiState_Save || cWorkItem2.First == 1;
+		bool dataFromSnapShot = cWorkItem2.State1 == CESEnum_wiState1.wiState_Save || cWorkItem2.First == 1;
 		this.m_oSqliteDB.CreateLocalTable_();
 		this.m_oTabs = this._Case_GetTabs_(rtId);
 		List<CESType_FldInitOnNewCase> list = this.case_InitData_getRs(rtId, this.m_oFillProp.fldsHasAuth, true);
@@ -72,101 +72,101 @@ public partial class cESM : BaseDBOperator
 		}
 		// Decided once from the init fields that remain after removing submitted ones; it controls
 		// whether auto numbers are marked used after each save.
-		bool flag2 = false;
+		bool hasAutoIdField = false;
 		for (int k = 0; k < list.Count; k = k + 1)
 		{
 			if (list[k].stdType == CESEnum_StdType.stdAutoId)
 			{
-				flag2 = true;
+				hasAutoIdField = true;
 				break;
 			}
 		}
 		cRuleQrys beforeSaveRuleQrys = this.GetBeforeSaveRuleQrys(rtId, tId);
-		string text = "";
-		string text2 = "";
-		string text3 = "";
+		string wiId = "";
+		string rcId = "";
+		string kk = "";
 		CLDBCommon.cESParams cESParams = new CLDBCommon.cESParams();
 		string filter = "";
 		// Local data for all items must exist before the loop below, because the auto-id check and
 		// the pre-save rules read each item's local row by kk.
-		this._CreateLocalDataBatch(array2, array, rtId, this.m_oOpUser.UserId, dictionary, list, flag);
+		this._CreateLocalDataBatch(array2, array, rtId, this.m_oOpUser.UserId, dictionary, list, dataFromSnapShot);
 		for (int i = 0; i < array.Length; i = i + 1)
 		{
-			text = array[i];
+			wiId = array[i];
 			// The local row key kk is the work item id itself.
-			text3 = text;
-			text2 = array2[i];
+			kk = wiId;
+			rcId = array2[i];
 			foreach (CESType_FldInitOnNewCase cESType_FldInitOnNewCase in list)
 			{
 				ESRtTable esrtTable = this.m_oTabs.ItemById(cESType_FldInitOnNewCase.rttId);
 				ESRtField esrtField = esrtTable.Fields.ItemById(cESType_FldInitOnNewCase.rtfId);
-				if (this.NeedRefreshNewAutoId(text3, text2, text, cESType_FldInitOnNewCase))
+				if (this.NeedRefreshNewAutoId(kk, rcId, wiId, cESType_FldInitOnNewCase))
 				{
-					this._CreAutoId(text3, rtId, text2, text, esrtTable, esrtField, this.m_oTabs, ref filter, false, 0, null);
+					this._CreAutoId(kk, rtId, rcId, wiId, esrtTable, esrtField, this.m_oTabs, ref filter, false, 0, null);
 				}
 			}
-			this.ExecBeforeSaveRuleQrys(beforeSaveRuleQrys, rtId, text2, cWorkItem2.TName, this.m_oOpUser.UserId, text3, this.m_oRuleAgent);
+			this.ExecBeforeSaveRuleQrys(beforeSaveRuleQrys, rtId, rcId, cWorkItem2.TName, this.m_oOpUser.UserId, kk, this.m_oRuleAgent);
 		}
-		bool flag3 = false;
-		string text4 = "";
+		bool inTrans = false;
+		string savedWiIds = "";
 		try
 		{
 			cSaveResult cSaveResult = new cSaveResult();
 			for (int j = 0; j < array.Length; j = j + 1)
 			{
-				text = array[j];
-				text3 = text;
-				text2 = array2[j];
+				wiId = array[j];
+				kk = wiId;
+				rcId = array2[j];
 				// Each item is saved and committed in its own transaction. A failure partway
 				// leaves earlier items committed; returning false here skips the rule-lock and
 				// notification steps.
-				this.BeginTrans(ref flag3);
-				if (!this._CaseSave(text3, rtId, text2, ref cSaveResult, false, text, tId, tName, false, this.m_oOpUser.UserId, "", false, false, false, false, false, "", "", Enum_AutoCommitType.None))
+				this.BeginTrans(ref inTrans);
+				if (!this._CaseSave(kk, rtId, rcId, ref cSaveResult, false, wiId, tId, tName, false, this.m_oOpUser.UserId, "", false, false, false, false, false, "", "", Enum_AutoCommitType.None))
 				{
 					return false;
 				}
 				// Collects the processed item ids and any ids created by the save, which are later
 				// passed to NotifyFW.
-				Pubfunc.f_appItemToList(text, ref text4, ",", false);
-				Pubfunc.f_appItemToList(cSaveResult.newNormalWiIds, ref text4, ",", false);
-				if (flag2)
+				Pubfunc.f_appItemToList(wiId, ref savedWiIds, ",", false);
+				Pubfunc.f_appItemToList(cSaveResult.newNormalWiIds, ref savedWiIds, ",", false);
+				if (hasAutoIdField)
 				{
 					ESStdAutoIdRepo esStdAutoIdRepo = new ESStdAutoIdRepo();
 					esStdAutoIdRepo.JoinTrans(this);
-					if (!esStdAutoIdRepo.MarkUsed(text2, text))
+					if (!esStdAutoIdRepo.MarkUsed(rcId, wiId))
 					{
 						this.ThrowError(esStdAutoIdRepo.ErrInfo);
 					}
 				}
-				this.CommitTrans(ref flag3);
+				this.CommitTrans(ref inTrans);
 			}
-			this.BeginTrans(ref flag3);
+			this.BeginTrans(ref inTrans);
 			// Rule locks are set once, after all items have been saved, in a separate transaction.
 			this._URule_setLock(this.m_hURules);
-			this.CommitTrans(ref flag3);
-			bool flag4 = this.CommitDataWriterWorkItems(ref wiIds, false, false, null);
+			this.CommitTrans(ref inTrans);
+			bool committed = this.CommitDataWriterWorkItems(ref wiIds, false, false, null);
 			if (this.m_iNotifyImServer != 0)
 			{
 				cIMA.SendMsgNotify(this.st, this.m_iNotifyImServer);
 			}
 			if (this.needNotifyFW())
 			{
-				this.NotifyFW(text4, wiIds);
+				this.NotifyFW(savedWiIds, wiIds);
 			}
-			return flag4;
+			return committed;
 		}
 		catch (Exception ex)
 		{
 			this.SetErr("Error in cESM.DealWis: " + ex.Message, CESEnum_ErrType.Customed, "");
 			BradeTix.Public.CesDebug.UnitTest_DEBUG("Error in cESM.DealWis: " + ex.ToString() + "\r\n" + ex.StackTrace, "ces_cax_log.txt", true, "");
-			this.RollbackTrans(ref flag3);
+			this.RollbackTrans(ref inTrans);
 			return false;
 		}
 		finally
 		{
 			// Local per-table copies are always dropped, even on failure; errors during cleanup
 			// are swallowed so they cannot hide the result.
-			this.EndTrans(flag3);
+			this.EndTrans(inTrans);
 			try
 			{
 				cESParams.Clear();
@@ -214,8 +214,8 @@ public partial class cESM : BaseDBOperator
 			oRuleAgent.AppendRuleObj(rules.Item(i), true);
 		}
 		bool flag = false;
-		string text2 = "";
-		int num = 0;
+		string insBatch = "";
+		int totalNo = 0;
 		while (!oRuleAgent.IsEmpty)
 		{
 			cRuleBase rule = null;
@@ -223,7 +223,7 @@ public partial class cESM : BaseDBOperator
 			cRuleQry cRuleQry = (cRuleQry)rule;
 			if (cRuleQry.ExecConSpec.Length <= 0 || oRuleAgent.AnswerIsTrue(cRuleQry.ExecConSpec, rtId, rcId, kk, tName))
 			{
-				oRuleAgent.ApplyQry(false, ref flag, ref flag, ref text2, ref flag, ref num, false, 0, "", null, 0, 0, false);
+				oRuleAgent.ApplyQry(false, ref flag, ref flag, ref insBatch, ref flag, ref totalNo, false, 0, "", null, 0, 0, false);
 			}
 		}
 		oRuleAgent.Reset();
@@ -394,21 +394,21 @@ public partial class cESM : BaseDBOperator
 		this.m_oDba2Local.BeginTrans();
 		for (int i = 0; i < arrWiId.Length; i = i + 1)
 		{
-			string text = arrRcId[i];
-			string text2 = arrWiId[i];
-			string text3 = text2;
-			this._readData2local_rc(text3, rtId, text, dataFromSnapShot ? text2 : "", false, false);
-			this.m_oESPic.Db2Local_(CESEnum_PicOrLink.ePic, text3, text, "", "", false, false, false, false);
-			this.m_oESPic.Db2Local_(CESEnum_PicOrLink.eLink, text3, text, "", "", false, false, false, false);
+			string rcId = arrRcId[i];
+			string wiId = arrWiId[i];
+			string kk = wiId;
+			this._readData2local_rc(kk, rtId, rcId, dataFromSnapShot ? wiId : "", false, false);
+			this.m_oESPic.Db2Local_(CESEnum_PicOrLink.ePic, kk, rcId, "", "", false, false, false, false);
+			this.m_oESPic.Db2Local_(CESEnum_PicOrLink.eLink, kk, rcId, "", "", false, false, false, false);
 			if (hInputFldValue != null)
 			{
 				ESRtField field = null;
-				string text4 = "";
+				string sql = "";
 				CLDBCommon.cESParams cESParams = new CLDBCommon.cESParams();
-				string text5 = "";
+				string value = "";
 				foreach (int key in hInputFldValue.Keys)
 				{
-					text5 = hInputFldValue[key];
+					value = hInputFldValue[key];
 					field = this.m_oTabs.FindFld(key);
 					// Every submitted value is written into every work item in the batch, so all
 					// items receive the same field values; an unknown field id aborts the whole
@@ -419,12 +419,12 @@ public partial class cESM : BaseDBOperator
 					}
 					// Table and column names come from numeric ids (T{rttId}, F{rtfId}); only the
 					// value and the key go in as parameters.
-					text4 = "update T{0} set F{1}=? where kk=?";
-					text4 = string.Format(text4, field.RttId, field.Id);
+					sql = "update T{0} set F{1}=? where kk=?";
+					sql = string.Format(sql, field.RttId, field.Id);
 					cESParams.Clear();
-					DBHelper.SetCol(ref cESParams, "v", text5, DBHelper.BaseType2DataType(field.BaseType, field.L, field.D), false, null, false, -1);
-					DBHelper.SetCol(ref cESParams, "kk", text3, (CLDBCommon.ESDataTypes)1, false, null, false, -1);
-					this.m_oDba2Local.ExecSql(ref text4, cESParams, "", false, 1, 0);
+					DBHelper.SetCol(ref cESParams, "v", value, DBHelper.BaseType2DataType(field.BaseType, field.L, field.D), false, null, false, -1);
+					DBHelper.SetCol(ref cESParams, "kk", kk, (CLDBCommon.ESDataTypes)1, false, null, false, -1);
+					this.m_oDba2Local.ExecSql(ref sql, cESParams, "", false, 1, 0);
 				}
 			}
 		}
@@ -448,16 +448,16 @@ public partial class cESM : BaseDBOperator
 				}
 			}
 		}
-		string text6 = "";
+		string changedFlds = "";
 		if (!string.IsNullOrEmpty(this.m_oFillProp.fldsHasAuth))
 		{
 			this.m_oDba2Local.BeginTrans();
 			for (int k = 0; k < arrWiId.Length; k = k + 1)
 			{
-				string text = arrRcId[k];
-				string text2 = arrWiId[k];
-				string text3 = text2;
-				this.case_initData_fill(rtId, text3, userId, this.m_oFillProp.fldsHasAuth, this.m_oConnState.loginInfo.sesId, text, ref text6, text2, fldsInit);
+				string rcId = arrRcId[k];
+				string wiId = arrWiId[k];
+				string kk = wiId;
+				this.case_initData_fill(rtId, kk, userId, this.m_oFillProp.fldsHasAuth, this.m_oConnState.loginInfo.sesId, rcId, ref changedFlds, wiId, fldsInit);
 			}
 			this.m_oDba2Local.CommitTrans();
 		}
