@@ -155,11 +155,11 @@ public partial class ModuleController : BaseApiController
 		if (json2Xml)
 		{
 			JObject jObject = JsonConvert.DeserializeObject<JObject>(text);
-			string text2 = jObject.GetValue("op").Value<string>();
+			string opText = jObject.GetValue("op").Value<string>();
 			string value2 = jObject.GetValue("v").Value<string>();
 			XmlElement xmlElement = new XmlDocument().CreateElement("cond");
-			Util.SetAttribute(xmlElement, "op", (int)Util.GetOp(text2));
-			xmlElement.SetAttribute("op1", text2);
+			Util.SetAttribute(xmlElement, "op", (int)Util.GetOp(opText));
+			xmlElement.SetAttribute("op1", opText);
 			xmlElement.SetAttribute("v", value2);
 			return xmlElement.OuterXml;
 		}
