@@ -468,32 +468,32 @@ namespace EsWeb
         /// <returns></returns>
         public static string MergeJson(this string json, string json2, params string[] props)
         {
-            JObject obj = !string.IsNullOrEmpty(json) ? ConvertHelper.ToJsonObj<JObject>(json) : null;
-            if (obj == null)
+            JObject mergedObj = !string.IsNullOrEmpty(json) ? ConvertHelper.ToJsonObj<JObject>(json) : null;
+            if (mergedObj == null)
             {
-                obj = new JObject();
+                mergedObj = new JObject();
             }
-            JObject obj2 = !string.IsNullOrEmpty(json2) ? ConvertHelper.ToJsonObj<JObject>(json2) : null;
-            if (obj2 == null)
+            JObject overrideObj = !string.IsNullOrEmpty(json2) ? ConvertHelper.ToJsonObj<JObject>(json2) : null;
+            if (overrideObj == null)
             {
-                obj2 = new JObject();
+                overrideObj = new JObject();
             }
             if (props.Length == 0)
             {
-                props = obj2.Properties().Select(p => p.Name).ToArray(); //获取属性
+                props = overrideObj.Properties().Select(p => p.Name).ToArray(); //获取属性
             }
             foreach (var prop in props)
             {
-                if (obj2[prop] != null) //查找属性
+                if (overrideObj[prop] != null) //查找属性
                 {
-                    obj[prop] = obj2[prop];
+                    mergedObj[prop] = overrideObj[prop];
                 }
                 else
                 {
-                    obj.Remove(prop); //	把不合法的去掉。
+                    mergedObj.Remove(prop); //	把不合法的去掉。
                 }
             }
-            return JsonConvert.SerializeObject(obj, _jsonSerializerSettings);
+            return JsonConvert.SerializeObject(mergedObj, _jsonSerializerSettings);
         }
 
 
