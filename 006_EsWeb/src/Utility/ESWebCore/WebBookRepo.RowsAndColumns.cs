@@ -160,7 +160,7 @@ namespace EsWeb.Utility.ESWebCore
             XmlElement el;
             XlTable Parent;
             int attributeInt4;
-            int num4;
+            int tpDelNum;
             bool unMergeRow;
             if (fldId == 0)
             {
@@ -208,12 +208,12 @@ namespace EsWeb.Utility.ESWebCore
             }
 
             unMergeRow = false;
-            // A table spanning exactly two records skips the template change and the unmerge; num6
+            // A table spanning exactly two records skips the template change and the unmerge; arrDelNum
             // is then 0, so its rows are only blanked.
             if (attributeInt2 - attributeInt + 1 != 2)
             {
                 attributeInt4 = baseRc;
-                num4 = delNum;
+                tpDelNum = delNum;
                 // The template keeps its first and last record. A window starting at the first
                 // record moves down one. A window that runs to the end either drops a line, if it
                 // starts on the second record, or moves up one. Example: r1=5, r2=10, baseRc=8,
@@ -221,17 +221,17 @@ namespace EsWeb.Utility.ESWebCore
                 if (attributeInt4 == attributeInt)
                 {
                     attributeInt4++;
-                    if (attributeInt2 - attributeInt4 + 1 < num4)
+                    if (attributeInt2 - attributeInt4 + 1 < tpDelNum)
                     {
-                        num4 = attributeInt2 - attributeInt4 + 1;
+                        tpDelNum = attributeInt2 - attributeInt4 + 1;
                     }
                 }
 
-                if (attributeInt2 - attributeInt4 + 1 == num4)
+                if (attributeInt2 - attributeInt4 + 1 == tpDelNum)
                 {
                     if (attributeInt4 == attributeInt + 1)
                     {
-                        num4--;
+                        tpDelNum--;
                     }
                     else
                     {
@@ -264,55 +264,55 @@ namespace EsWeb.Utility.ESWebCore
                 string alertInfo = "";
                 var xmlTextAfterExpend = TpXml;
                 //部分还原
-                m_oWebContentHelper.ExpandTableForWeb(thisBook.kk, ref xmlTextAfterExpend, Parent.TabId, ref alertInfo, ref thisBook.PrintProp, -num4, insertFlag, ref attributeInt4, baseRc, belowLastRow: false);
+                m_oWebContentHelper.ExpandTableForWeb(thisBook.kk, ref xmlTextAfterExpend, Parent.TabId, ref alertInfo, ref thisBook.PrintProp, -tpDelNum, insertFlag, ref attributeInt4, baseRc, belowLastRow: false);
                 LoadTpRoot(xmlTextAfterExpend);
                 m_oWebContentHelper.UpdFsDeepth(thisBook.kk, m_hAllFormula);
             }
 
-            int num5 = baseRc;
+            int delStart = baseRc;
             // At most all but two records are removed from the cell arrays, so a table always
-            // keeps two lines. Example: r1=5, r2=10, baseRc=5, delNum=6 gives num6=4; rows 5 to 8
+            // keeps two lines. Example: r1=5, r2=10, baseRc=5, delNum=6 gives arrDelNum=4; rows 5 to 8
             // go, and old rows 9 and 10 move up to 5 and 6.
-            int num6 = Math.Min(delNum, attributeInt2 - attributeInt + 1 - 2);
-            int num7 = 0;
-            int num8 = 0;
+            int arrDelNum = Math.Min(delNum, attributeInt2 - attributeInt + 1 - 2);
+            int firstBlankRc = 0;
+            int lastBlankRc = 0;
             // When the request starts at the first record and was cut short by the two-line floor,
-            // the first record is blanked instead of removed. In the example above, num7=5.
-            if (num5 == attributeInt && num6 < delNum)
+            // the first record is blanked instead of removed. In the example above, firstBlankRc=5.
+            if (delStart == attributeInt && arrDelNum < delNum)
             {
-                num7 = attributeInt;
+                firstBlankRc = attributeInt;
             }
 
             // When the request reaches the last record and starts on the first or second line, the
-            // record left last after deletion is blanked too. In the example, num8=10-4=6, so both
+            // record left last after deletion is blanked too. In the example, lastBlankRc=10-4=6, so both
             // surviving lines end up empty.
-            if (baseRc + delNum - 1 >= attributeInt2 && num5 <= attributeInt + 1)
+            if (baseRc + delNum - 1 >= attributeInt2 && delStart <= attributeInt + 1)
             {
-                num8 = attributeInt2 - num6;
+                lastBlankRc = attributeInt2 - arrDelNum;
             }
 
             try
             {
                 if (insertFlag == "r")
                 {
-                    delRowInArrV(sh, num5, num6);
+                    delRowInArrV(sh, delStart, arrDelNum);
                 }
                 else
                 {
-                    delColInArrV(sh, num5, num6);
+                    delColInArrV(sh, delStart, arrDelNum);
                 }
 
-                if (num7 > 0 || num8 > 0)
+                if (firstBlankRc > 0 || lastBlankRc > 0)
                 {
                     List<int> list = new List<int>();
-                    if (num7 > 0)
+                    if (firstBlankRc > 0)
                     {
-                        list.Add(num7);
+                        list.Add(firstBlankRc);
                     }
 
-                    if (num8 > 0)
+                    if (lastBlankRc > 0)
                     {
-                        list.Add(num8);
+                        list.Add(lastBlankRc);
                     }
 
                     clearRow(Parent, list);
@@ -333,7 +333,7 @@ namespace EsWeb.Utility.ESWebCore
 
                 //触发计算关联公式
                 int sheetId = Util.GetAttributeInt(el, "sh");
-                calFormulasOnExpened(isInsert: false, insertFlag, num5, num6, sheetId);
+                calFormulasOnExpened(isInsert: false, insertFlag, delStart, arrDelNum, sheetId);
             }
             catch (Exception ex)
             {
