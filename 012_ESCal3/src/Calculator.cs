@@ -77,56 +77,56 @@ public partial class Calculator
 			{
 				checked
 				{
-					string strA = default(string);
-					int num3 = default(int);
-					int num = startP;
-					num3 = Strings.Len(s);
-					bool flag = false;
-					int num4 = 0;
-					string text = default(string);
+					string token = default(string);
+					int length = default(int);
+					int pos = startP;
+					length = Strings.Len(s);
+					bool done = false;
+					int state = 0;
+					string ch = default(string);
 					// Tokenizer state: 0 = nothing read yet, 1 = inside a name or number, 2 =
 					// inside an operator, 3 = inside a quoted string, 4 = just read a quote that
 					// may close the string or start a doubled quote. The loop reads one character
 					// past the token and steps back before it stops.
-					while (!flag && num <= num3)
+					while (!done && pos <= length)
 					{
-						text = Strings.Mid(s, num, 1);
-						num++;
+						ch = Strings.Mid(s, pos, 1);
+						pos++;
 						// An empty character from Mid means the end of the string was passed. It
 						// counts as a delimiter, so an open name or operator still ends cleanly.
-						if (Strings.InStr("|(|)|,|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>| |", "|" + text + "|") > 0 || Operators.CompareString(text, "", TextCompare: false) == 0)
+						if (Strings.InStr("|(|)|,|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>| |", "|" + ch + "|") > 0 || Operators.CompareString(ch, "", TextCompare: false) == 0)
 						{
-							switch (num4)
+							switch (state)
 							{
 							case 0:
-								if (Operators.CompareString(text, " ", TextCompare: false) == 0)
+								if (Operators.CompareString(ch, " ", TextCompare: false) == 0)
 								{
 									continue;
 								}
-								num4 = 2;
+								state = 2;
 								continue;
 							case 1:
-								num--;
-								flag = true;
+								pos--;
+								done = true;
 								continue;
 							case 2:
 								// The state 2 token is widened while the text so far is still a
 								// listed operator after trimming. This lets ">=", "<=" and "<>"
 								// come out as one token, while "+-" splits after "+".
-								strA = Strings.Mid(s, startP, Conversions.ToInteger(Interaction.IIf(num - startP < 0, 1, num - startP)));
-								if (Strings.InStr("|(|)|,|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>| |", "|" + Strings.Trim(strA) + "|") > 0 || Operators.CompareString(Strings.Trim(strA), "", TextCompare: false) == 0)
+								token = Strings.Mid(s, startP, Conversions.ToInteger(Interaction.IIf(pos - startP < 0, 1, pos - startP)));
+								if (Strings.InStr("|(|)|,|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>| |", "|" + Strings.Trim(token) + "|") > 0 || Operators.CompareString(Strings.Trim(token), "", TextCompare: false) == 0)
 								{
-									num4 = 2;
+									state = 2;
 									continue;
 								}
-								num--;
-								flag = true;
+								pos--;
+								done = true;
 								continue;
 							case 3:
 								continue;
 							case 4:
-								num--;
-								flag = true;
+								pos--;
+								done = true;
 								continue;
 							default:
 								continue;
@@ -134,47 +134,47 @@ public partial class Calculator
 						}
 						else
 						{
-							switch (num4)
+							switch (state)
 							{
 							case 0:
 								// A leading double quote starts a string literal, and any other
 								// character starts a name or number.
-								num4 = ((Operators.CompareString(text, "\"", TextCompare: false) != 0) ? 1 : 3);
+								state = ((Operators.CompareString(ch, "\"", TextCompare: false) != 0) ? 1 : 3);
 								continue;
 							case 1:
-								num4 = 1;
+								state = 1;
 								continue;
 							case 2:
 								// The current character is given back before the check. If only
 								// blanks were read so far, it is taken again and the token stays
 								// open.
-								num--;
-								strA = Strings.Mid(s, startP, Conversions.ToInteger(Interaction.IIf(num - startP < 0, 1, num - startP)));
-								if (Operators.CompareString(Strings.Trim(strA), "", TextCompare: false) == 0)
+								pos--;
+								token = Strings.Mid(s, startP, Conversions.ToInteger(Interaction.IIf(pos - startP < 0, 1, pos - startP)));
+								if (Operators.CompareString(Strings.Trim(token), "", TextCompare: false) == 0)
 								{
-									num++;
-									num4 = 2;
+									pos++;
+									state = 2;
 								}
 								else
 								{
-									flag = true;
+									done = true;
 								}
 								continue;
 							case 3:
-								if (Operators.CompareString(text, "\"", TextCompare: false) == 0)
+								if (Operators.CompareString(ch, "\"", TextCompare: false) == 0)
 								{
-									num4 = 4;
+									state = 4;
 								}
 								continue;
 							case 4:
-								if (Operators.CompareString(text, "\"", TextCompare: false) == 0)
+								if (Operators.CompareString(ch, "\"", TextCompare: false) == 0)
 								{
-									num4 = 3;
+									state = 3;
 								}
 								else
 								{
-									num--;
-									flag = true;
+									pos--;
+									done = true;
 								}
 								continue;
 							default:
@@ -184,9 +184,9 @@ public partial class Calculator
 					}
 					// newP is the position just after the token, using 1-based positions as Mid
 					// does. With s = "a+b" and startP = 1, the result is "a" and newP = 2.
-					strA = Strings.Mid(s, startP, Conversions.ToInteger(Interaction.IIf(num - startP < 0, 1, num - startP)));
-					newP = num;
-					result = Strings.Trim(strA);
+					token = Strings.Mid(s, startP, Conversions.ToInteger(Interaction.IIf(pos - startP < 0, 1, pos - startP)));
+					newP = pos;
+					result = Strings.Trim(token);
 				}
 			}
 		}
@@ -203,20 +203,20 @@ public partial class Calculator
 
 	public void replaceName(ref string sToken, ref string sSpec, int iOldP, ref int p)
 	{
-		int num = Information.UBound(maFunc, 1);
+		int lastRow = Information.UBound(maFunc, 1);
 		checked
 		{
-			for (int i = 0; i <= num; i++)
+			for (int i = 0; i <= lastRow; i++)
 			{
 				if (Operators.CompareString(Strings.LCase(Strings.Trim(sToken)), Strings.LCase(maFunc[i, 0]), TextCompare: false) == 0)
 				{
-					string text = maFunc[i, 1];
+					string newName = maFunc[i, 1];
 					// The token is replaced in place inside sSpec, and p is shifted by the change
 					// in length. For example, "IF" to "IF1" moves p by +1, so later scanning still
 					// lines up. Names are matched without regard to case.
-					sSpec = Strings.Left(sSpec, iOldP - 1) + text + Strings.Mid(sSpec, p);
-					p = p + (Strings.Len(text) - Strings.Len(sToken));
-					sToken = text;
+					sSpec = Strings.Left(sSpec, iOldP - 1) + newName + Strings.Mid(sSpec, p);
+					p = p + (Strings.Len(newName) - Strings.Len(sToken));
+					sToken = newName;
 					break;
 				}
 			}
@@ -227,63 +227,63 @@ public partial class Calculator
 	{
 		checked
 		{
-			int num = -1;
+			int row = -1;
 			// Only 18 of the 25 rows are filled. The rows left over are null, and replaceName
 			// compares them as empty, so an empty token could match them.
-			num++;
-			maFunc[num, 0] = "AND";
-			maFunc[num, 1] = "and1";
-			num++;
-			maFunc[num, 0] = "FLOOR";
-			maFunc[num, 1] = "Floor1";
-			num++;
-			maFunc[num, 0] = "IF";
-			maFunc[num, 1] = "IF1";
-			num++;
-			maFunc[num, 0] = "MOD";
-			maFunc[num, 1] = "mod1";
-			num++;
-			maFunc[num, 0] = "OR";
-			maFunc[num, 1] = "Or1";
-			num++;
-			maFunc[num, 0] = "PMT";
-			maFunc[num, 1] = "PMT1";
-			num++;
-			maFunc[num, 0] = "Replace";
-			maFunc[num, 1] = "Replace1";
-			num++;
-			maFunc[num, 0] = "CHAR";
-			maFunc[num, 1] = "CHAR1";
-			num++;
-			maFunc[num, 0] = "Date";
-			maFunc[num, 1] = "DATE1";
-			num++;
-			maFunc[num, 0] = "NOW";
-			maFunc[num, 1] = "NOW1";
-			num++;
-			maFunc[num, 0] = "ASC";
-			maFunc[num, 1] = "ASC1";
-			num++;
-			maFunc[num, 0] = "DATEVALUE";
-			maFunc[num, 1] = "DATEVALUE1";
-			num++;
-			maFunc[num, 0] = "Round";
-			maFunc[num, 1] = "Round1";
-			num++;
-			maFunc[num, 0] = "YEAR";
-			maFunc[num, 1] = "Year1";
-			num++;
-			maFunc[num, 0] = "MONTH";
-			maFunc[num, 1] = "Month1";
-			num++;
-			maFunc[num, 0] = "DAY";
-			maFunc[num, 1] = "Day1";
-			num++;
-			maFunc[num, 0] = "LEFT";
-			maFunc[num, 1] = "LEFT1";
-			num++;
-			maFunc[num, 0] = "MID";
-			maFunc[num, 1] = "MID1";
+			row++;
+			maFunc[row, 0] = "AND";
+			maFunc[row, 1] = "and1";
+			row++;
+			maFunc[row, 0] = "FLOOR";
+			maFunc[row, 1] = "Floor1";
+			row++;
+			maFunc[row, 0] = "IF";
+			maFunc[row, 1] = "IF1";
+			row++;
+			maFunc[row, 0] = "MOD";
+			maFunc[row, 1] = "mod1";
+			row++;
+			maFunc[row, 0] = "OR";
+			maFunc[row, 1] = "Or1";
+			row++;
+			maFunc[row, 0] = "PMT";
+			maFunc[row, 1] = "PMT1";
+			row++;
+			maFunc[row, 0] = "Replace";
+			maFunc[row, 1] = "Replace1";
+			row++;
+			maFunc[row, 0] = "CHAR";
+			maFunc[row, 1] = "CHAR1";
+			row++;
+			maFunc[row, 0] = "Date";
+			maFunc[row, 1] = "DATE1";
+			row++;
+			maFunc[row, 0] = "NOW";
+			maFunc[row, 1] = "NOW1";
+			row++;
+			maFunc[row, 0] = "ASC";
+			maFunc[row, 1] = "ASC1";
+			row++;
+			maFunc[row, 0] = "DATEVALUE";
+			maFunc[row, 1] = "DATEVALUE1";
+			row++;
+			maFunc[row, 0] = "Round";
+			maFunc[row, 1] = "Round1";
+			row++;
+			maFunc[row, 0] = "YEAR";
+			maFunc[row, 1] = "Year1";
+			row++;
+			maFunc[row, 0] = "MONTH";
+			maFunc[row, 1] = "Month1";
+			row++;
+			maFunc[row, 0] = "DAY";
+			maFunc[row, 1] = "Day1";
+			row++;
+			maFunc[row, 0] = "LEFT";
+			maFunc[row, 1] = "LEFT1";
+			row++;
+			maFunc[row, 0] = "MID";
+			maFunc[row, 1] = "MID1";
 		}
 	}
 
@@ -301,43 +301,43 @@ public partial class Calculator
 			{
 				checked
 				{
-					int num = startP;
-					int num2 = Strings.Len(s);
+					int pos = startP;
+					int length = Strings.Len(s);
 					// lpP should point at the opening parenthesis. If the next token there is not
 					// "(", the call returns "" and newP is left unchanged.
-					string text = getToken(s, lpP, ref num);
-					if (Operators.CompareString(text, "(", TextCompare: false) != 0)
+					string token = getToken(s, lpP, ref pos);
+					if (Operators.CompareString(token, "(", TextCompare: false) != 0)
 					{
 						result = "";
 					}
 					else
 					{
-						int num3 = 1;
-						bool flag = false;
-						while (!flag && num <= num2)
+						int depth = 1;
+						bool closed = false;
+						while (!closed && pos <= length)
 						{
-							text = getToken(s, num, ref num);
-							if (Operators.CompareString(text, "(", TextCompare: false) == 0)
+							token = getToken(s, pos, ref pos);
+							if (Operators.CompareString(token, "(", TextCompare: false) == 0)
 							{
-								num3++;
+								depth++;
 							}
-							else if (Operators.CompareString(text, ")", TextCompare: false) == 0)
+							else if (Operators.CompareString(token, ")", TextCompare: false) == 0)
 							{
-								num3--;
+								depth--;
 							}
-							if (num3 == 0)
+							if (depth == 0)
 							{
-								flag = true;
+								closed = true;
 							}
 						}
-						result = Strings.Mid(s, startP, Conversions.ToInteger(Interaction.IIf(num - startP < 0, 1, num - startP)));
-						newP = num;
+						result = Strings.Mid(s, startP, Conversions.ToInteger(Interaction.IIf(pos - startP < 0, 1, pos - startP)));
+						newP = pos;
 						// Parentheses left unclosed at the end of the text are closed by appending
 						// ")" once for each open level. For example, "f(a,(b" gets "))" added.
-						if (num3 != 0)
+						if (depth != 0)
 						{
-							int num4 = num3;
-							for (int i = 1; i <= num4; i++)
+							int openLevels = depth;
+							for (int i = 1; i <= openLevels; i++)
 							{
 								result += ")";
 							}
@@ -359,79 +359,79 @@ public partial class Calculator
 
 	private object[] EvalArrParams(string ps)
 	{
-		string text = "";
-		string text2 = ps;
+		string op = "";
+		string masked = ps;
 		checked
 		{
 			// Quoted strings and #date# literals are blanked to spaces of the same length. An
-			// operator inside them then can't be found, but the positions in text2 still match ps,
+			// operator inside them then can't be found, but the positions in masked still match ps,
 			// so the index can be used to split the original.
-			foreach (Match item in Regex.Matches(text2, "(\"[^\"]+\")"))
+			foreach (Match item in Regex.Matches(masked, "(\"[^\"]+\")"))
 			{
 				string value = item.Value;
-				text2 = text2.Replace(value, "\"" + Strings.Space(value.Length - 2) + "\"");
+				masked = masked.Replace(value, "\"" + Strings.Space(value.Length - 2) + "\"");
 			}
-			foreach (Match item2 in Regex.Matches(text2, "(#[0-9/: ]+#)"))
+			foreach (Match item2 in Regex.Matches(masked, "(#[0-9/: ]+#)"))
 			{
 				string value2 = item2.Value;
-				text2 = text2.Replace(value2, "\"" + Strings.Space(value2.Length - 2) + "\"");
+				masked = masked.Replace(value2, "\"" + Strings.Space(value2.Length - 2) + "\"");
 			}
-			List<string> list = new List<string> { ">=", "<=", "<>", "=", ">", "<", "+", "-", "*", "/", "^" };
-			string text3 = "";
+			List<string> operators = new List<string> { ">=", "<=", "<>", "=", ">", "<", "+", "-", "*", "/", "^" };
+			string rightSide = "";
 			// Only the first operator in this list that appears is used, and it splits the text
 			// into a left side and a right side. Because the two-character comparisons come first,
 			// ">=" is not mistaken for ">".
-			foreach (string item3 in list)
+			foreach (string candidate in operators)
 			{
-				if (text2.Contains(item3))
+				if (masked.Contains(candidate))
 				{
-					text = item3;
-					text3 = ps.Substring(text2.IndexOf(item3) + item3.Length);
-					ps = ps.Substring(0, text2.IndexOf(item3));
+					op = candidate;
+					rightSide = ps.Substring(masked.IndexOf(candidate) + candidate.Length);
+					ps = ps.Substring(0, masked.IndexOf(candidate));
 					break;
 				}
 			}
 			object[] result;
-			if (string.IsNullOrEmpty(text))
+			if (string.IsNullOrEmpty(op))
 			{
 				result = ps.Split(",");
 			}
 			else
 			{
-				string[] array = ps.Split(",");
-				string[] array2 = text3.Split(",");
-				List<string> list2 = new List<string>();
+				string[] leftParts = ps.Split(",");
+				string[] rightParts = rightSide.Split(",");
+				List<string> results = new List<string>();
 				// The two sides are paired element by element. A side with one element is repeated
 				// against every element of the other. If both sides have more than one element and
 				// their lengths differ, the result is an empty array.
-				if (array.Length == 1 || array2.Length == 1 || array.Length == array2.Length)
+				if (leftParts.Length == 1 || rightParts.Length == 1 || leftParts.Length == rightParts.Length)
 				{
-					string text4 = Conversions.ToString(array[0]);
-					string text5 = Conversions.ToString(array2[0]);
-					int num = Math.Max(array.Length, array2.Length) - 1;
-					for (int i = 0; i <= num; i++)
+					string leftItem = Conversions.ToString(leftParts[0]);
+					string rightItem = Conversions.ToString(rightParts[0]);
+					int lastIndex = Math.Max(leftParts.Length, rightParts.Length) - 1;
+					for (int i = 0; i <= lastIndex; i++)
 					{
-						if (array.Length > 1)
+						if (leftParts.Length > 1)
 						{
-							text4 = Conversions.ToString(array[i]);
+							leftItem = Conversions.ToString(leftParts[i]);
 						}
-						if (array2.Length > 1)
+						if (rightParts.Length > 1)
 						{
-							text5 = Conversions.ToString(array2[i]);
+							rightItem = Conversions.ToString(rightParts[i]);
 						}
 						// For "*", a missing element counts as a product of 0 and is not
 						// evaluated.
-						if (Operators.CompareString(text, "*", TextCompare: false) == 0 && (string.IsNullOrEmpty(text4) || string.IsNullOrEmpty(text5)))
+						if (Operators.CompareString(op, "*", TextCompare: false) == 0 && (string.IsNullOrEmpty(leftItem) || string.IsNullOrEmpty(rightItem)))
 						{
-							list2.Add(Conversions.ToString(0));
+							results.Add(Conversions.ToString(0));
 						}
 						else
 						{
-							list2.Add(Conversions.ToString(Calculate(text4 + text + text5, 0, false)));
+							results.Add(Conversions.ToString(Calculate(leftItem + op + rightItem, 0, false)));
 						}
 					}
 				}
-				result = list2.ToArray();
+				result = results.ToArray();
 			}
 			return result;
 		}
@@ -446,11 +446,11 @@ public partial class Calculator
 		{
 			checked
 			{
-				int num = 0;
+				int argCount = 0;
 				int startP = 1;
-				string argName = getToken(s, 1, ref startP);
-				string text = getToken(s, startP, ref startP);
-				if (Operators.CompareString(text, "(", TextCompare: false) != 0)
+				string funcName = getToken(s, 1, ref startP);
+				string token = getToken(s, startP, ref startP);
+				if (Operators.CompareString(token, "(", TextCompare: false) != 0)
 				{
 					result = "111111111";
 				}
@@ -458,21 +458,21 @@ public partial class Calculator
 				{
 					do
 					{
-						text = getArgToken(s, startP, ref startP);
+						token = getArgToken(s, startP, ref startP);
 						// For SUMPRODUCT, each factor around "*" becomes one array argument. For
 						// example, "(a,b)*(c,d)" gives two arrays. A "*" inside a factor's own
 						// expression would also split here.
-						if (Operators.CompareString(argName, "SUMPRODUCT", TextCompare: false) == 0 && text.IndexOf("*") > -1)
+						if (Operators.CompareString(funcName, "SUMPRODUCT", TextCompare: false) == 0 && token.IndexOf("*") > -1)
 						{
-							string[] array = text.Split("*");
-							int num2 = array.Length - 1;
-							for (int i = 0; i <= num2; i++)
+							string[] factors = token.Split("*");
+							int lastFactor = factors.Length - 1;
+							for (int i = 0; i <= lastFactor; i++)
 							{
-								array[i] = array[i].Trim().Trim('(', ')');
-								object[] array2 = EvalArrParams(array[i]);
-								num++;
-								Args = (object[])Utils.CopyArray(Args, new object[num + 1]);
-								Args[num - 1] = array2;
+								factors[i] = factors[i].Trim().Trim('(', ')');
+								object[] factorValues = EvalArrParams(factors[i]);
+								argCount++;
+								Args = (object[])Utils.CopyArray(Args, new object[argCount + 1]);
+								Args[argCount - 1] = factorValues;
 							}
 							continue;
 						}
@@ -480,31 +480,31 @@ public partial class Calculator
 						// when the condition is false or the third when it is true, is stored as
 						// "" and never calculated. The condition counts as true for true, "true",
 						// "\"true\"" or "1", ignoring case on the strings.
-						if (Operators.CompareString(argName, "IF1", TextCompare: false) == 0 && (num == 1 || num == 2))
+						if (Operators.CompareString(funcName, "IF1", TextCompare: false) == 0 && (argCount == 1 || argCount == 2))
 						{
-							bool flag = Operators.CompareString(Strings.LCase(Conversions.ToString(Args[0])), "\"true\"", TextCompare: false) == 0
+							bool condition = Operators.CompareString(Strings.LCase(Conversions.ToString(Args[0])), "\"true\"", TextCompare: false) == 0
 								|| Operators.CompareString(Strings.LCase(Conversions.ToString(Args[0])), "true", TextCompare: false) == 0
 								|| Operators.ConditionalCompareObjectEqual(Args[0], true, TextCompare: false)
 								|| Operators.ConditionalCompareObjectEqual(Args[0], "1", TextCompare: false);
-							if ((num == 1) ? !flag : flag)
+							if ((argCount == 1) ? !condition : condition)
 							{
-								num++;
-								Args = (object[])Utils.CopyArray(Args, new object[num + 1]);
-								Args[num - 1] = "";
+								argCount++;
+								Args = (object[])Utils.CopyArray(Args, new object[argCount + 1]);
+								Args[argCount - 1] = "";
 								continue;
 							}
 						}
-						object value = RuntimeHelpers.GetObjectValue(Calculate(text, 0, true));
-						num++;
-						Args = (object[])Utils.CopyArray(Args, new object[num + 1]);
+						object value = RuntimeHelpers.GetObjectValue(Calculate(token, 0, true));
+						argCount++;
+						Args = (object[])Utils.CopyArray(Args, new object[argCount + 1]);
 						modGen.getNoDblmarkStr(ref value);
-						Args[num - 1] = RuntimeHelpers.GetObjectValue(value);
+						Args[argCount - 1] = RuntimeHelpers.GetObjectValue(value);
 					}
 					while (startP <= Strings.Len(s));
 					// The handler is called by its upper-cased name through late binding on FSet.
 					// Every argument is passed positionally in the order it was parsed.
-					object obj2 = RuntimeHelpers.GetObjectValue(Versioned.CallByName(myF, Strings.UCase(argName), CallType.Method, Args));
-					if (obj2 == null)
+					object funcResult = RuntimeHelpers.GetObjectValue(Versioned.CallByName(myF, Strings.UCase(funcName), CallType.Method, Args));
+					if (funcResult == null)
 					{
 						// A null result is stored as an error description, but the error number is
 						// not changed.
@@ -513,7 +513,7 @@ public partial class Calculator
 					}
 					else
 					{
-						result = RuntimeHelpers.GetObjectValue(obj2);
+						result = RuntimeHelpers.GetObjectValue(funcResult);
 					}
 				}
 			}
@@ -537,48 +537,48 @@ public partial class Calculator
 		{
 			checked
 			{
-				string text = default(string);
-				int num2 = default(int);
-				int num3 = default(int);
-				int num = startP;
-				num3 = num;
-				num2 = Strings.Len(s);
-				bool flag = false;
-				int num4 = 1;
+				string token = default(string);
+				int length = default(int);
+				int tokenStart = default(int);
+				int pos = startP;
+				tokenStart = pos;
+				length = Strings.Len(s);
+				bool done = false;
+				int depth = 1;
 				// The depth starts at 1 because the opening parenthesis of the call has already
-				// been read. A "," or ")" at depth 1 ends the argument. num3 keeps the start of
+				// been read. A "," or ")" at depth 1 ends the argument. tokenStart keeps the start of
 				// that closing token, so the argument text leaves it out, while newP moves past
 				// it.
-				while (!flag && num <= num2)
+				while (!done && pos <= length)
 				{
-					num3 = num;
-					text = getToken(s, num, ref num);
-					if (Operators.CompareString(text, "(", TextCompare: false) == 0)
+					tokenStart = pos;
+					token = getToken(s, pos, ref pos);
+					if (Operators.CompareString(token, "(", TextCompare: false) == 0)
 					{
-						num4++;
+						depth++;
 					}
-					else if (Operators.CompareString(text, ",", TextCompare: false) == 0)
+					else if (Operators.CompareString(token, ",", TextCompare: false) == 0)
 					{
-						if (num4 == 1)
+						if (depth == 1)
 						{
-							flag = true;
+							done = true;
 						}
 					}
-					else if (Operators.CompareString(text, ")", TextCompare: false) == 0)
+					else if (Operators.CompareString(token, ")", TextCompare: false) == 0)
 					{
-						if (num4 == 1)
+						if (depth == 1)
 						{
-							flag = true;
+							done = true;
 						}
 						else
 						{
-							num4--;
+							depth--;
 						}
 					}
 				}
-				text = Strings.Mid(s, startP, Conversions.ToInteger(Interaction.IIf(num3 - startP < 0, 1, num3 - startP)));
-				newP = num;
-				result = text;
+				token = Strings.Mid(s, startP, Conversions.ToInteger(Interaction.IIf(tokenStart - startP < 0, 1, tokenStart - startP)));
+				newP = pos;
+				result = token;
 			}
 		}
 		catch (Exception projectError)
@@ -608,17 +608,17 @@ public partial class Calculator
 			sResult = "\"\"";
 			return;
 		}
-		bool flag = false;
+		bool needsQuotes = false;
 		if (checked(Operators.CompareString(Strings.Left(sResult, 1), "#", TextCompare: false) != 0 & Operators.CompareString(Strings.Right(sResult, 1), "#", TextCompare: false) != 0 && Operators.CompareString(Strings.Left(sResult, 1), "\"", TextCompare: false) != 0 & Operators.CompareString(Strings.Right(sResult, 1), "\"", TextCompare: false) != 0 && Operators.CompareString(Strings.LCase(sResult), "true", TextCompare: false) != 0 & Operators.CompareString(Strings.LCase(sResult), "false", TextCompare: false) != 0))
 		{
-			flag = true;
+			needsQuotes = true;
 		}
 		// A negative number written in accounting style, such as "(5)", is not quoted.
-		if (checked(flag && Operators.CompareString(Strings.Left(sResult, 1), "(", TextCompare: false) == 0 & Operators.CompareString(Strings.Right(sResult, 1), ")", TextCompare: false) == 0 && Versioned.IsNumeric(Strings.Left(Strings.Right(sResult, checked(Strings.Len(sResult) - 1)), checked(Strings.Len(sResult) - 2))) && Conversions.ToDouble(Strings.Left(Strings.Right(sResult, checked(Strings.Len(sResult) - 1)), checked(Strings.Len(sResult) - 2))) < 0.0))
+		if (checked(needsQuotes && Operators.CompareString(Strings.Left(sResult, 1), "(", TextCompare: false) == 0 & Operators.CompareString(Strings.Right(sResult, 1), ")", TextCompare: false) == 0 && Versioned.IsNumeric(Strings.Left(Strings.Right(sResult, checked(Strings.Len(sResult) - 1)), checked(Strings.Len(sResult) - 2))) && Conversions.ToDouble(Strings.Left(Strings.Right(sResult, checked(Strings.Len(sResult) - 1)), checked(Strings.Len(sResult) - 2))) < 0.0))
 		{
-			flag = false;
+			needsQuotes = false;
 		}
-		if (flag)
+		if (needsQuotes)
 		{
 			sResult = "\"" + sResult + "\"";
 		}
@@ -644,136 +644,136 @@ public partial class Calculator
 			{
 				checked
 				{
-					string text = str;
-					int num = 1;
-					int num2 = 1;
-					int num3 = 0;
-					string text2 = "";
-					string strB = "";
-					bool flag = false;
+					string expr = str;
+					int pos = 1;
+					int nextPos = 1;
+					int prevPos = 0;
+					string curToken = "";
+					string prevToken = "";
+					bool numeric = false;
 					do
 					{
-						num3 = num;
-						num = num2;
-						strB = text2;
-						text2 = getToken(text, num, ref num2);
+						prevPos = pos;
+						pos = nextPos;
+						prevToken = curToken;
+						curToken = getToken(expr, pos, ref nextPos);
 						// An operator at the very start has no left operand, so one is added in
 						// front. An opening parenthesis is allowed there.
-						if (num == 1 & Operators.CompareString(text2, "", TextCompare: false) != 0 & Operators.CompareString(text2, "(", TextCompare: false) != 0 & Strings.InStr("|(|)|,|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>| |", "|" + text2 + "|") > 0)
+						if (pos == 1 & Operators.CompareString(curToken, "", TextCompare: false) != 0 & Operators.CompareString(curToken, "(", TextCompare: false) != 0 & Strings.InStr("|(|)|,|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>| |", "|" + curToken + "|") > 0)
 						{
-							if (Strings.InStr("|+|-|/|\\|*|%|^|", "|" + text2 + "|") > 0)
+							if (Strings.InStr("|+|-|/|\\|*|%|^|", "|" + curToken + "|") > 0)
 							{
-								flag = true;
+								numeric = true;
 							}
-							else if (Strings.InStr("|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>|", "|" + text2 + "|") > 0 && num2 < Strings.Len(text))
+							else if (Strings.InStr("|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>|", "|" + curToken + "|") > 0 && nextPos < Strings.Len(expr))
 							{
-								num3 = num2;
-								string token = getToken(text, num3, ref num2);
-								num2 = num3;
-								flag = Versioned.IsNumeric(token);
-							}
-							else
-							{
-								flag = false;
-							}
-							if (flag)
-							{
-								text = "0" + text;
-								num2 += Strings.Len("0");
-								strB = "0";
+								prevPos = nextPos;
+								string nextToken = getToken(expr, prevPos, ref nextPos);
+								nextPos = prevPos;
+								numeric = Versioned.IsNumeric(nextToken);
 							}
 							else
 							{
-								text = "\"\"" + text;
-								num2 += Strings.Len("\"\"");
-								strB = "\"\"";
+								numeric = false;
+							}
+							if (numeric)
+							{
+								expr = "0" + expr;
+								nextPos += Strings.Len("0");
+								prevToken = "0";
+							}
+							else
+							{
+								expr = "\"\"" + expr;
+								nextPos += Strings.Len("\"\"");
+								prevToken = "\"\"";
 							}
 						}
-						else if (Operators.CompareString(strB, "", TextCompare: false) != 0 & Operators.CompareString(text2, "", TextCompare: false) != 0 && Strings.InStr("|(|)|,|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>| |", "|" + strB + "|") > 0 & Strings.InStr("|(|)|,|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>| |", "|" + text2 + "|") > 0 && Operators.CompareString(strB + text2, "()", TextCompare: false) != 0 & !(Operators.CompareString(strB, ")", TextCompare: false) == 0 | Operators.CompareString(text2, "(", TextCompare: false) == 0))
+						else if (Operators.CompareString(prevToken, "", TextCompare: false) != 0 & Operators.CompareString(curToken, "", TextCompare: false) != 0 && Strings.InStr("|(|)|,|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>| |", "|" + prevToken + "|") > 0 & Strings.InStr("|(|)|,|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>| |", "|" + curToken + "|") > 0 && Operators.CompareString(prevToken + curToken, "()", TextCompare: false) != 0 & !(Operators.CompareString(prevToken, ")", TextCompare: false) == 0 | Operators.CompareString(curToken, "(", TextCompare: false) == 0))
 						{
-							if (Strings.InStr("|+|-|/|\\|*|%|^|", "|" + strB + "|") > 0 | Strings.InStr("|+|-|/|\\|*|%|^|", "|" + text2 + "|", CompareMethod.Binary) > 0)
+							if (Strings.InStr("|+|-|/|\\|*|%|^|", "|" + prevToken + "|") > 0 | Strings.InStr("|+|-|/|\\|*|%|^|", "|" + curToken + "|", CompareMethod.Binary) > 0)
 							{
-								flag = true;
+								numeric = true;
 							}
-							else if (flag && (Strings.InStr("|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>|", "|" + strB + "|") > 0 | Strings.InStr("|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>|", "|" + text2 + "|") > 0))
+							else if (numeric && (Strings.InStr("|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>|", "|" + prevToken + "|") > 0 | Strings.InStr("|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>|", "|" + curToken + "|") > 0))
 							{
-								flag = true;
+								numeric = true;
 							}
 							else
 							{
-								flag = false;
+								numeric = false;
 							}
-							if (flag)
+							if (numeric)
 							{
-								text = Strings.Left(text, num - 1) + "0" + Strings.Mid(text, num);
-								num2 += Strings.Len("0");
-								strB = "0";
-								num3 = num;
-								num += Strings.Len("0");
-							}
-							else
-							{
-								text = Strings.Left(text, num - 1) + "\"\"" + Strings.Mid(text, num);
-								num2 += Strings.Len("\"\"");
-								strB = "\"\"";
-								num3 = num;
-								num += Strings.Len("\"\"");
-							}
-						}
-						if (Operators.CompareString(text2, "&", TextCompare: false) == 0)
-						{
-							if (Operators.CompareString(strB, "", TextCompare: false) != 0 && Strings.InStr("|(|)|,|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>| |", "|" + strB + "|") <= 0 && Operators.CompareString(Strings.Left(strB, 1), "\"", TextCompare: false) != 0)
-							{
-								strB = "\"" + strB + "\"";
-								text = Strings.Left(text, num3 - 1) + strB + Strings.Mid(text, num);
-								num2 += 2;
-							}
-						}
-						else if (Operators.CompareString(strB, "&", TextCompare: false) == 0 && Operators.CompareString(text2, "", TextCompare: false) != 0 && Strings.InStr("|(|)|,|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>| |", "|" + text2 + "|") <= 0 && Operators.CompareString(Strings.Left(text2, 1), "\"", TextCompare: false) != 0)
-						{
-							num3 = num2;
-							string token2 = getToken(text, num3, ref num2);
-							num2 = num3;
-							if (Operators.CompareString(token2, "(", TextCompare: false) != 0)
-							{
-								text2 = "\"" + text2 + "\"";
-								text = Strings.Left(text, num - 1) + text2 + Strings.Mid(text, num2);
-								num2 += 2;
-							}
-						}
-						if (Operators.CompareString(text2, "%", TextCompare: false) == 0)
-						{
-							text2 = "/100";
-							text = Strings.Left(text, num - 1) + text2 + Strings.Mid(text, num2);
-							num2 += 3;
-						}
-						if (num2 > Strings.Len(text) & Operators.CompareString(text2, "", TextCompare: false) != 0 & Operators.CompareString(text2, ")", TextCompare: false) != 0 & Strings.InStr("|(|)|,|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>| |", "|" + text2 + "|") > 0)
-						{
-							if (Strings.InStr("|+|-|/|\\|*|%|^|", "|" + text2 + "|") > 0 | Strings.InStr("|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>|", "|" + text2 + "|") > 0 & Versioned.IsNumeric(strB))
-							{
-								flag = true;
+								expr = Strings.Left(expr, pos - 1) + "0" + Strings.Mid(expr, pos);
+								nextPos += Strings.Len("0");
+								prevToken = "0";
+								prevPos = pos;
+								pos += Strings.Len("0");
 							}
 							else
 							{
-								flag = false;
+								expr = Strings.Left(expr, pos - 1) + "\"\"" + Strings.Mid(expr, pos);
+								nextPos += Strings.Len("\"\"");
+								prevToken = "\"\"";
+								prevPos = pos;
+								pos += Strings.Len("\"\"");
 							}
-							if (flag)
+						}
+						if (Operators.CompareString(curToken, "&", TextCompare: false) == 0)
+						{
+							if (Operators.CompareString(prevToken, "", TextCompare: false) != 0 && Strings.InStr("|(|)|,|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>| |", "|" + prevToken + "|") <= 0 && Operators.CompareString(Strings.Left(prevToken, 1), "\"", TextCompare: false) != 0)
 							{
-								text += "0";
-								num2 += Strings.Len("0");
+								prevToken = "\"" + prevToken + "\"";
+								expr = Strings.Left(expr, prevPos - 1) + prevToken + Strings.Mid(expr, pos);
+								nextPos += 2;
+							}
+						}
+						else if (Operators.CompareString(prevToken, "&", TextCompare: false) == 0 && Operators.CompareString(curToken, "", TextCompare: false) != 0 && Strings.InStr("|(|)|,|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>| |", "|" + curToken + "|") <= 0 && Operators.CompareString(Strings.Left(curToken, 1), "\"", TextCompare: false) != 0)
+						{
+							prevPos = nextPos;
+							string nextToken = getToken(expr, prevPos, ref nextPos);
+							nextPos = prevPos;
+							if (Operators.CompareString(nextToken, "(", TextCompare: false) != 0)
+							{
+								curToken = "\"" + curToken + "\"";
+								expr = Strings.Left(expr, pos - 1) + curToken + Strings.Mid(expr, nextPos);
+								nextPos += 2;
+							}
+						}
+						if (Operators.CompareString(curToken, "%", TextCompare: false) == 0)
+						{
+							curToken = "/100";
+							expr = Strings.Left(expr, pos - 1) + curToken + Strings.Mid(expr, nextPos);
+							nextPos += 3;
+						}
+						if (nextPos > Strings.Len(expr) & Operators.CompareString(curToken, "", TextCompare: false) != 0 & Operators.CompareString(curToken, ")", TextCompare: false) != 0 & Strings.InStr("|(|)|,|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>| |", "|" + curToken + "|") > 0)
+						{
+							if (Strings.InStr("|+|-|/|\\|*|%|^|", "|" + curToken + "|") > 0 | Strings.InStr("|+|-|/|\\|*|=|>|<|&|%|^|>=|<=|<>|", "|" + curToken + "|") > 0 & Versioned.IsNumeric(prevToken))
+							{
+								numeric = true;
 							}
 							else
 							{
-								text += "\"\"";
-								num2 += Strings.Len("\"\"");
+								numeric = false;
+							}
+							if (numeric)
+							{
+								expr += "0";
+								nextPos += Strings.Len("0");
+							}
+							else
+							{
+								expr += "\"\"";
+								nextPos += Strings.Len("\"\"");
 							}
 						}
 						// Whether the last token was numeric is carried into the next pass. It
 						// decides whether a comparison operator gets "0" or "\"\"".
-						flag = Versioned.IsNumeric(strB);
+						numeric = Versioned.IsNumeric(prevToken);
 					}
-					while (num2 <= Strings.Len(text));
-					result = text;
+					while (nextPos <= Strings.Len(expr));
+					result = expr;
 				}
 			}
 		}
