@@ -92,9 +92,8 @@ public class FormulaExp
     }
     public object Execute(string exp)
     {
-        var tok = getTokens(exp);
-        var result = Eval(tok);
-        return result;
+        var tokens = getTokens(exp);
+        return Eval(tokens);
     }
     object Eval(List<string> items, int startIndex = 0, int endIndex = -1)
     {
@@ -223,10 +222,10 @@ public class FormulaExp
         // A date becomes its OLE Automation day number, so dates can take part in arithmetic.
         if(v.StartsWith("#") && v.EndsWith("#"))
         {
-            DateTime dr;
-            if(DateTime.TryParse(v,out dr))
+            DateTime date;
+            if(DateTime.TryParse(v,out date))
             {
-                d = dr.ToOADate();
+                d = date.ToOADate();
                 return true;
             } else return false;
         }
