@@ -50,7 +50,7 @@ internal sealed class modGen
     public static int getNoDblmarkStr(ref object val)
     {
         int result;
-        int num = 0;
+        int kind = 0;
         if (Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual(val, "", false),
                 Strings.Len(RuntimeHelpers.GetObjectValue(val)) < 2)))
         {
@@ -58,41 +58,41 @@ internal sealed class modGen
         }
         else
         {
-            string text;
+            string inner;
             if (Operators.CompareString(Strings.Left(Conversions.ToString(val), 1), "\"", false) == 0 &
                 Operators.CompareString(Strings.Right(Conversions.ToString(val), 1), "\"", false) == 0)
             {
-                text = Strings.Mid(Conversions.ToString(val), 2, checked(Strings.Len(RuntimeHelpers.GetObjectValue(val)) - 2));
-                if (Versioned.IsNumeric(text))
+                inner = Strings.Mid(Conversions.ToString(val), 2, checked(Strings.Len(RuntimeHelpers.GetObjectValue(val)) - 2));
+                if (Versioned.IsNumeric(inner))
                 {
-                    num = 1;
+                    kind = 1;
                 }
-                else if (Information.IsDate(text))
+                else if (Information.IsDate(inner))
                 {
-                    num = 2;
+                    kind = 2;
                 }
                 else
                 {
-                    num = 3;
+                    kind = 3;
                     // Only plain quoted text has doubled quotes collapsed, so "a""b" becomes a"b.
-                    text = Strings.Replace(text, "\"\"", "\"", 1, -1, CompareMethod.Binary);
+                    inner = Strings.Replace(inner, "\"\"", "\"", 1, -1, CompareMethod.Binary);
                 }
 
-                val = text;
+                val = inner;
             }
             else if (Operators.CompareString(Strings.Left(Conversions.ToString(val), 1), "#", false) == 0 &
                      Operators.CompareString(Strings.Right(Conversions.ToString(val), 1), "#", false) == 0)
             {
-                text = Strings.Mid(Conversions.ToString(val), 2, checked(Strings.Len(RuntimeHelpers.GetObjectValue(val)) - 2));
-                if (Information.IsDate(text))
+                inner = Strings.Mid(Conversions.ToString(val), 2, checked(Strings.Len(RuntimeHelpers.GetObjectValue(val)) - 2));
+                if (Information.IsDate(inner))
                 {
-                    num = 2;
+                    kind = 2;
                     // A #-delimited value that is not a date keeps its delimiters and returns 0.
-                    val = Conversions.ToDate(text);
+                    val = Conversions.ToDate(inner);
                 }
             }
 
-            result = num;
+            result = kind;
         }
 
         return result;
@@ -100,28 +100,28 @@ internal sealed class modGen
     
     internal static object Round(double v, int x)
     {
-        bool flag = false;
+        bool negative = false;
         if (v < 0.0)
         {
-            flag = true;
+            negative = true;
             v = -1.0 * v;
         }
 
-        int num = 1;
-        int num2 = x;
+        int scale = 1;
+        int digits = x;
         checked
         {
-            for (int i = 1; i <= num2; i++)
+            for (int i = 1; i <= digits; i++)
             {
-                num *= 10;
+                scale *= 10;
             }
 
             // The value is scaled by 10^x, 0.5 is added, and then Math.Floor is applied, so halves
             // round up. For example, 1.2 with x=0 gives Floor(1.7), which
             // is 1. The sign is removed first and restored afterwards, so rounding is symmetric
             // about zero. If x is large, the int scale overflows inside checked.
-            v = Math.Floor(v * (double)num + 0.5) / (double)num;
-            if (flag)
+            v = Math.Floor(v * (double)scale + 0.5) / (double)scale;
+            if (negative)
             {
                 v = -1.0 * v;
             }
@@ -156,9 +156,9 @@ internal sealed class modGen
         const long lngMsInMs = 1000L;
         checked
         {
-            long num = 60L * lngMsInMs;
-            long num2 = 60L * num;
-            long num3 = 24L * num2;
+            long lngMsInMinute = 60L * lngMsInMs;
+            long lngMsInHour = 60L * lngMsInMinute;
+            long lngMsInDay = 24L * lngMsInHour;
             double result;
             if (!Information.IsDate(s))
             {
@@ -167,34 +167,34 @@ internal sealed class modGen
             else
             {
                 DateTime thedate;
-                double num5;
-                double num6;
+                double days;
+                double timeFraction;
                 thedate = Conversions.ToDate(s);
                 // Whole days are counted from a fixed base date, and 2 is added to reach the
                 // serial numbering. A serial of 2 means the date part is the base itself, and only
                 // the time fraction is then kept.
-                num5 = DateAndTime.DateDiff("d", new DateTime(599266080000000000L), thedate, FirstDayOfWeek.Sunday,
+                days = DateAndTime.DateDiff("d", new DateTime(599266080000000000L), thedate, FirstDayOfWeek.Sunday,
                     FirstWeekOfYear.Jan1) + 2L;
-                int num7 = DateAndTime.Hour(thedate);
-                int num8 = DateAndTime.Minute(thedate);
-                int num9 = DateAndTime.Second(thedate);
+                int hour = DateAndTime.Hour(thedate);
+                int minute = DateAndTime.Minute(thedate);
+                int second = DateAndTime.Second(thedate);
                 // The base date at midnight maps to 0.
-                if (num5 == 2.0 & num7 == 0 & num8 == 0 & num9 == 0)
+                if (days == 2.0 & hour == 0 & minute == 0 & second == 0)
                 {
                     result = 0.0;
                 }
                 else
                 {
-                    if (num5 == 2.0)
+                    if (days == 2.0)
                     {
-                        num5 = 0.0;
+                        days = 0.0;
                     }
 
                     // The time of day is turned into a fraction of 86,400,000 ms and rounded to 10
                     // places. For example, 12:00:00 gives 43,200,000/86,400,000, which is 0.5.
-                    num6 = Conversions.ToDouble(Strings.Format(
-                        (double)(num7 * num2 + num8 * num + num9 * lngMsInMs) / (double)num3, "0.0000000000"));
-                    result = num5 + num6;
+                    timeFraction = Conversions.ToDouble(Strings.Format(
+                        (double)(hour * lngMsInHour + minute * lngMsInMinute + second * lngMsInMs) / (double)lngMsInDay, "0.0000000000"));
+                    result = days + timeFraction;
                 }
             }
 
@@ -225,18 +225,18 @@ internal sealed class modGen
     public static void appendCo(ref Collection co, double v)
     {
         int count = co.Count;
-        int num;
+        int insertAt;
         if (count == 0)
         {
-            num = 0;
+            insertAt = 0;
         }
         else if (Conversions.ToBoolean(Operators.ConditionalCompareObjectLess(v, co[1], false)))
         {
-            num = 1;
+            insertAt = 1;
         }
         else if (Conversions.ToBoolean(Operators.ConditionalCompareObjectGreaterEqual(v, co[count], false)))
         {
-            num = 0;
+            insertAt = 0;
         }
         else
         {
@@ -256,10 +256,10 @@ internal sealed class modGen
                 }
             }
 
-            num = count;
+            insertAt = count;
         }
 
-        if (num == 0)
+        if (insertAt == 0)
         {
             // The key is "a" followed by the count before insertion. If items were removed, this
             // key can repeat an existing one, and Collection.Add throws on a duplicate key.
@@ -267,17 +267,16 @@ internal sealed class modGen
         }
         else
         {
-            co.Add(v, "a" + Conversions.ToString(co.Count), num);
+            co.Add(v, "a" + Conversions.ToString(co.Count), insertAt);
         }
     }
     
     public static double GetNumeric(object val)
     {
-        double result;
-        double num = 0.0;
+        double number = 0.0;
         if (Versioned.IsNumeric(RuntimeHelpers.GetObjectValue(val)))
         {
-            num = Conversions.ToDouble(val);
+            number = Conversions.ToDouble(val);
         }
         else
         {
@@ -304,7 +303,7 @@ internal sealed class modGen
 
             if (Operators.CompareString(Strings.Trim(Conversions.ToString(value)), "TRUE", false) == 0)
             {
-                num = 1.0;
+                number = 1.0;
             }
             else
             {
@@ -328,20 +327,19 @@ internal sealed class modGen
 
                 if (Operators.CompareString(Strings.Trim(Conversions.ToString(value2)), "FALSE", false) == 0)
                 {
-                    num = 0.0;
+                    number = 0.0;
                 }
                 else
                 {
                     // Quoted numeric text is converted. Anything else gives 0.
                     if (getNoDblmarkStr(ref val) == 1)
                     {
-                        num = Conversions.ToDouble(val);
+                        number = Conversions.ToDouble(val);
                     }
                 }
             }
         }
 
-        result = num;
-        return result;
+        return number;
     }
 }
