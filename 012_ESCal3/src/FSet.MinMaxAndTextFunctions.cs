@@ -38,9 +38,9 @@ public partial class FSet
             // Every failure is recorded in Err, cleared again, and turned into 0 instead of being
             // passed up to the formula engine.
             ProjectData.SetProjectError(ex);
-            object obj = 0;
+            object fallback = 0;
             ProjectData.ClearProjectError();
-            return obj;
+            return fallback;
         }
     }
 
@@ -95,9 +95,9 @@ public partial class FSet
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            object obj = 0;
+            object fallback = 0;
             ProjectData.ClearProjectError();
-            return obj;
+            return fallback;
         }
     }
 
@@ -161,9 +161,9 @@ public partial class FSet
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            object obj = 0;
+            object fallback = 0;
             ProjectData.ClearProjectError();
-            return obj;
+            return fallback;
         }
     }
 
@@ -211,9 +211,9 @@ public partial class FSet
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            object obj = 0;
+            object fallback = 0;
             ProjectData.ClearProjectError();
-            return obj;
+            return fallback;
         }
     }
 
@@ -274,9 +274,9 @@ public partial class FSet
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            object obj = 0;
+            object fallback = 0;
             ProjectData.ClearProjectError();
-            return obj;
+            return fallback;
         }
     }
 
@@ -339,9 +339,9 @@ public partial class FSet
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            object obj = (object)"";
+            object fallback = (object)"";
             ProjectData.ClearProjectError();
-            return obj;
+            return fallback;
         }
     }
 
@@ -401,9 +401,9 @@ public partial class FSet
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            object obj = (object)"";
+            object fallback = (object)"";
             ProjectData.ClearProjectError();
-            return obj;
+            return fallback;
         }
     }
 
@@ -456,9 +456,9 @@ public partial class FSet
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            object obj = (object)0;
+            object fallback = (object)0;
             ProjectData.ClearProjectError();
-            return obj;
+            return fallback;
         }
     }
 
@@ -502,9 +502,9 @@ public partial class FSet
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            object obj = (object)0;
+            object fallback = (object)0;
             ProjectData.ClearProjectError();
-            return obj;
+            return fallback;
         }
     }
 
@@ -532,9 +532,9 @@ public partial class FSet
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            object obj = (object)false;
+            object fallback = (object)false;
             ProjectData.ClearProjectError();
-            return obj;
+            return fallback;
         }
     }
 
@@ -585,18 +585,18 @@ public partial class FSet
         ProjectData.ClearProjectError();
         try
         {
-            string str = "";
+            string joined = "";
             if (!Information.IsArray((object)args))
-                return (object)str;
-            str = Strings.Join(args, "");
-            return (object)str;
+                return (object)joined;
+            joined = Strings.Join(args, "");
+            return (object)joined;
         }
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            object obj = (object)"";
+            object fallback = (object)"";
             ProjectData.ClearProjectError();
-            return obj;
+            return fallback;
         }
     }
 
@@ -625,21 +625,21 @@ public partial class FSet
             int times = Versioned.IsNumeric((object)timesText)
                 ? Conversions.ToInteger(INT(new object[] { timesText }))
                 : 0;
-            string text = "";
+            string output = "";
             checked
             {
                 int last = times - 1;
                 for (int index = 0; index <= last; ++index)
-                    text += repeated;
-                return (object)text;
+                    output += repeated;
+                return (object)output;
             }
         }
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            object obj = (object)"";
+            object fallback = (object)"";
             ProjectData.ClearProjectError();
-            return obj;
+            return fallback;
         }
     }
 
@@ -689,9 +689,9 @@ public partial class FSet
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            object obj = (object)"";
+            object fallback = (object)"";
             ProjectData.ClearProjectError();
-            return obj;
+            return fallback;
         }
     }
 
@@ -735,9 +735,9 @@ public partial class FSet
         catch (Exception ex)
         {
             ProjectData.SetProjectError(ex);
-            object obj = (object)"";
+            object fallback = (object)"";
             ProjectData.ClearProjectError();
-            return obj;
+            return fallback;
         }
     }
 }
