@@ -22,48 +22,48 @@ namespace ESCal3
 
             try
             {
-                long i, n, k;
-                // n is the highest index (Length - 1), so args[n - 1] is the second-to-last
+                long i, upper, rank;
+                // upper is the highest index (Length - 1), so args[upper - 1] is the second-to-last
                 // element.
-                n = Information.UBound(args, 1);
+                upper = Information.UBound(args, 1);
                 ans = "";
                 //頭から順番に格納する
-                if (Microsoft.VisualBasic.CompilerServices.Versioned.IsNumeric(args[(int)(n - 1)]) == true)
+                if (Microsoft.VisualBasic.CompilerServices.Versioned.IsNumeric(args[(int)(upper - 1)]) == true)
                 {
-                    k = Microsoft.VisualBasic.CompilerServices.Conversions.ToLong(args[(int)(n - 1)]);
-                    // k must lie between 1 and n - 1. Zero, or more than the number of value
-                    // slots, leaves the result blank. A negative k still passes this test.
-                    if (!((k == 0) | k > n - 1))
+                    rank = Microsoft.VisualBasic.CompilerServices.Conversions.ToLong(args[(int)(upper - 1)]);
+                    // rank must lie between 1 and upper - 1. Zero, or more than the number of value
+                    // slots, leaves the result blank. A negative rank still passes this test.
+                    if (!((rank == 0) | rank > upper - 1))
                     {
-                        // With n == 1 there are no value slots before the rank, so args[0] is
+                        // With upper == 1 there are no value slots before the rank, so args[0] is
                         // returned as it stands, numeric or not.
-                        if (n == 1)
+                        if (upper == 1)
                         {
                             ans = args[0];
                         }
                         else
                         {
-                            // Only numeric arguments are collected, so k is checked against
-                            // o.Count below, not against the argument count.
-                            Collection o = new Collection();
+                            // Only numeric arguments are collected, so rank is checked against
+                            // numbers.Count below, not against the argument count.
+                            Collection numbers = new Collection();
                             i = 0;
-                            while (i <= n - 2)
+                            while (i <= upper - 2)
                             {
                                 //数値のみを格納する
                                 if (Microsoft.VisualBasic.CompilerServices.Versioned.IsNumeric(args[(int)i]) == true)
                                 {
-                                    modGen.appendCo(ref o, Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(args[(int)i]));
+                                    modGen.appendCo(ref numbers, Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(args[(int)i]));
                                 }
                                 i++;
                             }
-                            // Non-numeric arguments can leave fewer values than k, in which case
+                            // Non-numeric arguments can leave fewer values than rank, in which case
                             // the result stays "".
-                            if (k <= o.Count)
+                            if (rank <= numbers.Count)
                             {
-                                // Collection is 1-based, and the k-th largest is taken counting
-                                // back from the end of o. For example, with 5 values and k = 2
-                                // this reads o[4].
-                                ans = o[(object)(o.Count - k + 1)];
+                                // Collection is 1-based, and the rank-th largest is taken counting
+                                // back from the end of numbers. For example, with 5 values and rank = 2
+                                // this reads numbers[4].
+                                ans = numbers[(object)(numbers.Count - rank + 1)];
                             }
                         }
                     }
@@ -90,39 +90,39 @@ namespace ESCal3
 
             try
             {
-                long i, n, k;
-                n = Information.UBound(args, 1);
+                long i, upper, rank;
+                upper = Information.UBound(args, 1);
                 ans = "";
-                // As in LARGE, the rank comes from args[n - 1] and the values from args[0] through
-                // args[n - 2].
-                if (Microsoft.VisualBasic.CompilerServices.Versioned.IsNumeric(args[(int)(n - 1)]) == true)
+                // As in LARGE, the rank comes from args[upper - 1] and the values from args[0] through
+                // args[upper - 2].
+                if (Microsoft.VisualBasic.CompilerServices.Versioned.IsNumeric(args[(int)(upper - 1)]) == true)
                 {
-                    k = Microsoft.VisualBasic.CompilerServices.Conversions.ToLong(args[(int)(n - 1)]);
+                    rank = Microsoft.VisualBasic.CompilerServices.Conversions.ToLong(args[(int)(upper - 1)]);
                     // A zero rank, or one beyond the value slots, leaves the result blank.
-                    if (!((k == 0) | k > n - 1))
+                    if (!((rank == 0) | rank > upper - 1))
                     {
 
-                        if (n == 1)
+                        if (upper == 1)
                         {
                             ans = args[0];
                         }
                         else
                         {
-                            Collection o = new Collection();
+                            Collection numbers = new Collection();
                             i = 0;
-                            while (i <= n - 2)
+                            while (i <= upper - 2)
                             {
                                 if (Microsoft.VisualBasic.CompilerServices.Versioned.IsNumeric(args[(int)i]) == true)
                                 {
-                                    modGen.appendCo(ref o, Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(args[(int)i]));
+                                    modGen.appendCo(ref numbers, Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(args[(int)i]));
                                 }
                                 i++;
                             }
-                            if (k <= o.Count)
+                            if (rank <= numbers.Count)
                             {
-                                // The k-th smallest is read from the front of the 1-based
-                                // collection, so k = 1 reads o[1].
-                                ans = o[(object)k];
+                                // The rank-th smallest is read from the front of the 1-based
+                                // collection, so rank = 1 reads numbers[1].
+                                ans = numbers[(object)rank];
                             }
                         }
                     }
@@ -208,14 +208,14 @@ namespace ESCal3
                 }
                 // The row count comes from the first array. Arrays of other lengths, besides the
                 // repeated single ones, are not made to match.
-                int num = sub_parameters[0].Count - 1;
-                for (i = 0; i <= num; i++)
+                int lastRow = sub_parameters[0].Count - 1;
+                for (i = 0; i <= lastRow; i++)
                 {
                     // The product starts at 1 for each row, so every array contributes one factor
                     // per row.
                     e = 1;
-                    int num2 = sub_parameters.Count - 1;
-                    for (int j = 0; j <= num2; j++)
+                    int lastArray = sub_parameters.Count - 1;
+                    for (int j = 0; j <= lastArray; j++)
                     {
                         e = Microsoft.VisualBasic.CompilerServices.Operators.MultiplyObject(e, modGen.GetNumeric(sub_parameters[j][i]));
                     }
@@ -262,7 +262,7 @@ namespace ESCal3
             }
             // Only the exact text of these error values is recognised, and the match is
             // case-sensitive through List.Contains. Only args[0] is checked.
-            var array = new List<string>
+            var errorValues = new List<string>
             {
                 "#N/A",
                 "#VALUE!",
@@ -272,7 +272,7 @@ namespace ESCal3
                 "#NAME?",
                 "#NULL!"
             };
-            if (array.Contains(Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[0])) == true)
+            if (errorValues.Contains(Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[0])) == true)
             {
                 ans = true;
             }
@@ -386,9 +386,9 @@ namespace ESCal3
         public object Trunc(params object[] args)
         {
             object result;
-            int num;
+            int sign;
             object obj;
-            int num2;
+            int dotIndex;
             try
             {
                 if (Information.IsArray(args) == false)
@@ -404,17 +404,17 @@ namespace ESCal3
                     result = "";
                     return result;
                 }
-                object obj2 = args[0];
-                if (modGen.getNumber(ref obj2) == false)
+                object value = args[0];
+                if (modGen.getNumber(ref value) == false)
                 {
                     result = "";
                     return result;
                 }
                 // The sign is saved here because the value is made positive further down and the
                 // sign is applied again at the end.
-                num = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(modGen.Sgn(obj2));
-                obj2 = Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(obj2);
-                object fixedValue = Conversion.Fix(Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(obj2));
+                sign = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(modGen.Sgn(value));
+                value = Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(value);
+                object fixedValue = Conversion.Fix(Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(value));
                 if (upper == 1)
                 {
                     result = fixedValue;
@@ -435,33 +435,33 @@ namespace ESCal3
                 }
                 // Working on the absolute value makes both branches cut toward zero, and the saved
                 // sign is put back afterwards.
-                obj2 = Microsoft.VisualBasic.CompilerServices.NewLateBinding.LateGet(null, typeof(Math), "Abs", new object[]{obj2}, null, null, null);
+                value = Microsoft.VisualBasic.CompilerServices.NewLateBinding.LateGet(null, typeof(Math), "Abs", new object[]{value}, null, null, null);
                 if (Microsoft.VisualBasic.CompilerServices.Operators.ConditionalCompareObjectLess(obj, 0, false))
                 {
-                    obj2 = INT(new object[]
+                    value = INT(new object[]
                     {
-                        Microsoft.VisualBasic.CompilerServices.Conversions.ToDecimal(obj2)
+                        Microsoft.VisualBasic.CompilerServices.Conversions.ToDecimal(value)
                     });
                     // For negative digits the remainder modulo 10^-digits is removed. For example,
                     // 1234 with -2 gives 1234 - 34 = 1200.
-                    obj2 = Microsoft.VisualBasic.CompilerServices.Operators.SubtractObject(obj2, Microsoft.VisualBasic.CompilerServices.Operators.ModObject(obj2, Microsoft.VisualBasic.CompilerServices.Operators.ExponentObject(10, Microsoft.VisualBasic.CompilerServices.Operators.MultiplyObject(-1, obj))));
+                    value = Microsoft.VisualBasic.CompilerServices.Operators.SubtractObject(value, Microsoft.VisualBasic.CompilerServices.Operators.ModObject(value, Microsoft.VisualBasic.CompilerServices.Operators.ExponentObject(10, Microsoft.VisualBasic.CompilerServices.Operators.MultiplyObject(-1, obj))));
                 }
                 else
                 {
-                    string text = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(obj2);
-                    num2 = text.IndexOf(".");
+                    string valueText = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(value);
+                    dotIndex = valueText.IndexOf(".");
                     // For positive digits the decimal text is cut after the given number of
                     // places. For example, "12.3456" with 2 gives "12.34". A value that already
                     // has no more places than that is left unchanged.
-                    if (num2 >= 0 && !Microsoft.VisualBasic.CompilerServices.Operators.ConditionalCompareObjectLessEqual(text.Length - (num2 + 1), obj, false))
+                    if (dotIndex >= 0 && !Microsoft.VisualBasic.CompilerServices.Operators.ConditionalCompareObjectLessEqual(valueText.Length - (dotIndex + 1), obj, false))
                     {
-                        text = text.Substring(0, Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Microsoft.VisualBasic.CompilerServices.Operators.AddObject(num2 + 1, obj)));
-                        obj2 = Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(text);
+                        valueText = valueText.Substring(0, Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Microsoft.VisualBasic.CompilerServices.Operators.AddObject(dotIndex + 1, obj)));
+                        value = Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(valueText);
                     }
                 }
-                // num is -1, 0 or 1, so a zero input gives 0 and a negative input regains its
+                // sign is -1, 0 or 1, so a zero input gives 0 and a negative input regains its
                 // sign.
-                obj = Microsoft.VisualBasic.CompilerServices.Operators.MultiplyObject(num, obj2);
+                obj = Microsoft.VisualBasic.CompilerServices.Operators.MultiplyObject(sign, value);
                 result = obj;
                 return result;
             }
@@ -485,15 +485,15 @@ namespace ESCal3
             int result;
             try
             {
-                int num = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[0]);
-                int num2 = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[1]);
+                int low = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[0]);
+                int high = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[1]);
                 // The range is inclusive: INT((hi - lo + 1) * RAND) + lo. If RAND returns a value
                 // in [0,1), then lo = 1 and hi = 6 give 1 to 6. If the conversion fails, the
                 // result is 0.
                 result = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Microsoft.VisualBasic.CompilerServices.Operators.AddObject(INT(new object[]
                 {
-                    Microsoft.VisualBasic.CompilerServices.Operators.MultiplyObject(num2 - num + 1, RAND(new object[0]))
-                }), num));
+                    Microsoft.VisualBasic.CompilerServices.Operators.MultiplyObject(high - low + 1, RAND(new object[0]))
+                }), low));
                 return result;
             }
             catch (Exception ex)
@@ -515,9 +515,9 @@ namespace ESCal3
         public object RANK(params object[] args)
         {
             object result;
-            double num4;
-            bool flag = false;
-            bool flag2 = false;
+            double target;
+            bool ascending = false;
+            bool hasOrder = false;
             try
             {
                 // A trailing null, such as an omitted order argument, is dropped before the last
@@ -537,23 +537,23 @@ namespace ESCal3
                     // ascending. Any other number stays in the list as data.
                     if (Microsoft.VisualBasic.CompilerServices.Operators.ConditionalCompareObjectEqual(args[args.Length - 1], 0, false) || Microsoft.VisualBasic.CompilerServices.Operators.ConditionalCompareObjectEqual(args[args.Length - 1], 1, false))
                     {
-                        flag2 = true;
-                        flag = Microsoft.VisualBasic.CompilerServices.Operators.ConditionalCompareObjectEqual(args[args.Length - 1], 1, false);
+                        hasOrder = true;
+                        ascending = Microsoft.VisualBasic.CompilerServices.Operators.ConditionalCompareObjectEqual(args[args.Length - 1], 1, false);
                     }
                 }
                 // The text TRUE or FALSE is also accepted as the flag. The match is case-sensitive
                 // here, unlike GetBoolVal.
-                if (flag2 == false && args[args.Length - 1] != null && (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(args[args.Length - 1].ToString(), "TRUE", false) == 0 || Microsoft.VisualBasic.CompilerServices.Operators.CompareString(args[args.Length - 1].ToString(), "FALSE", false) == 0))
+                if (hasOrder == false && args[args.Length - 1] != null && (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(args[args.Length - 1].ToString(), "TRUE", false) == 0 || Microsoft.VisualBasic.CompilerServices.Operators.CompareString(args[args.Length - 1].ToString(), "FALSE", false) == 0))
                 {
-                    flag2 = true;
-                    flag = (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(args[args.Length - 1].ToString(), "TRUE", false) == 0);
+                    hasOrder = true;
+                    ascending = (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(args[args.Length - 1].ToString(), "TRUE", false) == 0);
                 }
-                num4 = Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(args[0]);
+                target = Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(args[0]);
                 var list = new List<double>();
                 // The loop stops one element earlier when the last argument was used as the flag,
                 // so the flag is never ranked. args[0] is the value being ranked and is not itself
                 // part of the list.
-                for (int i = 1; i <= Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Microsoft.VisualBasic.CompilerServices.Operators.SubtractObject(args.Length, Interaction.IIf(flag2, 2, 1))); i++)
+                for (int i = 1; i <= Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Microsoft.VisualBasic.CompilerServices.Operators.SubtractObject(args.Length, Interaction.IIf(hasOrder, 2, 1))); i++)
                 {
                     if (Microsoft.VisualBasic.CompilerServices.Versioned.IsNumeric(args[i]))
                     {
@@ -561,16 +561,16 @@ namespace ESCal3
                     }
                 }
                 list.Sort();
-                if (!flag)
+                if (!ascending)
                 {
                     // The default order is descending, so the largest value gets rank 1.
                     list.Reverse();
                 }
-                if (list.Contains(num4))
+                if (list.Contains(target))
                 {
                     // IndexOf returns the first match, so equal values share the best rank. For
                     // example, in {5,3,3}, descending, 3 has rank 2.
-                    result = list.IndexOf(num4) + 1;
+                    result = list.IndexOf(target) + 1;
                     return result;
                 }
                 // A value that is not in the list gives "".
@@ -628,8 +628,8 @@ namespace ESCal3
                 "仟",
                 "万"
             };
-            string text = "";
-            string text2 = "";
+            string output = "";
+            string fractionDigit = "";
             try
             {
                 if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(fmt.ToLower(), "[dbnum2]", false) == 0)
@@ -641,7 +641,7 @@ namespace ESCal3
                     }
                     // The sign is taken off first and only put back in front once the digits are
                     // written, so the digit loops see a positive value only.
-                    bool dox = mny < 0.0;
+                    bool isNegative = mny < 0.0;
                     mny = Math.Abs(mny);
                     var dInt = Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(INT(new object[]
     {
@@ -664,10 +664,10 @@ namespace ESCal3
                     // 小数点以上
                     if (dInt != 0.0)
                     {
-                        text = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(dInt);
+                        output = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(dInt);
                         int length = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(LEN(new object[]
                         {
-                            text
+                            output
                         }));
                         // More digits than unit has entries would index past the table, so the
                         // result is "".
@@ -676,28 +676,28 @@ namespace ESCal3
                             result = "";
                             return result;
                         }
-                        string[,] array = new string[4, 21];
-                        int num2 = -1;
-                        string text3;
+                        string[,] digitTable = new string[4, 21];
+                        int position = -1;
+                        string digit;
                         // The digits are stored from the right, so index 0 is the ones digit and
                         // matches unit[0].
                         for (int j = length - 1; j >= 0; j += -1)
                         {
-                            text3 = text.Substring(j, 1);
-                            if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(text3, ".", false) != 0)
+                            digit = output.Substring(j, 1);
+                            if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(digit, ".", false) != 0)
                             {
-                                num2++;
-                                array[0, num2] = text3;
-                                array[1, num2] = nm[Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(text3)];
-                                array[2, num2] = unit[num2];
+                                position++;
+                                digitTable[0, position] = digit;
+                                digitTable[1, position] = nm[Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(digit)];
+                                digitTable[2, position] = unit[position];
                             }
                         }
-                        int num3 = num2;
-                        text = "";
-                        num2 = -1;
-                        for (int j = num3; j >= 0; j += -1)
+                        int topPosition = position;
+                        output = "";
+                        position = -1;
+                        for (int j = topPosition; j >= 0; j += -1)
                         {
-                            if (Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(array[0, j]) == 0)
+                            if (Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(digitTable[0, j]) == 0)
                             {
                                 // kurai marks a run of zeros still waiting. It becomes a single 零
                                 // in front of the next non-zero digit.
@@ -706,46 +706,46 @@ namespace ESCal3
                                 // The 万 and 亿 units (j = 4, 8) are still written when their own
                                 // digit is zero, but only if that unit was not already written.
                                 // For example, 10005 gives 壹万零伍.
-                                if (!(num2 == 0 | num2 == 4 | num2 == 8) && (j == 0 | j == 4 | j == 8))
+                                if (!(position == 0 | position == 4 | position == 8) && (j == 0 | j == 4 | j == 8))
                                 {
-                                    text += unit[j];
-                                    num2 = j;
+                                    output += unit[j];
+                                    position = j;
                                 }
                             }
                             else
                             {
                                 if (kurai)
                                 {
-                                    text = text + nm[0] + array[1, j] + array[2, j];
+                                    output = output + nm[0] + digitTable[1, j] + digitTable[2, j];
                                     kurai = false;
                                 }
                                 else
                                 {
-                                    text = text + array[1, j] + array[2, j];
+                                    output = output + digitTable[1, j] + digitTable[2, j];
                                 }
-                                num2 = j;
+                                position = j;
                             }
                         }
                         // Writes unit[0], which is empty, so a trailing run of zeros adds nothing.
                         // For example, 100 gives 壹佰.
-                        if (kurai & num2 != 0)
+                        if (kurai & position != 0)
                         {
-                            text += unit[0];
+                            output += unit[0];
                         }
                     }
                     else
                     {
-                        text = nm[0];
+                        output = nm[0];
                     }
-                    if (dox)
+                    if (isNegative)
                     {
-                        text = "-" + text;
+                        output = "-" + output;
                     }
 
                     // 小数点以下
                     if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(dFraction, "", false) == 0)
                     {
-                        result = text;
+                        result = output;
                         return result;
                     }
 
@@ -753,17 +753,17 @@ namespace ESCal3
                     // 1.25 gives 壹.贰伍.
                     foreach (var c in dFraction.ToCharArray())
                     {
-                        text2 = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(c);
-                        if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(text2, ".", false) == 0)
+                        fractionDigit = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(c);
+                        if (Microsoft.VisualBasic.CompilerServices.Operators.CompareString(fractionDigit, ".", false) == 0)
                         {
-                            text += ".";
+                            output += ".";
                         }
                         else
                         {
-                            text += nm[Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(text2)];
+                            output += nm[Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(fractionDigit)];
                         }
                     }
-                    result = text;
+                    result = output;
                     return result;
                 }
                 else
@@ -802,61 +802,61 @@ namespace ESCal3
         /// <returns>SUBSTITUTEオブジェクト</returns>
         public object SUBSTITUTE(params object[] args)
         {
-            int num=0;
+            int position=0;
             object result;
-            int num2;
-            string text = "";
+            int occurrenceLimit;
+            string source = "";
             try
             {
-                text = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[0]);
-                string text2 = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[1]);
+                source = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[0]);
+                string oldValue = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[1]);
                 string newValue = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[2]);
-                int num3 = 0;
+                int occurrence = 0;
                 // The optional fourth argument picks which occurrence to replace. If it is absent,
                 // null or 0, every occurrence is replaced.
                 if (args.Length > 3 && args[3] != null)
                 {
-                    num3 = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[3]);
+                    occurrence = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[3]);
                 }
                 // An empty search string returns the text unchanged, because IndexOf and Replace
                 // cannot use it.
-                if (string.IsNullOrEmpty(text2))
+                if (string.IsNullOrEmpty(oldValue))
                 {
-                    result = text;
+                    result = source;
                     return result;
                 }
-                else if (num3 == 0)
+                else if (occurrence == 0)
                 {
-                    result = text.Replace(text2, newValue);
+                    result = source.Replace(oldValue, newValue);
                     return result;
                 }
                 else
                 {
-                    num2 = num3;
+                    occurrenceLimit = occurrence;
                     checked
                     {
-                        int num4 = num2;
-                        for (int i = 1; i <= num4; i++)
+                        int lastOccurrence = occurrenceLimit;
+                        for (int i = 1; i <= lastOccurrence; i++)
                         {
                             // The search goes on after the end of the previous match, so matches
                             // never overlap. For example, "aaa", "a", "b" with 2 gives "aba".
-                            num = text.IndexOf(text2, num);
-                            if (num < 0)
+                            position = source.IndexOf(oldValue, position);
+                            if (position < 0)
                             {
                                 // If there are fewer occurrences than asked for, the text is
                                 // returned unchanged.
-                                result = text;
+                                result = source;
                                 return result;
                             }
-                            if (i == num3)
+                            if (i == occurrence)
                             {
-                                result = text.Substring(0, num) + newValue + text.Substring(num + text2.Length);
+                                result = source.Substring(0, position) + newValue + source.Substring(position + oldValue.Length);
                                 return result;
                             }
-                            num += text2.Length;
+                            position += oldValue.Length;
                         }
                     }
-                    result = text;
+                    result = source;
                     return result;
                 }
             }
@@ -879,23 +879,23 @@ namespace ESCal3
         public object DOLLAR(params object[] args)
         {
             object result;
-            long num;
-            double num2;
-            int num3;
-            string text = "#,##0";
+            long step;
+            double amount;
+            int places;
+            string pattern = "#,##0";
             try
             {
-                num2= Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(args[0]);
+                amount= Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(args[0]);
                 // The number of decimal places defaults to 2 when the second argument is absent or
                 // null.
-                num3 = 2;
+                places = 2;
                 if (args.Length > 1 && args[1] != null)
                 {
-                    num3 = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[1]);
+                    places = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[1]);
                 }
-                if (num3 > 0)
+                if (places > 0)
                 {
-                    num2 = Math.Round(num2, num3);
+                    amount = Math.Round(amount, places);
                 }
                 else
                 {
@@ -903,17 +903,17 @@ namespace ESCal3
                     // going through a step of 10^|places - 1| and one decimal. For example, places
                     // 0 gives a step of 10, and 1234.56 / 10 = 123.456 rounds to 123.5, which
                     // becomes 1235.
-                    num = Convert.ToInt64(Math.Round(Math.Pow(10, Math.Abs(num3 - 1))));
+                    step = Convert.ToInt64(Math.Round(Math.Pow(10, Math.Abs(places - 1))));
 
-                    num2 = Math.Round(num2 / num, 1) * num;
+                    amount = Math.Round(amount / step, 1) * step;
                 }
                 // Places of 0 or below add no decimal part to the pattern.
-                if (num3 > 0)
+                if (places > 0)
                 {
-                    text = text + "." + "".PadRight(num3, '0');
+                    pattern = pattern + "." + "".PadRight(places, '0');
                 }
                 // The result always has the ¥ prefix and thousands separators.
-                result = "¥" + Microsoft.VisualBasic.Strings.Format(num2, text);
+                result = "¥" + Microsoft.VisualBasic.Strings.Format(amount, pattern);
                 return result;
             }
             catch (Exception ex)
@@ -938,29 +938,29 @@ namespace ESCal3
                 // args[0] is the separator and args[1] is the flag for skipping empty items. The
                 // items joined are args[2] up to args[Length - 2], so the last argument is never
                 // joined.
-                string a = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[0]);
-                bool flag = true;
-                flag = Microsoft.VisualBasic.CompilerServices.Conversions.ToBoolean(args[1]);
-                string text = "";
+                string separator = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[0]);
+                bool ignoreEmpty = true;
+                ignoreEmpty = Microsoft.VisualBasic.CompilerServices.Conversions.ToBoolean(args[1]);
+                string joined = "";
                 bool started = false;
                 unchecked
                 {
-                    int num = args.Length - 2;
-                    for (int i = 2; i <= num; i++)
+                    int lastItem = args.Length - 2;
+                    for (int i = 2; i <= lastItem; i++)
                     {
-                        if (flag == false || string.IsNullOrEmpty(Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[i])) == false)
+                        if (ignoreEmpty == false || string.IsNullOrEmpty(Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[i])) == false)
                         {
                             // The separator goes before every included item except the first one.
                             if (started)
                             {
-                                text += a;
+                                joined += separator;
                             }
                             started = true;
-                            text =  Microsoft.VisualBasic.CompilerServices.Conversions.ToString(Microsoft.VisualBasic.CompilerServices.Operators.ConcatenateObject(text,args[i]));
+                            joined =  Microsoft.VisualBasic.CompilerServices.Conversions.ToString(Microsoft.VisualBasic.CompilerServices.Operators.ConcatenateObject(joined,args[i]));
                         }
                     }
                 }
-                result = text;
+                result = joined;
                 return result;
             }
             catch (Exception ex)
@@ -981,22 +981,22 @@ namespace ESCal3
         public object LENB(params object[] args)
         {
             object result;
-            string text;
-            int num = 0;
+            string source;
+            int byteCount = 0;
             try
             {
-                text = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[0]);
+                source = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[0]);
                 checked
                 {
-                    int num2 = text.Length - 1;
-                    for (int i = 0; i <= num2; i++)
+                    int lastIndex = source.Length - 1;
+                    for (int i = 0; i <= lastIndex; i++)
                     {
                         // Any character above code 255 counts as two bytes and every other
                         // character as one. For example, "aあ" gives 3.
-                        num = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Microsoft.VisualBasic.CompilerServices.Operators.AddObject(num, Interaction.IIf(System.Convert.ToInt32(text[i]) > 255, 2, 1)));
+                        byteCount = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(Microsoft.VisualBasic.CompilerServices.Operators.AddObject(byteCount, Interaction.IIf(System.Convert.ToInt32(source[i]) > 255, 2, 1)));
                     }
                 }
-                result = num;
+                result = byteCount;
                 return result;
             }
             catch (Exception ex)
@@ -1016,20 +1016,20 @@ namespace ESCal3
         public object LEFT1(params object[] args)
         {
             object result;
-            string text;
+            string source;
             // Without a count, one character is returned.
-            int num = 1;
+            int count = 1;
             try
             {
-                text = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[0]);
+                source = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[0]);
                 if (args.Length > 1 && args[1] != null)
                 {
-                    num = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[1]);
+                    count = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[1]);
                 }
                 // The count is limited to the length of the text, so asking for too many returns
                 // the whole string. A negative count makes Substring throw, and the catch returns
                 // "".
-                result = text.Substring(0, Math.Min(text.Length, num));
+                result = source.Substring(0, Math.Min(source.Length, count));
                 return result;
             }
             catch (Exception ex)
