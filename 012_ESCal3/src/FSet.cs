@@ -114,7 +114,7 @@ namespace ESCal3
                         goto ESF_mnyToCap_EXIT;
                     }
 
-                    string[,] their = new string[4, 21];
+                    string[,] digitTable = new string[4, 21];
 
                     int nLine = -1;
 
@@ -131,9 +131,9 @@ namespace ESCal3
 
                             nLine += 1;
 
-                            their[0, nLine] = strChar;//相应数位的数值
-                            their[1, nLine] = cNumData[Conversions.ToInteger(strChar)];//相应数位的壹贰叁
-                            their[2, nLine] = cUnitData[nLine];//相应数位的十百仟
+                            digitTable[0, nLine] = strChar;//相应数位的数值
+                            digitTable[1, nLine] = cNumData[Conversions.ToInteger(strChar)];//相应数位的壹贰叁
+                            digitTable[2, nLine] = cUnitData[nLine];//相应数位的十百仟
 
                         }
                     }
@@ -149,7 +149,7 @@ namespace ESCal3
                     //从高位到低位处理
                     for (int i = nMaxLine; i >= 0; i += -1)
                     {
-                        int nNum = Conversions.ToInteger(their[0, i]);
+                        int nNum = Conversions.ToInteger(digitTable[0, i]);
 
                         if (nNum == 0)
                         {
@@ -173,12 +173,12 @@ namespace ESCal3
                             // 1005 this gives 壹仟零伍元, not 壹仟零零伍元.
                             if (IsZero)
                             {
-                                strDst = strDst + cNumData[0] + their[1, i] + their[2, i];
+                                strDst = strDst + cNumData[0] + digitTable[1, i] + digitTable[2, i];
                                 IsZero = false;
                             }
                             else
                             {
-                                strDst = strDst + their[1, i] + their[2, i];
+                                strDst = strDst + digitTable[1, i] + digitTable[2, i];
                             }
 
                             nLine = i;
@@ -212,18 +212,18 @@ namespace ESCal3
                 {
                     strCentRumble = "";
 
-                    // np is the fen digit and iPart becomes the jiao digit. For 30 cents, np = 0
+                    // fenDigit is the fen digit and iPart becomes the jiao digit. For 30 cents, fenDigit = 0
                     // and iPart = 3, giving 叁角整.
-                    int np = iPart % 10;
+                    int fenDigit = iPart % 10;
                     iPart = iPart / 10;
 
-                    if (np == 0)
+                    if (fenDigit == 0)
                     {
                         strCentRumble = "整";
                     }
                     else
                     {
-                        strCentRumble = cNumData[np] + "分";
+                        strCentRumble = cNumData[fenDigit] + "分";
                     }
 
                     // Zero jiao with nonzero fen inserts 零 after the yuan text, as in 伍元零伍分. For
@@ -293,12 +293,12 @@ namespace ESCal3
                                 "seventy one", "seventy two", "seventy three", "seventy four", "seventy five", "seventy six", "seventy seven", "seventy eight", "seventy nine","eighty",
                                 "eighty one", "eighty two", "eighty three", "eighty four", "eighty five", "eighty six", "eighty seven", "eighty eight", "eighty nine","ninety",
                                 "ninety one", "ninety two", "ninety three", "ninety four", "ninety five", "ninety six","ninety seven", "ninety eight","ninety nine"};
-            string cout = "";
+            string word = "";
             if (i > 0 && i < 100)
             {
-                cout = words[i];
+                word = words[i];
             }
-            return cout;
+            return word;
         }
 
 
@@ -318,7 +318,7 @@ namespace ESCal3
             try
             {
                 string ret = "";
-                string str = "";
+                string piece = "";
 
                 //页面的函数参数写法，则是将多个参数放入数组，判断是否为数组
                 if (!Information.IsArray(args))
@@ -340,39 +340,39 @@ namespace ESCal3
                 else if (nmax < 2)
                 {
                     //如果数组长度是1，返回第一个参数
-                    object str2 = Conversions.ToString(args[0]);
-                    modGen.getNoDblmarkStr(ref str2);
-                    ret = Conversions.ToString(str2);
+                    object firstStripped = Conversions.ToString(args[0]);
+                    modGen.getNoDblmarkStr(ref firstStripped);
+                    ret = Conversions.ToString(firstStripped);
                     functionReturnValue = ret;
                     goto ESF_Combine_EXIT;
                 }
 
                 //获取最后一个数组参数
                 string last = Conversions.ToString(args[nmax - 1]);
-                object str3 = last;
-                modGen.getNoDblmarkStr(ref str3);
-                last = Conversions.ToString(str3);
+                object lastStripped = last;
+                modGen.getNoDblmarkStr(ref lastStripped);
+                last = Conversions.ToString(lastStripped);
 
                 //数组参数长度减2
-                int cnt = nmax - 2;
+                int lastPiece = nmax - 2;
 
-                for (int i = 0; i <= cnt; i++)
+                for (int i = 0; i <= lastPiece; i++)
                 {
-                    object str4 = Conversions.ToString(args[i]);
-                    modGen.getNoDblmarkStr(ref str4);
-                    str = Conversions.ToString(str4);
+                    object pieceStripped = Conversions.ToString(args[i]);
+                    modGen.getNoDblmarkStr(ref pieceStripped);
+                    piece = Conversions.ToString(pieceStripped);
                     // Empty pieces are skipped entirely, so they never produce a doubled
                     // delimiter. The delimiter goes only between non-empty pieces.
-                    if (Operators.CompareString(str, "", false) != 0)
+                    if (Operators.CompareString(piece, "", false) != 0)
                     {
                         if (Operators.CompareString(ret, "", false) == 0)
                         {
-                            ret = str;
+                            ret = piece;
                         }
                         else
                         {
                             //将array[0]+最后一个参数+array[1]+最后一个参数+array[2]+···拼接返回
-                            ret = ret + last + str;
+                            ret = ret + last + piece;
                         }
                     }
                 }
@@ -409,11 +409,11 @@ namespace ESCal3
             }
             else
             {
-                string str1 = Conversions.ToString(args[0]);
-                object objStr = str1;
+                string argText = Conversions.ToString(args[0]);
+                object objStr = argText;
                 modGen.getNoDblmarkStr(ref objStr);
-                str1 = Conversions.ToString(objStr);
-                string str = str1;
+                argText = Conversions.ToString(objStr);
+                string source = argText;
 
                 // 是否有第二个参数
                 int nPinside;
@@ -426,11 +426,11 @@ namespace ESCal3
                 else
                 {
                     // 有参数二
-                    str1 = Conversions.ToString(args[1]);
-                    objStr = str1;
+                    argText = Conversions.ToString(args[1]);
+                    objStr = argText;
                     modGen.getNoDblmarkStr(ref objStr);
-                    str1 = Conversions.ToString(objStr);
-                    if (!Versioned.IsNumeric(str1))
+                    argText = Conversions.ToString(objStr);
+                    if (!Versioned.IsNumeric(argText))
                     {
                         nPinside = 0; // 参数二非数字
                     }
@@ -438,54 +438,54 @@ namespace ESCal3
                     {
                         // INT drops the fraction, so "2.7" means two characters. Zero or negative
                         // values fall back to the full length just below.
-                        nPinside = Conversions.ToInteger(INT(str1));
+                        nPinside = Conversions.ToInteger(INT(argText));
                     }
                 }
 
                 if (nPinside <= 0)
                 {
-                    nPinside = Conversions.ToInteger(LEN(str)); // 如果没有，默认全都转换
+                    nPinside = Conversions.ToInteger(LEN(source)); // 如果没有，默认全都转换
                 }
 
                 // N is capped at the text length so that Mid never reads past the end.
-                if (Operators.ConditionalCompareObjectGreater(nPinside, LEN(str), false))
+                if (Operators.ConditionalCompareObjectGreater(nPinside, LEN(source), false))
                 {
-                    nPinside = Conversions.ToInteger(LEN(str)); // 修正
+                    nPinside = Conversions.ToInteger(LEN(source)); // 修正
                 }
 
-                string sz = "", szPinyin = "", szResult = "";
+                string character = "", szPinyin = "", szResult = "";
 
                 // Strings.Mid positions start at 1, so the loop runs from 1 to N inclusive.
                 for (int i = 1; i <= nPinside; ++i)
                 {
                     try
                     {
-                        sz = Strings.Mid(str, i, 1);
+                        character = Strings.Mid(source, i, 1);
                         // 字典排查
-                        szPinyin = ExceptWord(sz);
+                        szPinyin = ExceptWord(character);
                         // 如果字典没有
                         if (Operators.CompareString(szPinyin, "", false) == 0)
                         {
-                            ChineseChar cc = new ChineseChar(Conversions.ToChar(sz));
+                            ChineseChar chineseChar = new ChineseChar(Conversions.ToChar(character));
 
                             // 取第一个读音的首字母
-                            string s = cc.Pinyins[0].ToString();
+                            string reading = chineseChar.Pinyins[0].ToString();
                             // An empty reading keeps the original character, as does any
                             // exception, for example for characters that are not Chinese.
-                            if (!string.IsNullOrEmpty(s))
+                            if (!string.IsNullOrEmpty(reading))
                             {
-                                szPinyin = s.Substring(0, 1);
+                                szPinyin = reading.Substring(0, 1);
                             }
                             else
                             {
-                                szPinyin = sz;
+                                szPinyin = character;
                             }
                         }
                     }
                     catch (Exception ex)
                     {
                         ProjectData.SetProjectError(ex);
-                        szPinyin = sz;
+                        szPinyin = character;
                         // 如果输入非字符
                         ProjectData.ClearProjectError();
                     }
@@ -505,72 +505,72 @@ namespace ESCal3
         /// </summary>
         private static string ExceptWord(string word)
         {
-            string str = "";
+            string initial = "";
 
             if (Operators.CompareString(word, "合", false) == 0)
-                str = "H";
+                initial = "H";
             if (Operators.CompareString(word, "期", false) == 0)
-                str = "Q";
+                initial = "Q";
             if (Operators.CompareString(word, "广", false) == 0)
-                str = "G";
+                initial = "G";
             if (Operators.CompareString(word, "无", false) == 0)
-                str = "W";
+                initial = "W";
             if (Operators.CompareString(word, "石", false) == 0)
-                str = "S";
+                initial = "S";
             if (Operators.CompareString(word, "其", false) == 0)
-                str = "Q";
+                initial = "Q";
             if (Operators.CompareString(word, "区", false) == 0)
-                str = "Q";
+                initial = "Q";
             if (Operators.CompareString(word, "单", false) == 0)
-                str = "D";
+                initial = "D";
             if (Operators.CompareString(word, "家", false) == 0)
-                str = "J";
+                initial = "J";
             if (Operators.CompareString(word, "红", false) == 0)
-                str = "H";
+                initial = "H";
             if (Operators.CompareString(word, "邢", false) == 0)
-                str = "X";
+                initial = "X";
             if (Operators.CompareString(word, "强", false) == 0)
-                str = "Q";
+                initial = "Q";
             if (Operators.CompareString(word, "厂", false) == 0)
-                str = "C";
+                initial = "C";
             if (Operators.CompareString(word, "招", false) == 0)
-                str = "Z";
+                initial = "Z";
             if (Operators.CompareString(word, "贾", false) == 0)
-                str = "J";
+                initial = "J";
             if (Operators.CompareString(word, "许", false) == 0)
-                str = "X";
+                initial = "X";
             if (Operators.CompareString(word, "奇", false) == 0)
-                str = "Q";
+                initial = "Q";
             if (Operators.CompareString(word, "系", false) == 0)
-                str = "X";
+                initial = "X";
             if (Operators.CompareString(word, "齐", false) == 0)
-                str = "Q";
+                initial = "Q";
             if (Operators.CompareString(word, "种", false) == 0)
-                str = "Z";
+                initial = "Z";
             if (Operators.CompareString(word, "耙", false) == 0)
-                str = "P";
+                initial = "P";
             if (Operators.CompareString(word, "万", false) == 0)
-                str = "W";
+                initial = "W";
             if (Operators.CompareString(word, "殖", false) == 0)
-                str = "Z";
+                initial = "Z";
             if (Operators.CompareString(word, "选", false) == 0)
-                str = "X";
+                initial = "X";
             if (Operators.CompareString(word, "骑", false) == 0)
-                str = "Q";
+                initial = "Q";
             if (Operators.CompareString(word, "适", false) == 0)
-                str = "S";
+                initial = "S";
             if (Operators.CompareString(word, "弄", false) == 0)
-                str = "N";
+                initial = "N";
             if (Operators.CompareString(word, "鸟", false) == 0)
-                str = "N";
+                initial = "N";
             if (Operators.CompareString(word, "炔", false) == 0)
-                str = "Q";
+                initial = "Q";
             if (Operators.CompareString(word, "蜗", false) == 0)
-                str = "W";
+                initial = "W";
             if (Operators.CompareString(word, "虾", false) == 0)
-                str = "X";
+                initial = "X";
 
-            return str;
+            return initial;
         }
 
         /// <summary>
@@ -589,12 +589,12 @@ namespace ESCal3
             }
             else
             {
-                string str1 = Conversions.ToString(args[0]);
-                object objStr = str1;
+                string argText = Conversions.ToString(args[0]);
+                object objStr = argText;
                 modGen.getNoDblmarkStr(ref objStr);
-                str1 = Conversions.ToString(objStr);
-                string str = str1;
-                if (string.IsNullOrEmpty(str))
+                argText = Conversions.ToString(objStr);
+                string source = argText;
+                if (string.IsNullOrEmpty(source))
                 {
                     functionReturnValue = "";
                 }
@@ -602,7 +602,7 @@ namespace ESCal3
                 {
                     // Encodes the stripped text as UTF-8 bytes before Base64, so Chinese text
                     // round-trips with a UTF-8 decoder. Empty input gives "".
-                    functionReturnValue = Convert.ToBase64String(Encoding.UTF8.GetBytes(str));
+                    functionReturnValue = Convert.ToBase64String(Encoding.UTF8.GetBytes(source));
                 }
             }
 
@@ -619,17 +619,17 @@ namespace ESCal3
             {
                 try
                 {
-                    int num = args.Length - 2;
-                    for (int i = 0; i <= num; i += 2)
+                    int lastCondition = args.Length - 2;
+                    for (int i = 0; i <= lastCondition; i += 2)
                     {
-                        object obj = args[i];
-                        object lowered = NewLateBinding.LateGet(null, typeof(Strings), "LCase", new object[] { obj }, null, null, null);
+                        object condition = args[i];
+                        object lowered = NewLateBinding.LateGet(null, typeof(Strings), "LCase", new object[] { condition }, null, null, null);
 
                         //判断表达式
                         if (Operators.ConditionalCompareObjectEqual(lowered, "\"true\"", false) ||
                             Operators.ConditionalCompareObjectEqual(lowered, "true", false) ||
-                            Operators.ConditionalCompareObjectEqual(obj, true, false) ||
-                            Operators.ConditionalCompareObjectEqual(obj, "1", false))
+                            Operators.ConditionalCompareObjectEqual(condition, true, false) ||
+                            Operators.ConditionalCompareObjectEqual(condition, "1", false))
                         {
                             functionReturnValue = args[i + 1];
                             goto IADD_EXIT;
@@ -766,16 +766,16 @@ namespace ESCal3
             //非数值,且参数2不为空
             if ((!(Versioned.IsNumeric(seg)) & (Operators.CompareString(seg, "", false) != 0)) && (Operators.CompareString(Strings.Left(seg, 1), "\"", false) != 0))
             {
-                string sz = seg;
-                Calculator cal2 = cal;
-                string sz2 = seg;
+                string segmentText = seg;
+                Calculator calculator = cal;
+                string scanText = seg;
                 int nPos = 1;
 
                 int preNPos = 0;
 
                 // The value is quoted only when getToken, starting at position 1, returns the
                 // whole segment, meaning it reads as one token.
-                if (Operators.CompareString(sz, cal2.getToken(sz2, nPos, ref preNPos), false) == 0)
+                if (Operators.CompareString(segmentText, calculator.getToken(scanText, nPos, ref preNPos), false) == 0)
                 {
                     seg = "\"" + seg + "\"";
                     c = ops + seg;
@@ -800,9 +800,9 @@ namespace ESCal3
                 string so;
                 double dblRes = 0;
 
-                int cnt = nMax - 1;
+                int lastIndex = nMax - 1;
 
-                for (int i = 0; i <= cnt; i++)
+                for (int i = 0; i <= lastIndex; i++)
                 {
 
                     so = Conversions.ToString(args[i]);
@@ -876,10 +876,10 @@ namespace ESCal3
                 double dblRes = 0;
                 int nCount = 0;
 
-                int cnt = nMax - 1;
+                int lastIndex = nMax - 1;
 
                 // As in SUM, the element at the upper bound is not included.
-                for (int i = 0; i <= cnt; i++)
+                for (int i = 0; i <= lastIndex; i++)
                 {
                     so = Conversions.ToString(args[i]);
                     if (Versioned.IsNumeric(so))
@@ -939,9 +939,9 @@ namespace ESCal3
                 double dblRes = 0;
                 int nCount = 0;
 
-                int cnt = nMax - 1;
+                int lastIndex = nMax - 1;
 
-                for (int i = 0; i <= cnt; i++)
+                for (int i = 0; i <= lastIndex; i++)
                 {
                     so = Conversions.ToString(args[i]);
                     if (!Versioned.IsNumeric(so))
@@ -1012,9 +1012,9 @@ namespace ESCal3
                 string so;
                 int nCount = 0;
 
-                int cnt = nMax - 1;
+                int lastIndex = nMax - 1;
 
-                for (int i = 0; i <= cnt; i++)
+                for (int i = 0; i <= lastIndex; i++)
                 {
 
                     so = Conversions.ToString(args[i]);
