@@ -84,8 +84,8 @@ namespace ESCal3
                 }
                 // Left zeros fill the result up to the requested width. For example, "A" with
                 // width 3 becomes "00A".
-                int num = Conversions.ToInteger(Operators.SubtractObject(Conversion.Fix(RuntimeHelpers.GetObjectValue(args[1])), LEN(Conversions.ToString(result))));
-                for (int i = 1; i <= num; i++)
+                int zeroCount = Conversions.ToInteger(Operators.SubtractObject(Conversion.Fix(RuntimeHelpers.GetObjectValue(args[1])), LEN(Conversions.ToString(result))));
+                for (int i = 1; i <= zeroCount; i++)
                 {
                     result = "0" + Conversions.ToString(result);
                 }
@@ -164,8 +164,8 @@ namespace ESCal3
                 }
                 // Fix truncates the width before subtracting. For example, a width of 6.9 against
                 // a 3-digit result adds 3 zeros.
-                int num = Conversions.ToInteger(Operators.SubtractObject(Conversion.Fix(RuntimeHelpers.GetObjectValue(args[1])), LEN(Conversions.ToString(result))));
-                for (int i = 1; i <= num; i++)
+                int zeroCount = Conversions.ToInteger(Operators.SubtractObject(Conversion.Fix(RuntimeHelpers.GetObjectValue(args[1])), LEN(Conversions.ToString(result))));
+                for (int i = 1; i <= zeroCount; i++)
                 {
                     result = "0" + Conversions.ToString(result);
                 }
@@ -202,20 +202,20 @@ namespace ESCal3
                     result = 0;
                     return result;
                 }
-                object objD1 = RuntimeHelpers.GetObjectValue(args[0]);
+                object realPart = RuntimeHelpers.GetObjectValue(args[0]);
                 if (!Versioned.IsNumeric(RuntimeHelpers.GetObjectValue(args[1])) && modGen.getNoDblmarkStr(ref args[1]) != 1)
                 {
                     result = 0;
                     return result;
                 }
-                object objD2 = RuntimeHelpers.GetObjectValue(args[1]);
-                string str;
+                object imaginaryPart = RuntimeHelpers.GetObjectValue(args[1]);
+                string suffix;
                 // With exactly three elements (n == 2), the suffix is always "i", whatever args[2]
                 // holds. "j" is chosen only when there are more than three elements and args[2] is
                 // "j".
                 if (Conversions.ToBoolean(Operators.OrObject(n == 2, Operators.AndObject(n > 2, Operators.CompareObjectEqual(args[2], "i", false)))))
                 {
-                    str = "i";
+                    suffix = "i";
                 }
                 else
                 {
@@ -224,53 +224,53 @@ namespace ESCal3
                         result = 0;
                         return result;
                     }
-                    str = "j";
+                    suffix = "j";
                 }
                 // When both parts are 0, the result is the number 0, not text.
-                if (Operators.ConditionalCompareObjectEqual(objD1, 0, false))
+                if (Operators.ConditionalCompareObjectEqual(realPart, 0, false))
                 {
-                    if (Operators.ConditionalCompareObjectEqual(objD2, 0, false))
+                    if (Operators.ConditionalCompareObjectEqual(imaginaryPart, 0, false))
                     {
                         result = 0;
                     }
-                    else if (Operators.ConditionalCompareObjectEqual(objD2, 1, false))
+                    else if (Operators.ConditionalCompareObjectEqual(imaginaryPart, 1, false))
                     {
-                        result = str;
+                        result = suffix;
                     }
                     else
                     {
-                        result = Conversions.ToString(objD2) + str;
+                        result = Conversions.ToString(imaginaryPart) + suffix;
                     }
                 }
-                else if (Operators.ConditionalCompareObjectEqual(objD1, 1, false))
+                else if (Operators.ConditionalCompareObjectEqual(realPart, 1, false))
                 {
-                    if (Operators.ConditionalCompareObjectEqual(objD2, 0, false))
+                    if (Operators.ConditionalCompareObjectEqual(imaginaryPart, 0, false))
                     {
                         // A real part of 1 with no imaginary part returns the number 1, not the
                         // text "1".
                         result = 1;
                     }
-                    else if (Operators.ConditionalCompareObjectEqual(objD2, 1, false))
+                    else if (Operators.ConditionalCompareObjectEqual(imaginaryPart, 1, false))
                     {
-                        result = "1+" + str;
+                        result = "1+" + suffix;
                     }
                     else
                     {
-                        result = (Operators.ConditionalCompareObjectLess(objD2, 0, false) ? "1" : "1+") + Conversions.ToString(objD2) + str;
+                        result = (Operators.ConditionalCompareObjectLess(imaginaryPart, 0, false) ? "1" : "1+") + Conversions.ToString(imaginaryPart) + suffix;
                     }
                 }
-                else if (Operators.ConditionalCompareObjectEqual(objD2, 0, false))
+                else if (Operators.ConditionalCompareObjectEqual(imaginaryPart, 0, false))
                 {
-                    result = Conversions.ToString(objD1);
+                    result = Conversions.ToString(realPart);
                 }
-                else if (Operators.ConditionalCompareObjectEqual(objD2, 1, false))
+                else if (Operators.ConditionalCompareObjectEqual(imaginaryPart, 1, false))
                 {
                     // An imaginary coefficient of 1 is omitted. For example, 3 and 1 give "3+i".
-                    result = Conversions.ToString(objD1) + "+" + str;
+                    result = Conversions.ToString(realPart) + "+" + suffix;
                 }
                 else
                 {
-                    result = Conversions.ToString(objD1) + (Operators.ConditionalCompareObjectLess(objD2, 0, false) ? "" : "+") + Conversions.ToString(objD2) + str;
+                    result = Conversions.ToString(realPart) + (Operators.ConditionalCompareObjectLess(imaginaryPart, 0, false) ? "" : "+") + Conversions.ToString(imaginaryPart) + suffix;
                 }
                 return result;
             }
@@ -314,44 +314,44 @@ namespace ESCal3
                     }
                     else
                     {
-                        object obj = Conversion.Val(RuntimeHelpers.GetObjectValue(args[0]));
-                        if (Operators.ConditionalCompareObjectGreaterEqual(Conversion.Fix(RuntimeHelpers.GetObjectValue(obj)), 0, false))
+                        object remaining = Conversion.Val(RuntimeHelpers.GetObjectValue(args[0]));
+                        if (Operators.ConditionalCompareObjectGreaterEqual(Conversion.Fix(RuntimeHelpers.GetObjectValue(remaining)), 0, false))
                         {
-                            int num = 0;
+                            int digitCount = 0;
                             // The digits are produced least significant first, then prepended in
                             // order. For example, 6 gives "0","1","1", which is assembled as
                             // "110".
                             do
                             {
-                                strBin[num] = Conversions.ToString(Operators.ModObject(Conversion.Fix(RuntimeHelpers.GetObjectValue(obj)), 2));
-                                obj = Operators.IntDivideObject(Conversion.Fix(RuntimeHelpers.GetObjectValue(obj)), 2);
-                                num++;
+                                strBin[digitCount] = Conversions.ToString(Operators.ModObject(Conversion.Fix(RuntimeHelpers.GetObjectValue(remaining)), 2));
+                                remaining = Operators.IntDivideObject(Conversion.Fix(RuntimeHelpers.GetObjectValue(remaining)), 2);
+                                digitCount++;
                             }
-                            while (Operators.ConditionalCompareObjectNotEqual(obj, 0, false));
-                            int num2 = num;
-                            for (int i = 1; i <= num2; i++)
+                            while (Operators.ConditionalCompareObjectNotEqual(remaining, 0, false));
+                            int digitTotal = digitCount;
+                            for (int i = 1; i <= digitTotal; i++)
                             {
                                 result = Operators.ConcatenateObject((object)strBin[i - 1], result);
                             }
                         }
-                        else if (Operators.ConditionalCompareObjectLess(Conversion.Fix(RuntimeHelpers.GetObjectValue(obj)), 0, false))
+                        else if (Operators.ConditionalCompareObjectLess(Conversion.Fix(RuntimeHelpers.GetObjectValue(remaining)), 0, false))
                         {
-                            int num = 0;
-                            // Math.Abs is reached through late binding because obj is typed as
+                            int digitCount = 0;
+                            // Math.Abs is reached through late binding because remaining is typed as
                             // object.
-                            object objectValue = NewLateBinding.LateGet(null, typeof(Math), "Abs", new object[] { obj }, null, null, null);
+                            object magnitude = NewLateBinding.LateGet(null, typeof(Math), "Abs", new object[] { remaining }, null, null, null);
                             // Two's complement is built as the bit inverse of |x| - 1. For
                             // example, -5 uses 4 = "100", which inverts to "011".
-                            obj = RuntimeHelpers.GetObjectValue(Conversion.Fix(Operators.SubtractObject(objectValue, 1)));
+                            remaining = RuntimeHelpers.GetObjectValue(Conversion.Fix(Operators.SubtractObject(magnitude, 1)));
                             do
                             {
-                                strBin[num] = Conversions.ToString(Operators.ModObject(obj, 2));
-                                obj = Operators.IntDivideObject(obj, 2);
-                                num++;
+                                strBin[digitCount] = Conversions.ToString(Operators.ModObject(remaining, 2));
+                                remaining = Operators.IntDivideObject(remaining, 2);
+                                digitCount++;
                             }
-                            while (Operators.ConditionalCompareObjectNotEqual(obj, 0, false));
-                            int num2 = num;
-                            for (int i = 1; i <= num2; i++)
+                            while (Operators.ConditionalCompareObjectNotEqual(remaining, 0, false));
+                            int digitTotal = digitCount;
+                            for (int i = 1; i <= digitTotal; i++)
                             {
                                 if (Operators.CompareString(strBin[i - 1], "0", false) == 0)
                                 {
@@ -368,8 +368,8 @@ namespace ESCal3
                             // bits.
                             if (Operators.ConditionalCompareObjectLessEqual(LEN(result), 9, false))
                             {
-                                int num3 = Conversions.ToInteger(Operators.SubtractObject(9, LEN(result)));
-                                for (int i = 1; i <= num3; i++)
+                                int fillCount = Conversions.ToInteger(Operators.SubtractObject(9, LEN(result)));
+                                for (int i = 1; i <= fillCount; i++)
                                 {
                                     result = Operators.ConcatenateObject((object)"1", result);
                                 }
@@ -398,8 +398,8 @@ namespace ESCal3
                                 }
                                 else if (Operators.ConditionalCompareObjectGreater(Conversion.Val(RuntimeHelpers.GetObjectValue(args[1])), LEN(result), false))
                                 {
-                                    int num4 = Conversions.ToInteger(Operators.SubtractObject(Conversion.Val(RuntimeHelpers.GetObjectValue(args[1])), LEN(result)));
-                                    for (int i = 1; i <= num4; i++)
+                                    int padCount = Conversions.ToInteger(Operators.SubtractObject(Conversion.Val(RuntimeHelpers.GetObjectValue(args[1])), LEN(result)));
+                                    for (int i = 1; i <= padCount; i++)
                                     {
                                         result = Operators.ConcatenateObject((object)"0", result);
                                     }
@@ -426,7 +426,7 @@ namespace ESCal3
         public object TEXT(params object[] args)
         {
             object result;
-            object obj = null;
+            object value = null;
             try
             {
                 if (!Information.IsArray((object)args))
@@ -441,31 +441,31 @@ namespace ESCal3
                     result = "";
                     return result;
                 }
-                object NewValue = Conversions.ToString(args[0]);
-                modGen.getNoDblmarkStr(ref NewValue);
-                obj = Conversions.ToString(NewValue);
+                object unquotedArg = Conversions.ToString(args[0]);
+                modGen.getNoDblmarkStr(ref unquotedArg);
+                value = Conversions.ToString(unquotedArg);
                 if (n < 1)
                 {
-                    result = RuntimeHelpers.GetObjectValue(obj);
+                    result = RuntimeHelpers.GetObjectValue(value);
                     return result;
                 }
-                NewValue = Conversions.ToString(args[1]);
-                modGen.getNoDblmarkStr(ref NewValue);
-                string InputStr = Conversions.ToString(NewValue);
-                if (!Regex.IsMatch(InputStr, "\\[dbnum2\\]", RegexOptions.IgnoreCase))
+                unquotedArg = Conversions.ToString(args[1]);
+                modGen.getNoDblmarkStr(ref unquotedArg);
+                string formatText = Conversions.ToString(unquotedArg);
+                if (!Regex.IsMatch(formatText, "\\[dbnum2\\]", RegexOptions.IgnoreCase))
                 {
                     // Format strings containing date or time letters first turn a numeric value
                     // into a date string through its OLE Automation date serial. This lets the
                     // IsDate branch below format it as a date. Any letter among m, d, h or s
                     // triggers this, case-insensitively.
-                    if (Regex.IsMatch(InputStr, "yy", RegexOptions.IgnoreCase) | Regex.IsMatch(InputStr, "m", RegexOptions.IgnoreCase) | Regex.IsMatch(InputStr, "d", RegexOptions.IgnoreCase) | Regex.IsMatch(InputStr, "h", RegexOptions.IgnoreCase) | Regex.IsMatch(InputStr, "s", RegexOptions.IgnoreCase) | Regex.IsMatch(InputStr, "aaaa", RegexOptions.IgnoreCase))
+                    if (Regex.IsMatch(formatText, "yy", RegexOptions.IgnoreCase) | Regex.IsMatch(formatText, "m", RegexOptions.IgnoreCase) | Regex.IsMatch(formatText, "d", RegexOptions.IgnoreCase) | Regex.IsMatch(formatText, "h", RegexOptions.IgnoreCase) | Regex.IsMatch(formatText, "s", RegexOptions.IgnoreCase) | Regex.IsMatch(formatText, "aaaa", RegexOptions.IgnoreCase))
                     {
                         try
                         {
                             // When the value is not a valid serial number, the exception is
-                            // swallowed. obj keeps its original text and falls through to the
+                            // swallowed. value keeps its original text and falls through to the
                             // later branches.
-                            obj = DateTime.FromOADate(Conversions.ToDouble(obj)).ToString("yyyy-MM-dd HH:mm:ss");
+                            value = DateTime.FromOADate(Conversions.ToDouble(value)).ToString("yyyy-MM-dd HH:mm:ss");
                         }
                         catch (Exception exception1)
                         {
@@ -476,73 +476,73 @@ namespace ESCal3
                 }
                 // The numeric branch comes first. A value that was converted to a date string
                 // above is no longer numeric, so it reaches the date branch instead.
-                if (Versioned.IsNumeric(RuntimeHelpers.GetObjectValue(obj)))
+                if (Versioned.IsNumeric(RuntimeHelpers.GetObjectValue(value)))
                 {
-                    if (Regex.IsMatch(InputStr, "\\[dbnum2\\]", RegexOptions.IgnoreCase))
+                    if (Regex.IsMatch(formatText, "\\[dbnum2\\]", RegexOptions.IgnoreCase))
                     {
-                        result = FmtDbnum(Conversions.ToDouble(obj), InputStr);
+                        result = FmtDbnum(Conversions.ToDouble(value), formatText);
                     }
                     else
                     {
-                        result = Strings.Format(Conversions.ToDouble(obj), InputStr);
+                        result = Strings.Format(Conversions.ToDouble(value), formatText);
                     }
                     return result;
                 }
                 // Spreadsheet date tokens are mapped to .NET ones. Year, day and second letters
                 // are lowered, "aaaa" becomes the weekday name "dddd", and "hh" becomes 24-hour
                 // "HH".
-                if (Information.IsDate(RuntimeHelpers.GetObjectValue(obj)))
+                if (Information.IsDate(RuntimeHelpers.GetObjectValue(value)))
                 {
-                    InputStr = InputStr.Replace("Y", "y");
-                    InputStr = InputStr.Replace("D", "d");
-                    InputStr = InputStr.Replace("S", "s");
-                    InputStr = InputStr.Replace("AAAA", "dddd");
-                    InputStr = InputStr.Replace("aaaa", "dddd");
-                    InputStr = InputStr.Replace("hh", "HH");
+                    formatText = formatText.Replace("Y", "y");
+                    formatText = formatText.Replace("D", "d");
+                    formatText = formatText.Replace("S", "s");
+                    formatText = formatText.Replace("AAAA", "dddd");
+                    formatText = formatText.Replace("aaaa", "dddd");
+                    formatText = formatText.Replace("hh", "HH");
                     // m is ambiguous between month and minute. The format is split on ':' to tell
                     // them apart. A segment of two characters or fewer, such as "mm" between
                     // colons, means minutes (lowercase m). Longer segments mean months (uppercase
                     // M). For example, "yyyy-mm-dd hh:mm:ss" becomes "yyyy-MM-dd HH:mm:ss".
-                    string[] array = InputStr.Split(':');
+                    string[] formatSegments = formatText.Split(':');
                     checked
                     {
-                        int num = array.Length - 1;
-                        for (int i = 0; i <= num; i++)
+                        int lastSegment = formatSegments.Length - 1;
+                        for (int i = 0; i <= lastSegment; i++)
                         {
-                            if ((array[i].Contains("m") == true) | (array[i].Contains("M") == true))
+                            if ((formatSegments[i].Contains("m") == true) | (formatSegments[i].Contains("M") == true))
                             {
-                                if (array[i].Length <= 2)
+                                if (formatSegments[i].Length <= 2)
                                 {
-                                    array[i] = array[i].Replace("M", "m");
+                                    formatSegments[i] = formatSegments[i].Replace("M", "m");
                                 }
                                 else
                                 {
-                                    array[i] = array[i].Replace("m", "M");
+                                    formatSegments[i] = formatSegments[i].Replace("m", "M");
                                 }
                             }
                         }
                         // The segments are rejoined with a leading ':', which Substring(1) then
                         // removes.
-                        InputStr = "";
-                        num = array.Length - 1;
-                        for (int i = 0; i <= num; i++)
+                        formatText = "";
+                        lastSegment = formatSegments.Length - 1;
+                        for (int i = 0; i <= lastSegment; i++)
                         {
-                            InputStr = InputStr + ":" + array[i];
+                            formatText = formatText + ":" + formatSegments[i];
                         }
-                        InputStr = InputStr.Substring(1);
-                        result = Strings.Format(Conversions.ToDate(obj), InputStr);
+                        formatText = formatText.Substring(1);
+                        result = Strings.Format(Conversions.ToDate(value), formatText);
                         return result;
                     }
                 }
                 // Values that are neither numeric nor dates are passed to Strings.Format
                 // unchanged.
-                result = Strings.Format(RuntimeHelpers.GetObjectValue(obj), InputStr);
+                result = Strings.Format(RuntimeHelpers.GetObjectValue(value), formatText);
             }
             catch (Exception exception3)
             {
                 ProjectData.SetProjectError(exception3);
                 // On error, the partly processed value is returned as the result, not 0.
-                result = obj;
+                result = value;
                 ProjectData.ClearProjectError();
             }
             return result;
@@ -569,97 +569,97 @@ namespace ESCal3
                         return result;
                     }
                     int n = Information.UBound((Array)args, 1);
-                    object objectValue = RuntimeHelpers.GetObjectValue(args[0]);
+                    object dateValue = RuntimeHelpers.GetObjectValue(args[0]);
                     // Non-date input is accepted only when getNoDblmarkStr returns 2 for it.
-                    if (!Information.IsDate(RuntimeHelpers.GetObjectValue(objectValue)) && modGen.getNoDblmarkStr(ref objectValue) != 2)
+                    if (!Information.IsDate(RuntimeHelpers.GetObjectValue(dateValue)) && modGen.getNoDblmarkStr(ref dateValue) != 2)
                     {
                         result = 0;
                         return result;
                     }
-                    objectValue = Conversions.ToDate(objectValue);
-                    // num is 2 only for return type 21. It enables the Thursday-rule adjustment
+                    dateValue = Conversions.ToDate(dateValue);
+                    // weekSystem is 2 only for return type 21. It enables the Thursday-rule adjustment
                     // further down.
-                    long num = 1L;
-                    int num2 = 0;
+                    long weekSystem = 1L;
+                    int weekStartOffset = 0;
                     // The return type is read only when there are at least three elements (n > 1).
                     // Otherwise the week starts on Sunday (offset 0).
                     if (n > 1)
                     {
-                        int num3 = Conversions.ToInteger(args[1]);
-                        // num2 is the week-start offset. Types 2 and 11 give 1, types 12 to 16
-                        // give 2 to 6, and types 1 and 17 give 0. Any type not listed leaves num2
+                        int returnType = Conversions.ToInteger(args[1]);
+                        // weekStartOffset is the week-start offset. Types 2 and 11 give 1, types 12 to 16
+                        // give 2 to 6, and types 1 and 17 give 0. Any type not listed leaves weekStartOffset
                         // at 0.
-                        if ((num3 == 2) | (num3 == 11))
+                        if ((returnType == 2) | (returnType == 11))
                         {
-                            num2 = 1;
+                            weekStartOffset = 1;
                         }
-                        else if ((num3 > 11) & (num3 < 18))
+                        else if ((returnType > 11) & (returnType < 18))
                         {
-                            switch (num3)
+                            switch (returnType)
                             {
                                 case 12:
-                                    num2 = 2;
+                                    weekStartOffset = 2;
                                     break;
                                 case 13:
-                                    num2 = 3;
+                                    weekStartOffset = 3;
                                     break;
                                 case 14:
-                                    num2 = 4;
+                                    weekStartOffset = 4;
                                     break;
                                 case 15:
-                                    num2 = 5;
+                                    weekStartOffset = 5;
                                     break;
                                 case 16:
-                                    num2 = 6;
+                                    weekStartOffset = 6;
                                     break;
                                 case 17:
-                                    num2 = 0;
+                                    weekStartOffset = 0;
                                     break;
                                 default:
-                                    num2 = 0;
+                                    weekStartOffset = 0;
                                     break;
                             }
                         }
-                        else if (num3 == 21)
+                        else if (returnType == 21)
                         {
-                            num2 = 1;
-                            num = 2L;
+                            weekStartOffset = 1;
+                            weekSystem = 2L;
                         }
                     }
                     else
                     {
-                        num2 = 0;
+                        weekStartOffset = 0;
                     }
 
                     WeekNum = 0;
-                    // num4 is the 1-based day of the year plus the number of leading days that Jan
+                    // dayCount is the 1-based day of the year plus the number of leading days that Jan
                     // 1's week has before it, taken mod 7. ToShortDateString removes the time of
-                    // day, so DateDiff counts whole days. Dividing num4 by 7 and rounding up gives
+                    // day, so DateDiff counts whole days. Dividing dayCount by 7 and rounding up gives
                     // the week. For example, day 10 with an offset of 3 gives ceil(13 / 7) = 2.
-                    int num4 = Conversions.ToInteger(Operators.AddObject((Microsoft.VisualBasic.DateAndTime.DateDiff(DateInterval.Day, Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(objectValue)), 1, 1), Conversions.ToDate(NewLateBinding.LateGet(objectValue, null, "ToShortDateString", new object[0], null, null, null)), FirstDayOfWeek.Sunday, FirstWeekOfYear.Jan1) + 1L), Operators.ModObject(Operators.SubtractObject(Operators.AddObject(Operators.SubtractObject(WEEKDAY(Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(objectValue)), 1, 1)), 1), 7), num2), 7)));
-                    if (num == 2)
+                    int dayCount = Conversions.ToInteger(Operators.AddObject((Microsoft.VisualBasic.DateAndTime.DateDiff(DateInterval.Day, Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(dateValue)), 1, 1), Conversions.ToDate(NewLateBinding.LateGet(dateValue, null, "ToShortDateString", new object[0], null, null, null)), FirstDayOfWeek.Sunday, FirstWeekOfYear.Jan1) + 1L), Operators.ModObject(Operators.SubtractObject(Operators.AddObject(Operators.SubtractObject(WEEKDAY(Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(dateValue)), 1, 1)), 1), 7), weekStartOffset), 7)));
+                    if (weekSystem == 2)
                     {
                         // Under the Thursday rule, a year whose Jan 1 falls on Friday, Saturday or
                         // Sunday does not start week 1 on that date. The count is moved back by
                         // one week.
-                        if ((int)Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(objectValue)), 1, 1).DayOfWeek > 4 | (int)Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(objectValue)), 1, 1).DayOfWeek == 0)
+                        if ((int)Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(dateValue)), 1, 1).DayOfWeek > 4 | (int)Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(dateValue)), 1, 1).DayOfWeek == 0)
                         {
-                            num4 -= 7;
+                            dayCount -= 7;
                         }
                         // A count of zero or less means the date belongs to the last week of the previous
                         // year. The count is recomputed from the previous Jan 1, with the same
                         // rule applied to that year.
-                        if (num4 <= 0)
+                        if (dayCount <= 0)
                         {
-                            num4 = Conversions.ToInteger(Operators.AddObject(Microsoft.VisualBasic.DateAndTime.DateDiff(DateInterval.Day, Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(objectValue)) - 1, 1, 1), Conversions.ToDate(NewLateBinding.LateGet(objectValue, null, "ToShortDateString", new object[0], null, null, null)), FirstDayOfWeek.Sunday, FirstWeekOfYear.Jan1) + 1L, Operators.ModObject(Operators.SubtractObject(Operators.AddObject(Operators.SubtractObject(WEEKDAY(Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(objectValue)) - 1, 1, 1)), 1), 7), num2), 7)));
-                            if ((int)Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(objectValue)) - 1, 1, 1).DayOfWeek > 4 | (int)Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(objectValue)) - 1, 1, 1).DayOfWeek == 0)
+                            dayCount = Conversions.ToInteger(Operators.AddObject(Microsoft.VisualBasic.DateAndTime.DateDiff(DateInterval.Day, Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(dateValue)) - 1, 1, 1), Conversions.ToDate(NewLateBinding.LateGet(dateValue, null, "ToShortDateString", new object[0], null, null, null)), FirstDayOfWeek.Sunday, FirstWeekOfYear.Jan1) + 1L, Operators.ModObject(Operators.SubtractObject(Operators.AddObject(Operators.SubtractObject(WEEKDAY(Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(dateValue)) - 1, 1, 1)), 1), 7), weekStartOffset), 7)));
+                            if ((int)Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(dateValue)) - 1, 1, 1).DayOfWeek > 4 | (int)Microsoft.VisualBasic.DateAndTime.DateSerial(DateAndTime.Year(Conversions.ToDate(dateValue)) - 1, 1, 1).DayOfWeek == 0)
                             {
-                                num4 -= 7;
+                                dayCount -= 7;
                             }
                         }
                     }
                     // Math.Ceiling maps days 1 to 7 to week 1, days 8 to 14 to week 2, and so on.
-                    WeekNum = (int)Math.Ceiling((double)num4 / 7.0);
+                    WeekNum = (int)Math.Ceiling((double)dayCount / 7.0);
                     result = WeekNum;
                 }
                 catch (Exception ex)
