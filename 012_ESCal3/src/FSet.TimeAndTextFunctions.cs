@@ -19,47 +19,47 @@ public partial class FSet
         {
             // Hex and octal conversion treat args[0] as a whole number; a value that cannot
             // convert throws and falls to the "#VALUE!" branch below.
-            long num = Microsoft.VisualBasic.CompilerServices.Conversions.ToLong(args[0]);
-            int num2 = 0;
-            bool flag = false;
-            // A width is only applied when a second argument is given and is not Nothing; flag
+            long number = Microsoft.VisualBasic.CompilerServices.Conversions.ToLong(args[0]);
+            int width = 0;
+            bool hasWidth = false;
+            // A width is only applied when a second argument is given and is not Nothing; hasWidth
             // records that so a width of zero can be told apart from no width.
             if (args.Length > 1 && !Microsoft.VisualBasic.Information.IsNothing(args[1]))
             {
-                flag = true;
-                num2 = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[1]);
+                hasWidth = true;
+                width = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[1]);
             }
 
-            if (num2 < 0)
+            if (width < 0)
             {
                 return "#NUM!";
             }
 
             // The accepted range is the signed 40-bit span, -2^39 to 2^39-1, and a negative value
             // is given as its ten-digit two's-complement form.
-            if (num < -549755813888L || num > 549755813887L)
+            if (number < -549755813888L || number > 549755813887L)
             {
                 return "#NUM!";
             }
 
-            string Strings = Microsoft.VisualBasic.Conversion.Hex(num < 0L ? num + 1099511627776L : num);
+            string hexText = Microsoft.VisualBasic.Conversion.Hex(number < 0L ? number + 1099511627776L : number);
             // A positive result wider than the requested width is an error, not a truncation. For
             // example, 255 gives "FF", so a width of 1 returns "#NUM!".
-            if (num > 0L && flag && Strings.Length > num2)
+            if (number > 0L && hasWidth && hexText.Length > width)
             {
                 return "#NUM!";
             }
 
             // Negative numbers are returned as they are and ignore the width. A result already at
             // or above the width needs no padding.
-            if (num < 0L || !flag || Strings.Length >= num2)
+            if (number < 0L || !hasWidth || hexText.Length >= width)
             {
-                return Strings;
+                return hexText;
             }
 
             // For example, 10 with width 4 gives "A", which is padded to "000A".
-            Strings = Strings.PadLeft(num2, '0');
-            return Strings;
+            hexText = hexText.PadLeft(width, '0');
+            return hexText;
         }
         catch (Exception ex)
         {
@@ -73,42 +73,42 @@ public partial class FSet
     {
         try
         {
-            long num = Microsoft.VisualBasic.CompilerServices.Conversions.ToLong(args[0]);
-            int num2 = 0;
-            bool flag = false;
+            long number = Microsoft.VisualBasic.CompilerServices.Conversions.ToLong(args[0]);
+            int width = 0;
+            bool hasWidth = false;
             if (args.Length > 1 && !Microsoft.VisualBasic.Information.IsNothing(args[1]))
             {
-                flag = true;
-                num2 = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[1]);
+                hasWidth = true;
+                width = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[1]);
             }
 
-            if (num2 < 0)
+            if (width < 0)
             {
                 return "#NUM!";
             }
 
             // The accepted range is the signed 30-bit span, -2^29 to 2^29-1. Values outside it
             // return "#NUM!" before Oct is called.
-            if (num < -536870912L || num > 536870911L)
+            if (number < -536870912L || number > 536870911L)
             {
                 return "#NUM!";
             }
 
-            string Strings = Microsoft.VisualBasic.Conversion.Oct(num < 0L ? num + 1073741824L : num);
+            string octText = Microsoft.VisualBasic.Conversion.Oct(number < 0L ? number + 1073741824L : number);
             // Here the width check and the padding follow the same rules as DEC2HEX. For example,
             // 8 with width 3 gives "10", which is padded to "010".
-            if (num > 0L && flag && Strings.Length > num2)
+            if (number > 0L && hasWidth && octText.Length > width)
             {
                 return "#NUM!";
             }
 
-            if (num < 0L || !flag || Strings.Length >= num2)
+            if (number < 0L || !hasWidth || octText.Length >= width)
             {
-                return Strings;
+                return octText;
             }
 
-            Strings = Strings.PadLeft(num2, '0');
-            return Strings;
+            octText = octText.PadLeft(width, '0');
+            return octText;
         }
         catch (Exception ex)
         {
@@ -125,29 +125,29 @@ public partial class FSet
             double X = Microsoft.VisualBasic.CompilerServices.Conversions.ToDouble(args[0]);
             // The number of decimals defaults to 2. A negative value makes Math.Round throw, and
             // the catch then returns an empty string.
-            int num = 2;
-            bool flag = false;
+            int decimals = 2;
+            bool useGrouping = false;
             if (args.Length > 1 && !Microsoft.VisualBasic.Information.IsNothing(args[1]))
             {
-                num = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[1]);
+                decimals = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[1]);
             }
 
             if (args.Length > 2 && !Microsoft.VisualBasic.Information.IsNothing(args[2]))
             {
-                flag = Microsoft.VisualBasic.CompilerServices.Conversions.ToBoolean(args[2]);
+                useGrouping = Microsoft.VisualBasic.CompilerServices.Conversions.ToBoolean(args[2]);
             }
 
             // Math.Round uses banker's rounding here, so 2.125 rounded to 2 places gives 2.12. A
             // true third argument formats with the "N" pattern, which uses group separators; with
             // no pattern the rounded value is printed by default ToString.
-            double X2 = Math.Round(X, num);
-            string text = "";
-            if (flag)
+            double rounded = Math.Round(X, decimals);
+            string formatPattern = "";
+            if (useGrouping)
             {
-                text = "N" + num;
+                formatPattern = "N" + decimals;
             }
 
-            return X2.ToString(text);
+            return rounded.ToString(formatPattern);
         }
         catch (Exception ex)
         {
@@ -177,13 +177,13 @@ public partial class FSet
         {
             // The value is compared as a decimal. Input that cannot convert gives 0 from the catch
             // rather than an error code.
-            decimal d = Microsoft.VisualBasic.CompilerServices.Conversions.ToDecimal(args[0]);
-            if (decimal.Compare(d, 0m) == 0)
+            decimal value = Microsoft.VisualBasic.CompilerServices.Conversions.ToDecimal(args[0]);
+            if (decimal.Compare(value, 0m) == 0)
             {
                 return 0;
             }
 
-            if (decimal.Compare(d, 0m) > 0)
+            if (decimal.Compare(value, 0m) > 0)
             {
                 return 1;
             }
@@ -202,14 +202,14 @@ public partial class FSet
     {
         try
         {
-            decimal d = Microsoft.VisualBasic.CompilerServices.Conversions.ToDecimal(args[0]);
+            decimal value = Microsoft.VisualBasic.CompilerServices.Conversions.ToDecimal(args[0]);
             // A negative input returns "#NUM!". Input that cannot convert returns 0.
-            if (decimal.Compare(d, 0m) < 0)
+            if (decimal.Compare(value, 0m) < 0)
             {
                 return "#NUM!";
             }
 
-            return Math.Sqrt(Convert.ToDouble(d));
+            return Math.Sqrt(Convert.ToDouble(value));
         }
         catch (Exception ex)
         {
@@ -280,16 +280,16 @@ public partial class FSet
         {
             // The time value may be a number or date text and is first turned into an OLE
             // Automation serial. Text that cannot be read becomes 0, which is midnight.
-            decimal d = Microsoft.VisualBasic.CompilerServices.Conversions.ToDecimal(getTimeVal(Microsoft.VisualBasic.CompilerServices.Conversions
+            decimal serial = Microsoft.VisualBasic.CompilerServices.Conversions.ToDecimal(getTimeVal(Microsoft.VisualBasic.CompilerServices.Conversions
                 .ToString(args[0])));
             // The bounds 0 to 2958466 keep the serial within the range that DateTime.FromOADate
             // accepts. A larger value gives "#NUM!".
-            if (decimal.Compare(d, 0m) < 0 || decimal.Compare(d, 2958466m) > 0)
+            if (decimal.Compare(serial, 0m) < 0 || decimal.Compare(serial, 2958466m) > 0)
             {
                 return "#NUM!";
             }
 
-            return DateTime.FromOADate(Convert.ToDouble(d)).Hour;
+            return DateTime.FromOADate(Convert.ToDouble(serial)).Hour;
         }
         catch (Exception ex)
         {
@@ -310,14 +310,14 @@ public partial class FSet
     {
         try
         {
-            decimal d = Microsoft.VisualBasic.CompilerServices.Conversions.ToDecimal(getTimeVal(Microsoft.VisualBasic.CompilerServices.Conversions
+            decimal serial = Microsoft.VisualBasic.CompilerServices.Conversions.ToDecimal(getTimeVal(Microsoft.VisualBasic.CompilerServices.Conversions
                 .ToString(args[0])));
-            if (decimal.Compare(d, 0m) < 0 || decimal.Compare(d, 2958466m) > 0)
+            if (decimal.Compare(serial, 0m) < 0 || decimal.Compare(serial, 2958466m) > 0)
             {
                 return "#NUM!";
             }
 
-            return DateTime.FromOADate(Convert.ToDouble(d)).Minute;
+            return DateTime.FromOADate(Convert.ToDouble(serial)).Minute;
         }
         catch (Exception ex)
         {
@@ -337,14 +337,14 @@ public partial class FSet
     {
         try
         {
-            decimal d = Microsoft.VisualBasic.CompilerServices.Conversions.ToDecimal(getTimeVal(Microsoft.VisualBasic.CompilerServices.Conversions
+            decimal serial = Microsoft.VisualBasic.CompilerServices.Conversions.ToDecimal(getTimeVal(Microsoft.VisualBasic.CompilerServices.Conversions
                 .ToString(args[0])));
-            if (decimal.Compare(d, 0m) < 0 || decimal.Compare(d, 2958466m) > 0)
+            if (decimal.Compare(serial, 0m) < 0 || decimal.Compare(serial, 2958466m) > 0)
             {
                 return "#NUM!";
             }
 
-            return DateTime.FromOADate(Convert.ToDouble(d)).Second;
+            return DateTime.FromOADate(Convert.ToDouble(serial)).Second;
         }
         catch (Exception ex)
         {
@@ -364,56 +364,56 @@ public partial class FSet
     {
         try
         {
-            decimal d = Microsoft.VisualBasic.CompilerServices.Conversions.ToDecimal(getTimeVal(Microsoft.VisualBasic.CompilerServices.Conversions
+            decimal serial = Microsoft.VisualBasic.CompilerServices.Conversions.ToDecimal(getTimeVal(Microsoft.VisualBasic.CompilerServices.Conversions
                 .ToString(args[0])));
-            if (decimal.Compare(d, 0m) < 0 || decimal.Compare(d, 2958466m) > 0)
+            if (decimal.Compare(serial, 0m) < 0 || decimal.Compare(serial, 2958466m) > 0)
             {
                 return "#NUM!";
             }
 
             // The return type defaults to 1. Only 1 to 3 and 11 to 17 are accepted.
-            int num = 1;
+            int returnType = 1;
             if (args.Length > 1 && !Microsoft.VisualBasic.Information.IsNothing(args[1]))
             {
-                num = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[1]);
+                returnType = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[1]);
             }
 
             // Types 4 to 10 fall inside the rejected gap and return "#NUM!".
-            if (num < 1 || num > 17 || (num > 3 && num < 11))
+            if (returnType < 1 || returnType > 17 || (returnType > 3 && returnType < 11))
             {
                 return "#NUM!";
             }
 
             // DayOfWeek counts Sunday as 0 and Saturday as 6.
-            int num2 = (int)DateTime.FromOADate(Convert.ToDouble(d)).DayOfWeek;
-            switch (num)
+            int dayNumber = (int)DateTime.FromOADate(Convert.ToDouble(serial)).DayOfWeek;
+            switch (returnType)
             {
                 case 1:
                     {
-                        return checked(num2 + 1);
+                        return checked(dayNumber + 1);
                     }
                 case 2:
                     {
                         // With type 2, Monday is 1 and Sunday is 7.
-                        return Microsoft.VisualBasic.Interaction.IIf(num2 == 0, (object)checked(num2 + 7), num2);
+                        return Microsoft.VisualBasic.Interaction.IIf(dayNumber == 0, (object)checked(dayNumber + 7), dayNumber);
                     }
                 case 3:
                     {
                         // With type 3, Monday is 0 and Sunday is 6.
-                        return Microsoft.VisualBasic.CompilerServices.Operators.SubtractObject(Microsoft.VisualBasic.Interaction.IIf(num2 == 0, (object)
-                            checked(num2 + 7), num2), 1);
+                        return Microsoft.VisualBasic.CompilerServices.Operators.SubtractObject(Microsoft.VisualBasic.Interaction.IIf(dayNumber == 0, (object)
+                            checked(dayNumber + 7), dayNumber), 1);
                     }
                 default:
                     // Types 11 to 17 make the week begin on Monday through Sunday. For example,
                     // with type 11 (Monday first), Tuesday is (2-0+7)%7, which is 2. Sunday gives
                     // (0-0+7)%7, which is 0 and is mapped to 7.
-                    num2 = checked(num2 - (num - 11) + 7) % 7;
-                    if (num2 == 0)
+                    dayNumber = checked(dayNumber - (returnType - 11) + 7) % 7;
+                    if (dayNumber == 0)
                     {
-                        num2 = 7;
+                        dayNumber = 7;
                     }
 
-                    return num2;
+                    return dayNumber;
             }
         }
         catch (Exception ex)
@@ -464,10 +464,10 @@ public partial class FSet
     {
         try
         {
-            string Strings = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[0]);
+            string inputText = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[0]);
             StringBuilder stringBuilder = new StringBuilder();
-            char[] array = Strings.ToCharArray();
-            foreach (char c in array)
+            char[] chars = inputText.ToCharArray();
+            foreach (char c in chars)
             {
                 checked
                 {
@@ -512,10 +512,10 @@ public partial class FSet
     {
         try
         {
-            string Strings = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[0]);
+            string inputText = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[0]);
             StringBuilder stringBuilder = new StringBuilder();
-            char[] array = Strings.ToCharArray();
-            foreach (char c in array)
+            char[] chars = inputText.ToCharArray();
+            foreach (char c in chars)
             {
                 checked
                 {
@@ -620,27 +620,27 @@ public partial class FSet
     {
         try
         {
-            string Strings = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[0]);
-            int num = 1;
+            string inputText = Microsoft.VisualBasic.CompilerServices.Conversions.ToString(args[0]);
+            int count = 1;
             // Unlike the other functions, this one converts args[1] even when it is Nothing. A
             // count of zero or less returns "#VALUE!", and a count longer than the text returns
             // the whole text.
             if (args.Length > 1)
             {
-                num = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[1]);
+                count = Microsoft.VisualBasic.CompilerServices.Conversions.ToInteger(args[1]);
             }
 
-            if (num <= 0)
+            if (count <= 0)
             {
                 return "#VALUE!";
             }
 
-            if (Strings.Length <= num)
+            if (inputText.Length <= count)
             {
-                return Strings;
+                return inputText;
             }
 
-            return Strings.Substring(checked(Strings.Length - num), num);
+            return inputText.Substring(checked(inputText.Length - count), count);
         }
         catch (Exception ex)
         {
