@@ -59,7 +59,7 @@ namespace ESCal3
                         // and Mod both truncate toward zero, so a negative sum gives a negative or
                         // zero quotient and remainder.
                         object sum = Operators.AddObject(ymd[1], additional);
-                        int mod = Conversions.ToInteger(Operators.IntDivideObject(sum, 12));
+                        int yearCarry = Conversions.ToInteger(Operators.IntDivideObject(sum, 12));
                         int remain = Conversions.ToInteger(Operators.ModObject(sum, 12));
                         // 如果和小於0
                         if (Operators.ConditionalCompareObjectLess(sum, 0, false))
@@ -68,14 +68,14 @@ namespace ESCal3
                             // remainder of -2, so the result is October of the previous year.
                             // January plus -13 gives -12, a quotient of -1 and a remainder of 0,
                             // so the year drops by 2 and the month becomes 12.
-                            nymd[0] = Operators.SubtractObject(Operators.AddObject(ymd[0], mod), 1);
+                            nymd[0] = Operators.SubtractObject(Operators.AddObject(ymd[0], yearCarry), 1);
                             nymd[1] = checked(12 + remain);
                         }
                         else   // 不用往前一年
                         {
                             // Example: November plus 3 gives 14, so the year goes up by 1 and the
                             // month becomes 2.
-                            nymd[0] = Operators.AddObject(ymd[0], mod);
+                            nymd[0] = Operators.AddObject(ymd[0], yearCarry);
                             nymd[1] = remain;
                         }
                         // 月份如果是第0個月，表示是1月的前一個月，所以第0個月也要往前推一年
@@ -89,16 +89,16 @@ namespace ESCal3
                         }
                         ////-----月尾日用表格的型式
                         //// 閏年二月 29	平年二月	28	大月(1,3,5,7,8,10,12)	31	小月(4,6,9,11)
-                        bool dd;
+                        bool isLeapYear;
                         // Gregorian leap rule: divisible by 4 but not by 100, or divisible by 400.
                         // So 2000 is a leap year and 1900 is not.
                         if (Conversions.ToBoolean(Operators.OrObject(Operators.AndObject(Operators.CompareObjectEqual(Operators.ModObject(nymd[0], 4), 0, false), Operators.CompareObjectNotEqual(Operators.ModObject(nymd[0], 100), 0, false)), Operators.CompareObjectEqual(Operators.ModObject(nymd[0], 400), 0, false))))
                         {
-                            dd = true;
+                            isLeapYear = true;
                         }
                         else
                         {
-                            dd = false;
+                            isLeapYear = false;
                         }
                         string small_month = "4,6,9,11";
                         // InStr matches substrings, so month 2 is also found here inside "12" and
@@ -116,7 +116,7 @@ namespace ESCal3
                         // substring match above.
                         if (Operators.ConditionalCompareObjectEqual(nymd[1], 2, false))
                         {
-                            if (!dd)
+                            if (!isLeapYear)
                             {
                                 nymd[2] = 28;
                             }
@@ -161,11 +161,11 @@ namespace ESCal3
             // Holds the start date, the end date and the method flag passed to DAYS360.
             string[] DAYS360_ary = new string[3];
 
-            object a;
-            object b;
+            object startDate;
+            object endDate;
             // Stays null, and is returned as null, when none of the basis branches below assign
             // it.
-            object ano13 = null;
+            object yearFraction = null;
             try
             {
 
@@ -181,29 +181,29 @@ namespace ESCal3
                     // arguments, so n is the argument count: 2 for two dates, 3 with a basis.
                     int n = Information.UBound(args, 1);
                     // (-)日期a check
-                    a = RuntimeHelpers.GetObjectValue(args[0]);
-                    if (Information.IsDate(RuntimeHelpers.GetObjectValue(a)) || modGen.getNoDblmarkStr(ref a) == 2)
+                    startDate = RuntimeHelpers.GetObjectValue(args[0]);
+                    if (Information.IsDate(RuntimeHelpers.GetObjectValue(startDate)) || modGen.getNoDblmarkStr(ref startDate) == 2)
                     {
-                        if (Conversions.ToBoolean(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(LikeOperator.LikeObject(a, "##-Jan-##", CompareMethod.Binary), LikeOperator.LikeObject(a, "##-Feb-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "##-Mar-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "##-Apr-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "##-May-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "##-Jun-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "##-Jul-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "##-Aug-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "##-Sep-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "##-Oct-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "##-Nov-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "##-Dec-##", CompareMethod.Binary))))
+                        if (Conversions.ToBoolean(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(LikeOperator.LikeObject(startDate, "##-Jan-##", CompareMethod.Binary), LikeOperator.LikeObject(startDate, "##-Feb-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "##-Mar-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "##-Apr-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "##-May-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "##-Jun-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "##-Jul-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "##-Aug-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "##-Sep-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "##-Oct-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "##-Nov-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "##-Dec-##", CompareMethod.Binary))))
                         {
                             // A date like "15-Jan-24" is rearranged to "24-Jan-15". The last two
                             // characters are swapped with the first two, and the middle five
                             // characters keep "-Jan-", before the string is parsed.
-                            exMonth[0] = Strings.Left(Conversions.ToString(a), 2);
-                            exMonth[1] = Strings.Mid(Conversions.ToString(a), 3, 5);
-                            exMonth[2] = Conversions.ToString(RIGHT(a, 2));
-                            a = Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[2])) + Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[1])) + Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[0]));
+                            exMonth[0] = Strings.Left(Conversions.ToString(startDate), 2);
+                            exMonth[1] = Strings.Mid(Conversions.ToString(startDate), 3, 5);
+                            exMonth[2] = Conversions.ToString(RIGHT(startDate, 2));
+                            startDate = Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[2])) + Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[1])) + Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[0]));
                         }
-                        if (Conversions.ToBoolean(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(LikeOperator.LikeObject(a, "#-Jan-##", CompareMethod.Binary), LikeOperator.LikeObject(a, "#-Feb-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "#-Mar-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "#-Apr-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "#-May-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "#-Jun-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "#-Jul-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "#-Aug-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "#-Sep-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "#-Oct-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "#-Nov-##", CompareMethod.Binary)), LikeOperator.LikeObject(a, "#-Dec-##", CompareMethod.Binary))))
+                        if (Conversions.ToBoolean(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(LikeOperator.LikeObject(startDate, "#-Jan-##", CompareMethod.Binary), LikeOperator.LikeObject(startDate, "#-Feb-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "#-Mar-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "#-Apr-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "#-May-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "#-Jun-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "#-Jul-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "#-Aug-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "#-Sep-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "#-Oct-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "#-Nov-##", CompareMethod.Binary)), LikeOperator.LikeObject(startDate, "#-Dec-##", CompareMethod.Binary))))
                         {
                             // The same swap for a one-digit day: "5-Jan-24" becomes "24-Jan-5".
-                            exMonth[0] = Strings.Left(Conversions.ToString(a), 1);
-                            exMonth[1] = Strings.Mid(Conversions.ToString(a), 2, 5);
-                            exMonth[2] = Conversions.ToString(RIGHT(a, 2));
-                            a = Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[2])) + Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[1])) + Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[0]));
+                            exMonth[0] = Strings.Left(Conversions.ToString(startDate), 1);
+                            exMonth[1] = Strings.Mid(Conversions.ToString(startDate), 2, 5);
+                            exMonth[2] = Conversions.ToString(RIGHT(startDate, 2));
+                            startDate = Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[2])) + Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[1])) + Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[0]));
                         }
-                        // From here on, a holds a Date rather than the original argument.
-                        a = Conversions.ToDate(RuntimeHelpers.GetObjectValue(a));
+                        // From here on, startDate holds a Date rather than the original argument.
+                        startDate = Conversions.ToDate(RuntimeHelpers.GetObjectValue(startDate));
                     }
                     else
                     {
@@ -211,26 +211,26 @@ namespace ESCal3
                         return YEARFRAC;
                     }
                     // (+)日期b check
-                    b = RuntimeHelpers.GetObjectValue(args[1]);
-                    if (Information.IsDate(RuntimeHelpers.GetObjectValue(b)) || modGen.getNoDblmarkStr(ref b) == 2)
+                    endDate = RuntimeHelpers.GetObjectValue(args[1]);
+                    if (Information.IsDate(RuntimeHelpers.GetObjectValue(endDate)) || modGen.getNoDblmarkStr(ref endDate) == 2)
                     {
-                        if (Conversions.ToBoolean(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(LikeOperator.LikeObject(b, "##-Jan-##", CompareMethod.Binary), LikeOperator.LikeObject(b, "##-Feb-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "##-Mar-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "##-Apr-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "##-May-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "##-Jun-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "##-Jul-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "##-Aug-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "##-Sep-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "##-Oct-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "##-Nov-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "##-Dec-##", CompareMethod.Binary))))
+                        if (Conversions.ToBoolean(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(LikeOperator.LikeObject(endDate, "##-Jan-##", CompareMethod.Binary), LikeOperator.LikeObject(endDate, "##-Feb-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "##-Mar-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "##-Apr-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "##-May-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "##-Jun-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "##-Jul-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "##-Aug-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "##-Sep-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "##-Oct-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "##-Nov-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "##-Dec-##", CompareMethod.Binary))))
                         {
                             // The end date uses the same two-digit-day swap as the start date.
-                            exMonth[0] = Strings.Left(Conversions.ToString(b), 2);
-                            exMonth[1] = Strings.Mid(Conversions.ToString(b), 3, 5);
-                            exMonth[2] = Conversions.ToString(RIGHT(b, 2));
-                            b = Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[2])) + Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[1])) + Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[0]));
+                            exMonth[0] = Strings.Left(Conversions.ToString(endDate), 2);
+                            exMonth[1] = Strings.Mid(Conversions.ToString(endDate), 3, 5);
+                            exMonth[2] = Conversions.ToString(RIGHT(endDate, 2));
+                            endDate = Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[2])) + Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[1])) + Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[0]));
                         }
-                        if (Conversions.ToBoolean(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(LikeOperator.LikeObject(b, "#-Jan-##", CompareMethod.Binary), LikeOperator.LikeObject(b, "#-Feb-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "#-Mar-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "#-Apr-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "#-May-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "#-Jun-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "#-Jul-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "#-Aug-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "#-Sep-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "#-Oct-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "#-Nov-##", CompareMethod.Binary)), LikeOperator.LikeObject(b, "#-Dec-##", CompareMethod.Binary))))
+                        if (Conversions.ToBoolean(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(Operators.OrObject(LikeOperator.LikeObject(endDate, "#-Jan-##", CompareMethod.Binary), LikeOperator.LikeObject(endDate, "#-Feb-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "#-Mar-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "#-Apr-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "#-May-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "#-Jun-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "#-Jul-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "#-Aug-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "#-Sep-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "#-Oct-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "#-Nov-##", CompareMethod.Binary)), LikeOperator.LikeObject(endDate, "#-Dec-##", CompareMethod.Binary))))
                         {
                             // The end date uses the same one-digit-day swap as the start date.
-                            exMonth[0] = Strings.Left(Conversions.ToString(b), 1);
-                            exMonth[1] = Strings.Mid(Conversions.ToString(b), 2, 5);
-                            exMonth[2] = Conversions.ToString(RIGHT(b, 2));
-                            b = Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[2])) + Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[1])) + Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[0]));
+                            exMonth[0] = Strings.Left(Conversions.ToString(endDate), 1);
+                            exMonth[1] = Strings.Mid(Conversions.ToString(endDate), 2, 5);
+                            exMonth[2] = Conversions.ToString(RIGHT(endDate, 2));
+                            endDate = Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[2])) + Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[1])) + Conversions.ToString(RuntimeHelpers.GetObjectValue(exMonth[0]));
                         }
-                        b = Conversions.ToDate(RuntimeHelpers.GetObjectValue(b));
+                        endDate = Conversions.ToDate(RuntimeHelpers.GetObjectValue(endDate));
                     }
                     else
                     {
@@ -264,62 +264,62 @@ namespace ESCal3
                         // This is the DAYS360 path with method flag 0, divided by 360. It runs
                         // when no basis is given (upper bound 2), or when the truncated basis is
                         // zero.
-                        DAYS360_ary[0] = Conversions.ToString(RuntimeHelpers.GetObjectValue(a));
-                        DAYS360_ary[1] = Conversions.ToString(RuntimeHelpers.GetObjectValue(b));
+                        DAYS360_ary[0] = Conversions.ToString(RuntimeHelpers.GetObjectValue(startDate));
+                        DAYS360_ary[1] = Conversions.ToString(RuntimeHelpers.GetObjectValue(endDate));
                         DAYS360_ary[2] = Conversions.ToString(0);
-                        ano13 = Conversions.ToInteger(DAYS360((DAYS360_ary))) / 360.0;
+                        yearFraction = Conversions.ToInteger(DAYS360((DAYS360_ary))) / 360.0;
                     }
                     if (n > 2)
                     {
                         // The basis is truncated again here, so the branches below compare whole
                         // numbers 1 to 4. Basis 0 does not enter any of them and keeps the value
                         // computed above.
-                        object obj = Conversion.Fix(RuntimeHelpers.GetObjectValue(args[2]));
-                        if (Operators.ConditionalCompareObjectEqual(obj, 1.0, false))
+                        object basis = Conversion.Fix(RuntimeHelpers.GetObjectValue(args[2]));
+                        if (Operators.ConditionalCompareObjectEqual(basis, 1.0, false))
                         {
                             // Basis 1 counts actual days. It divides by 366 only when both dates
                             // fall in the same leap year, and otherwise by 365.
-                            if (DateAndTime.Year(Conversions.ToDate(a)) == DateAndTime.Year(Conversions.ToDate(b)))
+                            if (DateAndTime.Year(Conversions.ToDate(startDate)) == DateAndTime.Year(Conversions.ToDate(endDate)))
                             {
-                                if (DateAndTime.Year(Conversions.ToDate(a)) % 4 == 0 & DateAndTime.Year(Conversions.ToDate(a)) % 100 != 0 | DateAndTime.Year(Conversions.ToDate(a)) % 400 == 0)
+                                if (DateAndTime.Year(Conversions.ToDate(startDate)) % 4 == 0 & DateAndTime.Year(Conversions.ToDate(startDate)) % 100 != 0 | DateAndTime.Year(Conversions.ToDate(startDate)) % 400 == 0)
                                 {
                                     // Example: 2024-01-01 to 2024-07-01 is 182 days, and 182 / 366
                                     // ≈ 0.497.
-                                    ano13 = Conversions.ToInteger(DateAndTime.DateDiff("d", RuntimeHelpers.GetObjectValue(a), RuntimeHelpers.GetObjectValue(b))) / 366.0;
+                                    yearFraction = Conversions.ToInteger(DateAndTime.DateDiff("d", RuntimeHelpers.GetObjectValue(startDate), RuntimeHelpers.GetObjectValue(endDate))) / 366.0;
                                 }
                                 else
                                 {
-                                    ano13 = Conversions.ToInteger(DateAndTime.DateDiff("d", RuntimeHelpers.GetObjectValue(a), RuntimeHelpers.GetObjectValue(b))) / 365.0;
+                                    yearFraction = Conversions.ToInteger(DateAndTime.DateDiff("d", RuntimeHelpers.GetObjectValue(startDate), RuntimeHelpers.GetObjectValue(endDate))) / 365.0;
                                 }
                             }
                             else
                             {
                                 // For dates in different years, the divisor is 365 regardless of
                                 // any leap years in between.
-                                ano13 = Conversions.ToInteger(DateAndTime.DateDiff("d", RuntimeHelpers.GetObjectValue(a), RuntimeHelpers.GetObjectValue(b))) / 365.0;
+                                yearFraction = Conversions.ToInteger(DateAndTime.DateDiff("d", RuntimeHelpers.GetObjectValue(startDate), RuntimeHelpers.GetObjectValue(endDate))) / 365.0;
                             }
                         }
-                        else if (Operators.ConditionalCompareObjectEqual(obj, 2.0, false))
+                        else if (Operators.ConditionalCompareObjectEqual(basis, 2.0, false))
                         {
                             // Basis 2 is actual days over 360. For example, 180 days gives 0.5.
-                            ano13 = Conversions.ToInteger(DateAndTime.DateDiff("d", RuntimeHelpers.GetObjectValue(a), RuntimeHelpers.GetObjectValue(b))) / 360.0;
+                            yearFraction = Conversions.ToInteger(DateAndTime.DateDiff("d", RuntimeHelpers.GetObjectValue(startDate), RuntimeHelpers.GetObjectValue(endDate))) / 360.0;
                         }
-                        else if (Operators.ConditionalCompareObjectEqual(obj, 3.0, false))
+                        else if (Operators.ConditionalCompareObjectEqual(basis, 3.0, false))
                         {
                             // Basis 3 is actual days over 365. For example, 73 days gives 0.2.
-                            ano13 = Conversions.ToInteger(DateAndTime.DateDiff("d", RuntimeHelpers.GetObjectValue(a), RuntimeHelpers.GetObjectValue(b))) / 365.0;
+                            yearFraction = Conversions.ToInteger(DateAndTime.DateDiff("d", RuntimeHelpers.GetObjectValue(startDate), RuntimeHelpers.GetObjectValue(endDate))) / 365.0;
                         }
-                        else if (Operators.ConditionalCompareObjectEqual(obj, 4.0, false))
+                        else if (Operators.ConditionalCompareObjectEqual(basis, 4.0, false))
                         {
                             // Basis 4 uses DAYS360 with method flag 1, divided by 360.
-                            DAYS360_ary[0] = Conversions.ToString(RuntimeHelpers.GetObjectValue(a));
-                            DAYS360_ary[1] = Conversions.ToString(RuntimeHelpers.GetObjectValue(b));
+                            DAYS360_ary[0] = Conversions.ToString(RuntimeHelpers.GetObjectValue(startDate));
+                            DAYS360_ary[1] = Conversions.ToString(RuntimeHelpers.GetObjectValue(endDate));
                             DAYS360_ary[2] = Conversions.ToString(1);
-                            ano13 = Conversions.ToInteger(DAYS360((DAYS360_ary))) / 360.0;
+                            yearFraction = Conversions.ToInteger(DAYS360((DAYS360_ary))) / 360.0;
                         }
                     }
                 }
-                YEARFRAC = RuntimeHelpers.GetObjectValue(ano13);
+                YEARFRAC = RuntimeHelpers.GetObjectValue(yearFraction);
             }
             catch (Exception exception)
             {
@@ -343,7 +343,7 @@ namespace ESCal3
             {
                 // This is true only for a 10-digit input whose first character is "1", which marks
                 // a negative value.
-                bool Number1_13 = default;
+                bool isNegative = default;
                 // 參數
                 if (!Versioned.IsNumeric(RuntimeHelpers.GetObjectValue(args[0])) && modGen.getNoDblmarkStr(ref args[0]) != 1)
                 {
@@ -363,19 +363,19 @@ namespace ESCal3
                     // 2.開頭1的位數和二進位長度比較
                     if (len < 10)
                     {
-                        Number1_13 = false;
+                        isNegative = false;
                     }
                     else if (len == 10)
                     {
                         // 2.是第10位，則判斷開頭1的位數
-                        Number1_13 = Conversions.ToBoolean(Strings.Left(Conversions.ToString(args[0]), 1));
+                        isNegative = Conversions.ToBoolean(Strings.Left(Conversions.ToString(args[0]), 1));
                     }
                     //---三種情形的轉換
                     // （a)是<10位，依照十進位算法
                     // （b)是==10位，且開頭=1，是負10進位，依照補碼算法
                     // （c)是10位，開頭==0，依照十進位算法
                     int y = 0;
-                    if (Number1_13 == false)
+                    if (isNegative == false)
                     {
                         // Each step doubles the running value and adds the next digit. For
                         // example, "101" gives 1, then 2, then 5.
@@ -398,7 +398,7 @@ namespace ESCal3
                             bin = y;
                         }
                     }
-                    else if (Number1_13 == true)
+                    else if (isNegative == true)
                     {
                         // 先把最前面的1改0
                         for (int i = 1, loopTo2 = checked(len - 1); i <= loopTo2; i++)
