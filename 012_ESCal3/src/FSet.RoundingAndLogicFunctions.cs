@@ -15,7 +15,7 @@ namespace ESCal3
         public object ROUND1(params object[] args)
         {
             object ROUND1 = default;
-            double dbl1;
+            double number;
             object varDec;
             int intSgn;
             try
@@ -38,17 +38,17 @@ namespace ESCal3
 
                 }
 
-                var tempLateBinding = args[0];
-                if (!modGen.getNumber(ref tempLateBinding))
+                var numberArg = args[0];
+                if (!modGen.getNumber(ref numberArg))
                 {
                     ROUND1 = "";
                     return ROUND1;
 
                 }
 
-                dbl1 = Conversions.ToDouble(tempLateBinding);
-                var tempLateBinding1 = args[1];
-                if (!Versioned.IsNumeric(tempLateBinding1) && (modGen.getNoDblmarkStr(ref tempLateBinding1) != 1))
+                number = Conversions.ToDouble(numberArg);
+                var decimalsArg = args[1];
+                if (!Versioned.IsNumeric(decimalsArg) && (modGen.getNoDblmarkStr(ref decimalsArg) != 1))
                 {
                     ROUND1 = "";
                     return ROUND1;
@@ -56,24 +56,24 @@ namespace ESCal3
 
                 // The decimals count is taken as a whole number here. Every later step scales by
                 // 10 raised to this count, so negative counts act on tens, hundreds and so on.
-                varDec = Conversions.ToInteger(tempLateBinding1);
+                varDec = Conversions.ToInteger(decimalsArg);
                 {
                     // The sign is restored at the end. A zero input keeps whatever sign value Sgn
                     // gives for zero.
-                    intSgn = Conversions.ToInteger(modGen.Sgn(dbl1));
-                    dbl1 = Math.Abs(dbl1);
+                    intSgn = Conversions.ToInteger(modGen.Sgn(number));
+                    number = Math.Abs(number);
 
                     if (Operators.ConditionalCompareObjectGreaterEqual(varDec, 0, false))
                     {
-                        dbl1 = Conversions.ToDouble(Operators.AddObject(Operators.MultiplyObject(dbl1, Operators.ExponentObject(10, varDec)), 0.5d));
-                        ROUND1 = Operators.DivideObject(Operators.MultiplyObject(intSgn, INT(new object[] { Conversions.ToDecimal(dbl1) })), Operators.ExponentObject(10, varDec));
+                        number = Conversions.ToDouble(Operators.AddObject(Operators.MultiplyObject(number, Operators.ExponentObject(10, varDec)), 0.5d));
+                        ROUND1 = Operators.DivideObject(Operators.MultiplyObject(intSgn, INT(new object[] { Conversions.ToDecimal(number) })), Operators.ExponentObject(10, varDec));
                     }
                     else
                     {
-                        dbl1 = Conversions.ToDouble(INT(new object[] { Conversions.ToDecimal(dbl1 + 0.5d * Math.Pow(10, -Conversions.ToInteger(varDec))) }));
-                        dbl1 = Conversions.ToDouble(Operators.SubtractObject(dbl1, Operators.ModObject(dbl1, Operators.ExponentObject(10, Operators.MultiplyObject(-1, varDec)))));
-                        dbl1 = Conversions.ToDouble(Operators.MultiplyObject(intSgn, dbl1));
-                        ROUND1 = dbl1;
+                        number = Conversions.ToDouble(INT(new object[] { Conversions.ToDecimal(number + 0.5d * Math.Pow(10, -Conversions.ToInteger(varDec))) }));
+                        number = Conversions.ToDouble(Operators.SubtractObject(number, Operators.ModObject(number, Operators.ExponentObject(10, Operators.MultiplyObject(-1, varDec)))));
+                        number = Conversions.ToDouble(Operators.MultiplyObject(intSgn, number));
+                        ROUND1 = number;
                     }
 
                 }
@@ -90,8 +90,8 @@ namespace ESCal3
         public object ROUNDDOWN(params object[] args)
         {
             object ROUNDDOWN = default;
-            double dbl1;
-            double dbl2;
+            double number;
+            double candidate;
             object varDec;
             int intSgn;
             try
@@ -112,33 +112,33 @@ namespace ESCal3
 
                 }
 
-                var tempLateBinding = args[0];
-                if (!modGen.getNumber(ref tempLateBinding))
+                var numberArg = args[0];
+                if (!modGen.getNumber(ref numberArg))
                 {
                     ROUNDDOWN = "";
                     return ROUNDDOWN;
 
                 }
 
-                dbl1 = Conversions.ToDouble(tempLateBinding);
-                var tempLateBinding1 = args[1];
-                if (!Versioned.IsNumeric(tempLateBinding1) && (modGen.getNoDblmarkStr(ref tempLateBinding1) != 1))
+                number = Conversions.ToDouble(numberArg);
+                var decimalsArg = args[1];
+                if (!Versioned.IsNumeric(decimalsArg) && (modGen.getNoDblmarkStr(ref decimalsArg) != 1))
                 {
                     ROUNDDOWN = "";
                     return ROUNDDOWN;
                 }
 
-                varDec = Conversions.ToInteger(tempLateBinding1);
+                varDec = Conversions.ToInteger(decimalsArg);
                 {
-                    intSgn = Conversions.ToInteger(modGen.Sgn(dbl1));
-                    dbl1 = Math.Abs(dbl1);
+                    intSgn = Conversions.ToInteger(modGen.Sgn(number));
+                    number = Math.Abs(number);
 
                     // Negative counts: the floored magnitude minus its remainder by 10^-dec gives
                     // the lower multiple. For example, 1234.5 with -2 gives 1234 - 34 = 1200.
                     if (Operators.ConditionalCompareObjectLess(varDec, 0, false))
                     {
-                        dbl1 = Math.Floor(dbl1);
-                        dbl2 = Conversions.ToDouble(Operators.SubtractObject(dbl1, Operators.ModObject(dbl1, Operators.ExponentObject(10, Operators.MultiplyObject(-1, varDec)))));
+                        number = Math.Floor(number);
+                        candidate = Conversions.ToDouble(Operators.SubtractObject(number, Operators.ModObject(number, Operators.ExponentObject(10, Operators.MultiplyObject(-1, varDec)))));
                     }
                     else
                     {
@@ -146,19 +146,19 @@ namespace ESCal3
                         // check below then steps down one unit in the last kept place. For
                         // example, 2.57 with 1 decimal rounds to 2.6, which is above 2.57, so the
                         // result becomes 2.5.
-                        dbl2 = Conversions.ToDouble(modGen.Round(Conversions.ToDouble(dbl1), Conversions.ToInteger(varDec)));
+                        candidate = Conversions.ToDouble(modGen.Round(Conversions.ToDouble(number), Conversions.ToInteger(varDec)));
                     }
 
                     // This compares the magnitude to the candidate. Because the sign was removed
                     // earlier, stepping down always moves toward zero. The result is then
                     // multiplied by the sign again.
-                    if (Operators.ConditionalCompareObjectLess(dbl1, dbl2, false))
+                    if (Operators.ConditionalCompareObjectLess(number, candidate, false))
                     {
-                        dbl2 = Conversions.ToDouble(Operators.SubtractObject(dbl2, Operators.ExponentObject(10, Operators.MultiplyObject(-1, varDec))));
+                        candidate = Conversions.ToDouble(Operators.SubtractObject(candidate, Operators.ExponentObject(10, Operators.MultiplyObject(-1, varDec))));
                     }
 
-                    dbl1 = Conversions.ToDouble(Operators.MultiplyObject(intSgn, dbl2));
-                    ROUNDDOWN = dbl1;
+                    number = Conversions.ToDouble(Operators.MultiplyObject(intSgn, candidate));
+                    ROUNDDOWN = number;
                 }
             }
 
@@ -173,8 +173,8 @@ namespace ESCal3
         public object ROUNDUP(params object[] args)
         {
             object ROUNDUP = default;
-            double dbl1;
-            double dbl2;
+            double number;
+            double candidate;
             object varDec;
             int intSgn;
 
@@ -196,26 +196,26 @@ namespace ESCal3
 
                 }
 
-                var tempLateBinding = args[0];
-                if (!modGen.getNumber(ref tempLateBinding))
+                var numberArg = args[0];
+                if (!modGen.getNumber(ref numberArg))
                 {
                     ROUNDUP = "";
                     return ROUNDUP;
 
                 }
 
-                dbl1 = Conversions.ToDouble(tempLateBinding);
-                var tempLateBinding1 = args[1];
-                if (!Versioned.IsNumeric(tempLateBinding1) && (modGen.getNoDblmarkStr(ref tempLateBinding1) != 1))
+                number = Conversions.ToDouble(numberArg);
+                var decimalsArg = args[1];
+                if (!Versioned.IsNumeric(decimalsArg) && (modGen.getNoDblmarkStr(ref decimalsArg) != 1))
                 {
                     ROUNDUP = "";
                     return ROUNDUP;
                 }
 
-                varDec = Conversions.ToInteger(tempLateBinding1);
+                varDec = Conversions.ToInteger(decimalsArg);
                 {
-                    intSgn = Conversions.ToInteger(modGen.Sgn(dbl1));
-                    dbl1 = Math.Abs(dbl1);
+                    intSgn = Conversions.ToInteger(modGen.Sgn(number));
+                    number = Math.Abs(number);
 
                     // Negative counts: the value is first raised to a whole number, then cut to a
                     // multiple of 10^-dec. The check below adds one step whenever that cut lost
@@ -223,26 +223,26 @@ namespace ESCal3
                     // 1235 is above 1200, the result is 1300. An exact 1200 stays 1200.
                     if (Operators.ConditionalCompareObjectLess(varDec, 0, false))
                     {
-                        dbl1 = Math.Ceiling(dbl1);
-                        dbl2 = Conversions.ToDouble(Operators.SubtractObject(dbl1, Operators.ModObject(dbl1, Operators.ExponentObject(10, Operators.MultiplyObject(-1, varDec)))));
+                        number = Math.Ceiling(number);
+                        candidate = Conversions.ToDouble(Operators.SubtractObject(number, Operators.ModObject(number, Operators.ExponentObject(10, Operators.MultiplyObject(-1, varDec)))));
                     }
                     else
                     {
                         // System.Math.Round uses round-half-to-even. A candidate that comes out
                         // below the input is raised by one unit below. For example, 2.51 with 1
                         // decimal rounds to 2.5, which becomes 2.6.
-                        dbl2 = System.Math.Round(Conversions.ToDouble(dbl1), Conversions.ToInteger(varDec));
+                        candidate = System.Math.Round(Conversions.ToDouble(number), Conversions.ToInteger(varDec));
                     }
 
                     // Comparing magnitudes means rounding up always moves away from zero for
                     // negative inputs too.
-                    if (Operators.ConditionalCompareObjectGreater(dbl1, dbl2, false))
+                    if (Operators.ConditionalCompareObjectGreater(number, candidate, false))
                     {
-                        dbl2 = Conversions.ToDouble(Operators.AddObject(dbl2, Operators.ExponentObject(10, Operators.MultiplyObject(-1, varDec))));
+                        candidate = Conversions.ToDouble(Operators.AddObject(candidate, Operators.ExponentObject(10, Operators.MultiplyObject(-1, varDec))));
                     }
 
-                    dbl1 = Conversions.ToDouble(Operators.MultiplyObject(intSgn, dbl2));
-                    ROUNDUP = dbl1;
+                    number = Conversions.ToDouble(Operators.MultiplyObject(intSgn, candidate));
+                    ROUNDUP = number;
                 }
             }
 
@@ -261,7 +261,7 @@ namespace ESCal3
         public object MOD1(params object[] args)
         {
             object MOD1 = default;
-            string str1, str2, str3;
+            string dividend, divisor, remainder;
             try
             {
 
@@ -278,33 +278,33 @@ namespace ESCal3
                     return MOD1;
                 }
 
-                str1 = Conversions.ToString(args[0]);
-                if (!Versioned.IsNumeric(str1))
+                dividend = Conversions.ToString(args[0]);
+                if (!Versioned.IsNumeric(dividend))
                 {
-                    object tempLateBinding = str1;
-                    int arg = modGen.getNoDblmarkStr(ref tempLateBinding);
-                    str1 = Conversions.ToString(tempLateBinding);
-                    if (arg != 1)
+                    object unquoted = dividend;
+                    int quoteKind = modGen.getNoDblmarkStr(ref unquoted);
+                    dividend = Conversions.ToString(unquoted);
+                    if (quoteKind != 1)
                     {
                         MOD1 = "";
                         return MOD1;
                     }
                 }
 
-                str2 = Conversions.ToString(args[1]);
-                if (!Versioned.IsNumeric(str2))
+                divisor = Conversions.ToString(args[1]);
+                if (!Versioned.IsNumeric(divisor))
                 {
-                    object tempLateBinding = str2;
-                    int arg = modGen.getNoDblmarkStr(ref tempLateBinding);
-                    str2 = Conversions.ToString(tempLateBinding);
-                    if (arg != 1)
+                    object unquoted = divisor;
+                    int quoteKind = modGen.getNoDblmarkStr(ref unquoted);
+                    divisor = Conversions.ToString(unquoted);
+                    if (quoteKind != 1)
                     {
                         MOD1 = "";
                         return MOD1;
                     }
                 }
 
-                if (Conversions.ToDouble(str2) == 0)
+                if (Conversions.ToDouble(divisor) == 0)
                 {
                     MOD1 = "";
                     return MOD1;
@@ -312,18 +312,18 @@ namespace ESCal3
 
                 // The arithmetic runs on the string operands through late binding. The text of the
                 // result is returned, not a number.
-                str3 = Conversions.ToString(Operators.SubtractObject(str1, Operators.MultiplyObject(str2, INT(new object[] { Conversions.ToDouble(str1) / Conversions.ToDouble(str2) }))));
-                if (Operators.CompareString(str3, "", false) != 0)
+                remainder = Conversions.ToString(Operators.SubtractObject(dividend, Operators.MultiplyObject(divisor, INT(new object[] { Conversions.ToDouble(dividend) / Conversions.ToDouble(divisor) }))));
+                if (Operators.CompareString(remainder, "", false) != 0)
                 {
                     // A result text starting with "." gets a leading "0", so ".5" is returned as
                     // "0.5".
-                    if (Operators.CompareString(Strings.Left(str3, 1), ".", false) == 0)
+                    if (Operators.CompareString(Strings.Left(remainder, 1), ".", false) == 0)
                     {
-                        str3 = "0" + str3;
+                        remainder = "0" + remainder;
                     }
                 }
 
-                MOD1 = str3;
+                MOD1 = remainder;
             }
 
             catch (Exception ex)
@@ -337,7 +337,7 @@ namespace ESCal3
         public object DateDIF(params object[] args)
         {
             object DateDIF = default;
-            string str1, str2, str3;
+            string startDate, endDate, interval;
             try
             {
 
@@ -356,46 +356,46 @@ namespace ESCal3
                     return DateDIF;
                 }
 
-                str1 = Conversions.ToString(args[0]);
-                if (!Information.IsDate(str1))
+                startDate = Conversions.ToString(args[0]);
+                if (!Information.IsDate(startDate))
                 {
-                    object tempLateBinding = str1;
-                    int arg = modGen.getNoDblmarkStr(ref tempLateBinding);
-                    str1 = Conversions.ToString(tempLateBinding);
+                    object unquoted = startDate;
+                    int quoteKind = modGen.getNoDblmarkStr(ref unquoted);
+                    startDate = Conversions.ToString(unquoted);
                     // Date arguments that are not directly recognised are accepted only when
                     // getNoDblmarkStr returns 2. The numeric arguments elsewhere require 1.
-                    if (arg != 2)
+                    if (quoteKind != 2)
                     {
                         DateDIF = "";
                         return DateDIF;
                     }
                 }
 
-                str2 = Conversions.ToString(args[1]);
-                if (!Information.IsDate(str2))
+                endDate = Conversions.ToString(args[1]);
+                if (!Information.IsDate(endDate))
                 {
-                    object tempLateBinding = str2;
-                    int arg = modGen.getNoDblmarkStr(ref tempLateBinding);
-                    str2 = Conversions.ToString(tempLateBinding);
-                    if (arg != 2)
+                    object unquoted = endDate;
+                    int quoteKind = modGen.getNoDblmarkStr(ref unquoted);
+                    endDate = Conversions.ToString(unquoted);
+                    if (quoteKind != 2)
                     {
                         DateDIF = "";
                         return DateDIF;
                     }
                 }
 
-                str3 = Conversions.ToString(args[2]);
+                interval = Conversions.ToString(args[2]);
                 // "Y" (in any case) gives completed years through dhAge. Every other text goes to
                 // DateAndTime.DateDiff as its interval string. An interval it does not accept
                 // throws, and the catch returns a blank.
-                if (Operators.CompareString(Strings.UCase(str3), "Y", false) == 0)
+                if (Operators.CompareString(Strings.UCase(interval), "Y", false) == 0)
                 {
-                    DateDIF = (int)dhAge(Conversions.ToDate(str1), Conversions.ToDate(str2));
+                    DateDIF = (int)dhAge(Conversions.ToDate(startDate), Conversions.ToDate(endDate));
                 }
 
                 else
                 {
-                    DateDIF = DateAndTime.DateDiff(str3, str1, str2);
+                    DateDIF = DateAndTime.DateDiff(interval, startDate, endDate);
                 }
             }
 
@@ -611,12 +611,12 @@ namespace ESCal3
                     else
                     {
                         varTemp = TRIM(new object[] { varTemp });
-                        int varPoint = Strings.InStr(Conversions.ToString(varTemp), " "), varPoint1 = Strings.InStr(Conversions.ToString(varTemp), ":");
+                        int spacePos = Strings.InStr(Conversions.ToString(varTemp), " "), colonPos = Strings.InStr(Conversions.ToString(varTemp), ":");
                         // When a space comes before the first colon, the text before that space is
                         // taken as the date part and dropped. Without a space, InStr returns 0 and
                         // Mid keeps the whole text.
-                        if (varPoint < varPoint1)
-                            varTemp = Strings.Mid(Conversions.ToString(varTemp), varPoint + 1);
+                        if (spacePos < colonPos)
+                            varTemp = Strings.Mid(Conversions.ToString(varTemp), spacePos + 1);
                     }
 
                     TimeValue = modGen.f_DateToNum(Conversions.ToString(varTemp));
