@@ -1295,37 +1295,37 @@ public class ModGetWebContent
                         || g.GradientStyle == GradientStyleType.Horizontal
                         || g.GradientStyle == GradientStyleType.Vertical)
                     {
-                        int num = 0;
+                        int angle = 0;
                         if (g.GradientStyle == GradientStyleType.Horizontal)
                         {
-                            num = 90;
+                            angle = 90;
                             if (g.GradientVariant == GradientVariantsType.ShadingVariants2)
                             {
-                                num = 270;
+                                angle = 270;
                             }
                         }
                         else if (g.GradientStyle == GradientStyleType.Vertical)
                         {
-                            num = 0;
+                            angle = 0;
                             if (g.GradientVariant == GradientVariantsType.ShadingVariants2)
                             {
-                                num = 180;
+                                angle = 180;
                             }
                         }
                         else if (g.GradientStyle == GradientStyleType.DiagonalUp)
                         {
-                            num = 45;
+                            angle = 45;
                             if (g.GradientVariant == GradientVariantsType.ShadingVariants2)
                             {
-                                num = 225;
+                                angle = 225;
                             }
                         }
                         else if (g.GradientStyle == GradientStyleType.DiagonalDown)
                         {
-                            num = 135;
+                            angle = 135;
                             if (g.GradientVariant == GradientVariantsType.ShadingVariants2)
                             {
-                                num = 315;
+                                angle = 315;
                             }
                         }
 
@@ -1336,7 +1336,7 @@ public class ModGetWebContent
                             colors.Add(getHTMLColor(g.BackColor));
                         }
 
-                        others = num.ToString();
+                        others = angle.ToString();
 
                     }
                     else if (g.GradientStyle == GradientStyleType.FromCenter)
@@ -2562,7 +2562,7 @@ public class ModGetWebContent
     {
         int sheetId = sh.Index + 1;
         int lMode;
-        string flag;
+        string direction;
         XmlElement elm, txtNode, rcNode;
         int r1, r2, c1, c2;
         // The field rectangle comes from r1/c1/r2/c2 of the field node, and hm selects the
@@ -2578,18 +2578,18 @@ public class ModGetWebContent
         if ((iTStyle == 2) || (iTStyle == 4) && (lMode == 1))
         {
             //横向
-            flag = "r";
+            direction = "r";
             c2 = c1;
         }
         else if ((iTStyle == 3) || (iTStyle == 4) && (lMode == 2))
         {
             //纵向
-            flag = "c"; r2 = r1;
+            direction = "c"; r2 = r1;
         }
         else
         {
             // Any other style walks the whole rectangle.
-            flag = "x";
+            direction = "x";
         }
 
         int i, j;
@@ -2622,8 +2622,8 @@ public class ModGetWebContent
                             mlRcI = mlRcI + 1;
                             Util.SetAttribute(rcNode, "r1", j);
                             Util.SetAttribute(rcNode, "c1", i);
-                            Util.SetAttribute(rcNode, "r2", (flag == "r" ? oCell.Row + oCell.Rows.Count() - 1 : j));
-                            Util.SetAttribute(rcNode, "c2", (flag == "c" ? oCell.Column + oCell.Columns.Count() - 1 : i));
+                            Util.SetAttribute(rcNode, "r2", (direction == "r" ? oCell.Row + oCell.Rows.Count() - 1 : j));
+                            Util.SetAttribute(rcNode, "c2", (direction == "c" ? oCell.Column + oCell.Columns.Count() - 1 : i));
                             txtNode = moXML.CreateElement("pas");
                             elm.AppendChild(txtNode);
                             sFormula = "," + sFormula.Substring(1) + ",";
@@ -4022,18 +4022,18 @@ public class ModGetWebContent
     /// </summary>
     private void f_GetChart_Catagory2Xml(ChartSerie thisSeries, string catagoryInFormula, XmlElement catagoryNode, string bkXml, ref string errMsg)
     {
-        string str = catagoryInFormula;
+        string categoryRanges = catagoryInFormula;
         //注意此时可能形如（"字符串"，"字符串"，"字符串"）
-        if (!string.IsNullOrWhiteSpace(str))
+        if (!string.IsNullOrWhiteSpace(categoryRanges))
         {
             string[] arr = new string[] { "" };
-            if (Strings.InStr(str, ",", CompareMethod.Binary) > 0)
+            if (Strings.InStr(categoryRanges, ",", CompareMethod.Binary) > 0)
             {
-                arr = str.Split(',');
+                arr = categoryRanges.Split(',');
             }
             else
             {
-                arr[0] = str;
+                arr[0] = categoryRanges;
             }
 
             foreach (var singleItem in arr)
@@ -4065,20 +4065,20 @@ public class ModGetWebContent
 
     private void f_GetChart_Values2Xml(string valuesInFormula, XmlElement valuesNode, string bkXml, ref string errMsg)
     {
-        string str = valuesInFormula;
-        if (string.IsNullOrWhiteSpace(str))
+        string valueRanges = valuesInFormula;
+        if (string.IsNullOrWhiteSpace(valueRanges))
         {
             return;
         }
 
         string[] arr = new string[] { "" };
-        if (Strings.InStr(str, ",", CompareMethod.Binary) > 0)
+        if (Strings.InStr(valueRanges, ",", CompareMethod.Binary) > 0)
         {
-            arr = str.Split(',');
+            arr = valueRanges.Split(',');
         }
         else
         {
-            arr[0] = str;
+            arr[0] = valueRanges;
         }
 
         foreach (var singleItem in arr)
