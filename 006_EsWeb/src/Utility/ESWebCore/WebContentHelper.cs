@@ -198,7 +198,7 @@ namespace EsWeb.Utility.ESWebCore
         private void SplitFm(ref XmlNode fs)
         {
             if (fs == null || fs.HasChildNodes == false) return;
-            XmlDocument dt = fs.OwnerDocument;
+            XmlDocument ownerDoc = fs.OwnerDocument;
             // Children are read from this copy while fs is cleared and refilled. The appended
             // nodes are clones, so the copy is not altered during the loop.
             XmlNode fs0 = fs.CloneNode(true);
@@ -282,7 +282,7 @@ namespace EsWeb.Utility.ESWebCore
         private void SplitDvs(ref XmlNode dvsallNode)
         {
             if (dvsallNode == null || !dvsallNode.HasChildNodes) return;
-            XmlDocument dt = dvsallNode.OwnerDocument;
+            XmlDocument ownerDoc = dvsallNode.OwnerDocument;
             // The copy keeps the original formulas and ranges for the lookups below while
             // dvsallNode is rebuilt.
             XmlNode dvs0 = dvsallNode.CloneNode(true);
@@ -1901,7 +1901,7 @@ namespace EsWeb.Utility.ESWebCore
         /// <returns></returns>
         private List<ESWebFormula> Rs2Fs(IESRecordset rs)
         {
-            List<ESWebFormula> list = new List<ESWebFormula>();
+            List<ESWebFormula> formulas = new List<ESWebFormula>();
             while (!rs.eof)
             {
                 ESWebFormula pa = new ESWebFormula();
@@ -1914,10 +1914,10 @@ namespace EsWeb.Utility.ESWebCore
                 pa.r = rs.get_fieldsInt("r", 0);
                 pa.c = rs.get_fieldsInt("c", 0);
                 pa.deep = rs.get_fieldsInt("deep", 0);
-                list.Add(pa);
+                formulas.Add(pa);
                 rs.MoveNext();
             }
-            return list;
+            return formulas;
         }
         /// <summary>
         /// 无PA的ESWebFormulaPa的List
@@ -2852,7 +2852,7 @@ namespace EsWeb.Utility.ESWebCore
         private void ExpandTable0_mergeRng(XmlNode node, XmlNode tpNode, XmlNode DNode, string insertAt)
         {
             if (node.Attributes.GetNamedItem("inf") == null) { return; }
-            XmlNodeList ds;
+            XmlNodeList fieldNodes;
             int index = int.Parse(((XmlElement)node).GetAttribute("inf"));
             int r1, r2, c1, c_, ttt, nr1;
             XmlNode tf, tNode, rt, f00;
@@ -2873,23 +2873,23 @@ namespace EsWeb.Utility.ESWebCore
             ttt = r2 - r1;
             string[] value0 = new string[ttt + 1];
             //取从r1到r2之间的值
-            string x0, y0, v;
+            string x0, y0, cellValue;
             // For rows, the values come from the first column of the f with hm=0; for columns,
             // from its first row.
             if (insertAt == "r") { x0 = "x"; y0 = "y"; c1 = int.Parse(((XmlElement)f00).GetAttribute("c1")); }
             else { x0 = "y"; y0 = "x"; c1 = int.Parse(((XmlElement)f00).GetAttribute("r1")); }
-            ds = DNode.SelectNodes(".//f[@i=" + index + " and (../@" + x0 + ">=" + r1 + " and ../@" + x0 + "<=" + r2 + ")]");
+            fieldNodes = DNode.SelectNodes(".//f[@i=" + index + " and (../@" + x0 + ">=" + r1 + " and ../@" + x0 + "<=" + r2 + ")]");
             c_ = -1;
-            for (int i = 0; i < ds.Count; i++)
+            for (int i = 0; i < fieldNodes.Count; i++)
             {
-                rt = ds.Item(i);
+                rt = fieldNodes.Item(i);
                 if (rt.ParentNode.Attributes.GetNamedItem(y0).InnerText != c1.ToString()) continue;
                 c_++;
                 nr1 = int.Parse(rt.ParentNode.Attributes.GetNamedItem(x0).InnerText) - r1;
-                v = ((XmlElement)rt).GetAttribute("v");
+                cellValue = ((XmlElement)rt).GetAttribute("v");
                 // Empty and "0" are both stored as no value, so they compare equal to each other.
-                if (v != "" && v != "0")
-                    value0[nr1] = v;
+                if (cellValue != "" && cellValue != "0")
+                    value0[nr1] = cellValue;
                 // Stops once one value per row of the range (ttt+1 cells) has been taken.
                 if (c_ == ttt) break;
             }
@@ -2898,9 +2898,9 @@ namespace EsWeb.Utility.ESWebCore
             int t_r1 = r1, t_r2;
             for (int i = 1; i < value0.Length; i++)
             {
-                v = value0[i];
+                cellValue = value0[i];
                 t_r2 = r1 + i;
-                if (v != sv || t_r2 == r2)
+                if (cellValue != sv || t_r2 == r2)
                 {
                     //插入新的 mergeRng
                     if (node != null)
@@ -2927,7 +2927,7 @@ namespace EsWeb.Utility.ESWebCore
 
                     }
                     t_r1 = t_r2;
-                    sv = v;
+                    sv = cellValue;
                 }
             }
         }
@@ -3067,9 +3067,9 @@ namespace EsWeb.Utility.ESWebCore
         internal Dictionary<string, ESWebFmtCond> getFmtConditionByParam(Dictionary<string, ESWebFmtCond> fcs, IEnumerable<string> cells)
         {
 
-            Dictionary<string, ESWebFmtCond> ds = new Dictionary<string, ESWebFmtCond>();
+            Dictionary<string, ESWebFmtCond> neededConds = new Dictionary<string, ESWebFmtCond>();
             //先确定格式条件
-            if (fcs == null || fcs.Count == 0) return ds;
+            if (fcs == null || fcs.Count == 0) return neededConds;
 
             // Maps every cell read by a condition's formulas to the keys of those conditions.
             // Ranges are expanded cell by cell, so a reference over rows 1..100 and columns 1..10
@@ -3103,18 +3103,18 @@ namespace EsWeb.Utility.ESWebCore
             foreach (string key in cells)
             {
                 //1.1行列区域的条件格式
-                if (fcs.ContainsKey(key) && !ds.ContainsKey(key)) { ds.Add(key, fcs[key]); }
+                if (fcs.ContainsKey(key) && !neededConds.ContainsKey(key)) { neededConds.Add(key, fcs[key]); }
                 //1.2通过计算引用获取的条件格式，其中相关计算可能是一个范围的计算
                 if (fs.ContainsKey(key))
                 {
                     foreach (var item in fs[key])
                     {
-                        if (!ds.ContainsKey(item)) { ds.Add(item, fcs[item]); }
+                        if (!neededConds.ContainsKey(item)) { neededConds.Add(item, fcs[item]); }
                     }
                 }
                 //2.2数据验证公式不需要也不允许作为条件格式的台词使用
             }
-            return ds;
+            return neededConds;
         }
         #endregion
 
