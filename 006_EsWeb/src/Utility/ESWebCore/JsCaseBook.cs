@@ -105,17 +105,17 @@ namespace EsWeb.Utility.ESWebCore
 
                 while (!rs.eof)
                 {
-                    string v = rs.get_fields("path", "").ToString();
+                    string picPath = rs.get_fields("path", "").ToString();
                     int rtfId = rs.get_fieldsInt("rtfid", 0);
                     // Only merged cells carry a hash of the stored path.
-                    string h = m_oXlTabs.GetFld(rtfId).IsMerge ? Util.ComputeMd5(v) : null;
+                    string h = m_oXlTabs.GetFld(rtfId).IsMerge ? Util.ComputeMd5(picPath) : null;
 
-                    if (!string.IsNullOrEmpty(v))
+                    if (!string.IsNullOrEmpty(picPath))
                     {
-                        v = Util.MakeRelative(v);
+                        picPath = Util.MakeRelative(picPath);
                     }
                     var name = rs.get_fields("name", "").ToString();
-                    m_oDataToCln.files.Add(new EsWeb.Models.CellFile() { src = v, no = name, type = "pic", hash = h });
+                    m_oDataToCln.files.Add(new EsWeb.Models.CellFile() { src = picPath, no = name, type = "pic", hash = h });
                     rs.MoveNext();
                 }
             }
@@ -126,26 +126,26 @@ namespace EsWeb.Utility.ESWebCore
 
                 while (!rs.eof)
                 {
-                    var v = rs.get_fields("path", "").ToString();
+                    var linkPath = rs.get_fields("path", "").ToString();
                     var oname = rs.get_fields("name", "").ToString();
                     // Paths containing "http:", or of type "@URL", are kept as they are. Other
                     // non-empty paths are made relative.
-                    if (!v.ToLower().Contains("http:") & rs.get_fields("type", "").ToString() != "@URL" & !string.IsNullOrEmpty(v))
+                    if (!linkPath.ToLower().Contains("http:") & rs.get_fields("type", "").ToString() != "@URL" & !string.IsNullOrEmpty(linkPath))
                     {
-                        v = Util.MakeRelative(v);
+                        linkPath = Util.MakeRelative(linkPath);
                     }
 
                     var dispStr = rs.get_fields("display", "").ToString();
                     if (string.IsNullOrEmpty(dispStr))
                     {
-                        dispStr = v;
+                        dispStr = linkPath;
                     }
 
                     // An empty path gets a token built from the name and the session id. Links
                     // with a path get none.
-                    var tkStr = string.IsNullOrEmpty(v) ? Util.Md5(oname + m_oLogin.sesId) : "";
+                    var tkStr = string.IsNullOrEmpty(linkPath) ? Util.Md5(oname + m_oLogin.sesId) : "";
 
-                    m_oDataToCln.files.Add(new EsWeb.Models.CellFile() { src = v, no = oname, disp = dispStr, type = "link", tk = tkStr });
+                    m_oDataToCln.files.Add(new EsWeb.Models.CellFile() { src = linkPath, no = oname, disp = dispStr, type = "link", tk = tkStr });
 
                     rs.MoveNext();
                 }
@@ -369,13 +369,13 @@ namespace EsWeb.Utility.ESWebCore
         private void RcInfo(CESEnum_TabStyle rcFlag, int sheetId, int @base, ref int rc1, ref int rc2)
         {
             int i, loopTo;
-            bool flag;
+            bool coversBase;
             int minRc = 0;
             int maxRc = 0;
             loopTo = m_oXlTabs.Count;
             for (i = 0; i < loopTo; i++)
             {
-                flag = false;
+                coversBase = false;
                 var t = m_oXlTabs.Item(i);
                 if (t.SheetId == sheetId)
                 {
@@ -385,17 +385,17 @@ namespace EsWeb.Utility.ESWebCore
                         {
                             if (t.Rng.r1 <= @base && t.Rng.r2 >= @base)
                             {
-                                flag = true;
+                                coversBase = true;
                             }
                         }
                         else if (t.Rng.c1 <= @base && t.Rng.c2 >= @base)
                         {
-                            flag = true;
+                            coversBase = true;
                         }
                     }
                 }
 
-                if (flag)
+                if (coversBase)
                 {
                     if (t.Style == CESEnum_TabStyle.TbSingleCol)
                     {
@@ -490,7 +490,7 @@ namespace EsWeb.Utility.ESWebCore
                     return;
                 }
 
-                string v;
+                string cellText;
                 for (i = 0; i <= rs.fieldCount - 1; i++)
                 {
                     var fn = SqlHelper.GetSysFldNameIgnoreCase(rs.get_fieldName(i));
@@ -499,12 +499,12 @@ namespace EsWeb.Utility.ESWebCore
                     if (f != null && !(!Pubfunc.f_itemExists(fn, formulaFlds) & fillFldsIsAllSetFormula))
                     {
                         var isNull = rs.get_fieldIsNull(i);
-                        v = isNull ? "" : rs.get_fields(i, null)?.ToString();
+                        cellText = isNull ? "" : rs.get_fields(i, null)?.ToString();
                         // On open, null columns are skipped. Otherwise they are sent as "" so the
                         // client clears the cell.
                         if (!isNull || !callOnOpenCase)
                         {
-                            m_oDataToCln.cellValues.Add(new EsWeb.Models.CellValue() { sh = t.SheetId, r = f.Rng.r1, c = f.Rng.c1, v = v });
+                            m_oDataToCln.cellValues.Add(new EsWeb.Models.CellValue() { sh = t.SheetId, r = f.Rng.r1, c = f.Rng.c1, v = cellText });
 
                         }
                     }
@@ -948,15 +948,15 @@ namespace EsWeb.Utility.ESWebCore
                         isDate = false;
                     else if (Util.IsDate(v.ToString()))
                     {
-                        DateTime.TryParse(v.ToString(), out DateTime dt);
-                        if (dt.ToOADate() <= 0)
+                        DateTime.TryParse(v.ToString(), out DateTime parsedDate);
+                        if (parsedDate.ToOADate() <= 0)
                             isDate = false;
                         else
                             isDate = true;
                         // Time-only input such as "8:30:00" is pinned to the zero date, giving
                         // "1899-12-30 08:30:00", so the time type keeps only the clock part.
                         if (isDate && (timeFmt == CESEnum_TimeFmt.tNoDateOnlyTime || (timeFmt == CESEnum_TimeFmt.tCombine && System.Text.RegularExpressions.Regex.IsMatch(v.ToString(), @"^\d+:\d+:\d+$"))))
-                            v = "1899-12-30 " + string.Format("{0:HH:mm:ss}", dt);
+                            v = "1899-12-30 " + string.Format("{0:HH:mm:ss}", parsedDate);
                     }
                     else if (Util.IsNumeric(v.ToString()))
                     {
@@ -1067,7 +1067,7 @@ namespace EsWeb.Utility.ESWebCore
             var rng = getFinalRng(t, t.Fld(0), hasMatchRng, rngLimit);
             int i, j, bt;
             int fc = t.FieldNum;
-            int dt;
+            int colDataType;
             string[] fldIdList;
             if (!string.IsNullOrEmpty(fldIds))
             {
@@ -1122,7 +1122,7 @@ namespace EsWeb.Utility.ESWebCore
             // rc is the number of records along the table's direction inside the final range.
             int rc = t.Style == CESEnum_TabStyle.TbSingleCol ? rng.r2 - rng.r1 + 1 : rng.c2 - rng.c1 + 1;
             int i2;
-            object v;
+            object fldValue;
             bool bIsNull;
             object[] arrVal = new object[fc];
             // recNum starts at 1, counts each written row, and the 1 is taken back at the end.
@@ -1136,9 +1136,9 @@ namespace EsWeb.Utility.ESWebCore
                     int.TryParse(rCellFldType[j], out bt);
                     i2 = i;
                     f1 = t.Fld(fldIdList[j]);
-                    v = m_oJsBookData.GetFldVal(f1, skipRc + i2 - 1);
-                    xl_getV(ref v, (CESEnum_BaseType)bt, ref bIsNull);
-                    arrVal[j] = v;
+                    fldValue = m_oJsBookData.GetFldVal(f1, skipRc + i2 - 1);
+                    xl_getV(ref fldValue, (CESEnum_BaseType)bt, ref bIsNull);
+                    arrVal[j] = fldValue;
                 }
 
                 if (!bIsNull)
@@ -1147,10 +1147,10 @@ namespace EsWeb.Utility.ESWebCore
                     oCols.SetInt(1, "rn", skipRc + i);
                     for (j = 0; j < fc; j++)
                     {
-                        int.TryParse(rCellFldDt[j], out dt);
+                        int.TryParse(rCellFldDt[j], out colDataType);
                         // Columns are laid out as kk at 0, rn at 1 and the fields from 2, in
                         // fldIdList order.
-                        DBHelper.SetColObject(ref oCols, rCellFldNm[j], arrVal[j], (CLDBCommon.ESDataTypes)dt, bIsNull, null, false, 2 + j);
+                        DBHelper.SetColObject(ref oCols, rCellFldNm[j], arrVal[j], (CLDBCommon.ESDataTypes)colDataType, bIsNull, null, false, 2 + j);
                     }
 
                     recNum += 1;
@@ -1228,18 +1228,18 @@ namespace EsWeb.Utility.ESWebCore
                 for (var c = xlRng.c1; c <= xlRng.c2; c++)
                 {
                     var vItem = m_oJsBookData.GetFldByRC(f, r, c);
-                    string v;
-                    v = vItem?.v;
+                    string cellValue;
+                    cellValue = vItem?.v;
                     // A cell is touched when it has a value to clear, or when unlock or drop-down
                     // clearing is requested.
-                    if ((clearVal && !string.IsNullOrEmpty(v)) | unlockRng | clearDD)
+                    if ((clearVal && !string.IsNullOrEmpty(cellValue)) | unlockRng | clearDD)
                     {
-                        if (clearVal && !string.IsNullOrEmpty(v))
+                        if (clearVal && !string.IsNullOrEmpty(cellValue))
                         {
                             clearedVal = true;
                             if (bt == CESEnum_BaseType.picFile || bt == CESEnum_BaseType.linkFile)
-                                ls.Add(new(v, r, c));
-                            v = "";
+                                ls.Add(new(cellValue, r, c));
+                            cellValue = "";
                             if (vItem != null)
                                 m_oJsBookData.SetFld(vItem, "", false, unlockRng, clearDD);
                         }
@@ -1257,12 +1257,12 @@ namespace EsWeb.Utility.ESWebCore
                 {
                     var tn = bt == CESEnum_BaseType.picFile ? "case_pic" : "case_link";
                     var c = new CLDBCommon.cESParams();
-                    foreach (var item in ls)
+                    foreach (var clearedFile in ls)
                     {
                         c.SetText(0, "kk", thisBook.kk);
-                        c.SetText(1, "name", item.Item1);
-                        c.SetInt(2, "r", item.Item2);
-                        c.SetInt(3, "c", item.Item3);
+                        c.SetText(1, "name", clearedFile.Item1);
+                        c.SetInt(2, "r", clearedFile.Item2);
+                        c.SetInt(3, "c", clearedFile.Item3);
                         // Each cleared picture or link is removed by kk, name, row and column. The
                         // parameter set is cleared before reuse.
                         m_oDbaLocal.DeleteTable(tn, c);
@@ -1329,9 +1329,9 @@ namespace EsWeb.Utility.ESWebCore
                             // current values. The path-to-no map above carries each old no over to
                             // a file whose path is unchanged.
                             m_oDbaLocal.DeleteTable(tn, c);
-                        foreach (var v in JsBookData.vals.Where(v => v.id == f.fldId && !string.IsNullOrEmpty(v.src)))
+                        foreach (var fileVal in JsBookData.vals.Where(v => v.id == f.fldId && !string.IsNullOrEmpty(v.src)))
                         {
-                            var fn = string.IsNullOrEmpty(v.src) ? "" : Util.MapPath("~/" + v.src);
+                            var fn = string.IsNullOrEmpty(fileVal.src) ? "" : Util.MapPath("~/" + fileVal.src);
                             // Values whose mapped path falls outside the web root are dropped
                             // rather than stored.
                             if (!string.IsNullOrEmpty(fn) && !IsUnderWebRoot(fn))
@@ -1348,9 +1348,9 @@ namespace EsWeb.Utility.ESWebCore
                             }
                             else
                             {
-                                no_ = v.v;
+                                no_ = fileVal.v;
                             }
-                            var name = v.v;
+                            var name = fileVal.v;
                             var displayName = name;
                             // 还是使用最终的文件扩展名
                             var ext = Path.GetExtension(name);
@@ -1377,8 +1377,8 @@ namespace EsWeb.Utility.ESWebCore
                             c.SetText(6, "path", fn);
                             c.SetInt(7, "sh", f.sheetId);
                             // ind and ind2 are offsets from the field's top-left cell.
-                            c.SetInt(8, "r", f.Rng.r1 + v.ind);
-                            c.SetInt(9, "c", f.Rng.c1 + v.ind2);
+                            c.SetInt(8, "r", f.Rng.r1 + fileVal.ind);
+                            c.SetInt(9, "c", f.Rng.c1 + fileVal.ind2);
                             if (tn == "case_link")
                             {
                                 c.SetText(10, "display", displayName);
