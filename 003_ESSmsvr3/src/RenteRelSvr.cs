@@ -41,17 +41,17 @@ public class RenteRelSvr
         // state.
         m_oState = DBHelper.GetConnBeforeLogin("127.0.0.1", 7777, "ESSystem");
         m_oRenteRelSettingRepo.Connect(m_oState);
-        bool flag = false;
-        int num = 0;
+        bool settingsLoaded = false;
+        int failedAttempts = 0;
         // Up to 9 attempts to read settings, 20 seconds apart, so startup can wait about 160
         // seconds before failing with error 1.
-        while (!flag)
+        while (!settingsLoaded)
         {
             m_oSmsSet = m_oRenteRelSettingRepo.GetOne();
             if (((ESBaseObj)m_oRenteRelSettingRepo).ErrNumber != 0)
             {
-                num++;
-                if (num >= 9)
+                failedAttempts++;
+                if (failedAttempts >= 9)
                 {
                     m_oErr.SetErr(1);
                     return false;
@@ -60,7 +60,7 @@ public class RenteRelSvr
             }
             else
             {
-                flag = true;
+                settingsLoaded = true;
             }
         }
         if (!m_oSmsSet.IfUse)
@@ -122,9 +122,9 @@ public class RenteRelSvr
 
     private bool sendOneMsg()
     {
-        CESType_SmSend value = null;
+        CESType_SmSend smSend = null;
         // GetTop returning 0 means the queue is empty, which ends the send loop.
-        if (oRenteRelQ.GetTop(ref value) == 0)
+        if (oRenteRelQ.GetTop(ref smSend) == 0)
         {
             return false;
         }
@@ -133,12 +133,12 @@ public class RenteRelSvr
             m_oErr.SetErr(((ESBaseObj)oRenteRelQ).ErrDescription);
             return false;
         }
-        string mobilePhone = value.MobilePhone;
-        string smText = value.SmText;
-        _ = value.SmId;
-        int errCount = value.ErrCount;
-        bool flag = true;
-        long num = 0L;
+        string mobilePhone = smSend.MobilePhone;
+        string smText = smSend.SmText;
+        _ = smSend.SmId;
+        int errCount = smSend.ErrCount;
+        bool removeFromQueue = true;
+        long errNumber = 0L;
         string message = "";
         // Each message waits an extra second on top of the pacing delay in SendSms.
         Thread.Sleep(1000);
@@ -146,38 +146,38 @@ public class RenteRelSvr
         // retry.
         if (string.IsNullOrEmpty(mobilePhone.Trim()))
         {
-            num = -1L;
+            errNumber = -1L;
             message = ResourceExternal2.Name(3);
         }
         else if (!IsUseSmsModem() && !m_oSmsHttpSender.SendOneMsg(mobilePhone, smText))
         {
-            num = ((ESBaseObj)m_oSmsHttpSender).ErrNumber;
+            errNumber = ((ESBaseObj)m_oSmsHttpSender).ErrNumber;
             message = ((ESBaseObj)m_oSmsHttpSender).ErrDescription;
             // Failed sends stay queued for retry while ErrCount is below 4; after that they are
             // removed and marked failed.
             if (errCount < 4)
             {
-                flag = false;
+                removeFromQueue = false;
             }
         }
-        if (flag)
+        if (removeFromQueue)
         {
             // The second argument marks the removal as failed whenever an error number was
             // recorded.
-            if (!oRenteRelQ.Remove(value, num != 0L, message))
+            if (!oRenteRelQ.Remove(smSend, errNumber != 0L, message))
             {
                 m_oErr.SetErr(((ESBaseObj)oRenteRelQ).ErrDescription);
                 return false;
             }
         }
-        else if (!oRenteRelQ.UpdateSendSm(value))
+        else if (!oRenteRelQ.UpdateSendSm(smSend))
         {
             m_oErr.SetErr(((ESBaseObj)oRenteRelQ).ErrDescription);
             return false;
         }
         // Sender errors 2 and 3 stop the current send loop, even though the message was already
         // dealt with.
-        if (num == 2 || num == 3)
+        if (errNumber == 2 || errNumber == 3)
         {
             return false;
         }
@@ -208,45 +208,45 @@ public class RenteRelSvr
 
     private bool DealRecvMsg()
     {
-        string text = "";
+        string sql = "";
         // db: the command's application database, where its query, grants and users are.
-        text = "select a.smId,a.mobilePhone,a.smText,b.cmdType,(select c.db from ES_Application c where c.appId = b.appId) as db";
-        text += " from ES_SmQRecv a,ES_SmCmd b";
-        text += " where a.state = ? and b.cmdId = a.cmdId";
+        sql = "select a.smId,a.mobilePhone,a.smText,b.cmdType,(select c.db from ES_Application c where c.appId = b.appId) as db";
+        sql += " from ES_SmQRecv a,ES_SmCmd b";
+        sql += " where a.state = ? and b.cmdId = a.cmdId";
         cESParams cESParams = new cESParams();
         DBHelper.SetCol(ref cESParams, "state", 1, ESDataTypes.ESInt);
         IDBAccessor iDBAccessor = DBHelper.CreateDba(m_oState);
-        IESRecordset val = null;
+        IESRecordset recordset = null;
         try
         {
-            val = iDBAccessor.ExecQuery(text, cESParams);
-            if (val.eof)
+            recordset = iDBAccessor.ExecQuery(sql, cESParams);
+            if (recordset.eof)
             {
                 return true;
             }
-            if (val.rowCount == 0)
+            if (recordset.rowCount == 0)
             {
                 return true;
             }
-            while (!val.eof)
+            while (!recordset.eof)
             {
-                int num = val.get_fieldsInt("cmdType", -1);
+                int cmdType = recordset.get_fieldsInt("cmdType", -1);
                 // Rows with no command type are skipped and stay in state 1, so they are picked up
                 // again on the next run.
-                if (num == -1)
+                if (cmdType == -1)
                 {
-                    val.MoveNext();
+                    recordset.MoveNext();
                     continue;
                 }
                 // Command type 0 runs a query; any other type starts a new case.
-                bool flag = ((num == 0) ? DealQueryMsg(val.get_fieldsText("smText", ""), val.get_fieldsText("mobilePhone", ""), val.get_fieldsText("db", "")) : DealFillMsg(val.get_fieldsText("smText", ""), val.get_fieldsText("mobilePhone", "")));
-                text = "update ES_SmQRecv set state=? where smId=?";
+                bool handled = ((cmdType == 0) ? DealQueryMsg(recordset.get_fieldsText("smText", ""), recordset.get_fieldsText("mobilePhone", ""), recordset.get_fieldsText("db", "")) : DealFillMsg(recordset.get_fieldsText("smText", ""), recordset.get_fieldsText("mobilePhone", "")));
+                sql = "update ES_SmQRecv set state=? where smId=?";
                 cESParams.Clear();
-                DBHelper.SetCol(ref cESParams, "state", flag ? 2 : 3, ESDataTypes.ESInt);
-                DBHelper.SetCol(ref cESParams, "smId", val.get_fieldsInt("smId", 0), ESDataTypes.ESInt);
-                iDBAccessor.ExecSql(ref text, cESParams);
+                DBHelper.SetCol(ref cESParams, "state", handled ? 2 : 3, ESDataTypes.ESInt);
+                DBHelper.SetCol(ref cESParams, "smId", recordset.get_fieldsInt("smId", 0), ESDataTypes.ESInt);
+                iDBAccessor.ExecSql(ref sql, cESParams);
                 iDBAccessor.CommitTrans();
-                val.MoveNext();
+                recordset.MoveNext();
             }
             return true;
         }
@@ -257,7 +257,7 @@ public class RenteRelSvr
         }
         finally
         {
-            ((IDisposable)val)?.Dispose();
+            ((IDisposable)recordset)?.Dispose();
         }
     }
 
@@ -285,16 +285,16 @@ public class RenteRelSvr
         {
             return false;
         }
-        string text = "";
-        int bookmarkID = 0;
-        string val = "";
-        string userCode = "";
-        int num = 0;
+        string initData = "";
+        int userId = 0;
+        string rtId = "";
+        string db = "";
+        int appId = 0;
         ESSmCmdFillRepo eSSmCmdFillRepo = new ESSmCmdFillRepo();
         ((BOSet)eSSmCmdFillRepo).Connect(m_oState);
-        // Execute fills in the bookmark, value and user code that NewCase needs to create the
+        // Execute fills in the db, rtId, userId and initData that NewCase needs to create the
         // case.
-        if (!eSSmCmdFillRepo.Execute(smText, mobilePhone, ref text, ref bookmarkID, ref val, ref userCode, ref num))
+        if (!eSSmCmdFillRepo.Execute(smText, mobilePhone, ref initData, ref userId, ref rtId, ref db, ref appId))
         {
             m_oErr.SetErr(((ESBaseObj)eSSmCmdFillRepo).ErrDescription);
             return false;
@@ -302,7 +302,7 @@ public class RenteRelSvr
         string newCaseObjStr = "";
         ESWebBook eSWebBook = new ESWebBook();
         eSWebBook.conn(m_oState.server, m_oState.port);
-        if (!eSWebBook.NewCase(userCode, val, bookmarkID, ref newCaseObjStr, text))
+        if (!eSWebBook.NewCase(db, rtId, userId, ref newCaseObjStr, initData))
         {
             m_oErr.SetErr(eSWebBook.errDesc());
             return false;
