@@ -904,10 +904,10 @@ namespace VeltaTra
             XmlElement paramsNode = (XmlElement)tmpNode.SelectSingleNode("wordParams");
             x.Params.FromXml(paramsNode);
 
-            bool flag = false;
+            bool trans = false;
             try
             {
-                this.BeginTrans(ref flag);
+                this.BeginTrans(ref trans);
                 if (string.IsNullOrEmpty(x.RtId))
                 {
                     if (!this._Add(ref x, fileName))
@@ -922,7 +922,7 @@ namespace VeltaTra
                         return false;
                     }
                 }
-                bool backValue = this.CommitTrans(ref flag);
+                bool backValue = this.CommitTrans(ref trans);
                 if (backValue)
                 {
                     x.AfterSave_();
@@ -931,13 +931,13 @@ namespace VeltaTra
             }
             catch (Exception ex)
             {
-                this.RollbackTrans(ref flag);
+                this.RollbackTrans(ref trans);
                 this.SetErr("Error in ESTmpWordRepo.FromXml: " + ex.Message, CESEnum_ErrType.Customed);
                 return false;
             }
             finally
             {
-                this.EndTrans(flag);
+                this.EndTrans(trans);
             }
         }
         /// <summary>
@@ -1059,10 +1059,10 @@ namespace VeltaTra
             {
                 return true;
             }
-            bool flag = false;
+            bool trans = false;
             try
             {
-                this.BeginTrans(ref flag);
+                this.BeginTrans(ref trans);
 
                 var bt = this.SubTable("ES_WordParam");
                 bt.ClearValuesAndFilter();
@@ -1082,17 +1082,17 @@ namespace VeltaTra
                     this.ThrowError(bt.ErrInfo);
                 }
 
-                return this.CommitTrans(ref flag);
+                return this.CommitTrans(ref trans);
             }
             catch (Exception ex)
             {
-                this.RollbackTrans(ref flag);
+                this.RollbackTrans(ref trans);
                 this.SetErr("Error in ESTmpWordRepo.FromXml_ParamStd: " + ex.Message, CESEnum_ErrType.Customed);
                 return false;
             }
             finally
             {
-                this.EndTrans(flag);
+                this.EndTrans(trans);
             }
         }
 
@@ -1104,7 +1104,7 @@ namespace VeltaTra
         /// <returns></returns>
         public bool FromXml_NamingRule(XmlElement node, ESTmpWord x)
         {
-            bool flag = false;
+            bool trans = false;
 
             try
             {
@@ -1124,7 +1124,7 @@ namespace VeltaTra
                     if (rtts.Count > 0)
                     {
                         x.NamingRule.Desc2Spec(rtts);
-                        this.BeginTrans(ref flag);
+                        this.BeginTrans(ref trans);
                         var bt = this.SubTable("ES_TmpWord");
                         bt.ClearValuesAndFilter();
                         bt.SetFilter("RtId", x.RtId);
@@ -1135,20 +1135,20 @@ namespace VeltaTra
                         {
                             this.ThrowError(bt.ErrInfo);
                         }
-                        return this.CommitTrans(ref flag);
+                        return this.CommitTrans(ref trans);
                     }
                 }
                 return true;
             }
             catch (Exception ex)
             {
-                this.RollbackTrans(ref flag);
+                this.RollbackTrans(ref trans);
                 this.SetErr("Error in ESTmpWordRepo.FromXml_NamingRule: " + ex.Message, CESEnum_ErrType.Customed);
                 return false;
             }
             finally
             {
-                this.EndTrans(flag);
+                this.EndTrans(trans);
             }
         }
 
@@ -1343,11 +1343,11 @@ namespace VeltaTra
         /// </summary>
         public bool Delete(ESTmpWord x)
         {
-            bool flag = false;
+            bool trans = false;
             
             try
             {
-                this.BeginTrans(ref flag);
+                this.BeginTrans(ref trans);
                 var ruleBaseRepo = new cRuleBaseRepo();
                 ruleBaseRepo.JoinTrans(this.m_oDba);
                 if(!ruleBaseRepo.DeleteAllOnTmp_(x.RtId))
@@ -1370,7 +1370,7 @@ namespace VeltaTra
                 {
                     return false;
                 }
-                return this.CommitTrans(ref flag);
+                return this.CommitTrans(ref trans);
             }
             catch(Exception ex)
             {
@@ -1379,7 +1379,7 @@ namespace VeltaTra
             }
             finally
             {
-                this.EndTrans(flag);
+                this.EndTrans(trans);
             }
 
         }
@@ -1457,7 +1457,7 @@ namespace VeltaTra
         /// </summary>
         public bool SaveSubTmp(string rtId, int userId, string path, bool isNew)
         {
-            bool flag = false;
+            bool trans = false;
             string newPath = "";
 
             try
@@ -1480,7 +1480,7 @@ namespace VeltaTra
                     xmlWord.ClearTmpDetailData(newPath);
                     xmlWord.CheckBookMark(newPath);
                 }
-                this.BeginTrans(ref flag);
+                this.BeginTrans(ref trans);
                 this.ClearValuesAndFilter();
                 BOTable pTable = this.SubTable("ES_WordSubTmpAdd");
                 pTable.SetFldBlob("TmpFile", newPath, 0);
@@ -1508,7 +1508,7 @@ namespace VeltaTra
                         return false;
                     }
                 }
-                return this.CommitTrans(ref flag);
+                return this.CommitTrans(ref trans);
             }
             catch (Exception ex)
             {
@@ -1517,7 +1517,7 @@ namespace VeltaTra
             }
             finally
             {
-                this.EndTrans(flag);
+                this.EndTrans(trans);
                 //删除临时文件
                 if (System.IO.File.Exists(newPath))
                 {
@@ -1528,10 +1528,10 @@ namespace VeltaTra
 
         public bool DeleteSubTmp(string rtId, int userId)
         {
-            bool flag = false;
+            bool trans = false;
             try
             {
-                this.BeginTrans(ref flag);
+                this.BeginTrans(ref trans);
                 this.ClearFilter();
                 BOTable pTable = this.SubTable("ES_WordSubTmpAdd");
                 pTable.SetFilter("RtId", rtId);
@@ -1541,7 +1541,7 @@ namespace VeltaTra
                     this.SetErr(pTable.ErrInfo);
                     return false;
                 }
-                return this.CommitTrans(ref flag);
+                return this.CommitTrans(ref trans);
             }
             catch(Exception ex)
             {
@@ -1550,7 +1550,7 @@ namespace VeltaTra
             }
             finally
             {
-                this.EndTrans(flag);
+                this.EndTrans(trans);
             }
         }
 
@@ -1596,10 +1596,10 @@ namespace VeltaTra
             // Passing rtId as both the new and the old value makes RtId the key of the update.
             pTable.SetFldValue("RtId", rtId, rtId);
             pTable.SetFldValue("Ver", "Ver+1", 0, false, null, Enum_FldValueState.plainText);
-            bool flag = false;
+            bool trans = false;
             try
             {
-                this.BeginTrans(ref flag);
+                this.BeginTrans(ref trans);
                 if (!pTable.Update2DB(-1, "", "Ver"))
                 {
                     this.SetErr(pTable.ErrInfo);
@@ -1609,11 +1609,11 @@ namespace VeltaTra
                 {
                     return false;
                 }
-                return this.CommitTrans(ref flag);
+                return this.CommitTrans(ref trans);
             }
             finally
             {
-                this.EndTrans(flag);
+                this.EndTrans(trans);
             }
         }
 
