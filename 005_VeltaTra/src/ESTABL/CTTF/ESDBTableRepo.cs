@@ -661,20 +661,20 @@ namespace ESTABL.CTTF
                 // Split is still added as a value.
                 if(!string.IsNullOrEmpty(filter.dtNames))
                 {
-                    var s = filter.dtNames.Split(',');
-                    MainTable.SetFilter("DtName", s[0], "in");
-                    for(int i=1;i<s.Length; i++)
+                    var dtNameList = filter.dtNames.Split(',');
+                    MainTable.SetFilter("DtName", dtNameList[0], "in");
+                    for(int i=1;i<dtNameList.Length; i++)
                     {
-                        MainTable.AddValue2Filter("DtName", s[i]);
+                        MainTable.AddValue2Filter("DtName", dtNameList[i]);
                     }
                 }
                 if(!string.IsNullOrEmpty(filter.dtIds))
                 {
-                    var s = filter.dtIds.Split(',');
-                    MainTable.SetFilter("DtId", s[0], "in");
-                    for (int i = 1; i < s.Length; i++)
+                    var dtIdList = filter.dtIds.Split(',');
+                    MainTable.SetFilter("DtId", dtIdList[0], "in");
+                    for (int i = 1; i < dtIdList.Length; i++)
                     {
-                        MainTable.AddValue2Filter("DtId", s[i]);
+                        MainTable.AddValue2Filter("DtId", dtIdList[i]);
                     }
                 }
                 if(filter.canMapOnly)
@@ -1136,10 +1136,10 @@ namespace ESTABL.CTTF
                 m_oDba.ExecSql(ref sql, vls);
 
                 // 创建索引
-                var rm1 = SqlHelper.SysFldName(CESEnum_SysFld.sysRcId) + "," + SqlHelper.SysFldName(CESEnum_SysFld.sysWiId);
-                DBHelper.CreateIndex(m_oDba, tName, tName + "_idx1", rm1);
-                var rm2 = SqlHelper.SysFldName(CESEnum_SysFld.sysWiId);
-                DBHelper.CreateIndex(m_oDba, tName, tName + "_idx2", rm2);
+                var idx1Cols = SqlHelper.SysFldName(CESEnum_SysFld.sysRcId) + "," + SqlHelper.SysFldName(CESEnum_SysFld.sysWiId);
+                DBHelper.CreateIndex(m_oDba, tName, tName + "_idx1", idx1Cols);
+                var idx2Cols = SqlHelper.SysFldName(CESEnum_SysFld.sysWiId);
+                DBHelper.CreateIndex(m_oDba, tName, tName + "_idx2", idx2Cols);
 
                 return CommitTrans(ref inTrans);
             }
