@@ -363,8 +363,8 @@ using CLDBCommon;
             //水印
             if (withWaterMark)
             {
-                var w = x.Prop.WaterMarkingUseType;
-                if (w != CESEnum_WaterMarkingUseType.none)
+                var waterMarkUseType = x.Prop.WaterMarkingUseType;
+                if (waterMarkUseType != CESEnum_WaterMarkingUseType.none)
                 {
                     BOTable oSubTable = SubTable("ES_TmpWaterMarking");
                     oSubTable.ClearValuesAndFilter();
@@ -541,10 +541,10 @@ using CLDBCommon;
                 {
                     ESGlobalSafeRepo rpo = new ESGlobalSafeRepo();
                     rpo.Connect(st, "ESSystem");
-                    var r = rpo.GetAclRule();
-                    iAssRWDeptSet = (int)r.RWDeptSet;
-                    iAssRWRoleSet = (int)r.RWRoleSet;
-                    bool excludeAdmin = r.ExcludeAdmin ? true : false;
+                    var aclRule = rpo.GetAclRule();
+                    iAssRWDeptSet = (int)aclRule.RWDeptSet;
+                    iAssRWRoleSet = (int)aclRule.RWRoleSet;
+                    bool excludeAdmin = aclRule.ExcludeAdmin ? true : false;
                     Connect(st, oriCurDb);
                     if (excludeAdmin && m_oConnState.loginInfo.isAdmin)
                     {
