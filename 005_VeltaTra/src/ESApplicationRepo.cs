@@ -977,26 +977,26 @@ public class ESApplicationRepo : BOSet
             BeginTrans(ref bTrans);
 
             ClearValuesAndFilter();
-            BOTable obj = SubTable("ES_ImUser");
+            BOTable imUser = SubTable("ES_ImUser");
             // Removes every existing mapping ending in "@" + db so rerunning after a restore does
             // not duplicate rows.
-            obj.SetFilter("imId", "@" + db, "like");
-            if (!obj.Delete())
+            imUser.SetFilter("imId", "@" + db, "like");
+            if (!imUser.Delete())
             {
-                SetErr(obj.ErrInfo);
+                SetErr(imUser.ErrInfo);
                 return false;
             }
-            obj.SetFldValue("AppId", appId);
-            obj.SetFldValue("UType", 1);
+            imUser.SetFldValue("AppId", appId);
+            imUser.SetFldValue("UType", 1);
             // Adds a placeholder mapping "__@db" with UType 1 and no ES user before the real
             // accounts are copied.
-            obj.SetFldValue("imId", "__@" + db);
-            obj.SetFldValue("esUserId", 0);
-            obj.SetFldValue("pwd", "");
-            obj.SetFldValue("pwdType", 0);
-            if (!obj.Add2DB(-1, "AppId,UType,imId,esUserId,pwd,pwdType", false))
+            imUser.SetFldValue("imId", "__@" + db);
+            imUser.SetFldValue("esUserId", 0);
+            imUser.SetFldValue("pwd", "");
+            imUser.SetFldValue("pwdType", 0);
+            if (!imUser.Add2DB(-1, "AppId,UType,imId,esUserId,pwd,pwdType", false))
             {
-                SetErr(obj.ErrInfo);
+                SetErr(imUser.ErrInfo);
                 return false;
             }
 
@@ -1020,21 +1020,21 @@ public class ESApplicationRepo : BOSet
             }
             for (int i = 0; i < esUser.RecordNum; i++)
             {
-                obj.SetFldValue("AppId", appId, i);
-                obj.SetFldValue("UType", 0, i);
+                imUser.SetFldValue("AppId", appId, i);
+                imUser.SetFldValue("UType", 0, i);
                 // Each account is mapped as "UserLogin@db", and the same value is written back
                 // into that user's ImId so both sides agree.
-                obj.SetFldValue("ImId", esUser.GetFldValue<string>("UserLogin", i) + "@" + db, i);
-                obj.SetFldValue("EsUserId", esUser.GetFldValue<int>("UserId", i), i);
-                obj.SetFldValue("Pwd", esUser.GetFldValue<string>("UserPwd", i), i);
-                obj.SetFldValue("PwdType", esUser.GetFldValue<int>("PwdType", i), i);
+                imUser.SetFldValue("ImId", esUser.GetFldValue<string>("UserLogin", i) + "@" + db, i);
+                imUser.SetFldValue("EsUserId", esUser.GetFldValue<int>("UserId", i), i);
+                imUser.SetFldValue("Pwd", esUser.GetFldValue<string>("UserPwd", i), i);
+                imUser.SetFldValue("PwdType", esUser.GetFldValue<int>("PwdType", i), i);
 
                 esUser.SetFldValue("ImId", esUser.GetFldValue<string>("UserLogin", i) + "@" + db, i);
 
             }
-            if (!obj.Add2DB(-1, "", false))
+            if (!imUser.Add2DB(-1, "", false))
             {
-                SetErr(obj.ErrInfo);
+                SetErr(imUser.ErrInfo);
                 return false;
             }
 
@@ -1069,14 +1069,14 @@ public class ESApplicationRepo : BOSet
         try
         {
             BeginTrans(ref bTrans);
-            BOTable obj = SubTable("ES_HomeInfo");
-            obj.Connect(st, db);
+            BOTable homeInfo = SubTable("ES_HomeInfo");
+            homeInfo.Connect(st, db);
             // Targets the ES_HomeInfo row with id 1 in the given database and sets its AppId.
-            obj.SetFldValue("id", 1, 1, 0);
-            obj.SetFldValue("AppId", id);
-            if (!obj.Update2DB(-1, "id", "AppId"))
+            homeInfo.SetFldValue("id", 1, 1, 0);
+            homeInfo.SetFldValue("AppId", id);
+            if (!homeInfo.Update2DB(-1, "id", "AppId"))
             {
-                SetErr(obj.ErrInfo);
+                SetErr(homeInfo.ErrInfo);
                 return false;
             }
             return CommitTrans(ref bTrans);
@@ -1550,12 +1550,12 @@ public class ESApplicationRepo : BOSet
                 ResourceExternal.Name(6615),
                 ResourceExternal.ErrMsg(6616, dbName),
                 CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation, "");
-            bool flag = m_oSysLogRepo.Add(log);
-            if (!flag)
+            bool logAdded = m_oSysLogRepo.Add(log);
+            if (!logAdded)
                 ThrowError(m_oSysLogRepo.ErrInfo);
 
          
-            return flag;
+            return logAdded;
         }
         catch (Exception Err)
         {
@@ -1757,59 +1757,59 @@ public class ESApplicationRepo : BOSet
             BeginTrans(ref bTrans);
 
             //清理审批状态
-            BOTable obj = SubTable("ES_Tmp");
-            obj.Connect(st, dbName);
+            BOTable table = SubTable("ES_Tmp");
+            table.Connect(st, dbName);
 
-            obj.ClearValuesAndFilter();
-            obj.SetFldValue("IfCheckout", 0);
-            obj.SetFldValue("CheckoutBy", 0);
-            obj.SetFldValue("CheckoutByName", "");
-            obj.SetFldValue("CheckoutBySesId", "");
+            table.ClearValuesAndFilter();
+            table.SetFldValue("IfCheckout", 0);
+            table.SetFldValue("CheckoutBy", 0);
+            table.SetFldValue("CheckoutByName", "");
+            table.SetFldValue("CheckoutBySesId", "");
             // No filter is set, so every ES_Tmp row is reset.
-            if (!obj.Update2DB(-1, "", "IfCheckout,CheckoutBy,CheckoutByName,CheckoutBySesId"))
+            if (!table.Update2DB(-1, "", "IfCheckout,CheckoutBy,CheckoutByName,CheckoutBySesId"))
             {
-                ThrowError(obj.ErrInfo);
+                ThrowError(table.ErrInfo);
             }
 
-            obj = SubTable("ES_RepCase");
-            obj.Connect(st, dbName);
+            table = SubTable("ES_RepCase");
+            table.Connect(st, dbName);
 
-            obj.ClearValuesAndFilter();
+            table.ClearValuesAndFilter();
             // Report cases with State -1 are deleted, then every remaining case is marked not
             // open.
-            obj.SetFilter("State", -1);
-            if (!obj.Delete())
-                ThrowError(obj.ErrInfo);
+            table.SetFilter("State", -1);
+            if (!table.Delete())
+                ThrowError(table.ErrInfo);
 
-            obj.ClearValuesAndFilter();
-            obj.SetFldValue("OpenState", 0);
-            obj.SetFldValue("OpenBy", 0);
-            obj.SetFldValue("OpenByName", "");
-            obj.SetFldValue("OpenBySesId", "");
-            if (!obj.Update2DB(-1, "", "OpenState,OpenBy,OpenByName,OpenBySesId"))
+            table.ClearValuesAndFilter();
+            table.SetFldValue("OpenState", 0);
+            table.SetFldValue("OpenBy", 0);
+            table.SetFldValue("OpenByName", "");
+            table.SetFldValue("OpenBySesId", "");
+            if (!table.Update2DB(-1, "", "OpenState,OpenBy,OpenByName,OpenBySesId"))
             {
-                ThrowError(obj.ErrInfo);
+                ThrowError(table.ErrInfo);
             }
 
-            obj = SubTable("ES_WorkItem");
-            obj.Connect(st, dbName);
+            table = SubTable("ES_WorkItem");
+            table.Connect(st, dbName);
 
-            obj.ClearValuesAndFilter();
-            obj.SetFilter("State", -1);
-            if (!obj.Delete())
-                ThrowError(obj.ErrInfo);
+            table.ClearValuesAndFilter();
+            table.SetFilter("State", -1);
+            if (!table.Delete())
+                ThrowError(table.ErrInfo);
 
-            obj.ClearValuesAndFilter();
+            table.ClearValuesAndFilter();
             // Only work items with State 1 are reset to 0 and released; other states keep their
             // values.
-            obj.SetFilter("State", 1);
-            obj.SetFldValue("State", 0);
-            obj.SetFldValue("CheckoutBy", 0);
-            obj.SetFldValue("CheckoutByName", "");
-            obj.SetFldValue("CheckoutBySesId", "");
-            if (!obj.UpdateByFilter("State,CheckoutBy,CheckoutByName,CheckoutBySesId", -1))
+            table.SetFilter("State", 1);
+            table.SetFldValue("State", 0);
+            table.SetFldValue("CheckoutBy", 0);
+            table.SetFldValue("CheckoutByName", "");
+            table.SetFldValue("CheckoutBySesId", "");
+            if (!table.UpdateByFilter("State,CheckoutBy,CheckoutByName,CheckoutBySesId", -1))
             {
-                ThrowError(obj.ErrInfo);
+                ThrowError(table.ErrInfo);
             }
 
             return CommitTrans(ref bTrans);
