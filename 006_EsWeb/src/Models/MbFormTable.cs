@@ -39,10 +39,10 @@ namespace EsWeb.Models
             }
             set
             {
-                int num = value - m_oDt.Count;
+                int rowDelta = value - m_oDt.Count;
                 // A negative value is ignored. Shrinking removes at index value over and over, so
                 // the tail rows are dropped.
-                if (num < 0 && value >= 0)
+                if (rowDelta < 0 && value >= 0)
                 {
                     while (m_oDt.Count > value)
                     {
@@ -50,7 +50,7 @@ namespace EsWeb.Models
                     }
                 }
                 // Rows added here go through AddRow, so they also get the fields' default UI props.
-                if (num > 0)
+                if (rowDelta > 0)
                 {
                     while (m_oDt.Count < value)
                     {
@@ -168,22 +168,22 @@ namespace EsWeb.Models
                 // date part is fixed as yyyy-MM-dd.
                 if (m_oTable.Flds(fldName).BaseType == CESEnum_BaseType.Date && vStr != "")
                 {
-                    DateTime t = Convert.ToDateTime(vStr);
+                    DateTime date = Convert.ToDateTime(vStr);
                     //数据类型为日期类型
                     switch (m_oTable.Flds(fldName).TimeFmt)
                     {
                         case CESEnum_TimeFmt.YMD:
-                            vStr = t.ToString("yyyy-MM-dd");
+                            vStr = date.ToString("yyyy-MM-dd");
                             break;
                         case CESEnum_TimeFmt.Time:
-                            vStr = t.ToLongTimeString();
+                            vStr = date.ToLongTimeString();
                             break;
                         case CESEnum_TimeFmt.Default:
                         case CESEnum_TimeFmt.YMD_Time:
-                            vStr = t.ToString("yyyy-MM-dd") + " " + t.ToLongTimeString();
+                            vStr = date.ToString("yyyy-MM-dd") + " " + date.ToLongTimeString();
                             break;
                         default:
-                            vStr = t.ToString("yyyy-MM-dd");
+                            vStr = date.ToString("yyyy-MM-dd");
                             break;
                     }
                 }
@@ -261,12 +261,12 @@ namespace EsWeb.Models
         //set field ui prop with field name
         public void SetFldUiProp(string fldName, int i, FldUiProp prop)
         {
-            var cnt = m_hUiProp[fldName].Count;
+            var propCount = m_hUiProp[fldName].Count;
             // Pads the list with the field's default UiProp up to index i, then overwrites i.
             // Count 2 and i = 4 adds entries 2, 3 and 4, and then replaces entry 4.
-            if (i >= cnt)
+            if (i >= propCount)
             {
-                for (int j = 0; j < i - cnt + 1; j++)
+                for (int j = 0; j < i - propCount + 1; j++)
                 {
                     m_hUiProp[fldName].Add(m_oTable.Flds(fldName).UiProp);
                 }
@@ -282,8 +282,8 @@ namespace EsWeb.Models
             // Count 2 and i = 3 calls AddRow twice.
             if (i >= m_hUiProp[fldName].Count)
             {
-                int num = i + 1 - m_hUiProp[fldName].Count;
-                for (int j = 1; j <= num; j++)
+                int rowsToAdd = i + 1 - m_hUiProp[fldName].Count;
+                for (int j = 1; j <= rowsToAdd; j++)
                 {
                     AddRow();
                 }
@@ -406,16 +406,16 @@ namespace EsWeb.Models
         public string GetCalc(int i)
         {
             // Lists the fields whose row UI prop has a non-zero Trigger, for example "F12,F15".
-            string str = "";
+            string calcFlds = "";
             foreach (var fld in m_oTable.Flds())
             {
                 if (GetFldUiProp(fld.FldName, i).Trigger == 0)
                     continue;
-                if (str != "")
-                    str += ",";
-                str = str + "F" + fld.RtfId.ToString();
+                if (calcFlds != "")
+                    calcFlds += ",";
+                calcFlds = calcFlds + "F" + fld.RtfId.ToString();
             }
-            return str;
+            return calcFlds;
         }
 
         //Get JsonObj for fldValue
@@ -428,26 +428,26 @@ namespace EsWeb.Models
             // rtfId.
             var result = new Dictionary<string, object>();
             var v = FldValue(rtfId, i);
-            int t = GetFldUiProp(rtfId, i).Trigger;
+            int trigger = GetFldUiProp(rtfId, i).Trigger;
             string dsn = GetFldUiProp(rtfId, i).InputDsName;
-            int s = (int)GetFldUiProp(rtfId, i).InputDsType;
+            int inputDsType = (int)GetFldUiProp(rtfId, i).InputDsType;
 
             if (string.IsNullOrEmpty(v))
                 v = "";
             result.Add("v", v);
-            result.Add("s", s);
-            if (t != 0)
-                result.Add("a", t);
+            result.Add("s", inputDsType);
+            if (trigger != 0)
+                result.Add("a", trigger);
             if (!String.IsNullOrEmpty(dsn))
                 result.Add("sn", dsn);
             string source = FldSource(rtfId, i);
             if (!string.IsNullOrEmpty(source))
                 result.Add("src", source);
-            if (GetFldUiProp(rtfId, i).Readonly && s == 1)
+            if (GetFldUiProp(rtfId, i).Readonly && inputDsType == 1)
                 result.Add("r", 1);
-            string full = GetFldUiProp(rtfId, i).Txt;
-            if (string.IsNullOrEmpty(full)) full = v;
-            result.Add("txt", full);
+            string txt = GetFldUiProp(rtfId, i).Txt;
+            if (string.IsNullOrEmpty(txt)) txt = v;
+            result.Add("txt", txt);
             result.Add("xlcss", GetFldUiProp(rtfId, i).Xlcss);
             return result;
         }
@@ -469,21 +469,21 @@ namespace EsWeb.Models
             {
                 foreach (var f in m_oTable.Flds())
                 {
-                    var oo = FldJsonObj(f.RtfId, i == -1 ? 0 : i);
-                    result.Add("F" + f.RtfId.ToString(), oo);
+                    var fldObj = FldJsonObj(f.RtfId, i == -1 ? 0 : i);
+                    result.Add("F" + f.RtfId.ToString(), fldObj);
                 }
             }
             else
             {
                 // rtfIds must be comma-separated integers. A blank entry, such as one from a
                 // trailing comma, fails int.Parse, and a repeated id throws on the duplicate key.
-                string[] ffff = rtfIds.Split(',');
-                int tt = 0;
-                for (int ii = 0; ii < ffff.Length; ii++)
+                string[] idArr = rtfIds.Split(',');
+                int rtfId = 0;
+                for (int ii = 0; ii < idArr.Length; ii++)
                 {
-                    tt = int.Parse(ffff[ii]);
-                    var oo = FldJsonObj(tt, i == -1 ? 0 : i);
-                    result.Add("F" + tt.ToString(), oo);
+                    rtfId = int.Parse(idArr[ii]);
+                    var fldObj = FldJsonObj(rtfId, i == -1 ? 0 : i);
+                    result.Add("F" + rtfId.ToString(), fldObj);
                 }
             }
             return result;
@@ -491,8 +491,8 @@ namespace EsWeb.Models
         //Get Record JsonString
         public string Record2JsonString(int i = -1, string rtfIds = "")
         {
-            var objR = Record2JsonObj(i, rtfIds);
-            return JsonConvert.SerializeObject(objR);
+            var recordObj = Record2JsonObj(i, rtfIds);
+            return JsonConvert.SerializeObject(recordObj);
         }
         //Get field name by field id
         public string FldName(int rtfId)
