@@ -52,45 +52,45 @@ namespace EsWeb.Controllers
 			var repo = new cTmpRmdRepo();
 			repo.Connect(thisConn.m_stateForBradeTix);
 
-			cTmpRmd obj = new cTmpRmd();
+			cTmpRmd tmpRmd = new cTmpRmd();
 			// Edit copies only the listed fields onto the stored record. Its task is reloaded by
 			// TaskId, and only Schedule is taken from the post.
 			if (md.RmdId > 0)//edit
 			{
-				obj = repo.GetOne(md.RmdId);
-				if(obj == null) EchoError(repo);
+				tmpRmd = repo.GetOne(md.RmdId);
+				if(tmpRmd == null) EchoError(repo);
 
-				obj.RmdTimeType = md.RmdTimeType;
-				obj.RmdTimeNum = md.RmdTimeNum;
-				obj.RmdTimeUnit = md.RmdTimeUnit;
-				obj.RmdTimeVal = md.RmdTimeVal;
-				obj.RtfId = md.RtfId;
-				obj.Expr = md.Expr;
-				obj.Cond = md.Cond;
+				tmpRmd.RmdTimeType = md.RmdTimeType;
+				tmpRmd.RmdTimeNum = md.RmdTimeNum;
+				tmpRmd.RmdTimeUnit = md.RmdTimeUnit;
+				tmpRmd.RmdTimeVal = md.RmdTimeVal;
+				tmpRmd.RtfId = md.RtfId;
+				tmpRmd.Expr = md.Expr;
+				tmpRmd.Cond = md.Cond;
 
-				obj.TriggerExpr = md.TriggerExpr;
-				obj.TriggerCond = md.TriggerCond;
-				obj.TriggerType = md.TriggerType;
-				obj.Title = md.Title;
-				obj.Body = md.Body;
+				tmpRmd.TriggerExpr = md.TriggerExpr;
+				tmpRmd.TriggerCond = md.TriggerCond;
+				tmpRmd.TriggerType = md.TriggerType;
+				tmpRmd.Title = md.Title;
+				tmpRmd.Body = md.Body;
 
-				obj.UpdTime = DateTime.Now;
-				obj.UpdUid = thisConn.m_stateForBradeTix.loginInfo.userId;
-				obj.UpdUName = thisConn.m_stateForBradeTix.loginInfo.userName;
-				obj.Task = taskRepo.GetOne(obj.TaskId);
-				obj.Task.Schedule = md.Task.Schedule;
+				tmpRmd.UpdTime = DateTime.Now;
+				tmpRmd.UpdUid = thisConn.m_stateForBradeTix.loginInfo.userId;
+				tmpRmd.UpdUName = thisConn.m_stateForBradeTix.loginInfo.userName;
+				tmpRmd.Task = taskRepo.GetOne(tmpRmd.TaskId);
+				tmpRmd.Task.Schedule = md.Task.Schedule;
 			}
 			else//add
 			{
-				obj = md;
-				obj.CreTime = DateTime.Now;
-				obj.CreUid = thisConn.m_stateForBradeTix.loginInfo.userId;
-				obj.CreUName = thisConn.m_stateForBradeTix.loginInfo.userName;
+				tmpRmd = md;
+				tmpRmd.CreTime = DateTime.Now;
+				tmpRmd.CreUid = thisConn.m_stateForBradeTix.loginInfo.userId;
+				tmpRmd.CreUName = thisConn.m_stateForBradeTix.loginInfo.userName;
 			}
 
-			obj.Task.TaskType = CESEnum_AutoTaskType.TMP_REMIND;
-			obj.Task.Name = md.RmdName;
-			obj.RmdName = md.RmdName;
+			tmpRmd.Task.TaskType = CESEnum_AutoTaskType.TMP_REMIND;
+			tmpRmd.Task.Name = md.RmdName;
+			tmpRmd.RmdName = md.RmdName;
 
 			var rttRepo = new ESRtTableRepo();
 			rttRepo.Connect(thisConn.m_stateForBradeTix);
@@ -98,20 +98,20 @@ namespace EsWeb.Controllers
 			var rttStr = string.Join(",", rtTables.Select(o => o.Name));
 			// Both expressions are rebuilt from the conditions, so posted Expr and TriggerExpr
 			// values are not kept.
-			obj.Expr = repo.GetSpec(rttStr, rtTables, obj.Cond);
-			obj.TriggerExpr = repo.GetSpec(rttStr, rtTables, obj.TriggerCond);
-			obj.Title = TmpRmdDesc2Spec(obj.Title, true, rtTables);
-			obj.Body = TmpRmdDesc2Spec(obj.Body, true, rtTables);
+			tmpRmd.Expr = repo.GetSpec(rttStr, rtTables, tmpRmd.Cond);
+			tmpRmd.TriggerExpr = repo.GetSpec(rttStr, rtTables, tmpRmd.TriggerCond);
+			tmpRmd.Title = TmpRmdDesc2Spec(tmpRmd.Title, true, rtTables);
+			tmpRmd.Body = TmpRmdDesc2Spec(tmpRmd.Body, true, rtTables);
 
 			// The task is saved first so its Id can be stored as TaskId before the uniqueness
 			// check and the reminder save.
-			if (!taskRepo.Save(ref obj.Task, true)) 
+			if (!taskRepo.Save(ref tmpRmd.Task, true)) 
 					EchoError(taskRepo);
-			obj.TaskId = obj.Task.Id;
-			obj.RtId = rtId;
-			if (!repo.CheckUnique(obj)) EchoError(repo);
-			if (!repo.Save(ref obj)) EchoError(repo);
-			return Api(obj);
+			tmpRmd.TaskId = tmpRmd.Task.Id;
+			tmpRmd.RtId = rtId;
+			if (!repo.CheckUnique(tmpRmd)) EchoError(repo);
+			if (!repo.Save(ref tmpRmd)) EchoError(repo);
+			return Api(tmpRmd);
 		}
 
 		public ApiResult DelTmpRmd()
@@ -133,36 +133,36 @@ namespace EsWeb.Controllers
 		public ApiResult SaveTmpPop()
 		{
 			var rtId = Request["RtId"];
-			var p = ConvertHelper.ToJsonObj<cTmpProp>(Request["rolesJson"]);
+			var postedProp = ConvertHelper.ToJsonObj<cTmpProp>(Request["rolesJson"]);
 
 			var repo = new cTmpRepo();
 			repo.Connect(thisConn.m_stateForBradeTix);
-			var obj = repo.GetOne(rtId, CESEnum_KeyName.RtId);
-			if (obj == null) EchoError(repo);
-			obj.Prop.NoPaste = p.NoPaste;
-			obj.Prop.PasteVOnly = p.PasteVOnly;
-			obj.Prop.MakeThumbnail = p.MakeThumbnail;
+			var tmpObj = repo.GetOne(rtId, CESEnum_KeyName.RtId);
+			if (tmpObj == null) EchoError(repo);
+			tmpObj.Prop.NoPaste = postedProp.NoPaste;
+			tmpObj.Prop.PasteVOnly = postedProp.PasteVOnly;
+			tmpObj.Prop.MakeThumbnail = postedProp.MakeThumbnail;
 			
-			obj.Prop.CheckValid = p.CheckValid;
-			obj.Prop.CheckDataType = p.CheckDataType;
-			obj.Prop.PopWinOnSave = p.PopWinOnSave;
-			obj.Prop.NoPromptAfterSave = p.NoPromptAfterSave;
-			obj.Prop.CloseAfterSave = p.CloseAfterSave;
-			obj.Prop.PromptNextSilent = p.PromptNextSilent;
-			obj.Prop.PromptNext = p.PromptNext;
-			obj.Prop.TimingSave = p.TimingSave;
-			obj.Prop.TimingSaveInterval = p.TimingSaveInterval;
-			obj.Prop.TimingSaveIntervalUnit = p.TimingSaveIntervalUnit;
-			obj.Prop.PromptPrint = p.PromptPrint;
-			obj.Prop.NoSaveNoPrint = p.NoSaveNoPrint;
+			tmpObj.Prop.CheckValid = postedProp.CheckValid;
+			tmpObj.Prop.CheckDataType = postedProp.CheckDataType;
+			tmpObj.Prop.PopWinOnSave = postedProp.PopWinOnSave;
+			tmpObj.Prop.NoPromptAfterSave = postedProp.NoPromptAfterSave;
+			tmpObj.Prop.CloseAfterSave = postedProp.CloseAfterSave;
+			tmpObj.Prop.PromptNextSilent = postedProp.PromptNextSilent;
+			tmpObj.Prop.PromptNext = postedProp.PromptNext;
+			tmpObj.Prop.TimingSave = postedProp.TimingSave;
+			tmpObj.Prop.TimingSaveInterval = postedProp.TimingSaveInterval;
+			tmpObj.Prop.TimingSaveIntervalUnit = postedProp.TimingSaveIntervalUnit;
+			tmpObj.Prop.PromptPrint = postedProp.PromptPrint;
+			tmpObj.Prop.NoSaveNoPrint = postedProp.NoSaveNoPrint;
 
-			obj.Prop.ExportFileType = p.ExportFileType;
-			obj.Prop.InheritNFS = p.InheritNFS;
-			obj.Prop.SaveFileInNFS = p.SaveFileInNFS;
-			obj.Prop.AutoSaveFillRtfIds = p.AutoSaveFillRtfIds;
-			obj.Prop.ExportSysCol = p.ExportSysCol;
+			tmpObj.Prop.ExportFileType = postedProp.ExportFileType;
+			tmpObj.Prop.InheritNFS = postedProp.InheritNFS;
+			tmpObj.Prop.SaveFileInNFS = postedProp.SaveFileInNFS;
+			tmpObj.Prop.AutoSaveFillRtfIds = postedProp.AutoSaveFillRtfIds;
+			tmpObj.Prop.ExportSysCol = postedProp.ExportSysCol;
 
-			if (!repo.UpdateProp(ref obj))
+			if (!repo.UpdateProp(ref tmpObj))
 				EchoError(repo);
 			// Cached template data is dropped after the update so later reads load the new
 			// settings.
@@ -176,31 +176,31 @@ namespace EsWeb.Controllers
 			var md = ConvertHelper.ToJsonObj<EsWeb.Models.TmpPropModel>(Request["prop"]);
 			var repo = new cTmpRepo();
 			repo.Connect(thisConn.m_stateForBradeTix);
-			var objs = repo.GetAll(rtNames);
-			if (objs == null) EchoError(repo);
+			var tmpObjs = repo.GetAll(rtNames);
+			if (tmpObjs == null) EchoError(repo);
 
-			for (int i = 0; i < objs.Count; i++)
+			for (int i = 0; i < tmpObjs.Count; i++)
 			{
-				var obj = objs[i];
+				var tmpObj = tmpObjs[i];
 				var change = false;
 				// Each field is written only when its Enable flag is set. A template with no flag
 				// set is neither updated nor removed from cache.
-				if(md.WebFillableEnable){change = true; obj.Prop.WebFillable = md.WebFillable;}
-				if (md.CanDownloadEnable) { change = true; obj.Prop.CanDownload = md.CanDownload; }
-				if (md.WebFormCenterEnable) { change = true; obj.Prop.WebFormCenter = md.WebFormCenter; }
+				if(md.WebFillableEnable){change = true; tmpObj.Prop.WebFillable = md.WebFillable;}
+				if (md.CanDownloadEnable) { change = true; tmpObj.Prop.CanDownload = md.CanDownload; }
+				if (md.WebFormCenterEnable) { change = true; tmpObj.Prop.WebFormCenter = md.WebFormCenter; }
 
 				var makeWeb = false;//打包网表
 				if(md.MbEnableChecked) 
 				{
 					makeWeb = true;
 					change = true; 
-					obj.MbEnable = md.MbEnable; 
+					tmpObj.MbEnable = md.MbEnable; 
 				}
 				if (change)
 				{
-					if (!repo.UpdateProp(ref obj, false, false, false, makeWeb))
+					if (!repo.UpdateProp(ref tmpObj, false, false, false, makeWeb))
 						EchoError(repo);
-					CacheHelper.ClearTmpCache(obj.RtId, st, Cache);
+					CacheHelper.ClearTmpCache(tmpObj.RtId, st, Cache);
 				}
 			}
 			return Api();
@@ -352,7 +352,7 @@ namespace EsWeb.Controllers
 			var sql = "delete from ES_TmpPic where RtId=?";
 			dba.ExecSql(ref sql, cols);
 			cols.Clear();
-			IDBAccessor dba2 = null;
+			IDBAccessor idDba = null;
 			foreach (Worksheet sheet in workbook.Worksheets)
 			{
 				var pics = sheet.Pictures;
@@ -366,9 +366,9 @@ namespace EsWeb.Controllers
 						{
 							// The second accessor is opened lazily, only once a picture actually
 							// needs an id.
-							if (dba2 == null)
-								dba2 = DBHelper.CreateDba(st);
-							var id = DBHelper.GetSysId_s(dba2, CESEnum_SysId.ESTmpPic);
+							if (idDba == null)
+								idDba = DBHelper.CreateDba(st);
+							var id = DBHelper.GetSysId_s(idDba, CESEnum_SysId.ESTmpPic);
 							// Key is the 1-based sheet number plus the picture's name as read,
 							// e.g. "2_Logo". Two pictures with the same name on one sheet make Add
 							// throw.
