@@ -63,88 +63,88 @@ namespace EsWeb.Controllers
             {
                 return cache[rtId];
             }
-            MenuItem r = new MenuItem { Id = rtId };
+            MenuItem root = new MenuItem { Id = rtId };
             Stack<MenuItem> stack = new Stack<MenuItem>();
-            List<string> list = new List<string>();
-            stack.Push(r);
-            list.Add(rtId);
-            ESTmpWordRepo ESTmpWordRepo = new ESTmpWordRepo();
-            ESTmpWordRepo.Connect(st);
-            cTmpRepo cTmpRepo = new cTmpRepo();
-            cTmpRepo.Connect(st);
+            List<string> visitedIds = new List<string>();
+            stack.Push(root);
+            visitedIds.Add(rtId);
+            ESTmpWordRepo tmpWordRepo = new ESTmpWordRepo();
+            tmpWordRepo.Connect(st);
+            cTmpRepo tmpRepo = new cTmpRepo();
+            tmpRepo.Connect(st);
             while (stack.Count > 0)
             {
-                string o = "";
-                string o2 = "";
-                MenuItem n = stack.Pop();
-                cTmp one = cTmpRepo.GetOne(n.Id, CESEnum_KeyName.objNo);
-                if (one != null)
+                string dependIds = "";
+                string dependNames = "";
+                MenuItem node = stack.Pop();
+                cTmp tmp = tmpRepo.GetOne(node.Id, CESEnum_KeyName.objNo);
+                if (tmp != null)
                 {
-                    n.Name = one.RtName;
-                    if (!cTmpRepo.GetDependTmps(one, ref o, ref o2))
+                    node.Name = tmp.RtName;
+                    if (!tmpRepo.GetDependTmps(tmp, ref dependIds, ref dependNames))
                     {
-                        EchoError(cTmpRepo);
+                        EchoError(tmpRepo);
                     }
                 }
-                if (one == null)
+                if (tmp == null)
                 {
-                    ESTmpWord one2 = ESTmpWordRepo.GetOne(n.Id, CESEnum_KeyName.objNo);
-                    if (one2 != null)
+                    ESTmpWord tmpWord = tmpWordRepo.GetOne(node.Id, CESEnum_KeyName.objNo);
+                    if (tmpWord != null)
                     {
-                        n.Name = one2.RtName;
-                        if (!ESTmpWordRepo.GetDependTmps(one2, ref o, ref o2))
+                        node.Name = tmpWord.RtName;
+                        if (!tmpWordRepo.GetDependTmps(tmpWord, ref dependIds, ref dependNames))
                         {
-                            EchoError(ESTmpWordRepo);
+                            EchoError(tmpWordRepo);
                         }
                     }
-                    if (one2 == null && Util.IsNumeric(n.Id))
+                    if (tmpWord == null && Util.IsNumeric(node.Id))
                     {
-                        ESBIDashBoardRepo ESBIDashBoardRepo = new ESBIDashBoardRepo();
-                        ESBIDashBoardRepo.Connect(st);
-                        ESBIDashBoard one3 = ESBIDashBoardRepo.GetOne(int.Parse(n.Id));
-                        if (one3 != null)
+                        ESBIDashBoardRepo dashBoardRepo = new ESBIDashBoardRepo();
+                        dashBoardRepo.Connect(st);
+                        ESBIDashBoard dashBoard = dashBoardRepo.GetOne(int.Parse(node.Id));
+                        if (dashBoard != null)
                         {
-                            n.Name = one3.Name;
-                            if (!ESBIDashBoardRepo.GetDependDashBoard(one3.ObjId, ref o, ref o2))
+                            node.Name = dashBoard.Name;
+                            if (!dashBoardRepo.GetDependDashBoard(dashBoard.ObjId, ref dependIds, ref dependNames))
                             {
-                                EchoError(ESBIDashBoardRepo);
+                                EchoError(dashBoardRepo);
                             }
-                            if (!ESBIDashBoardRepo.GetDependTmps(one3, ref o, ref o2))
+                            if (!dashBoardRepo.GetDependTmps(dashBoard, ref dependIds, ref dependNames))
                             {
-                                EchoError(ESBIDashBoardRepo);
+                                EchoError(dashBoardRepo);
                             }
                         }
                     }
                 }
-                if (!string.IsNullOrEmpty(o))
+                if (!string.IsNullOrEmpty(dependIds))
                 {
-                    string[] array = o.Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                    string[] array2 = o2.Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                    for (int i = 0; i < array.Length; i++)
+                    string[] dependIdArr = dependIds.Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] dependNameArr = dependNames.Split(new char[1] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                    for (int i = 0; i < dependIdArr.Length; i++)
                     {
-                        if (!list.Contains(array[i]))
+                        if (!visitedIds.Contains(dependIdArr[i]))
                         {
-                            if (cache.ContainsKey(array[i]))
+                            if (cache.ContainsKey(dependIdArr[i]))
                             {
-                                n.Children.Add(cache[array[i]]);
+                                node.Children.Add(cache[dependIdArr[i]]);
                             }
                             else
                             {
                                 MenuItem menuItem = new MenuItem
                                 {
-                                    Id = array[i],
-                                    Name = array2[i]
+                                    Id = dependIdArr[i],
+                                    Name = dependNameArr[i]
                                 };
-                                cache.Add(array[i], menuItem);
-                                n.Children.Add(menuItem);
+                                cache.Add(dependIdArr[i], menuItem);
+                                node.Children.Add(menuItem);
                                 stack.Push(menuItem);
                             }
-                            list.Add(array[i]);
+                            visitedIds.Add(dependIdArr[i]);
                         }
                     }
                 }
             }
-            return r;
+            return root;
         }
 
         [ActionName("ImportTmpAsync")]
@@ -155,7 +155,7 @@ namespace EsWeb.Controllers
                 depends = new List<NameValueParam<string, string>>();
             }
             Util.SaveFile(Cache, null, "", "", tks);
-            string[] arr = tks.Split(',');
+            string[] tkArr = tks.Split(',');
             string rtId = "";
             ManualResetEvent wait = new ManualResetEvent(false);
             Thread thread = new Thread(new ParameterizedThreadStart((o) =>
@@ -179,11 +179,11 @@ namespace EsWeb.Controllers
                     };
                     Dictionary<string, string> dep = depends.ToDictionary(it => it.Name, it => it.Value);
                     Dictionary<string, string> pars = tmps.ToDictionary(it => it.Name, it => it.Value);
-                    Exp.rate = 1f / (dep.Count + arr.Length + 1);
+                    Exp.rate = 1f / (dep.Count + tkArr.Length + 1);
                     Exp.prog = 0;
-                    for (int i = 0; i < arr.Length; i++)
+                    for (int i = 0; i < tkArr.Length; i++)
                     {
-                        List<MultiFile> files = Cache.Get<List<MultiFile>>(arr[i]);
+                        List<MultiFile> files = Cache.Get<List<MultiFile>>(tkArr[i]);
                         if (files.Count > 0)
                         {
                             IEnumerable<string> names = files.Select(it => it.Name);
@@ -200,9 +200,9 @@ namespace EsWeb.Controllers
                                 }
                             }
                         }
-                        Dictionary<string, MemoryStream> ms = files.ToDictionary(it => it.Name, it => new MemoryStream(it.Content));
+                        Dictionary<string, MemoryStream> streams = files.ToDictionary(it => it.Name, it => new MemoryStream(it.Content));
                         var info = ExportTmp.GetImport(files.Where(it => it.Name.EndsWith(".esx")).FirstOrDefault().Content);
-                        rtId = Exp.Import(ms, pars[info.RtName], delTab, delQry, withData, dep);
+                        rtId = Exp.Import(streams, pars[info.RtName], delTab, delQry, withData, dep);
                         CacheHelper.ClearTmpCache(rtId, st, Cache, 0, true);
                     }
                     Util.SaveFile(Cache, null, rtId, "", tks, 100);
@@ -222,18 +222,18 @@ namespace EsWeb.Controllers
         public ApiResult GetImportInfo(string tks)
         {
             List<ImportInfo> infos = new List<ImportInfo>();
-            string[] arr = tks.Split(',');
-            for (int i = 0; i < arr.Length; i++)
+            string[] tkArr = tks.Split(',');
+            for (int i = 0; i < tkArr.Length; i++)
             {
-                var f = Cache.Get<List<MultiFile>>(arr[i]).Where(t => t.Name.EndsWith(".esx")).FirstOrDefault();
-                if (f == null)
+                var esxFile = Cache.Get<List<MultiFile>>(tkArr[i]).Where(t => t.Name.EndsWith(".esx")).FirstOrDefault();
+                if (esxFile == null)
                 {
                     return Api(new { Msg = 1 });
                 }
                 else
                 {
-                    var info = ExportTmp.GetImport(f.Content);
-                    info.FileId = arr[i];
+                    var info = ExportTmp.GetImport(esxFile.Content);
+                    info.FileId = tkArr[i];
                     infos.Add(info);
 
                 }
@@ -245,17 +245,17 @@ namespace EsWeb.Controllers
         {
             List<ImportInfo> infos = new List<ImportInfo>();
             List<ImportItemInfo> deps = new List<ImportItemInfo>();
-            string[] arr = tks.Split(',');
-            for (int i = 0; i < arr.Length; i++)
+            string[] tkArr = tks.Split(',');
+            for (int i = 0; i < tkArr.Length; i++)
             {
-                var f = Cache.Get<List<MultiFile>>(arr[i]).Where(t => t.Name.EndsWith(".esx")).FirstOrDefault();
-                if (f == null)
+                var esxFile = Cache.Get<List<MultiFile>>(tkArr[i]).Where(t => t.Name.EndsWith(".esx")).FirstOrDefault();
+                if (esxFile == null)
                 {
                     return Api(new { Msg = 1 });
                 }
                 else
                 {
-                    var info = ExportTmp.GetImport(f.Content);
+                    var info = ExportTmp.GetImport(esxFile.Content);
                     infos.Add(info);
                     deps.AddRange(info.Depends);
                 }
@@ -286,76 +286,76 @@ namespace EsWeb.Controllers
         [Auth("EveryOne")]
         public ApiResult GetRoles()
         {
-            ESRoleRepo eSRoleRepo = new ESRoleRepo();
-            eSRoleRepo.Connect(st);
-            ESRoles list = eSRoleRepo.GetList(false, "", false);
-            if (list == null)
+            ESRoleRepo roleRepo = new ESRoleRepo();
+            roleRepo.Connect(st);
+            ESRoles roles = roleRepo.GetList(false, "", false);
+            if (roles == null)
             {
-                EchoError(eSRoleRepo);
+                EchoError(roleRepo);
             }
-            var result = Api(list.Select(t => new { Id = t.Id, Name = t.Name }));
+            var result = Api(roles.Select(t => new { Id = t.Id, Name = t.Name }));
             return result;
 
         }
 
         private object GetDeptTree(string deptIds = "", string db = "")
         {
-            ESDeptRepo eSDeptRepo = new ESDeptRepo();
+            ESDeptRepo deptRepo = new ESDeptRepo();
             CESTypeConnState connState = st;
             if (!string.IsNullOrEmpty(db))
             {
                 connState.db = db;
             }
-            eSDeptRepo.Connect(connState);
-            ESDepts list = eSDeptRepo.GetList(-1, deptIds);
-            if (list == null)
+            deptRepo.Connect(connState);
+            ESDepts depts = deptRepo.GetList(-1, deptIds);
+            if (depts == null)
             {
-                EchoError(eSDeptRepo);
+                EchoError(deptRepo);
             }
-            MenuItem menuItem = new MenuItem();
-            foreach (ESDept item in list)
+            MenuItem root = new MenuItem();
+            foreach (ESDept item in depts)
             {
-                MenuItem menuItem2 = menuItem;
-                string[] array = item.Path.Split(new string[1] { "." }, StringSplitOptions.RemoveEmptyEntries);
-                foreach (string key in array)
+                MenuItem current = root;
+                string[] pathIds = item.Path.Split(new string[1] { "." }, StringSplitOptions.RemoveEmptyEntries);
+                foreach (string key in pathIds)
                 {
-                    if (list.FirstOrDefault(o => o.Id.ToString() == key) != null)
+                    if (depts.FirstOrDefault(o => o.Id.ToString() == key) != null)
                     {
-                        MenuItem menuItem3 = menuItem2.Children.Where(m => m.Id == key).FirstOrDefault();
-                        if (menuItem3 == null)
+                        MenuItem child = current.Children.Where(m => m.Id == key).FirstOrDefault();
+                        if (child == null)
                         {
-                            menuItem3 = new MenuItem
+                            child = new MenuItem
                             {
                                 Id = key
                             };
-                            menuItem2.Children.Add(menuItem3);
+                            current.Children.Add(child);
                         }
-                        menuItem2 = menuItem3;
+                        current = child;
                     }
                 }
-                menuItem2.Name = item.Name;
-                menuItem2.Data = item.Path;
+                current.Name = item.Name;
+                current.Data = item.Path;
             }
-            return menuItem.Children;
+            return root.Children;
         }
 
         [Auth("EveryOne")]
         public ApiResult GetUsers(string deptIds = "", int withRoleNames = 0, string db = "")
         {
-            ESUserRepo eSUserRepo = new ESUserRepo();
+            ESUserRepo userRepo = new ESUserRepo();
             CESTypeConnState connState = st;
             if (!string.IsNullOrEmpty(db))
             {
                 connState.db = db;
             }
-            eSUserRepo.Connect(connState);
+            userRepo.Connect(connState);
             if (deptIds == "" && st.loginInfo.userName != "sysAdmin")
             {
                 int dsId = 0;
                 bool writable = false;
-                cTmpRepo ctr = new cTmpRepo();
-                ctr.Connect(connState);
-                ctr.GetGlobalSafe(ref dsId, ref writable);
+                cTmpRepo tmpRepo = new cTmpRepo();
+                tmpRepo.Connect(connState);
+                tmpRepo.GetGlobalSafe(ref dsId, ref writable);
                 if (dsId == -1)
                 {
                     deptIds = "";
@@ -365,10 +365,10 @@ namespace EsWeb.Controllers
                     deptIds = dsId.ToString();
                 }
             }
-            CLDBCommon.IESRecordset rs = eSUserRepo.GetUserLists(0, deptIds);
+            CLDBCommon.IESRecordset rs = userRepo.GetUserLists(0, deptIds);
             if (rs == null)
             {
-                EchoError(eSUserRepo);
+                EchoError(userRepo);
             }
             DataTable data = rs.ToDataTable();
             var enumerator = new[] { "Name", "Login", "DeptName" }.GetEnumerator();
@@ -380,13 +380,13 @@ namespace EsWeb.Controllers
                        };
             if (withRoleNames == 1)
             {
-                var list2 = maps.ToList();
-                list2.Add(new
+                var mapList = maps.ToList();
+                mapList.Add(new
                 {
                     key = data.Columns[7].ColumnName,
                     value = "RoleNames"
                 });
-                maps = list2;
+                maps = mapList;
             }
             return Api(new
             {
@@ -407,32 +407,32 @@ namespace EsWeb.Controllers
         public ApiResult GetTmps(bool withTmp = true, bool withQry = false, bool withWord = false, bool withoutWf = false, bool withDashBoard = false)
         {
             _ = st.loginInfo.isAuthAdmin;
-            List<CESEnum_objType> list = new List<CESEnum_objType>();
+            List<CESEnum_objType> objTypes = new List<CESEnum_objType>();
             if (withTmp)
             {
-                list.Add(CESEnum_objType.ot_AsTmp);
+                objTypes.Add(CESEnum_objType.ot_AsTmp);
             }
 
             if (withQry)
             {
-                list.Add(CESEnum_objType.ot_AsQuery);
+                objTypes.Add(CESEnum_objType.ot_AsQuery);
             }
 
             if (withWord)
             {
-                list.Add(CESEnum_objType.ot_Report);
+                objTypes.Add(CESEnum_objType.ot_Report);
             }
 
             if (withDashBoard)
             {
-                list.Add(CESEnum_objType.ot_Chart);
+                objTypes.Add(CESEnum_objType.ot_Chart);
             }
 
             if (withTmp && !withQry && !withWord && withoutWf)
             {
-                cTmpRepo cTmpRepo = new cTmpRepo();
-                cTmpRepo.Connect(st);
-                var xx = from t in cTmpRepo.GetAll_WithoutWorkflow()
+                cTmpRepo tmpRepo = new cTmpRepo();
+                tmpRepo.Connect(st);
+                var rts = from t in tmpRepo.GetAll_WithoutWorkflow()
                          select new
                          {
                              Id = t.RtId,
@@ -445,28 +445,28 @@ namespace EsWeb.Controllers
                          };
                 return Api(new
                 {
-                    Rts = xx,
+                    Rts = rts,
                     Classes = MakeTmpClassesForTree(GetTmpClasses())
                 });
             }
 
-            return GetBos(list.ToArray());
+            return GetBos(objTypes.ToArray());
         }
 
         public ApiResult GetBos(params CESEnum_objType[] types)
         {
-            int num = st.loginInfo.userId;
+            int designerId = st.loginInfo.userId;
             if (st.loginInfo.isAuthAdmin)
             {
-                num = 0;
+                designerId = 0;
             }
 
             if (Pubfunc.f_itemExists(st.loginInfo.userId.ToString(), AclRule.DesignAllUserIds))
             {
-                num = 0;
+                designerId = 0;
             }
 
-            var xx = from t in GetAllBOsForDesigner(-1, num, 0, types)
+            var rts = from t in GetAllBOsForDesigner(-1, designerId, 0, types)
                      select new
                      {
                          Id = ((t.ObjType == CESEnum_objType.ot_AsTmp || t.ObjType == CESEnum_objType.ot_Report || t.ObjType == CESEnum_objType.ot_AsQuery) ? t.RtId : t.ObjId.ToString()),
@@ -479,7 +479,7 @@ namespace EsWeb.Controllers
                      };
             return Api(new
             {
-                Rts = xx,
+                Rts = rts,
                 Classes = MakeTmpClassesForTree(GetTmpClasses())
             });
         }
@@ -496,82 +496,82 @@ namespace EsWeb.Controllers
 
         private List<MenuItem> GetViewClass()
         {
-            ESViewClassRepo eSViewClassRepo = new ESViewClassRepo();
-            eSViewClassRepo.Connect(st);
-            List<ESViewClassItem> list = eSViewClassRepo.GetAll();
-            if (list == null)
+            ESViewClassRepo viewClassRepo = new ESViewClassRepo();
+            viewClassRepo.Connect(st);
+            List<ESViewClassItem> viewClasses = viewClassRepo.GetAll();
+            if (viewClasses == null)
             {
-                EchoError(eSViewClassRepo);
+                EchoError(viewClassRepo);
             }
-            MenuItem menuItem = new MenuItem();
-            foreach (ESViewClassItem item in list)
+            MenuItem root = new MenuItem();
+            foreach (ESViewClassItem item in viewClasses)
             {
-                MenuItem menuItem2 = menuItem;
-                string[] array = item.Path.Split(new string[1] { "." }, StringSplitOptions.RemoveEmptyEntries);
-                foreach (string key in array)
+                MenuItem current = root;
+                string[] pathKeys = item.Path.Split(new string[1] { "." }, StringSplitOptions.RemoveEmptyEntries);
+                foreach (string key in pathKeys)
                 {
-                    MenuItem menuItem3 = menuItem2.Children.Where((m) => m.Id == key).FirstOrDefault();
-                    if (menuItem3 == null)
+                    MenuItem child = current.Children.Where((m) => m.Id == key).FirstOrDefault();
+                    if (child == null)
                     {
-                        menuItem3 = new MenuItem
+                        child = new MenuItem
                         {
                             Id = key,
                             Type = "F"
                         };
-                        menuItem2.Children.Add(menuItem3);
+                        current.Children.Add(child);
                     }
-                    menuItem2 = menuItem3;
+                    current = child;
                 }
-                menuItem2.Name = item.Name;
-                menuItem2.Data = item.Path;
+                current.Name = item.Name;
+                current.Data = item.Path;
             }
-            return menuItem.Children;
+            return root.Children;
         }
 
         private List<MenuItem> GetMenus(bool qry, bool rewrite, bool map)
         {
-            int num = UserId;
+            int designerId = UserId;
             if (Pubfunc.f_itemExists(st.loginInfo.userId.ToString(), AclRule.DesignAllUserIds))
             {
-                num = 0;
+                designerId = 0;
             }
 
-            cMenuRepo cMenuRepo = new cMenuRepo();
-            cMenuRepo.Connect(st);
-            List<CESType_ESMenuItem> list = cMenuRepo.GetAllOfDesigner(num, qry, rewrite, map);
-            if (list == null)
+            cMenuRepo menuRepo = new cMenuRepo();
+            menuRepo.Connect(st);
+            List<CESType_ESMenuItem> menuItems = menuRepo.GetAllOfDesigner(designerId, qry, rewrite, map);
+            if (menuItems == null)
             {
-                EchoError(cMenuRepo);
+                EchoError(menuRepo);
             }
-            MenuItem menuItem = new MenuItem();
-            foreach (CESType_ESMenuItem item in list)
+            MenuItem root = new MenuItem();
+            foreach (CESType_ESMenuItem item in menuItems)
             {
-                MenuItem menuItem2 = menuItem;
+                MenuItem current = root;
                 if (item.ObjType == 5)
                 {
                     continue;
                 }
 
-                menuItem.Data = ((menuItem.Data == null) ? item.Id : (menuItem.Data.ToString() + "," + item.Id));
-                string[] array = item.MenuPath.Split(new string[1] { "," }, StringSplitOptions.RemoveEmptyEntries);
-                foreach (string key in array)
+                root.Data = ((root.Data == null) ? item.Id : (root.Data.ToString() + "," + item.Id));
+                string[] pathNames = item.MenuPath.Split(new string[1] { "," }, StringSplitOptions.RemoveEmptyEntries);
+                foreach (string key in pathNames)
                 {
-                    MenuItem menuItem3 = menuItem2.Children.Where((m) => m.Name == key).FirstOrDefault();
-                    if (menuItem3 == null)
+                    MenuItem child = current.Children.Where((m) => m.Name == key).FirstOrDefault();
+                    if (child == null)
                     {
-                        menuItem3 = new MenuItem
+                        child = new MenuItem
                         {
                             Name = key,
                             Type = "F",
                             Id = ""
                         };
-                        menuItem2.Children.Add(menuItem3);
+                        current.Children.Add(child);
                     }
 
-                    menuItem3.Data = ((menuItem3.Data == null) ? item.Id : (menuItem3.Data.ToString() + "," + item.Id));
-                    menuItem2 = menuItem3;
+                    child.Data = ((child.Data == null) ? item.Id : (child.Data.ToString() + "," + item.Id));
+                    current = child;
                 }
-                menuItem2.Children.Add(new MenuItem
+                current.Children.Add(new MenuItem
                 {
                     Name = item.Name,
                     Type = item.ItmType,
@@ -579,23 +579,23 @@ namespace EsWeb.Controllers
                     Data = item.Id
                 });
             }
-            return new List<MenuItem> { menuItem };
+            return new List<MenuItem> { root };
         }
 
         public ApiResult GetDts(bool qry = true, bool rewrite = false, bool map = false)
         {
-            int num = UserId;
+            int designerId = UserId;
             if (Pubfunc.f_itemExists(st.loginInfo.userId.ToString(), AclRule.DesignAllUserIds))
             {
-                num = 0;
+                designerId = 0;
             }
 
             List<MenuItem> menus = GetMenus(qry, rewrite, map);
             List<MenuItem> viewClass = GetViewClass();
             List<MenuItem>? ApiClass = CanUseWebApi() ? _GetWebApiClass() : null;
-            ESDBTableRepo eSDBTableRepo = new ESDBTableRepo();
-            eSDBTableRepo.Connect(st);
-            var data = from t in (qry ? eSDBTableRepo.GetAllForDesigner_Qry(num) : (rewrite ? eSDBTableRepo.GetAllForDesigner_Write(num) : eSDBTableRepo.GetAllForDesigner_Map(num))).Where(
+            ESDBTableRepo dbTableRepo = new ESDBTableRepo();
+            dbTableRepo.Connect(st);
+            var data = from t in (qry ? dbTableRepo.GetAllForDesigner_Qry(designerId) : (rewrite ? dbTableRepo.GetAllForDesigner_Write(designerId) : dbTableRepo.GetAllForDesigner_Map(designerId))).Where(
                        (t) => t.Created || t.IsView)
                        select new
                        {
