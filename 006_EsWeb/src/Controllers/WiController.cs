@@ -527,12 +527,12 @@ namespace EsWeb.Controllers
             {
                 return Api();
             }
-            var obj = new cGetData();
-            obj.Connect(st, "", "");
-            var dt = Util.ToDataTable(obj.GetGrpTree(all[0], UserId, type, tId, "", null), null, all[0].GrpFieldIds);
-            if (obj.ErrNumber != 0)
+            var dataRepo = new cGetData();
+            dataRepo.Connect(st, "", "");
+            var dt = Util.ToDataTable(dataRepo.GetGrpTree(all[0], UserId, type, tId, "", null), null, all[0].GrpFieldIds);
+            if (dataRepo.ErrNumber != 0)
             {
-                EchoError(obj);
+                EchoError(dataRepo);
             }
             return Api(Util.MakeTree(dt));
         }
@@ -634,21 +634,21 @@ namespace EsWeb.Controllers
 
             var retdata = "";
 
-            var obj = new cSaveResult { };
+            var saveResult = new cSaveResult { };
 
-            if (!repo.BatchBackWorkItem(rtId, wiId, "", rcId, ref retdata, ref obj, 0))
+            if (!repo.BatchBackWorkItem(rtId, wiId, "", rcId, ref retdata, ref saveResult, 0))
             {
                 // The error is saved before CheckIn, because the next call on the same repository
                 // can replace ErrNumber and ErrDescription.
-                var num = repo.ErrNumber;
-                var pan = repo.ErrDescription;
+                var errNumber = repo.ErrNumber;
+                var errDescription = repo.ErrDescription;
                 // The item is checked back in so a failed return does not leave it held. If this
                 // also fails, its own error is reported first.
                 if (!repo.CheckIn(rcId, wiId, false, true))
                 {
                     EchoError(repo);
                 }
-                EchoError(num, pan);
+                EchoError(errNumber, errDescription);
             }
             return Api();
         }
@@ -809,21 +809,21 @@ namespace EsWeb.Controllers
             }
             var repo = new ESStdListRepo();
             repo.Connect(st, "", "");
-            var list = repo.GetOne(stdId);
-            if (list == null)
+            var stdList = repo.GetOne(stdId);
+            if (stdList == null)
             {
                 EchoError(repo);
             }
 
             object meta = new
             {
-                NoPage = list.NoPage,
-                Group = list.GrpType == CESEnum_ListGrpType.ESEnum_ListGrpType_Fld,
-                Tree = list.GrpType == CESEnum_ListGrpType.ESEnum_ListGrpType_StdList,
-                Multi = list.RepeatSel,
-                QryType = list.QryType,
-                ThumbShowInGrid = list.ThumbShowInGrid,
-                ShowThumbWhenMouseEnter = list.MouseEnterShowPic
+                NoPage = stdList.NoPage,
+                Group = stdList.GrpType == CESEnum_ListGrpType.ESEnum_ListGrpType_Fld,
+                Tree = stdList.GrpType == CESEnum_ListGrpType.ESEnum_ListGrpType_StdList,
+                Multi = stdList.RepeatSel,
+                QryType = stdList.QryType,
+                ThumbShowInGrid = stdList.ThumbShowInGrid,
+                ShowThumbWhenMouseEnter = stdList.MouseEnterShowPic
             };
 
             var total = 0;
@@ -853,10 +853,10 @@ namespace EsWeb.Controllers
             // field. For example, field 5 and fldId 12 give "5->12".
             if (string.IsNullOrEmpty(fill))
             {
-                var defField = list.GetStdFlds().Where(f => f.IsReturnText).FirstOrDefault();
+                var defField = stdList.GetStdFlds().Where(f => f.IsReturnText).FirstOrDefault();
                 if (defField == null)
                 {
-                    defField = list.GetStdFlds().FirstOrDefault();
+                    defField = stdList.GetStdFlds().FirstOrDefault();
                 }
                 fill = $"{defField.FldId}->{fldId}";
             }
@@ -869,7 +869,7 @@ namespace EsWeb.Controllers
                 To = int.Parse(m.Result("${t}")),
             });
 
-            var cols = list.GetStdFlds().Select(t => new
+            var cols = stdList.GetStdFlds().Select(t => new
             {
                 Id = t.FldId,
                 Name = string.IsNullOrEmpty(t.DispName) ? t.FldName : t.DispName,
@@ -882,7 +882,7 @@ namespace EsWeb.Controllers
                 Cols = cols
             });
 
-            var rs = repo.Execute(list, ref total, size, page, Util.ToGrpCond(grp, list), Util.ToFilterCond(filter, list),
+            var rs = repo.Execute(stdList, ref total, size, page, Util.ToGrpCond(grp, stdList), Util.ToFilterCond(filter, stdList),
                 Util.ToKeywordFilter(kw), sort, order);
             if (rs == null)
             {
@@ -891,27 +891,27 @@ namespace EsWeb.Controllers
 
             // Hidden fields are named by display name, falling back to field name, to match the
             // DataTable's column names.
-            var hidden = list.GetStdFlds().Where(t => t.Hidden).Select(t => string.IsNullOrEmpty(t.DispName) ? t.FldName : t.DispName).ToList();
+            var hidden = stdList.GetStdFlds().Where(t => t.Hidden).Select(t => string.IsNullOrEmpty(t.DispName) ? t.FldName : t.DispName).ToList();
             var tmpSql = Util.ToDataTable(rs);
 
             // Visible fields of base type 6 or 7 get link columns added. Other lists skip
             // AppendLinks.
-            var waterFallIds = list.GetStdFlds().Where(f => !f.Hidden && (f.BaseType == 6 || f.BaseType == 7)).Select(f => f.FldId).ToList();
+            var waterFallIds = stdList.GetStdFlds().Where(f => !f.Hidden && (f.BaseType == 6 || f.BaseType == 7)).Select(f => f.FldId).ToList();
             if (waterFallIds.Count() > 0)
             {
-                tmpSql = Util.AppendLinks(tmpSql, st, list.GetStdFlds(), waterFallIds, list.ThumbShowInGrid, list.MouseEnterShowPic);
+                tmpSql = Util.AppendLinks(tmpSql, st, stdList.GetStdFlds(), waterFallIds, stdList.ThumbShowInGrid, stdList.MouseEnterShowPic);
             }
-            Util.AppendFmt(tmpSql, st, list);
-            object obj = Util.MakeDataPage(tmpSql, page, size, total, hidden);
-            if (list.HasGrp)
+            Util.AppendFmt(tmpSql, st, stdList);
+            object pageData = Util.MakeDataPage(tmpSql, page, size, total, hidden);
+            if (stdList.HasGrp)
             {
-                var rs2 = repo.ExecuteGrp(list, 0, 1, null, "", "", "");
-                var dt = Util.ToDataTable(rs2);
+                var grpRs = repo.ExecuteGrp(stdList, 0, 1, null, "", "", "");
+                var dt = Util.ToDataTable(grpRs);
                 // The loop runs backwards so that RemoveAt does not shift columns not yet visited.
                 // Group columns are renamed "F<FldId>", and every other column is dropped.
                 for (int i = dt.Columns.Count - 1; i >= 0; i--)
                 {
-                    var it = list.GetStdFlds().Where(t => string.Equals(t.DispName, dt.Columns[i].ColumnName, StringComparison.OrdinalIgnoreCase) && t.IsGrp).FirstOrDefault();
+                    var it = stdList.GetStdFlds().Where(t => string.Equals(t.DispName, dt.Columns[i].ColumnName, StringComparison.OrdinalIgnoreCase) && t.IsGrp).FirstOrDefault();
                     if (it == null)
                     {
                         dt.Columns.RemoveAt(i);
@@ -921,36 +921,36 @@ namespace EsWeb.Controllers
                         dt.Columns[i].ColumnName = "F" + it.FldId;
                     }
                 }
-                obj = Util.Mixin(obj, new
+                pageData = Util.Mixin(pageData, new
                 {
                     Tree = Util.MakeTree(dt)
                 });
             }
-            else if (list.GrpType == CESEnum_ListGrpType.ESEnum_ListGrpType_StdList)
+            else if (stdList.GrpType == CESEnum_ListGrpType.ESEnum_ListGrpType_StdList)
             {
                 // The tree comes from the first field that has a TreeId, and its local data is
                 // rebuilt before the tree is read.
-                var tf = list.GetStdFlds().Where(f => f.TreeId != 0).FirstOrDefault();
-                var grpSpers = new ESStdTreeRepo();
-                grpSpers.Connect(st, "", "");
-                var o2 = grpSpers.GetOne(tf.TreeId);
-                if (!grpSpers.CreateLocalData(thisConn.localDBKey, o2, ref total, "", "", thisConn.localDba))
+                var treeFld = stdList.GetStdFlds().Where(f => f.TreeId != 0).FirstOrDefault();
+                var treeRepo = new ESStdTreeRepo();
+                treeRepo.Connect(st, "", "");
+                var stdTree = treeRepo.GetOne(treeFld.TreeId);
+                if (!treeRepo.CreateLocalData(thisConn.localDBKey, stdTree, ref total, "", "", thisConn.localDba))
                 {
-                    EchoError(grpSpers);
+                    EchoError(treeRepo);
                 }
 
-                obj = Util.Mixin(obj, new
+                pageData = Util.Mixin(pageData, new
                 {
-                    Tree = CreateTreeFromLocal(o2.Id),
-                    RtfId = tf.FldId,
-                    LeafOnly = o2.LeafOnly,
-                    NoOtherVal = o2.Style == CESEnum_TreeStyle.ESEnum_TreeStyle_SingleTbl || tf.TreeFldId == 0
+                    Tree = CreateTreeFromLocal(stdTree.Id),
+                    RtfId = treeFld.FldId,
+                    LeafOnly = stdTree.LeafOnly,
+                    NoOtherVal = stdTree.Style == CESEnum_TreeStyle.ESEnum_TreeStyle_SingleTbl || treeFld.TreeFldId == 0
                 });
             }
 
-            return Api(Util.Mixin(obj, new
+            return Api(Util.Mixin(pageData, new
             {
-                StdName = list.Name,
+                StdName = stdList.Name,
                 Meta = meta
             }));
         }
@@ -962,20 +962,20 @@ namespace EsWeb.Controllers
         /// </summary>
         private List<string> GetSpecPara(string spec)
         {
-            var lst = new List<string>();
+            var paraIds = new List<string>();
             var doc = new XmlDocument();
             doc.LoadXml(spec);
             var nodes = doc.SelectNodes(@"//params/param[@paramsymbol=7]");
             foreach (XmlNode node in nodes)
             {
-                lst.Add(Regex.Match(Util.GetAttribute(node, "paramname"), @"\d+").Value);
+                paraIds.Add(Regex.Match(Util.GetAttribute(node, "paramname"), @"\d+").Value);
             }
-            var nodes2 = doc.SelectNodes(@"//rtts/t/f");
-            foreach (XmlNode node in nodes2)
+            var fldNodes = doc.SelectNodes(@"//rtts/t/f");
+            foreach (XmlNode node in fldNodes)
             {
-                lst.Add(Util.GetAttribute(node, "id"));
+                paraIds.Add(Util.GetAttribute(node, "id"));
             }
-            return lst;
+            return paraIds;
         }
         /// <summary>
         /// Turns a cached filter key back into the condition list SetStdListFilter stored. rdf and
@@ -1001,13 +1001,13 @@ namespace EsWeb.Controllers
                     foreach (XmlElement it in xd.SelectNodes("//cond"))
                     {
                         x = it;
-                        Dictionary<string, object> t = new Dictionary<string, object>();
-                        t.Add("tid", int.Parse(x.GetAttribute("rttId")));
-                        t.Add("fid", int.Parse(x.GetAttribute("rtfId")));
-                        t.Add("op", x.GetAttribute("op1"));
-                        t.Add("val", x.GetAttribute("v1"));
-                        t.Add("val2", x.GetAttribute("v2"));
-                        conds.Add(t);
+                        Dictionary<string, object> cond = new Dictionary<string, object>();
+                        cond.Add("tid", int.Parse(x.GetAttribute("rttId")));
+                        cond.Add("fid", int.Parse(x.GetAttribute("rtfId")));
+                        cond.Add("op", x.GetAttribute("op1"));
+                        cond.Add("val", x.GetAttribute("v1"));
+                        cond.Add("val2", x.GetAttribute("v2"));
+                        conds.Add(cond);
                     }
                 }
             }
@@ -1021,8 +1021,8 @@ namespace EsWeb.Controllers
         {
             var repo = new cESM();
             repo.Connect(st, "", "");
-            var tmp = false;
-            if (!repo.MarkOpen(rcId, wiId, @readonly, ref tmp))
+            var stateChecked = false;
+            if (!repo.MarkOpen(rcId, wiId, @readonly, ref stateChecked))
             {
                 EchoError(repo);
             }
@@ -1033,12 +1033,12 @@ namespace EsWeb.Controllers
         {
             var repo = new ESStdListRepo();
             repo.Connect(st, "", "");
-            var list = repo.GetOne(stdId);
-            if (list == null)
+            var stdList = repo.GetOne(stdId);
+            if (stdList == null)
             {
                 EchoError(repo);
             }
-            var flds = list.GetStdFlds();
+            var flds = stdList.GetStdFlds();
             var doc = new XmlDocument();
             var x = doc.CreateElement("filter");
             x.SetAttribute("op", op == 1 ? "and" : "or");
@@ -1046,8 +1046,8 @@ namespace EsWeb.Controllers
             {
                 var rtf = flds.Where(t => t.FldId == int.Parse(it["fid"])).FirstOrDefault();
                 var e = doc.CreateElement("cond");
-                e.SetAttribute("rttId", list.Ds.DtId.ToString());
-                e.SetAttribute("rtTName", list.Ds.DtName);
+                e.SetAttribute("rttId", stdList.Ds.DtId.ToString());
+                e.SetAttribute("rtTName", stdList.Ds.DtName);
                 e.SetAttribute("rtfId", it["fid"]);
                 e.SetAttribute("rtfName", rtf.FldName);
                 e.SetAttribute("op", Util.GetOp(it["op"]).ToString());
@@ -1080,21 +1080,21 @@ namespace EsWeb.Controllers
         {
             var repo = new ESStdTreeRepo();
             repo.Connect(st, "", "");
-            var spers = repo.GetOne(stdId);
-            if (spers == null)
+            var stdTree = repo.GetOne(stdId);
+            if (stdTree == null)
             {
                 EchoError(repo);
             }
             // The tree's local table is rebuilt on every call before CreateTreeFromLocal reads it.
             int ncount = 0;
-            if (!repo.CreateLocalData(thisConn.localDBKey, spers, ref ncount, "", "", thisConn.localDba))
+            if (!repo.CreateLocalData(thisConn.localDBKey, stdTree, ref ncount, "", "", thisConn.localDba))
             {
                 EchoError(repo);
             }
             return Api(new
             {
-                Title = spers.Name,
-                Data = CreateTreeFromLocal(spers.Id),
+                Title = stdTree.Name,
+                Data = CreateTreeFromLocal(stdTree.Id),
                 Meta = new
                 {
                     NoPage = false,
@@ -1102,9 +1102,9 @@ namespace EsWeb.Controllers
                     Tree = false,
                     Multi = false,
                     RtfId = 0,
-                    Style = spers.Style,
-                    LeafOnly = spers.LeafOnly,
-                    SplitChar = spers.SplitChar
+                    Style = stdTree.Style,
+                    LeafOnly = stdTree.LeafOnly,
+                    SplitChar = stdTree.SplitChar
                 }
             });
         }
