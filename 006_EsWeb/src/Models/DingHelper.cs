@@ -51,11 +51,11 @@ namespace EsWeb.Models
                 // they were.
                 if (string.IsNullOrEmpty(result)) return false;
 
-                JObject obj = JObject.Parse(result);
+                JObject reply = JObject.Parse(result);
 
                 // If the reply has no access_token, the indexer yields null and ToString throws.
                 // The catch below then turns that into false.
-                m_sAccessToken = obj["access_token"].ToString();
+                m_sAccessToken = reply["access_token"].ToString();
                 // The lifetime is always m_expires_in (7200 s), not a value read from the reply. A
                 // token fetched at 10:00 is reused until 12:00.
                 m_dAccessTokenExpire = DateTime.Now.AddSeconds(m_expires_in);
@@ -78,17 +78,17 @@ namespace EsWeb.Models
             errcode = 0;
             errmsg = "";
 
-            JObject o = JObject.Parse(result);
+            JObject reply = JObject.Parse(result);
 
-            if (o["errcode"] == null)
+            if (reply["errcode"] == null)
             {
                 errcode = -1;
                 errmsg = result;
                 return;
             }
 
-            var err = o["errcode"].ToString();
-            var msg = o["errmsg"].ToString();
+            var err = reply["errcode"].ToString();
+            var msg = reply["errmsg"].ToString();
             // Compared as text, so only the exact string "0" counts as success.
             if (err != "0")
             {
@@ -172,9 +172,9 @@ namespace EsWeb.Models
                 if (string.IsNullOrEmpty(result))
                     return "";
 
-                JObject obj = JObject.Parse(result);
+                JObject reply = JObject.Parse(result);
 
-                return obj["userid"].ToString();
+                return reply["userid"].ToString();
             }
             catch (Exception ex)
             {
@@ -255,14 +255,14 @@ namespace EsWeb.Models
                 string errmsg = "";
 
                 // Parsed before the errcode check, so a non-JSON reply throws here and ends as -1.
-                JObject o = JObject.Parse(result);
+                JObject reply = JObject.Parse(result);
 
                 _ParseReturnJson(result, out errcode, out errmsg);
 
                 if (errcode == 0)
                 {
                     // An id outside the int range makes int.Parse throw, which also ends as -1.
-                    return int.Parse(o["id"].ToString());
+                    return int.Parse(reply["id"].ToString());
                 }
                 SetErr(errmsg, errcode, CESEnum_ErrType.DBFILE);
                 errmsg = m_err.ToString();
@@ -394,13 +394,13 @@ namespace EsWeb.Models
 
                 int errcode = 0;
                 string errmsg = "";
-                JObject obj = JObject.Parse(result);
+                JObject reply = JObject.Parse(result);
 
                 _ParseReturnJson(result, out errcode, out errmsg);
 
                 if (errcode == 0)
                 {
-                    return obj["department"].ToString();
+                    return reply["department"].ToString();
                 }
                 SetErr(errmsg, errcode, CESEnum_ErrType.DBFILE);
                 errmsg = m_err.ToString();
@@ -628,13 +628,13 @@ namespace EsWeb.Models
 
                 int errcode = 0;
                 string errmsg = "";
-                JObject obj = JObject.Parse(result);
+                JObject reply = JObject.Parse(result);
 
                 _ParseReturnJson(result, out errcode, out errmsg);
 
                 if (errcode == 0)
                 {
-                    return obj["userlist"].ToString();
+                    return reply["userlist"].ToString();
                 }
                 SetErr(errmsg, errcode, CESEnum_ErrType.DBFILE);
                 errmsg = m_err.ToString();
@@ -670,8 +670,8 @@ namespace EsWeb.Models
 
             // Keys appear in alphabetical order: jsapi_ticket, noncestr, timestamp, url.
             // Reordering them changes the hash.
-            string str = "jsapi_ticket=" + m_sJsapiTicket + "&noncestr=" + noncestr + "&timestamp=" + timestamp + "&url=" + url;
-            string signature = _SHA1(str);
+            string signSource = "jsapi_ticket=" + m_sJsapiTicket + "&noncestr=" + noncestr + "&timestamp=" + timestamp + "&url=" + url;
+            string signature = _SHA1(signSource);
 
             if(signature=="")
             {
@@ -700,8 +700,8 @@ namespace EsWeb.Models
         /// </summary>
         protected static string _GetTimestamp()
         {
-            TimeSpan ts = DateTime.Now - new DateTime(1970, 1, 1, 0, 0, 0, 0, System.DateTimeKind.Local);
-            return ((int)ts.TotalSeconds).ToString();
+            TimeSpan sinceEpoch = DateTime.Now - new DateTime(1970, 1, 1, 0, 0, 0, 0, System.DateTimeKind.Local);
+            return ((int)sinceEpoch.TotalSeconds).ToString();
         }
 
         /// <summary>
@@ -711,8 +711,8 @@ namespace EsWeb.Models
         protected string _SHA1(string source)
         {
             SHA1CryptoServiceProvider sha1Provider = new SHA1CryptoServiceProvider();
-            byte[] _byte = new ASCIIEncoding().GetBytes(source);
-            return BitConverter.ToString(sha1Provider.ComputeHash(_byte)).Replace("-", "").ToLower();
+            byte[] bytes = new ASCIIEncoding().GetBytes(source);
+            return BitConverter.ToString(sha1Provider.ComputeHash(bytes)).Replace("-", "").ToLower();
         }
 
         /// <summary>
@@ -732,9 +732,9 @@ namespace EsWeb.Models
             string url = string.Format("https://oapi.dingtalk.com/get_jsapi_ticket?access_token={0}",
                     m_sAccessToken);
 
-            JObject obj = JObject.Parse(WebUtility.GetData(ref m_err, url));
-            int errcode = (int)obj["errcode"];
-            string errmsg = obj["errmsg"].ToString();
+            JObject reply = JObject.Parse(WebUtility.GetData(ref m_err, url));
+            int errcode = (int)reply["errcode"];
+            string errmsg = reply["errmsg"].ToString();
 
             if (errcode != 0)
             {
@@ -742,9 +742,9 @@ namespace EsWeb.Models
                 return false;
             }
 
-            m_sJsapiTicket = obj["ticket"].ToString();
+            m_sJsapiTicket = reply["ticket"].ToString();
 
-            int expiresIn = (int)obj["expires_in"];
+            int expiresIn = (int)reply["expires_in"];
             m_dJsapiTicketExpire = DateTime.Now.AddSeconds(expiresIn);
 
             StateManager.log.log("_GetJsapiTicket(): expire_in=" + m_dJsapiTicketExpire.ToString());
