@@ -39,22 +39,22 @@ namespace EsWeb.Controllers
             }
             for(var i = 0; i < postList.Count; i++)
             {
-                var obj = menus.FirstOrDefault(o => o.MenuId == postList[i].MenuId);
-                if (obj != null)
+                var menu = menus.FirstOrDefault(o => o.MenuId == postList[i].MenuId);
+                if (menu != null)
                 {
-                    obj.Icon = postList[i].Icon;
-                    obj.MenuName = postList[i].MenuName;
-                    obj.ResId = postList[i].ResId;
-                    obj.MenuType = postList[i].MenuType;
-                    obj.Url = postList[i].Url;
-                    obj.Valid = postList[i].Valid;
+                    menu.Icon = postList[i].Icon;
+                    menu.MenuName = postList[i].MenuName;
+                    menu.ResId = postList[i].ResId;
+                    menu.MenuType = postList[i].MenuType;
+                    menu.Url = postList[i].Url;
+                    menu.Valid = postList[i].Valid;
                 }
                 else
                 {
-                    obj = postList[i];
+                    menu = postList[i];
                 }
-                obj.OrdNum = i + 1;
-                if (!rep.Save(obj))
+                menu.OrdNum = i + 1;
+                if (!rep.Save(menu))
                 {
                     this.EchoError(rep);
                 }
@@ -81,24 +81,24 @@ namespace EsWeb.Controllers
             var postData = ConvertHelper.ToJsonObj<MbMenu>(Request["menuStr"]);
             var rep = new MbMenuRepo();
             rep.Connect(st);
-            MbMenu obj = postData;
+            MbMenu menu = postData;
             if (postData.MenuId > 0)
             {
-                obj = rep.GetOne(postData.MenuId);
-                if (obj == null)
+                menu = rep.GetOne(postData.MenuId);
+                if (menu == null)
                 {
                     this.EchoError(rep);
                 }
-                obj.Icon = postData.Icon;
-                obj.BuiltIn = postData.BuiltIn;
-                obj.MenuName = postData.MenuName;
-                obj.ResId = postData.ResId;
-                obj.MenuType = postData.MenuType;
-                obj.Url = postData.Url;
-                obj.Valid = postData.Valid;
-                obj.Visitor = postData.Visitor;
+                menu.Icon = postData.Icon;
+                menu.BuiltIn = postData.BuiltIn;
+                menu.MenuName = postData.MenuName;
+                menu.ResId = postData.ResId;
+                menu.MenuType = postData.MenuType;
+                menu.Url = postData.Url;
+                menu.Valid = postData.Valid;
+                menu.Visitor = postData.Visitor;
             }
-            if(!rep.Save(obj))
+            if(!rep.Save(menu))
             {
                 this.EchoError(rep);
             }
@@ -287,23 +287,23 @@ namespace EsWeb.Controllers
                         blks.Add(grp);
                         break;
                     case MbRangeType.Kpi:
-                        var rmgKpi = kpiRep.GetOne(rg.MRId);
-                        var kpiRep2 = new MbKpiRepository(st);
-                        var rmgKpi2 = kpiRep2.GetOne(rmgKpi.KPId);
-                        var iconProp2 = string.IsNullOrWhiteSpace(rmgKpi2.IconProp) ? null : ConvertHelper.ToJsonObj<IconProp>(rmgKpi2.IconProp);
+                        var rangeKpi = kpiRep.GetOne(rg.MRId);
+                        var kpiDefRep = new MbKpiRepository(st);
+                        var kpiDef = kpiDefRep.GetOne(rangeKpi.KPId);
+                        var kpiIconProp = string.IsNullOrWhiteSpace(kpiDef.IconProp) ? null : ConvertHelper.ToJsonObj<IconProp>(kpiDef.IconProp);
                         blks.Add(new PostMbMenuRangeMode
                         {
-                            id = rmgKpi.MRId.ToString(),
+                            id = rangeKpi.MRId.ToString(),
                             typ = "kpi",
                             prop = new {
-                                chartType = rmgKpi2.ChartType,
-                                icon = iconProp2 == null ? "" : iconProp2.icon,
-                                iconProp = iconProp2 == null ? null : iconProp2.iconProp,
-                                KPId = rmgKpi2.KPId,
-                                linkId = rmgKpi2.KPId,
-                                name = rmgKpi2.Title,
-                                rtId = rmgKpi2.RtId,
-                                rtName = rmgKpi2.RtName
+                                chartType = kpiDef.ChartType,
+                                icon = kpiIconProp == null ? "" : kpiIconProp.icon,
+                                iconProp = kpiIconProp == null ? null : kpiIconProp.iconProp,
+                                KPId = kpiDef.KPId,
+                                linkId = kpiDef.KPId,
+                                name = kpiDef.Title,
+                                rtId = kpiDef.RtId,
+                                rtName = kpiDef.RtName
                             }
                         });
                         break;
@@ -321,14 +321,14 @@ namespace EsWeb.Controllers
                         };
                         foreach(var todo in todoList.Values.Where(x => x.TaskId != 0))
                         {
-                            var iconProp3 = string.IsNullOrWhiteSpace(todo.IconProp) ? null : ConvertHelper.ToJsonObj<IconProp>(todo.IconProp);
+                            var todoIconProp = string.IsNullOrWhiteSpace(todo.IconProp) ? null : ConvertHelper.ToJsonObj<IconProp>(todo.IconProp);
                             todoGrp.sub.Add(new
                             {
                                 name = todo.RtName,
                                 rtId = todo.RtId,
                                 id = todo.RtId,
-                                icon = iconProp3 == null ? "" : iconProp3.icon,
-                                iconProp = iconProp3 == null ? null : iconProp3.iconProp,
+                                icon = todoIconProp == null ? "" : todoIconProp.icon,
+                                iconProp = todoIconProp == null ? null : todoIconProp.iconProp,
                                 url = "",
                                 n = todo.Num,
                                 taskId = todo.TaskId,
@@ -407,10 +407,10 @@ namespace EsWeb.Controllers
                                     {
                                         var bytes = new byte[10240];
                                         var iStream = zip.GetInputStream(zf);
-                                        int m;
-                                        while ((m = iStream.Read(bytes, 0, bytes.Length)) > 0)
+                                        int readCount;
+                                        while ((readCount = iStream.Read(bytes, 0, bytes.Length)) > 0)
                                         {
-                                            fs.Write(bytes, 0, m);
+                                            fs.Write(bytes, 0, readCount);
                                         }
                                         iStream.Close();
                                         fs.Close();
@@ -489,31 +489,31 @@ namespace EsWeb.Controllers
                         foreach(var item in blk.sub)
                         {
                             var fItem = ConvertHelper.ToJsonObj<PostMbMenuRangeFunc>(item.ToString());
-                            var fItem2 = new MbMenuRangeFuncItem();
-                            fItem2.OrdNum = fncOrdNum;
-                            fItem2.RtId = fItem.rtId;
-                            fItem2.MRId = fnc.MRId;
-                            fItem2.Name = fItem.name;
-                            fItem2.RtId = fItem.rtId;
-                            fItem2.Style = fItem.style;
-                            fItem2.Act = fItem.act;
-                            fItem2.Link = fItem.link;
+                            var rangeFuncItem = new MbMenuRangeFuncItem();
+                            rangeFuncItem.OrdNum = fncOrdNum;
+                            rangeFuncItem.RtId = fItem.rtId;
+                            rangeFuncItem.MRId = fnc.MRId;
+                            rangeFuncItem.Name = fItem.name;
+                            rangeFuncItem.RtId = fItem.rtId;
+                            rangeFuncItem.Style = fItem.style;
+                            rangeFuncItem.Act = fItem.act;
+                            rangeFuncItem.Link = fItem.link;
                             if (!string.IsNullOrEmpty(fItem.icon) && fItem.icon.Contains("chart/"))
                             {
                                 fItem.iconUrl = fItem.icon;
                             }
                             if (!string.IsNullOrEmpty(fItem.iconUrl) && fItem.iconUrl.Contains("chart/"))
                             {
-                                fItem2.Icon = fItem.iconUrl.Substring(fItem.iconUrl.LastIndexOf("chart/"));
-                                fItem2.Icon = (Util.MapPath(Redirect_Host + fItem2.Icon));
-                                fItem2.IconProp = "";
+                                rangeFuncItem.Icon = fItem.iconUrl.Substring(fItem.iconUrl.LastIndexOf("chart/"));
+                                rangeFuncItem.Icon = (Util.MapPath(Redirect_Host + rangeFuncItem.Icon));
+                                rangeFuncItem.IconProp = "";
                             }
                             else
                             {
-                                fItem2.Icon = "";
-                                fItem2.IconProp = JsonConvert.SerializeObject(new { icon = fItem.icon, iconProp = fItem.iconProp});
+                                rangeFuncItem.Icon = "";
+                                rangeFuncItem.IconProp = JsonConvert.SerializeObject(new { icon = fItem.icon, iconProp = fItem.iconProp});
                             }
-                            fncRep.Save(fItem2);
+                            fncRep.Save(rangeFuncItem);
                             fncOrdNum++;
                         }
                         break;
@@ -547,17 +547,17 @@ namespace EsWeb.Controllers
                         kpiRep.Save(kpi);
                         break;
                     case "recent":
-                        var orec = new MbMenuRange();
-                        orec.MRId = id;
-                        if (orec.MRId > 0)
+                        var recentRange = new MbMenuRange();
+                        recentRange.MRId = id;
+                        if (recentRange.MRId > 0)
                         {
-                            orec = rep.GetOne(orec.MRId);
+                            recentRange = rep.GetOne(recentRange.MRId);
                         }
-                        orec.Title = blk.name;
-                        orec.RangeType = MbRangeType.Recent;
-                        orec.MenuId = menuId;
-                        orec.OrdNum = ordNum;
-                        rep.Save(orec);
+                        recentRange.Title = blk.name;
+                        recentRange.RangeType = MbRangeType.Recent;
+                        recentRange.MenuId = menuId;
+                        recentRange.OrdNum = ordNum;
+                        rep.Save(recentRange);
                         break;
                     case "list":
                         var listRep = new MbMenuRangeListRepo();
@@ -567,20 +567,20 @@ namespace EsWeb.Controllers
                         {
                             flist = ConvertHelper.ToJsonObj<PostMbMenuRangeList>(blk.prop.ToString());
                         }
-                        var list = new MbMenuRangeList();
-                        list.MRId = id;
-                        if (list.MRId > 0)
+                        var rangeList = new MbMenuRangeList();
+                        rangeList.MRId = id;
+                        if (rangeList.MRId > 0)
                         {
-                            list = listRep.GetOne(list.MRId);
+                            rangeList = listRep.GetOne(rangeList.MRId);
                         }
-                        var qf = string.IsNullOrWhiteSpace(flist.objId) ? new MbFuncInfo() : fRep.GetFuncInfoByLinkId(flist.objId);
-                        list.FuncId = qf.FuncId;
-                        list.Title = blk.name;
-                        list.RangeType = MbRangeType.List;
-                        list.MenuId = menuId;
-                        list.OrdNum = ordNum;
-                        list.RecNum = flist.maxN;
-                        listRep.Save(list);
+                        var funcInfo = string.IsNullOrWhiteSpace(flist.objId) ? new MbFuncInfo() : fRep.GetFuncInfoByLinkId(flist.objId);
+                        rangeList.FuncId = funcInfo.FuncId;
+                        rangeList.Title = blk.name;
+                        rangeList.RangeType = MbRangeType.List;
+                        rangeList.MenuId = menuId;
+                        rangeList.OrdNum = ordNum;
+                        rangeList.RecNum = flist.maxN;
+                        listRep.Save(rangeList);
                         break;
                     case "pics":
                         var picRep = new MbMenuRangePicRepo();
@@ -588,24 +588,24 @@ namespace EsWeb.Controllers
                         var ipic = ConvertHelper.ToJsonObj<MbMenuRangePic>(blk.prop.ToString());
                         if(!string.IsNullOrEmpty(ipic.BgImage))
                         {
-                            var z = "t{0}.zip";
-                            var zipfile = string.Format(z, DateTime.Now.Ticks);
-                            var zipfile2 = st.loginInfo.workDir + Path.DirectorySeparatorChar + zipfile;
-                            var zip = ICSharpCode.SharpZipLib.Zip.ZipFile.Create(zipfile2);
+                            var zipNameFmt = "t{0}.zip";
+                            var zipfile = string.Format(zipNameFmt, DateTime.Now.Ticks);
+                            var zipPath = st.loginInfo.workDir + Path.DirectorySeparatorChar + zipfile;
+                            var zip = ICSharpCode.SharpZipLib.Zip.ZipFile.Create(zipPath);
                             zip.BeginUpdate();
                             var ipicArr = ipic.BgImage.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
                             for(var i = 0; i < ipicArr.Length; i++)
                             {
-                                var f = ipicArr[i];
-                                var p = Util.MapPath(Redirect_Host + f);
-                                if(IsUnderMappedRoot(p) && System.IO.File.Exists(p))
+                                var picFile = ipicArr[i];
+                                var picPath = Util.MapPath(Redirect_Host + picFile);
+                                if(IsUnderMappedRoot(picPath) && System.IO.File.Exists(picPath))
                                 {
-                                    zip.Add(new EsWeb.Utility.MSDataSource(new System.IO.FileStream(p, System.IO.FileMode.Open)), Path.GetFileName(f), ICSharpCode.SharpZipLib.Zip.CompressionMethod.Stored);
+                                    zip.Add(new EsWeb.Utility.MSDataSource(new System.IO.FileStream(picPath, System.IO.FileMode.Open)), Path.GetFileName(picFile), ICSharpCode.SharpZipLib.Zip.CompressionMethod.Stored);
                                 }
                             }
                             zip.CommitUpdate();
                             zip.Close();
-                            ipic.BgImage = Util.MakeRelative(zipfile2);
+                            ipic.BgImage = Util.MakeRelative(zipPath);
                         }
                         var pic = new MbMenuRangePic();
                         pic.MRId = id;
