@@ -58,15 +58,15 @@ namespace EsWeb.Controllers
 
                 if (string.IsNullOrEmpty(db))
                 {
-                    var st1 = GetConnBeforeLogin("", 0, db);
+                    var connState = GetConnBeforeLogin("", 0, db);
                     try
                     {
-                        st1.loginInfo.workDir = Util.MapPath("~/chart/");
-                        var dbs = DBHelper.GetGlobalUserDb(st1, uid);
+                        connState.loginInfo.workDir = Util.MapPath("~/chart/");
+                        var dbs = DBHelper.GetGlobalUserDb(connState, uid);
                         object usernames = null;
                         if (dbs.Count > 1)
                         {
-                            usernames = EsWeb.Utility.CacheHelper.GetApps(st1).Where(t => dbs.Contains(t.Db)).Select(t => new
+                            usernames = EsWeb.Utility.CacheHelper.GetApps(connState).Where(t => dbs.Contains(t.Db)).Select(t => new
                             {
                                 db = t.Db,
                                 appName = t.AppName,
@@ -87,7 +87,7 @@ namespace EsWeb.Controllers
                     }
                     finally
                     {
-                        CloseConnBeforeLogin(st1);
+                        CloseConnBeforeLogin(connState);
                     }
                 }
 
@@ -122,9 +122,9 @@ namespace EsWeb.Controllers
             }
 
             var arr = sesId_Db.Split('_');
-            var st1 = GetConnBeforeLogin("", 0, arr[1]);
+            var connState = GetConnBeforeLogin("", 0, arr[1]);
             cESM m = new cESM();
-            m.Connect(st1);
+            m.Connect(connState);
             m.TerminateSession(arr[0], Util.GetString(mRm, "R84684"));
             return Api();
         }
@@ -445,10 +445,10 @@ namespace EsWeb.Controllers
             {
                 return Api();
             }
-            var st1 = GetConnBeforeLogin("", 0, "ESSystem");
+            var connState = GetConnBeforeLogin("", 0, "ESSystem");
             try
             {
-                var m = GetESApp(st1, app);
+                var m = GetESApp(connState, app);
                 if (m == null)
                 {
                     return Api();
@@ -456,7 +456,7 @@ namespace EsWeb.Controllers
 
                 var ip = Request.UserHostName;
                 var repo = new ESTokenRepo();
-                repo.Connect(st1, m.Db);
+                repo.Connect(connState, m.Db);
                 var ret = repo.Create(ip);
                 return Api(new
                 {
@@ -465,7 +465,7 @@ namespace EsWeb.Controllers
             }
             finally
             {
-                CloseConnBeforeLogin(st1);
+                CloseConnBeforeLogin(connState);
             }
             
         }
@@ -477,16 +477,16 @@ namespace EsWeb.Controllers
             {
                 return Api();
             }
-            var st1 = GetConnBeforeLogin("", 0, "ESSystem");
+            var connState = GetConnBeforeLogin("", 0, "ESSystem");
             try
             {
-                var m = GetESApp(st1, app);
+                var m = GetESApp(connState, app);
                 if (m == null)
                 {
                     return Api();
                 }
                 var repo = new ESTokenRepo();
-                repo.Connect(st1, m.Db);
+                repo.Connect(connState, m.Db);
                 var ret = repo.GetOne(token);
                 return Api(new
                 {
@@ -497,7 +497,7 @@ namespace EsWeb.Controllers
             }
             finally
             {
-                CloseConnBeforeLogin(st1);
+                CloseConnBeforeLogin(connState);
             }
 
         }   
@@ -506,25 +506,25 @@ namespace EsWeb.Controllers
         {
             ESApplicationRepo repo = new ESApplicationRepo();
             repo.Connect(st);
-            var a1 = repo.GetOne(app);
+            var esApp = repo.GetOne(app);
             if (repo.ErrNumber != 0)
             {
                 EchoError(repo);
             }
-            if (a1 == null || a1.AppId == 0)
+            if (esApp == null || esApp.AppId == 0)
             {
-                a1 = repo.GetOne(CESEnum_KeyName.appalias, app);
+                esApp = repo.GetOne(CESEnum_KeyName.appalias, app);
                 if (repo.ErrNumber != 0)
                 {
                     EchoError(repo);
                 }
             }
-            if (a1 == null || a1.AppId == 0)
+            if (esApp == null || esApp.AppId == 0)
             {
                 return null; ;
             }
 
-            return a1;
+            return esApp;
         }
 
 
@@ -678,23 +678,23 @@ namespace EsWeb.Controllers
                 return Api();
             }
             string userName = "";
-            var st1 = GetConnBeforeLogin("", 0, "ESSystem");
+            var connState = GetConnBeforeLogin("", 0, "ESSystem");
             try
             {
-                var m = GetESApp(st1, app);
+                var m = GetESApp(connState, app);
                 if (m == null)
                 {
                     return Api();
                 }
 
-                var phone1 = string.IsNullOrEmpty(countryCode) ? phone : (countryCode.Trim() + phone);
+                var fullPhone = string.IsNullOrEmpty(countryCode) ? phone : (countryCode.Trim() + phone);
 
                 var userRepo = new ESUserRepo(); 
-                userRepo.Connect(st1, m.Db);
-                var user = userRepo.GetOne(phone1, CESEnum_UserFilterType.emailOrPhone);
+                userRepo.Connect(connState, m.Db);
+                var user = userRepo.GetOne(fullPhone, CESEnum_UserFilterType.emailOrPhone);
                 if (user == null || user.Id == 0)
                 {
-                    if (phone1 != phone)
+                    if (fullPhone != phone)
                     {
                         user = userRepo.GetOne(phone, CESEnum_UserFilterType.emailOrPhone);
                     }
@@ -707,7 +707,7 @@ namespace EsWeb.Controllers
 
                 if(user.LinkId > 0)
                 {
-                    userRepo.Connect(st1, "ESSystem");
+                    userRepo.Connect(connState, "ESSystem");
                     user = userRepo.GetOne(user.Login, CESEnum_UserFilterType.login);
                 }
 
@@ -731,7 +731,7 @@ namespace EsWeb.Controllers
             }
             finally
             {
-                CloseConnBeforeLogin(st1);
+                CloseConnBeforeLogin(connState);
             }
         }
 
@@ -745,16 +745,16 @@ namespace EsWeb.Controllers
                 return Api();
             }
 
-            var st1 = GetConnBeforeLogin("", 0, "ESSystem");
+            var connState = GetConnBeforeLogin("", 0, "ESSystem");
             try
             {
-                var m = GetESApp(st1, app);
+                var m = GetESApp(connState, app);
                 if (m == null)
                 {
                     return Api();
                 }
                 ESHomeRepo homeRepo = new ESHomeRepo();
-                homeRepo.Connect(st1, m.Db);
+                homeRepo.Connect(connState, m.Db);
                 var h = homeRepo.GetOne(false,false);
                 if (h == null)
                 {
@@ -766,7 +766,7 @@ namespace EsWeb.Controllers
                 }
 
                 var repo = new ESUserRepo();
-                repo.Connect(st1, m.Db);
+                repo.Connect(connState, m.Db);
                 var user = repo.GetOne(un,CESEnum_KeyName.UserSimpleLogin,null,false,false,false);
                 if (user== null || user.Id == 0)
                 {
@@ -783,7 +783,7 @@ namespace EsWeb.Controllers
                 {
                     remoteIp = "127.0.0.1";
                 }
-                if ("admin".Equals(un, StringComparison.CurrentCultureIgnoreCase) && ComputerHelper.IsLocalHost(remoteIp) && ComputerHelper.IsLocalHost(st1.server))
+                if ("admin".Equals(un, StringComparison.CurrentCultureIgnoreCase) && ComputerHelper.IsLocalHost(remoteIp) && ComputerHelper.IsLocalHost(connState.server))
                 {
                     allowKk = true;
                 }
@@ -796,7 +796,7 @@ namespace EsWeb.Controllers
             }
             finally
             {
-                CloseConnBeforeLogin(st1);
+                CloseConnBeforeLogin(connState);
             }
 
         }
@@ -805,11 +805,11 @@ namespace EsWeb.Controllers
         [AllowAnonymous]
         public ApiResult GetDepts(string app)
         {
-            var st1 = GetConnBeforeLogin("", 0, "");
+            var connState = GetConnBeforeLogin("", 0, "");
             try
             {
                 ESHomeRepo homeRepo = new ESHomeRepo();
-                homeRepo.Connect(st1);
+                homeRepo.Connect(connState);
                 if (!homeRepo.GetOne(false, false).RegUserEnabled)
                 {
                     return Api();
@@ -831,7 +831,7 @@ namespace EsWeb.Controllers
                 }
 
                 var repo = new ESDeptRepo();
-                repo.Connect(st1, app);
+                repo.Connect(connState, app);
                 var items = repo.GetList() as List<ESDept>;
                 if (items == null)
                 {
@@ -843,13 +843,13 @@ namespace EsWeb.Controllers
                     var tn = root;
                     foreach (var key in item.Path.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        var item1 = tn.Children.Where(m => m.Id == key).FirstOrDefault();
-                        if (item1 == null)
+                        var child = tn.Children.Where(m => m.Id == key).FirstOrDefault();
+                        if (child == null)
                         {
-                            item1 = new MenuItem() { Id = key };
-                            tn.Children.Add(item1);
+                            child = new MenuItem() { Id = key };
+                            tn.Children.Add(child);
                         }
-                        tn = item1;
+                        tn = child;
                     }
                     tn.Name = item.Name;
                     tn.Data = item.Path;
@@ -859,7 +859,7 @@ namespace EsWeb.Controllers
             }
             finally
             {
-                CloseConnBeforeLogin(st1);
+                CloseConnBeforeLogin(connState);
             }
         }
 
@@ -869,11 +869,11 @@ namespace EsWeb.Controllers
         {
             app = getDbName(app);
 
-            var st1 = GetConnBeforeLogin("", 0, app);
+            var connState = GetConnBeforeLogin("", 0, app);
             try
             {
                 ESHomeRepo homeRepo = new ESHomeRepo();
-                homeRepo.Connect(st1);
+                homeRepo.Connect(connState);
                 if (!homeRepo.GetOne(false, false).RegUserEnabled)
                 {
                     return Api(-1, "");
@@ -881,7 +881,7 @@ namespace EsWeb.Controllers
 
 
                 
-                if (!string.IsNullOrEmpty(app) && string.IsNullOrEmpty(st1.db))
+                if (!string.IsNullOrEmpty(app) && string.IsNullOrEmpty(connState.db))
                 {
                     return Api(new { eslRes = -1 });
                 }
@@ -901,7 +901,7 @@ namespace EsWeb.Controllers
 
 
                 var repo = new ESUserRepo();
-                repo.Connect(st1, string.IsNullOrEmpty(app) ? "ESSystem" : "");
+                repo.Connect(connState, string.IsNullOrEmpty(app) ? "ESSystem" : "");
                 var checkMsg = "";
                 if (!repo.CheckUnique(user, ref checkMsg))
                 {
@@ -910,7 +910,7 @@ namespace EsWeb.Controllers
 
                 if (!string.IsNullOrEmpty(user.DeptName))
                 {
-                    if (!SetRegDept(st1, user, string.IsNullOrEmpty(app) ?"ESSystem":st1.db))
+                    if (!SetRegDept(connState, user, string.IsNullOrEmpty(app) ?"ESSystem":connState.db))
                     {
                         user.UserDesc += "," + user.DeptName;
                     }
@@ -923,18 +923,18 @@ namespace EsWeb.Controllers
                     user.AccState = 2; //locked
 
                     ESApplicationRepo appRepo = new ESApplicationRepo();
-                    appRepo.Connect(st1, "ESSystem");
+                    appRepo.Connect(connState, "ESSystem");
                     foreach (var a in appRepo.GetAll())
                     {
-                        repo.Connect(st1, a.Db);
-                        var checkMsg1 = "";
-                        if (!repo.CheckUnique(user, ref checkMsg1))
+                        repo.Connect(connState, a.Db);
+                        var appCheckMsg = "";
+                        if (!repo.CheckUnique(user, ref appCheckMsg))
                         {
-                            return Api(-1, $"{repo.ErrNumber}:{checkMsg1}  In App: [{a.Db}]");
+                            return Api(-1, $"{repo.ErrNumber}:{appCheckMsg}  In App: [{a.Db}]");
                         }
                     }
 
-                    repo.Connect(st1, "ESSystem");
+                    repo.Connect(connState, "ESSystem");
                     if (!repo.SaveGlobalUser(ref user))
                     {
                         EchoError(repo);
@@ -955,7 +955,7 @@ namespace EsWeb.Controllers
             }
             finally
             {
-                CloseConnBeforeLogin(st1);
+                CloseConnBeforeLogin(connState);
             }
      
             return Api();
@@ -1006,16 +1006,16 @@ namespace EsWeb.Controllers
 
         public ApiResult ChangeApp(string db)
         {
-            var st1 = st;
+            var connState = st;
 
             var visitAble = false;
 
             var urPp = new ESUserRepo();
-            urPp.Connect(st1);
-            var u1 = urPp.GetOne(st1.loginInfo.userId);
-            if (u1.LinkId > 0)
+            urPp.Connect(connState);
+            var curUser = urPp.GetOne(connState.loginInfo.userId);
+            if (curUser.LinkId > 0)
             {
-                var dbs = DBHelper.GetGlobalUserDb(st1, st1.loginInfo.userLogin);
+                var dbs = DBHelper.GetGlobalUserDb(connState, connState.loginInfo.userLogin);
                 if (dbs.Contains(db))
                 {
                     visitAble = true;
@@ -1025,13 +1025,13 @@ namespace EsWeb.Controllers
             if (!visitAble)
             {
                 var repo = new ESHomeRepo();
-                repo.Connect(st1);
+                repo.Connect(connState);
                 if (repo.GetOne(true, false).ConsolidatedAccount)
                 {
                     var userRepo = new ESUserRepo();
-                    userRepo.Connect(st1, db);
-                    var user = userRepo.GetOne(st1.loginInfo.userLogin, CESEnum_KeyName.login, null, false, false, false);
-                    if (u1.VerifyPwd(user))
+                    userRepo.Connect(connState, db);
+                    var user = userRepo.GetOne(connState.loginInfo.userLogin, CESEnum_KeyName.login, null, false, false, false);
+                    if (curUser.VerifyPwd(user))
                     {
                         visitAble = true;
                     }
@@ -1046,9 +1046,9 @@ namespace EsWeb.Controllers
             }
 
 
-            WebSocketConfig.SendMsg2Client(st1.loginInfo.sesId, "{\"eSop\":" + (int)MesopType.msgInMes + "}");
-            WebCore.Logout(st1, thisConn.localDba);
-            return _ESWebLogin(st1.loginInfo.userLogin, "", db, 2, "", false, false, 0, true);
+            WebSocketConfig.SendMsg2Client(connState.loginInfo.sesId, "{\"eSop\":" + (int)MesopType.msgInMes + "}");
+            WebCore.Logout(connState, thisConn.localDba);
+            return _ESWebLogin(connState.loginInfo.userLogin, "", db, 2, "", false, false, 0, true);
 
 
         }
@@ -1078,30 +1078,30 @@ namespace EsWeb.Controllers
                 }
 
 
-                var state2 = st;
-                state2.loginInfo.agentId = 0;
-                state2.loginInfo.agentLogin = "";
-                state2.loginInfo.agentName = "";
-                state2.loginInfo.userId=user.Id;
-                state2.loginInfo.userLogin = user.Login;
-                state2.loginInfo.userName = user.Name;
-                state2.loginInfo.workAsAgent = false;
-                state2.loginInfo.isAdmin = user.IsAdministrator;
-                state2.loginInfo.isDeptAdmin = user.IsDeptAdmin;
-                state2.loginInfo.isProcessAdmin = user.IsProcAdmin;
-                state2.loginInfo.isAuthAdmin = user.IsAuthAdmin;
-                state2.loginInfo.isDesigner = user.IsDesigner;
-                state2.loginInfo.isNoticeAdmin = user.IsNoticeAdmin;
-                state2.loginInfo.isLogAdmin = user.IsLogAdmin;
-                state2.loginInfo.isNfsAdmin = user.IsNfsAdmin;
-                state2.loginInfo.isDeptNfsAdmin = user.IsDeptNfsAdmin;
-                state2.loginInfo.isAIUser = user.IsAIUser;
+                var userState = st;
+                userState.loginInfo.agentId = 0;
+                userState.loginInfo.agentLogin = "";
+                userState.loginInfo.agentName = "";
+                userState.loginInfo.userId=user.Id;
+                userState.loginInfo.userLogin = user.Login;
+                userState.loginInfo.userName = user.Name;
+                userState.loginInfo.workAsAgent = false;
+                userState.loginInfo.isAdmin = user.IsAdministrator;
+                userState.loginInfo.isDeptAdmin = user.IsDeptAdmin;
+                userState.loginInfo.isProcessAdmin = user.IsProcAdmin;
+                userState.loginInfo.isAuthAdmin = user.IsAuthAdmin;
+                userState.loginInfo.isDesigner = user.IsDesigner;
+                userState.loginInfo.isNoticeAdmin = user.IsNoticeAdmin;
+                userState.loginInfo.isLogAdmin = user.IsLogAdmin;
+                userState.loginInfo.isNfsAdmin = user.IsNfsAdmin;
+                userState.loginInfo.isDeptNfsAdmin = user.IsDeptNfsAdmin;
+                userState.loginInfo.isAIUser = user.IsAIUser;
 
 
-                thisConn.m_stateForBradeTix = state2;
+                thisConn.m_stateForBradeTix = userState;
                 SaveConn2Session();
 
-                var fmtMsg = Util.FmtRes(mRm.GetString("R84263"), state2.loginInfo.agentName, state2.loginInfo.userName);
+                var fmtMsg = Util.FmtRes(mRm.GetString("R84263"), userState.loginInfo.agentName, userState.loginInfo.userName);
                 Util.AddLog(st, mRm.GetString("R84261") + " - " + mRm.GetString("R84262"), (fmtMsg));
                
 
@@ -1129,28 +1129,28 @@ namespace EsWeb.Controllers
                     EchoError(sessionRepo);
                 }
 
-                var state2 = st;
-                state2.loginInfo.agentId = st.loginInfo.userId;
-                state2.loginInfo.agentLogin = st.loginInfo.userLogin;
-                state2.loginInfo.agentName = st.loginInfo.userName;
-                state2.loginInfo.userId = user.Id;
-                state2.loginInfo.userLogin = user.Login;
-                state2.loginInfo.userName = user.Name;
-                state2.loginInfo.workAsAgent = true;
-                state2.loginInfo.isAdmin = user.IsAdministrator;
-                state2.loginInfo.isDeptAdmin = user.IsDeptAdmin;
-                state2.loginInfo.isProcessAdmin = user.IsProcAdmin;
-                state2.loginInfo.isAuthAdmin = user.IsAuthAdmin;
-                state2.loginInfo.isDesigner     = user.IsDesigner;
-                state2.loginInfo.isLogAdmin     = user.IsLogAdmin;
-                state2.loginInfo.isNfsAdmin     = user.IsNfsAdmin;
-                state2.loginInfo.isDeptNfsAdmin = user.IsDeptNfsAdmin;
-                state2.loginInfo.isAIUser     = user.IsAIUser;
+                var userState = st;
+                userState.loginInfo.agentId = st.loginInfo.userId;
+                userState.loginInfo.agentLogin = st.loginInfo.userLogin;
+                userState.loginInfo.agentName = st.loginInfo.userName;
+                userState.loginInfo.userId = user.Id;
+                userState.loginInfo.userLogin = user.Login;
+                userState.loginInfo.userName = user.Name;
+                userState.loginInfo.workAsAgent = true;
+                userState.loginInfo.isAdmin = user.IsAdministrator;
+                userState.loginInfo.isDeptAdmin = user.IsDeptAdmin;
+                userState.loginInfo.isProcessAdmin = user.IsProcAdmin;
+                userState.loginInfo.isAuthAdmin = user.IsAuthAdmin;
+                userState.loginInfo.isDesigner     = user.IsDesigner;
+                userState.loginInfo.isLogAdmin     = user.IsLogAdmin;
+                userState.loginInfo.isNfsAdmin     = user.IsNfsAdmin;
+                userState.loginInfo.isDeptNfsAdmin = user.IsDeptNfsAdmin;
+                userState.loginInfo.isAIUser     = user.IsAIUser;
 
-                thisConn.m_stateForBradeTix = state2;
+                thisConn.m_stateForBradeTix = userState;
                 SaveConn2Session();
 
-                var fmtMsg = Util.FmtRes(mRm.GetString("R84263"), state2.loginInfo.agentName, state2.loginInfo.userName);
+                var fmtMsg = Util.FmtRes(mRm.GetString("R84263"), userState.loginInfo.agentName, userState.loginInfo.userName);
                 Util.AddLog(st, mRm.GetString("R84261") + " - " + mRm.GetString("R84262"),  (fmtMsg));
 
             }
@@ -1167,14 +1167,14 @@ namespace EsWeb.Controllers
 
         public ApiResult GetSysSetting()
         {
-            var st1 = GetConnBeforeLogin("", 0, "ESSystem");
+            var connState = GetConnBeforeLogin("", 0, "ESSystem");
             ESSysSettingRepo sysRepo = new ESSysSettingRepo();
             cESSysSetting setting = null;
             int retryCount = 0;
             while (setting == null && retryCount < 4)
             {
-                st1 = GetConnBeforeLogin("", 0, "ESSystem");
-                sysRepo.Connect(st1);
+                connState = GetConnBeforeLogin("", 0, "ESSystem");
+                sysRepo.Connect(connState);
                 setting = sysRepo.GetOption(false);
                 if (setting == null)
                 {
@@ -1426,10 +1426,10 @@ namespace EsWeb.Controllers
             var db = getDbName(tks.Item1);
             var loginDb = getDbName(tks.Item2);
 
-            var st1 = GetConnBeforeLogin("", 0, db);
+            var connState = GetConnBeforeLogin("", 0, db);
 
             var repo = new ESUserRepo();
-            repo.Connect(st1);
+            repo.Connect(connState);
             var user = repo.GetOne(loginDb, CESEnum_UserFilterType.login);
             if (repo.ErrNumber != 0)
             {
@@ -1450,7 +1450,7 @@ namespace EsWeb.Controllers
             bool mustChgPwd = false;
             if (user.LinkId > 0)
             {
-                repo.Connect(st1);//不过滤，要根据link来判断
+                repo.Connect(connState);//不过滤，要根据link来判断
             }
             if (!repo.CheckMustChgPwd(user.Id, ref mustChgPwd))
             {
@@ -1501,11 +1501,11 @@ namespace EsWeb.Controllers
             }
             db = getDbName(db);
 
-            var st1 = GetConnBeforeLogin("", 0, db);
+            var connState = GetConnBeforeLogin("", 0, db);
             try
             {
                 ESUserRepo repo = new ESUserRepo();
-                repo.Connect(st1);
+                repo.Connect(connState);
                 CESEnum_LoginErrResult logRes = 0;
                 if (!repo.VerifyCode(uid, code,ref logRes))
                 {
@@ -1518,7 +1518,7 @@ namespace EsWeb.Controllers
             }
             finally
             {
-                CloseConnBeforeLogin(st1);
+                CloseConnBeforeLogin(connState);
             }
 
             return Api();
@@ -1531,15 +1531,15 @@ namespace EsWeb.Controllers
 
             db = getDbName(db);
 
-            var st1 = GetConnBeforeLogin("", 0, db);
-            if (!ComputerHelper.IsLocalHost(Request.UserHostAddress) || !ComputerHelper.IsLocalHost(st1.server))
+            var connState = GetConnBeforeLogin("", 0, db);
+            if (!ComputerHelper.IsLocalHost(Request.UserHostAddress) || !ComputerHelper.IsLocalHost(connState.server))
             {
                 return Api(-1, Util.GetString(mRm, "R84061"));
             }
             try
             {
                 ESUserRepo repo = new ESUserRepo();
-                repo.Connect(st1);
+                repo.Connect(connState);
                 if (!repo.ResetAdminPwd(dbPwd, pw))
                 {
                     EchoError(repo);
@@ -1547,7 +1547,7 @@ namespace EsWeb.Controllers
             }
             finally
             {
-                CloseConnBeforeLogin(st1);
+                CloseConnBeforeLogin(connState);
             }
 
 
@@ -1578,11 +1578,11 @@ namespace EsWeb.Controllers
             }
             db = getDbName(db);
 
-            var st1 = GetConnBeforeLogin("", 0, db);
+            var connState = GetConnBeforeLogin("", 0, db);
             try
             {
                 ESUserRepo repo = new ESUserRepo();
-                repo.Connect(st1);
+                repo.Connect(connState);
 
                 string vc = "";
                 bool relogin = false;
@@ -1624,7 +1624,7 @@ namespace EsWeb.Controllers
             }
             finally
             {
-                CloseConnBeforeLogin(st1);
+                CloseConnBeforeLogin(connState);
             }
 
             return Api();
@@ -1690,7 +1690,7 @@ namespace EsWeb.Controllers
                 len=t.L
             }).ToList();
 
-            Dictionary<string, string> dic1 = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, string> addProps = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (string key in user.AddProp.List.Keys)
             {
                 var setting = sss.FirstOrDefault(o => o.RealName == key.ToString());
@@ -1707,7 +1707,7 @@ namespace EsWeb.Controllers
                         }
                     }
                     
-                    dic1.Add(key.ToString(),v  );
+                    addProps.Add(key.ToString(),v  );
                 }
 
 
@@ -1724,7 +1724,7 @@ namespace EsWeb.Controllers
                 mobile = user.MobilePhone,
                 props = sss,
                 stdIdAndValList = stdIdAndValList,
-                addProp = dic1,
+                addProp = addProps,
                 name=user.DispName,
                 un=user.Login
             });
@@ -1892,9 +1892,9 @@ namespace EsWeb.Controllers
             {
                 return Api(-1, "forbidden 403",null, 403);
             }
-            var n1 = string.IsNullOrEmpty(name) ? file.FileName : name;
-            n1 = Path.GetFileName(n1);
-            string fn = st.loginInfo.workDir + Path.DirectorySeparatorChar + "t" + DateTime.Now.Ticks + "_" + n1;
+            var fileName = string.IsNullOrEmpty(name) ? file.FileName : name;
+            fileName = Path.GetFileName(fileName);
+            string fn = st.loginInfo.workDir + Path.DirectorySeparatorChar + "t" + DateTime.Now.Ticks + "_" + fileName;
             file.SaveAs(fn);
 
            return Api(new { path=Util.MakeRelative( fn )});
@@ -2028,13 +2028,13 @@ namespace EsWeb.Controllers
                 var tn = root;
                 foreach (var key in j.Path.Split(new[] { "." }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    var item1 = tn.Children.Where(m => m.Id == key).FirstOrDefault();
-                    if (item1 == null)
+                    var child = tn.Children.Where(m => m.Id == key).FirstOrDefault();
+                    if (child == null)
                     {
-                        item1 = new MenuItem() { Id = key };
-                        tn.Children.Add(item1);
+                        child = new MenuItem() { Id = key };
+                        tn.Children.Add(child);
                     }
-                    tn = item1;
+                    tn = child;
 
 
                 }
@@ -2619,11 +2619,11 @@ namespace EsWeb.Controllers
         private List<string> GetApps(string login)
         {
 
-            var st1 = GetConnBeforeLogin("", 0, "ESSystem");
+            var connState = GetConnBeforeLogin("", 0, "ESSystem");
             try
             {
                 ESApplicationRepo repo = new ESApplicationRepo();
-                repo.Connect(st1);
+                repo.Connect(connState);
                 string appNames = repo.GetContainUserAppNames(login);
 
                 if (repo.ErrNumber != 0)
@@ -2642,7 +2642,7 @@ namespace EsWeb.Controllers
             }
             finally
             {
-                CloseConnBeforeLogin(st1);
+                CloseConnBeforeLogin(connState);
             }
 
             
@@ -2650,11 +2650,11 @@ namespace EsWeb.Controllers
 
         private string GetDbByAppName(string appName)
         {
-            var st1 = GetConnBeforeLogin("", 0, "ESSystem");
+            var connState = GetConnBeforeLogin("", 0, "ESSystem");
             try
             {
                 ESApplicationRepo repo = new ESApplicationRepo();
-                repo.Connect(st1);
+                repo.Connect(connState);
                 var m = repo.GetOne(CESEnum_KeyName.appName, appName);
                 if (m == null)
                 {
@@ -2665,7 +2665,7 @@ namespace EsWeb.Controllers
             }
             finally
             {
-                CloseConnBeforeLogin(st1);
+                CloseConnBeforeLogin(connState);
             }
         }
 
@@ -2900,14 +2900,14 @@ namespace EsWeb.Controllers
             }
 
 
-            var source1 = Util.GetSetting("PortalSource", "");
+            var portalSource = Util.GetSetting("PortalSource", "");
 
             if (Util.GetSetting("DebugLog", "0") == "1")
             {
                 StateManager.log.log("Request:"+Request.Url.AbsoluteUri);
-                StateManager.log.log("Token:" + token + ", 原始token信息:" + login + "#" + t + "#" + source1);
+                StateManager.log.log("Token:" + token + ", 原始token信息:" + login + "#" + t + "#" + portalSource);
             }
-            if (!string.IsNullOrEmpty(source1))
+            if (!string.IsNullOrEmpty(portalSource))
             {
                 string key = Util.GetSetting("PortalSecretKey", "");
                 if (string.IsNullOrEmpty(key))
@@ -2915,7 +2915,7 @@ namespace EsWeb.Controllers
                     return Api(-21,"");
                 }
 
-                var s = login + "#" + t + "#" + source1 + "#" + Pubfunc.MD5_Str1(key);
+                var s = login + "#" + t + "#" + portalSource + "#" + Pubfunc.MD5_Str1(key);
                 if (token != Pubfunc.MD5_Str1(s))
                 {
                     return Api(-22, "");
@@ -3256,17 +3256,17 @@ namespace EsWeb.Controllers
                     return Api(-1, "file not found");
                 }
 
-                string text = "";
+                string jsonText = "";
                 using (var fs = new FileStream(fn, FileMode.Open, FileAccess.Read))
                 {
                     byte[] bytes = new byte[fs.Length];
                     fs.Read(bytes, 0, bytes.Length);
                     fs.Close();
 
-                    text = Encoding.UTF8.GetString(bytes);
+                    jsonText = Encoding.UTF8.GetString(bytes);
                 }
 
-                return Api(JsonConvert.DeserializeObject(text));
+                return Api(JsonConvert.DeserializeObject(jsonText));
 
 
             }
@@ -3307,28 +3307,28 @@ namespace EsWeb.Controllers
                 return "";
             }
 
-            var st1 = GetConnBeforeLogin("", 0, "ESSystem");
+            var connState = GetConnBeforeLogin("", 0, "ESSystem");
             ESApplicationRepo repo = new ESApplicationRepo();
-            repo.Connect(st1);
-            var a1 = repo.GetOne(nameOrAlias);
+            repo.Connect(connState);
+            var esApp = repo.GetOne(nameOrAlias);
             if (repo.ErrNumber != 0)
             {
                 EchoError(repo);
             }
-            if (a1 == null || a1.AppId == 0)
+            if (esApp == null || esApp.AppId == 0)
             {
-                a1 = repo.GetOne(CESEnum_KeyName.appalias, nameOrAlias);
+                esApp = repo.GetOne(CESEnum_KeyName.appalias, nameOrAlias);
                 if (repo.ErrNumber != 0)
                 {
                     EchoError(repo);
                 }
             }
-            if (a1 == null || a1.AppId == 0)
+            if (esApp == null || esApp.AppId == 0)
             {
                 return nameOrAlias;
             }
 
-            return a1.Db;
+            return esApp.Db;
         }
 
 
