@@ -571,7 +571,7 @@ namespace EsWeb.Controllers
             cESRestore oRestore = new cESRestore();
             oRestore.Connect(st, "", "");
             var collectMsg = new Dictionary<string, string>();
-            int flag = 0;
+            int checkFailed = 0;
             foreach (var it in list)
             {
                 var folder = folders.Where(t => t.ServerName + "\\" + t.FolderName == it.Name).FirstOrDefault();
@@ -583,11 +583,11 @@ namespace EsWeb.Controllers
                 var msg = "";
                 if (!oRestore.CheckFolders(appId, it.Ip, it.Port, it.WinUser, it.Pwd, folder.FolderName, it.Path, ref msg))
                 {
-                    flag = 1;
+                    checkFailed = 1;
                 }
                 collectMsg.Add(it.Name, msg);
             }
-            if (flag == 1) { return Api(new { collect = collectMsg }); }
+            if (checkFailed == 1) { return Api(new { collect = collectMsg }); }
 
             XmlDocument xmlNFSInfo = new XmlDocument();
             xmlNFSInfo.Load(path);
@@ -604,12 +604,12 @@ namespace EsWeb.Controllers
                 var winUser = it.WinUser;
                 var winUserPwd = it.Pwd;
                 var port = it.Port;
-                var path2 = it.Path;
+                var itemPath = it.Path;
                 var folderName = folder.FolderName;
-                var Ip = folder.Ip;
+                var folderIp = folder.Ip;
                 var serverName = folder.ServerName;
 
-                var folderNode = xmlNFSInfo.SelectSingleNode(string.Format("root/server[@ip='{0}']/folder[@name='{1}']", Ip, folderName));
+                var folderNode = xmlNFSInfo.SelectSingleNode(string.Format("root/server[@ip='{0}']/folder[@name='{1}']", folderIp, folderName));
                 if (folderNode == null)
                 {
                     EchoError(-1, Util.GetString(mRm, "R6607", "还原应用数据库失败，@"));
@@ -620,7 +620,7 @@ namespace EsWeb.Controllers
 
                 //如果是本机且restore路径相同，则略过
                 var subPath = physicalFolder.Substring(physicalFolder.LastIndexOf(Path.DirectorySeparatorChar) + 1);
-                if (!ComputerHelper.IsLocalHost(ip) || path2 != Path.Combine(Path.GetDirectoryName(path), serverName + subPath))
+                if (!ComputerHelper.IsLocalHost(ip) || itemPath != Path.Combine(Path.GetDirectoryName(path), serverName + subPath))
                 {
                     XmlElement outerXE;
                     XmlElement subXE;
@@ -642,25 +642,25 @@ namespace EsWeb.Controllers
                     }
                     string[] drives = System.IO.Directory.GetLogicalDrives();
                     //UOS下根目录处理
-                    var path3 = path2;
-                    while (path3.Contains("/"))
+                    var diskRoot = itemPath;
+                    while (diskRoot.Contains("/"))
                     {
-                        if (drives.Contains(path3) || path3 == "/")
+                        if (drives.Contains(diskRoot) || diskRoot == "/")
                         {
                             break;
                         }
                         else
                         {
-                            path3 = path3.ParentPath();
+                            diskRoot = diskRoot.ParentPath();
                         }
                     }
 
-                    folderNode = outerXE.SelectSingleNode(string.Format("disk[@name='{0}']", path3));
+                    folderNode = outerXE.SelectSingleNode(string.Format("disk[@name='{0}']", diskRoot));
                     if (folderNode == null)
                     {
                         subXE = NFSServerInfo.CreateElement("disk");
                         outerXE.AppendChild(subXE);
-                        subXE.SetAttribute("name", path3);
+                        subXE.SetAttribute("name", diskRoot);
                         subXE.SetAttribute("space", size.ToString());
                     }
                     else
@@ -820,14 +820,14 @@ namespace EsWeb.Controllers
                     var winUser = it.WinUser;
                     var winUserPwd = it.Pwd;
                     var port = it.Port;
-                    var path2 = it.Path;
+                    var itemPath = it.Path;
                     var folderName = folder.FolderName;
-                    var Ip = folder.Ip;
+                    var folderIp = folder.Ip;
                     var serverName = folder.ServerName;
                     var physicalPath = folder.Path;
                     var physicalFolder = physicalPath.Substring(physicalPath.LastIndexOf(Path.DirectorySeparatorChar));
                     //如果是本机且restore路径相同，则略过
-                    if (!ComputerHelper.IsLocalHost(ip) || path2 != Path.Combine(Path.GetDirectoryName(path), serverName + physicalFolder))
+                    if (!ComputerHelper.IsLocalHost(ip) || itemPath != Path.Combine(Path.GetDirectoryName(path), serverName + physicalFolder))
                     {
                         //声明需要上传备份文件
                         string physicalFolderPath = Path.Combine(Path.GetDirectoryName(path), serverName + physicalFolder);
@@ -839,13 +839,13 @@ namespace EsWeb.Controllers
                                 NFSCmd.GetNFSCmd(st);
                             }
                             var ret = 0;
-                            if (!NFSCmd.g_oNFSCmd.UploadFolder(ip, int.Parse(port), winUser, winUserPwd, allFileDir[i], path2, false, 0, ref ret))
+                            if (!NFSCmd.g_oNFSCmd.UploadFolder(ip, int.Parse(port), winUser, winUserPwd, allFileDir[i], itemPath, false, 0, ref ret))
                             {
                                 EchoError(NFSCmd.g_oNFSCmd.ErrNumber, NFSCmd.g_oNFSCmd.ErrDesc);
                             }
                         }
                     }
-                    if (!oRestore.ChangeDBAfterRestoreNFSFiles(appId, serverName, ip, winUser, winUserPwd, folderName, path2))
+                    if (!oRestore.ChangeDBAfterRestoreNFSFiles(appId, serverName, ip, winUser, winUserPwd, folderName, itemPath))
                     {
                         EchoError(oRestore);
                     }
@@ -1092,9 +1092,9 @@ namespace EsWeb.Controllers
             if (appId > 0)
             {
                 app = repo.GetOne(appId);
-                var repo2 = new ESDeptRepo();
-                repo2.Connect(thisConn.m_stateForBradeTix, "", "");
-                appDeptIds = repo2.GetDeptAppList(appId);
+                var deptRepo = new ESDeptRepo();
+                deptRepo.Connect(thisConn.m_stateForBradeTix, "", "");
+                appDeptIds = deptRepo.GetDeptAppList(appId);
             }
             app.Icon = string.IsNullOrWhiteSpace(app.Icon) ? GetHostUrl() + "/Images/AppIcon/0.png" : Util.DynamicImgPath(app.Icon);
             var extAppIcons = new List<dynamic>();
@@ -1126,15 +1126,15 @@ namespace EsWeb.Controllers
             var dbList = new List<dynamic>();
             var dbs = repo.GetAllAppDb();
             Pubfunc.f_appItemToList("ESSystem,ESModel,ESUpg", ref dbs);
-            var list = "";
+            var dbNames = "";
             var IDBM = IDBMFactory.CreateIDBM(st.dbmsType, st);
-            if (!IDBM.GetDBList(ref list, dbs))
+            if (!IDBM.GetDBList(ref dbNames, dbs))
             {
                 return Api(IDBM.ErrNumber, IDBM.ErrDescription);
             }
-            if (!string.IsNullOrEmpty(list))
+            if (!string.IsNullOrEmpty(dbNames))
             {
-                foreach (var it in list.Split(','))
+                foreach (var it in dbNames.Split(','))
                 {
                     var db = it.Split('|');
                     dbList.Add(
@@ -4008,14 +4008,14 @@ namespace EsWeb.Controllers
                 {
                     item = xdTaskRemind.CreateElement("item");
                     taskTypes.AppendChild(item);
-                    ESTaskErrRemind t = list[i];
-                    item.SetAttribute("taskType", ((int)t.TaskType).ToString());
-                    item.SetAttribute("news", t.News ? "1" : "0");
-                    item.SetAttribute("email", t.Email ? "1" : "0");
-                    item.SetAttribute("sms", t.Sms ? "1" : "0");
-                    item.SetAttribute("sendToAdmin", t.SendToAdmin ? "1" : "0");
-                    item.SetAttribute("sendToCreator", t.SendToCreator ? "1" : "0");
-                    item.SetAttribute("sendToOtherAdmin", t.SendToOtherAdmin ? "1" : "0");
+                    ESTaskErrRemind remind = list[i];
+                    item.SetAttribute("taskType", ((int)remind.TaskType).ToString());
+                    item.SetAttribute("news", remind.News ? "1" : "0");
+                    item.SetAttribute("email", remind.Email ? "1" : "0");
+                    item.SetAttribute("sms", remind.Sms ? "1" : "0");
+                    item.SetAttribute("sendToAdmin", remind.SendToAdmin ? "1" : "0");
+                    item.SetAttribute("sendToCreator", remind.SendToCreator ? "1" : "0");
+                    item.SetAttribute("sendToOtherAdmin", remind.SendToOtherAdmin ? "1" : "0");
                 }
             }
 
@@ -4369,16 +4369,16 @@ namespace EsWeb.Controllers
             {
                 return "";
             }
-            string text = "";
+            string confText = "";
             using (TextReader reader = new StreamReader(path, Encoding.UTF8))
             {
-                text = reader.ReadToEnd();
+                confText = reader.ReadToEnd();
                 reader.Close();
             }
             try
             {
 
-                var jConf = Newtonsoft.Json.JsonConvert.DeserializeObject<JToken>(text);
+                var jConf = Newtonsoft.Json.JsonConvert.DeserializeObject<JToken>(confText);
                 var reg = Regex.Match(((JValue)jConf.SelectToken("$.Kestrel.Endpoints.Http.Url")).Value.ToString(), @":(?<val>\d+)");
                 if (reg.Success)
                 {
@@ -4406,24 +4406,24 @@ namespace EsWeb.Controllers
             {
                 return;
             }
-            string text = "";
+            string confText = "";
             using (TextReader reader = new StreamReader(path, Encoding.UTF8))
             {
-                text = reader.ReadToEnd();
+                confText = reader.ReadToEnd();
                 reader.Close();
             }
 
-            var jConf = Newtonsoft.Json.JsonConvert.DeserializeObject<JToken>(text);
+            var jConf = Newtonsoft.Json.JsonConvert.DeserializeObject<JToken>(confText);
             JValue url = (JValue)jConf.SelectToken("$.Kestrel.Endpoints.Http.Url");
             if (Regex.Match(((JValue)url).Value.ToString(), @":(?<val>\d+)").Success)
             {
                 url.Value = Regex.Replace(((JValue)url).Value.ToString(), @":(?<val>\d+)", ":" + port);
             }
-            text = jConf.ToString();
+            confText = jConf.ToString();
 
             using (TextWriter writer = new StreamWriter(path, false, Encoding.UTF8))
             {
-                writer.Write(text);
+                writer.Write(confText);
                 writer.Close();
             }
         }
