@@ -262,10 +262,10 @@ namespace RenreLix
                 // BeginUpdate and CommitUpdate for the change to be applied.
                 ZipFile zf = new ZipFile(mem);
                 ZipEntry ze = zf.GetEntry("xl/styles.xml");
-                string text = RepairXml(zf, ze);
+                string stylesXml = RepairXml(zf, ze);
                 zf.BeginUpdate();
                 zf.Delete(ze);
-                zf.Add(new StringDataSource(text), "xl/styles.xml");
+                zf.Add(new StringDataSource(stylesXml), "xl/styles.xml");
                 zf.CommitUpdate();
                 zf.Close();
             }
@@ -450,8 +450,8 @@ namespace RenreLix
             //插入数据大小
             int insert = 0;
             //数据集中数据条数
-            int num = int.Parse(dNode.GetAttribute("rn"));
-            if (num == 0)
+            int recordCount = int.Parse(dNode.GetAttribute("rn"));
+            if (recordCount == 0)
             {
                 return true;
             }
@@ -472,7 +472,7 @@ namespace RenreLix
             }
             // Example: 3 template rows and 10 records give 7 inserted rows. Zero or fewer inserts
             // nothing, and extra template rows stay as they are.
-            insert = num - oldNum;
+            insert = recordCount - oldNum;
             if (insert > 0) //插入行（列）
             {
                 if (!this.InsertRC(dtId, (CESEnum_TabStyle)fullStyle, shIdx - 1, start, insert, r1 - 1, r2 - 1, c1 - 1, c2 - 1))
@@ -547,7 +547,7 @@ namespace RenreLix
                 isUrl = int.Parse(it.GetAttribute("isUrl")) == 1;
                 if (fullStyle == (int)CESEnum_TabStyle.byRow)
                 {
-                    for (int r = r1; r < r1 + num; r++)
+                    for (int r = r1; r < r1 + recordCount; r++)
                     {
                         // start is r1 - 1, so r - start is the 1-based record number. Example:
                         // with r1 = 5, sheet row 5 reads record "1".
@@ -566,7 +566,7 @@ namespace RenreLix
                 }
                 else if (fullStyle == (int)CESEnum_TabStyle.byCol)
                 {
-                    for (int c = c1; c < c1 + num; c++)
+                    for (int c = c1; c < c1 + recordCount; c++)
                     {
                         // c - c1 + 1 is the 1-based record number across the columns.
                         string key = string.Format("{0}_{1}", (c - c1 + 1), fldId);
@@ -2024,9 +2024,9 @@ namespace RenreLix
         /// </summary>
         private void UnMerge(NPOI.SS.UserModel.ISheet sh, int r1, int r2, int c1, int c2)
         {
-            int num = sh.NumMergedRegions;
+            int mergedRegionCount = sh.NumMergedRegions;
             NPOI.SS.Util.CellRangeAddress range;
-            for (int i = num - 1; i >= 0; i--)
+            for (int i = mergedRegionCount - 1; i >= 0; i--)
             {
                 range = sh.GetMergedRegion(i);
                 if (range.FirstRow >= r1 && range.LastRow <= r2 && range.FirstColumn >= c1 && range.LastColumn <= c2)
