@@ -43,18 +43,18 @@ namespace Aldetra.EasyShare.PublicFunctions
         static Pubfunc()
         {
             //生成随机串字符表
-            string str = "abcdefghijklmnopqrstuvwxyz";
+            string letters = "abcdefghijklmnopqrstuvwxyz";
             // Fills the 62-slot table as 26 lower-case letters, then 26 upper-case letters, then
             // 10 digits. The index i carries across all three loops, so the counts must add up to
             // the array size exactly.
             int i = 0;
-            foreach (char c in str)
+            foreach (char c in letters)
             {
                 chars[i] = c;
                 i++;
             }
-            str = str.ToUpper();
-            foreach (char c in str)
+            letters = letters.ToUpper();
+            foreach (char c in letters)
             {
                 chars[i] = c;
                 i++;
@@ -206,8 +206,8 @@ namespace Aldetra.EasyShare.PublicFunctions
                 return false;
             else
             {
-                int num = 0;
-                return int.TryParse(val, out num);
+                int parsedValue = 0;
+                return int.TryParse(val, out parsedValue);
             }
         }
 
@@ -222,8 +222,8 @@ namespace Aldetra.EasyShare.PublicFunctions
                 return false;
             else
             {
-                double num = 0;
-                return double.TryParse(val, out num);
+                double parsedValue = 0;
+                return double.TryParse(val, out parsedValue);
             }
         }
 
@@ -238,8 +238,8 @@ namespace Aldetra.EasyShare.PublicFunctions
                 return false;
             else
             {
-                long num = 0;
-                return long.TryParse(val, out num);
+                long parsedValue = 0;
+                return long.TryParse(val, out parsedValue);
             }
         }
 
@@ -254,8 +254,8 @@ namespace Aldetra.EasyShare.PublicFunctions
                 return false;
             else
             {
-                Decimal num = 0;
-                return Decimal.TryParse(val, out num);
+                Decimal parsedValue = 0;
+                return Decimal.TryParse(val, out parsedValue);
             }
         }
 
@@ -271,16 +271,16 @@ namespace Aldetra.EasyShare.PublicFunctions
             else
             {
                 /* 年份必须合理，2000x等无效*/
-                DateTime num;
-                bool f = DateTime.TryParse(val, out num);
+                DateTime parsedDate;
+                bool f = DateTime.TryParse(val, out parsedDate);
                 if (f)
                 {
                     // The DateTime.MinValue date is accepted as a valid date. Any other date must
                     // be later than 1753-01-01, so a parse of a far-past value returns false.
-                    if (DateTime.MinValue.Date == num.Date)
+                    if (DateTime.MinValue.Date == parsedDate.Date)
                         return true;
 
-                    f = num.CompareTo(new DateTime(1753, 1, 1)) > 0;
+                    f = parsedDate.CompareTo(new DateTime(1753, 1, 1)) > 0;
                 }
                 return f;
             }
@@ -445,30 +445,30 @@ namespace Aldetra.EasyShare.PublicFunctions
 
         public static string RandomString(int len = 10)
         {
-            string str = "";
+            string result = "";
             int i = 0;
             int cLen = chars.Length;
             for (int j = 0; j < len; j++)
             {
                 // RandomNumberGenerator gives each of the 62 table characters an equal chance.
                 i = RandomNumberGenerator.GetInt32(cLen);
-                str += chars[i].ToString();
+                result += chars[i].ToString();
             }
-            return str;
+            return result;
         }
 
         public static string RandomNumber(int len = 10)
         {
             char[] chars = new char[] { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9' };
-            string str = "";
+            string result = "";
             int i = 0;
             int cLen = chars.Length;
             for (int j = 0; j < len; j++)
             {
                 i = RandomNumberGenerator.GetInt32(cLen);
-                str += chars[i].ToString();
+                result += chars[i].ToString();
             }
-            return str;
+            return result;
         }
 
         /// <summary>
@@ -1141,15 +1141,15 @@ namespace Aldetra.EasyShare.PublicFunctions
             List<char> cli = new(chars);
             char[] numArr = new char[] { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9' };
             cli.AddRange(numArr);
-            string str = "";
+            string result = "";
             int i = 0;
             int icCli = cli.Count;
             for (int j = 0; j < len; j++)
             {
                 i = RandomNumberGenerator.GetInt32(icCli);
-                str += cli[i].ToString();
+                result += cli[i].ToString();
             }
-            return str;
+            return result;
         }
 
         #region 文件操作相
@@ -1615,7 +1615,7 @@ namespace Aldetra.EasyShare.PublicFunctions
 
             Stack stack = new Stack();
             string stl = "(,[,{";
-            string str = "),],}";
+            string closingBrackets = "),],}";
             string ls;
             for (int i = 0; i < input.Length; i++)
             {
@@ -1624,7 +1624,7 @@ namespace Aldetra.EasyShare.PublicFunctions
                 {
                     stack.Push(ls);
                 }
-                else if (Pubfunc.ItemExists(ls, str))
+                else if (Pubfunc.ItemExists(ls, closingBrackets))
                 {
                     // A closer with nothing open, or with the wrong opener on top, fails at once.
                     // Any openers left at the end also fail.
