@@ -595,8 +595,8 @@ namespace ESCore.ESLibs
                 }
             }
 
-            int i1 = 0;
-            int i2 = 0;
+            int rowTableCount = 0;
+            int colTableCount = 0;
 
             foreach (string key in maps.Keys)
             {
@@ -623,8 +623,8 @@ namespace ESCore.ESLibs
                 {
                     if (l.Count > 0)
                     {
-                        i2 += 1;
-                        d3.Add(t + i2, l);
+                        colTableCount += 1;
+                        d3.Add(t + colTableCount, l);
                     }
                 }
                 else
@@ -632,8 +632,8 @@ namespace ESCore.ESLibs
 
                     if (l.Count > 0)
                     {
-                        i1 += 1;
-                        d3.Add(t + i1, l);
+                        rowTableCount += 1;
+                        d3.Add(t + rowTableCount, l);
                     }
                 }
 
@@ -1225,7 +1225,7 @@ namespace ESCore.ESLibs
             // Snapshot of the untouched body. It is kept only so its w:sectPr can be restored
             // after the mail-merge grid replaces the body.
             XmlNode body1 = MainXmlDocument.SelectSingleNode("//w:body", GetNamespace(MainXmlDocument)).Clone();
-            foreach (DataRow dr in dt.Rows)
+            foreach (DataRow dataRow in dt.Rows)
             {
                 if (i > 0)
                 {
@@ -1261,13 +1261,13 @@ namespace ESCore.ESLibs
 
                 foreach (string key in maps.Keys)
                 {
-                    if (dr[key] is WordData)
+                    if (dataRow[key] is WordData)
                     {
-                        SetItemVal(maps, key, dr[key] as WordData);
+                        SetItemVal(maps, key, dataRow[key] as WordData);
                     }
                     else
                     {
-                        SetItemVal(maps, key, new WordData() { Val = dr[key], BaseType = CESEnum_BaseType.esBaseTypeString });
+                        SetItemVal(maps, key, new WordData() { Val = dataRow[key], BaseType = CESEnum_BaseType.esBaseTypeString });
                     }
 
                 }
@@ -2062,7 +2062,7 @@ namespace ESCore.ESLibs
 
                 Type wordtype = Type.GetTypeFromProgID("Word.Application");
                 object wordApp = Activator.CreateInstance(wordtype);
-                Boolean flag = true;
+                Boolean succeeded = true;
                 object doc = null;
                 try
                 {
@@ -2073,7 +2073,7 @@ namespace ESCore.ESLibs
                 }
                 catch
                 {
-                    flag = false;
+                    succeeded = false;
                 }
 
                 if (doc != null)
@@ -2088,7 +2088,7 @@ namespace ESCore.ESLibs
                 {
 
                 }
-                return flag;
+                return succeeded;
 
 
 
@@ -2111,7 +2111,7 @@ namespace ESCore.ESLibs
 
                 Type wordtype = Type.GetTypeFromProgID("Word.Application");
                 object wordApp = Activator.CreateInstance(wordtype);
-                Boolean flag = true;
+                Boolean succeeded = true;
                 try
                 {
                     object docs = wordtype.InvokeMember("Documents", BindingFlags.GetProperty, null, wordApp, null);
@@ -2122,13 +2122,13 @@ namespace ESCore.ESLibs
                 }
                 catch
                 {
-                    flag = false;
+                    succeeded = false;
                 }
 
 
 
                 wordtype.InvokeMember("Quit", BindingFlags.InvokeMethod, null, wordApp, null);
-                return flag;
+                return succeeded;
 
             }
             catch (Exception ex)
@@ -2617,7 +2617,7 @@ namespace ESCore.ESLibs
         {
             XmlNamespaceManager ns = GetNamespace(xml);
             XmlNode node = CreateElement(xml, ns, "w:drawing");
-            string str = "http://schemas.openxmlformats.org/drawingml/2006/picture";
+            string pictureNamespace = "http://schemas.openxmlformats.org/drawingml/2006/picture";
             XmlNode inline = AppendChild(node, "wp:inline", null, new Dictionary<string, string>() { 
                 {"distT","0"},
                 {"distB","0"},
@@ -2635,9 +2635,9 @@ namespace ESCore.ESLibs
             AppendChild(inline, "wp:cNvGraphicFramePr");
             XmlNode graphic = AppendChild(inline, "a:graphic", "http://schemas.openxmlformats.org/drawingml/2006/main");
             XmlNode graphicData = AppendChild(graphic, "a:graphicData", null, new Dictionary<string, string>() { 
-                {"uri",str}
+                {"uri",pictureNamespace}
             });
-            XmlNode pic = AppendChild(graphicData, "pic:pic", str);
+            XmlNode pic = AppendChild(graphicData, "pic:pic", pictureNamespace);
             XmlNode nvPicPr = AppendChild(pic, "pic:nvPicPr");
             AppendChild(nvPicPr, "pic:cNvPr", null, new Dictionary<string, string>() {
                 {"id",""},
