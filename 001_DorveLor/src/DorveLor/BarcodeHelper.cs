@@ -503,34 +503,34 @@ namespace DorveLor
         {
             if (result == null)
                 return "";
-            string text = result.Text;
-            if (!string.IsNullOrEmpty(text))
+            string resultText = result.Text;
+            if (!string.IsNullOrEmpty(resultText))
             {
                 // Substring(0, Length) returns the same text.
-                text = text.Substring(0, text.Length);
+                resultText = resultText.Substring(0, resultText.Length);
             }
-            return text;
+            return resultText;
         }
 
 
         private bool HasExtendedResult(Result result, ref string displayResult)
         {
             displayResult = "";
-            bool flag = false;
+            bool isExtended = false;
             if (result == null)
-                return flag;
-            ParsedResult result2 = ResultParser.parseResult(result);
-            if (result2 != null)
+                return isExtended;
+            ParsedResult parsedResult = ResultParser.parseResult(result);
+            if (parsedResult != null)
             {
                 // Anything the parser recognizes beyond plain text counts as an extended result.
-                flag = !(result2 is TextParsedResult);
-                displayResult = result2.DisplayResult;
+                isExtended = !(parsedResult is TextParsedResult);
+                displayResult = parsedResult.DisplayResult;
                 if (!string.IsNullOrEmpty(displayResult))
                     displayResult = displayResult.Substring(0, displayResult.Length);
-                return flag;
+                return isExtended;
             }
-            flag = false;
-            return flag;
+            isExtended = false;
+            return isExtended;
         }
 
 
