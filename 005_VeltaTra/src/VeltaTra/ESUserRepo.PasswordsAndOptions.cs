@@ -437,7 +437,7 @@ using System.Net.Mail;
 			{
 				return;
 			}
-			bool flag = false;
+			bool roleInDept = false;
 			int tmpId = 0;
 			int roleId = 0;
 			string tmpName = "";
@@ -448,25 +448,25 @@ using System.Net.Mail;
 				roleName = t.GetFldValue<string>("RoleName", i);
 				if (roleId != tmpId)
 				{
-					if (!flag && tmpId > 0)
+					if (!roleInDept && tmpId > 0)
 					{
 						roleIds = roleIds + "," + tmpId.ToString();
 						roleNames = roleNames + "," + tmpName;
 					}
-					flag = false;
+					roleInDept = false;
 					tmpId = roleId;
 					tmpName = roleName;
 				}
-				else if (flag)
+				else if (roleInDept)
 				{
 					continue;
 				}
 				if (t.GetFldValue<int>("UserDeptIdShouldBe", i) == deptId)
 				{
-					flag = true;
+					roleInDept = true;
 				}
 			}
-			if (!flag && tmpId > 0)
+			if (!roleInDept && tmpId > 0)
 			{
 				roleIds = roleIds + "," + tmpId.ToString();
 				roleNames = roleNames + "," + tmpName;
@@ -681,9 +681,9 @@ using System.Net.Mail;
 		{
 			this.ClearErr();
 			this.ClearValuesAndFilter();
-			string text = "ES_UserOption";
+			string subTableNames = "ES_UserOption";
 			this.MainTable.SetFilter("UserId", userId, "=");
-			if (!this.GetOne(true, text, "UserId"))
+			if (!this.GetOne(true, subTableNames, "UserId"))
 			{
 				return null;
 			}
@@ -949,12 +949,12 @@ using System.Net.Mail;
 		{
 			this.ClearValues();
 			this._SetBO(u, false, false, 0, false, false);
-			bool flag = this.MainTable.CheckUnique(0, true);
-			if (!flag)
+			bool isUnique = this.MainTable.CheckUnique(0, true);
+			if (!isUnique)
 			{
 				msg = this.MainTable.ErrDescription;
 			}
-			return flag;
+			return isUnique;
 		}
 		#endregion 用户解锁,清除密码，设置显示字段，校验唯一性 
 
