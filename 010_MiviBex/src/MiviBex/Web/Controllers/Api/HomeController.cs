@@ -28,7 +28,7 @@ namespace MiviBex.Web.Controllers.Api
                 // > 检查文件名
                 fileName = fileName.FilterInvalidChar();
                 fileName = base.GetHttpContext().ServerMapPath("~/UpFiles/" + fileName);
-                var flag = false;
+                var fileReady = false;
                 String tmpFileName = String.Empty, tmpPicName = fileName + ".jpg";
                 Int32 width = 0, height = 0;
                 if (picArr != null && ImageHelper.SaveFile(picArr, tmpPicName))
@@ -42,7 +42,7 @@ namespace MiviBex.Web.Controllers.Api
                 {
                     if (string.IsNullOrWhiteSpace(tmpFileName))
                     {
-                        flag = fileName.ToLower().EndsWith("xls") ?
+                        fileReady = fileName.ToLower().EndsWith("xls") ?
                                         ExcelHelper.WriteExcel(ds, fileName) :
                                         PDFHelper.WritePDF(ds, fileName);
                     }
@@ -52,7 +52,7 @@ namespace MiviBex.Web.Controllers.Api
                         {
                             Byte[] buffer = new Byte[stream.Length];
                             stream.Read(buffer, 0, buffer.Length);
-                            flag = fileName.ToLower().EndsWith("xls") ?
+                            fileReady = fileName.ToLower().EndsWith("xls") ?
                                         ExcelHelper.WriteExcel(ds, fileName, buffer) :
                                         PDFHelper.WritePDF(ds, fileName, buffer, width, height);
                         }
@@ -63,10 +63,10 @@ namespace MiviBex.Web.Controllers.Api
                 else
                 {
                     fileName = tmpFileName;
-                    flag = true;
+                    fileReady = true;
                 }
                 var res = new RetInfo(ErrCode.Invalid, LangHelper.GetString("R65571")).ToResMsg(System.Net.HttpStatusCode.NotFound);
-                if (flag)
+                if (fileReady)
                 {
                     String filedisplayname = Path.GetFileName(fileName);
                     if (!string.IsNullOrWhiteSpace(fileName) && System.IO.File.Exists(fileName))
@@ -74,11 +74,11 @@ namespace MiviBex.Web.Controllers.Api
                         var ms = new MemoryStream();
                         using (var fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read))
                         {
-                            int i = 0;
+                            int bytesRead = 0;
                             var bytes = new byte[1024 * 10];
-                            while ((i = fs.Read(bytes, 0, bytes.Length)) > 0)
+                            while ((bytesRead = fs.Read(bytes, 0, bytes.Length)) > 0)
                             {
-                                ms.Write(bytes, 0, i);
+                                ms.Write(bytes, 0, bytesRead);
                             }
                             fs.Close();
                             ms.Position = 0;
