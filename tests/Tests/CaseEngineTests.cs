@@ -198,4 +198,27 @@ public class CaseEngineTests
         Assert.Equal(1, rs.rowCount);
         Assert.Equal("Ink", rs.get_fieldsText("Item"));
     }
+
+    /// <summary>The password that protects the templates' data (ESTmpSafeRepo, as the console's template security saves it and
+    /// the web's protected export reads it): a new one saved while a template keeps a password of its own is the one read back.</summary>
+    [Fact]
+    public void ANewDataPasswordIsReadBackWhileATemplateHasItsOwn()
+    {
+        var st = St("es_tmp_safe");
+        var tmpRepo = new cTmpRepo();
+        tmpRepo.Connect(st);
+        var tmp = new cTmp { RtName = "Locked", RtNo = "Locked" };
+        tmp.Prop.ProtectPwd = "tpl-1";
+        string book = Path.Combine(AppContext.BaseDirectory, "locked.xlsx");
+        using (var f = File.Create(book)) { var wb = new NPOI.XSSF.UserModel.XSSFWorkbook(); wb.CreateSheet("Locked"); wb.Write(f); }
+        Assert.True(tmpRepo.Add(ref tmp, book), tmpRepo.ErrDescription);
+
+        var repo = new ES.ESTmpSafeRepo();
+        repo.Connect(st);
+        Assert.NotNull(repo.GetOne());
+        Assert.True(repo.Save(false, false, false, false, "data-2", CESEnum_PwdType.IsSM3, ""), repo.ErrDescription);
+        string pwd = "";
+        Assert.True(repo.GetPwd(st.loginInfo.sesId, ref pwd), repo.ErrDescription);
+        Assert.Equal("data-2", pwd);
+    }
 }

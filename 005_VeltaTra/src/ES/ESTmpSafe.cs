@@ -152,7 +152,7 @@ namespace ES
                         boRecRtPwd.SetFilter("RtPwd", "", "<>");
                         boRecRtPwd.GetList(false, "", "", false);
                         for (int i = 0; i < boRecRtPwd.RecordNum; i++) {
-                            string sRtPwd = m_oPureObj.PwdFromCipher_(boRecRtPwd.GetFldText("RtPwd", i));
+                            string sRtPwd = new ESTmpSafe().PwdFromCipher_(boRecRtPwd.GetFldText("RtPwd", i));
                             if (sRtPwd == cstDftEncodePwd) {
                                 boRecRtPwd.SetFldValue("RtPwd", "", i);
                                 boRecRtPwd.Update2DB(i, "RtId", "RtPwd");
