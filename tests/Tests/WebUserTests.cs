@@ -86,6 +86,25 @@ public class WebUserTests : IClassFixture<WebApp>
         Assert.Equal(new CESType_LoginRule { PwdMinLen = 7, PwdNumCharMixed = true }.GetPwdRuleTip(), (string)page["pwdTip"]);
     }
 
+    /// <summary>Two accounts' passwords compared (ESUser.VerifyPwd, as User/ChangeApp compares the account in the other
+    /// database): the same password matches, another does not.</summary>
+    [Fact]
+    public void TwoAccountsWithTheSamePasswordMatch()
+    {
+        var users = new ESUserRepo();
+        users.Connect(_app.St);
+        var ids = new System.Collections.Generic.List<int>();
+        foreach (var (login, pwd) in new[] { ("mia", "same-2026"), ("noah", "same-2026"), ("olga", "other-2026") })
+        {
+            var u = new ES.ESUser { Login = login, Name = login, DispName = login, Pwd = pwd };
+            Assert.True(users.Save(ref u), users.ErrDescription);
+            ids.Add(u.Id);
+        }
+        var mia = users.GetOne(ids[0]);
+        Assert.True(mia.VerifyPwd(users.GetOne(ids[1])));
+        Assert.False(mia.VerifyPwd(users.GetOne(ids[2])));
+    }
+
     /// <summary>A user's scheduled tasks (User/SaveTask, auto-fill plans): GetTaskList lists his own, with all=1 every user's,
     /// and a saved name is found taken (CheckUnique).</summary>
     [Fact]

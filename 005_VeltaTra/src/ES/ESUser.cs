@@ -434,7 +434,7 @@ namespace ES
                 string sPwdSM3 = "";
                 string sPwdUserSM3 = "";
                 if (!string.IsNullOrEmpty(PwdInDB)) {
-                    sPwdSM3 = DBHelper.DecryptSM4(PwdInDB,"");
+                    sPwdSM3 = DBHelper.DecryptSM4(PwdInDB, cstDBPwdSM4);
                 }
                 if (!string.IsNullOrEmpty(user.PwdMd5SM4)) {
                     sPwdUserSM3 = DBHelper.DecryptSM4(user.PwdInDB, cstDBPwdSM4);
@@ -444,7 +444,7 @@ namespace ES
                 string sPwdMd5 = "";
                 string sPwdUserMd5 = "";
                 if (!string.IsNullOrEmpty(PwdMd5SM4)) {
-                    sPwdMd5 = DBHelper.DecryptSM4(PwdMd5SM4, "");
+                    sPwdMd5 = DBHelper.DecryptSM4(PwdMd5SM4, cstDBPwdSM4);
                 }
                 if (!string.IsNullOrEmpty(user.PwdMd5SM4)) {
                     sPwdUserMd5 = DBHelper.DecryptSM4(user.PwdMd5SM4, cstDBPwdSM4);
