@@ -26,8 +26,8 @@ using System.Text.RegularExpressions;
             // Nothing is loaded or queued unless at least one channel (SMS, e-mail, in-app
             // message, chat app) is switched on for the step.
             if (!wft.IfSendSms && !wft.IfSendEmail && !wft.IfSendNews && !wft.IfSendWxAndDing) return;
-            // When a user list is passed in, tousers starts out as that same object, so the Add
-            // calls below put entries into the caller's list.
+            // When a user list is passed in, tousers is a new list of the cached users that are
+            // this item's to-do users; the caller's list is left as it is.
             ESUsers tousers = users;
             if (users == null)
             {
@@ -41,6 +41,7 @@ using System.Text.RegularExpressions;
                 // Only ids the cached list already holds are kept; an id that is not in the cache
                 // gets no notice.
                 var arrIds = Pubfunc.ToIntArray(wi.TodoUserIds);
+                tousers = new ESUsers();
                 ESUser user = null;
                 foreach (int i in arrIds)
                 {
