@@ -245,9 +245,9 @@ public class ESAddPropSettingRepo : BOSet
 				// columns over the whole table.
 				if (!t.Update2DB(-1, "", realNames))
 					return false;
-				if (!this.m_oDba.CommitTrans())
-					return false;
 			}
+			if (!this.m_oDba.CommitTrans())
+				return false;
 			
 			return true;
 		}

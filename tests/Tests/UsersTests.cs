@@ -18,4 +18,18 @@ public class UsersTests
         Assert.Equal((u.Id, "John Doe"), (found.Id, found.DispName));
         Assert.Null(repo.GetOne("nobody", CESEnum_KeyName.esbylogin));
     }
+
+    /// <summary>An added user property (ESAddPropSettingRepo) deleted by its id alone is gone from the list.</summary>
+    [Fact]
+    public void AnAddedPropertyDeletedByItsIdIsGone()
+    {
+        var repo = new ESAddPropSettingRepo();
+        repo.Connect(AreaDb.St("es_users_prop"));
+        var x = new ESAddPropSetting { DtId = 1, Name = "Badge", RealName = "[APF01]", BaseType = CESEnum_BaseType.esBaseTypeString, InnerType = "varchar(50)", L = 50 };
+        Assert.True(repo.Save(ref x), repo.ErrDescription);
+        int dtId = 0;
+        Assert.Contains(repo.GetAll(ref dtId), s => s.Id == x.Id);
+        Assert.True(repo.Delete(x.Id.ToString(), ""), repo.ErrDescription);
+        Assert.DoesNotContain(repo.GetAll(ref dtId), s => s.Id == x.Id);
+    }
 }
