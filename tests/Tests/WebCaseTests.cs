@@ -96,6 +96,18 @@ public class WebFileTests : IClassFixture<WebApp>
         Assert.Equal(bytes, await down.Content.ReadAsByteArrayAsync());
         Assert.Equal("data.bin", down.Content.Headers.ContentDisposition.FileName);
     }
+
+    /// <summary>A path that climbs out of the chart folder (to the program's settings beside it) is neither downloaded
+    /// (File/Download) nor copied to the session (File/GetMultiFiles).</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AFileOutsideTheChartFolderIsNotServed()
+    {
+        var c = await _app.LoggedIn();
+        var down = await c.GetAsync("/api/File/Download?path=chart/../appsettings.cfg");
+        Assert.DoesNotContain("<AppSettings>", await down.Content.ReadAsStringAsync());
+        var copied = await WebApp.Post(c, "/api/File/GetMultiFiles", ("src", "chart/../appsettings.cfg"));
+        Assert.True(0 != (int)copied["ret"], copied.ToString());
+    }
 }
 
 /// <summary>A case of a template through api/RepCase, from the book the session keeps once CaseNew has

@@ -72,7 +72,7 @@ namespace EsWeb.Controllers
         public ActionResult Download(string path, string name = "", string contentType = "")
         {
             path = path.TrimStart('/');
-            if (path.StartsWith("chart/"))
+            if (path.StartsWith("chart/") && IsInDirectory(Util.MapPath("~/chart"), Util.MapPath("~/" + path)))
             {
                 var fi = Util.MapPath("~/" + path);
                 if (!System.IO.File.Exists(fi))
@@ -322,7 +322,7 @@ namespace EsWeb.Controllers
             else if (!string.IsNullOrEmpty(src))
             {
                 src = HttpUtility.UrlDecode(src.TrimStart('/'));
-                if (src.StartsWith("chart/"))
+                if (src.StartsWith("chart/") && IsInDirectory(Util.MapPath("~/chart"), Util.MapPath("~/" + src.TrimStart('/'))))
                 {
                     path = Util.MapPath("~/" + src.TrimStart('/'));
                 }
