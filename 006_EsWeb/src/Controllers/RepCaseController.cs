@@ -3054,14 +3054,14 @@ namespace EsWeb.Controllers
         }
 
         /// <summary>
-        /// Anonymous access. Only paths starting with "chart/", in any case, and containing no
-        /// "../" are served, and a missing file throws FileNotFoundException.
+        /// Anonymous access. Only paths starting with "chart/", in any case, that stay inside the
+        /// chart folder are served, and a missing file throws FileNotFoundException.
         /// </summary>
         [AllowAnonymous]
         public FileResult WpsGetFile(string path, string name)
         {
             if (!path.ToLower().StartsWith("chart/")
-                || path.IndexOf("../") > -1)
+                || !Path.GetFullPath(Util.MapPath("~/" + path)).StartsWith(Path.GetFullPath(Util.MapPath("~/chart")) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 throw new FileNotFoundException();
             }
