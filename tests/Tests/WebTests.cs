@@ -95,4 +95,21 @@ public class WebTests
         Assert.True(0 == (int)home["ret"], home.ToString());
         Assert.Contains("Orders", home["data"]["menus"].Select(m => (string)m["menuName"]));
     }
+
+    /// <summary>A visitor (no login) on the mobile home (Mb/Valid) of an application open to visitors (MbFunc/SaveGlobalStyle, a menu
+    /// for visitors) whose visitor-database cookie names no application (ESSystem) gets that application's visitor menus.</summary>
+    [Fact]
+    public async Task AVisitorCookieNamingNoApplicationGetsTheApplicationsVisitorMenus()
+    {
+        var c = await _app.LoggedIn();
+        c.DefaultRequestHeaders.Referrer = new System.Uri("http://localhost/m/"); // the mobile designer's page
+        var saved = await WebApp.Post(c, "/api/MbFunc/SaveGlobalStyle", ("type", "2"), ("visitor", "true"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        saved = await WebApp.Post(c, "/api/MbMenu/SaveMenu", ("menuStr", "{\"MenuName\":\"Guests\",\"Valid\":true,\"Visitor\":true}"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var visitor = _app.CreateClient();
+        visitor.DefaultRequestHeaders.Add("Cookie", "__VisitorDB=ESSystem");
+        var home = await WebApp.Post(visitor, "/api/Mb/Valid");
+        Assert.True(home["data"]?["menus"]?.Any(m => (string)m["menuName"] == "Guests") == true, home.ToString());
+    }
 }

@@ -91,7 +91,13 @@ namespace EsWeb.Controllers
         {
             get
             {
-                if (Request.GetCookie("__VisitorDB") != null) return Request.GetCookie("__VisitorDB");
+                if (Request.GetCookie("__VisitorDB") != null)
+                {
+                    var appRepo = new ESApplicationRepo();
+                    appRepo.Connect(GetConnBeforeLogin(), "ESSystem", "");
+                    var esApp = appRepo.GetOne(Request.GetCookie("__VisitorDB"));
+                    if (esApp != null && esApp.AppId != 0) return esApp.Db;
+                }
                 return Util.GetSetting("App", "ESApp1");
             }
         }
