@@ -84,6 +84,20 @@ public class MobileDesignTests
         Assert.Equal(new[] { "Qty" }, task["layouts"][0]["parts"].SelectMany(p => p["items"]).Select(i => (string)i["label"]));
     }
 
+    /// <summary>The preview (PreviewForm) is the designer's: neither a client without a login nor a user who is no designer,
+    /// even from the mobile designer's page, gets the form.</summary>
+    [Fact]
+    public async Task TheFormPreviewIsTheDesigners()
+    {
+        var (_, rtId, _) = await MbOrders();
+        foreach (var c in new[] { _app.CreateClient(), await _app.LoggedIn(2, "anna") })
+        {
+            c.DefaultRequestHeaders.Referrer = new Uri("http://localhost/m/");
+            var preview = await WebApp.Post(c, $"/api/MbFunc/PreviewForm?rtId={rtId}&db=ESApp1");
+            Assert.True(0 != (int)preview["ret"], preview.ToString());
+        }
+    }
+
     /// <summary>The template's mobile list (MbForm/GetInventory) names its telephone field (an item of input style tel,
     /// GetTelRtfIds over ES_MbRangeItem), and the designer's function tree (GetFuncsTree) has the enabled function.</summary>
     [Fact]

@@ -3105,7 +3105,6 @@ namespace EsWeb.Controllers
 
         #region 页面编辑器中，预览界面
 
-        [AllowAnonymous]
         public ActionResult PreviewForm(string rtId, string db, string wftid = "_fill")
         {
 
@@ -3261,7 +3260,6 @@ namespace EsWeb.Controllers
             });
         }
 
-        [AllowAnonymous]
         public ActionResult PreviewQry(string qryId, string db)
         {
             var conn = GetConnBeforeLogin("", 0, db);
