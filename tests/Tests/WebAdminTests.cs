@@ -129,6 +129,14 @@ public class WebAdminTests : IClassFixture<WebApp>
         Assert.NotNull(TestDb.Scalar("es_web", "select 1 from essystem.ES_SmQSend where MobilePhone = '13900000001'"));
     }
 
+    /// <summary>The server's web address and proxy (MbLogin/SaveGlobalConfig) are not saved without a login.</summary>
+    [Fact]
+    public async Task TheGlobalConfigIsNotSavedWithoutALogin()
+    {
+        var r = await WebApp.Post(_app.CreateClient(), "/api/MbLogin/SaveGlobalConfig", ("WebUrl", "127.0.0.1:5000"));
+        Assert.True(-2403 == (int)r["ret"], r.ToString());
+    }
+
     /// <summary>The mobile to-do summary: per task the work items on the user, as a flow leaves them (a case of the
     /// template at its task "Check", on the Admin, unread).</summary>
     [Fact]

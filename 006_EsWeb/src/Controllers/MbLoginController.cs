@@ -288,7 +288,6 @@ namespace EsWeb.Controllers
             }));
         }
 
-        [AllowAnonymous]
         public ApiResult SaveGlobalConfig()
         {
             Util.WriteSetting("WebUrl", Request["WebUrl"]);
