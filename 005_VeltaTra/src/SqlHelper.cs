@@ -1689,8 +1689,8 @@ public static class SqlHelper
                "\tRECONFIGURE;" +
                "\tEXEC sp_configure 'xp_cmdshell', 1;" +
                "\tRECONFIGURE;" +
-               "   DECLARE @cmd NVARCHAR(4000);" +
-               "   SET @cmd = 'sqlcmd -Q \"" + sql + "\"';" +
+               "   DECLARE @cmd VARCHAR(8000);" +
+               "   SET @cmd = 'sqlcmd -Q \"DECLARE @s NVARCHAR(MAX) = CONVERT(NVARCHAR(MAX), ' + CONVERT(VARCHAR(8000), CAST(N'" + sql + "' AS VARBINARY(MAX)), 1) + '); EXEC(@s)\"';" +
                "   EXEC xp_cmdshell @cmd;" +
                " end";
     }
