@@ -135,6 +135,26 @@ public class WebCaseFillTests : IClassFixture<WebApp>
         return (c, kk, rcId);
     }
 
+    /// <summary>A sheet that prints one field over the form and leaves another out reads both field lists back.</summary>
+    [Fact]
+    public void ASheetsOverprintAndNotPrintFieldsAreReadBack()
+    {
+        var st = _app.St;
+        st.loginInfo.userId = 1;
+        st.loginInfo.userName = "Admin";
+        var tmp = CaseEngineTests.NewTmp(st, out ESRtTable rtt, null, "Marks",
+            new ESCore.ESRtField { Name = "Stamp", RealName = "Stamp", BaseType = CESEnum_BaseType.esBaseTypeString, L = 9, SheetId = 1 },
+            new ESCore.ESRtField { Name = "Note", RealName = "Note", BaseType = CESEnum_BaseType.esBaseTypeString, L = 9, SheetId = 1 });
+        string stamp = rtt.Fields[2].Id.ToString(), note = rtt.Fields[3].Id.ToString();
+        var props = new CLBOER.ESSheetPropRepo();
+        props.Connect(st);
+        props.Init(tmp.RtId);
+        Assert.True(props.Save($"<RTSheetProp><RT><Sheet sh=\"1\"><Prop PropType=\"0\" PropName=\"Overprint\" PropValue1=\"1\" PropValue2=\"{stamp}\"/>"
+            + $"<Prop PropType=\"0\" PropName=\"NotPrint_rngType\" PropValue1=\"0\" PropValue2=\"{note}\"/></Sheet></RT></RTSheetProp>"), props.ErrDescription);
+        Assert.True(props.Load(), props.ErrDescription);
+        Assert.Equal((stamp, note), (props.Map()["1/Overprint"].PropValue2, props.Map()["1/NotPrint_rngType"].PropValue2));
+    }
+
     /// <summary>Item (A2), read by no formula, gives no cells; Qty (B2) filled, Total (C2 = B2*2) worked out by the form's formula, and the case saved with both.</summary>
     [Fact]
     public async System.Threading.Tasks.Task ACaseFilledAndCalculatedIsSavedAndReadBack()

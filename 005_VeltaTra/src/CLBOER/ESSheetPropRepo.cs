@@ -698,6 +698,7 @@ namespace CLBOER
 
                 BOTable tab = this.SubTable("ES_Rtfs");
 
+                tab.ClearFilter();
                 tab.SetFilter("RtId", rtId);
                 tab.SetFilter("SheetId", sh);
                 if (needPrint)
