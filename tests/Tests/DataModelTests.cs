@@ -72,6 +72,32 @@ public class DataModelTests
         Directory.Delete(tmp, true);
     }
 
+    /// <summary>A part checked in from a folder holding its file and a numbered version of it (nut.prt and nut.prt.2, which the folder lists version first) sends the highest version.</summary>
+    [Fact]
+    public void APartIsCheckedInFromItsHighestVersion()
+    {
+        string tmp = Path.Combine(Path.GetTempPath(), "dm-test-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", Path.Combine(tmp, "nfs"));
+        var st = Session("es_dm_part");
+        TestDb.Scalar("es_dm_part", "insert into esapp1.ES_DMREPOSITORY(REPOSITORY_ID,NAME,SERVER,PORT,PHYPATH,FOLDER_ID,SetFileReadOnly) values (1,'Parts','127.0.0.1',8888,'/dm/parts',1,0)");
+        string local = Path.Combine(tmp, "in", "nut.prt");
+        Directory.CreateDirectory(Path.GetDirectoryName(local));
+        File.WriteAllText(local, "first");
+
+        var docs = new ESDmDocRepo(st);
+        var x = new ESDmDoc { RepositoryId = 1, FolderId = 1, DocName = "Nut", FilenameUser = "nut.prt", CaxDocType = (int)CESEnum_CaxDocType.CT_UG_PART };
+        Assert.True(docs.Add(x, local), docs.ErrDescription);
+        x = docs.GetOne(x.DocId);
+        Assert.True(docs.CheckOut(x, Path.Combine(tmp, "work")), docs.ErrDescription);
+        File.WriteAllText(x.LocalPath + ".2", "second");
+        x = docs.GetOne(x.DocId, true);
+        Assert.True(docs.CheckIn(x, x.LocalPath, false, "edited"), docs.ErrDescription);
+
+        x = docs.GetOne(x.DocId);
+        Assert.Equal("second", File.ReadAllText(Path.Combine(tmp, "nfs", "dm", "parts") + x.RelativePhyPath.Replace('\\', '/')));
+        Directory.Delete(tmp, true);
+    }
+
     /// <summary>A document added with a form link matched by revision links that revision (1).</summary>
     [Fact]
     public void AFormLinkByRevisionRecordsTheDocumentsRevision()

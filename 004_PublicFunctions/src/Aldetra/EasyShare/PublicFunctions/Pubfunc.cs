@@ -1548,7 +1548,7 @@ namespace Aldetra.EasyShare.PublicFunctions
                     {
                         if (s.ToLower() == tempStr)
                         {
-                            n = 0;
+                            n = n < 0 ? 0 : n;
                         }
                         else
                         {
