@@ -235,7 +235,7 @@ public static class RulePubFunc
         leftStr = item.Substring(0, k); // [表名.]字段名
         newFldName = item.Substring(k + 1); // 新字段名
         k = leftStr.IndexOf('.');
-        tName = leftStr.Substring(0, k);
+        tName = k < 0 ? "" : leftStr.Substring(0, k);
         oldFldName = leftStr.Substring(k + 1);
     }
     public static string Filter2WhereClause(IDBAccessor dba, CESType_DataFilterCond filter)
