@@ -122,11 +122,6 @@ namespace ESReport.SubSystem
                     return false;
                 }
 
-                if (!DropDB(db))
-                {
-                    return false;
-                }
-
                 //查找dimp程序位置
                 string sql_exe_string = manageTool;
                 if (string.IsNullOrEmpty(sql_exe_string))
@@ -138,6 +133,11 @@ namespace ESReport.SubSystem
                         return false;
                     }
                     sql_exe_string = Path.Combine(sql_exe_string, "bin");
+                }
+
+                if (!DropDB(db))
+                {
+                    return false;
                 }
 
                 string output = "";
