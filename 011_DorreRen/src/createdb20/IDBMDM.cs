@@ -114,7 +114,6 @@ namespace createdb20
                     return false;
                 }
 
-                if (!DropDB(db)) { return false; }
                 // An explicit tool path is used as the bin folder directly. Otherwise the path is
                 // the install root of a running server process with "bin" added.
                 string vsDmHome = manageTool;
@@ -129,6 +128,7 @@ namespace createdb20
                     }
                     vsDmHome = Path.Combine(vsDmHome, "bin");
                 }
+                if (!DropDB(db)) { return false; }
 
                 string stdOut = "";
                 string commandText = string.Format("\"\"\"{0}\"\"\"/\"\"\"{1}\"\"\"@{2}:{3} DIRECTORY=\"{4}\" FILE=\"{5}\" REMAP_SCHEMA=\"{6}\" IGNORE=N COMPILE=Y INDEXFIRST=N TABLE_FIRST=Y COMMIT_ROWS=5000 FAST_LOAD=N TABLE_EXISTS_ACTION=REPLACE LOG=\"{7}\" LOG_WRITE=N DUMMY=Y NOLOGFILE={8}",
