@@ -248,6 +248,8 @@ namespace ESBasic.Loggers.ClDbTypes
             child.SetAttribute("dsType", this.Ds.DsType.ToString());
             child.SetAttribute("dtFilter", this.Ds.DtFilter);
             child.SetAttribute("vfldName", this.VFldName);
+            child.SetAttribute("ordFldName", this.OrderFldName);
+            child.SetAttribute("OrdType", ((int)this.OrderType).ToString());
             child.SetAttribute("useIsNull", this.Ds.UseIsNull?"1":"0");
             child.SetAttribute("classFullName", this.ClassFullName);
             child.SetAttribute("ControlType", ((int)this.ControlType).ToString());
