@@ -830,6 +830,14 @@ namespace VeltaTra
                 }
                 x.VFldId = fld.Id;
                 x.VFldName = fld.Name;
+
+                fld = tab.Fields.Item(Pubfunc.getNodeAttr(node, "ordFldName", ""));
+                if (fld != null)
+                {
+                    x.OrderFldId = fld.Id;
+                    x.OrderFldName = fld.Name;
+                    x.OrderType = (CESEnum_OrdType)Pubfunc.getNodeAttr(node, "OrdType", 0);
+                }
             }
 
             x.ClassFullName = Pubfunc.getNodeAttr(node, "classFullName", "");
