@@ -250,10 +250,12 @@ namespace CLESBLL
         /// <summary>
         /// ids is a comma-separated DfId list such as "3,7".
         /// </summary>
-        public bool DeleteFilters(string ids)
+        public bool DeleteFilters(string ids, int userId = 0)
         {
             ClearValuesAndFilter();
             MainTable.SetFilterIn("DfId", ids, false, ',');
+            if (userId != 0)
+                MainTable.SetFilter("UserId", userId, "=", null, false);
             return Delete(true, true, true);
         }
     }
