@@ -101,6 +101,27 @@ public class WebFormTests : IClassFixture<WebApp>
         Assert.Equal(("Big", "filter", (string)saved["data"]["filter"]), ((string)filter["name"], (string)filter["type"], "filter:" + (string)filter["id"]));
     }
 
+    /// <summary>A filter saved under a name by another user with the key of Admin's filter is saved as a filter of
+    /// that user's own, and that user's delete of it (DelUserDataFilter) leaves it; Admin's filter keeps its name and owner.</summary>
+    [Fact]
+    public async Task AFilterSavedWithTheKeyOfAnotherUsersFilterLeavesThatFilterAlone()
+    {
+        var (c, rtId, _, _) = await Orders();
+        (string, string)[] cond = { ("data[0][tid]", _orders.rttId.ToString()), ("data[0][fid]", _orders.qtyId.ToString()), ("data[0][op]", ">"),
+            ("data[0][val]", "5"), ("data[0][val2]", ""), ("data[0][leftBracket]", ""), ("data[0][rightBracket]", ""), ("data[0][logic]", "and") };
+        var saved = await WebApp.Post(c, "/api/Form/SetCondFilter", cond.Concat(new[] { ("rtId", rtId), ("isQry", "false"), ("filter", ""), ("name", "Kept") }).ToArray());
+        string key = (string)saved["data"]["filter"];
+        int fay = WebWorkTests.NewUser(_app.St, "fay");
+        var other = await WebApp.Post(await _app.LoggedIn(fay, "fay"), "/api/Form/SetCondFilter", cond.Concat(new[] { ("rtId", rtId), ("isQry", "false"), ("filter", key), ("name", "Fays") }).ToArray());
+        Assert.True(0 == (int)other["ret"], other.ToString());
+        var repo = new CLESBLL.cDataFilterRepo();
+        repo.Connect(_app.St);
+        var flt = repo.GetDataFilter(int.Parse(key.Substring(7)));
+        Assert.Equal(("Kept", 1), (flt.FilterName, flt.UserId));
+        await WebApp.Post(await _app.LoggedIn(fay, "fay"), "/api/Form/DelUserDataFilter", ("ids", key.Substring(7)));
+        Assert.NotNull(repo.GetDataFilter(int.Parse(key.Substring(7))));
+    }
+
     /// <summary>A template and a query granted to two roles of eve's (Module/SaveTmpAuth, SaveQryAuth) are in eve's menus
     /// (ES_v_UserMenu), each once: the web menu (Form/GetTempMenus) and, for the template with a web page and its mobile function
     /// (MbForm/GetInventoryStyle), the mobile desk (Mb/GetDesk).</summary>

@@ -149,7 +149,7 @@ namespace EsWeb.Controllers {
 		public ApiResult DelUserDataFilter(string ids) {
 			var repo = new cDataFilterRepo();
 			repo.Connect(st);
-			if (!repo.DeleteFilters(ids)) {
+			if (!repo.DeleteFilters(ids, UserId)) {
 				EchoError(repo);
 			}
 			return Api();
@@ -276,7 +276,8 @@ namespace EsWeb.Controllers {
 				if (!string.IsNullOrEmpty(filter) && System.Text.RegularExpressions.Regex.IsMatch(filter, @"^filter:\d+$")) {
 					id = int.Parse(System.Text.RegularExpressions.Regex.Match(filter, @"^filter:(?<id>\d+)$").Result("${id}"));
 				}
-				var flt = id != 0 ? repo.GetDataFilter(id) : new CESType_DataFilter();
+				var flt = id != 0 ? repo.GetDataFilter(id) : null;
+				if (flt == null || flt.UserId != UserId) flt = new CESType_DataFilter();
 				flt.FilterName = name;
 				flt.DataFilter = node.OuterXml;
 				flt.FilterDesc = desc;
