@@ -79,6 +79,19 @@ public class BiApiTests
         Assert.Equal(1L, TestDb.Scalar("esmasterdb", $"select count(*) from esapp1.es_acl where authid = {auth}"));
     }
 
+    /// <summary>A user who neither made a board nor is an administrator cannot change the number format of its fields.</summary>
+    [Fact]
+    public async Task ABoardsFieldFormatIsKeptFromAUserWhoDoesNotOwnIt()
+    {
+        var (c, orders) = await Orders();
+        var b = await BiApp.Post(c, "/api/Analysis/AutoCreateBoard", ("tableId", orders.ToString()), ("BoardName", "not theirs"),
+            ("selFld", $"[{{\"fld\":{FieldId(orders, "region")},\"fldname\":\"region\",\"fldtype\":1,\"sum\":0}}]"));
+        int afId = (int)TestDb.Scalar("esmasterdb", $"select min(f.afid) from esapp1.es_bianalysefld f join esapp1.es_bicomponent c on c.cid = f.cid where c.objid = {b["data"]["objId"]}");
+        var other = await _app.LoggedIn(2, 9, "fay");
+        await BiApp.Post(other, "/api/Analysis/SaveComponentNumFMT", ("afld", $"{{\"AFId\":{afId},\"FormatPrefix\":\"$\"}}"));
+        Assert.NotEqual("$", TestDb.Scalar("esmasterdb", $"select formatprefix from esapp1.es_bianalysefld where afid = {afId}") as string);
+    }
+
     [Fact]
     public async Task AManualLinkageWithoutFieldsListsNone()
     {

@@ -131,10 +131,10 @@ public class BiApp : WebApplicationFactory<MiviBex.Web.Controllers.Api.SetupCont
         return JObject.Parse(await r.Content.ReadAsStringAsync());
     }
 
-    /// <summary>A browser whose session holds what a passed login leaves for it (the Admin of ESApp1, kept
+    /// <summary>A browser whose session holds what a passed login leaves for it (the Admin of ESApp1 or the user given, kept
     /// encrypted in UpFiles/Temp/user_[session id]): the login itself stops at the licence stand-in, so the
     /// test writes it behind the check.</summary>
-    public async Task<HttpClient> LoggedIn(int hours = 2)
+    public async Task<HttpClient> LoggedIn(int hours = 2, int uid = 1, string login = "Admin")
     {
         var c = Browser();
         await c.GetAsync("/Account/Login");
@@ -142,10 +142,10 @@ public class BiApp : WebApplicationFactory<MiviBex.Web.Controllers.Api.SetupCont
         lock (Sessions) id = Sessions.Last().Id;
         var user = new ES_SesLogModel
         {
-            SesId = "S1", AppId = 1, AppName = "ESApp1", UserId = 1, UserLogin = "Admin", UserName = "Admin",
+            SesId = "S1", AppId = 1, AppName = "ESApp1", UserId = uid, UserLogin = login, UserName = login,
             AuthToken = "t1", AuthTokenExpire = DateTime.Now.AddHours(hours),
             Conn = new CLDBCommon.CESTypeConnState { server = "127.0.0.1", port = 7777, db = "ESApp1", dbmsType = CLDBCommon.DBMSTypes.OpenGauss,
-                assigned = 1, isWeb = true, loginInfo = { sesId = "S1", appId = 1, userId = 1, userLogin = "Admin", userName = "Admin", loginOk = true } },
+                assigned = 1, isWeb = true, loginInfo = { sesId = "S1", appId = 1, userId = uid, userLogin = login, userName = login, loginOk = true } },
         };
         string dir = Path.Combine(AppContext.BaseDirectory, "UpFiles", "Temp");
         Directory.CreateDirectory(dir);

@@ -584,6 +584,11 @@ namespace MiviBex.Web.Controllers.Api
             ES_BIAnalyseFldModel fldMdl = r["afld"].ToJsonObj<ES_BIAnalyseFldModel>();
             if (fldMdl != null)
             {
+                ES_BIComponentModel cmpMdl = ES_BIComponentBLL.Get(new ES_BIComponentModel { CId = ES_BIAnalyseFldBLL.Get(new ES_BIAnalyseFldModel { AFId = fldMdl.AFId }).CId });
+                if (ES_BIDashBoardBLL.Get(new ES_BIDashBoardModel { ObjId = cmpMdl.ObjId }).CreateUserId != BaseInfo.UID && !ES_DtDesignAclBLL.IsAdmin(BaseInfo.UserModel))
+                {
+                    return ConvertHelper.ToResMsg(new RetInfo(ErrCode.err101, LangHelper.GetString("R65562")));
+                }
                 //date类型的字段，年月日格式赋值
                 if (fldMdl.FormatType == 4)
                 {
@@ -615,6 +620,11 @@ namespace MiviBex.Web.Controllers.Api
             ES_BIAnalyseFldModel fldMdl = r["afld"].ToJsonObj<ES_BIAnalyseFldModel>();
             if (fldMdl != null)
             {
+                ES_BIComponentModel cmpMdl = ES_BIComponentBLL.Get(new ES_BIComponentModel { CId = ES_BIAnalyseFldBLL.Get(new ES_BIAnalyseFldModel { AFId = fldMdl.AFId }).CId });
+                if (ES_BIDashBoardBLL.Get(new ES_BIDashBoardModel { ObjId = cmpMdl.ObjId }).CreateUserId != BaseInfo.UID && !ES_DtDesignAclBLL.IsAdmin(BaseInfo.UserModel))
+                {
+                    return ConvertHelper.ToResMsg(new RetInfo(ErrCode.err101, LangHelper.GetString("R65562")));
+                }
                 string textAlign = r["textAlign"].ToString();
                 ES_AnalyseFldStyle style = fldMdl.GetStylesJson();
                 style.TextAlign = textAlign;
