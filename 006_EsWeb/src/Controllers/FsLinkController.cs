@@ -18,7 +18,7 @@ namespace EsWeb.Controllers
         /// </summary>
         /// <param name="appId">飞书应用appId</param>
         /// <param name="code">授权码</param>
-        public ActionResult Index(string appId="",string code="")
+        public ActionResult Index(string appId="",string code="",string state="")
         {
             Models.StateManager.GetFsApp();
 
@@ -33,10 +33,10 @@ namespace EsWeb.Controllers
                 return Redirect("~/iesweb/error.html?msg=未找到当前飞书应用。");
             }
 
-            return Login(appId, "", code);
+            return Login(appId, "", code, state);
         }
 
-        public ActionResult DoWi(string appId, string code="", string wiId = "")
+        public ActionResult DoWi(string appId, string code="", string wiId = "", string state = "")
         {
             var apps = Models.StateManager.AllFsApps;
             if (apps == null)
@@ -47,7 +47,7 @@ namespace EsWeb.Controllers
             {
                 return Redirect("~/iesweb/error.html?msg=未找到当前飞书应用。");
             }
-            return Login(appId, wiId, code);
+            return Login(appId, wiId, code, state);
         }
         /// <summary>
         /// 登录
@@ -55,8 +55,12 @@ namespace EsWeb.Controllers
         /// <param name="appId">飞书应用appId</param>
         /// <param name="wiId">流程实例Id</param>
         /// <param name="code">授权码</param>
-        public ActionResult Login(string appId, string wiId = "", string code = "")
+        public ActionResult Login(string appId, string wiId = "", string code = "", string state = "")
         {
+            if (code != "" && Models.WebUtility.GetUserCookie(this) == "" && (state == "" || state != Models.WebUtility.GetCookie(this, "qzstate")))
+            {
+                return Redirect("~/iesweb/error.html?msg=飞书授权无效，请重新打开。");
+            }
             var uid = _GetUid(appId, code);
 
             if (uid == "" && code == "")
@@ -179,13 +183,15 @@ namespace EsWeb.Controllers
         /// </summary>
         private string _OAuthUrl()
         {
+            var state = Pubfunc.RandomString(10);
+            Models.WebUtility.SetCookie(this, "qzstate", state);
             var url = string.Format("https://accounts.feishu.cn/open-apis/authen/v1/authorize" +
                           "?client_id={0}" +
                           "&response_type=code" +
                           "&redirect_uri={1}" +
                           "&state={2}"
                            , _fsAppId, System.Web.HttpUtility.UrlEncode(_GetRedirectUrl(), System.Text.Encoding.UTF8),
-                          Pubfunc.RandomString(10));
+                          state);
             Models.StateManager.log.log(url);
             return url;
         }
