@@ -133,6 +133,8 @@ namespace ES.ES_Standard {
             stdNode.SetAttribute("dsType", Ds.DsType.ToString());
             stdNode.SetAttribute("dtFilter", Ds.DtFilter);
             stdNode.SetAttribute("vfldName", VFldName);
+            stdNode.SetAttribute("ordFldName", OrderFldName);
+            stdNode.SetAttribute("OrdType", ((int)OrderType).ToString());
             stdNode.SetAttribute("useIsNull", Ds.UseIsNull ? "1" : "0");
             stdNode.SetAttribute("classFullName", ClassFullName);
 
