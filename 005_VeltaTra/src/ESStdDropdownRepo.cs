@@ -758,6 +758,14 @@ public class ESStdDropdownRepo : BOSet
 
             //值字段的名称取数据库表的，保证名称正确
             dp.VFldName = fld.Name;
+
+            fld = tb.Fields.Item(Pubfunc.getNodeAttr(node, "ordFldName"));
+            if (fld != null)
+            {
+                dp.OrderFldId = fld.Id;
+                dp.OrderFldName = fld.Name;
+                dp.OrderType = (CESEnum_OrdType)Pubfunc.getNodeAttr(node, "OrdType", 0);
+            }
         }
 
         dp.ClassFullName = Pubfunc.getNodeAttr(node, "classFullName");
