@@ -2393,13 +2393,21 @@ public class ESSyncSettingRepo : BOSet
                         dba = DBHelper.CreateDba(dbaSt);
 
                         ESDBFields beforeChFlds = new ESDBFields();
+                        ESDBTables beforeChTabs = new ESDBTables();
 
                         if (dbName.ToLower() != "essystem")
                         {
-                            // Field definitions are read before they are overwritten, so
-                            // UpdatePhysicalTable can compare old and new. ESSystem has no such
-                            // physical tables.
+                            // Field definitions and table names are read before they are
+                            // overwritten, so UpdatePhysicalTable can compare old and new.
+                            // ESSystem has no such physical tables.
                             beforeChFlds = GetBeforeChgFlds(dbNode, dba);
+                            ESDBTableRepo tabRepo = new ESDBTableRepo();
+                            tabRepo.Connect(dba);
+                            beforeChTabs = tabRepo.GetAll(new CESType_FilterTable { simpleInfo = true }, false);
+                            if (beforeChTabs == null)
+                            {
+                                ThrowError(tabRepo.ErrInfo);
+                            }
                         }
 
                         
@@ -2542,7 +2550,7 @@ public class ESSyncSettingRepo : BOSet
                         // ES_DataTable and ES_DataField rows.
                         if (!dba.CommitTrans()) { SetErr("(" + dba.errNumber + ")" + dba.errDescription, CESEnum_ErrType.Customed); return false; }
 
-                        UpdatePhysicalTable(dbNode, dba, beforeChFlds);
+                        UpdatePhysicalTable(dbNode, dba, beforeChFlds, beforeChTabs);
 
                         if (!dba.CommitTrans()) { SetErr("(" + dba.errNumber + ")" + dba.errDescription, CESEnum_ErrType.Customed); return false; }
 
@@ -2712,7 +2720,7 @@ public class ESSyncSettingRepo : BOSet
     /// 更新物理表
     /// </summary>
     /// <param name="databaseNode"></param>
-    private void UpdatePhysicalTable(XmlNode databaseNode, IDBAccessor dba, ESDBFields flds)
+    private void UpdatePhysicalTable(XmlNode databaseNode, IDBAccessor dba, ESDBFields flds, ESDBTables tabs)
     {
 
         ESRtTableRepo rRepo = new ESRtTableRepo();
@@ -2725,7 +2733,7 @@ public class ESSyncSettingRepo : BOSet
         wRepo.JoinTrans(dba);
 
         int dsId, fldId, dtId;
-        string dtName, fldName;
+        string dtName, fldName, oldName;
         string newCreateTabIds = "";
         bool state;
         ESDBTable dt;
@@ -2786,6 +2794,11 @@ public class ESSyncSettingRepo : BOSet
                     dtName = dt.Name;
                     oDts.Add(dtId, dt);
                 }
+                // The physical table is renamed only in the pass below, so it still has the stored name.
+                if (tabs.ContainsId(dtId))
+                {
+                    dtName = tabs.ItemById(dtId).Name;
+                }
 
                 DBHelper.DeleteFlds(dba, dtName, fldName);
                 DBHelper.DeleteFlds(dba, dtName + "_bak", fldName);
@@ -2829,7 +2842,10 @@ public class ESSyncSettingRepo : BOSet
                         oDts.Add(dtId, dt);
                     }
 
-                    if(!DBHelper.TableExists(dba,dt.Name))
+                    // The imported rows are committed by now, so dt holds the imported name; the name
+                    // stored before the import comes from tabs.
+                    oldName = tabs.ContainsId(dtId) ? tabs.ItemById(dtId).Name : dt.Name;
+                    if(!DBHelper.TableExists(dba, oldName))
                     {
                         // Tables created here already have all their fields, so the field pass
                         // below skips them.
@@ -2852,13 +2868,13 @@ public class ESSyncSettingRepo : BOSet
                         }
                     }
 
-                    // dt holds the name currently stored, and dtName is the imported one. A
+                    // oldName is the name stored before the import, and dtName is the imported one. A
                     // difference means a rename, applied to all three tables.
-                    if (dt.Name != dtName)
+                    if (oldName != dtName)
                     {
-                        DBHelper.RenameTable(dba, dt.Name, dtName);
-                        DBHelper.RenameTable(dba, dt.Name + "_bak", dtName + "_bak");
-                        DBHelper.RenameTable(dba, dt.Name + "_wi", dtName + "_wi");
+                        DBHelper.RenameTable(dba, oldName, dtName);
+                        DBHelper.RenameTable(dba, oldName + "_bak", dtName + "_bak");
+                        DBHelper.RenameTable(dba, oldName + "_wi", dtName + "_wi");
                     }
                 }
             }
