@@ -353,6 +353,7 @@ public class ESTmpNoticeRepo : BOSet
         {
             expr = owner.FilterCond;
         }
+        expHasDate = owner.TimeRelated;
         rela = owner.Rela;
 
         return spec;

@@ -759,6 +759,20 @@ public class WebDesignTests : IClassFixture<WebApp>
         Assert.Equal(before, Convert.ToInt64(TestDb.Scalar("es_web", refs)));
     }
 
+    /// <summary>A notice whose condition uses the system date (current_date) is read back (GetTmpNotice) as depending on it.</summary>
+    [Fact]
+    public async Task ANoticeOnTheSystemDateIsReadBackAsDependingOnIt()
+    {
+        var st = _app.St;
+        st.loginInfo.userId = 1;
+        st.loginInfo.userName = "Admin";
+        var tmp = CaseEngineTests.NewTmp(st, out _, name: "DueTpl");
+        var c = await _app.LoggedIn();
+        var saved = await WebApp.Post(c, "/api/TmpDesign/SaveTmpNotice", ("RtId", tmp.RtId), ("Expr", "DueTpl.Item = \"Pen\" and current_date > \"2000-01-01\""), ("HasEndTime", "false"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        Assert.True((bool)(await WebApp.Post(c, "/api/TmpDesign/GetTmpNotice", ("RtId", tmp.RtId)))["data"]["expHasSysDate"]);
+    }
+
     /// <summary>A lock condition on a field of the template's own table (api/TmpDesign/SaveTmpLockExp) is read
     /// back (GetLockInfo) and locks the template's saved cases that meet it, and only those.</summary>
     [Fact]
