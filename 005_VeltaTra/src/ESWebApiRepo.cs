@@ -812,10 +812,11 @@ public class ESWebApiRepo:BOSet //Repository
                 }
             }
             bool result = CommitTrans(ref bStartTransHere);
-            if (result)
+            if (result && !reCreate)
             {
                 // AfterSave_ runs only once the commit has succeeded, so the in-memory originals
-                // are not reset when a save fails.
+                // are not reset when a save fails. A re-creation inside Update leaves it to
+                // Update, whose _ReplaceName still compares against the originals.
                 x.AfterSave_();
             }
             if (result && !reCreate)

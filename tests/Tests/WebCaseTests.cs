@@ -836,6 +836,27 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.True(log.Length == 1 && DateTime.TryParse((string)log[0]["optime"], out _), string.Join(",", log.Select(r => r.ToString())));
     }
 
+    /// <summary>A web API renamed in the save that also adds a request field (Module/SaveWebApi again, which re-creates its definition):
+    /// its writer rule's description takes the new name.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AWebApiRenamedWithANewFieldRenamesItInItsRules()
+    {
+        var c = await _app.LoggedIn();
+        var (api, fids) = await WebApi(c, "Packer10", "http://127.0.0.1:9/pack", "POST", false, ("reqFlds", "pack_req", "item", false, ""));
+        var tmp = Tmp("Packs10", out _, out _);
+        var rule = new JObject { ["RuleName"] = "PackIt", ["WebApiIdDest"] = api, ["Op"] = "1",
+            ["FillManner"] = new JArray(new JObject { ["WebApiApiFIdDest"] = fids["item"], ["WebApiFldName"] = "item", ["Expr"] = "Packs10.Item" }) };
+        var saved = await WebApp.Post(c, "/api/TmpDesign/SaveWebApiWriter", ("ruleId", ""), ("rtId", tmp.RtId), ("rule", System.Web.HttpUtility.UrlEncode(rule.ToString())), ("tabs", "[]"), ("conds", "[]"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        var f = new List<(string, string)> { ("id", api.ToString()), ("name", "Packer11"), ("classId", "0"), ("apiUrl", "http://127.0.0.1:9/pack"), ("method", "POST"), ("otherCanDesign", "true"), ("isDataSource", "false") };
+        foreach (var (i, fld) in new[] { (0, "item"), (1, "note") })
+            f.AddRange(new[] { ($"reqFlds[{i}].TabPath", "sample"), ($"reqFlds[{i}].TabName", "pack_req"), ($"reqFlds[{i}].TabType", "0"), ($"reqFlds[{i}].FldPath", fld), ($"reqFlds[{i}].FldName", fld),
+                ($"reqFlds[{i}].DataType", "Packer10s"), ($"reqFlds[{i}].SuccCode", "") });
+        saved = await WebApp.Post(c, "/api/Module/SaveWebApi", f.ToArray());
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        Assert.Contains("Packer11", (string)TestDb.Scalar("es_web", $"select r.RuleDesc from esapp1.ES_Rules r join esapp1.ES_RuleWebApiWriter w using (RuleId) where w.WebApiIdDest = {api}"));
+    }
+
     /// <summary>A delete-detail rule of Issues run at its cases' save (cRuleDelDetailRepo on DepotRows, DepotRows.Goods = Issues.Item):
     /// each save deletes its row of the Depot cases, the third row is kept.</summary>
     [Fact]
