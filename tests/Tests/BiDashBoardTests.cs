@@ -25,4 +25,14 @@ public class BiDashBoardTests
         Assert.Equal(("12", "Sales detail"), (ids, names));
         Assert.Equal(2, repo.GetAll().Count);
     }
+
+    /// <summary>A table's summary logic (table 21 summed from table 22 into 23) exported to XML keeps its own TableId.</summary>
+    [Fact]
+    public void ATableLogicIsExportedWithItsOwnTableId()
+    {
+        var logics = new VeltaTra.ESBITableLogics();
+        logics.Add("1", new VeltaTra.ESBITableLogic { LogicId = 1, TableId = 21, SrcTableId = 22, DesTableId = 23, FldList = new VeltaTra.ESBITableLogicFlds() }, 1);
+        var logic = System.Xml.Linq.XElement.Parse(logics.ToXml()).Element("BITableLogic");
+        Assert.Equal(("21", "21", "22"), ((string)logic.Attribute("TableId"), (string)logic.Attribute("TableId_0"), (string)logic.Attribute("SrcTableId")));
+    }
 }

@@ -448,10 +448,8 @@ namespace VeltaTra
                 xmlBITableLogic.SetAttribute("LogicId_0", tableLogic.LogicId.ToString());
                 xmlBITableLogic.SetAttribute("SrcTableId", tableLogic.SrcTableId.ToString());
                 xmlBITableLogic.SetAttribute("SrcTableId_0", tableLogic.SrcTableId.ToString());
-                // The TableId and TableId_0 attributes are filled from SrcTableId. The TableId
-                // property is not read here.
-                xmlBITableLogic.SetAttribute("TableId", tableLogic.SrcTableId.ToString());
-                xmlBITableLogic.SetAttribute("TableId_0", tableLogic.SrcTableId.ToString());
+                xmlBITableLogic.SetAttribute("TableId", tableLogic.TableId.ToString());
+                xmlBITableLogic.SetAttribute("TableId_0", tableLogic.TableId.ToString());
                 // FldList must be non-null. Its markup is parsed into the shared document and then
                 // moved under this logic element.
                 doc.LoadXml(tableLogic.FldList.ToXml());
