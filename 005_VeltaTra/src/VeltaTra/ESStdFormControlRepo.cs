@@ -500,13 +500,14 @@ namespace VeltaTra
                     return false;
                 }
 
-                if (CommitTrans(ref bBeginTrans))
+                bool bRet = CommitTrans(ref bBeginTrans);
+                if (bRet)
                 {
                     LogAction((int)ErrCode.del_logFunc, GetErrMsg((int)ErrCode.del_logDesc, ""),
                         CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation, "", "", "", commit: true);
                 }
 
-                return true;
+                return bRet;
 
             }
             catch (Exception ex)
