@@ -555,6 +555,22 @@ public class WebWordTests : IClassFixture<WebApp>
         Assert.Contains("Customer Bolt", texts[1]);
     }
 
+    /// <summary>A field added to the table of a saved Word template (api/Module/SaveWordTmpTables) keeps its place in the
+    /// table as the column's number (RtfNo).</summary>
+    [Fact]
+    public async Task AFieldAddedToAWordTableKeepsItsNumber()
+    {
+        var c = await _app.LoggedIn();
+        string rtId = await Designed(c, "Text52", "W3", "Notes", "Customer {Name}", "Notes");
+        string dtId = TestDb.Scalar("es_web", $"select DtId from esapp1.ES_Rtts where RtId = '{rtId}'").ToString();
+        string style = TestDb.Scalar("es_web", $"select Style from esapp1.ES_Rtts where RtId = '{rtId}'").ToString();
+        string type = TestDb.Scalar("es_web", "select DomainId from esapp1.ES_DataDomain where DomainName = 'Text52'").ToString();
+        var saved = await WebApp.Post(c, "/api/Module/SaveWordTmpTables", ("rtId", rtId), ("tbls[0].Id", dtId), ("tbls[0].Name", "Notes"), ("tbls[0].Style", style),
+            ("tbls[0].Flds[0].Name", "Name"), ("tbls[0].Flds[0].Type", type), ("tbls[0].Flds[1].Name", "City"), ("tbls[0].Flds[1].Type", type));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        Assert.Equal("1", TestDb.Scalar("es_web", $"select f.RtfNo from esapp1.ES_Rtfs f join esapp1.ES_DataField d on d.FldId = f.FldId where f.RtId = '{rtId}' and d.FldName = 'City'").ToString());
+    }
+
     /// <summary>A .docx Word template of one paragraph designed through the web: a string data type dom (api/Component/SaveDataType)
     /// for the tags of its text, the file uploaded (api/File/Upload), its tags found (api/Module/FindWordTbls) and saved (SaveWordTmp) as
     /// the one table of the template (named tbl if given); its rtId.</summary>

@@ -301,6 +301,7 @@ namespace VeltaTra
             x.RtId = MainTable.GetFldValue<string>("RtId", index);
             x.SheetId = MainTable.GetFldValue<int>("SheetId", index);
             x.RttId = MainTable.GetFldValue<int>("RttId", index);
+            x.RtfNo = MainTable.GetFldValue<int>("RtfNo", index);
             x.BaseFldId = MainTable.GetFldValue<int>("FldId", index);
             x.BaseFld_.Id_0 = x.BaseFldId;
             x.OrdNo = MainTable.GetFldValue<int>("OrdNo", index);
@@ -340,8 +341,7 @@ namespace VeltaTra
             MainTable.SetFldValue("SheetId", x.SheetId, index);       
             MainTable.SetFldValue("FldId", x.BaseFldId, x.BaseFld_.Id_0, index);
             MainTable.SetFldValue("RttId", x.RttId, index);
-            // RtfNo is set from No, the field number of the linked table field.
-            MainTable.SetFldValue("RtfNo", x.No, index);
+            MainTable.SetFldValue("RtfNo", x.RtfNo, index);
             MainTable.SetFldValue("OrdNo", x.OrdNo, index);
             MainTable.SetFldValue("OrdType", (int)x.OrdType, index);
             MainTable.SetFldValue("GrpNo", x.GrpNo, index);
