@@ -673,10 +673,6 @@ public partial class cTmpRepo : cBORepo
         {
           rtAllMarkSubTable.SetFldBlob("WaterMarkingImage", base64img, index);
         }
-          // The watermark image is disposed here after conversion, so the caller must not use
-          // x.WaterMarking.Image afterwards.
-          var img = (Image)x.WaterMarking.Image;
-          img.Dispose();
       }
       else
       {

@@ -385,6 +385,24 @@ public class WebDesignTests : IClassFixture<WebApp>
         }
     }
 
+    /// <summary>A template whose own watermark is an image (WaterMarkingUseType custom) is saved (cTmpRepo.UpdateProp) twice,
+    /// as a designer saves again after a change: the second save keeps the image as the first did.</summary>
+    [Fact]
+    public async Task ATemplateWithAnImageWatermarkIsSavedAgain()
+    {
+        var (rtId, _) = await NewTmp(await _app.LoggedIn(), "Tpl12");
+        var tmps = new cTmpRepo();
+        tmps.Connect(_app.St);
+        var tmp = tmps.GetOne(rtId);
+        tmp.Prop.WaterMarkingUseType = CESEnum_WaterMarkingUseType.custom;
+        tmp.Prop.ESWaterMarking.WaterMarking.Type = 1;
+        tmp.Prop.ESWaterMarking.WaterMarking.ImageFormat = ".png";
+        tmp.Prop.ESWaterMarking.WaterMarking.Image = new System.Drawing.Bitmap(4, 4);
+        Assert.True(tmps.UpdateProp(ref tmp), tmps.ErrDescription);
+        Assert.True(tmps.UpdateProp(ref tmp), tmps.ErrDescription);
+        Assert.Equal(1L, TestDb.Scalar("es_web", $"select count(*) from esapp1.ES_TmpWaterMarking where RtId = '{rtId}' and WaterMarkingImage is not null"));
+    }
+
     /// <summary>A template exported (api/Module/ExportTmpAsync, the package downloaded), deleted (DeleteTmp) and
     /// imported under a new number (the package uploaded, ImportTmpAsync) comes back with its table and fields. The template is one
     /// without a web page (IfMakeWeb off, as the desktop designer saves it): a web page's style is read behind
