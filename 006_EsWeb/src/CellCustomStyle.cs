@@ -131,7 +131,7 @@ namespace EsWeb
                 else if (str.Length == 2)
                 {
                     AnalysisFormatValue(0, str[0], style);
-                    if (style.ContainsKey("expression0"))
+                    if (str[0].Contains(style["expression0"].ToString()))
                     {
                         AnalysisFormatValue(1, str[1], style);
                         // Slot 2 reuses the already processed text of section 1, and the text slot

@@ -105,4 +105,16 @@ public class FormFillTests
         Assert.Equal(3.5, System.Convert.ToDouble(rs.get_fieldsText("F12", ""), System.Globalization.CultureInfo.InvariantCulture));
         Assert.Equal(7, System.Convert.ToDouble(rs.get_fieldsText("F13", ""), System.Globalization.CultureInfo.InvariantCulture));
     }
+
+    /// <summary>A list column's custom format of two sections (MbFormList, class 5): zero takes the first section, a
+    /// negative the second, as in Excel.</summary>
+    [Fact]
+    public void ZeroTakesTheFirstOfTwoCustomFormatSections()
+    {
+        var style = new System.Collections.Hashtable();
+        string msg = "";
+        var cs = new EsWeb::EsWeb.CellCustomStyle();
+        Assert.Equal("0.00", cs.TransForm("0", "0.00;-0.00", ref style, ref msg));
+        Assert.Equal("-1.50", cs.TransForm("-1.5", "0.00;-0.00", ref style, ref msg));
+    }
 }
