@@ -168,7 +168,7 @@ namespace EsWeb.Controllers
                             if ( bel )
                             {
                                 string url = lk.Url.Trim();
-                                if ( !url.ToLower().StartsWith("http://") )
+                                if ( !url.ToLower().StartsWith("http://") && !url.ToLower().StartsWith("https://") )
                                 {
                                     url = "http://" + url;
                                 }
