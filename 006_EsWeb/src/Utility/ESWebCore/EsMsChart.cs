@@ -1496,10 +1496,10 @@ namespace EsWeb.Utility.ESWebCore
                     isShowMarkers = true;
                     break;
                 case XlChartType.xlXYScatterLinesNoMarkers:
-                    chartType = SeriesChartType.Spline;
+                    chartType = SeriesChartType.Line;
                     break;
                 case XlChartType.xlXYScatterSmoothNoMarkers:
-                    chartType = SeriesChartType.Line;
+                    chartType = SeriesChartType.Spline;
                     break;
                 case XlChartType.xlDoughnut:
                 case XlChartType.xlSurface:
