@@ -172,7 +172,7 @@ public class ModGetWebContent
                 { ExcelChartType.PieBar, XlChartType.xlBarOfPie },
                 { ExcelChartType.ScatterMarkers, XlChartType.xlXYScatter },
                 { ExcelChartType.ScatterSmoothedLineMarkers, XlChartType.xlXYScatterSmooth },
-                { ExcelChartType.ScatterSmoothedLine, XlChartType.xlXYScatterLinesNoMarkers },
+                { ExcelChartType.ScatterSmoothedLine, XlChartType.xlXYScatterSmoothNoMarkers },
                 { ExcelChartType.ScatterLineMarkers, XlChartType.xlColumnClustered },
                 { ExcelChartType.ScatterLine, XlChartType.xlXYScatterLines },
                 { ExcelChartType.Area, XlChartType.xlArea },
