@@ -22,11 +22,13 @@ using Spire.Xls;
 namespace EsWeb.Utility
 {
     /// <summary>
-    /// Pictures are read from the static workbook m_oXl, which only TmpSave_TmpPic loads, so
-    /// TmpSave_TmpPic must run before GetTmpPics, ChangePicNames or TmpCreateWebContent use it.
+    /// Pictures are read from the workbook m_oXl of the calling thread, which only TmpSave_TmpPic
+    /// loads, so TmpSave_TmpPic must run on that thread before GetTmpPics, ChangePicNames or
+    /// TmpCreateWebContent use it.
     /// </summary>
     public class TmpSaveHelper
     {
+        [ThreadStatic]
         static Spire.Xls.Workbook m_oXl;
         /// <summary>
         /// These are the positions of the fields in each eight-item picture row built by
@@ -275,8 +277,8 @@ namespace EsWeb.Utility
             try
             {
                 ModGetWebContent ett = new ModGetWebContent();
-                // This passes the workbook loaded by the last TmpSave_TmpPic call, not one loaded
-                // from sFilePath.
+                // This passes the workbook loaded by the last TmpSave_TmpPic call on this thread,
+                // not one loaded from sFilePath.
                 bool b = ett.tmp_createWebContent(
                     ref sCss, shXml, sXml, sFilePath, ref sErr, m_oXl);
                 if (!b) return false;
