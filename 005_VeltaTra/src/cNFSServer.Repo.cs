@@ -254,7 +254,8 @@ public class NFSServerRepo : BOSet
 			if (server.ExistsInDB || server.ServerId_0 != 0)
 			{
 				_SetBO(server);
-				MainTable.Update2DB(index:-1);
+				if (!MainTable.Update2DB(index:-1))
+					ThrowError(MainTable.ErrInfo);
 			}
 			else
 			{
@@ -263,7 +264,8 @@ public class NFSServerRepo : BOSet
 				int serverId = DBHelper.GetSysId(st, CESEnum_SysId.SysIdNFSServerId,n:1);
 				server.ServerId = serverId;
 				_SetBO(server);
-				MainTable.Add2DB(-1, "", true, -1, false, true);
+				if (!MainTable.Add2DB(-1, "", true, -1, false, true))
+					ThrowError(MainTable.ErrInfo);
 			}
 			return this.CommitTrans(ref bTrans);
 		}

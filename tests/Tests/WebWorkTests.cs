@@ -837,6 +837,16 @@ public class WebWorkTests : IClassFixture<WebApp>
         Directory.Delete(tmp, true);
     }
 
+    /// <summary>A second file server under a name already taken is not stored, and Save says so.</summary>
+    [Fact]
+    public void ASecondFileServerOfTheSameNameIsRefused()
+    {
+        var servers = new NFSServerRepo();
+        servers.Connect(_app.St);
+        Assert.True(servers.Save(new cNFSServer { ServerName = "Archive", Ip = "127.0.0.1", Port = 8888 }), servers.ErrDescription);
+        Assert.False(servers.Save(new cNFSServer { ServerName = "Archive", Ip = "127.0.0.2", Port = 8888 }));
+    }
+
     /// <summary>A template's saved cases are listed to relate a document to (GetTmpRelFormList: the template's list query).</summary>
     [Fact]
     public async Task ATemplatesCasesAreListedToRelateADocumentTo()
