@@ -463,6 +463,20 @@ public class ConsoleBackupTests
         Assert.Equal(vm.Schedule.Description(), plan.Schedule.Description());
     }
 
+    /// <summary>frm_Schedule opened with no schedule (a new one): its OK closes the window with the schedule set.</summary>
+    [Fact]
+    public async Task ANewScheduleIsTakenOnOk()
+    {
+        var sche = new ScheduleViewModel();
+        var sent = await ConsoleTests.Messages(sche, () =>
+        {
+            sche.Init(null);
+            sche.OkCommand.Execute(null);
+        });
+        Assert.Contains(sent, m => m.Command == DorreRen.Messenger.CESEnum_WinMessageCommand.OK);
+        Assert.False(string.IsNullOrEmpty(sche.ScheDesc));
+    }
+
     /// <summary>A log backup plan saved through frm_LogBkplan's view model (applications picked in frm_SelApp, the
     /// schedule set in frm_Schedule) opens again from its row under the main window's log-backup node.</summary>
     [Fact]

@@ -31,7 +31,7 @@ namespace DorreRen.ViewModels
         {
             get
             {
-                // Throws if Init has not been called or was given null.
+                // Throws if Init has not been called.
                 return m_oSchedule.Description();
             }
         }
@@ -72,6 +72,7 @@ namespace DorreRen.ViewModels
             else
             {
                 // A new schedule starts with an interval of 1 so Valid can parse the field.
+                this.m_oSchedule = new ESSchedule();
                 ScheduleModel.Interval = "1";
             }
         }
