@@ -47,6 +47,33 @@ public class ConsoleSettingsTests
         Assert.Equal(Global.m_oSysSetting.RegUserEnabled, back.RegUserEnabled);
     }
 
+    /// <summary>frm_Sms over stored modem settings (sender type 0, as the web's SMS settings save a modem):
+    /// the window shows them, and its OK keeps them.</summary>
+    [Fact]
+    public async Task StoredModemSmsSettingsAreShownAndKept()
+    {
+        ConsoleTests.Install("es_console_sms");
+        var repo = new VeltaTra.RenteRelSettingRepo();
+        repo.Connect(Global.g_connState, "", "");
+        var opt = repo.GetOne();
+        (opt.IfUse, opt.SmsSenderType, opt.CommPort, opt.Settings, opt.RegionCode) = (true, 0, 3, "115200,N,8,1", "86");
+        opt.SendSmsToUrl = "http://127.0.0.1/sms?m={mobile}&c={content}";
+        Assert.True(repo.Save(opt), repo.ErrDescription);
+        SmsViewModel vm = null;
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var f = new frm_Sms();
+            vm = (SmsViewModel)f.DataContext;
+            vm.grdSmsVar = f.FindControl<UC_DataGrid>("grdSmsVar");
+            vm.Init();
+        }, CancellationToken.None);
+        Assert.Equal("86", vm.SmsModel.RegionCode);
+        var sent = await ConsoleTests.Messages(vm, () => vm.OkCommand.Execute(null));
+        Assert.Contains(sent, m => m.Command == CESEnum_WinMessageCommand.OK);
+        var back = repo.GetOne();
+        Assert.Equal((3, "115200,N,8,1", true), (back.CommPort, back.Settings, back.IfUse));
+    }
+
     /// <summary>frm_Ini opens with server.ini's database port and account; a product the user picks
     /// brings its own defaults.</summary>
     [Fact]

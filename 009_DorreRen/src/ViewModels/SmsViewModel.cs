@@ -107,10 +107,6 @@ public partial class SmsViewModel : ViewModelBase
         }
         else
         {
-            // When the stored sender type is 0, the rest of the settings, including the URL fields
-            // below, are not loaded into the screen.
-            if (m_oRenteRelSetting.SmsSenderType == 0)   //原来短信如果是不用短信猫发送
-                return;
             SmsModel.ModemGSMChecked = (m_oRenteRelSetting.ModemType == CESEnum_ModemType.eGSM);
             // Runs before the stored speed is applied, so the saved speed overrides the modem-type
             // default.
@@ -137,7 +133,8 @@ public partial class SmsViewModel : ViewModelBase
                 SmsModel.KeepTimeChecked = false;
             SmsModel.Space = m_oRenteRelSetting.TimeSpace.ToString();
             SmsModel.MaxNum = m_oRenteRelSetting.MaxNum.ToString();
-            SmsModel.SmsSenderTypeListSelected = SmsModel.SmsSenderTypeList.FirstOrDefault(o => o.key.ToString() == m_oRenteRelSetting.SmsSenderType.ToString());
+            // A stored type the list does not hold, such as 0 (modem), keeps the entry Init selected.
+            SmsModel.SmsSenderTypeListSelected = SmsModel.SmsSenderTypeList.FirstOrDefault(o => o.key.ToString() == m_oRenteRelSetting.SmsSenderType.ToString()) ?? SmsModel.SmsSenderTypeListSelected;
 
         }
 
