@@ -94,6 +94,38 @@ public class ConsoleTests
         await Task.Delay(200);
     }
 
+    /// <summary>A grid cell made read-only (as frm_RestoreAll locks the new-database box of an existing
+    /// database) is locked, and made editable again.</summary>
+    [Fact]
+    public async Task AGridCellMadeReadOnlyIsLocked()
+    {
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            // The console's themes (App.axaml) give the grid its rows and cells; taken off again after.
+            var themes = new Avalonia.Styling.Styles { new Semi.Avalonia.SemiTheme(), new Semi.Avalonia.DataGrid.DataGridSemiTheme() };
+            Avalonia.Application.Current.Styles.Add(themes);
+            var grd = new UC_DataGrid();
+            grd.AddCol("db");
+            grd.AddCol("new", true, 0, CESEnum_GridColEditStyle.eStyleCheckBox);
+            grd.SetRow(0, "ESApp1", true);
+            var w = new Window { Content = grd };
+            w.Show();
+            try
+            {
+                Control Cell() => (Control)Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(grd).OfType<DataGridCell>().ElementAt(2).Content;
+                grd.SetCellReadonly(0, 2, true);
+                Assert.False(Cell().IsEnabled);
+                grd.SetCellReadonly(0, 2, false);
+                Assert.True(Cell().IsEnabled);
+            }
+            finally
+            {
+                w.Close();
+                Avalonia.Application.Current.Styles.Remove(themes);
+            }
+        }, CancellationToken.None);
+    }
+
     [Fact]
     public async Task LoginIsAcceptedWithTheSysAdminPasswordAndRefusedWithAnother()
     {

@@ -455,9 +455,8 @@ namespace DorreRen.Views
                                 return;
 
                             var content = (Control)cell.Content;
-                            // Here v is assigned to IsEnabled, so passing true leaves the cell
-                            // enabled.
-                            content.IsEnabled = v;
+                            // A read-only cell (v true) is disabled.
+                            content.IsEnabled = !v;
                             return;
                         }
                         c++;
