@@ -566,6 +566,18 @@ public class ConsoleBackupTests
         Assert.Equal(7, TestDb.Scalar("esmasterdb", "select v from esapp1.es_mark"));
     }
 
+    /// <summary>A KingbaseES restore whose sys_restore fails (a stand-in that exits with an error) reports the failure.</summary>
+    [Fact]
+    public void AKingbaseRestoreWhoseToolFailsIsReportedAsFailed()
+    {
+        Install();
+        string dir = System.IO.Directory.CreateTempSubdirectory("kb").FullName, tool = System.IO.Path.Combine(dir, "sys_restore");
+        System.IO.File.WriteAllText(tool, "#!/bin/sh\necho 'sys_restore: error: password authentication failed' >&2\nexit 1\n");
+        System.IO.File.SetUnixFileMode(tool, (System.IO.UnixFileMode)0b111_101_101);
+        var dbm = IDBMFactory.CreateIDBM(CLDBCommon.DBMSTypes.dbmsKingbaseES, Global.g_connState);
+        Assert.False(dbm.RestoreDB("esapp9", dir, "ESDBBak_1_ESApp1_21.1.0.dmp", Global.g_connState, dir));
+    }
+
     /// <summary>frm_DBCheck's check of App1 (as the main window opens it) with a system view dropped reports
     /// the views to make again (no re-save offered); its repair makes them, and then every row passes.</summary>
     [Fact]

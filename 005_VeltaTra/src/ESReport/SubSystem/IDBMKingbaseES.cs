@@ -220,6 +220,14 @@ namespace ESReport.SubSystem
 
                 Pubfunc.runCmd(Path.Combine( sql_exe_string, "sys_restore"), argv, ref info, true);
 
+                //还原后目标库中没有表，则还原失败
+                var ps = new cESParams();
+                ps.SetText(0, "table_schema", db, false, false, "=");
+                if (m_oDba.SelectTable("information_schema.tables", "table_name", ps, "", "", "", false).rowCount == 0)
+                {
+                    SetErr(ResourceExternal.LoadResString("40817", @"还原失败，详细请查看备份目录下的日志。"), CESEnum_ErrType.Customed, "");
+                    return false;
+                }
                 return true;
             }
             catch (Exception er)
