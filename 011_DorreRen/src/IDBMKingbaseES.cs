@@ -161,6 +161,14 @@ public class IDBMKingbaseES : IDBM20
             String strParm = string.Format("-U{0} -9{1} -h{2} -p{3} -dESMasterDB -g\"{4}\" -G\"{5}\" -e \"{6}\"",
                    st.uid, pwd, st.dbServer, st.dbPort, xPowerFullSchema, db, bkFile);
             Pubfunc.runCmd(Path.Combine(t, "sys_restore"), strParm, ref output);
+            // 还原后目标库中没有表，则还原失败
+            cESParams _params = new cESParams();
+            _params.SetText(0, "table_schema", db);
+            if (m_oDba.SelectTable("information_schema.tables", "table_name", _params).rowCount == 0)
+            {
+                SetErr(ResourceExternal.LoadResString("40817", "还原失败，详细请查看备份目录下的日志。"), CESEnum_ErrType.Customed);
+                return false;
+            }
             return true;
         }
         catch (Exception ex)
