@@ -32,4 +32,33 @@ public class UsersTests
         Assert.True(repo.Delete(x.Id.ToString(), ""), repo.ErrDescription);
         Assert.DoesNotContain(repo.GetAll(ref dtId), s => s.Id == x.Id);
     }
+
+    /// <summary>With consolidated accounts on, a new user is copied into the other application (ESApp2) and keeps his own
+    /// id and department.</summary>
+    [Fact]
+    public void ANewUserCopiedToAnotherApplicationKeepsHisIdAndDepartment()
+    {
+        var st = AreaDb.St("es_users_sync");
+        var sys = new ESSysSettingRepo();
+        sys.Connect(st, "ESSystem");
+        var opt = sys.GetOption();
+        opt.ConsolidatedAccount = true;
+        Assert.True(sys.SetOption(opt), sys.ErrDescription);
+        var apps = new ESApplicationRepo();
+        apps.Connect(st, "ESSystem");
+        Assert.True(apps.Create(new cESApplication { AppName = "Two", Alias = "Two", Db = "ESApp2" }, false), apps.ErrDescription);
+        InstallSchemaTests.RunList(InstallSchemaTests.Db("es_users_sync", "ESApp2"), "ESApp.ini");
+        var depts = new ESDeptRepo();
+        depts.Connect(st);
+        Assert.True(depts.Save(new ESDept { No = "D1", Name = "Sales" }), depts.ErrDescription);
+        int deptId = ((ESDept)depts.MyObj).Id;
+        var repo = new ESUserRepo();
+        repo.Connect(st);
+        var u = new ESUser { Login = "kim", Name = "kim", DispName = "Kim", DeptId = deptId };
+        Assert.True(repo.Save(ref u), repo.ErrDescription);
+        Assert.Equal((repo.GetOne("kim", CESEnum_KeyName.esbylogin).Id, deptId), (u.Id, u.DeptId));
+        var other = new ESUserRepo();
+        other.Connect(st, "ESApp2");
+        Assert.NotNull(other.GetOne("kim", CESEnum_KeyName.esbylogin));
+    }
 }

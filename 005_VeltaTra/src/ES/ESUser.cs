@@ -317,6 +317,11 @@ namespace ES
             Id_0 = Id; Name_0 = Name; Login_0 = Login;
         }
 
+        // A shallow copy, for saving the user into another database.
+        internal ESUser Copy_() {
+            return (ESUser)MemberwiseClone();
+        }
+
         // 个人最近使用的因故
         public void DeleteRecentTmp(string rtId, string rtName) {
             string s = "";

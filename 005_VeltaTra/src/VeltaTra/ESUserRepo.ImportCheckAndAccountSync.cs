@@ -834,7 +834,7 @@ using CLDBCommon;
                     {
                         // A new user is inserted elsewhere with Id 0 and no department or roles,
                         // since those ids are local to each database.
-                        u1 = u;
+                        u1 = u.Copy_();
                         u1.Id = 0;
                         u1.DeptId = 0;
                         u1.DeptName = "";
