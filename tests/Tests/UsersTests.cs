@@ -61,4 +61,13 @@ public class UsersTests
         other.Connect(st, "ESApp2");
         Assert.NotNull(other.GetOne("kim", CESEnum_KeyName.esbylogin));
     }
+
+    /// <summary>A template deleted from recent and shortcut lists kept without names (ESUser.DeleteRecentTmp) leaves the others.</summary>
+    [Fact]
+    public void ATemplateIsDeletedFromListsWithoutNames()
+    {
+        var u = new ESUser { RecentDgnTmps = "12,34", ShortCuts = "12" };
+        u.DeleteRecentTmp("12", "Orders");
+        Assert.Equal(("34|", "|"), (u.RecentDgnTmps, u.ShortCuts));
+    }
 }

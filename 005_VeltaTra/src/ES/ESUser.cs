@@ -354,7 +354,8 @@ namespace ES
             string ss = "";
             string sn = "";
             if (n < 0) {
-                ss = s;
+                ss = "," + s + ",";
+                sn = ",,";
             } else {
                 ss = "," + s.Substring(0, n) + ",";
                 sn = "," + s.Substring(n + 1) + ",";
