@@ -640,6 +640,10 @@ public class ESDeptRepo : BOSet
             {
                 // The name is captured before the delete, while the row still exists.
                 var x = GetOne(no);
+                if (x == null)
+                {
+                    return false;
+                }
                 var logItem = new ESLogItem(GetErrMsg(1013), GetErrMsg(1019, new[] { x.Name }), CESEnum_AppNo.ExcelClient, CESEnum_LogType.UserOperation);
                 MainTable.ClearFilter();
                 MainTable.SetFilter("DeptNo", no);
@@ -980,6 +984,10 @@ public class ESDeptRepo : BOSet
             else
             {
                 var x = GetOne(no);
+                if (x == null)
+                {
+                    return false;
+                }
                 MainTable.ClearFilter();
                 MainTable.SetFilter("DeptNo", no);
                 ret = MainTable.Delete(true);

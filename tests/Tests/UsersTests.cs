@@ -70,4 +70,18 @@ public class UsersTests
         u.DeleteRecentTmp("12", "Orders");
         Assert.Equal(("34|", "|"), (u.RecentDgnTmps, u.ShortCuts));
     }
+
+    /// <summary>A department number that does not exist is not deleted (ESDeptRepo.Delete, DeleteGlobalDept), nor listed as
+    /// deleted by Delete_n.</summary>
+    [Fact]
+    public void AMissingDepartmentIsNotDeleted()
+    {
+        var repo = new ESDeptRepo();
+        repo.Connect(AreaDb.St("es_users_nodept"));
+        Assert.False(repo.Delete("D99"));
+        Assert.False(repo.DeleteGlobalDept("D99"));
+        string deleted = null;
+        Assert.True(repo.Delete_n("D99", ref deleted));
+        Assert.Equal("", deleted);
+    }
 }
