@@ -317,6 +317,11 @@ namespace ES
             Id_0 = Id; Name_0 = Name; Login_0 = Login;
         }
 
+        // A shallow copy, for saving the user into another database.
+        internal ESUser Copy_() {
+            return (ESUser)MemberwiseClone();
+        }
+
         // 个人最近使用的因故
         public void DeleteRecentTmp(string rtId, string rtName) {
             string s = "";
@@ -349,7 +354,8 @@ namespace ES
             string ss = "";
             string sn = "";
             if (n < 0) {
-                ss = s;
+                ss = "," + s + ",";
+                sn = ",,";
             } else {
                 ss = "," + s.Substring(0, n) + ",";
                 sn = "," + s.Substring(n + 1) + ",";
