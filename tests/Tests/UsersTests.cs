@@ -32,4 +32,21 @@ public class UsersTests
         Assert.True(repo.Delete(x.Id.ToString(), ""), repo.ErrDescription);
         Assert.DoesNotContain(repo.GetAll(ref dtId), s => s.Id == x.Id);
     }
+
+    /// <summary>A role Pilots with a user (ESRoleRepo): the role read with its users and no filter (the first, Administrators) has not Pilots' user.</summary>
+    [Fact]
+    public void ARoleReadWithoutAFilterHasOnlyItsOwnUsers()
+    {
+        var st = AreaDb.St("es_users_role");
+        var repo = new VELTATRA.ESRoleRepo();
+        repo.Connect(st);
+        var r = new GARNEDOR.VeltaTra.ESRole { Name = "Pilots" };
+        r.Users.Add(new GARNEDOR.VeltaTra.ESRoleUser { UserId = 2 });
+        Assert.True(repo.Save(r), repo.ErrDescription);
+        repo = new VELTATRA.ESRoleRepo();
+        repo.Connect(st);
+        var first = repo._GetOne(true);
+        Assert.NotEqual(r.Id, first.Id);
+        Assert.DoesNotContain(first.Users, u => u.UserId == 2);
+    }
 }
