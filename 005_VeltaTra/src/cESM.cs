@@ -758,8 +758,8 @@ public partial class cESM : BaseDBOperator
                 {
                     int[] two = Pubfunc.ToIntArray(colOnSheetAll[j], '_');
 
-                    // Only the first pair with a matching StdId is loaded, because of the break
-                    // below.
+                    // Every pair with a matching StdId is loaded, one value list per special
+                    // base type.
                     if (two[0] == stdId)
                     {
                         specialBaseType = two[1];
@@ -772,8 +772,6 @@ public partial class cESM : BaseDBOperator
                             dsType,
                             expr,
                             specialBaseType);
-
-                        break;
                     }
                 }
             }
