@@ -385,7 +385,7 @@ public class NFSServerRepo : BOSet
 	{
 
 		// The connection's database is switched per tenant below and is put back in finally, even
-		// on error.
+		// on error, with the main table's connection.
 		string dbKeepCurr = this.m_oConnState.db;
 		try
 		{
@@ -432,6 +432,7 @@ public class NFSServerRepo : BOSet
 		finally
 		{
 			m_oConnState.db = dbKeepCurr;
+			MainTable.JoinTrans(this);
 		}
 	}
 	#endregion

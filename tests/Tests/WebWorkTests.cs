@@ -847,6 +847,22 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.False(servers.Save(new cNFSServer { ServerName = "Archive", Ip = "127.0.0.2", Port = 8888 }));
     }
 
+    /// <summary>The file servers of the applications ESApp1 and ESApp2 listed (GetAllAppsServers) leave the repository on its own
+    /// application: a server saved next is in ESApp1, not in ESApp2.</summary>
+    [Fact]
+    public void AFileServerSavedAfterAllApplicationsServersAreListedIsInItsOwnApplication()
+    {
+        var st = AreaDb.St("es_nfs_apps");
+        InstallSchemaTests.AppDb("es_nfs_apps", "ESApp2");
+        InstallSchemaTests.Db("es_nfs_apps", "ESApp2");
+        SyncServerTests.Sql("es_nfs_apps", "insert into essystem.ES_Application (AppId, AppName, Db) values (1, 'App1', 'ESApp1'), (2, 'App2', 'ESApp2')");
+        var servers = new NFSServerRepo();
+        servers.Connect(st);
+        Assert.NotNull(servers.GetAllAppsServers());
+        Assert.True(servers.Save(new cNFSServer { ServerName = "Depot", Ip = "127.0.0.1", Port = 8888 }), servers.ErrDescription);
+        Assert.Equal(1L, TestDb.Scalar("es_nfs_apps", "select count(*) from esapp1.ES_NFSServer where ServerName = 'Depot'"));
+    }
+
     /// <summary>A template's saved cases are listed to relate a document to (GetTmpRelFormList: the template's list query).</summary>
     [Fact]
     public async Task ATemplatesCasesAreListedToRelateADocumentTo()
