@@ -306,7 +306,8 @@ namespace CLBOER
         /// <summary>
         /// Rewrites which fields of the sheet are marked Overprint. It first clears the flag on
         /// every field of the sheet, then sets it to 1 for each id in the comma list flds. An empty
-        /// or null list leaves every field cleared.
+        /// or null list leaves every field cleared. An error is recorded and thrown on, so that Save
+        /// fails and rolls back.
         /// </summary>
         private void Save_SetFldsPrint(string rtId, int sh, string flds)
         {
@@ -324,7 +325,8 @@ namespace CLBOER
                 // The new value is 0 and the matched value is 1. With "SheetId,RtId,Overprint" as
                 // the key, this turns off only fields currently set to 1.
                 tab.SetFldValue("Overprint", 0, 1, 0);
-                tab.Update2DB(-1, "SheetId,RtId,Overprint", "Overprint");
+                if (!tab.Update2DB(-1, "SheetId,RtId,Overprint", "Overprint"))
+                    this.ThrowError(tab.ErrInfo);
 
                 if (!string.IsNullOrEmpty(flds))
                 {
@@ -340,7 +342,8 @@ namespace CLBOER
                     }
                     // Each row is matched by RtId, SheetId and RtfId, and only the Overprint
                     // column is written.
-                    tab.Update2DB(-1, "RtId,SheetId,RtfId", "Overprint");
+                    if (!tab.Update2DB(-1, "RtId,SheetId,RtfId", "Overprint"))
+                        this.ThrowError(tab.ErrInfo);
                 }
 
                 this.CommitTrans(ref bInTrans);
@@ -348,6 +351,7 @@ namespace CLBOER
             catch (Exception e)
             {
                 this.SetErr(e);
+                throw;
             }
             finally
             {
@@ -375,7 +379,8 @@ namespace CLBOER
                 tab.SetFldValue("RtId", rtId, rtId);
                 tab.SetFldValue("SheetId", sh, sh, 0);
                 tab.SetFldValue("NotPrint", 0, 1, 0);
-                tab.Update2DB(-1, "RtId,SheetId,NotPrint", "NotPrint");
+                if (!tab.Update2DB(-1, "RtId,SheetId,NotPrint", "NotPrint"))
+                    this.ThrowError(tab.ErrInfo);
 
                 if (!string.IsNullOrEmpty(flds))
                 {
@@ -393,7 +398,8 @@ namespace CLBOER
                         // current flag.
                         tab.SetFldValue("NotPrint", 1, i);
                     }
-                    tab.Update2DB(-1, "RtId,SheetId,RtfId", "NotPrint");
+                    if (!tab.Update2DB(-1, "RtId,SheetId,RtfId", "NotPrint"))
+                        this.ThrowError(tab.ErrInfo);
                 }
 
                 this.CommitTrans(ref bInTrans);
@@ -401,6 +407,7 @@ namespace CLBOER
             catch (Exception e)
             {
                 this.SetErr(e);
+                throw;
             }
             finally
             {
