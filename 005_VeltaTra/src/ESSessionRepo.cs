@@ -648,6 +648,10 @@ public class ESSessionRepo : BOSet
             idDelT.SetFilterIn("SesId", sesIds);
             idDelT.SetFilter("State", 3);
             idDelT.SetFldValue("State", 2);
+            if (!idDelT.UpdateByFilter("State"))
+            {
+                ThrowError(idDelT.ErrInfo);
+            }
             CommitTrans(ref transBegined);
 
             //处理被当前会话检出的共享文档

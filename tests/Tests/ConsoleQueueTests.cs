@@ -335,6 +335,31 @@ public class ConsoleQueueTests
         Assert.Equal(1, Assert.Single(points).Y);
     }
 
+    /// <summary>Ending a session sets the numbers it released after a save (state 3, as renumbering a case's
+    /// field frees the old number) idle again (state 2).</summary>
+    [Fact]
+    public void EndingASessionSetsTheNumbersItReleasedIdle()
+    {
+        ConsoleTests.Install("es_console_ids", true);
+        var st = Global.g_connState;
+        st.db = "ESApp1";
+        st.loginInfo.sesId = "S1";
+        var ids = new ESStdAutoIdRepo();
+        ids.Connect(st);
+        var x = new ES.ESStdAutoId { Name = "No" };
+        x.AddPart(new ES.CESType_IdPart { PartType = CESEnum_IdPartType.Num, NumLen = 3 });
+        Assert.True(ids.Add(ref x), ids.ErrDescription);
+        string no = ids.NewId("No", "S1", "R1", "", 1, 1);
+        Assert.True(ids.MarkUsed("R1", ""), ids.ErrDescription);
+        Assert.True((bool)typeof(ESStdAutoIdRepo).GetMethod("FreeIds_", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .Invoke(ids, new object[] { x.Id, no }), ids.ErrDescription);
+        st.loginInfo.sesId = "";
+        var esm = new cESM();
+        esm.Connect(st, "", "");
+        Assert.True(esm.TerminateSession("S1"), esm.ErrDescription);
+        Assert.Equal("001 2", TestDb.Scalar("es_console_ids", "select TheId || ' ' || State from esapp1.ES_IdUsed"));
+    }
+
     /// <summary>The login log node lists the selected application's logins, each with its user's name.</summary>
     [Fact]
     public async Task TheLoginLogShowsEachRowsUserName()
