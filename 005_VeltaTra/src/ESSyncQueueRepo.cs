@@ -814,7 +814,7 @@ public class ESSyncQueueRepo : BOSet
                         {
                             continue;
                         }
-                        else if (fileName.IndexOf(s.SubServerNo) == -1)
+                        else if (!fileName.StartsWith("publisher_" + s.SubServerNo + "_"))
                         {
                             continue;
                         }

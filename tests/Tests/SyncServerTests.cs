@@ -378,4 +378,23 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         Assert.Equal("RC1", TestDb.Scalar("es_sync_sche", "select RcId from esapp1.ES_SyncQueue_bak where QueueId = 21"));
         Assert.Contains("RcId=\"RC1\"", File.ReadAllText(Assert.Single(Directory.GetFiles(dist, "publisher_B1_*.xml"))));
     }
+
+    /// <summary>A subscriber numbered B reads the distribution server's folder of ESApp1: the file written for
+    /// sub-server B1 (publisher_B1_*.xml) is not its own and stays there.</summary>
+    [Fact]
+    public void ASubscriberLeavesTheFileOfAnotherSubServerWhoseNumberHoldsItsOwn()
+    {
+        var st = AreaDb.St("es_sync_other");
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", Path.Combine(AppContext.BaseDirectory, "nfs"));
+        string dist = Path.Combine(AppContext.BaseDirectory, "nfs", "otherroot", "AppData", "ESApp1");
+        if (Directory.Exists(dist)) Directory.Delete(dist, true);
+        Directory.CreateDirectory(dist);
+        File.WriteAllText(Path.Combine(dist, "publisher_B1_1.xml"), "<Root/>");
+        var q = new ESSyncQueueRepo();
+        q.Connect(st);
+        var s = new VeltaTra.ESSyncSetting { DB = "ESApp1", SyncRole = CESEnum_SyncRole.Subscriber, SubServerNo = "B" };
+        s.DistServer.RootPath = "otherroot";
+        Assert.True(q.ReadSyncDataFile(s), q.ErrDescription);
+        Assert.True(File.Exists(Path.Combine(dist, "publisher_B1_1.xml")));
+    }
 }
