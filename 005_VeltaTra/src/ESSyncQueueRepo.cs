@@ -1099,7 +1099,7 @@ public class ESSyncQueueRepo : BOSet
                         {
                             continue;
                         }
-                        m.Undo(q.WiId, ref rcId_new, ref wfId_new, ref rs, q.UndoNext);
+                        m.Undo(wiId_new, ref rcId_new, ref wfId_new, ref rs, q.UndoNext);
                         break;
                     case CESEnum_SyncQueueOp.Repear:
                         m.RepearWorkItem(q.WiId, ref rcId_new, ref rs, true);

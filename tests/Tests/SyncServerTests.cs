@@ -397,4 +397,22 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         Assert.True(q.ReadSyncDataFile(s), q.ErrDescription);
         Assert.True(File.Exists(Path.Combine(dist, "publisher_B1_1.xml")));
     }
+
+    /// <summary>An imported undo of a case's finished step Fill, which names the publisher's work item (not this
+    /// database's), undoes this database's Fill: the step is to do again.</summary>
+    [Fact]
+    public void AnImportedUndoUndoesTheLocalWorkItemOfItsStep()
+    {
+        var st = CaseEngineTests.St("es_sync_undo");
+        string rcId = CaseEngineTests.SaveFirstStep(st, out _, out string fill);
+        var q = new ESSyncQueueRepo();
+        q.Connect(st);
+        var undo = new VeltaTra.ESSyncQueue { Type = CESEnum_SyncQueueType.WaitImport, Op = CESEnum_SyncQueueOp.Undo, DB = "ESApp1", RcId = rcId, WiId = "P" + fill,
+            WftId = Convert.ToInt32(TestDb.Scalar("es_sync_undo", $"select TId from esapp1.ES_WorkItem where WiId = '{fill}'")) };
+        var l = new VeltaTra.ESSyncQueues();
+        l.Add("1", undo, 1);
+        q.Add(l);
+        Assert.True(q.ImportDataTab(new VeltaTra.ESSyncSetting { SyncRole = CESEnum_SyncRole.Subscriber }), q.ErrDescription);
+        Assert.Equal("0", TestDb.Scalar("es_sync_undo", $"select State::text from esapp1.ES_WorkItem where WiId = '{fill}'"));
+    }
 }
