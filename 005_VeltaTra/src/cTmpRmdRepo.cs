@@ -442,6 +442,7 @@ public partial class cTmpRmdRepo : ESQryRepo
     /// </summary>
     public bool QrySchedule(int taskId, ref int hasAutoRmd, ref cTmpRmd qry)
     {
+        IDBAccessor db = null;
         try
         {
             ClearErr();
@@ -478,7 +479,7 @@ public partial class cTmpRmdRepo : ESQryRepo
             var st2 = m_oConnState;
             st2.db = "ESSystem";
             m1.Connect(st2);
-            var db = m1.dba;
+            db = m1.dba;
             // All three queues share the system database's transaction, committed once after every
             // message is pushed.
             m1.JoinTrans(db);
@@ -613,6 +614,10 @@ public partial class cTmpRmdRepo : ESQryRepo
         {
             hasAutoRmd = 0;
             this.SetErr(ex);
+            if (db != null && db.inTrans)
+            {
+                db.RollbackTrans();
+            }
         }
         return false;
     }
