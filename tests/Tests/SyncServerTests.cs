@@ -378,4 +378,41 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         Assert.Equal("RC1", TestDb.Scalar("es_sync_sche", "select RcId from esapp1.ES_SyncQueue_bak where QueueId = 21"));
         Assert.Contains("RcId=\"RC1\"", File.ReadAllText(Assert.Single(Directory.GetFiles(dist, "publisher_B1_*.xml"))));
     }
+
+    /// <summary>A subscriber numbered B reads the distribution server's folder of ESApp1: the file written for
+    /// sub-server B1 (publisher_B1_*.xml) is not its own and stays there.</summary>
+    [Fact]
+    public void ASubscriberLeavesTheFileOfAnotherSubServerWhoseNumberHoldsItsOwn()
+    {
+        var st = AreaDb.St("es_sync_other");
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", Path.Combine(AppContext.BaseDirectory, "nfs"));
+        string dist = Path.Combine(AppContext.BaseDirectory, "nfs", "otherroot", "AppData", "ESApp1");
+        if (Directory.Exists(dist)) Directory.Delete(dist, true);
+        Directory.CreateDirectory(dist);
+        File.WriteAllText(Path.Combine(dist, "publisher_B1_1.xml"), "<Root/>");
+        var q = new ESSyncQueueRepo();
+        q.Connect(st);
+        var s = new VeltaTra.ESSyncSetting { DB = "ESApp1", SyncRole = CESEnum_SyncRole.Subscriber, SubServerNo = "B" };
+        s.DistServer.RootPath = "otherroot";
+        Assert.True(q.ReadSyncDataFile(s), q.ErrDescription);
+        Assert.True(File.Exists(Path.Combine(dist, "publisher_B1_1.xml")));
+    }
+
+    /// <summary>An imported undo of a case's finished step Fill, which names the publisher's work item (not this
+    /// database's), undoes this database's Fill: the step is to do again.</summary>
+    [Fact]
+    public void AnImportedUndoUndoesTheLocalWorkItemOfItsStep()
+    {
+        var st = CaseEngineTests.St("es_sync_undo");
+        string rcId = CaseEngineTests.SaveFirstStep(st, out _, out string fill);
+        var q = new ESSyncQueueRepo();
+        q.Connect(st);
+        var undo = new VeltaTra.ESSyncQueue { Type = CESEnum_SyncQueueType.WaitImport, Op = CESEnum_SyncQueueOp.Undo, DB = "ESApp1", RcId = rcId, WiId = "P" + fill,
+            WftId = Convert.ToInt32(TestDb.Scalar("es_sync_undo", $"select TId from esapp1.ES_WorkItem where WiId = '{fill}'")) };
+        var l = new VeltaTra.ESSyncQueues();
+        l.Add("1", undo, 1);
+        q.Add(l);
+        Assert.True(q.ImportDataTab(new VeltaTra.ESSyncSetting { SyncRole = CESEnum_SyncRole.Subscriber }), q.ErrDescription);
+        Assert.Equal("0", TestDb.Scalar("es_sync_undo", $"select State::text from esapp1.ES_WorkItem where WiId = '{fill}'"));
+    }
 }
