@@ -515,12 +515,13 @@ namespace EsWeb
             if (my_value[0].Length > 10)
                 value2 = my_value[0][my_value[0].Length - 11].ToString() + "百" + value2;
             // Units after zeros are removed and runs of zeros are collapsed, so "1203" becomes
-            // 一千二百Ｏ十三 and then 一千二百Ｏ三.
+            // 一千二百Ｏ十三 and then 一千二百Ｏ三. 万 stays after a set digit of its group, so 100000 gives 一十万.
             value2 = value2.Replace("Ｏ十", "Ｏ");
             value2 = value2.Replace("Ｏ百", "Ｏ");
             value2 = value2.Replace("ＯＯＯ", "Ｏ");
             value2 = value2.Replace("ＯＯ", "Ｏ");
             value2 = value2.Replace("Ｏ千", "Ｏ");
+            value2 = Regex.Replace(value2, "([十百千])Ｏ+万", "$1万Ｏ");
             value2 = value2.Replace("Ｏ万", "Ｏ");
             value2 = value2.Replace("ＯＯＯ", "Ｏ");
             value2 = value2.Replace("ＯＯ", "Ｏ");
@@ -587,6 +588,7 @@ namespace EsWeb
             value2 = value2.Replace("零零零", "零");
             value2 = value2.Replace("零零", "零");
             value2 = value2.Replace("零仟", "零");
+            value2 = Regex.Replace(value2, "([拾佰仟])零+万", "$1万零");
             value2 = value2.Replace("零万", "零");
             value2 = value2.Replace("零零零", "零");
             value2 = value2.Replace("零零", "零");

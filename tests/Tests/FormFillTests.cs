@@ -117,4 +117,15 @@ public class FormFillTests
         Assert.Equal("0.00", cs.TransForm("0", "0.00;-0.00", ref style, ref msg));
         Assert.Equal("-1.50", cs.TransForm("-1.5", "0.00;-0.00", ref style, ref msg));
     }
+
+    /// <summary>A [DBnum] format writes 100000 and 1000000 in Chinese numerals with their 万.</summary>
+    [Fact]
+    public void DBnumKeepsTheTenThousandUnit()
+    {
+        var style = new System.Collections.Hashtable();
+        string msg = "";
+        var cs = new EsWeb::EsWeb.CellCustomStyle();
+        Assert.Equal("一十万", cs.TransForm("100000", "[DBnum1]0", ref style, ref msg));
+        Assert.Equal("壹佰万", cs.TransForm("1000000", "[DBnum2]0", ref style, ref msg));
+    }
 }
