@@ -90,11 +90,15 @@ namespace EsWeb.Utility.ESWebCore
                         var pps = new cESParams();
                         switch (dbType_(oTargetFld.BaseType))
                         {
-                            // DateTime.Parse and double.Parse throw on OCR text they cannot read.
-                            // Integer fields are stored as doubles. For any other field type pps
-                            // stays empty.
-                            case ESDataTypes.adDate: pps.SetDate(0, oTargetFld.LocalName, DateTime.Parse(oInfo.Infos[oBind.Content])); break;
-                            case ESDataTypes.adInteger: pps.SetDouble(0, oTargetFld.LocalName, double.Parse(oInfo.Infos[oBind.Content])); break;
+                            // OCR text that does not parse as a date or number is written as null,
+                            // as in the list rows below. Integer fields are stored as doubles. For
+                            // any other field type pps stays empty.
+                            case ESDataTypes.adDate:
+                                var dateChange = DateTime.TryParse(oInfo.Infos[oBind.Content], out var dateValue) == false;
+                                pps.SetDate(0, oTargetFld.LocalName, dateValue, dateChange); break;
+                            case ESDataTypes.adInteger:
+                                var intChange = double.TryParse(oInfo.Infos[oBind.Content], out var intValue) == false;
+                                pps.SetDouble(0, oTargetFld.LocalName, intValue, intChange); break;
                             case ESDataTypes.adChar: pps.SetText(0, oTargetFld.LocalName, oInfo.Infos[oBind.Content]); break;
                         }
 
