@@ -1857,6 +1857,7 @@ public class ESWebApiRepo:BOSet //Repository
                 {
                     List<int> prns = null;
                     int iMaxRowCount = 0;
+                    string prnPath = apiT.Flds.Item(0).FldPath;
                     foreach (var apiF in apiT.Flds)
                     {
                         // A list table reads every value matching each field path. Field i of row
@@ -1873,13 +1874,14 @@ public class ESWebApiRepo:BOSet //Repository
                         if (ss.Count > iMaxRowCount)
                         {
                             iMaxRowCount = ss.Count;
+                            prnPath = apiF.FldPath;
                         }
                     }
 
                     prns = new List<int>();
-                    // PRN values come from the first field's path only. Row i gets prns[i], so
-                    // that path must match at least iMaxRowCount values.
-                    ESJsonHelper.JsonSelectToken_n_String(resp, apiT.Flds.Item(0).FldPath, ref prns);
+                    // PRN values come from the path of the first field with the most matches, so
+                    // row i gets prns[i] for every i below iMaxRowCount.
+                    ESJsonHelper.JsonSelectToken_n_String(resp, prnPath, ref prns);
                     //系统字段值
                     for (int i = 0; i < iMaxRowCount; i++)
                     {
