@@ -66,4 +66,26 @@ public class PrintTests
         Assert.True(Dark(page, 0, 1040, 200, 1100) > 100);
         Assert.Equal(0, Dark(page, 0, 1105, 792, 1122));
     }
+    // A table by column whose field merges equal values across its columns (style 3): records 1 and 2
+    // both "A" become one cell, so column 2 (from 145 px) shows no second "A" nor the border between.
+    [Fact]
+    public void EqualValuesOfAFieldByColumnAreMergedAcross()
+    {
+        var p = new ESCasePrint
+        {
+            TpXml = "<tp><ts><t i=\"1\" s=\"3\" sh=\"1\" r1=\"1\" c1=\"1\" r2=\"1\" c2=\"2\"><f i=\"11\" r1=\"1\" c1=\"1\" r2=\"1\" c2=\"2\" merge=\"1\"/></t></ts>"
+                + "<WebContent><bk><sh i=\"1\" n=\"S1\" rn=\"1\" cn=\"2\"><att><standard height=\"15\" width=\"80\" fontname=\"DejaVu Sans\"/></att></sh></bk>"
+                + "<css><fonts><font id=\"1\" size=\"12pt\"/></fonts><borders><border id=\"1\" style=\"1\" weight=\"2\"/></borders>"
+                + "<xl id=\"xl2\" border=\"1 1 1 1 0 0\" fontid=\"1\" flds=\"11\"/></css><cs/></WebContent></tp>",
+            RcXml = "<d><t i=\"1\"><r n=\"1\"><f i=\"11\" v=\"A\"/></r><r n=\"2\"><f i=\"11\" v=\"A\"/></r></t></d>",
+            PropXml = "<RTSheetProp><RT RtId=\"1\"><Sheet sh=\"1\"><Prop PropType=\"0\" PropName=\"Margin\" PropValue1=\"10|10|10|10\"/></Sheet></RT></RTSheetProp>",
+            ShapeXml = "<ShapeAttribute/>",
+            Options = "1,0|1",
+        };
+        p.ConnectLocal("_ESPrintMerge");
+        Assert.True(p.KickOff());
+        var page = Assert.Single(p.PrintPage());
+        Assert.True(Dark(page, 40, 40, 140, 56) > 0);
+        Assert.Equal(0, Dark(page, 142, 41, 240, 56));
+    }
 }

@@ -293,9 +293,9 @@ namespace ESBasePrint
                     string sRowOrColLater = flag == 2 ? "r2" : "c2";
                     string sRowColOrther = flag == 2 ? "c1" : "r1";
                     int iRowOrCol = flag == 2 ? c1 : r1;
-                    int iFrom = r1, iTo = r1;
+                    int iFrom = flag == 2 ? r1 : c1, iTo = iFrom, iLast = flag == 2 ? r2 : c2;
                     int iLFrom = 0, iLTo = 0;
-                    for (int n = r1; n <= r2; n++)
+                    for (int n = iFrom; n <= iLast; n++)
                     {
                         bDelete = false;
                         sNewValue = rds.get_fieldsText("v");
@@ -312,11 +312,11 @@ namespace ESBasePrint
                         // Consecutive cells with equal value and equal dependent-key value extend
                         // the current run. A run of two or more non-empty cells is merged into its
                         // first cell, whose r2 or c2 is stretched to the end of the run. A run
-                        // still open at the last row is closed in the n == r2 branch.
+                        // still open at the last row or column is closed in the n == iLast branch.
                         if (sNewValue == sOldValue && sNewKeyValue == sOldKeyValue)
                         {
                             iTo = n;
-                            if (n == r2 && iTo > iFrom && sOldValue.Length > 0)
+                            if (n == iLast && iTo > iFrom && sOldValue.Length > 0)
                             {
                                 bDelete = true;
                                 iLFrom = iFrom;
