@@ -126,6 +126,18 @@ public class ConsoleTests
         }, CancellationToken.None);
     }
 
+    /// <summary>A search box given its grid by a binding, as markup would, hands the grid to its view model.</summary>
+    [Fact]
+    public async Task ASearchBoxBoundToAGridPassesItToItsViewModel()
+    {
+        await AvaloniaTestApp.Session.Dispatch(() =>
+        {
+            var grd = new UC_DataGrid();
+            var box = new UC_SearchBox { [!UC_SearchBox.GridProperty] = new Avalonia.Data.Binding { Source = grd } };
+            Assert.Same(grd, ((SearchBoxViewModel)box.DataContext).grd);
+        }, CancellationToken.None);
+    }
+
     [Fact]
     public async Task LoginIsAcceptedWithTheSysAdminPasswordAndRefusedWithAnother()
     {

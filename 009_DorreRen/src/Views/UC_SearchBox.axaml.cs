@@ -25,14 +25,21 @@ public partial class UC_SearchBox : UserControl
 	public UC_DataGrid Grid
 	{
 		get => GetValue(GridProperty);
-		// The grid is copied to the view model only through this setter, so it is not passed on
-		// when the property is set by binding or by a style.
+		// OnPropertyChanged below also copies the grid to the view model, so it is passed on when
+		// the property is set by binding or by a style too.
 		set 
 		{ 
 			SetValue(GridProperty, value);
 
             ((SearchBoxViewModel)DataContext!).grd = value;
         }
+	}
+
+	protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
+	{
+		base.OnPropertyChanged(change);
+		if (change.Property == GridProperty)
+			((SearchBoxViewModel)DataContext!).grd = (UC_DataGrid)change.NewValue;
 	}
 
     private void OnTextChanged(object sender, TextChangedEventArgs e)
