@@ -1119,8 +1119,8 @@ namespace ESCore.DB
                     }
                     else
                     {
-                        // An index of -1 matches the keys of every loaded main record, so sub
-                        // rows for all loaded main records are fetched.
+                        // An index of -1 has no filter, so sub rows for all loaded main records
+                        // are fetched.
                         bOk = GetSubTableByPk(tables[i], -1, append, subHasDistinct);
                     }
                     if (!bOk)
@@ -2186,11 +2186,11 @@ namespace ESCore.DB
                 string tmpFrom = "";
                 bool dummy = false;
                 // The sub table query reuses the main table's filter and its joins to any filtered
-                // sub tables. By key it also matches the keys of main record mainRecIndex (-1: of
-                // every loaded main record). It then adds the key/foreign-key chain for this table,
-                // so that only children of matching main rows are returned.
+                // sub tables. By key, for one main record (mainRecIndex), it also matches that
+                // record's keys. It then adds the key/foreign-key chain for this table, so that only
+                // children of matching main rows are returned.
                 _GetMainPrepare(ref tmpFrom, ref w, ref arrW, ref dummy);
-                if (byPk)
+                if (byPk && mainRecIndex != -1)
                 {
                     Pubfunc.f_appItemToList(m_oMainTable.GetWherePartByPk(ref arrW, EnumFldPrefix.viewName, false, mainRecIndex), ref w, " and ");
                 }
