@@ -728,7 +728,7 @@ public class ESWebApi : BOItem
                             break;
                     }
                     // Items are joined with "&" as path=value, for example "a=1&tag=dd".
-                    Pubfunc.f_appItemToList(string.Format("{0}={1}", fld.FldPath, vo.ToString()), ref queryParam, "&", false);
+                    Pubfunc.f_appItemToList(string.Format("{0}={1}", fld.FldPath, Uri.EscapeDataString(vo.ToString())), ref queryParam, "&", false);
                 }
             }
             if (this.PathParams != null)

@@ -836,6 +836,23 @@ public class WebCaseMoreTests : IClassFixture<WebApp>
         Assert.True(log.Length == 1 && DateTime.TryParse((string)log[0]["optime"], out _), string.Join(",", log.Select(r => r.ToString())));
     }
 
+    /// <summary>A web API writer rule's query value with "&", "=" and spaces (Orders11.Wh) is sent as one value.</summary>
+    [Fact]
+    public async System.Threading.Tasks.Task AWebApiWriterRuleSendsAQueryValueAsOneValue()
+    {
+        var got = new List<string>();
+        using var http = Serve(got, q => (200, "{}"), out string url);
+        var c = await _app.LoggedIn();
+        var (api, fids) = await WebApi(c, "Shipper11", url + "ship", "POST", false, ("queryParams", "urlParam", "wh", false, ""));
+        var tmp = Tmp("Orders11", out _, out string css, new ESCore.ESRtField { Name = "Wh", RealName = "Wh", BaseType = CESEnum_BaseType.esBaseTypeString, L = 50 });
+        var rule = new JObject { ["RuleName"] = "SendIt", ["WebApiIdDest"] = api, ["Op"] = "1",
+            ["FillManner"] = new JArray(new JObject { ["WebApiApiFIdDest"] = fids["wh"], ["WebApiFldName"] = "wh", ["Expr"] = "Orders11.Wh" }) };
+        var saved = await WebApp.Post(c, "/api/TmpDesign/SaveWebApiWriter", ("ruleId", ""), ("rtId", tmp.RtId), ("rule", System.Web.HttpUtility.UrlEncode(rule.ToString())), ("tabs", "[]"), ("conds", "[]"));
+        Assert.True(0 == (int)saved["ret"], saved.ToString());
+        await Saved(c, tmp, css, 3, (1, 0, "Pen"), (1, 2, "a&b=c d"));
+        Assert.Equal(new[] { "POST /ship?wh=a%26b%3Dc%20d" }, got);
+    }
+
     /// <summary>A web API renamed in the save that also adds a request field (Module/SaveWebApi again, which re-creates its definition):
     /// its writer rule's description takes the new name.</summary>
     [Fact]
