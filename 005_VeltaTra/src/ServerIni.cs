@@ -241,8 +241,8 @@ public class ServerIni : IniHelper
     /// <param name="iniFile"></param>
     public void Write(string iniFile)
     {
-        iniFile = _GetIniFile(iniFile);
-        Init(iniFile);
+        string f = _GetIniFile(iniFile);
+        Init(f == "" ? iniFile : f);
 
         IniWrite("SERVER", "SERVER", server);
         // Zero port or fd size is written as the same defaults Read uses, 7777 and 400.

@@ -52,6 +52,18 @@ public partial class FoundationTests
         Assert.Equal("ESApp1", r.db);
     }
 
+    /// <summary>A server.ini written where none is yet is made there.</summary>
+    [Fact]
+    public void ServerIniWrittenWhereNoneIsYetIsMade()
+    {
+        string f = Path.Combine(Path.GetTempPath(), "es_found_" + Guid.NewGuid().ToString("N") + ".ini");
+        new ServerIni { server = "127.0.0.1", dbServer = "127.0.0.1", dbPort = 5432, dbUid = "postgres", dbPwd = "p", dbPwd2 = "p", dbPwdType = "1" }.Write(f);
+        var r = new ServerIni();
+        r.Read(f);
+        Assert.Equal(("127.0.0.1", 5432), (r.dbServer, r.dbPort));
+        File.Delete(f);
+    }
+
     [Fact]
     public void InstallerPasswordNeedsEveryCharacterClassAndNoBar()
     {
