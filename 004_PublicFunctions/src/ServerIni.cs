@@ -136,8 +136,8 @@ public class ServerIni : IniHelper
 	/// </summary>
 	public void Write(string iniFile)
 	{
-		iniFile = _GetIniFile(iniFile);
-		Init(iniFile);
+		string text = _GetIniFile(iniFile);
+		Init((text == "") ? iniFile : text);
 		IniWrite("SERVER", "SERVER", server);
 		IniWrite("SERVER", "PORT", (port == 0) ? "7777" : port.ToString());
 		IniWrite("SERVER", "MAX_FD_SIZE", (max_fd_size == 0) ? "400" : max_fd_size.ToString());
