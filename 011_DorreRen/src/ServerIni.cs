@@ -126,8 +126,8 @@ public class ServerIni : IniHelper
 
     public void Write(string iniFile)
     {
-        iniFile = _GetIniFile(iniFile);
-        this.Init(iniFile);
+        string realFile = _GetIniFile(iniFile);
+        this.Init(realFile == "" ? iniFile : realFile);
         this.IniWrite("SERVER", "SERVER", server);
         // A port or max fd size of 0 is written as the default 7777 or 400, matching the defaults
         // used by Read.
