@@ -318,6 +318,10 @@ public class ESDBViewRepo : cPurDtRepo
             {
                 stmt = string.Format("select * from {0} as a limit 1", name);
             }
+            else if (ioDba.DBMSType != DBMSTypes.DBMS_MSSQLServer)
+            {
+                stmt = string.Format("select * from {0} a where 1 = 0", SqlHelper.AddSquareBrackets(name, ioDba.DBMSType));
+            }
             return ioDba.ExecQuery(stmt, objParams);
         }
         catch (Exception objException)
