@@ -203,6 +203,8 @@ public class NFSServerRepo : BOSet
 		}
 		if (!this.CommitTrans(ref bTrans))
 			return null;
+		if (MainTable.RecordNum <= 0)
+			return new cNFSServer();
 		return _GetBO() ;
 		}
 		catch (Exception ex)

@@ -847,6 +847,16 @@ public class WebWorkTests : IClassFixture<WebApp>
         Assert.False(servers.Save(new cNFSServer { ServerName = "Archive", Ip = "127.0.0.2", Port = 8888 }));
     }
 
+    /// <summary>A file server read by an id that no server has is an empty server, not one taken for stored.</summary>
+    [Fact]
+    public void AFileServerReadByAnIdNoServerHasIsEmpty()
+    {
+        var servers = new NFSServerRepo();
+        servers.Connect(_app.St);
+        var server = servers.GetOne(987654);
+        Assert.True(server != null && !server.ExistsInDB && server.ServerId == 0, servers.ErrDescription);
+    }
+
     /// <summary>The file servers of the applications ESApp1 and ESApp2 listed (GetAllAppsServers) leave the repository on its own
     /// application: a server saved next is in ESApp1, not in ESApp2.</summary>
     [Fact]
