@@ -570,6 +570,7 @@ public class cWorkflow : BOItem
             {
                 if(!this._checkLineValid(l, ref fromT, ref toT))  continue;
                 if(toT.TType != CESEnum_wfTaskType.JointTask) continue;  
+                passed = "";
                 stack.Push(toT); // push etask
                 while(stack.Count > 0) 
                 {

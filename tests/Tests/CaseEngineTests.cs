@@ -221,4 +221,17 @@ public class CaseEngineTests
         Assert.True(repo.GetPwd(st.loginInfo.sesId, ref pwd), repo.ErrDescription);
         Assert.Equal("data-2", pwd);
     }
+
+    /// <summary>In a flow P -> J1 -> Y and Q -> J2, Q -> Y (J1, J2 joints), a new link Y -> W passes the joint check
+    /// (cWorkflow.CheckCycleJoint): Y, reached from J1, is nothing to J2.</summary>
+    [Fact]
+    public void ALinkIsCheckedAgainstEachJointOnItsOwn()
+    {
+        var wf = new cWorkflow();
+        foreach (string t in new[] { "P", "J1", "Y", "Q", "J2", "W" })
+            wf.AddTask(new cWfTask { TName = t, ShapeName = t, TType = t[0] == 'J' ? CESEnum_wfTaskType.JointTask : CESEnum_wfTaskType.normalTask });
+        foreach (string l in new[] { "P-J1", "J1-Y", "Q-J2", "Q-Y" })
+            wf.AddRoute(new cWfLink { ShapeName = l, FromTaskName = l.Split('-')[0], ToTaskName = l.Split('-')[1] });
+        Assert.True(wf.CheckCycleJoint("Y", "W", CESEnum_wfTaskType.normalTask), wf.ErrDescription);
+    }
 }
