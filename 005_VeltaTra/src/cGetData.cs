@@ -1549,6 +1549,7 @@ public class cGetData : BOSet
         }
         catch (Exception e)
         {
+            if (m_oDba.inTrans) m_oDba.RollbackTrans();
             throw e;
         }
     }

@@ -412,6 +412,21 @@ public class WebWorkTests : IClassFixture<WebApp>
         return u.Id;
     }
 
+    /// <summary>A template's to-dos marked read (cGetData.SetRead_todo, as SetRead with rtId marks them, after one such mark)
+    /// with no columns to show given: the mark fails and leaves no transaction open on the session's connection.</summary>
+    [Fact]
+    public async Task AFailedReadMarkLeavesNoTransactionOpen()
+    {
+        var c = await _app.LoggedIn();
+        cTmp tmp = CaseEngineTests.NewTmp(AsAdmin(), out ESRtTable rtt, name: "Marks");
+        Ok(await WebApp.Post(c, "/api/Wi/SetRead", ("rtId", tmp.RtId)));
+        var st = AsAdmin();
+        var data = new cGetData();
+        data.Connect(st, "", st.loginInfo.sesId + " " + st.db);
+        Assert.ThrowsAny<System.Xml.XmlException>(() => data.SetRead_todo(tmp.RtId, new ESRtTables { rtt }, rtt.Name, 0, null, 1));
+        Assert.False(data.dba.inTrans);
+    }
+
     CESTypeConnState AsAdmin()
     {
         var st = _app.St;
