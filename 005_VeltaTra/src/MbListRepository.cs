@@ -433,7 +433,6 @@ public class MbListRepository : BOSet {
                 if (xmlItem.Name != "MbListItem") continue;
 
                 item = new MbListItem();
-                layout.Items.Add(item);
 
                 fullName = xmlItem.GetAttribute("FullName");
                 tabId = 0;
@@ -442,9 +441,9 @@ public class MbListRepository : BOSet {
                     // FullName is "table.field"; a name without a dot makes the [1] index throw.
                     rtts.FindRtfsByFullName(fullName.Split('.')[0], fullName.Split('.')[1], ref tabId, ref fldId);
                 }
-                // An unresolved field leaves a blank item in layout.Items, because it was added
-                // before this check.
+                // An unresolved field leaves the item out of layout.Items.
                 if (tabId == 0 || fldId == 0) continue;
+                layout.Items.Add(item);
 
                 item.ListItemId = 0;
                 item.ListId = 0;
@@ -489,7 +488,6 @@ public class MbListRepository : BOSet {
                         var xmlGrid = ((XmlElement)gridN);
                         if (xmlGrid.Name != "MbListItemGrid") continue;
                         grid = new MbListItemGrid();
-                        item.GridCols.Add(grid);
 
                         fullName = xmlGrid.GetAttribute("FullName");
                         tabId = 0;
@@ -497,9 +495,9 @@ public class MbListRepository : BOSet {
                         if (!string.IsNullOrEmpty(fullName)) {
                             rtts.FindRtfsByFullName(fullName.Split('.')[0], fullName.Split('.')[1], ref tabId, ref fldId);
                         }
-                        // As with items, an unresolved grid column stays in GridCols with default
-                        // values.
+                        // As with items, an unresolved grid column is left out of GridCols.
                         if (tabId == 0 || fldId == 0) continue;
+                        item.GridCols.Add(grid);
 
                         grid.ListItemId = 0;
                         grid.FldIndex = int.Parse(xmlGrid.GetAttribute("FldIndex"));

@@ -231,6 +231,21 @@ public class MobileDesignTests
         Assert.True("Gamay 5;Merlot 4" == string.Join(";", values["data"]["data"].Skip(1).Select(v => string.Join(" ", v.Select(x => (string)x))).Order()), values.ToString());
     }
 
+    /// <summary>A list read from XML (MbListRepository.FromXml) with an item of MbOrders.Qty and one of a field MbOrders lacks
+    /// saves the Qty item only.</summary>
+    [Fact]
+    public async Task AListFromXmlSavesOnlyTheItemsOfKnownFields()
+    {
+        var (_, _, rtt) = await MbOrders();
+        string Item(string f) => $"<MbListItem FullName='MbOrders.{f}' FldIndex='0' Mode='0' X='0' Y='0' W='1' H='1' FontSize='9' ItemType='0' ShowTitle='1'/>";
+        var doc = new System.Xml.XmlDocument();
+        doc.LoadXml($"<MbList ApplyTo='0' ListItemMaxHeight='1' ShowType='0' State='0'><MbListItems>{Item("Qty")}{Item("Nope")}</MbListItems></MbList>");
+        var repo = new MbListRepository(_app.St);
+        int listId = 0;
+        Assert.True(repo.FromXml(doc.DocumentElement, new ESRtTables { rtt }, ref listId), repo.ErrDescription);
+        Assert.Equal(rtt.Fields[1].Id, new MbListItemRepository(_app.St).GetAll(listId).Single().FldId);
+    }
+
     /// <summary>The Admin acting for a user who made him his agent (Mb/AgentLogin with the user's id) and back (id 0) has
     /// his administrator's rights again (ES_v_UserSysRole: his administrators role), so MbSys/GetGlobalConfig answers.</summary>
     [Fact]
