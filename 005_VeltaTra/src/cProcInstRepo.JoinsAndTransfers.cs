@@ -686,8 +686,10 @@ public partial class cProcInstRepo : BOSet1
                             oRtt = oRtts.ItemById(jj);
                             if (oRtt.Style == CESEnum_TabStyle.simple && oRtt.Id != mainRttId)
                             {
+                                oTb = oDtTprs[jj];
+                                _CreateTransWi_Data(rs, oTb, rcId, rcId1, newWiId, wft, oRtt, opUser, ref autoIds, kk, false, wftNext.Flds);
                                 oTb_wi = oTbWiTprs[jj];
-                                _CreateTransWi_Data(rs, oTb_wi, rcId, rcId1, newWiId, wft, oRtt, opUser, ref autoIds, kk, false, wftNext.Flds);
+                                _CreateTransWi_Data(rs, oTb_wi, rcId, rcId1, newWiId, wft, oRtt, opUser, ref autoIds, kk, true, wftNext.Flds);
 
                                 if (serverInstTask)
                                 {
