@@ -655,6 +655,7 @@ namespace CLBOER
             if (!tab.Delete())
             {
                 this.SetErr(tab.ErrInfo);
+                this.EndTrans(bInTrans);
                 return false;
             }
             return this.CommitTrans(ref bInTrans);
