@@ -973,7 +973,10 @@ public class ESSyncQueueRepo : BOSet
                         }
                         if (!(tabName.ToLower() == "es_workitem" && hadWi))
                         {
-                            dba.InsertTable(tabName, colValues);
+                            if (dba.InsertTable(tabName, colValues) != 0)
+                            {
+                                throw new Exception("(" + dba.errNumber + ")" + dba.errDescription);
+                            }
                         }
                         if (tabName.ToLower() == "es_casepic" || tabName.ToLower() == "es_caselink")
                         {

@@ -398,6 +398,26 @@ public class SyncScheduleTests : Xunit.IClassFixture<WebApp>
         Assert.True(File.Exists(Path.Combine(dist, "publisher_B1_1.xml")));
     }
 
+    /// <summary>A subscriber's file holding a case row its ES_RepCase cannot take (a column Berth it lacks): the read fails,
+    /// and the file stays on the distribution server to be read again.</summary>
+    [Fact]
+    public void ASubscriberKeepsTheFileOfARowItCouldNotInsert()
+    {
+        var st = AreaDb.St("es_sync_bad");
+        Environment.SetEnvironmentVariable("ES_NFS_ROOT", Path.Combine(AppContext.BaseDirectory, "nfs"));
+        string dist = Path.Combine(AppContext.BaseDirectory, "nfs", "badroot", "AppData", "ESApp1"), file = Path.Combine(dist, "publisher_B_1.xml");
+        if (Directory.Exists(dist)) Directory.Delete(dist, true);
+        Directory.CreateDirectory(dist);
+        File.WriteAllText(file, "<Root><Rec RtId=\"R1\" RcId=\"RC9\" Op=\"0\" DB=\"ESApp1\"><DataTables><ES_RepCase><Data><RcId val=\"RC9\" dataTypes=\"1\"/>" +
+            "<Berth val=\"B2\" dataTypes=\"1\"/></Data></ES_RepCase></DataTables></Rec></Root>");
+        var q = new ESSyncQueueRepo();
+        q.Connect(st);
+        var s = new VeltaTra.ESSyncSetting { DB = "ESApp1", SyncRole = CESEnum_SyncRole.Subscriber, SubServerNo = "B" };
+        s.DistServer.RootPath = "badroot";
+        Assert.False(q.ReadSyncDataFile(s));
+        Assert.True(File.Exists(file));
+    }
+
     /// <summary>An imported undo of a case's finished step Fill, which names the publisher's work item (not this
     /// database's), undoes this database's Fill: the step is to do again.</summary>
     [Fact]
