@@ -621,8 +621,14 @@ using System.Net.Mail;
 				tHis.SetFldValue("UserId", u.Id, 0, false, null, Enum_FldValueState.normal, true, false, true);
 				tHis.SetFldValue("Pwd", u.PwdInDB, 0, false, null, Enum_FldValueState.normal, true, false, true);
 				tHis.SetFldValue("PwdType", u.PwdType, 0, false, null, Enum_FldValueState.normal, true, false, true);
-				this.MainTable.Update2DB(-1, "", "UserPwd,PwdType,P2,PwdDate,AccessToken");
-				tHis.Add2DB(-1, "UserId,Pwd,PwdType");
+				if (!this.MainTable.Update2DB(-1, "", "UserPwd,PwdType,P2,PwdDate,AccessToken"))
+				{
+					throw new ESDBException(this.MainTable.ErrDescription);
+				}
+				if (!tHis.Add2DB(-1, "UserId,Pwd,PwdType"))
+				{
+					throw new ESDBException(tHis.ErrDescription);
+				}
 
 
 				if (u.LinkId > 0)
