@@ -353,7 +353,11 @@ namespace ES
                 }
                 // The history row is added in the same transaction, so a failed insert rolls back
                 // the password change as well.
-                tb.Add2DB(-1, "UserId,Pwd,PwdType",false,-1,false,true);
+                if (!tb.Add2DB(-1, "UserId,Pwd,PwdType",false,-1,false,true))
+                {
+                    SetErr(tb.ErrInfo);
+                    return false;
+                }
                 // When no user is logged in, as in a reset before login, the changed user is put
                 // into the connection state so the audit log below has an actor.
                 if(m_oConnState.loginInfo.userId == 0 )
