@@ -45,16 +45,11 @@ namespace EsWeb
                         if (AnalysisExpression(value, expression))
                         {
                             style.Add("used", i);
-                            result = TransFormDouble(value, format);
-                            // A [DBnum] tag from section 2 takes precedence over one from section
-                            // 1, whichever section matched.
-                            if (style.ContainsKey("num2"))
+                            result = TransFormDouble(value, format, !formatValue.Contains(";"));
+                            // The matched section's own [DBnum] tag, if any, writes Chinese numerals.
+                            if (style.ContainsKey("num" + i))
                             {
-                                return TransFormChinese(result, style["num2"].ToString());
-                            }
-                            else if (style.ContainsKey("num1"))
-                            {
-                                return TransFormChinese(result, style["num1"].ToString());
+                                return TransFormChinese(result, style["num" + i].ToString());
                             }
                             return result;
                         }
@@ -340,9 +335,9 @@ namespace EsWeb
         }
         /// <summary>
         /// value must parse as a double. Builds a .NET format from the section and formats the
-        /// absolute value.
+        /// absolute value, or the signed value when signed (a lone section).
         /// </summary>
-        private string TransFormDouble(string value, string formatValue)
+        private string TransFormDouble(string value, string formatValue, bool signed = false)
         {
 
             double my_value = double.Parse(value);
@@ -409,9 +404,9 @@ namespace EsWeb
             }
             if (string.IsNullOrEmpty(my_format))
                 return "";
-            // The sign never comes from the value; only a literal '-' in the section shows it, as
-            // with "-0" in section 1.
-            return string.Format("{0:" + my_format + "}", Math.Abs(my_value));
+            // A lone section shows the value's own sign, as in Excel; otherwise only a literal '-'
+            // in the section shows it, as with "-0" in section 1.
+            return string.Format("{0:" + my_format + "}", signed ? my_value : Math.Abs(my_value));
         }
 
         /// <summary>
@@ -442,8 +437,8 @@ namespace EsWeb
         /// <returns></returns>
         private string TransFormChinese(string value, string formatValue)
         {
-            // value is the formatted text, and its sign can only come from a literal '-' that the
-            // section put in front.
+            // value is the formatted text, and its sign is a leading '-', from the value or put in
+            // front by the section; it is written as 负 and not converted as a digit.
             if (string.IsNullOrEmpty(value))
                 return "";
             string new_value = value;
@@ -452,6 +447,7 @@ namespace EsWeb
             if (value.Substring(0, 1) == "-")
             {
                 my_negative = true;
+                new_value = value.Substring(1);
             }
             else
             {

@@ -128,4 +128,17 @@ public class FormFillTests
         Assert.Equal("一十万", cs.TransForm("100000", "[DBnum1]0", ref style, ref msg));
         Assert.Equal("壹佰万", cs.TransForm("1000000", "[DBnum2]0", ref style, ref msg));
     }
+
+    /// <summary>A list column's custom number format: a lone section keeps a negative's minus, a negative under [DBnum]
+    /// is written once with 负 whatever minus its section shows, and the matched section's own [DBnum] tag applies.</summary>
+    [Theory]
+    [InlineData("-5", "0", "-5")]
+    [InlineData("-5", "[DBnum1]0;[DBnum1]-0", "负五")]
+    [InlineData("5", "[DBnum1]0;-0;0", "五")]
+    public void ACustomFormatShowsTheSignAndTheNumeralsOfItsSection(string value, string format, string shown)
+    {
+        var style = new System.Collections.Hashtable();
+        string msg = "";
+        Assert.Equal(shown, new EsWeb::EsWeb.CellCustomStyle().TransForm(value, format, ref style, ref msg));
+    }
 }
