@@ -477,11 +477,12 @@ namespace EsWeb.Utility.ESWebCore
             catch (Exception e)
             {
                 // Commit and rollback happen only when BeginTrans reported starting a transaction
-                // in this call. Errors are not passed on.
+                // in this call. The error is passed on, so the open fails with it.
                 if (startTrans)
                 {
                     m_oLocalDba.RollbackTrans(); ;
                 }
+                throw;
             }
 
         }
