@@ -555,6 +555,16 @@ public class WebWordTests : IClassFixture<WebApp>
         Assert.Contains("Customer Bolt", texts[1]);
     }
 
+    /// <summary>A Word template whose table cannot be saved (its name is another template's table) is not kept either.</summary>
+    [Fact]
+    public async Task AWordTemplateWhoseTableFailsIsNotKept()
+    {
+        var c = await _app.LoggedIn();
+        await Designed(c, "Text53", "W4", "Memo", "Customer {Name}", "Memo");
+        await Assert.ThrowsAnyAsync<System.Exception>(() => Designed(c, "Text54", "W5", "Memo2", "Customer {Name}", "Memo"));
+        Assert.Equal(0L, TestDb.Scalar("es_web", "select count(*) from esapp1.ES_TmpWord where RtNo = 'W5'"));
+    }
+
     /// <summary>A field added to the table of a saved Word template (api/Module/SaveWordTmpTables) keeps its place in the
     /// table as the column's number (RtfNo).</summary>
     [Fact]

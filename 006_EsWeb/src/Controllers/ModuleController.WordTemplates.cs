@@ -392,12 +392,21 @@ namespace EsWeb.Controllers
         {
             var tabs = this.FillDBTablesWord(rtId, tbls);
             var dba = DBHelper.CreateDba(this.st);
-            if (!string.IsNullOrEmpty(filekey))
+            dba.BeginTrans();
+            try
             {
-                rtId = this.SaveWordTmp(rtId, name, no, parent, filekey, mm, r, c, fileFormat, dba);
+                if (!string.IsNullOrEmpty(filekey))
+                {
+                    rtId = this.SaveWordTmp(rtId, name, no, parent, filekey, mm, r, c, fileFormat, dba);
+                }
+                this.SaveTables(rtId, tabs, dba);
+                dba.CommitTrans();
             }
-            this.SaveTables(rtId, tabs, dba);
-            dba.CommitTrans();
+            catch
+            {
+                dba.RollbackTrans();
+                throw;
+            }
             return Api(new { rtId = rtId});
         }
 
