@@ -2100,7 +2100,7 @@ namespace EsWeb.Controllers
                 {
                     ListId = inventoryList.ListId,
                     FldId = fldId > 0 ? fldId : 0,
-                    TabId = fldId > 0 ? rtts.FindFld(fldId).Id : 0,
+                    TabId = fldId > 0 ? rtts.Find(t => t.Fields.ContainsId(fldId)).Id : 0,
                     SysVar = fldId == 0 ? fld.FldId : "",
                     UseType = fld.UseText ? Enum_MbFldUseType.filterTextFld : Enum_MbFldUseType.filter
                 });
@@ -2112,7 +2112,7 @@ namespace EsWeb.Controllers
                 {
                     ListId = inventoryList.ListId,
                     FldId = fldId > 0 ? fldId : 0,
-                    TabId = fldId > 0 ? rtts.FindFld(fldId).Id : 0,
+                    TabId = fldId > 0 ? rtts.Find(t => t.Fields.ContainsId(fldId)).Id : 0,
                     SysVar = fldId == 0 ? fld : "",
                     UseType = Enum_MbFldUseType.total
                 });
