@@ -499,8 +499,7 @@ public partial class ImportDeptViewModel : ViewModelBase
         var file = await PubHelper.OpenOneFile(TopLevel.GetTopLevel(Global.MainWnd), "*.xlsx|*.xls|*.XLSX|*.XLS");
         if (string.IsNullOrEmpty(file)) return;
 
-        ImportDeptModel.SelectFile = file;
-        ReadExcel(file);
+        ImportDeptModel.SelectFile = ReadExcel(file) ? file : "";
     }
 
     private bool ReadExcel(string fileName)
