@@ -57,6 +57,13 @@ public class PrintTests
         // The red title row (row 1, 38 to 58 px) heads both pages.
         Assert.All(pages, p => Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), p.GetPixel(230, 48).ToArgb()));
     }
+    // 55 records under a page footer at row 46: the body fits on page 1, the report footer after it
+    // (rows 47 to 56) does not, and its rest goes on a second page.
+    [Fact]
+    public void ReportFooterThatDoesNotFitGoesOnAfterTheBody()
+    {
+        Assert.Equal(2, Printer(55, "<Prop PropType=\"0\" PropName=\"PageFooter\" PropValue1=\"1\" r1=\"46\" r2=\"46\"/>").PrintPage().Count);
+    }
     // A 40 pt text watermark at the bottom-left position (4), angle 0: it sits wholly on the page,
     // its lower edge above the bottom (1122 px), not centred on it.
     [Fact]

@@ -1127,18 +1127,19 @@ namespace ESBasePrint
 
             m_oDba.ExecSql(ref sSQL, oParams);
 
-            // When no unplaced body row remains, the sheet is finished regardless of the cut.
+            // When no unplaced body or report footer row remains, the sheet is finished regardless of the cut.
             int iCount = 0;
             oParams.Clear();
-            sSQL = "select count(*) from _row where sh = ? and _p is null and section = ?";
+            sSQL = "select count(*) from _row where sh = ? and _p is null and section in (?,?)";
             oParams.SetInt(0, "", sh);
             oParams.SetInt(1, "", 0);
+            oParams.SetInt(2, "", -2);
             using (IESRecordset rds = m_oDba.ExecQuery(sSQL, oParams))
                 iCount = rds.get_fieldsInt(0);
             if (iCount == 0)
                 return false;
             // A true return tells the caller loop to fill another page. That only happens when the
-            // body or report footer was cut at iPageHeightR and unused body rows remain.
+            // body or report footer was cut at iPageHeightR and unused body or report footer rows remain.
             if (iPageHeightR > 0)
                 return true;
             else
