@@ -464,8 +464,7 @@ public class cMsgAgent
                 errmsg = "找不到目标用户";
                 return false;
             }
-            m_oSocket.SendMsg2Client(clientKey, info.ToXml());
-            return true;
+            return m_oSocket.SendMsg2Client(clientKey, info.ToXml());
         }
         catch (Exception ex)
         {
@@ -484,11 +483,13 @@ public class cMsgAgent
                 return false;
             }
 
+            bool sent = false;
             foreach (string client in clientKey)
             {
-                m_oSocket.SendMsg2Client(client, imq.ToMsgInfo());
+                sent |= m_oSocket.SendMsg2Client(client, imq.ToMsgInfo());
             }
-            return true;
+            if (!sent) errmsg = "发送失败";
+            return sent;
         }
         catch (Exception ex)
         {
@@ -952,11 +953,11 @@ public class cSocket
     /// </summary>
     /// <param name="clientKey">客户端标识</param>
     /// <param name="msg">消息</param>
-    public void SendMsg2Client(string clientKey, string msg)
+    public bool SendMsg2Client(string clientKey, string msg)
     {
         if (string.IsNullOrEmpty(clientKey) || string.IsNullOrEmpty(msg))
         {
-            return;
+            return false;
         }
         byte[] arrSendMsg = System.Text.Encoding.UTF8.GetBytes(msg);
         try
@@ -970,13 +971,15 @@ public class cSocket
             {
                 modLogFile.WriteLog_("发送失败：" + clientKey + "已丢失连接");
                 RemoveSocketClient(clientKey);
-                return;
+                return false;
             }
             client.Send(arrSendMsg);
+            return true;
         }
         catch (Exception ex)
         {
             modLogFile.WriteLog_("给" + clientKey + "发送时异常：" + ex.Message);
+            return false;
         }
     }
 

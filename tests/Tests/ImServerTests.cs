@@ -117,6 +117,21 @@ public class ImServerTests
         Assert.Equal(0L, TestDb.Scalar("es_im", "select count(*) from essystem.ES_ImQ where TaskId = 41"));
     }
 
+    /// <summary>A queued message for a user whose session is recorded but whose connection is gone moves to the
+    /// backup queue as failed, not as sent.</summary>
+    [Fact]
+    public void AMessageForALostConnectionIsBackedUpAsFailed()
+    {
+        ImServer::Global.g_DBAgent.SaveUserInfo(new ImServer::UserInfo("ses31", "31", "127.0.0.1", "ESApp1", "127.0.0.1", 1, "u31", "", false));
+        Sql("insert into essystem.ES_ImQ (CreTime, UserId, TaskId, AppId, ImBody, SourceType, Target, State) values (now(), 31, 43, 1, 'Lost', 3, 0, 0)");
+        byte[] submit = Encoding.UTF8.GetBytes("<Message><UserInfo SessionId=\"ses8\" Uid=\"8\" Db=\"ESApp1\" /><MsgInfo ESop=\"3\" /></Message>");
+        using (var announcer = new TcpClient("127.0.0.1", run.Port)) announcer.GetStream().Write(submit, 0, submit.Length);
+        object state = null;
+        for (int i = 0; i < 50 && state == null; i++, Thread.Sleep(200))
+            state = TestDb.Scalar("es_im", "select State from essystem.ES_ImQ_bak where TaskId = 43");
+        Assert.Equal(2, state);
+    }
+
     /// <summary>A case sent on to a step with an IM notice (the designer's news notice) while the step's user is logged in:
     /// the message the flow queues reaches the user's client once.</summary>
     [Fact]
