@@ -64,6 +64,14 @@ public partial class FoundationTests
     }
 
     [Fact]
+    public void SetMinusRemovesItemsBetweenTheGivenSeparator()
+    {
+        string set = "a|b|c";
+        Aldetra.EasyShare.PublicFunctions.Pubfunc.f_setMinus(ref set, "b|c", '|');
+        Assert.Equal("a", set);
+    }
+
+    [Fact]
     public void SysIdsComeFromTheCounterWithoutRepeats()
     {
         var dba = App("es_found_ids");

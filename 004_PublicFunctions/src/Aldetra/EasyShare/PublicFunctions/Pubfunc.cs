@@ -799,8 +799,7 @@ namespace Aldetra.EasyShare.PublicFunctions
             string[] items = minusSet.Split(splitChar);
             foreach (string sItem in items)
             {
-                //removeItemFromList的默认分隔符是 ,
-                f_removeItemFromList(sItem, ref fromSet);
+                f_removeItemFromList(sItem, ref fromSet, splitChar.ToString());
             }
 
         }
