@@ -455,8 +455,7 @@ namespace createdb20
             var minusItems = minusSet.Split(splitChar);
             for (int i = 0; i < minusItems.Length; i++)
             {
-                // fromSet is handled as a comma list whatever splitChar is.
-                f_removeItemFromList(minusItems[i], ref fromSet);
+                f_removeItemFromList(minusItems[i], ref fromSet, splitChar.ToString());
             }
         }
 
